@@ -1,0 +1,502 @@
+using System;
+using System.Reflection;
+using Quasar.Computations;
+using Quasar.TypeSystem;
+
+namespace Quasar.Compiler.Backends.CUDA
+{
+    public partial class CuKernelFunctionGen : IKernelFunctionGenerator, IDisposable
+    {
+        private sealed partial class adr
+        {
+            /// <summary>
+            /// Builds a complex value from one real argument, or from a real and an imaginary part.
+            /// Always returns one result.
+            /// </summary>
+            internal KRef[] complex(KRef[] args)
+            {
+                #region complex (x) / complex(x, y)
+                if (args.Length == 1)
+                {
+                    var arg1 = gzf.GetVariable(args[0]);
+                    KRef[] resVar = new KRef[1];
+
+                    switch (arg1.data.type)
+                    {
+                        case KTypeId.KRefComplexScalar:
+                        case KTypeId.KRefComplexVector:
+                            // The value is already complex, so it is passed through with its const
+                            // modifier removed and no code is emitted.
+                            resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                            break;
+                        case KTypeId.KRefNumericScalar:
+                        case KTypeId.KRefIntegerScalar:
+                            resVar[0] = gzf.EmitExpression("cscalar({0})",
+                                KTypeId.KRefComplexScalar, 1, arg1);
+                            break;
+                        case KTypeId.KRefNumericVector:
+                        case KTypeId.KRefIntegerVector:
+                            // The type name goes through RightAngleBracketFix because it is
+                            // inserted inside the template brackets of `autocast`.
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", KTypeId.KRefComplexVector,
+                                arg1.data.length, arg1, RightAngleBracketFix(
+                                gzf.TranslateTypeName(new KRef(KTypeId.KRefComplexVector, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
+                            break;
+                        default:
+                            throw new InvalidOperationException("The `complex` function is not allowed in this context!");
+                    }
+                    return resVar;
+                }
+                else if (args.Length == 2)
+                {
+                    // A scalar paired with a vector is first widened to a vector of the other
+                    // argument's length, so the same-type check below can succeed.
+                    if (args[0].is_scalar() && args[1].is_vecX())
+                    {
+                        args[0] = KernelFunctionGenerator.EmitCast(gzf, args[0].ref_id, args[0].get_elem_vec_type(args[1].length));
+                    }
+                    else if (args[1].is_scalar() && args[0].is_vecX())
+                    {
+                        args[1] = KernelFunctionGenerator.EmitCast(gzf, args[1].ref_id, args[1].get_elem_vec_type(args[0].length));
+                    }
+
+                    var arg1 = gzf.GetVariable(args[0]);
+                    var arg2 = gzf.GetVariable(args[1]);
+
+                    KRef[] resVar = new KRef[1];
+                    // After widening, both parts must have exactly the same type. Mixed lengths or
+                    // element kinds are rejected here.
+                    if (!arg1.data.SameType(arg2.data))
+                    {
+                        RaiseTypeMismatchException(arg1, arg2, "complex");
+                    }
+                    else if (arg1.data.type == KTypeId.KRefNumericScalar)
+                    {
+                        resVar[0] = gzf.EmitExpression("cscalar({0}, {1})", KTypeId.KRefComplexScalar, 1, arg1, arg2);
+                    }
+                    else if (arg1.data.type == KTypeId.KRefNumericVector)
+                    {
+                        resVar[0] = gzf.EmitExpression("autocast<{2}>({0},{1})",
+                            KTypeId.KRefComplexVector, arg1.data.length, arg1, arg2, RightAngleBracketFix(
+                            gzf.TranslateTypeName(new KRef(KTypeId.KRefComplexVector, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException("complex: arguments should have type scalar/vecX!");
+                    }
+                    return resVar;
+                }
+
+                else
+                {
+                    throw new InvalidOperationException("complex: expecting 1 or 2 arguments!");
+                }
+                #endregion
+            }
+
+            #region cast(x, type)
+
+            /// <summary>
+            /// Translates cast(x, type). The second argument must be a type name. The result is one
+            /// reference, or this throws when no conversion rule matches.
+            /// </summary>
+            internal KRef[] cast(KRef[] args)
+            {
+                if (args.Length != 2)
+                    throw new InvalidOperationException("cast: expecting 2 arguments!");
+
+                var resVar = new KRef[1];
+
+                var arg1 = gzf.GetVariable(args[0]);
+                if (args[1].type != KTypeId.KQuasarTypeName)
+                    throw new InvalidOperationException("cast: type name expected as second argument!");
+                var castType = args[1].GetTypeInfo();
+
+                var arg1Type = arg1.data.GetTypeInfo();
+
+                Variable transposedMat = null;
+
+                // Reshapes vectors or matrices whose dimension count differs from the target
+                // matrix type before any other rule is tried, so the later checks see the
+                // converted type. Cell types are left out of this step.
+                if (arg1.data.is_vector_or_matrix() && castType.IsMatrixTypeButNoCell() && arg1.data.num_dims != castType.max_dims)
+                {
+                    var isStatic = gzf.IsStaticCastEnabled(castType);
+                    gzf.useDynamicMem |= !isStatic;
+                    if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+                    arg1 = gzf.GetVariable(gzf.EmitDimensionConversion(arg1, castType, isStatic));
+                    // Only a dynamically allocated conversion result is remembered for release. A
+                    // static one needs no release.
+                    if (!isStatic)
+                        transposedMat = arg1;
+
+                    // The identity check below must compare against the converted type, not the
+                    // original one.
+                    arg1Type = arg1.data.GetTypeInfo();
+                }
+
+                try
+                {
+                    // A cast only counts as a no-op when the specifications are identical and both
+                    // sides agree on whether a type length is present. Otherwise a fixed-length
+                    // vector and a variable-length one of the same element type would be treated
+                    // as equal.
+                    if (castType.SpecificationMatches(arg1Type) == TypeComparisonResult.Identical && arg1Type.typeLength.HasValue == castType.typeLength.HasValue)
+                    {
+                        resVar[0] = arg1.data; // nothing to do, specs are identical.
+                        return resVar;
+                    }
+
+                    var fromType = arg1.data.type;
+                    var toType = ExpressionCompiler.GetTypeId(castType, true);
+
+                    if ((fromType == KTypeId.KRefNumericScalar || fromType == KTypeId.KRefIntegerScalar) && toType == KTypeId.KRefComplexScalar)
+                    {
+                        // Only the source argument is passed on, so the one-argument form of
+                        // `complex` is used.
+                        return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
+                    }
+                    else if ((fromType == KTypeId.KRefNumericVector || fromType == KTypeId.KRefIntegerVector) && toType == KTypeId.KRefComplexVector && castType.typeLength.Value == arg1.data.length)
+                    {
+                        // This passes both arguments, the value and the type name, so it reaches
+                        // the two-argument path of `complex`. That path only accepts numeric
+                        // scalar or vector pairs of the same type.
+                        return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(args);
+                    }
+                    if (fromType == KTypeId.KRefIntegerScalar && toType == KTypeId.KRefNumericScalar)
+                    {
+                        return gzf.builtinFunctions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
+                    }
+                    else if (fromType == KTypeId.KRefIntegerVector && toType == KTypeId.KRefNumericVector && castType.typeLength.Value == arg1.data.length)
+                    {
+                        return gzf.builtinFunctions[(QFunctionKey)"float"].generator(args);
+                    }
+
+                    if (fromType == KTypeId.KRefNumericScalar && toType == KTypeId.KRefIntegerScalar)
+                    {
+                        // When the target type has any of the bits under mask 0xF000 set, a
+                        // dedicated integer cast is emitted instead of the generic `int`
+                        // conversion.
+                        if (((int)castType.flags & 0xF000) > 0)
+                            return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
+                        return gzf.builtinFunctions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
+                    }
+                    else if (fromType == KTypeId.KRefNumericVector && toType == KTypeId.KRefIntegerVector && castType.typeLength.Value == arg1.data.length)
+                    {
+                        return gzf.builtinFunctions[(QFunctionKey)"int"].generator(args);
+                    }
+
+                    if (fromType == KTypeId.KRefIntegerScalar && toType == KTypeId.KRefIntegerScalar)
+                    {
+                        // An integer-to-integer cast is emitted only when the bits under mask
+                        // 0xF000 differ between source and target. Otherwise control falls through
+                        // to the later rules.
+                        if (((int)(arg1.data.type_info.flags ^ castType.flags) & 0xF000) != 0)
+                            return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
+                    }
+
+                    if (fromType == KTypeId.KRefUnspecific)
+                    {
+                        var elemType = arg1.data.get_elem_type();
+                        if (elemType.type == KTypeId.KRefNumericScalar && toType == KTypeId.KRefNumericVector)
+                        {
+                            // The element count is the product of the inferred matrix size. For a
+                            // 4x4 target this is 16.
+                            var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.KRefNumericVector, numElem,
+                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.KRefNumericVector, numElem), gzf.TypeConverter, true, false, false, null)));
+                            return resVar;
+                        }
+                    }
+
+                    if (fromType == KTypeId.KRefUnspecific)
+                    {
+                        var elemType = arg1.data.get_elem_type();
+                        if (elemType.type == KTypeId.KRefIntegerScalar && toType == KTypeId.KRefIntegerVector)
+                        {
+                            var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.KRefIntegerVector, numElem,
+                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.KRefIntegerVector, numElem), gzf.TypeConverter, true, false, false, null)));
+                            return resVar;
+                        }
+                    }
+
+                    if (fromType == KTypeId.KRefComplexUnspecific && toType == KTypeId.KRefComplexVector)
+                    {
+                        var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
+                        resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.KRefComplexVector, numElem,
+                            arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.KRefComplexVector, numElem), gzf.TypeConverter, true, false, false, null)));
+                        return resVar;
+                    }
+
+                    if (fromType == KTypeId.KRefNumericVector && toType == KTypeId.KRefUnspecific)
+                    {
+                        var elemType = args[0].get_elem_type();
+                        if (elemType.type == KTypeId.KRefNumericScalar)
+                        {
+                            var isStatic = gzf.IsStaticCastEnabled(castType);
+                            var resType = new KRef(KTypeId.KRefUnspecific, 0);
+                            resType.modifiers = isStatic ? AccessModifiers.Static : AccessModifiers.None;
+                            gzf.useDynamicMem |= !isStatic;
+                            if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+
+                            // The static variant is chosen when static casts are enabled for the
+                            // target type. Otherwise dynamic kernel memory is switched on and a
+                            // performance hint is shown.
+                            resVar[0] = gzf.EmitExpression(!isStatic ? "autocast<Vector>({0})" : "static_autocast<Vector>({0})", resType, arg1);
+                            return resVar;
+                        }
+                    }
+                    if (fromType == KTypeId.KRefIntegerVector && toType == KTypeId.KRefUnspecific)
+                    {
+                        var elemType = args[0].get_elem_type();
+                        if (elemType.type == KTypeId.KRefIntegerScalar)
+                        {
+                            var isStatic = gzf.IsStaticCastEnabled(castType);
+                            // Unlike the real and complex cases, the result type here comes from
+                            // the type converter for a vector of int.
+                            var resType = gzf.TypeConverter(QTypeInfo.VectorOf(QTypeInfo.Int));
+                            resType.modifiers = isStatic ? AccessModifiers.Static : AccessModifiers.None;
+                            gzf.useDynamicMem |= !isStatic;
+                            if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+
+                            resVar[0] = gzf.EmitExpression(!isStatic ? "autocast<VectorBase<int> >({0})" : "static_autocast<VectorBase<int> >({0})",
+                                resType, arg1);
+                            return resVar;
+                        }
+                    }
+                    if (fromType == KTypeId.KRefComplexVector && toType == KTypeId.KRefComplexUnspecific)
+                    {
+                        var elemType = args[0].get_elem_type();
+                        if (elemType.type == KTypeId.KRefComplexScalar)
+                        {
+                            var isStatic = gzf.IsStaticCastEnabled(castType);
+                            var resType = new KRef(KTypeId.KRefComplexUnspecific, 0);
+                            resType.modifiers = isStatic ? AccessModifiers.Static : AccessModifiers.None;
+                            gzf.useDynamicMem |= !isStatic;
+                            if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+
+                            resVar[0] = gzf.EmitExpression(!isStatic ? "autocast<CVector>({0})" : "static_autocast<CVector>({0})",
+                                resType, arg1);
+                            return resVar;
+                        }
+                    }
+                    if (((fromType == KTypeId.KRefNumericVector || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.KRefNumericMatrix && castType.fixedMatrixSize != null) ||
+                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.KRefComplexMatrix && castType.fixedMatrixSize != null))
+                    {
+                        // Only targets with a fixed matrix size reach this point, so the index
+                        // reads below are defined. The result is always tagged as a static
+                        // two-dimensional numeric matrix, even for complex input.
+                        resVar[0] = gzf.EmitExpression("static_autocast({0}, {1}, {2})",
+                            new KRef(KTypeId.KRefNumericMatrix) { num_dims = 2, modifiers = AccessModifiers.Static },
+                            arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1]);
+                        return resVar;
+                    }
+                    else if (((fromType == KTypeId.KRefNumericVector || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.KRefNumericCube && castType.fixedMatrixSize != null) ||
+                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.KRefComplexCube && castType.fixedMatrixSize != null))
+                    {
+                        // Same as the matrix case but with three fixed sizes, tagged as a static
+                        // three-dimensional numeric cube.
+                        resVar[0] = gzf.EmitExpression("static_autocast({0}, {1}, {2}, {3})",
+                            new KRef(KTypeId.KRefNumericCube) { num_dims = 3, modifiers = AccessModifiers.Static },
+                            arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1], castType.fixedMatrixSize[2]);
+                        return resVar;
+                    }
+                }
+                finally
+                {
+                    // Runs on every exit from the try block, including the early returns and the
+                    // path to the final throw. A temporary made by a dynamic dimension conversion
+                    // is released here, and the last emitted statement, if it is an assignment,
+                    // has its variable marked protected.
+                    if (transposedMat != null)
+                    {
+                        gzf.EmitRelease(transposedMat.data);
+                        var lastAssignment = gzf.statements.Last() as AssignmentStatement;
+                        if (lastAssignment != null)
+                            lastAssignment.@var.flags |= VariableFlags.IsProtected;
+                    }
+                }
+                // Reached when no rule above returned, and only after the finally block has run.
+                throw new InvalidOperationException(String.Format("cast: casting from `{0}` to `{1}` is not supported!", arg1Type.ToString(), castType.ToString()));
+            }
+
+            #endregion
+            #region abs (x)
+
+            /// <summary>
+            /// Integer input keeps an integer type. Real and complex input yields a float type of
+            /// the same length.
+            /// </summary>
+            internal KRef[] abs(KRef[] args)
+            {
+                if (args.Length != 1)
+                    throw new InvalidOperationException("abs: expecting 1 argument!");
+
+                var arg1 = gzf.GetVariable(args[0]);
+                KRef[] resVar = new KRef[1];
+                switch (arg1.data.type)
+                {
+                    case KTypeId.KRefNumericVector:
+                    case KTypeId.KRefNumericScalar:
+                        resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        break;
+                    case KTypeId.KRefIntegerScalar:
+                    case KTypeId.KRefIntegerVector:
+                        // On the byte-enabled CUDA target, inputs whose precision has bits under
+                        // mask 0x7000 set are widened to int before abs is applied.
+                        if (platformTarget.HasFlag(PlatformTargets.CudaByte) && ((int)arg1.data.precision & 0x7000) > 0)
+                            resVar[0] = gzf.EmitExpression("abs((int) {0})", arg1.data.as_integer().type, arg1.data.length, arg1);
+                        else
+                            resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);
+                        break;
+                    case KTypeId.KRefComplexVector:
+                    case KTypeId.KRefComplexScalar:
+                        resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        break;
+                    default:
+                        throw new InvalidOperationException("The `abs` function is not allowed in this context!");
+                }
+                return resVar;
+            }
+
+            #endregion
+            #region copy
+
+            /// <summary>
+            /// Scalars, fixed vectors and dynamic ids are copied by value, so only the const
+            /// modifier is dropped. Every other type needs a runtime copy and dynamic kernel
+            /// memory.
+            /// </summary>
+            internal KRef[] copy(KRef[] args)
+            {
+                if (args.Length != 1)
+                    throw new InvalidOperationException("copy: expecting 1 argument!");
+
+                var arg1 = gzf.GetVariable(args[0]);
+                var resVar = new KRef[1];
+                switch (arg1.data.type)
+                {
+                    case KTypeId.KRefIntegerScalar:
+                    case KTypeId.KRefNumericScalar:
+                    case KTypeId.KRefIntegerVector:
+                    case KTypeId.KRefNumericVector:
+                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.KRefComplexVector:
+                        resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                        break;
+                    case KTypeId.KRefDynamicId:
+                        resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                        break;
+                    default:
+                        // Reports the disabled setting through OnDynamicKernelMemoryDisabled, then
+                        // still marks dynamic memory as used.
+                        if (!compilerSettings.EnableKernelDynamicMemory)
+                            OnDynamicKernelMemoryDisabled("copy");
+                        gzf.useDynamicMem = true;
+                        gzf.ShowDynamicMemoryPerformanceHint("`copy`");
+                        // The element type name is passed as a string literal to the runtime
+                        // `copy`.
+                        resVar[0] = gzf.EmitExpression("copy({0}, \"{1}\")", arg1.data.RemoveAccessModifier(AccessModifiers.Const), new Expression[] {arg1, arg1.data.get_elem_type().ToString()});
+                        break;
+                }
+                return resVar;
+            }
+
+            #endregion
+            #region real (x), imag (x), angle (x)
+
+            /// <summary>
+            /// For real input the value is its own real part, so no code is emitted.
+            /// </summary>
+            internal KRef[] real(KRef[] args)
+            {
+                if (args.Length != 1)
+                    throw new InvalidOperationException("real: expecting 1 argument!");
+
+                var arg1 = gzf.GetVariable(args[0]);
+                var resVar = new KRef[1];
+                switch (arg1.data.type)
+                {
+                    case KTypeId.KRefNumericVector:
+                    case KTypeId.KRefNumericScalar:
+                        resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                        break;
+                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.KRefComplexVector:
+                        resVar[0] = gzf.EmitExpression("real({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        break;
+                    default:
+                        throw new InvalidOperationException("The `real` function is not allowed in this context!");
+                }
+                return resVar;
+            }
+
+            internal KRef[] imag(KRef[] args)
+            {
+                if (args.Length != 1)
+                    throw new InvalidOperationException("imag: expecting 1 argument!");
+
+                var arg1 = gzf.GetVariable(args[0]);
+                var resVar = new KRef[1];
+                switch (arg1.data.type)
+                {
+                    case KTypeId.KRefNumericScalar:
+                        // A real scalar has no imaginary part, so the result is the constant 0.0.
+                        resVar[0] = gzf.EmitConstant(0.0);
+                        break;
+                    case KTypeId.KRefNumericVector:
+                        // A zero vector of the same length is built. For length 3 this gives three
+                        // 0.0 elements, all sharing one emitted constant.
+                        KRef[] zeroElems = new KRef[arg1.data.length];
+                        var zero = gzf.EmitConstant(0.0);
+                        for (var i = 0; i < zeroElems.Length; i++)
+                            zeroElems[i] = zero;
+                        resVar[0] = gzf.EmitMatrixConstructor(zeroElems);
+                        break;
+                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.KRefComplexVector:
+                        resVar[0] = gzf.EmitExpression("imag({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        break;
+                    default:
+                        throw new InvalidOperationException("The `imag` function is not allowed in this context!");
+                }
+                return resVar;
+            }
+
+            internal KRef[] angle(KRef[] args)
+            {
+                if (args.Length != 1)
+                    throw new InvalidOperationException("angle: expecting 1 argument!");
+
+                var arg1 = gzf.GetVariable(args[0]);
+                var resVar = new KRef[1];
+                switch (arg1.data.type)
+                {
+                    case KTypeId.KRefNumericScalar:
+                        // A real scalar yields the integer constant 0 here, while a real vector
+                        // yields 0.0 elements.
+                        resVar[0] = gzf.EmitConstant(0);
+                        break;
+                    case KTypeId.KRefNumericVector:
+                        var numElems = arg1.data.length;
+                        KRef[] allZerosSrc = new KRef[numElems];
+                        var zeroConst = gzf.EmitConstant(0.0);
+                        for (var i = 0; i < numElems; i++)
+                            allZerosSrc[i] = zeroConst;
+                        resVar[0] = gzf.EmitMatrixConstructor(allZerosSrc);
+                        break;
+                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.KRefComplexVector:
+                        resVar[0] = gzf.EmitExpression("angle({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        break;
+                    default:
+                        throw new InvalidOperationException("The `angle` function is not allowed in this context!");
+                }
+                return resVar;
+            }
+
+            #endregion
+        }
+    }
+}

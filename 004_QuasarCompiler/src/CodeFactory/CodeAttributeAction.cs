@@ -1,0 +1,9 @@
+namespace Quasar.Compiler.CodeFactory
+{
+    public enum CodeAttributeAction
+    {
+        None,
+        Delete,
+        Update,
+    }
+}

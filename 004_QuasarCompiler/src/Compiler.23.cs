@@ -1,0 +1,706 @@
+using System;
+using Quasar.TypeSystem;
+using Quasar.Computations;
+using Quasar.Compiler.Expressions;
+
+namespace Quasar.Compiler
+{
+    /// <summary>
+    /// Type descriptor for a value in generated kernel code; a value type, so assignments copy it,
+    /// and methods such as RemoveAccessModifier work on a copy.
+    /// </summary>
+    public struct KRef
+    {
+        public KTypeId type;
+        public AccessModifiers modifiers;
+        public int length; //length is used only if type is vec/cvec/scalar
+        public int num_dims; //used only when type = cube[n]/cubec[n]
+        public KRefId ref_id;
+        public TypeSystem.QTypeInfo type_info;
+        public TypeSystem.QTypeInfo.Flags precision;
+
+        public Quasar.Computations.FunctionDescriptor functionDescriptor;
+        public Symbol symbol;
+
+        public KRef.Flags flags;
+
+        [System.Flags]
+        public enum Flags
+        {
+            None = 0x0,
+            SharedAddressSpace = 0x1,
+            EnableLowPrecisionSIMD = 0x2
+        }
+
+        public KRef(KTypeId type)
+        {
+            this.type = type;
+            // Scalar kinds count as vectors of length 1, so is_vec_of_length(1) and the
+            // length-based formatting agree for scalars and short vectors.
+            this.length = (type == KTypeId.CUSTOM_VEC_X || type == KTypeId.IVEC_X || type == KTypeId.CVEC_X || type == KTypeId.SCALAR || type == KTypeId.IVEC || type == KTypeId.CSCALAR) ? 1 : 0;
+            this.ref_id = KRefId.Undefined;
+            this.modifiers = AccessModifiers.NONE;
+            this.type_info = null;
+            this.precision = TypeSystem.QTypeInfo.Flags.None;
+            this.functionDescriptor = null;
+            this.num_dims = 0;
+            this.flags = Flags.None;
+            this.symbol = null;
+        }
+
+        public KRef(KTypeId type, AccessModifiers modifiers)
+            : this(type)
+        {
+            this.modifiers = modifiers;
+        }
+
+        public KRef(KTypeId type, AccessModifiers modifiers, int length)
+            : this(type, modifiers)
+        {
+            this.length = length;
+        }
+
+        /// <summary>
+        /// Unlike KRef(KTypeId), this does not zero the length of non-vector kinds, and it sets
+        /// num_dims to 1 for VEC/CVEC or any length above 1. Example: (CUSTOM_VEC_X, 4) gets
+        /// num_dims 1, and (SCALAR, 1) gets 0.
+        /// </summary>
+        public KRef(KTypeId type, int length)
+        {
+            this.type = type;
+            this.length = length;
+            this.ref_id = KRefId.Undefined;
+            this.modifiers = AccessModifiers.NONE;
+            this.symbol = null;
+            this.flags = Flags.None;
+
+            if (length <= 1 && type != KTypeId.VEC && type != KTypeId.CVEC)
+                this.num_dims = 0;
+            else
+                this.num_dims = 1;
+
+            this.type_info = null;
+            this.precision = Quasar.TypeSystem.QTypeInfo.Flags.None;
+            this.functionDescriptor = null;
+        }
+
+        /// <summary>
+        /// Same as KRef(type, length) but keeps the given ref_id, so is_defined can be true.
+        /// </summary>
+        public KRef(KTypeId type, int length, KRefId ref_id)
+        {
+            this.type = type;
+            this.length = length;
+            this.ref_id = ref_id;
+            this.modifiers = AccessModifiers.NONE;
+            this.symbol = null;
+            this.flags = Flags.None;
+
+            if (length <= 1 && type != KTypeId.VEC && type != KTypeId.CVEC)
+                this.num_dims = 0;
+            else
+                this.num_dims = 1;
+
+            this.type_info = null;
+            this.precision = Quasar.TypeSystem.QTypeInfo.Flags.None;
+            this.functionDescriptor = null;
+        }
+
+        public KRef(KTypeId type, int length, TypeSystem.QTypeInfo.Flags precision)
+            : this(type, length)
+        {
+            this.precision = precision;
+        }
+
+        /// <summary>
+        /// A type_info that is set takes priority over the type id, so two KRefs with the same type
+        /// id can print differently.
+        /// </summary>
+        public override string ToString()
+        {
+            if (this.type_info != null)
+            {
+                return this.type_info.ToString();
+            }
+
+            else
+                switch (this.type)
+                {
+                    case KTypeId.VEC:
+                        return "vec";
+                    case KTypeId.MAT:
+                        return "mat";
+                    case KTypeId.CUBE:
+                        return "cube";
+                    case KTypeId.NCUBE:
+                        return String.Format("cube{{{0}}}", num_dims);
+
+                    case KTypeId.CUSTOM_VEC_X:
+                        // Precision flags are tested in order half, single, double, so the first
+                        // one set wins if several are set.
+                        if (precision.HasFlag(QTypeInfo.Flags.Half))
+                            return String.Format("hvec{0}", this.length);
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Float))
+                            return String.Format("vec[scalar'single]({0})", this.length);
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Double))
+                            return String.Format("vec[scalar'double]({0})", this.length);
+
+                        else return String.Format("vec{0}", this.length);
+
+                    // Unsigned widths are tested before signed ones; with no width flag the name
+                    // falls back to ivecN.
+                    case KTypeId.IVEC_X:
+                        if (precision.HasFlag(QTypeInfo.Flags.Uint8))
+                            return String.Format("vec[uint8]({0})", this.length);
+                        if (precision.HasFlag(QTypeInfo.Flags.Uint16))
+                            return String.Format("vec[uint16]({0})", this.length);
+                        if (precision.HasFlag(QTypeInfo.Flags.Uint32))
+                            return String.Format("vec[uint32]({0})", this.length);
+                        if (precision.HasFlag(QTypeInfo.Flags.Uint64))
+                            return String.Format("vec[uint64]({0})", this.length);
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Int8))
+                            return String.Format("vec[int8]({0})", this.length);
+                        if (precision.HasFlag(QTypeInfo.Flags.Int16))
+                            return String.Format("vec[int16]({0})", this.length);
+                        if (precision.HasFlag(QTypeInfo.Flags.Int64))
+                            return String.Format("vec[int64]({0})", this.length);
+
+                        return String.Format("ivec{0}", this.length);
+
+                    case KTypeId.SCALAR:
+                        if (precision.HasFlag(QTypeInfo.Flags.Half))
+                            return "scalar'half";
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Float))
+                            return "scalar'single";
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Double))
+                            return "scalar'double";
+
+                        else return "scalar";
+
+                    case KTypeId.CSCALAR:
+                        if (precision.HasFlag(QTypeInfo.Flags.Half))
+                            return "cscalar'half";
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Float))
+                            return "cscalar'single";
+
+                        if (precision.HasFlag(QTypeInfo.Flags.Double))
+                            return "cscalar'double";
+
+                        else return "cscalar";
+
+                    case KTypeId.IVEC:
+                        // GetTypeInfo fills and caches type_info on this copy of the struct as a
+                        // side effect.
+                        return Quasar.TypeSystem.QTypeInfo.IntegerTypeToString(this.GetTypeInfo());
+
+                    case KTypeId.CVEC:
+                        return "cvec";
+                    case KTypeId.CMAT:
+                        return "cmat";
+                    case KTypeId.CCUBE:
+                        return "ccube";
+                    case KTypeId.CNCUBE:
+                        return String.Format("ccube{{{0}}}", num_dims);
+
+                    case KTypeId.CVEC_X:
+                        return String.Format("cvec{0}", this.length);
+
+                    case KTypeId.TYPEDOBJECT:
+                        // Throws NullReferenceException if a TYPEDOBJECT has no type_info, because
+                        // typed_object_def is then null.
+                        return this.typed_object_def.name;
+
+                    case KTypeId.STRING:
+                        return "string";
+
+                    default:
+                        return base.ToString();
+                }
+        }
+
+        public TypedObjectInfo typed_object_def
+        {
+            get
+            {
+                return type_info == null ? null : type_info.typedObjectDef;
+            }
+        }
+
+        public bool is_defined
+        {
+            get
+            {
+                // Compares only the id field, so a KRef made by any constructor that doesn't take
+                // a ref_id is undefined.
+                return this.ref_id.id != KRefId.Undefined.id;
+            }
+        }
+
+        public bool is_pointerref()
+        {
+            return this.type_info != null && type_info.IsPointer;
+        }
+
+        public bool is_typedobjectptr()
+        {
+            return this.type == KTypeId.TYPEDOBJECT && is_pointerref();
+        }
+
+        public bool is_typedobject()
+        {
+            return this.type == KTypeId.TYPEDOBJECT && is_pointerref() == false;
+        }
+
+        /// <summary>
+        /// Precision is compared only within the float and integer width bits; other flag bits are
+        /// ignored.
+        /// </summary>
+        public bool SameType(KRef value)
+        {
+            //check if the types are the same
+            return (this.type == value.type &&
+                    this.length == value.length &&
+                    this.num_dims == value.num_dims &&
+                    (precision & (QTypeInfo.Flags.FloatType | QTypeInfo.Flags.IntegerType)) == (value.precision & (QTypeInfo.Flags.FloatType | QTypeInfo.Flags.IntegerType)) &&
+
+                    //special checks for typed objects
+                    (/*neither is a typed object*/ (this.typed_object_def == null && value.typed_object_def == null) ||
+                     /*both objects are typed objects (or type has no definition)*/ (this.type == KTypeId.TYPEDOBJECT && (this.typed_object_def == null || value.typed_object_def == null)) ||
+                     /*both objects are typed objects - must have the same definition*/ this.typed_object_def.Equals(value.typed_object_def))
+                    );
+        }
+
+        public bool is_vec_of_length(int length)
+        {
+            // A length of 1 also matches the scalar kinds, whatever their stored length is.
+            return this.type == KTypeId.CUSTOM_VEC_X && this.length == length ||
+                   this.type == KTypeId.IVEC_X && this.length == length ||
+                   this.type == KTypeId.CVEC_X && this.length == length ||
+                   this.type == KTypeId.SCALAR && length == 1 ||
+                   this.type == KTypeId.IVEC && length == 1 ||
+                   this.type == KTypeId.CSCALAR && length == 1;
+        }
+
+        public bool is_integer()
+        {
+            return this.type == KTypeId.IVEC_X || this.type == KTypeId.IVEC;
+        }
+
+        public bool is_half()
+        {
+            // Reads the flag from type_info, not from precision, so a half KRef with no type_info
+            // reports false.
+            return this.is_float() && this.type_info != null && (type_info.flags & QTypeInfo.Flags.Half) > 0;
+        }
+
+        public bool is_float()
+        {
+            return this.type == KTypeId.CUSTOM_VEC_X ||
+                   this.type == KTypeId.SCALAR ||
+                   this.type == KTypeId.VEC ||
+                   this.type == KTypeId.MAT ||
+                   this.type == KTypeId.CUBE ||
+                   this.type == KTypeId.NCUBE;
+        }
+
+        public bool is_complex()
+        {
+            return this.type == KTypeId.CVEC_X ||
+                   this.type == KTypeId.CSCALAR ||
+                   this.type == KTypeId.CVEC ||
+                   this.type == KTypeId.CMAT ||
+                   this.type == KTypeId.CCUBE ||
+                   this.type == KTypeId.CNCUBE;
+        }
+
+        public bool is_real()
+        {
+            // Matrix kinds count as real only when no element type parameters are attached.
+            return this.type == KTypeId.CUSTOM_VEC_X ||
+                   this.type == KTypeId.SCALAR ||
+                   this.type == KTypeId.IVEC ||
+                   ((this.type == KTypeId.VEC || this.type == KTypeId.MAT || this.type == KTypeId.CUBE || this.type == KTypeId.NCUBE) &&
+                       (this.type_info == null || this.type_info.typeParameters.Length == 0));
+        }
+
+        public bool is_scalar()
+        {
+            return this.type == KTypeId.SCALAR ||
+                   this.type == KTypeId.IVEC ||
+                   this.type == KTypeId.CSCALAR;
+        }
+
+        public bool is_vecX()
+        {
+            return this.type == KTypeId.CUSTOM_VEC_X ||
+                   this.type == KTypeId.IVEC_X ||
+                   this.type == KTypeId.CVEC_X;
+        }
+
+        /// <summary>
+        /// Complex kinds lose their imaginary part here, and precision keeps only the integer width
+        /// bits. Other kinds, including matrices, keep their type id.
+        /// </summary>
+        public KRef as_integer()
+        {
+            int new_type;
+            if (this.type == KTypeId.SCALAR || this.type == KTypeId.CSCALAR)
+                new_type = (byte)KTypeId.IVEC;
+            else if (this.type == KTypeId.CUSTOM_VEC_X || this.type == KTypeId.CVEC_X)
+                new_type = (byte)KTypeId.IVEC_X;
+            else new_type = (byte)this.type;
+
+            // The type id goes through int and byte and back; KTypeId values must fit in a byte.
+            return new KRef((KTypeId)(byte)new_type, this.length, this.ref_id) { modifiers = this.modifiers, precision = this.precision & TypeSystem.QTypeInfo.Flags.IntegerType };
+        }
+
+        public bool is_vector_or_matrix()
+        {
+            return this.type == KTypeId.VEC || this.type == KTypeId.MAT || this.type == KTypeId.CUBE || this.type == KTypeId.NCUBE ||
+                   this.type == KTypeId.CVEC || this.type == KTypeId.CMAT || this.type == KTypeId.CCUBE || this.type == KTypeId.CNCUBE;
+        }
+
+        /// <summary>
+        /// Precision is not carried over, so the result has default float precision.
+        /// </summary>
+        public KRef as_float()
+        {
+            int new_type;
+            switch (this.type)
+            {
+                case KTypeId.IVEC:
+                case KTypeId.CSCALAR:
+                case KTypeId.SCALAR:
+                    new_type = (byte)KTypeId.SCALAR;
+                    break;
+                case KTypeId.IVEC_X:
+                case KTypeId.CVEC_X:
+                case KTypeId.CUSTOM_VEC_X:
+                    new_type = (byte)KTypeId.CUSTOM_VEC_X;
+                    break;
+                default:
+                    new_type = (byte)this.type;
+                    break;
+            }
+
+            return new KRef((KTypeId)(byte)new_type, this.length, this.ref_id) { modifiers = this.modifiers };
+        }
+
+        /// <summary>
+        /// Real and integer matrix kinds keep their type here; only scalars and short vectors
+        /// become complex.
+        /// </summary>
+        public KRef as_complex()
+        {
+            int new_type;
+            switch (this.type)
+            {
+                case KTypeId.SCALAR:
+                case KTypeId.IVEC:
+                    new_type = (byte)KTypeId.CSCALAR;
+                    break;
+
+                case KTypeId.CUSTOM_VEC_X:
+                case KTypeId.IVEC_X:
+                    new_type = (byte)KTypeId.CVEC_X;
+                    break;
+
+                default:
+                    new_type = (byte)this.type;
+                    break;
+            }
+
+            return new KRef((KTypeId)(byte)new_type, this.length, this.ref_id) { modifiers = this.modifiers };
+        }
+
+        /// <summary>
+        /// Branch order matters: is_integer, then is_complex, then is_real. A parametric matrix
+        /// reaches the later branches only when none of these matches.
+        /// </summary>
+        public KRef get_elem_type()
+        {
+            if (is_integer())
+                return new KRef((KTypeId)(byte)KTypeId.IVEC) { precision = this.precision & TypeSystem.QTypeInfo.Flags.IntegerType};
+            else if (is_complex())
+                return new KRef((KTypeId)(byte)KTypeId.CSCALAR);
+            else if (is_real())
+                return new KRef((KTypeId)(byte)KTypeId.SCALAR) { precision = this.precision & TypeSystem.QTypeInfo.Flags.FloatType };
+            else if (this.type_info != null && this.type_info.IsIntegerMatrixType)
+            {
+                var it = this.type_info.typeParameters[0].flags;
+                // The element takes the integer width of the first type parameter, with length 1.
+                var res = new KRef((KTypeId)(byte)KTypeId.IVEC, 1, it & TypeSystem.QTypeInfo.Flags.IntegerType);
+                res.type_info = new QTypeInfo(QValue.Types.Scalar) { flags = it & (TypeSystem.QTypeInfo.Flags.IntegerType | TypeSystem.QTypeInfo.Flags.IntegerSign) };
+                return res;
+            }
+            else 
+            {
+                TypeSystem.QTypeInfo matInfo;
+                if (this.type_info != null && this.type_info.IsParametricMatrixType(out matInfo))
+                {
+                    // The default struct has length 0 and ref_id default, not Undefined.
+                    KRef ret = new KRef();
+                    switch (matInfo.typeSpec)
+                    {
+                        case QValue.Types.Scalar:
+                            ret.type = KTypeId.SCALAR;
+                            ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.FloatType;
+                            break;
+                        case QValue.Types.ComplexScalar:
+                            ret.type = KTypeId.CSCALAR;
+                            ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.FloatType;
+                            break;
+                        case QValue.Types.Matrix:
+                        case QValue.Types.Volume:
+                            // max_dims 1, 2 and 3 map to VEC, MAT and CUBE, and anything else maps
+                            // to NCUBE with num_dims kept. Example: max_dims 5 gives NCUBE with
+                            // num_dims 5.
+                            ret.type = (KTypeId)(byte)(matInfo.max_dims == 1 ? KTypeId.VEC : matInfo.max_dims == 2 ? KTypeId.MAT : matInfo.max_dims == 3 ? KTypeId.CUBE : KTypeId.NCUBE);
+                            ret.num_dims = matInfo.max_dims;
+                            break;
+                        case QValue.Types.ComplexMatrix:
+                            ret.type = (KTypeId)(byte)(matInfo.max_dims == 1 ? KTypeId.CVEC : matInfo.max_dims == 2 ? KTypeId.CMAT : matInfo.max_dims == 3 ? KTypeId.CCUBE : KTypeId.CNCUBE);
+                            ret.num_dims = matInfo.max_dims;
+                            break;
+                        case QValue.Types.TypedObject:
+                            ret.type = KTypeId.TYPEDOBJECT;
+                            break;
+                        case QValue.Types.Function:
+                            ret.type = KTypeId.FUNCTION;
+                            break;
+                        case QValue.Types.FunctionReference:
+                            ret.type = KTypeId.FUNCTIONREF;
+                            break;
+
+                        default:
+                            throw new NotImplementedException();
+                    }
+
+                    ret.modifiers = matInfo.access_modifier;
+                    ret.type_info = matInfo;
+
+                    return ret;
+                }
+                else throw new NotImplementedException();
+            }
+        }
+
+        public KRef get_elem_vec_type(int length)
+        {
+            // Flags in type_info take priority over the type id, so an integer-typed matrix gives
+            // an IVEC_X cell vector.
+            if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerSign) > 0)
+                return new KRef((KTypeId)(byte)KTypeId.IVEC_X, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerType) ;
+
+            else if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType) > 0)
+                return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType);
+
+            else if (is_integer())
+                return new KRef((KTypeId)(byte)KTypeId.IVEC_X, length);
+
+            else if (is_complex())
+                return new KRef((KTypeId)(byte)KTypeId.CVEC_X, length);
+
+            else if (this.type_info != null && this.type_info.typeParameters.Length > 0)
+            {
+                var elem_type = type_info.GetElementType();
+                switch (elem_type.typeSpec)
+                {
+                    case QValue.Types.Scalar:
+                        if ((elem_type.flags & QTypeInfo.Flags.IntegerSign) > 0)
+                        {
+                            // When IntegerSign is the only bit left there is no width to pass on,
+                            // so the default-precision constructor is used.
+                            var flgs = (elem_type.flags & (QTypeInfo.Flags.IntegerType)) | QTypeInfo.Flags.IntegerSign;
+                            return flgs == QTypeInfo.Flags.IntegerSign ?
+                                new KRef((KTypeId)(byte)KTypeId.IVEC_X, length) { modifiers = elem_type.access_modifier } :
+                                new KRef((KTypeId)(byte)KTypeId.IVEC_X, length, flgs) { modifiers = elem_type.access_modifier };
+                        }
+                        else if ((elem_type.flags & TypeSystem.QTypeInfo.Flags.FloatType) > 0)
+                            return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length, elem_type.flags & QTypeInfo.Flags.FloatType);
+                        else
+                            return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length);
+                        
+                    case QValue.Types.ComplexScalar:
+                        return new KRef((KTypeId)(byte)KTypeId.CVEC_X, length);
+
+                    default:
+                        throw new InvalidOperationException(String.Format("Cell vector operation is not supported for matrices of type '{0}'!", this.type_info.ToString()));
+                }
+            }
+            else
+                return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length, this.precision & TypeSystem.QTypeInfo.Flags.FloatType);
+        }
+
+        /// <summary>
+        /// Fills type_info lazily. Because KRef is a struct, the cached value persists only in the
+        /// variable this is called on. Kinds without a mapping throw.
+        /// </summary>
+        public QTypeInfo GetTypeInfo()
+        {
+            if (this.type_info != null)
+                return this.type_info;
+            else
+                switch (this.type)
+                {
+                    case KTypeId.SCALAR:
+                        this.type_info = new QTypeInfo(QValue.Types.Scalar, flags: QTypeInfo.Flags.FloatType & this.precision);
+                        break;
+
+                    case KTypeId.IVEC:
+                        this.type_info = new QTypeInfo(QValue.Types.Scalar, flags: QTypeInfo.Flags.IntegerSign | this.precision);
+                        break;
+
+                    case KTypeId.CSCALAR:
+                        this.type_info = QTypeInfo.Cscalar;
+                        break;
+
+                    case KTypeId.VEC:
+                        this.type_info = QTypeInfo.Vec;
+                        break;
+
+                    case KTypeId.MAT:
+                        this.type_info = QTypeInfo.Mat;
+                        break;
+
+                    case KTypeId.CUBE:
+                        this.type_info = QTypeInfo.Cube;
+                        break;
+
+                    case KTypeId.NCUBE:
+                        this.type_info = QTypeInfo.NCube(num_dims);
+                        break;
+
+                    case KTypeId.CUSTOM_VEC_X:
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.Matrix, this.length, QTypeInfo.Flags.FloatType & this.precision);
+                        break;
+
+                    case KTypeId.IVEC_X:
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.Matrix, this.length, QTypeInfo.Flags.IntegerSign | this.precision);
+                        break;
+
+                    case KTypeId.CVEC:
+                        this.type_info = QTypeInfo.Cvec;
+                        break;
+
+                    case KTypeId.CMAT:
+                        this.type_info = QTypeInfo.Cmat;
+                        break;
+
+                    case KTypeId.CCUBE:
+                        this.type_info = QTypeInfo.Ccube;
+                        break;
+
+                    case KTypeId.CNCUBE:
+                        this.type_info = QTypeInfo.CNCube(num_dims);
+                        break;
+
+                    case KTypeId.CVEC_X:
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.ComplexMatrix, this.length); break;
+
+                    case KTypeId.STRING:
+                        this.type_info = QTypeInfo.String;
+                        break;
+
+                    default: throw new NotImplementedException();
+                }
+
+            // Runs on both the cached and the new path and writes to type_info. Shared instances
+            // such as QTypeInfo.Vec are changed for every user.
+            this.type_info.access_modifier = modifiers;
+
+            return this.type_info;
+        }
+
+        /// <summary>
+        /// Wraps this KRef as a KernelRef value; the struct is boxed as a copy.
+        /// </summary>
+        public static implicit operator QValue(KRef kref)
+            {
+                return new QValue(QValue.Types.KernelRef, kref);
+            }
+
+        [System.Diagnostics.Conditional("DEBUG")]
+        public void Verify()
+        {
+        }
+
+        /// <summary>
+        /// Works on a copy; the caller's KRef is unchanged, and type_info is rebuilt only when it
+        /// is present.
+        /// </summary>
+        public KRef RemoveAccessModifier(AccessModifiers modifier)
+        {
+            var res = this;
+            res.modifiers &= ~modifier;
+            res.type_info = res.type_info == null ? null : Utils_II.RemoveAccessModifier(res.type_info, modifier);
+            return res;
+        }
+    }
+    
+    public struct KMatrixElemRef
+    {
+        public QValue matrix;
+        public KRef[] indices;
+        public BoundaryAccessMode boundaryAccessMode;
+        public Symbol symbol;
+
+        public KMatrixElemRef(QValue matrix, KRef[] indices, BoundaryAccessMode boundaryAccessMode, Symbol symbol)
+        {
+            this.matrix = matrix;
+            this.indices = indices;
+            this.boundaryAccessMode = boundaryAccessMode;
+            this.symbol = symbol;
+        }
+    }
+
+    public struct KMatrixSliceRef
+    {
+        public QValue matrix;
+        public KRef[] indices;
+        public Symbol symbol;
+        public BoundaryAccessMode boundaryAccessMode;
+        public bool aligned;
+
+        public KMatrixSliceRef(QValue matrix, KRef[] indices, BoundaryAccessMode boundaryAccessMode, bool aligned, Symbol symbol)
+        {
+            this.matrix = matrix;
+            this.indices = indices;
+            this.boundaryAccessMode = boundaryAccessMode;
+            this.aligned = aligned;
+            this.symbol = symbol;
+        }
+    }
+
+    public struct KMemberRef
+    {
+        public KRef obj;
+        public TypeSystem.TypedFieldInfo field;
+        public Symbol symbol;
+
+        public KMemberRef(KRef obj, TypeSystem.TypedFieldInfo field, Symbol symbol)
+        {
+            this.obj = obj;
+            this.field = field;
+            this.symbol = symbol;
+        }
+    }
+
+    public static class KernelFunctionGenerator
+    {
+        /// <summary>
+        /// Convenience overload that discards the cast kind reported by the generator.
+        /// </summary>
+        public static KRef EmitCast(this IKernelFunctionGenerator kgen, KRefId varId, KRef tgtType)
+        {
+            CastTypes castType;
+            return kgen.EmitCast(varId, tgtType, out castType);
+        }
+    }
+}

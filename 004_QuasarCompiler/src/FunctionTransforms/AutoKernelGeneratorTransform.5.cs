@@ -1,0 +1,546 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Quasar.Compiler.CodeFactory;
+using Quasar.Compiler.Expressions;
+using Quasar.Compiler.Logic.TruthValueSystem;
+using Quasar.Computations;
+using Quasar.Computations.Math;
+using Quasar.Profiler;
+using Quasar.Properties;
+using Quasar.TypeSystem;
+
+namespace Quasar.Compiler.FunctionTransforms {
+    public partial class AutoKernelGeneratorTransform : FunctionTransformBase {
+
+        #region AutoKernelGenerator
+
+        sealed class DefaultCallback : ICallback {
+
+            readonly Compiler compiler;
+            IContextProvider contextProvider;
+
+            public DefaultCallback(Compiler compiler, IContextProvider contextProvider) {
+                this.compiler = compiler;
+                this.contextProvider = contextProvider;
+            }
+
+            public bool IsStdBinaryOperator(OperatorTypes op) {
+                return compiler.IsStdBinaryOperator(op);
+            }
+
+            public bool IsPolymorphic(String varName) {
+                return compiler.IsPolymorphic(varName);
+            }
+
+            public bool IsUserFunction(String functionName) {
+                return (compiler.Contexts.FirstOrDefault(c => c.ContainsKey(functionName))?.IsGlobalContext) == false;
+            }
+
+            public BuiltinFunctionDescriptor LookupBuiltinFunction(String function_name, int num_args) {
+                return compiler.LookupBuiltinFunction(function_name, num_args);
+            }
+
+            public QTypeInfo GetVariableType(String varName) {
+                if (contextProvider == null)
+                    return Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.String, varName)));
+
+                return contextProvider.GetLocalVariableType(varName);
+            }
+        }
+
+        static readonly Dictionary<String, AKGFilter> filters = new Dictionary<string, AKGFilter>()
+        {
+            {"transpose", new Transpose() },
+            {"copy", new Copy()},
+            {"repmat", new Repmat()},
+            {"reshape", new Reshape()},
+            {"squeeze", new Squeeze()},
+
+            {"shuffledims", new ShuffleDims()},
+
+            {"ones", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(1.0, false)) },
+            {"cones", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(new Complex(1.0))) },
+
+            {"zeros", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"vec", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"mat", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"cube", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"cvec", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"cmat", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"ccube", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(0.0, false)) },
+            {"czeros", new ConstantVal(ExpressionTreeNodeUtils.MakeConstant(new Complex(0.0))) },
+
+            {"eye", new Eye()},
+
+            {"linspace", new Linspace()},
+
+            {"sum", new Aggregator(1, 2)},
+            {"mean", new Aggregator(1, 2)},
+            {"prod", new Aggregator(1, 2)},
+
+            {"min", new Aggregator(1, 1)},
+            {"max", new Aggregator(1, 1)},
+            {"mindim", new Aggregator(2, 2)},
+            {"maxdim", new Aggregator(2, 2)},
+
+            {"cumsum", new Aggregator(1, 2)},
+            {"cumprod", new Aggregator(1, 2)},
+
+            {"cummin", new Aggregator(1, 2)},
+            {"cummax", new Aggregator(1, 2)},
+
+            {"dotprod", new MultiAggregator()},
+        };
+
+        protected abstract partial class GeneratorBase {
+
+            const AccessModifiers RemovedArgumentModifiers = (AccessModifiers)0xFFFBDBC0u;
+
+            protected Compiler compiler;
+            protected ExpressionTreeNode match;
+            protected ExpressionTreeNode searchExpr;
+            protected LineNumberRange line_number;
+            protected bool addToGlobalContext, isHostFunction, performChecks, autoInlining = true, reportInfoAndWarnings;
+            protected AutoKernelGeneratorTransform.GenerateReductionModes generateReduction;
+            protected int simdWidth = 1;
+            protected string candidateName;
+            protected InstructionNode insertionPoint;
+            protected int dimensionality;
+            protected LineNumberRange autoKernelLineNumber = new LineNumberRange(0);
+            protected AutoKernelGeneratorTransform.GeneratorTypes generatorType;
+            protected IContextProvider contextProvider;
+            protected String contextName;
+
+            protected String OUTPUT_ARG_NAME, kernel_name;
+            protected bool has_output, has_kernel_retval;
+
+            protected ExpressionTreeNode dimExpr;
+
+            protected ExpressionTreeNode[] dimensions;
+            protected InstructionNodes.Function hostFuncDef, kernelFuncDef;
+
+            protected abstract void AppendCustomKernelFunctionArgs(FunctionDescriptor kfd, List<ArgumentDecl> inArgs, List<ArgumentDecl> outArgs);
+            protected abstract ExpressionTreeNode GetRootExpression();
+            protected abstract void PlaceParallelDo(CodeBlock snippet, InstructionNodes.Function kernelFuncDef);
+
+            protected AKGContext context;
+
+            protected GeneratorBase(Compiler compiler, ExpressionTreeNode match, ExpressionTreeNode searchExpr, LineNumberRange line_number,
+                InstructionNode insertionPoint, bool addToGlobalContext, bool isHostFunction, bool performChecks, bool autoInlining, bool reportInfoAndWarnings,
+                AutoKernelGeneratorTransform.GenerateReductionModes generateReduction, int simdWidth, String candidateName, IContextProvider contextProvider, AutoKernelGeneratorTransform.GeneratorTypes generatorType) {
+
+                this.compiler = compiler;
+                this.match = match;
+                this.searchExpr = searchExpr;
+                this.line_number = line_number;
+                this.insertionPoint = insertionPoint;
+                this.addToGlobalContext = addToGlobalContext;
+                this.isHostFunction = isHostFunction;
+                this.autoInlining = autoInlining;
+                this.reportInfoAndWarnings = reportInfoAndWarnings;
+
+                this.simdWidth = simdWidth;
+                this.generateReduction = generateReduction;
+                this.performChecks = performChecks;
+                this.candidateName = candidateName;
+                this.contextProvider = contextProvider;
+                this.generatorType = generatorType;
+
+                contextName = String.Empty;
+
+                context = new AKGContext()
+                {
+                    isDeviceOrKernelFunction = !isHostFunction
+                };
+            }
+
+            public virtual void Initialize() {
+                OUTPUT_ARG_NAME = compiler.symbolCache.GetCachedString(IContextProviderUtils.GetUniqueLocalVariableName(contextProvider, "$out", "$"));
+
+                if(isHostFunction && reportInfoAndWarnings) {
+                    compiler.ShowInformation(line_number, match.symbol,
+                        compiler.showReductions, CompilerMessage.Types.Info, 1,
+                        "A kernel function has been automatically generated for `{0}`", match);
+                }
+
+                // Filter the special arguments
+                if(match.variables.Keys.Any(KernelFunctionDefs.IsSpecialArg)) {
+                    var sub = new Dictionary<string, string>();
+                    HashSet<string> localVarNamesCache = new HashSet<string>(match.variables.Keys);
+                    foreach(var kv in match.variables.ToArray()) {
+                        String argName = kv.Key;
+                        var ti = kv.Value;
+                        if(KernelFunctionDefs.IsSpecialArg(argName)) {
+                            String uniqueArgName = Utils_II.GetUniqueName(localVarNamesCache, argName, null);
+                            sub[argName] = uniqueArgName;
+                            match.variables[uniqueArgName] = ti;
+                            match.variables.Remove(argName);
+                        }
+                    }
+                    CodeBlock.SubstituteVariables(sub, match);
+                }
+
+                this.kernel_name = GetKernelName();
+            }
+
+            public virtual String GetKernelName() {
+                if(candidateName != null) {
+                    return compiler.GenerateUniqueKernelName(candidateName);
+                }
+                if(match.symbol.type == SymbolTypes.FunctionHandle) /* Custom functions*/ {
+                    return compiler.GenerateUniqueKernelName(match.GetFunctionName());
+                }
+                if(match.symbol.type == SymbolTypes.Operator) {
+                    return compiler.GenerateUniqueKernelName(((OperatorTypes)match.symbol.value).GetDescription());
+                }
+                return compiler.GenerateUniqueKernelName(null);
+            }
+
+            protected QTypeInfo AutoMakeReturnTypeSizeFree(QTypeInfo typeInfo) {
+                if(typeInfo.HasSizeData) {
+                    if(match.variables.Values.All(arg => !(arg.HasSizeData))) {
+                        return typeInfo.GetWidenedType(QTypeInfo.WideningModes.Actual);
+                    }
+                }
+                return typeInfo;
+            }
+
+            protected FunctionDescriptor GenerateHostFunctionDescriptor() {
+                var variableNamesCache = match.variables.Keys.ToArray();
+                var descriptor = new FunctionDescriptor
+                {
+                    name = kernel_name,
+                    declaring_module = compiler.Program.module_name,
+                    contextName = contextName,
+                    functionType = isHostFunction ? FunctionTypes.Function : FunctionTypes.DeviceFunction,
+                    flags = (isHostFunction ? FunctionFlags.no_flags : FunctionFlags.ExposeAsKernel) | FunctionFlags.AutoKernel,
+
+                    inArgs = variableNamesCache.Map(argName => CreateArgumentDecl(argName, match.variables[argName])),
+                    outArgs = has_output || has_kernel_retval ? new[] { CreateArgumentDecl(OUTPUT_ARG_NAME, (IsFixedSizedArraySlicer(match) || variableNamesCache.Length==0) ? match.TypeInfo : AutoMakeReturnTypeSizeFree(match.TypeInfo)) } : new ArgumentDecl[0],
+
+                    typeArgs = new TypeParameter[]{}, // generic host functions are not supported (yet)
+
+                    closureVars = compiler.GenerateClosureVarDescriptor()
+                };
+                descriptor.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(descriptor, true);
+                return descriptor;
+            }
+
+            protected static ArgumentDecl CreateArgumentDecl(string argName, QTypeInfo typeInfo) {
+                return new ArgumentDecl(argName, typeInfo.RemoveAccessModifier(RemovedArgumentModifiers));
+            }
+
+            protected FunctionDescriptor GenerateKernelFunctionDescriptor() {
+                FunctionDescriptor kfd = new FunctionDescriptor
+                {
+                    name = "_autokernel",
+                    functionType = FunctionTypes.Kernel,
+                    declaring_module = compiler.Program.module_name,
+                    flags = FunctionFlags.no_flags | FunctionFlags.Kernel,
+                    typeArgs = new TypeParameter[] { },
+                    contextName = Compiler.BuildContextName(hostFuncDef.descriptor.contextName, hostFuncDef.Name),
+                    closureVars = compiler.GenerateClosureVarDescriptor()
+                };
+
+                List<ArgumentDecl> inArgs = new List<ArgumentDecl>(), outArgs = new List<ArgumentDecl>();
+                AppendCustomKernelFunctionArgs(kfd, inArgs, outArgs);
+
+                var variableNamesCache = match.variables.Keys.ToArray();
+                for(int i=0; i<variableNamesCache.Length; ++i) {
+                    String argName = variableNamesCache[i];
+                    var argDecl = CreateArgumentDecl(argName, match.variables[argName].Copy());
+                    if(IsMatrixType(argDecl.type)) {
+                        SetDefaultUncheckedModifier(ref argDecl.type.access_modifier);
+                    }
+                    inArgs.Add(argDecl);
+                }
+
+                foreach (var args in inArgs.Concat(outArgs)) {
+                    if (IsMatrixType(args.type))
+                        args.type.access_modifier |= AccessModifiers.Restricted;
+                }
+
+                inArgs.Add(new ArgumentDecl("pos", TypeUtils.VectorType(dimensionality, true)));
+
+                kfd.inArgs = inArgs.ToArray();
+                kfd.outArgs = outArgs.ToArray();
+
+                kfd.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(kfd, true);
+                return kfd;
+            }
+
+            public virtual void GenerateSkeleton(out CodeBlock snippet) {
+                snippet = new CodeBlock(true);
+
+                ExpressionTreeNode root = GetRootExpression();
+                var assertExpr = new PostFixExpressionBuilder();
+
+                int assertOffset = 0;
+                if(generatorType == GeneratorTypes.GenerateForLoop) {
+                    BeginHostFunction(snippet, out hostFuncDef);
+                    ExpandExpression(snippet, root, dimensionality, out dimensions);
+                    GenerateOutputMatrix(snippet);
+
+                    GenerateSizeAssertions(assertExpr, ref assertOffset);
+                    PlaceSizeAssertion(snippet, assertExpr, assertOffset);
+
+                    GenerateForLoop(snippet, root);
+                    EndHostFunction(snippet, hostFuncDef);
+
+                    // Generate reduction code here, because the backends don't have to do anything specifically.
+                    // For those backends where the reduction can't be generated by this function are handled in their specific GenerateReportCode() functions.
+                    GenerateReduction(snippet, hostFuncDef);
+                } else {
+					// Host function
+					BeginHostFunction(snippet, out hostFuncDef);
+
+					// Kernel function
+					BeginKernelFunction(snippet, out kernelFuncDef);				// Creates the kernel function
+
+                    ExpandExpression(snippet, root, dimensionality, out dimensions);// Small helper to read dimensions of the calculation
+
+                    GenerateSIMDProcessingAttribute(snippet);
+                    PlaceExpression(snippet, root);									// Writes expression with target out array
+
+                    EndKernelFunction(snippet, kernelFuncDef);
+
+					// Host function (body)
+					GenerateOutputMatrix(snippet);
+
+                    GenerateSizeAssertions(assertExpr, ref assertOffset);
+                    PlaceSizeAssertion(snippet, assertExpr, assertOffset);
+
+                    PlaceParallelDo(snippet, kernelFuncDef);
+
+					EndHostFunction(snippet, hostFuncDef);
+
+                    // Generate reduction code here, because the backends don't have to do anything specifically.
+                    // For those backends where the reduction can't be generated by this function are handled in their specific GenerateReportCode() functions.
+                    GenerateReduction(snippet, hostFuncDef);
+                }
+
+                snippet.EliminateNops(true);
+                snippet.SetAutoGenerated();
+                snippet.ReassignBasicBlocks(compiler, false);
+
+                if(assertOffset > 0) {
+                    if(kernelFuncDef != null) {
+                        AssertTrue(kernelFuncDef.Body.First, assertExpr);
+                        AssertTrue(kernelFuncDef.ExitJump, assertExpr);
+                    }
+                    AssertTrue(hostFuncDef.Body.First, assertExpr);
+                }
+            }
+
+            public virtual ExpressionTreeNode GetParallelDoDimExpr() {
+                var expr = dimExpr;
+                if(dimensionality==1) {
+                    if(expr.IsFunction("size", 1))
+                        return ExpressionTreeNodeUtils.MakeFunctionExpr("numel", QTypeInfo.Int, expr.children[0]);
+
+                    if(!expr.IsConstantScalar()) {
+                        expr = ExpressionTreeNodeUtils.MakeFunctionExpr("prod", QTypeInfo.Int, expr);
+
+                        // Optimize constant size elements in dimension expression
+                        expr = OptimizeConstantVectorIndices(expr, null);
+                    }
+                }
+
+                return expr;
+            }
+
+            static void AssertTrue(InstructionNode ins, ExpressionTreeNode assertion) {
+                Proposition props = ins.TVS.ExpressionToPropositionSet(assertion, true);
+                ins.TVS.AssertTrue(ins.BasicBlock, props, new StringBuilder(), true, true);
+            }
+
+            public virtual void BeginHostFunction(CodeBlock snippet, out InstructionNodes.Function hostFuncDef) {
+                FunctionDescriptor hostFunc = GenerateHostFunctionDescriptor();
+                hostFuncDef = snippet.AppendInstruction(new InstructionNodes.Function(autoKernelLineNumber, hostFunc));
+                hostFunc.SetDefiningInstruction(hostFuncDef);
+
+                snippet.AppendCodeAttribute(line_number, new CodeAttribute("meta", new CodeAttributeParameters()
+                    { { "desc", String.Format("Automatically generated kernel function for `{0}` on line {1}.", match,
+                        line_number) } }));
+            }
+
+            public virtual void EndHostFunction(CodeBlock snippet, InstructionNodes.Function hostFuncDef) {
+                snippet.AppendInstruction(new InstructionNodes.Keyword(autoKernelLineNumber, KeywordTypes.Return));
+                hostFuncDef.ExitJump = snippet.AppendInstruction(InstructionNodes.CreateNop(autoKernelLineNumber));
+
+                // Finished with the host function. Connects all instructions that are yet unattached.
+                snippet.PushRange(hostFuncDef.Body);
+                snippet.OptimizeConstantVectorIndices(null);
+                snippet.UnpackIndices(new DefaultContextProvider(hostFuncDef));
+                snippet.PopRange();
+            }
+
+            public virtual void BeginKernelFunction(CodeBlock snippet, out InstructionNodes.Function kernelFuncDef) {
+                FunctionDescriptor kfd = GenerateKernelFunctionDescriptor();
+                kernelFuncDef = snippet.AppendInstruction(new InstructionNodes.Function(autoKernelLineNumber, kfd));
+                kfd.SetDefiningInstruction(kernelFuncDef);
+
+                kfd.SetMetaData<LineNumberRange>("src-linenumber", line_number);
+
+                // Register out arg as a variable.
+                if(kfd.outArgs.Length > 0) {
+                    foreach(var outArg in kfd.outArgs) {
+                        kernelFuncDef.localVariables[outArg.name] = new Compiler.VariableInfo(outArg.name, outArg.type, kernelFuncDef, null);
+                    }
+                }
+            }
+
+            public virtual void EndKernelFunction(CodeBlock snippet, InstructionNodes.Function kernelFuncDef) {
+                snippet.AppendInstruction(new InstructionNodes.Keyword(autoKernelLineNumber, KeywordTypes.Return));
+                kernelFuncDef.ExitJump = snippet.AppendInstruction(InstructionNodes.CreateNop(autoKernelLineNumber));
+            }
+
+            public virtual void ExpandExpression(CodeBlock snippet, ExpressionTreeNode root, int dimensionality, out ExpressionTreeNode[] _dimensions) {
+
+                # region State
+
+                PostFixExpressionBuilder indexExpr;
+
+                var mapping = new Dictionary<String, ExpressionTreeNode>();
+                foreach(String varName in match.variables.Keys) {
+                    var argType = match.variables[varName];
+                    if(argType.IsMatrixType()) {
+                        indexExpr = new PostFixExpressionBuilder();
+                        indexExpr.variableRef("pos");
+                        indexExpr.arrayIndexer(varName, 1, argType.GetElementType());
+                        mapping[varName] = indexExpr;
+                    }
+                }
+
+                List<ExpressionTreeNode> dimensions = new List<ExpressionTreeNode>();
+
+                if(this.has_kernel_retval && this is DefaultGenerator) {
+                    indexExpr = new PostFixExpressionBuilder();
+                    indexExpr.variableRef("pos");
+                    indexExpr.arrayIndexer(OUTPUT_ARG_NAME, 1, match.TypeInfo.GetElementType());
+                    indexExpr.val(root);
+                    indexExpr.assign(match.TypeInfo.Copy());
+                    root.CopyFrom(indexExpr);
+                }
+                #endregion
+
+                void func(ExpressionTreeNode expr, ExpressionTreeNode.VisitingStrategy visitingStrategy) {
+                    #region Binary operator
+                    if(expr.type == ExpressionTreeNodeType.BinaryOperator) {
+                        // Expand matrix types
+                        if(expr[0].TypeInfo.IsMatrixType())
+                            expr[0] = expr[0].MakePostFix(mapping).MapVariableRefTypeInfo()[0];
+
+                        // Expand matrix types
+                        if(expr[1].TypeInfo.IsMatrixType())
+                            expr[1] = expr[1].MakePostFix(mapping).MapVariableRefTypeInfo()[0];
+
+                        expr.MapTypeInfo();
+                    }
+                    #endregion
+
+                    #region Custom hook
+                    if(expr.IsFunction()) {
+                        var op = expr.GetFunctionName();
+                        String expandOp;
+                        bool isVariable = compiler.IsPolymorphic(op);
+
+                        if(isVariable) {
+                            // Expand op-range
+                            var opExpr = new PostFixExpressionBuilder();
+                            var varRef = new PostFixExpressionBuilder();
+
+                            opExpr.variableRef(op);
+                            opExpr[0].TypeInfo = Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.String, op)));
+                            var opRangeArray = opExpr[0].children;
+                            if(opRangeArray.Length == 0)
+                                throw new InvalidOperationException("empty operator range");
+                            else if(opRangeArray.Length == 1)
+                                expandOp = opRangeArray[0];
+                            else {
+                                expandOp = Compiler.SPECIAL_RESULT_NAME;
+                                varRef.assign(opExpr);
+                                varRef.ternary(
+                                    compiler.CreateBranchOnName(opRangeArray[opRangeArray.Length - 1], opRangeArray.Length - 1, 0),
+                                    opRangeArray[opRangeArray.Length - 1], new int[] { }, new int[] { 1 });
+
+                                for(int i = opRangeArray.Length - 2; i > 0; --i) {
+                                    varRef.ternary(
+                                        compiler.CreateBranchOnName(opRangeArray[i], i, 0),
+                                        opRangeArray[i], new[] { -i }, new int[] { 1 });
+                                }
+
+                                varRef.assign(opRangeArray[0], new[] { -1 });
+                                varRef.variableRef(Compiler.SPECIAL_RESULT_NAME);
+                                varRef.TypeInfo = expr[0].TypeInfo.Copy();
+                            }
+
+                            // Expand new function expr
+                            expr.expand(varRef);
+                        } else expandOp = op;
+
+                        if(!expr.TypeInfo.IsMatrixType()) {
+                            foreach(var filter in filters.Values) {
+                                if(filter.Preprocess(expr, expandOp, mapping))
+                                    break;
+                            }
+                        } else if(expr.TypeInfo.IsMatrixType()) {
+                            foreach(var filter in filters.Values) {
+                                if(filter.processors.Any(x => x.arguments == expr.ChildCount) &&
+                                    !filter.Preprocess(expr, expandOp, mapping))
+                                    break;
+                            }
+                        }
+
+                        if(isVariable) {
+                            // Remove VarRef subtree
+                            expr.expand(expr[-2], -1);
+                        }
+                    }
+                    #endregion
+                }
+
+                root.Visit(ExpressionTreeNode.VisitingStrategy.BottomUp, func);
+                root.Visit(ExpressionTreeNode.VisitingStrategy.TopDown, (e, v) =>
+                {
+                    if(v == ExpressionTreeNode.VisitingStrategy.TopDown) {
+                        var matrixInfo = e.GetMetaData<Tuple<int[], Expressions.ExpressionTreeNode[]>>("matrix-info", true);
+                        if(matrixInfo != null) {
+                            int matrixRef = matrixInfo.Item1.FirstIndexOf(0);                              // First matrix ref dim
+                            PostFixExpressionBuilder builder;
+                            if(matrixRef >= 0 && e[matrixRef] is PostFixExpressionBuilder) {     // Matrix forwards
+                                builder = (PostFixExpressionBuilder)e[matrixRef];
+                                for(int j = 1; j < e.ChildCount; ++j) {                           // Start from second child
+                                    if(matrixInfo.Item1[j] == 0 && e[j].IsFunction("linearize", 1,
+                                        childExpr => childExpr.IsVariable(null, builder.TypeInfo.dimensions))) {
+                                        e[j] = e[j].children[0];
+                                        e.MapTypeInfo();
+                                    }
+                                }
+                            } else if(matrixRef < 0 && e.IsFunction()) {                         // Matrix backwards
+                                for(int j = 0; j < e.ChildCount; ++j) {
+                                    if(matrixInfo.Item1[j] == 0 && e[j] is PostFixExpressionBuilder) {
+                                        builder = (PostFixExpressionBuilder)e[j].Copy();
+                                        builder.InvalidateCallback();
+                                        builder.linearize();
+                                        e[j] = builder;
+                                        e.MapTypeInfo();
+                                    } else if(matrixInfo.Item1[j] == 0 && e[j].IsFunction()) {
+                                        e[j] = ExpressionTreeNodeUtils.MakeFunctionExpr("linearize", e[j].TypeInfo, new ExpressionTreeNode[] { e[j] });
+                                        e.MapTypeInfo();
+                                    }
+                                }
+                            }
+                        }
+                    }
+                });
+                ExpressionTree.SetParent(root);
+                _dimensions = dimensions.Map(SimplifyDimensions);
+                dimExpr = _dimensions.GetMaximum(c => c == null ? 1.0 : c.constantValue.Real);
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,6 @@
+namespace Quasar.Compiler.FunctionTransforms
+{
+    public partial class AutoKernelGeneratorTransform : FunctionTransformBase
+    {
+    }
+}

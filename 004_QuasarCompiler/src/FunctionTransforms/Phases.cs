@@ -1,0 +1,16 @@
+using Quasar.Compiler.CodeFactory;
+using Quasar.Compiler.Logic;
+using Quasar.Compiler.Static;
+
+namespace Quasar.Compiler.FunctionTransforms
+{
+	/// <summary>
+	/// Members are declared in run order, so comparing the numeric values follows phase order.
+	/// </summary>
+	public enum Phases
+	{
+		Prephase,
+		Middlephase,
+		Postphase,
+	}
+}

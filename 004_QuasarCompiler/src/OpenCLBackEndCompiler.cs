@@ -1,0 +1,24 @@
+using Quasar.Compiler;
+using Quasar.TypeSystem;
+using Quasar.Native;
+using Quasar.Computations;
+using Quasar.Compiler.CodeFactory;
+using Quasar.Compiler.Expressions;
+using Quasar.Compiler.InstructionNodes;
+using System.Reflection;
+
+namespace Quasar.Compiler
+{
+    /// <summary>
+    /// OpenCL back-end compiler.
+    /// </summary>
+    [Obfuscation(Exclude = true)]
+    public enum OpenCLBackEndCompiler
+    {
+        /// <summary>
+        /// OpenCLDriver builds kernels with the installed OpenCL driver, and LLVM uses LLVM.
+        /// </summary>
+        OpenCLDriver = 0,
+        LLVM
+    }
+}

@@ -1,0 +1,31 @@
+using Quasar.API;
+using Quasar.Compiler;
+using System;
+
+namespace Quasar.Compiler
+{
+    [Flags]
+    public enum ModuleImportOptions
+    {
+        None = 0,
+        /// <summary>
+        /// Single flag that can be combined with others; None means normal import.
+        /// </summary>
+        UseLateBinding = 1,
+    }
+
+    /// <summary>
+    /// AutoDetect is 0, so a zeroed value means the module type is detected automatically.
+    /// </summary>
+    public enum ModuleTypes : int
+    {
+        AutoDetect = 0,
+        SourceCodeModule,
+		ManagedLibrary,
+		CppSourceCodeModule,
+		CudaSourceCodeModule,
+        NativeLibrary,
+		PythonModule
+	}
+
+} // namespace

@@ -1,0 +1,9 @@
+using Quasar.Computations.Math;
+
+namespace Quasar.Computations
+{
+    /// <summary>
+    /// Function which returns a value without arguments. 
+    /// </summary>
+    public delegate QValue function_0args();
+}

@@ -1,0 +1,5 @@
+using Quasar.Computations.CUDA;
+
+namespace Quasar.Profiler
+{ 
+}

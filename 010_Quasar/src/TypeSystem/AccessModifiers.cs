@@ -1,0 +1,58 @@
+using System;
+
+namespace Quasar.TypeSystem
+{
+    // Specifies how kernel is allowed to access its storage
+    [Flags]
+    public enum AccessModifiers : uint
+    {
+        /// <summary>
+        /// Zero means no modifier is set, so a flag test against none is always false.
+        /// </summary>
+        none = 0,
+
+        // Modifiers specifying behavior for the out-of-bandwidth accesses.
+        circular = 1 << 0,      // storage is wrapped circularly
+        mirror = 1 << 1,        // storage coordinates are mirrored
+        clamped = 1 << 2,       // index value is clamped
+        /// <summary>
+        /// Bits 0 to 3 choose how an access outside the storage bounds is handled.
+        /// </summary>
+        @unchecked = 1 << 3,       // the data access is never performed at all (A READ (!) OP NEVER OCCURS)
+
+        // Other modifiers
+        @checked = 1 << 4,         // write or atomic operation will abort and stop the kernel execution in case of storage violation
+        sat = 1 << 5,           // result of the write or atomic operation is clamped (saturated)
+        @const = 1 << 6,        // marks the storage const 
+
+        // HW textures support
+        hwtex_nearest = 1 << 8,     // reads from read only buffers (or textures) use hardware nearest interpolation mode
+        hwtex_linear = 1 << 9,      // reads from read only buffers (or textures) use hardware linear interpolation mode        
+        /// <summary>
+        /// These jump to bits 16 to 18, after bits 10 to 14 were taken by the modifiers below.
+        /// </summary>
+        hwtex_2c = 1 << 16,         // two component textures 
+        hwtex_4c = 1 << 17,         // four component textures
+        hwtex_const = 1 << 18,       // read from the texture memory using __ldg operations
+
+        safe = 1 << 10,           // ensure no aliasing: all AA accesses must go through atomicity
+
+        hwconst = 1 << 11,          // forcce storage to be mapped to constant memory wherever that is possible
+        nocopy = 1 << 12,          // do not copy the storage
+
+        @static = 1 << 13,          // static storage to be initialized only once (performance optimization)
+
+        // CPU specific modifiers
+        shared = 1 << 14,           // when RemoteRef is instantiated as non-shared this modifier forces it to share the memory
+
+        access_flags = circular | mirror | clamped | @unchecked | @checked | sat | safe | hwtex_const, // union of all the modifiers afffecting access behavior
+
+        hwtex_any = hwtex_nearest | hwtex_linear | hwtex_2c | hwtex_4c,
+        /// <summary>
+        /// Sets every bit, including bits no member names.
+        /// </summary>
+        all = uint.MaxValue,
+
+        non_oblique_mask = 0xFFFFFFFF - @static
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Quasar.TypeSystem
+{
+    // Enumerates all possible scalar datatypes available in the nVidia Cuda C kernel specification.
+    // Do not alter order of the declared elements.
+    // See TypeRegistry.cs for more informaiton.
+    public enum ScalarTypes
+    {
+        /// <summary>
+        /// Values run 0, 1, 2 by position, so reordering or inserting changes every stored number.
+        /// </summary>
+        Single = 0,
+        Double,
+        Half,
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+
+namespace Quasar.TypeSystem
+{
+    /// <summary>
+    /// Describes the purpose of a field.
+    /// </summary>
+    [Flags]
+    public enum TypedFieldFlags : byte
+    {
+        /// <summary>
+        /// Stored in a byte, so at most eight distinct flags fit.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// Field to be used with a kernel as an output-only parameter.
+        /// </summary>
+        KernelOutputArgument = 1 << 0,
+        KernelInputArgument = 1 << 1,
+        /// <summary>
+        /// 1 | 2 = 3. Test for both bits, not just one, when checking for an in/out field.
+        /// </summary>
+        KernelInOutArgument = KernelInputArgument | KernelOutputArgument,
+        /// <summary>
+        /// Set of fields in a QTypedObject that share the same storage.
+        /// </summary>
+        HasFixedOffset = 1 << 2,
+
+        /// <summary>
+        /// Specifies that the getter or the setter should execute on a main computation thread.
+        /// </summary>
+        CallOnMainThread = 1 << 3,
+    }
+
+}
