@@ -156,6 +156,19 @@ namespace CUPTI
             if (__ownsNativeInstance) Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public CUptiActivityOverheadKind OverheadKind
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->overheadKind;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->overheadKind = value;
+            }
+        }
     }
 
     /// <summary>

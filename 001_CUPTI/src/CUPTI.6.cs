@@ -329,6 +329,71 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public byte Isolated
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->isolated;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->isolated = value;
+            }
+        }
+
+        public byte KeepInstances
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->keepInstances;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->keepInstances = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
+
+        public string PMetricName
+        {
+            get
+            {
+                return Marshal.PtrToStringAnsi(((__Internal*) __Instance)->pMetricName);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pMetricName = Marshal.StringToHGlobalAnsi(value);
+            }
+        }
     }
 
     /// <summary>
@@ -564,6 +629,45 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
     }
 
     /// <summary>
@@ -686,6 +790,32 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
     }
 
     /// <summary>
@@ -794,6 +924,32 @@ namespace CUPTI
             if (__ownsNativeInstance)
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
+        }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
         }
     }
 

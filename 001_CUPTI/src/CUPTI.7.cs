@@ -295,6 +295,58 @@ namespace CUPTI
         }
 
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigAddMetricsParams> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigAddMetricsParams>();
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public global::System.IntPtr PRawMetricRequests
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricRequests;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricRequests = value;
+            }
+        }
+
+        public ulong NumMetricRequests
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numMetricRequests;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numMetricRequests = value;
+            }
+        }
     }
 
     /// <summary>
@@ -410,6 +462,71 @@ namespace CUPTI
         }
 
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigIsAddMetricsPossibleParams> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigIsAddMetricsPossibleParams>();
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public global::System.IntPtr PRawMetricRequests
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricRequests;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricRequests = value;
+            }
+        }
+
+        public ulong NumMetricRequests
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numMetricRequests;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numMetricRequests = value;
+            }
+        }
+
+        public byte IsPossible
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->isPossible;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->isPossible = value;
+            }
+        }
     }
 
     /// <summary>
@@ -511,6 +628,32 @@ namespace CUPTI
         }
 
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigGenerateConfigImageParams> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigGenerateConfigImageParams>();
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
     }
 
     /// <summary>
@@ -625,6 +768,71 @@ namespace CUPTI
         }
 
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigGetConfigImageParams> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigGetConfigImageParams>();
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public ulong BytesAllocated
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->bytesAllocated;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->bytesAllocated = value;
+            }
+        }
+
+        public global::System.IntPtr PBuffer
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pBuffer;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pBuffer = value;
+            }
+        }
+
+        public ulong BytesCopied
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->bytesCopied;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->bytesCopied = value;
+            }
+        }
     }
 
     /// <summary>
@@ -732,6 +940,58 @@ namespace CUPTI
         }
 
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigGetNumPassesParams> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, global::CUPTI.NVPW_RawMetricsConfigGetNumPassesParams>();
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public NVPA_RawMetricsConfig PRawMetricsConfig
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pRawMetricsConfig == IntPtr.Zero ? null : NVPA_RawMetricsConfig.__CreateInstance(((__Internal*) __Instance)->pRawMetricsConfig);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pRawMetricsConfig = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public ulong NumPipelinedPasses
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numPipelinedPasses;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numPipelinedPasses = value;
+            }
+        }
+
+        public ulong NumIsolatedPasses
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numIsolatedPasses;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numIsolatedPasses = value;
+            }
+        }
     }
 
     /// <summary>

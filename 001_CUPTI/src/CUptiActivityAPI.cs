@@ -121,5 +121,57 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public uint Cbid
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->cbid;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->cbid = value;
+            }
+        }
+
+        public uint CorrelationId
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->correlationId;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->correlationId = value;
+            }
+        }
+
+        public ulong Start
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->start;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->start = value;
+            }
+        }
+
+        public ulong End
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->end;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->end = value;
+            }
+        }
     }
 }

@@ -201,5 +201,83 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public uint SourceLocatorId
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->sourceLocatorId;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->sourceLocatorId = value;
+            }
+        }
+
+        public uint Executed
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->executed;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->executed = value;
+            }
+        }
+
+        public ulong ThreadsExecuted
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->threadsExecuted;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->threadsExecuted = value;
+            }
+        }
+
+        public ulong NotPredOffThreadsExecuted
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->notPredOffThreadsExecuted;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->notPredOffThreadsExecuted = value;
+            }
+        }
+
+        public uint FunctionId
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->functionId;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->functionId = value;
+            }
+        }
+
+        public uint PcOffset
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pcOffset;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pcOffset = value;
+            }
+        }
     }
 }

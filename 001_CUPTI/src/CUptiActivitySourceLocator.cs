@@ -115,5 +115,44 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public uint Id
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->id;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->id = value;
+            }
+        }
+
+        public string FileName
+        {
+            get
+            {
+                return Marshal.PtrToStringAnsi(((__Internal*) __Instance)->fileName);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->fileName = Marshal.StringToHGlobalAnsi(value);
+            }
+        }
+
+        public uint LineNumber
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->lineNumber;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->lineNumber = value;
+            }
+        }
     }
 }

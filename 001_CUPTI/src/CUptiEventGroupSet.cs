@@ -105,5 +105,31 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public uint NumEventGroups
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numEventGroups;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numEventGroups = value;
+            }
+        }
+
+        public global::System.IntPtr EventGroups
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->eventGroups;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->eventGroups = value;
+            }
+        }
     }
 }

@@ -141,5 +141,31 @@ namespace CUPTI
         /// </summary>
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, CUptiEventGroupSets>
             NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, CUptiEventGroupSets>();
+
+        public uint NumSets
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numSets;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numSets = value;
+            }
+        }
+
+        public CUptiEventGroupSet Sets
+        {
+            get
+            {
+                return CUptiEventGroupSet.__CreateInstance(((__Internal*) __Instance)->sets);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->sets = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
     }
 }

@@ -26,6 +26,17 @@ namespace CUPTI
             __Instance = new global::System.IntPtr(native);
         }
 
+        /// <summary>
+        /// Allocates a zeroed block that this wrapper owns.
+        /// </summary>
+        public CUptiProfilerBeginSessionParams()
+        {
+            __Instance = Marshal.AllocHGlobal(sizeof(CUptiProfilerBeginSessionParams.__Internal));
+            __ownsNativeInstance = true;
+            NativeToManagedMap[__Instance] = this;
+            *((CUptiProfilerBeginSessionParams.__Internal*) __Instance) = default(CUptiProfilerBeginSessionParams.__Internal);
+        }
+
         public CUptiProfilerBeginSessionParams(CUptiProfilerBeginSessionParams _0)
         {
             // Copies all 96 bytes. Context, image, scratch buffer and file path pointers are
@@ -138,6 +149,149 @@ namespace CUPTI
         public void Dispose()
         {
             Dispose(disposing: true);
+        }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
+
+        public CUctx_st Ctx
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->ctx == IntPtr.Zero ? null : new CUctx_st(((__Internal*) __Instance)->ctx.ToPointer());
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->ctx = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public ulong CounterDataImageSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->counterDataImageSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->counterDataImageSize = value;
+            }
+        }
+
+        public global::System.IntPtr PCounterDataImage
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pCounterDataImage;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pCounterDataImage = value;
+            }
+        }
+
+        public ulong CounterDataScratchBufferSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->counterDataScratchBufferSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->counterDataScratchBufferSize = value;
+            }
+        }
+
+        public global::System.IntPtr PCounterDataScratchBuffer
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pCounterDataScratchBuffer;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pCounterDataScratchBuffer = value;
+            }
+        }
+
+        public CUptiProfilerRange Range
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->range;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->range = value;
+            }
+        }
+
+        public CUptiProfilerReplayMode ReplayMode
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->replayMode;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->replayMode = value;
+            }
+        }
+
+        public ulong MaxRangesPerPass
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->maxRangesPerPass;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->maxRangesPerPass = value;
+            }
+        }
+
+        public ulong MaxLaunchesPerPass
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->maxLaunchesPerPass;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->maxLaunchesPerPass = value;
+            }
         }
     }
 }

@@ -134,5 +134,70 @@ namespace CUPTI
         {
             Dispose(disposing: true);
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public ulong CounterDataImageSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->counterDataImageSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->counterDataImageSize = value;
+            }
+        }
+
+        public global::System.IntPtr PCounterDataImage
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pCounterDataImage;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pCounterDataImage = value;
+            }
+        }
+
+        public ulong CounterDataScratchBufferSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->counterDataScratchBufferSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->counterDataScratchBufferSize = value;
+            }
+        }
+
+        public global::System.IntPtr PCounterDataScratchBuffer
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pCounterDataScratchBuffer;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pCounterDataScratchBuffer = value;
+            }
+        }
     }
 }

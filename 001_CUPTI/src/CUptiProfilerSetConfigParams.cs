@@ -133,5 +133,122 @@ namespace CUPTI
         {
             Dispose(disposing: true);
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
+
+        public CUctx_st Ctx
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->ctx == IntPtr.Zero ? null : new CUctx_st(((__Internal*) __Instance)->ctx.ToPointer());
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->ctx = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public ushort MinNestingLevel
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->minNestingLevel;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->minNestingLevel = value;
+            }
+        }
+
+        public ushort NumNestingLevels
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numNestingLevels;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numNestingLevels = value;
+            }
+        }
+
+        public ushort TargetNestingLevel
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->targetNestingLevel;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->targetNestingLevel = value;
+            }
+        }
+
+        public ulong PassIndex
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->passIndex;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->passIndex = value;
+            }
+        }
+
+        public ulong ConfigSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->configSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->configSize = value;
+            }
+        }
+
+        public byte* PConfig
+        {
+            get
+            {
+                return (byte*) ((__Internal*) __Instance)->pConfig;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pConfig = new IntPtr(value);
+            }
+        }
     }
 }

@@ -475,6 +475,45 @@ namespace CUPTI
                 Marshal.FreeHGlobal(__Instance);
             __Instance = IntPtr.Zero;
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
+
+        public NVPA_MetricsContext PMetricsContext
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pMetricsContext == IntPtr.Zero ? null : NVPA_MetricsContext.__CreateInstance(((__Internal*) __Instance)->pMetricsContext);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pMetricsContext = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
     }
 
     /// <summary>

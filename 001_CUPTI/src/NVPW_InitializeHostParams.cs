@@ -107,5 +107,31 @@ namespace CUPTI
         }
 
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, NVPW_InitializeHostParams> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, NVPW_InitializeHostParams>();
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
     }
 }

@@ -134,5 +134,122 @@ namespace CUPTI
             // calls.
             __Instance = IntPtr.Zero;
         }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public byte HidePctOfPeakSubMetrics
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->hidePctOfPeakSubMetrics;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->hidePctOfPeakSubMetrics = value;
+            }
+        }
+
+        public byte HidePctOfPeakSubMetricsOnThroughputs
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->hidePctOfPeakSubMetricsOnThroughputs;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->hidePctOfPeakSubMetricsOnThroughputs = value;
+            }
+        }
+
+        public byte HidePeakSubMetrics
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->hidePeakSubMetrics;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->hidePeakSubMetrics = value;
+            }
+        }
+
+        public byte HidePerCycleSubMetrics
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->hidePerCycleSubMetrics;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->hidePerCycleSubMetrics = value;
+            }
+        }
+
+        public ulong NumMetrics
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->numMetrics;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->numMetrics = value;
+            }
+        }
+
+        public NVPA_MetricsContext PMetricsContext
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pMetricsContext == IntPtr.Zero ? null : NVPA_MetricsContext.__CreateInstance(((__Internal*) __Instance)->pMetricsContext);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pMetricsContext = ReferenceEquals(value, null) ? IntPtr.Zero : value.__Instance;
+            }
+        }
+
+        public global::System.IntPtr PpMetricNames
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->ppMetricNames;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->ppMetricNames = value;
+            }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
     }
 }

@@ -770,5 +770,317 @@ namespace CUPTI
         Marshal.FreeHGlobal(__Instance);
       __Instance = global::System.IntPtr.Zero;
     }
+
+    public int BlockX
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->blockX;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->blockX = value;
+      }
+    }
+
+    public int BlockY
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->blockY;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->blockY = value;
+      }
+    }
+
+    public int BlockZ
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->blockZ;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->blockZ = value;
+      }
+    }
+
+    public long GridId
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->gridId;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->gridId = value;
+      }
+    }
+
+    public int GridX
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->gridX;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->gridX = value;
+      }
+    }
+
+    public int GridY
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->gridY;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->gridY = value;
+      }
+    }
+
+    public int GridZ
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->gridZ;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->gridZ = value;
+      }
+    }
+
+    public ulong Completed
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->completed;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->completed = value;
+      }
+    }
+
+    public uint ContextId
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->contextId;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->contextId = value;
+      }
+    }
+
+    public uint CorrelationId
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->correlationId;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->correlationId = value;
+      }
+    }
+
+    public uint DeviceId
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->deviceId;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->deviceId = value;
+      }
+    }
+
+    public int DynamicSharedMemory
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->dynamicSharedMemory;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->dynamicSharedMemory = value;
+      }
+    }
+
+    public ulong End
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->end;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->end = value;
+      }
+    }
+
+    public global::CUPTI.CUptiActivityKind Kind
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->kind;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->kind = value;
+      }
+    }
+
+    public uint LocalMemoryPerThread
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->localMemoryPerThread;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->localMemoryPerThread = value;
+      }
+    }
+
+    public uint LocalMemoryTotal
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->localMemoryTotal;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->localMemoryTotal = value;
+      }
+    }
+
+    public string Name
+    {
+      get
+      {
+        return Marshal.PtrToStringAnsi(((__Internal*) __Instance)->name);
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->name = Marshal.StringToHGlobalAnsi(value);
+      }
+    }
+
+    public global::CUPTI.CUptiActivityPartitionedGlobalCacheConfig PartitionedGlobalCacheExecuted
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->partitionedGlobalCacheExecuted;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->partitionedGlobalCacheExecuted = value;
+      }
+    }
+
+    public global::CUPTI.CUptiActivityPartitionedGlobalCacheConfig PartitionedGlobalCacheRequested
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->partitionedGlobalCacheRequested;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->partitionedGlobalCacheRequested = value;
+      }
+    }
+
+    public ushort RegistersPerThread
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->registersPerThread;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->registersPerThread = value;
+      }
+    }
+
+    public byte SharedMemoryConfig
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->sharedMemoryConfig;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->sharedMemoryConfig = value;
+      }
+    }
+
+    public ulong Start
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->start;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->start = value;
+      }
+    }
+
+    public int StaticSharedMemory
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->staticSharedMemory;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->staticSharedMemory = value;
+      }
+    }
+
+    public uint StreamId
+    {
+      get
+      {
+        return ((__Internal*) __Instance)->streamId;
+      }
+
+      set
+      {
+        ((__Internal*) __Instance)->streamId = value;
+      }
+    }
   }
 }

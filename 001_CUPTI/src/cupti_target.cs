@@ -58,6 +58,17 @@ namespace CUPTI
         }
 
         /// <summary>
+        /// Allocates a zeroed block that this wrapper owns.
+        /// </summary>
+        public CUptiDeviceGetChipNameParams()
+        {
+            __Instance = Marshal.AllocHGlobal(sizeof(__Internal));
+            __ownsNativeInstance = true;
+            NativeToManagedMap[__Instance] = this;
+            *((__Internal*) __Instance) = default(__Internal);
+        }
+
+        /// <summary>
         /// Copies all 32 bytes of _0 into a new owned block. Pointer fields such as pChipName are
         /// copied as addresses, so both wrappers then refer to the same pointed-to memory. _0 must
         /// be non-null and undisposed.
@@ -113,6 +124,58 @@ namespace CUPTI
 
             [FieldOffset(24)]
             internal IntPtr pChipName;
+        }
+
+        public ulong StructSize
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->structSize;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->structSize = value;
+            }
+        }
+
+        public ulong DeviceIndex
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->deviceIndex;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->deviceIndex = value;
+            }
+        }
+
+        public IntPtr PPriv
+        {
+            get
+            {
+                return ((__Internal*) __Instance)->pPriv;
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pPriv = value;
+            }
+        }
+
+        public string PChipName
+        {
+            get
+            {
+                return Marshal.PtrToStringAnsi(((__Internal*) __Instance)->pChipName);
+            }
+
+            set
+            {
+                ((__Internal*) __Instance)->pChipName = Marshal.StringToHGlobalAnsi(value);
+            }
         }
     }
 

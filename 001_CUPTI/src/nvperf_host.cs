@@ -1452,5 +1452,32 @@ namespace CUPTI
             var __ret = __Internal.NVPW_MetricsContextGetMetricBaseNamesEnd(__arg0);
             return __ret;
         }
+
+        [DllImport("nvperf_host", CallingConvention = CallingConvention.Cdecl, EntryPoint = "NVPW_CUDA_RawMetricsConfig_Create")]
+        [System.Security.SuppressUnmanagedCodeSecurity]
+        private static extern NVPA_Status NVPW_CUDA_RawMetricsConfigCreate(IntPtr pParams);
+
+        [DllImport("nvperf_host", CallingConvention = CallingConvention.Cdecl, EntryPoint = "NVPW_MetricsContext_GetCounterProperties_Begin")]
+        [System.Security.SuppressUnmanagedCodeSecurity]
+        private static extern NVPA_Status NVPW_MetricsContextGetCounterPropertiesBegin(IntPtr pParams);
+
+        /// <summary>
+        /// Creates the raw metrics configuration of the chip named in the params block; the new
+        /// configuration is returned in its PRawMetricsConfig.
+        /// </summary>
+        public static NVPA_Status NVPW_RawMetricsConfigCreate(global::CUPTI.NVPW_RawMetricsConfigCreateParams pParams)
+        {
+            var __arg0 = ReferenceEquals(pParams, null) ? IntPtr.Zero : pParams.__Instance;
+            return NVPW_CUDA_RawMetricsConfigCreate(__arg0);
+        }
+
+        /// <summary>
+        /// Reads the description and hardware unit of the counter named in the params block.
+        /// </summary>
+        public static NVPA_Status NVPW_MetricsContextGetCounterProperties(global::CUPTI.NVPW_MetricsContextGetCounterPropertiesParams pParams)
+        {
+            var __arg0 = ReferenceEquals(pParams, null) ? IntPtr.Zero : pParams.__Instance;
+            return NVPW_MetricsContextGetCounterPropertiesBegin(__arg0);
+        }
     }
 }

@@ -12,7 +12,7 @@ using Quasar.TypeSystem;
 
 namespace DirectShowCam
 {
-	public class DirectShowCam
+	public static class DirectShowCam
 	{
     /// <summary>
     /// Both fields are set only by run, and every dx_ function goes through them, so run must be
@@ -21,8 +21,10 @@ namespace DirectShowCam
     internal static IComputationEngine ce;
     internal static IEvaluationStack es;
 
-    [DllImport("kernel32.dll", EntryPoint = "CopyMemory")]
-    private extern unsafe static uint CopyMemory(void * Destination, void * Source, int Length);
+    private unsafe static void CopyMemory(void * Destination, void * Source, int Length)
+    {
+      Buffer.MemoryCopy(Source, Destination, Length, Length);
+    }
 
     public static void run(IComputationEngine ce, IEvaluationStack es)
     {
@@ -78,7 +80,7 @@ namespace DirectShowCam
 
       // A scalar gives a single camera. A matrix gives several, in the order of its elements.
       switch (camIndex.type) {
-        case QValue.Types.Real: {
+        case QValue.Types.QVT_SCALAR: {
             int camIndex_ = camIndex.ToInt();
             if (camIndex_ < 0 || camIndex_ >= devices.Count) {
               es.Push(String.Format("(dx_capture) Camera index should be in the range (0-{0})!", devices.Count - 1));
@@ -87,7 +89,7 @@ namespace DirectShowCam
             indices = new int[] { camIndex_ };
           } break;
 
-        case QValue.Types.Matrix: {
+        case QValue.Types.QVT_MATRIX: {
             Matrix camIndex_ = (Matrix)camIndex.value;
             camIndex_.BeginRead();
             // BeginRead is called before the raw data is read, and the elements are converted to
@@ -101,7 +103,7 @@ namespace DirectShowCam
           break;
       }
 
-      if (frameCaptureCallback.type != QValue.Types.LambdaExpression) {
+      if (frameCaptureCallback.type != QValue.Types.QVT_LAMBDAEXPRESSION) {
         es.Push("(dx_capture) Callback function expected!");
         ce.FunctionCall("error", 1);
       }
@@ -141,7 +143,7 @@ namespace DirectShowCam
           Matrix tmp = ce.MatrixFactory.Alloc(AllocationFlags.None, typeof(byte), cam.Height, cam.Width, 3);
           frameBuffers.SetAt(i, tmp);
           // After SetAt, the array keeps its own reference, so the local one is released.
-          ce.Release(tmp);
+          CoreLibrary.Release(tmp);
         }
 
         cam["frame_buffer"] = frameBuffer;
@@ -150,8 +152,8 @@ namespace DirectShowCam
         cam["frame_height"] = new QValue(cam.Height);
         cam["frame_rate"] = new QValue(cam.FramesPerSecond);
 
-        ce.Release(frameBuffer);
-        ce.Release(frameBuffers);
+        CoreLibrary.Release(frameBuffer);
+        CoreLibrary.Release(frameBuffers);
 
         // The writable state is taken once here, so the callback can write through fb.Ptr without
         // asking for it on each frame.

@@ -2,11 +2,7 @@ using Gtk;
 using Gdk; 
 using Quasar;
 using Quasar.Computations;
-using Quasar.Computations.Gtk;
-using Quasar.Computations.QObject;
-using Quasar.Computations.GObject;
-using Quasar.Computations.GLib;
-using Quasar.Computations.QTopology;
+using static Quasar.Computations.QObject;
 using DirectShowLib;
 
 

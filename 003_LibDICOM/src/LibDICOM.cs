@@ -33,7 +33,7 @@ namespace LibDICOM
 		[QObject.MemberVisible]
 		public static DICOMImage dicomread(QValue fileName)
 		{
-			if(fileName.type != QValue.Types.String)
+			if(fileName.type != QValue.Types.QVT_STRING)
 				throw new ArgumentException("(dicomread) Argument 'filename' should be a string!");
 			string searchDirs = string.Empty;
 			string fileNameStr = fileName.ToString();
@@ -96,7 +96,7 @@ namespace LibDICOM
 					break;
 			}
 
-            result.data = ce.MatrixFactory.New(AllocationFlags.Default, pixels, dicomDecoder.height, dicomDecoder.width, dicomDecoder.samplesPerPixel);
+            result.data = ce.MatrixFactory.New(AllocationFlags.None, pixels, dicomDecoder.height, dicomDecoder.width, dicomDecoder.samplesPerPixel);
 			
 			return result;
 		}
@@ -104,7 +104,7 @@ namespace LibDICOM
 		[QObject.MemberVisible]
 		public static DICOMImage dicomreadhdr(QValue fileName)
 		{
-			if(fileName.type != QValue.Types.String)
+			if(fileName.type != QValue.Types.QVT_STRING)
 				throw new ArgumentException("(dicomreadhdr) Argument 'filename' should be a string!");
 			string searchDirs = string.Empty;
 			string fileNameStr = fileName.ToString();
@@ -149,7 +149,7 @@ namespace LibDICOM
 				k += 4;
 			}
 
-			result.header = ce.MatrixFactory.New(AllocationFlags.Default, tmp, dd.dicomInfo.Count,4);
+			result.header = ce.MatrixFactory.New(AllocationFlags.None, tmp, dd.dicomInfo.Count,4);
 		}
 
 		/// <summary>

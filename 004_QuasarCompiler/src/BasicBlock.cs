@@ -6,9 +6,6 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.DataFlow;
-using Quasar.Compiler.Instructions;
-using Quasar.Compiler.IO;
-using Quasar.Dataflow;
 using Computation = Quasar.Compiler.Instructions.Computation;
 
 using static InstructionNodeExtensionMethods.InstructionNodeExtensionMethods;

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Quasar.Native;
 using Microsoft.Win32;
 
-using Quasar.Grid;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.InstructionNodes.InterpreterSpecific;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Compiler.BackEndProviders;
 
 namespace Quasar.Compiler
 {

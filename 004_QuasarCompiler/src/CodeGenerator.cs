@@ -7,7 +7,7 @@ using System.Text;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using System.Reflection;
 using Quasar.Compiler.CodeFactory.ControlFlow;
 
@@ -82,7 +82,7 @@ namespace Quasar.Compiler
 
             public bool IsGlobalFunction(FunctionDescriptor fd)
             {
-                return !this.flags.HasFlag(VariableFlags.UseLambdaExpression) && fd != null && fd.functionType == FunctionTypes.Global && this.type == VariableTypes.Function;
+                return !this.flags.HasFlag(VariableFlags.UseLambdaExpression) && fd != null && fd.functionType == FunctionTypes.HostFunction && this.type == VariableTypes.Function;
             }
 
             public bool IsGlobalFunction()
@@ -228,14 +228,14 @@ namespace Quasar.Compiler
                 LocalContext["nan"] = backend.DefineVariable(VariableTypes.Constant, "nan", QTypeInfo.Scalar);
                 LocalContext["posinfty"] = backend.DefineVariable(VariableTypes.Constant, "posinfty", QTypeInfo.Scalar);
                 LocalContext["neginfty"] = backend.DefineVariable(VariableTypes.Constant, "neginfty", QTypeInfo.Scalar);
-                LocalContext["null"] = backend.DefineVariable(VariableTypes.Constant, "null", new QTypeInfo(QValue.Types.String));
-                LocalContext["nullptr"] = backend.DefineVariable(VariableTypes.Constant, "nullptr", new QTypeInfo(QValue.Types.Cell));
+                LocalContext["null"] = backend.DefineVariable(VariableTypes.Constant, "null", new QTypeInfo(QValue.Types.QVT_STRING));
+                LocalContext["nullptr"] = backend.DefineVariable(VariableTypes.Constant, "nullptr", new QTypeInfo(QValue.Types.QVT_CELLMATRIX));
                 LocalContext["_"] = backend.DefineVariable(VariableTypes.Constant, "_", QTypeInfo.Unspecified);
                 LocalContext["gpu"] = backend.DefineVariable(VariableTypes.Constant, "gpu", QTypeInfo.String);
                 LocalContext["cpu"] = backend.DefineVariable(VariableTypes.Constant, "cpu", QTypeInfo.String);
                 LocalContext["auto"] = backend.DefineVariable(VariableTypes.Constant, "auto", QTypeInfo.String);
 
-                LocalContext["$rt"] = backend.DefineVariable(VariableTypes.Constant, "$rt", new QTypeInfo(QValue.Types.String) { typedObjectDef = new TypedObjectInfo("qruntime", "$core") { containerType = typeof(Quasar.Computations.Runtime.RuntimeAPI) } });
+                LocalContext["$rt"] = backend.DefineVariable(VariableTypes.Constant, "$rt", new QTypeInfo(QValue.Types.QVT_STRING) { typedObjectDef = new TypedObjectInfo("qruntime", "$core") { containerType = typeof(Quasar.Computations.Runtime.RuntimeAPI) } });
 
                 // + other predefined datatypes
                 foreach (var type in QTypeInfo.InternalTypeNames)
@@ -405,7 +405,7 @@ namespace Quasar.Compiler
             var qt = info.typeInfo;
 
             // check, whether type is encapsulated within a constant
-            if (qt.typeSpec == QValue.Types.TypeName && qt.constantValue.HasValue)
+            if (qt.typeSpec == QValue.Types.QVT_TYPEINFO && qt.constantValue.HasValue)
             {
                 var cv = qt.constantValue.Value;
                 if (cv.value is QTypeInfo)
@@ -414,11 +414,11 @@ namespace Quasar.Compiler
 
             // A function type stored as a type name is returned as a value of function type. The
             // copy keeps the stored variable's type unchanged.
-            if (qt.typeSpec == QValue.Types.TypeName && qt is FunctionTypeInfo)
+            if (qt.typeSpec == QValue.Types.QVT_TYPEINFO && qt is FunctionTypeInfo)
             {
                 // return function type
                 qt = qt.Copy();
-                qt.typeSpec = QValue.Types.Function;
+                qt.typeSpec = QValue.Types.QVT_FUNCTION;
             }
 
             return qt;
@@ -517,7 +517,7 @@ namespace Quasar.Compiler
 
                     // Kernels and device functions get their own variable kinds.
                     // EmitFunctionDefinition sets the same kinds again after emission.
-                    var varType = funcDesc.functionType == FunctionTypes.CudaKernel ? VariableTypes.KernelFunction : funcDesc.functionType == FunctionTypes.CudaDeviceFunction ? VariableTypes.DeviceFunction : VariableTypes.Function;
+                    var varType = funcDesc.functionType == FunctionTypes.KernelFunction ? VariableTypes.KernelFunction : funcDesc.functionType == FunctionTypes.DeviceFunction ? VariableTypes.DeviceFunction : VariableTypes.Function;
 
                     VariableInfo vi;
                     // Seeing a name for the first time defines it as a function. A second
@@ -544,7 +544,7 @@ namespace Quasar.Compiler
                         // variables other than its own outputs and global functions. main is
                         // exempt from both of those rules. A non-kernel with more than 16 input
                         // arguments always gets lambda form.
-                        if ((!this.IsGlobalContext() || Utils_II.HasClosureVariables(funcDesc) && !funcDesc.closureVars.fields.Keys.All(v => funcDesc.outArgs.Any(arg => arg.name == v) || IsLocalVarGlobalFunction(v))) && funcDesc.name != "main" || (funcDesc.functionType != FunctionTypes.CudaKernel && funcDesc.inArgs.Length > 16))
+                        if ((!this.IsGlobalContext() || Utils_II.HasClosureVariables(funcDesc) && !funcDesc.closureVars.fields.Keys.All(v => funcDesc.outArgs.Any(arg => arg.name == v) || IsLocalVarGlobalFunction(v))) && funcDesc.name != "main" || (funcDesc.functionType != FunctionTypes.KernelFunction && funcDesc.inArgs.Length > 16))
                             vi.flags |= VariableFlags.UseLambdaExpression;
                     }
                     else
@@ -573,7 +573,7 @@ namespace Quasar.Compiler
                     // their reference symbol. Targets, shared memory size, complexity level,
                     // call-site flags and the symbol name are merged from that registration; the
                     // larger of the numeric values is kept.
-                    if (funcDesc.functionType == FunctionTypes.CudaKernel || funcDesc.functionType == FunctionTypes.CudaDeviceFunction)
+                    if (funcDesc.functionType == FunctionTypes.KernelFunction || funcDesc.functionType == FunctionTypes.DeviceFunction)
                     {
                         FunctionDescriptor kernelFd;
                         if (program.kernelFunctions.TryGetValue(varName, out kernelFd))
@@ -590,7 +590,7 @@ namespace Quasar.Compiler
                     // the function definition is emitted.
                     ins = func.ExitJump.Previous;
                 }
-                else if (ins.IsKeyword(KeywordTypes.Catch))
+                else if (ins.IsKeyword(KeywordTypes.KW_CATCH))
                 {
                     var @catch = (InstructionNodes.Catch)ins;
                     QTypeInfo exprType;
@@ -617,7 +617,7 @@ namespace Quasar.Compiler
                                 variables = ExpressionTreeNodeUtils.MakeVariableRef(((VariableDeclaration)node.children[0].symbol.value).variableName, node.TypeInfo).ToEnumerable();
                             else if (node.children[0].IsReferencer())
                                 variables = node.children[0].children
-                                    .Where(child => child.IsLeaf && (child.symbol.type == SymbolTypes.VariableRef || child.symbol.type == SymbolTypes.VariableDecl));
+                                    .Where(child => child.IsLeaf && (child.symbol.type == SymbolTypes.Variable || child.symbol.type == SymbolTypes.VariableDecl));
                             else
                                 return true;
 
@@ -725,7 +725,7 @@ namespace Quasar.Compiler
                                 // Jumps inside a plain block are dropped, since structured blocks
                                 // replace them. The only exceptions are break and continue, which
                                 // become keywords.
-                                if (ins2.Type != InstructionTypes.Jump)
+                                if (ins2.Type != InstructionTypes.II_JUMP_LOCAL)
                                 {
                                     // An instruction owned by a different, nested structure is
                                     // emitted by visiting that structure. The structure's later
@@ -835,7 +835,7 @@ namespace Quasar.Compiler
                                 else
                                     backend.PushSymbol(cb, new Symbol(1), QTypeInfo.Int);
 
-                                backend.PushReference(cb, new Symbol(SymbolTypes.VariableRef, forLoop.iteratorNode.GetVariableName()));
+                                backend.PushReference(cb, new Symbol(SymbolTypes.Variable, forLoop.iteratorNode.GetVariableName()));
                                 backend.BeginControlStructureBlock(ControlStructures.For, cb);
                                 backend.EndCodeBlock(cb);
 
@@ -940,7 +940,7 @@ namespace Quasar.Compiler
                 foreach (var catchNode in Enumerable.Reverse(catchNodes))
                 {
                     cb = backend.BeginCodeBlock(LocalContext, ip);
-                    if (catchNode.Type == InstructionTypes.Try)
+                    if (catchNode.Type == InstructionTypes.II_TRY)
                     {
                         backend.EndControlStructureBlock(ControlStructures.Try, cb);
                     }
@@ -957,14 +957,14 @@ namespace Quasar.Compiler
 
             switch (ins.Type)
             {
-                case InstructionTypes.Expression:
+                case InstructionTypes.II_EXPRESSION:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         PushExpression(cb, ins.Expr, 0, false);
                         backend.EndCodeBlock(cb);
                         break;
                     }
-                case InstructionTypes.JumpIfFalse:
+                case InstructionTypes.II_JUMP_FALSE:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         PushExpression(cb, ins.Expr, 1, false);
@@ -973,28 +973,28 @@ namespace Quasar.Compiler
                         backend.EndCodeBlock(cb);
                         break;
                     }
-                case InstructionTypes.JumpAlways:
+                case InstructionTypes.II_JUMP_LOCAL:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         backend.EmitBranch(cb, ipLookup[((InstructionNodes.JumpAlways)ins).JumpTarget]);
                         backend.EndCodeBlock(cb);
                         break;
                     }
-                case InstructionTypes.Keyword:
+                case InstructionTypes.II_KEYWORD:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         EmitKeyword(cb, ref ins);
                         backend.EndCodeBlock(cb);
                         break;
                     }
-                case InstructionTypes.Switch:
+                case InstructionTypes.II_SWITCH:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         EmitSwitch(cb, (InstructionNodes.Switch)ins);
                         backend.EndCodeBlock(cb);
                         break;
                     }
-                case InstructionTypes.CommentMetadata:
+                case InstructionTypes.II_METADATA:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         // A comment directly before a function is not emitted here.
@@ -1011,7 +1011,7 @@ namespace Quasar.Compiler
                         backend.EndCodeBlock(cb);
                         break;
                     }
-                case InstructionTypes.Try:
+                case InstructionTypes.II_TRY:
                     {
                         cb = backend.BeginCodeBlock(LocalContext, ip);
                         backend.BeginControlStructureBlock(ControlStructures.Try, cb);
@@ -1037,7 +1037,7 @@ namespace Quasar.Compiler
                 Dictionary<string, QTypeInfo> inArgs = new Dictionary<string, QTypeInfo>();
                 // For a global function, variables that are also output arguments take the
                 // argument's type, not the type of the outer variable.
-                if (fd.functionType == FunctionTypes.Global)
+                if (fd.functionType == FunctionTypes.HostFunction)
                 {
                     foreach (var arg in fd.outArgs)
                         inArgs[arg.name] = arg.type;
@@ -1059,7 +1059,7 @@ namespace Quasar.Compiler
                     // in such cases we expect type confusion problems where local host variables may be passed to GPU function by reference and then 
                     // written back to host memory location, which is - since this is a different variable - outside the scope of the function ('crossing the case' scenario).
 
-                    if (fieldType.typeSpec == QValue.Types.Cell)
+                    if (fieldType.typeSpec == QValue.Types.QVT_CELLMATRIX)
                     {
                         // A cell captured into a closure is marked as holding no reference data.
                         fieldType.flags |= QTypeInfo.Flags.HasNoReferencedata;
@@ -1067,13 +1067,13 @@ namespace Quasar.Compiler
 
                     // Type-name captures are left out; types are resolved statically and are not
                     // carried in the closure.
-                    if (fieldType.typeSpec == QValue.Types.TypeName)
+                    if (fieldType.typeSpec == QValue.Types.QVT_TYPEINFO)
                         continue;
 
                     fd.closureVars.AddField(new TypedFieldInfo(field.name, fieldType, field.flags));
                 }
             }
-            else if (fd.functionType == FunctionTypes.Global)
+            else if (fd.functionType == FunctionTypes.HostFunction)
             {
                 foreach (var arg in fd.outArgs)
                     fd.closureVars.AddField(new TypedFieldInfo(arg.name, arg.type, TypedFieldFlags.ReferenceData));
@@ -1093,7 +1093,7 @@ namespace Quasar.Compiler
             if (expressionTypeInfo == null)
                 expressionTypeInfo = new PostFixExpressionTypeInfo(expression);
 
-            if (expression.symbols.Length > 1 && expression.symbols[0].type == SymbolTypes.VariableRef && (string)expression.symbols[0].value == "#pragma")
+            if (expression.symbols.Length > 1 && expression.symbols[0].type == SymbolTypes.Variable && (string)expression.symbols[0].value == "#pragma")
                 return; // commands with undefined variable #pragma need no code generated to be pushed onto the stack!
             try
             {
@@ -1110,11 +1110,10 @@ namespace Quasar.Compiler
                     {
                         // literal values
                         case SymbolTypes.String:
-                        case SymbolTypes.Integer:
-                        case SymbolTypes.Real:
-                        case SymbolTypes.VariableRef:
+                        case SymbolTypes.Scalar:
+                        case SymbolTypes.Variable:
                         case SymbolTypes.TypeName:
-                        case SymbolTypes.ScopeResolver:
+                        case SymbolTypes.MemberReference:
                             symbolIndexStack.Push(i);
                             break;
 
@@ -1136,9 +1135,9 @@ namespace Quasar.Compiler
                                         symbolIndexStack.Push(-1); // push size of vector
                                         break;
                                     }
-                                case OperatorTypes.Modulus:
-                                case OperatorTypes.Div:
-                                case OperatorTypes.DefAssignment:
+                                case OperatorTypes.OP_REMAINDER:
+                                case OperatorTypes.OP_DIVIDE:
+                                case OperatorTypes.OP_DEF_ASSIGN:
                                 case OperatorTypes.DefAssignmentSeq:
                                 case OperatorTypes.DefAssignmentAlt:
                                     // These operators pop one extra entry and then share the
@@ -1146,7 +1145,7 @@ namespace Quasar.Compiler
                                     symbolIndexStack.Pop(); // no initial value
                                     goto case OperatorTypes.Cast;
 
-                                case OperatorTypes.Assignment:    // x := 1
+                                case OperatorTypes.OP_ASSIGN:    // x := 1
                                 case OperatorTypes.AssignmentSeq: // x :: 1
                                 case OperatorTypes.AssignmentAlt: // x :-> 0
                                 case OperatorTypes.Cast:
@@ -1161,8 +1160,8 @@ namespace Quasar.Compiler
                                         symbolIndexStack.Push(-1);
                                         break;
                                     }
-                                case OperatorTypes.AND:
-                                case OperatorTypes.OR:
+                                case OperatorTypes.OP_LOG_AND:
+                                case OperatorTypes.OP_LOG_OR:
                                     symbolIndexStack.Pop();
                                     symbolIndexStack.Pop();
                                     symbolIndexStack.Push(-1);
@@ -1176,7 +1175,7 @@ namespace Quasar.Compiler
                             break;
 
                         // functions
-                        case SymbolTypes.FunctionCall:
+                        case SymbolTypes.Function:
                             {
                                 // remove arguments from stack, except filter arguments
                                 string module_name = (string)symbol.value;
@@ -1199,9 +1198,9 @@ namespace Quasar.Compiler
                                 }
                                 break;
                             }
-                        case SymbolTypes.MemberFunctionCall:
-                        case SymbolTypes.VectorIndexer:
-                        case SymbolTypes.Vector2ndLevelIndexer:
+                        case SymbolTypes.MemberFunction:
+                        case SymbolTypes.ArrayIndexer:
+                        case SymbolTypes.Array2ndLevelIndexer:
                             // Member calls and indexers consume their arguments plus the indexed
                             // object, and their own index stays on the stack so they can be
                             // assignment targets.
@@ -1209,7 +1208,7 @@ namespace Quasar.Compiler
                                 symbolIndexStack.Pop();
                             symbolIndexStack.Push(i);
                             break;
-                        case SymbolTypes.MatrixConstructor:
+                        case SymbolTypes.CellArrayConstructor:
                             // matrix constructor has to remove the arguments from the symbolIndexStack even a vectorization/multidim array encoding has taken
                             // place before. The input for the vectorized version is determined from the postFix expression by analyzing the maximum stack 
                             // size of the expression.
@@ -1217,7 +1216,6 @@ namespace Quasar.Compiler
                                 symbolIndexStack.Pop();
                             symbolIndexStack.Push(-1);
                             break;
-                        case SymbolTypes.MemberReference:
                             // invokes a Dot operator, explicitly defined for object references
                             {
                                 int n = symbol.num_args;
@@ -1230,12 +1228,11 @@ namespace Quasar.Compiler
                                 symbolIndexStack.Push(-1);
                                 break;
                             }
-                        case SymbolTypes.CellConstructor:
                             for (int n = symbol.num_args; n > 0; n--)
                                 symbolIndexStack.Pop();
                             symbolIndexStack.Push(-1);
                             break;
-                        case SymbolTypes.AddressOf:
+                        case SymbolTypes.Referencer:
                             for (int n = symbol.num_args; n > 0; n--)
                             {
                                 int idx = symbolIndexStack.Pop();
@@ -1260,10 +1257,9 @@ namespace Quasar.Compiler
                     switch (symbol.type)
                     {
                         // literal values / symbols
-                        case SymbolTypes.Integer:
-                        case SymbolTypes.Real:
+                        case SymbolTypes.Scalar:
                         case SymbolTypes.String:
-                        case SymbolTypes.VariableRef:
+                        case SymbolTypes.Variable:
                             // push symbol or reference depending on preceding address-operator
                             if (useAddressOf[i])
                                 backend.PushReference(cb, symbol);
@@ -1277,8 +1273,8 @@ namespace Quasar.Compiler
                                 var varDecl = (VariableDeclaration)symbol.value;
                                 // A declaration is emitted as a reference to the declared name,
                                 // pushed as a value or by address like any plain variable.
-                                symbol = new Symbol(SymbolTypes.VariableRef, varDecl.variableName);
-                                goto case SymbolTypes.Integer;
+                                symbol = new Symbol(SymbolTypes.Variable, varDecl.variableName);
+                                goto case SymbolTypes.Scalar;
                             }
 
                         // operator
@@ -1290,14 +1286,14 @@ namespace Quasar.Compiler
                                     // emitted a second time.
                                     PushLambdaExpression(cb, expression, expressionTypeInfo, ref i, exprType);
                                     break;
-                                case OperatorTypes.AND:
-                                case OperatorTypes.OR:
+                                case OperatorTypes.OP_LOG_AND:
+                                case OperatorTypes.OP_LOG_OR:
                                     // AND and OR get their right operand as a lazy expression; i
                                     // moves past it, so the operand is evaluated only when needed.
                                     PushLazyExpression(cb, expression, expressionTypeInfo, ref i, exprType);
                                     break;
 
-                                case OperatorTypes.DefAssignment:
+                                case OperatorTypes.OP_DEF_ASSIGN:
                                 case OperatorTypes.DefAssignmentSeq:
                                 case OperatorTypes.DefAssignmentAlt:
                                     // use default assignment operator on second level.
@@ -1312,7 +1308,7 @@ namespace Quasar.Compiler
                                     }
                                     break;
 
-                                case OperatorTypes.Assignment:
+                                case OperatorTypes.OP_ASSIGN:
                                     // x := y syntax uses default assignment operator ':=', since alternative
                                     // ':=' for given primitive datatypes is implemented in 'quasar/core.q'.
                                     backend.EmitAssignment(cb, true, exprType);
@@ -1330,7 +1326,7 @@ namespace Quasar.Compiler
                             break;
 
                         // functions
-                        case SymbolTypes.FunctionCall:
+                        case SymbolTypes.Function:
                             string module_name = (string)symbol.value;
                             if (module_name.Length == 0)
                                 backend.PushMatrixConstructor(cb, symbol.num_args, exprType);
@@ -1338,31 +1334,29 @@ namespace Quasar.Compiler
                                 // arguments for this function call are: call "module:functionName", num_args, refArgs...
                                 backend.PushArrayIndexer(cb, module_name, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
-                        case SymbolTypes.Vector2ndLevelIndexer:
+                        case SymbolTypes.Array2ndLevelIndexer:
                             // arguments for [] operator: [], num_args, arg0, arg1, ..., argn
                             backend.PushArray2ndLevelIndexer(cb, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
-                        case SymbolTypes.MemberFunctionCall:
+                        case SymbolTypes.MemberFunction:
                             if (!String.IsNullOrEmpty((string)symbol.value))
                                 backend.PushFunctionCall(cb, (string)symbol.value, symbol.num_args, exprType);
                             else
                                 backend.PushBlockResult(cb, symbol.num_args, exprType);
                             break;
-                        case SymbolTypes.MatrixConstructor:
+                        case SymbolTypes.CellArrayConstructor:
                             // constructor for matrix datatype: stack input has to be vector of scalar references
                             backend.PushFunction2ndLevelCall(cb, symbol.num_args, exprType);                // pop args and put result onto stack
                             break;
-                        case SymbolTypes.CellConstructor:
                             backend.PushCellConstructor(cb, symbol.num_args, exprType);
                             break;
                         case SymbolTypes.MemberReference:
                             // Dot operator defined for object references
                             backend.PushMemberReference(cb, (string)symbol.value, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
-                        case SymbolTypes.MemberFunctionReference:
                             backend.PushMemberFunctionCall(cb, (string)symbol.value, symbol.num_args, exprType);
                             break;
-                        case SymbolTypes.AddressOf:
+                        case SymbolTypes.Referencer:
                             if (useAddressOf[i])
                                 backend.PushReference(cb, symbol);
                             else
@@ -1387,7 +1381,6 @@ namespace Quasar.Compiler
                             }                     
 
                             break;
-                        case SymbolTypes.ScopeResolver:
                             var tc = (TypeCheck)symbol.value;
                             break;
                         default:
@@ -1439,7 +1432,7 @@ namespace Quasar.Compiler
                     // An outer variable is captured unless it is used only as a call to a global
                     // function, or it is a call to a name found in a context with no function
                     // descriptor.
-                    if (vi != null && (varAcc.symbol.type != SymbolTypes.FunctionCall || (!vi.IsGlobalFunction() && cur.fd != null)))
+                    if (vi != null && (varAcc.symbol.type != SymbolTypes.Function || (!vi.IsGlobalFunction() && cur.fd != null)))
                     {
                         // variable exists in parent scope and is not a global function => add to closure
                         if (!varRenaming.ContainsKey(vi.name))
@@ -1518,29 +1511,29 @@ namespace Quasar.Compiler
             switch (keyIns.keyword)
             {
                 // system i/o
-                case KeywordTypes.Print:
+                case KeywordTypes.KW_PRINT:
                     // Int32.MaxValue lets print and error take every value the expression
                     // produces.
                     PushExpression(cb, ins.Expr, Int32.MaxValue, false);
                     backend.EmitBuiltinFunctionCall(cb, "print");
                     break;
-                case KeywordTypes.Error:
+                case KeywordTypes.KW_ERROR:
                     PushExpression(cb, ins.Expr, Int32.MaxValue, false);
                     backend.EmitBuiltinFunctionCall(cb, "error");
                     break;
 
-                case KeywordTypes.Function:
+                case KeywordTypes.KW_FUNCTION:
                     EmitFunctionDefinition(cb, ref ins);
                     break;
 
                 case KeywordTypes.Keywords:
                     break;
                 case KeywordTypes.Global:
-                case KeywordTypes.Synchronize:
+                case KeywordTypes.KW_SYNCTHREADS:
                 case KeywordTypes.Anonymous:
                     backend.EmitKeyword(cb, keyIns.keyword);
                     break;
-                case KeywordTypes.Reduction:
+                case KeywordTypes.KW_REDUCTION:
                     {
                         var red = (InstructionNodes.Reduction)ins;
                         // The search pattern is copied because its variable types are changed
@@ -1575,13 +1568,13 @@ namespace Quasar.Compiler
                                         break;
 
                                     // add condition check after all input parameters have been matched
-                                    var cond = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.AND));
+                                    var cond = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_LOG_AND));
                                     var children = new List<ExpressionTreeNode>();
                                     children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Notimpl)));
                                     foreach (var kvp in inputParams)
                                         children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                     if (inputParams.Count != 1)
-                                        children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.MatrixConstructor, string.Empty, inputParams.Count)));
+                                        children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, inputParams.Count)));
                                     children.Add(whereClause);
                                     cond.children = children.ToArray();
 
@@ -1598,7 +1591,7 @@ namespace Quasar.Compiler
                                 foreach (var kvp in inputParams)
                                     children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                 if (inputParams.Count != 1)
-                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.MatrixConstructor, string.Empty, inputParams.Count)));
+                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, inputParams.Count)));
                                 children.Add(replExpr);
                                 fun.children = children.ToArray();
                             }
@@ -1642,10 +1635,10 @@ namespace Quasar.Compiler
                 case KeywordTypes.ConsoleCommand:
                     // console commands are not supported when running compiled code
                     break;
-                case KeywordTypes.Import:
+                case KeywordTypes.KW_IMPORT:
                     // imports are processed while scanning the instruction range
                     break;
-                case KeywordTypes.TypeDef:
+                case KeywordTypes.KW_TYPE:
                     {
                         var typeDef = (InstructionNodes.TypeDef)ins;
                         var typeDesc = typeDef.descriptor;
@@ -1679,32 +1672,32 @@ namespace Quasar.Compiler
 
                         // The type is assigned to a variable with its own name, so the program can
                         // use the type as a value at run time.
-                        backend.PushReference(cb, new Symbol(SymbolTypes.VariableRef, typeDesc.name));
+                        backend.PushReference(cb, new Symbol(SymbolTypes.Variable, typeDesc.name));
                         backend.PushTypeName(cb, classType, false, true);
                         backend.EmitAssignment(cb, false, EncapsulateTypeInfo(classType));
                         break;
                     }
 
-                case KeywordTypes.Macro:
+                case KeywordTypes.KW_MACRO:
                     {
                         var macro = (InstructionNodes.Macro)keyIns;
                         // Macro bodies produce no code here, so the whole block is skipped.
                         ins = macro.ExitJump.Previous;
                         break;
                     }
-                case KeywordTypes.Catch:
+                case KeywordTypes.KW_CATCH:
                     {
                         var @catch = (InstructionNodes.Catch)keyIns;
                         QTypeInfo exprType;
                         var arg = @catch.GetArgument(TypeResolver, typeCache, out exprType);
-                        backend.PushReference(cb, new Symbol(SymbolTypes.VariableRef, arg.name));
+                        backend.PushReference(cb, new Symbol(SymbolTypes.Variable, arg.name));
                         backend.BeginControlStructureBlock(ControlStructures.Catch, cb);
                         // The catch is registered under its exit jump, so the catch block is
                         // closed when emission reaches that jump.
                         tryCatchEnds.Add(@catch.ExitJump, ins);
                         break;
                     }
-                case KeywordTypes.SwitchKey:
+                case KeywordTypes.KW_SWITCH:
                     break;
 
                 default:
@@ -1728,7 +1721,7 @@ namespace Quasar.Compiler
         private static QTypeInfo EncapsulateTypeInfo(QTypeInfo typeInfo)
         {
             var qt = typeInfo.Copy();
-            qt.typeSpec = QValue.Types.TypeName;
+            qt.typeSpec = QValue.Types.QVT_TYPEINFO;
             qt.constantValue = typeInfo; // encapsulate typeInfo in constant
             return qt;
         }
@@ -1747,9 +1740,9 @@ namespace Quasar.Compiler
             // we do not follow function calls with a generalized parametric types in reduction expressions.
             searchExpr.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node =>
             {
-                if (node.symbol.type == SymbolTypes.MemberFunctionCall &&
-                    node.children[0].symbol.type == SymbolTypes.FunctionCall &&
-                    node.children[0].children[0].symbol.type == SymbolTypes.VariableRef &&
+                if (node.symbol.type == SymbolTypes.MemberFunction &&
+                    node.children[0].symbol.type == SymbolTypes.Function &&
+                    node.children[0].children[0].symbol.type == SymbolTypes.Variable &&
                     node.variables.ContainsKey((string)node.children[0].children[0].symbol.value))
                     isParametric = true;
                 return !isParametric;
@@ -1770,7 +1763,7 @@ namespace Quasar.Compiler
                     var paramType = EncapsulateTypeInfo(typeParam);
                     context.Add(backend.DefineVariable(VariableTypes.TypeName, typeParam.name, paramType));
 
-                    backend.PushReference(cb, new Symbol(SymbolTypes.VariableRef, typeParam.name));
+                    backend.PushReference(cb, new Symbol(SymbolTypes.Variable, typeParam.name));
                     backend.PushTypeParameter(cb, typeParam);
                     backend.EmitAssignment(cb, false, paramType);
                 }
@@ -1837,7 +1830,7 @@ namespace Quasar.Compiler
                 var varDecl = (VariableDeclaration)expr.symbols[0].value;
                 var qt = QTypeInfo.Parse(varDecl.typeString, typeRes, typeCache);
                 // A field type that is a type constant is replaced by the type of its value.
-                if (qt.typeSpec == QValue.Types.TypeName && qt.constantValue.HasValue)
+                if (qt.typeSpec == QValue.Types.QVT_TYPEINFO && qt.constantValue.HasValue)
                     qt = Compiler.TypeInfoFromValue(qt.constantValue.Value);
 
                 classDef.AddField(new TypedFieldInfo(varDecl.variableName, qt));
@@ -1859,7 +1852,7 @@ namespace Quasar.Compiler
 
         private QTypeInfo EmitAnonymousClassDefinition(CodeBlock cb, TypedObjectInfo classDef)
         {
-            backend.PushReference(cb, new Symbol(SymbolTypes.VariableRef, classDef.name));
+            backend.PushReference(cb, new Symbol(SymbolTypes.Variable, classDef.name));
             var classDefTypeInfo = classDef.GetInstanceType();
             backend.EmitClassDefinition(cb, classDefTypeInfo);
             // insert type name into type cache
@@ -1898,8 +1891,8 @@ namespace Quasar.Compiler
             var fn = func.descriptor;
             // A global function uses the closure type stored on its registered variable when there
             // is one.
-            var enclosureType = fn.functionType == FunctionTypes.Global ? (existingVar.fd ?? fn).closureVars : fn.closureVars;
-            if (ins.Previous != null && ins.Previous.Type == InstructionTypes.CommentMetadata)
+            var enclosureType = fn.functionType == FunctionTypes.HostFunction ? (existingVar.fd ?? fn).closureVars : fn.closureVars;
+            if (ins.Previous != null && ins.Previous.Type == InstructionTypes.II_METADATA)
             {
                 var comment = (InstructionNodes.CommentMetadata)ins.Previous;
                 existingVar.userComment = comment.text;
@@ -1918,21 +1911,21 @@ namespace Quasar.Compiler
 
                 // get last function definition only, but register all variables (the definition will be filled with each match)
                 if (!reprocessMultiplatformSupport && existingVar.fd != null && this.ipLookup[func] != existingVar.fd.ip ||
-                    reprocessMultiplatformSupport && existingVar.fd != null && existingVar.fd.functionType == FunctionTypes.CudaKernel && existingVar.fd.platformTargets == PlatformTargets.None)
+                    reprocessMultiplatformSupport && existingVar.fd != null && existingVar.fd.functionType == FunctionTypes.KernelFunction && existingVar.fd.platformTargets == PlatformTargets.None)
                     return;
 
                 if (reprocessMultiplatformSupport)
                 {
                     // reprocess OpenCL functions
-                    if (fn.functionType == FunctionTypes.CudaKernel && !program.kernelFunctions.ContainsKey(fn.refSymbol))
+                    if (fn.functionType == FunctionTypes.KernelFunction && !program.kernelFunctions.ContainsKey(fn.refSymbol))
                         return;
 
-                    if (fn.functionType == FunctionTypes.CudaDeviceFunction && !program.kernelFunctions.ContainsKey(fn.refSymbol) && (fn.flags & (FunctionFlags.CalledFromGPU | FunctionFlags.CalledFromCPU)) == FunctionFlags.None)
+                    if (fn.functionType == FunctionTypes.DeviceFunction && !program.kernelFunctions.ContainsKey(fn.refSymbol) && (fn.flags & (FunctionFlags.CalledFromGPU | FunctionFlags.CalledFromCPU)) == FunctionFlags.None)
                     {
                         return;
                     }
                 }
-                else if (fn.functionType == FunctionTypes.CudaKernel || fn.functionType == FunctionTypes.CudaDeviceFunction)
+                else if (fn.functionType == FunctionTypes.KernelFunction || fn.functionType == FunctionTypes.DeviceFunction)
                 {
                     // emit code for function that was accessed from outside the GPU
                     fn = EnumTargetFunctions(func).Select(f => f.descriptor).FirstOrDefault(f => program.kernelFunctions.ContainsKey(f.refSymbol));
@@ -1942,11 +1935,11 @@ namespace Quasar.Compiler
 
                 if (Utils_II.HasClosureVariables(fn))
                 {
-                    if (existingVar.flags.HasFlag(VariableFlags.UseLambdaExpression) || fn.functionType == FunctionTypes.CudaKernel || fn.functionType == FunctionTypes.CudaDeviceFunction)
+                    if (existingVar.flags.HasFlag(VariableFlags.UseLambdaExpression) || fn.functionType == FunctionTypes.KernelFunction || fn.functionType == FunctionTypes.DeviceFunction)
                     {
                         if (enclosureType.module_name == program.module_name)
                         {
-                            if (fn.functionType == FunctionTypes.CudaKernel || fn.functionType == FunctionTypes.CudaDeviceFunction)
+                            if (fn.functionType == FunctionTypes.KernelFunction || fn.functionType == FunctionTypes.DeviceFunction)
                             {
                                 // Kernels take their own closure fields and copy fixed matrix
                                 // sizes from the registered closure. Generic type fields are
@@ -1956,7 +1949,7 @@ namespace Quasar.Compiler
                                 {
                                     if (existingVar.fd.closureVars[varName].type.fixedMatrixSize != null)
                                         enclosureType[varName].type = existingVar.fd.closureVars[varName].type.Copy();
-                                    if (existingVar.fd.closureVars[varName].type.typeSpec == QValue.Types.TypeName)
+                                    if (existingVar.fd.closureVars[varName].type.typeSpec == QValue.Types.QVT_TYPEINFO)
                                     {
                                         // remove generic types
                                         enclosureType.fields.Remove(varName);
@@ -2027,10 +2020,10 @@ namespace Quasar.Compiler
 
                 switch (fn.functionType)
                 {
-                    case FunctionTypes.CudaDeviceFunction:
+                    case FunctionTypes.DeviceFunction:
                         existingVar.type = VariableTypes.DeviceFunction;
                         break;
-                    case FunctionTypes.CudaKernel:
+                    case FunctionTypes.KernelFunction:
                         existingVar.type = VariableTypes.KernelFunction;
                         break;
                 }
@@ -2044,7 +2037,7 @@ namespace Quasar.Compiler
 
         private static bool IsGlobalFunction(VariableInfo vi, FunctionDescriptor fd)
         {
-            return !vi.flags.HasFlag(VariableFlags.UseLambdaExpression) && fd != null && fd.functionType == FunctionTypes.Global && vi.type == VariableTypes.Function;
+            return !vi.flags.HasFlag(VariableFlags.UseLambdaExpression) && fd != null && fd.functionType == FunctionTypes.HostFunction && vi.type == VariableTypes.Function;
         }
 
         private void ImportModule(CodeBlock cb, ModuleImportInfo moduleImportInfo, ModuleImportOptions options)
@@ -2068,8 +2061,7 @@ namespace Quasar.Compiler
             var ext = Path.GetExtension(file_name).ToLower();
             switch (moduleImportInfo.type)
             {
-                case ModuleTypes.Quasar:
-                case ModuleTypes.QuasarAnonymous:
+                case ModuleTypes.SourceCodeModule:
                 case ModuleTypes.QuasarRemote:
                     {
                         // modules are compiled separately
@@ -2080,7 +2072,7 @@ namespace Quasar.Compiler
                         innerMostContext = PopContext(null);
                         try
                         {
-                            var moduleType = ext == ".q" ? ModuleTypes.Quasar : ModuleTypes.QuasarAnonymous;
+                            var moduleType = ext == ".q" ? ModuleTypes.SourceCodeModule : ModuleTypes.SourceCodeModule;
                             var pool = program.pool;
                             var subModuleProgram = pool[moduleName];
                             var subCompiler = compiler.Contexts.First(ctx => ctx.fd.declaring_module == moduleName).compiler;
@@ -2130,7 +2122,7 @@ namespace Quasar.Compiler
                 case ModuleTypes.Package:
                     backend.EmitImport(cb, backend.CreateModule(moduleImportInfo));
                     break;
-                case ModuleTypes.Assembly:
+                case ModuleTypes.ManagedLibrary:
                     Context tmp;
                     tmp = PopContext(null);
                     try
@@ -2286,8 +2278,8 @@ namespace Quasar.Compiler
             public void OnVariableImport(string name, QValue value, QTypeInfo type)
             {
                 VariableInfo vi;
-                if (value.type == QValue.Types.TypeName)
-                    vi = backend.DefineVariable(VariableTypes.TypeName, name, module.moduleName, new QTypeInfo(QValue.Types.TypeName, value), VariableFlags.IsImportedType);
+                if (value.type == QValue.Types.QVT_TYPEINFO)
+                    vi = backend.DefineVariable(VariableTypes.TypeName, name, module.moduleName, new QTypeInfo(QValue.Types.QVT_TYPEINFO, value), VariableFlags.IsImportedType);
                 else
                     vi = backend.DefineVariable(VariableTypes.Constant, name, module.moduleName, type, VariableFlags.None);
 
@@ -2340,7 +2332,7 @@ namespace Quasar.Compiler
                     switch ((string)assertion.children[0].symbol.value)
                     {
                         case "__host__":
-                            return Validity.Invalid;
+                            return Validity.Unsatisfiable;
                         default:
                             return default(Validity);
                     }

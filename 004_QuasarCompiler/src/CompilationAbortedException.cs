@@ -1,8 +1,7 @@
 using System;
 using System.Reflection;
 using Quasar.Compiler.Expressions;
-using NDesk.Options;
-using Quasar.Native;
+using Mono.Options;
 using Quasar.Utils;
 
 [assembly: AssemblyVersion ("1.0.*")]

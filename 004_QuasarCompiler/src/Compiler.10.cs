@@ -7,17 +7,12 @@ namespace Quasar.Compiler
     using System.Linq;
 
     using Quasar;
-    using Quasar.Evaluator;
     using Quasar.Compiler;
     using Quasar.TypeSystem;
     using Quasar.Compiler.Expressions;
     using Quasar.Compiler.Logic;
-    using Quasar.Compiler.IL;
-    using Quasar.Compiler.x86;
-    using Quasar.Compiler.CUDA;
     using Quasar.Compiler.CodeFactory;
     using Quasar.Computations;
-    using Quasar.Computations.Llvm;
     using Quasar.Computations.Runtime;
 
     /// <summary>
@@ -38,7 +33,7 @@ namespace Quasar.Compiler
 
             // Functions that may throw, or code outside a basic block, are not checked at compile
             // time; the assertion is kept for run time and shielded from optimization.
-            if (LocalContext.fd.flags.HasFlag(FunctionFlags.ThrowsExceptions) || currentBlock == null)
+            if (LocalContext.fd.flags.HasFlag(FunctionFlags.CheckError) || currentBlock == null)
             {
                 node.flags |= ExpressionTreeNode.Flags.DontOptimize;
                 return true;
@@ -59,7 +54,7 @@ namespace Quasar.Compiler
             {
                 // In host code, an assertion without a message becomes a runtime assert that
                 // prints a note, so users can see it was checked at compile time.
-                if (LocalContext.fd.functionType == FunctionTypes.Host && message == null)
+                if (LocalContext.fd.functionType == FunctionTypes.HostFunction && message == null)
                 {
                     PragmaExpand(matchResult, "assert(x, \"Note: passed compiler check.\")");
                     node.flags |= ExpressionTreeNode.Flags.DontOptimize;
@@ -93,18 +88,18 @@ namespace Quasar.Compiler
             LineNumberRange curLineNumber = LocalContext.compiler.linenumber;
             // The flags are compared for equality, so this error applies only to functions marked
             // exactly as both device and host.
-            if (LocalContext.fd.functionType == (FunctionTypes.Device | FunctionTypes.Host))
+            if (LocalContext.fd.functionType == (FunctionTypes.DeviceFunction | FunctionTypes.HostFunction))
                 LocalContext.RaiseError("Shared memory can only be used within kernel functions. Consider using shared() inside a kernel function and passing it to the device function");
 
             // Host code may still name shared memory inside a type specifier such as TypeSpec_ANY,
             // where no memory is allocated.
-            if (LocalContext.fd.functionType == FunctionTypes.Host && 
+            if (LocalContext.fd.functionType == FunctionTypes.HostFunction && 
                 !LocalContext.currentInstruction.IsKeyword(KeywordTypes.TypeSpec_ANY))
             {
                 LocalContext.RaiseError("Shared memory can only be used within kernel functions.");
             }
 
-            LocalContext.fd.flags |= FunctionFlags.UsesSharedMemory;
+            LocalContext.fd.flags |= FunctionFlags.UseSharedMemory;
            
             #region Check that vector size expressions can be evaluated at compile-time
 
@@ -151,7 +146,7 @@ namespace Quasar.Compiler
             ExpressionTreeNode T = matchResult.assignments["T"];
             IEnumerable<ExpressionTreeNode> dims = matchResult.assignments["dims"].children;
 
-            LocalContext.fd.flags |= FunctionFlags.UsesSharedMemory;
+            LocalContext.fd.flags |= FunctionFlags.UseSharedMemory;
 
             VariableInfo @var;
             // A type argument given as an untyped variable takes the declared type of that
@@ -164,7 +159,7 @@ namespace Quasar.Compiler
 
             // The call is renamed to its generic form by adding _T, and the type argument becomes
             // the first child, followed by the dimensions.
-            matchResult.node.symbol.Set(new Symbol(SymbolTypes.FunctionName, 
+            matchResult.node.symbol.Set(new Symbol(SymbolTypes.Function, 
                 $"{matchResult.node.children[0].children[0].symbol.value}_T", 
                 matchResult.node.children.Length));
             matchResult.node.children = dims.Prepend(T).ToArray();
@@ -172,7 +167,7 @@ namespace Quasar.Compiler
             // The dimensions are copied to an array before the helper folds them.
             ExpressionTreeNode[] r = dims.ToArray();
             
-            if (T.symbol.type == SymbolTypes.Variable || T.symbol.type == SymbolTypes.TypeSpecifier)
+            if (T.symbol.type == SymbolTypes.Variable || T.symbol.type == SymbolTypes.TypeName)
             {
                 QTypeInfo typeInfo = GetTypeFromTypeName(T);
 
@@ -190,13 +185,13 @@ namespace Quasar.Compiler
 
         bool GenericSharedMemHandler2(MatchResult matchResult)
         {
-            LocalContext.fd.flags |= FunctionFlags.UsesSharedMemory;
+            LocalContext.fd.flags |= FunctionFlags.UseSharedMemory;
             matchResult.node.flags |= ExpressionTreeNode.Flags.DontOptimize;
 
             ExpressionTreeNode[] dims = matchResult.assignments["dims"].children;
             ExpressionTreeNode T = matchResult.assignments["T"];
 
-            if (T.symbol.type == SymbolTypes.Variable || T.symbol.type == SymbolTypes.TypeSpecifier)
+            if (T.symbol.type == SymbolTypes.Variable || T.symbol.type == SymbolTypes.TypeName)
             {
                 QTypeInfo typeInfo = GetTypeFromTypeName(T);
 
@@ -215,7 +210,7 @@ namespace Quasar.Compiler
             ExpressionTreeNode T = matchResult.assignments["T"];
             ExpressionTreeNode[] dims = matchResult.assignments["dims"].children;
 
-            matchResult.node.symbol.Set(new Symbol(SymbolTypes.FunctionName, 
+            matchResult.node.symbol.Set(new Symbol(SymbolTypes.Function, 
                 $"{matchResult.node.children[0].children[0].symbol.value}_T", 
                 matchResult.node.children.Length));
             matchResult.node.children = dims.Prepend(T).ToArray();
@@ -230,7 +225,7 @@ namespace Quasar.Compiler
 
             QTypeInfo matrixInfo = node.TypeInfo;
             if ((int)matrixInfo.typeSpec != 0 && matrixInfo.IsMatrixTypeButNoCell() &&
-                dimNode.symbol.type == SymbolTypes.NumberInt)
+                dimNode.symbol.type == SymbolTypes.Scalar)
             {
                 // A size query along a dimension that sizeFlags marks as singleton always gives 1.
                 // For a vector, a query along any dimension may give 1.
@@ -264,7 +259,7 @@ namespace Quasar.Compiler
             if (stack == null) return Validity.Satisfiable;
 
             if (assertion.symbol.IsComparisonOperator() && assertion.children[0].symbol.type == SymbolTypes.Variable &&
-                assertion.children[1].symbol.type == SymbolTypes.NumberInt)
+                assertion.children[1].symbol.type == SymbolTypes.Scalar)
             {
                 string varname = (string)assertion.children[0].symbol.value;
                 double comparisonValue = Convert.ToDouble(assertion.children[1].symbol.value);
@@ -273,19 +268,19 @@ namespace Quasar.Compiler
                 // A constant is used only when it was last written in a block preceding bb, and bb
                 // has a single predecessor, so no other path can reach bb with a different value.
                 if (LocateVariable(varname, out @var) && (typeinfo = @var.TypeInfo).constantValue != null &&
-                    ((QValue)typeinfo.constantValue).type == QValue.Types.Int &&
+                    ((QValue)typeinfo.constantValue).type == QValue.Types.QVT_SCALAR &&
                     bb.Predecessors.Count == 1 && BasicBlock.IsPredecessor(@var.basicBlockLastWritten, bb))
                 {
                     double value = ((QValue)typeinfo.constantValue).ToDouble();
 
-                    if (((QValue)typeinfo.constantValue).type != QValue.Types.Int)
+                    if (((QValue)typeinfo.constantValue).type != QValue.Types.QVT_SCALAR)
                         return Validity.Unsatisfiable;
 
                     // Only equality, greater and greater-or-equal are decided; any other
                     // comparison on a known constant is reported unsatisfiable.
-                    if ((assertion.symbol.IsOperator(OperatorTypes.Assignment) && value == comparisonValue) ||
-                        (assertion.symbol.IsOperator(OperatorTypes.Greater) && value > comparisonValue) ||
-                        (assertion.symbol.IsOperator(OperatorTypes.GreaterEqual) && value >= comparisonValue))
+                    if ((assertion.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && value == comparisonValue) ||
+                        (assertion.symbol.IsOperator(OperatorTypes.OP_GREATER) && value > comparisonValue) ||
+                        (assertion.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ) && value >= comparisonValue))
                         return Validity.Valid;
                     else
                         return Validity.Unsatisfiable;
@@ -298,7 +293,7 @@ namespace Quasar.Compiler
                 string fname = (string)assertion.symbol.value;
                 // A bare name is evaluated as a function; a constant result decides validity by
                 // its truth value.
-                QValue res = stack.Evaluate(new QValue(QValue.Types.Function, fname), true);
+                QValue res = stack.Evaluate(new QValue(QValue.Types.QVT_FUNCTION, fname), true);
 
                 QTypeInfo info = TypeInfoFromValue(res);
                 if (info.constantValue != null)
@@ -313,7 +308,7 @@ namespace Quasar.Compiler
             {
                  var var = assertion.children[0];
                  var type = assertion.children[1];
-                  if (type.symbol.type == SymbolTypes.TypeSpecifier)
+                  if (type.symbol.type == SymbolTypes.TypeName)
                   {                       
                       QTypeInfo typeinfo = GetTypeFromTypeName(type);
 
@@ -327,7 +322,7 @@ namespace Quasar.Compiler
                     string funcType = (string)assertion.children[0].symbol.value;
                     // Kernel and device tags accept any function type, while any other string
                     // requires host.
-                    FunctionTypes ftype = (funcType == "__kernel__" || funcType == "__device__" ? FunctionTypes.Kernel | FunctionTypes.Device | FunctionTypes.Host : FunctionTypes.Host);
+                    FunctionTypes ftype = (funcType == "__kernel__" || funcType == "__device__" ? FunctionTypes.KernelFunction | FunctionTypes.DeviceFunction | FunctionTypes.HostFunction : FunctionTypes.HostFunction);
 
                     bool ret = (LocalContext.fd.functionType & ftype) > 0;
                     return ret ? Validity.Valid : Validity.Unsatisfiable;
@@ -366,7 +361,7 @@ namespace Quasar.Compiler
 
                 // TypeComparisonResult is ordered, so any value below Mismatch counts as a
                 // possible match.
-                if ((int)result < (int)TypeComparisonResult.Mismatch)
+                if ((int)result < (int)TypeComparisonResult.DoesnotComply)
                     return Validity.Satisfiable;
                 else
                     return Validity.Unsatisfiable;
@@ -384,7 +379,7 @@ namespace Quasar.Compiler
             {
                 var var = assertion.children[0];
                 var type = assertion.children[1];
-                if (type.symbol.type == SymbolTypes.TypeSpecifier)
+                if (type.symbol.type == SymbolTypes.TypeName)
                 {
                     QTypeInfo info = GetTypeFromTypeName(type);
                     if (var.symbol.type == SymbolTypes.Variable && (int)info.typeSpec != 0)
@@ -418,10 +413,10 @@ namespace Quasar.Compiler
 
                                         SetTypeParameterValue(tp.name, elem);
                                         if (isUserDefined)
-                                            ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Info, 3, "[info] `{0}` is now assumed to be `{1}`.", tp.name, elem);
+                                            ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Information, 3, "[info] `{0}` is now assumed to be `{1}`.", tp.name, elem);
                                     }
                                 }
-                                else if (oldType.typeSpec == QValue.Types.TypedObject && info.typeSpec == QValue.Types.TypedObject && 
+                                else if (oldType.typeSpec == QValue.Types.QVT_TYPEDOBJECT && info.typeSpec == QValue.Types.QVT_TYPEDOBJECT && 
                                     info.typeParameters.Length == oldType.typedObjectDef.GenericTypeParamCount && info.typeParameters.Length > 0)
                                 {
                                     for (int i = 0; i < oldType.typeParameters.Length; i++)
@@ -435,7 +430,7 @@ namespace Quasar.Compiler
 
                                             SetTypeParameterValue(tp.name, other);
                                             if (isUserDefined)
-                                                ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Info, 3, "[info] `{0}` is now assumed to be `{1}`.", tp.name, other);
+                                                ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Information, 3, "[info] `{0}` is now assumed to be `{1}`.", tp.name, other);
                                         }
                                     }
                                 }
@@ -444,7 +439,7 @@ namespace Quasar.Compiler
                                     TypeParameter tp = oldType as TypeParameter;
                                     SetTypeParameterValue(tp.name, info);
                                     if (isUserDefined)
-                                        ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Info, 3, "[info] `{0}` is now assumed to be `{1}`.", tp.name, info.GetElementType());
+                                        ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Information, 3, "[info] `{0}` is now assumed to be `{1}`.", tp.name, info.GetElementType());
                                 }
 
                                 ConstrainedMatrixTypeInfo constrMatrixType = oldType as ConstrainedMatrixTypeInfo;
@@ -465,7 +460,7 @@ namespace Quasar.Compiler
                                             if (info.TryInferMatrixSizeAlongDim(info.max_dims != 1 ? i : Unsafe.GetMSB((uint)info.sizeFlags), out dim))
                                             {
                                                 QTypeInfo typeInfo = QTypeInfo.Int;
-                                                typeInfo.access_modifier |= AccessModifiers.Const;
+                                                typeInfo.access_modifier |= AccessModifiers.@const;
                                                 typeInfo.constantValue = new QValue((double)dim);
                                                 SetTypeParameterValue(varName, typeInfo);
                                             }
@@ -482,7 +477,7 @@ namespace Quasar.Compiler
                                         VariableInfo tpInfo = LocalContext[tpname];
 
                                         QTypeInfo tmp = QTypeInfo.Int;
-                                        tmp.access_modifier |= AccessModifiers.Const;
+                                        tmp.access_modifier |= AccessModifiers.@const;
                                         // The type parameter for the dimension count only grows:
                                         // it keeps the larger of its current constant, or 0 when
                                         // it has none, and the proven max_dims, so a later
@@ -511,19 +506,19 @@ namespace Quasar.Compiler
                                  // Access modifiers from the old type carry over only when the
                                  // proven type has none of the allowed ones, so a const variable
                                  // stays const after narrowing.
-                                 if ((info.access_modifier & Quasar.TypeSystem.AccessModifiers.AllowedMask) == 0 && (oldType.access_modifier & Quasar.TypeSystem.AccessModifiers.AllowedMask) > 0)
-                                     info.access_modifier |= oldType.access_modifier & Quasar.TypeSystem.AccessModifiers.AllowedMask;
+                                 if ((info.access_modifier & Quasar.TypeSystem.AccessModifiers.access_flags) == 0 && (oldType.access_modifier & Quasar.TypeSystem.AccessModifiers.access_flags) > 0)
+                                     info.access_modifier |= oldType.access_modifier & Quasar.TypeSystem.AccessModifiers.access_flags;
 
                                 varinfo.type = new QValue(info.typeSpec, info);
 
                                 if (isUserDefined)
-                                    ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Info, 3, "[info] `{0}` is now assumed to be of type `{1}`.", varname, info);
+                                    ShowInformation(LocalContext.currentInstruction.LineNumber, true, CompilerMessage.Types.Information, 3, "[info] `{0}` is now assumed to be of type `{1}`.", varname, info);
                             }
                         }
                     }
                 }
             }
-            else if (assertion.symbol.IsOperator(OperatorTypes.Assignment))
+            else if (assertion.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 var lvalue = assertion.children[0];
                 var rvalue = assertion.children[1];
@@ -583,13 +578,13 @@ namespace Quasar.Compiler
                     if (typeInfo.constantValue != null && BasicBlock.IsPredecessor(info.basicBlockLastWritten, bb))
                     {
                         ret.Add(BooleanExpr.CreateBoolVar(
-                            new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Assignment, 2)) { 
+                            new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_ASSIGN, 2)) { 
                             children = new [] { var, GetExpressionForConstant(typeInfo.constantValue.Value, typeInfo) }}));
                     }
                     if ((int)typeInfo.typeSpec != 0)
                     {
                         ret.Add(BooleanExpr.CreateBoolVar(
-                            new ExpressionTreeNode(new Symbol(SymbolTypes.FunctionName, "type", 2)) { 
+                            new ExpressionTreeNode(new Symbol(SymbolTypes.Function, "type", 2)) { 
                             children = new [] { var, ExpressionTreeNodeUtils.MakeTypeNameRef(typeInfo) } }));
                     }
                 }

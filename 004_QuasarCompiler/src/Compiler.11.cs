@@ -3,16 +3,10 @@ using System.Linq;
 
 using Quasar.TypeSystem;
 using Quasar.Computations;
-using Quasar.Computations.Serialization;
 
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.Instructions;
-using Quasar.Compiler.CodeGenerators;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Computations.CodeInfo;
-using Quasar.Computations.Remoting;
-using Quasar.Computations.Operators;
 
 namespace Quasar.Compiler
 {
@@ -24,7 +18,7 @@ namespace Quasar.Compiler
 
 		bool PragmaExpressionOptimizer(MatchResult result)
         {
-            if (result.assignments["x"].symbol.type != SymbolTypes.VARIABLE_REF)
+            if (result.assignments["x"].symbol.type != SymbolTypes.Variable)
                 PragmaSyntaxError();
 
             ShowWarning(linenumber, false, WarningTypes.Deprecated, "#pragma expression_compiler is deprecated. Use {!function_transform enable=\"kernel_generator\"} or {!function_transform disable=\"kernel_generator\"}  instead.");
@@ -65,7 +59,7 @@ namespace Quasar.Compiler
 
         bool PragmaInline(MatchResult result)
         {
-            if (result.assignments["x"].symbol.type != SymbolTypes.VARIABLE_REF)
+            if (result.assignments["x"].symbol.type != SymbolTypes.Variable)
                 PragmaSyntaxError();
 
             switch ((string)result.assignments["x"].symbol.value)
@@ -114,16 +108,16 @@ namespace Quasar.Compiler
                     return true;
                 }
                 else
-                    if (node.Type == InstructionTypes.Label)
+                    if (node.Type == InstructionTypes.II_METADATA)
                     {
                         markers[node.Previous] = new LoopMarker(markerType, codeAttribute);
                         return true;
                     }
                     else
-                        if (node.Type == InstructionTypes.GOTO ||
-                            node.Type == InstructionTypes.CodeAttribute ||
-                            node.Type == InstructionTypes.AssignmentStatement ||
-                            (node.Type == InstructionTypes.Evaluate &&
+                        if (node.Type == InstructionTypes.II_JUMP_LOCAL ||
+                            node.Type == InstructionTypes.II_EXPRESSION ||
+                            node.Type == InstructionTypes.II_EXPRESSION ||
+                            (node.Type == InstructionTypes.II_EXPRESSION &&
                                     node.Expr.IsCodeAttribute(out attrName) &&
                                     (attrName == "serial" || attrName == "parallel" || attrName == "interpreted")
                              )
@@ -239,7 +233,7 @@ namespace Quasar.Compiler
                     var markerType = attr.name == "serial" ? MarkerTypes.ForceSerial : attr.name == "parallel" ? MarkerTypes.ForceParallel : attr.name == "loop" ? MarkerTypes.LoopParallelism : MarkerTypes.ForceInterpreted;
                     // Here the interpreted marker is still applied after the warning; the warning
                     // is only informational.
-                    if (LocalContext.fd.functionType != FunctionTypes.KERNEL && markerType == MarkerTypes.ForceInterpreted)
+                    if (LocalContext.fd.functionType != FunctionTypes.KernelFunction && markerType == MarkerTypes.ForceInterpreted)
                         ShowWarning(ins.LineNumber, false, WarningTypes.ForLoopInterpreted,
                             "`{!interpreted for}` is ignored inside a kernel/device function.");
                     if (!AnnotateLoopMarker(ins, markerType, attr))
@@ -310,7 +304,7 @@ namespace Quasar.Compiler
 
 		private void JunkDetection(InstructionNode ins)
 		{
-			if (ins.Type == InstructionTypes.Evaluate)
+			if (ins.Type == InstructionTypes.II_EXPRESSION)
 			{
 				if (!ins.IsNop())
 				{
@@ -323,17 +317,17 @@ namespace Quasar.Compiler
 
         internal void ShowWarning(LineNumberRange linenumber, Symbol targetSymbol, bool printToConsole, WarningTypes warningType, string warning, params object[] args)
         {
-            ShowInformation(linenumber, targetSymbol, printToConsole, CompilerMessage.Types.WARNING, (int)warningType, warning, args);
+            ShowInformation(linenumber, targetSymbol, printToConsole, CompilerMessage.Types.Warning, (int)warningType, warning, args);
         }
 
         internal void ShowWarning(LineNumberRange linenumber, bool printToConsole, WarningTypes warningType, string warning, params object[] args)
         {
-            ShowInformation(linenumber, null, printToConsole, CompilerMessage.Types.WARNING, (int)warningType, warning, args);
+            ShowInformation(linenumber, null, printToConsole, CompilerMessage.Types.Warning, (int)warningType, warning, args);
         }
 
         internal void ShowPerformanceHint(LineNumberRange linenumber, Symbol targetSymbol, PerformanceHints performanceHint, string text, params object[] args)
         {
-            ShowInformation(linenumber, targetSymbol, false, CompilerMessage.Types.PERFORMANCE_HINT, (int)performanceHint, text, args);
+            ShowInformation(linenumber, targetSymbol, false, CompilerMessage.Types.PerformanceHint, (int)performanceHint, text, args);
         }
 
         internal void ShowInformation(LineNumberRange linenumber, Symbol targetSymbol, bool printToConsole, CompilerMessage.Types type, int subType, string text, params object[] args)
@@ -342,16 +336,16 @@ namespace Quasar.Compiler
             bool enableMsg = true; /* default */
             switch (type)
             {
-                case CompilerMessage.Types.INFORMATION:
+                case CompilerMessage.Types.Information:
                     enableMsg = settings.IsInformationMsgEnabled((InformationMsgTypes)subType);
                     break;
-                case CompilerMessage.Types.WARNING:
+                case CompilerMessage.Types.Warning:
                     enableMsg = settings.IsWarningEnabled((WarningTypes)subType);
                     break;
-                case CompilerMessage.Types.PERFORMANCE_HINT:
+                case CompilerMessage.Types.PerformanceHint:
                     enableMsg = settings.IsPerformanceHintEnabled((PerformanceHints)subType);
                     break;
-                case CompilerMessage.Types.OPTIMIZATION_MSG:
+                case CompilerMessage.Types.Optimization:
                     enableMsg = settings.IsOptimizationMsgEnabled((OptimizationMsgTypes)subType);
                     break;
                 default:
@@ -394,7 +388,7 @@ namespace Quasar.Compiler
                 {
                     switch (type)
                     {
-                        case CompilerMessage.Types.WARNING:
+                        case CompilerMessage.Types.Warning:
                             Console.ForegroundColor = ConsoleColor.Yellow;
                             break;
                         default:
@@ -459,7 +453,7 @@ namespace Quasar.Compiler
                     }
                     catch (Exception ex)
                     {
-                        messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.ERROR, (int)ErrorTypes.ExternalCompilerError,
+                        messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.Error, (int)ErrorTypes.ExternalCompilerError,
                             String.Format("Error while calling external compiler: {0}\nCheck output log for more information.", ex.Message)));
                     }
                 }
@@ -502,7 +496,7 @@ namespace Quasar.Compiler
 
             switch (moduleImportInfo.type)
             {
-                case ModuleTypes.QUASAR_SCRIPT:
+                case ModuleTypes.SourceCodeModule:
                 case ModuleTypes.QUASAR_SCRIPT_WITH_PROXY:
                 case ModuleTypes.QUASAR_SCRIPT_WITH_EXPORT:
                 case ModuleTypes.QUASAR_SCRIPT_RAW:
@@ -567,7 +561,7 @@ namespace Quasar.Compiler
                             if (settings.ReportMultipleErrors && program.pool.TryGetValue(moduleName, out dependency) && !dependency.compilation_successful)
                             {
                                 string errmessage = string.Format("Errors while compiling `{0}`, see output log. Compilation aborted.", dependency.module_name);
-                                messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.ERROR, (int)ErrorTypes.CompilationError, errmessage));
+                                messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.Error, (int)ErrorTypes.CompilationError, errmessage));
                                 throw new CompilationAbortedException(errmessage);
                             }
 
@@ -577,7 +571,7 @@ namespace Quasar.Compiler
 
                     }
                     break;
-                case ModuleTypes.DOT_NET_ASSEMBLY:
+                case ModuleTypes.ManagedLibrary:
                 {
                     // Each assembly is imported at most once per global context. Its definitions
                     // go into a fresh context, and the caller's context is pushed back on top of
@@ -631,10 +625,10 @@ namespace Quasar.Compiler
                 for (int n = 0; n <= 16; n++)
                 {
                     ExpressionTreeNode node = null,
-                             tmp = node = new ExpressionTreeNode(new Symbol(SymbolTypes.FUNCTIONPTR, name));
+                             tmp = node = new ExpressionTreeNode(new Symbol(SymbolTypes.Referencer, name));
                     node.children = new ExpressionTreeNode[n];
                     for (int i = 0; i < n; i++)
-                        tmp.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.VARIABLE_REF, "A" + i));
+                        tmp.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, "A" + i));
                     ExpressionTree.SetParent(tmp);
                     tmp.CaptureVariables();
                     tmp.TypeInfo = methodInfo.retType;
@@ -649,14 +643,14 @@ namespace Quasar.Compiler
             {
                 // Import a new reduction
                 int n = methodInfo.inArgs.Length;
-                var node = new ExpressionTreeNode(new Symbol(SymbolTypes.FUNCTIONPTR, name, n))
+                var node = new ExpressionTreeNode(new Symbol(SymbolTypes.Referencer, name, n))
                 {
                     children = new ExpressionTreeNode[n]
                 };
                 var tmp = node;
                 for (int i = 0; i < n; i++)
                 {
-                    tmp.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.VARIABLE_REF, methodInfo.inArgs[i].name), methodInfo.inArgs[i].type);
+                    tmp.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, methodInfo.inArgs[i].name), methodInfo.inArgs[i].type);
                 }
 
                 ExpressionTree.SetParent(tmp);
@@ -685,7 +679,7 @@ namespace Quasar.Compiler
             {
                 // Values with unspecified type are stored as given. All other values are replaced
                 // by a placeholder value derived from the declared type.
-                case QValue.Types.UNSPECIFIED:
+                case QValue.Types.QVT_VOID:
                     LocalContext.Add(name, value); break;
                 default:
                     LocalContext.Add(name, ValueFromTypeInfo(type)); break;

@@ -3,20 +3,12 @@ using System.Linq;
 using System.Text;
 using System.Reflection;
 using System.Reflection.Emit;
-using Quasar.SupportClasses;
-using Quasar.Grammar;
 using Quasar.Compiler.Logic;
 using Quasar;
-using Quasar.Config;
 using Quasar.Computations;
 using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.Inference;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Expressions.Reductions;
-using LLVMFSharp;
-using Quasar.Grammar.Model.Nodes;
-using Quasar.Computations.CudaDecl;
 using Quasar.Computations.CoreUtils;
 using Quasar.Profiler;
 
@@ -45,32 +37,30 @@ namespace Quasar.Compiler
 
                     switch (symbol.type)
                     {
-                        case SymbolTypes.INTEGER_CONSTANT:
+                        case SymbolTypes.Scalar:
                             {
                                 // Integer constants that came from a 32-bit int are flagged as
                                 // 32-bit literals; other integer values get no literal flag.
-                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.INT, QValue.FromSymbol(symbol))
+                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_SCALAR, QValue.FromSymbol(symbol))
                                 {
                                     flags = symbol.value is int ? QTypeInfo.Flags.TYPE_LITERAL_INT_32 : QTypeInfo.Flags.None
                                 }));
                                 break;
                             }
-                        case SymbolTypes.FLOAT_CONSTANT:
                             {
-                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.FLOAT, QValue.FromSymbol(symbol))));
+                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_SCALAR, QValue.FromSymbol(symbol))));
                                 break;
                             }
-                        case SymbolTypes.BOOL_CONSTANT:
                             {
-                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.BOOL, QValue.FromSymbol(symbol))));
+                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_SCALAR, QValue.FromSymbol(symbol))));
                                 break;
                             }
-                        case SymbolTypes.VARIABLE:
+                        case SymbolTypes.Variable:
                             {
                                 // The identifier is pushed even when the variable is unknown, so
                                 // the stack shape stays correct and unresolved names do not abort
                                 // the pass.
-                                stack.PushValue(new QValue(QValue.Types.IDENT, symbol.value));
+                                stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, symbol.value));
 
                                 // attempt to locate variable in current or in some preceding local context, do type inference, set change point etc.
                                 VariableInfo vi;
@@ -89,7 +79,7 @@ namespace Quasar.Compiler
                                 }
                                 break;
                             }
-                        case SymbolTypes.VARIABLE_DECL:
+                        case SymbolTypes.VariableDecl:
                             {
                                 VariableDeclaration varDecl = (VariableDeclaration)symbol.value;
                                 string varName = varDecl.variableName;
@@ -111,7 +101,7 @@ namespace Quasar.Compiler
                                             varName, vi.TypeInfo.ToString(), varType.ToString());
                                     }
 
-                                    stack.PushValue(new QValue(QValue.Types.IDENT, varName));
+                                    stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, varName));
                                 }
                                 else
                                 {
@@ -119,7 +109,7 @@ namespace Quasar.Compiler
                                     // produce a warning; the declaration is still registered
                                     // below.
                                     if ((varType.flags & QTypeInfo.Flags.COMPOUND_TYPE_MASK) > 0
-                                        && LocalContext.fd.functionType == FunctionTypes.DEVICE_FUNC)
+                                        && LocalContext.fd.functionType == FunctionTypes.DeviceFunction)
                                     {
                                         ShowWarning(linenumber, symbol, true, WarningTypes.Generic,
                                             "Variable declarations of type `{0}` are currently not supported by the interpreter! The variable will be represented by a scalar type which may lead to unexpected results.",
@@ -133,33 +123,33 @@ namespace Quasar.Compiler
                                         VariableInfo.Flags.NONMERGEABLE | VariableInfo.Flags.DECLARATION |
                                         ((((uint)varType.access_modifier & (uint)(AccessModifiers.Reference)) > 0) ? VariableInfo.Flags.REFERENCE : VariableInfo.Flags.None));
 
-                                    stack.PushValue(new QValue(QValue.Types.IDENT, varName));
+                                    stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, varName));
                                 }
                                 break;
                             }
-                        case SymbolTypes.OPERATOR:
+                        case SymbolTypes.Operator:
                             {
                                 OperatorTypes optype = (OperatorTypes)symbol.value;
                                 switch (optype)
                                 {
-                                    case OperatorTypes.AddAssign:
-                                    case OperatorTypes.Assign:
-                                    case OperatorTypes.SubAssign:
-                                    case OperatorTypes.MulAssign:
-                                    case OperatorTypes.DivAssign:
+                                    case OperatorTypes.OP_ADD_ASSIGN:
+                                    case OperatorTypes.OP_ASSIGN:
+                                    case OperatorTypes.OP_SUB_ASSIGN:
+                                    case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                                    case OperatorTypes.OP_DIVIDE_ASSIGN:
                                     case OperatorTypes.ModAssign:
-                                    case OperatorTypes.PowAssign:
-                                    case OperatorTypes.DotMulAssign:
-                                    case OperatorTypes.DotDivAssign:
-                                    case OperatorTypes.DotPowAssign:
-                                    case OperatorTypes.BitAndAssign:
-                                    case OperatorTypes.BitOrAssign:
-                                    case OperatorTypes.BitXorAssign:
+                                    case OperatorTypes.OP_POW_ASSIGN:
+                                    case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
+                                    case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
+                                    case OperatorTypes.OP_PW_POW_ASSIGN:
+                                    case OperatorTypes.OP_AND_ASSIGN:
+                                    case OperatorTypes.OP_OR_ASSIGN:
+                                    case OperatorTypes.OP_XOR_ASSIGN:
                                     case OperatorTypes.OperatorCallAssign:
                                         TypeInferenceForAssignment(optype, symbol);
                                         break;
 
-                                    case OperatorTypes.LambdaFunction:
+                                    case OperatorTypes.OP_LAMBDADEFSTART:
                                         // The index is passed by reference because the lambda
                                         // consumes all of its body symbols and moves the loop past
                                         // them.
@@ -176,7 +166,7 @@ namespace Quasar.Compiler
                                 }
                                 break;
                             }
-                        case SymbolTypes.MATRIX:
+                        case SymbolTypes.CellArrayConstructor:
                             {
                                 string var_name = (string)symbol.value;
                                 // A matrix symbol with an empty name is a literal constructor; a
@@ -191,17 +181,17 @@ namespace Quasar.Compiler
                                 }
                                 break;
                             }
-                        case SymbolTypes.ARRAY_2D:
+                        case SymbolTypes.Array2ndLevelIndexer:
                             {
                                 TypeInferenceForArray2ndLevelIndexer(symbol.num_args, symbol);
                                 break;
                             }
-                        case SymbolTypes.REFERENCER:
+                        case SymbolTypes.Referencer:
                             {
                                 TypeInferenceForReferencer(symbol.num_args);
                                 break;
                             }
-                        case SymbolTypes.FUNC_CALL:  // expressions separated by commas, values passed as their results, 
+                        case SymbolTypes.Function:  // expressions separated by commas, values passed as their results, 
                             {
                                 // A call with an empty name is a parenthesised comma block whose
                                 // value is its last expression.
@@ -219,12 +209,11 @@ namespace Quasar.Compiler
 
                                 break;
                             }
-                        case SymbolTypes.FUNC_2D_EVAL:
+                        case SymbolTypes.Function2ndLevelEval:
                             {
                                 TypeInferenceForFunction2dLevelEval(symbol.num_args, symbol);
                                 break;
                             }
-                        case SymbolTypes.CELL:
                             {
                                 // The error is raised for indexing with braces, but the cell is
                                 // still built so that type inference can continue.
@@ -235,17 +224,17 @@ namespace Quasar.Compiler
                                 TypeInferenceForCellConstructor(symbol.num_args);
                                 break;
                             }
-                        case SymbolTypes.MEMBER_REF:
+                        case SymbolTypes.MemberReference:
                             {
                                 TypeInferenceForMemberReference((string)symbol.value, symbol.num_args, symbol);
                                 break;
                             }
-                        case SymbolTypes.MEMBER_FUNC:
+                        case SymbolTypes.MemberFunction:
                             {
                                 TypeInferenceForMemberFunctionCall((string)symbol.value, symbol.num_args, symbol);
                                 break;
                             }
-                        case SymbolTypes.TYPEINFO:
+                        case SymbolTypes.TypeName:
                             {
                                 QTypeInfo type = QTypeInfo.Parse(((string)symbol.value), TypeResolver,
                                     contexts.typeCache);
@@ -253,10 +242,10 @@ namespace Quasar.Compiler
                                 // stored in a variable.
                                 type.flags |= QTypeInfo.Flags.TRANSIENT; // shouldn't store type in a variable
 
-                                stack.PushValue(new QValue(QValue.Types.TYPE, type));
+                                stack.PushValue(new QValue(QValue.Types.QVT_TYPEINFO, type));
                                 break;
                             }
-                        case SymbolTypes.TYPECHECK:
+                        case SymbolTypes.TypeCheck:
                             {
                                 QTypeInfo checkType = QTypeInfo.Parse(((TypeCheck)symbol.value).typeString,
                                     TypeResolver, contexts.typeCache);
@@ -294,7 +283,7 @@ namespace Quasar.Compiler
                 for (int i = 0; i < expression.symbols.Length; ++i)
                 {
                     symbol = expression.symbols[i];
-                    if (symbol.type == SymbolTypes.VARIABLE && expressionTypeInfo.items[i] != null)
+                    if (symbol.type == SymbolTypes.Variable && expressionTypeInfo.items[i] != null)
                     {
                         VariableInfo vi;
                         if (LocalContext.TryGetValue((string)symbol.value, out vi))
@@ -302,7 +291,7 @@ namespace Quasar.Compiler
                             expressionTypeInfo.items[i] = vi.TypeInfo;
                         }
                     }
-                    else if (symbol.type == SymbolTypes.REFERENCER)
+                    else if (symbol.type == SymbolTypes.Referencer)
                     {
                         // A referencer (multi-variable assignment target) may change the type of
                         // any variable that precedes it, so every earlier variable slot is
@@ -310,7 +299,7 @@ namespace Quasar.Compiler
                         for (int j = 0; j < i; ++j)
                         {
                             symbol = expression.symbols[j];
-                            if (symbol.type == SymbolTypes.VARIABLE && expressionTypeInfo.items[j] != null)
+                            if (symbol.type == SymbolTypes.Variable && expressionTypeInfo.items[j] != null)
                             {
                                 VariableInfo vi;
                                 if (LocalContext.TryGetValue((string)symbol.value, out vi))
@@ -370,15 +359,15 @@ namespace Quasar.Compiler
 
             fd.closureVars = GenerateClosureVarDescriptor();
             fd.contextName = GetContextName(0);
-            fd.flags |= FunctionFlags.LAMBDA_FUNCTION;
+            fd.flags |= FunctionFlags.Lambda;
             fd.SetDefiningInstruction(LocalContext.currentInstruction);
 
             // A device lambda defined inside a non-device function is downgraded to NON_CUDA_FUNC,
             // both on the descriptor and on its type info, so the two stay consistent.
-            if (LocalContext.fd.functionType != FunctionTypes.DEVICE_FUNC && fd.functionType == FunctionTypes.DEVICE_FUNC)
+            if (LocalContext.fd.functionType != FunctionTypes.DeviceFunction && fd.functionType == FunctionTypes.DeviceFunction)
             {
-                fd.functionType = FunctionTypes.NON_CUDA_FUNC;
-                fd.typeInfo.functionType = FunctionTypes.NON_CUDA_FUNC;
+                fd.functionType = FunctionTypes.HostFunction;
+                fd.typeInfo.functionType = FunctionTypes.HostFunction;
             }
 
             // make a separate context for the lambda expression
@@ -408,7 +397,7 @@ namespace Quasar.Compiler
 
                 // Reduction optimization is suppressed for device lambdas; the expression is still
                 // type-checked through this call.
-                PerformReductionBasedExprOptimization(expr, meticulous: true, namedOnly: false, suppressOptimization: fd.functionType == FunctionTypes.DEVICE_FUNC);
+                PerformReductionBasedExprOptimization(expr, meticulous: true, namedOnly: false, suppressOptimization: fd.functionType == FunctionTypes.DeviceFunction);
 
                 fd.expression = (PostFixExpression)expr.Expr; // replace expression with optimized expression tree
                 // Errors collected while typing the lambda body are thrown here, which enters the
@@ -436,8 +425,8 @@ namespace Quasar.Compiler
                     {
                         // A declared output type (anything but NONE) must match the inferred type
                         // exactly; a mild match is not enough here.
-                        if (fd.outArgs[0].type.typeSpec != QValue.Types.NONE &&
-                            fd.outArgs[0].type.CompareToSpecification(outType) != TypeComparisonResult.Identical)
+                        if (fd.outArgs[0].type.typeSpec != QValue.Types.QVT_VOID &&
+                            fd.outArgs[0].type.CompareToSpecification(outType) != TypeComparisonResult.Comply)
                             LocalContext.RaiseError("Lambda expression: inferred return value type `{0}` does not match the type specification `{1}`!",
                                 outType, fd.outArgs[0].type);
 
@@ -453,7 +442,7 @@ namespace Quasar.Compiler
                     }
 
                     stack.PopContext();
-                    stack.PushValue(new QValue(QValue.Types.FUNC_HANDLE, fd));
+                    stack.PushValue(new QValue(QValue.Types.QVT_FUNCTION, fd));
                     // The descriptor is keyed by the lambda's own symbol so that later stages can
                     // look it up.
                     lambdaFunctionDescriptors[expression.symbols[symbolIndex]] = fd;
@@ -497,7 +486,7 @@ namespace Quasar.Compiler
             QValue lhs = stack.Pop<QValue>();
             // The left side must be a bare identifier; otherwise an error is raised and
             // Unspecified is pushed so the stack keeps one result.
-            if (lhs.type != QValue.Types.IDENT)
+            if (lhs.type != QValue.Types.QVT_VARIABLE_REF)
             {
                 LocalContext.RaiseError("Named parameter requires variable name.");
                 stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
@@ -530,12 +519,12 @@ namespace Quasar.Compiler
                 args[i] = stack.Pop<QValue>();
                 // Only assignable forms (identifiers, indexing, member references) or untyped NONE
                 // values are accepted; anything else becomes Unspecified after raising an error.
-                if (args[i].type != QValue.Types.IDENT
-                    && args[i].type != QValue.Types.ARR_GET_1D
-                    && args[i].type != QValue.Types.MEMBER_REF
-                    && args[i].type != QValue.Types.ARR_GET_2D_C
-                    && args[i].type != QValue.Types.ARR_GET_2D
-                    && args[i].type != QValue.Types.NONE)
+                if (args[i].type != QValue.Types.QVT_VARIABLE_REF
+                    && args[i].type != QValue.Types.QVT_MATRIXEL_REF
+                    && args[i].type != QValue.Types.QVT_MEMBER_REF
+                    && args[i].type != QValue.Types.QVT_MATRIXELMEMBER_REF
+                    && args[i].type != QValue.Types.QVT_MATRIXEL_REF
+                    && args[i].type != QValue.Types.QVT_VOID)
                 {
                     args[i] = ValueFromTypeInfo(QTypeInfo.Unspecified);
                     LocalContext.RaiseError("LValue expected for assignment!");
@@ -557,7 +546,7 @@ namespace Quasar.Compiler
 
             switch (objType.typeSpec)
             {
-                case QValue.Types.DOTNET_OBJ:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     TypedObjectInfo typedObjectInfo;
                     if (IsDotNetType(objType, out typedObjectInfo) // a user-defined object in class context X.Y.Z
                         && typedObjectInfo.methods.ContainsKey(functionName)) // is there a method with name functionName attached to that object?
@@ -578,7 +567,7 @@ namespace Quasar.Compiler
                             {
                                 ArgumentDecl arg = memberFunctionInfo.inArgs[i];
                                 QTypeInfo argType = TypeInfoFromValue(argv[i]);
-                                if (arg.type != null && arg.type.typeSpec != QValue.Types.NONE &&
+                                if (arg.type != null && arg.type.typeSpec != QValue.Types.QVT_VOID &&
                                     !CheckType(argType, arg.type))
                                 {
                                     LocalContext.RaiseError(memberCallSymbol,
@@ -611,7 +600,7 @@ namespace Quasar.Compiler
                     }
                     break;
 
-                case QValue.Types.TYPED_OBJ:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     var stringRepr = "obj";
                     var calleeType = objType;
                     var name = functionName;
@@ -627,11 +616,11 @@ namespace Quasar.Compiler
                     {
                         switch (memberFuncHolderFieldInfo.type.typeSpec)
                         {
-                            case QValue.Types.FUNC_HANDLE:
+                            case QValue.Types.QVT_FUNCTION:
                                 TypeInferenceForFunctionCall(functionName, ValueFromTypeInfo(memberFuncHolderFieldInfo.type), argv, memberCallSymbol);
                                 break;
 
-                            case QValue.Types.NONE:
+                            case QValue.Types.QVT_VOID:
                                 stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                                 break;
 
@@ -647,8 +636,8 @@ namespace Quasar.Compiler
                     {
                         // A missing method is reported only in host and non-CUDA functions;
                         // elsewhere it silently yields Unspecified.
-                        if (LocalContext.fd.functionType == FunctionTypes.CUDA_HOST_FUNC
-                            || LocalContext.fd.functionType == FunctionTypes.NON_CUDA_FUNC)
+                        if (LocalContext.fd.functionType == FunctionTypes.HostFunction
+                            || LocalContext.fd.functionType == FunctionTypes.HostFunction)
                         {
                             var sb = new StringBuilder();
                             sb.AppendFormat("Method `{0}.{1}({2})` not defined or not identifiable!",
@@ -709,8 +698,8 @@ namespace Quasar.Compiler
 
             switch (calleeValue.type)
             {
-                case QValue.Types.DOTNET_OBJ:
-                case QValue.Types.TYPED_OBJ:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     {
                         var typedObjectInfo = ((QTypeInfo)calleeValue)?.typedObjectDef;
                         // The missing-member error applies only to instance types; when the TYPE
@@ -726,7 +715,7 @@ namespace Quasar.Compiler
                     }
                     break;
 
-                case QValue.Types.TYPE:
+                case QValue.Types.QVT_TYPEINFO:
                     // A member reference on a type value is accepted only for enums, which gives
                     // an enum instance; other types fall through to the error.
                     var enumTypeInfo = calleeValue.value as EnumTypeInfo;
@@ -751,13 +740,13 @@ namespace Quasar.Compiler
                 
                 // An untyped callee propagates Unspecified without an error, so one earlier error
                 // does not cause a cascade.
-                case QValue.Types.NONE:
+                case QValue.Types.QVT_VOID:
                     stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     break;
 
                 default:
                     LocalContext.RaiseError(memberCallSymbol,
-                        "A member reference is not allowed for values of type `{0}`!", calleeValue.type != QValue.Types.TYPE ? TypeInfoFromValue(calleeValue).ToString() : "type");
+                        "A member reference is not allowed for values of type `{0}`!", calleeValue.type != QValue.Types.QVT_TYPEINFO ? TypeInfoFromValue(calleeValue).ToString() : "type");
 
                     stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     break;

@@ -10,7 +10,6 @@ using Quasar.Compiler.Expressions;
 
 using Quasar.Profiler;
 using System.Linq;
-using Quasar.Computations.Streaming;
 
 namespace Quasar.Compiler
 {
@@ -49,8 +48,8 @@ namespace Quasar.Compiler
             // keeps every item's type; for example three mixed items give size {1, 3}.
             if (numArgs == 0 || !all_equal)
                 stack.PushValue(ValueFromTypeInfo(FixedCellTypeInfo.Create(1, new int[] { 1, infos.Length }, infos, false)));
-            else if (all_equal && infos[0].typeSpec != QValue.Types.Unspecified &&
-                infos[0].typeSpec == QValue.Types.NamedParam)
+            else if (all_equal && infos[0].typeSpec != QValue.Types.QVT_VOID &&
+                infos[0].typeSpec == QValue.Types.QVT_NAMED_PARAM)
             {
                 // create an anonymous object
                 QTypeInfo foundType = ((ITypeInferenceCallback)this).CreateAnonymousInstanceType();
@@ -88,7 +87,7 @@ namespace Quasar.Compiler
                 stack.PushValue(ValueFromTypeInfo(foundType));
             }
             else
-                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.Matrix, 1) { typeParameters = new QTypeInfo[] { infos[0] }}.Normalize()));
+                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_MATRIX, 1) { typeParameters = new QTypeInfo[] { infos[0] }}.Normalize()));
         }
 
         /// <summary>
@@ -103,13 +102,13 @@ namespace Quasar.Compiler
             bool all_indices = true;
             bool all_scalar = true;
 
-            if (matrix.type == QValue.Types.Type || matrix.type == QValue.Types.GenericType)
+            if (matrix.type == QValue.Types.QVT_TYPEINFO || matrix.type == QValue.Types.QVT_TYPEINFO)
             {
                 TypeInferenceForGenericTypeInstantiation(matrix, variableName, numArgs, arraySymbol);
                 return;
             }
-            else if (matrix.type == QValue.Types.FunctionDescriptor ||
-                matrix.type == QValue.Types.AbstractFunction)
+            else if (matrix.type == QValue.Types.QVT_FUNCTION ||
+                matrix.type == QValue.Types.QVT_FUNCTION)
             {
                 TypeInferenceForGenericFunctionInstantiation(matrix, variableName, numArgs, arraySymbol);
                 return;
@@ -118,11 +117,11 @@ namespace Quasar.Compiler
             {
                 // Every other value type is rejected; its indices are still popped so the stack
                 // stays balanced before Unspecified is pushed.
-                if (matrix.type != QValue.Types.Unspecified && 
-                    matrix.type != QValue.Types.Matrix &&
-                    matrix.type != QValue.Types.Tuple &&
-                    matrix.type != QValue.Types.CMatrix &&
-                    matrix.type != QValue.Types.String)
+                if (matrix.type != QValue.Types.QVT_VOID && 
+                    matrix.type != QValue.Types.QVT_MATRIX &&
+                    matrix.type != QValue.Types.QVT_CELLMATRIX &&
+                    matrix.type != QValue.Types.QVT_COMPLEXMATRIX &&
+                    matrix.type != QValue.Types.QVT_STRING)
                 {
                     for (int i = 0; i < numArgs; ++i)
                         stack.Pop<QValue>(); ;
@@ -139,16 +138,16 @@ namespace Quasar.Compiler
             if(numArgs == 1)
             {
                 items[0] = stack.PopValue();
-                if (items[0].type == QValue.Types.Matrix)
+                if (items[0].type == QValue.Types.QVT_MATRIX)
                 {
                     QTypeInfo matrixType = TypeInfoFromValue(items[0]);
                     all_scalar =  false;
                 }
                 else
-                    all_scalar = items[0].type == QValue.Types.Integer;
+                    all_scalar = items[0].type == QValue.Types.QVT_SCALAR;
 
                 // An unspecified index makes the whole result unspecified.
-                all_indices &= items[0].type == QValue.Types.Unspecified;
+                all_indices &= items[0].type == QValue.Types.QVT_VOID;
             }
             else
             {
@@ -156,10 +155,10 @@ namespace Quasar.Compiler
                 for (int i = numArgs - 1; i >= 0; --i)
                 {
                     items[i] = stack.PopValue();
-                    all_scalar &= items[i].type == QValue.Types.Integer;
+                    all_scalar &= items[i].type == QValue.Types.QVT_SCALAR;
                     // This tests items[0], not items[i]; with several indices it reflects only the
                     // first index once that one has been popped.
-                    all_indices &= items[0].type == QValue.Types.Unspecified;
+                    all_indices &= items[0].type == QValue.Types.QVT_VOID;
                 }
             }
 
@@ -179,7 +178,7 @@ namespace Quasar.Compiler
         /// </summary>
         private static int[] GetConstIndices(QValue[] indices, int defaultVal)
         {
-            return indices.Map(ind => ind.type != QValue.Types.Integer || !TypeInfoFromValue(ind).constantValue.HasValue ? 
+            return indices.Map(ind => ind.type != QValue.Types.QVT_SCALAR || !TypeInfoFromValue(ind).constantValue.HasValue ? 
                 defaultVal :  TypeInfoFromValue(ind).constantValue.Value.ToInt());
         }
 
@@ -208,8 +207,8 @@ namespace Quasar.Compiler
                 QValue spec = stack.PopValue();
                 // Integer arguments are accepted next to types, presumably as value-level generic
                 // parameters.
-                if (spec.type != QValue.Types.Type && spec.type != QValue.Types.Unspecified &&
-                    spec.type != QValue.Types.Integer)
+                if (spec.type != QValue.Types.QVT_TYPEINFO && spec.type != QValue.Types.QVT_VOID &&
+                    spec.type != QValue.Types.QVT_SCALAR)
                 {
                     LocalContext.RaiseError(instSymbol,
                         "Function `{0}`: type parameter expected!", functionName);
@@ -282,7 +281,7 @@ namespace Quasar.Compiler
             for (int i = numArgs - 1; i >= 0; --i)
             {
                 QValue item = stack.PopValue();
-                if (item.type != QValue.Types.Unspecified && item.type != QValue.Types.Type)
+                if (item.type != QValue.Types.QVT_VOID && item.type != QValue.Types.QVT_TYPEINFO)
                 {
                     LocalContext.RaiseError(instSymbol, "Type `{0}`: generic type parameter expected for parameter {1}!",
                         typeName, i + 1);
@@ -312,7 +311,7 @@ namespace Quasar.Compiler
                 instn = contexts.typeCache.GetInstantiatedType(typeInfo, false, typeParams);
             }
 
-            stack.PushValue(new QValue(QValue.Types.Type, instn.Normalize()));
+            stack.PushValue(new QValue(QValue.Types.QVT_TYPEINFO, instn.Normalize()));
         }
 
         /// <summary>
@@ -376,7 +375,7 @@ namespace Quasar.Compiler
             QMatrixSliceRef.Flags flags = 0;
             // Closure variables with a fixed vector length that come from a non-user-function
             // context are marked for SIMD upcast.
-            if (varInfo.isClosureVariable && varInfo.definingContext.fd.functionType != FunctionTypes.UserFunction &&
+            if (varInfo.isClosureVariable && varInfo.definingContext.fd.functionType != FunctionTypes.HostFunction &&
                 varInfo.TypeInfo.typeLength.HasValue)
                 flags |= QMatrixSliceRef.Flags.SIMDUpcast;
             if (varInfo.flags.HasFlag(VariableInfo.Flags.SIMDNoUpcast))
@@ -428,7 +427,7 @@ namespace Quasar.Compiler
                 // unspecified items are skipped.
                 if (itemType.Equals(QTypeInfo.Unspecified))
                     itemType = items[i];
-                else if (items[i].typeSpec != QValue.Types.Unspecified)
+                else if (items[i].typeSpec != QValue.Types.QVT_VOID)
                 {
                     TypeComparisonResult cmp = items[i].CompareToSpecification(itemType);
                     if (!CheckTypeWithMildComparison(cmp) && cmp != TypeComparisonResult.MatchingResizeable)
@@ -463,11 +462,11 @@ namespace Quasar.Compiler
 
             switch (itemType.typeSpec)
             {
-                case QValue.Types.Unspecified:
+                case QValue.Types.QVT_VOID:
                     stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     break;
 
-                case QValue.Types.Integer:      // integer, scalar, bytes
+                case QValue.Types.QVT_SCALAR:      // integer, scalar, bytes
                     {
                         QTypeInfo.Flags flags = 0;
 
@@ -500,7 +499,7 @@ namespace Quasar.Compiler
                         if (isByteVector)
                             flags |= QTypeInfo.Flags.Byte;
 
-                        QTypeInfo vectorInfo = QTypeInfo.VectorOfLength(QValue.Types.Matrix,
+                        QTypeInfo vectorInfo = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX,
                             num_rows_cols, flags);
                         vectorInfo.sizeFieldFlags = sizeFieldFlags;
 
@@ -517,8 +516,8 @@ namespace Quasar.Compiler
                     }
                     break;
 
-                case QValue.Types.Matrix:
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     {
                         QTypeInfo mInfo = new QTypeInfo(items[0]);
                         // sz holds {rows, columns}: rows add up over the items, columns must
@@ -527,7 +526,7 @@ namespace Quasar.Compiler
 
                         foreach (QTypeInfo item in items)
                         {
-                            if (item.typeSpec == QValue.Types.Unspecified)
+                            if (item.typeSpec == QValue.Types.QVT_VOID)
                             {
                                 mInfo = QTypeInfo.Unspecified;
                                 break;
@@ -616,19 +615,19 @@ namespace Quasar.Compiler
                     }
                     break;
 
-                case QValue.Types.ComplexScalar:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     // Complex scalars form a complex vector with one element per item.
-                    stack.PushValue(ValueFromTypeInfo(QTypeInfo.VectorOfLength(QValue.Types.CMatrix, num_rows_cols, 0)));
+                    stack.PushValue(ValueFromTypeInfo(QTypeInfo.VectorOfLength(QValue.Types.QVT_COMPLEXMATRIX, num_rows_cols, 0)));
                     break;
 
-                case QValue.Types.GenericType:
+                case QValue.Types.QVT_TYPEINFO:
                     // Type items build a tuple type parameterized by the common item type.
                     stack.PushValue(ValueFromTypeInfo(
-                        new QTypeInfo(QValue.Types.Tuple, 1) { typeParameters = new QTypeInfo[] { itemType } }));
+                        new QTypeInfo(QValue.Types.QVT_CELLMATRIX, 1) { typeParameters = new QTypeInfo[] { itemType } }));
                     break;
 
 
-                case QValue.Types.AbstractFunction:
+                case QValue.Types.QVT_FUNCTION:
                     stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     break;
                 default:

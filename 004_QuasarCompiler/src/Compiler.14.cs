@@ -52,7 +52,7 @@ namespace Quasar.Compiler
                             TypeInferenceForArray2ndLevelIndexer(num_args - 2, functionCallSymbol);
                             stack.PushValue(rval);
 
-                            TypeInferenceForAssignment(OperatorTypes.Assign, functionCallSymbol);
+                            TypeInferenceForAssignment(OperatorTypes.OP_ASSIGN, functionCallSymbol);
                             return;
                         }
                 }
@@ -61,7 +61,7 @@ namespace Quasar.Compiler
             for (int i = num_args - 1; i >= 0; i--)
             {
                 args[i] = stack.PopValue();
-                if (args[i].type == QValue.Types.MultiVariable)
+                if (args[i].type == QValue.Types.QVT_MULTIVAR_REF)
                 {
                     LocalContext.RaiseError(functionCallSymbol,
                         "Argument {0}: cannot pass a multi-variable reference to a function! Consider using cell arrays or the spread operator.", i + 1);
@@ -91,8 +91,8 @@ namespace Quasar.Compiler
                     var funVar = fvvi.type;
                     var varfd = funVar.value as FunctionDescriptor;
 
-                    if (funVar.type == QValue.Types.Function ||
-                        funVar.type == QValue.Types.Lambda)
+                    if (funVar.type == QValue.Types.QVT_FUNCTION ||
+                        funVar.type == QValue.Types.QVT_LAMBDAEXPRESSION)
                     {
                         // A call to a function or lambda that is not nested inside the current
                         // function's context name marks the current function as holding a local
@@ -212,7 +212,7 @@ namespace Quasar.Compiler
             for (int i = num_args - 1; i >= 0; i--)
             {
                 args[i] = stack.PopValue();
-                if (args[i].type == QValue.Types.MultiVariable)
+                if (args[i].type == QValue.Types.QVT_MULTIVAR_REF)
                 {
                     LocalContext.RaiseError(functionCallSymbol, "Argument {0}: cannot pass a multi-variable reference to a function! Consider using cell arrays.", i + 1);
                     args[i] = ValueFromTypeInfo(QTypeInfo.Unspecified);
@@ -234,7 +234,7 @@ namespace Quasar.Compiler
 
             switch (userFunction.type)
             {
-            case QValue.Types.Function:
+            case QValue.Types.QVT_FUNCTION:
                 var fd = userFunction.value as FunctionDescriptor;
 
                 if (fd != null)
@@ -274,7 +274,7 @@ namespace Quasar.Compiler
                 }
                 break;
 
-            case QValue.Types.Lambda:
+            case QValue.Types.QVT_LAMBDAEXPRESSION:
                 fd = userFunction.value as FunctionDescriptor;
 
                 // Re-infers a lambda body with the caller's argument types, but only when the
@@ -367,7 +367,7 @@ namespace Quasar.Compiler
                                 var argType = TypeInfoFromValue(args[i]);
 
                                 // Null-typed arguments are not checked against the expected type.
-                                if (argType.typeSpec != QValue.Types.Null &&
+                                if (argType.typeSpec != QValue.Types.QVT_VOID &&
                                     !CheckTypeWithMildComparison(argType.CompareToSpecification(expectedArg)))
                                 {
                                     LocalContext.RaiseError(functionCallSymbol,
@@ -396,11 +396,11 @@ namespace Quasar.Compiler
 
                 break;
 
-            case QValue.Types.Null:
+            case QValue.Types.QVT_VOID:
                 stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                 break;
 
-            case QValue.Types.Type:
+            case QValue.Types.QVT_TYPEINFO:
                 if (userFunction.value is QTypeInfo &&
                     TypeInferenceForConstructor(userFunction, args, functionCallSymbol))
                 {
@@ -410,8 +410,8 @@ namespace Quasar.Compiler
                 stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                 break;
 
-            case QValue.Types.Matrix:
-            case QValue.Types.ComplexMatrix:
+            case QValue.Types.QVT_MATRIX:
+            case QValue.Types.QVT_COMPLEXMATRIX:
                 if (function_name != null)
                 {
                     LocalContext.RaiseError(functionCallSymbol, "Attempt to evaluate variable `{0}` of type `{1}` as a function. Did you intend to use brackets (`{0}[...]`)?", function_name, TypeInfoFromValue(userFunction));
@@ -457,8 +457,8 @@ namespace Quasar.Compiler
 
             switch (typeFromConstructor.typeSpec)
             {
-            case QValue.Types.Matrix:
-            case QValue.Types.Cell:
+            case QValue.Types.QVT_MATRIX:
+            case QValue.Types.QVT_CELLMATRIX:
                 // A single argument is allowed whatever max_dims is, since it may be a size vector
                 // or a scalar. Two or more must equal max_dims.
                 if (args.Length > 1 && args.Length != typeFromConstructor.max_dims)
@@ -474,12 +474,12 @@ namespace Quasar.Compiler
                 {
                     switch (args[0].type)
                     {
-                        case QValue.Types.Null: max_dims = typeFromConstructor.max_dims; break;
+                        case QValue.Types.QVT_VOID: max_dims = typeFromConstructor.max_dims; break;
                         // A real scalar argument builds a one-dimensional result. A matrix
                         // argument takes its dimension count from the size field flags when they
                         // are set.
-                        case QValue.Types.Real: max_dims = 1; break;
-                        case QValue.Types.Matrix:
+                        case QValue.Types.QVT_SCALAR: max_dims = 1; break;
+                        case QValue.Types.QVT_MATRIX:
                             var argInfo = TypeInfoFromValue(args[0]);
                             // A size vector longer than 16 elements, or any argument kind other
                             // than null, real or matrix, is rejected below as not a scalar or
@@ -500,7 +500,7 @@ namespace Quasar.Compiler
                     {
                         // For fixed-size cells, only a known constant length is compared with
                         // numel. Non-constant lengths are left unchecked.
-                        if (args[0].type == QValue.Types.Real && TypeInfoFromValue(args[0]).constantValue != null)
+                        if (args[0].type == QValue.Types.QVT_SCALAR && TypeInfoFromValue(args[0]).constantValue != null)
                         {
                             var sourceLength = (int)TypeInfoFromValue(args[0]).constantValue.Value;
                             if (sourceLength != fsorig.numel)
@@ -534,7 +534,7 @@ namespace Quasar.Compiler
 
                     switch (valueType)
                     {
-                        case QValue.Types.Struct:
+                        case QValue.Types.QVT_TYPEDOBJECT:
                             // Element types other than real and complex drop the type length, so
                             // those vectors have no fixed length.
                             m.typeLength = null;
@@ -546,8 +546,8 @@ namespace Quasar.Compiler
                             }
                             break;
 
-                        case QValue.Types.Real:
-                        case QValue.Types.Complex: break;
+                        case QValue.Types.QVT_SCALAR:
+                        case QValue.Types.QVT_COMPLEXSCALAR: break;
 
                         default:
                             m.typeLength = null;
@@ -560,7 +560,7 @@ namespace Quasar.Compiler
                 stack.PushValue(ValueFromTypeInfo(m));
                 break;
 
-            case QValue.Types.ComplexMatrix:
+            case QValue.Types.QVT_COMPLEXMATRIX:
                 if (args.Length > 1 && args.Length != typeFromConstructor.max_dims)
                 {
                     LocalContext.RaiseError(ctorSymbol,
@@ -578,7 +578,7 @@ namespace Quasar.Compiler
                 stack.PushValue(ValueFromTypeInfo(ma.Normalize()));
                 break;
 
-            case QValue.Types.Struct:
+            case QValue.Types.QVT_TYPEDOBJECT:
                 var typeInfo = typeFromConstructor.GetTypedObjectInfo();
                 // A generic class can be built directly only when all of its type parameters are
                 // given, or when it has a generic base class.
@@ -597,7 +597,7 @@ namespace Quasar.Compiler
 
                     foreach (var arg in args)
                     {
-                        if (arg.type != QValue.Types.NamedParam)
+                        if (arg.type != QValue.Types.QVT_NAMED_PARAM)
                         {
                             LocalContext.RaiseError(ctorSymbol, "Constructor of `{0}`: named parameter expected!",
                                 typeInfo.name);
@@ -623,7 +623,7 @@ namespace Quasar.Compiler
                         else
                         {
                             var type = TypeInfoFromValue(param.value);
-                            if (type.typeSpec != QValue.Types.Null &&
+                            if (type.typeSpec != QValue.Types.QVT_VOID &&
                                 !CheckTypeWithMildComparison(type.CompareToSpecification(field.type)))
                             {
                                 LocalContext.RaiseError(ctorSymbol,
@@ -656,7 +656,7 @@ namespace Quasar.Compiler
                 stack.PushValue(ValueFromTypeInfo(typeFromConstructor));
                 break;
 
-            case QValue.Types.Real:
+            case QValue.Types.QVT_SCALAR:
                 if (!TypeInferenceForBuiltInFunction(typeFromConstructor.ToString(), args))
                 {
                     // Real conversions with no matching built-in push an empty value, but still
@@ -671,7 +671,7 @@ namespace Quasar.Compiler
                 }
                 // User primitives without a built-in conversion are built like structures, from
                 // named fields.
-                goto case QValue.Types.Struct;
+                goto case QValue.Types.QVT_TYPEDOBJECT;
 
             default:
                 return false;
@@ -699,7 +699,7 @@ namespace Quasar.Compiler
             {
                 var type = field.type;
 
-                if (type.typeSpec == QValue.Types.Null &&
+                if (type.typeSpec == QValue.Types.QVT_VOID &&
                     type is TypeParameter)
                 {
                     var i = Array.IndexOf(cls.genericTypeParams, (TypeParameter)type);
@@ -709,16 +709,16 @@ namespace Quasar.Compiler
 
                 switch (type.typeSpec)
                 {
-                    case QValue.Types.Matrix:
-                    case QValue.Types.ComplexMatrix:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         if (type.typeLength == null)
                             return true;
                         break;
 
-                    case QValue.Types.Real:
-                    case QValue.Types.Complex: break;
+                    case QValue.Types.QVT_SCALAR:
+                    case QValue.Types.QVT_COMPLEXSCALAR: break;
 
-                    case QValue.Types.Struct:
+                    case QValue.Types.QVT_TYPEDOBJECT:
                         if (type.typedObjectDef == null ||
                             type.IsPointer == true)
                             return true;
@@ -766,11 +766,11 @@ namespace Quasar.Compiler
                     break;
 
                 case BuiltInFunctionFlags.Binary:
-                    if (args[0].type == QValue.Types.Null || args[1].type == QValue.Types.Null)
+                    if (args[0].type == QValue.Types.QVT_VOID || args[1].type == QValue.Types.QVT_VOID)
                     {
                         typeInfo = QTypeInfo.Unspecified;
                     }
-                    else if (args[0].type == QValue.Types.Real && args[1].type == QValue.Types.Real)
+                    else if (args[0].type == QValue.Types.QVT_SCALAR && args[1].type == QValue.Types.QVT_SCALAR)
                     {
                         // Two boolean reals give an integer result, unless the function overrides
                         // the inference result. Anything else gives a plain scalar.
@@ -859,10 +859,10 @@ namespace Quasar.Compiler
 
             // Cells, structures, user primitives and null keep their type kind. Only numeric kinds
             // are recast to real or complex, scalar or matrix.
-            if (typeinfo.typeSpec != QValue.Types.Null &&
-                typeinfo.typeSpec != QValue.Types.Cell &&
+            if (typeinfo.typeSpec != QValue.Types.QVT_VOID &&
+                typeinfo.typeSpec != QValue.Types.QVT_CELLMATRIX &&
                 typeinfo.typeSpec != QValue.Types.UserPrimitive &&
-                typeinfo.typeSpec != QValue.Types.Struct)
+                typeinfo.typeSpec != QValue.Types.QVT_TYPEDOBJECT)
             {
                 // A complex result is produced only when the function accepts complex values and
                 // the argument is complex. Otherwise the result is real even for a complex input.
@@ -870,14 +870,14 @@ namespace Quasar.Compiler
                    IsComplex(ValueFromTypeInfo(typeinfo)))
                 {
                     typeinfo.typeSpec = IsScalar(ValueFromTypeInfo(typeinfo))
-                        ? QValue.Types.Complex
-                        : QValue.Types.ComplexMatrix;
+                        ? QValue.Types.QVT_COMPLEXSCALAR
+                        : QValue.Types.QVT_COMPLEXMATRIX;
                 }
                 else
                 {
                     typeinfo.typeSpec = IsScalar(ValueFromTypeInfo(typeinfo))
-                        ? QValue.Types.Real
-                        : QValue.Types.Matrix;
+                        ? QValue.Types.QVT_SCALAR
+                        : QValue.Types.QVT_MATRIX;
                 }
 
                 if ((fd.flags & BuiltInFunctionFlags.NoTemplate) > 0)
@@ -898,7 +898,7 @@ namespace Quasar.Compiler
             // Results are never constant and never const-qualified, even for constant inputs.
             typeinfo.constantValue = null;
             typeinfo.access_modifier =
-                (AccessModifiers)((uint)typeinfo.access_modifier & ~(uint)AccessModifiers.ConstQualified);
+                (AccessModifiers)((uint)typeinfo.access_modifier & ~(uint)AccessModifiers.@const);
 
             return typeinfo.Normalize();
         }

@@ -18,9 +18,9 @@ namespace Quasar.Compiler {
       CheckFunctionArguments(ufd, args, functionCallSymbol);
       FunctionOverloadInformation foi;
 
-      if (ufd.functionType == FunctionTypes.Kernel && LocalContext.fd.functionType == FunctionTypes.Kernel) {
+      if (ufd.functionType == FunctionTypes.KernelFunction && LocalContext.fd.functionType == FunctionTypes.KernelFunction) {
         LocalContext.RaiseError(functionCallSymbol, "Function `{0}`: cannot call another __kernel__ function (`{1}`)!", LocalContext.fd.name, ufd.name);
-      } else if (ufd.functionType == FunctionTypes.Host && (LocalContext.fd.functionType & FunctionTypes.Host) == 0) {
+      } else if (ufd.functionType == FunctionTypes.HostFunction && (LocalContext.fd.functionType & FunctionTypes.HostFunction) == 0) {
         // this needs to be also checked - it is possible for a kernel to call host function if it's in stackless (inline) mode
         if (LookupBuiltinFunction(ufd.name, args.Length) != null) {
           TypeInferenceForBuiltInFunction(ufd.name, args);
@@ -40,7 +40,7 @@ namespace Quasar.Compiler {
       var funRef = ExpressionTreeNodeUtils.MakeVariableRef(ufd.name);
       funRef.SetMetaData("fd", ufd);
       List<BooleanExpr> typeConstraints = new List<BooleanExpr>();
-      bool variadicFunc = (ufd.flags & FunctionFlags.Variadic) > 0;
+      bool variadicFunc = (ufd.flags & FunctionFlags.VariadicArguments) > 0;
       // For a variadic function the last declared input collects the extra arguments as a vector,
       // so it is not matched positionally. For example, 3 declared inputs with 5 args gives 2
       // required inputs and 3 varargs.
@@ -49,10 +49,10 @@ namespace Quasar.Compiler {
       for (int i = 0; i < matchUntil; i++) {
         var ti = TypeInfoFromValue(args[i]);
         // A named parameter is typed by the value it wraps.
-        if (ti.typeSpec == QValue.Types.NamedParam) ti = TypeInfoFromValue(((QNamedParam)args[i].value).value);
+        if (ti.typeSpec == QValue.Types.QVT_NAMED_PARAM) ti = TypeInfoFromValue(((QNamedParam)args[i].value).value);
         // Constraints are added only where the argument type is known and differs from the
         // declared one, ignoring built-in modifiers.
-        if (ti.typeSpec != QValue.Types.Unknown && !EqualTypesIgnoreModifiers(ti, ufd.inArgs[i].type, AccessModifiers.BuiltInModifierSet))
+        if (ti.typeSpec != QValue.Types.QVT_VOID && !EqualTypesIgnoreModifiers(ti, ufd.inArgs[i].type, AccessModifiers.access_flags))
           typeConstraints.Add(TypeConstraint(ufd.inArgs[i].name, ti));
       }
       // Omitted trailing inputs are constrained to their default values; inputs without defaults
@@ -101,7 +101,7 @@ namespace Quasar.Compiler {
             QTypeInfo[] outtypes = reconstructed.outArgTypes;
             // Unknown output types only produce a performance hint, not an error, and no hint at
             // all inside kernel exec block or grid functions.
-            if (outtypes.Any(t => t.typeSpec == QValue.Types.Unknown) &&
+            if (outtypes.Any(t => t.typeSpec == QValue.Types.QVT_VOID) &&
               (LocalContext.fd.flags & (FunctionFlags.KernelExecBlock | FunctionFlags.KernelExecGrid)) == 0) {
               StringBuilder sb = new StringBuilder();
               sb.AppendFormat("Function `{0}`: Could not determine the type of at least one of the output arguments. ", ufd.name);
@@ -138,7 +138,7 @@ namespace Quasar.Compiler {
       // non-variadic call.
       int requiredArgCount = ufd.inArgs.Count(arg => arg.defaultValue == null);
       int fullArgCount = ufd.inArgs.Length;
-      bool variadicFunc = ufd.flags.HasFlag(FunctionFlags.Variadic);
+      bool variadicFunc = ufd.flags.HasFlag(FunctionFlags.VariadicArguments);
       // For variadic functions only the inputs before the vararg slot are checked positionally.
       // The loop also stops at args.Length, so short calls stay in range.
       int matchUntil = variadicFunc
@@ -157,7 +157,7 @@ namespace Quasar.Compiler {
         var ti = ufd.inArgs[i];
         var ftype = TypeInfoFromValue(args[i]);
         // Arguments of unknown type and named parameters skip the type check.
-        if (ftype.typeSpec != QValue.Types.Unknown && ftype.typeSpec != QValue.Types.NamedParam && !CheckType(ftype, ti.type, true)) {
+        if (ftype.typeSpec != QValue.Types.QVT_VOID && ftype.typeSpec != QValue.Types.QVT_NAMED_PARAM && !CheckType(ftype, ti.type, true)) {
           // A dynamic parameter of a partial lambda accepts any argument type.
           if (!ti.type.IsDynamic || !ufd.flags.HasFlag(FunctionFlags.IsPartialLambda)) {
             LocalContext.RaiseError(
@@ -167,7 +167,7 @@ namespace Quasar.Compiler {
           }
         }
         // A constant argument passed by reference cannot bind to a non-constant parameter.
-        if (ftype.typeSpec != QValue.Types.Unknown && ftype.typeSpec != QValue.Types.NamedParam && IsPassedByRef(ftype.typeSpec) && ftype.access_modifier.HasFlag(AccessModifiers.Constant) && !ti.type.access_modifier.HasFlag(AccessModifiers.Constant)) {
+        if (ftype.typeSpec != QValue.Types.QVT_VOID && ftype.typeSpec != QValue.Types.QVT_NAMED_PARAM && IsPassedByRef(ftype.typeSpec) && ftype.access_modifier.HasFlag(AccessModifiers.@const) && !ti.type.access_modifier.HasFlag(AccessModifiers.@const)) {
           LocalContext.RaiseError(
               functionCallSymbol, "Function `{3}`: argument {4} (`{0}`) is declared constant `{1}`, while expecting a non-constant value `{2}`!",
               ti.name, ftype.ToString(), ti.type.ToString(), ufd.name, i + 1
@@ -181,7 +181,7 @@ namespace Quasar.Compiler {
           var argTypeInfo = TypeInfoFromValue(args[i]);
           // Each extra argument must match the element type of the vararg vector, unless either
           // type is unknown.
-          if (vargTypeInfo.typeSpec != QValue.Types.Unknown && argTypeInfo.typeSpec != QValue.Types.Unknown && !CheckType(argTypeInfo, vargTypeInfo, false))
+          if (vargTypeInfo.typeSpec != QValue.Types.QVT_VOID && argTypeInfo.typeSpec != QValue.Types.QVT_VOID && !CheckType(argTypeInfo, vargTypeInfo, false))
             LocalContext.RaiseError(functionCallSymbol,
               "Function `{3}`: variadic argument `{0}` has type `{1}`, while expecting `{2}`!",
               i + 1, argTypeInfo.ToString(), vargTypeInfo.ToString(), ufd.name
@@ -195,7 +195,7 @@ namespace Quasar.Compiler {
     /// </summary>
     private bool CheckFunctionArguments(FunctionTypeInfo fti, QValue[] args) {
       int fullArgCount = fti.inArgTypes.Length;
-      bool variadicFunc = fti.functionFlags.HasFlag(FunctionTypeFlags.Variadic);
+      bool variadicFunc = fti.functionFlags.HasFlag(FunctionTypeFlags.VariadicArguments);
       int matchUntil = variadicFunc
         ? fullArgCount - 1
         : Math.Min(args.Length, fullArgCount);
@@ -210,15 +210,15 @@ namespace Quasar.Compiler {
         var ti = fti.inArgTypes[i];
         var ftype = TypeInfoFromValue(args[i]);
         // A mismatch is tolerated when either side is dynamic.
-        if (ftype.typeSpec != QValue.Types.Unknown && ftype.typeSpec != QValue.Types.NamedParam && !CheckType(ftype, ti, false) && !ftype.IsDynamic && !ti.IsDynamic) return false;
-        if (ftype.typeSpec != QValue.Types.Unknown && ftype.typeSpec != QValue.Types.NamedParam && IsPassedByRef(ftype.typeSpec) && ftype.access_modifier.HasFlag(AccessModifiers.Constant) && !ti.access_modifier.HasFlag(AccessModifiers.Constant)) return false;
+        if (ftype.typeSpec != QValue.Types.QVT_VOID && ftype.typeSpec != QValue.Types.QVT_NAMED_PARAM && !CheckType(ftype, ti, false) && !ftype.IsDynamic && !ti.IsDynamic) return false;
+        if (ftype.typeSpec != QValue.Types.QVT_VOID && ftype.typeSpec != QValue.Types.QVT_NAMED_PARAM && IsPassedByRef(ftype.typeSpec) && ftype.access_modifier.HasFlag(AccessModifiers.@const) && !ti.access_modifier.HasFlag(AccessModifiers.@const)) return false;
       }
       if (variadicFunc) {
         var varg = fti.inArgTypes.Last();
         var vargTypeInfo = varg.GetElementType();
         for (int i = matchUntil; i < args.Length; i++) {
           var argTypeInfo = TypeInfoFromValue(args[i]);
-          if (vargTypeInfo.typeSpec != QValue.Types.Unknown && argTypeInfo.typeSpec != QValue.Types.Unknown && !CheckType(argTypeInfo, vargTypeInfo, false)) return false;
+          if (vargTypeInfo.typeSpec != QValue.Types.QVT_VOID && argTypeInfo.typeSpec != QValue.Types.QVT_VOID && !CheckType(argTypeInfo, vargTypeInfo, false)) return false;
         }
       }
       return true;

@@ -8,9 +8,7 @@ using Symbol   = Quasar.Compiler.Expressions.Symbol;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Computations.CoreLibrary;
-using Quasar.Computations.Devices;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Profiler;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
 
@@ -48,15 +46,15 @@ namespace Quasar.Compiler
             }
             switch (op)
             {
-                case OperatorTypes.Multiplication:
+                case OperatorTypes.OP_MULTIPLY:
                 {
                     QValue right_v = stack.PopValue();
                     QValue left_v  = stack.PopValue();
                     var res_v      = new QValue();
 
                     //matrix or complex matrix multiplication
-                    if ((left_v.type  == QValue.Types.Mat || left_v.type  == QValue.Types.CMat) && 
-                        (right_v.type == QValue.Types.Mat || right_v.type == QValue.Types.CMat))
+                    if ((left_v.type  == QValue.Types.QVT_MATRIX || left_v.type  == QValue.Types.QVT_COMPLEXMATRIX) && 
+                        (right_v.type == QValue.Types.QVT_MATRIX || right_v.type == QValue.Types.QVT_COMPLEXMATRIX))
                     {
                         var a                           = TypeInfoFromValue(left_v);
                         var b                           = TypeInfoFromValue(right_v);
@@ -70,7 +68,7 @@ namespace Quasar.Compiler
                         else if (((int)(a.sizeFlags | b.sizeFlags) & ~3) > 0)
                         {
                             // The product is complex whenever either factor is complex.
-                            var c        = left_v.type == QValue.Types.CMat || right_v.type == QValue.Types.CMat;
+                            var c        = left_v.type == QValue.Types.QVT_COMPLEXMATRIX || right_v.type == QValue.Types.QVT_COMPLEXMATRIX;
                             res_v        = ValueFromTypeInfo(c ? QTypeInfo.Cmat : QTypeInfo.Mat);
                         }
                         else if (a.max_dims == 1 && b.max_dims == 1 && a.sizeFlags == b.sizeFlags)
@@ -83,13 +81,13 @@ namespace Quasar.Compiler
                         else if (a.max_dims == 1 && b.max_dims == 1 &&
                             a.sizeFlags == QTypeInfo.SizeFlags.Size2 && b.sizeFlags == QTypeInfo.SizeFlags.Size1)
                         {
-                            var c     = left_v.type == QValue.Types.CMat || right_v.type == QValue.Types.CMat;
+                            var c     = left_v.type == QValue.Types.QVT_COMPLEXMATRIX || right_v.type == QValue.Types.QVT_COMPLEXMATRIX;
                             res_v     = ValueFromTypeInfo(!c ? QTypeInfo.Scalar : QTypeInfo.Cscalar);
                         }
                         //result: matrix
                         else
                         {    
-                            var c      = left_v.type == QValue.Types.CMat || right_v.type == QValue.Types.CMat;
+                            var c      = left_v.type == QValue.Types.QVT_COMPLEXMATRIX || right_v.type == QValue.Types.QVT_COMPLEXMATRIX;
                             // The result keeps the row flag of the left factor and the column flag
                             // of the right one; for a column times a row (Size1 and Size2) this
                             // gives both flags, that is a full matrix.
@@ -168,7 +166,7 @@ namespace Quasar.Compiler
                             {
                                 //apply postmul typeinfo
                                 QTypeInfo end_info = new QTypeInfo(
-                                    (c ? QValue.Types.CMat : QValue.Types.Mat),
+                                    (c ? QValue.Types.QVT_COMPLEXMATRIX : QValue.Types.QVT_MATRIX),
                                     (((int)end_sizeflags & 3) == 3) ? 2 : 1,
                                     QTypeInfo.Flags.Unspecified,
                                     maybeResultLength)
@@ -192,12 +190,12 @@ namespace Quasar.Compiler
                     {
                         // Anything other than two matrices is multiplied element-wise or by a
                         // scalar and follows the standard binary rules.
-                        TypeInferenceForStdBinaryOperation(OperatorTypes.Multiplication, left_v, right_v, ref res_v, opSymbol);
+                        TypeInferenceForStdBinaryOperation(OperatorTypes.OP_MULTIPLY, left_v, right_v, ref res_v, opSymbol);
                     }
                     stack.PushValue(res_v);
                     return;
                 }
-                case OperatorTypes.Divide:
+                case OperatorTypes.OP_DIVIDE:
                 {
                     QValue right_v = stack.PopValue();
                     QValue left_v  = stack.PopValue();
@@ -208,10 +206,10 @@ namespace Quasar.Compiler
                     // is then rejected and its result is dropped.
                     TypeInferenceForStdBinaryOperation(op, left_v, right_v, ref res_v, opSymbol);
                     //type mismatch
-                    if ((left_v.type == QValue.Types.Scalar && right_v.type == QValue.Types.Mat) || 
-                        (left_v.type == QValue.Types.Scalar && right_v.type == QValue.Types.CMat) ||
-                        (left_v.type == QValue.Types.Int    && right_v.type == QValue.Types.Mat) || 
-                        (left_v.type == QValue.Types.Int    && right_v.type == QValue.Types.CMat))
+                    if ((left_v.type == QValue.Types.QVT_SCALAR && right_v.type == QValue.Types.QVT_MATRIX) || 
+                        (left_v.type == QValue.Types.QVT_SCALAR && right_v.type == QValue.Types.QVT_COMPLEXMATRIX) ||
+                        (left_v.type == QValue.Types.QVT_SCALAR    && right_v.type == QValue.Types.QVT_MATRIX) || 
+                        (left_v.type == QValue.Types.QVT_SCALAR    && right_v.type == QValue.Types.QVT_COMPLEXMATRIX))
                     {
                         busy_exception_types = new[] { left_v.type, right_v.type };
                     }
@@ -224,7 +222,7 @@ namespace Quasar.Compiler
                     
                     break;
                 }
-                case OperatorTypes.Power:
+                case OperatorTypes.OP_POW:
                 {
                     QValue right_v = stack.PopValue();
                     QValue left_v  = stack.PopValue();
@@ -236,12 +234,12 @@ namespace Quasar.Compiler
                     // value-type or unknown base; other combinations are rejected after inference.
                     TypeInferenceForStdBinaryOperation(op, left_v, right_v, ref run_v, opSymbol);
                     //no exception
-                    if (left_v.type == QValue.Types.Mat  || left_v.type == QValue.Types.Scalar ||
-                        left_v.type == QValue.Types.CMat || left_v.type == QValue.Types.Int    ||
-                        left_v.type == QValue.Types.Unspecified)
+                    if (left_v.type == QValue.Types.QVT_MATRIX  || left_v.type == QValue.Types.QVT_SCALAR ||
+                        left_v.type == QValue.Types.QVT_COMPLEXMATRIX || left_v.type == QValue.Types.QVT_SCALAR    ||
+                        left_v.type == QValue.Types.QVT_VOID)
                     {
-                        if (right_v.type == QValue.Types.Scalar || right_v.type == QValue.Types.Int ||
-                            right_v.type == QValue.Types.Unspecified)
+                        if (right_v.type == QValue.Types.QVT_SCALAR || right_v.type == QValue.Types.QVT_SCALAR ||
+                            right_v.type == QValue.Types.QVT_VOID)
                         {
                             stack.PushValue(run_v);
                             return;
@@ -251,8 +249,8 @@ namespace Quasar.Compiler
                     busy_exception_types = new[] {left_v.type, right_v.type};
                     break;
                 }
-                case OperatorTypes.BitwiseOR:
-                case OperatorTypes.BitwiseXOR:
+                case OperatorTypes.OP_LOG_OR:
+                case OperatorTypes.OP_LOG_XOR:
                 {
                     QValue right_v = stack.PopValue();
                     QValue left_v  = stack.PopValue();
@@ -262,7 +260,7 @@ namespace Quasar.Compiler
                     stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     return;
                 }
-                case OperatorTypes.TernaryOP:
+                case OperatorTypes.OP_COND_IF:
                 {
                     // The operands come off in reverse, so the false branch is popped first and
                     // the condition last.
@@ -271,7 +269,7 @@ namespace Quasar.Compiler
                     var cond_v  = stack.PopValue();
 
                     // The condition must be a scalar, or unknown, to be accepted.
-                    if (cond_v.type == QValue.Types.Scalar || cond_v.type == QValue.Types.Unspecified)
+                    if (cond_v.type == QValue.Types.QVT_SCALAR || cond_v.type == QValue.Types.QVT_VOID)
                     {
                         if (true_v.type == false_v.type)
                         {
@@ -306,15 +304,15 @@ namespace Quasar.Compiler
                     
                     break;
                 }
-                case OperatorTypes.UnaryMinus:
+                case OperatorTypes.OP_NEGATE:
                 {
                     var cond_v = stack.PopValue();
 
                     //allow only value types
-                    if (cond_v.type != QValue.Types.Scalar && cond_v.type != QValue.Types.Mat &&
-                        cond_v.type != QValue.Types.Int && cond_v.type != QValue.Types.CMat && 
-                        cond_v.type != QValue.Types.Cube && cond_v.type != QValue.Types.Unspecified &&
-                        cond_v.type != QValue.Types.Cscalar)
+                    if (cond_v.type != QValue.Types.QVT_SCALAR && cond_v.type != QValue.Types.QVT_MATRIX &&
+                        cond_v.type != QValue.Types.QVT_SCALAR && cond_v.type != QValue.Types.QVT_COMPLEXMATRIX && 
+                        cond_v.type != QValue.Types.QVT_MATRIX && cond_v.type != QValue.Types.QVT_VOID &&
+                        cond_v.type != QValue.Types.QVT_COMPLEXSCALAR)
                     {
                         busy_exception_types = new[] { cond_v.type };
                     }
@@ -352,8 +350,8 @@ namespace Quasar.Compiler
 
                     // Values other than scalars, real matrices and unknowns are rejected unless
                     // their type information itself is unspecified.
-                    if (cond_v.type != QValue.Types.Scalar && cond_v.type != QValue.Types.Mat &&
-                        cond_v.type != QValue.Types.Unspecified && cond_v.type != QValue.Types.Cscalar &&
+                    if (cond_v.type != QValue.Types.QVT_SCALAR && cond_v.type != QValue.Types.QVT_MATRIX &&
+                        cond_v.type != QValue.Types.QVT_VOID && cond_v.type != QValue.Types.QVT_COMPLEXSCALAR &&
                         ((QTypeInfo)cond_v.value).typeSpec != QTypeInfo.Types.Unspecified)
                     {
                         busy_exception_types = new[] { cond_v.type };
@@ -409,7 +407,7 @@ namespace Quasar.Compiler
                                 }
                                 else
                                 {
-                                    var info = QTypeInfo.VectorOfLength(QValue.Types.Mat, len, QTypeInfo.Flags.Unspecified);
+                                    var info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, len, QTypeInfo.Flags.Unspecified);
 
                                     // Only sequences longer than 64 elements get explicit size
                                     // information.
@@ -458,7 +456,7 @@ namespace Quasar.Compiler
                     stack.PushValue(res_v);
                     return;
                 }
-                case OperatorTypes.Spread:
+                case OperatorTypes.OP_SPREAD:
                 {
                     var cond_v = stack.PopValue();
                     var t      = cond_v.type;
@@ -467,15 +465,14 @@ namespace Quasar.Compiler
                     {
                         // A multi-variable reference is spread into one stack entry per referenced
                         // variable.
-                        case QValue.Types.MultiVarRef:
+                        case QValue.Types.QVT_MULTIVAR_REF:
                         {
                             var cond_multiref = (QMultiVarRef) cond_v.value;
                             stack.PushVariadicValue(cond_multiref.refs);
                             break;
                         }
-                        case QValue.Types.Mat:
-                        case QValue.Types.CMat:
-                        case QValue.Types.Cube:
+                        case QValue.Types.QVT_MATRIX:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
                             var info   = TypeInfoFromValue(cond_v);
 
                             // Only vectors can be spread; a matrix or cube raises an error, and
@@ -521,7 +518,7 @@ namespace Quasar.Compiler
                     return;
                 }
 
-                case OperatorTypes.DynCompareAndExch:
+                case OperatorTypes.OP_COMPAREEXCHANGE:
                 {
                     // The first value popped is treated as the left operand here, the reverse of
                     // the usual popping order.
@@ -564,7 +561,7 @@ namespace Quasar.Compiler
                         (right_vs.typeSpec == QTypeInfo.Types.Unspecified ? left_v : right_v) : sm);
                     return;
                 }
-                case OperatorTypes.DynExchange:
+                case OperatorTypes.OP_EXCHANGE:
                 {
                     QValue right_v = stack.PopValue();
                     var sm         = stack.Pop<QValue>();
@@ -637,10 +634,10 @@ namespace Quasar.Compiler
 
             switch (c.type)
             {
-                case QValue.Types.Unspecified:
+                case QValue.Types.QVT_VOID:
                     c = ValueFromTypeInfo(QTypeInfo.Unspecified);
                     break;
-                case QValue.Types.Scalar:
+                case QValue.Types.QVT_SCALAR:
                 {
                     var A = TypeInfoFromValue(a);
                     var B = TypeInfoFromValue(b);
@@ -649,27 +646,25 @@ namespace Quasar.Compiler
 
                     c.value = new QTypeInfo(c.type)
                     {
-                        flags = op == OperatorTypes.Power || op == OperatorTypes.PointwisePower || op == OperatorTypes.PowerAssign
+                        flags = op == OperatorTypes.OP_POW || op == OperatorTypes.OP_PW_POW || op == OperatorTypes.OP_POW_ASSIGN
                             ? QTypeInfo.Flags.Unspecified
                             : flg
                     };
 
                     break;
                 }
-                case QValue.Types.Int:
                 {
                     // Adding or subtracting ints yields a scalar type; c.value is replaced right
                     // after, keeping the type that ValueFromTypeInfo set.
-                    if (op == OperatorTypes.Addition || op == OperatorTypes.Subtraction)
+                    if (op == OperatorTypes.OP_ADD || op == OperatorTypes.OP_SUB)
                     {
                         c = ValueFromTypeInfo(QTypeInfo.Scalar);
                     }
                     c.value = new QTypeInfo(c.type);
                     break;
                 }
-                case QValue.Types.Mat:
-                case QValue.Types.CMat:
-                case QValue.Types.Cube:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                 {
                     var A = TypeInfoFromValue(a);
                     var B = TypeInfoFromValue(b);
@@ -723,14 +718,14 @@ namespace Quasar.Compiler
                     break;
                 }
 
-                case QValue.Types.Enum:
-                    if (op == OperatorTypes.Addition || op == OperatorTypes.Subtraction)
+                case QValue.Types.QVT_ENUMVALUE:
+                    if (op == OperatorTypes.OP_ADD || op == OperatorTypes.OP_SUB)
                     {
                         c = ValueFromTypeInfo(QTypeInfo.Scalar);
                     }
                     break;
 
-                case QValue.Types.MultiVarRef:
+                case QValue.Types.QVT_MULTIVAR_REF:
                 {
                     LocalContext.RaiseError(opSymbol, "Operation `{0}` cannot be applied to a multi-variable reference!",
                         op.ToCustomString());
@@ -738,23 +733,22 @@ namespace Quasar.Compiler
                     c = ValueFromTypeInfo(QTypeInfo.Unspecified);
                     break;
                 }
-                case QValue.Types.Cscalar:
-                case QValue.Types.Undef:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                 {
                     var A = TypeInfoFromValue(a);
                     var B = TypeInfoFromValue(b);
 
                     //warnings for pointer comparision
-                    if ((a.type == QValue.Types.Cscalar || b.type == QValue.Types.Cscalar ||
-                         (a.type == QValue.Types.Undef && A.IsPointer) ||
-                         (b.type == QValue.Types.Undef && B.IsPointer)) && op.IsComparisonOperator())
+                    if ((a.type == QValue.Types.QVT_COMPLEXSCALAR || b.type == QValue.Types.QVT_COMPLEXSCALAR ||
+                         (a.type == QValue.Types.QVT_VOID && A.IsPointer) ||
+                         (b.type == QValue.Types.QVT_VOID && B.IsPointer)) && op.IsComparisonOperator())
                     {
                         c = ValueFromTypeInfo(QTypeInfo.Int);
                     }
                     //strong type checks for pointers with assumed cast safety
 
-                    else if ((a.type == QValue.Types.Undef && b.type == QValue.Types.Undef) ||
-                             (a.type == QValue.Types.Cscalar && b.type == QValue.Types.Cscalar))
+                    else if ((a.type == QValue.Types.QVT_VOID && b.type == QValue.Types.QVT_VOID) ||
+                             (a.type == QValue.Types.QVT_COMPLEXSCALAR && b.type == QValue.Types.QVT_COMPLEXSCALAR))
                     {
                         // Two equal categories must also match in full; otherwise a warning is
                         // shown and the result is unknown.
@@ -771,7 +765,7 @@ namespace Quasar.Compiler
                             c = Unconst(a, a.type);
                         }
                     }
-                    else if (a.type == QValue.Types.Undef || a.type == QValue.Types.Cscalar)
+                    else if (a.type == QValue.Types.QVT_VOID || a.type == QValue.Types.QVT_COMPLEXSCALAR)
                     {
                         c = Unconst(a, a.type);
                     }
@@ -787,8 +781,8 @@ namespace Quasar.Compiler
             }
 
             // Divisions never keep the NoLocalVar flag, whatever the branch above set.
-            if (op == OperatorTypes.Divide || op == OperatorTypes.DivideAssign ||
-                op == OperatorTypes.PointwiseDivide || op == OperatorTypes.PointwiseDivideAssign)
+            if (op == OperatorTypes.OP_DIVIDE || op == OperatorTypes.OP_DIVIDE_ASSIGN ||
+                op == OperatorTypes.OP_PW_DIVIDE || op == OperatorTypes.OP_PW_DIVIDE_ASSIGN)
             {
                 if (c.value != null)
                 {

@@ -7,8 +7,6 @@ using Quasar.Compiler.Expressions;
 using Quasar.TypeSystem;
 using Quasar.Computations;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Functions;
-using Quasar.Compiler.Function;
 using Quasar.Compiler.Logic;
 using Quasar.Runtime;
 
@@ -24,11 +22,11 @@ namespace Quasar.Compiler
             QValue lhs = stack.CanPop(1) ? stack.Pop<QValue>() : QValue.Empty;
             // Any compound or multiple assignment form warns on redefinition; only the plain
             // assignment operator does not.
-            bool warnOnRedefinition = op != OperatorTypes.Assignment;
+            bool warnOnRedefinition = op != OperatorTypes.OP_ASSIGN;
 
             // A bare spread result cannot be bound to a target here; an unspecified type is pushed
             // so that inference can continue after the error.
-            if (rhs.type == QValue.Types.Spread)
+            if (rhs.type == QValue.Types.QVT_VARIADIC_VALS)
             {
                 LocalContext.RaiseError("For this assignment, the result of the spread operator needs to be encapsulated in a vector!");
                 stack.Push(ValueFromTypeInfo(QTypeInfo.Unspecified));
@@ -37,15 +35,15 @@ namespace Quasar.Compiler
 
             switch (lhs.type)
             {
-                case QValue.Types.String:
+                case QValue.Types.QVT_STRING:
                     {
                         string varName = (string)lhs.value;
                         // Plain assignment binds the value directly; every other operator first
                         // computes the combined value from the current variable and the right
                         // side.
-                        if (op == OperatorTypes.Assignment)
+                        if (op == OperatorTypes.OP_ASSIGN)
                             TypeInferenceForAssignment(varName, rhs, false, assignmentSymbol);
-                        else if (op >= OperatorTypes.LogicalExclusiveOrAssignment && op <= OperatorTypes.MaximumAssignment)
+                        else if (op >= OperatorTypes.OP_XOR_ASSIGN && op <= OperatorTypes.OP_MAX_ASSIGN)
                         {
                             // The variable is pushed before the right side so that the function
                             // call sees them as (lhs, rhs) in that order.
@@ -55,7 +53,7 @@ namespace Quasar.Compiler
                             // LogicalExclusiveOrAssignment to MaximumAssignment being consecutive
                             // in this order; for example MinimumAssignment at offset 3 picks
                             // "min". Reordering the enum breaks this mapping.
-                            TypeInferenceForFunctionCall(new string[] { "xor", "or", "and", "min", "max" }[op - OperatorTypes.LogicalExclusiveOrAssignment], 2, assignmentSymbol);
+                            TypeInferenceForFunctionCall(new string[] { "xor", "or", "and", "min", "max" }[op - OperatorTypes.OP_XOR_ASSIGN], 2, assignmentSymbol);
                             rhs = stack.Pop<QValue>();
                             TypeInferenceForAssignment(varName, rhs, true, assignmentSymbol);
                         }
@@ -73,13 +71,12 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
-                case QValue.Types.StringMulti:
                     {
                         var refs = (QMultiVarRef)lhs.value;
 
                         // A multi-valued right side, such as the outputs of a function call, is
                         // matched against the targets by position.
-                        if (rhs.type == QValue.Types.StringMulti)
+                        if (rhs.type == QValue.Types.QVT_STRING)
                         {
                             if (rhs.value is QMultiVarRef)
                             {
@@ -99,13 +96,12 @@ namespace Quasar.Compiler
                                         // which pushes one result that is left on the stack here.
                                         switch (refs.refs[i].type)
                                         {
-                                            case QValue.Types.String:
-                                            case QValue.Types.StringSingle:
+                                            case QValue.Types.QVT_STRING:
                                                 TypeInferenceForAssignment((string)refs.refs[i].value, refs2.refs[i], warnOnRedefinition, assignmentSymbol);
                                                 break;
-                                            case QValue.Types.MatrixRef:
-                                            case QValue.Types.MatrixRangeRef:
-                                            case QValue.Types.MemberRef:
+                                            case QValue.Types.QVT_MATRIXEL_REF:
+                                            case QValue.Types.QVT_MATRIXSLICE_REF:
+                                            case QValue.Types.QVT_MEMBER_REF:
                                                 stack.PushValue(refs.refs[i]);
                                                 stack.PushValue(refs2.refs[i]);
                                                 TypeInferenceForAssignment(op, assignmentSymbol);
@@ -119,7 +115,7 @@ namespace Quasar.Compiler
                                     TypeInferenceForAssignment((string)refs.refs[i].value, ValueFromTypeInfo(QTypeInfo.Unspecified), warnOnRedefinition, assignmentSymbol);
                                 }
                         }
-                        else if (rhs.type == QValue.Types.Vector || rhs.type == QValue.Types.Matrix)
+                        else if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
                         {
                             var vti = (QTypeInfo)rhs.value;
                             if (vti.typeLength.HasValue && vti.typeLength.Value != refs.refs.Length)
@@ -135,13 +131,12 @@ namespace Quasar.Compiler
                                     var val = ValueFromTypeInfo(vti.GetElementTypeAtPosition(new int[] { i }));
                                     switch (refs.refs[i].type)
                                     {
-                                        case QValue.Types.String:
-                                        case QValue.Types.StringSingle:
+                                        case QValue.Types.QVT_STRING:
                                             TypeInferenceForAssignment((string)refs.refs[i].value, val, warnOnRedefinition, assignmentSymbol);
                                             break;
-                                        case QValue.Types.MatrixRef:
-                                        case QValue.Types.MatrixRangeRef:
-                                        case QValue.Types.MemberRef:
+                                        case QValue.Types.QVT_MATRIXEL_REF:
+                                        case QValue.Types.QVT_MATRIXSLICE_REF:
+                                        case QValue.Types.QVT_MEMBER_REF:
                                             stack.PushValue(refs.refs[i]);
                                             stack.PushValue(val);
                                             TypeInferenceForAssignment(op, assignmentSymbol);
@@ -157,13 +152,12 @@ namespace Quasar.Compiler
                             {
                                 switch (refs.refs[i].type)
                                 {
-                                    case QValue.Types.String:
-                                    case QValue.Types.StringSingle:
+                                    case QValue.Types.QVT_STRING:
                                         TypeInferenceForAssignment((string)refs.refs[i].value, ValueFromTypeInfo(QTypeInfo.Unspecified), warnOnRedefinition, assignmentSymbol);
                                         break;
-                                    case QValue.Types.MatrixRef:
-                                    case QValue.Types.MatrixRangeRef:
-                                    case QValue.Types.MemberRef:
+                                    case QValue.Types.QVT_MATRIXEL_REF:
+                                    case QValue.Types.QVT_MATRIXSLICE_REF:
+                                    case QValue.Types.QVT_MEMBER_REF:
                                         stack.PushValue(refs.refs[i]);
                                         stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                                         TypeInferenceForAssignment(op, assignmentSymbol);
@@ -174,7 +168,7 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
-                case QValue.Types.MatrixRef:
+                case QValue.Types.QVT_MATRIXEL_REF:
                     {
                         // Assigning to a single element checks the element type of the matrix, not
                         // the matrix type itself.
@@ -189,23 +183,23 @@ namespace Quasar.Compiler
 
                         // A write to a constant matrix is reported but checking continues, so type
                         // errors in the same statement are still found.
-                        if ((mat.access_modifier & AccessModifiers.Constant) > 0)
+                        if ((mat.access_modifier & AccessModifiers.@const) > 0)
                             LocalContext.RaiseError(assignmentSymbol, "Writing to a constant matrix is not permitted!");
 
-                        if (specA == QValue.Types.Real && specY == QValue.Types.Complex)
+                        if (specA == QValue.Types.QVT_SCALAR && specY == QValue.Types.QVT_COMPLEXSCALAR)
                         {
                             LocalContext.RaiseError(assignmentSymbol, "Cannot assign a complex scalar value to a real-valued matrix!");
                             rhs = ValueFromTypeInfo(QTypeInfo.Unspecified);
                         }
-                        else if (specA != QValue.Types.Complex || specY != QValue.Types.Real)
+                        else if (specA != QValue.Types.QVT_COMPLEXSCALAR || specY != QValue.Types.QVT_SCALAR)
                         {
                             // A value with a Null specification has no declared type yet and is
                             // not compared.
-                            if (specY != QValue.Types.Null)
+                            if (specY != QValue.Types.QVT_VOID)
                             {
                                 // Only plain assignment reports a mismatch here; compound
                                 // operators let the operation's result type stand.
-                                if (!CheckTypeWithMildComparison(Y.CompareToSpecification(el)) && op == OperatorTypes.Assignment)
+                                if (!CheckTypeWithMildComparison(Y.CompareToSpecification(el)) && op == OperatorTypes.OP_ASSIGN)
                                 {
                                     LocalContext.RaiseError(assignmentSymbol, "Type mismatch for assignment: cannot convert from `{0}` to `{1}`!", Y.ToString(), el.ToString());
                                     rhs = ValueFromTypeInfo(QTypeInfo.Unspecified);
@@ -214,7 +208,7 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
-                case QValue.Types.MatrixRangeRef:
+                case QValue.Types.QVT_MATRIXSLICE_REF:
                     {
                         QMatrixSliceRef mref = (QMatrixSliceRef)lhs.value;
 
@@ -229,24 +223,24 @@ namespace Quasar.Compiler
                         if (!Utils_II.IsScalar(Y))
                             rhs = stack.Evaluate(lhs);
 
-                        if ((mat.access_modifier & AccessModifiers.Constant) > 0)
+                        if ((mat.access_modifier & AccessModifiers.@const) > 0)
                             LocalContext.RaiseError(assignmentSymbol, "Writing to a constant matrix is not permitted!");
 
-                        if (specA == QValue.Types.Real && specY == QValue.Types.Complex)
+                        if (specA == QValue.Types.QVT_SCALAR && specY == QValue.Types.QVT_COMPLEXSCALAR)
                         {
                             LocalContext.RaiseError(assignmentSymbol, "Cannot assign a complex matrix to a slice of a real-valued matrix!");
                             rhs = ValueFromTypeInfo(QTypeInfo.Unspecified);
                         }
-                        else if (!(specA == QValue.Types.Complex && specY == QValue.Types.Real || // ok
-                                   specA == QValue.Types.Vector && specY == QValue.Types.Real || // ok
-                                   specA == QValue.Types.RangeMatrix && specY == QValue.Types.Complex || // ok
-                                   specA == QValue.Types.RangeMatrix && specY == QValue.Types.Real || // ok
-                                   specY == QValue.Types.Null))
+                        else if (!(specA == QValue.Types.QVT_COMPLEXSCALAR && specY == QValue.Types.QVT_SCALAR || // ok
+                                   specA == QValue.Types.QVT_MATRIX && specY == QValue.Types.QVT_SCALAR || // ok
+                                   specA == QValue.Types.QVT_MATRIX && specY == QValue.Types.QVT_COMPLEXSCALAR || // ok
+                                   specA == QValue.Types.QVT_MATRIX && specY == QValue.Types.QVT_SCALAR || // ok
+                                   specY == QValue.Types.QVT_VOID))
                         {
                             TypeComparisonResult compResult = Y.GetElementType().CompareToSpecification(mat.GetElementType());
                             // Casting failures and datatype mismatches are not reported here; only
                             // other failed comparisons raise an error.
-                            if (!CheckTypeWithMildComparison(compResult) && compResult != TypeComparisonResult.CannotBeCast && compResult != TypeComparisonResult.DatatypeMismatch)
+                            if (!CheckTypeWithMildComparison(compResult) && compResult != TypeComparisonResult.DoesnotComply && compResult != TypeComparisonResult.TypeMismatch)
                             {
                                 LocalContext.RaiseError(assignmentSymbol, "Type mismatch for assignment: cannot convert from `{0}` to `{1}`!", Y.ToString(), mat.ToString());
                                 rhs = ValueFromTypeInfo(QTypeInfo.Unspecified);
@@ -266,7 +260,7 @@ namespace Quasar.Compiler
                                 dimMismatch = true;
                                 fullDimReq = true;
                             }
-                            else if (Y.max_dims == 1 && mref.indices.All(ind => ind.type != QValue.Types.Null))
+                            else if (Y.max_dims == 1 && mref.indices.All(ind => ind.type != QValue.Types.QVT_VOID))
                             {
                                 var inferredVectorLengths = mref.indices.Select(TypeInfoFromValue).Where(Utils_II.IsVector).ToArray();
                                 int sliceNumel;
@@ -274,7 +268,7 @@ namespace Quasar.Compiler
                                 if (inferredVectorLengths.Length == 1 && inferredVectorLengths[0].TryInferNumel(out sliceNumel) && Y.TryInferNumel(out numel))
                                     dimMismatch = sliceNumel != numel;// the only vector length does not equal Numel of the lhs, "A[[...,[n,1],...,[1,n]]] = 0"
                             }
-                            else if (mref.indices.All(ind => ind.type != QValue.Types.Null)) // ignore partial indices
+                            else if (mref.indices.All(ind => ind.type != QValue.Types.QVT_VOID)) // ignore partial indices
                             {
                                 for (int i = 0, j = 0; i < mref.indices.Length && !dimMismatch; i++)
                                 {
@@ -311,7 +305,7 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
-                case QValue.Types.MemberRef:
+                case QValue.Types.QVT_MEMBER_REF:
                     {
                         QMemberRef mref = (QMemberRef)lhs.value;
                         QTypeInfo Y = TypeInfoFromValue(rhs);
@@ -327,10 +321,10 @@ namespace Quasar.Compiler
                         var objType = TypeInfoFromValue(mref.obj);
                         switch (mref.obj.type)
                         {
-                            case QValue.Types.TypedObject:
+                            case QValue.Types.QVT_TYPEDOBJECT:
                                 oi = objType.GetTypedObjectInfo();
                                 break;
-                            case QValue.Types.UntypedObject:
+                            case QValue.Types.QVT_UNTYPEDOBJECT:
                                 {
                                     // An untyped object without type information gives no field to
                                     // check, so an unspecified result is pushed and the method
@@ -352,7 +346,7 @@ namespace Quasar.Compiler
                         TypedFieldInfo fi;
                         if (!oi.fields.TryGetValue(mref.memberName, out fi))
                         {
-                            if (mref.obj.type == QValue.Types.TypedObject)
+                            if (mref.obj.type == QValue.Types.QVT_TYPEDOBJECT)
                             {
                                 // A field the optimizer can resolve, but which is not in the field
                                 // table, is accepted with an unspecified type.
@@ -374,9 +368,9 @@ namespace Quasar.Compiler
 
                             // A mismatch is an error on typed objects; on untyped objects the
                             // field's type is widened to unspecified instead.
-                            if (pq != QValue.Types.Null && !CheckTypeWithMildComparison(Y.CompareToSpecification(fi.type)))
+                            if (pq != QValue.Types.QVT_VOID && !CheckTypeWithMildComparison(Y.CompareToSpecification(fi.type)))
                             {
-                                if (mref.obj.type == QValue.Types.TypedObject)
+                                if (mref.obj.type == QValue.Types.QVT_TYPEDOBJECT)
                                     LocalContext.RaiseError(assignmentSymbol, "Type mismatch for assignment: cannot convert from `{0}` to `{1}`!", Y.ToString(), fi.type.ToString());
                                 else
                                     fi.type = QTypeInfo.Unspecified;
@@ -397,10 +391,8 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
-                case QValue.Types.Null:
-                case QValue.Types.Vector:
-                case QValue.Types.RangeMatrix:
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_VOID:
+                case QValue.Types.QVT_MATRIX:
                     // These targets take no action here and the right side passes through
                     // unchanged.
                     break;
@@ -422,7 +414,7 @@ namespace Quasar.Compiler
         {
             // A multi-valued right side bound to a single name is reported, but typing then
             // continues with that value.
-            if (value.type == QValue.Types.StringMulti)
+            if (value.type == QValue.Types.QVT_STRING)
             {
                 if (!(value.value is QMultiVarRef))
                     LocalContext.RaiseError(assignmentSymbol, "Multi-variable reference [...] expected!");
@@ -450,7 +442,7 @@ namespace Quasar.Compiler
                 var.flags &= ~VariableInfo.Flags.DeclarationBarrier;
                 
                 // variable has been auto-promoted to constant type
-                if (varType.typeSpec == QValue.Types.Null && varType.access_modifier != AccessModifiers.Default && var.definingInstruction == LocalContext.currentInstruction)
+                if (varType.typeSpec == QValue.Types.QVT_VOID && varType.access_modifier != AccessModifiers.none && var.definingInstruction == LocalContext.currentInstruction)
                 {
                     valType = valType.Copy();
                     valType.access_modifier = varType.access_modifier;
@@ -461,7 +453,7 @@ namespace Quasar.Compiler
                 {
                     LocalContext.RaiseError("Variable `{0}` is already used as a closure variable on line {1}. Closure variables are read-only and cannot be changed!", name, var.accesses[0].LineNumber);
                 }
-                else if ((varType.access_modifier & AccessModifiers.Constant) > 0 && (var.flags & VariableInfo.Flags.IsArgument) > 0 && var.definingInstruction != LocalContext.currentInstruction)
+                else if ((varType.access_modifier & AccessModifiers.@const) > 0 && (var.flags & VariableInfo.Flags.IsArgument) > 0 && var.definingInstruction != LocalContext.currentInstruction)
                 {
                     LocalContext.RaiseError(assignmentSymbol, "Attempt to alter the constant value `{0}`!", name);
                 }
@@ -469,17 +461,17 @@ namespace Quasar.Compiler
                 {
                     LocalContext.RaiseError(assignmentSymbol, "Variable `{0}` is constant and cannot be overwritten!", name);
                 }
-                else if (!isAtomicOperation && (varType.access_modifier & valType.access_modifier & AccessModifiers.Constant) > 0 && var.definingInstruction == LocalContext.currentInstruction)
+                else if (!isAtomicOperation && (varType.access_modifier & valType.access_modifier & AccessModifiers.@const) > 0 && var.definingInstruction == LocalContext.currentInstruction)
                 {
                     var.TypeInfo = var.TypeInfo.Copy();
                     var.TypeInfo.constantValue = valType.constantValue;
                 }
 
-                if (valType.typeSpec != QValue.Types.Null) // is the new value explicitly typed?
+                if (valType.typeSpec != QValue.Types.QVT_VOID) // is the new value explicitly typed?
                 {
                     // A variable first defined here with no fixed type is typed by the merge step
                     // below and is not checked against a previous type.
-                    if (!variableFirstEncounteredHere || (var.flags & VariableInfo.Flags.KnownGoodType) > 0 || varType.typeSpec != QValue.Types.Null)// if the value has been implicitly typed, we don't need to go further
+                    if (!variableFirstEncounteredHere || (var.flags & VariableInfo.Flags.KnownGoodType) > 0 || varType.typeSpec != QValue.Types.QVT_VOID)// if the value has been implicitly typed, we don't need to go further
                     {
                         if (!CheckTypeWithMildComparison(valType.CompareToSpecification(varType)) ||
                             ((var.flags & VariableInfo.Flags.KnownGoodType) > 0 && value.type != varType.typeSpec) ||
@@ -488,11 +480,11 @@ namespace Quasar.Compiler
                         {
                             if (!variableFirstEncounteredHere || (var.flags & VariableInfo.Flags.KnownGoodType) > 0) // has the variable been explicitly typed?
                             {
-                                if (varType.typeSpec != QValue.Types.Null)
+                                if (varType.typeSpec != QValue.Types.QVT_VOID)
                                 {
                                     // the types don't match  => throw error
                                     if (LocalContext.fd.functionType != FunctionTypes.HostFunction || ((var.flags & VariableInfo.Flags.KnownGoodType) > 0 && 
-                                        (valType.CompareToSpecification(varType) == TypeComparisonResult.RankMismatch || !CheckTypeSpec(value.type, varType.typeSpec))))
+                                        (valType.CompareToSpecification(varType) == TypeComparisonResult.SizeMismatch || !CheckTypeSpec(value.type, varType.typeSpec))))
                                     {
                                         // Instructions without a valid line number do not report
                                         // the error.
@@ -504,7 +496,7 @@ namespace Quasar.Compiler
                                             {
                                                 if (valType.max_dims < varType.max_dims)
                                                     LocalContext.RaiseError(assignmentSymbol, "`{0}`: variable first declared as `{2}` - type narrowing from `{2}` to `{1}` is not supported within the context of this {3} function!", name, value.value, var.TypeInfo, GetFunctionTypeString(LocalContext.fd.functionType));
-                                                else if (valType.CompareToSpecification(varType) == TypeComparisonResult.ConstMismatch)
+                                                else if (valType.CompareToSpecification(varType) == TypeComparisonResult.ConstantMismatch)
                                                 {
                                                     // The suggested annotation drops fixed sizes and
                                                     // dimension expressions so that it names the general
@@ -516,7 +508,7 @@ namespace Quasar.Compiler
                                                     LocalContext.RaiseError(assignmentSymbol, "`{0}`: variable first declared as `{2}` - now inferred `{1}`, which is not supported within the context of this {3} function! Consider adding the type annotation `:{4}` at the first definition on line {5}", name, value.value, var.TypeInfo, GetFunctionTypeString(LocalContext.fd.functionType), decay, var.definingInstruction?.LineNumber);
                                                 }
                                                 else
-                                                    LocalContext.RaiseError(assignmentSymbol, "`{0}`: the type of the rhs `{1}` does not match its definition `{2}`!", name, value.type != QValue.Types.Type ? (object)value.value : "type", var.TypeInfo);
+                                                    LocalContext.RaiseError(assignmentSymbol, "`{0}`: the type of the rhs `{1}` does not match its definition `{2}`!", name, value.type != QValue.Types.QVT_TYPEINFO ? (object)value.value : "type", var.TypeInfo);
                                             }
                                         }
                                     }
@@ -534,11 +526,11 @@ namespace Quasar.Compiler
                             }
                             else
                             {
-                                if (varType.typeSpec != QValue.Types.Null) // standard variable != type
+                                if (varType.typeSpec != QValue.Types.QVT_VOID) // standard variable != type
                                 {
                                     // For a variable first defined here, only a mismatch with a
                                     // class instance type is reported.
-                                    if (varType.typeSpec == QValue.Types.Object || varType.typeSpec == QValue.Types.ObjectOfClassType) // a class instance and the new value does not match
+                                    if (varType.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT || varType.typeSpec == QValue.Types.QVT_TYPEDOBJECT) // a class instance and the new value does not match
                                         LocalContext.RaiseError(assignmentSymbol, "`{0}`: the type of the rhs `{1}` does not match its definition `{2}`!", name, value.value, var.TypeInfo);
                                 }
                             }
@@ -547,11 +539,11 @@ namespace Quasar.Compiler
                         {
                             // Types are merged only when they differ and the value is neither of
                             // lower rank nor impossible to cast.
-                            if ((!variableFirstEncounteredHere || varType.typeSpec != QValue.Types.Null) && !valType.Equals(varType) && valType.CompareToSpecification(varType) != TypeComparisonResult.LowerRank && valType.CompareToSpecification(varType) != TypeComparisonResult.CannotBeCast)
+                            if ((!variableFirstEncounteredHere || varType.typeSpec != QValue.Types.QVT_VOID) && !valType.Equals(varType) && valType.CompareToSpecification(varType) != TypeComparisonResult.LowerRank && valType.CompareToSpecification(varType) != TypeComparisonResult.DoesnotComply)
                             {
                                 // Values that differ only in constness keep the current type
                                 // unchanged.
-                                if (valType.CompareToSpecification(varType) == TypeComparisonResult.Match && valType.IsConst != varType.IsConst) // special case for implicit constant variables
+                                if (valType.CompareToSpecification(varType) == TypeComparisonResult.Comply && valType.IsConst != varType.IsConst) // special case for implicit constant variables
                                 { }
                                 else if (variableFirstEncounteredHere)
                                 {
@@ -647,7 +639,7 @@ namespace Quasar.Compiler
                 var.basicBlockLastWritten = LocalContext.currentInstruction.BasicBlock;
 
                 // if the variable is not assigned in an atomic assignment (x += a) or both the variable and the right side are not matrices
-                if (!isAtomicOperation || var.type.type == QValue.Types.Null || IsScalar(var.type) && (!IsScalar(value) || (TypeInfoFromValue(var.type).access_modifier & AccessModifiers.Constant) > 0))
+                if (!isAtomicOperation || var.type.type == QValue.Types.QVT_VOID || IsScalar(var.type) && (!IsScalar(value) || (TypeInfoFromValue(var.type).access_modifier & AccessModifiers.@const) > 0))
                 {
                     // A null pointer value never replaces the stored type.
                     if (!IsNullPointer(value))

@@ -177,7 +177,7 @@ namespace Quasar.Compiler {
                             throw new GenericCompilerException("catch: variable missing!");
                         }
                         // Only a single plain name is accepted as the catch variable.
-                        if (catchVariable.symbols.Length > 1 || catchVariable.symbols[0].type != SymbolTypes.Function && catchVariable.symbols[0].type != SymbolTypes.EscapedName) {
+                        if (catchVariable.symbols.Length > 1 || catchVariable.symbols[0].type != SymbolTypes.Function && catchVariable.symbols[0].type != SymbolTypes.Variable) {
                             throw new GenericCompilerException("Invalid syntax for catch!");
                         }
                         // Count is read before AddLast, so the stub points at this Catch node
@@ -217,7 +217,7 @@ namespace Quasar.Compiler {
                         // right after Open is the matched value.
                         if (value.symbols.Length >= 3 && value.symbols.First().type == SymbolTypes.Operator && (OperatorTypes)value.symbols.First().value == OperatorTypes.Open && value.symbols.Last().type == SymbolTypes.Operator && (OperatorTypes)value.symbols.Last().value == OperatorTypes.Close) {
                             var matchedValue = value.symbols[1];
-                            if (matchedValue.type != SymbolTypes.Complex && matchedValue.type != SymbolTypes.Real && matchedValue.type != SymbolTypes.Integer && matchedValue.type != SymbolTypes.Function && !(matchedValue.type == SymbolTypes.Function && (string)matchedValue.value == "_")) {
+                            if (matchedValue.type != SymbolTypes.ComplexScalar && matchedValue.type != SymbolTypes.Scalar && matchedValue.type != SymbolTypes.Scalar && matchedValue.type != SymbolTypes.Function && !(matchedValue.type == SymbolTypes.Function && (string)matchedValue.value == "_")) {
                                 throw new GenericCompilerException("case: operand should be either a scalar or a string!");
                             }
                             var caseInfo = cs.Peek();
@@ -334,7 +334,7 @@ namespace Quasar.Compiler {
                                     var pfeb = new Expressions.PostFixExpressionBuilder();
                                     pfeb.variableRef(end.auxVariableName);
                                     pfeb.val(end.auxStepValue);
-                                    pfeb.op(OperatorTypes.Increment);
+                                    pfeb.op(OperatorTypes.OP_INCREMENT);
                                     instructions.AddLast(new InstructionNodes.Expression(linenumber, pfeb));
                                     // This jump goes back to the loop test itself, so the
                                     // condition is evaluated again after every increment.
@@ -369,14 +369,14 @@ namespace Quasar.Compiler {
                                 }
                                 // An implicit return ends the body. ExitJump points past it, so
                                 // code that reaches the definition skips the body.
-                                instructions.AddLast(new InstructionNodes.Keyword(linenumber, KeywordTypes.Return));
+                                instructions.AddLast(new InstructionNodes.Keyword(linenumber, KeywordTypes.KW_RETURN));
                                 ((InstructionNodes.Function)end.instruction).ExitJump = InstructionNodes.CreateStub(instructions.Count);
                                 break;
                             case ControlTypes.CTL_MACRO:
                                 if (strictBlockClosingNames && instr == "end") {
                                     throw new GenericCompilerException("Expected: `endmacro` instead of `end`!");
                                 }
-                                instructions.AddLast(new InstructionNodes.Keyword(linenumber, KeywordTypes.Return));
+                                instructions.AddLast(new InstructionNodes.Keyword(linenumber, KeywordTypes.KW_RETURN));
                                 ((InstructionNodes.Macro)end.instruction).ExitJump = InstructionNodes.CreateStub(instructions.Count);
                                 break;
                             case ControlTypes.CTL_TYPE:

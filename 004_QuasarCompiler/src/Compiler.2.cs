@@ -11,7 +11,6 @@ using Quasar.Computations.Runtime;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
-using Quasar.Graphics;
 
 namespace Quasar.Compiler
 {
@@ -43,7 +42,7 @@ namespace Quasar.Compiler
             var kernelStructDefs = new Dictionary<string, Frontends.Cpp.StructDefinitionInfo>();
             var kernelFunctions = new Dictionary<Symbol, FunctionDescriptor>();
             // A module compiled for the CPU only limits every stub it registers to the CPU target.
-            var platformTargets = cpuModuleOnly ? PlatformTargets.CPU : PlatformTargets.Any;
+            var platformTargets = cpuModuleOnly ? PlatformTargets.CPU : PlatformTargets.Default;
 
             CompilationPhase = CompilationPhases.Parsing;
             // Each statement is handled inside its own try block. A bad declaration is recorded as
@@ -102,7 +101,7 @@ namespace Quasar.Compiler
                             symbol_name = functionDef.name,
                             inArgs = inlineArgs.ToArray(),
                             outArgs = byRefArgs.ToArray(),
-                            functionType = FunctionTypes.Device,
+                            functionType = FunctionTypes.DeviceFunction,
                             complexity_level = 10,
                             flags = FunctionFlags.GPUFunction | FunctionFlags.HideDebugInfo | FunctionFlags.DeviceFunction,
                             platformTargets = platformTargets
@@ -145,12 +144,12 @@ namespace Quasar.Compiler
                             symbol_name = functionDef.name,
                             inArgs = new ArgumentDecl[functionDef.arguments.Length - 4],
                             outArgs = new ArgumentDecl[0],
-                            functionType = FunctionTypes.Global,
+                            functionType = FunctionTypes.HostFunction,
                             flags = FunctionFlags.GPUFunction | FunctionFlags.HideDebugInfo | FunctionFlags.BlockSizeAgnostic,
                             sharedMemSize = settings.GetCUDATargetGPUMaxSharedMemoryPerBlock(),
                             platformTargets = platformTargets
                         };
-						if (!globalKernel) fd.platformTargets &= ~PlatformTargets.CUDA_PTX;
+						if (!globalKernel) fd.platformTargets &= ~PlatformTargets.NVidia_CUDA;
 
 						// User parameters start at index 1, which is why i + 1 is used: index 0 is
 						// the closure argument.
@@ -289,7 +288,7 @@ namespace Quasar.Compiler
             // ReturnDirect keyword added below.
             var node = instructions.AddLast(new InstructionNodes.Function((LineNumberRange)statement.linenumber, fd,
                     InstructionNodes.CreateStub(instructions.Count + 2)));
-            instructions.AddLast(new InstructionNodes.Keyword((LineNumberRange)statement.linenumber, KeywordTypes.ReturnDirect));
+            instructions.AddLast(new InstructionNodes.Keyword((LineNumberRange)statement.linenumber, KeywordTypes.KW_RETURN));
 
             // Dictionary.Add throws on a symbol that is already present. Inside the per-statement
             // try block, that is reported as an error for that statement.
@@ -381,13 +380,13 @@ namespace Quasar.Compiler
 		{
 			// Any result ordered before ErrorList counts as a match, including Integer results
 			// that could still be specialized.
-			return result < TypeComparisonResult.ErrorList;
+			return result < TypeComparisonResult.Last;
 		}
 
 		// checks type-inference result and disallows Integer types that can be further specialized
 		static bool CheckTypeIntegerSensitive(TypeComparisonResult result)
 		{
-			return (result < TypeComparisonResult.ErrorList && 
+			return (result < TypeComparisonResult.Last && 
                 result != TypeComparisonResult.Specialize && 
                 result != TypeComparisonResult.SpecializeOnlyCast);
 		}
@@ -397,12 +396,12 @@ namespace Quasar.Compiler
 		{
 			var result = type.CompareToSpecification(spec);
 			if (CheckTypeIntegerSensitive(result) || 
-                (allowDimensionOversize && result == TypeComparisonResult.DimensionOversize))
+                (allowDimensionOversize && result == TypeComparisonResult.DimensionsOversize))
                 return true;
 
             // Device function types never fall back to the mild comparison, so they need an exact
             // or integer-sensitive match.
-            if (type is FunctionTypeInfo && ((FunctionTypeInfo)type).functionType == FunctionTypes.Device)
+            if (type is FunctionTypeInfo && ((FunctionTypeInfo)type).functionType == FunctionTypes.DeviceFunction)
                 return false;
             return CheckTypeWithMildComparison(result);
         }
@@ -414,17 +413,17 @@ namespace Quasar.Compiler
             // but not the reverse.
             return typeSpecA == typeSpecB ||
                 // Integers are as good as Floats (just for matching)
-                (typeSpecA == QValue.Types.Integer && typeSpecB == QValue.Types.Float) ||
-                (typeSpecB == QValue.Types.Integer && typeSpecA == QValue.Types.Float) ||
+                (typeSpecA == QValue.Types.QVT_SCALAR && typeSpecB == QValue.Types.QVT_SCALAR) ||
+                (typeSpecB == QValue.Types.QVT_SCALAR && typeSpecA == QValue.Types.QVT_SCALAR) ||
                 // Pointers are as good as matrices (just for matching)
-                (typeSpecA == QValue.Types.Pointer && typeSpecB == QValue.Types.Matrix) ||
-                (typeSpecA == QValue.Types.Pointer && typeSpecB == QValue.Types.ComplexMatrix) ||
-                (typeSpecA == QValue.Types.Pointer && typeSpecB == QValue.Types.Cell);
+                (typeSpecA == QValue.Types.QVT_UNTYPEDOBJECT && typeSpecB == QValue.Types.QVT_MATRIX) ||
+                (typeSpecA == QValue.Types.QVT_UNTYPEDOBJECT && typeSpecB == QValue.Types.QVT_COMPLEXMATRIX) ||
+                (typeSpecA == QValue.Types.QVT_UNTYPEDOBJECT && typeSpecB == QValue.Types.QVT_CELLMATRIX);
         }
 
         private static bool IsPassedByRef(QValue.Types typeSpec)
         {
-            return typeSpec == QValue.Types.Matrix || typeSpec == QValue.Types.ComplexMatrix || typeSpec == QValue.Types.Cell;
+            return typeSpec == QValue.Types.QVT_MATRIX || typeSpec == QValue.Types.QVT_COMPLEXMATRIX || typeSpec == QValue.Types.QVT_CELLMATRIX;
         }
 
         private static bool TypeCanBeNarrowed(QTypeInfo declType, QTypeInfo inferredType)
@@ -447,18 +446,18 @@ namespace Quasar.Compiler
 
         private static bool IsComplex(QValue b)
         {
-            return b.type == QValue.Types.ComplexDouble || b.type == QValue.Types.ComplexMatrix;
+            return b.type == QValue.Types.QVT_COMPLEXSCALAR || b.type == QValue.Types.QVT_COMPLEXMATRIX;
         }
 
         private static bool IsScalar(QValue b)
         {
-            return b.type == QValue.Types.Double || b.type == QValue.Types.ComplexDouble;
+            return b.type == QValue.Types.QVT_SCALAR || b.type == QValue.Types.QVT_COMPLEXSCALAR;
         }
 
 		private static bool SpeculateScalar(QValue b)
 		{
-            return b.type == QValue.Types.Null || b.type == QValue.Types.Double || b.type == QValue.Types.ComplexDouble ||
-                (b.type == QValue.Types.MultiVariableReference && ((QMultiVarRef)b.value).refs.All(SpeculateScalar));
+            return b.type == QValue.Types.QVT_VOID || b.type == QValue.Types.QVT_SCALAR || b.type == QValue.Types.QVT_COMPLEXSCALAR ||
+                (b.type == QValue.Types.QVT_MULTIVAR_REF && ((QMultiVarRef)b.value).refs.All(SpeculateScalar));
         }
 
         public bool IsPolymorphic(string varname)
@@ -523,10 +522,10 @@ namespace Quasar.Compiler
         static bool IsValidLhs(QValue lhs)
         {
             return lhs.type == QValue.Types.TypeReference ||
-                   lhs.type == QValue.Types.VariableReference ||
-                   lhs.type == QValue.Types.IndexedStructReference ||
-                   lhs.type == QValue.Types.IndexedReference ||
-                   lhs.type == QValue.Types.Pointer;
+                   lhs.type == QValue.Types.QVT_VARIABLE_REF ||
+                   lhs.type == QValue.Types.QVT_MATRIXELMEMBER_REF ||
+                   lhs.type == QValue.Types.QVT_MATRIXEL_REF ||
+                   lhs.type == QValue.Types.QVT_UNTYPEDOBJECT;
         }
 
         static bool IsNullPointer(QValue value)
@@ -543,7 +542,7 @@ namespace Quasar.Compiler
                 return false;
             if (whereClause.IsFunction("$ftype", 1))
                 return true;
-            if (whereClause.symbol.IsOperator(OperatorTypes.LogicalNot) &&
+            if (whereClause.symbol.IsOperator(OperatorTypes.OP_INVERT) &&
                     whereClause.children[0].IsFunction("$ftype", 1))
                 return true;
             return false;
@@ -582,8 +581,8 @@ namespace Quasar.Compiler
 
         public static BooleanExpr EqualityConstraint(string name, ExpressionTreeNode value)
         {
-            var vref = new ExpressionTreeNode(new Symbol(SymbolTypes.VariableRef, name));
-            var relation = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Equal, 2), QTypeInfo.Scalar);
+            var vref = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, name));
+            var relation = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_EQUAL, 2), QTypeInfo.Scalar);
             relation.children = new ExpressionTreeNode[] { vref, value };
             return new BooleanExpr(relation);
         }
@@ -597,7 +596,7 @@ namespace Quasar.Compiler
             {
                 QTypeInfo newInfo = TypeInfoFromValue(value).Copy();
                 newInfo.typeSpec = newType;
-                newInfo.access_modifier &= ~AccessModifiers.Const;
+                newInfo.access_modifier &= ~AccessModifiers.@const;
                 newInfo.constantValue = null;
                 value = ValueFromTypeInfo(newInfo);
             }
@@ -619,13 +618,12 @@ namespace Quasar.Compiler
         {
             switch (node.symbol.type)
             {
-                case SymbolTypes.Integer:
-                case SymbolTypes.Double:
+                case SymbolTypes.Scalar:
                 case SymbolTypes.String:
                     // shortcut, true literals
                     return true;
 
-                case SymbolTypes.VariableRef:
+                case SymbolTypes.Variable:
                     // lookup table of constants, or original defined values
 
                     if (LocateVariable((string)node.symbol.value, out VariableInfo varInfo) && ReferenceEquals(varInfo.definingContext, globalContext))

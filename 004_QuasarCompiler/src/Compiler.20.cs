@@ -13,15 +13,9 @@ using SZ = System.Int32;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Interactivity;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.LLVM;
-using Quasar.Compiler.Runtime;
 
 using Quasar.Computations;
 using Quasar.Computations.Runtime;
-using Quasar.Libraries.Core;
-using Quasar.Native;
-using Quasar.Preprocessor;
-using Quasar.Profiling;
 using Quasar.Runtime;
 
 using Quasar.Interpreter;
@@ -50,7 +44,7 @@ namespace Quasar.Compiler
 			private Quasar.Compiler.Logic.TruthValueSystem privateTVS;
 			
 			public Context(Compiler compiler)
-			: this(compiler, new FunctionDescriptor() { functionType = Quasar.TypeSystem.FunctionTypes.QuasarGlobal })
+			: this(compiler, new FunctionDescriptor() { functionType = Quasar.TypeSystem.FunctionTypes.HostFunction })
 			{
 				this.maxThreadsPerBlock = compiler.settings.GetCUDATargetGPUMaxThreadsPerBlock();
 			}
@@ -269,9 +263,8 @@ namespace Quasar.Compiler
 			{
 				switch (value.type)
 				{
-				case QValue.Types.Integer:
-				case QValue.Types.Float:
-				case QValue.Types.String:
+				case QValue.Types.QVT_SCALAR:
+				case QValue.Types.QVT_STRING:
 					dict.Add(name, new VariableInfo(name, new Quasar.TypeSystem.QTypeInfo(value.type) { constantValue = value }, null, this));
 					break;
 				default:
@@ -436,16 +429,16 @@ namespace Quasar.Compiler
 			AddLoopAttribute();
 
 			var expr = (ExpressionTreeNode)ExpressionCompiler.CompileExpression(parts[1], symbolCache, settings.ParserAcceptsInternalVariableNames);
-			if (!(expr.symbol.type == SymbolTypes.SYM_OPERATOR && expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)))
+			if (!(expr.symbol.type == SymbolTypes.Operator && expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)))
 				throw new GenericCompilerException("For loop: assignment expression expected!");
 
 			string[] iterVariableNames;
 			switch (expr.children[0].symbol.type)
 			{
-			case SymbolTypes.SYM_VARIABLE_REF:
+			case SymbolTypes.Variable:
 				iterVariableNames = new[] { expr.children[0].GetVariableName() };
 				break;
-			case SymbolTypes.SYM_ARRAY_INDEXER:
+			case SymbolTypes.ArrayIndexer:
 				if (expr.children[0].children.All(ExpressionTreeNodeExt.IsVariableRef))
 				{
 					iterVariableNames = expr.children[0].children.Map(ExpressionTreeNodeExt.GetVariableName);
@@ -517,7 +510,7 @@ namespace Quasar.Compiler
 				// and the loop variable together, and the step is fixed at 1.
 				if (iterVars.IsOperator(OperatorTypes.OP_COLON))
 				{
-					iterVars.type = SymbolTypes.SYM_FUNCTION;
+					iterVars.type = SymbolTypes.Function;
 					iterVars.value = string.Empty;
 					iterVars.num_args = 2;
 
@@ -536,7 +529,7 @@ namespace Quasar.Compiler
 						var builder = new PostFixExpressionBuilder();
 						builder.variableRef(iterVariableName);
 						builder.variableRef(loopVars);
-						builder.op(OperatorTypes.OP_COMPARE_LESS);
+						builder.op(OperatorTypes.OP_LESS);
 						instructions.AddLast(new InstructionNodes.JumpIfFalse(linenumber, null, builder));
 						
 						cs.Push(new ControlStatement(ControlTypes.CTL_FOR, instructions.Last, cs.currentLabel) {
@@ -548,7 +541,7 @@ namespace Quasar.Compiler
 				}
 				else if (iterVars.IsOperator(OperatorTypes.OP_COLON_COLON))
 				{
-					iterVars.type = SymbolTypes.SYM_FUNCTION;
+					iterVars.type = SymbolTypes.Function;
 					iterVars.value = string.Empty;
 					iterVars.num_args = 3;
 					
@@ -574,16 +567,16 @@ namespace Quasar.Compiler
 						builder.arrayIndexer(loopVars, 1);
 						builder.function("sign", 1);
 						builder.variableRef(iterVariableName);
-						builder.op(OperatorTypes.OP_MUL);
+						builder.op(OperatorTypes.OP_MULTIPLY);
 						builder.constant(1);
 						builder.arrayIndexer(loopVars, 1);
 						builder.function("sign", 1);
 						builder.constant(2);
 						builder.arrayIndexer(loopVars, 1);
-						builder.op(OperatorTypes.OP_MUL);
+						builder.op(OperatorTypes.OP_MULTIPLY);
 						// The generated comparison is strict, so the stop value itself is never
 						// reached by the iterator.
-						builder.op(OperatorTypes.OP_COMPARE_LESS);
+						builder.op(OperatorTypes.OP_LESS);
 
 						expr = builder;
 		
@@ -609,7 +602,7 @@ namespace Quasar.Compiler
 					var index = "@i" + linenumber;
 					// A bare constant on the right-hand side is rejected; it has to be bracketed
 					// to count as an array.
-					if (iterVars.type == SymbolTypes.SYM_CONSTANT)
+					if (iterVars.type == SymbolTypes.Scalar)
 						throw new GenericCompilerException("For loop: please enclose the right hand side with brackets []");
 					
 					{
@@ -629,7 +622,7 @@ namespace Quasar.Compiler
 						builder.function("numel", 1);
 						builder.constant(1);
 						builder.op(OperatorTypes.OP_SUB);
-						builder.op(OperatorTypes.OP_COMPARE_LESS);
+						builder.op(OperatorTypes.OP_LESS);
 						instructions.AddLast(new InstructionNodes.JumpIfFalse(linenumber, null, builder));
 						cs.Push(new ControlStatement(ControlTypes.CTL_FOR, instructions.Last, cs.currentLabel)
 						        {
@@ -709,7 +702,7 @@ namespace Quasar.Compiler
 			{
 				foreach (var subexpr in expr.children)
 				{
-					foreach (var node in subexpr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.PreOrderTraversal))
+					foreach (var node in subexpr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst))
 					{
 						var i = Array.IndexOf(expr2.symbols, node.symbol);
 						charRangeList.Add(exprCharRanges[i]);
@@ -717,11 +710,11 @@ namespace Quasar.Compiler
 						
 					switch (subexpr.symbol.type)
 					{
-					case SymbolTypes.SYM_OPERATOR:
+					case SymbolTypes.Operator:
 						// Inside an attribute, name=value is turned into an equality so it is
 						// passed as an argument rather than run as an assignment.
 						if (subexpr.symbol.IsOperator (OperatorTypes.OP_ASSIGN)) {
-							subexpr.symbol.Set(new Symbol(SymbolTypes.SYM_OPERATOR, OperatorTypes.OP_EQUALS, 2));
+							subexpr.symbol.Set(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_EQUAL, 2));
 							rawBuilder.val (subexpr);
 						} else {
 							rawBuilder.val (subexpr);
@@ -784,7 +777,7 @@ namespace Quasar.Compiler
 					node = stack[i].First;
 				}
 			}
-			while (node.IsKeyword(KeywordTypes.FUNCTION) && node.Next != null)
+			while (node.IsKeyword(KeywordTypes.KW_FUNCTION) && node.Next != null)
 				node = node.Next;
 			return node;
 		}

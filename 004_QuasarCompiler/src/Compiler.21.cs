@@ -4,26 +4,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using Quasar.Compiler.Analysis;
 using Quasar.Compiler.CodeFactory;
-using Quasar.CompilerBackend;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.WrapperStubs.Runtime;
 using Quasar.Computations;
 using Quasar.Computations.CoreUtils;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Optimization.RuleCreationUtils;
-using Quasar.CompilerBackend.LLVM;
-using Quasar.CompilerBackend.SPIRV;
-using Quasar.HyperionEngine.Serialization;
-using Quasar.HyperionEngine.Utils;
-using Quasar.Native;
 using Quasar.Runtime;
-using Quasar.Compiler.Scanner;
-using Quasar.Computations.OpenCL;
 using Quasar.TypeSystem;
-using Quasar.Visualization;
 using Math = System.Math;
 
 namespace Quasar.Compiler
@@ -333,7 +321,7 @@ namespace Quasar.Compiler
             public bool AnyMatrixWriteAccess()
             {
                 return accesses.SelectMany(node => node.Expr).Any(
-                    n => n.symbol.IsOperator(OperatorTypes.Assign) && n.children[0].symbol.type == SymbolTypes.Identifier &&
+                    n => n.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && n.children[0].symbol.type == SymbolTypes.Variable &&
                          (string) n.children[0].symbol.value == name);
             }
 
@@ -413,7 +401,7 @@ namespace Quasar.Compiler
 
                 switch (value.type)
                 {
-                    case QValue.Types.String:
+                    case QValue.Types.QVT_STRING:
                     {
                         string name = (string) value.value;
                         VariableInfo varInfo;
@@ -454,7 +442,7 @@ namespace Quasar.Compiler
                         value = varInfo.type;
                         break;
                     }
-                    case QValue.Types.PointerToMatrixPixelInfo:
+                    case QValue.Types.QVT_MATRIXEL_REF:
                     {
                         var ptmpi = (QMatrixElemRef)value.value;
 
@@ -463,7 +451,7 @@ namespace Quasar.Compiler
                         // More indices are allowed, but every index past the real dimensions must
                         // be zero.
                         if (m_type.typeSpec != QTypeInfo.TypeSpecType.None && m_type.max_dims > ptmpi.indices.Length &&
-                            ctx.fd.functionType != FunctionTypes.Hyperion)
+                            ctx.fd.functionType != FunctionTypes.HostFunction)
                             ctx.RaiseError("Invalid number of indices for `{0}`: expected {1}, got {2}!", m_type.ToString(), m_type.max_dims, ptmpi.indices.Length);
                         else if (m_type.typeSpec != QTypeInfo.TypeSpecType.None && m_type.max_dims != ptmpi.indices.Length)
                         {
@@ -481,12 +469,12 @@ namespace Quasar.Compiler
                         }
                         return ValueFromTypeInfo(m_type.GetElementTypeAtPosition(ptmpi.indices));
                     }
-                    case QValue.Types.PointerToMatrixPixelMatrix:
+                    case QValue.Types.QVT_MATRIXELMEMBER_REF:
                     {
                         var ptmpm = (QMatrixSliceRef)value.value;
                         var indices = new List<QValue>();
                         // If any index is still undefined, the slice shape cannot be known.
-                        if (ptmpm.indices.Any(index => index.type == QValue.Types.Undefined))
+                        if (ptmpm.indices.Any(index => index.type == QValue.Types.QVT_VOID))
                             return ValueFromTypeInfo(QTypeInfo.Unspecified);
 
                         var m_type = TypeInfoFromValue(ptmpm.matrix);
@@ -519,10 +507,10 @@ namespace Quasar.Compiler
                                 indices.Clear(); // is a linear index
                                 Array.Clear(valSlice, 0, valSlice.Length);
                             }
-                            else if (indexLength.HasValue && ctx.fd.functionType != FunctionTypes.Hyperion)
+                            else if (indexLength.HasValue && ctx.fd.functionType != FunctionTypes.HostFunction)
                                 ctx.RaiseError("Indexing vector has wrong length: expected {0}, got {1}!", m_type.max_dims, indexLength.Value);
                         }
-                        else if (indices.Count > 0 && m_type.max_dims != CountIndices(ptmpm.indices) && ctx.fd.functionType != FunctionTypes.Hyperion)
+                        else if (indices.Count > 0 && m_type.max_dims != CountIndices(ptmpm.indices) && ctx.fd.functionType != FunctionTypes.HostFunction)
                             ctx.RaiseError("Invalid number of indices: expected {0}, got {1}!", m_type.max_dims, ptmpm.indices.Length);
 
                         // One slice dimension over a plain, non-cell matrix gives a vector whose
@@ -530,7 +518,7 @@ namespace Quasar.Compiler
                         // that dimension.
                         if (indices.Count == 1)
                         {
-                            if (m_type.max_dims != CountIndices(ptmpm.indices) && ctx.fd.functionType != FunctionTypes.Hyperion)
+                            if (m_type.max_dims != CountIndices(ptmpm.indices) && ctx.fd.functionType != FunctionTypes.HostFunction)
                                 ctx.RaiseError("Invalid number of indices: expected {0}, got {1}!", m_type.max_dims, ptmpm.indices.Length);
                             var innerIndexType = TypeInfoFromValue(indices[0]);
                             if (innerIndexType.typeLength.HasValue && Utils_II.IsMatrixTypeButNoCell(m_type))
@@ -562,12 +550,12 @@ namespace Quasar.Compiler
                         QTypeInfo outType;
                         switch (ptmpm.matrix.type)
                         {
-                            case QValue.Types.Matrix:
-                            case QValue.Types.CMatrix:
-                            case QValue.Types.Object:
+                            case QValue.Types.QVT_MATRIX:
+                            case QValue.Types.QVT_COMPLEXMATRIX:
+                            case QValue.Types.QVT_UNTYPEDOBJECT:
                                 outType = new QTypeInfo(ptmpm.matrix.type, indices.Count);
                                 outType.typeParameters = TypeInfoFromValue(ptmpm.matrix).typeParameters;
-                                if (ptmpm.matrix.type != QValue.Types.Object)
+                                if (ptmpm.matrix.type != QValue.Types.QVT_UNTYPEDOBJECT)
                                 {
                                     // if the matrix size along the constrained dimension
                                     // of a pointer-to-value-within-matrix/submatrix can be inferred
@@ -618,7 +606,7 @@ namespace Quasar.Compiler
                                 }
                                 break;
                             // A slice of a function reference is typed as Vec.
-                            case QValue.Types.PointerToFunction:
+                            case QValue.Types.QVT_FUNCTION:
                                 return ValueFromTypeInfo(QTypeInfo.Vec);
                             default:
                                 return ValueFromTypeInfo(QTypeInfo.Unspecified);
@@ -637,12 +625,12 @@ namespace Quasar.Compiler
                         return ValueFromTypeInfo(outType);
                     }
 
-                    case QValue.Types.PointerToMember:
+                    case QValue.Types.QVT_MEMBER_REF:
                         {
                             var ptm = (QMemberRef)value.value;
                             switch (ptm.obj.type)
                             {
-                                case QValue.Types.BuiltinObject:
+                                case QValue.Types.QVT_UNTYPEDOBJECT:
                                 {
 			                        var cobj = TypeInfoFromValue(ptm.obj).typedObjectDef;
 			                        // A null object pointer, or an unknown class, gives
@@ -667,7 +655,7 @@ namespace Quasar.Compiler
                                     // type, so every slice rule above applies to it.
                                     return Evaluate(new QMatrixSliceRef(ValueFromTypeInfo(field_v.type), ptm.indices), generateException, trackClosureVariables);
                                 }
-                                case QValue.Types.PointerToReference:
+                                case QValue.Types.QVT_VARIABLE_REF:
                                 {
 			                        var qti2 = TypeInfoFromValue(ptm.obj);
 			                        var cobj = qti2.typedObjectDef;
@@ -680,7 +668,7 @@ namespace Quasar.Compiler
 			                        }
                                     return ValueFromTypeInfo(QTypeInfo.Unspecified);
                                 }
-                                case QValue.Types.Undefined: // no LHS, i.e. x.[1:3] = ...
+                                case QValue.Types.QVT_VOID: // no LHS, i.e. x.[1:3] = ...
                                     return ValueFromTypeInfo(QTypeInfo.Unspecified);
                                 // After the error the original value falls through and is returned
                                 // unevaluated.
@@ -699,7 +687,7 @@ namespace Quasar.Compiler
             /// </summary>
             private static int CountIndices(QValue[] indices)
             {
-                return indices.Sum(ind => ind.type != QValue.Types.MultiVarRef ? 1 : ((QMultiVarRef)ind.value).refs.Length);
+                return indices.Sum(ind => ind.type != QValue.Types.QVT_MULTIVAR_REF ? 1 : ((QMultiVarRef)ind.value).refs.Length);
             }
 
             public QValue Evaluate(QValue value)
@@ -723,13 +711,13 @@ namespace Quasar.Compiler
                     return;
 
                 // do not track type params
-                if (type.type == QValue.Types.Type)
+                if (type.type == QValue.Types.QVT_TYPEINFO)
                 {
-                    if (contexts.LocalContext.fd == null || contexts.LocalContext.fd.functionType == FunctionTypes.Hyperion || QTypeInfo.InternalTypeNames.Contains(varInfo.name))
+                    if (contexts.LocalContext.fd == null || contexts.LocalContext.fd.functionType == FunctionTypes.HostFunction || QTypeInfo.InternalTypeNames.Contains(varInfo.name))
                         return;
                 }
 
-                if (type.type == QValue.Types.Function)
+                if (type.type == QValue.Types.QVT_FUNCTION)
                 {
                     if (((FunctionDescriptor) type.value).flags.HasFlag(FunctionFlags.ApplyReductions))
                         return;
@@ -738,7 +726,7 @@ namespace Quasar.Compiler
                     if (varInfo.flags.HasFlag(VariableInfo.Flags.IsOverloaded))
                         return;
                 }
-                else if (type.type == QValue.Types.BuiltinObject)
+                else if (type.type == QValue.Types.QVT_UNTYPEDOBJECT)
                 {
                     // A captured builtin object is turned into its pointer type. This changes the
                     // stored type of the outer variable itself, before any clone is made.
@@ -808,7 +796,7 @@ namespace Quasar.Compiler
             public void PushVariadicValue(IEnumerable<QValue> variadicValues)
             {
                 // adds a variadic reference that is resolved by the next operation (function call, assignment)
-                stack.Push(new QValue(QValue.Types.MultiVarRef, new QMultiVarRef(variadicValues.ToArray())));
+                stack.Push(new QValue(QValue.Types.QVT_MULTIVAR_REF, new QMultiVarRef(variadicValues.ToArray())));
             }
 
             /// <summary>
@@ -819,7 +807,7 @@ namespace Quasar.Compiler
             public void ExpandVariadicValues(ref int argCount)
             {
                 var topValues = stack.Take(argCount).ToArray();
-                if (topValues.Any(a => a.type == QValue.Types.MultiVarRef))
+                if (topValues.Any(a => a.type == QValue.Types.QVT_MULTIVAR_REF))
                 {
                     // Take returns the values from the top of the stack down. Reversing them
                     // restores push order, so the re-push keeps argument order.
@@ -830,7 +818,7 @@ namespace Quasar.Compiler
                     foreach (var topValue in topValues)
                     {
                         // we have a variadic value somewhere
-                        if (topValue.type == QValue.Types.MultiVarRef)
+                        if (topValue.type == QValue.Types.QVT_MULTIVAR_REF)
                         {
                             var variadicValues = ((QMultiVarRef)topValue.value).refs;
                             Push(variadicValues);

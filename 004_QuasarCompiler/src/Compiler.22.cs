@@ -3,17 +3,11 @@ using System.IO;
 
 using Quasar.Computations;
 using Quasar.Computations.Runtime;
-using Quasar.Parser;
-using Quasar.Config;
-using Quasar.Dataflow;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Instructions;
 using Quasar.Compiler.Logic;
 using Computation = Quasar.Compiler.Instructions.Computation;
 using Quasar.Compiler.FunctionTransforms;
-using Quasar.Debugging;
 using static Quasar.Computations.QValue;
-using Quasar.Native;
 using Quasar.TypeSystem;
 using Quasar.Utils;
 

@@ -37,9 +37,9 @@ namespace Quasar.Compiler
             this.type = type;
             // Scalar kinds count as vectors of length 1, so is_vec_of_length(1) and the
             // length-based formatting agree for scalars and short vectors.
-            this.length = (type == KTypeId.CUSTOM_VEC_X || type == KTypeId.IVEC_X || type == KTypeId.CVEC_X || type == KTypeId.SCALAR || type == KTypeId.IVEC || type == KTypeId.CSCALAR) ? 1 : 0;
+            this.length = (type == KTypeId.vecX || type == KTypeId.ivecX || type == KTypeId.cvecX || type == KTypeId.scalar || type == KTypeId.iscalar || type == KTypeId.cscalar) ? 1 : 0;
             this.ref_id = KRefId.Undefined;
-            this.modifiers = AccessModifiers.NONE;
+            this.modifiers = AccessModifiers.none;
             this.type_info = null;
             this.precision = TypeSystem.QTypeInfo.Flags.None;
             this.functionDescriptor = null;
@@ -70,11 +70,11 @@ namespace Quasar.Compiler
             this.type = type;
             this.length = length;
             this.ref_id = KRefId.Undefined;
-            this.modifiers = AccessModifiers.NONE;
+            this.modifiers = AccessModifiers.none;
             this.symbol = null;
             this.flags = Flags.None;
 
-            if (length <= 1 && type != KTypeId.VEC && type != KTypeId.CVEC)
+            if (length <= 1 && type != KTypeId.vec && type != KTypeId.cvec)
                 this.num_dims = 0;
             else
                 this.num_dims = 1;
@@ -92,11 +92,11 @@ namespace Quasar.Compiler
             this.type = type;
             this.length = length;
             this.ref_id = ref_id;
-            this.modifiers = AccessModifiers.NONE;
+            this.modifiers = AccessModifiers.none;
             this.symbol = null;
             this.flags = Flags.None;
 
-            if (length <= 1 && type != KTypeId.VEC && type != KTypeId.CVEC)
+            if (length <= 1 && type != KTypeId.vec && type != KTypeId.cvec)
                 this.num_dims = 0;
             else
                 this.num_dims = 1;
@@ -126,16 +126,16 @@ namespace Quasar.Compiler
             else
                 switch (this.type)
                 {
-                    case KTypeId.VEC:
+                    case KTypeId.vec:
                         return "vec";
-                    case KTypeId.MAT:
+                    case KTypeId.mat:
                         return "mat";
-                    case KTypeId.CUBE:
+                    case KTypeId.cube:
                         return "cube";
-                    case KTypeId.NCUBE:
+                    case KTypeId.ncube:
                         return String.Format("cube{{{0}}}", num_dims);
 
-                    case KTypeId.CUSTOM_VEC_X:
+                    case KTypeId.vecX:
                         // Precision flags are tested in order half, single, double, so the first
                         // one set wins if several are set.
                         if (precision.HasFlag(QTypeInfo.Flags.Half))
@@ -151,7 +151,7 @@ namespace Quasar.Compiler
 
                     // Unsigned widths are tested before signed ones; with no width flag the name
                     // falls back to ivecN.
-                    case KTypeId.IVEC_X:
+                    case KTypeId.ivecX:
                         if (precision.HasFlag(QTypeInfo.Flags.Uint8))
                             return String.Format("vec[uint8]({0})", this.length);
                         if (precision.HasFlag(QTypeInfo.Flags.Uint16))
@@ -170,7 +170,7 @@ namespace Quasar.Compiler
 
                         return String.Format("ivec{0}", this.length);
 
-                    case KTypeId.SCALAR:
+                    case KTypeId.scalar:
                         if (precision.HasFlag(QTypeInfo.Flags.Half))
                             return "scalar'half";
 
@@ -182,7 +182,7 @@ namespace Quasar.Compiler
 
                         else return "scalar";
 
-                    case KTypeId.CSCALAR:
+                    case KTypeId.cscalar:
                         if (precision.HasFlag(QTypeInfo.Flags.Half))
                             return "cscalar'half";
 
@@ -194,29 +194,29 @@ namespace Quasar.Compiler
 
                         else return "cscalar";
 
-                    case KTypeId.IVEC:
+                    case KTypeId.iscalar:
                         // GetTypeInfo fills and caches type_info on this copy of the struct as a
                         // side effect.
                         return Quasar.TypeSystem.QTypeInfo.IntegerTypeToString(this.GetTypeInfo());
 
-                    case KTypeId.CVEC:
+                    case KTypeId.cvec:
                         return "cvec";
-                    case KTypeId.CMAT:
+                    case KTypeId.cmat:
                         return "cmat";
-                    case KTypeId.CCUBE:
+                    case KTypeId.ccube:
                         return "ccube";
-                    case KTypeId.CNCUBE:
+                    case KTypeId.cncube:
                         return String.Format("ccube{{{0}}}", num_dims);
 
-                    case KTypeId.CVEC_X:
+                    case KTypeId.cvecX:
                         return String.Format("cvec{0}", this.length);
 
-                    case KTypeId.TYPEDOBJECT:
+                    case KTypeId.typed_object:
                         // Throws NullReferenceException if a TYPEDOBJECT has no type_info, because
                         // typed_object_def is then null.
                         return this.typed_object_def.name;
 
-                    case KTypeId.STRING:
+                    case KTypeId.@string:
                         return "string";
 
                     default:
@@ -249,12 +249,12 @@ namespace Quasar.Compiler
 
         public bool is_typedobjectptr()
         {
-            return this.type == KTypeId.TYPEDOBJECT && is_pointerref();
+            return this.type == KTypeId.typed_object && is_pointerref();
         }
 
         public bool is_typedobject()
         {
-            return this.type == KTypeId.TYPEDOBJECT && is_pointerref() == false;
+            return this.type == KTypeId.typed_object && is_pointerref() == false;
         }
 
         /// <summary>
@@ -271,7 +271,7 @@ namespace Quasar.Compiler
 
                     //special checks for typed objects
                     (/*neither is a typed object*/ (this.typed_object_def == null && value.typed_object_def == null) ||
-                     /*both objects are typed objects (or type has no definition)*/ (this.type == KTypeId.TYPEDOBJECT && (this.typed_object_def == null || value.typed_object_def == null)) ||
+                     /*both objects are typed objects (or type has no definition)*/ (this.type == KTypeId.typed_object && (this.typed_object_def == null || value.typed_object_def == null)) ||
                      /*both objects are typed objects - must have the same definition*/ this.typed_object_def.Equals(value.typed_object_def))
                     );
         }
@@ -279,17 +279,17 @@ namespace Quasar.Compiler
         public bool is_vec_of_length(int length)
         {
             // A length of 1 also matches the scalar kinds, whatever their stored length is.
-            return this.type == KTypeId.CUSTOM_VEC_X && this.length == length ||
-                   this.type == KTypeId.IVEC_X && this.length == length ||
-                   this.type == KTypeId.CVEC_X && this.length == length ||
-                   this.type == KTypeId.SCALAR && length == 1 ||
-                   this.type == KTypeId.IVEC && length == 1 ||
-                   this.type == KTypeId.CSCALAR && length == 1;
+            return this.type == KTypeId.vecX && this.length == length ||
+                   this.type == KTypeId.ivecX && this.length == length ||
+                   this.type == KTypeId.cvecX && this.length == length ||
+                   this.type == KTypeId.scalar && length == 1 ||
+                   this.type == KTypeId.iscalar && length == 1 ||
+                   this.type == KTypeId.cscalar && length == 1;
         }
 
         public bool is_integer()
         {
-            return this.type == KTypeId.IVEC_X || this.type == KTypeId.IVEC;
+            return this.type == KTypeId.ivecX || this.type == KTypeId.iscalar;
         }
 
         public bool is_half()
@@ -301,46 +301,46 @@ namespace Quasar.Compiler
 
         public bool is_float()
         {
-            return this.type == KTypeId.CUSTOM_VEC_X ||
-                   this.type == KTypeId.SCALAR ||
-                   this.type == KTypeId.VEC ||
-                   this.type == KTypeId.MAT ||
-                   this.type == KTypeId.CUBE ||
-                   this.type == KTypeId.NCUBE;
+            return this.type == KTypeId.vecX ||
+                   this.type == KTypeId.scalar ||
+                   this.type == KTypeId.vec ||
+                   this.type == KTypeId.mat ||
+                   this.type == KTypeId.cube ||
+                   this.type == KTypeId.ncube;
         }
 
         public bool is_complex()
         {
-            return this.type == KTypeId.CVEC_X ||
-                   this.type == KTypeId.CSCALAR ||
-                   this.type == KTypeId.CVEC ||
-                   this.type == KTypeId.CMAT ||
-                   this.type == KTypeId.CCUBE ||
-                   this.type == KTypeId.CNCUBE;
+            return this.type == KTypeId.cvecX ||
+                   this.type == KTypeId.cscalar ||
+                   this.type == KTypeId.cvec ||
+                   this.type == KTypeId.cmat ||
+                   this.type == KTypeId.ccube ||
+                   this.type == KTypeId.cncube;
         }
 
         public bool is_real()
         {
             // Matrix kinds count as real only when no element type parameters are attached.
-            return this.type == KTypeId.CUSTOM_VEC_X ||
-                   this.type == KTypeId.SCALAR ||
-                   this.type == KTypeId.IVEC ||
-                   ((this.type == KTypeId.VEC || this.type == KTypeId.MAT || this.type == KTypeId.CUBE || this.type == KTypeId.NCUBE) &&
+            return this.type == KTypeId.vecX ||
+                   this.type == KTypeId.scalar ||
+                   this.type == KTypeId.iscalar ||
+                   ((this.type == KTypeId.vec || this.type == KTypeId.mat || this.type == KTypeId.cube || this.type == KTypeId.ncube) &&
                        (this.type_info == null || this.type_info.typeParameters.Length == 0));
         }
 
         public bool is_scalar()
         {
-            return this.type == KTypeId.SCALAR ||
-                   this.type == KTypeId.IVEC ||
-                   this.type == KTypeId.CSCALAR;
+            return this.type == KTypeId.scalar ||
+                   this.type == KTypeId.iscalar ||
+                   this.type == KTypeId.cscalar;
         }
 
         public bool is_vecX()
         {
-            return this.type == KTypeId.CUSTOM_VEC_X ||
-                   this.type == KTypeId.IVEC_X ||
-                   this.type == KTypeId.CVEC_X;
+            return this.type == KTypeId.vecX ||
+                   this.type == KTypeId.ivecX ||
+                   this.type == KTypeId.cvecX;
         }
 
         /// <summary>
@@ -350,10 +350,10 @@ namespace Quasar.Compiler
         public KRef as_integer()
         {
             int new_type;
-            if (this.type == KTypeId.SCALAR || this.type == KTypeId.CSCALAR)
-                new_type = (byte)KTypeId.IVEC;
-            else if (this.type == KTypeId.CUSTOM_VEC_X || this.type == KTypeId.CVEC_X)
-                new_type = (byte)KTypeId.IVEC_X;
+            if (this.type == KTypeId.scalar || this.type == KTypeId.cscalar)
+                new_type = (byte)KTypeId.iscalar;
+            else if (this.type == KTypeId.vecX || this.type == KTypeId.cvecX)
+                new_type = (byte)KTypeId.ivecX;
             else new_type = (byte)this.type;
 
             // The type id goes through int and byte and back; KTypeId values must fit in a byte.
@@ -362,8 +362,8 @@ namespace Quasar.Compiler
 
         public bool is_vector_or_matrix()
         {
-            return this.type == KTypeId.VEC || this.type == KTypeId.MAT || this.type == KTypeId.CUBE || this.type == KTypeId.NCUBE ||
-                   this.type == KTypeId.CVEC || this.type == KTypeId.CMAT || this.type == KTypeId.CCUBE || this.type == KTypeId.CNCUBE;
+            return this.type == KTypeId.vec || this.type == KTypeId.mat || this.type == KTypeId.cube || this.type == KTypeId.ncube ||
+                   this.type == KTypeId.cvec || this.type == KTypeId.cmat || this.type == KTypeId.ccube || this.type == KTypeId.cncube;
         }
 
         /// <summary>
@@ -374,15 +374,15 @@ namespace Quasar.Compiler
             int new_type;
             switch (this.type)
             {
-                case KTypeId.IVEC:
-                case KTypeId.CSCALAR:
-                case KTypeId.SCALAR:
-                    new_type = (byte)KTypeId.SCALAR;
+                case KTypeId.iscalar:
+                case KTypeId.cscalar:
+                case KTypeId.scalar:
+                    new_type = (byte)KTypeId.scalar;
                     break;
-                case KTypeId.IVEC_X:
-                case KTypeId.CVEC_X:
-                case KTypeId.CUSTOM_VEC_X:
-                    new_type = (byte)KTypeId.CUSTOM_VEC_X;
+                case KTypeId.ivecX:
+                case KTypeId.cvecX:
+                case KTypeId.vecX:
+                    new_type = (byte)KTypeId.vecX;
                     break;
                 default:
                     new_type = (byte)this.type;
@@ -401,14 +401,14 @@ namespace Quasar.Compiler
             int new_type;
             switch (this.type)
             {
-                case KTypeId.SCALAR:
-                case KTypeId.IVEC:
-                    new_type = (byte)KTypeId.CSCALAR;
+                case KTypeId.scalar:
+                case KTypeId.iscalar:
+                    new_type = (byte)KTypeId.cscalar;
                     break;
 
-                case KTypeId.CUSTOM_VEC_X:
-                case KTypeId.IVEC_X:
-                    new_type = (byte)KTypeId.CVEC_X;
+                case KTypeId.vecX:
+                case KTypeId.ivecX:
+                    new_type = (byte)KTypeId.cvecX;
                     break;
 
                 default:
@@ -426,17 +426,17 @@ namespace Quasar.Compiler
         public KRef get_elem_type()
         {
             if (is_integer())
-                return new KRef((KTypeId)(byte)KTypeId.IVEC) { precision = this.precision & TypeSystem.QTypeInfo.Flags.IntegerType};
+                return new KRef((KTypeId)(byte)KTypeId.iscalar) { precision = this.precision & TypeSystem.QTypeInfo.Flags.IntegerType};
             else if (is_complex())
-                return new KRef((KTypeId)(byte)KTypeId.CSCALAR);
+                return new KRef((KTypeId)(byte)KTypeId.cscalar);
             else if (is_real())
-                return new KRef((KTypeId)(byte)KTypeId.SCALAR) { precision = this.precision & TypeSystem.QTypeInfo.Flags.FloatType };
+                return new KRef((KTypeId)(byte)KTypeId.scalar) { precision = this.precision & TypeSystem.QTypeInfo.Flags.FloatType };
             else if (this.type_info != null && this.type_info.IsIntegerMatrixType)
             {
                 var it = this.type_info.typeParameters[0].flags;
                 // The element takes the integer width of the first type parameter, with length 1.
-                var res = new KRef((KTypeId)(byte)KTypeId.IVEC, 1, it & TypeSystem.QTypeInfo.Flags.IntegerType);
-                res.type_info = new QTypeInfo(QValue.Types.Scalar) { flags = it & (TypeSystem.QTypeInfo.Flags.IntegerType | TypeSystem.QTypeInfo.Flags.IntegerSign) };
+                var res = new KRef((KTypeId)(byte)KTypeId.iscalar, 1, it & TypeSystem.QTypeInfo.Flags.IntegerType);
+                res.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR) { flags = it & (TypeSystem.QTypeInfo.Flags.IntegerType | TypeSystem.QTypeInfo.Flags.IntegerSign) };
                 return res;
             }
             else 
@@ -448,34 +448,32 @@ namespace Quasar.Compiler
                     KRef ret = new KRef();
                     switch (matInfo.typeSpec)
                     {
-                        case QValue.Types.Scalar:
-                            ret.type = KTypeId.SCALAR;
+                        case QValue.Types.QVT_SCALAR:
+                            ret.type = KTypeId.scalar;
                             ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.FloatType;
                             break;
-                        case QValue.Types.ComplexScalar:
-                            ret.type = KTypeId.CSCALAR;
+                        case QValue.Types.QVT_COMPLEXSCALAR:
+                            ret.type = KTypeId.cscalar;
                             ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.FloatType;
                             break;
-                        case QValue.Types.Matrix:
-                        case QValue.Types.Volume:
+                        case QValue.Types.QVT_MATRIX:
                             // max_dims 1, 2 and 3 map to VEC, MAT and CUBE, and anything else maps
                             // to NCUBE with num_dims kept. Example: max_dims 5 gives NCUBE with
                             // num_dims 5.
-                            ret.type = (KTypeId)(byte)(matInfo.max_dims == 1 ? KTypeId.VEC : matInfo.max_dims == 2 ? KTypeId.MAT : matInfo.max_dims == 3 ? KTypeId.CUBE : KTypeId.NCUBE);
+                            ret.type = (KTypeId)(byte)(matInfo.max_dims == 1 ? KTypeId.vec : matInfo.max_dims == 2 ? KTypeId.mat : matInfo.max_dims == 3 ? KTypeId.cube : KTypeId.ncube);
                             ret.num_dims = matInfo.max_dims;
                             break;
-                        case QValue.Types.ComplexMatrix:
-                            ret.type = (KTypeId)(byte)(matInfo.max_dims == 1 ? KTypeId.CVEC : matInfo.max_dims == 2 ? KTypeId.CMAT : matInfo.max_dims == 3 ? KTypeId.CCUBE : KTypeId.CNCUBE);
+                        case QValue.Types.QVT_COMPLEXMATRIX:
+                            ret.type = (KTypeId)(byte)(matInfo.max_dims == 1 ? KTypeId.cvec : matInfo.max_dims == 2 ? KTypeId.cmat : matInfo.max_dims == 3 ? KTypeId.ccube : KTypeId.cncube);
                             ret.num_dims = matInfo.max_dims;
                             break;
-                        case QValue.Types.TypedObject:
-                            ret.type = KTypeId.TYPEDOBJECT;
+                        case QValue.Types.QVT_TYPEDOBJECT:
+                            ret.type = KTypeId.typed_object;
                             break;
-                        case QValue.Types.Function:
-                            ret.type = KTypeId.FUNCTION;
+                        case QValue.Types.QVT_FUNCTION:
+                            ret.type = KTypeId.lambda_expression;
                             break;
-                        case QValue.Types.FunctionReference:
-                            ret.type = KTypeId.FUNCTIONREF;
+                            ret.type = KTypeId.lambda_expression;
                             break;
 
                         default:
@@ -496,46 +494,46 @@ namespace Quasar.Compiler
             // Flags in type_info take priority over the type id, so an integer-typed matrix gives
             // an IVEC_X cell vector.
             if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerSign) > 0)
-                return new KRef((KTypeId)(byte)KTypeId.IVEC_X, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerType) ;
+                return new KRef((KTypeId)(byte)KTypeId.ivecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerType) ;
 
             else if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType) > 0)
-                return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType);
+                return new KRef((KTypeId)(byte)KTypeId.vecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType);
 
             else if (is_integer())
-                return new KRef((KTypeId)(byte)KTypeId.IVEC_X, length);
+                return new KRef((KTypeId)(byte)KTypeId.ivecX, length);
 
             else if (is_complex())
-                return new KRef((KTypeId)(byte)KTypeId.CVEC_X, length);
+                return new KRef((KTypeId)(byte)KTypeId.cvecX, length);
 
             else if (this.type_info != null && this.type_info.typeParameters.Length > 0)
             {
                 var elem_type = type_info.GetElementType();
                 switch (elem_type.typeSpec)
                 {
-                    case QValue.Types.Scalar:
+                    case QValue.Types.QVT_SCALAR:
                         if ((elem_type.flags & QTypeInfo.Flags.IntegerSign) > 0)
                         {
                             // When IntegerSign is the only bit left there is no width to pass on,
                             // so the default-precision constructor is used.
                             var flgs = (elem_type.flags & (QTypeInfo.Flags.IntegerType)) | QTypeInfo.Flags.IntegerSign;
                             return flgs == QTypeInfo.Flags.IntegerSign ?
-                                new KRef((KTypeId)(byte)KTypeId.IVEC_X, length) { modifiers = elem_type.access_modifier } :
-                                new KRef((KTypeId)(byte)KTypeId.IVEC_X, length, flgs) { modifiers = elem_type.access_modifier };
+                                new KRef((KTypeId)(byte)KTypeId.ivecX, length) { modifiers = elem_type.access_modifier } :
+                                new KRef((KTypeId)(byte)KTypeId.ivecX, length, flgs) { modifiers = elem_type.access_modifier };
                         }
                         else if ((elem_type.flags & TypeSystem.QTypeInfo.Flags.FloatType) > 0)
-                            return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length, elem_type.flags & QTypeInfo.Flags.FloatType);
+                            return new KRef((KTypeId)(byte)KTypeId.vecX, length, elem_type.flags & QTypeInfo.Flags.FloatType);
                         else
-                            return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length);
+                            return new KRef((KTypeId)(byte)KTypeId.vecX, length);
                         
-                    case QValue.Types.ComplexScalar:
-                        return new KRef((KTypeId)(byte)KTypeId.CVEC_X, length);
+                    case QValue.Types.QVT_COMPLEXSCALAR:
+                        return new KRef((KTypeId)(byte)KTypeId.cvecX, length);
 
                     default:
                         throw new InvalidOperationException(String.Format("Cell vector operation is not supported for matrices of type '{0}'!", this.type_info.ToString()));
                 }
             }
             else
-                return new KRef((KTypeId)(byte)KTypeId.CUSTOM_VEC_X, length, this.precision & TypeSystem.QTypeInfo.Flags.FloatType);
+                return new KRef((KTypeId)(byte)KTypeId.vecX, length, this.precision & TypeSystem.QTypeInfo.Flags.FloatType);
         }
 
         /// <summary>
@@ -549,62 +547,62 @@ namespace Quasar.Compiler
             else
                 switch (this.type)
                 {
-                    case KTypeId.SCALAR:
-                        this.type_info = new QTypeInfo(QValue.Types.Scalar, flags: QTypeInfo.Flags.FloatType & this.precision);
+                    case KTypeId.scalar:
+                        this.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR, flags: QTypeInfo.Flags.FloatType & this.precision);
                         break;
 
-                    case KTypeId.IVEC:
-                        this.type_info = new QTypeInfo(QValue.Types.Scalar, flags: QTypeInfo.Flags.IntegerSign | this.precision);
+                    case KTypeId.iscalar:
+                        this.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR, flags: QTypeInfo.Flags.IntegerSign | this.precision);
                         break;
 
-                    case KTypeId.CSCALAR:
+                    case KTypeId.cscalar:
                         this.type_info = QTypeInfo.Cscalar;
                         break;
 
-                    case KTypeId.VEC:
+                    case KTypeId.vec:
                         this.type_info = QTypeInfo.Vec;
                         break;
 
-                    case KTypeId.MAT:
+                    case KTypeId.mat:
                         this.type_info = QTypeInfo.Mat;
                         break;
 
-                    case KTypeId.CUBE:
+                    case KTypeId.cube:
                         this.type_info = QTypeInfo.Cube;
                         break;
 
-                    case KTypeId.NCUBE:
+                    case KTypeId.ncube:
                         this.type_info = QTypeInfo.NCube(num_dims);
                         break;
 
-                    case KTypeId.CUSTOM_VEC_X:
-                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.Matrix, this.length, QTypeInfo.Flags.FloatType & this.precision);
+                    case KTypeId.vecX:
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, this.length, QTypeInfo.Flags.FloatType & this.precision);
                         break;
 
-                    case KTypeId.IVEC_X:
-                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.Matrix, this.length, QTypeInfo.Flags.IntegerSign | this.precision);
+                    case KTypeId.ivecX:
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, this.length, QTypeInfo.Flags.IntegerSign | this.precision);
                         break;
 
-                    case KTypeId.CVEC:
+                    case KTypeId.cvec:
                         this.type_info = QTypeInfo.Cvec;
                         break;
 
-                    case KTypeId.CMAT:
+                    case KTypeId.cmat:
                         this.type_info = QTypeInfo.Cmat;
                         break;
 
-                    case KTypeId.CCUBE:
+                    case KTypeId.ccube:
                         this.type_info = QTypeInfo.Ccube;
                         break;
 
-                    case KTypeId.CNCUBE:
+                    case KTypeId.cncube:
                         this.type_info = QTypeInfo.CNCube(num_dims);
                         break;
 
-                    case KTypeId.CVEC_X:
-                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.ComplexMatrix, this.length); break;
+                    case KTypeId.cvecX:
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_COMPLEXMATRIX, this.length); break;
 
-                    case KTypeId.STRING:
+                    case KTypeId.@string:
                         this.type_info = QTypeInfo.String;
                         break;
 
@@ -623,7 +621,7 @@ namespace Quasar.Compiler
         /// </summary>
         public static implicit operator QValue(KRef kref)
             {
-                return new QValue(QValue.Types.KernelRef, kref);
+                return new QValue(QValue.Types.QVT_KREF, kref);
             }
 
         [System.Diagnostics.Conditional("DEBUG")]

@@ -13,9 +13,7 @@ namespace Quasar.Compiler
     using Quasar.Compiler.Logic;
     using Quasar.Computations;
     using Quasar.Computations.CPU;
-    using Quasar.Computations.Generators;
     using Quasar.Computations.Math;
-    using Quasar.Computations.GPU;
     using Quasar.Computations.Runtime;
     using Quasar.Compiler.CodeFactory;
     using Quasar.Compiler.Expressions;
@@ -56,10 +54,10 @@ namespace Quasar.Compiler
             // When a $inline-wrapped function reference is found, it is rewritten into a plain
             // call with the same arguments. The visitor then returns false instead of true for
             // that node.
-            node.Visit(ExpressionTreeNode.VisitingStrategy.TopDown, delegate(ExpressionTreeNode n)
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, delegate(ExpressionTreeNode n)
             {
                 string function_name = null;
-                if (n.symbol.type == SymbolTypes.FunctionRef
+                if (n.symbol.type == SymbolTypes.Referencer
                     && n.children[0].IsFunction("$inline")
                     && n.children[0].children[0].IsVariableRef(out function_name))
                 {
@@ -123,7 +121,7 @@ namespace Quasar.Compiler
         // returns the dimensionality of the specified kernel function descriptor
         public static int GetKernelFunctionDims(FunctionDescriptor kfd)
         {
-            if (kfd.functionType != Quasar.TypeSystem.FunctionTypes.Kernel)
+            if (kfd.functionType != Quasar.TypeSystem.FunctionTypes.KernelFunction)
                 return 0;
 
             int numIterations = 0;
@@ -157,8 +155,8 @@ namespace Quasar.Compiler
             // function value. The global context never qualifies, and neither does a function
             // flagged as not specialisable.
             return fd.name != Compiler.GLOBAL_CONTEXT_NAME
-                && (fd.inArgs.Any(arg => !arg.type.IsStatic || arg.type.typeSpec == QValue.Types.Function)
-                    || fd.closureVars.fields.Values.Any(f => !f.type.IsStatic || f.type.typeSpec == QValue.Types.Function))
+                && (fd.inArgs.Any(arg => !arg.type.IsStatic || arg.type.typeSpec == QValue.Types.QVT_FUNCTION)
+                    || fd.closureVars.fields.Values.Any(f => !f.type.IsStatic || f.type.typeSpec == QValue.Types.QVT_FUNCTION))
                 && !fd.flags.HasFlag(FunctionFlags.NotSpecializable);
         }
 
@@ -260,9 +258,7 @@ namespace Quasar.Compiler
             switch (constantValue.type)
             {
                 // scalar operations
-                case QValue.Types.Double:
-                case QValue.Types.Logical:
-                case QValue.Types.Int:
+                case QValue.Types.QVT_SCALAR:
                     // NOTE: technically, we are shortchanging ourselves here, because a constant has to be enclosed by const()
                     // instead, we rely on Quasar's type promotion to do this for us --- to change this, we will have to modify
                     // the branch divergence reduction as well, which looks for constant nodes
@@ -272,7 +268,7 @@ namespace Quasar.Compiler
                         builder.val(new ExpressionTreeNode(constantValue.ToSymbol()));
                     break;
                 // matrix
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     Matrix matrix = (Matrix)constantValue.value;
                     QTypeInfo eltTypeSpec = specTypeInfo.GetElementType();
                     // A one-dimensional matrix becomes a single vector constructor, and its length
@@ -314,7 +310,7 @@ namespace Quasar.Compiler
                     }
                     break;
                 // complex matrix
-                case QValue.Types.ComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     ComplexMatrix complexMatrix = (ComplexMatrix)constantValue.value;
                     eltTypeSpec = specTypeInfo.GetElementType();
                     if ((ndims = complexMatrix.numdims) == 1) // shortcut for vectors
@@ -360,7 +356,7 @@ namespace Quasar.Compiler
             QTypeInfo constValueTypeInfo = (QTypeInfo)constantExpression.type.value;
             constValueTypeInfo.typeSpec = constantValue.type;
             constValueTypeInfo.max_dims = ndims;
-            constValueTypeInfo.access_modifier |= AccessModifiers.Constexpr;
+            constValueTypeInfo.access_modifier |= AccessModifiers.@const;
             constValueTypeInfo.typeLength = typeLength;
             constValueTypeInfo.fixedMatrixSize = dims;
             constValueTypeInfo.constantValue = constantValue;
@@ -538,7 +534,7 @@ namespace Quasar.Compiler
             // A null target selects all platforms. Matching on names ignores case, and an unknown
             // name throws.
             if (targetString == null)
-                return Quasar.Computations.PlatformTargets.All;
+                return Quasar.Computations.PlatformTargets.Default;
 
             Quasar.Computations.PlatformTargets parseResult;
             if (!Enum.TryParse<Quasar.Computations.PlatformTargets>(targetString, true, out parseResult))
@@ -556,7 +552,7 @@ namespace Quasar.Compiler
                 tl.BeginFunction(function.Name, function.descriptor.contextName, function.MetaDescription, function.MetaReference, function.Content.LineNumberRange);
                 // The untouched function body is logged as an initial pass marked as applied. This
                 // gives the log a starting state that later passes can be compared against.
-                tl.BeginPass(OPTPIPELINE_INITNAME, null, Quasar.Computations.PlatformTargets.All);
+                tl.BeginPass(OPTPIPELINE_INITNAME, null, Quasar.Computations.PlatformTargets.Default);
                 cb.PushRange(function.Content);
                 tl.EndPass(true, cb);
                 cb.PopRange();

@@ -13,10 +13,7 @@ using Quasar.TypeSystem;
 using IO = System.IO;
 using CompilerIO = Quasar.Compiler.IO;
 using System.Diagnostics;
-using Quasar.Targets.CUDA;
-using Quasar.Targets.LLVM;
 using Quasar.Runtime;
-using Qs.Runtime;
 using Quasar.Compiler.Backends.LLVM;
 using Quasar.Compiler.Backends.CUDA;
 using Quasar.RuntimeSystem;
@@ -101,7 +98,7 @@ namespace Quasar.Compiler
                 if (data.function != null && streamTransformsApplied != null &&
                     streamTransformsApplied.Any())
                 {
-                    data.log.BeginPass("Code intelligence", "Generic code enhancements and preprocessing for subsequent optimization", PlatformTargets.All);
+                    data.log.BeginPass("Code intelligence", "Generic code enhancements and preprocessing for subsequent optimization", PlatformTargets.Default);
                     data.codeBlock.PushRange(data.function.Content);
                     data.log.EndPass(true, data.codeBlock);
                     data.codeBlock.PopRange();
@@ -111,7 +108,7 @@ namespace Quasar.Compiler
                     bool changed = false;
                     try
                     {
-                        data.log.BeginPass(transform.Name, transform.Description, PlatformTargets.All);
+                        data.log.BeginPass(transform.Name, transform.Description, PlatformTargets.Default);
                         changed = transform.PostProcess(data);
                     }
                     catch (Exception)
@@ -147,8 +144,8 @@ namespace Quasar.Compiler
                     // attribute.
                     if (CompilationPhase == CompilationPhases.KernelCompilation)
                     {
-                        if (func.descriptor.functionType == FunctionTypes.Device ||
-                            func.descriptor.functionType == FunctionTypes.Function)
+                        if (func.descriptor.functionType == FunctionTypes.DeviceFunction ||
+                            func.descriptor.functionType == FunctionTypes.HostFunction)
                         {
                             // PushRange and PopRange must stay paired so the code block's range is
                             // restored for later users.
@@ -220,17 +217,17 @@ namespace Quasar.Compiler
                 switch (settings.computationPreference)
                 {
                     case ComputationPreference.CPUOnly: settings.PlatformTarget = PlatformTargets.CPU; break;
-                    case ComputationPreference.CUDA: settings.PlatformTarget = PlatformTargets.CPU | PlatformTargets.CUDA; break;
+                    case ComputationPreference.CUDA: settings.PlatformTarget = PlatformTargets.CPU | PlatformTargets.NVidia_CUDA; break;
                     case ComputationPreference.GenericCPU_CUDA_OpenCL: settings.PlatformTarget = PlatformTargets.CPU | PlatformTargets.OpenCL; break;
                 }
 
                 /* default configuration all enabled targets */
                 if (settings.computationPreference == ComputationPreference.CUDA)
                 {
-                    if (settings.CUDABackEnd == CUDABackEndCompiler.NVidiaC_OpenCL ||
+                    if (settings.CUDABackEnd == CUDABackEndCompiler.NVidiaC ||
                         settings.CUDABackEnd == CUDABackEndCompiler.NVidiaRTC)
                     {
-                        tmp_kernelGenerators.Add(new CuKernelFunctionGen(program, settings, PlatformTargets.CUDA, stdOut));
+                        tmp_kernelGenerators.Add(new CuKernelFunctionGen(program, settings, PlatformTargets.NVidia_CUDA, stdOut));
                     }
                 }
                 // A non-LLVM CPU back end uses the same generator class as CUDA, with the CPU
@@ -240,7 +237,7 @@ namespace Quasar.Compiler
                     tmp_kernelGenerators.Add(new CuKernelFunctionGen(program, settings, PlatformTargets.CPU, stdOut));
                 }
                 if (settings.computationPreference == ComputationPreference.GenericCPU_CUDA_OpenCL &&
-                   settings.OpenCLBackEnd == OpenCLBackEndCompiler.NVidiaC)
+                   settings.OpenCLBackEnd == OpenCLBackEndCompiler.OpenCLDriver)
                 {
                     tmp_kernelGenerators.Add(new LLVMKernelFunctionGen(program, settings, LLVMTarget.Generic_OpenCL, stdOut));
                 }
@@ -261,10 +258,10 @@ namespace Quasar.Compiler
             }
             else
             {
-                if (settings.PlatformTarget.HasFlag(PlatformTargets.CUDA) &&
-                    (settings.CUDABackEnd == CUDABackEndCompiler.NVidiaC_OpenCL || settings.CUDABackEnd == CUDABackEndCompiler.NVidiaRTC))
+                if (settings.PlatformTarget.HasFlag(PlatformTargets.NVidia_CUDA) &&
+                    (settings.CUDABackEnd == CUDABackEndCompiler.NVidiaC || settings.CUDABackEnd == CUDABackEndCompiler.NVidiaRTC))
                 {
-                    tmp_kernelGenerators.Add(new CuKernelFunctionGen(program, settings, PlatformTargets.CUDA, stdOut));
+                    tmp_kernelGenerators.Add(new CuKernelFunctionGen(program, settings, PlatformTargets.NVidia_CUDA, stdOut));
                 }
                 if (settings.PlatformTarget.HasFlag(PlatformTargets.CPU) && settings.CPUBackEnd != CPUBackEndCompiler.LLVM)
                 {
@@ -273,16 +270,16 @@ namespace Quasar.Compiler
                 // `&&` binds tighter than `||`. A target whose OpenCL bits equal GenericOpenCL
                 // therefore adds the generic OpenCL generator whatever the OpenCL back end is.
                 if ((settings.PlatformTarget & PlatformTargets.OpenCL).ToBoolean() &&
-                       settings.OpenCLBackEnd == OpenCLBackEndCompiler.NVidiaC ||
-                       (settings.PlatformTarget & PlatformTargets.OpenCL) == PlatformTargets.GenericOpenCL)
+                       settings.OpenCLBackEnd == OpenCLBackEndCompiler.OpenCLDriver ||
+                       (settings.PlatformTarget & PlatformTargets.OpenCL) == PlatformTargets.Generic_OpenCL)
                 {
                     tmp_kernelGenerators.Add(new LLVMKernelFunctionGen(program, settings, LLVMTarget.Generic_OpenCL, stdOut));
                 }
-                if (settings.PlatformTarget.HasFlag(PlatformTargets.CUDA) && settings.CUDABackEnd == CUDABackEndCompiler.LLVM)
+                if (settings.PlatformTarget.HasFlag(PlatformTargets.NVidia_CUDA) && settings.CUDABackEnd == CUDABackEndCompiler.LLVM)
                 {
                     tmp_kernelGenerators.Add(new LLVMKernelFunctionGen(program, settings, LLVMTarget.NVidia_CUDA, stdOut));
                 }
-                if (settings.PlatformTarget.HasFlag(PlatformTargets.NVidiaOpenCL) && settings.OpenCLBackEnd == OpenCLBackEndCompiler.LLVM)
+                if (settings.PlatformTarget.HasFlag(PlatformTargets.NVidia_OpenCL) && settings.OpenCLBackEnd == OpenCLBackEndCompiler.LLVM)
                 {
                     tmp_kernelGenerators.Add(new LLVMKernelFunctionGen(program, settings, LLVMTarget.NVidia_OpenCL, stdOut));
                 }
@@ -293,9 +290,9 @@ namespace Quasar.Compiler
                 }
                 // An FPGA generator is created only when FPGA is requested explicitly. The default
                 // branch never adds one.
-                if (settings.PlatformTarget.HasFlag(PlatformTargets.FPGA))
+                if (settings.PlatformTarget.HasFlag(PlatformTargets.Xilinx_FPGA_HLS))
                 {
-                    tmp_kernelGenerators.Add(new VivadoHLSKernelFunctionGen(program, settings, PlatformTargets.FPGA, stdOut));
+                    tmp_kernelGenerators.Add(new VivadoHLSKernelFunctionGen(program, settings, PlatformTargets.Xilinx_FPGA_HLS, stdOut));
                 }
             }
             // The compilers wrap the same generator objects that receive the event handlers below,
@@ -369,7 +366,7 @@ namespace Quasar.Compiler
                 return ret;
             }
             if (ignore_case)
-                stack.Evaluate(new QValue(QValue.Types.Identifier, varName), ignore_case);
+                stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, varName), ignore_case);
             // Unknown names are reported as local with an unspecified type.
             isLocal = true;
             return QTypeInfo.Unspecified;
@@ -419,7 +416,7 @@ namespace Quasar.Compiler
             bool loadedFromBinary = false;
             if (settings.EnableQBinGeneration)
             {
-                qls_path = program.GetFileName(CompiledProgram.FileTypes.QLS);
+                qls_path = program.GetFileName(CompiledProgram.FileTypes.QuasarBinary);
                 // The cached binary is reused only when it exists and was written no earlier than
                 // the source file, compared in UTC. A program without a source file name is always
                 // compiled.
@@ -446,8 +443,8 @@ namespace Quasar.Compiler
                         {
                             // Non-regular functions with any argument of unknown type are flagged
                             // as generic again, as this flag is set here after loading.
-                            if (func.descriptor.functionType != FunctionTypes.Function &&
-                                func.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.Unknown))
+                            if (func.descriptor.functionType != FunctionTypes.HostFunction &&
+                                func.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.QVT_VOID))
                             {
                                 func.descriptor.flags |=  FunctionFlags.IsGenericFunction;
                             }
@@ -457,13 +454,13 @@ namespace Quasar.Compiler
                         {
                             // Nested function descriptors are registered in the local context so
                             // calls to them resolve as they would after a normal compile.
-                            LocalContext[func.Name] = new VariableInfo(func.Name, new QValue(QValue.Types.FunctionDescriptor,
+                            LocalContext[func.Name] = new VariableInfo(func.Name, new QValue(QValue.Types.QVT_FUNCTION,
                                 func.descriptor), func, LocalContext);
                         }
                     }
                     foreach (var depProgram in program.Dependencies)
                         pool[depProgram.module_name] = (CompiledProgram)depProgram;
-                    ImportModuleDefs(program, ModuleImportOptions.Default);
+                    ImportModuleDefs(program, ModuleImportOptions.None);
                     // The global context is given a descriptor named GLOBAL_CONTEXT_NAME so that
                     // code looking for a context descriptor finds one for the module.
                     LocalContext.fd = new FunctionDescriptor {
@@ -486,14 +483,14 @@ namespace Quasar.Compiler
                 program.kernelFunctions.Clear();
                 program.ClearDependencies();
 
-                ImportModule(ModuleImportInfo, ModuleImportOptions.Default);
+                ImportModule(ModuleImportInfo, ModuleImportOptions.None);
 
                 if (!settings.SkipPhaseII)
                     PhaseII_CompileRange(instructions.All);
 
                 if (settings.EnableQBinGeneration)
                 {
-                    qls_path = program.GetFileName(CompiledProgram.FileTypes.QLS);
+                    qls_path = program.GetFileName(CompiledProgram.FileTypes.QuasarBinary);
                     if (!string.IsNullOrEmpty(program.source_filename))
                     {
                         // The binary is written only when it is missing or older than the source,
@@ -527,11 +524,11 @@ namespace Quasar.Compiler
                     VariableInfo varInfoA, varInfoB;
                     if (data.numOverloads > 0 && LocalContext.TryGetValue(desc.name, out varInfoA))
                     {
-                        if (varInfoA.type.type == QValue.Types.Function || varInfoA.type.type == QValue.Types.FunctionDescriptor)
+                        if (varInfoA.type.type == QValue.Types.QVT_FUNCTION || varInfoA.type.type == QValue.Types.QVT_FUNCTION)
                         {
                             if (LocalContext.TryGetValue(data.originalName, out varInfoB))
                             {
-                                if (varInfoB.type.type == QValue.Types.Function || varInfoB.type.type == QValue.Types.FunctionDescriptor)
+                                if (varInfoB.type.type == QValue.Types.QVT_FUNCTION || varInfoB.type.type == QValue.Types.QVT_FUNCTION)
                                 {
                                     LocalContext.Remove(data.originalName);
                                 }
@@ -593,7 +590,7 @@ namespace Quasar.Compiler
                 {
                     switch (cur.Type)
                     {
-                        case InstructionTypes.Expression:
+                        case InstructionTypes.II_EXPRESSION:
                             InstructionNodes.Expression exprInstr = (InstructionNodes.Expression)cur;
                             var expr = cur.Expr;
                             if (expr.IsCodeAttribute())
@@ -607,21 +604,21 @@ namespace Quasar.Compiler
                             PerformReductionBasedExprOptimization(exprInstr);
                             JunkDetection(cur);
                             break;
-                        case InstructionTypes.JumpIfFalse:
+                        case InstructionTypes.II_JUMP_FALSE:
                             InstructionNodes.JumpIfFalse jmpFalseInstr = (InstructionNodes.JumpIfFalse)cur;
                             CheckJumpConditionForCommonFallacies(jmpFalseInstr.Expr);
                             PerformReductionBasedExprOptimization(jmpFalseInstr, true, settings.SimplifyExpressions);
                             var tinfo = jmpFalseInstr.Expr.TypeInfo;
                             // An unknown type is tolerated here, because it may only be resolved
                             // later.
-                            if (tinfo.typeSpec != QValue.Types.Unknown && !Utils_II.IsScalar(tinfo))
+                            if (tinfo.typeSpec != QValue.Types.QVT_VOID && !Utils_II.IsScalar(tinfo))
                             {
                                 LocalContext.RaiseError("if requires a scalar expression (got expression of type `{0}`)", tinfo.ToString());
                             }
                             break;
-                        case InstructionTypes.Jump:
+                        case InstructionTypes.II_JUMP_LOCAL:
                             break;
-                        case InstructionTypes.Switch:
+                        case InstructionTypes.II_SWITCH:
                             InstructionNodes.Switch switchInstr = (InstructionNodes.Switch)cur;
                             PerformReductionBasedExprOptimization(switchInstr, true);
                             JunkDetection(cur);
@@ -631,7 +628,7 @@ namespace Quasar.Compiler
                             {
                                 foreach (InstructionNodes.Switch.Case caseInstr in switchInstr.cases)
                                 {
-                                    if (caseInstr.Value.type != SymbolTypes.Identifier)
+                                    if (caseInstr.Value.type != SymbolTypes.Variable)
                                     {
                                         LocalContext.RaiseError("Enum type expected for case `{0}`", caseInstr.Value.ToString());
                                     }
@@ -651,7 +648,7 @@ namespace Quasar.Compiler
                                 }
                             }
                             break;
-                        case InstructionTypes.Keyword:
+                        case InstructionTypes.II_KEYWORD:
                         {
                             var oldInstr = cur;
                             ProcessKeyword(ref cur);
@@ -663,8 +660,8 @@ namespace Quasar.Compiler
                             }
                             break;
                         }
-                        case InstructionTypes.TryCatch:
-                            if (LocalContext.fd != null && LocalContext.fd.functionType != FunctionTypes.Function)
+                        case InstructionTypes.II_TRY:
+                            if (LocalContext.fd != null && LocalContext.fd.functionType != FunctionTypes.HostFunction)
                                 LocalContext.RaiseError("try/catch blocks are not allowed within kernel/device functions!");
                             break;
                     }
@@ -747,7 +744,7 @@ namespace Quasar.Compiler
                         // Only the hint text changes: `!=` is linked to the Matlab `~=` habit, and
                         // all other operators get a generic typo hint.
                         ShowWarning(linenumber, true, WarningTypes.PossibleTypo, "If-statement expression contains an atomic operation which changes the LHS `{0}`. {1}.",
-                            subExpr.children[0].ToString(), (op != OperatorTypes.NotEquals) ? "Check for a possible typo" : "Matlab's `~=` is `!=` in Quasar");
+                            subExpr.children[0].ToString(), (op != OperatorTypes.OP_NOTEQUAL) ? "Check for a possible typo" : "Matlab's `~=` is `!=` in Quasar");
                     }
                 }
             }

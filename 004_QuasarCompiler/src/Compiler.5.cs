@@ -95,7 +95,7 @@ namespace Quasar.Compiler
                 try
                 {
                     // push scope context in LocalContext
-                    if (curInstr.Type == InstructionTypes.Keyword)
+                    if (curInstr.Type == InstructionTypes.II_KEYWORD)
                     {
                         var curKeyword = (InstructionNodes.Keyword)curInstr;
                         if (curKeyword.keyword == KeywordTypes.Begin)
@@ -103,7 +103,7 @@ namespace Quasar.Compiler
                             var function = ((InstructionNodes.Function)curKeyword);
                             PushContextFromFunction(function);
                         }
-                        else if (curKeyword.keyword == KeywordTypes.End &&
+                        else if (curKeyword.keyword == KeywordTypes.KW_END &&
                                  LocalContext.First is InstructionNodes.Function &&
                                  ((InstructionNodes.Function)LocalContext.First).ReturnNode == curInstr)
                         {
@@ -210,7 +210,7 @@ namespace Quasar.Compiler
                         // that it cannot hide the original error.
                         instructions.StoreInstructionArray(false, program);
 
-                        using (var writer = Utils_II.CreateStreamWriter(program.GetFileName(CompiledProgram.FileTypes.Optimized)))
+                        using (var writer = Utils_II.CreateStreamWriter(program.GetFileName(CompiledProgram.FileTypes.OptimizedProgramDump)))
                         {
                             program.Dump(new NiceQILFormatter(writer, false, false));
                             writer.Close();
@@ -279,7 +279,7 @@ namespace Quasar.Compiler
                 {
                     switch (curInstr.Type)
                     {
-                        case InstructionTypes.Assignment:
+                        case InstructionTypes.II_EXPRESSION:
                             var expr = curInstr.Expr;
                             if (expr.IsCodeAttribute())
                                 break;
@@ -288,7 +288,7 @@ namespace Quasar.Compiler
 
                             break;
 
-                        case InstructionTypes.JumpIfFalse:
+                        case InstructionTypes.II_JUMP_FALSE:
                             
                             PerformReductionBasedExprOptimization(curInstr, true, settings.SimplifyExpressions);
                             if (followBranches)
@@ -307,7 +307,7 @@ namespace Quasar.Compiler
                                     // The bypass is taken only when the back jump leads forward
                                     // from both the condition and the jump itself, as measured by
                                     // Distance.
-                                    if (jumpBackInstr.Type == InstructionTypes.JumpAlways &&
+                                    if (jumpBackInstr.Type == InstructionTypes.II_JUMP_LOCAL &&
                                         InstructionList.Distance(curInstr, ((InstructionNodes.JumpAlways)jumpBackInstr).JumpTarget) > 0 &&
                                         InstructionList.Distance(jumpBackInstr, ((InstructionNodes.JumpAlways)jumpBackInstr).JumpTarget) > 0)
                                     {
@@ -318,7 +318,7 @@ namespace Quasar.Compiler
 
                             break;
 
-                        case InstructionTypes.JumpAlways:
+                        case InstructionTypes.II_JUMP_LOCAL:
                             if (followBranches && bypass_list.Contains(curInstr))
                             {
                                 curInstr = ((InstructionNodes.JumpAlways)curInstr).JumpTarget.Previous;
@@ -326,14 +326,14 @@ namespace Quasar.Compiler
 
                             break;
 
-                        case InstructionTypes.Switch:
+                        case InstructionTypes.II_SWITCH:
                             {
                                 var curJIT = (InstructionNodes.Switch)curInstr;
                                 PerformReductionBasedExprOptimization(curJIT, true, settings.SimplifyExpressions);
                                 break;
                             }
 
-                        case InstructionTypes.Keyword:
+                        case InstructionTypes.II_KEYWORD:
                             var curKeyword = (InstructionNodes.Keyword)curInstr;
 
                             if (curKeyword.keyword == KeywordTypes.Begin)
@@ -358,7 +358,7 @@ namespace Quasar.Compiler
                                 }
                             }
 
-                            else if (curKeyword.keyword == KeywordTypes.End || curKeyword.keyword == KeywordTypes.Create || curKeyword.keyword == KeywordTypes.Destroy)
+                            else if (curKeyword.keyword == KeywordTypes.KW_END || curKeyword.keyword == KeywordTypes.Create || curKeyword.keyword == KeywordTypes.Destroy)
                             {
                                 ProcessKeyword(ref curInstr, true);
                                 if (curKeyword.IsReturn() && curInstr == LocalContext.Last)
@@ -584,7 +584,7 @@ namespace Quasar.Compiler
                             // * it is a part of a reduction (e.g. _.transpose([0,2,1]) -> _.transpose[0,2,1])
                             // * it a call to a intrinsic inlined by a JIT interface (e.g. [return].abs([0.5]) -> [return].abs[0.5]), or
                             // * it is a call to a #pragma
-                            if (!isInReduction && LocalContext.currentInstruction.Type != InstructionTypes.Keyword)
+                            if (!isInReduction && LocalContext.currentInstruction.Type != InstructionTypes.II_KEYWORD)
                             {
                                 // [!] Issue a warning.
                                 if (n.children.Take(n.children.Length - 1).Any(c => c.IsLeaf)) // Handle call exprs with > 1 args; e.g. exp([0.5], 0.5)
@@ -592,7 +592,7 @@ namespace Quasar.Compiler
                                     if (n.children.Length <= 1 || n.children[0].symbol.type != SymbolTypes.Register ||
                                         (string)n.children[0].symbol.value != "#pragma")
                                     {
-                                        if (n.children.Any(c => c.TypeInfo.typeSpec != QValue.Types.Invalid))
+                                        if (n.children.Any(c => c.TypeInfo.typeSpec != QValue.Types.QVT_VOID))
                                         {
                                             ShowWarning(linenumber, n.symbol, false, WarningTypes.PossibleTypo,
                                                 "Expression `{0}`: are you sure you did not intend to use brackets []?", n);
@@ -622,7 +622,7 @@ namespace Quasar.Compiler
                                 return true;
 
                             // handle named arguments
-                            if (n.children.Any(c => c.symbol.IsOperator(OperatorTypes.Identity) || c.symbol.IsOperator(OperatorTypes.Store) || c.symbol.IsOperator(OperatorTypes.TupleStore)))
+                            if (n.children.Any(c => c.symbol.IsOperator(OperatorTypes.Identity) || c.symbol.IsOperator(OperatorTypes.OP_ASSIGN) || c.symbol.IsOperator(OperatorTypes.TupleStore)))
                             {
                                 if (!PreProcessNode_NamedArgumentResolution(fd, n))
                                     return false;
@@ -631,7 +631,7 @@ namespace Quasar.Compiler
                             }
 
                             // handle automatic function inlining
-                            if (vinfo.type.type == QValue.Types.Function || vinfo.type.type == QValue.Types.LambdaExpr)
+                            if (vinfo.type.type == QValue.Types.QVT_FUNCTION || vinfo.type.type == QValue.Types.QVT_LAMBDAEXPRESSION)
                             {
                                 if (
                                     !isInReduction &&
@@ -654,8 +654,7 @@ namespace Quasar.Compiler
                     case SymbolTypes.Imported:
                         break;
 
-                    case SymbolTypes.Intrinsic:
-                        if (n.symbol.IsOperator(OperatorTypes.LambdaExpression))
+                        if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                         {
                             var fd = ExpressionCompiler.ParseLambdaExpression(
                                 (PostFixExpression) n, program.module_name, typeResolver: TypeResolver, typeCache: contexts.typeCache);
@@ -673,7 +672,7 @@ namespace Quasar.Compiler
                                 }
 
                                 foreach (var child in n.children)
-                                    child.Visit(ExpressionTreeNode.VisitingStrategy.PostOrder, visitor);
+                                    child.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, visitor);
                             }
                             finally
                             {
@@ -691,7 +690,7 @@ namespace Quasar.Compiler
                 return true;
             };
 
-            node.Visit(ExpressionTreeNode.VisitingStrategy.PostOrder, visitor);
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, visitor);
             
             return modified;
         }
@@ -759,12 +758,12 @@ namespace Quasar.Compiler
         private bool PreProcessNode_AutomaticFunctionInlining(QValue function, int maxInliningDepth, ExpressionTreeNode n, FunctionDescriptor fd, ref int inliningDepth, ref bool modified)
         {
             // Inline function calls
-            if (function.type == QValue.Types.LambdaExpr &&
+            if (function.type == QValue.Types.QVT_LAMBDAEXPRESSION &&
                 autoInlining &&
                 !fd.flags.HasFlag(FunctionFlags.NoInlining) &&
                 !fd.flags.HasFlag(FunctionFlags.Optional) &&
-                (fd.flags.HasFlag(FunctionFlags.AggressiveInlining) ||
-                 (fd.functionType == FunctionTypes.Imported && fd.declaring_module != program.module_name)) &&
+                (fd.flags.HasFlag(FunctionFlags.AutoInline) ||
+                 (fd.functionType == FunctionTypes.HostFunction && fd.declaring_module != program.module_name)) &&
                 inliningDepth < maxInliningDepth &&
                 (settings.LambdaExpressionInlining == LambdaExpressionInlining.Always ||
                  settings.LambdaExpressionInlining == LambdaExpressionInlining.OnlySuitable && CheckInliningConditions(fd, n)))

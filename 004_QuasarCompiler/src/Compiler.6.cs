@@ -3,12 +3,10 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionSet;
 using Quasar.Compiler.CodeFactory.Transforms;
 using System.Numerics;
 using Quasar.Computations;
 using Quasar.Computations.CPU;
-using Quasar.Computations.Internals;
 using Quasar.TypeSystem;
 using Quasar.Compiler.Logic;
 
@@ -24,14 +22,14 @@ namespace Quasar.Compiler
             bool hasNamedArgs = false;
             foreach (var childNode in n.children)
             {
-                if (childNode.symbol.IsOperator(OperatorTypes.ASSIGNMENT) && childNode.children[0].IsVariableRef())
+                if (childNode.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && childNode.children[0].IsVariableRef())
                 {
                     this.ShowWarning(linenumber, childNode.symbol, true, WarningTypes.FunctionParameter,
                         "Assignment operator `=` used for optional parameter. Did you intend to use the definition assignment operator `:=`?");
                 }
-                if (childNode.symbol.IsOperator(OperatorTypes.COLON_EQUAL))
+                if (childNode.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                 {
-                    if (!childNode.children[0].IsLeaf || childNode.children[0].symbol.type != SymbolTypes.IDENTIFIER)
+                    if (!childNode.children[0].IsLeaf || childNode.children[0].symbol.type != SymbolTypes.Variable)
                     {
                         this.LocalContext.RaiseError(childNode.symbol, "Named argument (`:=`): expected argument name as left handed side!");
                         return false;
@@ -58,7 +56,7 @@ namespace Quasar.Compiler
                     orderedArgs[idx] = childNode.children[1];
                     hasNamedArgs = true;
                 }
-                else if ((childNode.symbol.IsOperator(OperatorTypes.PARAMETER_SPREAD)) && childNode.children[0].TypeInfo.typeSpec == QValue.Types.Object)
+                else if ((childNode.symbol.IsOperator(OperatorTypes.OP_SPREAD)) && childNode.children[0].TypeInfo.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT)
                 {
                     // Spread operator expression: ignore all the rest but process objects...
                     if (!object.ReferenceEquals(childNode, n.children.Last()))
@@ -79,7 +77,7 @@ namespace Quasar.Compiler
                     // Create function call unpack_obj(key1, value1, key2, value2, ...)
                     orderedArgs.Add(ExpressionTreeNodeExt.UnaryOperation2(ExpressionTreeNodeUtils.MakeFunctionExpr("$unpack_obj", QTypeInfo.Unspecified,
                         fd.inArgs.Skip(orderedArgs.Count).SelectMany(a => new ExpressionTreeNode[] { ExpressionTreeNodeUtils.MakeConstant(a.name), (ExpressionTreeNode)a.defaultValue })
-                        .Prepend(childNode.children[0].DeepCopy()).ToArray()), OperatorTypes.PARAMETER_SPREAD));
+                        .Prepend(childNode.children[0].DeepCopy()).ToArray()), OperatorTypes.OP_SPREAD));
                     // The synthesized spread node was built outside the tree, so its parent links
                     // must be set before later passes walk upward from it.
                     orderedArgs.Last().SetParent();
@@ -137,11 +135,11 @@ namespace Quasar.Compiler
             {
                 switch (n.symbol.type)
                 {
-                    case SymbolTypes.FunctionIDENTIFIER:
+                    case SymbolTypes.Function:
                         if (n.children != null && !string.IsNullOrEmpty(n.GetFunctionName()))
                         {
                             string fnName = (string)n.symbol.value;
-                            QValue descr = stack.Evaluate(new QValue(QValue.Types.Symbol, fnName), false, false);
+                            QValue descr = stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, fnName), false, false);
                             FunctionDescriptor fd = descr.value as FunctionDescriptor;
                             // A name that is not a user function may still be a builtin; if it is
                             // neither, nothing is known of how the callee uses its arguments, so
@@ -161,7 +159,7 @@ namespace Quasar.Compiler
                                 // Arguments of unknown or matrix type can be changed by the callee
                                 // through the reference, so facts held about them stop holding
                                 // after the call unless the parameter is marked input-only.
-                                if (fd.inArgs[i].type.typeSpec == QValue.Types.Unknown || Utils_II.IsMatrixType(fd.inArgs[i].type))
+                                if (fd.inArgs[i].type.typeSpec == QValue.Types.QVT_VOID || Utils_II.IsMatrixType(fd.inArgs[i].type))
                                 {
                                     if (!fd.inArgs[i].type.access_modifier.HasFlag(AccessModifiers.IO_INPUT))
                                     {
@@ -172,7 +170,7 @@ namespace Quasar.Compiler
                         }
                         break;
 
-                    case SymbolTypes.IndexOperator:
+                    case SymbolTypes.ArrayIndexer:
                         if (n.children != null)
                         {
                             // skip first node (this is the expression from which we index into)
@@ -180,18 +178,18 @@ namespace Quasar.Compiler
                         }
                         break;
 
-                    case SymbolTypes.VariableDeclaration:
+                    case SymbolTypes.VariableDecl:
                         VariableDeclaration varDecl = (VariableDeclaration)n.symbol.value;
                         QTypeInfo typeInfo = QTypeInfo.Parse(varDecl.typeString, this.TypeResolver, this.TypeCache, true);
-                        if (LocalContext.fd.functionType != FunctionTypes.Kernel)
+                        if (LocalContext.fd.functionType != FunctionTypes.KernelFunction)
                         {
                             string modifier;
                             // Each assignment inside the condition runs only when its flag is set,
                             // so modifier ends up naming the first matching flag for the error
                             // message.
-                            if ((typeInfo.access_modifier.HasFlag(AccessModifiers.WRITEABLE) && (modifier = "hwconst") != null) ||
-                                (typeInfo.access_modifier.HasFlag(AccessModifiers.LINEAR) && (modifier = "hwtex_linear") != null) ||
-                                (typeInfo.access_modifier.HasFlag(AccessModifiers.NEAREST) && (modifier = "hwtex_nearest") != null))
+                            if ((typeInfo.access_modifier.HasFlag(AccessModifiers.hwconst) && (modifier = "hwconst") != null) ||
+                                (typeInfo.access_modifier.HasFlag(AccessModifiers.hwtex_linear) && (modifier = "hwtex_linear") != null) ||
+                                (typeInfo.access_modifier.HasFlag(AccessModifiers.hwtex_nearest) && (modifier = "hwtex_nearest") != null))
                             {
                                 this.LocalContext.RaiseError("The `'{0}` modifier cannot be used within the body of kernel/device functions. `'{0}` is typically used for annotating kernel function parameters!",
                                     modifier);
@@ -200,8 +198,8 @@ namespace Quasar.Compiler
                         // A declaration with a modifier but no explicit type takes the type of the
                         // right-hand side of its assignment, keeping the declared modifier; the
                         // declaration string is rewritten so later parses see the same type.
-                        if (typeInfo.typeSpec == QValue.Types.Unknown && typeInfo.access_modifier != AccessModifiers.None
-                            && n.parent != null && n.parent.symbol.IsOperator(OperatorTypes.ASSIGNMENT)
+                        if (typeInfo.typeSpec == QValue.Types.QVT_VOID && typeInfo.access_modifier != AccessModifiers.none
+                            && n.parent != null && n.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                             && object.ReferenceEquals(n.parent.children[0], n))
                         {
                             // Update access modifiers to reflect the correct object access level in the assignment operator
@@ -215,9 +213,9 @@ namespace Quasar.Compiler
                         // Warns when a variable with no size is assigned a fixed-size matrix
                         // outside kernels, because the left side would then be allocated
                         // dynamically even though its size is already known.
-                        if (LocalContext.fd.functionType != FunctionTypes.Kernel && Utils_II.IsMatrixType(typeInfo) && typeInfo.InferMatrixSize() == null &&
-                            n.parent != null && n.parent.symbol.IsOperator(OperatorTypes.ASSIGNMENT) && object.ReferenceEquals(n.parent.children[0], n) &&
-                            n.parent.children[0].TypeInfo.access_modifier.HasFlag(AccessModifiers.SHARED) == false &&
+                        if (LocalContext.fd.functionType != FunctionTypes.KernelFunction && Utils_II.IsMatrixType(typeInfo) && typeInfo.InferMatrixSize() == null &&
+                            n.parent != null && n.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(n.parent.children[0], n) &&
+                            n.parent.children[0].TypeInfo.access_modifier.HasFlag(AccessModifiers.shared) == false &&
                             Utils_II.IsMatrixType(n.parent.children[1].TypeInfo) && n.parent.children[1].TypeInfo.InferMatrixSize() != null &&
                             !this.IsSharedMemoryAllocationFunction(n.parent.children[1]))
                         {
@@ -225,14 +223,14 @@ namespace Quasar.Compiler
                         }
                         break;
 
-                    case SymbolTypes.OPERATOR:
+                    case SymbolTypes.Operator:
                         // An integer target combined with a real operand, or with any atomic plus
                         // or minus, is kept in integer arithmetic: the operation is split out of
                         // atomic form and the right side is converted to integer.
                         if (n.symbol.IsAtomicAssignmentOperator() && n.children[0].IsVariableRef() && Utils_II.IsRealScalar(n.children[0].TypeInfo) && 
                             n.children[0].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER) &&
                             ((Utils_II.IsRealScalar(n.children[1].TypeInfo) && !n.children[1].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER)) ||
-                            (n.symbol.IsOperator(OperatorTypes.PLUS) || n.symbol.IsOperator(OperatorTypes.MINUS))))
+                            (n.symbol.IsOperator(OperatorTypes.OP_ADD) || n.symbol.IsOperator(OperatorTypes.OP_SUB))))
                         {
                             // This fixes atomic increments of integer variables. Even if the user writes expressions like a:int[1] = a:int[1] + 1.0,
                             // this class will decide the value should be incremented as an integer since we know a[0] is integer. This follows the
@@ -241,7 +239,7 @@ namespace Quasar.Compiler
                             UnatomizeScalarOperations.ProcessRoot(n);
                             ConvertRhsToInteger(n.children[1]);
                         }
-                        else if (n.symbol.IsOperator(OperatorTypes.ASSIGNMENT) && n.children[0].IsVariableRef() && Utils_II.IsRealScalar(n.children[0].TypeInfo) &&
+                        else if (n.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && n.children[0].IsVariableRef() && Utils_II.IsRealScalar(n.children[0].TypeInfo) &&
                             n.children[0].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER) && Utils_II.IsRealScalar(n.children[1].TypeInfo) &&
                             !n.children[1].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER))
                         {
@@ -256,7 +254,7 @@ namespace Quasar.Compiler
             };
             // Bottom-up order means child nodes are rewritten before the parents that read their
             // types.
-            node.Visit(ExpressionTreeNode.VisitingStrategy.Bottom_Up, visitor);
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, visitor);
             return modified;
         }
 
@@ -270,11 +268,11 @@ namespace Quasar.Compiler
             }
             foreach (var arg in args)
             {
-                if (arg.symbol.type == SymbolTypes.IDENTIFIER)
+                if (arg.symbol.type == SymbolTypes.Variable)
                 {
                     RemoveAssertionForVariable(ins, arg.GetVariableName());
                 }
-                else if (arg.symbol.type == SymbolTypes.VariableDeclaration)
+                else if (arg.symbol.type == SymbolTypes.VariableDecl)
                 {
                     RemoveAssertionForVariable(ins, ((VariableDeclaration)arg.symbol.value).variableName);
                 }
@@ -289,7 +287,7 @@ namespace Quasar.Compiler
 
         private bool CheckInliningConditions(FunctionDescriptor fd, ExpressionTreeNode n)
         {
-            if (n.symbol.type == SymbolTypes.FunctionIDENTIFIER)
+            if (n.symbol.type == SymbolTypes.Function)
             {
                 var args = n.children;
                 Compiler.VariableInfo vi;
@@ -298,7 +296,7 @@ namespace Quasar.Compiler
                     if (fd.expression != null)
                     {
                         // Contains recursive call to function?
-                        if (fd.expression.symbols.Any(s => s.type == SymbolTypes.FunctionIDENTIFIER &&
+                        if (fd.expression.symbols.Any(s => s.type == SymbolTypes.Function &&
                             (string)s.value == fd.name))
                         {
                             return false;
@@ -314,7 +312,7 @@ namespace Quasar.Compiler
                     }
                     if (fd.inArgs.Length != args.Length)
                     {
-                        if (!args.Any(a => a.symbol.IsOperator(OperatorTypes.PARAMETER_SPREAD)))
+                        if (!args.Any(a => a.symbol.IsOperator(OperatorTypes.OP_SPREAD)))
                         {
                             return false;
                         }

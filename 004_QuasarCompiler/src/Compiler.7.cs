@@ -9,13 +9,8 @@ using System.Diagnostics;
 using System.Collections.Generic;
 
 using Quasar.Utils;
-using Quasar.Native;
-using Quasar.LLVM;
-using Quasar.Grammar;
 using Quasar.Compiler;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.Evaluation;
-using Quasar.Preprocessor;
 using Quasar.TypeSystem;
 
 using Quasar.Computations;
@@ -57,13 +52,13 @@ namespace Quasar.Compiler
                     }
 
                     if(isStubFile)
-                        fn_info.flags |= FunctionFlags.IS_STUB;
+                        fn_info.flags |= FunctionFlags.StubOnly;
 
                     // A function nested inside a typed function, with no type of its own, becomes
                     // a device function. The type is written both to the descriptor and to its
                     // type info so the two stay consistent.
                     if(LocalContext.fd.functionType != FunctionTypes.UNSPECIFIED && !LocalContext.IsGlobalContext && fn_info.functionType == FunctionTypes.UNSPECIFIED)
-                        fn_info.functionType = fn_info.typeInfo.functionType = FunctionTypes.DEVICE;
+                        fn_info.functionType = fn_info.typeInfo.functionType = FunctionTypes.DeviceFunction;
 
                     if(fn_info.name == "__kernel__" || fn_info.name == "__device__")
                         throw new GenericCompilerException("Did you forget to specify a name for this function? The correct syntax is \"{0} functionname\".", fn_info.name);
@@ -120,7 +115,7 @@ namespace Quasar.Compiler
 
                         switch(oldDecl.type.type)
                         {
-                            case QValue.Types.FunctionDescriptor:
+                            case QValue.Types.QVT_FUNCTION:
                                 var fn_2 = ((Quasar.Computations.FunctionDescriptor) oldDecl.type.value);
 
                                 // there is not really a point on re-defining a function, but we can allow it if the signature is different from the 
@@ -139,7 +134,7 @@ namespace Quasar.Compiler
                                     if(fn_2.declaring_module != fn_info.declaring_module)
                                         throw new GenericCompilerException("Function overloading is only allowed for functions defined inside the same module!");
                                     
-                                    if(fn_2.functionType == FunctionTypes.KERNEL || fn_info.functionType == FunctionTypes.KERNEL)
+                                    if(fn_2.functionType == FunctionTypes.KernelFunction || fn_info.functionType == FunctionTypes.KernelFunction)
                                         throw new GenericCompilerException("Function is already defined in '{0}.q'. Moreover, function overloading is currently not supported for kernel functions!", fn_2.declaring_module);
                                     
                                     // The topLevelContext test repeats the one above, which
@@ -192,10 +187,9 @@ namespace Quasar.Compiler
 
                             break;
 
-                            case QValue.Types.UntypedFunction:
                             break;
 
-                            case QValue.Types.TypeInfo:
+                            case QValue.Types.QVT_TYPEINFO:
 
                                 TypedObjectInfo typedef;
 
@@ -225,14 +219,13 @@ namespace Quasar.Compiler
 
                             break;
                                 
-                            case QValue.Types.MemberFunction: // another *.q file might provide a stub definition, so that no other definition is currently available
 
                                 FunctionDescriptor fd;
 
                                 // The earlier declaration is checked with "as", so a value of
                                 // another type simply skips the check. Only kernel or device
                                 // functions block an overload here.
-                                if((fd=(oldDecl.type.value as FunctionDescriptor)) != null && (fd.functionType == FunctionTypes.KERNEL || fd.functionType == FunctionTypes.DEVICE))
+                                if((fd=(oldDecl.type.value as FunctionDescriptor)) != null && (fd.functionType == FunctionTypes.KernelFunction || fd.functionType == FunctionTypes.DeviceFunction))
                                     throw new GenericCompilerException("Not possible to overload kernel/device function `{0}`!", fn_info.name);
 
                             break;
@@ -254,7 +247,7 @@ namespace Quasar.Compiler
 
                             // Kernels and nested functions never get overload names, even when
                             // declared overloadable.
-                            if(fn_info.functionType == FunctionTypes.KERNEL || !topLevelContext)
+                            if(fn_info.functionType == FunctionTypes.KernelFunction || !topLevelContext)
                                 fn_info.flags &= ~FunctionFlags.OVERLOADABLE;
 
                             // Member functions are always renamed uniquely, even without the
@@ -279,7 +272,7 @@ namespace Quasar.Compiler
                         // The function is registered under renamed_fn, which is the decorated
                         // member name for member functions. Calls resolve through this entry or
                         // through the generated reductions.
-                        LocalContext[renamed_fn] = new VariableInfo(renamed_fn, new QValue(QValue.Types.FunctionDescriptor, fn_info), ins, LocalContext) { basicBlockLastWritten = ins.BasicBlock };
+                        LocalContext[renamed_fn] = new VariableInfo(renamed_fn, new QValue(QValue.Types.QVT_FUNCTION, fn_info), ins, LocalContext) { basicBlockLastWritten = ins.BasicBlock };
                     }
 
                     // in the case that the function is a member function, generate a separate reduction to handle implicit argument promotions (e.g. usage of function overloading
@@ -346,7 +339,7 @@ namespace Quasar.Compiler
                 break;
 
                 ////////////////////////////////////////////////////////////////////
-                case KeywordTypes.RET:
+                case KeywordTypes.KW_RETURN:
                     // we reached a function return statement
 
                     if(ins == LocalContext.Last)
@@ -354,7 +347,7 @@ namespace Quasar.Compiler
                 break;
 
                 ////////////////////////////////////////////////////////////////////
-                case KeywordTypes.MACRO:
+                case KeywordTypes.KW_MACRO:
                 {
                     var macro_ins = (InstructionNodes.Macro)ins;
                     var macro_info = ExpressionCompiler.ParseMacroDeclaration((Expressions.PostFixExpression)macro_ins.Expr, TypeResolver, contexts.typeCache);
@@ -378,7 +371,7 @@ namespace Quasar.Compiler
                 ////////////////////////////////////////////////////////////////////
                 /// CUDA-specific language constructs ///
 
-                case KeywordTypes.REDUCTION:
+                case KeywordTypes.KW_REDUCTION:
                 {
                     var fph = new Compiler.Preprocessing.ExpressionPreProcessorHandler(this);
                     var ins_red = ((InstructionNodes.Reduction)ins);
@@ -418,22 +411,22 @@ namespace Quasar.Compiler
 
                                     // Any earlier priority is cleared so that exactly one priority
                                     // flag survives when the setting is valid.
-                                    ins_red.ReductionFlags &= ~(Expressions.ExpressionTreeNode.Flags.PRIORITY_LOW | Expressions.ExpressionTreeNode.Flags.PRIORITY_DEFAULT |
-                                                                Expressions.ExpressionTreeNode.Flags.PRIORITY_HIGH);
+                                    ins_red.ReductionFlags &= ~(Expressions.ExpressionTreeNode.Flags.Priority4 | Expressions.ExpressionTreeNode.Flags.Priority2 |
+                                                                Expressions.ExpressionTreeNode.Flags.Priority1);
 
                                     if(param.Value.IsVariableRefWithName("high"))
                                     {
-                                        ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.PRIORITY_HIGH;
+                                        ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.Priority1;
                                         continue;
                                     }
                                     else if(param.Value.IsVariableRefWithName("default"))
                                     {
-                                        ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.PRIORITY_DEFAULT;
+                                        ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.Priority2;
                                         continue;
                                     }
                                     else if(param.Value.IsVariableRefWithName("low"))
                                     {
-                                        ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.PRIORITY_LOW;
+                                        ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.Priority4;
                                         continue;
                                     }
 
@@ -472,13 +465,13 @@ namespace Quasar.Compiler
 
                         exprChanged |= expressionOptimizer.Process(replaceExpr, enableReductions, false, false, ReductionInfoCallback, ReductionCallback, ins.TVS, coreMetaFunctions.ContextProvider);
 
-                        searchExpr.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.NODE_THEN_CHILDREN, fph.fph);
+                        searchExpr.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.ParentFirst, fph.fph);
 
                         // A reduction with no priority setting gets the default priority.
-                        if((ins_red.ReductionFlags & (Expressions.ExpressionTreeNode.Flags.PRIORITY_LOW | Expressions.ExpressionTreeNode.Flags.PRIORITY_DEFAULT |
-                                                      Expressions.ExpressionTreeNode.Flags.PRIORITY_HIGH)) == 0)
+                        if((ins_red.ReductionFlags & (Expressions.ExpressionTreeNode.Flags.Priority4 | Expressions.ExpressionTreeNode.Flags.Priority2 |
+                                                      Expressions.ExpressionTreeNode.Flags.Priority1)) == 0)
                         {
-                            ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.PRIORITY_DEFAULT;
+                            ins_red.ReductionFlags |= Expressions.ExpressionTreeNode.Flags.Priority2;
                         }
 
                         if(exprChanged)
@@ -515,9 +508,9 @@ namespace Quasar.Compiler
                             var newVariables = new HashSet<string>();
                             var undefinedVariables = new HashSet<string>();
 
-                            replaceExpr.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.NODE_THEN_CHILDREN, (e)=>
+                            replaceExpr.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.ParentFirst, (e)=>
                             {
-                                if(e.symbol.type==Expressions.SymbolTypes.VARIABLE)
+                                if(e.symbol.type==Expressions.SymbolTypes.Variable)
                                 {
                                     string vname;
 
@@ -543,9 +536,9 @@ namespace Quasar.Compiler
 
                             if(whereClause != null)
                             {
-                                whereClause.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.NODE_THEN_CHILDREN, (e)=>
+                                whereClause.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.ParentFirst, (e)=>
                                 {
-                                    if(e.symbol.type==Expressions.SymbolTypes.VARIABLE && !searchExpr.variables.ContainsKey(e.GetVariableName()))
+                                    if(e.symbol.type==Expressions.SymbolTypes.Variable && !searchExpr.variables.ContainsKey(e.GetVariableName()))
                                         undefinedVariables.Add(e.GetVariableName());
                                 });
                             }
@@ -556,8 +549,8 @@ namespace Quasar.Compiler
                             // Every search variable must be bindable by a variable,
                             // kernel-argument or function-reference node in the search pattern, or
                             // be a type parameter. Any other variable is reported as unbound.
-                            var indets = searchExpr.Where(arg => arg.symbol.type == Expressions.SymbolTypes.VARIABLE || arg.symbol.type == Expressions.SymbolTypes.FUNCTION_KERNEL_ARG ||
-                                                                 arg.symbol.type == Expressions.SymbolTypes.FUNCTION_REFERENCE).Select(Expressions.ExpressionTreeNodeExt.GetVariableName);
+                            var indets = searchExpr.Where(arg => arg.symbol.type == Expressions.SymbolTypes.Variable || arg.symbol.type == Expressions.SymbolTypes.FUNCTION_KERNEL_ARG ||
+                                                                 arg.symbol.type == Expressions.SymbolTypes.Referencer).Select(Expressions.ExpressionTreeNodeExt.GetVariableName);
                             var hashset = new HashSet<string>(indets);
 
                             if(ins_red.TypeParameters != null)
@@ -598,7 +591,7 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
-                case KeywordTypes.OPERATOR:
+                case KeywordTypes.KW_OPERATOR:
                 {
                     // Operators can only be defined at the top level, and only a search expression
                     // and a replacement are allowed.
@@ -624,7 +617,7 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
                 // this can be done at compile time
-                case KeywordTypes.IMPORT_MODULE:
+                case KeywordTypes.KW_IMPORT:
                 {
                     CheckTopContext();
 
@@ -647,7 +640,7 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
-                case KeywordTypes.SYMBOLIC:
+                case KeywordTypes.KW_SYMBOLIC:
                 {
                     var decl_expr = (Expressions.PostFixExpression)ins.Expr;
 
@@ -658,12 +651,12 @@ namespace Quasar.Compiler
                     {
                         switch(c.type)
                         {
-                            case Expressions.SymbolTypes.VARIABLE:
+                            case Expressions.SymbolTypes.Variable:
                                 var variableName=(string)c.value;
                                 DeclareSymbolicVariable(variableName, QTypeInfo.Unspecified);
                             break;
 
-                            case Expressions.SymbolTypes.VARIABLE_DECL:
+                            case Expressions.SymbolTypes.VariableDecl:
                                 var decl=(VariableDeclaration)c.value;
                                 DeclareSymbolicVariable(decl.variableName, QTypeInfo.Parse(decl.typeString, TypeResolver, contexts.typeCache));
                             break;
@@ -683,7 +676,7 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
-                case KeywordTypes.TYPEDEF:
+                case KeywordTypes.KW_TYPE:
                 {
                     var typedef_node=((InstructionNodes.TypeDef)ins);
                     var typedef_expr=(Expressions.PostFixExpression)typedef_node.Expr;
@@ -724,7 +717,7 @@ namespace Quasar.Compiler
                             throw new GenericCompilerException("Cannot define a type alias with name `{0}`: the identifier already exists!", typedef_node.descriptor.name);
 
                         // Aliases are protected so that later code cannot overwrite the name.
-                        LocalContext.Add(typedef_node.descriptor.name, new QValue(QValue.Types.TypeInfo, alias), ins, VariableInfo.Flags.IsProtected);
+                        LocalContext.Add(typedef_node.descriptor.name, new QValue(QValue.Types.QVT_TYPEINFO, alias), ins, VariableInfo.Flags.IsProtected);
                     }
                     else if(typedef_node.descriptor.isEnum)
                     {
@@ -787,7 +780,7 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
-                case KeywordTypes.CATCH:
+                case KeywordTypes.KW_CATCH:
                 {
                     QTypeInfo exceptionType;
 
@@ -796,11 +789,11 @@ namespace Quasar.Compiler
 
                     // declaration is automatically converted to something like: catch qexception e => [...]
 
-                    if(decl.type.CompareToSpecification(exceptionType) != TypeComparisonResult.Identical)
+                    if(decl.type.CompareToSpecification(exceptionType) != TypeComparisonResult.Comply)
                         LocalContext.RaiseError("catch: the type of variable `{0}` should inherit from `qexception`!", decl.name);
 
                     VariableInfo variableInfo;
-                    if(LocalContext.TryGetValue(decl.name, out variableInfo) && !variableInfo.definingInstruction.IsKeyword(KeywordTypes.CATCH))
+                    if(LocalContext.TryGetValue(decl.name, out variableInfo) && !variableInfo.definingInstruction.IsKeyword(KeywordTypes.KW_CATCH))
                         LocalContext.RaiseError("catch: a variable with name `{0}` already exists!", decl.name);
 
                     LocalContext[decl.name] = new VariableInfo(decl.name, decl.type, ins, LocalContext);
@@ -813,7 +806,7 @@ namespace Quasar.Compiler
                 case KeywordTypes.EMIT_CUDA:
                 break;
 
-                case KeywordTypes.SYNCTHREADS:
+                case KeywordTypes.KW_SYNCTHREADS:
                 {
                     string barrierName;
                     SynchronizationBarriers barrierType;
@@ -828,7 +821,7 @@ namespace Quasar.Compiler
                 }
                 break;
 
-                case KeywordTypes.MEMFENCE:
+                case KeywordTypes.KW_MEMFENCE:
                 {
                     string fence;
                     MemoryFences fenceType;

@@ -32,9 +32,9 @@ namespace Quasar.Compiler
 
         public static void Unlazify(ExpressionTreeNode node)
         {
-            node.Visit(ExpressionTreeNode.VisitingStrategy.NearestLeavesFirst, (n) =>
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (n) =>
                 {
-                    if (n.symbol.IsOperator(OperatorTypes.Lazy))
+                    if (n.symbol.IsOperator(OperatorTypes.OP_LAZYEXPR_START))
                     {
                         var parent = n.parent;
                         // A Lazy node is replaced by its second child. The parent link is saved
@@ -96,7 +96,7 @@ namespace Quasar.Compiler
                     // A return type is narrowed only when it was declared Unspecified, the
                     // inferred type is concrete, and the variable is not polymorphic. A
                     // polymorphic variable can hold several types, so fixing one would be wrong.
-                    if (outArg.type.typeSpec == QValue.Types.Unspecified && narrowedTypeInfo.typeSpec != QValue.Types.Unspecified && (LocalContext[outArg.name].flags & VariableInfo.Flags.IsPolymorphic) == 0)
+                    if (outArg.type.typeSpec == QValue.Types.QVT_VOID && narrowedTypeInfo.typeSpec != QValue.Types.QVT_VOID && (LocalContext[outArg.name].flags & VariableInfo.Flags.IsPolymorphic) == 0)
                     {
                         outArg.type = narrowedTypeInfo;
                         // outArgumentIndex lines up with the order of outArgs, so each narrowed
@@ -139,7 +139,7 @@ namespace Quasar.Compiler
                         // In a macro function, a captured value that has a matrix write or a
                         // length of 1 loses its static length, so a fixed-size type is not kept
                         // live there.
-                        if (varInfo.definingContext.fd.functionType == FunctionTypes.MacroFunction)
+                        if (varInfo.definingContext.fd.functionType == FunctionTypes.HostFunction)
                         {
                             //captured scalars should not be live in a macro function (statically)
                             if (newClosureVarTypeInfo.typeLength.HasValue && (varInfo.AnyMatrixWriteAccess() || newClosureVarTypeInfo.typeLength.Value == 1))
@@ -151,9 +151,9 @@ namespace Quasar.Compiler
 
                         // A captured type variable is stored as a TypeInfo-typed field that
                         // carries the type itself as its constant value.
-                        if (varInfo.type.type == QValue.Types.TypeInfo)
+                        if (varInfo.type.type == QValue.Types.QVT_TYPEINFO)
                         {
-                            newClosureVarTypeInfo = new QTypeInfo(QValue.Types.TypeInfo);
+                            newClosureVarTypeInfo = new QTypeInfo(QValue.Types.QVT_TYPEINFO);
                             newClosureVarTypeInfo.constantValue = varInfo.type;
                         }
 
@@ -176,7 +176,7 @@ namespace Quasar.Compiler
             if (!isExpression)
             {
                 //only regular functions have closures
-                if (LocalContext.fd.outArgs != null && LocalContext.fd.functionType == FunctionTypes.RegularFunction)
+                if (LocalContext.fd.outArgs != null && LocalContext.fd.functionType == FunctionTypes.HostFunction)
                 {
                     foreach (var outArg in LocalContext.fd.outArgs)
                     {
@@ -207,7 +207,7 @@ namespace Quasar.Compiler
                                     ShowWarning(varInfo.definingInstruction.LineNumber, symbolRef, false, WarningTypes.UnusedTypeParameter, "Warning: type parameter defined but never used: `{0}`", varInfo.name);
                             }
                             else if (!globalContext)
-                                ShowWarning(varInfo.definingInstruction.LineNumber, symbolRef, false, WarningTypes.UnusedVariable, "Warning: {0} defined but never used: `{1}`", varInfo.TypeInfo.typeSpec != QValue.Types.Func ? "variable" : "function", varInfo.name);
+                                ShowWarning(varInfo.definingInstruction.LineNumber, symbolRef, false, WarningTypes.UnusedVariable, "Warning: {0} defined but never used: `{1}`", varInfo.TypeInfo.typeSpec != QValue.Types.QVT_FUNCTION ? "variable" : "function", varInfo.name);
                         }
                         else if (varInfo.flags.HasFlag(VariableInfo.Flags.IsPolymorphic))
                         {
@@ -267,7 +267,7 @@ namespace Quasar.Compiler
                 typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.DefaultImmutable;
 
             var typedObjectTypeInfo = typeInfo.GetInstanceType();
-            LocalContext.Add(desc.name, new QValue(QValue.Types.TypeInfo, typedObjectTypeInfo), ins, VariableInfo.Flags.IsProtected);
+            LocalContext.Add(desc.name, new QValue(QValue.Types.QVT_TYPEINFO, typedObjectTypeInfo), ins, VariableInfo.Flags.IsProtected);
 
             bool canGenerateNetOps = true;
 
@@ -303,7 +303,7 @@ namespace Quasar.Compiler
                 while (!object.ReferenceEquals(ins, instr.ExitJump))
                 {
                     var node = ins.Expr;
-                    if (node == null || node.symbol.type != SymbolTypes.VariableDeclaration)
+                    if (node == null || node.symbol.type != SymbolTypes.VariableDecl)
                         throw new GenericCompilerException("Syntax error: expected: \"var : type\"!");
 
                     VariableDeclaration expr = (VariableDeclaration)node.symbol.value;
@@ -318,14 +318,14 @@ namespace Quasar.Compiler
 
                     // Net operations stay possible only while every field is one of these plain
                     // kinds. A single unsupported field turns them off for the whole class.
-                    if (field.type.typeSpec != QValue.Types.Unspecified && field.type.typeSpec != QValue.Types.Scalar && field.type.typeSpec != QValue.Types.ComplexScalar &&
-                        field.type.typeSpec != QValue.Types.Int && field.type.typeSpec != QValue.Types.String && field.type.typeSpec != QValue.Types.Int8 &&
-                        field.type.typeSpec != QValue.Types.TypedObject && field.type.typeSpec != QValue.Types.UInt8)
+                    if (field.type.typeSpec != QValue.Types.QVT_VOID && field.type.typeSpec != QValue.Types.QVT_SCALAR && field.type.typeSpec != QValue.Types.QVT_COMPLEXSCALAR &&
+                        field.type.typeSpec != QValue.Types.QVT_SCALAR && field.type.typeSpec != QValue.Types.QVT_STRING && field.type.typeSpec != QValue.Types.QVT_SCALAR &&
+                        field.type.typeSpec != QValue.Types.QVT_TYPEDOBJECT && field.type.typeSpec != QValue.Types.QVT_SCALAR)
                         canGenerateNetOps = false;
 
                     // A field that embeds another class by value inherits that class's lack of net
                     // operations. A pointer field does not.
-                    if (field.type.typeSpec == QValue.Types.TypedObject && (field.type.flags & QTypeInfo.Flags.IsPointer) == 0 &&
+                    if (field.type.typeSpec == QValue.Types.QVT_TYPEDOBJECT && (field.type.flags & QTypeInfo.Flags.IsPointer) == 0 &&
                         (field.type.typedObjectDef.flags & TypedObjectInfo.TypedObjectFlags.CanGenerateNetOperations) == 0)
                         canGenerateNetOps = false;
 
@@ -373,7 +373,7 @@ namespace Quasar.Compiler
                     // example, `a, b = 5, c` gives a=0, b=5, c=6.
                     typeInfo.Add(name, currentValue++);
                 }
-                else if (expr != null && expr.symbols.Length == 3 && expr.symbols[0].type == SymbolTypes.Variable && expr.symbols[1].type == SymbolTypes.RawValue && expr.symbols[2].IsOperator(OperatorTypes.Assignment))
+                else if (expr != null && expr.symbols.Length == 3 && expr.symbols[0].type == SymbolTypes.Variable && expr.symbols[1].type == SymbolTypes.QValue && expr.symbols[2].IsOperator(OperatorTypes.OP_ASSIGN))
                 {
                     //register an enum member with user-given value
                     string name = (string)expr.symbols[0].value;
@@ -424,7 +424,7 @@ namespace Quasar.Compiler
             var symbolInfo = function.LineNumber;
             list.InsertBefore(firstBodyInstruction, new InstructionNodes.Expression(symbolInfo, new CodeAttribute("meta", new CodeAttributeParameters { { "desc", string.Format("Overloaded function for `{0}` on line {1}.", origFunctionName, function.LineNumber) } }).ToExpression()));
 
-            if (fd.functionType != FunctionTypes.RegularFunction) // goes over defaults
+            if (fd.functionType != FunctionTypes.HostFunction) // goes over defaults
             {
                 int defaultArgumentsCount = fd.inArgs.Count((arg) => arg.defaultValue != null);
 
@@ -496,7 +496,7 @@ namespace Quasar.Compiler
             }
 
             // delay call
-            LocalContext.Add(newFunctionName, new QValue(QValue.Types.Func, fd), function);
+            LocalContext.Add(newFunctionName, new QValue(QValue.Types.QVT_FUNCTION, fd), function);
         }
         
         private void GenerateMemberFunctionReduction(InstructionNodes.Function function, string functionName, FunctionDescriptor fd)
@@ -573,7 +573,7 @@ namespace Quasar.Compiler
             // The reference symbol name is registered only once, so several member reductions that
             // share an instance name don't trigger a duplicate Add.
             if (!LocalContext.ContainsKey((string)fd.refSymbol.value))
-                LocalContext.Add((string)fd.refSymbol.value, new QValue(QValue.Types.Func, fd), function);
+                LocalContext.Add((string)fd.refSymbol.value, new QValue(QValue.Types.QVT_FUNCTION, fd), function);
         }
     }
 }

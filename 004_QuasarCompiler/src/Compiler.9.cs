@@ -37,7 +37,7 @@ namespace Quasar.Compiler
 			// Variable and meta arguments are the pattern's free names; their names seed the set
 			// of generic type arguments.
 			var nonSymbolArgs = searchArgs.SelectMany(t => t).Select(arg => new { t = arg, arg = arg })
-				.Where(a => a.arg.symbol.type == SymbolTypes.Variable || a.arg.symbol.type == SymbolTypes.MetaTypeRestriction || a.arg.symbol.type == SymbolTypes.MetaVariable);
+				.Where(a => a.arg.symbol.type == SymbolTypes.Variable || a.arg.symbol.type == SymbolTypes.TypeCheck || a.arg.symbol.type == SymbolTypes.Variable);
 
 			HashSet<string> genericTypeArgs = new HashSet<string>(nonSymbolArgs.Select(a => a.arg.GetVariableName()));
 
@@ -56,7 +56,7 @@ namespace Quasar.Compiler
 			
 			// A member function reduction counts the receiver among searchArgs, so its symbol
 			// arity is one less than the child count.
-			var searchExpr = new ExpressionTreeNode(!memberFunctionReduction ? new Symbol(SymbolTypes.Script, origFunctionName, searchArgs.Length) : new Symbol(SymbolTypes.MemberFunction, origFunctionName, searchArgs.Length - 1))
+			var searchExpr = new ExpressionTreeNode(!memberFunctionReduction ? new Symbol(SymbolTypes.Function, origFunctionName, searchArgs.Length) : new Symbol(SymbolTypes.MemberFunction, origFunctionName, searchArgs.Length - 1))
 			{
 				children = searchArgs,
 				variables = variables,
@@ -87,7 +87,7 @@ namespace Quasar.Compiler
 			if (function.descriptor.flags.HasFlag(FunctionFlags.OperatorOverload))
 				searchExpr.flags |= ExpressionTreeNode.Flags.OperatorOverload;
 
-			var replacementExpr = new ExpressionTreeNode(new Symbol(SymbolTypes.Script, newFunctionName, replacementArgs.Length))
+			var replacementExpr = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, newFunctionName, replacementArgs.Length))
 			{
 				children = replacementArgs,
 				variables = variables
@@ -103,18 +103,18 @@ namespace Quasar.Compiler
 			// referenced symbol with the function type as its value.
 			if (genericFunction)
 			{
-				ExpressionTreeNode typeArgs = new ExpressionTreeNode(new Symbol(SymbolTypes.FunctionTypeRestriction, origFunctionName, typeParams.Length)) { parent = searchExpr };
+				ExpressionTreeNode typeArgs = new ExpressionTreeNode(new Symbol(SymbolTypes.TypeCheck, origFunctionName, typeParams.Length)) { parent = searchExpr };
 				typeArgs.children = CoreUtils.Map<TypeParameter, ExpressionTreeNode>(typeParams, p => new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, p.name)) { parent = typeArgs });
 
-				searchExpr.symbol.Set(new Symbol(SymbolTypes.Application, null, searchArgs.Length));
+				searchExpr.symbol.Set(new Symbol(SymbolTypes.Function, null, searchArgs.Length));
 				searchExpr.children = searchExpr.children.Prepend(typeArgs);
 
-				typeArgs = new ExpressionTreeNode(new Symbol(SymbolTypes.FunctionTypeRestriction, refSymbol.value, typeParams.Length)) { parent = searchExpr };
-				typeArgs.type.type = QValue.Types.Type;
+				typeArgs = new ExpressionTreeNode(new Symbol(SymbolTypes.TypeCheck, refSymbol.value, typeParams.Length)) { parent = searchExpr };
+				typeArgs.type.type = QValue.Types.QVT_TYPEINFO;
 				typeArgs.type.value = functionTypeInfo;
 				typeArgs.children = typeParams.Select(p => new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, p.name)) { parent = typeArgs }).ToArray();
 
-				replacementExpr.symbol.Set(new Symbol(SymbolTypes.Application, null, replacementArgs.Length));
+				replacementExpr.symbol.Set(new Symbol(SymbolTypes.Function, null, replacementArgs.Length));
 				replacementExpr.children = replacementExpr.children.Prepend(typeArgs);
 			}
 
@@ -122,7 +122,7 @@ namespace Quasar.Compiler
 			// HasFlag with the combined value holds only when both Device and Host are set; such
 			// rules get a "$ftype == __device__" style where clause that other checks use to tell
 			// device overloads apart.
-			if (functionTypeInfo.functionType.HasFlag(FunctionTypes.Device | FunctionTypes.Host))
+			if (functionTypeInfo.functionType.HasFlag(FunctionTypes.DeviceFunction | FunctionTypes.HostFunction))
 				whereClause = ExpressionTreeNodeUtils.MakeFunctionExpr("$ftype", QTypeInfo.Int, new[] { ExpressionTreeNodeUtils.MakeConstant("__device__") });
 
 			replacementExpr.TypeInfo = searchExpr.TypeInfo = GetReturnTypeInfo(outArgs);
@@ -255,7 +255,7 @@ namespace Quasar.Compiler
                     // A condition that folds to false leaves the original node in place, marks it
                     // as an error and reports failure; a condition that folds to true changes
                     // nothing here.
-                    if (whereClause.IsLeaf && whereClause.symbol.type == SymbolTypes.Constant)
+                    if (whereClause.IsLeaf && whereClause.symbol.type == SymbolTypes.Scalar)
                     {
                         if (Quasar.Computations.QValue.FromSymbol(whereClause.symbol).ToBoolean() == false)
                         {
@@ -320,10 +320,10 @@ namespace Quasar.Compiler
 			// In a device function, an unconditioned rule and a device-conditioned rule that
 			// compete are both rejected in favour of the remaining ones; outside a device function
 			// only the unconditioned rule yields to a device rule.
-			if (LocalContext.fd.functionType == FunctionTypes.Device && allConflicts.Length >= 2 && allConflicts.Any(match => !(ReferenceEquals(match, result)) && ((IsDeviceWhereClause(match.reduction.whereClause) && result.reduction.whereClause == null) || (IsDeviceWhereClause(result.reduction.whereClause) && match.reduction.whereClause == null))))
+			if (LocalContext.fd.functionType == FunctionTypes.DeviceFunction && allConflicts.Length >= 2 && allConflicts.Any(match => !(ReferenceEquals(match, result)) && ((IsDeviceWhereClause(match.reduction.whereClause) && result.reduction.whereClause == null) || (IsDeviceWhereClause(result.reduction.whereClause) && match.reduction.whereClause == null))))
 				return false;
 
-			if (LocalContext.fd.functionType != FunctionTypes.Device && allConflicts.Length >= 2 && allConflicts.Any(match => !(ReferenceEquals(match, result)) && ((IsDeviceWhereClause(match.reduction.whereClause) && result.reduction.whereClause == null))))
+			if (LocalContext.fd.functionType != FunctionTypes.DeviceFunction && allConflicts.Length >= 2 && allConflicts.Any(match => !(ReferenceEquals(match, result)) && ((IsDeviceWhereClause(match.reduction.whereClause) && result.reduction.whereClause == null))))
 				return false;
 
 			// The safety check runs only when reductions are shown and the level is not Unsafe.

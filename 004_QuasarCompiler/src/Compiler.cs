@@ -160,7 +160,7 @@ namespace Quasar.Compiler
                 // The global context is pushed before it is initialized and before nullptr and ":"
                 // are bound to it, so the context stack is never empty while those steps run.
                 DirectInterpreter.InitializeGlobalContext(globalContext, settings.typeEnvironment, (IComputationEngine)null);
-                globalContext["nullptr"] = new VariableInfo("nullptr", new QValue(QValue.Types.Object,
+                globalContext["nullptr"] = new VariableInfo("nullptr", new QValue(QValue.Types.QVT_UNTYPEDOBJECT,
                         (new TypedObjectInfo()).GetInstanceType()), null, globalContext);
                 globalContext[":"] = new VariableInfo(":", ValueFromTypeInfo(new Quasar.TypeSystem.SliceTypeInfo()), null, globalContext);
 
@@ -185,7 +185,7 @@ namespace Quasar.Compiler
             this.contexts.Push(new Context(this, new FunctionDescriptor
             {
                 name = GLOBAL_CONTEXT_NAME,
-                functionType = TypeSystem.FunctionTypes.Regular
+                functionType = TypeSystem.FunctionTypes.HostFunction
             }));
             // Gives the fresh local context a no-op current instruction, so code that reads
             // currentInstruction before any real instruction is compiled finds a non-null node.
@@ -221,10 +221,6 @@ namespace Quasar.Compiler
             is_std_binary_operator[(int)StdInstructionCode.LessThanOrEqual] = true;
             is_std_binary_operator[(int)StdInstructionCode.GreaterThanOrEqual] = true;
             is_std_binary_operator[(int)StdInstructionCode.Modulo] = true;
-            is_std_binary_operator[(int)StdInstructionCode.Concat] = true;
-            is_std_binary_operator[(int)StdInstructionCode.ConcatEq] = true;
-            is_std_binary_operator[(int)StdInstructionCode.Set] = true;
-            is_std_binary_operator[(int)StdInstructionCode.In] = true;
             is_std_binary_operator[(int)StdInstructionCode.And] = true;
             is_std_binary_operator[(int)StdInstructionCode.Or] = true;
             is_std_binary_operator[(int)StdInstructionCode.BitAnd] = true;
@@ -237,59 +233,59 @@ namespace Quasar.Compiler
             // Result types for binary operators, indexed as [left type, right type]. Both operands
             // must be below 28, the table size. A pair that is never set keeps
             // default(QValue.Types), the enum member whose value is zero.
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.Int8] = QValue.Types.Int8;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
             // When signed and unsigned operands of equal width are mixed, the result is unsigned.
             // For example, Uint8 with Int8 gives Uint8, and Int16 with Uint16 gives Uint16.
-            infer_std_binary_byte[(int)QValue.Types.Uint8, (int)QValue.Types.Int8] = QValue.Types.Uint8;
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.Uint8] = QValue.Types.Uint8;
-            infer_std_binary_byte[(int)QValue.Types.Uint8, (int)QValue.Types.Uint8] = QValue.Types.Uint8;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Int16, (int)QValue.Types.Int16] = QValue.Types.Int16;
-            infer_std_binary_byte[(int)QValue.Types.Uint16, (int)QValue.Types.Int16] = QValue.Types.Uint16;
-            infer_std_binary_byte[(int)QValue.Types.Int16, (int)QValue.Types.Uint16] = QValue.Types.Uint16;
-            infer_std_binary_byte[(int)QValue.Types.Uint16, (int)QValue.Types.Uint16] = QValue.Types.Uint16;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
             // When widths differ, the result takes the wider width and is unsigned if either
             // operand is unsigned. For example, Int8 with Int16 gives Int16, and Int8 with Uint16
             // gives Uint16.
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.Int16] = QValue.Types.Int16;
-            infer_std_binary_byte[(int)QValue.Types.Int16, (int)QValue.Types.Int8] = QValue.Types.Int16;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.Uint16] = QValue.Types.Uint16;
-            infer_std_binary_byte[(int)QValue.Types.Uint16, (int)QValue.Types.Int8] = QValue.Types.Uint16;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Int16, (int)QValue.Types.Uint8] = QValue.Types.Uint16;
-            infer_std_binary_byte[(int)QValue.Types.Uint8, (int)QValue.Types.Int16] = QValue.Types.Uint16;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Uint16, (int)QValue.Types.Uint8] = QValue.Types.Uint16;
-            infer_std_binary_byte[(int)QValue.Types.Uint8, (int)QValue.Types.Uint16] = QValue.Types.Uint16;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Int32, (int)QValue.Types.Int32] = QValue.Types.Int32;
-            infer_std_binary_byte[(int)QValue.Types.Int64, (int)QValue.Types.Int64] = QValue.Types.Int64;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.Int32] = QValue.Types.Int32;
-            infer_std_binary_byte[(int)QValue.Types.Int32, (int)QValue.Types.Int8] = QValue.Types.Int32;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
             // Mixing Bool and String gives Int8 here. The String/String entry set here is
             // overwritten by the later String/String row.
-            infer_std_binary_byte[(int)QValue.Types.Bool, (int)QValue.Types.Bool] = QValue.Types.Int8;
-            infer_std_binary_byte[(int)QValue.Types.Bool, (int)QValue.Types.String] = QValue.Types.Int8;
-            infer_std_binary_byte[(int)QValue.Types.String, (int)QValue.Types.String] = QValue.Types.Int8;
-            infer_std_binary_byte[(int)QValue.Types.String, (int)QValue.Types.Bool] = QValue.Types.Int8;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_STRING] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_STRING, (int)QValue.Types.QVT_STRING] = QValue.Types.QVT_SCALAR;
+            infer_std_binary_byte[(int)QValue.Types.QVT_STRING, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
-            infer_std_binary_byte[(int)QValue.Types.Double, (int)QValue.Types.Double] = QValue.Types.Double;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_SCALAR;
 
             // A pair that includes Object gives Object. Only the pairs with Int8 and with Object
             // itself are filled; every other type paired with Object keeps the default value.
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.Object] = QValue.Types.Object;
-            infer_std_binary_byte[(int)QValue.Types.Object, (int)QValue.Types.Int8] = QValue.Types.Object;
-            infer_std_binary_byte[(int)QValue.Types.Object, (int)QValue.Types.Object] = QValue.Types.Object;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_UNTYPEDOBJECT] = QValue.Types.QVT_UNTYPEDOBJECT;
+            infer_std_binary_byte[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_UNTYPEDOBJECT;
+            infer_std_binary_byte[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_UNTYPEDOBJECT] = QValue.Types.QVT_UNTYPEDOBJECT;
 
-            infer_std_binary_byte[(int)QValue.Types.Int8, (int)QValue.Types.String] = QValue.Types.String;
-            infer_std_binary_byte[(int)QValue.Types.String, (int)QValue.Types.Int8] = QValue.Types.String;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_STRING] = QValue.Types.QVT_STRING;
+            infer_std_binary_byte[(int)QValue.Types.QVT_STRING, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_STRING;
             // This assignment replaces the Int8 set earlier for String/String, so two strings give
             // String.
-            infer_std_binary_byte[(int)QValue.Types.String, (int)QValue.Types.String] = QValue.Types.String;
+            infer_std_binary_byte[(int)QValue.Types.QVT_STRING, (int)QValue.Types.QVT_STRING] = QValue.Types.QVT_STRING;
 
         }
 
@@ -358,7 +354,7 @@ namespace Quasar.Compiler
             this.contexts.Push(new Context(this, new FunctionDescriptor
             {
                 name = GLOBAL_CONTEXT_NAME,
-                functionType = Quasar.TypeSystem.FunctionTypes.Regular
+                functionType = Quasar.TypeSystem.FunctionTypes.HostFunction
             }));
             this.stack.contexts = contexts;
             this.expressionOptimizer = expOpt;

@@ -145,7 +145,7 @@ namespace Quasar.Compiler
 
 							CompileTimeComputer(subMatch);
 						}
-						else if (node.symbol.type == SymbolTypes.Entity && String.IsNullOrEmpty((string) node.symbol.value))
+						else if (node.symbol.type == SymbolTypes.Variable && String.IsNullOrEmpty((string) node.symbol.value))
 							node	=	node.children[0];
 						else if (!node.TypeInfo.constantValue.HasValue)
 							throw new NotSupportedException("Compile time computations: internal error!");
@@ -153,7 +153,7 @@ namespace Quasar.Compiler
 
 					STypeInfo		typeInfo	=	node.TypeInfo;
 
-					if (node.symbol.type != SymbolTypes.Integer && node.symbol.type != SymbolTypes.Number
+					if (node.symbol.type != SymbolTypes.Scalar && node.symbol.type != SymbolTypes.Scalar
 						&& node.symbol.type != SymbolTypes.String && !typeInfo.constantValue.HasValue)
 					{
 						match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
@@ -163,7 +163,7 @@ namespace Quasar.Compiler
 					if (node.TypeInfo.constantValue.HasValue)
 					{
 						interpreter.LocalContext[name]	=	typeInfo.constantValue.Value;
-						castToInt	&=	(typeInfo.typeSpec == SValue.Types.Number) && Utils.IsInteger(typeInfo.constantValue.Value.ToDouble());
+						castToInt	&=	(typeInfo.typeSpec == SValue.Types.QVT_SCALAR) && Utils.IsInteger(typeInfo.constantValue.Value.ToDouble());
 					}
 					else
 					{
@@ -239,7 +239,7 @@ namespace Quasar.Compiler
 				{
 					STypeInfo		typeInfo	=	vi.TypeInfo;
 
-					if ((typeInfo.access_modifier & AccessModifiers.Const) > 0)
+					if ((typeInfo.access_modifier & AccessModifiers.@const) > 0)
 						if (typeInfo.constantValue.HasValue)
 							interpreter.LocalContext[vi.name]	=	typeInfo.constantValue.Value;
 				}
@@ -403,7 +403,7 @@ namespace Quasar.Compiler
 			if (fd == null)
 				throw new GenericCompilerException("$args[]: cannot obtain function information!");
 
-			ExpressionTreeNode	result	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Entity, string.Empty, 
+			ExpressionTreeNode	result	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, string.Empty, 
 				(directionIn ? fd.inArgs : fd.outArgs).Length));
 
 			result.children	=	new ExpressionTreeNode[result.symbol.num_args];
@@ -411,7 +411,7 @@ namespace Quasar.Compiler
 			{
 				var	arg			=	directionIn ? fd.inArgs[i] : fd.outArgs[i];
 
-				result.children[i]	=	new ExpressionTreeNode(new Symbol(SymbolTypes.VarDecl, 
+				result.children[i]	=	new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, 
 					new VariableDeclaration(arg.name, arg.type.ToString())));
 			}
 
@@ -455,7 +455,7 @@ namespace Quasar.Compiler
 			ExpressionTreeNode	searchExpr;
 			if (fd.typeArgs.IsNullOrEmpty())
 			{
-				searchExpr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Entity, fd.name, num_args));
+				searchExpr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, fd.name, num_args));
 				searchExpr.children	=	new ExpressionTreeNode[num_args];
 				searchExpr.variables	=	new OrderedDictionary<string, STypeInfo>();
 			}
@@ -473,7 +473,7 @@ namespace Quasar.Compiler
 						typeNodes[i]	=	subst.DeepCopy();
 				}
 
-				searchExpr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.ArrayIndex, fd.name, num_args));
+				searchExpr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.ArrayIndexer, fd.name, num_args));
 				searchExpr.children	=	new ExpressionTreeNode[num_args + 1];
 				searchExpr.variables	=	new OrderedDictionary<string, STypeInfo>();
 				searchExpr.children[0]	=	ExpressionTreeNodeUtils.MakeArrayIndExpr(fd.name, STypeInfo.Unspecified,
@@ -484,7 +484,7 @@ namespace Quasar.Compiler
 			{
 				string		varName		=	fd.inArgs[i].name;
 				STypeInfo	type		=	newContext[varName].TypeInfo;
-				int			childIndex	=	searchExpr.symbol.type == SymbolTypes.ArrayIndex ? 1 + i : i;
+				int			childIndex	=	searchExpr.symbol.type == SymbolTypes.ArrayIndexer ? 1 + i : i;
 				ExpressionTreeNode	substitution;
 
 				if (substitutions.TryGetValue(new Symbol(SymbolTypes.Variable, varName), out substitution))
@@ -506,7 +506,7 @@ namespace Quasar.Compiler
 			
 			// All nodes share the root's variable dictionary and get their parent links set, which
 			// the matcher relies on.
-			searchExpr.Visit(ExpressionTreeNode.VisitingStrategy.ParentAfterChildren, (v) =>
+			searchExpr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (v) =>
 			{
 				v.variables	=	searchExpr.variables;
 				ExpressionTree.SetParent(v);
@@ -675,12 +675,12 @@ namespace Quasar.Compiler
 					name	=	GenerateUniqueSpecializedFunctionName(Compiler.Program.module_name, functionNameNode.symbol.ToString()),
 
 					functionType	=	constraints.Any(Compiler.IsDeviceWhereClause)
-										? FunctionTypes.Device : fd.functionType,
+										? FunctionTypes.DeviceFunction : fd.functionType,
 					declaring_module	=	targetContext.compiler.Program.module_name,
 					contextName	=	fd.contextName,
 					closureVars	=	fd.closureVars.Copy(),
 					inArgs		=	inArgs.ToArray(),
-					outArgs		=	fd.functionType != FunctionTypes.Kernel ? CoreUtils.Map(outArgs, (t) => new ArgumentDecl(t.name, STypeInfo.Unspecified)) : outArgs.ToArray(),
+					outArgs		=	fd.functionType != FunctionTypes.KernelFunction ? CoreUtils.Map(outArgs, (t) => new ArgumentDecl(t.name, STypeInfo.Unspecified)) : outArgs.ToArray(),
 					typeArgs	=	new TypeParameter[0],
 				};
 
@@ -700,7 +700,7 @@ namespace Quasar.Compiler
 
 				// Register the specialized function for multiple dispatch
 
-				if (fd.functionType != FunctionTypes.Kernel)
+				if (fd.functionType != FunctionTypes.KernelFunction)
 				{
 					// One reduction is registered per supported argument count, from the required
 					// arguments only up to all arguments. For example, 3 arguments with 1 optional
@@ -890,7 +890,7 @@ namespace Quasar.Compiler
 		{
 			// handle closure variables
 
-			if (fd.functionType == FunctionTypes.Kernel || fd.functionType == FunctionTypes.Device)
+			if (fd.functionType == FunctionTypes.KernelFunction || fd.functionType == FunctionTypes.DeviceFunction)
 			{
 				// A constraint equal to the constant 1 carries no type information and needs no
 				// forwarding.
@@ -943,7 +943,7 @@ namespace Quasar.Compiler
 			Context newContext, Dictionary<Symbol, ExpressionTreeNode> substitutions, BooleanExpr specializationAssumption, FunctionDescriptor newFd, InstructionList functionBody,
 			InstructionNode first, int numOptionalArgs, int num_args)
 		{
-			ExpressionTreeNode	replacementExpr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Entity,
+			ExpressionTreeNode	replacementExpr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Variable,
 					newFd.name, newFd.inArgs.Length));
 			
 			replacementExpr.children	=	new ExpressionTreeNode[newFd.inArgs.Length];
@@ -1002,7 +1002,7 @@ namespace Quasar.Compiler
 
 			// Device specializations are flagged as local and recorded, so
 			// EraseLocalSpecializations can drop them from the cache.
-			if (fd.functionType == FunctionTypes.Device)
+			if (fd.functionType == FunctionTypes.DeviceFunction)
 			{
 				reduction.searchExpression.flags	|=	ExpressionTreeNode.Flags.LocalSpecialization;
 				localSpecializationFunctions.Add(entry);
@@ -1072,7 +1072,7 @@ namespace Quasar.Compiler
 							return false;
 				}
 
-				if (node.symbol.type == SymbolTypes.FunctionCall || node.symbol.type == SymbolTypes.Entity
+				if (node.symbol.type == SymbolTypes.Function || node.symbol.type == SymbolTypes.Variable
 					|| node.symbol.type == SymbolTypes.Variable)
 				{
 					foreach (FunctionData func in functionStack)
@@ -1237,7 +1237,7 @@ namespace Quasar.Compiler
 			{
 				STypeInfo	result		=	this.Compiler.TypeResolver(varName, flags, out isLocal);
 
-				if (result.typeSpec != SValue.Types.Empty)
+				if (result.typeSpec != SValue.Types.QVT_VOID)
 					return result;
 
 				isLocal		=	true;
@@ -1288,7 +1288,7 @@ namespace Quasar.Compiler
 			// Typed arguments are flagged DynamicExpression, so constraints can refine them.
 			foreach (ArgumentDecl arg in fd.inArgs)
 				newContext.Add(arg.name, RemoveConstantValue(arg.type), functionNode,
-					(arg.type.typeSpec == SValue.Types.Empty ? VariableInfo.Flags.None : VariableInfo.Flags.DynamicExpression));
+					(arg.type.typeSpec == SValue.Types.QVT_VOID ? VariableInfo.Flags.None : VariableInfo.Flags.DynamicExpression));
 
 			foreach (ArgumentDecl arg in fd.outArgs)
 			{
@@ -1382,7 +1382,7 @@ namespace Quasar.Compiler
 					if (LocateVariableByNode(newContext, left, out vinfo))
 					{
 						// type(x,static)
-						if (vinfo.type.type == SValue.Types.FunctionCall || vinfo.type.type == SValue.Types.FunctionDesc)
+						if (vinfo.type.type == SValue.Types.FunctionCall || vinfo.type.type == SValue.Types.QVT_FUNCTION)
 						{
 							STypeInfo	oldType		=	vinfo.TypeInfo;
 							STypeInfo	newType		=	right.TypeInfo;
@@ -1398,8 +1398,8 @@ namespace Quasar.Compiler
 								if (oldType.IsDynamic)
 									oldType	=	SpecializeType(oldType, newContext);
 
-								if ((oldType.SpecificationMatches(newType) != TypeComparisonResult.Equal)
-								     && (newType.SpecificationMatches(oldType) != TypeComparisonResult.Equal))
+								if ((oldType.SpecificationMatches(newType) != TypeComparisonResult.Comply)
+								     && (newType.SpecificationMatches(oldType) != TypeComparisonResult.Comply))
 								{
 									throw new GenericCompilerException("$specialize: type mismatch for substitution `{0}` (got type `{1}`, should be `{2}`!",
 										varName, newType.ToString(), oldType.ToString());
@@ -1464,14 +1464,14 @@ namespace Quasar.Compiler
 							}
 							else
 							{
-								substitutions[substitutionKey]	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Type,	"??"));
+								substitutions[substitutionKey]	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName,	"??"));
 								newContext[typeParam.name].type	=	substitutions[substitutionKey].type;
 							}
 						else
 						{
 							// A parameter that resolves to a concrete non-closure value is
 							// substituted by that value's text.
-							substitutions[substitutionKey]	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Type,	paramValue.value.ToString()));
+							substitutions[substitutionKey]	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName,	paramValue.value.ToString()));
 						}
 				}
 				else
@@ -1518,7 +1518,7 @@ namespace Quasar.Compiler
 
 				// For kernels, the closure field that carries the output is kept in sync with its
 				// specialized type.
-				if (fd.functionType == FunctionTypes.Kernel && fd.closureVars.fields.TryGetValue(outArgName, out fieldInfo))
+				if (fd.functionType == FunctionTypes.KernelFunction && fd.closureVars.fields.TryGetValue(outArgName, out fieldInfo))
 					fieldInfo.type	=	newOutArg.type;
 
 				outArgs.Add(newOutArg);
@@ -1578,7 +1578,7 @@ namespace Quasar.Compiler
 					return Yield(match, ExpressionTreeNodeUtils.Type(STypeInfo.Unspecified));
 				else
 				{
-					var	node	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Type, result.ToString()),
+					var	node	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, result.ToString()),
 						Compiler.ValueFromTypeInfo(result));
 					node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 					return Yield(match, node);
@@ -1623,7 +1623,7 @@ namespace Quasar.Compiler
 				FunctionDescriptor	newfd	=	new FunctionDescriptor
 				{
 					name	=	GenerateUniqueSpecializedFunctionName(Compiler.Program.module_name,
-						functionType != SValue.Types.FunctionDesc ? fd.name : functionNameNode.symbol.ToString()) + "$",
+						functionType != SValue.Types.QVT_FUNCTION ? fd.name : functionNameNode.symbol.ToString()) + "$",
 
 					functionType	=	fd.functionType,
 					declaring_module	=	fd.declaring_module,
@@ -1706,7 +1706,7 @@ namespace Quasar.Compiler
 					return Yield(match, ExpressionTreeNodeUtils.Type(STypeInfo.Unspecified));
 				}
 
-				ExpressionTreeNode	specializationEntry	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Type, newfd.typeInfo.ToString()),
+				ExpressionTreeNode	specializationEntry	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, newfd.typeInfo.ToString()),
 					Compiler.ValueFromTypeInfo(newfd.typeInfo));
 
 				typeReconstructionCache[entry]	=	newfd.typeInfo;
@@ -1821,7 +1821,7 @@ namespace Quasar.Compiler
 
 				// substitute types if possible
 
-				if (node.symbol.type == SymbolTypes.Entity || node.symbol.type == SymbolTypes.FunctionCall)
+				if (node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.Function)
 				{
 					if (filter(node))
 					{
@@ -1830,7 +1830,7 @@ namespace Quasar.Compiler
 
 						if (!string.IsNullOrEmpty(nodeSymbolName) && substitutions.TryGetValue(symbol, out replacement))
 						{
-							if (replacement.symbol.type == SymbolTypes.Variable || replacement.symbol.type == SymbolTypes.Type)
+							if (replacement.symbol.type == SymbolTypes.Variable || replacement.symbol.type == SymbolTypes.TypeName)
 							{
 								STypeInfo	typeInfo	=	STypeInfo.Parse((string) replacement.symbol.value, Compiler.TypeResolver, Compiler.TypeCache);
 
@@ -1847,8 +1847,8 @@ namespace Quasar.Compiler
 							}
 							else
 							{
-								ExpressionTreeNode	newNode	=	new ExpressionTreeNode(new Symbol(node.symbol.type == SymbolTypes.Entity
-									? SymbolTypes.ArrayIndex : SymbolTypes.ParametricFunctionCall, null, node.symbol.num_args));
+								ExpressionTreeNode	newNode	=	new ExpressionTreeNode(new Symbol(node.symbol.type == SymbolTypes.Variable
+									? SymbolTypes.ArrayIndexer : SymbolTypes.Function, null, node.symbol.num_args));
 								newNode.children	=	node.children.Prepend(replacement);
 								node.CopyFrom(newNode);
 								
@@ -1863,12 +1863,12 @@ namespace Quasar.Compiler
 				// fix symbol declarations
 				// Must be done after type substitutions as consequence of type changes
 
-				if (node.symbol.type == SymbolTypes.VarDecl)
+				if (node.symbol.type == SymbolTypes.VariableDecl)
 				{
 					var				varDecl			=	(VariableDeclaration) node.symbol.value;
 					STypeInfo		newType			=	STypeInfo.Parse(varDecl.typeString, Compiler.TypeResolver, contextStack.typeCache);
 
-					node.symbol		=	new Symbol(SymbolTypes.VarDecl, new VariableDeclaration(varDecl.variableName, newType.ToString()));
+					node.symbol		=	new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(varDecl.variableName, newType.ToString()));
 					success			=	true;
 				}
 				else if (node.symbol.IsOperator(Operators.Lambda))
@@ -1898,7 +1898,7 @@ namespace Quasar.Compiler
 				return true;
 			};
 
-			et.Visit(ExpressionTreeNode.VisitingStrategy.ParentAfterChildren, visitor);
+			et.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, visitor);
 			return success;
 		}
 
@@ -1911,11 +1911,11 @@ namespace Quasar.Compiler
 			if (substitutions.Count == 0)
 				return;
 
-			et.Visit(ExpressionTreeNode.VisitingStrategy.ParentAfterChildren, (ExpressionTreeNode node) =>
+			et.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (ExpressionTreeNode node) =>
 			{
 				// fix symbol declarations
 
-				if (node.symbol.type == SymbolTypes.VarDecl)
+				if (node.symbol.type == SymbolTypes.VariableDecl)
 				{
 					var				varDecl			=	(VariableDeclaration) node.symbol.value;
 					STypeInfo		newType			=	STypeInfo.Parse(varDecl.typeString, Compiler.TypeResolver, contextStack.typeCache);
@@ -2006,7 +2006,7 @@ namespace Quasar.Compiler
 				return false;
 			}
 
-			ArgumentDecl[]	inArgs	=	(fd.functionType ==	FunctionTypes.Normal ? fd.inArgs : fd.inArgs.Where(KernelFunctionDefs.IsNotSpecialArg).ToArray ());
+			ArgumentDecl[]	inArgs	=	(fd.functionType ==	FunctionTypes.HostFunction ? fd.inArgs : fd.inArgs.Where(KernelFunctionDefs.IsNotSpecialArg).ToArray ());
 
 			if (inArgs.Length != functionType.inArgTypes.Length)
 			{
@@ -2060,11 +2060,11 @@ namespace Quasar.Compiler
 						if ((fd	=	varInfo.definingContext[varInfo.name].type.value as FunctionDescriptor) != null)
 							functionType	=	varInfo.type.type;
 						else
-							functionType	=	SValue.Types.Empty;
+							functionType	=	SValue.Types.QVT_VOID;
 					}
 					else
 					{ 
-						functionType	=	SValue.Types.Empty;
+						functionType	=	SValue.Types.QVT_VOID;
 					}
 				}
 				else
@@ -2092,8 +2092,8 @@ namespace Quasar.Compiler
 			string	functionName;
 
 			if (node.IsFunction("$inline")
-				|| (node.symbol.type == SymbolTypes.ArrayIndex && node.children[0].IsFunction("$inline"))
-				|| (node.symbol.type == SymbolTypes.Entity && node.parent != null && node.parent.IsFunction("$inline")))
+				|| (node.symbol.type == SymbolTypes.ArrayIndexer && node.children[0].IsFunction("$inline"))
+				|| (node.symbol.type == SymbolTypes.Variable && node.parent != null && node.parent.IsFunction("$inline")))
 			{
 				return false;
 			}
@@ -2152,8 +2152,8 @@ namespace Quasar.Compiler
 				if (fd == null)
 					return false;
 			}
-			else if (kernel.symbol.type == SymbolTypes.Integer || kernel.symbol.type == SymbolTypes.Number
-					 || kernel.symbol.type == SymbolTypes.String || kernel.symbol.type == SymbolTypes.Type)
+			else if (kernel.symbol.type == SymbolTypes.Scalar || kernel.symbol.type == SymbolTypes.Scalar
+					 || kernel.symbol.type == SymbolTypes.String || kernel.symbol.type == SymbolTypes.TypeName)
 			{
 				LocalContext.RaiseError(match.node.symbol, "({0}) The last argument should be a function!", match.node.symbol.value);
 				return false;
@@ -2161,7 +2161,7 @@ namespace Quasar.Compiler
 			else
 				return false;
 
-			if (fd.functionType != FunctionTypes.Kernel)
+			if (fd.functionType != FunctionTypes.KernelFunction)
 				throw new GenericCompilerException("({0}) The last argument should be a kernel function!", match.node.symbol.value);
 
 			ArgumentDecl[]			requiredArgs	=	fd.inArgs.Where(KernelFunctionDefs.IsNotSpecialArg).ToArray();
@@ -2201,7 +2201,7 @@ namespace Quasar.Compiler
 			// A warning is shown when the dimension vector is longer than the kernel's
 			// dimensionality. For example, size(x) of a vector paired with a 1D kernel suggests
 			// numel(x).
-			if (dimType.typeSpec == SValue.Types.Matrix && dimType.TryInferMatrixSizeAlongDim(1, out inferredSize) && inferredSize > kernelDims)
+			if (dimType.typeSpec == SValue.Types.QVT_MATRIX && dimType.TryInferMatrixSizeAlongDim(1, out inferredSize) && inferredSize > kernelDims)
 			{
 				bool	numelHint	=	dim.IsFunction("size", 1) && dim.children[0].TypeInfo.max_dims == 1;
 
@@ -2223,7 +2223,7 @@ namespace Quasar.Compiler
 					&& comparisonResult !=	TypeComparisonResult.PotentialMismatch_ScalarTypeInstantiation
 					&& comparisonResult !=	TypeComparisonResult.PotentialMismatch_TypeInstantiation
 					&& comparisonResult != TypeComparisonResult.PotentialMismatch_TypeExplicitation
-					&& comparisonResult != TypeComparisonResult.TypeParameter
+					&& comparisonResult != TypeComparisonResult.TypeParameterMismatch
 				)
 				{
 					LocalContext.RaiseError(match.node.symbol,
@@ -2234,9 +2234,9 @@ namespace Quasar.Compiler
 				STypeInfo	arg		=	requiredArgs[i].type;
 				bool		isStatic	=	argType.IsStatic;
 
-				if (arg.typeSpec == SValue.Types.Empty && isStatic)
+				if (arg.typeSpec == SValue.Types.QVT_VOID && isStatic)
 					continue;
-				else if (arg.typeSpec == SValue.Types.Empty && !isStatic)
+				else if (arg.typeSpec == SValue.Types.QVT_VOID && !isStatic)
 					Compiler.RequireSpecialization(LocalContext.fd, $"`parallel_do`: type of parameter `{requiredArgs[i].name}` could not be determined statically.");
 			}
 
@@ -2246,13 +2246,13 @@ namespace Quasar.Compiler
 
 				switch(result.typeSpec)
 				{
-					case SValue.Types.Empty:
-					case SValue.Types.Number:
-					case SValue.Types.ComplexScalar:
+					case SValue.Types.QVT_VOID:
+					case SValue.Types.QVT_SCALAR:
+					case SValue.Types.QVT_COMPLEXSCALAR:
 						continue;
 
-					case SValue.Types.Matrix:
-					case SValue.Types.Cell:
+					case SValue.Types.QVT_MATRIX:
+					case SValue.Types.QVT_CELLMATRIX:
 						if (result.fixedMatrixSize == null && !result.typeLength.HasValue)
 						{
 							// Fixed-size matrix or cell outputs are required; other output types
@@ -2308,13 +2308,13 @@ namespace Quasar.Compiler
 			}
 
 			STypeInfo			typeInfo	=	node.TypeInfo;
-			if (typeInfo.typeSpec != SValue.Types.Empty
-				&& typeInfo.typeSpec != SValue.Types.Type)
+			if (typeInfo.typeSpec != SValue.Types.QVT_VOID
+				&& typeInfo.typeSpec != SValue.Types.QVT_TYPEINFO)
 			{
 				STypeInfo			expected	=	STypeInfo.TypeInfo;
 				expected.constantValue	=	(SValue) typeInfo;
 
-				var	expr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.Type, (((typeInfo.flags & AccessModifiers.Obfuscation) != 0) ? "type" : typeInfo.ToString())),
+				var	expr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, (((typeInfo.flags & AccessModifiers.Obfuscation) != 0) ? "type" : typeInfo.ToString())),
 					expected);
 
 				return Yield(match, expr);
@@ -2334,7 +2334,7 @@ namespace Quasar.Compiler
 
 			if (typeExpr.symbol.type == SymbolTypes.Variable || typeExpr.symbol.type == SymbolTypes.String)
 			{
-				typeExpr.symbol.Set(new Symbol(SymbolTypes.Type, typeExpr.symbol.value));
+				typeExpr.symbol.Set(new Symbol(SymbolTypes.TypeName, typeExpr.symbol.value));
 				typeExpr.type.value	=	STypeInfo.Parse((string)typeExpr.symbol.value, Compiler.TypeResolver, contextStack.typeCache);
 				typeExpr.type.type	=	SValue.Types.RuleClosure;
 			}
@@ -2373,7 +2373,7 @@ namespace Quasar.Compiler
 				PartiallyConstantMatrix	partiallyConstant	=	null;
 
 				if ((partiallyConstant = oldValue.value as PartiallyConstantMatrix) != null && partiallyConstant.IsConstant()
-                    ||  oldValue.type == SValue.Types.Number)
+                    ||  oldValue.type == SValue.Types.QVT_SCALAR)
 				{
 					if (match.node.children.Length == 1 && partiallyConstant != null)
 					{
@@ -2408,7 +2408,7 @@ namespace Quasar.Compiler
 
 			string	funcName	=	(string) func.value;
 
-			if (dim.type == SymbolTypes.Type || dim.type == SymbolTypes.Variable)
+			if (dim.type == SymbolTypes.TypeName || dim.type == SymbolTypes.Variable)
 			{
 				if (!(dim.value is TypeParameter))
 				{
@@ -2416,13 +2416,13 @@ namespace Quasar.Compiler
 
 					switch(dimType.typeSpec)
 					{
-						case SValue.Types.Number:
+						case SValue.Types.QVT_SCALAR:
 							if ((dimType.flags & (AccessModifiers.MaxDims | AccessModifiers.Sparse | AccessModifiers.ReturnValue)) == 0)
-								return Yield(match, new ExpressionTreeNode(new Symbol(SymbolTypes.Type, funcName)));
+								return Yield(match, new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, funcName)));
 							break;
 
-						case SValue.Types.ComplexScalar:
-							return Yield(match, new ExpressionTreeNode(new Symbol(SymbolTypes.Type, funcName == "cube" ? "ccube"
+						case SValue.Types.QVT_COMPLEXSCALAR:
+							return Yield(match, new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, funcName == "cube" ? "ccube"
 								: funcName == "mat" ? "cmat" : "cvec")));
 					}
 				}
@@ -2446,7 +2446,7 @@ namespace Quasar.Compiler
 						{ "max_threads_per_block", n }
 				});
 
-				Compiler.ShowInformation(ins.LineNumber, true, CompilerMessage.Types.InformationHint, 0,
+				Compiler.ShowInformation(ins.LineNumber, true, CompilerMessage.Types.Information, 0,
 					"`blkdim` assertion has been converted to `{{!cuda_launch_bounds max_threads_per_block={0}}}`", n.ToString());
 				
 				Compiler.ProcessCodeAttribute(codeAttribute, ref ins);
@@ -2497,7 +2497,7 @@ namespace Quasar.Compiler
 
 		static int ParseInt(ExpressionTreeNode node)
 		{
-			if (node.symbol.type == SymbolTypes.Integer)
+			if (node.symbol.type == SymbolTypes.Scalar)
 				return SValue.FromSymbol(node.symbol).ToInt();
 
 			throw new InvalidOperationException($"Integer expected for `{node}`!");
@@ -2582,7 +2582,7 @@ namespace Quasar.Compiler
 			STypeInfo	specializedType	=	type.SpecializeType(parametricTypeResolver, this.Compiler.TypeCache);
 
 			if (specializedType.IsGeneric)
-				if (specializedType.typeSpec == SValue.Types.Class || specializedType.typeSpec == SValue.Types.Delegate)
+				if (specializedType.typeSpec == SValue.Types.QVT_TYPEDOBJECT || specializedType.typeSpec == SValue.Types.Delegate)
 				{
 					if (specializedType.typeParameters.All(p => p.IsStatic))
 					{
@@ -2598,7 +2598,7 @@ namespace Quasar.Compiler
 
 		static STypeInfo Unconst(STypeInfo type)
 		{
-			return Utils.RemoveAccessModifier(type, AccessModifiers.Const);
+			return Utils.RemoveAccessModifier(type, AccessModifiers.@const);
 		}
 
 		/// <summary>

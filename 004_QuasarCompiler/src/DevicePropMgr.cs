@@ -11,9 +11,7 @@ using System.Reflection;
 using Quasar.Remoting;
 using Quasar.Computations;
 using Quasar.Computations.CUDA;
-using Quasar.Computations.OpenCL;
 using Quasar.Computations.CPU;
-using Quasar.Computations.HyperionEngine;
 
 namespace Quasar.Compiler
 {
@@ -76,7 +74,7 @@ namespace Quasar.Compiler
         /// Gets or sets the platform target.
         /// </summary>
         /// <value>The platform target.</value>
-        public PlatformTargets PlatformTarget = PlatformTargets.HostAndDevices;
+        public PlatformTargets PlatformTarget = PlatformTargets.Default;
         /// <summary>
         /// Gets or sets the runtime target ( plain C code for the declarative function execution )
         /// </summary>
@@ -538,7 +536,7 @@ namespace Quasar.Compiler
             {
                 configFile = string.Format("{0}.device.xml", configFilename);
 
-                if (!RuntimeSystem.LocateFile(ref configFile, ref possibleLocations, RuntimeSystem.LocateFileDirs.QuasarDeviceLocations, ref dirs))
+                if (!RuntimeSystem.LocateFile(ref configFile, ref possibleLocations, RuntimeSystem.LocateFileDirs.QuasarSystemDir, ref dirs))
                 {
                     throw new InvalidOperationException(String.Format("Could not find device config file '{0}'!", Path.GetFileName(configFile)));
                 }
@@ -563,7 +561,7 @@ namespace Quasar.Compiler
                 // Starts from host-only and ORs in one flag per device tag, so the file replaces
                 // any earlier target rather than adding to it. An empty engine element leaves only
                 // the host.
-                PlatformTarget = PlatformTargets.HostOnly;
+                PlatformTarget = PlatformTargets.CPU;
 
                 // check the devices
                 foreach (XmlElement deviceTag in engines.SelectNodes("*").OfType<XmlElement>())
@@ -573,7 +571,7 @@ namespace Quasar.Compiler
                     switch (deviceTag.Name)
                     {
                         case "cpu-device":
-                            PlatformTarget |= PlatformTargets.OpenMP;
+                            PlatformTarget |= PlatformTargets.CPU;
                             break;
                         case "opencl-device":
                             string type = deviceTag.GetAttribute("type");
@@ -583,18 +581,18 @@ namespace Quasar.Compiler
                             // target.
                             if (type == "nvidia")
                             {
-                                PlatformTarget |= PlatformTargets.OpenCLNvidia;
+                                PlatformTarget |= PlatformTargets.NVidia_OpenCL;
                             }
                             else
                             {
-                                PlatformTarget |= PlatformTargets.OpenCLGeneric;
+                                PlatformTarget |= PlatformTargets.Generic_OpenCL;
                             }
                             break;
                         case "cuda-device":
-                            PlatformTarget |= PlatformTargets.CUDA;
+                            PlatformTarget |= PlatformTargets.NVidia_CUDA;
                             break;
                         case "xilinx-device":
-                            PlatformTarget |= PlatformTargets.Xilinx;
+                            PlatformTarget |= PlatformTargets.Xilinx_FPGA_HLS;
                             break;
                     }
                 }
@@ -701,7 +699,7 @@ namespace Quasar.Compiler
                 get
                 {
                     // The Xilinx and OpenMP flags alone do not count as GPU compilation.
-                    return (PlatformTarget & (PlatformTargets.CUDA | PlatformTargets.OpenCLNvidia | PlatformTargets.OpenCLAMD | PlatformTargets.OpenCLGeneric)) > 0;
+                    return (PlatformTarget & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL | PlatformTargets.Generic_OpenCL)) > 0;
                 }
             }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.TypeSystem;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 
 namespace Quasar.Compiler

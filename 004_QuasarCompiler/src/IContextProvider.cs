@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections;
 
-using Quasar.Native;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Compiler;
@@ -59,7 +58,7 @@ namespace Quasar.Compiler
         public void AddLocalFunction(string name, FunctionDescriptor fd, InstructionNode definingIns)
         {
             // definingIns must not be null because its BasicBlock is read.
-            varInfo.Add(name, new Compiler.VariableInfo(name, new QValue(QValue.Types.FunctionRef, fd), definingIns, null)
+            varInfo.Add(name, new Compiler.VariableInfo(name, new QValue(QValue.Types.QVT_FUNCTION, fd), definingIns, null)
             { basicBlockLastWritten = definingIns.BasicBlock });
         }
 
@@ -168,7 +167,7 @@ namespace Quasar.Compiler
         public void AddLocalFunction(string name, FunctionDescriptor fd, InstructionNode definingIns)
         {
             compiler.LocalContext.Add(name, new Compiler.VariableInfo(name,
-                new QValue(QValue.Types.FunctionRef, fd.typeInfo),
+                new QValue(QValue.Types.QVT_FUNCTION, fd.typeInfo),
                 definingIns, compiler.LocalContext));
         }
 

@@ -590,7 +590,7 @@ namespace Quasar.Compiler
             {
                 switch (scan.Type)
                 {
-                    case InstructionTypes.JumpIfFalse:
+                    case InstructionTypes.II_JUMP_FALSE:
                         var ibf = (InstructionNodes.JumpIfFalse)scan;
                         // A conditional jump ends the block, so both the fall-through node and the
                         // target start new blocks. Both are recorded as tails so fall-through
@@ -601,19 +601,19 @@ namespace Quasar.Compiler
                         tailNodes.Add(ibf.JumpTarget);
                         break;
 
-                    case InstructionTypes.JumpAlways:
+                    case InstructionTypes.II_JUMP_LOCAL:
                         var ja = (InstructionNodes.JumpAlways)scan;
                         startNodes.Add(ja.JumpTarget);
                         tailNodes.Add(ja.JumpTarget);
                         break;
 
-                    case InstructionTypes.Switch:
+                    case InstructionTypes.II_SWITCH:
                         var @switch = (InstructionNodes.Switch)scan;
                         foreach (InstructionNodes.Switch.Case c in @switch.cases)
                             startNodes.Add(c.JumpTarget);
                         break;
 
-                    case InstructionTypes.Keyword:
+                    case InstructionTypes.II_KEYWORD:
                         if (scan.IsFunction())
                         {
                             startNodes.Add(scan.Next);
@@ -621,14 +621,14 @@ namespace Quasar.Compiler
                             // function continues the surrounding block.
                             functionTailJumps.Add(((InstructionNodes.Function)scan).ExitJump, scan);
                         }
-                        else if (scan.IsKeyword(KeywordTypes.Catch))
+                        else if (scan.IsKeyword(KeywordTypes.KW_CATCH))
                         {
                             var catch_ = (InstructionNodes.Catch)scan;
                             startNodes.Add(catch_.ExitJump);
                         }
                         break;
 
-                    case InstructionTypes.Try:
+                    case InstructionTypes.II_TRY:
                         var try_ = (InstructionNodes.Try)scan;
                         startNodes.Add(try_.Catch);
                         break;
@@ -670,7 +670,7 @@ namespace Quasar.Compiler
                 // through, not after an unconditional jump.
                 if (tailNodes.Contains(scan) && scan.Previous != null
                     && scan.Previous.BasicBlock != scan.BasicBlock
-                    && scan.Previous.Type != InstructionTypes.JumpAlways)
+                    && scan.Previous.Type != InstructionTypes.II_JUMP_LOCAL)
                     scan.BasicBlock.AddPredecessor(scan.Previous.BasicBlock);
                 // Jumps.
                 foreach (var target in scan.JumpTargets)
@@ -843,7 +843,7 @@ namespace Quasar.Compiler
                     continue;
                 }
                 var t = ins.Type;
-                if (t == InstructionTypes.Keyword && ins.IsFunction())
+                if (t == InstructionTypes.II_KEYWORD && ins.IsFunction())
                 {
                     ins = ((InstructionNodes.Function)ins).ExitJump.Previous;
                     continue;
@@ -1008,16 +1008,16 @@ namespace Quasar.Compiler
 
                 switch (ins.type)
                 {
-                    case InstructionTypes.Expression:
+                    case InstructionTypes.II_EXPRESSION:
                         node = new InstructionNodes.Expression(
                             ins.linenumber, translateExpression(ins));
                         pushNode(k, node);
                         break;
-                    case InstructionTypes.JumpAlways:
+                    case InstructionTypes.II_JUMP_LOCAL:
                         node = new InstructionNodes.JumpAlways(ins.linenumber, null);
                         pushNode(k, node);
                         break;
-                    case InstructionTypes.JumpIfFalse:
+                    case InstructionTypes.II_JUMP_FALSE:
                         // JumpIfFalse spans two array slots: the jump and its condition. The node
                         // is mapped at the jump's index (k - 1) so that jumps aimed at it resolve.
                         ins = instructions[++k];
@@ -1025,8 +1025,8 @@ namespace Quasar.Compiler
                             translateExpression(ins));
                         pushNode(k - 1, node);
                         break;
-                    case InstructionTypes.Keyword:
-                        if (ins.keyword == KeywordTypes.Function)
+                    case InstructionTypes.II_KEYWORD:
+                        if (ins.keyword == KeywordTypes.KW_FUNCTION)
                         {
                             var funDeclEx = (Expressions.PostFixExpression)ins.data;
                             // Function declarations read the slot after the keyword for the
@@ -1050,19 +1050,19 @@ namespace Quasar.Compiler
                             // original index, k - 2.
                             pushNode(k - 2, node);
                         }
-                        else if (ins.keyword == KeywordTypes.Reduce)
+                        else if (ins.keyword == KeywordTypes.KW_REDUCTION)
                         {
                             ins = instructions[++k];
                             node = new InstructionNodes.Reduction(ins.linenumber, translateExpression(ins));
                             pushNode(k - 1, node);
                         }
-                        else if (ins.keyword == KeywordTypes.Operator)
+                        else if (ins.keyword == KeywordTypes.KW_OPERATOR)
                         {
                             ins = instructions[++k];
                             node = new InstructionNodes.Operator(ins.linenumber, translateExpression(ins));
                             pushNode(k - 1, node);
                         }
-                        else if (ins.keyword == KeywordTypes.Type)
+                        else if (ins.keyword == KeywordTypes.KW_TYPE)
                         {
                             ins = instructions[++k];
                             var typeDesc = ExpressionCompiler.ParseTypeDescriptor((Expressions.PostFixExpression)ins.data, typeResolver, typeCache);
@@ -1074,7 +1074,7 @@ namespace Quasar.Compiler
                             if (!typeDesc.isAlias)
                                 ins = instructions[++k];
                         }
-                        else if (ins.keyword == KeywordTypes.Switch)
+                        else if (ins.keyword == KeywordTypes.KW_SWITCH)
                         {
                             ins = instructions[++k];
                             node = new InstructionNodes.Switch(ins.linenumber, translateExpression(ins));
@@ -1096,7 +1096,7 @@ namespace Quasar.Compiler
                             }
                         }
                         break;
-                    case InstructionTypes.CommentMetadata:
+                    case InstructionTypes.II_METADATA:
                         node = new InstructionNodes.CommentMetadata(
                             ins.linenumber, ((CommentMetadata)ins.data).text);
                         pushNode(k, node);
@@ -1118,21 +1118,21 @@ namespace Quasar.Compiler
                 var node = map[k];
                 switch (ins.type)
                 {
-                    case InstructionTypes.JumpAlways:
+                    case InstructionTypes.II_JUMP_LOCAL:
                         ((InstructionNodes.JumpAlways)node).JumpTarget = map[ins.jump.offset];
                         break;
-                    case InstructionTypes.JumpIfFalse:
+                    case InstructionTypes.II_JUMP_FALSE:
                         ((InstructionNodes.JumpIfFalse)node).JumpTarget = map[ins.jump.offset];
                         break;
-                    case InstructionTypes.Keyword:
-                        if (ins.keyword == KeywordTypes.Function)
+                    case InstructionTypes.II_KEYWORD:
+                        if (ins.keyword == KeywordTypes.KW_FUNCTION)
                         {
                             // A function header occupies three array slots; the third holds the
                             // jump whose offset gives the exit node.
                             k += 2;
                             ((InstructionNodes.Function)node).ExitJump = map[instructions[k].jump.offset];
                         }
-                        else if (ins.keyword == KeywordTypes.Type)
+                        else if (ins.keyword == KeywordTypes.KW_TYPE)
                         {
                             var typeNode = ((InstructionNodes.TypeDef)node);
                             if (!typeNode.IsAlias)
@@ -1141,7 +1141,7 @@ namespace Quasar.Compiler
                                 typeNode.ExitJump = map[instructions[k].jump.offset];
                             }
                         }
-                        else if (ins.keyword == KeywordTypes.Switch)
+                        else if (ins.keyword == KeywordTypes.KW_SWITCH)
                         {
                             var switchNode = (InstructionNodes.Switch)node;
                             foreach (Case c in (Case[])ins.data)

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 
 using Quasar.Compiler;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory.ControlFlow;
-using Quasar.Compiler.CodeFactory.ControlFlow.Operations;
 
 namespace Quasar.Compiler
 {
@@ -251,7 +250,7 @@ namespace Quasar.Compiler
 
         public bool IsReturn()
         {
-            return IsKeyword(KeywordTypes.KW_RET);
+            return IsKeyword(KeywordTypes.KW_RETURN);
         }
 
         public bool IsImport()

@@ -23,11 +23,11 @@ namespace Quasar.Compiler
                 JumpTarget = jumpTarget;
             }
 
-            public override InstructionTypes Type { get { return InstructionTypes.INSTR_JMP; } }
+            public override InstructionTypes Type { get { return InstructionTypes.II_JUMP_LOCAL; } }
 
             public override void WriteTo(InstructionWriterDelegate write, InstructionIndexingDelegate indexingFunction)
             {
-                write(new Instruction(InstructionTypes.INSTR_JMP, LineNumber, indexingFunction(JumpTarget)) { flags = this.Flags }, null, null);
+                write(new Instruction(InstructionTypes.II_JUMP_LOCAL, LineNumber, indexingFunction(JumpTarget)) { flags = this.Flags }, null, null);
             }
 
 
@@ -169,14 +169,14 @@ namespace Quasar.Compiler
 
             public override InstructionTypes Type
             {
-                get { return InstructionTypes.INSTR_KEYWORD; }
+                get { return InstructionTypes.II_KEYWORD; }
             }
 
             public override void WriteTo(InstructionWriterDelegate write, InstructionIndexingDelegate indexingFunction)
             {
                 if (!this.Nop)
                 {
-                    write(new Instruction(InstructionTypes.INSTR_KEYWORD, this.keyword, this.LineNumber, null) { flags = this.Flags }, null, null);
+                    write(new Instruction(InstructionTypes.II_KEYWORD, this.keyword, this.LineNumber, null) { flags = this.Flags }, null, null);
 
                     // Only keywords whose table entry says they take an argument emit a second
                     // instruction.
@@ -185,7 +185,7 @@ namespace Quasar.Compiler
                         PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr as PostFixExpressionTypeInfo;
                         PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr as PostFixExpressionTypeInfo;
 
-                        write(new Instruction(InstructionTypes.INSTR_EXPR,
+                        write(new Instruction(InstructionTypes.II_EXPRESSION,
                             this.LineNumber,
                                 (optimizedExpr != null ? optimizedExpr.expression : null) ??
                                 (unoptimizedExpr != null ? unoptimizedExpr.expression : null) ??
@@ -239,14 +239,14 @@ namespace Quasar.Compiler
 
             public static bool IsGridBarrier(InstructionNode kw)
             {
-                return kw.IsKeyword(KeywordTypes.KW_BARRIER) && kw.Expr != null && kw.Expr.IsVariableRefWithName("grid");
+                return kw.IsKeyword(KeywordTypes.KW_SYNCTHREADS) && kw.Expr != null && kw.Expr.IsVariableRefWithName("grid");
             }
 
             public static bool IsThreadBlockBarrier(InstructionNode kw)
             {
                 // A barrier with no argument counts as a thread-block barrier, the same as an
                 // explicit "block".
-                return kw.IsKeyword(KeywordTypes.KW_BARRIER) && (kw.Expr == null || kw.Expr.IsVariableRefWithName("block"));
+                return kw.IsKeyword(KeywordTypes.KW_SYNCTHREADS) && (kw.Expr == null || kw.Expr.IsVariableRefWithName("block"));
             }
         }
 
@@ -264,7 +264,7 @@ namespace Quasar.Compiler
 
             public override InstructionTypes Type
             {
-                get { return InstructionTypes.INSTR_EXPR; }
+                get { return InstructionTypes.II_EXPRESSION; }
             }
 
             public override bool UnoptimizedExprSet
@@ -331,7 +331,7 @@ namespace Quasar.Compiler
                     PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr as PostFixExpressionTypeInfo;
                     PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr as PostFixExpressionTypeInfo;
 
-                    write(new Instruction(InstructionTypes.INSTR_EXPR,
+                    write(new Instruction(InstructionTypes.II_EXPRESSION,
                         this.LineNumber,
                             (optimizedExpr != null ? optimizedExpr.expression : null) ??
                             (unoptimizedExpr != null ? unoptimizedExpr.expression : null)) { flags = this.Flags },
@@ -387,7 +387,7 @@ namespace Quasar.Compiler
 
             public override InstructionTypes Type
             {
-                get { return InstructionTypes.INSTR_JMPN; }
+                get { return InstructionTypes.II_JUMP_FALSE; }
             }
 
             public override void WriteTo(InstructionWriterDelegate write, InstructionIndexingDelegate indexingFunction)
@@ -396,7 +396,7 @@ namespace Quasar.Compiler
                 {
                     // The conditional jump is written before its condition expression; readers
                     // consume the jump and then the expression.
-                    write(new Instruction(InstructionTypes.INSTR_JMPN, this.LineNumber, indexingFunction(JumpTarget)) { flags = this.Flags }, null, null);
+                    write(new Instruction(InstructionTypes.II_JUMP_FALSE, this.LineNumber, indexingFunction(JumpTarget)) { flags = this.Flags }, null, null);
 
                     base.WriteTo(write, indexingFunction);
                 }
@@ -506,7 +506,7 @@ namespace Quasar.Compiler
 
             public override InstructionTypes Type
             {
-                get { return InstructionTypes.INSTR_SWITCH; }
+                get { return InstructionTypes.II_SWITCH; }
             }
 
 
@@ -582,7 +582,7 @@ namespace Quasar.Compiler
                 {
                     // The switch is emitted as a SWITCH keyword carrying the cases with resolved
                     // target offsets, followed by the selector expression.
-                    write(new Instruction(InstructionTypes.INSTR_KEYWORD, KeywordTypes.SWITCH, this.LineNumber, this.cases.Select(@case =>
+                    write(new Instruction(InstructionTypes.II_KEYWORD, KeywordTypes.KW_SWITCH, this.LineNumber, this.cases.Select(@case =>
                     {
                         Quasar.Compiler.Case instrCase = new Quasar.Compiler.Case();
                         instrCase.value = @case.Value;
@@ -642,7 +642,7 @@ namespace Quasar.Compiler
                 // An exact match wins; otherwise the case labelled with the "_" identifier acts as
                 // the default. Returns null when neither exists.
                 return cases.FirstOrDefault(@case => comparer.Equals(@case.Value, symbol)) ??
-                    cases.FirstOrDefault(@case => comparer.Equals(@case.Value, new Symbol(SymbolTypes.SYM_IDENTIFIER, "_")));
+                    cases.FirstOrDefault(@case => comparer.Equals(@case.Value, new Symbol(SymbolTypes.Variable, "_")));
             }
         }
 
@@ -663,7 +663,7 @@ namespace Quasar.Compiler
                 : this(lineNumber, descriptor, expr, null) { }
 
             public Function(LineNumberRange lineNumber, FunctionDescriptor descriptor)
-                : base(lineNumber, KeywordTypes.FUNCTION)
+                : base(lineNumber, KeywordTypes.KW_FUNCTION)
             {
                 this.descriptor = descriptor;
                 this.localVariables = new Dictionary<string, Compiler.VariableInfo>();
@@ -672,7 +672,7 @@ namespace Quasar.Compiler
             }
 
             public Function(LineNumberRange lineNumber, FunctionDescriptor descriptor, ExpressionTreeNode expr, InstructionNode exitJump)
-                : base(lineNumber, KeywordTypes.FUNCTION)
+                : base(lineNumber, KeywordTypes.KW_FUNCTION)
             {
                 this.unoptimizedExpr = expr;
                 this.descriptor = descriptor;
@@ -681,7 +681,7 @@ namespace Quasar.Compiler
             }
 
             public Function(LineNumberRange lineNumber, FunctionDescriptor descriptor, InstructionNode exitJump)
-                : base(lineNumber, KeywordTypes.FUNCTION)
+                : base(lineNumber, KeywordTypes.KW_FUNCTION)
             {
                 this.descriptor = descriptor;
                 this.exitJump = exitJump;
@@ -835,10 +835,10 @@ namespace Quasar.Compiler
 
                 switch (fd.functionType)
                 {
-                    case FunctionTypes.KERNEL:
+                    case FunctionTypes.KernelFunction:
                         builder.variableRef("__kernel__");
                         break;
-                    case FunctionTypes.DEVICE:
+                    case FunctionTypes.DeviceFunction:
                         builder.variableRef("__device__");
                         break;
                 }
@@ -868,10 +868,10 @@ namespace Quasar.Compiler
                     if (arg.defaultValue != null)
                     {
                         builder.val(arg.defaultValue);
-                        builder.op(OperatorTypes.ASSIGNMENT);
+                        builder.op(OperatorTypes.OP_ASSIGN);
                     }
                 }
-                if ((fd.flags & FunctionFlags.CONCEALED) != 0)
+                if ((fd.flags & FunctionFlags.Concealed) != 0)
                 {
                     builder.op(OperatorTypes.CONCEAL);
                 }
@@ -890,10 +890,10 @@ namespace Quasar.Compiler
                     builder.variableRef("static");
 
                 // The IS_INLINE flag is written as the "concealed" marker, not as "inline".
-                if ((fd.flags & FunctionFlags.IS_INLINE) > 0)
+                if ((fd.flags & FunctionFlags.AutoInline) > 0)
                     builder.variableRef("concealed");
 
-                builder.op(OperatorTypes.ASSIGNMENT);
+                builder.op(OperatorTypes.OP_ASSIGN);
 
                 return builder;
             }
@@ -925,27 +925,27 @@ namespace Quasar.Compiler
                         // keyword.
                         descPrefix = new PostFixExpression(descriptor.closureVars.fields.Values
                             .Where(f => (f.flags & TypedMemberInfo.Flags.INITIALIZER_MASK) != TypedMemberInfo.Flags.KNOWN_VALUE)
-                            .Select(c => new Symbol(SymbolTypes.IL_CLOSURE_VAR, new VariableDeclaration(c.name, c.type.ToString()))).ToArray());
+                            .Select(c => new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(c.name, c.type.ToString()))).ToArray());
                     }
 
                     // Function nodes always write three instructions in this order: the keyword
                     // with optional closure prefix, the definition expression, then a jump to the
                     // exit. Readers of the output depend on this sequence.
-                    write(new Instruction(InstructionTypes.INSTR_KEYWORD, this.keyword, this.LineNumber, descPrefix) { flags = this.Flags }, null, null);
+                    write(new Instruction(InstructionTypes.II_KEYWORD, this.keyword, this.LineNumber, descPrefix) { flags = this.Flags }, null, null);
 
                     PostFixExpression content = (PostFixExpression)this.Expr;
 
                     // A trailing IL_FUNCTION symbol with an empty name is dropped before writing,
                     // so the emitted definition omits that anonymous function symbol.
-                    if (content.symbols.Last().type == SymbolTypes.IL_FUNCTION && (string)content.symbols.Last().value == string.Empty)
+                    if (content.symbols.Last().type == SymbolTypes.Function && (string)content.symbols.Last().value == string.Empty)
                     {
                         content = new PostFixExpression(Utils.Subarray(content.symbols, 0, content.symbols.Length - 1));
                     }
 
-                    write(new Instruction(InstructionTypes.INSTR_EXPR,
+                    write(new Instruction(InstructionTypes.II_EXPRESSION,
                         this.LineNumber,
                         content) { flags = this.Flags }, null, null);
-                    write(new Instruction(InstructionTypes.INSTR_JMP, this.LineNumber, indexingFunction(exitJump)) { flags = this.Flags }, null, null);
+                    write(new Instruction(InstructionTypes.II_JUMP_LOCAL, this.LineNumber, indexingFunction(exitJump)) { flags = this.Flags }, null, null);
                 }
             }
 
@@ -972,7 +972,7 @@ namespace Quasar.Compiler
             public MacroDescriptor descriptor;
 
             public Macro(LineNumberRange lineNumber, ExpressionTreeNode expr)
-                : base(lineNumber, KeywordTypes.MACRO)
+                : base(lineNumber, KeywordTypes.KW_MACRO)
             {
                 this.Expr = expr;
             }
@@ -1016,14 +1016,14 @@ namespace Quasar.Compiler
             {
                 // Unlike the other nodes, a Macro writes even when it is a Nop; its expression
                 // must be a postfix expression.
-                write(new Instruction(InstructionTypes.INSTR_KEYWORD, this.keyword, this.LineNumber, null) { flags = this.Flags }, null, null);
+                write(new Instruction(InstructionTypes.II_KEYWORD, this.keyword, this.LineNumber, null) { flags = this.Flags }, null, null);
 
                 PostFixExpression content = (PostFixExpression)this.Expr;
 
-                write(new Instruction(InstructionTypes.INSTR_EXPR,
+                write(new Instruction(InstructionTypes.II_EXPRESSION,
                     this.LineNumber,
                     content) { flags = this.Flags }, null, null);
-                write(new Instruction(InstructionTypes.INSTR_JMP, this.LineNumber, indexingFunction(exitJump)) { flags = this.Flags }, null, null);
+                write(new Instruction(InstructionTypes.II_JUMP_LOCAL, this.LineNumber, indexingFunction(exitJump)) { flags = this.Flags }, null, null);
             }
         }
 
@@ -1040,14 +1040,14 @@ namespace Quasar.Compiler
             public TypeParameter[] TypeParameters;
 
             public Reduction(LineNumberRange lineNumber, ExpressionTreeNode expr, ExpressionTreeNode.Flags reductionFlags)
-                : base(lineNumber, KeywordTypes.KW_REDUCE)
+                : base(lineNumber, KeywordTypes.KW_REDUCTION)
             {
                 this.unoptimizedExpr = expr;
                 this.ReductionFlags = reductionFlags;
             }
 
             public Reduction(LineNumberRange lineNumber, ExpressionTreeNode expr, ExpressionTreeNode.Flags reductionFlags, Compiler compiler)
-                : base(lineNumber, KeywordTypes.KW_REDUCE)
+                : base(lineNumber, KeywordTypes.KW_REDUCTION)
             {
                 ExpressionTreeNode paremters;
                 ExpressionCompiler.ParseReductionExpression(expr, out paremters, out SearchExpr, out ReplacementExpr, out WhereClause, compiler.TypeResolver, compiler.TypeCache);
@@ -1061,7 +1061,7 @@ namespace Quasar.Compiler
             }
 
             public Reduction(LineNumberRange lineNumber, ExpressionTreeNode searchExpr, ExpressionTreeNode replacementExpr, ExpressionTreeNode whereClause, ExpressionTreeNode.Flags reductionFlags)
-                : base(lineNumber, KeywordTypes.KW_REDUCE)
+                : base(lineNumber, KeywordTypes.KW_REDUCTION)
             {
                 this.SearchExpr = searchExpr;
                 this.ReplacementExpr = replacementExpr;
@@ -1139,12 +1139,12 @@ namespace Quasar.Compiler
                 // whole definition.
                 builder.val(searchExpr);
                 builder.val(replacementExpr);
-                builder.op(OperatorTypes.ASSIGNMENT);
+                builder.op(OperatorTypes.OP_ASSIGN);
                 builder.op(OperatorTypes.REDUCTION_DEF);
                 if (whereClause != null)
                 {
                     builder.val(whereClause);
-                    builder.op(OperatorTypes.REDUCTION_WHERE);
+                    builder.op(OperatorTypes.OP_WHERE);
                 }
 
                 return builder;
@@ -1155,7 +1155,7 @@ namespace Quasar.Compiler
                 Compiler.Context context = new Compiler.Context(compiler, new FunctionDescriptor()
                 {
                     name = "opt__" + "reduction",
-                    functionType = FunctionTypes.HOST,
+                    functionType = FunctionTypes.HostFunction,
                     closureVars = new TypedObjectInfo(),
                     inArgs = new ArgumentDecl[0],
                     outArgs = new ArgumentDecl[0],
@@ -1178,7 +1178,7 @@ namespace Quasar.Compiler
                 {
                     // Named parameters are written as ident = value; every other child is added
                     // positionally with a null name.
-                    if (child.symbol.IsOperator(OperatorTypes.ASSIGNMENT) && child.children[0].symbol.type == SymbolTypes.SYM_IDENTIFIER)
+                    if (child.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && child.children[0].symbol.type == SymbolTypes.Variable)
                     {
                         string ident = (string)child.children[0].symbol.value;
 
@@ -1262,7 +1262,7 @@ namespace Quasar.Compiler
                     // The exit jump is written without the node's flags, unlike the keyword and
                     // expression written by the base.
                     if (this.exitJump != null)
-                        write(new Instruction(InstructionTypes.INSTR_JMP, this.LineNumber, indexingFunction(this.exitJump)), null, null);
+                        write(new Instruction(InstructionTypes.II_JUMP_LOCAL, this.LineNumber, indexingFunction(this.exitJump)), null, null);
                 }
             }
 
@@ -1340,7 +1340,7 @@ namespace Quasar.Compiler
             public ExpressionTreeNode ReplacementExpr;
 
             public Operator(LineNumberRange lineNumber, ExpressionTreeNode expr)
-                : base(lineNumber, KeywordTypes.OPERATOR)
+                : base(lineNumber, KeywordTypes.KW_OPERATOR)
             {
                 this.unoptimizedExpr = expr;
             }
@@ -1350,7 +1350,7 @@ namespace Quasar.Compiler
                 Compiler.Context context = new Compiler.Context(compiler, new FunctionDescriptor()
                 {
                     name = "opt__" + "operator",
-                    functionType = FunctionTypes.HOST,
+                    functionType = FunctionTypes.HostFunction,
                     closureVars = new TypedObjectInfo()
                 });
                 compiler.Contexts.Push(context);
@@ -1407,7 +1407,7 @@ namespace Quasar.Compiler
                 // construct.
                 yield return Catch;
                 InstructionNode catchNode = Catch;
-                while (catchNode.IsKeyword(KeywordTypes.CATCH))
+                while (catchNode.IsKeyword(KeywordTypes.KW_CATCH))
                 {
                     catchNode = ((Catch)catchNode).ExitJump;
                     yield return catchNode;
@@ -1424,7 +1424,7 @@ namespace Quasar.Compiler
                 get
                 {
                     InstructionNode end = Catch;
-                    for (; end.IsKeyword(KeywordTypes.CATCH); end = ((Catch)end).ExitJump) { }
+                    for (; end.IsKeyword(KeywordTypes.KW_CATCH); end = ((Catch)end).ExitJump) { }
                     // The try construct ends just before the first node that is not a catch along
                     // the exit chain.
                     return end.Previous;
@@ -1456,7 +1456,7 @@ namespace Quasar.Compiler
             {
                 get
                 {
-                    return InstructionTypes.INSTR_TRY;
+                    return InstructionTypes.II_TRY;
                 }
             }
 
@@ -1484,7 +1484,7 @@ namespace Quasar.Compiler
             public InstructionNode ExitJump;
 
             public Catch(LineNumberRange lineNumber, InstructionNode exitJump, ExpressionTreeNode expr)
-                : base(lineNumber, KeywordTypes.CATCH)
+                : base(lineNumber, KeywordTypes.KW_CATCH)
             {
                 this.ExitJump = exitJump;
                 this.unoptimizedExpr = expr;
@@ -1502,7 +1502,7 @@ namespace Quasar.Compiler
                 // A catch's jump target skips any following catches and lands on the first
                 // non-catch node after the chain.
                 InstructionNode end = ExitJump;
-                while (end.IsKeyword(KeywordTypes.CATCH))
+                while (end.IsKeyword(KeywordTypes.KW_CATCH))
                     end = ((Catch)end).ExitJump;
                 yield return end;
             }
@@ -1535,9 +1535,9 @@ namespace Quasar.Compiler
                     // This jump is emitted before the CATCH keyword so the code falling out of the
                     // try body (or the previous catch) skips over this handler to the exit;
                     // Try.WriteTo compensates with its +1 offset.
-                    writer(new Instruction(InstructionTypes.INSTR_JMP, this.LineNumber, indexingFunction(this.ExitJump)), null, null);
-                    writer(new Instruction(InstructionTypes.INSTR_KEYWORD, KeywordTypes.CATCH, this.LineNumber, null) { flags = this.Flags }, null, null);
-                    writer(new Instruction(InstructionTypes.INSTR_EXPR, this.LineNumber, (PostFixExpression)this.Expr), unoptimizedExpr, optimizedExpr);
+                    writer(new Instruction(InstructionTypes.II_JUMP_LOCAL, this.LineNumber, indexingFunction(this.ExitJump)), null, null);
+                    writer(new Instruction(InstructionTypes.II_KEYWORD, KeywordTypes.KW_CATCH, this.LineNumber, null) { flags = this.Flags }, null, null);
+                    writer(new Instruction(InstructionTypes.II_EXPRESSION, this.LineNumber, (PostFixExpression)this.Expr), unoptimizedExpr, optimizedExpr);
                 }
             }
 
@@ -1575,14 +1575,14 @@ namespace Quasar.Compiler
 
             public override InstructionTypes Type
             {
-                get { return InstructionTypes.INSTR_COMMENT_METADATA; }
+                get { return InstructionTypes.II_METADATA; }
             }
 
             public override void WriteTo(InstructionWriterDelegate writer, InstructionIndexingDelegate indexingFunction)
             {
                 // Comment text travels as instruction data tagged with the NOP keyword.
                 if (!Nop)
-                    writer(new Instruction(this.Type, KeywordTypes.NOP, this.LineNumber, new Quasar.Compiler.CommentMetadata(text)) { flags = this.Flags }, null, null);
+                    writer(new Instruction(this.Type, KeywordTypes.KW_NOP, this.LineNumber, new Quasar.Compiler.CommentMetadata(text)) { flags = this.Flags }, null, null);
             }
 
             public override string ToString()
@@ -1624,7 +1624,7 @@ namespace Quasar.Compiler
                 return new Stub(instructionIndex);
             }
 
-            public override InstructionTypes Type { get { return InstructionTypes.NOP; } }
+            public override InstructionTypes Type { get { return InstructionTypes.II_STUB; } }
 
             public override void WriteTo(InstructionWriterDelegate writer, InstructionIndexingDelegate indexingFunction)
             {
@@ -1636,7 +1636,7 @@ namespace Quasar.Compiler
         public static InstructionNode CreateNop(LineNumberRange lineNumber)
         {
             // A Nop is represented as a Keyword node with the NOP keyword.
-            return new Keyword(lineNumber, KeywordTypes.NOP);
+            return new Keyword(lineNumber, KeywordTypes.KW_NOP);
         }
 
         public static InstructionNode CreateTerminator(LineNumberRange lineNumber)
@@ -1651,7 +1651,7 @@ namespace Quasar.Compiler
 
         public static InstructionNode CreateGridBarrier(LineNumberRange lineNumber = new LineNumberRange())
         {
-            Keyword kw = new Keyword(lineNumber, KeywordTypes.KW_BARRIER);
+            Keyword kw = new Keyword(lineNumber, KeywordTypes.KW_SYNCTHREADS);
             // The grid barrier is a barrier keyword whose argument is the variable "grid", which
             // IsGridBarrier checks for.
             kw.Expr = ExpressionTreeNodeUtils.MakeVariableRef("grid");

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using System.Diagnostics;
 
 namespace Quasar.Compiler
@@ -168,7 +168,7 @@ namespace Quasar.Compiler
 
 					var next = cur.Next;
 
-					if (!cur.IsNop () && cur.Type == InstructionTypes.JumpIfFalse)
+					if (!cur.IsNop () && cur.Type == InstructionTypes.II_JUMP_FALSE)
 						yield return (JumpIfFalse)cur;
 
 					cur = next;
@@ -245,8 +245,8 @@ namespace Quasar.Compiler
         {
             var retval = false;
 
-            while (node != null && (node.Type == InstructionTypes.JumpIfFalse || node.Type == InstructionTypes.JumpAlways
-                || node.Type == InstructionTypes.Switch || node.IsFunction()))
+            while (node != null && (node.Type == InstructionTypes.II_JUMP_FALSE || node.Type == InstructionTypes.II_JUMP_LOCAL
+                || node.Type == InstructionTypes.II_SWITCH || node.IsFunction()))
             {
                 retval = true;
                 switch (node.Type)
@@ -258,21 +258,21 @@ namespace Quasar.Compiler
                             break;
                         }
 
-                    case InstructionTypes.JumpAlways:
+                    case InstructionTypes.II_JUMP_LOCAL:
                         {
                             var a = (JumpAlways)node;
                             node = a.JumpTarget;
                             break;
                         }
 
-                    case InstructionTypes.JumpIfFalse:
+                    case InstructionTypes.II_JUMP_FALSE:
                         {
                             var a = (JumpIfFalse)node;
                             node = a.JumpTarget;
                             break;
                         }
 
-                    case InstructionTypes.Switch:
+                    case InstructionTypes.II_SWITCH:
                         {
                             var a = (Switch)node;
                             node = a.ExitJump;

@@ -25,13 +25,13 @@ namespace Quasar.Compiler
                 this.type = type;
                 // The symbol is written onto the KRef held in this object, so lookups resolve back
                 // to the variable name.
-                this.type.symbol = new Symbol(SymbolTypes.VariableRef, varName);
+                this.type.symbol = new Symbol(SymbolTypes.Variable, varName);
             }
 
             public VariableInfo(KRef type, FunctionDescriptor functionDescriptor)
             {
                 this.type = type;
-                this.type.symbol = new Symbol(SymbolTypes.VariableRef, functionDescriptor.name);
+                this.type.symbol = new Symbol(SymbolTypes.Variable, functionDescriptor.name);
                 this.type.functionDescriptor = functionDescriptor;
             }
 
@@ -92,7 +92,7 @@ namespace Quasar.Compiler
                 string varName;
                 switch (value.type)
                 {
-                    case QValue.Types.QVarName:
+                    case QValue.Types.QVT_VARIABLE_REF:
                         varName = (string)value.value;
                         if (varName == ":")
                             throw new KernelFunctionGeneratorException("Operator `:` is not supported in this context!");
@@ -101,7 +101,7 @@ namespace Quasar.Compiler
                         else
                             throw new KernelFunctionGeneratorException("Undefined variable: `{0}`!", varName);
                         break;
-                    case QValue.Types.QCheckedVarName:
+                    case QValue.Types.QVT_CHECKED_VARIABLE_REF:
                         QCheckedVarRef qvar = (QCheckedVarRef)value.value;
                         varName = qvar.varName;
                         if (localContext.TryGetValue(varName, out type))
@@ -109,7 +109,7 @@ namespace Quasar.Compiler
                         else
                             throw new KernelFunctionGeneratorException("Undefined variable: `{0}`!", varName);
                         break;
-                    case QValue.Types.QMatrixElemRef:
+                    case QValue.Types.QVT_MATRIXEL_REF:
                         KMatrixElemRef matElem = (KMatrixElemRef)value.value;
                         value = matElem.matrix;
                         KRef mat = (KRef)value.value;
@@ -124,7 +124,7 @@ namespace Quasar.Compiler
                         }
                         // Hardware texture reads accept non-integer coordinates for interpolation,
                         // so indices are converted to int only for other access kinds.
-                        if ((mat.modifiers & (TypeSystem.AccessModifiers.HwTexNearest | TypeSystem.AccessModifiers.HwTexLinear | TypeSystem.AccessModifiers.HwTexNearestConst | TypeSystem.AccessModifiers.HwTexLinearConst)) == 0)
+                        if ((mat.modifiers & (TypeSystem.AccessModifiers.hwtex_nearest | TypeSystem.AccessModifiers.hwtex_linear | TypeSystem.AccessModifiers.hwtex_const | TypeSystem.AccessModifiers.hwtex_const)) == 0)
                             compiler.AutomaticCastToInt(matElem.indices, matElem.symbol, true);
                         KRef res = generator.EmitMatrixElementRead(mat, matElem.indices);
                         if (matElem.boundaryAccessMode != BoundaryAccessMode.Undefined)
@@ -132,7 +132,7 @@ namespace Quasar.Compiler
                         res = AutomaticCastArrayIndexerResult(res, mat.flags);
                         value = new QValue(res.GetTypeInfo().typeSpec, res);
                         break;
-                    case QValue.Types.QMatrixSliceRef:
+                    case QValue.Types.QVT_MATRIXSLICE_REF:
                         KMatrixSliceRef matSlice = (KMatrixSliceRef)value.value;
                         value = matSlice.matrix;
                         mat = (KRef)value.value;
@@ -144,7 +144,7 @@ namespace Quasar.Compiler
                         }
                         // For slices, the indices are still converted to int on non-GPU targets
                         // even when texture modifiers are set.
-                        if ((mat.modifiers & (TypeSystem.AccessModifiers.HwTexNearest | TypeSystem.AccessModifiers.HwTexLinear | TypeSystem.AccessModifiers.HwTexNearestConst | TypeSystem.AccessModifiers.HwTexLinearConst)) == 0 || (compiler.generator.PlatformTarget & PlatformTargets.GPUs) == 0)
+                        if ((mat.modifiers & (TypeSystem.AccessModifiers.hwtex_nearest | TypeSystem.AccessModifiers.hwtex_linear | TypeSystem.AccessModifiers.hwtex_const | TypeSystem.AccessModifiers.hwtex_const)) == 0 || (compiler.generator.PlatformTarget & PlatformTargets.GPU) == 0)
                             compiler.AutomaticCastToInt(matSlice.indices, matSlice.symbol, false);
                         res = generator.EmitMatrixSliceRead(mat, matSlice.indices, matSlice.aligned);
                         if (matSlice.boundaryAccessMode != BoundaryAccessMode.Undefined)
@@ -152,7 +152,7 @@ namespace Quasar.Compiler
                         res = AutomaticCastArrayIndexerResult(res, mat.flags);
                         value = res;
                         break;
-                    case QValue.Types.QMemberRef:
+                    case QValue.Types.QVT_MEMBER_REF:
                         KMemberRef memberRef = (KMemberRef)value.value;
                         res = generator.EmitStructFieldRead(memberRef.obj, memberRef.field);
                         value = new QValue(memberRef.field.type.typeSpec, res);
@@ -236,22 +236,22 @@ namespace Quasar.Compiler
             evaluationStack = new KernelFunctionCompiler.EvaluationStack();
             localContext = new Dictionary<string, VariableInfo>();
             reservedNames = new HashSet<string>();
-            is_std_binary_operator[(int)OperatorTypes.Plus] = true;
-            is_std_binary_operator[(int)OperatorTypes.Minus] = true;
-            is_std_binary_operator[(int)OperatorTypes.Times] = true;
-            is_std_binary_operator[(int)OperatorTypes.RightDivide] = true;
-            is_std_binary_operator[(int)OperatorTypes.PointwiseMultiply] = true;
-            is_std_binary_operator[(int)OperatorTypes.PointwiseDivide] = true;
-            is_std_binary_operator[(int)OperatorTypes.PointwiseRightDivide] = true;
-            is_std_binary_operator[(int)OperatorTypes.LeftDivide] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryLessThan] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryLessEqual] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryGreaterThan] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryGreaterEqual] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryEqualTo] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryNotEqualTo] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryAnd] = true;
-            is_std_binary_operator[(int)OperatorTypes.BinaryOr] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_ADD] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_SUB] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_MULTIPLY] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_DIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_MULTIPLY] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_RDIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LESS] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LESSOREQ] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_GREATER] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_GREATEROREQ] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_EQUAL] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_NOTEQUAL] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LOG_AND] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LOG_OR] = true;
             this.generator = generator;
             this.typeResolver = compiler.TypeResolver;
             this.lambdaExprResolver = lambdaExprResolver;
@@ -259,7 +259,7 @@ namespace Quasar.Compiler
             generator.TypeConverter += ConvertType;
             // The typed-object pointer type for nullptr. It is also bound to the global name
             // "nullptr" in DeclareGlobals.
-            this.nullPtr = new KRef(KTypeId.TypedObject) { type_info = new TypedObjectInfo().GetPointerReferenceType() };
+            this.nullPtr = new KRef(KTypeId.typed_object) { type_info = new TypedObjectInfo().GetPointerReferenceType() };
             this.compiler = compiler;
         }
 
@@ -279,17 +279,17 @@ namespace Quasar.Compiler
             // An explicit mode first clears all existing boundary flags, so at most one boundary
             // mode is active after this call. Undefined leaves the modifiers unchanged.
             if (boundaryAccessMode != BoundaryAccessMode.Undefined)
-                modifiers &= ~(AccessModifiers.Circular | AccessModifiers.Mirror | AccessModifiers.Clamp | AccessModifiers.Unchecked | AccessModifiers.Checked | AccessModifiers.Zero | AccessModifiers.Safe);
+                modifiers &= ~(AccessModifiers.circular | AccessModifiers.mirror | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe);
             switch (boundaryAccessMode)
             {
                 case BoundaryAccessMode.Safe:
-                    modifiers |= AccessModifiers.Safe;
+                    modifiers |= AccessModifiers.safe;
                     break;
                 case BoundaryAccessMode.Unchecked:
-                    modifiers |= AccessModifiers.Unchecked;
+                    modifiers |= AccessModifiers.@unchecked;
                     break;
                 case BoundaryAccessMode.Checked:
-                    modifiers |= AccessModifiers.Checked;
+                    modifiers |= AccessModifiers.@checked;
                     break;
             }
             return modifiers;
@@ -304,22 +304,22 @@ namespace Quasar.Compiler
             int[] matrixSize;
             switch (typeInfo.typeSpec)
             {
-                case QValue.Types.Scalar:
-                    result.type = (typeInfo.flags & QTypeInfo.Flags.Integer) <= 0 ? KTypeId.Scalar : KTypeId.Integer;
+                case QValue.Types.QVT_SCALAR:
+                    result.type = (typeInfo.flags & QTypeInfo.Flags.Integer) <= 0 ? KTypeId.scalar : KTypeId.iscalar;
                     result.length = 1;
                     result.precision = typeInfo.flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection);
                     break;
-                case QValue.Types.Complex:
-                    result.type = KTypeId.Complex;
+                case QValue.Types.QVT_COMPLEXSCALAR:
+                    result.type = KTypeId.cscalar;
                     result.precision = typeInfo.flags & QTypeInfo.Flags.NumberPrecisionSection;
                     result.length = 1;
                     break;
-                case QValue.Types.Matrix:
-                case QValue.Types.CellMatrix:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
                     matrixSize = typeInfo.InferMatrixSize();
                     // A single scalar type parameter with numeric flags takes priority over the
                     // outer type's flags as the element precision.
-                    if (result.type_info.typeParameters.Length == 1 && result.type_info.typeParameters[0].typeSpec == QValue.Types.Scalar && (result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer)) > 0)
+                    if (result.type_info.typeParameters.Length == 1 && result.type_info.typeParameters[0].typeSpec == QValue.Types.QVT_SCALAR && (result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer)) > 0)
                         result.precision |= result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer);
                     else
                         result.precision |= typeInfo.flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer);
@@ -327,19 +327,19 @@ namespace Quasar.Compiler
                     // matrices become heap-style Vec/Mat/Cube types. Fixed sizes up to 64 elements
                     // become inline VecN/IVecN values whose length is the product of the
                     // dimensions. For example, a 4x4 matrix has length 16.
-                    if (matrixSize == null || CoreUtils.Prod(matrixSize) > 64 || typeInfo.typeSpec == QValue.Types.CellMatrix)
+                    if (matrixSize == null || CoreUtils.Prod(matrixSize) > 64 || typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX)
                     {
-                        result.type = typeInfo.max_dims == 1 ? KTypeId.Vec : typeInfo.max_dims == 2 ? KTypeId.Mat : typeInfo.max_dims == 3 ? KTypeId.Cube : KTypeId.CubeN;
+                        result.type = typeInfo.max_dims == 1 ? KTypeId.vec : typeInfo.max_dims == 2 ? KTypeId.mat : typeInfo.max_dims == 3 ? KTypeId.cube : KTypeId.ncube;
                     }
                     else if ((typeInfo.flags & QTypeInfo.Flags.Integer) > 0)
                     {
                         result.length = CoreUtils.Prod(matrixSize);
-                        result.type = KTypeId.IVecN;
+                        result.type = KTypeId.ivecX;
                     }
                     else
                     {
                         result.length = CoreUtils.Prod(matrixSize);
-                        result.type = (result.precision & QTypeInfo.Flags.Integer) != 0 ? KTypeId.IVecN : KTypeId.VecN;
+                        result.type = (result.precision & QTypeInfo.Flags.Integer) != 0 ? KTypeId.ivecX : KTypeId.vecX;
                     }
                     // A fixed-size matrix whose dimensions multiply to 0 cannot be represented as
                     // an inline vector, so it is rejected.
@@ -357,36 +357,36 @@ namespace Quasar.Compiler
                         result.type_info.typeParameters[0].typeLength = null;
                     }
                     break;
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     matrixSize = typeInfo.InferMatrixSize();
                     if (matrixSize == null || CoreUtils.Prod(matrixSize) > 64)
                     {
-                        result.type = typeInfo.max_dims == 1 ? KTypeId.CVec : typeInfo.max_dims == 2 ? KTypeId.CMat : typeInfo.max_dims == 3 ? KTypeId.CCube : KTypeId.CCubeN;
+                        result.type = typeInfo.max_dims == 1 ? KTypeId.cvec : typeInfo.max_dims == 2 ? KTypeId.cmat : typeInfo.max_dims == 3 ? KTypeId.ccube : KTypeId.cncube;
                     }
                     else
                     {
                         result.length = CoreUtils.Prod(matrixSize);
-                        result.type = KTypeId.CVecN;
+                        result.type = KTypeId.cvecX;
                     }
                     if (result.is_vecX() && result.length == 0)
                         throw new KernelFunctionGeneratorException("Empty vectors (`{0}`) are not supported by the back-end!", typeInfo.ToString());
                     result.num_dims = typeInfo.max_dims;
                     break;
-                case QValue.Types.String:
-                    result.type = KTypeId.String;
+                case QValue.Types.QVT_STRING:
+                    result.type = KTypeId.@string;
                     break;
-                case QValue.Types.Lambda:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
                     {
                         FunctionTypeInfo fti = PreprocessFunctionPtrDef((FunctionTypeInfo)typeInfo);
                         generator.EmitFunctionPointerDef(fti, null);
-                        result.type = KTypeId.FunctionPtr;
+                        result.type = KTypeId.lambda_expression;
                         result.type_info = fti;
                         break;
                     }
-                case QValue.Types.Object:
-                    result.type = KTypeId.Object;
+                case QValue.Types.QVT_UNTYPEDOBJECT:
+                    result.type = KTypeId.@object;
                     break;
-                case QValue.Types.TypedObject:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     {
                         TypedObjectInfo objectInfo = typeInfo.GetTypedObjectInfo();
                         // A generic class must have type arguments before a back-end struct
@@ -422,12 +422,12 @@ namespace Quasar.Compiler
                             AddUserType(typeInfo);
                             generator.EmitClassDef(typeInfo);
                         }
-                        result.type = KTypeId.TypedObject;
+                        result.type = KTypeId.typed_object;
                         result.type_info = typeInfo;
                         break;
                     }
-                case QValue.Types.Type:
-                    result.type = KTypeId.Type;
+                case QValue.Types.QVT_TYPEINFO:
+                    result.type = KTypeId.type_info;
                     result.type_info = (QTypeInfo)typeInfo.constantValue.Value;
                     break;
                 default:
@@ -445,14 +445,14 @@ namespace Quasar.Compiler
                 // Const is stripped from every argument so that function pointer signatures
                 // compare equal whatever the qualifiers.
                 if (typeInfo.typeLength.HasValue)
-                    typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.Circular | AccessModifiers.Mirror | AccessModifiers.Clamp | AccessModifiers.Unchecked | AccessModifiers.Checked | AccessModifiers.Zero | AccessModifiers.Safe | AccessModifiers.Vectorize);
-                typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.Const);
+                    typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.circular | AccessModifiers.mirror | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe | AccessModifiers.Vectorize);
+                typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.@const);
                 return typeInfo;
             };
             // CPU kernel function pointers get three extra trailing parameters: two 3-element
             // integer vectors and an int. These match the blockDims, dataDims and numThreads
             // arguments appended when nested loops call on the CPU.
-            if (generator.PlatformTarget == PlatformTargets.CPU && fti.functionType == FunctionTypes.Kernel)
+            if (generator.PlatformTarget == PlatformTargets.CPU && fti.functionType == FunctionTypes.KernelFunction)
             {
                 List<QTypeInfo> argTypes = new List<QTypeInfo>(fti.inArgTypes);
                 argTypes.Add(TypeUtils.VectorType(3, true));
@@ -485,234 +485,233 @@ namespace Quasar.Compiler
             // The operands are local struct copies, so retyping them here does not affect the
             // caller's values.
             int length = Math.Max(a.length, b.length);
-            KTypeId aElemType = a.is_vector_or_matrix() || a.is_vecX() ? a.get_elem_type().type : KTypeId.None;
-            KTypeId bElemType = !b.is_vector_or_matrix() && !b.is_vecX() ? KTypeId.None : b.get_elem_type().type;
+            KTypeId aElemType = a.is_vector_or_matrix() || a.is_vecX() ? a.get_elem_type().type : KTypeId.@void;
+            KTypeId bElemType = !b.is_vector_or_matrix() && !b.is_vecX() ? KTypeId.@void : b.get_elem_type().type;
             // A Vec of scalars combined with a fixed VecN is treated as a VecN of the larger
             // length, so that the rules below can match it. The same applies to the integer and
             // complex variants.
-            if (a.type == KTypeId.Vec && aElemType == KTypeId.Scalar && b.type == KTypeId.VecN)
+            if (a.type == KTypeId.vec && aElemType == KTypeId.scalar && b.type == KTypeId.vecX)
             {
-                a.type = KTypeId.VecN;
+                a.type = KTypeId.vecX;
                 a.length = length;
             }
-            if (b.type == KTypeId.Vec && bElemType == KTypeId.Scalar && a.type == KTypeId.VecN)
+            if (b.type == KTypeId.vec && bElemType == KTypeId.scalar && a.type == KTypeId.vecX)
             {
-                b.type = KTypeId.VecN;
+                b.type = KTypeId.vecX;
                 b.length = length;
             }
-            if (a.type == KTypeId.Vec && aElemType == KTypeId.Integer && b.type == KTypeId.IVecN)
+            if (a.type == KTypeId.vec && aElemType == KTypeId.iscalar && b.type == KTypeId.ivecX)
             {
-                a.type = KTypeId.IVecN;
+                a.type = KTypeId.ivecX;
                 a.length = length;
             }
-            if (b.type == KTypeId.Vec && bElemType == KTypeId.Integer && a.type == KTypeId.IVecN)
+            if (b.type == KTypeId.vec && bElemType == KTypeId.iscalar && a.type == KTypeId.ivecX)
             {
-                b.type = KTypeId.IVecN;
+                b.type = KTypeId.ivecX;
                 b.length = length;
             }
-            if (a.type == KTypeId.CVec && aElemType == KTypeId.Complex && b.type == KTypeId.CVecN)
+            if (a.type == KTypeId.cvec && aElemType == KTypeId.cscalar && b.type == KTypeId.cvecX)
             {
-                a.type = KTypeId.CVecN;
+                a.type = KTypeId.cvecX;
                 a.length = length;
             }
-            if (b.type == KTypeId.CVec && bElemType == KTypeId.Complex && a.type == KTypeId.CVecN)
+            if (b.type == KTypeId.cvec && bElemType == KTypeId.cscalar && a.type == KTypeId.cvecX)
             {
-                b.type = KTypeId.CVecN;
+                b.type = KTypeId.cvecX;
                 b.length = length;
             }
             switch (op)
             {
-                case OperatorTypes.Plus:
-                case OperatorTypes.Minus:
-                case OperatorTypes.LeftDivide:
-                case OperatorTypes.PointwiseMultiply:
-                case OperatorTypes.PointwiseRightDivide:
-                case OperatorTypes.BinaryOr:
-                case OperatorTypes.BinaryAnd:
-                case OperatorTypes.AddAssign:
-                case OperatorTypes.SubtractAssign:
-                case OperatorTypes.MultiplyAssign:
-                case OperatorTypes.PointwiseMultiplyAssign:
-                case OperatorTypes.PowerAssign:
-                case OperatorTypes.MinAssign:
-                case OperatorTypes.MaxAssign:
-                case OperatorTypes.BitwiseAndAssign:
-                case OperatorTypes.BitwiseOrAssign:
-                case OperatorTypes.BitwiseXorAssign:
+                case OperatorTypes.OP_ADD:
+                case OperatorTypes.OP_SUB:
+                case OperatorTypes.OP_RDIVIDE:
+                case OperatorTypes.OP_PW_MULTIPLY:
+                case OperatorTypes.OP_PW_DIVIDE:
+                case OperatorTypes.OP_LOG_OR:
+                case OperatorTypes.OP_LOG_AND:
+                case OperatorTypes.OP_ADD_ASSIGN:
+                case OperatorTypes.OP_SUB_ASSIGN:
+                case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
+                case OperatorTypes.OP_POW_ASSIGN:
+                case OperatorTypes.OP_MIN_ASSIGN:
+                case OperatorTypes.OP_MAX_ASSIGN:
+                case OperatorTypes.OP_AND_ASSIGN:
+                case OperatorTypes.OP_OR_ASSIGN:
+                case OperatorTypes.OP_XOR_ASSIGN:
                 case OperatorTypes.ShiftLeftAssign:
                 case OperatorTypes.ShiftRightAssign:
-                    if (a.type == KTypeId.Scalar && b.type == KTypeId.Scalar)
-                        return new KRef(KTypeId.Scalar);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Integer, 1, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.Complex && b.type == KTypeId.Complex)
-                        return new KRef(KTypeId.Complex);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Scalar);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Complex);
-                    if (a.type == KTypeId.Complex && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.Complex)
-                        return new KRef(KTypeId.Complex);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.VecN, length, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.scalar && b.type == KTypeId.scalar)
+                        return new KRef(KTypeId.scalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.iscalar, 1, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.cscalar && b.type == KTypeId.cscalar)
+                        return new KRef(KTypeId.cscalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.scalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.cscalar);
+                    if (a.type == KTypeId.cscalar && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.cscalar)
+                        return new KRef(KTypeId.cscalar);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.vecX, length, PrecisionResolution(a, b));
                     // An integer vector combined with a scalar gives a float vector with no
                     // explicit precision.
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.IVecN)
-                        return new KRef(KTypeId.VecN, length);
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.CVecN)
-                        return new KRef(KTypeId.CVecN, length);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Integer || a.type == KTypeId.Integer && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.VecN, length, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Integer || a.type == KTypeId.Integer && b.type == KTypeId.IVecN)
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.ivecX)
+                        return new KRef(KTypeId.vecX, length);
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.cvecX)
+                        return new KRef(KTypeId.cvecX, length);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.iscalar || a.type == KTypeId.iscalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.vecX, length, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.iscalar || a.type == KTypeId.iscalar && b.type == KTypeId.ivecX)
                     {
                         // This check can never be true: PointwiseDivide reaches this case only
                         // through the goto, after its own integer checks have already returned.
-                        if (op == OperatorTypes.PointwiseDivide)
-                            return new KRef(!a.is_integer() || !b.is_integer() ? KTypeId.VecN : KTypeId.IVecN, length);
-                        return new KRef(KTypeId.IVecN, length, PrecisionResolution(a, b));
+                        if (op == OperatorTypes.OP_PW_DIVIDE)
+                            return new KRef(!a.is_integer() || !b.is_integer() ? KTypeId.vecX : KTypeId.ivecX, length);
+                        return new KRef(KTypeId.ivecX, length, PrecisionResolution(a, b));
                     }
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.CVecN, length);
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.CVecN)
-                        return new KRef(KTypeId.CVecN, length);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.VecN || (a.type == KTypeId.IVecN && b.type == KTypeId.VecN || a.type == KTypeId.VecN && b.type == KTypeId.IVecN))
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.cvecX, length);
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.cvecX)
+                        return new KRef(KTypeId.cvecX, length);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.vecX || (a.type == KTypeId.ivecX && b.type == KTypeId.vecX || a.type == KTypeId.vecX && b.type == KTypeId.ivecX))
                     {
                         if (a.length != b.length)
                             throw new KernelFunctionGeneratorException("Vector lengths should match for this binary operation!");
-                        return new KRef(KTypeId.VecN, a.length, PrecisionResolution(a, b));
+                        return new KRef(KTypeId.vecX, a.length, PrecisionResolution(a, b));
                     }
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.IVecN)
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.ivecX)
                     {
                         if (a.length != b.length)
                             throw new KernelFunctionGeneratorException("Vector lengths should match for this binary operation!");
-                        return new KRef(KTypeId.IVecN, a.length, PrecisionResolution(a, b));
+                        return new KRef(KTypeId.ivecX, a.length, PrecisionResolution(a, b));
                     }
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.CVecN || (a.type == KTypeId.VecN && b.type == KTypeId.CVecN || a.type == KTypeId.CVecN && b.type == KTypeId.VecN))
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.cvecX || (a.type == KTypeId.vecX && b.type == KTypeId.cvecX || a.type == KTypeId.cvecX && b.type == KTypeId.vecX))
                     {
                         if (a.length != b.length)
                             throw new KernelFunctionGeneratorException("Vector lengths should match for this binary operation!");
-                        return new KRef(KTypeId.CVecN, a.length);
+                        return new KRef(KTypeId.cvecX, a.length);
                     }
                     // Vec/Mat operands not matched above need dynamic memory, so the message
                     // points to the matching compiler setting when it is off.
                     throw new KernelFunctionGeneratorException("Operation `{0}` for arguments of type `{1}` and `{2}` is not supported inside a kernel function. " + (compiler.Settings.EnableKernelDynamicMemory ? string.Empty : "You may obtain this functionality by enabling the dynamic kernel memory compiler setting."), Utils.ToCustomString(op), a.ToString(), b.ToString());
-                case OperatorTypes.BinaryEqualTo:
-                case OperatorTypes.BinaryNotEqualTo:
-                    if (a.type == KTypeId.Complex && b.type == KTypeId.Complex)
-                        return new KRef(KTypeId.Integer);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Integer);
-                    if (a.type == KTypeId.Complex && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.Complex)
-                        return new KRef(KTypeId.Integer);
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.CVecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.CVecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.CVecN || (a.type == KTypeId.VecN && b.type == KTypeId.CVecN || a.type == KTypeId.CVecN && b.type == KTypeId.VecN))
+                case OperatorTypes.OP_EQUAL:
+                case OperatorTypes.OP_NOTEQUAL:
+                    if (a.type == KTypeId.cscalar && b.type == KTypeId.cscalar)
+                        return new KRef(KTypeId.iscalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.iscalar);
+                    if (a.type == KTypeId.cscalar && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.cscalar)
+                        return new KRef(KTypeId.iscalar);
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.cvecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.cvecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.cvecX || (a.type == KTypeId.vecX && b.type == KTypeId.cvecX || a.type == KTypeId.cvecX && b.type == KTypeId.vecX))
                     {
                         if (a.length != b.length)
                             throw new KernelFunctionGeneratorException("Vector lengths should match for this binary operation!");
-                        return new KRef(KTypeId.IVecN, a.length);
+                        return new KRef(KTypeId.ivecX, a.length);
                     }
                     // Mixed real and complex comparisons have been handled above; the remaining
                     // combinations fall through to the ordering rules.
-                    goto case OperatorTypes.BinaryLessThan;
-                case OperatorTypes.BinaryLessThan:
-                case OperatorTypes.BinaryLessEqual:
-                case OperatorTypes.BinaryGreaterThan:
-                case OperatorTypes.BinaryGreaterEqual:
-                    if ((a.type == KTypeId.Scalar || a.type == KTypeId.Integer) && (b.type == KTypeId.Scalar || b.type == KTypeId.Integer))
-                        return new KRef(KTypeId.Integer);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.IVecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Integer || a.type == KTypeId.Integer && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Integer || a.type == KTypeId.Integer && b.type == KTypeId.IVecN)
-                        return new KRef(KTypeId.IVecN, length);
-                    if ((a.type == KTypeId.VecN || a.type == KTypeId.IVecN) && (b.type == KTypeId.VecN || b.type == KTypeId.IVecN))
+                    goto case OperatorTypes.OP_LESS;
+                case OperatorTypes.OP_LESS:
+                case OperatorTypes.OP_LESSOREQ:
+                case OperatorTypes.OP_GREATER:
+                case OperatorTypes.OP_GREATEROREQ:
+                    if ((a.type == KTypeId.scalar || a.type == KTypeId.iscalar) && (b.type == KTypeId.scalar || b.type == KTypeId.iscalar))
+                        return new KRef(KTypeId.iscalar);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.ivecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.iscalar || a.type == KTypeId.iscalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.iscalar || a.type == KTypeId.iscalar && b.type == KTypeId.ivecX)
+                        return new KRef(KTypeId.ivecX, length);
+                    if ((a.type == KTypeId.vecX || a.type == KTypeId.ivecX) && (b.type == KTypeId.vecX || b.type == KTypeId.ivecX))
                     {
                         if (a.length != b.length)
                             throw new KernelFunctionGeneratorException("Vector lengths should match for this binary operation!");
-                        return new KRef(KTypeId.IVecN, a.length);
+                        return new KRef(KTypeId.ivecX, a.length);
                     }
                     // Two pointer-referenced objects compare as an integer result, for identity
                     // comparisons.
-                    if (a.type == KTypeId.TypedObject && a.is_pointerref() && b.type == KTypeId.TypedObject && b.is_pointerref())
-                        return new KRef(KTypeId.Integer);
+                    if (a.type == KTypeId.typed_object && a.is_pointerref() && b.type == KTypeId.typed_object && b.is_pointerref())
+                        return new KRef(KTypeId.iscalar);
                     throw new KernelFunctionGeneratorException("Operation `{0}` for arguments of type `{1}` and `{2}` is not supported inside a kernel function. ", Utils.ToCustomString(op), a.ToString(), b.ToString());
-                case OperatorTypes.Times:
+                case OperatorTypes.OP_MULTIPLY:
                     KRef result;
                     // A matrix times a vector is typed as a 2-D matrix here, not a vector.
-                    if (a.type == KTypeId.Mat && aElemType == KTypeId.Scalar && (b.type == KTypeId.VecN || b.type == KTypeId.Vec))
+                    if (a.type == KTypeId.mat && aElemType == KTypeId.scalar && (b.type == KTypeId.vecX || b.type == KTypeId.vec))
                     {
-                        result = new KRef(KTypeId.Mat);
+                        result = new KRef(KTypeId.mat);
                         result.num_dims = 2;
                         return result;
                     }
-                    if (a.type == KTypeId.CMat && (b.type == KTypeId.CVecN || b.type == KTypeId.CVec))
+                    if (a.type == KTypeId.cmat && (b.type == KTypeId.cvecX || b.type == KTypeId.cvec))
                     {
-                        result = new KRef(KTypeId.CMat);
+                        result = new KRef(KTypeId.cmat);
                         result.num_dims = 2;
                         return result;
                     }
-                    if (a.type == KTypeId.Scalar && b.type == KTypeId.Scalar)
-                        return new KRef(KTypeId.Scalar);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Integer, 1, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.Complex && b.type == KTypeId.Complex)
-                        return new KRef(KTypeId.Complex);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Scalar);
-                    if (a.type == KTypeId.Complex && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.Complex)
-                        return new KRef(KTypeId.Complex);
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Complex);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.VecN, length, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.IVecN)
-                        return new KRef(KTypeId.VecN, length, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.CVecN && b.type == KTypeId.Scalar || a.type == KTypeId.Scalar && b.type == KTypeId.CVecN)
-                        return new KRef(KTypeId.CVecN, length);
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Integer || a.type == KTypeId.Integer && b.type == KTypeId.VecN)
-                        return new KRef(KTypeId.VecN, length, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Integer || a.type == KTypeId.Integer && b.type == KTypeId.IVecN)
-                        return new KRef(KTypeId.IVecN, length, PrecisionResolution(a, b));
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Complex || (a.type == KTypeId.Complex && b.type == KTypeId.VecN || (a.type == KTypeId.CVecN && b.type == KTypeId.Complex || a.type == KTypeId.Complex && b.type == KTypeId.CVecN)))
-                        return new KRef(KTypeId.CVecN, length);
+                    if (a.type == KTypeId.scalar && b.type == KTypeId.scalar)
+                        return new KRef(KTypeId.scalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.iscalar, 1, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.cscalar && b.type == KTypeId.cscalar)
+                        return new KRef(KTypeId.cscalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.scalar);
+                    if (a.type == KTypeId.cscalar && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.cscalar)
+                        return new KRef(KTypeId.cscalar);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.cscalar);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.vecX, length, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.ivecX)
+                        return new KRef(KTypeId.vecX, length, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.cvecX && b.type == KTypeId.scalar || a.type == KTypeId.scalar && b.type == KTypeId.cvecX)
+                        return new KRef(KTypeId.cvecX, length);
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.iscalar || a.type == KTypeId.iscalar && b.type == KTypeId.vecX)
+                        return new KRef(KTypeId.vecX, length, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.iscalar || a.type == KTypeId.iscalar && b.type == KTypeId.ivecX)
+                        return new KRef(KTypeId.ivecX, length, PrecisionResolution(a, b));
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.cscalar || (a.type == KTypeId.cscalar && b.type == KTypeId.vecX || (a.type == KTypeId.cvecX && b.type == KTypeId.cscalar || a.type == KTypeId.cscalar && b.type == KTypeId.cvecX)))
+                        return new KRef(KTypeId.cvecX, length);
                     // For matrix products the right operand's type is taken as the result type.
-                    if (a.type == KTypeId.Mat && (b.type == KTypeId.Mat || b.type == KTypeId.Vec) || a.type == KTypeId.CMat && (b.type == KTypeId.CMat || b.type == KTypeId.CVec))
+                    if (a.type == KTypeId.mat && (b.type == KTypeId.mat || b.type == KTypeId.vec) || a.type == KTypeId.cmat && (b.type == KTypeId.cmat || b.type == KTypeId.cvec))
                         return b;
-                    if (a.type == KTypeId.Vec && b.type == KTypeId.Mat || a.type == KTypeId.CVec && b.type == KTypeId.CMat)
+                    if (a.type == KTypeId.vec && b.type == KTypeId.mat || a.type == KTypeId.cvec && b.type == KTypeId.cmat)
                         return a;
-                    if (a.type == KTypeId.VecN && b.type == KTypeId.Mat || a.type == KTypeId.CVecN && b.type == KTypeId.CMat)
+                    if (a.type == KTypeId.vecX && b.type == KTypeId.mat || a.type == KTypeId.cvecX && b.type == KTypeId.cmat)
                     {
-                        result = new KRef(a.is_complex() ? KTypeId.CVec : KTypeId.Vec);
+                        result = new KRef(a.is_complex() ? KTypeId.cvec : KTypeId.vec);
                         result.num_dims = 1;
                         return result;
                     }
-                    if ((a.type == KTypeId.Vec || a.type == KTypeId.CVec) && (b.type == KTypeId.Vec || b.type == KTypeId.CVec))
-                        return new KRef(!a.is_complex() && !b.is_complex() ? KTypeId.Scalar : KTypeId.Complex);
+                    if ((a.type == KTypeId.vec || a.type == KTypeId.cvec) && (b.type == KTypeId.vec || b.type == KTypeId.cvec))
+                        return new KRef(!a.is_complex() && !b.is_complex() ? KTypeId.scalar : KTypeId.cscalar);
                     throw new KernelFunctionGeneratorException("Multiplication/division of {0} and {1} is not supported. Did you mean pointwise division (./) or multiplication(.*)?", a.ToString(), b.ToString());
-                case OperatorTypes.RightDivide:
+                case OperatorTypes.OP_DIVIDE:
                     // Dividing two integers gives a float. An int(...) wrapper directly after the
                     // division keeps an integer result, as handled in TranslateBinaryOperation.
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Scalar);
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Integer || (a.type == KTypeId.Integer && b.type == KTypeId.IVecN || a.type == KTypeId.IVecN && b.type == KTypeId.IVecN))
-                        return new KRef(KTypeId.VecN, length);
-                    goto case OperatorTypes.Times;
-                case OperatorTypes.PointwiseDivide:
-                case OperatorTypes.DivideAssign:
-                    if (a.type == KTypeId.Integer && b.type == KTypeId.Integer)
-                        return new KRef(KTypeId.Scalar);
-                    if (a.type == KTypeId.IVecN && b.type == KTypeId.Integer || (a.type == KTypeId.Integer && b.type == KTypeId.IVecN || a.type == KTypeId.IVecN && b.type == KTypeId.IVecN))
-                        return new KRef(KTypeId.VecN, length);
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.scalar);
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.iscalar || (a.type == KTypeId.iscalar && b.type == KTypeId.ivecX || a.type == KTypeId.ivecX && b.type == KTypeId.ivecX))
+                        return new KRef(KTypeId.vecX, length);
+                    goto case OperatorTypes.OP_MULTIPLY;
+                case OperatorTypes.OP_DIVIDE_ASSIGN:
+                    if (a.type == KTypeId.iscalar && b.type == KTypeId.iscalar)
+                        return new KRef(KTypeId.scalar);
+                    if (a.type == KTypeId.ivecX && b.type == KTypeId.iscalar || (a.type == KTypeId.iscalar && b.type == KTypeId.ivecX || a.type == KTypeId.ivecX && b.type == KTypeId.ivecX))
+                        return new KRef(KTypeId.vecX, length);
                     // Cases not matched here are resolved by the elementwise rules under Plus.
-                    goto case OperatorTypes.Plus;
+                    goto case OperatorTypes.OP_ADD;
                 default:
                     throw new KernelFunctionGeneratorException("Operation `{0}` for arguments of type `{1}` and `{2}` is not supported inside a kernel function. ", Utils.ToCustomString(op), a.ToString(), b.ToString());
             }
@@ -788,7 +787,7 @@ namespace Quasar.Compiler
 
         private static QTypeInfo.Flags PrecisionResolution(KRef a, KRef b)
         {
-            if ((a.type == KTypeId.Integer || a.type == KTypeId.IVecN) && (b.type == KTypeId.Integer || b.type == KTypeId.IVecN))
+            if ((a.type == KTypeId.iscalar || a.type == KTypeId.ivecX) && (b.type == KTypeId.iscalar || b.type == KTypeId.ivecX))
             {
                 // If neither operand carries explicit signedness bits, the result is the plain
                 // Integer flag with no width, which stays the default 32-bit signed type.
@@ -804,11 +803,11 @@ namespace Quasar.Compiler
                 // uint32.
                 return BuildPrecision(Math.Max(bitsA, bitsB), bitsA != bitsB ? (bitsA <= bitsB ? signedB : signedA) : signedA & signedB);
             }
-            if ((a.type == KTypeId.VecN || a.type == KTypeId.Scalar) && (b.type == KTypeId.VecN || b.type == KTypeId.Scalar))
+            if ((a.type == KTypeId.vecX || a.type == KTypeId.scalar) && (b.type == KTypeId.vecX || b.type == KTypeId.scalar))
                 return (QTypeInfo.Flags)Math.Min((int)(a.precision & QTypeInfo.Flags.NumberPrecisionSection), (int)(b.precision & QTypeInfo.Flags.NumberPrecisionSection));
-            if (a.type == KTypeId.VecN || a.type == KTypeId.Scalar)
+            if (a.type == KTypeId.vecX || a.type == KTypeId.scalar)
                 return a.precision & QTypeInfo.Flags.NumberPrecisionSection;
-            if (b.type == KTypeId.VecN || b.type == KTypeId.Scalar)
+            if (b.type == KTypeId.vecX || b.type == KTypeId.scalar)
                 return b.precision & QTypeInfo.Flags.NumberPrecisionSection;
             return 0;
         }
@@ -827,7 +826,7 @@ namespace Quasar.Compiler
                     KRef value;
                     switch (symbol.type)
                     {
-                        case SymbolTypes.Number:
+                        case SymbolTypes.Scalar:
                             if (symbol.value is int)
                                 value = generator.EmitConstant(Convert.ToInt32(symbol.value));
                             else
@@ -835,7 +834,7 @@ namespace Quasar.Compiler
                             value.symbol = symbol;
                             evaluationStack.PushValue(value);
                             break;
-                        case SymbolTypes.ComplexNumber:
+                        case SymbolTypes.ComplexScalar:
                             value = generator.EmitConstant((Complex)symbol.value);
                             value.symbol = symbol;
                             evaluationStack.PushValue(value);
@@ -845,39 +844,39 @@ namespace Quasar.Compiler
                             value.symbol = symbol;
                             evaluationStack.PushValue(value);
                             break;
-                        case SymbolTypes.VariableRef:
-                            evaluationStack.PushValue(new QValue { type = QValue.Types.QVarName, value = symbol.value });
+                        case SymbolTypes.Variable:
+                            evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_VARIABLE_REF, value = symbol.value });
                             break;
-                        case SymbolTypes.VariableDeclaration:
+                        case SymbolTypes.VariableDecl:
                             VariableDeclaration declaration = (VariableDeclaration)symbol.value;
                             QTypeInfo declaredType = QTypeInfo.Parse(declaration.typeString, typeResolver, typeCache, true, false);
-                            evaluationStack.PushValue(new QValue { type = QValue.Types.QCheckedVarName, value = new QCheckedVarRef(declaration.variableName, declaredType) });
+                            evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_CHECKED_VARIABLE_REF, value = new QCheckedVarRef(declaration.variableName, declaredType) });
                             break;
                         case SymbolTypes.Operator:
                             OperatorTypes op = (OperatorTypes)symbol.value;
                             switch (op)
                             {
-                                case OperatorTypes.Assignment:
+                                case OperatorTypes.OP_ASSIGN:
                                     TranslateAssignment();
                                     break;
-                                case OperatorTypes.AddAssign:
-                                case OperatorTypes.SubtractAssign:
-                                case OperatorTypes.MultiplyAssign:
-                                case OperatorTypes.DivideAssign:
-                                case OperatorTypes.PointwiseMultiplyAssign:
-                                case OperatorTypes.PowerAssign:
-                                case OperatorTypes.MinAssign:
-                                case OperatorTypes.MaxAssign:
-                                case OperatorTypes.BitwiseAndAssign:
-                                case OperatorTypes.BitwiseOrAssign:
-                                case OperatorTypes.BitwiseXorAssign:
+                                case OperatorTypes.OP_ADD_ASSIGN:
+                                case OperatorTypes.OP_SUB_ASSIGN:
+                                case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                                case OperatorTypes.OP_DIVIDE_ASSIGN:
+                                case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
+                                case OperatorTypes.OP_POW_ASSIGN:
+                                case OperatorTypes.OP_MIN_ASSIGN:
+                                case OperatorTypes.OP_MAX_ASSIGN:
+                                case OperatorTypes.OP_AND_ASSIGN:
+                                case OperatorTypes.OP_OR_ASSIGN:
+                                case OperatorTypes.OP_XOR_ASSIGN:
                                 case OperatorTypes.ShiftLeftAssign:
                                 case OperatorTypes.ShiftRightAssign:
-                                case OperatorTypes.CompareAndSwap:
-                                case OperatorTypes.Exchange:
+                                case OperatorTypes.OP_COMPAREEXCHANGE:
+                                case OperatorTypes.OP_EXCHANGE:
                                     TranslateAtomicOperation(op, symbol);
                                     break;
-                                case OperatorTypes.LambdaExpression:
+                                case OperatorTypes.OP_LAMBDADEFSTART:
                                     FunctionDescriptor descriptor = lambdaExprResolver(symbol);
                                     if (descriptor == null)
                                         throw new GenericCompilerException("Could not locate device function for lambda expression `{0}`", expression.ToString());
@@ -894,8 +893,8 @@ namespace Quasar.Compiler
                                     i = descriptor.end_marker;
                                     evaluationStack.Push((QValue)value);
                                     break;
-                                case OperatorTypes.UnaryMinus:
-                                case OperatorTypes.UnaryNot:
+                                case OperatorTypes.OP_NEGATE:
+                                case OperatorTypes.OP_INVERT:
                                     TranslateUnaryOperation(op, symbol);
                                     break;
                                 case OperatorTypes.NamedParameter:
@@ -924,7 +923,7 @@ namespace Quasar.Compiler
                         case SymbolTypes.Array2ndLevelIndexer:
                             TranslateArray2ndLevelIndexer(symbol.num_args, symbol, BoundaryAccessMode.Undefined, true);
                             break;
-                        case SymbolTypes.FunctionCall:
+                        case SymbolTypes.Function:
                             // A call with an empty name is a parenthesised block. The trailing
                             // block of an expression may be empty.
                             if (((string)symbol.value).Length == 0)
@@ -932,7 +931,7 @@ namespace Quasar.Compiler
                             else
                                 TranslateFunctionCall(symbol);
                             break;
-                        case SymbolTypes.Function2ndLevelCall:
+                        case SymbolTypes.Function2ndLevelEval:
                             TranslateFunction2ndLevelCall(symbol);
                             break;
                         case SymbolTypes.Referencer:
@@ -947,10 +946,10 @@ namespace Quasar.Compiler
                         case SymbolTypes.TypeName:
                             TranslateTypeName((string)symbol.value, symbol);
                             break;
-                        case SymbolTypes.ConstantValue:
+                        case SymbolTypes.QValue:
                             evaluationStack.PushValue((QValue)symbol.value);
                             break;
-                        case SymbolTypes.CellMatrix:
+                        case SymbolTypes.CellArrayConstructor:
                             TranslateCellMatrixConstructor(symbol.num_args, symbol);
                             break;
                         case SymbolTypes.Nop:
@@ -1059,7 +1058,7 @@ namespace Quasar.Compiler
             QValue top;
             // Inside a multi-assignment target list the braces group l-values rather than
             // construct a cell matrix.
-            if (evaluationStack.TryPeek(out top) && top.type == QValue.Types.QMultiVarRef)
+            if (evaluationStack.TryPeek(out top) && top.type == QValue.Types.QVT_MULTIVAR_REF)
             {
                 evaluationStack.PushValue((QValue)new QMultiVarRef(CoreUtils.Map<KRef, QValue>(items, item => (QValue)item)));
             }
@@ -1096,7 +1095,7 @@ namespace Quasar.Compiler
             {
                 KRef right = (KRef)evaluationStack.PopValue().value;
                 KRef left = (KRef)evaluationStack.PopValue().value;
-                KTypeId leftElemType = left.is_vector_or_matrix() || left.is_vecX() ? left.get_elem_type().type : KTypeId.None;
+                KTypeId leftElemType = left.is_vector_or_matrix() || left.is_vecX() ? left.get_elem_type().type : KTypeId.@void;
                 KRef rightElemRef;
                 KTypeId rightElemType;
                 if (right.is_vector_or_matrix() || right.is_vecX())
@@ -1106,7 +1105,7 @@ namespace Quasar.Compiler
                 }
                 else
                 {
-                    rightElemType = KTypeId.None;
+                    rightElemType = KTypeId.@void;
                 }
                 // The result type is worked out before any operand cast, from the original operand
                 // types.
@@ -1128,27 +1127,27 @@ namespace Quasar.Compiler
                 }
                 // A Vec operand paired with an inline VecN is converted to the same fixed length,
                 // matching the retyping done in TypeResolution.
-                if (left.type == KTypeId.Vec && leftElemType == KTypeId.Scalar && right.type == KTypeId.VecN)
-                    left = AutoCastHelper(left, QTypeInfo.VectorOfLength(QValue.Types.Matrix, right.length, 0));
-                else if (right.type == KTypeId.Vec && rightElemType == KTypeId.Scalar && left.type == KTypeId.VecN)
-                    right = AutoCastHelper(right, QTypeInfo.VectorOfLength(QValue.Types.Matrix, left.length, 0));
-                else if (left.type == KTypeId.Vec && leftElemType == KTypeId.Integer && right.type == KTypeId.IVecN)
-                    left = AutoCastHelper(left, QTypeInfo.VectorOfLength(QValue.Types.Matrix, right.length, QTypeInfo.Flags.Integer));
-                else if (right.type == KTypeId.Vec && rightElemType == KTypeId.Integer && left.type == KTypeId.IVecN)
-                    right = AutoCastHelper(right, QTypeInfo.VectorOfLength(QValue.Types.Matrix, left.length, QTypeInfo.Flags.Integer));
-                else if (left.type == KTypeId.CVec && leftElemType == KTypeId.Complex && right.type == KTypeId.CVecN)
-                    left = AutoCastHelper(left, QTypeInfo.VectorOfLength(QValue.Types.CMatrix, right.length, 0));
-                else if (right.type == KTypeId.CVec && rightElemType == KTypeId.Complex && left.type == KTypeId.CVecN)
-                    right = AutoCastHelper(right, QTypeInfo.VectorOfLength(QValue.Types.CMatrix, left.length, 0));
+                if (left.type == KTypeId.vec && leftElemType == KTypeId.scalar && right.type == KTypeId.vecX)
+                    left = AutoCastHelper(left, QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, right.length, 0));
+                else if (right.type == KTypeId.vec && rightElemType == KTypeId.scalar && left.type == KTypeId.vecX)
+                    right = AutoCastHelper(right, QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, left.length, 0));
+                else if (left.type == KTypeId.vec && leftElemType == KTypeId.iscalar && right.type == KTypeId.ivecX)
+                    left = AutoCastHelper(left, QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, right.length, QTypeInfo.Flags.Integer));
+                else if (right.type == KTypeId.vec && rightElemType == KTypeId.iscalar && left.type == KTypeId.ivecX)
+                    right = AutoCastHelper(right, QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, left.length, QTypeInfo.Flags.Integer));
+                else if (left.type == KTypeId.cvec && leftElemType == KTypeId.cscalar && right.type == KTypeId.cvecX)
+                    left = AutoCastHelper(left, QTypeInfo.VectorOfLength(QValue.Types.QVT_COMPLEXMATRIX, right.length, 0));
+                else if (right.type == KTypeId.cvec && rightElemType == KTypeId.cscalar && left.type == KTypeId.cvecX)
+                    right = AutoCastHelper(right, QTypeInfo.VectorOfLength(QValue.Types.QVT_COMPLEXMATRIX, left.length, 0));
                 else if (left.is_vector_or_matrix() && right.is_vecX())
                     right = AutoCastHelper(right, QTypeInfo.VectorOf(left.get_elem_type().GetTypeInfo()));
                 else if (left.is_vecX() && right.is_vector_or_matrix())
                     left = AutoCastHelper(left, QTypeInfo.VectorOf(right.get_elem_type().GetTypeInfo()));
-                if (op == OperatorTypes.RightDivide || op == OperatorTypes.PointwiseDivide)
+                if (op == OperatorTypes.OP_DIVIDE || op == OperatorTypes.OP_PW_DIVIDE)
                 {
                     // The int(...) look-ahead keeps the integer result, avoiding a float division
                     // followed by truncation.
-                    if (lookAhead != null && lookAhead.type == SymbolTypes.FunctionCall && (string)lookAhead.value == "int" && left.is_integer() && right.is_integer())
+                    if (lookAhead != null && lookAhead.type == SymbolTypes.Function && (string)lookAhead.value == "int" && left.is_integer() && right.is_integer())
                         result = result.as_integer();
                 }
                 result.ref_id = generator.EmitBinaryOperation(op, left, right, result);
@@ -1163,7 +1162,7 @@ namespace Quasar.Compiler
             {
                 switch (op)
                 {
-                    case OperatorTypes.Range:
+                    case OperatorTypes.OP_DOTDOT:
                     case OperatorTypes.RangeWithStep:
                         {
                             // Range operands come off the stack in reverse order: end, then the
@@ -1171,7 +1170,7 @@ namespace Quasar.Compiler
                             KRef end = (KRef)evaluationStack.PopValue().value;
                             // Without an explicit step, a default scalar KRef is passed as the
                             // step, and it is not disposed.
-                            KRef step = op == OperatorTypes.RangeWithStep ? (KRef)evaluationStack.PopValue().value : new KRef(KTypeId.Scalar);
+                            KRef step = op == OperatorTypes.RangeWithStep ? (KRef)evaluationStack.PopValue().value : new KRef(KTypeId.scalar);
                             KRef start = (KRef)evaluationStack.PopValue().value;
                             KRef sequence = generator.EmitSequence(start, end, step);
                             sequence.symbol = currentSymbol;
@@ -1182,7 +1181,7 @@ namespace Quasar.Compiler
                                 Dispose(step);
                             break;
                         }
-                    case OperatorTypes.Conditional:
+                    case OperatorTypes.OP_COND_IF:
                         {
                             KRef falseValue = (KRef)evaluationStack.PopValue().value;
                             KRef trueValue = (KRef)evaluationStack.PopValue().value;
@@ -1195,9 +1194,9 @@ namespace Quasar.Compiler
                                 falseValue = AutoCastHelper(falseValue, falseValue.as_float(), currentSymbol, true);
                             else if (trueValue.is_integer() && falseValue.is_float())
                                 trueValue = AutoCastHelper(trueValue, trueValue.as_float(), currentSymbol, true);
-                            else if (falseValue.is_complex() && trueValue.is_scalar() && trueValue.type != KTypeId.Complex)
+                            else if (falseValue.is_complex() && trueValue.is_scalar() && trueValue.type != KTypeId.cscalar)
                                 trueValue = AutoCastHelper(trueValue, trueValue.as_complex(), currentSymbol, true);
-                            else if (falseValue.is_scalar() && trueValue.is_complex() && falseValue.type != KTypeId.Complex)
+                            else if (falseValue.is_scalar() && trueValue.is_complex() && falseValue.type != KTypeId.cscalar)
                                 falseValue = AutoCastHelper(falseValue, falseValue.as_complex(), currentSymbol, true);
                             KRef result = generator.EmitConditionalIf(condition, trueValue, falseValue);
                             result.symbol = currentSymbol;
@@ -1207,10 +1206,10 @@ namespace Quasar.Compiler
                             Dispose(falseValue);
                             break;
                         }
-                    case OperatorTypes.Spread:
+                    case OperatorTypes.OP_SPREAD:
                         {
                             QValue operand = evaluationStack.PopValue();
-                            if (operand.type == QValue.Types.QMultiVarRef)
+                            if (operand.type == QValue.Types.QVT_MULTIVAR_REF)
                             {
                                 QMultiVarRef multiRef = (QMultiVarRef)operand.value;
                                 evaluationStack.PushVariadicValue(multiRef.refs);
@@ -1276,7 +1275,7 @@ namespace Quasar.Compiler
             // This emits a runtime "cast" call with the target type passed as a Type argument. It
             // is used when the conversion changes storage class (inline to heap) and cannot be
             // done as a simple cast.
-            value = generator.EmitFunctionCall("cast", new KRef[] { value, new KRef(KTypeId.Type) { modifiers = newType.access_modifier, type_info = newType } })[0];
+            value = generator.EmitFunctionCall("cast", new KRef[] { value, new KRef(KTypeId.type_info) { modifiers = newType.access_modifier, type_info = newType } })[0];
             Dispose(oldRef);
             return value;
         }
@@ -1285,7 +1284,7 @@ namespace Quasar.Compiler
         {
             KRef operand = (KRef)evaluationStack.PopValue().value;
             // A logical not works on integers, so a float operand is cast first.
-            if (op == OperatorTypes.UnaryNot)
+            if (op == OperatorTypes.OP_INVERT)
                 operand = AutomaticCast(operand, operand.as_integer(), true);
             KRef result = new KRef(operand.type, operand.length);
             result.ref_id = generator.EmitUnaryOperation(op, operand);
@@ -1296,7 +1295,7 @@ namespace Quasar.Compiler
 
         private static bool IsIntegerTypeMismatch(TypeComparisonResult result)
         {
-            return result == TypeComparisonResult.IntegerToScalar || result == TypeComparisonResult.IntegerPrecisionMismatch || result == TypeComparisonResult.IntegerSignednessMismatch;
+            return result == TypeComparisonResult.NeedsToBeInteger || result == TypeComparisonResult.IntegerPrecisionMismatch || result == TypeComparisonResult.IntegerPrecisionMismatch;
         }
 
         private void TranslateAssignment()
@@ -1308,14 +1307,14 @@ namespace Quasar.Compiler
             KRef value = default(KRef);
             QValue lhs = evaluationStack.Pop<QValue>();
             VariableInfo varInfo;
-            Symbol assignSymbol = new Symbol(SymbolTypes.Operator, OperatorTypes.Assignment);
+            Symbol assignSymbol = new Symbol(SymbolTypes.Operator, OperatorTypes.OP_ASSIGN);
             string varName;
             if (rhs.value is KRef)
             {
                 value = (KRef)rhs.value;
                 // A ref-counted value read from a variable, a field or a matrix element gets an
                 // extra reference before being stored. Fresh temporaries already own theirs.
-                if (top.type == QValue.Types.QVarName || top.type == QValue.Types.QMemberRef || top.type == QValue.Types.QMatrixElemRef)
+                if (top.type == QValue.Types.QVT_VARIABLE_REF || top.type == QValue.Types.QVT_MEMBER_REF || top.type == QValue.Types.QVT_MATRIXEL_REF)
                 {
                     if (IsRefCountable(value))
                         EmitAddref(value);
@@ -1327,7 +1326,7 @@ namespace Quasar.Compiler
                 foreach (QValue item in multiRef.refs)
                 {
                     value = (KRef)item.value;
-                    if (top.type == QValue.Types.QVarName || top.type == QValue.Types.QMemberRef || top.type == QValue.Types.QMatrixElemRef)
+                    if (top.type == QValue.Types.QVT_VARIABLE_REF || top.type == QValue.Types.QVT_MEMBER_REF || top.type == QValue.Types.QVT_MATRIXEL_REF)
                     {
                         if (IsRefCountable(value))
                             EmitAddref(value);
@@ -1337,7 +1336,7 @@ namespace Quasar.Compiler
 
             switch (lhs.type)
             {
-                case QValue.Types.QVarName:
+                case QValue.Types.QVT_VARIABLE_REF:
                     varName = (string)lhs.value;
                     if (localContext.TryGetValue(varName, out varInfo))
                     {
@@ -1372,7 +1371,7 @@ namespace Quasar.Compiler
                     }
                     evaluationStack.PushValue(value);
                     break;
-                case QValue.Types.QCheckedVarName:
+                case QValue.Types.QVT_CHECKED_VARIABLE_REF:
                     {
                         QCheckedVarRef checkedRef = (QCheckedVarRef)lhs.value;
                         varName = checkedRef.varName;
@@ -1399,7 +1398,7 @@ namespace Quasar.Compiler
                         evaluationStack.PushValue(value);
                         break;
                     }
-                case QValue.Types.QMatrixElemRef:
+                case QValue.Types.QVT_MATRIXEL_REF:
                     {
                         KMatrixElemRef elemRef = (KMatrixElemRef)lhs.value;
                         QValue matrixValue = elemRef.matrix;
@@ -1415,17 +1414,17 @@ namespace Quasar.Compiler
                         {
                             QTypeInfo elemType = matrixType.GetElementType();
                             if ((elemType.flags & QTypeInfo.Flags.Integer) > 0)
-                                value = generator.EmitFunctionCall("cast", new KRef[] { value, new KRef(KTypeId.Type) { type_info = elemType } })[0];
+                                value = generator.EmitFunctionCall("cast", new KRef[] { value, new KRef(KTypeId.type_info) { type_info = elemType } })[0];
                         }
                         value = AutomaticCast(value, matrixType.GetElementType(), assignSymbol, true);
-                        if ((matrix.modifiers & (AccessModifiers.HwTexNearest | AccessModifiers.HwTexLinear | AccessModifiers.HwTexNearestConst | AccessModifiers.HwTexLinearConst)) == 0)
+                        if ((matrix.modifiers & (AccessModifiers.hwtex_nearest | AccessModifiers.hwtex_linear | AccessModifiers.hwtex_const | AccessModifiers.hwtex_const)) == 0)
                             AutomaticCastToInt(elemRef.indices, elemRef.symbol, true);
                         // Under the concurrent memory model, ref-counted elements are stored with
                         // an in-place Assignment operation instead of a plain write, so the swap
                         // is done in a single emitted operation.
                         if (generator.MemoryModel == KernelMemoryModels.Concurrent && IsRefCountable(value))
                         {
-                            KRef result = generator.EmitMatrixElementInplaceOperation((KRef)matrixValue.value, elemRef.indices, value.ref_id, KRefId.Undefined, OperatorTypes.Assignment);
+                            KRef result = generator.EmitMatrixElementInplaceOperation((KRef)matrixValue.value, elemRef.indices, value.ref_id, KRefId.Undefined, OperatorTypes.OP_ASSIGN);
                             result.symbol = assignSymbol;
                             evaluationStack.PushValue(new QValue(matrixValue.type, result));
                             Dispose(value);
@@ -1439,7 +1438,7 @@ namespace Quasar.Compiler
                             Dispose(index);
                         break;
                     }
-                case QValue.Types.QMatrixSliceRef:
+                case QValue.Types.QVT_MATRIXSLICE_REF:
                     {
                         KMatrixSliceRef sliceRef = (KMatrixSliceRef)lhs.value;
                         QValue matrixValue = sliceRef.matrix;
@@ -1452,9 +1451,9 @@ namespace Quasar.Compiler
                         {
                             QTypeInfo elemType = matrixType.GetElementType();
                             if ((elemType.flags & QTypeInfo.Flags.Integer) > 0)
-                                value = generator.EmitFunctionCall("cast", new KRef[] { value, new KRef(KTypeId.Type) { type_info = elemType } })[0];
+                                value = generator.EmitFunctionCall("cast", new KRef[] { value, new KRef(KTypeId.type_info) { type_info = elemType } })[0];
                         }
-                        if ((matrix.modifiers & (AccessModifiers.HwTexNearest | AccessModifiers.HwTexLinear | AccessModifiers.HwTexNearestConst | AccessModifiers.HwTexLinearConst)) == 0)
+                        if ((matrix.modifiers & (AccessModifiers.hwtex_nearest | AccessModifiers.hwtex_linear | AccessModifiers.hwtex_const | AccessModifiers.hwtex_const)) == 0)
                             AutomaticCastToInt(sliceRef.indices, sliceRef.symbol, true);
                         KRef targetType;
                         // A fixed-length value is cast to a vector of that length of the matrix's
@@ -1474,7 +1473,7 @@ namespace Quasar.Compiler
                             {
                                 foreach (KRef index in sliceRef.indices)
                                 {
-                                    if (index.type == KTypeId.VecN || index.type == KTypeId.IVecN)
+                                    if (index.type == KTypeId.vecX || index.type == KTypeId.ivecX)
                                     {
                                         if (sliceLength >= 0)
                                             throw new KernelFunctionGeneratorException("Assignment to a multi-dimensional matrix slice is not supported at this stage.");
@@ -1495,11 +1494,11 @@ namespace Quasar.Compiler
                         Dispose(value);
                         break;
                     }
-                case QValue.Types.QMultiVarRef:
+                case QValue.Types.QVT_MULTIVAR_REF:
                     {
                         QMultiVarRef targets = (QMultiVarRef)lhs.value;
                         bool countMismatch;
-                        if (rhs.type == QValue.Types.IntMatrix || rhs.type == QValue.Types.Matrix)
+                        if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
                         {
                             countMismatch = !value.is_vec_of_length(targets.refs.Length);
                             // The right-hand side is copied into a hidden variable first, so that
@@ -1508,7 +1507,7 @@ namespace Quasar.Compiler
                             value = CopyValue((KRef)rhs.value);
                             rhs = value;
                         }
-                        else if (rhs.type == QValue.Types.QMultiVarRef)
+                        else if (rhs.type == QValue.Types.QVT_MULTIVAR_REF)
                         {
                             value = default(KRef);
                             QValue[] sources = ((QMultiVarRef)rhs.value).refs;
@@ -1528,13 +1527,13 @@ namespace Quasar.Compiler
                         {
                             QValue target = targets.refs[i];
                             KRef item;
-                            if (target.type == QValue.Types.QVarName || target.type == QValue.Types.QCheckedVarName)
+                            if (target.type == QValue.Types.QVT_VARIABLE_REF || target.type == QValue.Types.QVT_CHECKED_VARIABLE_REF)
                             {
-                                if (target.type == QValue.Types.QVarName)
+                                if (target.type == QValue.Types.QVT_VARIABLE_REF)
                                     varName = (string)target.value;
                                 else
                                     varName = ((QCheckedVarRef)target.value).varName;
-                                if (rhs.type == QValue.Types.Matrix || rhs.type == QValue.Types.IntMatrix)
+                                if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
                                 {
                                     KRef index = generator.EmitConstant(i);
                                     item = generator.EmitMatrixElementRead(value, new KRef[] { index });
@@ -1566,9 +1565,9 @@ namespace Quasar.Compiler
                                     localContext[varName] = new VariableInfo(item, varName);
                                 }
                             }
-                            else if (target.type == QValue.Types.QMemberRef || target.type == QValue.Types.QMatrixElemRef || target.type == QValue.Types.QMatrixSliceRef)
+                            else if (target.type == QValue.Types.QVT_MEMBER_REF || target.type == QValue.Types.QVT_MATRIXEL_REF || target.type == QValue.Types.QVT_MATRIXSLICE_REF)
                             {
-                                if (rhs.type == QValue.Types.Matrix || rhs.type == QValue.Types.IntMatrix)
+                                if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
                                 {
                                     KRef index = generator.EmitConstant(i);
                                     item = generator.EmitMatrixElementRead(value, new KRef[] { index });
@@ -1591,7 +1590,7 @@ namespace Quasar.Compiler
                         }
                         break;
                     }
-                case QValue.Types.QMemberRef:
+                case QValue.Types.QVT_MEMBER_REF:
                     {
                         KMemberRef memberRef = (KMemberRef)lhs.value;
                         value = AutomaticCast(value, memberRef.field.type, memberRef.symbol, true);
@@ -1602,7 +1601,7 @@ namespace Quasar.Compiler
                             // assignment. Value structs get an AddRef and a plain write instead.
                             if (memberRef.obj.is_pointerref())
                             {
-                                result = generator.EmitStructFieldInplaceOperation(memberRef.obj, memberRef.field, value, new KRef { ref_id = KRefId.Undefined }, OperatorTypes.Assignment);
+                                result = generator.EmitStructFieldInplaceOperation(memberRef.obj, memberRef.field, value, new KRef { ref_id = KRefId.Undefined }, OperatorTypes.OP_ASSIGN);
                                 evaluationStack.PushValue(new QValue(memberRef.field.type.typeSpec, result));
                                 Dispose(value);
                                 break;
@@ -1656,22 +1655,22 @@ namespace Quasar.Compiler
             // function pointers always are. Other kinds are decided by the type system.
             switch (value.type)
             {
-                case KTypeId.VecN:
-                case KTypeId.IVecN:
-                case KTypeId.Scalar:
-                case KTypeId.Integer:
-                case KTypeId.CVecN:
-                case KTypeId.Complex:
-                case KTypeId.String:
-                case KTypeId.Type:
+                case KTypeId.vecX:
+                case KTypeId.ivecX:
+                case KTypeId.scalar:
+                case KTypeId.iscalar:
+                case KTypeId.cvecX:
+                case KTypeId.cscalar:
+                case KTypeId.@string:
+                case KTypeId.type_info:
                     return false;
-                case KTypeId.Vec:
-                case KTypeId.Mat:
-                case KTypeId.Cube:
-                case KTypeId.CVec:
-                case KTypeId.CMat:
-                case KTypeId.CCube:
-                case KTypeId.FunctionPtr:
+                case KTypeId.vec:
+                case KTypeId.mat:
+                case KTypeId.cube:
+                case KTypeId.cvec:
+                case KTypeId.cmat:
+                case KTypeId.ccube:
+                case KTypeId.lambda_expression:
                     return true;
                 default:
                     return Utils_II.IsRefCountable(value.type_info, ImplementationLayer.Backend);
@@ -1684,7 +1683,7 @@ namespace Quasar.Compiler
             // Warnings go through this delegate. A null delegate turns them off for every path
             // below.
             Action<Symbol, WarningTypes, string> showConversionWarning = !showWarning ? (Action<Symbol, WarningTypes, string>)null : new Action<Symbol, WarningTypes, string>((Symbol symbol, WarningTypes type, string msg) => { if (compiler.Settings.IsWarningEnabled(type)) compiler.ShowPerformanceHint((LineNumberRange)lineNumber, symbol, PerformanceHints.AutomaticCast, msg, value.ToString(), newType.ToString()); });
-            if (value.type == KTypeId.TypedObject)
+            if (value.type == KTypeId.typed_object)
             {
                 // A typed object is cast only when it changes between value and pointer form.
                 if (value.is_pointerref() != newType.is_pointerref())
@@ -1692,7 +1691,7 @@ namespace Quasar.Compiler
             }
             else
             {
-                if (value.type == KTypeId.Scalar && newType.type == KTypeId.VecN || value.type == KTypeId.Complex && newType.type == KTypeId.CVecN)
+                if (value.type == KTypeId.scalar && newType.type == KTypeId.vecX || value.type == KTypeId.cscalar && newType.type == KTypeId.cvecX)
                 {
                     // A scalar is broadcast into an inline vector by repeating it length times.
                     // For example, 2 to a VecN of length 3 gives [2,2,2].
@@ -1702,19 +1701,19 @@ namespace Quasar.Compiler
                         args[i + 1] = value;
                     return AutomaticCast(generator.EmitMatrixConstructor(args), newType, targetSymbol, showWarning);
                 }
-                else if (value.type == KTypeId.Integer && newType.type == KTypeId.VecN)
+                else if (value.type == KTypeId.iscalar && newType.type == KTypeId.vecX)
                 {
                     // An integer is first turned into a scalar, then broadcast through the branch
                     // above.
-                    KRef val = KernelFunctionGenerator.EmitCast(generator, value.ref_id, new KRef(KTypeId.Scalar));
+                    KRef val = KernelFunctionGenerator.EmitCast(generator, value.ref_id, new KRef(KTypeId.scalar));
                     Dispose(value);
                     return AutomaticCast(val, newType, targetSymbol, showWarning);
                 }
-                else if (value.type == KTypeId.VecN && newType.type == KTypeId.Vec)
+                else if (value.type == KTypeId.vecX && newType.type == KTypeId.vec)
                 {
                     return AutoCastHelper(value, newType.GetTypeInfo());
                 }
-                else if (value.type == KTypeId.IVecN && newType.type == KTypeId.Vec)
+                else if (value.type == KTypeId.ivecX && newType.type == KTypeId.vec)
                 {
                     if (showConversionWarning != null)
                         showConversionWarning(targetSymbol, WarningTypes.AutoConversionIntToScalar, "Performed automatic conversion from `{0}` to `{1}` (requiring dynamic memory). Check if the conversion is intended.");
@@ -1722,18 +1721,18 @@ namespace Quasar.Compiler
                     {
                         // An integer inline vector going to a float heap vector is first turned
                         // into a float inline vector of the same length.
-                        value = AutoCastHelper(value, new KRef(KTypeId.VecN, 0, value.length), targetSymbol, false);
+                        value = AutoCastHelper(value, new KRef(KTypeId.vecX, 0, value.length), targetSymbol, false);
                     }
 
                     return AutoCastHelper(value, newType.GetTypeInfo());
                 }
-                else if (value.type == KTypeId.CVecN && newType.type == KTypeId.CVec)
+                else if (value.type == KTypeId.cvecX && newType.type == KTypeId.cvec)
                 {
                     if (showConversionWarning != null)
                         showConversionWarning(targetSymbol, WarningTypes.AutoConversionVecXToVec, "Performed automatic conversion from `{0}` to `{1}` (requiring dynamic memory). Check if the conversion is intended.");
                     return AutoCastHelper(value, newType.GetTypeInfo());
                 }
-                else if (value.is_real() && value.is_vector_or_matrix() && newType.type == KTypeId.VecN || value.is_complex() && value.is_vector_or_matrix() && newType.type == KTypeId.CVecN)
+                else if (value.is_real() && value.is_vector_or_matrix() && newType.type == KTypeId.vecX || value.is_complex() && value.is_vector_or_matrix() && newType.type == KTypeId.cvecX)
                 {
                     return AutoCastHelper(value, newType.GetTypeInfo());
                 }
@@ -1745,7 +1744,7 @@ namespace Quasar.Compiler
                 {
                     performCast = true;
                 }
-                else if (value.type == KTypeId.Integer && newType.type == KTypeId.Integer && ((value.precision ^ newType.precision) & QTypeInfo.Flags.NumberSignednessSection) != 0)
+                else if (value.type == KTypeId.iscalar && newType.type == KTypeId.iscalar && ((value.precision ^ newType.precision) & QTypeInfo.Flags.NumberSignednessSection) != 0)
                 {
                     performCast = true;
                 }
@@ -1819,11 +1818,11 @@ namespace Quasar.Compiler
             KRef value = (KRef)evaluationStack.PopValue().value;
             // CompareAndSwap has a compare value below the new value on the stack. Other operators
             // use an undefined placeholder.
-            KRef compareValue = op == OperatorTypes.CompareAndSwap ? (KRef)evaluationStack.PopValue().value : new KRef { ref_id = KRefId.Undefined };
+            KRef compareValue = op == OperatorTypes.OP_COMPAREEXCHANGE ? (KRef)evaluationStack.PopValue().value : new KRef { ref_id = KRefId.Undefined };
             QValue target = evaluationStack.Pop<QValue>();
             switch (target.type)
             {
-                case QValue.Types.QVarName:
+                case QValue.Types.QVT_VARIABLE_REF:
                     {
                         string varName = (string)target.value;
                         VariableInfo varInfo;
@@ -1831,7 +1830,7 @@ namespace Quasar.Compiler
                         {
                             // For elementwise or matrix multiply and divide on non-scalar
                             // variables, back-ends that support it take the operand uncast.
-                            bool skipCast = (op == OperatorTypes.DivideAssign || op == OperatorTypes.PointwiseMultiplyAssign || op == OperatorTypes.MultiplyAssign) && !varInfo.type.is_scalar() && GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsAutoCastAtomicOp);
+                            bool skipCast = (op == OperatorTypes.OP_DIVIDE_ASSIGN || op == OperatorTypes.OP_PW_MULTIPLY_ASSIGN || op == OperatorTypes.OP_MULTIPLY_ASSIGN) && !varInfo.type.is_scalar() && GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsAutoCastAtomicOp);
                             if (!skipCast)
                                 value = AutomaticCast(value, varInfo.type, true);
                             KRef oldValue = value;
@@ -1846,7 +1845,7 @@ namespace Quasar.Compiler
                         evaluationStack.PushValue(value);
                         break;
                     }
-                case QValue.Types.QMatrixElemRef:
+                case QValue.Types.QVT_MATRIXEL_REF:
                     {
                         KMatrixElemRef elemRef = (KMatrixElemRef)target.value;
                         QValue matrixValue = elemRef.matrix;
@@ -1860,7 +1859,7 @@ namespace Quasar.Compiler
                             Dispose(index);
                         break;
                     }
-                case QValue.Types.QMatrixSliceRef:
+                case QValue.Types.QVT_MATRIXSLICE_REF:
                     {
                         KMatrixSliceRef sliceRef = (KMatrixSliceRef)target.value;
                         QValue matrixValue = sliceRef.matrix;
@@ -1880,7 +1879,7 @@ namespace Quasar.Compiler
                             Dispose(index);
                         break;
                     }
-                case QValue.Types.QMemberRef:
+                case QValue.Types.QVT_MEMBER_REF:
                     {
                         KMemberRef memberRef = (KMemberRef)target.value;
                         value = AutomaticCast(value, ConvertType(memberRef.field.type), memberRef.symbol, true);
@@ -1912,12 +1911,12 @@ namespace Quasar.Compiler
                 throw new KernelFunctionGeneratorException("Undefined variable: `{0}`!", name);
             // Indexing a type name, such as T[int], instantiates a generic type. Indexing a
             // function pointer instantiates a generic function.
-            if (varInfo.type.type == KTypeId.Type)
+            if (varInfo.type.type == KTypeId.type_info)
             {
                 TranslateGenericTypeInstantiation(varInfo.type, name, indices);
                 return;
             }
-            if (varInfo.type.type == KTypeId.FunctionPtr)
+            if (varInfo.type.type == KTypeId.lambda_expression)
             {
                 TranslateGenericFunctionInstantiation(varInfo.type, name, indices);
                 return;
@@ -1926,9 +1925,9 @@ namespace Quasar.Compiler
             // If every index is a scalar, this is an element reference. Any vector index makes it
             // a slice.
             if (allScalar)
-                evaluationStack.PushValue(new QValue { type = QValue.Types.QMatrixElemRef, value = new KMatrixElemRef(varInfo.type, indices, BoundaryAccessMode.Undefined, s) });
+                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXEL_REF, value = new KMatrixElemRef(varInfo.type, indices, BoundaryAccessMode.Undefined, s) });
             else
-                evaluationStack.PushValue(new QValue { type = QValue.Types.QMatrixSliceRef, value = new KMatrixSliceRef(varInfo.type, indices, BoundaryAccessMode.Undefined, true, s) });
+                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXSLICE_REF, value = new KMatrixSliceRef(varInfo.type, indices, BoundaryAccessMode.Undefined, true, s) });
         }
 
         private void CheckIndices(KRef[] indices, KRef matrix)
@@ -1955,7 +1954,7 @@ namespace Quasar.Compiler
                 type = genericType.type_info.Copy();
                 type.typeParameters = typeParameters;
             }
-            evaluationStack.PushValue(new QValue { type = QValue.Types.Type, value = new KRef(KTypeId.Type) { type_info = type } });
+            evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_TYPEINFO, value = new KRef(KTypeId.type_info) { type_info = type } });
         }
 
         private void TranslateArray2ndLevelIndexer(int num_args, Symbol s, BoundaryAccessMode accessMode = BoundaryAccessMode.Undefined, bool aligned = true)
@@ -1972,9 +1971,9 @@ namespace Quasar.Compiler
             QValue matrix = evaluationStack.PopValue();
             CheckIndices(indices, (KRef)matrix.value);
             if (allScalar)
-                evaluationStack.PushValue(new QValue { type = QValue.Types.QMatrixElemRef, value = new KMatrixElemRef(matrix, indices, accessMode, s) });
+                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXEL_REF, value = new KMatrixElemRef(matrix, indices, accessMode, s) });
             else
-                evaluationStack.PushValue(new QValue { type = QValue.Types.QMatrixSliceRef, value = new KMatrixSliceRef(matrix, indices, accessMode, aligned, s) });
+                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXSLICE_REF, value = new KMatrixSliceRef(matrix, indices, accessMode, aligned, s) });
         }
 
         private void TranslateReferencer(int num_args)
@@ -1983,7 +1982,7 @@ namespace Quasar.Compiler
             for (int i = num_args - 1; i >= 0; i--)
             {
                 refs[i] = evaluationStack.Pop<QValue>();
-                if (refs[i].type != QValue.Types.QVarName && refs[i].type != QValue.Types.QMatrixElemRef && refs[i].type != QValue.Types.QMatrixSliceRef && refs[i].type != QValue.Types.QCheckedVarName && refs[i].type != QValue.Types.QMemberRef)
+                if (refs[i].type != QValue.Types.QVT_VARIABLE_REF && refs[i].type != QValue.Types.QVT_MATRIXEL_REF && refs[i].type != QValue.Types.QVT_MATRIXSLICE_REF && refs[i].type != QValue.Types.QVT_CHECKED_VARIABLE_REF && refs[i].type != QValue.Types.QVT_MEMBER_REF)
                     throw new KernelFunctionGeneratorException("LValue expected for assignment!");
             }
             evaluationStack.PushValue((QValue)new QMultiVarRef(refs));
@@ -2009,18 +2008,18 @@ namespace Quasar.Compiler
             Compiler.VariableInfo globalVar;
             // Member access on an enum global gives its constant value directly, with no object
             // read.
-            if (objValue.type == QValue.Types.QVarName && compiler.LocateVariable((string)objValue.value, out globalVar) && globalVar.TypeInfo is EnumTypeInfo)
+            if (objValue.type == QValue.Types.QVT_VARIABLE_REF && compiler.LocateVariable((string)objValue.value, out globalVar) && globalVar.TypeInfo is EnumTypeInfo)
             {
                 evaluationStack.Push((QValue)generator.EmitConstant(((EnumTypeInfo)globalVar.TypeInfo).GetValue(memberName)));
                 return;
             }
             KRef obj = (KRef)evaluationStack.Translate(objValue).value;
-            if (obj.type != KTypeId.TypedObject && obj.type != KTypeId.Object)
+            if (obj.type != KTypeId.typed_object && obj.type != KTypeId.@object)
                 throw new InvalidOperationException(string.Format("Object is of type `{0}` and does not have members!", obj.ToString()));
             TypedFieldInfo field;
             if (!obj.typed_object_def.fields.TryGetValue(memberName, out field))
                 throw new KernelFunctionGeneratorException("struct `{0}` has no field with name `{1}`!", obj.typed_object_def.name, memberName);
-            evaluationStack.Push(new QValue(QValue.Types.QMemberRef, new KMemberRef(obj, field, s)));
+            evaluationStack.Push(new QValue(QValue.Types.QVT_MEMBER_REF, new KMemberRef(obj, field, s)));
         }
 
         private void TranslateMemberFunction(Symbol s)
@@ -2033,7 +2032,7 @@ namespace Quasar.Compiler
                 args[i] = evaluationStack.Pop<QValue>();
             QValue objValue = evaluationStack.Pop<QValue>();
             KRef obj = (KRef)evaluationStack.Translate(objValue).value;
-            if (obj.type == KTypeId.Object)
+            if (obj.type == KTypeId.@object)
             {
                 TypedMethodInfo method;
                 if (!obj.typed_object_def.methods.TryGetValue(memberName, out method))
@@ -2062,16 +2061,16 @@ namespace Quasar.Compiler
             QTypeInfo type = typeResolver(name, TypeResolverFlags.None, out found);
             switch (type.typeSpec)
             {
-                case QValue.Types.TypedObject:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     QValue[] namedVals = new QValue[num_args];
                     for (int i = num_args - 1; i >= 0; i--)
                         namedVals[i] = evaluationStack.PopValue();
                     TranslateClassConstructor(type, namedVals, symbol);
                     return;
-                case QValue.Types.Matrix:
-                case QValue.Types.CMatrix:
-                case QValue.Types.CellMatrix:
-                case QValue.Types.Type:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
+                case QValue.Types.QVT_TYPEINFO:
                     for (int i = num_args - 1; i >= 0; i--)
                         vals[i] = (KRef)evaluationStack.PopValue().value;
                     TranslateConstructor(type, vals, symbol);
@@ -2093,10 +2092,10 @@ namespace Quasar.Compiler
                         if (fti != null)
                             HandleFunctionParameters(fti, num_args, ref vals, symbol);
                         KRef[] retVals;
-                        if (isLocal && varInfo.type.type != KTypeId.Type)
+                        if (isLocal && varInfo.type.type != KTypeId.type_info)
                         {
                             KRef funcRef = varInfo.type;
-                            if (funcRef.type_info is FunctionTypeInfo && ((FunctionTypeInfo)funcRef.type_info).functionType == FunctionTypes.Host)
+                            if (funcRef.type_info is FunctionTypeInfo && ((FunctionTypeInfo)funcRef.type_info).functionType == FunctionTypes.HostFunction)
                                 throw new KernelFunctionGeneratorException("Function `{0}` is not a __device__ function!", name);
                             fti = funcRef.type_info as FunctionTypeInfo;
                             if (fti == null)
@@ -2136,13 +2135,13 @@ namespace Quasar.Compiler
 
         private void HandleFunctionParameters(FunctionTypeInfo fti, int num_args, ref KRef[] vals, Symbol symbol)
         {
-            bool isVariadic = fti.functionFlags.HasFlag(FunctionTypeFlags.Variadic);
+            bool isVariadic = fti.functionFlags.HasFlag(FunctionTypeFlags.VariadicArguments);
             for (int i = 0; i < num_args; i++)
             {
                 // Arguments past the fixed parameters of a variadic function take the last
                 // parameter's element type.
                 QTypeInfo argType = !isVariadic || i <= fti.inArgTypes.Length - 1 ? fti.inArgTypes[i] : Utils_II.Last(fti.inArgTypes).GetElementType();
-                if (argType.typeSpec != QValue.Types.Unspecified)
+                if (argType.typeSpec != QValue.Types.QVT_VOID)
                     vals[i] = AutomaticCast(vals[i], argType, symbol, true);
             }
             if (isVariadic)
@@ -2183,13 +2182,13 @@ namespace Quasar.Compiler
                 args[i] = (KRef)values[i].value;
             }
             QValue target = evaluationStack.Pop<QValue>();
-            if (target.type == QValue.Types.QMatrixSliceRef)
+            if (target.type == QValue.Types.QVT_MATRIXSLICE_REF)
             {
                 KMatrixSliceRef sliceRef = (KMatrixSliceRef)target.value;
                 KRef genericType = (KRef)sliceRef.matrix.value;
                 // A slice of a type with one argument, such as vec[int](...), constructs an
                 // instance of that specialised type.
-                if (genericType.type == KTypeId.Type)
+                if (genericType.type == KTypeId.type_info)
                 {
                     QTypeInfo type = genericType.GetTypeInfo().Copy();
                     QTypeInfo typeParameter = sliceRef.indices[0].GetTypeInfo();
@@ -2202,14 +2201,14 @@ namespace Quasar.Compiler
             KRef callee = (KRef)evaluationStack.Translate(target).value;
             switch (callee.type)
             {
-                case KTypeId.Type:
-                    if (callee.type_info.typeSpec == QValue.Types.TypedObject)
+                case KTypeId.type_info:
+                    if (callee.type_info.typeSpec == QValue.Types.QVT_TYPEDOBJECT)
                         TranslateClassConstructor(callee.type_info, values, targetSymbol);
                     else
                         TranslateConstructor(callee.type_info, args, targetSymbol);
                     return;
-                case KTypeId.FunctionPtr:
-                    if (callee.type_info is FunctionTypeInfo && ((FunctionTypeInfo)callee.type_info).functionType == FunctionTypes.Host)
+                case KTypeId.lambda_expression:
+                    if (callee.type_info is FunctionTypeInfo && ((FunctionTypeInfo)callee.type_info).functionType == FunctionTypes.HostFunction)
                         throw new KernelFunctionGeneratorException("Attempt to use a variable as a function!");
                     break;
                 default:
@@ -2257,7 +2256,7 @@ namespace Quasar.Compiler
                     TypedFieldInfo field;
                     if (classDef.GetTypedObjectInfo().fields.TryGetValue(namedParams[i].paramName, out field))
                     {
-                        evaluationStack.PushValue(new QValue(QValue.Types.QMemberRef, new KMemberRef(result, field, null)));
+                        evaluationStack.PushValue(new QValue(QValue.Types.QVT_MEMBER_REF, new KMemberRef(result, field, null)));
                         evaluationStack.PushValue(namedParams[i].value);
                         TranslateAssignment();
                         // The assignment result is dropped; only the object is pushed at the end.
@@ -2279,7 +2278,7 @@ namespace Quasar.Compiler
                 result = generator.EmitClassConstructor(classDef, fieldValues);
                 result.symbol = currentSymbol;
             }
-            evaluationStack.PushValue(new QValue(QValue.Types.TypedObject, result));
+            evaluationStack.PushValue(new QValue(QValue.Types.QVT_TYPEDOBJECT, result));
         }
 
         private void TranslateParallelDo(Symbol targetSymbol, int numArgs)
@@ -2335,11 +2334,11 @@ namespace Quasar.Compiler
             {
                 KRef blockDims = generator.EmitMatrixConstructor(Enumerable.Repeat(generator.EmitConstant(1), 3).ToArray());
                 KRef dataDims;
-                if (dims.type == KTypeId.Integer)
+                if (dims.type == KTypeId.iscalar)
                 {
                     dataDims = generator.EmitMatrixConstructor(new KRef[] { dims, generator.EmitConstant(1), generator.EmitConstant(1) });
                 }
-                else if (dims.type == KTypeId.IVecN)
+                else if (dims.type == KTypeId.ivecX)
                 {
                     KRef[] dimItems = new KRef[3];
                     for (int i = 0; i < dimItems.Length; i++)
@@ -2453,7 +2452,7 @@ namespace Quasar.Compiler
                         builder = new PostFixExpressionBuilder();
                         builder.variableRef(iterator_names[i]);
                         builder.constant(1);
-                        builder.op(OperatorTypes.AddAssign);
+                        builder.op(OperatorTypes.OP_ADD_ASSIGN);
                         TranslateExpression((PostFixExpression)builder);
                         generator.EmitBranch(BranchTypes.BRANCH_LOCAL, loopStart[i], default(KRef));
                         generator.SetLocalAddress(loopEnd[i]);
@@ -2504,9 +2503,9 @@ namespace Quasar.Compiler
                     if (arg.name == "blkpos" || arg.name == "blkidx" || arg.name == "blkdim")
                         throw new KernelFunctionGeneratorException("parallel_do/serial_do: argument `{0}` is not supported in the context of nested parallelism.", arg.name);
                 }
-                if ((func.functionDescriptor.flags & FunctionFlags.UsesSharedMemory) > 0)
+                if ((func.functionDescriptor.flags & FunctionFlags.UseSharedMemory) > 0)
                     throw new KernelFunctionGeneratorException("nested kernel function `{0}`: shared memory allocation is not supported (consider passing the shared data through the function parameters).", func.functionDescriptor.name);
-                if ((func.functionDescriptor.flags & FunctionFlags.UsesThreadSync) > 0)
+                if ((func.functionDescriptor.flags & FunctionFlags.UseSynchronization) > 0)
                     throw new KernelFunctionGeneratorException("nested kernel function `{0}`: thread synchronization is not supported", func.functionDescriptor.name);
             }
         }
@@ -2518,7 +2517,7 @@ namespace Quasar.Compiler
                 throw new KernelFunctionGeneratorException("Dynamic type `{0}` is not supported in this context!", type.ToString());
             KRef result = generator.EmitType(type);
             result.symbol = currentSymbol;
-            evaluationStack.PushValue(new QValue(QValue.Types.Type, result));
+            evaluationStack.PushValue(new QValue(QValue.Types.QVT_TYPEINFO, result));
         }
 
         private void ReleaseRefcountableObjects(IEnumerable<ArgumentDecl> outArgs, IEnumerable<ArgumentDecl> inArgs, IEnumerable<string> closureArgs)
@@ -2551,7 +2550,7 @@ namespace Quasar.Compiler
             // These flags are only ever OR-ed in, so repeated calls over many instructions add up.
             node.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, (ExpressionTreeNode n) =>
             {
-                if (n.symbol.IsOperator(OperatorTypes.Assignment))
+                if (n.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                 {
                     if (n.symbol.type == SymbolTypes.ArrayIndexer || n.symbol.type == SymbolTypes.Array2ndLevelIndexer || n.symbol.type == SymbolTypes.MemberReference)
                     {
@@ -2559,7 +2558,7 @@ namespace Quasar.Compiler
                             accessRefcountableObjects = true;
                     }
                 }
-                else if (n.symbol.type == SymbolTypes.FunctionCall)
+                else if (n.symbol.type == SymbolTypes.Function)
                 {
                     string functionName = (string)n.symbol.value;
                     if (functionName.StartsWith("$"))
@@ -2575,7 +2574,7 @@ namespace Quasar.Compiler
                     else
                     {
                         FunctionDescriptor descriptor = generator.FunctionResolver(functionName);
-                        if (descriptor != null && (descriptor.flags & FunctionFlags.DynamicMemory) > 0)
+                        if (descriptor != null && (descriptor.flags & FunctionFlags.UseDynamicMemory) > 0)
                             callsDynMemEnabledDeviceFunctions = true;
                     }
                 }
@@ -2587,7 +2586,7 @@ namespace Quasar.Compiler
 
         private void RegisterFunction(string functionName, Action<Symbol, int> handler)
         {
-            VariableInfo varInfo = new VariableInfo(new KRef(KTypeId.FunctionPtr) { type_info = QTypeInfo.Lambda_expr }, functionName);
+            VariableInfo varInfo = new VariableInfo(new KRef(KTypeId.lambda_expression) { type_info = QTypeInfo.Lambda_expr }, functionName);
             varInfo.functionHandler = handler;
             localContext.Add(functionName, varInfo);
         }
@@ -2610,17 +2609,17 @@ namespace Quasar.Compiler
             bool isPointer = false;
             switch (type.typeSpec)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     // Only fixed-length matrices are stored inline. Other matrices count as
                     // pointers.
                     isPointer = !type.typeLength.HasValue;
                     break;
-                case QValue.Types.CellMatrix:
-                case QValue.Types.Lambda:
+                case QValue.Types.QVT_CELLMATRIX:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
                     isPointer = true;
                     break;
-                case QValue.Types.TypedObject:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     if (type.IsPointer)
                         isPointer = true;
                     else
@@ -2634,7 +2633,7 @@ namespace Quasar.Compiler
         {
             bool supported = true;
             List<string> reasons = new List<string>();
-            if ((fd.flags & FunctionFlags.Variadic) > 0 && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsVariadicFunctionCall))
+            if ((fd.flags & FunctionFlags.VariadicArguments) > 0 && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsVariadicFunctionCall))
             {
                 reasons.Add("variadic function");
                 supported = false;
@@ -2643,28 +2642,28 @@ namespace Quasar.Compiler
             {
                 switch (arg.type.typeSpec)
                 {
-                    case QValue.Types.Lambda:
+                    case QValue.Types.QVT_LAMBDAEXPRESSION:
                         if (!GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsFunctionPointerParameters))
                         {
                             reasons.Add("function pointer parameters");
                             supported = false;
                         }
                         break;
-                    case QValue.Types.TypedObject:
+                    case QValue.Types.QVT_TYPEDOBJECT:
                         if (StructContainsPointers(arg.type.GetTypedObjectInfo()) && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsStructsWithPointers))
                         {
                             reasons.Add("struct with pointers");
                             supported = false;
                         }
                         break;
-                    case QValue.Types.CellMatrix:
+                    case QValue.Types.QVT_CELLMATRIX:
                         if (arg.type.typeParameters.Length > 0 && IsPointerValue(arg.type.typeParameters[0]) && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsStructsWithPointers))
                         {
                             reasons.Add("cell matrices");
                             supported = false;
                         }
                         break;
-                    case QValue.Types.Object:
+                    case QValue.Types.QVT_UNTYPEDOBJECT:
                         // thread_block and tensor_core are the only untyped objects accepted as
                         // parameters.
                         if (arg.type.typedObjectDef.name == "thread_block" || arg.type.typedObjectDef.name == "tensor_core")
@@ -2672,7 +2671,7 @@ namespace Quasar.Compiler
                         supported = false;
                         reasons.Add("untyped objects");
                         break;
-                    case QValue.Types.Unspecified:
+                    case QValue.Types.QVT_VOID:
                         supported = false;
                         reasons.Add("untyped objects");
                         break;
@@ -2683,12 +2682,12 @@ namespace Quasar.Compiler
                 reasons.Add("closure vars have pointers");
                 supported = false;
             }
-            if ((fd.flags & FunctionFlags.DynamicMemory) > 0 && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsDynKernelMemory))
+            if ((fd.flags & FunctionFlags.UseDynamicMemory) > 0 && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsDynKernelMemory))
             {
                 reasons.Add("dynamic memory");
                 supported = false;
             }
-            if ((fd.flags & FunctionFlags.UsesFunctionPointers) > 0 && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsFunctionPointerParameters))
+            if ((fd.flags & FunctionFlags.UseFunctionPointers) > 0 && !GetBackendProperty<bool>(KernelFunctionGenProperties.SupportsFunctionPointerParameters))
             {
                 reasons.Add("function pointers");
                 supported = false;
@@ -2710,7 +2709,7 @@ namespace Quasar.Compiler
             {
                 // The arity is stored as -1 for variadic functions, so callers can find the entry
                 // by either arity.
-                unsupportedFunctions.Add(new QFunctionKey(fd.name, (fd.flags & FunctionFlags.Variadic) != 0 ? -1 : fd.inArgs.Length));
+                unsupportedFunctions.Add(new QFunctionKey(fd.name, (fd.flags & FunctionFlags.VariadicArguments) != 0 ? -1 : fd.inArgs.Length));
                 return false;
             }
             return true;
@@ -2742,7 +2741,7 @@ namespace Quasar.Compiler
             // Auto is resolved once per function and reset to Auto when the function ends.
             if (memoryModel == KernelMemoryModels.Auto)
             {
-                if (functionType == FunctionTypes.Device)
+                if (functionType == FunctionTypes.DeviceFunction)
                 {
                     memoryModel = KernelMemoryModels.Concurrent;
                 }
@@ -2756,7 +2755,7 @@ namespace Quasar.Compiler
                     {
                         InstructionNode instruction = instructions[i];
                         ExpressionTreeNode expr = instructions[i].Expr;
-                        if (instruction.Type == InstructionTypes.Expression && expr != null)
+                        if (instruction.Type == InstructionTypes.II_EXPRESSION && expr != null)
                             DetectMemoryModel(expr, ref accessRefcountableObjects, ref callsDynMemEnabledDeviceFunctions);
                     }
                     if (callsDynMemEnabledDeviceFunctions)
@@ -2780,7 +2779,7 @@ namespace Quasar.Compiler
                 {
                     // Branch targets are collected before code generation, so the generator can
                     // place labels ahead of time.
-                    if (instruction.Type == InstructionTypes.JumpIfFalse || instruction.Type == InstructionTypes.JumpAlways)
+                    if (instruction.Type == InstructionTypes.II_JUMP_FALSE || instruction.Type == InstructionTypes.II_JUMP_LOCAL)
                         branchTargets.Add(lookup[instruction.JumpTargets.First()]);
                 }
                 generator.BranchLabelHint(branchTargets);
@@ -2798,7 +2797,7 @@ namespace Quasar.Compiler
                         arg.type = argRef.GetTypeInfo();
                     localContext[arg.name] = new VariableInfo(argRef, arg.name);
                 }
-                if (outArgs != null && functionType == FunctionTypes.Device)
+                if (outArgs != null && functionType == FunctionTypes.DeviceFunction)
                 {
                     foreach (ArgumentDecl arg in outArgs)
                     {
@@ -2815,7 +2814,7 @@ namespace Quasar.Compiler
                     foreach (TypedFieldInfo field in closureVars.fields.Values)
                     {
                         if (field.type.IsDynamic)
-                            throw new KernelFunctionGeneratorException("{0} function closure variable `{1}`: type is not specified (or cannot be obtained through inference)!", functionType != FunctionTypes.Kernel ? "Device" : "Kernel", field.name);
+                            throw new KernelFunctionGeneratorException("{0} function closure variable `{1}`: type is not specified (or cannot be obtained through inference)!", functionType != FunctionTypes.KernelFunction ? "Device" : "Kernel", field.name);
                         KRef closureRef = ConvertType(field.type);
                         closureRef.ref_id = generator.EmitClosureVariable(field.name, closureRef);
                         localContext[field.name] = new VariableInfo(closureRef, field.name);
@@ -2852,7 +2851,7 @@ namespace Quasar.Compiler
                             // A recognised loop becomes a native for loop. ip then moves to the
                             // instruction before the body, and the loop's increment ++ip lands on
                             // the body.
-                            if (ForLoop.RecognizeForLoop(node, out forLoop) && forLoop.iteratorNode.symbol.type == SymbolTypes.VariableRef)
+                            if (ForLoop.RecognizeForLoop(node, out forLoop) && forLoop.iteratorNode.symbol.type == SymbolTypes.Variable)
                             {
                                 forLoops.Push(forLoop);
                                 TranslateExpression((PostFixExpression)forLoop.lowerboundNode);
@@ -2864,11 +2863,11 @@ namespace Quasar.Compiler
                                 QValue step = evaluationStack.PopValue();
                                 QValue upperBound = evaluationStack.PopValue();
                                 QValue lowerBound = evaluationStack.Pop<QValue>();
-                                evaluationStack.PushValue(new QValue { type = QValue.Types.QVarName, value = forLoop.iteratorNode.symbol.value });
+                                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_VARIABLE_REF, value = forLoop.iteratorNode.symbol.value });
                                 evaluationStack.PushValue(lowerBound);
                                 TranslateAssignment();
                                 lowerBound = evaluationStack.PopValue();
-                                evaluationStack.PushValue(new QValue { type = QValue.Types.QVarName, value = forLoop.iteratorNode.symbol.value });
+                                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_VARIABLE_REF, value = forLoop.iteratorNode.symbol.value });
                                 QValue iterator = evaluationStack.PopValue();
                                 bool assumePositiveStep = GetAssumePositiveStepValue(forLoop, fd);
                                 generator.BeginForLoop((KRef)iterator.value, (KRef)lowerBound.value, (KRef)upperBound.value, (KRef)step.value, assumePositiveStep);
@@ -2889,14 +2888,14 @@ namespace Quasar.Compiler
                                 generator.EndForLoop();
                                 continue;
                             }
-                            if (node.Type == InstructionTypes.JumpAlways)
+                            if (node.Type == InstructionTypes.II_JUMP_LOCAL)
                             {
                                 // A jump back to a loop's increment is a continue. It is emitted
                                 // only for the innermost loop, and dropped for outer loops.
                                 if ((forLoop = forLoops.FirstOrDefault(fl => object.ReferenceEquals(fl.last.Previous, ((InstructionNodes.JumpAlways)node).JumpTarget))) != null)
                                 {
                                     if (forLoop == forLoops.Peek())
-                                        generator.EmitKeyword(KeywordTypes.Continue, new KRef[0]);
+                                        generator.EmitKeyword(KeywordTypes.KW_CONTINUE, new KRef[0]);
                                     continue;
                                 }
                             }
@@ -2919,7 +2918,7 @@ namespace Quasar.Compiler
                                     this.lineNumber = ins.LineNumber.end;
                                     generator.SetLineNumber(ins.LineNumber);
                                     evaluationStack.Clear();
-                                    if (ins.Type != InstructionTypes.JumpAlways)
+                                    if (ins.Type != InstructionTypes.II_JUMP_LOCAL)
                                     {
                                         // Instructions such as nested function definitions move ip
                                         // past their body. The walk resumes from the new position.
@@ -2996,7 +2995,7 @@ namespace Quasar.Compiler
                                     QValue step = evaluationStack.PopValue();
                                     QValue upperBound = evaluationStack.PopValue();
                                     QValue lowerBound = evaluationStack.Pop<QValue>();
-                                    evaluationStack.PushValue(new QValue { type = QValue.Types.QVarName, value = forLoop.iteratorNode.symbol.value });
+                                    evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_VARIABLE_REF, value = forLoop.iteratorNode.symbol.value });
                                     TranslateExpression((PostFixExpression)forLoop.iteratorNode);
                                     evaluationStack.PushValue(lowerBound);
                                     // The iterator is translated as an expression before and after
@@ -3006,7 +3005,7 @@ namespace Quasar.Compiler
                                     TranslateAssignment();
                                     lowerBound = evaluationStack.PopValue();
                                     TranslateExpression((PostFixExpression)forLoop.iteratorNode);
-                                    evaluationStack.PushValue(new QValue { type = QValue.Types.QVarName, value = forLoop.iteratorNode.symbol.value });
+                                    evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_VARIABLE_REF, value = forLoop.iteratorNode.symbol.value });
                                     QValue iterator = evaluationStack.PopValue();
                                     bool assumePositiveStep = GetAssumePositiveStepValue(forLoop, fd);
                                     generator.BeginForLoop((KRef)iterator.value, (KRef)lowerBound.value, (KRef)upperBound.value, (KRef)step.value, assumePositiveStep);
@@ -3023,7 +3022,7 @@ namespace Quasar.Compiler
                                 {
                                     List<KRef> caseValues = new List<KRef>();
                                     // The "_" case label is the default and adds no value.
-                                    foreach (Symbol caseSymbol in switchCase.Symbols.Where(symbol => !(symbol.type == SymbolTypes.VariableRef && (string)symbol.value == "_")))
+                                    foreach (Symbol caseSymbol in switchCase.Symbols.Where(symbol => !(symbol.type == SymbolTypes.Variable && (string)symbol.value == "_")))
                                     {
                                         TranslateExpression(new PostFixExpression(new Symbol[] { caseSymbol }));
                                         caseValues.Add((KRef)evaluationStack.PopValue().value);
@@ -3065,9 +3064,9 @@ namespace Quasar.Compiler
                     generator.CancelFunction();
                 throw;
             }
-            result.flags |= flags & FunctionFlags.Inline;
-            result.flags |= flags & FunctionFlags.UsesFunctionPointers;
-            result.flags |= flags & FunctionFlags.Variadic;
+            result.flags |= flags & FunctionFlags.AutoInline;
+            result.flags |= flags & FunctionFlags.UseFunctionPointers;
+            result.flags |= flags & FunctionFlags.VariadicArguments;
             fd.flags = result.flags;
             result.metadata = Utils.DeepCopy<string, object>((Dictionary<string, object>)fd.metadata);
             // Epilogue handling can compile further functions. This guard keeps it from running
@@ -3109,10 +3108,10 @@ namespace Quasar.Compiler
             // cases apply only when the comparison uses a product.
             Func<ExpressionTreeNode, bool> isBlockVariable = arg => arg.IsVariableRefWithName("blkcnt") || arg.IsVariableRefWithName("blkdim");
             double stepValue;
-            if (forLoop.ComparisonInstruction.Expr.children[0].symbol.IsOperator(OperatorTypes.Times) && forLoop.stepValue != null && !forLoop.stepValue.IsFunction("$cpu_nThreads"))
+            if (forLoop.ComparisonInstruction.Expr.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && forLoop.stepValue != null && !forLoop.stepValue.IsFunction("$cpu_nThreads"))
             {
                 if (!(forLoop.stepValue.IsConstantScalar(out stepValue) && stepValue > 0d))
-                    return fd.functionType == FunctionTypes.Kernel && (isBlockVariable(forLoop.stepValue) || (forLoop.stepValue.symbol.IsOperator(OperatorTypes.Times) || forLoop.stepValue.symbol.IsOperator(OperatorTypes.PointwiseMultiply)) && forLoop.stepValue.children.All(isBlockVariable));
+                    return fd.functionType == FunctionTypes.KernelFunction && (isBlockVariable(forLoop.stepValue) || (forLoop.stepValue.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || forLoop.stepValue.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY)) && forLoop.stepValue.children.All(isBlockVariable));
             }
             return true;
         }
@@ -3134,7 +3133,7 @@ namespace Quasar.Compiler
             declareGlobal("neginfty", "NEG_INFINITY", generator.EmitConstant(double.NegativeInfinity));
             declareGlobal("nullptr", "NULL", nullPtr);
             foreach (string typeName in QTypeInfo.InternalTypeNames)
-                declareGlobal(typeName, typeName, new KRef(KTypeId.Type) { type_info = QTypeInfo.Parse(typeName, (TypeResolverDelegate)null, compiler.TypeCache, true, false) });
+                declareGlobal(typeName, typeName, new KRef(KTypeId.type_info) { type_info = QTypeInfo.Parse(typeName, (TypeResolverDelegate)null, compiler.TypeCache, true, false) });
             // The get helpers take the matrix and indices only, so one fewer index than arguments.
             RegisterFunction("$getsafe", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Safe, true));
             RegisterFunction("$getunchk", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Unchecked, true));
@@ -3204,17 +3203,17 @@ namespace Quasar.Compiler
             int target;
             switch (ins.Type)
             {
-                case InstructionTypes.Expression:
+                case InstructionTypes.II_EXPRESSION:
                     PostFixExpression expression = (PostFixExpression)ins.Expr;
                     // An expression made only of number literals has no effect and is skipped.
-                    if (expression.symbols.All(e => e.type == SymbolTypes.Number))
+                    if (expression.symbols.All(e => e.type == SymbolTypes.Scalar))
                         break;
                     if (ins.Expr.IsCodeAttribute())
                     {
                         CodeAttribute attribute = new CodeAttribute(ins.Expr);
                         if (!HandleCodeAttribute(attribute))
                             generator.ProcessCodeAttribute(attribute);
-                        generator.EmitKeyword(KeywordTypes.Nop, null);
+                        generator.EmitKeyword(KeywordTypes.KW_NOP, null);
                     }
                     else
                     {
@@ -3228,24 +3227,24 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
-                case InstructionTypes.JumpIfFalse:
+                case InstructionTypes.II_JUMP_FALSE:
                     InstructionNodes.JumpIfFalse jumpIfFalse = (InstructionNodes.JumpIfFalse)instructions[ip];
                     evaluationStack.Clear();
                     TranslateExpression((PostFixExpression)jumpIfFalse.Expr);
                     value = (KRef)evaluationStack.PopValue().value;
                     // Branch conditions must be integers.
-                    if (value.type != KTypeId.Integer)
+                    if (value.type != KTypeId.iscalar)
                         value = AutoCastHelper(value, value.as_integer(), jumpIfFalse.Expr.symbol, true);
                     generator.EmitBranch(BranchTypes.BRANCH_IF_FALSE, lookup[jumpIfFalse.JumpTarget], value);
                     Dispose(value);
                     break;
-                case InstructionTypes.JumpAlways:
+                case InstructionTypes.II_JUMP_LOCAL:
                     InstructionNodes.JumpAlways jumpAlways = (InstructionNodes.JumpAlways)instructions[ip];
                     if (!lookup.TryGetValue(jumpAlways.JumpTarget, out target))
                         throw new KernelFunctionGeneratorException("Kernel function compiler - unable to process jump at line {0}!", ins.LineNumber);
                     generator.EmitBranch(BranchTypes.BRANCH_LOCAL, target, default(KRef));
                     break;
-                case InstructionTypes.Switch:
+                case InstructionTypes.II_SWITCH:
                     {
                         InstructionNodes.Switch switchIns = (InstructionNodes.Switch)ins;
                         Case[] cases = new Case[switchIns.cases.Count];
@@ -3257,14 +3256,14 @@ namespace Quasar.Compiler
                         evaluationStack.Clear();
                         TranslateExpression((PostFixExpression)switchIns.Expr);
                         value = (KRef)evaluationStack.PopValue().value;
-                        value = AutomaticCast(value, new KRef(KTypeId.Integer), true);
+                        value = AutomaticCast(value, new KRef(KTypeId.iscalar), true);
                         if (cases.Length == 0)
                             throw new KernelFunctionGeneratorException("Switch only contains a default block!");
                         // The instruction before the last case's target decides the exit. A jump
                         // gives its target; otherwise the position after the last case is used.
                         InstructionNode lastCaseEnd = instructions[Utils_II.Last(cases).jump.offset - 1];
                         int exitTarget;
-                        if (lastCaseEnd.Type == InstructionTypes.JumpAlways)
+                        if (lastCaseEnd.Type == InstructionTypes.II_JUMP_LOCAL)
                             exitTarget = lookup[((InstructionNodes.JumpAlways)lastCaseEnd).JumpTarget];
                         else
                             exitTarget = Utils_II.Last(cases).jump.offset + 1;
@@ -3272,11 +3271,11 @@ namespace Quasar.Compiler
                         Dispose(value);
                         break;
                     }
-                case InstructionTypes.Keyword:
-                    if (ins.IsKeyword(KeywordTypes.EndFunction))
+                case InstructionTypes.II_KEYWORD:
+                    if (ins.IsKeyword(KeywordTypes.KW_END))
                     {
                     }
-                    else if (ins.IsKeyword(KeywordTypes.Function))
+                    else if (ins.IsKeyword(KeywordTypes.KW_FUNCTION))
                     {
                         InstructionNodes.Function functionIns = (InstructionNodes.Function)ins;
                         FunctionDescriptor descriptor = functionIns.descriptor;
@@ -3304,7 +3303,7 @@ namespace Quasar.Compiler
                         // it.
                         ip = target - 1;
                     }
-                    else if (ins.IsKeyword(KeywordTypes.TypeDef))
+                    else if (ins.IsKeyword(KeywordTypes.KW_TYPE))
                     {
                         InstructionNodes.TypeDef typeDef = (InstructionNodes.TypeDef)ins;
                         TypeDescriptor typeDescriptor = typeDef.descriptor;
@@ -3340,7 +3339,7 @@ namespace Quasar.Compiler
                             PostFixExpression keywordExpr = (PostFixExpression)ins.Expr;
                             // A trailing empty block call is removed, so the keyword receives the
                             // values themselves.
-                            if (keywordExpr.symbols.Length > 0 && Utils_II.Last(keywordExpr.symbols).type == SymbolTypes.FunctionCall && ((string)Utils_II.Last(keywordExpr.symbols).value).Length == 0)
+                            if (keywordExpr.symbols.Length > 0 && Utils_II.Last(keywordExpr.symbols).type == SymbolTypes.Function && ((string)Utils_II.Last(keywordExpr.symbols).value).Length == 0)
                                 keywordExpr = new PostFixExpression(Utils.Subarray(keywordExpr.symbols, 0, keywordExpr.symbols.Length - 1));
                             TranslateExpression(keywordExpr);
                             List<KRef> argList = new List<KRef>();
@@ -3351,13 +3350,13 @@ namespace Quasar.Compiler
                         }
                         // A return releases local ref-counted objects, just as the normal end of
                         // the function does.
-                        if (keyword == KeywordTypes.Return)
+                        if (keyword == KeywordTypes.KW_RETURN)
                             ReleaseRefcountableObjects(outArgs, inArgs, closureVars.fields.Keys);
                         generator.EmitKeyword(keyword, keywordArgs);
                     }
                     break;
-                case InstructionTypes.Empty:
-                    generator.EmitKeyword(KeywordTypes.Nop, new KRef[0]);
+                case InstructionTypes.II_STUB:
+                    generator.EmitKeyword(KeywordTypes.KW_NOP, new KRef[0]);
                     break;
             }
         }

@@ -4,7 +4,6 @@ using System.IO;
 
 using Quasar.Compiler;
 using Quasar.TypeSystem;
-using Quasar.Native;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Compiler.Expressions;

@@ -1,10 +1,9 @@
 using Quasar.Compiler;
 using Quasar.TypeSystem;
-using Quasar.Native;
 using Quasar.Computations;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using System.Reflection;
 
 namespace Quasar.Compiler

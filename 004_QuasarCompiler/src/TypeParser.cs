@@ -30,7 +30,7 @@ namespace Quasar.Compiler
 				public bool Process(string typeName, out QTypeInfo typeInfo, out KTypeId typeId)
 				{
 					typeInfo = null;
-					typeId = KTypeId.UNSPECIFIED;
+					typeId = KTypeId.@void;
 					Match m = regex.Match(typeName);
 					if (!m.Success)
 						return false;
@@ -93,8 +93,8 @@ namespace Quasar.Compiler
 						break;
 				}
 
-				typeId = KTypeId.INT;
-				typeInfo = new QTypeInfo(QValue.Types.INT, 0, flags);
+				typeId = KTypeId.iscalar;
+				typeInfo = new QTypeInfo(QValue.Types.QVT_SCALAR, 0, flags);
 				return true;
 			}
 
@@ -124,8 +124,8 @@ namespace Quasar.Compiler
 						break;
 				}
 				
-				typeId = KTypeId.INT;
-				typeInfo = new QTypeInfo(QValue.Types.INT, 0, flags);
+				typeId = KTypeId.iscalar;
+				typeInfo = new QTypeInfo(QValue.Types.QVT_SCALAR, 0, flags);
 				return true;
 			}
 
@@ -139,24 +139,24 @@ namespace Quasar.Compiler
 				// The element type is parsed recursively, so nested template arguments resolve the
 				// same way. An unknown element type throws rather than returning false.
 				var of = Parse(args[0]);
-				typeId = KTypeId.VECTOR;
-				typeInfo = new QTypeInfo(QValue.Types.ARRAY, 1, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeId = KTypeId.vec;
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 1, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 			
 			private bool ParametricMatrixHandler(string typeName, ref QTypeInfo typeInfo, ref KTypeId typeId, params string[] args)
 			{
 				var of = Parse(args[0]);
-				typeId = KTypeId.MATRIX;
-				typeInfo = new QTypeInfo(QValue.Types.ARRAY, 2, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeId = KTypeId.mat;
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 2, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 			
 			private bool ParametricCubeHandler(string typeName, ref QTypeInfo typeInfo, ref KTypeId typeId, params string[] args)
 			{
 				var of = Parse(args[0]);
-				typeId = KTypeId.CUBE;
-				typeInfo = new QTypeInfo(QValue.Types.ARRAY, 3, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeId = KTypeId.cube;
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 3, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 
@@ -169,8 +169,8 @@ namespace Quasar.Compiler
 					return false;
 
 				var of = Parse(args[0]);
-				typeId = KTypeId.CUBE;
-				typeInfo = new QTypeInfo(QValue.Types.ARRAY, cubeDepth, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeId = KTypeId.cube;
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, cubeDepth, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 
@@ -182,8 +182,8 @@ namespace Quasar.Compiler
 					return false;
 				}
 
-				typeId = KTypeId.VECTOR_OF_SCALARS;
-				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.REALS, length);
+				typeId = KTypeId.vec;
+				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length);
 				return true;
 			}
 
@@ -195,8 +195,8 @@ namespace Quasar.Compiler
 					return false;
 				}
 
-				typeId = KTypeId.CVECTOR_OF_SCALARS;
-				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.COMPLEX, length);
+				typeId = KTypeId.cvec;
+				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.QVT_COMPLEXSCALAR, length);
 				return true;
 			}
 
@@ -208,8 +208,8 @@ namespace Quasar.Compiler
 					return false;
 				}
 
-				typeId = KTypeId.IVECTOR_OF_SCALARS;
-				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.REALS, length, QTypeInfo.Flags.USE_SIGNED_MATH);
+				typeId = KTypeId.vec;
+				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.USE_SIGNED_MATH);
 				return true;
 			}
 
@@ -231,7 +231,7 @@ namespace Quasar.Compiler
 				// stripped to "void", which matches no entry and would throw.
 				if (typeName == "void*")
 				{
-					typeId = KTypeId.UNSPECIFIED;
+					typeId = KTypeId.@void;
 					isRetVal = false;
 					return QTypeInfo.Unspecified;
 				}
@@ -261,15 +261,15 @@ namespace Quasar.Compiler
 						switch (value)
 						{
 							case 0: // int
-								typeId = KTypeId.INT;
+								typeId = KTypeId.iscalar;
 								return QTypeInfo.Int;
 
 							case 1: // scalar
-								typeId = KTypeId.REAL;
+								typeId = KTypeId.scalar;
 								return QTypeInfo.Scalar;
 
 							case 2: // complex
-								typeId = KTypeId.COMPLEX;
+								typeId = KTypeId.cscalar;
 								return QTypeInfo.Cscalar;
 
 							case 3: // float, double
@@ -279,35 +279,35 @@ namespace Quasar.Compiler
 									"Floating point type '{0}' cannot be mapped onto a suitable Quasar type. Use 'scalar' instead!", typeName));
 
 							case 4: // Vector
-								typeId = KTypeId.VECTOR;
+								typeId = KTypeId.vec;
 								return QTypeInfo.Vec;
 
 							case 5: // Matrix
-								typeId = KTypeId.MATRIX;
+								typeId = KTypeId.mat;
 								return QTypeInfo.Mat;
 
 							case 6: // Cube
-								typeId = KTypeId.CUBE;
+								typeId = KTypeId.cube;
 								return QTypeInfo.Cube;
 
 							case 7: // CVector
-								typeId = KTypeId.CVECTOR;
+								typeId = KTypeId.cvec;
 								return QTypeInfo.Cvec;
 
 							case 8: // CMatrix
-								typeId = KTypeId.CMATRIX;
+								typeId = KTypeId.cmat;
 								return QTypeInfo.Cmat;
 
 							case 9: // CCube
-								typeId = KTypeId.CCUBE;
+								typeId = KTypeId.ccube;
 								return QTypeInfo.Ccube;
 
 							case 10: // qvalue_t
-								typeId = KTypeId.UNSPECIFIED;
+								typeId = KTypeId.@void;
 								return QTypeInfo.Unspecified;
 
 							case 11: // void *
-								typeId = KTypeId.UNSPECIFIED;
+								typeId = KTypeId.@void;
 								return QTypeInfo.Unspecified;
 						}
 					}

@@ -490,7 +490,7 @@ namespace Quasar.HyperionEngine
                 // the same order as fd.outArgs.
                 foreach (var localVar in lambda.closure.TypeInfo.GetTypedObjectInfo().fields.Values)
                 {
-                    if ((localVar.flags & FieldFlags.WrittenVariable) > 0)
+                    if ((localVar.flags & TypedFieldFlags.WriteAccessed) > 0)
                     {
                         ret[outIdx] = lambda.closure.GetValue(this, localVar.name);
                         QValue targetValue;

@@ -323,7 +323,7 @@ namespace Quasar.HyperionEngine
                 int i = 0;
                 foreach (var field in kernelRef.closure.TypeInfo.GetTypedObjectInfo().fields.Values)
                 {
-                    if ((field.flags & TypedFieldInfo.FieldFlags.Output) > 0)
+                    if ((field.flags & TypedFieldFlags.KernelOutputArgument) > 0)
                     {
                         retVals[i] = kernelRef.closure.GetValue((IComputationEngine)this, field.name);
 
@@ -905,7 +905,7 @@ namespace Quasar.HyperionEngine
                                 }
                                 else
                                 {
-                                    if (sIn.TypeInfo.CompareToSpecification(kernelArgSpec.type) >= TypeComparisonResult.IncompatibleTypes)
+                                    if (sIn.TypeInfo.CompareToSpecification(kernelArgSpec.type) >= TypeComparisonResult.DoesnotComply)
                                     {
                                         throw UnsupportedArgumentType(kernelArgSpec);
                                     }
@@ -930,7 +930,7 @@ namespace Quasar.HyperionEngine
                             FunctionDescriptor lambdaFn = lambdaRef.functionDescriptor;
                             // A lambda argument must have exactly the declared function type, and
                             // a compatible type is not enough.
-                            if (lambdaFn.typeInfo.CompareToSpecification(kernelArgSpec.type) != TypeComparisonResult.Identical)
+                            if (lambdaFn.typeInfo.CompareToSpecification(kernelArgSpec.type) != TypeComparisonResult.Comply)
                             {
                                 throw new InvalidOperationException(String.Format("Kernel function argument {0} has invalid type (expected: '{1}')!", i + 1, kernelArgSpec.type.ToString()));
                             }

@@ -151,7 +151,7 @@ namespace Quasar.Profiler
 
 			object cudaObj;
 
-			if (!engine.QueryProperty(EngineProperties.ComputationFramework, 0, out cudaObj))
+			if (!engine.QueryProperty(EngineProperties.CUDAContext, 0, out cudaObj))
 				throw new ApplicationException("CUPTI profiler can only be used for CUDA enabled devices");
 
 
@@ -176,7 +176,7 @@ namespace Quasar.Profiler
 			int numContexts = 1;
 
 			object numContextsObj;
-			if (engine.QueryProperty(EngineProperties.NumDevices, 0, out numContextsObj))
+			if (engine.QueryProperty(EngineProperties.CUDANumContexts, 0, out numContextsObj))
 			{
 				numContexts = (int)numContextsObj;
 			}
@@ -185,7 +185,7 @@ namespace Quasar.Profiler
 			for (int i = 0; i < numContexts; i++)
 			{
 				object cuContextObj;
-				engine.QueryProperty(EngineProperties.ContextHandle, i, out cuContextObj);
+				engine.QueryProperty(EngineProperties.CUDAContextHandle, i, out cuContextObj);
 				CUctx_st cupti_context = GetCUctxStHandle((CUcontext)cuContextObj);
 
 				// Starts at the loop index but is overwritten by CUPTI. deviceLookup maps the
@@ -290,10 +290,10 @@ namespace Quasar.Profiler
 
 				// The last device that supports X86 becomes the CPU device. CUDA devices are
 				// listed in profiler order.
-				if ((devInfo.units[0].targetPlatform & ComputePlatform.X86) > 0)
+				if ((devInfo.units[0].targetPlatform & PlatformTargets.CPU) > 0)
 					cpuDeviceId = i;
 
-				if ((devInfo.units[0].targetPlatform & ComputePlatform.Cuda) > 0)
+				if ((devInfo.units[0].targetPlatform & PlatformTargets.NVidia_CUDA) > 0)
 				{
 					cudaDeviceIdList.Add(i);
 				}
@@ -345,7 +345,7 @@ namespace Quasar.Profiler
 				}
 				else
 				{
-					if (gpuTimelineData[trgPos].commandType != GPUCommandTypes.Undefined)
+					if (gpuTimelineData[trgPos].commandType != GPUCommandTypes.None)
 					{
 						trgPos++;
 					}
@@ -532,14 +532,14 @@ namespace Quasar.Profiler
 								{
 									ExtendedProfiler.ProfilerGPUEvent evt = this.gpuTimelineData[n];
 									// match with second part of memcpy2
-									if (evt.commandType == GPUCommandTypes.MemcpyDeviceToDevice && evt.memTransferBytes == tmp.memTransferBytes && evt.hostEventId == oldHostEventId &&
+									if (evt.commandType == GPUCommandTypes.MemoryTransferDeviceToDevice && evt.memTransferBytes == tmp.memTransferBytes && evt.hostEventId == oldHostEventId &&
 										this.GetDeviceIdFrom(evt) == this.GetDeviceIdTo(tmp) && this.GetDeviceIdTo(tmp) == this.cpuDeviceId)
 									{
 										evt.hostEventId = transferData.hostEventId;
 										evt.dependencies = transferData.dependencies;
 
-										evt.commandType |= GPUCommandTypes.MemTransferToDeviceMemory;
-										tmp.commandType |= GPUCommandTypes.MemTransferToDeviceMemory;
+										evt.commandType |= GPUCommandTypes.Peer;
+										tmp.commandType |= GPUCommandTypes.Peer;
 
 										this.gpuTimelineData[n] = evt;
 
@@ -616,50 +616,50 @@ namespace Quasar.Profiler
 						{
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_DTOD:
 								kind_str = "memcpy_DtoD";
-								commandType = GPUCommandTypes.MemcpyDeviceToDevice;
+								commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_ATOA:
 								kind_str = "memcpy_AtoA";
-								commandType = GPUCommandTypes.MemcpyDeviceToDevice;
+								commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_ATOD:
 								kind_str = "memcpy_AtoD";
-								commandType = GPUCommandTypes.MemcpyDeviceToDevice;
+								commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_ATOH:
 								kind_str = "memcpy_AtoH";
 								// In a Hyperion profile every copy is given the DeviceToDevice
 								// command type. Which devices are involved is recorded separately
 								// through deviceIdFrom and deviceIdTo below.
-								commandType = isHyperionProfile ? GPUCommandTypes.MemcpyDeviceToDevice : GPUCommandTypes.MemcpyDeviceToHost;
+								commandType = isHyperionProfile ? GPUCommandTypes.MemoryTransferDeviceToDevice : GPUCommandTypes.MemoryTransferDeviceToHost;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_DTOA:
 								kind_str = "memcpy_DtoA";
-								commandType = GPUCommandTypes.MemcpyDeviceToDevice;
+								commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_DTOH:
 								kind_str = "memcpy_DtoH";
-								commandType = isHyperionProfile ? GPUCommandTypes.MemcpyDeviceToDevice : GPUCommandTypes.MemcpyDeviceToHost;
+								commandType = isHyperionProfile ? GPUCommandTypes.MemoryTransferDeviceToDevice : GPUCommandTypes.MemoryTransferDeviceToHost;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_HTOD:
 								kind_str = "memcpy_HtoD";
-								commandType = isHyperionProfile ? GPUCommandTypes.MemcpyDeviceToDevice : GPUCommandTypes.MemcpyHostToDevice;
+								commandType = isHyperionProfile ? GPUCommandTypes.MemoryTransferDeviceToDevice : GPUCommandTypes.MemoryTransferHostToDevice;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_HTOA:
 								kind_str = "memcpy_HtoA";
-								commandType = isHyperionProfile ? GPUCommandTypes.MemcpyDeviceToDevice : GPUCommandTypes.MemcpyHostToDevice;
+								commandType = isHyperionProfile ? GPUCommandTypes.MemoryTransferDeviceToDevice : GPUCommandTypes.MemoryTransferHostToDevice;
 								break;
 							case CUPTI.CUptiActivityMemcpyKind.CUPTI_ACTIVITY_MEMCPY_KIND_PTOP:
 								kind_str = "memcpy_PtoP";
-								commandType = GPUCommandTypes.MemcpyDeviceToDevice;
+								commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
 								break;
 							default: // ignore 
-								commandType = GPUCommandTypes.Undefined;
+								commandType = GPUCommandTypes.None;
 								kind_str = "memcpy";
 								break;
 						}
 
-						if (commandType != GPUCommandTypes.Undefined)
+						if (commandType != GPUCommandTypes.None)
 						{
 							CUPTI.CUptiActivityFlag flags = (CUPTI.CUptiActivityFlag)activityMemcpy.Flags;
 
@@ -676,7 +676,7 @@ namespace Quasar.Profiler
 							GpuProfilingStart(out eventId);
 
 							if ((flags & CUPTI.CUptiActivityFlag.CUPTI_ACTIVITY_FLAG_MEMCPY_ASYNC) > 0)
-								commandType |= GPUCommandTypes.IsAsynchronous;
+								commandType |= GPUCommandTypes.Async;
 
 							if (!this.isHyperionProfile)
 							{
@@ -782,7 +782,7 @@ namespace Quasar.Profiler
 							GpuProfilingStart(out eventId);
 
 							base.GpuProfilingEndKernelLaunch(eventId, record.Kind == CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_KERNEL ?
-								GPUCommandTypes.KernelLaunch : GPUCommandTypes.KernelLaunch | GPUCommandTypes.IsAsynchronous,
+								GPUCommandTypes.KernelLaunch : GPUCommandTypes.KernelLaunch | GPUCommandTypes.Async,
 								eventStreamId, dynSharedMemBytes, kernelData.threeDims ? new int[] {
 									activityKernel.GridZ, activityKernel.GridY, activityKernel.GridX,
 									activityKernel.BlockZ, activityKernel.BlockY, activityKernel.BlockX } : new int[] {
@@ -860,7 +860,7 @@ namespace Quasar.Profiler
 
 						base.GpuProfilingEndSynchronization(eventId,
 							activitySynchronization.Type != CUPTI.CUptiActivitySynchronizationType.CUPTI_ACTIVITY_SYNCHRONIZATION_TYPE_STREAM_SYNCHRONIZE ?
-								GPUCommandTypes.SynchronizationHost : GPUCommandTypes.SynchronizationHost | GPUCommandTypes.IsAsynchronous,
+								GPUCommandTypes.DeviceSynchronization : GPUCommandTypes.DeviceSynchronization | GPUCommandTypes.Async,
 							eventStreamIdClosest, eventStreamIdWait, sync_str);
 
 						GpuProfilingSetEventTimes(eventId, ConvertTime(activitySynchronization.Start), ConvertTime(activitySynchronization.End));
@@ -939,7 +939,7 @@ namespace Quasar.Profiler
 						// of the API call.
 						string apiTypeName = apiKind.ToString().Substring(24);
 
-						base.GpuProfilingEndKernelLaunch(eventId, GPUCommandTypes.Driver, DeviceStreamId.Device, 0, null, 0.0F,
+						base.GpuProfilingEndKernelLaunch(eventId, GPUCommandTypes.APICall, DeviceStreamId.DeviceSyncStream, 0, null, 0.0F,
 							"CUDA driver API", apiTypeName, null);
 
 						GpuProfilingSetEventTimes(eventId, ConvertTime(apiRecord.Start), ConvertTime(apiRecord.End));
@@ -976,8 +976,8 @@ namespace Quasar.Profiler
 						// No times are set for overhead events, and no host event id is pushed for
 						// them.
 						GpuProfilingStart(out eventId);
-						base.GpuProfilingEndSynchronization(eventId, GPUCommandTypes.SynchronizationHost,
-							DeviceStreamId.Device, DeviceStreamId.Device, overHead_str);
+						base.GpuProfilingEndSynchronization(eventId, GPUCommandTypes.DeviceSynchronization,
+							DeviceStreamId.DeviceSyncStream, DeviceStreamId.DeviceSyncStream, overHead_str);
 					}
 					break;
 
@@ -1063,7 +1063,7 @@ namespace Quasar.Profiler
 				streamArrayId = Array.FindIndex<ProfilerStreamInfo>(streamData, s => (s.deviceId == deviceId));
 
 			if (streamArrayId < 0)
-				return DeviceStreamId.Device;
+				return DeviceStreamId.DeviceSyncStream;
 
 			return (DeviceStreamId)(3 + streamArrayId);
 		}
@@ -1268,14 +1268,14 @@ namespace Quasar.Profiler
 
 		private static bool IsMemoryTransfer(GPUCommandTypes commandType)
 		{
-			return ((int)commandType & 0xff) == (int)GPUCommandTypes.MemcpyDeviceToDevice ||
-				((int)commandType & 0xff) == (int)GPUCommandTypes.MemcpyDeviceToHost ||
-				((int)commandType & 0xff) == (int)GPUCommandTypes.MemcpyHostToDevice;
+			return ((int)commandType & 0xff) == (int)GPUCommandTypes.MemoryTransferDeviceToDevice ||
+				((int)commandType & 0xff) == (int)GPUCommandTypes.MemoryTransferDeviceToHost ||
+				((int)commandType & 0xff) == (int)GPUCommandTypes.MemoryTransferHostToDevice;
 		}
 
 		private static bool IsDeviceSynchronization(GPUCommandTypes commandType)
 		{
-			return ((int)commandType & 0xff) == (int)GPUCommandTypes.SynchronizationHost;
+			return ((int)commandType & 0xff) == (int)GPUCommandTypes.DeviceSynchronization;
 		}
 
 		public override void GpuProfilingEndMemoryOperation(int id, GPUCommandTypes commandType,
@@ -1340,7 +1340,7 @@ namespace Quasar.Profiler
 			if (base.QueryCaps(caps))
 				return true;
 
-			return caps == ProfilerCapabilities.KernelOccupancy;
+			return caps == ProfilerCapabilities.CUDAToolsProfiling;
         }
     }
 }

@@ -2,7 +2,6 @@ using GASS.CUDA;
 using GASS.CUDA.Types;
 using Quasar.Computations;
 using Quasar.Compiler;
-using Quasar.Native;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -88,19 +87,19 @@ namespace Quasar.Profiler
 
             /* Setup the CUDA context */
             object cudaObj;
-            engine.QueryProperty(EngineProperties.CudaContext, 0, out cudaObj);
+            engine.QueryProperty(EngineProperties.CUDAContext, 0, out cudaObj);
             cuda = (CUDA)cudaObj;
 
             var nContexts = 1;
             object contextCount;
-            if (engine.QueryProperty(EngineProperties.ContextCount, 0, out contextCount))
+            if (engine.QueryProperty(EngineProperties.CUDANumContexts, 0, out contextCount))
                 nContexts = (int)contextCount;
             contexts = new CUPTI.CUctx_st[nContexts];
             for (var i = 0; i < nContexts; ++i)
                 unsafe
                 {
                     object context;
-                    engine.QueryProperty(EngineProperties.CudaContextHandle, i, out context);
+                    engine.QueryProperty(EngineProperties.CUDAContextHandle, i, out context);
                     contexts[i] = GetCUctxStHandle((CUcontext) (context));
                 }
 
@@ -177,7 +176,7 @@ namespace Quasar.Profiler
                                 false);
                         }
                         else if (pCbData.CallbackSite == CUPTI.CUptiApiCallbackSite.CUPTI_API_EXIT)
-                            GpuProfilingEndKernelLaunch(0, GPUCommandTypes.Kernel, DeviceStreamId.Synchronous,
+                            GpuProfilingEndKernelLaunch(0, GPUCommandTypes.KernelLaunch, DeviceStreamId.DefaultStream,
                                 sharedMemBytes,
                                 launchDims, false, 0, moduleName, kernelName, null);
                         break;
@@ -868,7 +867,7 @@ namespace Quasar.Profiler
 
         public override bool QueryCaps(ProfilerCapabilities caps)
         {
-            return base.QueryCaps(caps) || caps == ProfilerCapabilities.IKernelMetricProfiler;
+            return base.QueryCaps(caps) || caps == ProfilerCapabilities.CUDAKernelLevelProfiling;
         }
 
         public override QEventTimer EventTimer
@@ -945,7 +944,7 @@ namespace Quasar.Profiler
             // Reads back the offset byte stored just before the aligned buffer in BufferRequested;
             // FreeHGlobal must receive the original AllocHGlobal pointer, not the aligned one.
             // This runs even when validSize is 0 so an empty buffer is still freed.
-            Int32 bufferOffsetFromMemoryStart = (Int32) *((byte*) pBuffer - 1);
+            Int32 bufferOffsetFromMemoryStart = (Int32) (*((byte*) pBuffer - 1));
             IntPtr memoryStartInBytes = (IntPtr)((void*)((IntPtr)pBuffer - bufferOffsetFromMemoryStart));
 
             // Rescue the address where the buffer started as an IntPtr

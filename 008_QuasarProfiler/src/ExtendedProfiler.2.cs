@@ -16,7 +16,7 @@ namespace Quasar.Profiler
             var summary = new SummaryInformation();
             summary.profilingBackend = ProfilingBackends.Default;
 
-            int numDevices = base.NumDevices;
+            int numDevices = NumDevices;
             Int64 totalGPUtime = 0L;
             Int64 globalBeginTimestamp = Int64.MaxValue;
             Int64 globalEndTimestamp = 0L;

@@ -5,7 +5,6 @@ using System.Threading;
 
 using Quasar;
 using Quasar.Computations;
-using Quasar.Native;
 using Quasar.Compiler;
 using Quasar.Hardware;
 
@@ -402,9 +401,9 @@ namespace Quasar.Profiler
         public override bool QueryCaps(ProfilerCapabilities caps)
         {
             return
-                caps == ProfilerCapabilities.BasicProfile ||
-                caps == ProfilerCapabilities.ExtendedProfile ||
-                caps == ProfilerCapabilities.DeviceMetrics;
+                caps == ProfilerCapabilities.LinenumberLevelProfiling ||
+                caps == ProfilerCapabilities.DeviceLevelProfiling ||
+                caps == ProfilerCapabilities.MemoryProfiling;
         }
 
         /// <summary>
@@ -641,7 +640,7 @@ namespace Quasar.Profiler
             foreach (var evt in gpuTimelineData)
             {
                 // Only kernel launches are looked up, once for each module and kernel name pair.
-                if ((evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_KERNEL)
+                if ((evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.KernelLaunch)
                 {
                     var key = new KernelFunctionName(evt.moduleName, evt.kernelName);
                     if (!kernelFunctions.ContainsKey(key))
@@ -705,7 +704,7 @@ namespace Quasar.Profiler
         private ProfilerKernelFunctionInfo HyperionGetKernelInfo(DeviceStreamId deviceStreamId, string moduleName, string kernelName)
         {
             // The host stream maps to slot 0. Other streams are offset from MinimumStreamId.
-            var streamInfo = streamData[deviceStreamId == DeviceStreamId.CPUHost ? 0 : deviceStreamId - DeviceStreamId.MinimumStreamId];
+            var streamInfo = streamData[deviceStreamId == DeviceStreamId.DefaultStream ? 0 : deviceStreamId - DeviceStreamId.UserStream1];
             HyperionEngine.ComputationEngine hyperionEngine = (HyperionEngine.ComputationEngine) computationEngine;
             if (hyperionEngine == null)
                 return new ProfilerKernelFunctionInfo();
@@ -767,7 +766,7 @@ namespace Quasar.Profiler
         public bool IsCPUStream(DeviceStreamId evtstreamId)
         {
             // Stream ids are offset by MinimumStreamId; ids outside streamData return false.
-            var idx = evtstreamId - DeviceStreamId.MinimumStreamId;
+            var idx = evtstreamId - DeviceStreamId.UserStream1;
             if (idx >= 0 && idx < streamData.Length && streamData[idx].computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.CPU)
                 return true;
             return false;
@@ -775,12 +774,12 @@ namespace Quasar.Profiler
 
         public bool IsGPUStream(DeviceStreamId evtstreamId)
         {
-            var idx = evtstreamId - DeviceStreamId.MinimumStreamId;
+            var idx = evtstreamId - DeviceStreamId.UserStream1;
             if (idx >= 0 && idx < streamData.Length)
             {
                 // Accelerator units count as GPU streams too.
                 if (streamData[idx].computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.GPU ||
-                    streamData[idx].computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.AcceleratorUnit)
+                    streamData[idx].computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.Accelerator)
                     return true;
             }
             return false;
@@ -792,25 +791,25 @@ namespace Quasar.Profiler
         {
             int idTo = GetDeviceIdTo(evt);
             // A target device with the native platform flag counts as a CPU allocation.
-            return (computationDeviceData[idTo].units[0].targetPlatform & CompiledKernelInfo.TargetPlatforms.Quasar_Native) > 0;            
+            return (computationDeviceData[idTo].units[0].targetPlatform & PlatformTargets.CPU) > 0;            
         }
 
         public static bool IsMemoryTransfer(ProfilerGPUEvent evt)
         {
             // Peer-to-peer, device-to-host and host-to-device copies all count as transfers.
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_P2P ||
-                (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_D2H ||
-                (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_H2D;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToDevice ||
+                (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToHost ||
+                (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferHostToDevice;
         }
 
         public static bool IsMemoryAllocation(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_MEMOP && evt.kernelName.StartsWith("mem_alloc");
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryMgr && evt.kernelName.StartsWith("mem_alloc");
         }
 
         public static bool IsDeviceSynchronization(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_SYNC;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.DeviceSynchronization;
         }
 
         public static bool IsGlobalDeviceSynchronization(ProfilerGPUEvent evt)
@@ -821,7 +820,7 @@ namespace Quasar.Profiler
 
         public static bool IsCUDAAPICall(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_CUDA_APICALL;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.APICall;
         }
 
         public bool IsHyperionGPUMemoryAllocation(ProfilerGPUEvent evt)
@@ -829,57 +828,57 @@ namespace Quasar.Profiler
             int idTo = GetDeviceIdTo(evt);
             // These tests need a non-negative target device id, and they check only the device's
             // first unit's platform flags.
-            return idTo >= 0 && IsMemoryAllocation(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (CompiledKernelInfo.TargetPlatforms.Quasar_CUDA | CompiledKernelInfo.TargetPlatforms.CL_Nvidia | CompiledKernelInfo.TargetPlatforms.CL_AMD)) > 0;
+            return idTo >= 0 && IsMemoryAllocation(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL)) > 0;
         }
         public bool IsHyperionCPUMemoryAllocation(ProfilerGPUEvent evt)
         {
             int idTo = GetDeviceIdTo(evt);
-            return idTo >= 0 && IsMemoryAllocation(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (CompiledKernelInfo.TargetPlatforms.Quasar_Native))>0;
+            return idTo >= 0 && IsMemoryAllocation(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (PlatformTargets.CPU))>0;
         }
 
         public static bool IsMemoryFree(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_MEMOP && evt.kernelName.StartsWith("mem_free");
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryMgr && evt.kernelName.StartsWith("mem_free");
         }
 
         public static bool IsZeroMemory(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_ZEROMEM;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.ZeroMemory;
         }
 
         public bool IsHyperionGPUMemoryFree(ProfilerGPUEvent evt)
         {
             int idTo = GetDeviceIdTo(evt);
-            return idTo >= 0 && IsMemoryFree(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (CompiledKernelInfo.TargetPlatforms.Quasar_CUDA | CompiledKernelInfo.TargetPlatforms.CL_Nvidia | CompiledKernelInfo.TargetPlatforms.CL_AMD))!=0;
+            return idTo >= 0 && IsMemoryFree(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL))!=0;
         }
         public bool IsHyperionCPUMemoryFree(ProfilerGPUEvent evt)
         {
             int idTo = GetDeviceIdTo(evt);
-            return idTo >= 0 && IsMemoryFree(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (CompiledKernelInfo.TargetPlatforms.Quasar_Native))>0;
+            return idTo >= 0 && IsMemoryFree(evt) && (computationDeviceData[idTo].units[0].targetPlatform & (PlatformTargets.CPU))>0;
         }
         
         public static bool IsMemoryAllocation(ProfilerCPUEvent evt)
         {
-            return (evt.commandType & CPUCommandTypes.CPUCMD_TYPE_BITMASK) == CPUCommandTypes.CPUCMD_MEMOP && evt.kernelName.StartsWith("mem_alloc");
+            return (evt.commandType & CPUCommandTypes.Mask) == CPUCommandTypes.MemoryMgr && evt.kernelName.StartsWith("mem_alloc");
         }
         public static bool IsMemoryFree(ProfilerCPUEvent evt)
         {
-            return (evt.commandType & CPUCommandTypes.CPUCMD_TYPE_BITMASK) == CPUCommandTypes.CPUCMD_MEMOP && evt.kernelName.StartsWith("mem_free");
+            return (evt.commandType & CPUCommandTypes.Mask) == CPUCommandTypes.MemoryMgr && evt.kernelName.StartsWith("mem_free");
         }
 
         public static bool IsCPU2GPUTransfer(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_H2D;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferHostToDevice;
         }
 
         public static bool IsGPU2CPUTransfer(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_D2H;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToHost;
         }
 
         public static bool IsGPU2GPUTransfer(ProfilerGPUEvent evt)
         {
-            return (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_P2P;
+            return (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToDevice;
         }
 
         /// <summary>
@@ -919,10 +918,10 @@ namespace Quasar.Profiler
             var idTo = GetDeviceIdTo(evt);
 
             return idFrom >= 0 && idTo >= 0 &&
-                ((evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_H2D || (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_P2P) &&
-                (computationDeviceData[idFrom].units[0].targetPlatform & CompiledKernelInfo.TargetPlatforms.Quasar_Native) > 0 &&
+                ((evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferHostToDevice || (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToDevice) &&
+                (computationDeviceData[idFrom].units[0].targetPlatform & PlatformTargets.CPU) > 0 &&
                 (computationDeviceData[idTo].units[0].targetPlatform 
-                & (CompiledKernelInfo.TargetPlatforms.Quasar_CUDA | CompiledKernelInfo.TargetPlatforms.CL_Nvidia | CompiledKernelInfo.TargetPlatforms.CL_AMD) )> 0;
+                & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL) )> 0;
         }
 
         /// <summary>
@@ -934,10 +933,10 @@ namespace Quasar.Profiler
             var idFrom = GetDeviceIdFrom(evt);
             var idTo = GetDeviceIdTo(evt);
             return idFrom >= 0 && idTo >= 0 &&
-                ((evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_D2H || (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_P2P) &&
+                ((evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToHost || (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToDevice) &&
                 (computationDeviceData[idFrom].units[0].targetPlatform 
-                & (CompiledKernelInfo.TargetPlatforms.Quasar_CUDA | CompiledKernelInfo.TargetPlatforms.CL_Nvidia | CompiledKernelInfo.TargetPlatforms.CL_AMD) )> 0 &&
-                (computationDeviceData[idTo].units[0].targetPlatform & CompiledKernelInfo.TargetPlatforms.Quasar_Native) > 0;
+                & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL) )> 0 &&
+                (computationDeviceData[idTo].units[0].targetPlatform & PlatformTargets.CPU) > 0;
         }
 
         public bool IsHyperionGPU2GPUTransfer(ProfilerGPUEvent evt)
@@ -947,11 +946,11 @@ namespace Quasar.Profiler
             // GPU-to-GPU requires a P2P copy within one device, with source and target both CUDA
             // or OpenCL.
             return idFrom >= 0 && idTo >= 0 && (idFrom == idTo &&
-                (evt.commandType & GPUCommandTypes.GPUCMD_TYPE_BITMASK) == GPUCommandTypes.GPUCMD_P2P &&
+                (evt.commandType & GPUCommandTypes.Mask) == GPUCommandTypes.MemoryTransferDeviceToDevice &&
                 (computationDeviceData[idFrom].units[0].targetPlatform 
-                & (CompiledKernelInfo.TargetPlatforms.Quasar_CUDA | CompiledKernelInfo.TargetPlatforms.CL_Nvidia | CompiledKernelInfo.TargetPlatforms.CL_AMD) ) >0 &&
+                & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL) ) >0 &&
                 (computationDeviceData[idTo].units[0].targetPlatform
-                & (CompiledKernelInfo.TargetPlatforms.Quasar_CUDA | CompiledKernelInfo.TargetPlatforms.CL_Nvidia | CompiledKernelInfo.TargetPlatforms.CL_AMD)) > 0);
+                & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_OpenCL | PlatformTargets.AMD_OpenCL)) > 0);
         }
     }
 

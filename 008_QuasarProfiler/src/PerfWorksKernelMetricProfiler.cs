@@ -24,7 +24,7 @@ namespace Quasar.Profiler
 		protected static int profilerInitializedCount = 0;
 
 
-		public PerfWorksKernelMetricProfiler(IComputationEngine engine,
+		public unsafe PerfWorksKernelMetricProfiler(IComputationEngine engine,
 			KernelMetricProfilingModes profilingMode,
 			string kernelName = null,
 			string moduleName = null)
@@ -48,13 +48,13 @@ namespace Quasar.Profiler
 
 
 			// Get GASS context
-			engine.QueryProperty(EngineProperties.CUDA, 0, out object cudaObj);
+			engine.QueryProperty(EngineProperties.CUDAContext, 0, out object cudaObj);
 			cuda = (CUDA)cudaObj;
 
 			// Get V2 contexts
 			int enumDevsCount = 1;
 			// If the engine does not report a context count, a single context is assumed.
-			if (engine.QueryProperty(EngineProperties.NumCUDAContext, 0, out object devCountObj))
+			if (engine.QueryProperty(EngineProperties.CUDANumContexts, 0, out object devCountObj))
 				enumDevsCount = (int)devCountObj;
 			this.contexts = new CUctx_st[enumDevsCount];
 			for (int i = 0; i < enumDevsCount; ++i)
@@ -159,7 +159,7 @@ namespace Quasar.Profiler
 				catch (EntryPointNotFoundException)
 				{
 					RuntimeSystem.Platforms platform = RuntimeSystem.Platform;
-					throw new ApplicationException("The cupti." + (platform == RuntimeSystem.Platforms.PlatformLinux ? ".so" : (platform == RuntimeSystem.Platforms.PlatformMacOSX ? ".dylib" : ".dll")) + " loaded by the application (see module info in about screen) needs to be updated to match cuPTI bundled with CUDA.");
+					throw new ApplicationException("The cupti." + (platform == RuntimeSystem.Platforms.Unix ? ".so" : (platform == RuntimeSystem.Platforms.MacOS ? ".dylib" : ".dll")) + " loaded by the application (see module info in about screen) needs to be updated to match cuPTI bundled with CUDA.");
 				}
 			}
 		}
@@ -235,7 +235,7 @@ namespace Quasar.Profiler
 						}
 						else if (cbInfo.CallbackSite == CUptiApiCallbackSite.CUPTI_API_EXIT)
 						{
-							GpuProfilingEndKernelLaunch(0, GPUCommandTypes.KernelCommand, DeviceStreamId.Generic, 
+							GpuProfilingEndKernelLaunch(0, GPUCommandTypes.KernelLaunch, DeviceStreamId.DefaultStream, 
 								shmBytes, launchDims, false, 0, moduleName, name, null);
 						}
 
@@ -572,11 +572,18 @@ namespace Quasar.Profiler
 					// it.
 					var rawMetricRequestPointers = GetRawMetricRequests(rawMetricRequests);
 					var rawMetricRequestsHandle = GCHandle.Alloc(rawMetricRequestPointers, GCHandleType.Pinned);
-					beginPassGroupParams.PRawMetricRequests = rawMetricRequestsHandle.AddrOfPinnedObject();
-
-					beginPassGroupParams.NumMetricRequests = (uint)metricStrings.Count;
-
 					Verify(nvperf_host.NVPW_RawMetricsConfigBeginPassGroup(beginPassGroupParams));
+
+					using (NVPW_RawMetricsConfigAddMetricsParams addMetricsParams = new NVPW_RawMetricsConfigAddMetricsParams())
+					{
+						addMetricsParams.StructSize = (uint) Marshal.SizeOf(typeof(NVPW_RawMetricsConfigAddMetricsParams.__Internal));
+						addMetricsParams.PRawMetricsConfig = rawMetricsConfig;
+						addMetricsParams.PRawMetricRequests = rawMetricRequestsHandle.AddrOfPinnedObject();
+
+						addMetricsParams.NumMetricRequests = (uint)metricStrings.Count;
+
+						Verify(nvperf_host.NVPW_RawMetricsConfigAddMetrics(addMetricsParams));
+					}
 				}
 				using (NVPW_RawMetricsConfigEndPassGroupParams endPassGroupParams = new NVPW_RawMetricsConfigEndPassGroupParams())
 				{
@@ -603,7 +610,7 @@ namespace Quasar.Profiler
 
 					Verify(nvperf_host.NVPW_RawMetricsConfigGetNumPasses(getNumPassesParams));
 
-					numConfigImagesRequired = getNumPassesParams.NumPasses;
+					numConfigImagesRequired = getNumPassesParams.NumPipelinedPasses + getNumPassesParams.NumIsolatedPasses;
 					// When more than one pass is needed, the possibility query is issued, but its
 					// result is not consumed.
 					if (numConfigImagesRequired > 1)
@@ -1207,7 +1214,7 @@ namespace Quasar.Profiler
 
 		public override bool QueryCaps(ProfilerCapabilities caps)
 		{
-			return base.QueryCaps(caps) || caps == ProfilerCapabilities.KernelInstructionMetrics;
+			return base.QueryCaps(caps) || caps == ProfilerCapabilities.CUDAKernelLevelProfiling;
 		}
 
 		public override QEventTimer EventTimer

@@ -2,18 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Mono.Unix;
-using Quasar.Unix;
 using System.Reflection;
 using System.Linq.Expressions;
 using Quasar.Computations;
-using Quasar.Dynamics;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Utils;
-using Quasar.QuasarDebugger;
-using Quasar.Plotting;
 using ElementType = System.Single;
-using ComplexType = Quasar.Native.cuFloatComplex;
 
 using FieldInfo = System.Reflection.FieldInfo;
 using Quasar.TypeSystem;
@@ -64,7 +59,7 @@ namespace Quasar {
 				var newMatrix = factory.New(flags, arrInst, dims);
 				// The new handle is written into the caller-supplied slot y only after the factory
 				// succeeds.
-				Marshal.WriteIntPtr(y, NativeInterface.CreateHandle(newMatrix));
+				Marshal.WriteIntPtr(y, CreateHandle(newMatrix));
 			} catch(Exception ex) {
 				SetLastError(ex);
 				return false;
@@ -113,7 +108,7 @@ namespace Quasar {
 
 		protected IntPtr CreateType(string moduleName, string typeName, CreateTypeFlags createTypeFlags)
 		{
-			return NativeInterface.CreateHandle(host.CreateType(moduleName, typeName, createTypeFlags));
+			return CreateHandle(host.CreateType(moduleName, typeName, createTypeFlags));
 		}
 
 		protected bool AddField(IntPtr typeHandle, string fieldName, IntPtr fieldType)
@@ -357,13 +352,13 @@ namespace Quasar {
 				// Each dispatcher kind replaces any delegate previously set for that kind on the
 				// type.
 				switch (disp) {
-					case NativeInterface.DynamicDispatchers.MethodCall:
+					case DynamicDispatchers.MethodCall:
 						_objType.typedObjectDef.dynamicMethodCall = WrapDynamicCallDelegate(callback);
 						break;
-					case NativeInterface.DynamicDispatchers.FieldGet:
+					case DynamicDispatchers.FieldGet:
 						_objType.typedObjectDef.dynamicFieldGet = WrapDynamicCallDelegate(callback);
 						break;
-					case NativeInterface.DynamicDispatchers.FieldSet:
+					case DynamicDispatchers.FieldSet:
 						_objType.typedObjectDef.dynamicFieldSet = WrapDynamicCallDelegate(callback);
 						break;
 					default:
@@ -384,7 +379,7 @@ namespace Quasar {
 				// instanceTypeParamHandles.
 				var instTypeParams = GetObjsFromHandle<QTypeInfo>(instanceTypeParamHandles, numTypeParams);
 				var retType = host.Type_InstantiateType(fType, instTypeParams);
-				retVal = NativeInterface.CreateHandle(retType);
+				retVal = CreateHandle(retType);
 			} catch(Exception ex) {
 				// On failure, the out handle is set to zero so the caller never sees an
 				// uninitialised value.
@@ -401,7 +396,7 @@ namespace Quasar {
 			try {
 				var typeRef = GetObjFromHandle<QTypeInfo>(typeHandle);
 				var retType = host.Type_GetElementType(typeRef);
-				retVal = NativeInterface.CreateHandle(retType);
+				retVal = CreateHandle(retType);
 			} catch(Exception ex) {
 				retVal = IntPtr.Zero;
 				SetLastError(ex);
@@ -416,7 +411,7 @@ namespace Quasar {
 			try {
 				var elemTypes = GetObjsFromHandle<QTypeInfo>(elemTypeHandles, elemCount);
 				var retType = host.CreateTypeClass(elemTypes);
-				retVal = NativeInterface.CreateHandle(retType);
+				retVal = CreateHandle(retType);
 			} catch(Exception ex) {
 				retVal = IntPtr.Zero;
 				SetLastError(ex);
@@ -430,7 +425,7 @@ namespace Quasar {
 			try {
 				var type = GetObjFromHandle<QTypeInfo>(typeHandle);
 				var retType = host.CreatePointerType(type);
-				retVal = NativeInterface.CreateHandle(retType);
+				retVal = CreateHandle(retType);
 			} catch(Exception ex) {
 				retVal = IntPtr.Zero;
 				SetLastError(ex);
@@ -446,7 +441,7 @@ namespace Quasar {
 				var outputTypes = GetObjsFromHandle<QTypeInfo>(outputTypeHandles, numOutputTypes);
 
 				var retType = host.CreateFunctionType(functionType, inputTypes, outputTypes, flags);
-				retVal = NativeInterface.CreateHandle(retType);
+				retVal = CreateHandle(retType);
 			} catch(Exception ex) {
 				retVal = IntPtr.Zero;
 				SetLastError(ex);

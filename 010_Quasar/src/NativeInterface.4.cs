@@ -520,7 +520,7 @@ namespace Quasar
         }
 
 
-        protected void ParseDeviceName(string deviceName, out RuntimeSystem.ComputationPreference pref, out string hyperionDeviceConfigFile )
+        protected internal static void ParseDeviceName(string deviceName, out RuntimeSystem.ComputationPreference pref, out string hyperionDeviceConfigFile )
         {
             pref = RuntimeSystem.ComputationPreference.None;
             hyperionDeviceConfigFile = null;
@@ -545,7 +545,7 @@ namespace Quasar
             }
         }
 
-        protected static IComputationEngine CreateHyperionComputationEngine(string configFile, RuntimeSettings runtimeSettings)
+        protected internal static IComputationEngine CreateHyperionComputationEngine(string configFile, Computations.Runtime.RuntimeSettings runtimeSettings)
         {
             List<string> searchDirs = new List<string>();
             string configFilePath = configFile;

@@ -9,7 +9,6 @@ using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.TypeSystem;
 using Quasar.Compiler;
-using Quasar.TypeSystem.BuiltinTypes;
 
 namespace Quasar
 {
@@ -425,7 +424,7 @@ namespace Quasar
             switch (sym.symbolType)
             {
                 case SymbolTypes.SYM_VARIABLE:
-                    result = new Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Identifier, PtrToString(sym.stringVal));
+                    result = new Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Variable, PtrToString(sym.stringVal));
                     break;
                 case SymbolTypes.SYM_OPERATOR:
                     result = new Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Operator, ((OperatorTypes)sym.intVal));
@@ -434,35 +433,35 @@ namespace Quasar
                 // in float mode and the double field otherwise. The native side must fill the
                 // field that matches this mode.
                 case SymbolTypes.SYM_SCALAR:
-                    result = new Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Literal,
-                        typeEnv.ScalarType == ScalarTypes.Float ? sym.floatVal : sym.doubleVal);
+                    result = new Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Scalar,
+                        typeEnv.ScalarType == ScalarTypes.Single ? sym.floatVal : sym.doubleVal);
                     break;
                 case SymbolTypes.SYM_COMPLEXSCALAR:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Literal,
-                        typeEnv.ScalarType == ScalarTypes.Float ? sym.fcomplexVal : sym.complexVal);
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.ComplexScalar,
+                        typeEnv.ScalarType == ScalarTypes.Single ? sym.fcomplexVal : sym.complexVal);
                     break;
                 case SymbolTypes.SYM_STRING:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.LiteralString, PtrToString(sym.stringVal));
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.String, PtrToString(sym.stringVal));
                     break;
                 case SymbolTypes.SYM_FUNCTION:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.FunctionCall, PtrToString(sym.stringVal), sym.numArgs);
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Function, PtrToString(sym.stringVal), sym.numArgs);
                     break;
                 case SymbolTypes.SYM_MEMBERFUNCTION:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.MemberFunctionCall, PtrToString(sym.stringVal), sym.numArgs);
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.MemberFunction, PtrToString(sym.stringVal), sym.numArgs);
                     break;
                 case SymbolTypes.SYM_MEMBERREFERENCE:
                     result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.MemberReference, PtrToString(sym.stringVal), sym.numArgs);
                     break;
                 case SymbolTypes.SYM_ARRAYINDEXER:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.ArrayIndex, PtrToString(sym.stringVal), sym.numArgs);
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.ArrayIndexer, PtrToString(sym.stringVal), sym.numArgs);
                     break;
                 // Second-level indexers and calls carry no name, so only the argument count is
                 // taken from the native symbol.
                 case SymbolTypes.SYM_ARRAY2NDLEVELINDEXER:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.ArrayIndex0, string.Empty, sym.numArgs);
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Array2ndLevelIndexer, string.Empty, sym.numArgs);
                     break;
                 case SymbolTypes.SYM_FUNCTION2NDLEVELEVAL:
-                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.FunctionCall0, string.Empty, sym.numArgs);
+                    result = new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Function2ndLevelEval, string.Empty, sym.numArgs);
                     break;
                 default:
                     throw new NotSupportedException();
@@ -664,7 +663,7 @@ namespace Quasar
             QValue qPtr = UnmarshalValue(qvPtr);
             if (qPtr.type == QValue.Types.QVT_UNTYPEDOBJECT)
             {
-                if (memResource == MemResources.MEMRESOURCE_DEVICE || memResource == MemResources.MEMRESOURCE_CPU)
+                if (memResource == MemResources.MEMRESOURCE_SINGLE_CUDA || memResource == MemResources.MEMRESOURCE_CPU)
                 {
                     NativeObjectWrapper objectWrapper = qPtr.value as NativeObjectWrapper;
                     if (objectWrapper != null)

@@ -1,10 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Quasar.Computations;
-using Quasar.Native;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.BuiltinTypes;
-using Quasar.Configuration;
 using Quasar.Utils;
 
 namespace Quasar
@@ -16,8 +13,10 @@ namespace Quasar
 		/// All callbacks use Cdecl, so the caller cleans the stack. The native declarations must
 		/// use the same convention, or the stack is left unbalanced after each call.
 		/// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CloseDelegate(bool interactive);
+#endif
 		/// <summary>
 		/// A bool return without MarshalAs is marshaled as a 4-byte Win32 BOOL. The native side
 		/// must return a 4-byte int, where zero means false and anything else means true.
@@ -37,20 +36,30 @@ namespace Quasar
         /// valid only for the length of the call, so native code must copy the data and not keep
         /// the pointer.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateNDMatrixDelegate(IntPtr qv, MemResources memResource, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeName, Int64 nDims, IntPtr dims, double[] arrayValCpu);
+#endif
         /// <summary>
         /// Unlike most callbacks, this one uses the standard ANSI string marshaling, and nBytes
         /// carries the length alongside it.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateStringDelegate(IntPtr  qv, [MarshalAs(UnmanagedType.LPStr)]string str, int nBytes);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateObjectDelegate(IntPtr qv, IntPtr objHandle, DataTypes dataType);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateLambdaDelegate(IntPtr lambdaClosureHandle, IntPtr lambdaStatic, IntPtr typeHandle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool AddRefDelegate(IntPtr  handle);
+#endif
         /// <summary>
         /// LambdaDelegate returns void, so a failure can't be reported through the return value,
         /// unlike the bool-returning callbacks.
@@ -70,40 +79,58 @@ namespace Quasar
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         protected delegate bool PrimeKernelLambdaDelegate(IntPtr closurePtr, IntPtr argsIn, int numInArgs, IntPtr argsout, int numOutArgs, ivec3 grid_dim, ivec3 block_dim, ivec3 data_dim, int nThreads, int deviceId, IntPtr executionStream);
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ReleaseDelegate(IntPtr handle);
+#endif
         /// <summary>
         /// pData is filled in by the callee, and the LockResults value tells whether the lock
         /// succeeded.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate LockResults LockDelegate(IntPtr handle, LockingModes lockingMode, MemResources memResource, out IntPtr pData);
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool UnlockDelegate(IntPtr handle, IntPtr data);
+#endif
         /// <summary>
         /// argv is a single ANSI string, not an array of strings, even though argc is passed with
         /// it.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RunAppDelegate(int argc, [MarshalAs(UnmanagedType.LPStr)]string argv, IntPtr quasarInterface);
+#endif
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate void DoEventsDelegate();
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool DynamicCallDelegate(IntPtr objPtr, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string methodName, IntPtr inArgs, int nInArgs, IntPtr outArg, int nOutArgs);
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ReadVariableDelegate(IntPtr context, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string variableName, ref IntPtr variableValue, ref int flags);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool WriteVariableDelegate(IntPtr context, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string variableName, IntPtr value, int flags);
+#endif
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool GetFieldDelegate(IntPtr obj, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string fieldName, IntPtr value);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool SetFieldDelegate(IntPtr obj, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string fieldName, IntPtr value);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateTypeDelegate(ref IntPtr typeHandle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeName);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool AddFieldDelegate(IntPtr typeHandle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeName, IntPtr newFieldType);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool AddParameterDelegate(IntPtr typeHandle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeName, IntPtr newParamType);
+#endif
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool FinalizeTypeDelegate(IntPtr typeHandle);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -129,93 +156,148 @@ namespace Quasar
 		protected delegate bool EnableProfilingDelegate(ProfilingModes profilingModes, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string outputFileName);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr GetComputationEngineDelegate(IntPtr reserved);
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr ComputationEngine_GetNameDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr ComputationEngine_GetEvaluationStackDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr ComputationEngine_GetMatrixFactoryDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr ComputationEngine_GetTypeEnvironmentDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr ComputationEngine_GetRuntimeReductionEngineDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_ProcessDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string stmt, IntPtr argsIn, int nArgsIn, IntPtr argsOut, int nArgsOut);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_ConstructMatrixDelegate(IntPtr handle, QValue_t64[] qValues, long nValues, 
 		IntPtr outputMatrix_qValue_t64);
+#endif
         /// <summary>
         /// The cell-matrix variant takes a raw pointer to the values instead of a managed array.
         /// The caller owns that memory and its layout.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_ConstructCellMatrixDelegate(IntPtr handle, IntPtr qValues, long nValues, IntPtr outputMatrix_qValue_t32);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_FunctionCallDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string functionName, IntPtr argsIn, int nArgsIn, IntPtr argsOut, int nArgsOut);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_FunctionExistsDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string functionName);
+#endif
         /// <summary>
         /// Positions are one-based, so the first element is at 1 and an array of n elements is read
         /// at 1 to n.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_ArrayGetAtDelegate(IntPtr handle, IntPtr arrayIn, Int64 posOneBased, IntPtr valOut);
+#endif
         /// <summary>
         /// The position here is passed by pointer rather than as an Int64, unlike ArrayGetAt.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_ArraySetAtDelegate(IntPtr handle, IntPtr arrayIn, IntPtr posOneBased, IntPtr val);
+#endif
         /// <summary>
         /// ParallelDo and SerialDo share an identical signature. Only the callback chosen decides
         /// whether iterations run in parallel.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_ParallelDoDelegate(IntPtr handle, Int64 nIterations, IntPtr context, IntPtr isContinue, IntPtr body, AllocationFlags flags, IntPtr factory);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_SerialDoDelegate(IntPtr handle, Int64 nIterations, IntPtr context, IntPtr isContinue, IntPtr body, AllocationFlags flags, IntPtr factory);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool ComputationEngine_SynchronizeDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_PushMultipleDelegate(IntPtr handle, IntPtr qValues, Int64 nCount);
+#endif
         /// <summary>
         /// The buffer behind qValues must have room for nCount values. nPopped returns how many
         /// were actually written.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_PopMultipleDelegate(IntPtr handle, [Out]IntPtr qValues, Int64 nCount, ref Int64 nPopped);
+#endif
         /// <summary>
         /// nStep is a 64-bit count, which matches the Int64 counts used by the other stack calls.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_ClearDelegate(IntPtr handle, Int64 nStep);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_PushContextDelegate(IntPtr handle, IntPtr qContext);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_PopContextDelegate(IntPtr handle, [Out]IntPtr qContext);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_ProcessDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string str);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_FunctionCallDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string funcName, Int64 nInArgs, Int64 nOutArgs);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_ArrayGetAtDelegate(IntPtr handle, Int64 nPos);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         protected delegate bool Stack_ArraySetAtDelegate(IntPtr handle);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Stack_EvaluateDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string stmt);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate Int64 Stack_GetCountDelegate(IntPtr handle);
+#endif
         /// <summary>
         /// dims points to nDims dimension values, and elemBytes gives the size of one element in
         /// the elems buffer.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool MatrixFactory_NewDelegate(IntPtr factory, IntPtr y, AllocationFlags flags, IntPtr elems, Int64 elemBytes, IntPtr elemType, int nDims, IntPtr dims);
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr TypeEnvironment_GetScalarTypeDelegate(IntPtr typeEnvHandle, ScalarTypes scalarTypes);
+#endif
         /// <summary>
         /// Four dispatch closures are passed by value as full 40-byte QValue_t64 records, so each
         /// must match that layout exactly.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RuntimeReductionEngine_AddDelegate(IntPtr handle, 
         [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeSpec,
@@ -233,6 +315,7 @@ namespace Quasar
         [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")] string ctxEntry,
         int ctxSize,
         ComputationTargets target);
+#endif
         
         // type spec: 	a type signature
 		// dispatch spec: 	a type matching specification
@@ -246,6 +329,7 @@ namespace Quasar
 		// opCtxEntry	the name of the structure to be forwarded as a parameter to the call convention
 		// opCtxSize	the size of the context structure
 		// target		the compute target the operator is compiled for : seelct_target(CPU, CUDA, OpenCL)
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RuntimeReductionEngine_Add_v2_Delegate(IntPtr handle,
 		                                                               [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeSpec,
@@ -260,12 +344,17 @@ namespace Quasar
 		                                                               [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")] string opCtxEntry,
 		                                                               int opCtxSize,
 		                                                               ComputationTargets target);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RuntimeReductionEngine_RemoveDelegate(IntPtr handle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeSpec, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string dispatchSpec);
+#endif
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         protected delegate bool QueryPropertyDelegate(HostProperties prop, int param, IntPtr dst, IntPtr nBytes);
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool UnloadModuleDelegate([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string moduleName);
+#endif
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool GetNDimsDelegate(IntPtr matrixHandle, IntPtr dims, ref int nDimsWritten);
         /// <summary>
@@ -280,6 +369,7 @@ namespace Quasar
         /// The five module hooks are raw function pointers, so any managed delegates behind them
         /// must stay alive while the module is registered.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RegisterModuleDelegate(IntPtr context, 
         [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string moduleName,
@@ -288,22 +378,35 @@ namespace Quasar
         IntPtr module_global_init,
         IntPtr module_local_init,
         IntPtr module_local_deinit);
+#endif
         /// <summary>
         /// strVal and strLength are filled in by reference, and width is passed as a pointer-sized
         /// value.
         /// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool TypeGetStringDelegate(IntPtr type, ref IntPtr strVal, ref int strLength, IntPtr width);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool TypeGetInfoDelegate(IntPtr type, ref TypeInfo typeInfo);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool TypeIsStaticDelegate(IntPtr type, ref bool isStatic);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr TypeGetElementTypeAtPositionDelegate(IntPtr type, int position);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool TypeCompareToSpecificationDelegate(IntPtr type, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeSpec, ref bool isMatch);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateNamedParamDelegate(IntPtr qvName, IntPtr qvValue, IntPtr outVal);
+#endif
 		/// <summary>
 		/// The three fixed 512-byte buffers are copied out inline, but computationDevices stays a
 		/// native pointer that marshaling does not follow.
@@ -321,62 +424,96 @@ namespace Quasar
 		/// </summary>
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool OpenDeviceDelegate([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string deviceId, [In]ref RuntimeSettings runtimeSettings);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CloseDeviceDelegate(int deviceId);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateGenericDelegate(IntPtr y, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string typeSpec);
+#endif
 		/// <summary>
 		/// The dispose delegate becomes a native function pointer. It must stay referenced in
 		/// managed code until native code has called it, or the pointer is left dangling.
 		/// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool AddLambdaDestroyCallbackDelegate(IntPtr closurePtr, LambdaDelegate disposeDelegate);
+#endif
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool DisposeClosureDelegate(IntPtr closurePtr, LambdaDelegate disposeDelegate);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool AddFieldWithOffsetDelegate(IntPtr typeHandle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string fieldName, IntPtr fieldType, int offset);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool AddPropertyDelegate(IntPtr typeHandle, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string propertyName, IntPtr propertyType, IntPtr fnGet, IntPtr fnSet);
+#endif
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool InheritTypeDelegate(IntPtr objType, IntPtr baseType);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool SetConstructorDelegate(IntPtr objType, IntPtr closurePtr, IntPtr argsIn, int nArgsIn, IntPtr argsOut, int nArgsOut);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool TypeInstantiateTypeDelegate(IntPtr typeExpression, IntPtr types, int numTypes, out IntPtr instantiatedType);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr TypeGetElementTypeDelegate(IntPtr type);
+#endif
 		/// <summary>
 		/// identifier has no MarshalAs, so it uses the default string marshaling, unlike the
 		/// StringMarshaler parameters around it.
 		/// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateTypeClassDelegate(string identifier, out IntPtr classType);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreatePointerTypeDelegate(IntPtr baseType, out IntPtr pointerType);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateFunctionTypeDelegate(IntPtr paramTypesQEnvs, int nParamTypes, IntPtr returnTypesQEnvs, int nReturns, out IntPtr outFunctionType);
+#endif
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool CreateTypeParameterDelegate([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string paramName, IntPtr paramType, IntPtr retVal);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool Type_GetClassInfoDelegate(IntPtr type, out ClassInfo classInfo);
+#endif
 		/// <summary>
 		/// The enumeration callback is turned into a function pointer that is valid only while the
 		/// delegate is alive. Keep it referenced for the whole enumeration.
 		/// </summary>
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool EnumRegisteredTypesDelegate(EnumRegisteredTypesCallback enumRegisteredTypesCallback, IntPtr userData);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RuntimeReductionEngine_EnumFieldsDelegate(IntPtr qvObj, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")] string fieldName, EnumFieldsCallback callback, IntPtr userData);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RuntimeReductionEngine_EnumFunctionsDelegate(IntPtr qvObj, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")] string fieldName, EnumFieldsCallback callback, IntPtr userData);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RuntimeReductionEngine_EnumMethodsDelegate(IntPtr qvObj, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")] string fieldName, EnumFieldsCallback callback, IntPtr userData);
+#endif
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool GetMemResourceForDeviceDelegate(out MemResources result, int deviceIndex);
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool SetupKernelFunctionDelegate();
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool SetupDeviceFunctionDelegate();
+#endif
 		/// <summary>
 		/// paramsSize is pointer-sized, so it widens with the process like size_t.
 		/// </summary>
@@ -402,35 +539,45 @@ namespace Quasar
 		/// fileContents is a raw pointer and fileSize is its length in bytes as an unsigned 64-bit
 		/// value. The memory must stay valid for the whole call.
 		/// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected unsafe delegate IntPtr RegisterModuleFromDataDelegate(IntPtr context,
 		                                                         [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")] string sourceFileName,
 		                                                         void* fileContents,
 		                                                         UInt64 fileSize);
+#endif
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool RegisterInstanceDelegate(IntPtr qvType, IntPtr @host);
+#endif
 
 		/// <summary>
 		/// dims is a caller-provided buffer. nDims reports how many entries were written, so the
 		/// buffer must be large enough for the highest rank expected.
 		/// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		public unsafe delegate IntPtr UnmarshalPointerDelegate(IntPtr qvObj, out long rowBytes, out int nDims, long* dims);
+#endif
 		/// <summary>
 		/// These two delegates are public, unlike the rest, so code outside the class can call
 		/// through them.
 		/// </summary>
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		public unsafe delegate IntPtr UnmarshalTypedObjectDelegate(IntPtr qvObj, out IntPtr obj);
+#endif
 
 
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool EnumFieldsDelegate(IntPtr qvObj, EnumFieldsCallback enumFieldsCallback, IntPtr userData);
 
 
+#if QUASAR_NATIVEINTERFACE_V6
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate bool TypeSetDynamicDispatcher(IntPtr qvType, IntPtr closurePtr,
 					IntPtr argsIn, int nArgsIn, IntPtr argsOut, int nArgsOut);
+#endif
 
 
 		/// <summary>

@@ -5,16 +5,9 @@ using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using Quasar.Compiler;
 using Quasar.Computations;
-using Quasar.Computations.CodeRepresentation;
-using Quasar.Computations.CodeSerialization;
-using Quasar.Visualizer;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Math.CUDA;
-using Quasar.Computations.Parallel;
-using Quasar.Computations.Math.OpenCL;
 using Quasar.TypeSystem;
-using Quasar.Computations.Visualizer;
 using Quasar.Remoting;
 
 namespace Quasar

@@ -31,23 +31,23 @@ namespace Quasar
             // The table is indexed by the numeric value of DataTypes, so every DataTypes value
             // must stay below 32. Entries not set here stay at the default enum value.
             types = new QValue.Types[32];
-            types[(int)DataTypes.QT_SCALAR] = QValue.Types.QVT_SCALAR;
-            types[(int)DataTypes.QT_COMPLEXSCALAR] = QValue.Types.QVT_COMPLEXSCALAR;
-            // Single, double, string and cell matrices all map to the same runtime kind. The
+            types[(int)DataTypes.TYPE_SCALAR] = QValue.Types.QVT_SCALAR;
+            types[(int)DataTypes.TYPE_COMPLEXSCALAR] = QValue.Types.QVT_COMPLEXSCALAR;
+            // Vectors, matrices, cubes and higher-dimensional cubes all map to the same runtime kind. The
             // element type is taken from the object, not from this table.
-            types[(int)DataTypes.QT_SINGLEMATRIX] = QValue.Types.QVT_MATRIX;
-            types[(int)DataTypes.QT_DOUBLEMATRIX] = QValue.Types.QVT_MATRIX;
-            types[(int)DataTypes.QT_STRINGMATRIX] = QValue.Types.QVT_MATRIX;
-            types[(int)DataTypes.QT_CELLMATRIX] = QValue.Types.QVT_MATRIX;
-            types[(int)DataTypes.QT_COMPLEXSINGLEMATRIX] = QValue.Types.QVT_COMPLEXMATRIX;
-            types[(int)DataTypes.QT_COMPLEXDOUBLEMATRIX] = QValue.Types.QVT_COMPLEXMATRIX;
-            types[(int)DataTypes.QT_COMPLEXSTRINGMATRIX] = QValue.Types.QVT_COMPLEXMATRIX;
-            types[(int)DataTypes.QT_COMPLEXCELLMATRIX] = QValue.Types.QVT_COMPLEXMATRIX;
-            types[(int)DataTypes.QT_TYPEINFO] = QValue.Types.QVT_TYPEINFO;
-            types[(int)DataTypes.QT_LAMBDA] = QValue.Types.QVT_LAMBDAEXPRESSION;
-            types[(int)DataTypes.QT_STRING] = QValue.Types.QVT_STRING;
-            types[(int)DataTypes.QT_OBJECTREF] = QValue.Types.QVT_UNTYPEDOBJECT;
-            types[(int)DataTypes.QT_STRUCTREF] = QValue.Types.QVT_TYPEDOBJECT;
+            types[(int)DataTypes.TYPE_VEC] = QValue.Types.QVT_MATRIX;
+            types[(int)DataTypes.TYPE_MAT] = QValue.Types.QVT_MATRIX;
+            types[(int)DataTypes.TYPE_CUBE] = QValue.Types.QVT_MATRIX;
+            types[(int)DataTypes.TYPE_NCUBE] = QValue.Types.QVT_MATRIX;
+            types[(int)DataTypes.TYPE_CVEC] = QValue.Types.QVT_COMPLEXMATRIX;
+            types[(int)DataTypes.TYPE_CMAT] = QValue.Types.QVT_COMPLEXMATRIX;
+            types[(int)DataTypes.TYPE_CCUBE] = QValue.Types.QVT_COMPLEXMATRIX;
+            types[(int)DataTypes.TYPE_NCCUBE] = QValue.Types.QVT_COMPLEXMATRIX;
+            types[(int)DataTypes.TYPE_TYPEINFO] = QValue.Types.QVT_TYPEINFO;
+            types[(int)DataTypes.TYPE_LAMBDAEXPR] = QValue.Types.QVT_LAMBDAEXPRESSION;
+            types[(int)DataTypes.TYPE_STRING] = QValue.Types.QVT_STRING;
+            types[(int)DataTypes.TYPE_UNTYPEDOBJECT] = QValue.Types.QVT_UNTYPEDOBJECT;
+            types[(int)DataTypes.TYPE_TYPEDOBJECT] = QValue.Types.QVT_TYPEDOBJECT;
         }
 
 		/// <summary>
@@ -348,7 +348,7 @@ namespace Quasar
 
             // When a CPU or unspecified resource is asked for, a native wrapper already holds host
             // memory, so its pointer is returned directly without going through the host.
-            if (memResource == MemResources.MEMRESOURCE_NONE || memResource == MemResources.MEMRESOURCE_CPU)
+            if (memResource == MemResources.MEMRESOURCE_MANAGED || memResource == MemResources.MEMRESOURCE_CPU)
             {
                 NativeObjectWrapper wrapper = obj as NativeObjectWrapper;
 
@@ -370,7 +370,7 @@ namespace Quasar
 
             // This must mirror the check in Lock. Any object whose lock skipped the host must also
             // skip the host on unlock.
-            if (memResource == MemResources.MEMRESOURCE_NONE || memResource == MemResources.MEMRESOURCE_CPU)
+            if (memResource == MemResources.MEMRESOURCE_MANAGED || memResource == MemResources.MEMRESOURCE_CPU)
             {
                 NativeObjectWrapper wrapper = obj as NativeObjectWrapper; // Native object wrapper
 

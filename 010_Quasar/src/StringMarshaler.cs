@@ -13,7 +13,7 @@ namespace Quasar
 		/// Windows native code expects 2-byte UTF-16 characters, and other platforms expect 4-byte
 		/// UTF-32, which matches the width of wchar_t on each.
 		/// </summary>
-		public static readonly Encoding Encoding = (RuntimeSystem.Platform == PlatformType.Windows) ? System.Text.Encoding.Unicode : System.Text.Encoding.UTF32;
+		public static readonly Encoding Encoding = (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows) ? System.Text.Encoding.Unicode : System.Text.Encoding.UTF32;
 		
 		public StringMarshaler() {}
 

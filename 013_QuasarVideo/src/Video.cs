@@ -507,9 +507,9 @@ list: a vector of string values, where each string value is a camera device name
             string fname = CheckVideoFilename("vidplay", fileName, false);
             // An Object of null value is the "no filter" marker that the one-argument overloads
             // pass; any other non-lambda value is rejected.
-            if (callbackFunction.type != QValue.Types.Object || callbackFunction.value != null)
+            if (callbackFunction.type != QValue.Types.QVT_UNTYPEDOBJECT || callbackFunction.value != null)
             {
-                if (callbackFunction.type != QValue.Types.LambdaExpression)
+                if (callbackFunction.type != QValue.Types.QVT_LAMBDAEXPRESSION)
                 {
                     error("(vidplay) Second argument should be a lambda expression!");
                 }
@@ -547,7 +547,7 @@ list: a vector of string values, where each string value is a camera device name
             args_p1.recFilterThresh = 1f;
             frameData = new QObject();
 
-            if (callbackFunction.type == QValue.Types.LambdaExpression)
+            if (callbackFunction.type == QValue.Types.QVT_LAMBDAEXPRESSION)
             {
                 QLambdaExpression qLe = (QLambdaExpression)callbackFunction.value;
                 if (qLe.TypeInfo.inArgTypes.Length != 1)
@@ -643,7 +643,7 @@ list: a vector of string values, where each string value is a camera device name
                             // floats per pixel. For a 640x480 frame, each row is 640*4*4 = 10240
                             // bytes.
                             frameBuffer = (CuMatrix)ce.MatrixFactory.Alloc(AllocationFlags.None, typeof(float), new int[] { frame_height, frame_width, 4 });
-                            frameData["frame"] = new QValue(QValue.Types.Matrix, frameBuffer);
+                            frameData["frame"] = new QValue(QValue.Types.QVT_MATRIX, frameBuffer);
                             // The frame field of frameData holds its own reference to the matrix,
                             // so the allocation reference is released here. frameBuffer stays
                             // usable only as long as frameData keeps that field.
@@ -672,7 +672,7 @@ list: a vector of string values, where each string value is a camera device name
                             // presumably to keep frameData alive while the script holds it; the
                             // matching release is not in this callback.
                             frameData.Addref();
-                            qLe.Invoke(new QValue(QValue.Types.Object, frameData));
+                            qLe.Invoke(new QValue(QValue.Types.QVT_UNTYPEDOBJECT, frameData));
                             // The same CUDAMemCpy2D is reused, so every src and dst field used by
                             // the copy back is reset explicitly, overwriting the values left over
                             // from the earlier copy.
@@ -741,7 +741,7 @@ list: a vector of string values, where each string value is a camera device name
         private static string CheckVideoFilename(string src, QValue fileName, bool write)
         {
             RuntimeSystem.LocateFileDirs dirs = default(RuntimeSystem.LocateFileDirs);
-            if (fileName.type != QValue.Types.String)
+            if (fileName.type != QValue.Types.QVT_STRING)
             {
                 error(string.Format("({0}) First argument 'filename' should be a string!", src));
             }
@@ -814,6 +814,8 @@ list: a vector of string values, where each string value is a camera device name
                 args.avg_frame_rate = args_p1.avg_frame_rate;
                 args.handle = args_p1.handle;
                 args.pixel_aspect_ratio = args_p1.pixel_aspect_ratio;
+                args.bit_rate = args_p1.bit_rate;
+                args.video_bit_rate = args_p1.video_bit_rate;
             }
             else
             {
@@ -917,7 +919,7 @@ list: a vector of string values, where each string value is a camera device name
             // Any non-object argument is rejected through the script error function, so the
             // QObject.Null default from the shorter overloads passes this check. When it holds no
             // object, the codec fields below keep their zero defaults.
-            if (vcodecSettings.type != QValue.Types.Object)
+            if (vcodecSettings.type != QValue.Types.QVT_UNTYPEDOBJECT)
             {
                 es.Push("(vidsave) Second argument should be an untyped object!");
                 ce.FunctionCall("error", 1);
@@ -998,7 +1000,7 @@ list: a vector of string values, where each string value is a camera device name
             open_args.handle = use_pack1 ? args_p1.handle : args.handle;
             if (status != 0)
             {
-                error("(vidsave) ", args.errorMsg ?? "Unspecified error");
+                error("(vidsave) ", (use_pack1 ? args_p1.errorMsg : args.errorMsg) ?? "Unspecified error");
             }
             return create_stream(ref open_args, null); 
         }
@@ -1050,9 +1052,9 @@ list: a vector of string values, where each string value is a camera device name
             // Pinning keeps the managed array at a fixed address while native code writes the
             // decoded frame into it; hdl is always freed in the finally block.
             GCHandle hdl = GCHandle.Alloc(rgb_data.raw, GCHandleType.Pinned);
-            // Discard mode marks the previous contents as unneeded, because the whole frame is
+            // NoCopy mode marks the previous contents as unneeded, because the whole frame is
             // overwritten.
-            rgb_data.BeginWrite(BeginWriteModes.Discard);
+            rgb_data.BeginWrite(BeginWriteModes.NoCopy);
             try
             {
                 ICommand cmd = ce.CreateCommand();
@@ -1128,13 +1130,13 @@ list: a vector of string values, where each string value is a camera device name
             Matrix data = frame.value as Matrix;
             // data is checked against null only through frame.type, so a non-matrix value reaches
             // error() instead of dereferencing null.
-            if (frame.type != QValue.Types.Matrix || data.elemTypeId != GetMatrixElemTypeId(st.bits_per_color) || data.dim3 != 3)
+            if (frame.type != QValue.Types.QVT_MATRIX || data.elemTypeId != GetMatrixElemTypeId(st.bits_per_color) || data.dim3 != 3)
             {
                 error("(vidwriteframe) Third argument should be an {0} matrix with 3 color components!", GetMatrixElemTypeId(st.bits_per_color).ToString().ToLower());
             }
             // The timestamp must be an Int QValue even though it is passed on as a double in
             // seconds.
-            if (pts.type != QValue.Types.Int)
+            if (pts.type != QValue.Types.QVT_SCALAR)
             {
                 error("(vidwriteframe) Second argument should be the presentation timestamp!");
             }
@@ -1192,7 +1194,7 @@ list: a vector of string values, where each string value is a camera device name
             {
                 error("(vidseek) Video stream expected as argument!");
             }
-            if (position.type != QValue.Types.Int)
+            if (position.type != QValue.Types.QVT_SCALAR)
             {
                 error("(vidseek) Second argument 'position' should be a scalar value!");
             }

@@ -1,5 +1,5 @@
 using System;
-using Quasar.Computations.QObject;
+using static Quasar.Computations.QObject;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Quasar.Computations;

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Computations.Math.Optimization;
-using Quasar.Native;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
 using System.Xml;
@@ -260,25 +258,24 @@ namespace Quasar.Xml
             XmlNode node;
 
             switch (obj.type) {
-                case QValue.Types.SCALAR:
+                case QValue.Types.QVT_SCALAR:
                     node = this.add(name);
                     node.setAttribute("type", "scalar");
                     node.innertext = obj.ToString();
                     break;
-                case QValue.Types.CSCALAR:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     node = this.add(name);
                     node.setAttribute("type", "cscalar");
                     node.innertext = obj.ToString();
                     break;
-                case QValue.Types.STRING:
+                case QValue.Types.QVT_STRING:
                     node = this.add(name);
                     node.setAttribute("type", "string");
                     // The string is escaped here and the inner text setter escapes it again, so
                     // deserialize must decode once more after the DOM has unescaped it.
                     node.innertext = XmlLib.XmlEncode(obj.ToString());
                     break;
-                case QValue.Types.MATRIX:
-                case QValue.Types.LOGICAL:
+                case QValue.Types.QVT_MATRIX:
                 {
                     Matrix m = (Matrix)obj.value;
                     node = this.add(name);
@@ -295,7 +292,7 @@ namespace Quasar.Xml
                     // Reference or ref-counted elements are written as nested elem nodes, each
                     // with its linear index; other elements are written as one space-separated
                     // line, for example "1 2 3".
-                    if (m.IsElemRefCountable || m.elemTypeId == MatrixElemTypeId.Ref) {
+                    if (m.IsElemRefCountable || m.elemTypeId == MatrixElemTypeId.QValue) {
                         for (int k = 0; k < m.numel; k++) {
                             var elem = dataNode.serialize("elem",m.GetAt(k));
                             elem.setAttribute("index", k.ToString());
@@ -309,7 +306,7 @@ namespace Quasar.Xml
                     }
                     break;
                 }
-                case QValue.Types.CMATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                 {
                     ComplexMatrix m = (ComplexMatrix)obj.value;
                     node = this.add(name);
@@ -328,7 +325,7 @@ namespace Quasar.Xml
 
                     break;
                 }
-                case QValue.Types.OBJECT:
+                case QValue.Types.QVT_TYPEDOBJECT:
                 {
                     QTypedObject m = (QTypedObject)obj.value;
                     node = this.add(name);
@@ -348,7 +345,7 @@ namespace Quasar.Xml
                     }
                     break;
                 }
-                case QValue.Types.STRUCT:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                 {
                     QObject m = (QObject)obj.value;
                     node = this.add(name);
@@ -386,17 +383,16 @@ namespace Quasar.Xml
 
             QValue ret = default(QValue);
             switch (type.typeSpec) {
-                case QValue.Types.SCALAR:
+                case QValue.Types.QVT_SCALAR:
                     ret = new QValue(Double.Parse(child.innertext));
                     break;
-                case QValue.Types.CSCALAR:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     ret = new QValue((Complex)Convert.ChangeType(child.innertext, typeof(Complex)));
                     break;
-                case QValue.Types.STRING:
+                case QValue.Types.QVT_STRING:
                     ret = new QValue(XmlLib.XmlDecode(child.innertext));
                     break;
-                case QValue.Types.MATRIX:
-                case QValue.Types.LOGICAL:
+                case QValue.Types.QVT_MATRIX:
                 {
                     // For a one-dimension type, ReadDims returns {1, numel}, a row shape.
                     var dims = XmlNode.ReadDims(child, type.max_dims);
@@ -407,7 +403,7 @@ namespace Quasar.Xml
 
                     Matrix m = XmlLib.ce.MatrixFactory.New(AllocationFlags.None, data, dims);
                     ret = m;
-                    if (m.IsElemRefCountable || m.elemTypeId == MatrixElemTypeId.Ref) {
+                    if (m.IsElemRefCountable || m.elemTypeId == MatrixElemTypeId.QValue) {
                         // Children are placed by their position, not by their index attribute;
                         // this relies on the order in which serialize wrote them.
                         for (int i = 0; i < child._children.Count; i++) {
@@ -426,7 +422,7 @@ namespace Quasar.Xml
 
                     break;
                 }
-                case QValue.Types.CMATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                 {
                     var dims = XmlNode.ReadDims(child, type.max_dims);
                     var type2 = type.GetElementType().GetRawType(XmlLib.ce.TypeEnvironment, false);
@@ -440,7 +436,7 @@ namespace Quasar.Xml
 
                     break;
                 }
-                case QValue.Types.OBJECT:
+                case QValue.Types.QVT_TYPEDOBJECT:
                 {
                     // Both isnull branches depend on the attribute written by serialize; a missing
                     // attribute yields an empty string, which Convert.ToBoolean rejects.
@@ -457,7 +453,7 @@ namespace Quasar.Xml
                     }
                     break;
                 }
-                case QValue.Types.STRUCT:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                 {
                     bool isnull = Convert.ToBoolean(child.getAttribute("isnull"));
                     if (isnull)

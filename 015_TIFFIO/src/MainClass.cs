@@ -26,7 +26,7 @@ namespace TIFFIO
             // 'tic' is part of the imported core library
             CoreLibrary.tic();
             // 'tiffread' is exported from the imported TIFFIO library
-            TIFFIO.tiffread((QValue)"F:\\Data\\sample_user\\MAM data-set\\Stack.tif", new QValue(10d));
+            TIFFIO.tiffread((QValue)args[0], new QValue(10d));
             CoreLibrary.toc(new QValue[] { (QValue)"Loading" });
 
             // Get the returned object from the evaluation stack

@@ -53,7 +53,7 @@ namespace TIFFIO
         {
             int[] indexes = null;
 
-            if (fileName.type != QValue.Types.String)
+            if (fileName.type != QValue.Types.QVT_STRING)
                 throw new ArgumentException("(tiffread) Argument 'filename' should be a string!");
 
             string searchDirs = string.Empty;
@@ -92,14 +92,14 @@ namespace TIFFIO
                 // last but not least we need to figure out which slice indexes to actually read
                 switch (sliceRange.type)
                 {
-                    case QValue.Types.Scalar:
+                    case QValue.Types.QVT_SCALAR:
                         // A scalar selects one slice; a value of 10 gives indexes = {10}, which
                         // needs at least 11 directories.
                         indexes = new int[] { sliceRange.ToInt() };
                         if (indexes[0] < 0 || !(indexes[0] < slices))
                             throw new ArgumentException(string.Format("(tiffread) slice index must be between 0 and {0} (I got {1})!", slices - 1, indexes[0]));
                         break;
-                    case QValue.Types.Matrix:
+                    case QValue.Types.QVT_MATRIX:
                         Matrix rangeMtx = (Matrix)sliceRange.value;
                         if (rangeMtx.numdims != 1)
                             throw new ArgumentException("tiffread) slice index must be either a vector or a scalar!");
@@ -112,15 +112,13 @@ namespace TIFFIO
                                 throw new ArgumentException(string.Format("(tiffread) slice index must be between 0 and {0} (I got {1})!", slices - 1, idx));
                         }
                         break;
-                    case QValue.Types.Unassigned:
+                    case QValue.Types.QVT_VOID:
                         // Only the all-slices marker fills indexes; any other unassigned value
                         // leaves it null and fails further on.
                         if (sliceRange.Equals((object)QValue.SliceIndexAll))
                         {
-                            // A single-directory file is given index 1 rather than 0, which the
-                            // loop then passes to SetDirectory as it stands.
                             if (slices == 1)
-                                indexes = new int[] { 1 };
+                                indexes = new int[] { 0 };
                             else
                                 indexes = Enumerable.ToArray(Enumerable.Range(0, slices));
                         }
@@ -161,7 +159,7 @@ namespace TIFFIO
 
                     // Row-major height x width x channels, so scanlines of interleaved samples can
                     // be appended in file order.
-                    Matrix slice = ce.MatrixFactory.Alloc(AllocationFlags.RowMajor, ce.FltType, height, width, channels);
+                    Matrix slice = ce.MatrixFactory.Alloc(AllocationFlags.None, ce.FltType, height, width, channels);
                     slice.BeginWrite();
 
                     // "data" aliases the first slice for callers that expect a single-image file.
@@ -256,11 +254,11 @@ namespace TIFFIO
             QObject value;
             switch (qValue.type)
             {
-                case QValue.Types.Object:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     value = (QObject)qValue.value;
                     value.Addref();
                     break;
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     // A bare matrix is wrapped as an object with only a "data" field, so the
                     // default tags apply.
                     value = new QObject();
@@ -285,7 +283,7 @@ namespace TIFFIO
                         TiffTag tag = (TiffTag)Enum.Parse(typeof(TiffTag), field);
                         // Fields are matched by lower-case tag name, the reverse of tiffread. The
                         // current default supplies the CLR type to convert into.
-                        if (tag != TiffTag.IGNORE && value.TryGetValue(field.ToLower(), ref val))
+                        if (tag != TiffTag.IGNORE && value.TryGetValue(field.ToLower(), out val))
                         {
                             image.SetField(tag, FromQValue(val, image.GetFieldDefaulted(tag)[0]));
                         }
@@ -294,7 +292,7 @@ namespace TIFFIO
                     QValue slicesVal = default(QValue);
                     Matrix slices = null;
                     // "slices" takes precedence over "data" when both are present.
-                    if (value.TryGetValue("slices", ref slicesVal))
+                    if (value.TryGetValue("slices", out slicesVal))
                     {
                         slices = (Matrix)slicesVal.value;
                         slices.Addref();
@@ -302,7 +300,7 @@ namespace TIFFIO
 
                     QValue imgVal = default(QValue);
                     Matrix imageMtx = null;
-                    if (value.TryGetValue("data", ref imgVal))
+                    if (value.TryGetValue("data", out imgVal))
                     {
                         imageMtx = (Matrix)imgVal.value;
                     }

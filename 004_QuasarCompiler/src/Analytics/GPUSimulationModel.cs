@@ -1275,9 +1275,9 @@ namespace Quasar.Compiler.Analytics
                 
                 switch (ins.Type)
                 {
-                    case InstructionTypes.Keyword:
+                    case InstructionTypes.II_KEYWORD:
                         var keyword = (InstructionNodes.Keyword) ins;
-                        if (keyword.keyword == KeywordTypes.SyncThreads)
+                        if (keyword.keyword == KeywordTypes.KW_SYNCTHREADS)
                             list.Add(new Instruction(list.Count, new int[0], Actions.Barrier));
                         break;
                 }
@@ -1292,19 +1292,19 @@ namespace Quasar.Compiler.Analytics
                 valueInfo.Clear();          
                 ins.Expr.UnconvertToRNF();
 
-                foreach (var node in ins.Expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.LeftRight))
+                foreach (var node in ins.Expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst))
                 {
                     switch (node.symbol.type)
                     {
                         // Handle variables
-                        case SymbolTypes.Identifier:
+                        case SymbolTypes.Variable:
                             if (node.IsInAssignmentRHS() && Utils_II.IsScalar(node.TypeInfo))
                             {
                                 // scalar variable read
                                 Add(list, node, new int[0], Actions.ReadRegister);
                             }
                             break;
-                        case SymbolTypes.ArrayAccess:
+                        case SymbolTypes.ArrayIndexer:
                             if (node.IsInAssignmentRHS() && !node.IsVectorExpr())
                             {
                                 var varName = node.GetVariableName();
@@ -1320,14 +1320,14 @@ namespace Quasar.Compiler.Analytics
                                 var right = node.children[1];
                                 switch (left.symbol.type)
                                 {
-                                    case SymbolTypes.ArrayAccess:
+                                    case SymbolTypes.ArrayIndexer:
                                         var arrayName = left.GetVariableName();
                                         ArrayWrite(function, list, arrayName, node, left.children, right);
                                         break;
                                 }
                             }
-                            else if (node.symbol.IsOperator(OperatorTypes.Plus) || node.symbol.IsOperator(OperatorTypes.Minus) ||
-                                node.symbol.IsOperator(OperatorTypes.Times) || node.symbol.IsOperator(OperatorTypes.Divide))
+                            else if (node.symbol.IsOperator(OperatorTypes.OP_ADD) || node.symbol.IsOperator(OperatorTypes.OP_SUB) ||
+                                node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || node.symbol.IsOperator(OperatorTypes.OP_DIVIDE))
                             {
                                 // Non-integral types count as float arithmetic.
                                 if ((node.TypeInfo.flags & QTypeInfo.Flags.Integral) == 0)
@@ -1366,10 +1366,10 @@ namespace Quasar.Compiler.Analytics
                             {
                                 if (node.parent != null)
                                 {
-                                    if (node.parent.symbol.IsOperator(OperatorTypes.Assignment))
+                                    if (node.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                                     {
-                                        if (node.parent.children[0].symbol.type == SymbolTypes.Identifier
-                                            || node.parent.children[0].symbol.type == SymbolTypes.Dereference)
+                                        if (node.parent.children[0].symbol.type == SymbolTypes.Variable
+                                            || node.parent.children[0].symbol.type == SymbolTypes.Referencer)
                                         {
                                             var varName = node.parent.children[0].GetVariableName();
                                             // Marks the variable as shared so later reads and

@@ -34,12 +34,12 @@ namespace Quasar.Compiler.CodeFactory
                 // A Val node whose left side is a variable reference is read as a keyed argument,
                 // key taken from that reference and value from its right child.
                 if (child.symbol.IsOperator(OperatorTypes.Val) &&
-                    child.children[0].symbol.type == SymbolTypes.VariableRef)
+                    child.children[0].symbol.type == SymbolTypes.Variable)
                 {
                     var key = (String)child.children[0].symbol.value;
                     @params.Add(key, child.children[1]);
                 }
-                else if (child.symbol.type == SymbolTypes.Constant)
+                else if (child.symbol.type == SymbolTypes.Scalar)
                 {
                     var key = (String)child.symbol.value;
                     @params.Add(key, null);

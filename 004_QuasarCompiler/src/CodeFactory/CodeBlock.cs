@@ -222,7 +222,7 @@ namespace Quasar.Compiler.CodeFactory
                 if (this.Range.SkipLocalFunctions(ref it))
                     continue;
 
-                if(it.Type == InstructionTypes.EXPR)
+                if(it.Type == InstructionTypes.II_EXPRESSION)
                 {
                     var expr = it.Expr;
                     if(expr.symbol.type == SymbolTypes.Variable)
@@ -478,7 +478,6 @@ namespace Quasar.Compiler.CodeFactory
                     else goto case SymbolTypes.Function;
 
                 case SymbolTypes.Function:
-                case SymbolTypes.Symbol:
                     string varname = (string)sym.value;
                     if (mapping.TryGetValue(varname, out mapped))
                     {
@@ -487,7 +486,7 @@ namespace Quasar.Compiler.CodeFactory
                     }
                     break;
 
-                case SymbolTypes.VariableDeclaration:
+                case SymbolTypes.VariableDecl:
                     VariableDeclaration varDecl = (VariableDeclaration)sym.value;
                     if (mapping.TryGetValue(varDecl.variableName, out mapped))
                     {
@@ -497,7 +496,7 @@ namespace Quasar.Compiler.CodeFactory
                     break;
 
                 case SymbolTypes.Operator:
-                    if (sym.IsOperator(OperatorTypes.LambdaExpression))
+                    if (sym.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                     {
                         var lambdaExpr = child;
                         var args = GetLambdaExpressionParameterList(lambdaExpr, null, null);
@@ -693,7 +692,7 @@ namespace Quasar.Compiler.CodeFactory
 
             bool changed = false;
 
-            expr.Visit(ExpressionTreeNode.VisitingStrategy.TopDown, child =>
+            expr.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, child =>
             {
                 Symbol sym = child.symbol;
                 string varname;
@@ -740,7 +739,7 @@ namespace Quasar.Compiler.CodeFactory
                     }
                     break;
 
-                case SymbolTypes.VariableDeclaration:
+                case SymbolTypes.VariableDecl:
                     VariableDeclaration varDecl = (VariableDeclaration)sym.value;
                     if (!substituteDefAssignLhs && child.parent != null && child.parent.IsReferencer())
                         return false;
@@ -772,7 +771,7 @@ namespace Quasar.Compiler.CodeFactory
                             {
                                 isLocal = true;
                                 success = true;
-                                return new QTypeInfo(QValue.Types.Int32, 1, QTypeInfo.Flags.LocalConstant, null)
+                                return new QTypeInfo(QValue.Types.QVT_SCALAR, 1, QTypeInfo.Flags.LocalConstant, null)
                                 {
                                     constantValue = new QValue(value)
                                 };
@@ -791,7 +790,6 @@ namespace Quasar.Compiler.CodeFactory
                     }
                     break;
 
-                case SymbolTypes.Symbol:
                     if(!substituteDefAssignLhs && child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.dereference)
                         && object.ReferenceEquals(child, child.parent.children[0]))
                     {
@@ -817,7 +815,7 @@ namespace Quasar.Compiler.CodeFactory
                     if (mapping.TryGetValue(varname, out mapExpr))
                     {
                         child.ConvertToRNF(null, /*isFunction*/ true);
-                        if(mapExpr.symbol.IsOperator(OperatorTypes.LambdaExpression))
+                        if(mapExpr.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                         {
                             SubstituteLambdaExpression(child, mapExpr);
                         }
@@ -833,7 +831,7 @@ namespace Quasar.Compiler.CodeFactory
                     break;
 
                 case SymbolTypes.Operator:
-                    if (child.symbol.IsOperator(OperatorTypes.LambdaExpression))
+                    if (child.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                     {
                         var lambdaExpr = child;
                         var args = GetLambdaExpressionParameterList(lambdaExpr, null, null);
@@ -862,11 +860,11 @@ namespace Quasar.Compiler.CodeFactory
 
         private static bool IsValidLHS(ExpressionTreeNode expr) =>
                expr.symbol.type == SymbolTypes.Variable
-            || expr.symbol.type == SymbolTypes.Symbol
+            || expr.symbol.type == SymbolTypes.Variable
             || expr.symbol.type == SymbolTypes.Dollar
-            || expr.symbol.type == SymbolTypes.Dereference
+            || expr.symbol.type == SymbolTypes.Referencer
             || expr.symbol.type == SymbolTypes.LoopVariables
-            || expr.symbol.type == SymbolTypes.VariableDeclaration;
+            || expr.symbol.type == SymbolTypes.VariableDecl;
 
 
         /// <summary>
@@ -955,7 +953,7 @@ namespace Quasar.Compiler.CodeFactory
                             continue;
                         goto case SymbolTypes.Function;
 
-                    case SymbolTypes.VariableDeclaration:
+                    case SymbolTypes.VariableDecl:
                         {
                             string varName = ((VariableDeclaration)sym.value).variableName;
                             if (searchVar == null || varName == searchVar)
@@ -968,7 +966,6 @@ namespace Quasar.Compiler.CodeFactory
                         break;
 
                     case SymbolTypes.Function:
-                    case SymbolTypes.Symbol:
                         {
                             string varName = (string)sym.value;
                             if (searchVar == null || varName == searchVar)
@@ -1003,7 +1000,6 @@ namespace Quasar.Compiler.CodeFactory
                     goto case SymbolTypes.Function;
 
                 case SymbolTypes.Function:
-                case SymbolTypes.Symbol:
                     {
                         string varName = (string)sym.value;
                         if (searchVar == null || varName == searchVar)
@@ -1016,7 +1012,7 @@ namespace Quasar.Compiler.CodeFactory
 
                 // Dereference and indexer nodes are only reported for a specific searchVar whose
                 // base variable matches.
-                case SymbolTypes.Dereference:
+                case SymbolTypes.Referencer:
                 case SymbolTypes.ArrayIndexer:
                     if (searchVar != null && child.children[0].IsVariableRefWithName(searchVar))
                         yield return child;
@@ -1045,7 +1041,7 @@ namespace Quasar.Compiler.CodeFactory
                         }
                         break;
 
-                    case SymbolTypes.InlineFunctionReference:
+                    case SymbolTypes.Referencer:
                         if (child.children[0].symbol.type == SymbolTypes.Variable)
                         {
                             var varName = (string)child.children[0].symbol.value;
@@ -1067,7 +1063,7 @@ namespace Quasar.Compiler.CodeFactory
         }
 
         public IEnumerable<ExpressionTreeNode> EnumFunctionCalls(
-            ExpressionTreeNode parent, string searchFn = null, ExpressionTreeNode.VisitingStrategy strategy = ExpressionTreeNode.VisitingStrategy.TopDown)
+            ExpressionTreeNode parent, string searchFn = null, ExpressionTreeNode.VisitingStrategy strategy = ExpressionTreeNode.VisitingStrategy.ParentFirst)
         {
             foreach (ExpressionTreeNode child in parent.GetEnumerator(strategy))
             {
@@ -1087,7 +1083,7 @@ namespace Quasar.Compiler.CodeFactory
 
                 // NB: For the case of inline-function-reference, we explicitly do not
                 //     allow dynamic name expressions here as the name should be known statically! 
-                case SymbolTypes.InlineFunctionReference:
+                case SymbolTypes.Referencer:
                     if(child.children[0].symbol.type == SymbolTypes.Variable)
                     {
                         string varName = (string)child.children[0].symbol.value;
@@ -1205,7 +1201,7 @@ namespace Quasar.Compiler.CodeFactory
         {
             this.EliminationPass(ins =>
                 !ins.IsNop() &&
-                ins.Type == InstructionTypes.EXPR &&
+                ins.Type == InstructionTypes.II_EXPRESSION &&
                 filter(ins.Expr), EliminationPassFlags.SkipLocalFunctions);
         }
 
@@ -1689,7 +1685,7 @@ namespace Quasar.Compiler.CodeFactory
 
         public IEnumerable<InstructionNodes.Keyword> EnumKeywordInstructions(bool skipLocalFunctions = true)
         {
-            return (skipLocalFunctions ? Range.LocalStatements : Range).Where(r => r.Type == InstructionTypes.KEYWORD)
+            return (skipLocalFunctions ? Range.LocalStatements : Range).Where(r => r.Type == InstructionTypes.II_KEYWORD)
                 .OfType<InstructionNodes.Keyword>();
         }
 
@@ -1722,7 +1718,7 @@ namespace Quasar.Compiler.CodeFactory
         {
             this.EliminationPass(node =>
             {
-                if(node.Type != InstructionTypes.EXPR || !node.Expr.IsCodeAttribute())
+                if(node.Type != InstructionTypes.II_EXPRESSION || !node.Expr.IsCodeAttribute())
                     return false;
 
                 var codeAttribute = new CodeAttribute(node.Expr);
@@ -1831,7 +1827,7 @@ namespace Quasar.Compiler.CodeFactory
         public static bool IsVariableAssignment(ExpressionTreeNode parent, ExpressionTreeNode node)
         {
             return parent != null && node.symbol.type == SymbolTypes.Variable
-                && parent.symbol.IsOperator(OperatorTypes.Assignment)
+                && parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                 && object.ReferenceEquals(node, parent.children[0]);
         }
 
@@ -2068,7 +2064,7 @@ namespace Quasar.Compiler.CodeFactory
 
         private void BeginLog(ITransformLogger logger, string transformName)
         {
-            logger.BeginPass(transformName, string.Empty, PlatformTargets.All);
+            logger.BeginPass(transformName, string.Empty, PlatformTargets.Default);
         }
 
         private void EndLog(ITransformLogger logger, bool result)
@@ -2131,7 +2127,7 @@ namespace Quasar.Compiler.CodeFactory
         }
         #endregion
 
-        public bool IsSingleExpression { get { return items.Count == 1 && items.First.Type == InstructionTypes.EXPR; } }
+        public bool IsSingleExpression { get { return items.Count == 1 && items.First.Type == InstructionTypes.II_EXPRESSION; } }
         public ExpressionTreeNode Expression { get { return !IsSingleExpression ? null : items.First.Expr; } }
 
         internal void SetLineNumber(LineNumberRange range)
@@ -2280,7 +2276,7 @@ namespace Quasar.Compiler.CodeFactory
                     compiler.LocalContext.fd = new FunctionDescriptor()
                     {
                         name = "$global$",
-                        functionType = FunctionTypes.KERNEL,
+                        functionType = FunctionTypes.KernelFunction,
                         outArgs = new ArgumentDecl[0],
                         inArgs = new ArgumentDecl[0],
                     };

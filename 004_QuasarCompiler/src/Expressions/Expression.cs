@@ -35,7 +35,7 @@ namespace Quasar.Compiler.Expressions
 		{
 			if (Object.ReferenceEquals(expr, null))
 				return null;
-			if (expr.node.symbol.type != SymbolTypes.StringLiteral)
+			if (expr.node.symbol.type != SymbolTypes.String)
 				throw new GenericCompilerException("Expression '{0}': string value expected!", expr.node.ToString ());
 
 			return (string)expr.node.symbol.value;
@@ -49,7 +49,7 @@ namespace Quasar.Compiler.Expressions
 		{
 			if (Object.ReferenceEquals(expr, null))
 				return null;
-			if (expr.node.symbol.type != SymbolTypes.ValueLiteral)
+			if (expr.node.symbol.type != SymbolTypes.QValue)
 				throw new GenericCompilerException("Expression '{0}': scalar value expected!", expr.node.ToString ());
 
 			return Convert.ToInt32(expr.node.symbol.value);
@@ -64,7 +64,7 @@ namespace Quasar.Compiler.Expressions
 			if (Object.ReferenceEquals(expr, null))
 				return null;
 
-			if (expr.node.symbol.type != SymbolTypes.Identifier)
+			if (expr.node.symbol.type != SymbolTypes.Variable)
 				throw new GenericCompilerException("Expression '{0}': boolean value expected!", expr.node.ToString ());
 
 			return Convert.ToBoolean(expr.node.symbol.value);
@@ -75,7 +75,7 @@ namespace Quasar.Compiler.Expressions
 			if (Object.ReferenceEquals(expr, null))
 				return null;
 
-			if (expr.node.symbol.type != SymbolTypes.Identifier)
+			if (expr.node.symbol.type != SymbolTypes.Variable)
 				throw new GenericCompilerException("Expression '{0}': variable reference expected!", expr.node.ToString ());
 
 			// Only the name is taken from the node; the type is set to "??".
@@ -84,7 +84,7 @@ namespace Quasar.Compiler.Expressions
 
 		public bool Equals (string value)
 		{
-			return node.symbol.type == SymbolTypes.StringLiteral && (string)node.symbol.value == value;
+			return node.symbol.type == SymbolTypes.String && (string)node.symbol.value == value;
 		}
 
         public override bool Equals(object obj)

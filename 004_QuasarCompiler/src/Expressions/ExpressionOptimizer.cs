@@ -184,7 +184,7 @@ namespace Quasar.Compiler.Expressions
 				}
 				// "...name" marks a variadic parameter. "name:type" declares a type, and a bare
 				// name leaves the type unspecified.
-				ArgumentDecl argumentDecl = ExpressionCompiler.ParseArgumentDeclaration((array.Length == 1) ? new Symbol(SymbolTypes.ArgumentName, text) : new Symbol(SymbolTypes.ArgumentDeclaration, new VariableDeclaration(text, array[1])), null, typeCache);
+				ArgumentDecl argumentDecl = ExpressionCompiler.ParseArgumentDeclaration((array.Length == 1) ? new Symbol(SymbolTypes.Variable, text) : new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(text, array[1])), null, typeCache);
 				expressionTreeNode.variables.Add(argumentDecl.name, argumentDecl.type);
 				if (flag)
 				{
@@ -247,7 +247,7 @@ namespace Quasar.Compiler.Expressions
 			};
 			// A meta-function whose name is a pattern variable is rebuilt as a call through that
 			// variable, so any function name can match it.
-			if (searchExpr.symbol.type == SymbolTypes.MetaFunction && searchExpr.variables.ContainsKey(searchExpr.GetFunctionName()))
+			if (searchExpr.symbol.type == SymbolTypes.Function && searchExpr.variables.ContainsKey(searchExpr.GetFunctionName()))
 			{
 				PostFixExpressionBuilder postFixExpressionBuilder = new PostFixExpressionBuilder();
 				QTypeInfo qTypeInfo = searchExpr.variables[searchExpr.GetFunctionName()];
@@ -263,7 +263,7 @@ namespace Quasar.Compiler.Expressions
 			// Counts parameters with a fixed or constrained matrix size. More of them give a
 			// higher rank when choosing among matches.
 			int numFixedMatrixDims = searchExpr.variables.Values.Count((QTypeInfo var) => var.InferMatrixSize() != null || (var as ConstrainedMatrixTypeInfo)?.dimsExpr != null);
-			if (searchExpr.flags.HasFlag(ExpressionTreeNode.Flags.Variadic))
+			if (searchExpr.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 			{
 				OrderedDictionary<string, QTypeInfo> variables = searchExpr.variables;
 				string[] array = (from b in variables
@@ -279,7 +279,7 @@ namespace Quasar.Compiler.Expressions
 					};
 				}
 				string variadicArgName = array.Last();
-				Func<ExpressionTreeNode, bool> predicate = (ExpressionTreeNode c) => (c.symbol.type == SymbolTypes.ArgumentName || c.symbol.type == SymbolTypes.MetaFunction) && (string)c.symbol.value == variadicArgName;
+				Func<ExpressionTreeNode, bool> predicate = (ExpressionTreeNode c) => (c.symbol.type == SymbolTypes.Variable || c.symbol.type == SymbolTypes.Function) && (string)c.symbol.value == variadicArgName;
 				// The variadic variable has to occur exactly once, or the argument span cannot be
 				// worked out.
 				if (searchExpr.Count(predicate) != 1)
@@ -310,12 +310,12 @@ namespace Quasar.Compiler.Expressions
 					if (expressionTreeNode != null)
 					{
 						OrderedDictionary<string, QTypeInfo> orderedDictionary = searchExpr.variables;
-						if (expressionTreeNode.symbol.type == SymbolTypes.MetaFunction)
+						if (expressionTreeNode.symbol.type == SymbolTypes.Function)
 						{
 							// A lambda capture of the variadic variable has to refer to at least
 							// one other bound variable. Otherwise the elements could not be told
 							// apart.
-							bool flag = !orderedDictionary.Keys.Take(orderedDictionary.Count - 1).Aggregate(false, (bool current, string boundVariable) => current | expressionTreeNode.Any((ExpressionTreeNode p) => p.symbol.type == SymbolTypes.ArgumentName && p.GetVariableName() == boundVariable));
+							bool flag = !orderedDictionary.Keys.Take(orderedDictionary.Count - 1).Aggregate(false, (bool current, string boundVariable) => current | expressionTreeNode.Any((ExpressionTreeNode p) => p.symbol.type == SymbolTypes.Variable && p.GetVariableName() == boundVariable));
 							if (flag)
 							{
 								onError?.Invoke("Improper variadic reduction `{0}`: lambda capture `{1}` should contain at least 1 bound variable (`{2}`)", searchExpr.ToString(true, true, true), expressionTreeNode.ToString(), string.Join("`, `", orderedDictionary.Keys.Take(orderedDictionary.Count - 1)));
@@ -334,7 +334,7 @@ namespace Quasar.Compiler.Expressions
 							{
 								ExpressionTreeNode expressionTreeNode2 = searchExpr.DeepCopy();
 								ExpressionTreeNode nodeByPath = expressionTreeNode2.GetNodeByPath(searchExpr.GetPath(expressionTreeNode));
-								nodeByPath.symbol.Set(new Symbol(SymbolTypes.Function, flag2 ? OperatorTypes.Add : OperatorTypes.Multiply, 1));
+								nodeByPath.symbol.Set(new Symbol(SymbolTypes.Function, flag2 ? OperatorTypes.OP_ADD : OperatorTypes.OP_MULTIPLY, 1));
 								nodeByPath.children = nodeByPath.children[0].children;
 								ExpressionTree.SetParent(nodeByPath);
 								reduction = new ReductionDefinition
@@ -440,7 +440,7 @@ namespace Quasar.Compiler.Expressions
 		/// </summary>
 		private static Symbol GetReductionKey(ExpressionTreeNode searchExpr)
 		{
-			if (searchExpr.flags.HasFlag(ExpressionTreeNode.Flags.Variadic))
+			if (searchExpr.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 			{
 				return new Symbol(searchExpr.symbol.type, searchExpr.symbol.value, -1);
 			}
@@ -454,10 +454,10 @@ namespace Quasar.Compiler.Expressions
 		{
 			bool flag = false;
 			ExpressionTreeNode expressionTreeNode = searchExpr.children[0];
-			flag |= expressionTreeNode.symbol.type != SymbolTypes.ArgumentName;
+			flag |= expressionTreeNode.symbol.type != SymbolTypes.Variable;
 			for (int i = 1; i < searchExpr.children.Length && !flag; i++)
 			{
-				if (searchExpr.children[i].symbol.type != SymbolTypes.ArgumentName || !searchExpr.children[i].type.Equals(expressionTreeNode.type))
+				if (searchExpr.children[i].symbol.type != SymbolTypes.Variable || !searchExpr.children[i].type.Equals(expressionTreeNode.type))
 				{
 					flag = true;
 				}
@@ -495,12 +495,12 @@ namespace Quasar.Compiler.Expressions
 
 		public bool FieldExists(TypedObjectInfo type, string name)
 		{
-			Symbol key = new Symbol(SymbolTypes.Field, name);
+			Symbol key = new Symbol(SymbolTypes.MemberReference, name);
 			if (root.children.TryGetValue(key, out var value))
 			{
 				foreach (Entry option in value.options)
 				{
-					if (option.node.type.type == QValue.Types.Object && option.node.TypeInfo.typedObjectDef.Equals(type))
+					if (option.node.type.type == QValue.Types.QVT_UNTYPEDOBJECT && option.node.TypeInfo.typedObjectDef.Equals(type))
 					{
 						return true;
 					}
@@ -511,23 +511,23 @@ namespace Quasar.Compiler.Expressions
 
 		public IEnumerable<ReductionDefinition> FindMethod(TypedObjectInfo type, string name, int num_args)
 		{
-			Symbol key = new Symbol(SymbolTypes.MethodCall, name, num_args);
+			Symbol key = new Symbol(SymbolTypes.MemberFunction, name, num_args);
 			if (root.children.TryGetValue(key, out var value))
 			{
 				foreach (Entry item in from option in value.options
-					where (option.node.type.type == QValue.Types.Object || option.node.type.type == QValue.Types.Class) && option.node.TypeInfo.typedObjectDef.Equals(type)
+					where (option.node.type.type == QValue.Types.QVT_UNTYPEDOBJECT || option.node.type.type == QValue.Types.QVT_TYPEDOBJECT) && option.node.TypeInfo.typedObjectDef.Equals(type)
 					select option)
 				{
 					yield return item.reduction;
 				}
 			}
-			key = new Symbol(SymbolTypes.MethodCall, name, 1);
+			key = new Symbol(SymbolTypes.MemberFunction, name, 1);
 			if (!root.children.TryGetValue(key, out var value2))
 			{
 				yield break;
 			}
 			foreach (Entry item2 in from option in value2.options
-				where (option.node.type.type == QValue.Types.Object || option.node.type.type == QValue.Types.Class) && option.node.flags.HasFlag(ExpressionTreeNode.Flags.Variadic) && option.node.TypeInfo.typedObjectDef.Equals(type)
+				where (option.node.type.type == QValue.Types.QVT_UNTYPEDOBJECT || option.node.type.type == QValue.Types.QVT_TYPEDOBJECT) && option.node.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic) && option.node.TypeInfo.typedObjectDef.Equals(type)
 				select option)
 			{
 				yield return item2.reduction;
@@ -664,10 +664,10 @@ namespace Quasar.Compiler.Expressions
 						break;
 					}
 				}
-				if (flag2 && verboseMode && ((maximum.reduction.searchExpression.flags | node.flags | maximum.node.flags) & ExpressionTreeNode.Flags.NoWarns) == 0 && infoCallback != null)
+				if (flag2 && verboseMode && ((maximum.reduction.searchExpression.flags | node.flags | maximum.node.flags) & ExpressionTreeNode.Flags.SuppressMessage) == 0 && infoCallback != null)
 				{
 					string text2 = ((maximum.reduction.parameters != null && maximum.reduction.parameters.Has("name")) ? $"`{maximum.reduction.parameters["name"]}`" : $"`{text} -> {maximum.node.ToString()}`");
-					infoCallback(CompilerMessage.Types.Info, 0, $"Applied reduction {text2} (with result type `{maximum.node.TypeInfo.ToString()}`) (see {Path.GetFileName(maximum.reduction.moduleFileName)} line {maximum.reduction.lineNumber})");
+					infoCallback(CompilerMessage.Types.Information, 0, $"Applied reduction {text2} (with result type `{maximum.node.TypeInfo.ToString()}`) (see {Path.GetFileName(maximum.reduction.moduleFileName)} line {maximum.reduction.lineNumber})");
 					flag = false;
 				}
 				list.Clear();
@@ -686,9 +686,9 @@ namespace Quasar.Compiler.Expressions
 				list3 = new List<MatchResult>(list);
 				num++;
 			}
-			if (verboseMode && list2.Count > 0 && showMissedOpportunities && (node.flags & ExpressionTreeNode.Flags.NoWarns) == 0)
+			if (verboseMode && list2.Count > 0 && showMissedOpportunities && (node.flags & ExpressionTreeNode.Flags.SuppressMessage) == 0)
 			{
-				list2 = list2.Where((MatchResult f) => (f.reduction.searchExpression.flags & ExpressionTreeNode.Flags.NoWarns) == 0).ToList();
+				list2 = list2.Where((MatchResult f) => (f.reduction.searchExpression.flags & ExpressionTreeNode.Flags.SuppressMessage) == 0).ToList();
 				if (list2.Count > 0)
 				{
 					foreach (MatchResult item in list2)
@@ -700,7 +700,7 @@ namespace Quasar.Compiler.Expressions
 						// A missed opportunity is reported only when the failing node has no type
 						// and the expected pattern node is neither a parametric matrix nor a free
 						// variable.
-						if (expectedNode != null && ExpressionTree.TypeInfoFromValue(nonMatchingNode.type).typeSpec == QValue.Types.None && !expectedNode.TypeInfo.IsParametricMatrixType(out QTypeInfo elementType) && (!expectedNode.IsVariableRef() || item.reduction.variables.ContainsKey(expectedNode.GetVariableName())))
+						if (expectedNode != null && ExpressionTree.TypeInfoFromValue(nonMatchingNode.type).typeSpec == QValue.Types.QVT_VOID && !expectedNode.TypeInfo.IsParametricMatrixType(out QTypeInfo elementType) && (!expectedNode.IsVariableRef() || item.reduction.variables.ContainsKey(expectedNode.GetVariableName())))
 						{
 							infoCallback(CompilerMessage.Types.Warning, 3, $"Warning: missed optimization opportunity of {item.node.ToString()}, reason: {GetReasonForFailureText(item, nonMatchingNode, expectedNode)} ({Path.GetFileName(item.reduction.moduleFileName)} line {item.reduction.lineNumber})");
 						}
@@ -709,9 +709,9 @@ namespace Quasar.Compiler.Expressions
 			}
 			// The summary is printed only after more than one reduction, and only when an
 			// applied-reduction message was also printed.
-			if (verboseMode && num > 1 && !flag && (node.flags & ExpressionTreeNode.Flags.NoWarns) == 0)
+			if (verboseMode && num > 1 && !flag && (node.flags & ExpressionTreeNode.Flags.SuppressMessage) == 0)
 			{
-				infoCallback(CompilerMessage.Types.Info, 0, $"Result after {num} reductions: `{node.ToString(false, false, true)}` ");
+				infoCallback(CompilerMessage.Types.Information, 0, $"Result after {num} reductions: `{node.ToString(false, false, true)}` ");
 			}
 			return num > 0;
 		}
@@ -759,7 +759,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				return;
 			}
-			if (!scanInsideLambdaExpr && node.symbol.IsOperator(OperatorTypes.Lambda))
+			if (!scanInsideLambdaExpr && node.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 			{
 				return;
 			}
@@ -819,11 +819,11 @@ namespace Quasar.Compiler.Expressions
 				// kind and arity is also tried, because a pattern variable can stand for any name.
 				// A meta-function is skipped when its name equals this one, since the exact lookup
 				// above already covered it.
-				if (node.symbol.type == SymbolTypes.FunctionCall || node.symbol.type == SymbolTypes.MetaFunction || node.symbol.type == SymbolTypes.ArgumentName)
+				if (node.symbol.type == SymbolTypes.Function || node.symbol.type == SymbolTypes.Function || node.symbol.type == SymbolTypes.Variable)
 				{
 					foreach (Symbol key in root.children.Keys)
 					{
-						if (key.type == node.symbol.type && key.num_args == node.symbol.num_args && (key.type != SymbolTypes.MetaFunction || (string)key.value != (string)node.symbol.value))
+						if (key.type == node.symbol.type && key.num_args == node.symbol.num_args && (key.type != SymbolTypes.Function || (string)key.value != (string)node.symbol.value))
 						{
 							value = root.children[key];
 							FindMatches(value, ((ExpressionTreeNode)node).children[0], matches, enableUserReductions);
@@ -912,7 +912,7 @@ namespace Quasar.Compiler.Expressions
 				return;
 			}
 			// The variadic arity relaxation applies only at the root of the pattern.
-			bool flag = search.parent == null && search.flags.HasFlag(ExpressionTreeNode.Flags.Variadic);
+			bool flag = search.parent == null && search.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic);
 			if (symbolEqualityComparer.Equals(expression.symbol, search.symbol) || (flag && symbolEqualityComparer.Equals(new Symbol(expression.symbol.type, expression.symbol.value, search.symbol.num_args), search.symbol) && expression.symbol.num_args >= search.symbol.num_args - 1))
 			{
 				Dictionary<string, ExpressionTreeNode> map = new Dictionary<string, ExpressionTreeNode>();
@@ -924,7 +924,7 @@ namespace Quasar.Compiler.Expressions
 				{
 					matches.Add(item);
 				}
-				else if (item.expectedNode == null || item.expectedNode.symbol.type == SymbolTypes.ArgumentName)
+				else if (item.expectedNode == null || item.expectedNode.symbol.type == SymbolTypes.Variable)
 				{
 					failures.Add(item);
 				}
@@ -961,14 +961,14 @@ namespace Quasar.Compiler.Expressions
 			}
 			switch (search.symbol.type)
 			{
-			case SymbolTypes.ArgumentName:
+			case SymbolTypes.Variable:
 			{
 				string text = (string)search.symbol.value;
 				if (matchInfo.TryGetValue(text, out var value))
 				{
 					switch (TypeInfoFromValue(expression.type).CompareToSpecification(value))
 					{
-					case TypeComparisonResult.Identical:
+					case TypeComparisonResult.Comply:
 					case TypeComparisonResult.Replace:
 					case TypeComparisonResult.ApproximateIndeterminate:
 						return true;
@@ -977,8 +977,8 @@ namespace Quasar.Compiler.Expressions
 				}
 				break;
 			}
-			case SymbolTypes.FunctionCall:
-				if (search.symbol.num_args != expression.symbol.num_args && !search.flags.HasFlag(ExpressionTreeNode.Flags.Variadic))
+			case SymbolTypes.Function:
+				if (search.symbol.num_args != expression.symbol.num_args && !search.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 				{
 					return false;
 				}
@@ -996,13 +996,13 @@ namespace Quasar.Compiler.Expressions
 			bool skipSymbolCheck = false;
 			switch (search.symbol.type)
 			{
-			case SymbolTypes.ArgumentName:
+			case SymbolTypes.Variable:
 			{
 				string text = (string)search.symbol.value;
 				// The target of an assignment is never bound to a pattern variable, unless the
 				// pattern keeps its context. Replacing it would rewrite the storage location
 				// rather than a value.
-				if ((object)expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.Assign) && search.parent != null && search.parent.symbol.IsOperator(OperatorTypes.Assign) && object.ReferenceEquals(expression, expression.parent.children[0]) && (search.flags & ExpressionTreeNode.Flags.PreserveContext) == 0)
+				if ((object)expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && search.parent != null && search.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]) && (search.flags & ExpressionTreeNode.Flags.PreserveContext) == 0)
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
@@ -1010,7 +1010,7 @@ namespace Quasar.Compiler.Expressions
 				}
 				// A range expression cannot stand as an argument to a meta-function or a constant
 				// in a pattern.
-				if (expression.symbol.IsOperator(OperatorTypes.Range) && ((search.parent?.symbol.type == SymbolTypes.MetaFunction) || (search.parent?.symbol.type == SymbolTypes.ConstantValue)))
+				if (expression.symbol.IsOperator(OperatorTypes.OP_DOTDOT) && ((search.parent?.symbol.type == SymbolTypes.Function) || (search.parent?.symbol.type == SymbolTypes.QValue)))
 				{
 					nonMatchingNode = expression;
 					expectedNode = search;
@@ -1024,15 +1024,15 @@ namespace Quasar.Compiler.Expressions
 				TypeComparisonResult typeComparisonResult = qTypeInfo.CompareToSpecification(value);
 				// These type results are the ones accepted. ReplacePerTypeCast counts only when
 				// vecX is treated as vec.
-				if (typeComparisonResult != TypeComparisonResult.Identical && typeComparisonResult != TypeComparisonResult.Replace && typeComparisonResult != TypeComparisonResult.Cast && (!comparisonFlags.HasFlag(ComparisonFlags.TreatVecXAsVec) || typeComparisonResult != TypeComparisonResult.ReplacePerTypeCast) && typeComparisonResult != TypeComparisonResult.Indeterminate && typeComparisonResult != TypeComparisonResult.ApproximateIndeterminate)
+				if (typeComparisonResult != TypeComparisonResult.Comply && typeComparisonResult != TypeComparisonResult.Replace && typeComparisonResult != TypeComparisonResult.Cast && (!comparisonFlags.HasFlag(ComparisonFlags.TreatVecXAsVec) || typeComparisonResult != TypeComparisonResult.ReplacePerTypeCast) && typeComparisonResult != TypeComparisonResult.Indeterminate && typeComparisonResult != TypeComparisonResult.ApproximateIndeterminate)
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
 					return false;
 				}
-				isExactMatch = isExactMatch && typeComparisonResult == TypeComparisonResult.Identical;
+				isExactMatch = isExactMatch && typeComparisonResult == TypeComparisonResult.Comply;
 				// The argument name ":" is a placeholder, never a value, so it does not match.
-				if (expression.symbol.type == SymbolTypes.ArgumentName && (string)expression.symbol.value == ":")
+				if (expression.symbol.type == SymbolTypes.Variable && (string)expression.symbol.value == ":")
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
@@ -1041,11 +1041,11 @@ namespace Quasar.Compiler.Expressions
 				// When the declared type is itself a type parameter, the first concrete type seen
 				// binds it. Bound variables that depend on it are specialised at the same time.
 				TypeParameter typeParameter = value as TypeParameter;
-				if (typeParameter != null && qTypeInfo.typeSpec != QValue.Types.None)
+				if (typeParameter != null && qTypeInfo.typeSpec != QValue.Types.QVT_VOID)
 				{
 					switch (qTypeInfo.CompareToSpecification(boundVariables[typeParameter.name]))
 					{
-					case TypeComparisonResult.Identical:
+					case TypeComparisonResult.Comply:
 					case TypeComparisonResult.Replace:
 						if (map[typeParameter.name] == null)
 						{
@@ -1059,10 +1059,10 @@ namespace Quasar.Compiler.Expressions
 						return false;
 					}
 				}
-				else if (value.IsGeneric && (value.typeSpec == QValue.Types.Matrix || value.typeSpec == QValue.Types.Vector) && value.typeParameters.Length > 0 && (typeParameter = value.typeParameters[0] as TypeParameter) != null)
+				else if (value.IsGeneric && (value.typeSpec == QValue.Types.QVT_MATRIX || value.typeSpec == QValue.Types.QVT_MATRIX) && value.typeParameters.Length > 0 && (typeParameter = value.typeParameters[0] as TypeParameter) != null)
 				{
 					QTypeInfo elementType = qTypeInfo.GetElementType();
-					if (!boundVariables.TryGetValue(typeParameter.name, out var value2) || elementType.CompareToSpecification(value2) != TypeComparisonResult.Identical)
+					if (!boundVariables.TryGetValue(typeParameter.name, out var value2) || elementType.CompareToSpecification(value2) != TypeComparisonResult.Comply)
 					{
 						expectedNode = search;
 						nonMatchingNode = expression;
@@ -1074,7 +1074,7 @@ namespace Quasar.Compiler.Expressions
 						map[typeParameter.name] = ExpressionTreeNodeUtils.Type(elementType);
 					}
 				}
-				else if (value.IsGeneric && (value.typeSpec == QValue.Types.Object || value.typeSpec == QValue.Types.Class) && value.typeParameters.Length > 0)
+				else if (value.IsGeneric && (value.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT || value.typeSpec == QValue.Types.QVT_TYPEDOBJECT) && value.typeParameters.Length > 0)
 				{
 					for (int i = 0; i < value.typeParameters.Length; i++)
 					{
@@ -1084,7 +1084,7 @@ namespace Quasar.Compiler.Expressions
 						typeParameter = value.typeParameters[i] as TypeParameter;
 						if (typeParameter != null)
 						{
-							if (!boundVariables.TryGetValue(typeParameter.name, out var value4) || (qTypeInfo3.CompareToSpecification(value4) != TypeComparisonResult.Identical && qTypeInfo3.CompareToSpecification(value4) != TypeComparisonResult.ForwardCast))
+							if (!boundVariables.TryGetValue(typeParameter.name, out var value4) || (qTypeInfo3.CompareToSpecification(value4) != TypeComparisonResult.Comply && qTypeInfo3.CompareToSpecification(value4) != TypeComparisonResult.ForwardCast))
 							{
 								expectedNode = search;
 								nonMatchingNode = expression;
@@ -1110,9 +1110,9 @@ namespace Quasar.Compiler.Expressions
 				expectedNode = null;
 				return true;
 			}
-			case SymbolTypes.FunctionCall:
+			case SymbolTypes.Function:
 			{
-				if (search.flags.HasFlag(ExpressionTreeNode.Flags.Variadic))
+				if (search.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 				{
 					VariadicCompareResult variadicCompareResult = CompareVariadically(expression, search, boundVariables, map, out nonMatchingNode, out expectedNode, ref isExactMatch, comparisonFlags);
 					if (variadicCompareResult == VariadicCompareResult.Success)
@@ -1132,7 +1132,7 @@ namespace Quasar.Compiler.Expressions
 				}
 				// A function-call pattern at the search root never matches the target side of an
 				// assignment.
-				if (search.parent == null && search.symbol.type == SymbolTypes.FunctionCall && expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.Assign) && object.ReferenceEquals(expression, expression.parent.children[0]))
+				if (search.parent == null && search.symbol.type == SymbolTypes.Function && expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]))
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
@@ -1146,13 +1146,13 @@ namespace Quasar.Compiler.Expressions
 				{
 					break;
 				}
-				if (value6.CompareToSpecification(value5) != TypeComparisonResult.Identical)
+				if (value6.CompareToSpecification(value5) != TypeComparisonResult.Comply)
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
 					return false;
 				}
-				if (value5.typeSpec != QValue.Types.None)
+				if (value5.typeSpec != QValue.Types.QVT_VOID)
 				{
 					isExactMatch = isExactMatch && value6.max_dims == value5.max_dims;
 				}
@@ -1167,7 +1167,7 @@ namespace Quasar.Compiler.Expressions
 				}
 				else
 				{
-					map[text] = new ExpressionTreeNode(new Symbol(SymbolTypes.ArgumentName, text2), ValueFromTypeInfo(value6));
+					map[text] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, text2), ValueFromTypeInfo(value6));
 				}
 				if (!expression.IsLeaf)
 				{
@@ -1190,20 +1190,19 @@ namespace Quasar.Compiler.Expressions
 				return true;
 			}
 			case SymbolTypes.GenericArgumentName:
-				if ((object)search.parent == null && search.symbol.type == SymbolTypes.GenericArgumentName && (object)expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.Assign) && object.ReferenceEquals(expression, expression.parent.children[0]))
+				if ((object)search.parent == null && search.symbol.type == SymbolTypes.GenericArgumentName && (object)expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]))
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
 					return false;
 				}
 				break;
-			case SymbolTypes.MetaFunction:
 			{
 				string functionName = search.GetFunctionName();
 				map.TryGetValue(functionName, out var value7);
 				// The meta-function's own name is compared first as a variable, so a repeated
 				// function variable has to keep the same name.
-				if (expression.symbol.type == SymbolTypes.MetaFunction && !string.IsNullOrEmpty(expression.GetFunctionName()) && !Compare(ExpressionTreeNodeUtils.MakeVariableRef(expression.GetFunctionName()), ExpressionTreeNodeUtils.MakeVariableRef(search.GetFunctionName()), boundVariables, map, out nonMatchingNode, out expectedNode, ref isExactMatch, comparisonFlags))
+				if (expression.symbol.type == SymbolTypes.Function && !string.IsNullOrEmpty(expression.GetFunctionName()) && !Compare(ExpressionTreeNodeUtils.MakeVariableRef(expression.GetFunctionName()), ExpressionTreeNodeUtils.MakeVariableRef(search.GetFunctionName()), boundVariables, map, out nonMatchingNode, out expectedNode, ref isExactMatch, comparisonFlags))
 				{
 					return false;
 				}
@@ -1211,7 +1210,7 @@ namespace Quasar.Compiler.Expressions
 				// from the matched subexpression, with the pattern's arguments as its parameters.
 				// Untyped parameters take the type of the matching variable uses in the
 				// expression.
-				if (functionName != string.Empty && boundVariables.ContainsKey(functionName) && (boundVariables[functionName].typeSpec == QValue.Types.None || boundVariables[functionName].typeSpec == QValue.Types.Function))
+				if (functionName != string.Empty && boundVariables.ContainsKey(functionName) && (boundVariables[functionName].typeSpec == QValue.Types.QVT_VOID || boundVariables[functionName].typeSpec == QValue.Types.QVT_FUNCTION))
 				{
 					ExpressionTreeNode[] array = CoreUtils.Map(search.children, (ExpressionTreeNode c) => c.DeepCopy());
 					if (!array.All((ExpressionTreeNode arg) => arg.IsVariableDecl() || arg.IsVariableRef()))
@@ -1224,7 +1223,7 @@ namespace Quasar.Compiler.Expressions
 						if (item.IsVariableRef(out argName))
 						{
 							int num = Array.FindIndex(array, (ExpressionTreeNode n) => n.IsVariableRef() && n.GetVariableName() == argName);
-							if (num >= 0 && array[num].TypeInfo.typeSpec == QValue.Types.None)
+							if (num >= 0 && array[num].TypeInfo.typeSpec == QValue.Types.QVT_VOID)
 							{
 								array[num].TypeInfo = item.TypeInfo;
 							}
@@ -1242,7 +1241,7 @@ namespace Quasar.Compiler.Expressions
 					// If the expression directly uses a bound variable, the lambda binding
 					// finishes the match. Otherwise skipSymbolCheck lets the children be compared
 					// even though the symbols differ.
-					if (expression.children == null || expression.children.Any((ExpressionTreeNode c) => c.symbol.type == SymbolTypes.ArgumentName && boundVariables.ContainsKey(c.GetVariableName())))
+					if (expression.children == null || expression.children.Any((ExpressionTreeNode c) => c.symbol.type == SymbolTypes.Variable && boundVariables.ContainsKey(c.GetVariableName())))
 					{
 						nonMatchingNode = null;
 						expectedNode = null;
@@ -1257,11 +1256,10 @@ namespace Quasar.Compiler.Expressions
 			// exact type match is preferred over an inexact one. When the expression has more
 			// operands than the pattern, the first plain variable in the pattern absorbs the
 			// extras.
-			case SymbolTypes.Function:
 			{
-				if (search.symbol.IsOperator(OperatorTypes.Add) || search.symbol.IsOperator(OperatorTypes.Multiply))
+				if (search.symbol.IsOperator(OperatorTypes.OP_ADD) || search.symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
 				{
-					if (search.flags.HasFlag(ExpressionTreeNode.Flags.Variadic))
+					if (search.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 					{
 						VariadicCompareResult variadicCompareResult2 = CompareVariadically(expression, search, boundVariables, map, out nonMatchingNode, out expectedNode, ref isExactMatch, comparisonFlags);
 						if (variadicCompareResult2 == VariadicCompareResult.Success)
@@ -1288,7 +1286,7 @@ namespace Quasar.Compiler.Expressions
 				// the match fails.
 				if (search.children.Length < expression.children.Length)
 				{
-					expressionTreeNode2 = search.children.FirstOrDefault((ExpressionTreeNode node) => node.symbol.type == SymbolTypes.ArgumentName);
+					expressionTreeNode2 = search.children.FirstOrDefault((ExpressionTreeNode node) => node.symbol.type == SymbolTypes.Variable);
 					if (expressionTreeNode2 == null)
 					{
 						nonMatchingNode = expression;
@@ -1426,7 +1424,7 @@ namespace Quasar.Compiler.Expressions
 			// symbol and child comparison.
 			if (!skipSymbolCheck)
 			{
-				if (search.flags.HasFlag(ExpressionTreeNode.Flags.Variadic))
+				if (search.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 				{
 					VariadicCompareResult variadicCompareResult3 = CompareVariadically(expression, search, boundVariables, map, out nonMatchingNode, out expectedNode, ref isExactMatch, comparisonFlags);
 					if (variadicCompareResult3 == VariadicCompareResult.Success)
@@ -1476,7 +1474,7 @@ namespace Quasar.Compiler.Expressions
 				where b.Value.flags.HasFlag(QTypeInfo.Flags.VariadicParam)
 				select b.Key).ToArray();
 			string primaryVariadicArgName = (array3.Length != 0) ? array3.Last() : boundVariables.Keys.Last();
-			Func<ExpressionTreeNode, bool> predicate = (ExpressionTreeNode c) => (c.symbol.type == SymbolTypes.ArgumentName || c.symbol.type == SymbolTypes.MetaFunction) && (string)c.symbol.value == primaryVariadicArgName;
+			Func<ExpressionTreeNode, bool> predicate = (ExpressionTreeNode c) => (c.symbol.type == SymbolTypes.Variable || c.symbol.type == SymbolTypes.Function) && (string)c.symbol.value == primaryVariadicArgName;
 			ExpressionTreeNode expressionTreeNode;
 			ExpressionTreeNode expressionTreeNode2 = null;
 			if ((expressionTreeNode = search.children.FirstOrDefault(predicate)) != null || (expressionTreeNode2 = search.FirstOrDefault(predicate)) != null)
@@ -1495,7 +1493,7 @@ namespace Quasar.Compiler.Expressions
 					ExpressionTreeNode expressionTreeNode3 = null;
 					foreach (string boundCandidate in boundVariables.Keys.Take(boundVariables.Count - 1))
 					{
-						ExpressionTreeNode[] array = expression.Where((ExpressionTreeNode p) => p.symbol.type == SymbolTypes.ArgumentName && p.GetVariableName() == boundCandidate).ToArray();
+						ExpressionTreeNode[] array = expression.Where((ExpressionTreeNode p) => p.symbol.type == SymbolTypes.Variable && p.GetVariableName() == boundCandidate).ToArray();
 						if (array.Length > 0)
 						{
 							expressionTreeNode3 = FindLCA(array);
@@ -1599,7 +1597,7 @@ namespace Quasar.Compiler.Expressions
 					// node with one child per argument.
 					if (variadicArgValues[index].All((ExpressionTreeNode p) => p != null))
 					{
-						ExpressionTreeNode root = new ExpressionTreeNode(new Symbol(SymbolTypes.Array, string.Empty, variadicArgValues[index].Count), search.Root.variables[varArg])
+						ExpressionTreeNode root = new ExpressionTreeNode(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, variadicArgValues[index].Count), search.Root.variables[varArg])
 						{
 							children = variadicArgValues[index].ToArray()
 						};
@@ -1656,12 +1654,12 @@ namespace Quasar.Compiler.Expressions
 		public static ExpressionTreeNode Instantiate(ExpressionTreeNode expression, Dictionary<string, ExpressionTreeNode> variableMapping, TypeCache typeCache)
 		{
 			ExpressionTreeNode value;
-			if (expression.symbol.type == SymbolTypes.ArgumentName)
+			if (expression.symbol.type == SymbolTypes.Variable)
 			{
 				string text = (string)expression.symbol.value;
 				if (variableMapping.TryGetValue(text, out value))
 				{
-					value = ((value != null) ? value.DeepCopy() : new ExpressionTreeNode(new Symbol(SymbolTypes.ArgumentName, text)));
+					value = ((value != null) ? value.DeepCopy() : new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, text)));
 					return value;
 				}
 			}
@@ -1670,11 +1668,11 @@ namespace Quasar.Compiler.Expressions
 				isLocal = true;
 				return QTypeInfo.Unspecified;
 			};
-			if (expression.symbol.type == SymbolTypes.MetaFunction && variableMapping.TryGetValue(expression.GetVariableName(), out var value2) && value2 != null)
+			if (expression.symbol.type == SymbolTypes.Function && variableMapping.TryGetValue(expression.GetVariableName(), out var value2) && value2 != null)
 			{
 				// A function variable bound to a lambda is applied inline by binding the lambda's
 				// parameters to the instantiated arguments.
-				if (value2.symbol.IsOperator(OperatorTypes.Lambda))
+				if (value2.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 				{
 					ArgumentDecl[] lambdaExpressionParameterList = CodeBlock.GetLambdaExpressionParameterList(value2, typeResolver, typeCache);
 					Dictionary<string, ExpressionTreeNode> dictionary = new Dictionary<string, ExpressionTreeNode>();
@@ -1684,7 +1682,7 @@ namespace Quasar.Compiler.Expressions
 					}
 					return Instantiate(((ExpressionTreeNode)value2).children.Last(), dictionary, typeCache);
 				}
-				value = new ExpressionTreeNode(new Symbol(SymbolTypes.MetaFunction, value2.symbol.value, expression.symbol.num_args), expression.type);
+				value = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, value2.symbol.value, expression.symbol.num_args), expression.type);
 			}
 			else
 			{
@@ -1697,7 +1695,7 @@ namespace Quasar.Compiler.Expressions
 				{
 					Dictionary<string, ExpressionTreeNode> dictionary2 = variableMapping;
 					// Lambda parameters shadow outer bindings that have the same name.
-					if (expression.children[j].symbol.IsOperator(OperatorTypes.Lambda))
+					if (expression.children[j].symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 					{
 						FunctionDescriptor functionDescriptor = ExpressionCompiler.ParseLambdaExpression((PostFixExpression)expression.children[j], string.Empty, 0, typeResolver, typeCache);
 						dictionary2 = new Dictionary<string, ExpressionTreeNode>(variableMapping);
@@ -1737,7 +1735,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				return expression;
 			}
-			ExpressionTreeNode expressionTreeNode = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.IfThenElse), expression.type)
+			ExpressionTreeNode expressionTreeNode = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.OP_COND_IF), expression.type)
 			{
 				children = new ExpressionTreeNode[3]
 				{
@@ -1792,14 +1790,14 @@ namespace Quasar.Compiler.Expressions
 		private static IEnumerable<ExpressionTreeNode> GetFreeVariables(ExpressionTreeNode search, OrderedDictionary<string, QTypeInfo> boundVariables)
 		{
 			ExpressionTreeNode searchExpression = search;
-			return from p in searchExpression.Where((ExpressionTreeNode n) => n.symbol.type == SymbolTypes.ArgumentName).Distinct()
+			return from p in searchExpression.Where((ExpressionTreeNode n) => n.symbol.type == SymbolTypes.Variable).Distinct()
 				where !boundVariables.ContainsKey(p.GetVariableName())
 				select p;
 		}
 
 		public static bool IsVariadicReductionSupportedFor(ExpressionTreeNode expr)
 		{
-			return expr.symbol.type == SymbolTypes.MetaFunction || expr.symbol.type == SymbolTypes.ConstantValue || expr.symbol.type == SymbolTypes.FunctionCall || expr.symbol.type == SymbolTypes.GenericArgumentName || expr.symbol.type == SymbolTypes.MethodCall || expr.symbol.IsOperator(OperatorTypes.Add) || expr.symbol.IsOperator(OperatorTypes.Multiply);
+			return expr.symbol.type == SymbolTypes.Function || expr.symbol.type == SymbolTypes.QValue || expr.symbol.type == SymbolTypes.Function || expr.symbol.type == SymbolTypes.GenericArgumentName || expr.symbol.type == SymbolTypes.MemberFunction || expr.symbol.IsOperator(OperatorTypes.OP_ADD) || expr.symbol.IsOperator(OperatorTypes.OP_MULTIPLY);
 		}
 
 		private static void UpdateBoundVariableTypeParam(OrderedDictionary<string, QTypeInfo> boundVariables, string typeName, QTypeInfo typeValue)

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler;
-using Quasar.Compiler.Expressions.StandardFunctions.Vectors;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
 
@@ -80,16 +79,16 @@ namespace Quasar.Compiler.Expressions
         public static void Rename(this ExpressionTreeNode node, String newName)
         {
             switch (node.symbol.type) {
-                case SymbolTypes.FUNCTION:
-                case SymbolTypes.MATRIX:
-                case SymbolTypes.VARIABLE:
+                case SymbolTypes.Function:
+                case SymbolTypes.CellArrayConstructor:
+                case SymbolTypes.Variable:
                     // The symbol is replaced rather than changed in place, so other nodes that
                     // share the old Symbol keep the old name.
                     node.symbol = new Symbol(node.symbol.type, newName, node.symbol.num_args);
                     break;
-                case SymbolTypes.VARIABLE_DECL:
+                case SymbolTypes.VariableDecl:
                     VariableDeclaration variableDecl = (VariableDeclaration)node.symbol.value;
-                    node.symbol = new Symbol(SymbolTypes.VARIABLE_DECL, new VariableDeclaration(newName, variableDecl.typeString));
+                    node.symbol = new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(newName, variableDecl.typeString));
                     break;
             }
         }
@@ -125,7 +124,7 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static bool IsConstantInt(this ExpressionTreeNode node, out int value)
         {
-            if (node.symbol.type == SymbolTypes.CONSTANT) {
+            if (node.symbol.type == SymbolTypes.Scalar) {
                 double doubleVal = Convert.ToDouble(node.symbol.value);
                 value = (int)(doubleVal);
                 return (doubleVal == value);
@@ -275,7 +274,7 @@ namespace Quasar.Compiler.Expressions
 
         public static ExpressionTreeNode Assign(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            return opA.Assign(opB, OperatorTypes.ASSIGN, resultType);
+            return opA.Assign(opB, OperatorTypes.OP_ASSIGN, resultType);
         }
 
         /// <summary>
@@ -284,19 +283,19 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static ExpressionTreeNode Equals(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.EQUALS, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_EQUAL, resultType);
             return opA;
         }
 
         public static ExpressionTreeNode Add(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.PLUS, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_ADD, resultType);
             return opA;
         }
 
         public static ExpressionTreeNode Subtract(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.MINUS, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_SUB, resultType);
             return opA;
         }
 
@@ -305,41 +304,41 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static ExpressionTreeNode Multiply(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.MTIMES, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_MULTIPLY, resultType);
             return opA;
         }
 
         public static ExpressionTreeNode PointwiseMultiply(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.TIMES, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_MULTIPLY, resultType);
             return opA;
         }
 
         public static ExpressionTreeNode PointwisePow(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType)
         {
-            opA.BinaryOperation(opB, OperatorTypes.POW, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_POW, resultType);
             return opA;
         }
 
         public static ExpressionTreeNode Divide(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.DIV, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_DIVIDE, resultType);
             return opA;
         }
 
         public static bool IsConstantScalar(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.CONSTANT);
+            return (node.symbol.type == SymbolTypes.Scalar);
         }
 
         public static bool IsConstantScalarWithValue(this ExpressionTreeNode node, double value)
         {
-            return (node.symbol.type == SymbolTypes.CONSTANT) && (value == Convert.ToDouble(node.symbol.value));
+            return (node.symbol.type == SymbolTypes.Scalar) && (value == Convert.ToDouble(node.symbol.value));
         }
 
         public static bool IsConstantScalar(this ExpressionTreeNode node, out double value)
         {
-            if (node.symbol.type != SymbolTypes.CONSTANT) {
+            if (node.symbol.type != SymbolTypes.Scalar) {
                 value = 0;
                 return false;
             }
@@ -349,7 +348,7 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsConstantString(this ExpressionTreeNode node, out String value)
         {
-            if (node.symbol.type != SymbolTypes.STRING_CONSTANT) {
+            if (node.symbol.type != SymbolTypes.String) {
                 value = null;
                 return false;
             }
@@ -378,7 +377,7 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static bool IsConstantVectorOfLength(this ExpressionTreeNode node, int length)
         {
-            if (node.symbol.type != SymbolTypes.MATRIX ||
+            if (node.symbol.type != SymbolTypes.CellArrayConstructor ||
                 (String)node.symbol.value != String.Empty) {
                 return false;
             }
@@ -388,12 +387,12 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsVariableRef(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.VARIABLE);
+            return (node.symbol.type == SymbolTypes.Variable);
         }
 
         public static bool IsVariableRefWithName(this ExpressionTreeNode node, string name)
         {
-            return (node.symbol.type == SymbolTypes.VARIABLE) && (node.GetVariableName() == name);
+            return (node.symbol.type == SymbolTypes.Variable) && (node.GetVariableName() == name);
         }
 
         /// <summary>
@@ -402,7 +401,7 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static String GetVariableName(this ExpressionTreeNode node)
         {
-            return ((node.symbol.type == SymbolTypes.VARIABLE_DECL) ?
+            return ((node.symbol.type == SymbolTypes.VariableDecl) ?
                 ((VariableDeclaration)node.symbol.value).variableName : (String)node.symbol.value);
         }
 
@@ -413,7 +412,7 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsVariableRef(this ExpressionTreeNode node, out String varName)
         {
-            if (node.symbol.type == SymbolTypes.VARIABLE) {
+            if (node.symbol.type == SymbolTypes.Variable) {
                 varName = (String)node.symbol.value;
                 return true;
             }
@@ -437,27 +436,27 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static bool IsArrayIndexer(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.MATRIX) && !String.IsNullOrEmpty((String)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && !String.IsNullOrEmpty((String)node.symbol.value);
         }
 
         public static bool IsArray2ndLevelIndexer(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.MATRIX_CALL);
+            return (node.symbol.type == SymbolTypes.ArrayIndexer);
         }
 
         public static bool IsMatrixConstructor(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.MATRIX) && String.IsNullOrEmpty((String)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && String.IsNullOrEmpty((String)node.symbol.value);
         }
 
         public static bool IsVariableDecl(this ExpressionTreeNode node)
         {
-            return node.symbol.type == SymbolTypes.VARIABLE_DECL;
+            return node.symbol.type == SymbolTypes.VariableDecl;
         }
 
         public static bool IsVariableDecl(this ExpressionTreeNode node, out String varName, out String typeString)
         {
-            if (node.symbol.type == SymbolTypes.VARIABLE_DECL) {
+            if (node.symbol.type == SymbolTypes.VariableDecl) {
                 varName = ((VariableDeclaration)node.symbol.value).variableName;
                 typeString = ((VariableDeclaration)node.symbol.value).typeString;
                 return true;
@@ -469,12 +468,12 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsTypeNameRef(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.TYPENAME);
+            return (node.symbol.type == SymbolTypes.TypeName);
         }
 
         public static bool IsTypeNameRef(this ExpressionTreeNode node, out String typeName)
         {
-            if (node.symbol.type == SymbolTypes.TYPENAME) {
+            if (node.symbol.type == SymbolTypes.TypeName) {
                 typeName = (String)node.symbol.value;
                 return true;
             }
@@ -484,19 +483,19 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsFunction(this ExpressionTreeNode node, string functionName, int numArgs)
         {
-            return (node.symbol.type == SymbolTypes.FUNCTION) &&
+            return (node.symbol.type == SymbolTypes.Function) &&
                     (node.symbol.num_args == numArgs) && ((String)(node.symbol.value) == functionName);
         }
 
 
         public static bool IsFunction(this ExpressionTreeNode node, string functionName)
         {
-            return (node.symbol.type == SymbolTypes.FUNCTION) && ((String)(node.symbol.value) == functionName);
+            return (node.symbol.type == SymbolTypes.Function) && ((String)(node.symbol.value) == functionName);
         }
 
         public static bool IsFunction(this ExpressionTreeNode node, out String functionName)
         {
-            if (node.symbol.type == SymbolTypes.FUNCTION) {
+            if (node.symbol.type == SymbolTypes.Function) {
                 functionName = (String)node.symbol.value;
                 return true;
             }
@@ -506,7 +505,7 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsFunction(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.FUNCTION);
+            return (node.symbol.type == SymbolTypes.Function);
         }
 
         public static bool IsDimensionsFunction(this ExpressionTreeNode node)
@@ -517,23 +516,23 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsMemberFunction(this ExpressionTreeNode node, string functionName, int numArgs)
         {
-            return (node.symbol.type == SymbolTypes.MEMBER_FUNCTION) &&
+            return (node.symbol.type == SymbolTypes.MemberFunction) &&
                     (node.symbol.num_args == numArgs) && ((String)(node.symbol.value) == functionName);
         }
 
         public static bool IsMemberFunction(this ExpressionTreeNode node, string functionName)
         {
-            return (node.symbol.type == SymbolTypes.MEMBER_FUNCTION) && ((String)(node.symbol.value) == functionName);
+            return (node.symbol.type == SymbolTypes.MemberFunction) && ((String)(node.symbol.value) == functionName);
         }
 
         public static bool IsMemberFunction(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.MEMBER_FUNCTION);
+            return (node.symbol.type == SymbolTypes.MemberFunction);
         }
 
         public static bool IsMemberFunction(this ExpressionTreeNode node, out String functionName)
         {
-            if (node.symbol.type == SymbolTypes.MEMBER_FUNCTION) {
+            if (node.symbol.type == SymbolTypes.MemberFunction) {
                 functionName = (String)node.symbol.value;
                 return true;
             }
@@ -543,17 +542,17 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsMemberReference(this ExpressionTreeNode node, string fieldName)
         {
-            return (node.symbol.type == SymbolTypes.MEMBER_REFERENCE) && ((String)(node.symbol.value) == fieldName);
+            return (node.symbol.type == SymbolTypes.MemberReference) && ((String)(node.symbol.value) == fieldName);
         }
 
         public static bool IsMemberReference(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.MEMBER_REFERENCE);
+            return (node.symbol.type == SymbolTypes.MemberReference);
         }
 
         public static bool IsMemberReference(this ExpressionTreeNode node, out String fieldName)
         {
-            if (node.symbol.type == SymbolTypes.MEMBER_REFERENCE) {
+            if (node.symbol.type == SymbolTypes.MemberReference) {
                 fieldName = (String)(node.symbol.value);
                 return true;
             }
@@ -563,17 +562,17 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsVectorExpr(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.MATRIX) && String.IsNullOrEmpty((string)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && String.IsNullOrEmpty((string)node.symbol.value);
         }
 
         public static bool IsCellVectorExpr(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.CELL) && String.IsNullOrEmpty((string)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && String.IsNullOrEmpty((string)node.symbol.value);
         }
 
         public static bool IsReferencer(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.REFERENCER);
+            return (node.symbol.type == SymbolTypes.Referencer);
         }
 
         /// <summary>
@@ -611,9 +610,9 @@ namespace Quasar.Compiler.Expressions
             else if (node.IsFunction("size") || node.IsFunction("numel") || node.IsFunction("ndims")) {
                 return true;
             }
-            else if (node.symbol.IsOperator(OperatorTypes.PLUS) ||
-                    node.symbol.IsOperator(OperatorTypes.MINUS) ||
-                    node.symbol.IsOperator(OperatorTypes.MTIMES)) {
+            else if (node.symbol.IsOperator(OperatorTypes.OP_ADD) ||
+                    node.symbol.IsOperator(OperatorTypes.OP_SUB) ||
+                    node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)) {
                 return node.children[0].IsConstantBound() && node.children[1].IsConstantBound();
             }
             return false;
@@ -633,14 +632,14 @@ namespace Quasar.Compiler.Expressions
                     // On the right-hand side any ancestor counts. On the left-hand side only a
                     // MATRIX or MATRIX_CALL node in slot 0 counts, so a bare variable as
                     // assignment target returns false.
-                    if (argument == 1 || walkerNode.symbol.type == SymbolTypes.MATRIX || walkerNode.symbol.type == SymbolTypes.MATRIX_CALL) {
+                    if (argument == 1 || walkerNode.symbol.type == SymbolTypes.CellArrayConstructor || walkerNode.symbol.type == SymbolTypes.ArrayIndexer) {
                         if (walkerNode.parent.symbol.IsAssignmentOperator() && ReferenceEquals(walkerNode,walkerNode.parent.children[argument])) { return true; }
                     }
                     // For the left-hand side, once the climb passes through an indexer or matrix
                     // node, the node is an index argument and not the target itself. For example,
                     // i in A(i) = x returns false, while A(i) returns true.
                     if (argument == 0) {
-                        if (walkerNode.parent.symbol.type == SymbolTypes.MATRIX || walkerNode.parent.symbol.type == SymbolTypes.MATRIX_CALL) {
+                        if (walkerNode.parent.symbol.type == SymbolTypes.CellArrayConstructor || walkerNode.parent.symbol.type == SymbolTypes.ArrayIndexer) {
                             return false;
                         }
                     }
@@ -650,7 +649,7 @@ namespace Quasar.Compiler.Expressions
                     // A node sitting below a MATRIX_CALL in any slot other than 0 is one of its
                     // arguments, so it is not part of the left-hand side. The check runs after the
                     // parent tests above, so it only applies when those did not already decide.
-                    case SymbolTypes.MATRIX_CALL:
+                    case SymbolTypes.ArrayIndexer:
                         if (argument == 0) {
                             if (walkerNode.parent != null && !ReferenceEquals(walkerNode, walkerNode.parent.children[0])) {
                                 return false;
@@ -682,7 +681,7 @@ namespace Quasar.Compiler.Expressions
         public static bool IsCodeAttribute(this ExpressionTreeNode expr)
         {
             return (expr != null) &&
-                (expr.symbol.type == SymbolTypes.MEMBER_FUNCTION) &&
+                (expr.symbol.type == SymbolTypes.MemberFunction) &&
                 (expr.children.Length >= 1) &&
                 (expr.children[0].IsVariableRefWithName("$rt"));
         }

@@ -35,7 +35,7 @@ namespace Quasar.Compiler.Expressions {
                     foreach (var c in children)
                         b.val(c);
                     for (int i = 0; i < children.Length - 1; i++)
-                        b.op(OperatorTypes.ADD, resultType!);
+                        b.op(OperatorTypes.OP_ADD, resultType!);
                     return b;
             }
         }
@@ -48,11 +48,11 @@ namespace Quasar.Compiler.Expressions {
         /// <returns>An expression node that represents product of elements from the list.</returns>
         public static ExpressionTreeNode Multiply(IEnumerable<ExpressionTreeNode> children, QTypeInfo? resultType) {
             // An empty sequence yields the constant 1, the identity of multiplication.
-            return MultiOperation(children, resultType, 1d, OperatorTypes.MUL);
+            return MultiOperation(children, resultType, 1d, OperatorTypes.OP_MULTIPLY);
         }
 
         public static ExpressionTreeNode PointwiseMultiply(IEnumerable<ExpressionTreeNode> children, QTypeInfo? resultType) {
-            return MultiOperation(children, resultType, 1d, OperatorTypes.POINTWISE_MULTIPLY);
+            return MultiOperation(children, resultType, 1d, OperatorTypes.OP_PW_MULTIPLY);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Quasar.Compiler.Expressions {
         public static ExpressionTreeNode Minus(ExpressionTreeNode opA, QTypeInfo? resultType = null) {
             PostFixExpressionBuilder b = new();
             b.val(opA);
-            b.op(OperatorTypes.NEG, resultType ?? QTypeInfo.Unspecified);
+            b.op(OperatorTypes.OP_NEGATE, resultType ?? QTypeInfo.Unspecified);
             return b;
         }
 
@@ -108,7 +108,7 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="typeInfo">Type info for the varibale.</param>
         /// <returns>An expression node that represents a reference to a variable.</returns>
         public static ExpressionTreeNode MakeVariableRef(string variableName, QTypeInfo typeInfo) {
-            return new ExpressionTreeNode(new Symbol(SymbolTypes.SYMBOL_VARIABLE, variableName), typeInfo);
+            return new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, variableName), typeInfo);
         }
 
         public static ExpressionTreeNode MakeVariableRef(string variableName) {
@@ -125,7 +125,7 @@ namespace Quasar.Compiler.Expressions {
             // value, and its text is the symbol name.
             QTypeInfo ti = QTypeInfo.TypeInfo;
             ti.constantValue = Compiler.ValueFromTypeInfo(typeInfo);
-            return new ExpressionTreeNode(new Symbol(SymbolTypes.TYPENAME, typeInfo.ToString()), ti);
+            return new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, typeInfo.ToString()), ti);
         }
 
         /// <summary>
@@ -138,14 +138,14 @@ namespace Quasar.Compiler.Expressions {
             // With isInteger the value is truncated toward zero by the cast to int, so 2.7 gives 2
             // and -2.7 gives -2. The type info still holds the uncast double.
             Symbol sym = isInteger ? new Symbol((int)val) : new Symbol(val);
-            QTypeInfo ti = new(QValue.Types.Scalar, val) {
+            QTypeInfo ti = new(QValue.Types.QVT_SCALAR, val) {
                 flags = isInteger ? QTypeInfo.Flags.UInt31 : 0
             };
             return new ExpressionTreeNode(sym, ti);
         }
 
         public static ExpressionTreeNode MakeConstant(Complex val) {
-            return new ExpressionTreeNode(new Symbol(val), new QTypeInfo(QValue.Types.CScalar, val));
+            return new ExpressionTreeNode(new Symbol(val), new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR, val));
         }
 
         public static ExpressionTreeNode MakeConstant(int val) {
@@ -158,11 +158,11 @@ namespace Quasar.Compiler.Expressions {
         }
 
         public static ExpressionTreeNode MakeConstant(string val) {
-            return new ExpressionTreeNode(new Symbol(SymbolTypes.STRING, val), QTypeInfo.String);
+            return new ExpressionTreeNode(new Symbol(SymbolTypes.String, val), QTypeInfo.String);
         }
 
         public static ExpressionTreeNode Type(QTypeInfo type) {
-            return new ExpressionTreeNode(new Symbol(SymbolTypes.TYPENAME, type.ToString()), QTypeInfo.TypeInfo);
+            return new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, type.ToString()), QTypeInfo.TypeInfo);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         public static ExpressionTreeNode TypeCheck(ExpressionTreeNode value, QTypeInfo type) {
             ExpressionTreeNode n = new ExpressionTreeNode(
-                new Symbol(SymbolTypes.TYPE_CHECK,
+                new Symbol(SymbolTypes.TypeCheck,
                     new TypeCheck(type.ToString()), 1
                 ),
                 type
@@ -222,8 +222,8 @@ namespace Quasar.Compiler.Expressions {
         public static ExpressionTreeNode MakeVectorExpr(QTypeInfo resultType, params ExpressionTreeNode[] components) {
             // A result typed Scalar means a 1x1 vector, so the only component is returned
             // unwrapped. components must hold at least one node then, or indexing [0] throws.
-            if (resultType.typeSpec != QValue.Types.Unspecified &&
-                resultType.typeSpec == QValue.Types.Scalar) // {1x1} => scalar
+            if (resultType.typeSpec != QValue.Types.QVT_VOID &&
+                resultType.typeSpec == QValue.Types.QVT_SCALAR) // {1x1} => scalar
                 return components[0];
             // An empty array name makes the indexer act as a vector constructor over the
             // components.
@@ -267,9 +267,9 @@ namespace Quasar.Compiler.Expressions {
         public static ExpressionTreeNode MakeVariableDecl(string name, QTypeInfo typeInfo) {
             // Only a known type yields a declaration. An Unspecified type falls back to a plain
             // reference that also drops typeInfo.
-            if (typeInfo.typeSpec != QValue.Types.Unspecified)
+            if (typeInfo.typeSpec != QValue.Types.QVT_VOID)
                 return new ExpressionTreeNode(
-                    new Symbol(SymbolTypes.UNARY_OPERATOR,
+                    new Symbol(SymbolTypes.Operator,
                        new VariableDeclaration(name, typeInfo.ToString())), typeInfo);
             else
                 return MakeVariableRef(name);
@@ -412,7 +412,7 @@ namespace Quasar.Compiler.Expressions {
             // LAMBDA opens the lambda and LAMBDA_FIN closes it, bracketing the parameters and the
             // body in that order.
             PostFixExpressionBuilder pf = new();
-            pf.op(OperatorTypes.LAMBDA);
+            pf.op(OperatorTypes.OP_LAMBDADEFSTART);
             foreach (ExpressionTreeNode n in args) {
                 // A parameter with a known type is declared; an untyped one is referenced by name.
                 // Both cast symbol.value to string, so each argument must carry a name symbol.
@@ -427,18 +427,18 @@ namespace Quasar.Compiler.Expressions {
             if (args.Length > 1)
                 pf.function(string.Empty, args.Length);
             pf.val(a);
-            pf.op(OperatorTypes.LAMBDA_FIN);
+            pf.op(OperatorTypes.OP_LAMBDADEFEND);
 
             return pf;
         }
 
         public static ExpressionTreeNode MakeLazyExpr(ExpressionTreeNode a) {
             PostFixExpressionBuilder pf = new();
-            pf.op(OperatorTypes.LAZY);
+            pf.op(OperatorTypes.OP_LAZYEXPR_START);
             pf.val(a);
             // LAZY_FIN takes the wrapped expression's type, so the lazy node reports the same type
             // as a.
-            pf.op(OperatorTypes.LAZY_FIN, a.TypeInfo);
+            pf.op(OperatorTypes.OP_LAZYEXPR_END, a.TypeInfo);
 
             return pf;
         }
@@ -473,17 +473,17 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         /// <param name="varName"></param>
         public void variableRef(string varName) {
-            symbols.Add(new Symbol(SymbolTypes.SYMBOL_VARIABLE, varName));
+            symbols.Add(new Symbol(SymbolTypes.Variable, varName));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
         public void variableRef(string varName, QTypeInfo typeInfo) {
-            symbols.Add(new Symbol(SymbolTypes.SYMBOL_VARIABLE, varName));
+            symbols.Add(new Symbol(SymbolTypes.Variable, varName));
             symbolTypeInfo.Add(typeInfo);
         }
 
         public void function(string functionName, int num_args) {
-            symbols.Add(new Symbol(SymbolTypes.FUNCTION, functionName, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Function, functionName, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
@@ -497,7 +497,7 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="num_args">Number of arguments on the stack.</param>
         /// <param name="typeInfo">The function's return type.</param>
         public void function(string functionName, int num_args, QTypeInfo typeInfo) {
-            symbols.Add(new Symbol(SymbolTypes.FUNCTION, functionName, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Function, functionName, num_args));
             symbolTypeInfo.Add(typeInfo);
         }
         /// <summary>
@@ -507,7 +507,7 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         /// <param name="num_args"></param>
         public void function(int num_args) {
-            symbols.Add(new Symbol(SymbolTypes.FUNCTION_CALL, null, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Function, null, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
         /// <summary>
@@ -517,32 +517,32 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         /// <param name="num_args"></param>
         public void function(int num_args, QTypeInfo typeInfo) {
-            symbols.Add(new Symbol(SymbolTypes.FUNCTION_CALL, null, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Function, null, num_args));
             symbolTypeInfo.Add(typeInfo);
         }
 
         public void typeName(string typeName) {
-            symbols.Add(new Symbol(SymbolTypes.TYPENAME, typeName));
+            symbols.Add(new Symbol(SymbolTypes.TypeName, typeName));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
         public void op(OperatorTypes opType) {
-            symbols.Add(new Symbol(SymbolTypes.OPERATOR, opType));
+            symbols.Add(new Symbol(SymbolTypes.Operator, opType));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
         public void op(OperatorTypes opType, QTypeInfo typeInfo) {
-            symbols.Add(new Symbol(SymbolTypes.OPERATOR, opType));
+            symbols.Add(new Symbol(SymbolTypes.Operator, opType));
             symbolTypeInfo.Add(typeInfo);
         }
 
         public void variableDecl(string varName, string typeName) {
-            symbols.Add(new Symbol(SymbolTypes.UNARY_OPERATOR, new VariableDeclaration(varName, typeName)));
+            symbols.Add(new Symbol(SymbolTypes.Operator, new VariableDeclaration(varName, typeName)));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
         public void variableDecl(string varName, QTypeInfo type) {
-            symbols.Add(new Symbol(SymbolTypes.UNARY_OPERATOR, new VariableDeclaration(varName, type.ToString())));
+            symbols.Add(new Symbol(SymbolTypes.Operator, new VariableDeclaration(varName, type.ToString())));
             symbolTypeInfo.Add(type);
         }
 
@@ -553,22 +553,22 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="num_indices">Number of arguments on the stack.</param>
         /// <returns>Node symbol.</returns>
         public void arrayIndexer(string varName, int num_indices, QTypeInfo resultType) {
-            symbols.Add(new Symbol(SymbolTypes.ARRAY_INDEXER, varName, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, varName, num_indices));
             symbolTypeInfo.Add(resultType);
         }
 
         public void arrayIndexer(string varName, int num_indices) {
-            symbols.Add(new Symbol(SymbolTypes.ARRAY_INDEXER, varName, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, varName, num_indices));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
         public void arrayIndexer(int num_indices, QTypeInfo resultType) {
-            symbols.Add(new Symbol(SymbolTypes.ARRAY_INDEXER_OP, string.Empty, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, num_indices));
             symbolTypeInfo.Add(resultType);
         }
 
         public void arrayIndexer(int num_indices) {
-            symbols.Add(new Symbol(SymbolTypes.ARRAY_INDEXER_OP, string.Empty, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, num_indices));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
@@ -581,12 +581,12 @@ namespace Quasar.Compiler.Expressions {
         }
 
         public void cellArrayCtor(int num_indices, QTypeInfo resultType) {
-            symbols.Add(new Symbol(SymbolTypes.CELLARRAYCTOR_OP, string.Empty, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, num_indices));
             symbolTypeInfo.Add(resultType);
         }
 
         public void referencer(int num_args) {
-            symbols.Add(new Symbol(SymbolTypes.REFERENCE_EXPR, string.Empty, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Referencer, string.Empty, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
@@ -597,7 +597,7 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         /// <param name="num_args">Number of arguments on the stack.</param>
         public void referencer(int num_args, QTypeInfo typeInfo) {
-            symbols.Add(new Symbol(SymbolTypes.REFERENCE_EXPR, string.Empty, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Referencer, string.Empty, num_args));
             symbolTypeInfo.Add(typeInfo);
         }
 
@@ -619,7 +619,7 @@ namespace Quasar.Compiler.Expressions {
         }
 
         public void val(QValue b) {
-            symbols.Add(new Symbol(SymbolTypes.INJECTED_CONSTANT, b));
+            symbols.Add(new Symbol(SymbolTypes.QValue, b));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
         }
 
@@ -630,17 +630,17 @@ namespace Quasar.Compiler.Expressions {
 
         public void constant(Complex val) {
             symbols.Add(new Symbol(val));
-            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.CScalar, new QValue(val)));
+            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR, new QValue(val)));
         }
 
         public void constant(double val) {
             symbols.Add(new Symbol(val));
-            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.Scalar, new QValue(val)));
+            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_SCALAR, new QValue(val)));
         }
 
         public void constant(int val) {
             symbols.Add(new Symbol(val));
-            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.Scalar, new QValue((double)val)) { flags = QTypeInfo.Flags.UInt31 });
+            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_SCALAR, new QValue((double)val)) { flags = QTypeInfo.Flags.UInt31 });
         }
 
         public void constant(string val) {
@@ -649,7 +649,7 @@ namespace Quasar.Compiler.Expressions {
         }
 
         public void memberRef(string memberName, QTypeInfo resultType, int num_indices = 0) {
-            symbols.Add(new Symbol(SymbolTypes.FIELD_REF, memberName, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.MemberReference, memberName, num_indices));
             symbolTypeInfo.Add(resultType);
         }
 
@@ -664,7 +664,7 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="resultType"></param>
         /// <param name="numArgs"></param>
         public void memberFunc(string functionName, QTypeInfo resultType, int numArgs) {
-            symbols.Add(new Symbol(SymbolTypes.MEMFUNC, functionName, numArgs));
+            symbols.Add(new Symbol(SymbolTypes.MemberFunction, functionName, numArgs));
             symbolTypeInfo.Add(resultType);
         }
 
@@ -690,42 +690,42 @@ namespace Quasar.Compiler.Expressions {
         }
         
         public void assign(QTypeInfo typeInfo) {
-            op(OperatorTypes.ASSIGN, typeInfo);
+            op(OperatorTypes.OP_ASSIGN, typeInfo);
         }
 
         [Obsolete]
         public void assign() {
-            op(OperatorTypes.ASSIGN);
+            op(OperatorTypes.OP_ASSIGN);
         }
 
         [Obsolete]
         public void add() {
-            op(OperatorTypes.ADD);
+            op(OperatorTypes.OP_ADD);
         }
 
         [Obsolete]
         public void subtract() {
-            op(OperatorTypes.SUB);
+            op(OperatorTypes.OP_SUB);
         }
 
         [Obsolete]
         public void mul() {
-            op(OperatorTypes.MUL);
+            op(OperatorTypes.OP_MULTIPLY);
         }
 
         [Obsolete]
         public void less() {
-            op(OperatorTypes.LT);
+            op(OperatorTypes.OP_LESS);
         }
 
         [Obsolete]
         public void and() {
-            op(OperatorTypes.AND);
+            op(OperatorTypes.OP_LOG_AND);
         }
 
         [Obsolete]
         public void equals() {
-            op(OperatorTypes.EQ);
+            op(OperatorTypes.OP_EQUAL);
         }
 
         /// <summary>
@@ -823,7 +823,7 @@ namespace Quasar.Compiler.Expressions {
                 if (convertVec1ToScalar)
                     return QTypeInfo.Int;
             }
-            return QTypeInfo.VectorOfLength(QValue.Types.RVector, length, QTypeInfo.Flags.UInt31);
+            return QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.UInt31);
         }
 
         public static QTypeInfo VectorTypeFor(QTypeInfo scalarType, int length, bool convertVec1ToScalar=true) {
@@ -833,7 +833,7 @@ namespace Quasar.Compiler.Expressions {
             }
             // A complex scalar gives a complex vector; any other scalar gives a real vector. Only
             // the UInt31 flag is carried over from the scalar type.
-            return QTypeInfo.VectorOfLength(scalarType.typeSpec == QValue.Types.CScalar ? QValue.Types.CVector : QValue.Types.RVector, length, 
+            return QTypeInfo.VectorOfLength(scalarType.typeSpec == QValue.Types.QVT_COMPLEXSCALAR ? QValue.Types.QVT_COMPLEXMATRIX : QValue.Types.QVT_MATRIX, length, 
                 scalarType.flags & QTypeInfo.Flags.UInt31);
         }
 

@@ -163,13 +163,13 @@ namespace Quasar.Compiler.Formatters
 				Instruction instr = instructions[j];
 				switch (instr.type)
 				{
-					case InstructionTypes.EXPR:
+					case InstructionTypes.II_EXPRESSION:
 						BeginObject();
 						WriteKey("type", "expr");
 						WriteExpression((PostFixExpression)instr.data);
 						EndObject();
 						break;
-					case InstructionTypes.JPF:
+					case InstructionTypes.II_JUMP_FALSE:
 						BeginObject();
 						WriteKey("type", "jf");
 						// Targets are shifted down by i, so they index the written instruction
@@ -177,13 +177,13 @@ namespace Quasar.Compiler.Formatters
 						WriteKey("target", instr.jump.offset - i);
 						EndObject();
 						break;
-					case InstructionTypes.JUMP:
+					case InstructionTypes.II_JUMP_LOCAL:
 						BeginObject();
 						WriteKey("type", "jl");
 						WriteKey("target", instr.jump.offset - i);
 						EndObject();
 						break;
-					case InstructionTypes.KEYW:
+					case InstructionTypes.II_KEYWORD:
 						if (instr.keyword == KeywordTypes.INVOKE)
 						{
 							// Skips both the INVOKE keyword and the instruction after it. Neither
@@ -199,7 +199,7 @@ namespace Quasar.Compiler.Formatters
 							WriteExpression(instr.data == null ? new PostFixExpression(new Symbol[0]) : (PostFixExpression)instr.data);
 						EndObject();
 						break;
-					case InstructionTypes.MARK_DEALLOC:
+					case InstructionTypes.II_METADATA:
 						BeginObject();
 						WriteKey("type", "md");
 						EndObject();
@@ -223,45 +223,44 @@ namespace Quasar.Compiler.Formatters
 				WriteKey("type", symbol.type.ToString());
 				switch (symbol.type)
 				{
-					case SymbolTypes.FUNCTION:
-					case SymbolTypes.PFUNCTION:
-					case SymbolTypes.OPERATOR:
+					case SymbolTypes.Function:
+					case SymbolTypes.Operator:
 					case SymbolTypes.CONSTRUCTOR:
 					case SymbolTypes.PCONSTRUCTOR:
-					case SymbolTypes.INDEXER:
+					case SymbolTypes.ArrayIndexer:
 					case SymbolTypes.STATIC_INDEXER:
-					case SymbolTypes.ARRAY_INITIALIZER:
+					case SymbolTypes.CellArrayConstructor:
 						if (symbol.value != null)
 							WriteKey("ref", symbol.value.ToString());
 						// argc is always written. ref is written only when the symbol carries a
 						// value.
 						WriteKey("argc", symbol.num_args);
 						break;
-					case SymbolTypes.REFERENCE:
+					case SymbolTypes.Referencer:
 						WriteKey("ref", symbol.value.ToString());
 						break;
-					case SymbolTypes.VAR_DECLREF:
+					case SymbolTypes.VariableDecl:
 						VariableDeclaration vardecl = (VariableDeclaration)symbol.value;
 						WriteKey("ref", vardecl.variableName);
 						WriteKey("type_name", vardecl.typeString);
 						break;
-					case SymbolTypes.REAL_LITERAL:
+					case SymbolTypes.Scalar:
 						WriteKey("value", Convert.ToDouble(symbol.value));
 						break;
-					case SymbolTypes.STRING_LITERAL:
+					case SymbolTypes.String:
 						WriteKey("value", Convert.ToString(symbol.value));
 						break;
-					case SymbolTypes.TYPENAME:
+					case SymbolTypes.TypeName:
 						WriteKey("type_name", Convert.ToString(symbol.value));
 						break;
-					case SymbolTypes.COMPLEX_LITERAL:
+					case SymbolTypes.ComplexScalar:
 						Complex c = (Complex)symbol.value;
 						BeginObject("value");
 						WriteKey("r", c.re);
 						WriteKey("i", c.im);
 						EndObject();
 						break;
-					case SymbolTypes.SCOPE_RESSOLUTION:
+					case SymbolTypes.MemberReference:
 						WriteKey("value", symbol.value.ToString());
 						break;
 					default:

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionExtensions;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.Formatters
@@ -146,9 +145,9 @@ namespace Quasar.Compiler.Formatters
             Instruction l1 = instructions[index + 1];
             Instruction l2 = instructions[index + 2];
 
-            if (l0.type != InstructionTypes.EXPRESSION || 
-                l1.type != InstructionTypes.BF || 
-                l2.type != InstructionTypes.EXPRESSION)
+            if (l0.type != InstructionTypes.II_EXPRESSION || 
+                l1.type != InstructionTypes.II_JUMP_FALSE || 
+                l2.type != InstructionTypes.II_EXPRESSION)
                 return false;
 
             // A backward or self-targeted BF is a repeat-until exit, not a for-loop test.
@@ -157,7 +156,7 @@ namespace Quasar.Compiler.Formatters
 
             Instruction l3 = instructions[l1.jump.offset - 2];
 
-            if (l3.type != InstructionTypes.EXPRESSION)
+            if (l3.type != InstructionTypes.II_EXPRESSION)
                 return false;
 
             // One mapping is shared by all pattern tries, so a binding made by a failed earlier
@@ -182,7 +181,7 @@ namespace Quasar.Compiler.Formatters
                 flags = 1;
             }
             // for loop with step (starting with a prev. / ending with o)
-            else if (index > 0 && instructions[index - 1].type == InstructionTypes.EXPRESSION &&
+            else if (index > 0 && instructions[index - 1].type == InstructionTypes.II_EXPRESSION &&
                 MatchRegex(ExpressionTree.Build((PostFixExpression)instructions[index - 1].data, null, null, typeCache), forloopS2Regex1, variableMapping))
             {
                 if (!MatchRegex(test1, forloopS2Regex2a, variableMapping) &&
@@ -250,7 +249,7 @@ namespace Quasar.Compiler.Formatters
 			for (int i = end - 1; i >= 0; i--)
 			{
 				Instruction instruction = instructions[i];
-				if (instruction.type == InstructionTypes.BF)
+				if (instruction.type == InstructionTypes.II_JUMP_FALSE)
 				{
 					if (instruction.jump.offset >= start && instruction.jump.offset < i && repBackLinks[instruction.jump.offset - start] == 0)
 						repBackLinks[instruction.jump.offset - start] = i + 1;
@@ -288,7 +287,7 @@ namespace Quasar.Compiler.Formatters
 					{
 						// A literal step of 1 is omitted, so "1..10" prints instead of "1..1..10";
 						// any non-literal step is printed.
-						if (forLoopInfo.stepValue.symbol.type != SymbolTypes.VALUE ||
+						if (forLoopInfo.stepValue.symbol.type != SymbolTypes.QValue ||
 							Convert.ToDouble(forLoopInfo.stepValue.symbol.value) != 1.0)
 						{
 							Write(forLoopInfo.stepValue.ToString());
@@ -347,10 +346,10 @@ namespace Quasar.Compiler.Formatters
                 {
 					switch (type)
 					{
-						case InstructionTypes.KEYWORD:
+						case InstructionTypes.II_KEYWORD:
 							FormatKeyword(instructions, ref i, instruction.keyword, indent, end);
 							break;
-						case InstructionTypes.EXPRESSION:
+						case InstructionTypes.II_EXPRESSION:
 							{
 								Indent(indent);
 								PostFixExpression expr = (PostFixExpression)instruction.data;
@@ -361,13 +360,13 @@ namespace Quasar.Compiler.Formatters
 								WriteLine();
 							}
 							break;
-						case InstructionTypes.BF:
+						case InstructionTypes.II_JUMP_FALSE:
 							FormatConditionalBranch(instructions, ref i, instructions[i].jump.offset, indent, filter);
 							break;
-						case InstructionTypes.B:
+						case InstructionTypes.II_JUMP_LOCAL:
 							FormatUnconditionalBranch(instructions, ref i, instructions[i].jump.offset, indent, filter);
 							break;
-						case InstructionTypes.METADATA:
+						case InstructionTypes.II_METADATA:
 							FormatMetaData(instructions, (CommentMetadata)instructions[i].data, indent);
 							break;
 						case InstructionTypes.JSR:
@@ -431,7 +430,7 @@ namespace Quasar.Compiler.Formatters
                 if (i > 1)
                     Write("; ");
 
-                if (child.symbol.IsOperator(OperatorTypes.ASSIGN_OPEQ))
+                if (child.symbol.IsOperator(OperatorTypes.OP_DEF_ASSIGN))
                 {
                     FormatExpression((PostFixExpression)child.children[0]);
                     Write("=");
@@ -465,8 +464,8 @@ namespace Quasar.Compiler.Formatters
         private static Func<ExpressionTreeNode, bool> GetAttribute(string name)
         {
             return 
-				node => node.symbol.IsOperator(OperatorTypes.ASSIGN_OPEQ) && node.children[0].symbol.type == SymbolTypes.VARIABLE &&
-				node.children[1].symbol.type == SymbolTypes.STRING && (string)node.children[0].symbol.value == name;
+				node => node.symbol.IsOperator(OperatorTypes.OP_DEF_ASSIGN) && node.children[0].symbol.type == SymbolTypes.Variable &&
+				node.children[1].symbol.type == SymbolTypes.String && (string)node.children[0].symbol.value == name;
         }
 
         private static string GetAttributeValue(ExpressionTreeNode node)
@@ -480,7 +479,7 @@ namespace Quasar.Compiler.Formatters
         /// </summary>
         private static bool IsCodeAttribute(PostFixExpression expression)
         {
-            return expression.symbols.Length >= 2 && expression.symbols[0].type == SymbolTypes.VARIABLE && (string)expression.symbols[0].value == "$rt" && expression.symbols.Last().type == SymbolTypes.FUNCTION;
+            return expression.symbols.Length >= 2 && expression.symbols[0].type == SymbolTypes.Variable && (string)expression.symbols[0].value == "$rt" && expression.symbols.Last().type == SymbolTypes.Function;
         }
 
         private void FormatMetaData(Instruction[] instructions, CommentMetadata commentMetadata, int indent)
@@ -510,10 +509,10 @@ namespace Quasar.Compiler.Formatters
 			if (saveOutputLineNumbers)
 				outputLineNumbers[i - this.outputLineNumberOffset] = lineNumber + 1;
 
-			if (jumpLabel > i + 2 && instructions[jumpLabel - 1].type == InstructionTypes.B &&
+			if (jumpLabel > i + 2 && instructions[jumpLabel - 1].type == InstructionTypes.II_JUMP_LOCAL &&
                 (instructions[jumpLabel - 1].jump.offset == i || 
                 (instructions[jumpLabel - 1].jump.offset == i - 1 && 
-                instructions[instructions[jumpLabel - 1].jump.offset].type == InstructionTypes.METADATA))
+                instructions[instructions[jumpLabel - 1].jump.offset].type == InstructionTypes.II_METADATA))
             )
             {
                 WriteLine();
@@ -549,9 +548,9 @@ namespace Quasar.Compiler.Formatters
 
                 // An elseif is taken while the block ends with a jump to last and the next
                 // instruction is another BF whose own target is a BF.
-                while (instructions[jumpLabel - 1].type == InstructionTypes.B &&
-                    instructions[jumpLabel - 1].jump.offset == last && last > i + 2 && instructions[jumpLabel].type == InstructionTypes.BF &&
-                    instructions[instructions[jumpLabel].jump.offset].type == InstructionTypes.BF)
+                while (instructions[jumpLabel - 1].type == InstructionTypes.II_JUMP_LOCAL &&
+                    instructions[jumpLabel - 1].jump.offset == last && last > i + 2 && instructions[jumpLabel].type == InstructionTypes.II_JUMP_FALSE &&
+                    instructions[instructions[jumpLabel].jump.offset].type == InstructionTypes.II_JUMP_FALSE)
 				{
 					i = jumpLabel;
 					predicate = (PostFixExpression)instructions[i + 1].data;
@@ -566,7 +565,7 @@ namespace Quasar.Compiler.Formatters
 
 				// A closing jump past the current target means an else block runs from jumpLabel
 				// up to last.
-				if (instructions[jumpLabel - 1].type == InstructionTypes.B && instructions[jumpLabel - 1].jump.offset == last && last > jumpLabel)
+				if (instructions[jumpLabel - 1].type == InstructionTypes.II_JUMP_LOCAL && instructions[jumpLabel - 1].jump.offset == last && last > jumpLabel)
                 {
                     bool ignoreElse = false;
                     // When last equals the end of an enclosing loop, that jump is the loop's exit
@@ -656,7 +655,7 @@ namespace Quasar.Compiler.Formatters
 
             int last = instructions[jumpLabel - 1].jump.offset;
 
-			while (instructions[jumpLabel].type == InstructionTypes.KEYWORD && instructions[jumpLabel].keyword == KeywordTypes.CATCH)
+			while (instructions[jumpLabel].type == InstructionTypes.II_KEYWORD && instructions[jumpLabel].keyword == KeywordTypes.KW_CATCH)
 			{
                 i = jumpLabel;
 				PostFixExpression tag = (PostFixExpression)instructions[i + 1].data;
@@ -669,9 +668,9 @@ namespace Quasar.Compiler.Formatters
 
                 // A handler ending in B followed by another catch belongs to the same try, so the
                 // scan moves to that catch.
-                if (instructions[jumpLabel].type == InstructionTypes.B &&
+                if (instructions[jumpLabel].type == InstructionTypes.II_JUMP_LOCAL &&
                     jumpLabel + 1 < instructions.Length &&
-                    instructions[jumpLabel + 1].type == InstructionTypes.KEYWORD && instructions[jumpLabel + 1].keyword == KeywordTypes.CATCH)
+                    instructions[jumpLabel + 1].type == InstructionTypes.II_KEYWORD && instructions[jumpLabel + 1].keyword == KeywordTypes.KW_CATCH)
                     jumpLabel++;
 			}
 
@@ -690,14 +689,14 @@ namespace Quasar.Compiler.Formatters
 		{
 			switch (keywordType)
 			{
-				case KeywordTypes.TYPE:
+				case KeywordTypes.KW_TYPE:
 					FormatType(instructions, ref index, indent);
 					break;
 
 				case KeywordTypes.NAMESPACE:
 				case KeywordTypes.CONSTR:
 				case KeywordTypes.DELEGATE:
-				case KeywordTypes.IMPORTDLL:
+				case KeywordTypes.KW_IMPORT:
 					Indent(indent);
 					Write(ExpressionCompiler.keywordList[(uint)keywordType]);
 					Write(" ");
@@ -745,7 +744,7 @@ namespace Quasar.Compiler.Formatters
                             // Trailing ", static" or ", concealed" pairs are taken from the
                             // signature and printed after it, order kept.
                             while (symbols.Last.Value.IsOperator(OperatorTypes.COMMA) &&
-                                symbols.Last.Previous != null && symbols.Last.Previous.Value.type == SymbolTypes.VARIABLE && IsFunctionModifier((string)symbols.Last.Previous.Value.value))
+                                symbols.Last.Previous != null && symbols.Last.Previous.Value.type == SymbolTypes.Variable && IsFunctionModifier((string)symbols.Last.Previous.Value.value))
 							{
 								modifiers = " " + symbols.Last.Previous.Value.value + modifiers;
 								symbols.Remove(symbols.Last.Previous);
@@ -782,18 +781,17 @@ namespace Quasar.Compiler.Formatters
 					}
 					break;
 
-				case KeywordTypes.SWITCH:
+				case KeywordTypes.KW_SWITCH:
 					FormatSwitch(instructions, ref index, last, (PostFixExpression)instructions[index + 1].data, (Case[])instructions[index].data, indent);
 					break;
 
-				case KeywordTypes.MACRO:
+				case KeywordTypes.KW_MACRO:
 					FormatMacro(instructions, ref index, indent);
 					break;
 
 				case KeywordTypes.CONSTDECL:
 				case KeywordTypes.LOCALDECL:
 				case KeywordTypes.GLOBALDECL:
-				case KeywordTypes.INCLUDE:
 					Indent(indent);
 					Write(ExpressionCompiler.keywordList[(uint)keywordType]);
 					Write(" ");
@@ -802,7 +800,7 @@ namespace Quasar.Compiler.Formatters
 					index = index + 1;
 					break;
 
-				case KeywordTypes.BREAK:
+				case KeywordTypes.KW_BREAK:
 				case KeywordTypes.SLBREAK:
 					break;
 
@@ -890,7 +888,7 @@ namespace Quasar.Compiler.Formatters
                 while (j + 1 < cases.Length && cases[j].jump.offset - 2 == index)
                     j++;
 
-                if (instructions[cases[j].jump.offset - 1].type == InstructionTypes.B)
+                if (instructions[cases[j].jump.offset - 1].type == InstructionTypes.II_JUMP_LOCAL)
 				    jumpLabel = instructions[cases[j].jump.offset - 1].jump.offset;
                 else
                 {

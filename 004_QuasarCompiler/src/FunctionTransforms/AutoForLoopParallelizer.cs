@@ -111,7 +111,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // A conditional branch is how a while or repeat loop shows up. For-loops
                         // are found from their first Expression instruction in the case further
                         // down.
-                        case InstructionTypes.BranchOnValueIsFalse:
+                        case InstructionTypes.II_JUMP_FALSE:
                         {
                             if (replaceList.Contains(ins))
                                 continue;
@@ -143,7 +143,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // Only normal functions warn about interpretation; kernel and
                                 // device functions stay silent. A loop marked as interpreted never
                                 // warns, since that was asked for.
-                                if (ftd.FunctionDescriptor.functionType == FunctionTypes.Normal)
+                                if (ftd.FunctionDescriptor.functionType == FunctionTypes.HostFunction)
                                 {
                                     
                                     if (ins.ControlStructure is WhileLoop && ((WhileLoop)ins.ControlStructure).first == ins &&
@@ -196,7 +196,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // This is an error only under an explicit serial marker with
                                     // no specialization possible. In every other case it is info.
                                     ftd.compiler.ShowInformation(match.start.LineNumber, ftd.compiler.Settings.ShowMissedOptOpportunities,
-                                        pot || loopMarker.Type != MarkerTypes.ForceSerial ? CompilerMessage.Types.Info : CompilerMessage.Types.Error, 5,
+                                        pot || loopMarker.Type != MarkerTypes.ForceSerial ? CompilerMessage.Types.Information : CompilerMessage.Types.Error, 5,
                                         "Attempt to serialize the loop.\n--- {0}",
                                         match.errorReport.ToString());
 
@@ -227,7 +227,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             break;
                         }
 
-                        case InstructionTypes.Expression:
+                        case InstructionTypes.II_EXPRESSION:
                         {
                             if (replaceList.Contains(ins))
                                 continue;
@@ -247,7 +247,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             // are considered only when an explicit loop marker is present.
                             if (!ftd.compiler.GetLoopMarkerForInstruction(ins, out loopMarker))
                             {
-                                if(ftd.FunctionDescriptor.functionType != FunctionTypes.Normal)
+                                if(ftd.FunctionDescriptor.functionType != FunctionTypes.HostFunction)
                                     continue;
 
                                 loopMarker = new LoopMarker(MarkerTypes.None);
@@ -383,7 +383,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                                             betterMatch.numdims,
                                                             string.Join("`, `", match.variables.Values.Where(v => ((int)v.GetMetaData<LoopVariableClassification>("class") & 16) != 0)));
 
-                                                    ftd.compiler.ShowInformation(match.start.LineNumber, true, CompilerMessage.Types.Info, 4, "{0}", message);
+                                                    ftd.compiler.ShowInformation(match.start.LineNumber, true, CompilerMessage.Types.Information, 4, "{0}", message);
                                                     ftd.log.Log(match.errorReport.ToString());
 
                                                     match = betterMatch;
@@ -457,7 +457,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                                 ftd.compiler.ShowInformation(
                                                     match.start.LineNumber,
                                                     specialization,
-                                                    !isError ? CompilerMessage.Types.Info : CompilerMessage.Types.Error,
+                                                    !isError ? CompilerMessage.Types.Information : CompilerMessage.Types.Error,
                                                     !serialization ? 4 : 5,
                                                     "Attempt to {1} the {0}-dim FOR loop.\n--- {2}",
                                                     match.numdims,
@@ -618,7 +618,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // Between nested levels, code attributes other than parallel and serial are
                     // stepped over. A parallel or serial attribute ends the nest, because that
                     // inner loop carries its own marker.
-                    if (num_dims > 1 && ins.Type == InstructionTypes.Expression && ins.Expr.IsCodeAttribute() && 
+                    if (num_dims > 1 && ins.Type == InstructionTypes.II_EXPRESSION && ins.Expr.IsCodeAttribute() && 
                         !(new [] { "parallel", "serial" }).Contains(new CodeAttribute(ins.Expr).name))
                     {
                        ins = ins.Next;
@@ -721,8 +721,8 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     // A collection loop over a real value or a fixed-length matrix turns the
                     // element variable into a Collection.
-                    if (loop.auxVarName.TypeInfo.typeSpec == QValue.Types.real ||
-                        (loop.auxVarName.TypeInfo.typeSpec == QValue.Types.matrix && loop.auxVarName.TypeInfo.typeLength.HasValue))
+                    if (loop.auxVarName.TypeInfo.typeSpec == QValue.Types.QVT_SCALAR ||
+                        (loop.auxVarName.TypeInfo.typeSpec == QValue.Types.QVT_MATRIX && loop.auxVarName.TypeInfo.typeLength.HasValue))
                     {
                         variableClassification[loop.auxVarName.GetVariableName()] = LoopVariableClassification.Collection;
                     }
@@ -816,7 +816,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                         // find references
                         insexpr.Visit(
-                            ExpressionTreeNode.VisitingStrategy.PostOrder,
+                            ExpressionTreeNode.VisitingStrategy.ChildrenFirst,
                             node =>
                             {
                                 switch (node.symbol.type)
@@ -976,7 +976,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // find writes
                         if (forLoop.num_errors == 0)
                         {
-                            insexpr.Visit(ExpressionTreeNode.VisitingStrategy.PreOrder, node =>
+                            insexpr.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node =>
                                 {
                                     switch (node.symbol.type)
                                     {
@@ -1052,23 +1052,23 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
 
 
-                if (ins.Type == InstructionTypes.Keyword)
+                if (ins.Type == InstructionTypes.II_KEYWORD)
                 {
                     var keyword = ((InstructionNodes.Keyword)ins).keyword;
-                    if (keyword != KeywordTypes.Case && keyword != KeywordTypes.End && keyword != KeywordTypes.Else &&
+                    if (keyword != KeywordTypes.Case && keyword != KeywordTypes.KW_END && keyword != KeywordTypes.Else &&
                         keyword != KeywordTypes.Otherwise)
                     {
                         errorReport.WriteLine("Line {0} - Statement can not be {1}. Consider placing this outside the loop.", line_number, !forLoop.serial_only ? "parallelized" : "serialized");
                         forLoop.num_errors++;
                     }
                 }
-                else if (ins.Type == InstructionTypes.Try)
+                else if (ins.Type == InstructionTypes.II_TRY)
                 {
                     errorReport.WriteLine("Line {0} - try-catch blocks can not be {1}.", line_number, !forLoop.serial_only ? "parallelized" : "serialized");
                     forLoop.num_errors++;
                     break;
                 }
-                else if (ins.Type == InstructionTypes.Branch || ins.Type == InstructionTypes.BranchOnValueIsFalse)
+                else if (ins.Type == InstructionTypes.II_JUMP_LOCAL || ins.Type == InstructionTypes.II_JUMP_FALSE)
                 {
                     // A branch whose target is the instruction after the outermost loop is a
                     // break. A break cannot run in parallel, so the loop falls back to
@@ -1126,7 +1126,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     varType = QTypeInfo.Unspecified;
                 }
 
-                if (varType.typeSpec == QValue.Types.undefined)
+                if (varType.typeSpec == QValue.Types.QVT_VOID)
                 { 
                     if(referencedVariables[var_name].IsVariableRef())
                         varType = referencedVariables[var_name].TypeInfo;
@@ -1161,9 +1161,9 @@ namespace Quasar.Compiler.FunctionTransforms
                         // assignment covers both "x = ..." and a referencer with x once on the
                         // left.
                         if (firstAccess != null &&
-                            !(firstAccess.Expr != null && firstAccess.Expr.symbol.IsOperator(OperatorTypes.Assign) &&
+                            !(firstAccess.Expr != null && firstAccess.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                               firstAccess.Expr.children[0].IsVariableRefWithName(var_name) && !CodeBlock.EnumVariableAccesses(firstAccess.Expr.children[1], var_name).Any() || 
-                              firstAccess.Expr != null && firstAccess.Expr.symbol.IsOperator(OperatorTypes.Assign) && firstAccess.Expr.children[0].IsReferencer() &&
+                              firstAccess.Expr != null && firstAccess.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && firstAccess.Expr.children[0].IsReferencer() &&
                               CodeBlock.EnumVariableAccesses(firstAccess.Expr.children[0], var_name).Count() == 1 && !CodeBlock.EnumVariableAccesses(firstAccess.Expr.children[1], var_name).Any()))
                         {
                             classification |= LoopVariableClassification.Output;
@@ -1192,13 +1192,13 @@ namespace Quasar.Compiler.FunctionTransforms
                     ((int)classification & 2) > 0 && classification != LoopVariableClassification.Temp;
 
                 // type checking
-                if (varType.IsDynamic || (!varType.IsScalar() && !varType.IsMatrixType() && varType.typeSpec != QValue.Types.@object && varType.typeSpec != QValue.Types.cell && varType.typeSpec != QValue.Types.closure ))
+                if (varType.IsDynamic || (!varType.IsScalar() && !varType.IsMatrixType() && varType.typeSpec != QValue.Types.QVT_UNTYPEDOBJECT && varType.typeSpec != QValue.Types.QVT_CELLMATRIX && varType.typeSpec != QValue.Types.QVT_LAMBDAEXPRESSION ))
                 {
                     forLoop.has_unknown_types |= varType.IsDynamic;
                     dynamicReferencedVariables.Add(referencedVariables[var_name]);
                 }
-                else if (varType.typeSpec != QValue.Types.undefined && varType.typeSpec == QValue.Types.closure &&
-                    ((FunctionTypeInfo)varType).functionType == FunctionTypes.Normal)
+                else if (varType.typeSpec != QValue.Types.QVT_VOID && varType.typeSpec == QValue.Types.QVT_LAMBDAEXPRESSION &&
+                    ((FunctionTypeInfo)varType).functionType == FunctionTypes.HostFunction)
                 {
                     errorReport.WriteLine("Line {0} - `{1}`: {3} not possible because `{2}` is not a device or kernel function!", line_number, var_name, ((object)varType).ToString(), !forLoop.serial_only ? "parallelization" : "serialization");
                     forLoop.num_errors++;
@@ -1266,7 +1266,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     // The entry is replaced by a plain reference carrying the resolved type and
                     // the final classification, which is what ParallelizeMultiDimFor reads.
-                    referencedVariables[var_name] = new ExpressionTreeNode(new Symbol(SymbolTypes.VariableRef, var_name),
+                    referencedVariables[var_name] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, var_name),
                                                                            varType) { metadata = new Dictionary<string, object> { { "class", classification } } };
                 }
             }
@@ -1329,7 +1329,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     var loopVars = referencedVariables.ToDictionary(v => v.Key, v => new LoopVariable(v.Key, v.Value.TypeInfo, variableClassification[v.Key]));
 	                int prefixRedDimension = -1;
-                    var prefixRedOpType = OperatorTypes.Undefined;
+                    var prefixRedOpType = OperatorTypes.OP_INVALID;
 
                     if (dependencyDetections.All(d =>
                         KernelDataAccessScout.RecognizePrefixSum(SubstitutePosition(d.expr1.Root, forLoop.dim), forLoop.numdims,
@@ -1409,8 +1409,8 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static bool CheckClassParallelizationConditions(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.@object
-                   && typeInfo.typedObjectDef.fields.Values.All(field => !field.type.IsDynamic && field.type.typeSpec != QValue.Types.str);
+            return typeInfo.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT
+                   && typeInfo.typedObjectDef.fields.Values.All(field => !field.type.IsDynamic && field.type.typeSpec != QValue.Types.QVT_STRING);
         }
 
         /// <summary>
@@ -1456,12 +1456,12 @@ namespace Quasar.Compiler.FunctionTransforms
             }
             else
             {
-                if (function_value.type == QValue.Types.closure || function_value.type == QValue.Types.funcPtr)
+                if (function_value.type == QValue.Types.QVT_LAMBDAEXPRESSION || function_value.type == QValue.Types.QVT_FUNCTION)
                 {
                     var functionType = (FunctionTypeInfo)Compiler.TypeInfoFromValue(function_value);
                     var descriptor = function_value.value as FunctionDescriptor;
 
-                    if (functionType.functionType == FunctionTypes.Function) // function pointer
+                    if (functionType.functionType == FunctionTypes.HostFunction) // function pointer
                     {
                         // Calling through a function pointer, when the target has closure
                         // variables or is not yet known, means the pointer is passed to the kernel
@@ -1538,7 +1538,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     }
 
                 }
-                else if (function_value.type == QValue.Types.dotNetMethod)
+                else if (function_value.type == QValue.Types.QVT_EXTERNAL_FUNCTION)
                 {
                     found = true;
                 }
@@ -1592,7 +1592,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // which is allowed, and (n,8) gives 0.
                                     var size = dimConstantNode.Aggregate(1,
                                         (val, n) => 
-                                            (n.TypeInfo.constantValue != null && n.TypeInfo.constantValue.Value.type == QValue.Types.real) ?
+                                            (n.TypeInfo.constantValue != null && n.TypeInfo.constantValue.Value.type == QValue.Types.QVT_SCALAR) ?
                                             val*n.TypeInfo.constantValue.Value.ToInt32() : 0
                                     );
 
@@ -1657,7 +1657,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 ExpressionTreeNode assignment = node.Root;
 
-                if (assignment.symbol.IsOperator(OperatorTypes.Assign) && assignment.children[0].IsVariableDecl() &&
+                if (assignment.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && assignment.children[0].IsVariableDecl() &&
                     ((assignment.children[0].TypeInfo.access_modifier & AccessModifier.Shared) > 0))
                 {
                     return true;
@@ -1680,7 +1680,7 @@ namespace Quasar.Compiler.FunctionTransforms
             var classification = !variableClassification.ContainsKey(var_name) ? LoopVariableClassification.NotSet : variableClassification[var_name];
             var allowsLoopCarriedDep = classification.HasFlag(LoopVariableClassification.DependencyOnRead);
             // isObject marks the node as the direct target of an assignment.
-            var isObject = node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.Assign) && ReferenceEquals(node, node.parent.children[0]);
+            var isObject = node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && ReferenceEquals(node, node.parent.children[0]);
 
             if (isObject && node.symbol.type == SymbolTypes.ArrayIndexer)
             {
@@ -1728,7 +1728,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     }
                 }
             }
-            else if (isObject && node.symbol.type == SymbolTypes.VarDecl && ((node.TypeInfo.access_modifier & AccessModifier.Shared) > 0))
+            else if (isObject && node.symbol.type == SymbolTypes.VariableDecl && ((node.TypeInfo.access_modifier & AccessModifier.Shared) > 0))
             {
                 classification |= LoopVariableClassification.Shared;
             }
@@ -1761,9 +1761,9 @@ namespace Quasar.Compiler.FunctionTransforms
             switch (node.symbol.type)
             {
                 case SymbolTypes.ArrayIndexer:
-                case SymbolTypes.ArrayCtor:
-                case SymbolTypes.VariableRef:
-                case SymbolTypes.VarDecl:
+                case SymbolTypes.CellArrayConstructor:
+                case SymbolTypes.Variable:
+                case SymbolTypes.VariableDecl:
                     break;
 
                 default:
@@ -1790,8 +1790,8 @@ namespace Quasar.Compiler.FunctionTransforms
                         if ((((int)classification & 2048) > 0) &&
                             (classification & (LoopVariableClassification.New | LoopVariableClassification.Shared)) == 0)
                         {
-                            if (node.symbol.type == SymbolTypes.VariableRef ||
-                                node.symbol.type == SymbolTypes.VarDecl ||
+                            if (node.symbol.type == SymbolTypes.Variable ||
+                                node.symbol.type == SymbolTypes.VariableDecl ||
                                 (node.symbol.type == SymbolTypes.ArrayIndexer && !node.children.Any(n => HasIterator(n, variableClassification))))
                             {
                                 classification |= LoopVariableClassification.Dependency;
@@ -1849,25 +1849,25 @@ namespace Quasar.Compiler.FunctionTransforms
 
                         // Assigning to a plain variable that is already an input or output (bits 1
                         // or 2) is a reassignment.
-                        if (node.symbol.type == SymbolTypes.VariableRef && ((int)classification & 3) != 0)
+                        if (node.symbol.type == SymbolTypes.Variable && ((int)classification & 3) != 0)
                         {
                             classification |= LoopVariableClassification.Reassign;
                         }
 
                         if ((classification & LoopVariableClassification.Input) == 0)
                         {
-                            if (node.symbol.type == SymbolTypes.VariableRef || node.symbol.type == SymbolTypes.VarDecl)
+                            if (node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.VariableDecl)
                                 classification |= LoopVariableClassification.New;
                         }
 
                         var varInfo = context[var_name];
                         var varType = varInfo.TypeInfo;
 
-                        if (node.symbol.type != SymbolTypes.VariableRef && node.symbol.type != SymbolTypes.VarDecl && IsDynamicallyAllocatedMatrixType(varType))
+                        if (node.symbol.type != SymbolTypes.Variable && node.symbol.type != SymbolTypes.VariableDecl && IsDynamicallyAllocatedMatrixType(varType))
                         {
                             classification |= LoopVariableClassification.Output;
                         } 
-                        else if (node.symbol.type == SymbolTypes.VariableRef || node.symbol.type == SymbolTypes.VarDecl)
+                        else if (node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.VariableDecl)
                         {
                             // Bit 512 marks a variable read before it is written. A later write
                             // turns it into an output with a dependency, and when it is also an
@@ -1893,7 +1893,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         if (node.symbol.type == SymbolTypes.ArrayIndexer)
                             forLoop.max_array_write_dims = Math.Max(forLoop.max_array_write_dims, GetArrayDims(node, context));
 
-                        if (node.symbol.type == SymbolTypes.VariableRef)
+                        if (node.symbol.type == SymbolTypes.Variable)
                         {
                             if (IsDynamicallyAllocatedMatrixType(node.TypeInfo) || node.TypeInfo.IsPointer)
                             {
@@ -1913,7 +1913,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (((int)classification & 3) > 0 && DependencyDetection(forLoop, variableClassification, variables, node, instructionNode.LineNumber, out dependencyInfo))
             {
                 var atomicChild = node.parent?.symbol.IsAtomicAssignmentOperator() ?? false;
-                var atomicChildUse = atomicChild && node.parent.children[1].Any(n => (n.symbol.type == SymbolTypes.ArrayIndexer || n.symbol.type == SymbolTypes.VariableRef) && n.GetVariableName() == var_name);
+                var atomicChildUse = atomicChild && node.parent.children[1].Any(n => (n.symbol.type == SymbolTypes.ArrayIndexer || n.symbol.type == SymbolTypes.Variable) && n.GetVariableName() == var_name);
                 if (!atomicChild || atomicChildUse)
                 {
                     dependencyInfo.isWriteDependency = ((int)mode & (int)AccessModes.Write) > 0;
@@ -1987,11 +1987,11 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 expr.val(l.lowerboundNode);
                             }
-                            expr.op(OperatorTypes.Sub);
+                            expr.op(OperatorTypes.OP_SUB);
 
                             if (!ReferenceEquals(l, forLoop.skippedDim[0]))
                             {
-                                expr.op(OperatorTypes.Mul);
+                                expr.op(OperatorTypes.OP_MULTIPLY);
                             }
                         }
                     }
@@ -2056,7 +2056,7 @@ namespace Quasar.Compiler.FunctionTransforms
 		    if (ExpressionTreeNodeUtils.IsArgOfDimensionsFunction(node))
 		        return false;
 
-	        if (tmp_in.symbol.type == SymbolTypes.VariableRef && tmp_in.TypeInfo.IsFixedLengthVectorType())
+	        if (tmp_in.symbol.type == SymbolTypes.Variable && tmp_in.TypeInfo.IsFixedLengthVectorType())
 		        return false;
 
 		    // Different access forms, such as a plain variable against an indexed one, or a
@@ -2162,7 +2162,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static bool IsConstantIndex(ExpressionTreeNode node)
         {
-            return node.type.type == QValue.Types.real || (node.symbol.IsOperator(OperatorTypes.Colon) || node.symbol.IsOperator(OperatorTypes.Range)) && node.children.All(IsConstantIndex);
+            return node.type.type == QValue.Types.QVT_SCALAR || (node.symbol.IsOperator(OperatorTypes.Colon) || node.symbol.IsOperator(OperatorTypes.OP_DOTDOT)) && node.children.All(IsConstantIndex);
         }
 
         /// <summary>
@@ -2180,7 +2180,7 @@ namespace Quasar.Compiler.FunctionTransforms
             string kernel_name = null;
             // A preceding "loop" attribute sets the kernel name. Any other preceding attribute
             // leaves the name null, and GenerateUniqueKernelName gets null.
-            if (match.start.Previous != null && !match.start.Previous.IsNop() && match.start.Previous.Type == InstructionTypes.Expression && match.start.Previous.Expr.IsCodeAttribute())
+            if (match.start.Previous != null && !match.start.Previous.IsNop() && match.start.Previous.Type == InstructionTypes.II_EXPRESSION && match.start.Previous.Expr.IsCodeAttribute())
             {
                 var prevCodeAttribute = new CodeAttribute(match.start.Previous.Expr);
                 if (prevCodeAttribute.name == "loop")
@@ -2248,7 +2248,7 @@ namespace Quasar.Compiler.FunctionTransforms
 				                    input_argument_names.Add(v);
 			                    }
                             }
-		                    else if (varInfo.type.type != QValue.Types.dotNetMethod)
+		                    else if (varInfo.type.type != QValue.Types.QVT_EXTERNAL_FUNCTION)
 		                    {
 			                    if (isOutput && !varInfo.TypeInfo.IsMatrixType())
 			                    {
@@ -2288,7 +2288,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     name = string.Format("{0}_kernel", kernel_name),
                     contextName = ftd.function != null ? Compiler.BuildContextName(ftd.function.descriptor.contextName, ftd.function.descriptor.name) : String.Empty, 
-                    functionType = FunctionTypes.Kernel,
+                    functionType = FunctionTypes.KernelFunction,
                     declaring_module = ftd.moduleName,
                     flags = FunctionFlags.Device,
                     inArgs = new ArgumentDecl[input_argument_names.Count+1],
@@ -2307,7 +2307,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 var arg = new ArgumentDecl(input_name, value.TypeInfo.Copy());
                 var classification = (LoopVariableClassification) (value.metadata)["class"];
 
-                if (arg.type.typeSpec != QValue.Types.undefined && arg.type.typeSpec == QValue.Types.@object)
+                if (arg.type.typeSpec != QValue.Types.QVT_VOID && arg.type.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT)
                 {
                     arg.type.flags |= QTypeInfo.Flags.IsUsedInParallelRegion;
                 }
@@ -2365,7 +2365,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             parKernFuncDescriptor.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(parKernFuncDescriptor, true);
 
-            ftd.context.Add(parKernFuncDescriptor.name, new QValue(QValue.Types.closure, parKernFuncDescriptor));
+            ftd.context.Add(parKernFuncDescriptor.name, new QValue(QValue.Types.QVT_LAMBDAEXPRESSION, parKernFuncDescriptor));
 
             {
                 var func_ins = (InstructionNodes.Function)generated_kernel_block.AddLast(new InstructionNodes.Function(line_number, parKernFuncDescriptor));
@@ -2381,7 +2381,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 kernel_attrib.@params["name"] = ExpressionTreeNodeUtils.MakeConstant(kernel_name);
 
                 // Serial loops in normal functions are sent to the CPU.
-                if (match.serial_only && ftd.FunctionDescriptor.functionType == FunctionTypes.Normal)
+                if (match.serial_only && ftd.FunctionDescriptor.functionType == FunctionTypes.HostFunction)
                 {
                     kernel_attrib.@params["target"] = ExpressionTreeNodeUtils.MakeConstant("cpu");
                 }
@@ -2420,13 +2420,13 @@ namespace Quasar.Compiler.FunctionTransforms
                     if (match.dim[i].stepValue != null)
                     {
                         idx_node.val(match.dim[i].stepValue);
-                        idx_node.op(OperatorTypes.Mul, QTypeInfo.Int);
+                        idx_node.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                     }
-                    idx_node.op(OperatorTypes.Add, QTypeInfo.Int);
-                    idx_node.op(OperatorTypes.Assign, QTypeInfo.Int);
+                    idx_node.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
+                    idx_node.op(OperatorTypes.OP_ASSIGN, QTypeInfo.Int);
 
                     var init_expression = new InstructionNodes.Expression(match.dim[i].first.LineNumber, (ExpressionTreeNode)idx_node);
-                    init_expression.Flags = DebuggingFlags.Hide;
+                    init_expression.Flags = DebuggingFlags.AutoGenerated;
                     ins.AddLast(init_expression);
                 }
 
@@ -2452,7 +2452,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
 			            // A break becomes a return from the kernel. A jump to the loop head
 			            // becomes continue.
-			            if (tmp.Type == InstructionTypes.Branch)
+			            if (tmp.Type == InstructionTypes.II_JUMP_LOCAL)
 			            {
 				            var branchTarget = tmp.JumpTargets.First();
 				            var outerDim = match.dim[0].last;
@@ -2460,15 +2460,15 @@ namespace Quasar.Compiler.FunctionTransforms
 				            if (ReferenceEquals(branchTarget, outerDim.Next))
 				            {
 					            // break
-					            tmp = tmp.ReplaceBy(new InstructionNodes.Keyword(tmp.LineNumber, KeywordTypes.Return));
+					            tmp = tmp.ReplaceBy(new InstructionNodes.Keyword(tmp.LineNumber, KeywordTypes.KW_RETURN));
 				            }
 				            else if (match.dim.Any(loop => ReferenceEquals(branchTarget, loop.first.Next)))
 				            {
 					            // continue
-					            tmp = tmp.ReplaceBy(new InstructionNodes.Keyword(tmp.LineNumber, KeywordTypes.Continue));
+					            tmp = tmp.ReplaceBy(new InstructionNodes.Keyword(tmp.LineNumber, KeywordTypes.KW_CONTINUE));
 				            }
 			            }
-						else if (tmp.Type == InstructionTypes.BranchOnValueIsFalse)
+						else if (tmp.Type == InstructionTypes.II_JUMP_FALSE)
 						{
 							var branchTarget = tmp.JumpTargets.First();
 							// A conditional exit of a while loop jumps to the label at the
@@ -2517,13 +2517,13 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // 1) / step. Example: 0..9 step 2 gives 10/2 = 5.
                                     reductionObject.val(match.dim[i].upperboundNode); // OK
                                     reductionObject.val(match.dim[i].lowerboundNode);
-                                    reductionObject.op(OperatorTypes.Sub, scalarType);
+                                    reductionObject.op(OperatorTypes.OP_SUB, scalarType);
                                     reductionObject.constant(1);
-                                    reductionObject.op(OperatorTypes.Add, scalarType);
+                                    reductionObject.op(OperatorTypes.OP_ADD, scalarType);
                                     if (match.dim[i].stepValue != null)
                                     {
                                         reductionObject.val(match.dim[i].stepValue);
-                                        reductionObject.op(OperatorTypes.Div, scalarType);
+                                        reductionObject.op(OperatorTypes.OP_DIVIDE, scalarType);
                                     }
                                 }
                                 else
@@ -2533,15 +2533,15 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // any rounding.
                                     reductionObject.val(match.dim[i].upperboundNode);
                                     reductionObject.val(match.dim[i].lowerboundNode);
-                                    reductionObject.op(OperatorTypes.Sub, scalarType);
+                                    reductionObject.op(OperatorTypes.OP_SUB, scalarType);
                                     reductionObject.val(match.dim[i].stepValue);
                                     reductionObject.function("sign", 1);
-                                    reductionObject.op(OperatorTypes.Mul, scalarType);
+                                    reductionObject.op(OperatorTypes.OP_MULTIPLY, scalarType);
                                     reductionObject.constant(1);
-                                    reductionObject.op(OperatorTypes.Add, scalarType);
+                                    reductionObject.op(OperatorTypes.OP_ADD, scalarType);
                                     reductionObject.val(match.dim[i].stepValue);
                                     reductionObject.function("abs", 1);
-                                    reductionObject.op(OperatorTypes.Div, scalarType);
+                                    reductionObject.op(OperatorTypes.OP_DIVIDE, scalarType);
                                 }
 			                }
 
@@ -2601,7 +2601,7 @@ namespace Quasar.Compiler.FunctionTransforms
 		                    returnExpr.function(!match.serial_only ? "parallel_do" : "serial_do", 2 + input_argument_names.Count);
 
                             if (output_argument_names.Count > 0)
-                                returnExpr.op(OperatorTypes.Assign);
+                                returnExpr.op(OperatorTypes.OP_ASSIGN);
                        
 		                    func_ins.ExitJump = ins.AddLast(new InstructionNodes.Expression(match.start.LineNumber, (ExpressionTreeNode)returnExpr));
                         }
@@ -2611,14 +2611,14 @@ namespace Quasar.Compiler.FunctionTransforms
                         {
                             var outputD = new PostFixExpressionBuilder();
                             var varType = match.variables[output_temp_name].TypeInfo;
-                            if(varType.typeSpec == QValue.Types.undefined)
+                            if(varType.typeSpec == QValue.Types.QVT_VOID)
                             {
                                 outputD.variableRef(output_temp_name, varType);
                             }
                             else
                             {
                                 outputD.variableDecl(output_temp_name, varType);
-                                if (varType.typeSpec != QValue.Types.undefined && varType.typeSpec == QValue.Types.real)
+                                if (varType.typeSpec != QValue.Types.QVT_VOID && varType.typeSpec == QValue.Types.QVT_SCALAR)
                                 {
                                     outputD.constant(0);
                                     outputD.assign(varType);
@@ -2668,7 +2668,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
 				        {
 					        ctx.Add(parKernFuncDescriptor.name,
-							        new QValue(QValue.Types.funcPtr, parKernFuncDescriptor));
+							        new QValue(QValue.Types.QVT_FUNCTION, parKernFuncDescriptor));
 					        foreach (var var in match.variables.Keys)
 					        {
 						        VariableInfo varInfo;
@@ -2735,7 +2735,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     throw new NotSupportedException();
             }
 
-            ftd.compiler.ShowInformation(line_number, true, CompilerMessage.Types.Debug, 1,
+            ftd.compiler.ShowInformation(line_number, true, CompilerMessage.Types.Information, 1,
                 message);
 
             ftd.log.Log(message);

@@ -54,8 +54,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 switch (ins.Type)
                 {
                         //Function call
-                    case InstructionTypes.FUNCTION_CALL:
-                    case InstructionTypes.ASSIGNMENT:
+                    case InstructionTypes.II_EXPRESSION:
                         {
                             ExpressionTreeNode expr = ins.Expr;
 
@@ -66,7 +65,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
 
                         break;
-                    case InstructionTypes.KEYWORD:
+                    case InstructionTypes.II_KEYWORD:
                         {
                             if (ins.IsReduction())
                             {
@@ -92,7 +91,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             else
                             {
                                 var keywordInstr = ins as InstructionNodes.Keyword;
-                                if (keywordInstr.keyword == KeywordTypes.RETURN
+                                if (keywordInstr.keyword == KeywordTypes.KW_RETURN
                                 ||  keywordInstr.keyword == KeywordTypes.YIELD)
                                 {
                                     ExpressionTreeNode expr = ins.Expr;
@@ -108,7 +107,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
             }
 
-            if (ftd.FunctionDescriptor.functionType == FunctionTypes.KERNEL)
+            if (ftd.FunctionDescriptor.functionType == FunctionTypes.KernelFunction)
             {
                 InstructionRange functionBody = GetBodyRange(ftd.parentContext);
 
@@ -219,7 +218,7 @@ namespace Quasar.Compiler.FunctionTransforms
             var child = parallelDo.children.Last().symbol;
 
             VariableInfo varInfo;
-            if (child.type == SymbolTypes.VariableRef && compiler.LocateVariable((string)child.value, out varInfo))
+            if (child.type == SymbolTypes.Variable && compiler.LocateVariable((string)child.value, out varInfo))
             {
                 if ((function = varInfo.definingInstruction as InstructionNodes.Function) != null)
                 {
@@ -240,9 +239,9 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             var stack = compiler.Stack;
             bool modified = false;
-            bool isHostFunction = (parentFd.functionType == FunctionTypes.HOST);
+            bool isHostFunction = (parentFd.functionType == FunctionTypes.HostFunction);
 
-            node.Visit(ExpressionTreeNode.VisitingStrategy.Postorder, n =>{
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, n =>{
 
                 string functionName;
 
@@ -264,7 +263,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             n.TypeInfo = returnType;
 
                             n.children = arguments.ToArray();
-                            n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, functionName, arguments.Count));
+                            n.symbol.Set(new Symbol(SymbolTypes.Function, functionName, arguments.Count));
 
                             modified = true;
                         }
@@ -272,7 +271,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
 
                 //Lambda expression symbol
-                else if (n.symbol.type == SymbolTypes.LambdaExpression && n.children[0].symbol.type == SymbolTypes.VariableRef)
+                else if (n.symbol.type == SymbolTypes.LambdaExpression && n.children[0].symbol.type == SymbolTypes.Variable)
                 {
                     functionName = n.children[0].GetVariableName();
 
@@ -286,7 +285,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         if (AutomaticFunctionSpecialization(compiler, parentFd, arguments, varInfo, ref functionName, 
                             out returnType, generateInstantiationErrors))
                         {
-                            n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, functionName, arguments.Count));
+                            n.symbol.Set(new Symbol(SymbolTypes.Function, functionName, arguments.Count));
                             n.children = arguments.ToArray();
                             n.TypeInfo = returnType;
 
@@ -296,39 +295,39 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
 
                 //Generic function instantiation with static type parameters
-                else if ((n.symbol.type == SymbolTypes.IndexedVariableRef) && 
-                    ((n.type.type == QValue.Types.Undefined) || (n.type.type == QValue.Types.FunctionRefOverloaded) || (n.type.type == QValue.Types.FunctionRef)) && 
+                else if ((n.symbol.type == SymbolTypes.ArrayIndexer) && 
+                    ((n.type.type == QValue.Types.QVT_VOID) || (n.type.type == QValue.Types.QVT_FUNCTION) || (n.type.type == QValue.Types.QVT_FUNCTION)) && 
                     (n.children.All(c => c.TypeInfo.IsStatic)) && (n.children.Length > 0))
                 {
                     functionName = (string)n.symbol.value;
 
-                    var varref = stack.Evaluate(new QValue(QValue.Types.VariableRef, functionName), false, false);
+                    var varref = stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, functionName), false, false);
                     if (AutomaticFunctionInstantiation(compiler, varref, n.children.ToArray(), ref functionName))
                     {
                         modified = true;
 
-                        n.symbol.Set(new Symbol(SymbolTypes.VariableRef, functionName));
+                        n.symbol.Set(new Symbol(SymbolTypes.Variable, functionName));
                         n.children = null;
                     }
                 }
                 else if ((n.symbol.type == SymbolTypes.ArrayIndexer) && 
-                    ((n.type.type == QValue.Types.Undefined) || (n.type.type == QValue.Types.FunctionRefOverloaded) || (n.type.type == QValue.Types.FunctionRef)) && 
-                    (n.children[0].symbol.type == SymbolTypes.VariableRef) && 
-                    ((n.children[0].type.type == QValue.Types.FunctionRef) || (n.children[0].type.type == QValue.Types.FunctionRefOverloaded)) && 
+                    ((n.type.type == QValue.Types.QVT_VOID) || (n.type.type == QValue.Types.QVT_FUNCTION) || (n.type.type == QValue.Types.QVT_FUNCTION)) && 
+                    (n.children[0].symbol.type == SymbolTypes.Variable) && 
+                    ((n.children[0].type.type == QValue.Types.QVT_FUNCTION) || (n.children[0].type.type == QValue.Types.QVT_FUNCTION)) && 
                     (n.children.Length > 1) && (n.children.Skip(1).All(c => c.TypeInfo.IsStatic)))
                 {
                     functionName = n.children[0].GetFunctionName();
-                    var func = stack.Evaluate(new QValue(QValue.Types.VariableRef, functionName), false, false);
+                    var func = stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, functionName), false, false);
 
                     if (AutomaticFunctionInstantiation(compiler, func, n.children.Skip(1).ToArray(), ref functionName))
                     {
                         modified = true;
 
-                        n.symbol.Set(new Symbol(SymbolTypes.VariableRef, functionName));
+                        n.symbol.Set(new Symbol(SymbolTypes.Variable, functionName));
                         n.children = null;
                     }
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.LAMBDA_EXPR))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                 {
                     return false;
                 }
@@ -372,7 +371,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     && (isHostFunction || red.whereClause == null || Compiler.IsDeviceWhereClause(red.whereClause))
                     && argTypes.Zip(red.searchExpression.children, (argType, param)
                         => CheckType(argType.CompareToSpecification(param.TypeInfo)) &&
-                           red.replacementExpression.symbol.type == SymbolTypes.FunctionCall &&
+                           red.replacementExpression.symbol.type == SymbolTypes.Function &&
                            red.replacementExpression.children.Length == argTypes.Length).All(a => a)
             ).ToArray();
 
@@ -454,7 +453,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // A device function from another module, with no existing rule for these arguments and
             // not already specialized or entangled, is specialized unconstrained so it gets a
             // local copy.
-            if (fd.functionType == FunctionTypes.DEVICE
+            if (fd.functionType == FunctionTypes.DeviceFunction
                 && fd.declaring_module != compiler.Program.module_name
                 && !fd.flags.HasFlag(FunctionFlags.Specialized)
                 && !fd.flags.HasFlag(FunctionFlags.Entangled)
@@ -475,7 +474,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             //Work around for now, still considered hideous
             if(isDeviceContext && (fd.flags & (FunctionFlags.SpecialInstantiation | FunctionFlags.Entangled)) > 0
-                && (parentFd.flags & FunctionFlags.Inline) == 0)
+                && (parentFd.flags & FunctionFlags.AutoInline) == 0)
             {
                 compiler.RequireSpecialization(parentFd, 
                     $"call to function `{fd.name}` requires specialization", true, true);
@@ -505,7 +504,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // argument is a generic device function, or a device function passed to a callee from
             // another module.
             if ((compiler.Settings.EnableAggressiveSpecialization && !isGlobalContext) ||
-                ((fd.flags & (FunctionFlags.SpecialInstantiation | FunctionFlags.Generic | FunctionFlags.Entangled)) > 0 ||
+                ((fd.flags & (FunctionFlags.SpecialInstantiation | FunctionFlags.GenericFunction | FunctionFlags.Entangled)) > 0 ||
                 arguments.Any(arg => IsGenericDeviceFunction(arg) ||
                 (fd.declaring_module != compiler.Program.module_name && IsDeviceFunction(arg)))))
             {
@@ -525,7 +524,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // with 1 default accept 3 or 4 arguments.
                     int numOptional = fd.inArgs.Count(arg => arg.defaultValue != null);
 
-                    if (arguments.Any(a => a.symbol.IsOperator(OperatorTypes.VARIABLE_EXPAND)))
+                    if (arguments.Any(a => a.symbol.IsOperator(OperatorTypes.OP_SPREAD)))
                     {
                         // Expanded arguments are split into separate ones before the count check,
                         // so one expanded 3-vector can satisfy three parameters.
@@ -555,8 +554,8 @@ namespace Quasar.Compiler.FunctionTransforms
                     var name = fd.inArgs[argsIdx].name;
                     bool wasConst = type.IsStatic;
 
-                    if (fd.inArgs[argsIdx].type.typeSpec == QValue.Types.FunctionRef
-                        || type.typeSpec == QValue.Types.FunctionRef)
+                    if (fd.inArgs[argsIdx].type.typeSpec == QValue.Types.QVT_FUNCTION
+                        || type.typeSpec == QValue.Types.QVT_FUNCTION)
                     {
                         // Inlining a function argument binds it by equality and drops it from the
                         // call, but only when the argument is visible where the callee is defined,
@@ -579,10 +578,10 @@ namespace Quasar.Compiler.FunctionTransforms
                             (errors = errors ?? new List<string>()).Add("Inlining is disabled");
                         } 
                     }
-                    else if (fd.inArgs[argsIdx].type.typeSpec == QValue.Types.List
-                        && fd.inArgs[argsIdx].type.GetElementType().typeSpec == QValue.Types.FunctionRef
-                        && type.typeSpec == QValue.Types.List
-                        && type.GetElementType().typeSpec == QValue.Types.FunctionRef)
+                    else if (fd.inArgs[argsIdx].type.typeSpec == QValue.Types.QVT_CELLMATRIX
+                        && fd.inArgs[argsIdx].type.GetElementType().typeSpec == QValue.Types.QVT_FUNCTION
+                        && type.typeSpec == QValue.Types.QVT_CELLMATRIX
+                        && type.GetElementType().typeSpec == QValue.Types.QVT_FUNCTION)
                     {
                         // A list of functions is inlined only if all arguments are visible from
                         // the defining context, or unconditionally for specially instantiated
@@ -629,14 +628,14 @@ namespace Quasar.Compiler.FunctionTransforms
 
                         }
 
-                        type.access_modifier &= ~AccessModifiers.Const;
+                        type.access_modifier &= ~AccessModifiers.@const;
                         newConstraints.Add(Compiler.TypeConstraint(name, type));
                     }
                     else if (fd.inArgs[argsIdx].type.IsStatic)
                         continue;
                     else if (wasConst)
                     {
-                        type.access_modifier &= ~AccessModifiers.Const;
+                        type.access_modifier &= ~AccessModifiers.@const;
                         type.flags = (type.flags & ~QTypeInfo.Flags.AllowUnderspecified)
                                      | (fd.inArgs[argsIdx].type.flags & QTypeInfo.Flags.AllowUnderspecified);
                         newConstraints.Add(Compiler.TypeConstraint(name, type));
@@ -652,7 +651,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                         else if (!type.Equals(QTypeInfo.Unspecified))
                         {
-                            type.access_modifier &= ~AccessModifiers.Const;
+                            type.access_modifier &= ~AccessModifiers.@const;
                             type.flags = (type.flags & ~QTypeInfo.Flags.AllowUnderspecified)
                                          | (fd.inArgs[argsIdx].type.flags & QTypeInfo.Flags.AllowUnderspecified);
                             newConstraints.Add(Compiler.TypeConstraint(name, type));
@@ -692,11 +691,11 @@ namespace Quasar.Compiler.FunctionTransforms
 
                         for (argsIdx = 0; ftype != null && argsIdx < arguments.Count; argsIdx++)
                         {
-                            if (fd.inArgs[argsIdx].type.typeSpec == QValue.Types.FunctionRef)
+                            if (fd.inArgs[argsIdx].type.typeSpec == QValue.Types.QVT_FUNCTION)
                             {
                                 if (fd.inArgs[argsIdx].type.IsDynamic || arguments[argsIdx].TypeInfo.IsDynamic)
                                 {
-                                    if (arguments[argsIdx].symbol.type == SymbolTypes.VariableRef)
+                                    if (arguments[argsIdx].symbol.type == SymbolTypes.Variable)
                                     {
                                         compiler.CoreMetaFunctions.Specialize(arguments[argsIdx], 
                                             (FunctionTypeInfo)ftype.inArgTypes[argsIdx], true);
@@ -708,7 +707,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     // Specialization may produce an inline lambda instead of a named function, and
                     // this pass cannot rewrite a call into that form.
-                    if (functionRef.symbol.IsOperator(OperatorTypes.LAMBDA_EXPR))
+                    if (functionRef.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                     {
                         throw new NotImplementedException(
                             "The result of the function specialization was an inline lambda expression. This is not yet supported.");
@@ -797,7 +796,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 int numOfElements = argType.InferMatrixSize().Prod();
 
-                return numOfElements > 1 && (((specType.access_modifier & AccessModifiers.Const) > 0)
+                return numOfElements > 1 && (((specType.access_modifier & AccessModifiers.@const) > 0)
                                              || numOfElements > 64);
             }
 
@@ -813,12 +812,12 @@ namespace Quasar.Compiler.FunctionTransforms
             var newArgs = new List<ExpressionTreeNode>();
             foreach (var arg in arguments)
             {
-                if (arg.symbol.IsOperator(OperatorTypes.VARIABLE_EXPAND))
+                if (arg.symbol.IsOperator(OperatorTypes.OP_SPREAD))
                 {
                     var refNode = arg.children[0];
                     var typeInfo = refNode.TypeInfo;
 
-                    if (typeInfo.typeSpec != QValue.Types.Undefined
+                    if (typeInfo.typeSpec != QValue.Types.QVT_VOID
                      && typeInfo.IsMatrixType()
                      && typeInfo.typeLength != null)
                     {
@@ -849,7 +848,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             expr.val(refNode.children[1 + 2 * i]);
                             expr.val(refNode.children[2 + 2 * i]);
                             expr.function("$unpack_obj", 3);
-                            expr.op(OperatorTypes.VARIABLE_EXPAND, inArgTypes[newArgs.Count]);
+                            expr.op(OperatorTypes.OP_SPREAD, inArgTypes[newArgs.Count]);
 
                             newArgs.Add(expr);
                         }
@@ -877,7 +876,7 @@ namespace Quasar.Compiler.FunctionTransforms
         private static bool IsVisibleFromContext(Compiler compiler, Compiler.Context functionDefiningContext,
             ExpressionTreeNode variable)
         {
-            if (variable.symbol.type != SymbolTypes.VariableRef)
+            if (variable.symbol.type != SymbolTypes.Variable)
                 return true;
 
             VariableInfo varInfo;
@@ -885,7 +884,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 return false;
 
             var functionRef = varInfo.type.value as FunctionDescriptor;
-            if (functionRef != null && ((functionRef.flags & FunctionFlags.LambdaExpression) > 0)
+            if (functionRef != null && ((functionRef.flags & FunctionFlags.Lambda) > 0)
              && compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != SettingsStruct.LambdaExpressionInlineOptions.NoInlining)
             {
                 return true;
@@ -986,14 +985,14 @@ namespace Quasar.Compiler.FunctionTransforms
 
             try
             {
-                reduction.ReplacementExpr.Visit(ExpressionTreeNode.VisitingStrategy.Postorder, (n) => {
+                reduction.ReplacementExpr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (n) => {
 
                     //Global function call
-                    if (n.symbol.type == SymbolTypes.FunctionCall && n.children != null)
+                    if (n.symbol.type == SymbolTypes.Function && n.children != null)
                     {
                         string functionName = (string)n.symbol.value;
 
-                        var varref = stack.Evaluate(new QValue(QValue.Types.VariableRef, functionName), false, false);
+                        var varref = stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, functionName), false, false);
 
                         var fd = varref.value as FunctionDescriptor;
                         if (fd != null)
@@ -1162,13 +1161,13 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static bool IsGenericDeviceFunction(ExpressionTreeNode node)
         {
-            if (node.type.type == QValue.Types.FunctionRef
-                || node.type.type == QValue.Types.FunctionRefOverloaded)
+            if (node.type.type == QValue.Types.QVT_FUNCTION
+                || node.type.type == QValue.Types.QVT_FUNCTION)
             {
                 var fti = node.TypeInfo as FunctionTypeInfo;
 
                 return fti != null
-                       && fti.functionType == FunctionTypes.DEVICE
+                       && fti.functionType == FunctionTypes.DeviceFunction
                        && fti.IsDynamic;
             }
 
@@ -1177,13 +1176,13 @@ namespace Quasar.Compiler.FunctionTransforms
 
         private static bool IsDeviceFunction(ExpressionTreeNode node)
         {
-            if (node.type.type == QValue.Types.FunctionRef
-                || node.type.type == QValue.Types.FunctionRefOverloaded)
+            if (node.type.type == QValue.Types.QVT_FUNCTION
+                || node.type.type == QValue.Types.QVT_FUNCTION)
             {
                 var fti = node.TypeInfo as FunctionTypeInfo;
 
                 return fti != null
-                       && fti.functionType == FunctionTypes.DEVICE;
+                       && fti.functionType == FunctionTypes.DeviceFunction;
             }
 
             return false;
@@ -1258,7 +1257,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // An assignment to a parameter in the conjunction is applied directly by
                     // writing the value into that argument slot of the cloned launch, instead of
                     // becoming a specialization constraint.
-                    if (lit.symbol.IsOperator(OperatorTypes.ASSIGN)
+                    if (lit.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                      && lit.children[0].IsVariableRef(out varName)
                      && lookup.TryGetValue(varName, out index))
                     {

@@ -5,7 +5,7 @@ namespace Quasar.Compiler.FunctionTransforms
     using Computations;
     using Computations.CoreUtils;
     using Expressions;
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
@@ -86,7 +86,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     var bld = new PostFixExpressionBuilder();
                     bld.variableRef(OUTPUT_ARG_NAME, match.TypeInfo);
                     bld.val(match);
-                    bld.op(OperatorTypes.Assignment, match.TypeInfo);
+                    bld.op(OperatorTypes.OP_ASSIGN, match.TypeInfo);
                     rootExpr = bld;
                 }
                 else if (is_atomic_assignment)
@@ -116,7 +116,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     var outType = match.TypeInfo;
                     bld.variableRef(OUTPUT_ARG_NAME, outType);
                     GenerateUninitMemAlloc(bld, outType);
-                    bld.op(OperatorTypes.Assignment, outType);
+                    bld.op(OperatorTypes.OP_ASSIGN, outType);
                     if (bld.Length > 0)
                         snippet.AppendExpressionInstruction(autoKernelLineNumber, bld);
                 }
@@ -172,18 +172,16 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     switch (type.typeSpec)
                     {
-                        case QValue.Types.Bool:
-                        case QValue.Types.Int:
+                        case QValue.Types.QVT_SCALAR:
                             dimsNode = ExpressionTreeNodeUtils.MakeConstant(1);
                             isScalar = true;
                             break;
-                        case QValue.Types.Matrix:
-                        case QValue.Types.NumericMatrix:
+                        case QValue.Types.QVT_MATRIX:
                             dimsNode = ExpressionTreeNodeUtils.MakeFunctionExpr("size", TypeUtils.VectorType(type.max_dims, true), refExpr);
                             break;
                         // Nested cells are flattened recursively, so their leaves are appended in
                         // enumeration order and the cell itself adds no entry.
-                        case QValue.Types.Cell:      // needs recursive treatment
+                        case QValue.Types.QVT_CELLMATRIX:      // needs recursive treatment
                             EnumerateMatrixElem(fields, refExpr, type);
                             continue;
                         default:
@@ -219,17 +217,15 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     switch (f.type.typeSpec)
                     {
-                        case QValue.Types.Bool:
-                        case QValue.Types.Int:
+                        case QValue.Types.QVT_SCALAR:
                             dimsNode = ExpressionTreeNodeUtils.MakeConstant(1);
                             isScalar = true;
                             break;
-                        case QValue.Types.Matrix:
-                        case QValue.Types.NumericMatrix:
+                        case QValue.Types.QVT_MATRIX:
                             dimsNode = ExpressionTreeNodeUtils.MakeFunctionExpr("size", TypeUtils.VectorType(f.type.max_dims, true), ExpressionTreeNodeUtils.MakeFieldRefExpr(root, f.name, f.type));
                             break;
                         // Cell fields are not emitted themselves; only their elements are.
-                        case QValue.Types.Cell:      // needs recursive treatment
+                        case QValue.Types.QVT_CELLMATRIX:      // needs recursive treatment
                             refExpr = ExpressionTreeNodeUtils.MakeFieldRefExpr(root, f.name, f.type);
                             EnumerateMatrixElem(fields, refExpr, f.type);
                             continue;
@@ -276,7 +272,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     ExpressionTreeNode fieldInfoRoot = root.DeepCopy();
                     // replace TypedObject variables with field references
-                    foreach (var v in fieldInfoRoot.Where(child => child.IsVariableRef() && child.TypeInfo.typeSpec == QValue.Types.TypedObject).ToArray())
+                    foreach (var v in fieldInfoRoot.Where(child => child.IsVariableRef() && child.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT).ToArray())
                     {
                         var variable = v;
                         var fieldRef = fieldInfo.refExpr.DeepCopy();
@@ -308,7 +304,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 bld.vectorCtor(1, TypeUtils.VectorType(1, false));
                 bld.constant(512);                                  // threads
                 bld.vectorCtor(1, TypeUtils.VectorType(1, false));
-                bld.vectorCtor(2, new QTypeInfo(QValue.Types.Matrix, 1, QTypeInfo.Flags.Broadcastable, 2) { sizeFlags = QTypeInfo.SizeFlags.DimCountMask });
+                bld.vectorCtor(2, new QTypeInfo(QValue.Types.QVT_MATRIX, 1, QTypeInfo.Flags.Broadcastable, 2) { sizeFlags = QTypeInfo.SizeFlags.DimCountMask });
 
                 if (HasOutputVariablePassedAsArgument)
                     bld.variableRef(OUTPUT_ARG_NAME);
@@ -335,7 +331,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 // Takes the first expandable typed-object variable in the expression as prototype
                 // for size and layout; returns null when none exists.
-                var proto = match.FirstOrDefault(expr => expr.IsVariableRef() && expr.TypeInfo.typeSpec == QValue.Types.TypedObject && IsExpandableTypedObject(expr.TypeInfo.typedObjectDef));
+                var proto = match.FirstOrDefault(expr => expr.IsVariableRef() && expr.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && IsExpandableTypedObject(expr.TypeInfo.typedObjectDef));
                 return proto;
             }
         }
@@ -377,7 +373,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 var outType = match.TypeInfo;
                 bld.variableRef(OUTPUT_ARG_NAME, outType);
                 GenerateUninitMemAlloc(bld, outType);
-                bld.op(OperatorTypes.Assignment, outType);
+                bld.op(OperatorTypes.OP_ASSIGN, outType);
                 snippet.AppendExpressionInstruction(autoKernelLineNumber, bld);
 
                 if (contextProvider != null)

@@ -8,9 +8,7 @@ using Mono.Cecil;
 using System.Resources;
 using System.Reflection.Emit;
 #endif
-using Quasar.Compiler.IL;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Resources;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 
@@ -35,16 +33,16 @@ namespace Quasar.Compiler.FunctionTransforms
             }
 
             if (typedObjectInfo.fields.Values.All(field =>
-                field.type.typeSpec == QValue.Types.Scalar || field.type.typeSpec == QValue.Types.Cscalar ||
-                (field.type.typeSpec == QValue.Types.Mat && Utils_II.IsFixedSizedMatrixType(field.type)) ||
-                (field.type.typeSpec == QValue.Types.Cmat && Utils_II.IsFixedSizedMatrixType(field.type))
+                field.type.typeSpec == QValue.Types.QVT_SCALAR || field.type.typeSpec == QValue.Types.QVT_COMPLEXSCALAR ||
+                (field.type.typeSpec == QValue.Types.QVT_MATRIX && Utils_II.IsFixedSizedMatrixType(field.type)) ||
+                (field.type.typeSpec == QValue.Types.QVT_COMPLEXMATRIX && Utils_II.IsFixedSizedMatrixType(field.type))
             )) {
                 return false;
             }
 
             if (!typedObjectInfo.fields.Values.All(field =>
-                field.type.typeSpec == QValue.Types.Scalar || field.type.typeSpec == QValue.Types.Cscalar ||
-                field.type.typeSpec == QValue.Types.Mat || field.type.typeSpec == QValue.Types.Cmat
+                field.type.typeSpec == QValue.Types.QVT_SCALAR || field.type.typeSpec == QValue.Types.QVT_COMPLEXSCALAR ||
+                field.type.typeSpec == QValue.Types.QVT_MATRIX || field.type.typeSpec == QValue.Types.QVT_COMPLEXMATRIX
             )) {
                 return false;
             }
@@ -70,7 +68,7 @@ namespace Quasar.Compiler.FunctionTransforms
         private int GetExpressionDepth(AKGContext context, ExpressionTreeNode node)
         {
             int count = 0;
-            node.Visit(ExpressionTreeNode.VisitingStrategy.PreOrder, n => {
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n => {
                 AKGFilter parentFilter;
                 if (GetFilterForNode(context, n.parent, out parentFilter)) {
                     int currentIndex = Array.IndexOf(n.parent.children, n);
@@ -94,7 +92,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 resultType = match.children[0].TypeInfo;
             }
 
-            if (resultType.typeSpec == QValue.Types.Void) {
+            if (resultType.typeSpec == QValue.Types.QVT_VOID) {
                 /* The expression doesn't have a return type */
                 if (throwException) {
                     throw new GenericCompilerException("Expression `{0}`: the type of the expression could not be statically determined.", match);
@@ -115,7 +113,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
             }
 
-            if (variables.Values.Any(v => v.typeSpec == QValue.Types.Str)) {
+            if (variables.Values.Any(v => v.typeSpec == QValue.Types.QVT_STRING)) {
                 return false;
             }
 
@@ -124,7 +122,7 @@ namespace Quasar.Compiler.FunctionTransforms
             }
 
             var typeIssues = new List<ExpressionTreeNode>();
-            match.Visit(ExpressionTreeNode.VisitingStrategy.PreOrder, node => {
+            match.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node => {
                 switch (node.symbol.type) {
                     case SymbolTypes.Variable:
                     case SymbolTypes.MaxIx:
@@ -146,7 +144,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             var operands = node.children.Skip(node.symbol.type == SymbolTypes.MaxIx ? 0 : 1);
                             foreach (var child in operands) {
                                 if (Utils_II.IsMatrixType(child.TypeInfo)) {
-                                    if (child.TypeInfo.typeSpec != QValue.Types.Mat ||
+                                    if (child.TypeInfo.typeSpec != QValue.Types.QVT_MATRIX ||
                                         child.TypeInfo.max_dims > 1) {
                                         typeIssues.Add(child);
                                     }

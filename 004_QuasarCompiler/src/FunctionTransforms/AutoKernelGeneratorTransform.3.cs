@@ -5,14 +5,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting;
-using Hyperion.Runtime;
-using Hyperion.Runtime.IL;
 using Quasar.Computations;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
 using Quasar.Utils;
 using Quasar.Compiler.Expressions;
-using Quasar.Computations.QDataTypes;
 
 namespace Quasar.Compiler.FunctionTransforms
 {
@@ -41,17 +38,17 @@ namespace Quasar.Compiler.FunctionTransforms
             // A binary operator with a scalar result and a left operand that is a non-cell matrix
             // without a fixed length is not skipped by the container-type check below. This
             // allows, for example, a scalar assigned from a matrix reduction.
-            bool specialHandlingInOpBinary = type.typeSpec != QValue.Types.Unknown && IsScalar(type.typeSpec) && node.symbol.IsOperator(OperatorTypes.OpBinary) && node.children[0].TypeInfo.typeSpec != QValue.Types.Unknown && Utils_II.IsMatrixTypeButNoCell(node.children[0].TypeInfo) && !node.children[0].TypeInfo.typeLength.HasValue;
+            bool specialHandlingInOpBinary = type.typeSpec != QValue.Types.QVT_VOID && IsScalar(type.typeSpec) && node.symbol.IsOperator(OperatorTypes.OpBinary) && node.children[0].TypeInfo.typeSpec != QValue.Types.QVT_VOID && Utils_II.IsMatrixTypeButNoCell(node.children[0].TypeInfo) && !node.children[0].TypeInfo.typeLength.HasValue;
             // A filter that accepts only as root also bypasses the type check, because its own
             // result type need not be a container.
             bool onlyAcceptAsLeaf = GetFilterForNode(context, node, out filter) && filter.AcceptAsRootOnly;
             // A row vector times a column vector gives a scalar, so this product would otherwise
             // be rejected by the type check.
-            bool acceptForSpecialMatrixPatchDotDot = node.symbol.IsOperator(OperatorTypes.OpMul) && Utils_II.IsNumericRowVector(node.children[0].TypeInfo) &&
+            bool acceptForSpecialMatrixPatchDotDot = node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && Utils_II.IsNumericRowVector(node.children[0].TypeInfo) &&
                                                      Utils_II.IsNumericColumnVector(node.children[1].TypeInfo);
 
             // ignore non 'kernelizable' matrices
-            if(type.typeSpec == QValue.Types.Unknown || !IsSupportedContainerType(type))
+            if(type.typeSpec == QValue.Types.QVT_VOID || !IsSupportedContainerType(type))
                 if(!ignoreType && !specialHandlingInOpBinary && !acceptForSpecialMatrixPatchDotDot && !onlyAcceptAsLeaf)
                     goto postSwitch;
 
@@ -93,30 +90,30 @@ namespace Quasar.Compiler.FunctionTransforms
             // process by node type
             switch (node.symbol.type)
             {
-                case SymbolTypes.BinaryOperator:
+                case SymbolTypes.Operator:
                     // simply accept any binary operration containing scalars, matrices, and constants
                     OperatorTypes opType = (OperatorTypes)node.symbol.value;
                     if(callback.IsStdBinaryOperator(opType))
                     {
-                        accept = node.children.All(n => !(n.type.type == QValue.Types.Unknown || n.type.type == QValue.Types.Func || n.type.type == QValue.Types.CellMat));
+                        accept = node.children.All(n => !(n.type.type == QValue.Types.QVT_VOID || n.type.type == QValue.Types.QVT_FUNCTION || n.type.type == QValue.Types.QVT_CELLMATRIX));
                         // Every container operand must have the same max_dims, so a vector cannot
                         // be combined with a cube. Scalars are not part of this comparison.
                         accept = accept && node.children.Where(n => IsSupportedContainerType(n.TypeInfo)).Select(n => n.TypeInfo.max_dims).Distinct().Count() == 1;
                     }
-                    else if(opType == OperatorTypes.OpMul) 
+                    else if(opType == OperatorTypes.OP_MULTIPLY) 
                     {
                         // don't explicitly consider branches with scalars unless the result is a scalar value, cannot be inlined. Therefore we accept such branches only on the 'color=0' run
                         if(node.children.Any(n => IsScalar(n.type)))
                         {
                             accept = true;
                         }
-                        else if(opType == OperatorTypes.OpMul) // don't branch into the vector parts of a product yielding a scalar
+                        else if(opType == OperatorTypes.OP_MULTIPLY) // don't branch into the vector parts of a product yielding a scalar
                         {
                             // A vector branch is the right factor, as a vector along dim 0, or the
                             // left factor, as a vector along dim 1, of a product whose result is a
                             // scalar. Such a branch is kept whole in color 1 and not split
                             // further.
-                            bool isVectorBranch = node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.OpMul) && Utils_II.IsScalar(node.parent.TypeInfo) && ((Object.ReferenceEquals(node, node.parent.children[1]) && Utils_II.IsNumericVectorAlongDim(node.TypeInfo, 0)) || (Object.ReferenceEquals(node, node.parent.children[0]) && Utils_II.IsNumericVectorAlongDim(node.TypeInfo, 1)));
+                            bool isVectorBranch = node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && Utils_II.IsScalar(node.parent.TypeInfo) && ((Object.ReferenceEquals(node, node.parent.children[1]) && Utils_II.IsNumericVectorAlongDim(node.TypeInfo, 0)) || (Object.ReferenceEquals(node, node.parent.children[0]) && Utils_II.IsNumericVectorAlongDim(node.TypeInfo, 1)));
 
                             // Color 0 always accepts the product. Color 1 accepts only the vector
                             // branches and branches into the others.
@@ -124,15 +121,15 @@ namespace Quasar.Compiler.FunctionTransforms
                             branch = color == 1 ? !isVectorBranch : false;	
                         }
                     }
-                    else if(opType == OperatorTypes.OpDiv && IsScalar(node.children[1].type))
+                    else if(opType == OperatorTypes.OP_DIVIDE && IsScalar(node.children[1].type))
                     {
                         accept = true;
                     }
-                    else if(opType == OperatorTypes.OpMulElementWise || opType == OperatorTypes.OpDivElementWise)
+                    else if(opType == OperatorTypes.OP_PW_MULTIPLY || opType == OperatorTypes.OP_PW_DIVIDE)
                     {
                         accept = true;
                     }
-                    else if(opType == OperatorTypes.OpDotDot || opType == OperatorTypes.OpTernary)
+                    else if(opType == OperatorTypes.OP_DOTDOT || opType == OperatorTypes.OP_COND_IF)
                     {
                         accept = true;
                     }
@@ -157,7 +154,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 string name = lhs.GetVariableName();
                                 // The breadth-first visit stops as soon as the callback returns
                                 // false, so the first conflicting reference decides the outcome.
-                                p.Visit(ExpressionTreeNode.VisitingStrategy.BreadthFirst, n =>
+                                p.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
                                 {
                                     string vName;
 
@@ -192,7 +189,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // exclude func call statement (inlining statements)
                         ExpressionTreeNode tmp = node.children[node.children.Length - 2];
 
-                        if(tmp.symbol.type == SymbolTypes.Value) 
+                        if(tmp.symbol.type == SymbolTypes.QValue) 
                         {
                             string tmpStr = tmp.GetFunctionName();
                             if(tmpStr == "__device__" || tmpStr == "__kernel__") 
@@ -200,7 +197,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // A __device__ or __kernel__ statement, together with its entire
                                 // subtree, is excluded. The visit has already labelled every
                                 // descendant, so the method returns without recursing.
-                                node.Visit(ExpressionTreeNode.VisitingStrategy.BreadthFirst, n =>
+                                node.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
                                 {
                                     labels[n] = -1;
                                     return true;
@@ -209,21 +206,20 @@ namespace Quasar.Compiler.FunctionTransforms
                             }
                         }
                     }
-                    else if(opType == OperatorTypes.OpPow)
+                    else if(opType == OperatorTypes.OP_POW)
                     {
                         accept = true;
                     }
                     break;
 
-                case SymbolTypes.UnaryOperator:
-                case SymbolTypes.Constant:
+                case SymbolTypes.Scalar:
                     accept = true;
                     break;
 
                 case SymbolTypes.Variable:
-                    if(type.typeSpec != QValue.Types.Unknown && (Utils_II.IsScalar(type) || IsSupportedContainerType(type)) 
+                    if(type.typeSpec != QValue.Types.QVT_VOID && (Utils_II.IsScalar(type) || IsSupportedContainerType(type)) 
                         && !callback.IsPolymorphic(node.GetVariableName())
-                        && (type.typeSpec != QValue.Types.Object || SupportsMarshalling(type.GetTypedObjectInfo())))
+                        && (type.typeSpec != QValue.Types.QVT_UNTYPEDOBJECT || SupportsMarshalling(type.GetTypedObjectInfo())))
                     {
                         accept = true;
                     }
@@ -242,7 +238,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             branch = true;
                         }
                     }
-                    else if (type.typeSpec != QValue.Types.Unknown && Utils_II.IsMatrixType(type) && node.ToString() != type.ToString() && !node.IsVectorExpr() && 
+                    else if (type.typeSpec != QValue.Types.QVT_VOID && Utils_II.IsMatrixType(type) && node.ToString() != type.ToString() && !node.IsVectorExpr() && 
                         !callback.IsPolymorphic(node.GetVariableName()))
                     {
                         QTypeInfo baseRefType = callback.GetVariableType(node.GetVariableName());
@@ -267,15 +263,15 @@ namespace Quasar.Compiler.FunctionTransforms
                 case SymbolTypes.Referencer:
                     // we only check the left-hand side of a referencing sequence - we don't want to extract 
                     // a full expression like A[1,1].name on color=0 ...
-                    if(type.typeSpec != QValue.Types.Unknown && (Utils_II.IsMatrixTypeButNoCell(type) || (Utils_II.IsCellMatrixType(type) && node.ToString() != type.ToString())))
+                    if(type.typeSpec != QValue.Types.QVT_VOID && (Utils_II.IsMatrixTypeButNoCell(type) || (Utils_II.IsCellMatrixType(type) && node.ToString() != type.ToString())))
                     {
                         // Child 0 is the base being referenced, and the remaining children are its
                         // indices.
                         QTypeInfo baseRefType = node.children[0].TypeInfo;
 
-                        if (baseRefType.typeSpec != QValue.Types.Unknown)
+                        if (baseRefType.typeSpec != QValue.Types.QVT_VOID)
                         {
-                            if (node.children[0].symbol.type == SymbolTypes.Variable || node.children[0].symbol.type == SymbolTypes.WorkDistribution || node.children[0].symbol.type == SymbolTypes.Value)
+                            if (node.children[0].symbol.type == SymbolTypes.Variable || node.children[0].symbol.type == SymbolTypes.WorkDistribution || node.children[0].symbol.type == SymbolTypes.QValue)
                             {
                                 // Skip(1) leaves only the index expressions, whose count must
                                 // match baseRefType.max_dims.
@@ -309,7 +305,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         // The partitioned object must be a marshallable typed object, and the
                         // result must be an addressable container slice.
-                        if (node.children[0].TypeInfo.typeSpec != QValue.Types.Unknown && node.children[0].TypeInfo.typeSpec == QValue.Types.TypedObject && SupportsMarshalling(node.children[0].TypeInfo.typedObjectDef) && type.typeSpec != QValue.Types.Unknown && IsSupportedContainerType(type) && node.GetVariableName() != string.Empty /* type info is verified in partition analysis */ &&
+                        if (node.children[0].TypeInfo.typeSpec != QValue.Types.QVT_VOID && node.children[0].TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && SupportsMarshalling(node.children[0].TypeInfo.typedObjectDef) && type.typeSpec != QValue.Types.QVT_VOID && IsSupportedContainerType(type) && node.GetVariableName() != string.Empty /* type info is verified in partition analysis */ &&
                             !callback.IsPolymorphic(node.GetVariableName()) && IsMatrixSlice(node.children.Skip(1), type, enableVecX))
                         {
                             accept = true;
@@ -317,7 +313,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     }
                     break;
 
-                case SymbolTypes.Value:
+                case SymbolTypes.QValue:
                     if (node.symbol.value != null && (node.parent == null || node.parent.symbol.type != SymbolTypes.Referencer) /* <- we don't check the lhs of a simple referenceing yet */ )
                     {
                         // enable calls to syscode->BuiltinFunction (those are special functions, i.e. vec, mat, ...)
@@ -362,7 +358,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                                 // Any argument with an unknown type cancels both acceptance and
                                 // branching.
-                                if(node.children[i].TypeInfo.typeSpec == QValue.Types.Unknown)
+                                if(node.children[i].TypeInfo.typeSpec == QValue.Types.QVT_VOID)
                                     accept = branch = false;
                             }
                         } 
@@ -500,7 +496,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // Plain indexers take the declared type of their variable, and referencers take the
             // type of their base.
-            return (type.typeSpec != QValue.Types.Unknown && type.typeSpec == QValue.Types.CellMat);
+            return (type.typeSpec != QValue.Types.QVT_VOID && type.typeSpec == QValue.Types.QVT_CELLMATRIX);
         }
 
         private static bool IsFullMatrixSlice(ExpressionTreeNode p)
@@ -540,22 +536,22 @@ namespace Quasar.Compiler.FunctionTransforms
 
         private static bool IsSupportedContainerType(QTypeInfo typeInfo)
         {
-            return Utils_II.IsMatrixType(typeInfo) || (typeInfo.typeSpec == QValue.Types.TypedObject && IsExpandableTypedObject(typeInfo.typedObjectDef));
+            return Utils_II.IsMatrixType(typeInfo) || (typeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && IsExpandableTypedObject(typeInfo.typedObjectDef));
         }
 
         private static bool IsDotDotExpr(ExpressionTreeNode x)
         {
-            if (x.symbol.IsOperator(OperatorTypes.OpDotDot) || x.symbol.IsOperator(OperatorTypes.OpTernary))
+            if (x.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || x.symbol.IsOperator(OperatorTypes.OP_COND_IF))
                 return true;
 
             // A range shifted or scaled by scalars still counts as a range. For example,
             // (0..n-1)+1 qualifies, as does 2*(0..3) written element-wise.
-            if ((x.symbol.IsOperator(OperatorTypes.OpAdd) || x.symbol.IsOperator(OperatorTypes.OpSub) || x.symbol.IsOperator(OperatorTypes.OpMulElementWise)) && x.children.Any(IsDotDotExpr) && x.children.Where(c => !IsDotDotExpr(c)).All(c => Utils_II.IsScalar(c.TypeInfo)))
+            if ((x.symbol.IsOperator(OperatorTypes.OP_ADD) || x.symbol.IsOperator(OperatorTypes.OP_SUB) || x.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY)) && x.children.Any(IsDotDotExpr) && x.children.Where(c => !IsDotDotExpr(c)).All(c => Utils_II.IsScalar(c.TypeInfo)))
                 return true;
 
             // An element-wise product whose left factor is a range also counts, whatever the right
             // factor is.
-            if (x.symbol.IsOperator(OperatorTypes.OpMulElementWise) && IsDotDotExpr(x.children[0]))
+            if (x.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) && IsDotDotExpr(x.children[0]))
                 return true;
 
             return false;

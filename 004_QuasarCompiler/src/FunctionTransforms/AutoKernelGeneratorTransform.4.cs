@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Quasar.Compiler.Expressions;
 using Quasar.TypeSystem;
 using Quasar.Computations;
-using Quasar.Platform.Indexing;
 
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Tools;
@@ -141,7 +140,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // different patterns. A constant base is still handled by the
                                 // generic placeholder path.
                                 if (node.IsFunction("pow", 2) ||
-                                    node.symbol.IsOperator(OperatorTypes.Pow))
+                                    node.symbol.IsOperator(OperatorTypes.OP_POW))
                                 {
                                     if (i == 1 && node.children[i].IsConstantScalar())
                                     {
@@ -165,7 +164,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // recorded for that exact node is reused, so the same subtree
                                     // object maps to the same placeholder across calls that share
                                     // variableLookup.
-                                    if (child.Any(n => (n.symbol.type == SymbolTypes.FunctionName && CanHaveSideEffects(callback, n)) || n.symbol.type == SymbolTypes.OperatorName || HasArrayIndexerParent(n)) ||
+                                    if (child.Any(n => (n.symbol.type == SymbolTypes.Function && CanHaveSideEffects(callback, n)) || n.symbol.type == SymbolTypes.Operator || HasArrayIndexerParent(n)) ||
                                         !variableLookup.TryGetValue(child, out variableName))
                                     {
                                         // Plain variables keep their own name. Any other
@@ -178,11 +177,11 @@ namespace Quasar.Compiler.FunctionTransforms
                                         // Matrix and void operands that are not assignment targets
                                         // are marked const. Only the left side of an assignment
                                         // may be written through the placeholder.
-                                        if (typeInfo.typeSpec == QValue.Types.Void || Utils_II.IsMatrixType(typeInfo))
+                                        if (typeInfo.typeSpec == QValue.Types.QVT_VOID || Utils_II.IsMatrixType(typeInfo))
                                         {
                                             if (!IsAssignmentLHS(child))
                                             {
-                                                typeInfo = Utils_II.AddAccessModifier(typeInfo, AccessModifiers.Const);
+                                                typeInfo = Utils_II.AddAccessModifier(typeInfo, AccessModifiers.@const);
                                             }
                                         }
                                         // The constant value is cleared on a copy, not on the
@@ -227,7 +226,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // A call whose callee is a plain variable is rewritten as an array indexer on that
                 // variable, and the callee child is dropped. Only num_args children are kept,
                 // starting after the callee.
-                if (node_searchExpr.symbol.type == SymbolTypes.FunctionCall && node_searchExpr.children.First().symbol.type == SymbolTypes.Variable)
+                if (node_searchExpr.symbol.type == SymbolTypes.Function && node_searchExpr.children.First().symbol.type == SymbolTypes.Variable)
                 {
                     node_searchExpr.symbol = new Symbol(SymbolTypes.ArrayIndexer, node_searchExpr.children.First().symbol.value, node_searchExpr.symbol.num_args);
                     node_searchExpr.children = Utils.Subarray(node_searchExpr.children, 1, node_searchExpr.symbol.num_args);
@@ -246,7 +245,7 @@ namespace Quasar.Compiler.FunctionTransforms
             }
             else
             {
-                if (node.TypeInfo.typeSpec == QValue.Types.TypedObject && IsExpandableTypedObject(node.TypeInfo.typedObjectDef))
+                if (node.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && IsExpandableTypedObject(node.TypeInfo.typedObjectDef))
                 {
                     algorithm = AutoKernelGeneratorTransform.Algorithms.TypedObjectArithmetic;
                     generatorType = defaultGeneratorType;
@@ -259,9 +258,9 @@ namespace Quasar.Compiler.FunctionTransforms
                     // left, a column vector on the right and a scalar result, is treated as a
                     // vector-matrix-vector product. EnumFactors yields exactly three factors here
                     // because one child is itself a MatrixMul.
-                    if (node.symbol.IsOperator(OperatorTypes.MatrixMul) &&
-                        (node.children[0].symbol.IsOperator(OperatorTypes.MatrixMul) ||
-                         node.children[1].symbol.IsOperator(OperatorTypes.MatrixMul)) &&
+                    if (node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) &&
+                        (node.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY) ||
+                         node.children[1].symbol.IsOperator(OperatorTypes.OP_MULTIPLY)) &&
                         Utils_II.IsVector(node.children[0].TypeInfo) &&
                         Utils_II.IsVector(node.children[1].TypeInfo))
                     {
@@ -278,7 +277,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         generatorType = defaultGeneratorType;
                         isAutoSIMDEnabled = IsEligableForSIMDProcessing(node.children[0].TypeInfo) && IsEligableForSIMDProcessing(node.children[1].TypeInfo);
                     }
-                    else if (node.symbol.IsOperator(OperatorTypes.MatrixMul) &&
+                    else if (node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) &&
                              !Utils_II.IsScalar(node.children[0].TypeInfo) &&
                              !Utils_II.IsScalar(node.children[1].TypeInfo))
                     {
@@ -382,13 +381,13 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static IEnumerable<ExpressionTreeNode> EnumFactors(ExpressionTreeNode node)
         {
-            if (node.children[0].symbol.IsOperator(OperatorTypes.MatrixMul))
+            if (node.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
             {
                 yield return node.children[0].children[0];
                 yield return node.children[0].children[1];
                 yield return node.children[1];
             }
-            else if (node.children[1].symbol.IsOperator(OperatorTypes.MatrixMul))
+            else if (node.children[1].symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
             {
                 yield return node.children[0];
                 yield return node.children[1].children[0];
@@ -441,7 +440,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
         private static bool CanHaveSideEffects(AutoKernelGeneratorTransform.ICallback callback, ExpressionTreeNode n)
         {
-            if (n.symbol.type == SymbolTypes.FunctionName)
+            if (n.symbol.type == SymbolTypes.Function)
             {
                 BuiltinFunctionDescriptor desc = callback.LookupBuiltinFunction(n.GetVariableName(), n.children.Length);
                 if (desc != null && !desc.type.HasFlag(BuiltInFunctionFlags.NoSideEffects))
@@ -552,7 +551,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             foreach (ExpressionTreeNode node in match)
             {
-                node.flags |= ExpressionTreeNode.Flags.Transformed;
+                node.flags |= ExpressionTreeNode.Flags.Processed;
             }
 
             kernelFactory.Compile(!compileGeneratedKernels);
@@ -566,7 +565,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             if ((accessModifiers & AccessModifiers.DeviceResidence) == 0)
             {
-                accessModifiers = (accessModifiers | AccessModifiers.Unchecked);
+                accessModifiers = (accessModifiers | AccessModifiers.@unchecked);
             }
         }
         #endregion
@@ -575,17 +574,17 @@ namespace Quasar.Compiler.FunctionTransforms
 
         private static bool IsMatrixType(QTypeInfo typeInfo)
         {
-            return (typeInfo.typeSpec != QValue.Types.Void && (typeInfo.typeSpec == QValue.Types.Matrix || typeInfo.typeSpec == QValue.Types.Range));
+            return (typeInfo.typeSpec != QValue.Types.QVT_VOID && (typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_MATRIX));
         }
 
         private static bool IsScalar(QValue b)
         {
-            return (b.type == QValue.Types.Bool || b.type == QValue.Types.Real);
+            return (b.type == QValue.Types.QVT_SCALAR || b.type == QValue.Types.QVT_SCALAR);
         }
 
         private static bool IsScalar(QValue.Types? b)
         {
-            return (b != null && (b.Value == QValue.Types.Bool || b.Value == QValue.Types.Real));
+            return (b != null && (b.Value == QValue.Types.QVT_SCALAR || b.Value == QValue.Types.QVT_SCALAR));
         }
 
         /// <summary>
@@ -593,7 +592,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static int GetVectorLength(QTypeInfo typeInfo)
         {
-            if (typeInfo.typeSpec == QValue.Types.Bool)
+            if (typeInfo.typeSpec == QValue.Types.QVT_SCALAR)
             {
                 return 1;
             }

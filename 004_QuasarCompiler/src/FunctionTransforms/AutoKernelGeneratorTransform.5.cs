@@ -8,7 +8,6 @@ using Quasar.Compiler.Logic.TruthValueSystem;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Profiler;
-using Quasar.Properties;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.FunctionTransforms {
@@ -44,7 +43,7 @@ namespace Quasar.Compiler.FunctionTransforms {
 
             public QTypeInfo GetVariableType(String varName) {
                 if (contextProvider == null)
-                    return Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.String, varName)));
+                    return Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.QVT_STRING, varName)));
 
                 return contextProvider.GetLocalVariableType(varName);
             }
@@ -161,7 +160,7 @@ namespace Quasar.Compiler.FunctionTransforms {
 
                 if(isHostFunction && reportInfoAndWarnings) {
                     compiler.ShowInformation(line_number, match.symbol,
-                        compiler.showReductions, CompilerMessage.Types.Info, 1,
+                        compiler.showReductions, CompilerMessage.Types.Information, 1,
                         "A kernel function has been automatically generated for `{0}`", match);
                 }
 
@@ -189,7 +188,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                 if(candidateName != null) {
                     return compiler.GenerateUniqueKernelName(candidateName);
                 }
-                if(match.symbol.type == SymbolTypes.FunctionHandle) /* Custom functions*/ {
+                if(match.symbol.type == SymbolTypes.Referencer) /* Custom functions*/ {
                     return compiler.GenerateUniqueKernelName(match.GetFunctionName());
                 }
                 if(match.symbol.type == SymbolTypes.Operator) {
@@ -214,8 +213,8 @@ namespace Quasar.Compiler.FunctionTransforms {
                     name = kernel_name,
                     declaring_module = compiler.Program.module_name,
                     contextName = contextName,
-                    functionType = isHostFunction ? FunctionTypes.Function : FunctionTypes.DeviceFunction,
-                    flags = (isHostFunction ? FunctionFlags.no_flags : FunctionFlags.ExposeAsKernel) | FunctionFlags.AutoKernel,
+                    functionType = isHostFunction ? FunctionTypes.HostFunction : FunctionTypes.DeviceFunction,
+                    flags = (isHostFunction ? FunctionFlags.None : FunctionFlags.ExposeAsKernel) | FunctionFlags.AutoKernel,
 
                     inArgs = variableNamesCache.Map(argName => CreateArgumentDecl(argName, match.variables[argName])),
                     outArgs = has_output || has_kernel_retval ? new[] { CreateArgumentDecl(OUTPUT_ARG_NAME, (IsFixedSizedArraySlicer(match) || variableNamesCache.Length==0) ? match.TypeInfo : AutoMakeReturnTypeSizeFree(match.TypeInfo)) } : new ArgumentDecl[0],
@@ -236,9 +235,9 @@ namespace Quasar.Compiler.FunctionTransforms {
                 FunctionDescriptor kfd = new FunctionDescriptor
                 {
                     name = "_autokernel",
-                    functionType = FunctionTypes.Kernel,
+                    functionType = FunctionTypes.KernelFunction,
                     declaring_module = compiler.Program.module_name,
-                    flags = FunctionFlags.no_flags | FunctionFlags.Kernel,
+                    flags = FunctionFlags.None | FunctionFlags.Kernel,
                     typeArgs = new TypeParameter[] { },
                     contextName = Compiler.BuildContextName(hostFuncDef.descriptor.contextName, hostFuncDef.Name),
                     closureVars = compiler.GenerateClosureVarDescriptor()
@@ -367,7 +366,7 @@ namespace Quasar.Compiler.FunctionTransforms {
             }
 
             public virtual void EndHostFunction(CodeBlock snippet, InstructionNodes.Function hostFuncDef) {
-                snippet.AppendInstruction(new InstructionNodes.Keyword(autoKernelLineNumber, KeywordTypes.Return));
+                snippet.AppendInstruction(new InstructionNodes.Keyword(autoKernelLineNumber, KeywordTypes.KW_RETURN));
                 hostFuncDef.ExitJump = snippet.AppendInstruction(InstructionNodes.CreateNop(autoKernelLineNumber));
 
                 // Finished with the host function. Connects all instructions that are yet unattached.
@@ -393,7 +392,7 @@ namespace Quasar.Compiler.FunctionTransforms {
             }
 
             public virtual void EndKernelFunction(CodeBlock snippet, InstructionNodes.Function kernelFuncDef) {
-                snippet.AppendInstruction(new InstructionNodes.Keyword(autoKernelLineNumber, KeywordTypes.Return));
+                snippet.AppendInstruction(new InstructionNodes.Keyword(autoKernelLineNumber, KeywordTypes.KW_RETURN));
                 kernelFuncDef.ExitJump = snippet.AppendInstruction(InstructionNodes.CreateNop(autoKernelLineNumber));
             }
 
@@ -453,7 +452,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                             var varRef = new PostFixExpressionBuilder();
 
                             opExpr.variableRef(op);
-                            opExpr[0].TypeInfo = Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.String, op)));
+                            opExpr[0].TypeInfo = Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.QVT_STRING, op)));
                             var opRangeArray = opExpr[0].children;
                             if(opRangeArray.Length == 0)
                                 throw new InvalidOperationException("empty operator range");
@@ -502,10 +501,10 @@ namespace Quasar.Compiler.FunctionTransforms {
                     #endregion
                 }
 
-                root.Visit(ExpressionTreeNode.VisitingStrategy.BottomUp, func);
-                root.Visit(ExpressionTreeNode.VisitingStrategy.TopDown, (e, v) =>
+                root.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, func);
+                root.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, (e, v) =>
                 {
-                    if(v == ExpressionTreeNode.VisitingStrategy.TopDown) {
+                    if(v == ExpressionTreeNode.VisitingStrategy.ParentFirst) {
                         var matrixInfo = e.GetMetaData<Tuple<int[], Expressions.ExpressionTreeNode[]>>("matrix-info", true);
                         if(matrixInfo != null) {
                             int matrixRef = matrixInfo.Item1.FirstIndexOf(0);                              // First matrix ref dim

@@ -7,7 +7,6 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.TypeSystem;
 using Quasar.Computations.CoreUtils;
-using Quasar.Native;
 
 namespace Quasar.Compiler.FunctionTransforms
 {
@@ -105,7 +104,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // expr: (from + pos)
                         expr.val(index.children[0]);
                         expr.val((ExpressionTreeNode)posExpr);
-                        expr.op(OperatorTypes.ADD, QTypeInfo.Int);
+                        expr.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 
                         // add dimension expr (len)
                         if (!dimsSet)
@@ -115,9 +114,9 @@ namespace Quasar.Compiler.FunctionTransforms
                             // rebased on pos.
                             dims.val(index.children[1]);
                             dims.constant(1);
-                            dims.op(OperatorTypes.ADD, QTypeInfo.Int);
+                            dims.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                             dims.val(index.children[0]);
-                            dims.op(OperatorTypes.SUB, QTypeInfo.Int);
+                            dims.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                             dimsSet = true;
                         }
 
@@ -133,8 +132,8 @@ namespace Quasar.Compiler.FunctionTransforms
                         expr.val(index.children[0]);
                         expr.val(index.children[1]);
                         expr.val((ExpressionTreeNode)posExpr);
-                        expr.op(OperatorTypes.MUL, QTypeInfo.Int);
-                        expr.op(OperatorTypes.ADD, QTypeInfo.Int);
+                        expr.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
+                        expr.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 
                         // add dimension expr -> floor($end-$from)/$stride)+1
                         if(!dimsSet)
@@ -144,12 +143,12 @@ namespace Quasar.Compiler.FunctionTransforms
                             // 7).
                             dims.val(index.children[2]);
                             dims.val(index.children[0]);
-                            dims.op(OperatorTypes.SUB, QTypeInfo.Int);
+                            dims.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                             dims.val(index.children[1]);
-                            dims.op(OperatorTypes.DIV, QTypeInfo.Int);
+                            dims.op(OperatorTypes.OP_DIVIDE, QTypeInfo.Int);
                             dims.function("int", 1);
                             dims.constant(1);
-                            dims.op(OperatorTypes.ADD, QTypeInfo.Int);
+                            dims.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                             dimsSet = true;
                         }
 
@@ -468,7 +467,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     // $.ftype('__device__')
                     PostFixExpressionBuilder ftypeExprBuilder = new PostFixExpressionBuilder();
-                    ftypeExprBuilder.constant((hostFuncDef.descriptor.functionType == FunctionTypes.Host ? "__host__" : "__device__"));
+                    ftypeExprBuilder.constant((hostFuncDef.descriptor.functionType == FunctionTypes.HostFunction ? "__host__" : "__device__"));
                     ftypeExprBuilder.function("$ftype", 1);
                     ExpressionTreeNode ftypeExpr = ftypeExprBuilder;
 
@@ -481,9 +480,9 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     // Only reducedNode is marked, after the Reduction instruction has already
                     // taken its own copy, so the instruction does not carry the memory flags.
-                    reducedNode.Visit(ExpressionTreeNode.VisitingStrategy.BeforeChildren, node =>
+                    reducedNode.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node =>
                     {
-                        node.flags |= ExpressionTreeNode.Flags.WriteInMemory | ExpressionTreeNode.Flags.MemoryConstrained;
+                        node.flags |= ExpressionTreeNode.Flags.AKG_HasOutput | ExpressionTreeNode.Flags.MemoryConstrained;
                         return true;
                     });
                     ReductionDefinition redDef;

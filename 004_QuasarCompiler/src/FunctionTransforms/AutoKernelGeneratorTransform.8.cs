@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quasar.Common;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
@@ -123,21 +122,21 @@ namespace Quasar.Compiler.FunctionTransforms {
             }
 
             protected override void PlaceExpression(CodeBlock snippet, ExpressionTreeNode root) {
-                OperatorTypes reductionOp = OperatorTypes.STORE_ADD;
+                OperatorTypes reductionOp = OperatorTypes.OP_ADD_ASSIGN;
                 switch (parallelReductionType)
                 {
                     case ParallelReductionType.Sum:
                     case ParallelReductionType.Mean:
-                        reductionOp = OperatorTypes.STORE_ADD;
+                        reductionOp = OperatorTypes.OP_ADD_ASSIGN;
                         break;
                     case ParallelReductionType.Prod:
-                        reductionOp = OperatorTypes.STORE_MUL;
+                        reductionOp = OperatorTypes.OP_MULTIPLY_ASSIGN;
                         break;
                     case ParallelReductionType.Min:
-                        reductionOp = OperatorTypes.STORE_MIN;
+                        reductionOp = OperatorTypes.OP_MIN_ASSIGN;
                         break;
                     case ParallelReductionType.Max:
-                        reductionOp = OperatorTypes.STORE_MAX;
+                        reductionOp = OperatorTypes.OP_MAX_ASSIGN;
                         break;
                 }
 
@@ -176,7 +175,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                 if (parallelReductionType == ParallelReductionType.Mean) {
                     var targetType = HasScalarOutput ? match.TypeInfo : match.TypeInfo.GetElementType();
                     pb.variableRef(NORM_CONST, targetType);
-                    pb.op(OperatorTypes.MUL, targetType);
+                    pb.op(OperatorTypes.OP_MULTIPLY, targetType);
                 }
                 pb.op(reductionOp, match.TypeInfo);
 
@@ -204,7 +203,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                 {
                     case ParallelReductionType.Sum:
                     case ParallelReductionType.Mean:
-                        if (match.TypeInfo.flags.HasFlag(QTypeInfo.Flags.integer)) {
+                        if (match.TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer)) {
                             pb.constant(0);
                         } else if (Utils_II.IsComplexScalar(match.TypeInfo)) {
                             pb.constant(new Complex(0.0));
@@ -213,7 +212,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                         }
                         break;
                     case ParallelReductionType.Prod:
-                        if (match.TypeInfo.flags.HasFlag(QTypeInfo.Flags.integer)) {
+                        if (match.TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer)) {
                             pb.constant(1);
                         } else if (Utils_II.IsComplexScalar(match.TypeInfo)) {
                             pb.constant(new Complex(1.0));
@@ -273,7 +272,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                         pb.constant(reductionDimension);
                         pb.arrayIndexer(1, QTypeInfo.Scalar);
                     }
-                    pb.op(OperatorTypes.DIV, targetType);
+                    pb.op(OperatorTypes.OP_DIVIDE, targetType);
                     pb.assign(targetType);
                     var normInit = OptimizeConstantVectorIndices(pb, null);
                     // Inserted at the same point as the output initialization, so it ends up
@@ -612,7 +611,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                         assertionBuilder.constant(0);
                         assertionBuilder.arrayIndexer(1, QTypeInfo.Int);
                     }
-                    assertionBuilder.op(OperatorTypes.EQUAL, QTypeInfo.Int);
+                    assertionBuilder.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
                     // Each new condition is joined with AND onto the previous ones; count tracks
                     // how many are already on the builder.
                     if (count > 0)
@@ -629,10 +628,10 @@ namespace Quasar.Compiler.FunctionTransforms {
                 if (!has_kernel_retval || this.generatorType == GeneratorTypes.GenerateForLoop) {
                     QTypeInfo type = match.TypeInfo;
                     switch (type.typeSpec) {
-                        case QValue.Types.Scalar:
-                        case QValue.Types.Complex:
+                        case QValue.Types.QVT_SCALAR:
+                        case QValue.Types.QVT_COMPLEXSCALAR:
                             return;
-                        case QValue.Types.Mat:
+                        case QValue.Types.QVT_MATRIX:
                             if (type.typeParameters.Length == 0) {
                                 pb.variableRef(OUTPUT_ARG_NAME, type);
                                 pb.val(this.dimExpr);
@@ -640,7 +639,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                                 // output, so it must start at zero; the others overwrite every
                                 // element and can skip initialization.
                                 pb.function(mmAlgorithm != MMAlgorithms.MatrixMatrixRed ? "uninit" : "zeros", 1);
-                                pb.op(OperatorTypes.ASSIGN, type);
+                                pb.op(OperatorTypes.OP_ASSIGN, type);
                             } else {
                                 // using template matrices
                                 QTypeInfo eType = type.typeParameters[0];
@@ -648,16 +647,16 @@ namespace Quasar.Compiler.FunctionTransforms {
                                 pb.typeName(match.type.ToString());
                                 pb.val(this.dimExpr);
                                 pb.function(1);
-                                pb.op(OperatorTypes.ASSIGN, type);
+                                pb.op(OperatorTypes.OP_ASSIGN, type);
                             }                            
                             break;
-                        case QValue.Types.CMat:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
                             pb.variableRef(OUTPUT_ARG_NAME, type);
                             pb.val(this.dimExpr);
                             // Same rule as the real case: zeros only when partial products are
                             // accumulated.
                             pb.function(mmAlgorithm != MMAlgorithms.MatrixMatrixRed ? "cuninit" : "czeros", 1);
-                            pb.op(OperatorTypes.ASSIGN, type);
+                            pb.op(OperatorTypes.OP_ASSIGN, type);
                             break;
                         default:
                             throw new NotImplementedException();

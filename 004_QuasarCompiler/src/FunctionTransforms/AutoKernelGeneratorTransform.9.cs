@@ -1,19 +1,13 @@
 using System;
 using System.Collections.Generic;
 
-using Quasar.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.TypeResolvers;
 using Quasar.Computations;
 using Quasar.Computations.CoreUtils;
 using Quasar.Computations.Math;
-using Quasar.LLVMBackend;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
-using Quasar.Patterns;
-using Quasar.Compiler.Indexing;
-using Quasar.Compiler.Parser;
-using Quasar.Compiler.Tools;
 
 namespace Quasar.Compiler.FunctionTransforms
 {
@@ -167,7 +161,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     prodExpr.SubstituteExpressions(
                         new Dictionary<string, ExpressionTreeNode>
                     {
-                        { "$initval", this.match.TypeInfo.typeSpec != QValue.Types.Complex && this.match.TypeInfo.typeSpec != QValue.Types.ComplexDouble ? ExpressionTreeNodeUtils.MakeConstant(0d, false) : ExpressionTreeNodeUtils.MakeConstant(new Complex(0d)) },
+                        { "$initval", this.match.TypeInfo.typeSpec != QValue.Types.QVT_COMPLEXSCALAR && this.match.TypeInfo.typeSpec != QValue.Types.QVT_COMPLEXSCALAR ? ExpressionTreeNodeUtils.MakeConstant(0d, false) : ExpressionTreeNodeUtils.MakeConstant(new Complex(0d)) },
                         { "$expr", exprL },
                         { "$dims", outerDim },
                         { "$unroll", ExpressionTreeNodeUtils.MakeConstant(unroll) },
@@ -256,7 +250,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 has_output = true;
                 // A multiplication at children[0] means the tree is grouped as (l*m)*r. The three
                 // operand types are read from the positions that this grouping implies.
-                leftUnbalanced = match.children[0].symbol.IsOperator(OperatorTypes.Mul);
+                leftUnbalanced = match.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY);
                 if (leftUnbalanced)
                 {
                     leftTypeInfo = match.children[0].children[0].TypeInfo;
@@ -366,7 +360,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 assertionBuilder.val(middleDimExpr);
                 assertionBuilder.constant(0);
                 assertionBuilder.arrayIndexer(1, QTypeInfo.Int);
-                assertionBuilder.op(OperatorTypes.Equal, QTypeInfo.Int);
+                assertionBuilder.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
                 // The assertions are ANDed together in postfix form, so an and is emitted only
                 // once a previous term exists.
                 if (count > 0)
@@ -385,7 +379,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 assertionBuilder.val(middleDimExpr);
                 assertionBuilder.constant(1);
                 assertionBuilder.arrayIndexer(1, QTypeInfo.Int);
-                assertionBuilder.op(OperatorTypes.Equal, QTypeInfo.Int);
+                assertionBuilder.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
                 if (count > 0)
                 {
                     assertionBuilder.and();
@@ -454,7 +448,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         {
                             {
                                 "$initval",
-                                match.TypeInfo.typeSpec != QValue.Types.Complex
+                                match.TypeInfo.typeSpec != QValue.Types.QVT_COMPLEXSCALAR
                                     ? ExpressionTreeNodeUtils.MakeConstant(0)
                                     : ExpressionTreeNodeUtils.MakeConstant(new Complex(0d))
                             },
@@ -534,16 +528,16 @@ namespace Quasar.Compiler.FunctionTransforms
                 switch (match.GetFunctionName())
                 {
                     case "cumsum":
-                        prefixOp = OperatorTypes.Add;
+                        prefixOp = OperatorTypes.OP_ADD;
                         break;
                     case "cumprod":
-                        prefixOp = OperatorTypes.Mul;
+                        prefixOp = OperatorTypes.OP_MULTIPLY;
                         break;
                     case "cummax":
-                        prefixOp = OperatorTypes.Max;
+                        prefixOp = OperatorTypes.OP_MAX;
                         break;
                     case "cummin":
-                        prefixOp = OperatorTypes.Min;
+                        prefixOp = OperatorTypes.OP_MIN;
                         break;
                     default:
                         throw new NotSupportedException();
@@ -559,11 +553,11 @@ namespace Quasar.Compiler.FunctionTransforms
                     // type throws.
                     switch(match.TypeInfo.typeSpec)
                     {
-                        case QValue.Types.Double:
-                        case QValue.Types.ComplexDouble:
+                        case QValue.Types.QVT_SCALAR:
+                        case QValue.Types.QVT_COMPLEXSCALAR:
                             outAssignBuilder.variableRef(OUTPUT_ARG_NAME, match.TypeInfo);
                             GenerateUninitMemAlloc(outAssignBuilder, match.TypeInfo);
-                            outAssignBuilder.op(OperatorTypes.Assign, match.TypeInfo);
+                            outAssignBuilder.op(OperatorTypes.OP_ASSIGN, match.TypeInfo);
                             break;
                         default:
                             throw new NotImplementedException();
@@ -614,7 +608,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     if (i == this.prefixDimension)
                     {
                         outAccBuilder.constant(1);
-                        outAccBuilder.op(OperatorTypes.Sub, QTypeInfo.Int);
+                        outAccBuilder.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                     }
                 }
                 outAccBuilder.arrayIndexer(OUTPUT_ARG_NAME, this.dimensionality, TypeUtils.VectorType(dimensionality, true));
@@ -626,10 +620,10 @@ namespace Quasar.Compiler.FunctionTransforms
                 // two-argument function calls.
                 switch (prefixOp)
                 {
-                    case OperatorTypes.Min:
+                    case OperatorTypes.OP_MIN:
                         outAccBuilder.function("min", 2, arrayConformedTypeInfo);
                         break;
-                    case OperatorTypes.Max:
+                    case OperatorTypes.OP_MAX:
                         outAccBuilder.function("max", 2, arrayConformedTypeInfo);
                         break;
                     default:

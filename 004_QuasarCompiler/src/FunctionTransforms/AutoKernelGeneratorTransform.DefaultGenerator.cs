@@ -64,7 +64,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 // A store yields no value of its own (0 dims), so the grid is taken from the
                 // stored-to target instead.
-                if (dimensionality == 0 && match.symbol.IsOperator(OperatorTypes.Store))
+                if (dimensionality == 0 && match.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                     dimensionality = match.children[0].TypeInfo.max_dims;
 
                 // Outputs whose size is unknown at compile time must be allocated at run time
@@ -108,7 +108,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     // Wraps the matched expression as OUTPUT_ARG_NAME[pos] = expr, so each kernel
                     // thread writes one element.
-                    expr = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Store));
+                    expr = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_ASSIGN));
                     PostFixExpressionBuilder mref = new PostFixExpressionBuilder();
                     mref.variableRef("pos");
                     mref.arrayIndexer(OUTPUT_ARG_NAME, 1);
@@ -203,7 +203,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         QTypeInfo info = match.TypeInfo;
                         expr.variableRef(OUTPUT_ARG_NAME, info);
                         GenerateUninitMemAlloc(expr, info);
-                        expr.op(OperatorTypes.Store, info);
+                        expr.op(OperatorTypes.OP_ASSIGN, info);
                         // Scalar and vector types may add nothing to the expression, in which case
                         // no instruction is emitted.
                         if (expr.Length > 0)
@@ -286,7 +286,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 switch (type.typeSpec)
                 {
-                    case QValue.Types.Matrix:
+                    case QValue.Types.QVT_MATRIX:
                         if (type.typeParameters.Length == 0)
                         {
                             expr.val(size_expr);
@@ -302,17 +302,15 @@ namespace Quasar.Compiler.FunctionTransforms
                             expr.function(1);
                         }
                         break;
-                    case QValue.Types.CMatrix:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         expr.val(size_expr);
                         expr.function("cuninit", 1);
                         break;
-                    case QValue.Types.CubeT:
                         expr.typeName(type.typeParameters[0].ToString());
                         expr.val(size_expr);
                         expr.function("uninit_T", 2);
                         break;
-                    case QValue.Types.Scalar:
-                    case QValue.Types.Vector:
+                    case QValue.Types.QVT_SCALAR:
                         // Scalars and vectors are not allocated; the right-hand operand is used as
                         // the initial value.
                         expr.val(match.children[1]);    // rhs

@@ -5,11 +5,9 @@ namespace Quasar.Compiler.FunctionTransforms
     using System.Linq;
 
     using Quasar.Compiler.CodeFactory;
-    using Quasar.Compiler.CodeFactory.Optimizations;
     using Quasar.Compiler.Expressions;
     using Quasar.TypeSystem;
     using Quasar.Computations;
-    using Quasar.Optimization;
 
     partial class AutoKernelGeneratorTransform
     {
@@ -42,7 +40,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     dimScope.owner = this;
                     switch (type)
                     {
-                        case SymbolTypes.MemberRef:
+                        case SymbolTypes.MemberReference:
                             {
                                 scope.varName = scope.node.GetVariableName();
                                 scope.typeInfo = scope.node.TypeInfo;
@@ -83,12 +81,12 @@ namespace Quasar.Compiler.FunctionTransforms
                                 }
                                 return false;
                             }
-                        case SymbolTypes.Literal:
-                        case SymbolTypes.Type:
+                        case SymbolTypes.Scalar:
+                        case SymbolTypes.TypeName:
                             {
                                 // Constants with no indexing are identical across threads and need
                                 // no rewrite.
-                                if (scope.node.symbol.type == SymbolTypes.Literal && scope.node.symbol.num_args <= 0)
+                                if (scope.node.symbol.type == SymbolTypes.Scalar && scope.node.symbol.num_args <= 0)
                                 {
                                     return true;
                                 }
@@ -106,16 +104,16 @@ namespace Quasar.Compiler.FunctionTransforms
                                 {
                                     // Children of a Type node are all indices; for a Literal the
                                     // first child is the indexed object, so scanning starts at 1.
-                                    int i = (scope.node.symbol.type == SymbolTypes.Type) ? 0 : 1;
+                                    int i = (scope.node.symbol.type == SymbolTypes.TypeName) ? 0 : 1;
                                     while (i < scope.node.children.Length)
                                     {
                                         bool incrementDimIndex = false;
                                         // Counts the non-scalar indices (a colon, a vector, a
                                         // slice or a range); each adds one dimension to the
                                         // indexed result.
-                                        scope.node.children[i].Visit(ExpressionTreeNode.VisitingStrategy.TopDown, delegate (ExpressionTreeNode index)
+                                        scope.node.children[i].Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, delegate (ExpressionTreeNode index)
                                         {
-                                            if (index.symbol.type == SymbolTypes.MemberRef)
+                                            if (index.symbol.type == SymbolTypes.MemberReference)
                                             {
                                                 if (index.GetVariableName() == ":")
                                                 {
@@ -126,7 +124,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                                     incrementDimIndex = true;
                                                 }
                                             }
-                                            else if (index.symbol.type == SymbolTypes.Operator && ((OperatorTypes)index.symbol.value == OperatorTypes.Slice || (OperatorTypes)index.symbol.value == OperatorTypes.Range))
+                                            else if (index.symbol.type == SymbolTypes.Operator && ((OperatorTypes)index.symbol.value == OperatorTypes.Slice || (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT))
                                             {
                                                 incrementDimIndex = true;
                                                 // Nothing inside a slice adds further dimensions, so
@@ -147,7 +145,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     dimScope.inputDimensionality = this.dimensionality;
                                 }
                                 ChildIndexScope childIndex = new ChildIndexScope();
-                                childIndex.i = (scope.node.symbol.type == SymbolTypes.Type) ? 0 : 1;
+                                childIndex.i = (scope.node.symbol.type == SymbolTypes.TypeName) ? 0 : 1;
                                 while (childIndex.i < scope.node.children.Length)
                                 {
                                     IndexVisitor visitor = new IndexVisitor();
@@ -157,7 +155,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     visitor.childIndex = childIndex;
                                     visitor.incrementDimIndex = false;
                                     visitor.dimsSet = false;
-                                    scope.node.children[childIndex.i].Visit(ExpressionTreeNode.VisitingStrategy.TopDown, new ExpressionTreeNode.VisitorDelegate(visitor.VisitIndex));
+                                    scope.node.children[childIndex.i].Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, new ExpressionTreeNode.VisitorDelegate(visitor.VisitIndex));
                                     if (visitor.incrementDimIndex)
                                     {
                                         dimScope.dimIndex++;
@@ -185,7 +183,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 // A bare range such as 0..n-1 becomes a function of pos; in
                                 // multi-dimensional grids it is laid out as a [1, n] row.
-                                if (scope.node.symbol.IsOperator(OperatorTypes.Slice) || scope.node.symbol.IsOperator(OperatorTypes.Range))
+                                if (scope.node.symbol.IsOperator(OperatorTypes.Slice) || scope.node.symbol.IsOperator(OperatorTypes.OP_DOTDOT))
                                 {
                                     PostFixExpressionBuilder posExpr = new PostFixExpressionBuilder();
                                     posExpr.variableRef("pos");
@@ -211,7 +209,6 @@ namespace Quasar.Compiler.FunctionTransforms
                                 }
                                 break;
                             }
-                        case SymbolTypes.DataType:
                             if (GetFilterForNode(this.gbq.context, scope.node, out filter) && GeneratorBase.IsLeaf(filter, scope.node.children.Length))
                             {
                                 // Leaf filters such as repmat contribute no size of their own; 0
@@ -282,7 +279,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     internal bool Visit(ExpressionTreeNode index)
                     {
-                        if (index.symbol.type == SymbolTypes.MemberRef)
+                        if (index.symbol.type == SymbolTypes.MemberReference)
                         {
                             string variableName = index.GetVariableName();
                             if (variableName == ":")
@@ -295,7 +292,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             }
                         }
                         else if (index.symbol.type == SymbolTypes.Operator && (
-                            ((OperatorTypes)index.symbol.value == OperatorTypes.Slice || (OperatorTypes)index.symbol.value == OperatorTypes.Range)))
+                            ((OperatorTypes)index.symbol.value == OperatorTypes.Slice || (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT)))
                         {
                             incrementDimIndex = true;
                             return false;
@@ -339,7 +336,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         PostFixExpressionBuilder postFixExpressionBuilder;
                         PostFixExpressionBuilder expr;
-                        if (index.symbol.type == SymbolTypes.MemberRef)
+                        if (index.symbol.type == SymbolTypes.MemberReference)
                         {
                             postFixExpressionBuilder = new PostFixExpressionBuilder();
                             if (dimensionScope.inputDimensionality == 1)
@@ -362,7 +359,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 index.CopyFrom(outer.expr);
                                 if (!dimsSet)
                                 {
-                                    if (nodeScope.node.symbol.type == SymbolTypes.Type)
+                                    if (nodeScope.node.symbol.type == SymbolTypes.TypeName)
                                     {
                                         nodeScope.dims.variableRef(nodeScope.varName);
                                     }
@@ -387,7 +384,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             nodeScope.typeInfo = index.TypeInfo;
                             // A scalar index fixes a dimension and adds none, except under repmat,
                             // where it stands for an extent of 1.
-                            if (nodeScope.typeInfo.typeSpec == QValue.Types.Scalar)
+                            if (nodeScope.typeInfo.typeSpec == QValue.Types.QVT_SCALAR)
                             {
                                 if (AutoKernelGeneratorTransform.GeneratorBase.IsRepmat(nodeScope.node))
                                 {
@@ -419,7 +416,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             index.symbol.type == SymbolTypes.Operator &&
                             ((OperatorTypes)index.symbol.value == OperatorTypes.Slice
                                 ||
-                            (OperatorTypes)index.symbol.value == OperatorTypes.Range))
+                            (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT))
                         {
                             expr = new PostFixExpressionBuilder();
                             if (dimensionScope.inputDimensionality == 1)

@@ -83,7 +83,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     ftd.compiler.SetCurrentInstruction(ins);
 
-                    if (ins.Type != InstructionTypes.SetLocal && ins.Type != InstructionTypes.Expression &&
+                    if (ins.Type != InstructionTypes.II_EXPRESSION && ins.Type != InstructionTypes.II_EXPRESSION &&
                         !ins.IsKeyword(KeywordTypes.Local) && !ins.IsKeyword(KeywordTypes.Shared))
                         continue;
 
@@ -98,7 +98,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // Clearing Processed on function and method nodes lets the reduction-based
                     // optimizer visit them again in this copy.
                     foreach (ExpressionTreeNode child in expr)
-                        if (child.symbol.type == SymbolTypes.Function || child.symbol.type == SymbolTypes.Method)
+                        if (child.symbol.type == SymbolTypes.Function || child.symbol.type == SymbolTypes.MemberFunction)
                             child.flags &= (~ExpressionTreeNode.Flags.Processed);
 
                     if (ftd.compiler.PerformReductionBasedExprOptimization(expr, ins.TVS, ReductionCallback))
@@ -178,7 +178,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 switch (type)
                 {
-                    case InstructionTypes.SetLocal:
+                    case InstructionTypes.II_EXPRESSION:
                         if (ins.IsOperator())
                         {
                             ExpandOperator(ftd.compiler, ins);
@@ -218,7 +218,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 compiler.TypeInferenceForExpression(ref replacementExpr);
                 oper.ReplacementExpr = replacementExpr;
 
-                if (replacementExpr.TypeInfo.typeSpec == QValue.Types.Unknown)
+                if (replacementExpr.TypeInfo.typeSpec == QValue.Types.QVT_VOID)
                 {
                     throw new GenericCompilerException("Operator `{0}`: can not deduce the type of the result!", searchExpr.ToString());
                 }
@@ -239,7 +239,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 sb.Append(((OperatorTypes)searchExpr.symbol.value).ToString().Substring(3).ToLower());
                 sb.Append("_");
                 sb.Append(string.Join("_", searchExpr.variables.Values.Select(
-                    (child) => (child.typeSpec == QValue.Types.Unknown ? "unk" : child.ToString())).ToArray()));
+                    (child) => (child.typeSpec == QValue.Types.QVT_VOID ? "unk" : child.ToString())).ToArray()));
                 name = sb.ToString();
                 name = System.Text.RegularExpressions.Regex.Replace(name, @"[^\w]", "_");
             }
@@ -252,7 +252,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // the operator instruction is erased afterwards.
             InstructionNode after = ins.Next; // insert before this
 
-            replacementExpr.flags |= ExpressionTreeNode.Flags.ProcessedByThisTransform; // to prevent other transforms from being applied
+            replacementExpr.flags |= ExpressionTreeNode.Flags.Processed; // to prevent other transforms from being applied
             AutoKernelGenerationForMatch(compiler, replacementExpr, searchExpr, ins.LineNumber, ref after, false, true, null, Algorithms.Default,
                 GeneratorTypes.GenerateKernelFunction, addContext, false, true, true, GenerateReductionModes.Global, 1, name, generatedKernels);
             ins.Erase();
@@ -296,13 +296,13 @@ namespace Quasar.Compiler.FunctionTransforms
                 replacedExpressions[i] = ExtractSearchExpression(callback, replacedExpressions[i], matrixDescriptors, null, new Dictionary<ExpressionTreeNode, string>(),
                     isHostFunction, defaultGeneratorType, noSentinel, out algorithm, out generatorType);
 
-                replacedExpressions[i].flags |= node.flags & ExpressionTreeNode.Flags.ProcessedByThisTransform;
+                replacedExpressions[i].flags |= node.flags & ExpressionTreeNode.Flags.Processed;
 
                 // Reductions, matrix products and vector-matrix-vector products, plus root
                 // expressions whose output is a declaration, are marked so that other transforms
                 // leave them alone.
                 if (algorithm == Algorithms.ParallelReduction || algorithm == Algorithms.MatrixMultiplication || algorithm == Algorithms.VectorMatrixVectorMultiplication || (hasOutput && original.IsRoot))
-                    replacedExpressions[i].flags |= ExpressionTreeNode.Flags.ProcessedByThisTransform;
+                    replacedExpressions[i].flags |= ExpressionTreeNode.Flags.Processed;
 
                 int expressionDepth = GetExpressionDepth(context, replacedExpressions[i]);
 
@@ -329,14 +329,14 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 // Purely scalar expressions, with typed objects that cannot be expanded or typed
                 // indices, gain nothing from a kernel.
-                if (replacedExpressions[i].All((n) => n.TypeInfo.IsScalar() || (n.TypeInfo.typeSpec == QValue.Types.TypedObject && !IsExpandableTypedObject(n.TypeInfo.typedObjectDef)) || n.TypeInfo.typeSpec == QValue.Types.TypedIndex))
+                if (replacedExpressions[i].All((n) => n.TypeInfo.IsScalar() || (n.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && !IsExpandableTypedObject(n.TypeInfo.typedObjectDef)) || n.TypeInfo.typeSpec == QValue.Types.TypedIndex))
                     continue;
 
                 // Default and constructor expressions made only of plain variables, constants,
                 // operators, vector literals and constant-sliced fixed-size arrays are left for
                 // SIMD processing instead.
                 if ((algorithm == Algorithms.Default || algorithm == Algorithms.MatrixConstructor) && !enableVecXMatching && IsEligableForSIMDProcessing(replacedExpressions[i].TypeInfo) &&
-                    replacedExpressions[i].All((c) => (c.IsVariableRef() || c.symbol.type == SymbolTypes.Constant || c.symbol.type == SymbolTypes.Operator || c.symbol.type == SymbolTypes.Indexer || c.IsVectorExpr() ||
+                    replacedExpressions[i].All((c) => (c.IsVariableRef() || c.symbol.type == SymbolTypes.Scalar || c.symbol.type == SymbolTypes.Operator || c.symbol.type == SymbolTypes.ArrayIndexer || c.IsVectorExpr() ||
                     (c.IsArrayIndexer(out string name) && c.children.All(IsConstantSlice) && contextProvider.GetLocalVariableType(name).fixedMatrixSize != null)) || (GetFilterForNode(context, c, out var filter) && !filter.AcceptAsVecX)))
                     continue;
 
@@ -344,7 +344,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 // A plain assignment of a leaf to a variable or declaration is too small to be
                 // worth a kernel.
-                if (replacedExpressions[i].symbol.IsOperator(OperatorTypes.Assignment) && (replacedExpressions[i].children[0].IsVariableRef() || replacedExpressions[i].children[0].IsVariableDecl()) && replacedExpressions[i].children[1].IsLeaf)
+                if (replacedExpressions[i].symbol.IsOperator(OperatorTypes.OP_ASSIGN) && (replacedExpressions[i].children[0].IsVariableRef() || replacedExpressions[i].children[0].IsVariableDecl()) && replacedExpressions[i].children[1].IsLeaf)
                     continue;
 
                 // Only static variables count as having inferable types; a mix of known and
@@ -356,7 +356,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         var buf = new StringBuilder();
                         foreach (var name in variables.Keys)
-                            if (variables[name].typeSpec == QValue.Types.Unknown)
+                            if (variables[name].typeSpec == QValue.Types.QVT_VOID)
                             {
                                 if (buf.Length > 0)
                                     buf.Append(", ");
@@ -414,7 +414,7 @@ namespace Quasar.Compiler.FunctionTransforms
             foreach (ExpressionTreeNode child in node.Where((n) => n.IsVariableRef() || n.IsArrayIndexer() || n.IsArray2ndLevelIndexer()))
             {
                 var ti = child.TypeInfo;
-                if (ti.typeSpec == QValue.Types.Matrix && ((ti.GetElementType().flags & (QTypeFlags.UInt | QTypeFlags.Int | QTypeFlags.Float)) > 0)) // matrix of primitive types
+                if (ti.typeSpec == QValue.Types.QVT_MATRIX && ((ti.GetElementType().flags & (QTypeFlags.UInt | QTypeFlags.Int | QTypeFlags.Float)) > 0)) // matrix of primitive types
                 {
                     // IndexOf uses reference equality so that two identical subtrees are not
                     // confused; -1 marks a root node.

@@ -105,7 +105,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                         builder.constant(i);
                                         builder.arrayIndexer(blkPosKernelArg.name, 1, QTypeInfo.Int);
                                         builder.constant(0);
-                                        builder.op(OperatorTypes.Equal, QTypeInfo.Int);
+                                        builder.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
                                         constraints.Add(BooleanExpr.CreateBoolVar(builder));
                                     }
                                 }
@@ -116,7 +116,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         constraints.AddRange(
                             kernelFunction.inArgs.
                             Where(decl => KernelFunctionDefs.IsSpecialArg(decl) &&
-                                decl.type.typeSpec == QValue.Types.Null).
+                                decl.type.typeSpec == QValue.Types.QVT_VOID).
                             Select(
                                 decl =>
                                 Compiler.TypeConstraint(decl.name,
@@ -137,19 +137,19 @@ namespace Quasar.Compiler.FunctionTransforms
                             // kernel's declaration. Range-check and first-element modifiers are
                             // inherited only when the passed value does not set them itself.
                             specTypeInfo = Utils_II.AddAccessModifier(specTypeInfo,
-                                argType.access_modifier & (AccessModifiers.BOUND_CONTROL | AccessModifiers.BoundCheck) //preserve these traits
+                                argType.access_modifier & (AccessModifiers.BOUND_CONTROL | AccessModifiers.@checked) //preserve these traits
                                 );
-                            if ((specTypeInfo.access_modifier & (AccessModifiers.RANGE_CHECK)) == 0) //preserve range check modifier, if not specified in argument
+                            if ((specTypeInfo.access_modifier & (AccessModifiers.@checked)) == 0) //preserve range check modifier, if not specified in argument
                             {
                                 specTypeInfo = Utils_II.AddAccessModifier(specTypeInfo,
-                                    argType.access_modifier & (AccessModifiers.RANGE_CHECK));
+                                    argType.access_modifier & (AccessModifiers.@checked));
                             }
                             if ((specTypeInfo.access_modifier & (AccessModifiers.dont_use_first_element | AccessModifiers.use_first_element)) == 0)
                             {
                                 specTypeInfo = Utils_II.AddAccessModifier(specTypeInfo,
                                     argType.access_modifier & (AccessModifiers.dont_use_first_element | AccessModifiers.use_first_element));
                             }
-                            if (argType.typeSpec == QValue.Types.Null)
+                            if (argType.typeSpec == QValue.Types.QVT_VOID)
                             {
                                 if (isArgTypeStatic)
                                 {
@@ -175,7 +175,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 constraints.Add(Compiler.TypeConstraint(filteredArgs[i].name, specTypeInfo));
                             }
-                            else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.DisableIfPossible && specTypeInfo.typeSpec != QValue.Types.Null && specTypeInfo.typeSpec == QValue.Types.FunctionPointer && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.DisableIfPossible)
+                            else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.DisableIfPossible && specTypeInfo.typeSpec != QValue.Types.QVT_VOID && specTypeInfo.typeSpec == QValue.Types.QVT_FUNCTION && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.DisableIfPossible)
                             {
                                 if (ftd.compiler.Settings.UseFunctionPointers == UseFunctionPointers.Error)
                                 {
@@ -184,9 +184,9 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // With the Error setting, any value that is not a named
                                     // function raises the error. The same equality constraint is
                                     // still added, and processing moves on to the next argument.
-                                    if ((specType.symbol.type == SymbolTypes.Var && ftd.compiler.LocateVariable((string)specType.symbol.value, out referencedSymbol)
+                                    if ((specType.symbol.type == SymbolTypes.Variable && ftd.compiler.LocateVariable((string)specType.symbol.value, out referencedSymbol)
                                         && !(referencedSymbol.type.value is FunctionDescriptor))
-                                        || specType.symbol.type != SymbolTypes.Var)
+                                        || specType.symbol.type != SymbolTypes.Variable)
                                     {
                                         ftd.compiler.LocalContext.RaiseError(call.Expr.symbol, @"Cannot avoid passing a function pointer to function `{0}`! This error is generated due to the compiler setting for 'Use function pointers'.",
                                             new object[] { kernelFunction.name });
@@ -201,7 +201,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // A variable that holds a lambda value, and not a function
                                 // descriptor, stays as a runtime argument. A named function is
                                 // bound instead through an equality constraint.
-                                if (specType.symbol.type == SymbolTypes.Var && ftd.compiler.LocateVariable((string)specType.symbol.value, out varInfo) && varInfo.definingContext.TryGetValue(varInfo.name, out varInfo)
+                                if (specType.symbol.type == SymbolTypes.Variable && ftd.compiler.LocateVariable((string)specType.symbol.value, out varInfo) && varInfo.definingContext.TryGetValue(varInfo.name, out varInfo)
                                     && !(varInfo.type.value is FunctionDescriptor))
                                 {
                                     // inline everything because this is a variable referring to another lambda
@@ -242,7 +242,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     if (ftd.compiler.GetVariableType(closureVar.name, out varType))
                                     {
                                         var isVarTypeStatic = varType.IsStatic;
-                                        if (declaredType.typeSpec == QValue.Types.Null)
+                                        if (declaredType.typeSpec == QValue.Types.QVT_VOID)
                                         {
                                             if (isVarTypeStatic)
                                             {
@@ -431,7 +431,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             var kernelFunctionExpr = parallelDo.children.Last().symbol;
             Compiler.VariableInfo varInfo;
-            if (kernelFunctionExpr.type == SymbolTypes.Var && compiler.LocateVariable((string)kernelFunctionExpr.value, out varInfo))
+            if (kernelFunctionExpr.type == SymbolTypes.Variable && compiler.LocateVariable((string)kernelFunctionExpr.value, out varInfo))
             {
                 if ((kfd = varInfo.type.value as FunctionDescriptor) != null)
                 {
@@ -460,7 +460,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static int GetVectorLength(QTypeInfo sz, int @default = 3)
         {
-            if (sz.typeSpec == QValue.Types.Float)
+            if (sz.typeSpec == QValue.Types.QVT_SCALAR)
                 return 1; // scalar
 
             if (sz.sizeFieldFlags == 0)

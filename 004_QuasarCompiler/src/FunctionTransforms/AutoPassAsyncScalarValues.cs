@@ -35,11 +35,11 @@ namespace Quasar.Compiler.FunctionTransforms
                 VariableInfo varInfo;
 
                 var localKernelFunctions = ftd.codeBlock.EnumLocalFunctions()
-                                                        .Where(func => func.descriptor.functionType == FunctionTypes.Kernel)
+                                                        .Where(func => func.descriptor.functionType == FunctionTypes.KernelFunction)
                                                         .ToMultiDictionary(func => func.Name, func => func);
 
                 var localHostFunctions = ftd.codeBlock.EnumLocalFunctions()
-                                                      .Where(func => func.descriptor.functionType == FunctionTypes.Host)
+                                                      .Where(func => func.descriptor.functionType == FunctionTypes.HostFunction)
                                                       .ToDictionary(func => func.Name, func => func);
 
                 var localParallelSerialDos = ftd.codeBlock.EnumFunctionCalls()
@@ -59,10 +59,10 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 var candidates = ftd.codeBlock.EnumFunctionCalls()
                                               .Where(IsParallelOrSerialDo)
-                                              .Where(c => c.children.Last().IsVariableRef(out funcName) && localKernelFunctions.ContainsKey(funcName) && c.children.Last().TypeInfo.typeSpec == Computations.QValue.Types.Function)
+                                              .Where(c => c.children.Last().IsVariableRef(out funcName) && localKernelFunctions.ContainsKey(funcName) && c.children.Last().TypeInfo.typeSpec == Computations.QValue.Types.QVT_FUNCTION)
                                               .Select(c => new { c, outArgTypes = ((FunctionTypeInfo)c.children.Last().TypeInfo).outArgTypes })
                                               .Where(a => a.outArgTypes.Any(Utils_II.IsScalar))
-                                              .Where(a => a.c.parent != null && a.c.parent.symbol.IsOperator(OperatorTypes.Assign))
+                                              .Where(a => a.c.parent != null && a.c.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                                               .Select(a =>
                                               {
                                                   return Utils_II.ZipCheckLength(EnumOutputVariables(a.c.parent.children[0]), a.outArgTypes, (expr, type) => new { expr, type })
@@ -163,7 +163,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         string varName;
                         QTypeInfo varType;
 
-                        if (assign.symbol.IsOperator(OperatorTypes.Assign))
+                        if (assign.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         {
                             if (assign.children[0].IsVariableRef(out varName) && candidates.TryGetValue(varName, out varType) && !IsParallelOrSerialDo(assign.children[1]))
                             {
@@ -189,7 +189,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // A real value assigned to a complex candidate is converted to
                                 // complex first, so the one-element vector gets the complex
                                 // element type.
-                                if (varType.typeSpec == Computations.QValue.Types.Complex && assign.children[1].TypeInfo.typeSpec == Computations.QValue.Types.Scalar)
+                                if (varType.typeSpec == Computations.QValue.Types.QVT_COMPLEXSCALAR && assign.children[1].TypeInfo.typeSpec == Computations.QValue.Types.QVT_SCALAR)
                                 {
                                     builder.function("complex", 1, QTypeInfo.Cscalar);
                                 }
@@ -238,7 +238,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     foreach (var parallelDo in root.Where(IsParallelOrSerialDo)
                                                  .Where(c => c.children.Last().IsVariableRef(out funcName) && localKernelFunctions.ContainsKey(funcName))
-                                                 .Where(c => c.parent != null && c.parent.symbol.IsOperator(OperatorTypes.Assign) && EnumOutputVariables(c.parent.children[0]).Any(e => e.IsVariableRef() && candidates.ContainsKey(e.GetVariableName()))))
+                                                 .Where(c => c.parent != null && c.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && EnumOutputVariables(c.parent.children[0]).Any(e => e.IsVariableRef() && candidates.ContainsKey(e.GetVariableName()))))
                     {
                         var kernelName = parallelDo.children.Last().GetVariableName();
 
@@ -307,7 +307,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 builder = new PostFixExpressionBuilder();
                                 builder.variableRef(promotedVar.GetVariableName(), vecType);
 
-                                if (vecType.typeSpec == Computations.QValue.Types.CMatrix)
+                                if (vecType.typeSpec == Computations.QValue.Types.QVT_COMPLEXMATRIX)
                                 {
                                     builder.constant(new Quasar.Computations.Math.Complex(0d));
                                 }
@@ -393,7 +393,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
         private static string GetFunctionName(ExpressionTreeNode node)
         {
-            if (node.symbol.type == SymbolTypes.BuiltInFunction)
+            if (node.symbol.type == SymbolTypes.Function)
             {
                 return node.GetFunctionName();
             }
@@ -418,7 +418,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // Walk backwards from the return over the trailing run of "scalarOut = vec[0]" copies
             // into out arguments; the loop stops at the first statement that breaks the pattern,
             // so only a contiguous tail is promoted.
-            while (node != function && node.IsExpression() && node.Expr.symbol.IsOperator(OperatorTypes.Assign) && node.Expr.children[0].IsVariableRef(out varName) &&
+            while (node != function && node.IsExpression() && node.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && node.Expr.children[0].IsVariableRef(out varName) &&
                    node.Expr.children[0].TypeInfo.IsScalar() && node.Expr.children[1].IsArrayIndexer() && node.Expr.children[1].children[0].IsConstantScalarWithValue(0) &&
                    (argIndex = Array.FindIndex(function.descriptor.outArgs, arg => arg.name == varName)) >= 0)
             {
@@ -458,7 +458,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // returned here but not erased there would leave a scalar copy next to a vector-typed
             // out argument.
             while ((node != function ) &&
-                   (node.IsExpression() && node.Expr.symbol.IsOperator(OperatorTypes.Assign)) &&
+                   (node.IsExpression() && node.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) &&
                    (node.Expr.children[0].IsVariableRef(out varName) && node.Expr.children[0].TypeInfo.IsScalar()) &&
                    (node.Expr.children[1].IsArrayIndexer() && node.Expr.children[1].children[0].IsConstantScalarWithValue(0)) &&
                    ((argIndex = Array.FindIndex(function.descriptor.outArgs, arg => arg.name == varName)) >= 0))

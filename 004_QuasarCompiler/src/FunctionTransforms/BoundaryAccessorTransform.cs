@@ -28,15 +28,15 @@ namespace Quasar.Compiler.FunctionTransforms
             bool changed = false;
             // Only kernel functions are rewritten. Assignments that are code attributes,
             // reductions and operator calls keep their accessors unchanged.
-            if (ftd.FunctionDescriptor.functionType == FunctionTypes.Kernel)
+            if (ftd.FunctionDescriptor.functionType == FunctionTypes.KernelFunction)
             {
                 var settings = ftd.compiler.Settings;
                 foreach (var instruction in InstructionList.LocalWalker(ftd.Body))
                 {
                     if (
-                        (instruction.Type == InstructionTypes.SETARG && !instruction.IsCodeAttribute())
+                        (instruction.Type == InstructionTypes.II_EXPRESSION && !instruction.IsCodeAttribute())
                         ||
-                        (instruction.Type == InstructionTypes.FCALL && !instruction.IsReduction()
+                        (instruction.Type == InstructionTypes.II_EXPRESSION && !instruction.IsReduction()
                             && !instruction.IsOperator()
                             )
                         )
@@ -44,7 +44,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         var ast = instruction.OptimizedExpr;
                         if (ast != null)
                             if (KernelTransforms.BoundaryAccessorTransform.AddExplicitBoundaryAccessors(
-                                ast, ftd, ftd.FunctionDescriptor.functionType, settings, instruction.LineNumber, PlatformTargets.All))
+                                ast, ftd, ftd.FunctionDescriptor.functionType, settings, instruction.LineNumber, PlatformTargets.Default))
                             {
                                 // The expression is assigned back to the instruction only when the
                                 // accessor rewrite reports a change.

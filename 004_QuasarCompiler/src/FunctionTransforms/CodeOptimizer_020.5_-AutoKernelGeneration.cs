@@ -5,7 +5,6 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
 using Quasar.Computations;
-using Quasar.Compiler.ThreeAddressCode;
 using Quasar.Compiler.CodeFactory;
 
 namespace Quasar.Compiler.FunctionTransforms
@@ -99,7 +98,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // result has a fixed length that can be multiplied element-wise by sizes.
                     b.constant(0);
                     b.constant(dims.TypeInfo.typeLength.Value - 1);
-                    b.op(OperatorTypes.RANGE, dims.TypeInfo);
+                    b.op(OperatorTypes.OP_DOTDOT, dims.TypeInfo);
                     b.function("size", 2);
                     b.val(sizes);
                 }
@@ -111,7 +110,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 
                 // All branches leave two operands on the stack; their element-wise product is the
                 // tiled size. For example, [3,4] .* [2,1] = [6,4].
-                b.op(OperatorTypes.PRODUCT, ftype);
+                b.op(OperatorTypes.OP_MULTIPLY, ftype);
                 dims.CopyFrom(b);
                 return true;
             }
@@ -529,7 +528,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 PostFixExpressionBuilder b = new PostFixExpressionBuilder();
                 b.val(array.children[0]);
                 b.val(array.children[1]);
-                b.op(OperatorTypes.EQUALS, QTypeInfo.Scalar);
+                b.op(OperatorTypes.OP_EQUAL, QTypeInfo.Scalar);
                 array.CopyFrom(b);
                 return true;
             }
@@ -580,14 +579,14 @@ namespace Quasar.Compiler.FunctionTransforms
                 b.val(node.children[0]);
                 b.val(node.children[1]);
                 b.val(node.children[0]);
-                b.op(OperatorTypes.MINUS, QTypeInfo.Scalar);
+                b.op(OperatorTypes.OP_SUB, QTypeInfo.Scalar);
                 b.val(array);
-                b.op(OperatorTypes.MULTIPLY, QTypeInfo.Scalar);
+                b.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Scalar);
                 b.val(node.children[2]);
                 b.constant(1);
-                b.op(OperatorTypes.MINUS, QTypeInfo.Scalar);
-                b.op(OperatorTypes.DIVIDE, QTypeInfo.Scalar);
-                b.op(OperatorTypes.PLUS, QTypeInfo.Scalar);
+                b.op(OperatorTypes.OP_SUB, QTypeInfo.Scalar);
+                b.op(OperatorTypes.OP_DIVIDE, QTypeInfo.Scalar);
+                b.op(OperatorTypes.OP_ADD, QTypeInfo.Scalar);
 
                 array.CopyFrom(b);
                 return true;

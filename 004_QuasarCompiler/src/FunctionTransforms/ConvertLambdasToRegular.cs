@@ -56,7 +56,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             foreach (var node in ftd.codeBlock.Range)
             {
-                if (node.Type == InstructionTypes.SETARG && node.Expr != null)
+                if (node.Type == InstructionTypes.II_EXPRESSION && node.Expr != null)
                 {
                     var ast = node.Expr;
                     var uast = node.UnoptimizedExpr;
@@ -64,8 +64,8 @@ namespace Quasar.Compiler.FunctionTransforms
                     var newInstructionNode = node;
                     // A lambda is converted in preorder. The callback returns false for lambda
                     // nodes, so their bodies are not visited by this walk.
-                    ast.Visit(ExpressionTreeNode.VisitingStrategy.Preorder, n =>
-                          n.symbol.IsOperator(OperatorTypes.LambdaExpr) ? ConvertLambdaToFunction(ftd.compiler, n, node.LineNumber, ref newInstructionNode, ref changed) : true);
+                    ast.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
+                          n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART) ? ConvertLambdaToFunction(ftd.compiler, n, node.LineNumber, ref newInstructionNode, ref changed) : true);
                     // The unoptimized expression is replaced with a copy of the rewritten tree so
                     // that both stay in step.
                     if (changed)

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.IL;
 using Quasar.Computations;
-using Quasar.LanguageExtensions;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.FunctionTransforms
@@ -27,7 +25,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 return false;
 
             if (!HasSideEffects(ftd))
-                fd.flags |= FunctionFlags.IsParallelizable;
+                fd.flags |= FunctionFlags.Parallelizable;
 
             // The return value always reports that no further pass is needed, even when the
             // parallelizable flag was just set.
@@ -45,7 +43,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // A non-scalar input argument is acceptable only when it is declared read-only; a
             // writable array or matrix argument marks the function as having side effects.
-            if (ktd.inArgs.Any(arg => !arg.type.IsScalar() && !(arg.type.access_modifier.HasFlag(AccessModifiers.ReadOnly))))
+            if (ktd.inArgs.Any(arg => !arg.type.IsScalar() && !(arg.type.access_modifier.HasFlag(AccessModifiers.@const))))
                 return true;
 
             bool hasSideEffects = false;
@@ -57,7 +55,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // This relies on in-order visiting: a variable is recorded as local only once its
                 // plain assignment has been visited, so an indexed write seen before that
                 // assignment still counts as a side effect.
-                statement.OptimizedExpr?.Visit(ExpressionTreeNode.VisitingStrategy.InOrder, n =>
+                statement.OptimizedExpr?.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
                 {
                     if (n.symbol.IsAssignmentOperator())
                     {
@@ -75,20 +73,20 @@ namespace Quasar.Compiler.FunctionTransforms
                                 if (!IsConstant(n.children[1]))
                                 {
                                     if (localVariables.Contains(n.children[0].GetVariableName()) == false)
-                                        hasSideEffects |= (OperatorTypes)n.symbol.value == OperatorTypes.ASSIGN;
+                                        hasSideEffects |= (OperatorTypes)n.symbol.value == OperatorTypes.OP_ASSIGN;
                                 }
                                 break;
 
-                            case Expressions.SymbolTypes.EndFunctionTupleAssignment:
+                            case Expressions.SymbolTypes.VariableAssignment:
                                 if (!IsConstant(n.children[1]))
                                 {
-                                    hasSideEffects |= (OperatorTypes)n.symbol.value == OperatorTypes.ASSIGN;
+                                    hasSideEffects |= (OperatorTypes)n.symbol.value == OperatorTypes.OP_ASSIGN;
                                 }
                                 break;
                         }
                     }
 
-                    else if (n.symbol.type == Expressions.SymbolTypes.FunctionCall)
+                    else if (n.symbol.type == Expressions.SymbolTypes.Function)
                     {
                         var funcName  = n.GetVariableName();
                         switch (funcName)
@@ -128,11 +126,11 @@ namespace Quasar.Compiler.FunctionTransforms
             bool isConst = false;
             switch (expr.symbol.type)
             {
-                case SymbolTypes.Number:
+                case SymbolTypes.Scalar:
                     isConst = expr.TypeInfo.constantValue.HasValue;
                     break;
 
-                case SymbolTypes.ComplexNumber:
+                case SymbolTypes.ComplexScalar:
                     isConst = expr.TypeInfo.constantValue.HasValue;
                     break;
             }

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.IL;
 using Quasar.Computations;
-using Quasar.LanguageExtensions;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.FunctionTransforms
@@ -60,19 +58,17 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         // direct assignment to kernel argument
                         case SymbolTypes.ArrayIndexer:
-                        case SymbolTypes.MatrixIndexer:
                             string varName;
                             if (IsMatrixIndexer(lhs, out varName))
                                 SetFlag(transferMode, varName, TransferMode.ReadWrite);
                             break;
 
                         // multi-assignment:
-                        case SymbolTypes.MultiAssignment:
+                        case SymbolTypes.VariableAssignment:
                             MarkNonReadOnlyMatrixIndexers(lhs.children, transferMode);
                             break;
 
                         // end-function tuple-assignment:
-                        case SymbolTypes.EndFunctionTupleAssignment:
                             if (lhs.children[0].IsVariableRef(out varName) ||
                                 lhs.children[0].IsArrayIndexer(out varName))
                             {
@@ -81,7 +77,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             break;
 
                         case SymbolTypes.Variable:
-                        case SymbolTypes.MemberAccess:
+                        case SymbolTypes.MemberReference:
                             // For a whole matrix variable, only atomic assignment operators mark
                             // it read-write. Any non-null, non-matrix lhs is marked read-write by
                             // any assignment.
@@ -90,7 +86,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 varName = lhs.GetVariableName();
                                 SetFlag(transferMode, varName, TransferMode.ReadWrite);
                             }
-                            else if (lhs.TypeInfo.typeSpec != QValue.Types.null_type && !Utils_II.IsMatrixType(lhs.TypeInfo))
+                            else if (lhs.TypeInfo.typeSpec != QValue.Types.QVT_VOID && !Utils_II.IsMatrixType(lhs.TypeInfo))
                             {
                                 varName = lhs.GetVariableName();
                                 SetFlag(transferMode, varName, TransferMode.ReadWrite);
@@ -109,7 +105,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             if (ktd.function.descriptor.functionType == FunctionTypes.HostFunction &&
                                 (ktd.function.descriptor.outArgs.Length > 0))
                             {
-                                if (ktd.parentContext != null && ktd.parentContext.fd.functionType != FunctionTypes.Kernel)
+                                if (ktd.parentContext != null && ktd.parentContext.fd.functionType != FunctionTypes.KernelFunction)
                                 {
                                     ArgumentDecl argDecl = ktd.function.descriptor.outArgs.FirstOrDefault(p => p.name == lhs.GetVariableName());
 
@@ -130,7 +126,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // Copying a matrix variable into a non-variable target, such as an indexed
                     // slot or a member, means it can no longer be treated as a constant-indexed
                     // matrix. It is marked NonStatic, not ReadWrite.
-                    if (assignment.symbol.IsOperator(OperatorTypes.ASSIGN) && // pure, non-atomic assignment
+                    if (assignment.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && // pure, non-atomic assignment
                         rhs.symbol.type == Expressions.SymbolTypes.Variable && // simple variable reference
                         lhs.symbol.type != Expressions.SymbolTypes.Variable && // not an assignment to simple variable
                         rhs.TypeInfo.IsMatrixType()) // assignment expression occurring on the right side is a matrix type
@@ -146,7 +142,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     switch (node.symbol.type)
                     {
-                        case SymbolTypes.FunctionCall:
+                        case SymbolTypes.Function:
                             var funcName = node.GetFunctionName();
                             var overload = ktd.compiler.LookupBuiltinFunction(funcName, node.children.Length);
 
@@ -166,17 +162,17 @@ namespace Quasar.Compiler.FunctionTransforms
 
                                 if (Utils_II.Last<ExpressionTreeNode>(node.children).IsVariableRef(out lambdaVarName) && 
                                     ktd.compiler.LocateVariable(lambdaVarName, out varInfo) && 
-                                    (varInfo.TypeInfo.typeSpec == QValue.Types.function))
+                                    (varInfo.TypeInfo.typeSpec == QValue.Types.QVT_FUNCTION))
                                 {
                                     FunctionTypeInfo functionInfo = (FunctionTypeInfo)varInfo.TypeInfo;
-                                    inArgTypes = Utils_II.AddAccessModifier(node.children[0].TypeInfo, AccessModifiers.ReadOnly).ToEnumerable()
+                                    inArgTypes = Utils_II.AddAccessModifier(node.children[0].TypeInfo, AccessModifiers.@const).ToEnumerable()
                                                                     .Concat(functionInfo.inArgTypes)
                                                                     .Concat(functionInfo.ToEnumerable()).ToArray();
                                     goto process;
                                 }
                             }
 
-                            if (ktd.compiler.LocateVariable(funcName, out varInfo) && (varInfo.TypeInfo.typeSpec == QValue.Types.function))
+                            if (ktd.compiler.LocateVariable(funcName, out varInfo) && (varInfo.TypeInfo.typeSpec == QValue.Types.QVT_FUNCTION))
                             {
                                 var lastArgTypeHasOutputFlag = varInfo.TypeInfo as FunctionTypeInfo;
                                 if (lastArgTypeHasOutputFlag != null)
@@ -204,7 +200,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             MarkNonReadOnlyVariables(node.children, transferMode, inArgTypes);
                             break;
 
-                        case SymbolTypes.TupleAssignment:
+                        case SymbolTypes.VariableAssignment:
                             // The first child of a tuple assignment is skipped, and all the
                             // remaining plain variables are marked as written.
                             MarkNonReadOnlyVariables(node.children.Skip(1), transferMode, null);
@@ -235,14 +231,14 @@ namespace Quasar.Compiler.FunctionTransforms
                 // In a non-kernel function, read-only scalar closure constants that were not
                 // copied locally are written as assignments at the top of the body and removed
                 // from the closure. This avoids passing them at all.
-                if (ktd.function.descriptor.functionType != FunctionTypes.Kernel)
+                if (ktd.function.descriptor.functionType != FunctionTypes.KernelFunction)
                 {
                     var closureVars = ktd.function.descriptor.closureVars.fields.Values.ToArray();
                     // The values are copied with ToArray first because entries are removed from
                     // the same dictionary inside the loop.
                     foreach (var cv in closureVars)
                     {
-                        if (cv.type.IsScalar() && cv.type.access_modifier.HasFlag(AccessModifiers.ReadOnly) &&
+                        if (cv.type.IsScalar() && cv.type.access_modifier.HasFlag(AccessModifiers.@const) &&
                             (cv.flags & (QTypeInfo.Flags.HasBeenCopiedLocally)) == 0 && cv.type.constantValue != null)
                         {
                             var cnst =  cv.type.constantValue.Value;
@@ -251,7 +247,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             exprBuilder.variableDecl(cv.name, cv.type);
                             switch (cnst.type)
                             {
-                                case QValue.Types.real_scalar:
+                                case QValue.Types.QVT_SCALAR:
                                     // Real constants are emitted as integers only when the closure
                                     // type is flagged Integral; otherwise they are emitted as
                                     // doubles.
@@ -260,7 +256,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     else
                                         exprBuilder.constant(cnst.ToInt());
                                     break;
-                                case QValue.Types.imaginary_scalar:
+                                case QValue.Types.QVT_COMPLEXSCALAR:
                                     exprBuilder.constant(cnst.ToComplex());
                                     break;
                                 default:
@@ -305,14 +301,14 @@ namespace Quasar.Compiler.FunctionTransforms
                     if ((transferMode[arg.name] & TransferMode.ReadWrite) == 0)
                     {
                         arg.type = arg.type.Copy();
-                        arg.type.access_modifier |= AccessModifiers.ReadOnly;
+                        arg.type.access_modifier |= AccessModifiers.@const;
 
                         // update declaration:
                         Compiler.VariableInfo localVarInfo;
                         if (ktd.localVariables.TryGetValue(arg.name, out localVarInfo))
                         {
                             localVarInfo.TypeInfo = localVarInfo.TypeInfo.Copy();
-                            localVarInfo.TypeInfo.access_modifier |= AccessModifiers.ReadOnly;
+                            localVarInfo.TypeInfo.access_modifier |= AccessModifiers.@const;
                         }
                         changed = true;
                     }
@@ -330,19 +326,19 @@ namespace Quasar.Compiler.FunctionTransforms
                     (arraySpec != null && (arraySpec.flags & TypedObjectDef.TypedObjectFlags.MemObject) >  0 && (arg.type.typeParameters.Length == 0 || arg.type.typeParameters[0].IsPointer)) //... or a typed array with full-indirection
                     ) // .. then we can mark it as a def. read-only array
                 {
-                    if (!arg.type.access_modifier.HasFlag(AccessModifiers.ReadOnly))
+                    if (!arg.type.access_modifier.HasFlag(AccessModifiers.@const))
                     {
                         // create a clone object for this argument type
                         // as it is no longer consistent with the argument type further down the execution path
                         arg.type = arg.type.Copy();
-                        arg.type.access_modifier |= AccessModifiers.ReadOnly;
+                        arg.type.access_modifier |= AccessModifiers.@const;
 
                         // update declaration:
                         Compiler.VariableInfo localVarInfo;
                         if (ktd.localVariables.TryGetValue(arg.name, out localVarInfo))
                         {
                             localVarInfo.TypeInfo = localVarInfo.TypeInfo.Copy();
-                            localVarInfo.TypeInfo.access_modifier |= AccessModifiers.ReadOnly;
+                            localVarInfo.TypeInfo.access_modifier |= AccessModifiers.@const;
                         }
                         changed = true;
                     }
@@ -354,7 +350,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // create a clone object for this argument type
                         // as it is no longer consistent with the argument type further down the execution path
                         arg.type = arg.type.Copy();
-                        arg.type.access_modifier |= AccessModifiers.DeviceConstantAccessTextureCached;
+                        arg.type.access_modifier |= AccessModifiers.hwtex_const;
                         changed = true;
                     }
                 }
@@ -371,34 +367,34 @@ namespace Quasar.Compiler.FunctionTransforms
                 // The user's hwconst or hwtex_const modifiers must agree with the read-only result
                 // inferred above. These errors are raised only after the modifiers have been
                 // added.
-                if (!arg.type.access_modifier.HasFlag(AccessModifiers.ReadOnly) &&
-                    arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccess))
+                if (!arg.type.access_modifier.HasFlag(AccessModifiers.@const) &&
+                    arg.type.access_modifier.HasFlag(AccessModifiers.hwconst))
                 {
                     ktd.context.RaiseError("Parameter `{0}` has 'hwconst modifier but does not appear to be constant!", arg.name);
                     throwErrors = true;
                 }
 
-                if (!arg.type.access_modifier.HasFlag(AccessModifiers.ReadOnly) &&
-                    arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccessTextureCached))
+                if (!arg.type.access_modifier.HasFlag(AccessModifiers.@const) &&
+                    arg.type.access_modifier.HasFlag(AccessModifiers.hwtex_const))
                 {
                     ktd.context.RaiseError("Parameter `{0}` has 'hwtex_const modifier but does not appear to be constant!", arg.name);
                     throwErrors = true;
                 }
 
-                if (arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccess) ||
-                    arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccessTextureNearestFilter) ||
-                    arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccessTextureLinearFilter))
+                if (arg.type.access_modifier.HasFlag(AccessModifiers.hwconst) ||
+                    arg.type.access_modifier.HasFlag(AccessModifiers.hwtex_nearest) ||
+                    arg.type.access_modifier.HasFlag(AccessModifiers.hwtex_linear))
                 {
                     if (ktd.FunctionDescriptor.functionType == FunctionTypes.DeviceFunction)
                     {
                         ktd.context.RaiseError(
                             "Parameter `{0}`: modifier '{1} cannot be used for device functions!",
                             arg.name,
-                            arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccess)
+                            arg.type.access_modifier.HasFlag(AccessModifiers.hwconst)
                                 ? "hwconst"
-                                : arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccessTextureNearestFilter)
+                                : arg.type.access_modifier.HasFlag(AccessModifiers.hwtex_nearest)
                                     ? "hwtex_nearest"
-                                    : arg.type.access_modifier.HasFlag(AccessModifiers.DeviceConstantAccessTextureLinearFilter)
+                                    : arg.type.access_modifier.HasFlag(AccessModifiers.hwtex_linear)
                                         ? "hwtex_linear"
                                         : null);
                         throwErrors = true;
@@ -437,7 +433,7 @@ namespace Quasar.Compiler.FunctionTransforms
             nodes.ForEach((node, index) =>
             {
                 if (node.symbol.type == Expressions.SymbolTypes.Variable)
-                    if (inArgTypes == null || index < inArgTypes.Length && !inArgTypes[index].access_modifier.HasFlag(AccessModifiers.ReadOnly)) // LocalVariable indexes might be passed to reference parameter
+                    if (inArgTypes == null || index < inArgTypes.Length && !inArgTypes[index].access_modifier.HasFlag(AccessModifiers.@const)) // LocalVariable indexes might be passed to reference parameter
                     {
                         string varName = node.GetVariableName();
                         SetFlag(transferMode, varName, TransferMode.ReadWrite);
@@ -480,7 +476,6 @@ namespace Quasar.Compiler.FunctionTransforms
                     matches = true;
                     break;
 
-                case SymbolTypes.MatrixIndexer:
                     var variableExpr = node.children[0];
                     if (variableExpr.symbol.type == SymbolTypes.Variable)
                     {

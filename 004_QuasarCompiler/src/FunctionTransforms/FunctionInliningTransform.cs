@@ -50,7 +50,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     else
                     if (attr.name == "no_inline")
                     {
-                        ftd.FunctionDescriptor.flags |= FunctionFlags.DisableInlining;
+                        ftd.FunctionDescriptor.flags |= FunctionFlags.NoInlining;
                         return CodeAttributeAction.Delete;
                     }
 
@@ -63,8 +63,8 @@ namespace Quasar.Compiler.FunctionTransforms
                 // Set auto inline flag
                 if (ftd.compiler.Settings.LambdaExpressionInlining != InlineFunctions.Never)
                 {
-                    if (ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.SubFunction ||
-                        ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.Function)
+                    if (ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.HostFunction ||
+                        ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.HostFunction)
                     {
                         // Only pure closures of plain functions or subfunctions qualify for
                         // automatic inlining, and only when the heuristics below accept the body.
@@ -131,7 +131,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             // @auto_inline: Only apply heuristics to those functions that are not marked with
             // @not_inline
-            if (function.descriptor.flags.HasFlag(FunctionFlags.NotInline))
+            if (function.descriptor.flags.HasFlag(FunctionFlags.NoInlining))
             {
                 return false;
             }
@@ -167,7 +167,7 @@ namespace Quasar.Compiler.FunctionTransforms
             foreach (var functionCall in cb.EnumFunctionCalls(null))
             {
                 // Do not inline function calls
-                if (functionCall.symbol.type == SymbolTypes.VariableRef)
+                if (functionCall.symbol.type == SymbolTypes.Variable)
                 {
                     Compiler.VariableInfo varInfo;
                     // This lookup reads the ftd field, so the method only works while PostProcess

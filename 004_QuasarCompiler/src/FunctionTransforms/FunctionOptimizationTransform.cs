@@ -70,7 +70,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     cb.ApplyTransform(new ExpandFixedSizedMatrixSliceIndices(), tpd);
 
                     // Atomize scalar function calls
-                    if (ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.SubFunction)
+                    if (ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.HostFunction)
                     {
                         cb.ApplyTransform(new AtomizingScalarOperations(), tpd); 
                     }
@@ -261,7 +261,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // At Debug optimization level, unused code is kept in subfunctions and in global code
             // so it stays visible while debugging.
             return Settings.OptimizationLevel > OptimizationLevels.Debug ||
-                  (ftd.function != null && ftd.function.descriptor.functionType != FunctionTypes.SubFunction);
+                  (ftd.function != null && ftd.function.descriptor.functionType != FunctionTypes.HostFunction);
         }
     }
 }

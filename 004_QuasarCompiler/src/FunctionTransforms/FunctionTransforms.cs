@@ -100,7 +100,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
         public void AddLocalFunction(string name, FunctionDescriptor fd, InstructionNode definingIns)
         {
-            Compiler.VariableInfo varInfo = new Compiler.VariableInfo(name, new QValue(QValue.Types.FunctionDescriptor, fd),
+            Compiler.VariableInfo varInfo = new Compiler.VariableInfo(name, new QValue(QValue.Types.QVT_FUNCTION, fd),
                                                                         definingIns, compiler.LocalContext);
             varInfo.basicBlockLastWritten = definingIns.BasicBlock;
             compiler.LocalContext[name] = varInfo;

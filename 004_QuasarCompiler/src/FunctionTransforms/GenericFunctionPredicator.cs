@@ -34,8 +34,8 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // Do not attempt to see if we can infer this function generically
             // for builtin function kinds
-            if (fd.functionType == FunctionTypes.Kernel ||
-                fd.functionType == FunctionTypes.Function)
+            if (fd.functionType == FunctionTypes.KernelFunction ||
+                fd.functionType == FunctionTypes.HostFunction)
             {
                 // Check type unknowns, and therefore whether we need to run this as a generic function!
                 if (EnumParameters(fd).Any(arg => arg.type.IsDynamic) || fd.flags.HasFlag(FunctionFlags.Dynamic))
@@ -58,7 +58,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // Function must be specialized
                         ftd.compiler.RequireSpecialization(fd,
                             String.Format("Parameters `{0}` are lambda expressions.",
-                                String.Join("`, `", EnumParameters(fd).Where(arg => arg.type.typeSpec == QValue.Types.Function)
+                                String.Join("`, `", EnumParameters(fd).Where(arg => arg.type.typeSpec == QValue.Types.QVT_FUNCTION)
                                                                       .Select(ArgumentDecl.Name))), true, true);
                         specialized = true;
                     }
@@ -76,7 +76,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             if (settings.UseFunctionPointers == UseFunctionPointers.Error)
             {
-                if (EnumParameters(fd).Any(arg => arg.type.typeSpec == QValue.Types.Function))
+                if (EnumParameters(fd).Any(arg => arg.type.typeSpec == QValue.Types.QVT_FUNCTION))
                 {
                     return true;
                 }
@@ -84,7 +84,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             if (settings.UseFunctionPointers == UseFunctionPointers.Error && fd.closureVars != null)
             {
-                if (fd.closureVars.fields.Values.Any(field => field.type.typeSpec == QValue.Types.Function))
+                if (fd.closureVars.fields.Values.Any(field => field.type.typeSpec == QValue.Types.QVT_FUNCTION))
                 {
                     localContext.RaiseError("Cannot avoid passing a function pointer to function `{0}`! This error is generated due to the compiler setting for 'Use function pointers'.", fd.name);
                     return true;

@@ -37,11 +37,11 @@ namespace Quasar.Compiler.FunctionTransforms
             // Every rule below asserts size(a)==size(b) for an assignment a=<allocator>(size(b));
             // for example after a=zeros(size(b)) the basic block learns the two sizes are equal.
             var sizeMeta = patternMatcher.ReplaceBy("size(a)==size(b)");
-            patternMatcher.Add("a=zeros(size(b))", "a,b",  ExpressionTreeNode.Flags.IsAssignment, sizeMeta, false);
-            patternMatcher.Add("a=uninit(size(b))", "a,b",  ExpressionTreeNode.Flags.IsAssignment, sizeMeta, false);
-            patternMatcher.Add("a=czeros(size(b))", "a,b", ExpressionTreeNode.Flags.IsAssignment, sizeMeta, false);
-            patternMatcher.Add("a=cuninit(size(b))", "a,b", ExpressionTreeNode.Flags.IsAssignment, sizeMeta, false);
-            patternMatcher.Add("a=ones(size(b))", "a,b", ExpressionTreeNode.Flags.IsAssignment, sizeMeta, false);
+            patternMatcher.Add("a=zeros(size(b))", "a,b",  ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching, sizeMeta, false);
+            patternMatcher.Add("a=uninit(size(b))", "a,b",  ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching, sizeMeta, false);
+            patternMatcher.Add("a=czeros(size(b))", "a,b", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching, sizeMeta, false);
+            patternMatcher.Add("a=cuninit(size(b))", "a,b", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching, sizeMeta, false);
+            patternMatcher.Add("a=ones(size(b))", "a,b", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching, sizeMeta, false);
         }
 
         /// <inheritdoc />
@@ -56,7 +56,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 if (instr.IsNop())
                     continue;
 
-                if (instr.Type == InstructionTypes.Expression)
+                if (instr.Type == InstructionTypes.II_EXPRESSION)
                 {
                     var optMatchList = new List<MatchResult>();
                     var auxList = new List<MatchResult>();
@@ -95,7 +95,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         // Marking the pattern as an assignment makes it match assignment nodes the
                         // same way as the built-in allocation rules above.
-                        pattern.flags |= ExpressionTreeNode.Flags.IsAssignment;
+                        pattern.flags |= ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching;
                     }
 
                     // add the reduction
@@ -128,10 +128,10 @@ namespace Quasar.Compiler.FunctionTransforms
                             var forLoopInfo = new PostFixExpressionBuilder();
                             forLoopInfo.val(forLoop.iteratorNode);
                             forLoopInfo.val(stepValue > 0 ? forLoop.lowerboundNode : forLoop.upperboundNode);
-                            forLoopInfo.op(OperatorTypes.GreaterThanOrEquals);
+                            forLoopInfo.op(OperatorTypes.OP_GREATEROREQ);
                             forLoopInfo.val(forLoop.iteratorNode);
                             forLoopInfo.val(stepValue > 0 ? forLoop.upperboundNode : forLoop.lowerboundNode);
-                            forLoopInfo.op(OperatorTypes.LessThanOrEquals);
+                            forLoopInfo.op(OperatorTypes.OP_LESSOREQ);
                             forLoopInfo.and();
 
                             // The fact holds only inside the body, so it is attached to the body's

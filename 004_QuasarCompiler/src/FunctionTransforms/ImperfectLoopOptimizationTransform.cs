@@ -128,7 +128,7 @@ namespace Quasar.Compiler.FunctionTransforms
         private static void BeginLog(FunctionTransformData ftd, string transformName)
         {
             ftd.log.BeginPass(transformName, string.Empty,
-                Computations.PlatformTargets.All);
+                Computations.PlatformTargets.Default);
         }
 
         private static void EndLog(FunctionTransformData ftd, bool result = false)

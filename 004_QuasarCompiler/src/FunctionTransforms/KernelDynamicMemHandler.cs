@@ -47,7 +47,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // General functions skip this check; only kernel and other non-general function types
             // are examined.
-            if (fd.functionType == FunctionTypes.GeneralFunction)
+            if (fd.functionType == FunctionTypes.HostFunction)
                 return false;
 
             var fn = (InstructionNodes.Function)ftd.First;
@@ -60,13 +60,13 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 // Marks the function without forcing it; the loop below is skipped because the
                 // flag is now set.
-                fd.flags |= FunctionFlags.HasDynamicMemory;    // but not forced
+                fd.flags |= FunctionFlags.UseDynamicMemory;    // but not forced
             }
 
             // 1) if variable/function creation is matrix-based, and its dimensions cannot
             // be deducted, /or/ 2) it is larger than a fixed limit, then it must be migrated
             // to the dynamic memory (that belongs to its caller).
-            if (!fd.flags.HasFlag(FunctionFlags.HasDynamicMemory))
+            if (!fd.flags.HasFlag(FunctionFlags.UseDynamicMemory))
             {
                 // figure out which expressions exist
 
@@ -77,20 +77,20 @@ namespace Quasar.Compiler.FunctionTransforms
                     if ((expr.symbol.type == SymbolTypes.Constructor || expr.IsMatrixConstructor()) &&
                         IsDynamicallyAllocatedType(expr.TypeInfo))
                         {
-                            fd.flags |= FunctionFlags.HasDynamicMemory;
+                            fd.flags |= FunctionFlags.UseDynamicMemory;
                             break;
                         }
 
                     // matrix multiplication has dynamically allocated memory, while component-wise is
                     // just the same as in-place (the l-value is user-provided)
-                    if (expr.symbol.IsOperator(OperatorTypes.MultiplyMatrix) ||
-                        expr.symbol.IsOperator(OperatorTypes.DivideMatrix))
+                    if (expr.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) ||
+                        expr.symbol.IsOperator(OperatorTypes.OP_DIVIDE))
                     {
                         // A matrix product with no static length needs a result buffer of unknown
                         // size.
                         if(expr.TypeInfo.typeLength == null)
                         {
-                            fd.flags |= FunctionFlags.HasDynamicMemory;
+                            fd.flags |= FunctionFlags.UseDynamicMemory;
                             break;
                         }
                     }
@@ -115,9 +115,9 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // we're using C++ references
 
                                 if (Utils_II.IsMatrixType(funcRef.TypeInfo) ||
-                                    (funcRef.TypeInfo.typeSpec == QValue.Types.Reference && !funcRef.TypeInfo.IsPointer))
+                                    (funcRef.TypeInfo.typeSpec == QValue.Types.QVT_VARIABLE_REF && !funcRef.TypeInfo.IsPointer))
                                 {
-                                    fd.flags |= FunctionFlags.HasDynamicMemory;
+                                    fd.flags |= FunctionFlags.UseDynamicMemory;
                                     break;
                                 }
                             }
@@ -132,7 +132,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 {
                                     if(funcType.outArgTypes.Any(IsDynamicallyAllocatedType))
                                     {
-                                        fd.flags |= FunctionFlags.HasDynamicMemory;
+                                        fd.flags |= FunctionFlags.UseDynamicMemory;
                                         break;
                                     }
                                 }
@@ -154,11 +154,11 @@ namespace Quasar.Compiler.FunctionTransforms
                                 (desc.type & FunctionTypes.Constructor) == 0 &&
                                 IsDynamicallyAllocatedType(exprReturnType))
                             {
-                                fd.flags |= FunctionFlags.HasDynamicMemory;
+                                fd.flags |= FunctionFlags.UseDynamicMemory;
                             }
                         }
                     }
-                    else if (expr.symbol.type == SymbolTypes.Indexer)
+                    else if (expr.symbol.type == SymbolTypes.ArrayIndexer)
                     {
                         // check if it is referencing an array
                         string varName;
@@ -167,11 +167,11 @@ namespace Quasar.Compiler.FunctionTransforms
                         // flag regardless of size.
                         if(expr.children[0].IsArrayIndexer(out varName) &&
                             ftd.compiler.LocateVariable(varName, out varRef) &&
-                            varRef.type.type == QValue.Types.Type &&
+                            varRef.type.type == QValue.Types.QVT_TYPEINFO &&
                             Utils_II.IsMatrixType((QTypeInfo)varRef.type.value))
                         {
                             // if any assignments were made, notify it is.
-                            fd.flags |= FunctionFlags.HasDynamicMemory;
+                            fd.flags |= FunctionFlags.UseDynamicMemory;
                         }
                     }                    
                 }
@@ -213,7 +213,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // Non-pointer code and reference values are always treated as dynamically allocated,
             // whatever their size.
             return (typeInfo.typeSpec == QValue.Types.Code && !typeInfo.IsPointer) ||
-                   (typeInfo.typeSpec == QValue.Types.Reference && !typeInfo.IsPointer);
+                   (typeInfo.typeSpec == QValue.Types.QVT_VARIABLE_REF && !typeInfo.IsPointer);
         }
         #endregion
     }

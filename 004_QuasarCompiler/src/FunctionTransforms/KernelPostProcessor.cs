@@ -50,7 +50,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 // Predeclare all device functions, so that we have handles to their code implementations ready
                 foreach (InstructionNodes.Function function in ftd.Content.LocalFunctions
-                    .Where(fn => fn.descriptor.functionType == FunctionTypes.Device
+                    .Where(fn => fn.descriptor.functionType == FunctionTypes.DeviceFunction
                         && (fn.descriptor.flags & (FunctionFlags.Polymorphic | FunctionFlags.InvisibleContext | FunctionFlags.Extern)) == 0))
                 {
                     foreach (KernelFunctionCompiler kgen in ftd.compiler.kernelFunctionCompilers)
@@ -103,8 +103,8 @@ namespace Quasar.Compiler.FunctionTransforms
                 return false;
             }
 
-            if (fd.functionType != FunctionTypes.Kernel &&
-                fd.functionType != FunctionTypes.Device)
+            if (fd.functionType != FunctionTypes.KernelFunction &&
+                fd.functionType != FunctionTypes.DeviceFunction)
             {
                 return false;
             }
@@ -123,16 +123,16 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // Kernel outputs are limited to the scalar kinds Float, Integer, Long, Complex and
             // Bool.
-            if (fd.functionType == FunctionTypes.Kernel && fd.outArgs.Length > 0)
+            if (fd.functionType == FunctionTypes.KernelFunction && fd.outArgs.Length > 0)
             {
                 foreach (ArgumentDecl arg in fd.outArgs)
                 {
-                    if (arg.type.typeSpec == QValue.Types.Undefined
-                        || (arg.type.typeSpec != QValue.Types.Float &&
-                            arg.type.typeSpec != QValue.Types.Integer &&
-                            arg.type.typeSpec != QValue.Types.Long &&
-                            arg.type.typeSpec != QValue.Types.Complex &&
-                            arg.type.typeSpec != QValue.Types.Bool))
+                    if (arg.type.typeSpec == QValue.Types.QVT_VOID
+                        || (arg.type.typeSpec != QValue.Types.QVT_SCALAR &&
+                            arg.type.typeSpec != QValue.Types.QVT_SCALAR &&
+                            arg.type.typeSpec != QValue.Types.QVT_SCALAR &&
+                            arg.type.typeSpec != QValue.Types.QVT_COMPLEXSCALAR &&
+                            arg.type.typeSpec != QValue.Types.QVT_SCALAR))
                     {
                         throw new System.InvalidOperationException(
                             string.Format("A kernel function cannot have an output argument of type `{0}`! Or did you intend to write a device function (__device__)?",
@@ -258,7 +258,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // descriptor's explicit size, or the target GPU's per-block maximum when that
                     // size is 0.
                     func.sharedMemSize =
-                        (func.flags & FunctionFlags.RequiresSharedMemoryAccess) <= 0 ? 0 :
+                        (func.flags & FunctionFlags.UseSharedMemory) <= 0 ? 0 :
                         impl.descriptor.sharedMemSize != 0 ? impl.descriptor.sharedMemSize :
                         compiler.Settings.GetCUDATargetGPUMaxSharedMemoryPerBlock();
 
@@ -296,8 +296,8 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     // The hint is shown only when error checking is required and the targets
                     // include GPU intrinsics.
-                    if ((func.flags & FunctionFlags.CheckForExceptions) > 0
-                        && ((func.platformTargets & PlatformTargets.GPUIntrinsics) > 0))
+                    if ((func.flags & FunctionFlags.CheckError) > 0
+                        && ((func.platformTargets & PlatformTargets.GPU) > 0))
                     {
                         compiler.ShowPerformanceHint(function.LineNumber, null, PerformanceHints.ErrorChecks,
                             "Kernel function `{0}` with target `{1}` requires error/assertion checking, which results in an extra device->host memory copy.",
@@ -309,7 +309,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // For generated code, the message gets the code appended under BreakAll
                     // debugging or when no source line is known. A missing exception line falls
                     // back to the descriptor's "src-linenumber" metadata.
-                    if (impl.function.Flags.HasFlag(DebuggingFlags.BreakAll) || !impl.function.LineNumber.IsValid
+                    if (impl.function.Flags.HasFlag(DebuggingFlags.Breakpoint) || !impl.function.LineNumber.IsValid
                         || !ex.line_number.IsValid)
                     {
                         if (!ex.line_number.IsValid) ex.line_number = impl.function.descriptor.GetMetaData<LineNumberRange>("src-linenumber");
@@ -320,7 +320,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
                 catch (KernelFunctionGeneratorException ex) // An exception that has escaped lower level calls
                 {
-                    if (impl.function.Flags.HasFlag(DebuggingFlags.BreakAll) || !impl.function.LineNumber.IsValid)
+                    if (impl.function.Flags.HasFlag(DebuggingFlags.Breakpoint) || !impl.function.LineNumber.IsValid)
                         ex = new KernelFunctionGeneratorException("{0}{1}", ex.Message,
                             "\n--- During the compilation of automatically generated code:\n[`" + new CodeBlock(impl.function.Content) + "']");
                     throw ex;
@@ -385,7 +385,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 switch (instr.Type)
                 {
-                    case InstructionTypes.Expression:
+                    case InstructionTypes.II_EXPRESSION:
                         ExpressionTreeNode expr = instr.Expr;
                         if (expr.IsCodeAttribute())
                         {
@@ -423,8 +423,8 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                         break;
 
-                    case InstructionTypes.Keyword:
-                        if (((InstructionNodes.Keyword)instr).keyword == KeywordTypes.Return)
+                    case InstructionTypes.II_KEYWORD:
+                        if (((InstructionNodes.Keyword)instr).keyword == KeywordTypes.KW_RETURN)
                         {
                             newFunction.descriptor.flags |= FunctionFlags.HasReturnStatement;
                         }
@@ -473,7 +473,7 @@ namespace Quasar.Compiler.FunctionTransforms
             foreach (InstructionNodes.Expression exprStmt in funcContent.Expressions.OfType<InstructionNodes.Expression>())
             {
                 ExpressionTreeNode expr = exprStmt.Expr;
-                if (exprStmt.Type != InstructionTypes.Expression)
+                if (exprStmt.Type != InstructionTypes.II_EXPRESSION)
                 {
                     continue;
                 }
@@ -564,7 +564,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     flags = loopFilterFlags,
                     log = kernelTransformLogger,
                     TargetPlatform = targetPlatform,
-                    outerFunctionType = (outerContext.fd == null) ? FunctionTypes.Script : outerContext.fd.functionType
+                    outerFunctionType = (outerContext.fd == null) ? FunctionTypes.HostFunction : outerContext.fd.functionType
                 };
 
             // A local is New only when it is neither a closure variable nor an input or output
@@ -644,7 +644,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             CodeBlock cbNew = new CodeBlock(true);
                             // Script-level launches get a runtime scheduler on the host. Launches
                             // inside other functions get a branch on $target instead.
-                            if (lfdIn.outerFunctionType == FunctionTypes.Script)
+                            if (lfdIn.outerFunctionType == FunctionTypes.HostFunction)
                             {
                                 BeginRecordOptimizedRegion(cbNew, parallelDo, (loopFilterFlags & KernelFlags.SerialOnly) > 0);
                                 GenerateDynamicSchedCodeHost(cbNew, function, parallelDo.originalNode, parallelDo.originalRange, index, lfdOut, outerContext);
@@ -778,7 +778,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 schedCall.variableRef(lfd.kernelName, lfd.function.descriptor.typeInfo);
                 // Each renamed kernel is registered in the enclosing context so the handles passed
                 // to schedule resolve.
-                outerContext[lfd.kernelName] = new Compiler.VariableInfo(lfd.kernelName, new QValue(QValue.Types.Function, lfd.function.descriptor), lfd.function, outerContext);
+                outerContext[lfd.kernelName] = new Compiler.VariableInfo(lfd.kernelName, new QValue(QValue.Types.QVT_FUNCTION, lfd.function.descriptor), lfd.function, outerContext);
             }
 
             schedCall.cellArrayCtor(lfdOut.Length, QTypeInfo.CellVec);
@@ -869,9 +869,9 @@ namespace Quasar.Compiler.FunctionTransforms
 
             foreach (Compiler.VariableInfo var in compiler.Contexts.SelectMany(c => c.Values))
             {
-                if (var.type.type == QValue.Types.FunctionHandle
-                    && var.TypeInfo.typeSpec != QValue.Types.Undefined
-                    && var.TypeInfo.typeSpec == QValue.Types.AutoFunctionHandle)
+                if (var.type.type == QValue.Types.QVT_FUNCTION
+                    && var.TypeInfo.typeSpec != QValue.Types.QVT_VOID
+                    && var.TypeInfo.typeSpec == QValue.Types.QVT_FUNCTION)
                 {
                     localDefs.Add(var.name);
                 }
@@ -884,8 +884,8 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     switch (expr.symbol.type)
                     {
-                        case SymbolTypes.UnaryOp:
-                            if (expr.symbol.IsOperator(OperatorTypes.QuestionMark))
+                        case SymbolTypes.Operator:
+                            if (expr.symbol.IsOperator(OperatorTypes.OP_COND_IF))
                             {
                                 ExpressionTreeNode argIdent = expr.children[0];
                                 switch (argIdent.symbol.type)
@@ -894,7 +894,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                         localDefs.Add((string)argIdent.symbol.value);
                                         break;
 
-                                    case SymbolTypes.VariableDeclaration:
+                                    case SymbolTypes.VariableDecl:
                                         localDefs.Add(((VariableDeclaration)argIdent.symbol.value).variableName);
                                         break;
                                 }
@@ -910,7 +910,6 @@ namespace Quasar.Compiler.FunctionTransforms
                             }
                             break;
 
-                        case SymbolTypes.FunctionHandleCall:
                             if (expr.children[0].symbol.type == SymbolTypes.Variable)
                             {
                                 varName = (string)((string)expr.children[0].symbol.value);
@@ -955,9 +954,9 @@ namespace Quasar.Compiler.FunctionTransforms
                 if (optimized && lfd.log.SuccessfulPasses.Count() > 1 && lfd.lineNumber.IsValid)
                 {
                     lfd.compiler.ShowInformation(lfd.lineNumber, false,
-                        CompilerMessage.Types.Info, 0,
+                        CompilerMessage.Types.Information, 0,
                         "The {0} function was compiled for the following targets:\n{1}\n\n",
-                        lfd.function.descriptor.functionType != FunctionTypes.Device ? "kernel" : "device",
+                        lfd.function.descriptor.functionType != FunctionTypes.DeviceFunction ? "kernel" : "device",
                         string.Join("\n", lfdOut.Select(lf => TransformLogger.FormatPlatformName(lf.function.descriptor.platformTargets)))
                     );
                 }

@@ -79,7 +79,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // Only array-typed symbols are considered for weak dependencies; scalar variable reads
             // never become weak.
             var variableAccesses = CodeBlock.EnumVariableAccesses(expr)
-                                   .Where(n => n.symbol.type == SymbolTypes.Array);
+                                   .Where(n => n.symbol.type == SymbolTypes.ArrayIndexer);
 
             var groupedVariableAccesses = variableAccesses.GroupBy(n => n.GetVariableName(), n => n);
             // A variable counts as a weak dependency only if every one of its accesses in the
@@ -126,7 +126,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 // Create expression for specifying exact behavior
                 // Assignment expressions simply output the result of the right subtree
-                if (expr.symbol.IsOperator(OperatorTypes.Assignment) &&
+                if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                     (expr.children[0].IsVariableRef(out variableName) || expr.children[0].IsVariableDecl(out variableName, out ignored)))
                 {
                     // convert assignment expression into variable declaration in the expression
@@ -306,7 +306,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             var expr = keywordIns.Expr.DeepCopy();
             var variableAccesses = CodeBlock.EnumVariableAccesses(expr)
-                                   .Where(n => n.symbol.type == SymbolTypes.Array);
+                                   .Where(n => n.symbol.type == SymbolTypes.ArrayIndexer);
 
             var groupedVariableAccesses = variableAccesses.GroupBy(n => n.GetVariableName(), n => n);
             var weakDependencies = new HashSet<string>(
@@ -338,7 +338,7 @@ namespace Quasar.Compiler.FunctionTransforms
         private bool ProcessExpression(Schematics schematics, ContextStack contexts, Compiler compiler, LineNumberRange lineNumber, ExpressionTreeNode node, Component exprComponent, HashSet<string> weakDependencies, Dictionary<ExpressionTreeNode, Component> encounteredExpressions)
         {
             // Expand calls to local functions
-            if (node.symbol.type == SymbolTypes.FunctionCall)
+            if (node.symbol.type == SymbolTypes.Function)
             {
                 string functionName = node.GetVariableName();
                 Compiler.VariableInfo varInfo;
@@ -412,7 +412,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             var parameter = node.children[i];
                             var functionBus = fnComponent.inputBuses[i];
 
-                            if (parameter.symbol.type == SymbolTypes.Array &&
+                            if (parameter.symbol.type == SymbolTypes.ArrayIndexer &&
                                 !IsConstantType(functionBus.dataType))
                             {
                                 contexts.Local.Add(parameter.GetVariableName(),
@@ -442,7 +442,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 if (functionName == "parallel_do" || functionName == "serial_do")
                 {
                     // the last parameter in each of these functions is a function handle
-                    if (node.children.Last().symbol.type != SymbolTypes.Array)
+                    if (node.children.Last().symbol.type != SymbolTypes.ArrayIndexer)
                     {
                         throw new NotSupportedException();
                     }
@@ -514,7 +514,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 }
 
                                 // Create copies for output parameters that are given as variables
-                                if (parameter.symbol.type == SymbolTypes.Array &&
+                                if (parameter.symbol.type == SymbolTypes.ArrayIndexer &&
                                 !IsConstantType(functionBus.dataType) &&
                                     i >= 1 && i < node.children.Length - 1)
                                 {
@@ -588,7 +588,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
 
                         // Create copies for arguments that are given as variables
-                        if (arg.symbol.type == SymbolTypes.Array &&
+                        if (arg.symbol.type == SymbolTypes.ArrayIndexer &&
                             !IsConstantType(toBus.dataType))
                         {
                             contexts.Local.Add(arg.GetVariableName(), nordExprComponent.CreateOutputBus(toBus.name, toBus.dataType, toBus, BusInstance.Flags.None));
@@ -598,7 +598,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
             }
             // Expand variables pointing to other expressions
-            else if (node.symbol.type == SymbolTypes.Array || node.symbol.type == SymbolTypes.Constant)
+            else if (node.symbol.type == SymbolTypes.ArrayIndexer || node.symbol.type == SymbolTypes.Scalar)
             {
                 // "&&" binds tighter than "||", so the parent check only applies to the "new"
                 // condition.
@@ -611,7 +611,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     CreateBusForVariableReadAccess(schematics, contexts, node.GetVariableName(), node.TypeInfo, exprComponent, weakDependencies);
                 }
             }
-            else if (node.symbol.IsOperator(OperatorTypes.Assignment))
+            else if (node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 var lhs = node.children[0];
                 var rhs = node.children[1];
@@ -803,9 +803,8 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             switch (typeInfo.typeSpec)
             {
-                case QValue.Types.Float:
-                case QValue.Types.Int:
-                case QValue.Types.Pointer:
+                case QValue.Types.QVT_SCALAR:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     return true;
                 default:
                     return typeInfo.IsConst;
@@ -1138,11 +1137,11 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                     }
                 }
-                else if (instruction.Type == InstructionTypes.Expression)
+                else if (instruction.Type == InstructionTypes.II_EXPRESSION)
                 {
                     CreateComponentForExpression(instruction.Expr, schematics, contexts, compiler, instruction.LineNumber, false, encounteredExpressions);
                 }
-                else if (instruction.Type == InstructionTypes.Keyword)
+                else if (instruction.Type == InstructionTypes.II_KEYWORD)
                 {
                     // Reductions are erased instead of modelled.
                     if (instruction.IsReduction())
@@ -1153,7 +1152,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     CreateComponentForKeyword((InstructionNodes.Keyword)instruction, schematics, contexts, compiler, instruction.LineNumber,
                                               encounteredExpressions);
                 }
-                else if (instruction.Type != InstructionTypes.Label)
+                else if (instruction.Type != InstructionTypes.II_METADATA)
                 {
                     return false;
                 }
@@ -1382,7 +1381,7 @@ namespace Quasar.Compiler.FunctionTransforms
             bool transformEnabled = false;
             int maxFusions = int.MaxValue;
             var kernelFusionStrategy = KernelFusionStrategy.MinSyncGrid;
-            if (ftd.function.descriptor.functionType != FunctionTypes.Host)
+            if (ftd.function.descriptor.functionType != FunctionTypes.HostFunction)
             {
                 ftd.log.Log("Transform can only be applied to host functions.");
                 return false;
@@ -1643,7 +1642,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
         public static InstructionNode MakeGridBarrierInstruction()
         {
-            var keyword = new InstructionNodes.Keyword(new LineNumberRange(), KeywordTypes.Barrier);
+            var keyword = new InstructionNodes.Keyword(new LineNumberRange(), KeywordTypes.KW_SYNCTHREADS);
             keyword.Expr = ExpressionTreeNodeUtils.MakeVariableRef("grid");
 
             return keyword;
@@ -1654,7 +1653,7 @@ namespace Quasar.Compiler.FunctionTransforms
             QTypeInfo outType = node.TypeInfo;
             switch (outType.typeSpec)
             {
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     if (node.IsFunction("size", 2))
                     {
                         int step, start, end;
@@ -1670,7 +1669,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                     }
                     break;
-                case QValue.Types.Float:
+                case QValue.Types.QVT_SCALAR:
                     return 1;
             }
             return outType.typeLength;

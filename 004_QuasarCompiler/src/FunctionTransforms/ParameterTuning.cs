@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 
 namespace Quasar.Compiler.FunctionTransforms
 {

@@ -1,6 +1,5 @@
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.Static;
 
 namespace Quasar.Compiler.FunctionTransforms
 {

@@ -70,7 +70,7 @@ namespace Quasar.Compiler.FunctionTransforms
              varRef = ExpressionTreeNodeUtils.MakeVariableRef(arg.name, arg.type),
              opType = (from access in ftd.codeBlock.EnumVariableAccesses(arg.name)
                        where access.IsArrayIndexer() && !isInRHS(access, arg)
-                       select (OperatorTypes)access.parent.symbol.value).Distinct().SingleOrDefaultNoException(OperatorTypes.Eq, OperatorTypes.Spawn)
+                       select (OperatorTypes)access.parent.symbol.value).Distinct().SingleOrDefaultNoException(OperatorTypes.OP_ASSIGN, OperatorTypes.Spawn)
            }
            where result.opType != OperatorTypes.Spawn
            select result
@@ -96,7 +96,7 @@ namespace Quasar.Compiler.FunctionTransforms
           // A sync is placed before the end-of-group write-back, so all threads finish their
           // updates first.
           ftd.codeBlock.PrependCodeAttribute(ref end, first.LineNumber, new CodeAttribute("end_grid_group"));
-          ftd.codeBlock.PrependInstruction(ref end, new InstructionNodes.Keyword(end.LineNumber, KeywordTypes.Syncthreads));
+          ftd.codeBlock.PrependInstruction(ref end, new InstructionNodes.Keyword(end.LineNumber, KeywordTypes.KW_SYNCTHREADS));
           changed = true;
         }
         foreach (var candidate in candidates) {
@@ -105,7 +105,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
           var assignPb = new PostFixExpressionBuilder();
           var localType = candidate.varRef.TypeInfo.Copy();
-          localType.access_modifier |= AccessModifiers.Shared;
+          localType.access_modifier |= AccessModifiers.shared;
 
           assignPb.variableDecl(tempName, localType);
           // Accumulated non-local arguments start from the accumulator identity and are combined
@@ -144,10 +144,10 @@ namespace Quasar.Compiler.FunctionTransforms
     }
 
     public override bool PostProcess(FunctionTransformData ftd) {
-      if (ftd.FunctionDescriptor.functionType != FunctionTypes.Kernel)
+      if (ftd.FunctionDescriptor.functionType != FunctionTypes.KernelFunction)
         return false;
 
-      if ((ftd.FunctionDescriptor.flags & (FunctionFlags.IsGenericType | FunctionFlags.IsVarargin)) > 0) {
+      if ((ftd.FunctionDescriptor.flags & (FunctionFlags.GenericFunction | FunctionFlags.VariadicArguments)) > 0) {
         ftd.log.Log("Function is generic - the shared memory promotion transform cannot be applied.");
         return false;
       }
@@ -220,7 +220,7 @@ namespace Quasar.Compiler.FunctionTransforms
           sharedVariable.TypeInfo = sharedVariable.TypeInfo.GetWidenedType();
           sharedVariable.TypeInfo.typeLength = null;
           sharedVariable.TypeInfo.fixedMatrixSize = null;
-          sharedVariable.TypeInfo.access_modifier &= ~AccessModifiers.Shared;
+          sharedVariable.TypeInfo.access_modifier &= ~AccessModifiers.shared;
           ftd.AddLocalVariable(sharedVariable.GetVariableName(), sharedVariable.TypeInfo);
         }
 
@@ -276,7 +276,7 @@ namespace Quasar.Compiler.FunctionTransforms
           MoveSharedAllocationsOutsideGridBlocks(ftd.codeBlock);
           RemoveRedundantSyncThreads(ftd.codeBlock);
           ftd.codeBlock.ApplyTransform(new PropagateArraySize(), ftd);
-          ftd.FunctionDescriptor.flags |= FunctionFlags.KernelAccessesSharedMemory;
+          ftd.FunctionDescriptor.flags |= FunctionFlags.UseSharedMemory;
 
           try {
             ftd.codeBlock.PushRange(ftd.Content);
@@ -302,7 +302,7 @@ namespace Quasar.Compiler.FunctionTransforms
         // mark declarations of local shared variables as local-shared type
         if (access.IsVariableDecl(out varName, out typeString)) {
           var typeInfo = QTypeInfo.Parse(typeString, contextProvider.TypeResolver, contextProvider.TypeCache, false);
-          if (typeInfo != null && (typeInfo.access_modifier & AccessModifiers.Shared) > 0)
+          if (typeInfo != null && (typeInfo.access_modifier & AccessModifiers.shared) > 0)
             yield return ExpressionTreeNodeUtils.MakeVariableRef(varName, typeInfo.RemoveAccessModifier(AccessModifiers.Local));
         }
       }
@@ -314,7 +314,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
       // 1. var_name (+indexers) is first on LHS of assignment -> expand into a fetch and allocate call
       if ((node.IsVariableRef() || node.IsVariableDecl()) &&
-          node.parent != null && node.parent.parent == null && node.parent.symbol.IsOperator(OperatorTypes.Eq) && ReferenceEquals(node.parent.children[0], node) &&
+          node.parent != null && node.parent.parent == null && node.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && ReferenceEquals(node.parent.children[0], node) &&
           !CodeBlock.EnumVariableAccesses(node.parent.children[1], node.GetVariableName()).Any())
         return SharedVariableAccessModes.FetchAllocate;
 
@@ -327,7 +327,7 @@ namespace Quasar.Compiler.FunctionTransforms
         var assignNode = GetParentAssignment(node.parent);
         if (assignNode != null && assignNode.parent == null &&
             assignNode.symbol.IsAssignmentOperator() && assignNode.children[0].TypeInfo.IsMatrixTypeButNoCell() &&
-            (!assignNode.symbol.IsOperator(OperatorTypes.Eq) || assignNode.children[0].IsArrayIndexer()) &&
+            (!assignNode.symbol.IsOperator(OperatorTypes.OP_ASSIGN) || assignNode.children[0].IsArrayIndexer()) &&
             !CodeBlock.EnumVariableAccesses(assignNode.children[0], node.GetVariableName()).Any() && // exclude non-load/stores, e.g.: a = a(range) <- this probably won't touch all cells of a...
             CodeBlock.EnumVariableAccesses(assignNode.children[1], node.GetVariableName()).Any(v => ReferenceEquals(v, node))) {
           if (node.IsArrayIndexer()) {
@@ -507,7 +507,7 @@ namespace Quasar.Compiler.FunctionTransforms
         var defIns = cb.EnumAssignmentsTo(v).FirstOrDefault();
         if (defIns != null) {
           var type = v.TypeInfo.Copy();
-          type.access_modifier |= AccessModifiers.Shared;
+          type.access_modifier |= AccessModifiers.shared;
 
           defIns.children[0].CopyFrom(ExpressionTreeNodeUtils.MakeVariableDecl(v.GetVariableName(), type));
           sharedVariables.Add(v);
@@ -629,10 +629,10 @@ namespace Quasar.Compiler.FunctionTransforms
         expr.val(expandedOutputExpr);
         expr.constant(2);
         expr.variableRef("$bit", QTypeInfo.Int);
-        expr.op(OperatorTypes.Mult, QTypeInfo.Int);
+        expr.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
         expr.function("mod", 2, QTypeInfo.Int);
         expr.constant(0);
-        expr.op(OperatorTypes.Equal, QTypeInfo.Int); // mod(i, 2*$bit) == 0
+        expr.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int); // mod(i, 2*$bit) == 0
 
         var if_guard = new If(expr, ins.LineNumber);
 
@@ -654,7 +654,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
           if (k == dim) {
             expr.variableRef("$bit", QTypeInfo.Int);
-            expr.op(OperatorTypes.Add, QTypeInfo.Int);
+            expr.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
           }
         }
         expr.arrayIndexer(accumulatorName, accumulationDepth);
@@ -752,9 +752,9 @@ namespace Quasar.Compiler.FunctionTransforms
           var innerLoopTripCount = new PostFixExpressionBuilder();
           innerLoopTripCount.val(innerLoop.upperboundNode);
           innerLoopTripCount.constant(1);
-          innerLoopTripCount.op(OperatorTypes.Add, QTypeInfo.Int);
+          innerLoopTripCount.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
           innerLoopTripCount.val(innerLoop.lowerboundNode);
-          innerLoopTripCount.op(OperatorTypes.Sub, QTypeInfo.Int);
+          innerLoopTripCount.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
 
           var loopBoundExpr = innerLoopTripCount.expression;
           CodeBlock.PrecalculateConstants(loopBoundExpr);
@@ -799,9 +799,9 @@ namespace Quasar.Compiler.FunctionTransforms
         var substExpr = new PostFixExpressionBuilder();
         substExpr.val(loop_body_var);
         substExpr.constant(simdWidth);
-        substExpr.op(OperatorTypes.Mult, QTypeInfo.Int);
+        substExpr.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
         substExpr.constantSlice(0, simdWidth);
-        substExpr.op(OperatorTypes.Add, TypeUtils.VectorType(simdWidth, forceVectorType: true));
+        substExpr.op(OperatorTypes.OP_ADD, TypeUtils.VectorType(simdWidth, forceVectorType: true));
 
         loop.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> {
           { loop_body_var.GetVariableName(), substExpr },
@@ -824,7 +824,7 @@ namespace Quasar.Compiler.FunctionTransforms
         for (int i = 0; i < (simdWidth != 1 ? multiDimForLoop.elem.Length - 1 : multiDimForLoop.elem.Length); i++) {
           ind2posExpr.val(multiDimForLoop.elem[i].upperboundNode);
           ind2posExpr.constant(1);
-          ind2posExpr.op(OperatorTypes.Add, QTypeInfo.Int);
+          ind2posExpr.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
         }
 
         // With SIMD active, the innermost extent is the number of vector chunks. For an inner trip
@@ -853,7 +853,7 @@ namespace Quasar.Compiler.FunctionTransforms
       if (enableCooperativeGroups)
         outBlock.PrependExpressionInstruction(ref syncEnd, loopIns.LineNumber, MakeThreadBlockMethod("sync", QTypeInfo.Unspecified));
       else
-        outBlock.PrependInstruction(ref syncEnd, new InstructionNodes.Keyword(loopIns.LineNumber, KeywordTypes.Syncthreads));
+        outBlock.PrependInstruction(ref syncEnd, new InstructionNodes.Keyword(loopIns.LineNumber, KeywordTypes.KW_SYNCTHREADS));
 
 
       // the above operations should have preserved the set of instructions in the loop - removing them from the tree might
@@ -880,7 +880,7 @@ namespace Quasar.Compiler.FunctionTransforms
       string funcName;
 
       var assignmentNode = new PostFixExpressionBuilder();
-      var sharedType = sharedVariable.TypeInfo.RemoveAccessModifier(AccessModifiers.Shared);
+      var sharedType = sharedVariable.TypeInfo.RemoveAccessModifier(AccessModifiers.shared);
       if (rhs.IsFunction(out funcName) && (funcName == "uninit" || funcName == "uninit_T")) {
         assignmentNode.val(ExpressionTreeNodeUtils.MakeOptVariableDecl(sharedVariable));
         for (int i = 0; i < rhs.children.Length; i++)
@@ -930,15 +930,15 @@ namespace Quasar.Compiler.FunctionTransforms
               assignmentNode.constant(1);
             else {
               var sequence = GetSequence(expr);
-              var step = sequence.symbol.IsOperator(OperatorTypes.Range) ? ExpressionTreeNodeUtils.MakeConstant(1) : sequence.children[1];
+              var step = sequence.symbol.IsOperator(OperatorTypes.OP_DOTDOT) ? ExpressionTreeNodeUtils.MakeConstant(1) : sequence.children[1];
               assignmentNode.val(sequence.children.Last());
               assignmentNode.val(sequence.children.First());
-              assignmentNode.op(OperatorTypes.Sub, QTypeInfo.Int);
+              assignmentNode.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
               assignmentNode.constant(1);
-              assignmentNode.op(OperatorTypes.Add, QTypeInfo.Int);
+              assignmentNode.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
               if (!step.IsConstantScalarWithValue(1)) {
                 assignmentNode.val(step);
-                assignmentNode.op(OperatorTypes.Div, QTypeInfo.Scalar);
+                assignmentNode.op(OperatorTypes.OP_DIVIDE, QTypeInfo.Scalar);
                 assignmentNode.function("int", 1, QTypeInfo.Int);
               }
             }
@@ -993,7 +993,7 @@ namespace Quasar.Compiler.FunctionTransforms
     /// Replaces all constant vectors of length 1 by their single element.
     /// </summary>
     private static void DissolveVec1Indices(ExpressionTreeNode rhs) {
-      rhs.Visit(ExpressionTreeNode.VisitingStrategy.Preorder, node => {
+      rhs.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node => {
         if (node.IsConstantVectorOfLength(1)) {
           // After the vector is collapsed, enclosing nodes up to the nearest indexer take on its
           // type.
@@ -1011,17 +1011,17 @@ namespace Quasar.Compiler.FunctionTransforms
 
     private static bool HasSequence(ExpressionTreeNode c) {
       // A sum counts as a sequence only if exactly one addend holds a range.
-      if (c.symbol.IsOperator(OperatorTypes.Add))
+      if (c.symbol.IsOperator(OperatorTypes.OP_ADD))
         return c.children.Count(HasSequence) == 1;
 
-      return c.symbol.IsOperator(OperatorTypes.Range) || c.symbol.IsOperator(OperatorTypes.SliceBlock);
+      return c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.SliceBlock);
     }
 
     private static ExpressionTreeNode GetSequence(ExpressionTreeNode c) {
-      if (c.symbol.IsOperator(OperatorTypes.Add))
+      if (c.symbol.IsOperator(OperatorTypes.OP_ADD))
         return GetSequence(c.children.First(HasSequence));
 
-      if (c.symbol.IsOperator(OperatorTypes.Range) || c.symbol.IsOperator(OperatorTypes.SliceBlock))
+      if (c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.SliceBlock))
         return c;
 
       return null;
@@ -1114,7 +1114,7 @@ namespace Quasar.Compiler.FunctionTransforms
       for (var ins = cb.Last; ins != cb.First && ins != null; ins = ins.Previous) {
         if (ins.IsNop()) {
           // no operation
-        } else if (ins.IsKeyword(KeywordTypes.Syncthreads)) {
+        } else if (ins.IsKeyword(KeywordTypes.KW_SYNCTHREADS)) {
           ins.Erase();
         } else
           break;
@@ -1156,7 +1156,7 @@ namespace Quasar.Compiler.FunctionTransforms
     private static bool IsSharedMemAllocation(ExpressionTreeNode expr) {
       string funcName;
       return
-        expr.symbol.IsOperator(OperatorTypes.Eq) &&
+        expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
         (expr.children[0].IsVariableRef() || expr.children[0].IsVariableDecl()) &&
         expr.children[1].IsFunction(out funcName) &&
         IsSharedMemFunction(funcName);

@@ -86,7 +86,7 @@ namespace Quasar.Compiler.Interactivity
                 if (program != null)
                 {
                     using (System.IO.FileStream fileStream = new System.IO.FileStream(
-                        program.GetFileName(CompiledProgram.FileTypes.transform_log_xml),
+                        program.GetFileName(CompiledProgram.FileTypes.CompileLog),
                         System.IO.FileMode.Create, System.IO.FileAccess.Write))
                         fileStream.Write(memStream.GetBuffer(), 0, (int)memStream.Length);
                 }
@@ -235,9 +235,9 @@ namespace Quasar.Compiler.Interactivity
         /// </summary>
         public static string FormatPlatformName(Computations.PlatformTargets platformTargets)
         {
-            if (platformTargets.HasFlag(Computations.PlatformTargets.Native | Computations.PlatformTargets.GPU))
+            if (platformTargets.HasFlag(Computations.PlatformTargets.CPU | Computations.PlatformTargets.GPU))
                 return "CPU+GPU";
-            else  if (platformTargets.HasFlag(Computations.PlatformTargets.Native))
+            else  if (platformTargets.HasFlag(Computations.PlatformTargets.CPU))
                 return "CPU";
             else if (platformTargets.HasFlag(Computations.PlatformTargets.GPU))
                 return "GPU";

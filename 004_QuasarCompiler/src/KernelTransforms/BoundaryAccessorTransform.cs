@@ -2,17 +2,12 @@ using System;
 using System.Linq;
 using System.ComponentModel;
 
-using Quasar.Helpers;
 
 using Quasar.Compiler;
-using Quasar.Compiler.IL;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
-using Quasar.Compiler.Transforms;
-using Quasar.Compiler.Functions;
+using static Quasar.Compiler.InstructionNodes;
 
 using Quasar.Computations;
-using Quasar.Native;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.KernelTransforms {
@@ -71,11 +66,11 @@ namespace Quasar.Compiler.KernelTransforms {
         /// accessors are used without custom boundary handling. These accessors
         /// are replaced with <c>$putsafe</c> or <c>$getsafe</c> function calls.
         /// </summary>
-        public static bool AddExplicitBoundaryAccessors(ExpressionTreeNode node, IContextProvider contextProvider, FunctionTypes containingFunctionType, CompilerSettings compilerSettings, LineNumberRange lineNumber, PlatformTargets platformTargets = PlatformTargets.Any) {
+        public static bool AddExplicitBoundaryAccessors(ExpressionTreeNode node, IContextProvider contextProvider, FunctionTypes containingFunctionType, CompilerSettings compilerSettings, LineNumberRange lineNumber, PlatformTargets platformTargets = PlatformTargets.Default) {
 
             bool modified = false;
 
-            node.Visit(ExpressionTreeNode.VisitingStrategy.TopDown, delegate(ExpressionTreeNode n) {
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, delegate(ExpressionTreeNode n) {
 
 
                 switch (n.symbol.type) {
@@ -103,11 +98,11 @@ namespace Quasar.Compiler.KernelTransforms {
                                     // The a(i, ...) = v form becomes fn(ref a, i, ..., v). Child 0
                                     // is a new reference to the array, followed by the original
                                     // indices, with the assigned value last.
-                                    newNodeChildren[0] = new ExpressionTreeNode(new Symbol(SymbolTypes.VariableRef, leftArg.symbol.value), typeInfo);       // reference to left array argument
+                                    newNodeChildren[0] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, leftArg.symbol.value), typeInfo);       // reference to left array argument
                                     newNodeChildren[newNodeChildren.Length - 1] = n.children.Last();                                                   // content right array argument
                                     n.children = newNodeChildren;
 
-                                    n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, getFunctionName, newNodeChildren.Length));
+                                    n.symbol.Set(new Symbol(SymbolTypes.Function, getFunctionName, newNodeChildren.Length));
 
                                     ApplyIndexingTransform(n, indexingTransform, isGet: false);
 
@@ -134,13 +129,13 @@ namespace Quasar.Compiler.KernelTransforms {
                                     newNodeChildren[newNodeChildren.Length - 1] = n.children.Last();                                                                                       // content right array argument
                                     n.children = newNodeChildren;
 
-                                    n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, setFunctionName, newNodeChildren.Length));
+                                    n.symbol.Set(new Symbol(SymbolTypes.Function, setFunctionName, newNodeChildren.Length));
 
                                     ApplyIndexingTransform(n, indexingTransform, isGet: false);
 
                                     modified = true;
                                 }
-                            } else if (leftArg.symbol.type == SymbolTypes.FieldRef && leftArg.children.Length > 1) {
+                            } else if (leftArg.symbol.type == SymbolTypes.MemberReference && leftArg.children.Length > 1) {
 
                                 var objectType = leftArg.children[0].TypeInfo;
                                 var fieldName = leftArg.GetVariableName();
@@ -161,7 +156,7 @@ namespace Quasar.Compiler.KernelTransforms {
                                     newNodeChildren[newNodeChildren.Length - 1] = n.children.Last();
                                     n.children = newNodeChildren;
 
-                                    n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, setFunctionName, newNodeChildren.Length));
+                                    n.symbol.Set(new Symbol(SymbolTypes.Function, setFunctionName, newNodeChildren.Length));
 
                                     ApplyIndexingTransform(n, indexingTransform, isGet: false);
 
@@ -245,7 +240,7 @@ namespace Quasar.Compiler.KernelTransforms {
                                     // After:
                                     //             $getsafe(indexed_array, ...)
                                     //
-                                    n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, getFunctionName, n.symbol.num_args + 1));      // +1 because the first argument is the array reference
+                                    n.symbol.Set(new Symbol(SymbolTypes.Function, getFunctionName, n.symbol.num_args + 1));      // +1 because the first argument is the array reference
                                     ApplyIndexingTransform(n, indexingTransform, isGet: true);
                                     modified = true;
                                 }
@@ -289,14 +284,14 @@ namespace Quasar.Compiler.KernelTransforms {
                                     //
                                     var newNodeChildren = new ExpressionTreeNode[1 + n.children.Length];
                                     Array.Copy(n.children, 0, newNodeChildren, 1, n.children.Length);
-                                    newNodeChildren[0] = new ExpressionTreeNode(new Symbol(SymbolTypes.VariableRef, n.symbol.value), typeInfo);       // reference to left array argument
+                                    newNodeChildren[0] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, n.symbol.value), typeInfo);       // reference to left array argument
 
                                     // The call is built on a copy and then copied into n, so that
                                     // n is rewritten in place and its parent's child reference
                                     // stays valid.
                                     var newNode = n.DeepCopy();
                                     newNode.children = newNodeChildren;
-                                    newNode.symbol.Set(new Symbol(SymbolTypes.FunctionCall, getFunctionName, newNodeChildren.Length));
+                                    newNode.symbol.Set(new Symbol(SymbolTypes.Function, getFunctionName, newNodeChildren.Length));
                                     n.CopyFrom(newNode);
 
                                     ApplyIndexingTransform(n, indexingTransform, isGet: true);
@@ -306,7 +301,7 @@ namespace Quasar.Compiler.KernelTransforms {
                         }
                         break;
 
-                    case SymbolTypes.FieldRef:
+                    case SymbolTypes.MemberReference:
 
                         if (n.children.Length > 1) {
 
@@ -330,7 +325,7 @@ namespace Quasar.Compiler.KernelTransforms {
                                 // After:
                                 //             $getsafe(SomeModule.variableName, ...)
                                 //
-                                n.symbol.Set(new Symbol(SymbolTypes.FunctionCall, getFunctionName, n.symbol.num_args + 1));      // +1 because the first argument is the array reference
+                                n.symbol.Set(new Symbol(SymbolTypes.Function, getFunctionName, n.symbol.num_args + 1));      // +1 because the first argument is the array reference
                                 // This happens after the argument count is set: the object child
                                 // becomes the typed field reference, which is the array argument
                                 // of the call.
@@ -381,10 +376,10 @@ namespace Quasar.Compiler.KernelTransforms {
                 // complex elements are twice as wide. For example, with Double, a real element is
                 // 8 bytes and a complex one is 16.
                 var scalarType = compilerSettings.typeEnvironment.ScalarType;
-                if (leftArg.typeSpec == QValue.Types.Complex) {
-                    elemWidthInByte = scalarType == ScalarTypes.Float ? 8 : scalarType == ScalarTypes.Double ? 16 : 4;
+                if (leftArg.typeSpec == QValue.Types.QVT_COMPLEXSCALAR) {
+                    elemWidthInByte = scalarType == ScalarTypes.Single ? 8 : scalarType == ScalarTypes.Double ? 16 : 4;
                 } else {
-                    elemWidthInByte = scalarType == ScalarTypes.Float ? 4 : scalarType == ScalarTypes.Double ? 8 : 2;
+                    elemWidthInByte = scalarType == ScalarTypes.Single ? 4 : scalarType == ScalarTypes.Double ? 8 : 2;
                 }
             } else {
                 var elementType = arrayType.GetElementType();
@@ -456,7 +451,7 @@ namespace Quasar.Compiler.KernelTransforms {
             // If the size cannot be inferred, the Aligned assumption stays optimistic and only a
             // one-time info message is shown.
             if (assumeVectorAlignment == VectorAlignmentAssumptions.Aligned && arrayType.max_dims > 1 && !arrayType.TryInferMatrixSizeAlongDim(arrayType.max_dims - 1, out vectorAlignmentFromMatrixSize)) {
-                showInformation(lineNumber, showOnlyOnce: true, CompilerMessage.Types.Info, 25, "Array alignment could not determined from the context. Optimistically assuming aligned access. Make sure that the last dimension of the matrix is a multiple of the alignment ({0}), or change the compiler setting COMPILER_VECTORALIGNMENT to 'Unaligned'", alignment);
+                showInformation(lineNumber, showOnlyOnce: true, CompilerMessage.Types.Information, 25, "Array alignment could not determined from the context. Optimistically assuming aligned access. Make sure that the last dimension of the matrix is a multiple of the alignment ({0}), or change the compiler setting COMPILER_VECTORALIGNMENT to 'Unaligned'", alignment);
             }
 
             // unknown alignment or alignment which forces a strict memory alignment
@@ -486,7 +481,7 @@ namespace Quasar.Compiler.KernelTransforms {
             lbound = ubound = 0;
             switch (offset.symbol.type) {
 
-                case SymbolTypes.Constant:
+                case SymbolTypes.Scalar:
                     if (!offset.IsConstantInt(out lbound))
                         return false;
 
@@ -494,14 +489,14 @@ namespace Quasar.Compiler.KernelTransforms {
                     break;
 
                 case SymbolTypes.Operator: {
-                        if (offset.symbol.IsOperator(OperatorTypes.Add)) {
+                        if (offset.symbol.IsOperator(OperatorTypes.OP_ADD)) {
                             foreach (var child in offset.children) {
                                 if (!AnalyzeOffset(child, out var elbound, out var eubound, alignment))
                                     return false;
                                 lbound += elbound;
                                 ubound += eubound;
                             }
-                        } else if (offset.symbol.IsOperator(OperatorTypes.Subtract)) {
+                        } else if (offset.symbol.IsOperator(OperatorTypes.OP_SUB)) {
                             if (!AnalyzeOffset(offset.children[0], out var elbound, out var eubound, alignment))
                                 return false;
                             lbound += elbound;
@@ -512,19 +507,19 @@ namespace Quasar.Compiler.KernelTransforms {
                             // b-c]. For example, [4,6] - [1,2] gives [2,5].
                             lbound -= eubound;
                             ubound -= elbound;
-                        } else if (offset.symbol.IsOperator(OperatorTypes.SubtractUnary)) {
+                        } else if (offset.symbol.IsOperator(OperatorTypes.OP_NEGATE)) {
                             if (!AnalyzeOffset(offset.children[0], out var elbound, out var eubound, alignment))
                                 return false;
                             // Negation swaps the bounds: -[2,5] = [-5,-2].
                             lbound = -eubound;
                             ubound = -elbound;
                         } else {
-                            if (offset.symbol.IsOperator(OperatorTypes.ElemMult) || offset.symbol.IsOperator(OperatorTypes.Mult)) {
+                            if (offset.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) || offset.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)) {
                                 if (offset.children.Length == 2) {
                                     bool multConstant = false;
-                                    if (offset.children[0].IsConstantInt(out var alignmentFactor) && offset.children[1].TypeInfo.typeSpec == QValue.Types.Short && ((offset.children[1].TypeInfo.flags & QTypeInfo.Flags.Constant) > 0)) {
+                                    if (offset.children[0].IsConstantInt(out var alignmentFactor) && offset.children[1].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((offset.children[1].TypeInfo.flags & QTypeInfo.Flags.Constant) > 0)) {
                                         multConstant = true;
-                                    } else if (offset.children[1].IsConstantInt(out alignmentFactor) && offset.children[0].TypeInfo.typeSpec == QValue.Types.Short && ((offset.children[0].TypeInfo.flags & QTypeInfo.Flags.Constant) > 0)) {
+                                    } else if (offset.children[1].IsConstantInt(out alignmentFactor) && offset.children[0].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((offset.children[0].TypeInfo.flags & QTypeInfo.Flags.Constant) > 0)) {
                                         multConstant = true;
                                     }
                                     if (multConstant) {
@@ -546,7 +541,7 @@ namespace Quasar.Compiler.KernelTransforms {
 
                             // A range counts only when both of its ends are integer constants, and
                             // those ends become the bounds.
-                            if (offset.symbol.IsOperator(OperatorTypes.Range)) {
+                            if (offset.symbol.IsOperator(OperatorTypes.OP_DOTDOT)) {
                                 if (!offset.children[0].IsConstantInt(out lbound) || !offset.children[1].IsConstantInt(out ubound))
                                     return false;
                             } else {
@@ -583,7 +578,7 @@ namespace Quasar.Compiler.KernelTransforms {
         private static bool IsGPUHWTexAccelerated(FunctionTypes containingFunctionType, PlatformTargets platformTargets, QTypeInfo typeInfo) {
             // This is true only in kernel functions that target a GPU, for types with RW or Write
             // access and without Circular or Mirrored. Callers then add no accessor at all.
-            return containingFunctionType == FunctionTypes.KernelFunction && (typeInfo.access_modifier & (AccessModifiers.RW | AccessModifiers.Write)) != 0 && (typeInfo.access_modifier & (AccessModifiers.Circular | AccessModifiers.Mirrored)) == 0 && (platformTargets & PlatformTargets.GPU) > 0;
+            return containingFunctionType == FunctionTypes.KernelFunction && (typeInfo.access_modifier & (AccessModifiers.RW | AccessModifiers.Write)) != 0 && (typeInfo.access_modifier & (AccessModifiers.circular | AccessModifiers.mirror)) == 0 && (platformTargets & PlatformTargets.GPU) > 0;
         }
 
         private static void ApplyIndexingTransform(ExpressionTreeNode node, IndexingTransforms indexingTransform, bool isGet) {
@@ -625,7 +620,7 @@ namespace Quasar.Compiler.KernelTransforms {
                 if (dims > 1) {
                     normalizedIndexNode.constant(0);
                     normalizedIndexNode.constant(dims - 1);
-                    normalizedIndexNode.op(OperatorTypes.Range, TypeUtils.VectorType(dims, true));
+                    normalizedIndexNode.op(OperatorTypes.OP_DOTDOT, TypeUtils.VectorType(dims, true));
                     normalizedIndexNode.function("size", 2, TypeUtils.VectorType(dims, true));
                 } else {
                     normalizedIndexNode.function("numel", 1, QTypeInfo.Int);
@@ -635,7 +630,7 @@ namespace Quasar.Compiler.KernelTransforms {
                 // periodize receives 10.
                 if (offset1) {
                     normalizedIndexNode.constant(1);
-                    normalizedIndexNode.op(OperatorTypes.Subtract, TypeUtils.VectorType(dims, true));
+                    normalizedIndexNode.op(OperatorTypes.OP_SUB, TypeUtils.VectorType(dims, true));
                 }
 
                 normalizedIndexNode.function(transformFunction, numArgs: 2, node.children[1].TypeInfo);
@@ -662,7 +657,7 @@ namespace Quasar.Compiler.KernelTransforms {
                     normalizedIndexNode.function("size", 2, QTypeInfo.Int);
                     if (offset1) {
                         normalizedIndexNode.constant(1);
-                        normalizedIndexNode.op(OperatorTypes.Subtract, QTypeInfo.Int);
+                        normalizedIndexNode.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                     }
 
                     // vector index
@@ -672,7 +667,7 @@ namespace Quasar.Compiler.KernelTransforms {
                             normalizedIndexNode.constant(1);
                         }
                         normalizedIndexNode.vectorCtor(vlen, TypeUtils.VectorType(vlen, true));
-                        normalizedIndexNode.op(OperatorTypes.Mult);
+                        normalizedIndexNode.op(OperatorTypes.OP_MULTIPLY);
                     }
 
                     normalizedIndexNode.function(transformFunction, numArgs: 2, node.children[i].TypeInfo);
@@ -688,14 +683,14 @@ namespace Quasar.Compiler.KernelTransforms {
         /// yields p[0], p[1], p[2]. Unpacks without a known length are passed through unchanged.
         /// </summary>
         private static void ExpandUnpack(ExpressionTreeNode node) {
-            if (!node.children.Any(c => c.type.type == QValue.Types.Unpack) || node.symbol.type != SymbolTypes.FunctionCall)   // there's no unpack argument
+            if (!node.children.Any(c => c.type.type == QValue.Types.QVT_VARIADIC_VALS) || node.symbol.type != SymbolTypes.Function)   // there's no unpack argument
                 return;
 
             var newNode = new PostFixExpressionBuilder();
 
             int cnt = 0;
             foreach (var c in node.children) {
-                if (c.type.type == QValue.Types.Unpack && c.children[0].TypeInfo.typeLength.HasValue) {
+                if (c.type.type == QValue.Types.QVT_VARIADIC_VALS && c.children[0].TypeInfo.typeLength.HasValue) {
                     // expand
                     var elemtype = c.children[0].TypeInfo.GetElementType();
                     for (int i = 0; i < c.children[0].TypeInfo.typeLength.Value; i++) {
@@ -731,22 +726,22 @@ namespace Quasar.Compiler.KernelTransforms {
             // fallback, so such reads are never rewritten. Setters do not have this early exit.
             if ((accessModifier & (AccessModifiers.RW | AccessModifiers.Write)) != 0) {
                 return false;           // write access needs no boundary handling
-            } else if ((accessModifier & AccessModifiers.Mirrored) != 0) {
+            } else if ((accessModifier & AccessModifiers.mirror) != 0) {
                 functionName = "$getunchk";
                 indexingTransform = IndexingTransforms.Mirror;
-            } else if ((accessModifier & AccessModifiers.Circular) != 0) {
+            } else if ((accessModifier & AccessModifiers.circular) != 0) {
                 functionName = "$getunchk";
                 indexingTransform = IndexingTransforms.Circular;
-            } else if ((accessModifier & AccessModifiers.Clamped) != 0) {
+            } else if ((accessModifier & AccessModifiers.clamped) != 0) {
                 functionName = "$getunchk";
                 indexingTransform = IndexingTransforms.Clamped;
-            } else if ((accessModifier & AccessModifiers.Unchecked) != 0) {
+            } else if ((accessModifier & AccessModifiers.@unchecked) != 0) {
                 functionName = "$getunchk";
-            } else if ((accessModifier & AccessModifiers.Checked) != 0) {
+            } else if ((accessModifier & AccessModifiers.@checked) != 0) {
                 functionName = "$getchk";
             } else if ((accessModifier & AccessModifiers._VirtualsizeDims) != 0) {
                 functionName = "$getsafe";
-            } else if (containingFunctionType != FunctionTypes.HostFunction && ((accessModifier & (AccessModifiers.Mirrored | AccessModifiers.Circular | AccessModifiers.Clamped | AccessModifiers.Unchecked | AccessModifiers.Checked | AccessModifiers.Safe | AccessModifiers._VirtualsizeDims | AccessModifiers.Zero)) == 0)) {
+            } else if (containingFunctionType != FunctionTypes.HostFunction && ((accessModifier & (AccessModifiers.mirror | AccessModifiers.circular | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers._VirtualsizeDims | AccessModifiers.safe)) == 0)) {
                 functionName = "$getsafe";
             }
 
@@ -776,20 +771,20 @@ namespace Quasar.Compiler.KernelTransforms {
 
             // This uses the same precedence as the getter, but with put functions and no virtual
             // size dims case. The unaligned suffix is added in the same way below.
-            if ((accessModifier & AccessModifiers.Mirrored) != 0) {
+            if ((accessModifier & AccessModifiers.mirror) != 0) {
                 functionName = "$putunchk";
                 indexingTransform = IndexingTransforms.Mirror;
-            } else if ((accessModifier & AccessModifiers.Circular) != 0) {
+            } else if ((accessModifier & AccessModifiers.circular) != 0) {
                 functionName = "$putunchk";
                 indexingTransform = IndexingTransforms.Circular;
-            } else if ((accessModifier & AccessModifiers.Clamped) != 0) {
+            } else if ((accessModifier & AccessModifiers.clamped) != 0) {
                 functionName = "$putunchk";
                 indexingTransform = IndexingTransforms.Clamped;
-            } else if ((accessModifier & AccessModifiers.Unchecked) != 0) {
+            } else if ((accessModifier & AccessModifiers.@unchecked) != 0) {
                 functionName = "$putunchk";
-            } else if ((accessModifier & AccessModifiers.Checked) != 0) {
+            } else if ((accessModifier & AccessModifiers.@checked) != 0) {
                 functionName = "$putchk";
-            } else if (((accessModifier & (AccessModifiers.Mirrored | AccessModifiers.Circular | AccessModifiers.Clamped | AccessModifiers.Unchecked | AccessModifiers.Checked | AccessModifiers.Safe | AccessModifiers._VirtualsizeDims | AccessModifiers.Zero)) == 0) && containingFunctionType != FunctionTypes.HostFunction) {
+            } else if (((accessModifier & (AccessModifiers.mirror | AccessModifiers.circular | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers._VirtualsizeDims | AccessModifiers.safe)) == 0) && containingFunctionType != FunctionTypes.HostFunction) {
                 functionName = "$putsafe";
             }
 

@@ -84,7 +84,7 @@ namespace Quasar.Compiler.KernelTransforms
                         {
                             safeVariables.Add(inArg.name);
                         }
-                        else if (inArg.type.access_modifier.HasFlag(AccessModifiers.Checked) || inArg.type.access_modifier.HasFlag(AccessModifiers.Unchecked))
+                        else if (inArg.type.access_modifier.HasFlag(AccessModifiers.@checked) || inArg.type.access_modifier.HasFlag(AccessModifiers.@unchecked))
                         {
                             if (argFunc2(inArg))
                                 unsureVariables[inArg.name] = new CodeBlock.EnumByInstructionResult(null, ktd.function);
@@ -108,7 +108,7 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 safeVariables.Add(inArg.name);
                             }
-                            else if (inArg.type.access_modifier.HasFlag(AccessModifiers.Checked) || inArg.type.access_modifier.HasFlag(AccessModifiers.Unchecked))
+                            else if (inArg.type.access_modifier.HasFlag(AccessModifiers.@checked) || inArg.type.access_modifier.HasFlag(AccessModifiers.@unchecked))
                             {
                                 if (argFunc2(inArg))
                                     unsureVariables[inArg.name] = new CodeBlock.EnumByInstructionResult(null, ktd.function);
@@ -145,10 +145,10 @@ namespace Quasar.Compiler.KernelTransforms
                         PostFixExpressionBuilder condition = new PostFixExpressionBuilder();
                         arrayIndexerBuilder(condition, dim);
                         condition.constant(parallelDoWorkSize[dim] - 1);
-                        condition.op(OperatorTypes.LessThanOrEqualTo);
+                        condition.op(OperatorTypes.OP_LESSOREQ);
                         arrayIndexerBuilder(condition, dim);
                         condition.constant(0);
-                        condition.op(OperatorTypes.GreaterThanOrEqualTo);
+                        condition.op(OperatorTypes.OP_GREATEROREQ);
                         condition.and();
 
                         // Records 0 <= pos[dim] <= size-1 in the kernel entry block, so indexers
@@ -179,7 +179,7 @@ namespace Quasar.Compiler.KernelTransforms
                         bool isUnchecked = true;
                         CodeBlock.EnumByInstructionResult? boundsCheckFaultingExpr = null;
 
-                        foreach (var access in ktd.codeBlock.EnumVariableAccessesByInstruction(arg.name).Where(access => access.Expr.symbol.type == SymbolTypes.ArrayIndexerFunction && !access.Ins.IsCodeAttribute()))
+                        foreach (var access in ktd.codeBlock.EnumVariableAccessesByInstruction(arg.name).Where(access => access.Expr.symbol.type == SymbolTypes.ArrayIndexer && !access.Ins.IsCodeAttribute()))
                         {
                             var scores = IsSafeArrayIndexer(access.Expr, arrayType, access.Ins.TVS, tvs);
 
@@ -193,7 +193,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 // boundary modifier is exactly checked or unchecked. Other
                                 // variables stay unclassified, and no message is produced for
                                 // them.
-                                if ((arrayType.access_modifier & AccessModifiers.BoundaryModifiers) == AccessModifiers.Unchecked || (arrayType.access_modifier & AccessModifiers.BoundaryModifiers) == AccessModifiers.Checked)
+                                if ((arrayType.access_modifier & AccessModifiers.access_flags) == AccessModifiers.@unchecked || (arrayType.access_modifier & AccessModifiers.access_flags) == AccessModifiers.@checked)
                                 {
                                     isUnchecked = false;
                                     // Only the first faulting access is kept; it is the one named
@@ -240,7 +240,7 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 foreach (var entry in unsureVariables)
                 {
-                    ktd.compiler.ShowInformation(entry.Value.Value.Ins.LineNumber, true, CompilerMessage.Types.List, 1, String.Format("Index out of bounds detected for `{0}` in expression `{1}`", entry.Key, entry.Value.Value.Ins.Expr.ToString()));
+                    ktd.compiler.ShowInformation(entry.Value.Value.Ins.LineNumber, true, CompilerMessage.Types.Information, 1, String.Format("Index out of bounds detected for `{0}` in expression `{1}`", entry.Key, entry.Value.Value.Ins.Expr.ToString()));
                 }
             }
 
@@ -266,7 +266,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // An argument that already has checked and nocopy is returned unchanged, so it
                     // does not set `changed`.
-                    if (inArg.type.access_modifier.HasFlag(AccessModifiers.Checked) && inArg.type.access_modifier.HasFlag(AccessModifiers.NoLoadStore))
+                    if (inArg.type.access_modifier.HasFlag(AccessModifiers.@checked) && inArg.type.access_modifier.HasFlag(AccessModifiers.NoLoadStore))
                     {
                         // already safe
                         return inArg;
@@ -277,20 +277,20 @@ namespace Quasar.Compiler.KernelTransforms
                     var modifiers = outArg.type.access_modifier;
                     // All boundary modifiers are cleared before Checked is set, so exactly one
                     // boundary modifier remains.
-                    modifiers = Utils_II.SetFlag<AccessModifiers>(Utils_II.SetFlag<AccessModifiers>(modifiers, AccessModifiers.BoundaryModifiers, false), AccessModifiers.Checked, true);
+                    modifiers = Utils_II.SetFlag<AccessModifiers>(Utils_II.SetFlag<AccessModifiers>(modifiers, AccessModifiers.access_flags, false), AccessModifiers.@checked, true);
 
                     // it's safe to set nocopy if there exists an unconditional assignment e.g., a(pos) = ... (this is really a conservative guess)
-                    if (!modifiers.HasFlag(AccessModifiers.Const) && CheckForUnconditionalAssignment(ktd.codeBlock, inArg.name) && !ReadBeforeWrite(ktd.codeBlock, inArg.name))
+                    if (!modifiers.HasFlag(AccessModifiers.@const) && CheckForUnconditionalAssignment(ktd.codeBlock, inArg.name) && !ReadBeforeWrite(ktd.codeBlock, inArg.name))
                     {
                         modifiers = Utils_II.SetFlag<AccessModifiers>(modifiers, AccessModifiers.NoLoadStore, true);
                     }
 
                     // Reached only when Const was already present alongside NoLoadStore, since the
                     // branch above never adds nocopy to a const argument.
-                    if (modifiers.HasFlag(AccessModifiers.NoLoadStore | AccessModifiers.Const))
+                    if (modifiers.HasFlag(AccessModifiers.NoLoadStore | AccessModifiers.@const))
                     {
                         // argument `inArg`. has modifiers `'nocopy` and `'const`, which is illegal!
-                        ktd.compiler.ShowInformation(ktd.function.LineNumber, true, CompilerMessage.Types.List, 2, String.Format("Argument `{0}` has modifiers `'nocopy` and `'const`, which is illegal!", outArg.name));
+                        ktd.compiler.ShowInformation(ktd.function.LineNumber, true, CompilerMessage.Types.Information, 2, String.Format("Argument `{0}` has modifiers `'nocopy` and `'const`, which is illegal!", outArg.name));
                     }
 
                     // Only a real change in modifiers reports the pass as having changed the
@@ -319,7 +319,7 @@ namespace Quasar.Compiler.KernelTransforms
         private static ArrayIndexerClassification IsSafeArrayIndexer(ExpressionTreeNode indexerExpr, QTypeInfo arrayType, TruthValueSystem TVS, TruthValueSystem kernelTVS)
         {
 
-            if (indexerExpr.symbol.type != SymbolTypes.ArrayIndexerFunction)
+            if (indexerExpr.symbol.type != SymbolTypes.ArrayIndexer)
             {
                 return ArrayIndexerClassification.Unsure;
             }
@@ -384,7 +384,7 @@ namespace Quasar.Compiler.KernelTransforms
                     builder.arrayIndexer(1);
                     builder.arrayIndexer(indexerExpr.GetVariableName(), 1);
                     builder.constant(0);
-                    builder.op(OperatorTypes.GreaterThanOrEqualTo);
+                    builder.op(OperatorTypes.OP_GREATEROREQ);
                     builder.val(indexerExpr.children[0]);
                     builder.constant(dim);
                     builder.arrayIndexer(1);
@@ -394,7 +394,7 @@ namespace Quasar.Compiler.KernelTransforms
                     builder.function("size", 2);
                     builder.constant(1);
                     builder.subtract();
-                    builder.op(OperatorTypes.LessThanOrEqualTo);
+                    builder.op(OperatorTypes.OP_LESSOREQ);
                     builder.and();
                     // In postfix form, each dimension's two comparisons are joined first. From the
                     // second dimension on, the extra and() also folds in the conjunction
@@ -411,7 +411,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     builder.val(indexerExpr.children[c]);
                     builder.constant(0);
-                    builder.op(OperatorTypes.GreaterThanOrEqualTo);
+                    builder.op(OperatorTypes.OP_GREATEROREQ);
                     builder.val(indexerExpr.children[c]);
                     if (scalarIndexer)
                     {
@@ -439,7 +439,7 @@ namespace Quasar.Compiler.KernelTransforms
                         builder.constant(1);
                         builder.subtract();
                     }
-                    builder.op(OperatorTypes.LessThanOrEqualTo);
+                    builder.op(OperatorTypes.OP_LESSOREQ);
                     builder.and();
                     // Same chaining as above: the first dimension leaves one term on the stack,
                     // and each later one is and-ed onto it.
@@ -481,13 +481,13 @@ namespace Quasar.Compiler.KernelTransforms
             // Only the first indexed write is inspected. The result is false when there is none,
             // or when that write is nested inside a control structure or uses a compound
             // assignment.
-            return cb.EnumVariableAccessesByInstruction(varName).Select(access => new { access, expr = access.Expr }).Where(a => a.expr.symbol.type == SymbolTypes.ArrayIndexerFunction && IsAssignmentLhs(a.expr)).Select(a => new { ins = a.access.Ins, expr = a.expr }).Select(val => val.ins.ControlStructure.parent == null && val.expr.parent.symbol.IsOperator(OperatorTypes.Assign)).FirstOrDefault();
+            return cb.EnumVariableAccessesByInstruction(varName).Select(access => new { access, expr = access.Expr }).Where(a => a.expr.symbol.type == SymbolTypes.ArrayIndexer && IsAssignmentLhs(a.expr)).Select(a => new { ins = a.access.Ins, expr = a.expr }).Select(val => val.ins.ControlStructure.parent == null && val.expr.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN)).FirstOrDefault();
         }
 
         private static bool ReadBeforeWrite(CodeBlock cb, string varName)
         {
             return cb.EnumVariableAccessesByInstruction(varName).
-                Where(result => result.Expr.symbol.type == SymbolTypes.ArrayIndexerFunction && !result.Ins.IsCodeAttribute()).
+                Where(result => result.Expr.symbol.type == SymbolTypes.ArrayIndexer && !result.Ins.IsCodeAttribute()).
                 Select(result => !IsAssignmentLhs(result.Expr) || CodeBlock.EnumVariableAccesses(result.Expr.parent.children[1], varName).Any()).
                 FirstOrDefault();
         }

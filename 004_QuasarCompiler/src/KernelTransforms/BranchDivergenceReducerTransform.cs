@@ -5,7 +5,7 @@ using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.FunctionTransforms;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 
 namespace Quasar.Compiler.KernelTransforms
 {

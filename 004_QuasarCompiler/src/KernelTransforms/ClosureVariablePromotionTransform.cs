@@ -29,14 +29,14 @@ namespace Quasar.Compiler.KernelTransforms
             constantVariables = new List<string>();
 
             // kernel function can only be identified within a parallel_do expression
-            if (ktd.function.descriptor.functionType == FunctionTypes.Kernel && ktd.parallelDos.Length == 0)
+            if (ktd.function.descriptor.functionType == FunctionTypes.KernelFunction && ktd.parallelDos.Length == 0)
             {
                 ktd.log.Log("`parallel_do` statement could not be identified.");
                 return false;
             }
 
             // closure variable promotion is only supported for functions defined within host functions
-            if (ktd.outerFunctionType != FunctionTypes.Host)
+            if (ktd.outerFunctionType != FunctionTypes.HostFunction)
             {
                 ktd.log.Log("Closure variable promotion within kernel/device functions is currently not supported!");
                 return false;
@@ -47,9 +47,9 @@ namespace Quasar.Compiler.KernelTransforms
                 // A variable is promoted only for kernel functions, while the parameter count
                 // stays under 254, if it is not a type value, and if no output argument has the
                 // same name.
-                if (ktd.function.descriptor.functionType == FunctionTypes.Kernel
+                if (ktd.function.descriptor.functionType == FunctionTypes.KernelFunction
                     && ktd.function.descriptor.typeInfo.inArgTypes.Length + promotedVariables.Count < 254
-                    && closureVar.type.typeSpec != QValue.Types.Type
+                    && closureVar.type.typeSpec != QValue.Types.QVT_TYPEINFO
                     && ktd.function.descriptor.outArgs.All(arg => arg.name != closureVar.name))
                     promotedVariables.Add(closureVar.name);
             }
@@ -93,12 +93,12 @@ namespace Quasar.Compiler.KernelTransforms
 
             // New kernel parameters are appended in promotedVariables order. The parallel_do
             // rewrite below must pass arguments in that same order.
-            if (fd.functionType == FunctionTypes.Kernel)
+            if (fd.functionType == FunctionTypes.KernelFunction)
                 ktd.ModifyKernelFunctionArgs(null, null, 
                     from argName in promotedVariables
                     select new ArgumentDecl(argName, fd.closureVars.fields[argName].type));
 
-            if (fd.functionType == FunctionTypes.Kernel)
+            if (fd.functionType == FunctionTypes.KernelFunction)
                 for (int i = 0; i < ktd.NumParallelDoExpr; i++)
                 {
                     var parallelDoExpr = ktd.GetParallelDoExpr(i);
@@ -147,7 +147,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             var fd = ktd.function.descriptor;
 
-            if (fd.functionType == FunctionTypes.Device && fd.HasClosureVariables())
+            if (fd.functionType == FunctionTypes.DeviceFunction && fd.HasClosureVariables())
             {
                 ktd.compiler.ShowPerformanceHint(ktd.function.LineNumber, null, PerformanceHints.FunctionPointerCall,
                     "Device function has closure (`{0}`), this may cause expensive function pointer calls. Consider passing the closure variables as function parameters.",

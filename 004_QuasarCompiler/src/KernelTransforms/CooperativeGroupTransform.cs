@@ -55,10 +55,10 @@ namespace Quasar.Compiler.KernelTransforms
             ktd.codeBlock.PushRange(ktd.kernelBody);
             foreach (var node in ktd.codeBlock.Range)
             {
-                if (node.Type == InstructionTypes.Keyword)
+                if (node.Type == InstructionTypes.II_KEYWORD)
                 {
                     var kwNode = node as InstructionNodes.Keyword;
-                    if (kwNode.keyword == KeywordTypes.sync
+                    if (kwNode.keyword == KeywordTypes.KW_SYNCTHREADS
                         && kwNode.Expr != null
                         && kwNode.Expr.IsVariableRef(out name)
                         && Enum.TryParse(name, out barrier))
@@ -112,7 +112,7 @@ namespace Quasar.Compiler.KernelTransforms
                         }
                     }
                 }
-                else if (node.Type == InstructionTypes.Attribute)
+                else if (node.Type == InstructionTypes.II_METADATA)
                 {
                     if (node.Expr.IsCodeAttribute("kernel_tiling"))
                         hasKernelTilingAttribute = true;

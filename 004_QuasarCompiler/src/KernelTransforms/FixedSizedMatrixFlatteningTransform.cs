@@ -42,8 +42,8 @@ namespace Quasar.Compiler.KernelTransforms
                     // overall result after the visit.
                     bool exprChanged = false;
                     // applicable only to expressions in the form 'v = (expr)'
-                    if(expr.Type != InstructionTypes.Expression && expr.Type != InstructionTypes.VariableDeclaration 
-                        && !expr.IsKeyword(KeywordTypes.Return) && !expr.IsKeyword(KeywordTypes.BreakCondition)
+                    if(expr.Type != InstructionTypes.II_EXPRESSION && expr.Type != InstructionTypes.II_EXPRESSION 
+                        && !expr.IsKeyword(KeywordTypes.KW_RETURN) && !expr.IsKeyword(KeywordTypes.BreakCondition)
                         || expr.Expr == null)
                         continue;
 
@@ -51,17 +51,17 @@ namespace Quasar.Compiler.KernelTransforms
                     // earlier pass must be cleared first.
                     expr.Expr.ClearProcessedFlag();
 
-                    expr.Expr.Visit(ExpressionTreeNode.VisitingStrategy.Backward, (node) => {
+                    expr.Expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (node) => {
                         // Nodes rewritten through CopyFrom may be reached again during the same
                         // visit. The flag ensures each node is transformed at most once.
-                        if(node.flags.HasFlag(ExpressionTreeNode.Flags.ProcessedFlag1))
+                        if(node.flags.HasFlag(ExpressionTreeNode.Flags.Processed))
                             return true; // continue
-                        node.flags |= ExpressionTreeNode.Flags.ProcessedFlag1;
+                        node.flags |= ExpressionTreeNode.Flags.Processed;
                         switch(node.symbol.type)
                         {
                             // Declared types are rewritten to their flattened form, e.g. a fixed
                             // 3x4 matrix type becomes a one-dimensional type of length 12.
-                            case SymbolTypes.VariableDeclaration: // in global/local scope
+                            case SymbolTypes.VariableDecl: // in global/local scope
                             {
                                 VariableDeclaration var = (VariableDeclaration)node.symbol.value;
                                 QTypeInfo varType = (QTypeInfo)IContextProviderUtils.ParseType(ktd, var.typeString);
@@ -116,12 +116,11 @@ namespace Quasar.Compiler.KernelTransforms
                                     {
                                         bool childChanged = ReshapeToVector(node, node.TypeInfo);
                                         if(childChanged)
-                                            node.children[0].flags |= ExpressionTreeNode.Flags.ProcessedFlag1; // don't go inside typename-cast node
+                                            node.children[0].flags |= ExpressionTreeNode.Flags.Processed; // don't go inside typename-cast node
                                         exprChanged = true;
                                     }
                                 }
                             } break;
-                            case SymbolTypes.FunctionCall:
                             {
                                 string functionName = node.GetFunctionName();
                                 QTypeInfo fnNodeTi = node.TypeInfo;
@@ -133,7 +132,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 if(fnTypeFlattened || Utils_II.IsVecXType(fnNodeTi))
                                 {
                                     bfd = ktd.compiler.LookupBuiltinFunction(functionName, node.children.Length);
-                                    if(bfd != null && bfd.type.HasFlag(BuiltinFunctionTypes.ArrayAlloc))
+                                    if(bfd != null && bfd.type.HasFlag(BuiltInFunctionFlags.IsAllocationFunction))
                                     {
                                         // Builtin allocators such as zeros or ones are rewritten
                                         // when the result is a fixed-size matrix, or when the
@@ -175,7 +174,7 @@ namespace Quasar.Compiler.KernelTransforms
                                             // An unsized matrix parameter cannot take a flat
                                             // vector, so a fixed-size argument is reshaped back to
                                             // a matrix with its known dimensions.
-                                            if((ft.inArgTypes[i].typeSpec == QValue.Types.MatrixType || ft.inArgTypes[i].typeSpec == QValue.Types.ComplexMatrixType)
+                                            if((ft.inArgTypes[i].typeSpec == QValue.Types.QVT_MATRIX || ft.inArgTypes[i].typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
                                                 && ft.inArgTypes[i].fixedMatrixSize == null)
                                             {
                                                 // cast input argument to non-fixed matrix type
@@ -195,7 +194,7 @@ namespace Quasar.Compiler.KernelTransforms
                                             bool wrapChanged = CastToUnsizedMatrix(ktd, node, FlattenType(node.TypeInfo), true);
                                             exprChanged |= wrapChanged;
                                             if(wrapChanged)
-                                                node.children[0].flags |= ExpressionTreeNode.Flags.ProcessedFlag1; // don't go inside typename-cast node
+                                                node.children[0].flags |= ExpressionTreeNode.Flags.Processed; // don't go inside typename-cast node
                                         }
                                         else if(ft.outArgTypes.Length == 1 && ft.outArgTypes[0].IsMatrixType() && ft.outArgTypes[0].fixedMatrixSize != null // type is flattened
                                             && node.TypeInfo.fixedMatrixSize == null) // source return type is not flattened
@@ -206,16 +205,16 @@ namespace Quasar.Compiler.KernelTransforms
                                             bool wrapChanged = ReshapeToMatrix(node, node.TypeInfo, ft.outArgTypes[0]);
                                             exprChanged |= wrapChanged;
                                             if(wrapChanged)
-                                                node.children[0].flags |= ExpressionTreeNode.Flags.ProcessedFlag1; // don't go inside cast node
+                                                node.children[0].flags |= ExpressionTreeNode.Flags.Processed; // don't go inside cast node
                                         }
                                     }
-                                    else if(vi.type.type == QValue.Types.TypeName) // functor of type mat/vec/cstr
+                                    else if(vi.type.type == QValue.Types.QVT_TYPEINFO) // functor of type mat/vec/cstr
                                     {
                                         var ti = vi.type.value as QTypeInfo;
-                                        if(ti != null && (ti.typeSpec == QValue.Types.MatrixType || ti.typeSpec == QValue.Types.ComplexMatrixType))
+                                        if(ti != null && (ti.typeSpec == QValue.Types.QVT_MATRIX || ti.typeSpec == QValue.Types.QVT_COMPLEXMATRIX))
                                         {
                                             if(ti.typeParameters.IsNullOrEmpty())
-                                                FlattenAllocationFunction(node, ti.typeSpec == QValue.Types.ComplexMatrixType ? "czeros" : "zeros");
+                                                FlattenAllocationFunction(node, ti.typeSpec == QValue.Types.QVT_COMPLEXMATRIX ? "czeros" : "zeros");
                                             else
                                             {
                                                 // A typed functor is first rebuilt as a call on a
@@ -230,7 +229,6 @@ namespace Quasar.Compiler.KernelTransforms
                                     }
                                 }
                             } break;
-                            case SymbolTypes.Cast:
                             {
                                 // Expression in the form c(expr, typeexpr) or c(expr, typeName)
                                 ExpressionTreeNode castTarget = node.children[0];
@@ -250,7 +248,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     QTypeInfo ti = (QTypeInfo)IContextProviderUtils.ParseType(ktd, (string)castTarget.symbol.value);
                                     if(ti != null)
                                     {
-                                        if(ti.typeSpec == QValue.Types.MatrixType || ti.typeSpec == QValue.Types.ComplexMatrixType) // cast to matrix
+                                        if(ti.typeSpec == QValue.Types.QVT_MATRIX || ti.typeSpec == QValue.Types.QVT_COMPLEXMATRIX) // cast to matrix
                                         {
                                             // Only casts to size-only matrix types, whose element
                                             // type is scalar or absent, are turned into
@@ -260,7 +258,7 @@ namespace Quasar.Compiler.KernelTransforms
                                             {
                                                 ExpressionTreeNode allocExpr;
                                                 if(ti.typeParameters.IsNullOrEmpty())
-                                                    allocExpr = ExpressionTreeNodeUtils.MakeFunctionExpr(ti.typeSpec == QValue.Types.ComplexMatrixType ? "czeros" : "zeros", node.TypeInfo, node.children.Skip(1).ToArray());
+                                                    allocExpr = ExpressionTreeNodeUtils.MakeFunctionExpr(ti.typeSpec == QValue.Types.QVT_COMPLEXMATRIX ? "czeros" : "zeros", node.TypeInfo, node.children.Skip(1).ToArray());
                                                 else
                                                     allocExpr = ExpressionTreeNodeUtils.MakeFunctionExpr(castTarget, node.TypeInfo, node.children.Skip(1).ToArray());
 
@@ -280,7 +278,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                             case SymbolTypes.Operator:
                             {
-                                if(node.symbol.IsOperator(OperatorTypes.Assign))
+                                if(node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                                 {
                                     // Writing into an indexed location or into an output argument
                                     // keeps the matrix shape of the destination, so a flat
@@ -309,7 +307,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 }
                                 else
                                 {
-                                    if(node.symbol.IsOperator(OperatorTypes.Assign) && node.children[1].TypeInfo.IsMatrixTypeButNoCell() && node.children[1].TypeInfo.fixedMatrixSize != null
+                                    if(node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && node.children[1].TypeInfo.IsMatrixTypeButNoCell() && node.children[1].TypeInfo.fixedMatrixSize != null
                                         && node.children[0].IsVariableRef(out var varName))
                                     {
                                         QTypeInfo varType = ktd.GetLocalVariableType(varName);
@@ -325,7 +323,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     // When the destination is an indexer expression, the flat
                                     // right-hand side is reshaped back to the shape that the
                                     // indexer expects.
-                                    if(node.symbol.IsOperator(OperatorTypes.Assign) && TypeCanBeFlattened(node.children[1].TypeInfo)
+                                    if(node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && TypeCanBeFlattened(node.children[1].TypeInfo)
                                         && node.children[0].symbol.type == SymbolTypes.Function)
                                     {
                                         exprChanged |= ReshapeToMatrix(node.children[1], node.children[0].TypeInfo, node.children[1].TypeInfo);
@@ -390,7 +388,7 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 // A single constant size argument such as [1,5] qualifies when every element but
                 // one equals 1. Here 1 of 2 elements is 1, and numel-1 = 1.
-                if(node.children[0].TypeInfo.constantValue.Value.type == QValue.Types.MatrixType)
+                if(node.children[0].TypeInfo.constantValue.Value.type == QValue.Types.QVT_MATRIX)
                 {
                     PartiallyConstantMatrix v = (PartiallyConstantMatrix)((Matrix)node.children[0].TypeInfo.constantValue.Value);
                     return v.GetIntValues().Count((n) => n == 1) == v.numel-1;
@@ -497,11 +495,11 @@ namespace Quasar.Compiler.KernelTransforms
         /// </summary>
         static bool TypeCanBeFlattened(QTypeInfo typeInfo)
         {
-            if((typeInfo.typeSpec == QValue.Types.MatrixType || typeInfo.typeSpec == QValue.Types.ComplexMatrixType)
+            if((typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
                 && typeInfo.fixedMatrixSize != null
                 && (typeInfo.typeParameters.IsNullOrEmpty() || typeInfo.typeParameters[0].IsScalar()))
                     return true;
-            else if(typeInfo.typeSpec == QValue.Types.ConstantFunction)
+            else if(typeInfo.typeSpec == QValue.Types.QVT_FUNCTION)
                 return ((FunctionTypeInfo)typeInfo).inArgTypes.Any(TypeCanBeFlattened);
             return false;
         }
@@ -577,7 +575,7 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 // An out-of-bounds constant index is a compile error unless the
                                 // type is marked Unchecked.
-                                if((arrayType.access_modifier & TypeSystem.AccessModifiers.Unchecked) == 0)
+                                if((arrayType.access_modifier & TypeSystem.AccessModifiers.@unchecked) == 0)
                                     throw new GenericCompilerException("Index out of bounds in expression `{0}` (array has dimensions `{1}`)!", node.ToString(), string.Join("x", (IEnumerable<int>)sizes));
                             }
                         }
@@ -595,7 +593,7 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         replaceExpr.constant(newIndexer[0]);
                         replaceExpr.constant(newIndexer[0]+newIndexer.Length-1);
-                        replaceExpr.op(OperatorTypes.Range, newIndexer.Length.VectorType(true));
+                        replaceExpr.op(OperatorTypes.OP_DOTDOT, newIndexer.Length.VectorType(true));
                     }
                     else
                     {
@@ -681,8 +679,8 @@ namespace Quasar.Compiler.KernelTransforms
         static bool IsCheckedArray(QTypeInfo arrayType)
         {
             return (arrayType.access_modifier
-                & (TypeSystem.AccessModifiers.Unchecked | TypeSystem.AccessModifiers.Dimensional)) > 0 || (arrayType.access_modifier
-                & (TypeSystem.AccessModifiers.AddressSpaceMask | TypeSystem.AccessModifiers.Shared
+                & (TypeSystem.AccessModifiers.@unchecked | TypeSystem.AccessModifiers.Dimensional)) > 0 || (arrayType.access_modifier
+                & (TypeSystem.AccessModifiers.AddressSpaceMask | TypeSystem.AccessModifiers.shared
                 | TypeSystem.AccessModifiers.RegisterSpace)) == 0;
         }
 
@@ -699,7 +697,7 @@ namespace Quasar.Compiler.KernelTransforms
 
             var replace = new PostFixExpressionBuilder();
             var children = node.children;
-            if(node.symbol.type == SymbolTypes.Cast)
+            if(node.symbol.type == SymbolTypes.TypeCheck)
             {
                 // A cast with one size argument takes the product of that argument. With several,
                 // the sizes are first gathered into a vector.
@@ -923,7 +921,7 @@ namespace Quasar.Compiler.KernelTransforms
             bool changed = false;
             for(int i = 0; i < fnTypeInfo.inArgTypes.Length; ++i)
             {
-                if((fnTypeInfo.inArgTypes[i].typeSpec == QValue.Types.MatrixType || fnTypeInfo.inArgTypes[i].typeSpec == QValue.Types.ComplexMatrixType)
+                if((fnTypeInfo.inArgTypes[i].typeSpec == QValue.Types.QVT_MATRIX || fnTypeInfo.inArgTypes[i].typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
                     && fnTypeInfo.inArgTypes[i].fixedMatrixSize == null)
                 {
                     // Only arguments whose inferred type has a fixed size are reshaped to the

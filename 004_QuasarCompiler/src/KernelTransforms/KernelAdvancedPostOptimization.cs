@@ -112,7 +112,7 @@ namespace Quasar.Compiler.KernelTransforms
                         // Worked numbers: data 100 with block 32 gives int(ceil(100/32)) = 4.
                         // DirectDiv divides the vectors one element at a time when there is more
                         // than one dimension.
-                        builder.op(ktd.dims == 1 ? OperatorTypes.Div : OperatorTypes.DirectDiv);
+                        builder.op(ktd.dims == 1 ? OperatorTypes.OP_DIVIDE : OperatorTypes.OP_DIVIDE);
                         builder.function("ceil", 1);
                         builder.function("int", 1);
                         ExpressionTreeNode expr = builder;
@@ -220,9 +220,9 @@ namespace Quasar.Compiler.KernelTransforms
                                                 for (int i = 1; i < dimensions.children.Length; i++)
                                                 {
                                                     builder.val(dimensions.children[i]);
-                                                    builder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                                                    builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                                                     appendPosAccess(i);
-                                                    builder.op(OperatorTypes.Add, QTypeInfo.Int);
+                                                    builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                                                 }
                                                 fcall.CopyFrom(builder);
                                                 modified = true;
@@ -324,7 +324,7 @@ namespace Quasar.Compiler.KernelTransforms
                     // Only variables assigned exactly once, by an IndirectAssign, and known
                     // constant can serve as a source; otherwise a read could see another value.
                     var sourceLists =
-                        ktd.codeBlock.EnumAssignments().GroupBy(n => n.children[0]).Where(v => v.Count() == 1 && v.Key.symbol.IsOperator(OperatorTypes.IndirectAssign) && constantVariables.Contains(ExpressionTreeNodeUtils.MakeVariableRef(v.Key.GetVariableName())))
+                        ktd.codeBlock.EnumAssignments().GroupBy(n => n.children[0]).Where(v => v.Count() == 1 && v.Key.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && constantVariables.Contains(ExpressionTreeNodeUtils.MakeVariableRef(v.Key.GetVariableName())))
                         .ToDictionary(v => v.Key.GetVariableName(), v => v.First().children[1]);
 
 
@@ -335,7 +335,7 @@ namespace Quasar.Compiler.KernelTransforms
                         var tmp = node.Expr.DeepCopy();
                         bool all = true;
                         string name;
-                        if (node.Expr.symbol.IsOperator(OperatorTypes.IndirectAssign) && node.Expr.children[0].IsVariableRef(out name) && toBeRemoved.Contains(name))
+                        if (node.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && node.Expr.children[0].IsVariableRef(out name) && toBeRemoved.Contains(name))
                         {
                             continue;
                         }
@@ -394,7 +394,7 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 return true;
             }
-            if(node.symbol.IsOperator(OperatorTypes.CompareEQ) 
+            if(node.symbol.IsOperator(OperatorTypes.OP_EQUAL) 
                 && comparer.Equals(node.children[0], node.children[1]))
             {
                 return true;

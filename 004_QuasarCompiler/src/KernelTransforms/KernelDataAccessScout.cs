@@ -220,7 +220,7 @@ namespace Quasar.Compiler.KernelTransforms
                             pointwiseAccess &= check;
                         else
                             pointwiseAccess = false;
-                    else if (matrixUsage.symbol.type != SymbolTypes.MetaVariable && matrixUsage.symbol.type != SymbolTypes.Member)
+                    else if (matrixUsage.symbol.type != SymbolTypes.Variable && matrixUsage.symbol.type != SymbolTypes.MemberReference)
                         pointwiseAccess = false;
 
                     if (matrixUsage.symbol.type == SymbolTypes.ArrayIndexer)
@@ -317,7 +317,7 @@ namespace Quasar.Compiler.KernelTransforms
                                                                     ExpressionTreeNodeUtils.MakeVectorExpr(TypeUtils.VectorType(dims, true), arginfo.ubounds).Subtract(ExpressionTreeNodeUtils.MakeVectorExpr(TypeUtils.VectorType(dims, true), arginfo.lbounds), TypeUtils.VectorType(dims, true)),
                                                                     arginfo.vectorSlice != null ? ExpressionTreeNodeUtils.MakeVectorExpr(TypeUtils.VectorType(dims + 1, true), new[] { ExpressionTreeNodeUtils.MakeVariableRef(":"), ExpressionTreeNodeUtils.MakeVariableRef(":"), arginfo.vectorSlice }) : null,
                                                                     WindowingTypes.Scalar, KernelArgAccessTypes.Localwindow,
-                                                                    ConvertClassificationType(arginfo.classification), 1, OperatorTypes.ASSIGNMENT);
+                                                                    ConvertClassificationType(arginfo.classification), 1, OperatorTypes.OP_ASSIGN);
                 else
                     codeAttr = new KernelArgCodeAttribute(arginfo.name, ktd.codeBlock.Range, arginfo.typeInfo,
                                                                     ConvertClassificationType(arginfo.classification), arginfo.dataAccess);
@@ -348,16 +348,16 @@ namespace Quasar.Compiler.KernelTransforms
             // array-indexer accumulator. A later one with different dimensions or a different
             // operator is rejected and not accepted alongside it.
             var reductionDims = (int[])null;
-            var currReductionOp = OperatorTypes.NOP;
+            var currReductionOp = OperatorTypes.OP_INVALID;
             int prefixDim = -1;
-            var prefixOp = OperatorTypes.NOP;
+            var prefixOp = OperatorTypes.OP_INVALID;
 
             foreach (var node in ktd.codeBlock.EnumAssignments().Where(n =>
-                n.symbol.IsOperator(OperatorTypes.PLUS_ASSIGN) || n.symbol.IsOperator(OperatorTypes.MINUS_ASSIGN) ||
-                n.symbol.IsOperator(OperatorTypes.MULT_ASSIGN) || n.symbol.IsOperator(OperatorTypes.DOTMULT_ASSIGN) ||
-                n.symbol.IsOperator(OperatorTypes.DIVIDE_ASSIGN) || n.symbol.IsOperator(OperatorTypes.DOTDIVIDE_ASSIGN) ||
-                n.symbol.IsOperator(OperatorTypes.POW_ASSIGN) || n.symbol.IsOperator(OperatorTypes.DOTPOW_ASSIGN) ||
-                n.symbol.IsOperator(OperatorTypes.ASSIGNMENT)))
+                n.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) || n.symbol.IsOperator(OperatorTypes.OP_SUB_ASSIGN) ||
+                n.symbol.IsOperator(OperatorTypes.OP_MULTIPLY_ASSIGN) || n.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY_ASSIGN) ||
+                n.symbol.IsOperator(OperatorTypes.OP_DIVIDE_ASSIGN) || n.symbol.IsOperator(OperatorTypes.OP_PW_DIVIDE_ASSIGN) ||
+                n.symbol.IsOperator(OperatorTypes.OP_POW_ASSIGN) || n.symbol.IsOperator(OperatorTypes.OP_PW_POW_ASSIGN) ||
+                n.symbol.IsOperator(OperatorTypes.OP_ASSIGN)))
             {
                 var lhs = node.children[0];
                 var rhs = node.children[1];
@@ -366,7 +366,7 @@ namespace Quasar.Compiler.KernelTransforms
                 // A plain assignment only counts when it is recognized as a prefix sum. Otherwise
                 // its target, or every sub-expression of a referencer target, is excluded from
                 // upgrading.
-                if (node.symbol.IsOperator(OperatorTypes.ASSIGNMENT))
+                if (node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                 {
                     //plain assignment: x(pos) = x(pos - ...) op ...
 
@@ -402,13 +402,13 @@ namespace Quasar.Compiler.KernelTransforms
                         //Case A: lhs is a variable and is not dependent from matrix position
                                 
                         //multiplicative or dividing forms are not turned into atomic accumulators
-                        if (lhs.symbol.IsOperator(OperatorTypes.DOTMULT_ASSIGN) ||
-                            lhs.symbol.IsOperator(OperatorTypes.DOTDIVIDE_ASSIGN) || lhs.symbol.IsOperator(OperatorTypes.DIVIDE_ASSIGN))
+                        if (lhs.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY_ASSIGN) ||
+                            lhs.symbol.IsOperator(OperatorTypes.OP_PW_DIVIDE_ASSIGN) || lhs.symbol.IsOperator(OperatorTypes.OP_DIVIDE_ASSIGN))
                         {
                             // Only multiplicative or dividing forms reach this check. Because
                             // lhsType cannot equal two values at once, the condition is always
                             // true, so these forms are always excluded.
-                            if (lhsType != KTypeId.SINGLE_SCALAR || lhsType != KTypeId.DOUBLE_MATRIX)
+                            if (lhsType != KTypeId.scalar || lhsType != KTypeId.mat)
                             {
                                 variableRefsNotToBeUpgraded.Add(lhs);
                                 continue;
@@ -428,7 +428,7 @@ namespace Quasar.Compiler.KernelTransforms
                     if (rdims)
                     {
                         if ((reductionDims == null || reductionDims.SequenceEqual(rdim)) &&        //dim does not change
-                            (currReductionOp == OperatorTypes.NOP || currReductionOp == (OperatorTypes)node.symbol.value))
+                            (currReductionOp == OperatorTypes.OP_INVALID || currReductionOp == (OperatorTypes)node.symbol.value))
                         {
                             reductionDims = rdim;                            
                             currReductionOp = (OperatorTypes)node.symbol.value;
@@ -461,7 +461,7 @@ namespace Quasar.Compiler.KernelTransforms
                     //examine uses of the accumulator expression
                     foreach (var v in ktd.codeBlock.EnumExpressions(accum_info.expr))
                     {
-                        if (v.parent != null && v.parent.children[0] == v && v.symbol.IsOperator(OperatorTypes.ASSIGNMENT))
+                        if (v.parent != null && v.parent.children[0] == v && v.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                             remove = true;
                         else if (v.IsInAssignmentRHS())
                             remove = true;
@@ -473,7 +473,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                     foreach (var v in ktd.codeBlock.EnumVariableAccesses(varName))
                     {
-                        if (v.parent != null && v.parent.children[0] == v && v.symbol.IsOperator(OperatorTypes.ASSIGNMENT))
+                        if (v.parent != null && v.parent.children[0] == v && v.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         {
                             remove = true;
                             continue;
@@ -552,7 +552,7 @@ namespace Quasar.Compiler.KernelTransforms
         /// </summary>
         internal static bool RecognizePrefixSum(ExpressionTreeNode node, int num_dims, IContextProvider contextProvider, Dictionary<string, LoopVariable> loopVariables, string positionArg, ref int prefixRedDimension, ref OperatorTypes prefixRedOperator)
         {
-            if (node.symbol.IsOperator(OperatorTypes.ASSIGNMENT))
+            if (node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 var lhs = node.children[0];     //we assume that the LHS doesn't contain prefix sums itself
 
@@ -572,7 +572,7 @@ namespace Quasar.Compiler.KernelTransforms
                         {
                             if (prefixRedDimension == -1 || prefixRedDimension == dim)
                             {
-                                if (prefixRedOperator == OperatorTypes.NOP || prefixRedOperator == (OperatorTypes)node.symbol.value)
+                                if (prefixRedOperator == OperatorTypes.OP_INVALID || prefixRedOperator == (OperatorTypes)node.symbol.value)
                                 {
                                     prefixRedDimension = dim;
                                     prefixRedOperator = (OperatorTypes)node.symbol.value;
@@ -637,7 +637,7 @@ namespace Quasar.Compiler.KernelTransforms
 
             if (lhs.children.Length == 1 && lhs.children[0].IsVariableRef(out var varName) && varName == positionArg &&
                  //lhs expr uses full-position expression
-                 rhs.children.Length == 1 && rhs.children[0].symbol.IsOperator(OperatorTypes.PLUS) &&  //rhs expr == pos + (index_vector .<= pos)
+                 rhs.children.Length == 1 && rhs.children[0].symbol.IsOperator(OperatorTypes.OP_ADD) &&  //rhs expr == pos + (index_vector .<= pos)
                  rhs.children[0].children.Length == 2 && rhs.children[0].children[0].IsVariableRef(out varName) && varName == positionArg &&
                  rhs.children[0].children[1].IsVectorExpr() && IsConstantExpr(rhs.children[0].children[1], loopVariables, positionArg))
             {
@@ -682,7 +682,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // Only one differing index, of the form pos(k) - 1, is allowed. A second
                     // difference returns false.
-                    if (rhs.children[k].symbol.IsOperator(OperatorTypes.MINUS) &&
+                    if (rhs.children[k].symbol.IsOperator(OperatorTypes.OP_SUB) &&
                         rhs.children[k].children[1].IsConstantScalarWithValue(1) &&
                         rhs.children[k].children[0].Equals(lhs.children[k], false) &&      //lhs == pos[#dim], rhs == pos[#dim] - 1
                         lhs.children[k].IsArrayIndexer(out varName)                && varName == positionArg &&
@@ -734,7 +734,7 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 // Other type ids are silently ignored, so no accumulator is recorded for them. The
                 // first occurrence of a key wins, and later ones are dropped.
-                case KTypeId.DOUBLE_SCALAR: case KTypeId.SINGLE_SCALAR: case KTypeId.INT_SCALAR:
+                case KTypeId.scalar: case KTypeId.iscalar:
                     //scalar atomics
 
                     if (!accumulators.ContainsKey(lhs))
@@ -742,7 +742,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                     break;
 
-                case KTypeId.FLOAT_MATRIX: case KTypeId.DOUBLE_MATRIX: case KTypeId.INT_MATRIX: 
+                case KTypeId.mat: 
                     //vector/tensor/matrix atomics
 
                     if (!accumulators.ContainsKey(lhs))
@@ -817,7 +817,7 @@ namespace Quasar.Compiler.KernelTransforms
                 //pos == pos + indexingVector'    post fix expression
                 positionIndexExpr.variableRef(positionArg, TypeUtils.VectorType(dims, true));
                 positionIndexExpr.val(indexingVector);
-                positionIndexExpr.op(OperatorTypes.PLUS, TypeUtils.VectorType(dims, true));
+                positionIndexExpr.op(OperatorTypes.OP_ADD, TypeUtils.VectorType(dims, true));
                 positionIndexExpr.arrayIndexer(node.GetVariableName(), 1, node.TypeInfo);
 
                 // The original indexer node is replaced in place, turning A(pos(0)+a, pos(1)+b)
@@ -924,7 +924,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             lower = upper = null;
 
-            if (term.symbol.type == SymbolTypes.MetaVariable)
+            if (term.symbol.type == SymbolTypes.Variable)
             {
                 var v = (string)term.symbol.value;
                 if (dict.TryGetValue(v, out Bounds bounds))
@@ -950,7 +950,7 @@ namespace Quasar.Compiler.KernelTransforms
                 lower = term.DeepCopy();
                 upper = term.DeepCopy();
             }
-            else if (term.symbol.IsOperator(OperatorTypes.PLUS))
+            else if (term.symbol.IsOperator(OperatorTypes.OP_ADD))
             {
                 if (!CalculateEffectiveBounds(dict, term.children[0], out lower, out upper))
                     return false;
@@ -967,7 +967,7 @@ namespace Quasar.Compiler.KernelTransforms
                 CodeBlock.PrecalculateConstants(lower);
                 CodeBlock.PrecalculateConstants(upper);
             }
-            else if (term.symbol.IsOperator(OperatorTypes.MINUS))
+            else if (term.symbol.IsOperator(OperatorTypes.OP_SUB))
             {
                 if (!CalculateEffectiveBounds(dict, term.children[0], out lower, out upper))
                     return false;
@@ -987,7 +987,7 @@ namespace Quasar.Compiler.KernelTransforms
                 CodeBlock.PrecalculateConstants(lower);
                 CodeBlock.PrecalculateConstants(upper);
             }
-            else if (term.symbol.IsOperator(OperatorTypes.UMINUS))
+            else if (term.symbol.IsOperator(OperatorTypes.OP_NEGATE))
             {
                 if (!CalculateEffectiveBounds(dict, term.children[0], out lower, out upper))
                     return false;
@@ -1015,8 +1015,8 @@ namespace Quasar.Compiler.KernelTransforms
 
             switch (expr.symbol.type)
             {
-                case SymbolTypes.Constant:
-                case SymbolTypes.StringConstant:
+                case SymbolTypes.Scalar:
+                case SymbolTypes.String:
                     return true;
 
                 case SymbolTypes.Operator:
@@ -1029,8 +1029,8 @@ namespace Quasar.Compiler.KernelTransforms
                         return isConstant;
                     break;
 
-                case SymbolTypes.MetaVariable:
-                case SymbolTypes.Member:
+                case SymbolTypes.Variable:
+                case SymbolTypes.MemberReference:
                     break;
 
                 default:

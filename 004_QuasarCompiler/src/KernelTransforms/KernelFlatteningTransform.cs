@@ -6,11 +6,8 @@ using System.Linq;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Tools;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Expressions.Core;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
-using Quasar.Dynamic;
-using Quasar.Types;
 using Quasar.TypeSystem;
 using Expr = Quasar.Compiler.Expressions.ExpressionTreeNode;
 
@@ -75,7 +72,7 @@ namespace Quasar.Compiler.KernelTransforms
         /// </summary>
         private static bool RecognizeStridedAccessSetup(Expr node, ref int[] stride)
         {
-            if (node.symbol.IsOperator(OperatorTypes.Assign) &&
+            if (node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                 node.children[0].IsVariableRefWithName("pos") &&
                 node.children[1].IsVectorExpr() && node.children[1].children.Length == (node.TypeInfo.typeLength ?? 0))
             {
@@ -90,7 +87,7 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         result[i] = 1;
                     }
-                    else if (posExprs[i].symbol.IsOperator(OperatorTypes.Mul) && posExprs[i].children.Length == 2 &&
+                    else if (posExprs[i].symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && posExprs[i].children.Length == 2 &&
                         posExprs[i].children[0].IsArrayIndexer(out name) &&
                         posExprs[i].children[0].children.Length == 1 && posExprs[i].children[0].children[0].IsConstantScalarWithValue(i) &&
                         posExprs[i].children[1].IsConstantInt(out val) &&
@@ -158,15 +155,15 @@ namespace Quasar.Compiler.KernelTransforms
                         builder.variableRef(DATADIMS_VAR, tinfo);
                         for (int i = 0; i < stride.Length; ++i) builder.constant(stride[i]);
                         builder.vectorCtor(stride.Length, tinfo);
-                        builder.op(OperatorTypes.PointwiseMul, tinfo);
+                        builder.op(OperatorTypes.OP_PW_MULTIPLY, tinfo);
                         builder.variableRef(DATADIMS_VAR, tinfo);
                         builder.variableRef("pos", QTypeInfo.Int);
                         builder.function("ind2pos", 2, tinfo);
                         for (int i = 0; i < stride.Length; ++i) builder.constant(stride[i]);
                         builder.vectorCtor(stride.Length, tinfo);
-                        builder.op(OperatorTypes.PointwiseMul, tinfo);
+                        builder.op(OperatorTypes.OP_PW_MULTIPLY, tinfo);
                         builder.function("pos2ind", 2, QTypeInfo.Int);
-                        builder.op(OperatorTypes.Assign, QTypeInfo.Int);
+                        builder.op(OperatorTypes.OP_ASSIGN, QTypeInfo.Int);
                         ins.Expr.CopyFrom((Expr)builder);
                     }
                 }
@@ -174,19 +171,19 @@ namespace Quasar.Compiler.KernelTransforms
             // Data and array indexations are candidates. An array indexation is converted out of
             // RNF first, so the same pattern check applies to both.
             foreach (var node in ktd.codeBlock.EnumExpressions().Where(
-                node => node.symbol.type == SymbolTypes.DataIndexationOperator ||
-                node.symbol.type == SymbolTypes.ArrayIndexationOperator))
+                node => node.symbol.type == SymbolTypes.ArrayIndexer ||
+                node.symbol.type == SymbolTypes.ArrayIndexer))
             {
                 // Note: we assume that in every DataIndexation the position index and the indexer
                 // are joint together by an indexer constructor
-                if (node.symbol.type == SymbolTypes.ArrayIndexationOperator)
+                if (node.symbol.type == SymbolTypes.ArrayIndexer)
                 {
                     node.UnconvertToRNF();
                         // QType bindings will not be preserved, but the node should
                         // be used right away, so this shouldn't matter.
                 }
 
-                if (node.symbol.type == SymbolTypes.DataIndexationOperator &&
+                if (node.symbol.type == SymbolTypes.ArrayIndexer &&
                     CheckIdentityOffsetAccessPattern(posInd, node, offsets))
                 {
                     // easy! only need to perform a flattening
@@ -197,7 +194,7 @@ namespace Quasar.Compiler.KernelTransforms
                     for (int i = 0; i < ktd.dims; ++i)
                     {
                         builder.constant(offsets[i]);
-                        if (i > 0) builder.op(OperatorTypes.Add, QTypeInfo.Int);
+                        if (i > 0) builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                         if (i < ktd.dims - 1)
                         {
                             // The row size along dimension i+1 comes from the matrix type when it
@@ -214,10 +211,10 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 builder.variableRef(node.GetVariableName() + "$rdim" + (i + 1), QTypeInfo.Int);
                             }
-                            builder.op(OperatorTypes.Mul, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         }
                     }
-                    builder.op(OperatorTypes.Add, QTypeInfo.Int);
+                    builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 
                     builder.arrayIndexer(node.GetVariableName(), 1, node.TypeInfo);
                     var expr = (Expr)builder;
@@ -304,7 +301,7 @@ namespace Quasar.Compiler.KernelTransforms
                         {
                             // blkdim = [blkdim[0], 1];
                             var builderBlkDim = new PostFixExpressionBuilder();
-                            var blkDimTp = TypeUtils.VectorType(ktd.dims, AccessModifiers.ReadOnly, true);
+                            var blkDimTp = TypeUtils.VectorType(ktd.dims, AccessModifiers.@const, true);
                             builderBlkDim.variableDecl(new[]{"f$blkpos", "f$blkdim"}[iBlkDim], blkDimTp);
                             int constIndex = -1;
                             // The counter free advances once for each kept dimension and once more
@@ -439,13 +436,13 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // fix the args
                     var extraArgs = new List<ArgumentDecl>{
-                        new ArgumentDecl("$sz", TypeUtils.VectorType(ktd.dims - nDims + 1,AccessModifiers.ReadOnly,true)),
-                        { new ArgumentDecl("pos", TypeUtils.VectorType(nDims, AccessModifiers.ReadOnly, true)) }
+                        new ArgumentDecl("$sz", TypeUtils.VectorType(ktd.dims - nDims + 1,AccessModifiers.@const,true)),
+                        { new ArgumentDecl("pos", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)) }
                     };
-                    if (hasBlkPosVar) extraArgs.Add(new ArgumentDecl("blkpos", TypeUtils.VectorType(nDims, AccessModifiers.ReadOnly, true)));
-                    if (hasBlkDimVar) extraArgs.Add(new ArgumentDecl("blkdim", TypeUtils.VectorType(nDims, AccessModifiers.ReadOnly, true)));
-                    if (hasBlkIdxVar) extraArgs.Add(new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.ReadOnly, true)));
-                    if (hasBlkCntVar) extraArgs.Add(new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.ReadOnly, true)));
+                    if (hasBlkPosVar) extraArgs.Add(new ArgumentDecl("blkpos", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
+                    if (hasBlkDimVar) extraArgs.Add(new ArgumentDecl("blkdim", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
+                    if (hasBlkIdxVar) extraArgs.Add(new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
+                    if (hasBlkCntVar) extraArgs.Add(new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
                     // The old position and block arguments are dropped and the reduced versions
                     // are appended. The blkcnt argument is not excluded by this filter.
                     ktd.ModifyKernelFunctionArgs(
@@ -666,7 +663,7 @@ namespace Quasar.Compiler.KernelTransforms
             bool success = false;
             foreach (var expr in cb.EnumExpressions())
             {
-                expr.Visit(ExpressionTreeNode.VisitingStrategy.BottomUp, node => {
+                expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, node => {
                         if (node.IsVectorExpr() && node.children.Length == 1 && node.parent != null &&
                             node.parent.IsArrayIndexer())
                         {
@@ -725,7 +722,7 @@ namespace Quasar.Compiler.KernelTransforms
                     builder.arrayIndexer(1, QTypeInfo.Int);
                     if (i >= dimsTo)
                     {
-                        builder.op(OperatorTypes.Mul, QTypeInfo.Int);
+                        builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                     }
                 }
                 builder.vectorCtor(dimsTo, TypeUtils.VectorType(dimsTo, true));

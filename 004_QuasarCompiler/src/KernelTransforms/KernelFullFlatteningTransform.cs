@@ -95,7 +95,7 @@ namespace Quasar.Compiler.KernelTransforms
             //-------------------------------------------------------------------------------------
             //  Functions are out of scope for this optimization
             //-------------------------------------------------------------------------------------
-            if (ktd.outerFunctionType != FunctionTypes.Kernel)
+            if (ktd.outerFunctionType != FunctionTypes.KernelFunction)
             {
                 ktd.log.Log($"This optimization cannot be applied within device functions!");
                 return false;
@@ -204,7 +204,7 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         //   if we cannot directly replace it, make sure it is just going to be possible to tack the "parent" matrix...
                         ExpressionTreeNode firstDatadim = datadims.children[0]; //because the if above, this MUST be an expression "size(argname)"
-                        if (firstDatadim.symbol.type != SymbolTypes.LocalVariable)
+                        if (firstDatadim.symbol.type != SymbolTypes.Variable)
                             return false;
                         string targetVarName = (string)firstDatadim.symbol.value;
                         int cIndex = Array.FindIndex(parallelDo.children, v => v.IsVariableRefWithName(targetVarName));
@@ -275,7 +275,7 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         _stride[i] = 1;
                     }
-                    else if (children[i].symbol.IsOperator(OperatorTypes.Times) && children[i].children.Length == 2 && children[i].children[0].IsArrayIndexer(out varName) && children[i].children[0].children.Length == 1 && children[i].children[0].children[0].IsConstantScalarWithValue(i) && children[i].children[1].IsConstantInt(out strideVal) && varName == "pos")
+                    else if (children[i].symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && children[i].children.Length == 2 && children[i].children[0].IsArrayIndexer(out varName) && children[i].children[0].children.Length == 1 && children[i].children[0].children[0].IsConstantScalarWithValue(i) && children[i].children[1].IsConstantInt(out strideVal) && varName == "pos")
                     {
                         _stride[i] = strideVal;
                     }
@@ -638,7 +638,7 @@ namespace Quasar.Compiler.KernelTransforms
 
             // If thread tiling is not defined yet, make it such that the scheduler can execute multiple threads on a single thread...
             //----------------------------------------------------------------------------------------------
-            if (autoPerformTiling && ktd.outerFunctionType == FunctionTypes.Kernel)
+            if (autoPerformTiling && ktd.outerFunctionType == FunctionTypes.KernelFunction)
             {
                 //  Invoke the 'kernel_tiling' transform through the annotation mechanism
                 ktd.codeBlock.PushRange(ktd.kernelBody);
@@ -687,14 +687,14 @@ namespace Quasar.Compiler.KernelTransforms
                         for (int j = 0; j < posInverseStride.Length; j++)
                             postfix.constant(posInverseStride[j]);
                         postfix.vectorCtor(posInverseStride.Length, vecInt);
-                        postfix.op(OperatorTypes.DotTimes, vecInt); //now row-major strided representation of thread index
+                        postfix.op(OperatorTypes.OP_PW_MULTIPLY, vecInt); //now row-major strided representation of thread index
                         postfix.variableRef(DATADIMS_VAR, vecInt);
                         postfix.variableRef("pos", QTypeInfo.Int);
                         postfix.function("ind2pos", 2, vecInt);
                         for (int j = 0; j < posInverseStride.Length; j++)
                             postfix.constant(posInverseStride[j]);
                         postfix.vectorCtor(posInverseStride.Length, vecInt);
-                        postfix.op(OperatorTypes.DotTimes, vecInt);
+                        postfix.op(OperatorTypes.OP_PW_MULTIPLY, vecInt);
                         postfix.function("pos2ind", 2, QTypeInfo.Int);
                         postfix.op(OperatorTypes.Concat, QTypeInfo.Int);
 
@@ -726,7 +726,7 @@ namespace Quasar.Compiler.KernelTransforms
                     for (int d = 0; d < ktd.dims; d++)
                     {
                         builder.constant(offsets[d]);
-                        if (d > 0) builder.op(OperatorTypes.Plus, QTypeInfo.Int);
+                        if (d > 0) builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 
                         // The innermost dimension has stride 1, so the sum is only scaled before a
                         // further dimension is added; a compile-time size replaces the "$rdim"
@@ -740,11 +740,11 @@ namespace Quasar.Compiler.KernelTransforms
                                 builder.constant(intValue); 
                             else
                                 builder.variableRef(node.GetVariableName() + "$rdim" + (d + 1), QTypeInfo.Int);
-                            builder.op(OperatorTypes.Times, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         }
                     }
 
-                    builder.op(OperatorTypes.Plus, QTypeInfo.Int);
+                    builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                     builder.arrayIndexer(node.GetVariableName(), 1, node.TypeInfo);
 
                     //--------------------------------------------------------------------
@@ -775,7 +775,7 @@ namespace Quasar.Compiler.KernelTransforms
 
         private static bool IsMatrixTypeButNotComplex(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.Matrix || typeInfo.typeSpec == QValue.Types.Cube || typeInfo.typeSpec == QValue.Types.NCube;
+            return typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_MATRIX;
         }
 
         private static bool IsClosureVariable(KernelTransformData ktd, string varName)

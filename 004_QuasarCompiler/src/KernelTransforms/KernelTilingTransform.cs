@@ -13,7 +13,6 @@ namespace Quasar.Compiler.KernelTransforms
     using CodeFactory;
     using CodeFactory.Transforms;
     using TypeSystem;
-    using Expressions.TransformPatterns;
 
     [KernelTransform("kernel tiling pass")]
     [Description("Tiles the iterations of a loop, in order to re-use calculations or\n          enable instruction vectorization.")]
@@ -332,7 +331,7 @@ namespace Quasar.Compiler.KernelTransforms
             }
             else
             {
-                if (ktd.outerFunctionType != FunctionTypes.Kernel)
+                if (ktd.outerFunctionType != FunctionTypes.KernelFunction)
                 {
                     throw new GenericCompilerException("`syncthreads grid` is not supported within nested kernel/device functions!");
                 }
@@ -438,7 +437,7 @@ namespace Quasar.Compiler.KernelTransforms
                 if (has_overrideDataDim)
                 {
                     newKernelArgs.Add(new ArgumentDecl("$datadim",
-                        TypeUtils.VectorType(dims, AccessModifiers.Constant, true)));
+                        TypeUtils.VectorType(dims, AccessModifiers.@const, true)));
                 }
                 // blkcnt is needed both for the automatic tile size (blkdim*blkcnt) and for the
                 // grid-partitioning code, which divides blkcnt by the number of sub-routines.
@@ -507,7 +506,7 @@ namespace Quasar.Compiler.KernelTransforms
                             case Modes.PreferDataLocality:
                                 pseb.val(dims_expr);
                                 pseb.val(tileSize);
-                                pseb.op(OperatorTypes.ArithmeticDivide);
+                                pseb.op(OperatorTypes.OP_DIVIDE);
                                 pseb.function("ceil",1);
                                 break;
                             // The non-local mode launches min(datadim, tile) threads that each
@@ -629,9 +628,9 @@ namespace Quasar.Compiler.KernelTransforms
                         pseb = new PostFixExpressionBuilder();
                         pseb.variableRef("$blk_size", TypeUtils.VectorType(3));
                         pseb.variableRef("$blk_cnt", TypeUtils.VectorType(3));
-                        pseb.op(OperatorTypes.ArithmeticMultiply, TypeUtils.VectorType(3));
+                        pseb.op(OperatorTypes.OP_MULTIPLY, TypeUtils.VectorType(3));
                         pseb.variableRef("$blk_size", TypeUtils.VectorType(3));
-                        pseb.vectorCtor(2, QTypeInfo.MatrixOfSize(QValue.Types.Int32, new int[]{2,3}));
+                        pseb.vectorCtor(2, QTypeInfo.MatrixOfSize(QValue.Types.QVT_SCALAR, new int[]{2,3}));
 
                         for (int i = 1; i < parallelDoExpr.children.Length-1; i++)
                         {
@@ -789,7 +788,7 @@ namespace Quasar.Compiler.KernelTransforms
                         // blocks each sub-routine gets.
                         exprPosDataDim.variableRef("blkcnt", QTypeInfo.Int);
                         exprPosDataDim.constant(numSubs);
-                        exprPosDataDim.op(OperatorTypes.Divide, QTypeInfo.Scalar);
+                        exprPosDataDim.op(OperatorTypes.OP_DIVIDE, QTypeInfo.Scalar);
                         exprPosDataDim.function("int", 1, QTypeInfo.Int);
 
                         regionCode.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode>
@@ -867,7 +866,7 @@ namespace Quasar.Compiler.KernelTransforms
             if (!ktd.IsFunctionParameter(name, FunctionParameterTypes.In))
             {
                 newKernelArgs.Add(new ArgumentDecl(name,
-                    TypeUtils.VectorType(dims, AccessModifiers.Constant, true)));
+                    TypeUtils.VectorType(dims, AccessModifiers.@const, true)));
                 ktd.AddLocalVariable(name, TypeUtils.VectorType(ktd.dims, true), LoopVariableClassification.Input);
             }
         }
@@ -909,7 +908,7 @@ namespace Quasar.Compiler.KernelTransforms
             CodeBlock newBody = (CodeBlock)templates[ktd.dims - 1].Clone();
 
             bool target_gpu = ((uint)ktd.TargetPlatform & (uint)(
-                PlatformTargets.GPU_OpenCL | PlatformTargets.GPU_CUDA)) > 0;
+                PlatformTargets.OpenCL | PlatformTargets.NVidia_CUDA)) > 0;
 
             var bndCorrectionMode = GetGridBoundCorrection(hasGridBarriers, hasSyncThreads);
             var substitutions = new Dictionary<string, ExpressionTreeNode>(){
@@ -968,12 +967,12 @@ namespace Quasar.Compiler.KernelTransforms
                         var predBndCheck = new PostFixExpressionBuilder();
                         predBndCheck.variableRef(posVarInternal, TypeUtils.VectorType(ktd.dims, true));
                         predBndCheck.variableRef("$datadim", TypeUtils.VectorType(ktd.dims, true));
-                        predBndCheck.op(OperatorTypes.Less, TypeUtils.VectorType(ktd.dims, true));
+                        predBndCheck.op(OperatorTypes.OP_LESS, TypeUtils.VectorType(ktd.dims, true));
                         // Vector comparison is reduced with max to one int, so in 2D the block is
                         // skipped only when no component of pos is below datadim.
                         predBndCheck.function("max", 1, QTypeInfo.Int);
                         predBndCheck.constant(0);
-                        predBndCheck.op(OperatorTypes.And, QTypeInfo.Int);
+                        predBndCheck.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                         codeFragment.InsertInstruction(tb.First, new InstructionNodes.JumpIfFalse(
                             default(LineNumberRange), tb.End, predBndCheck));
                     }
@@ -1169,7 +1168,7 @@ namespace Quasar.Compiler.KernelTransforms
                         // A variable on the left of an assignment, or passed to a referencer,
                         // counts as defined from that point, so later reads in the same region
                         // pass the check.
-                        if (iter.parent != null && iter.parent.symbol.IsOperator(OperatorTypes.VariableAssignment)
+                        if (iter.parent != null && iter.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                             && object.ReferenceEquals(iter, iter.parent.children[0]))
                         {
                             if (!newContext.ContainsKey(varName))
@@ -1219,7 +1218,7 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 // Position assignments that are plain copies of another variable or array element
                 // are not inlined; only computed expressions are substituted.
-                if (!assignment.symbol.IsOperator(OperatorTypes.VariableAssignment)
+                if (!assignment.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                     || (!assignment.children[1].IsVariableRef()
                         && !assignment.children[1].IsArrayIndexer()))
                 {
@@ -1305,7 +1304,7 @@ namespace Quasar.Compiler.KernelTransforms
                     }
                     else
                     {
-                        platformTarget = PlatformTargets.All;
+                        platformTarget = PlatformTargets.Default;
                     }
 
                     if (val_mode != null)
@@ -1375,7 +1374,7 @@ namespace Quasar.Compiler.KernelTransforms
                 return false;
             }
             if (platformTarget.HasValue && 
-                platformTarget.Value != PlatformTargets.All 
+                platformTarget.Value != PlatformTargets.Default 
                 && ktd.flags.HasFlag(KernelFlags.KeepUniqueKernelFunction))
             {
                 // this is only relevant for GPU..
@@ -1391,7 +1390,7 @@ namespace Quasar.Compiler.KernelTransforms
                 var pseb = new PostFixExpressionBuilder();
                 pseb.variableRef("blkdim", TypeUtils.VectorType(ktd.dims, true));
                 pseb.variableRef("blkcnt", TypeUtils.VectorType(ktd.dims, true));
-                pseb.op(OperatorTypes.ArithmeticMultiply, TypeUtils.VectorType(ktd.dims, true));
+                pseb.op(OperatorTypes.OP_MULTIPLY, TypeUtils.VectorType(ktd.dims, true));
                 _autoTileSize = true;
                 _tileSize = pseb;
             }

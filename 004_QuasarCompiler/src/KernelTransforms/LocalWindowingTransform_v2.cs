@@ -12,8 +12,6 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler.FunctionTransforms;
 using Quasar.Compiler.FunctionTransforms.ParameterTuning;
 using Quasar.Compiler.KernelTransforms.CodeAttributes;
-using Quasar.Helpers;
-using Quasar.ImageProcessing;
 
 using Quasar.Computations.CoreUtils;
 
@@ -248,7 +246,7 @@ namespace Quasar.Compiler.KernelTransforms
 
             // define the "blocking" variable
 
-            var blockingVecType = longVec.AddAccessModifier(AccessModifiers.CONSTANT);
+            var blockingVecType = longVec.AddAccessModifier(AccessModifiers.@const);
             PostFixExpressionBuilder builder = new PostFixExpressionBuilder()
                 .variableDecl(BLOCKING_NAME, blockingVecType);
 
@@ -291,7 +289,7 @@ namespace Quasar.Compiler.KernelTransforms
                     int gridBlockDims = arg.typeInfo.max_dims;
 
                     var localMatType = QTypeInfo.NCubeOf(arg.typeInfo.GetElementType(), gridBlockDims);
-                    var localMatRValType = localMatType.AddAccessModifier(AccessModifiers.SHARED | AccessModifiers.LOCAL);
+                    var localMatRValType = localMatType.AddAccessModifier(AccessModifiers.shared | AccessModifiers.LOCAL);
                     if (arg.vectorSlice != null)
                     {
                         localMatRValType = new ConstrainedMatrixTypeInfo(
@@ -311,9 +309,9 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         Indexer(builder, "pos", i, gridBlockDims);
                         Indexer(builder, "blkpos", i, gridBlockDims);
-                        builder.op(OperatorTypes.Subtract, QTypeInfo.Int);
+                        builder.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                         Indexer(builder, BLOCKING_NAME, i, gridBlockDims);
-                        builder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                        builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
 
                         double minIdx, maxIdx;
                         // A dimension is treated as a window dimension unless its window min and
@@ -326,13 +324,13 @@ namespace Quasar.Compiler.KernelTransforms
                             builder.val(arg.windowMin.children[i]);
                             Indexer(builder, "blkdim", i, gridBlockDims);
                             Indexer(builder, BLOCKING_NAME, i, gridBlockDims);
-                            builder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                             builder.constant(1);
-                            builder.op(OperatorTypes.Subtract, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                             builder.val(arg.windowMax.children[i]);
-                            builder.op(OperatorTypes.Add, QTypeInfo.Int);
-                            builder.op(OperatorTypes.CreateRange, QTypeInfo.Vec); // kind of a hack here
-                            builder.op(OperatorTypes.Add, QTypeInfo.Vec);
+                            builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_DOTDOT, QTypeInfo.Vec); // kind of a hack here
+                            builder.op(OperatorTypes.OP_ADD, QTypeInfo.Vec);
                         }
                         else // singleton dimension
                         {
@@ -340,12 +338,12 @@ namespace Quasar.Compiler.KernelTransforms
                             Indexer(builder, "blkdim", i, gridBlockDims);
                             Indexer(builder, BLOCKING_NAME, i, gridBlockDims);
 
-                            builder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                             builder.constant(1);
-                            builder.op(OperatorTypes.Subtract, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
 
-                            builder.op(OperatorTypes.CreateRange, QTypeInfo.Vec); // kind of a hack here
-                            builder.op(OperatorTypes.Add, QTypeInfo.Vec);
+                            builder.op(OperatorTypes.OP_DOTDOT, QTypeInfo.Vec); // kind of a hack here
+                            builder.op(OperatorTypes.OP_ADD, QTypeInfo.Vec);
                         }
                     }
                     if (arg.vectorSlice != null)
@@ -363,7 +361,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                     ktd.AddLocalVariable(
                         BLKOFFSET_PREFIX + arg.name,
-                        longVec.AddAccessModifier(AccessModifiers.CONSTANT)
+                        longVec.AddAccessModifier(AccessModifiers.@const)
                         );
                     // blkof$ = -windowMin - (pos - blkpos) .* blocking. Adding it to a global
                     // index gives the index inside the shared tile. For example, with windowMin -1
@@ -371,12 +369,12 @@ namespace Quasar.Compiler.KernelTransforms
                     builder = new PostFixExpressionBuilder();
                     builder.variableRef(BLKOFFSET_PREFIX + arg.name, longVec)
                            .val(arg.windowMin)
-                           .op(OperatorTypes.Negate, longVec)
+                           .op(OperatorTypes.OP_NEGATE, longVec)
                            .variableRef("pos", longVec)
                            .variableRef("blkpos", longVec)
-                           .op(OperatorTypes.Subtract, longVec)
-                           .variableRef(BLOCKING_NAME, longVec).op(OperatorTypes.DotMultiply, longVec)
-                           .op(OperatorTypes.Subtract, longVec)
+                           .op(OperatorTypes.OP_SUB, longVec)
+                           .variableRef(BLOCKING_NAME, longVec).op(OperatorTypes.OP_PW_MULTIPLY, longVec)
+                           .op(OperatorTypes.OP_SUB, longVec)
                            .assign(longVec);
 
                     block.AppendExpressionInstruction(lineNumber, builder);
@@ -459,8 +457,8 @@ namespace Quasar.Compiler.KernelTransforms
                         .variableRef(posVarName, longVec) // define pos
                         .variableRef("pos", longVec)
                         .variableRef("blkpos", longVec)
-                        .op(OperatorTypes.Subtract, longVec)
-                        .variableRef(BLOCKING_NAME, longVec).op(OperatorTypes.DotMultiply, longVec);
+                        .op(OperatorTypes.OP_SUB, longVec)
+                        .variableRef(BLOCKING_NAME, longVec).op(OperatorTypes.OP_PW_MULTIPLY, longVec);
                     for (int i = 0; i < dims; ++i)
                     {
                         if (blocking[i] == 1)
@@ -471,12 +469,12 @@ namespace Quasar.Compiler.KernelTransforms
                         {
                             builder.variableRef("$w" + i, QTypeInfo.Int);
                             Indexer(builder, "blkdim", i, dims);
-                            builder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                             Indexer(builder, "blkpos", i, dims);
-                            builder.op(OperatorTypes.Add, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                         }
                     }
-                    builder.vectorCtor(dims, longVec).op(OperatorTypes.Add, longVec).assign(longVec);
+                    builder.vectorCtor(dims, longVec).op(OperatorTypes.OP_ADD, longVec).assign(longVec);
                     newBlock.InsertExpressionInstruction(newBlock.First, lineNumber, builder);
 
                     // The loops are built from the last dimension to the first, so the loop over
@@ -616,7 +614,7 @@ namespace Quasar.Compiler.KernelTransforms
                             builder.constant(blocking[k]);
                         for (; k < len; ++k)
                             builder.constant(1);
-                        builder.vectorCtor(len, constType).op(OperatorTypes.DotDivide, constType).function("ceil", 1, constType);
+                        builder.vectorCtor(len, constType).op(OperatorTypes.OP_PW_DIVIDE, constType).function("ceil", 1, constType);
 
                         ktd.dataDimensions[i].CopyFrom(builder);
 
@@ -690,7 +688,7 @@ namespace Quasar.Compiler.KernelTransforms
             foreach (var arg in args)
             {
                 foreach (var tuple in ktd.codeBlock.EnumVariableAccessesByInstruction(arg.name, false)
-                    .Where(tuple => tuple.Expr.symbol.type == SymbolTypes.ArrayInd && !tuple.Ins.IsCodeAttribute()))
+                    .Where(tuple => tuple.Expr.symbol.type == SymbolTypes.ArrayIndexer && !tuple.Ins.IsCodeAttribute()))
                 {
                     string varName = SHARED_PREFIX + arg.name;
                     string argId = BLKOFFSET_PREFIX + arg.name;

@@ -93,7 +93,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     posDim[i] = index;
                 }
-                else if (node.children[i].symbol.IsOperator(OperatorTypes.PLUS)
+                else if (node.children[i].symbol.IsOperator(OperatorTypes.OP_ADD)
                     && ExtractTerms(node.children[i], true).Count(c => IsPosIndexer(c.node, ref index)) == 1)
                 {
                     posDim[i] = index;

@@ -4,7 +4,7 @@ namespace Quasar.Compiler.KernelTransforms
 
     using Expressions;
     using CodeFactory;
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
     using Quasar.Compiler.CodeFactory.Transforms;
 
     [KernelTransform("Optimization pass"), Description(

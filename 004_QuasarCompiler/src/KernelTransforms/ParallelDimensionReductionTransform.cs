@@ -83,7 +83,7 @@ namespace Quasar.Compiler.KernelTransforms
                 return false;
             }
 
-            if (ktd.outerFunctionType != FunctionTypes.Host)
+            if (ktd.outerFunctionType != FunctionTypes.HostFunction)
             {
                 ktd.log.Log("Parallel dimension reduction transform is (currently) only supported for host functions!");
                 return false;
@@ -264,8 +264,8 @@ namespace Quasar.Compiler.KernelTransforms
                                     switch (typeId)
                                     {
                                         // accumulation using addition/subtraction
-                                        case KTypeId.Scalar:
-                                        case KTypeId.Int:
+                                        case KTypeId.scalar:
+                                        case KTypeId.iscalar:
                                             {
                                                 if (accumulators.ContainsKey(varName) == false)
                                                 {
@@ -283,8 +283,7 @@ namespace Quasar.Compiler.KernelTransforms
                                             break;
 
                                         // accumulation using matrix addition
-                                        case KTypeId.Mat:
-                                        case KTypeId.IntMat:
+                                        case KTypeId.mat:
                                             {
                                                 // A matrix accumulator takes as many bin slots as it
                                                 // has elements. Example: a 3x4 matrix gives len 12,
@@ -733,7 +732,7 @@ namespace Quasar.Compiler.KernelTransforms
                 (
                     arg => arg.name != "pos" || arg.name != "blkpos" || arg.name != "blkidx" || arg.name != "blkdim" || arg.name != "blkcnt",
                     null,
-                    new ArgumentDecl(REF_DATADIMS, TypeUtils.VectorType(ktd.dims, AccessModifiers.Const | AccessModifiers.Intent)),
+                    new ArgumentDecl(REF_DATADIMS, TypeUtils.VectorType(ktd.dims, AccessModifiers.@const | AccessModifiers.Intent)),
                     new ArgumentDecl(REF_ROWS, QTypeInfo.Int),
                     new ArgumentDecl(REF_COLS, QTypeInfo.Int),
                     new ArgumentDecl(REF_STRIDE, QTypeInfo.Int)
@@ -767,7 +766,7 @@ namespace Quasar.Compiler.KernelTransforms
                     );
                 }
 
-                ktd.function.descriptor.flags |= FunctionFlags.UsingSharedMemory | FunctionFlags.IterativePrimitive;
+                ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory | FunctionFlags.IterativePrimitive;
             }
 
             public void ModifyParallelDo(KernelTransformData ktd, int[] reductionDimension, int nDims, LineNumberRange lineNumber)
@@ -891,12 +890,12 @@ namespace Quasar.Compiler.KernelTransforms
                         post.constant(1);
                         post.arrayIndexer("blkpos", 1, QTypeInfo.Int);
                         post.constant(1);                        
-                        post.op(OperatorTypes.Add_Int, QTypeInfo.Int);
+                        post.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                         post.constant(2);
                         post.arrayIndexer("blkdim", 1, QTypeInfo.Int);
-                        post.op(OperatorTypes.Mul_Int, QTypeInfo.Int);
+                        post.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         post.constant(1);
-                        post.op(OperatorTypes.Sub_Int, QTypeInfo.Int);
+                        post.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                         post.arrayIndexer(accumulator.Value.GetBinsName(GeneratorTypes.Batched), 2, elemType);
                         post.constant(0);
 
@@ -933,7 +932,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     // position gets its partial sum.
                                     if (isPrefixSum == false)
                                     {
-                                        lhs.CopyFrom(new ExpressionTreeNode(new Symbol(SymbolTypes.Identifier, accumInfo.NewName), type));
+                                        lhs.CopyFrom(new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, accumInfo.NewName), type));
                                     }
                                     else
                                     {
@@ -974,10 +973,10 @@ namespace Quasar.Compiler.KernelTransforms
                         post.arrayIndexer("blkpos", 1, QTypeInfo.Int);
                         post.constant(2);
                         post.arrayIndexer("blkdim", 1, QTypeInfo.Int);
-                        post.op(OperatorTypes.Mul_Int, QTypeInfo.Int);
+                        post.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         post.constant(2);
                         post.arrayIndexer("blkpos", 1, QTypeInfo.Int);
-                        post.op(OperatorTypes.Add_Int, QTypeInfo.Int);
+                        post.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                         post.arrayIndexer(accumulator.Value.GetBinsName(GeneratorTypes.Batched), 2, elemType);
 
                         post.assign(elemType);
@@ -998,7 +997,7 @@ namespace Quasar.Compiler.KernelTransforms
                         // The result is read from the first slot of the thread's row,
                         // blkpos[1]*blkdim[2], after the tree reduction. An indexed accumulator is
                         // addressed at pos[0]*stride+pos[1].
-                        if (accumulator.Value.lhs.symbol.type == SymbolTypes.Identifier)
+                        if (accumulator.Value.lhs.symbol.type == SymbolTypes.Variable)
                         {
                             expb.val((QValue) accumulator.Key);
                         }
@@ -1007,10 +1006,10 @@ namespace Quasar.Compiler.KernelTransforms
                             expb.constant(0);
                             expb.arrayIndexer(REF_POS, 1, QTypeInfo.Int);
                             expb.variableRef(REF_STRIDE, QTypeInfo.Int);
-                            expb.op(OperatorTypes.Mul_Int, QTypeInfo.Int);
+                            expb.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                             expb.constant(1);
                             expb.arrayIndexer(REF_POS, 1, QTypeInfo.Int);
-                            expb.op(OperatorTypes.Add_Int, QTypeInfo.Int);
+                            expb.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                             expb.arrayIndexer(accumulator.Key, 1);
                         }
                         expb.constantSlice(accumulator.Value.offset, accumulator.Value.length);
@@ -1018,12 +1017,12 @@ namespace Quasar.Compiler.KernelTransforms
                         expb.arrayIndexer("blkpos", 1, QTypeInfo.Int);
                         expb.constant(2);
                         expb.arrayIndexer("blkdim", 1, QTypeInfo.Int);
-                        expb.op(OperatorTypes.Mul_Int, QTypeInfo.Int);
+                        expb.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         expb.arrayIndexer(accumulator.Value.GetBinsName(GeneratorTypes.Batched), 2);
 
                         // Integer accumulators are stored as bins of the shared element type, so
                         // they are cast back to int on write.
-                        if (accumulator.Value.typeId == KTypeId.Int || accumulator.Value.typeId == KTypeId.IntMat)
+                        if (accumulator.Value.typeId == KTypeId.iscalar || accumulator.Value.typeId == KTypeId.mat)
                         {
                             expb.function("int", 1);
                         }
@@ -1110,7 +1109,7 @@ namespace Quasar.Compiler.KernelTransforms
             public void UpdateKernelFunctionArgs(KernelTransformData ktd, Dictionary<string, AccumulatorInfo> accumulators, bool isPrefixSum)
             {                
                 ktd.AddSpecialArgsToKernelFunction(CodeBlock.AddSpecialArgsFlags.BlkPos | CodeBlock.AddSpecialArgsFlags.BlkDim | CodeBlock.AddSpecialArgsFlags.BlkIdx | CodeBlock.AddSpecialArgsFlags.BlkCnt);
-                ktd.function.descriptor.flags |= FunctionFlags.UsingSharedMemory | FunctionFlags.IterativePrimitive;
+                ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory | FunctionFlags.IterativePrimitive;
             }
 
             public void ExtractUserCode(KernelTransformData ktd, out CodeBlock userCode)
@@ -1144,7 +1143,7 @@ namespace Quasar.Compiler.KernelTransforms
                     // otherwise the declared dimensions of the rhs variable.
                     var numDims = Utils_II.IsScalar(accumulator.rhs.TypeInfo) ? ktd.dims : ktd.LookupType(varName).max_dims;
                     var matType = QTypeInfo.NCubeOf(accumulator.elemType, numDims);
-                    var sharedMat = matType.AddAccessModifier(AccessModifiers.Shared);
+                    var sharedMat = matType.AddAccessModifier(AccessModifiers.shared);
 
                     body.AppendCodeAttribute(lineNumber, new CodeAttribute("kernel_tiling_predication"));
 
@@ -1201,11 +1200,11 @@ namespace Quasar.Compiler.KernelTransforms
                             expb.constant(i);
                             expb.arrayIndexer("blkpos", 1);
                             expb.constant(0);
-                            expb.op(OperatorTypes.Equals_Int, QTypeInfo.Int);
+                            expb.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
 
                             if(++count>=2)
                             {
-                                expb.op(OperatorTypes.LOr_Int, QTypeInfo.Int);
+                                expb.op(OperatorTypes.OP_LOG_OR, QTypeInfo.Int);
                             }
                         }
                     }

@@ -160,7 +160,7 @@ namespace Quasar.Compiler.KernelTransforms
                 return false;
             }
 
-            if (ktd.outerFunctionType != FunctionTypes.Host)
+            if (ktd.outerFunctionType != FunctionTypes.HostFunction)
             {
                 ktd.log.Log("Parallel reduction transform is (currently) only supported for host functions!");
                 return false;
@@ -267,9 +267,9 @@ namespace Quasar.Compiler.KernelTransforms
 
                             switch (accumulatorTypeId)
                             {
-                                case KTypeId.Int:
-                                case KTypeId.Scalar:
-                                case KTypeId.Complex:
+                                case KTypeId.iscalar:
+                                case KTypeId.scalar:
+                                case KTypeId.cscalar:
                                 {
                                     // If the same accumulator appears more than once, the first
                                     // occurrence keeps its index, grid block and operator. The
@@ -297,9 +297,9 @@ namespace Quasar.Compiler.KernelTransforms
                                     }
                                     break;
                                 }
-                                case KTypeId.Vector:
-                                case KTypeId.IVector:
-                                case KTypeId.CVector:
+                                case KTypeId.vec:
+                                case KTypeId.ivecX:
+                                case KTypeId.cvec:
                                 {
                                     var numel = accumulator.TypeInfo.InferMatrixSize().Prod();
 
@@ -334,7 +334,7 @@ namespace Quasar.Compiler.KernelTransforms
                             // The condition compares one value against two different constants
                             // with ||, so it holds for every type id and this line sets Single
                             // unconditionally.
-                            if (accumulatorTypeId != KTypeId.Scalar || accumulatorTypeId != KTypeId.Vector)
+                            if (accumulatorTypeId != KTypeId.scalar || accumulatorTypeId != KTypeId.vec)
                                 generatorType = GeneratorTypes.Single;
                         }
 
@@ -431,8 +431,8 @@ namespace Quasar.Compiler.KernelTransforms
             if (accumulator.algorithm != Algorithm.SharedMemory && accumulator.algorithm != Algorithm.WarpShuffle)
                 return false;
 
-            if (accumulator.opType != OperatorTypes.Add && accumulator.opType != OperatorTypes.Mul &&
-                accumulator.opType != OperatorTypes.Max && accumulator.opType != OperatorTypes.Min)
+            if (accumulator.opType != OperatorTypes.OP_ADD && accumulator.opType != OperatorTypes.OP_MULTIPLY &&
+                accumulator.opType != OperatorTypes.OP_MAX && accumulator.opType != OperatorTypes.OP_MIN)
                 return false;
 
             // Block index and block count are passed as vectors of the kernel's dimensionality,
@@ -473,9 +473,9 @@ namespace Quasar.Compiler.KernelTransforms
             var kernelCall = f.ReturnNode;
             var newArgs = new Dictionary<string, ArgumentDecl>();
             newArgs.Add("blkpos",
-                        new ArgumentDecl("blkpos", TypeUtils.VectorType(nDims, AccessModifiers.Const, true)));
+                        new ArgumentDecl("blkpos", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
             newArgs.Add("blkdim",
-                        new ArgumentDecl("blkdim", TypeUtils.VectorType(nDims, AccessModifiers.Const, true)));
+                        new ArgumentDecl("blkdim", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
 
             //Add 'coalesced_thread_group' as an argument (if necessary)
             if (useWarpShuffle)
@@ -488,11 +488,11 @@ namespace Quasar.Compiler.KernelTransforms
 
             if (usePinnedHostMem)
             {
-                newArgs["blkidx"] = new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.Const, true));
+                newArgs["blkidx"] = new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.@const, true));
                 // blkcnt is needed only when dims is greater than 1, so that pos2ind can turn the
                 // block index vector into a linear block number.
                 if (ktd.dims > 1)
-                    newArgs["blkcnt"] = new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.Const, true));
+                    newArgs["blkcnt"] = new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.@const, true));
             }
 
             // Arguments whose names match the injected ones are dropped first, so each of these
@@ -501,7 +501,7 @@ namespace Quasar.Compiler.KernelTransforms
             // A shared-memory or warp-shuffle reduction needs thread-block barriers, so the
             // function is flagged for block and group synchronization.
             ktd.function.descriptor.flags |= (useSharedMem || useWarpShuffle)
-                                                 ? FunctionFlags.ThreadBlockAndThreadGroupSync
+                                                 ? FunctionFlags.UseSynchronization
                                                  : 0;
 
             try
@@ -610,11 +610,11 @@ namespace Quasar.Compiler.KernelTransforms
 
             foreach (var i in ggAdjustedGridBlock)
             {
-                if (i.Type == InstructionTypes.Expression)
+                if (i.Type == InstructionTypes.II_EXPRESSION)
                 {
                     var expr = i.Expr;
                     if (expr != null)
-                        expr.Visit(ExpressionTreeNode.VisitingStrategy.BottomUpWhile, n =>
+                        expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, n =>
                         {
                             if (n.symbol.IsAssignmentOperator())
                             {
@@ -627,7 +627,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 if (accumulators.TryGetValue(ctx, out acc))
                                 {
                                     ctx.CopyFrom(
-                                        new ExpressionTreeNode(new Symbol(SymbolTypes.Iterator, acc.NewName)));
+                                        new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, acc.NewName)));
                                     return false;
                                 }
                             }
@@ -728,9 +728,9 @@ namespace Quasar.Compiler.KernelTransforms
                             // The templates are written with Min as a placeholder, so they need no
                             // rewriting for Min. For any other operator, Min assignments are
                             // replaced with the accumulator's own operator.
-                            if (accumulator.opType != OperatorTypes.Min)
+                            if (accumulator.opType != OperatorTypes.OP_MIN)
                             {
-                                foreach (var assignment in cb2.EnumAssignments().Where(assignment => assignment.symbol.IsOperator(OperatorTypes.Min)))
+                                foreach (var assignment in cb2.EnumAssignments().Where(assignment => assignment.symbol.IsOperator(OperatorTypes.OP_MIN)))
                                 {
                                     assignment.symbol.Set(new Symbol(SymbolTypes.Operator, accumulator.opType, 2));
                                 }
@@ -751,7 +751,7 @@ namespace Quasar.Compiler.KernelTransforms
                     // ensures that every warp has written its bin before warp 0 reads the bins.
                     codeBlock.AppendInstruction(InstructionNodes.CreateNop(lineNumber), noCopy: true);
                     codeBlock.AppendInstruction(new InstructionNodes.Keyword(lineNumber,
-                                                                             KeywordTypes.ThreadBlockBarrier));
+                                                                             KeywordTypes.KW_SYNCTHREADS));
 
                     foreach (var accumulator in accumulators.Values.Where(acc => acc.algorithm == Algorithm.WarpShuffle))
                     {
@@ -795,7 +795,7 @@ namespace Quasar.Compiler.KernelTransforms
                         // 3-element vector at off 0 and idx 0, threads 0, 1 and 2 each handle one
                         // element.
                         pfeb.constant(idx + off + accumulator.length);
-                        pfeb.op(OperatorTypes.IsLess, QTypeInfo.Int);
+                        pfeb.op(OperatorTypes.OP_LESS, QTypeInfo.Int);
                         var condition = pfeb;
 
                         CodeBlock block1 = new CodeBlock(true);
@@ -811,7 +811,7 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 pfeb.variableRef(odims, QTypeInfo.Int);
                                 pfeb.constant(off + idx);
-                                pfeb.op(OperatorTypes.Minus, QTypeInfo.Int);
+                                pfeb.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                                 pfeb.arrayIndexer(accumulator.lhs.GetVariableName(), 1, accumulator.elemType);
                             }
                             else
@@ -821,14 +821,14 @@ namespace Quasar.Compiler.KernelTransforms
 
                                 pfeb.variableRef(odims, QTypeInfo.Int);
                                 pfeb.constant(off + idx);
-                                pfeb.op(OperatorTypes.Minus, QTypeInfo.Int);
+                                pfeb.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                                 pfeb.arrayIndexer(1, QTypeInfo.Int);
                                 pfeb.arrayIndexer(accumulator.lhs.GetVariableName(), accumulator.lhs.children.Length, accumulator.elemType);
                             }
                         }
                         pfeb.variableRef(odims, QTypeInfo.Int);
                         pfeb.constant(off + idx);
-                        pfeb.op(OperatorTypes.Minus, QTypeInfo.Int);
+                        pfeb.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                         // Bins are read at block position 0 in every dimension, where the tree
                         // reduction leaves the block total.
                         for (var j = 0; j < nDims; j++)
@@ -871,7 +871,7 @@ namespace Quasar.Compiler.KernelTransforms
                     var pfeb = new PostFixExpressionBuilder();
                     pfeb.variableRef(THREADIDX_NAME, QTypeInfo.Int);
                     pfeb.constant(0);
-                    pfeb.op(OperatorTypes.IsEq, QTypeInfo.Int);
+                    pfeb.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
                     var condition = (ExpressionTreeNode)pfeb;
 
                     var newSnippet = new CodeBlock(true);
@@ -975,7 +975,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 pfeb.arrayIndexer(argName, 1, accumulator.elemType);
                             }
                             pfeb.val(assignment.children[1]);
-                            pfeb.op(OperatorTypes.Assign, accumulator.elemType);
+                            pfeb.op(OperatorTypes.OP_ASSIGN, accumulator.elemType);
 
                             assignment.CopyFrom(pfeb);
                         }
@@ -1102,7 +1102,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             var tt = QTypeInfo.Int;
 
-            cb.AppendInstruction(new InstructionNodes.Keyword(lineNumber, KeywordTypes.ThreadBlockBarrier));
+            cb.AppendInstruction(new InstructionNodes.Keyword(lineNumber, KeywordTypes.KW_SYNCTHREADS));
 
             for (var i = 0; i < nDims; i++)
             {
@@ -1122,7 +1122,7 @@ namespace Quasar.Compiler.KernelTransforms
                 pfeb = new PostFixExpressionBuilder();
                 pfeb.variableRef(BIT_NAME);
                 pfeb.val(GetIndexer("blkdim", nDims, i));
-                pfeb.op(OperatorTypes.IsLess, tt);
+                pfeb.op(OperatorTypes.OP_LESS, tt);
                 var whileStatement = (ExpressionTreeNode)pfeb;
 
                 CodeBlock whileBlock = new CodeBlock(true);
@@ -1132,8 +1132,8 @@ namespace Quasar.Compiler.KernelTransforms
                 pfeb.constant(2);
                 pfeb.variableRef(BIT_NAME);
                 pfeb.val(GetIndexer("blkpos", nDims, i));
-                pfeb.op(OperatorTypes.Multiply, tt);
-                pfeb.op(OperatorTypes.Multiply, tt);
+                pfeb.op(OperatorTypes.OP_MULTIPLY, tt);
+                pfeb.op(OperatorTypes.OP_MULTIPLY, tt);
                 pfeb.assign(tt);
                 whileBlock.AppendExpressionInstruction(lineNumber, pfeb);
 
@@ -1142,24 +1142,24 @@ namespace Quasar.Compiler.KernelTransforms
                 pfeb = new PostFixExpressionBuilder();
                 pfeb.variableRef(INDEX_NAME);
                 pfeb.variableRef(BIT_NAME);
-                pfeb.op(OperatorTypes.Plus, tt);
+                pfeb.op(OperatorTypes.OP_ADD, tt);
                 pfeb.val(GetIndexer("blkdim", nDims, i));
                 // Skips the partner when index + bit falls outside the block. For example, with
                 // blkdim 6 and bit 4, index 0 pairs with 4, but index 8 would not qualify.
-                pfeb.op(OperatorTypes.IsLess);
+                pfeb.op(OperatorTypes.OP_LESS);
 
                 GenerateSharedMemAccumulation(accumulators, lineNumber, nDims, numEntries, i, subBlock,
                                               generatorType);
 
                 whileBlock.AppendBlock(CodeBlock.MakeIf((ExpressionTreeNode)pfeb, subBlock));
 
-                whileBlock.AppendInstruction(new InstructionNodes.Keyword(lineNumber, KeywordTypes.ThreadBlockBarrier),
+                whileBlock.AppendInstruction(new InstructionNodes.Keyword(lineNumber, KeywordTypes.KW_SYNCTHREADS),
                                              noCopy: true);
 
                 pfeb = new PostFixExpressionBuilder();
                 pfeb.variableRef(BIT_NAME);
                 pfeb.constant(2);
-                pfeb.op(OperatorTypes.Mul);
+                pfeb.op(OperatorTypes.OP_MULTIPLY);
                 whileBlock.AppendExpressionInstruction(lineNumber, pfeb);
 
                 cb.AppendBlock(CodeBlock.MakeWhile(whileStatement, whileBlock));
@@ -1182,7 +1182,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // The element-type flags move into a type parameter, so the scalar keeps its
                     // named type for name mangling.
-                    argType.typeParameters = new[]{new QTypeInfo(QValue.Types.Int, 0, argType.flags & (QTypeInfo.Flags.TemplateElementType | QTypeInfo.Flags.HasElementType))}; //copy type descriptor attributes from scalar type
+                    argType.typeParameters = new[]{new QTypeInfo(QValue.Types.QVT_SCALAR, 0, argType.flags & (QTypeInfo.Flags.TemplateElementType | QTypeInfo.Flags.HasElementType))}; //copy type descriptor attributes from scalar type
                     argType.flags &= ~(QTypeInfo.Flags.TemplateElementType | QTypeInfo.Flags.HasElementType);
                 }
             }
@@ -1198,13 +1198,13 @@ namespace Quasar.Compiler.KernelTransforms
         {
             switch (opType)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     return "sum";
-                case OperatorTypes.Mul:
+                case OperatorTypes.OP_MULTIPLY:
                     return "prod";
-                case OperatorTypes.Max:
+                case OperatorTypes.OP_MAX:
                     return nArgs == 1 ? "max" : "maxdim";
-                case OperatorTypes.Min:
+                case OperatorTypes.OP_MIN:
                     return nArgs == 1 ? "min" : "mindim";
                 default:
                     throw new NotImplementedException();
@@ -1381,28 +1381,28 @@ namespace Quasar.Compiler.KernelTransforms
         {
             switch (opType)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     builder.add();
                     break;
-                case OperatorTypes.Mul:
+                case OperatorTypes.OP_MULTIPLY:
                     builder.mul();
                     break;
-                case OperatorTypes.Sub:
+                case OperatorTypes.OP_SUB:
                     builder.subtract();
                     break;
-                case OperatorTypes.Or:
+                case OperatorTypes.OP_LOG_OR:
                     builder.function("or", 2);
                     break;
-                case OperatorTypes.And:
+                case OperatorTypes.OP_LOG_AND:
                     builder.function("and", 2);
                     break;
-                case OperatorTypes.Xor:
+                case OperatorTypes.OP_LOG_XOR:
                     builder.function("xor", 2);
                     break;
-                case OperatorTypes.Min:
+                case OperatorTypes.OP_MIN:
                     builder.function("min", 2);
                     break;
-                case OperatorTypes.Max:
+                case OperatorTypes.OP_MAX:
                     builder.function("max", 2);
                     break;
                 default:
@@ -1419,14 +1419,14 @@ namespace Quasar.Compiler.KernelTransforms
             var pfeb = new PostFixExpressionBuilder();
             switch (accumulator.typeId)
             {
-                case KTypeId.Int:
-                case KTypeId.Scalar:
-                case KTypeId.Complex:
+                case KTypeId.iscalar:
+                case KTypeId.scalar:
+                case KTypeId.cscalar:
                     pfeb.constant(accumulator.GetOffset(generatorType));
                     break;
-                case KTypeId.Vector:
-                case KTypeId.IVector:
-                case KTypeId.CVector:
+                case KTypeId.vec:
+                case KTypeId.ivecX:
+                case KTypeId.cvec:
                     pfeb.constantSlice(accumulator.GetOffset(generatorType), accumulator.length);
                     break;
             }
@@ -1450,122 +1450,122 @@ namespace Quasar.Compiler.KernelTransforms
 
             // Stays 0 for non-vector types, so vec1_correction leaves them unchanged.
             var numElem = 0;
-            if (accumulatorInfo.typeId == KTypeId.Vector || accumulatorInfo.typeId == KTypeId.IVector || accumulatorInfo.typeId == KTypeId.CVector)
+            if (accumulatorInfo.typeId == KTypeId.vec || accumulatorInfo.typeId == KTypeId.ivecX || accumulatorInfo.typeId == KTypeId.cvec)
                 numElem = accumulator.TypeInfo.InferMatrixSize().Prod();
 
             // Each accumulator starts at the identity of its operator: 0 for Add, Sub, Xor and Or,
             // 1 for Mul, and the extreme value opposite to the operator for Min and Max.
             switch (accumulatorInfo.opType)
             {
-                case OperatorTypes.Add:
-                case OperatorTypes.Sub:
-                case OperatorTypes.Xor:
-                case OperatorTypes.Or:
+                case OperatorTypes.OP_ADD:
+                case OperatorTypes.OP_SUB:
+                case OperatorTypes.OP_LOG_XOR:
+                case OperatorTypes.OP_LOG_OR:
                 {
                     switch (vec1_correction(accumulatorInfo.typeId, numElem))
                     {
-                        case KTypeId.Int:
+                        case KTypeId.iscalar:
                             pfeb.constant(0);
                             break;
-                        case KTypeId.Scalar:
+                        case KTypeId.scalar:
                             pfeb.constant(0.0);
                             break;
-                        case KTypeId.Complex:
+                        case KTypeId.cscalar:
                             pfeb.constant(new Complex(0.0, 0.0));
                             break;
-                        case KTypeId.Vector:
-                        case KTypeId.IVector:
+                        case KTypeId.vec:
+                        case KTypeId.ivecX:
                             pfeb.constant(numElem);
                             pfeb.function("zeros", 1);
                             break;
-                        case KTypeId.CVector:
+                        case KTypeId.cvec:
                             pfeb.constant(numElem);
                             pfeb.function("czeros", 1);
                             break;
                     }
                 } break;
-                case OperatorTypes.Mul:
+                case OperatorTypes.OP_MULTIPLY:
                 {
                     switch (vec1_correction(accumulatorInfo.typeId, numElem))
                     {
-                        case KTypeId.Int:
+                        case KTypeId.iscalar:
                             pfeb.constant(1);
                             break;
-                        case KTypeId.Scalar:
+                        case KTypeId.scalar:
                             pfeb.constant(1.0);
                             break;
-                        case KTypeId.Complex:
+                        case KTypeId.cscalar:
                             pfeb.constant(new Complex(1.0, 0.0));
                             break;
-                        case KTypeId.Vector:
-                        case KTypeId.IVector:
+                        case KTypeId.vec:
+                        case KTypeId.ivecX:
                             pfeb.constant(numElem);
                             pfeb.function("ones", 1);
                             break;
-                        case KTypeId.CVector:
+                        case KTypeId.cvec:
                             pfeb.constant(numElem);
                             pfeb.function("ones", 1);
                             pfeb.function("complex", 1);
                             break;
                     }
                 } break;
-                case OperatorTypes.And:
+                case OperatorTypes.OP_LOG_AND:
                 {
                     switch (vec1_correction(accumulatorInfo.typeId, numElem))
                     {
-                        case KTypeId.Int:
+                        case KTypeId.iscalar:
                             // int.MaxValue is used as the all-bits start value for And. It has no
                             // sign bit set.
                             pfeb.constant(int.MaxValue);
                             break;
-                        case KTypeId.Scalar:
+                        case KTypeId.scalar:
                             throw new NotSupportedException();
-                        case KTypeId.IVector:
+                        case KTypeId.ivecX:
                             pfeb.constant(numElem);
                             pfeb.function("ones", 1);
                             pfeb.constant(int.MaxValue);
                             pfeb.mul();
                             break;
-                        case KTypeId.Vector:
-                        case KTypeId.Complex:
-                        case KTypeId.CVector:
+                        case KTypeId.vec:
+                        case KTypeId.cscalar:
+                        case KTypeId.cvec:
                             throw new NotSupportedException();
                     }
                 } break;
-                case OperatorTypes.Min:
-                case OperatorTypes.Max:
+                case OperatorTypes.OP_MIN:
+                case OperatorTypes.OP_MAX:
                 {
                     switch (vec1_correction(accumulatorInfo.typeId, numElem))
                     {
-                        case KTypeId.Int:
-                            if (accumulatorInfo.opType == OperatorTypes.Min)
+                        case KTypeId.iscalar:
+                            if (accumulatorInfo.opType == OperatorTypes.OP_MIN)
                                 pfeb.constant(int.MaxValue);
                             else
                                 pfeb.constant(int.MinValue);
                             break;
-                        case KTypeId.Scalar:
-                            if (accumulatorInfo.opType == OperatorTypes.Min)
+                        case KTypeId.scalar:
+                            if (accumulatorInfo.opType == OperatorTypes.OP_MIN)
                                 pfeb.constant(typeEnvironment.ScalarMaxValue);
                             else
                                 pfeb.constant(typeEnvironment.ScalarMinValue);
                             break;
-                        case KTypeId.Vector:
-                        case KTypeId.IVector:
+                        case KTypeId.vec:
+                        case KTypeId.ivecX:
                             pfeb.constant(numElem);
                             pfeb.function("ones", 1);
-                            if (accumulatorInfo.opType == OperatorTypes.Min)
+                            if (accumulatorInfo.opType == OperatorTypes.OP_MIN)
                                 pfeb.constant(typeEnvironment.ScalarMaxValue);
                             else
                                 pfeb.constant(typeEnvironment.ScalarMinValue);
                             pfeb.mul();
                             break;
-                        case KTypeId.Complex:
-                        case KTypeId.CVector:
+                        case KTypeId.cscalar:
+                        case KTypeId.cvec:
                             throw new NotSupportedException();
                     }
                 } break;
                 default:
-                    if (accumulatorInfo.opType == OperatorTypes.Invalid)
+                    if (accumulatorInfo.opType == OperatorTypes.OP_INVALID)
                         throw new GenericCompilerException("Invalid operator for parallel reduction: `{0}`", accumulator);
                     else
                         throw new GenericCompilerException("Accumulation {0}: the specified operator `{1}` has not been implemented yet", accumulator, Utils.ToCustomString(accumulatorInfo.opType));
@@ -1585,8 +1585,8 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 switch (typeId)
                 {
-                    case KTypeId.Vector: return KTypeId.Scalar;
-                    case KTypeId.IVector: return KTypeId.Int;
+                    case KTypeId.vec: return KTypeId.scalar;
+                    case KTypeId.ivecX: return KTypeId.iscalar;
                 }
             }
             return typeId;
@@ -1606,7 +1606,7 @@ namespace Quasar.Compiler.KernelTransforms
             var dtype = QTypeInfo.NCubeOf(elemType, numDims + 1);
             var isScalar = elemType.Equals(QTypeInfo.Scalar) || elemType.Equals(QTypeInfo.ConstScalar);
 
-            dtype.access_modifier |= AccessModifiers.SharedMem;
+            dtype.access_modifier |= AccessModifiers.shared;
 
             pfeb.variableDecl(binsName, dtype);
             if (!isScalar)
@@ -1632,7 +1632,7 @@ namespace Quasar.Compiler.KernelTransforms
                 pfeb.variableRef("blkdim");
                 pfeb.function("prod", 1);
                 pfeb.constant(32);
-                pfeb.op(OperatorTypes.Div);
+                pfeb.op(OperatorTypes.OP_DIVIDE);
                 pfeb.function("int", 1);
             }
 
@@ -1643,7 +1643,7 @@ namespace Quasar.Compiler.KernelTransforms
             else
                 pfeb.function("shared_T", numDims + 2);
 
-            pfeb.op(OperatorTypes.Assign);
+            pfeb.op(OperatorTypes.OP_ASSIGN);
 
             newSnippet.AppendExpressionInstruction(lineNumber, pfeb);
             contextProvider.AddLocalVariable(binsName, dtype);

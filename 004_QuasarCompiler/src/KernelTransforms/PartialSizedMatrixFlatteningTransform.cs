@@ -37,7 +37,7 @@ namespace Quasar.Compiler.KernelTransforms
                 ktd.log.Log("`parallel_do` statement could not be identified.");
                 return false;
             }
-            if (ktd.outerFunctionType != FunctionTypes.HOST)
+            if (ktd.outerFunctionType != FunctionTypes.HostFunction)
             {
                 ktd.log.Log("This optimization cannot be applied within device functions!");
                 return false;
@@ -220,16 +220,16 @@ namespace Quasar.Compiler.KernelTransforms
             ktd.codeBlock.PushRange(ktd.kernelBody);
             
             foreach (var access in ktd.codeBlock.EnumExpressions().
-                Where(node => node.symbol.type == SymbolTypes.TERMINAL || node.symbol.type == SymbolTypes.FUNCTION))
+                Where(node => node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.Function))
             {
-                if (access.symbol.type == SymbolTypes.FUNCTION)
+                if (access.symbol.type == SymbolTypes.Function)
                 {
                     // Function nodes are turned back out of row-column form before the rewrite, so
                     // their children appear as plain indices.
                     access.UnconvertToRNF();
                 }
 
-                if (access.symbol.type == SymbolTypes.TERMINAL && matrixVars.Contains(ExpressionTreeNodeUtils.MakeVariableRef(access.GetVariableName())))
+                if (access.symbol.type == SymbolTypes.Variable && matrixVars.Contains(ExpressionTreeNodeUtils.MakeVariableRef(access.GetVariableName())))
                 {
                     var origVarRef = matrixVars.First(v => v.IsVariableRefWithName(access.GetVariableName()));
 
@@ -243,7 +243,7 @@ namespace Quasar.Compiler.KernelTransforms
                         builder.val(access.children[i]);
                         if (i > 0)
                         {
-                            builder.op(OperatorTypes.ADD, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                         }
                         if (i < origVarRef.TypeInfo.max_dims - 1)
                         {
@@ -255,7 +255,7 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 builder.variableRef(access.GetVariableName() + "$rdim" + (i + 1), QTypeInfo.Int);
                             }
-                            builder.op(OperatorTypes.MUL, QTypeInfo.Int);
+                            builder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         }
                     }
                     builder.arrayIndexer(access.GetVariableName(), 1, access.TypeInfo);

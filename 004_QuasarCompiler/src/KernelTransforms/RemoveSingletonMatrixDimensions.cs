@@ -67,7 +67,7 @@ namespace Quasar.Compiler.KernelTransforms
                                          where g.Count() == 1 && IsOptimizableVariable(g.First(), out singletonMask)
                                          where ktd.codeBlock.EnumVariableAccesses(g.First().GetVariableName(), false).All(
                                                     access => (access.parent != null && access.parent.symbol.IsOperator(Quasar.Compiler.Expressions.OperatorTypes.OP_ASSIGN))
-                                                        || (access.parent != null && access.parent.symbol.type == Quasar.Compiler.Expressions.SymbolTypes.ELEMENT_OPERATOR)
+                                                        || (access.parent != null && access.parent.symbol.type == Quasar.Compiler.Expressions.SymbolTypes.ArrayIndexer)
                                                         || (access.parent != null && access.parent.IsFunction("numel"))
                                                         || (access.IsArrayIndexer())
                                                 )
@@ -133,7 +133,7 @@ namespace Quasar.Compiler.KernelTransforms
                             }
 
                         // skip element ops
-                        if (!is_assignment && (access.parent != null) && (access.parent.symbol.type == SymbolTypes.ELEMENT_OPERATOR))
+                        if (!is_assignment && (access.parent != null) && (access.parent.symbol.type == SymbolTypes.ArrayIndexer))
                         {
                             // The element operator is reverted from RNF, and the indexer is looked
                             // for on the parent node instead.

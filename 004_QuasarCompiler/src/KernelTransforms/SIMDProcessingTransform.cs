@@ -45,20 +45,20 @@ namespace Quasar.Compiler.KernelTransforms
                 if(simdWidth == 0)
                 {
                     simdWidth = 4; // default simdWidth
-                    if(ktd.function.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.QMatrix && IsHalfFloatType(arg.type.GetElementType())))
+                    if(ktd.function.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.QVT_MATRIX && IsHalfFloatType(arg.type.GetElementType())))
                         simdWidth = 2;
 
                     // All() is true when there are no input arguments, so an argument-less kernel
                     // also drops to width 2 when the scalar type is float.
-                    if(ktd.function.descriptor.inArgs.All(arg => arg.type.typeSpec == QValue.Types.QMatrix && arg.type.IsComplexScalarMatrix()) &&
-                            ktd.compiler.Settings.typeEnvironment.ScalarType == QValue.Types.QFloat)
+                    if(ktd.function.descriptor.inArgs.All(arg => arg.type.typeSpec == QValue.Types.QVT_MATRIX && arg.type.IsComplexScalarMatrix()) &&
+                            ktd.compiler.Settings.typeEnvironment.ScalarType == QValue.Types.QVT_SCALAR)
                     {
                         simdWidth = 2;
                     }
 
                     // Int8 matrices override the earlier choice with separate widths: 16 on CPU
                     // and 4 on GPU.
-                    if(ktd.function.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.QMatrix && IsInt8Type(arg.type.GetElementType())))
+                    if(ktd.function.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.QVT_MATRIX && IsInt8Type(arg.type.GetElementType())))
                     {
                         simdWidthExprCpu = 16;
                         simdWidthExprGpu = 4;
@@ -95,7 +95,7 @@ namespace Quasar.Compiler.KernelTransforms
                 // Masking the platform with the CPU and GPU flags splits one target into two
                 // attributes, so each side gets its own tiling width.
                 GenerateKernelTilingAttribute(ktd, (platform & PlatformTargets.CPU).ToString(), ExpressionTreeNodeUtils.MakeConstant(simdWidthExprCpu.Value));
-                GenerateKernelTilingAttribute(ktd, (platform & PlatformTargets.GPUAll).ToString(), ExpressionTreeNodeUtils.MakeConstant(simdWidthExprGpu.Value));
+                GenerateKernelTilingAttribute(ktd, (platform & PlatformTargets.GPU).ToString(), ExpressionTreeNodeUtils.MakeConstant(simdWidthExprGpu.Value));
             }
 
             // The range limits attribute filtering to the function body, where this transform's
@@ -132,12 +132,12 @@ namespace Quasar.Compiler.KernelTransforms
 
         static bool IsHalfFloatType(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.QFloat && ((typeInfo.flags & QTypeInfo.SpecFlags.Half) > 0);
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((typeInfo.flags & QTypeInfo.SpecFlags.Half) > 0);
         }
 
         static bool IsInt8Type(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.QFloat && ((typeInfo.flags & QTypeInfo.SpecFlags.Int8) > 0);
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((typeInfo.flags & QTypeInfo.SpecFlags.Int8) > 0);
         }
     }
 }

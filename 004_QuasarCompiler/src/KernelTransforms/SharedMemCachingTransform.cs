@@ -1,7 +1,7 @@
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.KernelTransforms.CodeAttributes;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
 using Quasar.Computations;
@@ -171,11 +171,11 @@ namespace Quasar.Compiler.KernelTransforms
                             // The multiplication is emitted only from the second sliced dimension
                             // on, because postfix order needs two operands on the stack.
                             if (++numel > 1)
-                                assertionExpr.op(OperatorTypes.Multiplication, QTypeInfo.Int);
+                                assertionExpr.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         }
 
                     assertionExpr.constant(sz);
-                    assertionExpr.op(OperatorTypes.Equal);
+                    assertionExpr.op(OperatorTypes.OP_EQUAL);
                     assertionExpr.constant(assertionExpr.ToString());
                     assertionExpr.function("assert", 2);
 
@@ -250,10 +250,10 @@ namespace Quasar.Compiler.KernelTransforms
                 // 0 for add and subtract, 1 for multiply and divide. The backward copy then folds
                 // the lanes into the global array with that operator. Only a Self argument loads
                 // the current global values.
-                var inLoadExpr = arg.opType == OperatorTypes.AtomicAdd ? MakeConstant(0.0) :
-                  arg.opType == OperatorTypes.AtomicSubtract ? MakeConstant(0.0) :
-                  arg.opType == OperatorTypes.AtomicMultiply ? MakeConstant(1.0) :
-                  arg.opType == OperatorTypes.AtomicDivide ? MakeConstant(1.0) :
+                var inLoadExpr = arg.opType == OperatorTypes.OP_ADD_ASSIGN ? MakeConstant(0.0) :
+                  arg.opType == OperatorTypes.OP_SUB_ASSIGN ? MakeConstant(0.0) :
+                  arg.opType == OperatorTypes.OP_MULTIPLY_ASSIGN ? MakeConstant(1.0) :
+                  arg.opType == OperatorTypes.OP_DIVIDE_ASSIGN ? MakeConstant(1.0) :
                   GenerateArrayIndexer(arg, "$Xsp", argTypeInfo);
 
                 var outStoreExpr = GenerateArrayIndexer(arg, "$Xsp", argTypeInfo);
@@ -307,7 +307,7 @@ namespace Quasar.Compiler.KernelTransforms
             }
 
             // build final loop
-            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.Barrier));
+            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.KW_SYNCTHREADS));
             // When the kernel is not already grouped, it is wrapped in its own grid group between
             // the two barriers. The barriers keep all loads complete before the body runs, and all
             // body writes complete before the backward copy reads the buffers.
@@ -316,9 +316,9 @@ namespace Quasar.Compiler.KernelTransforms
             cbPreamble.AppendBlock(kernelBodyCopy);
             if (!groupedGrid)
                 cbPreamble.AppendCodeAttribute(LineNumberRange.Zero, new CodeAttribute(END_GRID_GROUP));
-            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.Barrier));
+            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.KW_SYNCTHREADS));
             cbPreamble.AppendBlock(cbBwCopy);
-            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.End));
+            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.KW_END));
 
             // replace kernel body
             var replBlockRange = ktd.codeBlock.InsertBlock(ktd.kernelBody.First, cbPreamble);
@@ -345,7 +345,7 @@ namespace Quasar.Compiler.KernelTransforms
         private static void ConvertToSharedAccess(ExpressionTreeNode expr, KernelArgCodeAttribute arg, string argSharedName, string laneId, QTypeInfo argTypeInfo)
         {
             // Plain variable references, without indexing, are left unchanged.
-            if (expr.symbol.type == SymbolTypes.VarRef)
+            if (expr.symbol.type == SymbolTypes.Variable)
             {
                 // plain variable references (without indexing) are left unchanged
                 return;
@@ -354,7 +354,7 @@ namespace Quasar.Compiler.KernelTransforms
             // A single array-typed index is treated as a position vector, and each sliced
             // dimension reads its component from that vector. Otherwise the access already carries
             // one scalar index per dimension.
-            bool useConstIndexers = expr.children.Length == 1 && expr.children[0].TypeInfo.typeSpec != QValue.Types.Void && expr.children[0].TypeInfo.typeSpec == QValue.Types.Array;
+            bool useConstIndexers = expr.children.Length == 1 && expr.children[0].TypeInfo.typeSpec != QValue.Types.QVT_VOID && expr.children[0].TypeInfo.typeSpec == QValue.Types.QVT_MATRIX;
 
             var expr2 = new ExpressionTreeBuilder();
             int actualIndexers = arg.vectorSlice.Count(IsSlicer);
@@ -423,7 +423,7 @@ namespace Quasar.Compiler.KernelTransforms
             argSharedDims = 1 + arg.vectorSlice.Count(IsSlicer);
             var expr = new ExpressionTreeBuilder();
 
-            var sharedArgQType = new QTypeInfo(QValue.Types.Array, argSharedDims, argTypeInfo.access_modifier);
+            var sharedArgQType = new QTypeInfo(QValue.Types.QVT_MATRIX, argSharedDims, argTypeInfo.access_modifier);
 
             // add local variable declaration
             ktd.AddLocalVariable(argSharedName, sharedArgQType);
@@ -456,8 +456,8 @@ namespace Quasar.Compiler.KernelTransforms
 
         private static bool IsAcceptedOperator(OperatorTypes opType)
         {
-            return opType == OperatorTypes.AtomicAdd || opType == OperatorTypes.AtomicSubtract || opType == OperatorTypes.AtomicMultiply
-                || opType == OperatorTypes.AtomicDivide || opType == OperatorTypes.Self;
+            return opType == OperatorTypes.OP_ADD_ASSIGN || opType == OperatorTypes.OP_SUB_ASSIGN || opType == OperatorTypes.OP_MULTIPLY_ASSIGN
+                || opType == OperatorTypes.OP_DIVIDE_ASSIGN || opType == OperatorTypes.Self;
         }
 
         private static bool IsValidVectorSlice(ExpressionTreeNode vectorSlice, string argName)
@@ -470,7 +470,7 @@ namespace Quasar.Compiler.KernelTransforms
 
         private static bool IsSlicer(ExpressionTreeNode node)
         {
-            return node.symbol.type == SymbolTypes.VarRef && (string)node.symbol.value == ":";
+            return node.symbol.type == SymbolTypes.Variable && (string)node.symbol.value == ":";
         }
 
         private static bool HasNumLanesSet(KernelArgCodeAttribute arg, out int lanes)

@@ -114,7 +114,7 @@ namespace Quasar.Compiler.KernelTransforms
                                         sharedMemSizeBuilder.val(sharedMemBytes);
 
                                         if (!first)
-                                            sharedMemSizeBuilder.op(OperatorTypes.ADD, QTypeInfo.Int);
+                                            sharedMemSizeBuilder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 
                                         first = false;
                                     }
@@ -241,7 +241,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     ktd.compiler.ShowInformation(
                                         ktd.parallelDos[0].First().LineNumber, ktd.GetParallelDoExpr(0).symbol,
                                         true,
-                                        CompilerMessage.Types.PERFORMANCE, 7,
+                                        CompilerMessage.Types.PerformanceHint, 7,
                                         "The block size for this kernel was optimized and set to `[{0}]`", string.Join(", ", blkdim));
 
                                     UpdateBlockSize(ktd, blkdim);
@@ -298,7 +298,7 @@ namespace Quasar.Compiler.KernelTransforms
                                             total.arrayIndexer("blkdim", 1);
 
                                             if (k > 0)
-                                                total.op(OperatorTypes.MUL);
+                                                total.op(OperatorTypes.OP_MULTIPLY);
                                         }
 
                                         var totalExpr = (ExpressionTreeNode)total;
@@ -397,7 +397,7 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 ktd.compiler.ShowInformation(allocCallSite.LineNumber, s.symbol,
                                     true,
-                                    CompilerMessage.Types.WARNING, 8,
+                                    CompilerMessage.Types.Warning, 8,
                                     "You are exceeding the current maximum amount of shared memory: {0} bytes > {1} bytes.",
                                     maxSharedMem, maxThreadsPerBlock);
 
@@ -438,7 +438,7 @@ namespace Quasar.Compiler.KernelTransforms
                             var maxConcurrentBlocksPerMP = maxBtsPerMP / maxSharedMem;
 
                             ktd.compiler.ShowInformation(allocCallSite.LineNumber, warn,
-                                CompilerMessage.Types.PERFORMANCE, 6,
+                                CompilerMessage.Types.PerformanceHint, 6,
                                 "Calculated an upper bound for the amount of shared memory: {0} bytes.{1}",
                                 maxSharedMem,
                                 (maxConcurrentBlocksPerMP <= 1) ? " Reduce the amount of shared memory to allow more blocks to be processed concurrently." : string.Empty);
@@ -449,7 +449,7 @@ namespace Quasar.Compiler.KernelTransforms
                 // Report that the function uses an unlimited amount of shared memory.
                 if (ktd.function.descriptor.sharedMemSize == int.MaxValue)
                 {
-                    ktd.compiler.ShowInformation(ktd.lineNumber, true, CompilerMessage.Types.WARNING, 8,
+                    ktd.compiler.ShowInformation(ktd.lineNumber, true, CompilerMessage.Types.Warning, 8,
                         "Could not calculate the amount of shared memory required for executing this kernel (expression: `{0}`)!",
                         sharedMemSizeExpr);
                 }
@@ -482,7 +482,7 @@ namespace Quasar.Compiler.KernelTransforms
                 if (sharedMemSizeExpr != null)
                 {
                     // Report use of shared memory.
-                    ktd.function.descriptor.flags |= FunctionFlags.MayUseSharedMemory;
+                    ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory;
                 }
             }
             finally
@@ -590,7 +590,7 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         var tInfoOfChild = node.children[i].TypeInfo;
 
-                        if (tInfoOfChild.constantValue != null && tInfoOfChild.constantValue.Value.type == QValue.Types.Int32)
+                        if (tInfoOfChild.constantValue != null && tInfoOfChild.constantValue.Value.type == QValue.Types.QVT_SCALAR)
                         {
                             constSize[i] = node.children[i].TypeInfo.constantValue.Value.ToInt32();
                         }
@@ -1060,7 +1060,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             var result = new HashSet<ExpressionTreeNode>();
 
-            sharedMemBytes.Visit(ExpressionTreeNode.VisitingStrategy.PostOrderDFS, node =>
+            sharedMemBytes.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, node =>
             {
                 if (node.IsVariableRef(out string name) || node.IsArrayIndexer(out name))
                 {
@@ -1179,7 +1179,7 @@ namespace Quasar.Compiler.KernelTransforms
                 }
                 else
                 {
-                    if (node.symbol.IsOperator(OperatorTypes.MUL) && node.children.Length == 2 &&
+                    if (node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && node.children.Length == 2 &&
                         ((node.children[0].IsVariableRefWithName("blkdim") && node.children[1].IsConstantInt(out constant)) ||
                          (node.children[1].IsVariableRefWithName("blkdim") && node.children[0].IsConstantInt(out constant))))
                     {
@@ -1242,7 +1242,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // Literal dimensions and bounded dimensions fold into a single integer factor;
                     // only the unbounded remainder is kept symbolically.
-                    if (dim.symbol.type == SymbolTypes.Literal)
+                    if (dim.symbol.type == SymbolTypes.Scalar)
                     {
                         scalar *= Convert.ToInt32(dim.symbol.value);
                         continue;
@@ -1326,7 +1326,7 @@ namespace Quasar.Compiler.KernelTransforms
         /// <remarks>Example: Assume scalars `x`, `y`. Changes: `(x * 3) * (y * 5)` to: `(x * y) * (3 * 5)`.</remarks>
         private bool ExtractConstantFactors(ExpressionTreeNode node, ref int prod)
         {
-            if (node.symbol.IsOperator(OperatorTypes.MUL))
+            if (node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
             {
                 var subExpr = new PostFixExpressionBuilder();
 

@@ -56,8 +56,8 @@ namespace Quasar.Compiler.KernelTransforms
             Validity IValidityChecker.CheckValidity(BasicBlock bb, Expressions.ExpressionTreeNode assertion) {
                 // Only a one-argument $target call whose argument is a plain name is decided here.
                 // Any other assertion is left as satisfiable.
-                if (assertion.symbol.type == SymbolTypes.Symbol && (string)assertion.symbol.value == "$target" && assertion.symbol.num_args == 1 &&
-                    assertion.children[0].symbol.type == SymbolTypes.Name) {
+                if (assertion.symbol.type == SymbolTypes.Variable && (string)assertion.symbol.value == "$target" && assertion.symbol.num_args == 1 &&
+                    assertion.children[0].symbol.type == SymbolTypes.Variable) {
                     string value = (string)assertion.children[0].symbol.value;
 
                     PlatformTargets t;

@@ -553,8 +553,8 @@ namespace Quasar.Compiler.Logic
                             // That the variable types are the same. Is this sound?
                             if (l1.children[0].symbol.type != SymbolTypes.Variable ||
                                 l2.children[0].symbol.type != SymbolTypes.Variable ||
-                                l1.children[1].symbol.type != SymbolTypes.Constant ||
-                                l2.children[1].symbol.type != SymbolTypes.Constant ||
+                                l1.children[1].symbol.type != SymbolTypes.Scalar ||
+                                l2.children[1].symbol.type != SymbolTypes.Scalar ||
                                 (string)l1.children[0].symbol.value != (string)l2.children[0].symbol.value)
                                 continue;
 
@@ -572,8 +572,8 @@ namespace Quasar.Compiler.Logic
                                 // and both are impossible when b < a. !(x == b) with b == a
                                 // contradicts directly.
                                 if ((
-                                        (c2.IsOperator(OperatorTypes.GreaterThan) && b < a) ||
-                                        (c2.IsOperator(OperatorTypes.GreaterThanEqual) && b < a) ||
+                                        (c2.IsOperator(OperatorTypes.OP_GREATER) && b < a) ||
+                                        (c2.IsOperator(OperatorTypes.OP_GREATEROREQ) && b < a) ||
                                         (c2.IsOperator(OperatorTypes.Equals) && b == a)
                                     ))
                                 {
@@ -584,10 +584,10 @@ namespace Quasar.Compiler.Logic
                             {
                                 // Nothing to conclude when the negated literal is an equality
                             }
-                            else if ((c1.IsOperator(OperatorTypes.GreaterThan) && c2.IsOperator(OperatorTypes.GreaterThan) && a >= b) ||
-                                     (c1.IsOperator(OperatorTypes.GreaterThanEqual) && c2.IsOperator(OperatorTypes.GreaterThan) && a > b) ||
-                                     (c1.IsOperator(OperatorTypes.GreaterThan) && c2.IsOperator(OperatorTypes.GreaterThanEqual) && a >= b) ||
-                                     (c1.IsOperator(OperatorTypes.GreaterThanEqual) && c2.IsOperator(OperatorTypes.GreaterThanEqual) && a > b))
+                            else if ((c1.IsOperator(OperatorTypes.OP_GREATER) && c2.IsOperator(OperatorTypes.OP_GREATER) && a >= b) ||
+                                     (c1.IsOperator(OperatorTypes.OP_GREATEROREQ) && c2.IsOperator(OperatorTypes.OP_GREATER) && a > b) ||
+                                     (c1.IsOperator(OperatorTypes.OP_GREATER) && c2.IsOperator(OperatorTypes.OP_GREATEROREQ) && a >= b) ||
+                                     (c1.IsOperator(OperatorTypes.OP_GREATEROREQ) && c2.IsOperator(OperatorTypes.OP_GREATEROREQ) && a > b))
                             {
                                 return BooleanExpr.False;
                             }
@@ -611,8 +611,8 @@ namespace Quasar.Compiler.Logic
                             // That the variable types are the same. Is this sound?
                             if (l1.children[0].symbol.type != SymbolTypes.Variable ||
                                 l2.children[0].symbol.type != SymbolTypes.Variable ||
-                                l1.children[1].symbol.type != SymbolTypes.Constant ||
-                                l2.children[1].symbol.type != SymbolTypes.Constant ||
+                                l1.children[1].symbol.type != SymbolTypes.Scalar ||
+                                l2.children[1].symbol.type != SymbolTypes.Scalar ||
                                 (string)l1.children[0].symbol.value != (string)l2.children[0].symbol.value)
                                 continue;
 
@@ -622,16 +622,16 @@ namespace Quasar.Compiler.Logic
 
                             if (c1.IsOperator(OperatorTypes.Equals))
                             {
-                                if ((c2.IsOperator(OperatorTypes.GreaterThan) && b >= a) ||
-                                    (c2.IsOperator(OperatorTypes.GreaterThanEqual) && b > a))
+                                if ((c2.IsOperator(OperatorTypes.OP_GREATER) && b >= a) ||
+                                    (c2.IsOperator(OperatorTypes.OP_GREATEROREQ) && b > a))
                                 {
                                     return BooleanExpr.False;
                                 }
                             }
                             else if (c2.IsOperator(OperatorTypes.Equals))
                             {
-                                if ((c1.IsOperator(OperatorTypes.GreaterThan) && a >= b) ||
-                                    (c1.IsOperator(OperatorTypes.GreaterThanEqual) && a > b))
+                                if ((c1.IsOperator(OperatorTypes.OP_GREATER) && a >= b) ||
+                                    (c1.IsOperator(OperatorTypes.OP_GREATEROREQ) && a > b))
                                 {
                                     return BooleanExpr.False;
                                 }
@@ -657,7 +657,7 @@ namespace Quasar.Compiler.Logic
 
                 // A bare constant is read as a truth value: 0 is False and any other number is
                 // True.
-                if (this.lit.symbol.type == SymbolTypes.Constant)
+                if (this.lit.symbol.type == SymbolTypes.Scalar)
                 {
                     var val = Convert.ToDouble(this.lit.symbol.value);
                     if (val == 0)
@@ -667,8 +667,8 @@ namespace Quasar.Compiler.Logic
                 }
 
                 if (this.lit.symbol.IsComparisonOperator() &&
-                    this.lit.children[0].symbol.type == SymbolTypes.Constant &&
-                    this.lit.children[1].symbol.type == SymbolTypes.Constant)
+                    this.lit.children[0].symbol.type == SymbolTypes.Scalar &&
+                    this.lit.children[1].symbol.type == SymbolTypes.Scalar)
                 {
                     var c1 = Convert.ToDouble(this.lit.children[0].symbol.value);
                     var c2 = Convert.ToDouble(this.lit.children[1].symbol.value);
@@ -676,8 +676,8 @@ namespace Quasar.Compiler.Logic
                     // comparison lands in the False branch. For example, 4 >= 4 gives True and 3 >
                     // 4 gives False.
                     if ((this.lit.symbol.IsOperator(OperatorTypes.Equals) && c1 == c2) ||
-                         (this.lit.symbol.IsOperator(OperatorTypes.GreaterThan) && c1 > c2) ||
-                         (this.lit.symbol.IsOperator(OperatorTypes.GreaterThanEqual) && c1 >= c2))
+                         (this.lit.symbol.IsOperator(OperatorTypes.OP_GREATER) && c1 > c2) ||
+                         (this.lit.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ) && c1 >= c2))
                     {
                         return True;
                     }
@@ -688,8 +688,8 @@ namespace Quasar.Compiler.Logic
                 }
 
                 if (this.lit.symbol.IsOperator(OperatorTypes.Equals) &&
-                    this.lit.children[0].symbol.type == SymbolTypes.TypeDecl &&
-                    this.lit.children[1].symbol.type == SymbolTypes.TypeDecl)
+                    this.lit.children[0].symbol.type == SymbolTypes.VariableDecl &&
+                    this.lit.children[1].symbol.type == SymbolTypes.VariableDecl)
                 {
                     // Two type declarations are equal exactly when their names match as strings.
                     if ((string)(this.lit.children[0].symbol.value) ==
@@ -706,7 +706,7 @@ namespace Quasar.Compiler.Logic
                 // Only literals that constant folding could not decide reach the checker. Valid
                 // and Invalid settle the literal outright and keep it out of the counts.
                 var validity = validityChecker.CheckValidity(bb, this.lit);
-                if (validity == Validity.Invalid)
+                if (validity == Validity.Unsatisfiable)
                     return False;
                 if(validity == Validity.Valid)
                     return True;
@@ -746,7 +746,7 @@ namespace Quasar.Compiler.Logic
                 if (this == False)
                     return True;
 
-                if (node.symbol.type == SymbolTypes.Constant)
+                if (node.symbol.type == SymbolTypes.Scalar)
                 {
                     var val = Convert.ToDouble(node.symbol.value);
                     if (val == 0)
@@ -756,14 +756,14 @@ namespace Quasar.Compiler.Logic
                 }
 
                 if (node.symbol.IsComparisonOperator() &&
-                    node.children[0].symbol.type == SymbolTypes.Constant &&
-                    node.children[1].symbol.type == SymbolTypes.Constant)
+                    node.children[0].symbol.type == SymbolTypes.Scalar &&
+                    node.children[1].symbol.type == SymbolTypes.Scalar)
                 {
                     var c1 = Convert.ToDouble(node.children[0].symbol.value);
                     var c2 = Convert.ToDouble(node.children[1].symbol.value);
                     if ((node.symbol.IsOperator(OperatorTypes.Equals) && c1 == c2) ||
-                         (node.symbol.IsOperator(OperatorTypes.GreaterThan) && c1 > c2) ||
-                         (node.symbol.IsOperator(OperatorTypes.GreaterThanEqual) && c1 >= c2))
+                         (node.symbol.IsOperator(OperatorTypes.OP_GREATER) && c1 > c2) ||
+                         (node.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ) && c1 >= c2))
                     {
                         return False;
                     }
@@ -774,8 +774,8 @@ namespace Quasar.Compiler.Logic
                 }
 
                 if (node.symbol.IsOperator(OperatorTypes.Equals) &&
-                    node.children[0].symbol.type == SymbolTypes.TypeDecl &&
-                    node.children[1].symbol.type == SymbolTypes.TypeDecl)
+                    node.children[0].symbol.type == SymbolTypes.VariableDecl &&
+                    node.children[1].symbol.type == SymbolTypes.VariableDecl)
                 {
                     if ((string)(node.children[0].symbol.value) ==
                         (string)(node.children[1].symbol.value))
@@ -792,7 +792,7 @@ namespace Quasar.Compiler.Logic
                 var validity = validityChecker.CheckValidity(bb, node);
                 if (validity == Validity.Valid)
                     return False;
-                if(validity == Validity.Invalid)
+                if(validity == Validity.Unsatisfiable)
                     return True;
                 if (!mapLit.ContainsKey(node))
                     mapLit[node] = 0;
@@ -906,7 +906,7 @@ namespace Quasar.Compiler.Logic
                 
                 // Children are pushed before this test, so nodes below a variable are visited too.
                 if (n.symbol.type == SymbolTypes.Variable ||
-                    (n.symbol.type == SymbolTypes.TypeWithArgs && n.children.All(c => c.TypeInfo.constantValue.HasValue)))
+                    (n.symbol.type == SymbolTypes.TypeName && n.children.All(c => c.TypeInfo.constantValue.HasValue)))
                 {
                     if (!ht.Contains(n))
                     {
@@ -1019,15 +1019,15 @@ namespace Quasar.Compiler.Logic
             // True and False become 1.0 and 0.0, matching how DetectFalseClauseInDNF reads
             // constants.
             if (b == True)
-                return new ExpressionTreeNode(new Symbol(SymbolTypes.Constant, 1.0));
+                return new ExpressionTreeNode(new Symbol(SymbolTypes.Scalar, 1.0));
             if (b == False)
-                return new ExpressionTreeNode(new Symbol(SymbolTypes.Constant, 0.0));            
+                return new ExpressionTreeNode(new Symbol(SymbolTypes.Scalar, 0.0));            
             if (b.op == BooleanExpr.BOP.LEAF)
                 return b.lit.DeepCopy();
 
             ExpressionTreeNode result = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator,
-                (b.op == BooleanExpr.BOP.AND) ? OperatorTypes.LogicalAnd :
-                (b.op == BooleanExpr.BOP.OR) ? OperatorTypes.LogicalOr : OperatorTypes.LogicalNot), TypeSystem.QTypeInfo.Scalar);
+                (b.op == BooleanExpr.BOP.AND) ? OperatorTypes.OP_LOG_AND :
+                (b.op == BooleanExpr.BOP.OR) ? OperatorTypes.OP_LOG_OR : OperatorTypes.OP_INVERT), TypeSystem.QTypeInfo.Scalar);
 
             // NOT has only a left operand.
             if (b.op == BooleanExpr.BOP.NOT)

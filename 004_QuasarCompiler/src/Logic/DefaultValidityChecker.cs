@@ -18,7 +18,7 @@ namespace Quasar.Compiler.Logic
         {
             // For now, merely check syntactic equality, and no other assumptions are
             // required.
-            if (assertion.symbol.IsOperator (OperatorTypes.Equal) && assertion.children[0].Equals (assertion.children[1]))
+            if (assertion.symbol.IsOperator (OperatorTypes.OP_EQUAL) && assertion.children[0].Equals (assertion.children[1]))
                 return Validity.Valid;
             // Satisfiable means possibly true, not proven, so callers cannot rely on it holding.
             return Validity.Satisfiable;

@@ -21,9 +21,9 @@ namespace Quasar.Compiler.Logic
 
 		private static bool IsLogical(ExpressionTreeNode n)
 		{
-			return n.symbol.IsOperator(OperatorTypes.BOOLEAN_AND) ||
-				n.symbol.IsOperator(OperatorTypes.BOOLEAN_OR) ||
-				n.symbol.IsOperator(OperatorTypes.BOOLEAN_NOT);
+			return n.symbol.IsOperator(OperatorTypes.OP_LOG_AND) ||
+				n.symbol.IsOperator(OperatorTypes.OP_LOG_OR) ||
+				n.symbol.IsOperator(OperatorTypes.OP_INVERT);
 		}
 
 		public BooleanExpr Expression
@@ -42,25 +42,25 @@ namespace Quasar.Compiler.Logic
 		private static ExpressionTreeNode NormalizeCondition(ExpressionTreeNode expr)
 		{
 			bool negate = false;
-			if (expr.symbol.IsOperator(OperatorTypes.LESSTHAN))
+			if (expr.symbol.IsOperator(OperatorTypes.OP_LESS))
 			{
 				expr = expr.DeepCopy();
-				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.GREATEROREQUALTHAN);
+				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.OP_GREATEROREQ);
 				negate = true;
 			}
-			else if (expr.symbol.IsOperator(OperatorTypes.LESSOREQUALTHAN))
+			else if (expr.symbol.IsOperator(OperatorTypes.OP_LESSOREQ))
 			{
 				expr = expr.DeepCopy();
-				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.GREATERTHAN);
+				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.OP_GREATER);
 				negate = true;
 			}
-			else if (expr.symbol.IsOperator(OperatorTypes.INEQUALITY))
+			else if (expr.symbol.IsOperator(OperatorTypes.OP_NOTEQUAL))
 			{
 				expr = expr.DeepCopy();
-				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.EQUALITY);
+				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.OP_EQUAL);
 				negate = true;
 			}
-			else if (expr.symbol.IsOperator(OperatorTypes.LAMBDA_EXPRESSION))
+			else if (expr.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 			{
 				// For a lambda, only the body (child 1) is kept. Its bound-variable lists are
 				// cleared so the body is treated as a plain condition.
@@ -91,7 +91,7 @@ namespace Quasar.Compiler.Logic
 
 			if (negate)
 			{
-				var notExpr = new ExpressionTreeNode(new Symbol(SymbolTypes.OPERATOR, OperatorTypes.BOOLEAN_NOT), expr.type) { children = new ExpressionTreeNode[] { expr } };
+				var notExpr = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_INVERT), expr.type) { children = new ExpressionTreeNode[] { expr } };
 				expr.parent = notExpr;
 				return notExpr;
 			}
@@ -105,27 +105,27 @@ namespace Quasar.Compiler.Logic
 		/// </summary>
 		private static ExpressionTreeNode DenormalizeCondition(ExpressionTreeNode expr)
 		{
-			if (expr.symbol.IsOperator(OperatorTypes.BOOLEAN_NOT) && expr.children [0].symbol.IsComparisonOperator()) {
+			if (expr.symbol.IsOperator(OperatorTypes.OP_INVERT) && expr.children [0].symbol.IsComparisonOperator()) {
 				var op = (OperatorTypes)expr.children[0].symbol.value;
 				OperatorTypes newOp;
 				switch (op) {
-				case OperatorTypes.INEQUALITY:
-					newOp = OperatorTypes.EQUALITY;
+				case OperatorTypes.OP_NOTEQUAL:
+					newOp = OperatorTypes.OP_EQUAL;
 					break;
-				case OperatorTypes.EQUALITY:
-					newOp = OperatorTypes.INEQUALITY;
+				case OperatorTypes.OP_EQUAL:
+					newOp = OperatorTypes.OP_NOTEQUAL;
 					break;
-				case OperatorTypes.LESSOREQUALTHAN:
-					newOp = OperatorTypes.GREATERTHAN;
+				case OperatorTypes.OP_LESSOREQ:
+					newOp = OperatorTypes.OP_GREATER;
 					break;
-				case OperatorTypes.LESSTHAN:
-					newOp = OperatorTypes.GREATEROREQUALTHAN;
+				case OperatorTypes.OP_LESS:
+					newOp = OperatorTypes.OP_GREATEROREQ;
 					break;
-				case OperatorTypes.GREATERTHAN:
-					newOp = OperatorTypes.LESSOREQUALTHAN;
+				case OperatorTypes.OP_GREATER:
+					newOp = OperatorTypes.OP_LESSOREQ;
 					break;
-				case OperatorTypes.GREATEROREQUALTHAN:
-					newOp = OperatorTypes.LESSTHAN;
+				case OperatorTypes.OP_GREATEROREQ:
+					newOp = OperatorTypes.OP_LESS;
 					break;
 				default:
 					throw new InvalidOperationException ();
@@ -133,7 +133,7 @@ namespace Quasar.Compiler.Logic
 				var pexpr = expr.parent;
 				expr = expr.children [0].DeepCopy ();
 				expr.parent = pexpr;
-				expr.symbol = new Symbol (SymbolTypes.OPERATOR, newOp);
+				expr.symbol = new Symbol (SymbolTypes.Operator, newOp);
 				// Recurses on the rewritten node because the copied comparison may itself hold
 				// negated comparisons below it.
 				return DenormalizeCondition (expr);
@@ -174,7 +174,7 @@ namespace Quasar.Compiler.Logic
 			expr = NormalizeCondition(expr);
 			// Uses preorder, yet AND, OR and NOT look up their children's entries. This assumes
 			// ExpressionTreeNode.Visit delivers the children first; otherwise the lookups throw.
-			expr.Visit(ExpressionTreeNode.VisitingStrategy.PREORDER, n =>
+			expr.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
 			{
 				if (IsLogical(n))
 				{
@@ -188,7 +188,7 @@ namespace Quasar.Compiler.Logic
 
 					switch ((OperatorTypes)n.symbol.value)
 					{
-					case OperatorTypes.BOOLEAN_AND:
+					case OperatorTypes.OP_LOG_AND:
 						if (n.children.Length == 2)
 						{
 							boolExpr[n] = BooleanExpr.CreateAnd(boolExpr[n.children[0]], boolExpr[n.children[1]]);
@@ -198,7 +198,7 @@ namespace Quasar.Compiler.Logic
 							boolExpr[n] = BooleanExpr.CreateAnd(n.children.Select(c => boolExpr[c]).ToList());
 						}
 						break;
-					case OperatorTypes.BOOLEAN_OR:
+					case OperatorTypes.OP_LOG_OR:
 						if (n.children.Length == 2)
 						{
 							boolExpr[n] = BooleanExpr.CreateOr(boolExpr[n.children[0]], boolExpr[n.children[1]]);
@@ -208,7 +208,7 @@ namespace Quasar.Compiler.Logic
 							boolExpr[n] = BooleanExpr.CreateOr(n.children.Select(c => boolExpr[c]).ToList());
 						}
 						break;
-					case OperatorTypes.BOOLEAN_NOT:
+					case OperatorTypes.OP_INVERT:
 						boolExpr[n] = BooleanExpr.CreateNot(boolExpr[n.children[0]]);
 						break;
 					}
@@ -216,11 +216,11 @@ namespace Quasar.Compiler.Logic
 				else if (ReferenceEquals(n, expr) || IsLogical(n.parent))
 				{
 					// letter / first logical ancestor -> it's a literal
-					if (n.symbol.type == SymbolTypes.PARAMETER && (string)n.symbol.value == "true")
+					if (n.symbol.type == SymbolTypes.Variable && (string)n.symbol.value == "true")
 					{
 						boolExpr[n] = BooleanExpr.True;
 					}
-					else if (n.symbol.type == SymbolTypes.PARAMETER && (string)n.symbol.value == "false")
+					else if (n.symbol.type == SymbolTypes.Variable && (string)n.symbol.value == "false")
 					{
 						boolExpr[n] = BooleanExpr.False;
 					}
@@ -230,7 +230,7 @@ namespace Quasar.Compiler.Logic
 					}
 				}
 
-				if (n.symbol.type == SymbolTypes.PARAMETER)
+				if (n.symbol.type == SymbolTypes.Variable)
 				{
 					vars.Add(n);
 				}
@@ -506,9 +506,9 @@ namespace Quasar.Compiler.Logic
 			var conjuctions = BooleanExpr.GetConjunctions(expr).Union(BooleanExpr.GetConjunctions(implicitAssertions));
 			foreach (var c in conjuctions)
 			{
-				if (c.symbol.IsOperator(OperatorTypes.BOOLEAN_NOT))
+				if (c.symbol.IsOperator(OperatorTypes.OP_INVERT))
 				{
-					if (c.children[0].symbol.IsOperator(OperatorTypes.GREATERTHAN) || c.children[0].symbol.IsOperator(OperatorTypes.GREATEROREQUALTHAN))
+					if (c.children[0].symbol.IsOperator(OperatorTypes.OP_GREATER) || c.children[0].symbol.IsOperator(OperatorTypes.OP_GREATEROREQ))
 					{
 						if (TruthValueSystem.IsAlgebraicallyEqual(c.children[0].children[0], var) == Validity.Valid)
 						{
@@ -516,7 +516,7 @@ namespace Quasar.Compiler.Logic
 						}
 					}
 				}
-				if (c.symbol.IsOperator(OperatorTypes.EQUALITY))
+				if (c.symbol.IsOperator(OperatorTypes.OP_EQUAL))
 				{
 					if (TruthValueSystem.IsAlgebraicallyEqual(c.children[0], var) == Validity.Valid)
 					{
@@ -551,14 +551,14 @@ namespace Quasar.Compiler.Logic
 			var conjuctions = BooleanExpr.GetConjunctions(expr).Union(BooleanExpr.GetConjunctions(implicitAssertions));
 			foreach (var c in conjuctions)
 			{
-				if (c.symbol.IsOperator(OperatorTypes.GREATERTHAN) || c.symbol.IsOperator(OperatorTypes.GREATEROREQUALTHAN))
+				if (c.symbol.IsOperator(OperatorTypes.OP_GREATER) || c.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ))
 				{
 					if (TruthValueSystem.IsAlgebraicallyEqual(c.children[0], var) == Validity.Valid)
 					{
 						return c.children[1];
 					}
 				}
-				if (c.symbol.IsOperator(OperatorTypes.EQUALITY))
+				if (c.symbol.IsOperator(OperatorTypes.OP_EQUAL))
 				{
 					if (TruthValueSystem.IsAlgebraicallyEqual(c.children[0], var) == Validity.Valid)
 					{
@@ -926,49 +926,49 @@ namespace Quasar.Compiler.Logic
 				// is expected to succeed.
 				var c0 = Convert.ToDouble(r_expr.children[1].symbol.value);
 				var c1 = Convert.ToDouble(a_expr.children[1].symbol.value);
-				if (r_expr.symbol.IsOperator(OperatorTypes.EQUALITY))
+				if (r_expr.symbol.IsOperator(OperatorTypes.OP_EQUAL))
 				{
 					switch ((OperatorTypes)a_expr.symbol.value)
 					{
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c0 == c1 ? Validity.Valid : Validity.Unsatisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c0 > c1 ? Validity.Valid : Validity.Unsatisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c0 >= c1 ? Validity.Valid : Validity.Unsatisfiable;
 						break;
 					default:
 						throw new InvalidOperationException();
 					}
-				} else if (r_expr.symbol.IsOperator (OperatorTypes.GREATERTHAN)) {
+				} else if (r_expr.symbol.IsOperator (OperatorTypes.OP_GREATER)) {
 					switch ((OperatorTypes)a_expr.symbol.value)
 					{
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						// Under x > c0, x == c1 can hold only when c1 > c0. For example, x > 5
 						// with x == 3 is Unsatisfiable.
 						ret = c1 > c0 ? Validity.Satisfiable : Validity.Unsatisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c1 < c0 ? Validity.Valid : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c1 <= c0 ? Validity.Valid : Validity.Satisfiable;
 						break;
 					default:
 						throw new InvalidOperationException();
 					}					
-				} else if (r_expr.symbol.IsOperator (OperatorTypes.GREATEROREQUALTHAN)) {
+				} else if (r_expr.symbol.IsOperator (OperatorTypes.OP_GREATEROREQ)) {
 					switch ((OperatorTypes)a_expr.symbol.value)
 					{
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c1 >= c0 ? Validity.Satisfiable : Validity.Unsatisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c1 < c0 ? Validity.Valid : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c1 <= c0 ? Validity.Valid : Validity.Satisfiable;
 						break;
 					default:
@@ -1001,43 +1001,43 @@ namespace Quasar.Compiler.Logic
 			{ // -- It might at least be an inequality, meaning we could get e.g: a >= k -> isSatisfiable = a >= k => Unsatisfiable 
 				var c0 = Convert.ToDouble(r_expr.children [1].symbol.value);
 				var c1 = Convert.ToDouble (a_expr.children [1].symbol.value);
-				if (r_expr.symbol.IsOperator (OperatorTypes.EQUALITY)) {
+				if (r_expr.symbol.IsOperator (OperatorTypes.OP_EQUAL)) {
 					switch ((OperatorTypes)a_expr.symbol.value) {
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c0 == c1 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c0 < c1 ? Validity.Valid : Validity.Unsatisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c0 <= c1 ? Validity.Valid : Validity.Unsatisfiable;
 						break;
 					default:
 						throw new InvalidOperationException ();
 					}
-				} else if (r_expr.symbol.IsOperator (OperatorTypes.GREATERTHAN)) {
+				} else if (r_expr.symbol.IsOperator (OperatorTypes.OP_GREATER)) {
 					switch ((OperatorTypes)a_expr.symbol.value) {
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c1 <= c0 ? Validity.Valid : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c1 <= c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c1 <= c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
 					default:
 						throw new InvalidOperationException ();
 					}					
-				} else if (r_expr.symbol.IsOperator (OperatorTypes.GREATEROREQUALTHAN)) {
+				} else if (r_expr.symbol.IsOperator (OperatorTypes.OP_GREATEROREQ)) {
 					switch ((OperatorTypes)a_expr.symbol.value) {
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c1 < c0 ? Validity.Valid : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c1 <= c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c1 <= c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
 					default:
@@ -1067,43 +1067,43 @@ namespace Quasar.Compiler.Logic
 			{ // -- It might at least be an inequality, meaning we could get e.g: a >= k -> isSatisfiable = a >= k => Unsatisfiable 
 				var c0 = Convert.ToDouble(r_expr.children [1].symbol.value);
 				var c1 = Convert.ToDouble (a_expr.children [1].symbol.value);
-				if (r_expr.symbol.IsOperator (OperatorTypes.EQUALITY)) {
+				if (r_expr.symbol.IsOperator (OperatorTypes.OP_EQUAL)) {
 					switch ((OperatorTypes)a_expr.symbol.value) {
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c0 == c1 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = Validity.Satisfiable;
 						break;
 					default:
 						throw new InvalidOperationException ();
 					}
-				} else if (r_expr.symbol.IsOperator (OperatorTypes.GREATERTHAN)) {
+				} else if (r_expr.symbol.IsOperator (OperatorTypes.OP_GREATER)) {
 					switch ((OperatorTypes)a_expr.symbol.value) {
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c1 > c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c1 >= c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c1 > c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
 					default:
 						throw new InvalidOperationException ();
 					}					
-				} else if (r_expr.symbol.IsOperator (OperatorTypes.GREATEROREQUALTHAN)) {
+				} else if (r_expr.symbol.IsOperator (OperatorTypes.OP_GREATEROREQ)) {
 					switch ((OperatorTypes)a_expr.symbol.value) {
-					case OperatorTypes.EQUALITY:
+					case OperatorTypes.OP_EQUAL:
 						ret = c1 < c0 ? Validity.Satisfiable : Validity.Unsatisfiable;
 						break;
-					case OperatorTypes.GREATERTHAN:
+					case OperatorTypes.OP_GREATER:
 						ret = c1 >= c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
-					case OperatorTypes.GREATEROREQUALTHAN:
+					case OperatorTypes.OP_GREATEROREQ:
 						ret = c1 > c0 ? Validity.Unsatisfiable : Validity.Satisfiable;
 						break;
 					default:
@@ -1122,8 +1122,8 @@ namespace Quasar.Compiler.Logic
 
 		private static bool IsInequality(ExpressionTreeNode a)
 		{
-			return (a.symbol.IsOperator (OperatorTypes.EQUALITY) || a.symbol.IsOperator (OperatorTypes.GREATERTHAN) || a.symbol.IsOperator (OperatorTypes.GREATEROREQUALTHAN)) &&
-				a.children [0].symbol.type == SymbolTypes.PARAMETER && a.children [1].symbol.type == SymbolTypes.CONSTANT;
+			return (a.symbol.IsOperator (OperatorTypes.OP_EQUAL) || a.symbol.IsOperator (OperatorTypes.OP_GREATER) || a.symbol.IsOperator (OperatorTypes.OP_GREATEROREQ)) &&
+				a.children [0].symbol.type == SymbolTypes.Variable && a.children [1].symbol.type == SymbolTypes.Scalar;
 		}
 
 		public Validity IsSatisfiable(ExpressionTreeNode expr) 
@@ -1144,7 +1144,7 @@ namespace Quasar.Compiler.Logic
 		public static Validity IsFalse(ExpressionTreeNode expr)
 		{
 			Validity ret;
-			if (expr.symbol.type == SymbolTypes.CONSTANT)
+			if (expr.symbol.type == SymbolTypes.Scalar)
 			{
 				if (Convert.ToBoolean(expr.symbol.value))
 				{
@@ -1165,7 +1165,7 @@ namespace Quasar.Compiler.Logic
 		public static Validity IsTrue(ExpressionTreeNode expr)
 		{
 			Validity ret;
-			if (expr.symbol.type == SymbolTypes.CONSTANT)
+			if (expr.symbol.type == SymbolTypes.Scalar)
 			{
 				if (Convert.ToBoolean(expr.symbol.value))
 				{
@@ -1196,14 +1196,14 @@ namespace Quasar.Compiler.Logic
 			var uf = new Dictionary<string, int>();
 			foreach (var e in c)
 			{
-				if (e.symbol.IsOperator(OperatorTypes.EQUALITY))
+				if (e.symbol.IsOperator(OperatorTypes.OP_EQUAL))
 				{
 					if ((e.children[0].IsFunction("size", 1) && e.children[1].IsFunction("size", 1)) ||
 						(e.children[0].IsFunction("numel", 1) && e.children[1].IsFunction("numel", 1)))
 					{
 						// Only direct variables are tracked, as in size(a) == size(b). Arguments
 						// that are expressions are ignored.
-						if (e.children[0].children[0].symbol.type == SymbolTypes.PARAMETER && e.children[1].children[0].symbol.type == SymbolTypes.PARAMETER)
+						if (e.children[0].children[0].symbol.type == SymbolTypes.Variable && e.children[1].children[0].symbol.type == SymbolTypes.Variable)
 						{
 							var s0 = e.children[0].children[0].GetVariableName();
 							var s1 = e.children[1].children[0].GetVariableName();

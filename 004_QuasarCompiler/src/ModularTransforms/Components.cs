@@ -8,7 +8,6 @@ using Quasar.Compiler.FunctionTransforms;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Utils;
-using Quasar.Compiler.LLVMCodeGen;
 
 namespace Quasar.Compiler.ModularTransforms
 {
@@ -546,7 +545,7 @@ namespace Quasar.Compiler.ModularTransforms
                                 var builder = new PostFixExpressionBuilder();
                                 builder.variableRef(bus.name, bus.dataType);
                                 builder.val(GetInputBusWire(bus).start.GetVariableReference());
-                                builder.op(OperatorTypes.Assignment, bus.dataType);
+                                builder.op(OperatorTypes.OP_ASSIGN, bus.dataType);
                                 block.AppendExpressionInstruction(headLineNumber, builder);
                             }
                         }

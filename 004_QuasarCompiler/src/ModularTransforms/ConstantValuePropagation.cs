@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Transforms;
 using Quasar.Utils;
 using System.ComponentModel;
 using Quasar.Compiler.CodeFactory;
@@ -215,7 +214,7 @@ namespace Quasar.Compiler.ModularTransforms
                         {
                             expr.variables[bus.name] = bus.dataType;
                         }
-                        opt.Add(expr, ExpressionTreeNode.Flags.NoFlags, delegate(MatchResult result)
+                        opt.Add(expr, ExpressionTreeNode.Flags.None, delegate(MatchResult result)
                         {
                             if (CompareInputBuses(result, comp2.inputBuses, state.curExprComp.inputBuses))
                             {
@@ -223,7 +222,7 @@ namespace Quasar.Compiler.ModularTransforms
                                 comp2.flags |= ComponentFlags.GenerateAssignment;
                                 RemoveUnusedWiresAndConnectToExprRef(mtd, state, newNode, comp2);
                             }
-                            result.node.flags |= ExpressionTreeNode.Flags.Visited;
+                            result.node.flags |= ExpressionTreeNode.Flags.Processed;
                             success = true;
                             return true;
                         });
@@ -243,7 +242,7 @@ namespace Quasar.Compiler.ModularTransforms
                             {
                                 expr.variables[bus.name] = bus.dataType;
                             }
-                            opt.Add(expr, ExpressionTreeNode.Flags.NoFlags, delegate(MatchResult result)
+                            opt.Add(expr, ExpressionTreeNode.Flags.None, delegate(MatchResult result)
                             {
                                 if (CompareInputBuses(result, comp2.inputBuses, comp.inputBuses))
                                 {
@@ -251,7 +250,7 @@ namespace Quasar.Compiler.ModularTransforms
                                     comp2.flags |= ComponentFlags.GenerateAssignment;
                                     RemoveUnusedWiresAndConnectToExprRef(mtd, state, newNode, comp2);
                                 }
-                                result.node.flags |= ExpressionTreeNode.Flags.Visited;
+                                result.node.flags |= ExpressionTreeNode.Flags.Processed;
                                 success = true;
                                 return true;
                             });

@@ -30,7 +30,7 @@ namespace Quasar.Compiler.ModularTransforms
             bool success = false;
 
             foreach (Components.LocalFunction localFunction in mtd.schematics.components.OfType<Components.LocalFunction>().Where(
-                comp => comp.function.descriptor.functionType == FunctionTypes.Kernel))
+                comp => comp.function.descriptor.functionType == FunctionTypes.KernelFunction))
             {
                 var code = new CodeBlock(localFunction.function.Body);
                 int dims = Compiler.GetKernelFunctionDims(localFunction.function.descriptor);

@@ -692,7 +692,7 @@ namespace Quasar.Compiler.ModularTransforms
                 declaring_module = localFuncA.function.descriptor.declaring_module,
                 inArgs = inArgs.ToArray(),
                 outArgs = mappedOutArgs,
-                functionType = FunctionTypes.Kernel,
+                functionType = FunctionTypes.KernelFunction,
                 metadata = new Dictionary<string, object>(),
                 closureVars = contextProvider.Compiler.GenerateClosureVarDescriptor(),
             };
@@ -709,7 +709,7 @@ namespace Quasar.Compiler.ModularTransforms
             CodeBlock code = new CodeBlock(true);
 
             code.AppendInstruction(function);
-            InstructionNode exit = code.AppendInstruction(new InstructionNodes.Keyword(function.LineNumber, KeywordTypes.Return));
+            InstructionNode exit = code.AppendInstruction(new InstructionNodes.Keyword(function.LineNumber, KeywordTypes.KW_RETURN));
             function.ExitJump = code.End;
 
             // The last instruction of each body is not copied, since the fused function has its
@@ -1037,7 +1037,7 @@ namespace Quasar.Compiler.ModularTransforms
             const AccessModifiers typeModifierMask = (AccessModifiers)263231;
 
             // One unspecified use makes the merge give up and keep the declared type.
-            if (inputBusDataTypes.Any(d => d.typeSpec == QValue.Types.Unspecified))
+            if (inputBusDataTypes.Any(d => d.typeSpec == QValue.Types.QVT_VOID))
                 return dataType;
 
             // The fused argument is const only if every use is const, and max_dims drops to the
@@ -1068,7 +1068,7 @@ namespace Quasar.Compiler.ModularTransforms
                 }
 
             // Resolve data types
-            var resultingAccessModifier = testedModifiers[first] & ~AccessModifiers.Const | (isConst ? AccessModifiers.Const : 0);
+            var resultingAccessModifier = testedModifiers[first] & ~AccessModifiers.@const | (isConst ? AccessModifiers.@const : 0);
             resultingAccessModifier &= ~AccessModifiers.Global;
 
             var type = dataType.RemoveAccessModifier(dataType.access_modifier & typeModifierMask);
@@ -1328,7 +1328,7 @@ namespace Quasar.Compiler.ModularTransforms
                     expr.vectorCtor(1, vectorType);
                 }
 
-                expr.op(OperatorTypes.Assignment, vectorType);
+                expr.op(OperatorTypes.OP_ASSIGN, vectorType);
                 if (generatePosAssignment)
                     cb.InsertExpressionInstruction(block.First, block.First.LineNumber, expr);
 

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 
-using Quasar.Compiler.Standardvisitors;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 

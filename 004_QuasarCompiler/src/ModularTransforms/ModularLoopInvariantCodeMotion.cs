@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
 
-using Quasar.Native;
 using Quasar.Compiler;
 
 namespace Quasar.Compiler.ModularTransforms

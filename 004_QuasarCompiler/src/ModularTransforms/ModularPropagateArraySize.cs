@@ -3,9 +3,7 @@ using System.Linq;
 using System.Diagnostics;
 using System.ComponentModel;
 
-using Quasar.Native;
 using Quasar.Computations;
-using Quasar.CompilerBackend;
 using Quasar.TypeSystem;
 using Quasar.Compiler.Expressions;
 

@@ -4,7 +4,7 @@ namespace Quasar.Compiler.ModularTransforms
     using System.Collections.Generic;
     using System.ComponentModel;
 
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
     using Compiler.Expressions;
     using Compiler.FunctionTransforms;
     using Compiler.CodeFactory;
@@ -51,7 +51,7 @@ namespace Quasar.Compiler.ModularTransforms
                         if (c is Components.InputArgument || c is Components.OutputArgument)
                             return 0;
                         var f = c as Components.LocalFunction;
-                        if (f != null && f.function.descriptor.functionType == FunctionTypes.Kernel)
+                        if (f != null && f.function.descriptor.functionType == FunctionTypes.KernelFunction)
                             return 1;
                         if (c is Components.ParallelSerialDo)
                             return 2;

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.FunctionTransforms;
-using Quasar.Compiler.Tokenization;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 

@@ -1,4 +1,3 @@
-using Quasar.Compiler.Components;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.FunctionTransforms;
 using System.ComponentModel;

@@ -1,7 +1,6 @@
-using Quasar.Native;
 using Quasar.Compiler;
 using Quasar.Computations;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 
 #pragma warning disable 675 // Disable warning: Assignment to self.
 namespace Quasar

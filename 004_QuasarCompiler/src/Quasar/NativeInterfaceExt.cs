@@ -32,7 +32,7 @@ namespace Quasar
 							string errorMsg;
 							// Single precision is used only for Float; every other scalar type
 							// selects double.
-							nativeInterface.InitModule(deviceName, context.scalarType != ScalarTypes.Float, out errorMsg);
+							nativeInterface.InitModule(deviceName, context.scalarType != ScalarTypes.Single, out errorMsg);
 							StringMarshaler.WriteString(context.errorMsg, errorMsg);
 						}
 
@@ -58,7 +58,7 @@ namespace Quasar
 		{
 			errorMsg = null;
 			dblScalar = useDoublePrecision;
-			ScalarTypes scalarType = dblScalar ? ScalarTypes.Double : ScalarTypes.Float;
+			ScalarTypes scalarType = dblScalar ? ScalarTypes.Double : ScalarTypes.Single;
 			try
 			{
 				host = (QuasarHost)QuasarHost.Create(deviceName, true, scalarType, true);

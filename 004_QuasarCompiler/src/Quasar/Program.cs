@@ -10,7 +10,7 @@ using System.Linq;
 using System.Threading;
 using System.Text;
 
-using NDesk.Options;
+using Mono.Options;
 using Microsoft.Win32;
 
 using Quasar.Profiler;
@@ -505,7 +505,7 @@ namespace Quasar
             var target = PlatformTargets.CPU | PlatformTargets.OpenCL;
             
             if (Computations.CUDA.CuMgr.NumDevices > 0)            
-                target |= PlatformTargets.CUDA;
+                target |= PlatformTargets.NVidia_CUDA;
             
 
             Console.WriteLine("Installing Hyperion engine...");
@@ -532,7 +532,7 @@ namespace Quasar
                                 "</quasar>\n"
                         ));
                         break;
-                    case ModuleTargets.GPU:
+                    case ModuleTargets.CUDA:
                         deviceList.Add(new Tuple<string, string, string>(
                                 "cuda" + device.ordinal,
                                 string.Format("v2 CUDA engine {0} ({1})", device.ordinal, device.name),
@@ -562,14 +562,14 @@ namespace Quasar
                         ));
                         break;
 
-                    case ModuleTargets.Any:
+                    case ModuleTargets.Hyperion:
                         break;
                 }
 
             }
 
             // aggregated engines
-            var num_cudaengines = machineInfo.computationDevices.Where(device => device.target == ModuleTargets.GPU).Count();
+            var num_cudaengines = machineInfo.computationDevices.Where(device => device.target == ModuleTargets.CUDA).Count();
             // A combined engine is written only for two or more CUDA devices. Counts with no name
             // in the list, such as 5 or 7, are called "multi".
             if(num_cudaengines > 1)
@@ -587,7 +587,7 @@ namespace Quasar
                     "<quasar>\n    <computation-engine name=\"{0}\" short-name=\"CUDA - v2\">\n" +
                     "        <cpu-device num-threads=\"2\" max-cmdqueue-size=\"32\" cuda-hostpinnable-memory=\"true\" />\n",
                     friendly_name);
-                foreach(var device in machineInfo.computationDevices.Where(device => device.target == ModuleTargets.GPU))
+                foreach(var device in machineInfo.computationDevices.Where(device => device.target == ModuleTargets.CUDA))
                 {
                     engineText.AppendFormat(
                         "        <cuda-device max-concurrency=\"4\" max-cmdqueue-size=\"64\" ordinal=\"{0}\" />\n",
@@ -772,12 +772,12 @@ namespace Quasar
                 {
                     // Only an unset target is replaced: CPU maps to CPU, and GPU maps to CPU plus
                     // CUDA.
-                    if (cs.PlatformTarget == PlatformTargets.Any)
+                    if (cs.PlatformTarget == PlatformTargets.Default)
                     {
                         switch (computationPreference)
                         {
                             case ComputationPreference.CPU: cs.PlatformTarget = PlatformTargets.CPU; break;
-                            case ComputationPreference.GPU: cs.PlatformTarget = PlatformTargets.CPU | PlatformTargets.CUDA; break;
+                            case ComputationPreference.GPU: cs.PlatformTarget = PlatformTargets.CPU | PlatformTargets.NVidia_CUDA; break;
                         }
                     }
                 }
@@ -966,7 +966,7 @@ namespace Quasar
 
                             // The remote path resets the GPU, profiler and symbol table in one
                             // call, because it returns before the staged resets below.
-                            di.Reset(DirectInterpreter.ResetModes.GPU | DirectInterpreter.ResetModes.Profiler | DirectInterpreter.ResetModes.SymbolTable);
+                            di.Reset(DirectInterpreter.ResetModes.UnloadNativeModules | DirectInterpreter.ResetModes.Default | DirectInterpreter.ResetModes.Default);
 
                             CoreUtils.Toc("Program execution");
                         }
@@ -995,18 +995,18 @@ namespace Quasar
                     }
                     if (profile || detect_memleaks || auto_tuning || accuracy_profiling)
                     {
-                        di.Reset(Interpreter.DirectInterpreter.ResetModes.None);
+                        di.Reset(Interpreter.DirectInterpreter.ResetModes.Default);
                         var profiler = di.Profiler;
                         PrintProfilingReport(qModule, profiler);
                     }
 
 
                     // objective #4: reset all GPU, program, and DSL reductions
-                    di.Reset(Interpreter.DirectInterpreter.ResetModes.SymbolTable);
+                    di.Reset(Interpreter.DirectInterpreter.ResetModes.Default);
                     {
                         RuntimeSystem.TerminationChecks();
                     }
-                    di.Reset(Interpreter.DirectInterpreter.ResetModes.GPU | Interpreter.DirectInterpreter.ResetModes.Profiler);
+                    di.Reset(Interpreter.DirectInterpreter.ResetModes.UnloadNativeModules | Interpreter.DirectInterpreter.ResetModes.Default);
 
 
                     Computations.CoreUtils.Toc("Program execution");
@@ -1020,7 +1020,7 @@ namespace Quasar
 
                     // build CIL edition
                     var cilBackend = new Compiler.Backends.CIL.CILBackend(run_reductions_in_gpu: true);
-                    var cg = new CodeGenerator(compiler, cilBackend, make_exe ? CodeGeneratorTarget.Executable : make_lib ? CodeGeneratorTarget.ClassLibrary : CodeGeneratorTarget.Any);
+                    var cg = new CodeGenerator(compiler, cilBackend, make_exe ? CodeGeneratorTarget.Executable : make_lib ? CodeGeneratorTarget.ClassLibrary : CodeGeneratorTarget.Auto);
                     cg.Compile(pr);
                     
 
@@ -1035,7 +1035,7 @@ namespace Quasar
                     {
                         if (!compile_only)
                         {
-                            cg.Run(ceng, silent_mode ? RunFlags.Silent : RunFlags.None);
+                            cg.Run(ceng, silent_mode ? RunFlags.SilentMode : RunFlags.None);
                             PrintProfilingReport(qModule, profiler);
                         }
                     }
@@ -1053,10 +1053,10 @@ namespace Quasar
                     // create and execute C++ file
                     Console.WriteLine("Quasar high-level native compiler. (C) 2012-{0} Renreno.", DateTime.Now.Year);
                     var cppBackend = new Compiler.Backends.Cpp.HLCppBackend(compiler, make_nativebin, transpile, transpile_output_file,
-                        profile ? ProfilingModes.APIEvent
+                        profile ? ProfilingModes.ExecutionTime
                         : accuracy_profiling ? ProfilingModes.Accuracy
-                        : detect_memleaks ? ProfilingModes.MemLeak
-                        : ProfilingModes.Disabled,
+                        : detect_memleaks ? ProfilingModes.MemLeaks
+                        : ProfilingModes.None,
                         transpiling_options);
                               
                     cppBackend.CustomOutputSourceCodeFileNameSet = true;
@@ -1075,7 +1075,7 @@ namespace Quasar
 
                     // if specified, execute the resulting object
                     if (!compile_only)
-                        generator.Run(target: ceng, flags: silent_mode ? RunFlags.Silent : RunFlags.None);
+                        generator.Run(target: ceng, flags: silent_mode ? RunFlags.SilentMode : RunFlags.None);
                 }
             }
         }
@@ -1154,11 +1154,11 @@ namespace Quasar
             var file = string.Format("{0}.device.xml", configFile);
             RuntimeSystem.LocateFileDirs ld;
 
-            if (!RuntimeSystem.LocateFile(ref file, ref paths, RuntimeSystem.LocateFileDirs.AssemblyDir |
-                                                                RuntimeSystem.LocateFileDirs.Drop |
-                                                                RuntimeSystem.LocateFileDirs.Runtime |
-                                                                RuntimeSystem.LocateFileDirs.UserDrop |
-                                                                RuntimeSystem.LocateFileDirs.ApplicationDir, out ld))
+            if (!RuntimeSystem.LocateFile(ref file, ref paths, RuntimeSystem.LocateFileDirs.AssemblyDirectory |
+                                                                RuntimeSystem.LocateFileDirs.StartupDirectory |
+                                                                RuntimeSystem.LocateFileDirs.BaseDirectory |
+                                                                RuntimeSystem.LocateFileDirs.StartupDirectory |
+                                                                RuntimeSystem.LocateFileDirs.ApplicationDirectory, out ld))
             {
                 throw new InvalidOperationException(String.Format("Could not find device config file '{0}'!", Path.GetFileName(file)));
             }
@@ -1224,7 +1224,7 @@ namespace Quasar
 
             // allow localhost connections only?
             if (runLocalServer)
-                filter.filterMode = ServerIncomingConnectionFilterModes.AllowLocalhost;
+                filter.filterMode = ServerIncomingConnectionFilterModes.AcceptLocalOnly;
 
             // start server
             Server.Run(filter, port);

@@ -57,7 +57,7 @@ namespace Quasar
                 this.profilingReportFileName = outputFileName;
                 switch (profilingModes)
                 {
-                    case ProfilingModes.FunctionLevel:
+                    case ProfilingModes.ExecutionTime:
                         // A null file name selects console output; any file name selects the
                         // extended profiler that saves to that file.
                         if (outputFileName == null)
@@ -80,7 +80,7 @@ namespace Quasar
                         this.interpreter.Profiler = new AccuracyProfiler(this.interpreter);
                         ret = true;
                         break;
-                    case ProfilingModes.MemoryLeakDetection:
+                    case ProfilingModes.MemLeaks:
                         this.interpreter.Profiler = new MemLeakDetector(this.ce);
                         ret = true;
                         break;

@@ -222,7 +222,7 @@ namespace Quasar.Compiler
 								fd.typeInfo.outArgTypes = Enumerable.Repeat(QTypeInfo.Unspecified, qti.outArgTypes.Length).ToArray();
 							}
 
-							if (fd.typeInfo.SpecificationMatches(qti) != QTypeInfo.MatchingSpecificity.TYPE_EQUALS)
+							if (fd.typeInfo.SpecificationMatches(qti) != TypeComparisonResult.Comply)
 								throw new ApplicationException(string.Format("Type of lambda expression '{0}' does not match its specification '{1}'!", qti, fd.typeInfo));
 
 							// This assumes qti has at least as many inputs and outputs as fd. The

@@ -1,9 +1,6 @@
 using System;
 
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Tokens;
-using Quasar.Compiler.Primitives;
-using Quasar.Compiler.Parsing;
 
 namespace Quasar.Compiler {
 	/// <summary>

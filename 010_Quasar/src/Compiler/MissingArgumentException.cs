@@ -1,5 +1,3 @@
-using Quasar.Compiler.Tokens;
-using Quasar.Compiler.Parsing;
 
 namespace Quasar.Compiler
 {

@@ -59,6 +59,11 @@ namespace Quasar.Compiler
         /// JUMP stub
         /// </summary>
         II_STUB = 7,
+
+        /// <summary>
+        /// No operation
+        /// </summary>
+        II_NOP = 8,
     }
 
     /// <summary>
@@ -318,10 +323,25 @@ namespace Quasar.Compiler
         [Description("exchange")]
         OP_EXCHANGE = 54,
 
+        [Description("increment")]
+        OP_INCREMENT = 55,
+
+        [Description("decrement")]
+        OP_DECREMENT = 56,
+
+        [Description("cond_while")]
+        OP_COND_WHILE = 57,
+
+        [Description("nmf")]
+        OP_NMF = 58,
+
+        [Description("plsr")]
+        OP_PLSR = 59,
+
         /// <summary>
         /// placeholder
         /// </summary>
-        OP_COUNT = 55,
+        OP_COUNT = 60,
 
         /// <summary>
         /// Sentinel for no valid operator; it is kept well above OP_COUNT.

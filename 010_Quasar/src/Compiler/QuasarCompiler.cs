@@ -1,4 +1,3 @@
-using Quasar.API;
 using Quasar.Compiler;
 using System;
 

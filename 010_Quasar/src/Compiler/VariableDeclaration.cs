@@ -1,7 +1,5 @@
 using System;
-using Quasar.Compiler.Tokens;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Primitives;
 
 namespace Quasar.Compiler {
     [Serializable]

@@ -61,7 +61,13 @@ namespace Quasar.Computations
         /// <summary>
         /// 8196 is not a power of two: it is 8192 | 4, so it overlaps Parallelizable.
         /// </summary>
-        IsInlineMetaFunction = 8196
+        IsInlineMetaFunction = 8196,
+
+        /// <summary>
+        /// The importer also generates the GPU overload of the method (enables the automatic
+        /// kernel generator for it).
+        /// </summary>
+        AlwaysGenerateOverloadedMethodForGpu = 16384
 
     }
 
@@ -79,7 +85,11 @@ namespace Quasar.Computations
         CUDAContextHandle=3,
         GPUPreference=4,
         HasLoadBalancer=5,
-        GlobalSchedulingQueue=6
+        GlobalSchedulingQueue=6,
+        /// <summary>
+        /// Number of RGB frame buffers a video stream rotates through (an int).
+        /// </summary>
+        NumRgbBuffers=7
     }
 
     /// <summary>
@@ -131,7 +141,11 @@ namespace Quasar.Computations
         ForceCPUTarget = 4,
         PinnedHostMem = 8,
         TextureMem = 16,
-        UnifiedMem = 32
+        UnifiedMem = 32,
+        /// <summary>
+        /// The host array is allocated together with the matrix instead of on first use.
+        /// </summary>
+        LazyCopy = 64
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Reflection;
 using Quasar.Compiler;
 
 using Quasar.Computations.Math;
+using Quasar.TypeSystem;
 
 namespace Quasar.Computations
 {

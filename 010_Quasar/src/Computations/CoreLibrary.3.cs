@@ -7,11 +7,7 @@ using System.Linq;
 using System.ComponentModel;
 using System.Runtime.Remoting.Messaging;
 
-using Quasar.Native;
 using Quasar.Compiler;
-using Quasar.Parallel;
-using Quasar.Computations.Expressions;
-using Quasar.Computations.Devices;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
 
@@ -25,7 +21,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// transpose
 		[ReturnValue(typeof(TypeInference), "transpose_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.UseDynamicKernelMemory)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.UseDynamicKernelMemory)]
 		[Description("Function: transpose\n\nTransposes a matrix.\n\n: function y = transpose(r)\n\nNotes:\no For Hermitian transposition, use the function <herm_transpose>\n\nSee also:\n<herm_transpose>\n\n")]
 		[Category("Built-in functions")]
 		public static QValue transpose(QValue x)
@@ -49,7 +45,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// imag
 		[ReturnValue(typeof(TypeInference), "realimag_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: imag\n\nReturns the imaginary part of a complex number / matrix\n\n: function y = imag(c)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue imag(QValue x)
@@ -88,7 +84,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// sum
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: sum\n\nComputes the sum of all elements of a matrix (along all dimensions)\n\n: function y = sum(c)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue sum(QValue a)
@@ -141,7 +137,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// sum (along dimension)
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: sum\n\nComputes the sum of all elements of a matrix, along the specified dimension d=0,1,2\n\n: function y = sum(c, d)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue sum(QValue a, QValue dim)
@@ -165,7 +161,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// dotprod
 		[ReturnValue(typeof(TypeInference), "dotprod_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable)]
+		[Function(BuiltInFunctionFlags.Parallelizable)]
 		[Description(@"Function: dotprod
 
  Computes the dot product between two vectors
@@ -213,11 +209,11 @@ namespace Quasar.Computations
 		/// Like the other one-argument cumulative functions, this works along the last
 		/// non-singleton dimension found by LastDim, not simply the final dimension.
 		/// </summary>
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumsum\n\nComputes the cumulative sum of all elements of a matrix along the last dimension\n\n: function y = cumsum(c)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumsum\n\nComputes the cumulative sum of all elements of a matrix along the last dimension\n\n: function y = cumsum(c)\n\n"), Category("Built-in functions")]
 		public static QValue cumsum(QValue a)
 		{ return cumsum(a, (QValue)LastDim(a)); }
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumsum\n\nComputes the cumulative sum of all elements of a matrix along the specified dimension\n\n: function y = cumsum(c, dim)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumsum\n\nComputes the cumulative sum of all elements of a matrix along the specified dimension\n\n: function y = cumsum(c, dim)\n\n"), Category("Built-in functions")]
 		public static QValue cumsum(QValue a, QValue b)
 		{
 			switch (a.type)
@@ -236,11 +232,11 @@ namespace Quasar.Computations
 			}
 		}
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumprod\n\nComputes the cumulative product of all elements of a matrix (along the last non-singleton dimension)\n\n: function y = cumprod(c)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumprod\n\nComputes the cumulative product of all elements of a matrix (along the last non-singleton dimension)\n\n: function y = cumprod(c)\n\n"), Category("Built-in functions")]
 		public static QValue cumprod(QValue a)
 		{ return cumprod(a, (QValue)LastDim(a)); }
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumprod\n\nComputes the cumulative product of all elements of a matrix along the specified dimension\n\n: function y = cumprod(c, dim)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cumprod\n\nComputes the cumulative product of all elements of a matrix along the specified dimension\n\n: function y = cumprod(c, dim)\n\n"), Category("Built-in functions")]
 		public static QValue cumprod(QValue a, QValue b)
 		{
 			switch (a.type)
@@ -256,11 +252,11 @@ namespace Quasar.Computations
 			}
 		}
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummin\n\nComputes the cumulative minimum of all elements of a matrix (along the last non-singleton dimension)\n\n: function y = cummin(c)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummin\n\nComputes the cumulative minimum of all elements of a matrix (along the last non-singleton dimension)\n\n: function y = cummin(c)\n\n"), Category("Built-in functions")]
 		public static QValue cummin(QValue a)
 		{ return cummin(a, (QValue)LastDim(a)); }
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummin\n\nComputes the cumulative minimum of all elements of a matrix along the specified dimension\n\n: function y = cummin(c, dim)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummin\n\nComputes the cumulative minimum of all elements of a matrix along the specified dimension\n\n: function y = cummin(c, dim)\n\n"), Category("Built-in functions")]
 		public static QValue cummin(QValue a, QValue b)
 		{
 			switch (a.type)
@@ -277,11 +273,11 @@ namespace Quasar.Computations
 			}
 		}
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummax\n\nComputes the cumulative maximum of all elements of a matrix (along the last non-singleton dimension)\n\n: function y = cummax(c)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummax\n\nComputes the cumulative maximum of all elements of a matrix (along the last non-singleton dimension)\n\n: function y = cummax(c)\n\n"), Category("Built-in functions")]
 		public static QValue cummax(QValue a)
 		{ return cummax(a, (QValue)LastDim(a)); }
 
-		[Quasar.Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummax\n\nComputes the cumulative maximum of all elements of a matrix along the specified dimension\n\n: function y = cummax(c, dim)\n\n"), Category("Built-in functions")]
+		[Function(BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.HintNonParallelizable), ReturnValue(typeof(TypeInference), "cumsumprod_speculator"), Description("Function: cummax\n\nComputes the cumulative maximum of all elements of a matrix along the specified dimension\n\n: function y = cummax(c, dim)\n\n"), Category("Built-in functions")]
 		public static QValue cummax(QValue a, QValue b)
 		{
 			switch (a.type)
@@ -299,7 +295,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// prod
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: prod\n\nComputes the product of all elements of a matrix (along all dimensions)\n\n: function y = prod(c)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue prod(QValue a)
@@ -346,7 +342,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// prod (along dimension)
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: prod\n\nComputes the product of all elements of a matrix, along the specified dimension d=0,1,2\n\n: function y = prod(c)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue prod(QValue a, QValue dim)
@@ -368,7 +364,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// min
 		[ReturnValue(typeof(TypeInference), "minmax_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
 		[Description("Function: min\n\nComputes the minimum value of all elements x. The result is a scalar number.\n\n: function y = min(x)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue min(QValue a)
@@ -413,7 +409,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// mindim
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
 		[Description("Function: mindim\n\nComputes the minimum value of a given matrix along a given dimension. The result is a matrix.\n\n: function y = min(x, dim)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue mindim(QValue a, QValue dim)
@@ -432,7 +428,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// max
 		[ReturnValue(typeof(TypeInference), "minmax_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
 		[Description("Function: max\n\nComputes the maximum value of all elements x. The result is a scalar number.\n\n: function y = max(x)\n\n\n")]
 		[Category("Built-in functions")]
 		public static QValue max(QValue a)
@@ -476,7 +472,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// maxdim
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.DefineAsReduction)]
 		[Description("Function: maxdim\n\nComputes the maximum value of a matrix along a given dimension. The result is a matrix.\n\n: function y = mindim(x, dim)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue maxdim(QValue a, QValue dim)
@@ -495,7 +491,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// mean
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: mean\n\nComputes the mean value of all elements x.\n\n: function y = mean(x)\n\n\n")]
 		[Category("Built-in functions")]
 		public static QValue mean(QValue a)
@@ -514,7 +510,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// mean
 		[ReturnValue(typeof(TypeInference), "prodsum_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator)]
 		[Description("Function: mean\n\nComputes the mean value of all elements x along dimension d.\n\n: function y = mean(x, d)\n\n\n")]
 		[Category("Built-in functions")]
 		public static QValue mean(QValue a, QValue b)
@@ -533,7 +529,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// linspace
 		[ReturnValue(QValue.Types.QVT_MATRIX, 1)]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.IsLinspaceFunction)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.IsLinspaceFunction)]
 		[Description("Function: linspace\n\nReturns a linearly spaced vector from a (inclusive) to b (inclusive), containing c elements.\n\n: function y = linspace(a,b,c)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue linspace(QValue a, QValue b, QValue c)
@@ -553,7 +549,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// copy
 		[ReturnValue(typeof(TypeInference), "copy_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.UseDynamicKernelMemory)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.UseDynamicKernelMemory)]
 		[Description("Function: copy\n\nReturns a one-level deep copy of the specified variable. This is useful for creating e.g.\na temporary copy of a matrix that can be changed without affecting the original matrix.\nNote: to copy nested objects (such as cell matrices), it can be useful to use the function\n<deepcopy>\n\n: function y = copy(x)\n\nSee also:\n<deepcopy>\n\n\n")]
 		[Category("Built-in functions")]
 		public static QValue copy(QValue a)
@@ -612,7 +608,7 @@ namespace Quasar.Computations
 		//##############################################################################################################
 		// squeeze
 		[ReturnValue(typeof(TypeInference), "squeeze_speculator")]
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.UseDynamicKernelMemory)]
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.EnableAutokernelGenerator | BuiltInFunctionFlags.UseDynamicKernelMemory)]
 		[Description("Function: squeeze\n\nRemoves singleton dimensions from a matrix variable\n\n: function y = squeeze(x)\n\n")]
 		[Category("Built-in functions")]
 		public static QValue squeeze(QValue a)
@@ -643,7 +639,7 @@ namespace Quasar.Computations
 
 		//##############################################################################################################
 		// shared
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.IsAllocationFunction | BuiltInFunctionFlags.IsSharedMemoryAllocationFunction), ReturnValue(typeof(TypeInference), "shared_size_speculator"), Description(@"Function: shared
+		[Function(BuiltInFunctionFlags.Parallelizable | BuiltInFunctionFlags.IsAllocationFunction | BuiltInFunctionFlags.IsSharedMemoryAllocationFunction), ReturnValue(typeof(TypeInference), "shared_size_speculator"), Description(@"Function: shared
 
 Allocates *uninitialized* shared memory according to the dimensions x.
 
@@ -668,7 +664,7 @@ See also:
 
 		//##############################################################################################################
 		// shared_init
-		[Quasar.Function(BuiltInFunctionFlags.Parallelizable), ReturnValue(QValue.Types.QVT_VOID), Description(@"Function: shared_init
+		[Function(BuiltInFunctionFlags.Parallelizable), ReturnValue(QValue.Types.QVT_VOID), Description(@"Function: shared_init
 
 Initializes/resets the shared memory for this kernel. Shared memory is allocated
 using a region allocator. `shared_init` resets the free pointer of the allocator.

@@ -2,12 +2,8 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
-using Quasar.Native;
 using Quasar.Compiler;
-using Quasar.RuntimeTests;
 using Quasar.Computations.Math;
-using Quasar.Memory;
-using Quasar.Learners;
 using Quasar.TypeSystem;
 
 namespace Quasar.Computations

@@ -12,7 +12,6 @@ using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
 using Quasar.Interpreter;
 using Quasar.TypeSystem;
-using Quasar.Compiler.IL;
 namespace Quasar.Computations
 {
     public static partial class CoreLibrary
@@ -165,7 +164,7 @@ namespace Quasar.Computations
             for (int i = 0; i < vals.Length; i++)
             {
                 // Empty values add nothing, so print() with no arguments writes an empty line.
-                if (vals[i].type == QValue.Types.QVT_EMPTY)
+                if (vals[i].type == QValue.Types.QVT_VOID)
                 {
                     continue;
                 }
@@ -473,7 +472,7 @@ namespace Quasar.Computations
                 for (int j = 0; j < x.numel; j++)
                 {
                     QValue arg = x.GetAt(j);
-                    matrix[(long) j] = (Quasar.Computations.Math.Complex) arg.value;
+                    matrix[j] = (Quasar.Computations.Math.Complex) arg.value;
                 }
                 return matrix;
             }

@@ -1,5 +1,4 @@
 using Quasar.Runtime;
-using Quasar.Runtime.IO;
 using Quasar.Utils.Compress;
 using System;
 using System.Collections;

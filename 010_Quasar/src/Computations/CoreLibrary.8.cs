@@ -1,11 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using Quasar.Native;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.TypeSystem;
-using Quasar.CodeGeneration;
 using Quasar.Runtime;
 
 #region Auxiliary.CoreBackendTypes
@@ -89,9 +87,9 @@ namespace Quasar.Computations
 
                 // Only the channel count comes from the format. Row and column counts depend on
                 // the file, so they stay open.
-                return new ConstrainedMatrixTypeInfo(element_speculated, contentExpression: null, sizeInDimensions: new ExpressionTreeNode[] {
-                    new ExpressionTreeNode(new Symbol(SymbolTypes.MISC, ":")), // row count unknown
-                    new ExpressionTreeNode(new Symbol(SymbolTypes.MISC, ":")), // column count unknown
+                return new ConstrainedMatrixTypeInfo(element_speculated, null, new ExpressionTreeNode[] {
+                    new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, ":")), // row count unknown
+                    new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, ":")), // column count unknown
                     new ExpressionTreeNode(new Symbol(channels)), // channel count known
                 });
             }
@@ -351,7 +349,7 @@ namespace Quasar.Computations
                     {
                         if ((constInputSize = dims.constantValue.Value.value as PartiallyConstantMatrix) != null)
                         {
-                            sizeInDims = new int[Math.Max(constInputSize.numel, numDims)];
+                            sizeInDims = new int[System.Math.Max(constInputSize.numel, numDims)];
                             inputSizeKnown = new bool[sizeInDims.Length];
 
                             for (int i = 0; i < constInputSize.numel; ++i)
@@ -501,7 +499,7 @@ namespace Quasar.Computations
                         }
 
                         // Only part of the input flags is carried over, through the mask.
-                        var result = new QTypeInfo(args[0].type, dims, type.flags & (QTypeInfo.Flags) 0xF010)
+                        var result = new QTypeInfo(args[0].type, dims, type.flags & (QTypeInfo.Flags) 0xF010, null)
                         {
                             typeParameters = type.typeParameters,
                             sizeFlags = SizeFlagsFromDim(type.max_dims),
@@ -725,7 +723,7 @@ namespace Quasar.Computations
                             }
                         }
 
-                        result = new ConstrainedMatrixTypeInfo(result, contentExpression: null, sizeInDimensions: size_expressions);
+                        result = new ConstrainedMatrixTypeInfo(result, null, size_expressions);
                     }
                 }
             }
@@ -735,7 +733,7 @@ namespace Quasar.Computations
                 // The type is copied first so that clearing const does not alter a shared type
                 // object.
                 type = type.Copy();
-                type.access_modifier &= ~AccessModifiers.Const;
+                type.access_modifier &= ~AccessModifiers.@const;
                 return type;
             }
 

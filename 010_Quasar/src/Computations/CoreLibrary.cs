@@ -64,7 +64,7 @@ namespace Quasar.Computations
                     c.RegisterBuiltinFunction(c.UnaryFunctor("frac", typeof(GenericFunctions.Frac<,>), typeof(GenericFunctions.CFrac<,>), BuiltInFunctionResultFlags.ComplexResult));
                     c.RegisterBuiltinFunction(c.UnaryFunctor("log", typeof(GenericFunctions.Log<,>), typeof(GenericFunctions.CLog<,>), BuiltInFunctionResultFlags.ComplexResult));
                     c.RegisterBuiltinFunction(c.UnaryFunctor("log2", typeof(GenericFunctions.Log2<,>), typeof(GenericFunctions.CLog2<,>), BuiltInFunctionResultFlags.ComplexResult));
-                    c.RegisterBuiltinFunction(c.UnaryFunctor("log10", typeof(GenericFunctions.Log10<,>), typeof(GenericFunctions.Log10<,>), BuiltInFunctionResultFlags.ComplexResult));
+                    c.RegisterBuiltinFunction(c.UnaryFunctor("log10", typeof(GenericFunctions.Log10<,>), typeof(GenericFunctions.CLog10<,>), BuiltInFunctionResultFlags.ComplexResult));
                     c.RegisterBuiltinFunction(c.UnaryFunctor("lgamma", typeof(GenericFunctions.Lgamma<,>), null, BuiltInFunctionResultFlags.None));
                     c.RegisterBuiltinFunction(c.UnaryFunctor("erf", typeof(GenericFunctions.Erf<,>), null, BuiltInFunctionResultFlags.None));
                     c.RegisterBuiltinFunction(c.UnaryFunctor("erfc", typeof(GenericFunctions.Erfc<,>), null, BuiltInFunctionResultFlags.None));

@@ -13,7 +13,6 @@ using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.FunctionServices;
 using Quasar.Utils;
 using Quasar.Utils.Compress;
 using Quasar.Utils.Compress.LZMA;
@@ -297,7 +296,7 @@ type - what to list (""files"" or ""dir"")
         /// </summary>
         static string CorrectUnixPathsInWindows(string path)
         {
-            if (RuntimeSystem.Platform == RuntimeSystem.PlatformID.Windows)
+            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
             {
                 path = path.Replace('/', Path.DirectorySeparatorChar);
             }

@@ -10,8 +10,6 @@ using System.Drawing;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.CUDA;
 using System.IO;
-using Quasar.Computations.Introspection;
-using Quasar.Computations.OpenCL;
 using System.Drawing.Text;
 
 namespace Quasar.Computations

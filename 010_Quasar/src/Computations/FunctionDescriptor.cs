@@ -55,7 +55,7 @@ namespace Quasar.Computations
 
 			// For a variadic function the last input argument is written after "... " on its own,
 			// so at least one input argument is assumed.
-			if ((flags & FunctionFlags.HasVariadicArguments) > 0)
+			if ((flags & FunctionFlags.VariadicArguments) > 0)
 			{
 				WriteArguments(sb, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(inArgs, inArgs.Length - 1)));
 				sb.Append("... ");
@@ -129,10 +129,10 @@ namespace Quasar.Computations
 		{
 			get
 			{
-				// Reduction1D takes precedence over Reduction2D; with neither flag set the result
+				// Univariate takes precedence over Bivariate; with neither flag set the result
 				// is 3.
-				return (flags & FunctionFlags.Reduction1D) > 0 ? 1 :
-					(flags & FunctionFlags.Reduction2D) > 0 ? 2 :
+				return (flags & FunctionFlags.Univariate) > 0 ? 1 :
+					(flags & FunctionFlags.Bivariate) > 0 ? 2 :
 						3;
 			}
 		}

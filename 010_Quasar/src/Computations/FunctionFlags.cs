@@ -38,6 +38,10 @@ namespace Quasar.Computations
         UseRegularGridSynchronization = 8388608, /// Regular grid-wide barrier (for Thread Blocks only).
         NumBlocksPowOfTwo = 16777216,   /// Ensures that the computed number of bloks is a power of two.
         NoInlining = 33554432,
+        RowVectorKernel = 67108864,     /// the kernel iterates along the second dimension: a row vector is laid out along it
+        ColVectorKernel = 134217728,    /// the kernel iterates along the first dimension: a column vector is laid out along it
+        RunOnHost = 268435456,          /// the function always runs on the host, also when debugging
+        Native = 536870912,             /// the function is implemented in native code
 
         /// <summary>
         /// Any of the compile-time flags.

@@ -1,4 +1,3 @@
-using Quasar.Native;
 using Quasar.Utils;
 
 using OpenCL.Net;

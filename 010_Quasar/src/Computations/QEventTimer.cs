@@ -4,13 +4,6 @@ using System.Diagnostics;
 using System.Reflection.Emit;
 
 using Quasar.Interpreter;
-using Quasar.Native;
-using Quasar.Optimization;
-using Quasar.Parallel;
-using Quasar.GPU;
-using Quasar.GPU.Kernels;
-using Quasar.Concurrency;
-using Quasar.AOPDispatcher;
 
 namespace Quasar.Computations
 {

@@ -5,13 +5,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 
 using Quasar.Interpreter;
-using Quasar.Optimization;
-using Quasar.Native;
-using Quasar.Parallel;
-using Quasar.GPU;
-using Quasar.GPU.Kernels;
-using Quasar.Concurrency;
-using Quasar.AOPDispatcher;
 
 namespace Quasar.Computations
 {

@@ -10,12 +10,6 @@ using System.ComponentModel;
 
 using Quasar.TypeSystem;
 using Quasar.Interpreter;
-using Quasar.Optimization;
-using Quasar.Native;
-using Quasar.Parallel;
-using Quasar.GPU;
-using Quasar.GPU.Kernels;
-using Quasar.Concurrency;
 using Quasar.Computations.Runtime;
 
 using AltSerialize;

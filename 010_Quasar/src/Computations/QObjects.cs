@@ -4,9 +4,7 @@ using Quasar.Computations;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
 using System.Text;
-using Quasar.Quasm;
 using Quasar.Compiler.Expressions;
-using QuasiGraph;
 
 namespace Quasar.Computations
 {

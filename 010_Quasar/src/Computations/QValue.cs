@@ -46,6 +46,7 @@ namespace Quasar.Computations {
 			QVT_VARIADIC_VALS,
 			QVT_REMOTEOBJ,
 			QVT_SEQUENCE,
+			QVT_STRUCTARRAY,
 			QVT_COUNT
 		}
 		public Types type;
@@ -473,9 +474,9 @@ namespace Quasar.Computations {
 				case Types.QVT_SCALAR:
 					if (type != Types.QVT_SCALAR)
 						return false;
-					// With IntValue set, fractional scalars are rejected: 3.0 passes, while 2.5
+					// With Integer set, fractional scalars are rejected: 3.0 passes, while 2.5
 					// and -2.5 fail because their remainders are 0.5 and -0.5.
-					if (0 < (typeInfo.flags & QTypeInfo.Flags.IntValue) && (double)value % 1 != 0)
+					if (0 < (typeInfo.flags & QTypeInfo.Flags.Integer) && (double)value % 1 != 0)
 						return false;
 					break;
 				default:

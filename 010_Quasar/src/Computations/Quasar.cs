@@ -4,15 +4,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Text;
 using Quasar.Compiler;
-using Quasar.Compiler.IL;
-using Quasar.Quasm;
-using Quasar.Debugger;
-using Quasar.Graphics.GUI;
-using Quasar.Analysis;
-using Common;
-using CoreUtils = Common.CoreUtils;
-using QuasiGraph;
-using Quasar.LanguageCompatibility.Matlab;
 using Quasar.TypeSystem;
 
 namespace Quasar.Computations
@@ -38,6 +29,15 @@ namespace Quasar.Computations
 		public int minArguments, maxArguments;
 		public bool hidden = false;
 		public string alias;
+
+		public FunctionAttribute() { }
+		/// <summary>
+		/// Positional form of the flags, e.g. [Function(BuiltInFunctionFlags.Parallelizable)].
+		/// </summary>
+		public FunctionAttribute(BuiltInFunctionFlags flags)
+		{
+			this.flags = flags;
+		}
 	}
 
     /// <summary>

@@ -11,7 +11,7 @@ using System.Runtime.Remoting;
 using Quasar.Remoting;
 using System.Threading.Tasks;
 using Quasar.Interpreter;
-using Quasar.Interpreter.DirectInterpreter;
+using static Quasar.Interpreter.DirectInterpreter;
 using Quasar.Computations.Runtime;
 using System.ComponentModel;
 
@@ -992,7 +992,7 @@ Remarks:
         static bool IsRefCountable(QTypeInfo type)
         {
             // Empty counts as ref-countable, so untyped parameters must be const as well.
-            return type.typeSpec == QValue.Types.QVT_EMPTY ||
+            return type.typeSpec == QValue.Types.QVT_VOID ||
             type.typeSpec == QValue.Types.QVT_MATRIX ||
             type.typeSpec == QValue.Types.QVT_COMPLEXMATRIX ||
             type.typeSpec == QValue.Types.QVT_CELLMATRIX ||

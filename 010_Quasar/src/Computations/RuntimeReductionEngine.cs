@@ -303,7 +303,7 @@ namespace Quasar.Computations
                 ExpressionTreeNode node = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, name, methodInfo.inArgs.Length));
                 node.children = new ExpressionTreeNode[methodInfo.inArgs.Length];
                 for (int i = 0; i < methodInfo.inArgs.Length; i++)
-                    node.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.Parameter, methodInfo.inArgs[i].name), methodInfo.inArgs[i].type ?? QTypeInfo.Unspecified);
+                    node.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, methodInfo.inArgs[i].name), methodInfo.inArgs[i].type ?? QTypeInfo.Unspecified);
                 Add(node, lambda, null);
             }
         }
@@ -721,7 +721,7 @@ namespace Quasar.Computations
                         // This indexes typeInfo by the candidate's argument count. The parsed
                         // signature must have at least as many inputs as the candidate.
                         for (int j = 0; j < currentLambda.TypeInfo.inArgTypes.Length && invokeLambda; j++)
-                            if (typeInfo.inArgTypes[j].CompareToSpecification(currentLambda.TypeInfo.inArgTypes[j]) >= TypeResolverListComparison.Incompatible)
+                            if (typeInfo.inArgTypes[j].CompareToSpecification(currentLambda.TypeInfo.inArgTypes[j]) >= TypeComparisonResult.DoesnotComply)
                                 invokeLambda = false;
                     }
                     if (invokeLambda)
@@ -1100,7 +1100,7 @@ namespace Quasar.Computations
 
         static ExpressionTreeNode[] MakeParameterList(int num_args)
         {
-            return Enumerable.Range(0, num_args).Select(i => new ExpressionTreeNode(new Symbol(SymbolTypes.Parameter, "A" + i))).ToArray();
+            return Enumerable.Range(0, num_args).Select(i => new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, "A" + i))).ToArray();
         }
 
         /// <summary>

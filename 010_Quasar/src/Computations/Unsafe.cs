@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Quasar.Runtime.Native;
 using Quasar.Computations.Runtime;
 
 namespace Quasar.Computations

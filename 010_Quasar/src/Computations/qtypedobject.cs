@@ -220,7 +220,7 @@ namespace Quasar.Computations
                 sb.Append('=');
                 fieldValue = GetValue(ce, fieldName);
 
-                sb.Append(fieldValue.PrintValueToStringBuilder(printedObjects, characterLimit, nicelyOrganized, copyToSystemMem));
+                sb.Append(ISafeStringConvertibleHelpers.PrintValueToStringBuilder(fieldValue, printedObjects, characterLimit, nicelyOrganized, copyToSystemMem));
                 fieldValue.Dispose();
                 
                 firstRun = false;
@@ -269,7 +269,7 @@ namespace Quasar.Computations
 
         public unsafe void MarshalObj(TypedObjectInfo t, Utils.MemorySpan<byte> dst, long offset, MarshalPointerDelegate marshalPointer, IComputationEngine ce)
         {
-            if ((t.flags & TypedObjectInfo.TypedObjectFlags.UnableToMarshal) > 0)
+            if ((t.flags & TypedObjectInfo.TypedObjectFlags.NoMarshalling) > 0)
             {
                 StringBuilder err = new StringBuilder();
                 err.Append(

@@ -1,5 +1,4 @@
 using Quasar.Compiler;
-using Quasar.Common;
 using Quasar.Interpreter;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;

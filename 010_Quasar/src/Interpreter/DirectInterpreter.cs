@@ -11,13 +11,10 @@ using GASS.CUDA;
 using GASS.CUDA.FFT;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.IR;
 using Quasar.Computations;
-using Quasar.Computations.Accelerators;
 using Quasar.Computations.CUDA;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Synthesizer;
 using Quasar.Hardware;
 using Quasar.Profiler;
 using Quasar.Runtime;
@@ -357,7 +354,7 @@ namespace Quasar.Interpreter
                     fd.closureVars.AddField(fieldInfo);
                 }
 
-                computationEngine.FinalizeType(fd.closureVars.GetInstanceType());
+                computationEngine.FinalizeType(fd.closureVars.GetInstanceType(), null);
             }
             // Functions that do not capture any variable of the parent scope have no closure
             else if (fd.closureVars.fields.Count == 0)
@@ -530,7 +527,7 @@ namespace Quasar.Interpreter
 
                 return constantInfo;
             }
-			else if (val.type != QValue.Types.QVT_NULL &&
+			else if (val.type != QValue.Types.QVT_VOID &&
 					 val.type != QValue.Types.QVT_TYPEINFO)
 			{
 				if (flags.HasFlag(TypeResolverFlags.GenerateErrorIfNotExists))
@@ -560,10 +557,10 @@ namespace Quasar.Interpreter
         {
             enableKernelFunctionDebugging = true;
 
-            computationEngine.RegisterBuiltinFunction("parallel_do", new function_varargs(DebugParallelDo));
-            computationEngine.RegisterBuiltinFunction("serial_do", new function_varargs(DebugSerialDo));
-            computationEngine.RegisterBuiltinFunction("shared", new function_varargs(DebugShared));
-            computationEngine.RegisterBuiltinFunction("shared_zeros", new function_varargs(DebugSharedZeros));
+            computationEngine.RegisterBuiltinFunction("parallel_do", new function_varargs(DebugParallelDo), BuiltInFunctionFlags.Default);
+            computationEngine.RegisterBuiltinFunction("serial_do", new function_varargs(DebugSerialDo), BuiltInFunctionFlags.Default);
+            computationEngine.RegisterBuiltinFunction("shared", new function_varargs(DebugShared), BuiltInFunctionFlags.Default);
+            computationEngine.RegisterBuiltinFunction("shared_zeros", new function_varargs(DebugSharedZeros), BuiltInFunctionFlags.Default);
         }
 
         public void EvaluateExpression(PostFixExpression expression)
@@ -791,11 +788,11 @@ namespace Quasar.Interpreter
 
             if (!closureVarDefs.IsFinalized)
             {
-                computationEngine.FinalizeType(closureVarDefs.GetInstanceType());
+                computationEngine.FinalizeType(closureVarDefs.GetInstanceType(), null);
             }
 
             // All fields start nullified, so skipped fields hold null and not stale data.
-            var closureVars = closureVarDefs.CreateInstance<QTypedObject>(computationEngine, nullify: true);
+            var closureVars = closureVarDefs.CreateInstance<QTypedObject>(computationEngine, true);
 
             foreach(var fieldDef in closureVarDefs.fields.Values)
             {
@@ -915,7 +912,7 @@ namespace Quasar.Interpreter
 			    else
 			    {
 			        if(!fd.closureVars.IsFinalized)
-					    computationEngine.FinalizeType(fd.closureVars.GetInstanceType());
+					    computationEngine.FinalizeType(fd.closureVars.GetInstanceType(), null);
                     
                 }
 		    }
@@ -1018,7 +1015,7 @@ namespace Quasar.Interpreter
 
 		static private bool IsValidIndexerType(QValue.Types type)
 		{
-			return type == QValue.Types.QVT_NULL 
+			return type == QValue.Types.QVT_VOID 
 				|| type == QValue.Types.QVT_SCALAR 
 				|| type == QValue.Types.QVT_MATRIX
 				|| type == QValue.Types.QVT_TYPEINFO
@@ -1952,7 +1949,7 @@ namespace Quasar.Interpreter
 
                     // Only an identical type match selects a clause; a merely compliant type moves
                     // on to the next clause.
-                    if (exceptionType.CompareToSpecification(argDecl.type) == QTypeInfo.TypeComplianceLevel.Identical)
+                    if (exceptionType.CompareToSpecification(argDecl.type) == TypeComparisonResult.Comply)
                     {
                         return () =>
                         {
@@ -2020,7 +2017,7 @@ namespace Quasar.Interpreter
                 var errorProgram = errorContext == null ? null : errorContext.Interpreter.program;
 
                 var evt = new DebuggerEvent();
-                evt.type = userHandler == null ? DebuggerEvent.Types.UnhandledException : DebuggerEvent.Types.HandledException;
+                evt.type = userHandler == null ? DebuggerEvent.Types.UnhandledError : DebuggerEvent.Types.HandledError;
                 evt.data = innerException;
 
                 this.stack.Clear();
@@ -2835,7 +2832,7 @@ namespace Quasar.Interpreter
 
             if ((resetModes & ResetModes.UnloadNativeModules) > 0)
             {
-                if (RuntimeSystem.Platform == PlatformID.Win32S)
+                if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
                 {
                     // Give the operating system time to release the module files
                     Thread.Sleep(250);
@@ -3120,7 +3117,7 @@ namespace Quasar.Interpreter
                                     // (otherwise there'd be a code-gen error)
                                     kernelFd.flags |= oldFunction.flags;
                                     kernelFd.platformTargets |= oldFunction.platformTargets;
-                                    if ((oldFunction.platformTargets & PlatformTargets.MetaReprMask) > 0)
+                                    if ((oldFunction.platformTargets & PlatformTargets.GPU) > 0)
                                         kernelFd.sharedMemSize = oldFunction.sharedMemSize;
                                     // The larger of the two time predictions is kept.
                                     kernelFd.SetMetaData("warp_time_prediction", Math.Max(kernelFd.GetMetaData<double>("warp_time_prediction"), oldFunction.GetMetaData<double>("warp_time_prediction")));
@@ -3266,7 +3263,7 @@ namespace Quasar.Interpreter
 						    flags = searchExpr.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic) ? FunctionFlags.VariadicArguments : FunctionFlags.None
 						};
 
-						fd.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(fd, parametricKernelArgs: true);
+						fd.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(fd, filterSpecialKernelArgs: true);
 
 						var function = new QLambdaExpression(GetInterpreterLambdaDelegateForDescriptor(fd, null), fd);
 
@@ -3506,7 +3503,7 @@ namespace Quasar.Interpreter
                     // The parent is finalized before inheriting, so its layout is complete.
                     if (!derivedType.IsFinalized)
                     {
-                        this.computationEngine.FinalizeType(qDerivedType);
+                        this.computationEngine.FinalizeType(qDerivedType, null);
                     }
                     typedObjectInfo.InheritFrom(derivedType);
                 }
@@ -3530,7 +3527,7 @@ namespace Quasar.Interpreter
                 // Generic types are finalized on the client side (when they are instantiated (e.g. by passing the instance as an argument in a function call))
                 if (typedObjectInfo.genericTypeParams.IsNullOrEmpty())
                 {
-                    this.computationEngine.FinalizeType(classResult);
+                    this.computationEngine.FinalizeType(classResult, null);
                 }
                 Contexts.typeCache.Cache(typeDescriptor.name, classResult);
             }
@@ -4094,7 +4091,7 @@ namespace Quasar.Interpreter
 			{
 				if (existingValue.type == QValue.Types.QVT_TYPEINFO &&
 					newValue.type == QValue.Types.QVT_TYPEINFO &&
-					((QTypeInfo)existingValue.value).SpecificationMatches((QTypeInfo)newValue.value) > QTypeInfo.TypeComplianceLevel.Compliant ||		
+					((QTypeInfo)existingValue.value).SpecificationMatches((QTypeInfo)newValue.value) > TypeComparisonResult.Comply ||		
 					(existingValue.type != QValue.Types.QVT_TYPEINFO || newValue.type != QValue.Types.QVT_TYPEINFO) && !existingValue.Equals(newValue))
 				{
 					throw new RuntimeError(program, LineNumber, "Function '{0}': inconsistency in type parameter '{1}' value deduction (value could be either {2} or {3})!", name, fd.name, existingValue.ToString(), newValue.ToString());

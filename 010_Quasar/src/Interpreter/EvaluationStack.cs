@@ -8,10 +8,7 @@ using System.Runtime.CompilerServices;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
-using Quasar.Computations.Backends;
 using Quasar.Computations.Math;
-using Quasar.Computations.Optimization;
-using Quasar.Computations.Debugging;
 using Quasar.Remoting;
 using Quasar.TypeSystem;
 

@@ -572,7 +572,7 @@ namespace Quasar.Interpreter
 
 			var gch = GCHandle.Alloc(val, GCHandleType.Pinned);
 
-			if (ce.TypeEnvironment.ScalarType == ScalarType.Float) {
+			if (ce.TypeEnvironment.ScalarType == ScalarTypes.Single) {
 				Marshal.Copy(gch.AddrOfPinnedObject(), (float[])m.raw, 0, Math2.LongToInt(m.numel));
 			} else {
 				Marshal.Copy(gch.AddrOfPinnedObject(), (double[])m.raw, 0, Math2.LongToInt(m.numel));
@@ -736,7 +736,7 @@ namespace Quasar.Interpreter
 					if (vals.Length > 0) {
 						// Types must be finalized before their first instance is created.
 						if (!tInfo.IsFinalized) {
-							ce.FinalizeType(typeInfo);
+							ce.FinalizeType(typeInfo, null);
 						}
 
 						QValue r;
@@ -832,7 +832,7 @@ namespace Quasar.Interpreter
 					tInfo = elemInfo.GetTypedObjectInfo();
 
 					if (!tInfo.IsFinalized) {
-						ce.FinalizeType(elemInfo);
+						ce.FinalizeType(elemInfo, null);
 					}
 
 					// Untyped elements are stored as QObject; pointer elements use the container
@@ -1106,7 +1106,7 @@ namespace Quasar.Interpreter
 		public void DefaultCtor(TypedObjectInfo typedObjectInfo)
 		{
 			if (!typedObjectInfo.IsFinalized) {
-				ce.FinalizeType(typedObjectInfo.GetInstanceType());
+				ce.FinalizeType(typedObjectInfo.GetInstanceType(), null);
 			}
 
 			// Typed objects get every field default-constructed; untyped objects get defaults only

@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.ComponentModel;
 using System.Timers;
 using Quasar.Computations;
-using Quasar.Computations.CodeRepresentation;
 using Quasar.Compiler;
 
 namespace Quasar.Remoting

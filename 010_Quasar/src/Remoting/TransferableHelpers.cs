@@ -8,7 +8,7 @@ namespace Quasar.Remoting
 		public static byte[] ToByteArray(this MemoryStream stream) {
 			// GetBuffer returns the whole internal buffer, which can be larger than the data
 			// written, so only the first Length bytes are copied.
-			return Utils.Subarray(stream.GetBuffer(), 0, (int)stream.Length);
+			return Compiler.Utils.Subarray(stream.GetBuffer(), 0, (int)stream.Length);
 		}
 	}
 }

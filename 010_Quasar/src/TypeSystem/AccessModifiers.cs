@@ -45,6 +45,8 @@ namespace Quasar.TypeSystem
         // CPU specific modifiers
         shared = 1 << 14,           // when RemoteRef is instantiated as non-shared this modifier forces it to share the memory
 
+        @out = 1 << 19,             // output argument: the storage is only written, its initial value is not read
+
         access_flags = circular | mirror | clamped | @unchecked | @checked | sat | safe | hwtex_const, // union of all the modifiers afffecting access behavior
 
         hwtex_any = hwtex_nearest | hwtex_linear | hwtex_2c | hwtex_4c,

@@ -136,7 +136,7 @@ namespace Quasar.TypeSystem
             buffer.Append(name);
 
             // Const is shown as a suffix, e.g. "Color'const".
-            if (access_modifier.HasFlag(QTypeInfo.AccessModifiers.Const))
+            if (access_modifier.HasFlag(AccessModifiers.@const))
                 buffer.Append("'const");
 
             return buffer.ToString();

@@ -128,14 +128,14 @@ namespace Quasar.TypeSystem
                 for (int j = 0; j < inArgTypes.Length; j++)
                 {
                     // An input that is Unspecified on either side is not checked.
-                    if (inArgTypes[j].typeSpec != QValue.Types.QVT_UNSPECIFIED && b.inArgTypes[j].typeSpec != QValue.Types.QVT_UNSPECIFIED && inArgTypes[j].SpecificationMatches(b.inArgTypes[j]) != TypeComparisonResult.Comply)
+                    if (inArgTypes[j].typeSpec != QValue.Types.QVT_VOID && b.inArgTypes[j].typeSpec != QValue.Types.QVT_VOID && inArgTypes[j].SpecificationMatches(b.inArgTypes[j]) != TypeComparisonResult.Comply)
                         return TypeComparisonResult.FunctionDefMismatch;
                 }
 
                 for (int j = 0; j < outArgTypes.Length; j++)
                 {
                     // For outputs, only an Unspecified type on b's side skips the check.
-                    if (b.outArgTypes[j].typeSpec != QValue.Types.QVT_UNSPECIFIED && outArgTypes[j].SpecificationMatches(b.outArgTypes[j]) != TypeComparisonResult.Comply)
+                    if (b.outArgTypes[j].typeSpec != QValue.Types.QVT_VOID && outArgTypes[j].SpecificationMatches(b.outArgTypes[j]) != TypeComparisonResult.Comply)
                         return TypeComparisonResult.FunctionDefMismatch;
                 }
             }

@@ -1,5 +1,3 @@
-using Quasar.Grid;
-using Quasar.Parser;
 
 namespace Quasar.TypeSystem
 {

@@ -31,6 +31,20 @@ namespace Quasar.TypeSystem
         /// Specifies that the getter or the setter should execute on a main computation thread.
         /// </summary>
         CallOnMainThread = 1 << 3,
+
+        /// <summary>
+        /// Output argument of a closure whose length may change (it is stored as a whole).
+        /// </summary>
+        VariableLengthArray = 1 << 4,
+        /// <summary>
+        /// Closure variable captured from the enclosing function.
+        /// </summary>
+        Captured = 1 << 5,
+        /// <summary>
+        /// The closure reads, respectively writes, the variable.
+        /// </summary>
+        ReadAccessed = 1 << 6,
+        WriteAccessed = 1 << 7,
     }
 
 }

@@ -28,5 +28,6 @@ namespace Quasar.TypeSystem
         /// there.
         /// </summary>
         CallOnMainThread = 1 << 9,  // Execute the method body but only on Main thread.
+        PureFunction = 1 << 10, // The result depends only on the arguments and the call has no side effects.
     }
 }

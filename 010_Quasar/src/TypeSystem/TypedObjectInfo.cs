@@ -437,7 +437,7 @@ namespace Quasar.TypeSystem
                 // A Dynamic field keeps the offset it already holds, and layout resumes from
                 // there, so fields after it are packed from that position rather than from the
                 // running size.
-                if ((field.flags & TypedFieldInfo.Flags.Dynamic) > 0)
+                if ((field.flags & TypedFieldFlags.HasFixedOffset) > 0)
                     (marshalledSize) = field.offset;
 
                 field.offset = marshalledSize;

@@ -490,7 +490,7 @@ namespace Quasar.UI.OpenGL
                 int fieldOffset = quasarStructType.fields[name].offset;
 
                 // A scalar field counts as one component.
-                if (fieldType.CompareToSpecification(QTypeInfo.Scalar) == TypeComparisonResult.Match)
+                if (fieldType.CompareToSpecification(QTypeInfo.Scalar) == TypeComparisonResult.Comply)
                     numel = 1;
                 else
                 if (fieldType.typeSpec == QValue.Types.Struct && !fieldType.IsPointer)
@@ -501,7 +501,7 @@ namespace Quasar.UI.OpenGL
                     // A nested struct counts as a vector, with one component per field, so every
                     // field must be scalar.
                     if (fields.Any(f => !(f.type.CompareToSpecification(QTypeInfo.Scalar) 
-                            == TypeComparisonResult.Match)))
+                            == TypeComparisonResult.Comply)))
                         throw new ArgumentException("OpenGL display: input matrix has a wrong type specification!");
 
                     numel = fields.Count;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.Native;
 
 namespace Quasar.Compiler.Backends.CIL
 {
@@ -129,7 +128,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                         switch (fieldInfo.type.typeSpec)
                         {
-                            case QValue.Types.TypedObjectInfo:
+                            case QValue.Types.QVT_TYPEINFO:
                                 // A field that holds a typed object is named by its object
                                 // definition, unless it carries the VTable flag, in which case the
                                 // type info itself is used.
@@ -140,7 +139,6 @@ namespace Quasar.Compiler.Backends.CIL
 
                                 break;
 
-                            case QValue.Types.TypeSpec:
                                 sb.AppendFormat("public {0} {1};\n", GetCSharpTypeName(fieldInfo.type.GetTypedObjectInfo(), true), DecorateMemberName(fieldInfo.name));
                                 break;
 

@@ -23,7 +23,7 @@ namespace Quasar.Compiler.Backends.CIL
             }
 
             // fast-path for object typeinfo
-            if (typeInfo.typeSpec == QValue.Types.QVT_TYPEINFO || typeInfo.typeSpec == QValue.Types.QVT_METAOBJECT)
+            if (typeInfo.typeSpec == QValue.Types.QVT_TYPEINFO || typeInfo.typeSpec == QValue.Types.QVT_TYPEINFO)
             {
                 if (typeInfo.typedObjectDef != null && !regenerate)
                 {
@@ -133,7 +133,7 @@ namespace Quasar.Compiler.Backends.CIL
                             MakeParameterList(elemTypeNames.Length, 0, String.Empty), (!fixedCellTypeInfo.isReturnType) ? "false" : "true"),
                         elemTypeNames));
             }
-            else if (typeInfo.typeSpec == QValue.Types.QVT_UNSPECIFIED)
+            else if (typeInfo.typeSpec == QValue.Types.QVT_VOID)
             {
                 cb.stack.Push(new Expression(QTypeInfo.TypeInfo, "QTypeInfo.Unspecified"));
             }

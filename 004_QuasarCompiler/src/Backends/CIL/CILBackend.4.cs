@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 
-using LLVMSharp;
 using Quasar.Runtime;
 using Quasar.Profiler;
 
@@ -13,11 +12,8 @@ using Quasar.TypeSystem;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 
-using Quasar.Config;
 using Quasar.Computations;
-using Quasar.Native;
 
-using Quasar.Compiler.Optimizations;
 
 namespace Quasar.Compiler.Backends.CIL
 {
@@ -49,7 +45,7 @@ namespace Quasar.Compiler.Backends.CIL
 
             switch (info.typeInfo.typeSpec)
             {
-                case QValue.Types.Char:
+                case QValue.Types.QVT_SCALAR:
                 {
                     // String.GetSliceAt()
                     var sb = new StringBuilder();
@@ -75,7 +71,7 @@ namespace Quasar.Compiler.Backends.CIL
                     break;
                 }
 
-                case QValue.Types.Type:
+                case QValue.Types.QVT_TYPEINFO:
                 {
                     var sb = new StringBuilder();
                     var _args = new Expression[num_indices + 1];
@@ -98,7 +94,7 @@ namespace Quasar.Compiler.Backends.CIL
                 case QValue.Types.DatasetMatrix: { 
                     // The indices read above are not used here. Only the dataset identifier is
                     // pushed.
-                    cb.stack.Push(this.ExprFromSymbol(cb, new Symbol(SymbolTypes.Identifier, arrayName)));
+                    cb.stack.Push(this.ExprFromSymbol(cb, new Symbol(SymbolTypes.Variable, arrayName)));
                     break;
                 }
 
@@ -107,7 +103,7 @@ namespace Quasar.Compiler.Backends.CIL
                     QTypeInfo matrixType;
                     // The fast path needs a plain matrix type, scalar indices only, and read
                     // access. Otherwise the generic runtime call is used.
-                    if (info.typeInfo.typeSpec == QValue.Types.Matrix && !info.typeInfo.IsParametricMatrixType(out matrixType) &&
+                    if (info.typeInfo.typeSpec == QValue.Types.QVT_MATRIX && !info.typeInfo.IsParametricMatrixType(out matrixType) &&
                             args.All(IsScalar) && (info.typeInfo.access_modifier & AccessMethod.EnableRead) != AccessMethod.None)
                     {
                         // {0} in the templates below is the native scalar type, and {{n}} stays as
@@ -211,9 +207,9 @@ namespace Quasar.Compiler.Backends.CIL
             // Lambdas defined at root scope that are not marked UseLambdaExpression are called
             // directly by name instead of through a delegate.
             bool inlineLambda = outContext.type == CILContextTypes.Root && var.fd != null
-                            && var.fd.functionType == FunctionTypes.Lambda
+                            && var.fd.functionType == FunctionTypes.HostFunction
                             && !var.flags.HasFlag(CodeGenerator.VariableFlags.UseLambdaExpression);
-            bool takesVariadicArgs = (var.fd != null && (var.fd.flags & FunctionFlags.TakesVariadicArgs) > 0);
+            bool takesVariadicArgs = (var.fd != null && (var.fd.flags & FunctionFlags.VariadicArguments) > 0);
 
             // For short calls, the missing trailing arguments are taken from their defaults.
             // Supplied args are put back, defaults are appended, and everything is re-read so that
@@ -256,8 +252,8 @@ namespace Quasar.Compiler.Backends.CIL
                 num_args = args.Length;
             }
 
-            if ((var.type == CodeGenerator.VariableTypes.Parameter || var.type == CodeGenerator.VariableTypes.TypeName)
-                && var.typeInfo != null && var.typeInfo.typeSpec == QValue.Types.Type && var.typeInfo.constantValue != null)
+            if ((var.type == CodeGenerator.VariableTypes.InputArgument || var.type == CodeGenerator.VariableTypes.TypeName)
+                && var.typeInfo != null && var.typeInfo.typeSpec == QValue.Types.QVT_TYPEINFO && var.typeInfo.constantValue != null)
             {
                 // A constant type value that is not a function type is called as a constructor.
                 if (!(var.typeInfo.constantValue.Value.value is FunctionTypeInfo))
@@ -267,7 +263,7 @@ namespace Quasar.Compiler.Backends.CIL
                 }
             }
 
-            if (var.type == CodeGenerator.VariableTypes.Parameter || var.type == CodeGenerator.VariableTypes.DeviceFunction
+            if (var.type == CodeGenerator.VariableTypes.InputArgument || var.type == CodeGenerator.VariableTypes.DeviceFunction
                 || var.type == CodeGenerator.VariableTypes.InputArgument
                 || var.type == CodeGenerator.VariableTypes.Function && !inlineLambda
                 || HasVariadicArgs(args))
@@ -302,7 +298,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                     if (var.type == CodeGenerator.VariableTypes.DeviceFunction)
                         sb.AppendFormat("((QLambdaExpression){{0}}).Invoke(", new object[0]);
-                    else if (var.typeInfo.typeSpec != QValue.Types.Unspecified)
+                    else if (var.typeInfo.typeSpec != QValue.Types.QVT_VOID)
                         sb.AppendFormat("(({0}){{0}})(", GetCSharpDelegateType(var.fd.typeInfo.inArgTypes));
                     else
                         sb.AppendFormat("(({0})(QLambdaExpression){{0}})(", GetCSharpDelegateType(var.fd.typeInfo.inArgTypes));

@@ -23,15 +23,15 @@ namespace Quasar.Compiler.Backends.CIL
             {
                 // Matrix and Cell share one path; ElemMaxDims comes from the first type parameter,
                 // or is None when there is none or the element is a typed object.
-                case QValue.Types.Matrix:
-                case QValue.Types.Cell:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
                     {
                         ElemMaxDims maxDims;
                         if (typeInfo.typeParameters.Length == 0)
                         {
                             // A bare Matrix may have no element type, but a Cell must name one, or
                             // no element type name can be pushed below.
-                            if(typeInfo.typeSpec == QValue.Types.Cell) throw new InvalidOperationException("Cell matrix type without type argument!");
+                            if(typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX) throw new InvalidOperationException("Cell matrix type without type argument!");
                             maxDims = ElemMaxDims.None;
                         }
                         else
@@ -71,7 +71,7 @@ namespace Quasar.Compiler.Backends.CIL
                     }
                     return;
 
-                case QValue.Types.Complex:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     {
                         // Complex construction passes the raw scalar type of the current type
                         // environment, so the element type follows the environment rather than
@@ -88,7 +88,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                 // Only typed objects with a definition are built here; without one, control breaks
                 // out to the NotSupportedException at the end.
-                case QValue.Types.TypedObject:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     if (typeInfo.typedObjectDef != null)
                     {
                         var typedObject = typeInfo.GetTypedObjectInfo();
@@ -120,7 +120,7 @@ namespace Quasar.Compiler.Backends.CIL
                             argsStr.Append(" = ");
                             switch (fInfo.type.typeSpec)
                             {
-                                case QValue.Types.Matrix:
+                                case QValue.Types.QVT_MATRIX:
                                     // Only fixed-length matrices map to a VecX struct field; a
                                     // matrix of variable length falls through to the generic cast
                                     // or Addref path.
@@ -131,13 +131,13 @@ namespace Quasar.Compiler.Backends.CIL
                                     // index matches the value's position in the list.
                                     argsStr.AppendFormat("aux.MatrixToVecX<{0}>({{{1}}})", GetCSharpTypeName(fInfo.type, true), constructorVarargs.Count);
                                     break;
-                                case QValue.Types.Complex:
+                                case QValue.Types.QVT_COMPLEXSCALAR:
                                     if (!IsFixedLength(fInfo.type))
                                         goto default;
                                     argsStr.AppendFormat("aux.ComplexMatrixToVecX<{0}>({{{1}}})", GetCSharpTypeName(fInfo.type, true), constructorVarargs.Count);
                                     break;
 
-                                case QValue.Types.TypedObject:
+                                case QValue.Types.QVT_TYPEDOBJECT:
                                     // A typed-object field that is not a plain C# type is stored
                                     // as its raw struct through aux.GetRaw. The value is added
                                     // here and the loop continues, so it is not added a second
@@ -175,7 +175,6 @@ namespace Quasar.Compiler.Backends.CIL
                 
                 // A Typed value is first built with its default constructor. Each named argument
                 // then becomes a member assignment on the result left on the stack.
-                case QValue.Types.Typed:
                     {
                         var typedObject = typeInfo.GetTypedObjectInfo();
                         if(typedObject == null) break;
@@ -191,7 +190,7 @@ namespace Quasar.Compiler.Backends.CIL
                             var localArg = arg as VariableDefAssignExpression;
                             if (localArg == null)
                                 throw new InvalidOperationException("Constructor expects named parameter list!");
-                            var memberRef = new MemberReference(matrix, new Symbol(SymbolTypes.Member, localArg.name));
+                            var memberRef = new MemberReference(matrix, new Symbol(SymbolTypes.MemberReference, localArg.name));
                             cb.stack.Push(memberRef);
                             cb.stack.Push(localArg.value);
 
@@ -327,7 +326,7 @@ namespace Quasar.Compiler.Backends.CIL
                         // Scalar arguments going into bool parameters use Convert.ToBoolean, since
                         // a direct cast from a numeric QValue to bool is not the conversion
                         // intended here.
-                        if (parameters[i].ParameterType == typeof(bool) && args[i].typeInfo.typeSpec == QValue.Types.Scalar)
+                        if (parameters[i].ParameterType == typeof(bool) && args[i].typeInfo.typeSpec == QValue.Types.QVT_SCALAR)
                             sb.AppendFormat("Convert.ToBoolean({{{0}}})", i + 1);
                         else
                             sb.AppendFormat("({0})({{{1}}})", parameters[i].ParameterType.FullName, i + 1);
@@ -654,20 +653,20 @@ namespace Quasar.Compiler.Backends.CIL
                 args.Add(ExprFromVariable(var));
                 switch (field.type.typeSpec)
                 {
-                    case QValue.Types.Matrix:
+                    case QValue.Types.QVT_MATRIX:
                         if (!IsFixedLength(field.type))
                             goto default;
                         sb.AppendFormat("{0}.{1} = aux.MatrixToVecX<{2}>({{{3}}});\n", objRawName, varAlias, GetCSharpTypeName(field.type, true), argIdx);
                         break;
-                    case QValue.Types.Complex:
+                    case QValue.Types.QVT_COMPLEXSCALAR:
                         if (!IsFixedLength(field.type))
                             goto default;
                         sb.AppendFormat("{0}.{1} = aux.ComplexMatrixToVecX<{2}>({{{3}}});\n", objRawName, varAlias, GetCSharpTypeName(field.type, true), argIdx, objRawName);
                         break;
-                    case QValue.Types.UntypedObject:
+                    case QValue.Types.QVT_UNTYPEDOBJECT:
                         sb.AppendFormat("{0}.{1} = ({2}){{{3}}};\n", objRawName, varAlias, GetCSharpTypeName(field.type, true), argIdx);
                         break;
-                    case QValue.Types.Function:
+                    case QValue.Types.QVT_FUNCTION:
                         // Named functions are wrapped in a QLambdaExpression, with their own
                         // closure forwarded when they have one; function-typed variables fall
                         // through to Addref.

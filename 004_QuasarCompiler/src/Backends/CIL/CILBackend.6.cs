@@ -232,12 +232,12 @@ namespace Quasar.Compiler.Backends.CIL
 
             // function header
             sb.AppendFormat("[Function(hidden={0}, returnValueOnStack=true, isVariadic={1}, alias=\"{2}\")]\n",
-                BoolToString(fd.flags.HasFlag(FunctionFlags.Hidden)),
-                BoolToString(fd.flags.HasFlag(FunctionFlags.Variadic)),
+                BoolToString(fd.flags.HasFlag(FunctionFlags.Concealed)),
+                BoolToString(fd.flags.HasFlag(FunctionFlags.VariadicArguments)),
                 fd.name);
 
             // Hidden functions are not marked as visible members.
-            if (!fd.flags.HasFlag(FunctionFlags.Hidden))
+            if (!fd.flags.HasFlag(FunctionFlags.Concealed))
                 sb.Append("[QObject.MemberVisible]\n");
             foreach (TypeParameter param in fd.typeArgs)
             {
@@ -376,7 +376,7 @@ namespace Quasar.Compiler.Backends.CIL
             var functionBlock = new CodeBlock(localContext, cb.ip);
 
             // check whether lifted to parent context
-            if (fd.functionType == FunctionTypes.LiftedClosure || fd.functionType == FunctionTypes.LiftedKernel)
+            if (fd.functionType == FunctionTypes.HostFunction || fd.functionType == FunctionTypes.KernelFunction)
             {
                 FunctionDescriptor lifted_descriptor;
                 // A lifted function becomes a kernel reference instead of a lambda. Every overload
@@ -465,10 +465,10 @@ namespace Quasar.Compiler.Backends.CIL
                     // Closure fields with a known element type and a fixed length of 2 to 64 are
                     // unpacked into a matrix local. Longer, single-element or unknown fields are
                     // accessed directly through the closure field.
-                    if (IsFixedLength(field.type, out numEls) && (field.type.typeSpec != QValue.Types.QVT_UNKNOWN && numEls > 1))
+                    if (IsFixedLength(field.type, out numEls) && (field.type.typeSpec != QValue.Types.QVT_VOID && numEls > 1))
                     {
                         string unpackFunc =
-                            field.type.typeSpec == QValue.Types.QVT_COMPLEX ? "CVecXToMatrix" :
+                            field.type.typeSpec == QValue.Types.QVT_COMPLEXSCALAR ? "CVecXToMatrix" :
                                 (field.type.flags.HasFlag(QTypeInfo.Flags.Integral) ? "IVecXToMatrix" : "VecXToMatrix");
 
                         VariableInfo mvarInfo = (VariableInfo)DefineVariable(CodeGenerator.VariableTypes.Variable, field.name, field.type);

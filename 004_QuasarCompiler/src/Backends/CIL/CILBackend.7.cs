@@ -135,7 +135,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 		public readonly Reference matrix;
 		public readonly Expression[] indices;
 
-		public MatrixElemReference(Reference matrix, Expression[] indices) : base(matrix.varInfo, new Symbol(SymbolTypes.MatrixElem, matrix.symbol.value, indices.Length)) {
+		public MatrixElemReference(Reference matrix, Expression[] indices) : base(matrix.varInfo, new Symbol(SymbolTypes.ArrayIndexer, matrix.symbol.value, indices.Length)) {
 			this.matrix = matrix;
 			this.indices = indices;
 		}
@@ -330,7 +330,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			var ass_node = node.Value as VariableAssignmentStatement;
 
 			// Remove useless things like double assignments 
-			if (ass_node != null && ass_node.varInfo.markerCount == 0 && ass_node.varInfo.type == CodeGenerator.VariableTypes.Scalar && ass_node.varInfo.temporary)
+			if (ass_node != null && ass_node.varInfo.markerCount == 0 && ass_node.varInfo.type == CodeGenerator.VariableTypes.Variable && ass_node.varInfo.temporary)
 			{
 				if (ass_node.value is DefaultValueExpression)
 				{
@@ -359,7 +359,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				var ref_node = node.Value as VariableRefCountStatement;
 
 				// Remove dead AddRef's
-				if (ref_node != null && ref_node.varInfo.markerCount == 0 && ref_node.varInfo.type == CodeGenerator.VariableTypes.Scalar && ref_node.varInfo.temporary)
+				if (ref_node != null && ref_node.varInfo.markerCount == 0 && ref_node.varInfo.type == CodeGenerator.VariableTypes.Variable && ref_node.varInfo.temporary)
 				{
 					var prev_node = node.Previous;
 					opt_statements.Remove(node);
@@ -374,7 +374,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 		var rtv_query = ctx.Keys.ToArray().Select(varName => new { varName, varInfo = (VariableInfo)ctx[varName] });
 
 		// Find definitions of dead temporary variables
-		var dead_defs = rtv_query.Where(a => a.varInfo.markerCount == 0 && a.varInfo.type == CodeGenerator.VariableTypes.Scalar && a.varInfo.temporary).Select(a => a.varName);
+		var dead_defs = rtv_query.Where(a => a.varInfo.markerCount == 0 && a.varInfo.type == CodeGenerator.VariableTypes.Variable && a.varInfo.temporary).Select(a => a.varName);
 
 		// Remove them from context
 		foreach (var varName in dead_defs)
@@ -429,14 +429,14 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				string[] ext = kernelFileNames.Map(GetLongExtension);
 				var moduleName = ((ModuleInfo)m).mangledModuleName;
 				PlatformTargets platform = codeGen.CompilerSettings.PlatformTarget; 
-				if (platform == PlatformTargets.Any || platform.HasFlag(PlatformTargets.Gpu))
+				if (platform == PlatformTargets.Default || platform.HasFlag(PlatformTargets.GPU))
 					AddKernelModule(kernelModules, kernelFileNames[0], moduleName + ext[0]);
-				if (platform == PlatformTargets.Any || platform.HasFlag(PlatformTargets.Cpu))
+				if (platform == PlatformTargets.Default || platform.HasFlag(PlatformTargets.CPU))
 					AddKernelModule(kernelModules, kernelFileNames[1], moduleName + ext[1]);
-				if (platform.HasFlag(PlatformTargets.Msil))
+				if (platform.HasFlag(PlatformTargets.CPU))
 					AddKernelModule(kernelModules, kernelFileNames[2], moduleName + ext[2]);
 				// Any of the SSE, AVX or Native flags embeds the SSE fused kernel file.
-				if ((platform & (PlatformTargets.Sse | PlatformTargets.Avx | PlatformTargets.Native)) > 0)
+				if ((platform & (PlatformTargets.CPU | PlatformTargets.CPU | PlatformTargets.CPU)) > 0)
 					AddKernelModule(kernelModules, kernelFileNames[3], moduleName + ext[3]);
 				Console.Write(".");
 			}
@@ -454,7 +454,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 		codeGen.Modules.ForEach(m =>
 		{
 			if (!m.isAssembly && m.program != null)
-				fileNames.Add(m.program.GetFileName(CompiledProgram.FileTypes.CLR));
+				fileNames.Add(m.program.GetFileName(CompiledProgram.FileTypes.CSharpTranslation));
 		});
 		var results = provider.CompileAssemblyFromFile(parms, fileNames.ToArray());
 

@@ -4,17 +4,13 @@ using System.ComponentModel;
 using System.Linq;
 using Quasar.Utils;
 using Quasar.Computations;
-using Quasar.Objects;
 using Quasar.TypeSystem;
 using Quasar.HyperionEngine;
-using Quasar.Compiler.CachingCompiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.ControlFlow;
 using Quasar.Compiler.CodeFactory.Transforms;
-using Quasar.Compiler.CodeFactory.DuplicateCodeElimination.SubA;
-using Quasar.Compiler.CodeFactory.DeVectorization;
 using Quasar.Compiler.KernelTransforms;
 
 using static Quasar.Compiler.ExpressionCompiler;
@@ -322,12 +318,12 @@ namespace Quasar.Compiler.Backends.CPU
 
                     switch (opType)
                     {
-                        case OperatorTypes.Multiply:
-                        case OperatorTypes.Plus:
-                        case OperatorTypes.Minus:
-                        case OperatorTypes.Increment:
-                        case OperatorTypes.Decrement:
-                        case OperatorTypes.BitwiseAnd:
+                        case OperatorTypes.OP_MULTIPLY:
+                        case OperatorTypes.OP_ADD:
+                        case OperatorTypes.OP_SUB:
+                        case OperatorTypes.OP_INCREMENT:
+                        case OperatorTypes.OP_DECREMENT:
+                        case OperatorTypes.OP_LOG_AND:
                             // The index becomes the $accumN name, so accumulators keep their order
                             // of appearance.
                             accumulators.Add(new AccumulatorInfo(accumulators.Count, expr, opType));
@@ -353,7 +349,7 @@ namespace Quasar.Compiler.Backends.CPU
         public override bool Transform(KernelTransformData ktd)
         {
             bool usesBlkIdx = false, usesBlkDim = false, usesBlkPos = false, usesBlockCnt = false, usesPos = false, usesWarpSize = false, usesThisThreadBlock = false, usesThisGrid = false, usesThisMultiGrid = false, usesThisCoalescedThreads = false;
-            var isSerial = (ktd.flags & KernelTransformFlags.Serial) > 0;
+            var isSerial = (ktd.flags & KernelFlags.SerialOnly) > 0;
 
             // find special variables that need to be set in the code generator
             foreach (var arg in ktd.function.descriptor.inArgs)
@@ -462,7 +458,7 @@ namespace Quasar.Compiler.Backends.CPU
                 return false;
             // A body made only of code attributes, apart from its last instruction, gets no
             // skeleton.
-            if (ktd.kernelBody.WithoutLast.All(x => x.Type == InstructionTypes.Expression && x.Expr.IsCodeAttribute()))
+            if (ktd.kernelBody.WithoutLast.All(x => x.Type == InstructionTypes.II_EXPRESSION && x.Expr.IsCodeAttribute()))
                 return false;
             int templateId;
             // Both branches after the simple case pick the advanced template. Any use of special
@@ -525,7 +521,7 @@ namespace Quasar.Compiler.Backends.CPU
             // drop blkcnt= when the kernel never reads blkcnt.
             functionBody.EliminateDeadCode(ktd, (cb, ins) =>
             {
-                if (ins.Expr != null && ins.Expr.symbol.IsOperator(OperatorTypes.StatAssign))
+                if (ins.Expr != null && ins.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                 {
                     string varname;
                     if (ins.Expr.children[0].IsVariableRef(out varname))
@@ -709,7 +705,7 @@ namespace Quasar.Compiler.Backends.CPU
                 return true;
             }
 
-            if (ins.Type == InstructionTypes.Expression)
+            if (ins.Type == InstructionTypes.II_EXPRESSION)
             {
                 if (ins.Expr?.IsMemberFunction("sync") == true && ins.Expr.children[0].IsVariableRefWithName("this_thread_block"))
                     return true;
@@ -725,7 +721,7 @@ namespace Quasar.Compiler.Backends.CPU
                 return true;
             }
 
-            if (ins.Type == InstructionTypes.Expression)
+            if (ins.Type == InstructionTypes.II_EXPRESSION)
             {
                 if (ins.Expr?.IsMemberFunction("sync") == true && ins.Expr.children[0].IsVariableRefWithName("this_grid"))
                     return true;
@@ -847,7 +843,7 @@ namespace Quasar.Compiler.Backends.CPU
                 // replace return statements with jumps to the end of a function
                 foreach (var ins in functionBody.EnumInstructions())
                 {
-                    if (ins.IsKeyword(KeywordTypes.Return))
+                    if (ins.IsKeyword(KeywordTypes.KW_RETURN))
                     {
                         ins.ReplaceBy(new JumpAlways(ins.LineNumber, functionBody.Last));
                     }
@@ -997,7 +993,7 @@ namespace Quasar.Compiler.Backends.CPU
                 {
                     var expr = ins.Expr;
                     bool modified = false;
-                    expr.Visit(ExpressionTreeNode.VisitingStrategy.PreOrder, n =>
+                    expr.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
                     {
                         if (n.IsVariableRef(out var varName) || n.IsVariableDecl(out varName, out _))
                         {
@@ -1123,7 +1119,7 @@ namespace Quasar.Compiler.Backends.CPU
                             case "sync":
                                 // sync becomes a barrier keyword, so SplitBlocks cuts a state at
                                 // this point.
-                                body.PrependInstruction(ref ins, new Keyword(ins.LineNumber, KeywordTypes.Barrier));
+                                body.PrependInstruction(ref ins, new Keyword(ins.LineNumber, KeywordTypes.KW_SYNCTHREADS));
                                 ins.Erase();
                                 break;
                             default:
@@ -1289,22 +1285,22 @@ namespace Quasar.Compiler.Backends.CPU
             double v = 0.0f;
             switch (opType)
             {
-                case OperatorTypes.Increment:
-                case OperatorTypes.Decrement:
-                case OperatorTypes.Plus:
+                case OperatorTypes.OP_INCREMENT:
+                case OperatorTypes.OP_DECREMENT:
+                case OperatorTypes.OP_ADD:
                 case OperatorTypes.Length:
                     v = 0;
                     break;
-                case OperatorTypes.Multiply:
+                case OperatorTypes.OP_MULTIPLY:
                     v = 1;
                     break;
-                case OperatorTypes.BitwiseAnd:
+                case OperatorTypes.OP_LOG_AND:
                     v = -1;
                     break;
-                case OperatorTypes.Max:
+                case OperatorTypes.OP_MAX:
                     v = (scalarType == ScalarTypes.Double ? Double.MinValue : Single.MinValue);
                     break;
-                case OperatorTypes.Min:
+                case OperatorTypes.OP_MIN:
                     v = (scalarType == ScalarTypes.Double ? Double.MaxValue : Single.MaxValue);
                     break;
             }

@@ -82,8 +82,8 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // Any scalar type other than single or half falls back to double precision.
             string floatingPointPrecision =
-                typeEnvironment.ScalarType == TypeSystem.ScalarTypes.SinglePrecision ? "SNG_SCALAR" :
-                (typeEnvironment.ScalarType == TypeSystem.ScalarTypes.HalfPrecision ? "HALF_SCALAR" : "DBL_SCALAR");
+                typeEnvironment.ScalarType == TypeSystem.ScalarTypes.Single ? "SNG_SCALAR" :
+                (typeEnvironment.ScalarType == TypeSystem.ScalarTypes.Half ? "HALF_SCALAR" : "DBL_SCALAR");
             
             string dynMem = "NO_DYNAMIC_KERNEL_MEM";
             if (useDynMem) dynMem = "ENABLE_DYNAMIC_KERNEL_MEM";
@@ -134,12 +134,12 @@ namespace Quasar.Compiler.Backends.CUDA
                 // On Unix-like platforms the script runs through bash; paths are single-quoted
                 // with embedded quotes escaped, while the remaining arguments are fixed tokens
                 // that need no quoting.
-                case RuntimeSystem.Platforms.Nix:
-                case RuntimeSystem.Platforms.MOS:
+                case RuntimeSystem.Platforms.Unix:
+                case RuntimeSystem.Platforms.MacOS:
                     startInfo.FileName = "/bin/bash";
                     startInfo.Arguments = String.Format(
                         "-- '{0}' '{1}' '{2}' {3} {4} {5} {6}",
-                        EscapeSingleQuotes(Compiler.Utils_II.GetShellScript("CC_PATH", true)),
+                        EscapeSingleQuotes(Utils_II.GetShellScript("CC_PATH", true)),
                         EscapeSingleQuotes(inputFile), EscapeSingleQuotes(outputFile),
                         machineOpt, floatingPointPrecision,
                         dynMem, backendCompiler
@@ -148,7 +148,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 // Elsewhere the script is started directly and only the two file paths are
                 // double-quoted.
                 default:
-                    startInfo.FileName = Compiler.Utils_II.GetShellScript("CC_PATH", true);
+                    startInfo.FileName = Utils_II.GetShellScript("CC_PATH", true);
                     startInfo.Arguments = String.Format(
                         "\"{0}\" \"{1}\" {2} {3} {4} {5}",
                         inputFile, outputFile,
@@ -292,7 +292,7 @@ namespace Quasar.Compiler.Backends.CUDA
             string[] directories = ConfigurationSystem.Compiler["CPP_INCLUDE_DIRS"].ToString().Split(';');
             directories = Computations.CoreUtils.Map(directories, d => Path.IsPathRooted(d) ? d : Path.Combine(RuntimeSystem.GetAssemblyDir(), d));
 
-            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Win)
+            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
             {
                 var includeDirStr = new StringBuilder();
                 foreach (var incDir in directories)

@@ -36,7 +36,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // Lambda-typed fields are left out of the struct and out of every generated
             // constructor, copy constructor and destructor.
             var fields = classDef.GetFields(true)
-                .Where(field => field.type.typeSpec != QValue.Types.Lambda)
+                .Where(field => field.type.typeSpec != QValue.Types.QVT_LAMBDAEXPRESSION)
                 .ToArray();
             // Type converter function that maps type parameters to type arguments
             TypeConverterDelegate typeConverterFunc = (QTypeInfo typeInfo) => {
@@ -56,7 +56,7 @@ namespace Quasar.Compiler.Backends.CUDA
             foreach(var field in fields)
             {
                 buffer.Append("\t");
-                if (field.type.typeSpec == QValue.Types.Unknown)
+                if (field.type.typeSpec == QValue.Types.QVT_VOID)
                     throw new KernelFunctionGeneratorException("`{0}`: static type expected for kernel/device function generation (not `{1}`)!", field.name, field.type.ToString());
                 try
                 {
@@ -148,7 +148,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // The type is registered by its plain name, so a later class with the same name
             // replaces the earlier entry.
             userTypes[classDef.name] = classDefTypeInfo;
-            return CreateVariable(new KRef(KTypeId.Type) { type_info = classDefTypeInfo }, classDef.name, implicitly_allocated: true).data;
+            return CreateVariable(new KRef(KTypeId.type_info) { type_info = classDefTypeInfo }, classDef.name, implicitly_allocated: true).data;
         }
 
         protected static bool IsRefCountable(QTypeInfo typeInfo) => typeInfo.IsRefCountable(ImplementationLayer.Backend);
@@ -170,7 +170,7 @@ namespace Quasar.Compiler.Backends.CUDA
         public KRef EmitClassConstructor(QTypeInfo classDef, KRef[] args)
         {
             // allocate class instance
-            var v_instance = CreateVariable(new KRef(KTypeId.Object) { type_info = classDef }, null, implicitly_allocated: true);
+            var v_instance = CreateVariable(new KRef(KTypeId.@object) { type_info = classDef }, null, implicitly_allocated: true);
             // add assignment statement
             string classDefName = DecorateClassName(classDef.GetTypedObjectInfo());
             // Placeholder {0} is the class name and the arguments start at {1}; e.g. with 2 args
@@ -218,13 +218,13 @@ namespace Quasar.Compiler.Backends.CUDA
             userFunctionTypes.Add(functionPtrDef, buffer.ToString());
         }
 
-        private static bool SupportsSingleReturnValue(FunctionTypeInfo functionPtrDef) => functionPtrDef.outArgTypes.Length == 1 && functionPtrDef.outArgTypes[0].typeSpec == QValue.Types.Scalar;
+        private static bool SupportsSingleReturnValue(FunctionTypeInfo functionPtrDef) => functionPtrDef.outArgTypes.Length == 1 && functionPtrDef.outArgTypes[0].typeSpec == QValue.Types.QVT_SCALAR;
         
         /// <summary>
         /// This list overload also counts Int as a single return value, while the type-info
         /// overload accepts only Scalar.
         /// </summary>
-        private static bool SupportsSingleReturnValue(List<Variable> outArgs) => outArgs.Count == 1 && (outArgs[0].data.type == KTypeId.Scalar || outArgs[0].data.type == KTypeId.Int);
+        private static bool SupportsSingleReturnValue(List<Variable> outArgs) => outArgs.Count == 1 && (outArgs[0].data.type == KTypeId.scalar || outArgs[0].data.type == KTypeId.iscalar);
 
         private FunctionTypeInfo BuildKernelFunctionTypeInfo(FunctionTypeInfo ftiIn, int nestedKernelDims)
         {
@@ -235,22 +235,22 @@ namespace Quasar.Compiler.Backends.CUDA
                 return new FunctionTypeInfo
                 {
                     inArgTypes = ftiIn.inArgTypes.Concat(new[] {
-                        QTypeInfo.VectorOfLength(QValue.Types.Int, 3, QTypeInfo.Flags.Const),
-                        QTypeInfo.VectorOfLength(QValue.Types.Int, 3, QTypeInfo.Flags.Const),
+                        QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3, QTypeInfo.Flags.Const),
+                        QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3, QTypeInfo.Flags.Const),
                         QTypeInfo.Int32 }).ToArray(),
                     outArgTypes = new QTypeInfo[0],
                     functionFlags = ftiIn.functionFlags,
-                    functionType = FunctionTypes.KernelEntryPoint
+                    functionType = FunctionTypes.KernelFunction
                 };
             else
             {
                 return new FunctionTypeInfo
                 {
                     inArgTypes = ftiIn.inArgTypes.Concat(new[] {
-                        nestedKernelDims == 1 ? QTypeInfo.Int : QTypeInfo.VectorOfLength(QValue.Types.Int, nestedKernelDims, QTypeInfo.Flags.Const) }).ToArray(),
+                        nestedKernelDims == 1 ? QTypeInfo.Int : QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, nestedKernelDims, QTypeInfo.Flags.Const) }).ToArray(),
                     outArgTypes = new QTypeInfo[0],
                     functionFlags = ftiIn.functionFlags,
-                    functionType = FunctionTypes.KernelEntryPoint
+                    functionType = FunctionTypes.KernelFunction
                 };
             }
         }
@@ -273,7 +273,7 @@ namespace Quasar.Compiler.Backends.CUDA
             }
             // Get function name and target prefix
             string symbolName = DecorateFunctionName(context_name, function_name) +
-                                 (isKernel && platformTarget == PlatformTargets.CUDA ? "__main" : string.Empty);
+                                 (isKernel && platformTarget == PlatformTargets.NVidia_CUDA ? "__main" : string.Empty);
             // result variable
             Variable out_v_fctPtr = null;
             // First, check for existence of fn type
@@ -295,14 +295,14 @@ namespace Quasar.Compiler.Backends.CUDA
                 }
             }
             // allocate function pointer
-            var v_fctPtr = CreateVariable(new KRef(KTypeId.FunctionPtr) { type_info = functionTypeInfo }, function_name, implicitly_allocated: true);
+            var v_fctPtr = CreateVariable(new KRef(KTypeId.lambda_expression) { type_info = functionTypeInfo }, function_name, implicitly_allocated: true);
             // declare closure variables
             Variable v_closureArg = null;
             // A closure object is built when there are captured variables or the kernel has out
             // args; with none, the pointer carries NULL.
             if (closureVariables.Length > 0 || kernelNumOutArgs > 0)
             {
-                v_closureArg = CreateVariable(new KRef(KTypeId.Object) { type_info = closureVars.GetInstanceType() }, null, implicitly_allocated: true);
+                v_closureArg = CreateVariable(new KRef(KTypeId.@object) { type_info = closureVars.GetInstanceType() }, null, implicitly_allocated: true);
                 // The closure is protected because the function pointer holds its address, so it
                 // must outlive this statement.
                 v_closureArg.flags |= VariableFlags.IsProtected;
@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.CUDA
         public KRef EmitType(QTypeInfo typeInfo)
         {
             // allocate type variable
-            var v = CreateVariable(new KRef(KTypeId.Type) { type_info = typeInfo }, null, implicitly_allocated: true);
+            var v = CreateVariable(new KRef(KTypeId.type_info) { type_info = typeInfo }, null, implicitly_allocated: true);
             return v.data;
         }
 
@@ -443,14 +443,14 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     // Vector or matrix sizes are read element by element at run time; any other
                     // dims value is a single scalar that is copied into the first dimension.
-                    if (dimsVector.type == KTypeId.Vector || dimsVector.type == KTypeId.Matrix)
+                    if (dimsVector.type == KTypeId.vec || dimsVector.type == KTypeId.mat)
                     { // dynamically retrieve vector length
                         var v_index = EmitConstant(d);
                         v_gridDim[d] = GetVariable(EmitMatrixElementRead(dimsVector, new[] { v_index }));
                     }
                     else
                     {// emit constant
-                        v_gridDim[d] = CreateVariable(new KRef(KTypeId.Int), null, implicitly_allocated: true);
+                        v_gridDim[d] = CreateVariable(new KRef(KTypeId.iscalar), null, implicitly_allocated: true);
                         var v_dimsVector = GetVariable(dimsVector);
                         AddAssignmentStatement(v_gridDim[d], v_dimsVector);
                     }
@@ -462,7 +462,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     // Protected so the index variables are not reused or freed while the loop body
                     // is still being emitted.
-                    v_dimInd[d] = CreateVariable(new KRef(KTypeId.Scalar), null, implicitly_allocated: true); // will hold the current index of the d-th dimension
+                    v_dimInd[d] = CreateVariable(new KRef(KTypeId.scalar), null, implicitly_allocated: true); // will hold the current index of the d-th dimension
                                                        // put variable on the stack to retain them after the function has returned
                     v_dimInd[d].flags |= VariableFlags.IsProtected;
                 }
@@ -474,7 +474,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     AddMiscStatement("{");
                 }
                 // initialize the iterator variable (if necessary)
-                var v_it = CreateVariable(grid_dim == 1 ? new KRef(KTypeId.Int) : new KRef(KTypeId.Vector, AccessModifiers.None, grid_dim), null, implicitly_allocated: true); // will hold the actual iterator variable
+                var v_it = CreateVariable(grid_dim == 1 ? new KRef(KTypeId.iscalar) : new KRef(KTypeId.vec, AccessModifiers.none, grid_dim), null, implicitly_allocated: true); // will hold the actual iterator variable
                 var v_expression = new ExpressionBuilder();
                 if (grid_dim == 1)
                     v_expression.Append(v_dimInd[0]);
@@ -513,7 +513,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             var v_blockDim = GetVariable(blockDim);
             var v_gridDim = GetVariable(gridDim);
-            var v_out = CreateVariable(new KRef(KTypeId.Int), null, implicitly_allocated: true);
+            var v_out = CreateVariable(new KRef(KTypeId.iscalar), null, implicitly_allocated: true);
             // The kernel complexity is passed to the runtime balancer as a literal integer.
             AddAssignmentStatement(v_out, "runtime_loadbalancer({0}, {1}, {2})",
                 v_blockDim,

@@ -51,13 +51,13 @@ namespace Quasar.Compiler.Backends.CUDA
             // No define is added for any other scalar type.
             switch (typeEnvironment.ScalarType)
             {
-                case TypeSystem.ScalarTypes.SinglePrecision:
+                case TypeSystem.ScalarTypes.Single:
                     defines.Add("-DSNG_SCALAR");
                     break;
-                case TypeSystem.ScalarTypes.DoublePrecision:
+                case TypeSystem.ScalarTypes.Double:
                     defines.Add("-DDBL_SCALAR");
                     break;
-                case TypeSystem.ScalarTypes.HalfPrecision:
+                case TypeSystem.ScalarTypes.Half:
                     defines.Add("-DHALF_SCALAR");
                     break;
             }
@@ -118,12 +118,12 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 switch (RuntimeSystem.Platform)
                 {
-                    case RuntimeSystem.Platforms.Nix:
-                    case RuntimeSystem.Platforms.MOS:
+                    case RuntimeSystem.Platforms.Unix:
+                    case RuntimeSystem.Platforms.MacOS:
                         startInfo.FileName = "/bin/bash";
                         startInfo.Arguments = String.Format(
                             "-- '{0}' '{1}' '{2}' {3} {4} {5}",
-                            EscapeSingleQuotes(Compiler.Utils_II.GetShellScript("NVCC_PATH", true)),
+                            EscapeSingleQuotes(Utils_II.GetShellScript("NVCC_PATH", true)),
                             EscapeSingleQuotes(inputFile),
                             EscapeSingleQuotes(outputFile),
                             machineOpt, computeArch,
@@ -131,7 +131,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             );
                         break;
                     default:
-                        startInfo.FileName = Compiler.Utils_II.GetShellScript("NVCC_PATH", true);
+                        startInfo.FileName = Utils_II.GetShellScript("NVCC_PATH", true);
                         startInfo.Arguments = String.Format(
                             "\"{0}\" \"{1}\" {2} {3}",
                             inputFile,
@@ -266,7 +266,7 @@ namespace Quasar.Compiler.Backends.CUDA
             string[] directories = ConfigurationSystem.Compiler["CPP_INCLUDE_DIRS"].ToString().Split(';');
             directories = Computations.CoreUtils.Map(directories, d => Path.IsPathRooted(d) ? d : Path.Combine(RuntimeSystem.GetAssemblyDir(), d));
 
-            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Win)
+            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
             {
                 var includeDirStr = new StringBuilder();
                 foreach (var incDir in directories)

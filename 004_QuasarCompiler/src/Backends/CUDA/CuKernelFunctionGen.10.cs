@@ -253,7 +253,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 		public void Close () {
 			// Interface flags are ORed with any flags already stored on the program, so flags from
 			// earlier generators are kept and never cleared here.
-			var flags = program.kernelFunctions.Values.Any ( ( kf ) => kf.flags.HasFlag ( FunctionFlags.UsesDynMem ) ) ? CompilerInterfaceFlags.UseDynamicMem : CompilerInterfaceFlags.None;
+			var flags = program.kernelFunctions.Values.Any ( ( kf ) => kf.flags.HasFlag ( FunctionFlags.UseDynamicMemory ) ) ? CompilerInterfaceFlags.UseDynamicMem : CompilerInterfaceFlags.None;
 			if ( platformTarget == PlatformTargets.CPU ) {
 				if ( useHostAPI )
 					flags |= CompilerInterfaceFlags.UseHostAPI;
@@ -312,7 +312,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 			bool sameFile = false;
 			var isCPP = platformTarget == PlatformTargets.CPU;
 			var isCUDA = platformTarget == PlatformTargets.GPU;
-			var outputFileName = program.GetFileName ( isCPP ? CompiledProgram.FileTypes.DYNAMIC_MODULE_CODE : CompiledProgram.FileTypes.CUDA_CODE , typeEnvironment.ScalarType );
+			var outputFileName = program.GetFileName ( isCPP ? CompiledProgram.FileTypes.CppSourceFile : CompiledProgram.FileTypes.CudaSourceFile , typeEnvironment.ScalarType );
 
 			// close first
 			Close ();
@@ -368,13 +368,13 @@ namespace Quasar.Compiler.Backends.CUDA {
 			var CCForceRebuild = false;
 			var isCPP = platformTarget == PlatformTargets.CPU;
 			var isCUDA = platformTarget == PlatformTargets.GPU;
-			var outputFileCUDA = program.GetFileName ( CompiledProgram.FileTypes.PTX_CODE , typeEnvironment.ScalarType );
-			var outputFileCPP = generateLocalLibrary ? Path.Combine ( program.module_path , program.module_name + RuntimeSystem.GetNativeDllExtension ( typeEnvironment.ScalarType ) ) : program.GetFileName ( generateStandaloneBinary ? CompiledProgram.FileTypes.NATIVE_CODE : CompiledProgram.FileTypes.DYN_LINKED_LIB , typeEnvironment.ScalarType );
-			var tmpInputFileCUDA = program.GetFileName ( CompiledProgram.FileTypes.PTX_CODE , typeEnvironment.ScalarType , false );
-			var tmpInputFileCPP = program.GetFileName ( CompiledProgram.FileTypes.DYN_LINKED_LIB , typeEnvironment.ScalarType , false );
+			var outputFileCUDA = program.GetFileName ( CompiledProgram.FileTypes.CudaPTXFile , typeEnvironment.ScalarType );
+			var outputFileCPP = generateLocalLibrary ? Path.Combine ( program.module_path , program.module_name + RuntimeSystem.GetNativeDllExtension ( typeEnvironment.ScalarType ) ) : program.GetFileName ( generateStandaloneBinary ? CompiledProgram.FileTypes.CppSourceFile : CompiledProgram.FileTypes.DynamicLinkLibrary , typeEnvironment.ScalarType );
+			var tmpInputFileCUDA = program.GetFileName ( CompiledProgram.FileTypes.CudaPTXFile , typeEnvironment.ScalarType , false );
+			var tmpInputFileCPP = program.GetFileName ( CompiledProgram.FileTypes.DynamicLinkLibrary , typeEnvironment.ScalarType , false );
 
 			if ( sourceFile == null ) {
-				inputFile = program.GetFileName ( isCPP ? CompiledProgram.FileTypes.DYNAMIC_MODULE_CODE : CompiledProgram.FileTypes.CUDA_CODE , typeEnvironment.ScalarType );
+				inputFile = program.GetFileName ( isCPP ? CompiledProgram.FileTypes.CppSourceFile : CompiledProgram.FileTypes.CudaSourceFile , typeEnvironment.ScalarType );
 				// Without an explicit source file, the timestamp check is always applied.
 				CCForceRebuild = true;
 			} else {
@@ -509,7 +509,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 					break;
 				case BranchTypes.BRANCH_IF_FALSE:
 					var cv = GetVariable ( condition );
-					if ( condition.type != KTypeId.Bool && condition.type != KTypeId.Bit )
+					if ( condition.type != KTypeId.iscalar && condition.type != KTypeId.iscalar )
 						throw new KernelFunctionGeneratorException ( "if: condition should be scalar (got: `{0}`)!" , condition.GetTypeInfo () );
 					AddMiscStatement ( "if (!({0})) goto {1}" , cv , labelName );
 					break;
@@ -536,7 +536,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 				} else {
 					eb.Append ( "case " );
 					switch ( c.value.type ) {
-						case SymbolTypes.Integer: {
+						case SymbolTypes.Scalar: {
 							if ( Type.GetTypeCode ( c.value.value.GetType () ) != TypeCode.Int32 )
 								throw new KernelFunctionGeneratorException ( "switch: case value ({0}) should be integer!" , c.value.value );
 							eb.Append ( Convert.ToInt32 ( c.value.value ) );

@@ -45,7 +45,7 @@ namespace Quasar.Compiler.Backends.CUDA {
                 is_step_constant = false;
             }
 
-            if (emitParallelFor && platformTarget == PlatformTargets.x86) {
+            if (emitParallelFor && platformTarget == PlatformTargets.CPU) {
                 if (is_step_constant) {
                     var parallel_clause = new ExpressionBuilder();
 
@@ -141,7 +141,7 @@ namespace Quasar.Compiler.Backends.CUDA {
                         break;
                     }
 
-                    if (functionType == FunctionTypes.KernelPrimeFunction) {
+                    if (functionType == FunctionTypes.KernelFunction) {
                         parallel_clause.Append("num_threads(_nThreads) if (_nThreads > 1)");
                     }
                     AddMiscStatement(parallel_clause, useConcatenation: false);
@@ -302,11 +302,11 @@ namespace Quasar.Compiler.Backends.CUDA {
             switch (property) {
                 case KernelFunctionGenProperties.SupportsNestedKernelFunctionCalls:
                     // True when either CUDA or OpenCL is set in the target flags.
-                    value = ((platformTarget & (PlatformTargets.CUDA | PlatformTargets.OpenCL)) != 0);
+                    value = ((platformTarget & (PlatformTargets.NVidia_CUDA | PlatformTargets.OpenCL)) != 0);
                     result = true;
                     break;
                 case KernelFunctionGenProperties.SupportsRuntimeLoadBalancer:
-                    value = ((platformTarget & PlatformTargets.x86) != 0);
+                    value = ((platformTarget & PlatformTargets.CPU) != 0);
                     result = true;
                     break;
                 case KernelFunctionGenProperties.SupportsFunctionPointerParameters:
@@ -383,8 +383,8 @@ namespace Quasar.Compiler.Backends.CUDA {
                     break;
                 // Honoured only for CUDA kernel prime functions; otherwise reported as unhandled.
                 case "cuda_launch_bounds": {
-                        if (platformTarget.HasFlag(PlatformTargets.CUDA) &&
-                            functionType == FunctionTypes.KernelPrimeFunction) {
+                        if (platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) &&
+                            functionType == FunctionTypes.KernelFunction) {
                             Expression maxTPBlock;
                             if (attr.@params.TryGetValue("max_threads_per_block", out maxTPBlock)) {
                                 this.cudaKernelMaxThreadsPerBlock = (int?)maxTPBlock;
@@ -408,9 +408,9 @@ namespace Quasar.Compiler.Backends.CUDA {
         /// temporary; non-const values are returned unchanged.
         /// </summary>
         private KRef RemoveConstModifier(KRef type) {
-            if (type.modifiers.HasFlag(AccessModifiers.Const)) {
+            if (type.modifiers.HasFlag(AccessModifiers.@const)) {
 
-                type = type.RemoveAccessModifier(AccessModifiers.Const);
+                type = type.RemoveAccessModifier(AccessModifiers.@const);
                 var var = CreateVariable(type, null, true);
                 AddAssignmentStatement(var, GetVariable(type));
 
@@ -553,7 +553,7 @@ namespace Quasar.Compiler.Backends.CUDA {
                 // the closure variables are released instead, and only when they are
                 // ref-countable.
                 if ((objVar.flags & VariableFlags.IsAddreffed) > 0) {
-                    if (obj.type == KTypeId.FuncPtr) {
+                    if (obj.type == KTypeId.lambda_expression) {
                         var fptrd = objVar.constant as FunctionPointerData;
                         if (fptrd != null && fptrd.closureVars != null && fptrd.closureVars.flags.HasFlag(VariableFlags.IsRefCountable)) {
                             AddMemMgtStatement(fptrd.closureVars, MemMgtStatementType.Release);

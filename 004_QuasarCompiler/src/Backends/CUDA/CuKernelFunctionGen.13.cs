@@ -23,19 +23,19 @@ namespace Quasar.Compiler.Backends.CUDA
 
                     switch (arg1.data.type)
                     {
-                        case KTypeId.KRefComplexScalar:
+                        case KTypeId.cscalar:
                         case KTypeId.KRefComplexVector:
                             // The value is already complex, so it is passed through with its const
                             // modifier removed and no code is emitted.
                             resVar[0] = gzf.RemoveConstModifier(arg1.data);
                             break;
-                        case KTypeId.KRefNumericScalar:
-                        case KTypeId.KRefIntegerScalar:
+                        case KTypeId.scalar:
+                        case KTypeId.iscalar:
                             resVar[0] = gzf.EmitExpression("cscalar({0})",
-                                KTypeId.KRefComplexScalar, 1, arg1);
+                                KTypeId.cscalar, 1, arg1);
                             break;
-                        case KTypeId.KRefNumericVector:
-                        case KTypeId.KRefIntegerVector:
+                        case KTypeId.vec:
+                        case KTypeId.ivecX:
                             // The type name goes through RightAngleBracketFix because it is
                             // inserted inside the template brackets of `autocast`.
                             resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", KTypeId.KRefComplexVector,
@@ -70,11 +70,11 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         RaiseTypeMismatchException(arg1, arg2, "complex");
                     }
-                    else if (arg1.data.type == KTypeId.KRefNumericScalar)
+                    else if (arg1.data.type == KTypeId.scalar)
                     {
-                        resVar[0] = gzf.EmitExpression("cscalar({0}, {1})", KTypeId.KRefComplexScalar, 1, arg1, arg2);
+                        resVar[0] = gzf.EmitExpression("cscalar({0}, {1})", KTypeId.cscalar, 1, arg1, arg2);
                     }
-                    else if (arg1.data.type == KTypeId.KRefNumericVector)
+                    else if (arg1.data.type == KTypeId.vec)
                     {
                         resVar[0] = gzf.EmitExpression("autocast<{2}>({0},{1})",
                             KTypeId.KRefComplexVector, arg1.data.length, arg1, arg2, RightAngleBracketFix(
@@ -108,7 +108,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 var resVar = new KRef[1];
 
                 var arg1 = gzf.GetVariable(args[0]);
-                if (args[1].type != KTypeId.KQuasarTypeName)
+                if (args[1].type != KTypeId.type_info)
                     throw new InvalidOperationException("cast: type name expected as second argument!");
                 var castType = args[1].GetTypeInfo();
 
@@ -141,7 +141,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // sides agree on whether a type length is present. Otherwise a fixed-length
                     // vector and a variable-length one of the same element type would be treated
                     // as equal.
-                    if (castType.SpecificationMatches(arg1Type) == TypeComparisonResult.Identical && arg1Type.typeLength.HasValue == castType.typeLength.HasValue)
+                    if (castType.SpecificationMatches(arg1Type) == TypeComparisonResult.Comply && arg1Type.typeLength.HasValue == castType.typeLength.HasValue)
                     {
                         resVar[0] = arg1.data; // nothing to do, specs are identical.
                         return resVar;
@@ -150,29 +150,29 @@ namespace Quasar.Compiler.Backends.CUDA
                     var fromType = arg1.data.type;
                     var toType = ExpressionCompiler.GetTypeId(castType, true);
 
-                    if ((fromType == KTypeId.KRefNumericScalar || fromType == KTypeId.KRefIntegerScalar) && toType == KTypeId.KRefComplexScalar)
+                    if ((fromType == KTypeId.scalar || fromType == KTypeId.iscalar) && toType == KTypeId.cscalar)
                     {
                         // Only the source argument is passed on, so the one-argument form of
                         // `complex` is used.
                         return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
                     }
-                    else if ((fromType == KTypeId.KRefNumericVector || fromType == KTypeId.KRefIntegerVector) && toType == KTypeId.KRefComplexVector && castType.typeLength.Value == arg1.data.length)
+                    else if ((fromType == KTypeId.vec || fromType == KTypeId.ivecX) && toType == KTypeId.KRefComplexVector && castType.typeLength.Value == arg1.data.length)
                     {
                         // This passes both arguments, the value and the type name, so it reaches
                         // the two-argument path of `complex`. That path only accepts numeric
                         // scalar or vector pairs of the same type.
                         return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(args);
                     }
-                    if (fromType == KTypeId.KRefIntegerScalar && toType == KTypeId.KRefNumericScalar)
+                    if (fromType == KTypeId.iscalar && toType == KTypeId.scalar)
                     {
                         return gzf.builtinFunctions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
                     }
-                    else if (fromType == KTypeId.KRefIntegerVector && toType == KTypeId.KRefNumericVector && castType.typeLength.Value == arg1.data.length)
+                    else if (fromType == KTypeId.ivecX && toType == KTypeId.vec && castType.typeLength.Value == arg1.data.length)
                     {
                         return gzf.builtinFunctions[(QFunctionKey)"float"].generator(args);
                     }
 
-                    if (fromType == KTypeId.KRefNumericScalar && toType == KTypeId.KRefIntegerScalar)
+                    if (fromType == KTypeId.scalar && toType == KTypeId.iscalar)
                     {
                         // When the target type has any of the bits under mask 0xF000 set, a
                         // dedicated integer cast is emitted instead of the generic `int`
@@ -181,12 +181,12 @@ namespace Quasar.Compiler.Backends.CUDA
                             return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
                         return gzf.builtinFunctions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
                     }
-                    else if (fromType == KTypeId.KRefNumericVector && toType == KTypeId.KRefIntegerVector && castType.typeLength.Value == arg1.data.length)
+                    else if (fromType == KTypeId.vec && toType == KTypeId.ivecX && castType.typeLength.Value == arg1.data.length)
                     {
                         return gzf.builtinFunctions[(QFunctionKey)"int"].generator(args);
                     }
 
-                    if (fromType == KTypeId.KRefIntegerScalar && toType == KTypeId.KRefIntegerScalar)
+                    if (fromType == KTypeId.iscalar && toType == KTypeId.iscalar)
                     {
                         // An integer-to-integer cast is emitted only when the bits under mask
                         // 0xF000 differ between source and target. Otherwise control falls through
@@ -198,13 +198,13 @@ namespace Quasar.Compiler.Backends.CUDA
                     if (fromType == KTypeId.KRefUnspecific)
                     {
                         var elemType = arg1.data.get_elem_type();
-                        if (elemType.type == KTypeId.KRefNumericScalar && toType == KTypeId.KRefNumericVector)
+                        if (elemType.type == KTypeId.scalar && toType == KTypeId.vec)
                         {
                             // The element count is the product of the inferred matrix size. For a
                             // 4x4 target this is 16.
                             var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.KRefNumericVector, numElem,
-                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.KRefNumericVector, numElem), gzf.TypeConverter, true, false, false, null)));
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.vec, numElem,
+                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.vec, numElem), gzf.TypeConverter, true, false, false, null)));
                             return resVar;
                         }
                     }
@@ -212,11 +212,11 @@ namespace Quasar.Compiler.Backends.CUDA
                     if (fromType == KTypeId.KRefUnspecific)
                     {
                         var elemType = arg1.data.get_elem_type();
-                        if (elemType.type == KTypeId.KRefIntegerScalar && toType == KTypeId.KRefIntegerVector)
+                        if (elemType.type == KTypeId.iscalar && toType == KTypeId.ivecX)
                         {
                             var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.KRefIntegerVector, numElem,
-                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.KRefIntegerVector, numElem), gzf.TypeConverter, true, false, false, null)));
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.ivecX, numElem,
+                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.ivecX, numElem), gzf.TypeConverter, true, false, false, null)));
                             return resVar;
                         }
                     }
@@ -229,14 +229,14 @@ namespace Quasar.Compiler.Backends.CUDA
                         return resVar;
                     }
 
-                    if (fromType == KTypeId.KRefNumericVector && toType == KTypeId.KRefUnspecific)
+                    if (fromType == KTypeId.vec && toType == KTypeId.KRefUnspecific)
                     {
                         var elemType = args[0].get_elem_type();
-                        if (elemType.type == KTypeId.KRefNumericScalar)
+                        if (elemType.type == KTypeId.scalar)
                         {
                             var isStatic = gzf.IsStaticCastEnabled(castType);
                             var resType = new KRef(KTypeId.KRefUnspecific, 0);
-                            resType.modifiers = isStatic ? AccessModifiers.Static : AccessModifiers.None;
+                            resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
                             gzf.useDynamicMem |= !isStatic;
                             if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
 
@@ -247,16 +247,16 @@ namespace Quasar.Compiler.Backends.CUDA
                             return resVar;
                         }
                     }
-                    if (fromType == KTypeId.KRefIntegerVector && toType == KTypeId.KRefUnspecific)
+                    if (fromType == KTypeId.ivecX && toType == KTypeId.KRefUnspecific)
                     {
                         var elemType = args[0].get_elem_type();
-                        if (elemType.type == KTypeId.KRefIntegerScalar)
+                        if (elemType.type == KTypeId.iscalar)
                         {
                             var isStatic = gzf.IsStaticCastEnabled(castType);
                             // Unlike the real and complex cases, the result type here comes from
                             // the type converter for a vector of int.
                             var resType = gzf.TypeConverter(QTypeInfo.VectorOf(QTypeInfo.Int));
-                            resType.modifiers = isStatic ? AccessModifiers.Static : AccessModifiers.None;
+                            resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
                             gzf.useDynamicMem |= !isStatic;
                             if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
 
@@ -268,11 +268,11 @@ namespace Quasar.Compiler.Backends.CUDA
                     if (fromType == KTypeId.KRefComplexVector && toType == KTypeId.KRefComplexUnspecific)
                     {
                         var elemType = args[0].get_elem_type();
-                        if (elemType.type == KTypeId.KRefComplexScalar)
+                        if (elemType.type == KTypeId.cscalar)
                         {
                             var isStatic = gzf.IsStaticCastEnabled(castType);
                             var resType = new KRef(KTypeId.KRefComplexUnspecific, 0);
-                            resType.modifiers = isStatic ? AccessModifiers.Static : AccessModifiers.None;
+                            resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
                             gzf.useDynamicMem |= !isStatic;
                             if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
 
@@ -281,24 +281,24 @@ namespace Quasar.Compiler.Backends.CUDA
                             return resVar;
                         }
                     }
-                    if (((fromType == KTypeId.KRefNumericVector || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.KRefNumericMatrix && castType.fixedMatrixSize != null) ||
-                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.KRefComplexMatrix && castType.fixedMatrixSize != null))
+                    if (((fromType == KTypeId.vec || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.mat && castType.fixedMatrixSize != null) ||
+                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.cmat && castType.fixedMatrixSize != null))
                     {
                         // Only targets with a fixed matrix size reach this point, so the index
                         // reads below are defined. The result is always tagged as a static
                         // two-dimensional numeric matrix, even for complex input.
                         resVar[0] = gzf.EmitExpression("static_autocast({0}, {1}, {2})",
-                            new KRef(KTypeId.KRefNumericMatrix) { num_dims = 2, modifiers = AccessModifiers.Static },
+                            new KRef(KTypeId.mat) { num_dims = 2, modifiers = AccessModifiers.@static },
                             arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1]);
                         return resVar;
                     }
-                    else if (((fromType == KTypeId.KRefNumericVector || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.KRefNumericCube && castType.fixedMatrixSize != null) ||
-                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.KRefComplexCube && castType.fixedMatrixSize != null))
+                    else if (((fromType == KTypeId.vec || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.cube && castType.fixedMatrixSize != null) ||
+                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.ccube && castType.fixedMatrixSize != null))
                     {
                         // Same as the matrix case but with three fixed sizes, tagged as a static
                         // three-dimensional numeric cube.
                         resVar[0] = gzf.EmitExpression("static_autocast({0}, {1}, {2}, {3})",
-                            new KRef(KTypeId.KRefNumericCube) { num_dims = 3, modifiers = AccessModifiers.Static },
+                            new KRef(KTypeId.cube) { num_dims = 3, modifiers = AccessModifiers.@static },
                             arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1], castType.fixedMatrixSize[2]);
                         return resVar;
                     }
@@ -337,12 +337,12 @@ namespace Quasar.Compiler.Backends.CUDA
                 KRef[] resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.KRefNumericVector:
-                    case KTypeId.KRefNumericScalar:
+                    case KTypeId.vec:
+                    case KTypeId.scalar:
                         resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
-                    case KTypeId.KRefIntegerScalar:
-                    case KTypeId.KRefIntegerVector:
+                    case KTypeId.iscalar:
+                    case KTypeId.ivecX:
                         // On the byte-enabled CUDA target, inputs whose precision has bits under
                         // mask 0x7000 set are widened to int before abs is applied.
                         if (platformTarget.HasFlag(PlatformTargets.CudaByte) && ((int)arg1.data.precision & 0x7000) > 0)
@@ -351,7 +351,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);
                         break;
                     case KTypeId.KRefComplexVector:
-                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.cscalar:
                         resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
@@ -377,15 +377,15 @@ namespace Quasar.Compiler.Backends.CUDA
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.KRefIntegerScalar:
-                    case KTypeId.KRefNumericScalar:
-                    case KTypeId.KRefIntegerVector:
-                    case KTypeId.KRefNumericVector:
-                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.iscalar:
+                    case KTypeId.scalar:
+                    case KTypeId.ivecX:
+                    case KTypeId.vec:
+                    case KTypeId.cscalar:
                     case KTypeId.KRefComplexVector:
                         resVar[0] = gzf.RemoveConstModifier(arg1.data);
                         break;
-                    case KTypeId.KRefDynamicId:
+                    case KTypeId.@object:
                         resVar[0] = gzf.RemoveConstModifier(arg1.data);
                         break;
                     default:
@@ -397,7 +397,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         gzf.ShowDynamicMemoryPerformanceHint("`copy`");
                         // The element type name is passed as a string literal to the runtime
                         // `copy`.
-                        resVar[0] = gzf.EmitExpression("copy({0}, \"{1}\")", arg1.data.RemoveAccessModifier(AccessModifiers.Const), new Expression[] {arg1, arg1.data.get_elem_type().ToString()});
+                        resVar[0] = gzf.EmitExpression("copy({0}, \"{1}\")", arg1.data.RemoveAccessModifier(AccessModifiers.@const), new Expression[] {arg1, arg1.data.get_elem_type().ToString()});
                         break;
                 }
                 return resVar;
@@ -418,11 +418,11 @@ namespace Quasar.Compiler.Backends.CUDA
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.KRefNumericVector:
-                    case KTypeId.KRefNumericScalar:
+                    case KTypeId.vec:
+                    case KTypeId.scalar:
                         resVar[0] = gzf.RemoveConstModifier(arg1.data);
                         break;
-                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.cscalar:
                     case KTypeId.KRefComplexVector:
                         resVar[0] = gzf.EmitExpression("real({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
@@ -441,11 +441,11 @@ namespace Quasar.Compiler.Backends.CUDA
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.KRefNumericScalar:
+                    case KTypeId.scalar:
                         // A real scalar has no imaginary part, so the result is the constant 0.0.
                         resVar[0] = gzf.EmitConstant(0.0);
                         break;
-                    case KTypeId.KRefNumericVector:
+                    case KTypeId.vec:
                         // A zero vector of the same length is built. For length 3 this gives three
                         // 0.0 elements, all sharing one emitted constant.
                         KRef[] zeroElems = new KRef[arg1.data.length];
@@ -454,7 +454,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             zeroElems[i] = zero;
                         resVar[0] = gzf.EmitMatrixConstructor(zeroElems);
                         break;
-                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.cscalar:
                     case KTypeId.KRefComplexVector:
                         resVar[0] = gzf.EmitExpression("imag({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
@@ -473,12 +473,12 @@ namespace Quasar.Compiler.Backends.CUDA
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.KRefNumericScalar:
+                    case KTypeId.scalar:
                         // A real scalar yields the integer constant 0 here, while a real vector
                         // yields 0.0 elements.
                         resVar[0] = gzf.EmitConstant(0);
                         break;
-                    case KTypeId.KRefNumericVector:
+                    case KTypeId.vec:
                         var numElems = arg1.data.length;
                         KRef[] allZerosSrc = new KRef[numElems];
                         var zeroConst = gzf.EmitConstant(0.0);
@@ -486,7 +486,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             allZerosSrc[i] = zeroConst;
                         resVar[0] = gzf.EmitMatrixConstructor(allZerosSrc);
                         break;
-                    case KTypeId.KRefComplexScalar:
+                    case KTypeId.cscalar:
                     case KTypeId.KRefComplexVector:
                         resVar[0] = gzf.EmitExpression("angle({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;

@@ -73,7 +73,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // Only a two-dimensional source whose requested dims are all in range gets
                         // the compact two-int form. For example, n = 2 with [0, 1] gives length 2;
                         // n = 3 with [0, 1] gives an IntVector of length 2.
-                        var res = new KRef(n == 2 && subv.Length == 0 ? KTypeId.Int32 : KTypeId.IntVector);
+                        var res = new KRef(n == 2 && subv.Length == 0 ? KTypeId.iscalar : KTypeId.ivecX);
                         res.num_dims = 1;
                         int resLen = n == 2 && subv.Length == 0 ? 2 : vkr.Length;
                         res.length = resLen;
@@ -97,7 +97,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // For vector types, the shape is padded with leading ones so the runtime
                     // length sits in the dimension along which the type is a vector. Only
                     // dimensions 0 to 4 are probed, and the last match wins.
-                    if (data.data.type == KTypeId.Vector || data.data.type == KTypeId.ComplexVector)
+                    if (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvecX)
                     {
                         for (int f = 0; f < 5; f++)
                         {
@@ -111,23 +111,23 @@ namespace Quasar.Compiler.Backends.CUDA
                     // throws.
                     return new[]
                     {
-                        data.data.type == KTypeId.Float || data.data.type == KTypeId.Int32 || data.data.type == KTypeId.ComplexScalar
+                        data.data.type == KTypeId.scalar || data.data.type == KTypeId.iscalar || data.data.type == KTypeId.cscalar
                         ? EmitConstant(1)
-                        : data.data.type == KTypeId.VecX || data.data.type == KTypeId.IntVector || data.data.type == KTypeId.ComplexVecX
+                        : data.data.type == KTypeId.vecX || data.data.type == KTypeId.ivecX || data.data.type == KTypeId.cvecX
                         ? EmitConstant(data.data.length)
-                        : (data.data.type == KTypeId.Vector || data.data.type == KTypeId.ComplexVector)
+                        : (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvecX)
                         ? EmitMatrixConstructor(CoreUtils.Append(Enumerable.Repeat(EmitConstant(1), vectorDim),
                             EmitIntScalarExpression("{0}.dim1", data)).ToArray())
-                        : (data.data.type == KTypeId.Matrix || data.data.type == KTypeId.ComplexMatrix)
+                        : (data.data.type == KTypeId.mat || data.data.type == KTypeId.cmat)
                         ? EmitMatrixConstructor(
                             EmitIntScalarExpression("{0}.dim1", data), EmitIntScalarExpression("{0}.dim2", data))
-                        : (data.data.type == KTypeId.Cube || data.data.type == KTypeId.ComplexCube)
+                        : (data.data.type == KTypeId.cube || data.data.type == KTypeId.ccube)
                         ? EmitMatrixConstructor(
                             EmitIntScalarExpression("{0}.dim1", data), EmitIntScalarExpression("{0}.dim2", data), EmitIntScalarExpression("{0}.dim3", data))
-                        : (data.data.type == KTypeId.NCube || data.data.type == KTypeId.ComplexNCube)
+                        : (data.data.type == KTypeId.ncube || data.data.type == KTypeId.cncube)
                         ? (data.data.num_dims == 4
-                        ? EmitExpression("((int4){0}.dims)", new KRef(KTypeId.IntVector, data.data.num_dims), data)
-                        : EmitExpression("{0}.dims", new KRef(KTypeId.IntVector, data.data.num_dims), data))
+                        ? EmitExpression("((int4){0}.dims)", new KRef(KTypeId.ivecX, data.data.num_dims), data)
+                        : EmitExpression("{0}.dims", new KRef(KTypeId.ivecX, data.data.num_dims), data))
                         : throw new NotImplementedException()
                     };
                 }
@@ -144,26 +144,26 @@ namespace Quasar.Compiler.Backends.CUDA
                         // return size of dimension ...
                         return new[]
                         {
-                            data.data.type == KTypeId.Float || data.data.type == KTypeId.Int32 || data.data.type == KTypeId.ComplexScalar
+                            data.data.type == KTypeId.scalar || data.data.type == KTypeId.iscalar || data.data.type == KTypeId.cscalar
                             ? EmitConstant(d == 0 ? 1 : 0)
-                            : data.data.type == KTypeId.VecX || data.data.type == KTypeId.IntVector || data.data.type == KTypeId.ComplexVecX
+                            : data.data.type == KTypeId.vecX || data.data.type == KTypeId.ivecX || data.data.type == KTypeId.cvecX
                             ? ((((int)data.data.type_info.sizeFlags & 1 << d) > 0)
                             ? EmitConstant(data.data.length)
                             : EmitConstant(1))
-                            : (data.data.type == KTypeId.Vector || data.data.type == KTypeId.ComplexVector)
+                            : (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvecX)
                             ? ((((int)data.data.type_info.sizeFlags & 1 << d) > 0)
                             ? EmitIntScalarExpression("{0}.dim1", data)
                             : EmitConstant(1))
-                            : (data.data.type == KTypeId.Matrix || data.data.type == KTypeId.ComplexMatrix || data.data.type == KTypeId.Cube || data.data.type == KTypeId.ComplexCube)
+                            : (data.data.type == KTypeId.mat || data.data.type == KTypeId.cmat || data.data.type == KTypeId.cube || data.data.type == KTypeId.ccube)
                             ? ((d >= 0 && d < data.data.num_dims) ? EmitIntScalarExpression("{0}.dim{1}", data, 1+d) : EmitConstant(1))
-                            : (data.data.type == KTypeId.NCube || data.data.type == KTypeId.ComplexNCube)
+                            : (data.data.type == KTypeId.ncube || data.data.type == KTypeId.cncube)
                             ? ((d >= 0 && d < data.data.num_dims) ? EmitIntScalarExpression("{0}.dims.el[{1}]", data, d) : EmitConstant(1))
                             : throw new NotImplementedException()
                         };
                     }
                     else if (dim.mtx_constant != null)
                     {
-                        if (dim.data.type != KTypeId.IntVector && dim.data.type != KTypeId.Int32)
+                        if (dim.data.type != KTypeId.ivecX && dim.data.type != KTypeId.iscalar)
                             throw new InvalidOperationException("(size) dimensions should be integer!");
 
                         // One extent per entry of the constant vector, packed into a single vector
@@ -178,7 +178,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                 args_out[i] = EmitConstant(1);
                             else if (data.data.is_vecX())
                                 args_out[i] = EmitConstant(data.data.length);
-                            else if (data.data.type == KTypeId.NCube || data.data.type == KTypeId.ComplexNCube)
+                            else if (data.data.type == KTypeId.ncube || data.data.type == KTypeId.cncube)
                                 args_out[i] = EmitIntScalarExpression("{0}.dims.el[{1}]", data, (int)dim.mtx_constant[i]);
                             else
                                 args_out[i] = EmitIntScalarExpression("{0}.dim{1}", data, 1+(int)dim.mtx_constant[i]);
@@ -570,7 +570,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 };
 
                 for (int i = 0; i < fdesc.outParameters.Length; i++)
-                    fdesc.outParameters[i] = new KRef(KTypeId.Int32);
+                    fdesc.outParameters[i] = new KRef(KTypeId.iscalar);
 
                 return fdesc;
             };

@@ -2,16 +2,11 @@ using System;
 using System.IO;
 
 using QDataSet = System.Tuple<System.Action, System.Collections.Generic.HashSet<uint>, System.Collections.Generic.Dictionary<ulong, uint>, uint>;
-using Quasar.Compiler.IL;
 using static Quasar.Compiler.QuasarILOpCode;
-using Quasar.Compiler.Pass2;
 using Errors = Quasar.CompileErrors.Errors;
-using Quasar.Grammar;
 using static Quasar.Compiler.AST_Opcodes;
-using Quasar.CompileErrors;
 using System.Collections.Generic;
 using Quasar.TypeSystem;
-using LLVMSharp;
 using Quasar.Computations;
 
 namespace Quasar.Compiler.Backends.CUDA
@@ -34,7 +29,7 @@ namespace Quasar.Compiler.Backends.CUDA
             this.printLineNumberInfo = (compilerSettings.BackEndCPUOptimizationMode == CompilerSettings.BackEndOptimizationMode.None && (platformTarget & PlatformTargets.CPU) > 0) || compilerSettings.BackEndOutputLineInfo;
             
 			if (platformTarget == PlatformTargets.Default)
-				platformTarget = PlatformTargets.CPU | PlatformTargets.PTX;
+				platformTarget = PlatformTargets.CPU | PlatformTargets.NVidia_CUDA;
 			
 			this.platformTarget = platformTarget;
 			
@@ -338,7 +333,7 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 options = BuiltinFunctionDescriptor.Options.EnableMatrixOp,
                 numArgs = 2,
-                retType = new KRef(KTypeId.FLOAT)
+                retType = new KRef(KTypeId.scalar)
             });
 
             RegisterFunction(new BuiltinFunctionDescriptor("lerp")
@@ -440,7 +435,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
         protected virtual void WriteHeader()
         {
-            if ((this.platformTarget & ~(PlatformTargets.CPU | PlatformTargets.PTX)) > 0)
+            if ((this.platformTarget & ~(PlatformTargets.CPU | PlatformTargets.NVidia_CUDA)) > 0)
 				throw new ArgumentException("The CUDA back-end can only handle CPU and NVidia PTX targets!");
 
             if (this.platformTarget == PlatformTargets.CPU)
@@ -476,7 +471,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     fileWriter.WriteLine("static quasar::IQuasarHost* host;");
                 fileWriter.WriteLine("#endif");
             }
-            else if (this.platformTarget == PlatformTargets.PTX)
+            else if (this.platformTarget == PlatformTargets.NVidia_CUDA)
             {
                 fileWriter.WriteLine("#ifdef USE_COOPERATIVE_THREADING");
                 fileWriter.WriteLine("#include <cooperative_groups.h>");
@@ -489,7 +484,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
             fileWriter.WriteLine("using namespace quasar;");
 
-            if (this.platformTarget == PlatformTargets.PTX)
+            if (this.platformTarget == PlatformTargets.NVidia_CUDA)
             {
                 fileWriter.WriteLine("#ifdef USE_TENSOR_CORE");
                 fileWriter.WriteLine("#include <mma.h>");
@@ -542,11 +537,11 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 string castType = "ConvUnchecked";
 
-                if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.ConvChecked)
+                if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.@checked)
                     castType = "ConvChecked";
-                else if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.ConvUnchecked)
+                else if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.@unchecked)
                     castType = "ConvUnchecked";
-                else if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.ConvSaturated)
+                else if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.sat)
                     castType = "ConvSaturated";
 
                 return EmitExpression("autocast_int<{0}, {1}>({2})", TypeConverter(resultType),

@@ -1,9 +1,5 @@
-using NVRTC;
-using Quasar.Compiler.CUDA.Runtime;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Native;
-using Quasar.NetRuntime;
 using Quasar.Runtime;
 using Quasar.TypeSystem;
 using System;
@@ -51,20 +47,20 @@ namespace Quasar.Compiler.Backends.CUDA
         /// </summary>
         protected KRef EmitCastToDynamicVector(KRef arg)
         {
-            if (arg.type == KTypeId.SCALAR_1D)
+            if (arg.type == KTypeId.vec)
             {
                 //cast fixed-length vector to vector with 1 dimension
-                return EmitFunctionCall("cast", arg, new KRef(KTypeId.TYPE) { type_info = new QTypeInfo(QValue.Types.Matrix, 1) })[0];
+                return EmitFunctionCall("cast", arg, new KRef(KTypeId.type_info) { type_info = new QTypeInfo(QValue.Types.QVT_MATRIX, 1) })[0];
             }
-            else if (arg.type == KTypeId.INT_1D)
+            else if (arg.type == KTypeId.vec)
             {
                 //cast fixed-length int vector to vector with 1 dimension
-                return EmitFunctionCall("cast", arg, new KRef(KTypeId.TYPE) { type_info = new QTypeInfo(QValue.Types.Matrix, 1) { typeParameters = new QTypeInfo[] { QTypeInfo.Int } } })[0];
+                return EmitFunctionCall("cast", arg, new KRef(KTypeId.type_info) { type_info = new QTypeInfo(QValue.Types.QVT_MATRIX, 1) { typeParameters = new QTypeInfo[] { QTypeInfo.Int } } })[0];
             }
-            else if (arg.type == KTypeId.CSCALAR_1D)
+            else if (arg.type == KTypeId.cvec)
             {
                 //cast fixed-length complex vector to cvector with 1 dimension
-                return EmitFunctionCall("cast", arg, new KRef(KTypeId.TYPE) { type_info = new QTypeInfo(QValue.Types.CMatrix, 1) })[0];
+                return EmitFunctionCall("cast", arg, new KRef(KTypeId.type_info) { type_info = new QTypeInfo(QValue.Types.QVT_COMPLEXMATRIX, 1) })[0];
             }
 
             return arg;
@@ -95,10 +91,10 @@ namespace Quasar.Compiler.Backends.CUDA
                 ShowInformation?.Invoke(
                     debugLineNumber,
                     false,
-                    CompilerMessage.Types.Performance,
+                    CompilerMessage.Types.PerformanceHint,
                     0,
                     "{0} function uses dynamic kernel memory due to {1}. Check if dynamic memory can be avoided here.",
-                    (functionType == FunctionTypes.Kernel ? "Kernel" : "Device"),
+                    (functionType == FunctionTypes.KernelFunction ? "Kernel" : "Device"),
                     msg
                     );
             }
@@ -124,7 +120,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // dims.
                     matrixType.max_dims = args.Length;
                 }
-                else if (args[0].type == KTypeId.SCALAR_1D || args[0].type == KTypeId.INT_1D) //e.g. ones(size(A))
+                else if (args[0].type == KTypeId.vec || args[0].type == KTypeId.vec) //e.g. ones(size(A))
                 {
                     // A single fixed-length size vector supplies the dimension count from its
                     // length. Example: size(A) of length 3 gives 3 dims.
@@ -143,7 +139,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // Real and complex elements outside shared memory may be placed in registers. Shared
             // allocations always take the memory-model path below.
             if(type != AllocationTypes.SharedMemory && type != AllocationTypes.SharedMemoryZeros && (
-                memberType.typeSpec == QValue.Types.Real || memberType.typeSpec == QValue.Types.Complex)) //check used for register mem allocation
+                memberType.typeSpec == QValue.Types.QVT_SCALAR || memberType.typeSpec == QValue.Types.QVT_COMPLEXSCALAR)) //check used for register mem allocation
             {
                 bool supportsRegisterMemory = true;
 
@@ -341,12 +337,11 @@ namespace Quasar.Compiler.Backends.CUDA
                 var arg = GetVariable(args[0]);
                 switch (arg.data.type)
                 {
-                    case KTypeId.INT_0D:
-                    case KTypeId.SCALAR:
+                    case KTypeId.iscalar:
+                    case KTypeId.scalar:
                         exb.Append(arg);
                         break;
-                    case KTypeId.INT_1D:
-                    case KTypeId.SCALAR_1D:
+                    case KTypeId.vec:
                         int size = arg.data.length;
                         // Size vectors of up to 3 elements are unpacked into separate arguments;
                         // longer ones are passed as the vector.
@@ -560,7 +555,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             switch (type.type)
             {
-                case KTypeId.SCALAR:
+                case KTypeId.scalar:
 
                     if (type.precision.HasFlag(QTypeInfo.Flags.Half))
                         return "__half";
@@ -573,7 +568,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     else
                         return "scalar";
 
-                case KTypeId.INT_0D:
+                case KTypeId.iscalar:
                     // The integer width flags start at bit 12, so shifting by 12 gives an index
                     // into intTypeNames. No width flag gives 0, which maps to "int". The shift
                     // assumes the flags pick one of the nine entries; any other combination would
@@ -583,7 +578,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                     return intTypeNames[bwspec];
 
-                case KTypeId.CSCALAR:
+                case KTypeId.cscalar:
 
                     if (type.precision.HasFlag(QTypeInfo.Flags.Half))
                         return "cscalar_t<__half>";
@@ -596,7 +591,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     else
                         return "cscalar";
 
-                case KTypeId.MATRIX:
+                case KTypeId.mat:
                     if (type.type_info != null && type.type_info.IsParametricMatrixType(out var elemTypeInfo))
                     {
                         string parameterizedTypeName = TranslateTypeName(typeConverter(elemTypeInfo), typeConverter);
@@ -612,10 +607,9 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         return "Vector";
                     }
-                case KTypeId.CVECTOR:
+                case KTypeId.cvec:
                     return "CVector";
 
-                case KTypeId.MATRIX_2D:
                     if (type.type_info != null && type.type_info.IsParametricMatrixType(out elemTypeInfo))
                     {
                         string parameterizedTypeName = TranslateTypeName(typeConverter(elemTypeInfo), typeConverter);
@@ -629,10 +623,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         return "Matrix";
                     }
-                case KTypeId.CMATRIX_2D:
+                case KTypeId.cmat:
                     return "CMatrix";
 
-                case KTypeId.MATRIX_3D:
+                case KTypeId.cube:
                     if (type.type_info != null && type.type_info.IsParametricMatrixType(out elemTypeInfo))
                     {
                         string parameterizedTypeName = TranslateTypeName(typeConverter(elemTypeInfo), typeConverter);
@@ -646,10 +640,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         return "Cube";
                     }
-                case KTypeId.CCUBE_3D:
+                case KTypeId.ccube:
                     return "CCube";
 
-                case KTypeId.MATRIX_ND:
+                case KTypeId.ncube:
                     if (type.type_info != null && type.type_info.IsParametricMatrixType(out elemTypeInfo))
                     {
                         string parameterizedTypeName = TranslateTypeName(typeConverter(elemTypeInfo), typeConverter);
@@ -665,10 +659,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         return $"NCubeBase<scalar,{type.num_dims}>";
                     }
-                case KTypeId.CMATRIX_ND:
+                case KTypeId.cncube:
                     return $"NCubeBase<cscalar,{type.num_dims}>";
 
-                case KTypeId.SCALAR_1D:
+                case KTypeId.vec:
                     // The half branch is tested first because it applies whenever the environment
                     // scalar is half, whatever precision the vector has. Length 2 uses the native
                     // __half2 type; other lengths use __halfN. The storage form is always vecTN.
@@ -717,7 +711,6 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
                         return str;
                     }
-                case KTypeId.INT_1D:
                     {
                         string str;
                         switch (type.precision & (QTypeInfo.Flags.Int64 | QTypeInfo.Flags.Int32 | QTypeInfo.Flags.Int16 | QTypeInfo.Flags.IntChar | QTypeInfo.Flags.UInt64 | QTypeInfo.Flags.UInt32 | QTypeInfo.Flags.UInt16 | QTypeInfo.Flags.UIntChar))
@@ -762,7 +755,6 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         return str;
                     }
-                case KTypeId.CSCALAR_1D:
                     {
                         // Half-precision storage has no complex vector form here, so this
                         // combination is rejected.
@@ -779,13 +771,13 @@ namespace Quasar.Compiler.Backends.CUDA
                         return str;
                     }
 
-                case KTypeId.OBJECT_PTR:
+                case KTypeId.@object:
                     // Pointer references become object_ptr<...> when the wrapper is allowed and a
                     // raw struct pointer otherwise. Non-pointer objects are emitted by value as a
                     // struct.
                     return type.is_pointerref() ? (allowObjectPtrWrapper ? $"object_ptr<struct {DecorateClassName(type.type_info)}> " : $"struct {DecorateClassName(type.type_info)}*") : $"struct {DecorateClassName(type.type_info)}";
 
-                case KTypeId.FUNCTION_PTR:
+                case KTypeId.lambda_expression:
                     // Function pointer types must already be registered in userFunctionTypes; a
                     // missing entry is reported as an internal error.
                     if(!(type.type_info is FunctionTypeInfo info) || !userFunctionTypes.TryGetValue(info, out var typeName))

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Quasar.Compiler.CodeDOM;
 using Quasar.TypeSystem;
 using Quasar.Computations;
 using Quasar.Computations.Math;
@@ -74,9 +73,9 @@ namespace Quasar.Compiler.Backends.CUDA
         fileWriter.WriteLine("#endif");
       }
 
-      if (this.platformTarget.HasFlag(PlatformTargets.CUDA_SM35) &&
+      if (this.platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) &&
           type.is_vector_or_matrix() &&
-          type.modifiers.HasFlag(AccessModifiers.ConstantMemory))
+          type.modifiers.HasFlag(AccessModifiers.hwconst))
       {
         // initialize constant memory position if not already initialized
         if (this.constMemOffset == null)
@@ -84,7 +83,7 @@ namespace Quasar.Compiler.Backends.CUDA
           // The offset variable is created once per function and shared by every constant-memory
           // argument. Each argument then advances it by its own byte size, so the arguments are
           // packed one after another in const_mem.
-          this.constMemOffset = CreateVariable(new KRef(KTypeId.SizeT), CONST_MEM, true);
+          this.constMemOffset = CreateVariable(new KRef(KTypeId.iscalar), CONST_MEM, true);
           this.AddAssignmentStatement(this.constMemOffset, 0);
         }
 
@@ -95,7 +94,7 @@ namespace Quasar.Compiler.Backends.CUDA
         this.AddMiscStatement("{0} += sizeof({1}) * {2}.get_numel()", constMemOffset, elemType, var);
       }
 
-      if (this.platformTarget.HasFlag(PlatformTargets.CUDA_SM35) &&
+      if (this.platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) &&
           type.typed_object_def != null && type.typed_object_def.name == "tensor_core")
       {
         // The tensor_core object type only switches on tensor core use for the SM35 target.
@@ -178,7 +177,7 @@ namespace Quasar.Compiler.Backends.CUDA
       if (valueString.Length > FLOATN_MAXSIZE)
         valueString = value.ToString("E");
 
-      var con = CreateVariable(new KRef(KTypeId.ScalarType), null, true);
+      var con = CreateVariable(new KRef(KTypeId.scalar), null, true);
       con.constant = value;
 
       AddAssignmentStatement(con, ExpressionFlags.HasNoSideEffects, valueString);
@@ -194,7 +193,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
     public KRef EmitConstant(int value)
     {
-      var con = CreateVariable(new KRef(KTypeId.SizeT), null, true);
+      var con = CreateVariable(new KRef(KTypeId.iscalar), null, true);
       con.constant = value;
 
       // The int extremes are emitted as named constants instead of literals.
@@ -216,7 +215,7 @@ namespace Quasar.Compiler.Backends.CUDA
     /// </returns>
     public KRef EmitConstant(HalfFloat value)
     {
-      var type = new KRef(KTypeId.ScalarType);
+      var type = new KRef(KTypeId.scalar);
       type.type_info = QTypeInfo.Half;
       type.precision = QTypeInfo.Flags.HALF;
 
@@ -241,7 +240,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
     public KRef EmitConstant(Complex value)
     {
-      var con = CreateVariable(new KRef(KTypeId.ComplexType), null, true);
+      var con = CreateVariable(new KRef(KTypeId.cscalar), null, true);
       // Complex constants store no constant value, so they never take part in constant folding.
       con.constant = null;
 
@@ -260,13 +259,13 @@ namespace Quasar.Compiler.Backends.CUDA
       // resulting type.
       if (precision == QTypeInfo.Flags.HALF)
         return EmitConstant((HalfFloat)value);
-      else if (precision == QTypeInfo.Flags.INT8 || precision == QTypeInfo.Flags.INTEGER)
+      else if (precision == QTypeInfo.Flags.INT8 || precision == QTypeInfo.Flags.Integer)
         return EmitConstant((int)value);
-      else if ((precision & QTypeInfo.Flags.INTEGER) == 0)
+      else if ((precision & QTypeInfo.Flags.Integer) == 0)
         return EmitConstant(value);
 
-      var type = new KRef(KTypeId.SizeT);
-      type.precision = precision | QTypeInfo.Flags.INTEGER;
+      var type = new KRef(KTypeId.iscalar);
+      type.precision = precision | QTypeInfo.Flags.Integer;
 
       var con = CreateVariable(type, null, true);
       con.constant = value;
@@ -280,7 +279,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
     public KRef EmitConstant(string value)
     {
-      var con = CreateVariable(new KRef(KTypeId.StringType), null, true);
+      var con = CreateVariable(new KRef(KTypeId.@string), null, true);
       con.constant = value;
       // Embedded double quotes are escaped so the value stays inside one string literal.
       AddAssignmentStatement(con, ExpressionFlags.HasNoSideEffects, "\"{0}\"", value.Replace("\"", "\\\""));
@@ -317,7 +316,7 @@ namespace Quasar.Compiler.Backends.CUDA
       var leftVar = CreateVariable(tgtType, null, true);
       var sourceType = argVar.data;
 
-      if (tgtType.type == KTypeId.DynObj && sourceType.type == KTypeId.DynObj)
+      if (tgtType.type == KTypeId.@object && sourceType.type == KTypeId.@object)
       {
         // Boxing allocates dynamic memory. The cooperative memory model also passes the type name
         // to the allocator.
@@ -352,13 +351,13 @@ namespace Quasar.Compiler.Backends.CUDA
         castType = CastTypes.ScalarToVecXConversion;
         return EmitMatrixConstructor(Enumerable.Repeat(scalarTypedVector, (int)tgtType.length).ToArray());
       }
-      else if (argVar.data.is_vecX() && tgtType.type == KTypeId.Vector) // automatic construction of dynamic objects from matrices
+      else if (argVar.data.is_vecX() && tgtType.type == KTypeId.vec) // automatic construction of dynamic objects from matrices
       {
         // A source that is not an untyped MatrixNXN is first cast to a MatrixNXN of the same
         // length, because the dynamic vector is built from that form.
-        if (argVar.data.type != KTypeId.MatrixNXN || ((argVar.data.precision & QTypeInfo.Flags.DataTypesMask) > 0))
+        if (argVar.data.type != KTypeId.mat || ((argVar.data.precision & QTypeInfo.Flags.DataTypesMask) > 0))
         {
-          var castResult = EmitCast(varId, new KRef(KTypeId.MatrixNXN, argVar.data.length), out castType);
+          var castResult = EmitCast(varId, new KRef(KTypeId.mat, argVar.data.length), out castType);
           varId = castResult.ref_id;
           argVar = GetVariable(varId);
         }
@@ -390,7 +389,7 @@ namespace Quasar.Compiler.Backends.CUDA
         var integralTypeConversion = !srcTypeIsIntegral && tgtTypeIsIntegral;
         // Precisions are compared while ignoring the INTEGER flag, so types that differ only in
         // that flag do not count as a precision change.
-        var precisionConversion = (sourceType.type == tgtType.type && ((sourceType.precision ^ tgtType.precision) & ~QTypeInfo.Flags.INTEGER) != 0);
+        var precisionConversion = (sourceType.type == tgtType.type && ((sourceType.precision ^ tgtType.precision) & ~QTypeInfo.Flags.Integer) != 0);
         // This holds only when the source has a specific integer data type and the target has
         // none.
         var intTypeConversion = srcTypeIsIntegral && tgtTypeIsIntegral &&
@@ -486,7 +485,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
     protected KRef EmitIntScalarExpression(string expression, params Expression[] args)
     {
-      var exp = CreateVariable(new KRef(KTypeId.SizeT), null, true);
+      var exp = CreateVariable(new KRef(KTypeId.iscalar), null, true);
       AddAssignmentStatement(exp, ExpressionFlags.HasNoSideEffects, expression, args);
       return exp.data;
     }
@@ -537,7 +536,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
           var checkMode = mat.data.modifiers & (AccessModifiers.ConstantMask | AccessModifiers.UncheckedMask);
 
-          if (checkMode == AccessModifiers.None || checkMode == AccessModifiers.Default || checkMode == AccessModifiers.MatchOrSqueeze)
+          if (checkMode == AccessModifiers.none || checkMode == AccessModifiers.none || checkMode == AccessModifiers.MatchOrSqueeze)
             throw new KernelFunctionGeneratorException(string.Format("Vector index out of bounds ({0}), allowed values are from 0 to {1}!", indConst, mat.data.length - 1));
           else
             return new ConstantExpr<int>(0);
@@ -642,16 +641,16 @@ namespace Quasar.Compiler.Backends.CUDA
       switch (modifier & (AccessModifiers.ConstantMask | AccessModifiers.UncheckedMask))
       {
         // Unmatched combinations of the check and constant bits are not supported and throw.
-        case AccessModifiers.None: case AccessModifiers.Zero: return "Zero";
-        case AccessModifiers.Constant: case AccessModifiers.Zero | AccessModifiers.Constant: return "ConstZero";
-        case AccessModifiers.Default: return "Default";
-        case AccessModifiers.Default | AccessModifiers.Constant: return "ConstDefault";
-        case AccessModifiers.Unchecked: case AccessModifiers.MatchOrSqueeze: case AccessModifiers.UseFullness: case AccessModifiers.UseEmptiness:
+        case AccessModifiers.none: case AccessModifiers.safe: return "Zero";
+        case AccessModifiers.@const: case AccessModifiers.safe | AccessModifiers.@const: return "ConstZero";
+        return "Default";
+        return "ConstDefault";
+        case AccessModifiers.@unchecked: case AccessModifiers.MatchOrSqueeze: case AccessModifiers.UseFullness: case AccessModifiers.UseEmptiness:
           return "Unchecked";
-        case AccessModifiers.Unchecked | AccessModifiers.Constant:
-        case AccessModifiers.MatchOrSqueeze | AccessModifiers.Constant:
-        case AccessModifiers.UseFullness | AccessModifiers.Constant:
-        case AccessModifiers.UseEmptiness | AccessModifiers.Constant:
+        case AccessModifiers.@unchecked | AccessModifiers.@const:
+        case AccessModifiers.MatchOrSqueeze | AccessModifiers.@const:
+        case AccessModifiers.UseFullness | AccessModifiers.@const:
+        case AccessModifiers.UseEmptiness | AccessModifiers.@const:
           return "ConstUnchecked";
         default: throw new NotSupportedException();
       }
@@ -670,7 +669,7 @@ namespace Quasar.Compiler.Backends.CUDA
     protected string GetGetterName(Quasar.TypeSystem.AccessModifiers modifier, int dims, Quasar.Compiler.KRef elemType, KRef? vecType, bool byRef, bool aligned = true)
     {
       // Default (checked) access can raise errors, so the kernel needs exception handling.
-      if (modifier == AccessModifiers.Default)
+      if (modifier == AccessModifiers.none)
         this.useExceptionHandling = true;
 
       string elemTypeStr;
@@ -689,7 +688,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
       // Scalar elements up to 3 dimensions use the template default, so only the modifier suffix
       // is emitted.
-      if (elemType.type != KTypeId.ScalarType || vecType != null || dims > 3)
+      if (elemType.type != KTypeId.scalar || vecType != null || dims > 3)
       {
         nameBuilder.Append(",");
         elemTypeStr = TranslateTypeName(elemType, TypeConverter, true, true, false, null);

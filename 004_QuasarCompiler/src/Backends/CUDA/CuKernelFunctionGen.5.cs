@@ -19,7 +19,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // Checked access can raise run-time errors, so the generated kernel must enable
             // exception handling before any checked setter is used.
-            if (modifier == FA.Checked)
+            if (modifier == FA.checked)
                 useExceptionHandling = true;
 
             String dType;
@@ -116,7 +116,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Complex values that are not pointer references, and half values, are returned by
                 // reference from the getter.
-                if (elem_type.type == KTypeId.complex && !elem_type.is_pointerref() || elem_type.type == KTypeId.__half)
+                if (elem_type.type == KTypeId.cscalar && !elem_type.is_pointerref() || elem_type.type == KTypeId.__half)
                     ret.byRef = true;
 
                 var getter = GetGetterName(var.data.modifiers, matrix.num_dims, var.data.get_elem_type(), ret.byRef);
@@ -124,7 +124,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Hardware texture reads are used only when the platform enables hardware mapping
                 // and the matrix has a hardware modifier.
-                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.HwMask) > 0)
+                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
                 {
                     // An element read returns a single value, so a multi-component texture
                     // modifier is rejected here.
@@ -153,7 +153,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                     // In double-precision mode the texture fetch returns a float, so it is cast to
                     // the scalar type.
-                    if (typeEnvironment.ScalarType == ScalarTypes.Double && ret.data.type == KTypeId.single)
+                    if (typeEnvironment.ScalarType == ScalarTypes.Double && ret.data.type == KTypeId.scalar)
                         expr = new ParametricExpression("autocast<scalar>({0})", expr);
 
                     AddAssignmentStatement(ret, expr);
@@ -236,12 +236,12 @@ namespace Quasar.Compiler.Backends.CUDA
                 var vindices = GetVariable(indices[0]);
                 var elem_type = matrix.get_elem_type();
 
-                if (elem_type.type == KTypeId.complex && !elem_type.is_pointerref())
+                if (elem_type.type == KTypeId.cscalar && !elem_type.is_pointerref())
                     retvar.byRef = true;
 
                 var getter = GetGetterName(var.data.modifiers, matrix.num_dims, var.data.get_elem_type(), retvar.byRef);
 
-                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.HwMask) > 0)
+                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
                 {
                     // With hardware mapping, the position vector is split into scalar components
                     // and read through the texture element path.
@@ -272,7 +272,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 var exb = new ExpressionBuilder();
 
-                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.HwMask) > 0)
+                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
                 {
                     if ((matrix.modifiers & FA.HwCompMask) == 0)
                         throw new KernelFunctionGeneratorException("Matrix slice accessor - a multi-component hardware texturing modifier is required (e.g., hwtex_nearest(4))!");
@@ -280,7 +280,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         throw new KernelFunctionGeneratorException("Matrix element read: hardware texture mapping is only allowed on kernel function parameters!");
 
                     // HwComp2 selects two-component texels; otherwise four components are fetched.
-                    var num_comps = ((matrix.modifiers & FA.HwComp2) == 0) ? 4 : 2;
+                    var num_comps = ((matrix.modifiers & FA.hwtex_2c) == 0) ? 4 : 2;
                     var retvar = CreateVariable(matrix.get_elem_vec_type(num_comps));
                     var source = new ConstantExpr<string>(MakeTextureName(var));
                     var flag = ExpressionFlags.HasNoSideEffects;
@@ -376,7 +376,7 @@ namespace Quasar.Compiler.Backends.CUDA
         /// </summary>
         private static bool SupportsLinearSequence(KRef matrix)
         {
-            var mod = ((matrix.modifiers & FA.ModifierMask) & ~FA.Complex);
+            var mod = ((matrix.modifiers & FA.access_flags) & ~FA.Complex);
 
             switch (matrix.num_dims)
             {
@@ -385,7 +385,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 case 2:
                 case 1:
                 case 0:
-                    return mod == FA.None || mod == FA.Unchecked || mod == FA.Checked || mod == FA.Safe;
+                    return mod == FA.none || mod == FA.unchecked || mod == FA.checked || mod == FA.safe;
                 default:
                     return false;
             }

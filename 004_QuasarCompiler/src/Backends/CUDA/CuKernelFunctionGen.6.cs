@@ -7,9 +7,7 @@ using System.Text;
 
 using Quasar.Utils;
 using Quasar.Compiler;
-using Quasar.Compiler.IL;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.PTXAssembly;
 
 using Quasar.Computations;
 using Quasar.Computations.Math;
@@ -34,7 +32,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     !obj.is_pointerref() && !src.byRef ? "((lref<{2}>){0}.{1})" : "((lref<{2}>){0}->{1})",
                                                             src, DecorateFieldName(field.name), TranslateTypeName(dst.data, TypeConverter)));
             }
-            else if (src.data.type == KTypeId.Untyped_Object)
+            else if (src.data.type == KTypeId.@object)
             {
                 AddAssignmentStatement(dst, new StructFieldExpr(!obj.is_pointerref() && !src.byRef ? "{0}.{1}" : "{0}->{1}",
                                                             src, DecorateFieldName(field.name)));
@@ -87,9 +85,9 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // On bool and MatrixX objects, only add and subtract are accepted as atomic
             // operations.
-            if (src.data.type == KTypeId.Bool || src.data.type == KTypeId.MatrixX)
+            if (src.data.type == KTypeId.iscalar || src.data.type == KTypeId.MatrixX)
             {
-                if (op != OperatorTypes.Add && op != OperatorTypes.Subtract)
+                if (op != OperatorTypes.OP_ADD && op != OperatorTypes.OP_SUB)
                 {
                     throw new KernelFunctionGeneratorException("Atomic operation `{0}` is not supported in this context!",
                                                                 Utils.ToCustomString(op));
@@ -101,8 +99,8 @@ namespace Quasar.Compiler.Backends.CUDA
             // Scalar fields take a single atomic call. A two-component vector under CAS or
             // exchange is also handled as one atomic on the whole field, not component by
             // component.
-            if (!dst.data.is_vecX() || (dst.data.type == KTypeId.VectorX && dst.data.length == 2
-                && (op == OperatorTypes.AtomicCAS || op == OperatorTypes.AtomicExchange)))
+            if (!dst.data.is_vecX() || (dst.data.type == KTypeId.vecX && dst.data.length == 2
+                && (op == OperatorTypes.OP_COMPAREEXCHANGE || op == OperatorTypes.OP_EXCHANGE)))
             {
                 // inplace atomic operation on a single element of a typed object
                 AddAssignmentStatement(dst, (nAtomicOperands != 2) ?
@@ -150,7 +148,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // Only thread_block, tensor_core and tensor_fragment objects have member functions
             // with a CUDA mapping. Any other object reaching this point is an internal error.
-            if (obj.type != KTypeId.Typed_Object ||
+            if (obj.type != KTypeId.typed_object ||
                 obj.typed_object_def.name != "thread_block" &&
                 obj.typed_object_def.name != "tensor_core" &&
                 obj.typed_object_def.name != "tensor_fragment")
@@ -256,7 +254,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // Every write path calls this before emitting code, so constant variables fail at
             // compile time and not in the generated CUDA.
-            if ((mat.data.modifiers & (AccessModifiers.Const)) > 0)
+            if ((mat.data.modifiers & (AccessModifiers.@const)) > 0)
             {
                 throw new KernelFunctionGeneratorException("Attempt to write to variable `{0}` that was declared as constant!",
                                                                 mat.originalName ?? mat.name);
@@ -277,8 +275,8 @@ namespace Quasar.Compiler.Backends.CUDA
                 // On CUDA 1.x–4.x targets, textured matrices cannot take the vector-indexed
                 // setter. The vector index is split into its scalar components and the element
                 // write path handles the texture access.
-                if ((platformTarget & (PlatformTargets.CUDA1x | PlatformTargets.CUDA2x | PlatformTargets.CUDA3x | PlatformTargets.CUDA4x)) != 0
-                            && (matrix.modifiers & (AccessModifiers.Texture | AccessModifiers.RWTexture | AccessModifiers.ReadTwo | AccessModifiers.ReadFour)) > 0)
+                if ((platformTarget & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA)) != 0
+                            && (matrix.modifiers & (AccessModifiers.hwtex_any | AccessModifiers.RWTexture | AccessModifiers.ReadTwo | AccessModifiers.ReadFour)) > 0)
                 {
                     // hardware texture mapping, switch to element-wise write
                     var indexers = Enumerable.Range(0, matrix.num_dims).Select(r => EmitMatrixElementRead(indices[0], new[] {EmitConstant(r)}))
@@ -373,8 +371,8 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (SupportsLinearSequence(matrix) && !Indexers.Last().data.is_vec_of_length(1) && Indexers.Last().is_linear_sequence)
                 {
                     // set slice linear sequence
-                    if ((platformTarget & (PlatformTargets.CUDA1x | PlatformTargets.CUDA2x | PlatformTargets.CUDA3x | PlatformTargets.CUDA4x)) != 0
-                            && (matrix.modifiers & (AccessModifiers.Texture | AccessModifiers.RWTexture | AccessModifiers.ReadTwo | AccessModifiers.ReadFour)) > 0)
+                    if ((platformTarget & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA)) != 0
+                            && (matrix.modifiers & (AccessModifiers.hwtex_any | AccessModifiers.RWTexture | AccessModifiers.ReadTwo | AccessModifiers.ReadFour)) > 0)
                     {
                         // we can use texture unit for writes
                         if ((Source.flags & VariableFlags.IsInputArg) == 0 || functionType != TypeSystem.FunctionTypes.KernelFunction)
@@ -560,7 +558,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Texture-backed matrices have no atomic path, so atomics on them fail at
                 // generation time.
-                if (Source.data.modifiers.HasFlag(AccessModifiers.Texture) || Source.data.modifiers.HasFlag(AccessModifiers.RWTexture))
+                if (Source.data.modifiers.HasFlag(AccessModifiers.hwtex_any) || Source.data.modifiers.HasFlag(AccessModifiers.RWTexture))
                 {
                     throw new KernelFunctionGeneratorException("The variable has type `{0}`, but the hardware texturing unit does not support atomic operations!", Source.data.type_info.ToString());
                 }
@@ -658,7 +656,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     var refVal = new KRef() { ref_id = KRefId.Undefined };
 
                     // Only CAS uses a reference value here. Other operations pass it as undefined.
-                    if (op == OperatorTypes.AtomicCAS)
+                    if (op == OperatorTypes.OP_COMPAREEXCHANGE)
                     {
                         refVal = value.is_scalar() ? refvalue : EmitMatrixElementRead(refvalue, new[] { EmitConstant(j) });
                     }
@@ -684,10 +682,10 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 switch (op)
                 {
-                    case OperatorTypes.UnaryMinus:
+                    case OperatorTypes.OP_NEGATE:
                         dst.constant = -constValue.Value;
                         break;
-                    case OperatorTypes.LogicalNOT:
+                    case OperatorTypes.OP_INVERT:
                         // A nonzero constant folds to 0 and zero folds to 1.
                         dst.constant = !Convert.ToBoolean(constValue.Value) ? 1 : 0;
                         break;
@@ -699,7 +697,7 @@ namespace Quasar.Compiler.Backends.CUDA
             ExpressionFlags hasSideEffect = operand.HasNoSideEffects ? ExpressionFlags.DisableSubstitution : ExpressionFlags.Default;
             // Non-bool operands use lognot, which yields the logical negation of a numeric value.
             // Bool operands and other operators emit the operator symbol as a prefix.
-            if (op == OperatorTypes.LogicalNOT && operand.data.type != KTypeId.Bool)
+            if (op == OperatorTypes.OP_INVERT && operand.data.type != KTypeId.iscalar)
             {
                 AddAssignmentStatement(dst, hasSideEffect, "lognot({0})", operand);
             }

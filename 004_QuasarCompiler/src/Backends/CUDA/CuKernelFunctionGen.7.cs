@@ -27,13 +27,13 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // Power operators are lowered to a pow call, whose first returned reference holds the
             // result.
-            if (op == OperatorTypes.POW || op == OperatorTypes.MATPOW)
+            if (op == OperatorTypes.OP_POW || op == OperatorTypes.OP_POW)
             {
                 // a^b -> pow(a, b), we abuse the fact that we can pass KRefs (converted to Variables behind the scenes)
                 KRef[] refs = this.EmitFunctionCall("pow", val1, val2);
                 varR = GetVariable(refs[0]);
             }
-            else if ((op == OperatorTypes.DIV || op == OperatorTypes.MATDIV) &&
+            else if ((op == OperatorTypes.OP_DIVIDE || op == OperatorTypes.OP_DIVIDE) &&
                     val1.is_integer() && val2.is_integer())
             {
                 // create a temporary variable which holds the variable.
@@ -49,32 +49,32 @@ namespace Quasar.Compiler.Backends.CUDA
                     AddAssignmentStatement(varR, flags, "sdiv({0},{1})", var1, var2);
                 }
             }
-            else if (op == OperatorTypes.MATMUL &&
-                (val1.type == KTypeId.VECTOR || val1.type == KTypeId.CVECTOR) &&
-                (val2.type == KTypeId.MATRIX || val2.type == KTypeId.CMATRIX) &&
+            else if (op == OperatorTypes.OP_MULTIPLY &&
+                (val1.type == KTypeId.vec || val1.type == KTypeId.cvec) &&
+                (val2.type == KTypeId.mat || val2.type == KTypeId.cmat) &&
                 typeR.is_scalar())
             {
                 // vector times matrix with a scalar return value -> dot product
                 varR = CreateVariable(typeR, null, true);
                 AddAssignmentStatement(varR, flags, "dotprod({0},{1})", var1, var2);
             }
-            else if (op == OperatorTypes.MATMUL &&
-                    (val1.type == KTypeId.MATRIX || val1.type == KTypeId.CMATRIX || val1.type == KTypeId.VECTOR || val1.type == KTypeId.CVECTOR) &&
-                    (val2.type == KTypeId.MATRIX || val2.type == KTypeId.CMATRIX || val2.type == KTypeId.VECTOR || val2.type == KTypeId.CVECTOR))
+            else if (op == OperatorTypes.OP_MULTIPLY &&
+                    (val1.type == KTypeId.mat || val1.type == KTypeId.cmat || val1.type == KTypeId.vec || val1.type == KTypeId.cvec) &&
+                    (val2.type == KTypeId.mat || val2.type == KTypeId.cmat || val2.type == KTypeId.vec || val2.type == KTypeId.cvec))
             {
                 throw new NotSupportedException("Matrix multiplication with incompatible matrix dimensions.");
             }
-            else if (op == OperatorTypes.REM && 
-                ((val1.type == KTypeId.INT && val2.type == KTypeId.SCALAR) || (val1.type == KTypeId.SCALAR && val2.type == KTypeId.INT)))
+            else if (op == OperatorTypes.OP_REMAINDER && 
+                ((val1.type == KTypeId.iscalar && val2.type == KTypeId.scalar) || (val1.type == KTypeId.scalar && val2.type == KTypeId.iscalar)))
             {
                 varR = CreateVariable(typeR, null, true);
                 varR.is_linear_sequence = var1.is_linear_sequence || var2.is_linear_sequence;
                 AddAssignmentStatement(varR, new BinaryOpExpression(op, flags, var1, var2));
             }
-            else if (Utils_II.IsLogicalOperator(op) && (var1.data.type != KTypeId.SCALAR || var2.data.type != KTypeId.SCALAR))
+            else if (Utils_II.IsLogicalOperator(op) && (var1.data.type != KTypeId.scalar || var2.data.type != KTypeId.scalar))
             {
-                string funcName = (op == OperatorTypes.BITWISE_AND) ? "logand" : (
-                                      (op == OperatorTypes.BITWISE_OR) ? "logor" : "logxor");
+                string funcName = (op == OperatorTypes.OP_LOG_AND) ? "logand" : (
+                                      (op == OperatorTypes.OP_LOG_OR) ? "logor" : "logxor");
                 CastTypes castType;
                 // see comment at bit32_t in convert.h
                 if (!var1.data.SameType(typeR))
@@ -164,30 +164,30 @@ namespace Quasar.Compiler.Backends.CUDA
             // non-integer element forces float even when precisions agree.
             if (any_complex)
             {
-                varR = CreateVariable(new KRef(KTypeId.CFLOAT, items.Length), null, true);
+                varR = CreateVariable(new KRef(KTypeId.cvecX, items.Length), null, true);
                 builder.Append("make_cscalar");
             }
             else if (all_same_precision && precision == QTypeInfo.Flags.HalfPrecision)
             {
-                varR = CreateVariable(new KRef(KTypeId.FLOAT, items.Length, QTypeInfo.Flags.HalfPrecision), null, true);
+                varR = CreateVariable(new KRef(KTypeId.vecX, items.Length, QTypeInfo.Flags.HalfPrecision), null, true);
                 builder.Append("make___half");
             }
             else if (!all_integers)
             {
-                varR = CreateVariable(new KRef(KTypeId.FLOAT, items.Length), null, true);
+                varR = CreateVariable(new KRef(KTypeId.vecX, items.Length), null, true);
                 builder.Append("make_scalar");
             }
             else if (all_same_precision && precision != QTypeInfo.Flags.Unspecified)
             {
                 // All items have the same integer precision
-                KRef refR = new KRef(KTypeId.INT, items.Length);
+                KRef refR = new KRef(KTypeId.iscalar, items.Length);
                 refR.precision = precision;
                 varR = CreateVariable(refR, null, true);
                 builder.AppendFormat("make_{0}", GetNativeIntegerType(precision));
             }
             else // we use the default integer precision
             {
-                varR = CreateVariable(new KRef(KTypeId.INT, items.Length), null, true);
+                varR = CreateVariable(new KRef(KTypeId.iscalar, items.Length), null, true);
                 builder.Append("make_int");
             }
             // Lengths up to 4 select a numbered constructor such as make_scalar3; longer vectors
@@ -325,7 +325,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 bool integerSequence = Utils_II.IsInteger(startR.Value) && Utils_II.IsInteger(endR.Value) && Utils_II.IsInteger(stepR.Value);
                 KRef refStart = !integerSequence ? this.EmitConstant(startR.Value) : this.EmitConstant((int)startR.Value);
                 KRef refStep = !integerSequence ? this.EmitConstant(stepR.Value) : this.EmitConstant((int)stepR.Value);
-                KRef refR = new KRef(!integerSequence ? KTypeId.FLOAT : KTypeId.INT, numel);
+                KRef refR = new KRef(!integerSequence ? KTypeId.vecX : KTypeId.ivecX, numel);
                 
                 ExpressionBuilder builder = new ExpressionBuilder { flags = ExpressionFlags.HasNoSideEffects};
                 builder.AppendFormat("seq<{0}>(", CuKernelFunctionGen.TranslateTypeName(refR, this.TypeConverter, true, false, false, null));
@@ -362,7 +362,7 @@ namespace Quasar.Compiler.Backends.CUDA
             this.useDynamicMem = true;
             ShowDynamicMemoryPerformanceHint(varStep != null ? "sequence a..b..c" : "sequence a..b");
             // Without a step variable the emitted call uses a literal step of 1.
-            return this.EmitExpression("seq({0}, {1}, {2})", new KRef(KTypeId.VECTOR) { num_dims = 1 }, varStart, varEnd, varStep == null ? (Expression)1 : new VariableRefExpression(varStep));
+            return this.EmitExpression("seq({0}, {1}, {2})", new KRef(KTypeId.vec) { num_dims = 1 }, varStart, varEnd, varStep == null ? (Expression)1 : new VariableRefExpression(varStep));
         }
 
         public KRef EmitConditionalIf(KRef condition, KRef expr_true, KRef expr_false)

@@ -37,7 +37,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (user_function.declaring_module != program.module_name && !supportsCrossModuleCalls)
                     throw new KernelFunctionGeneratorException("Cannot currently access device function `{0}` defined in '{1}.q' from '{2}.q'. The reason device functions that call each other must be defined within the same compilation unit.", function_name, user_function.declaring_module, program.module_name);
 
-                if (user_function.functionType != FunctionTypes.Device)
+                if (user_function.functionType != FunctionTypes.DeviceFunction)
                     throw new KernelFunctionGeneratorException("Function `{0}` should be declared with the __device__ modifier in order to be called from this context!", function_name);
 
                 #region ensure output argument types are non-void
@@ -51,7 +51,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 #endregion
 
                 //remember function requires dynamic memory
-                if (user_function.flags.HasFlag(FunctionFlags.RequiresDynamicMem))
+                if (user_function.flags.HasFlag(FunctionFlags.UseDynamicMemory))
                     useDynamicMem = true;
 
                 //work complexity
@@ -142,10 +142,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         KRef arg = args[i];
 
-                        bool scalarOrVecType = arg.type == KTypeId.SingleN || arg.type == KTypeId.Single || arg.type == KTypeId.Int32N || arg.type == KTypeId.Int32
-                            || arg.type == KTypeId.ComplexN || arg.type == KTypeId.Complex;
-                        bool matrixType = arg.type == KTypeId.Matrix || arg.type == KTypeId.ComplexMatrix || arg.type == KTypeId.Cube || arg.type == KTypeId.ComplexCube
-                            || arg.type == KTypeId.HyperCube || arg.type == KTypeId.ComplexHyperCube;
+                        bool scalarOrVecType = arg.type == KTypeId.vecX || arg.type == KTypeId.scalar || arg.type == KTypeId.ivecX || arg.type == KTypeId.iscalar
+                            || arg.type == KTypeId.cvecX || arg.type == KTypeId.cscalar;
+                        bool matrixType = arg.type == KTypeId.mat || arg.type == KTypeId.cmat || arg.type == KTypeId.cube || arg.type == KTypeId.ccube
+                            || arg.type == KTypeId.ncube || arg.type == KTypeId.cncube;
 
                         //check argument types
                         if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.NumericTypesOnly))
@@ -179,7 +179,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             // Integer scalars and vectors are promoted to float for numeric or
                             // CastToFloat built-ins, so that math functions with only float
                             // overloads accept them.
-                            if (arg.type == KTypeId.Int32N || arg.type == KTypeId.Int32)
+                            if (arg.type == KTypeId.ivecX || arg.type == KTypeId.iscalar)
                                 args[i] = KernelFunctionGenerator.EmitCast(this, arg.ref_id, arg.as_float());
                         }
 
@@ -218,10 +218,10 @@ namespace Quasar.Compiler.Backends.CUDA
                         {
                             // The scalar is first brought to the vector's element kind, float or
                             // int, so that the constructed vector matches the other operand.
-                            if (args[0].is_integer() && args[1].type == KTypeId.SingleN)
-                                args[0] = KernelFunctionGenerator.EmitCast(this, args[0].ref_id, new KRef(KTypeId.Single));
-                            else if (args[0].type == KTypeId.Single && args[1].type == KTypeId.Int32N)
-                                args[1] = KernelFunctionGenerator.EmitCast(this, args[1].ref_id, new KRef(KTypeId.SingleN, args[1].length));
+                            if (args[0].is_integer() && args[1].type == KTypeId.vecX)
+                                args[0] = KernelFunctionGenerator.EmitCast(this, args[0].ref_id, new KRef(KTypeId.scalar));
+                            else if (args[0].type == KTypeId.scalar && args[1].type == KTypeId.ivecX)
+                                args[1] = KernelFunctionGenerator.EmitCast(this, args[1].ref_id, new KRef(KTypeId.vecX, args[1].length));
                             // The scalar is broadcast by repeating it once per component: with a
                             // vector of length 3, s becomes a vec3 built from (s, s, s).
                             args[0] = EmitVectorConstructor(Enumerable.ToArray(Enumerable.Repeat(args[0], args[1].length)), Enumerable.ToArray(Enumerable.Repeat(GetVariable(args[0]), args[1].length)), args[0].is_complex(), args[0].is_integer());
@@ -229,10 +229,10 @@ namespace Quasar.Compiler.Backends.CUDA
                         //extend scalar to vecX value?
                         else if (args[1].is_scalar() && args[0].is_vecX())
                         {
-                            if (args[1].is_integer() && args[0].type == KTypeId.SingleN)
-                                args[1] = KernelFunctionGenerator.EmitCast(this, args[1].ref_id, new KRef(KTypeId.Single));
-                            else if (args[1].type == KTypeId.Single && args[0].type == KTypeId.Int32N)
-                                args[0] = KernelFunctionGenerator.EmitCast(this, args[0].ref_id, new KRef(KTypeId.SingleN, args[0].length));
+                            if (args[1].is_integer() && args[0].type == KTypeId.vecX)
+                                args[1] = KernelFunctionGenerator.EmitCast(this, args[1].ref_id, new KRef(KTypeId.scalar));
+                            else if (args[1].type == KTypeId.scalar && args[0].type == KTypeId.ivecX)
+                                args[0] = KernelFunctionGenerator.EmitCast(this, args[0].ref_id, new KRef(KTypeId.vecX, args[0].length));
                             args[1] = EmitVectorConstructor(Enumerable.ToArray(Enumerable.Repeat(args[1], args[0].length)), Enumerable.ToArray(Enumerable.Repeat(GetVariable(args[1]), args[0].length)), args[1].is_complex(), args[1].is_integer());
                         }
 
@@ -261,7 +261,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesScalarOnly))
                     {
-                        return_types = new KRef[] { args[0].is_integer() ? new KRef(KTypeId.Int32) : new KRef(KTypeId.Single) };
+                        return_types = new KRef[] { args[0].is_integer() ? new KRef(KTypeId.iscalar) : new KRef(KTypeId.scalar) };
                     }
                     else 
                     { 
@@ -418,7 +418,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // Pointer references to typed objects are cast to the declared class pointer type, so
             // the C++ compiler sees the exact parameter type.
-            if (var.data.type == KTypeId.TypedObject && var.data.is_pointerref())
+            if (var.data.type == KTypeId.typed_object && var.data.is_pointerref())
                 builder.Append("static_cast<{0}*>({1})", DecorateClassName(var.data.type_info), var);
             else
             {
@@ -431,9 +431,9 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             switch (keyword)
             {
-                case KeywordTypes.barrier:
+                case KeywordTypes.KW_SYNCTHREADS:
 				{
-					if (platformTarget.HasFlag(PlatformTargets.CUDA))
+					if (platformTarget.HasFlag(PlatformTargets.NVidia_CUDA))
 					{
 						Compiler.SynchronizationBarriers barrierType;
 						// A missing or unparsable barrier kind falls back to a block-level
@@ -462,23 +462,23 @@ namespace Quasar.Compiler.Backends.CUDA
 					}
 				}
 				break;
-                case KeywordTypes.error:
+                case KeywordTypes.KW_ERROR:
                     {
 						// Only a single string argument is accepted, since it is passed directly
 						// into the Q_RAISE_ERROR macro.
-						if (args.Length != 1 || args[0].type != KTypeId.String)
+						if (args.Length != 1 || args[0].type != KTypeId.@string)
 							throw new KernelFunctionGeneratorException("error function: only constant string expression is currently supported!");
                         useExceptionHandling = true;
                         Variable error = GetVariable(args[0]);
                         AddMiscStatement("Q_RAISE_ERROR({0})", error);
                     }
                     break;
-                case KeywordTypes.@return:
+                case KeywordTypes.KW_RETURN:
                     {
                         // Only device functions with a single return value return it by value;
                         // kernels and functions with out parameters use a plain return, because
                         // their results were already written.
-                        if (functionType == FunctionTypes.Device && SupportsSingleReturnValue(outArgs))
+                        if (functionType == FunctionTypes.DeviceFunction && SupportsSingleReturnValue(outArgs))
                         {
                             Variable ret = GetVariable(outArgs[0].ref_id);
                             AddMiscStatement("return {0}", ret);
@@ -489,7 +489,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
                     }
                     break;
-                case KeywordTypes.@print:
+                case KeywordTypes.KW_PRINT:
                     {
                         ExpressionBuilder expr = new ExpressionBuilder();
                         expr.Append("printf(\"");
@@ -501,32 +501,32 @@ namespace Quasar.Compiler.Backends.CUDA
                             // example two (%g+%gi) for each complex value.
                             switch (args[i].type)
                             {
-                                case KTypeId.Single:
+                                case KTypeId.scalar:
                                     expr.Append("%g");
                                     break;
-                                case KTypeId.Int32:
+                                case KTypeId.iscalar:
                                     expr.Append("%d");
                                     break;
-                                case KTypeId.Complex:
+                                case KTypeId.cscalar:
                                     expr.Append("%g+%gi");
                                     break;
-                                case KTypeId.String:
-                                case KTypeId.TypeObject:
+                                case KTypeId.@string:
+                                case KTypeId.type_info:
                                     expr.Append("%s");
                                     break;
-                                case KTypeId.SingleN:
-                                case KTypeId.Int32N:
-                                case KTypeId.ComplexN:
+                                case KTypeId.vecX:
+                                case KTypeId.ivecX:
+                                case KTypeId.cvecX:
                                     {
                                         expr.Append("[");
                                         for (int j = 0; j < args[i].length; j++)
                                         {
                                             if (j > 0) expr.Append(",");
-                                            if (args[i].type == KTypeId.Int32N)
+                                            if (args[i].type == KTypeId.ivecX)
                                                 expr.Append("%d");
-                                            else if (args[i].type == KTypeId.SingleN)
+                                            else if (args[i].type == KTypeId.vecX)
                                                 expr.Append("%g");
-                                            else if (args[i].type == KTypeId.ComplexN)
+                                            else if (args[i].type == KTypeId.cvecX)
                                                 expr.Append("%g+%gi");
                                         }
                                         expr.Append("]");
@@ -551,10 +551,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     break;
                 // The default case sits before memfence, but C# switch order does not matter, so
                 // memfence is still handled by its own case.
-                default: throw new KernelFunctionGeneratorException("Keyword `{0}` is currently not supported inside {1} functions!", keyword.ToString("F"), functionType != FunctionTypes.Device ? "kernel" : "device");
-                case KeywordTypes.memfence:
+                default: throw new KernelFunctionGeneratorException("Keyword `{0}` is currently not supported inside {1} functions!", keyword.ToString("F"), functionType != FunctionTypes.DeviceFunction ? "kernel" : "device");
+                case KeywordTypes.KW_MEMFENCE:
                 {
-                    if (platformTarget.HasFlag(PlatformTargets.CUDA))
+                    if (platformTarget.HasFlag(PlatformTargets.NVidia_CUDA))
                     {
                         Compiler.MemoryFences fenceType;
                         // A missing or unparsable fence kind falls back to the device-wide
@@ -575,13 +575,13 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     break;
                 }
-                case KeywordTypes.nop:
+                case KeywordTypes.KW_NOP:
                     statements.Add(new NopStatement { localAddress = this.localAddress });
                     break;
-                case KeywordTypes.@continue:
+                case KeywordTypes.KW_CONTINUE:
                     AddMiscStatement("continue");
                     break;
-                case KeywordTypes.@break:
+                case KeywordTypes.KW_BREAK:
                     AddMiscStatement("break");
                     break;
             }
@@ -592,26 +592,26 @@ namespace Quasar.Compiler.Backends.CUDA
             Variable arg_var = GetVariable(arg);
             switch (arg.type)
             {
-                case KTypeId.Single:
-                case KTypeId.Int32:
-                case KTypeId.String:
+                case KTypeId.scalar:
+                case KTypeId.iscalar:
+                case KTypeId.@string:
                     builder.Append(arg_var);
                     break;
-                case KTypeId.Complex:
+                case KTypeId.cscalar:
                     // Complex values print as their x and y components, which supply the two %g
                     // conversions of "%g+%gi".
                     builder.Append("({0}).x,({0}).y", arg_var);
                     break;
-                case KTypeId.SingleN:
-                case KTypeId.Int32N:
-                case KTypeId.ComplexN:
+                case KTypeId.vecX:
+                case KTypeId.ivecX:
+                case KTypeId.cvecX:
                     for (int i = 0; i < arg.length; i++)
                     {
                         if (i > 0) builder.Append(",");
                         builder.Append(GetVectorIndexer(arg_var, i, IndexerTypes.Get));
                     }
                     break;
-                case KTypeId.TypeObject:
+                case KTypeId.type_info:
                     // Type objects have no runtime value, so their type name is emitted as a
                     // string literal at compile time.
                     builder.Append("\"{0}\"", arg.type_info.ToString());

@@ -62,7 +62,7 @@ namespace Quasar.Compiler.Backends.CUDA
             }
             else {
                 TypeConverterDelegate typeConv = (QTypeInfo typeInfo) => {
-                    return new KRef(KTypeId.OBJECT)
+                    return new KRef(KTypeId.@object)
                     {
                         type_info = typeInfo,
                         ref_id = KRefId.Undefined,
@@ -119,7 +119,7 @@ namespace Quasar.Compiler.Backends.CUDA
             if (numDims > 3)
                 throw new KernelFunctionGeneratorException("Kernel dimensionality too high - the maximally supported length for the variable `pos` is 3.");
 
-            if (((platformTarget & PlatformTargets.CPU) > 0) && (functionType == FunctionTypes.Device)) {
+            if (((platformTarget & PlatformTargets.CPU) > 0) && (functionType == FunctionTypes.DeviceFunction)) {
                 // The filter lambdas read useExceptionHandling when they are evaluated, not when
                 // they are created, so a change to that field while the body is generated still
                 // affects these statements.
@@ -134,12 +134,12 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // return type
             switch (functionType) {
-                case FunctionTypes.Kernel:
+                case FunctionTypes.KernelFunction:
                     // Only an exact CPU target gets the CPU return type. Any other combination,
                     // including CPU mixed with other targets, gets the CUDA one.
                     writer.ReturnType = platformTarget == PlatformTargets.CPU ? kernelReturnTypeCPU : kernelReturnTypeCUDA;
                     break;
-                case FunctionTypes.Device:
+                case FunctionTypes.DeviceFunction:
                     writer.ReturnType = platformTarget == PlatformTargets.CPU ? deviceReturnTypeCPU : deviceReturnTypeCUDA;
                     break;
                 default:
@@ -148,7 +148,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
             writer.WriteLine("{");
 
-            if (((platformTarget & PlatformTargets.CPU) > 0) && (functionType == FunctionTypes.Device)) {
+            if (((platformTarget & PlatformTargets.CPU) > 0) && (functionType == FunctionTypes.DeviceFunction)) {
                 // This closing brace and catch clause pair with the "try" and "{" added in
                 // BeginFunction. They are appended after all body statements, so together they
                 // enclose the whole body of a CPU device function, under the same filter.
@@ -166,12 +166,12 @@ namespace Quasar.Compiler.Backends.CUDA
             var userKernelArguments =
                 inArgs
                 .Where(arg => (arg.flags & VariableFlags.IsSpecialInputArg) == 0)
-                .Select(arg => Compiler.Utils_II.KValueToArgumentDecl(arg.data, arg.originalName))
+                .Select(arg => Utils_II.KValueToArgumentDecl(arg.data, arg.originalName))
                 .ToList();
 
             bool supportsSingleRetVariable = SupportsSingleReturnValue(retValues.Select(GetVariable).ToList());
 
-            if (platformTarget == PlatformTargets.CPU && functionType == FunctionTypes.Kernel) {
+            if (platformTarget == PlatformTargets.CPU && functionType == FunctionTypes.KernelFunction) {
                 // CPU kernels receive the grid size, block size and thread count as explicit
                 // arguments, because these values do not exist as built-ins there.
                 writer.AddArgument("_gridDim", "int3");
@@ -189,15 +189,15 @@ namespace Quasar.Compiler.Backends.CUDA
 
             for (int i = 0; i < retValues.Length; i++) {
                 var retVar = GetVariable(retValues[i]);
-                retValDecls[i] = Compiler.Utils_II.KValueToArgumentDecl(retValues[i], retVar.originalName);
+                retValDecls[i] = Utils_II.KValueToArgumentDecl(retValues[i], retVar.originalName);
 
-                if (!supportsSingleRetVariable && functionType == FunctionTypes.Device) {
+                if (!supportsSingleRetVariable && functionType == FunctionTypes.DeviceFunction) {
                     writer.AddArgument(DecorateName(ARG_VAR, retValDecls[i].name), TranslateTypeName(retValDecls[i].type, TypeConverter, useClosureVar: true) + "&");
                 }
             }
 
             // support single return variable
-            if (supportsSingleRetVariable && functionType == FunctionTypes.Device) {
+            if (supportsSingleRetVariable && functionType == FunctionTypes.DeviceFunction) {
                 // When a device function returns one value directly, the last return value's type
                 // replaces "void" in the return type. Its by-reference output argument is then
                 // never added in the loop above.
@@ -285,7 +285,7 @@ namespace Quasar.Compiler.Backends.CUDA
             }
 
             // support single return variable
-            if (supportsSingleRetVariable && functionType == FunctionTypes.Device) {
+            if (supportsSingleRetVariable && functionType == FunctionTypes.DeviceFunction) {
                 var retVar = GetVariable(retValues[retValues.Length - 1]);
                 string retVarTypeName = TranslateTypeName(retVar.data, TypeConverter);
                 // The single direct return value is returned at the end of the body, after all
@@ -320,9 +320,9 @@ namespace Quasar.Compiler.Backends.CUDA
                 functionType = this.functionType,
                 closureVars = this.closureVars,
                 complexity_level = functionComplexity,
-                flags = functionFlags & ~(FunctionFlags.HasSharedMemory |
-                                          FunctionFlags.HasThreadSync |
-                                          FunctionFlags.HasDynamicMemory |
+                flags = functionFlags & ~(FunctionFlags.UseSharedMemory |
+                                          FunctionFlags.UseSynchronization |
+                                          FunctionFlags.UseDynamicMemory |
                                           FunctionFlags.OneDim |
                                           FunctionFlags.TwoDim)
             };
@@ -330,12 +330,12 @@ namespace Quasar.Compiler.Backends.CUDA
             if (kfd.typeInfo != null)
                 kfd.typeInfo.functionType = functionType;
 
-            if (useSharedMem) kfd.flags |= FunctionFlags.HasSharedMemory;
-            if (useBlockSynchronization) kfd.flags |= FunctionFlags.HasThreadSync;
-            if (useCTGridSynchronization) kfd.flags |= FunctionFlags.HasGridSyncCT;
-            if (useCTMultiGridSynchronization) kfd.flags |= FunctionFlags.HasMultiGridSyncCT;
-            if (useRegularGridSynchronization) kfd.flags |= FunctionFlags.HasGridSync;
-            if (useDynamicMem) kfd.flags |= FunctionFlags.HasDynamicMemory;
+            if (useSharedMem) kfd.flags |= FunctionFlags.UseSharedMemory;
+            if (useBlockSynchronization) kfd.flags |= FunctionFlags.UseSynchronization;
+            if (useCTGridSynchronization) kfd.flags |= FunctionFlags.UseCTGridSynchronization;
+            if (useCTMultiGridSynchronization) kfd.flags |= FunctionFlags.UseCTMultiGridSynchronization;
+            if (useRegularGridSynchronization) kfd.flags |= FunctionFlags.UseRegularGridSynchronization;
+            if (useDynamicMem) kfd.flags |= FunctionFlags.UseDynamicMemory;
             if (kernelDims == 1) kfd.flags |= FunctionFlags.OneDim;
             if (kernelDims == 2) kfd.flags |= FunctionFlags.TwoDim;
             if (noPrimeFunction) kfd.flags |= FunctionFlags.NoPrimeFunction;
@@ -348,7 +348,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 kfd.platformTargets = this.platformTarget;
             }
             else {
-				kfd.platformTargets = this.platformTarget & ~(PlatformTargets.CUDA | PlatformTargets.OpenCL | PlatformTargets.RedCloth | PlatformTargets.Interpreter);
+				kfd.platformTargets = this.platformTarget & ~(PlatformTargets.NVidia_CUDA | PlatformTargets.OpenCL | PlatformTargets.RedCloth | PlatformTargets.Interpreter);
             }
 
             // The descriptor gets exception handling when NaN or Inf checks are on, or when any
@@ -356,7 +356,7 @@ namespace Quasar.Compiler.Backends.CUDA
             if (useExceptionHandling ||
                 inArgs.Any(a => (a.data.modifiers & AccessLevel.Out) > 0 || (a.data.GetTypeInfo().GetElementType().access_modifier & AccessLevel.Out) != 0) ||
                 closureVars.fields.Any(f => (f.Value.type.access_modifier & AccessLevel.Out) > 0 || (f.Value.type.GetElementType().access_modifier & AccessLevel.Out) != 0))
-                kfd.flags |= FunctionFlags.HasExceptionHandling;
+                kfd.flags |= FunctionFlags.CheckError;
 
             userFunctions[functionName] = kfd;
 
@@ -370,20 +370,20 @@ namespace Quasar.Compiler.Backends.CUDA
             // A CUDA kernel body is renamed with "__main" before it is flushed, so the extern "C"
             // __global__ marshaller below can take the plain symbol_name and call the body under
             // its new name.
-            if (functionType == FunctionTypes.Kernel && platformTarget == PlatformTargets.CUDA)
+            if (functionType == FunctionTypes.KernelFunction && platformTarget == PlatformTargets.NVidia_CUDA)
                 writer.functionName += "__main";
 
             writer.Flush(sb);
             fileWriter.WriteLine(sb.ToString());
 
-            if (functionType == FunctionTypes.Device && kfd.platformTargets.HasFlag(PlatformTargets.CUDA)) {
+            if (functionType == FunctionTypes.DeviceFunction && kfd.platformTargets.HasFlag(PlatformTargets.NVidia_CUDA)) {
                 // A device-side function pointer named "p" plus the symbol is emitted for CUDA
                 // device functions, after the body has been written so the symbol is already
                 // defined.
                 fileWriter.WriteLine("__device__ void (* p{0})() = (void (*)()) {0};", kfd.symbol_name);
             }
 
-            if (functionType == FunctionTypes.Kernel && platformTarget == PlatformTargets.CUDA)
+            if (functionType == FunctionTypes.KernelFunction && platformTarget == PlatformTargets.NVidia_CUDA)
             {
                 // marshaller
                 sb = new StringBuilder();
@@ -487,10 +487,10 @@ namespace Quasar.Compiler.Backends.CUDA
             var sb = new StringBuilder();
 
             switch (functionSignature.functionType) {
-                case FunctionTypes.Kernel:
+                case FunctionTypes.KernelFunction:
                     sb.Append(platformTarget == PlatformTargets.CPU ? "extern \"C\" EXPORT" : "__device__");
                     break;
-                case FunctionTypes.Device:
+                case FunctionTypes.DeviceFunction:
                     sb.Append(platformTarget == PlatformTargets.CPU ? "extern \"C\" EXPORT" : "__device__");
                     break;
                 default:

@@ -21,47 +21,47 @@ namespace Quasar.Compiler.Backends.CUDA
                 #region Nonatomic Implementation 
                 switch (op)
                 {
-                    case OperatorTypes.AddInplace:
+                    case OperatorTypes.OP_ADD_ASSIGN:
                         AddAtomicOperationStatement("{0} += {1}", variable, other);
                         break;
-                    case OperatorTypes.SubInplace:
+                    case OperatorTypes.OP_SUB_ASSIGN:
                         AddAtomicOperationStatement("{0} -= {1}", variable, other);
                         break;
-                    case OperatorTypes.MulInplace:
+                    case OperatorTypes.OP_MULTIPLY_ASSIGN:
                         AddAtomicOperationStatement("{0} *= {1}", variable, other);
                         break;
-                    case OperatorTypes.DivInplace:
+                    case OperatorTypes.OP_DIVIDE_ASSIGN:
                         AddAtomicOperationStatement("{0} /= {1}", variable, other);
                         break;
-                    case OperatorTypes.PowInplace:
+                    case OperatorTypes.OP_POW_ASSIGN:
                         AddAtomicOperationStatement("{0} = pow({0},{1})", variable, other);
                         break;
-                    case OperatorTypes.BwXorInplace:
+                    case OperatorTypes.OP_XOR_ASSIGN:
                         AddAtomicOperationStatement("{0} ^= {1}", variable, other);
                         break;
-                    case OperatorTypes.BwAndInplace:
+                    case OperatorTypes.OP_AND_ASSIGN:
                         AddAtomicOperationStatement("{0} &= {1}", variable, other);
                         break;
-                    case OperatorTypes.BwOrInplace:
+                    case OperatorTypes.OP_OR_ASSIGN:
                         AddAtomicOperationStatement("{0} |= {1}", variable, other);
                         break;
-                    case OperatorTypes.MinInplace:
+                    case OperatorTypes.OP_MIN_ASSIGN:
                         AddAtomicOperationStatement("{0} = min({0},{1})", variable, other);
                         break;
-                    case OperatorTypes.MaxInplace:
+                    case OperatorTypes.OP_MAX_ASSIGN:
                         AddAtomicOperationStatement("{0} = max({0},{1})", variable, other);
                         break;
                     case OperatorTypes.MulInplacePre:
                         if(other.data.is_scalar())
-                            goto case OperatorTypes.MulInplace;
+                            goto case OperatorTypes.OP_MULTIPLY_ASSIGN;
                         throw new KernelFunctionGeneratorException("Inplace multiplication operation is currently not supported! Did you intend to use a pointwise operation .*= ?");
                     case OperatorTypes.DivInplacePre:
                         if(other.data.is_scalar())
-                            goto case OperatorTypes.DivInplace;
+                            goto case OperatorTypes.OP_DIVIDE_ASSIGN;
                         throw new KernelFunctionGeneratorException("Inplace division operation is currently not supported! Did you intend to use a pointwise operation ./= ?");
                     case OperatorTypes.PowInplacePre:
                         if (variable.data.is_scalar() && other.data.is_scalar())
-                            goto case OperatorTypes.PowInplace;
+                            goto case OperatorTypes.OP_POW_ASSIGN;
                         throw new KernelFunctionGeneratorException("Inplace power operation is currently not supported! Did you intend to use a pointwise operation .^= ?");                    
                     case OperatorTypes.AwaitInplace:
                         AddAtomicOperationStatement("inplaceExch(&{0}, {1})", variable, other);
@@ -80,8 +80,8 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (variable.data.type == KTypeId.ATInt)
                 {
                     // supported operations for integers
-                    if (op != OperatorTypes.AddInplace && op != OperatorTypes.SubInplace
-                        && op != OperatorTypes.MinInplace && op != OperatorTypes.MaxInplace
+                    if (op != OperatorTypes.OP_ADD_ASSIGN && op != OperatorTypes.OP_SUB_ASSIGN
+                        && op != OperatorTypes.OP_MIN_ASSIGN && op != OperatorTypes.OP_MAX_ASSIGN
                         && op != OperatorTypes.MulInplacePre && op != OperatorTypes.DivInplacePre
                         && op != OperatorTypes.BwAndInplacePre && op != OperatorTypes.BwOrInplacePre
                         && op != OperatorTypes.BwXorInplacePre)
@@ -150,8 +150,8 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 OnVariableWrite(matvar);                
 
-                if (((int)platformTarget & (int)PlatformTargets.AllParallel) > 0 &&  // this is a parallel platform
-                    (matrix.modifiers & AccessModifiers.TextureMask) > 0) // use hardware texture mapping
+                if (((int)platformTarget & (int)PlatformTargets.Default) > 0 &&  // this is a parallel platform
+                    (matrix.modifiers & AccessModifiers.hwtex_any) > 0) // use hardware texture mapping
                 {
                     if ((matvar.flags & VariableFlags.IsInputArg) == 0 ||
                         functionType != FunctionTypes.Computation) // for now: check also that this is a kernel arg
@@ -167,7 +167,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             resvart.precision |= QTypeInfo.Flags.CastFlag16bit;
                             convexpr = new ParametricExpression("__float2half_rn({0})", convexpr);
                         }
-                        else if (typeEnvironment.ScalarType == ScalarTypes.Float)
+                        else if (typeEnvironment.ScalarType == ScalarTypes.Single)
                         {
                             resvart.precision |= QTypeInfo.Flags.CastFlag32bit;
                             convexpr = new ParametricExpression("autocast<float>({0})", convexpr);
@@ -262,41 +262,41 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     switch (op)
                     {
-                        case OperatorTypes.AddInplace:
+                        case OperatorTypes.OP_ADD_ASSIGN:
                             AddAssignmentStatement(res, "{0}+={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.SubInplace:
+                        case OperatorTypes.OP_SUB_ASSIGN:
                             AddAssignmentStatement(res, "{0}-={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.MulInplacePre:
-                        case OperatorTypes.MulInplace:
+                        case OperatorTypes.OP_MULTIPLY_ASSIGN:
                             AddAssignmentStatement(res, "{0}*={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.DivInplacePre:
-                        case OperatorTypes.DivInplace:
+                        case OperatorTypes.OP_DIVIDE_ASSIGN:
                             AddAssignmentStatement(res, "{0}/={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.PowInplacePre:
-                        case OperatorTypes.PowInplace:
+                        case OperatorTypes.OP_POW_ASSIGN:
                             AddAssignmentStatement(res, "{0}=pow({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.BwXorInplace:
+                        case OperatorTypes.OP_XOR_ASSIGN:
                             if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}^={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.BwAndInplace:
+                        case OperatorTypes.OP_AND_ASSIGN:
                             if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}&={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.BwOrInplace:
+                        case OperatorTypes.OP_OR_ASSIGN:
                             if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}|={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.MinInplace:
+                        case OperatorTypes.OP_MIN_ASSIGN:
                             if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}=min({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.MaxInplace:
+                        case OperatorTypes.OP_MAX_ASSIGN:
                             if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}=max({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
@@ -323,7 +323,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     intidx &= idxs[i].data.is_integer();
                 }
 
-                if(matvar.data.modifiers.HasFlag(AccessModifiers.Texture) || matvar.data.modifiers.HasFlag(AccessModifiers.TextureLinear))
+                if(matvar.data.modifiers.HasFlag(AccessModifiers.hwtex_any) || matvar.data.modifiers.HasFlag(AccessModifiers.hwtex_linear))
                     throw new KernelFunctionGeneratorException("The variable of type `{0}`, but the hardware texturing unit does not support atomic operations!", matvar.data.type_info.ToString());
 
                 OnVariableWrite(matvar);
@@ -411,40 +411,40 @@ namespace Quasar.Compiler.Backends.CUDA
             string atomicfuncname;
             switch (op)
             {
-                case OperatorTypes.AddInplace:
+                case OperatorTypes.OP_ADD_ASSIGN:
                     atomicfuncname = "_atomicAdd";
                     break;
-                case OperatorTypes.SubInplace:
+                case OperatorTypes.OP_SUB_ASSIGN:
                     atomicfuncname = "_atomicSub";
                     break;
-                case OperatorTypes.MulInplace:
+                case OperatorTypes.OP_MULTIPLY_ASSIGN:
                 case OperatorTypes.MulInplacePre:
                     atomicfuncname = "_atomicMul";
                     break;
-                case OperatorTypes.DivInplace:
+                case OperatorTypes.OP_DIVIDE_ASSIGN:
                 case OperatorTypes.DivInplacePre:
                     atomicfuncname = "_atomicDiv";
                     break;
-                case OperatorTypes.PowInplace:
+                case OperatorTypes.OP_POW_ASSIGN:
                 case OperatorTypes.PowInplacePre:
                     atomicfuncname = "_atomicPow";
                     break;
-                case OperatorTypes.BwXorInplace:
+                case OperatorTypes.OP_XOR_ASSIGN:
                     atomicfuncname = "_atomicXor";
                     break;
-                case OperatorTypes.BwAndInplace:
+                case OperatorTypes.OP_AND_ASSIGN:
                     atomicfuncname = "_atomicAnd";
                     break;
-                case OperatorTypes.BwOrInplace:
+                case OperatorTypes.OP_OR_ASSIGN:
                     atomicfuncname = "_atomicOr";
                     break;
-                case OperatorTypes.MinInplace:
+                case OperatorTypes.OP_MIN_ASSIGN:
                     atomicfuncname = "_atomicMin";
                     break;
-                case OperatorTypes.MaxInplace:
+                case OperatorTypes.OP_MAX_ASSIGN:
                     atomicfuncname = "_atomicMax";
                     break;
-                case OperatorTypes.Assign:
+                case OperatorTypes.OP_ASSIGN:
                     atomicfuncname = "atomicSet";
                     ShowDynamicMemoryPerformanceHint("atomic assignment");
                     useDynamicMem = true;

@@ -7,9 +7,6 @@ using System.Text.RegularExpressions;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.ProgramRewriter;
-using Quasar.ControlFlow;
-using Quasar.Graph;
 using Quasar.Compiler.CodeFactory;
 
 namespace Quasar.Compiler.Backends.CUDA

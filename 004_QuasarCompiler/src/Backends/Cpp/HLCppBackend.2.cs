@@ -81,7 +81,7 @@ namespace Quasar.Compiler.Backends.Cpp
 						// When the field's type name is also a field name of this struct, a plain
 						// type name would resolve to the member. The "struct" keyword makes it
 						// refer to the type.
-						if (typeInfo.fields.ContainsKey(fieldTypeDecorated) && fieldInfo.type.typeSpec == QValue.Types.Object) {
+						if (typeInfo.fields.ContainsKey(fieldTypeDecorated) && fieldInfo.type.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT) {
 							sb.Append("struct ");
 						}
 						sb.Append (fieldTypeDecorated);
@@ -106,7 +106,7 @@ namespace Quasar.Compiler.Backends.Cpp
 						if (fieldInfo != fields[0])
 							sb.Append (", ");
 						string fieldTypeDecorated = GetCppTypeName(fieldInfo.type, true, true);
-						if (typeInfo.fields.ContainsKey(fieldTypeDecorated) && fieldInfo.type.typeSpec == QValue.Types.Object) {
+						if (typeInfo.fields.ContainsKey(fieldTypeDecorated) && fieldInfo.type.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT) {
 							sb.Append("struct ");
 						}
 						sb.Append(fieldTypeDecorated);
@@ -222,7 +222,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			// imported ahead of it.
 			foreach (var import in GetNonAssemblyImports ().Reverse()) {
 				// Only standard modules and bundle DLLs get a generated cleanup call.
-				if (import.moduleType == ModuleTypes.StandardModule || import.moduleType == ModuleTypes.BundleDLL)
+				if (import.moduleType == ModuleTypes.SourceCodeModule || import.moduleType == ModuleTypes.NativeLibrary)
 					indentedWriter.WriteLine (string.Format ("quasar_impl::{0}::{0}_cleanup({1});", DecorateModuleName (import.moduleName), hostVarName));
 			}
 		}
@@ -235,7 +235,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			// device functions, so function values returned through parameters are also emitted.
 			foreach (var vi in from varName in localContext.Keys
 			                   where localContext[varName].type == VariableTypes.Function || localContext[varName].type == VariableTypes.KernelFunction || localContext[varName].type == VariableTypes.DeviceFunction ||
-									(localContext[varName].type == VariableTypes.OutputArgument && localContext[varName].typeInfo.typeSpec == QValue.Types.Function) 
+									(localContext[varName].type == VariableTypes.OutputArgument && localContext[varName].typeInfo.typeSpec == QValue.Types.QVT_FUNCTION) 
 			                   select (VariableInfo)localContext[varName] into vi
 			                   where vi.module_name == program.module_name
 			                   select vi) 
@@ -307,7 +307,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					// total minus those. With 3 parameters of which 1 has a default, 2 are
 					// required.
 					int numRequiredArguments = mainVarInfo.fd.inArgs.Length - mainVarInfo.fd.inArgs.Count (arg => arg.defaultValue != null);
-					bool hasVarArgs = mainVarInfo.fd.flags.HasFlag (FunctionFlags.VarArgs);
+					bool hasVarArgs = mainVarInfo.fd.flags.HasFlag (FunctionFlags.VariadicArguments);
 					string[] argNames = mainVarInfo.fd.inArgs.Select (arg => DecorateVariableName (arg.name)).ToArray ();
 					// Every parameter of main is received as a QValue, whatever its declared type,
 					// because it comes from the command line.
@@ -370,8 +370,8 @@ namespace Quasar.Compiler.Backends.Cpp
 			{
 				// Without an executable to build, only the GPU code file is copied next to the
 				// generated source, and only if it exists. An existing copy is overwritten.
-				if (File.Exists (program.GetFileName(CompiledProgram.FileTypes.Ptx)))
-					File.Copy (program.GetFileName(CompiledProgram.FileTypes.Ptx), Path.ChangeExtension (outputSourceCodeFileName, ".ptx"), true);
+				if (File.Exists (program.GetFileName(CompiledProgram.FileTypes.CudaPTXFile)))
+					File.Copy (program.GetFileName(CompiledProgram.FileTypes.CudaPTXFile), Path.ChangeExtension (outputSourceCodeFileName, ".ptx"), true);
 			}
 
 			return module;
@@ -402,8 +402,8 @@ namespace Quasar.Compiler.Backends.Cpp
 		public CodeGenerator.VariableInfo DefineBuiltinType (string typeName)
 		{
 			var type = QTypeInfo.Parse (typeName);
-			VariableInfo varInfo = new VariableInfo (codeGen, this, VariableTypes.Type, typeName, program.module_name,
-			                                         new QTypeInfo (QValue.Types.Type) {constantValue = Compiler.ValueFromTypeInfo (type)});
+			VariableInfo varInfo = new VariableInfo (codeGen, this, VariableTypes.TypeName, typeName, program.module_name,
+			                                         new QTypeInfo (QValue.Types.QVT_TYPEINFO) {constantValue = Compiler.ValueFromTypeInfo (type)});
 			varInfo.builtinType = true;
 			return varInfo;
 		}

@@ -45,7 +45,7 @@ namespace Quasar.Compiler.Backends.Cpp
 				cb.stack.Push (new ParametrizedExpression (QTypeInfo.TypeInfo, "{0}.PointerType()", cb.stack.Pop ()));
 				return;
 			}
-			else if (typeInfo.typeSpec == QValue.Types.KernelType || typeInfo.typeSpec == QValue.Types.VariableReference)
+			else if (typeInfo.typeSpec == QValue.Types.KernelType || typeInfo.typeSpec == QValue.Types.QVT_VARIABLE_REF)
 			{
 				if (typeInfo.typedObjectDef != null)
 				{
@@ -100,7 +100,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					});
 				cb.stack.Push(new ParametrizedExpression(QTypeInfo.TypeInfo, "Type::TypeClass({{{{{0}}}}})".Fmt(MakeParameterList(subtypes.Length, 0)), subtypes));
 			}
-			else if (typeInfo.typeSpec == QValue.Types.Void) // void-type (not Quasar native)
+			else if (typeInfo.typeSpec == QValue.Types.QVT_VOID) // void-type (not Quasar native)
 			{
 				cb.stack.Push(new Expression(QTypeInfo.TypeInfo, "coreLib->any_type"));
 			}
@@ -117,7 +117,7 @@ namespace Quasar.Compiler.Backends.Cpp
 						this.PushTypeName(cb, t, typeTranslator);
 						return cb.stack.Pop();
 					});
-				var typeCode = fun_ty.functionType == FunctionTypes.Host ? "FUNCTIONTYPE_HOST" : fun_ty.functionType == FunctionTypes.Device ? "FUNCTIONTYPE_DEVICE" : "FUNCTIONTYPE_KERNEL";
+				var typeCode = fun_ty.functionType == FunctionTypes.HostFunction ? "FUNCTIONTYPE_HOST" : fun_ty.functionType == FunctionTypes.DeviceFunction ? "FUNCTIONTYPE_DEVICE" : "FUNCTIONTYPE_KERNEL";
 				var ftflags = fun_ty.functionFlags != FunctionTypeFlags.None ? "FTF_VARIADIC" : "FTF_NONE";
 				cb.stack.Push(new ParametrizedExpression(QTypeInfo.TypeInfo, "Type::FunctionType({2}, {{{{{0}}}}}, {{{{{1}}}}}, {3})".Fmt(MakeParameterList(inArgs.Length, 0), MakeParameterList(outArgs.Length, inArgs.Length), typeCode, ftflags), inArgs.Concat(outArgs).ToArray()));
 			}
@@ -216,7 +216,7 @@ namespace Quasar.Compiler.Backends.Cpp
 						), symbol.value);
 					break;
 				}
-				case SymbolTypes.VariableReference:
+				case SymbolTypes.Variable:
 				{
 					var variableName = (string)symbol.value;
 					// A bare colon denotes the full range rather than a variable.
@@ -258,7 +258,7 @@ namespace Quasar.Compiler.Backends.Cpp
 		static Expression ExprFromVariable(CodeGenerator.VariableInfo _variable)
 		{
 			var variable = (VariableInfo)_variable;
-			return new Reference (variable, new Symbol (SymbolTypes.VariableReference, variable.alias));
+			return new Reference (variable, new Symbol (SymbolTypes.Variable, variable.alias));
 		}
 
 		public void PushReference(CodeGenerator.CodeBlock _cb, Symbol symbol)
@@ -266,9 +266,9 @@ namespace Quasar.Compiler.Backends.Cpp
 			var cb = (HLCppBackend.CodeBlock)_cb;
 			switch(symbol.type)
 			{
-				case SymbolTypes.VariableReference:
-				case SymbolTypes.MatrixElement:
-				case SymbolTypes.MemberAccess:
+				case SymbolTypes.Variable:
+				case SymbolTypes.ArrayIndexer:
+				case SymbolTypes.MemberReference:
 				{
 					CodeGenerator.VariableInfo varInfo;
 					CodeGenerator.Context ctx;
@@ -299,7 +299,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			switch(reference.symbol.type)
 			{
 				// Case A): Normal variable reference
-				case SymbolTypes.VariableReference:
+				case SymbolTypes.Variable:
 				{
 					var varName = (string)reference.symbol.value;
 					CodeGenerator.VariableInfo variable;
@@ -334,7 +334,7 @@ namespace Quasar.Compiler.Backends.Cpp
 							var refType = mref.references [i].typeInfo ?? QTypeInfo.Unspecified;
 							var dummy_var = (HLCppBackend.VariableInfo)DefineVariable (VariableTypes.Variable, GetUniqueVariableName (cb.context, "_ref", false), refType);
 							cb.context.Add (dummy_var);
-							trefs [i] = new Reference (refType, new Symbol (SymbolTypes.VariableReference, dummy_var.name));
+							trefs [i] = new Reference (refType, new Symbol (SymbolTypes.Variable, dummy_var.name));
 						}
 						// Assign temporary references
 						code.Append ("std::tie(");
@@ -371,7 +371,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					break;
 				}
 				// Case C): Write inside matrix element
-				case SymbolTypes.MatrixElement:
+				case SymbolTypes.ArrayIndexer:
 				{
 					var me = (MatrixElemReference)reference;
 					var sliceRef = me.matrixElem as VecXSliceReference;
@@ -395,7 +395,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					break;
 				}
 				// Case D): Assignment to object member
-				case SymbolTypes.MemberAccess:
+				case SymbolTypes.MemberReference:
 				{
 					var ma = (MemberReference)reference;
 					// A field write without indices uses SetField. An indexed member write falls
@@ -469,7 +469,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			var val = cb.stack.Pop ();
 			// For compare-exchange the stack holds the reference, then a second operand, then the
 			// first, so the pops must happen in this order.
-			var val2 = (op == OperatorTypes.AtomicCmpXch) ? cb.stack.Pop () : null;
+			var val2 = (op == OperatorTypes.OP_COMPAREEXCHANGE) ? cb.stack.Pop () : null;
 			var mref = (Reference)cb.stack.Pop ();
 			// Cast expression to appropriate type
 			val = AutoCast(val, mref.typeInfo);
@@ -489,8 +489,8 @@ namespace Quasar.Compiler.Backends.Cpp
 			else
 			{
 				// Custom operators (CUDA atomics) for primitive and complex scalors
-				if (IsScalarOrVecX(mref.typeInfo) && (op == OperatorTypes.AtomicCmpXch || op == OperatorTypes.AtomicExch)) {
-					if (op == OperatorTypes.AtomicCmpXch) {
+				if (IsScalarOrVecX(mref.typeInfo) && (op == OperatorTypes.OP_COMPAREEXCHANGE || op == OperatorTypes.OP_EXCHANGE)) {
+					if (op == OperatorTypes.OP_COMPAREEXCHANGE) {
 						cb.stack.Push (new ParametrizedExpression (sType, "inplaceCAS(&{0}, {1}, {2})", mref, val, val2));
 					} else {
 						cb.stack.Push (new ParametrizedExpression (sType, "inplaceExch(&{0}, {1})", mref, val));
@@ -498,8 +498,8 @@ namespace Quasar.Compiler.Backends.Cpp
 					return;
 				}
 				// Atomic member operators (only for quasar special cells)
-				if (op == OperatorTypes.AtomicCmpXch || op == OperatorTypes.AtomicExch) {
-					if (op == OperatorTypes.AtomicCmpXch) {
+				if (op == OperatorTypes.OP_COMPAREEXCHANGE || op == OperatorTypes.OP_EXCHANGE) {
+					if (op == OperatorTypes.OP_COMPAREEXCHANGE) {
 						cb.stack.Push (new ParametrizedExpression (sType, "{0}.InplaceCAS({1}, {2})", mref, val, val2));
 					} else {
 						cb.stack.Push (new ParametrizedExpression (sType, "{0}.InplaceExch({1})", mref, val));
@@ -511,7 +511,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			}
 			// Custom member atomic functions
 			if (opstr == "pow" || opstr == "min" || opstr == "max") {
-				if (mref.typeInfo.typeSpec != QValue.Types.Any && mref.typeInfo.GetType () == typeof(Reference)) {
+				if (mref.typeInfo.typeSpec != QValue.Types.QVT_VOID && mref.typeInfo.GetType () == typeof(Reference)) {
 					// Use C++ std
 				} else {
 					// pow, min and max have no in-place C++ operator; a core library helper is

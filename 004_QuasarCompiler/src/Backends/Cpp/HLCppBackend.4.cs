@@ -17,29 +17,29 @@ namespace Quasar.Compiler.Backends.Cpp
 
             // ElementMult always goes through the generic value form, whatever the operand types,
             // because its switch branch may emit ElemWise() on the left operand.
-            if ((args.Length == 2 && args[0].typeInfo.typeSpec != QValue.Types.Unspecified && args[1].typeInfo.typeSpec == QValue.Types.Unspecified)
-                || op == OperatorTypes.ElementMult) {
+            if ((args.Length == 2 && args[0].typeInfo.typeSpec != QValue.Types.QVT_VOID && args[1].typeInfo.typeSpec == QValue.Types.QVT_VOID)
+                || op == OperatorTypes.OP_PW_MULTIPLY) {
                     // If exactly one side is untyped, the typed side is lifted to the generic
                     // value form, so the emitted C++ never mixes a native type with QValue.
                     args[0] = AutoCast(args[0], QTypeInfo.Unspecified);
                     resultType = QTypeInfo.Unspecified;
             }
-            else if (args.Length == 2 && args[0].typeInfo.typeSpec == QValue.Types.Unspecified && args[1].typeInfo.typeSpec != QValue.Types.Unspecified) {
+            else if (args.Length == 2 && args[0].typeInfo.typeSpec == QValue.Types.QVT_VOID && args[1].typeInfo.typeSpec != QValue.Types.QVT_VOID) {
                 args[1] = AutoCast(args[1], QTypeInfo.Unspecified);
                 resultType = QTypeInfo.Unspecified;
             }
-            else if (args.Length == 2 && args[0].typeInfo.typeSpec != QValue.Types.Object && args[1].typeInfo.typeSpec == QValue.Types.Object) {
+            else if (args.Length == 2 && args[0].typeInfo.typeSpec != QValue.Types.QVT_UNTYPEDOBJECT && args[1].typeInfo.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT) {
                 args[0] = AutoCast(args[0], QTypeInfo.Unspecified);
                 resultType = QTypeInfo.Unspecified;
             }
-            else if (args.Length == 2 && args[0].typeInfo.typeSpec == QValue.Types.Object && args[1].typeInfo.typeSpec != QValue.Types.Object) {
+            else if (args.Length == 2 && args[0].typeInfo.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT && args[1].typeInfo.typeSpec != QValue.Types.QVT_UNTYPEDOBJECT) {
                 args[1] = AutoCast(args[1], QTypeInfo.Unspecified);
                 resultType = QTypeInfo.Unspecified;
             }
             else if (args.Length == 2 &&
-                ((byte)op >= (byte)OperatorTypes.CompLess && (byte)op <= (byte)OperatorTypes.CompNotEqual)) {
+                ((byte)op >= (byte)OperatorTypes.OP_LESS && (byte)op <= (byte)OperatorTypes.OP_NOTEQUAL)) {
 
-                if (args[0].typeInfo.typeSpec == QValue.Types.Unspecified && args[1].typeInfo.typeSpec == QValue.Types.Unspecified) {
+                if (args[0].typeInfo.typeSpec == QValue.Types.QVT_VOID && args[1].typeInfo.typeSpec == QValue.Types.QVT_VOID) {
                     resultType = QTypeInfo.Unspecified;
                 }
                 else {
@@ -53,14 +53,14 @@ namespace Quasar.Compiler.Backends.Cpp
 
                     // Comparisons of real values produce signed 32-bit integer results, so a Real
                     // or Matrix result is flagged as Int32.
-                    if (resultType.typeSpec == QValue.Types.Real || resultType.typeSpec == QValue.Types.Matrix)
+                    if (resultType.typeSpec == QValue.Types.QVT_SCALAR || resultType.typeSpec == QValue.Types.QVT_MATRIX)
                         resultType.flags |= QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Int32;
                 }
             }
             else if (args.Length == 2 && (args[0].typeInfo.flags & QTypeInfo.Flags.Integer) > 0 && (args[1].typeInfo.flags & QTypeInfo.Flags.Integer)>0
                 && (Utils_II.IsScalar(args[0].typeInfo) || IsVecX(args[0].typeInfo, true))
                 && (Utils_II.IsScalar(args[1].typeInfo) || IsVecX(args[1].typeInfo, true))
-                && op!=OperatorTypes.Division && op != OperatorTypes.ElementDiv && op != OperatorTypes.Power && op != OperatorTypes.ElementPow) {
+                && op!=OperatorTypes.OP_DIVIDE && op != OperatorTypes.OP_PW_DIVIDE && op != OperatorTypes.OP_POW && op != OperatorTypes.OP_PW_POW) {
 
                 // The result takes the operand that has a shape, so scalar op vector yields the
                 // vector type.
@@ -75,7 +75,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 && ((args[0].typeInfo.flags & QTypeInfo.Flags.Integer) > 0) != ((args[1].typeInfo.flags & QTypeInfo.Flags.Integer) > 0)
                 && (Utils_II.IsScalar(args[0].typeInfo) || IsVecX(args[0].typeInfo, true))
                 && (Utils_II.IsScalar(args[1].typeInfo) || IsVecX(args[1].typeInfo, true))
-                && op != OperatorTypes.Division && op != OperatorTypes.ElementDiv) {
+                && op != OperatorTypes.OP_DIVIDE && op != OperatorTypes.OP_PW_DIVIDE) {
 
                 if (Utils_II.IsMatrixType(args[0].typeInfo))
                     resultType = args[0].typeInfo.Copy();
@@ -98,7 +98,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 resultType = QTypeInfo.Unspecified;
 
             }
-            else if (args.Any(o => o.typeInfo.typeSpec == QValue.Types.Unspecified) && op != OperatorTypes.Spread) {
+            else if (args.Any(o => o.typeInfo.typeSpec == QValue.Types.QVT_VOID) && op != OperatorTypes.OP_SPREAD) {
                 resultType = QTypeInfo.Unspecified;
             }
             else if (args.Length == 2 && Utils_II.IsComplexScalar(args[0].typeInfo) && (args[1].typeInfo.flags & QTypeInfo.Flags.Integer) > 0) {
@@ -114,9 +114,9 @@ namespace Quasar.Compiler.Backends.Cpp
             var implemented = false;
 
             switch (op) {
-                case OperatorTypes.Addition:
-                case OperatorTypes.Subtraction:
-                case OperatorTypes.Multiplication:
+                case OperatorTypes.OP_ADD:
+                case OperatorTypes.OP_SUB:
+                case OperatorTypes.OP_MULTIPLY:
 
                     // Indexed by the operator's byte value, which depends on Addition, Subtraction
                     // and Multiplication being enum values 0, 1 and 2.
@@ -129,8 +129,8 @@ namespace Quasar.Compiler.Backends.Cpp
                     implemented = true;
                     break;
 
-                case OperatorTypes.Division:
-                case OperatorTypes.ElementDiv:
+                case OperatorTypes.OP_DIVIDE:
+                case OperatorTypes.OP_PW_DIVIDE:
 
                     if (IsInteger(args[0].typeInfo) && IsInteger(args[1].typeInfo)) {
                         // Casting the divisor to scalar forces floating division; 7/2 becomes
@@ -154,7 +154,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     else {
                         //force ariethmetic type evaluation if the two are incompatible
 
-                        if (op == OperatorTypes.Division)
+                        if (op == OperatorTypes.OP_DIVIDE)
                             cb.stack.Push(new ParametrizedExpression(resultType, "{0}/{1}", AutoCast(args, QTypeInfo.Unspecified)));
                         else
                             cb.stack.Push(new ParametrizedExpression(resultType, "({0}).ElemWise()/{1}", AutoCast(args, QTypeInfo.Unspecified)));
@@ -163,7 +163,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     implemented = true;
                     break;
 
-                case OperatorTypes.ElementMult:
+                case OperatorTypes.OP_PW_MULTIPLY:
 
                     if (Utils_II.IsScalar(args[1].typeInfo) || args.All(p => IsScalar(p) || IsVecX(p.typeInfo, true)))
                         cb.stack.Push(new ParametrizedExpression(resultType, "{0}*{1}", args));
@@ -173,24 +173,24 @@ namespace Quasar.Compiler.Backends.Cpp
                     implemented = true;
                     break;
 
-                case OperatorTypes.Power:
-                case OperatorTypes.ElementPow:
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
 
                     PushBuiltinFunctionCall(cb, "pow", resultType, args);
                     implemented = true;
                     break;
 
-                case OperatorTypes.Negate:
+                case OperatorTypes.OP_NEGATE:
                     // A typed negation keeps the operands native; an untyped result casts the
                     // operand to the generic form so that the unary minus resolves there.
                     cb.stack.Push(new ParametrizedExpression(resultType, "-{0}", !IsUnspecifiedType(resultType) ? args : AutoCast(args, QTypeInfo.Unspecified)));
                     implemented = true;
                     break;
 
-                case OperatorTypes.Not:
+                case OperatorTypes.OP_INVERT:
                     // Plain ! only applies to int or untyped operands; other typed values such as
                     // short vectors use lognot for element-wise negation.
-                    if (!ConstInvariantEqualType(args[0].typeInfo, QTypeInfo.Int) && args[0].typeInfo.typeSpec != QValue.Types.Unspecified) {
+                    if (!ConstInvariantEqualType(args[0].typeInfo, QTypeInfo.Int) && args[0].typeInfo.typeSpec != QValue.Types.QVT_VOID) {
                         cb.stack.Push(new ParametrizedExpression(resultType, "lognot({0})", args));
                     } else {
                         cb.stack.Push(new ParametrizedExpression(resultType, "!{0}", args));
@@ -198,12 +198,12 @@ namespace Quasar.Compiler.Backends.Cpp
                     implemented = true;
                     break;
 
-                case OperatorTypes.CompLess:
-                case OperatorTypes.CompLessEqual:
-                case OperatorTypes.CompGreater:
-                case OperatorTypes.CompGreaterEqual:
-                case OperatorTypes.CompEqual:
-                case OperatorTypes.CompNotEqual:
+                case OperatorTypes.OP_LESS:
+                case OperatorTypes.OP_LESSOREQ:
+                case OperatorTypes.OP_GREATER:
+                case OperatorTypes.OP_GREATEROREQ:
+                case OperatorTypes.OP_EQUAL:
+                case OperatorTypes.OP_NOTEQUAL:
 
                     // Indexed by the offset from CompLess, so these six comparison operators must
                     // stay contiguous and in this order in the enum.
@@ -215,20 +215,20 @@ namespace Quasar.Compiler.Backends.Cpp
                         args = AutoCastVecXOrScalarEqualType(args);
                         cb.stack.Push(new BooleanExpression(resultType,
                           String.Format("{{0}}{0}{{1}}",
-                                        CompOps[(byte)op - (byte)OperatorTypes.CompLess]),
+                                        CompOps[(byte)op - (byte)OperatorTypes.OP_LESS]),
                           args));
                     }
                     else {
                         cb.stack.Push(new ParametrizedExpression(resultType,
                           String.Format("{{0}}{0}{{1}}",
-                                        CompOps[(byte)op - (byte)OperatorTypes.CompLess]),
+                                        CompOps[(byte)op - (byte)OperatorTypes.OP_LESS]),
                           AutoCastVecXOrScalarEqualType(args)));
                     }
 
                     implemented = true;
                     break;
 
-                case OperatorTypes.Spread:
+                case OperatorTypes.OP_SPREAD:
 
                     // Expands x... into x[0], x[1] and so on, pushing one indexed expression per
                     // element; a length of 3 leaves three expressions on the stack.
@@ -251,9 +251,9 @@ namespace Quasar.Compiler.Backends.Cpp
                                       "spread operator `...` in this context, because the vector length of the argument could " +
                                       "not be statically determined. No trivial mapping onto C++ exists.");
                     break;
-                case OperatorTypes.LogXor:
-                case OperatorTypes.LogOr:
-                case OperatorTypes.LogAnd:
+                case OperatorTypes.OP_LOG_XOR:
+                case OperatorTypes.OP_LOG_OR:
+                case OperatorTypes.OP_LOG_AND:
                     // The log* helpers are used when any operand is a scalar or short vector. An
                     // all-int And or Or uses the native operator, while an all-int Xor still uses
                     // logxor. Any other operand type uses the native operator.
@@ -261,16 +261,16 @@ namespace Quasar.Compiler.Backends.Cpp
                                       ConstInvariantEqualType(o.typeInfo, QTypeInfo.Scalar) ||
                                       IsVecX(o.typeInfo, true)) &&
                         !args.All(o => ConstInvariantEqualType(o.typeInfo, QTypeInfo.Int) &&
-                                      op != OperatorTypes.LogXor)) {
-                        var funcName = op == OperatorTypes.LogAnd ? "logand" : op == OperatorTypes.LogOr ? "logor" : "logxor";
+                                      op != OperatorTypes.OP_LOG_XOR)) {
+                        var funcName = op == OperatorTypes.OP_LOG_AND ? "logand" : op == OperatorTypes.OP_LOG_OR ? "logor" : "logxor";
                         cb.stack.Push(new ParametrizedExpression(resultType, funcName + "({0},{1})", args));
                     } else {
-                        var opSym = op == OperatorTypes.LogAnd ? "&&" : op == OperatorTypes.LogOr ? "||" : "^";
+                        var opSym = op == OperatorTypes.OP_LOG_AND ? "&&" : op == OperatorTypes.OP_LOG_OR ? "||" : "^";
                         cb.stack.Push(new ParametrizedExpression(resultType, String.Format("{{0}}{0}{{1}}", opSym), args));
                     }
                     implemented = true;
                     break;
-                case OperatorTypes.TertiaryCond:
+                case OperatorTypes.OP_COND_IF:
                     cb.stack.Push(new ParametrizedExpression(resultType, "{0}?{1}:{2}",
                                                               new[] { AutoCast(args[0], QTypeInfo.Int),
                                                                       AutoCast(args[1], resultType),
@@ -331,7 +331,7 @@ namespace Quasar.Compiler.Backends.Cpp
             // throws if that slot is not a Reference.
             var stackR = (Reference)cb.stack.Pop();
 
-            if (stackR.symbol.type != SymbolTypes.VariableName)
+            if (stackR.symbol.type != SymbolTypes.Variable)
                 throw new InvalidOperationException("Variable name expected on the left handed side of the assignment!");
 
             cb.stack.Push(new VariableDefAssignExpression((string)stackR.symbol.value, stackV));
@@ -375,12 +375,12 @@ namespace Quasar.Compiler.Backends.Cpp
             //call 2nd level indexer
 
             switch (varInfo.typeInfo.typeSpec) {
-                case QValue.Types.Type:
+                case QValue.Types.QVT_TYPEINFO:
                     PushTypeName(cb, resultType);
                     break;
-                case QValue.Types.Function:
+                case QValue.Types.QVT_FUNCTION:
                 case QValue.Types.HashMap:
-                    cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.VariableName, arrayName), resultType));
+                    cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.Variable, arrayName), resultType));
                     break;
                 default:
                     cb.stack.Push(ExprFromVariable(varInfo));
@@ -474,13 +474,13 @@ namespace Quasar.Compiler.Backends.Cpp
             bool emittedCtorCall = true;
 
             switch (typeInfo.typeSpec) {
-                case QValue.Types.Matrix:
-                case QValue.Types.Cell:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
                     //Le sigh, Matlab syntax is not unique, but it works ;-)   
 
                     String type;
                     if (typeInfo.typeParameters.Length == 0) {
-                        if (typeInfo.typeSpec == QValue.Types.Cell)
+                        if (typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX)
                             throw new InvalidOperationException("Cell matrix type without type argument!");
                         // construct scalar type
                         type = GetCppTypeName(QTypeInfo.Scalar,false, false, false);
@@ -500,11 +500,11 @@ namespace Quasar.Compiler.Backends.Cpp
                     // would index -1 and throw.
                     string kind = new[] { "Vector", "Matrix", "Cube", "NCube" }[Math.Min(resultType.max_dims-1,3)];
 
-                    if (args.Length == 1 && (IsVecX(args[0].typeInfo, true) || args[0].typeInfo.typeSpec == QValue.Types.Unspecified)) {
+                    if (args.Length == 1 && (IsVecX(args[0].typeInfo, true) || args[0].typeInfo.typeSpec == QValue.Types.QVT_VOID)) {
                         // A single short-vector or untyped argument holds all the dimensions, so
                         // it is handed to the Type case, which re-dispatches with the type's
                         // constant value.
-                        goto case QValue.Types.Type; // hack: recursion is the cleanest way here...
+                        goto case QValue.Types.QVT_TYPEINFO; // hack: recursion is the cleanest way here...
                     }
 
                     // Extra arguments past the result rank are dropped; with max_dims 2 and three
@@ -517,7 +517,7 @@ namespace Quasar.Compiler.Backends.Cpp
                         Utils.Subarray(args, 0, n)));
                     break;
 
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     kind = new[] { "Vector", "Matrix", "Cube", "NCube" }[Math.Min(resultType.max_dims-1,3)];
                     type = GetCppTypeName(QTypeInfo.Cscalar,false, false, false);
 
@@ -531,8 +531,8 @@ namespace Quasar.Compiler.Backends.Cpp
                         String.Format("host->Create{0}<{1}>({2})", kind, type, MakeParameterList(args.Length)),
                         args));
                     break;
-                case QValue.Types.Object:
-                case QValue.Types.Struct:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     var typedObj = typeInfo.GetTypedObjectInfo();
                     if (typedObj == null)
                         throw new NotSupportedException();
@@ -559,19 +559,19 @@ namespace Quasar.Compiler.Backends.Cpp
                     // when one was made.
                     cb.stack.Push(new ParametrizedExpression(resultType, symbol==null? "QValue::CreateObject({0})" : $"QValue::CreateObject({{0}}, {symbol})", cb.stack.Pop()));
                     break;
-                case QValue.Types.Type:
+                case QValue.Types.QVT_TYPEINFO:
                
                     // Re-dispatches only for a constant type value. A Matrix or CMatrix type also
                     // needs either several arguments or a single Int or fixed-length Matrix
                     // argument; otherwise nothing is pushed and false is returned.
                     if (typeInfo.constantValue.HasValue
-                        && typeInfo.constantValue.Value.type == QValue.Types.Type
+                        && typeInfo.constantValue.Value.type == QValue.Types.QVT_TYPEINFO
                         && (
-                        (((QTypeInfo)typeInfo.constantValue.Value).typeSpec != QValue.Types.Matrix
-                        && ((QTypeInfo)typeInfo.constantValue.Value).typeSpec != QValue.Types.CMatrix)
+                        (((QTypeInfo)typeInfo.constantValue.Value).typeSpec != QValue.Types.QVT_MATRIX
+                        && ((QTypeInfo)typeInfo.constantValue.Value).typeSpec != QValue.Types.QVT_COMPLEXMATRIX)
                         || args.Length > 1 || args.Length==1 && (
                             ((QTypeInfo)args[0].typeInfo).Equals(QTypeInfo.Int)
-                            || (args[0].typeInfo.typeSpec == QValue.Types.Matrix && args[0].typeInfo.typeLength.HasValue)
+                            || (args[0].typeInfo.typeSpec == QValue.Types.QVT_MATRIX && args[0].typeInfo.typeLength.HasValue)
                         ))) {
                         // Recurses with the type held in the constant value, so the Matrix, Object
                         // and other cases emit the actual construction.

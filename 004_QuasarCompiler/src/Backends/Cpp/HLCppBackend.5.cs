@@ -81,7 +81,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     args = ReadArgs(cb, num_args);
                 }
 
-                var isVariadic = functionVarInfo.fd != null && functionVarInfo.fd.flags.HasFlag(FunctionFlags.IsTypeErasedParameterPack);
+                var isVariadic = functionVarInfo.fd != null && functionVarInfo.fd.flags.HasFlag(FunctionFlags.VariadicArguments);
                 // h is the number of fixed parameters; any arguments past it go into the variadic
                 // pack. Example: with 4 inArgs and 6 args, h = 3 and 3 args are packed. With 2
                 // args, h = 2 and the pack is an empty cell.
@@ -96,7 +96,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
                     // push
                     var variadicType = functionVarInfo.fd.inArgs.Last().type;
-                    if (variadicType.typeSpec == QValue.Types.Unspecified)
+                    if (variadicType.typeSpec == QValue.Types.QVT_VOID)
                         variadicType = QTypeInfo.VectorOf(QTypeInfo.Unspecified);
 					
                     PushCellConstructor(cb, num_variadic_args, variadicType);
@@ -108,7 +108,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
                 // push function var
                 if ((functionVarInfo.type == CodeGenerator.VariableTypes.Function || functionVarInfo.type == CodeGenerator.VariableTypes.TypeName) &&
-                    functionVarInfo.typeInfo != null && (functionVarInfo.typeInfo.typeSpec == QValue.Types.String || functionVarInfo.typeInfo.typeSpec == QValue.Types.Cell || functionVarInfo.typeInfo.typeSpec == QValue.Types.Matrix) &&
+                    functionVarInfo.typeInfo != null && (functionVarInfo.typeInfo.typeSpec == QValue.Types.QVT_STRING || functionVarInfo.typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX || functionVarInfo.typeInfo.typeSpec == QValue.Types.QVT_MATRIX) &&
                     PushConstructorCall(cb, functionVarInfo.typeInfo, args, resultType)) { }
                 else if (functionVarInfo.fd != null)
                 {
@@ -198,7 +198,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 // With no function type, cell-typed callees get a plain cast of their args, and
                 // any other callee gets function-argument casts.
                 if (funcExpr == null)
-                    args = function.typeInfo.typeSpec == QValue.Types.Cell ? AutoCast(args, QTypeInfo.Unspecified) : AutoCastFunctionArg(args, QTypeInfo.Unspecified);
+                    args = function.typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX ? AutoCast(args, QTypeInfo.Unspecified) : AutoCastFunctionArg(args, QTypeInfo.Unspecified);
                 else
                 {
                     args = args.Map((arg, index) => AutoCastFunctionArg(arg, funcExpr.inArgTypes[index]));
@@ -561,7 +561,7 @@ namespace Quasar.Compiler.Backends.Cpp
             // A cast is added only when the expression type differs from the expected type and the
             // expected type is not void. CoreLib calls returning a fixed cell are already typed
             // through operator()<n>, so they are skipped.
-            if (!resultType.Equals(exprType) && resultType.typeSpec != QValue.Types.Void)
+            if (!resultType.Equals(exprType) && resultType.typeSpec != QValue.Types.QVT_VOID)
             {
                 if (!isCoreLibCall || fixedCellType == null)
                     cb.stack.Push(new AutoCastExpression(this, cb.stack.Pop(), resultType, false) { HasEffect = true });

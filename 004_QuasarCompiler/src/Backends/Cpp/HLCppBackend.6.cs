@@ -2,22 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Quasar.ControlFlowStructs;
-using Quasar.LanguageElements;
 using Quasar.Compiler.CodeFactory.ControlFlow;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 using Utils = Quasar.Compiler.Utils;
-using Quasar.Compiler.Backends.Cpp.Runtime;
-using Quasar.Compiler.Backends.Cpp.Runtime.PlatformAbstractionLayer.Targeting;
-using Quasar.Computations.IO_II;
-using Quasar.Compiler.Backends.Cpp.Runtime.PlatformAbstractionLayer.Reflection;
-using Quasar.Runtime.HyperionBridge;
-using Quasar.Runtime.HyperionBridge.Options;
 using Quasar.TypeSystem;
 using Quasar.Compiler.CodeGenerator;
-using Quasar.GraphicsPipelines;
 using Index = Quasar.Compiler.Expressions.Index;
 
 namespace Quasar.Compiler.Backends.Cpp
@@ -31,7 +22,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
             switch (keyword)
             {
-                case KeywordTypes.Return:
+                case KeywordTypes.KW_RETURN:
                 {
                     var fd = localContext.fd;
                     if (fd == null)
@@ -62,10 +53,10 @@ namespace Quasar.Compiler.Backends.Cpp
                     }
                 }
                 break;
-                case KeywordTypes.Break:
+                case KeywordTypes.KW_BREAK:
                     EmitStatement(cb, "break;");
                     break;
-                case KeywordTypes.Continue:
+                case KeywordTypes.KW_CONTINUE:
                     EmitStatement(cb, "continue;");
                     break;
             }
@@ -120,7 +111,7 @@ namespace Quasar.Compiler.Backends.Cpp
             TypeTranslatorDelegate ell = LocalTypeNameLookup;
 
             CodeGenerator.CodeGenerator.VariableInfo typenameVarinfo = DefineVariable(CodeGenerator.CodeGenerator.VariableTypes.TypeName, classDef.name,
-                new QTypeInfo(QValue.Types.TypedObject) { constantValue = (QValue)classDefTypeInfo });
+                new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT) { constantValue = (QValue)classDefTypeInfo });
             args.Add(ExprFromVariable(typenameVarinfo));
 
 
@@ -157,7 +148,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     sb.AppendFormat(
                         "Type {0} = builder.AddParameter(Type::Parameter(_T(\"{1}\", {{{2}}})));\n",
                         DecorateClassName(genericParam.name, null), genericParam.name, args.Count);
-                    PushTypeName(cb, genericParam.paramType.RemoveAccessModifier(AccessModifiers.Const), ell);
+                    PushTypeName(cb, genericParam.paramType.RemoveAccessModifier(AccessModifiers.@const), ell);
                     args.Add(cb.stack.Pop());
                 }
             }
@@ -168,7 +159,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
                 // PushTypeName leaves its expression on the stack; it is popped into args straight
                 // after, keeping the stack balanced and each {n} paired with its field type.
-                PushTypeName(cb, fieldInfo.type.RemoveAccessModifier(AccessModifiers.Const), ell);
+                PushTypeName(cb, fieldInfo.type.RemoveAccessModifier(AccessModifiers.@const), ell);
                 sb.AppendFormat("builder.AddField(_T(\"{0}\"), {{{1}}});\n", fieldInfo.name, args.Count);
                 args.Add(cb.stack.Pop());
             }
@@ -327,10 +318,10 @@ namespace Quasar.Compiler.Backends.Cpp
                 {
                     // Parameter types lose all access modifiers so the pattern matches on the base
                     // type.
-                    lcbPostFixExpr.variables[p.name] = p.type.RemoveAccessModifier(AccessModifiers.All);
+                    lcbPostFixExpr.variables[p.name] = p.type.RemoveAccessModifier(AccessModifiers.all);
                 }
 
-                cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.ScopedIdentifier, fd.name), fd.typeInfo));
+                cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.MemberReference, fd.name), fd.typeInfo));
                 EmitReduction(_cb, lcbPostFixExpr.ToString(true, false, true), lcbPostFixExpr, false);
             }
         }

@@ -1,14 +1,7 @@
-using Quasar.Compiler.BC2QCConversionUtils;
 using Quasar.Compiler.Backends.CUDA;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Compiler.Docs;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
-using Quasar.Config;
-using Quasar.Graph;
-using Quasar.Profiling;
-using Quasar.Profiling.Utils;
-using Quasar.Target;
 using Quasar.TypeSystem;
 using System;
 using System.Collections;
@@ -37,15 +30,15 @@ namespace Quasar.Compiler.Backends.Cpp
 
       // Kernels and non-dynamic, non-virtual device functions are compiled as real device code;
       // everything else becomes a C++ lambda.
-      if (fd.functionType == FunctionTypes.Kernel ||
-        (fd.functionType==FunctionTypes.Device && (fd.flags & (FunctionFlags.Dynamic | FunctionFlags.Virtual)) == 0))
+      if (fd.functionType == FunctionTypes.KernelFunction ||
+        (fd.functionType==FunctionTypes.DeviceFunction && (fd.flags & (FunctionFlags.Dynamic | FunctionFlags.Virtual)) == 0))
       {
         int ndims = fd.ndims;
         StringBuilder headerCodeBuilder = new StringBuilder();
         StringWriter outputWriter = new StringWriter(headerCodeBuilder);
 
         //Generate code for kernel functions
-        PlatformTargets compileTargets = fd.platformTargets & PlatformTargets.Mask_DataParallel; //only check for data-parallel targets here
+        PlatformTargets compileTargets = fd.platformTargets & PlatformTargets.Default; //only check for data-parallel targets here
         if (compileTargets != PlatformTargets.Default)
         {
           foreach (var kgen in compiler.kernelFunctionCompilers.Where((kgen) => (kgen.Generator.PlatformTarget & compileTargets) != PlatformTargets.Default))
@@ -73,7 +66,7 @@ namespace Quasar.Compiler.Backends.Cpp
             kgen.Generator.OutputWriter = new StringWriter(functionPredeclarations);
             // Only device functions are predeclared, into a separate writer, so callers compiled
             // earlier can reference them.
-            if (fd.functionType == FunctionTypes.Device)
+            if (fd.functionType == FunctionTypes.DeviceFunction)
               kgen.PredeclareFunction(fd);
             //Call function generator
             kgen.Generator.OutputWriter = outputWriter;
@@ -249,7 +242,7 @@ namespace Quasar.Compiler.Backends.Cpp
           else
           {
             StringBuilder execExprBuilder = new StringBuilder();
-            execExprBuilder.AppendFormat("quasar::bindings::{0}(", fd.functionType==FunctionTypes.Kernel ? "LoadKernelFunction" : "LoadDeviceFunction");
+            execExprBuilder.AppendFormat("quasar::bindings::{0}(", fd.functionType==FunctionTypes.KernelFunction ? "LoadKernelFunction" : "LoadDeviceFunction");
             execExprBuilder.Append("{0}");
             execExprBuilder.Append(", _T(\"");
             execExprBuilder.Append(program.module_name);
@@ -276,7 +269,7 @@ namespace Quasar.Compiler.Backends.Cpp
             {
               execExprBuilder.Append("(void(*)(void*, ");
               execExprBuilder.Append(string.Join(", ", fd.typeInfo.inArgTypes.Select((arg) => cppKernelFunctionGen.TranslateTypeName(arg, cppKernelFunctionGen.TypeConverter, true, false, true))));
-              if (fd.functionType == FunctionTypes.Kernel)
+              if (fd.functionType == FunctionTypes.KernelFunction)
                 execExprBuilder.Append(", int3, int3, int))nullptr");
               else
                 execExprBuilder.Append("))nullptr");
@@ -356,7 +349,7 @@ namespace Quasar.Compiler.Backends.Cpp
     /// </summary>
     bool LambdaCaptureRequiresMutableLambda(QTypeInfo typeInfo)
     {
-      return typeInfo.Equals(QTypeInfo.Unspecified) || typeInfo.typeSpec == QValue.Types.QObject || GetCppTypeName(typeInfo) == "QValue";
+      return typeInfo.Equals(QTypeInfo.Unspecified) || typeInfo.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT || GetCppTypeName(typeInfo) == "QValue";
     }
 
     private static IEnumerable<HLCppBackend.VariableInfo> EnumClosureVariables(Context localContext, IEnumerable<string> closureVarNames)
@@ -370,12 +363,12 @@ namespace Quasar.Compiler.Backends.Cpp
     /// </summary>
     private static FunctionDescriptor RemoveSpecialArgsAndOptValues(FunctionDescriptor fd)
     {
-      if ((fd.functionType == FunctionTypes.Kernel && fd.inArgs.Any(KernelFunctionDefs.IsSpecialArg)) ||
+      if ((fd.functionType == FunctionTypes.KernelFunction && fd.inArgs.Any(KernelFunctionDefs.IsSpecialArg)) ||
         fd.inArgs.Any((arg) => arg.defaultValue != null || ((uint)arg.type.access_modifier & (uint)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0) ||
         (fd.flags & (FunctionFlags.Dynamic_Overridable | FunctionFlags.Dynamic))>0) //create a prototype
       {
         fd = (FunctionDescriptor)fd.Clone();
-        if (fd.functionType == FunctionTypes.Kernel)
+        if (fd.functionType == FunctionTypes.KernelFunction)
           fd.inArgs = fd.inArgs.Where(KernelFunctionDefs.IsNotSpecialArg).ToArray();
 
         fd.inArgs = fd.inArgs.Map((arg) => (arg.defaultValue != null) ? new ArgumentDecl(arg.name, arg.type) : arg);
@@ -407,11 +400,11 @@ namespace Quasar.Compiler.Backends.Cpp
       if (imports.Contains(moduleInfo))
         return; //avoid duplicates
 
-      if (moduleInfo.moduleType == ModuleTypes.ExternalNative || moduleInfo.moduleType == ModuleTypes.MigClr)
+      if (moduleInfo.moduleType == ModuleTypes.NativeLibrary || moduleInfo.moduleType == ModuleTypes.ManagedLibrary)
         throw new KernelFunctionGeneratorException("import \"{0}\" is not supported by HLC++ backend. Consider migrating to native Quasar modules (see External Interface Reference, topic \"Writing C++ libraries that can be used from Quasar\").", moduleInfo.fileName);
       // Only static C++ libraries need a runtime registration; other supported module types emit
       // nothing.
-      if (moduleInfo.moduleType == ModuleTypes.CppStaticLibrary)
+      if (moduleInfo.moduleType == ModuleTypes.NativeLibrary)
       {
         string moduleName = _moduleInfo.moduleName;
         string module_displayName = _moduleInfo.moduleName;

@@ -1,8 +1,6 @@
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
 using Quasar.Compiler.Backends.CUDA;
-using Quasar.Compiler.Instructions;
-using Quasar.Config;
 using Quasar.TypeSystem;
 using System;
 using System.Collections.Generic;
@@ -217,7 +215,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
         protected void CallCppCompiler(BackEndTaskQueue taskQueue, string inputFile, params string[] _linkModules)
         {
-            var outputFile = outputBinaryFileName ?? program.GetFileName(CompiledProgram.FileTypes.SharedLibary, typeEnvironment.ScalarType);
+            var outputFile = outputBinaryFileName ?? program.GetFileName(CompiledProgram.FileTypes.DynamicLinkLibrary, typeEnvironment.ScalarType);
 
             var ec = new CppExtCompilerInterface(
                    typeEnvironment,
@@ -281,12 +279,12 @@ namespace Quasar.Compiler.Backends.Cpp
             // HWConst qualifiers are stripped from argument types, working on a copy, so that
             // decorated function names do not differ only by this modifier. The type itself is
             // left unchanged.
-            if (fti != null && (fti.inArgTypes.Any(arg => ((arg.access_modifier & AccessModifiers.HWConst) > 0))
-                             || fti.outArgTypes.Any(arg => ((arg.access_modifier & AccessModifiers.HWConst) > 0))))
+            if (fti != null && (fti.inArgTypes.Any(arg => ((arg.access_modifier & AccessModifiers.hwconst) > 0))
+                             || fti.outArgTypes.Any(arg => ((arg.access_modifier & AccessModifiers.hwconst) > 0))))
             {
                 fti = (FunctionTypeInfo)fti.Copy();
-                fti.inArgTypes = fti.inArgTypes.Map(arg => arg.RemoveAccessModifier(AccessModifiers.HWConst));
-                fti.outArgTypes = fti.outArgTypes.Map(arg => arg.RemoveAccessModifier(AccessModifiers.HWConst));
+                fti.inArgTypes = fti.inArgTypes.Map(arg => arg.RemoveAccessModifier(AccessModifiers.hwconst));
+                fti.outArgTypes = fti.outArgTypes.Map(arg => arg.RemoveAccessModifier(AccessModifiers.hwconst));
             }
             
             var str = (fti ?? typeInfo).ToString();
@@ -397,7 +395,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
         private static bool IsScalar(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.Real || typeInfo.typeSpec == QValue.Types.Complex;
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR;
         }
 
         private static bool IsScalar(Expression p)
@@ -407,21 +405,21 @@ namespace Quasar.Compiler.Backends.Cpp
 
         private static bool IsInteger(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.Real && typeInfo.flags.HasFlag(QTypeInfo.Flags.Integer);
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && typeInfo.flags.HasFlag(QTypeInfo.Flags.Integer);
         }
 
         private static bool IsVecX(QTypeInfo typeInfo, bool rowVectorOnly = true)
         {
             // Without rowVectorOnly, any matrix of known fixed length counts. With it, the
             // transposed size annotation is also required.
-            return (typeInfo.typeSpec == QValue.Types.RealMatrix || typeInfo.typeSpec == QValue.Types.ComplexMatrix)
+            return (typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
                     && typeInfo.typeLength.HasValue && (!rowVectorOnly || ((typeInfo.sizeFlags & QTypeInfo.SizeFlags.TransposedAnnotation) > 0));
         }
 
         private static bool IsMatrix(QTypeInfo typeInfo)
         {
-            return (typeInfo.typeSpec == QValue.Types.RealMatrix || typeInfo.typeSpec == QValue.Types.ComplexMatrix ||
-                    typeInfo.typeSpec == QValue.Types.NCMatrix)
+            return (typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX ||
+                    typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
                    && (!typeInfo.typeLength.HasValue || (typeInfo.sizeFlags & QTypeInfo.SizeFlags.TransposedAnnotation) == 0);                   
         }
 
@@ -507,22 +505,22 @@ namespace Quasar.Compiler.Backends.Cpp
 
         static bool ConstInvariantEqualType(QTypeInfo a, QTypeInfo b)
         {
-            return a.RemoveAccessModifier(AccessModifiers.Const).Equals(b.RemoveAccessModifier(AccessModifiers.Const));
+            return a.RemoveAccessModifier(AccessModifiers.@const).Equals(b.RemoveAccessModifier(AccessModifiers.@const));
         }
 
         static bool IntegerConstInvariantEqualType(QTypeInfo a, QTypeInfo b)
         {
             // Same as above, but the TypeM flag is also ignored.
-            return a.RemoveFlag(QTypeInfo.Flags.TypeM).RemoveAccessModifier(AccessModifiers.Const)
-                .Equals(b.RemoveFlag(QTypeInfo.Flags.TypeM).RemoveAccessModifier(AccessModifiers.Const));
+            return a.RemoveFlag(QTypeInfo.Flags.TypeM).RemoveAccessModifier(AccessModifiers.@const)
+                .Equals(b.RemoveFlag(QTypeInfo.Flags.TypeM).RemoveAccessModifier(AccessModifiers.@const));
         }
 
         static bool IsQValueCppMappedType(QTypeInfo a)
         {
-            return (a.typeSpec == QValue.Types.RealMatrix && (a.typeLength ?? 0) == 0) ||
-                        (a.typeSpec == QValue.Types.ComplexMatrix && (a.typeLength ?? 0) == 0) ||
-                        a.typeSpec == QValue.Types.NCMatrix || a.typeSpec == QValue.Types.Struct || a.typeSpec == QValue.Types.Mixed
-                        || a.typeSpec == QValue.Types.Undefined;
+            return (a.typeSpec == QValue.Types.QVT_MATRIX && (a.typeLength ?? 0) == 0) ||
+                        (a.typeSpec == QValue.Types.QVT_COMPLEXMATRIX && (a.typeLength ?? 0) == 0) ||
+                        a.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || a.typeSpec == QValue.Types.QVT_TYPEDOBJECT || a.typeSpec == QValue.Types.Mixed
+                        || a.typeSpec == QValue.Types.QVT_VOID;
         }
 
         Expression[] AutoCastVecXOrScalarEqualType(Expression[] expr)
@@ -566,18 +564,18 @@ namespace Quasar.Compiler.Backends.Cpp
         {
             switch (typeInfo.typeSpec)
             {
-                case QValue.Types.Undefined:
+                case QValue.Types.QVT_VOID:
                     return "QValue";
 
-                case QValue.Types.Real:
+                case QValue.Types.QVT_SCALAR:
                     // Enums map to their decorated class name plus the _ENUM suffix.
                     if (typeInfo is EnumTypeInfo eti) return DecorateClassName(eti.name, eti.module_name) + enumPostFix;
                     else return typeInfo.flags.HasFlag(QTypeInfo.Flags.Integer) ? "int" : "scalar";
 
-                case QValue.Types.Complex:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     return "cscalar";
 
-                case QValue.Types.RealMatrix:
+                case QValue.Types.QVT_MATRIX:
                     // Integer vectors get int types only when allowIntVecTypes is set. Otherwise
                     // they fall through to the scalar vector names.
                     if(IsVecX(typeInfo) && (typeInfo.flags & QTypeInfo.Flags.Integer) > 0)
@@ -623,7 +621,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     }
                     else return "QValue";
 
-                case QValue.Types.ComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     if (IsVecX(typeInfo))
                     {
                         if (typeInfo.typeLength == 0) return "QValue";
@@ -639,24 +637,23 @@ namespace Quasar.Compiler.Backends.Cpp
                     }
                     else return "QValue";
 
-                case QValue.Types.NCMatrix:
                 case QValue.Types.Mixed:
                     return "QValue";
 
-                case QValue.Types.Struct:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     // A struct maps to its generated class only when used as a field type with a
                     // known definition and not through a pointer. All other uses go through
                     // QValue.
                     if (typeInfo.IsPointer || typeInfo.typedObjectDef == null || !structFieldType) return "QValue";
                     else return DecorateClassName(typeInfo.typedObjectDef.name, typeInfo.typedObjectDef.module_name);
 
-                case QValue.Types.Function:
+                case QValue.Types.QVT_FUNCTION:
                     return "Function";
 
-                case QValue.Types.Type:
+                case QValue.Types.QVT_TYPEINFO:
                     return "Type";
 
-                case QValue.Types.String:
+                case QValue.Types.QVT_STRING:
                     return "string_t";
 
                 default:

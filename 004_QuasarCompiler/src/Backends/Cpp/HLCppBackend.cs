@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Quasar.Compiler;
-using Quasar.Compiler.Scope;
 using Quasar.Compiler.Expressions;
 using System.IO;
 using Quasar.TypeSystem;
@@ -11,8 +10,6 @@ using Quasar.Utils;
 using Quasar.Compiler.Backends.Templates;
 using Backend = Quasar.Compiler.Backends;
 using Quasar.Computations;
-using Quasar.Native;
-using Quasar.Config;
 #pragma warning disable 1998, 0693, 1587 
 
 namespace Quasar.Compiler.Backends.Cpp
@@ -119,7 +116,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
         protected const bool backendSupportsDollarSign = false;
 
-        public HLCppBackend(Compiler compiler, bool generateExecutable, bool heliosTarget = false, String userOutputFileName = null, ProfilingModes profilingMode = ProfilingModes.Disable,
+        public HLCppBackend(Compiler compiler, bool generateExecutable, bool heliosTarget = false, String userOutputFileName = null, ProfilingModes profilingMode = ProfilingModes.None,
             string options = null)
         {
             // The user-supplied name has a different meaning per target: for a Helios target it
@@ -198,7 +195,7 @@ namespace Quasar.Compiler.Backends.Cpp
             this.program = program;
             this.decorated_module_name = DecorateModuleName(program.module_name);
 
-            outputSourceCodeFileName = outputSourceCodeFileName ?? program.GetFileName(CompiledProgram.FileTypes.HLCpp);
+            outputSourceCodeFileName = outputSourceCodeFileName ?? program.GetFileName(CompiledProgram.FileTypes.HLCppSourceFile);
             
             // Set to false here and never read before it is overwritten with true below, so the
             // timestamp check above has no effect on regeneration.
@@ -247,7 +244,7 @@ namespace Quasar.Compiler.Backends.Cpp
             // "mod.qlib.dll" becomes "mod".
             string moduleFileName = outputSourceCodeFileName != null
                 ? Path.GetFileNameWithoutExtension(outputSourceCodeFileName)
-                : Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(program.GetFileName(CompiledProgram.FileTypes.Binary)));
+                : Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(program.GetFileName(CompiledProgram.FileTypes.HLNativeExecutable)));
 
             // Selects module-level declarations that need a C++ global: kernel and device
             // functions, functions compiled as lambdas, non-enum type names, and plain values.
@@ -261,7 +258,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 || vi.type == CodeGenerator.VariableTypes.Value)
                 && vi.declared && vi.module_name == program.module_name;
 
-            bool useKernelDynMem = program.kernelFunctions.Values.Any(kf => (kf.flags & FunctionFlags.UsesDynamicMemory) > 0);
+            bool useKernelDynMem = program.kernelFunctions.Values.Any(kf => (kf.flags & FunctionFlags.UseDynamicMemory) > 0);
             template.Settings["use_kernel_dyn_mem"] = useKernelDynMem.ToString();
             template.Settings["use_pch"] = !string.IsNullOrEmpty(pchFileName) ? "true" : "false";
             template.Settings["pch_filename"] = pchFileName ?? string.Empty;
@@ -271,7 +268,7 @@ namespace Quasar.Compiler.Backends.Cpp
             template.Settings["has_ptx"] = (program.kernelFunctions.Count(kf => (kf.Value.platformTargets & PlatformTarget.GPU) > 0) > 0).ToString();
             // The compiler is loaded at runtime only when profiling is enabled and the target is
             // not Helios.
-            template.Settings["load_compiler"] = profilingMode == ProfilingModes.Disable || heliosTarget ? "false" : "true";
+            template.Settings["load_compiler"] = profilingMode == ProfilingModes.None || heliosTarget ? "false" : "true";
             template.Settings["profiling_mode"] = EnumToString<ProfilingModes>("PROFILE", profilingMode);
             template.Settings["use_embedded_resources"] = heliosTarget.ToString();
 
@@ -324,7 +321,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
         private IEnumerable<ModuleInfo> GetNonAssemblyImports()
         {
-            return imports.Where(import => import.moduleType == ModuleTypes.ClassLibrary || import.moduleType == ModuleTypes.QuasarFile || import.moduleType == ModuleTypes.StandardLibrary);
+            return imports.Where(import => import.moduleType == ModuleTypes.ManagedLibrary || import.moduleType == ModuleTypes.SourceCodeModule || import.moduleType == ModuleTypes.StandardLibrary);
         }
 
         /// <summary>

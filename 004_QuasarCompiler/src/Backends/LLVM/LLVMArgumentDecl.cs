@@ -1,4 +1,3 @@
-using Quasar.Compiler.Backends.Debug;
 using System;
 using System.Diagnostics;
 using LLVM;

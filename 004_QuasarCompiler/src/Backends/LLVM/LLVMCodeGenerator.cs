@@ -1,7 +1,6 @@
 using LLVM.Generated;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Compiler.Kernelspace;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -734,7 +733,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     // For NVIDIA targets, and for char arguments on every target, the by-pointer
                     // struct is loaded right away, so functionParams holds the value rather than
                     // the pointer.
-                    if (target == LLVMTarget.NVidia_CUDA || target == LLVMTarget.NVidia_OpenCL || arg_decl.typeRef.type == KTypeId.KCHAR) // for some reason, LLVM 3.2 requires char[] arguments to be explictly dereferenced (valid for OpenCL too)
+                    if (target == LLVMTarget.NVidia_CUDA || target == LLVMTarget.NVidia_OpenCL || arg_decl.typeRef.type == KTypeId.iscalar) // for some reason, LLVM 3.2 requires char[] arguments to be explictly dereferenced (valid for OpenCL too)
                     {
                         stack.Push(param); // pointer
                         loadAligned();
@@ -746,15 +745,15 @@ namespace Quasar.Compiler.Backends.LLVM
                 {
                     switch (arg_decl.typeRef.type)
                     {
-                        case KTypeId.KFLOAT:
-                        case KTypeId.KINTVECTOR:
-                        case KTypeId.KCOMPLEX:
+                        case KTypeId.scalar:
+                        case KTypeId.ivecX:
+                        case KTypeId.cscalar:
                             // Trampoline steps: allocate the vector type, view the same slot as
                             // the trampoline struct, store the incoming struct there, then load
                             // the slot back as a vector.
-                            if (arg_decl.typeRef.type == KTypeId.KFLOAT)
+                            if (arg_decl.typeRef.type == KTypeId.scalar)
                                 alloc(vecXtype(arg_decl.typeRef.length));
-                            else if (arg_decl.typeRef.type == KTypeId.KINTVECTOR)
+                            else if (arg_decl.typeRef.type == KTypeId.ivecX)
                                 alloc(ivecXtype(arg_decl.typeRef.length));
                             else
                                 alloc(cvecXtype(arg_decl.typeRef.length));
@@ -1027,8 +1026,8 @@ namespace Quasar.Compiler.Backends.LLVM
             // One dimension uses a plain int, while N dimensions use an ivecN passed through a
             // trampoline struct.
             return dims == 1 ?
-                new LLVMArgumentDecl(int_TYPE, new KRef(KTypeId.KINT, 1), name, LLVMArgumentFlags.None) : // size_t*
-                new LLVMArgumentDecl(ivecXtype(dims), new KRef(KTypeId.KINTVECTOR, dims), name, LLVMArgumentFlags.TrampolineVec); // size_t3
+                new LLVMArgumentDecl(int_TYPE, new KRef(KTypeId.iscalar, 1), name, LLVMArgumentFlags.None) : // size_t*
+                new LLVMArgumentDecl(ivecXtype(dims), new KRef(KTypeId.ivecX, dims), name, LLVMArgumentFlags.TrampolineVec); // size_t3
         }
 
         private LLVMArgumentDecl toTrampolineType(LLVMArgumentDecl arg)
@@ -1036,9 +1035,9 @@ namespace Quasar.Compiler.Backends.LLVM
             // Other type ids leave arg.type unchanged.
             switch (arg.typeRef.type)
             {
-                case KTypeId.KFLOAT: arg.type = vecX_trampolinetype(arg.typeRef.length); break;
-                case KTypeId.KINTVECTOR: arg.type = ivecX_trampolinetype(arg.typeRef.length); break;
-                case KTypeId.KCOMPLEX: arg.type = cvecX_trampolinetype(arg.typeRef.length); break;
+                case KTypeId.scalar: arg.type = vecX_trampolinetype(arg.typeRef.length); break;
+                case KTypeId.ivecX: arg.type = ivecX_trampolinetype(arg.typeRef.length); break;
+                case KTypeId.cscalar: arg.type = cvecX_trampolinetype(arg.typeRef.length); break;
             }
             return arg;
         }
@@ -1489,15 +1488,15 @@ namespace Quasar.Compiler.Backends.LLVM
         /// <param name="op"></param>
         public void opScalar(OperatorTypes op, int? vectorLength = null)
         {
-            if (op == OperatorTypes.Not || op == OperatorTypes.Neg)
+            if (op == OperatorTypes.OP_INVERT || op == OperatorTypes.OP_NEGATE)
             {
                 switch (op)
                 {
-                    case OperatorTypes.Neg:
+                    case OperatorTypes.OP_NEGATE:
                         var opval = stack.Pop();
                         stack.Push(LLVMcc.buildFNeg(builder, opval, string.Empty));
                         break;
-                    case OperatorTypes.Not:
+                    case OperatorTypes.OP_INVERT:
                         // The value is converted to int (truncating toward zero), logically
                         // negated, then converted back to float. So 0.0 gives 1.0, while 0.5
                         // truncates to 0 and also gives 1.0, and 3.7 gives 0.0.
@@ -1515,24 +1514,24 @@ namespace Quasar.Compiler.Backends.LLVM
             ValueRef val = default(ValueRef);
             switch (op)
             {
-                case OperatorTypes.Add: val = LLVMcc.buildFAdd(builder, op1val, op2val, string.Empty); break;
-                case OperatorTypes.Subtract: val = LLVMcc.buildFSub(builder, op1val, op2val, string.Empty); break;
-                case OperatorTypes.DotMul:
-                case OperatorTypes.Mul: val = LLVMcc.buildFMul(builder, op1val, op2val, string.Empty); break;
-                case OperatorTypes.RightDivide: 
-                case OperatorTypes.DotDiv: val = LLVMcc.buildFDiv(builder, op1val, op2val, string.Empty); break;
-                case OperatorTypes.Modulo: val = LLVMcc.buildFRem(builder, op1val, op2val, string.Empty); break;
+                case OperatorTypes.OP_ADD: val = LLVMcc.buildFAdd(builder, op1val, op2val, string.Empty); break;
+                case OperatorTypes.OP_SUB: val = LLVMcc.buildFSub(builder, op1val, op2val, string.Empty); break;
+                case OperatorTypes.OP_PW_MULTIPLY:
+                case OperatorTypes.OP_MULTIPLY: val = LLVMcc.buildFMul(builder, op1val, op2val, string.Empty); break;
+                case OperatorTypes.OP_DIVIDE: 
+                case OperatorTypes.OP_PW_DIVIDE: val = LLVMcc.buildFDiv(builder, op1val, op2val, string.Empty); break;
+                case OperatorTypes.OP_REMAINDER: val = LLVMcc.buildFRem(builder, op1val, op2val, string.Empty); break;
                 // orderedFPComparison is never set in this class, so the unordered predicates are
                 // used. Any comparison with NaN (including Eq) yields true, and the i1 result is
                 // zero-extended to a 0/1 i32, or to an ivecX for vectors.
-                case OperatorTypes.Eq: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOEQ : RealPredicate.RealUEQ, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Gt: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOGT : RealPredicate.RealUGT, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Ge: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOGE : RealPredicate.RealUGE, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Lt: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOLT : RealPredicate.RealULT, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Le: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOLE :  RealPredicate.RealULE, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Ne: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealONE :  RealPredicate.RealUNE, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Pow:
-                case OperatorTypes.DotPow:
+                case OperatorTypes.OP_EQUAL: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOEQ : RealPredicate.RealUEQ, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_GREATER: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOGT : RealPredicate.RealUGT, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_GREATEROREQ: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOGE : RealPredicate.RealUGE, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_LESS: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOLT : RealPredicate.RealULT, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_LESSOREQ: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealOLE :  RealPredicate.RealULE, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_NOTEQUAL: val = LLVMcc.buildFCmp(builder, orderedFPComparison ? RealPredicate.RealONE :  RealPredicate.RealUNE, op1val, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     // There is no vector pow, so for vectors each lane is extracted from both
                     // operands, passed to fpow, and the results are reassembled into a vector of
                     // the first operand's type.
@@ -1559,9 +1558,9 @@ namespace Quasar.Compiler.Backends.LLVM
                     val = stack.Pop();
                     break;
                 // Bitwise operations which will convert operand types to integers and perform bitwise operations (e.g. defined in MatLab)
-                case OperatorTypes.Xor:
-                case OperatorTypes.Or:
-                case OperatorTypes.And:
+                case OperatorTypes.OP_LOG_XOR:
+                case OperatorTypes.OP_LOG_OR:
+                case OperatorTypes.OP_LOG_AND:
                     // Both operands are truncated to integers before the bitwise op and the result
                     // is converted back. For example 2.7 & 3.0 becomes 2 & 3 = 2, which becomes
                     // 2.0.
@@ -1610,15 +1609,15 @@ namespace Quasar.Compiler.Backends.LLVM
         public void opInt(OperatorTypes op, int? vectorLength = null)
         {
             ValueRef val;
-            if (op == OperatorTypes.Neg || op == OperatorTypes.Not)
+            if (op == OperatorTypes.OP_NEGATE || op == OperatorTypes.OP_INVERT)
             {
                 var op1val = stack.Pop();
                 switch (op)
                 {
-                    case OperatorTypes.Neg: val = LLVMcc.buildNeg(builder, op1val, string.Empty); break;
+                    case OperatorTypes.OP_NEGATE: val = LLVMcc.buildNeg(builder, op1val, string.Empty); break;
                     // Logical not yields 1 for zero and 0 for anything else, as an i32. For
                     // example 5 gives 0 and 0 gives 1.
-                    case OperatorTypes.Not: val = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val, LLVMcc.constInt32(0), string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                    case OperatorTypes.OP_INVERT: val = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val, LLVMcc.constInt32(0), string.Empty); val = upcastI1toI32(val, vectorLength); break;
                     default: throw new NotSupportedException();
                 }
                 stack.Push(val);
@@ -1631,30 +1630,30 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 // NSW arithmetic makes signed overflow a poison value, so wrap-around such as
                 // int.MaxValue + 1 must not be relied on.
-                case OperatorTypes.Add: val = LLVMcc.buildNSWAdd(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Subtract: val = LLVMcc.buildNSWSub(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.DotMul:
-                case OperatorTypes.Mul: val = LLVMcc.buildNSWMul(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.DotDiv:
+                case OperatorTypes.OP_ADD: val = LLVMcc.buildNSWAdd(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_SUB: val = LLVMcc.buildNSWSub(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_PW_MULTIPLY:
+                case OperatorTypes.OP_MULTIPLY: val = LLVMcc.buildNSWMul(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_PW_DIVIDE:
                 // Signed division truncates toward zero and the remainder takes the dividend's
                 // sign, so -7/2 = -3 and -7 % 2 = -1. A zero divisor is undefined behaviour in the
                 // emitted code.
-                case OperatorTypes.RightDivide: val = LLVMcc.buildSDiv(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Modulo: val = LLVMcc.buildSRem(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Eq: val = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Gt: val = LLVMcc.buildICmp(builder, IntPredicate.IntSGT, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Ge: val = LLVMcc.buildICmp(builder, IntPredicate.IntSGE, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Lt: val = LLVMcc.buildICmp(builder, IntPredicate.IntSLT, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Le: val = LLVMcc.buildICmp(builder, IntPredicate.IntSLE, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.Ne: val = LLVMcc.buildICmp(builder, IntPredicate.IntNE, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
-                case OperatorTypes.And: val = LLVMcc.buildAnd(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Or: val = LLVMcc.buildOr(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Xor: val = LLVMcc.buildXor(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.BVShl: val = LLVMcc.buildShl(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_DIVIDE: val = LLVMcc.buildSDiv(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_REMAINDER: val = LLVMcc.buildSRem(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_EQUAL: val = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_GREATER: val = LLVMcc.buildICmp(builder, IntPredicate.IntSGT, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_GREATEROREQ: val = LLVMcc.buildICmp(builder, IntPredicate.IntSGE, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_LESS: val = LLVMcc.buildICmp(builder, IntPredicate.IntSLT, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_LESSOREQ: val = LLVMcc.buildICmp(builder, IntPredicate.IntSLE, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_NOTEQUAL: val = LLVMcc.buildICmp(builder, IntPredicate.IntNE, op1val_, op2val, string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                case OperatorTypes.OP_LOG_AND: val = LLVMcc.buildAnd(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LOG_OR: val = LLVMcc.buildOr(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LOG_XOR: val = LLVMcc.buildXor(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_SHIFTLEFT: val = LLVMcc.buildShl(builder, op1val_, op2val, string.Empty); break;
                 // The shift is arithmetic and keeps the sign, so -8 >> 1 = -4.
-                case OperatorTypes.BVShr: val = LLVMcc.buildAShr(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Pow:
-                case OperatorTypes.DotPow:
+                case OperatorTypes.OP_SHIFTRIGHT: val = LLVMcc.buildAShr(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     if (vectorLength == null)
                     {
                         stack.Push(op1val_);
@@ -1685,7 +1684,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         public void opLogical(OperatorTypes op)
         {
-            if (op == OperatorTypes.Not)
+            if (op == OperatorTypes.OP_INVERT)
             {
                 var op1val = stack.Pop();
                 // Unlike opInt, the logical operations leave the i1 compare result without
@@ -1700,17 +1699,17 @@ namespace Quasar.Compiler.Backends.LLVM
             ValueRef val2;
             switch (op)
             {
-                case OperatorTypes.Eq: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Gt: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSGT, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Ge: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSGE, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Lt: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSLT, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Le: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSLE, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Ne: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntNE, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.And: val2 = LLVMcc.buildAnd(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Or: val2 = LLVMcc.buildOr(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.Xor: val2 = LLVMcc.buildXor(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.BVShl: val2 = LLVMcc.buildShl(builder, op1val_, op2val, string.Empty); break;
-                case OperatorTypes.BVShr: val2 = LLVMcc.buildAShr(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_EQUAL: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_GREATER: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSGT, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_GREATEROREQ: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSGE, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LESS: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSLT, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LESSOREQ: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntSLE, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_NOTEQUAL: val2 = LLVMcc.buildICmp(builder, IntPredicate.IntNE, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LOG_AND: val2 = LLVMcc.buildAnd(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LOG_OR: val2 = LLVMcc.buildOr(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_LOG_XOR: val2 = LLVMcc.buildXor(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_SHIFTLEFT: val2 = LLVMcc.buildShl(builder, op1val_, op2val, string.Empty); break;
+                case OperatorTypes.OP_SHIFTRIGHT: val2 = LLVMcc.buildAShr(builder, op1val_, op2val, string.Empty); break;
                 default: throw new NotSupportedException(string.Format("LLVM backend: `{0}` is not supported!",
                     op.ToCustomString()));
             }
@@ -1783,22 +1782,22 @@ namespace Quasar.Compiler.Backends.LLVM
     /// <param name="op"></param>
     public void opComplex(OperatorTypes op)
     {
-        if (op == OperatorTypes.Neg || op == OperatorTypes.Not)
+        if (op == OperatorTypes.OP_NEGATE || op == OperatorTypes.OP_INVERT)
         {
             var op1val = stack.Pop();
             switch (op)
             {
-                case OperatorTypes.Neg:
+                case OperatorTypes.OP_NEGATE:
                     // negate the complex scalar values
                         stack.Push(op1val);
                         func.creal();
-                        opScalar(OperatorTypes.Neg);
+                        opScalar(OperatorTypes.OP_NEGATE);
                         stack.Push(op1val);
                         func.cimag();
-                        opScalar(OperatorTypes.Neg);
+                        opScalar(OperatorTypes.OP_NEGATE);
                         func.complex();
                     break; 
-                case OperatorTypes.Not: throw new NotSupportedException("LLVM backend: Bitwise inversion of a scalar number is not supported");
+                case OperatorTypes.OP_INVERT: throw new NotSupportedException("LLVM backend: Bitwise inversion of a scalar number is not supported");
             }
             return;
         }
@@ -1807,7 +1806,7 @@ namespace Quasar.Compiler.Backends.LLVM
         var op1val_ = stack.Pop();
         switch (op)
         {
-            case OperatorTypes.Add:
+            case OperatorTypes.OP_ADD:
                 stack.Push(op1val_); func.creal(); //real
                 stack.Push(op2val); func.creal();
                 addScalar();
@@ -1816,17 +1815,17 @@ namespace Quasar.Compiler.Backends.LLVM
                 addScalar();
                 func.complex();
                 break;
-            case OperatorTypes.Subtract:
+            case OperatorTypes.OP_SUB:
                 stack.Push(op1val_); func.creal(); //real
                 stack.Push(op2val); func.creal();
-                opScalar(OperatorTypes.Subtract);
+                opScalar(OperatorTypes.OP_SUB);
                 stack.Push(op1val_); func.cimag(); //imag
                 stack.Push(op2val); func.cimag();
-                opScalar(OperatorTypes.Subtract);
+                opScalar(OperatorTypes.OP_SUB);
                 func.complex();
                 break;
-            case OperatorTypes.DotMul:
-            case OperatorTypes.Mul:
+            case OperatorTypes.OP_PW_MULTIPLY:
+            case OperatorTypes.OP_MULTIPLY:
                 stack.Push(op1val_); func.creal();
                 ValueRef real1 = stack.Pop();
                 stack.Push(op2val); func.creal();
@@ -1840,16 +1839,16 @@ namespace Quasar.Compiler.Backends.LLVM
                 // = -5+10i.
                 stack.Push(real1); stack.Push(real2); mulScalar(); //real
                 stack.Push(imag1); stack.Push(imag2); mulScalar();
-                opScalar(OperatorTypes.Subtract);
+                opScalar(OperatorTypes.OP_SUB);
 
                 stack.Push(real1); stack.Push(imag2); mulScalar(); // imag
                 stack.Push(imag1); stack.Push(real2); mulScalar();
-                opScalar(OperatorTypes.Add);
+                opScalar(OperatorTypes.OP_ADD);
 
                 func.complex();
                 break;
-            case OperatorTypes.DotDiv:
-            case OperatorTypes.RightDivide:
+            case OperatorTypes.OP_PW_DIVIDE:
+            case OperatorTypes.OP_DIVIDE:
                 stack.Push(op1val_);
                 stack.Push(op2val); func.creal();
                 real2 = stack.Pop();
@@ -1859,7 +1858,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 stack.Push(real2); stack.Push(imag2);
                 compareScalar(RealPredicate.RealULT);
                 stack.Push(real2); stack.Push(imag2);
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 // ratio = re/im of the divisor. The reciprocal is then (ratio - i) / (im * (1 +
                 // ratio^2)). For example 3+4i gives ratio 0.75 and denom 4 * 1.5625 = 6.25, so the
                 // reciprocal is 0.12 - 0.16i, which equals (3-4i)/25.
@@ -1874,37 +1873,37 @@ namespace Quasar.Compiler.Backends.LLVM
                 stack.Push(op1val_);
                 stack.Push(ratio);
                 stack.Push(denom);
-                opScalar(OperatorTypes.RightDivide); //real
+                opScalar(OperatorTypes.OP_DIVIDE); //real
                 stack.Push(ratio);
-                opScalar(OperatorTypes.Neg);
+                opScalar(OperatorTypes.OP_NEGATE);
                 stack.Push(denom);
-                opScalar(OperatorTypes.RightDivide); //imag
+                opScalar(OperatorTypes.OP_DIVIDE); //imag
                 func.complex();
                 // The quotient is formed as the dividend times the reciprocal built above.
-                opComplex(OperatorTypes.Mul);
+                opComplex(OperatorTypes.OP_MULTIPLY);
                 break;
-            case OperatorTypes.Eq:
+            case OperatorTypes.OP_EQUAL:
                 stack.Push(op1val_); func.creal();
                 stack.Push(op2val); func.creal();
                 opScalar(op);
                 stack.Push(op1val_); func.cimag();
                 stack.Push(op2val); func.cimag();
                 opScalar(op);
-                opInt(OperatorTypes.And);
+                opInt(OperatorTypes.OP_LOG_AND);
                 stack.Push(upcastI1toI32(stack.Pop(), null));
                 break;
-            case OperatorTypes.Ne:
+            case OperatorTypes.OP_NOTEQUAL:
                 stack.Push(op1val_); func.creal();
                 stack.Push(op2val); func.creal();
                 opScalar(op);
                 stack.Push(op1val_); func.cimag();
                 stack.Push(op2val); func.cimag();
                 opScalar(op);
-                opInt(OperatorTypes.Or);
+                opInt(OperatorTypes.OP_LOG_OR);
                 stack.Push(upcastI1toI32(stack.Pop(), null));
                 break;
-            case OperatorTypes.Pow:
-            case OperatorTypes.DotPow:
+            case OperatorTypes.OP_POW:
+            case OperatorTypes.OP_PW_POW:
                 stack.Push(op1val_);
                 stack.Push(op2val);
                 func.cpow();
@@ -1924,8 +1923,8 @@ namespace Quasar.Compiler.Backends.LLVM
         var op1val_ = stack.Pop(); // complex
         switch (op)
         {
-            case OperatorTypes.Add:
-            case OperatorTypes.Subtract:
+            case OperatorTypes.OP_ADD:
+            case OperatorTypes.OP_SUB:
                 // Adding or subtracting a real only changes the real part; the imaginary part is
                 // passed through unchanged. Subtract computes z - x.
                 stack.Push(op1val_); func.creal();
@@ -1934,10 +1933,10 @@ namespace Quasar.Compiler.Backends.LLVM
                 stack.Push(op1val_); func.cimag();
                 func.complex();
                 break;
-            case OperatorTypes.DotMul:
-            case OperatorTypes.Mul:
-            case OperatorTypes.RightDivide:
-            case OperatorTypes.DotDiv:
+            case OperatorTypes.OP_PW_MULTIPLY:
+            case OperatorTypes.OP_MULTIPLY:
+            case OperatorTypes.OP_DIVIDE:
+            case OperatorTypes.OP_PW_DIVIDE:
                 // Multiplying or dividing by a real scales both parts componentwise. For example
                 // (2+4i)/2 = 1+2i.
                 stack.Push(op1val_); func.creal();
@@ -1948,7 +1947,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 opScalar(op);
                 func.complex();
                 break;
-            case OperatorTypes.Eq:
+            case OperatorTypes.OP_EQUAL:
                 stack.Push(op1val_); func.creal();
                 stack.Push(op2val);
                 opScalar(op);
@@ -1957,19 +1956,19 @@ namespace Quasar.Compiler.Backends.LLVM
                 // equals 0.0. Ne holds when either of these differs.
                 constScalar(0.0);
                 opScalar(op);
-                opInt(OperatorTypes.And);
+                opInt(OperatorTypes.OP_LOG_AND);
                 break;
-            case OperatorTypes.Ne:
+            case OperatorTypes.OP_NOTEQUAL:
                 stack.Push(op1val_); func.creal();
                 stack.Push(op2val);
                 opScalar(op);
                 stack.Push(op1val_); func.cimag();
                 constScalar(0.0);
                 opScalar(op);
-                opInt(OperatorTypes.Or);
+                opInt(OperatorTypes.OP_LOG_OR);
                 break;
-            case OperatorTypes.Pow:
-            case OperatorTypes.DotPow:
+            case OperatorTypes.OP_POW:
+            case OperatorTypes.OP_PW_POW:
                 stack.Push(op1val_);
                 stack.Push(op2val);
                 func.crpow();
@@ -1989,8 +1988,8 @@ namespace Quasar.Compiler.Backends.LLVM
         var op1val_ = stack.Pop(); // real
         switch (op)
         {
-            case OperatorTypes.Add:
-            case OperatorTypes.Subtract:
+            case OperatorTypes.OP_ADD:
+            case OperatorTypes.OP_SUB:
                 stack.Push(op1val_);
                 stack.Push(op2val); func.creal();
                 opScalar(op);
@@ -2001,8 +2000,8 @@ namespace Quasar.Compiler.Backends.LLVM
                 opScalar(op);
                 func.complex();
                 break;
-            case OperatorTypes.DotMul:
-            case OperatorTypes.Mul:
+            case OperatorTypes.OP_PW_MULTIPLY:
+            case OperatorTypes.OP_MULTIPLY:
                 stack.Push(op1val_);
                 stack.Push(op2val); func.creal();
                 opScalar(op);
@@ -2011,84 +2010,84 @@ namespace Quasar.Compiler.Backends.LLVM
                 opScalar(op);
                 func.complex();
                 break;
-            case OperatorTypes.RightDivide:
-            case OperatorTypes.DotDiv:
+            case OperatorTypes.OP_DIVIDE:
+            case OperatorTypes.OP_PW_DIVIDE:
                 stack.Push(op2val); func.creal();
                 stack.Push(op2val); func.cimag();
                 // A real divided by a complex uses two formulas, and the one chosen depends on
                 // whether re < im. The condition stays on the stack underneath both candidates
                 // until condIf selects one.
-                opScalar(OperatorTypes.Lt); // selects which of both branches is used
+                opScalar(OperatorTypes.OP_LESS); // selects which of both branches is used
                 stack.Push(op2val); func.creal();
                 stack.Push(op2val); func.cimag();
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 ValueRef ratio = stack.Pop();
                 stack.Push(op2val); func.cimag();
                 constScalar(1.0);
                 stack.Push(ratio); stack.Push(ratio);
-                opScalar(OperatorTypes.Mul);
-                opScalar(OperatorTypes.Add);
-                opScalar(OperatorTypes.Mul);
+                opScalar(OperatorTypes.OP_MULTIPLY);
+                opScalar(OperatorTypes.OP_ADD);
+                opScalar(OperatorTypes.OP_MULTIPLY);
                 ValueRef denom = stack.Pop();
                 stack.Push(op1val_);
                 stack.Push(ratio);
                 stack.Push(denom);
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 // This is the first candidate: x/(c+di) = x*(r - i)/(c*r... ) with r = c/d and
                 // denom = d(1+r^2). For example x=1 and 3+4i give 0.12 - 0.16i.
-                opScalar(OperatorTypes.Mul);
+                opScalar(OperatorTypes.OP_MULTIPLY);
                 stack.Push(op1val_);
-                opScalar(OperatorTypes.Neg);
+                opScalar(OperatorTypes.OP_NEGATE);
                 stack.Push(denom);
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 func.complex();
 
                 stack.Push(op2val); func.cimag();
                 stack.Push(op2val); func.creal();
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 ratio = stack.Pop();
                 stack.Push(op2val); func.creal();
                 constScalar(1.0);
                 stack.Push(ratio); stack.Push(ratio);
-                opScalar(OperatorTypes.Mul);
-                opScalar(OperatorTypes.Add);
-                opScalar(OperatorTypes.Mul);
+                opScalar(OperatorTypes.OP_MULTIPLY);
+                opScalar(OperatorTypes.OP_ADD);
+                opScalar(OperatorTypes.OP_MULTIPLY);
                 denom = stack.Pop();
                 stack.Push(op1val_);
                 stack.Push(denom);
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 stack.Push(op1val_);
                 stack.Push(ratio);
-                opScalar(OperatorTypes.Neg);
+                opScalar(OperatorTypes.OP_NEGATE);
                 stack.Push(denom);
-                opScalar(OperatorTypes.RightDivide);
+                opScalar(OperatorTypes.OP_DIVIDE);
                 // This is the second candidate: r = d/c and denom = c(1+r^2), giving real part
                 // x/denom and imaginary part -x*r/denom.
-                opScalar(OperatorTypes.Mul);
+                opScalar(OperatorTypes.OP_MULTIPLY);
                 func.complex();
                 // The first candidate is chosen when re < im, the second otherwise.
                 condIf();
                 break;
-            case OperatorTypes.Eq:
+            case OperatorTypes.OP_EQUAL:
                 stack.Push(op1val_);
                 stack.Push(op2val); func.creal();
                 opScalar(op);
                 constScalar(0.0);
                 stack.Push(op2val); func.cimag();
                 opScalar(op);
-                opInt(OperatorTypes.And);
+                opInt(OperatorTypes.OP_LOG_AND);
                 break;
-            case OperatorTypes.Ne:
+            case OperatorTypes.OP_NOTEQUAL:
                 stack.Push(op1val_);
                 stack.Push(op2val); func.creal();
                 opScalar(op);
                 constScalar(0.0);
                 stack.Push(op2val); func.cimag();
                 opScalar(op);
-                opInt(OperatorTypes.Or);
+                opInt(OperatorTypes.OP_LOG_OR);
                 break;
-            case OperatorTypes.Pow:
-            case OperatorTypes.DotPow:
+            case OperatorTypes.OP_POW:
+            case OperatorTypes.OP_PW_POW:
                 stack.Push(op1val_);
                 stack.Push(op2val);
                 func.rcpow();
@@ -2110,7 +2109,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void mulScalar()
         {
-            opScalar(OperatorTypes.Mul);
+            opScalar(OperatorTypes.OP_MULTIPLY);
         }
 
         /// <summary>
@@ -2118,7 +2117,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void addScalar()
         {
-            opScalar(OperatorTypes.Add);
+            opScalar(OperatorTypes.OP_ADD);
         }
 
         /// <summary>
@@ -2126,7 +2125,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void mulInt()
         {
-            opInt(OperatorTypes.Mul);
+            opInt(OperatorTypes.OP_MULTIPLY);
         }
 
         /// <summary>
@@ -2134,7 +2133,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void addInt()
         {
-            opInt(OperatorTypes.Add);
+            opInt(OperatorTypes.OP_ADD);
         }
 
         /// <summary>
@@ -2142,7 +2141,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void addComplex()
         {
-            opComplex(OperatorTypes.Add);
+            opComplex(OperatorTypes.OP_ADD);
         }
 
         /// <summary>
@@ -2150,7 +2149,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void mulComplex()
         {
-            opComplex(OperatorTypes.Mul);
+            opComplex(OperatorTypes.OP_MULTIPLY);
         }
 
         #endregion
@@ -3235,7 +3234,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     case RuntimeSystem.Platforms.Windows:
                         ti.triple = "i686-pc-mingw32";
                         break;
-                    case RuntimeSystem.Platforms.MacOSX:
+                    case RuntimeSystem.Platforms.MacOS:
                         ti.triple = "i386-apple-darwin9.8";
                         break;
                      case RuntimeSystem.Platforms.Unix:
@@ -3252,7 +3251,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     case RuntimeSystem.Platforms.Windows:
                         ti.triple = "x86_64-pc-mingw32";
                         break;
-                    case RuntimeSystem.Platforms.MacOSX:
+                    case RuntimeSystem.Platforms.MacOS:
                         ti.triple = "x86_64-apple-darwin10.0.0";
                         break;
                     case RuntimeSystem.Platforms.Unix:

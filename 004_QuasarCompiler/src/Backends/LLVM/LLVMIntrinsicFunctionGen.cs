@@ -184,7 +184,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.constInt(0);
             gen.compareInt(IntPredicate.IntSLT);
             gen.push(tmp);
-            gen.opInt(OperatorTypes.INEG);
+            gen.opInt(OperatorTypes.OP_NEGATE);
             {
                 gen.push(tmp);
             }
@@ -298,7 +298,7 @@ namespace Quasar.Compiler.Backends.LLVM
             cimag();
             sinh();
             gen.mulScalar();
-            gen.opScalar(OperatorTypes.FNEG);
+            gen.opScalar(OperatorTypes.OP_NEGATE);
             complex();
         }
 
@@ -391,7 +391,7 @@ namespace Quasar.Compiler.Backends.LLVM
             v1 = gen.Pop();
             gen.push(v1);
             gen.push(v2);
-            gen.opInt(OperatorTypes.IREM);
+            gen.opInt(OperatorTypes.OP_REMAINDER);
             var tmp = gen.Pop();
             gen.push(tmp);
             gen.constInt(0);
@@ -423,7 +423,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.mulInt();
             // Keeps 2*v2 for the reflected branch while it stays on the stack as the divisor.
             ValueRef val2 = gen.tag();
-            gen.opInt(OperatorTypes.IREM);
+            gen.opInt(OperatorTypes.OP_REMAINDER);
             v1 = gen.Pop();
             gen.push(v1);
             gen.push(v2);
@@ -435,8 +435,8 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.push(val2);
                 gen.constInt(1);
                 gen.push(v1);
-                gen.opInt(OperatorTypes.IADD);
-                gen.opInt(OperatorTypes.ISUB);
+                gen.opInt(OperatorTypes.OP_ADD);
+                gen.opInt(OperatorTypes.OP_SUB);
             }
             gen.condIf();
         }
@@ -463,7 +463,7 @@ namespace Quasar.Compiler.Backends.LLVM
             v1 = gen.Pop();
             gen.push(v1);
             gen.push(v2);
-            gen.opScalar(OperatorTypes.FREM);
+            gen.opScalar(OperatorTypes.OP_REMAINDER);
             var tmp = gen.Pop();
             gen.push(tmp);
             gen.constScalar(0);
@@ -494,7 +494,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.constScalar(2);
             gen.mulScalar();
             ValueRef val2 = gen.tag();
-            gen.opScalar(OperatorTypes.FREM);
+            gen.opScalar(OperatorTypes.OP_REMAINDER);
             v1 = gen.Pop();
             gen.push(v1);
             gen.push(v2);
@@ -506,8 +506,8 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.push(val2);
                 gen.constScalar(1);
                 gen.push(v1);
-                gen.opScalar(OperatorTypes.FADD);
-                gen.opScalar(OperatorTypes.FSUB);
+                gen.opScalar(OperatorTypes.OP_ADD);
+                gen.opScalar(OperatorTypes.OP_SUB);
             }
             gen.condIf();
         }
@@ -571,7 +571,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(tmp);
             gen.push(tmp);
             gen.mulComplex();
-            gen.opComplex(OperatorTypes.FSUB);
+            gen.opComplex(OperatorTypes.OP_SUB);
             csqrt();
             gen.addComplex();
             clog();
@@ -596,7 +596,7 @@ namespace Quasar.Compiler.Backends.LLVM
             complex(System.Math.PI / 2, 0);
             gen.push(tmp);
             casin();
-            gen.opComplex(OperatorTypes.FSUB);
+            gen.opComplex(OperatorTypes.OP_SUB);
         }
 
         /// <summary>
@@ -620,16 +620,16 @@ namespace Quasar.Compiler.Backends.LLVM
             complex(0, 1);
             complex(1, 0);
             gen.push(tmp);
-            gen.opComplex(OperatorTypes.FSUB);
+            gen.opComplex(OperatorTypes.OP_SUB);
             clog();
             gen.mulComplex();
             complex(1, 0);
             gen.push(tmp);
             gen.addComplex();
             clog();
-            gen.opComplex(OperatorTypes.FSUB);
+            gen.opComplex(OperatorTypes.OP_SUB);
             gen.constScalar(0.5f);
-            gen.opComplexReal(OperatorTypes.FMUL);
+            gen.opComplexReal(OperatorTypes.OP_MULTIPLY);
         }
 
         /// <summary>
@@ -657,7 +657,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.condIf();
             gen.push(v1);
             gen.push(v2);
-            gen.opScalar(OperatorTypes.FDIV);
+            gen.opScalar(OperatorTypes.OP_DIVIDE);
             atan();
             var tmp = gen.Pop();
             gen.push(v2);
@@ -672,7 +672,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.addScalar();
             gen.push(tmp);
             gen.constScalar(Math.PI);
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
             // The three condIf calls close the nested selections from the innermost outward. Their
             // order must match the order in which the conditions were pushed.
             gen.condIf();
@@ -712,7 +712,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // x - floor(x) always lies in [0, 1), even for negatives: -1.25 gives 0.75.
             gen.dup();
             floor();
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
         }
 
         /// <summary>
@@ -1079,7 +1079,7 @@ namespace Quasar.Compiler.Backends.LLVM
             creal();
             gen.push(tmp);
             cimag();
-            gen.opScalar(OperatorTypes.FNEG);
+            gen.opScalar(OperatorTypes.OP_NEGATE);
             complex();
         }
 
@@ -1172,7 +1172,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(nc);
             gen.push(c);
             creal();
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
             gen.mulScalar();
             fsqrt();
             gen.push(c);
@@ -1196,7 +1196,7 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             gen.constScalar(1);
             fsqrt();
-            gen.opScalar(OperatorTypes.FDIV);
+            gen.opScalar(OperatorTypes.OP_DIVIDE);
         }
 
         public virtual void tan()
@@ -1233,14 +1233,14 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(mae);
             gen.mulScalar();
             gen.push(den);
-            gen.opScalar(OperatorTypes.FDIV);
+            gen.opScalar(OperatorTypes.OP_DIVIDE);
             gen.push(c);
             cimag();
             cosh();
             gen.push(shi2);
             gen.mulScalar();
             gen.push(den);
-            gen.opScalar(OperatorTypes.FDIV);
+            gen.opScalar(OperatorTypes.OP_DIVIDE);
             complex();
         }
 
@@ -1255,7 +1255,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(tmp);
             exp();
             gen.push(tmp);
-            gen.opScalar(OperatorTypes.FNEG);
+            gen.opScalar(OperatorTypes.OP_NEGATE);
             exp();
             gen.addScalar();
             gen.mulScalar();
@@ -1272,9 +1272,9 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(tmp);
             exp();
             gen.push(tmp);
-            gen.opScalar(OperatorTypes.FNEG);
+            gen.opScalar(OperatorTypes.OP_NEGATE);
             exp();
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
             gen.mulScalar();
         }
 
@@ -1290,16 +1290,16 @@ namespace Quasar.Compiler.Backends.LLVM
             exp();
             ValueRef expx = gen.Pop();
             gen.push(tmp);
-            gen.opScalar(OperatorTypes.FNEG);
+            gen.opScalar(OperatorTypes.OP_NEGATE);
             exp();
             ValueRef expmx = gen.Pop();
             gen.push(expx);
             gen.push(expmx);
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
             gen.push(expx);
             gen.push(expmx);
-            gen.opScalar(OperatorTypes.FADD);
-            gen.opScalar(OperatorTypes.FDIV);
+            gen.opScalar(OperatorTypes.OP_ADD);
+            gen.opScalar(OperatorTypes.OP_DIVIDE);
         }
 
         /// <summary>
@@ -1312,12 +1312,12 @@ namespace Quasar.Compiler.Backends.LLVM
             cexp();
 
             gen.push(c);
-            gen.opComplex(OperatorTypes.FNEG);
+            gen.opComplex(OperatorTypes.OP_NEGATE);
             cexp();
 
-            gen.opComplex(OperatorTypes.FADD);
+            gen.opComplex(OperatorTypes.OP_ADD);
             gen.constScalar(0.5);
-            gen.opComplexReal(OperatorTypes.FMUL);
+            gen.opComplexReal(OperatorTypes.OP_MULTIPLY);
         }
 
         /// <summary>
@@ -1329,11 +1329,11 @@ namespace Quasar.Compiler.Backends.LLVM
             var c = gen.tag();
             cexp();
             gen.push(c);
-            gen.opComplex(OperatorTypes.FNEG);
+            gen.opComplex(OperatorTypes.OP_NEGATE);
             cexp();
-            gen.opComplex(OperatorTypes.FSUB);
+            gen.opComplex(OperatorTypes.OP_SUB);
             gen.constScalar(0.5);
-            gen.opComplexReal(OperatorTypes.FMUL);
+            gen.opComplexReal(OperatorTypes.OP_MULTIPLY);
         }
 
         /// <summary>
@@ -1348,16 +1348,16 @@ namespace Quasar.Compiler.Backends.LLVM
             // for the sum.
             var epx = gen.tag();
             gen.push(c);
-            gen.opComplex(OperatorTypes.FNEG);
+            gen.opComplex(OperatorTypes.OP_NEGATE);
             cexp();
             var emx = gen.tag();
-            gen.opComplex(OperatorTypes.FSUB);
+            gen.opComplex(OperatorTypes.OP_SUB);
 
             gen.push(epx);
             gen.push(emx);
-            gen.opComplex(OperatorTypes.FADD);
+            gen.opComplex(OperatorTypes.OP_ADD);
 
-            gen.opComplex(OperatorTypes.FDIV);
+            gen.opComplex(OperatorTypes.OP_DIVIDE);
         }
 
         /// <summary>
@@ -1392,7 +1392,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public virtual void and()
         {
-            gen.opInt(OperatorTypes.IAND);
+            gen.opInt(OperatorTypes.OP_LOG_AND);
         }
 
         /// <summary>
@@ -1400,7 +1400,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public virtual void or()
         {
-            gen.opInt(OperatorTypes.IOR);
+            gen.opInt(OperatorTypes.OP_LOG_OR);
         }
 
         /// <summary>
@@ -1408,7 +1408,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public virtual void not()
         {
-            gen.opInt(OperatorTypes.INOT);
+            gen.opInt(OperatorTypes.OP_INVERT);
         }
 
         /// <summary>
@@ -1416,7 +1416,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public virtual void shl()
         {
-            gen.opInt(OperatorTypes.ISHL);
+            gen.opInt(OperatorTypes.OP_SHIFTLEFT);
         }
 
         /// <summary>
@@ -1424,7 +1424,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public virtual void shr()
         {
-            gen.opInt(OperatorTypes.ISHR);
+            gen.opInt(OperatorTypes.OP_SHIFTRIGHT);
         }
 
         /// <summary>
@@ -1433,7 +1433,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public virtual void xor()
         {
-            gen.opInt(OperatorTypes.IXOR);
+            gen.opInt(OperatorTypes.OP_LOG_XOR);
         }
         /// <summary>
         /// Performs a binary "and" (conjunction) operation on the last two numbers
@@ -1570,7 +1570,7 @@ namespace Quasar.Compiler.Backends.LLVM
             cimag();
             gen.push(t);
             gen.mulScalar();
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
             exp();
             var a = gen.Pop();
             gen.constScalar(0.5);
@@ -1628,7 +1628,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(v0);
             gen.constScalar(1);
             gen.push(t);
-            gen.opScalar(OperatorTypes.FSUB);
+            gen.opScalar(OperatorTypes.OP_SUB);
             gen.mulScalar();
             gen.push(v1);
             gen.push(t);
@@ -1638,12 +1638,12 @@ namespace Quasar.Compiler.Backends.LLVM
 
         public virtual void rem()
         {
-            gen.opInt(OperatorTypes.IREM);
+            gen.opInt(OperatorTypes.OP_REMAINDER);
         }
 
         public virtual void frem()
         {
-            gen.opScalar(OperatorTypes.FREM);
+            gen.opScalar(OperatorTypes.OP_REMAINDER);
         }
 
         /// <summary>
@@ -1657,31 +1657,31 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 default:
                     throw new NotSupportedException();
-                case OperatorTypes.ADD_ASSIGN:
+                case OperatorTypes.OP_ADD_ASSIGN:
                     fn = singleScalar ? fatomicadd : datomicadd;
                     break;
-                case OperatorTypes.MUL_ASSIGN:
+                case OperatorTypes.OP_MULTIPLY_ASSIGN:
                 case OperatorTypes.FMUL_THIS:
                     fn = singleScalar ? fatomicmul : datomicmul;
                     break;
-                case OperatorTypes.SUB_ASSIGN:
+                case OperatorTypes.OP_SUB_ASSIGN:
                     // Subtraction has no runtime function of its own: the operand is negated and
                     // the add path is used, so x -= 3 becomes x += -3.
-                    gen.opScalar(OperatorTypes.FNEG);
-                    fatomicOp(OperatorTypes.ADD_ASSIGN);
+                    gen.opScalar(OperatorTypes.OP_NEGATE);
+                    fatomicOp(OperatorTypes.OP_ADD_ASSIGN);
                     return;
-                case OperatorTypes.DIV_ASSIGN:
+                case OperatorTypes.OP_DIVIDE_ASSIGN:
                 case OperatorTypes.FDIV_THIS:
                     fn = singleScalar ? fatomicdiv : datomicdiv;
                     break;
-                case OperatorTypes.POW_ASSIGN:
+                case OperatorTypes.OP_POW_ASSIGN:
                 case OperatorTypes.FPOW_THIS:
                     fn = singleScalar ? fatomicpow : datomicpow;
                     break;
-                case OperatorTypes.MIN_ASSIGN:
+                case OperatorTypes.OP_MIN_ASSIGN:
                     fn = singleScalar ? fatomicmin : datomicmin;
                     break;
-                case OperatorTypes.MAX_ASSIGN:
+                case OperatorTypes.OP_MAX_ASSIGN:
                     fn = singleScalar ? fatomicmax : datomicmax;
                     break;
             }
@@ -1699,37 +1699,37 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 default:
                     throw new NotSupportedException();
-                case OperatorTypes.ADD_ASSIGN:
+                case OperatorTypes.OP_ADD_ASSIGN:
                     fn = atomicadd;
                     break;
-                case OperatorTypes.MUL_ASSIGN:
+                case OperatorTypes.OP_MULTIPLY_ASSIGN:
                     fn = atomicmul;
                     break;
-                case OperatorTypes.SUB_ASSIGN:
+                case OperatorTypes.OP_SUB_ASSIGN:
                     // Same rewrite as the floating-point path: the operand is negated and added,
                     // so x -= 3 becomes x += -3.
-                    gen.opInt(OperatorTypes.INEG);
-                    atomicOp(OperatorTypes.ADD_ASSIGN);
+                    gen.opInt(OperatorTypes.OP_NEGATE);
+                    atomicOp(OperatorTypes.OP_ADD_ASSIGN);
                     return;
-                case OperatorTypes.DIV_ASSIGN:
+                case OperatorTypes.OP_DIVIDE_ASSIGN:
                     fn = atomicdiv;
                     break;
-                case OperatorTypes.POW_ASSIGN:
+                case OperatorTypes.OP_POW_ASSIGN:
                     fn = atomicpow;
                     break;
-                case OperatorTypes.MIN_ASSIGN:
+                case OperatorTypes.OP_MIN_ASSIGN:
                     fn = atomicmin;
                     break;
-                case OperatorTypes.MAX_ASSIGN:
+                case OperatorTypes.OP_MAX_ASSIGN:
                     fn = atomicmax;
                     break;
-                case OperatorTypes.AND_ASSIGN:
+                case OperatorTypes.OP_AND_ASSIGN:
                     fn = atomicand;
                     break;
-                case OperatorTypes.OR_ASSIGN:
+                case OperatorTypes.OP_OR_ASSIGN:
                     fn = atomicor;
                     break;
-                case OperatorTypes.XOR_ASSIGN:
+                case OperatorTypes.OP_XOR_ASSIGN:
                     fn = atomicxor;
                     break;
             }
@@ -1829,7 +1829,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.constUInt32(0xFFC00000u);
             else
                 gen.constUInt64(0xFFF8000000000000ul);
-            gen.opInt(OperatorTypes.IAND);
+            gen.opInt(OperatorTypes.OP_LOG_AND);
 
             if (singleScalar)
                 gen.constUInt32(0xFFC00000u);
@@ -1846,7 +1846,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.constUInt32(0xFFC00000u);
             else
                 gen.constUInt64(0xFFF8000000000000ul);
-            gen.opInt(OperatorTypes.IAND);
+            gen.opInt(OperatorTypes.OP_LOG_AND);
 
             if (singleScalar)
                 gen.constUInt32(0x7F800000u);
@@ -1866,8 +1866,8 @@ namespace Quasar.Compiler.Backends.LLVM
             isNaN();
             gen.push(v);
             isInf();
-            gen.opInt(OperatorTypes.IOR);
-            gen.opInt(OperatorTypes.INOT);
+            gen.opInt(OperatorTypes.OP_LOG_OR);
+            gen.opInt(OperatorTypes.OP_INVERT);
         }
 
         /// <summary>
@@ -1882,7 +1882,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(v);
             cimag();
             isNaN();
-            gen.opInt(OperatorTypes.IOR);
+            gen.opInt(OperatorTypes.OP_LOG_OR);
         }
 
         /// <summary>
@@ -1897,7 +1897,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(v);
             cimag();
             isInf();
-            gen.opInt(OperatorTypes.IOR);
+            gen.opInt(OperatorTypes.OP_LOG_OR);
         }
 
         /// <summary>
@@ -1912,7 +1912,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.push(v);
             cimag();
             isFinite();
-            gen.opInt(OperatorTypes.IAND);
+            gen.opInt(OperatorTypes.OP_LOG_AND);
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using System.Reflection;
 
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.Compiler.Backends.LLVM.Core;
 
 namespace Quasar.Compiler.Backends.LLVM
 {
@@ -168,7 +167,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.call(gen.findFunction(symbolName), argCount);
 
                     KRef[] retVal;
-                    if (functionTypeInfo.functionType == FunctionTypes.Function)
+                    if (functionTypeInfo.functionType == FunctionTypes.HostFunction)
                         retVal = ConvertRetValue(functionTypeInfo, multiRetTypes);
                     else
                         retVal = new KRef[] { };
@@ -222,7 +221,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // Output allocas are created only for functions whose results do not fit in one return
             // value; multiRetTypes stays null otherwise, and ConvertRetValue indexes it only in
             // those same cases.
-            if (fi.functionType == FunctionTypes.Function && !SupportsSingleReturnValue(fi))
+            if (fi.functionType == FunctionTypes.HostFunction && !SupportsSingleReturnValue(fi))
             {
                 multiRetTypes = new global::LLVM.Generated.Core.ValueRef[fi.outArgTypes.Length];
                 for (int i = 0; i < fi.outArgTypes.Length; ++i)
@@ -272,12 +271,12 @@ namespace Quasar.Compiler.Backends.LLVM
                         // 2) on 64-bit, they are passed as ints
                         // to ensure that this function can be used by both targets, 
                         // on 64-bit we pass the vector as if it was passed by reference
-                        if (arg.data.type == KTypeId.Vector)
+                        if (arg.data.type == KTypeId.vec)
                         {
                             gen.alloc(gen.vecXtype(arg.data.length));
                             tramptype = gen.vecX_trampolinetype(arg.data.length);
                         }
-                        else if (arg.data.type == KTypeId.IVector)
+                        else if (arg.data.type == KTypeId.ivecX)
                         {
                             gen.alloc(gen.ivecXtype(arg.data.length));
                             tramptype = gen.ivecX_trampolinetype(arg.data.length);
@@ -342,7 +341,7 @@ namespace Quasar.Compiler.Backends.LLVM
             if(!functionPointerTypes.ContainsKey(functionTypeInfo))
                 EmitFunctionPointerDef(functionTypeInfo, typedObjectInfo);
 
-            var closureType = ConvertType(new QTypeInfo(QValue.Types.Pointer)
+            var closureType = ConvertType(new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT)
             {
                 flags = 0, 
                 typedObjectDef = typedObjectInfo
@@ -391,7 +390,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.make_struct(fptrTypeRef, 2);
             gen.name("fptrctor");
 
-            var fptrKRef = new KRef(KTypeId.FunctionRef){
+            var fptrKRef = new KRef(KTypeId.lambda_expression){
                     type_info = functionTypeInfo
             };
             return MakeRef(new Ref(fptrKRef, gen.Pop()));
@@ -399,7 +398,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         public KRef EmitType(QTypeInfo typeInfo)
         {
-            return MakeRef(new Ref(new KRef(KTypeId.TypeInfo) { type_info = typeInfo }, null));
+            return MakeRef(new Ref(new KRef(KTypeId.type_info) { type_info = typeInfo }, null));
         }
 
         public KRef DeclareGlobalVariable(string variable_name, KRef value)
@@ -438,7 +437,7 @@ namespace Quasar.Compiler.Backends.LLVM
         public void GenerateOutputFile(string inputFile)
         {
             var bitCodePath = program.GetFileName(CompiledProgram.FileTypes.LLVMBitCode);
-            inputFile = inputFile ?? program.GetFileName(CompiledProgram.FileTypes.Source);
+            inputFile = inputFile ?? program.GetFileName(CompiledProgram.FileTypes.SourceFile);
             
             if (gen == null)
                 return;
@@ -503,7 +502,7 @@ namespace Quasar.Compiler.Backends.LLVM
         public void CallExternalCompiler(BackEndTaskQueue taskQueue, string inputFile, params string[] linkModules)
         {
             var bitCodePath = program.GetFileName(CompiledProgram.FileTypes.LLVMBitCode);
-            inputFile = inputFile ?? program.GetFileName(CompiledProgram.FileTypes.Source);
+            inputFile = inputFile ?? program.GetFileName(CompiledProgram.FileTypes.SourceFile);
 
             if (gen == null)
                 return;
@@ -591,16 +590,16 @@ namespace Quasar.Compiler.Backends.LLVM
             switch (target)
             {
                 case LLVMTarget.NVidia_CUDA:
-                    targetPath = program.GetFileName(CompiledProgram.FileTypes.PTXAssembly, scalarType);
+                    targetPath = program.GetFileName(CompiledProgram.FileTypes.CudaPTXFile, scalarType);
                     break;
                 case LLVMTarget.NVidia_OpenCL:
-                    targetPath = program.GetFileName(CompiledProgram.FileTypes.OpenCl, scalarType);
+                    targetPath = program.GetFileName(CompiledProgram.FileTypes.OpenCLSourceFile, scalarType);
                     break;
                 case LLVMTarget.CPU:
-                    targetPath = program.GetFileName(CompiledProgram.FileTypes.LibraryAssembly, scalarType);
+                    targetPath = program.GetFileName(CompiledProgram.FileTypes.ClassLibrary, scalarType);
                     break;
                 case LLVMTarget.Generic_OpenCL:
-                    targetPath = program.GetFileName(CompiledProgram.FileTypes.OpenCl_Generic, scalarType);
+                    targetPath = program.GetFileName(CompiledProgram.FileTypes.OpenCLSourceFile, scalarType);
                     break;
                 default:
                     throw new NotSupportedException("The specified LLVM back-end is not supported.");
@@ -638,7 +637,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // readArg(_i_) further down reads the closure.
                 if (_i_ == 1) // generating prime function?
                 {
-                    var primeSizeSpec = new KRef(KTypeId.IVector, 4);
+                    var primeSizeSpec = new KRef(KTypeId.ivecX, 4);
                     emitArgs.Add(new ArgumentDecl(
                                     new LLVMArgumentDecl(ConvertType(primeSizeSpec), primeSizeSpec, "primesz",
                                         vectorLevelPInvoke ? LLVMArgumentFlags.InVecL : LLVMArgumentFlags.Byval),
@@ -769,7 +768,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             gen.push(position); gen.readVecX(j);
                             gen.compareInt(global::LLVM.Generated.Core.IntPredicate.IntSLE);
                             if (j > 0)
-                                gen.opInt(OperatorTypes.Or);
+                                gen.opInt(OperatorTypes.OP_LOG_OR);
                         }
                     }
                     if (SupportsHighlevelControlFlow())
@@ -859,14 +858,13 @@ namespace Quasar.Compiler.Backends.LLVM
                         gen.bitCast(gen.pvoid_TYPE);
                         gen.func.memAddref();
                     } break;
-                case KTypeId.Integer:
-                case KTypeId.IMatrix:
-                case KTypeId.Real:
-                case KTypeId.Matrix:
-                case KTypeId.Complex:
-                case KTypeId.CVector:
-                case KTypeId.CMatrix:
-                case KTypeId.Cube:
+                case KTypeId.iscalar:
+                case KTypeId.mat:
+                case KTypeId.scalar:
+                case KTypeId.cscalar:
+                case KTypeId.cvec:
+                case KTypeId.cmat:
+                case KTypeId.cube:
                     {
                         objRef.pushTo(gen);
                         gen.readStructField(0);
@@ -887,14 +885,13 @@ namespace Quasar.Compiler.Backends.LLVM
                         gen.bitCast(gen.pvoid_TYPE);
                         gen.func.memReleaseRef();
                     } break;
-                case KTypeId.Integer:
-                case KTypeId.IMatrix:
-                case KTypeId.Real:
-                case KTypeId.Matrix:
-                case KTypeId.Complex:
-                case KTypeId.CVector:
-                case KTypeId.CMatrix:
-                case KTypeId.Cube:
+                case KTypeId.iscalar:
+                case KTypeId.mat:
+                case KTypeId.scalar:
+                case KTypeId.cscalar:
+                case KTypeId.cvec:
+                case KTypeId.cmat:
+                case KTypeId.cube:
                     {
                         objRef.pushTo(gen);
                         gen.readStructField(0);

@@ -1,8 +1,6 @@
 using LLVM.Generated;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Computations;
-using Quasar.DynMem;
-using Quasar.Exceptions;
 using Quasar.TypeSystem;
 using System;
 using System.IO;
@@ -240,9 +238,9 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.readStructFieldIndirectByRef(index);                // get the address pointer onto the stack
                 switch (data.type)
                 {
-                    case KTypeId.Real: gen.bitCast(gen.pointerType(null, gen.vecXtype(data.length), AddressSpace.Default)); break;
-                    case KTypeId.Int: gen.bitCast(gen.pointerType(null, gen.ivecXtype(data.length), AddressSpace.Default)); break;
-                    case KTypeId.Cplx: gen.bitCast(gen.pointerType(null, gen.cvecXtype(data.length), AddressSpace.Default)); break;
+                    case KTypeId.scalar: gen.bitCast(gen.pointerType(null, gen.vecXtype(data.length), AddressSpace.Default)); break;
+                    case KTypeId.iscalar: gen.bitCast(gen.pointerType(null, gen.ivecXtype(data.length), AddressSpace.Default)); break;
+                    case KTypeId.cscalar: gen.bitCast(gen.pointerType(null, gen.cvecXtype(data.length), AddressSpace.Default)); break;
                 }
             }
         }

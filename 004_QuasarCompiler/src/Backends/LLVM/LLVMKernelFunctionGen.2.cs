@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Quasar.Compiler;
-using Quasar.Compiler.IL;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using LLVM.Generated.Core;
@@ -168,17 +167,17 @@ namespace Quasar.Compiler.Backends.LLVM {
             RegisterFunction(new LLVMFunctionDescriptor("assert", args =>   builtin_assert(args)));
 
             // ========= Memory Allocation =========
-            RegisterFunction(new LLVMFunctionDescriptor("zeros", args =>            EmitMemAllocCall(AllocationTypes.Zeros, "zeros", new QTypeInfo(QValue.Types.Int64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("czeros", args =>           EmitMemAllocCall(AllocationTypes.ComplexZeros, "czeros", new QTypeInfo(QValue.Types.ComplexInt64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("ones", args =>             EmitMemAllocCall(AllocationTypes.Ones, "ones", new QTypeInfo(QValue.Types.Int64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("shared", args =>           EmitMemAllocCall(AllocationTypes.SharedMemory, "shared", new QTypeInfo(QValue.Types.Int64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("shared_zeros", args =>     EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "shared_zeros", new QTypeInfo(QValue.Types.Int64), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("zeros", args =>            EmitMemAllocCall(AllocationTypes.Zeros, "zeros", new QTypeInfo(QValue.Types.QVT_SCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("czeros", args =>           EmitMemAllocCall(AllocationTypes.ComplexZeros, "czeros", new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("ones", args =>             EmitMemAllocCall(AllocationTypes.Ones, "ones", new QTypeInfo(QValue.Types.QVT_SCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("shared", args =>           EmitMemAllocCall(AllocationTypes.SharedMemory, "shared", new QTypeInfo(QValue.Types.QVT_SCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("shared_zeros", args =>     EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "shared_zeros", new QTypeInfo(QValue.Types.QVT_SCALAR), args)));
             // cshared and cshared_zeros reuse the SharedMemory allocation types. They differ from
             // shared and shared_zeros only in the complex element type.
-            RegisterFunction(new LLVMFunctionDescriptor("cshared", args =>          EmitMemAllocCall(AllocationTypes.SharedMemory, "cshared", new QTypeInfo(QValue.Types.ComplexInt64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("cshared_zeros", args =>    EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "cshared_zeros", new QTypeInfo(QValue.Types.ComplexInt64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("uninit", args =>           EmitMemAllocCall(AllocationTypes.Unitialized, "uninit", new QTypeInfo(QValue.Types.Int64), args)));
-            RegisterFunction(new LLVMFunctionDescriptor("cuninit", args =>          EmitMemAllocCall(AllocationTypes.ComplexUninitialized, "cuninit", new QTypeInfo(QValue.Types.ComplexInt64), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("cshared", args =>          EmitMemAllocCall(AllocationTypes.SharedMemory, "cshared", new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("cshared_zeros", args =>    EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "cshared_zeros", new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("uninit", args =>           EmitMemAllocCall(AllocationTypes.Unitialized, "uninit", new QTypeInfo(QValue.Types.QVT_SCALAR), args)));
+            RegisterFunction(new LLVMFunctionDescriptor("cuninit", args =>          EmitMemAllocCall(AllocationTypes.ComplexUninitialized, "cuninit", new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR), args)));
 
             RegisterFunction(new LLVMFunctionDescriptor("shared_T", args =>         builtin_shared_T(args)));
             RegisterFunction(new LLVMFunctionDescriptor("shared_zeros_T", args =>   builtin_shared_zeros_T(args)));

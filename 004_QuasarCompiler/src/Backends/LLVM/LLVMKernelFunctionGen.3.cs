@@ -6,10 +6,7 @@ using LLVM.Generated.Analysis;
 using Quasar.Utils;
 using Quasar.Compiler;
 using Quasar.Computations;
-using Quasar.GPU;
 using Quasar.TypeSystem;
-using Quasar.Transformation.High;
-using Quasar.Transformation.Medium;
 using Quasar.Utils.ExtensionMethods;
 
 namespace Quasar.Compiler.Backends.LLVM
@@ -45,7 +42,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // The result is typed as a private pointer to the user type, so later element access
             // treats it as a one-dimensional array.
-            var result_kref = new KRef(default(KTypeId)) { type_info = new QTypeInfo(QValue.Types.Pointer, 1, default(QTypeInfo.Flags), null) { typeParameters = new QTypeInfo[] { udf_type } }, modifiers = AccessModifiers.Private };
+            var result_kref = new KRef(default(KTypeId)) { type_info = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, 1, default(QTypeInfo.Flags), null) { typeParameters = new QTypeInfo[] { udf_type } }, modifiers = AccessModifiers.Private };
 
             return new KRef[]
             {
@@ -62,7 +59,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             return new KRef[]
             {
-                MakeRef(new KRef(KTypeId.Int), gen.Pop())
+                MakeRef(new KRef(KTypeId.iscalar), gen.Pop())
             };
         }
 
@@ -72,7 +69,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.readArg(this.gen.argCount - 2); // blocksize is located in the second last position in the parameter list
             return new KRef[]
             {
-                MakeRef(new KRef(KTypeId.IntVector, 3), gen.Pop())
+                MakeRef(new KRef(KTypeId.ivecX, 3), gen.Pop())
             };
         }
 
@@ -82,7 +79,7 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.readArg(this.gen.argCount - 3); // gridsize is located in the 3rd last position
             return new KRef[]
             {
-                MakeRef(new KRef(KTypeId.IntVector, 3), gen.Pop())
+                MakeRef(new KRef(KTypeId.ivecX, 3), gen.Pop())
             };
         }
 
@@ -93,16 +90,16 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // Scalar and vector forms are both accepted, but the two arguments must agree in
             // length. A scalar size has length 1, which selects the special case below.
-            if (refIndex.data.type != KTypeId.Int && refIndex.data.type != KTypeId.IntVector)
+            if (refIndex.data.type != KTypeId.iscalar && refIndex.data.type != KTypeId.ivecX)
                 throw new ArgumentException("pos2ind: the first argument should be an integer or an integer vector!");
 
-            if (refSize.data.type != KTypeId.Int && refSize.data.type != KTypeId.IntVector)
+            if (refSize.data.type != KTypeId.iscalar && refSize.data.type != KTypeId.ivecX)
                 throw new ArgumentException("pos2ind: the second argument should be an integer or an integer vector!");
 
             if (refSize.data.length != refIndex.data.length)
                 throw new ArgumentException("pos2ind: the vector lengths of the arguments must match!");
 
-            if (refSize.data.type == KTypeId.Int)
+            if (refSize.data.type == KTypeId.iscalar)
             {
                 // special case where the vector length is 1.
                 refSize.pushTo(this.gen);
@@ -136,7 +133,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.load();
             }
 
-            return new KRef[] { MakeRef(new KRef(KTypeId.Int), this.gen.Pop()) };
+            return new KRef[] { MakeRef(new KRef(KTypeId.iscalar), this.gen.Pop()) };
         }
 
         private KRef[] builtin_pos2indchk(KRef[] args)
@@ -144,7 +141,7 @@ namespace Quasar.Compiler.Backends.LLVM
             Ref refSize = GetRef(args[0]);
             Ref refIndex = GetRef(args[1]);
 
-            Contract((refIndex.data.type == KTypeId.Int && refSize.data.type == KTypeId.Int) || (refIndex.data.type == KTypeId.IntVector && refSize.data.type == KTypeId.IntVector),
+            Contract((refIndex.data.type == KTypeId.iscalar && refSize.data.type == KTypeId.iscalar) || (refIndex.data.type == KTypeId.ivecX && refSize.data.type == KTypeId.ivecX),
                 "(pos2indchk) type mismatch for input arguments");
 
             // Builds a per-component bounds flag as (index >= 0) combined with (index < size).
@@ -153,15 +150,15 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 refIndex.pushTo(this.gen);
                 this.gen.constInt(0);
-                this.gen.opLogical(OperatorTypes.sge);
+                this.gen.opLogical(OperatorTypes.OP_GREATEROREQ);
                 this.gen.name("lower0");
 
                 refIndex.pushTo(gen);
                 refSize.pushTo(gen);
-                gen.opLogical(OperatorTypes.slt);
+                gen.opLogical(OperatorTypes.OP_LESS);
                 this.gen.name("upper0");
 
-                gen.opLogical(OperatorTypes.bitor);
+                gen.opLogical(OperatorTypes.OP_LOG_OR);
                 this.gen.name("bnds0");
             }
             else
@@ -171,23 +168,23 @@ namespace Quasar.Compiler.Backends.LLVM
                     refIndex.pushTo(gen);
                     gen.readVecX(i);
                     gen.constInt(0);
-                    gen.opLogical(OperatorTypes.sge);
+                    gen.opLogical(OperatorTypes.OP_GREATEROREQ);
                     this.gen.name(string.Format("lower{0}", i));
 
                     refIndex.pushTo(gen);
                     gen.readVecX(i);
                     refSize.pushTo(gen);
                     gen.readVecX(i);
-                    gen.opLogical(OperatorTypes.slt);
+                    gen.opLogical(OperatorTypes.OP_LESS);
                     this.gen.name(string.Format("upper{0}", i));
 
-                    gen.opLogical(OperatorTypes.bitor);
+                    gen.opLogical(OperatorTypes.OP_LOG_OR);
                     this.gen.name(string.Format("bnds{0}", i));
 
                     // From the second component on, the new flag is merged with the running flag
                     // on the stack, so exactly one condition is left for the phi below.
                     if (i > 0)
-                        gen.opLogical(OperatorTypes.bitor);
+                        gen.opLogical(OperatorTypes.OP_LOG_OR);
                 }
             }
 
@@ -204,7 +201,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     this.gen.constInt(-1);
                 }, "pos2indchk", this.gen.int_TYPE, SupportsHighlevelControlFlow());
 
-            return new KRef[] { MakeRef(new KRef(KTypeId.Int), this.gen.Pop()) };
+            return new KRef[] { MakeRef(new KRef(KTypeId.iscalar), this.gen.Pop()) };
         }
 
         private KRef[] builtin_ind2pos(KRef[] args)
@@ -215,19 +212,19 @@ namespace Quasar.Compiler.Backends.LLVM
             // Float sizes and a float scalar index are converted to integers first, so callers may
             // pass values computed in floating point. Only a scalar index is converted; a float
             // vector index still fails the check below.
-            if (refSize.data.type == KTypeId.Float || refSize.data.type == KTypeId.FloatVector)
+            if (refSize.data.type == KTypeId.scalar || refSize.data.type == KTypeId.vecX)
             {
                 refSize = GetRef(KernelFunctionGenerator.EmitCast(this, refSize.data.ref_id, refSize.data.as_integer()));
             }
-            if (refIndex.data.type == KTypeId.Float)
+            if (refIndex.data.type == KTypeId.scalar)
             {
                 refIndex = GetRef(KernelFunctionGenerator.EmitCast(this, refIndex.data.ref_id, refIndex.data.as_integer()));
             }
 
-            if (refSize.data.type != KTypeId.Int && refSize.data.type != KTypeId.IntVector)
+            if (refSize.data.type != KTypeId.iscalar && refSize.data.type != KTypeId.ivecX)
                 throw new ArgumentException("ind2pos: the first argument should be an integer or an integer vector!");
 
-            if (refIndex.data.type != KTypeId.Int)
+            if (refIndex.data.type != KTypeId.iscalar)
                 throw new ArgumentException("ind2pos: the second argument should be an integer");
 
             int dim = refSize.data.length;
@@ -255,7 +252,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 ValueRef tmpIndex = this.gen.tag();
                 refSize.pushTo(gen);
                 gen.readVecX(i);
-                gen.opInt(OperatorTypes.pmod);
+                gen.opInt(OperatorTypes.OP_REMAINDER);
 
                 gen.push(tmp);
                 // writeVecXIndirect expects the vector pointer below the value. The swap restores
@@ -270,7 +267,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.push(tmpIndex);
                 refSize.pushTo(gen);
                 gen.readVecX(i);
-                gen.opInt(OperatorTypes.pdiv);
+                gen.opInt(OperatorTypes.OP_DIVIDE);
             }
 
             // Whatever quotient remains after the loop is the position along dimension 0.
@@ -291,13 +288,13 @@ namespace Quasar.Compiler.Backends.LLVM
             // entries are needed even though the user writes one argument.
             if (args.Length < 2)
                 throw new InvalidOperationException("shared_zeros[T] expects 1 argument!");
-            if (args[0].type != KTypeId.Type)
+            if (args[0].type != KTypeId.type_info)
                 throw new InvalidOperationException("shared_zeros[T]: type expected!");
 
             QTypeInfo referenced_type = args[0].type_info;
             // The allocation is typed as a pointer to T with zero dimensions. The allocation call
             // receives only the size arguments, with the type argument skipped.
-            QTypeInfo alloc_type = new QTypeInfo(QValue.Types.Pointer, 0) { typeParameters = new QTypeInfo[] { referenced_type } };
+            QTypeInfo alloc_type = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, 0) { typeParameters = new QTypeInfo[] { referenced_type } };
 
             return EmitMemAllocCall(LLVMKernelFunctionGen.AllocationTypes.SharedMemory,
                 "shared_zeros", alloc_type, args.Skip(1).ToArray());
@@ -307,11 +304,11 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             if (args.Length < 2)
                 throw new InvalidOperationException("shared[T] expects 1 argument!");
-            if (args[0].type != KTypeId.Type)
+            if (args[0].type != KTypeId.type_info)
                 throw new InvalidOperationException("shared[T]: type expected!");
 
             QTypeInfo referenced_type = args[0].type_info;
-            QTypeInfo alloc_type = new QTypeInfo(QValue.Types.Pointer, 0) { typeParameters = new QTypeInfo[] { referenced_type } };
+            QTypeInfo alloc_type = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, 0) { typeParameters = new QTypeInfo[] { referenced_type } };
 
             return EmitMemAllocCall(LLVMKernelFunctionGen.AllocationTypes.SharedMemory,
                 "shared", alloc_type, args.Skip(1).ToArray());
@@ -346,13 +343,13 @@ namespace Quasar.Compiler.Backends.LLVM
                 // An integer condition holds when it is not zero. For vectors, the per-component
                 // "not zero" results are ORed together, so the condition holds if any component is
                 // nonzero.
-                case KTypeId.Int:
+                case KTypeId.iscalar:
                 arg.pushTo(gen);
                 gen.constInt(0);
                 gen.compareInt(IntPredicate.NE); // negation of: ISEQUAL
                 break;
 
-                case KTypeId.IntVector:
+                case KTypeId.ivecX:
                 for (int i = 0; i < arg.data.length; ++i)
                 {
                     arg.pushTo(gen);
@@ -361,14 +358,14 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.compareInt(IntPredicate.NE);
 
                     if (i > 0)
-                        gen.opInt(OperatorTypes.bitor);
+                        gen.opInt(OperatorTypes.OP_LOG_OR);
                 }
                 break;
             }
 
             Ref message = (args.Length > 1) ? GetRef(args[1]) : null;
 
-            if (message != null && message.data.type != KTypeId.String)
+            if (message != null && message.data.type != KTypeId.@string)
                 throw new InvalidOperationException(string.Format("assert: second argument should have type `string` (not {0})!", message.data.ToString()));
 
             // Without a message, the error text is just the source line of the assert. A message
@@ -413,9 +410,9 @@ namespace Quasar.Compiler.Backends.LLVM
             if (refDims.data.length <= 3)
             {
                 result = new KRef(!refData.data.is_complex() ?
-                 new KTypeId[] { KTypeId.Vec, KTypeId.Mat, KTypeId.Cube }[refDims.data.length - 1]
+                 new KTypeId[] { KTypeId.vec, KTypeId.mat, KTypeId.cube }[refDims.data.length - 1]
                                     :
-                 new KTypeId[] { KTypeId.CVec, KTypeId.CMat, KTypeId.CCube }[refDims.data.length - 1]
+                 new KTypeId[] { KTypeId.cvec, KTypeId.cmat, KTypeId.ccube }[refDims.data.length - 1]
                                 );
             }
 
@@ -429,7 +426,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // element type.
             if (!refData.data.is_complex() && elemType.type != KTypeId.Cell)
             {
-                result.type_info = new QTypeInfo(QValue.Types.Pointer, refDims.data.length, default(QTypeInfo.Flags), null)
+                result.type_info = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, refDims.data.length, default(QTypeInfo.Flags), null)
                     {
                         typeParameters = new QTypeInfo[] { elemType.GetTypeInfo() }
                     };
@@ -437,7 +434,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             int dims_dim = refDims.data.length;
 
-            if (refDims.data.type != KTypeId.IntVector || dims_dim > 3)
+            if (refDims.data.type != KTypeId.ivecX || dims_dim > 3)
                 throw new ArgumentException("reshape: the second argument should be an integer vector of length <= 3.");
 
             if (elemType.type == KTypeId.Cell)
@@ -455,7 +452,7 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 refDims.pushTo(gen);
                 gen.readVecX(i);
-                gen.opInt(OperatorTypes.mul);
+                gen.opInt(OperatorTypes.OP_MULTIPLY);
             }
 
             gen.func.reshape();
@@ -479,15 +476,15 @@ namespace Quasar.Compiler.Backends.LLVM
             switch (refData.data.type)
             {
 
-                case KTypeId.Vec:
-                case KTypeId.Mat:
-                case KTypeId.Cube:
+                case KTypeId.vec:
+                case KTypeId.mat:
+                case KTypeId.cube:
                 case KTypeId.FloatDynamic:
                     {
                         if (!compilerSettings.EnableKernelDynamicMemory)
                             OnDynamicKernelMemoryDisabled("copy");
 
-                        if (refData.data.get_elem_type().type != KTypeId.Float)
+                        if (refData.data.get_elem_type().type != KTypeId.scalar)
                             throw new NotImplementedException("Copy operation for cell matrices has not been implemented yet!");
 
                         EmitMatrixDataPtr(refData);
@@ -497,9 +494,9 @@ namespace Quasar.Compiler.Backends.LLVM
                             EmitMatrixSizeN(refData, i);
                         return new KRef[] { MakeMatrix(refData.data) };
                     }
-                case KTypeId.CVec:
-                case KTypeId.CMat:
-                case KTypeId.CCube:
+                case KTypeId.cvec:
+                case KTypeId.cmat:
+                case KTypeId.ccube:
                 case KTypeId.ComplexDynamic:
                     {
                         if (!compilerSettings.EnableKernelDynamicMemory)
@@ -510,7 +507,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         // The element count is doubled because each complex element occupies two
                         // scalars. For example, 10 complex values copy 20 scalars.
                         this.gen.constInt(2);
-                        this.gen.opScalar(OperatorTypes.mul);
+                        this.gen.opScalar(OperatorTypes.OP_MULTIPLY);
                         this.gen.func.copy();
 
                         for (int i = 0; i < refData.data.num_dims; ++i)
@@ -534,9 +531,9 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (lhs.data.type)
             {
-                case KTypeId.Vec:
-                case KTypeId.Mat:
-                case KTypeId.Cube:
+                case KTypeId.vec:
+                case KTypeId.mat:
+                case KTypeId.cube:
                 case KTypeId.FloatDynamic:
                     {
                         // The number of dimensions must match. The extents are not compared here.
@@ -544,7 +541,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                         KRef elemTypeLHS = lhs.data.get_elem_type();
 
-                        if (elemTypeLHS.type != KTypeId.Float || rhs.data.get_elem_type().type != KTypeId.Float)
+                        if (elemTypeLHS.type != KTypeId.scalar || rhs.data.get_elem_type().type != KTypeId.scalar)
                             throw new NotImplementedException("reshape function for cell matrices is not implemented yet!");
 
                         EmitMatrixDataPtr(lhs);
@@ -553,12 +550,12 @@ namespace Quasar.Compiler.Backends.LLVM
                         EmitMatrixNumel(lhs);
                         this.gen.func.vdotprod();
 
-                        return new KRef[] { MakeRef(new KRef(KTypeId.Float), this.gen.Pop()) };
+                        return new KRef[] { MakeRef(new KRef(KTypeId.scalar), this.gen.Pop()) };
                     }
 
-                case KTypeId.CVec:
-                case KTypeId.CMat:
-                case KTypeId.CCube:
+                case KTypeId.cvec:
+                case KTypeId.cmat:
+                case KTypeId.ccube:
                 case KTypeId.ComplexDynamic:
                     throw new NotImplementedException("dotprod function for complex-valued matrices is not implemented yet!");
 
@@ -566,7 +563,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // aggregation using the integer, scalar or complex add.
                 default:
                     {
-                        KRefId tmp = EmitBinaryOperation(OperatorTypes.element_mul, args[0], args[1], args[0]);
+                        KRefId tmp = EmitBinaryOperation(OperatorTypes.OP_PW_MULTIPLY, args[0], args[1], args[0]);
                         Ref tmpRef = GetRef(tmp);
 
                         return BuiltinAggregation("dotprod", new KRef[] { tmpRef.data },
@@ -578,26 +575,26 @@ namespace Quasar.Compiler.Backends.LLVM
         private KRef[] builtin_minvalue(KRef[] args)
         {
             KRef arg = args[0];
-            if (arg.type != KTypeId.Type)
+            if (arg.type != KTypeId.type_info)
                 throw new ArgumentException("minvalue: type is expected!");
 
             KTypeId argType = ExpressionCompiler.GetTypeId(arg.type_info, true);
 
             switch (argType)
             {
-                case KTypeId.Float:
+                case KTypeId.scalar:
                     // The float limit follows the configured scalar precision, so single-precision
                     // builds get float.MinValue and not a value that cannot be represented.
                     this.gen.constScalar((compilerSettings.typeEnvironment.ScalarType== ScalarTypes.Double)? double.MinValue:float.MinValue);
                     break;
-                case KTypeId.Complex:
+                case KTypeId.cscalar:
                     this.gen.constScalar((compilerSettings.typeEnvironment.ScalarType == ScalarTypes.Double) ? double.MinValue : float.MinValue);
                     // Both the real and the imaginary part receive the same limit.
                     this.gen.dup();
                     this.gen.makeComplex();
                     break;
 
-                case KTypeId.Int:
+                case KTypeId.iscalar:
                     // The integer limit depends on the declared bit width. Unsigned kinds yield 0,
                     // and an unspecified width defaults to the 32-bit signed limit.
                     switch (arg.GetTypeInfo().flags & QTypeInfo.Flags.INT_BITS_MASK)
@@ -626,23 +623,23 @@ namespace Quasar.Compiler.Backends.LLVM
         private KRef[] builtin_maxvalue(KRef[] args)
         {
             KRef arg = args[0];
-            if (arg.type != KTypeId.Type)
+            if (arg.type != KTypeId.type_info)
                 throw new ArgumentException("maxvalue: type is expected!");
 
             KTypeId argType = ExpressionCompiler.GetTypeId(arg.type_info, true);
 
             switch (argType)
             {
-                case KTypeId.Float:
+                case KTypeId.scalar:
                     this.gen.constScalar((compilerSettings.typeEnvironment.ScalarType == ScalarTypes.Double) ? double.MaxValue : float.MaxValue);
                     break;
-                case KTypeId.Complex:
+                case KTypeId.cscalar:
                     this.gen.constScalar((compilerSettings.typeEnvironment.ScalarType == ScalarTypes.Double) ? double.MaxValue : float.MaxValue);
                     this.gen.dup();
                     this.gen.makeComplex();
                     break;
 
-                case KTypeId.Int:
+                case KTypeId.iscalar:
                     switch (arg.GetTypeInfo().flags & QTypeInfo.Flags.INT_BITS_MASK)
                     {
                         case QTypeInfo.Flags.int8: this.gen.constInt8(sbyte.MaxValue); break;
@@ -681,14 +678,14 @@ namespace Quasar.Compiler.Backends.LLVM
                 // turn into a mean
                 refValue.pushTo(this.gen);
                 this.gen.constInt(args[0].length);
-                this.gen.opInt(OperatorTypes.pdiv);
+                this.gen.opInt(OperatorTypes.OP_DIVIDE);
             }
             else if (result.is_float())
             {
                 // turn into a mean
                 refValue.pushTo(this.gen);
                 gen.constScalar(args[0].length);
-                this.gen.opScalar(OperatorTypes.pdiv);
+                this.gen.opScalar(OperatorTypes.OP_DIVIDE);
             }
             else
             {
@@ -698,7 +695,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // then recombined with complex().
                 gen.func.creal();
                 gen.constScalar(args[0].length);
-                this.gen.opScalar(OperatorTypes.pdiv);
+                this.gen.opScalar(OperatorTypes.OP_DIVIDE);
 
                 refValue.pushTo(this.gen);
                 gen.func.cimag();
@@ -745,7 +742,7 @@ namespace Quasar.Compiler.Backends.LLVM
             Ref refData = GetRef(args[0]);
             KRef refType = args[1];
 
-            if (refType.type != KTypeId.Type)
+            if (refType.type != KTypeId.type_info)
                 throw new InvalidOperationException("cast: type name expected as second argument!");
             // A type with full type info is resolved to its type id first, so the comparisons
             // below see the actual kind.
@@ -765,7 +762,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // Identical types are a no-op only when both or neither carry a fixed vector length.
             // Otherwise a fixed-length vector could pass as a dynamic one.
-            if (castType.SpecificationMatches(fromType) == TypeComparisonResult.Identical && ((fromType.typeLength != null) == (castType.typeLength != null)))
+            if (castType.SpecificationMatches(fromType) == TypeComparisonResult.Comply && ((fromType.typeLength != null) == (castType.typeLength != null)))
             {
                 result[0] = refData.data;
                 return result;
@@ -777,19 +774,19 @@ namespace Quasar.Compiler.Backends.LLVM
             // Real-to-complex and int-to-float conversions reuse the registered "complex" and
             // "float" builtins. The vector variants require the target length to equal the source
             // length.
-            if (fromTid == KTypeId.Float || fromTid == KTypeId.Int)
-                if (castTid == KTypeId.Complex)
+            if (fromTid == KTypeId.scalar || fromTid == KTypeId.iscalar)
+                if (castTid == KTypeId.cscalar)
                     return functions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
-            if (fromTid == KTypeId.FloatVector || fromTid == KTypeId.IntVector)
-                if (castTid == KTypeId.ComplexVector && castType.typeLength.Value == refData.data.length)
+            if (fromTid == KTypeId.vecX || fromTid == KTypeId.ivecX)
+                if (castTid == KTypeId.cvecX && castType.typeLength.Value == refData.data.length)
                     return functions[(QFunctionKey)"complex"].generator(args);
 
-            if (fromTid == KTypeId.Int && castTid == KTypeId.Float)
+            if (fromTid == KTypeId.iscalar && castTid == KTypeId.scalar)
                 return functions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
-            if (fromTid == KTypeId.IntVector && castTid == KTypeId.FloatVector && castType.typeLength.Value == refData.data.length) 
+            if (fromTid == KTypeId.ivecX && castTid == KTypeId.vecX && castType.typeLength.Value == refData.data.length) 
                 return functions[(QFunctionKey)"float"].generator(args);
 
-            if (fromTid == KTypeId.Float && castTid == KTypeId.Int)
+            if (fromTid == KTypeId.scalar && castTid == KTypeId.iscalar)
             {
                 // A target with an explicit bit width gets a direct conversion to that exact
                 // integer type. Otherwise the generic "int" builtin picks the default width.
@@ -802,12 +799,12 @@ namespace Quasar.Compiler.Backends.LLVM
                     return functions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
                 }
             }
-            if (fromTid == KTypeId.FloatVector && castTid == KTypeId.IntVector && castType.typeLength.Value == refData.data.length) 
+            if (fromTid == KTypeId.vecX && castTid == KTypeId.ivecX && castType.typeLength.Value == refData.data.length) 
                 return functions[(QFunctionKey)"int"].generator(args);
 
             // Integers that differ only in width or signedness still need a conversion
             // instruction. For example, int8 to int32 must extend.
-            if (fromTid == KTypeId.Int && castTid == KTypeId.Int && ((refData.data.type_info.flags ^ castType.flags) & QTypeInfo.Flags.INT_BITS_MASK) != 0)
+            if (fromTid == KTypeId.iscalar && castTid == KTypeId.iscalar && ((refData.data.type_info.flags ^ castType.flags) & QTypeInfo.Flags.INT_BITS_MASK) != 0)
             {
                 return new KRef[] { KernelFunctionGenerator.EmitCast(this, refData.data.ref_id, TypeConverter(refType.type_info)) };
             }
@@ -816,11 +813,11 @@ namespace Quasar.Compiler.Backends.LLVM
             // A dynamic vector is converted to a fixed-length vector by reading its first
             // refType.length elements one at a time and packing them. The source is expected to
             // hold at least that many elements.
-            if (fromTid == KTypeId.Vec)
+            if (fromTid == KTypeId.vec)
             {
                 KRef elemType = refData.data.get_elem_type();
 
-                if (elemType.type == KTypeId.Float && castTid == KTypeId.FloatVector)
+                if (elemType.type == KTypeId.scalar && castTid == KTypeId.vecX)
                 {
                     for (int i = 0; i < refType.length; ++i)
                     {
@@ -832,11 +829,11 @@ namespace Quasar.Compiler.Backends.LLVM
                     return new KRef[] { MakeRef(refType, this.gen.Pop()) };
                 }
             }
-            if (fromTid == KTypeId.Vec)
+            if (fromTid == KTypeId.vec)
             {
                 KRef elemType = refData.data.get_elem_type();
 
-                if (elemType.type == KTypeId.Int && castTid == KTypeId.IntVector)
+                if (elemType.type == KTypeId.iscalar && castTid == KTypeId.ivecX)
                 {
                     for (int i = 0; i < refType.length; ++i)
                     {
@@ -848,7 +845,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     return new KRef[] { MakeRef(refType, this.gen.Pop()) };
                 }
             }
-            if (fromTid == KTypeId.CVec && castTid == KTypeId.ComplexVector)
+            if (fromTid == KTypeId.cvec && castTid == KTypeId.cvecX)
             {
                 for (int i = 0; i < refType.length; ++i)
                 {
@@ -863,11 +860,11 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // Converting a fixed vector to a Vec produces stack storage when the target type is
             // marked StackAlloc, and dynamic memory otherwise.
-            if (fromTid == KTypeId.FloatVector && castTid == KTypeId.Vec)
+            if (fromTid == KTypeId.vecX && castTid == KTypeId.vec)
             {
                 KRef elemType = args[0].get_elem_type();
 
-                if (elemType.type == KTypeId.Float)
+                if (elemType.type == KTypeId.scalar)
                 {
                     if ((castType.access_modifier & AccessModifiers.StackAlloc) == 0)
                         return new KRef[] { EmitCastToDynamicVector(refData.data) };
@@ -875,11 +872,11 @@ namespace Quasar.Compiler.Backends.LLVM
                         return new KRef[] { EmitCastToStaticVector(refData.data) };
                 }
             }
-            if (fromTid == KTypeId.IntVector && castTid == KTypeId.Vec)
+            if (fromTid == KTypeId.ivecX && castTid == KTypeId.vec)
             {
                 KRef elemType = args[0].get_elem_type();
 
-                if (elemType.type == KTypeId.Int)
+                if (elemType.type == KTypeId.iscalar)
                 {
                     if ((castType.access_modifier & AccessModifiers.StackAlloc) == 0)
                         return new KRef[] { EmitCastToDynamicVector(refData.data) };
@@ -887,11 +884,11 @@ namespace Quasar.Compiler.Backends.LLVM
                         return new KRef[] { EmitCastToStaticVector(refData.data) };
                 }
             }
-            if (fromTid == KTypeId.ComplexVector && castTid == KTypeId.Vec)
+            if (fromTid == KTypeId.cvecX && castTid == KTypeId.vec)
             {
                 KRef elemType = args[0].get_elem_type();
 
-                if (elemType.type == KTypeId.Complex)
+                if (elemType.type == KTypeId.cscalar)
                 {
                     if ((castType.access_modifier & AccessModifiers.StackAlloc) == 0)
                         return new KRef[] { EmitCastToDynamicVector(refData.data) };
@@ -900,18 +897,18 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
             }
 
-            if ((fromTid == KTypeId.FloatVector || fromTid == KTypeId.Vec) && (castTid == KTypeId.Mat && castType.fixedMatrixSize != null)
-                || (fromTid == KTypeId.ComplexVector || fromTid == KTypeId.CVec) && (castTid == KTypeId.CMat && castType.fixedMatrixSize != null))
+            if ((fromTid == KTypeId.vecX || fromTid == KTypeId.vec) && (castTid == KTypeId.mat && castType.fixedMatrixSize != null)
+                || (fromTid == KTypeId.cvecX || fromTid == KTypeId.cvec) && (castTid == KTypeId.cmat && castType.fixedMatrixSize != null))
                 throw new NotImplementedException("cast: casting to a fixed-size matrix is not implemented yet!");
 
-            if ((fromTid == KTypeId.FloatVector || fromTid == KTypeId.Vec) && (castTid == KTypeId.Cube && castType.fixedMatrixSize != null)
-                || (fromTid == KTypeId.ComplexVector || fromTid == KTypeId.CVec) && (castTid == KTypeId.CCube && castType.fixedMatrixSize != null))
+            if ((fromTid == KTypeId.vecX || fromTid == KTypeId.vec) && (castTid == KTypeId.cube && castType.fixedMatrixSize != null)
+                || (fromTid == KTypeId.cvecX || fromTid == KTypeId.cvec) && (castTid == KTypeId.ccube && castType.fixedMatrixSize != null))
                 throw new NotImplementedException("cast: casting to a fixed-size cube is not implemented yet!");
 
 
             // This is the last chance to return the input unchanged: types that match here,
             // regardless of the fixed-length rule above, are returned as they are.
-            if (castType.SpecificationMatches(fromType) == TypeComparisonResult.Identical)
+            if (castType.SpecificationMatches(fromType) == TypeComparisonResult.Comply)
             {
                 result[0] = refData.data;
                 return result;

@@ -21,15 +21,15 @@ namespace Quasar.Compiler.Backends.LLVM
 				
 				switch (argvar.data.type)
 				{
-					case KTypeId.ComplexVector:
-					case KTypeId.ComplexScalar:
+					case KTypeId.cvecX:
+					case KTypeId.cscalar:
 						outargs[0] = argvar.data;
 						break;
 						
-					case KTypeId.Vector:
-					case KTypeId.IntVector:
-					case KTypeId.Scalar:
-					case KTypeId.IntScalar:
+					case KTypeId.vec:
+					case KTypeId.ivecX:
+					case KTypeId.scalar:
+					case KTypeId.iscalar:
 						// A real or integer input becomes complex by casting to the complex form
 						// of its own shape; scalars stay scalars and vectors keep their length.
 						outargs[0] = this.EmitCast(args[0].ref_id, argvar.data.as_complex());
@@ -45,11 +45,11 @@ namespace Quasar.Compiler.Backends.LLVM
 				Ref imag = GetRef(args[1]);
 				
 				// handle special case where we have complex = (scalar, vecX) or complex = (vecX, scalar)
-				if (real.data.type == KTypeId.Scalar && imag.data.type == KTypeId.Vector)
+				if (real.data.type == KTypeId.scalar && imag.data.type == KTypeId.vec)
 				{
 					real = GetRef(EmitMatrixConstructor(Enumerable.Repeat(real.data, imag.data.length).ToArray()));
 				}
-				else if (real.data.type == KTypeId.Vector && imag.data.type == KTypeId.Scalar)
+				else if (real.data.type == KTypeId.vec && imag.data.type == KTypeId.scalar)
 				{
 					imag = GetRef(EmitMatrixConstructor(Enumerable.Repeat(imag.data, real.data.length).ToArray()));
 				}
@@ -58,14 +58,14 @@ namespace Quasar.Compiler.Backends.LLVM
 					RaiseTypeMismatchException(real, imag, "complex");
 				}
 				
-				if (real.data.type == KTypeId.Scalar)
+				if (real.data.type == KTypeId.scalar)
 				{
 					real.pushTo(gen);
 					imag.pushTo(gen);
 					gen.func.complex();
-					outargs[0] = MakeRef(new KRef(KTypeId.ComplexScalar), gen.Pop());
+					outargs[0] = MakeRef(new KRef(KTypeId.cscalar), gen.Pop());
 				}
-				else if (real.data.type == KTypeId.Vector)
+				else if (real.data.type == KTypeId.vec)
 				{
 					// Real and imaginary components are pushed interleaved per element, so
 					// make_vecX builds one complex value from each pair.
@@ -78,7 +78,7 @@ namespace Quasar.Compiler.Backends.LLVM
 					}
 					gen.make_vecX(gen.complex_TYPE, real.data.length);
 					
-					outargs[0] = MakeRef(new KRef(KTypeId.ComplexVector, real.data.length), gen.Pop());
+					outargs[0] = MakeRef(new KRef(KTypeId.cvecX, real.data.length), gen.Pop());
 				}
 				else
 					throw new InvalidOperationException("complex: arguments should have type scalar/vecX!");
@@ -100,13 +100,13 @@ namespace Quasar.Compiler.Backends.LLVM
 			
 			switch (argvar.data.type)
 			{
-				case KTypeId.Vector:
-				case KTypeId.Scalar:
+				case KTypeId.vec:
+				case KTypeId.scalar:
 					outargs[0] = argvar.data;
 					break;
 					
-				case KTypeId.IntVector:
-				case KTypeId.IntScalar:
+				case KTypeId.ivecX:
+				case KTypeId.iscalar:
 					outargs[0] = this.EmitCast(args[0].ref_id, argvar.data.as_float());
 					break;
 					
@@ -127,13 +127,13 @@ namespace Quasar.Compiler.Backends.LLVM
 			
 			switch (argvar.data.type)
 			{
-				case KTypeId.IntVector:
-				case KTypeId.IntScalar:
+				case KTypeId.ivecX:
+				case KTypeId.iscalar:
 					outargs[0] = argvar.data;
 					break;
 					
-				case KTypeId.Vector:
-				case KTypeId.Scalar:
+				case KTypeId.vec:
+				case KTypeId.scalar:
 					outargs[0] = this.EmitCast(args[0].ref_id, argvar.data.as_integer());
 					break;
 				
@@ -155,18 +155,17 @@ namespace Quasar.Compiler.Backends.LLVM
 
 				switch (argvar.data.type)
 				{
-					case KTypeId.Scalar:
-					case KTypeId.IntScalar:
-					case KTypeId.ComplexScalar:
+					case KTypeId.scalar:
+					case KTypeId.iscalar:
+					case KTypeId.cscalar:
 						outargs[0] = EmitConstant(1);
 						break;
-					case KTypeId.Vector:
-					case KTypeId.IntVector:
-					case KTypeId.ComplexVector:
+					case KTypeId.vec:
+					case KTypeId.ivecX:
+					case KTypeId.cvecX:
 						outargs[0] = EmitConstant( argvar.data.length );
 						break;
-					case KTypeId.Matrix:
-					case KTypeId.IntMatrix:
+					case KTypeId.mat:
 						EmitMatrixSizeN(argvar, 0);
 						outargs[0] = EmitIntScalarValue();
 						break;
@@ -175,7 +174,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						EmitMatrixSizeN(argvar, 0);
 						EmitMatrixSizeN(argvar, 1);
 						gen.make_vecX(gen.ivecXtype(2), 2);
-						outargs[0] = MakeRef(new KRef(KTypeId.IntVector, 2), gen.Pop() );
+						outargs[0] = MakeRef(new KRef(KTypeId.ivecX, 2), gen.Pop() );
 						break;
 					case KTypeId.CAPI_mat3_c:
 					case KTypeId.IntMatrix3:
@@ -183,7 +182,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						EmitMatrixSizeN(argvar, 1);
 						EmitMatrixSizeN(argvar, 2);
 						gen.make_vecX(gen.ivecXtype(3), 3);
-						outargs[0] = MakeRef(new KRef(KTypeId.IntVector, 3), gen.Pop() );
+						outargs[0] = MakeRef(new KRef(KTypeId.ivecX, 3), gen.Pop() );
 						break;
 					case KTypeId.CAPI_mat4_c:
 					case KTypeId.IntMatrix4:
@@ -192,7 +191,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						for (int i = 0; i < argvar.data.num_dims; i++)
 							EmitMatrixSizeN(argvar, i);
 						gen.make_vecX(gen.ivecXtype(argvar.data.num_dims), argvar.data.num_dims);
-						outargs[0] = MakeRef(new KRef(KTypeId.IntVector, argvar.data.num_dims), gen.Pop() );
+						outargs[0] = MakeRef(new KRef(KTypeId.ivecX, argvar.data.num_dims), gen.Pop() );
 						break;
 					default:
 						throw new NotImplementedException();
@@ -219,17 +218,16 @@ namespace Quasar.Compiler.Backends.LLVM
 							int index = Convert.ToInt32(val);
 							switch (argvar1.data.type)
 							{
-								case KTypeId.Scalar:
-								case KTypeId.IntScalar:
-								case KTypeId.ComplexScalar:
+								case KTypeId.scalar:
+								case KTypeId.iscalar:
+								case KTypeId.cscalar:
 									// A scalar reports size 1 at index 0 and 0 at any other index.
 									outargs[0] = EmitConstant(index == 0 ? 1 : 0);
 									break;
-								case KTypeId.Vector:
-								case KTypeId.IntVector:
-								case KTypeId.ComplexVector:
-								case KTypeId.Matrix:
-								case KTypeId.IntMatrix:
+								case KTypeId.vec:
+								case KTypeId.ivecX:
+								case KTypeId.cvecX:
+								case KTypeId.mat:
 								case KTypeId.CAPI_mat2_c:
 								case KTypeId.IntMatrix2:
 								case KTypeId.CAPI_mat3_c:
@@ -254,7 +252,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						{
 							if (val is Matrix)
 							{
-								if (argvar2.data.type != KTypeId.IntVector && argvar2.data.type != KTypeId.IntScalar)
+								if (argvar2.data.type != KTypeId.ivecX && argvar2.data.type != KTypeId.iscalar)
 								{
 									throw new InvalidOperationException("(size) dimensions should be integer!");
 								}
@@ -269,7 +267,7 @@ namespace Quasar.Compiler.Backends.LLVM
 								}
 								// construct vector
 								gen.make_vecX(gen.ivecXtype(argvar2.data.length), argvar2.data.length);
-								outargs[0] = MakeRef(new KRef(KTypeId.IntVector, argvar2.data.length), gen.Pop() );
+								outargs[0] = MakeRef(new KRef(KTypeId.ivecX, argvar2.data.length), gen.Pop() );
 							}
 							else
 								throw new NotImplementedException();
@@ -301,17 +299,16 @@ namespace Quasar.Compiler.Backends.LLVM
 			// Scalars report 0 dimensions. Plain matrices, vectors and any unlisted type report 1.
 			switch (argvar.data.type)
 			{
-				case KTypeId.Scalar:
-				case KTypeId.IntScalar:
-				case KTypeId.ComplexScalar:
+				case KTypeId.scalar:
+				case KTypeId.iscalar:
+				case KTypeId.cscalar:
 					outargs[0] = EmitConstant(0);
 					break;
 
-				case KTypeId.Matrix:
-				case KTypeId.IntMatrix:
-				case KTypeId.Vector:
-				case KTypeId.IntVector:
-				case KTypeId.ComplexVector:
+				case KTypeId.mat:
+				case KTypeId.vec:
+				case KTypeId.ivecX:
+				case KTypeId.cvecX:
 					outargs[0] = EmitConstant(1);
 					break;
 
@@ -351,18 +348,17 @@ namespace Quasar.Compiler.Backends.LLVM
 			switch (argvar.data.type)
 			{
 				// deal with special cases
-				case KTypeId.Scalar:
-				case KTypeId.IntScalar:
-				case KTypeId.ComplexScalar:
+				case KTypeId.scalar:
+				case KTypeId.iscalar:
+				case KTypeId.cscalar:
 					outargs[0] = EmitConstant(1);
 					break;
-				case KTypeId.Vector:
-				case KTypeId.IntVector:
-				case KTypeId.ComplexVector:
+				case KTypeId.vec:
+				case KTypeId.ivecX:
+				case KTypeId.cvecX:
 					outargs[0] = EmitConstant(argvar.data.length);
 					break;
-				case KTypeId.IntMatrix:
-				case KTypeId.Matrix:
+				case KTypeId.mat:
 					EmitMatrixSizeN(argvar, 0);
 					outargs[0] = EmitIntScalarValue();
 					break;
@@ -420,13 +416,13 @@ namespace Quasar.Compiler.Backends.LLVM
 				case LLVMTarget.CPU:
 					return PlatformTargets.CPU;
 				case LLVMTarget.NVidia_CUDA:
-					return PlatformTargets.CUDA;
+					return PlatformTargets.NVidia_CUDA;
 				case LLVMTarget.NVidia_OpenCL:
-					return PlatformTargets.nVidiaCPU;
+					return PlatformTargets.CPU;
 				case LLVMTarget.Generic_OpenCL:
 					return PlatformTargets.OpenCL;
 				default:
-					return PlatformTargets.Unknown;
+					return PlatformTargets.None;
 				}
 			}
 		}
@@ -608,7 +604,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
 		static bool IsNullPtr(KRef value)
 		{
-			return value.type == KTypeId.Object && value.type_info.GetTypedObjectInfo().name == "nullptr";
+			return value.type == KTypeId.@object && value.type_info.GetTypedObjectInfo().name == "nullptr";
 		}
 
 		private void Contract(bool condition, string errorMessage, params object[] args)
@@ -643,7 +639,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
 			// Cast input data to integer type, if that is not the type already
 			for (int i = 0; i < args.Length; ++i)
-				if (args[i].type != KTypeId.IntScalar)
+				if (args[i].type != KTypeId.iscalar)
 					args[i] = this.EmitCast(args[i].ref_id, args[i].as_integer());
 
 			// Determine output-matrix type - it may be passed as an argument, in which 
@@ -653,7 +649,7 @@ namespace Quasar.Compiler.Backends.LLVM
 			{
 				if (args.Length > 1)
 					matrixType.max_dims = args.Length;
-				else if (args[0].type == KTypeId.IntVector || args[0].type == KTypeId.Vector)
+				else if (args[0].type == KTypeId.ivecX || args[0].type == KTypeId.vec)
 					matrixType.max_dims = args[0].length;
 				else
 					matrixType.max_dims = 1;
@@ -737,16 +733,16 @@ namespace Quasar.Compiler.Backends.LLVM
 				
 				switch (dimInputVector.data.type)
 				{
-					case KTypeId.IntVector:
+					case KTypeId.ivecX:
 						args = new KRef[dimInputVector.data.length];
 						for (int i = 0; i < dimInputVector.data.length; ++i)
 						{
 							dimInputVector.pushTo(gen);
 							gen.readVecX(i);
-							args[i] = MakeRef(new KRef(KTypeId.IntScalar), gen.Pop() );
+							args[i] = MakeRef(new KRef(KTypeId.iscalar), gen.Pop() );
 						}
 						break;
-					case KTypeId.Vector:
+					case KTypeId.vec:
 						throw new KernelFunctionGeneratorException("Function `{0}`: argument should be an integer vector!", functionName);
 					default:
 						// nothing to do here
@@ -798,7 +794,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
 						if (type == AllocationTypes.SharedMemoryZeros)
 						{
-							if (compType.type != KTypeId.Scalar)
+							if (compType.type != KTypeId.scalar)
 								throw new KernelFunctionGeneratorException("Function `shared_zeros` not implemented yet for this type!");
 
 							gen.push(copy_ptr);
@@ -839,7 +835,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
 						if (type == AllocationTypes.Zeros)
 						{													
-							if (compType.type == KTypeId.Scalar)
+							if (compType.type == KTypeId.scalar)
 							{
 								gen.push(copy_ptr);
 								gen.constScalar(0.0);
@@ -858,7 +854,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						}
 						else if (type == AllocationTypes.Ones)
 						{
-							if (compType.type != KTypeId.Scalar)
+							if (compType.type != KTypeId.scalar)
 								throw new KernelFunctionGeneratorException("Function `ones` not implemented yet for this type!");
 
 							gen.push(copy_ptr);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler;
-using Quasar.Compiler.IL;
 using Quasar.Computations;
 
 using LLVM;
@@ -53,9 +52,9 @@ namespace Quasar.Compiler.Backends.LLVM
                 {
                     switch (arg.type)
                     {
-                        case KTypeId.SCALAR_TYPE:
-                        case KTypeId.INT32_TYPE:
-                        case KTypeId.CPLX_TYPE:
+                        case KTypeId.scalar:
+                        case KTypeId.iscalar:
+                        case KTypeId.cscalar:
                             // A scalar or complex scalar mixed with vectors is broadcast into a
                             // vector of maxVecLen copies, so every argument has the same length.
                             // For example, with a vecX of length 4, the scalar 2 becomes a
@@ -75,9 +74,9 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
 
                 // check if the types match exactly
-                if ((arg.type == KTypeId.VECX_TYPE || arg.type == KTypeId.SCALAR_TYPE ||
-                     arg.type == KTypeId.IVECX_TYPE || arg.type == KTypeId.INT32_TYPE ||
-                     arg.type == KTypeId.CVECX_TYPE || arg.type == KTypeId.CPLX_TYPE) &&
+                if ((arg.type == KTypeId.vecX || arg.type == KTypeId.scalar ||
+                     arg.type == KTypeId.ivecX || arg.type == KTypeId.iscalar ||
+                     arg.type == KTypeId.cvecX || arg.type == KTypeId.cscalar) &&
                     (!integerArgs || arg.is_integer()) &&
                     (!floatArgs || arg.is_float())
                     &&
@@ -87,7 +86,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     // An argument already in the right form may still be an integer when only a
                     // float implementation exists. It is cast to the float form of the first
                     // argument, so fltFunc receives float operands.
-                    if ((arg.type == KTypeId.IVECX_TYPE || arg.type == KTypeId.INT32_TYPE) &&
+                    if ((arg.type == KTypeId.ivecX || arg.type == KTypeId.iscalar) &&
                         fltFunc != null && intFunc == null
                         )
                     {
@@ -259,12 +258,12 @@ namespace Quasar.Compiler.Backends.LLVM
             var arg0 = GetRef(args[0]);
             switch (arg0.data.type)
             {
-                case KTypeId.VECX_TYPE:
-                case KTypeId.IVECX_TYPE:
-                case KTypeId.SCALAR_TYPE:
-                case KTypeId.INT32_TYPE:
-                case KTypeId.CVECX_TYPE:
-                case KTypeId.CPLX_TYPE:
+                case KTypeId.vecX:
+                case KTypeId.ivecX:
+                case KTypeId.scalar:
+                case KTypeId.iscalar:
+                case KTypeId.cvecX:
+                case KTypeId.cscalar:
                     bool argIsInteger = arg0.data.is_integer();
                     bool argIsComplex = arg0.data.is_complex();
 
@@ -301,10 +300,10 @@ namespace Quasar.Compiler.Backends.LLVM
                     }
                     gen.name("aggr");
                     return new KRef[] { MakeRef(arg0.data.get_elem_type(), gen.Pop(), false) };
-                case KTypeId.VEC_TYPE:
-                case KTypeId.MAT_TYPE:
-                case KTypeId.CUBE_TYPE:
-                case KTypeId.NCUBE_TYPE:
+                case KTypeId.vec:
+                case KTypeId.mat:
+                case KTypeId.cube:
+                case KTypeId.ncube:
                     // Emit a[0]
                     EmitMatrixDataPtr(arg0);
                     int numDims = arg0.data.num_dims;
@@ -328,10 +327,10 @@ namespace Quasar.Compiler.Backends.LLVM
                     }
                     gen.name("aggr");
                     return new KRef[] { MakeRef(arg0.data.get_elem_type(), gen.Pop(), false) };
-                case KTypeId.CVEC_TYPE:
-                case KTypeId.CMAT_TYPE:
-                case KTypeId.CCUBE_TYPE:
-                case KTypeId.CNCUBE_TYPE:
+                case KTypeId.cvec:
+                case KTypeId.cmat:
+                case KTypeId.ccube:
+                case KTypeId.cncube:
                     throw new KernelFunctionGeneratorException(
                         "Aggregation operation on complex valued types are not supported"
                     );
@@ -411,7 +410,7 @@ namespace Quasar.Compiler.Backends.LLVM
             }
 
             return functionPtrDef.outArgTypes.Length == 1 &&
-                functionPtrDef.outArgTypes[0].typeSpec == QValue.Types.Real;
+                functionPtrDef.outArgTypes[0].typeSpec == QValue.Types.QVT_SCALAR;
         }
 
         /// <summary>
@@ -424,8 +423,8 @@ namespace Quasar.Compiler.Backends.LLVM
                 return true;
 
             return outArgs.Count == 1 &&
-                (  outArgs[0].type.type == KTypeId.INT32_TYPE
-                || outArgs[0].type.type == KTypeId.SCALAR_TYPE);
+                (  outArgs[0].type.type == KTypeId.iscalar
+                || outArgs[0].type.type == KTypeId.scalar);
         }
 
         /// <summary>
@@ -434,7 +433,7 @@ namespace Quasar.Compiler.Backends.LLVM
         private void BeginFunctionHelper(bool forwardDeclOnly)
         {
             TypeRef returnTypeLLVM;
-            if (function_descriptor.functionType == FunctionTypes.Kernel &&
+            if (function_descriptor.functionType == FunctionTypes.KernelFunction &&
                 SupportsSingleReturnValue(outArgs))
             {
                 ArgumentDecl outArg = outArgs[0];
@@ -506,11 +505,11 @@ namespace Quasar.Compiler.Backends.LLVM
                     // count as trailing parameters, because there are no hardware built-ins to
                     // supply them.
                     argTypesLLVM.Add(new LLVMArgumentDecl(gen.ivecXtype(3),
-                        new KRef(KTypeId.IVECX_TYPE, 3), "gridDim", LLVMArgumentFlags.TrampolineVec));
+                        new KRef(KTypeId.ivecX, 3), "gridDim", LLVMArgumentFlags.TrampolineVec));
                     argTypesLLVM.Add(new LLVMArgumentDecl(gen.ivecXtype(3),
-                        new KRef(KTypeId.IVECX_TYPE, 3), "blockDim", LLVMArgumentFlags.TrampolineVec));
+                        new KRef(KTypeId.ivecX, 3), "blockDim", LLVMArgumentFlags.TrampolineVec));
                     argTypesLLVM.Add(new LLVMArgumentDecl(gen.int_TYPE,
-                        new KRef(KTypeId.INT32_TYPE), "nThreads", LLVMArgumentFlags.None));
+                        new KRef(KTypeId.iscalar), "nThreads", LLVMArgumentFlags.None));
                 }
                 else
                 {
@@ -520,7 +519,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen_flags = FunctionFlags.Inline;
                 }
 
-                if ((function_descriptor.flags & QFunctionFlags.HasSharedMemory) > 0)
+                if ((function_descriptor.flags & QFunctionFlags.UseSharedMemory) > 0)
                 {
                     kernelFlags |= LLVMKernelFlags.use_shared_mem;
                     gen_flags |= FunctionFlags.UsesSharedMemory;
@@ -552,7 +551,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 kernel_ref = gen.beginFunction(symbolName, returnTypeLLVM,
                     AddressSpace.Default, gen_flags, argTypesLLVM.ToArray());
             }
-            else if (function_descriptor.functionType == FunctionTypes.Kernel)
+            else if (function_descriptor.functionType == FunctionTypes.KernelFunction)
             {
                 foreach (ArgumentDecl argDecl in inArgs)
                 {
@@ -710,9 +709,9 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (k.type)
             {
-                case KTypeId.SCALAR_TYPE:
+                case KTypeId.scalar:
                     return gen.scalar_TYPE;
-                case KTypeId.INT32_TYPE:
+                case KTypeId.iscalar:
                     {
                         // Integer types without precision bits are 32-bit. Explicit bit widths map
                         // to the matching signed or unsigned LLVM integer, and any other
@@ -750,11 +749,11 @@ namespace Quasar.Compiler.Backends.LLVM
                             return gen.int_TYPE;
                         }
                     }
-                case KTypeId.VECX_TYPE:
+                case KTypeId.vecX:
                     return gen.vecXtype(k.length);
-                case KTypeId.IVECX_TYPE:
+                case KTypeId.ivecX:
                     return gen.ivecXtype(k.length);
-                case KTypeId.VEC_TYPE:
+                case KTypeId.vec:
                     // An untyped vec, mat or cube holds scalars. A type parameter names the
                     // element type and is part of the LLVM type name, so each element type gets
                     // its own named type.
@@ -762,34 +761,34 @@ namespace Quasar.Compiler.Backends.LLVM
                         return gen.vecType("vec", gen.scalar_TYPE, space);
                     else
                         return gen.vecType(string.Format("vec[{0}]", k.type_info.typeParameters[0]), ConvertType(k.type_info.typeParameters[0]), space);
-                case KTypeId.MAT_TYPE:
+                case KTypeId.mat:
                     if (k.type_info == null || k.type_info.typeParameters.Length == 0)
                         return gen.matType("mat", gen.scalar_TYPE, space);
                     else
                         return gen.matType(string.Format("mat[{0}]", k.type_info.typeParameters[0]), ConvertType(k.type_info.typeParameters[0]), space);
-                case KTypeId.CUBE_TYPE:
+                case KTypeId.cube:
                     if (k.type_info == null || k.type_info.typeParameters.Length == 0)
                         return gen.cubeType("cube", gen.scalar_TYPE, space);
                     else
                         return gen.cubeType(string.Format("cube[{0}]", k.type_info.typeParameters[0]), ConvertType(k.type_info.typeParameters[0]), space);
-                case KTypeId.NCUBE_TYPE:
+                case KTypeId.ncube:
                     if (k.type_info == null || k.type_info.typeParameters.Length == 0)
                         return gen.ncubeType(string.Format("cube{0}", k.num_dims), gen.scalar_TYPE, k.num_dims, space);
                     else
                         return gen.ncubeType(string.Format("cube{0}[{1}]", k.num_dims, k.type_info.typeParameters[0]), ConvertType(k.type_info.typeParameters[0]), k.num_dims, space);
-                case KTypeId.CPLX_TYPE:
+                case KTypeId.cscalar:
                     return gen.complex_TYPE;
-                case KTypeId.CVECX_TYPE:
+                case KTypeId.cvecX:
                     return gen.cvecXtype(k.length);
-                case KTypeId.CVEC_TYPE:
+                case KTypeId.cvec:
                     return gen.vecType("cvec", gen.complex_TYPE, space);
-                case KTypeId.CMAT_TYPE:
+                case KTypeId.cmat:
                     return gen.matType("cmat", gen.complex_TYPE, space);
-                case KTypeId.CCUBE_TYPE:
+                case KTypeId.ccube:
                     return gen.cubeType("ccube", gen.complex_TYPE, space);
-                case KTypeId.CNCUBE_TYPE:
+                case KTypeId.cncube:
                     return gen.ncubeType(string.Format("ccube{0}", k.num_dims), gen.complex_TYPE, k.num_dims, space);
-                case KTypeId.FUNCPTR_TYPE:
+                case KTypeId.lambda_expression:
                     // Function pointer types must be registered before use. The lookup requires an
                     // existing entry.
                     Contract(functionPointerTypes.ContainsKey((FunctionTypeInfo)k.type_info),
@@ -830,11 +829,11 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             switch (k.type)
             {
-                case KTypeId.VECX_TYPE:
+                case KTypeId.vecX:
                     return gen.vecX_trampolinetype(k.length);
-                case KTypeId.IVECX_TYPE:
+                case KTypeId.ivecX:
                     return gen.ivecX_trampolinetype(k.length);
-                case KTypeId.CVECX_TYPE:
+                case KTypeId.cvecX:
                     return gen.cvecX_trampolinetype(k.length);
                 default:
                     return ConvertType(k);
@@ -854,7 +853,7 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 // The closure is passed as a pointer to a typed object built from the closure
                 // fields.
-                var closurePtrType = new QTypeInfo(QValue.Types.TypedObject);
+                var closurePtrType = new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT);
                 closurePtrType.flags = QTypeInfo.Flags.Pointer;
                 closurePtrType.typedObjectDef = closureVars;
 

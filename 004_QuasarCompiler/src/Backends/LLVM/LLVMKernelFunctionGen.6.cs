@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LLVM.Generated.Core;
 using Quasar.Computations;
-using Quasar.Computations.AST;
 using Quasar.Computations.Math;
 using Quasar.TypeSystem;
 using LineNumberTable = Quasar.Computations.LineNumberTable;
@@ -180,7 +179,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         KRef EmitIntScalarValue()
         {
-            return MakeRef(new KRef(KTypeId.INT_SCALAR_TYPE), gen.Pop(), false);
+            return MakeRef(new KRef(KTypeId.iscalar), gen.Pop(), false);
         }
 
         
@@ -247,26 +246,26 @@ namespace Quasar.Compiler.Backends.LLVM
         public KRef EmitConstant(double value)
         {            
             gen.constScalar(value);
-            return MakeRef(new ConstantRef(new KRef(KTypeId.SCALAR_TYPE), gen.Pop(), value));
+            return MakeRef(new ConstantRef(new KRef(KTypeId.scalar), gen.Pop(), value));
         }
 
         public KRef EmitConstant(int value)
         {
             gen.constInt(value);
-            return MakeRef(new ConstantRef(new KRef(KTypeId.INT_SCALAR_TYPE), gen.Pop(), value));
+            return MakeRef(new ConstantRef(new KRef(KTypeId.iscalar), gen.Pop(), value));
         }
 
         public KRef EmitConstant(Complex value)
         {
             gen.constComplex(value);
-            return MakeRef(new ConstantRef(new KRef(KTypeId.COMPLEX_TYPE), gen.Pop(), value));
+            return MakeRef(new ConstantRef(new KRef(KTypeId.cscalar), gen.Pop(), value));
         }
 
         public KRef EmitConstant(String value)
         {
             
             gen.constString(value);
-            return MakeRef(new ConstantRef(new KRef(KTypeId.STRING_TYPE), gen.Pop(), value));
+            return MakeRef(new ConstantRef(new KRef(KTypeId.@string), gen.Pop(), value));
         }
 
         #endregion
@@ -279,8 +278,8 @@ namespace Quasar.Compiler.Backends.LLVM
             Ref a = GetRef(varId);
             // Pointer-like and matrix-like values are kept as references and not copied into a
             // local slot; the incoming reference is returned unchanged.
-            if (a.data.type == KTypeId.VOID_POINTER_TYPE || a.data.type == KTypeId.MATRIX_TYPE 
-                || a.data.type == KTypeId.CUBE_TYPE || a.data.type == KTypeId.NCUBE_TYPE
+            if (a.data.type == KTypeId.VOID_POINTER_TYPE || a.data.type == KTypeId.mat 
+                || a.data.type == KTypeId.cube || a.data.type == KTypeId.ncube
                 || a.data.type == KTypeId.VEC_POINTER_TYPE
                 || a.data.type == KTypeId.MATRIX_POINTER_TYPE || a.data.type == KTypeId.CUBE_POINTER_TYPE
                 || a.data.type == KTypeId.NCUBE_POINTER_TYPE 
@@ -324,13 +323,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (arg.type)
             {
-                case KTypeId.VEC_TYPE:
+                case KTypeId.vec:
                     gen.constPointerCast(gen.pscalar_TYPE);
                     break;
-                case KTypeId.IVEC_TYPE:
+                case KTypeId.ivecX:
                     gen.constPointerCast(gen.pint_TYPE);
                     break;
-                case KTypeId.CVEC_TYPE:
+                case KTypeId.cvec:
                     gen.constPointerCast(gen.pcomplex_TYPE);
                     break;
             }
@@ -350,7 +349,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (arg.type)
             {
-                case KTypeId.VEC_TYPE:
+                case KTypeId.vec:
                     // The buffer size is the element size times the length; for example 4 scalars
                     // of 8 bytes need 32 bytes.
                     gen.constInt32((int)gen.scalar_SIZE * arg.length);
@@ -364,9 +363,9 @@ namespace Quasar.Compiler.Backends.LLVM
                     a.pushTo(gen);
                     gen.store();
                     gen.constInt32(arg.length);
-                    arg = MakeMatrix(1, KTypeId.SCALAR_TYPE, true);
+                    arg = MakeMatrix(1, KTypeId.scalar, true);
                     break;
-                case KTypeId.IVEC_TYPE:
+                case KTypeId.ivecX:
                     // Integer elements are taken as 4 bytes each, so an ivec of length 3 needs 12
                     // bytes.
                     gen.constInt32(4 * arg.length);
@@ -378,9 +377,9 @@ namespace Quasar.Compiler.Backends.LLVM
                     a.pushTo(gen);
                     gen.store();
                     gen.constInt32(arg.length);
-                    arg = MakeMatrix(1, KTypeId.INT_SCALAR_TYPE, true);
+                    arg = MakeMatrix(1, KTypeId.iscalar, true);
                     break;
-                case KTypeId.CVEC_TYPE:
+                case KTypeId.cvec:
                     // Each complex element is two scalars, so a cvec of length 3 with 8-byte
                     // scalars needs 48 bytes.
                     gen.constInt32((int)gen.scalar_SIZE * 2 * arg.length);
@@ -394,7 +393,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     // The length pushed for a complex vector counts scalars, twice the element
                     // count: length 3 gives 6.
                     gen.constInt32(2 * arg.length);
-                    arg = MakeMatrix(1, KTypeId.COMPLEX_TYPE, true);
+                    arg = MakeMatrix(1, KTypeId.cscalar, true);
                     break;
             }
 
@@ -411,7 +410,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 // A value-type object cast to a pointer reference is copied into heap memory of
                 // the object's size, which marks the function as using dynamic memory.
-                if (tgtType.type == KTypeId.OBJECT_TYPE && thisRef.data.type == KTypeId.OBJECT_TYPE && tgtType.is_pointerref() && !thisRef.data.is_pointerref())
+                if (tgtType.type == KTypeId.typed_object && thisRef.data.type == KTypeId.typed_object && tgtType.is_pointerref() && !thisRef.data.is_pointerref())
                 {
                     //malloc memory                
                     TypeRef llvm_cast_type_ptr = ConvertType(thisRef.data);
@@ -430,7 +429,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     return MakeRef(tgtType, v, false);
                 }
                 // INT to INT conversion
-                else if (thisRef.data.type == KTypeId.INT_SCALAR_TYPE && tgtType.type == KTypeId.INT_SCALAR_TYPE && tgtType.precision != thisRef.data.precision)
+                else if (thisRef.data.type == KTypeId.iscalar && tgtType.type == KTypeId.iscalar && tgtType.precision != thisRef.data.precision)
                 {
                     thisRef.pushTo(gen);
                     gen.i2i(ConvertType(tgtType));
@@ -445,7 +444,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 return thisRef.data;
             }
             // SCALAR to SCALAR
-            else if (argBaseType == KTypeId.SCALAR_TYPE && tgtBaseType == KTypeId.INT_SCALAR_TYPE)
+            else if (argBaseType == KTypeId.scalar && tgtBaseType == KTypeId.iscalar)
             {
                 castType = CastTypes.ScalarToIntConversion;
                 thisRef.pushTo(gen);
@@ -453,19 +452,19 @@ namespace Quasar.Compiler.Backends.LLVM
                 // integer-to-scalar conversion follows the signedness of the source.
                 gen.f2i(ConvertType(tgtType), IsSigned(tgtType));
             }
-            else if (argBaseType == KTypeId.INT_SCALAR_TYPE && tgtBaseType == KTypeId.SCALAR_TYPE)
+            else if (argBaseType == KTypeId.iscalar && tgtBaseType == KTypeId.scalar)
             {
                 castType = CastTypes.IntToScalarConversion;
                 thisRef.pushTo(gen);
                 gen.i2f(ConvertType(tgtType), IsSigned(thisRef.data));
             }
-            else if (argBaseType == KTypeId.INT_SCALAR_TYPE && tgtBaseType == KTypeId.INT_SCALAR_TYPE)
+            else if (argBaseType == KTypeId.iscalar && tgtBaseType == KTypeId.iscalar)
             {
                 castType = CastTypes.IntToIntConversion;
                 thisRef.pushTo(gen);
                 gen.i2i(ConvertType(tgtType));
             }
-            else if (argBaseType == KTypeId.INT_SCALAR_TYPE && tgtBaseType == KTypeId.COMPLEX_TYPE)
+            else if (argBaseType == KTypeId.iscalar && tgtBaseType == KTypeId.cscalar)
             {
                 castType = CastTypes.ScalarToComplexConversion;
                 thisRef.pushTo(gen);
@@ -475,14 +474,14 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.constScalar(0.0);
                 gen.func.complex();
             }
-            else if (argBaseType == KTypeId.SCALAR_TYPE && tgtBaseType == KTypeId.COMPLEX_TYPE)
+            else if (argBaseType == KTypeId.scalar && tgtBaseType == KTypeId.cscalar)
             {
                 castType = CastTypes.ScalarToComplexConversion;                             
                 thisRef.pushTo(gen);
                 gen.constScalar(0.0);                                   
                 gen.func.complex();
             }                
-            else if (argBaseType == KTypeId.IVEC_TYPE && tgtBaseType == KTypeId.VEC_TYPE)
+            else if (argBaseType == KTypeId.ivecX && tgtBaseType == KTypeId.vec)
             {
                 Contract(thisRef.data.length == tgtType.length, "Conversion from integer to float: vector length should match!");
                 castType = CastTypes.IntToScalarConversion;
@@ -498,7 +497,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.make_vecX(ConvertType(tgtType), thisRef.data.length,false);
 
             }
-            else if (argBaseType == KTypeId.VEC_TYPE && tgtBaseType == KTypeId.IVEC_TYPE)
+            else if (argBaseType == KTypeId.vec && tgtBaseType == KTypeId.ivecX)
             {
                 Contract(thisRef.data.length == tgtType.length, "Conversion from float to integer: vector length should match!");
                 castType = CastTypes.ScalarToIntConversion;
@@ -513,14 +512,14 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.make_vecX(ConvertType(tgtType), thisRef.data.length, false);
 
             }                
-            else if ((argBaseType == KTypeId.VEC_TYPE || argBaseType == KTypeId.IVEC_TYPE) && tgtBaseType==KTypeId.CVEC_TYPE)
+            else if ((argBaseType == KTypeId.vec || argBaseType == KTypeId.ivecX) && tgtBaseType==KTypeId.cvec)
             {                
                 castType = CastTypes.ScalarToComplexConversion;
                 for (int i = 0; i < thisRef.data.length; i++)
                 {
                     thisRef.pushTo(gen);
                     gen.readVecX(i);
-                    if(argBaseType==KTypeId.IVEC_TYPE)
+                    if(argBaseType==KTypeId.ivecX)
                         gen.i2f(gen.scalar_TYPE, IsSigned(thisRef.data));
                     // Each element is followed by a zero imaginary part, so the complex vector is
                     // built from pairs.
@@ -528,13 +527,13 @@ namespace Quasar.Compiler.Backends.LLVM
                 }                                
                 gen.make_vecX(ConvertType(tgtType), thisRef.data.length, true);
             }
-            else if(argBaseType == KTypeId.COMPLEX_TYPE && (tgtBaseType == KTypeId.SCALAR_TYPE || tgtBaseType == KTypeId.INT_SCALAR_TYPE))
+            else if(argBaseType == KTypeId.cscalar && (tgtBaseType == KTypeId.scalar || tgtBaseType == KTypeId.iscalar))
             {
                 // Complex values are never narrowed to real or integer scalars, since that would
                 // drop the imaginary part.
                 throw new KernelFunctionGeneratorException("Conversion from `{0}` to `{1}` is not supported!", argBaseType.ToString(), tgtBaseType.ToString());
             }
-            else if(argBaseType == KTypeId.SCALAR_TYPE && tgtBaseType == KTypeId.SCALAR_TYPE && (thisRef.data.precision &  Quasar.TypeSystem.QTypeInfo.Flags.MEMORY_LAYOUT_FLAGS) != (tgtType.precision & Quasar.TypeSystem.QTypeInfo.Flags.MEMORY_LAYOUT_FLAGS))
+            else if(argBaseType == KTypeId.scalar && tgtBaseType == KTypeId.scalar && (thisRef.data.precision &  Quasar.TypeSystem.QTypeInfo.Flags.MEMORY_LAYOUT_FLAGS) != (tgtType.precision & Quasar.TypeSystem.QTypeInfo.Flags.MEMORY_LAYOUT_FLAGS))
             {
                 thisRef.pushTo(gen);
                 castType = CastTypes.PrecisionConversion;
@@ -599,7 +598,7 @@ namespace Quasar.Compiler.Backends.LLVM
             Ref thisRef = GetRef(matrix);
 
             //1d vector
-            if ((matrix.type == KTypeId.VEC_TYPE || matrix.type == KTypeId.IVEC_TYPE) && indices.Length == 1)
+            if ((matrix.type == KTypeId.vec || matrix.type == KTypeId.ivecX) && indices.Length == 1)
             {
                 Ref[] indexRefs = new Ref[] { GetRef(indices[0]) };
                 EmitIndexIntegerConversion(indexRefs);
@@ -612,7 +611,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 return MakeRef(matrix.get_elem_type(), gen.Pop(), false);
             }
-            else if(matrix.type == KTypeId.CVEC_TYPE && indices.Length == 1)
+            else if(matrix.type == KTypeId.cvec && indices.Length == 1)
             {
                 Ref[] indexRefs = new Ref[] { GetRef(indices[0]) };
                 EmitIndexIntegerConversion(indexRefs);
@@ -679,7 +678,7 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             switch(k.type)
             {
-                case KTypeId.INT_SCALAR_TYPE:
+                case KTypeId.iscalar:
                     // The zero constant matches the bit width and signedness of the integer, so
                     // the default value has the same LLVM type as a real element.
                     switch(k.precision & Quasar.TypeSystem.QTypeInfo.Flags.MAX_BIT_WIDTH)
@@ -713,25 +712,25 @@ namespace Quasar.Compiler.Backends.LLVM
                             break;
                     }
                     break;
-                case KTypeId.SCALAR_TYPE:
+                case KTypeId.scalar:
                     gen.constScalar(0.0);
                     break;
-                case KTypeId.IVEC_TYPE:
+                case KTypeId.ivecX:
                     for (int i = 0; i < k.length; i++)
                         gen.constInt(0);
                     gen.make_vecX(gen.ivecXtype(k.length), k.length, false);
                     gen.name("def_ivecX");
                     break;
-                case KTypeId.VEC_TYPE:                    
+                case KTypeId.vec:                    
                     for (int i = 0; i < k.length; i++)
                         gen.constScalar(0.0);                    
                     gen.make_vecX(gen.vecXtype(k.length), k.length, false);
                     gen.name("def_vecX");
                     break;
-                case KTypeId.COMPLEX_TYPE:
+                case KTypeId.cscalar:
                     gen.constComplex(Complex.Zero);
                     break;
-                case KTypeId.CVEC_TYPE:
+                case KTypeId.cvec:
                     // A complex vector holds two scalars per element, so 2 * length zeros are
                     // pushed.
                     for (int i = 0; i < 2*k.length; i++)
@@ -739,7 +738,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.make_vecX(gen.cvecXtype(k.length), 2 * k.length, false);
                     gen.name("def_cvecX");
                     break;
-                case KTypeId.OBJECT_TYPE:                 
+                case KTypeId.typed_object:                 
                     {
                         var to = k.typed_object_def;
                         if(k.is_pointerref())
@@ -782,7 +781,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.make_struct(ConvertType(k), 2);
                     gen.name("def_vec");
                     break;
-                case KTypeId.MATRIX_TYPE:
+                case KTypeId.mat:
                 case KTypeId.MATRIX_POINTER_TYPE:
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
                     gen.constInt(0);                    
@@ -790,7 +789,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.make_struct(ConvertType(k), 3);
                     gen.name("def_mat");
                     break;
-                case KTypeId.CUBE_TYPE:
+                case KTypeId.cube:
                 case KTypeId.CUBE_POINTER_TYPE:
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
                     gen.constInt(0);
@@ -799,7 +798,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.make_struct(ConvertType(k), 4);
                     gen.name("def_cube");
                     break;
-                case KTypeId.NCUBE_TYPE:
+                case KTypeId.ncube:
                 case KTypeId.NCUBE_POINTER_TYPE:
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
                     // An n-dimensional cube has one data pointer and num_dims sizes, so 1 +
@@ -809,7 +808,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.make_struct(ConvertType(k), 1+k.num_dims);
                     gen.name("def_ncube");
                     break;
-                case KTypeId.LAMBDA_TYPE:                    
+                case KTypeId.lambda_expression:                    
                     {
                         var funcTypeInfo = (FunctionTypeInfo)k.type_info;
                         // A lambda defaults to a null function pointer and a null context pointer,

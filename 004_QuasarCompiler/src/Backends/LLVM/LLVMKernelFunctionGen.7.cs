@@ -1,10 +1,9 @@
 using LLVM.Generated;
 using System;
-using Quasar.KGen;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Computations.Math;
-using GenericFunction = System.Func<Quasar.KGen.KRef[], Quasar.KGen.KRef[]>;
+using GenericFunction = System.Func<Quasar.Compiler.KRef[], Quasar.Compiler.KRef[]>;
 
 
 namespace Quasar.Compiler.Backends.LLVM
@@ -309,12 +308,12 @@ namespace Quasar.Compiler.Backends.LLVM
                 switch (op)
                 {
                     // arithmetic
-                    case OperatorTypes.add_atomic:
-                    case OperatorTypes.sub_atomic:
-                    case OperatorTypes.mul_atomic:
-                    case OperatorTypes.div_atomic:
-                    case OperatorTypes.ediv_atomic:
-                    case OperatorTypes.emul_atomic:
+                    case OperatorTypes.OP_ADD_ASSIGN:
+                    case OperatorTypes.OP_SUB_ASSIGN:
+                    case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                    case OperatorTypes.OP_DIVIDE_ASSIGN:
+                    case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
+                    case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
                     case OperatorTypes.fmod_atomic:
                     case OperatorTypes.mod_atomic:
                     case OperatorTypes.rem_atomic:
@@ -322,23 +321,23 @@ namespace Quasar.Compiler.Backends.LLVM
                         // variable's type as the result type.
                         tmp = EmitBinaryOperation(Utils_II.FromAtomic(op), v.data, value, v.data);
                         break;
-                    case OperatorTypes.land_atomic:
+                    case OperatorTypes.OP_AND_ASSIGN:
                         tmp = EmitFunctionCall("and", new KRef[] {v.data, value})[0].ref_id;
                         break;
-                    case OperatorTypes.lor_atomic:
+                    case OperatorTypes.OP_OR_ASSIGN:
                         tmp = EmitFunctionCall("or", new KRef[] { v.data, value })[0].ref_id;
                         break;
-                    case OperatorTypes.lxor_atomic:
+                    case OperatorTypes.OP_XOR_ASSIGN:
                         tmp = EmitFunctionCall("xor", new KRef[] {v.data, value})[0].ref_id;
                         break;
-                    case OperatorTypes.min_atomic:
+                    case OperatorTypes.OP_MIN_ASSIGN:
                         tmp = EmitFunctionCall("min", new KRef[] { v.data, value })[0].ref_id;
                         break;
-                    case OperatorTypes.max_atomic:
+                    case OperatorTypes.OP_MAX_ASSIGN:
                         tmp = EmitFunctionCall("max", new KRef[] { v.data, value })[0].ref_id;
                         break;
-                    case OperatorTypes.xchg_atomic:
-                    case OperatorTypes.cmpxchg_atomic:
+                    case OperatorTypes.OP_EXCHANGE:
+                    case OperatorTypes.OP_COMPAREEXCHANGE:
                         // Exchange operations return the old value, which the compute-then-store
                         // lowering cannot give, so they are rejected.
                         throw new KernelFunctionGeneratorException("Atomic exchange and atomic compare and exchange operations are not supported by this backend!");
@@ -590,7 +589,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     (t.type == KBuiltinTypes.CVECTORX ? gen.cvecXtype(t.length) : gen.vecXtype(t.length));
                 gen.make_vecX(tr, t.length, t.type == KBuiltinTypes.CVECTORX);
             }
-            else if (t.type == KBuiltinTypes.ANY && t.is_pointerref() && op == OperatorTypes.assign)
+            else if (t.type == KBuiltinTypes.ANY && t.is_pointerref() && op == OperatorTypes.OP_ASSIGN)
             {
                 // exchange by reference
                 var src = gen.Pop();
@@ -602,7 +601,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.func.atomicSet();
                 gen.bitCast(ConvertType(t));
             } 
-            else if (t.is_vector_or_matrix() && op == OperatorTypes.assign)
+            else if (t.is_vector_or_matrix() && op == OperatorTypes.OP_ASSIGN)
             {
                 // exchange vector
                 var src = gen.Pop();

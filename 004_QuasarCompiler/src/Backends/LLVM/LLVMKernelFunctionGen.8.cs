@@ -4,9 +4,7 @@ using Quasar.TypeSystem;
 using Quasar.Computations;
 using Quasar.Compiler;
 using Quasar.Compiler.Backends.LLVM;
-using Quasar.Native;
 using Quasar.Computations.Math;
-using Quasar.Compiler.Backends.LLVM.Optimization;
 
 using LLVM.Generated;
 using LLVMCore = LLVM.Generated.Core;
@@ -24,15 +22,14 @@ namespace Quasar.Compiler.Backends.LLVM
         /// <param name="indexRefs"></param>
         private LLVMCore.ValueRef EmitIndexBoundaryHandling(KRef matrix, Ref[] indexRefs)
         {
-            var modifiers = matrix.modifiers & AccessModifiers.ModifiersMask;
+            var modifiers = matrix.modifiers & AccessModifiers.access_flags;
             bool checkBounds;
 
             switch (modifiers)
             {
                 // dirichlet
-                case AccessModifiers.Default:
-                case AccessModifiers.None:
-                case AccessModifiers.Zero:
+                case AccessModifiers.none:
+                case AccessModifiers.safe:
                     checkBounds = true;
                     break;
 
@@ -51,7 +48,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     if (indexRefs[i] == null)
                         continue;
 
-                    Contract(indexRefs[i].data.type == KTypeId.Integer, "Index {0} should be integer!", i);
+                    Contract(indexRefs[i].data.type == KTypeId.iscalar, "Index {0} should be integer!", i);
 
                     var idx = indexRefs[i];
                     
@@ -80,7 +77,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 if (success == false)
                 {
                     gen.name("bndschk");
-                    if (modifiers == AccessModifiers.Default)
+                    if (modifiers == AccessModifiers.none)
                     {
                         cond = gen.tag();
                         EmitMatrixDataPtr(matrix);
@@ -100,12 +97,12 @@ namespace Quasar.Compiler.Backends.LLVM
                 if (indexRefs[i] == null)
                     continue;
 
-                Contract(indexRefs[i].data.type == KTypeId.Integer, "Index {0} should be integer!", i);
+                Contract(indexRefs[i].data.type == KTypeId.iscalar, "Index {0} should be integer!", i);
 
                 switch (modifiers)
                 {
                     // periodic
-                    case AccessModifiers.Periodic: 
+                    case AccessModifiers.circular: 
                         indexRefs[i].pushTo(gen);
                         EmitMatrixSizeN(matrix, i);
                         gen.func.periodize();
@@ -114,7 +111,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         break;
                                         
                     // mirror
-                    case AccessModifiers.Mirror:
+                    case AccessModifiers.mirror:
                         indexRefs[i].pushTo(gen);
                         EmitMatrixSizeN(matrix, i);
                         gen.func.mirror_ext();
@@ -123,7 +120,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         break;
 
                     // clamp
-                    case AccessModifiers.Neumann:
+                    case AccessModifiers.clamped:
                         indexRefs[i].pushTo(gen);
                         EmitMatrixSizeN(matrix, i);
                         gen.constInt(1); 
@@ -371,9 +368,9 @@ namespace Quasar.Compiler.Backends.LLVM
             var p = gen.Pop();
             switch (type.type)
             {
-                case KTypeId.Vector:
-                case KTypeId.IntVector:
-                case KTypeId.ComplexVector:
+                case KTypeId.vec:
+                case KTypeId.ivecX:
+                case KTypeId.cvecX:
                     // copy structure
                     var llvmtype = ConvertType(type);
                     gen.alloc(llvmtype);
@@ -417,9 +414,9 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (fieldtype.type)
             {
-                case KTypeId.Vector:
-                case KTypeId.IntVector:
-                case KTypeId.ComplexVector:
+                case KTypeId.vec:
+                case KTypeId.ivecX:
+                case KTypeId.cvecX:
                     // copy structure
                     var llvmtype = ConvertType(fieldtype);
                     gen.readStructFieldIndirectByRef(field.index);
@@ -460,7 +457,7 @@ namespace Quasar.Compiler.Backends.LLVM
             var fieldtype = TypeConverter(field.type);
 
             bool allocNeeded = false;
-            if (op == OperatorTypes.Assign)
+            if (op == OperatorTypes.OP_ASSIGN)
             {
                 if (fieldtype.is_vector_or_matrix())
                 {
@@ -471,9 +468,9 @@ namespace Quasar.Compiler.Backends.LLVM
 
                     return MakeRef(fieldtype, gen.Pop(), true);
                 }
-                else if (fieldtype.type == KTypeId.Object && fieldtype.is_pointerref())
+                else if (fieldtype.type == KTypeId.@object && fieldtype.is_pointerref())
                 {
-                    Contract(value.type == KTypeId.Object && value.is_pointerref(), "Pointer reference expected for struct member assignment!");
+                    Contract(value.type == KTypeId.@object && value.is_pointerref(), "Pointer reference expected for struct member assignment!");
                     gen.readStructFieldIndirectByRef(field.index); 
                     gen.bitCast(gen.ppvoid_TYPE);
                     value_ref.pushTo(gen);
@@ -490,15 +487,15 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 switch (fieldtype.type)
                 {
-                    case KTypeId.Integer:
-                    case KTypeId.Float:
+                    case KTypeId.iscalar:
+                    case KTypeId.scalar:
                         gen.readStructFieldIndirectByRef(field.index);
                         value_ref.pushTo(gen);
                         EmitAtomicOperation(fieldtype, op);
                         break;
 
-                    case KTypeId.Vector:
-                    case KTypeId.IntVector:
+                    case KTypeId.vec:
+                    case KTypeId.ivecX:
                         var objref = gen.Pop();
                         var llvmfieldtype = ConvertType(fieldtype);
 
@@ -552,9 +549,9 @@ namespace Quasar.Compiler.Backends.LLVM
                 var const_ref = (ConstantRef)val_ref;
                 switch (op)
                 {
-                    case OperatorTypes.UMinus:
+                    case OperatorTypes.OP_NEGATE:
 
-                        if (val.type == KTypeId.Integer)
+                        if (val.type == KTypeId.iscalar)
                         {
                             val = EmitConstant(-Convert.ToInt32(const_ref.constValue)); break;
                         }
@@ -563,9 +560,9 @@ namespace Quasar.Compiler.Backends.LLVM
                             val = EmitConstant(-Convert.ToDouble(const_ref.constValue)); break;
                         }
 
-                    case OperatorTypes.Not:
+                    case OperatorTypes.OP_INVERT:
 
-                        if (val.type == KTypeId.Integer)
+                        if (val.type == KTypeId.iscalar)
                         {
                             val = EmitConstant(Convert.ToBoolean(const_ref.constValue) ? 0 : 1); break;
                         }
@@ -583,25 +580,25 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (val.type)
             {
-                case KTypeId.Float:
+                case KTypeId.scalar:
                     {
                         gen.opScalar(op, null);
                     }
                     break;
 
-                case KTypeId.Complex:
+                case KTypeId.cscalar:
                     {
                         gen.opComplex(op);
                     }
                     break;
 
-                case KTypeId.Vector:
+                case KTypeId.vec:
                     {
                         gen.opScalar(op, val.length);
                     }
                     break;
 
-                case KTypeId.Integer:
+                case KTypeId.iscalar:
                     {
                         var bits = val.precision & QTypeInfo.Flags.PrecisionMask;
                         if ((int)bits > 0)
@@ -614,13 +611,13 @@ namespace Quasar.Compiler.Backends.LLVM
                     }
                     break;
 
-                case KTypeId.IntVector:
+                case KTypeId.ivecX:
                     {
                         gen.opInt(op, val.length);
                     }
                     break;
 
-                case KTypeId.ComplexVector:
+                case KTypeId.cvecX:
                     // we need to scalarize
                     for (int i = 0; i < val_ref.data.length; i++)
                     {
@@ -672,18 +669,18 @@ namespace Quasar.Compiler.Backends.LLVM
                 maxBits = Math.Max(b1, b2);
 
                 if (maxBits <= 32)
-                    return new KRef(KTypeId.Integer, 1, QTypeInfo.Flags.PrecisionInt32);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionInt32);
                 else
-                    return new KRef(KTypeId.Integer, 1, QTypeInfo.Flags.PrecisionInt64);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionInt64);
             }
             else
             {
                 maxBits = Math.Max(bits1, bits2);
 
                 if (maxBits <= 32)
-                    return new KRef(KTypeId.Integer, 1, QTypeInfo.Flags.PrecisionUInt32);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionUInt32);
                 else
-                    return new KRef(KTypeId.Integer, 1, QTypeInfo.Flags.PrecisionUInt64);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionUInt64);
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.QCIL;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Compiler;
@@ -25,7 +24,7 @@ namespace Quasar.Compiler.Backends.LLVM
             num_statements++;
             // Integer division with a floating-point result type is done in floating point, so 7/2
             // gives 3.5 rather than the truncated integer 3.
-            if ((op == OperatorTypes.DIVIDE || op == OperatorTypes.PW_DIVIDE) && val1.is_integer() && val2.is_integer() && typeR.is_float())
+            if ((op == OperatorTypes.OP_DIVIDE || op == OperatorTypes.OP_PW_DIVIDE) && val1.is_integer() && val2.is_integer() && typeR.is_float())
             {
                 // always promote int types to float for the division operation
                 val1 = KernelFunctionGenerator.EmitCast(this, val1.ref_id, val1.as_float());
@@ -44,15 +43,15 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 switch (val1.type)
                 {
-                    case KTypeId.SCALAR:
+                    case KTypeId.scalar:
                         gen.opScalar(op);
                         break;
 
-                    case KTypeId.VECTORX_REAL:
+                    case KTypeId.vecX:
                         gen.opScalar(op, refA.data.length);
                         break;
 
-                    case KTypeId.INT32:
+                    case KTypeId.iscalar:
                         // Pops the second operand pushed just above so each integer operand can be
                         // widened to the larger precision right after it is pushed; the first
                         // operand stays on the stack.
@@ -74,15 +73,15 @@ namespace Quasar.Compiler.Backends.LLVM
                             gen.i2i(ConvertType(typeR));
                         break;
 
-                    case KTypeId.VECTORX_INTEGER:
+                    case KTypeId.ivecX:
                         gen.opInt(op, refA.data.length);
                         break;
 
-                    case KTypeId.CSCALAR:
+                    case KTypeId.cscalar:
                         gen.opComplex(op);
                         break;
 
-                    case KTypeId.VECTORX_CPLX:
+                    case KTypeId.cvecX:
                         // Complex vectors have no whole-vector operation here, so each element
                         // pair is read, combined as complex numbers and unpacked into parts on the
                         // stack; make_vecX then gathers all elements back into one vector.
@@ -98,13 +97,13 @@ namespace Quasar.Compiler.Backends.LLVM
                         gen.make_vecX(ConvertType(typeR), refB.data.length, true);
                         return MakeRef(typeR, gen.Pop()).ref_id;
 
-                    case KTypeId.PTR_CLASS_DEF:
+                    case KTypeId.typed_object:
                         Contract(val1.is_pointerref() && val2.is_pointerref(), "only reference comparison is currently supported!");
                         gen.opInt(op);
                         break;
 
-                    case KTypeId.MATRIX2D:
-                        if (op != OperatorTypes.MULTIPLY)
+                    case KTypeId.mat:
+                        if (op != OperatorTypes.OP_MULTIPLY)
                             throw new KernelFunctionGeneratorException("The operation `{0}` with operands of type `{1}` and `{2}` is not supported!",
                                 Utils.ToCustomString(op), val1.ToString(), val2.ToString());
 
@@ -123,7 +122,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         EmitMatrixSizeN(refB, 1);
                         // The product is always built as a real scalar matrix in dynamic memory,
                         // whatever the element type of the operands.
-                        return MakeMatrix(numDims: 2, elemTypeId: KTypeId.SCALAR, isDynamicMem: true).ref_id;
+                        return MakeMatrix(numDims: 2, elemTypeId: KTypeId.scalar, isDynamicMem: true).ref_id;
 
                     default:
                         throw new KernelFunctionGeneratorException("The operation `{0}` with operands of type `{1}` and `{2}` is not supported!",
@@ -147,13 +146,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
                             switch (refA.data.type)
                             {
-                                case KTypeId.INT32:
+                                case KTypeId.iscalar:
                                     gen.opInt(op, length);
                                     break;
-                                case KTypeId.SCALAR:
+                                case KTypeId.scalar:
                                     gen.opScalar(op, length);
                                     break;
-                                case KTypeId.CSCALAR:
+                                case KTypeId.cscalar:
                                     throw new KernelFunctionGeneratorException("cscalar vectorization operations not complemented");
                             }
                         }
@@ -170,13 +169,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
                                 switch (refA.data.type)
                                 {
-                                    case KTypeId.INT32:
+                                    case KTypeId.iscalar:
                                         gen.opInt(op);
                                         break;
-                                    case KTypeId.SCALAR:
+                                    case KTypeId.scalar:
                                         gen.opScalar(op);
                                         break;
-                                    case KTypeId.CSCALAR:
+                                    case KTypeId.cscalar:
                                         gen.opComplex(op);
                                         gen.unpackComplex();
                                         break;
@@ -185,7 +184,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             gen.make_vecX(ConvertType(typeR), length, typeR.is_complex());
                         }
                     }
-                    else if (refA.data.type == KTypeId.CSCALAR && refB.data.type == KTypeId.VECTORX_REAL)
+                    else if (refA.data.type == KTypeId.cscalar && refB.data.type == KTypeId.vecX)
                     {
                         for (int i = 0; i < length; i++)
                         {
@@ -197,7 +196,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         }
                         gen.make_vecX(ConvertType(typeR), length, true);
                     }
-                    else if (refA.data.type == KTypeId.SCALAR && refB.data.type == KTypeId.VECTORX_CPLX)
+                    else if (refA.data.type == KTypeId.scalar && refB.data.type == KTypeId.cvecX)
                     {
                         for (int i = 0; i < length; i++)
                         {
@@ -216,7 +215,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     // the scalar as an offset and the constant values; a sequence that is already
                     // an index has its earlier offset added in, e.g. offset 2 plus scalar 5 gives
                     // offset 7.
-                    if (op == OperatorTypes.ADD)
+                    if (op == OperatorTypes.OP_ADD)
                     {
                         // adding a scalar to a constant sequence gives a packed vector index
                         ConstantRef constRef = refB as ConstantRef;
@@ -258,13 +257,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
                             switch (refB.data.type)
                             {
-                                case KTypeId.INT32:
+                                case KTypeId.iscalar:
                                     gen.opInt(op, length);
                                     break;
-                                case KTypeId.SCALAR:
+                                case KTypeId.scalar:
                                     gen.opScalar(op, length);
                                     break;
-                                case KTypeId.CSCALAR:
+                                case KTypeId.cscalar:
                                     throw new KernelFunctionGeneratorException("cscalar vectorization operations not complemented");
                             }
                         }
@@ -281,13 +280,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
                                 switch (refB.data.type)
                                 {
-                                    case KTypeId.INT32:
+                                    case KTypeId.iscalar:
                                         gen.opInt(op);
                                         break;
-                                    case KTypeId.SCALAR:
+                                    case KTypeId.scalar:
                                         gen.opScalar(op);
                                         break;
-                                    case KTypeId.CSCALAR:
+                                    case KTypeId.cscalar:
                                         gen.opComplex(op);
                                         gen.unpackComplex();
                                         break;
@@ -296,7 +295,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             gen.make_vecX(ConvertType(typeR), refA.data.length, typeR.is_complex());
                         }
                     }
-                    else if (refA.data.type == KTypeId.VECTORX_REAL && refB.data.type == KTypeId.CSCALAR)
+                    else if (refA.data.type == KTypeId.vecX && refB.data.type == KTypeId.cscalar)
                     {
                         for (int i = 0; i < refA.data.length; i++)
                         {
@@ -308,7 +307,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         }
                         gen.make_vecX(ConvertType(typeR), refA.data.length, true);
                     }
-                    else if (refA.data.type == KTypeId.VECTORX_CPLX && refB.data.type == KTypeId.SCALAR)
+                    else if (refA.data.type == KTypeId.cvecX && refB.data.type == KTypeId.scalar)
                     {
                         for (int i = 0; i < refA.data.length; i++)
                         {
@@ -325,7 +324,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                     // This mirrors the scalar-plus-sequence case, with the sequence on the left;
                     // unlike that case no extra scalar check is made on refB here.
-                    if (op == OperatorTypes.ADD)
+                    if (op == OperatorTypes.OP_ADD)
                     {
                         // adding a scalar to a constant sequence gives a packed vector index
                         ConstantRef constRef = refA as ConstantRef;
@@ -346,19 +345,19 @@ namespace Quasar.Compiler.Backends.LLVM
                     return MakeRef(typeR, gen.Pop()).ref_id;
                 }
 
-                if (refA.data.type == KTypeId.SCALAR && refB.data.type == KTypeId.CSCALAR)
+                if (refA.data.type == KTypeId.scalar && refB.data.type == KTypeId.cscalar)
                 {
                     refA.pushTo(gen);
                     refB.pushTo(gen);
                     gen.opRealComplex(op);
                 }
-                else if (refA.data.type == KTypeId.CSCALAR && refB.data.type == KTypeId.SCALAR)
+                else if (refA.data.type == KTypeId.cscalar && refB.data.type == KTypeId.scalar)
                 {
                     refA.pushTo(gen);
                     refB.pushTo(gen);
                     gen.opComplexReal(op);
                 }
-                else if (refA.data.type == KTypeId.INT32 && refB.data.type == KTypeId.CSCALAR)
+                else if (refA.data.type == KTypeId.iscalar && refB.data.type == KTypeId.cscalar)
                 {
                     refA.pushTo(gen);
                     // Integers are turned into the scalar floating type, with signedness taken
@@ -367,21 +366,21 @@ namespace Quasar.Compiler.Backends.LLVM
                     refB.pushTo(gen);
                     gen.opRealComplex(op);
                 }
-                else if (refA.data.type == KTypeId.CSCALAR && refB.data.type == KTypeId.INT32)
+                else if (refA.data.type == KTypeId.cscalar && refB.data.type == KTypeId.iscalar)
                 {
                     refA.pushTo(gen);
                     refB.pushTo(gen);
                     gen.i2f(gen.scalar_TYPE, IsSigned(refB.data));
                     gen.opComplexReal(op);
                 }
-                else if (refA.data.type == KTypeId.VECTORX_CPLX && refB.data.type == KTypeId.VECTORX_REAL)
+                else if (refA.data.type == KTypeId.cvecX && refB.data.type == KTypeId.vecX)
                 {
                     // Mixed real and complex vectors are resolved by casting the real vector to
                     // complex and running the same operation again on two complex vectors.
                     val2 = KernelFunctionGenerator.EmitCast(this, refB.data.ref_id, refB.data.as_complex());
                     return EmitBinaryOperation(op, val1, val2, typeR);
                 }
-                else if (refA.data.type == KTypeId.VECTORX_REAL && refB.data.type == KTypeId.VECTORX_CPLX)
+                else if (refA.data.type == KTypeId.vecX && refB.data.type == KTypeId.cvecX)
                 {
                     val1 = KernelFunctionGenerator.EmitCast(this, refA.data.ref_id, refA.data.as_complex());
                     return EmitBinaryOperation(op, val1, val2, typeR);
@@ -405,21 +404,21 @@ namespace Quasar.Compiler.Backends.LLVM
 			// default is signed
 			return true;
 		}
-		private KRef MakeMatrix (int numDims, KTypeId elemTypeId = KTypeId.SCALAR, bool isDynamicMem = true)
+		private KRef MakeMatrix (int numDims, KTypeId elemTypeId = KTypeId.scalar, bool isDynamicMem = true)
 		{
             KTypeId[] memTypeIds = 
-                elemTypeId == KTypeId.CSCALAR ? new KTypeId[] { KTypeId.CMATRIX1D, KTypeId.CMATRIX2D, KTypeId.CMATRIX3D } :
-                new KTypeId[] { KTypeId.MATRIX1D, KTypeId.MATRIX2D, KTypeId.MATRIX3D };
+                elemTypeId == KTypeId.cscalar ? new KTypeId[] { KTypeId.CMATRIX1D, KTypeId.cmat, KTypeId.ccube } :
+                new KTypeId[] { KTypeId.MATRIX1D, KTypeId.mat, KTypeId.cube };
 
             // One to three dimensions pick a fixed-rank matrix type from the table; any higher
             // rank uses the N-dimensional type, real or complex. numDims must be at least 1, or
             // the table index fails.
-            KRef typeR = new KRef(numDims <= 3 ? memTypeIds[numDims - 1] : (elemTypeId != KTypeId.CSCALAR ? KTypeId.MATRIXND : KTypeId.CMATRIXND)) { num_dims = numDims };
+            KRef typeR = new KRef(numDims <= 3 ? memTypeIds[numDims - 1] : (elemTypeId != KTypeId.cscalar ? KTypeId.ncube : KTypeId.cncube)) { num_dims = numDims };
 
 			// Integer element matrices keep the matrix type id but record integer elements through
 			// type_info.
-			if (elemTypeId == KTypeId.INT32)
-				typeR.type_info = new QTypeInfo (QValue.Types.INTEGER, 1) {
+			if (elemTypeId == KTypeId.iscalar)
+				typeR.type_info = new QTypeInfo (QValue.Types.QVT_SCALAR, 1) {
 					typeParameters = new QTypeInfo[] { QTypeInfo.Int }
 				};
 
@@ -477,17 +476,17 @@ namespace Quasar.Compiler.Backends.LLVM
             if (allitems_int)
             {
                 vecXtype = gen.ivecXtype (items.Length);
-                vecType = new KRef(KTypeId.VECTORX_INTEGER, items.Length);
+                vecType = new KRef(KTypeId.ivecX, items.Length);
             }
             else if (allitems_real)
             {
                 vecXtype = gen.vecXtype(items.Length);
-                vecType = new KRef(KTypeId.VECTORX_REAL, items.Length);
+                vecType = new KRef(KTypeId.vecX, items.Length);
             }
             else
             {
                 vecXtype = gen.cvecXtype(items.Length);
-                vecType = new KRef(KTypeId.VECTORX_CPLX, items.Length);
+                vecType = new KRef(KTypeId.cvecX, items.Length);
             }
 
             gen.make_vecX(vecXtype, items.Length, allitems_complex);
@@ -516,7 +515,7 @@ namespace Quasar.Compiler.Backends.LLVM
 				int lengthSeq = Math2.CalcSequenceLength (valStart, valEnd, valStep);
 				System.Array arr;
 
-                bool isInteger = varStart.data.type == KTypeId.INT32;
+                bool isInteger = varStart.data.type == KTypeId.iscalar;
                 if (isInteger)
                 {
                     int[] ivals = new int[lengthSeq];
@@ -541,7 +540,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
 
                 gen.make_vecX(isInteger ? gen.ivecXtype(lengthSeq) : gen.vecXtype(lengthSeq), lengthSeq);
-                ConstantRef val = new ConstantRef(new KRef(isInteger ? KTypeId.VECTORX_INTEGER : KTypeId.VECTORX_REAL, lengthSeq),
+                ConstantRef val = new ConstantRef(new KRef(isInteger ? KTypeId.ivecX : KTypeId.vecX, lengthSeq),
                     gen.Pop(), new Matrix(arr, 1, lengthSeq));
 
                 return MakeRef(val);
@@ -556,11 +555,11 @@ namespace Quasar.Compiler.Backends.LLVM
             useDynamicMem = true;
 
             // ensure double precision
-            if (varStart.data.type == KTypeId.INT32)
+            if (varStart.data.type == KTypeId.iscalar)
                 varStart = GetRef(KernelFunctionGenerator.EmitCast(this, varStart.data.ref_id, varStart.data.as_float()));
-            if (varEnd.data.type == KTypeId.INT32)
+            if (varEnd.data.type == KTypeId.iscalar)
                 varEnd = GetRef(KernelFunctionGenerator.EmitCast(this, varEnd.data.ref_id, varEnd.data.as_float()));
-            if (varStep != null && varStep.data.type == KTypeId.INT32)
+            if (varStep != null && varStep.data.type == KTypeId.iscalar)
                 varStep = GetRef(KernelFunctionGenerator.EmitCast(this, varStep.data.ref_id, varStep.data.as_float()));
 
             varStart.pushTo(gen);
@@ -572,15 +571,15 @@ namespace Quasar.Compiler.Backends.LLVM
             // push the length
             varEnd.pushTo(gen);
             varStart.pushTo(gen);
-            gen.opScalar(OperatorTypes.SUBTRACT);
+            gen.opScalar(OperatorTypes.OP_SUB);
             if (varStep != null)
             {
                 varStep.pushTo(gen);
-                gen.opScalar(OperatorTypes.DIVIDE);
+                gen.opScalar(OperatorTypes.OP_DIVIDE);
             }
 
             gen.constScalar(1);
-            gen.opScalar(OperatorTypes.ADD);
+            gen.opScalar(OperatorTypes.OP_ADD);
             gen.f2i(gen.int_TYPE, true);
 
             // The tag taken before the call is pushed again after it so the runtime result can be
@@ -590,13 +589,13 @@ namespace Quasar.Compiler.Backends.LLVM
             gen.func.seq(); 
             gen.push(tag);
 
-            return MakeMatrix(numDims: 1, elemTypeId: KTypeId.SCALAR, isDynamicMem: true);
+            return MakeMatrix(numDims: 1, elemTypeId: KTypeId.scalar, isDynamicMem: true);
         }
 		public KRef EmitConditionalIf (KRef condition, KRef expr_true, KRef expr_false)
 		{
             Ref refCondition = GetRef(condition), refTrue = GetRef(expr_true), refFalse = GetRef(expr_false);
             // Conditions are integers here; no boolean type is accepted.
-            Contract(condition.type == KTypeId.INT32, "Conditional if: condition should be integer!");
+            Contract(condition.type == KTypeId.iscalar, "Conditional if: condition should be integer!");
             Contract(expr_true.type == expr_false.type, "Conditional if: both operands should have the same type!");
 
             refCondition.pushTo(gen);
@@ -612,13 +611,13 @@ namespace Quasar.Compiler.Backends.LLVM
 		{
             num_statements++;
 			switch (keyword) {
-                case KeywordTypes.SYNCHRONIZE:
+                case KeywordTypes.KW_SYNCTHREADS:
 				    useSynchronization = true;
 				    gen.func.barrier();
 				    ComplexityHint (COMPLEXITY_SYNCHRONIZATION);
 				    break;
 
-                case KeywordTypes.ERROR:
+                case KeywordTypes.KW_ERROR:
                     if (args.Length != 1 || !(GetRef(args[0]) is ConstantRef) || !(((ConstantRef)GetRef(args[0])).constValue is string))
                         throw new KernelFunctionGeneratorException("error function: only constant string expression is currently supported!");
 
@@ -627,22 +626,21 @@ namespace Quasar.Compiler.Backends.LLVM
                     EmitError (ErrorCodes.UserError, false, msg);
                     break;
 
-                case KeywordTypes.RETURN:
+                case KeywordTypes.KW_RETURN:
                     // list default output args if function declaration misses them
 					EmitSafeReturn(outArgs.Select(arg => arg.type).ToArray());
                     break;
 
                 // Barriers are dropped because the kernel runs serially on this path, while
                 // SYNCHRONIZE still emits a real barrier.
-                case KeywordTypes.BARRIER:
 					// ignore (serial kernel execution)
                     break;
 
-                case KeywordTypes.NOP:
+                case KeywordTypes.KW_NOP:
 					gen.func.nop ();
 					break;
 
-                case KeywordTypes.PRINT:
+                case KeywordTypes.KW_PRINT:
                     EmitFunctionCall("print", args);
                     break;
 
@@ -668,14 +666,14 @@ namespace Quasar.Compiler.Backends.LLVM
 		private void EmitReturn (KRef[] retVals)
 		{
 			switch (function_descriptor.functionType) {
-				case FunctionTypes.MAIN_SCRIPT:
+				case FunctionTypes.HostFunction:
 					gen.ret ();
 					break;
 
-				case FunctionTypes.KERNEl:
+				case FunctionTypes.KernelFunction:
 					// Kernels return nothing when there are no values, when the values can't be
 					// passed back as one return value, or when the function is inlined.
-					if (retVals.Length == 0 || (!SupportsSingleReturnValue (retVals.Select(arg => new ArgumentDecl (new LLVMArgumentDecl (), arg)).ToList()) || (function_descriptor.flags & FunctionFlags.INLINE) > 0)) {
+					if (retVals.Length == 0 || (!SupportsSingleReturnValue (retVals.Select(arg => new ArgumentDecl (new LLVMArgumentDecl (), arg)).ToList()) || (function_descriptor.flags & FunctionFlags.Inline) > 0)) {
 						gen.ret ();
 						break;
 					}
@@ -716,7 +714,7 @@ namespace Quasar.Compiler.Backends.LLVM
 					break;
 
 				case BranchTypes.BRANCH_IF_FALSE:
-                    Contract(condition.type == KTypeId.INT32, "if: condition should be integer!");
+                    Contract(condition.type == KTypeId.iscalar, "if: condition should be integer!");
 
                     var refCondition = GetRef(condition);
                     refCondition.pushTo(gen);
@@ -749,7 +747,7 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 switch (@case.value.type)
                 {
-                    case SymbolTypes.LITERAL:
+                    case SymbolTypes.Scalar:
 
                         if (Type.GetTypeCode(@case.value.value.GetType()) != TypeCode.Int32)
                             throw new KernelFunctionGeneratorException ("switch: case value ({0}) should be integer!", @case.value.value);
@@ -788,7 +786,7 @@ namespace Quasar.Compiler.Backends.LLVM
 			TypeRef[] typeRefs = functionTypeInfo.fields.Values.Select (field => ConvertStructFieldType (TypeConverter (field.type))).ToArray ();
 			gen.structSetBody (st, typeRefs);
 
-			var typeRef = new KRef (KTypeId.CLASS_DEF) { type_info = classDefTypeInfo };
+			var typeRef = new KRef (KTypeId.typed_object) { type_info = classDefTypeInfo };
 
 			return MakeRef(new Ref(typeRef, null));
 		}
@@ -813,11 +811,11 @@ namespace Quasar.Compiler.Backends.LLVM
                     {
                         inArgTypes = ftiIn.inArgTypes.Concat(new QTypeInfo[] {
                             // the id of the current thread
-                            QTypeInfo.VectorOfLength(QValue.Types.INTEGER, 3,
+                            QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3,
                                 flags: QTypeInfo.Flags.CONST),
 
                             // shared-memory vector allocation size per thread-block
-                            QTypeInfo.VectorOfLength(QValue.Types.INTEGER, 3,
+                            QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3,
                                 flags: QTypeInfo.Flags.CONST),
 
                             QTypeInfo.Int32,
@@ -826,7 +824,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                         outArgTypes = ftiIn.outArgTypes,
                         functionFlags = ftiIn.functionFlags,
-                        functionType = FunctionTypes.KERNEl,
+                        functionType = FunctionTypes.KernelFunction,
                     };
                     break;
 
@@ -836,14 +834,14 @@ namespace Quasar.Compiler.Backends.LLVM
                         inArgTypes = ftiIn.inArgTypes.Concat(new QTypeInfo[] {
                             // the position within the nested kernel
                             nestedKernelDims != 1 ?
-                                QTypeInfo.VectorOfLength(QValue.Types.INTEGER, nestedKernelDims,
+                                QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, nestedKernelDims,
                                     flags: QTypeInfo.Flags.CONST) :
                                 QTypeInfo.Int
                         }).ToArray(),
 
                         outArgTypes = ftiIn.outArgTypes,
                         functionFlags = ftiIn.functionFlags,
-                        functionType = FunctionTypes.KERNEl,
+                        functionType = FunctionTypes.KernelFunction,
                     };
                     break;
             }

@@ -2,9 +2,6 @@ namespace Quasar.Compiler.Backends.LLVM
 {
     using System;
     using System.Collections.Generic;
-    using Quasar.CodeGeneration.LLVM;
-    using Quasar.Compiler.Abstract;
-    using Quasar.Compiler.Lowering;
     using Quasar.Compiler.Utils;
     using Quasar.Computations;
     using Quasar.Computations.CoreUtils;

@@ -1,7 +1,6 @@
 using System;
 
 using Quasar.Compiler;
-using Quasar.Compiler.IL;
 using LLVM.Generated;
 using TypeRef = global::LLVM.Generated.Core.TypeRef;
 using ValueRef = global::LLVM.Generated.Core.ValueRef;
@@ -251,15 +250,15 @@ namespace Quasar.Compiler.Backends.LLVM
             var float2_TYPE = gen.pointerType("scalar*", gen.scalar_TYPE, AddressSpace.Default);
             switch (op)
             {
-                case OperatorTypes.Add: intrins(!singleScalar ? "datomicadd" : "llvm.nvvm.atomic.load.add.f32.p0f32", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_ADD: intrins(!singleScalar ? "datomicadd" : "llvm.nvvm.atomic.load.add.f32.p0f32", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
                 // Subtraction is done as an atomic add of the negated operand, so only the add
                 // intrinsic is needed for both.
-                case OperatorTypes.Sub: gen.opScalar(OperatorTypes.Neg); fatomicOp(OperatorTypes.Add); break;
-                case OperatorTypes.Mul: intrins(!singleScalar ? "datomicmul" : "fatomicmul", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.Div: intrins(!singleScalar ? "datomicdiv" : "fatomicdiv", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.Pow: intrins(!singleScalar ? "datomicpow" : "fatomicpow", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.MinOp: intrins(!singleScalar ? "datomicmin" : "fatomicmin", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.MaxOp: intrins(!singleScalar ? "datomicmax" : "fatomicmax", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_SUB: gen.opScalar(OperatorTypes.OP_NEGATE); fatomicOp(OperatorTypes.OP_ADD); break;
+                case OperatorTypes.OP_MULTIPLY: intrins(!singleScalar ? "datomicmul" : "fatomicmul", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_DIVIDE: intrins(!singleScalar ? "datomicdiv" : "fatomicdiv", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_POW: intrins(!singleScalar ? "datomicpow" : "fatomicpow", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_MIN: intrins(!singleScalar ? "datomicmin" : "fatomicmin", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_MAX: intrins(!singleScalar ? "datomicmax" : "fatomicmax", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
                 // Only the arithmetic and min/max operators are supported for floating-point
                 // atomics. Bitwise operators end up here and throw.
                 default: throw new NotImplementedException("Atomic operation has not been implemented!");
@@ -277,16 +276,16 @@ namespace Quasar.Compiler.Backends.LLVM
             bool found = false;
             switch (op)
             {
-                case OperatorTypes.Add: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.load.inc.32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.Sub: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.load.dec.32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.Mul: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmul", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.Div: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicdiv", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.Pow: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicpow", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.MinOp: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmin", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.MaxOp: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmax", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.And: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicand", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.Or: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.XOr: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicxor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_ADD: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.load.inc.32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_SUB: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.load.dec.32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_MULTIPLY: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmul", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_DIVIDE: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicdiv", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_POW: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicpow", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_MIN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmin", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_MAX: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmax", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_LOG_AND: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicand", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_LOG_OR: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_LOG_XOR: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicxor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
             }
             if(!found) { throw new NotImplementedException("Atomic operation has not been implemented!"); }
         }
@@ -390,12 +389,12 @@ namespace Quasar.Compiler.Backends.LLVM
             // The local variable shadows the base field to get the concrete LLVM generator's
             // members.
             var gen = (LLVMCodeGenerator)this.gen;
-            var float2 = new LLVMArgumentDecl(gen.float32_TYPE, new KRef(KTypeId.Scalar), "a");
-            var float3 = new LLVMArgumentDecl(gen.float32_TYPE, new KRef(KTypeId.Scalar), "b");
-            var double2 = new LLVMArgumentDecl(gen.float64_TYPE, new KRef(KTypeId.Scalar), "a");
-            var double3 = new LLVMArgumentDecl(gen.float64_TYPE, new KRef(KTypeId.Scalar), "b");
-            var int2 = new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.Int), "a");
-            var int3 = new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.Int), "b");
+            var float2 = new LLVMArgumentDecl(gen.float32_TYPE, new KRef(KTypeId.scalar), "a");
+            var float3 = new LLVMArgumentDecl(gen.float32_TYPE, new KRef(KTypeId.scalar), "b");
+            var double2 = new LLVMArgumentDecl(gen.float64_TYPE, new KRef(KTypeId.scalar), "a");
+            var double3 = new LLVMArgumentDecl(gen.float64_TYPE, new KRef(KTypeId.scalar), "b");
+            var int2 = new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.iscalar), "a");
+            var int3 = new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.iscalar), "b");
 
             var inline = FunctionFlags.Inline;
 
@@ -476,9 +475,9 @@ namespace Quasar.Compiler.Backends.LLVM
             // 32-bit compare-and-swap, taking a pointer, the compare value and the new value, and
             // returning the old value.
             gen.beginFunction("atomicCAS32", gen.int_TYPE, AddressSpace.Default, inline,
-                new LLVMArgumentDecl(gen.pint_TYPE, new KRef(KTypeId.Int), "a"),
-                new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.Int), "b"),
-                new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.Int), "c"));
+                new LLVMArgumentDecl(gen.pint_TYPE, new KRef(KTypeId.iscalar), "a"),
+                new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.iscalar), "b"),
+                new LLVMArgumentDecl(gen.int_TYPE, new KRef(KTypeId.iscalar), "c"));
             gen.readArg(0); gen.readArg(1); gen.readArg(2);
             gen.compareExchange();
             // From LLVM 3.6 on, cmpxchg yields a {value, success} pair, so field 0 is extracted to
@@ -492,9 +491,9 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // 64-bit variant of atomicCAS32, following the same rule for the struct result.
             gen.beginFunction("atomicCAS64", gen.long_TYPE, AddressSpace.Default, inline,
-                new LLVMArgumentDecl(gen.plong_TYPE, new KRef(KTypeId.Int), "a"),
-                new LLVMArgumentDecl(gen.long_TYPE, new KRef(KTypeId.Int), "b"),
-                new LLVMArgumentDecl(gen.long_TYPE, new KRef(KTypeId.Int), "c"));
+                new LLVMArgumentDecl(gen.plong_TYPE, new KRef(KTypeId.iscalar), "a"),
+                new LLVMArgumentDecl(gen.long_TYPE, new KRef(KTypeId.iscalar), "b"),
+                new LLVMArgumentDecl(gen.long_TYPE, new KRef(KTypeId.iscalar), "c"));
             gen.readArg(0); gen.readArg(1); gen.readArg(2);
             gen.compareExchange();
             if (global::LLVM.Core.getVersion() >= new Version("3.6"))

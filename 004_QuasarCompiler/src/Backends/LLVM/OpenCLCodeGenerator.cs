@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 
 using Quasar;
 using Quasar.Runtime;
-using Quasar.Config;
 using Quasar.Compiler.Backends;
 
 using OpenCL.Net;
@@ -25,11 +24,7 @@ using LLVM.Generated.TransformationInterprocedural;
 
 using Quasar.Compiler;
 
-using CUDA.NET;
-using CUDA.NET.CURand;
 using Quasar.Computations;
-using Quasar.NativeExec;
-using Quasar.Native;
 
 using Quasar.TypeSystem;
 
@@ -2217,7 +2212,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         private void opScalarVec(OperatorTypes op, int vectorLength)
         {
-            if(op == OperatorTypes.Neg || op == OperatorTypes.Not)
+            if(op == OperatorTypes.OP_NEGATE || op == OperatorTypes.OP_INVERT)
             {
                 var tag = alloc(this.stack.Pop());
 
@@ -2256,12 +2251,12 @@ namespace Quasar.Compiler.Backends.LLVM
                 return;
             }
 
-            if(op == OperatorTypes.Neg)
+            if(op == OperatorTypes.OP_NEGATE)
             {
                 push(new ParametricExpression(scalar_TYPE, "(-{0})", Expression.Flags.Simple, stack.Pop()));
                 return;
             }
-            else if(op == OperatorTypes.Not)
+            else if(op == OperatorTypes.OP_INVERT)
             {
                 push(new ParametricExpression(scalar_TYPE, "({0} == 0)", Expression.Flags.Simple, stack.Pop()));
                 return;
@@ -2277,78 +2272,78 @@ namespace Quasar.Compiler.Backends.LLVM
             
             switch(op)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     format = "({0} + {1})";
                     break;
 
-                case OperatorTypes.Sub:
+                case OperatorTypes.OP_SUB:
                     format = "({0} - {1})";
                     break;
 
-                case OperatorTypes.Mul:
-                case OperatorTypes.RMul:
+                case OperatorTypes.OP_MULTIPLY:
+                case OperatorTypes.OP_PW_MULTIPLY:
                     format = "({0} * {1})";
                     break;
                     
-                case OperatorTypes.Div:
-                case OperatorTypes.RDiv:
+                case OperatorTypes.OP_DIVIDE:
+                case OperatorTypes.OP_PW_DIVIDE:
                     format = "({0} / {1})";
                     break;
 
-                case OperatorTypes.Pow:
-                case OperatorTypes.RPow:
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     // The casts to scalar make pow, fmod, min and max pick the scalar overload
                     // even when an operand is an integer.
                     format = "pow((scalar){0}, (scalar){1})";
                     break;
 
-                case OperatorTypes.Mod:
+                case OperatorTypes.OP_REMAINDER:
                     format = "fmod((scalar){0}, (scalar){1})";
                     break;
 
-                case OperatorTypes.Min:
+                case OperatorTypes.OP_MIN:
                     format = "min((scalar){0}, (scalar){1})";
                     break;
 
-                case OperatorTypes.Max:
+                case OperatorTypes.OP_MAX:
                     format = "max((scalar){0}, (scalar){1})";
                     break;
 
-                case OperatorTypes.LessThan:
+                case OperatorTypes.OP_LESS:
                     format = "({0} < {1})";
                     break;
 
-                case OperatorTypes.LessThanEqual:
+                case OperatorTypes.OP_LESSOREQ:
                     format = "({0} <= {1})";
                     break;
 
-                case OperatorTypes.GreaterThan:
+                case OperatorTypes.OP_GREATER:
                     format = "({0} > {1})";
                     break;
 
-                case OperatorTypes.GreaterThanEqual:
+                case OperatorTypes.OP_GREATEROREQ:
                     format = "({0} >= {1})";
                     break;
 
-                case OperatorTypes.Equal:
+                case OperatorTypes.OP_EQUAL:
                     format = "({0} == {1})";
                     break;
 
-                case OperatorTypes.NotEqual:
+                case OperatorTypes.OP_NOTEQUAL:
                     format = "({0} != {1})";
                     break;
 
                 // Scalars are normalized to truth values with "!= 0" so that Xor on two nonzero
                 // values gives 0.
-                case OperatorTypes.And:
+                case OperatorTypes.OP_LOG_AND:
                     format = "(({0} != 0) && ({1} != 0))";
                     break;
 
-                case OperatorTypes.Or:
+                case OperatorTypes.OP_LOG_OR:
                     format = "(({0} != 0) || ({1} != 0))";
                     break;
 
-                case OperatorTypes.Xor:
+                case OperatorTypes.OP_LOG_XOR:
                     format = "(({0} != 0) ^ ({1} != 0))";
                     break;
 
@@ -2376,7 +2371,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         private void opIntVec(OperatorTypes op, int vectorLength)
         {
-            if(op == OperatorTypes.Neg || op == OperatorTypes.Not)
+            if(op == OperatorTypes.OP_NEGATE || op == OperatorTypes.OP_INVERT)
             {
                 var tag = alloc(stack.Pop());
 
@@ -2416,12 +2411,12 @@ namespace Quasar.Compiler.Backends.LLVM
             }
             else
             {
-                if(op == OperatorTypes.Neg)
+                if(op == OperatorTypes.OP_NEGATE)
                 {
                     push(new ParametricExpression(int_TYPE, "(-{0})", Expression.Flags.Simple, stack.Pop()));
                     return;
                 }
-                else if(op == OperatorTypes.Not)
+                else if(op == OperatorTypes.OP_INVERT)
                 {
                     push(new ParametricExpression(int_TYPE, "(!{0})", Expression.Flags.Simple, stack.Pop()));
                     return;
@@ -2436,84 +2431,84 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch(op)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     format = "({0} + {1})";
                     break;
 
-                case OperatorTypes.Sub:
+                case OperatorTypes.OP_SUB:
                     format = "({0} - {1})";
                     break;
 
-                case OperatorTypes.Mul:
-                case OperatorTypes.RMul:
+                case OperatorTypes.OP_MULTIPLY:
+                case OperatorTypes.OP_PW_MULTIPLY:
                     format = "({0} * {1})";
                     break;
                     
-                case OperatorTypes.Div:
-                case OperatorTypes.RDiv:
+                case OperatorTypes.OP_DIVIDE:
+                case OperatorTypes.OP_PW_DIVIDE:
                     format = "({0} / {1})";
                     break;
 
-                case OperatorTypes.And:
+                case OperatorTypes.OP_LOG_AND:
                     format = "({0} & {1})";
                     break;
 
-                case OperatorTypes.Or:
+                case OperatorTypes.OP_LOG_OR:
                     format = "({0} | {1})";
                     break;
 
-                case OperatorTypes.Xor:
+                case OperatorTypes.OP_LOG_XOR:
                     format = "({0} ^ {1})";
                     break;
 
-                case OperatorTypes.Mod:
+                case OperatorTypes.OP_REMAINDER:
                     format = "({0} % {1})";
                     break;
 
-                case OperatorTypes.Pow:
-                case OperatorTypes.RPow:
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     // powii is called by name here. It is expected from the included header, since
                     // this generator never declares it.
                     format = "powii({0}, {1})";
                     break;
 
-                case OperatorTypes.LessThan:
+                case OperatorTypes.OP_LESS:
                     format = "({0} < {1})";
                     break;
 
-                case OperatorTypes.LessThanEqual:
+                case OperatorTypes.OP_LESSOREQ:
                     format = "({0} <= {1})";
                     break;
 
-                case OperatorTypes.GreaterThan:
+                case OperatorTypes.OP_GREATER:
                     format = "({0} > {1})";
                     break;
 
-                case OperatorTypes.GreaterThanEqual:
+                case OperatorTypes.OP_GREATEROREQ:
                     format = "({0} >= {1})";
                     break;
 
-                case OperatorTypes.Equal:
+                case OperatorTypes.OP_EQUAL:
                     format = "({0} == {1})";
                     break;
 
-                case OperatorTypes.NotEqual:
+                case OperatorTypes.OP_NOTEQUAL:
                     format = "({0} != {1})";
                     break;
 
-                case OperatorTypes.ShiftLeft:
+                case OperatorTypes.OP_SHIFTLEFT:
                     format = "({0} << {1})";
                     break;
 
-                case OperatorTypes.ShiftRight:
+                case OperatorTypes.OP_SHIFTRIGHT:
                     format = "({0} >> {1})";
                     break;
 
-                case OperatorTypes.Min:
+                case OperatorTypes.OP_MIN:
                     format = "min((int){0}, (int){1})";
                     break;
 
-                case OperatorTypes.Max:
+                case OperatorTypes.OP_MAX:
                     format = "max((int){0}, (int){1})";
                     break;
 
@@ -2530,7 +2525,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         public void opLogical(OperatorTypes op)
         {
-            if(op == OperatorTypes.Not)
+            if(op == OperatorTypes.OP_INVERT)
             {
                 push(new ParametricExpression(int_TYPE, "(!{0})", Expression.Flags.Simple, stack.Pop()));
                 return;
@@ -2542,15 +2537,15 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch(op)
             {
-                case OperatorTypes.And:
+                case OperatorTypes.OP_LOG_AND:
                     format = "({0} && {1})";
                     break;
 
-                case OperatorTypes.Or:
+                case OperatorTypes.OP_LOG_OR:
                     format = "({0} || {1})";
                     break;
 
-                case OperatorTypes.Xor:
+                case OperatorTypes.OP_LOG_XOR:
                     format = "({0} ^ {1})";
                     break;
 
@@ -2834,7 +2829,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         public void opComplex(OperatorTypes op)
         {
-            if(op == OperatorTypes.Neg)
+            if(op == OperatorTypes.OP_NEGATE)
             {
                 push(new ParametricExpression(complex_TYPE, "cplx_negate({0})", stack.Pop()));
                 return;
@@ -2847,35 +2842,35 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch(op)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     format = "cplx_add({0}, {1})";
                     break;
 
-                case OperatorTypes.Sub:
+                case OperatorTypes.OP_SUB:
                     format = "cplx_sub({0}, {1})";
                     break;
 
-                case OperatorTypes.Mul:
-                case OperatorTypes.RMul:
+                case OperatorTypes.OP_MULTIPLY:
+                case OperatorTypes.OP_PW_MULTIPLY:
                     format = "cplx_mul({0}, {1})";
                     break;
                     
-                case OperatorTypes.Div:
-                case OperatorTypes.RDiv:
+                case OperatorTypes.OP_DIVIDE:
+                case OperatorTypes.OP_PW_DIVIDE:
                     format = "cplx_div({0}, {1})";
                     break;
 
-                case OperatorTypes.Pow:
-                case OperatorTypes.RPow:
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     format = "cplx_pow({0}, {1})";
                     break;
 
-                case OperatorTypes.Equal:
+                case OperatorTypes.OP_EQUAL:
                     format = "cplx_equal({0}, {1})";
                     retval = int_TYPE;
                     break;
 
-                case OperatorTypes.NotEqual:
+                case OperatorTypes.OP_NOTEQUAL:
                     format = "cplx_notequal({0}, {1})";
                     retval = int_TYPE;
                     break;
@@ -2895,35 +2890,35 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch(op)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     format = "cplx_addcr({0}, {1})";
                     break;
 
-                case OperatorTypes.Sub:
+                case OperatorTypes.OP_SUB:
                     format = "cplx_subcr({0}, {1})";
                     break;
 
-                case OperatorTypes.Mul:
-                case OperatorTypes.RMul:
+                case OperatorTypes.OP_MULTIPLY:
+                case OperatorTypes.OP_PW_MULTIPLY:
                     format = "cplx_mulcr({0}, {1})";
                     break;
                     
-                case OperatorTypes.Div:
-                case OperatorTypes.RDiv:
+                case OperatorTypes.OP_DIVIDE:
+                case OperatorTypes.OP_PW_DIVIDE:
                     format = "cplx_divcr({0}, {1})";
                     break;
 
-                case OperatorTypes.Pow:
-                case OperatorTypes.RPow:
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     format = "cplx_powcr({0}, {1})";
                     break;
 
-                case OperatorTypes.Equal:
+                case OperatorTypes.OP_EQUAL:
                     format = "cplx_equalcr({0}, {1})";
                     retval = int_TYPE;
                     break;
 
-                case OperatorTypes.NotEqual:
+                case OperatorTypes.OP_NOTEQUAL:
                     format = "cplx_notequalcr({0}, {1})";
                     retval = int_TYPE;
                     break;
@@ -2944,35 +2939,35 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch(op)
             {
-                case OperatorTypes.Add:
+                case OperatorTypes.OP_ADD:
                     format = "cplx_addrc({0}, {1})";
                     break;
 
-                case OperatorTypes.Sub:
+                case OperatorTypes.OP_SUB:
                     format = "cplx_subrc({0}, {1})";
                     break;
 
-                case OperatorTypes.Mul:
-                case OperatorTypes.RMul:
+                case OperatorTypes.OP_MULTIPLY:
+                case OperatorTypes.OP_PW_MULTIPLY:
                     format = "cplx_mulrc({0}, {1})";
                     break;
                     
-                case OperatorTypes.Div:
-                case OperatorTypes.RDiv:
+                case OperatorTypes.OP_DIVIDE:
+                case OperatorTypes.OP_PW_DIVIDE:
                     format = "cplx_divrc({0}, {1})";
                     break;
 
-                case OperatorTypes.Pow:
-                case OperatorTypes.RPow:
+                case OperatorTypes.OP_POW:
+                case OperatorTypes.OP_PW_POW:
                     format = "cplx_powrc({0}, {1})";
                     break;
 
-                case OperatorTypes.Equal:
+                case OperatorTypes.OP_EQUAL:
                     format = "cplx_equalrc({0}, {1})";
                     retval = int_TYPE;
                     break;
 
-                case OperatorTypes.NotEqual:
+                case OperatorTypes.OP_NOTEQUAL:
                     format = "cplx_notequalrc({0}, {1})";
                     retval = int_TYPE;
                     break;
@@ -3640,32 +3635,32 @@ namespace Quasar.Compiler.Backends.LLVM
 
         public void mulScalar()
         {
-            opScalar(OperatorTypes.Mul);
+            opScalar(OperatorTypes.OP_MULTIPLY);
         }
 
         public void addScalar()
         {
-            opScalar(OperatorTypes.Add);
+            opScalar(OperatorTypes.OP_ADD);
         }
 
         public void mulInt()
         {
-            opInt(OperatorTypes.Mul);
+            opInt(OperatorTypes.OP_MULTIPLY);
         }
 
         public void addInt()
         {
-            opInt(OperatorTypes.Add);
+            opInt(OperatorTypes.OP_ADD);
         }
 
         public void addComplex()
         {
-            opComplex(OperatorTypes.Add);
+            opComplex(OperatorTypes.OP_ADD);
         }
 
         public void mulComplex()
         {
-            opComplex(OperatorTypes.Mul);
+            opComplex(OperatorTypes.OP_MULTIPLY);
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using Quasar.Compiler.Backends.CUDA;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.Compiler.Instructions;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Backends.Templates;
@@ -146,10 +145,10 @@ namespace Quasar.Compiler.Backends.VivadoHLS
         {
             switch (type.type)
             {
-                case KTypeId.SCALAR:
+                case KTypeId.scalar:
                     return "scalar";
 
-                case KTypeId.INT:
+                case KTypeId.iscalar:
                     {
                         if (type.type_info != null)
                         {
@@ -163,18 +162,18 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         return "int";
                     }
 
-                case KTypeId.COMPLEX:
+                case KTypeId.cscalar:
                     return "complex";
 
                     // vector type
-                case KTypeId.VECTOR_TYPEID:
+                case KTypeId.vec:
                     {
                         // Lengths up to 4 use fixed names such as "scalar3"; longer vectors use
                         // the generic "scalarN<6> " form, which keeps a trailing space.
                         return string.Format(type.length > 4 ? "scalarN<{0}> " : "scalar{0}", type.length);
                     }
 
-                case KTypeId.MATRIX:
+                case KTypeId.mat:
                     {
                         // generic integer
                         switch (type.precision)
@@ -202,15 +201,14 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         }
                     }
 
-                case KTypeId.COMPLEX_TYPEID:
                     {
                         return string.Format(type.length > 4 ? "complexN<{0}> " : "complex{0}", type.length);
                     }
 
-                case KTypeId.CUSTOM_TYPEID:
+                case KTypeId.typed_object:
                     return string.Format(type.is_pointerref() ? "{0}*" : "{0}", DecorateClassName(type.type_info));
 
-                case KTypeId.QUASAR_TYPEID:
+                case KTypeId.type_info:
                     if (type.type_info is HLSTypeInfo)
                     {
                         var hlsType = (HLSTypeInfo)type.type_info;                        
@@ -227,28 +225,28 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
             // Single-index access on short vector types goes through the vector indexer, not C
             // array syntax. The result type follows the vector family: SCALAR, INT or COMPLEX.
-            if (indices.Length == 1 && matrix.type == KTypeId.VECTOR_TYPEID)
+            if (indices.Length == 1 && matrix.type == KTypeId.vec)
             {
                 var indexVar = GetVariable(indices[0]);
-                var resultVar = CreateVariable(new KRef(KTypeId.SCALAR));
+                var resultVar = CreateVariable(new KRef(KTypeId.scalar));
 
                 AddAssignmentStatement(resultVar, "{0}", GetVectorIndexer(matrixVar, indexVar, IndexerTypes.Get));
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.MATRIX)
+            if (indices.Length == 1 && matrix.type == KTypeId.mat)
             {
                 var indexVar = GetVariable(indices[0]);
-                var resultVar = CreateVariable(new KRef(KTypeId.INT));
+                var resultVar = CreateVariable(new KRef(KTypeId.iscalar));
 
                 AddAssignmentStatement(resultVar, "{0}", GetVectorIndexer(matrixVar, indexVar, IndexerTypes.Get));
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.COMPLEX_TYPEID)
+            if (indices.Length == 1 && matrix.type == KTypeId.cscalar)
             {
                 var indexVar = GetVariable(indices[0]);
-                var resultVar = CreateVariable(new KRef(KTypeId.COMPLEX));
+                var resultVar = CreateVariable(new KRef(KTypeId.cscalar));
 
                 AddAssignmentStatement(resultVar, "{0}", GetVectorIndexer(matrixVar, indexVar, IndexerTypes.Get));
 
@@ -265,7 +263,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                 // Custom types that are not value types are bound by reference ("&name" in the
                 // declarations), so that an element read aliases the array slot instead of copying
                 // it.
-                if (elementType.type == KTypeId.CUSTOM_TYPEID && ((elementType.type_info.flags & QTypeInfo.Flags.CUSTOM_VALUE_TYPE) == 0))
+                if (elementType.type == KTypeId.typed_object && ((elementType.type_info.flags & QTypeInfo.Flags.CUSTOM_VALUE_TYPE) == 0))
                 {
                     resultVar.byRef = true;
                 }
@@ -291,12 +289,12 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
         public override KRef EmitMatrixElementWrite(KRef matrix, KRef[] indices, KRefId value)
         {
-            if (indices.Length == 1 && matrix.type == KTypeId.VECTOR_TYPEID)
+            if (indices.Length == 1 && matrix.type == KTypeId.vec)
             {
                 var matrixVar = GetVariable(matrix);
                 var indexVar = GetVariable(indices[0]);
                 var valueVar = GetVariable(value);
-                var resultVar = CreateVariable(new KRef(KTypeId.SCALAR));
+                var resultVar = CreateVariable(new KRef(KTypeId.scalar));
 
                 // The matrix is marked as written before the store is emitted, so later analysis
                 // treats it as modified.
@@ -306,12 +304,12 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.MATRIX)
+            if (indices.Length == 1 && matrix.type == KTypeId.mat)
             {
                 var matrixVar = GetVariable(matrix);
                 var indexVar = GetVariable(indices[0]);
                 var valueVar = GetVariable(value);
-                var resultVar = CreateVariable(new KRef(KTypeId.INT));
+                var resultVar = CreateVariable(new KRef(KTypeId.iscalar));
 
                 OnVariableWrite(matrixVar);
 
@@ -319,12 +317,12 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.COMPLEX_TYPEID)
+            if (indices.Length == 1 && matrix.type == KTypeId.cscalar)
             {
                 var matrixVar = GetVariable(matrix);
                 var indexVar = GetVariable(indices[0]);
                 var valueVar = GetVariable(value);
-                var resultVar = CreateVariable(new KRef(KTypeId.COMPLEX));
+                var resultVar = CreateVariable(new KRef(KTypeId.cscalar));
 
                 OnVariableWrite(matrixVar);
 
@@ -507,26 +505,24 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 switch (inArg.data.type)
                 {
-                    case KTypeId.MATRIX_TYPEID:
-                    case KTypeId.CMATRIX_TYPEID:
-                    case KTypeId.IMATRIX_TYPEID:
+                    case KTypeId.mat:
+                    case KTypeId.cmat:
                         // Matrix parameters become references to HLS stream types built from the
                         // element type, so arrays reach the kernel as streams.
                         writer.AddArgument("&" + argName, templateEngine.ProcessToString("hls_stream_type", TranslateTypeName(inArg.data.get_elem_type())));
                         break;
 
-                    case KTypeId.VECTOR_TYPEID:
-                    case KTypeId.MATRIX:
-                    case KTypeId.SCALAR:
-                    case KTypeId.INT:
+                    case KTypeId.vec:
+                    case KTypeId.scalar:
+                    case KTypeId.iscalar:
                         writer.AddArgument(argName, TranslateTypeName(inArg.data));
                         break;
-                    case KTypeId.FUNCTION:                           
+                    case KTypeId.lambda_expression:                           
                     default:
                         throw new NotSupportedException(string.Format("Vivado HLS back-end: parameters of type `{0}` are not supported!", inArg.data.GetTypeInfo().ToString()));
                 }
 
-                if (functionType != FunctionTypes.KERNEL || !KernelFunctionDefs.IsSpecialArg(argName))
+                if (functionType != FunctionTypes.KernelFunction || !KernelFunctionDefs.IsSpecialArg(argName))
                 {
                     declaredArgs.Add(Utils_II.KValueToArgumentDecl(inArg.data, argName));
                 }
@@ -561,7 +557,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 // Lambdas with several results return them through reference parameters, because
                 // C++ has only one return value.
-                if (returnValues.Length > 1 && functionType == FunctionTypes.LAMBDA)
+                if (returnValues.Length > 1 && functionType == FunctionTypes.HostFunction)
                 {
                     writer.AddArgument(string.Format("{0}({1})", ARG_VAR, returnValues[i].name), TranslateTypeName(TypeConverter(returnValues[i].type)) + "&");
                 }
@@ -569,7 +565,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
             // A lambda with a single result returns it directly; the "void" return type set at the
             // start is replaced with that result's type.
-            if (retValues.Length == 1 && functionType == FunctionTypes.LAMBDA)
+            if (retValues.Length == 1 && functionType == FunctionTypes.HostFunction)
             {
                 var returnValue = GetVariable(retValues.Last());
                 AddMiscStatement("return {0}", returnValue);
@@ -705,7 +701,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
             // Only kernels get a decorated native name; the descriptor keeps the undecorated one
             // set above.
-            if (functionType == FunctionTypes.KERNEL)
+            if (functionType == FunctionTypes.KernelFunction)
             {
                 writer.functionName = DecorateFunctionName(n.name);
             }
@@ -769,7 +765,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
             // non-kernels or when no such argument exists.
             int numThreads = 0;
 
-            if (functionType == FunctionTypes.KERNEL)
+            if (functionType == FunctionTypes.KernelFunction)
             {
                 foreach (var inArg in inArgs)
                 {
@@ -787,7 +783,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
         public override void CallExternalCompiler(BackEndTaskQueue taskQueue, string sourceFile, string[] linkFiles)
         {
             // save the resulting kernel file to disk
-            var sourceFileCU = program.GetFileName(CompiledProgram.FileTypes.VIVADO_HLS, typeEnvironment.ScalarType);
+            var sourceFileCU = program.GetFileName(CompiledProgram.FileTypes.VivadoHLSFile, typeEnvironment.ScalarType);
 
             // close the file
             Close();
@@ -832,7 +828,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                 var arg = args[i + 1];
 
                 // Type arguments are passed as their translated C++ type name, not as values.
-                if (arg.type == KTypeId.QUASAR_TYPEID)
+                if (arg.type == KTypeId.type_info)
                 {
                     parameters[i] = new CuKernelFunctionGenAlias.ConstantExpr<string>(TranslateTypeName(TypeConverter(arg.GetTypeInfo())));
                     continue;
@@ -844,10 +840,10 @@ namespace Quasar.Compiler.Backends.VivadoHLS
             var hlsType = new HLSTypeInfo();
             // The type expression is first bound to a variable, then instantiated with "()".
             // HLSTypeInfo keeps that variable so TranslateTypeName can print the type.
-            var hlsTypeVar = GetVariable(EmitExpression(type, new KRef(KTypeId.QUASAR_TYPEID) { type_info = hlsType }, parameters));
+            var hlsTypeVar = GetVariable(EmitExpression(type, new KRef(KTypeId.type_info) { type_info = hlsType }, parameters));
             hlsType.type = hlsTypeVar;
 
-            var hlsInstance = EmitExpression("{0}()", new KRef(KTypeId.QUASAR_TYPEID) { type_info = hlsType }, new CuKernelFunctionGenAlias.Expression[] { hlsTypeVar });
+            var hlsInstance = EmitExpression("{0}()", new KRef(KTypeId.type_info) { type_info = hlsType }, new CuKernelFunctionGenAlias.Expression[] { hlsTypeVar });
 
             return new KRef[] { hlsInstance };
         }
@@ -857,7 +853,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
             public Variable type;
 
             public HLSTypeInfo()
-                : base(QValue.Types.QUASAR_TYPE)
+                : base(QValue.Types.QVT_TYPEINFO)
             {
             }
 

@@ -8,7 +8,6 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
   using Quasar.Compiler.KernelTransforms;
   using Quasar.Compiler.KernelTransforms.CodeAttributes;
   using Quasar.Computations;
-  using Quasar.Computations.Partitioning;
   using Quasar.TypeSystem;
 
   /// <summary>
@@ -130,7 +129,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
           if (it.symbol.type != SymbolTypes.ArrayIndexer)
             continue;
 
-          if (it.parent != null && it.parent.symbol.IsOperator(OperatorTypes.Assignment) && ReferenceEquals(it.parent.children[0], it)) {
+          if (it.parent != null && it.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && ReferenceEquals(it.parent.children[0], it)) {
             // Assignment:
             UnpackIndices.Apply(it, ktd);
             // Writes are moved by the minimum window offset so that output lines up with the
@@ -143,11 +142,11 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
             b.val(windowOffsetMin);
             b.constant(0);
             b.arrayIndexer(1);
-            b.op(OperatorTypes.Plus);
+            b.op(OperatorTypes.OP_ADD);
             b.val(windowOffsetMin);
             b.constant(1);
             b.arrayIndexer(1);
-            b.op(OperatorTypes.Plus);
+            b.op(OperatorTypes.OP_ADD);
 
             // Argument order for hls_write_streamval: element type, stream, row and column from
             // the window offset, the value being assigned, then $datadims, six arguments in all.

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Formatters;
-using Quasar.Compiler.Transforms;
-using InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using System.Diagnostics;
 
 namespace Quasar.Compiler.CodeFactory.ControlFlow
@@ -55,7 +54,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             // nested loops.
             foreach (var instruction in range.Reverse())
             {
-                if (instruction.Type == InstructionTypes.JumpIfFalse)
+                if (instruction.Type == InstructionTypes.II_JUMP_FALSE)
                 {
                     int thisInstructionPos;
                     if ((thisInstructionPos = instruction.Marker) >= 0)
@@ -186,7 +185,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                     case InstructionTypes.Leave:
                         break;
 
-                    case InstructionTypes.JumpIfFalse:
+                    case InstructionTypes.II_JUMP_FALSE:
 
                         //Detect while-loops
 
@@ -200,7 +199,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                             // exit target, and the instruction just before that target must jump
                             // back to this test. For example, a test at 10 with its exit at 14 and
                             // a back-jump at 13 qualifies.
-                            if (loopEndInstructionPos >= 0 && loopEndInstructionPos >= thisInstructionPos + 2 && endInstruction.Previous.Type == InstructionTypes.JumpAlways &&
+                            if (loopEndInstructionPos >= 0 && loopEndInstructionPos >= thisInstructionPos + 2 && endInstruction.Previous.Type == InstructionTypes.II_JUMP_LOCAL &&
                                 ReferenceEquals(((JumpAlways)endInstruction.Previous).JumpTarget, cur))
                             {
                                 var whileControl = new WhileLoop(cur, endInstruction.Previous);
@@ -252,8 +251,8 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                                 // Each else-if repeats the pattern: a JumpIfFalse whose previous
                                 // instruction jumps to the same end as the others. The chain stops
                                 // at the first block that breaks this pattern.
-                                while (endInstruction.Type == InstructionTypes.JumpIfFalse &&
-                                       endInstruction.Previous.Type == InstructionTypes.JumpAlways &&
+                                while (endInstruction.Type == InstructionTypes.II_JUMP_FALSE &&
+                                       endInstruction.Previous.Type == InstructionTypes.II_JUMP_LOCAL &&
                                        ReferenceEquals(((JumpAlways)endInstruction.Previous).JumpTarget, elseTarget) &&
                                        !ReferenceEquals(elseTarget, endInstruction) &&
                                        (elseTargetPos = elseTarget.Marker) >= 0 &&
@@ -273,7 +272,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
 
                                 // A final jump that goes past the first then-block's end marks an
                                 // else block running from here up to that jump target.
-                                if (endInstruction.Previous.Type == InstructionTypes.JumpAlways &&
+                                if (endInstruction.Previous.Type == InstructionTypes.II_JUMP_LOCAL &&
                                     ReferenceEquals(((JumpAlways)endInstruction.Previous).JumpTarget, elseTarget) &&
                                     (thisInstructionPos = elseTarget.Marker) >= 0 &&
                                     thisInstructionPos > outerMost)
@@ -317,7 +316,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                         }
                         break;
 
-                    case InstructionTypes.JumpAlways:
+                    case InstructionTypes.II_JUMP_LOCAL:
                         {
                             // Handle break & continue statements in loops
 
@@ -355,7 +354,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                         }
                         break;
 
-                    case InstructionTypes.Switch:
+                    case InstructionTypes.II_SWITCH:
                         {
 
                             var switchInstruction = (InstructionNodes.Switch)cur;
@@ -377,7 +376,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                         }
                         break;
 
-                    case InstructionTypes.Try:
+                    case InstructionTypes.II_TRY:
                         {
                             var tryInstruction = (InstructionNodes.Try)cur;
                             var tryControl = new ControlFlow.Try(tryInstruction, tryInstruction.End);
@@ -459,7 +458,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
 
                 foreach (InstructionNode inst in node.Range.LocalStatements)
                 {
-                    if (inst.Type == InstructionTypes.JumpAlways || inst.Type == InstructionTypes.JumpIfFalse)
+                    if (inst.Type == InstructionTypes.II_JUMP_LOCAL || inst.Type == InstructionTypes.II_JUMP_FALSE)
                     {
                         bool match(InstructionNode t)
                         {

@@ -1,5 +1,5 @@
 using System;
-using InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 
 namespace Quasar.Compiler.CodeFactory.ControlFlow
 {

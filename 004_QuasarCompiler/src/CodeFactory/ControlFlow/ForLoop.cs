@@ -54,7 +54,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             children.Add(new ControlStructureContainer() { parent = this });
 
             string auxName = "@t" + seed;
-            this.auxVarName = ExpressionTreeNodeUtils.MakeVariableRef(auxName, stepValue == null ? QTypeInfo.Scalar : QTypeInfo.VectorOfLength(QValue.Types.Int, 3, QTypeInfo.Flags.Strict));
+            this.auxVarName = ExpressionTreeNodeUtils.MakeVariableRef(auxName, stepValue == null ? QTypeInfo.Scalar : QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3, QTypeInfo.Flags.Strict));
 
             // Unit-step form: [iterator, aux] = [lower, upper]. The loop test is iterator <= aux,
             // and the increment is iterator + 1.
@@ -76,14 +76,14 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 tmp = new PostFixExpressionBuilder();
                 tmp.val(iteratorNode);
                 tmp.val(auxVarName);
-                tmp.op(OperatorTypes.LessThanEqual);
+                tmp.op(OperatorTypes.OP_LESSOREQ);
                 // On failure the test jumps to the terminator, which leaves the loop.
                 this.InsertBefore(End, new InstructionNodes.JumpIfFalse(lineNumber, ipost, tmp), this);
 
                 tmp = new PostFixExpressionBuilder();
                 tmp.val(iteratorNode);
                 tmp.constant(1);
-                tmp.op(OperatorTypes.Addition);
+                tmp.op(OperatorTypes.OP_ADD);
                 this.InsertBefore(End, new InstructionNodes.Expression(lineNumber, tmp), this);
 
                 // The back jump targets first.Next, the test, so the init runs only once.
@@ -123,7 +123,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                     tmp.val(iteratorNode);
                     tmp.constant(2);
                     tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
-                    tmp.op(OperatorTypes.LessThanEqual);
+                    tmp.op(OperatorTypes.OP_LESSOREQ);
                 }
                 else
                 {
@@ -131,14 +131,14 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                     tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
                     tmp.function("sign", 1, iteratorNode.TypeInfo);
                     tmp.val(iteratorNode);
-                    tmp.op(OperatorTypes.Multiplication, iteratorNode.TypeInfo);
+                    tmp.op(OperatorTypes.OP_MULTIPLY, iteratorNode.TypeInfo);
                     tmp.constant(1);
                     tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
                     tmp.function("sign", 1, iteratorNode.TypeInfo);
                     tmp.constant(2);
                     tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
-                    tmp.op(OperatorTypes.Multiplication, iteratorNode.TypeInfo);
-                    tmp.op(OperatorTypes.LessThanEqual, iteratorNode.TypeInfo);
+                    tmp.op(OperatorTypes.OP_MULTIPLY, iteratorNode.TypeInfo);
+                    tmp.op(OperatorTypes.OP_LESSOREQ, iteratorNode.TypeInfo);
                 }
                 this.InsertBefore(End, new InstructionNodes.JumpIfFalse(lineNumber, ipost, tmp), this);
 
@@ -146,7 +146,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 tmp.val(iteratorNode);
                 tmp.constant(1);
                 tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
-                tmp.op(OperatorTypes.Addition, iteratorNode.TypeInfo);
+                tmp.op(OperatorTypes.OP_ADD, iteratorNode.TypeInfo);
                 this.InsertBefore(End, new InstructionNodes.Expression(lineNumber, tmp), this);
 
                 // The back jump skips both the init and the iterator = aux[0] load and lands on
@@ -179,10 +179,10 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             get
             {
                 var test = first.Next;
-                if (test.Type == InstructionTypes.JumpIfFalse && test.Expr.symbol.IsComparisonOperator())
+                if (test.Type == InstructionTypes.II_JUMP_FALSE && test.Expr.symbol.IsComparisonOperator())
                     return test;
                 test = test.Next;
-                if (test.Type == InstructionTypes.JumpIfFalse && test.Expr.symbol.IsComparisonOperator())
+                if (test.Type == InstructionTypes.II_JUMP_FALSE && test.Expr.symbol.IsComparisonOperator())
                     return test;
                 return null;
             }
@@ -311,14 +311,14 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             if (ins.Next == null || ins.Next.Next == null)
                 return false;
             var test = ins.Next;
-            if (ins.Type != InstructionTypes.Expression || test.Type != InstructionTypes.JumpIfFalse)
+            if (ins.Type != InstructionTypes.II_EXPRESSION || test.Type != InstructionTypes.II_JUMP_FALSE)
                 return false;
             if (((InstructionNodes.JumpIfFalse)test).JumpTarget == null || ((InstructionNodes.JumpIfFalse)test).JumpTarget.Previous == null)
                 return false;
             // The increment is found two nodes before the exit target, skipping the back jump.
             // This matches the layout the constructor emits.
             var increment = ((InstructionNodes.JumpIfFalse)test).JumpTarget.Previous.Previous;
-            if (increment == null || increment.Type != InstructionTypes.Expression)
+            if (increment == null || increment.Type != InstructionTypes.II_EXPRESSION)
                 return false;
 
             if (ins.IsNop() || increment.IsNop() || test.IsNop())

@@ -78,10 +78,10 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
             // Roll through the expression
             foreach (ExpressionTreeNode node in expr) {
 
-                if (node.symbol.type == SymbolTypes.VARIABLE_REF || node.symbol.type == SymbolTypes.ARRAY_INDEXER_REF || node.symbol.type == SymbolTypes.VARIABLE_DECL) {
+                if (node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.ArrayIndexer || node.symbol.type == SymbolTypes.VariableDecl) {
 
                     // Variable references without a name are skipped
-                    if (node.symbol.type == SymbolTypes.VARIABLE_REF && string.IsNullOrEmpty((string)node.symbol.value))
+                    if (node.symbol.type == SymbolTypes.Variable && string.IsNullOrEmpty((string)node.symbol.value))
                         continue;
 
                     // Skip arguments to size()-like functions
@@ -95,7 +95,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
 
                         AddNode(outputs, node);
 
-                        if (node.symbol.type == SymbolTypes.VARIABLE_REF) {
+                        if (node.symbol.type == SymbolTypes.Variable) {
                             string varName = node.GetVariableName();
                             QTypeInfo ti = contextProvider != null ? contextProvider.GetLocalVariableType(varName) : null;
                             if (ti == null) ti = QTypeInfo.Unspecified;
@@ -109,7 +109,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                         AddNode(outputs, node);
                         AddNode(inputs, node);
 
-                        if (node.symbol.type == SymbolTypes.VARIABLE_REF) {
+                        if (node.symbol.type == SymbolTypes.Variable) {
                             string varName = node.GetVariableName();
                             QTypeInfo ti = contextProvider != null ? contextProvider.GetLocalVariableType(varName) : null;
                             if (ti == null) ti = QTypeInfo.Unspecified;
@@ -130,7 +130,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
 
                         // For a plain variable read, a copy typed from the context is also added
                         // so it can be compared with the typed references made for other nodes.
-                        if (node.symbol.type == SymbolTypes.VARIABLE_REF) {
+                        if (node.symbol.type == SymbolTypes.Variable) {
                             string varName = node.GetVariableName();
                             QTypeInfo ti = contextProvider != null ? contextProvider.GetLocalVariableType(varName) : null;
                             if (ti == null) ti = QTypeInfo.Unspecified;
@@ -152,11 +152,11 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                     
                     // Assigning through a function-call form on the left side writes the called
                     // variable, and through a DOT it also reads it.
-                    if (node.symbol.type == SymbolTypes.FUNCTION_REF) {
+                    if (node.symbol.type == SymbolTypes.Referencer) {
                         if (node.parent != null && node.parent.symbol.IsAssignmentOperator() && object.ReferenceEquals(node, node.parent.children[0])) {
                             
                             ExpressionTreeNode fNode = node.children[0];
-                            if (fNode.symbol.type == SymbolTypes.ARRAY_INDEXER_REF || fNode.symbol.type == SymbolTypes.VARIABLE_REF) {
+                            if (fNode.symbol.type == SymbolTypes.ArrayIndexer || fNode.symbol.type == SymbolTypes.Variable) {
 
 
                                 string varName = fNode.GetVariableName();
@@ -177,9 +177,9 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                         if (node.parent != null && node.parent.parent != null && node.parent.IsReferencer() && node.parent.parent.symbol.IsAssignmentOperator()) {
 
                             foreach (ExpressionTreeNode child in node.children[0]) {
-                                if (child.symbol.type == SymbolTypes.ARRAY_INDEXER_REF || child.symbol.type == SymbolTypes.VARIABLE_REF) {
+                                if (child.symbol.type == SymbolTypes.ArrayIndexer || child.symbol.type == SymbolTypes.Variable) {
 
-                                    if (child.parent.symbol.type == SymbolTypes.VARIABLE_REF) continue;
+                                    if (child.parent.symbol.type == SymbolTypes.Variable) continue;
 
                                     string varName = child.GetVariableName();
                                     QTypeInfo ti = contextProvider != null ? contextProvider.GetLocalVariableType(varName) : null;
@@ -197,9 +197,9 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                             if (opNode != null) {
 
                                 foreach (ExpressionTreeNode child in node.children[0]) {
-                                    if (child.symbol.type == SymbolTypes.ARRAY_INDEXER_REF || child.symbol.type == SymbolTypes.VARIABLE_REF) {
+                                    if (child.symbol.type == SymbolTypes.ArrayIndexer || child.symbol.type == SymbolTypes.Variable) {
 
-                                        if (child.parent.symbol.type == SymbolTypes.VARIABLE_REF) continue;
+                                        if (child.parent.symbol.type == SymbolTypes.Variable) continue;
 
                                         string varName = child.GetVariableName();
                                         QTypeInfo ti = contextProvider != null ? contextProvider.GetLocalVariableType(varName) : null;
@@ -231,7 +231,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
             for (; node != null; node = node.parent) {
 
                 // If a variable reference is reached first, then exit
-                if (node.parent != null && node.parent.symbol.type == SymbolTypes.VARIABLE_REF)
+                if (node.parent != null && node.parent.symbol.type == SymbolTypes.Variable)
                     return null;
 
                 // An assignment node parent must be reached
@@ -292,8 +292,8 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                     return Validity.Unsatisfiable;
                 }
 
-            } else if (a.symbol.type == SymbolTypes.VARIABLE_REF && b.symbol.type == SymbolTypes.ARRAY_INDEXER_REF ||
-                a.symbol.type == SymbolTypes.ARRAY_INDEXER_REF && b.symbol.type == SymbolTypes.VARIABLE_REF) {
+            } else if (a.symbol.type == SymbolTypes.Variable && b.symbol.type == SymbolTypes.ArrayIndexer ||
+                a.symbol.type == SymbolTypes.ArrayIndexer && b.symbol.type == SymbolTypes.Variable) {
 
                 // A plain variable and an array element are treated as distinct storage.
                 return Validity.Unsatisfiable;
@@ -311,7 +311,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                 // try solving: a-b!=0 with the SAT solver
                 ExpressionTreeNode an = a.DeepCopy();
                 an.Subtract(b.DeepCopy());
-                an.BinaryOperation(ExpressionTreeNodeUtils.MakeConstant(0), OperatorTypes.NOTEQ);
+                an.BinaryOperation(ExpressionTreeNodeUtils.MakeConstant(0), OperatorTypes.OP_NOTEQUAL);
                 // Constants are folded first so the solver sees the simplest form of a-b!=0.
                 CodeBlock.PrecalculateConstants(an);
                 return tvs.IsSatisfiable(an);

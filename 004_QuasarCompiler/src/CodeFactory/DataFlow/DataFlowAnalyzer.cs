@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InformationFlow;
 using Quasar.Compiler.CodeFactory.ControlFlow;
 using System.Diagnostics;
 

@@ -6,8 +6,6 @@ using System.Text;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
-using Quasar.Native;
-using Quasar.Simulator;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.CodeFactory.Tools
@@ -71,19 +69,19 @@ namespace Quasar.Compiler.CodeFactory.Tools
             Action<ExpressionTreeNode, int> impl = null;
             impl = (n, sign) =>
             {
-                if (n.symbol.IsOperator(OperatorTypes.ADD))
+                if (n.symbol.IsOperator(OperatorTypes.OP_ADD))
                 {
                     foreach (var child in n.children)
                         impl(child, sign);
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.SUBTRACT))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_SUB))
                 {
                     impl(n.children[0], sign);
                     // The subtrahend flips the sign inherited from above, so nested subtractions
                     // compose correctly.
                     impl(n.children[1], -sign);
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.MINUS))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_SUB))
                 {
                     impl(n.children[0], -sign);
                 }
@@ -108,12 +106,12 @@ namespace Quasar.Compiler.CodeFactory.Tools
             var m_sign = 1;
             impl = (n) =>
             {
-                if (n.symbol.IsOperator(OperatorTypes.MULTIPLY) || n.symbol.IsOperator(OperatorTypes.POINTWISE_MULTIPLY))
+                if (n.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || n.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY))
                 {
                     foreach (var child in n.children)
                         impl(child);
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.MINUS))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_SUB))
                 {
                     m_sign = -m_sign;
                     impl(n.children[0]);
@@ -143,9 +141,9 @@ namespace Quasar.Compiler.CodeFactory.Tools
         {
             // Post-order so children are expanded before their parent, letting one pass distribute
             // nested sums from the leaves upward.
-            node.Visit(ExpressionTreeNode.VisitingStrategy.POST_ORDER, (n) =>
+            node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (n) =>
             {
-                if (n.symbol.IsOperator(OperatorTypes.POINTWISE_MULTIPLY) || n.symbol.IsOperator(OperatorTypes.MULTIPLY))
+                if (n.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) || n.symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
                 {
                     if (n.children.Length == 2)
                     {
@@ -163,7 +161,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                             {
                                 for (var j = 0; j < p1.Length; j++)
                                 {
-                                    if (n.symbol.IsOperator(OperatorTypes.MULTIPLY))
+                                    if (n.symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
                                         newops.Add(p0[i].DeepCopy().Multiply(p1[j].DeepCopy(), n.TypeInfo));
                                     else
                                         newops.Add(p0[i].DeepCopy().PointwiseMultiply(p1[j].DeepCopy(), n.TypeInfo));
@@ -178,9 +176,9 @@ namespace Quasar.Compiler.CodeFactory.Tools
                 // outside.
                 if (n.symbol.type == SymbolTypes.Function && (string)n.symbol.value == "transpose" && n.children.Length == 1)
                 {
-                    if (n.children[0].symbol.IsOperator(OperatorTypes.MULTIPLY)
-                        || (n.children[0].symbol.IsOperator(OperatorTypes.MINUS)
-                            && n.children[0].children[0].symbol.IsOperator(OperatorTypes.MULTIPLY)))
+                    if (n.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY)
+                        || (n.children[0].symbol.IsOperator(OperatorTypes.OP_SUB)
+                            && n.children[0].children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY)))
                     {
                         int sign;
                         var factors = ExtractFactors(n.children[0], out sign);
@@ -415,11 +413,11 @@ namespace Quasar.Compiler.CodeFactory.Tools
             if (first)
             {
                 if (t.sign < 0)
-                    builder.op(OperatorTypes.MINUS, t.type);
+                    builder.op(OperatorTypes.OP_SUB, t.type);
             }
             else
             {
-                builder.op(t.sign >= 0 ? OperatorTypes.ADD : OperatorTypes.SUBTRACT, t.type);
+                builder.op(t.sign >= 0 ? OperatorTypes.OP_ADD : OperatorTypes.OP_SUB, t.type);
             }
         }
     }

@@ -50,7 +50,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
             string var;
             if (node.IsVariableRef(out var) && var == ":")
                 return All;
-            else if (node.symbol.IsOperator(OperatorTypes.SEQ_START_END))
+            else if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOT))
                 return new SymSequence(node.children[0], node.children[1], null);
             else if (node.symbol.IsOperator(OperatorTypes.SEQ_START_STEP_END))
                 return new SymSequence(node.children[0], node.children[2], node.children[1]);

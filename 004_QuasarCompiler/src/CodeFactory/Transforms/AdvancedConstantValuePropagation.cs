@@ -156,7 +156,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // same variable as the target, and the type is scalar.
                 if (expr.symbol.IsOperator(OperatorTypes.@do) &&
                     expr.children[0].IsVariableRef() &&
-                    expr.children[1].symbol.type == SymbolTypes.operation &&
+                    expr.children[1].symbol.type == SymbolTypes.Operator &&
                     IsAtomizableOperator((OperatorTypes)expr.children[1].symbol.value) &&
                     expr.children[1].children[0].IsVariableRef() &&
                     expr.children[1].children[0].GetVariableName() == expr.children[0].GetVariableName() &&
@@ -183,8 +183,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             // Depends on the declaration order of OperatorTypes, so every operator from add
             // through notequal counts as atomizable.
-            return op >= OperatorTypes.add &&
-                   op <= OperatorTypes.notequal;
+            return op >= OperatorTypes.OP_ADD &&
+                   op <= OperatorTypes.OP_NOTEQUAL;
         }
 
         /// <summary>
@@ -199,13 +199,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var src = node.children[1];
 
                 // simple constant assignment, or component-based (no function calls or variable refs)
-                if (src.symbol.type == SymbolTypes.@const ||
-                    src.symbol.type == SymbolTypes.mempart ||
-                    src.symbol.type == SymbolTypes.constcast)
+                if (src.symbol.type == SymbolTypes.Scalar ||
+                    src.symbol.type == SymbolTypes.MemberReference ||
+                    src.symbol.type == SymbolTypes.TypeCheck)
                 {
                     return true;
                 }
-                else if (src.symbol.type == SymbolTypes.@new && src.children.All(s => s.symbol.type == SymbolTypes.@const) && ((string)src.symbol.value != string.Empty || src.children.All(s => s.symbol.type == SymbolTypes.@const)))
+                else if (src.symbol.type == SymbolTypes.@new && src.children.All(s => s.symbol.type == SymbolTypes.Scalar) && ((string)src.symbol.value != string.Empty || src.children.All(s => s.symbol.type == SymbolTypes.Scalar)))
                 {
                     return true;
                 }

@@ -143,7 +143,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                         InstructionRange.SkipLocalDefinitions(ref ins);
 
                                         var data = insData[ins];
-                                        if (ins.DataFlow == null || ins.Type == InstructionTypes.JumpTarget || ins.IsCodeAttribute())
+                                        if (ins.DataFlow == null || ins.Type == InstructionTypes.II_METADATA || ins.IsCodeAttribute())
                                         {
                                             data.marker = false;
                                             continue;
@@ -472,7 +472,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             if (node.symbol.type == SymbolTypes.Operator)
             {
-                if (node.symbol.IsOperator(OperatorTypes.DivideAssign) || node.symbol.IsOperator(OperatorTypes.MultiplyAssign))
+                if (node.symbol.IsOperator(OperatorTypes.OP_DIVIDE_ASSIGN) || node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY_ASSIGN))
                     return Validity.Unsatisfiable;
 
                 if(node.symbol.IsAssignmentOperator())
@@ -763,14 +763,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             // Reduce common standalone assignment operators only.
             // assignment operations are not standalone operators
-            if (expr.symbol.IsOperator(OperatorTypes.Assign))
+            if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 expr = expr.DeepCopy();
                 AtomizingScalarOperations.Process(expr, true, true, false);
             }
 
             double value;
-            if (expr.symbol.IsOperator(OperatorTypes.AddAssign) &&
+            if (expr.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) &&
                 expr.children[1].IsConstantScalar(out value))
             {
                 recursivePattern = RecursivePattern.LoopCount;
@@ -778,7 +778,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             }
 
             // polynomial
-            if (expr.symbol.IsOperator(OperatorTypes.AddAssign))
+            if (expr.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN))
             {
                 // The polynomial closed form counts (U - L + 1) iterations per loop and sums
                 // iterators from L to U, so it only holds for loops stepping by 1 or with no step
@@ -804,7 +804,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         ExpressionTreeNode TransformRecursivePattern(ExpressionTreeNode expr, RecursivePattern recursivePattern, ForLoop[] forLoops)
         {
-            if (expr.symbol.IsOperator(OperatorTypes.Assign))
+            if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 expr = expr.DeepCopy();
                 AtomizingScalarOperations.Process(expr, true, true, false);
@@ -832,13 +832,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // The first trip count starts the product; each later one multiplies
                             // into it, giving the total number of executions of the nested body.
                             if(fl2 != forLoops[0])
-                                exprBuilder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                                exprBuilder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                         }
                         
-                        exprBuilder.op(OperatorTypes.Multiply, expr.TypeInfo);
-                        exprBuilder.op(OperatorTypes.Add, expr.TypeInfo);
+                        exprBuilder.op(OperatorTypes.OP_MULTIPLY, expr.TypeInfo);
+                        exprBuilder.op(OperatorTypes.OP_ADD, expr.TypeInfo);
 
-                        exprBuilder.op(OperatorTypes.Assign, expr.TypeInfo);
+                        exprBuilder.op(OperatorTypes.OP_ASSIGN, expr.TypeInfo);
 
                         break;
                     }
@@ -860,19 +860,19 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             {
                                 exprBuilder.val(fl2.upperboundNode);
                                 exprBuilder.val(fl2.lowerboundNode);
-                                exprBuilder.op(OperatorTypes.Subtract, QTypeInfo.Int);
+                                exprBuilder.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                                 exprBuilder.constant(1);
-                                exprBuilder.op(OperatorTypes.Add, QTypeInfo.Int);
+                                exprBuilder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 
                                 // Trip counts of the second and later loops are multiplied onto
                                 // the running product so that only one count value stays on the
                                 // builder stack.
                                 if (fl2 != forLoops[0])
-                                    exprBuilder.op(OperatorTypes.Multiply, QTypeInfo.Int);
+                                    exprBuilder.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                             }
 
-                            exprBuilder.op(OperatorTypes.Multiply, expr.TypeInfo);
-                            exprBuilder.op(OperatorTypes.Add, expr.TypeInfo);
+                            exprBuilder.op(OperatorTypes.OP_MULTIPLY, expr.TypeInfo);
+                            exprBuilder.op(OperatorTypes.OP_ADD, expr.TypeInfo);
                         }
 
                         for (int i = 0; i < pol.coeff.Length; i++)
@@ -883,25 +883,25 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 var fl2 = forLoops[i];
                                 exprBuilder.val(pol.coeff[i]);
                                 exprBuilder.constant(0.5);
-                                exprBuilder.op(OperatorTypes.Multiply, expr.TypeInfo);
+                                exprBuilder.op(OperatorTypes.OP_MULTIPLY, expr.TypeInfo);
 
                                 exprBuilder.val(fl2.lowerboundNode);
                                 exprBuilder.val(fl2.upperboundNode);
-                                exprBuilder.op(OperatorTypes.Add, QTypeInfo.Int);
-                                exprBuilder.op(OperatorTypes.Multiply, expr.TypeInfo);
+                                exprBuilder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
+                                exprBuilder.op(OperatorTypes.OP_MULTIPLY, expr.TypeInfo);
 
                                 exprBuilder.val(fl2.upperboundNode);
                                 exprBuilder.val(fl2.lowerboundNode);
-                                exprBuilder.op(OperatorTypes.Subtract, QTypeInfo.Int);
+                                exprBuilder.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                                 exprBuilder.constant(1);
-                                exprBuilder.op(OperatorTypes.Add, QTypeInfo.Int);
-                                exprBuilder.op(OperatorTypes.Multiply, expr.TypeInfo);
+                                exprBuilder.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
+                                exprBuilder.op(OperatorTypes.OP_MULTIPLY, expr.TypeInfo);
 
-                                exprBuilder.op(OperatorTypes.Add, expr.TypeInfo);
+                                exprBuilder.op(OperatorTypes.OP_ADD, expr.TypeInfo);
                             }
                         }
 
-                        exprBuilder.op(OperatorTypes.Assign, expr.TypeInfo);
+                        exprBuilder.op(OperatorTypes.OP_ASSIGN, expr.TypeInfo);
                     }
                     break;
 

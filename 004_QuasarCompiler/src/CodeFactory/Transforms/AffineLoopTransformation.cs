@@ -8,7 +8,6 @@ using Quasar.Compiler.CodeFactory.ControlFlow;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.Compiler.Compositions;
 
 namespace Quasar.Compiler.CodeFactory.Transforms
 {
@@ -61,7 +60,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
-            return TransformHelper(cb, contextProvider, true) ? Validity.Beneficial : Validity.NotApplicable;
+            return TransformHelper(cb, contextProvider, true) ? Validity.Valid : Validity.Unsatisfiable;
         }
 
         public bool Transform(CodeBlock cb, IContextProvider contextProvider)
@@ -114,7 +113,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			// look for break and continue statements inside the loop body
 			foreach (var ins in multiDimForLoop.Body)
 			{
-				if (ins.Type == InstructionTypes.Cjump || ins.Type == InstructionTypes.Jump)
+				if (ins.Type == InstructionTypes.II_JUMP_FALSE || ins.Type == InstructionTypes.II_JUMP_LOCAL)
 				{
 					if (!ins.IsNop())
 					{
@@ -499,7 +498,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     continue;
                 }
                 // In the case of computational loop with embedded marker comments, skip the marker
-                if (i > 1 && ins.Type == InstructionTypes.Call && ins.Expr.IsCodeAttribute ())
+                if (i > 1 && ins.Type == InstructionTypes.II_EXPRESSION && ins.Expr.IsCodeAttribute ())
                 {
                     ins = ins.Next;
                     continue;
@@ -540,13 +539,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var loop = forLoop.elem[i];
                 boundsCheckExpr.val(loop.iteratorNode);
                 boundsCheckExpr.val(loop.lowerboundNode);
-                boundsCheckExpr.op(OperatorTypes.GreaterThanOrEquals, QTypeInfo.Int);
+                boundsCheckExpr.op(OperatorTypes.OP_GREATEROREQ, QTypeInfo.Int);
                 boundsCheckExpr.val(loop.iteratorNode);
                 boundsCheckExpr.val(loop.upperboundNode);
-                boundsCheckExpr.op(OperatorTypes.LessThan, QTypeInfo.Int);
-                boundsCheckExpr.op(OperatorTypes.LandEager, QTypeInfo.Int);
+                boundsCheckExpr.op(OperatorTypes.OP_LESS, QTypeInfo.Int);
+                boundsCheckExpr.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                 if (!isFirstBoundsCheck)
-                    boundsCheckExpr.op(OperatorTypes.LandEager, QTypeInfo.Int);
+                    boundsCheckExpr.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
             }
 
             var boundsCheck = (ExpressionTreeNode)boundsCheckExpr;
@@ -666,8 +665,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     pfb.val(tf.GetCell(i, j));
                     pfb.val(expr[j]);
-                    pfb.op(OperatorTypes.Multiply, expr[j].TypeInfo);
-                    pfb.op(OperatorTypes.Add, expr[j].TypeInfo);
+                    pfb.op(OperatorTypes.OP_MULTIPLY, expr[j].TypeInfo);
+                    pfb.op(OperatorTypes.OP_ADD, expr[j].TypeInfo);
                 }
                 result[i] = pfb;
                 CodeBlock.PrecalculateConstants(result[i]);

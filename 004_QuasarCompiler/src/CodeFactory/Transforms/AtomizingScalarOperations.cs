@@ -59,10 +59,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // Nodes are visited in postfix order, so inner assignments are rewritten before the
             // assignments that enclose them. A rewritten node then no longer has the Assign
             // symbol.
-            foreach (var node in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.PostfixOrder))
+            foreach (var node in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
             {
                 // Check for operators of the form =(X; ?(X; Y))
-                if (node.symbol.IsOperator(OperatorTypes.Assign) && Filter(node.children[0], variables, arrayIndexers)) // additionally || VARIABLE(_) || ARRAY_INDEXER(_)
+                if (node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && Filter(node.children[0], variables, arrayIndexers)) // additionally || VARIABLE(_) || ARRAY_INDEXER(_)
                 {
                     // With ignoreType set, non-scalar targets are rewritten too, for example
                     // vector-typed components.
@@ -79,7 +79,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 builder.val(node.children[1].children[1]);
                                 // The atomic node takes the assignment's own type, not the type of
                                 // the max call.
-                                builder.op(OperatorTypes.AtomicMax, node.TypeInfo);
+                                builder.op(OperatorTypes.OP_MAX_ASSIGN, node.TypeInfo);
                                 node.CopyFrom(builder.BuildNode());
                                 changes = true;
                                 continue;
@@ -92,7 +92,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 var builder = new PostFixExpressionBuilder();
                                 builder.val(node.children[0]);
                                 builder.val(node.children[1].children[1]);
-                                builder.op(OperatorTypes.AtomicMin, node.TypeInfo);
+                                builder.op(OperatorTypes.OP_MIN_ASSIGN, node.TypeInfo);
                                 node.CopyFrom(builder.BuildNode());
                                 changes = true;
                                 continue;
@@ -105,7 +105,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 var builder = new PostFixExpressionBuilder();
                                 builder.val(node.children[0]);
                                 builder.val(node.children[1].children[1]);
-                                builder.op(OperatorTypes.AtomicAnd, node.TypeInfo);
+                                builder.op(OperatorTypes.OP_AND_ASSIGN, node.TypeInfo);
                                 node.CopyFrom(builder.BuildNode());
                                 changes = true;
                                 continue;
@@ -118,7 +118,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 var builder = new PostFixExpressionBuilder();
                                 builder.val(node.children[0]);
                                 builder.val(node.children[1].children[1]);
-                                builder.op(OperatorTypes.AtomicOr, node.TypeInfo);
+                                builder.op(OperatorTypes.OP_OR_ASSIGN, node.TypeInfo);
                                 node.CopyFrom(builder.BuildNode());
                                 changes = true;
                                 continue;
@@ -131,7 +131,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 var builder = new PostFixExpressionBuilder();
                                 builder.val(node.children[0]);
                                 builder.val(node.children[1].children[1]);
-                                builder.op(OperatorTypes.AtomicXor, node.TypeInfo);
+                                builder.op(OperatorTypes.OP_XOR_ASSIGN, node.TypeInfo);
                                 node.CopyFrom(builder.BuildNode());
                                 changes = true;
                                 continue;
@@ -142,15 +142,15 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // This repeats the filter and scalar checks because a node rewritten above now has
                 // an atomic symbol and fails this test. The continue statements above only skip to
                 // the next node.
-                if (node.symbol.IsOperator(OperatorTypes.Assign) && Filter(node.children[0], variables, arrayIndexers)) // additionally || VARIABLE(_) || ARRAY_INDEXER(_)
+                if (node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && Filter(node.children[0], variables, arrayIndexers)) // additionally || VARIABLE(_) || ARRAY_INDEXER(_)
                 {
                     if (ignoreType || node.children[0].TypeInfo.IsScalar()) // |_| = 1
                     {
-                        if (node.children[1].symbol.IsOperator(OperatorTypes.Add)
-                     || node.children[1].symbol.IsOperator(OperatorTypes.Sub)
-                     || node.children[1].symbol.IsOperator(OperatorTypes.Mul)
-                     || node.children[1].symbol.IsOperator(OperatorTypes.Div)
-                     || node.children[1].symbol.IsOperator(OperatorTypes.Mod))
+                        if (node.children[1].symbol.IsOperator(OperatorTypes.OP_ADD)
+                     || node.children[1].symbol.IsOperator(OperatorTypes.OP_SUB)
+                     || node.children[1].symbol.IsOperator(OperatorTypes.OP_MULTIPLY)
+                     || node.children[1].symbol.IsOperator(OperatorTypes.OP_DIVIDE)
+                     || node.children[1].symbol.IsOperator(OperatorTypes.OP_REMAINDER))
                         {
                             // Only X = X op Y matches. X = Y op X is not rewritten, which matters
                             // for Sub, Div and Mod, where operand order changes the result.

@@ -44,7 +44,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
-            return TransformHelper(cb, contextProvider, true) ? Validity.Full : Validity.None;
+            return TransformHelper(cb, contextProvider, true) ? Validity.Valid : Validity.Unsatisfiable;
         }
 
         private bool TransformHelper(CodeBlock cb, IContextProvider contextProvider, Boolean testOnly)
@@ -86,7 +86,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // A declared unroll attribute that also qualifies for vectorization
                             // reads its factor from "simd_width" instead of "times".
                             var unrollFactorExpr = attrName.@params[vectorize ? "simd_width" : "times"];
-                            if (unrollFactorExpr != null && ((ExpressionTreeNode)unrollFactorExpr).symbol.type != SymbolTypes.Constant)
+                            if (unrollFactorExpr != null && ((ExpressionTreeNode)unrollFactorExpr).symbol.type != SymbolTypes.Scalar)
                             {
                                 if (report != null)
                                     report(attr.LineNumber, "Ignoring code attribute: invalid SIMD width was specified!");
@@ -370,8 +370,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             var ins = cb.First;
 
-            while ((ins.Type != InstructionTypes.Expression ||
-                   (ins.Expr.symbol.IsOperator(OperatorTypes.Assign) &&
+            while ((ins.Type != InstructionTypes.II_EXPRESSION ||
+                   (ins.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                    ins.Expr.children[0].IsVariableRef() &&
                    ins.Expr.children[1].IsLeaf)) &&
                    ins != cb.Last)
@@ -413,7 +413,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     continue;
                 }
 
-                if (ins.Type == InstructionTypes.Expression)
+                if (ins.Type == InstructionTypes.II_EXPRESSION)
                 {
                     // Currently we have no template defined and this node qualifies for template creation
                     if (ins.Expr.IsCodeAttribute())
@@ -547,7 +547,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 if (node.IsArrayIndexer())
                 {
                     var arrayIndexer = node.children.Last();
-                    if (arrayIndexer.symbol.IsOperator(OperatorTypes.Add))
+                    if (arrayIndexer.symbol.IsOperator(OperatorTypes.OP_ADD))
                     {
                         //bring constants to front
                         for (int i = 0; i < arrayIndexer.children.Length - 1; i++)
@@ -572,7 +572,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         var b = new PostFixExpressionBuilder();
                         b.val(arrayIndexer);
                         b.variableRef(PIVOT_NAME);
-                        b.op(OperatorTypes.Add);
+                        b.op(OperatorTypes.OP_ADD);
                         arrayIndexer.CopyFrom(b);
                     }
 
@@ -594,7 +594,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 return true;
 
             return n.IsVariableRef() || n.IsConstantScalar() ||
-                (n.symbol.IsOperator(OperatorTypes.Add) || n.symbol.IsOperator(OperatorTypes.Multiply)) && n.children.All(IsElementary);
+                (n.symbol.IsOperator(OperatorTypes.OP_ADD) || n.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)) && n.children.All(IsElementary);
         }
 
         private static Boolean IsElementaryMap(Dictionary<String, ExpressionTreeNode> map)
@@ -687,7 +687,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 if(baseExpr.children[0].IsArrayIndexer())
                 {
                     if (baseExpr.children[0].children.Last().IsVariableRef(out String varName) || 
-                        (baseExpr.children[0].children.Last().symbol.IsOperator(OperatorTypes.Add) && baseExpr.children[0].children.Last().children.Last().IsVariableRef(out varName)))
+                        (baseExpr.children[0].children.Last().symbol.IsOperator(OperatorTypes.OP_ADD) && baseExpr.children[0].children.Last().children.Last().IsVariableRef(out varName)))
                     {
                         // The lane offsets of the target index must form runs. Each run of
                         // consecutive offsets, or of repeated equal offsets, becomes its own
@@ -746,30 +746,30 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     switch ((OperatorTypes)baseExpr.symbol.value)
                     {
-                        case OperatorTypes.AddAssign:
-                        case OperatorTypes.SubAssign:
+                        case OperatorTypes.OP_ADD_ASSIGN:
+                        case OperatorTypes.OP_SUB_ASSIGN:
                             {
                                 var n = ExpressionTreeNodeUtils.MakeFunctionExpr("sum", baseExpr.TypeInfo, baseExpr.children[1]);
                                 baseExpr.children[1] = n;
                                 n.parent = baseExpr;
                             }
                             break;
-                        case OperatorTypes.MultAssign:
-                        case OperatorTypes.DivAssign:
+                        case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                        case OperatorTypes.OP_DIVIDE_ASSIGN:
                             {
                                 var n = ExpressionTreeNodeUtils.MakeFunctionExpr("prod", baseExpr.TypeInfo, baseExpr.children[1]);
                                 baseExpr.children[1] = n;
                                 n.parent = baseExpr;
                             }
                             break;
-                        case OperatorTypes.MaxAssign:
+                        case OperatorTypes.OP_MAX_ASSIGN:
                             {
                                 var n = ExpressionTreeNodeUtils.MakeFunctionExpr("max", baseExpr.TypeInfo, baseExpr.children[1]);
                                 baseExpr.children[1] = n;
                                 n.parent = baseExpr;
                             }
                             break;
-                        case OperatorTypes.MinAssign:
+                        case OperatorTypes.OP_MIN_ASSIGN:
                             {
                                 var n = ExpressionTreeNodeUtils.MakeFunctionExpr("min", baseExpr.TypeInfo, baseExpr.children[1]);
                                 baseExpr.children[1] = n;
@@ -824,9 +824,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     switch ((OperatorTypes)node.symbol.value)
                     {
-                        case OperatorTypes.Add: node.symbol = new Symbol(SymbolTypes.Operator, OperatorTypes.PointwiseAdd); break;
-                        case OperatorTypes.Subtract: node.symbol = new Symbol(SymbolTypes.Operator, OperatorTypes.PointwiseSub); break;
-                        case OperatorTypes.Multiply: node.symbol = new Symbol(SymbolTypes.Operator, OperatorTypes.PointwiseMultiply); break;
+                        case OperatorTypes.OP_ADD: node.symbol = new Symbol(SymbolTypes.Operator, OperatorTypes.OP_ADD); break;
+                        case OperatorTypes.OP_SUB: node.symbol = new Symbol(SymbolTypes.Operator, OperatorTypes.OP_SUB); break;
+                        case OperatorTypes.OP_MULTIPLY: node.symbol = new Symbol(SymbolTypes.Operator, OperatorTypes.OP_PW_MULTIPLY); break;
                     }
                 }
             }
@@ -851,7 +851,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     offsetArray[cnt] = 0;
                 else if (node.IsConstantInt(out val))
                     offsetArray[cnt] = val;
-                else if (node.symbol.IsOperator(OperatorTypes.Add))
+                else if (node.symbol.IsOperator(OperatorTypes.OP_ADD))
                 {
                     Boolean b = false;
                     PostFixExpressionBuilder builder = new PostFixExpressionBuilder();
@@ -911,7 +911,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // slice of 4 starting at 4, and only lane 0's extra term is used. Constants 0..n-1
             // give the plain slice 0..n, and identical lanes give the single value. Anything else
             // is built element by element.
-            if (list[0].IsVariableRef(out string varName) || list[0].symbol.IsOperator(OperatorTypes.Add) && list[0].children[0].IsVariableRef(out varName))
+            if (list[0].IsVariableRef(out string varName) || list[0].symbol.IsOperator(OperatorTypes.OP_ADD) && list[0].children[0].IsVariableRef(out varName))
             {
                 Int32[] offsetArray;
                 ExpressionTreeNode[] offsetExpr;

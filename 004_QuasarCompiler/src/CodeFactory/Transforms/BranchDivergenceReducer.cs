@@ -8,7 +8,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
     using Compiler.CodeFactory.DataFlow;
     using Compiler.Expressions;
     using Compiler.Logic;
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
     using TypeSystem;
 
     [CodeBlockTransform("Branch divergence reducer", "BDR")]
@@ -97,7 +97,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             PostFixExpressionBuilder condBuilder = new PostFixExpressionBuilder();
             condBuilder.variableRef(conditionName);
             condBuilder.val(condition);
-            condBuilder.op(OperatorTypes.EQ, condition.TypeInfo);
+            condBuilder.op(OperatorTypes.OP_EQUAL, condition.TypeInfo);
             // In postfix order this is $cond, condition, EQ. It is inserted in front of the if, so
             // the predicate is evaluated once per call.
             Expression evaluateCondition = new Expression(@if.first.LineNumber, condBuilder);
@@ -135,7 +135,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // Only += and -= are moved, and only when the right-hand side has no call,
                     // indexing or nested assignment, because the moved form evaluates it even on
                     // the path not taken.
-                    if ((condNode.symbol.IsOperator(OperatorTypes.ADD_EQ) || condNode.symbol.IsOperator(OperatorTypes.SUB_EQ)) &&
+                    if ((condNode.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) || condNode.symbol.IsOperator(OperatorTypes.OP_SUB_ASSIGN)) &&
                         !HasPossibleSideEffects(condNode.children[1]) &&
                         CanElevate(ifBlock.Range, expression)
                     )
@@ -168,7 +168,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     foreach (Expression expression in elseBlock.Range.OfType<Expression>().Where(@do))
                     {
                         ExpressionTreeNode condNode = expression.Expr;
-                        if ((condNode.symbol.IsOperator(OperatorTypes.ADD_EQ) || condNode.symbol.IsOperator(OperatorTypes.SUB_EQ)) &&
+                        if ((condNode.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) || condNode.symbol.IsOperator(OperatorTypes.OP_SUB_ASSIGN)) &&
                             !HasPossibleSideEffects(condNode.children[1]) &&
                             CanElevate(elseBlock.Range, expression)
                         )
@@ -306,7 +306,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             constructBuilder.val(ifMatch.Item2.parent.children[1]);
                             constructBuilder.variableRef(conditionName);
                             constructBuilder.mul();
-                            constructBuilder.op(OperatorTypes.EQ);
+                            constructBuilder.op(OperatorTypes.OP_EQUAL);
                         }
                         else 
                         { // x stays the same, y becomes x + (cond * (y*val) - x*cond)
@@ -319,7 +319,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             constructBuilder.subtract();
                             constructBuilder.variableRef(conditionName);
                             constructBuilder.mul();
-                            constructBuilder.op(OperatorTypes.ADD_EQ);
+                            constructBuilder.op(OperatorTypes.OP_ADD_ASSIGN);
                         }
                         cb.PrependExpressionInstruction(ref @if.first, ifMatch.Item1.LineNumber, constructBuilder);
                         ifMatch.Item1.Erase();
@@ -352,7 +352,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             constructBuilder.variableRef(conditionName);
                             constructBuilder.subtract();
                             constructBuilder.mul();
-                            constructBuilder.op(OperatorTypes.EQ);
+                            constructBuilder.op(OperatorTypes.OP_EQUAL);
                         }
                         else
                         { // x stays the same, y becomes x + (cond_neg * (y*val) - x * cond_neg)
@@ -367,7 +367,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             constructBuilder.variableRef(conditionName);
                             constructBuilder.subtract();
                             constructBuilder.mul();
-                            constructBuilder.op(OperatorTypes.ADD_EQ);
+                            constructBuilder.op(OperatorTypes.OP_ADD_ASSIGN);
                         }
                         cb.PrependExpressionInstruction(ref @if.first, elseMatch.Item1.LineNumber, constructBuilder);
                         elseMatch.Item1.Erase();

@@ -134,7 +134,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                     foreach(var entry in range)
                     {
-                        if (entry.IsNop() || (entry.Type == InstructionTypes.Code && ((ExpressionTreeNode)entry.Expr).IsCodeAttribute()))
+                        if (entry.IsNop() || (entry.Type == InstructionTypes.II_EXPRESSION && ((ExpressionTreeNode)entry.Expr).IsCodeAttribute()))
                             continue;
                         
 						// Only instructions without data flow or those recorded as occurrences are
@@ -236,7 +236,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         private static bool PossiblyCausesSideEffects(ExpressionTreeNode expr)
         {
         	// Any function call, instance or global, counts as possibly having side effects.
-        	if (expr.Any(n => n.symbol.type == SymbolTypes.InstanceFunction || n.symbol.type == SymbolTypes.GlobalFunction || n.symbol.IsAssignmentOperator()))
+        	if (expr.Any(n => n.symbol.type == SymbolTypes.MemberFunction || n.symbol.type == SymbolTypes.Function || n.symbol.IsAssignmentOperator()))
         		return true;
         	return false;
         }

@@ -4,7 +4,6 @@ using System.Linq;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
-using Quasar.Parser;
 using Quasar.TypeSystem;
 using Quasar.Utils;
 using Quasar.Utils.Pipes;
@@ -29,7 +28,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             bool changed = false;
 		    foreach (var node in cb.Range)
             {
-                if (node.Type == InstructionTypes.Code && node.Expr != null)
+                if (node.Type == InstructionTypes.II_EXPRESSION && node.Expr != null)
 		        {
                     var expr = node.Expr;
                     var uexpr = node.UnoptimizedExpr;
@@ -38,7 +37,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     InstructionNode newIns = node;
                     // Post-order visits inner lambdas before outer ones; returning true for
                     // non-tuple nodes keeps the walk going.
-                    expr.Visit(ExpressionTreeNode.VisitingStrategy.PostOrder, n => 
+                    expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, n => 
                         !n.symbol.IsOperator(OperatorTypes.Tuple) || 
                         ConvertLambdaToFunction(contextProvider, 
                                                 n, 
@@ -87,7 +86,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             // There is a return value only for non-void functions with outputs, excluding a single
             // output of generic type.
-            var hasRetVal = ld.functionType != FunctionTypes.Void && ld.outArgs.Length > 0 && !(ld.outArgs.Length == 1 && ld.outArgs[0].type.typeSpec != QValue.Types.Void && ld.outArgs[0].type.typeSpec == QValue.Types.Generic);
+            var hasRetVal = ld.functionType != FunctionTypes.Void && ld.outArgs.Length > 0 && !(ld.outArgs.Length == 1 && ld.outArgs[0].type.typeSpec != QValue.Types.QVT_VOID && ld.outArgs[0].type.typeSpec == QValue.Types.QVT_VOID);
 
             if (!hasRetVal)
                 ld.outArgs = new ArgumentDecl[0];
@@ -104,7 +103,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             
             // An instance-function node with an empty name holds a sequence of statements; each
             // child becomes its own instruction.
-            if(expr.symbol.type == SymbolTypes.InstanceFunction && string.IsNullOrEmpty((string)expr.symbol.value))
+            if(expr.symbol.type == SymbolTypes.MemberFunction && string.IsNullOrEmpty((string)expr.symbol.value))
                  exprs.AddRange(expr.children);
             else exprs.Add(expr);
             
@@ -162,14 +161,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 }
             }
 
-            ib.AddLast(new InstructionNodes.Keyword(linenumber, KeywordTypes.Return));
+            ib.AddLast(new InstructionNodes.Keyword(linenumber, KeywordTypes.KW_RETURN));
             ib.AddTerminator(linenumber);
 
             func.ExitJump = ib.Last;
             ld.SetDefiningInstruction(func);
 
-            if (ld.flags.HasFlag(FunctionFlags.Inline))
-                func.descriptor.flags |= FunctionFlags.Inline;
+            if (ld.flags.HasFlag(FunctionFlags.AutoInline))
+                func.descriptor.flags |= FunctionFlags.AutoInline;
             
             // The function is placed before the using instruction so it is defined before that
             // instruction runs.
@@ -210,7 +209,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // Shape required: a function-call operator whose first child is a variable or
             // declaration and whose second child is a variable.
             return node.symbol.IsOperator(OperatorTypes.FunctionCall) &&
-                   (node.children[0].symbol.type == SymbolTypes.Variable || node.children[0].symbol.type == SymbolTypes.VariableDeclaration) &&
+                   (node.children[0].symbol.type == SymbolTypes.Variable || node.children[0].symbol.type == SymbolTypes.VariableDecl) &&
                    node.children[1].symbol.type == SymbolTypes.Variable &&
                    (concealed ||
                     node.children[0].GetVariableName() == node.children[1].GetVariableName());

@@ -6,7 +6,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
     using Quasar.Compiler.Logic;
     using Quasar.Computations;
     using Quasar.TypeSystem;
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -120,12 +120,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         if (ins.IsNop())
                             return false;
-                        if (ins.Type == InstructionTypes.Label)
+                        if (ins.Type == InstructionTypes.II_METADATA)
                             return true;
-                        if (ins.Type == InstructionTypes.Expression)
+                        if (ins.Type == InstructionTypes.II_EXPRESSION)
                         {
                             if (ins.Expr.IsFunction("assert")) return true;
-                            if (ins.Expr.symbol.IsOperator(OperatorTypes.Assignment))
+                            if (ins.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                             {
                                 if (ins.Expr.children[1].IsFunction("uninit", 1))
                                 {

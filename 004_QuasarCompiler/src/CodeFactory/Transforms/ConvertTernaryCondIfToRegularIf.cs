@@ -4,7 +4,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
     using Quasar.Compiler.CodeFactory.ControlFlow;
     using Quasar.Compiler.Expressions;
     using Quasar.Compiler.Logic;
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
     using System;
     using System.Linq;
 
@@ -19,7 +19,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
-            return (cb.EnumExpressions().Any(expr => expr.symbol.IsOperator(OperatorTypes.Ternary)) ? Validity.Satisfiable : Validity.Unsatisfiable);
+            return (cb.EnumExpressions().Any(expr => expr.symbol.IsOperator(OperatorTypes.OP_COND_IF)) ? Validity.Satisfiable : Validity.Unsatisfiable);
         }
 
         public bool Transform(CodeBlock cb, IContextProvider contextProvider)
@@ -31,12 +31,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             foreach (InstructionNode node in cb.Range)
             {
-                if (node.Type == InstructionTypes.Expression && !node.IsNop())
+                if (node.Type == InstructionTypes.II_EXPRESSION && !node.IsNop())
                 {
                     // Only the first ternary found depth-first is handled per statement; the
                     // recursive Transform call picks up the others.
-                    ExpressionTreeNode tern = node.Expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.DepthFirst)
-                                               .FirstOrDefault(n => n.symbol.IsOperator(OperatorTypes.Ternary));
+                    ExpressionTreeNode tern = node.Expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst)
+                                               .FirstOrDefault(n => n.symbol.IsOperator(OperatorTypes.OP_COND_IF));
                     if (tern != null)
                     {
                         Compiler.Unlazify(tern);
@@ -52,7 +52,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         // A ternary that is the right-hand side of an assignment writes straight
                         // to the target with the same operator. Anywhere else it needs a temporary
                         // named from "tern".
-                        bool addedTemporaryVariable = !tern.parent.symbol.IsOperator(OperatorTypes.Assignment);
+                        bool addedTemporaryVariable = !tern.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN);
                         string resultVariable = null;
                         ExpressionTreeNode resultVariableRef;
                         if (addedTemporaryVariable)
@@ -70,13 +70,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             new PostFixExpressionBuilder()
                                 .val(resultVariableRef)
                                 .val(tern.children[1])
-                                .op(addedTemporaryVariable ? OperatorTypes.Assignment : (OperatorTypes)tern.parent.symbol.value, tern.TypeInfo)));
+                                .op(addedTemporaryVariable ? OperatorTypes.OP_ASSIGN : (OperatorTypes)tern.parent.symbol.value, tern.TypeInfo)));
                         condIf.AppendElse(node.LineNumber);
                         condIf.Append(new Expression(node.LineNumber,
                             new PostFixExpressionBuilder()
                                 .val(resultVariableRef)
                                 .val(tern.children[2])
-                                .op(addedTemporaryVariable ? OperatorTypes.Assignment : (OperatorTypes)tern.parent.symbol.value, tern.TypeInfo)));
+                                .op(addedTemporaryVariable ? OperatorTypes.OP_ASSIGN : (OperatorTypes)tern.parent.symbol.value, tern.TypeInfo)));
 
                         // The if/else goes in before the statement, so the result is written
                         // before the statement reads it.

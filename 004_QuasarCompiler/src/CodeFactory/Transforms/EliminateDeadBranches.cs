@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 namespace Quasar.Compiler.CodeFactory.Transforms
@@ -49,8 +49,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         if (range.SkipLocalFunctions(ref node))
                             continue;
                         break;
-                    case InstructionTypes.JumpAlways:
-                    case InstructionTypes.JumpIfFalse:
+                    case InstructionTypes.II_JUMP_LOCAL:
+                    case InstructionTypes.II_JUMP_FALSE:
                         {
                             InstructionNode jumpTarget = node.JumpTargets.First();
                             // When the node before is a TypeDef, the jump belongs to an else-if
@@ -76,8 +76,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // Pattern "if !c goto L2; goto L3; L2:" with L3 forward becomes "if c
                             // goto L3" after negating the condition, which removes the
                             // unconditional jump.
-                            if (node.Type == InstructionTypes.JumpIfFalse &&
-                                node.Next != null && node.Next.Type == InstructionTypes.JumpAlways &&
+                            if (node.Type == InstructionTypes.II_JUMP_FALSE &&
+                                node.Next != null && node.Next.Type == InstructionTypes.II_JUMP_LOCAL &&
                                 jumpTarget == node.Next.Next && InstructionList.Distance(node.Next, ((JumpAlways)node.Next).JumpTarget) > 0)
                             {
                                 // the if is a special case in which we swap the jump targets to remove one uncoditional jump from the code
@@ -86,14 +86,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 // code, since swapping could change loop exits.
                                 for (var n = node; n != ((JumpAlways)node.Next).JumpTarget; n = n.Next)
                                 {
-                                    if (n.Type == InstructionTypes.JumpAlways || n.Type == InstructionTypes.JumpIfFalse)
+                                    if (n.Type == InstructionTypes.II_JUMP_LOCAL || n.Type == InstructionTypes.II_JUMP_FALSE)
                                         if (n.JumpTargets.All(t => InstructionList.Distance(node, t) < 0))
                                              jumpStreching = true;
                                 }
 
                                 if (!jumpStreching)
                                 {
-                                    node.Expr.UnaryOperation(OperatorTypes.BitwiseNot, node.Expr.TypeInfo);
+                                    node.Expr.UnaryOperation(OperatorTypes.OP_INVERT, node.Expr.TypeInfo);
                                     node.RedirectJumps(jumpTarget, ((JumpAlways)node.Next).JumpTarget);
                                     node.Next.Erase();
                                     // After Erase, node.Next is the erased nop and still a
@@ -114,7 +114,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         break;
                 }
 
-                if (node.Type == InstructionTypes.JumpIfFalse)
+                if (node.Type == InstructionTypes.II_JUMP_FALSE)
                 {
                     ExpressionTreeNode expr = node.Expr;
                     InstructionNode jumpTarget = node.JumpTargets.First();
@@ -125,7 +125,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // value is substituted. For example, "x = 3; if x < 5" becomes 3 < 5, which is
                     // true.
                     if (prev != null && !node.Previous.IsNop() &&
-                        prev.Expr.symbol.IsOperator(OperatorTypes.Assignment) &&
+                        prev.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                         prev.Expr.children[0].IsVariableRef(out prevName) &&
                         expr.symbol.IsComparisonOperator() &&
                         expr.children[0].IsVariableRefWithName(prevName))
@@ -144,7 +144,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         // its end.
                         if (IsForwardJump(node))
                         {
-                            InstructionNode elseStart = jumpTarget.Previous.Type != InstructionTypes.JumpAlways ? null : ((JumpAlways)jumpTarget.Previous).JumpTarget;
+                            InstructionNode elseStart = jumpTarget.Previous.Type != InstructionTypes.II_JUMP_LOCAL ? null : ((JumpAlways)jumpTarget.Previous).JumpTarget;
                             if (elseStart == null || InstructionList.Distance(node, elseStart) > 0)
                             {
                                 cb.DeleteInstructionMoveNext(ref node);
@@ -193,7 +193,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         }
                     }
                 }
-                else if (node.Type == InstructionTypes.Switch && node.Expr.IsConstantInt(out intval))
+                else if (node.Type == InstructionTypes.II_SWITCH && node.Expr.IsConstantInt(out intval))
                 {
                     Switch switchNode = (Switch)node;
                     // A constant switch is replaced inline by the body of its matching case. When
@@ -210,7 +210,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         // exit, or up to the exit itself. The last one is then swapped for a
                         // terminator.
                         while (toInsert.Last().Next != null &&
-                                (toInsert.Last().Type != InstructionTypes.JumpAlways ||
+                                (toInsert.Last().Type != InstructionTypes.II_JUMP_LOCAL ||
                                  ((JumpAlways)toInsert.Last()).JumpTarget != caseExit))
                         {
                             if (toInsert.Last().Next == caseExit)
@@ -249,7 +249,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 switch (node.Type)
                 {
-                    case InstructionTypes.Switch:
+                    case InstructionTypes.II_SWITCH:
                         var swtch = ((Switch)node);
                         // A switch whose exit directly follows it has no cases left, so it is
                         // erased.
@@ -277,7 +277,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// </summary>
         private bool IsForwardJump(InstructionNode node)
         {
-            if (node.Type != InstructionTypes.JumpAlways && node.Type != InstructionTypes.JumpIfFalse)
+            if (node.Type != InstructionTypes.II_JUMP_LOCAL && node.Type != InstructionTypes.II_JUMP_FALSE)
             {
                 return false;
             }

@@ -126,7 +126,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         string variableName;
                         // A write through an indexer changes the indexed object, so the base
                         // variable and the whole statement stay alive.
-                        if (sibling.children[0].symbol.type == SymbolTypes.Indexer &&
+                        if (sibling.children[0].symbol.type == SymbolTypes.ArrayIndexer &&
                             sibling.children[0].children[0].IsVariableRef(out variableName))
                         {
                             aliveVariables.Add(ExpressionTreeNodeUtils.MakeVariableRef(variableName));
@@ -143,8 +143,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 // Calls that may have side effects keep every variable they access alive, whether
                 // or not their result is used.
-                foreach (var sibling in instruction.Expr.Where(n => (n.symbol.type == SymbolTypes.Method 
-                    || n.symbol.type == SymbolTypes.BuiltIn
+                foreach (var sibling in instruction.Expr.Where(n => (n.symbol.type == SymbolTypes.MemberFunction 
+                    || n.symbol.type == SymbolTypes.Function
                     || n.symbol.type == SymbolTypes.GetSet) && FunctionCallHasSideEffects(n, cb, contextProvider) != Validity.Unsatisfiable)
                     ) //if sibling has side-effect
                 {
@@ -166,7 +166,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 if (mode == Modes.Default)
                 {
                     foreach (var sibling in
-                        instruction.Expr.Where(n => n.symbol.type == SymbolTypes.Reference || n.symbol.type == SymbolTypes.Dereference))
+                        instruction.Expr.Where(n => n.symbol.type == SymbolTypes.Referencer || n.symbol.type == SymbolTypes.Referencer))
                     {
                         aliveVariables.AddRange(CodeBlock.EnumVariableAccesses(sibling).Select(GetVariableRef));
 
@@ -222,7 +222,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // An assignment is dead only when every output is a plain variable, or a
                     // reference in Aggressive mode, and none of them is alive.
                     if (instruction.Expr.symbol.IsAssignmentOperator() &&
-                        dataFlow.outputs.All(n => n.symbol.type == SymbolTypes.Variable || (n.symbol.type == SymbolTypes.Reference && mode == Modes.Aggressive)) &&
+                        dataFlow.outputs.All(n => n.symbol.type == SymbolTypes.Variable || (n.symbol.type == SymbolTypes.Referencer && mode == Modes.Aggressive)) &&
                         !dataFlow.outputs.Select(GetVariableRef).Any(aliveVariables.Contains))
                     {
                         // Only plain variables that are still not alive are recorded as dead;
@@ -237,9 +237,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             instruction.Erase();
                         generalChange = true;
                     }
-                    else if (instruction.Expr.symbol.IsOperator(OperatorTypes.Assign) &&
+                    else if (instruction.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                         (instruction.Expr.children[0].symbol.type == SymbolTypes.Variable || 
-                         instruction.Expr.children[0].symbol.type == SymbolTypes.Iterator) && 
+                         instruction.Expr.children[0].symbol.type == SymbolTypes.Variable) && 
                         instruction.Expr.children[1].symbol.type == SymbolTypes.Variable &&
                         instruction.Expr.children[0].GetVariableName() == instruction.Expr.children[1].GetVariableName())
                     {
@@ -275,7 +275,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             if (IsVariableRef(x)) return ExpressionTreeNodeUtils.MakeVariableRef(x.GetVariableName());
             if (x.IsMemberReference() || x.IsMemberFunction()) return GetVariableRef(x.children[0]);
-            if (x.symbol.type == SymbolTypes.Dereference && IsVariableRef(x.children[0])) 
+            if (x.symbol.type == SymbolTypes.Referencer && IsVariableRef(x.children[0])) 
                 return GetVariableRef(x.children[0]);
 
             return null;
@@ -284,8 +284,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         static bool IsVariableRef(ExpressionTreeNode x)
         {
             return x.symbol.type == SymbolTypes.Variable || 
-                x.symbol.type == SymbolTypes.Iterator ||
-                (x.symbol.type == SymbolTypes.Method || x.symbol.type == SymbolTypes.Reference);
+                x.symbol.type == SymbolTypes.Variable ||
+                (x.symbol.type == SymbolTypes.MemberFunction || x.symbol.type == SymbolTypes.Referencer);
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // effects.
             if (assumeNoSideEffects)
                 return Validity.Unsatisfiable;
-            if (call.symbol.type == SymbolTypes.BuiltIn || call.symbol.type == SymbolTypes.GetSet)
+            if (call.symbol.type == SymbolTypes.Function || call.symbol.type == SymbolTypes.GetSet)
                 return Validity.Satisfiable;
             // An assignment nested in an argument is a side effect regardless of the callee.
             if (call.Any(arg => arg.symbol.IsAssignmentOperator()))

@@ -1,5 +1,4 @@
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Helpers;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
 using System;
@@ -39,7 +38,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var expression = ins.Expr;
                 foreach (var e in expression)
                 {
-                    if (e.symbol.type == Expressions.SymbolTypes.ID_VARIABLE)
+                    if (e.symbol.type == Expressions.SymbolTypes.Variable)
                     {
                         var variableType = contextProvider.GetLocalVariableType(e.GetVariableName());
                         var variableName = e.GetVariableName();

@@ -30,7 +30,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             return
                 range.Where(
-                     ins => !ins.IsNop() && ins.Type == InstructionTypes.Expression && (ins.Expr.IsFunction("assert", 1) || ins.Expr.IsFunction("assert", 2)) &&
+                     ins => !ins.IsNop() && ins.Type == InstructionTypes.II_EXPRESSION && (ins.Expr.IsFunction("assert", 1) || ins.Expr.IsFunction("assert", 2)) &&
                      IsAssertionConditionTrue(ins.Expr.children[0]));
          }
 
@@ -46,7 +46,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 return true;
             }
             
-            if (node.symbol.IsOperator(OperatorTypes.Equal) && comparer.Equals(node.children[0], node.children[1]))
+            if (node.symbol.IsOperator(OperatorTypes.OP_EQUAL) && comparer.Equals(node.children[0], node.children[1]))
             {
                 return true;
             }            

@@ -1,4 +1,3 @@
-using Quasar.Compiler.Helpers;
 using Quasar.Compiler.Logic;
 using System.Linq;
 

@@ -1,6 +1,5 @@
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Helpers;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
 using System.Linq;
@@ -45,12 +44,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             bool changed = false;
 
-            foreach (var atom in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.BottomUp))
+            foreach (var atom in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
             {
                 if (
-                    atom.symbol.IsOperator(OperatorTypes.Sub) || atom.symbol.IsOperator(OperatorTypes.Plus) ||
-                    atom.symbol.IsOperator(OperatorTypes.DotMul) || atom.symbol.IsOperator(OperatorTypes.DotDiv) ||
-                    atom.symbol.IsOperator(OperatorTypes.DotPow) || atom.symbol.IsOperator(OperatorTypes.Negate))
+                    atom.symbol.IsOperator(OperatorTypes.OP_SUB) || atom.symbol.IsOperator(OperatorTypes.OP_ADD) ||
+                    atom.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) || atom.symbol.IsOperator(OperatorTypes.OP_PW_DIVIDE) ||
+                    atom.symbol.IsOperator(OperatorTypes.OP_PW_POW) || atom.symbol.IsOperator(OperatorTypes.OP_NEGATE))
                 {
                     // At least one operand must be a vector with a known length above one;
                     // scalar-only operations are skipped.
@@ -81,17 +80,17 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 OperatorTypes opSyntax = (OperatorTypes)atom.symbol.value;
 
                                 //Hack: if expanding matrix power, convert it to equivalent scalar operator
-                                if (opSyntax == OperatorTypes.DotPow)
+                                if (opSyntax == OperatorTypes.OP_PW_POW)
                                 {
-                                    opSyntax = OperatorTypes.Pow;
+                                    opSyntax = OperatorTypes.OP_POW;
                                 }
-                                else if (opSyntax == OperatorTypes.DotDiv)
+                                else if (opSyntax == OperatorTypes.OP_PW_DIVIDE)
                                 {
-                                    opSyntax = OperatorTypes.Div;
+                                    opSyntax = OperatorTypes.OP_DIVIDE;
                                 }
-                                else if (opSyntax == OperatorTypes.DotMul)
+                                else if (opSyntax == OperatorTypes.OP_PW_MULTIPLY)
                                 {
-                                    opSyntax = OperatorTypes.Mult;
+                                    opSyntax = OperatorTypes.OP_MULTIPLY;
                                 }
                                 
                                 // Only operands that can be indexed per element or broadcast as
@@ -141,7 +140,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                             }
 
                                             //Binary operators follow their second operand, unary negation follows its only operand
-                                            if (j > 0 || opSyntax == OperatorTypes.Negate)
+                                            if (j > 0 || opSyntax == OperatorTypes.OP_NEGATE)
                                             {
                                                 builder.op(opSyntax, opType);
                                             }
@@ -181,7 +180,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// </summary>
         private static bool IsComplexExpression(ExpressionTreeNode c)
         {         
-            return (c.symbol.type != SymbolTypes.ID_FUNCTION) && (c.symbol.type != SymbolTypes.ID_VARIABLE) && (c.symbol.type != SymbolTypes.CONSTANT) && (c.symbol.type != SymbolTypes.SEQUENCE) && (!c.IsVectorExpr());
+            return (c.symbol.type != SymbolTypes.Function) && (c.symbol.type != SymbolTypes.Variable) && (c.symbol.type != SymbolTypes.Scalar) && (c.symbol.type != SymbolTypes.SEQUENCE) && (!c.IsVectorExpr());
         }
 
         private static bool IsHigherDimMatrix(ExpressionTreeNode arg)

@@ -268,8 +268,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 if (position < 0)
                     return false;
 
-                return node.intersection.children[position].symbol.IsOperator(OperatorTypes.ADD) ||
-                       node.intersection.children[position].symbol.IsOperator(OperatorTypes.MUL);
+                return node.intersection.children[position].symbol.IsOperator(OperatorTypes.OP_ADD) ||
+                       node.intersection.children[position].symbol.IsOperator(OperatorTypes.OP_MULTIPLY);
             });
         }
 
@@ -352,7 +352,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 // A sum or product index is accepted only when all its operands are constant, so
                 // an iterator inside arithmetic is not accepted.
-                if (child.symbol.IsOperator(OperatorTypes.ADD) || child.symbol.IsOperator(OperatorTypes.MUL))
+                if (child.symbol.IsOperator(OperatorTypes.OP_ADD) || child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
                 {
                     if (!child.children.All(IsConstant))
                         return false;
@@ -385,7 +385,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     return true;
             }
 
-            if (arg.symbol.type == SymbolTypes.PREFIXFUNC)
+            if (arg.symbol.type == SymbolTypes.Function)
                 return arg.children.All(IsConstant);
 
             return false;

@@ -444,7 +444,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			
 			//check for scaling
 			if (indices.Select(index => node.children[index - 1]).SelectMany(p => p)
-			    .Any(p => p.symbol.IsOperator(OperatorTypes.MUL) || p.symbol.IsOperator(OperatorTypes.DIV)))
+			    .Any(p => p.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || p.symbol.IsOperator(OperatorTypes.OP_DIVIDE)))
 			{
 				return false;
 			}

@@ -56,7 +56,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
-            return TransformHelper(cb, contextProvider, true) ? Validity.EffectivelyValid : Validity.Invalid;
+            return TransformHelper(cb, contextProvider, true) ? Validity.Valid : Validity.Unsatisfiable;
         }
 
         public bool Transform(CodeBlock cb, IContextProvider contextProvider)
@@ -109,9 +109,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         conditionExpr.val(subloop.iteratorNode);
                         conditionExpr.val(subloop.lowerboundNode);
-                        conditionExpr.op(OperatorTypes.GreaterEquals, QTypeInfo.Int);
+                        conditionExpr.op(OperatorTypes.OP_GREATEROREQ, QTypeInfo.Int);
                         if (elemCount != 0)
-                            conditionExpr.op(OperatorTypes.ConditionalAnd, QTypeInfo.Int);
+                            conditionExpr.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                         elemCount++;
                     }
                     If ifThen = new If(conditionExpr, innerLoopInstructionRangePre.First.LineNumber);
@@ -125,9 +125,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         conditionExpr.val(subloop.iteratorNode);
                         conditionExpr.val(subloop.upperboundNode);
-                        conditionExpr.op(OperatorTypes.GreaterEquals, QTypeInfo.Int);
+                        conditionExpr.op(OperatorTypes.OP_GREATEROREQ, QTypeInfo.Int);
                         if (elemCount != 0)
-                            conditionExpr.op(OperatorTypes.ConditionalAnd, QTypeInfo.Int);
+                            conditionExpr.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                         elemCount++;
                         
                     }
@@ -248,9 +248,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         condPre.val(isInUpper!=1 ? multiDimForLoop.elem[levelPre].lowerboundNode : multiDimForLoop.elem[levelPre].upperboundNode);
                         // A "<" test is used for an upper bound with a positive step, and a ">"
                         // test when either sign flips.
-                        condPre.op(totalLevelSign <= 0 ? OperatorTypes.GreaterThan : OperatorTypes.LessThan, QTypeInfo.Int);
+                        condPre.op(totalLevelSign <= 0 ? OperatorTypes.OP_GREATER : OperatorTypes.OP_LESS, QTypeInfo.Int);
                         if(!atStart)
-                            condPre.op(OperatorTypes.ConditionalAnd, QTypeInfo.Int);
+                            condPre.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                     }
                 }
                 condPreC = condPre;

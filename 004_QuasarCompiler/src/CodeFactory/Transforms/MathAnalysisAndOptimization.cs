@@ -1,6 +1,5 @@
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
-using Quasar.Heterogenous.Targets;
 using System;
 using System.Linq;
 
@@ -32,7 +31,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // then groups by the divisor (children[1]) ignoring types, so `x/2` and `y/2` share
             // one group.
             var both = cb.Range.Expressions.SelectMany(e => e.Expr.Select(w => new { ins = e, node = w }))
-                                             .Where(e => e.node.symbol.IsOperator(OperatorTypes.Divide) ||
+                                             .Where(e => e.node.symbol.IsOperator(OperatorTypes.OP_DIVIDE) ||
                                                          e.node.symbol.IsOperator(OperatorTypes.Reciprocal))
                                              .GroupBy(e => e.node.children[1], new TypelessExpressionTreeNodeEqualityComparer()).ToArray();
 
@@ -47,12 +46,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 foreach (var divisor in constScalarDivisors) {
                     // Each group is reported once, at the line of its first occurrence.
                     var ins = divisor.First().ins;
-                    showInformation(ins.LineNumber, false, CompilerMessage.Types.Suggestion, 12, "Division by constant `{0}` can be accelerated by multiplying with the reciprocal `1/{0}`", divisor.Key.ToString());
+                    showInformation(ins.LineNumber, false, CompilerMessage.Types.PerformanceHint, 12, "Division by constant `{0}` can be accelerated by multiplying with the reciprocal `1/{0}`", divisor.Key.ToString());
                 }
                 foreach (var divisor in constTensorDivisors)
                 {
                     var ins = divisor.First().ins;
-                    showInformation(ins.LineNumber, false, CompilerMessage.Types.Suggestion, 12, "Division by expression `{0}` appears {1} times. Consider precomputing the reciprocal `1/{0}` and replacing the division by a multiplication", divisor.Key.ToString(), divisor.Count());    
+                    showInformation(ins.LineNumber, false, CompilerMessage.Types.PerformanceHint, 12, "Division by expression `{0}` appears {1} times. Consider precomputing the reciprocal `1/{0}` and replacing the division by a multiplication", divisor.Key.ToString(), divisor.Count());    
                 }
             }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.IL;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.CodeFactory.Transforms
@@ -63,12 +62,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             // YieldAfterChildren matters here: an inner index such as v([2:2:6])([2:2]) is folded
             // first, which lets the outer pattern see a constant sequence or vector.
-            foreach (var exprToConvert in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.YieldAfterChildren))
+            foreach (var exprToConvert in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
             {
                 string varName;
                 int temp, from, to, step;
                 int[] slicingDims, fromArray, stepArray;
-                if (exprToConvert.symbol.type == SymbolTypes.Array)
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer)
                 {
                     // v[constant_int] or v[x] where is x a constant value
                     if (exprToConvert.children[1].IsConstantInt(out temp) || 
@@ -125,7 +124,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                         // the previous one by multiplication, so a group of
                                         // vectorCnt values folds into a single element.
                                         if (ind > 0)
-                                            conversionBuilder.op(OperatorTypes.MULTIPLICATION);
+                                            conversionBuilder.op(OperatorTypes.OP_MULTIPLY);
                                     }
                                 }
                                 conversionBuilder.vectorCtor(vectCnt, vectorCtor.children[0].TypeInfo);
@@ -141,7 +140,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // VIND -> VIND
                 // Indices with constant values
                 // retrieve constant value of index
-                if (exprToConvert.symbol.type == SymbolTypes.Array && exprToConvert.children.Length == 2)
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && exprToConvert.children.Length == 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() || 
                         exprToConvert.children[0].IsCellVectorExpr())
@@ -167,7 +166,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // swap indices
                 // indices with constant value and vertconcat indexed by multiple indices 
                 // [...] -> [...]
-                if (exprToConvert.symbol.type == SymbolTypes.Array && exprToConvert.children.Length > 2)
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && exprToConvert.children.Length > 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() || 
                         exprToConvert.children[0].IsCellVectorExpr())
@@ -209,7 +208,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     }
                 }
 
-                if (exprToConvert.symbol.type == SymbolTypes.Array && exprToConvert.children.Length == 3)
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && exprToConvert.children.Length == 3)
                 {
                     if (exprToConvert.children[0].IsVectorExpr())
                     {
@@ -239,7 +238,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 // v(min:max)
                 // v(min:(.+step):max)
-                if (exprToConvert.symbol.type == SymbolTypes.Array && 
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
                     exprToConvert.children.Length == 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() ||
@@ -292,7 +291,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 }
 
                 // v[ [1 2 5] ]
-                if (exprToConvert.symbol.type == SymbolTypes.Array &&
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
                     exprToConvert.children.Length == 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() ||
@@ -328,7 +327,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 }
 
                 // (step:to)[ max(min(n,to),min) ]
-                if (exprToConvert.symbol.type == SymbolTypes.Array &&
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
                     exprToConvert.children.Length == 2 && 
                     exprToConvert.children[0].IsConstantSequence(out from, out to, out step))
                 {
@@ -368,13 +367,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             if (step > 1)
                             {
                                 newExpression.constant(step);
-                                newExpression.op(OperatorTypes.MULTIPLICATION, QTypeInfo.Int);
+                                newExpression.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                             }
                             // add offset
                             if (from != 0)
                             {
                                 newExpression.constant(from);
-                                newExpression.op(OperatorTypes.ADD, QTypeInfo.Int);
+                                newExpression.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                             }
 
                             exprToConvert.CopyFrom(newExpression);
@@ -389,7 +388,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // I simplify v([2:2:6])([2:2]) -> v([4:6]) -> v([4 6])
                 // I replace constant indices with numerical values
                 // I make slicing easier
-                if (exprToConvert.symbol.type == SymbolTypes.Array &&
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
                     exprToConvert.children.Length >= 2)
                 {
                     // is v an array or 2nd dimension view of array
@@ -437,13 +436,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                     if (stepArray[arg_index] != 1)
                                     {
                                         newRef.constant(stepArray[arg_index]);
-                                        newRef.op(OperatorTypes.MULTIPLICATION, QTypeInfo.Int);
+                                        newRef.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
                                     }
 
                                     if (fromArray[arg_index] != 0)
                                     {
                                         newRef.constant(fromArray[arg_index]);
-                                        newRef.op(OperatorTypes.ADD, QTypeInfo.Int);
+                                        newRef.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
                                     }
                                 }
                             }
@@ -459,7 +458,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     }
                 }
 
-                if (exprToConvert.symbol.type == SymbolTypes.Array &&
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
                     exprToConvert.children.Length == 2 &&
                     exprToConvert.children[0].IsConstantSequence(out from, out to, out step) &&
                     exprToConvert.children[1].IsConstantInt(out temp))
@@ -478,7 +477,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 
                 // optimize [x*0:x*1:x*2][ispikei]
-                if (exprToConvert.symbol.type == SymbolTypes.Array && 
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
                     exprToConvert.children.Length == 2 && 
                     exprToConvert.children[0].IsConstantSequence(out from, out to, out step) && 
                     exprToConvert.children[1].IsConstantSequence(out int from1, out int to1, out int step1))
@@ -501,7 +500,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     }
                 }
 
-                if (exprToConvert.symbol.type == SymbolTypes.FunCall &&
+                if (exprToConvert.symbol.type == SymbolTypes.Function &&
                     exprToConvert.children.Length == 1)
                 {
                     // The null-conditional only guards the context provider; the looked-up
@@ -531,7 +530,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 // size(x) indexed by something becomes the two-argument call size(x, dims); more
                 // than one index, or a non-constant one, is wrapped in a vector first.
-                if (exprToConvert.symbol.type == SymbolTypes.Array && 
+                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
                     exprToConvert.children[0].IsFunction("size", 1))
                 {
                     PostFixExpressionBuilder bld = new PostFixExpressionBuilder();
@@ -554,7 +553,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                     anyChanges = true;
                 } 
-                else if (exprToConvert.symbol.type == SymbolTypes.Array && 
+                else if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
                          exprToConvert.children[0].IsFunction("size", 2) && 
                          exprToConvert.children[0].children[1].IsConstantSequence())
                 {

@@ -1,6 +1,5 @@
 using System;
 
-using Quasar.Compiler.IL;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 

@@ -60,7 +60,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             if (CanPackIndexer(sym.children, provider, out indexName))
                             {
                                 // convert x[a[0], a[1], a[2]] into x[a]
-                                sym.children = new ExpressionTreeNode[] { new ExpressionTreeNode(new Symbol(SymbolTypes.VariableRef, indexName)) };
+                                sym.children = new ExpressionTreeNode[] { new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, indexName)) };
                                 // The new child needs its parent link set so later tree walks stay
                                 // consistent.
                                 sym.children[0].parent = sym;
@@ -70,15 +70,15 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             }
                         }
                         break;
-                    case SymbolTypes.MemberRef:
+                    case SymbolTypes.MemberReference:
                         string varName;
                         // The first child is the member target; only the remaining children are
                         // index arguments.
                         if (CanPackIndexer(sym.children.Subarray(1, sym.children.Length - 1), provider, out varName))
                         {
-                            sym.children = new ExpressionTreeNode[] { sym.children[0], new ExpressionTreeNode(new Symbol(SymbolTypes.VariableRef, varName)) };
+                            sym.children = new ExpressionTreeNode[] { sym.children[0], new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, varName)) };
                             sym.children[1].parent = sym;
-                            sym.symbol = new Symbol(SymbolTypes.MemberRef, sym.symbol.value, 1);
+                            sym.symbol = new Symbol(SymbolTypes.MemberReference, sym.symbol.value, 1);
                             changed = true;
                         }
                         break;
@@ -93,7 +93,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             matrixName = string.Empty;
             for (int i = 0; i < children.Length; i++)
             {
-                if (!children[i].IsFunction("size", 2) || children[i].children[0].symbol.type != SymbolTypes.VariableRef)
+                if (!children[i].IsFunction("size", 2) || children[i].children[0].symbol.type != SymbolTypes.Variable)
                     return false;
                 string name = children[i].children[0].GetVariableName();
                 if (i == 0)
@@ -102,7 +102,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     return false;
                 // Dimensions must appear in order 0, 1, 2, ...; size(x, 1), size(x, 0) is not
                 // packed.
-                if (children[i].children[1].symbol.type != SymbolTypes.ConstScalarInt || Convert.ToInt32(children[i].children[1].symbol.value) != i)
+                if (children[i].children[1].symbol.type != SymbolTypes.Scalar || Convert.ToInt32(children[i].children[1].symbol.value) != i)
                     return false;
             }
             if (provider.LocalVariableExists(matrixName))
@@ -110,7 +110,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 QTypeInfo type = provider.GetLocalVariableType(matrixName);
                 // Packing applies only when every dimension of a local matrix is listed; fewer
                 // calls than its rank stay as they are.
-                if (type.typeSpec == Computations.QValue.Types.Matrix && type.max_dims == children.Length) // matrix of matching rank
+                if (type.typeSpec == Computations.QValue.Types.QVT_MATRIX && type.max_dims == children.Length) // matrix of matching rank
                     return true;
             }
             return false;
@@ -129,7 +129,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 else if (indexName != name)
                     return false;
                 // Each argument must be a[i] with i equal to its position, e.g. x[a[0], a[1]].
-                if (children[i].children[0].symbol.type != SymbolTypes.ConstScalarInt || Convert.ToInt32(children[i].children[0].symbol.value) != i)
+                if (children[i].children[0].symbol.type != SymbolTypes.Scalar || Convert.ToInt32(children[i].children[0].symbol.value) != i)
                     return false;
             }
             if (provider.LocalVariableExists(indexName))
@@ -137,7 +137,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 QTypeInfo type = provider.GetLocalVariableType(indexName);
                 // The index vector must be a local with exactly as many elements as arguments, and
                 // a single index is never packed.
-                if (type.typeSpec == Computations.QValue.Types.Matrix && type.typeLength == children.Length && children.Length > 1) // index variable of appropriate length
+                if (type.typeSpec == Computations.QValue.Types.QVT_MATRIX && type.typeLength == children.Length && children.Length > 1) // index variable of appropriate length
                     return true;
             }
             return false;

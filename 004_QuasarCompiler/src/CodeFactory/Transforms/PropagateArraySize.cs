@@ -142,7 +142,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 			// size propagation: v <!SET> function(...)
 			string allocationFunctionName, storageName, outputVarName, dims;
 			ExpressionTreeNode storageNode;
-			if (expr.symbol.IsOperator(OperatorTypes.SET)) {
+			if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
 				if (expr.children[0].IsVariableRef(out storageName) || expr.children[0].IsVariableDecl(out storageName, out dims)) {
 					if (expr.children[1].IsFunction(out allocationFunctionName)) {
 						var allocationFunctionCall = expr.children[1];
@@ -150,7 +150,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 					}
 				}
 			}
-			if (expr.symbol.IsOperator(OperatorTypes.SET)) {
+			if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
 				if (expr.children[0].IsVariableRef(out storageName) || expr.children[0].IsVariableDecl(out storageName, out dims)) {
 					if (expr.children[1].IsVariableRef(out outputVarName)) {
 						// A copy of a tracked variable takes over its recorded size node itself,
@@ -379,7 +379,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 						// The multiply is emitted once two factors are on the postfix stack, which
 						// keeps a running product.
 						if (++dims >= 2) {
-							szExpr.op(OperatorTypes.MTIMES, QTypeInfo.Int);
+							szExpr.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
 						}
 					}
 				} 

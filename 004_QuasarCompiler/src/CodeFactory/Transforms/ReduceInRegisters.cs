@@ -52,7 +52,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
-            return TransformHelper(cb, contextProvider, true) ? Validity.InvalidNeedsAnotherIteration : Validity.Valid;
+            return TransformHelper(cb, contextProvider, true) ? Validity.Satisfiable : Validity.Valid;
         }
 
         public bool Transform(CodeBlock cb, IContextProvider contextProvider)
@@ -138,7 +138,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // temporary from the constant 0.0, and the write-back below combines it into the
                 // cell with destOperation.
                 cb.PrependExpressionInstruction(ref insertionPreamble, insertionPreamble.LineNumber,
-                    accumVar.DeepCopy().Assign(destOperation == OperatorTypes.ASSIGN ? arrayIndexer : ExpressionTreeNodeUtils.MakeConstant(0.0, false))); // initialization before the prologue
+                    accumVar.DeepCopy().Assign(destOperation == OperatorTypes.OP_ASSIGN ? arrayIndexer : ExpressionTreeNodeUtils.MakeConstant(0.0, false))); // initialization before the prologue
                 InstructionNode ins;
                 if (iteratorNumDims == 0)
                     ins = multiDimForLoop.Content.End;
@@ -230,7 +230,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // Reallocation is needed unless the first access was turned into a zero
                 // initialization above, or is already written as "x[...] = 0".
                 bool needsReallocation = !initializeModifiable &&
-                                    !(initialization.parent.symbol.IsOperator(OperatorTypes.ASSIGN) &&
+                                    !(initialization.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                                       Object.ReferenceEquals(initialization, initialization.parent.children[0]) &&
                                       initialization.parent.children[1].IsConstantScalarWithValue(0));
 
@@ -424,7 +424,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         private static bool IsAllocationExpr(ExpressionTreeNode expr)
         {
-            return expr != null && expr.symbol.IsOperator(OperatorTypes.ASSIGN) &&
+            return expr != null && expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                    expr.children[0].IsVariableRef() && expr.children[1].IsFunction("zeros");
         }
 
@@ -540,7 +540,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     if (dims[fi]) return false; // index used more than once
                     dims[fi] = true;
                 }
-                else if (index.symbol.IsOperator(OperatorTypes.ADD) || index.symbol.IsOperator(OperatorTypes.SUBTRACT))
+                else if (index.symbol.IsOperator(OperatorTypes.OP_ADD) || index.symbol.IsOperator(OperatorTypes.OP_SUB))
                 {
                     if (index.children[1].IsConstantScalar() || index.children[1].IsArrayIndexer())
                     {
@@ -548,7 +548,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             ((fi = Array.FindIndex(iteratorNodes,
                                  it => comparer.Equals(it, index.children[0]))) >= 0))
                         {
-                            offsets[fi] = index.symbol.IsOperator(OperatorTypes.ADD) ? index.children[1] :
+                            offsets[fi] = index.symbol.IsOperator(OperatorTypes.OP_ADD) ? index.children[1] :
                                     index.children[1].Minus(null);
                             if (dims[fi]) return false; // index used more than once
                             dims[fi] = true;
@@ -583,7 +583,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             if (IsVariableRef(x)) return x.GetVariableName();
             if (x.IsMemberReference() || x.IsMemberFunction()) return GetVariableName(x.children[0]);
-            if (x.symbol.type == SymbolTypes.FUNCTION_CALL && IsVariableRef(x.children[0]))
+            if (x.symbol.type == SymbolTypes.Function && IsVariableRef(x.children[0]))
                 return GetVariableName(x.children[0]);
 
             return null;
@@ -591,8 +591,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         private static bool IsVariableRef(ExpressionTreeNode x)
         {
-            return x.symbol.type == SymbolTypes.VARIABLE_REFERENCE || x.symbol.type == SymbolTypes.CAST_REFERENCE ||
-                   x.symbol.type == SymbolTypes.MEMBER_REFERENCE || x.symbol.type == SymbolTypes.MEMBER_FUNCTION_CALL;
+            return x.symbol.type == SymbolTypes.Variable || x.symbol.type == SymbolTypes.TypeCheck ||
+                   x.symbol.type == SymbolTypes.MemberReference || x.symbol.type == SymbolTypes.MemberFunction;
         }
 
         /// <summary>
@@ -600,9 +600,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// </summary>
         private static bool IsSupportedAtomicOperation(Symbol symbol)
         {
-            return symbol.IsOperator(OperatorTypes.ASSIGN_ADD) || symbol.IsOperator(OperatorTypes.ASSIGN_SUBTRACT) ||
-                   symbol.IsOperator(OperatorTypes.ASSIGN_MULTIPLY) || symbol.IsOperator(OperatorTypes.ASSIGN_MIN) ||
-                   symbol.IsOperator(OperatorTypes.ASSIGN_MAX);
+            return symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) || symbol.IsOperator(OperatorTypes.OP_SUB_ASSIGN) ||
+                   symbol.IsOperator(OperatorTypes.OP_MULTIPLY_ASSIGN) || symbol.IsOperator(OperatorTypes.OP_MIN_ASSIGN) ||
+                   symbol.IsOperator(OperatorTypes.OP_MAX_ASSIGN);
         }
         
         /// <summary>

@@ -34,7 +34,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // A return already followed by a jump to the end is simply removed, which
                     // avoids leaving two jumps in a row.
                     if (i.Next != null
-                        && i.Next.Type == InstructionTypes.Jmp
+                        && i.Next.Type == InstructionTypes.II_JUMP_LOCAL
                         && ((InstructionNodes.JumpAlways)i.Next).JumpTarget == cb.Range.End)
                     {
                         i.Erase();

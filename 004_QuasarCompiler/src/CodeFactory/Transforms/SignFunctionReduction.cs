@@ -58,7 +58,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var expr = i.Expr;
 
                 string varName;
-                if (expr.symbol.IsOperator(OperatorTypes.Assign)
+                if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                     && expr.children[0].IsVariableRef(out varName)
                     && IsControlVariable(varName))
                 {
@@ -66,7 +66,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // so an assignment can feed a sign() within that expression.
                     vars[varName] = expr.children[1];
                 }
-                var sigFunctions = cb.EnumFunctionCalls(expr, "sign", ExpressionTreeNode.VisitingStrategy.DepthFirst);
+                var sigFunctions = cb.EnumFunctionCalls(expr, "sign", ExpressionTreeNode.VisitingStrategy.ParentFirst);
                 
                 foreach (var func in sigFunctions)
                 {
@@ -137,7 +137,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         var builder = new PostFixExpressionBuilder();
                         builder.val(arg1);
                         builder.constant(0);
-                        builder.op(OperatorTypes.Gt);
+                        builder.op(OperatorTypes.OP_GREATER);
 
                         // sign() is replaced only when the condition is proved Valid, so it holds
                         // on every path; Satisfiable alone is not enough.

@@ -133,22 +133,22 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			// Rewrites are done in place through CopyFrom while this enumeration is running. A
 			// rewritten node is not revisited by this loop, so several branches call Process again
 			// on it.
-			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.DepthFirst))
+			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst))
 			{
 				if (child.IsLeaf)
 					continue;
-				else if (child.symbol.IsOperator(OperatorTypes.plus) ||
-					     child.symbol.IsOperator(OperatorTypes.minus) ||
-				         child.symbol.IsOperator(OperatorTypes.times) ||
-				         child.symbol.IsOperator(OperatorTypes.divide) ||
-				         child.symbol.IsOperator(OperatorTypes.power) ||
-				         child.symbol.IsOperator(OperatorTypes.neg))
+				else if (child.symbol.IsOperator(OperatorTypes.OP_ADD) ||
+					     child.symbol.IsOperator(OperatorTypes.OP_SUB) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_DIVIDE) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_POW) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_NEGATE))
 				{
 					// Covers unary neg as well: the loop over children is skipped and the single
 					// operand is negated after it. Folding is done in double. The result is marked
 					// int only when every operand is int, so 7 / 2 folds to the double 3.5 and is
 					// then marked int.
-					if (child.children.All(c => c.symbol.type == SymbolTypes.constant))
+					if (child.children.All(c => c.symbol.type == SymbolTypes.Scalar))
 					{
 						object lhs = child.children[0].symbol.value;
 						double result = Convert.ToDouble(lhs);
@@ -161,14 +161,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							typeIsInt &= rhs is int;
 							switch (op)
 							{
-								case OperatorTypes.plus: result += val; break;
-								case OperatorTypes.minus: result -= val; break;
-								case OperatorTypes.times: result *= val; break;
-								case OperatorTypes.divide: result /= val; break;
-								case OperatorTypes.power: result = Math.Pow(result, val); break;
+								case OperatorTypes.OP_ADD: result += val; break;
+								case OperatorTypes.OP_SUB: result -= val; break;
+								case OperatorTypes.OP_MULTIPLY: result *= val; break;
+								case OperatorTypes.OP_DIVIDE: result /= val; break;
+								case OperatorTypes.OP_POW: result = Math.Pow(result, val); break;
 							}
 						}
-						if (op == OperatorTypes.neg)
+						if (op == OperatorTypes.OP_NEGATE)
 							result = -result;
 						child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(result, typeIsInt));
 						changed = true;
@@ -180,8 +180,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						// appended after the non-constant terms. Example: 2 + x + 3 + y becomes x
 						// + y + 5. When the sum is 0 the constant is dropped, so 1 + x + (-1)
 						// becomes x.
-						if (child.symbol.IsOperator(OperatorTypes.plus) &&
-						    child.children.Count(c => c.symbol.type == SymbolTypes.constant) >= 2)
+						if (child.symbol.IsOperator(OperatorTypes.OP_ADD) &&
+						    child.children.Count(c => c.symbol.type == SymbolTypes.Scalar) >= 2)
 						{
 							// Merge all constants
 							var result = new PostFixExpressionBuilder();
@@ -190,7 +190,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							int i = 0;
 							foreach (ExpressionTreeNode operand in child.children)
 							{
-								if (operand.symbol.type == SymbolTypes.constant)
+								if (operand.symbol.type == SymbolTypes.Scalar)
 								{
 									object rhs = operand.symbol.value;
 									double val = Convert.ToDouble(rhs);
@@ -214,48 +214,48 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							child.CopyFrom(result.BuildNode(child.TypeInfo));
 							changed = true;
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.times) && child.children.Length == 2 &&
+						else if (child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) && child.children.Length == 2 &&
 						         child.children[0].IsConstantScalarWithValue(1))
 						{
 							child.CopyFrom(child.children[1]);
 							changed = true;
 						}
-						else if ((child.symbol.IsOperator(OperatorTypes.times) || child.symbol.IsOperator(OperatorTypes.divide)) &&
+						else if ((child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_DIVIDE)) &&
 						         child.children.Length == 2 && child.children[1].IsConstantScalarWithValue(1))
 						{
 							child.CopyFrom(child.children[0]);
 							changed = true;
 						}
-						else if ((child.symbol.IsOperator(OperatorTypes.times) || child.symbol.IsOperator(OperatorTypes.divide)) &&
+						else if ((child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_DIVIDE)) &&
 						         child.children.Length == 2 && child.children[1].IsConstantScalarWithValue(-1))
 						{
 							// arg * -1 => neg(arg)
 							var neg = new PostFixExpressionBuilder();
 							neg.val(child.children[0]);
-							neg.op(OperatorTypes.neg, child.children[0].TypeInfo);
+							neg.op(OperatorTypes.OP_NEGATE, child.children[0].TypeInfo);
 							child.CopyFrom(neg);
 							changed = true;
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.times) &&
+						else if (child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) &&
 						         child.children.Length == 2 && child.children[0].IsConstantScalarWithValue(-1))
 						{
 							// -1 * arg => neg(arg)
 							var neg = new PostFixExpressionBuilder();
 							neg.val(child.children[1]);
-							neg.op(OperatorTypes.neg, child.children[1].TypeInfo);
+							neg.op(OperatorTypes.OP_NEGATE, child.children[1].TypeInfo);
 							child.CopyFrom(neg);
 							changed = true;
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.minus) && child.children[0].IsConstantScalarWithValue(0))
+						else if (child.symbol.IsOperator(OperatorTypes.OP_SUB) && child.children[0].IsConstantScalarWithValue(0))
 						{
 							// 0 - arg = -1 * arg => neg(arg)
 							var neg = new PostFixExpressionBuilder();
 							neg.val(child.children[1]);
-							neg.op(OperatorTypes.neg, child.children[1].TypeInfo);
+							neg.op(OperatorTypes.OP_NEGATE, child.children[1].TypeInfo);
 							child.CopyFrom(neg);
 							changed = true;
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.plus) &&
+						else if (child.symbol.IsOperator(OperatorTypes.OP_ADD) &&
 						         child.children.Length == 2 && child.children[0].IsConstantScalarWithValue(0))
 						{
 							// 0 + arg = arg
@@ -264,8 +264,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							child.CopyFrom(result);
 							changed = true;
 						}
-						else if ((child.symbol.IsOperator(OperatorTypes.plus) ||
-						          child.symbol.IsOperator(OperatorTypes.minus)) &&
+						else if ((child.symbol.IsOperator(OperatorTypes.OP_ADD) ||
+						          child.symbol.IsOperator(OperatorTypes.OP_SUB)) &&
 						         child.children.Length == 2 && child.children[1].IsConstantScalarWithValue(0))
 						{
 							// arg + 0 = arg - 0 = arg
@@ -274,9 +274,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							child.CopyFrom(result);
 							changed = true;
 						}
-						else if (((child.symbol.IsOperator(OperatorTypes.minus) && True(opType = OperatorTypes.plus)) ||
-						          (child.symbol.IsOperator(OperatorTypes.plus) && True(opType = OperatorTypes.minus) && !flattenExpression)) &&
-						         child.children[1].symbol.type == SymbolTypes.constant && child.children.Length == 2 &&
+						else if (((child.symbol.IsOperator(OperatorTypes.OP_SUB) && True(opType = OperatorTypes.OP_ADD)) ||
+						          (child.symbol.IsOperator(OperatorTypes.OP_ADD) && True(opType = OperatorTypes.OP_SUB) && !flattenExpression)) &&
+						         child.children[1].symbol.type == SymbolTypes.Scalar && child.children.Length == 2 &&
 						         Convert.ToDouble(child.children[1].symbol.value) < 0)
 						{
 							// arg - (-value) = arg + value, arg + (-value) = arg - value
@@ -291,7 +291,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							Process(child);
 							changed = true;
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.power) && child.children[1].IsConstantScalarWithValue(1))
+						else if (child.symbol.IsOperator(OperatorTypes.OP_POW) && child.children[1].IsConstantScalarWithValue(1))
 						{
 							// arg ^ 1 = arg
 							var result = new PostFixExpressionBuilder();
@@ -299,60 +299,60 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							child.CopyFrom(result);
 							changed = true;
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.times) &&
+						else if (child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) &&
 						         child.children.Length == 2 &&
 						         (child.children[0].IsConstantScalarWithValue(0) || child.children[1].IsConstantScalarWithValue(0)))
 						{
 							PrecalculateNullProduct(child, ref changed);
 						}
-						else if (!flattenExpression && child.symbol.IsOperator(OperatorTypes.plus) &&
-						         child.children.Skip(1).Any(c => c.symbol.IsOperator(OperatorTypes.neg)))
+						else if (!flattenExpression && child.symbol.IsOperator(OperatorTypes.OP_ADD) &&
+						         child.children.Skip(1).Any(c => c.symbol.IsOperator(OperatorTypes.OP_NEGATE)))
 						{
 							// arg0 + (-arg1) = arg0 - arg1
 							var result = new PostFixExpressionBuilder();
 							result.val(child.children[0]);
 							for (int i = 1; i < child.children.Length; i++)
 							{
-								if (child.children[i].symbol.IsOperator(OperatorTypes.neg))
+								if (child.children[i].symbol.IsOperator(OperatorTypes.OP_NEGATE))
 								{
 									result.val(child.children[i].children[0]);
-									result.op(OperatorTypes.minus, child.TypeInfo);
+									result.op(OperatorTypes.OP_SUB, child.TypeInfo);
 								}
 								else
 								{
 									result.val(child.children[i]);
-									result.op(OperatorTypes.plus, child.TypeInfo);
+									result.op(OperatorTypes.OP_ADD, child.TypeInfo);
 								}
 							}
 							child.CopyFrom(result);
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.minus) && child.children.Length == 2 &&
-						         child.children[1].symbol.IsOperator(OperatorTypes.neg))
+						else if (child.symbol.IsOperator(OperatorTypes.OP_SUB) && child.children.Length == 2 &&
+						         child.children[1].symbol.IsOperator(OperatorTypes.OP_NEGATE))
 						{
 							// arg0 - -arg1 = arg0 + arg1
 							var result = new PostFixExpressionBuilder();
 							result.val(child.children[0]);
 							result.val(child.children[1].children[0]);
-							result.op(OperatorTypes.plus, child.TypeInfo);
+							result.op(OperatorTypes.OP_ADD, child.TypeInfo);
 							child.CopyFrom(result);
 						}
-						else if (child.symbol.IsOperator(OperatorTypes.minus) && flattenExpression &&
-						         child.children[0].symbol.IsOperator(OperatorTypes.plus))
+						else if (child.symbol.IsOperator(OperatorTypes.OP_SUB) && flattenExpression &&
+						         child.children[0].symbol.IsOperator(OperatorTypes.OP_ADD))
 						{
 							// (arg0 + arg1) - arg2 = (arg0 + arg1) + (-arg2)
 							var result = new PostFixExpressionBuilder();
 							result.val(child.children[0]);
 							result.val(child.children[1]);
-							result.op(OperatorTypes.neg, child.children[1].TypeInfo);
-							result.op(OperatorTypes.plus, child.TypeInfo);
+							result.op(OperatorTypes.OP_NEGATE, child.children[1].TypeInfo);
+							result.op(OperatorTypes.OP_ADD, child.TypeInfo);
 							child.CopyFrom(result);
 							Process(child);
 							changed = true;
 						}
-						else if ((child.symbol.IsOperator(OperatorTypes.plus) ||
-						          child.symbol.IsOperator(OperatorTypes.minus)) &&
+						else if ((child.symbol.IsOperator(OperatorTypes.OP_ADD) ||
+						          child.symbol.IsOperator(OperatorTypes.OP_SUB)) &&
 						         flattenExpression &&
-						         child.children.Any(c => c.symbol.IsOperator(OperatorTypes.minus)))
+						         child.children.Any(c => c.symbol.IsOperator(OperatorTypes.OP_SUB)))
 						{
 							// arg0 + (arg1 - arg2) + arg3 => a0 + a1 - a2 + a3
 							var result = new PostFixExpressionBuilder();
@@ -360,13 +360,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							int count = 0;
 							foreach (ExpressionTreeNode node in child.children)
 							{
-								bool negate = child.symbol.IsOperator(OperatorTypes.minus) &&
+								bool negate = child.symbol.IsOperator(OperatorTypes.OP_SUB) &&
 								              ReferenceEquals(node, child.children[1]);
-								if (node.symbol.IsOperator(OperatorTypes.minus))
+								if (node.symbol.IsOperator(OperatorTypes.OP_SUB))
 								{
 									result.val(node.children[0]);
 									if (negate)
-										result.op(OperatorTypes.neg, node.children[0].TypeInfo);
+										result.op(OperatorTypes.OP_NEGATE, node.children[0].TypeInfo);
 									// count is also raised after the left half, so the right
 									// half's add() always has two values on the stack.
 									if (count > 0)
@@ -374,7 +374,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 									count++;
 									result.val(node.children[1]);
 									if (!negate)
-										result.op(OperatorTypes.neg, node.children[1].TypeInfo);
+										result.op(OperatorTypes.OP_NEGATE, node.children[1].TypeInfo);
 									result.add();
 									regrouped = true;
 								}
@@ -382,7 +382,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 								{
 									result.val(node);
 									if (negate)
-										result.op(OperatorTypes.neg, node.TypeInfo);
+										result.op(OperatorTypes.OP_NEGATE, node.TypeInfo);
 									if (count >= 1)
 										result.add();
 								}
@@ -399,8 +399,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 					// These cases are checked after the arithmetic rewrites above, so a node that
 					// was just rewritten to neg is handled in this same visit.
-					if (child.symbol.IsOperator(OperatorTypes.neg) &&
-					    child.children[0].symbol.IsOperator(OperatorTypes.minus))
+					if (child.symbol.IsOperator(OperatorTypes.OP_NEGATE) &&
+					    child.children[0].symbol.IsOperator(OperatorTypes.OP_SUB))
 					{
 						// -(template - param) = param - template
 						var result = new PostFixExpressionBuilder();
@@ -409,26 +409,26 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						if (flattenExpression)
 						{
 							result.val(child.children[0].children[0]);
-							result.op(OperatorTypes.neg, child.children[0].children[0].TypeInfo);
+							result.op(OperatorTypes.OP_NEGATE, child.children[0].children[0].TypeInfo);
 							result.val(child.children[0].children[1]);
-							result.op(OperatorTypes.plus, child.TypeInfo);
+							result.op(OperatorTypes.OP_ADD, child.TypeInfo);
 						}
 						else
 						{
 							result.val(child.children[0].children[1]);
 							result.val(child.children[0].children[0]);
-							result.op(OperatorTypes.minus, child.TypeInfo);
+							result.op(OperatorTypes.OP_SUB, child.TypeInfo);
 						}
 						child.CopyFrom(result);
 						changed = true;
 					}
-					else if (child.symbol.IsOperator(OperatorTypes.neg) &&
-					         child.children[0].symbol.IsOperator(OperatorTypes.plus))
+					else if (child.symbol.IsOperator(OperatorTypes.OP_NEGATE) &&
+					         child.children[0].symbol.IsOperator(OperatorTypes.OP_ADD))
 					{
 						ExpressionTreeNode first = child.children[0].children[0];
 						var result = new PostFixExpressionBuilder();
 						result.val(first);
-						result.op(OperatorTypes.neg, first.TypeInfo);
+						result.op(OperatorTypes.OP_NEGATE, first.TypeInfo);
 						// -(a + b + c) becomes -a + -b + -c when flattening, and -a - b - c
 						// otherwise.
 						foreach (ExpressionTreeNode arg in child.children[0].children.Skip(1))
@@ -436,26 +436,26 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							result.val(arg);
 							if (flattenExpression)
 							{
-								result.op(OperatorTypes.neg, child.TypeInfo);
-								result.op(OperatorTypes.plus, child.TypeInfo);
+								result.op(OperatorTypes.OP_NEGATE, child.TypeInfo);
+								result.op(OperatorTypes.OP_ADD, child.TypeInfo);
 							}
 							else
 							{
-								result.op(OperatorTypes.minus, child.TypeInfo);
+								result.op(OperatorTypes.OP_SUB, child.TypeInfo);
 							}
 						}
 						child.CopyFrom(result);
 						Process(child, flattenExpression);
 						changed = true;
 					}
-					else if (child.symbol.IsOperator(OperatorTypes.neg) &&
-					         child.children[0].symbol.IsOperator(OperatorTypes.neg))
+					else if (child.symbol.IsOperator(OperatorTypes.OP_NEGATE) &&
+					         child.children[0].symbol.IsOperator(OperatorTypes.OP_NEGATE))
 					{
 						// -(-value) = value
 						child.CopyFrom(child.children[0].children[0]);
 						changed = true;
 					}
-					else if (child.symbol.IsOperator(OperatorTypes.divide) && child.children[0].symbol.IsOperator(OperatorTypes.times))
+					else if (child.symbol.IsOperator(OperatorTypes.OP_DIVIDE) && child.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
 					{
 						int idx;
 						// (x * y * z) / y drops the matching factor, using a comparison that
@@ -471,7 +471,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 								{
 									result.val(child.children[0].children[i]);
 									if (i - (i < idx ? 0 : 1) > 1)
-										result.op(OperatorTypes.times, child.TypeInfo);
+										result.op(OperatorTypes.OP_MULTIPLY, child.TypeInfo);
 								}
 							}
 							child.CopyFrom(result);
@@ -479,87 +479,87 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							continue;
 						}
 					}
-					else if (child.symbol.IsOperator(OperatorTypes.minus) &&
+					else if (child.symbol.IsOperator(OperatorTypes.OP_SUB) &&
 					         child.children[0].Equals(child.children[1]) && child.children[0].TypeInfo.IsScalar())
 					{
 						child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(0));
 						changed = true;
 					}
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.neg) && child.children[0].symbol.type == SymbolTypes.constant)
+				else if (child.symbol.IsOperator(OperatorTypes.OP_NEGATE) && child.children[0].symbol.type == SymbolTypes.Scalar)
 				{
 					object arg = child.children[0].symbol.value;
 					double val = Convert.ToDouble(arg);
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(-val, arg is int));
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.neg) && 
-				         child.children[0].symbol.IsOperator(OperatorTypes.neg))
+				else if (child.symbol.IsOperator(OperatorTypes.OP_NEGATE) && 
+				         child.children[0].symbol.IsOperator(OperatorTypes.OP_NEGATE))
 				{
 					child.CopyFrom(child.children[0].children[0]);
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.hadamardPower) && child.children[1].IsConstantScalarWithValue(1))
+				else if (child.symbol.IsOperator(OperatorTypes.OP_PW_POW) && child.children[1].IsConstantScalarWithValue(1))
 				{
 					var result = new PostFixExpressionBuilder();
 					result.val(child.children[0]);
 					child.CopyFrom(result);
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.hadamardProd) &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) &&
 				         child.children.Length == 2 &&
 				         (child.children[0].IsConstantScalarWithValue(0) || child.children[1].IsConstantScalarWithValue(0)))
 				{
 					PrecalculateNullProduct(child, ref changed);
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.eqeq) &&
-				         child.children[0].symbol.type == SymbolTypes.constant &&
-				         child.children[1].symbol.type == SymbolTypes.constant &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_EQUAL) &&
+				         child.children[0].symbol.type == SymbolTypes.Scalar &&
+				         child.children[1].symbol.type == SymbolTypes.Scalar &&
 				         Convert.ToDouble(child.children[0].symbol.value) == Convert.ToDouble(child.children[1].symbol.value))
 				{
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1));
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.noteq) &&
-				         child.children[0].symbol.type == SymbolTypes.constant &&
-				         child.children[1].symbol.type == SymbolTypes.constant &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_NOTEQUAL) &&
+				         child.children[0].symbol.type == SymbolTypes.Scalar &&
+				         child.children[1].symbol.type == SymbolTypes.Scalar &&
 				         Convert.ToDouble(child.children[0].symbol.value) != Convert.ToDouble(child.children[1].symbol.value))
 				{
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1));
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.eqeq) &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_EQUAL) &&
 				         child.children[0].IsConstantVector() && child.children[1].IsConstantVectorOfLength(child.children[0].children.Length) &&
 				         AreConstantVectorExprsEqual(child.children[0], child.children[1]))
 				{
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1));
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.noteq) &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_NOTEQUAL) &&
 				         child.children[0].IsConstantVector() && child.children[1].IsConstantVectorOfLength(child.children[0].children.Length) &&
 				         !AreConstantVectorExprsEqual(child.children[0], child.children[1]))
 				{
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1));
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.and) &&
-				         child.children[1].symbol.type == SymbolTypes.constant &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_LOG_AND) &&
+				         child.children[1].symbol.type == SymbolTypes.Scalar &&
 				         Convert.ToDouble(child.children[1].symbol.value) != 0)
 				{
 					child.CopyFrom(child.children[0]);
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.or) &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_LOG_OR) &&
 				         child.children[1].IsConstantScalarWithValue(0))
 				{
 					child.CopyFrom(child.children[0]);
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.functioncall)
+				else if (child.symbol.type == SymbolTypes.Function)
 				{
 					if (child.IsFunction("mod", 2) &&
-					    child.children[0].symbol.type == SymbolTypes.constant &&
-					    child.children[1].symbol.type == SymbolTypes.constant &&
+					    child.children[0].symbol.type == SymbolTypes.Scalar &&
+					    child.children[1].symbol.type == SymbolTypes.Scalar &&
 					    child.children[1].GetConstantValue() != 0)
 					{
 						bool isInt = child.children.All(c => c.symbol.value is int);
@@ -570,8 +570,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						changed = true;
 					}
 					else if (child.IsFunction("min", 2) &&
-					         child.children[0].symbol.type == SymbolTypes.constant &&
-					         child.children[1].symbol.type == SymbolTypes.constant)
+					         child.children[0].symbol.type == SymbolTypes.Scalar &&
+					         child.children[1].symbol.type == SymbolTypes.Scalar)
 					{
 						bool isInt = child.children.All(c => c.symbol.value is int);
 						child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(Math.Min(child.children[0].GetConstantValue(),
@@ -579,8 +579,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						changed = true;
 					}
 					else if (child.IsFunction("max", 2) &&
-					         child.children[0].symbol.type == SymbolTypes.constant &&
-					         child.children[1].symbol.type == SymbolTypes.constant)
+					         child.children[0].symbol.type == SymbolTypes.Scalar &&
+					         child.children[1].symbol.type == SymbolTypes.Scalar)
 					{
 						bool isInt = child.children.All(c => c.symbol.value is int);
 						child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(Math.Max(child.children[0].GetConstantValue(),
@@ -634,12 +634,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						{
 							case "min": result.function("min", 2, child.TypeInfo); break;
 							case "max": result.function("max", 2, child.TypeInfo); break;
-							case "sum": result.op(OperatorTypes.plus, child.TypeInfo); break;
-							case "prod": result.op(OperatorTypes.times, child.TypeInfo); break;
+							case "sum": result.op(OperatorTypes.OP_ADD, child.TypeInfo); break;
+							case "prod": result.op(OperatorTypes.OP_MULTIPLY, child.TypeInfo); break;
 							case "mean":
-								result.op(OperatorTypes.plus, child.TypeInfo);
+								result.op(OperatorTypes.OP_ADD, child.TypeInfo);
 								result.constant(2);
-								result.op(OperatorTypes.divide, child.TypeInfo);
+								result.op(OperatorTypes.OP_DIVIDE, child.TypeInfo);
 								break;
 						}
 						child.CopyFrom(result);
@@ -680,15 +680,15 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						continue;
 					}
 					else if (child.IsFunction(out string functionName) && child.children.Length == 1 &&
-					         child.children[0].symbol.type == SymbolTypes.constant &&
+					         child.children[0].symbol.type == SymbolTypes.Scalar &&
 					         unaryFunctionHandler.TryGetValue(functionName, out var func1))
 					{
 						child.CopyFrom(func1(child.children[0]));
 						changed = true;
 					}
 					else if (child.IsFunction(out functionName) && child.children.Length == 2 &&
-					         child.children[0].symbol.type == SymbolTypes.constant &&
-					         child.children[1].symbol.type == SymbolTypes.constant &&
+					         child.children[0].symbol.type == SymbolTypes.Scalar &&
+					         child.children[1].symbol.type == SymbolTypes.Scalar &&
 					         binaryFunctionHandler.TryGetValue(functionName, out var func2))
 					{
 						child.CopyFrom(func2(child.children[0], child.children[1]));
@@ -696,8 +696,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					}
 					else if (child.IsFunction("transpose", 1))
 					{
-						if (child.children[0].symbol.type == SymbolTypes.constant ||
-						    child.children[0].symbol.type == SymbolTypes.variableref ||
+						if (child.children[0].symbol.type == SymbolTypes.Scalar ||
+						    child.children[0].symbol.type == SymbolTypes.Variable ||
 						    child.children[0].TypeInfo.IsScalar())
 						{
 							child.CopyFrom(child.children[0]);
@@ -727,7 +727,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						for (int i = 0; i < node.children.Length; i++)
 						{
 							if (i > 0)
-								result.op(OperatorTypes.times, QTypeInfo.Int);
+								result.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
 							if (node.children[i].TypeInfo.IsVecXType())
 								result.constant(node.children[i].TypeInfo.typeLength.Value);
 							else if (node.children[i].IsVariableRefWithName(":"))
@@ -789,7 +789,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						if (child.TypeInfo.constantValue.HasValue)
 						{
 							var count = child.TypeInfo.constantValue.Value;
-							if (count.type == QValue.Types.Int)
+							if (count.type == QValue.Types.QVT_SCALAR)
 							{
 								child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(child.TypeInfo.constantValue.Value.ToDouble(), false));
 								changed = true;
@@ -826,7 +826,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						}
 					}
 				}
-				else if (child.symbol.type == SymbolTypes.indexerExpr &&
+				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
 				         child.children.Length == 2 &&
 				         child.children[0].IsVectorExpr() &&
 				         child.children[1].IsConstantInt(out int idx) &&
@@ -835,8 +835,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(child.children[0].children[idx]);
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.indexerExpr &&
-				         child.children[0].symbol.IsOperator(OperatorTypes.range) &&
+				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
+				         child.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOT) &&
 				         child.children[0].children[0].IsConstantInt(out int start) &&
 				         child.children[0].children[1].IsConstantInt(out int end) &&
 				         child.children[1].IsConstantInt(out int i1) && i1 >= 0 && i1 <= end - start)
@@ -845,7 +845,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(start + i1));
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.indexerExpr &&
+				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
 				         child.children[0].symbol.IsOperator(OperatorTypes.stridedRange) &&
 				         child.children[0].children[0].IsConstantInt(out start) &&
 				         child.children[0].children[1].IsConstantInt(out int stride) &&
@@ -855,7 +855,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(start + stride * i2));
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.indexerExpr &&
+				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
 				         ((child.children[0].symbol.type == SymbolTypes.enumRef && (child.children[0].children[0].IsTypeNameRef() || 
 				                                                                    (child.children[0].children[0].TypeInfo.flags & QTypeFlags.Weak) > 0)) && 
 				         (child.children[0].TypeInfo.IsMatrixType() && child.children[0].children.Length == child.children.Length) ||
@@ -865,7 +865,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(0));
 					changed = true;
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.range) &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_DOTDOT) &&
 				         child.children[0].Equals(child.children[1]))
 				{
 					var result = new PostFixExpressionBuilder();
@@ -879,7 +879,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					var result = new PostFixExpressionBuilder();
 					result.val(child.children[0]);
 					result.val(child.children[2]);
-					result.op(OperatorTypes.range, child.TypeInfo);
+					result.op(OperatorTypes.OP_DOTDOT, child.TypeInfo);
 					child.CopyFrom(result);
 					changed = true;
 				}
@@ -891,17 +891,17 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					var result = new PostFixExpressionBuilder();
 					result.val(child.children[0]);
 					result.val(child.children.Last());
-					result.op(OperatorTypes.range, child.TypeInfo);
+					result.op(OperatorTypes.OP_DOTDOT, child.TypeInfo);
 					child.CopyFrom(result);
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.indexerExpr &&
+				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
 				         child.children.Length == 2 &&
 				         child.children[1].IsConstantInt(out int sIdx) &&
-				         child.children[0].symbol.IsOperator(OperatorTypes.hadamardProd) &&
+				         child.children[0].symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) &&
 				         child.children[0].children.Length == 2 &&
 				         child.children[0].children[0].TypeInfo.IsVecXType() &&
-				         child.children[0].children[1].symbol.IsOperator(OperatorTypes.minus) &&
+				         child.children[0].children[1].symbol.IsOperator(OperatorTypes.OP_SUB) &&
 				         child.children[0].children[1].children[0].IsFunction("size"))
 				{
 					if (child.children[0].children[1].children[1].TypeInfo.IsScalar() ||
@@ -929,21 +929,21 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 							result.constant(sIdx);
 							result.arrayIndexer(1, child.GetNodeByPath(new[] { 0, 1, 1 }).TypeInfo.GetElementType());
 						}
-						result.op(OperatorTypes.minus, QTypeInfo.Int);
-						result.op(OperatorTypes.times, QTypeInfo.Int);
+						result.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
+						result.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
 						child.CopyFrom(result);
 						Process(child, flattenExpression);
 						changed = true;
 					}
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.eqeq) ||
-				         child.symbol.IsOperator(OperatorTypes.noteq) ||
-				         child.symbol.IsOperator(OperatorTypes.cmplt) ||
-				         child.symbol.IsOperator(OperatorTypes.cmple) ||
-				         child.symbol.IsOperator(OperatorTypes.cmpgt) ||
-				         child.symbol.IsOperator(OperatorTypes.cmpge))
+				else if (child.symbol.IsOperator(OperatorTypes.OP_EQUAL) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_NOTEQUAL) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_LESS) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_LESSOREQ) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_GREATER) ||
+				         child.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ))
 				{
-					if (child.children.All(c => c.symbol.type == SymbolTypes.constant))
+					if (child.children.All(c => c.symbol.type == SymbolTypes.Scalar))
 					{
 						object num0 = child.children[0].symbol.value;
 						object num1 = child.children[1].symbol.value;
@@ -954,12 +954,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						bool truth = false;
 						switch (op)
 						{
-							case OperatorTypes.eqeq: truth = d0 == d1; break;
-							case OperatorTypes.noteq: truth = d0 != d1; break;
-							case OperatorTypes.cmplt: truth = d0 < d1; break;
-							case OperatorTypes.cmple: truth = d0 <= d1; break;
-							case OperatorTypes.cmpgt: truth = d0 > d1; break;
-							case OperatorTypes.cmpge: truth = d0 >= d1; break;
+							case OperatorTypes.OP_EQUAL: truth = d0 == d1; break;
+							case OperatorTypes.OP_NOTEQUAL: truth = d0 != d1; break;
+							case OperatorTypes.OP_LESS: truth = d0 < d1; break;
+							case OperatorTypes.OP_LESSOREQ: truth = d0 <= d1; break;
+							case OperatorTypes.OP_GREATER: truth = d0 > d1; break;
+							case OperatorTypes.OP_GREATEROREQ: truth = d0 >= d1; break;
 						}
 						// The truth value becomes 1 or 0. It is marked int only when both operands
 						// were int.
@@ -973,13 +973,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			// constants and pairs x, -x are dropped. Example: a + b + (-a) + 0 becomes b. A sum
 			// left with one term is replaced by that term. changed is set for every such sum, even
 			// when nothing was removed.
-			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.DepthFirst).Where(
-				c => c.symbol.IsOperator(OperatorTypes.plus) && c.children.Length > 2))
+			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst).Where(
+				c => c.symbol.IsOperator(OperatorTypes.OP_ADD) && c.children.Length > 2))
 			{
 				bool[] redundant = new bool[child.children.Length];
 				for (int i = 0; i < child.children.Length; i++)
 				{
-					if (!child.children[i].symbol.IsOperator(OperatorTypes.neg))
+					if (!child.children[i].symbol.IsOperator(OperatorTypes.OP_NEGATE))
 					{
 						int index = 0;
 						double constVal;
@@ -992,7 +992,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						// checks the flag of the candidate n. Without that check, one -x could
 						// cancel two copies of x.
 						int idx = Array.FindIndex(child.children, n => !redundant[index++] && 
-						                        n.symbol.IsOperator(OperatorTypes.neg) && n.children[0].Equals(child.children[i]));
+						                        n.symbol.IsOperator(OperatorTypes.OP_NEGATE) && n.children[0].Equals(child.children[i]));
 						if (idx >= 0)
 						{
 							redundant[i] = true;
@@ -1043,10 +1043,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 		{
 			if (!node.TypeInfo.IsScalar())
 				return false;
-			if (node.symbol.IsOperator(OperatorTypes.plus) ||
-			    node.symbol.IsOperator(OperatorTypes.minus) ||
-			    node.symbol.IsOperator(OperatorTypes.times) ||
-			    node.symbol.IsOperator(OperatorTypes.hadamardProd))
+			if (node.symbol.IsOperator(OperatorTypes.OP_ADD) ||
+			    node.symbol.IsOperator(OperatorTypes.OP_SUB) ||
+			    node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) ||
+			    node.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY))
 			{
 				return IsScalar(node.children[0]) && IsScalar(node.children[1]);
 			}
@@ -1062,11 +1062,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 		/// </summary>
 		private static void Flatten(ExpressionTreeNode expr, ref bool changed)
 		{
-			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.BreadthFirst))
+			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst))
 			{
-				if (child.symbol.IsOperator(OperatorTypes.plus))
+				if (child.symbol.IsOperator(OperatorTypes.OP_ADD))
 				{
-					ExpressionTreeNode[] flatten = child.children.SelectMany(c => c.symbol.IsOperator(OperatorTypes.plus) ?
+					ExpressionTreeNode[] flatten = child.children.SelectMany(c => c.symbol.IsOperator(OperatorTypes.OP_ADD) ?
 					                                                         c.children : c.ToEnumerable()).ToArray();
 					if (flatten.Length != child.children.Length)
 					{

@@ -97,7 +97,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 // The visit is bottom-up, so the innermost assignments and calls are hoisted first
                 // and end up inserted earliest, before the statements that use them.
-                expr.Visit(ExpressionTreeNode.VisitingStrategy.BottomUp, delegate(ExpressionTreeNode n)
+                expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, delegate(ExpressionTreeNode n)
                 {
                     string functionName;
                     // An assignment that has a parent is nested inside another expression; a

@@ -32,7 +32,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // only if every captured copy of that name is const-typed.
             var innerFuncClosureArgs = (from f in cb.EnumLocalFunctions().SelectMany(f => f.descriptor.closureVars.fields.Values)
                                         group f by f.name).ToDictionary(g => Expressions.ExpressionTreeNodeUtils.MakeVariableRef(g.Key),
-                                                                            g => g.All(f => f.type.access_modifier.HasFlag(TypeSystem.AccessModifiers.Const)), new TypelessExpressionTreeNodeEqualityComparer());
+                                                                            g => g.All(f => f.type.access_modifier.HasFlag(TypeSystem.AccessModifiers.@const)), new TypelessExpressionTreeNodeEqualityComparer());
            
             // In/out function parameters can be constant, but they are never substituted, because
             // their assignment must stay visible to the caller.
@@ -53,7 +53,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         var expression = ins.Expr;
                         string variableName;
                         string type;
-                        if(expression != null && expression.symbol.IsOperator(OperatorTypes.Assignment) &&
+                        if(expression != null && expression.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                             (expression.children[0].IsVariableRef(out variableName) || expression.children[0].IsVariableDecl(out variableName, out type)))
                         {
                             Expressions.ExpressionTreeNode rhs;
@@ -86,7 +86,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         }
         private IEnumerable<Expressions.ExpressionTreeNode> EnumAssignments(CodeBlock cb)
         {
-            foreach (var node in cb.EnumAssignments().Where(n => n.symbol.IsOperator(OperatorTypes.Assignment)))
+            foreach (var node in cb.EnumAssignments().Where(n => n.symbol.IsOperator(OperatorTypes.OP_ASSIGN)))
             {
                 if(node.children[0].IsReferencer())
                 {
@@ -113,7 +113,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         }
         private bool IsSubstitutionCandidate(IContextProvider contextProvider, Expressions.ExpressionTreeNode node, HashSet<Expressions.ExpressionTreeNode> constantVariables, HashSet<Expressions.ExpressionTreeNode> restrictedConstantVariables, Dictionary<Expressions.ExpressionTreeNode, bool> innerFuncClosureArgs)
         {
-            if (!node.symbol.IsOperator(OperatorTypes.Assignment))
+            if (!node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                 return false;
             ExpressionStats stats;
             var var = node.children[0];
@@ -152,7 +152,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         }
         private static bool TypeEqualsIgnoreConst(TypeSystem.QTypeInfo typeA, TypeSystem.QTypeInfo typeB)
         {
-            return typeA.RemoveAccessModifier(TypeSystem.AccessModifiers.Const).Equals(typeB.RemoveAccessModifier(TypeSystem.AccessModifiers.Const));
+            return typeA.RemoveAccessModifier(TypeSystem.AccessModifiers.@const).Equals(typeB.RemoveAccessModifier(TypeSystem.AccessModifiers.@const));
         }
         private static bool SetContainsReference(HashSet<Expressions.ExpressionTreeNode> set, Expressions.ExpressionTreeNode node)
         {
@@ -174,7 +174,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 return false;
             // Substitution is allowed only for scalar, complex scalar, matrix, complex matrix and
             // sample types. Certain access modifiers rule it out regardless of type.
-            return typeInfo.typeSpec == QValue.Types.Scalar || typeInfo.typeSpec == QValue.Types.ComplexScalar || typeInfo.typeSpec == QValue.Types.Matrix || typeInfo.typeSpec == QValue.Types.ComplexMatrix || typeInfo.typeSpec == QValue.Types.Sample;
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR || typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || typeInfo.typeSpec == QValue.Types.Sample;
         }
         private static Expressions.ExpressionTreeNode GetVariableRef(Expressions.ExpressionTreeNode node)
         {
@@ -246,7 +246,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         switch(var.symbol.type)
                         {
-                            case Expressions.SymbolTypes.VectorElementAccess:
+                            case Expressions.SymbolTypes.ArrayIndexer:
                                 if(rhs.IsConstantVector())
                                 {
                                     Func<Expressions.ExpressionTreeNode, bool> f = p => !multiAssignments.Contains(p) && !indexedAssignments.Contains(p) && !constantVariables.Contains(p);
@@ -347,7 +347,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         private bool IsPresumablyConstant(Expressions.ExpressionTreeNode node, HashSet<Expressions.ExpressionTreeNode> constantVariables)
         {
             bool constant = true;
-            node.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.Children, child =>  {
+            node.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.ChildrenFirst, child =>  {
                 if(child.IsVariableRef() || child.IsVariableDecl())
                 {
                     constant &= constantVariables.Contains(GetVariableRef(child));
@@ -365,16 +365,16 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var type = provider.GetLocalVariableType(access.GetVariableName());
                 // Any string variable read makes the expression complex, and substitution is then
                 // refused.
-                if (type.typeSpec == QValue.Types.String)
+                if (type.typeSpec == QValue.Types.QVT_STRING)
                     stats.numStrings++;
             }
             var value = 0;
-            node.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.Children, child => {
+            node.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.ChildrenFirst, child => {
                 if (child.symbol.type == Expressions.SymbolTypes.Operator)
                 {
                     if (child.symbol.IsAssignmentOperator())
                         stats.numSideEffects++;
-                    else if (child.symbol.IsOperator(OperatorTypes.VectorPow) || child.symbol.IsOperator(OperatorTypes.Transpose) || child.symbol.IsOperator(OperatorTypes.Star) || child.symbol.IsOperator(OperatorTypes.Modulus) ||child.symbol.IsOperator(OperatorTypes.Dot))
+                    else if (child.symbol.IsOperator(OperatorTypes.OP_PW_POW) || child.symbol.IsOperator(OperatorTypes.Transpose) || child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_REMAINDER) ||child.symbol.IsOperator(OperatorTypes.Dot))
                         stats.numComplexArithmetics++;
                     else if (child.symbol.IsOperator(OperatorTypes.Colon) || child.symbol.IsOperator(OperatorTypes.Comma))
                         stats.numSequences++;
@@ -387,13 +387,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // the return of false stops the outer visitor from descending into it again.
                     if (child.IsFunction("ndims") || child.IsFunction("numel") || child.IsFunction("size") || child.IsFunction("type"))
                     {
-                        child.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.Children, n => {
+                        child.Visit(Expressions.ExpressionTreeNode.VisitingStrategy.ChildrenFirst, n => {
                                 if (child.IsVariableRef() || child.IsVariableDecl() || child.IsArrayIndexer())
                                 {
                                     stats.numVariableRefs++;
                                     return false;
                                 }
-                                if (child.symbol.type == Expressions.SymbolTypes.Function || child.symbol.type == Expressions.SymbolTypes.MemberFunctionAccess)
+                                if (child.symbol.type == Expressions.SymbolTypes.Function || child.symbol.type == Expressions.SymbolTypes.MemberFunction)
                                 {
                                     stats.numFunctionCalls++;
                                     return false;
@@ -410,7 +410,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         stats.numVariableRefs++;
                     }
-                    else if(child.symbol.type == Expressions.SymbolTypes.Function || child.symbol.type == Expressions.SymbolTypes.MemberFunctionAccess)
+                    else if(child.symbol.type == Expressions.SymbolTypes.Function || child.symbol.type == Expressions.SymbolTypes.MemberFunction)
                     {
                         stats.numFunctionCalls++;
                         return false;
@@ -419,14 +419,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         stats.numVectorConstructors++;
                     }
-                    else if(child.symbol.type == Expressions.SymbolTypes.MemberFieldAccess)
+                    else if(child.symbol.type == Expressions.SymbolTypes.MemberReference)
                     {
                         stats.numMemberFieldRefs++;
                         return false;
                     }
-                    else  if(child.symbol.type != Expressions.SymbolTypes.Const && child.symbol.type != Expressions.SymbolTypes.Type)
+                    else  if(child.symbol.type != Expressions.SymbolTypes.Scalar && child.symbol.type != Expressions.SymbolTypes.TypeName)
                         stats.numNonScalarConstOperands++;
-                    else if(child.symbol.type == Expressions.SymbolTypes.MethodCall)
+                    else if(child.symbol.type == Expressions.SymbolTypes.MemberFunction)
                     {
                         stats.numMemberFunctionCalls++;
                         return false;
@@ -459,7 +459,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
            
             // An expression of undefined type, or a matrix of unknown length, is never treated as
             // constant.
-            if (expr.TypeInfo.typeSpec == QValue.Types.Undefined || (expr.TypeInfo.IsMatrixType() && !expr.TypeInfo.typeLength.HasValue))
+            if (expr.TypeInfo.typeSpec == QValue.Types.QVT_VOID || (expr.TypeInfo.IsMatrixType() && !expr.TypeInfo.typeLength.HasValue))
                 return false;
 
             // Every node must pass: variables must already be constant, and calls, assignments,
@@ -480,12 +480,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                     return false;
                 }
-                if(node.symbol.type == Expressions.SymbolTypes.UnresolvedIdentifier)
+                if(node.symbol.type == Expressions.SymbolTypes.Variable)
                 {
                     if(!string.IsNullOrEmpty(node.GetVariableName()) && !constantVariables.Contains(Expressions.ExpressionTreeNodeUtils.MakeVariableRef(node.GetVariableName())))
                         return false;
                 }
-                if(node.symbol.type ==Expressions.SymbolTypes.MemberAccess || node.symbol.type == Expressions.SymbolTypes.MemberFunctionAccess)
+                if(node.symbol.type ==Expressions.SymbolTypes.MemberReference || node.symbol.type == Expressions.SymbolTypes.MemberFunction)
                     return false;
 
             }
@@ -507,7 +507,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         }
         private static bool IsPassedByRef(TypeSystem.QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.Matrix || typeInfo.typeSpec == QValue.Types.ComplexMatrix || typeInfo.typeSpec == QValue.Types.Cube || (typeInfo.typeSpec == QValue.Types.Object && typeInfo.IsPointer);
+            return typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || typeInfo.typeSpec == QValue.Types.QVT_MATRIX || (typeInfo.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT && typeInfo.IsPointer);
         }
         /// <summary>
         /// This uses three-valued logic. Satisfiable means unknown, for example when a local

@@ -53,7 +53,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 						next = instr.Next;
 						// An instruction moves only if every output is invariant and none of its
 						// inputs is written anywhere in the body.
-						if (instr.Type == InstructionTypes.Expression && instrDfaNode != null && instrDfaNode.outputs.Intersect(loopInvariantInputs).Count() == instrDfaNode.outputs.Length
+						if (instr.Type == InstructionTypes.II_EXPRESSION && instrDfaNode != null && instrDfaNode.outputs.Intersect(loopInvariantInputs).Count() == instrDfaNode.outputs.Length
 							&& !instrDfaNode.inputs.Intersect(dfaNode.outputs).Any()) {
 							BasicBlock mp = bb.GetMainPredecessor();
 							// This check keeps an instruction that already sits last in the

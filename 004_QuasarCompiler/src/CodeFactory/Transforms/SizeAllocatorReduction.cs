@@ -46,7 +46,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 
 			// Bottom-up order means children are rewritten before their parents, so nested size
 			// and numel calls are already reduced when a parent is checked.
-			expr.Visit(ExpressionTreeNode.VisitingStrategy.BottomUp,
+			expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst,
 				node => {
 					ExpressionTreeNode v;
 					//unsize instructions propagate
@@ -92,7 +92,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 										// numel of a single real count n allocates n elements;
 										// size of it becomes the vector [1, n], matching a row
 										// shape.
-										if (alloc2.children.Length == 1 && alloc2.children[0].TypeInfo.typeSpec == QValue.Types.Real) {
+										if (alloc2.children.Length == 1 && alloc2.children[0].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR) {
 											bool sizeAlloc1 = sz1Name == "size";
 											if (sizeAlloc1) {
 												var b = new PostFixExpressionBuilder();
@@ -165,9 +165,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							var b = new PostFixExpressionBuilder();
 							b.val(alloc1.children[0].children[1]);
 							b.val(alloc1.children[0].children[0]);
-							b.op(OperatorTypes.Subtract, QTypeInfo.Int);
+							b.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
 							b.constant(1);
-							b.op(OperatorTypes.Add, QTypeInfo.Int);
+							b.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 							alloc1.CopyFrom(b);
 							changed = true;
 						}
@@ -177,16 +177,16 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							var b = new PostFixExpressionBuilder();
 							b.val(alloc1.children[0].children[2]);
 							b.val(alloc1.children[0].children[0]);
-							b.op(OperatorTypes.Subtract, QTypeInfo.Int);
+							b.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
 							b.val(alloc1.children[0].children[1]);
-							b.op(OperatorTypes.Divide, QTypeInfo.Int);
+							b.op(OperatorTypes.OP_DIVIDE, QTypeInfo.Int);
 							b.function("int", 1);
 							b.constant(1);
-							b.op(OperatorTypes.Add, QTypeInfo.Int);
+							b.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 							alloc1.CopyFrom(b);
 							changed = true;
 						}
-						else if (alloc1.children[0].symbol.type == SymbolTypes.Vector) {
+						else if (alloc1.children[0].symbol.type == SymbolTypes.CellArrayConstructor) {
 							// numel of a vector literal is the largest element count among its
 							// entries, built as nested max calls.
 							var node2 = new PostFixExpressionBuilder();
@@ -199,7 +199,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							alloc1.CopyFrom(node2);
 							changed = true;
 						}
-						else if (alloc1.children[0].TypeInfo.typeSpec == QValue.Types.Real) {
+						else if (alloc1.children[0].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR) {
 							alloc1.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1));
 							changed = true;
 						}
@@ -264,7 +264,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 
 		private static bool IsAllocationFunction(string functionName, int numArgs, IContextProvider contextProvider) {
 			var desc = contextProvider.Compiler.LookupBuiltinFunction(functionName, numArgs);
-			return desc != null && (desc.type & BuiltinFunctionTypes.Allocation) > 0;
+			return desc != null && (desc.type & BuiltInFunctionFlags.IsAllocationFunction) > 0;
 		}
 	}
 }

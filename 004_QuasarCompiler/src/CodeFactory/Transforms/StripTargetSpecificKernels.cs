@@ -21,7 +21,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 		}
 
 		private static bool IsKernelOrDeviceFunction(InstructionNodes.Function function) {
-			return function.descriptor.functionType == FunctionTypes.CudaKernel || function.descriptor.functionType == FunctionTypes.OpenClKernel;
+			return function.descriptor.functionType == FunctionTypes.KernelFunction || function.descriptor.functionType == FunctionTypes.KernelFunction;
 		}
 
 		public bool Transform(CodeBlock cb, IContextProvider contextProvider) {
@@ -36,7 +36,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 				// Inside a debug-only region every instruction is erased, including the end marker
 				// itself.
 				bool eraseInstr = debugOnly;
-				if (instr.Type == InstructionTypes.Expression) {
+				if (instr.Type == InstructionTypes.II_EXPRESSION) {
 					if (instr.Expr.IsCodeAttribute()) {
 						var attr = new CodeAttribute(instr.Expr);
 						switch (attr.name) {

@@ -51,7 +51,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             bool retVal = false;
             // Children are visited first, so nested atomic operators in the operands are rewritten
             // before their enclosing node.
-            foreach (var node in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.children1st))
+            foreach (var node in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
                 if (node.symbol.IsAtomicAssignmentOperator())
                     retVal = retVal | ProcessRoot(node);
             return retVal;
@@ -77,19 +77,19 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // rather than operators, so they are built with function() instead of op().
             switch (atomOp)
             {
-                case OperatorTypes.and:
+                case OperatorTypes.OP_LOG_AND:
                     builder.function("and", 2);
                     break;
-                case OperatorTypes.or:
+                case OperatorTypes.OP_LOG_OR:
                     builder.function("or", 2);
                     break;
-                case OperatorTypes.xor:
+                case OperatorTypes.OP_LOG_XOR:
                     builder.function("xor", 2);
                     break;
-                case OperatorTypes.lowerequal:
+                case OperatorTypes.OP_LESSOREQ:
                     builder.function("min", 2);
                     break;
-                case OperatorTypes.greaterequal:
+                case OperatorTypes.OP_GREATEROREQ:
                     builder.function("max", 2);
                     break;
                 default:
@@ -98,7 +98,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             }
             // The assignment takes the node's original type, so the rewritten tree keeps the type
             // the atomic operator had.
-            builder.op(OperatorTypes.assign, type);
+            builder.op(OperatorTypes.OP_ASSIGN, type);
             // The node is overwritten in place, so parents holding a reference to it see the
             // rewritten tree without being relinked.
             node.CopyFrom(builder);

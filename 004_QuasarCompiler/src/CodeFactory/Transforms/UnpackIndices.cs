@@ -57,11 +57,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         public static bool Apply(ExpressionTreeNode expr, IContextProvider contextProvider)
         {
             var retVal = false;
-            foreach (var node in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.children1st))
+            foreach (var node in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
             {
                 switch (node.symbol.type)
                 {
-                    case SymbolTypes.IndexedVariable:
+                    case SymbolTypes.ArrayIndexer:
                         {
                             if (node.children.Length == 1)
                             {
@@ -90,7 +90,6 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             }
                             break;
                         }
-                    case SymbolTypes.IndexOperator:
                         if (node.children.Length == 2)
                         {
                             /// Unpack vector element indexing.
@@ -131,10 +130,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             (ExpressionTreeNode node, IContextProvider contextProvider)
         {
             bool retVal = false;
-            foreach (var child in node.GetEnumerator(ExpressionTreeNode.VisitingStrategy.children1st))
+            foreach (var child in node.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
                 switch (child.symbol.type)
                 {
-                    case SymbolTypes.VectorExpression:
+                    case SymbolTypes.CellArrayConstructor:
                         // Only default vector constructors are recursed into, so indices nested
                         // inside them are unpacked too.
                         if (child.symbol.IsOperator(OperatorTypes.default_1D) ||
@@ -142,17 +141,17 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             child.symbol.IsOperator(OperatorTypes.default_nD))
                             retVal = retVal | Apply(child, contextProvider);
                         break;
-                    case SymbolTypes.VariableName:
+                    case SymbolTypes.Variable:
                         var type = child.TypeInfo;
                         // When the node carries no type, the local variable table is consulted; an
                         // unknown type is left as is and the node is not expanded.
-                        if (type.typeSpec == QValue.Types.Unknown)
+                        if (type.typeSpec == QValue.Types.QVT_VOID)
                             if (contextProvider.LocalVariableExists(child.GetVariableName()))
                                 type = contextProvider.GetLocalVariableType(child.GetVariableName());
                         // Only 1-D arrays of known length are expanded: a length-3 variable j
                         // becomes [j[0], j[1], j[2]], one index expression per element.
-                        if (type.typeSpec != QValue.Types.Unknown &&
-                            type.typeSpec == QValue.Types.Array1D &&
+                        if (type.typeSpec != QValue.Types.QVT_VOID &&
+                            type.typeSpec == QValue.Types.QVT_MATRIX &&
                             type.typeLength.HasValue)
                         {
                             var elemType = type.GetElementType();

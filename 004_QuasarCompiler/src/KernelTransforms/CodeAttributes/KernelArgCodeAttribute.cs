@@ -18,7 +18,7 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
                                       ExpressionTreeNode windowMin, ExpressionTreeNode windowMax, ExpressionTreeNode windowSize, ExpressionTreeNode vectorSlice,
                                       WindowingTypes windowingType, KernelArgAccessTypes accessType,
                                       KernelArgTypes type, int vectorLength = 1,
-                                      OperatorTypes opType = OperatorTypes.invalid, ExpressionTreeNode numel = null, ExpressionTreeNode lanes = null)
+                                      OperatorTypes opType = OperatorTypes.OP_INVALID, ExpressionTreeNode numel = null, ExpressionTreeNode lanes = null)
         {
             this.name = argName;
             this.gridBlock = gridBlock;
@@ -146,7 +146,7 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
         public static KernelArgCodeAttribute Parse(CodeAttribute attr, InstructionRange gridBlock, WarningCallbackDelegate warningCallback, IContextProvider contextProvider)
         {
             ExpressionTreeNode name = (ExpressionTreeNode)attr.@params["name"];
-            if (name.symbol.type != SymbolTypes.variableName)
+            if (name.symbol.type != SymbolTypes.Variable)
                 throw new System.ArgumentException("!kernel_arg: name must be a string!");
 
             // A name the context does not know still parses, with an unspecified type. Later
@@ -182,13 +182,13 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
                             PostFixExpressionBuilder builder = new PostFixExpressionBuilder();
                             builder.val(max);
                             builder.val(min);
-                            builder.op(OperatorTypes.sub, max.TypeInfo);
+                            builder.op(OperatorTypes.OP_SUB, max.TypeInfo);
                             // One constant 1 is pushed per dimension, then vectorCtor packs them,
                             // so the count pushed must match the ndims passed to vectorCtor.
                             for (int i = 0; i < ndims; i++)
                                 builder.constant(1);
                             builder.vectorCtor(ndims, TypeUtils.VectorType(ndims, true));
-                            builder.op(OperatorTypes.add, max.TypeInfo);
+                            builder.op(OperatorTypes.OP_ADD, max.TypeInfo);
                             ExpressionTreeNode wndSize = (ExpressionTreeNode)builder;
 
                             WindowingTypes winType;
@@ -198,12 +198,12 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
                                 winType = WindowingTypes.Scalar;
                                 veclen = 1;
                             }
-                            else if (vecSlice.symbol.type == SymbolTypes.functionName
+                            else if (vecSlice.symbol.type == SymbolTypes.Function
                                     && (string.IsNullOrEmpty((string)vecSlice.symbol.value) || (string)vecSlice.symbol.value == baseName)
                                     && (vecSlice.symbol.num_args == 3 || vecSlice.symbol.num_args == 4)
                                     && IsSlicer(vecSlice.children[0])
                                     && IsSlicer(vecSlice.children[1])
-                                    && vecSlice.children[2].symbol.IsOperator(OperatorTypes.dots)
+                                    && vecSlice.children[2].symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT)
                                     && vecSlice.children[2].children[0].IsConstantInt(out int col1)
                                     && vecSlice.children[2].children[1].IsConstantInt(out int col2)
                                     && col1 == 0)
@@ -280,7 +280,7 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
             int pos = ExpressionCompiler.FindString(opTypeString, Compiler.operatorList);
             if (pos < 0)
             {
-                opType = OperatorTypes.unknown;
+                opType = OperatorTypes.OP_INVALID;
                 return false;
             }
             else
@@ -294,7 +294,7 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
 
         private static bool IsSlicer(ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.variableName && (string)node.symbol.value == ":");
+            return (node.symbol.type == SymbolTypes.Variable && (string)node.symbol.value == ":");
         }
     }
 }

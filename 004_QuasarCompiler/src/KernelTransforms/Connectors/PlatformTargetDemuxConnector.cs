@@ -8,7 +8,7 @@ namespace Quasar.Compiler.KernelTransforms.Connectors
     using Quasar.Compiler.CodeFactory;
     using Quasar.Compiler.FunctionTransforms;
     using Quasar.Computations;
-    using InstructionNodes;
+    using static Quasar.Compiler.InstructionNodes;
 
     /// <summary>
     /// Sends one kernel down each branch whose key shares bits with the kernel's target platform,

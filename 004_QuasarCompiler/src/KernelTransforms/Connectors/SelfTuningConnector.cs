@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Compiler.Platforms;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.FunctionTransforms;
 

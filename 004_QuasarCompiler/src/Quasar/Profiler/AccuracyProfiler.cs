@@ -161,13 +161,13 @@ namespace Quasar.Profiler
 				QValue i = args[1 + arg];
                 switch (i.type)
                 {
-                    case QValue.Types.MATRIX:
+                    case QValue.Types.QVT_MATRIX:
 					    // Integer matrix arguments are only measured when the element type is
 					    // exactly integer; other integer-matrix declarations are skipped.
 					    if (declArg.type.IsIntegerMatrixType && (declArg.type.typeParameters[0].flags & QTypeFlags.SCALAR_FLAGS) != QTypeFlags.TYPE_INTEGER)
 					        continue;
 					    break;
-                    case QValue.Types.COMPLEX_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
 					    break;
                     default:
 					    continue;
@@ -199,11 +199,11 @@ namespace Quasar.Profiler
 
                 switch (i.type)
                 {
-                    case QValue.Types.MATRIX:
+                    case QValue.Types.QVT_MATRIX:
                         if (declArg.type.IsIntegerMatrixType && (declArg.type.typeParameters[0].flags & QTypeFlags.SCALAR_FLAGS) != QTypeFlags.TYPE_INTEGER)
                             continue;
                         break;
-                    case QValue.Types.COMPLEX_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         break;
                     default:
                         continue;
@@ -243,11 +243,10 @@ namespace Quasar.Profiler
 
 			switch (m.type)
 			{
-				case QValue.Types.MATRIX:
-				case QValue.Types.INTEGER_MATRIX:
+				case QValue.Types.QVT_MATRIX:
 					acc.dims = (int[])((Matrix)m.value).dims.Clone();
 					break;
-				case QValue.Types.COMPLEX_MATRIX:
+				case QValue.Types.QVT_COMPLEXMATRIX:
 					acc.dims = (int[])((ComplexMatrix)m.value).dims.Clone();
 					break;
 			}
@@ -261,13 +260,13 @@ namespace Quasar.Profiler
 				this.stack.PushRef(m);
 				// Min and max of a complex matrix are taken over magnitudes, because complex
 				// values have no ordering.
-				if(m.type == QValue.Types.COMPLEX_MATRIX) engine.FunctionCall("abs", 1);
+				if(m.type == QValue.Types.QVT_COMPLEXMATRIX) engine.FunctionCall("abs", 1);
 				engine.FunctionCall("min", 1);		// standard min function overloaded parallel_do is called
 				acc.minValStat = this.stack.Pop<double>();
 
 				/* highest value */
 				this.stack.PushRef(m);
-				if (m.type == QValue.Types.COMPLEX_MATRIX) engine.FunctionCall("abs", 1);
+				if (m.type == QValue.Types.QVT_COMPLEXMATRIX) engine.FunctionCall("abs", 1);
 				engine.FunctionCall("max", 1);
 				acc.maxValStat = this.stack.Pop<double>();
 
@@ -283,7 +282,7 @@ namespace Quasar.Profiler
 				// L2 is left as the sum of squared magnitudes, with no square root; for [3, 4]
 				// this gives 25, not 5.
 				this.stack.PushValue((QValue)2);
-				engine.Process(OperatorTypes.POWER);
+				engine.Process(OperatorTypes.OP_POW);
 				engine.FunctionCall("sum", 1);
 				acc.l2norm = this.stack.Pop<double>();
 			}

@@ -73,7 +73,7 @@ namespace Quasar.Remoting
 
                     var deviceDescriptor = new ComputationDeviceInfo() { ordinal = ordinal };
                     this.computationEngine = RuntimeSystem.CreateComputationEngine(
-                        target == ModuleTargets.GPU ? RuntimeSystem.ComputationPreference.Prefer_CUDA :
+                        target == ModuleTargets.CUDA ? RuntimeSystem.ComputationPreference.Prefer_CUDA :
                         RuntimeSystem.ComputationPreference.Prefer_Native, ref deviceDescriptor,
                         runtimeSettings);
                     
@@ -159,11 +159,11 @@ namespace Quasar.Remoting
                     {
                         switch (arg.type.typeSpec)
                         {
-                            case QValue.Types.Double:
+                            case QValue.Types.QVT_SCALAR:
                                 // IteratorValue is always in a float format
                                 inArgs[i] = new QValue((double)itValue.x);
                                 break;
-                            case QValue.Types.Matrix:
+                            case QValue.Types.QVT_MATRIX:
                                 float[] values;
                                 switch (arg.type.typeLength.Value)
                                 {
@@ -330,7 +330,7 @@ namespace Quasar.Remoting
 
         object TerminationAction()
         {
-            interpreter.Reset(DirectInterpreter.ResetModes.PreserveNames | DirectInterpreter.ResetModes.ClearVariables);
+            interpreter.Reset(DirectInterpreter.ResetModes.Default | DirectInterpreter.ResetModes.Default);
             CoreUtils.DisposeObj(ref this.interpreter);
             RuntimeSystem.TerminationChecks();
             killSignal = true;

@@ -321,7 +321,7 @@ namespace Quasar.Remoting
             dict["typeFilterLevel"] = serverSinkProvider.TypeFilterLevel;
 
             IChannel channel;
-            if (connectionFilter.filterMode==ServerIncomingConnectionFilterModes.LocalOnly)
+            if (connectionFilter.filterMode==ServerIncomingConnectionFilterModes.AcceptLocalOnly)
             {
                 Console.WriteLine("Starting local server (no remote connections allowed)...");
 

@@ -344,7 +344,7 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 				using (Command cmd = engine.CreateCommand(devMemPool.PrimaryDevice, Pin.Get(x, devMemPool, false), Pin.Get(y, devMemPool, true)))
 				{
 				SetStream(plan, cmd);
-				fft.ExecuteComplexToComplex(GetPointer(x), GetPointer(y), 
+				fft.ExecuteComplexToComplex(plan, GetPointer(x), GetPointer(y), 
 				                            dir==1 ? CUFFTDirection.Forward : CUFFTDirection.Inverse, x.is_doubleprec_cplx_mtx);
 				}
 				

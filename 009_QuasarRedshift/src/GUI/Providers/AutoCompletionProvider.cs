@@ -649,7 +649,7 @@ namespace Quasar.Redshift.GUI.Providers
                         node.SearchExpr.children.Length > 1 &&
                         node.SearchExpr.children[0].symbol.type == SymbolTypes.VAR_REFS &&
                         node.SearchExpr.children[0].GetVariableName() == "self" &&
-                        node.SearchExpr.children[0].TypeInfo.SpecificationMatches(typeInfo) == TypeComparisonResult.Identical)
+                        node.SearchExpr.children[0].TypeInfo.SpecificationMatches(typeInfo) == TypeComparisonResult.Comply)
                     {
                         yield return new Tuple<ICodeStructure, string>(node, node.SearchExpr.GetVariableName());
                     }

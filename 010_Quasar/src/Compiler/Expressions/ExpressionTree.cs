@@ -292,7 +292,7 @@ namespace Quasar.Compiler.Expressions {
                 // Several leftover roots are joined under a synthetic comma node so the caller
                 // always receives a single tree.
                 if (stack.Count > 1) {
-                    BuildNode(stack, new Symbol(SymbolTypes.Comma, string.Empty, stack.Count), 
+                    BuildNode(stack, new Symbol(SymbolTypes.Function, string.Empty, stack.Count), 
                         stack.Count, QTypeInfo.Unspecified).flags |= ExpressionTreeNode.Flags.IsCommaSeparatedList;
                 }
 
@@ -335,7 +335,7 @@ namespace Quasar.Compiler.Expressions {
                 }
             }
 
-            if (nodeB.type.type == QValue.Types.QVT_NONSPECIFIC) {
+            if (nodeB.type.type == QValue.Types.QVT_VOID) {
                 nodeA.type = nodeB.type;
             }
             else {

@@ -12,7 +12,7 @@ namespace Quasar.Compiler.Expressions
         public Symbol symbol;
 	public ExpressionTreeNode parent;
 	public ExpressionTreeNode[] children;
-	public Utils.OrderedDictionary<string, QTypeInfo> variables;
+	public Quasar.Utils.OrderedDictionary<string, QTypeInfo> variables;
 	[NonSerialized] public Dictionary<string, object> metadata;
 
 
@@ -420,7 +420,7 @@ namespace Quasar.Compiler.Expressions
         }
         
 	public void CaptureVariables() {
-	    variables = new Utils.OrderedDictionary<string, QTypeInfo>();
+	    variables = new Quasar.Utils.OrderedDictionary<string, QTypeInfo>();
 	    Visit(VisitingStrategy.ParentFirst, (node) => {
 		string varName = null;
 		switch (node.symbol.type) {

@@ -21,9 +21,9 @@ namespace Quasar.Compiler.Expressions {
         /// Arity tables indexed by operator value; any operator not marked in one of them counts as
         /// binary in GetNumOperands.
         /// </summary>
-        private static readonly bool[] is_zero_operator = new bool[(int)OperatorTypes.NUM_OPERATORS];
-        private static readonly bool[] is_unary_operator = new bool[(int)OperatorTypes.NUM_OPERATORS];
-        private static readonly bool[] is_ternary_operator = new bool[(int)OperatorTypes.NUM_OPERATORS];
+        private static readonly bool[] is_zero_operator = new bool[(int)OperatorTypes.OP_COUNT];
+        private static readonly bool[] is_unary_operator = new bool[(int)OperatorTypes.OP_COUNT];
+        private static readonly bool[] is_ternary_operator = new bool[(int)OperatorTypes.OP_COUNT];
         static PostFixExpression() {
             is_zero_operator[(int)OperatorTypes.OP_LAMBDADEFEND] = true;
             is_zero_operator[(int)OperatorTypes.OP_LAZYEXPR_END] = true;

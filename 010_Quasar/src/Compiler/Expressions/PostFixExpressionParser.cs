@@ -883,7 +883,7 @@ namespace Quasar.Compiler.Expressions
                             symbol = new Symbol(SymbolTypes.Array2ndLevelIndexer, name, args);
                             break;
                         case ClassificationTypes.CellArray:
-                            symbol = new Symbol(SymbolTypes.CellArrayIndexer, name, args);
+                            symbol = new Symbol(SymbolTypes.CellArrayConstructor, name, args);
                             break;
                         default:
                             throw new ParserException("Parser error: syntax error in expression '{0}'", text);
@@ -907,7 +907,7 @@ namespace Quasar.Compiler.Expressions
                 // string
                 else if (text.StartsWith("\"") && text.EndsWith("\""))
                 {
-                    symbol = new Symbol(SymbolTypes.Str, text.Substring(1, text.Length - 2));
+                    symbol = new Symbol(SymbolTypes.String, text.Substring(1, text.Length - 2));
                 }
                 // name
                 else if (IsVariableName(text, acceptInternalVars))
@@ -937,7 +937,7 @@ namespace Quasar.Compiler.Expressions
             Symbol symbol;
             if (IsVariableName(text, acceptInternalVars))
             {
-                symbol = new Symbol(SymbolTypes.VariableDeclaration, new VariableDeclaration(text, typeName));
+                symbol = new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(text, typeName));
             }
             else
                 throw new ParserException("Parser error: syntax error in expression '{0}'", text);

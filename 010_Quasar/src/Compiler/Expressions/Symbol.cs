@@ -140,7 +140,7 @@ namespace Quasar.Compiler.Expressions
             if (type != SymbolTypes.Operator)
                 return false;
             OperatorTypes op = (OperatorTypes)value;
-            return op == OperatorTypes.OP_PLUS ||
+            return op == OperatorTypes.OP_ADD ||
                 op == OperatorTypes.OP_MULTIPLY ||
                 op == OperatorTypes.OP_PW_MULTIPLY ||
                 op == OperatorTypes.OP_LOG_AND ||
@@ -153,7 +153,7 @@ namespace Quasar.Compiler.Expressions
             if (type != SymbolTypes.Operator)
                 return false;
             OperatorTypes op = (OperatorTypes)value;
-            return op == OperatorTypes.OP_PLUS ||
+            return op == OperatorTypes.OP_ADD ||
                 op == OperatorTypes.OP_PW_MULTIPLY ||
                 op == OperatorTypes.OP_LOG_AND ||
                 op == OperatorTypes.OP_LOG_OR;
@@ -165,10 +165,10 @@ namespace Quasar.Compiler.Expressions
             if(type != SymbolTypes.Operator)
                 return false;
             OperatorTypes op = (OperatorTypes)value;
-            // Depends on the enum order: every operator declared from OP_PLUSASSIGN through
-            // OP_COLONASSIGN is a compound assignment.
+            // Depends on the enum order: every operator declared from OP_ADD_ASSIGN through
+            // OP_MAX_ASSIGN is a compound assignment.
             return (op == OperatorTypes.OP_ASSIGN) ||
-                ((op >= OperatorTypes.OP_PLUSASSIGN) && (op <= OperatorTypes.OP_COLONASSIGN) ||
+                ((op >= OperatorTypes.OP_ADD_ASSIGN) && (op <= OperatorTypes.OP_MAX_ASSIGN) ||
                 op == OperatorTypes.OP_COMPAREEXCHANGE ||
                 op == OperatorTypes.OP_EXCHANGE);
         }
@@ -194,7 +194,7 @@ namespace Quasar.Compiler.Expressions
             if (type != SymbolTypes.Operator)
                 return false;
             OperatorTypes op = (OperatorTypes)value;
-            return ((op >= OperatorTypes.OP_PLUSASSIGN) && (op <= OperatorTypes.OP_COLONASSIGN) ||
+            return ((op >= OperatorTypes.OP_ADD_ASSIGN) && (op <= OperatorTypes.OP_MAX_ASSIGN) ||
                 op == OperatorTypes.OP_COMPAREEXCHANGE ||
                 op == OperatorTypes.OP_EXCHANGE);
         }

@@ -1,11 +1,9 @@
 using System;
 using System.Text;
 
-using Quasar.Config;
 using Quasar.Compiler;
 
 using Quasar.Computations.Math;
-using Quasar.Computations.Interfaces;
 
 namespace Quasar.Computations.CPU
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
-using Quasar.Native;
 using Quasar.Compiler;
 using Quasar.Computations.Math;
 
@@ -185,7 +184,7 @@ namespace Quasar.Computations.CPU {
 			if (lexprs.Length == 0)
 				lexprs = rre.LookupFunction(new QFunctionKey(function_name, -1));
 			QLambdaExpression lexpr = lexprs.FirstOrDefault(x =>
-				0 != (x.functionDescriptor.flags & FunctionDescriptorFlags.BuiltinFunction));
+				0 != (x.functionDescriptor.flags & FunctionFlags.BuiltinFunction));
 			if (lexpr == null)
 				return null;
 			return lexpr.functionDescriptor.builtinFunction;

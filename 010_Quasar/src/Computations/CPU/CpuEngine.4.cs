@@ -290,7 +290,7 @@ namespace Quasar.Computations.CPU
                     LoadModule(fileName, moduleName);   // fileName will be converted to its full form
                     success = true;
                 }
-                else if ((flags & RegisterModuleFlags.RequireModuleOnDisc) > 0)
+                else if ((flags & RegisterModuleFlags.RMF_LOAD_CPUMODULE) > 0)
                     throw new System.IO.FileNotFoundException("Could not find module " + fileName, fileName);
             }
             else
@@ -565,7 +565,7 @@ functions")]
                 // field dictionary, so the two orders must agree.
                 foreach (TypedFieldInfo fi in expr.closure.TypeInfo.typedObjectDef.fields.Values)
                 {
-                    if ((fi.flags & TypedFieldInfo.FieldFlags.Output) > 0)
+                    if ((fi.flags & TypedFieldFlags.KernelOutputArgument) > 0)
                     {
                         returnArgs[i] = expr.closure.GetValue(this, fi.name);
 

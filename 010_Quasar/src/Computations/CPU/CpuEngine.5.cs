@@ -1,13 +1,10 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using Quasar.Native;
 using Quasar.Compiler;
 using System.CodeDom.Compiler;
 using Quasar.TypeSystem;
 using Quasar.Profiler;
-using Quasar.Compiler.CodeDOM;
-using Quasar.Computations.CPU.Multithreading;
 using Quasar.Computations.Math;
 
 namespace Quasar.Computations.CPU

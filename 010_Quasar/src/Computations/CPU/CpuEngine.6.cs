@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime.Dynamic;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.BuiltinTypes;
 using Quasar.Compiler;
 
 namespace Quasar.Computations.CPU
@@ -145,7 +144,7 @@ namespace Quasar.Computations.CPU
                                     // The scalar is stored as a double. It is narrowed to float
                                     // when the type environment works in single precision, so the
                                     // boxed type matches the native signature.
-                                    if (typeEnvironment.ScalarType == ScalarTypes.Float)
+                                    if (typeEnvironment.ScalarType == ScalarTypes.Single)
                                     {
                                         margs[i + 1] = (float)(double)a.value;
                                     }
@@ -184,7 +183,7 @@ namespace Quasar.Computations.CPU
 
                                     // Single-precision environments narrow Complex to FltComplex,
                                     // which mirrors the real scalar case above.
-                                    if (typeEnvironment.ScalarType == ScalarTypes.Float)
+                                    if (typeEnvironment.ScalarType == ScalarTypes.Single)
                                     {
                                         margs[i + 1] = (FltComplex)(Complex)a.value;
                                     }
@@ -467,7 +466,7 @@ namespace Quasar.Computations.CPU
 
                                         // Any relation from NotComparable upward is treated as a
                                         // mismatch.
-                                        if (or >= QTypeInfo.OrderRelation.NotComparable)
+                                        if (or >= TypeComparisonResult.DoesnotComply)
                                             throw new ArgumentException(String.Format("Argument '{0}': type '{1}' does not match the specification '{2}'!", argdecl.name, ao.TypeInfo.ToString(), argdecl.type.ToString()));
                                     }
 
@@ -498,7 +497,7 @@ namespace Quasar.Computations.CPU
 
                                     var f_info = lambda_expr.functionDescriptor;
 
-                                    if (f_info.typeInfo.CompareToSpecification(argdecl.type) != QTypeInfo.OrderRelation.Equals &&
+                                    if (f_info.typeInfo.CompareToSpecification(argdecl.type) != TypeComparisonResult.Comply &&
                                         f_info.typeInfo.functionType != FunctionTypes.KernelFunction)
                                     {
                                         throw new InvalidOperationException(String.Format("Kernel function argument {0} has invalid type (expected: '{1}', got: '{2}')!", i + 1, argdecl.type.ToString(), f_info.typeInfo.ToString()));
@@ -568,7 +567,7 @@ namespace Quasar.Computations.CPU
 
                     // The module error record is checked when the function declares that it
                     // reports errors, or when the call threw.
-                    if ((fd.flags & FunctionFlags.ReturnsErrorInfo) > 0 || exception_thrown)
+                    if ((fd.flags & FunctionFlags.CheckError) > 0 || exception_thrown)
                     {
                         IntPtr ep;
                         GetModuleErrorPointer(fd.declaring_module, out ep);
@@ -604,7 +603,7 @@ namespace Quasar.Computations.CPU
                                         {
                                             var ppo = args[i].value as IPinnableObject;
 
-                                            if (ppo != null && (ppo.MemFlags & PinnedMemoryFlags.ShareMemory) > PinnedMemoryFlags.None && ppo.unmanagedptr == error_args.target)
+                                            if (ppo != null && (ppo.MemFlags & CpuMemFlags.ShareMemory) > CpuMemFlags.None && ppo.unmanagedptr == error_args.target)
                                             {
                                                 varname = fd.inArgs[i].name;
                                                 var_found = true;
@@ -621,7 +620,7 @@ namespace Quasar.Computations.CPU
                                                 var cf_val = closureVars.GetValue(this, cf);
                                                 var ppo = cf_val.value as IPinnableObject;
 
-                                                if (ppo != null && (ppo.MemFlags & PinnedMemoryFlags.ShareMemory) > PinnedMemoryFlags.None && ppo.unmanagedptr == error_args.target)
+                                                if (ppo != null && (ppo.MemFlags & CpuMemFlags.ShareMemory) > CpuMemFlags.None && ppo.unmanagedptr == error_args.target)
                                                 {
                                                     varname = cf;
                                                     var_found = true;

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using Quasar.Compiler;
-using Quasar.Computations.Dependence;
 using Quasar.Computations.Math;
 using Quasar.Profiler;
 using Quasar.TypeSystem;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Quasar.Interpreter;
 using Quasar.Computations.Math;
-using Quasar.Native;
 using QuickFont;
 using OpenTK.Graphics;
 using Quasar.Profiler;
@@ -16,10 +15,10 @@ namespace Quasar.Computations.CPU
     public sealed partial class CpuEngine : IComputationEngine, IDisposable
     {
         /// <summary>
-        /// Indexed by MathOp; the constructor sets the standard binary operators to true and every
+        /// Indexed by OperatorTypes; the constructor sets the standard binary operators to true and every
         /// other entry stays false.
         /// </summary>
-        private bool[] is_std_binary_operator = new bool[(int)MathOp.NumOperators];
+        private bool[] is_std_binary_operator = new bool[(int)OperatorTypes.OP_COUNT];
 
         private IEvaluationStack stack;
         private int[,] binary_op_lut;
@@ -57,30 +56,30 @@ namespace Quasar.Computations.CPU
         public CpuEngine(RuntimeSettings runtimeSettings, bool saveInstance)
         {                
             // Each entry is indexed by the operator's enum value, so the array must be sized by
-            // MathOp.NumOperators for these writes to stay in range.
-            is_std_binary_operator[(int)MathOp.Plus] = true;
-            is_std_binary_operator[(int)MathOp.Minus] = true;
-            is_std_binary_operator[(int)MathOp.Times] = true;
-            is_std_binary_operator[(int)MathOp.Div] = true;
-            is_std_binary_operator[(int)MathOp.Ldiv] = true;
-            is_std_binary_operator[(int)MathOp.Pow] = true;
-            is_std_binary_operator[(int)MathOp.ElemDiv] = true;
-            is_std_binary_operator[(int)MathOp.ElemLdiv] = true;
-            is_std_binary_operator[(int)MathOp.ElemDot] = true;
-            is_std_binary_operator[(int)MathOp.And] = true;
-            is_std_binary_operator[(int)MathOp.Or] = true;
-            is_std_binary_operator[(int)MathOp.Xor] = true;
-            is_std_binary_operator[(int)MathOp.Shl] = true;
-            is_std_binary_operator[(int)MathOp.Shr] = true;
-            is_std_binary_operator[(int)MathOp.Equal] = true;
-            is_std_binary_operator[(int)MathOp.NotEqual] = true;
-            is_std_binary_operator[(int)MathOp.CmpLess] = true;
-            is_std_binary_operator[(int)MathOp.CmpGreater] = true;
+            // OperatorTypes.OP_COUNT for these writes to stay in range.
+            is_std_binary_operator[(int)OperatorTypes.OP_ADD] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_SUB] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_MULTIPLY_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_POW_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_POW] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_SUB_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_MULTIPLY] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LOG_AND] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LOG_OR] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_ADD_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LESSOREQ] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_GREATEROREQ] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_EQUAL] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_NOTEQUAL] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LESS] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_GREATER] = true;
 
             // The table is indexed [type of x, type of w], so order matters: matrix by scalar is 2
             // while scalar by matrix is 3. Every pair not set below stays 0 and is rejected by
             // BinaryFunctor.
-            binary_op_lut = new int[(int)QValue.Types.NoOfTypes, (int)QValue.Types.NoOfTypes];
+            binary_op_lut = new int[(int)QValue.Types.QVT_COUNT, (int)QValue.Types.QVT_COUNT];
             //scalar x <op> scalar y 
             binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = 1;
             //matrix x <op> scalar y
@@ -132,7 +131,7 @@ namespace Quasar.Computations.CPU
             binary_op_lut[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_TYPEDOBJECT] = 21;
             binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_TYPEDOBJECT] = 21;
             binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_UNTYPEDOBJECT] = 21;
-            binary_op_lut[(int)QValue.Types.QVT_DYNAMICOBJECT, (int)QValue.Types.QVT_DYNAMICOBJECT] = 21;
+            binary_op_lut[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_UNTYPEDOBJECT] = 21;
             //struct array x <op> struct array y
             binary_op_lut[(int)QValue.Types.QVT_STRUCTARRAY, (int)QValue.Types.QVT_STRUCTARRAY] = 22;
             //scalar/complex x <op> object y
@@ -140,13 +139,13 @@ namespace Quasar.Computations.CPU
             // Scalars and complex scalars against typed or dynamic objects share code 23, but
             // untyped objects on this side are not listed.
             binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_TYPEDOBJECT] = 23;
-            binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_DYNAMICOBJECT] = 23;
-            binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_DYNAMICOBJECT] = 23;
+            binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_UNTYPEDOBJECT] = 23;
+            binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_UNTYPEDOBJECT] = 23;
             //object x <op> scalar/complex y
             binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_SCALAR] = 24;
             binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_COMPLEXSCALAR] = 24;
-            binary_op_lut[(int)QValue.Types.QVT_DYNAMICOBJECT, (int)QValue.Types.QVT_SCALAR] = 24;
-            binary_op_lut[(int)QValue.Types.QVT_DYNAMICOBJECT, (int)QValue.Types.QVT_COMPLEXSCALAR] = 24;
+            binary_op_lut[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_SCALAR] = 24;
+            binary_op_lut[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_COMPLEXSCALAR] = 24;
             //<unsupported combination>
             //...all other combinations
 

@@ -2,14 +2,13 @@ using Quasar.Computations.Runtime.Dynamic;
 using System;
 using System.Linq;
 using Quasar.Computations.Math;
-using Quasar.Computations.Processing;
-using Quasar.Computations.Env;
+using Quasar.TypeSystem;
 using System.Runtime.InteropServices;
 
 
 namespace Quasar.Computations.CPU
 {
-    sealed class CpuFFT : IDisposable
+    sealed partial class CpuFFT : IDisposable
     {
         private static Object SyncRoot = new object();
         private bool initialized = false;
@@ -247,7 +246,7 @@ namespace Quasar.Computations.CPU
             lock (SyncRoot)
             {
                 this.setup_threads(x.dims);
-                if (x.elemTypeId == NumericTypeID.Single) // single precision
+                if (x.elemTypeId == MatrixElemTypeId.Single) // single precision
                 {
                     if (dim1 == 1)
                         plan = fftwf.dft_r2c(1, new int[] { dim2 }, rawX.AddrOfPinnedObject(), rawZ.AddrOfPinnedObject(), flags);
@@ -263,7 +262,7 @@ namespace Quasar.Computations.CPU
                 }
             }
 
-            if (x.elemTypeId == NumericTypeID.Single) // single precision
+            if (x.elemTypeId == MatrixElemTypeId.Single) // single precision
             {
                 fftwf.execute(plan);
                 fftwf.destroy_plan(plan);
@@ -318,7 +317,7 @@ namespace Quasar.Computations.CPU
             lock (SyncRoot)
             {
                 this.setup_threads(x.dims);
-                if (x.elemTypeId == NumericTypeID.Single) // single precision
+                if (x.elemTypeId == MatrixElemTypeId.Single) // single precision
                 {
                     if (x.numdims < 3)
                         plan = fftwf.dft_r2c(2, new int[] { x.dim1, x.dim2 }, rawX.AddrOfPinnedObject(), rawZ.AddrOfPinnedObject(), flags);
@@ -333,7 +332,7 @@ namespace Quasar.Computations.CPU
                         plan = fftw.many_dft_r2c(2, new int[] { x.dim1, x.dim2 }, x.dim3, rawX.AddrOfPinnedObject(), IntPtr.Zero, x.dim3, 1, rawZ.AddrOfPinnedObject(), IntPtr.Zero, x.dim3, 1, flags);
                 }
             }
-            if (x.elemTypeId == NumericTypeID.Single) // single precision
+            if (x.elemTypeId == MatrixElemTypeId.Single) // single precision
             {
                 fftwf.execute(plan);
                 fftwf.destroy_plan(plan);
@@ -387,7 +386,7 @@ namespace Quasar.Computations.CPU
             lock (SyncRoot)
             {
                 this.setup_threads(x.dims);
-                if (x.elemTypeId == NumericTypeID.Single) // single precision
+                if (x.elemTypeId == MatrixElemTypeId.Single) // single precision
                 {
                     plan = fftwf.dft_r2c(3, new int[] { x.dim1, x.dim2, x.dim3 }, rawX.AddrOfPinnedObject(), rawZ.AddrOfPinnedObject(), flags);
                 }
@@ -396,7 +395,7 @@ namespace Quasar.Computations.CPU
                     plan = fftw.dft_r2c(3, new int[] { x.dim1, x.dim2, x.dim3 }, rawX.AddrOfPinnedObject(), rawZ.AddrOfPinnedObject(), flags);
                 }
             }
-            if (x.elemTypeId == NumericTypeID.Single) // single precision
+            if (x.elemTypeId == MatrixElemTypeId.Single) // single precision
             {
                 fftwf.execute(plan);
                 fftwf.destroy_plan(plan);

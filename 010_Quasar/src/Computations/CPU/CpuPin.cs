@@ -143,8 +143,8 @@ namespace Quasar.Computations.CPU
             {
                 // Data is copied to native memory unless the buffer uses a host pointer without
                 // the copy flag.
-                if (((obj.MemFlags & MemFlags.UseHostPtr) == 0)
-                    || ((obj.MemFlags & MemFlags.CopyHostPtr) != 0))
+                if (((obj.MemFlags & CpuMemFlags.UseHostPtr) == 0)
+                    || ((obj.MemFlags & CpuMemFlags.CopyHostPtr) != 0))
                 {
                     // This passes true only for pure Write mode. ReadWrite passes false.
                     obj.TransferToUnmanagedMemory(readWriteMode == ReadWriteModes.Write);
@@ -175,8 +175,8 @@ namespace Quasar.Computations.CPU
                     affected2.Add(item2);
                 }
 
-                if (((obj.MemFlags & MemFlags.UseHostPtr) == 0)
-                    || ((obj.MemFlags & MemFlags.CopyHostPtr) != 0))
+                if (((obj.MemFlags & CpuMemFlags.UseHostPtr) == 0)
+                    || ((obj.MemFlags & CpuMemFlags.CopyHostPtr) != 0))
                 {
                     obj.TransferToUnmanagedMemory(readWriteMode == ReadWriteModes.Write);
                 }
@@ -191,13 +191,13 @@ namespace Quasar.Computations.CPU
 
                 foreach (var item2 in affected2)
                 {
-                    if (((item2.MemFlags & MemFlags.UseHostPtr) == 0) ||
-                        ((item2.MemFlags & MemFlags.CopyHostPtr) != 0))
+                    if (((item2.MemFlags & CpuMemFlags.UseHostPtr) == 0) ||
+                        ((item2.MemFlags & CpuMemFlags.CopyHostPtr) != 0))
                         item2.TransferToUnmanagedMemory(readWriteMode == ReadWriteModes.Write);
 
                     // A related buffer is marked dirty and registered by address only when it uses
                     // a host pointer.
-                    if ((item2.MemFlags & MemFlags.UseHostPtr) > 0)
+                    if ((item2.MemFlags & CpuMemFlags.UseHostPtr) > 0)
                     {
                         var newPtr = item2.unmanagedptr;
                         item2.SetDirtyInUnmanagedMemory();
@@ -217,7 +217,7 @@ namespace Quasar.Computations.CPU
         public static void UnpinDirect(IPinnableObject obj)
         {
             // If the object is not pinned, this returns at once, so unpinning twice does nothing.
-            if ((obj.MemFlags & MemFlags.Pinned) == 0)
+            if ((obj.MemFlags & CpuMemFlags.Pinned) == 0)
                 return;
 
             Queue<IPinnableObject> affected = new Queue<IPinnableObject>();
@@ -225,7 +225,7 @@ namespace Quasar.Computations.CPU
             // held while the object was pinned.
             var ptr = obj.unmanagedptr;
 
-            if ((obj.MemFlags & MemFlags.HostReadOnly) > 0)
+            if ((obj.MemFlags & CpuMemFlags.HostReadOnly) > 0)
             {
                 obj.TransferToManagedMemory();
             }
@@ -235,7 +235,7 @@ namespace Quasar.Computations.CPU
             IPinnableObject obj3;
             if (affected.Count == 0)
             {
-                if ((obj.MemFlags & MemFlags.Pinned) > 0)
+                if ((obj.MemFlags & CpuMemFlags.Pinned) > 0)
                 {
                     while (!_pinnedObjCache.TryRemove(ptr, out obj3)
                         && (obj3 == obj))
@@ -255,12 +255,12 @@ namespace Quasar.Computations.CPU
                 {
                     var item = affected.Dequeue();
 
-                    if ((item.MemFlags & MemFlags.HostReadOnly) > 0)
+                    if ((item.MemFlags & CpuMemFlags.HostReadOnly) > 0)
                     {
                         item.TransferToManagedMemory();
                     }
 
-                    if ((item.MemFlags & MemFlags.Pinned) > 0)
+                    if ((item.MemFlags & CpuMemFlags.Pinned) > 0)
                     {
                         ptrsToRemove.Enqueue(item.unmanagedptr);
                         item.OnCpuPinnedStateChanged(affected, false, ReadWriteModes.None);
@@ -302,7 +302,7 @@ namespace Quasar.Computations.CPU
         {
             IPinnableObject obj;
             if (_pinnedObjCache.TryGetValue(ptr, out obj)
-                && (obj.MemFlags & MemFlags.IsDynKernelMemory) == 0)
+                && (obj.MemFlags & CpuMemFlags.IsDynKernelMemory) == 0)
                 return obj;
 
             return CpuMgr.Engine.DynKernelMemoryMgr.GetOwner(ptr);
@@ -316,7 +316,7 @@ namespace Quasar.Computations.CPU
                 // disposed here. The whole cache is cleared either way.
                 var item2 = item.Value as IDisposable;
                 if (item2 != null
-                    && (item.Value.MemFlags & MemFlags.IsDynKernelMemory) == 0)
+                    && (item.Value.MemFlags & CpuMemFlags.IsDynKernelMemory) == 0)
                     item2.Dispose();
             }
 
@@ -350,7 +350,7 @@ namespace Quasar.Computations.CPU
         public IntPtr GetPointer(PointerTypes pointerType)
         {
             // Only the unmanaged pointer is supported. Any other pointer type throws.
-            if (pointerType == PointerTypes.Unmanaged)
+            if (pointerType == PointerTypes.CPUPointer)
                 return unmanagedPtr;
 
             throw new InvalidOperationException();

@@ -423,7 +423,7 @@ namespace Quasar.Computations.CPU
 
             // Members are read from managed fields, so any newer native copy has to be pulled back
             // before releasing them.
-            if ((TypeInfo.typedObjectDef.flags & (int)QTypeInfo.EnumFlags.QTF_HAS_TYPEDMEMBERS) > 0)
+            if ((TypeInfo.typedObjectDef.flags & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) > 0)
                 TestAccess(CpuMemFlags.InManagedMemory);
 
             if (_unsafeArray != null)
@@ -519,7 +519,7 @@ namespace Quasar.Computations.CPU
             BeginRead();
             // Reference members are queued rather than pinned recursively, so the caller's loop
             // pins the whole reachable set without recursion.
-            if ((TypeInfo.typedObjectDef.flags & (int)QTypeInfo.EnumFlags.QTF_HAS_TYPEDMEMBERS) > 0)
+            if ((TypeInfo.typedObjectDef.flags & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) > 0)
             {
                 var computationEngine = CoreLibrary.ComputationEngine;
                 foreach (var field in TypeInfo.typedObjectDef.fields.Values)

@@ -3,8 +3,6 @@ using System.Management;
 using System.Reflection;
 
 using Quasar.Computations.Math;
-using Quasar.Computations.Native;
-using Quasar.Computations.Visualization;
 
 using GASS.CUDA.Types;
 
@@ -20,7 +18,7 @@ namespace Quasar.Computations.CUDA
         {
             // The handlers are resolved once, when the descriptor is built, and the delegate
             // reuses them on every call. The complex lookup passes true, unlike the real one.
-            var realFunc = GenericTypes.GetHandler(realOp);
+            var realFunc = GenericTypes.GetHandler(realOp, false);
             var complexFunc = GenericTypes.GetHandler(complexOp, true);
 
             return new BuiltinFunctionDescriptor
@@ -54,7 +52,7 @@ namespace Quasar.Computations.CUDA
                                                 CORELIB_NAME,
                                                 "unaryfunction_" + name,
                                                 realOp,
-                                                ((flags & BuiltInFunctionResultFlags.ForceInt) > 0 ? typeof(int) : ((CuMatrix)x.value).elemType));
+                                                ((flags & BuiltInFunctionResultFlags.IntegerResult) > 0 ? typeof(int) : ((CuMatrix)x.value).elemType));
                             break;
                         case QValue.Types.QVT_COMPLEXSCALAR:
                             // A function registered without a complex operation rejects complex
@@ -65,16 +63,16 @@ namespace Quasar.Computations.CUDA
                             Complex calc = (Complex)complexFunc.func.Invoke(complexFunc.obj, new object[] { complexFunc.calc, (Complex)x.value });
                             // Without AlwaysComplex the result is demoted to a real scalar holding
                             // only the real part of calc, so any imaginary part is dropped.
-                            result.type = ((flags & BuiltInFunctionResultFlags.AlwaysComplex) > 0 ?
+                            result.type = ((flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ?
                                             QValue.Types.QVT_COMPLEXSCALAR :
                                             QValue.Types.QVT_SCALAR);
-                            result.value = ((flags & BuiltInFunctionResultFlags.AlwaysComplex) > 0 ? (object)calc : calc.re);
+                            result.value = ((flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? (object)calc : calc.re);
                             break;
                         case QValue.Types.QVT_COMPLEXMATRIX:
                             if (complexOp == null)
                                 goto default;
                             /*Deklaracija i favorizacija rezultata.*/
-                            result.type = ((flags & BuiltInFunctionResultFlags.AlwaysComplex) > 0 ?
+                            result.type = ((flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ?
                                             QValue.Types.QVT_COMPLEXMATRIX :
                                             QValue.Types.QVT_MATRIX);
 
@@ -82,7 +80,7 @@ namespace Quasar.Computations.CUDA
 
                             // AlwaysComplex keeps a complex matrix via Map; otherwise MapR
                             // produces a real matrix, matching the QVT_MATRIX type chosen above.
-                            if ((flags & BuiltInFunctionResultFlags.AlwaysComplex) > 0)
+                            if ((flags & BuiltInFunctionResultFlags.ComplexResult) > 0)
                                 mapping_result = ((CuComplexMatrix)x.value).Map(
                                                 CORELIB_NAME,
                                                 "unaryfunction_c" + name,
@@ -127,7 +125,7 @@ namespace Quasar.Computations.CUDA
         }
         public BuiltinFunctionDescriptor BinaryFunctor(string name, Type realOp, Type complexOp, BuiltInFunctionResultFlags flags)
         {
-            var realFunc = GenericTypes.GetHandler(realOp);
+            var realFunc = GenericTypes.GetHandler(realOp, false);
             var complexFunc = GenericTypes.GetHandler(complexOp, true);
 
             return new BuiltinFunctionDescriptor
@@ -184,10 +182,10 @@ namespace Quasar.Computations.CUDA
                             // host; the other complex cases run a kernel named with a "c" after
                             // the prefix.
                             Complex calc = (Complex)complexFunc.func.Invoke(complexFunc.obj, new object[] { complexFunc.calc, (Complex)x.value, (Complex)w.value });
-                            result.type = ((flags & BuiltInFunctionResultFlags.AlwaysComplex) > 0 ?
+                            result.type = ((flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ?
                                             QValue.Types.QVT_COMPLEXSCALAR :
                                             QValue.Types.QVT_SCALAR);
-                            result.value = ((flags & BuiltInFunctionResultFlags.AlwaysComplex) > 0 ? (object)calc : calc.re);
+                            result.value = ((flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? (object)calc : calc.re);
                             break;
                         case 6: //complex-scalar
                             if (complexOp == null)

@@ -8,10 +8,9 @@ using GASS.CUDA;
 using GASS.CUDA.Types;
 using GASS.Types;
 
-using Quasar.Native;
 using Quasar.Computations.Math;
 using Quasar.Computations.CPU;
-using Quasar.Computations.Math.GenericOperations;
+using static Quasar.Computations.Math.GenericOperations;
 
 namespace Quasar.Computations.CUDA
 {
@@ -86,14 +85,14 @@ namespace Quasar.Computations.CUDA
 
             // Pinned host memory takes precedence. The unified flag is only considered when the
             // pinned one is absent.
-            if ((allocFlags & AllocationFlags.PinnedHostMemory) > 0)
+            if ((allocFlags & AllocationFlags.PinnedHostMem) > 0)
                 flags |= CuMemFlags.PinnedHostMem;
-            else if ((allocFlags & AllocationFlags.UnifiedCPUGPUMemory) > 0)
+            else if ((allocFlags & AllocationFlags.UnifiedMem) > 0)
                 flags |= CuMemFlags.UnifiedMem;
 
             // With PreferGPUTarget and supplied data, the data is uploaded at once and the host
             // array dropped. The device copy is then the only one.
-            if (elem != null && (allocFlags & AllocationFlags.PreferGPUTarget) > 0)
+            if (elem != null && (allocFlags & AllocationFlags.ForceGPUTarget) > 0)
             {
                 TestAccess(CuMemFlags.InDeviceMemory);
                 DisposeCpuResources();
@@ -1219,7 +1218,7 @@ namespace Quasar.Computations.CUDA
 
             // Test if the matrix will fit into the available GPU memory,
             // otherwise it is being automatically allocated in the system memory.
-            if ((allocationFlags & AllocationFlags.PreferGPUTarget) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(Marshal.SizeOf(elemType), dims))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(Marshal.SizeOf(elemType), dims))
             {
                 c = new CuComplexMatrix(allocationFlags, elemType, dims);
 
@@ -1403,7 +1402,7 @@ namespace Quasar.Computations.CUDA
                 {
                     // The buffer of partial sums is pinned host memory when the engine setting
                     // allows it. That makes reading it back cheaper.
-                    var tmp = new CuComplexMatrix(eng.settings.EnableCUDAPinnedHostMemory ? AllocationFlags.PinnedHostMemory : AllocationFlags.Unspecified, elemType, blocks);
+                    var tmp = new CuComplexMatrix(eng.settings.EnableCUDAPinnedHostMemory ? AllocationFlags.PinnedHostMem : AllocationFlags.None, elemType, blocks);
                     command.Add(CuPin.Get(tmp, true));
 
                     // stage 1: reduce to 'blocks' partial sums
@@ -1634,7 +1633,7 @@ namespace Quasar.Computations.CUDA
 
                 using (var command = CuMgr.CreateCommand(CuPin.Get(this)))
                 {
-                    var tmp = new CuComplexMatrix(eng.settings.EnableCUDAPinnedHostMemory ? AllocationFlags.PinnedHostMemory : AllocationFlags.Unspecified, elemType, blocks);
+                    var tmp = new CuComplexMatrix(eng.settings.EnableCUDAPinnedHostMemory ? AllocationFlags.PinnedHostMem : AllocationFlags.None, elemType, blocks);
                     command.Add(CuPin.Get(tmp, true));
 
                     // stage 1: partial sums
@@ -1735,7 +1734,7 @@ namespace Quasar.Computations.CUDA
                 throw new InvalidOperationException("'reshape': the number of elements may not change!");
 
             CuComplexMatrix c;
-            if ((allocationFlags & AllocationFlags.PreferGPUTarget) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation())
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation())
             {
                 c = new CuComplexMatrix(allocationFlags, elemType, new_dims);
 
@@ -1814,7 +1813,7 @@ namespace Quasar.Computations.CUDA
                 return Copy();
 
             CuComplexMatrix c;
-            if ((allocationFlags & AllocationFlags.PreferGPUTarget) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation())
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation())
             {
                 if (numdims <= 6)
                 {
@@ -2063,7 +2062,7 @@ namespace Quasar.Computations.CUDA
             int offset = 0;
 
             // allocate output array
-            if ((allocationFlags & AllocationFlags.PreferGPUTarget) > 0 || AllocInDeviceMem(x[0].ElemSize, dim1, dim2))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || AllocInDeviceMem(x[0].ElemSize, dim1, dim2))
             {
                 // allocate output array and copy
                 res = new CuComplexMatrix(allocationFlags, x[0].elemType, dim1, dim2);

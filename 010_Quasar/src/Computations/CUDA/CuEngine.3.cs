@@ -1553,7 +1553,7 @@ namespace Quasar.Computations.CUDA
             }
             // The type-specific message uses the operator's custom string form, while the message
             // without types above uses the enum's default ToString.
-            return new NotImplementedException(string.Format("The operator {0} is not implemented for variables of the type ({1})!", Utils.ToCustomString(op), types.ToString()));
+            return new NotImplementedException(string.Format("The operator {0} is not implemented for variables of the type ({1})!", Compiler.Utils.ToCustomString(op), types.ToString()));
         }
         #endregion
     }

@@ -7,12 +7,7 @@ using GASS.CUDA;
 using GASS.CUDA.Types;
 
 using Quasar.Utils;
-using Quasar.Config;
-using Quasar.Utils.IO;
-using Quasar.Platforms;
 
-using Quasar.Devices;
-using Quasar.Devices.GPU;
 
 using Quasar.Compiler;
 
@@ -734,7 +729,7 @@ namespace Quasar.Computations.CUDA
 				CuMatrix m = (CuMatrix)x.value;
 				CuMatrix result;
 				Matrix.BoundaryExtensionModes extMode = boundsMode == BoundaryAccessMode.Zero ? 
-					Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.None;
+					Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.Default;
 				// convert the indices so that all of them are CuMatrix instances
 				CuMatrix[] newIndices = ParseIndices(qv_indices, m.dims, boundsMode);
 
@@ -795,7 +790,7 @@ namespace Quasar.Computations.CUDA
 				CuComplexMatrix m = (CuComplexMatrix)x.value;
 				CuComplexMatrix result;
 				ComplexMatrix.BoundaryExtensionModes extMode = boundsMode == BoundaryAccessMode.Zero ?
-					ComplexMatrix.BoundaryExtensionModes.Zero : ComplexMatrix.BoundaryExtensionModes.None;
+					ComplexMatrix.BoundaryExtensionModes.Zero : ComplexMatrix.BoundaryExtensionModes.Default;
 				// convert the indices so that all of them are CuMatrix instances
 				CuMatrix[] newIndices = ParseIndices(qv_indices, m.dims, boundsMode);
 
@@ -871,7 +866,7 @@ namespace Quasar.Computations.CUDA
 				CuMatrix dest = (CuMatrix)m.value;
 				newIndices = ParseIndices(qv_indices, dest.dims, boundsMode);
 				Matrix.BoundaryExtensionModes extMode = boundsMode == BoundaryAccessMode.Zero ?
-					Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.None;
+					Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.Default;
 
 				switch (val.type)
 				{
@@ -936,7 +931,7 @@ namespace Quasar.Computations.CUDA
 				CuComplexMatrix dest = (CuComplexMatrix)m.value;
 				newIndices = ParseIndices(qv_indices, dest.dims, boundsMode);
 				ComplexMatrix.BoundaryExtensionModes extMode = boundsMode == BoundaryAccessMode.Zero ?
-					ComplexMatrix.BoundaryExtensionModes.Zero : ComplexMatrix.BoundaryExtensionModes.None;
+					ComplexMatrix.BoundaryExtensionModes.Zero : ComplexMatrix.BoundaryExtensionModes.Default;
 
 				switch (val.type)
 				{

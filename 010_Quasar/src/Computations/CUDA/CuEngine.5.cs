@@ -6,14 +6,9 @@ using GASS.CUDA;
 using GASS.CUDA.Types;
 using Quasar.Runtime;
 using System.Collections.Generic;
-using Quasar.ExecutionGraphs;
 using System.Reflection;
 using Quasar.Computations.Math;
-using Quasar.Computations.Tensors;
-using Quasar.Computations.Maths;
-using RnMaths;
 using System.Linq.Expressions;
-using Quasar.Debugging;
 
 namespace Quasar.Computations.CUDA
 {
@@ -297,7 +292,7 @@ namespace Quasar.Computations.CUDA
                 {
                     // A missing PTX file is an error only for modules marked Mandatory; otherwise
                     // only the CPU engine may load it.
-                    if ((flags & RegisterModuleFlags.Mandatory) > 0)
+                    if ((flags & RegisterModuleFlags.RMF_LOAD_CUDAMODULE) > 0)
                         throw new System.IO.FileNotFoundException("Could not find module " + fullFileName, fullFileName);
                 }
             }

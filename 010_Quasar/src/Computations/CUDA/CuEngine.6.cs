@@ -828,7 +828,7 @@ namespace  Quasar.Computations.CUDA
                     paramOffset = 0;
                     foreach (TypeSystem.TypedFieldInfo fieldvalue in kernel_function.closure.TypeInfo.typedObjectDef.fields.Values)
                     {
-                        if ((fieldvalue.flags & TypeSystem.TypedFieldInfo.FieldFlags.Out) > 0)
+                        if ((fieldvalue.flags & TypeSystem.TypedFieldFlags.KernelOutputArgument) > 0)
                         {
                             outvar[paramOffset] = kernel_function.closure.GetValue(this, fieldvalue.name);
                             int length = descr.outArgs[paramOffset].type.typeLength ?? 0;

@@ -32,9 +32,9 @@ namespace Quasar.Computations.CUDA
         {
             #region Load balancing: currently we do not support load balancing of synthetic benchmarks
 
-            // Only a "both" target is balanced. When the helper moves the work to the CPU, the out
+            // Only the default target (either device) is balanced. When the helper moves the work to the CPU, the out
             // values are null/0 and no GPU function is looked up.
-            if (target == CuRuntimeAPI.Target.both && LoadBalancerHelper(args, prodDims, kf, ref target, 1))
+            if (target == CuRuntimeAPI.Target.@default && LoadBalancerHelper(args, prodDims, kf, ref target, 1))
             {
                 functionInfo = null;
                 maxThreads = 0;
@@ -186,7 +186,7 @@ namespace Quasar.Computations.CUDA
                         var memFootprint = pinnableObject.EstimateMemoryFootprint();
 
                         // A buffer with both flags is counted on both sides.
-                        if ((memFlags & CuMemFlags.LockedToSystemMemory) > 0)
+                        if ((memFlags & CuMemFlags.PinnedInSysMem) > 0)
                         {
                             sumMemCpu += memFootprint;
                         }
@@ -1062,9 +1062,9 @@ namespace Quasar.Computations.CUDA
         /// </summary>
         internal CuMemoryMgr GetMemoryMgr(CuMemFlags memFlags)
         {
-            if ((memFlags & CuMemFlags.PinnedSystemMemory) > 0 && memoryMgr.AllocatorType != CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory)
+            if ((memFlags & CuMemFlags.PinnedHostMem) > 0 && memoryMgr.AllocatorType != CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory)
                 return pinnedMemoryMgr;
-            if ((memFlags & CuMemFlags.UnifiedMemory) > 0 && memoryMgr.AllocatorType != CuMemoryMgr.AllocatorTypes.UnifiedMemory)
+            if ((memFlags & CuMemFlags.UnifiedMem) > 0 && memoryMgr.AllocatorType != CuMemoryMgr.AllocatorTypes.UnifiedMemory)
             {
                 if (unifiedMemoryMgr == null)
                     unifiedMemoryMgr = new CuMemoryMgr(cuda, CuMemoryMgr.AllocatorTypes.UnifiedMemory, runtimeSettings.GPUMemoryModel, runtimeSettings.GPUReservedMemory);

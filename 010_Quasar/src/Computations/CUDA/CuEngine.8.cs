@@ -9,11 +9,8 @@ using System.IO.Compression;
 using GASS.CUDA;
 using GASS.CUDA.Types;
 using GASS.Types;
-using PTX.Internal;
 
 using Quasar.Computations;
-using Quasar.Computations.Kernels;
-using Quasar.Computations.Generated;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.CPU;
 using Quasar.Computations.Math;

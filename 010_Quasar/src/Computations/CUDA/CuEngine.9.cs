@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using GASS.Types;
 using System.IO;
 using System.Linq;
-using Quasar.Native;
 using Quasar.Profiler;
 using Quasar.Utils;
 using Quasar.Computations.Math;
@@ -143,7 +142,7 @@ namespace Quasar.Computations.CUDA
 
 			// Unpinned memory is copied on the default stream and only flagged as pending; pinned
 			// memory goes through a command that waits for completion before returning.
-			if (srcOwner.MemFlags == MemFlags.Unpinned)
+			if ((srcOwner.MemFlags & CuMemFlags.PinnedInDevMem) == 0)
 			{
 				cuda.CopyDeviceToHost(srcDevPtr, dstPtr, size);
 				defaultStreamOperationsPending = true;

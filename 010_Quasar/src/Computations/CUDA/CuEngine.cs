@@ -6,13 +6,10 @@ using System.Collections.Generic;
 using GASS.CUDA;
 using GASS.CUDA.Types;
 using GASS.CUDA.FFT;
-using GASS.CUDA.CUBLAS;
-using GASS.CUDA.CUSPARSE;
 using Quasar.Compiler;
 using Quasar.Interpreter;
 using Quasar.Computations.CUDA;
 using Quasar.Computations.Runtime;
-using Quasar.QuickFont;
 using Quasar.TypeSystem;
 using Quasar.Profiler;
 
@@ -360,7 +357,7 @@ namespace Quasar.Computations.CUDA
 			// caller's type environment.
 			typeEnvironment = runtimeSettings.TypeEnvironment.Copy();
             
-            cpuEngine = new Computations.CPU.CpuEngine(runtimeSettings, useInternalCpuEngine : true);
+            cpuEngine = new Computations.CPU.CpuEngine(runtimeSettings, saveInstance : true);
             
             typeEnvironment.devicePtrSize = Marshal.SizeOf(typeof(GASS.CUDA.Types.CUdeviceptr));
             typeEnvironment.targetGPU = true;            
@@ -476,26 +473,26 @@ namespace Quasar.Computations.CUDA
 
 			#region Binary/Unary operators lookup table
 
-            // Entries are indexed by NodeType value, so every operator listed must have a value
+            // Entries are indexed by OperatorTypes value, so every operator listed must have a value
             // below 55.
-            is_std_binary_operator[(int)NodeType.OpPlus] = true;
-            is_std_binary_operator[(int)NodeType.OpMinus] = true;
-            is_std_binary_operator[(int)NodeType.OpTimes] = true;
-            is_std_binary_operator[(int)NodeType.OpDivide] = true;
-            is_std_binary_operator[(int)NodeType.OpELTTimes] = true;
-            is_std_binary_operator[(int)NodeType.OpELTDivide] = true;
-            is_std_binary_operator[(int)NodeType.OpPower] = true;
-            is_std_binary_operator[(int)NodeType.OpELTPower] = true;
-            is_std_binary_operator[(int)NodeType.OpELTMod] = true;
-            is_std_binary_operator[(int)NodeType.OpMod] = true;
-            is_std_binary_operator[(int)NodeType.OpEqualCompare] = true;
-            is_std_binary_operator[(int)NodeType.OpNotEqualCompare] = true;
-            is_std_binary_operator[(int)NodeType.OpLessCompare] = true;
-            is_std_binary_operator[(int)NodeType.OpLessEqualCompare] = true;
-            is_std_binary_operator[(int)NodeType.OpGreaterCompare] = true;
-            is_std_binary_operator[(int)NodeType.OpGreaterEqualCompare] = true;
-            is_std_binary_operator[(int)NodeType.OpBitwiseAnd] = true;
-            is_std_binary_operator[(int)NodeType.OpBitwiseOr] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_ADD] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_SUB] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_MULTIPLY_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_MULTIPLY] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_POW_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_PW_POW] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_ADD_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_SUB_ASSIGN] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_EQUAL] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_NOTEQUAL] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LESS] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LESSOREQ] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_GREATER] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_GREATEROREQ] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LOG_AND] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_LOG_OR] = true;
 
 			// A zero entry means no mapping for that pair of indices. Several pairs deliberately
 			// share codes 19-24.
@@ -646,12 +643,12 @@ namespace Quasar.Computations.CUDA
         {
             // Global unified-memory mode switches the main allocator to unified memory; otherwise
             // device memory is used.
-            memoryMgr = new CuMemoryMgr(cuda, runtimeSettings.CUDAUnifiedMemoryMode == CUDAUnifiedMemoryModes.Global ? CuMemoryMgr.AllocatorTypes.CUDAUnifiedMemory : CuMemoryMgr.AllocatorTypes.CUDADeviceMemory, runtimeSettings.GPUMemoryModel, runtimeSettings.GPUReservedMemory);
+            memoryMgr = new CuMemoryMgr(cuda, runtimeSettings.CUDAUnifiedMemoryMode == CUDAUnifiedMemoryModes.Global ? CuMemoryMgr.AllocatorTypes.UnifiedMemory : CuMemoryMgr.AllocatorTypes.Default, runtimeSettings.GPUMemoryModel, runtimeSettings.GPUReservedMemory);
 
             if (memoryMgr.AllocatorType == CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory)
                 memoryMgr.UseMappedPinnedHostMem = true;
 
-			pinnedMemoryMgr = new CuMemoryMgr(cuda, runtimeSettings.EnableCUDAPinnedHostMemory ? CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory : CuMemoryMgr.AllocatorTypes.CUDAPageLockedMemory, runtimeSettings.GPUMemoryModel, runtimeSettings.GPUReservedMemory);
+			pinnedMemoryMgr = new CuMemoryMgr(cuda, runtimeSettings.EnableCUDAPinnedHostMemory ? CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory : CuMemoryMgr.AllocatorTypes.SystemMemory, runtimeSettings.GPUMemoryModel, runtimeSettings.GPUReservedMemory);
             // A single host buffer the size of ErrorArgs is taken from the pinned manager, so it
             // is allocated once at start-up.
             errorArgsPinnedHostMemPointer = (IntPtr)pinnedMemoryMgr.Allocate(Marshal.SizeOf(typeof(ErrorArgs)));

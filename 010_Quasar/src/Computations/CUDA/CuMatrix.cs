@@ -7,9 +7,8 @@ using GASS.CUDA.OpenGL;
 using GASS.CUDA.Types;
 using GASS.Types;
 using Quasar.Computations.CPU;
-using Quasar.Computations.Interfaces;
 using Quasar.Computations.Math;
-using Quasar.Computations.Math.GenericOperations;
+using static Quasar.Computations.Math.GenericOperations;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.Runtime.Dynamic;
 using Quasar.TypeSystem;
@@ -162,12 +161,12 @@ namespace Quasar.Computations.CUDA
 
             // The "Always in ..." modes move the data out and drop the host copy. A later host
             // read copies it back through TestAccess.
-            if ((flags & AllocationFlags.AlwaysInTextureMem) > 0)
+            if ((flags & AllocationFlags.TextureMem) > 0)
             {
                 TransferToArrayMemory(null, false);
                 DisposeCpuResources();
             }
-            else if ((flags & AllocationFlags.AlwaysInDevMem) > 0)
+            else if ((flags & AllocationFlags.ForceGPUTarget) > 0)
             {
                 TransferToDeviceMemory(null, false);
                 DisposeCpuResources();
@@ -512,9 +511,9 @@ namespace Quasar.Computations.CUDA
                     {
                         var type = TypedObjectInfo.Get(elemType).GetTypedObjectInfo();
 
-                        // Only struct-packed typed objects are marshalled byte by byte here. Any
+                        // Only typed objects that require marshalling are marshalled one by one here. Any
                         // other kind falls to the default path.
-                        if ((type.flags & TypedObjectInfo.Flags.StructPacking) > 0)
+                        if ((type.flags & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) > 0)
                         {
                             var cur_cpu_ptr = 0L;
                             var alloc_byte_size = type.marshalledSize * numel;
@@ -549,7 +548,7 @@ namespace Quasar.Computations.CUDA
                         // fill, then the sequence rebuild, and finally a plain host copy.
                         if ((flags & CuMemFlags.DirtyInTextureMem) > 0)
                             TransferFromArrayMemory(stream);
-                        else if ((flags & CuMemFlags.AllocatedInManagedMem) > 0)
+                        else if ((flags & CuMemFlags.InUnmanagedMemory) > 0)
                             TransferToUnmanagedMemory(nocopy);
                         else if (minValue == 0.0 && maxValue == 0.0)
                             engine.ZeroMemory(devicePtr, (SizeT)(ElemSize * numel), stream, this);
@@ -1123,7 +1122,7 @@ proc:
             }
             // Pinned host memory serves as both the unmanaged copy and the device copy, so a write
             // to either one marks both.
-            if ((flags & CuMemFlags.AllocatedInPinnedMem) > 0 && ((dirty & (CuMemFlags.DirtyInUnmanagedMem | CuMemFlags.DirtyInDevMem)) > 0))
+            if ((flags & CuMemFlags.PinnedHostMem) > 0 && ((dirty & (CuMemFlags.DirtyInUnmanagedMem | CuMemFlags.DirtyInDevMem)) > 0))
             {
                 dirty |= CuMemFlags.DirtyInDevMem | CuMemFlags.DirtyInUnmanagedMem;
             }
@@ -1934,7 +1933,7 @@ stdway:
 
             // Also used for types other than float: any element type other than float is sized as
             // 8 bytes in this decision.
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemType == typeof(float) ? 4 : 8, n, n))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemType == typeof(float) ? 4 : 8, n, n))
             {
                 ret = new CuMatrix(elemType, new[]{n,n});
 
@@ -1984,7 +1983,7 @@ stdway:
             // The element size is computed from the type, because no instance exists yet.
             var elemSize = GetElemSizeFor(DecodeTypeId(elemType), elemMaxDims, elemType);
 
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemSize, dims))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemSize, dims))
             {
                 // Cell types cannot be filled by the kernel and fall through to the host
                 // allocation below.
@@ -2045,7 +2044,7 @@ stdway:
             CuMatrix ret;
             var n = CoreUtils.Prod64(dims);
 
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemType == typeof(float) ? 4 : 8, dims))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemType == typeof(float) ? 4 : 8, dims))
             {
                 ret = new CuMatrix(allocationFlags, elemType, dims);
 
@@ -2080,7 +2079,7 @@ stdway:
             CuMatrix ret;
             var n = CoreUtils.Prod64(dims);
 
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemType == typeof(float) ? 4 : 8, dims))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || (allocationFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(elemType == typeof(float) ? 4 : 8, dims))
             {
                 // Uniform samples are generated first, then turned into normal samples in place by
                 // the Box-Muller kernel.
@@ -2762,7 +2761,7 @@ exit:
                 throw new InvalidOperationException("'reshape': the number of elements may not change!");
 
             CuMatrix returnValue;
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation()) 
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation()) 
             {
                 // Object-valued types cannot be copied byte by byte on the device, so they go
                 // through the host.
@@ -2837,7 +2836,7 @@ exit:
 
             CuMatrix result;
 
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation())
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || AllocInDeviceMem(ElemSize, dims) || PreferGPUOperation())
             {
                 if (elemTypeId == MatrixElemTypeId.Single || elemTypeId == MatrixElemTypeId.Double)
                 {
@@ -3009,7 +3008,7 @@ exit:
             
             //! Sequences are generated on the device.
             CuMatrix result;
-            if ((allocFlags & AllocationFlags.AlwaysInDevMem) > 0 || (allocFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(Marshal.SizeOf(elemType), count))
+            if ((allocFlags & AllocationFlags.ForceGPUTarget) > 0 || (allocFlags & AllocationFlags.ForceCPUTarget) == 0 && AllocInDeviceMem(Marshal.SizeOf(elemType), count))
             {
                 result = new CuMatrix(allocFlags, elemType, 1, count);
 
@@ -3071,7 +3070,7 @@ exit:
             CuMatrix result;
             var ypos = 0;
 
-            if ((allocationFlags & AllocationFlags.AlwaysInDevMem) > 0 || AllocInDeviceMem(x[0].ElemSize, height, firstWidth))
+            if ((allocationFlags & AllocationFlags.ForceGPUTarget) > 0 || AllocInDeviceMem(x[0].ElemSize, height, firstWidth))
             {
                 result = new CuMatrix(allocationFlags, x[0].elemType, height, firstWidth);
 
@@ -3823,7 +3822,7 @@ exit:
             if (flags != CuMemFlags.None)
             {
                 //! Free all allocated memory
-                if ((flags & CuMemFlags.AllocatedInManagedMem) > 0)
+                if ((flags & CuMemFlags.InUnmanagedMemory) > 0)
                     unsafeArray = null;
                 if (devicePtr != default(CUdeviceptr))
                 {
@@ -3897,7 +3896,7 @@ exit:
                     unsafeArray = new PinnedHostMemUnsafeArray(new IntPtr((long)(ulong)devicePtr), numel, numel * ElemSize, false);
                     break;
                 case CuMemoryMgr.AllocatorTypes.UnifiedMemory:
-                    if((flags & CuMemFlags.AllocatedInPinnedMem) > 0)
+                    if((flags & CuMemFlags.PinnedHostMem) > 0)
                         goto case CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory;
 
                     flags |= CuMemFlags.UnifiedMem;
@@ -3908,9 +3907,9 @@ exit:
                     engine.Synchronize();
                     break;
                 default:
-                    if((flags & CuMemFlags.AllocatedInPinnedMem) > 0)
+                    if((flags & CuMemFlags.PinnedHostMem) > 0)
                         goto case CuMemoryMgr.AllocatorTypes.CUDAPinnedMemory;
-                    if((flags & CuMemFlags.AllocatedInUnifiedMem) > 0)
+                    if((flags & CuMemFlags.UnifiedMem) > 0)
                         goto case CuMemoryMgr.AllocatorTypes.UnifiedMemory;
                     break;
             }
@@ -3929,10 +3928,10 @@ exit:
             //! NOTE: Device/Texture memory is recent, send the updated memory into the host memory
             TestAccess(CuMemFlags.InSystemMemory);
 
-            if ((flags & CuMemFlags.AllocatedInManagedMem) > 0)
+            if ((flags & CuMemFlags.InUnmanagedMemory) > 0)
                 unsafeArray = null;
             
-            this.flags &= ~(CuMemFlags.InDeviceMemory | CuMemFlags.AllocatedInManagedMem);
+            this.flags &= ~(CuMemFlags.InDeviceMemory | CuMemFlags.InUnmanagedMemory);
 
             if (devicePtr != default(CUdeviceptr))
                 CuMgr.Engine.Free(typeof(byte), ref devicePtr, CalculateAllocationSizeBytes(), flags);
@@ -4015,9 +4014,9 @@ exit:
             //! TFrom the cuda manual: "Before any CPU or GPU code that references data allocated via cudaMallocManaged() 
             //!     is called, API calls executed on a stream without the flag cudaStreamSingle require synchronization 
             //!     to ensure that any GPU kernels have completed."
-            if ((this.flags & CuMemFlags.AllocatedInUnifiedMem) > 0)
+            if ((this.flags & CuMemFlags.UnifiedMem) > 0)
                 CuMgr.Engine.Synchronize();
-            else if ((this.flags & CuMemFlags.AllocatedInPinnedMem) > 0)
+            else if ((this.flags & CuMemFlags.PinnedHostMem) > 0)
             {
                 if (stream == null)
                     CuMgr.Engine.SynchronizeDefaultStream();
@@ -4048,7 +4047,7 @@ exit:
 
             // Unified memory is the device copy too, so writing it also makes the data
             // device-resident.
-            if ((flags & CuMemFlags.AllocatedInUnifiedMem) > 0)
+            if ((flags & CuMemFlags.UnifiedMem) > 0)
                 flags |= CuMemFlags.InDeviceMemory;
         }
 

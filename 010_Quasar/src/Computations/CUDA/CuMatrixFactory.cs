@@ -1,9 +1,6 @@
 using System;
 
-using Quasar.Devices;
-using Quasar.Config;
 using Quasar.Utils;
-using Quasar.Computations.Kernels;
 using Quasar.Computations.Math;
 
 namespace Quasar.Computations.CUDA
@@ -29,7 +26,7 @@ namespace Quasar.Computations.CUDA
         {
             // Auto is resolved here by OR-ing in the runtime's own allocation flags; the Auto bit
             // itself stays set, and flags without Auto pass through unchanged.
-            if ((flags & AllocationFlags.Auto) > 0)
+            if ((flags & AllocationFlags.ApplyUserAttributes) > 0)
                 flags |= engine.RuntimeAPI.GetAllocationFlags();
 
             return flags;

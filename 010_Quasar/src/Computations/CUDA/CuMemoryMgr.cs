@@ -634,7 +634,7 @@ namespace Quasar.Computations.CUDA
         {
             BlockList list = GetBlocksOfSize(b.size);
             b.node = list.AddFirst(b);
-            list.minChunkSize = Math.Min(list.minChunkSize, b.chunk.size);
+            list.minChunkSize = System.Math.Min(list.minChunkSize, b.chunk.size);
         }
 
         private void RemoveBlock(Block b)
@@ -738,7 +738,7 @@ namespace Quasar.Computations.CUDA
             GASS.Types.SizeT free = cuda.FreeMemory;
             // The reserve, or the recorded failed gap if it is larger, is kept back from the
             // device's free memory.
-            if ((long)free - Math.Max(fragmentationBytes, this.RESERVED_SYSTEM_MEMORY) >= alignedBytes)
+            if ((long)free - System.Math.Max(fragmentationBytes, this.RESERVED_SYSTEM_MEMORY) >= alignedBytes)
             {
                 // the answer is: yes, we have plenty.. 
                 // or better make sure that we at least have a chunk of a size that we want here
@@ -843,7 +843,7 @@ namespace Quasar.Computations.CUDA
             {
                 // Below the next chunk size, the chunk is raised to nextChunkSize, capped by what
                 // the device has free beyond the reserve, and never below the request itself.
-                effectiveBytes = Math.Max(effectiveBytes, Math.Min(AlignSize((long)free - RESERVED_SYSTEM_MEMORY), nextChunkSize));
+                effectiveBytes = System.Math.Max(effectiveBytes, System.Math.Min(AlignSize((long)free - RESERVED_SYSTEM_MEMORY), nextChunkSize));
             }
 
             // Once a chunk of the planned size is used, the following chunk is planned larger.
@@ -852,7 +852,7 @@ namespace Quasar.Computations.CUDA
                 this.ExtendChunkSize(ref nextChunkSize);
             }
 
-            if ((long)free - Math.Max(fragmentationBytes, this.RESERVED_SYSTEM_MEMORY) >= effectiveBytes)
+            if ((long)free - System.Math.Max(fragmentationBytes, this.RESERVED_SYSTEM_MEMORY) >= effectiveBytes)
             {
                 // Halves the attempt on each out-of-memory failure but never goes below the
                 // aligned request. Example: request 10 MB, attempt 64 MB, then 32 MB, then 16 MB,

@@ -74,11 +74,11 @@ namespace Quasar.Computations.CUDA
 
         public static ReadWriteModes GetRWMode(Quasar.TypeSystem.AccessModifiers mod)
         {
-            if ((mod & Quasar.TypeSystem.AccessModifiers.@readonly) > 0)
+            if ((mod & Quasar.TypeSystem.AccessModifiers.@const) > 0)
             {
                 return ReadWriteModes.Read;
             }
-            if ((mod & Quasar.TypeSystem.AccessModifiers.@writeonly) > 0)
+            if ((mod & Quasar.TypeSystem.AccessModifiers.@out) > 0)
             {
                 return ReadWriteModes.Write;
             }
@@ -292,7 +292,7 @@ namespace Quasar.Computations.CUDA
                     {
                         // Only objects still marked Pinned are unpinned, removed from the cache
                         // and released.
-                        if ((el.MemFlags & CuMemFlags.Pinned) > 0) // Unpin the block if it was previously pinned
+                        if ((el.MemFlags & CuMemFlags.PinnedInDevMem) > 0) // Unpin the block if it was previously pinned
                         {
                             var el_ptr = el.deviceptr;
                             var memmgr = GetMemoryMgr(CuMgr.Engine, obj);

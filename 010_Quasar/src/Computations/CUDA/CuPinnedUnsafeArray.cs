@@ -30,7 +30,7 @@ namespace Quasar.Computations.CUDA
             this.numel = numel;
             this.elemType = elemType;
             this.isPinned = pinned;
-            this.ptr = memoryMgr.Allocate(size, (pinned ? CuMemoryMgr.AllocationFlags.PinMemory : CuMemoryMgr.AllocationFlags.None), owner); 
+            this.ptr = memoryMgr.Allocate(size, (pinned ? CuMemoryMgr.AllocationFlags.Pinned : CuMemoryMgr.AllocationFlags.None), owner); 
             this.memoryMgr = memoryMgr;
         }
 

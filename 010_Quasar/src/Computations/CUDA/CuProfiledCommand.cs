@@ -153,8 +153,8 @@ namespace Quasar.Computations.CUDA
 			int syncId;
 			profiler.GpuProfilingStart(out syncId);
 			base.SynchronizeStream(waitingStream);
-            DeviceStreamId streamId = (DeviceStreamId)(stream == null ? (int)DeviceStreamId.DefaultStream : (int)DeviceStreamId.FirstStream + stream.id);
-            DeviceStreamId waitingStreamId = (DeviceStreamId)(waitingStream == null ? (int)DeviceStreamId.DefaultStream : (int)DeviceStreamId.FirstStream + waitingStream.id);
+            DeviceStreamId streamId = (DeviceStreamId)(stream == null ? (int)DeviceStreamId.DefaultStream : (int)DeviceStreamId.UserStream1 + stream.id);
+            DeviceStreamId waitingStreamId = (DeviceStreamId)(waitingStream == null ? (int)DeviceStreamId.DefaultStream : (int)DeviceStreamId.UserStream1 + waitingStream.id);
 			profiler.GpuProfilingEndSynchronization(syncId, GPUCommandTypes.DeviceSynchronization, 
 				streamId, waitingStreamId, "stream");
 		}
@@ -218,7 +218,7 @@ namespace Quasar.Computations.CUDA
                 }
             }
 
-			DeviceStreamId streamId = (DeviceStreamId)(stream == null ? (int)DeviceStreamId.DefaultStream : (int)DeviceStreamId.FirstStream + stream.id);
+			DeviceStreamId streamId = (DeviceStreamId)(stream == null ? (int)DeviceStreamId.DefaultStream : (int)DeviceStreamId.UserStream1 + stream.id);
 			var dependencies = GetDependencies();
 
 			// Mask strips flags such as Async so the base command type can be compared.

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using Quasar.Computations.CPU;
 using Quasar.Computations.Runtime;
-using Quasar.CUDA.Runtime;
-using Quasar.Native;
 
 namespace Quasar.Computations.CUDA
 {

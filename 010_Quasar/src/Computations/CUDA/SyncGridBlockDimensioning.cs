@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.BuiltinTypes;
 using System.Diagnostics;
 
 namespace Quasar.Computations.CUDA
@@ -28,7 +27,7 @@ namespace Quasar.Computations.CUDA
         private static Factor[] Factors(int number) //Ex. 12 = 2^2 * 3
         {
             List<Factor> factors = new List<Factor>();
-            for (int i = 2, sqrt = (int)Math.Ceiling(Math.Sqrt(number)); i <= sqrt && number > 1; i++)
+            for (int i = 2, sqrt = (int)System.Math.Ceiling(System.Math.Sqrt(number)); i <= sqrt && number > 1; i++)
             {
                 int mult = 0;
                 for (; number % i == 0; number /= i)

@@ -11,8 +11,6 @@ using GASS.CUDA.Types;
 
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
-using Quasar.Kernels;
-using Quasar.Native;
 using Quasar.TypeSystem;
 using Quasar.Utils;
 

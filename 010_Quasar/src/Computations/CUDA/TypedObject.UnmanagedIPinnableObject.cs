@@ -19,11 +19,11 @@ namespace Quasar.Computations.CUDA
             get
             {
                 return (CpuMemFlags)
-                    (((flags & CuMemFlags.InSystemMemory) > 0 ? CpuMemFlags.InSystemMemory : CpuMemFlags.None)
+                    (((flags & CuMemFlags.InSystemMemory) > 0 ? CpuMemFlags.InManagedMemory : CpuMemFlags.None)
                     | ((flags & CuMemFlags.InUnmanagedMemory) > 0 ? CpuMemFlags.InUnmanagedMemory : CpuMemFlags.None)
-                    | ((flags & CuMemFlags.DirtyInSysMem) > 0 ? CpuMemFlags.DirtyInSysMem : CpuMemFlags.None)
+                    | ((flags & CuMemFlags.DirtyInSysMem) > 0 ? CpuMemFlags.DirtyInManagedMem : CpuMemFlags.None)
                     | ((flags & CuMemFlags.DirtyInUnmanagedMem) > 0 ? CpuMemFlags.DirtyInUnmanagedMem : CpuMemFlags.None)
-                    | ((flags & CuMemFlags.PinnedInSysMem) > 0 ? CpuMemFlags.PinnedInSysMem : CpuMemFlags.None));
+                    | ((flags & CuMemFlags.PinnedInSysMem) > 0 ? CpuMemFlags.Pinned : CpuMemFlags.None));
             }
         }
 

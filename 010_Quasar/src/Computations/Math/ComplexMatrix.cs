@@ -2647,7 +2647,7 @@ namespace Quasar.Computations.Math
         /// <returns></returns>
         public bool CompliesWithTypeSpec(QTypeInfo typeInfo)
         {
-            if (typeInfo.typeSpec == QValue.Types.QVT_ANY) return true;
+            if (typeInfo.typeSpec == QValue.Types.QVT_VOID) return true;
             // A cell-matrix specification is checked further down against the inferred type info.
             if (typeInfo.typeSpec != QValue.Types.QVT_COMPLEXMATRIX && typeInfo.typeSpec != QValue.Types.QVT_CELLMATRIX) return false;
 
@@ -2663,7 +2663,7 @@ namespace Quasar.Computations.Math
                         return false;
                 }
             if (typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX)
-                return this.GetTypeInfo().CompareToSpecification(typeInfo) < QVALUE_COMPARISON_RESULT.INCOMPATIBLE_MATRIX_SIZE;
+                return this.GetTypeInfo().CompareToSpecification(typeInfo) < TypeComparisonResult.SizeMismatch;
             return true;
         }
 

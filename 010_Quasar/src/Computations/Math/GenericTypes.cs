@@ -948,13 +948,13 @@ namespace Quasar.Computations.Math
 
 			// An EMPTY field keeps its raw getter type. Every other kind is boxed as a QValue for
 			// FieldGetDelegate.
-			if (typeSpec != QValue.Types.QVT_EMPTY)
+			if (typeSpec != QValue.Types.QVT_VOID)
 				getField = Expression.Convert(getField, typeof(QValue));
 			FieldGetDelegate getter = Expression.Lambda<FieldGetDelegate>(getField, new ParameterExpression[] { ceParm, rawParm }).Compile();
 			FieldSetDelegate setter = Expression.Lambda<FieldSetDelegate>(Expression.Block(setterStmts.ToArray()), new ParameterExpression[] { ceParm, rawParm, valueParm }).Compile();
 			// Only the setter is marshalled to the main thread. The getter still runs on the
 			// calling thread.
-			if ((field.flags & TypedFieldFlags.NeedsDispatch) > 0)
+			if ((field.flags & TypedFieldFlags.CallOnMainThread) > 0)
 				setter = CoreUtils.CallOnMainThread(setter);
 
 			return new FieldAdapter()
@@ -1091,7 +1091,7 @@ namespace Quasar.Computations.Math
 				var result = Expression.Lambda<MethodCallDelegate>(body, new ParameterExpression[] { ceParm, rawParm, valueParm }).Compile() as T;
 				// The main-thread wrapper goes around the compiled delegate, so all argument
 				// conversion also runs on the main thread.
-				if ((flags & TypedMethodFlags.NeedsDispatch) != 0)
+				if ((flags & TypedMethodFlags.CallOnMainThread) != 0)
 					return CoreUtils.CallOnMainThread(result as MethodCallDelegate) as T;
 				return result;
 			}
@@ -1102,7 +1102,7 @@ namespace Quasar.Computations.Math
 				body = Expression.Block(new ParameterExpression[] { ceParm },
 					Expression.Assign(ceParm, Expression.Property(null, typeof(CoreLibrary).GetProperty("ComputationEngine"))), body);
 				var result = Expression.Lambda<QLambdaDelegate>(body, new ParameterExpression[] { valueParm }).Compile() as T;
-				if ((flags & TypedMethodFlags.NeedsDispatch) != 0)
+				if ((flags & TypedMethodFlags.CallOnMainThread) != 0)
 					return CoreUtils.CallOnMainThread(result as QLambdaDelegate) as T;
 				return result;
 			}
@@ -1123,7 +1123,7 @@ namespace Quasar.Computations.Math
 		/// </summary>
 		private static bool IsRefCountable(QValue.Types typeSpec)
 		{
-			return typeSpec == QValue.Types.QVT_EMPTY ||
+			return typeSpec == QValue.Types.QVT_VOID ||
 				typeSpec == QValue.Types.QVT_MATRIX ||
 				typeSpec == QValue.Types.QVT_COMPLEXMATRIX ||
 				typeSpec == QValue.Types.QVT_CELLMATRIX ||
@@ -1789,7 +1789,7 @@ namespace Quasar.Computations.Math
 		/// <summary>
 		/// Passes the QValue through unchanged, adding a reference only in the ToQValue direction.
 		/// </summary>
-		public struct Value: IQValueConvertible<Quasar.QValue>
+		public struct Value: IQValueConvertible<QValue>
 		{
 			public QValue ToQValue(QValue a) { CoreLibrary.Addref(a); return a; }
 			public QValue FromQValue(QValue a) { return a; }
@@ -1803,10 +1803,10 @@ namespace Quasar.Computations.Math
 			Quasar.Remoting.QRemoteObjProxy IQValueConvertible<Quasar.Remoting.QRemoteObjProxy>.FromQValue(QValue a) { return (Quasar.Remoting.QRemoteObjProxy)a.value; }
 		}
 
-		public struct LambdaExpression: IQValueConvertible<Quasar.QLambdaExpression>
+		public struct LambdaExpression: IQValueConvertible<QLambdaExpression>
 		{
-			public QValue ToQValue(Quasar.QLambdaExpression a) { a.Addref(); return a; }
-			public Quasar.QLambdaExpression FromQValue(QValue a) { return (QLambdaExpression)a.value; }
+			public QValue ToQValue(QLambdaExpression a) { a.Addref(); return a; }
+			public QLambdaExpression FromQValue(QValue a) { return (QLambdaExpression)a.value; }
 		}
 
 		/// <summary>

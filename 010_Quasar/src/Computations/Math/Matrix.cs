@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
-using Quasar.Native;
 using Quasar.Profiler;
 using Quasar.Remoting;
 using Quasar.Computations.CPU;
@@ -3449,7 +3448,7 @@ namespace Quasar.Computations.Math
         /// </summary>
         public bool CompliesWithTypeSpec(QTypeInfo typeInfo)
         {
-            if (typeInfo.typeSpec == QValue.Types.QVT_NONE)
+            if (typeInfo.typeSpec == QValue.Types.QVT_VOID)
                 return true;
             if (typeInfo.typeSpec != QValue.Types.QVT_MATRIX && typeInfo.typeSpec != QValue.Types.QVT_CELLMATRIX)
                 return false;
@@ -3477,9 +3476,9 @@ namespace Quasar.Computations.Math
                 if (typeClass != null)
                 {
                     QTypeInfo actualElemType = GetTypeInfo().GetElementType();
-                    return actualElemType.typeSpec == QValue.Types.QVT_NONE || typeClass.SpecificationMatches(actualElemType) <= 0;
+                    return actualElemType.typeSpec == QValue.Types.QVT_VOID || typeClass.SpecificationMatches(actualElemType) <= 0;
                 }
-                if (elemTypeInfo.typeSpec == QValue.Types.QVT_NONE)
+                if (elemTypeInfo.typeSpec == QValue.Types.QVT_VOID)
                     return true;
 
                 QTypeInfo.Flags integerMask = QTypeInfo.Flags.Integer | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_uint8 | QTypeInfo.Flags.Integer_uint16 | QTypeInfo.Flags.Integer_uint64;
@@ -4045,7 +4044,7 @@ namespace Quasar.Computations.Math
                     if (unsafeArray.IsPinned)
                         flags |= CpuMemFlags.Pinned;
                     if (unsafeArray.IsDirty)
-                        flags |= CpuMemFlags.DirtyInUnmanagedMemory;
+                        flags |= CpuMemFlags.DirtyInUnmanagedMem;
                 }
                 // Disposed replaces all other flags instead of being added to them.
                 if (IsDisposed)
@@ -4058,6 +4057,38 @@ namespace Quasar.Computations.Math
         {
             if (unsafeArray != null)
                 unsafeArray.IsDirty = true;
+        }
+
+        /// <summary>
+        /// Pinning gives the matrix an unmanaged mirror from AllocUnsafeArray (pinned host memory
+        /// for a CuMatrix when enabled), marked as needing the managed data so that the pin copies
+        /// it over. Unpinning keeps the mirror for the next pin. Calls that do not change the
+        /// pinned state return at once.
+        /// </summary>
+        void IPinnableObject.OnCpuPinnedStateChanged(Queue<IPinnableObject> pinQ, bool pinned, ReadWriteModes readWriteMode)
+        {
+            CpuMemFlags targetFlags = pinned ? CpuMemFlags.Pinned : CpuMemFlags.None;
+            if (((this as IPinnableObject).MemFlags & CpuMemFlags.Pinned) == targetFlags)
+                return;
+
+            if (!pinned)
+            {
+                unsafeArray.Unpin();
+                return;
+            }
+
+            // Pending results of earlier kernels are pulled in first, as the access requires.
+            if ((readWriteMode & ReadWriteModes.Read) != 0)
+                BeginRead();
+            if ((readWriteMode & ReadWriteModes.Write) != 0)
+                BeginWrite();
+
+            if (unsafeArray == null)
+            {
+                unsafeArray = AllocUnsafeArray(elemType, numel, numel * ElemSize, true);
+                unsafeArray.NeedsUpdate = true;
+            }
+            unsafeArray.Pin();
         }
 
         public virtual void TransferToManagedMemory()

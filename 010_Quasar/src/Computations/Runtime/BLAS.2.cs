@@ -1194,7 +1194,7 @@ See also:
                     {
                         using (IPin pA = ctx.engine.PinObject(mA, ctx.target, ReadWriteModes.Read))
                         using (IPin pB = ctx.engine.PinObject(mB, ctx.target, ReadWriteModes.Read))
-                        using (IPin pC = ctx.engine.PinObject(mC, ctx.target, ((zBeta.real == 0.0 && zBeta.imaginary == 0.0) ? ReadWriteModes.Write : ReadWriteModes.ReadWrite)))
+                        using (IPin pC = ctx.engine.PinObject(mC, ctx.target, ((zBeta.real == 0.0 && zBeta.imag == 0.0) ? ReadWriteModes.Write : ReadWriteModes.ReadWrite)))
                         {
                             cmd.Add(pA);
                             cmd.Add(pB);

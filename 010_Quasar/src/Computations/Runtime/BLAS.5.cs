@@ -1,5 +1,4 @@
 using Quasar.Computations;
-using Quasar.Computations.Scheduling;
 using Quasar.Computations.Math;
 using GASS.CUDA;
 using GASS.CUDA.BLAS;

@@ -5,18 +5,14 @@ using GASS.CUDA;
 using GASS.CUDA.Types;
 using GASS.CUDA.FFT;
 using GASS.CUDA.BLAS;
-using GASS.CUDA.RTC;
 using GASS.CUDA.Solve;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
 using OpenCL.Net;
 using System.Runtime.Remoting;
-using Quasar.Compiler.Math;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.Math;
-using Quasar.Native;
 using System.ComponentModel;
-using Quasar.Native.Runtime;
 
 namespace Quasar.Computations.Runtime
 {
@@ -39,6 +35,11 @@ namespace Quasar.Computations.Runtime
             public readonly bool isDoublePrecision;
             public readonly bool isHalfPrecision;
             public string functionName;
+            /// <summary>
+            /// Transpose flags of the current blas_geam call (A and B), written by the argument
+            /// checks and read by the work that the call schedules.
+            /// </summary>
+            public bool tranA, tranB;
             public IGlobalSchedulingQueue globalSchedulingQueue;
             public PinningTargets target = PinningTargets.SingleCUDA;
 

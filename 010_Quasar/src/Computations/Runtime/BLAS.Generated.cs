@@ -1,10 +1,8 @@
 using System;
 using GASS.CUDA;
 using GASS.CUDA.Types;
-using GASS.CUDA.Plan;
 using GASS.CUDA.FFT;
 using GASS.CUDA.BLAS;
-using GASS.CUDA.BLAS.Types;
 
 using GASS;
 
@@ -80,7 +78,7 @@ namespace Quasar.Computations.Runtime
         /// blas_geam: Generated C#, Q = α op ( A ) + β op ( B )
         /// </summary>
 
-        public static void geam(ComplexMatrix mA, ComplexMatrix mB, ComplexMatrix mC, bool tranA, bool tranB, ComplexDouble zAlpha, ComplexDouble zBeta)
+        public static void geam(ComplexMatrix mA, ComplexMatrix mB, ComplexMatrix mC, bool tranA, bool tranB, cuDoubleComplex zAlpha, cuDoubleComplex zBeta)
 		{
 			BLASContext ctx;
 			EnterFunction("blas_geam", out ctx);

@@ -2,10 +2,8 @@ using System;
 using System.Runtime.InteropServices;
 using GASS.CUDA;
 using GASS.CUDA.Types;
-using GASS.CUDA.Plan;
 using GASS.CUDA.FFT;
 using GASS.CUDA.BLAS;
-using GASS.CUDA.BLAS.Types;
 
 using GASS;
 

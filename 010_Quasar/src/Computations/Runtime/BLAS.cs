@@ -223,7 +223,7 @@ namespace Quasar.Computations.Runtime
       ": function [ver : scalar] = blas_version()\n\n" +
       "Returns:\n" +
       "ver - the current version of cuBLAS, or 0 if cuBLAS is not available\n")]
-    [Quasar.Function()]
+    [Function()]
     public static QValue blas_version()
     {
       // Version 0 signals that no context exists or cuBLAS cannot be initialised, instead of
@@ -273,7 +273,7 @@ namespace Quasar.Computations.Runtime
       "y - a reference to the resulting matrix C\n\n" +
       "See also:\n" +
       "<blas_gemv>, <blas_geam>\n")]
-    [Quasar.Function(flags = BuiltInFunctionFlags.HasSideEffects)]
+    [Function(flags = BuiltInFunctionFlags.HasSideEffects)]
     public static QValue blas_gemm(QValue A, QValue B, QValue C, QValue At, QValue Bt, QValue alpha, QValue beta)
     {
       BLASContext ctx;
@@ -653,7 +653,7 @@ namespace Quasar.Computations.Runtime
       "* the function supports both real-valued and complex-valued arguments,\n" +
       "however real-valued and complex-valued arguments should not be mixed within\n" +
       "one function call.\n")]
-    [Quasar.Function(flags = BuiltInFunctionFlags.HasSideEffects | BuiltInFunctionFlags.SupportsReorderedScheduling)]
+    [Function(flags = BuiltInFunctionFlags.HasSideEffects | BuiltInFunctionFlags.SupportsReorderedScheduling)]
     public static QValue blas_gemv(QValue A, QValue X, QValue Y, QValue At, QValue alpha, QValue beta)
     {
       BLASContext ctx;

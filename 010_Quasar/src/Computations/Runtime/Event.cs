@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Quasar.Compiler.VirtualMachine;
 
 using Quasar.Computations.Runtime;
 

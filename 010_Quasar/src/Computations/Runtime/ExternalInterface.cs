@@ -6,7 +6,6 @@ using System.Text;
 using System.IO;
 
 using Quasar.Compiler;
-using Quasar.Compiler.VirtualMachine;
 using Quasar.TypeSystem;
 
 namespace Quasar.Computations.Runtime
@@ -162,7 +161,7 @@ namespace Quasar.Computations.Runtime
                                     name = methodInfo.Name,
                                     boundMethod = methodInfo,
                                     retType = TranslateReturnType(importInterface, methodInfo.ReturnType, methodInfo.ReturnTypeCustomAttributes),
-                                    flags = ((methodInfo.ReturnType == typeof(void) && !(functionAttribute?.returnValueOnStack ?? false)) ? TypedMethodFlags.Skippable : 0) | TypedMethodFlags.PureFunction 
+                                    flags = ((methodInfo.ReturnType == typeof(void) && !(functionAttribute?.returnValueOnStack ?? false)) ? TypedMethodFlags.VoidReturn : 0) | TypedMethodFlags.PureFunction 
                                 };
 
                                 if (functionAttribute != null)
@@ -172,9 +171,9 @@ namespace Quasar.Computations.Runtime
                                     // module can still import.
                                     if (functionAttribute.hidden)
                                         continue;
-                                    if ((functionAttribute.flags & Quasar.Compiler.FunctionFlags.Parallelizable) > 0)
+                                    if ((functionAttribute.flags & BuiltInFunctionFlags.Parallelizable) > 0)
                                         typedMethodInfo.flags |= TypedMethodFlags.Parallelizable;
-                                    if ((functionAttribute.flags & Quasar.Compiler.FunctionFlags.AutoParallelizable) > 0)
+                                    if ((functionAttribute.flags & BuiltInFunctionFlags.EnableAutokernelGenerator) > 0)
                                         typedMethodInfo.flags |= TypedMethodFlags.EnableAutoKernelGenerator;
                                     if (functionAttribute.alias != null)
                                         typedMethodInfo.name = functionAttribute.alias;
@@ -182,11 +181,11 @@ namespace Quasar.Computations.Runtime
                                         typedMethodInfo.flags |= TypedMethodFlags.ReturnValueOnStack;
                                     if (functionAttribute.overridable)
                                         typedMethodInfo.flags |= TypedMethodFlags.Overridable;
-                                    if ((functionAttribute.flags & Quasar.Compiler.FunctionFlags.HintNonParallelizable) > 0)
+                                    if ((functionAttribute.flags & BuiltInFunctionFlags.HintNonParallelizable) > 0)
                                         typedMethodInfo.flags |= TypedMethodFlags.HintNonParallelizable;
-                                    if ((functionAttribute.flags & Quasar.Compiler.FunctionFlags.SupportsReorderedScheduling) > 0)
+                                    if ((functionAttribute.flags & BuiltInFunctionFlags.SupportsReorderedScheduling) > 0)
                                         typedMethodInfo.flags |= TypedMethodFlags.SupportsReorderedScheduling;
-                                    if ((functionAttribute.flags & Quasar.Compiler.FunctionFlags.AlwaysGenerateOverloadedMethodForGpu) > 0)
+                                    if ((functionAttribute.flags & BuiltInFunctionFlags.AlwaysGenerateOverloadedMethodForGpu) > 0)
                                         enableAutoKernelGenerator = true;
                                 }
                                 typedMethodInfo.typeParameters = GetTypeParameters(methodInfo);
@@ -344,7 +343,7 @@ namespace Quasar.Computations.Runtime
                     {
                         name = method.Name,
                         retType = TranslateReturnType(importInterface, method.ReturnType, method.ReturnTypeCustomAttributes),
-                        flags = (method.ReturnType == typeof(void)) ? TypedMethodFlags.Skippable : 0,
+                        flags = (method.ReturnType == typeof(void)) ? TypedMethodFlags.VoidReturn : 0,
                         boundMethod = method
                     };
 

@@ -311,7 +311,7 @@ namespace Quasar.Computations.Runtime
                         // Real matrices stored with another float precision are converted to the
                         // engine float type, for example a double matrix loaded into a
                         // single-precision engine.
-                        if (src.elemTypeId == MatrixElemTypeId.Void || src.elemTypeId == MatrixElemTypeId.Double)   //accept different floating-point types
+                        if (src.elemTypeId == MatrixElemTypeId.Single || src.elemTypeId == MatrixElemTypeId.Double)   //accept different floating-point types
                         {
                             if (src.elemType != graphSer.ce.FltType)
                             { //convert matrix to current floating type

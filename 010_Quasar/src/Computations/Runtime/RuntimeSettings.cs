@@ -1,8 +1,6 @@
 using System;
 using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
-using Quasar.Utilities;
-using Quasar.Utilities.IO;
 using Quasar;
 
 namespace Quasar.Computations.Runtime {

@@ -1,9 +1,7 @@
 namespace Quasar.Computations.Runtime
 {
     using Quasar.Computations.Math;
-    using Quasar.Computations.ML;
     using Quasar.GUI;
-    using Quasar.Native;
     using Quasar.Runtime.GUI;
     using QuickFont;
     using System;

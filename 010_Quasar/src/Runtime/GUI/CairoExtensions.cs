@@ -67,7 +67,7 @@ namespace Quasar.Runtime.GUI {
             return new Cairo.Rectangle(l, t, r - l, b - t);
         }
 
-        public static Cairo.Color SDColorToCairo(System.Drawing.Color color)
+        public static Cairo.Color SDColorToCairo(this System.Drawing.Color color)
         {
             return new Cairo.Color(color.R / 255.0, color.G / 255.0, color.B / 255.0, color.A / 255.0);
         }

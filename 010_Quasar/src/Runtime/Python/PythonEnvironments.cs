@@ -17,7 +17,7 @@ namespace Quasar.Runtime.Python
 
     public void AutoDetect()
     {
-      if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Win32NT)
+      if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
       {
         // Matches key names such as "3.7" or "3.10-32". Group 2 is the minor version, and the
         // optional "-N" suffix only affects ordering.

@@ -60,8 +60,8 @@ namespace Quasar.Compiler
 			importedDllLibraries = new List<ModuleImportInfo>();
             anonymousTypes = new List<QTypeInfo>();
 
-            // A new program starts with a single HostOnly flag instruction, not an empty array.
-            this.instructions = new Instruction[1] { new Instruction(InstructionTypes.Flags, KeywordTypes.HostOnly, new LineNumberRange()) };
+            // A new program starts with a single metadata (no-op) instruction, not an empty array.
+            this.instructions = new Instruction[1] { new Instruction(InstructionTypes.II_METADATA, KeywordTypes.KW_NOP, new LineNumberRange()) };
 
             this.module_type = ModuleTypes.SourceCodeModule;
         }

@@ -6,8 +6,7 @@ using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using Gtk;
 using Quasar.Computations.Math;
-using Quasar.Computations.Interfaces;
-using Quasar.Computations.CoreLibrary;
+using static Quasar.Computations.CoreLibrary;
 using QuickFont;
 
 namespace Quasar.Runtime.GUI.Drawing

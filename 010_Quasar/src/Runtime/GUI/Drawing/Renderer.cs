@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Reflection;
 
 using Quasar.Computations.Math;
-using Quasar.Common;
 
 using OpenTK;
 

@@ -9,7 +9,7 @@ using Gtk;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
-using Quasar.TypeSystem.BuiltinTypes;
+using Quasar.TypeSystem;
 using Rectangle = Cairo.Rectangle;
 using Matrix = Quasar.Computations.Math.Matrix;
 

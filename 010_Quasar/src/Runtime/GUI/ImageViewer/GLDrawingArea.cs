@@ -9,15 +9,11 @@ using OpenTK.Graphics.OpenGL;
 using Gdk;
 using Gtk;
 using GLib;
-using QuasarTypes;
-using QuasarDevice;
 using Quasar.GUI;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Computations.Interfaces;
 using Quasar.Runtime.GUI.Drawing;
-using Quasar.Devices.CUDA.Context;
 using Quasar.Resources;
 
 namespace Quasar.Runtime.GUI.ImageViewer
@@ -527,7 +523,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
 
         public bool SupportsInterpolationMode(InterpolationModes mode)
         {
-            return mode == InterpolationModes.NearestNeighbor || mode == InterpolationModes.Bilinear || 
+            return mode == InterpolationModes.Nearest || mode == InterpolationModes.Bilinear || 
                    mode == InterpolationModes.Bicubic || mode == InterpolationModes.BicubicCatMullrom || 
                    mode == InterpolationModes.BicubicSpline;
         }

@@ -640,9 +640,9 @@ namespace Quasar.Runtime.GUI.ImageViewer
             IImageViewerDrawingArea drawingArea;
             if ((bool)ConfigurationSystem.Runtime["USE_OPENGL"])
             {
-                // OpenGL drawing is used only outside a terminal-server session on Win32S, and
+                // OpenGL drawing is used only outside a terminal-server session on Windows, and
                 // only when the image fits into free GPU memory.
-                if (RuntimeSystem.Platform != PlatformID.Win32S || !RuntimeSystem.IsTerminalServerSession())
+                if (RuntimeSystem.Platform != RuntimeSystem.Platforms.Windows || !RuntimeSystem.IsTerminalServerSession())
                 {
                     if (UILibrary.ImshowRenderer == UILibrary.ImShowRenderer.OpenGL &&
                         CanTransferToGPUMem(image))

@@ -1,0 +1,45 @@
+namespace CUPTI
+{
+    using global::System;
+    using global::System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameters of NVPW_CounterDataBuilder_Destroy.
+    /// </summary>
+    public unsafe class NVPW_CounterDataBuilderDestroyParams : NativeParamsBlock<NVPW_CounterDataBuilderDestroyParams.__Internal>
+    {
+        /// <summary>
+        /// Image of the native NVPW_CounterDataBuilder_Destroy_Params (24 bytes).
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit, Size = 24)]
+        public struct __Internal
+        {
+            [FieldOffset(0)]
+            internal ulong structSize;
+
+            [FieldOffset(8)]
+            internal global::System.IntPtr pPriv;
+
+            [FieldOffset(16)]
+            internal global::System.IntPtr pCounterDataBuilder;
+        }
+
+        public ulong StructSize
+        {
+            get { return Native->structSize; }
+            set { Native->structSize = value; }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get { return Native->pPriv; }
+            set { Native->pPriv = value; }
+        }
+
+        public NVPA_CounterDataBuilder PCounterDataBuilder
+        {
+            get { return Native->pCounterDataBuilder == global::System.IntPtr.Zero ? null : NVPA_CounterDataBuilder.__CreateInstance(Native->pCounterDataBuilder); }
+            set { Native->pCounterDataBuilder = ReferenceEquals(value, null) ? global::System.IntPtr.Zero : value.__Instance; }
+        }
+    }
+}

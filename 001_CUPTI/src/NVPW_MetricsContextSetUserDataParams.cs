@@ -1,0 +1,52 @@
+namespace CUPTI
+{
+    using global::System;
+    using global::System.Runtime.InteropServices;
+
+    /// <summary>
+    /// Parameters of NVPW_MetricsContext_SetUserData: durations that per-second metrics are divided
+    /// by.
+    /// </summary>
+    public unsafe class NVPW_MetricsContextSetUserDataParams : NativeParamsBlock<NVPW_MetricsContextSetUserDataParams.__Internal>
+    {
+        /// <summary>
+        /// Image of the native NVPW_MetricsContext_SetUserData_Params (40 bytes).
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit, Size = 40)]
+        public struct __Internal
+        {
+            [FieldOffset(0)]
+            internal ulong structSize;
+
+            [FieldOffset(8)]
+            internal global::System.IntPtr pPriv;
+
+            [FieldOffset(16)]
+            internal global::System.IntPtr pMetricsContext;
+
+            [FieldOffset(24)]
+            internal double frameDuration;
+
+            [FieldOffset(32)]
+            internal double regionDuration;
+        }
+
+        public ulong StructSize
+        {
+            get { return Native->structSize; }
+            set { Native->structSize = value; }
+        }
+
+        public global::System.IntPtr PPriv
+        {
+            get { return Native->pPriv; }
+            set { Native->pPriv = value; }
+        }
+
+        public NVPA_MetricsContext PMetricsContext
+        {
+            get { return Native->pMetricsContext == global::System.IntPtr.Zero ? null : NVPA_MetricsContext.__CreateInstance(Native->pMetricsContext); }
+            set { Native->pMetricsContext = ReferenceEquals(value, null) ? global::System.IntPtr.Zero : value.__Instance; }
+        }
+    }
+}

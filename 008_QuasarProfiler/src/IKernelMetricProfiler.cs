@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace Quasar.Profiler
+{
+	/// <summary>
+	/// A profiler that collects hardware metrics of selected kernel launches.
+	/// </summary>
+	public interface IKernelMetricProfiler
+	{
+		/// <summary>
+		/// The metrics measured for one launch, or null when it was not profiled.
+		/// </summary>
+		IDictionary<string, MetricValue> GetMetricValues(LaunchDims launchDims);
+
+		/// <summary>
+		/// The metrics of the first profiled launch.
+		/// </summary>
+		IDictionary<string, MetricValue> GetAnyMetricValues();
+
+		/// <summary>
+		/// Stores the speed-of-light results in the kernel information of a profile.
+		/// </summary>
+		void UpdateSpeedOfLightData(ExtendedProfiler extendedProfiler);
+
+		string[] MetricNames { get; set; }
+		LaunchDims[] KernelLaunchDims { get; set; }
+		long[] KernelDurationPerLaunchDim { get; set; }
+		Dictionary<string, long> KernelDurationPerKernelName { get; set; }
+		long[] KernelCalls { get; set; }
+		string KernelName { get; }
+		KernelMetricProfilingModes ProfilingMode { get; }
+		bool SupportsCustomMetrics { get; }
+	}
+}

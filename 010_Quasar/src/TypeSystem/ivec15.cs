@@ -1,0 +1,15 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Quasar.TypeSystem
+{
+    /// <summary>
+    /// The dimensions of a 15-dimensional array as 15 ints in sequence, laid out like the native ivec15; unused trailing dimensions are 1.
+    /// </summary>
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential)]
+    public struct ivec15
+    {
+        public int a, b, c, d, e, f, g, h, i, j, k, l, m, n, o;
+    }
+}

@@ -1,0 +1,68 @@
+// Stands in for the types of LLVM.Generated.Core (llvm-fs): the handle classes over LLVM's C API
+// references and the enums the project uses, with the values of the LLVM C API (llvm-c/Core.h).
+using System;
+
+namespace LLVM.Generated
+{
+	/// <summary>A native LLVM reference; two handles are equal when they refer to the same object, and a zero
+	/// handle equals null.</summary>
+	public abstract class Handle
+	{
+		protected Handle(IntPtr ptr) { Ptr = ptr; }
+
+		/// <summary>The native pointer.</summary>
+		public IntPtr Ptr { get; private set; }
+
+		static IntPtr PtrOf(Handle h) { return ReferenceEquals(h, null) ? IntPtr.Zero : h.Ptr; }
+
+		public static bool operator ==(Handle a, Handle b) { return PtrOf(a) == PtrOf(b); }
+
+		public static bool operator !=(Handle a, Handle b) { return PtrOf(a) != PtrOf(b); }
+
+		public override bool Equals(object obj) { return obj is Handle && ((Handle)obj).Ptr == Ptr; }
+
+		public override int GetHashCode() { return Ptr.GetHashCode(); }
+	}
+
+	public partial class Core
+	{
+		protected Core() { }
+
+		public sealed class TypeRef : Handle { public TypeRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class ValueRef : Handle { public ValueRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class BuilderRef : Handle { public BuilderRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class ModuleRef : Handle { public ModuleRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class ContextRef : Handle { public ContextRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class BasicBlockRef : Handle { public BasicBlockRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class PassManagerRef : Handle { public PassManagerRef(IntPtr ptr) : base(ptr) { } }
+		public sealed class MemoryBufferRef : Handle { public MemoryBufferRef(IntPtr ptr) : base(ptr) { } }
+
+		/// <summary>Integer comparisons (LLVMIntPredicate); NE is read for IntNE.</summary>
+		public enum IntPredicate
+		{
+			IntEQ = 32, IntNE, IntUGT, IntUGE, IntULT, IntULE, IntSGT, IntSGE, IntSLT, IntSLE, NE = IntNE
+		}
+
+		/// <summary>Floating point comparisons (LLVMRealPredicate).</summary>
+		public enum RealPredicate
+		{
+			RealOEQ = 1, RealOGT, RealOGE, RealOLT, RealOLE, RealONE, RealUEQ = 9, RealUGT, RealUGE, RealULT, RealULE, RealUNE
+		}
+
+		/// <summary>The old LLVMAttribute bit flags; the wrappers turn them into attributes by name.</summary>
+		[Flags]
+		public enum Attribute
+		{
+			NoUnwind = 1 << 5, ByVal = 1 << 7, ReadNone = 1 << 9, AlwaysInline = 1 << 12, NoCapture = 1 << 21
+		}
+
+		/// <summary>LLVMLinkage.</summary>
+		public enum Linkage { ExternalLinkage = 0, DLLExportLinkage = 11 }
+
+		/// <summary>LLVMCallConv.</summary>
+		public enum CallingConvention { CCallingConv = 0, PTXKernel = 71, PTXDevice = 72 }
+
+		/// <summary>LLVMOpcode.</summary>
+		public enum Opcode { Br = 2, Switch = 3 }
+	}
+}
