@@ -170,23 +170,23 @@ namespace DirectShowCam
               // The copy and the script call are both queued to the GTK UI thread. DataPointer
               // must therefore still be valid when the queued delegate runs.
               Gtk.Application.Invoke( delegate {
-						  unsafe {
+						  unsafe { fixed (byte* fbData = fb.raw_ptr<byte>()) {
 								byte* src = (byte*)args.DataPointer.ToPointer();
 								// Rows are copied from the bottom up, which flips the frame
 								// vertically. Each row takes pitch = 3*width bytes, for example
 								// 1920 at width 640.
-								byte* dst = (byte*)fb.Ptr.ToPointer() + (height - 1) * pitch;
+								byte* dst = fbData + (height - 1) * pitch;
 								for (int y = 0; y < height; ++y) {
                   DirectShowCam.CopyMemory(dst, src, pitch);
 
                   dst -= pitch;
                   src += pitch;
                 }
-              }
+              } }
 
 						  // The script callback receives the camera index, which it can use to
 						  // find its buffer in frame_buffers.
-						  ce.Evaluate(frameCaptureCallbackFunction, null, new QValue(args.CamIndex));
+						  frameCaptureCallbackFunction.Invoke(new QValue(args.CamIndex));
             });
 				};
 

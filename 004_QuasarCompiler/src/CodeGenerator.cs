@@ -10,6 +10,7 @@ using Quasar.TypeSystem;
 using static Quasar.Compiler.InstructionNodes;
 using System.Reflection;
 using Quasar.Compiler.CodeFactory.ControlFlow;
+using Switch = Quasar.Compiler.CodeFactory.ControlFlow.Switch;
 
 using Backend = Quasar.Compiler.ICodeGeneratorBackend;
 using Quasar.Compiler.Logic;

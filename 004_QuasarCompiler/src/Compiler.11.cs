@@ -453,7 +453,7 @@ namespace Quasar.Compiler
                     }
                     catch (Exception ex)
                     {
-                        messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.Error, (int)ErrorTypes.ExternalCompilerError,
+                        messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.Error, (int)ErrorTypes.BackendCompilationError,
                             String.Format("Error while calling external compiler: {0}\nCheck output log for more information.", ex.Message)));
                     }
                 }
@@ -561,7 +561,7 @@ namespace Quasar.Compiler
                             if (settings.ReportMultipleErrors && program.pool.TryGetValue(moduleName, out dependency) && !dependency.compilation_successful)
                             {
                                 string errmessage = string.Format("Errors while compiling `{0}`, see output log. Compilation aborted.", dependency.module_name);
-                                messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.Error, (int)ErrorTypes.CompilationError, errmessage));
+                                messages.Add(new CompilerMessage(program, linenumber, CompilerMessage.Types.Error, (int)ErrorTypes.UnspecifiedError, errmessage));
                                 throw new CompilationAbortedException(errmessage);
                             }
 

@@ -9,7 +9,7 @@ using Quasar.Computations;
 using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
 using Quasar.Compiler.Expressions;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Profiler;
 
 namespace Quasar.Compiler
@@ -43,7 +43,7 @@ namespace Quasar.Compiler
                                 // 32-bit literals; other integer values get no literal flag.
                                 stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_SCALAR, QValue.FromSymbol(symbol))
                                 {
-                                    flags = symbol.value is int ? QTypeInfo.Flags.TYPE_LITERAL_INT_32 : QTypeInfo.Flags.None
+                                    flags = symbol.value is int ? QTypeInfo.Flags.Integer_int32 : QTypeInfo.Flags.None
                                 }));
                                 break;
                             }
@@ -120,7 +120,7 @@ namespace Quasar.Compiler
                                     // modifier on the declared type also sets the REFERENCE flag
                                     // on the variable.
                                     LocalContext[varName] = new VariableInfo(varName, varType, LocalContext.currentInstruction, LocalContext,
-                                        VariableInfo.Flags.NONMERGEABLE | VariableInfo.Flags.DECLARATION |
+                                        VariableInfo.Flags.NONMERGEABLE | VariableInfo.Flags.DeclaredOnly |
                                         ((((uint)varType.access_modifier & (uint)(AccessModifiers.Reference)) > 0) ? VariableInfo.Flags.REFERENCE : VariableInfo.Flags.None));
 
                                     stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, varName));

@@ -5,7 +5,7 @@ using System.Reflection;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
-using Quasar.Computations.CoreLibrary;
+using static Quasar.Computations.CoreLibrary;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.CPU;
 using Quasar.TypeSystem;
@@ -646,7 +646,7 @@ namespace Quasar.Compiler
                             string.Join("`, `", typeInfo.fields.Keys.Except(fieldsInitialized)));
                     }
                 }
-                else if ((typeInfo.flags & TypedObjectInfo.TypedObjectFlags.ExposesDefaultCtor) == 0)
+                else if ((typeInfo.flags & TypedObjectInfo.TypedObjectFlags.DefaultConstructor) == 0)
                 {
                     LocalContext.RaiseError(ctorSymbol,
                         "Class `{0}` does not have a default constructor - the reason is that one of its fields cannot be initialized using a default value.",

@@ -7,7 +7,7 @@ using Expression = Quasar.Compiler.Expressions.Expression;
 using Symbol   = Quasar.Compiler.Expressions.Symbol;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Computations.CoreLibrary;
+using static Quasar.Computations.CoreLibrary;
 using Quasar.Computations.Runtime;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
@@ -168,7 +168,7 @@ namespace Quasar.Compiler
                                 QTypeInfo end_info = new QTypeInfo(
                                     (c ? QValue.Types.QVT_COMPLEXMATRIX : QValue.Types.QVT_MATRIX),
                                     (((int)end_sizeflags & 3) == 3) ? 2 : 1,
-                                    QTypeInfo.Flags.Unspecified,
+                                    QTypeInfo.Flags.None,
                                     maybeResultLength)
                                 {
                                     sizeFlags = end_sizeflags
@@ -407,7 +407,7 @@ namespace Quasar.Compiler
                                 }
                                 else
                                 {
-                                    var info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, len, QTypeInfo.Flags.Unspecified);
+                                    var info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, len, QTypeInfo.Flags.None);
 
                                     // Only sequences longer than 64 elements get explicit size
                                     // information.
@@ -647,7 +647,7 @@ namespace Quasar.Compiler
                     c.value = new QTypeInfo(c.type)
                     {
                         flags = op == OperatorTypes.OP_POW || op == OperatorTypes.OP_PW_POW || op == OperatorTypes.OP_POW_ASSIGN
-                            ? QTypeInfo.Flags.Unspecified
+                            ? QTypeInfo.Flags.None
                             : flg
                     };
 

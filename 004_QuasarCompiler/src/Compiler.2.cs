@@ -229,7 +229,7 @@ namespace Quasar.Compiler
                 foreach (var compiler in kernelFunctionCompilers)
                     if ((compiler.Generator.PlatformTarget & platformTargets) > 0 && compiler.Generator is Backends.CUDA.CuKernelFunctionGen cuGenerator)
                     {
-                        var consoleOutput = new Utils.StringConsoleListener();
+                        var consoleOutput = new Utils_II.StringConsoleListener();
                         // Standard error is captured for the duration of the external compiler
                         // call, so its error log can be parsed into compiler messages.
                         RuntimeSystem.AddConsoleListener(ConsoleTypes.StdErr, ConsoleListenerTypes.Secondary, consoleOutput);
@@ -429,7 +429,7 @@ namespace Quasar.Compiler
         private static bool TypeCanBeNarrowed(QTypeInfo declType, QTypeInfo inferredType)
         {
             return (Utils.IsVector(declType) && declType.typeLength == null && Utils.IsVector(inferredType) && inferredType.typeLength != null) ||
-                   (Utils.IsMatrixType(declType) && declType.InferMatrixSize() == null && Utils.IsMatrixType(inferredType) && inferredType.InferMatrixSize() != null);
+                   (Utils_II.IsMatrixType(declType) && declType.InferMatrixSize() == null && Utils_II.IsMatrixType(inferredType) && inferredType.InferMatrixSize() != null);
         }
 
         private bool EqualTypesUnderMildComparison(QTypeInfo bType, QTypeInfo cType)

@@ -8,7 +8,7 @@ using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Computations.Runtime;
 using Quasar.Runtime;
 using Quasar.TypeSystem;
@@ -240,6 +240,15 @@ namespace Quasar.Compiler
                 IsOverloaded = 0x0800,
                 SharedMem = 0x1000,  // Used to declare this variable to be stored in shared memory.
                 SIMDNoUpcast = 0x2000,  // Used to declare this variable to ignore warning when being upcasted inside a FOR loop.
+                IsArgument = 0x0020,
+                IsClass = 0x0040,
+                KnownGoodType = 0x0100,  // the type of the variable was given explicitly
+                TypeName = 0x4000,
+                Uninitialized = 0x8000,
+                PhysicalMemory = 0x10000,
+                NONMERGEABLE = 0x20000,
+                REFERENCE = 0x40000,
+                DeclarationBarrier = 0x80000,
             }
 
             public string name;

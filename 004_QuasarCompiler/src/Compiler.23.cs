@@ -138,13 +138,13 @@ namespace Quasar.Compiler
                     case KTypeId.vecX:
                         // Precision flags are tested in order half, single, double, so the first
                         // one set wins if several are set.
-                        if (precision.HasFlag(QTypeInfo.Flags.Half))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Half))
                             return String.Format("hvec{0}", this.length);
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Float))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Single))
                             return String.Format("vec[scalar'single]({0})", this.length);
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Double))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Double))
                             return String.Format("vec[scalar'double]({0})", this.length);
 
                         else return String.Format("vec{0}", this.length);
@@ -152,44 +152,44 @@ namespace Quasar.Compiler
                     // Unsigned widths are tested before signed ones; with no width flag the name
                     // falls back to ivecN.
                     case KTypeId.ivecX:
-                        if (precision.HasFlag(QTypeInfo.Flags.Uint8))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint8))
                             return String.Format("vec[uint8]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Uint16))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint16))
                             return String.Format("vec[uint16]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Uint32))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint32))
                             return String.Format("vec[uint32]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Uint64))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint64))
                             return String.Format("vec[uint64]({0})", this.length);
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Int8))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_int8))
                             return String.Format("vec[int8]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Int16))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_int16))
                             return String.Format("vec[int16]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Int64))
+                        if (precision.HasFlag(QTypeInfo.Flags.Integer_int64))
                             return String.Format("vec[int64]({0})", this.length);
 
                         return String.Format("ivec{0}", this.length);
 
                     case KTypeId.scalar:
-                        if (precision.HasFlag(QTypeInfo.Flags.Half))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Half))
                             return "scalar'half";
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Float))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Single))
                             return "scalar'single";
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Double))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Double))
                             return "scalar'double";
 
                         else return "scalar";
 
                     case KTypeId.cscalar:
-                        if (precision.HasFlag(QTypeInfo.Flags.Half))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Half))
                             return "cscalar'half";
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Float))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Single))
                             return "cscalar'single";
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Double))
+                        if (precision.HasFlag(QTypeInfo.Flags.Float_Double))
                             return "cscalar'double";
 
                         else return "cscalar";
@@ -267,7 +267,7 @@ namespace Quasar.Compiler
             return (this.type == value.type &&
                     this.length == value.length &&
                     this.num_dims == value.num_dims &&
-                    (precision & (QTypeInfo.Flags.FloatType | QTypeInfo.Flags.IntegerType)) == (value.precision & (QTypeInfo.Flags.FloatType | QTypeInfo.Flags.IntegerType)) &&
+                    (precision & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask)) == (value.precision & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask)) &&
 
                     //special checks for typed objects
                     (/*neither is a typed object*/ (this.typed_object_def == null && value.typed_object_def == null) ||
@@ -296,7 +296,7 @@ namespace Quasar.Compiler
         {
             // Reads the flag from type_info, not from precision, so a half KRef with no type_info
             // reports false.
-            return this.is_float() && this.type_info != null && (type_info.flags & QTypeInfo.Flags.Half) > 0;
+            return this.is_float() && this.type_info != null && (type_info.flags & QTypeInfo.Flags.Float_Half) > 0;
         }
 
         public bool is_float()
@@ -357,7 +357,7 @@ namespace Quasar.Compiler
             else new_type = (byte)this.type;
 
             // The type id goes through int and byte and back; KTypeId values must fit in a byte.
-            return new KRef((KTypeId)(byte)new_type, this.length, this.ref_id) { modifiers = this.modifiers, precision = this.precision & TypeSystem.QTypeInfo.Flags.IntegerType };
+            return new KRef((KTypeId)(byte)new_type, this.length, this.ref_id) { modifiers = this.modifiers, precision = this.precision & TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask };
         }
 
         public bool is_vector_or_matrix()
@@ -426,17 +426,17 @@ namespace Quasar.Compiler
         public KRef get_elem_type()
         {
             if (is_integer())
-                return new KRef((KTypeId)(byte)KTypeId.iscalar) { precision = this.precision & TypeSystem.QTypeInfo.Flags.IntegerType};
+                return new KRef((KTypeId)(byte)KTypeId.iscalar) { precision = this.precision & TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask};
             else if (is_complex())
                 return new KRef((KTypeId)(byte)KTypeId.cscalar);
             else if (is_real())
-                return new KRef((KTypeId)(byte)KTypeId.scalar) { precision = this.precision & TypeSystem.QTypeInfo.Flags.FloatType };
+                return new KRef((KTypeId)(byte)KTypeId.scalar) { precision = this.precision & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask };
             else if (this.type_info != null && this.type_info.IsIntegerMatrixType)
             {
                 var it = this.type_info.typeParameters[0].flags;
                 // The element takes the integer width of the first type parameter, with length 1.
-                var res = new KRef((KTypeId)(byte)KTypeId.iscalar, 1, it & TypeSystem.QTypeInfo.Flags.IntegerType);
-                res.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR) { flags = it & (TypeSystem.QTypeInfo.Flags.IntegerType | TypeSystem.QTypeInfo.Flags.IntegerSign) };
+                var res = new KRef((KTypeId)(byte)KTypeId.iscalar, 1, it & TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask);
+                res.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR) { flags = it & (TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask | TypeSystem.QTypeInfo.Flags.IntegerSign) };
                 return res;
             }
             else 
@@ -450,11 +450,11 @@ namespace Quasar.Compiler
                     {
                         case QValue.Types.QVT_SCALAR:
                             ret.type = KTypeId.scalar;
-                            ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.FloatType;
+                            ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask;
                             break;
                         case QValue.Types.QVT_COMPLEXSCALAR:
                             ret.type = KTypeId.cscalar;
-                            ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.FloatType;
+                            ret.precision = matInfo.flags & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask;
                             break;
                         case QValue.Types.QVT_MATRIX:
                             // max_dims 1, 2 and 3 map to VEC, MAT and CUBE, and anything else maps
@@ -494,10 +494,10 @@ namespace Quasar.Compiler
             // Flags in type_info take priority over the type id, so an integer-typed matrix gives
             // an IVEC_X cell vector.
             if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerSign) > 0)
-                return new KRef((KTypeId)(byte)KTypeId.ivecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerType) ;
+                return new KRef((KTypeId)(byte)KTypeId.ivecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask) ;
 
-            else if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType) > 0)
-                return new KRef((KTypeId)(byte)KTypeId.vecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.FloatType);
+            else if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask) > 0)
+                return new KRef((KTypeId)(byte)KTypeId.vecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask);
 
             else if (is_integer())
                 return new KRef((KTypeId)(byte)KTypeId.ivecX, length);
@@ -515,13 +515,13 @@ namespace Quasar.Compiler
                         {
                             // When IntegerSign is the only bit left there is no width to pass on,
                             // so the default-precision constructor is used.
-                            var flgs = (elem_type.flags & (QTypeInfo.Flags.IntegerType)) | QTypeInfo.Flags.IntegerSign;
+                            var flgs = (elem_type.flags & (QTypeInfo.Flags.Integer_PrecisionMask)) | QTypeInfo.Flags.IntegerSign;
                             return flgs == QTypeInfo.Flags.IntegerSign ?
                                 new KRef((KTypeId)(byte)KTypeId.ivecX, length) { modifiers = elem_type.access_modifier } :
                                 new KRef((KTypeId)(byte)KTypeId.ivecX, length, flgs) { modifiers = elem_type.access_modifier };
                         }
-                        else if ((elem_type.flags & TypeSystem.QTypeInfo.Flags.FloatType) > 0)
-                            return new KRef((KTypeId)(byte)KTypeId.vecX, length, elem_type.flags & QTypeInfo.Flags.FloatType);
+                        else if ((elem_type.flags & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask) > 0)
+                            return new KRef((KTypeId)(byte)KTypeId.vecX, length, elem_type.flags & QTypeInfo.Flags.Float_PrecisionMask);
                         else
                             return new KRef((KTypeId)(byte)KTypeId.vecX, length);
                         
@@ -533,7 +533,7 @@ namespace Quasar.Compiler
                 }
             }
             else
-                return new KRef((KTypeId)(byte)KTypeId.vecX, length, this.precision & TypeSystem.QTypeInfo.Flags.FloatType);
+                return new KRef((KTypeId)(byte)KTypeId.vecX, length, this.precision & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask);
         }
 
         /// <summary>
@@ -548,7 +548,7 @@ namespace Quasar.Compiler
                 switch (this.type)
                 {
                     case KTypeId.scalar:
-                        this.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR, flags: QTypeInfo.Flags.FloatType & this.precision);
+                        this.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR, flags: QTypeInfo.Flags.Float_PrecisionMask & this.precision);
                         break;
 
                     case KTypeId.iscalar:
@@ -576,7 +576,7 @@ namespace Quasar.Compiler
                         break;
 
                     case KTypeId.vecX:
-                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, this.length, QTypeInfo.Flags.FloatType & this.precision);
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, this.length, QTypeInfo.Flags.Float_PrecisionMask & this.precision);
                         break;
 
                     case KTypeId.ivecX:

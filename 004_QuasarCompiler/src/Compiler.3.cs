@@ -146,7 +146,7 @@ namespace Quasar.Compiler
             BuiltinFunctionDescriptor descriptor;
             return node.IsFunction(out functionName)
                 && (descriptor = this.LookupBuiltinFunction(functionName, node.children.Length)) != null
-                && descriptor.type.HasFlag(BuiltInFunctionFlags.GeneratesSharedMemoryAllocation);
+                && descriptor.type.HasFlag(BuiltInFunctionFlags.IsSharedMemoryAllocationFunction);
         }
 
         public static bool IsSpecializableFunction(FunctionDescriptor fd)

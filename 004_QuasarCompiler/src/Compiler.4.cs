@@ -16,7 +16,7 @@ using System.Diagnostics;
 using Quasar.Runtime;
 using Quasar.Compiler.Backends.LLVM;
 using Quasar.Compiler.Backends.CUDA;
-using Quasar.RuntimeSystem;
+using static Quasar.RuntimeSystem;
 using Quasar.Tools;
 using Quasar.Profiler;
 using System.Runtime.CompilerServices;
@@ -446,7 +446,7 @@ namespace Quasar.Compiler
                             if (func.descriptor.functionType != FunctionTypes.HostFunction &&
                                 func.descriptor.inArgs.Any(arg => arg.type.typeSpec == QValue.Types.QVT_VOID))
                             {
-                                func.descriptor.flags |=  FunctionFlags.IsGenericFunction;
+                                func.descriptor.flags |=  Quasar.Computations.FunctionFlags.GenericFunction;
                             }
                         }
                         // need to add function descriptors of nested functions to local list

@@ -373,7 +373,7 @@ namespace Quasar.Compiler
 
                 case KeywordTypes.KW_REDUCTION:
                 {
-                    var fph = new Compiler.Preprocessing.ExpressionPreProcessorHandler(this);
+                    var fph = new Quasar.Compiler.Preprocessing.ExpressionPreProcessorHandler(this);
                     var ins_red = ((InstructionNodes.Reduction)ins);
                     var ins_expr = ins_red.Expr;
                     Expressions.ExpressionTreeNode configList, searchExpr, replaceExpr, whereClause;
@@ -489,7 +489,7 @@ namespace Quasar.Compiler
                     // detect circular reduction dependencies
 
                     var exprToMatch = replaceExpr;
-                    var flags = ExpressionOptimizer.TreatVecXAsVec ? Expressions.ExpressionOptimizer.ComparisonFlags.REDUCTION_MATCH : 0;
+                    var flags = ExpressionOptimizer.TreatVecXAsVec ? Expressions.ExpressionOptimizer.ComparisonFlags.TreatVecXAsVec : 0;
                     Expressions.MatchResult[] match;
 
                     // If the replacement itself matches the search pattern, applying the reduction
@@ -501,7 +501,7 @@ namespace Quasar.Compiler
                     }
 
                     // Safety checks run only when a safety level is set and reductions are shown.
-                    if(reductionSafetyLevel != ReductionSafetyLevels.None)
+                    if(reductionSafetyLevel != ReductionSafetyLevels.Off)
                     {
                         if(showReductions)
                         {

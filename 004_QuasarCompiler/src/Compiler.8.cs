@@ -264,7 +264,7 @@ namespace Quasar.Compiler
             if (desc.isDynamic)
                 typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.IsDynamic;
             if (!desc.isMutable)
-                typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.DefaultImmutable;
+                typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.Immutable;
 
             var typedObjectTypeInfo = typeInfo.GetInstanceType();
             LocalContext.Add(desc.name, new QValue(QValue.Types.QVT_TYPEINFO, typedObjectTypeInfo), ins, VariableInfo.Flags.IsProtected);
@@ -313,7 +313,7 @@ namespace Quasar.Compiler
                         throw new GenericCompilerException("A field with name `{0}` has already been defined!", expr.variableName);
 
                     //check the self-referencing conditions
-                    if (object.ReferenceEquals(field.type.typedObjectDef, typeInfo) && (field.type.flags & QTypeInfo.Flags.IsPointer) == 0)
+                    if (object.ReferenceEquals(field.type.typedObjectDef, typeInfo) && (field.type.flags & QTypeInfo.Flags.PointerReference) == 0)
                         throw new GenericCompilerException("Field `{0}`: self-referencing value field types are not allowed. Maybe you wish to declare a pointer `{0} : ^{1}`.", field.name, typeInfo.name);
 
                     // Net operations stay possible only while every field is one of these plain
@@ -325,7 +325,7 @@ namespace Quasar.Compiler
 
                     // A field that embeds another class by value inherits that class's lack of net
                     // operations. A pointer field does not.
-                    if (field.type.typeSpec == QValue.Types.QVT_TYPEDOBJECT && (field.type.flags & QTypeInfo.Flags.IsPointer) == 0 &&
+                    if (field.type.typeSpec == QValue.Types.QVT_TYPEDOBJECT && (field.type.flags & QTypeInfo.Flags.PointerReference) == 0 &&
                         (field.type.typedObjectDef.flags & TypedObjectInfo.TypedObjectFlags.CanGenerateNetOperations) == 0)
                         canGenerateNetOps = false;
 

@@ -327,7 +327,7 @@ namespace Quasar.Compiler
 				return false;
 
 			// The safety check runs only when reductions are shown and the level is not Unsafe.
-			if (reductionSafetyLevel != ReductionSafetyLevels.Unsafe && showReductions)
+			if (reductionSafetyLevel != ReductionSafetyLevels.Off && showReductions)
 			{
 				foreach (MatchResult m in allMatches)
 					if (m != result && m.reduction.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.StaticMemberFunction))

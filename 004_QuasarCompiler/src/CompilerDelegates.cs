@@ -1,4 +1,4 @@
-using Quasar.Compiler.CodeGenerator;
+using static Quasar.Compiler.CodeGenerator;
 using Quasar.Compiler.Expressions;
 using Quasar.TypeSystem;
 

@@ -14,7 +14,7 @@ using Extensions = System.Linq.Enumerable;
 using System.Diagnostics;
 using Quasar.TypeSystem;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Interpreter;
 using SValue = Quasar.Computations.QValue;
 using STypeInfo = Quasar.TypeSystem.QTypeInfo;
@@ -163,7 +163,7 @@ namespace Quasar.Compiler
 					if (node.TypeInfo.constantValue.HasValue)
 					{
 						interpreter.LocalContext[name]	=	typeInfo.constantValue.Value;
-						castToInt	&=	(typeInfo.typeSpec == SValue.Types.QVT_SCALAR) && Utils.IsInteger(typeInfo.constantValue.Value.ToDouble());
+						castToInt	&=	(typeInfo.typeSpec == SValue.Types.QVT_SCALAR) && Utils_II.IsInteger(typeInfo.constantValue.Value.ToDouble());
 					}
 					else
 					{
@@ -1117,7 +1117,7 @@ namespace Quasar.Compiler
 
 					if (functionBody.EnumAssignmentsTo(variableRef).Any())
 					{
-						string				uniqueName	=	Utils.GetUniqueName(new HashSet<string>(LocalContext.Keys), name, "$");
+						string				uniqueName	=	Utils_II.GetUniqueName(new HashSet<string>(LocalContext.Keys), name, "$");
 						ExpressionTreeNode	value		=	substitutions[key];
 						PostFixExpressionBuilder	builder	=	new PostFixExpressionBuilder();
 
@@ -1674,7 +1674,7 @@ namespace Quasar.Compiler
 						if (!typeReconstructionContext.IsGlobalContext)
 							newOutArgType	=	STypeInfo.IntersectTypes(newOutArgType, typeReconstructionContext.fd.outArgs[i].type);
 
-						newfd.outArgs[i].type	=	Utils.RemoveAccessModifier(newOutArgType).Copy();
+						newfd.outArgs[i].type	=	Utils_II.RemoveAccessModifier(newOutArgType).Copy();
 					}
 
 					newfd.typeInfo	=	ExpressionCompiler.FunctionTypeInfoFromDescriptor(newfd, true);
@@ -2477,7 +2477,7 @@ namespace Quasar.Compiler
 			match.node.CopyFrom(Compiler.GetExpressionForConstant(result, result.Type));
 
 			double	d;
-			if (auto_cast_int && match.node.IsConstantScalar(out d) && Utils.IsInteger(d))
+			if (auto_cast_int && match.node.IsConstantScalar(out d) && Utils_II.IsInteger(d))
 				match.node.CopyFrom(((int) d).MakeConstant());
 
 			return true;

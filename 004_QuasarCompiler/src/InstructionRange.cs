@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using static Quasar.Compiler.InstructionNodes;
+using Switch = Quasar.Compiler.InstructionNodes.Switch;
 using System.Diagnostics;
 
 namespace Quasar.Compiler

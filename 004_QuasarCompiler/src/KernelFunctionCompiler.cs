@@ -117,7 +117,7 @@ namespace Quasar.Compiler
                         // An explicit boundary mode overrides the matrix's modifiers only for this
                         // read. The previous modifiers returned by ChangeAccessModifier are
                         // restored just after the read is emitted.
-                        if (matElem.boundaryAccessMode != BoundaryAccessMode.Undefined)
+                        if (matElem.boundaryAccessMode != BoundaryAccessMode.NotSet)
                         {
                             mat.modifiers = KernelFunctionCompiler.GetAccessModifiers(accessMods, matElem.boundaryAccessMode);
                             accessMods = generator.ChangeAccessModifier(mat, mat.modifiers);
@@ -127,7 +127,7 @@ namespace Quasar.Compiler
                         if ((mat.modifiers & (TypeSystem.AccessModifiers.hwtex_nearest | TypeSystem.AccessModifiers.hwtex_linear | TypeSystem.AccessModifiers.hwtex_const | TypeSystem.AccessModifiers.hwtex_const)) == 0)
                             compiler.AutomaticCastToInt(matElem.indices, matElem.symbol, true);
                         KRef res = generator.EmitMatrixElementRead(mat, matElem.indices);
-                        if (matElem.boundaryAccessMode != BoundaryAccessMode.Undefined)
+                        if (matElem.boundaryAccessMode != BoundaryAccessMode.NotSet)
                             accessMods = generator.ChangeAccessModifier(mat, accessMods);
                         res = AutomaticCastArrayIndexerResult(res, mat.flags);
                         value = new QValue(res.GetTypeInfo().typeSpec, res);
@@ -137,7 +137,7 @@ namespace Quasar.Compiler
                         value = matSlice.matrix;
                         mat = (KRef)value.value;
                         accessMods = mat.modifiers;
-                        if (matSlice.boundaryAccessMode != BoundaryAccessMode.Undefined)
+                        if (matSlice.boundaryAccessMode != BoundaryAccessMode.NotSet)
                         {
                             mat.modifiers = KernelFunctionCompiler.GetAccessModifiers(accessMods, matSlice.boundaryAccessMode);
                             accessMods = generator.ChangeAccessModifier(mat, mat.modifiers);
@@ -147,7 +147,7 @@ namespace Quasar.Compiler
                         if ((mat.modifiers & (TypeSystem.AccessModifiers.hwtex_nearest | TypeSystem.AccessModifiers.hwtex_linear | TypeSystem.AccessModifiers.hwtex_const | TypeSystem.AccessModifiers.hwtex_const)) == 0 || (compiler.generator.PlatformTarget & PlatformTargets.GPU) == 0)
                             compiler.AutomaticCastToInt(matSlice.indices, matSlice.symbol, false);
                         res = generator.EmitMatrixSliceRead(mat, matSlice.indices, matSlice.aligned);
-                        if (matSlice.boundaryAccessMode != BoundaryAccessMode.Undefined)
+                        if (matSlice.boundaryAccessMode != BoundaryAccessMode.NotSet)
                             accessMods = generator.ChangeAccessModifier(mat, accessMods);
                         res = AutomaticCastArrayIndexerResult(res, mat.flags);
                         value = res;
@@ -173,7 +173,7 @@ namespace Quasar.Compiler
                 // float, and 8- and 16-bit integers are cast to the default integer.
                 if (precision > 0)
                     retVal = compiler.AutomaticCast(retVal, retVal.as_float(), true);
-                else if (signedness == QTypeInfo.Flags.SignedInt8 || signedness == QTypeInfo.Flags.UnsignedInt8 || signedness == QTypeInfo.Flags.SignedInt16 || signedness == QTypeInfo.Flags.UnsignedInt16)
+                else if (signedness == QTypeInfo.Flags.Integer_int8 || signedness == QTypeInfo.Flags.Integer_uint8 || signedness == QTypeInfo.Flags.Integer_int16 || signedness == QTypeInfo.Flags.Integer_uint16)
                     retVal = compiler.AutomaticCast(retVal, retVal.as_integer(), true);
                 return retVal;
             }
@@ -278,17 +278,17 @@ namespace Quasar.Compiler
         {
             // An explicit mode first clears all existing boundary flags, so at most one boundary
             // mode is active after this call. Undefined leaves the modifiers unchanged.
-            if (boundaryAccessMode != BoundaryAccessMode.Undefined)
+            if (boundaryAccessMode != BoundaryAccessMode.NotSet)
                 modifiers &= ~(AccessModifiers.circular | AccessModifiers.mirror | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe);
             switch (boundaryAccessMode)
             {
-                case BoundaryAccessMode.Safe:
+                case BoundaryAccessMode.Zero:
                     modifiers |= AccessModifiers.safe;
                     break;
                 case BoundaryAccessMode.Unchecked:
                     modifiers |= AccessModifiers.@unchecked;
                     break;
-                case BoundaryAccessMode.Checked:
+                case BoundaryAccessMode.Default:
                     modifiers |= AccessModifiers.@checked;
                     break;
             }
@@ -406,7 +406,7 @@ namespace Quasar.Compiler
                                 typeInfo = objectInfo.Instantiate(type => { }, typeCache, typeInfo.typeParameters);
                                 objectInfo = typeInfo.GetTypedObjectInfo();
                                 if (isPointer)
-                                    typeInfo.flags |= QTypeInfo.Flags.Pointer;
+                                    typeInfo.flags |= QTypeInfo.Flags.PointerReference;
                             }
                             // Base classes are emitted from the most basic upward (the list is
                             // reversed), so each definition precedes the classes that derive from
@@ -721,37 +721,37 @@ namespace Quasar.Compiler
         {
             switch (a.precision & QTypeInfo.Flags.NumberSignednessSection)
             {
-                case QTypeInfo.Flags.SignedInt8:
+                case QTypeInfo.Flags.Integer_int8:
                     bits = 8;
                     signed = true;
                     break;
-                case QTypeInfo.Flags.UnsignedInt8:
+                case QTypeInfo.Flags.Integer_uint8:
                     bits = 8;
                     signed = false;
                     break;
-                case QTypeInfo.Flags.SignedInt16:
+                case QTypeInfo.Flags.Integer_int16:
                     bits = 16;
                     signed = true;
                     break;
-                case QTypeInfo.Flags.UnsignedInt16:
+                case QTypeInfo.Flags.Integer_uint16:
                     bits = 16;
                     signed = false;
                     break;
                 // An empty signedness section is read as the default signed 32-bit integer.
                 case 0:
-                case QTypeInfo.Flags.SignedInt32:
+                case QTypeInfo.Flags.Integer_int32:
                     bits = 32;
                     signed = true;
                     break;
-                case QTypeInfo.Flags.UnsignedInt32:
+                case QTypeInfo.Flags.Integer_uint32:
                     bits = 32;
                     signed = false;
                     break;
-                case QTypeInfo.Flags.SignedInt64:
+                case QTypeInfo.Flags.Integer_int64:
                     bits = 64;
                     signed = true;
                     break;
-                case QTypeInfo.Flags.UnsignedInt64:
+                case QTypeInfo.Flags.Integer_uint64:
                     bits = 64;
                     signed = false;
                     break;
@@ -766,18 +766,18 @@ namespace Quasar.Compiler
             switch (bits)
             {
                 case 8:
-                    precision = signed ? QTypeInfo.Flags.SignedInt8 : QTypeInfo.Flags.UnsignedInt8;
+                    precision = signed ? QTypeInfo.Flags.Integer_int8 : QTypeInfo.Flags.Integer_uint8;
                     break;
                 case 16:
-                    precision = signed ? QTypeInfo.Flags.SignedInt16 : QTypeInfo.Flags.UnsignedInt16;
+                    precision = signed ? QTypeInfo.Flags.Integer_int16 : QTypeInfo.Flags.Integer_uint16;
                     break;
                 case 32:
                     // Signed 32-bit maps to an empty signedness section, not to SignedInt32.
                     // DecodePrecision treats 0 as signed 32-bit, so the two functions round-trip.
-                    precision = signed ? 0 : QTypeInfo.Flags.UnsignedInt32;
+                    precision = signed ? 0 : QTypeInfo.Flags.Integer_uint32;
                     break;
                 case 64:
-                    precision = signed ? QTypeInfo.Flags.SignedInt64 : QTypeInfo.Flags.UnsignedInt64;
+                    precision = signed ? QTypeInfo.Flags.Integer_int64 : QTypeInfo.Flags.Integer_uint64;
                     break;
                 default:
                     throw new InvalidOperationException();
@@ -921,7 +921,7 @@ namespace Quasar.Compiler
                                 TranslateArrayIndexer(symbol);
                             break;
                         case SymbolTypes.Array2ndLevelIndexer:
-                            TranslateArray2ndLevelIndexer(symbol.num_args, symbol, BoundaryAccessMode.Undefined, true);
+                            TranslateArray2ndLevelIndexer(symbol.num_args, symbol, BoundaryAccessMode.NotSet, true);
                             break;
                         case SymbolTypes.Function:
                             // A call with an empty name is a parenthesised block. The trailing
@@ -1227,7 +1227,7 @@ namespace Quasar.Compiler
                                     {
                                         evaluationStack.Push((QValue)vector);
                                         evaluationStack.Push((QValue)generator.EmitConstant(i));
-                                        TranslateArray2ndLevelIndexer(1, null, BoundaryAccessMode.Undefined, true);
+                                        TranslateArray2ndLevelIndexer(1, null, BoundaryAccessMode.NotSet, true);
                                         elements[i] = evaluationStack.Pop<QValue>();
                                     }
                                     evaluationStack.PushVariadicValue(elements);
@@ -1405,7 +1405,7 @@ namespace Quasar.Compiler
                         KRef matrix = (KRef)matrixValue.value;
                         QTypeInfo valueType = value.GetTypeInfo();
                         QTypeInfo matrixType = matrix.GetTypeInfo();
-                        if (elemRef.boundaryAccessMode != BoundaryAccessMode.Undefined)
+                        if (elemRef.boundaryAccessMode != BoundaryAccessMode.NotSet)
                             matrix.modifiers = GetAccessModifiers(matrix.modifiers, elemRef.boundaryAccessMode);
                         // An integer precision or signedness mismatch on integer-element matrices
                         // is resolved with an explicit cast to the element type before the generic
@@ -1443,7 +1443,7 @@ namespace Quasar.Compiler
                         KMatrixSliceRef sliceRef = (KMatrixSliceRef)lhs.value;
                         QValue matrixValue = sliceRef.matrix;
                         KRef matrix = (KRef)matrixValue.value;
-                        if (sliceRef.boundaryAccessMode != BoundaryAccessMode.Undefined)
+                        if (sliceRef.boundaryAccessMode != BoundaryAccessMode.NotSet)
                             matrix.modifiers = GetAccessModifiers(matrix.modifiers, sliceRef.boundaryAccessMode);
                         QTypeInfo valueType = value.GetTypeInfo();
                         QTypeInfo matrixType = matrix.GetTypeInfo();
@@ -1925,9 +1925,9 @@ namespace Quasar.Compiler
             // If every index is a scalar, this is an element reference. Any vector index makes it
             // a slice.
             if (allScalar)
-                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXEL_REF, value = new KMatrixElemRef(varInfo.type, indices, BoundaryAccessMode.Undefined, s) });
+                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXEL_REF, value = new KMatrixElemRef(varInfo.type, indices, BoundaryAccessMode.NotSet, s) });
             else
-                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXSLICE_REF, value = new KMatrixSliceRef(varInfo.type, indices, BoundaryAccessMode.Undefined, true, s) });
+                evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_MATRIXSLICE_REF, value = new KMatrixSliceRef(varInfo.type, indices, BoundaryAccessMode.NotSet, true, s) });
         }
 
         private void CheckIndices(KRef[] indices, KRef matrix)
@@ -1957,7 +1957,7 @@ namespace Quasar.Compiler
             evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_TYPEINFO, value = new KRef(KTypeId.type_info) { type_info = type } });
         }
 
-        private void TranslateArray2ndLevelIndexer(int num_args, Symbol s, BoundaryAccessMode accessMode = BoundaryAccessMode.Undefined, bool aligned = true)
+        private void TranslateArray2ndLevelIndexer(int num_args, Symbol s, BoundaryAccessMode accessMode = BoundaryAccessMode.NotSet, bool aligned = true)
         {
             evaluationStack.ExpandVariadicValues(ref num_args);
             KRef[] indices = new KRef[num_args];
@@ -2001,7 +2001,7 @@ namespace Quasar.Compiler
                 TranslateMemberReference(new Symbol(SymbolTypes.MemberReference, memberName, 0));
                 for (int i = 0; i < num_args; i++)
                     evaluationStack.Push(indices[i]);
-                TranslateArray2ndLevelIndexer(num_args, null, BoundaryAccessMode.Undefined, true);
+                TranslateArray2ndLevelIndexer(num_args, null, BoundaryAccessMode.NotSet, true);
                 return;
             }
             QValue objValue = evaluationStack.Pop<QValue>();
@@ -3135,25 +3135,25 @@ namespace Quasar.Compiler
             foreach (string typeName in QTypeInfo.InternalTypeNames)
                 declareGlobal(typeName, typeName, new KRef(KTypeId.type_info) { type_info = QTypeInfo.Parse(typeName, (TypeResolverDelegate)null, compiler.TypeCache, true, false) });
             // The get helpers take the matrix and indices only, so one fewer index than arguments.
-            RegisterFunction("$getsafe", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Safe, true));
+            RegisterFunction("$getsafe", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Zero, true));
             RegisterFunction("$getunchk", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Unchecked, true));
-            RegisterFunction("$getchk", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Checked, true));
-            RegisterFunction("$getsafe_unaligned", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Safe, false));
+            RegisterFunction("$getchk", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Default, true));
+            RegisterFunction("$getsafe_unaligned", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Zero, false));
             RegisterFunction("$getunchk_unaligned", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Unchecked, false));
-            RegisterFunction("$getchk_unaligned", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Checked, false));
+            RegisterFunction("$getchk_unaligned", (Symbol s, int num_args) => TranslateArray2ndLevelIndexer(num_args - 1, s, BoundaryAccessMode.Default, false));
             RegisterFunction("$putsafe", (Symbol s, int num_args) =>
             {
                 // The put helpers take the value last. It is popped first, the indexing is built
                 // over the remaining num_args - 2 indices, and then assigned.
                 QValue value = evaluationStack.PopValue();
-                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Safe, true);
+                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Zero, true);
                 evaluationStack.Push(value);
                 TranslateAssignment();
             });
             RegisterFunction("$putchk", (Symbol s, int num_args) =>
             {
                 QValue value = evaluationStack.PopValue();
-                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Checked, true);
+                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Default, true);
                 evaluationStack.Push(value);
                 TranslateAssignment();
             });
@@ -3167,14 +3167,14 @@ namespace Quasar.Compiler
             RegisterFunction("$putsafe_unaligned", (Symbol s, int num_args) =>
             {
                 QValue value = evaluationStack.PopValue();
-                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Safe, false);
+                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Zero, false);
                 evaluationStack.Push(value);
                 TranslateAssignment();
             });
             RegisterFunction("$putchk_unaligned", (Symbol s, int num_args) =>
             {
                 QValue value = evaluationStack.PopValue();
-                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Checked, false);
+                TranslateArray2ndLevelIndexer(num_args - 2, s, BoundaryAccessMode.Default, false);
                 evaluationStack.Push(value);
                 TranslateAssignment();
             });

@@ -80,16 +80,16 @@ namespace Quasar.Compiler
 				switch (bitDepth)
 				{
 					case 8:
-						flags |= QTypeInfo.Flags.INTEGRAL_U8Bit;
+						flags |= QTypeInfo.Flags.Integer_uint8;
 						break;
 					case 16:
-						flags |= QTypeInfo.Flags.INTEGRAL_U16Bit;
+						flags |= QTypeInfo.Flags.Integer_uint16;
 						break;
 					case 32:
-						flags |= QTypeInfo.Flags.INTEGRAL_U32Bit;
+						flags |= QTypeInfo.Flags.Integer_uint32;
 						break;
 					case 64:
-						flags |= QTypeInfo.Flags.INTEGRAL_U64Bit;
+						flags |= QTypeInfo.Flags.Integer_uint64;
 						break;
 				}
 
@@ -111,16 +111,16 @@ namespace Quasar.Compiler
 				switch (bitDepth)
 				{
 					case 8:
-						flags |= QTypeInfo.Flags.INTEGRAL_8Bit | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.USE_SIGNED_MATH;
 						break;
 					case 16:
-						flags |= QTypeInfo.Flags.INTEGRAL_16Bit | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.USE_SIGNED_MATH;
 						break;
 					case 32:
-						flags |= QTypeInfo.Flags.INTEGRAL_32Bit | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.USE_SIGNED_MATH;
 						break;
 					case 64:
-						flags |= QTypeInfo.Flags.INTEGRAL_64Bit | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.USE_SIGNED_MATH;
 						break;
 				}
 				

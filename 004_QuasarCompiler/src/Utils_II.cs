@@ -41,12 +41,12 @@ namespace Quasar.Compiler
                    (typeInfo.typeSpec == QValue.Types.QVT_SCALAR || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR);
         }
 
-        public static bool IsRealScalar(QTypeInfo typeInfo)
+        public static bool IsRealScalar(this QTypeInfo typeInfo)
         {
             return typeInfo != null && typeInfo.typeSpec == QValue.Types.QVT_SCALAR;
         }
 
-        public static bool IsComplexScalar(QTypeInfo typeInfo)
+        public static bool IsComplexScalar(this QTypeInfo typeInfo)
         {
             return typeInfo != null && typeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR;
         }
@@ -54,7 +54,7 @@ namespace Quasar.Compiler
         /// <summary>
         /// Real, complex or cell matrix of any dimension.
         /// </summary>
-        public static bool IsMatrixType(QTypeInfo typeInfo)
+        public static bool IsMatrixType(this QTypeInfo typeInfo)
         {
             return IsMatrixTypeButNoCell(typeInfo) || IsCellMatrixType(typeInfo);
         }
@@ -65,7 +65,7 @@ namespace Quasar.Compiler
                    (typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX);
         }
 
-        public static bool IsCellMatrixType(QTypeInfo typeInfo)
+        public static bool IsCellMatrixType(this QTypeInfo typeInfo)
         {
             return typeInfo != null && typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX;
         }
@@ -99,7 +99,7 @@ namespace Quasar.Compiler
         /// <summary>
         /// A matrix whose size is known at compile time.
         /// </summary>
-        public static bool IsFixedSizedMatrixType(QTypeInfo typeInfo)
+        public static bool IsFixedSizedMatrixType(this QTypeInfo typeInfo)
         {
             return IsMatrixTypeButNoCell(typeInfo) && (typeInfo.fixedMatrixSize != null || IsVecXType(typeInfo));
         }
@@ -107,7 +107,7 @@ namespace Quasar.Compiler
         /// <summary>
         /// A three-dimensional matrix whose size is known at compile time.
         /// </summary>
-        public static bool IsCubeXType(QTypeInfo typeInfo)
+        public static bool IsCubeXType(this QTypeInfo typeInfo)
         {
             return IsMatrixTypeButNoCell(typeInfo) && typeInfo.max_dims == 3 && typeInfo.fixedMatrixSize != null;
         }
@@ -143,7 +143,7 @@ namespace Quasar.Compiler
         /// <summary>
         /// A vector (one dimension), or a matrix of one row.
         /// </summary>
-        public static bool IsNumericRowVector(QTypeInfo typeInfo)
+        public static bool IsNumericRowVector(this QTypeInfo typeInfo)
         {
             return IsMatrixTypeButNoCell(typeInfo) &&
                    (typeInfo.max_dims == 1 || IsNumericVectorAlongDim(typeInfo, typeInfo.max_dims - 1));
@@ -267,6 +267,49 @@ namespace Quasar.Compiler
 
         #endregion
 
+        #region Instructions and console
+
+        /// <summary>
+        /// A copy of the instruction placed at another source line.
+        /// </summary>
+        public static Instruction ChangeLineNumber(Instruction instruction, LineNumberRange lineNumber)
+        {
+            return new Instruction(instruction.type, instruction.keyword, lineNumber, instruction.data, instruction.jump, instruction.flags);
+        }
+
+        /// <summary>
+        /// Console listener that collects the text written to a console; ToString gives it.
+        /// </summary>
+        public sealed class StringConsoleListener : IConsoleListener
+        {
+            private readonly StringBuilder text = new StringBuilder();
+
+            public void Write(char value)
+            {
+                lock (text)
+                    text.Append(value);
+            }
+
+            public void Write(string value)
+            {
+                lock (text)
+                    text.Append(value);
+            }
+
+            public void Flush()
+            {
+                // the text is collected as it is written: nothing is held back
+            }
+
+            public override string ToString()
+            {
+                lock (text)
+                    return text.ToString();
+            }
+        }
+
+        #endregion
+
         #region Operators
 
         /// <summary>
@@ -296,7 +339,7 @@ namespace Quasar.Compiler
         /// The assigning form of a binary operator, e.g. OP_ADD gives OP_ADD_ASSIGN; OP_INVALID for
         /// operators without one.
         /// </summary>
-        public static OperatorTypes ToAtomic(OperatorTypes op)
+        public static OperatorTypes ToAtomic(this OperatorTypes op)
         {
             return IsAtomizableOperator(op) ? (OperatorTypes)((int)op + AtomicOperatorOffset) : OperatorTypes.OP_INVALID;
         }
@@ -326,6 +369,16 @@ namespace Quasar.Compiler
                 return name;
             var attr = (DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(DescriptionAttribute));
             return attr != null ? attr.Description : name;
+        }
+
+        /// <summary>
+        /// The text of the Category attribute of an enum value, or null when it has none.
+        /// </summary>
+        public static string GetCategory<T>(this T value) where T : struct
+        {
+            var field = typeof(T).GetField(value.ToString(), BindingFlags.Public | BindingFlags.Static);
+            var attr = field == null ? null : (CategoryAttribute)Attribute.GetCustomAttribute(field, typeof(CategoryAttribute));
+            return attr != null ? attr.Category : null;
         }
 
         /// <summary>
@@ -628,6 +681,48 @@ namespace Quasar.Compiler
         }
 
         /// <summary>
+        /// The text without the line ends at its end.
+        /// </summary>
+        public static string TrimTrailingEOL(this string text)
+        {
+            return text == null ? null : text.TrimEnd('\r', '\n');
+        }
+
+        /// <summary>
+        /// Splits a command line into arguments at white space; double quotes group white space
+        /// into an argument and are removed.
+        /// </summary>
+        public static List<string> SplitCommandLine(string commandLine)
+        {
+            var args = new List<string>();
+            var current = new StringBuilder();
+            bool inQuotes = false, hasArg = false;
+            foreach (char c in commandLine ?? string.Empty)
+            {
+                if (c == '"')
+                {
+                    inQuotes = !inQuotes;
+                    hasArg = true;
+                }
+                else if (char.IsWhiteSpace(c) && !inQuotes)
+                {
+                    if (hasArg)
+                        args.Add(current.ToString());
+                    current.Clear();
+                    hasArg = false;
+                }
+                else
+                {
+                    current.Append(c);
+                    hasArg = true;
+                }
+            }
+            if (hasArg)
+                args.Add(current.ToString());
+            return args;
+        }
+
+        /// <summary>
         /// Names for the iterators of an n-dimensional loop nest.
         /// </summary>
         public static IEnumerable<string> GenerateIteratorNames(int n)
@@ -697,40 +792,33 @@ namespace Quasar.Compiler
                 var script = (string)value;
                 if (!Path.IsPathRooted(script))
                     script = Path.Combine(RuntimeSystem.BaseDirectory, script);
-                if (!File.Exists(script))
-                    continue;
-                var info = new Mono.Unix.UnixFileInfo(script);
-                var exec = Mono.Unix.FileAccessPermissions.UserExecute | Mono.Unix.FileAccessPermissions.GroupExecute | Mono.Unix.FileAccessPermissions.OtherExecute;
-                if ((info.FileAccessPermissions & exec) != exec)
-                    info.FileAccessPermissions |= exec;
+                if (File.Exists(script))
+                    UnixMakeExecutable(script);
             }
         }
 
         /// <summary>
-        /// Starts a process and copies its standard output and error to writer (under a lock on
-        /// writer), optionally waiting until it has finished.
+        /// Sets the execute permission bits (user, group, other) of a file (chmod +x).
         /// </summary>
-        public static Process InvokeProcess(ProcessStartInfo startInfo, TextWriter writer, bool waitForExit)
+        public static void UnixMakeExecutable(string fileName)
         {
-            startInfo.UseShellExecute = false;
-            startInfo.RedirectStandardOutput = true;
-            startInfo.RedirectStandardError = true;
-            startInfo.CreateNoWindow = true;
+            var info = new Mono.Unix.UnixFileInfo(fileName);
+            var exec = Mono.Unix.FileAccessPermissions.UserExecute | Mono.Unix.FileAccessPermissions.GroupExecute | Mono.Unix.FileAccessPermissions.OtherExecute;
+            if ((info.FileAccessPermissions & exec) != exec)
+                info.FileAccessPermissions |= exec;
+        }
 
-            var process = new Process { StartInfo = startInfo };
-            DataReceivedEventHandler forward = (sender, e) =>
-            {
-                if (e.Data != null)
-                    lock (writer)
-                        writer.WriteLine(e.Data);
-            };
-            process.OutputDataReceived += forward;
-            process.ErrorDataReceived += forward;
-            process.Start();
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            if (waitForExit)
-                process.WaitForExit();
+        /// <summary>
+        /// Starts a process (without a window) whose standard output and error are copied to
+        /// writer; see Utils.InvokeProcess. A process that is not waited for raises its Exited
+        /// event.
+        /// </summary>
+        public static Process InvokeProcess(ProcessStartInfo startInfo, TextWriter writer, bool waitForExit = false)
+        {
+            startInfo.CreateNoWindow = true;
+            var process = Utils.InvokeProcess(startInfo, writer, waitForExit);
+            if (!waitForExit)
+                process.EnableRaisingEvents = true;
             return process;
         }
 

@@ -275,7 +275,7 @@ namespace Quasar.CompMath
             // the indexer's.
             CodeBlock.SubstituteExpressions(derivativeMap, node, false, false);
             if (node.symbol.type == SymbolTypes.ArrayIndexer
-                && node.children[0].symbol.type == SymbolTypes.ArrayAccessor)
+                && node.children[0].symbol.type == SymbolTypes.ArrayIndexer)
             {
                 var args1 = node.children[0].children.ToArray();
                 var args2 = node.children.Skip(1).ToArray();
@@ -289,12 +289,12 @@ namespace Quasar.CompMath
         private static bool IsComplexValued(QTypeInfo typeInfo)
         {
             var typeSpec = typeInfo.typeSpec;
-            return typeSpec == QValue.Types.ComplexDouble || typeSpec == QValue.Types.ComplexDoubleArray;
+            return typeSpec == QValue.Types.QVT_COMPLEXSCALAR || typeSpec == QValue.Types.QVT_COMPLEXMATRIX;
         }
 
         private static bool IsCellValued(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.CellObject;
+            return typeInfo.typeSpec == QValue.Types.QVT_CELLMATRIX;
         }
 
         /// <summary>
@@ -310,15 +310,15 @@ namespace Quasar.CompMath
             int deriv_dims;
             switch (derivVarArg.type.typeSpec)
             {
-                case QValue.Types.Double:
-                case QValue.Types.ComplexDouble:
+                case QValue.Types.QVT_SCALAR:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     deriv_dims = 0;
                     break;
-                case QValue.Types.DoubleArray:
-                case QValue.Types.ComplexDoubleArray:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     deriv_dims = derivVarArg.type.max_dims;
                     break;
-                case QValue.Types.Unknown:
+                case QValue.Types.QVT_VOID:
                     throw new AutoDiffException(function, "Type of the variable `{0}` must be known!", derivVarName);
                 default:
                     throw new AutoDiffException(function, "Type of the variable `{0}` must be a scalar or a matrix!", derivVarName);
@@ -336,15 +336,15 @@ namespace Quasar.CompMath
                 var outArg = descriptor.outArgs[i];
                 switch (outArg.type.typeSpec)
                 {
-                    case QValue.Types.Double:
-                    case QValue.Types.ComplexDouble:
+                    case QValue.Types.QVT_SCALAR:
+                    case QValue.Types.QVT_COMPLEXSCALAR:
                         result[i] = 0;
                         break;
-                    case QValue.Types.DoubleArray:
-                    case QValue.Types.ComplexDoubleArray:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         result[i] = outArg.type.max_dims;
                         break;
-                    case QValue.Types.Unknown:
+                    case QValue.Types.QVT_VOID:
                         throw new AutoDiffException(function, "Type of output argument `{0}` must be known!", outArg.name);
                     default:
                         throw new AutoDiffException(function, "Type of output argument `{0}` must be a scalar or a matrix!", outArg.name);
@@ -391,24 +391,24 @@ namespace Quasar.CompMath
                                 // left unchanged.
                                 var diff = SymMath.Group(node.children[0], loopVar, out hasNonNegDiff);
                                 if (ReferenceEquals(diff, null)) continue;
-                                if (diff.symbol.IsOperator(OperatorTypes.Minus) || diff.symbol.IsOperator(OperatorTypes.Plus))
+                                if (diff.symbol.IsOperator(OperatorTypes.OP_SUB) || diff.symbol.IsOperator(OperatorTypes.OP_ADD))
                                 {
                                     if (comp.Equals(diff.children[0], loopVar))
                                     {
                                         // For delta(i + c) the value of i that makes it nonzero is
                                         // -c, so the remainder is negated. For delta(i - c) it is
                                         // c.
-                                        bool hasNegDiff = diff.symbol.IsOperator(OperatorTypes.Plus);
+                                        bool hasNegDiff = diff.symbol.IsOperator(OperatorTypes.OP_ADD);
                                         var times = node.parent;
                                         // The climb goes to the top of the chain of products
                                         // holding the delta. The delta becomes 1, and i is
                                         // replaced by its fixed value in the whole product.
                                         // Without a product around it, the delta is left as it
                                         // stands.
-                                        while (times.parent != null && (times.parent.symbol.IsOperator(OperatorTypes.Times) || times.parent.symbol.IsOperator(OperatorTypes.Times_elementwise)))
+                                        while (times.parent != null && (times.parent.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || times.parent.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY)))
                                             times = times.parent;
 
-                                        if (times.symbol.IsOperator(OperatorTypes.Times) || times.symbol.IsOperator(OperatorTypes.Times_elementwise))
+                                        if (times.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || times.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY))
                                         {
                                             var varNode = diff.children[0];
                                             var diffNode = diff.children[1];

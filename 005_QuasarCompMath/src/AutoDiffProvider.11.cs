@@ -125,7 +125,7 @@ namespace Quasar.CompMath
                         {
                             options.ParseParameter(param.children[0].GetVariableName(), param.children[1]);
                         }
-                        else if (param.symbol.IsOperator(OperatorTypes.Spread))
+                        else if (param.symbol.IsOperator(OperatorTypes.OP_SPREAD))
                         {
                             // A spread entry is only accepted when its type carries a compile-time
                             // constant object; each field of that object is parsed as if it had
@@ -394,7 +394,7 @@ namespace Quasar.CompMath
                             return ExpressionTreeNodeUtils.MakeConstant(0.0, false);
                     }
                 }
-                else if (expr.symbol.type == SymbolTypes.VariableRef && var.symbol.type == SymbolTypes.ArrayIndexer)
+                else if (expr.symbol.type == SymbolTypes.Variable && var.symbol.type == SymbolTypes.ArrayIndexer)
                 {
                     // variable refs refer to derivatives, get the variable by name in this case. 
                     string exprName = expr.GetVariableName();
@@ -413,7 +413,7 @@ namespace Quasar.CompMath
                         return ExpressionTreeNodeUtils.MakeConstant(0.0, false);
                     }
                 }
-                else if (expr.symbol.type == SymbolTypes.VariableRef && var.symbol.type == SymbolTypes.VariableRef)
+                else if (expr.symbol.type == SymbolTypes.Variable && var.symbol.type == SymbolTypes.Variable)
                 {
                     // variable refs refer to derivatives, get the variable by name in this case. 
                     string exprName = expr.GetVariableName();

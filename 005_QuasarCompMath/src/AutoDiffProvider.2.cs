@@ -33,9 +33,9 @@ namespace Quasar.CompMath
         internal List<ExpressionTreeNode> AdjointExpression(ExpressionTreeNode node, 
             IDictionary<ExpressionTreeNode, VariableClassifiers> varClassifiers, ReductionInfoCallback infoCallback, TruthValueSystem tvs, IContextProvider contextProvider, bool callingFromAdjoint)
         {
-            if (!node.symbol.IsOperator(OperatorTypes.Multiply)
-                && !node.symbol.IsOperator(OperatorTypes.Divide)
-                && !node.symbol.IsOperator(OperatorTypes.PointwiseMultiply))
+            if (!node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)
+                && !node.symbol.IsOperator(OperatorTypes.OP_DIVIDE)
+                && !node.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY))
                 throw new AutoDiffException("Could not calculate the adjoint of `{0}`!", node.ToString(withType: false, optimized: false, brackets: true));
 
             //
@@ -48,7 +48,7 @@ namespace Quasar.CompMath
 
             SymMath.FactoredTerm[] factors = SymMath.ExtractTermsAndFactors(expr).ToArray();
 
-            if(leftSide.symbol.type == SymbolTypes.MemberAccess)
+            if(leftSide.symbol.type == SymbolTypes.MemberReference)
                 leftSide = GetVariableName(leftSide);
 
             var comparer = new TypelessExpressionTreeNodeEqualityComparer();
@@ -105,10 +105,10 @@ namespace Quasar.CompMath
                     case SymbolTypes.ArrayIndexer:
 
                         if (varFactor.IsVectorExpr())
-                            goto case SymbolTypes.Array;
+                            goto case SymbolTypes.ArrayIndexer;
                         goto case SymbolTypes.Variable;
 
-                    case SymbolTypes.BinaryOperator:
+                    case SymbolTypes.Operator:
 
                         // A function raised to or combined with a constant scalar (f(x) op c) is
                         // reduced to the function itself, so the constant child is dropped from
@@ -123,7 +123,7 @@ namespace Quasar.CompMath
 
                         goto case SymbolTypes.Variable;
                     case SymbolTypes.Variable:
-                    case SymbolTypes.Constant:
+                    case SymbolTypes.Scalar:
                         {
                             var dfdx = leftSide;
 
@@ -207,11 +207,9 @@ namespace Quasar.CompMath
                                 yExpr = otherFactors.Multiply(p.type);
                         }
                         break;
-                    case SymbolTypes.MetaFunction:
                         if (Quasar.Compiler.Compiler.StripInliningMetaFunction(ref varFactor))
                             goto case SymbolTypes.Function;
                         break;
-                    case SymbolTypes.Array:
 
                         // Per-entry expansion only applies when the array literal is the sole
                         // factor of its term; with more factors the switch falls through with
@@ -281,7 +279,7 @@ namespace Quasar.CompMath
                         yExpr = ExpressionTreeNodeUtils.MakeFunctionExpr("sum", yExpr.TypeInfo.GetElementType(), yExpr);
                 }
                 // A complex-valued contribution to a real variable keeps only its real part.
-                if(yExpr.TypeInfo.typeSpec == QValue.Types.Complex && varOccurence.TypeInfo.typeSpec == QValue.Types.Real)
+                if(yExpr.TypeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR && varOccurence.TypeInfo.typeSpec == QValue.Types.QVT_SCALAR)
                     yExpr = ExpressionTreeNodeUtils.MakeFunctionExpr("real", QTypeInfo.Scalar, yExpr);
 
                 // add to the set of adjoint expressions with respect to `varOccurence`
@@ -396,7 +394,7 @@ namespace Quasar.CompMath
                 // not reported; function arguments are visited only when visitFunctionCalls is
                 // set.
                 if (!node.IsLeaf && !node.symbol.IsOperator(OperatorTypes.Index))
-                    if (visitFunctionCalls || (node.symbol.type != SymbolTypes.Function && node.symbol.type != SymbolTypes.MetaFunction))
+                    if (visitFunctionCalls || (node.symbol.type != SymbolTypes.Function && node.symbol.type != SymbolTypes.Function))
                         foreach (var child in node.children)
                             q.Enqueue(child);
             }

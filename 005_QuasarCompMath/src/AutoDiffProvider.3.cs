@@ -140,7 +140,7 @@ namespace Quasar.CompMath
                 foreach (var instrCf in cs.children.OfType<ControlFlow.InstructionBlock>()) {
                     foreach (var subinstr in instrCf.Range.OfType<Expression>()) {
                         string lhs;
-                        if (subinstr.Expr.symbol.IsOperator(OperatorTypes.Assign)
+                        if (subinstr.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                             && subinstr.Expr.children[0].IsVariableRef(out lhs)
                             && !firstAssignment.ContainsKey(lhs)) {
                             
@@ -230,18 +230,18 @@ namespace Quasar.CompMath
         /// </summary>
         private static Symbol InvertSymbol(Symbol sym)
         {
-            if (sym.IsOperator(OperatorTypes.add)) {
-                return new Symbol(SymbolTypes.Operator, OperatorTypes.sub, 2);
-            } else if (sym.IsOperator(OperatorTypes.sub)) {
-                return new Symbol(SymbolTypes.Operator, OperatorTypes.add, 2);
-            } else if (sym.IsOperator(OperatorTypes.mul)) {
-                return new Symbol(SymbolTypes.Operator, OperatorTypes.div, 2);
-            } else if (sym.IsOperator(OperatorTypes.div)) {
-                return new Symbol(SymbolTypes.Operator, OperatorTypes.mul, 2);
-            } else if (sym.IsOperator(OperatorTypes.pow)) {
+            if (sym.IsOperator(OperatorTypes.OP_ADD)) {
+                return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_SUB, 2);
+            } else if (sym.IsOperator(OperatorTypes.OP_SUB)) {
+                return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_ADD, 2);
+            } else if (sym.IsOperator(OperatorTypes.OP_MULTIPLY)) {
+                return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_DIVIDE, 2);
+            } else if (sym.IsOperator(OperatorTypes.OP_DIVIDE)) {
+                return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_MULTIPLY, 2);
+            } else if (sym.IsOperator(OperatorTypes.OP_POW)) {
                 return new Symbol(SymbolTypes.Operator, OperatorTypes.sqrt, 2);
             } else if (sym.IsOperator(OperatorTypes.sqrt)) {
-                return new Symbol(SymbolTypes.Operator, OperatorTypes.pow, 2);
+                return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_POW, 2);
             } else {
                 return sym;
             }
@@ -300,18 +300,18 @@ namespace Quasar.CompMath
         internal static bool IsVariableInitialization(InstructionNode n, bool allowScalar)
         {
             // The first form is a call to an allocation function.
-            if (n.Type == InstructionTypes.Expression && n.Expr.symbol.IsOperator(OperatorTypes.Assign)) {
-                if (n.Expr.children[0].symbol.type == SymbolTypes.VariableRef || n.Expr.children[0].symbol.type == SymbolTypes.TempVariableRef) {
-                    if (n.Expr.children[1].symbol.type == SymbolTypes.FunctionCall && IsAllocationFunction(n.Expr.children[1].GetFunctionName())) {
+            if (n.Type == InstructionTypes.II_EXPRESSION && n.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
+                if (n.Expr.children[0].symbol.type == SymbolTypes.Variable || n.Expr.children[0].symbol.type == SymbolTypes.Variable) {
+                    if (n.Expr.children[1].symbol.type == SymbolTypes.Function && IsAllocationFunction(n.Expr.children[1].GetFunctionName())) {
                         return true;
                     }
                 }
             }
             // The second form is a matrix creation with an empty first child and an array type
             // name, such as vec, mat or cube.
-            if (n.Type == InstructionTypes.Expression && n.Expr.symbol.IsOperator(OperatorTypes.Assign)) {
-                if (n.Expr.children[0].symbol.type == SymbolTypes.VariableRef || n.Expr.children[0].symbol.type == SymbolTypes.TempVariableRef) {
-                    if (n.Expr.children[1].symbol.type == SymbolTypes.MatrixCreation
+            if (n.Type == InstructionTypes.II_EXPRESSION && n.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
+                if (n.Expr.children[0].symbol.type == SymbolTypes.Variable || n.Expr.children[0].symbol.type == SymbolTypes.Variable) {
+                    if (n.Expr.children[1].symbol.type == SymbolTypes.CellArrayConstructor
                         && n.Expr.children[1].children[0].symbol.type == SymbolTypes.EmptyNode 
                         && IsArrayTypeName(n.Expr.children[1].children[0]))
                     {
@@ -320,8 +320,8 @@ namespace Quasar.CompMath
                 }
             }
             // Scalar resource assignments count only when allowScalar is true.
-            if (n.Type == InstructionTypes.Expression && allowScalar && n.Expr.symbol.IsOperator(OperatorTypes.Assign)) {
-                if (n.Expr.children[0].symbol.type == SymbolTypes.VariableRef || n.Expr.children[0].symbol.type == SymbolTypes.TempVariableRef) {
+            if (n.Type == InstructionTypes.II_EXPRESSION && allowScalar && n.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
+                if (n.Expr.children[0].symbol.type == SymbolTypes.Variable || n.Expr.children[0].symbol.type == SymbolTypes.Variable) {
                     if (n.Expr.children[1].symbol.type == SymbolTypes.Resource) {
                         return true;
                     }
@@ -347,7 +347,7 @@ namespace Quasar.CompMath
 
         private static bool IsCodeAttribute(InstructionNode n)
         {
-            return n.Type == InstructionTypes.Expression && n.Expr.IsCodeAttribute();
+            return n.Type == InstructionTypes.II_EXPRESSION && n.Expr.IsCodeAttribute();
         }
         
 

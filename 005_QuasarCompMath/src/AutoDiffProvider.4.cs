@@ -67,7 +67,7 @@ namespace Quasar.CompMath
                         ? BackwardSweep.BackwardSweepModes.ScalarDerivWeighted
                         : BackwardSweep.BackwardSweepModes.VectorDerivUnweighted;
                     break;
-                case SymbolTypes.Array:
+                case SymbolTypes.ArrayIndexer:
                     {
                         // An array multiplier is accepted only if every element is a plain
                         // variable reference. Otherwise it falls through to the error case.
@@ -97,7 +97,7 @@ namespace Quasar.CompMath
                         mode = BackwardSweep.BackwardSweepModes.Jacobian;
                     break;
 
-                case SymbolTypes.Array:
+                case SymbolTypes.ArrayIndexer:
                     {
                         // As with multipliers, any element that is not a variable reference is
                         // rejected through the default case.
@@ -268,7 +268,7 @@ namespace Quasar.CompMath
             {
                 var firstAccess = codeBlock.EnumVariableAccesses(outArg.name).FirstOrDefault();
                 if (firstAccess != null &&
-                    (firstAccess.parent == null || !firstAccess.parent.symbol.IsOperator(OperatorTypes.Assignment)))
+                    (firstAccess.parent == null || !firstAccess.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN)))
                 {
                     throw new AutoDiffException(function, "Output argument `{0}` must be assigned to.", outArg.name);
                 }
@@ -442,9 +442,9 @@ namespace Quasar.CompMath
         {
             // For untyped, cell-valued or object-typed nodes with a definition, the seed is built
             // as value * node. Other nodes get a seed array shaped like the node.
-            if (node.TypeInfo.typeSpec == QValue.Types.Unspecified || IsCellValued(node.TypeInfo) ||
+            if (node.TypeInfo.typeSpec == QValue.Types.QVT_VOID || IsCellValued(node.TypeInfo) ||
                 ((node.TypeInfo.typeSpec == QValue.Types.TypedNullReference ||
-                  node.TypeInfo.typeSpec == QValue.Types.TypedObjectReference) &&
+                  node.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT) &&
                  node.TypeInfo.typedObjectDef != null)
             )
             {
@@ -476,7 +476,7 @@ namespace Quasar.CompMath
                     {
                         builder.constant(value);
                     }
-                    builder.op(OperatorTypes.Mul, node.TypeInfo);
+                    builder.op(OperatorTypes.OP_MULTIPLY, node.TypeInfo);
                 }
             }
         }
@@ -488,7 +488,7 @@ namespace Quasar.CompMath
             // The search starts at the first child, so expr must have one. It descends through
             // nested ArrayIndex nodes to the indexed variable.
             var v = expr.children[0];
-            while (v.symbol.type == SymbolTypes.ArrayIndex)
+            while (v.symbol.type == SymbolTypes.ArrayIndexer)
             {
                 v = v.children[0];
             }
@@ -591,7 +591,7 @@ namespace Quasar.CompMath
                     next = instr.Next;
 
                     // no dependence on derivative variables /or/ no output variables => delete statement.
-                    if (instr.Type == InstructionTypes.Statement &&
+                    if (instr.Type == InstructionTypes.II_EXPRESSION &&
                         IsInactiveExpression(instr.Expr, dependentVariables, derivVarNames))
                     {
                         block.Remove(instr);

@@ -103,10 +103,10 @@ namespace Quasar.CompMath
                             pfe.val(l.upperboundNode);
                             pfe.val(l.upperboundNode);
                             pfe.val(l.lowerboundNode);
-                            pfe.op(OperatorTypes.Minus, QTypeInfo.Int);
+                            pfe.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
                             pfe.val(l.stepValue);
                             pfe.function("mod", 2, QTypeInfo.Int);
-                            pfe.op(OperatorTypes.Minus, QTypeInfo.Int);
+                            pfe.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
 
                             l.upperboundNode = l.lowerboundNode;
                             l.lowerboundNode = pfe;
@@ -202,7 +202,7 @@ namespace Quasar.CompMath
             if (
                 cycles.Select(index => indexerChildren[index - 1])
                       .SelectMany(p => p)
-                      .Any(p => p.symbol.IsOperator(OperatorTypes.Plus) || p.symbol.IsOperator(OperatorTypes.Minus)))
+                      .Any(p => p.symbol.IsOperator(OperatorTypes.OP_ADD) || p.symbol.IsOperator(OperatorTypes.OP_SUB)))
                 return false;
 
             return true;
@@ -247,8 +247,8 @@ namespace Quasar.CompMath
 
         public static bool IsIntegerType(QTypeInfo typeInfo)
         {
-            return (typeInfo.flags & QTypeInfoFlags.Int) > 0
-                || typeInfo.typeSpec == QValue.Types.array && (typeInfo.GetElementType().flags & QTypeInfoFlags.Int) > 0;
+            return (typeInfo.flags & QTypeInfo.Flags.Integer) > 0
+                || typeInfo.typeSpec == QValue.Types.QVT_MATRIX && (typeInfo.GetElementType().flags & QTypeInfo.Flags.Integer) > 0;
         }
         
         /// <summary>

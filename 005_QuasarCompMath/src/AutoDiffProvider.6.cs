@@ -40,7 +40,7 @@ namespace Quasar.CompMath
             var ci = compiler.LocalContext.currentInstruction;
 
             // convert function references into variable refs
-            if (var.symbol.type == SymbolTypes.FUNCTION_REF) {
+            if (var.symbol.type == SymbolTypes.Referencer) {
                 // Deep copies come first so that UnconvertToRNF and later rewrites never change
                 // the caller's trees.
                 var = var.DeepCopy();
@@ -48,18 +48,18 @@ namespace Quasar.CompMath
             }
 
             // convert a reference to a lifted operator into a reference to presumably the unlifted operator
-            if (op.symbol.type == SymbolTypes.FUNCTION_REF) {
+            if (op.symbol.type == SymbolTypes.Referencer) {
                 op = op.DeepCopy();
                 op.UnconvertToRNF();
             }
 
             // if derivation target is a meta function, convert to a variable ref
-            if (var.symbol.type == SymbolTypes.META_FUNCTION_REF) {
+            if (var.symbol.type == SymbolTypes.Referencer) {
                 var = ExpressionTreeNodeUtils.MakeVariableRef(var.GetVariableName(), var.TypeInfo);
             }
 
             // replace each meta variable that references a lifted operator by a function reference for that variable
-            if (var.symbol.type == SymbolTypes.META_FUNCTION)
+            if (var.symbol.type == SymbolTypes.Function)
             {
                 op = op.DeepCopy();
                 op.ForEach(node => {
@@ -74,32 +74,32 @@ namespace Quasar.CompMath
             }
 
             // check derivation target
-            if (var.symbol.type != SymbolTypes.VARIABLE_REF &&
-                var.symbol.type != SymbolTypes.FUNCTION_INST &&
-                var.symbol.type != SymbolTypes.CELLARRAY_CONCAT) {
+            if (var.symbol.type != SymbolTypes.Variable &&
+                var.symbol.type != SymbolTypes.Function &&
+                var.symbol.type != SymbolTypes.CellArrayConstructor) {
                 throw new AutoDiffException("`$diff({0}, {1})`: second argument must be a variable!", op, var);
             }
             
             switch (op.symbol.type)
             {
-                case SymbolTypes.CONSTANT:
-                case SymbolTypes.STR:
+                case SymbolTypes.Scalar:
+                case SymbolTypes.String:
                     result = ExpressionTreeNodeUtils.MakeConstant(0.0);
                     break;
 
-                case SymbolTypes.VARIABLE_REF:
+                case SymbolTypes.Variable:
                     var name = op.GetVariableName();
                     var topType = op.TypeInfo;
-                    if (topType == null || topType.typeSpec == QValue.Types.NULL) {
+                    if (topType == null || topType.typeSpec == QValue.Types.QVT_VOID) {
                         if (compiler.GetVariableType(name, out topType) &&
-                            topType.typeSpec != QValue.Types.NULL &&
-                            topType.typeSpec == QValue.Types.META_FUNCTION) {
+                            topType.typeSpec != QValue.Types.QVT_VOID &&
+                            topType.typeSpec == QValue.Types.QVT_FUNCTION) {
                             throw new AutoDiffException("`$diff({0}, {1})`: function argument list is missing.", op, var);
                         }
                     }
                     // A VARIABLE_REF with a null TypeInfo that the compiler cannot type reaches
                     // this line with topType still null.
-                    if (topType.typeSpec == QValue.Types.NULL) {
+                    if (topType.typeSpec == QValue.Types.QVT_VOID) {
                         throw new AutoDiffException("`$diff`: the type of `{0}` could not be derived from the context!", op);
                     }
 
@@ -107,13 +107,11 @@ namespace Quasar.CompMath
                     // so the call returns an unresolved `$diff(op, var)` node.
                     switch (topType.typeSpec)
                     {
-                        case QValue.Types.REAL:
-                        case QValue.Types.INT:
-                        case QValue.Types.FP_MATRIX:
-                        case QValue.Types.CPX_MATRIX:
-                        case QValue.Types.CELLVEC:
-                        case QValue.Types.CELLMAT:
-                        case QValue.Types.STRUCT:
+                        case QValue.Types.QVT_SCALAR:
+                        case QValue.Types.QVT_MATRIX:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
+                        case QValue.Types.QVT_CELLMATRIX:
+                        case QValue.Types.QVT_TYPEDOBJECT:
                             // d x/d x = 1. When the target is a cell vector, this finds one
                             // derivative per element. With no provider, every other variable is
                             // treated as constant and gives 0.
@@ -128,14 +126,13 @@ namespace Quasar.CompMath
                             break;
                     }
                     break;
-                case SymbolTypes.FUNCTION_INST:
-                case SymbolTypes.FUNCTION_REF:
+                case SymbolTypes.Function:
+                case SymbolTypes.Referencer:
                 case SymbolTypes.EMPTY:
                     if (this.DiffProvider != null) {
                         result = this.DiffProvider(op, var, tvs, diffOptions);
                     }
                     break;
-                case SymbolTypes.META_FUNCTION:
                     var funcName = op.GetFunctionName();
                     string[] varNames;
                     if (var.IsVariableRef(out name)) {
@@ -160,7 +157,7 @@ namespace Quasar.CompMath
                         // The test reads `op.symbol.type`, which is META_FUNCTION in this case,
                         // not the child's type. Whenever a DiffProvider is set, every argument
                         // counts as dependent, and the variable-access scan is skipped.
-                        dependsOnDerivVar[i] = op.symbol.type != SymbolTypes.CONSTANT && (this.DiffProvider != null || varNames.Any(v =>
+                        dependsOnDerivVar[i] = op.symbol.type != SymbolTypes.Scalar && (this.DiffProvider != null || varNames.Any(v =>
                             CodeBlock.EnumVariableAccesses(op.children[i], v).Any()));
                     }
 
@@ -286,7 +283,7 @@ namespace Quasar.CompMath
                     result = ExpressionTreeNodeUtils.Add(derivatives, derivatives.Length > 0 ? derivatives[0].TypeInfo : null);
                     break;
 
-                case SymbolTypes.MATRIX_MEMBER: {
+                case SymbolTypes.MemberReference: {
                     var matrix = op.children[0];
                     // A matrix member on `$inline(name)` is an inlined function call. It is
                     // rewritten as name(args...), differentiated, and marked inline again on the
@@ -306,7 +303,7 @@ namespace Quasar.CompMath
                     break;
                 }
 
-                case SymbolTypes.CELLARRAY_CONCAT: {
+                case SymbolTypes.CellArrayConstructor: {
                         var derivDims = new ExpressionTreeNode[op.children.Length];
                         for (var i = 0; i < derivDims.Length; ++i) {
                             derivDims[i] = this.RecursiveDiff(op.children[i], var, tvs, infoCallback, contextProvider, diffOptions);
@@ -315,11 +312,11 @@ namespace Quasar.CompMath
                         break;
                     }
 
-                case SymbolTypes.OPERATOR:
+                case SymbolTypes.Operator:
                     var opType = (OperatorTypes)op.symbol.value;
                     switch (opType)
                     {
-                        case OperatorTypes.ADD:
+                        case OperatorTypes.OP_ADD:
                             var addTree = new ExpressionTreeNode[op.children.Length];
                             for (var i = 0; i < addTree.Length; ++i)
                             {
@@ -328,7 +325,7 @@ namespace Quasar.CompMath
                             result = ExpressionTreeNodeUtils.Add(addTree, op.TypeInfo);
                             break;
 
-                        case OperatorTypes.SUB:
+                        case OperatorTypes.OP_SUB:
                             var e1 = op.children[0];
                             var e2 = op.children[1];
                             var sf1 = this.RecursiveDiff(e1, var, tvs, infoCallback, contextProvider, diffOptions);
@@ -336,8 +333,8 @@ namespace Quasar.CompMath
                             result = sf1.Subtract(sf2, op.TypeInfo);
                             break;
 
-                        case OperatorTypes.MUL:
-                        case OperatorTypes.H_MUL:
+                        case OperatorTypes.OP_MULTIPLY:
+                        case OperatorTypes.OP_PW_MULTIPLY:
                             var multTree = new List<ExpressionTreeNode>();
                             for (var i = 0; i < op.children.Length; ++i)
                             {
@@ -356,8 +353,8 @@ namespace Quasar.CompMath
                             result = ExpressionTreeNodeUtils.Add(multTree.ToArray(), op.TypeInfo);
                             break;
 
-                        case OperatorTypes.DIV:
-                        case OperatorTypes.META_RDIV:
+                        case OperatorTypes.OP_DIVIDE:
+                        case OperatorTypes.OP_RDIVIDE:
                             var x = op.children[0];
                             var y = op.children[1];
                             var d1 = this.RecursiveDiff(x, var, tvs, infoCallback, contextProvider, diffOptions);
@@ -369,17 +366,17 @@ namespace Quasar.CompMath
                             result = result.Multiply(ExpressionTreeNodeUtils.MakeConstant(1.0).Divide(y.DeepCopy().PointwisePow(ExpressionTreeNodeUtils.MakeConstant(2.0), op.TypeInfo), op.TypeInfo), op.TypeInfo);
                             break;
 
-                        case OperatorTypes.POW:
-                        case OperatorTypes.META_HPOW:
+                        case OperatorTypes.OP_POW:
+                        case OperatorTypes.OP_PW_POW:
                             // Only constant exponents are handled. A variable exponent leaves
                             // result null.
                             if (!op.children[1].IsConstantScalar())
                                 break;
 
                             result = this.RecursiveDiff(op.children[0], var, tvs, infoCallback, contextProvider, diffOptions);
-                            if (result.TypeInfo.typeSpec == QValue.Types.NULL ||
-                                result.TypeInfo.typeSpec == QValue.Types.FP_MATRIX ||
-                                result.TypeInfo.typeSpec == QValue.Types.CPX_MATRIX)
+                            if (result.TypeInfo.typeSpec == QValue.Types.QVT_VOID ||
+                                result.TypeInfo.typeSpec == QValue.Types.QVT_MATRIX ||
+                                result.TypeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
                             {
                                 // Matrix and untyped inner derivatives are transposed before the
                                 // power rule: d(u^n) = du^T * n * u.^(n-1).
@@ -394,12 +391,12 @@ namespace Quasar.CompMath
 
                             break;
 
-                        case OperatorTypes.NEG:
+                        case OperatorTypes.OP_NEGATE:
                             result = this.RecursiveDiff(op.children[0], var, tvs, infoCallback, contextProvider, diffOptions);
                             result = ExpressionTreeNodeUtils.Minus(result, op.TypeInfo);
                             break;
 
-                        case OperatorTypes.TERNARY_IF:
+                        case OperatorTypes.OP_COND_IF:
                             throw new AutoDiffException(
                                 "Ternary conditional if `{0}` can currently not be handled by the differentiation framework." +
                                 " Consider converting it into a branch.", op);
@@ -411,7 +408,7 @@ namespace Quasar.CompMath
                     // specialization instead.
                     if (!compiler.RequireSpecialization(compiler.LocalContext.fd, $"`$diff({op}, {var})` could not be determined"))
                         infoCallback?.Invoke(
-                            CompilerMessage.Types.INFO_MSG, 23,
+                            CompilerMessage.Types.Information, 23,
                             $"{(compiler.LocalContext.IsGlobalContext || string.IsNullOrEmpty(compiler.LocalContext.fd.name) ? string.Empty : $"`{compiler.LocalContext.fd.name}`: ")}Could not determine `{GetMetaFunctionName(diffFunction)}({op}, {var})`. Consider defining a reduction to specify this function.");
                     break;
             }
@@ -462,14 +459,13 @@ namespace Quasar.CompMath
             // Scalars are their own transpose. Complex matrices use the Hermitian transpose.
             // Unknown types get a plain transpose with an unspecified type.
             switch (matrix.TypeInfo.typeSpec) {
-                case QValue.Types.REAL:
-                case QValue.Types.INT:
+                case QValue.Types.QVT_SCALAR:
                     return matrix;
 
-                case QValue.Types.FP_MATRIX:
+                case QValue.Types.QVT_MATRIX:
                     return ExpressionTreeNodeUtils.MakeFunctionExpr("transpose", matrix.TypeInfo, matrix);
 
-                case QValue.Types.CPX_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     return ExpressionTreeNodeUtils.MakeFunctionExpr("herm_transpose", matrix.TypeInfo, matrix);
 
                 default:

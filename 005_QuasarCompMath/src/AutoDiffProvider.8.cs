@@ -48,8 +48,8 @@ namespace Quasar.CompMath
 		{
 			// Only DiffMul and DiffMulEval accept a RangedIndex as the variable; every other diff
 			// function requires a plain VariableName here.
-			if (var.symbol.type != SymbolTypes.VariableName &&
-				(diffFunction != DiffFunction.DiffMul && diffFunction != DiffFunction.DiffMulEval || var.symbol.type != SymbolTypes.RangedIndex))
+			if (var.symbol.type != SymbolTypes.Variable &&
+				(diffFunction != DiffFunction.DiffMul && diffFunction != DiffFunction.DiffMulEval || var.symbol.type != SymbolTypes.ArrayIndexer))
 			{
 				throw new AutoDiffException("`$diffmul({0}, {1}, {2})`: second argument must be a variable!",
 					op, var, mulVar);
@@ -57,7 +57,7 @@ namespace Quasar.CompMath
 			
 			// ArrayRvalue nodes are deep-copied before UnconvertToRNF because that call mutates
 			// the tree, and the caller's expression must stay untouched.
-			if (op.symbol.type == SymbolTypes.ArrayRvalue)
+			if (op.symbol.type == SymbolTypes.ArrayIndexer)
 			{
 				op = op.DeepCopy();
 				// un-convert to use RNF indexing
@@ -67,7 +67,7 @@ namespace Quasar.CompMath
 			ExpressionTreeNode res;
 			switch (op.symbol.type)
 			{
-				case SymbolTypes.VariableName:
+				case SymbolTypes.Variable:
 				{ // DMUL1, DMUL4: Diff(i, a) = delta(i, a)
 					if (op.Equals(var))
 						res = mulVar.DeepCopy();
@@ -76,7 +76,7 @@ namespace Quasar.CompMath
 					break;
 				}
 				
-				case SymbolTypes.FunctionName:
+				case SymbolTypes.Function:
 				{ // DIFFCODE_A/B/C/D: D[f(g1(x),...,gn(x))] = f_J_g1(x)(g_j1(x), ...) * g_j(x)^T * ...
 					var functionName = op.GetFunctionName();
 					
@@ -113,7 +113,6 @@ namespace Quasar.CompMath
 					break;
 				}
 				
-				case SymbolTypes.InlinedFunction:
 				{ // DIFF_PASS
 					string functionName;
 					// The first child must be `$inline(name)`. It is rebuilt as a plain call to
@@ -142,8 +141,8 @@ namespace Quasar.CompMath
 		public ExpressionTreeNode DiffRMul(DiffFunction diffFunction, ExpressionTreeNode op, ExpressionTreeNode var, ExpressionTreeNode mulVar,
 			TruthValueSystem tvs, ReductionInfoCallback infoCallback, IContextProvider contextProvider, DiffOptions diffOptions)
 		{
-			if (var.symbol.type != SymbolTypes.VariableName &&
-				(diffFunction != DiffFunction.DiffRMul && diffFunction != DiffFunction.DiffRMulEval || var.symbol.type != SymbolTypes.RangedIndex))
+			if (var.symbol.type != SymbolTypes.Variable &&
+				(diffFunction != DiffFunction.DiffRMul && diffFunction != DiffFunction.DiffRMulEval || var.symbol.type != SymbolTypes.ArrayIndexer))
 			{
 				throw new AutoDiffException("`$diffrmul({0}, {1}, {2})`: second argument must be a variable!",
 					op, var, mulVar);
@@ -161,7 +160,7 @@ namespace Quasar.CompMath
 			string functionName;
 			switch (diff.symbol.type)
 			{
-				case SymbolTypes.InlinedFunction:
+				case SymbolTypes.Function:
 				{ // DIFF_PASS
 					if (diff.children[0].IsFunction("$inline") && diff.children[0].children[0].IsVariableRef(out functionName))
 					{
@@ -185,7 +184,7 @@ namespace Quasar.CompMath
 		{
 			// Constants and plain variables have a direct rule, so the meta-function round trip
 			// through the optimizer is skipped.
-			if (op.symbol.type == SymbolTypes.CharConstant || op.symbol.type == SymbolTypes.IntConstant || op.symbol.type == SymbolTypes.VariableName)
+			if (op.symbol.type == SymbolTypes.CharConstant || op.symbol.type == SymbolTypes.IntConstant || op.symbol.type == SymbolTypes.Variable)
 				return DiffMul(DiffFunction.DiffMul, op, var, mulVar, tvs, infoCallback, contextProvider, diffOptions);
 			
 			var dict = new Dictionary<string, ExpressionTreeNode>();
@@ -194,14 +193,14 @@ namespace Quasar.CompMath
 			// variable. dict keeps the originals for restoring later.
 			HandleNonVariableDerivVar(ref var, op, contextProvider, dict);
 			
-			if (op.symbol.type == SymbolTypes.FunctionName)
+			if (op.symbol.type == SymbolTypes.Function)
 			{
 				// Each non-variable argument is replaced in place by a placeholder `$a<pos>`,
 				// found by reference identity. The optimizer then only sees variables, and the
 				// argument is substituted back afterwards. This mutates op's children.
 				foreach (var ch in op.children)
 				{
-					if (ch.symbol.type != SymbolTypes.VariableName)
+					if (ch.symbol.type != SymbolTypes.Variable)
 					{
 						var pos = Utils_II.IndexOf(op.children, ch,
 							new Compiler.CodeFactory.ReferenceExpressionTreeNodeEqualityComparer());
@@ -237,7 +236,7 @@ namespace Quasar.CompMath
 		{
 			switch (var.symbol.type)
 			{
-				case SymbolTypes.VariableName:
+				case SymbolTypes.Variable:
 					break;
 				case SymbolTypes.ArrayIndexer:
 				{
@@ -253,14 +252,12 @@ namespace Quasar.CompMath
 					dict[var.GetVariableName()] = origVar;
 					break;
 				}
-				case SymbolTypes.ArrayRvalue:
 				{
 					var origVar = var;
 					var = HandleDiffWrtArray2ndLevelIndexer(op, var, origVar, contextProvider);
 					dict[var.GetVariableName()] = origVar;
 					break;
 				}
-				case SymbolTypes.RangedIndex:
 				{
 					// A ranged index is accepted only as the root node. Each of its children is
 					// then handled recursively and rewritten in place through ref.

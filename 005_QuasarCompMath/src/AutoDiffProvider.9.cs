@@ -134,7 +134,7 @@ namespace Quasar.CompMath
                     // Only a plain left assignment counts as the first write; a compound
                     // assignment or a read before the first write would leave no allocation to
                     // copy sizes from.
-                    if (assignment.parent == null || !assignment.parent.symbol.IsOperator(OperatorTypes.LeftAssign))
+                    if (assignment.parent == null || !assignment.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         throw new AutoDiffException("Output argument `{0}` must be assigned to.", arg.name);
 
                     if (outArgDims[i] > 0)
@@ -375,7 +375,7 @@ namespace Quasar.CompMath
 
                         switch (op)
                         {
-                            case OperatorTypes.LeftAssign:
+                            case OperatorTypes.OP_ASSIGN:
                             case OperatorTypes.PlusAssign:
                             case OperatorTypes.MinusAssign:
 

@@ -202,17 +202,17 @@ namespace Quasar.CompMath
                                          contextProvider: matchResult.contextProvider, affine: false);
             // When linearity cannot be decided, Yield receives null instead of a constant, so no
             // true or false value is produced.
-            if (isLinear == Validity.Unknown)
+            if (isLinear == Validity.Satisfiable)
                 return Yield(matchResult, null);
-            return Yield(matchResult, ExpressionTreeNodeUtils.MakeConstant(isLinear == Validity.Yes));
+            return Yield(matchResult, ExpressionTreeNodeUtils.MakeConstant(isLinear == Validity.Valid));
         }
         private bool IsAffine(MatchResult matchResult)
         {
             Validity isAffine = IsLinear(a: matchResult.assignments["a"], x: matchResult.assignments["x"], infoCallback: matchResult.infoCallback,
                                          contextProvider: matchResult.contextProvider, affine: true);
-            if (isAffine == Validity.Unknown)
+            if (isAffine == Validity.Satisfiable)
                 return Yield(matchResult, null);
-            return Yield(matchResult, ExpressionTreeNodeUtils.MakeConstant(isAffine == Validity.Yes));
+            return Yield(matchResult, ExpressionTreeNodeUtils.MakeConstant(isAffine == Validity.Valid));
         }
         #endregion
     }

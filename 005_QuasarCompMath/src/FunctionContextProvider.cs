@@ -77,7 +77,7 @@ namespace Quasar.CompMath
         {
             // The function descriptor is stored as the variable's value, and its last-written
             // basic block is the defining instruction's block; definingIns must not be null.
-            this.function.localVariables[name] = new Compiler.VariableInfo(name, new QValue(QValue.Types.FunctionDescriptor, fd), definingIns, null)
+            this.function.localVariables[name] = new Compiler.VariableInfo(name, new QValue(QValue.Types.QVT_FUNCTION, fd), definingIns, null)
             {
                 basicBlockLastWritten = definingIns.BasicBlock
             };

@@ -46,7 +46,7 @@ namespace Quasar.CompMath
             TypelessExpressionTreeNodeEqualityComparer comparer = new TypelessExpressionTreeNodeEqualityComparer();
             flippedSign = false;
 
-            if (!expr.symbol.IsOperator(OperatorTypes.Add) && !expr.symbol.IsOperator(OperatorTypes.Subtract))
+            if (!expr.symbol.IsOperator(OperatorTypes.OP_ADD) && !expr.symbol.IsOperator(OperatorTypes.OP_SUB))
                 return null;
 
             // If the symbol is already the leftmost operand, the expression is returned as it is.

@@ -62,9 +62,9 @@ namespace Quasar.DNN
                 // function call then falls through to ThrowUnsupportedDataType.
                 switch (engine.TypeEnvironment.ScalarType)
                 {
-                    case ScalarTypes.Float: dataType = cudnnDataType.Float; break;
+                    case ScalarTypes.Single: dataType = cudnnDataType.Float; break;
                     case ScalarTypes.Double: dataType = cudnnDataType.Double; break;
-                    case ScalarTypes.HalfFloat: dataType = cudnnDataType.Half; break;
+                    case ScalarTypes.Half: dataType = cudnnDataType.Half; break;
                     default: break;
                 }
                 #endregion
@@ -137,11 +137,11 @@ namespace Quasar.DNN
                 cudnnDataType datatype = cudnnDataType.Float;
                 switch (matrix.elemTypeId)
                 {
-                    case MatrixElemTypeId.Short: datatype = cudnnDataType.Int8; break;
-                    case MatrixElemTypeId.Long: datatype = cudnnDataType.UInt8; break;
-                    case MatrixElemTypeId.Int: datatype = cudnnDataType.Int32; break;
-                    case MatrixElemTypeId.HalfFloat: datatype = cudnnDataType.Half; break;
-                    case MatrixElemTypeId.Float: datatype = cudnnDataType.Float; break;
+                    case MatrixElemTypeId.Int16: datatype = cudnnDataType.Int8; break;
+                    case MatrixElemTypeId.Int64: datatype = cudnnDataType.UInt8; break;
+                    case MatrixElemTypeId.Int32: datatype = cudnnDataType.Int32; break;
+                    case MatrixElemTypeId.Half: datatype = cudnnDataType.Half; break;
+                    case MatrixElemTypeId.Single: datatype = cudnnDataType.Float; break;
                     case MatrixElemTypeId.Double: datatype = cudnnDataType.Double; break;
                     default: break;
                 }
@@ -300,21 +300,21 @@ namespace Quasar.DNN
             object retObj;
             // If the engine does not report its supported platforms, initialization goes ahead
             // anyway. It is skipped only when the report lacks CUDA.
-            if (engine.QueryProperty(EngineProperties.SupportedPlatforms, 0, out retObj))
+            if (engine.QueryProperty(EngineProperties.SupportedPlatformTargets, 0, out retObj))
             {
-                if (!((PlatformTargets)retObj).HasFlag(PlatformTargets.CUDA))
+                if (!((PlatformTargets)retObj).HasFlag(PlatformTargets.NVidia_CUDA))
                     return;
             }
 
             int numStreams = 1;
-            if (engine.QueryProperty(EngineProperties.NumStreams, 0, out retObj))
+            if (engine.QueryProperty(EngineProperties.CUDANumContexts, 0, out retObj))
             {
                 numStreams = (int)retObj;
             }
 
             try
             {
-                engine.QueryProperty(EngineProperties.CudaDevice, 0, out retObj);
+                engine.QueryProperty(EngineProperties.CUDAContext, 0, out retObj);
                 CUDA cuda = (CUDA)retObj;
                 // There is one DNNContext per stream. The index i is passed as deviceId and is
                 // also used to pick the per-stream descriptor in the DNN* descriptor objects.
@@ -322,7 +322,7 @@ namespace Quasar.DNN
 
                 for (int i = 0; i < numStreams; i++)
                 {
-                    engine.QueryProperty(EngineProperties.CudaContext, i, out retObj);
+                    engine.QueryProperty(EngineProperties.CUDAContextHandle, i, out retObj);
                     _contexts[i] = new DNNContext(engine, cuda, (CUcontext)retObj, i);
                 }
 
@@ -362,7 +362,7 @@ namespace Quasar.DNN
 
         internal static CUstream GetStream(ICommand cmd)
         {
-            var stream = cmd.GetStream(PointerTypes.Cuda);
+            var stream = cmd.GetStream(PointerTypes.CUDADevicePointer);
             // A non-CUDA or missing stream becomes a default (null) CUstream, which SetStream
             // ignores.
             return stream is CUstream ? (CUstream)stream : new CUstream();
@@ -375,17 +375,17 @@ namespace Quasar.DNN
             if (pin == null)
                 return new CudaDeviceVariable<T>();
             // The size defaults to -1, which is passed straight to the wrapper.
-            return new CudaDeviceVariable<T>((CUdeviceptr)(ulong)pin.GetPointer(PointerTypes.Cuda).ToInt64(), size);
+            return new CudaDeviceVariable<T>((CUdeviceptr)(ulong)pin.GetPointer(PointerTypes.CUDADevicePointer).ToInt64(), size);
         }
 
         static void CheckMatrixArgAnyDim(DNNContext ctx, QValue a, int argIndex)
         {
             // The argument must be a matrix with a numeric element type. Byte passes this check
             // but maps to Float in GetCudnnDataTypeForMatrix.
-            if (a.type != QValue.Types.Matrix ||
-                (((Matrix)a.value).elemTypeId != MatrixElemTypeId.Short && ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Long &&
-                 ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Int && ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Byte &&
-                 ((Matrix)a.value).elemTypeId != MatrixElemTypeId.HalfFloat && ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Float &&
+            if (a.type != QValue.Types.QVT_MATRIX ||
+                (((Matrix)a.value).elemTypeId != MatrixElemTypeId.Int16 && ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Int64 &&
+                 ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Int32 && ((Matrix)a.value).elemTypeId != MatrixElemTypeId.UInt8 &&
+                 ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Half && ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Single &&
                  ((Matrix)a.value).elemTypeId != MatrixElemTypeId.Double))
             {
                 ThrowDNNException(ctx, "argument {0} should be a matrix!", 1 + argIndex);
@@ -417,7 +417,7 @@ namespace Quasar.DNN
         static void CheckEnumStringVal<T>(DNNContext context, QValue strVal, int argIndex, out T enumVal) where T : struct
         {
             // Parsing ignores case. The error text lists the accepted names in lower case.
-            if (strVal.type != QValue.Types.String || !Enum.TryParse<T>((string)strVal.value, true, out enumVal))
+            if (strVal.type != QValue.Types.QVT_STRING || !Enum.TryParse<T>((string)strVal.value, true, out enumVal))
             {
                 enumVal = default(T);
                 ThrowDNNException(context, "argument {0}: the following values are accepted: '{1}'", 1 + argIndex, string.Join("', '", Enum.GetNames(typeof(T)).Select(v => v.ToLower())));
@@ -426,7 +426,7 @@ namespace Quasar.DNN
 
         static void CheckScalarVal(DNNContext context, QValue alpha, int argIndex, out Double dAlpha)
         {
-            if (alpha.type != QValue.Types.Scalar)
+            if (alpha.type != QValue.Types.QVT_SCALAR)
             {
                 ThrowDNNException(context, "argument {0} should be a scalar value!", 1 + argIndex);
             }
@@ -438,7 +438,7 @@ namespace Quasar.DNN
         static void CheckObject<T>(DNNContext ctx, QValue obj, int argIndex, out T outObj) where T : QObject
         {
             outObj = obj.value as T;
-            if ((obj.type != QValue.Types.Object) || (outObj == null))
+            if ((obj.type != QValue.Types.QVT_UNTYPEDOBJECT) || (outObj == null))
             {
                 // T must carry ClassVisibleAttribute, or this indexing throws when the error
                 // message is built.
@@ -490,12 +490,15 @@ namespace Quasar.DNN
             // The array is read into a local once, so the index below is reduced against one
             // consistent length. The context itself is still read through _contexts.
             DNNContext[] localContexts = _contexts;
+            // run leaves _contexts null when the engine has no CUDA device (or cuDNN failed to start).
+            if (localContexts == null)
+                CoreLibrary.error(functionName + " - cuDNN is not available: no CUDA device was found!");
             IComputationEngine engine = localContexts[0].engine;
 
             object retObj;
 
             //Select correct context
-            if (engine.QueryProperty(EngineProperties.CurrentStream, 0, out retObj))
+            if (engine.QueryProperty(EngineProperties.GPUPreference, 0, out retObj))
             {
                 int currentStream = (int)retObj;
                 // Stream numbers wrap around the available contexts. Example: with 2 contexts,
@@ -523,13 +526,13 @@ namespace Quasar.DNN
             Array arr;
             switch (context.engine.TypeEnvironment.ScalarType)
             {
-                case ScalarTypes.HalfFloat:
+                case ScalarTypes.Half:
                     HalfFloat[] h = new HalfFloat[v.Length];
                     for (int i = 0; i < v.Length; i++)
                         h[i] = new HalfFloat(v[i]);
                     arr = h;
                     break;
-                case ScalarTypes.Float:
+                case ScalarTypes.Single:
                     float[] f = new float[v.Length];
                     for (int i = 0; i < v.Length; i++)
                         f[i] = (float)v[i];
@@ -569,14 +572,14 @@ ver - the current version of cuDNN, or 0 if cuDNN is not available
             object retObj;
 
             //Check only if CUDA platform support is enabled
-            if (ctx.engine.QueryProperty(EngineProperties.SupportedPlatforms, 0, out retObj))
+            if (ctx.engine.QueryProperty(EngineProperties.SupportedPlatformTargets, 0, out retObj))
             {
-                if (!((PlatformTargets)retObj).HasFlag(PlatformTargets.CUDA))
+                if (!((PlatformTargets)retObj).HasFlag(PlatformTargets.NVidia_CUDA))
                     return 0.0;
             }
 
             //Check only if CUDA is supported by device
-            if (ctx.engine.QueryProperty(EngineProperties.CudaDevice, 0, out retObj))
+            if (ctx.engine.QueryProperty(EngineProperties.CUDAContext, 0, out retObj))
             {
                 CUDA cu = (CUDA)retObj;
                 // The value is the compute capability major number, not an SM count. Devices below
@@ -781,10 +784,10 @@ Remarks:
             }
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_DataTensor = ctx.engine.PinObject((Matrix)dX, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
-            using (var rProc_Dy = ctx.engine.PinObject((Matrix)dY, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_filterCoeff = ctx.engine.PinObject((Matrix)filterCoeff, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_DnWorkspace = workspaceMatrix != null ? ctx.engine.PinObject(workspaceMatrix, PinningTargets.Cuda, ReadWriteModes.ReadWrite) : null)
+            using (var rProc_DataTensor = ctx.engine.PinObject((Matrix)dX, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
+            using (var rProc_Dy = ctx.engine.PinObject((Matrix)dY, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_filterCoeff = ctx.engine.PinObject((Matrix)filterCoeff, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_DnWorkspace = workspaceMatrix != null ? ctx.engine.PinObject(workspaceMatrix, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite) : null)
             {
                 cmd.Add(rProc_DataTensor);
                 cmd.Add(rProc_Dy);
@@ -963,10 +966,10 @@ convDesc - a convolution descriptor, providing more parameters for the convoluti
             }
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dY = ctx.engine.PinObject((Matrix)dY, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_filter = ctx.engine.PinObject((Matrix)dW, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
-            using (var rProc_Workspace = workspaceMatrix != null ? ctx.engine.PinObject(workspaceMatrix, PinningTargets.Cuda, ReadWriteModes.ReadWrite) : null)
+            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dY = ctx.engine.PinObject((Matrix)dY, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_filter = ctx.engine.PinObject((Matrix)dW, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
+            using (var rProc_Workspace = workspaceMatrix != null ? ctx.engine.PinObject(workspaceMatrix, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite) : null)
             {
 
                 cmd.Add(rProc_X);
@@ -1059,8 +1062,8 @@ Remarks:
             SizeAssertion(ctx, size(dB, 0) == 1 && size(dB, 1) == size(dY, 1) && size(dB, 2) == 1 && size(dB, 3) == 1, "B argument should be a cube of size 1xCx1x1!");
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_dY_DataTensor = ctx.engine.PinObject((Matrix)dY, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dB_FilterTensor = ctx.engine.PinObject((Matrix)dB, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
+            using (var rProc_dY_DataTensor = ctx.engine.PinObject((Matrix)dY, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dB_FilterTensor = ctx.engine.PinObject((Matrix)dB, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
             {
 
                 cmd.Add(rProc_dY_DataTensor);
@@ -1144,8 +1147,8 @@ Remarks:
             var dstDesc = ctx.GetTensorDescriptorForMatrix((Matrix)dst, cudnnTensorFormat.NCHW);
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_src = ctx.engine.PinObject((Matrix)src, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dst = ctx.engine.PinObject((Matrix)dst, PinningTargets.Cuda, beta != 0 ? ReadWriteModes.ReadWrite : ReadWriteModes.WriteOnly))
+            using (var rProc_src = ctx.engine.PinObject((Matrix)src, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dst = ctx.engine.PinObject((Matrix)dst, PinningTargets.SingleCUDA, beta != 0 ? ReadWriteModes.ReadWrite : ReadWriteModes.WriteOnly))
             {
                 cmd.Add(rProc_src);
                 cmd.Add(rProc_dst);
@@ -1231,9 +1234,9 @@ Remarks:
             var dxDesc = ctx.GetTensorDescriptorForMatrix((Matrix)dX, cudnnTensorFormat.NCHW);
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_y = ctx.engine.PinObject((Matrix)Y, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dy = ctx.engine.PinObject((Matrix)dY, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dx = ctx.engine.PinObject((Matrix)dX, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
+            using (var rProc_y = ctx.engine.PinObject((Matrix)Y, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dy = ctx.engine.PinObject((Matrix)dY, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dx = ctx.engine.PinObject((Matrix)dX, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
             {
                 cmd.Add(rProc_y);
                 cmd.Add(rProc_dy);
@@ -1376,8 +1379,8 @@ Remarks:
             var yDesc = ctx.GetTensorDescriptorForMatrix((Matrix)Y, poolingDescObj._dataTensorformat);
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_Y = ctx.engine.PinObject((Matrix)Y, PinningTargets.Cuda, beta == 0 ? ReadWriteModes.WriteOnly : ReadWriteModes.ReadWrite))
-            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
+            using (var rProc_Y = ctx.engine.PinObject((Matrix)Y, PinningTargets.SingleCUDA, beta == 0 ? ReadWriteModes.WriteOnly : ReadWriteModes.ReadWrite))
+            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
             {
                 cmd.Add(rProc_Y);
                 cmd.Add(rProc_X);
@@ -1472,10 +1475,10 @@ Remarks:
             var outdyDesc = ctx.GetTensorDescriptorForMatrix((Matrix)dY, poolingDescObj._dataTensorformat);
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_Y = ctx.engine.PinObject((Matrix)Y, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dY = ctx.engine.PinObject((Matrix)dY, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
-            using (var rProc_dX = ctx.engine.PinObject((Matrix)dX, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
+            using (var rProc_Y = ctx.engine.PinObject((Matrix)Y, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dY = ctx.engine.PinObject((Matrix)dY, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
+            using (var rProc_dX = ctx.engine.PinObject((Matrix)dX, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
             {
                 cmd.Add(rProc_Y);
                 cmd.Add(rProc_dY);
@@ -1556,8 +1559,8 @@ activationDesc - the activation descriptor to be used providing extra parameters
             var yDesc = ctx.GetTensorDescriptorForMatrix((Matrix)Y, activObj._dataTensorformat);
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_Y = ctx.engine.PinObject((Matrix)Y, PinningTargets.Cuda, beta == 0 ? ReadWriteModes.WriteOnly : ReadWriteModes.ReadWrite))
+            using (var rProc_X = ctx.engine.PinObject((Matrix)X, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_Y = ctx.engine.PinObject((Matrix)Y, PinningTargets.SingleCUDA, beta == 0 ? ReadWriteModes.WriteOnly : ReadWriteModes.ReadWrite))
             {
                 cmd.Add(rProc_X);
                 cmd.Add(rProc_Y);
@@ -1651,10 +1654,10 @@ activationDesc - the activation descriptor to be used providing extra parameters
 
 
             using (ICommand cmd = ctx.engine.CreateCommand())
-            using (var rProc_y = ctx.engine.PinObject((Matrix)Y, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_dy = ctx.engine.PinObject((Matrix)dY, PinningTargets.Cuda, ReadWriteModes.ReadOnly))
-            using (var rProc_x = ctx.engine.PinObject((Matrix)X, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
-            using (var rProc_dx = ctx.engine.PinObject((Matrix)dX, PinningTargets.Cuda, ReadWriteModes.ReadWrite))
+            using (var rProc_y = ctx.engine.PinObject((Matrix)Y, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_dy = ctx.engine.PinObject((Matrix)dY, PinningTargets.SingleCUDA, ReadWriteModes.ReadOnly))
+            using (var rProc_x = ctx.engine.PinObject((Matrix)X, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
+            using (var rProc_dx = ctx.engine.PinObject((Matrix)dX, PinningTargets.SingleCUDA, ReadWriteModes.ReadWrite))
             {
                 cmd.Add(rProc_y);
                 cmd.Add(rProc_dy);

@@ -26,14 +26,14 @@ namespace Quasar.HyperionEngine
                 // decides the result (true for OR, false for AND), the result is pushed and the
                 // handle is never evaluated.
                 if (a.type == QValue.Types.ObjectHandle) {
-                    if (op == OperatorTypes.LogicalAND || op == OperatorTypes.LogicalOR) {
+                    if (op == OperatorTypes.OP_LOG_AND || op == OperatorTypes.OP_LOG_OR) {
                         if (b.type == QValue.Types.Double) {
                             // Convert.ToBoolean treats any nonzero double as true. The result is
                             // therefore 1.0 for a true OR and 0.0 for a false AND, whatever a
                             // would have been.
-                            if (Convert.ToBoolean(b.value) == (op == OperatorTypes.LogicalOR)) {
+                            if (Convert.ToBoolean(b.value) == (op == OperatorTypes.OP_LOG_OR)) {
                                 c.type = QValue.Types.Double;
-                                c.value = (op == OperatorTypes.LogicalOR) ? 1.0 : 0.0;
+                                c.value = (op == OperatorTypes.OP_LOG_OR) ? 1.0 : 0.0;
                                 stack.Push(c);
                                 b.Dispose(); a.Dispose();
                                 return;
@@ -67,22 +67,22 @@ namespace Quasar.HyperionEngine
                         double val1 = (double)b.value, val2 = (double)a.value;
                         c.type = QValue.Types.Double;
                         switch (op) {
-                            case OperatorTypes.Add: c.value = val1 + val2; break;
-                            case OperatorTypes.Subtract: c.value = val1 - val2; break;
-                            case OperatorTypes.DotMultiply: c.value = val1 * val2; break;
-                            case OperatorTypes.DotDivide: c.value = val1 / val2; break;
-                            case OperatorTypes.DotPower: c.value = Math.Pow(val1, val2); break;
-                            case OperatorTypes.LessThan: c.value = (val1 < val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.LessOrEqualThan: c.value = (val1 <= val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.GreaterThan: c.value = (val1 > val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.GreaterOrEqualThan: c.value = (val1 >= val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.Equal: c.value = (val1 == val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.Unequal: c.value = (val1 != val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
+                            case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = val1 * val2; break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = val1 / val2; break;
+                            case OperatorTypes.OP_PW_POW: c.value = Math.Pow(val1, val2); break;
+                            case OperatorTypes.OP_LESS: c.value = (val1 < val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_LESSOREQ: c.value = (val1 <= val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_GREATER: c.value = (val1 > val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_GREATEROREQ: c.value = (val1 >= val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_EQUAL: c.value = (val1 == val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.value = (val1 != val2) ? 1.0 : 0.0; break;
                             // LogicalAND and LogicalOR are not short-circuited here. Both scalars
                             // are already evaluated at this point.
-                            case OperatorTypes.LogicalAND: c.value = (Convert.ToBoolean(val1) & Convert.ToBoolean(val2)) ? 1.0 : 0.0; break;
-                            case OperatorTypes.LogicalOR: c.value = (Convert.ToBoolean(val1) | Convert.ToBoolean(val2)) ? 1.0 : 0.0; break;
-                            case OperatorTypes.LogicalXOR: c.value = (Convert.ToBoolean(val1) ^ Convert.ToBoolean(val2)) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_LOG_AND: c.value = (Convert.ToBoolean(val1) & Convert.ToBoolean(val2)) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_LOG_OR: c.value = (Convert.ToBoolean(val1) | Convert.ToBoolean(val2)) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_LOG_XOR: c.value = (Convert.ToBoolean(val1) ^ Convert.ToBoolean(val2)) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         } break;
                     }
@@ -96,32 +96,32 @@ namespace Quasar.HyperionEngine
                         c.type = QValue.Types.ComputationalMatrix;
                         switch (op) {
                             #region binary-standard
-                            case OperatorTypes.Add: c.value = CreateMatrix((Matrix)val1 + val2); break;
-                            case OperatorTypes.Subtract: c.value = CreateMatrix((Matrix)val1 - val2); break;
-                            case OperatorTypes.DotMultiply: c.value = CreateMatrix((Matrix)val1 * val2); break;
-                            case OperatorTypes.DotDivide: c.value = CreateMatrix((Matrix)val1 / val2); break;
-                            case OperatorTypes.DotPower: c.value = CreateMatrix((Matrix)val1 ^ val2); break;
+                            case OperatorTypes.OP_ADD: c.value = CreateMatrix((Matrix)val1 + val2); break;
+                            case OperatorTypes.OP_SUB: c.value = CreateMatrix((Matrix)val1 - val2); break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = CreateMatrix((Matrix)val1 * val2); break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = CreateMatrix((Matrix)val1 / val2); break;
+                            case OperatorTypes.OP_PW_POW: c.value = CreateMatrix((Matrix)val1 ^ val2); break;
                             #endregion
                             #region binary-inplace
-                            case OperatorTypes.InplaceAdd: c.value = CreateMatrix(val1.inplace_Add(val2)); break;
-                            case OperatorTypes.InplaceSubtract: c.value = CreateMatrix(val1.inplace_Subtract(val2)); break;
-                            case OperatorTypes.InplaceMultiply:
-                            case OperatorTypes.InplaceDotMultiply: c.value = CreateMatrix(val1.inplace_Multiply(val2)); break;
-                            case OperatorTypes.InplaceDivide:
-                            case OperatorTypes.InplaceDotDivide: c.value = CreateMatrix(val1.inplace_Divide(val2)); break;
-                            case OperatorTypes.InplaceDotPow: c.value = CreateMatrix(val1.inplace_PointwisePow(val2)); break;
+                            case OperatorTypes.OP_ADD_ASSIGN: c.value = CreateMatrix(val1.inplace_Add(val2)); break;
+                            case OperatorTypes.OP_SUB_ASSIGN: c.value = CreateMatrix(val1.inplace_Subtract(val2)); break;
+                            case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                            case OperatorTypes.OP_PW_MULTIPLY_ASSIGN: c.value = CreateMatrix(val1.inplace_Multiply(val2)); break;
+                            case OperatorTypes.OP_DIVIDE_ASSIGN:
+                            case OperatorTypes.OP_PW_DIVIDE_ASSIGN: c.value = CreateMatrix(val1.inplace_Divide(val2)); break;
+                            case OperatorTypes.OP_PW_POW_ASSIGN: c.value = CreateMatrix(val1.inplace_PointwisePow(val2)); break;
                             #endregion
                             #region comparison
-                            case OperatorTypes.LessThan: c.value = CreateMatrix(((Matrix)val1 < val2)); break;
-                            case OperatorTypes.LessOrEqualThan: c.value = CreateMatrix(((Matrix)val1 <= val2)); break;
-                            case OperatorTypes.GreaterThan: c.value = CreateMatrix(((Matrix)val1 > val2)); break;
-                            case OperatorTypes.GreaterOrEqualThan: c.value = CreateMatrix(((Matrix)val1 >= val2)); break;
-                            case OperatorTypes.Equal: c.value = CreateMatrix(Matrix.Eq((Matrix)val1, val2)); break;
-                            case OperatorTypes.Unequal: c.value = CreateMatrix(Matrix.Neq((Matrix)val1, val2)); break;
+                            case OperatorTypes.OP_LESS: c.value = CreateMatrix(((Matrix)val1 < val2)); break;
+                            case OperatorTypes.OP_LESSOREQ: c.value = CreateMatrix(((Matrix)val1 <= val2)); break;
+                            case OperatorTypes.OP_GREATER: c.value = CreateMatrix(((Matrix)val1 > val2)); break;
+                            case OperatorTypes.OP_GREATEROREQ: c.value = CreateMatrix(((Matrix)val1 >= val2)); break;
+                            case OperatorTypes.OP_EQUAL: c.value = CreateMatrix(Matrix.Eq((Matrix)val1, val2)); break;
+                            case OperatorTypes.OP_NOTEQUAL: c.value = CreateMatrix(Matrix.Neq((Matrix)val1, val2)); break;
                             // Scalar-first order is used for the logical operators. This does not
                             // change the result because AND and OR are symmetric.
-                            case OperatorTypes.LogicalAND: c.value = CreateMatrix(val2 & (Matrix)val1); break;
-                            case OperatorTypes.LogicalOR: c.value = CreateMatrix(val2 | (Matrix)val1); break;
+                            case OperatorTypes.OP_LOG_AND: c.value = CreateMatrix(val2 & (Matrix)val1); break;
+                            case OperatorTypes.OP_LOG_OR: c.value = CreateMatrix(val2 | (Matrix)val1); break;
                             #endregion
                         } break;
                     }
@@ -133,25 +133,25 @@ namespace Quasar.HyperionEngine
                         c.type = QValue.Types.ComputationalMatrix;
                         switch (op) {
                             #region binary-standard
-                            case OperatorTypes.Add: c.value = CreateMatrix((Matrix)val2 + val1); break;
+                            case OperatorTypes.OP_ADD: c.value = CreateMatrix((Matrix)val2 + val1); break;
                             // Subtraction is not commutative, so the scalar stays on the left. An
                             // example is 5 - [1 2] = [4 3].
-                            case OperatorTypes.Subtract: c.value = CreateMatrix(val1 - (Matrix)val2); break;
-                            case OperatorTypes.DotMultiply: c.value = CreateMatrix((Matrix)val2 * val1); break;
+                            case OperatorTypes.OP_SUB: c.value = CreateMatrix(val1 - (Matrix)val2); break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = CreateMatrix((Matrix)val2 * val1); break;
                             // Division is not commutative either, so the scalar stays on the left.
                             // An example is 6 ./ [2 3] = [3 2].
-                            case OperatorTypes.DotDivide: c.value = CreateMatrix(val1 / (Matrix)val2); break;
-                            case OperatorTypes.DotPower: c.value = CreateMatrix(val1 ^ (Matrix)val2); break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = CreateMatrix(val1 / (Matrix)val2); break;
+                            case OperatorTypes.OP_PW_POW: c.value = CreateMatrix(val1 ^ (Matrix)val2); break;
                             #endregion
                             #region binary-comparison
-                            case OperatorTypes.LessThan: c.value = CreateMatrix((val1 < (Matrix)val2)); break;
-                            case OperatorTypes.LessOrEqualThan: c.value = CreateMatrix((val1 <= (Matrix)val2)); break;
-                            case OperatorTypes.GreaterThan: c.value = CreateMatrix((val1 > (Matrix)val2)); break;
-                            case OperatorTypes.GreaterOrEqualThan: c.value = CreateMatrix((val1 >= (Matrix)val2)); break;
-                            case OperatorTypes.Equal: c.value = CreateMatrix(Matrix.Eq(val1, (Matrix)val2)); break;
-                            case OperatorTypes.Unequal: c.value = CreateMatrix(Matrix.Neq(val1, (Matrix)val2)); break;
-                            case OperatorTypes.LogicalAND: c.value = CreateMatrix(val1 & (Matrix)val2); break;
-                            case OperatorTypes.LogicalOR: c.value = CreateMatrix(val1 | (Matrix)val2); break;
+                            case OperatorTypes.OP_LESS: c.value = CreateMatrix((val1 < (Matrix)val2)); break;
+                            case OperatorTypes.OP_LESSOREQ: c.value = CreateMatrix((val1 <= (Matrix)val2)); break;
+                            case OperatorTypes.OP_GREATER: c.value = CreateMatrix((val1 > (Matrix)val2)); break;
+                            case OperatorTypes.OP_GREATEROREQ: c.value = CreateMatrix((val1 >= (Matrix)val2)); break;
+                            case OperatorTypes.OP_EQUAL: c.value = CreateMatrix(Matrix.Eq(val1, (Matrix)val2)); break;
+                            case OperatorTypes.OP_NOTEQUAL: c.value = CreateMatrix(Matrix.Neq(val1, (Matrix)val2)); break;
+                            case OperatorTypes.OP_LOG_AND: c.value = CreateMatrix(val1 & (Matrix)val2); break;
+                            case OperatorTypes.OP_LOG_OR: c.value = CreateMatrix(val1 | (Matrix)val2); break;
                             #endregion
                         } break;
                     }
@@ -166,28 +166,28 @@ namespace Quasar.HyperionEngine
                         c.type = QValue.Types.ComputationalMatrix;
                         switch (op) {
                             #region binary-standard
-                            case OperatorTypes.Add: c.value = CreateMatrix((Matrix)val1 + (Matrix)val2); break;
-                            case OperatorTypes.Subtract: c.value = CreateMatrix((Matrix)val1 - (Matrix)val2); break;
-                            case OperatorTypes.DotMultiply: c.value = CreateMatrix((Matrix)val1 * (Matrix)val2); break;
-                            case OperatorTypes.DotDivide: c.value = CreateMatrix((Matrix)val1 / (Matrix)val2); break;
-                            case OperatorTypes.DotPower: c.value = CreateMatrix((Matrix)val1 ^ (Matrix)val2); break;
+                            case OperatorTypes.OP_ADD: c.value = CreateMatrix((Matrix)val1 + (Matrix)val2); break;
+                            case OperatorTypes.OP_SUB: c.value = CreateMatrix((Matrix)val1 - (Matrix)val2); break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = CreateMatrix((Matrix)val1 * (Matrix)val2); break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = CreateMatrix((Matrix)val1 / (Matrix)val2); break;
+                            case OperatorTypes.OP_PW_POW: c.value = CreateMatrix((Matrix)val1 ^ (Matrix)val2); break;
                             #endregion
                             #region binary-inplace
-                            case OperatorTypes.InplaceAdd: c.value = CreateMatrix(val1.inplace_Add((Matrix)val2)); break;
-                            case OperatorTypes.InplaceSubtract: c.value = CreateMatrix(val1.inplace_Subtract((Matrix)val2)); break;
-                            case OperatorTypes.InplaceDotMultiply: c.value = CreateMatrix(val1.inplace_Multiply((Matrix)val2)); break;
-                            case OperatorTypes.InplaceDotDivide: c.value = CreateMatrix(val1.inplace_Divide((Matrix)val2)); break;
-                            case OperatorTypes.InplaceDotPow: c.value = CreateMatrix(val1.inplace_PointwisePow((Matrix)val2)); break;
+                            case OperatorTypes.OP_ADD_ASSIGN: c.value = CreateMatrix(val1.inplace_Add((Matrix)val2)); break;
+                            case OperatorTypes.OP_SUB_ASSIGN: c.value = CreateMatrix(val1.inplace_Subtract((Matrix)val2)); break;
+                            case OperatorTypes.OP_PW_MULTIPLY_ASSIGN: c.value = CreateMatrix(val1.inplace_Multiply((Matrix)val2)); break;
+                            case OperatorTypes.OP_PW_DIVIDE_ASSIGN: c.value = CreateMatrix(val1.inplace_Divide((Matrix)val2)); break;
+                            case OperatorTypes.OP_PW_POW_ASSIGN: c.value = CreateMatrix(val1.inplace_PointwisePow((Matrix)val2)); break;
                             #endregion
                             #region binary-comparison
-                            case OperatorTypes.LessThan: c.value = CreateMatrix(((Matrix)val1 < (Matrix)val2)); break;
-                            case OperatorTypes.LessOrEqualThan: c.value = CreateMatrix(((Matrix)val1 <= (Matrix)val2)); break;
-                            case OperatorTypes.GreaterThan: c.value = CreateMatrix(((Matrix)val1 > (Matrix)val2)); break;
-                            case OperatorTypes.GreaterOrEqualThan: c.value = CreateMatrix(((Matrix)val1 >= (Matrix)val2)); break;
-                            case OperatorTypes.Equal: c.value = CreateMatrix(Matrix.Eq((Matrix)val1, (Matrix)val2)); break;
-                            case OperatorTypes.Unequal: c.value = CreateMatrix(Matrix.Neq((Matrix)val1, (Matrix)val2)); break;
-                            case OperatorTypes.LogicalAND: c.value = CreateMatrix((Matrix)val1 & (Matrix)val2); break;
-                            case OperatorTypes.LogicalOR: c.value = CreateMatrix((Matrix)val1 | (Matrix)val2); break;
+                            case OperatorTypes.OP_LESS: c.value = CreateMatrix(((Matrix)val1 < (Matrix)val2)); break;
+                            case OperatorTypes.OP_LESSOREQ: c.value = CreateMatrix(((Matrix)val1 <= (Matrix)val2)); break;
+                            case OperatorTypes.OP_GREATER: c.value = CreateMatrix(((Matrix)val1 > (Matrix)val2)); break;
+                            case OperatorTypes.OP_GREATEROREQ: c.value = CreateMatrix(((Matrix)val1 >= (Matrix)val2)); break;
+                            case OperatorTypes.OP_EQUAL: c.value = CreateMatrix(Matrix.Eq((Matrix)val1, (Matrix)val2)); break;
+                            case OperatorTypes.OP_NOTEQUAL: c.value = CreateMatrix(Matrix.Neq((Matrix)val1, (Matrix)val2)); break;
+                            case OperatorTypes.OP_LOG_AND: c.value = CreateMatrix((Matrix)val1 & (Matrix)val2); break;
+                            case OperatorTypes.OP_LOG_OR: c.value = CreateMatrix((Matrix)val1 | (Matrix)val2); break;
                             #endregion
                         }
                         break;
@@ -197,15 +197,15 @@ namespace Quasar.HyperionEngine
                         Complex val1 = (Complex)b.value, val2 = (Complex)a.value;
                         c.type = QValue.Types.Complex;
                         switch (op) {
-                            case OperatorTypes.Add: c.value = val1 + val2; break;
-                            case OperatorTypes.Subtract: c.value = val1 - val2; break;
-                            case OperatorTypes.DotMultiply: c.value = val1 * val2; break;
-                            case OperatorTypes.DotDivide: c.value = val1 / val2; break;
-                            case OperatorTypes.DotPower: c.value = Math2.Pow(val1, val2); break;
+                            case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
+                            case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = val1 * val2; break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = val1 / val2; break;
+                            case OperatorTypes.OP_PW_POW: c.value = Math2.Pow(val1, val2); break;
                             // Equality on complex values produces a real 0/1 double, not a complex
                             // result, so the type is overwritten.
-                            case OperatorTypes.Equal: c.type = QValue.Types.Double; c.value = (val1 == val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.Unequal: c.type = QValue.Types.Double; c.value = (val1 != val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.Double; c.value = (val1 == val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.Double; c.value = (val1 != val2) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         }
                         break;
@@ -215,15 +215,15 @@ namespace Quasar.HyperionEngine
                         Complex val1 = (Complex)b.value; double val2 = (double)a.value;
                         c.type = QValue.Types.Complex;
                         switch (op) {
-                            case OperatorTypes.Add: c.value = val1 + val2; break;
-                            case OperatorTypes.Subtract: c.value = val1 - val2; break;
-                            case OperatorTypes.DotMultiply: c.value = val1 * val2; break;
-                            case OperatorTypes.DotDivide: c.value = val1 / val2; break;
+                            case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
+                            case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = val1 * val2; break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = val1 / val2; break;
                             // The double is wrapped in a Complex so that Math2.Pow gets two
                             // complex arguments.
-                            case OperatorTypes.DotPower: c.value = Math2.Pow(val1, new Complex(val2)); break;
-                            case OperatorTypes.Equal: c.type = QValue.Types.Double; c.value = (val1 == val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.Unequal: c.type = QValue.Types.Double; c.value = (val1 != val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_PW_POW: c.value = Math2.Pow(val1, new Complex(val2)); break;
+                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.Double; c.value = (val1 == val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.Double; c.value = (val1 != val2) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         }
                         break;
@@ -233,16 +233,16 @@ namespace Quasar.HyperionEngine
                         double val1 = (double)b.value; Complex val2 = (Complex)a.value;
                         c.type = QValue.Types.Complex;
                         switch (op) {
-                            case OperatorTypes.Add: c.value = val2 + val1; break;
+                            case OperatorTypes.OP_ADD: c.value = val2 + val1; break;
                             // The double stays on the left for Subtract, DotDivide and DotPower
                             // because these operators are not commutative. Add and DotMultiply may
                             // swap the order.
-                            case OperatorTypes.Subtract: c.value = val1 - val2; break;
-                            case OperatorTypes.DotMultiply: c.value = val2 * val1; break;
-                            case OperatorTypes.DotDivide: c.value = val1 / val2; break;
-                            case OperatorTypes.DotPower: c.value = Math2.Pow(new Complex(val1), val2); break;
-                            case OperatorTypes.Equal: c.type = QValue.Types.Double; c.value = (val2 == val1) ? 1.0 : 0.0; break;
-                            case OperatorTypes.Unequal: c.type = QValue.Types.Double; c.value = (val2 != val1) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
+                            case OperatorTypes.OP_PW_MULTIPLY: c.value = val2 * val1; break;
+                            case OperatorTypes.OP_PW_DIVIDE: c.value = val1 / val2; break;
+                            case OperatorTypes.OP_PW_POW: c.value = Math2.Pow(new Complex(val1), val2); break;
+                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.Double; c.value = (val2 == val1) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.Double; c.value = (val2 != val1) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         }
                         break;
@@ -274,12 +274,12 @@ namespace Quasar.HyperionEngine
                         string val1 = (string)b.value, val2 = (string)a.value;
                         c.type = QValue.Types.String;
                         switch (op) {
-                            case OperatorTypes.Add: c.value = val1 + val2; break;
+                            case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
                             // Equal and Unequal replace c with a boolean QValue, so the String
                             // type set above applies only to concatenation. String comparison is
                             // ordinal and case-sensitive.
-                            case OperatorTypes.Equal: c = new QValue(val1.Equals(val2)); break;
-                            case OperatorTypes.Unequal: c = new QValue(!val1.Equals(val2)); break;
+                            case OperatorTypes.OP_EQUAL: c = new QValue(val1.Equals(val2)); break;
+                            case OperatorTypes.OP_NOTEQUAL: c = new QValue(!val1.Equals(val2)); break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         } break;
                     }
@@ -298,8 +298,8 @@ namespace Quasar.HyperionEngine
                         switch (op) {
                             // Equality between object handles means reference identity. Two
                             // distinct instances with equal fields compare unequal.
-                            case OperatorTypes.Equal: c = new QValue(object.ReferenceEquals(b.value, a.value)); break;
-                            case OperatorTypes.Unequal: c = new QValue(!object.ReferenceEquals(b.value, a.value)); break;
+                            case OperatorTypes.OP_EQUAL: c = new QValue(object.ReferenceEquals(b.value, a.value)); break;
+                            case OperatorTypes.OP_NOTEQUAL: c = new QValue(!object.ReferenceEquals(b.value, a.value)); break;
                             default:
                                 // For other operators, b's type decides which object overload is
                                 // used. a is cast to the same object kind.
@@ -318,8 +318,8 @@ namespace Quasar.HyperionEngine
                         switch (op) {
                             // Unlike case 21, this uses object.Equals, so the value's own Equals
                             // override decides the result.
-                            case OperatorTypes.Equal: c = new QValue(object.Equals(b.value, a.value)); break;
-                            case OperatorTypes.Unequal: c = new QValue(!object.Equals(b.value, a.value)); break;
+                            case OperatorTypes.OP_EQUAL: c = new QValue(object.Equals(b.value, a.value)); break;
+                            case OperatorTypes.OP_NOTEQUAL: c = new QValue(!object.Equals(b.value, a.value)); break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         } break;
                     }
@@ -356,7 +356,7 @@ namespace Quasar.HyperionEngine
                             // unrelated types yields false. Two matrices are the exception and
                             // raise an error instead, since their comparison was expected to be
                             // handled above.
-                            case OperatorTypes.Equal:
+                            case OperatorTypes.OP_EQUAL:
                                 if (b.type == QValue.Types.ComputationalMatrix && a.type == QValue.Types.ComputationalMatrix)
                                     throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                                 else {
@@ -365,7 +365,7 @@ namespace Quasar.HyperionEngine
                                 }
                             // The same rule applies to Unequal: unrelated types yield true, and
                             // two matrices raise an error.
-                            case OperatorTypes.Unequal:
+                            case OperatorTypes.OP_NOTEQUAL:
                                 if (b.type == QValue.Types.ComputationalMatrix && a.type == QValue.Types.ComputationalMatrix)
                                     throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                                 else {
@@ -385,7 +385,7 @@ namespace Quasar.HyperionEngine
     #endregion
 
     #region Standard non-binary operators.
-            else if (op == OperatorTypes.Multiply) {
+            else if (op == OperatorTypes.OP_MULTIPLY) {
                 // Matrix product, as distinct from DotMultiply. Both operands are evaluated with
                 // PopValue, and the right operand is still popped first.
                 QValue a = stack.PopValue(), b = stack.PopValue(), c = new QValue();
@@ -509,7 +509,7 @@ namespace Quasar.HyperionEngine
                 b.Dispose(); a.Dispose();
                 stack.Push(c);
             }
-            else if (op == OperatorTypes.Divide) {
+            else if (op == OperatorTypes.OP_DIVIDE) {
                 QValue a = stack.PopValue(), b = stack.PopValue(), c = new QValue();
                 switch (binary_op_lut[(int)b.type, (int)a.type]) {
                     case 1: { // (int)double / (int)double -> (int)double
@@ -589,7 +589,7 @@ namespace Quasar.HyperionEngine
                 b.Dispose(); a.Dispose();
                 stack.Push(c);
             }
-            else if (op == OperatorTypes.Power) {
+            else if (op == OperatorTypes.OP_POW) {
                 QValue a = stack.PopValue(), b = stack.PopValue(), c = new QValue();
                 switch (binary_op_lut[(int)b.type, (int)a.type]) {
                     case 1: { // (int)double ^ (int)double -> (int)double
@@ -611,7 +611,7 @@ namespace Quasar.HyperionEngine
                 b.Dispose(); a.Dispose();
                 stack.Push(c);
             }
-            else if (op == OperatorTypes.InplaceMultiply || op == OperatorTypes.InplaceDivide || op == OperatorTypes.InplacePower) {
+            else if (op == OperatorTypes.OP_MULTIPLY_ASSIGN || op == OperatorTypes.OP_DIVIDE_ASSIGN || op == OperatorTypes.OP_POW_ASSIGN) {
                 // In-place multiply, divide and power have no CPU path at all.
                 QValue a = stack.PopValue(), b = stack.PopValue();
                 // Only the reduction engine handles these operations
@@ -625,7 +625,7 @@ namespace Quasar.HyperionEngine
                 b.Dispose(); a.Dispose();
                 throw OperatorNotImplemented(op, typeNames);
             }
-            else if (op == OperatorTypes.Negate) {
+            else if (op == OperatorTypes.OP_NEGATE) {
                 QValue val = stack.PopValue(), res;
                 switch (val.type) {
                     case QValue.Types.ComputationalMatrix: {
@@ -645,15 +645,15 @@ namespace Quasar.HyperionEngine
                     case QValue.Types.Cell: {
                         // A cell is negated by computing 0 - x element by element through the
                         // recursive cell operation.
-                        res = Quasar.Computations.CoreLibrary.RecursiveCellMatrixOperation((QValue)0, (Matrix)val, OperatorTypes.Subtract); break;
+                        res = Quasar.Computations.CoreLibrary.RecursiveCellMatrixOperation((QValue)0, (Matrix)val, OperatorTypes.OP_SUB); break;
                     }
                     case QValue.Types.ClassInstance: {
                         // An object is negated as 0 - x through its own Subtract operator, so it
                         // must support subtraction with a scalar on the left.
-                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)0, (QObject)val.value, OperatorTypes.Subtract); break;
+                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)0, (QObject)val.value, OperatorTypes.OP_SUB); break;
                     }
                     case QValue.Types.TypedClassInstance: {
-                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)0, (QTypedObject)val.value, OperatorTypes.Subtract); break;
+                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)0, (QTypedObject)val.value, OperatorTypes.OP_SUB); break;
                     }
                     default:
                         // First we check whether the reduction engine can handle the operation
@@ -665,7 +665,7 @@ namespace Quasar.HyperionEngine
                 }
                 val.Dispose(); stack.Push(res);
             }
-            else if (op == OperatorTypes.LogicalNOT) {
+            else if (op == OperatorTypes.OP_INVERT) {
                 QValue val = stack.PopValue(), res;
                 switch (val.type) {
                     case QValue.Types.ComputationalMatrix: {
@@ -681,15 +681,15 @@ namespace Quasar.HyperionEngine
                     }
                     case QValue.Types.Cell: {
                         // Logical NOT on a cell is computed as 1 XOR x for each element.
-                        res = Quasar.Computations.CoreLibrary.RecursiveCellMatrixOperation((QValue)1, (Matrix)val, OperatorTypes.LogicalXOR); break;
+                        res = Quasar.Computations.CoreLibrary.RecursiveCellMatrixOperation((QValue)1, (Matrix)val, OperatorTypes.OP_LOG_XOR); break;
                     }
                     case QValue.Types.ClassInstance: {
                         // Objects are negated logically as 1 XOR x, so the class must support
                         // LogicalXOR with a scalar on the left.
-                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)1, (QObject)val.value, OperatorTypes.LogicalXOR); break;
+                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)1, (QObject)val.value, OperatorTypes.OP_LOG_XOR); break;
                     }
                     case QValue.Types.TypedClassInstance: {
-                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)1, (QTypedObject)val.value, OperatorTypes.LogicalXOR); break;
+                        res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)1, (QTypedObject)val.value, OperatorTypes.OP_LOG_XOR); break;
                     }
                     default:
                         // First we check whether the reduction engine can handle the operation
@@ -701,10 +701,10 @@ namespace Quasar.HyperionEngine
                 }
                 val.Dispose(); stack.Push(res);
             }
-            else if (op == OperatorTypes.Inc || op == OperatorTypes.Dec) {
-                // Range construction. For Inc the stack holds from, step and to, with to on top.
-                // For Dec only from and to are popped, and the step is fixed at 1.0.
-                QValue to = stack.PopValue(), step = (op == OperatorTypes.Inc) ? stack.PopValue() : new QValue(1.0), from = stack.PopValue(), res = new QValue();
+            else if (op == OperatorTypes.OP_DOTDOTDOT || op == OperatorTypes.OP_DOTDOT) {
+                // Range construction. For dotdotdot the stack holds from, step and to, with to on top.
+                // For dotdot only from and to are popped, and the step is fixed at 1.0.
+                QValue to = stack.PopValue(), step = (op == OperatorTypes.OP_DOTDOTDOT) ? stack.PopValue() : new QValue(1.0), from = stack.PopValue(), res = new QValue();
                 if (from.type == QValue.Types.Double && to.type == QValue.Types.Double && step.type == QValue.Types.Double) {
                     // The element count is computed as truncate((to - from) / step + 1). For
                     // example, from 1 to 10 with step 2 gives 9/2 + 1 = 5.5, so n = 5. A negative
@@ -715,8 +715,8 @@ namespace Quasar.HyperionEngine
                     // declines.
                     if (n > VECX_THRESHOLD || (n > 16 && globalSchedulingQueue != null)) {
                         // Compute on Hyperion
-                        if (rre.ApplyOperator(OperatorTypes.Inc, new QValue[] { from, step, to })) {
-                            LogReductionOp(OperatorTypes.Inc, new QValue[] { from, step, to });
+                        if (rre.ApplyOperator(OperatorTypes.OP_DOTDOTDOT, new QValue[] { from, step, to })) {
+                            LogReductionOp(OperatorTypes.OP_DOTDOTDOT, new QValue[] { from, step, to });
                             return; // All variables are already on the stack, return
                         }
                     }
@@ -728,14 +728,14 @@ namespace Quasar.HyperionEngine
                     res.value = new HyMatrix(this, FltType, m.raw, ElemMaxDims.None, m.dims);
                 } else {
                     // Try matrix ranges
-                    if (rre.ApplyOperator(OperatorTypes.Inc, new QValue[] { from, step, to })) {
-                        LogReductionOp(OperatorTypes.Inc, new QValue[] { from, step, to });
+                    if (rre.ApplyOperator(OperatorTypes.OP_DOTDOTDOT, new QValue[] { from, step, to })) {
+                        LogReductionOp(OperatorTypes.OP_DOTDOTDOT, new QValue[] { from, step, to });
                         return; // All variables are already on the stack, return
                     } else throw OperatorNotImplemented(op, from.TypeName, to.TypeName, step.TypeName);
                 }
                 from.Dispose(); to.Dispose(); step.Dispose();
                 stack.Push(res);
-            } else if (op == OperatorTypes.CondEval) {
+            } else if (op == OperatorTypes.OP_COND_IF) {
                 // Both branches are popped unevaluated with Pop. Only the chosen one is evaluated,
                 // so the other branch's work is never done.
                 QValue arg2 = stack.Pop(), arg1 = stack.Pop(), condition = stack.PopValue();
@@ -755,9 +755,9 @@ namespace Quasar.HyperionEngine
                     throw OperatorNotImplemented(op, condition.TypeName, arg1.TypeName, arg2.TypeName);
                 }
             }
-            else if (op == OperatorTypes.MIN) { FunctionCall("min", 2); }
-            else if (op == OperatorTypes.MAX) { FunctionCall("max", 2); }
-            else if (op == OperatorTypes.LogicalXOR) { FunctionCall("xor", 2); }
+            else if (op == OperatorTypes.OP_MIN) { FunctionCall("min", 2); }
+            else if (op == OperatorTypes.OP_MAX) { FunctionCall("max", 2); }
+            else if (op == OperatorTypes.OP_LOG_XOR) { FunctionCall("xor", 2); }
     #endregion
 
             else throw OperatorNotImplemented(op);

@@ -4,10 +4,7 @@ using System.Xml.Serialization;
 
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.HyperionEngine.Computing;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Runtime.Debug;
-using Quasar.Config;
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.Interpreter;
 using Quasar.TypeSystem;
@@ -564,7 +561,7 @@ namespace Quasar.HyperionEngine
 
             switch (TypeEnvironment.ScalarType)
             {
-                case ScalarTypes.HalfFloat:
+                case ScalarTypes.Half:
                     HalfFloat[] items0 = new HalfFloat[v.Length];
                     for (int i = 0; i < v.Length; i++)
                     {
@@ -574,7 +571,7 @@ namespace Quasar.HyperionEngine
                     items = items0;
                     break;
 
-                case ScalarTypes.Float:
+                case ScalarTypes.Single:
                     float[] items2 = new float[v.Length];
                     for (int i = 0; i < v.Length; i++)
                     {
@@ -671,7 +668,7 @@ namespace Quasar.HyperionEngine
 
             switch (runtimeSettings.TypeEnvironment.ScalarType)
             {
-                case ScalarTypes.Float:
+                case ScalarTypes.Single:
                     items = new[] { (float)x, (float)y, (float)z };
                     break;
 
@@ -679,7 +676,7 @@ namespace Quasar.HyperionEngine
                     items = new[] { x, y, z };
                     break;
 
-                case ScalarTypes.HalfFloat:
+                case ScalarTypes.Half:
                     items = new[] { (HalfFloat)x, (HalfFloat)y, (HalfFloat)z };
                     break;
 

@@ -6,16 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Quasar.Computations;
-using Quasar.Configuration;
-using Quasar.Native;
-using Quasar.GraphicsCore;
-using Quasar.GraphicsCore.DataStructures;
 using Quasar.Computations.Math;
 
-using Quasar.Device;
-using Quasar.Device.MappedCPU;
-using Quasar.Device.Cuda;
-using Quasar.Device.OpenCL;
 
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.Interpreter;
@@ -742,8 +734,8 @@ namespace Quasar.HyperionEngine
                 }
 
                 // is binary file not present or not to be used for CPU?
-                if (((flags & (RegisterModuleFlags.CPU | RegisterModuleFlags.RequireBinaryPrecompiled)) > 0 && devices[dev].Units.First().TargetPlatform == PlatformTargets.Host_CPU && (assembly == null && !File.Exists(binaryFileName))) ||
-                    ((flags & (RegisterModuleFlags.GPU | RegisterModuleFlags.RequireBinaryPrecompiled)) > 0 && devices[dev].Units.First().TargetPlatform == PlatformTargets.GPU && (assembly == null && !File.Exists(binaryFileName))))
+                if (((flags & (RegisterModuleFlags.RMF_LOAD_CPUMODULE | RegisterModuleFlags.RequireBinaryPrecompiled)) > 0 && devices[dev].Units.First().TargetPlatform == PlatformTargets.CPU && (assembly == null && !File.Exists(binaryFileName))) ||
+                    ((flags & (RegisterModuleFlags.RMF_LOAD_CUDAMODULE | RegisterModuleFlags.RequireBinaryPrecompiled)) > 0 && devices[dev].Units.First().TargetPlatform == PlatformTargets.GPU && (assembly == null && !File.Exists(binaryFileName))))
                     throw new FileNotFoundException("Could not find module " + fileName, fileName);
 
                 string sourceFileName = null;

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Reflection;
 using Quasar.Interpreter;
-using Quasar.Native;
 using Quasar.Runtime;
 using Quasar.TypeSystem;
 using Quasar.Compiler;
@@ -19,7 +18,6 @@ using TypedObjectDef = Quasar.TypeSystem.ClassDef;
 
 using QValue = Quasar.Computations.QValue;
 
-using Quasar.Grid.Utils;
 
 using Quasar.HyperionEngine;
 using Quasar.HyperionEngine.MemoryResourceMgr;
@@ -28,11 +26,8 @@ using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.Devices;
 using Quasar.HyperionEngine.Devices.Managed;
-using Quasar.HyperionEngine.SchedulingQueue;
 using Quasar.HyperionEngine.DataLayouts;
 using System.Reflection.Emit;
-using System.Reflection.Emit.Extensions;
-using Quasar.CodeGeneration;
 #endregion
 
 namespace Quasar.HyperionEngine
@@ -233,7 +228,7 @@ namespace Quasar.HyperionEngine
                 return type;
             }
 
-            if (flags.HasFlag(TypeResolverFlags.Throw))
+            if (flags.HasFlag(TypeResolverFlags.GenerateErrorIfNotExists))
                 throw new InvalidOperationException(String.Format("Type does not exist: '{0}'!", typeName));
 
             isLocal = true;
@@ -303,7 +298,7 @@ namespace Quasar.HyperionEngine
                 // flushes it.
                 if (fd.outArgs.Length > 0)
                 {
-                    var result = cmd.Launch(focus: true);
+                    var result = cmd.Launch(true);
                     return new QValue[] { result };
                 }
                 else
@@ -328,12 +323,12 @@ namespace Quasar.HyperionEngine
             var device = cpuDevPool.Devices[0];
             var unit = device.Units.First();
 
-            IComputeKernel computeKernel = FindKernel(device, fd.declaring_module, fd.symbol_name, trigger_load: true);
+            IComputeKernel computeKernel = FindKernel(device, fd.declaring_module, fd.symbol_name, true);
             var launchParams = device.CreateKernelLaunchParams(computeKernel, fd, unit);
 
             using (var cmd = CreateCommand(device))
             {
-                SetKernelParams(cmd, launchParams, fd, closureVars, mempool, args, 0);
+                SetKernelParams(cmd, launchParams, fd, closureVars, mempool, args, 0, null);
 
                 // With outputs, an async command is ended before returning so that retVals is
                 // filled.
@@ -454,7 +449,7 @@ namespace Quasar.HyperionEngine
 
             var mempool = cpuDevPool;
 
-            IComputeKernel computeKernel = FindKernel(device, fd.declaring_module, fd.symbol_name, trigger_load: true);
+            IComputeKernel computeKernel = FindKernel(device, fd.declaring_module, fd.symbol_name, true);
             
             // Strides read from a 2-row dims matrix are overwritten here, so block dims are always
             // 1x1x1 and the grid equals d1 x d2 x d3.
@@ -466,14 +461,14 @@ namespace Quasar.HyperionEngine
 
             if (inFastMode)
             {
-                SetKernelParams(null, launchParams, fd, lambda.closure, mempool, args, 1);
+                SetKernelParams(null, launchParams, fd, lambda.closure, mempool, args, 1, null);
                 mempool.PrimaryDevice.LaunchKernel(launchParams, null, null);
             }
             else
             {
                 using (var cmd = CreateCommand(device))
                 {
-                    SetKernelParams(cmd, launchParams, fd, lambda.closure, mempool, args, 1);
+                    SetKernelParams(cmd, launchParams, fd, lambda.closure, mempool, args, 1, null);
                     cmd.LaunchKernel(launchParams, null);
                 }
             }
@@ -580,10 +575,10 @@ namespace Quasar.HyperionEngine
             var mat2 = (HyMatrix)args[2].value;
 
             if (mat1.IsTransferNeeded(mempool))
-                mat1.TransferTo(mempool);
+                mat1.TransferTo(mempool, null, false);
 
             if (mat2.IsTransferNeeded(mempool))
-                mat2.TransferTo(mempool);
+                mat2.TransferTo(mempool, null, false);
 
 
             @params.SetArg(0, (HyStruct)null);

@@ -9,19 +9,13 @@ using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
-using Quasar.Computations.IR;
-using Quasar.Computations.Drawing;
 using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.HyperionEngine.LoadBalancer;
 using Quasar.HyperionEngine.DataFlow;
-using Quasar.HyperionEngine.IO;
-using Quasar.Computations.Debugging;
 using Quasar.HyperionEngine.DataStructures;
 
 namespace Quasar.HyperionEngine
 {
-    using PlotProviderFunction = Func<RenderingContext, float, float, object>;
-    using Quasar.Computers;
 
     public sealed partial class ComputationEngine : IComputationEngine, IComputationEngine_v2, IDisposable
     {
@@ -302,7 +296,7 @@ namespace Quasar.HyperionEngine
                 {
                     // execute directly
                     SetKernelParams(null, kernelParams, kernelFn, kernelRef.closure, targetDevPool, args, 1, bPrimeKernel ? sp.dims : null);
-                    targetDevPool.PrimaryDevice.LaunchKernel(kernelParams);
+                    targetDevPool.PrimaryDevice.LaunchKernel(kernelParams, null, null);
                 }
                 else
                 {
@@ -975,7 +969,7 @@ namespace Quasar.HyperionEngine
         {
             if (allowKernelReordering)
             {
-                globalSchedulingQueue.IssueAllDependencies(pinnable.ToEnumerable(), rwMode);
+                globalSchedulingQueue.IssueAllDependencies(CoreUtils.ToEnumerable(pinnable), rwMode);
             }
             if (pinnable.Pin != null)
             {

@@ -1,17 +1,8 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Quasar.Config;
-using Quasar.Native;
-using Quasar.CUDA;
-using Quasar.OpenCL;
 using Quasar.Utils;
-using Quasar.Devices;
-using Quasar.Devices.CPU;
-using Quasar.Devices.GPU;
 using Quasar.Compiler;
-using Quasar.Compiler.Instructions;
-using Quasar.Parallel;
 using Quasar.Interpreter;
 using Quasar.Computations;
 using Quasar.Computations.Math;
@@ -22,8 +13,6 @@ using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.HyperionEngine.MemoryMgr;
 using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.DataStructures;
-using Quasar.HyperionEngine.CudaBackend;
-using Quasar.HyperionEngine.OpenCLBackend;
 using Quasar.HyperionEngine.Devices.Managed;
 using Quasar.HyperionEngine.LoadBalancer;
 
@@ -50,7 +39,7 @@ namespace Quasar.HyperionEngine
             var res = new BuiltinFunctionDescriptor()
             {
                 name = name,
-                type = BuiltInFunctionFlags.BuiltIn1Arg,
+                type = BuiltInFunctionFlags.GenericPointWise1arg,
                 flags = flags,
                 realOp = realOp,
                 complexOp = complexOp,
@@ -68,8 +57,8 @@ namespace Quasar.HyperionEngine
                             Complex c = (Complex)complexFunc.func(complexFunc.obj, complexFunc.calc, (Complex)x.value);
                             // The Complex flag decides whether the result stays complex. Without
                             // it, only the real part of the result is kept.
-                            r.type = (flags & BuiltInFunctionResultFlags.Complex) > 0 ? QValue.Types.Complex : QValue.Types.Real;
-                            r.value = (flags & BuiltInFunctionResultFlags.Complex) > 0 ? (object)c : c.re;
+                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.Complex : QValue.Types.Real;
+                            r.value = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? (object)c : c.re;
                             break;
                         case QValue.Types.CellMatrix:
                             // Cell matrices and objects are handled element by element: the
@@ -87,15 +76,15 @@ namespace Quasar.HyperionEngine
                             m.BeginRead();
                             // With the Int result flag, the mapped matrix gets int elements.
                             // Otherwise it keeps the source element type.
-                            r.value = CreateMatrix(m.Map(realOp, (flags & BuiltInFunctionResultFlags.Int) > 0 ? typeof(int) : m.elemType));
+                            r.value = CreateMatrix(m.Map(realOp, (flags & BuiltInFunctionResultFlags.IntegerResult) > 0 ? typeof(int) : m.elemType));
                             break;
                         case QValue.Types.ComplexMatrix when complexOp != null:
-                            r.type = (flags & BuiltInFunctionResultFlags.Complex) > 0 ? QValue.Types.ComplexMatrix : QValue.Types.Matrix;
+                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.ComplexMatrix : QValue.Types.Matrix;
                             HyComplexMatrix cm = (HyComplexMatrix)x.value;
                             cm.BeginRead();
                             // Without the Complex flag, MapR produces a real matrix from the
                             // complex input.
-                            r.value = (flags & BuiltInFunctionResultFlags.Complex) > 0 ? CreateMatrix(cm.Map(complexOp)) : CreateMatrix(cm.MapR(complexOp));
+                            r.value = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? CreateMatrix(cm.Map(complexOp)) : CreateMatrix(cm.MapR(complexOp));
                             break;
                         default:
                             throw new NotSupportedException(string.Format("Function '{0}' is not supported for data type '{1}' and a suitable reduction has not been defined! Did you forget to import 'inttypes.q'?", name, x.TypeName));
@@ -116,7 +105,7 @@ namespace Quasar.HyperionEngine
             var res = new BuiltinFunctionDescriptor()
             {
                 name = name,
-                type = BuiltInFunctionFlags.BuiltIn2Args,
+                type = BuiltInFunctionFlags.GenericPointWise2arg,
                 flags = flags,
                 realOp = realOp,
                 complexOp = complexOp,
@@ -155,8 +144,8 @@ namespace Quasar.HyperionEngine
                         // guard fails and the pair falls through to the NotSupportedException.
                         case 5 when complexOp != null:
                             Complex c = (Complex)complexFunc.func(complexFunc.obj, complexFunc.calc, (Complex)x.value, (Complex)w.value);
-                            r.type = (flags & BuiltInFunctionResultFlags.Complex) > 0 ? QValue.Types.Complex : QValue.Types.Real;
-                            r.value = (flags & BuiltInFunctionResultFlags.Complex) > 0 ? (object)c : c.re;
+                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.Complex : QValue.Types.Real;
+                            r.value = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? (object)c : c.re;
                             break;
                         case 6 when complexOp != null:
                             r.type = QValue.Types.ComplexMatrix;
@@ -342,20 +331,20 @@ namespace Quasar.HyperionEngine
             if (inFastMode)
             {
                 if (toDevice == ManagedDevice && fromDevice != ManagedDevice)
-                    fromDevice.CopyToHost(fromPtr, toPtr, bytes);
+                    fromDevice.CopyToHost(fromPtr, toPtr, bytes, null);
                 else if (fromDevice == ManagedDevice && toDevice != ManagedDevice)
-                    toDevice.CopyFromHost(fromPtr, toPtr, bytes);
+                    toDevice.CopyFromHost(fromPtr, toPtr, bytes, null);
                 else if (fromDevice == toDevice || fromDevice.SupportsCopyToDevice(toDevice, CopyDirections.To))
-                    fromDevice.CopyToDevice(fromPtr, toDevice, toPtr, bytes);
+                    fromDevice.CopyToDevice(fromPtr, toDevice, toPtr, bytes, null);
                 else if (toDevice.SupportsCopyToDevice(fromDevice, CopyDirections.From))
-                    toDevice.CopyFromDevice(fromDevice, fromPtr, toPtr, bytes);
+                    toDevice.CopyFromDevice(fromDevice, fromPtr, toPtr, bytes, null);
                 else
                 {
                     var managedPool = DeviceMemoryPool.GetManaged(ManagedDevice);
                     if (pinnable.IsTransferNeeded(managedPool))
-                        pinnable.TransferTo(managedPool);
+                        pinnable.TransferTo(managedPool, null, false);
                     UnifiedPtr managedPtr = pinnable.GetUnifiedPointer(managedPool);
-                    toDevice.CopyFromHost(managedPtr, toPtr, bytes);
+                    toDevice.CopyFromHost(managedPtr, toPtr, bytes, null);
                 }
             }
             else
@@ -425,10 +414,10 @@ namespace Quasar.HyperionEngine
                     }
                     else
                     {
-                        using (Command cmd = CreateCommand(fromDevice, Pin.Get(pinnable, fromPtr.allocator.DeviceMemoryPool, isHostDevice: false)))
+                        using (Command cmd = CreateCommand(fromDevice, Pin.Get(pinnable, fromPtr.allocator.DeviceMemoryPool, false)))
                         {
                             cmd.CopyDeviceToHost(fromPtr, toPtr, bytes, null, pinnable);
-                            cmd.WaitForCommandCompletion();
+                            cmd.WaitForCommandCompletion(null);
                         }
                     }
                 }
@@ -529,7 +518,7 @@ namespace Quasar.HyperionEngine
                 using (Command cmd = CreateCommand(device))
                 {
                     cmd.MultiCopyDeviceToHost(srcPtrs, dstPtr, bytes, alignment, null);
-                    cmd.WaitForCommandCompletion();
+                    cmd.WaitForCommandCompletion(null);
                 }
             }
         }
@@ -619,7 +608,7 @@ namespace Quasar.HyperionEngine
                     if (args[0].type != QValue.Types.KernelFunction)
                         throw new InvalidOperationException("max_block_size: kernel function expected!");
                     QLambdaExpression lambda = (QLambdaExpression)args[0].value;
-                    if (!kernelLoadBalancer.GetKernelByPlatform(lambda.functionDescriptor, PlatformTargets.All, out var kernel, out var unit))
+                    if (!kernelLoadBalancer.GetKernelByPlatform(lambda.functionDescriptor, PlatformTargets.Default, out var kernel, out var unit))
                         ThrowTargetImplementationError(lambda);
                     // Halve the kernel's reported maximum, rounding up, then round down to a power
                     // of two. For example, a reported 1024 gives 512, and a reported 768 gives 384
@@ -640,7 +629,7 @@ namespace Quasar.HyperionEngine
         }
         private QValue max_block_size_helper(int maxThreadsPerBlock, QValue requestedDims, int[] maxBlockDim)
         {
-            int[] dims = ParseDims(requestedDims, 1, 1, 1);
+            int[] dims = ParseDims(requestedDims, new[] { 1, 1, 1 });
 
             // make sure we obey our max threads per block
             if (dims[0] * dims[1] * dims[2] <= maxThreadsPerBlock)
@@ -681,7 +670,7 @@ namespace Quasar.HyperionEngine
             if (args[0].type != QValue.Types.KernelFunction)
                 throw new InvalidOperationException("opt_block_size: kernel function expected!");
             QLambdaExpression lambda = (QLambdaExpression)args[0].value;
-            if (!kernelLoadBalancer.GetKernelByPlatform(lambda.functionDescriptor, PlatformTargets.All, out var kernel, out var unit))
+            if (!kernelLoadBalancer.GetKernelByPlatform(lambda.functionDescriptor, PlatformTargets.Default, out var kernel, out var unit))
                 ThrowTargetImplementationError(lambda);
             // Unlike max_block_size, the full reported maximum is used here. It is rounded down to
             // a power of two after adding 1, so a reported 1023 gives 1024, and a reported 1024
@@ -691,7 +680,7 @@ namespace Quasar.HyperionEngine
             int ndims = lambda.functionDescriptor.ndims;
             bool isSharedMemoryKernel = lambda.functionDescriptor.flags.HasFlag(FunctionFlags.IsSharedMemoryKernel);
 
-            int[] requestedParsedDims = ParseDims(args[1], 1, 1, 1);
+            int[] requestedParsedDims = ParseDims(args[1], new[] { 1, 1, 1 });
             BlockDimensioning.CalculateBlockShape(unit, maximumThreadsPerBlock, isSharedMemoryKernel, ndims, requestedParsedDims[0], requestedParsedDims[1], requestedParsedDims[2], out int x, out int y, out int z);
 
             return vec(x, y, z);

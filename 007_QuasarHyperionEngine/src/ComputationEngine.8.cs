@@ -64,11 +64,11 @@ namespace Quasar.HyperionEngine
         // only the optimal grid size limits the result.
         int[] reqGridDims, reqBlockDims = null;
         if (args.Length > 2)
-            reqGridDims = CoreLibrary.ParseDims(args[2], default_dims: new[] { 1, 1, 1 });
+            reqGridDims = CoreLibrary.ParseDims(args[2], @default: new[] { 1, 1, 1 });
         else
             reqGridDims = new[] { 1073741824, 1073741824, 1073741824 };
         if (args.Length > 1)
-            reqBlockDims = CoreLibrary.ParseDims(args[1], default_dims: new[] { 1, 1, 1 });
+            reqBlockDims = CoreLibrary.ParseDims(args[1], @default: new[] { 1, 1, 1 });
         // Block dimensions are derived only when the caller did not pass them; an explicit block
         // argument always takes precedence.
         if (reqBlockDims == null)
@@ -154,7 +154,7 @@ namespace Quasar.HyperionEngine
                 syncBlocks, true, effectiveMaxThreads, Int32.MaxValue);
 
             double evaluationValue = 0;
-            syncGridBlockDimensioning.Optimize(effectiveMaxThreads, optGridSize, functionDesc.ndims, reqGridDims, ref reqBlockDims, ref evGridDims, ref evaluationValue);
+            syncGridBlockDimensioning.Optimize(effectiveMaxThreads, optGridSize, functionDesc.ndims, reqGridDims, out reqBlockDims, out evGridDims, out evaluationValue);
         }
 
         // For 1D kernels the totals are returned as scalars; otherwise the three per-axis sizes
@@ -240,15 +240,15 @@ namespace Quasar.HyperionEngine
             memPool = DeviceMemoryPool.Managed;
         else if (target == PinningTargets.CPU)
             memPool = CpuDevPool;
-        else if (target == PinningTargets.CUDA)
+        else if (target == PinningTargets.SingleCUDA)
             memPool = CudaDevPool;
-        else if (target == PinningTargets.Cl)
+        else if (target == PinningTargets.SingleOpenCL)
             memPool = ClDevPool;
         else
         {
-            // Targets from PinningTargets.Devices onward index memoryMgrs by their offset, e.g.
+            // Targets from PinningTargets.ID1 onward index memoryMgrs by their offset, e.g.
             // Devices+2 selects memoryMgrs[2].
-            int i = target - PinningTargets.Devices;
+            int i = target - PinningTargets.ID1;
             memPool = memoryMgrs[i].DeviceMemoryPool;
         }
 
@@ -278,29 +278,29 @@ namespace Quasar.HyperionEngine
 
         switch (property)
         {
-            case EngineProperties.SupportedPlatforms:
+            case EngineProperties.SupportedPlatformTargets:
                 value = platformTargets;
                 propertyIsSet = true;
                 break;
-            case EngineProperties.CuContext:
+            case EngineProperties.CUDAContext:
                 // index selects the n-th CUDA device; an out-of-range index still reports the
                 // property as set, with a null value.
                 var cuDevice = devices.OfType<CuDevice>().ElementAtOrDefault(index);
                 value = cuDevice == null ? null : cuDevice.cuda;
                 propertyIsSet = true;
                 break;
-            case EngineProperties.CUcontext:
+            case EngineProperties.CUDAContextHandle:
                 cuDevice = devices.OfType<CuDevice>().ElementAtOrDefault(index);
                 // The context is taken from the device's first computation unit; a missing device
                 // yields a default context.
                 value = cuDevice == null ? default(CUcontext) : ((CuComputationUnit)cuDevice.Units.First()).cudaContext;
                 propertyIsSet = true;
                 break;
-            case EngineProperties.NumCudaDevices:
+            case EngineProperties.CUDANumContexts:
                 value = devices.OfType<CuDevice>().Count();
                 propertyIsSet = true;
                 break;
-            case EngineProperties.SchedulingParams:
+            case EngineProperties.GPUPreference:
                 SchedulingParams schedulingParams;
                 this.kernelLoadBalancer.GetParameters(out schedulingParams);
 
@@ -311,7 +311,7 @@ namespace Quasar.HyperionEngine
                     propertyIsSet = true;
                 }
                 break;
-            case EngineProperties.SchedulerInterface:
+            case EngineProperties.HasLoadBalancer:
                 value = this.kernelLoadBalancer as IBasicLoadBalancer;
                 propertyIsSet = value != null;
                 break;

@@ -4,11 +4,7 @@ using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.Devices;
 using Quasar.HyperionEngine.Devices.CUDA;
-using Quasar.HyperionEngine.Devices.External;
 using Quasar.HyperionEngine.Devices.OpenCL;
-using Quasar.HyperionEngine.Linalg.BLAS;
-using Quasar.HyperionEngine.Linalg.FFT.CUDA;
-using Quasar.Native;
 
 namespace Quasar.HyperionEngine
 {

@@ -19,16 +19,14 @@ using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.Gateways;
 using Quasar.TypeSystem;
 using Quasar.Profiler;
-using Quasar.Computations.Functions;
 using Quasar.HyperionEngine.MemoryMgr;
 using Quasar.HyperionEngine.MemoryResourceMgr;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.HyperionEngine.Devices.CUDA;
 using Quasar.HyperionEngine.Devices;
 using Quasar.HyperionEngine.Devices.Managed;
 using Quasar.HyperionEngine.Devices.CPU;
 using Quasar.HyperionEngine.Devices.OpenCL;
-using Quasar.HyperionEngine.Aux;
 
 namespace Quasar.HyperionEngine
 {
@@ -220,7 +218,7 @@ namespace Quasar.HyperionEngine
 
             if (anyBuiltinFunction != null)
             {
-                if ((anyBuiltinFunction.type & BuiltInFunctionFlags.Vectorizable) > 0)
+                if ((anyBuiltinFunction.type & BuiltInFunctionFlags.Parallelizable) > 0)
                 {
                     return IsVecXResult(qv_args);
                 }
@@ -381,7 +379,7 @@ namespace Quasar.HyperionEngine
             runtimeSettings.TypeEnvironment.complexMatrixType = typeof(HyComplexMatrix);
 
 			ComputationEngine.Current = this;
-			this.StartLogging(runtimeSettings.LogFile);
+			StartLogging(runtimeSettings.LogFile);
 
             is_std_binary_operator[(int)(OperatorCode.operator_add)] = true;
             is_std_binary_operator[(int)(OperatorCode.operator_subtract)] = true;

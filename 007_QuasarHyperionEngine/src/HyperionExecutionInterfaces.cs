@@ -1,5 +1,3 @@
-using Quasar.Native;
-using Quasar.Config;
 
 using Quasar.Compiler;
 using Quasar.Utils;
@@ -11,23 +9,16 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Quasar.CodeAnalysis;
 
-using Properties = Quasar.Properties;
-using Exceptions = Quasar.Exceptions;
 
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.HyperionEngine.Native;
 using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.DataLayouts;
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.MemoryMgr;
 using Quasar.HyperionEngine.Devices;
-using Quasar.HyperionEngine.Devices.GPU;
 using Quasar.HyperionEngine.Devices.CPU;
-using Quasar.HyperionEngine.Native.CUDA;
-using Quasar.HyperionEngine.Native.OpenCL;
 using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.TypeSystem;
 
@@ -315,6 +306,11 @@ namespace Quasar.HyperionEngine
         /// Nullable, so having no preference is distinct from a preference of 0.
         /// </summary>
         public int? gpuPreference;
+
+        /// <summary>
+        /// Dimensions of the kernel launch being scheduled (null when not known).
+        /// </summary>
+        public int[] dims;
     }
 
 
@@ -447,7 +443,7 @@ namespace Quasar.HyperionEngine
     {
         /// <summary>
         /// Each level is one bit, so levels combine with |. For example, KernelLaunches |
-        /// MemTransfer is 0x6. A new level needs the next free bit, 0x800.
+        /// MemTransfer is 0x6. A new level needs the next free bit, 0x2000.
         /// </summary>
         ExecutionFlow = 0x1,
         KernelLaunches = 0x2,
@@ -460,6 +456,8 @@ namespace Quasar.HyperionEngine
         Command = 0x100,
         Profiler = 0x200,
         Error = 0x400,
+        StackInfo = 0x800,
+        CompilerInfo = 0x1000,
 
         /// <summary>
         /// None is 0, so HasFlag(None) is always true and cannot tell whether logging is off.
@@ -485,6 +483,10 @@ namespace Quasar.HyperionEngine
         None = 0,
         CompileFromSource = 0x1,
         LoadDeviceRuntime = 0x2,
+        /// <summary>
+        /// Look for an intermediate (compiled) form of the module beside its source first.
+        /// </summary>
+        LookForIntermediate = 0x4,
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Compiler;
-using Quasar.Computations.Intrinsics;
 using Quasar.Computations.Runtime;
 
 using Quasar.HyperionEngine.Devices;
@@ -25,7 +24,7 @@ namespace Quasar.HyperionEngine
 
 			var rtSettings = new RuntimeSettings();
 			rtSettings.TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment();
-			rtSettings.TypeEnvironment.ScalarType = Quasar.TypeSystem.ScalarTypes.Float;
+			rtSettings.TypeEnvironment.ScalarType = Quasar.TypeSystem.ScalarTypes.Single;
 			rtSettings.EnableConcurrentKernelExecution = true;
 
 			// The DeviceContext arguments are passed as they stand.
@@ -48,7 +47,7 @@ namespace Quasar.HyperionEngine
 
 			var decl = new Quasar.Computations.QLambdaExpression(new FunctionDescriptor
 			{
-				functionType = Quasar.TypeSystem.FunctionTypes.Kernel,
+				functionType = Quasar.TypeSystem.FunctionTypes.KernelFunction,
 				name = "my_kernel",
 				declaring_module = "test1",
 				inArgs = new ArgumentDecl[]{ 
@@ -74,7 +73,7 @@ namespace Quasar.HyperionEngine
 
 			var rtSettings = new RuntimeSettings();
 			rtSettings.TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment();
-			rtSettings.TypeEnvironment.ScalarType = Quasar.TypeSystem.ScalarTypes.Float;
+			rtSettings.TypeEnvironment.ScalarType = Quasar.TypeSystem.ScalarTypes.Single;
 			rtSettings.EnableConcurrentKernelExecution = false;
 
 			DeviceContext ctx = new DeviceContext(0, 1, 16, DeviceContext.Flags.None);
@@ -93,7 +92,7 @@ namespace Quasar.HyperionEngine
 
 			var decl = new Quasar.Computations.FunctionDescriptor()
 			{
-				functionType = Quasar.TypeSystem.FunctionTypes.Kernel,
+				functionType = Quasar.TypeSystem.FunctionTypes.KernelFunction,
 				name = "_opt__pw_multiply_scalar_cube_kernel",
 				declaring_module = "compact_core",
 				inArgs = new ArgumentDecl[]{

@@ -41,7 +41,7 @@ namespace Quasar.HyperionEngine {
             // result falls through to default.
             if ((flags & AllocationFlags.FollowGlobalTarget) > 0)
             {
-                RuntimeControl.AllocationParams aparams = engine.RuntimeAPI.GetAllocationParams();
+                RuntimeControl.AllocationParams aparams = ((RuntimeControl)engine.RuntimeAPI).GetAllocationParams();
                 if (aparams != null)
                     return aparams.target;
             }
@@ -519,7 +519,7 @@ namespace Quasar.HyperionEngine {
                     for (int i = 0; i < v.Length; i++) val2[i] = v[i];
                     elems = val2;
                     break;
-                case ScalarTypes.half:
+                case ScalarTypes.Half:
                     HalfFloat[] val3 = new HalfFloat[v.Length];
                     // The value is converted to double first because the HalfFloat conversion used
                     // here takes a double. Integers above the half-precision exact range lose

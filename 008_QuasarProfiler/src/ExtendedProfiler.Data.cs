@@ -21,7 +21,7 @@ namespace Quasar.Profiler
         protected List<ProfilerCPUEvent> cpuTimelineData;
         protected Dictionary<KernelFunctionName, ProfilerKernelFunctionInfo> kernelFunctions;
         protected List<DeviceMetricMeasurement> deviceMetricMeasurements;
-        protected List<DeviceMetricData> deviceMetricData;
+        protected List<DeviceMetricMeter> deviceMetricData;
 
         /// <summary>
         /// Devices, streams and units announced by a Hyperion engine (IHyperionProfiler).
@@ -53,7 +53,7 @@ namespace Quasar.Profiler
             cpuTimelineData = new List<ProfilerCPUEvent>();
             kernelFunctions = new Dictionary<KernelFunctionName, ProfilerKernelFunctionInfo>();
             deviceMetricMeasurements = new List<DeviceMetricMeasurement>();
-            deviceMetricData = new List<DeviceMetricData>();
+            deviceMetricData = new List<DeviceMetricMeter>();
             hostEventIdStack = new Stack<int>();
             deviceInfo = new CPUDeviceInformation();
             profilingThread = Thread.CurrentThread;
@@ -79,9 +79,60 @@ namespace Quasar.Profiler
             get { return streamData; }
         }
 
+        /// <summary>
+        /// The device meters sampled during profiling; DeviceMetricMeasurement.meterId indexes
+        /// this list.
+        /// </summary>
+        public List<DeviceMetricMeter> DeviceMetricData
+        {
+            get { return deviceMetricData; }
+        }
+
         public List<DeviceMetricMeasurement> DeviceMetricMeasurements
         {
             get { return deviceMetricMeasurements; }
+        }
+
+        public bool IsHyperionProfile
+        {
+            get { return isHyperionProfile; }
+        }
+
+        public ProfilerComputationDevice[] ComputationDeviceData
+        {
+            get { return computationDeviceData; }
+        }
+
+        /// <summary>
+        /// Per-line totals per program (after Close).
+        /// </summary>
+        public Dictionary<CompiledProgram, ProgramProfileInformation> Data
+        {
+            get { return data; }
+        }
+
+        /// <summary>
+        /// The programs that were profiled.
+        /// </summary>
+        public List<CompiledProgram> Programs
+        {
+            get { return data.Keys.Concat(timelineData.Select(e => e.program)).Where(p => p != null).Distinct().ToList(); }
+        }
+
+        /// <summary>
+        /// The profiled program of a module, or null.
+        /// </summary>
+        public CompiledProgram GetProgram(string moduleName)
+        {
+            return Programs.FirstOrDefault(p => p.module_name == moduleName);
+        }
+
+        /// <summary>
+        /// The line totals of the program compiled from a source file, or null.
+        /// </summary>
+        public ProgramProfileInformation GetData(string fileName)
+        {
+            return data.Values.FirstOrDefault(d => d.program != null && d.program.source_filename == fileName);
         }
 
         public DeviceInformation DeviceInfo
@@ -244,7 +295,7 @@ namespace Quasar.Profiler
         /// (overlapping commands of a device count once), the number of allocations and the peak
         /// of allocated memory on the GPUs and on the CPU.
         /// </summary>
-        protected void CalculateGPUUtilization(int start, int end, ref long beginTimestamp, ref long endTimestamp, long[] deviceBusyTime,
+        public void CalculateGPUUtilization(int start, int end, ref long beginTimestamp, ref long endTimestamp, long[] deviceBusyTime,
             ref long numGPUMemoryAllocations, ref long maxGPUMemoryUsage, ref long numCPUMemoryAllocations, ref long maxCPUMemoryUsage)
         {
             var intervals = new List<KeyValuePair<long, long>>[deviceBusyTime.Length];

@@ -322,14 +322,14 @@ namespace Quasar.Profiler
                 };
             }
 
-            p.deviceMetricData.AddRange(ReadArray(r, () => new DeviceMetricData()
+            p.deviceMetricData.AddRange(ReadArray(r, () => new DeviceMetricMeter()
             {
                 deviceName = ReadString(r),
                 meterName = ReadString(r),
                 unit = ReadString(r),
                 minValue = r.ReadDouble(),
                 maxValue = r.ReadDouble()
-            }) ?? new DeviceMetricData[0]);
+            }) ?? new DeviceMetricMeter[0]);
             p.deviceMetricMeasurements.AddRange(ReadArray(r, () => new DeviceMetricMeasurement()
             {
                 meterId = r.ReadInt32(),

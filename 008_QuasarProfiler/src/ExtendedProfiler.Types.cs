@@ -128,6 +128,16 @@ namespace Quasar.Profiler
                 this.kernelName = kernelName;
             }
 
+            public string ModuleName
+            {
+                get { return moduleName; }
+            }
+
+            public string KernelName
+            {
+                get { return kernelName; }
+            }
+
             public bool Equals(KernelFunctionName other)
             {
                 return moduleName == other.moduleName && kernelName == other.kernelName;
@@ -179,6 +189,31 @@ namespace Quasar.Profiler
             {
             }
 
+            public CompiledProgram Program
+            {
+                get { return program; }
+            }
+
+            /// <summary>
+            /// The lines of the program that pass the filter, in line order.
+            /// </summary>
+            public IEnumerable<ProfilerEntry> List(Predicate<ProfilerEntry> filter)
+            {
+                for (int i = 0; i < numCalls.Length; i++)
+                {
+                    var entry = new ProfilerEntry()
+                    {
+                        program = program,
+                        lineNumber = (short) i,
+                        numCalls = numCalls[i],
+                        timeElapsedCPU = timeElapsedCPU[i],
+                        timeElapsedGPU = timeElapsedGPU[i]
+                    };
+                    if (filter == null || filter(entry))
+                        yield return entry;
+                }
+            }
+
             public ProgramProfileInformation(CompiledProgram program, int numLines)
             {
                 this.program = program;
@@ -209,6 +244,14 @@ namespace Quasar.Profiler
             public uint numCalls;
             public double timeElapsedCPU;
             public double timeElapsedGPU;
+
+            /// <summary>
+            /// The share of the line's host time during which its device work ran (0 to 1).
+            /// </summary>
+            public double gpuUtilization
+            {
+                get { return timeElapsedCPU > 0 ? Math.Min(1.0, timeElapsedGPU / timeElapsedCPU) : 0.0; }
+            }
 
             public int CompareTo(ProfilerEntry other)
             {
@@ -338,7 +381,7 @@ namespace Quasar.Profiler
         /// <summary>
         /// A device meter sampled during profiling.
         /// </summary>
-        public class DeviceMetricData
+        public class DeviceMetricMeter
         {
             public string deviceName;
             public string meterName;

@@ -31,7 +31,7 @@ namespace Quasar.Profiler
             kernelFunctions = new Dictionary<KernelFunctionName, ProfilerKernelFunctionInfo>();
 
             deviceMetricMeasurements = new List<DeviceMetricMeasurement>();
-            deviceMetricData = new List<DeviceMetricData>();
+            deviceMetricData = new List<DeviceMetricMeter>();
 
             hostEventIdStack = new Stack<int>();
 

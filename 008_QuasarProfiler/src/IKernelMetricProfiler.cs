@@ -22,6 +22,11 @@ namespace Quasar.Profiler
 		/// </summary>
 		void UpdateSpeedOfLightData(ExtendedProfiler extendedProfiler);
 
+		/// <summary>
+		/// Ends profiling and collects the outstanding results.
+		/// </summary>
+		void Close();
+
 		string[] MetricNames { get; set; }
 		LaunchDims[] KernelLaunchDims { get; set; }
 		long[] KernelDurationPerLaunchDim { get; set; }

@@ -32,6 +32,35 @@ namespace Quasar.Profiler
 		}
 
 		/// <summary>
+		/// Threads per block.
+		/// </summary>
+		public int NumThreads
+		{
+			get { return launchDims != null && launchDims.Length >= 6 ? launchDims[3] * launchDims[4] * launchDims[5] : 0; }
+		}
+
+		/// <summary>
+		/// Blocks in the grid.
+		/// </summary>
+		public int MaxBlockLaunchDims
+		{
+			get { return launchDims != null && launchDims.Length >= 3 ? launchDims[0] * launchDims[1] * launchDims[2] : 0; }
+		}
+
+		/// <summary>
+		/// The threads of the whole launch per dimension (grid times block) as "x x y x z".
+		/// </summary>
+		public string DataSizeString
+		{
+			get
+			{
+				if (launchDims == null || launchDims.Length < 6)
+					return string.Empty;
+				return string.Format("{0} x {1} x {2}", launchDims[0] * launchDims[3], launchDims[1] * launchDims[4], launchDims[2] * launchDims[5]);
+			}
+		}
+
+		/// <summary>
 		/// The grid size as "x x y x z".
 		/// </summary>
 		public string GridSizeString

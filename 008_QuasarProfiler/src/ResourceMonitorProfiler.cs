@@ -24,7 +24,7 @@ namespace Quasar.Profiler
 		private Thread thread;
 
 		public ResourceMonitorProfiler(List<ExtendedProfiler.DeviceMetricMeasurement> measurements,
-			List<ExtendedProfiler.DeviceMetricData> meters, Func<long> ticks, HashSet<ResourceCategory> categories, int intervalMs)
+			List<ExtendedProfiler.DeviceMetricMeter> meters, Func<long> ticks, HashSet<ResourceCategory> categories, int intervalMs)
 		{
 			this.measurements = measurements;
 			this.ticks = ticks;
@@ -47,7 +47,7 @@ namespace Quasar.Profiler
 				foreach (var meter in provider.EnumerateMeters().Where(m => categories.Contains(m.resourceCategory)))
 				{
 					meterIds[meter] = meters.Count;
-					meters.Add(new ExtendedProfiler.DeviceMetricData()
+					meters.Add(new ExtendedProfiler.DeviceMetricMeter()
 					{
 						deviceName = meter.deviceName,
 						meterName = meter.meterName,

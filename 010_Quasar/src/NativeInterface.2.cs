@@ -294,6 +294,7 @@ namespace Quasar {
 			throw new NotSupportedException();
 		}
 
+#if QUASAR_NATIVEINTERFACE_V6
 		private TypeSystem.DynamicCallDelegate WrapDynamicCallDelegate(DynamicCallDelegate callback)
 		{
 			return (methodName, ce, obj, retType, argVals) => {
@@ -344,6 +345,7 @@ namespace Quasar {
 				return resultVal;
 			};
 		}
+#endif
 
 		private bool SetDynamicDispatcher(IntPtr objType, DynamicDispatchers disp, DynamicCallDelegate callback)
 		{

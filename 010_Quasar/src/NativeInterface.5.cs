@@ -597,9 +597,21 @@ namespace Quasar
         {
             try
             {
-                host.EnumFunctions((name, symbols, typeParameters, args, returnParams, flags, uData) => callback(name, symbols.Map(symbol => ConvertSymbol(symbol)), symbols.Length, 
-                    typeParameters.Map(par => CreateHandle(par)), typeParameters.Length, args.Map(par => CreateHandle(par)), args.Length,
-                    returnParams.Map(par => CreateHandle(par)), returnParams.Length, flags, (IntPtr)uData), userData);
+                host.EnumFunctions((name, args, returnParams, flags, funcVal, token, uData) =>
+                {
+                    IntPtr argsPtr = ToHandleArray(args), returnsPtr = ToHandleArray(returnParams), qvPtr = Marshal.AllocHGlobal(Marshal.SizeOf(QValueNativeType));
+                    try
+                    {
+                        MarshalValue(funcVal, qvPtr);
+                        return callback(name, args.Length, argsPtr, returnParams.Length, returnsPtr, (int)flags, qvPtr, token, (IntPtr)uData);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(argsPtr);
+                        Marshal.FreeHGlobal(returnsPtr);
+                        Marshal.FreeHGlobal(qvPtr);
+                    }
+                }, userData);
             }
             catch (Exception exc)
             {
@@ -610,18 +622,22 @@ namespace Quasar
         }
 
         /// <summary>
-        /// The arrays stay pinned only while the callback runs, so the pointers it receives must
-        /// not be kept after it returns. A null array is passed as a zero pointer.
+        /// The marshalled value lives only while the callback runs, so the pointer it receives
+        /// must not be kept after it returns.
         /// </summary>
         private bool EnumVariables(EnumVariableCallback callback, IntPtr userData)
         {
-            this.host.EnumVariables((name, f64, i64, ptr, f64Len, i64Len, flags, uData) =>
+            this.host.EnumVariables((context, name, value, flags, uData) =>
             {
-                unsafe
+                IntPtr qvPtr = Marshal.AllocHGlobal(Marshal.SizeOf(QValueNativeType));
+                try
                 {
-                    fixed (double* pF64 = f64)
-                        fixed (long* pI64 = i64)
-                            return callback(name, new IntPtr(pF64), new IntPtr(pI64), ptr, f64Len, i64Len, (int)flags, (IntPtr)uData);
+                    MarshalValue(value, qvPtr);
+                    return callback(CreateHandle(context), name, qvPtr, flags, (IntPtr)uData);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(qvPtr);
                 }
             }, userData);
             // This returns true whenever host.EnumVariables returns. Exceptions are not caught

@@ -20,7 +20,7 @@ namespace Quasar
 		protected long objectCounter = 0;
 		protected Exception lastError = null;
 
-		protected QuasarContext ctx = null;
+		protected QuasarContext ctx;
 		protected bool hostInitialized = false;
 
 		protected Dictionary<IntPtr, object> objectLookup = new Dictionary<IntPtr, object>();

@@ -698,6 +698,32 @@ namespace Quasar
                 callback(field.name, field.type, userData);
         }
 
+        /// <summary>
+        /// Calls callback for every function registered with the engine (name, argument and
+        /// return types, flags, the function value); stops when it returns false.
+        /// </summary>
+        public void EnumFunctions(EnumFunctionsDelegate callback, object userData)
+        {
+            rre.EnumFunctions(callback, userData);
+        }
+
+        /// <summary>
+        /// Calls callback for every variable of the interpreter's contexts, innermost first,
+        /// with its context and value; flags bit 0 is set for global variables. Stops when the
+        /// callback returns false.
+        /// </summary>
+        public void EnumVariables(Func<DirectInterpreter.Context, string, QValue, int, object, bool> callback, object userData)
+        {
+            foreach (DirectInterpreter.Context ctx in DirectInterpreter.Contexts)
+            {
+                foreach (string name in ((IContext)ctx).Keys)
+                {
+                    if (!callback(ctx, name, ctx[name], ctx.isGlobalContext ? 1 : 0, userData))
+                        return;
+                }
+            }
+        }
+
         #endregion
 
         #region Memory access

@@ -642,6 +642,15 @@ namespace Quasar
             return false;
         }
 
+        /// <summary>
+        /// How the runtime itself (Quasar.Runtime.dll, holding the core library) is imported as
+        /// a module.
+        /// </summary>
+        public static ModuleImportInfo ModuleImportInfo
+        {
+            get { return ExpressionCompiler.GetModuleImportInfo(typeof(RuntimeSystem).Assembly.Location); }
+        }
+
         #endregion
 
         #region Program arguments
@@ -827,11 +836,7 @@ namespace Quasar
             window.Destroyed += (sender, e) =>
             {
                 lock (windows)
-                {
                     windows.Remove(window);
-                    if (windows.Count == 0 && Gtk.Application.CurrentEvent != null)
-                        Gtk.Application.Quit();
-                }
             };
             window.DeleteEvent += (sender, e) => window.Destroy();
         }
@@ -1074,6 +1079,59 @@ namespace Quasar
 
         #endregion
 
+        #region Python
+
+        /// <summary>
+        /// The Python environment chosen in the runtime configuration (RUNTIME_PYTHON_ENV), or
+        /// null for the current environment settings.
+        /// </summary>
+        private static global::Quasar.Runtime.Python.PythonEnvironment GetConfiguredPythonEnvironment()
+        {
+            string name = ConfigurationSystem.Runtime == null ? null : (string)ConfigurationSystem.Runtime["RUNTIME_PYTHON_ENV"];
+            if (string.IsNullOrEmpty(name))
+                return null;
+            var environments = new global::Quasar.Runtime.Python.PythonEnvironments();
+            environments.AutoDetect();
+            return environments.FirstOrDefault(e => e.name == name);
+        }
+
+        /// <summary>
+        /// Environment for running Python: the module search path (PYTHONPATH), the executable
+        /// search path (PATH, with the environment's DLL directories first) and the directory of
+        /// the Python executable, for the configured environment or else the current settings.
+        /// </summary>
+        public static void GetPythonEnvVariables(out string sysPath, out string pathPath, out string dynlibPath)
+        {
+            string path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+            var env = GetConfiguredPythonEnvironment();
+            if (env != null)
+            {
+                dynlibPath = Path.GetDirectoryName(env.pythonExecutable);
+                sysPath = env.pythonPath;
+                pathPath = string.Join(Path.PathSeparator.ToString(), dynlibPath, env.sysPath, path);
+                return;
+            }
+            string exe = Platform == Platforms.Windows ? "python.exe" : "python3";
+            dynlibPath = path.Split(Path.PathSeparator).FirstOrDefault(d => d.Length > 0 && File.Exists(Path.Combine(d, exe))) ?? string.Empty;
+            sysPath = Environment.GetEnvironmentVariable("PYTHONPATH") ?? string.Empty;
+            pathPath = path;
+        }
+
+        /// <summary>
+        /// Applies the configured Python environment (PYTHONPATH and PATH) to this process.
+        /// </summary>
+        public static void SetupPythonPath()
+        {
+            if (GetConfiguredPythonEnvironment() == null)
+                return;
+            string sysPath, pathPath, dynlibPath;
+            GetPythonEnvVariables(out sysPath, out pathPath, out dynlibPath);
+            Environment.SetEnvironmentVariable("PYTHONPATH", sysPath);
+            Environment.SetEnvironmentVariable("PATH", pathPath);
+        }
+
+        #endregion
+
         #region Console
 
         /// <summary>
@@ -1100,6 +1158,18 @@ namespace Quasar
                 List<KeyValuePair<ConsoleListenerTypes, IConsoleListener>> list;
                 if (consoleListeners.TryGetValue(console, out list))
                     list.RemoveAll(p => p.Value == listener);
+            }
+        }
+
+        /// <summary>
+        /// True when the listener is attached to the given console.
+        /// </summary>
+        public static bool IsListenerAttached(ConsoleTypes console, IConsoleListener listener)
+        {
+            lock (consoleListeners)
+            {
+                List<KeyValuePair<ConsoleListenerTypes, IConsoleListener>> list;
+                return consoleListeners.TryGetValue(console, out list) && list.Any(p => p.Value == listener);
             }
         }
 

@@ -735,11 +735,11 @@ namespace Quasar.Spectroscope
                         case ProfilingModes.AccuracyProfiling:
                             profiler = new AccuracyProfiler(debugInterpreter); break;
                         case ProfilingModes.SingleKernelProfiling:
-                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.KernelProfilingBasic, profilingTarget); break;
+                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileKernelByName, profilingTarget); break;
                         case ProfilingModes.ModuleProfiling:
-                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.KernelProfilingBasic, null, profilingTarget); break;
+                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileKernelByName, null, profilingTarget); break;
                         case ProfilingModes.StartupLatencyOptimization:
-                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.StartupLatencyOptimization, null, profilingTarget); break;
+                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileKernelsInModule, null, profilingTarget); break;
                     }
 
                     if (profiler != null)

@@ -3,6 +3,7 @@
 // every call. The version read answers 0.0 (not installed).
 using System;
 using GASS.CUDA.Types;
+using GASS.Types;
 
 namespace GASS.CUDA.DNN
 {
@@ -23,6 +24,24 @@ namespace GASS.CUDA.DNN
 
 	/// <summary>Backward-filter convolution algorithms (cudnnConvolutionBwdFilterAlgo_t).</summary>
 	public enum cudnnConvolutionBwdFilterAlgo { Algo0 = 0, Algo1 = 1, FFT = 2 }
+
+	/// <summary>Convolution modes (cudnnConvolutionMode_t).</summary>
+	public enum cudnnConvolutionMode { Convolution = 0, CrossCorrelation = 1 }
+
+	/// <summary>Backward-data algorithm preferences (cudnnConvolutionBwdDataPreference_t).</summary>
+	public enum cudnnConvolutionBwdDataPreference { NoWorkspace = 0, PreferFastest = 1, SpecifyWorkspaceLimit = 2 }
+
+	/// <summary>Backward-filter algorithm preferences (cudnnConvolutionBwdFilterPreference_t).</summary>
+	public enum cudnnConvolutionBwdFilterPreference { NoWorkspace = 0, PreferFastest = 1, SpecifyWorkspaceLimit = 2 }
+
+	/// <summary>Pooling modes (cudnnPoolingMode_t).</summary>
+	public enum cudnnPoolingMode { Max = 0, AverageCountIncludePadding = 1, AverageCountExcludePadding = 2, MaxDeterministic = 3 }
+
+	/// <summary>NaN propagation (cudnnNanPropagation_t).</summary>
+	public enum cudnnNanPropagation { NotPropagateNan = 0, PropagateNan = 1 }
+
+	/// <summary>Activation functions (cudnnActivationMode_t).</summary>
+	public enum cudnnActivationMode { Sigmoid = 0, Relu = 1, Tanh = 2, ClippedRelu = 3, Elu = 4, Identity = 5 }
 
 	/// <summary>cuDNN status codes (cudnnStatus_t).</summary>
 	public enum cudnnStatus { Success = 0 }
@@ -59,6 +78,9 @@ namespace GASS.CUDA.DNN
 	{
 		public ConvolutionDescriptor() { throw CUDA.NoDevice(); }
 
+		public void SetConvolution2dDescriptor(int padH, int padW, int u, int v, int dilationH, int dilationW, cudnnConvolutionMode mode, cudnnDataType computeType) { throw CUDA.NoDevice(); }
+		public void SetConvolutionNdDescriptor(int arrayLength, int[] padA, int[] filterStrideA, int[] dilationA, cudnnConvolutionMode mode, cudnnDataType computeType) { throw CUDA.NoDevice(); }
+
 		public void Dispose() { }
 	}
 
@@ -68,6 +90,8 @@ namespace GASS.CUDA.DNN
 		public PoolingDescriptor() { throw CUDA.NoDevice(); }
 
 		public cudnnPoolingDescriptor Desc { get; private set; }
+		public void SetPooling2dDescriptor(cudnnPoolingMode mode, cudnnNanPropagation maxpoolingNanOpt, int windowHeight, int windowWidth, int verticalPadding, int horizontalPadding, int verticalStride, int horizontalStride) { throw CUDA.NoDevice(); }
+		public void SetPoolingNdDescriptor(cudnnPoolingMode mode, cudnnNanPropagation maxpoolingNanOpt, int nbDims, int[] windowDimA, int[] paddingA, int[] strideA) { throw CUDA.NoDevice(); }
 		public void Dispose() { }
 	}
 
@@ -75,6 +99,8 @@ namespace GASS.CUDA.DNN
 	public class ActivationDescriptor : IDisposable
 	{
 		public ActivationDescriptor() { throw CUDA.NoDevice(); }
+
+		public void SetActivationDescriptor(cudnnActivationMode mode, cudnnNanPropagation reluNanOpt, double coef) { throw CUDA.NoDevice(); }
 
 		public void Dispose() { }
 	}
@@ -86,6 +112,11 @@ namespace GASS.CUDA.DNN
 
 		public void Dispose() { }
 		public void SetStream(CUstream stream) { throw CUDA.NoDevice(); }
+
+		public cudnnConvolutionBwdDataAlgo GetConvolutionBackwardDataAlgorithm(FilterDescriptor wDesc, TensorDescriptor dyDesc, ConvolutionDescriptor convDesc, TensorDescriptor dxDesc, cudnnConvolutionBwdDataPreference preference, SizeT memoryLimitInBytes) { throw CUDA.NoDevice(); }
+		public SizeT GetConvolutionBackwardDataWorkspaceSize(FilterDescriptor wDesc, TensorDescriptor dyDesc, ConvolutionDescriptor convDesc, TensorDescriptor dxDesc, cudnnConvolutionBwdDataAlgo algo) { throw CUDA.NoDevice(); }
+		public cudnnConvolutionBwdFilterAlgo GetConvolutionBackwardFilterAlgorithm(TensorDescriptor xDesc, TensorDescriptor dyDesc, ConvolutionDescriptor convDesc, FilterDescriptor dwDesc, cudnnConvolutionBwdFilterPreference preference, SizeT memoryLimitInBytes) { throw CUDA.NoDevice(); }
+		public SizeT GetConvolutionBackwardFilterWorkspaceSize(TensorDescriptor xDesc, TensorDescriptor dyDesc, ConvolutionDescriptor convDesc, FilterDescriptor dwDesc, cudnnConvolutionBwdFilterAlgo algo) { throw CUDA.NoDevice(); }
 
 		public void ConvolutionBackwardData<T>(T alpha, FilterDescriptor wDesc, CudaDeviceVariable<T> w, TensorDescriptor dyDesc, CudaDeviceVariable<T> dy, ConvolutionDescriptor convDesc, cudnnConvolutionBwdDataAlgo algo, CudaDeviceVariable<byte> workSpace, T beta, TensorDescriptor dxDesc, CudaDeviceVariable<T> dx) where T : struct { throw CUDA.NoDevice(); }
 		public void ConvolutionBackwardFilter<T>(T alpha, TensorDescriptor xDesc, CudaDeviceVariable<T> x, TensorDescriptor dyDesc, CudaDeviceVariable<T> dy, ConvolutionDescriptor convDesc, cudnnConvolutionBwdFilterAlgo algo, CudaDeviceVariable<byte> workSpace, T beta, FilterDescriptor dwDesc, CudaDeviceVariable<T> dw) where T : struct { throw CUDA.NoDevice(); }

@@ -1,6 +1,9 @@
 // Stand-in for DirectShowLib (the .NET binding of the Windows DirectShow camera API): this machine has no
-// DirectShow and no video input devices, so device enumeration finds none and no filter is ever created.
+// DirectShow and no video input devices, so device enumeration finds none and no filter is ever created:
+// the filter graph objects cannot be created (NotSupportedException, "no DirectShow").
 using System;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 
 namespace DirectShowLib
 {
@@ -22,6 +25,8 @@ namespace DirectShowLib
 
 		public string Name { get; private set; }
 		public string DevicePath { get; private set; }
+		/// <summary>The device moniker (binds to the capture filter).</summary>
+		public IMoniker Mon { get; private set; }
 
 		/// <summary>The devices of a filter category: none, there is no DirectShow on this machine.</summary>
 		public static DsDevice[] GetDevicesOfCat(Guid filterCategory)
@@ -33,6 +38,129 @@ namespace DirectShowLib
 	/// <summary>A DirectShow filter (IBaseFilter).</summary>
 	public interface IBaseFilter
 	{
+	}
+
+	/// <summary>Pin categories.</summary>
+	public static class PinCategory
+	{
+		/// <summary>PIN_CATEGORY_CAPTURE.</summary>
+		public static readonly Guid Capture = new Guid("fb6c4281-0353-11d1-905f-0000c0cc16ba");
+	}
+
+	/// <summary>Major media types.</summary>
+	public static class MediaType
+	{
+		/// <summary>MEDIATYPE_Video.</summary>
+		public static readonly Guid Video = new Guid("73646976-0000-0010-8000-00AA00389B71");
+	}
+
+	/// <summary>Media subtypes.</summary>
+	public static class MediaSubType
+	{
+		/// <summary>MEDIASUBTYPE_RGB24.</summary>
+		public static readonly Guid RGB24 = new Guid("e436eb7d-524f-11ce-9f53-0020af0ba770");
+	}
+
+	/// <summary>Format types.</summary>
+	public static class FormatType
+	{
+		/// <summary>FORMAT_VideoInfo.</summary>
+		public static readonly Guid VideoInfo = new Guid("05589f80-c356-11ce-bf01-00aa0055595a");
+	}
+
+	/// <summary>A media type (AM_MEDIA_TYPE).</summary>
+	public class AMMediaType
+	{
+		public Guid majorType;
+		public Guid subType;
+		public Guid formatType;
+		public IntPtr formatPtr;
+	}
+
+	/// <summary>The bitmap header of a video format (BITMAPINFOHEADER).</summary>
+	public struct BitmapInfoHeader
+	{
+		public int Width;
+		public int Height;
+	}
+
+	/// <summary>A video format block (VIDEOINFOHEADER).</summary>
+	public class VideoInfoHeader
+	{
+		/// <summary>Frame duration in 100 ns units.</summary>
+		public long AvgTimePerFrame;
+		public BitmapInfoHeader BmiHeader;
+	}
+
+	/// <summary>Media type helpers.</summary>
+	public static class DsUtils
+	{
+		/// <summary>Frees the format block of a media type.</summary>
+		public static void FreeAMMediaType(AMMediaType mediaType)
+		{
+			if (mediaType.formatPtr != IntPtr.Zero)
+				Marshal.FreeCoTaskMem(mediaType.formatPtr);
+			mediaType.formatPtr = IntPtr.Zero;
+		}
+	}
+
+	/// <summary>A filter graph (IGraphBuilder); results are HRESULTs.</summary>
+	public interface IGraphBuilder
+	{
+		int AddFilter(IBaseFilter filter, string name);
+	}
+
+	/// <summary>Builds capture graphs (ICaptureGraphBuilder2); results are HRESULTs.</summary>
+	public interface ICaptureGraphBuilder2
+	{
+		int SetFiltergraph(IGraphBuilder graph);
+		int RenderStream(Guid pinCategory, Guid mediaType, object source, IBaseFilter compressor, IBaseFilter renderer);
+	}
+
+	/// <summary>Runs and stops a filter graph (IMediaControl); results are HRESULTs.</summary>
+	public interface IMediaControl
+	{
+		int Run();
+		int Stop();
+	}
+
+	/// <summary>A media sample (IMediaSample).</summary>
+	public interface IMediaSample
+	{
+	}
+
+	/// <summary>The callback of a sample grabber (ISampleGrabberCB).</summary>
+	public interface ISampleGrabberCB
+	{
+		int SampleCB(double sampleTime, IMediaSample sample);
+		int BufferCB(double sampleTime, IntPtr buffer, int bufferLength);
+	}
+
+	/// <summary>The sample grabber filter (ISampleGrabber); results are HRESULTs.</summary>
+	public interface ISampleGrabber
+	{
+		int SetMediaType(AMMediaType mediaType);
+		int GetConnectedMediaType(AMMediaType mediaType);
+		int SetBufferSamples(bool bufferThem);
+		int SetCallback(ISampleGrabberCB callback, int whichMethodToCallback);
+	}
+
+	/// <summary>The filter graph manager (CLSID_FilterGraph): cannot be created, no DirectShow here.</summary>
+	public class FilterGraph
+	{
+		public FilterGraph() { throw new NotSupportedException("DirectShow is not available on this machine"); }
+	}
+
+	/// <summary>The capture graph builder (CLSID_CaptureGraphBuilder2): cannot be created, no DirectShow here.</summary>
+	public class CaptureGraphBuilder2
+	{
+		public CaptureGraphBuilder2() { throw new NotSupportedException("DirectShow is not available on this machine"); }
+	}
+
+	/// <summary>The sample grabber filter (CLSID_SampleGrabber): cannot be created, no DirectShow here.</summary>
+	public class SampleGrabber
+	{
+		public SampleGrabber() { throw new NotSupportedException("DirectShow is not available on this machine"); }
 	}
 
 	/// <summary>Camera control properties (CameraControlProperty).</summary>

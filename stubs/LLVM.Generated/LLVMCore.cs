@@ -14,7 +14,7 @@ namespace LLVM
 		protected Core() { }
 
 		/// <summary>How linkModules treats the source module.</summary>
-		public enum LinkerMode { DestroySource = 0, PreserveSource = 1 }
+		public enum LinkerMode { PreserveSource = 1 }
 
 		/// <summary>LLVMAtomicOrdering; AtomicOrderingMonotonic is read for Monotonic.</summary>
 		public enum AtomicOrdering { Unordered = 1, Monotonic = 2, AtomicOrderingMonotonic = Monotonic }

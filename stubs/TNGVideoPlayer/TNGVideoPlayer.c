@@ -23,7 +23,7 @@
 #include <libavformat/avformat.h>
 #include <libavcodec/avcodec.h>
 #include <libswscale/swscale.h>
-#include <libavutil/imgutils.h>
+#include <libavutil/pixdesc.h>
 
 #define MSG 512
 

@@ -1330,7 +1330,7 @@ namespace Quasar.Compiler.Analytics
                                 node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || node.symbol.IsOperator(OperatorTypes.OP_DIVIDE))
                             {
                                 // Non-integral types count as float arithmetic.
-                                if ((node.TypeInfo.flags & QTypeInfo.Flags.Integral) == 0)
+                                if ((node.TypeInfo.flags & QTypeInfo.Flags.Integer) == 0)
                                 {
                                     deps = FindDependencies(node.children);
                                     Add(list, node, deps, Actions.FloatArithmetic);
@@ -1398,7 +1398,7 @@ namespace Quasar.Compiler.Analytics
                                 deps = FindDependencies(node.children);
                                 // Generic builtins and those whose arguments are all integral use
                                 // the integer function unit.
-                                if ((builtin.flags & BuiltinFunctionDescriptor.Flags.GenericSupport) > 0 || node.children.All(c => c.TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integral)))
+                                if ((builtin.flags & BuiltinFunctionDescriptor.Flags.GenericSupport) > 0 || node.children.All(c => c.TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer)))
                                     Add(list, node, deps, Actions.IntFunction);
                                 else
                                     Add(list, node, deps, Actions.FloatFunction);

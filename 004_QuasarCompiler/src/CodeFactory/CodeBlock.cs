@@ -12,6 +12,7 @@ using Quasar.Compiler.Formatters;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
 using Quasar.Compiler.CodeFactory.ControlFlow;
+using Switch = Quasar.Compiler.CodeFactory.ControlFlow.Switch;
 using Quasar.Compiler.CodeFactory.DataFlow;
 using Quasar.Compiler.Interactivity;
 using Quasar.Compiler.CodeFactory.Transforms;

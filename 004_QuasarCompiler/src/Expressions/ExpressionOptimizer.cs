@@ -188,7 +188,7 @@ namespace Quasar.Compiler.Expressions
 				expressionTreeNode.variables.Add(argumentDecl.name, argumentDecl.type);
 				if (flag)
 				{
-					argumentDecl.type.flags |= QTypeInfo.Flags.VariadicParam;
+					argumentDecl.type.flags |= QTypeInfo.Flags.Variadic;
 				}
 			}
 			_cache[key] = expressionTreeNode;
@@ -267,7 +267,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				OrderedDictionary<string, QTypeInfo> variables = searchExpr.variables;
 				string[] array = (from b in variables
-					where b.Value.flags.HasFlag(QTypeInfo.Flags.VariadicParam)
+					where b.Value.flags.HasFlag(QTypeInfo.Flags.Variadic)
 					select b.Key).ToArray();
 				if (array.Length == 0)
 				{
@@ -1256,6 +1256,7 @@ namespace Quasar.Compiler.Expressions
 			// exact type match is preferred over an inexact one. When the expression has more
 			// operands than the pattern, the first plain variable in the pattern absorbs the
 			// extras.
+			case SymbolTypes.Operator:
 			{
 				if (search.symbol.IsOperator(OperatorTypes.OP_ADD) || search.symbol.IsOperator(OperatorTypes.OP_MULTIPLY))
 				{
@@ -1471,7 +1472,7 @@ namespace Quasar.Compiler.Expressions
 		private static VariadicCompareResult CompareVariadically(ExpressionTreeNode expression, ExpressionTreeNode search, OrderedDictionary<string, QTypeInfo> boundVariables, Dictionary<string, ExpressionTreeNode> map, out ExpressionTreeNode nonMatchingNode, out ExpressionTreeNode expectedNode, ref bool isExactMatch, ComparisonFlags comparisonFlags)
 		{
 			string[] array3 = (from b in boundVariables
-				where b.Value.flags.HasFlag(QTypeInfo.Flags.VariadicParam)
+				where b.Value.flags.HasFlag(QTypeInfo.Flags.Variadic)
 				select b.Key).ToArray();
 			string primaryVariadicArgName = (array3.Length != 0) ? array3.Last() : boundVariables.Keys.Last();
 			Func<ExpressionTreeNode, bool> predicate = (ExpressionTreeNode c) => (c.symbol.type == SymbolTypes.Variable || c.symbol.type == SymbolTypes.Function) && (string)c.symbol.value == primaryVariadicArgName;
@@ -1535,7 +1536,7 @@ namespace Quasar.Compiler.Expressions
 					// element loop, so that every argument is checked against one element rather
 					// than against the whole collection.
 					QTypeInfo value = boundVariables[varArg].GetElementType().Copy();
-					value.flags |= QTypeInfo.Flags.VariadicParam;
+					value.flags |= QTypeInfo.Flags.Variadic;
 					boundVariables[varArg] = value;
 					variadicArgValues.Add(new List<ExpressionTreeNode>());
 				}

@@ -1569,7 +1569,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                         else
                         {
-                            if ((bif.type & BuiltInFunctionFlags.SharedMem) == BuiltInFunctionFlags.SharedMem)
+                            if ((bif.type & BuiltInFunctionFlags.IsSharedMemoryAllocationFunction) == BuiltInFunctionFlags.IsSharedMemoryAllocationFunction)
                             {
                                 // Shared-memory allocation is allowed directly as the initializer
                                 // of a declared shared variable. Otherwise its size must be a

@@ -3,7 +3,7 @@ namespace Quasar.Compiler.FunctionTransforms
     using CodeFactory;
     using CodeFactory.Transforms;
     using Computations;
-    using Computations.CoreUtils;
+    using static Computations.CoreUtils;
     using Expressions;
     using static Quasar.Compiler.InstructionNodes;
     using System;

@@ -79,7 +79,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // Arguments that a parent's filter marks as anything other than a regular argument are
             // handled by that filter and must not be extracted on their own.
             if (GetFilterForNode(context, node.parent, out filter))
-                if(filter.GetArgType(Array.IndexOf(node.parent.children, node)) != FilterArgTypes.RegularArgument)
+                if(filter.GetArgType(Array.IndexOf(node.parent.children, node)) != FilterArgTypes.Default)
                     goto postSwitch;
 
             // never extract initialization statement of parallel_do/serial_do, nor extract the globals part (children.[0])

@@ -329,7 +329,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // AutoSelect picks a plain loop only for small fixed-size operands in device or kernel
             // code. Host code always gets a kernel function.
-            if (generatorType == AutoKernelGeneratorTransform.GeneratorTypes.AutoSelect)
+            if (generatorType == AutoKernelGeneratorTransform.GeneratorTypes.Auto)
             {
                 if (isAutoSIMDEnabled && !isHostFunction)
                 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Logic.TruthValueSystem;
+using static Quasar.Compiler.Logic.TruthValueSystem;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Profiler;

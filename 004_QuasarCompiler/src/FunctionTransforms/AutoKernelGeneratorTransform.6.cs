@@ -6,7 +6,7 @@ using System.Text;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.TypeSystem;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 
 namespace Quasar.Compiler.FunctionTransforms
 {

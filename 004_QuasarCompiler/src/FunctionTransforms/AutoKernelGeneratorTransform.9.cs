@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using static Quasar.Compiler.InstructionNodes;
 using Quasar.TypeSystem;
 using Quasar.Computations;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Computations.Math;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;

@@ -175,7 +175,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 constraints.Add(Compiler.TypeConstraint(filteredArgs[i].name, specTypeInfo));
                             }
-                            else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.DisableIfPossible && specTypeInfo.typeSpec != QValue.Types.QVT_VOID && specTypeInfo.typeSpec == QValue.Types.QVT_FUNCTION && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.DisableIfPossible)
+                            else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.SmartlyAvoid && specTypeInfo.typeSpec != QValue.Types.QVT_VOID && specTypeInfo.typeSpec == QValue.Types.QVT_FUNCTION && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.DisableIfPossible)
                             {
                                 if (ftd.compiler.Settings.UseFunctionPointers == UseFunctionPointers.Error)
                                 {

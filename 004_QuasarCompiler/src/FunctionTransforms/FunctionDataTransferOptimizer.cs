@@ -147,7 +147,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             var overload = ktd.compiler.LookupBuiltinFunction(funcName, node.children.Length);
 
                             // if it is a builtin function that does not write to memory then continue
-                            if (overload != null && !overload.type.HasFlag(BuiltInFunctionFlags.WritesMemory))
+                            if (overload != null && !overload.type.HasFlag(BuiltInFunctionFlags.HasSideEffects))
                                 break;
 
                             // resolve all types of function call target
@@ -251,7 +251,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // Real constants are emitted as integers only when the closure
                                     // type is flagged Integral; otherwise they are emitted as
                                     // doubles.
-                                    if ((cv.type.flags & QTypeInfo.Flags.Integral) == 0)
+                                    if ((cv.type.flags & QTypeInfo.Flags.Integer) == 0)
                                         exprBuilder.constant(cnst.ToDouble());
                                     else
                                         exprBuilder.constant(cnst.ToInt());

@@ -260,7 +260,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // At Debug optimization level, unused code is kept in subfunctions and in global code
             // so it stays visible while debugging.
-            return Settings.OptimizationLevel > OptimizationLevels.Debug ||
+            return Settings.OptimizationLevel > OptimizationLevels.Off ||
                   (ftd.function != null && ftd.function.descriptor.functionType != FunctionTypes.HostFunction);
         }
     }

@@ -11,7 +11,7 @@ using Quasar.Compiler.Interactivity;
 using Quasar.Compiler.KernelTransforms;
 
 using Quasar.Computations;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Computations.CoreUtils.OverloadReplacement;
 using Quasar.TypeSystem;
 

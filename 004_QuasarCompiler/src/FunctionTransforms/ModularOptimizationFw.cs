@@ -12,9 +12,12 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Interactivity;
 using Quasar.Compiler.Logic;
 using Quasar.Compiler.ModularTransforms;
-using Quasar.Compiler.ModularTransforms.Components;
+using static Quasar.Compiler.ModularTransforms.Components;
 using Quasar.Computations;
 using Quasar.TypeSystem;
+using Component = Quasar.Compiler.ModularTransforms.Component;
+using Expression = Quasar.Compiler.ModularTransforms.Components.Expression;
+using CodeAttribute = Quasar.Compiler.CodeFactory.CodeAttribute;
 
 namespace Quasar.Compiler.FunctionTransforms
 {
@@ -278,7 +281,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 var foundMethod = compiler.LookupBuiltinFunction(call.GetFunctionName(), call.children.Length);
                 if (foundMethod != null)
                 {
-                    if (foundMethod.type.HasFlag(BuiltInFunctionFlags.HasSideEffect))
+                    if (foundMethod.type.HasFlag(BuiltInFunctionFlags.HasSideEffects))
                     {
                         return Validity.Valid;
                     }

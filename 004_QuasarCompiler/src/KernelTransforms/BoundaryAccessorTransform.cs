@@ -385,22 +385,22 @@ namespace Quasar.Compiler.KernelTransforms {
                 var elementType = arrayType.GetElementType();
                 // Only the integer flags in this mask select the width. Any other combination
                 // throws NotSupportedException, so new element types must be added here.
-                switch (elementType.flags & (QTypeInfo.Flags.RealUInt8 | QTypeInfo.Flags.RealInt8 | QTypeInfo.Flags.RealInt16 | QTypeInfo.Flags.Int64)) {
-                    case QTypeInfo.Flags.RealUInt8:
-                    case QTypeInfo.Flags.RealInt8:
+                switch (elementType.flags & (QTypeInfo.Flags.Integer_uint8 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int64)) {
+                    case QTypeInfo.Flags.Integer_uint8:
+                    case QTypeInfo.Flags.Integer_int8:
                         elemWidthInByte = 1;
                         break;
-                    case QTypeInfo.Flags.RealUInt16:
-                    case QTypeInfo.Flags.RealInt16:
+                    case QTypeInfo.Flags.Integer_uint16:
+                    case QTypeInfo.Flags.Integer_int16:
                         elemWidthInByte = 2;
                         break;
-                    case QTypeInfo.Flags.Unknown:
-                    case QTypeInfo.Flags.RealUInt32:
-                    case QTypeInfo.Flags.Int32:
+                    case QTypeInfo.Flags.None:
+                    case QTypeInfo.Flags.Integer_uint32:
+                    case QTypeInfo.Flags.Integer_int32:
                         elemWidthInByte = 4;
                         break;
-                    case QTypeInfo.Flags.RealUInt64:
-                    case QTypeInfo.Flags.Int64:
+                    case QTypeInfo.Flags.Integer_uint64:
+                    case QTypeInfo.Flags.Integer_int64:
                         elemWidthInByte = 8;
                         break;
                     default:
@@ -443,14 +443,14 @@ namespace Quasar.Compiler.KernelTransforms {
             // known and is not a multiple of the alignment, rows start at misaligned addresses.
             // For example, a size of 10 with alignment 4 gives 10 % 4 = 2, so the access is
             // unaligned.
-            if (assumeVectorAlignment == VectorAlignmentAssumptions.Aligned && arrayType.max_dims > 1 && arrayType.TryInferMatrixSizeAlongDim(arrayType.max_dims - 1, out var vectorAlignmentFromMatrixSize)) {
+            if (assumeVectorAlignment == VectorAlignmentAssumptions.Default && arrayType.max_dims > 1 && arrayType.TryInferMatrixSizeAlongDim(arrayType.max_dims - 1, out var vectorAlignmentFromMatrixSize)) {
                 if (vectorAlignmentFromMatrixSize % alignment > 0)      // the the matrix x dimension is a multiple of the element type we can assume a more enforced alignment
                     return false;
             }
 
             // If the size cannot be inferred, the Aligned assumption stays optimistic and only a
             // one-time info message is shown.
-            if (assumeVectorAlignment == VectorAlignmentAssumptions.Aligned && arrayType.max_dims > 1 && !arrayType.TryInferMatrixSizeAlongDim(arrayType.max_dims - 1, out vectorAlignmentFromMatrixSize)) {
+            if (assumeVectorAlignment == VectorAlignmentAssumptions.Default && arrayType.max_dims > 1 && !arrayType.TryInferMatrixSizeAlongDim(arrayType.max_dims - 1, out vectorAlignmentFromMatrixSize)) {
                 showInformation(lineNumber, showOnlyOnce: true, CompilerMessage.Types.Information, 25, "Array alignment could not determined from the context. Optimistically assuming aligned access. Make sure that the last dimension of the matrix is a multiple of the alignment ({0}), or change the compiler setting COMPILER_VECTORALIGNMENT to 'Unaligned'", alignment);
             }
 

@@ -3,7 +3,7 @@ namespace Quasar.Compiler.KernelTransforms
     using System.Linq;
     using System.Collections.Generic;
 
-    using Compiler.Expressions;
+    using Quasar.Compiler.Expressions;
 
     using TypeSystem;
     using Computations;

@@ -11,5 +11,13 @@ namespace Quasar.Compiler.KernelTransforms
     	None = 0,
     	SerialOnly = 0x0001,
     	KeepUniqueKernelFunction = 0x0002,
+    	/// <summary>
+    	/// The kernel performs a reduction.
+    	/// </summary>
+    	IsReduction = 0x0004,
+    	/// <summary>
+    	/// The parallel-do regions inside the kernel are processed as well.
+    	/// </summary>
+    	ProcessParallelDoRegions = 0x0008,
     }
 }

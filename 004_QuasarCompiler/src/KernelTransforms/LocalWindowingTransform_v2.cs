@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using Quasar.Compiler;
-using Quasar.Compiler.Utils;
+using static Quasar.Compiler.Utils;
 using Quasar.TypeSystem;
 using System.Diagnostics;
 using System.Linq;
@@ -10,10 +10,10 @@ using System.Collections.Generic;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.FunctionTransforms;
-using Quasar.Compiler.FunctionTransforms.ParameterTuning;
+using static Quasar.Compiler.FunctionTransforms.ParameterTuning;
 using Quasar.Compiler.KernelTransforms.CodeAttributes;
 
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 
 using FunctionType = Quasar.TypeSystem.FunctionTypes;
 using QExpr = Quasar.Compiler.Expressions.ExpressionTreeNode;

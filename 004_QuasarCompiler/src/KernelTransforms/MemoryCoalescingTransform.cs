@@ -6,11 +6,11 @@ using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Tools;
 using Quasar.Compiler;
-using Quasar.Compiler.FunctionTransforms.ParameterTuning;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Compiler.FunctionTransforms.ParameterTuning;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Compiler.KernelTransforms;
-using Quasar.Compiler.CodeFactory.CodeBlock;
-using Quasar.Compiler.CodeFactory.Tools.SymMath;
+using static Quasar.Compiler.CodeFactory.CodeBlock;
+using static Quasar.Compiler.CodeFactory.Tools.SymMath;
 using Quasar.Compiler.CodeFactory;
 
 namespace Quasar.Compiler.KernelTransforms

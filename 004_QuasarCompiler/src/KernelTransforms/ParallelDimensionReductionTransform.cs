@@ -8,7 +8,7 @@ namespace Quasar.Compiler.KernelTransforms
     using Quasar.Compiler.Expressions;
     using Quasar.Compiler.CodeFactory;
     using Quasar.Compiler.CodeFactory.Transforms;
-    using Quasar.Compiler.Utils;
+    using static Quasar.Compiler.Utils;
     using Quasar.Computations;
     using Quasar.TypeSystem;
 
@@ -71,7 +71,7 @@ namespace Quasar.Compiler.KernelTransforms
                 return false;
             }
 
-            if ((ktd.flags & KernelFlags.Serial) > 0)
+            if ((ktd.flags & KernelFlags.SerialOnly) > 0)
             {
                 ktd.log.Log("The parallel dimension reduction transform is only applicable to parallel loops.");
                 return false;

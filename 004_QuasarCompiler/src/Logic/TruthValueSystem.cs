@@ -607,7 +607,7 @@ namespace Quasar.Compiler.Logic
 						// conjuncts in left-to-right order.
 						s.Push(e.Left);
 					} 
-					else if (e.Op == BooleanExpr.BOP.LIT)
+					else if (e.Op == BooleanExpr.BOP.LEAF)
 					{
 						// Even after the merge succeeded, a literal that the checker finds false
 						// in this block aborts the assertion.
@@ -797,7 +797,7 @@ namespace Quasar.Compiler.Logic
 				if (root == BooleanExpr.True)
 				{
 					ret = Not(IsSatisfiable(root, a.Left, true));
-				} else if (a.Left.Op == BooleanExpr.BOP.LIT && root.Op == BooleanExpr.BOP.LIT)
+				} else if (a.Left.Op == BooleanExpr.BOP.LEAF && root.Op == BooleanExpr.BOP.LEAF)
 				{
 					ret = IsSatisfiable_R_NotA(root, a.Left);
 				} else
@@ -887,7 +887,7 @@ namespace Quasar.Compiler.Logic
 				}
 				else if (root.Op == BooleanExpr.BOP.NOT)
 				{
-					if (root.Left.Op == BooleanExpr.BOP.LIT && a.Op == BooleanExpr.BOP.LIT) {
+					if (root.Left.Op == BooleanExpr.BOP.LEAF && a.Op == BooleanExpr.BOP.LEAF) {
 						var r_expr = root.Left.Lit;
 						var a_expr = a.Lit;
 						ret = IsSatisfiable_NotR_A(r_expr, a_expr);

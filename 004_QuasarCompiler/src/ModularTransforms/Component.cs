@@ -8,7 +8,7 @@ using Quasar.Computations;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.TypeSystem;
-using Quasar.Compiler.ModularTransforms.Components;
+using static Quasar.Compiler.ModularTransforms.Components;
 
 using Gdk;
 
@@ -116,7 +116,7 @@ namespace Quasar.Compiler.ModularTransforms
                 // True only when there is exactly one output wire and its consumer carries
                 // PreventExpression; Single throws on any other count, but the count check runs
                 // first.
-                return outputWires.Count == 1 && (outputWires.Single().end.component.flags & ComponentFlags.PreventExpression) > 0;
+                return outputWires.Count == 1 && (outputWires.Single().end.component.flags & ComponentFlags.NoSubstitution) > 0;
             }
         }
 

@@ -79,7 +79,7 @@ namespace Quasar.Compiler.ModularTransforms
                 this.argType = argType;
                 // Only Normal output arguments are kept from deletion; for other argument types
                 // flags is reset to zero, dropping any flags set before.
-                flags = argType == ArgumentTypes.Normal ? ComponentFlags.PreventDeletion : 0;
+                flags = argType == ArgumentTypes.FunctionParameter ? ComponentFlags.PreventDeletion : 0;
             }
 
             private OutputArgument() { }

@@ -625,8 +625,8 @@ namespace Quasar.Compiler.ModularTransforms
                                 out variableMappingA, out variableMappingB, out _argNameLookupA, out _argNameLookupB);
 
             // Create the kernel function declaration
-            var inArgs = fusedInputBuses.Where(w => !w.Any(b => (b.end.flags & BusInstance.Flags.ClosureVariable) > 0) && 
-                !fusedOutputBuses.Any(b => b.Key.name == w.Key.name && (b.Key.flags & BusInstance.Flags.KernelOutputArgument) > 0))
+            var inArgs = fusedInputBuses.Where(w => !w.Any(b => (b.end.flags & BusInstance.Flags.IsClosureVar) > 0) && 
+                !fusedOutputBuses.Any(b => b.Key.name == w.Key.name && (b.Key.flags & BusInstance.Flags.IsKernelOutputArg) > 0))
                 .Select(w => new ArgumentDecl(!fusedInputBusRenaming.TryGetValue(w.Key, out var newName) ? w.Key.name : newName, MergeInputBusDataTypes(w.Key.name, w.Key.dataType, w.Select(x => x.end.dataType)))).ToList();
             
             // Only non-in-place outputs, those whose source bus has no Dependency, become out
@@ -634,9 +634,9 @@ namespace Quasar.Compiler.ModularTransforms
             // inputs are dropped, and duplicates keep their first entry.
             var outArgs = fusedOutputBuses.Where(w => w.All(wire => wire.start.component != compA && wire.start.component != compB || wire.start.Dependency == null))
                 .Select(w => new ArgumentDecl(w.Key.name, w.Key.dataType))
-                .Concat(compA.outputBuses.Where(b => (b.flags & BusInstance.Flags.KernelOutputArgument) > 0)
+                .Concat(compA.outputBuses.Where(b => (b.flags & BusInstance.Flags.IsKernelOutputArg) > 0)
                     .Select(b => new ArgumentDecl(b.name, b.dataType))
-                    .Concat(compB.outputBuses.Where(b => (b.flags & BusInstance.Flags.KernelOutputArgument) > 0)
+                    .Concat(compB.outputBuses.Where(b => (b.flags & BusInstance.Flags.IsKernelOutputArg) > 0)
                         .Select(b => new ArgumentDecl(b.name, b.dataType)))).Where(arg => !inArgs.Any(a => a.name == arg.name))
                 .GroupBy(item => item.name).Select(args => args.FirstOrDefault()).ToList();
 
@@ -836,7 +836,7 @@ namespace Quasar.Compiler.ModularTransforms
 
             // busLookup maps every former kernel input bus to its new bus on the fused
             // parallel_do, so in-place outputs can be tied to the right input further down.
-            foreach (var bus in fusedInputBuses.Where(w => !w.Any(b => (b.end.flags & BusInstance.Flags.ClosureVariable) > 0)))
+            foreach (var bus in fusedInputBuses.Where(w => !w.Any(b => (b.end.flags & BusInstance.Flags.IsClosureVar) > 0)))
             {
                 var argName = Lookup(fusedInputBusRenaming, bus.Key);
                 var arg = function.descriptor.inArgs.First(a => a.name == argName);
@@ -848,7 +848,7 @@ namespace Quasar.Compiler.ModularTransforms
             }
             // Closure variables connect to the fused function's input buses, found by the original
             // name first and then by the name mapped in A or B.
-            foreach (var bus in fusedInputBuses.Where(w => w.Any(b => (b.end.flags & BusInstance.Flags.ClosureVariable) > 0)))
+            foreach (var bus in fusedInputBuses.Where(w => w.Any(b => (b.end.flags & BusInstance.Flags.IsClosureVar) > 0)))
             {
                 var argName = bus.First().end.name;
                 var arg = fusedKernelFunc.GetInputBusByName(argName);

@@ -142,12 +142,12 @@ namespace Quasar.Compiler.ModularTransforms
             int[] sizes = typeInfo.InferMatrixSize();
             QTypeInfo elemType = typeInfo.GetElementType();
 
-            if (Utils.IsRealScalar(elemType) && (elemType.flags & QTypeInfo.Flags.IndexType) == 0) {
+            if (Utils_II.IsRealScalar(elemType) && (elemType.flags & QTypeInfo.Flags.IndexType) == 0) {
                 foreach (int s in sizes)
                     builder.constant(s);
 
                 builder.function("uninit", sizes.Length, typeInfo);
-            } else if (Utils.IsComplexScalar(elemType)) {
+            } else if (Utils_II.IsComplexScalar(elemType)) {
                 foreach (int s in sizes)
                     builder.constant(s);
 

@@ -5,10 +5,10 @@ namespace Quasar.Compiler.ModularTransforms
     using System.ComponentModel;
 
     using static Quasar.Compiler.InstructionNodes;
-    using Compiler.Expressions;
-    using Compiler.FunctionTransforms;
-    using Compiler.CodeFactory;
-    using Compiler.CodeFactory.ControlFlow;
+    using Quasar.Compiler.Expressions;
+    using Quasar.Compiler.FunctionTransforms;
+    using Quasar.Compiler.CodeFactory;
+    using Quasar.Compiler.CodeFactory.ControlFlow;
     using TypeSystem;
 
     [ModularTransform("Offload loops"), Description(

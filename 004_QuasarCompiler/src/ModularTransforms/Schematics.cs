@@ -571,7 +571,7 @@ namespace Quasar.Compiler.ModularTransforms
             }
             foreach (var component in components)
             {
-                if (component.flags.HasFlag(ComponentFlags.SupportsSubSchematics))
+                if (component.flags.HasFlag(ComponentFlags.HasSubschematics))
                 {
                     var sub = component.GetSubschematics();
                     // The child's own return value is not observed, so a false result in one child

@@ -626,7 +626,7 @@ namespace Quasar.Compiler.ModularTransforms
 
                 var node = components[update];
                 // Components with side effects keep their position.
-                if ((node.Value.flags & ComponentFlags.SideEffects) > 0)
+                if ((node.Value.flags & ComponentFlags.HasSideEffects) > 0)
                 {
                     continue;
                 }
@@ -709,7 +709,7 @@ namespace Quasar.Compiler.ModularTransforms
                         // Stops before the last element and before any side-effect component, so
                         // such components keep their relative order.
                         goOn = next.Next == null ||
-                            ((next.Value.flags & ComponentFlags.SideEffects) > 0);
+                            ((next.Value.flags & ComponentFlags.HasSideEffects) > 0);
                         for(int j = 0; j < next.Value.inputWires.Count && !goOn; j++)
                         {
                             if(ReferenceEquals(next.Value.inputWires[j].start.component, node.Value))
@@ -904,7 +904,7 @@ namespace Quasar.Compiler.ModularTransforms
                         //
                         // We need to stop at any strict order component (such as WriteOutput).
                         //
-                        if ((currentOrder[j].Value.flags & ComponentFlags.SideEffects) > 0)
+                        if ((currentOrder[j].Value.flags & ComponentFlags.HasSideEffects) > 0)
                         {
                             // Candidates never pass a side-effect component, so strictly ordered
                             // operations stay in order.

@@ -59,7 +59,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
         public Validity CanBeApplied(CodeBlock codeBlock,
             IContextProvider contextProvider)
         {
-            return Validity.FullMatch;
+            return Validity.Valid;
         }
 
         public bool Transform(CodeBlock cb, IContextProvider funcCtxProvider)
@@ -86,7 +86,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
             // Only variables reachable from the adjoint variable are initialised and classified;
             // any of them with no classification yet is treated as an input argument.
             var dependentVars = AutoDiffProvider.GetDependentVariables(cb, adjointVar.ToEnumerable(), null, funcCtxProvider, null);
-            foreach(var var in dependentVars.Where(var => var.symbol.type == SymbolTypes.VariableName))
+            foreach(var var in dependentVars.Where(var => var.symbol.type == SymbolTypes.Variable))
             {
                 if(!variableType.ContainsKey(var))
                     variableType[var] = AutoDiffProvider.VariableClassifiers.InputArg;
@@ -166,7 +166,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
         {
             AutoDiffProvider.VariableClassifiers clsfr;
             return
-                expr.symbol.IsOperator(OperatorTypes.Assignment) &&
+                expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                 expr.children[0].IsVariableRef() &&
                 expr.children[1].IsFunction("copy", 1) &&
                 varClassifiers.TryGetValue(expr.children[1].children[0], out clsfr) &&

@@ -27,7 +27,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
-            return Validity.ContractsSufficient;
+            return Validity.Valid;
         }
 
         public bool Transform(CodeBlock cb, IContextProvider contextProvider)
@@ -67,7 +67,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                             variables.Remove(var.GetVariableName());
                         }
 
-                        if (expr.symbol.IsOperator(OperatorTypes.Assignment))
+                        if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         {
                             // discard previous assignments
                             if (assigned)
@@ -80,8 +80,8 @@ namespace Quasar.CompMath.CodeBlockTransforms
                             }
                             variables.Add(name, n);
                         }
-                        else if (assigned && expr.symbol.IsOperator(OperatorTypes.AddAssign) &&
-                                 nodes[0].Expr.symbol.IsOperator(OperatorTypes.Assignment))
+                        else if (assigned && expr.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) &&
+                                 nodes[0].Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         {
                             nodes.Add(n);
                         }
@@ -151,7 +151,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     expr.val(nodes[i].Expr.children[1]);
                     // Add is emitted only after the second operand is pushed, so the postfix order
                     // is "a b + c +".
-                    if (i > lhsIdx) expr.op(OperatorTypes.Add);
+                    if (i > lhsIdx) expr.op(OperatorTypes.OP_ADD);
                   
 
                     if (i < nodes.Count - 1)
@@ -167,7 +167,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
         static bool IsVariableAssignment(ExpressionTreeNode expr)
         {
-            return (expr.symbol.IsOperator(OperatorTypes.Assignment) || expr.symbol.IsOperator(OperatorTypes.AddAssign)) && 
+            return (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) || expr.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN)) && 
                 (expr.children[0].IsVariableRef() || expr.children[0].IsVariableDecl());
         }
     }

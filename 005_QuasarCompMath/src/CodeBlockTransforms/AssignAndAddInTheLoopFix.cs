@@ -285,7 +285,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
             {
                 var fl = multidimForLoop.elem[i];
 
-                if (fl.upperboundNode.symbol.IsOperator(OperatorTypes.SUBTRACT) &&
+                if (fl.upperboundNode.symbol.IsOperator(OperatorTypes.OP_SUB) &&
                     fl.upperboundNode.children[1].IsConstantScalarWithValue(1) &&
                     fl.upperboundNode.children[0].IsFunction("size", 2) &&
                     fl.upperboundNode.children[0].children[0].IsVariableRef(out fetchedVarName) &&

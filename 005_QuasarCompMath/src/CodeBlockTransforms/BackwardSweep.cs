@@ -119,7 +119,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
             // not variable references get no derivative.
             foreach (ExpressionTreeNode var in dependentVariables.Concat(derivVars))
             {
-                if (var.symbol.type == SymbolTypes.VariableReference)
+                if (var.symbol.type == SymbolTypes.Variable)
                 {
                     string varName = var.GetVariableName();
                     string derivName = AutoDiffProvider.GetUniqueVariableName(autoDiffProvider.GetDerivativeName(varName), newProgVariables);
@@ -644,17 +644,17 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         {
                             switch (@operator)
                             {
-                                case OperatorTypes.MULT: case OperatorTypes.DIV: case OperatorTypes.ASSIGN:
+                                case OperatorTypes.OP_MULTIPLY: case OperatorTypes.OP_DIVIDE: case OperatorTypes.OP_ASSIGN:
                                     PostFixExpressionBuilder postfix = new PostFixExpressionBuilder();
                                     ExpressionTreeNode destVar = AutoDiffProvider.GetVariableName(refersTo, contextProvider);
                                     // An output target in multiplier mode is seeded with a
                                     // multiplier, or with its derivative variable in the
                                     // right-multiplier modes. Any other target is substituted with
                                     // its derivative variable.
-                                    if (mulVars.Length > 0 && (refersTo.symbol.type == SymbolTypes.VariableReference || refersTo.symbol.type == SymbolTypes.Array2ndLevelIndexer) && outputVariables.Contains(AutoDiffProvider.GetVariableName(refersTo)))
+                                    if (mulVars.Length > 0 && (refersTo.symbol.type == SymbolTypes.Variable || refersTo.symbol.type == SymbolTypes.Array2ndLevelIndexer) && outputVariables.Contains(AutoDiffProvider.GetVariableName(refersTo)))
                                     {
                                         postfix.val(isMulRightMultiMode ? derivativeMap[refersTo.GetVariableName()] : mulVar);
-                                    } else if (mulVars.Length > 0 && refersTo.symbol.type == SymbolTypes.FunctionCall && outputVariables.Contains(destVar))
+                                    } else if (mulVars.Length > 0 && refersTo.symbol.type == SymbolTypes.Function && outputVariables.Contains(destVar))
                                     {
                                         var varMap = new Dictionary<string, ExpressionTreeNode> { { refersTo.GetVariableName(), isMulRightMultiMode ? derivativeMap[destVar.GetVariableName()] : mulVar } };
                                         postfix.val(AutoDiffProvider.Substitute(refersTo, varMap));
@@ -669,7 +669,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                     // DIV keeps division. A plain copy from a variable, y = x,
                                     // stays an assignment. Everything else multiplies the target's
                                     // adjoint by the local derivative.
-                                    postfix.op(@operator == OperatorTypes.DIV ? OperatorTypes.DIV : (@operator == OperatorTypes.ASSIGN && expr.IsVariableRef()) ? OperatorTypes.ASSIGN : OperatorTypes.MULT, refersTo.TypeInfo);
+                                    postfix.op(@operator == OperatorTypes.OP_DIVIDE ? OperatorTypes.OP_DIVIDE : (@operator == OperatorTypes.OP_ASSIGN && expr.IsVariableRef()) ? OperatorTypes.OP_ASSIGN : OperatorTypes.OP_MULTIPLY, refersTo.TypeInfo);
 
                                     if (!AutoDiffProvider.IsDerivationSuccessful(tempDerivTest))
                                         throw new AutoDiffException(function, "Could not determine the derivative of `{0}` with respect to `{1}`. The result I get is `{2}`.",
@@ -689,7 +689,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                                 // targets need a grid barrier in CUDA functions. The
                                                 // barrier goes after them, ahead of the original
                                                 // instruction.
-                                                if (adjointExprs.Count(adjoint => adjoint.children[0].IsArrayIndexer()) > 0 && function.descriptor.functionType == FunctionTypes.cuda)
+                                                if (adjointExprs.Count(adjoint => adjoint.children[0].IsArrayIndexer()) > 0 && function.descriptor.functionType == FunctionTypes.KernelFunction)
                                                     block.InsertInstruction(instr, InstructionNodes.CreateGridBarrier());
                                             }
                                         } else

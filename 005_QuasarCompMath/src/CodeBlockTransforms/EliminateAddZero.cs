@@ -32,10 +32,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
                 // Only simple statements with an expression take part; others are neither erased
                 // nor tracked.
-                if (instr.Type != Quasar.Compiler.InstructionTypes.Simple || assign == null)
+                if (instr.Type != Quasar.Compiler.InstructionTypes.II_EXPRESSION || assign == null)
                     continue;
 
-                if (assign.symbol.IsOperator(Quasar.Compiler.OperatorTypes.Addition))
+                if (assign.symbol.IsOperator(Quasar.Compiler.OperatorTypes.OP_ADD))
                 {
                     // The right operand is the one tested, so only statements adding zero are
                     // dropped.
@@ -44,14 +44,14 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         instr.Erase();
                         bChanged = true;
                     }
-                    else if (assign.children[1].symbol.type == SymbolTypes.ExplicitlyCastedOperand &&
+                    else if (assign.children[1].symbol.type == SymbolTypes.TypeCheck &&
                         Quasar.Compiler.Utils_II.IsMatrixType(assign.children[1].children[0].TypeInfo))
                     {
                         instr.Erase();
                         bChanged = true;
                     }
                 }
-                else if(assign.symbol.IsOperator(Quasar.Compiler.OperatorTypes.Assignment) &&
+                else if(assign.symbol.IsOperator(Quasar.Compiler.OperatorTypes.OP_ASSIGN) &&
                     assign.children[0].IsVariableRef(out name))
                 {
                     Quasar.Compiler.InstructionNode prev;

@@ -51,7 +51,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 // is never used.
                 foreach(var subexpr in
                     node.Where(n
-                    => n.symbol.type == SymbolTypes.BinaryOperator
+                    => n.symbol.type == SymbolTypes.Operator
                     && n.children.Length == 2
                     && n.children[1].IsConstantInt(out index)
                     && n.children[0].IsFunction(out funcName)
@@ -68,7 +68,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         var bld = new PostFixExpressionBuilder();
                         bld.variableRef(tempVarName = contextProvider.AddUniqueLocalVariable("$redslice", funcInfo), funcInfo);
                         bld.val(subexpr.children[0]);
-                        bld.op(OperatorTypes.Assign, subexpr.children[0].TypeInfo);
+                        bld.op(OperatorTypes.OP_ASSIGN, subexpr.children[0].TypeInfo);
                         cb.InsertExpressionInstruction(ins, ins.LineNumber, bld);
                     }
                     // The call node is overwritten in place with a reference to the temporary, so
@@ -93,10 +93,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 // ends the search, so a temporary is never reused across control flow.
                 if (ins.IsNop())
                     continue;
-                if (ins.Type != InstructionTypes.Expression)
+                if (ins.Type != InstructionTypes.II_EXPRESSION)
                     break;
                 var expr = ins.Expr;
-                if (expr.symbol.IsOperator(OperatorTypes.Assign)
+                if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                     && expr.children[0].IsVariableRef(out tempVarName)
                     && expr.children[1].IsFunction()
                     && cmp.Equals(expr.children[1], node.children[0])

@@ -363,14 +363,14 @@ namespace  Quasar.CompMath.ControlFlow_v1
             // At least two instructions must follow: the condition jump and something after it.
             if (ins.Next == null || ins.Next.Next == null) return false;
             var b = ins.Next;
-            if (ins.Type != T.Expression || b.Type != T.JumpIfFalse)
+            if (ins.Type != T.II_EXPRESSION || b.Type != T.II_JUMP_FALSE)
                 return false;
             if (((Quasar.Compiler.InstructionNodes.JumpIfFalse)b).JumpTarget == null ||
                 ((Quasar.Compiler.InstructionNodes.JumpIfFalse)b).JumpTarget.Previous == null)
                 return false;
             // The instruction two before the jump target must be the increment expression.
             var e = ((Quasar.Compiler.InstructionNodes.JumpIfFalse)b).JumpTarget.Previous.Previous;
-            if (e == null || e.Type != T.Expression)
+            if (e == null || e.Type != T.II_EXPRESSION)
                 return false;
 
             // These are the pattern placeholders. Compare fills them with the matched subtrees.
@@ -445,12 +445,12 @@ namespace  Quasar.CompMath.ControlFlow_v1
 
         static bool IsScalar(QValue b)
         {
-            return b.type == QValue.Types.Real || b.type == QValue.Types.Char;
+            return b.type == QValue.Types.QVT_SCALAR || b.type == QValue.Types.QVT_SCALAR;
         }
 
         static bool IsScalarOrUnspecified(QValue b)
         {
-            return b.type == QValue.Types.Unspecified || IsScalar(b);
+            return b.type == QValue.Types.QVT_VOID || IsScalar(b);
         }
 
         static bool MatchRegex(InstructionNode ins, ExpressionTreeNode regex, Dictionary<string, ExpressionTreeNode> variableMapping)
@@ -699,7 +699,7 @@ namespace  Quasar.CompMath.ControlFlow_v1
                 {
                     outexpr.variableRef(par.Key);
                     outexpr.val(par.Value);
-                    outexpr.op(OperatorTypes.Assignment);
+                    outexpr.op(OperatorTypes.OP_ASSIGN);
                 }
                 else
                 {

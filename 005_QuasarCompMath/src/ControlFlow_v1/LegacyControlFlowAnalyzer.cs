@@ -40,7 +40,7 @@ namespace Quasar.CompMath.ControlFlow_v1
             // holds the conditional's index plus one, so 0 means no loop. For a conditional at
             // index 7 jumping to 2, repeatMarker[2] becomes 8.
             foreach (var ins in codeBlock.Range.Reverse())
-                if (ins.Type == InstructionTypes.If)
+                if (ins.Type == InstructionTypes.II_JUMP_FALSE)
                 {
                     int start, end;
                     if (indexTranslator.TryGetValue(ins, out start)
@@ -127,13 +127,13 @@ namespace Quasar.CompMath.ControlFlow_v1
                     {
                         switch (ins0.Type)
                         {
-                            case InstructionTypes.Expression:
+                            case InstructionTypes.II_EXPRESSION:
                             case InstructionTypes.TypeDef:
                             case InstructionTypes.Function:
                                 if (ib == null) ib = new InstructionBlock();
                                 ib.AddLast(ins0.Clone());
                                 break;
-                            case InstructionTypes.If:
+                            case InstructionTypes.II_JUMP_FALSE:
                             {
                                 var condnode = ins0.Expr;
                                 var insIf = (JumpIfFalse)ins0;
@@ -145,7 +145,7 @@ namespace Quasar.CompMath.ControlFlow_v1
                                 // conditional. The "index + 2" check demands room for at least one
                                 // body instruction plus that goto.
                                 if (indexTranslator.TryGetValue(ins0, out index) && indexTranslator.TryGetValue(insElse, out insElseIndex) && insElseIndex > index + 2
-                                    && insElse.Previous.Type == InstructionTypes.Goto
+                                    && insElse.Previous.Type == InstructionTypes.II_JUMP_LOCAL
                                     && object.ReferenceEquals(((JumpAlways)insElse.Previous).JumpTarget, ins0)
                                     )
                                 {
@@ -188,8 +188,8 @@ namespace Quasar.CompMath.ControlFlow_v1
                                     // Every further conditional that starts right after a goto to
                                     // the same exit adds an elseif branch.
                                     while (
-                                        insElse.Type== InstructionTypes.If
-                                        && insElse.Previous.Type == InstructionTypes.Goto
+                                        insElse.Type== InstructionTypes.II_JUMP_FALSE
+                                        && insElse.Previous.Type == InstructionTypes.II_JUMP_LOCAL
                                         && object.ReferenceEquals(((JumpAlways)insElse.Previous).JumpTarget, exitIns)
                                         && indexTranslator.TryGetValue(exitIns, out exitInsIndex) && exitInsIndex > index + 2
                                         )
@@ -206,7 +206,7 @@ namespace Quasar.CompMath.ControlFlow_v1
                                     }
                                     // A goto to the exit that jumps beyond the else position marks
                                     // a final else branch running from insElse up to the exit.
-                                    if (insElse.Previous.Type == InstructionTypes.Goto
+                                    if (insElse.Previous.Type == InstructionTypes.II_JUMP_LOCAL
                                         && object.ReferenceEquals(((JumpAlways)insElse.Previous).JumpTarget, exitIns)
                                         && indexTranslator.TryGetValue(exitIns, out exitInsIndex) && exitInsIndex > insElseIndex)
                                     {
@@ -246,10 +246,10 @@ namespace Quasar.CompMath.ControlFlow_v1
                                 }
                             }
                             break;
-                            case InstructionTypes.Goto:
+                            case InstructionTypes.II_JUMP_LOCAL:
                                 // A stray goto adds nothing to the tree.
                                 break;
-                            case InstructionTypes.Switch:
+                            case InstructionTypes.II_SWITCH:
                             {
                                 var swNode = (Compiler.InstructionNodes.Switch)ins0;
                                 var cSw = new Switch(((InstructionNode)swNode).Expr, ((InstructionNode)swNode).LineNumber);

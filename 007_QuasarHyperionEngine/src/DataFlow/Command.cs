@@ -5,9 +5,7 @@ using GASS.CUDA;
 using GASS.CUDA.Types;
 using Quasar.Computations;
 using Quasar.HyperionEngine.Devices.CUDA;
-using Quasar.HyperionEngine.Devices.External;
 using Quasar.HyperionEngine.Devices.OpenCL;
-using Quasar.Native;
 using QValue = Quasar.Computations.QValue;
 
 namespace Quasar.HyperionEngine.DataFlow
@@ -85,7 +83,7 @@ namespace Quasar.HyperionEngine.DataFlow
             this.items.Add(pin);
             // Mirrors items index for index; Dispose pairs items[i] with readWriteMode[i], so both
             // lists must always grow together.
-            this.readWriteMode.Add((pin.MarkDirty ? ReadWriteModes.WRITE : 0) | (!pin.NoCopy ? ReadWriteModes.COPY : 0));
+            this.readWriteMode.Add((pin.MarkDirty ? ReadWriteModes.Write : 0) | (!pin.NoCopy ? ReadWriteModes.Read : 0));
 
             // Runs for the newly added pin only: the loop starts at the last index.
             for (var i = this.items.Count -1; i < this.items.Count; i++)
@@ -93,7 +91,7 @@ namespace Quasar.HyperionEngine.DataFlow
                 pin = this.items[i];
                 // Only pins whose mode includes WRITE make earlier launched commands on that pin
                 // into dependencies.
-                if (pin.Cmds.Count > 0 && (pin.ReadWriteMode & ReadWriteModes.WRITE)>0)
+                if (pin.Cmds.Count > 0 && (pin.ReadWriteMode & ReadWriteModes.Write)>0)
                 {
                     // Copied to an array because Apply below and the completion of other commands
                     // can change pin.Cmds while it is walked.
@@ -125,7 +123,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         object ICommand.GetStream(PointerTypes pointerType)
         {
-            if (pointerType == PointerTypes.CUDA)
+            if (pointerType == PointerTypes.CUDADevicePointer)
             {
                 // Returns the native stream for CUDA and the pending wait events for OpenCL; any
                 // other pointer type or stream kind yields null.
@@ -133,7 +131,7 @@ namespace Quasar.HyperionEngine.DataFlow
                 if (cuStream != null)
                     return (CUstream)cuStream;
             }
-            else if (pointerType == PointerTypes.OpenCL)
+            else if (pointerType == PointerTypes.OpenCLPointer)
             {
                 var clStream = this.GetExecutionStream() as Quasar.HyperionEngine.Devices.OpenCL.ClExecutionStream;
                 if (clStream != null)

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.HyperionEngine.DataStructures;
-using Quasar.HyperionEngine.Linalg.FFT.CUDA;
 using Quasar.HyperionEngine.Devices.CUDA;
-using Quasar.HyperionEngine.Linalg.BLAS;
 
 namespace Quasar.HyperionEngine.DataFlow
 {

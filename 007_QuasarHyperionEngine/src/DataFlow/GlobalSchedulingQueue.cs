@@ -611,10 +611,10 @@ namespace Quasar.HyperionEngine.DataFlow
                 int sid = 0;
                 IHyperionProfiler profiler = engine.profiler as IHyperionProfiler;
                 if (profiler != null)
-                    engine.profiler.GpuProfilingStart(ref sid);
+                    engine.profiler.GpuProfilingStart(out sid);
                 ScheduleAndIssue(toIssue, enumDelegate, false);
                 if (profiler != null)
-                    profiler.GpuProfilingEndMemoryOperation(sid, GPUCommandTypes.Prefetch, DeviceStreamId.AuxCopyDtoH, GetDeviceId(cpuDevMemPool.PrimaryDevice),
+                    profiler.GpuProfilingEndMemoryOperation(sid, GPUCommandTypes.MemoryTransferDeviceToHost, DeviceStreamId.MemoryMgtStream, GetDeviceId(cpuDevMemPool.PrimaryDevice),
                         GetDeviceId(gpuDevMemPools[lastGpu].PrimaryDevice), 0, 0, "global_sched",
                         pinnable.Select(p => new DependencyInfo(p.GetOid(), rwMode)).ToArray());
 

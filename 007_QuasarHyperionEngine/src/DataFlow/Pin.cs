@@ -5,11 +5,8 @@ using System.Linq.Expressions;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Quasar.Native;
 using Quasar.Utils;
-using Quasar.Modelon;
 
-using SafeNative=Quasar.Native.SafeNative;
 
 namespace Quasar.HyperionEngine.DataFlow
 {
@@ -39,7 +36,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
             // A pin always attaches to the object's graph when there is one, so every member of a
             // graph shares one pin.
-            this.obj = obj.Graph ?? obj;            
+            this.obj = (IPinnable)obj.Graph ?? obj;            
             this.obj.Addref();
 
             if (readWriteMode.HasFlag(Computations.ReadWriteModes.WriteOnly))
@@ -56,7 +53,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public static Pin Get(IPinnableObject obj, MemoryResourceMgr.DeviceMemoryPool target, Computations.ReadWriteModes readWriteMode)
         {        
-            var handle = obj.Graph ?? obj;
+            var handle = (IPinnable)obj.Graph ?? obj;
             var pin = handle.Pin;
             if (pin != null)
             {
@@ -167,13 +164,13 @@ namespace Quasar.HyperionEngine.DataFlow
                 var ptr = IntPtr.Zero;
                 switch (pointerType)
                 {
-                    case Computations.PointerTypes.Raw:
+                    case Computations.PointerTypes.CPUPointer:
                         ptr = Devices.CPU.CpuDevice.UnifiedPointerToRaw(unifiedPtr);
                         break;
-                    case Computations.PointerTypes.CUDA:
+                    case Computations.PointerTypes.CUDADevicePointer:
                         ptr = new IntPtr((long)Devices.CUDA.CuDevice.UnifiedPointerToRaw(unifiedPtr));
                         break;
-                    case Computations.PointerTypes.OpenCL:
+                    case Computations.PointerTypes.OpenCLPointer:
                         ptr = Devices.OpenCL.ClDevice.UnifiedPointerToRaw(unifiedPtr);
                         break;
                 }
@@ -263,10 +260,10 @@ namespace Quasar.HyperionEngine.DataFlow
             ComputationEngine.Log(LogMsg.Pinning, "oid {0} ### disposing pin", obj.GetOid());
 
             if (singleLock != null)            
-                obj.OnPinnedStateChanged(singleLock, false, 0);
+                obj.OnPinnedStateChanged(singleLock, false, 0, null);
             else
             foreach (var l in locks)
-                obj.OnPinnedStateChanged(l, false, 0);
+                obj.OnPinnedStateChanged(l, false, 0, null);
 
             obj.Release();
             // Clearing Pin lets the next Get create a new pin.
@@ -280,7 +277,7 @@ namespace Quasar.HyperionEngine.DataFlow
         public void SyncHost()
         {
             foreach (var cmd in cmds.ToArray())
-                cmd.WaitForCommandCompletion();
+                cmd.WaitForCommandCompletion(null);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Diagnostics;
-using CUDA.Unsafe;
 using OpenTK.Graphics.OpenGL;
 
 namespace Quasar.HyperionEngine.DataFlow
@@ -45,7 +44,7 @@ namespace Quasar.HyperionEngine.DataFlow
         /// </summary>
         public override void LaunchKernel(IKernelLaunchParams @params, Action<IKernelLaunchParams, Exception> callback = null)
         {
-            this.commandType = GPUCommandTypes.Kernel;
+            this.commandType = GPUCommandTypes.KernelLaunch;
             this.dependencies = this.items.Map(pin => new DependencyInfo(pin.Oid, pin.ReadWriteMode));
             kernelLaunchParams = @params;
 
@@ -74,7 +73,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public override void BeginLibCall(string moduleName, string functionName)
         {
-            this.commandType = GPUCommandTypes.Kernel;
+            this.commandType = GPUCommandTypes.KernelLaunch;
             kernelLaunchParams = new KernelLaunchParams(moduleName, functionName);
             this.BeforeLaunch();
         }
@@ -110,7 +109,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public override void CopyHostToDevice(UnifiedPtr fromPtr, UnifiedPtr toPtr, long bytes, IExecutionStream stream, IPinnable owner)
         {
-            this.commandType = GPUCommandTypes.MemcpyH2D;
+            this.commandType = GPUCommandTypes.MemoryTransferHostToDevice;
             this.nBytes = bytes;
             this.deviceIdFrom = GetDeviceId(fromPtr.allocator.PrimaryDevice);
             this.deviceIdTo = GetDeviceId(toPtr.allocator.PrimaryDevice);
@@ -124,7 +123,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public override void CopyDeviceToHost(UnifiedPtr fromPtr, UnifiedPtr toPtr, long bytes, IExecutionStream stream, IPinnable owner)
         {
-            this.commandType = GPUCommandTypes.MemcpyD2H;
+            this.commandType = GPUCommandTypes.MemoryTransferDeviceToHost;
             this.nBytes = bytes;
             this.deviceIdFrom = GetDeviceId(fromPtr.allocator.PrimaryDevice);
             this.deviceIdTo = GetDeviceId(toPtr.allocator.PrimaryDevice);
@@ -137,7 +136,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public override void CopyDeviceToDevice(UnifiedPtr src, IComputationDevice dstDevice, UnifiedPtr dst, long bytes, IExecutionStream stream, IPinnable owner)
         {
-            this.commandType = GPUCommandTypes.MemcpyD2D;
+            this.commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
             this.nBytes = bytes;
             this.deviceIdFrom = GetDeviceId(src.allocator.PrimaryDevice);
             this.deviceIdTo = GetDeviceId(dst.allocator.PrimaryDevice);
@@ -150,7 +149,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public override void CopyDeviceToDevice(IComputationDevice srcDevice, UnifiedPtr src, UnifiedPtr dst, long bytes, IExecutionStream stream, IPinnable owner)
         {
-            this.commandType = GPUCommandTypes.MemcpyD2D;
+            this.commandType = GPUCommandTypes.MemoryTransferDeviceToDevice;
             this.nBytes = bytes;
             this.deviceIdFrom = GetDeviceId(src.allocator.PrimaryDevice);
             this.deviceIdTo = GetDeviceId(dst.allocator.PrimaryDevice);
@@ -168,7 +167,7 @@ namespace Quasar.HyperionEngine.DataFlow
         /// </summary>
         public override void MultiCopyDeviceToHost(UnifiedPtr[] srcPtrs, UnifiedPtr dstPtr, long[] bytes, int alignment, IExecutionStream stream)
         {
-            this.commandType = GPUCommandTypes.MemcpyD2H;
+            this.commandType = GPUCommandTypes.MemoryTransferDeviceToHost;
             this.nBytes = bytes.Sum();
             this.deviceIdFrom = GetDeviceId(srcPtrs[0].allocator.PrimaryDevice);
             this.deviceIdTo = GetDeviceId(dstPtr.allocator.PrimaryDevice);
@@ -181,7 +180,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public override void MultiCopyHostToDevice(UnifiedPtr srcPtr, UnifiedPtr[] dstPtrs, long[] bytes, int alignment, IExecutionStream stream)
         {
-            this.commandType = GPUCommandTypes.MemcpyH2D;
+            this.commandType = GPUCommandTypes.MemoryTransferHostToDevice;
             this.nBytes = bytes.Sum();
             this.deviceIdFrom = GetDeviceId(srcPtr.allocator.PrimaryDevice);
             this.deviceIdTo = GetDeviceId(dstPtrs[0].allocator.PrimaryDevice);
@@ -193,7 +192,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         protected override void SynchronizeStream(IExecutionStream waitingStream)
         {
-            this.commandType = GPUCommandTypes.EventWait;
+            this.commandType = GPUCommandTypes.DeviceSynchronization;
             this.waitingStream = waitingStream;
             this.BeforeLaunch();
             base.SynchronizeStream(waitingStream);
@@ -216,7 +215,7 @@ namespace Quasar.HyperionEngine.DataFlow
         {
             // Sync ids are offset by the device context id minus one, async without a stream uses
             // Async, and user streams add their stream id.
-            var streamId = !this.asyncMode ? DeviceStreamId.Sync + this.device.DeviceContext.deviceId - 1 : (stream == null ? DeviceStreamId.Async : DeviceStreamId.User + stream.Id);
+            var streamId = !this.asyncMode ? DeviceStreamId.DeviceSyncStream + this.device.DeviceContext.deviceId - 1 : (stream == null ? DeviceStreamId.DefaultStream : DeviceStreamId.UserStream1 + stream.Id);
             return (DeviceStreamId)streamId;
         }
 
@@ -233,7 +232,7 @@ namespace Quasar.HyperionEngine.DataFlow
             {
                 // AsyncEvent is a flag bit on the command type and is masked off before the switch
                 // and in the log.
-                commandType |= GPUCommandTypes.AsyncEvent;
+                commandType |= GPUCommandTypes.Async;
                 if (startTicks > 0)
                 {
                     var realTicks = this.profiler.Ticks();
@@ -241,9 +240,9 @@ namespace Quasar.HyperionEngine.DataFlow
                 }
             }
 
-            switch (this.commandType & ~GPUCommandTypes.AsyncEvent)
+            switch (this.commandType & ~GPUCommandTypes.Async)
             {
-                case GPUCommandTypes.Kernel:
+                case GPUCommandTypes.KernelLaunch:
                     // All-zero grid dimensions, as in library calls, are reported as null block
                     // dims.
                     var blockDims = (this.kernelLaunchParams.griddim1 | this.kernelLaunchParams.griddim2 | this.kernelLaunchParams.griddim3) != 0 ?
@@ -286,16 +285,16 @@ namespace Quasar.HyperionEngine.DataFlow
                             this.dependencies);
                     }
                     break;
-                case GPUCommandTypes.MemcpyD2H:
-                case GPUCommandTypes.MemcpyD2D:
-                case GPUCommandTypes.MemcpyH2D:
+                case GPUCommandTypes.MemoryTransferDeviceToHost:
+                case GPUCommandTypes.MemoryTransferDeviceToDevice:
+                case GPUCommandTypes.MemoryTransferHostToDevice:
                     hyperionProfiler = this.profiler as Quasar.Profiler.IHyperionProfiler;
                     if (hyperionProfiler != null)
                         hyperionProfiler.GpuProfilingEndMemoryOperation(this.id, this.commandType, streamId, this.deviceIdFrom, this.deviceIdTo, this.nBytes, 0, null, this.dependencies);
                     else
                         this.profiler.GpuProfilingEndMemoryOperation(this.id, this.commandType, streamId, this.nBytes, 0, null, this.dependencies);
                     break;
-                case GPUCommandTypes.EventWait:
+                case GPUCommandTypes.DeviceSynchronization:
                     this.profiler.GpuProfilingEndSynchronization(this.id, this.commandType, GetStreamId(this.waitingStream), streamId, null);
                     break;
                 default:
@@ -306,7 +305,7 @@ namespace Quasar.HyperionEngine.DataFlow
             long t1, t2;
             this.profiler.GpuProfilingGetEventTimes(this.id, out t1, out t2);
             // Times are divided by 10 for the log.
-            ComputationEngine.Log(LogMsg.Profiler, "Command {0} start: {1} duration: {2} type: {3} bytes: {4}", this.ToString(), t1/10.0, (t2 - t1)/10.0, this.commandType & ~GPUCommandTypes.AsyncEvent, this.nBytes);
+            ComputationEngine.Log(LogMsg.Profiler, "Command {0} start: {1} duration: {2} type: {3} bytes: {4}", this.ToString(), t1/10.0, (t2 - t1)/10.0, this.commandType & ~GPUCommandTypes.Async, this.nBytes);
             this.onCompletedCalled = true;
         }
 
@@ -371,17 +370,17 @@ namespace Quasar.HyperionEngine.DataFlow
             public void SetBlockDims(int blkdim1, int blkdim2, int blkdim3) { }
             public void SetArg(int argIndex, double value) { }
             public void SetArg(int argIndex, int value) { }
-            public void SetArg(int argIndex, Math.Complex value) { }
-            public void SetArg(int argIndex, int[] dims, Math.Matrix value) { }
-            public void SetArg(int argIndex, int[] dims, Math.ComplexMatrix value) { }
+            public void SetArg(int argIndex, Computations.Math.Complex value) { }
+            public void SetArg(int argIndex, int[] dims, Computations.Math.Matrix value) { }
+            public void SetArg(int argIndex, int[] dims, Computations.Math.ComplexMatrix value) { }
             public void SetArg(int argIndex, float[] value) { }
             public void SetArg(int argIndex, double[] value) { }
-            public void SetArg(int argIndex, Math.HalfFloat[] value) { }
+            public void SetArg(int argIndex, Computations.Math.HalfFloat[] value) { }
             public void SetArg(int argIndex, int[] value) { }
             public void SetArg(int argIndex, Quasar.HyperionEngine.DataStructures.HyStruct structPtr) { }
             public void SetArg(int argIndex, QLambdaExpression lambdaExpr) { }
-            public void SetArg(int argIndex, Math.FltComplex[] value) { }
-            public void SetArg(int argIndex, Math.Complex[] value) { }
+            public void SetArg(int argIndex, Computations.Math.FltComplex[] value) { }
+            public void SetArg(int argIndex, Computations.Math.Complex[] value) { }
             public void SetArg(int argIndex, UnifiedPtr value) { }
             public void SetArg(int argIndex, QValue param) { }
             public void SetArg(int argIndex, object obj, Type type) { }
@@ -421,7 +420,7 @@ namespace Quasar.HyperionEngine.DataFlow
             {
             }
 
-            public void SetArg(int argIndex, Math.HalfFltComplex[] value)
+            public void SetArg(int argIndex, Computations.Math.HalfFltComplex[] value)
             {
             }
         }

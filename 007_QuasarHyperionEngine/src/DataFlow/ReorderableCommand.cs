@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace Quasar.HyperionEngine.DataFlow
 {
     using Quasar.Computations;
-    using Quasar.Computations.Scheduling;
     using Quasar.HyperionEngine.Utility;
     using Quasar.Profiler;
     /// <summary>
@@ -203,9 +202,9 @@ namespace Quasar.HyperionEngine.DataFlow
             {
                 var closure = (IPinnableObject)expr.closure;
                 // The closure and its linked objects are read-only, including their layout.
-                dependencies.Add(closure, ReadWriteModes.LayoutReadOnly | ReadWriteModes.ReadOnly);
+                dependencies.Add(closure, ReadWriteModes.Read | ReadWriteModes.ReadOnly);
                 foreach (var link in closure.EnumLinkedObjects())
-                    dependencies[link] = ReadWriteModes.LayoutReadOnly | ReadWriteModes.ReadOnly;
+                    dependencies[link] = ReadWriteModes.Read | ReadWriteModes.ReadOnly;
             }
 
             var arg = args[0].value as IPinnableObject;
@@ -223,7 +222,7 @@ namespace Quasar.HyperionEngine.DataFlow
                 {
                     // Parameters without PINNABLE lock the layout; MODREF means read-write,
                     // otherwise read-only. An earlier mode for the same object is merged in.
-                    var mode = (((param.type.access_modifier & AccessModifiers.PINNABLE) == 0) ? ReadWriteModes.LayoutReadOnly : 0) |
+                    var mode = (((param.type.access_modifier & AccessModifiers.PINNABLE) == 0) ? ReadWriteModes.Read : 0) |
                                 (((param.type.access_modifier & AccessModifiers.MODREF)     == 0) ? ReadWriteModes.ReadOnly : ReadWriteModes.ReadWrite);
 
                     ReadWriteModes currentMode;
@@ -232,7 +231,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
                     dependencies[arg] = mode;
                     foreach (var link in arg.EnumLinkedObjects())
-                        dependencies[link] = ReadWriteModes.LayoutReadOnly | ReadWriteModes.ReadOnly;
+                        dependencies[link] = ReadWriteModes.Read | ReadWriteModes.ReadOnly;
                 }
             }
 

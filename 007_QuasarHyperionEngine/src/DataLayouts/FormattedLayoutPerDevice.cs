@@ -1,4 +1,3 @@
-using Quasar.Compiler.EntryPoint;
 
 namespace Quasar.HyperionEngine.DataLayouts
 {

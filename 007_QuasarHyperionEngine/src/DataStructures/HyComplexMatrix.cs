@@ -16,7 +16,7 @@ namespace Quasar.HyperionEngine.DataStructures
     using MemoryResourceMgr;
     using Profiler;
     using Runtime;
-    using Utils;
+    using Quasar.Utils;
 
     public class HyComplexMatrix : ComplexMatrix, IPinnableObject
     {
@@ -112,9 +112,9 @@ namespace Quasar.HyperionEngine.DataStructures
 
         public override void BeginWrite(BeginWriteModes beginWriteMode)
         {
-            ComputationEngine.Current.PinnableAccess(this, beginWriteMode == BeginWriteModes.DiscardOldValues ? ReadWriteModes.WriteDiscard : ReadWriteModes.ReadWrite);
+            ComputationEngine.Current.PinnableAccess(this, beginWriteMode == BeginWriteModes.NoCopy ? ReadWriteModes.WriteOnly : ReadWriteModes.ReadWrite);
             DeviceMemoryPool target = DeviceMemoryPool.Managed;
-            if (beginWriteMode != BeginWriteModes.DiscardOldValues && IsTransferNeeded(target))
+            if (beginWriteMode != BeginWriteModes.NoCopy && IsTransferNeeded(target))
                 TransferTo(target, null, false);
             else if (elem == null)
                 AcquireDeviceResources(target);
@@ -139,7 +139,7 @@ namespace Quasar.HyperionEngine.DataStructures
             }
             else
             {
-                engine.GlobalSchedulingQueue.Add(new ReorderableCommand(engine, new QValue[] { this, copy }, new[] { ReadWriteModes.ReadOnly, ReadWriteModes.WriteDiscard },
+                engine.GlobalSchedulingQueue.Add(new ReorderableCommand(engine, new QValue[] { this, copy }, new[] { ReadWriteModes.ReadOnly, ReadWriteModes.WriteOnly },
                     () => { ReshapeHelper(copy); return QValue.Empty; }));
             }
             return copy;
@@ -181,7 +181,7 @@ namespace Quasar.HyperionEngine.DataStructures
             // too much time on the GPU.
             if (nel * elemSize >= 8388608L)
             {
-                if (engine.RuntimeSettings.GPUSchedulingMode == GPUSchedulingMode.AutomaticDeviceSelection)
+                if (engine.RuntimeSettings.GPUSchedulingMode == GPUSchedulingMode.MaximizePerformance)
                     return target.GetMemoryMgr(engine).CanAllocate(nel * elemSize, AllocationFlags.None) != CanAllocateResults.Fail;
             }
             return true; // conditions are OK for switching the target to GPU
@@ -346,14 +346,14 @@ namespace Quasar.HyperionEngine.DataStructures
             
             if (engine.profiler != null)
             {
-                if (isManaged) engine.profiler.CpuProfilingStart(ref profilerCommand);
-                else engine.profiler.GpuProfilingStart(ref profilerCommand);
+                if (isManaged) engine.profiler.CpuProfilingStart(out profilerCommand);
+                else engine.profiler.GpuProfilingStart(out profilerCommand);
             }
 
             // allocation barrier
             if (engine.RuntimeSettings.EnableConcurrentKernelExecution && 
                 device.DeviceContext.MaxConcurrentStreams > 0 && 
-                memMgr.CanAllocate(numel * layout.size, flags) == Computations.CanAllocateResults.Likely)
+                memMgr.CanAllocate(numel * layout.size, flags) == CanAllocateResults.Likely)
             {
                 device.SynchronizeHost();
                 device.DeviceContext.commandQueue.WaitAll();
@@ -370,15 +370,15 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 IntPtr ptr = UnifiedPtrTranslation.Current.Translate(resource.data[index].ptr);
                 if (isManaged) 
-                    engine.profiler.CpuProfilingEndMemoryOperation(profilerCommand, CPUCommandTypes.MemAlloc, layout.size * numel, ptr, "mem_alloc");
+                    engine.profiler.CpuProfilingEndMemoryOperation(profilerCommand, CPUCommandTypes.MemoryMgr, layout.size * numel, ptr, "mem_alloc");
                 else
                 {
                     IHyperionProfiler hyProfiler = engine.profiler as IHyperionProfiler;
                     if (hyProfiler != null)
-                        hyProfiler.GpuProfilingEndMemoryOperation(profilerCommand, GPUCommandTypes.MemAlloc, DeviceStreamId.Compute,
+                        hyProfiler.GpuProfilingEndMemoryOperation(profilerCommand, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream,
                             0, device.DeviceContext.deviceId - 1, layout.size * numel, ptr.ToInt64(), "mem_alloc", new DependencyInfo(oid, default(ReadWriteModes)));
                     else
-                        engine.profiler.GpuProfilingEndMemoryOperation(profilerCommand, GPUCommandTypes.MemAlloc, DeviceStreamId.Compute,
+                        engine.profiler.GpuProfilingEndMemoryOperation(profilerCommand, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream,
                             layout.size * numel, ptr.ToInt64(), "mem_alloc", new DependencyInfo(oid, default(ReadWriteModes)));
                 }
             }

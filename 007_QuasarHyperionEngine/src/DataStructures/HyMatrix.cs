@@ -9,7 +9,6 @@ using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
 using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.DataLayouts;
-using Quasar.HyperionEngine.MemoryManager;
 using Quasar.HyperionEngine.MemoryMgr;
 using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.Profiler;
@@ -144,7 +143,7 @@ namespace Quasar.HyperionEngine.DataStructures
             ComputationEngine.Current.PinnableAccess(this, 
                 beginWriteMode == BeginWriteModes.Default ? ReadWriteModes.ReadWrite : ReadWriteModes.WriteOnly);
             DeviceMemoryPool target = DeviceMemoryPool.Managed;
-            if (beginWriteMode != BeginWriteModes.Discard && IsTransferNeeded(target))
+            if (beginWriteMode != BeginWriteModes.NoCopy && IsTransferNeeded(target))
             {
                 TransferTo(target, null, false);
             }
@@ -309,7 +308,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 return false;
             }
             if (numel * elemSize >= MIN_BYTES_FOR_OUTOFORDER_EXECUTION && 
-                engine.RuntimeSettings.GPUSchedulingMode == GPUSchedulingMode.Optimistic)
+                engine.RuntimeSettings.GPUSchedulingMode == GPUSchedulingMode.MaximizePerformance)
             {
                 return target.GetMemoryMgr(engine).CanAllocate(numel * elemSize, AllocationFlags.None) != 
                             CanAllocateResults.Fail;
@@ -539,7 +538,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 // loses an internal reference and is disposed once the count reaches zero.
                 if (this._graph != null)
                 {
-                    this._graph.UnlinkTo(this, curPObj);
+                    this._graph.UnlinkTo(this, curPObj, null);
                 }
                 else if (curPObj.InternalReleaseRef())
                 {
@@ -593,7 +592,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 if (_graph != null)
                 {
-                    _graph.UnlinkTo(this, (IPinnableObject)cur.closure);
+                    _graph.UnlinkTo(this, (IPinnableObject)cur.closure, null);
                 }
                 else if (((IPinnableObject)cur.closure).InternalReleaseRef())
                 {
@@ -627,7 +626,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 if (_graph != null)
                 {
-                    _graph.UnlinkTo(this, curPObj);
+                    _graph.UnlinkTo(this, curPObj, null);
                 }
                 if (curPObj.InternalReleaseRef())
                 {
@@ -888,9 +887,9 @@ namespace Quasar.HyperionEngine.DataStructures
             if (engine.profiler != null)
             {
                 if (isManagedDevice)
-                    engine.profiler.CpuProfilingStart(ref eventId);
+                    engine.profiler.CpuProfilingStart(out eventId);
                 else
-                    engine.profiler.GpuProfilingStart(ref eventId);
+                    engine.profiler.GpuProfilingStart(out eventId);
             }
 
             FormattedLayout layout = GetElemLayout(device);
@@ -933,22 +932,22 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 IntPtr devicePtr = UnifiedPtrTranslation.Current.Translate(resource.data[index].ptr);
                 if (isManagedDevice)
-                    engine.profiler.CpuProfilingEndMemoryOperation(eventId, CPUCommandTypes.Allocation,
+                    engine.profiler.CpuProfilingEndMemoryOperation(eventId, CPUCommandTypes.MemoryMgr,
                         (int)layout.size * numel, devicePtr, "mem_alloc");
                 else
                 {
                     IHyperionProfiler hyperionProfiler = engine.profiler as IHyperionProfiler;
                     if (hyperionProfiler != null)
                     {
-                        hyperionProfiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.Allocation,
-                            DeviceStreamId.Memory, 0, device.DeviceContext.deviceId - 1, (int)layout.size * numel,
+                        hyperionProfiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.MemoryMgr,
+                            DeviceStreamId.MemoryMgtStream, 0, device.DeviceContext.deviceId - 1, (int)layout.size * numel,
                             devicePtr.ToInt64(), "mem_alloc",
                             new DependencyInfo(oid, ReadWriteModes.ReadOnly));
                     }
                     else
                     {
-                        engine.profiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.Allocation,
-                            DeviceStreamId.Memory, (int)layout.size * numel, devicePtr.ToInt64(), "mem_alloc",
+                        engine.profiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.MemoryMgr,
+                            DeviceStreamId.MemoryMgtStream, (int)layout.size * numel, devicePtr.ToInt64(), "mem_alloc",
                             new DependencyInfo(oid, ReadWriteModes.ReadOnly));
                     }
                 }
@@ -1394,7 +1393,7 @@ namespace Quasar.HyperionEngine.DataStructures
             }
             else
             {
-                _graph.GetLocalDataOwner(out srcDevMemPool);
+                _graph.GetLocalDataOwner(out srcDevMemPool, null);
             }
         }
 
@@ -2065,11 +2064,11 @@ namespace Quasar.HyperionEngine.DataStructures
                 return;
             }
             
-            if (!device.QueryProperty(DeviceProperties.SupportsOpenGLInterop))
+            if (!device.QueryProperty(DeviceProperties.SupportsOpenGLInterop, null))
             {
                 // A CUDA device without interop support has its data moved to CUDA pool 0 first.
                 // Other platforms fall back to the host path.
-                if ((device.Units.First().TargetPlatform & ComputationPlatform.CUDA) > 0)
+                if ((device.Units.First().TargetPlatform & PlatformTargets.NVidia_CUDA) > 0)
                 {
                     accMemPool = engine.GetCudaDevPool(0);
                     TransferTo(accMemPool, null, false);
@@ -2208,7 +2207,7 @@ namespace Quasar.HyperionEngine.DataStructures
                     break;
                 case MatrixElemTypeId.Float:
                     if (engine.RuntimeSettings.UseHW16bitFloatTextures && 
-                        device.QueryProperty(DeviceProperties.Supports16bitFloatTextures))
+                        device.QueryProperty(DeviceProperties.Supports16bitFloatTextures, null))
                     {
                         pixType = OpenTK.Graphics.OpenGL.PixelType.HalfFloat;
                     }

@@ -235,7 +235,7 @@ namespace Quasar.HyperionEngine.DataStructures
             if (type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.NoDataLayout))
                 return;
 
-            if (engine.profiler != null) engine.profiler.GpuProfilingStart(ref profilingId);
+            if (engine.profiler != null) engine.profiler.GpuProfilingStart(out profilingId);
 
             // Get the layout for an object of this struct type
             FormattedLayoutPerDevice layoutData = (FormattedLayoutPerDevice)type.layoutData;
@@ -250,7 +250,7 @@ namespace Quasar.HyperionEngine.DataStructures
             resource.data[index].isAllocated = true;
             // Only allocations in the primary pool are registered in the object store, keyed by
             // raw device pointer, so they can be mapped back to this object.
-            if (device.DeviceContext.ObjectStore != null && memMgr.Pool == MemoryPool.PrimaryPool)
+            if (device.DeviceContext.ObjectStore != null && memMgr.Pool == MemoryPool.Device)
                 device.DeviceContext.ObjectStore.Add(device.UnifiedPointerToRaw(resource.data[index].ptr), this);
 
             if (engine.profiler != null)
@@ -258,21 +258,21 @@ namespace Quasar.HyperionEngine.DataStructures
                 // The unified pointer is translated only for the profiler's address report.
                 IntPtr ptr = UnifiedPtrTranslation.Current.Translate(resource.data[index].ptr);
                 if (device is ManagedDevice)
-                    engine.profiler.CpuProfilingEndMemoryOperation(profilingId, CPUCommandTypes.RamAlloc, layoutData.layouts[deviceId].size, ptr, "mem_free");
+                    engine.profiler.CpuProfilingEndMemoryOperation(profilingId, CPUCommandTypes.MemoryMgr, layoutData.layouts[deviceId].size, ptr, "mem_free");
                 else
                 {
                     if (engine.profiler is IHyperionProfiler profiler)
                     {
                         // The extended profiler takes an extra stream index and a zero-based
                         // device index (deviceId - 1).
-                        profiler.GpuProfilingEndMemoryOperation(profilingId, GPUCommandTypes.Alloc, DeviceStreamId.DataTransfer, 0, device.DeviceContext.deviceId - 1,
+                        profiler.GpuProfilingEndMemoryOperation(profilingId, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream, 0, device.DeviceContext.deviceId - 1,
                             layoutData.layouts[deviceId].size, ptr.ToInt64(), "mem_alloc",
-                            new DependencyInfo(oid, ReadWriteModes.ReadAccess));
+                            new DependencyInfo(oid, ReadWriteModes.Read));
                     }
                     else
-                        engine.profiler.GpuProfilingEndMemoryOperation(profilingId, GPUCommandTypes.Alloc, DeviceStreamId.DataTransfer,
+                        engine.profiler.GpuProfilingEndMemoryOperation(profilingId, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream,
                             layoutData.layouts[deviceId].size, ptr.ToInt64(), "mem_alloc",
-                            new DependencyInfo(oid, ReadWriteModes.ReadAccess));
+                            new DependencyInfo(oid, ReadWriteModes.Read));
                 }
 
             }
@@ -302,7 +302,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
             // Unlike AcquireDeviceResourcesForDevice, the pool is taken from the pointer's
             // allocator, not from a memory manager.
-            if (device.DeviceContext.ObjectStore != null && ptr.allocator.Pool == MemoryPool.PrimaryPool)
+            if (device.DeviceContext.ObjectStore != null && ptr.allocator.Pool == MemoryPool.Device)
                 device.DeviceContext.ObjectStore.Add(device.UnifiedPointerToRaw(ptr), this);
         }
 
@@ -318,7 +318,7 @@ namespace Quasar.HyperionEngine.DataStructures
         /// </summary>
         public override void BeginRead()
         {
-            (ComputationEngine.Current as ComputationEngine).PinnableAccess(this, ReadWriteModes.ReadAccess);
+            (ComputationEngine.Current as ComputationEngine).PinnableAccess(this, ReadWriteModes.Read);
             DeviceMemoryPool target = DeviceMemoryPool.Managed;
             if (IsTransferNeeded(target))
                 TransferTo(target, null, false);
@@ -330,7 +330,7 @@ namespace Quasar.HyperionEngine.DataStructures
         /// </summary>
         public override void BeginWrite()
         {
-            (ComputationEngine.Current as ComputationEngine).PinnableAccess(this, ReadWriteModes.WriteAccess);
+            (ComputationEngine.Current as ComputationEngine).PinnableAccess(this, ReadWriteModes.Write);
             DeviceMemoryPool target = DeviceMemoryPool.Managed;
             if (IsTransferNeeded(target))
                 TransferTo(target, null, false);
@@ -925,13 +925,13 @@ namespace Quasar.HyperionEngine.DataStructures
                     switch (field.type.typeSpec)
                     {
                         case QValue.Types.Float:
-                            if (field.type.flags.HasFlag(QTypeInfo.Flags.Floating))
+                            if (!field.type.flags.HasFlag(QTypeInfo.Flags.Integer))
                             {
-                                if (field.type.flags.HasFlag(QTypeInfo.Flags.Single))
+                                if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Single))
                                     dst.WriteSingle(offset, (float)value.ToDouble());
-                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Double))
+                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Double))
                                     dst.WriteDouble(offset, value.ToDouble());
-                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Half))
+                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Half))
                                     dst.WriteUInt16(offset, ((HalfFloat)value).UShortValue);
                                 else
                                 {
@@ -947,33 +947,33 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             else    // Integral types
                             {
-                                switch (field.type.flags & QTypeInfo.Flags.IntClassMask)
+                                switch (field.type.flags & QTypeInfo.Flags.Integer_PrecisionMask)
                                 {
-                                    case QTypeInfo.Flags.Byte:
+                                    case QTypeInfo.Flags.Integer_int8:
                                         // The narrowing casts are unchecked: values out of range
                                         // wrap around.
                                         dst.WriteInt8(offset, (sbyte)value.ToInt());
                                         break;
-                                    case QTypeInfo.Flags.Short:
+                                    case QTypeInfo.Flags.Integer_int16:
                                         dst.WriteInt16(offset, Convert.ToInt16(value.value));
                                         break;
-                                    case QTypeInfo.Flags.Long:
+                                    case QTypeInfo.Flags.Integer_int64:
                                         dst.WriteInt64(offset, Convert.ToInt64(value.value));
                                         break;
-                                    case QTypeInfo.Flags.UInt:
+                                    case QTypeInfo.Flags.Integer_uint32:
                                         dst.WriteUInt32(offset, Convert.ToUInt32(value.value));
                                         break;
-                                    case QTypeInfo.Flags.UByte:
+                                    case QTypeInfo.Flags.Integer_uint8:
                                         dst.WriteUInt8(offset, (byte)value.ToInt());
                                         break;
-                                    case QTypeInfo.Flags.UShort:
+                                    case QTypeInfo.Flags.Integer_uint16:
                                         dst.WriteUInt16(offset, Convert.ToUInt16(value.value));
                                         break;
-                                    case QTypeInfo.Flags.ULong:
+                                    case QTypeInfo.Flags.Integer_uint64:
                                         dst.WriteUInt64(offset, Convert.ToUInt64(value.value));
                                         break;
-                                    case QTypeInfo.Flags.Int:
-                                    case QTypeInfo.Flags.Bool:
+                                    case QTypeInfo.Flags.Integer_int32:
+                                    case QTypeInfo.Flags.Integer_DefaultPrecision:
                                         // Bool is stored as a 32-bit integer.
                                         dst.WriteInt32(offset, value.ToInt());
                                         break;
@@ -1014,7 +1014,7 @@ namespace Quasar.HyperionEngine.DataStructures
                                 {
                                     // Flatten fixed size matrices ([15 x 1] vector) directly into the structure
                                     if (field.type.IsIntegerMatrixType ||
-                                        field.type.flags.HasFlag(QTypeInfo.Flags.Floating))
+                                        !field.type.flags.HasFlag(QTypeInfo.Flags.Integer))
                                     {
                                         Array rawInt;
                                         if (matrix.elemTypeId == MatrixElemTypeId.single_float)
@@ -1133,7 +1133,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             QLambdaExpression qle = (QLambdaExpression)value.value;
                             // Only embedded device functions can be marshalled. A null lambda
                             // passes this check.
-                            if (qle != null && qle.functionDescriptor.functionType != FunctionTypes.EmbeddedDeviceFunction)
+                            if (qle != null && qle.functionDescriptor.functionType != FunctionTypes.DeviceFunction)
                                 throw new NotSupportedException($"Field '{field.name}' in '{type.name}': should be a __device__ function!");
 
                             byte[] lambdaPtr = dstDevice.MarshalPointer(qle);
@@ -1202,37 +1202,35 @@ namespace Quasar.HyperionEngine.DataStructures
                     switch (typeSpec)
                     {
                         case QValue.Types.Float:
-                            // The Floating flag is tested here in the reverse sense from
-                            // MarshalObj: the integer cases run when Floating is set.
-                            if (field.type.flags.HasFlag(QTypeInfo.Flags.Floating))
+                            if (field.type.flags.HasFlag(QTypeInfo.Flags.Integer))
                             {
                                 // Integral types
-                                switch (field.type.flags & QTypeInfo.Flags.IntClassMask)
+                                switch (field.type.flags & QTypeInfo.Flags.Integer_PrecisionMask)
                                 {
-                                    case QTypeInfo.Flags.Byte:
+                                    case QTypeInfo.Flags.Integer_int8:
                                         // Every integer width is read back as a double.
                                         field.set(engine, obj, new QValue((double)src.ReadInt8(offset)));
                                         break;
-                                    case QTypeInfo.Flags.Short:
+                                    case QTypeInfo.Flags.Integer_int16:
                                         field.set(engine, obj, new QValue((double)src.ReadInt16(offset)));
                                         break;
-                                    case QTypeInfo.Flags.Long:
+                                    case QTypeInfo.Flags.Integer_int64:
                                         field.set(engine, obj, new QValue((double)src.ReadInt64(offset)));
                                         break;
-                                    case QTypeInfo.Flags.UInt:
+                                    case QTypeInfo.Flags.Integer_uint32:
                                         field.set(engine, obj, new QValue((double)src.ReadUInt32(offset)));
                                         break;
-                                    case QTypeInfo.Flags.UByte:
+                                    case QTypeInfo.Flags.Integer_uint8:
                                         field.set(engine, obj, new QValue((double)src.ReadUInt8(offset)));
                                         break;
-                                    case QTypeInfo.Flags.UShort:
+                                    case QTypeInfo.Flags.Integer_uint16:
                                         field.set(engine, obj, new QValue((double)src.ReadUInt16(offset)));
                                         break;
-                                    case QTypeInfo.Flags.ULong:
+                                    case QTypeInfo.Flags.Integer_uint64:
                                         field.set(engine, obj, new QValue((double)src.ReadUInt64(offset)));
                                         break;
-                                    case QTypeInfo.Flags.Int:
-                                    case QTypeInfo.Flags.Bool:
+                                    case QTypeInfo.Flags.Integer_int32:
+                                    case QTypeInfo.Flags.Integer_DefaultPrecision:
                                         field.set(engine, obj, new QValue((double)src.ReadInt32(offset)));
                                         break;
                                     default:
@@ -1241,11 +1239,11 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             else
                             {
-                                if (field.type.flags.HasFlag(QTypeInfo.Flags.Single))
+                                if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Single))
                                     field.set(engine, obj, new QValue((double)src.ReadSingle(offset)));
-                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Double))
+                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Double))
                                     field.set(engine, obj, new QValue(src.ReadDouble(offset)));
-                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Half))
+                                else if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Half))
                                     field.set(engine, obj, new QValue(HalfFloat.FromUShort(src.ReadUInt16(offset))));
                                 else
                                 {

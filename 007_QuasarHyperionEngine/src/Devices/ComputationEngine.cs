@@ -126,7 +126,7 @@ namespace Quasar.HyperionEngine.Devices
                 // When unified memory is disabled, each CUDA device shares memory with the CPU
                 // devices and with the CUDA devices created before it, not with those created
                 // after it.
-                if (runtimeSettings.CUDAUnifiedMemoryMode == Computations.Runtime.CUDAUnifiedMemoryModes.Disabled)
+                if (runtimeSettings.CUDAUnifiedMemoryMode == Computations.Runtime.CUDAUnifiedMemoryModes.Off)
                     contextInfo.SharedMemoryDevices = devices.Where(d => d is CPU.CpuDevice || d is CUDA.CuDevice).ToArray();                
                 devices.Add(new CUDA.CuDevice(contextInfo, runtimeSettings));
             }

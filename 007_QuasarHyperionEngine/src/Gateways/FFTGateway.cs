@@ -44,7 +44,7 @@ namespace Quasar.HyperionEngine.Gateways
         IFFTProvider InvokeScheduler(string opName, int [] dims, params QValue [] args)
         {
             IComputationUnit selectedUnit;
-            var callMetadata = scheduler.LoadBalanceKernelless(opName, args, dims, targets, out selectedUnit);
+            scheduler.LoadBalanceKernelless(opName, args, dims, targets, out selectedUnit);
 
             int deviceId = selectedUnit.Device.DeviceContext.deviceId;
             if (providers[deviceId] != null)
@@ -118,7 +118,7 @@ namespace Quasar.HyperionEngine.Gateways
         {
             foreach (var conv in providers)
                 if (conv != null)
-                    conv.Dispose();
+                    (conv as IDisposable)?.Dispose();
         }
 
         #endregion

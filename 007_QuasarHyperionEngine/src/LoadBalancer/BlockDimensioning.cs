@@ -144,7 +144,7 @@ namespace Quasar.HyperionEngine.LoadBalancer {
             int[] maxBlockDims = unit.CalculateMaxBlockSize(kernelNDims);
 
             // on open-cl cpu's blocks generally have to be smaller
-            if (((unit.TargetPlatform & (PlatformTargets.CpuMulti | PlatformTargets.CpuSingle)) > 0) &&
+            if (((unit.TargetPlatform & PlatformTargets.CPU) > 0) &&
                  maxThreadsPerBlock >= CoreUtils.Prod(maxBlockDims))
                 maxThreadsPerBlock /= 2;            
 

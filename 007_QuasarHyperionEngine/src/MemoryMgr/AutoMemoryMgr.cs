@@ -182,15 +182,15 @@ namespace Quasar.HyperionEngine.MemoryMgr
         {
             switch (this.memoryModel)
             {
-                case GPUMemoryModel.Default:
+                case GPUMemoryModel.SmallFootprint:
                     // Default grows chunks by half (16 MB becomes 24 MB); AdHoc and Adjustable
                     // double them.
                     nextChunkSize = nextChunkSize * 3 / 2;       //*3/2
                     break;
-                case GPUMemoryModel.AdHoc:
+                case GPUMemoryModel.MediumFootprint:
                     nextChunkSize = nextChunkSize << 1;         //*2
                     break;
-                case GPUMemoryModel.Adjustable:
+                case GPUMemoryModel.LargeFootprint:
                     nextChunkSize = nextChunkSize << 1;         //*2
                     break;
             }           
@@ -838,7 +838,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
         public delegate IMemChunk MemChunkSplitter(UnifiedPtr ptr, long size);
 
         private int id;
-        private GPUMemoryModel memoryModel = GPUMemoryModel.AdHoc;
+        private GPUMemoryModel memoryModel = GPUMemoryModel.MediumFootprint;
 
         public AutoMemoryMgr(IComputationDevice[] devices, MemoryPool memoryPool, GPUMemoryModel memoryModel, int reservedGPUMemMB, MemChunkSplitter splitter = null)
         {
@@ -849,15 +849,15 @@ namespace Quasar.HyperionEngine.MemoryMgr
             this.splitter = splitter;           //only for kernels, not for the host memory!
             switch (memoryModel)
             {
-                case GPUMemoryModel.Default:
+                case GPUMemoryModel.SmallFootprint:
                     this.DEFAULT_CHUNK_SIZE = 1024 * 1024 * 16;
                     this.RESERVED_SYSTEM_MEMORY = reservedGPUMemMB * 1024L * 1024L;
                     break;
-                case GPUMemoryModel.AdHoc:
+                case GPUMemoryModel.MediumFootprint:
                     this.DEFAULT_CHUNK_SIZE = 1024 * 1024 * 64;
                     this.RESERVED_SYSTEM_MEMORY = reservedGPUMemMB * 1024L * 1024L;
                     break;
-                case GPUMemoryModel.Adjustable:
+                case GPUMemoryModel.LargeFootprint:
                     this.RESERVED_SYSTEM_MEMORY = reservedGPUMemMB * 1024L * 1024L;
                     // Adjustable uses all memory the device reports as available, minus the
                     // reserve, as the first chunk.

@@ -5,6 +5,7 @@ using GASS.CUDA.Types;
 using GASS.Types;
 using Quasar.Computations;
 using Quasar.Computations.Math;
+using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.Computations.Runtime;
 
 namespace Quasar.HyperionEngine.MemoryMgr

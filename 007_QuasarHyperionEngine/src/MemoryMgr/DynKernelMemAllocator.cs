@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.Devices;
@@ -121,7 +122,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 using (var stream = new Command(engine, device))
                     stream.LaunchKernel(kernelParams);
 
-                device.CopyToHost(ret, retHost, numBytes);
+                device.CopyToHost(ret, retHost, numBytes, null);
                 // The host buffer came from the managed manager, so its chunk is a ManagedMemBlock
                 // wrapping a long array.
                 total = ((long[])((ManagedMemBlock)(retHost.chunk)).obj)[0];
@@ -169,7 +170,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
             const int BSIZE = 512;
             try
             {
-                device.CopyToDevice(freeListHost, engine.ManagedDevice, freeListMem, freeListBytes.Count);
+                device.CopyToDevice(freeListHost, engine.ManagedDevice, freeListMem, freeListBytes.Count, null);
 
                 kernelParams.SetArg(0, freeListMem);
                 // The count tells the kernel how many marshalled pointers the buffer holds.

@@ -1,4 +1,5 @@
 using System.Linq;
+using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.HyperionEngine.Devices;
@@ -42,7 +43,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
             for (int i = 0; i < devices.Length; i++)
             {
                 var device = devices[i];
-                if (!device.QueryProperty(DeviceProperties.SupportsKernelDynMemory))
+                if (!device.QueryProperty(DeviceProperties.SupportsKernelDynMemory, null))
                     continue;
 
                 // Find free chunk of memory
@@ -58,9 +59,9 @@ namespace Quasar.HyperionEngine.MemoryMgr
                       AllocationFlags.None, null)
                 };
                 // upper marks the end of the reserved range: data plus dataSize bytes.
-                alloc.upper = alloc.data.Add(dataSize); 
+                alloc.upper = alloc.data + dataSize; 
                 dynKernelMemAllocators[i] = alloc;
-                device.ZeroMemory(alloc.data, dataSize);          
+                device.ZeroMemory(alloc.data, dataSize, null);          
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
 using Quasar.HyperionEngine.MemoryResourceMgr;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Quasar.Computations;
 using Quasar.Computations.Math;
+using Quasar.HyperionEngine.MemoryResourceMgr;
 
 namespace Quasar.HyperionEngine.MemoryMgr
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.HyperionEngine.MemoryResourceMgr;
 
@@ -72,7 +73,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 // A new chunk holds 256 blocks of this class, e.g. 4096 bytes for the 16-byte
                 // class.
                 entry = new SmallChunk {
-                    data = PrimaryDevice.AllocateMemoryResource(pool, size * NUM_BLOCKS),
+                    data = PrimaryDevice.AllocateMemoryResource(pool, size * NUM_BLOCKS, AllocateMemoryFlags.None),
                     countAvail = NUM_BLOCKS,
                     countAllocated = 0,
                     blockSize = size

@@ -15,7 +15,6 @@ using Mono.TextEditor;
 using Quasar.Common.Lists;
 using Quasar.Redshift.Core;
 
-using ICSharpCode.NRefactory.CSharp;
 
 using Action = Gtk.Action;
 using Image = Gtk.Image;

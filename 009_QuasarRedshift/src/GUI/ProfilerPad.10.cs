@@ -16,7 +16,6 @@ namespace Quasar.Redshift.GUI
     using QuickFont;
     using System.IO;
     using Mono.TextEditor.Highlighting;
-    using ICSharpCode.NRefactory.TypeSystem;
     using Quasar.Redshift.GUI.CodeEditors;
     using OpenTK.Graphics.OpenGL;
     using Mono.Unix;

@@ -19,14 +19,9 @@ using Quasar.Profiler;
 using Quasar.Runtime.GUI;
 using Quasar.Redshift.Core;
 
-using MonoDevelop.Core;
 using MonoDevelop.Components.Docking;
 using MonoDevelop.Components;
-using MonoDevelop.Components.Commands;
-using ICSharpCode.NRefactory.TypeSystem;
-using MonoDevelop.Ide.Navigation;
 using SourceLocation = Quasar.Compiler.SourceLocation;
-using MonoDevelop.Core.Serialization;
 
 namespace Quasar.Redshift.GUI
 {

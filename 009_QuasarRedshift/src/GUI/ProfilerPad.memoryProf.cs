@@ -8,8 +8,6 @@ using Cairo;
 using Gtk;
 
 using MonoDevelop.Components.Docking;
-using MonoDevelop.Core;
-using MonoDevelop.SourceEditor;
 
 using OpenTK;
 using OpenTK.Graphics;

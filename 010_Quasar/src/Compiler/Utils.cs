@@ -25,6 +25,28 @@ namespace Quasar.Compiler
         }
 
         /// <summary>
+        /// Returns a new array with item before the elements of array.
+        /// </summary>
+        public static T[] Prepend<T>(this T[] array, T item)
+        {
+            T[] result = new T[array.Length + 1];
+            result[0] = item;
+            Array.Copy(array, 0, result, 1, array.Length);
+            return result;
+        }
+
+        /// <summary>
+        /// Returns a new array with item after the elements of array.
+        /// </summary>
+        public static T[] Append<T>(this T[] array, T item)
+        {
+            T[] result = new T[array.Length + 1];
+            Array.Copy(array, result, array.Length);
+            result[array.Length] = item;
+            return result;
+        }
+
+        /// <summary>
         /// True when the sequence is null or has no elements.
         /// </summary>
         public static bool IsNullOrEmpty<T>(this IEnumerable<T> x)
@@ -38,9 +60,53 @@ namespace Quasar.Compiler
         /// <summary>
         /// Returns a shallow copy of a dictionary (null stays null).
         /// </summary>
-        public static Dictionary<TKey, TValue> Copy<TKey, TValue>(Dictionary<TKey, TValue> x)
+        public static Dictionary<TKey, TValue> Copy<TKey, TValue>(this Dictionary<TKey, TValue> x)
         {
             return x == null ? null : new Dictionary<TKey, TValue>(x, x.Comparer);
+        }
+
+        /// <summary>
+        /// Returns a copy of a dictionary in which every value is copied with DeepCopyValue (null
+        /// stays null).
+        /// </summary>
+        public static Dictionary<TKey, TValue> DeepCopy<TKey, TValue>(this Dictionary<TKey, TValue> x)
+        {
+            if (x == null)
+                return null;
+            var result = new Dictionary<TKey, TValue>(x.Comparer);
+            foreach (var item in x)
+                result.Add(item.Key, DeepCopyValue(item.Value));
+            return result;
+        }
+
+        /// <summary>
+        /// A copy of value made by its own Clone (ICloneable), DeepCopy() or Copy() method, in this
+        /// order; a value without any of them (strings, numbers, ...) is returned as is.
+        /// </summary>
+        public static T DeepCopyValue<T>(T value)
+        {
+            if (value == null)
+                return value;
+            var cloneable = value as ICloneable;
+            if (cloneable != null)
+                return (T)cloneable.Clone();
+            foreach (string name in new[] { "DeepCopy", "Copy" })
+            {
+                MethodInfo method = value.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
+                if (method != null && typeof(T).IsAssignableFrom(method.ReturnType))
+                    return (T)method.Invoke(value, null);
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// Gives an entry a new key, keeping its value.
+        /// </summary>
+        public static void RenameKey<TKey, TValue>(this Dictionary<TKey, TValue> x, TKey oldKey, TKey newKey)
+        {
+            TValue value = x[oldKey];
+            x.Remove(oldKey);
+            x.Add(newKey, value);
         }
 
         /// <summary>

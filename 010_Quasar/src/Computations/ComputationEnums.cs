@@ -67,7 +67,18 @@ namespace Quasar.Computations
         /// The importer also generates the GPU overload of the method (enables the automatic
         /// kernel generator for it).
         /// </summary>
-        AlwaysGenerateOverloadedMethodForGpu = 16384
+        AlwaysGenerateOverloadedMethodForGpu = 16384,
+
+        /// <summary>
+        /// The arguments may be freed by the caller as soon as the function returns: the function
+        /// keeps no reference to them (used by the cuDNN module functions).
+        /// </summary>
+        FreeArguments = 32768,
+
+        /// <summary>
+        /// The arguments are passed as given, without dereferencing variable references first.
+        /// </summary>
+        NoAutoArgDereferencing = 65536
 
     }
 
@@ -145,7 +156,11 @@ namespace Quasar.Computations
         /// <summary>
         /// The host array is allocated together with the matrix instead of on first use.
         /// </summary>
-        LazyCopy = 64
+        LazyCopy = 64,
+        /// <summary>
+        /// A scratch buffer that a library call (e.g. cuDNN) uses during the call only.
+        /// </summary>
+        Workspace = 128
     }
 
     /// <summary>

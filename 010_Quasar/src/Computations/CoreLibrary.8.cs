@@ -46,7 +46,9 @@ namespace Quasar.Computations
                 result.fixedMatrixSize = null;
                 return result;
             }
+#if QUASAR_REPEATED_DECLARATION
             public enum Mode { Real, Complex, Cell };
+#endif
 
             public static QTypeInfo imread_speculator(ITypeInferenceCallback cb, QValue[] args)
             {

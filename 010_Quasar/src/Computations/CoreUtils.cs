@@ -80,7 +80,7 @@ namespace Quasar.Computations
         /// <summary>
         /// Converts every element of src to elemType (see GenericTypes.Cast).
         /// </summary>
-        public static Array Cast(Array src, Type elemType)
+        public static Array Cast(this Array src, Type elemType)
         {
             return GenericTypes.Cast(src, elemType);
         }

@@ -728,7 +728,7 @@ Dynamically constructs an object of the specified type
                     // GDI+ is used only when it is the configured codec provider and it has an
                     // encoder for the extension. Otherwise the file is decoded through GTK's
                     // Pixbuf.
-                    if (ComputationEngine.RuntimeSettings.DefaultImageCodecProvider == RuntimeSettings.ImageCodecProvider.GDIPlus &&
+                    if (ComputationEngine.RuntimeSettings.DefaultImageCodecProvider == Quasar.Computations.Runtime.DefaultImageCodecProvider.GDIPlus &&
                         IsGDIPlusImageFormat(ext))
                     {
                         // Use GDI+ as image adapter

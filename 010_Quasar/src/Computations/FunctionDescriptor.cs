@@ -96,7 +96,7 @@ namespace Quasar.Computations
 			// set before cloning.
 			r.closureVars = closureVars.Copy();
 			r.typeInfo = typeInfo == null ? null : (FunctionTypeInfo)typeInfo.Copy();
-			r.metadata = Utils.Copy(metadata);
+			r.metadata = Compiler.Utils.Copy(metadata);
 			return r;
 		}
 

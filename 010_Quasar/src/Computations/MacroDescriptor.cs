@@ -1,6 +1,5 @@
 using Quasar.Utils;
 
-using OpenCL.Net;
 
 namespace Quasar.Computations{
     [System.Diagnostics.DebuggerDisplay("{name}")]

@@ -815,7 +815,7 @@ namespace Quasar.Computations
                 foreach (var reduction in functionTable[funcKey])
                 {
                     var typeInfo = reduction.FunctionDescriptor.typeInfo as FunctionTypeInfo;
-                    var fLambda = new QValue((QTypedObject)reduction.function);
+                    var fLambda = new QValue(reduction.function);
                     // If the descriptor has no function type, each argument is reported as
                     // Unspecified. The variadic key arity of -1 is clamped to zero arguments.
                     var inArgTypes = ((FunctionTypeInfo)typeInfo)?.inArgTypes;

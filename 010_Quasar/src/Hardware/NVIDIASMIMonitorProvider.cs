@@ -62,7 +62,7 @@ namespace Quasar.Hardware
             spi.RedirectStandardOutput = true;
             spi.UseShellExecute = false;
             var process = System.Diagnostics.Process.Start(spi);
-            if (RuntimeSystem.Platform == Runtime.PlatformTypes.Windows)
+            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
             {
                 Runtime.WinInterop.KillChildProcesses.Add(process);
             }

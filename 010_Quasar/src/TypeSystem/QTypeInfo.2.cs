@@ -139,7 +139,7 @@ namespace Quasar.TypeSystem
 
             Exception Error(string format, params object[] args)
             {
-                return new TypeParserException(string.Format("Type '{0}': ", text.Replace("{", "{{").Replace("}", "}}")) + string.Format(format, args) + string.Format(" at position {0}!", pos));
+                return new TypeParserException(string.Format("Type '{0}': {1} at position {2}!", text, string.Format(format, args), pos));
             }
 
             string ReadName()
@@ -384,6 +384,9 @@ namespace Quasar.TypeSystem
                 bool isLocal = false;
                 if (typeResolver != null)
                     t = typeResolver(name, strict ? TypeResolverFlags.GenerateErrorIfNotExists : TypeResolverFlags.None, out isLocal);
+                // a name that is not (yet) known must not fix the cached meaning of the string
+                if (t == null || (t.typeSpec == QValue.Types.QVT_VOID && t.GetType() == typeof(QTypeInfo)))
+                    usesLocalNames = true;
                 if (t == null)
                 {
                     if (strict)
@@ -463,7 +466,14 @@ namespace Quasar.TypeSystem
 
             QTypeInfo Constrain(ConstrainedMatrixTypeInfo t)
             {
-                if (typeResolver != null)
+                // names in the size expressions are bound only when the resolver knows all of them
+                var names = (t.maxDimsExpr == null ? Enumerable.Empty<ExpressionTreeNode>() : new[] { t.maxDimsExpr })
+                    .Concat(t.dimsExpr ?? new ExpressionTreeNode[0])
+                    .SelectMany(e => e)
+                    .Where(n => n.symbol.type == SymbolTypes.Variable && (string)n.symbol.value != ConstrainedMatrixTypeInfo.UNDET_SIZE)
+                    .Select(n => (string)n.symbol.value);
+                bool isLocal;
+                if (typeResolver != null && names.All(n => typeResolver(n, TypeResolverFlags.AllowIntegerTypeParamValues, out isLocal) != null))
                     t.GatherTypeParams(typeResolver, strict);
                 if (t.HasTypeParameterBindings)
                     usesLocalNames = true;

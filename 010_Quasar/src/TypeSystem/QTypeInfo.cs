@@ -210,25 +210,22 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
-        /// A matrix type of the given size: a vector when only one dimension is longer than 1.
-        /// The size is kept when it has at most MaxFixedSize elements.
+        /// A matrix type with one dimension per entry of dims (a vector for a single entry). The
+        /// size is kept when it has at most MaxFixedSize elements; without size flags they are
+        /// taken from dims.
         /// </summary>
         public QTypeInfo(QValue.Types typeSpec, Flags flags, int[] dims, SizeFlags sizeFlags)
         {
             this.typeSpec = typeSpec;
             this.flags = flags;
+            this.max_dims = dims.Length;
             this.sizeFlags = sizeFlags == SizeFlags.None ? GetSizeFlags(dims) : sizeFlags;
             int numel = dims.Aggregate(1, (a, b) => a * b);
-            if (dims.Count(d => d != 1) <= 1 && dims.Length <= 2)
+            if (numel <= MaxFixedSize)
             {
-                this.max_dims = 1;
-                if (numel <= MaxFixedSize)
+                if (dims.Length == 1)
                     this.typeLength = numel;
-            }
-            else
-            {
-                this.max_dims = dims.Length;
-                if (numel <= MaxFixedSize)
+                else
                     this.fixedMatrixSize = (int[])dims.Clone();
             }
         }
@@ -352,10 +349,13 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
-        /// A matrix type of the given size, see the constructor taking dims.
+        /// A matrix type of the given size: a vector when at most one of two dimensions is longer
+        /// than 1, otherwise one dimension per entry of dims.
         /// </summary>
         public static QTypeInfo MatrixOfSize(QValue.Types typeSpec, int[] dims, Flags flags)
         {
+            if (dims.Length <= 2 && dims.Count(d => d != 1) <= 1)
+                return new QTypeInfo(typeSpec, 1, flags, dims.Aggregate(1, (a, b) => a * b)) { sizeFlags = GetSizeFlags(dims) };
             return new QTypeInfo(typeSpec, flags, dims, SizeFlags.None);
         }
 

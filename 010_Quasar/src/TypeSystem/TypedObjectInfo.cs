@@ -25,6 +25,7 @@ namespace Quasar.TypeSystem
             Hidden = 8,
             DefaultConstructor = 16,
             Immutable = 32,
+            Pinned = 64,
         }
 
         public const string DATA_NAME = "data";

@@ -146,16 +146,14 @@ namespace Quasar.Utils
 		}
 
 		/// <summary>
-		/// A copy with the same keys and order, in which every value that is ICloneable is cloned.
+		/// A copy with the same keys and order, in which every value is copied with
+		/// Compiler.Utils.DeepCopyValue.
 		/// </summary>
 		public OrderedDictionary<TKey, TValue> DeepCopy()
 		{
 			var result = new OrderedDictionary<TKey, TValue>();
 			foreach (var item in this)
-			{
-				var cloneable = item.Value as ICloneable;
-				result.Add(item.Key, cloneable != null ? (TValue)cloneable.Clone() : item.Value);
-			}
+				result.Add(item.Key, Compiler.Utils.DeepCopyValue(item.Value));
 			return result;
 		}
 	}

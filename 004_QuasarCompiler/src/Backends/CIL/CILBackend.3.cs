@@ -312,7 +312,7 @@ namespace Quasar.Compiler.Backends.CIL
             }
         }
 
-        public void PushSymbol(CodeGenerator.CodeBlock _cb, Compiler.Expressions.Symbol symbol, QTypeInfo typeInfo)
+        public void PushSymbol(CodeGenerator.CodeBlock _cb, Quasar.Compiler.Expressions.Symbol symbol, QTypeInfo typeInfo)
         {
             CodeBlock cb = _cb as CodeBlock;
             var expr = ExprFromSymbol(cb, symbol);
@@ -322,10 +322,10 @@ namespace Quasar.Compiler.Backends.CIL
         private static Expression ExprFromVariable(CodeGenerator.VariableInfo _variable)
         {
             var variable = _variable as VariableInfo;
-            return new Reference(variable, new Compiler.Expressions.Symbol(Compiler.Expressions.SymbolTypes.Symbol, variable.name));
+            return new Reference(variable, new Quasar.Compiler.Expressions.Symbol(Compiler.Expressions.SymbolTypes.Symbol, variable.name));
         }
 
-        private Expression ExprFromSymbol(CodeBlock cb, Compiler.Expressions.Symbol symbol)
+        private Expression ExprFromSymbol(CodeBlock cb, Quasar.Compiler.Expressions.Symbol symbol)
         {
             StringBuilder sb = new StringBuilder();
             Context context = cb.context;
@@ -373,8 +373,8 @@ namespace Quasar.Compiler.Backends.CIL
                 // Real and imaginary parts are emitted recursively as numeric literals, so they
                 // get the same negative, infinity and NaN handling.
                 return new ParametrizedExpression(cscalarInfo, "new Complex({0}, {1})",
-                    ExprFromSymbol(cb, new Compiler.Expressions.Symbol(((Computations.Math.Complex)symbol.value).re)),
-                    ExprFromSymbol(cb, new Compiler.Expressions.Symbol(((Computations.Math.Complex)symbol.value).im)));
+                    ExprFromSymbol(cb, new Quasar.Compiler.Expressions.Symbol(((Computations.Math.Complex)symbol.value).re)),
+                    ExprFromSymbol(cb, new Quasar.Compiler.Expressions.Symbol(((Computations.Math.Complex)symbol.value).im)));
 
                 case Compiler.Expressions.SymbolTypes.String:
 
@@ -433,7 +433,7 @@ namespace Quasar.Compiler.Backends.CIL
             throw new NotImplementedException();
         }
 
-        public void PushReference(CodeGenerator.CodeBlock _cb, Compiler.Expressions.Symbol symbol)
+        public void PushReference(CodeGenerator.CodeBlock _cb, Quasar.Compiler.Expressions.Symbol symbol)
         {
             var cb = _cb as CodeBlock;
 

@@ -42,7 +42,7 @@ namespace Quasar.Compiler.Backends.CIL
                                 // Typed objects that need marshalling are rejected here, before
                                 // any statement is emitted, so no half-built constructor call is
                                 // left in the block.
-                                if (typedObjectInfo.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.NeedsMarshalling))
+                                if (typedObjectInfo.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.RequiresMarshalling))
                                     throw new ArgumentException(string.Format("Matrix construction cannot be performed for type `{0}` because it requires marshalling - which is currently not supported.", typedObjectInfo.name));
                                 maxDims = ElemMaxDims.None;
                             }
@@ -543,6 +543,11 @@ namespace Quasar.Compiler.Backends.CIL
 
             PushResult(cb, resultType);
         }
+
+        /// <summary>
+        /// Cached predicate of PushKernelFunction: does an argument hold a typed object?
+        /// </summary>
+        private static Func<ArgumentDecl, bool> agi;
 
         bool PushKernelFunction(CodeBlock cb, FunctionDescriptor kf, Quasar.Computations.PlatformTargets platformTargets)
         {

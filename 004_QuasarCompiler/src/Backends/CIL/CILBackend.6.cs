@@ -469,7 +469,7 @@ namespace Quasar.Compiler.Backends.CIL
                     {
                         string unpackFunc =
                             field.type.typeSpec == QValue.Types.QVT_COMPLEXSCALAR ? "CVecXToMatrix" :
-                                (field.type.flags.HasFlag(QTypeInfo.Flags.Integral) ? "IVecXToMatrix" : "VecXToMatrix");
+                                (field.type.flags.HasFlag(QTypeInfo.Flags.Integer) ? "IVecXToMatrix" : "VecXToMatrix");
 
                         VariableInfo mvarInfo = (VariableInfo)DefineVariable(CodeGenerator.VariableTypes.Variable, field.name, field.type);
                         functionBlock.statements.Add(new VariableAssignmentStatement(cb.ip, this, mvarInfo,

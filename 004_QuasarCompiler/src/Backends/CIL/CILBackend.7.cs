@@ -19,83 +19,9 @@ using Quasar.Utils.Compress.LZMA;
 namespace Quasar.Compiler.Backends.CIL {
 public partial class CILBackend : ICodeGeneratorBackend {
 
-	private class Expression
-	{
-		public readonly QTypeInfo typeInfo;
-		public string value;
-
-		public Expression(QTypeInfo typeInfo, string value) {
-			this.typeInfo = typeInfo;
-			this.value = value;
-		}
-
-		public virtual void Build(StringBuilder sb)
-		{
-			sb.Append(value);
-		}
-		public virtual bool IsComplex { get { return false; } }
-		public override string ToString()
-		{
-			var sb = new StringBuilder();
-			Build(sb);
-			return sb.ToString();
-		}
-	}
-
 	private sealed class DefaultValueExpression : Expression
 	{
 		public DefaultValueExpression(QTypeInfo typeInfo, string value) : base(typeInfo, value) {}
-	}
-
-	private class ParametrizedExpression : Expression
-	{
-		public readonly Expression[] args;
-
-		public ParametrizedExpression(QTypeInfo typeInfo, string format, params Expression[] args) : base(typeInfo, format) {
-			this.args = args;
-		}
-		public override void Build(StringBuilder sb)
-		{
-			// Each argument is built into its own buffer so complex sub-expressions can be
-			// parenthesized before being substituted into the format. For example, format "{0} *
-			// {1}" with a complex "a + b" gives "(a + b) * c".
-			var sb_args = new object[args.Length];
-			for (int i = 0; i < args.Length; i++) {
-				var tmp_sb = new StringBuilder();
-				if (args[i].IsComplex) tmp_sb.Append('(');
-				args[i].Build(tmp_sb);
-				if (args[i].IsComplex) tmp_sb.Append(')');
-				sb_args[i] = tmp_sb.ToString();
-			}
-			sb.AppendFormat(value, sb_args);
-		}
-		public override bool IsComplex { get { return true; } }
-
-		/// <summary>
-		/// Depth-first, pre-order: each argument is yielded before its own nested arguments.
-		/// </summary>
-		public IEnumerable<Expression> GetSubExpressions() {
-			foreach (var expr in args) {
-				yield return expr;
-				var p_expr = expr as ParametrizedExpression;
-				if (p_expr != null)
-					foreach (var subExpr in p_expr.GetSubExpressions())
-						yield return subExpr;
-			}
-		}
-	}
-
-	private sealed class BooleanExpression : ParametrizedExpression
-	{
-		public BooleanExpression(QTypeInfo typeInfo, string format, params Expression[] args) : base(typeInfo, format, args) { }
-
-		public override void Build(StringBuilder sb)
-		{
-			base.Build(sb);
-			// The comparison is built first and then turned into a numeric 1 or 0. The caller's
-			// IsComplex=true wraps the whole thing in parentheses when it is nested.
-			sb.Append("? 1 : 0");
-		}
 	}
 
 	private sealed class StackPopExpression : Expression
@@ -117,47 +43,6 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			sb.AppendFormat("new QNamedParam(\"{0}\", ", name);
 			value.Build(sb);
 			sb.Append(", false)");
-		}
-	}
-
-	private class Reference : Expression
-	{
-		public readonly VariableInfo varInfo;
-		public readonly Symbol symbol;
-
-		public Reference(VariableInfo varInfo, Symbol symbol) : base (varInfo == null ? null : varInfo.typeInfo, varInfo == null ? null : varInfo.alias) {
-			this.varInfo = varInfo; this.symbol = symbol;
-		}
-	}
-
-	private sealed class MatrixElemReference : Reference
-	{
-		public readonly Reference matrix;
-		public readonly Expression[] indices;
-
-		public MatrixElemReference(Reference matrix, Expression[] indices) : base(matrix.varInfo, new Symbol(SymbolTypes.ArrayIndexer, matrix.symbol.value, indices.Length)) {
-			this.matrix = matrix;
-			this.indices = indices;
-		}
-		/// <summary>
-		/// Element and member references have no direct expression form. Only ToString is usable,
-		/// for diagnostics.
-		/// </summary>
-		public override void Build(StringBuilder sb)
-		{
-			throw new NotSupportedException();
-		}
-		public override string ToString()
-		{
-			var sb = new StringBuilder();
-			matrix.Build(sb); sb.Append("[");
-			for(int i = 0; i < indices.Length; i++)
-			{
-				if (i > 0) sb.Append(", ");
-				indices[i].Build(sb);
-			}
-			sb.Append("]");
-			return sb.ToString();
 		}
 	}
 
@@ -201,7 +86,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 	{
 		public readonly Reference[] references;
 
-		public MultiReference(Reference[] references) : base(null, new Symbol(SymbolTypes.MultiReference, string.Empty, references.Length)) {
+		public MultiReference(Reference[] references) : base((VariableInfo)null, new Symbol(SymbolTypes.MultiReference, string.Empty, references.Length)) {
 			this.references = references;
 		}
 		public override void Build(StringBuilder sb)
@@ -219,15 +104,6 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			}
 			sb.Append("]");
 			return sb.ToString();
-		}
-	}
-
-	private sealed partial class AutoCastExpression : ParametrizedExpression
-	{
-		private readonly CILBackend backend;
-
-		public AutoCastExpression(CILBackend backend, Expression value, QTypeInfo newType) : base(newType, null, value) {
-			this.backend = backend;
 		}
 	}
 
@@ -573,6 +449,11 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			throw realEx;
 		}
 	}
+
+	/// <summary>
+	/// The handlers of the PushExpression event.
+	/// </summary>
+	private PushExpressionDelegate afl;
 
 	public event PushExpressionDelegate PushExpression
 	{

@@ -14,38 +14,6 @@ namespace Quasar.Compiler.Backends.CIL
 {
 	public partial class CILBackend : ICodeGeneratorBackend
 	{
-		/// <summary>
-		/// Base class for one emitted C# statement; localAddress records the position it was
-		/// generated for.
-		/// </summary>
-		private abstract class Statement
-		{
-			public readonly int localAddress;
-			public bool optimized;
-
-			protected Statement(int localAddress)
-			{
-				this.localAddress = localAddress;
-			}
-
-			public abstract void Build(System.Text.StringBuilder sb);
-
-			/// <summary>
-			/// Renders the statement through Build, so the text matches what is emitted.
-			/// </summary>
-			public override string ToString()
-			{
-				System.Text.StringBuilder sb = new System.Text.StringBuilder();
-				Build(sb);
-				return sb.ToString();
-			}
-
-			public virtual IEnumerable<Quasar.Compiler.Backends.CIL.CILBackend.Expression> GetSubExpressions()
-			{
-				return System.Linq.Enumerable.Empty<Quasar.Compiler.Backends.CIL.CILBackend.Expression>();
-			}
-		}
-
 		private sealed class MiscStatement : CILBackend.Statement
 		{
 			private readonly string text;
@@ -390,27 +358,6 @@ namespace Quasar.Compiler.Backends.CIL
 			}
 		}
 
-		private sealed partial class AutoCastExpression : ParametrizedExpression
-		{
-			public override void Build(System.Text.StringBuilder sb)
-			{
-				CILBackend.Expression expr = args[0];
-				// Equal types need no cast; otherwise the C# type cast is written before the inner
-				// expression, bracketed when it is complex.
-				if (expr.typeInfo.Equals(typeInfo))
-				{
-					expr.Build(sb);
-				}
-				else
-				{
-					sb.AppendFormat("({0})", this.backend.GetCSharpVariableTypeName(this.typeInfo));
-					if(expr.IsComplex) sb.Append('(');
-					expr.Build(sb);
-					if(expr.IsComplex) sb.Append(')');
-				}
-			}
-		}
-
 		private sealed class VoidExpression : CILBackend.Expression
 		{
 			public VoidExpression() : base(QTypeInfo.Unspecified, null){}
@@ -444,22 +391,6 @@ namespace Quasar.Compiler.Backends.CIL
 			public T value;
 		}
 
-		private sealed class Context : CodeGenerator.Context
-		{
-			public readonly List<Statement> statements;
-			public readonly CodeGenerator.FindVarDelegate findVar;
-			public readonly HashSet<string> definedClosureTypes;
-
-			public Context(CodeGenerator.ContextTypes contextType, CodeGenerator.FindVarDelegate findVar, string contextName) : base(contextType, contextName)
-			{
-				this.statements = new List<Statement>();
-
-				this.findVar = findVar;
-
-				this.definedClosureTypes = new HashSet<string>();
-			}
-		}
-
 		private sealed class LinkedKernelFunction
 		{
 			public string alias;
@@ -471,140 +402,6 @@ namespace Quasar.Compiler.Backends.CIL
 		private sealed class ModuleInfo : CodeGenerator.ModuleInfo
 		{
 			public string mangledModuleName;
-		}
-
-		private sealed class VariableInfo : CodeGenerator.VariableInfo
-		{
-			public string alias;
-			public List<CILBackend.Statement> statements;
-			public bool isStaticallyTyped;
-			public int markerCount;
-
-			public VariableInfo(CodeGenerator codeGen, CILBackend backend, CodeGenerator.VariableTypes type, string name, string module_name, QTypeInfo typeInfo, CodeGenerator.VariableFlags flags) : base(codeGen, type, name, module_name, typeInfo, flags)
-			{
-				switch (type)
-				{
-					case CodeGenerator.VariableTypes.Function:
-					case CodeGenerator.VariableTypes.ExternalFunction:
-					{
-						this.alias = backend.DecorateFunctionName(name, module_name);
-						break;
-					}
-					case CodeGenerator.VariableTypes.Constant:
-					{
-						// In the global context a constant that is already registered reuses its
-						// stored alias; otherwise it gets a decorated variable name.
-						if(codeGen.IsGlobalContext() && backend.globalConstants.TryGetValue(name, out alias))
-						{
-							break;
-						}
-						else
-						{
-							this.alias = backend.DecorateVariableName(codeGen, this.name, this.module_name);
-							break;
-						}
-					}
-					case CodeGenerator.VariableTypes.TypeName:
-					{
-						// An untyped TypedObjectInfo constant resolves its type at run time
-						// through aux.TypeFor on the container type's full name.
-						if (typeInfo.constantValue.HasValue && typeInfo.constantValue.Value.value is TypedObjectInfo && ((TypedObjectInfo)typeInfo.constantValue.Value.value).IsUntyped)
-						{
-							this.alias = string.Format("aux.TypeFor(typeof({0}))", ((TypedObjectInfo)typeInfo.constantValue.Value.value).containerType.FullName);
-						}
-						else
-						{
-							this.alias = backend.DecorateVariableName(codeGen, this.name, this.module_name);
-						}
-						break;
-					}
-					case CodeGenerator.VariableTypes.InputArgument:
-					{
-						// Input arguments are named from the lambda depth of the current local
-						// context, so nested lambdas get different argument names.
-						this.alias = CILBackend.DecorateLambdaExpressionArgName(name, codeGen.LocalContext.depth);
-						break;
-					}
-					default:
-					{
-						this.alias = backend.DecorateVariableName(codeGen, this.name, this.module_name);
-						break;
-					}
-				}
-			}
-
-			/// <summary>
-			/// Copy constructor for re-declaring a variable in another context: constants and
-			/// untyped type names keep the source alias, while functions and all other kinds are
-			/// decorated again for the new context. ExternalFunction and InputArgument have no case
-			/// here and fall to the default.
-			/// </summary>
-			public VariableInfo(CodeGenerator codeGen, CILBackend backend, VariableInfo var) : base(codeGen, var.type, var.name, var.module_name, var.typeInfo, var.flags)
-			{
-
-				switch (type)
-				{
-					case CodeGenerator.VariableTypes.Function:
-					{
-						this.alias = backend.DecorateFunctionName(name, module_name);
-						break;
-					}
-					case CodeGenerator.VariableTypes.Constant:
-					{
-						this.alias = var.alias;
-						break;
-					}
-					case CodeGenerator.VariableTypes.TypeName:
-					{
-						if (typeInfo.constantValue.HasValue && typeInfo.constantValue.Value.value is TypedObjectInfo && ((TypedObjectInfo)typeInfo.constantValue.Value.value).IsUntyped)
-						{
-							this.alias = var.alias;
-						}
-						else
-						{
-							this.alias = backend.DecorateVariableName(codeGen, this.name, this.module_name);
-						}
-						break;
-					}
-					default:
-					{
-						this.alias = backend.DecorateVariableName(codeGen, this.name, this.module_name);
-						break;
-					}
-				}
-
-				// Carries the temporary flag and function descriptors over from the source
-				// variable, since the base constructor does not receive them.
-				this.temporary = var.temporary;
-				this.fd = var.fd;
-				this.efd = var.efd;
-			}
-		}
-
-		private sealed class CodeBlock : CodeGenerator.CodeBlock
-		{
-			public int ip;
-			public readonly CILBackend.Context context;
-			public readonly List<CILBackend.Statement> statements = new List<CILBackend.Statement>();
-			public readonly CodeBlock.MyStack stack = new CodeBlock.MyStack();
-			public sealed class MyStack : Stack<CILBackend.Expression>
-			{
-				public MyStack() {}
-
-				/// <summary>
-				/// Hides Stack.Push only to forward it; calls made through a
-				/// Stack&lt;Expression&gt; reference skip this method.
-				/// </summary>
-				public new void Push(CILBackend.Expression expr)
-				{
-					base.Push(expr);
-				}
-			}
-			public CodeBlock(CILBackend.Context context, int ip)
-			{
-				this.context = context;
-				this.ip = ip;
-			}
 		}
 
 		delegate bool TypeTranslatorDelegate(QTypeInfo typeInfo, out Expression expr);

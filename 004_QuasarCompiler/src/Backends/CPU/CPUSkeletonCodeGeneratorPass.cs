@@ -15,6 +15,7 @@ using Quasar.Compiler.KernelTransforms;
 
 using static Quasar.Compiler.ExpressionCompiler;
 using static Quasar.Compiler.InstructionNodes;
+using Expression = Quasar.Compiler.InstructionNodes.Expression;
 using static Quasar.Compiler.CodeFactory.CodeBlock;
 using static Quasar.Compiler.CodeFactory.ControlFlow.ControlFlowAnalyzer;
 

@@ -313,7 +313,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
         }
 
-        public static void ParseErrorLog(Compiler.CompiledProgram program, string errorLog, List<Compiler.CompilerMessage> messages, string exceptionMessage)
+        public static void ParseErrorLog(Quasar.Compiler.CompiledProgram program, string errorLog, List<Quasar.Compiler.CompilerMessage> messages, string exceptionMessage)
         {
             // Matches both "file(12) : error ..." and "file:12:5: error ..."; the type group
             // captures only "error" or "warning".
@@ -339,8 +339,8 @@ namespace Quasar.Compiler.Backends.CUDA
                 // Only messages in the module's own file get a line location; errors from other
                 // files, such as headers, are collapsed into the generic error.
                 if (Path.GetFileNameWithoutExtension(file) == program.module_name)
-                    messages.Add(new Compiler.CompilerMessage(
-                        program, new Compiler.LineNumberRange(line, line),
+                    messages.Add(new Quasar.Compiler.CompilerMessage(
+                        program, new Quasar.Compiler.LineNumberRange(line, line),
                         (isError ? Compiler.CompilerMessage.Types.Error : Compiler.CompilerMessage.Types.Warning),
                         (isError ? (int)Compiler.CompilerMessage.IDs.BackEnd_ExternalCompiler_Error : (int)Compiler.CompilerMessage.IDs.BackEnd_ExternalCompiler_Warning),
                         msg

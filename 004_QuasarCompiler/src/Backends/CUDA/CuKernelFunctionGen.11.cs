@@ -16,7 +16,7 @@ using Quasar.Compiler;
 using Quasar.TypeSystem;
 using Quasar.Compiler.Expressions;
 using QValueType = Quasar.Computations.QValue.Types;
-using Quasar.Compiler.Utils;
+using static Quasar.Compiler.Utils;
 using Quasar.Compiler.Backends;
 using Quasar.Computations;
 using Quasar.Compiler.Backends.Cpp;

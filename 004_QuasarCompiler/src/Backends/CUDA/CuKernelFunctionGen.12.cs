@@ -666,7 +666,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 // Variable arguments or null.
                 return (object)((Variable)obj) == (object)this;
             }
-            public bool isTemporary { get { return (this.flags & VariableFlags.Temporary) > 0; } }
+            public bool isTemporary { get { return (this.flags & VariableFlags.IsTemporary) > 0; } }
             /// <summary>
             /// A variable assigned twice or more is never treated as side-effect free; otherwise it
             /// depends on its single defining expression, if any.

@@ -345,7 +345,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     case KTypeId.ivecX:
                         // On the byte-enabled CUDA target, inputs whose precision has bits under
                         // mask 0x7000 set are widened to int before abs is applied.
-                        if (platformTarget.HasFlag(PlatformTargets.CudaByte) && ((int)arg1.data.precision & 0x7000) > 0)
+                        if (gzf.platformTarget.HasFlag(PlatformTargets.CudaByte) && ((int)arg1.data.precision & 0x7000) > 0)
                             resVar[0] = gzf.EmitExpression("abs((int) {0})", arg1.data.as_integer().type, arg1.data.length, arg1);
                         else
                             resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);
@@ -391,7 +391,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     default:
                         // Reports the disabled setting through OnDynamicKernelMemoryDisabled, then
                         // still marks dynamic memory as used.
-                        if (!compilerSettings.EnableKernelDynamicMemory)
+                        if (!gzf.compilerSettings.EnableKernelDynamicMemory)
                             OnDynamicKernelMemoryDisabled("copy");
                         gzf.useDynamicMem = true;
                         gzf.ShowDynamicMemoryPerformanceHint("`copy`");

@@ -503,31 +503,31 @@ namespace Quasar.Compiler.Backends.CUDA
                 string prefix = string.Empty;
                 switch (resultType.flags & QTypeInfo.Flags.TypeMask)
                 {
-                    case QTypeInfo.Flags.TypeInt8:
+                    case QTypeInfo.Flags.Integer_int8:
                         prefix = "(char)";
                         break;
 
-                    case QTypeInfo.Flags.TypeUInt8:
+                    case QTypeInfo.Flags.Integer_uint8:
                         prefix = "(uchar)";
                         break;
 
-                    case QTypeInfo.Flags.TypeInt16:
+                    case QTypeInfo.Flags.Integer_int16:
                         prefix = "(int16_t)";
                         break;
 
-                    case QTypeInfo.Flags.TypeUInt16:
+                    case QTypeInfo.Flags.Integer_uint16:
                         prefix = "(uint16_t)";
                         break;
 
-                    case QTypeInfo.Flags.TypeUInt32:
+                    case QTypeInfo.Flags.Integer_uint32:
                         postfix = "u";
                         break;
 
-                    case QTypeInfo.Flags.TypeInt64:
+                    case QTypeInfo.Flags.Integer_int64:
                         postfix = "ll";
                         break;
 
-                    case QTypeInfo.Flags.TypeUInt64:
+                    case QTypeInfo.Flags.Integer_uint64:
                         postfix = "ull";
                         break;
                 }

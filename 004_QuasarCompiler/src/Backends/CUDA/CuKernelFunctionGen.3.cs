@@ -203,10 +203,10 @@ namespace Quasar.Compiler.Backends.CUDA
                         case AllocationTypes.Zeros:
                             // Only precision and integer flags are copied from the element type,
                             // so the constant has the element's numeric kind.
-                            item = EmitConstant(0d, memberType.flags & (QTypeInfo.Flags.Int64 | QTypeInfo.Flags.Int32 | QTypeInfo.Flags.Int16 | QTypeInfo.Flags.IntChar | QTypeInfo.Flags.UInt64 | QTypeInfo.Flags.UInt32 | QTypeInfo.Flags.UInt16 | QTypeInfo.Flags.UIntChar | QTypeInfo.Flags.Integer | QTypeInfo.Flags.Half | QTypeInfo.Flags.Single | QTypeInfo.Flags.Double));
+                            item = EmitConstant(0d, memberType.flags & (QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_uint64 | QTypeInfo.Flags.Integer_uint32 | QTypeInfo.Flags.Integer_uint16 | QTypeInfo.Flags.Integer_uint8 | QTypeInfo.Flags.Integer | QTypeInfo.Flags.Float_Half | QTypeInfo.Flags.Float_Single | QTypeInfo.Flags.Float_Double));
                             break;
                         case AllocationTypes.Ones:
-                            item = EmitConstant(1d, memberType.flags & (QTypeInfo.Flags.Int64 | QTypeInfo.Flags.Int32 | QTypeInfo.Flags.Int16 | QTypeInfo.Flags.IntChar | QTypeInfo.Flags.UInt64 | QTypeInfo.Flags.UInt32 | QTypeInfo.Flags.UInt16 | QTypeInfo.Flags.UIntChar | QTypeInfo.Flags.Integer | QTypeInfo.Flags.Half | QTypeInfo.Flags.Single | QTypeInfo.Flags.Double));
+                            item = EmitConstant(1d, memberType.flags & (QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_uint64 | QTypeInfo.Flags.Integer_uint32 | QTypeInfo.Flags.Integer_uint16 | QTypeInfo.Flags.Integer_uint8 | QTypeInfo.Flags.Integer | QTypeInfo.Flags.Float_Half | QTypeInfo.Flags.Float_Single | QTypeInfo.Flags.Float_Double));
                             break;
                         case AllocationTypes.ComplexZeros:
                         // Complex uninitialized memory is zero-filled in registers.
@@ -557,11 +557,11 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 case KTypeId.scalar:
 
-                    if (type.precision.HasFlag(QTypeInfo.Flags.Half))
+                    if (type.precision.HasFlag(QTypeInfo.Flags.Float_Half))
                         return "__half";
-                    else if (type.precision.HasFlag(QTypeInfo.Flags.Single))
+                    else if (type.precision.HasFlag(QTypeInfo.Flags.Float_Single))
                         return "float";
-                    else if (type.precision.HasFlag(QTypeInfo.Flags.Double))
+                    else if (type.precision.HasFlag(QTypeInfo.Flags.Float_Double))
                         return "double";
                     else if (storageType && typeEnvironment.ScalarType == ScalarTypes.Half)
                         return "__half";
@@ -573,18 +573,18 @@ namespace Quasar.Compiler.Backends.CUDA
                     // into intTypeNames. No width flag gives 0, which maps to "int". The shift
                     // assumes the flags pick one of the nine entries; any other combination would
                     // index past the table.
-                    int bwspec = ((int)type.precision & (int)(QTypeInfo.Flags.Int64 | QTypeInfo.Flags.Int32 | QTypeInfo.Flags.Int16 | QTypeInfo.Flags.IntChar | QTypeInfo.Flags.UInt64 | QTypeInfo.Flags.UInt32 | QTypeInfo.Flags.UInt16 | QTypeInfo.Flags.UIntChar)) >> 12;
+                    int bwspec = ((int)type.precision & (int)(QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_uint64 | QTypeInfo.Flags.Integer_uint32 | QTypeInfo.Flags.Integer_uint16 | QTypeInfo.Flags.Integer_uint8)) >> 12;
                     string[] intTypeNames = { "int", "char", "uchar", "int16_t", "uint16_t", "int32_t", "uint32_t", "int64_t", "uint64_t" };
 
                     return intTypeNames[bwspec];
 
                 case KTypeId.cscalar:
 
-                    if (type.precision.HasFlag(QTypeInfo.Flags.Half))
+                    if (type.precision.HasFlag(QTypeInfo.Flags.Float_Half))
                         return "cscalar_t<__half>";
-                    else if (type.precision.HasFlag(QTypeInfo.Flags.Single))
+                    else if (type.precision.HasFlag(QTypeInfo.Flags.Float_Single))
                         return "cscalar_t<float>";
-                    else if (type.precision.HasFlag(QTypeInfo.Flags.Double))
+                    else if (type.precision.HasFlag(QTypeInfo.Flags.Float_Double))
                         return "cscalar_t<double>";
                     else if (storageType && typeEnvironment.ScalarType == ScalarTypes.Half)
                         return "cscalar_t<__half>";
@@ -666,7 +666,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // The half branch is tested first because it applies whenever the environment
                     // scalar is half, whatever precision the vector has. Length 2 uses the native
                     // __half2 type; other lengths use __halfN. The storage form is always vecTN.
-                    if(typeEnvironment.ScalarType == ScalarTypes.Half || type.precision.HasFlag(QTypeInfo.Flags.Half))
+                    if(typeEnvironment.ScalarType == ScalarTypes.Half || type.precision.HasFlag(QTypeInfo.Flags.Float_Half))
                     {
                         var str = (storageType) ? $"vecTN<__half,{type.length}>" : ((type.length == 2) ? $"__half2" : $"__halfN<{type.length}>");
 
@@ -678,7 +678,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
                         return str;
                     }
-                    else if(type.precision.HasFlag(QTypeInfo.Flags.Single) && type.length <= 4 && typeEnvironment.ScalarType != ScalarTypes.Double)
+                    else if(type.precision.HasFlag(QTypeInfo.Flags.Float_Single) && type.length <= 4 && typeEnvironment.ScalarType != ScalarTypes.Double)
                     {
                         var str = (storageType) ? $"vecTN<float,{type.length}>" : $"float{type.length}";
 
@@ -688,7 +688,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
                         return str;
                     }
-                    else if(type.precision.HasFlag(QTypeInfo.Flags.Double) && type.length <= 4 && typeEnvironment.ScalarType != ScalarTypes.Single)
+                    else if(type.precision.HasFlag(QTypeInfo.Flags.Float_Double) && type.length <= 4 && typeEnvironment.ScalarType != ScalarTypes.Single)
                     {
                         var str = (storageType) ? $"vecTN<double,{type.length}>" : $"double{type.length}";
 
@@ -713,34 +713,34 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     {
                         string str;
-                        switch (type.precision & (QTypeInfo.Flags.Int64 | QTypeInfo.Flags.Int32 | QTypeInfo.Flags.Int16 | QTypeInfo.Flags.IntChar | QTypeInfo.Flags.UInt64 | QTypeInfo.Flags.UInt32 | QTypeInfo.Flags.UInt16 | QTypeInfo.Flags.UIntChar))
+                        switch (type.precision & (QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_uint64 | QTypeInfo.Flags.Integer_uint32 | QTypeInfo.Flags.Integer_uint16 | QTypeInfo.Flags.Integer_uint8))
                         {
-                            case QTypeInfo.Flags.IntChar:
+                            case QTypeInfo.Flags.Integer_int8:
                                 str = (storageType) ? $"vecTN<char,{type.length}>" : ((type.length > 4) ? $"charN<{type.length}>" : $"char{type.length}");
                                 break;
-                            case QTypeInfo.Flags.Int16:
+                            case QTypeInfo.Flags.Integer_int16:
                                 str = (storageType) ? $"vecTN<int16_t,{type.length}>" : ((type.length > 4) ? $"shortN<{type.length}>" : $"short{type.length}");
                                 break;
-                            case QTypeInfo.Flags.Int64:
+                            case QTypeInfo.Flags.Integer_int64:
                                 str = (storageType) ? $"vecTN<int64_t,{type.length}>" : ((type.length > 4) ? $"longlongN<{type.length}>" : $"longlong{type.length}");
                                 break;
-                            case QTypeInfo.Flags.Int32:
-                            case QTypeInfo.Flags.Undefined:
+                            case QTypeInfo.Flags.Integer_int32:
+                            case QTypeInfo.Flags.None:
                                 // Int32 and unspecified precision always produce intN or intN<n>,
                                 // even for storage types, unlike the other widths, which switch to
                                 // vecTN when storageType is set.
                                 str = $"int{ ((type.length > 4) ? ($"N<{type.length}> ") : type.length.ToString()) }";
                                 break;
-                            case QTypeInfo.Flags.UIntChar:
+                            case QTypeInfo.Flags.Integer_uint8:
                                 str = (storageType) ? $"vecTN<uchar,{type.length}>" : ((type.length > 4) ? $"ucharN<{type.length}>" : $"uchar{type.length}");
                                 break;
-                            case QTypeInfo.Flags.UInt16:
+                            case QTypeInfo.Flags.Integer_uint16:
                                 str = (storageType) ? $"vecTN<uint16_t,{type.length}>": ((type.length > 4) ? $"ushortN<{type.length}>" : $"ushort{type.length}");
                                 break;
-                            case QTypeInfo.Flags.UInt64:
+                            case QTypeInfo.Flags.Integer_uint64:
                                 str = (storageType) ? $"vecTN<uint64_t,{type.length}>" : ((type.length > 4) ? $"ulonglongN<{type.length}>" : $"ulonglong{type.length}");
                                 break;
-                            case QTypeInfo.Flags.UInt32:
+                            case QTypeInfo.Flags.Integer_uint32:
                                 str = (storageType) ? $"vecTN<uint32_t,{type.length}>" : ((type.length > 4) ? $"uintN<{type.length}>" : $"uint{type.length}");
                                 break;
 

@@ -45,8 +45,8 @@ namespace Quasar.Compiler.Backends.CUDA
         switch (this.typeEnvironment.ScalarType)
         {
           case ScalarTypes.Single:
-          case ScalarTypes.Double: type.precision = QTypeInfo.Flags.SINGLE; break;
-          case ScalarTypes.Half: type.precision = QTypeInfo.Flags.HALF; break;
+          case ScalarTypes.Double: type.precision = QTypeInfo.Flags.Float_Single; break;
+          case ScalarTypes.Half: type.precision = QTypeInfo.Flags.Float_Half; break;
         }
 
         var texName = MakeTextureName(var);
@@ -217,7 +217,7 @@ namespace Quasar.Compiler.Backends.CUDA
     {
       var type = new KRef(KTypeId.scalar);
       type.type_info = QTypeInfo.Half;
-      type.precision = QTypeInfo.Flags.HALF;
+      type.precision = QTypeInfo.Flags.Float_Half;
 
       var con = CreateVariable(type, null, true);
       con.constant = value;
@@ -257,9 +257,9 @@ namespace Quasar.Compiler.Backends.CUDA
       // Half, plain INT8/INTEGER and non-integer precisions use the overloads above. Other integer
       // precisions fall through and get an explicit native-type cast, with INTEGER kept set in the
       // resulting type.
-      if (precision == QTypeInfo.Flags.HALF)
+      if (precision == QTypeInfo.Flags.Float_Half)
         return EmitConstant((HalfFloat)value);
-      else if (precision == QTypeInfo.Flags.INT8 || precision == QTypeInfo.Flags.Integer)
+      else if (precision == QTypeInfo.Flags.Integer_int8 || precision == QTypeInfo.Flags.Integer)
         return EmitConstant((int)value);
       else if ((precision & QTypeInfo.Flags.Integer) == 0)
         return EmitConstant(value);
@@ -561,7 +561,7 @@ namespace Quasar.Compiler.Backends.CUDA
         }
         else // naive method
         {
-          if ((mat.data.precision & QTypeInfo.Flags.HALF) > 0)
+          if ((mat.data.precision & QTypeInfo.Flags.Float_Half) > 0)
           {
             // half2 elements are read through dedicated accessor functions, not fields.
             if (mat.data.length == 2) // special access for half2

@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.CUDA
             else if (value.is_half())
                 return "make___half" + ((len > 4) ? "N" : len.ToString());
             else if (value.is_integer())
-                return "make_" + GetNativeIntegerType(value.precision & QTypeInfo.Flags.PBitsMask) + ((len > 4) ? "N" : len.ToString());
+                return "make_" + GetNativeIntegerType(value.precision & QTypeInfo.Flags.Integer_PrecisionMask) + ((len > 4) ? "N" : len.ToString());
             else
                 return "make_scalar" + ((len > 4) ? "N" : len.ToString());
         }

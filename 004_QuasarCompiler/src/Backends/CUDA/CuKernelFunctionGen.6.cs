@@ -414,14 +414,14 @@ namespace Quasar.Compiler.Backends.CUDA
                         // If neither applies, the flags stay cleared.
                         if (!webTextureVectype.precision.HasFlag(QTypeInfo.Flags.isIntegerPrecision))
                         {
-                            webTextureVectype.precision &= ~(QTypeInfo.Flags.isSinglePrecision | QTypeInfo.Flags.isDoublePrecision | QTypeInfo.Flags.isHalfPrecision);
+                            webTextureVectype.precision &= ~(QTypeInfo.Flags.Float_Single | QTypeInfo.Flags.Float_Double | QTypeInfo.Flags.Float_Half);
 
                             // With 16-bit surface writes the value is converted to half precision
                             // and stored as unsigned shorts. The surface type name switches to
                             // ushortN to match, so the byte scaling uses 2 bytes per component.
                             if (generate16bitSurfWrites)
                             {
-                                webTextureVectype.precision |= QTypeInfo.Flags.isHalfPrecision;
+                                webTextureVectype.precision |= QTypeInfo.Flags.Float_Half;
                                 // RightAngleBracketFix is applied to the type name before it goes
                                 // inside the autocast template, so nested template brackets stay
                                 // valid C++.
@@ -430,7 +430,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             }   
                             else if (typeEnvironment.ScalarType == ScalarTypes.Double)
                             {
-                                webTextureVectype.precision |= QTypeInfo.Flags.isDoublePrecision;
+                                webTextureVectype.precision |= QTypeInfo.Flags.Float_Double;
                                 surfTypeName = TranslateTypeName(webTextureVectype, TypeConverter);
                                 srcval_expr = new ParametricExpression("autocast<{0}>({1})", RightAngleBracketFix(surfTypeName), srcval_expr);
                             }

@@ -117,7 +117,7 @@ namespace Quasar.Compiler.Backends.CUDA
             bool all_half = true;
             bool all_scalar = true;
             bool all_same_precision = true;
-            QTypeInfo.Flags precision = QTypeInfo.Flags.Unspecified;
+            QTypeInfo.Flags precision = QTypeInfo.Flags.None;
 
             for (int i = 0; i < items.Length; i++)
             {
@@ -167,9 +167,9 @@ namespace Quasar.Compiler.Backends.CUDA
                 varR = CreateVariable(new KRef(KTypeId.cvecX, items.Length), null, true);
                 builder.Append("make_cscalar");
             }
-            else if (all_same_precision && precision == QTypeInfo.Flags.HalfPrecision)
+            else if (all_same_precision && precision == QTypeInfo.Flags.Float_Half)
             {
-                varR = CreateVariable(new KRef(KTypeId.vecX, items.Length, QTypeInfo.Flags.HalfPrecision), null, true);
+                varR = CreateVariable(new KRef(KTypeId.vecX, items.Length, QTypeInfo.Flags.Float_Half), null, true);
                 builder.Append("make___half");
             }
             else if (!all_integers)
@@ -177,7 +177,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 varR = CreateVariable(new KRef(KTypeId.vecX, items.Length), null, true);
                 builder.Append("make_scalar");
             }
-            else if (all_same_precision && precision != QTypeInfo.Flags.Unspecified)
+            else if (all_same_precision && precision != QTypeInfo.Flags.None)
             {
                 // All items have the same integer precision
                 KRef refR = new KRef(KTypeId.iscalar, items.Length);
@@ -247,24 +247,24 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // Only the integer bits of the precision are switched on; unspecified precision maps
             // to the default int type.
-            switch (precision & QTypeInfo.Flags.IntegerTypeMask)
+            switch (precision & QTypeInfo.Flags.Integer_PrecisionMask)
             {
-                case QTypeInfo.Flags.Unspecified:
-                case QTypeInfo.Flags.Int32:
+                case QTypeInfo.Flags.None:
+                case QTypeInfo.Flags.Integer_int32:
                     return "int";
-                case QTypeInfo.Flags.UInt8:
+                case QTypeInfo.Flags.Integer_uint8:
                     return "uchar";
-                case QTypeInfo.Flags.UInt16:
+                case QTypeInfo.Flags.Integer_uint16:
                     return "ushort";
-                case QTypeInfo.Flags.UInt32:
+                case QTypeInfo.Flags.Integer_uint32:
                     return "uint";
-                case QTypeInfo.Flags.UInt64:
+                case QTypeInfo.Flags.Integer_uint64:
                     return "ulonglong";
-                case QTypeInfo.Flags.Int8:
+                case QTypeInfo.Flags.Integer_int8:
                     return "char";
-                case QTypeInfo.Flags.Int16:
+                case QTypeInfo.Flags.Integer_int16:
                     return "short";
-                case QTypeInfo.Flags.Int64:
+                case QTypeInfo.Flags.Integer_int64:
                     return "longlong";
                 default:
                     throw new NotSupportedException("The following precision is not supported: " + precision);
@@ -410,10 +410,10 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // Builtins are checked before user functions; user functions match by name only,
             // regardless of argument count.
-            if ((flags & FunctionImplementedFlags.Builtin) > 0 && LookupBuiltinFunction(function_name, num_args)){
+            if ((flags & FunctionImplementedFlags.CheckBuiltinFunctions) > 0 && LookupBuiltinFunction(function_name, num_args)){
                 return true;
             }
-            else if ((flags & FunctionImplementedFlags.UserDefined) > 0 && userFunctions.ContainsKey(function_name)){
+            else if ((flags & FunctionImplementedFlags.CheckUserFunctions) > 0 && userFunctions.ContainsKey(function_name)){
                 return true;
             }
             else return false;

@@ -148,22 +148,22 @@ namespace Quasar.Compiler.Backends.CUDA
                             || arg.type == KTypeId.ncube || arg.type == KTypeId.cncube;
 
                         //check argument types
-                        if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.NumericTypesOnly))
+                        if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.CheckArguments))
                         {                            
                             // The check passes only when the argument is a scalar or vector,
                             // matches the Int/Float restriction, and has the same type as the
                             // first argument; because && binds tighter than ||, the same-type test
                             // applies even when FloatTypesOnly is not set.
-                            if (!scalarOrVecType || (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntTypesOnly) && !arg.is_integer()) || 
-                                (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesOnly) && !arg.is_float() || !arg.SameType(args[0])))
+                            if (!scalarOrVecType || (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntegerOnly) && !arg.is_integer()) || 
+                                (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatOnly) && !arg.is_float() || !arg.SameType(args[0])))
                             {
                                 //matrix arguments are only accepted with FloatTypesIfMatrixMeet
                                 if (!builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesIfMatrixMeet) || !matrixType)
                                 {
                                     KRef want = args[0];
-                                    if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntTypesOnly) && !arg.is_integer())
+                                    if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntegerOnly) && !arg.is_integer())
                                         want = want.as_integer();
-                                    else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesOnly) && !arg.is_float())
+                                    else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatOnly) && !arg.is_float())
                                         want = want.as_float();
                                     if (matrixType)
                                         throw new KernelFunctionGeneratorException("Function `{0}`: matrix arguments inside a __kernel__ or __device__ function are not supported.", functionName);
@@ -174,7 +174,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
 
                         //cast int-typed to float-typed value as needed
-                        if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.NumericTypesOnly) || builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.CastToFloat))
+                        if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.CheckArguments) || builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.CastToFloat))
                         {
                             // Integer scalars and vectors are promoted to float for numeric or
                             // CastToFloat built-ins, so that math functions with only float
@@ -266,7 +266,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     else 
                     { 
                         //take over the precision of the first argument if requested
-                        QTypeInfo.Flags prec = builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.InheritPrecision) ? args[0].precision : 0;
+                        QTypeInfo.Flags prec = builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.PreservesPrecision) ? args[0].precision : 0;
                         // For binary functions without precision preservation, the result takes
                         // the type of whichever argument is not integer, or the first when both
                         // are integer, so mixed int/float yields the float type.

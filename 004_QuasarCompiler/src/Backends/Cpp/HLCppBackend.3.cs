@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.CodeGenerator;
+using static Quasar.Compiler.CodeGenerator;
 using Quasar.Compiler.Backends.Cpp;
 using System.Text;
 using System.Linq;
 using Quasar.TypeSystem;
 using Quasar.Computations;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Computations.Math;
 using Quasar.Utils;
 
@@ -37,7 +37,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			{
 				// Convert all pointer references to Pointer<T>
 				var ptrInfo = typeInfo.Copy ();
-				ptrInfo.flags &= ~QTypeInfo.Flags.Pointer;
+				ptrInfo.flags &= ~QTypeInfo.Flags.PointerReference;
 				PushTypeName (_cb, ptrInfo, typeTranslator);
 				// The pointer flag is cleared on a copy before recursing, so the recursion
 				// resolves the pointee type and terminates; the result is wrapped as the pointer
@@ -168,7 +168,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					// Negative literals are parenthesised so they stay a single operand when
 					// substituted into larger C++ expressions.
 					if (value < 0) sb.Append("(");
-					if ((sType.flags & QTypeInfo.Flags.Int) > 0) {
+					if ((sType.flags & QTypeInfo.Flags.Integer) > 0) {
 						// Integer-typed constants are truncated to long, so no decimal point or
 						// float suffix is emitted.
 						sb.Append ((long)value);

@@ -54,7 +54,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     // Comparisons of real values produce signed 32-bit integer results, so a Real
                     // or Matrix result is flagged as Int32.
                     if (resultType.typeSpec == QValue.Types.QVT_SCALAR || resultType.typeSpec == QValue.Types.QVT_MATRIX)
-                        resultType.flags |= QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Int32;
+                        resultType.flags |= QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Integer_int32;
                 }
             }
             else if (args.Length == 2 && (args[0].typeInfo.flags & QTypeInfo.Flags.Integer) > 0 && (args[1].typeInfo.flags & QTypeInfo.Flags.Integer)>0
@@ -83,7 +83,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     resultType = args[1].typeInfo.Copy();
                 // When neither side is a matrix, resultType is the caller's object and not a copy,
                 // so this clears its flags in place.
-                resultType.flags &= ~(QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Int16 | QTypeInfo.Flags.Int32 | QTypeInfo.Flags.Int64);
+                resultType.flags &= ~(QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int64);
             }
             else if (args.Length == 2
                 && (Utils_II.IsMatrixType(args[0].typeInfo) || Utils_II.IsMatrixType(args[1].typeInfo))
@@ -487,7 +487,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     } else {
                         var typedObjInfo = typeInfo.typeParameters[0].typedObjectDef;
                         if (typedObjInfo != null) {
-                            if (typedObjInfo.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.TypeNeedsMarshalling))
+                            if (typedObjInfo.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.RequiresMarshalling))
                                 throw new ArgumentException($"Matrix construction cannot be performed for type `{typedObjInfo.name}` because it requires marshalling - which is currently not supported.");
                             type = GetCppTypeName(typeInfo.typeParameters[0],false, true, false);
                         } else {

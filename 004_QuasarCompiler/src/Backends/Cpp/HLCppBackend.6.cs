@@ -8,7 +8,7 @@ using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 using Utils = Quasar.Compiler.Utils;
 using Quasar.TypeSystem;
-using Quasar.Compiler.CodeGenerator;
+using static Quasar.Compiler.CodeGenerator;
 using Index = Quasar.Compiler.Expressions.Index;
 
 namespace Quasar.Compiler.Backends.Cpp

@@ -16,20 +16,6 @@ namespace Quasar.Compiler.Backends.Cpp
 {
     internal partial class HLCppBackend : ICodeGeneratorBackend
     {
-        protected TypeEnvironment typeEnvironment;
-        protected StreamWriter writer;
-        protected CompiledProgram program;
-        protected Compiler compiler;
-        protected CompilerSettings compilerSettings;
-
-        protected string outputBinaryFileName;
-        protected bool hasVariadicArgs = false;
-        protected int variadicArgCount;
-
-        public const string enumPostFix = "_ENUM";
-
-        private readonly HashSet<int> referencedLabels = new HashSet<int>();
-
         public void BeginControlStructureBlock(ControlStructures type, CodeGenerator.CodeBlock _cb)
         {
             var cb = (CodeBlock)_cb;
@@ -245,7 +231,7 @@ namespace Quasar.Compiler.Backends.Cpp
             // LLVMCast counts as atomic elsewhere, but this backend does not treat it as atomic.
             if (op == OperatorTypes.LLVMCast) return false;
 
-            return Utils.IsAtomicOperator(op);
+            return Utils_II.IsAtomicOperator(op);
         }
 
         private static bool IsConstantValue(Expression expr)

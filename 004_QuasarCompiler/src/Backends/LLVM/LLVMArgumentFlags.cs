@@ -14,6 +14,15 @@ namespace Quasar.Compiler.Backends.LLVM
         TrampolineVec = 0x2,
         ExpandedStruct = 0x4,
         GlobalPtr = 0x8,
-        OutputParam = 0x10
+        OutputParam = 0x10,
+        /// <summary>
+        /// A struct argument passed as a pointer to the struct.
+        /// </summary>
+        StructByPointer = 0x20,
+        /// <summary>
+        /// An argument whose memory is allocated dynamically.
+        /// </summary>
+        Dynamic = 0x40,
+        ReadOnly = 0x80
     }
 }

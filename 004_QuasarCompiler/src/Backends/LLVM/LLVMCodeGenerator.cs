@@ -954,17 +954,17 @@ namespace Quasar.Compiler.Backends.LLVM
                     // as extra trailing arguments. Each location records the argument's index for
                     // use after beginFunction.
                     funcFlags = FunctionFlags.Inline; // no signal of kernel in LLVM IL
-                    if ((flags & LLVMKernelFlags.RequiresPos) > 0) // thread index vector in N-D execution space
+                    if ((flags & LLVMKernelFlags.has_pos) > 0) // thread index vector in N-D execution space
                         poslocation = Add(arglist, make_int_arg_decl(dims, "pos"));
-                    if ((flags & LLVMKernelFlags.RequiresBlkPos) > 0) // thread index vector in N-D block
+                    if ((flags & LLVMKernelFlags.has_blkpos) > 0) // thread index vector in N-D block
                         blkposlocation = Add(arglist, make_int_arg_decl(dims, "blkpos"));
-                    if ((flags & LLVMKernelFlags.RequiresBlkDim) > 0) // block dimension
+                    if ((flags & LLVMKernelFlags.has_blkdim) > 0) // block dimension
                         blkdimlocation = Add(arglist, make_int_arg_decl(dims, "blkdim"));
-                    if ((flags & LLVMKernelFlags.RequiresBlkIdx) > 0) // block index within N-D block
+                    if ((flags & LLVMKernelFlags.has_blkidx) > 0) // block index within N-D block
                         blkidxlocation = Add(arglist, make_int_arg_decl(dims, "blkidx"));
-                    if ((flags & LLVMKernelFlags.RequiresBlkCnt) > 0) // overall number of blocks in the execution space
+                    if ((flags & LLVMKernelFlags.has_blkcnt) > 0) // overall number of blocks in the execution space
                         blkcntlocation = Add(arglist, make_int_arg_decl(dims, "blkcnt"));
-                    if ((flags & LLVMKernelFlags.RequiresWarpSize) > 0) // warp size
+                    if ((flags & LLVMKernelFlags.has_warpsize) > 0) // warp size
                         warpsizelocation = Add(arglist, make_int_arg_decl(dims, "warpsize"));
                     break;
                 case LLVMTarget.NVidia_CUDA:
@@ -974,7 +974,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     break;
             }
 
-            if ((flags & LLVMKernelFlags.RequiresSharedMem) > 0)
+            if ((flags & LLVMKernelFlags.use_shared_mem) > 0)
             {
                 funcFlags |= FunctionFlags.UsesSharedMemory;
             }
@@ -986,33 +986,33 @@ namespace Quasar.Compiler.Backends.LLVM
                 case LLVMTarget.Generic_OpenCL:
                 case LLVMTarget.NVidia_OpenCL:
 
-                    if((flags & LLVMKernelFlags.RequiresPos) > 0) // thread index vector in N-D execution space
+                    if((flags & LLVMKernelFlags.has_pos) > 0) // thread index vector in N-D execution space
                         kernel.pos = PTX_MakePos(dims);
-                    if ((flags & LLVMKernelFlags.RequiresBlkPos) > 0) // thread index vector in N-D block
+                    if ((flags & LLVMKernelFlags.has_blkpos) > 0) // thread index vector in N-D block
                         kernel.blkpos = PTX_MakeBlkPos(dims);
-                    if ((flags & LLVMKernelFlags.RequiresBlkDim) > 0) // block dimension
+                    if ((flags & LLVMKernelFlags.has_blkdim) > 0) // block dimension
                         kernel.blkdim = PTX_MakeBlkDim(dims);
-                    if ((flags & LLVMKernelFlags.RequiresBlkIdx) > 0) // block index within N-D block
+                    if ((flags & LLVMKernelFlags.has_blkidx) > 0) // block index within N-D block
                         kernel.blkidx = PTX_MakeBlkIdx(dims);
-                    if ((flags & LLVMKernelFlags.RequiresBlkCnt) > 0) // overall number of blocks in the execution space
+                    if ((flags & LLVMKernelFlags.has_blkcnt) > 0) // overall number of blocks in the execution space
                         kernel.blkcnt = PTX_MakeBlkCnt(dims);
-                    if ((flags & LLVMKernelFlags.RequiresWarpSize) > 0) // warp size
+                    if ((flags & LLVMKernelFlags.has_warpsize) > 0) // warp size
                         kernel.warpsize = PTX_MakeWarpSize();
                     // This overrides the device calling convention set in beginFunction.
                     LLVMcc.setFunctionCallConv(function_ref, (uint)Core.CallingConvention.PTXKernel);
                     break;
                 case LLVMTarget.CPU: 
-                    if ((flags & LLVMKernelFlags.RequiresPos) > 0) // thread index vector in N-D execution space
+                    if ((flags & LLVMKernelFlags.has_pos) > 0) // thread index vector in N-D execution space
                         kernel.pos = functionParams[poslocation];
-                    if ((flags & LLVMKernelFlags.RequiresBlkPos) > 0) // thread index vector in N-D block
+                    if ((flags & LLVMKernelFlags.has_blkpos) > 0) // thread index vector in N-D block
                         kernel.blkpos = functionParams[blkposlocation];
-                    if ((flags & LLVMKernelFlags.RequiresBlkDim) > 0) // block dimension
+                    if ((flags & LLVMKernelFlags.has_blkdim) > 0) // block dimension
                         kernel.blkdim = functionParams[blkdimlocation];
-                    if ((flags & LLVMKernelFlags.RequiresBlkIdx) > 0) // block index within N-D block
+                    if ((flags & LLVMKernelFlags.has_blkidx) > 0) // block index within N-D block
                         kernel.blkidx = functionParams[blkidxlocation];
-                    if ((flags & LLVMKernelFlags.RequiresBlkCnt) > 0) // overall number of blocks in the execution space
+                    if ((flags & LLVMKernelFlags.has_blkcnt) > 0) // overall number of blocks in the execution space
                         kernel.blkcnt = functionParams[blkcntlocation];
-                    if ((flags & LLVMKernelFlags.RequiresWarpSize) > 0) // warp size
+                    if ((flags & LLVMKernelFlags.has_warpsize) > 0) // warp size
                         kernel.warpsize = functionParams[warpsizelocation];
                     break;
             }

@@ -55,7 +55,7 @@ namespace Quasar.Compiler.Backends.LLVM
             foreach (var arg in functionPtrDef.inArgTypes)
             {
                 var kernelarg = new LLVMArgumentDecl(ConvertType(arg), TypeConverter(arg), null,
-                    IsStruct(TypeConverter(arg)) ? LLVMArgumentFlags.Byval : LLVMArgumentFlags.None);
+                    IsStruct(TypeConverter(arg)) ? LLVMArgumentFlags.ByvalStruct : LLVMArgumentFlags.None);
                 // On the CPU target, vector inputs go through the trampoline representation; see
                 // the 32/64-bit note in PushInputArguments.
                 if (gen.target == LLVMTarget.CPU)
@@ -103,9 +103,9 @@ namespace Quasar.Compiler.Backends.LLVM
         bool IKernelFunctionGenerator.IsFunctionImplemented(string function_name, int num_args, FunctionImplementedFlags flags)
         {
             LLVMFunctionDescriptor fd;
-            if ((flags & FunctionImplementedFlags.Library) > 0 && LookupFunction(function_name, num_args, out fd))
+            if ((flags & FunctionImplementedFlags.CheckBuiltinFunctions) > 0 && LookupFunction(function_name, num_args, out fd))
                 return true;
-            else if ((flags & FunctionImplementedFlags.Device) > 0 && gen != null && gen.findFunction(function_name, false) != null)
+            else if ((flags & FunctionImplementedFlags.CheckUserFunctions) > 0 && gen != null && gen.findFunction(function_name, false) != null)
                 return true;
             else
                 return false;
@@ -245,7 +245,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 // A cast is inserted when exactly one side is an integer type, or when the
                 // precision bits differ between the argument and the parameter.
-                if (((inArgTypeInfo.flags & QTypeInfo.Flags.Integers) ^ (arg.data.is_integer() ? QTypeInfo.Flags.Integers : 0)) != 0 ||
+                if (((inArgTypeInfo.flags & QTypeInfo.Flags.Integer) ^ (arg.data.is_integer() ? QTypeInfo.Flags.Integer : 0)) != 0 ||
                     (((arg.data.precision ^ inArgTypeInfo.flags) & QTypeInfo.Flags.Precision) != 0))
                 {
                     args[i] = KernelFunctionGenerator.EmitCast(this, args[i].ref_id, inArgType);
@@ -640,7 +640,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     var primeSizeSpec = new KRef(KTypeId.ivecX, 4);
                     emitArgs.Add(new ArgumentDecl(
                                     new LLVMArgumentDecl(ConvertType(primeSizeSpec), primeSizeSpec, "primesz",
-                                        vectorLevelPInvoke ? LLVMArgumentFlags.InVecL : LLVMArgumentFlags.Byval),
+                                        vectorLevelPInvoke ? LLVMArgumentFlags.TrampolineVec : LLVMArgumentFlags.ByvalStruct),
                                     primeSizeSpec));
                     // The prime wrapper always needs the thread position for its bounds check, so
                     // has_pos is forced on for it even when the body never reads pos.
@@ -783,7 +783,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 var vecLevelFunction = gen.findFunction(args.functionDescriptor.symbol_name + "__main");
                 // OpenCL targets receive shared memory as an extra trailing argument, which is why
                 // the argument count here is inArgs + 2 rather than inArgs + 1.
-                if ((_kernelFlags & LLVMKernelFlags.has_sharedmem_var) > 0 && 
+                if ((_kernelFlags & LLVMKernelFlags.use_shared_mem) > 0 && 
                     (target == LLVMTarget.NVidia_OpenCL || target == LLVMTarget.Generic_OpenCL))
                 {
                     gen.shared(target == LLVMTarget.Generic_OpenCL ? gen.byte_TYPE : gen.void_TYPE);

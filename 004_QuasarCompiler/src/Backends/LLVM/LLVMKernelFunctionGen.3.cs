@@ -597,16 +597,16 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.iscalar:
                     // The integer limit depends on the declared bit width. Unsigned kinds yield 0,
                     // and an unspecified width defaults to the 32-bit signed limit.
-                    switch (arg.GetTypeInfo().flags & QTypeInfo.Flags.INT_BITS_MASK)
+                    switch (arg.GetTypeInfo().flags & QTypeInfo.Flags.Integer_PrecisionMask)
                     {
-                        case QTypeInfo.Flags.int8: this.gen.constInt8(sbyte.MinValue); break;
-                        case QTypeInfo.Flags.int16: this.gen.constInt16(short.MinValue); break;
-                        case QTypeInfo.Flags.int32: this.gen.constInt32(int.MinValue); break;
-                        case QTypeInfo.Flags.int64: this.gen.constInt64(long.MinValue); break;
-                        case QTypeInfo.Flags.uint8: this.gen.constInt8(0); break;
-                        case QTypeInfo.Flags.uint16: this.gen.constInt16(0); break;
-                        case QTypeInfo.Flags.uint32: this.gen.constInt32(0); break;
-                        case QTypeInfo.Flags.uint64: this.gen.constInt64(0); break;
+                        case QTypeInfo.Flags.Integer_int8: this.gen.constInt8(sbyte.MinValue); break;
+                        case QTypeInfo.Flags.Integer_int16: this.gen.constInt16(short.MinValue); break;
+                        case QTypeInfo.Flags.Integer_int32: this.gen.constInt32(int.MinValue); break;
+                        case QTypeInfo.Flags.Integer_int64: this.gen.constInt64(long.MinValue); break;
+                        case QTypeInfo.Flags.Integer_uint8: this.gen.constInt8(0); break;
+                        case QTypeInfo.Flags.Integer_uint16: this.gen.constInt16(0); break;
+                        case QTypeInfo.Flags.Integer_uint32: this.gen.constInt32(0); break;
+                        case QTypeInfo.Flags.Integer_uint64: this.gen.constInt64(0); break;
                         default:
                             this.gen.constInt32(int.MinValue);
                             break;
@@ -640,18 +640,18 @@ namespace Quasar.Compiler.Backends.LLVM
                     break;
 
                 case KTypeId.iscalar:
-                    switch (arg.GetTypeInfo().flags & QTypeInfo.Flags.INT_BITS_MASK)
+                    switch (arg.GetTypeInfo().flags & QTypeInfo.Flags.Integer_PrecisionMask)
                     {
-                        case QTypeInfo.Flags.int8: this.gen.constInt8(sbyte.MaxValue); break;
-                        case QTypeInfo.Flags.int16: this.gen.constInt16(short.MaxValue); break;
-                        case QTypeInfo.Flags.int32: this.gen.constInt32(int.MaxValue); break;
-                        case QTypeInfo.Flags.int64: this.gen.constInt64(long.MaxValue); break;
+                        case QTypeInfo.Flags.Integer_int8: this.gen.constInt8(sbyte.MaxValue); break;
+                        case QTypeInfo.Flags.Integer_int16: this.gen.constInt16(short.MaxValue); break;
+                        case QTypeInfo.Flags.Integer_int32: this.gen.constInt32(int.MaxValue); break;
+                        case QTypeInfo.Flags.Integer_int64: this.gen.constInt64(long.MaxValue); break;
                         // For unsigned widths, -1 has all bits set, which is the largest unsigned
                         // value of that width. For example, uint8 gives 255.
-                        case QTypeInfo.Flags.uint8: this.gen.constInt8(-1); break;
-                        case QTypeInfo.Flags.uint16: this.gen.constInt16(-1); break;
-                        case QTypeInfo.Flags.uint32: this.gen.constInt32(-1); break;
-                        case QTypeInfo.Flags.uint64: this.gen.constInt64(-1); break;
+                        case QTypeInfo.Flags.Integer_uint8: this.gen.constInt8(-1); break;
+                        case QTypeInfo.Flags.Integer_uint16: this.gen.constInt16(-1); break;
+                        case QTypeInfo.Flags.Integer_uint32: this.gen.constInt32(-1); break;
+                        case QTypeInfo.Flags.Integer_uint64: this.gen.constInt64(-1); break;
                         default:
                             this.gen.constInt32(int.MaxValue);
                             break;
@@ -790,7 +790,7 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 // A target with an explicit bit width gets a direct conversion to that exact
                 // integer type. Otherwise the generic "int" builtin picks the default width.
-                if ((castType.flags & QTypeInfo.Flags.INT_BITS_MASK) > 0)
+                if ((castType.flags & QTypeInfo.Flags.Integer_PrecisionMask) > 0)
                 {
                     return new KRef[] { KernelFunctionGenerator.EmitCast(this, refData.data.ref_id, TypeConverter(refType.type_info)) };
                 }
@@ -804,7 +804,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // Integers that differ only in width or signedness still need a conversion
             // instruction. For example, int8 to int32 must extend.
-            if (fromTid == KTypeId.iscalar && castTid == KTypeId.iscalar && ((refData.data.type_info.flags ^ castType.flags) & QTypeInfo.Flags.INT_BITS_MASK) != 0)
+            if (fromTid == KTypeId.iscalar && castTid == KTypeId.iscalar && ((refData.data.type_info.flags ^ castType.flags) & QTypeInfo.Flags.Integer_PrecisionMask) != 0)
             {
                 return new KRef[] { KernelFunctionGenerator.EmitCast(this, refData.data.ref_id, TypeConverter(refType.type_info)) };
             }

@@ -767,7 +767,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						gen.load();
 						gen.readVecByRef();
 						gen.name("sharedmemptr_w_offset");
-						gen.bitCast(gen.pointerType(null, matrixType_LLVM, supportsGenericAddressSpace ? AddressSpace.Default : AddressSpace.Shared));
+						gen.bitCast(gen.pointerType(null, matrixType_LLVM, supportsGenericAddressSpace ? AddressSpace.Default : AddressSpace.CUDA_Shared));
 
 						// The typed data pointer is tagged before MakeMatrix consumes the stack,
 						// so shared_zeros can fill the same buffer afterwards.

@@ -136,7 +136,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     arg.pushTo(gen);
                     // Only integers with explicit precision bits are converted. Default-precision
                     // integers are pushed unchanged.
-                    if (arg.data.is_integer() && ((arg.data.precision & (QTypeInfo.Flags)QTypeInfo.Flags.INTEGER_BITS_MASK) > 0))
+                    if (arg.data.is_integer() && ((arg.data.precision & (QTypeInfo.Flags)QTypeInfo.Flags.Integer_PrecisionMask) > 0))
                         gen.i2i(ConvertType(resultType));
                 }
 
@@ -165,7 +165,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                     // The integer result is narrowed or widened back to the declared result
                     // precision after the operation.
-                    if ((resultDataType.precision & (QTypeInfo.Flags)QTypeInfo.Flags.INTEGER_BITS_MASK) > 0)
+                    if ((resultDataType.precision & (QTypeInfo.Flags)QTypeInfo.Flags.Integer_PrecisionMask) > 0)
                         gen.i2i(ConvertType(resultDataType));
                 }
                 else if (args[0].is_float())
@@ -716,26 +716,26 @@ namespace Quasar.Compiler.Backends.LLVM
                         // Integer types without precision bits are 32-bit. Explicit bit widths map
                         // to the matching signed or unsigned LLVM integer, and any other
                         // combination throws.
-                        if (((k.precision & QTypeInfo.Flags.INTEGER_BITS_MASK) > 0))
+                        if (((k.precision & QTypeInfo.Flags.Integer_PrecisionMask) > 0))
                         {
                             // non-default precision
-                            switch (k.precision & QTypeInfo.Flags.INTEGER_BITS_MASK)
+                            switch (k.precision & QTypeInfo.Flags.Integer_PrecisionMask)
                             {
-                                case QTypeInfo.Flags.INTEGER_8Bit:
+                                case QTypeInfo.Flags.Integer_int8:
                                     return gen.sbyte_TYPE;
-                                case QTypeInfo.Flags.UINTEGER_8Bit:
+                                case QTypeInfo.Flags.Integer_uint8:
                                     return gen.byte_TYPE;
-                                case QTypeInfo.Flags.INTEGER_16Bit:
+                                case QTypeInfo.Flags.Integer_int16:
                                     return gen.short_TYPE;
-                                case QTypeInfo.Flags.UINTEGER_16Bit:
+                                case QTypeInfo.Flags.Integer_uint16:
                                     return gen.word_TYPE;
-                                case QTypeInfo.Flags.INTEGER_32Bit:
+                                case QTypeInfo.Flags.Integer_int32:
                                     return gen.int_TYPE;
-                                case QTypeInfo.Flags.UINTEGER_32Bit:
+                                case QTypeInfo.Flags.Integer_uint32:
                                     return gen.uint_TYPE;
-                                case QTypeInfo.Flags.INTEGER_64Bit:
+                                case QTypeInfo.Flags.Integer_int64:
                                     return gen.long_TYPE;
-                                case QTypeInfo.Flags.UINTEGER_64Bit:
+                                case QTypeInfo.Flags.Integer_uint64:
                                     return gen.ulong_TYPE;
                                 default:
                                     throw new NotSupportedException(
@@ -854,7 +854,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // The closure is passed as a pointer to a typed object built from the closure
                 // fields.
                 var closurePtrType = new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT);
-                closurePtrType.flags = QTypeInfo.Flags.Pointer;
+                closurePtrType.flags = QTypeInfo.Flags.PointerReference;
                 closurePtrType.typedObjectDef = closureVars;
 
                 return ConvertStructFieldType(closurePtrType);

@@ -31,7 +31,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.endFunction();
                         
             if (useSharedMem == true)
-                fd.flags |= FunctionFlags.UseSharedMemory;
+                fd.flags |= FunctionFlags.UsesSharedMemory;
 
             if (useSynchronization == true)
                 fd.flags |= FunctionFlags.UseSynchronization;
@@ -112,7 +112,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     (new LLVMArgumentDecl(this.ConvertType(argKRef), 
                                       argKRef,
                                       null,
-                                      this.IsStruct(argKRef) ? LLVMArgumentFlags.ByrefArgument : LLVMArgumentFlags.None), 
+                                      this.IsStruct(argKRef) ? LLVMArgumentFlags.StructByPointer : LLVMArgumentFlags.None), 
                     argKRef);
             }));
 
@@ -122,7 +122,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 return new ArgumentDecl(new LLVMArgumentDecl(this.ConvertType(argKRef), 
                                                              argKRef, 
                                                              null,
-                                                             this.IsStruct(argKRef) ? LLVMArgumentFlags.ByrefArgument : LLVMArgumentFlags.None), 
+                                                             this.IsStruct(argKRef) ? LLVMArgumentFlags.StructByPointer : LLVMArgumentFlags.None), 
                     argKRef);
             }));
             // The function is opened in header mode; EndFunctionHeader reopens it in body mode
@@ -193,7 +193,7 @@ namespace Quasar.Compiler.Backends.LLVM
             var llvmIntArg = new LLVMArgumentDecl(this.ConvertType(type),
                                       type,
                                       arg_name,
-                                      this.IsStruct(type) ? LLVMArgumentFlags.ByrefArgument : LLVMArgumentFlags.None);
+                                      this.IsStruct(type) ? LLVMArgumentFlags.StructByPointer : LLVMArgumentFlags.None);
 
             var inArgDecl = new ArgumentDecl(llvmIntArg, type);
             // Small vectors not passed by reference are lowered to a pointer argument, so the
@@ -202,7 +202,7 @@ namespace Quasar.Compiler.Backends.LLVM
             if (type.is_vecX() && (type.modifiers & AccessModifiers.ByRef) == 0)
             {
                 inArgDecl.llvm.type = gen.pointerType(null, inArgDecl.llvm.type, AddressSpace.Default);
-                inArgDecl.llvm.flags &= ~LLVMArgumentFlags.ByrefArgument;
+                inArgDecl.llvm.flags &= ~LLVMArgumentFlags.StructByPointer;
                 valueRef.isByrefVecXArg = true;
             }
 
@@ -222,7 +222,7 @@ namespace Quasar.Compiler.Backends.LLVM
             outArgs.Add(new ArgumentDecl(new LLVMArgumentDecl(this.ConvertType(type),
                                              type,
                                              arg_name,
-                                             this.IsStruct(type) ? LLVMArgumentFlags.ByrefArgument : LLVMArgumentFlags.None), type));
+                                             this.IsStruct(type) ? LLVMArgumentFlags.StructByPointer : LLVMArgumentFlags.None), type));
             
             return type.ref_id;
         }
@@ -681,30 +681,30 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.iscalar:
                     // The zero constant matches the bit width and signedness of the integer, so
                     // the default value has the same LLVM type as a real element.
-                    switch(k.precision & Quasar.TypeSystem.QTypeInfo.Flags.MAX_BIT_WIDTH)
+                    switch(k.precision & Quasar.TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask)
                     {
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_8:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_uint8:
                             gen.constUInt8(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_16:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_uint16:
                             gen.constUInt16(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_32:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_uint32:
                             gen.constUInt32(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_64:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_uint64:
                             gen.constUInt64(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_I8:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_int8:
                             gen.constInt8(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_I16:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_int16:
                             gen.constInt16(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_I32:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_int32:
                             gen.constInt32(0);
                             break;
-                        case Quasar.TypeSystem.QTypeInfo.Flags.BW_I64:
+                        case Quasar.TypeSystem.QTypeInfo.Flags.Integer_int64:
                             gen.constInt64(0);
                             break;
                         default:

@@ -220,7 +220,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             gen.addPtrIndex();
                             // Bit 0 of matrix.flags picks the global or local address space for
                             // the cast pointer. The cast must match the address space of data_ptr.
-                            gen.bitCast(gen.pointerType(null, llvmResultType, ((int)matrix.flags & 1) != 0 ? AddressSpace.Global : AddressSpace.Local));
+                            gen.bitCast(gen.pointerType(null, llvmResultType, ((int)matrix.flags & 1) != 0 ? AddressSpace.CUDA_Global : AddressSpace.Local));
                             gen.constInt32(0);
                             gen.readVecAligned();
                         }
@@ -916,7 +916,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         gen.readVecByRef();       
                         // Each per-element address is cast to a pointer to the whole slice vector
                         // type, and then written through index 0.
-                        gen.bitCast(gen.pointerType(null, llvmSliceType, ((int)matrix.flags & 1) != 0 ? AddressSpace.Global : AddressSpace.Local));
+                        gen.bitCast(gen.pointerType(null, llvmSliceType, ((int)matrix.flags & 1) != 0 ? AddressSpace.CUDA_Global : AddressSpace.Local));
                         gen.constInt32(0); 
                         xvalueRef.pushTo(gen);
                         gen.writeVec();
@@ -935,7 +935,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.addInt();
 
                     gen.readVecByRef();
-                    gen.bitCast(gen.pointerType(null, llvmSliceType, ((int)matrix.flags & 1) != 0 ? AddressSpace.Global : AddressSpace.Local));
+                    gen.bitCast(gen.pointerType(null, llvmSliceType, ((int)matrix.flags & 1) != 0 ? AddressSpace.CUDA_Global : AddressSpace.Local));
                     gen.constInt32(0);
                     xvalueRef.pushTo(gen);
                     gen.writeVecAligned();

@@ -669,18 +669,18 @@ namespace Quasar.Compiler.Backends.LLVM
                 maxBits = Math.Max(b1, b2);
 
                 if (maxBits <= 32)
-                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionInt32);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.Integer_int32);
                 else
-                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionInt64);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.Integer_int64);
             }
             else
             {
                 maxBits = Math.Max(bits1, bits2);
 
                 if (maxBits <= 32)
-                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionUInt32);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.Integer_uint32);
                 else
-                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.PrecisionUInt64);
+                    return new KRef(KTypeId.iscalar, 1, QTypeInfo.Flags.Integer_uint64);
             }
         }
     }

@@ -806,7 +806,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // CPU kernels get three more inputs: the current thread id, the shared-memory
                 // vector allocation size per block (both three-element constant integer vectors)
                 // and a 32-bit integer.
-                case LLVMTarget.Generic_CPU:
+                case LLVMTarget.CPU:
                     fti = new FunctionTypeInfo()
                     {
                         inArgTypes = ftiIn.inArgTypes.Concat(new QTypeInfo[] {

@@ -2,9 +2,9 @@ namespace Quasar.Compiler.Backends.LLVM
 {
     using System;
     using System.Collections.Generic;
-    using Quasar.Compiler.Utils;
+    using static Quasar.Compiler.Utils;
     using Quasar.Computations;
-    using Quasar.Computations.CoreUtils;
+    using static Quasar.Computations.CoreUtils;
     using Quasar.TypeSystem;
     using global::LLVM.Generated.Core;
     

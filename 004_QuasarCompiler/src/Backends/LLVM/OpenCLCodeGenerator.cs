@@ -1590,7 +1590,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     break;
             }
 
-            if((flags & LLVMKernelFlags.UsesSharedMemory) > 0)
+            if((flags & LLVMKernelFlags.use_shared_mem) > 0)
             {
                 functionFlags |= FunctionFlags.UsesSharedMemory;
             }
@@ -1600,32 +1600,32 @@ namespace Quasar.Compiler.Backends.LLVM
             switch(target)
             {
                 case LLVMTarget.Generic_OpenCL:
-                    if((flags & LLVMKernelFlags.MakePos) > 0)
+                    if((flags & LLVMKernelFlags.has_pos) > 0)
                     {
                         kernel.pos = CL_MakePos(dims);
                     }
 
-                    if((flags & LLVMKernelFlags.MakeBlkPos) > 0)
+                    if((flags & LLVMKernelFlags.has_blkpos) > 0)
                     {
                         kernel.blkpos = CL_MakeBlkPos(dims);
                     }
 
-                    if((flags & LLVMKernelFlags.MakeBlkDim) > 0)
+                    if((flags & LLVMKernelFlags.has_blkdim) > 0)
                     {
                         kernel.blkdim = CL_MakeBlkDim(dims);
                     }
 
-                    if((flags & LLVMKernelFlags.MakeBlkIdx) > 0)
+                    if((flags & LLVMKernelFlags.has_blkidx) > 0)
                     {
                         kernel.blkidx = CL_MakeBlkIdx(dims);
                     }
 
-                    if((flags & LLVMKernelFlags.MakeBlkCnt) > 0)
+                    if((flags & LLVMKernelFlags.has_blkcnt) > 0)
                     {
                         kernel.blkcnt = CL_MakeBlkCnt(dims);
                     }
 
-                    if((flags & LLVMKernelFlags.MakeWarpSize) > 0)
+                    if((flags & LLVMKernelFlags.has_warpsize) > 0)
                     {
                         kernel.warpsize = CL_MakeWarpSize();
                     }

@@ -179,14 +179,14 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         switch (type.precision)
                         {
                             case QTypeInfo.Flags.SCALAR_NATIVE:
-                            case QTypeInfo.Flags.SCALAR_INT16:
-                            case QTypeInfo.Flags.SCALAR_INT32:
+                            case QTypeInfo.Flags.Integer_int16:
+                            case QTypeInfo.Flags.Integer_int32:
                                 return string.Format(type.length > 4 ? "intN<{0}> " : "int{0}", type.length);
-                            case QTypeInfo.Flags.SCALAR_INT8:
+                            case QTypeInfo.Flags.Integer_int8:
                                 return string.Format("vecTN<uint8_t,{0}>", type.length);
-                            case QTypeInfo.Flags.SCALAR_UINT8:
+                            case QTypeInfo.Flags.Integer_uint8:
                                 return string.Format("vecTN<uint16_t,{0}>", type.length);
-                            case QTypeInfo.Flags.SCALAR_UINT64:
+                            case QTypeInfo.Flags.Integer_uint64:
                                 return string.Format("vecTN<uint64_t,{0}>", type.length);
                             case QTypeInfo.Flags.SCALAR_INT8_UNPACKED:
                                 return string.Format("vecTN<uint8_t,{0}>", type.length);

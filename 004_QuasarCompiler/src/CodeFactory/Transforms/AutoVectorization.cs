@@ -939,7 +939,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             }
             else
             {
-                if (list.Select((elem, ind) => elem.IsConstantInt(out intVal) && intVal == ind).All(Utils.IsTrue))
+                if (list.Select((elem, ind) => elem.IsConstantInt(out intVal) && intVal == ind).All(Utils_II.IsTrue))
                 {
                     var builder = new PostFixExpressionBuilder();
                     builder.constantSlice(0, list.Count);

@@ -4,11 +4,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
     using System.Collections.Generic;
     using System.Linq;
 
-    using Compiler.CodeFactory.ControlFlow;
-    using Compiler.CodeFactory.DataFlow;
-    using Compiler.Expressions;
-    using Compiler.Logic;
+    using Quasar.Compiler.CodeFactory.ControlFlow;
+    using Quasar.Compiler.CodeFactory.DataFlow;
+    using Quasar.Compiler.Expressions;
+    using Quasar.Compiler.Logic;
     using static Quasar.Compiler.InstructionNodes;
+    using Expression = Quasar.Compiler.InstructionNodes.Expression;
+    using Switch = Quasar.Compiler.CodeFactory.ControlFlow.Switch;
     using TypeSystem;
 
     [CodeBlockTransform("Branch divergence reducer", "BDR")]

@@ -7,6 +7,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
     using Quasar.Computations;
     using Quasar.TypeSystem;
     using static Quasar.Compiler.InstructionNodes;
+    using Expression = Quasar.Compiler.InstructionNodes.Expression;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -5,6 +5,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
     using Quasar.Compiler.Expressions;
     using Quasar.Compiler.Logic;
     using static Quasar.Compiler.InstructionNodes;
+    using Expression = Quasar.Compiler.InstructionNodes.Expression;
     using System;
     using System.Linq;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Quasar.Computations;
-using Quasar.HyperionEngine.Devices.Native.OpenCL;
+using Quasar.Computations.CPU;
 
 namespace Quasar.HyperionEngine.Devices.CPU
 {
@@ -46,7 +46,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
 
 		public PlatformTargets TargetPlatform
 		{
-			get { return PlatformTargets.x86; }
+			get { return PlatformTargets.CPU; }
 		}
 
 		/// <summary>

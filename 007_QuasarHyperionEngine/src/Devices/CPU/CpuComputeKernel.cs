@@ -1,6 +1,4 @@
 using System;
-using Quasar.HyperionEngine.Devices.Native;
-using Quasar.HyperionEngine.Devices.Native.CPU;
 
 namespace Quasar.HyperionEngine.Devices.CPU
 {

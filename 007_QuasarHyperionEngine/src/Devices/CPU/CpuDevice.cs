@@ -13,9 +13,10 @@ using OpenTK.Graphics.OpenGL;
 
 using Quasar.Compiler;
 using Quasar.Computations;
+using Quasar.Computations.CPU;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.Runtime.Dynamic;
-using Quasar.Computations.CoreLibrary;
+using static Quasar.Computations.CoreLibrary;
 using Quasar.Computations.Math;
 
 using Quasar.HyperionEngine;
@@ -24,7 +25,6 @@ using Quasar.HyperionEngine.Interfaces;
 using Quasar.HyperionEngine.MemoryMgr;
 using Quasar.HyperionEngine.Devices.CUDA;
 using Quasar.HyperionEngine.DataStructures;
-using Quasar.HyperionEngine.Dynamic;
 using Quasar.HyperionEngine.DataLayouts;
 
 using Quasar.TypeSystem;
@@ -85,7 +85,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
             // thread.
             isSTAThread = Thread.CurrentThread.GetApartmentState() == ApartmentState.STA;
 
-            var memoryMgr0 = new AutoMemoryMgr(this, MemoryPool.Device, runtimeSettings.GPUMemoryModel);
+            var memoryMgr0 = new AutoMemoryMgr(this, MemoryPool.Device, runtimeSettings.GPUMemoryModel, 0);
             // Device allocations go through a SmallHeapMgr that falls back to the AutoMemoryMgr.
             // Slot 0 of memoryMgrs is the manager whose Id is stamped on objects wrapped from
             // kernel pointers.
@@ -764,17 +764,17 @@ namespace Quasar.HyperionEngine.Devices.CPU
                     }
 
                 case KTypeId.Scalar:
-                    if (scalarType == ScalarTypes.SinglePrecision)
+                    if (scalarType == ScalarTypes.Single)
                         return new QValue((float)ret);
-                    else if (scalarType == ScalarTypes.Num16)
+                    else if (scalarType == ScalarTypes.Half)
                         return new QValue((HalfFloat)ret);
                     else
                         return new QValue((double)ret);
 
                 case KTypeId.Complex:
-                    if (scalarType == ScalarTypes.SinglePrecision)
+                    if (scalarType == ScalarTypes.Single)
                         return new QValue((FltComplex)ret);
-                    else if (scalarType == ScalarTypes.Num16)
+                    else if (scalarType == ScalarTypes.Half)
                         return new QValue((HalfFltComplex)ret);
                     else
                         return new QValue((Complex)ret);
@@ -789,13 +789,13 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         // The returned value is pinned only for the length of the copy and is
                         // freed afterwards.
                         var hSrc = GCHandle.Alloc(ret, GCHandleType.Pinned);
-                        if (scalarType == ScalarTypes.SinglePrecision)
+                        if (scalarType == ScalarTypes.Single)
                         {
                             // For SinglePrecision scalar type the actual native type is the same as standard .NET float type
                             // so we can use the Marshalling API.
                             Marshal.Copy(hSrc.AddrOfPinnedObject(), (float[])result.raw, 0, result.numel.LongToInt());
                         }
-                        else if (scalarType == ScalarTypes.DoublePrecision)
+                        else if (scalarType == ScalarTypes.Double)
                         {
                             // For DoublePrecision scalar type the actual native type is the same as standard .NET double type
                             // so we can use the Marshalling API.
@@ -1268,10 +1268,10 @@ namespace Quasar.HyperionEngine.Devices.CPU
             extension += runtimeSettings.TypeEnvironment.ScalarSuffix;
             switch (platform)
             {
-                case RuntimeSystem.Platforms.MacOSX:
+                case RuntimeSystem.Platforms.MacOS:
                     extension += ".dylib";
                     break;
-                case RuntimeSystem.Platforms.Linux:
+                case RuntimeSystem.Platforms.Unix:
                     extension += ".so";
                     break;
                 default:

@@ -144,7 +144,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
 
 		public void Dispose()
 		{
-			queue.Add(new Task(TaskTypes.Terminate, null));
+			queue.Add(new Task(TaskTypes.Terminate, (Action)null));
 		}
 		
 		

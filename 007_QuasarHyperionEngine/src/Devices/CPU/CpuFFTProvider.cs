@@ -8,7 +8,7 @@ using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.HyperionEngine.Interfaces;
-using Quasar.Computations.CoreLibrary;
+using static Quasar.Computations.CoreLibrary;
 
 namespace Quasar.HyperionEngine.Devices.CPU
 {
@@ -53,8 +53,8 @@ namespace Quasar.HyperionEngine.Devices.CPU
                 {
                     // On Linux and Mac the threading calls are skipped entirely, here and in the
                     // thread-count step below, so plans there run on one thread.
-                    case RuntimeSystem.Platforms.Linux:
-                    case RuntimeSystem.Platforms.Mac:
+                    case RuntimeSystem.Platforms.Unix:
+                    case RuntimeSystem.Platforms.MacOS:
                         break;
 
                     default:
@@ -66,7 +66,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             // uninitialised.
                             switch (engine.TypeEnvironment.ScalarType)
                             {
-                                case ScalarTypes.Float: fftwf.init_threads();
+                                case ScalarTypes.Single: fftwf.init_threads();
                                     break;
                                 case ScalarTypes.Double:
                                     fftw.init_threads();
@@ -94,12 +94,12 @@ namespace Quasar.HyperionEngine.Devices.CPU
 
             switch (RuntimeSystem.Platform)
             {
-                case RuntimeSystem.Platforms.Linux:
-                case RuntimeSystem.Platforms.Mac:
+                case RuntimeSystem.Platforms.Unix:
+                case RuntimeSystem.Platforms.MacOS:
                     break;
 
                 default:
-                    if (engine.TypeEnvironment.ScalarType == ScalarTypes.Float)
+                    if (engine.TypeEnvironment.ScalarType == ScalarTypes.Single)
                     {
                         // The thread count is reset on every call, so a small transform after a
                         // large one is not planned with many threads.
@@ -133,7 +133,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
             IEvaluationStack eval = engine.EvaluationStack;
             eval.PushRef(y);
             eval.Push(x);
-            eval.Process(OperatorTypes.ArrMultiply);
+            eval.Process(OperatorTypes.OP_MULTIPLY_ASSIGN);
             eval.Pop().Dispose();
         }
 
@@ -146,7 +146,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
             IEvaluationStack eval = engine.EvaluationStack;
             eval.Push((double)min);
             eval.Push((double)max);
-            eval.Process(OperatorTypes.Seq);
+            eval.Process(OperatorTypes.OP_DOTDOT);
             return((HyMatrix)(Matrix)eval.Pop());
         }
 
@@ -175,7 +175,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
         {
             if (cmd.IsAsync)
             {
-                Stream eStrm = cmd.GetExecutionStream();
+                IExecutionStream eStrm = cmd.GetExecutionStream();
                 eStrm.EnqueueOperation(action);
             }
             else
@@ -970,12 +970,12 @@ namespace Quasar.HyperionEngine.Devices.CPU
             // Mirrors setup_threads: no thread cleanup is done on Linux or Mac.
             switch (RuntimeSystem.Platform)
             {
-                case RuntimeSystem.Platforms.Linux:
-                case RuntimeSystem.Platforms.Mac:
+                case RuntimeSystem.Platforms.Unix:
+                case RuntimeSystem.Platforms.MacOS:
                     break;
 
                 default:
-                    if (engine.TypeEnvironment.ScalarType == ScalarTypes.Float)
+                    if (engine.TypeEnvironment.ScalarType == ScalarTypes.Single)
                     {
                         fftwf.cleanup_threads();
                     }
@@ -990,7 +990,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
         }
 
         #region Interface compatibility methods
-        public PlatformTargets Targets { get { return PlatformTargets.Cpu; } }
+        public PlatformTargets Targets { get { return PlatformTargets.CPU; } }
 
         /// <summary>
         /// Integer-direction overloads. The sign is negated before casting, so an engine direction

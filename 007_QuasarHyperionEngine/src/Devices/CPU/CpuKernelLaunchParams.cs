@@ -10,7 +10,6 @@ using Quasar.HyperionEngine.DataStructures;
 using Quasar.Computations.Runtime.Dynamic;
 using static Quasar.Computations.Runtime.Dynamic.FastMethodInvoker;
 using Quasar.Computations.Math;
-using Quasar.Computations.Reflection;
 
 namespace Quasar.HyperionEngine.Devices.CPU
 {
@@ -71,7 +70,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
             // parallel_do reserves slot 0 for the closure and three trailing slots for grid dims,
             // block dims and thread count; async_do only reserves slot 0. With 2 inputs that gives
             // 6 or 3 slots.
-            int offset = fd.functionType == FunctionTypes.parallel_do ? 4 : 1;
+            int offset = fd.functionType == FunctionTypes.KernelFunction ? 4 : 1;
 
             // set kernel parameters
             _device = device;
@@ -159,7 +158,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
         {
             switch (scalarType)
             {
-                case ScalarTypes.Float:
+                case ScalarTypes.Single:
                     args[argIndex] = (float)value; break;
                 case ScalarTypes.Double:
                     args[argIndex] = value; break;
@@ -187,7 +186,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
         {
             switch (scalarType)
             {
-                case ScalarTypes.Float:
+                case ScalarTypes.Single:
                     args[argIndex] = (FltComplex)value; break;
                 case ScalarTypes.Double:
                     args[argIndex] = value; break;
@@ -198,9 +197,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
             }
         }
 
-        IntPtr GetRaw(IPinnableObject pinnable)
+        IntPtr GetRaw(object pinnable)
         {
-            var ptr = pinnable.GetUnifiedPointer(_device.DevicePool);
+            var ptr = ((IPinnableObject)pinnable).GetUnifiedPointer(_device.DevicePool);
             return ((ISharedHostMemChunk)ptr.chunk).GetPointer(ptr.offset);
         }
 
@@ -280,6 +279,32 @@ namespace Quasar.HyperionEngine.Devices.CPU
                 case 16: args[argIndex] = new MarshallableCube16 { ptr = GetRaw(value), dims = MakeIVecX<ivec16>(dims) }; break;
                 default:
                     throw new NotSupportedException("CPU engine: dimensions > 16 are currently not supported.");
+            }
+        }
+
+        public void SetArg(int argIndex, int[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, sbyte[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, byte[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, short[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, ushort[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, uint[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, long[] value) { SetVectorArg(argIndex, value); }
+        public void SetArg(int argIndex, ulong[] value) { SetVectorArg(argIndex, value); }
+
+        /// <summary>
+        /// Passes an integer vector by value, as the vector struct of its element type and length.
+        /// </summary>
+        void SetVectorArg<T>(int argIndex, T[] value) where T : struct
+        {
+            Type vecTy = BuiltinTypes.GetVectorType(typeof(T), value.Length);
+            var gch = GCHandle.Alloc(value, GCHandleType.Pinned);
+            try
+            {
+                args[argIndex] = Marshal.PtrToStructure(gch.AddrOfPinnedObject(), vecTy);
+            }
+            finally
+            {
+                gch.Free();
             }
         }
 
@@ -372,7 +397,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
 
             switch (FunctionType)
             {
-                case FunctionTypes.parallel_do:
+                case FunctionTypes.KernelFunction:
                     {
                         // For example, a 32x32x1 grid gives 1024, which is the smallest total that
                         // still allows more than one thread.

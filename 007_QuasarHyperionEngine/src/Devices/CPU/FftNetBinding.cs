@@ -1,7 +1,6 @@
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.HyperionEngine.MemoryResourceMgr;
-using Quasar.Tensors.AlgebraRules;
 using Quasar.Utils;
 
 using System;

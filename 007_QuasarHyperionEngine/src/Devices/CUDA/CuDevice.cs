@@ -175,7 +175,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
         /// <returns>An instance of the loaded module.</returns>
         public IModule LoadModuleFromData(string moduleName, byte[] data, LoadModuleOptions options, DateTime timeStamp)
         {
-            if ((options & LoadModuleOptions.IsSource) > 0)
+            if ((options & LoadModuleOptions.CompileFromSource) > 0)
                 throw new NotSupportedException("CUDA currently does not support modules in source code format! Try OpenCL.");
 
             // The context of the first unit must be current before linking and loading, so the
@@ -191,7 +191,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
                 // Kernels that use dynamic parallelism need the device runtime library linked in.
                 // Finding its path is done once and is cached.
-                if ((options & LoadModuleOptions.EnableDynParallelism) > 0)
+                if ((options & LoadModuleOptions.LoadDeviceRuntime) > 0)
                 {
                     string cudaDevRtLibFileName = DeviceRuntimeLibFileName.Value;
                     linker.AddFile(cudaDevRtLibFileName, CUjitInputType.Library);
@@ -219,7 +219,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
         /// <returns>An instance of the loaded module.</returns>
         public IModule LoadModuleFromFile(string moduleName, string fileName, string callingModulePath, LoadModuleOptions options)
         {
-            if ((options & LoadModuleOptions.IsSource) > 0)
+            if ((options & LoadModuleOptions.CompileFromSource) > 0)
                 throw new NotSupportedException("CUDA currently does not support modules in source code format! Try OpenCL.");
 
             Select();
@@ -231,7 +231,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                 linker.AddOption(CUjitOption.OptimizationLevel, runtimeSettings.CUDAJitOptimizationLevel);
                 linker.AddFile(fileName, CUjitInputType.PTX);
 
-                if ((options & LoadModuleOptions.EnableDynParallelism) > 0)
+                if ((options & LoadModuleOptions.LoadDeviceRuntime) > 0)
                 {
                     string cudaDevRtLibFileName = DeviceRuntimeLibFileName.Value;
                     linker.AddFile(cudaDevRtLibFileName, CUjitInputType.Library);
@@ -279,7 +279,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             {
                 case MemoryPool.Device:
                     // allocate mapped memory if we are allowed to
-                    if (runtimeSettings.CUDAUnifiedMemoryMode == CUDAUnifiedMemoryModes.Standard &&
+                    if (runtimeSettings.CUDAUnifiedMemoryMode == CUDAUnifiedMemoryModes.Global &&
                         units[0].supportsUnifiedMemory)
                     {
                         CUDARuntime.cudaMallocManaged(ref ptr, new SizeT(bytes), cudaMallocManagedFlags.Global);
@@ -984,7 +984,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                 inDims[1] = Utils.AlignOffset(inDims[1], 16);
 
                 // prepare launch operation
-                CuKernelLaunchParams launchParams = new CuKernelLaunchParams(this, units[0], (CuComputeKernel)engine.GetCoreModule(this).FindKernel(kernelName),
+                CuKernelLaunchParams launchParams = new CuKernelLaunchParams(this, units[0], (CuComputeKernel)engine.GetCoreModule(this).FindKernel(kernelName, true),
                     new FunctionDescriptor()
                     {
                         name = kernelName,
@@ -1170,7 +1170,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                 }
 
                 // prepare launch operation
-                CuKernelLaunchParams launchParams = new CuKernelLaunchParams(this, units[0], (CuComputeKernel)engine.GetCoreModule(this).FindKernel(kernelName),
+                CuKernelLaunchParams launchParams = new CuKernelLaunchParams(this, units[0], (CuComputeKernel)engine.GetCoreModule(this).FindKernel(kernelName, true),
                     new FunctionDescriptor()
                     {
                         name = kernelName,
@@ -1793,7 +1793,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     // 16-bits floats: dispatch data to kernel
                     ComputationEngine engine = ComputationEngine.Current;
                     CuKernelLaunchParams launchParams = new CuKernelLaunchParams(this, units[0],
-                        (CuComputeKernel)engine.GetCoreModule(this).FindKernel("___cvt_float2half"), new FunctionDescriptor()
+                        (CuComputeKernel)engine.GetCoreModule(this).FindKernel("___cvt_float2half", true), new FunctionDescriptor()
                         {
                             name = "__cvt_float2half",
                             inArgs = new ArgumentDecl[] 
@@ -1839,13 +1839,13 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
                 ComputationEngine engine = ComputationEngine.Current;
                 CuKernelLaunchParams launchParams = new CuKernelLaunchParams(this, units[0],
-                    (CuComputeKernel)engine.GetCoreModule(this).FindKernel("___cvt_double2float"), new FunctionDescriptor()
+                    (CuComputeKernel)engine.GetCoreModule(this).FindKernel("___cvt_double2float", true), new FunctionDescriptor()
                     {
                         name = "__cvt_double2float",
                         inArgs = new ArgumentDecl[] 
                         { 
-                            new ArgumentDecl("dst", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.Scalar, 0, QTypeInfo.Flags.SinglePrecision))),
-                            new ArgumentDecl("src", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.Scalar, 0, QTypeInfo.Flags.DoublePrecision))),
+                            new ArgumentDecl("dst", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.Scalar, 0, QTypeInfo.Flags.Float_Single, null))),
+                            new ArgumentDecl("src", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.Scalar, 0, QTypeInfo.Flags.Float_Double, null))),
                             new ArgumentDecl("cnt", QTypeInfo.Int)
                         },
                         outArgs = new ArgumentDecl[0]
@@ -1994,13 +1994,13 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     // searched. A missing CUDA_PATH makes Path.Combine throw.
                     compilationDirs = new[] { Path.Combine(cudaPath, "lib", x86_x64dir, libName) };
                     break;
-                case RuntimeSystem.Platforms.Linux:
+                case RuntimeSystem.Platforms.Unix:
                     libName = "libcudadevrt.a";
                     string[] ldPath = (Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") ?? String.Empty).Split(':');
                     compilationDirs = Linker.SearchDirectories.Concat(ldPath)
                         .Select(i => Path.Combine(i, libName)).ToArray();
                     break;
-                case RuntimeSystem.Platforms.MacOsX:
+                case RuntimeSystem.Platforms.MacOS:
                 default:
                     throw new NotImplementedException("DeviceRuntimeLibFileName not implemented for Mac OS X");
             }
@@ -2011,7 +2011,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
             // On Linux, when the library is not found in the usual directories, the system locate
             // database is asked as a last resort.
-            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Linux)
+            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix)
             {
                 string[] foundList = Linker.CallProcess("locate", "libcudadevrt.a");
                 foreach (string path in foundList)

@@ -244,7 +244,7 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 				IEvaluationStack evalStack = engine.EvaluationStack;
 				evalStack.PushRef(y);
 				evalStack.Push(x);
-				evalStack.Process(OperatorTypes.EM);
+				evalStack.Process(OperatorTypes.OP_MULTIPLY_ASSIGN);
 				evalStack.Pop().Dispose();
 		}
 		
@@ -253,7 +253,7 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 				IEvaluationStack evalStack = engine.EvaluationStack;
 				evalStack.Push((double)min);
 				evalStack.Push((double)max);
-				evalStack.Process(OperatorTypes.COLON);
+				evalStack.Process(OperatorTypes.OP_DOTDOT);
 				return (HyMatrix)(Matrix)evalStack.Pop();
 		}
 		
@@ -621,7 +621,7 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 
 		public PlatformTargets Targets
 		{
-		  get { return PlatformTargets.CUDA; }
+		  get { return PlatformTargets.NVidia_CUDA; }
 		}
 		
 		

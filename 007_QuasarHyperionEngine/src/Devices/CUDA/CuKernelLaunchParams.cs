@@ -113,19 +113,19 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             _args[argIndex] = value;
             switch (scalarType)
             {
-                case ScalarTypes.Float32:
+                case ScalarTypes.Single:
                     // Align before writing; e.g. offset 6 becomes 8 for a 4-byte float, which then
                     // ends at 12.
                     offset = Utils.AlignOffset(offset, 4);
                     *(float*)(argPtr + offset).ToPointer() = (float)value;
                     offset += 4;
                     break;
-                case ScalarTypes.Float64:
+                case ScalarTypes.Double:
                     offset = Utils.AlignOffset(offset, 8);
                     *(double*)(argPtr + offset).ToPointer() = value;
                     offset += 8;
                     break;
-                case ScalarTypes.Float16:
+                case ScalarTypes.Half:
                     offset = Utils.AlignOffset(offset, sizeof(HalfFloat));
                     *(HalfFloat*)(argPtr + offset).ToPointer() = (HalfFloat)value;
                     offset += sizeof(HalfFloat);
@@ -148,7 +148,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             _args[argIndex] = value;
             switch (scalarType)
             {
-                case ScalarTypes.Float32:
+                case ScalarTypes.Single:
                     // A complex value is two consecutive components aligned to one component's
                     // size, e.g. 8 bytes for Float32.
                     offset = Utils.AlignOffset(offset, 4);
@@ -156,13 +156,13 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     *(float*)(argPtr + offset + 4).ToPointer() = (float)value.im;
                     offset += 8;
                     break;
-                case ScalarTypes.Float64:
+                case ScalarTypes.Double:
                     offset = Utils.AlignOffset(offset, 8); 
                     *(double*)(argPtr + offset).ToPointer() = value.re;
                     *(double*)(argPtr + offset + 8).ToPointer() = value.im;
                     offset += 16;
                     break;
-                case ScalarTypes.Float16:
+                case ScalarTypes.Half:
                     offset = Utils.AlignOffset(offset, sizeof(HalfFloat));
                     *(HalfFloat*)(argPtr + offset).ToPointer() = (HalfFloat)value.re;
                     *(HalfFloat*)(argPtr + offset + sizeof(HalfFloat)).ToPointer() = (HalfFloat)value.im;
@@ -291,6 +291,33 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             offset = Utils.AlignOffset(offset, align);
             Marshal.Copy(value, 0, argPtr + offset, value.Length);
             offset += value.Length * 8;
+        }
+
+        public void SetArg(int argIndex, sbyte[] value) { CopyVectorArg(argIndex, value, 1); }
+        public void SetArg(int argIndex, ushort[] value) { CopyVectorArg(argIndex, value, 2); }
+        public void SetArg(int argIndex, uint[] value) { CopyVectorArg(argIndex, value, 4); }
+        public void SetArg(int argIndex, ulong[] value) { CopyVectorArg(argIndex, value, 8); }
+        public void SetArg(int argIndex, HalfFltComplex[] value) { CopyVectorArg(argIndex, value, 4); }
+
+        /// <summary>
+        /// Copies a vector argument into the argument buffer. Vectors of 2 and 4 elements are
+        /// aligned to their full size, others to their element size (as for int[] above).
+        /// </summary>
+        private void CopyVectorArg(int argIndex, Array value, int elemSize)
+        {
+            _args[argIndex] = value;
+            int bytes = value.Length * elemSize;
+            offset = Utils.AlignOffset(offset, (value.Length == 2 || value.Length == 4) ? bytes : elemSize);
+            var gch = GCHandle.Alloc(value, GCHandleType.Pinned);
+            try
+            {
+                Quasar.Computations.Unsafe.UnsafeCopyMemory(argPtr + offset, gch.AddrOfPinnedObject(), bytes);
+            }
+            finally
+            {
+                gch.Free();
+            }
+            offset += bytes;
         }
 
         public void SetArg(int argIndex, FltComplex[] value)

@@ -86,9 +86,9 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 			// The platform name picks the target. NVIDIA maps to CUDA, which is the only target
 			// that gets the detailed occupancy calculation. AMD maps to HIP.
 			if (platformName.Contains("NVIDIA")) {
-				this.TargetPlatform = PlatformTargets.CUDA;
+				this.TargetPlatform = PlatformTargets.NVidia_OpenCL;
 			} else if (platformName.Contains("AMD")) {
-				this.TargetPlatform = PlatformTargets.HIP;
+				this.TargetPlatform = PlatformTargets.AMD_OpenCL;
 			} else {
 				// Let's assume it is an OpenCL device from this point onwards
 				this.TargetPlatform = PlatformTargets.OpenCL;
@@ -174,7 +174,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 
 		public bool QueryProperty(UnitProperties property, QueryPropertyArgs args)
 		{
-			if (property == UnitProperties.BasicCapabilities) {
+			if (property == UnitProperties.Capabilities) {
 				var caps = new UnitCapabilities();
 				switch (deviceType) {
                     case global::OpenCL.Net.DeviceType.Cpu: caps.deviceType = UnitTypes.CPU; break;
@@ -202,7 +202,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 				caps.maxThreadsPerBlock = caps.maxBlockSize[0];
 				// A warp size of 32 is assumed only for NVIDIA targets. All others count single
 				// threads, so the warp limit below is not divided.
-				caps.warpSize = (TargetPlatform & PlatformTargets.NVIDIA_MASK) > 0 ? 32 : 1;
+				caps.warpSize = (TargetPlatform & PlatformTargets.NVidia) > 0 ? 32 : 1;
 				caps.maxWarpsPerStreamingProcessor = this.maxWarpsPerStreamingProcessor / caps.warpSize;
 				caps.maxRegistersPerBlock = this.maxRegistersPerBlock;
 				caps.maxSharedMemoryPerBlock = (int)this.localMemSize;
@@ -304,7 +304,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 			ClComputeKernel ck = (ClComputeKernel)kernel;
 			// Non-CUDA targets always report full occupancy with one block per processor.
 			switch (TargetPlatform) {
-				case PlatformTargets.CUDA: NV_CalculateOccupancy(ck, sharedMemSize, numThreads, maxBlocksLaunchDims,
+				case PlatformTargets.NVidia_OpenCL: NV_CalculateOccupancy(ck, sharedMemSize, numThreads, maxBlocksLaunchDims,
 																 out occupancy, out maxBlocksPerSM); break;
                 default:
 				{

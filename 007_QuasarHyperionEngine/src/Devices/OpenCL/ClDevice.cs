@@ -5,7 +5,6 @@ using System.Text;
 using Quasar.Computations;
 using Quasar.Compiler;
 using Quasar.Runtime;
-using Quasar.Config;
 using Quasar.HyperionEngine.MemoryMgr;
 using Quasar.HyperionEngine.DataLayouts;
 using Quasar.HyperionEngine.MemoryResourceMgr;
@@ -14,7 +13,6 @@ using Quasar.HyperionEngine.Interfaces;
 using Quasar.TypeSystem;
 using Quasar.Computations.Math;
 using OpenCL.Net;
-using Quasar.Atoms;
 
 using Quasar.Computations.Runtime;
 
@@ -304,7 +302,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                 }
 
                 // Lets the kernel headers select double as the scalar type.
-                if (runtimeSettings.TypeEnvironment.ScalarType == ScalarTypes.FloatDouble)
+                if (runtimeSettings.TypeEnvironment.ScalarType == ScalarTypes.Double)
                     compilerArgs.Append(" -DDBL_SCALAR");
 
                 errCode = Cl.BuildProgram(clProgram, (uint)devices.Length, devices, compilerArgs.ToString(), null, IntPtr.Zero);
@@ -898,13 +896,13 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             string gpuExt;
             switch (platformTargets)
             {
-                case PlatformTargets.GPU_AMD:
+                case PlatformTargets.AMD_OpenCL:
                     gpuExt = ".amdbin";
                     break;
-                case PlatformTargets.GPU_NVidia:
+                case PlatformTargets.NVidia_OpenCL:
                     gpuExt = ".clptx";
                     break;
-                case PlatformTargets.CPU_Intel:
+                case PlatformTargets.OpenCL:
                     switch (subTarget)
                     {
                         case PlatformSubTargets.IntelCPU:
@@ -976,7 +974,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                     result = enableOpenGLInterop;
                     break;
                 case DeviceProperties.SupportsFFTAccelerator:
-                    ((PropertyVal<IFFTProvider>)arg).val = new DefaultFFTProvider(ComputationEngine.Current, PlatformTargets.GPUTargets);
+                    ((PropertyVal<IFFTProvider>)arg).val = new DefaultFFTProvider(ComputationEngine.Current, PlatformTargets.GPU);
                     result = true;
                     break;
             }

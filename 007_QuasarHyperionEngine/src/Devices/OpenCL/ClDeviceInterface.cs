@@ -1,6 +1,5 @@
 using OpenCL.Net;
 using Quasar.Computations;
-using Quasar.Computations.CodeGen;
 using Quasar.Computations.Math;
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.MemoryResourceMgr;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 
 using Quasar;
 using Quasar.Computations;
-using Quasar.Computations.Intrinsics;
 
 using OpenCL.Net;
 

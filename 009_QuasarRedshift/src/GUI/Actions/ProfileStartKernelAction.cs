@@ -304,7 +304,7 @@ namespace Quasar.Redshift.GUI.Actions
                         // Only the one kernel under study is summed: every call of it in the
                         // reference GPU timeline, times 100. For example, calls of 3 and 5 store
                         // 800.
-                        case KernelMetricProfilingModes.SourceCode:
+                        case KernelMetricProfilingModes.ProfileKernelByName:
 
                             // Now perform the profiling and pass the result to our new profiler.
                             profiler.KernelDurationPerKernelName = new Dictionary<string, long>()
@@ -317,8 +317,8 @@ namespace Quasar.Redshift.GUI.Actions
 
                             break;
                             
-                        case KernelMetricProfilingModes.CUDAAnalysis:
-                        case KernelMetricProfilingModes.SpeedOfLight:
+                        case KernelMetricProfilingModes.ProfileKernelsInModule:
+                        case KernelMetricProfilingModes.ProfileSpeedOfLight:
 
                             ICodeStructure str;
 
@@ -364,9 +364,9 @@ namespace Quasar.Redshift.GUI.Actions
 
             switch (profiler.ProfilingMode)
             {
-                case KernelMetricProfilingModes.KernelReports:
-                case KernelMetricProfilingModes.SourceCode:
-                case KernelMetricProfilingModes.CUDAAnalysis:
+                case KernelMetricProfilingModes.ProfileKernelsByLaunchDims:
+                case KernelMetricProfilingModes.ProfileKernelByName:
+                case KernelMetricProfilingModes.ProfileKernelsInModule:
                 {
                     // Merge the profiling results with the current result.
                     SourceCodeEditor editor;
@@ -384,7 +384,7 @@ namespace Quasar.Redshift.GUI.Actions
                     break;
                 }
 
-                case KernelMetricProfilingModes.SpeedOfLight:
+                case KernelMetricProfilingModes.ProfileSpeedOfLight:
                 {
                     // Speed of light results go to the dashboard page of the same module and file.
                     // If that page is missing, nothing is shown.

@@ -6,7 +6,6 @@ using Gtk;
 using GLib;
 using Mono.TextEditor;
 using Mono.Unix;
-using Mono.TextEditor.PopupWindow;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
 using Quasar.Computations;

@@ -774,7 +774,7 @@ public class ProfilerKernelMetricsWidget : VBox
 			
 			MetricValue metric;
 			
-			CUptiMetricValueKind kind = CUptiMetricValueKind.Double;
+			CUptiMetricValueKind kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_DOUBLE;
 			string longDescription;
 
 			if (this.metricValues.TryGetValue(name, out metric)) {
@@ -790,7 +790,7 @@ public class ProfilerKernelMetricsWidget : VBox
 			kind = AdjustKind(kind, node.GetAttribute("type"));
 
 			switch (kind) {
-			case CUptiMetricValueKind.Double:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_DOUBLE:
 				var labelD = new Label();
 				labelD.Xalign = 0;
 				BindTo(labelD, name, interpreter, (_widget, _value) => {
@@ -799,7 +799,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				});
 				widget = labelD;
 				break;
-			case CUptiMetricValueKind.INT64:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_INT64:
 				var label64 = new Label();
 				label64.Xalign = 0;
 				BindTo(label64, name, interpreter, (_widget, _value) => {
@@ -808,7 +808,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				});
 				widget = label64;
 				break;
-			case CUptiMetricValueKind.UINT64:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_UINT64:
 				var labelU = new Label();
 				labelU.Xalign = 0;
 				BindTo(labelU, name, interpreter, (_widget, _value) => {
@@ -817,7 +817,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				});
 				widget = labelU;
 				break;
-			case CUptiMetricValueKind.FORCE_INT:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_FORCE_INT:
 				var labelFi = new Label();
 				labelFi.Xalign = 0;
 				BindTo(labelFi, name, interpreter, (_widget, _value) => {
@@ -826,7 +826,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				});
 				widget = labelFi;
 				break;
-			case CUptiMetricValueKind.Percent:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_PERCENT:
 				var percentage_metric_control = CreatePercentageControl();
 				BindTo(percentage_metric_control, name, interpreter, (Widget _widget, QValue _value) => {
 					(((Label)_widget)).Text = (_value.ToDouble() * scale_factor).ToString("0.0") + "%";
@@ -834,7 +834,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				});
 				widget = percentage_metric_control;
 				break;
-			case CUptiMetricValueKind.Throughput:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_THROUGHPUT:
 				var throughput_metric_control = CreateThroughputControl();
 				BindTo(throughput_metric_control, name, interpreter, (Widget _widget, QValue _value) => {
 					(((Label)_widget)).Text = Misc.FormatBytesPerSec(_value.ToInt64());
@@ -842,7 +842,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				});
 				widget = throughput_metric_control;
 				break;
-			case CUptiMetricValueKind.Utilization:
+			case CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_UTILIZATION_LEVEL:
 				var utilization_metric_control = CreateUtilizationControl();
 				BindTo(utilization_metric_control, name, interpreter, (Widget _widget, QValue _value) => {
 					var value = _value.ToDouble() * scale_factor;
@@ -972,25 +972,25 @@ public class ProfilerKernelMetricsWidget : VBox
 		if (isPerfWorksProfiler) {
 			switch (type) {
 				case "utilization":
-					kind = CUptiMetricValueKind.Utilization;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_UTILIZATION_LEVEL;
 					break;
 				case "percentage":
-					kind = CUptiMetricValueKind.Percent;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_PERCENT;
 					break;
 				case "throughput":
-					kind = CUptiMetricValueKind.Throughput;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_THROUGHPUT;
 					break;
 				case "integer":
-					kind = CUptiMetricValueKind.INT64;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_INT64;
 					break;
 				case "int64":
-					kind = CUptiMetricValueKind.INT64;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_INT64;
 					break;
 				case "uint64":
-					kind = CUptiMetricValueKind.UINT64;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_UINT64;
 					break;
 				case "bytes":
-					kind = CUptiMetricValueKind.FORCE_INT;
+					kind = CUptiMetricValueKind.CUPTI_METRIC_VALUE_KIND_FORCE_INT;
 					break;
 			}
 		}

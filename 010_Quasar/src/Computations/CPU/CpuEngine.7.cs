@@ -352,7 +352,7 @@ namespace Quasar.Computations.CPU
         {
             bool success = false;
             value = (object)null;
-            if (property == EngineProperties.PlatformTarget)
+            if (property == EngineProperties.SupportedPlatformTargets)
             {
                 value = PlatformTargets.CPU;
                 success = true;

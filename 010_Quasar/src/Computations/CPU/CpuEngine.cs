@@ -50,7 +50,9 @@ namespace Quasar.Computations.CPU
         private Dictionary<string, IntPtr> moduleLookup = new Dictionary<string,IntPtr>();
         private Dictionary<IntPtr, ModuleInfo> modules = new Dictionary<IntPtr, ModuleInfo>();
         internal TypeCache typeCache = new TypeCache();
+#if QUASAR_REPEATED_DECLARATION
         public TypeCache TypeCache { get { return typeCache; } }
+#endif
         #endregion
 
         public CpuEngine(RuntimeSettings runtimeSettings, bool saveInstance)

@@ -217,6 +217,37 @@ namespace Quasar.Computations.CUDA
 			get { return dataSize; }
 		}
 
+		/// <summary>
+		/// Bytes of the dynamic kernel memory in use, as counted on the device by the core
+		/// library's dynmem_totalused kernel (the CUDA counterpart of the CPU modules'
+		/// dynmem_totalused function).
+		/// </summary>
+		public long GetTotalUsed()
+		{
+			if (!IsAllocated)
+				return 0;
+			int size = sizeof(long);
+			CuMemoryMgr.UnifiedPtr dptr = CuMgr.MemoryMgr.Allocate(size, CuMemoryMgr.AllocationFlags.Pinned);
+			try
+			{
+				using (CuCommand count = new CuCommand(CuMgr.Engine))
+				{
+					count.functionInfo = CuMgr.GetCoreLibFunction("dynmem_totalused");
+					count.SetNumParameters(1);
+					count.SetParameter<CUdeviceptr>(0, ParamTypes.IntPtr, dptr);
+					count.Launch(1, 1, 1);
+					count.WaitForCompletion(null);
+				}
+				long[] totalUsed = new long[1];
+				CuMgr.cuda.CopyDeviceToHost<long>(dptr, totalUsed);
+				return totalUsed[0];
+			}
+			finally
+			{
+				CuMgr.MemoryMgr.Free(dptr, size);
+			}
+		}
+
 		public void Dispose()
 		{
 			// After disposal, the default pointer is null, so calling Dispose a second time frees

@@ -822,7 +822,7 @@ namespace  Quasar.Computations.CUDA
                 {
                     command.Addref();
                     ((CuTypedObject)kernel_function.closure).TransferToSystemMemory(command.Stream);
-                    command.WaitForCompletion();
+                    command.WaitForCompletion(null);
 
                     QValue[] outvar = new QValue[descr.outArgs.Length];
                     paramOffset = 0;

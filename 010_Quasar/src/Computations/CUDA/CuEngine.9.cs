@@ -151,7 +151,7 @@ namespace Quasar.Computations.CUDA
 				using (var cmd = CreateCommand(CuPin.Get(srcOwner, false)))
 				{
 					cmd.CopyDeviceToHost(srcDevPtr, dstPtr, size);
-					cmd.WaitForCompletion();
+					cmd.WaitForCompletion(null);
 				}
 		}
 
@@ -350,11 +350,11 @@ namespace Quasar.Computations.CUDA
 			for (var optionIndex = 0; optionIndex < kernelFunctions.Length; ++optionIndex)
 			{
 				var fun = kernelFunctions[optionIndex];
-				if ((fun.functionDescriptor.platformTargets == FunctionPlatformTargets.Default || (fun.functionDescriptor.platformTargets & FunctionPlatformTargets.GPU) > 0))
+				if ((fun.functionDescriptor.platformTargets == PlatformTargets.Default || (fun.functionDescriptor.platformTargets & PlatformTargets.GPU) > 0))
 				{
 					if (cpuOptionIndex == -1) cpuOptionIndex = optionIndex;
 				}
-				if ((fun.functionDescriptor.platformTargets == FunctionPlatformTargets.Default || (fun.functionDescriptor.platformTargets & FunctionPlatformTargets.CPU) > 0))
+				if ((fun.functionDescriptor.platformTargets == PlatformTargets.Default || (fun.functionDescriptor.platformTargets & PlatformTargets.CPU) > 0))
 				{
 					if (gpuOptionIndex == -1) gpuOptionIndex = optionIndex;
 				}

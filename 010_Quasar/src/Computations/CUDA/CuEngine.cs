@@ -378,7 +378,7 @@ namespace Quasar.Computations.CUDA
 				useHw16bitFloatTextures = runtimeSettings.UseHW16bitFloatTextures;
                 settings = runtimeSettings;
 
-                cuda = GASS.CUDA.CUDA.Create(true);
+                cuda = GASS.CUDA.CUDA.Create(true, InitializationFlags.None);
                 
                 // With no device present, no context, memory managers or library are created, and
                 // construction continues with the rest of the setup.

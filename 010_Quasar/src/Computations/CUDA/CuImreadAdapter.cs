@@ -46,7 +46,7 @@ namespace Quasar.Computations.CUDA
 
                     using (CuCommand cmd = engine.CreateCommand(new CuPin[] {CuPin.Get(deviceImageData, true) }))
                     {
-                        cmd.CopyHostToDevice(srcImagePtr, deviceImageData.deviceptr, deviceImageData.numel);
+                        cmd.CopyHostToDevice(srcImagePtr, deviceImageData.deviceptr, deviceImageData.numel, null);
                     }
                         
                     // The kernel name encodes the element kind and the source and destination

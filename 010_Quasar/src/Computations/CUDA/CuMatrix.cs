@@ -3666,24 +3666,24 @@ exit:
                     {
                         internalFormat = (nchannels == 3)
                                              ? OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                   Rgb16FARB
+                                                   Rgb16f
                                              : (nchannels == 4)
                                                    ? OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                         Rgba16FARB
+                                                         Rgba16f
                                                    : OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                         Luminance16FARB;
-                        elemType = OpenTK.Graphics.OpenGL.PixelType.HalfFloatArb;
+                                                         R16f;
+                        elemType = OpenTK.Graphics.OpenGL.PixelType.HalfFloat;
                     }
                     else
                     {
                         internalFormat = (nchannels == 3)
                                              ? OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                   Rgb32FArb
+                                                   Rgb32f
                                              : (nchannels == 4)
                                                    ? OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                         Rgba32FArb
+                                                         Rgba32f
                                                    : OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                         Luminance32FArb;
+                                                         R32f;
                         elemType = OpenTK.Graphics.OpenGL.PixelType.Float;
                     }
                     break;

@@ -755,6 +755,14 @@ namespace Quasar.Computations.CUDA
         }
 
         /// <summary>
+        /// Allocates a block without an owner (such blocks are always pinned).
+        /// </summary>
+        public UnifiedPtr Allocate(long bytes, AllocationFlags flags = AllocationFlags.None)
+        {
+            return Allocate(bytes, flags, null);
+        }
+
+        /// <summary>
         /// Allocates memory of a specified size having this both host and GPU address spaces
         /// (the result is a unified host and GPU pointer, named UnifiedPtr).
         /// Blocks without an owner are always pinned.

@@ -125,14 +125,14 @@ namespace Quasar.Computations.CUDA
                             // Copies back to system memory only when the data is absent there or
                             // newer on the device.
                             if ((tflags&CuMemFlags.InSystemMemory)==0 || (tflags&CuMemFlags.DirtyInDevMem) != 0)
-                                obj.TransferToSystemMemory();
+                                obj.TransferToSystemMemory(null);
                         }
                         else if (target == Target.gpu)
                         {
                             // Copies to the device only when the data is absent there or newer in
                             // system memory.
                             if ((tflags & CuMemFlags.InDeviceMemory)==0 || (tflags & CuMemFlags.DirtyInSysMem) != 0)
-                                obj.TransferToDeviceMemory();
+                                obj.TransferToDeviceMemory(null, false);
                         }
                     }
                 }

@@ -56,7 +56,7 @@ namespace Quasar.Computations.CUDA
             this.flags = CuMemFlags.None;
 
             // If Result is a pinned object, then we need to copy back the value to system memory
-            if ((TypeInfo.GetTypedObjectInfo().flags & TypedObjectFlags.Pinned) > 0)
+            if ((TypeInfo.GetTypedObjectInfo().flags & TypedObjectInfo.TypedObjectFlags.Pinned) > 0)
                 TestAccess(CuMemFlags.InSystemMemory);
 
             // Free everything in device memory that we have

@@ -8,7 +8,6 @@ using GASS.CUDA.BLAS;
 using GASS.CUDA.Solve;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
-using OpenCL.Net;
 using System.Runtime.Remoting;
 using Quasar.Computations.Runtime;
 using Quasar.Computations.Math;

@@ -120,6 +120,38 @@ namespace Quasar.Computations.Runtime {
         }
 
         /// <summary>
+        /// Copies four interleaved channels per pixel (R, G, B, A); a source without an alpha
+        /// byte (bpp of 3) gets an opaque alpha of 255.
+        /// </summary>
+        private static unsafe void CopyBitmapData_RGBA(IntPtr scan0, T[] data, int[] dims, int stride, bool swapRB = false) {
+            int N = dims[0], M = dims[1], bpp = dims[2];
+            int R = swapRB ? 2 : 0, B = swapRB ? 0 : 2;
+            float[] f = (object)data as float[];
+            double[] d = (object)data as double[];
+            byte[] b = (object)data as byte[];
+            for (int k = 0; k < N; k++) {
+                byte* addr = (byte*)(scan0 + (k * stride));
+                for (int l = 0; l < M; l++) {
+                    byte* px = addr + l * bpp;
+                    byte a = bpp > 3 ? px[3] : (byte)255;
+                    int i = 4 * (k * M + l);
+                    if (f != null) {
+                        f[i] = px[R]; f[i + 1] = px[1]; f[i + 2] = px[B]; f[i + 3] = a;
+                    } else if (d != null) {
+                        d[i] = px[R]; d[i + 1] = px[1]; d[i + 2] = px[B]; d[i + 3] = a;
+                    } else if (b != null) {
+                        b[i] = px[R]; b[i + 1] = px[1]; b[i + 2] = px[B]; b[i + 3] = a;
+                    } else {
+                        data[i] = (T)Convert.ChangeType(px[R], typeof(T));
+                        data[i + 1] = (T)Convert.ChangeType(px[1], typeof(T));
+                        data[i + 2] = (T)Convert.ChangeType(px[B], typeof(T));
+                        data[i + 3] = (T)Convert.ChangeType(a, typeof(T));
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Allocates the matrix.
         /// </summary>
         /// <returns>The allocated matrix.</returns>

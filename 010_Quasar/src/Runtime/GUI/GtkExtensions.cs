@@ -28,6 +28,14 @@ namespace Quasar.Runtime.GUI
         }
 
         /// <summary>
+        /// Makes this radio action the active one of its group.
+        /// </summary>
+        public static void Select(this RadioAction action)
+        {
+            action.CurrentValue = action.Value;
+        }
+
+        /// <summary>
         /// A tool item for the action, with the label (without mnemonic underscores) as tooltip.
         /// </summary>
         public static ToolItem CreateToolBarItem(this Action action)
@@ -36,6 +44,25 @@ namespace Quasar.Runtime.GUI
             if (action.Label != null)
                 item.TooltipText = action.Label.Replace("_", String.Empty);
             return item;
+        }
+
+        /// <summary>
+        /// Adds item at the end of the toolbar (and shows it unless visible is false).
+        /// </summary>
+        public static void AppendItem(this Toolbar toolbar, ToolItem item, bool visible = true)
+        {
+            if (visible)
+                item.Show();
+            toolbar.Insert(item, toolbar.NItems);
+        }
+
+        /// <summary>
+        /// Inserts item (shown) at position pos of the toolbar.
+        /// </summary>
+        public static void InsertItem(this Toolbar toolbar, ToolItem item, int pos)
+        {
+            item.Show();
+            toolbar.Insert(item, pos);
         }
 
         /// <summary>
@@ -61,6 +88,16 @@ namespace Quasar.Runtime.GUI
             item.Add(hbox);
             hbox.ShowAll();
             return item;
+        }
+
+        /// <summary>
+        /// Appends a separator line to the menu.
+        /// </summary>
+        public static void AppendSeparator(this Menu menu)
+        {
+            var separator = new SeparatorMenuItem();
+            separator.Show();
+            menu.Append(separator);
         }
 
         /// <summary>

@@ -3,20 +3,13 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Elvidor.HyperionEngine.MemoryResourceMgr;
-using Elvidor.HyperionEngine.DataFlow;
-using Elvidor.Utils;
-using Elvidor.Computations;
-using Elvidor.HyperionEngine.ComputationObjects;
+using Quasar.HyperionEngine.MemoryResourceMgr;
+using Quasar.HyperionEngine.DataFlow;
+using Quasar.Utils;
+using Quasar.Computations;
 using System.Linq;
-using Elvidor.HyperionEngine.Kernels;
-using Elvidor.HyperionEngine.Impls.KernelMarshaling;
-using Elvidor.HyperionEngine.Impls.OpenMPMarshaling;
-using Elvidor.HyperionEngine.Impls.CUDAMarshaling;
-using Elvidor.HyperionEngine.Impls.OpenCLMarshaling;
-using Elvidor.HyperionEngine.Impls;
 
-namespace Elvidor.HyperionEngine.DataStructures
+namespace Quasar.HyperionEngine.DataStructures
 {
     /// <summary>
     /// Represents a HyGraph.
@@ -579,7 +572,7 @@ namespace Elvidor.HyperionEngine.DataStructures
                         dstOffset += dstBytes; dstOffset = Utils.AlignOffset(dstOffset, alignment); ++j;
                     }
 
-                    engine.MultiCopyDeviceFromHost(target.PrimaryDevice, engine.ManagedMemoryMgr.Wrap(span.Array), transferPtr, lenArray, alignment, stream);
+                    engine.MultiCopyDeviceFromHost(target.PrimaryDevice, engine.ManagedMemoryMgr.Wrap(span.Array, null), transferPtr, lenArray, alignment, stream);
                 }
                 else if (targetDevice == managedDevice)
                 {
@@ -597,7 +590,7 @@ namespace Elvidor.HyperionEngine.DataStructures
                             lenArray[j] = titem.dstBytes;
                             transferPtr[j++] = titem.obj.GetUnifiedPointer(source);
                         }
-                        engine.MultiCopyDeviceToHost(source.PrimaryDevice, transferPtr, engine.ManagedMemoryMgr.Wrap(span.Array), lenArray, alignment, stream);
+                        engine.MultiCopyDeviceToHost(source.PrimaryDevice, transferPtr, engine.ManagedMemoryMgr.Wrap(span.Array, null), lenArray, alignment, stream);
 
                         foreach (TransferItem titem in queue.items)
                         {
@@ -663,7 +656,7 @@ namespace Elvidor.HyperionEngine.DataStructures
                         lenArray[j] = titem.dstBytes;
                         srcTransferPtr[j++] = titem.obj.GetUnifiedPointer(source);
                     }
-                    engine.MultiCopyDeviceToHost(source.PrimaryDevice, srcTransferPtr, engine.ManagedMemoryMgr.Wrap(span.Array), lenArray, alignment, stream);
+                    engine.MultiCopyDeviceToHost(source.PrimaryDevice, srcTransferPtr, engine.ManagedMemoryMgr.Wrap(span.Array, null), lenArray, alignment, stream);
 
                     foreach (TransferItem titem in queue.items)
                     {
@@ -693,7 +686,7 @@ namespace Elvidor.HyperionEngine.DataStructures
                         dstOffset += dstBytes; dstOffset = Utils.AlignOffset(dstOffset, alignment); ++j;
                     }
 
-                    target.PrimaryDevice.MultiCopyFromHost(engine.ManagedMemoryMgr.Wrap(span.Array), dstTransferPtr, lenArray, alignment, stream);
+                    target.PrimaryDevice.MultiCopyFromHost(engine.ManagedMemoryMgr.Wrap(span.Array, null), dstTransferPtr, lenArray, alignment, stream);
                 }
             }
         }
@@ -792,7 +785,7 @@ namespace Elvidor.HyperionEngine.DataStructures
             // contrast, covers every index of the pool.
             data[index].isPinned = pinned;
 
-            if (readWriteMode != ReadWriteModes.MODE_NONE && IsTransferNeeded(target))
+            if (readWriteMode != ReadWriteModes.None && IsTransferNeeded(target))
                 this.TransferTo(target, stream, Pin.IsNoCopy(readWriteMode));
 
         }
@@ -1008,6 +1001,52 @@ namespace Elvidor.HyperionEngine.DataStructures
         {
             foreach(IPinnableObject member in members)
                 member.AcquireDeviceResourcesForDevice(engine, device, index);
+        }
+
+        /// <summary>
+        /// A graph adopts no external memory: its members are initialized one by one.
+        /// </summary>
+        void IPinnable.InitializeDeviceResourcesForDeviceFromPtr(ComputationEngine engine, IComputationDevice device, int index, UnifiedPtr ptr)
+        {
+            throw new NotSupportedException("A graph cannot be initialized from a single device pointer!");
+        }
+
+        /// <summary>
+        /// The marshalled graph is the sequence of its members, each starting on an aligned
+        /// offset (the layout used by the transfer queues).
+        /// </summary>
+        void IPinnable.QueryMarshalSize(int dstResId, out long numBytes)
+        {
+            numBytes = 0;
+            foreach (IPinnableObject member in members)
+            {
+                long bytes;
+                member.QueryMarshalSize(dstResId, out bytes);
+                numBytes = Utils.AlignOffset(numBytes + bytes, alignment);
+            }
+        }
+
+        void IPinnable.MarshalToBuffer(int dstResId, MemorySpan<byte> buffer, long offset, IExecutionStream stream)
+        {
+            foreach (IPinnableObject member in members)
+            {
+                long bytes;
+                member.QueryMarshalSize(dstResId, out bytes);
+                member.MarshalToBuffer(dstResId, buffer, offset, stream);
+                offset = Utils.AlignOffset(offset + bytes, alignment);
+            }
+        }
+
+        void IPinnable.UnmarshalFromBuffer(int srcResId, MemorySpan<byte> buffer, long offset, IExecutionStream stream,
+            HashSet<IPinnableObject> createList, List<IPinnableObject> releaseList)
+        {
+            foreach (IPinnableObject member in members.ToArray())
+            {
+                long bytes;
+                member.QueryMarshalSize(srcResId, out bytes);
+                member.UnmarshalFromBuffer(srcResId, buffer, offset, stream, createList, releaseList);
+                offset = Utils.AlignOffset(offset + bytes, alignment);
+            }
         }
 
         public bool IsDisposed

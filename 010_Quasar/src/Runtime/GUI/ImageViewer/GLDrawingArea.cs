@@ -301,7 +301,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                             GL.TexParameter(TextureTarget.Texture3D, TextureParameterName.TextureWrapT, (int)TextureWrapMode.ClampToBorder);
                             GL.TexParameter(TextureTarget.Texture3D, TextureParameterName.TextureWrapR, (int)TextureWrapMode.ClampToBorder);
 
-                            GL.Enable(EnableCap.Texture3D);
+                            GL.Enable(EnableCap.Texture3DExt);
 
                             GL.Translate(xOffset, yOffset, 0);
                             GL.Scale((offsetMaxX - xOffset) / maxDim, (offsetMaxY - yOffset) / maxDim, 1);
@@ -353,7 +353,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                             GL.End();
 
                             GL.UseProgram(0);
-                            GL.Disable(EnableCap.Texture3D);
+                            GL.Disable(EnableCap.Texture3DExt);
                         }
                         break;
                 }

@@ -1,0 +1,13 @@
+// Stands in for MonoDevelop.Components.Docking.DockItemStatus: where a visible dock item is shown.
+namespace MonoDevelop.Components.Docking
+{
+	public enum DockItemStatus
+	{
+		/// <summary>Docked in the frame at its location.</summary>
+		Dockable,
+		/// <summary>In a window of its own.</summary>
+		Floating,
+		/// <summary>Folded into a button of the dock bar; the button shows it in a popup.</summary>
+		AutoHide
+	}
+}
