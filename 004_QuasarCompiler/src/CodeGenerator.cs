@@ -1114,7 +1114,6 @@ namespace Quasar.Compiler
                         case SymbolTypes.Scalar:
                         case SymbolTypes.Variable:
                         case SymbolTypes.TypeName:
-                        case SymbolTypes.MemberReference:
                             symbolIndexStack.Push(i);
                             break;
 
@@ -1217,6 +1216,7 @@ namespace Quasar.Compiler
                                 symbolIndexStack.Pop();
                             symbolIndexStack.Push(-1);
                             break;
+                        case SymbolTypes.MemberReference:
                             // invokes a Dot operator, explicitly defined for object references
                             {
                                 int n = symbol.num_args;

@@ -542,7 +542,7 @@ namespace Quasar.Compiler
                             {
                                 // Items whose size flags share no matrix bit and are neither both
                                 // plain vectors nor both unsized are incompatible.
-                                if ((item.sizeFlags & mInfo.sizeFlags & QTypeInfo.SizeFlags.Matrix) == 0 &&
+                                if ((item.sizeFlags & mInfo.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim1_2) == 0 &&
                                     (item.sizeFlags | mInfo.sizeFlags) != 0 &&
                                     (item.sizeFlags | mInfo.sizeFlags) != QTypeInfo.SizeFlags.Vector)
                                 {

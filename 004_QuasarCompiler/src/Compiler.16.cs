@@ -61,7 +61,7 @@ namespace Quasar.Compiler
 
                         // Neither operand carries size flags, so nothing about the product's shape
                         // can be said.
-                        if ((a.sizeFlags | b.sizeFlags) == QTypeInfo.SizeFlags.Unspecified)
+                        if ((a.sizeFlags | b.sizeFlags) == QTypeInfo.SizeFlags.None)
                         {
                             res_v = ValueFromTypeInfo(QTypeInfo.Unspecified);
                         }
@@ -79,7 +79,7 @@ namespace Quasar.Compiler
                         }
                         //result: scalar
                         else if (a.max_dims == 1 && b.max_dims == 1 &&
-                            a.sizeFlags == QTypeInfo.SizeFlags.Size2 && b.sizeFlags == QTypeInfo.SizeFlags.Size1)
+                            a.sizeFlags == QTypeInfo.SizeFlags.NonSingletonDim2 && b.sizeFlags == QTypeInfo.SizeFlags.NonSingletonDim1)
                         {
                             var c     = left_v.type == QValue.Types.QVT_COMPLEXMATRIX || right_v.type == QValue.Types.QVT_COMPLEXMATRIX;
                             res_v     = ValueFromTypeInfo(!c ? QTypeInfo.Scalar : QTypeInfo.Cscalar);
@@ -91,8 +91,8 @@ namespace Quasar.Compiler
                             // The result keeps the row flag of the left factor and the column flag
                             // of the right one; for a column times a row (Size1 and Size2) this
                             // gives both flags, that is a full matrix.
-                            var end_sizeflags = (a.sizeFlags & QTypeInfo.SizeFlags.Size1) | 
-                                                     (b.sizeFlags & QTypeInfo.SizeFlags.Size2);
+                            var end_sizeflags = (a.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim1) | 
+                                                     (b.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim2);
                             var szArrayA      = a.InferMatrixSize();
                             var szArrayB      = b.InferMatrixSize();
                             int[] szArrayEnd  = null;
@@ -114,7 +114,7 @@ namespace Quasar.Compiler
                             }
                             //we allow matrix times transposed vector
                             else if (szArrayA != null && b.max_dims == 1 && 
-                                szArrayA.Length == 2 && b.sizeFlags == QTypeInfo.SizeFlags.Size1)
+                                szArrayA.Length == 2 && b.sizeFlags == QTypeInfo.SizeFlags.NonSingletonDim1)
                             {
                                 // A known matrix times a Size1 vector gives a column of the
                                 // matrix's row count.
@@ -130,17 +130,17 @@ namespace Quasar.Compiler
                             {
                                 // The left vector has no known length, so only the result's flags
                                 // can be derived; szArrayEnd stays null and no size is recorded.
-                                if ((a.sizeFlags & QTypeInfo.SizeFlags.Size2) > 0)
+                                if ((a.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim2) > 0)
                                 {
                                     //promote transposed a
                                     end_sizeflags = szArrayB[1] != 1 ?
-                                        QTypeInfo.SizeFlags.Size2 : QTypeInfo.SizeFlags.Unspecified;
+                                        QTypeInfo.SizeFlags.NonSingletonDim2 : QTypeInfo.SizeFlags.None;
                                 }
                                 else
                                 {
                                     //promote nontransposed a
                                     end_sizeflags = szArrayB[1] != 1 ?
-                                        (QTypeInfo.SizeFlags.Size1 | QTypeInfo.SizeFlags.Size2) : QTypeInfo.SizeFlags.Size1;
+                                        (QTypeInfo.SizeFlags.NonSingletonDim1 | QTypeInfo.SizeFlags.NonSingletonDim2) : QTypeInfo.SizeFlags.NonSingletonDim1;
                                 }
                                 szArrayEnd = null;
                             }
@@ -151,14 +151,14 @@ namespace Quasar.Compiler
                                 //handle trailing 1's
                                 if (szArrayEnd.Count(sz => sz != 1) == 1)
                                 {
-                                    end_sizeflags = szArrayEnd[0] <= 1 ? QTypeInfo.SizeFlags.Size2 : QTypeInfo.SizeFlags.Size1;
+                                    end_sizeflags = szArrayEnd[0] <= 1 ? QTypeInfo.SizeFlags.NonSingletonDim2 : QTypeInfo.SizeFlags.NonSingletonDim1;
                                     maybeResultLength = CoreUtils.Prod(szArrayEnd);
                                     szArrayEnd    = null;
                                 }
                             }
 
                             //if both operands were scalars
-                            if (end_sizeflags == QTypeInfo.SizeFlags.Unspecified)
+                            if (end_sizeflags == QTypeInfo.SizeFlags.None)
                             {
                                 res_v = ValueFromTypeInfo(!c ? QTypeInfo.Scalar : QTypeInfo.Cscalar);
                             }

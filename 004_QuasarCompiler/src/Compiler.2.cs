@@ -428,7 +428,7 @@ namespace Quasar.Compiler
 
         private static bool TypeCanBeNarrowed(QTypeInfo declType, QTypeInfo inferredType)
         {
-            return (Utils.IsVector(declType) && declType.typeLength == null && Utils.IsVector(inferredType) && inferredType.typeLength != null) ||
+            return (Utils_II.IsVector(declType) && declType.typeLength == null && Utils_II.IsVector(inferredType) && inferredType.typeLength != null) ||
                    (Utils_II.IsMatrixType(declType) && declType.InferMatrixSize() == null && Utils_II.IsMatrixType(inferredType) && inferredType.InferMatrixSize() != null);
         }
 
@@ -441,7 +441,7 @@ namespace Quasar.Compiler
 
         private bool EqualTypesIgnoreModifiers(QTypeInfo aType, QTypeInfo bType, AccessModifiers ignoredModifiers)
         {
-            return Utils.RemoveAccessModifier(aType, ignoredModifiers).Equals(Utils.RemoveAccessModifier(bType, ignoredModifiers));
+            return Utils_II.RemoveAccessModifier(aType, ignoredModifiers).Equals(Utils_II.RemoveAccessModifier(bType, ignoredModifiers));
         }
 
         private static bool IsComplex(QValue b)

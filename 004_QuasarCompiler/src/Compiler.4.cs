@@ -216,13 +216,13 @@ namespace Quasar.Compiler
             {
                 switch (settings.computationPreference)
                 {
-                    case ComputationPreference.CPUOnly: settings.PlatformTarget = PlatformTargets.CPU; break;
-                    case ComputationPreference.CUDA: settings.PlatformTarget = PlatformTargets.CPU | PlatformTargets.NVidia_CUDA; break;
+                    case ComputationPreference.CPU: settings.PlatformTarget = PlatformTargets.CPU; break;
+                    case ComputationPreference.GPU: settings.PlatformTarget = PlatformTargets.CPU | PlatformTargets.NVidia_CUDA; break;
                     case ComputationPreference.GenericCPU_CUDA_OpenCL: settings.PlatformTarget = PlatformTargets.CPU | PlatformTargets.OpenCL; break;
                 }
 
                 /* default configuration all enabled targets */
-                if (settings.computationPreference == ComputationPreference.CUDA)
+                if (settings.computationPreference == ComputationPreference.GPU)
                 {
                     if (settings.CUDABackEnd == CUDABackEndCompiler.NVidiaC ||
                         settings.CUDABackEnd == CUDABackEndCompiler.NVidiaRTC)
@@ -241,7 +241,7 @@ namespace Quasar.Compiler
                 {
                     tmp_kernelGenerators.Add(new LLVMKernelFunctionGen(program, settings, LLVMTarget.Generic_OpenCL, stdOut));
                 }
-                if (settings.computationPreference == ComputationPreference.CUDA &&
+                if (settings.computationPreference == ComputationPreference.GPU &&
                    settings.CUDABackEnd == CUDABackEndCompiler.LLVM)
                 {
                     tmp_kernelGenerators.Add(new LLVMKernelFunctionGen(program, settings, LLVMTarget.NVidia_CUDA, stdOut));

@@ -30,7 +30,7 @@ namespace Quasar.Compiler
         {
             switch((((InstructionNodes.Keyword)ins).keyword))
             {
-                case KeywordTypes.DEFINE_FUCN:
+                case KeywordTypes.KW_FUNCTION:
                 {
                     var fn_node = ((InstructionNodes.Function)ins);
                     var fn_expr = ((Quasar.Compiler.Expressions.PostFixExpression)fn_node.Expr);
@@ -670,8 +670,7 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
-                case KeywordTypes.EMIT_PTX:
-                case KeywordTypes.EMIT_LLVM:
+                case KeywordTypes.KW_NOP:
                 break;
 
                 ////////////////////////////////////////////////////////////////////
@@ -763,8 +762,6 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
-                case KeywordTypes.EMIT_PTX_NATIVE:
-                case KeywordTypes.EMIT_NATIVE:
                 {
                     var keyword_node = ((InstructionNodes.Keyword)ins);
                     var keyword_expr = (Expressions.PostFixExpression)ins.Expr;
@@ -803,7 +800,6 @@ namespace Quasar.Compiler
                 ////////////////////////////////////////////////////////////////////
                 // these can be skipped since they have no relevance to the compile-time CPU/meta code execution
 
-                case KeywordTypes.EMIT_CUDA:
                 break;
 
                 case KeywordTypes.KW_SYNCTHREADS:

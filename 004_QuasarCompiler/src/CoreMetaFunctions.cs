@@ -15,6 +15,7 @@ using System.Diagnostics;
 using Quasar.TypeSystem;
 using Quasar.Compiler.CodeFactory;
 using static Quasar.Computations.CoreUtils;
+using static Quasar.Compiler.Compiler;
 using Quasar.Interpreter;
 using SValue = Quasar.Computations.QValue;
 using STypeInfo = Quasar.TypeSystem.QTypeInfo;
@@ -272,7 +273,7 @@ namespace Quasar.Compiler
 			ExpressionTreeNode	left		=	match.assignments["x"];
 			ExpressionTreeNode	right		=	match.assignments["y"];
 
-			if (left.symbol.IsOperator(Operators.Greaterthan))
+			if (left.symbol.IsOperator(OperatorTypes.OP_GREATER))
 			{
 				// The search expression is deep-copied because FindMatches attaches its own
 				// variable dictionary to it. The replacement is used as is.
@@ -1067,7 +1068,7 @@ namespace Quasar.Compiler
 				{
 					// cannot do regular assigns, the compiler has the tendency to mix up the types so
 					// we get `double = function_ptr`
-					if (node.parent.symbol.IsOperator(Operators.Greaterthan) || node.parent.symbol.IsOperator(Operators.Range))
+					if (node.parent.symbol.IsOperator(OperatorTypes.OP_GREATER) || node.parent.symbol.IsOperator(OperatorTypes.OP_DOTDOT))
 						if (object.ReferenceEquals(node.parent.children[0],node))
 							return false;
 				}
@@ -1362,13 +1363,13 @@ namespace Quasar.Compiler
 					LocateVariableByNode(newContext, expr.children[0], out vinfo);
 				}
 				else if (((expr.symbol.IsComparisonOperator()) && expr.children[0].symbol.type == SymbolTypes.Variable)
-					 || (expr.symbol.IsOperator(Operators.Not)
+					 || (expr.symbol.IsOperator(OperatorTypes.OP_INVERT)
 						&& expr.children[0].symbol.IsComparisonOperator() && expr.children[0].children[0].symbol.type == SymbolTypes.Variable)
 				)
 				{
 					ExpressionTreeNode	left, right;
 
-					if (expr.symbol.IsOperator(Operators.Not))
+					if (expr.symbol.IsOperator(OperatorTypes.OP_INVERT))
 					{
 						left	=	expr.children[0].children[0];
 						right	=	expr.children[0].children[1];
@@ -1421,7 +1422,7 @@ namespace Quasar.Compiler
 
 					// Only equalities become substitutions. Other comparisons, including negated
 					// ones, remain as assertions.
-					if (expr.symbol.IsOperator(Operators.Equal))
+					if (expr.symbol.IsOperator(OperatorTypes.OP_EQUAL))
 					{
 						substitutions[left.symbol]	=	right;
 					}
@@ -1810,7 +1811,7 @@ namespace Quasar.Compiler
 
 					foreach (ExpressionTreeNode constraint in BooleanExpr.GetConjunctions(constraintSet))
 					{
-						if (constraint.symbol.IsOperator(Operators.Equal))
+						if (constraint.symbol.IsOperator(OperatorTypes.OP_EQUAL))
 						{
 							visitor(constraint.children[1]);
 						}
@@ -1871,7 +1872,7 @@ namespace Quasar.Compiler
 					node.symbol		=	new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(varDecl.variableName, newType.ToString()));
 					success			=	true;
 				}
-				else if (node.symbol.IsOperator(Operators.Lambda))
+				else if (node.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 				{
 					// Lambda parameters shadow substitutions, so they are removed from a copy
 					// before the body is substituted. The context and variable symbols are cloned,
@@ -2043,7 +2044,7 @@ namespace Quasar.Compiler
 			FunctionDescriptor	fd	=	null;
 			VariableInfo		varInfo	=	null;
 
-			if (functionNameNode.symbol.IsOperator(Operators.Lambda))
+			if (functionNameNode.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 			{
 				fd				=	LambdaExpressionNodeToFunctionDescriptor(functionNameNode, Compiler.Program);
 				fd.contextName	=	Compiler.GetContextName(0);
@@ -2138,7 +2139,7 @@ namespace Quasar.Compiler
 			FunctionDescriptor		fd				=	null;
 
 			SValue	value;
-			bool	kernelIsLambda	=	kernel.symbol.IsOperator(Operators.Lambda);
+			bool	kernelIsLambda	=	kernel.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART);
 
 			if (kernelIsLambda)
 			{
@@ -2510,7 +2511,7 @@ namespace Quasar.Compiler
 		/// </summary>
 		Context GetContext(ExpressionTreeNode functionNameNode)
 		{
-			if (functionNameNode.symbol.IsOperator(Operators.Lambda))
+			if (functionNameNode.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
 				return LocalContext;
 
 			string		name	=	(string) functionNameNode.symbol.value;
@@ -2598,7 +2599,7 @@ namespace Quasar.Compiler
 
 		static STypeInfo Unconst(STypeInfo type)
 		{
-			return Utils.RemoveAccessModifier(type, AccessModifiers.@const);
+			return Utils_II.RemoveAccessModifier(type, AccessModifiers.@const);
 		}
 
 		/// <summary>

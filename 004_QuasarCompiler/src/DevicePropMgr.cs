@@ -57,6 +57,16 @@ namespace Quasar.Compiler
         public BackEndCompilerOptionAttribute()
         {
         }
+
+        /// <summary>
+        /// The options of each compiler, e.g. [BackEndCompilerOption(gcc: "-msse2", clang: "-msse2", msvc: "/arch:SSE")].
+        /// </summary>
+        public BackEndCompilerOptionAttribute(string gcc = null, string clang = null, string msvc = null)
+        {
+            this.gcc = gcc;
+            this.clang = clang;
+            this.msvc = msvc;
+        }
     }
 
 

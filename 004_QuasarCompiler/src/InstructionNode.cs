@@ -235,7 +235,7 @@ namespace Quasar.Compiler
         /// </summary>
         public bool IsTerminator()
         {
-            return IsKeyword(KeywordTypes.KW_JMP);
+            return IsKeyword(KeywordTypes.KW_END);
         }
 
         public bool IsFunction()

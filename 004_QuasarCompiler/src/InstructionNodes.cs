@@ -1201,7 +1201,7 @@ namespace Quasar.Compiler
             protected InstructionNode exitJump;
 
             public TypeDef(LineNumberRange lineNumber, ExpressionTreeNode expr)
-                : base(lineNumber, KeywordTypes.KW_DEFINE)
+                : base(lineNumber, KeywordTypes.KW_TYPE)
             {
                 this.unoptimizedExpr = expr;
             }

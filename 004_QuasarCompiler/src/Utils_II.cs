@@ -382,6 +382,14 @@ namespace Quasar.Compiler
         }
 
         /// <summary>
+        /// True if all bits of flag are set in value (Enum.HasFlag).
+        /// </summary>
+        public static bool DefinedIn<T>(this T value, T flag) where T : struct, Enum
+        {
+            return value.HasFlag(flag);
+        }
+
+        /// <summary>
         /// Sets or clears the bits of flag in value.
         /// </summary>
         public static T SetFlag<T>(T value, T flag, bool set) where T : struct
@@ -512,10 +520,7 @@ namespace Quasar.Compiler
         /// </summary>
         public static T[] Append<T>(T[] array, T item)
         {
-            var result = new T[array.Length + 1];
-            Array.Copy(array, result, array.Length);
-            result[array.Length] = item;
-            return result;
+            return Utils.Append(array, item);
         }
 
         /// <summary>
@@ -678,6 +683,14 @@ namespace Quasar.Compiler
                 result = name + (separator ?? "_") + k;
             usedNames.Add(result);
             return result;
+        }
+
+        /// <summary>
+        /// string.Format with the format as the receiver.
+        /// </summary>
+        public static string Fmt(this string format, params object[] args)
+        {
+            return string.Format(format, args);
         }
 
         /// <summary>

@@ -25,14 +25,14 @@ namespace Quasar.HyperionEngine
                 // Short-circuit for a deferred right operand. When b is a double that already
                 // decides the result (true for OR, false for AND), the result is pushed and the
                 // handle is never evaluated.
-                if (a.type == QValue.Types.ObjectHandle) {
+                if (a.type == QValue.Types.QVT_LAZYEXPRESSION) {
                     if (op == OperatorTypes.OP_LOG_AND || op == OperatorTypes.OP_LOG_OR) {
-                        if (b.type == QValue.Types.Double) {
+                        if (b.type == QValue.Types.QVT_SCALAR) {
                             // Convert.ToBoolean treats any nonzero double as true. The result is
                             // therefore 1.0 for a true OR and 0.0 for a false AND, whatever a
                             // would have been.
                             if (Convert.ToBoolean(b.value) == (op == OperatorTypes.OP_LOG_OR)) {
-                                c.type = QValue.Types.Double;
+                                c.type = QValue.Types.QVT_SCALAR;
                                 c.value = (op == OperatorTypes.OP_LOG_OR) ? 1.0 : 0.0;
                                 stack.Push(c);
                                 b.Dispose(); a.Dispose();
@@ -65,7 +65,7 @@ namespace Quasar.HyperionEngine
                 switch (binary_op_lut[(int)b.type, (int)a.type]) {
                     case 1: { // double, double
                         double val1 = (double)b.value, val2 = (double)a.value;
-                        c.type = QValue.Types.Double;
+                        c.type = QValue.Types.QVT_SCALAR;
                         switch (op) {
                             case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
                             case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
@@ -93,7 +93,7 @@ namespace Quasar.HyperionEngine
                         // transfer. Everything else goes to default and the reduction engine.
                         if (val1.numel > threshold || IsManagedTransferNeeded(val1)) goto default;
                         double val2 = (double)a.value;
-                        c.type = QValue.Types.ComputationalMatrix;
+                        c.type = QValue.Types.QVT_MATRIX;
                         switch (op) {
                             #region binary-standard
                             case OperatorTypes.OP_ADD: c.value = CreateMatrix((Matrix)val1 + val2); break;
@@ -130,7 +130,7 @@ namespace Quasar.HyperionEngine
                         double val1 = (double)b.value;
                         HyMatrix val2 = (HyMatrix)a.value;
                         if (val2.numel > threshold || IsManagedTransferNeeded(val2)) goto default;
-                        c.type = QValue.Types.ComputationalMatrix;
+                        c.type = QValue.Types.QVT_MATRIX;
                         switch (op) {
                             #region binary-standard
                             case OperatorTypes.OP_ADD: c.value = CreateMatrix((Matrix)val2 + val1); break;
@@ -163,7 +163,7 @@ namespace Quasar.HyperionEngine
                         // one fails, the whole operation goes to default.
                         if (val1.numel > threshold || val2.numel > threshold || IsManagedTransferNeeded(val1) || IsManagedTransferNeeded(val2))
                             goto default;
-                        c.type = QValue.Types.ComputationalMatrix;
+                        c.type = QValue.Types.QVT_MATRIX;
                         switch (op) {
                             #region binary-standard
                             case OperatorTypes.OP_ADD: c.value = CreateMatrix((Matrix)val1 + (Matrix)val2); break;
@@ -195,7 +195,7 @@ namespace Quasar.HyperionEngine
 
                     case 5: { // complex, complex
                         Complex val1 = (Complex)b.value, val2 = (Complex)a.value;
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         switch (op) {
                             case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
                             case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
@@ -204,8 +204,8 @@ namespace Quasar.HyperionEngine
                             case OperatorTypes.OP_PW_POW: c.value = Math2.Pow(val1, val2); break;
                             // Equality on complex values produces a real 0/1 double, not a complex
                             // result, so the type is overwritten.
-                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.Double; c.value = (val1 == val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.Double; c.value = (val1 != val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.QVT_SCALAR; c.value = (val1 == val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.QVT_SCALAR; c.value = (val1 != val2) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         }
                         break;
@@ -213,7 +213,7 @@ namespace Quasar.HyperionEngine
 
                     case 9: { // complex, double
                         Complex val1 = (Complex)b.value; double val2 = (double)a.value;
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         switch (op) {
                             case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
                             case OperatorTypes.OP_SUB: c.value = val1 - val2; break;
@@ -222,8 +222,8 @@ namespace Quasar.HyperionEngine
                             // The double is wrapped in a Complex so that Math2.Pow gets two
                             // complex arguments.
                             case OperatorTypes.OP_PW_POW: c.value = Math2.Pow(val1, new Complex(val2)); break;
-                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.Double; c.value = (val1 == val2) ? 1.0 : 0.0; break;
-                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.Double; c.value = (val1 != val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.QVT_SCALAR; c.value = (val1 == val2) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.QVT_SCALAR; c.value = (val1 != val2) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         }
                         break;
@@ -231,7 +231,7 @@ namespace Quasar.HyperionEngine
 
                     case 10: { // double, complex
                         double val1 = (double)b.value; Complex val2 = (Complex)a.value;
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         switch (op) {
                             case OperatorTypes.OP_ADD: c.value = val2 + val1; break;
                             // The double stays on the left for Subtract, DotDivide and DotPower
@@ -241,8 +241,8 @@ namespace Quasar.HyperionEngine
                             case OperatorTypes.OP_PW_MULTIPLY: c.value = val2 * val1; break;
                             case OperatorTypes.OP_PW_DIVIDE: c.value = val1 / val2; break;
                             case OperatorTypes.OP_PW_POW: c.value = Math2.Pow(new Complex(val1), val2); break;
-                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.Double; c.value = (val2 == val1) ? 1.0 : 0.0; break;
-                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.Double; c.value = (val2 != val1) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_EQUAL: c.type = QValue.Types.QVT_SCALAR; c.value = (val2 == val1) ? 1.0 : 0.0; break;
+                            case OperatorTypes.OP_NOTEQUAL: c.type = QValue.Types.QVT_SCALAR; c.value = (val2 != val1) ? 1.0 : 0.0; break;
                             default: throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                         }
                         break;
@@ -272,7 +272,7 @@ namespace Quasar.HyperionEngine
 
                     case 18: { // string, string
                         string val1 = (string)b.value, val2 = (string)a.value;
-                        c.type = QValue.Types.String;
+                        c.type = QValue.Types.QVT_STRING;
                         switch (op) {
                             case OperatorTypes.OP_ADD: c.value = val1 + val2; break;
                             // Equal and Unequal replace c with a boolean QValue, so the String
@@ -303,9 +303,9 @@ namespace Quasar.HyperionEngine
                             default:
                                 // For other operators, b's type decides which object overload is
                                 // used. a is cast to the same object kind.
-                                if (b.type == QValue.Types.ClassInstance) {
+                                if (b.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                                     c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QObject)b.value, (QObject)a.value, op);
-                                } else if (b.type == QValue.Types.TypedClassInstance) {
+                                } else if (b.type == QValue.Types.QVT_TYPEDOBJECT) {
                                     c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QTypedObject)b.value,
                                     (QTypedObject)a.value, op);
                                 } else {
@@ -325,7 +325,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 23: {
-                        if (a.type == QValue.Types.ClassInstance) {
+                        if (a.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation(b, (QObject)a.value, op);
                         } else {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation(b, (QTypedObject)a.value, op);
@@ -334,7 +334,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 24: {
-                        if (b.type == QValue.Types.ClassInstance) {
+                        if (b.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QObject)b.value, a, op);
                         } else {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QTypedObject)b.value, a, op);
@@ -357,7 +357,7 @@ namespace Quasar.HyperionEngine
                             // raise an error instead, since their comparison was expected to be
                             // handled above.
                             case OperatorTypes.OP_EQUAL:
-                                if (b.type == QValue.Types.ComputationalMatrix && a.type == QValue.Types.ComputationalMatrix)
+                                if (b.type == QValue.Types.QVT_MATRIX && a.type == QValue.Types.QVT_MATRIX)
                                     throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                                 else {
                                     c = new QValue(false);
@@ -366,7 +366,7 @@ namespace Quasar.HyperionEngine
                             // The same rule applies to Unequal: unrelated types yield true, and
                             // two matrices raise an error.
                             case OperatorTypes.OP_NOTEQUAL:
-                                if (b.type == QValue.Types.ComputationalMatrix && a.type == QValue.Types.ComputationalMatrix)
+                                if (b.type == QValue.Types.QVT_MATRIX && a.type == QValue.Types.QVT_MATRIX)
                                     throw OperatorNotImplemented(op, b.TypeName, a.TypeName);
                                 else {
                                     c = new QValue(true);
@@ -392,7 +392,7 @@ namespace Quasar.HyperionEngine
 
                 switch (binary_op_lut[(int)b.type, (int)a.type]) {
                     case 1: { // (int)double * (int)double -> (int)double
-                        c.type = QValue.Types.Double;
+                        c.type = QValue.Types.QVT_SCALAR;
                         c.value = (double)b.value * (double)a.value;
                         break;
                     }
@@ -403,7 +403,7 @@ namespace Quasar.HyperionEngine
                         // work.
                         if (m1.numel > 512 || IsManagedTransferNeeded(m1)) goto default;
                         double val2 = (double)a.value;
-                        c.type = QValue.Types.ComputationalMatrix;
+                        c.type = QValue.Types.QVT_MATRIX;
                         c.value = CreateMatrix((Matrix)m1 * val2);
                         break;
                     }
@@ -412,7 +412,7 @@ namespace Quasar.HyperionEngine
                         double val1 = (double)b.value;
                         HyMatrix m2 = (HyMatrix)a.value;
                         if (m2.numel > 512 || IsManagedTransferNeeded(m2)) goto default;
-                        c.type = QValue.Types.ComputationalMatrix;
+                        c.type = QValue.Types.QVT_MATRIX;
                         c.value = CreateMatrix((Matrix)m2 * val1);
                         break;
                     }
@@ -429,24 +429,24 @@ namespace Quasar.HyperionEngine
                         // Matrix.multiply returns a QValue that may not be a matrix. Only a matrix
                         // result is wrapped into an engine matrix.
                         c = Matrix.multiply((Matrix)val1, (Matrix)val2);
-                        if (c.type == QValue.Types.ComputationalMatrix) c.value = CreateMatrix((Matrix)c.value);
+                        if (c.type == QValue.Types.QVT_MATRIX) c.value = CreateMatrix((Matrix)c.value);
                         break;
                     }
 
                     case 5: { // (int)complex * (int)complex -> (int)complex
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         c.value = (Complex)b.value * (Complex)a.value;
                         break;
                     }
 
                     case 9: {
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         c.value = (Complex)b.value * (double)a.value;
                         break;
                     }
 
                     case 10: {
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         // Operands are swapped here, which is valid because complex-by-real
                         // multiplication commutes.
                         c.value = (Complex)a.value * (double)b.value;
@@ -480,7 +480,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 23: {
-                        if (a.type == QValue.Types.ClassInstance) {
+                        if (a.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation(b, (QObject)a.value, op);
                         } else {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation(b, (QTypedObject)a.value, op);
@@ -488,7 +488,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 24: {
-                        if (b.type == QValue.Types.ClassInstance) {
+                        if (b.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QObject)b.value, a, op);
                         } else {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QTypedObject)b.value, a, op);
@@ -513,7 +513,7 @@ namespace Quasar.HyperionEngine
                 QValue a = stack.PopValue(), b = stack.PopValue(), c = new QValue();
                 switch (binary_op_lut[(int)b.type, (int)a.type]) {
                     case 1: { // (int)double / (int)double -> (int)double
-                        c.type = QValue.Types.Double;
+                        c.type = QValue.Types.QVT_SCALAR;
                         c.value = (double)b.value / (double)a.value;
                         break;
                     }
@@ -527,25 +527,25 @@ namespace Quasar.HyperionEngine
                         // division below.
                         val2.BeginRead();
                         double val1 = (double)a.value;
-                        c.type = QValue.Types.ComputationalMatrix;
+                        c.type = QValue.Types.QVT_MATRIX;
                         c.value = CreateMatrix(val2 / val1);
                         break;
                     }
 
                     case 5: {
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         c.value = (Complex)b.value / (Complex)a.value;
                         break;
                     }
 
                     case 9: {
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         c.value = (Complex)b.value / (double)a.value;
                         break;
                     }
 
                     case 10: {
-                        c.type = QValue.Types.Complex;
+                        c.type = QValue.Types.QVT_COMPLEXSCALAR;
                         // The double stays on the left because division is not commutative. For
                         // example, 2 / (1+1i) = 1-1i.
                         c.value = (double)b.value / (Complex)a.value;
@@ -563,7 +563,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 23: {
-                        if (a.type == QValue.Types.ClassInstance) {
+                        if (a.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation(b, (QObject)a.value, op);
                         } else {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation(b, (QTypedObject)a.value, op);
@@ -571,7 +571,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 24: {
-                        if (b.type == QValue.Types.ClassInstance) {
+                        if (b.type == QValue.Types.QVT_UNTYPEDOBJECT) {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QObject)b.value, a, op);
                         } else {
                             c = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QTypedObject)b.value, a, op);
@@ -593,7 +593,7 @@ namespace Quasar.HyperionEngine
                 QValue a = stack.PopValue(), b = stack.PopValue(), c = new QValue();
                 switch (binary_op_lut[(int)b.type, (int)a.type]) {
                     case 1: { // (int)double ^ (int)double -> (int)double
-                        c.type = QValue.Types.Double;
+                        c.type = QValue.Types.QVT_SCALAR;
                         // Only real scalar powers are computed on the CPU. Math.Pow returns NaN
                         // for a negative base with a fractional exponent. Every other type pair
                         // goes to the reduction engine.
@@ -628,7 +628,7 @@ namespace Quasar.HyperionEngine
             else if (op == OperatorTypes.OP_NEGATE) {
                 QValue val = stack.PopValue(), res;
                 switch (val.type) {
-                    case QValue.Types.ComputationalMatrix: {
+                    case QValue.Types.QVT_MATRIX: {
                         Matrix m = (Matrix)val.value;
                         // Only matrices of at most 512 elements are negated on the CPU. Larger
                         // ones go to the reduction engine.
@@ -636,23 +636,23 @@ namespace Quasar.HyperionEngine
                         m.BeginRead();
                         res = (Matrix)CreateMatrix(-m); break;
                     }
-                    case QValue.Types.Double: {
+                    case QValue.Types.QVT_SCALAR: {
                         res = new QValue(-(double)val.value); break;
                     }
-                    case QValue.Types.Complex: {
+                    case QValue.Types.QVT_COMPLEXSCALAR: {
                         res = new QValue(-(Complex)val.value); break;
                     }
-                    case QValue.Types.Cell: {
+                    case QValue.Types.QVT_CELLMATRIX: {
                         // A cell is negated by computing 0 - x element by element through the
                         // recursive cell operation.
                         res = Quasar.Computations.CoreLibrary.RecursiveCellMatrixOperation((QValue)0, (Matrix)val, OperatorTypes.OP_SUB); break;
                     }
-                    case QValue.Types.ClassInstance: {
+                    case QValue.Types.QVT_UNTYPEDOBJECT: {
                         // An object is negated as 0 - x through its own Subtract operator, so it
                         // must support subtraction with a scalar on the left.
                         res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)0, (QObject)val.value, OperatorTypes.OP_SUB); break;
                     }
-                    case QValue.Types.TypedClassInstance: {
+                    case QValue.Types.QVT_TYPEDOBJECT: {
                         res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)0, (QTypedObject)val.value, OperatorTypes.OP_SUB); break;
                     }
                     default:
@@ -668,27 +668,27 @@ namespace Quasar.HyperionEngine
             else if (op == OperatorTypes.OP_INVERT) {
                 QValue val = stack.PopValue(), res;
                 switch (val.type) {
-                    case QValue.Types.ComputationalMatrix: {
+                    case QValue.Types.QVT_MATRIX: {
                         Matrix m = (Matrix)val.value;
                         if (m.numel > 512) goto default;
                         m.BeginRead();
                         res = (Matrix)CreateMatrix(!m); break;
                     }
-                    case QValue.Types.Double: {
+                    case QValue.Types.QVT_SCALAR: {
                         // Any nonzero double becomes 0 and zero becomes 1. The result is a boolean
                         // QValue.
                         res = new QValue(!val.ToBoolean()); break;
                     }
-                    case QValue.Types.Cell: {
+                    case QValue.Types.QVT_CELLMATRIX: {
                         // Logical NOT on a cell is computed as 1 XOR x for each element.
                         res = Quasar.Computations.CoreLibrary.RecursiveCellMatrixOperation((QValue)1, (Matrix)val, OperatorTypes.OP_LOG_XOR); break;
                     }
-                    case QValue.Types.ClassInstance: {
+                    case QValue.Types.QVT_UNTYPEDOBJECT: {
                         // Objects are negated logically as 1 XOR x, so the class must support
                         // LogicalXOR with a scalar on the left.
                         res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)1, (QObject)val.value, OperatorTypes.OP_LOG_XOR); break;
                     }
-                    case QValue.Types.TypedClassInstance: {
+                    case QValue.Types.QVT_TYPEDOBJECT: {
                         res = Quasar.Computations.CoreLibrary.RecursiveObjectOperation((QValue)1, (QTypedObject)val.value, OperatorTypes.OP_LOG_XOR); break;
                     }
                     default:
@@ -705,7 +705,7 @@ namespace Quasar.HyperionEngine
                 // Range construction. For dotdotdot the stack holds from, step and to, with to on top.
                 // For dotdot only from and to are popped, and the step is fixed at 1.0.
                 QValue to = stack.PopValue(), step = (op == OperatorTypes.OP_DOTDOTDOT) ? stack.PopValue() : new QValue(1.0), from = stack.PopValue(), res = new QValue();
-                if (from.type == QValue.Types.Double && to.type == QValue.Types.Double && step.type == QValue.Types.Double) {
+                if (from.type == QValue.Types.QVT_SCALAR && to.type == QValue.Types.QVT_SCALAR && step.type == QValue.Types.QVT_SCALAR) {
                     // The element count is computed as truncate((to - from) / step + 1). For
                     // example, from 1 to 10 with step 2 gives 9/2 + 1 = 5.5, so n = 5. A negative
                     // count becomes a negative n and takes the CPU path.
@@ -722,7 +722,7 @@ namespace Quasar.HyperionEngine
                     }
                     // Compute on CPU
                     Matrix m = Matrix.Seq(FltType, (double)from.value, (double)to.value, (double)step.value);
-                    res.type = QValue.Types.ComputationalMatrix;
+                    res.type = QValue.Types.QVT_MATRIX;
                     // The raw sequence data is wrapped in an engine matrix with the same
                     // dimensions. ElemMaxDims.None is passed for this wrapping.
                     res.value = new HyMatrix(this, FltType, m.raw, ElemMaxDims.None, m.dims);
@@ -739,7 +739,7 @@ namespace Quasar.HyperionEngine
                 // Both branches are popped unevaluated with Pop. Only the chosen one is evaluated,
                 // so the other branch's work is never done.
                 QValue arg2 = stack.Pop(), arg1 = stack.Pop(), condition = stack.PopValue();
-                if(condition.type == QValue.Types.Double) {
+                if(condition.type == QValue.Types.QVT_SCALAR) {
                     if (condition.ToBoolean()) {
                         // The unchosen branch and the condition are disposed before the chosen
                         // branch is evaluated and pushed.

@@ -49,7 +49,7 @@ namespace Quasar.HyperionEngine
                     if (arrItems[i].type != type) throw new ApplicationException("Matrix construction expects all items to have the same type!");
                 }
 
-                if (type == QValue.Types.Real)
+                if (type == QValue.Types.QVT_SCALAR)
                 {
                     if (FltType == typeof(float))
                     {
@@ -92,7 +92,7 @@ namespace Quasar.HyperionEngine
                         x = new HyMatrix(this, FltType, items, ElemMaxDims.None, new[] { 1, num_rows_cols });
                     }
                 }
-                else if (type == QValue.Types.Cplx)
+                else if (type == QValue.Types.QVT_COMPLEXSCALAR)
                 {
                     if (FltType == typeof(float))
                     {
@@ -119,7 +119,7 @@ namespace Quasar.HyperionEngine
                         throw new NotImplementedException();
                     }
                 }
-                else if (type == QValue.Types.ArrayMatrix || type == QValue.Types.Pointer)
+                else if (type == QValue.Types.QVT_MATRIX || type == QValue.Types.QVT_MATRIX)
                 {
                     HyMatrix[] items = new HyMatrix[num_rows_cols];
                     for (int i = 0; i < num_rows_cols; i++)
@@ -129,7 +129,7 @@ namespace Quasar.HyperionEngine
                     
                     x = HyMatrix.VertCat(items);
                 }
-                else if (type == QValue.Types.ArrayComplexMatrix)
+                else if (type == QValue.Types.QVT_COMPLEXMATRIX)
                 {
                     HyComplexMatrix[] items = new HyComplexMatrix[num_rows_cols];
                     for (int i = 0; i < num_rows_cols; i++)
@@ -139,7 +139,7 @@ namespace Quasar.HyperionEngine
 
                     x = HyComplexMatrix.VertCat(items);
                 }
-                else if (type == QValue.Types.Struct)
+                else if (type == QValue.Types.QVT_TYPEDOBJECT)
                 {
                     HyStruct s0 = (HyStruct)arrItems[0].value;
                     GetRawDelegate getRaw = s0.TypeInfo.GetTypedObjectInfo().getRaw;
@@ -184,18 +184,17 @@ namespace Quasar.HyperionEngine
             var arrItems = stack.PopValue(num_args);
 
             bool uniform = true;
-            var firstItemType = QValue.Types.Undefined;
+            var firstItemType = QValue.Types.QVT_VOID;
             int itemDims = 0;
             int maxItemDims = 0;
             for (var i = 0; i < arrItems.Length && uniform; i++)
             {
                 switch (arrItems[i].type)
                 {
-                    case QValue.Types.ArrayMatrix:
-                    case QValue.Types.Pointer:
+                    case QValue.Types.QVT_MATRIX:
                         itemDims = Math.Max(itemDims, ((Matrix)arrItems[i].value).numdims);
                         break;
-                    case QValue.Types.ArrayComplexMatrix:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         itemDims = Math.Max(itemDims, ((ComplexMatrix)arrItems[i].value).numdims);
                         break;
                 }
@@ -209,21 +208,20 @@ namespace Quasar.HyperionEngine
 
             HyMatrix cell;
 
-            if (uniform && (firstItemType != QValue.Types.Undefined && firstItemType != QValue.Types.NamedParam))
+            if (uniform && (firstItemType != QValue.Types.QVT_VOID && firstItemType != QValue.Types.QVT_NAMED_PARAM))
             {
                 var maxDims = new ElemMaxDims(maxItemDims);
 
                 Type rawElemType;
                 switch (firstItemType)
                 {
-                    case QValue.Types.Real: rawElemType = FltType; break;
-                    case QValue.Types.Cplx: rawElemType = ComplexFltType; break;
-                    case QValue.Types.ArrayMatrix:
-                    case QValue.Types.Pointer:
+                    case QValue.Types.QVT_SCALAR: rawElemType = FltType; break;
+                    case QValue.Types.QVT_COMPLEXSCALAR: rawElemType = ComplexFltType; break;
+                    case QValue.Types.QVT_MATRIX:
                         rawElemType = typeof(HyMatrix); break;
-                    case QValue.Types.ArrayComplexMatrix: rawElemType = typeof(HyComplexMatrix); break;
-                    case QValue.Types.LambdaExp: rawElemType = typeof(QLambdaExpression); break;
-                    case QValue.Types.Str: rawElemType = typeof(string); break;
+                    case QValue.Types.QVT_COMPLEXMATRIX: rawElemType = typeof(HyComplexMatrix); break;
+                    case QValue.Types.QVT_LAMBDAEXPRESSION: rawElemType = typeof(QLambdaExpression); break;
+                    case QValue.Types.QVT_STRING: rawElemType = typeof(string); break;
                     default:
                         stack.Push(new HyMatrix(this, typeof(QValue), arrItems, ElemMaxDims.None, new[] { 1, arrItems.Length }));
                         return;
@@ -232,7 +230,7 @@ namespace Quasar.HyperionEngine
                 var elems = GenericTypes.NewArray(rawElemType, arrItems.Length);
                 cell = new HyMatrix(this, rawElemType, elems, maxDims, new[] { 1, arrItems.Length });
             }
-            else if (uniform && firstItemType == QValue.Types.NamedParam)
+            else if (uniform && firstItemType == QValue.Types.QVT_NAMED_PARAM)
             {
                 QObject values = new QObject();
                 for (int i = 0; i < arrItems.Length; i++)
@@ -289,7 +287,7 @@ namespace Quasar.HyperionEngine
                     indices[0] = stack.Pop();
                     QValue idx = indices[0];
                     i_ind = new int[1];
-                    single_index = idx.type == QValue.Types.Real;
+                    single_index = idx.type == QValue.Types.QVT_SCALAR;
                     vector_index = false;
 
                     if (single_index)
@@ -298,12 +296,12 @@ namespace Quasar.HyperionEngine
                     }
                     else
                     {
-                        if (idx.type != QValue.Types.Undefined && idx.type != QValue.Types.ArrayMatrix)
+                        if (idx.type != QValue.Types.QVT_VOID && idx.type != QValue.Types.QVT_MATRIX)
                         {
                             throw new ApplicationException("Invalid array/matrix indexer!");
                         }
 
-                        if (idx.type == QValue.Types.ArrayMatrix && ((Matrix) idx.value).numdims == 1)
+                        if (idx.type == QValue.Types.QVT_MATRIX && ((Matrix) idx.value).numdims == 1)
                         {
                             vector_index = true;
                         }
@@ -316,7 +314,7 @@ namespace Quasar.HyperionEngine
                     QValue rows = indices[0];
                     QValue cols = indices[1];
                     i_ind = new int[2];
-                    single_index = rows.type == QValue.Types.Real && cols.type == QValue.Types.Real;
+                    single_index = rows.type == QValue.Types.QVT_SCALAR && cols.type == QValue.Types.QVT_SCALAR;
                     vector_index = false;
 
                     if (single_index)
@@ -325,8 +323,8 @@ namespace Quasar.HyperionEngine
                         i_ind[1] = cols.ToInt();
                     }
                     else if (
-                        (rows.type != QValue.Types.Undefined && rows.type != QValue.Types.ArrayMatrix && rows.type != QValue.Types.Real) || 
-                        (cols.type != QValue.Types.Undefined && cols.type != QValue.Types.ArrayMatrix && cols.type != QValue.Types.Real))
+                        (rows.type != QValue.Types.QVT_VOID && rows.type != QValue.Types.QVT_MATRIX && rows.type != QValue.Types.QVT_SCALAR) || 
+                        (cols.type != QValue.Types.QVT_VOID && cols.type != QValue.Types.QVT_MATRIX && cols.type != QValue.Types.QVT_SCALAR))
                     {
                         throw new ApplicationException("Invalid array/matrix indexer!");
                     }
@@ -343,13 +341,13 @@ namespace Quasar.HyperionEngine
 
                         switch (idx1.type)
                         {
-                            case QValue.Types.Undefined:
+                            case QValue.Types.QVT_VOID:
                                 single_index = false;
                                 break;
-                            case QValue.Types.Real:
+                            case QValue.Types.QVT_SCALAR:
                                 i_ind[p] = idx1.ToInt();
                                 break;
-                            case QValue.Types.ArrayMatrix:
+                            case QValue.Types.QVT_MATRIX:
                                 single_index = false;
                                 break;
                             default:
@@ -375,9 +373,9 @@ namespace Quasar.HyperionEngine
                 {
                     switch (boundsMode)
                     {
-                        case BoundaryAccessMode.Ignore:
+                        case BoundaryAccessMode.Zero:
                             return true;
-                        case BoundaryAccessMode.Throw:
+                        case BoundaryAccessMode.Default:
                             if (ind.Length > 1)
                             {
                                 throw new IndexOutOfRangeException(string.Format("Index {0} (with value {2}) out of range (0..{1})!", i + 1, d - 1, ind[i]));
@@ -397,13 +395,12 @@ namespace Quasar.HyperionEngine
         {
             switch (x.type)
             {
-                case QValue.Types.ArrayMatrix:
-                case QValue.Types.Pointer:
+                case QValue.Types.QVT_MATRIX:
                     HyMatrix matrix = (HyMatrix)x.value;
 
-                    if ((boundsMode != BoundaryAccessMode.Pass) && ProcessIndices(indices, matrix.dims, boundsMode))
+                    if ((boundsMode != BoundaryAccessMode.Unchecked) && ProcessIndices(indices, matrix.dims, boundsMode))
                     {
-                        if (matrix.IsElemRefCountable || boundsMode == BoundaryAccessMode.Throw)
+                        if (matrix.IsElemRefCountable || boundsMode == BoundaryAccessMode.Default)
                         {
                             throw new IndexOutOfRangeException(IndexOutOfRangeMessage);
                         }
@@ -421,12 +418,12 @@ namespace Quasar.HyperionEngine
                         default: return matrix.GetAt(indices);
                     }
                     
-                case QValue.Types.ArrayComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     HyComplexMatrix cmatrix = (HyComplexMatrix)x.value;
 
-                    if ((boundsMode != BoundaryAccessMode.Pass) && ProcessIndices(indices, cmatrix.dims, boundsMode))
+                    if ((boundsMode != BoundaryAccessMode.Unchecked) && ProcessIndices(indices, cmatrix.dims, boundsMode))
                     {
-                        if (boundsMode == BoundaryAccessMode.Throw)
+                        if (boundsMode == BoundaryAccessMode.Default)
                         {
                             throw new IndexOutOfRangeException(IndexOutOfRangeMessage);
                         }
@@ -468,12 +465,11 @@ namespace Quasar.HyperionEngine
         {
             switch (x.type)
             {
-                case QValue.Types.Pointer:
-                case QValue.Types.ArrayMatrix:
+                case QValue.Types.QVT_MATRIX:
                     HyMatrix matrix = (HyMatrix)x.value;
-                    if ((boundsMode != BoundaryAccessMode.Pass) && ProcessIndices(indices, matrix.dims, boundsMode))
+                    if ((boundsMode != BoundaryAccessMode.Unchecked) && ProcessIndices(indices, matrix.dims, boundsMode))
                     {
-                        if (boundsMode == BoundaryAccessMode.Throw)
+                        if (boundsMode == BoundaryAccessMode.Default)
                         {
                             throw new IndexOutOfRangeException(IndexOutOfRangeMessage);
                         }
@@ -483,8 +479,8 @@ namespace Quasar.HyperionEngine
                         }
                     }
 
-                    if (x.type == QValue.Types.ArrayMatrix && 
-                        val.type == QValue.Types.ArrayMatrix && 
+                    if (x.type == QValue.Types.QVT_MATRIX && 
+                        val.type == QValue.Types.QVT_MATRIX && 
                         ((Matrix)val.value).numel == 1)
                     {
                         ((Matrix)val.value).BeginRead();
@@ -500,12 +496,12 @@ namespace Quasar.HyperionEngine
                     }
                     break;
 
-                case  QValue.Types.ArrayComplexMatrix:
+                case  QValue.Types.QVT_COMPLEXMATRIX:
                     HyComplexMatrix cmatrix = (HyComplexMatrix)x.value;
 
-                    if ((boundsMode != BoundaryAccessMode.Pass) && ProcessIndices(indices, cmatrix.dims, boundsMode))
+                    if ((boundsMode != BoundaryAccessMode.Unchecked) && ProcessIndices(indices, cmatrix.dims, boundsMode))
                     {
-                        if (boundsMode == BoundaryAccessMode.Throw)
+                        if (boundsMode == BoundaryAccessMode.Default)
                         {
                             throw new IndexOutOfRangeException(IndexOutOfRangeMessage);
                         }
@@ -515,7 +511,7 @@ namespace Quasar.HyperionEngine
                         }
                     }
 
-                    if (val.type == QValue.Types.ArrayComplexMatrix && ((HyComplexMatrix)val.value).numel == 1)
+                    if (val.type == QValue.Types.QVT_COMPLEXMATRIX && ((HyComplexMatrix)val.value).numel == 1)
                     {
                         ((HyComplexMatrix)val.value).BeginRead();
                         val = ((HyComplexMatrix)val.value)[0];
@@ -595,20 +591,20 @@ namespace Quasar.HyperionEngine
                     throw new NotImplementedException();
             }
 
-            return matrixFactory.New(AllocationFlags.Default, items, new[] { 1, v.Length });
+            return matrixFactory.New(AllocationFlags.None, items, new[] { 1, v.Length });
         }
 
         private int[] ParseDims(QValue dims, int[] @default)
         {
             switch (dims.type)
             {
-                case QValue.Types.Real:
+                case QValue.Types.QVT_SCALAR:
                     int[] dims1 = @default;
                     dims1[1] = Convert.ToInt32(dims.value);
 
                     return dims1;
 
-                case QValue.Types.ArrayMatrix:
+                case QValue.Types.QVT_MATRIX:
                     Matrix matrix = (Matrix)dims.value;
                     if (matrix.numdims != 1 || matrix.numel < 1)
                     {
@@ -633,7 +629,7 @@ namespace Quasar.HyperionEngine
 
                     return dims3;
 
-                case QValue.Types.ArrayComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     ComplexMatrix cmatrix = (ComplexMatrix)dims.value;
                     if (cmatrix.numdims != 1 || cmatrix.numel < 1 || cmatrix.numel > 16) 
                     {
@@ -684,7 +680,7 @@ namespace Quasar.HyperionEngine
                     throw new NotImplementedException();
             }
 
-            return matrixFactory.New(AllocationFlags.Default, items, new[] { 1, 3 });
+            return matrixFactory.New(AllocationFlags.None, items, new[] { 1, 3 });
         }
         #endregion
     }

@@ -25,14 +25,14 @@ namespace Quasar.HyperionEngine
             // at most 256. Larger slices fall through to the runtime path below.
             if (GetSliceDims(indices) <= 256)
             {
-                if (x.type == QValue.Types.Matrix)
+                if (x.type == QValue.Types.QVT_MATRIX)
                 {
                     Matrix m = (Matrix)x.value;
                     Matrix r = null;
-                    Matrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Circular ? Matrix.BoundaryExtensionModes.Periodic : Matrix.BoundaryExtensionModes.Bounded;
+                    Matrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Zero ? Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.Default;
                     switch (mode)
                     {
-                        case Matrix.BoundaryExtensionModes.Bounded:
+                        case Matrix.BoundaryExtensionModes.Default:
                             switch (indices.Length)
                             {
                                 case 1:
@@ -41,7 +41,7 @@ namespace Quasar.HyperionEngine
                                     // 3-element index is instead read as one coordinate, e.g.
                                     // [1,2] reads m[1,2].
                                     if (m.dim1 == 1 || m.dim2 == 1)
-                                        r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Bounded);
+                                        r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Default);
                                     else if ((CoreLibrary.numel(indices[0])) == 2)
                                     {
                                         Matrix index = (Matrix)indices[0];
@@ -55,13 +55,13 @@ namespace Quasar.HyperionEngine
                                     else goto default;
                                     break;
                                 case 2:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Default);
                                     break;
                                 case 3:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Default);
                                     break;
                                 default:
-                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Default);
                                     break;
                             }
 
@@ -77,12 +77,12 @@ namespace Quasar.HyperionEngine
                                 foreach (QValue ind in indices)
                                     ind.Dispose();
                             }
-                        case Matrix.BoundaryExtensionModes.Periodic:
+                        case Matrix.BoundaryExtensionModes.Zero:
                             switch (indices.Length)
                             {
                                 case 1:
                                     if (m.dim1 == 1 || m.dim2 == 1)
-                                        r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Periodic);
+                                        r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Zero);
                                     else if ((CoreLibrary.numel(indices[0])) == 2)
                                     {
                                         Matrix index = (Matrix)indices[0];
@@ -97,13 +97,13 @@ namespace Quasar.HyperionEngine
 
                                     break;
                                 case 2:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Zero);
                                     break;
                                 case 3:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Zero);
                                     break;
                                 default:
-                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Zero);
                                     break;
                             }
 
@@ -118,20 +118,20 @@ namespace Quasar.HyperionEngine
                             }
                     }
                 }
-                else if (x.type == QValue.Types.ComplexMatrix)
+                else if (x.type == QValue.Types.QVT_COMPLEXMATRIX)
                 {
                     ComplexMatrix m = (ComplexMatrix)x.value;
                     ComplexMatrix r;
-                    ComplexMatrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Circular ? ComplexMatrix.BoundaryExtensionModes.Periodic : ComplexMatrix.BoundaryExtensionModes.Bounded;
+                    ComplexMatrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Zero ? ComplexMatrix.BoundaryExtensionModes.Zero : ComplexMatrix.BoundaryExtensionModes.Default;
 
                     switch (mode)
                     {
-                        case ComplexMatrix.BoundaryExtensionModes.Bounded:
+                        case ComplexMatrix.BoundaryExtensionModes.Default:
                             switch (indices.Length)
                             {
                                 case 1:
                                     if (m.dim1 == 1 || m.dim2 == 1)
-                                        r = m.GetSlice((Matrix)indices[0], ComplexMatrix.BoundaryExtensionModes.Bounded);
+                                        r = m.GetSlice((Matrix)indices[0], ComplexMatrix.BoundaryExtensionModes.Default);
                                     else if ((CoreLibrary.numel(indices[0])) == 2)
                                     {
                                         Matrix index = (Matrix)indices[0];
@@ -145,13 +145,13 @@ namespace Quasar.HyperionEngine
                                     else goto default;
                                     break;
                                 case 2:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], ComplexMatrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], ComplexMatrix.BoundaryExtensionModes.Default);
                                     break;
                                 case 3:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], ComplexMatrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], ComplexMatrix.BoundaryExtensionModes.Default);
                                     break;
                                 default:
-                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), ComplexMatrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), ComplexMatrix.BoundaryExtensionModes.Default);
                                     break;
                             }
 
@@ -164,12 +164,12 @@ namespace Quasar.HyperionEngine
                                 foreach (QValue ind in indices)
                                     ind.Dispose();
                             }
-                        case ComplexMatrix.BoundaryExtensionModes.Periodic:
+                        case ComplexMatrix.BoundaryExtensionModes.Zero:
                             switch (indices.Length)
                             {
                                 case 1:
                                     if (m.dim1 == 1 || m.dim2 == 1)
-                                        r = m.GetSlice((Matrix)indices[0], ComplexMatrix.BoundaryExtensionModes.Periodic);
+                                        r = m.GetSlice((Matrix)indices[0], ComplexMatrix.BoundaryExtensionModes.Zero);
                                     else if ((CoreLibrary.numel(indices[0])) == 2)
                                     {
                                         Matrix index = (Matrix)indices[0];
@@ -184,13 +184,13 @@ namespace Quasar.HyperionEngine
 
                                     break;
                                 case 2:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], ComplexMatrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], ComplexMatrix.BoundaryExtensionModes.Zero);
                                     break;
                                 case 3:
-                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], ComplexMatrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], ComplexMatrix.BoundaryExtensionModes.Zero);
                                     break;
                                 default:
-                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), ComplexMatrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), ComplexMatrix.BoundaryExtensionModes.Zero);
                                     break;
                             }
 
@@ -209,19 +209,19 @@ namespace Quasar.HyperionEngine
 
             // Object matrices are only handled here when their element type is CPU matrix objects,
             // and they go through GetAt rather than the indexer.
-            if (x.type == QValue.Types.CMatrix && ((Matrix)x.value).elemTypeId == MatrixElemTypeId.Group_CPU_MatrixObjects)
+            if (x.type == QValue.Types.QVT_CELLMATRIX && ((Matrix)x.value).elemTypeId == MatrixElemTypeId.Matrix)
             {
                 Matrix m = (Matrix)x.value;
                 Matrix r = null;
-                Matrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Circular ? Matrix.BoundaryExtensionModes.Periodic : Matrix.BoundaryExtensionModes.Bounded;
+                Matrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Zero ? Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.Default;
                 switch (mode)
                 {
-                    case Matrix.BoundaryExtensionModes.Bounded:
+                    case Matrix.BoundaryExtensionModes.Default:
                         switch (indices.Length)
                         {
                             case 1:
                                 if (m.dim1 == 1 || m.dim2 == 1)
-                                    r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Bounded);
+                                    r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Default);
                                 else if ((CoreLibrary.numel(indices[0])) == 2)
                                 {
                                     Matrix index = (Matrix)indices[0];
@@ -235,13 +235,13 @@ namespace Quasar.HyperionEngine
                                 else goto default;
                                 break;
                             case 2:
-                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Bounded);
+                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Default);
                                 break;
                             case 3:
-                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Bounded);
+                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Default);
                                 break;
                             default:
-                                r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Bounded);
+                                r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Default);
                                 break;
                         }
 
@@ -254,12 +254,12 @@ namespace Quasar.HyperionEngine
                             foreach (QValue ind in indices)
                                 ind.Dispose();
                         }
-                    case Matrix.BoundaryExtensionModes.Periodic:
+                    case Matrix.BoundaryExtensionModes.Zero:
                         switch (indices.Length)
                         {
                             case 1:
                                 if (m.dim1 == 1 || m.dim2 == 1)
-                                    r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Periodic);
+                                    r = m.GetSlice((Matrix)indices[0], Matrix.BoundaryExtensionModes.Zero);
                                 else if ((CoreLibrary.numel(indices[0])) == 2)
                                 {
                                     Matrix index = (Matrix)indices[0];
@@ -274,13 +274,13 @@ namespace Quasar.HyperionEngine
 
                                 break;
                             case 2:
-                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Periodic);
+                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], Matrix.BoundaryExtensionModes.Zero);
                                 break;
                             case 3:
-                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Periodic);
+                                r = m.GetSlice((Matrix)indices[0], (Matrix)indices[1], (Matrix)indices[2], Matrix.BoundaryExtensionModes.Zero);
                                 break;
                             default:
-                                r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Periodic);
+                                r = m.GetSlice(CoreUtils.Map<QValue, Matrix>(indices, delegate(QValue ind) { return (Matrix)ind; }), Matrix.BoundaryExtensionModes.Zero);
                                 break;
                         }
 
@@ -317,24 +317,79 @@ namespace Quasar.HyperionEngine
         {
             switch (x.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
                     // Both Matrix and CMatrix values are cast to HyMatrix here. Any other type
                     // reports no dimensions.
                     return ((HyMatrix)x.value).dims;
-                case QValue.Types.ComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     return ((HyComplexMatrix)x.value).dims;
                 default:
                     return new int[0];
             }
         }
+        /// <summary>
+        /// Turns the slice indices into index matrices, one per dimension: a void index selects
+        /// the whole dimension (0 .. dim-1), a scalar becomes a 1x1 matrix and a matrix is taken
+        /// as it is (with an extra reference, the caller disposes the result). With evaluate set,
+        /// indices that are not values yet are evaluated on the stack first. In the Default
+        /// bounds mode every index is checked against its dimension; a single index runs over
+        /// all elements.
+        /// </summary>
+        private QValue[] ParseIndices(QValue[] qv, int[] dims, BoundaryAccessMode boundsMode, bool evaluate)
+        {
+            QValue[] result = new QValue[qv.Length];
+            for (int i = 0; i < qv.Length; i++)
+            {
+                // A single index addresses all elements; index positions beyond the rank address
+                // a dimension of size 1.
+                int dim = qv.Length == 1 ? (dims.Length == 0 ? 1 : dims.Prod()) : (i < dims.Length ? dims[i] : 1);
+                QValue index = qv[i];
+                if (evaluate && index.type != QValue.Types.QVT_VOID && index.type != QValue.Types.QVT_SCALAR &&
+                    index.type != QValue.Types.QVT_MATRIX)
+                    index = stack.Evaluate(index);
+
+                Matrix indexMatrix;
+                switch (index.type)
+                {
+                    case QValue.Types.QVT_VOID:
+                        indexMatrix = Matrix.Seq(FltType, 0, dim - 1, 1);
+                        break;
+                    case QValue.Types.QVT_SCALAR:
+                        indexMatrix = Matrix.Seq(FltType, index.ToDouble(), index.ToDouble(), 1);
+                        break;
+                    case QValue.Types.QVT_MATRIX:
+                        ((HyMatrix)index.value).Addref();
+                        result[i] = index;
+                        indexMatrix = null;
+                        break;
+                    default:
+                        throw new InvalidOperationException("Index has invalid type!");
+                }
+                if (indexMatrix != null)
+                    result[i] = new QValue(QValue.Types.QVT_MATRIX, new HyMatrix(this, FltType, indexMatrix.raw, ElemMaxDims.None, indexMatrix.dims));
+
+                if (boundsMode == BoundaryAccessMode.Default)
+                {
+                    Matrix m = (Matrix)result[i].value;
+                    for (int k = 0; k < m.numel; k++)
+                    {
+                        double v = m[k];
+                        if (v < 0 || v >= dim)
+                            throw new IndexOutOfRangeException(IndexOutOfRangeMessage);
+                    }
+                }
+            }
+            return result;
+        }
+
         private static long GetSliceDims(QValue[] indices)
         {
             long r = 1;
             // Only Matrix-typed indices count toward the product, so scalar or other index kinds
             // add a factor of 1.
             foreach (QValue index in indices)
-                if (index.type == QValue.Types.Matrix)
+                if (index.type == QValue.Types.QVT_MATRIX)
                     r *= ((HyMatrix)index.value).numel;
             return r;
         }
@@ -346,16 +401,16 @@ namespace Quasar.HyperionEngine
 
             if (GetSliceDims(indices) <= 256)    
             {
-                if (m.type == QValue.Types.Matrix || m.type == QValue.Types.ComplexMatrix)
+                if (m.type == QValue.Types.QVT_MATRIX || m.type == QValue.Types.QVT_COMPLEXMATRIX)
                 {
                     bool success = false;
-                    if (m.type == QValue.Types.Matrix)
+                    if (m.type == QValue.Types.QVT_MATRIX)
                     {
                         Matrix mat = (Matrix)m.value;
-                        Matrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Circular ? Matrix.BoundaryExtensionModes.Periodic : Matrix.BoundaryExtensionModes.Bounded;
+                        Matrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Zero ? Matrix.BoundaryExtensionModes.Zero : Matrix.BoundaryExtensionModes.Default;
                         switch (val.type)
                         {
-                            case QValue.Types.Double:
+                            case QValue.Types.QVT_SCALAR:
                                 double constVal = (double)val.value;
                                 switch (indices.Length)
                                 {
@@ -399,7 +454,7 @@ namespace Quasar.HyperionEngine
                                 }
                                 success = true;
                                 break;
-                            case QValue.Types.Matrix:
+                            case QValue.Types.QVT_MATRIX:
                                 Matrix rhs = (Matrix)val.value;
                                 switch (indices.Length)
                                 {
@@ -420,19 +475,19 @@ namespace Quasar.HyperionEngine
                                 break;
                         }
                     }
-                    else if (m.type == QValue.Types.ComplexMatrix)
+                    else if (m.type == QValue.Types.QVT_COMPLEXMATRIX)
                     {
                         ComplexMatrix mat = (ComplexMatrix)m.value;
-                        ComplexMatrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Circular ? ComplexMatrix.BoundaryExtensionModes.Periodic : ComplexMatrix.BoundaryExtensionModes.Bounded;
+                        ComplexMatrix.BoundaryExtensionModes mode = boundsMode == BoundaryAccessMode.Zero ? ComplexMatrix.BoundaryExtensionModes.Zero : ComplexMatrix.BoundaryExtensionModes.Default;
                         switch (val.type)
                         {
-                            case QValue.Types.Double:
+                            case QValue.Types.QVT_SCALAR:
                                 // A real scalar is promoted to a complex scalar and then handled
                                 // like a complex constant.
                                 val = new QValue(new Complex((double)val.value));
                                 success = true;
-                                goto case QValue.Types.Complex;
-                            case QValue.Types.Complex:
+                                goto case QValue.Types.QVT_COMPLEXSCALAR;
+                            case QValue.Types.QVT_COMPLEXSCALAR:
                                 Complex constVal = (Complex)val.value;
                                 switch (indices.Length)
                                 {
@@ -464,7 +519,7 @@ namespace Quasar.HyperionEngine
                                 }
                                 success = true;
                                 break;
-                            case QValue.Types.ComplexMatrix:
+                            case QValue.Types.QVT_COMPLEXMATRIX:
                                 ComplexMatrix rhs = (ComplexMatrix)val.value;
                                 switch (indices.Length)
                                 {
@@ -528,15 +583,15 @@ namespace Quasar.HyperionEngine
 
             // Reference values are resolved by popping the stack. The values found this way are
             // owned here and disposed after use.
-            while (x.type == QValue.Types.Ref) { x = stack.Pop(); autoDispose = true; }
+            while (x.type == QValue.Types.QVT_MULTIVAR_REF) { x = stack.Pop(); autoDispose = true; }
 
             QValue r;
 
             switch (x.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.ComplexMatrix:
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
                     int ndims = (int)CoreLibrary.ndims(x);
                     // A single search index on a matrix with more than one dimension, holding no
                     // more elements than there are dimensions, is treated as one coordinate. For
@@ -554,7 +609,7 @@ namespace Quasar.HyperionEngine
                             r = ArrayGetSliceAt(x, qv_indices, boundsMode);
                     }
                     break;
-                case QValue.Types.String:
+                case QValue.Types.QVT_STRING:
                     if (areScalarIndices)
                         r = Interpreter.InterpreterAux.StringGetAt(this, x, boundsMode, scalarIndices);
                     else
@@ -597,13 +652,13 @@ namespace Quasar.HyperionEngine
             bool autoDispose = false;
             ExtractIndices(num_indices, out qv_indices, out scalarIndices, out areScalarIndices, out isSearchIndex);
 
-            while (x.type == QValue.Types.Ref) { x = stack.Pop(); autoDispose = true; }
+            while (x.type == QValue.Types.QVT_MULTIVAR_REF) { x = stack.Pop(); autoDispose = true; }
 
             switch (x.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.ComplexMatrix:
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
+                case QValue.Types.QVT_CELLMATRIX:
                     int ndims = (int)CoreLibrary.ndims(x);
                     if (isSearchIndex && ndims > 1 && ((Matrix)qv_indices[0].value).numel <= ndims)
                     {
@@ -892,8 +947,8 @@ namespace Quasar.HyperionEngine
 
         public void RegisterBuiltinFunction(BuiltinFunctionDescriptor fd)
         {
-            QLambdaExpression lambdaExpression = new QLambdaExpression(new FunctionDescriptor() { name = fd.name, builtinFunction = fd, flags = FunctionFlags.Internal, 
-                                                                                                  inArgs = new ArgumentDecl[]{}, declaring_module = "Quasar.Runtime.dll" }, fd.functor);
+            QLambdaExpression lambdaExpression = new QLambdaExpression(new FunctionDescriptor() { name = fd.name, builtinFunction = fd, flags = FunctionFlags.BuiltinFunction, 
+                                                                                                  inArgs = new ArgumentDecl[]{}, declaring_module = "Quasar.Runtime.dll" }, fd.functor, null);
 
 
 

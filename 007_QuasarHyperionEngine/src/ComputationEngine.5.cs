@@ -14,7 +14,6 @@ using Quasar.Computations.Runtime;
 using Quasar.Computations.Math;
 
 using Quasar.Profiler;
-using TypedObjectDef = Quasar.TypeSystem.ClassDef;
 
 using QValue = Quasar.Computations.QValue;
 
@@ -46,8 +45,7 @@ namespace Quasar.HyperionEngine
             var rv = stack.PopValue();
             switch (rv.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.Tensor:
+                case QValue.Types.QVT_MATRIX:
                     var matrix = (HyMatrix)rv.value;
                     if (matrix.numel != num_args)
                         throw new ApplicationException("Invalid number of variables for multi-assignment!");
@@ -60,7 +58,7 @@ namespace Quasar.HyperionEngine
                     }
                     matrix.Release();
                     break;
-                case QValue.Types.ComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     var cMatrix = (HyComplexMatrix)rv.value;
                     if (cMatrix.numel != num_args)
                         throw new ApplicationException("Invalid number of variables for multi-assignment!");
@@ -71,7 +69,7 @@ namespace Quasar.HyperionEngine
                     }
                     cMatrix.Release();
                     break;
-                case QValue.Types.MultiVarRef:
+                case QValue.Types.QVT_MULTIVAR_REF:
                     var refs = (QMultiVarRef)rv.value;
                     if (refs.refs.Length != num_args)
                         throw new ApplicationException("Invalid number of variables for multi-assignment!");
@@ -193,7 +191,7 @@ namespace Quasar.HyperionEngine
 
             return new ProfilerComputationUnit.Capabilities
             {
-                deviceType = capsProp.val.deviceType,
+                deviceType = (ProfilerComputationUnit.UnitTypes)capsProp.val.deviceType,
                 driverName = capsProp.val.driverName,
                 driverVersion = capsProp.val.driverVersion,
                 globalMemoryBytes = capsProp.val.globalMemoryBytes,
@@ -264,8 +262,8 @@ namespace Quasar.HyperionEngine
                     {
                         argsToReorder[j] = args[i];
                         modesToReorder[j] = 
-                            ((fd.inArgs[i].type.access_modifier & AccessModifierId.ReadOnly) == 0 ? ReadWriteModes.ReadWrite : ReadWriteModes.ReadOnly) |
-                            ((fd.inArgs[i].type.access_modifier & AccessModifierId.FunctionScope) == 0 ? ReadWriteModes.DontCacheWrite : 0);
+                            ((fd.inArgs[i].type.access_modifier & AccessModifiers.@const) == 0 ? ReadWriteModes.ReadWrite : ReadWriteModes.ReadOnly) |
+                            ((fd.inArgs[i].type.access_modifier & AccessModifiers.@static) == 0 ? ReadWriteModes.DontCacheWrite : 0);
                         j++;
                     }
                 
@@ -364,7 +362,7 @@ namespace Quasar.HyperionEngine
 
             switch (dims.type)
             {
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     var mat = (HyMatrix)dims.value;
                     int num = mat.dim2;
                     mat.BeginRead();
@@ -390,7 +388,7 @@ namespace Quasar.HyperionEngine
                         throw new InvalidOperationException("serial_do: the first argument should be a vector!");
                     break;
                 // A plain integer n is treated as a 1 x n x 1 range.
-                case QValue.Types.Int32:
+                case QValue.Types.QVT_SCALAR:
                     d1 = 1;
                     d2 = Convert.ToInt32(dims.value);
                     d3 = 1;
@@ -422,7 +420,7 @@ namespace Quasar.HyperionEngine
             }
 
             // make x the fastest changing dimension
-            if ((fd.flags & FunctionFlags.KernelDim0IsStride) > 0 && d2 == 1)
+            if ((fd.flags & FunctionFlags.RowVectorKernel) > 0 && d2 == 1)
             {
                 if (d1 > 1)
                 {
@@ -435,7 +433,7 @@ namespace Quasar.HyperionEngine
                     Math2.Swap(ref d3stride, ref d2stride);
                 }
             }
-            else if ((fd.flags & FunctionFlags.KernelDim2IsStride) > 0 && d1 == 1)
+            else if ((fd.flags & FunctionFlags.ColVectorKernel) > 0 && d1 == 1)
             {
                 Math2.Swap(ref d1, ref d3);
                 Math2.Swap(ref d1stride, ref d3stride);
@@ -491,29 +489,29 @@ namespace Quasar.HyperionEngine
                         QValue targetValue;
                         switch (fd.outArgs[outIdx].typeId)
                         {
-                            case KTypeId.Int32:
+                            case KTypeId.iscalar:
                                 targetValue = new QValue(0.0);
                                 break;
-                            case KTypeId.Double:
+                            case KTypeId.scalar:
                                 targetValue = new QValue(0.0);
                                 break;
-                            case KTypeId.Complex:
+                            case KTypeId.cscalar:
                                 targetValue = new QValue(new Complex());
                                 break;
                             case KTypeId.Bool:
                             case KTypeId.Float:
                             case KTypeId.UInt32:
                             case KTypeId.Char:
-                            case KTypeId.Object:
-                            case KTypeId.Struct:
+                            case KTypeId.@object:
+                            case KTypeId.typed_object:
                                 ++outIdx;
                                 continue;
-                            case KTypeId.RealMat:
-                            case KTypeId.IntMat:
+                            case KTypeId.vecX:
+                            case KTypeId.ivecX:
                                 var arrClass = fd.outArgs[outIdx].type.typeLength ?? 0;
                                 targetValue = new QValue(matrixFactory.ConstantMatrix(AllocationFlags.AutoDispose, runtimeSettings.TypeEnvironment.NativeScalarType, 0.0, 1, arrClass));
                                 break;
-                            case KTypeId.ComplexMat:
+                            case KTypeId.cvecX:
                                 var arrClassC = fd.outArgs[outIdx].type.typeLength ?? 0;
                                 targetValue = new QValue(matrixFactory.ConstantComplexMatrix(AllocationFlags.AutoDispose, runtimeSettings.TypeEnvironment.NativeComplexType, new Complex(), 1, arrClassC));
                                 break;
@@ -565,7 +563,7 @@ namespace Quasar.HyperionEngine
             var mempool = cpuDevPool;
             var fd = expr.functionDescriptor;
 
-            if ((fd.flags & FunctionFlags.UseDynamicSharedMemory) > 0)
+            if ((fd.flags & FunctionFlags.UseDynamicMemory) > 0)
                 @params.sharedMemSize = fd.sharedMemSize;
 
             int numArgsToSet = 4;

@@ -39,7 +39,7 @@ namespace Quasar.HyperionEngine
             bool bOffsets = false;
             switch (matA.type)
             {
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     HyMatrix A = (HyMatrix)(matA.value);
                     A.BeginRead();
                     float[] fdata = (float[])Quasar.Computations.Math.GenericTypes.Cast(A.raw, typeof(float));
@@ -78,7 +78,7 @@ namespace Quasar.HyperionEngine
                         throw new ArgumentException(String.Format("(parallel_do) The specification must be a {{columns}} row vector or a {{height, width}} matrix! (given: {0} dims)", A.numdims));
                     }
                     break; // matrix
-                case QValue.Types.Real:
+                case QValue.Types.QVT_SCALAR:
                     dims1 = 1;
                     dims2 = Convert.ToInt32(matA.value);
                     dims3 = 1;
@@ -105,7 +105,7 @@ namespace Quasar.HyperionEngine
             FunctionDescriptor kernelFn = kernelRef.functionDescriptor;
 
             // swap for IMT
-            if (kernelFn.flags.HasFlag(FunctionFlags.IMT_CPU) && dims2 == 1)
+            if (kernelFn.flags.HasFlag(FunctionFlags.RowVectorKernel) && dims2 == 1)
             {
                 if (dims1 > 1)
                 {
@@ -118,7 +118,7 @@ namespace Quasar.HyperionEngine
                     Math2.Swap(ref startOffs3, ref startOffs2);
                 }
             }
-            else if (kernelFn.flags.HasFlag(FunctionFlags.IMT_GPU) && dims1 == 1)
+            else if (kernelFn.flags.HasFlag(FunctionFlags.ColVectorKernel) && dims1 == 1)
             {
                 Math2.Swap(ref dims1, ref dims3);
                 Math2.Swap(ref startOffs1, ref startOffs3);
@@ -156,14 +156,14 @@ namespace Quasar.HyperionEngine
                 if (startOffs1 == 0)
                 {
                     // no thread position offsets given, compute default block shape
-                    BlockDimensioning.CalculateBlockShape(targetUnit, nativeMaxThreads, kernelFn.flags.HasFlag(FunctionFlags.IMT_CPU), kernelFn.ndims, dims1, dims2, dims3, out startOffs1, out startOffs2, out startOffs3);
+                    BlockDimensioning.CalculateBlockShape(targetUnit, nativeMaxThreads, kernelFn.flags.HasFlag(FunctionFlags.RowVectorKernel), kernelFn.ndims, dims1, dims2, dims3, out startOffs1, out startOffs2, out startOffs3);
 
                     if (IsGPU(targetUnit))
                     {
                         // On a GPU the chosen shape can be changed again here, and the range may
                         // be padded as well. When that happens the caller is told through
                         // bPrimeKernel to use the "__prime" kernel, which takes the true range.
-                        BlockDimensioning.SmallBlockSizeWorkaround(targetUnit, nativeMaxThreads, kernelFn.flags.HasFlag(FunctionFlags.IMT_CPU), !kernelFn.flags.HasFlag(FunctionFlags.NoGenericSizePrime), kernelFn.ndims, ref dims1, ref dims2, ref dims3, ref startOffs1, ref startOffs2, ref startOffs3, out bPrimeKernel);
+                        BlockDimensioning.SmallBlockSizeWorkaround(targetUnit, nativeMaxThreads, kernelFn.flags.HasFlag(FunctionFlags.RowVectorKernel), !kernelFn.flags.HasFlag(FunctionFlags.NoPrimeFunction), kernelFn.ndims, ref dims1, ref dims2, ref dims3, ref startOffs1, ref startOffs2, ref startOffs3, out bPrimeKernel);
 
                         if (bPrimeKernel)
                         {
@@ -261,7 +261,7 @@ namespace Quasar.HyperionEngine
                         {
                             // Kernels flagged NoGenericSizePrime keep the original kernel even
                             // after padding, so the extra threads run that kernel.
-                            if (!kernelFn.flags.HasFlag(FunctionFlags.NoGenericSizePrime))
+                            if (!kernelFn.flags.HasFlag(FunctionFlags.NoPrimeFunction))
                             {
                                 bPrimeKernel = true;
                                 kernelItem = FindKernel(device, kernelFn.declaring_module, kernelFn.symbol_name + "__prime", true);
@@ -271,7 +271,7 @@ namespace Quasar.HyperionEngine
                                 // specification is kept.
                                 if (!bOffsets)
                                 {
-                                    BlockDimensioning.CalculateBlockShape(targetUnit, nativeMaxThreads, kernelFn.flags.HasFlag(FunctionFlags.IMT_CPU), kernelFn.ndims, dims1, dims2, dims3, out startOffs1, out startOffs2, out startOffs3);
+                                    BlockDimensioning.CalculateBlockShape(targetUnit, nativeMaxThreads, kernelFn.flags.HasFlag(FunctionFlags.RowVectorKernel), kernelFn.ndims, dims1, dims2, dims3, out startOffs1, out startOffs2, out startOffs3);
                                 }
                             }
                         }
@@ -325,26 +325,26 @@ namespace Quasar.HyperionEngine
                         QValue clean;
                         switch (kernelFn.outArgs[i].typeId)
                         {
-                            case KTypeId.KFLOAT:
+                            case KTypeId.scalar:
                                 clean = new QValue(0.0);
                                 break;
 
-                            case KTypeId.KINT:
+                            case KTypeId.iscalar:
                                 clean = new QValue(0.0);
                                 break;
 
-                            case KTypeId.KCOMPLEX:
+                            case KTypeId.cscalar:
                                 clean = new QValue(default(Complex));
                                 break;
 
-                            case KTypeId.KARRAYFLOAT:
-                            case KTypeId.KARRAYINT:
+                            case KTypeId.vecX:
+                            case KTypeId.ivecX:
                                 // Arrays without a declared typeLength are reset to a matrix of
                                 // size 1x0.
                                 clean = new QValue(matrixFactory.ConstantMatrix(AllocationFlags.Dedicated | AllocationFlags.DirtyHost, runtimeSettings.TypeEnvironment.NativeScalarType, 0.0, new int[] { 1, kernelFn.outArgs[i].type.typeLength.HasValue ? kernelFn.outArgs[i].type.typeLength.Value : 0}));
                                 break;
 
-                            case KTypeId.KARRAYCOMPLEX:
+                            case KTypeId.cvecX:
                                 clean = new QValue(matrixFactory.ConstantComplexMatrix(AllocationFlags.Dedicated | AllocationFlags.DirtyHost, runtimeSettings.TypeEnvironment.NativeComplexType, new Complex(), new int[] { 1, kernelFn.outArgs[i].type.typeLength.HasValue ? kernelFn.outArgs[i].type.typeLength.Value : 0}));
                                 break;
 
@@ -393,7 +393,7 @@ namespace Quasar.HyperionEngine
             {
                 // pass shared memory allocation requirements
 
-                if (kf.flags.HasFlag(FunctionFlags.UsesSharedMemory))
+                if (kf.flags.HasFlag(FunctionFlags.UseSharedMemory))
                 {
                     @params.sharedMemSize = (int?)kf.sharedMemSize;
                 }
@@ -464,17 +464,17 @@ namespace Quasar.HyperionEngine
                             // Some mismatches are still accepted: a real matrix or struct passed
                             // as vec or float array, and a complex matrix passed as cvec or
                             // complex array. They are bound by the type-specific cases below.
-                            if (!((val.type == QValue.Types.Matrix && (kernelArgSpec.typeId == KTypeId.KVEC || kernelArgSpec.typeId == KTypeId.KARRAYFLOAT)) || (val.type == QValue.Types.Struct && kernelArgSpec.typeId == KTypeId.KVEC) || (val.type == QValue.Types.ComplexMatrix && (kernelArgSpec.typeId == KTypeId.KCVEC || kernelArgSpec.typeId == KTypeId.KARRAYCOMPLEX))))
+                            if (!((val.type == QValue.Types.QVT_MATRIX && (kernelArgSpec.typeId == KTypeId.vec || kernelArgSpec.typeId == KTypeId.vecX)) || (val.type == QValue.Types.QVT_TYPEDOBJECT && kernelArgSpec.typeId == KTypeId.vec) || (val.type == QValue.Types.QVT_COMPLEXMATRIX && (kernelArgSpec.typeId == KTypeId.cvec || kernelArgSpec.typeId == KTypeId.cvecX))))
                             {
                                 throw new ArgumentException(String.Format("(parallel_do) {0}: argument '{1}' should have type '{2}' (got: '{3}')!", kf.name, kernelArgSpec.name, kernelArgSpec.type.ToString(), val.TypeName));
                             }
                         }
 
-                        if (kernelArgSpec.typeId == KTypeId.KARRAYFLOAT || kernelArgSpec.typeId == KTypeId.KARRAYINT || kernelArgSpec.typeId == KTypeId.KARRAYCOMPLEX)
+                        if (kernelArgSpec.typeId == KTypeId.vecX || kernelArgSpec.typeId == KTypeId.ivecX || kernelArgSpec.typeId == KTypeId.cvecX)
                         {
                             // Implicit-constant arrays are passed as host data through raw_ptr, so
                             // the object is not pinned or transferred to the device.
-                            if (kernelArgSpec.type.access_modifier.HasFlag(AccessModifiers.ImplicitConstant))
+                            if (kernelArgSpec.type.access_modifier.HasFlag(AccessModifiers.@const))
                             {
                                 // direct referenece to the native object required. Drop the injection
                                 pinObj = null;
@@ -482,9 +482,9 @@ namespace Quasar.HyperionEngine
                         }
                     }
 
-                    if ((kernelArgSpec.type.access_modifier & (AccessModifiers.HwHint_TexLinear | AccessModifiers.HwHint_TexArray | AccessModifiers.HwHint_Surface)) > 0)
+                    if ((kernelArgSpec.type.access_modifier & (AccessModifiers.hwtex_linear | AccessModifiers.hwtex_nearest | AccessModifiers.HwHint_Surface)) > 0)
                     {
-                        if (val.type != QValue.Types.Matrix)
+                        if (val.type != QValue.Types.QVT_MATRIX)
                         {
                             throw new ArgumentException(String.Format("(parallel_do) {0}: argument '{1}' should be a vec/mat/cube in order to support hardware texture mapping!", kf.name, kernelArgSpec.name));
                         }
@@ -497,11 +497,11 @@ namespace Quasar.HyperionEngine
                             sourceDevice = texPool;
                             var matrix = (HyMatrix)pinObj;
 
-                            if ((kernelArgSpec.type.access_modifier & AccessModifiers.HwHint_TexArray) > 0)
+                            if ((kernelArgSpec.type.access_modifier & AccessModifiers.hwtex_nearest) > 0)
                             {
                                 matrix.numTextureChannels = 2;
                             }
-                            else if ((kernelArgSpec.type.access_modifier & AccessModifiers.HwHint_TexLinear) > 0)
+                            else if ((kernelArgSpec.type.access_modifier & AccessModifiers.hwtex_linear) > 0)
                             {
                                 matrix.numTextureChannels = 4;
                             }
@@ -512,11 +512,11 @@ namespace Quasar.HyperionEngine
                         }
                     }
                     
-                    if (pinObj != null && kernelArgSpec.typeId != KTypeId.KANY)
+                    if (pinObj != null && kernelArgSpec.typeId != KTypeId.@object)
                     {
                         pinObj.QueryMarshalSize(1, out long sz);
 
-                        Log(LogMsg.Scheduler, "Objref {0} size {1} mode {2}", pinObj.GetOid(), sz, kernelArgSpec.type.access_modifier & (AccessModifiers.OutputParam | AccessModifiers.ImplicitConstant));
+                        Log(LogMsg.Scheduler, "Objref {0} size {1} mode {2}", pinObj.GetOid(), sz, kernelArgSpec.type.access_modifier & (AccessModifiers.@out | AccessModifiers.@const));
 
                         if (!inFastMode)
                         {
@@ -529,7 +529,7 @@ namespace Quasar.HyperionEngine
                             if (pinObj.IsTransferNeeded(sourceDevice))
                             {
                                 // Output parameters pass true here, and plain inputs pass false.
-                                pinObj.TransferTo(sourceDevice, null, kernelArgSpec.type.access_modifier.HasFlag(AccessModifiers.OutputParam));
+                                pinObj.TransferTo(sourceDevice, null, kernelArgSpec.type.access_modifier.HasFlag(AccessModifiers.@out));
                             }
                             else if (!pinObj.MemResource.IsAllocated(sourceDevice.id_first))
                             {
@@ -538,7 +538,7 @@ namespace Quasar.HyperionEngine
 
                             // Unless the argument is implicit-constant, the device copy is marked
                             // dirty because the kernel may write to it.
-                            if ((kernelArgSpec.type.access_modifier & AccessModifiers.ImplicitConstant) == 0)
+                            if ((kernelArgSpec.type.access_modifier & AccessModifiers.@const) == 0)
                             {
                                 pinObj.MarkDirty(sourceDevice);
                             }
@@ -552,15 +552,15 @@ namespace Quasar.HyperionEngine
                     }
 
                     // pass constant memory pointers, if used.
-                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.HwHint_ConstMem) > 0)
+                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.hwconst) > 0)
                     {
                         @params.SetArgConstMem(kernelArgSpec.name, pinObj, sourceDevice);
                     }
 
                     switch (kernelArgSpec.typeId)
                     {
-                        case KTypeId.KFLOAT:
-                            if (val.type == QValue.Types.Real)
+                        case KTypeId.scalar:
+                            if (val.type == QValue.Types.QVT_SCALAR)
                             {
                                 @params.SetArg(pidx++, (double)val.value);
                             }
@@ -570,8 +570,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KINT:
-                            if (val.type == QValue.Types.Real)
+                        case KTypeId.iscalar:
+                            if (val.type == QValue.Types.QVT_SCALAR)
                             {
                                 if ((kernelArgSpec.type.flags & (TypeFlags.EmptyTypeMask)) == 0)
                                 {
@@ -592,8 +592,8 @@ namespace Quasar.HyperionEngine
 
                             break;
 
-                        case KTypeId.KCOMPLEX:
-                            if (val.type == QValue.Types.Complex)
+                        case KTypeId.cscalar:
+                            if (val.type == QValue.Types.QVT_COMPLEXSCALAR)
                             {
                                 @params.SetArg(pidx++, (Complex)val.value);
                             }
@@ -604,8 +604,8 @@ namespace Quasar.HyperionEngine
 
                             break;
 
-                        case KTypeId.KVEC:
-                            if (val.type == QValue.Types.Matrix || val.type == QValue.Types.Struct)
+                        case KTypeId.vec:
+                            if (val.type == QValue.Types.QVT_MATRIX || val.type == QValue.Types.QVT_TYPEDOBJECT)
                             {
                                 matIn = (HyMatrix)(val.value);
                                 // The dims array sent with each matrix has one entry for a vec,
@@ -619,8 +619,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KMAT:
-                            if (val.type == QValue.Types.Matrix || val.type == QValue.Types.Struct)
+                        case KTypeId.mat:
+                            if (val.type == QValue.Types.QVT_MATRIX || val.type == QValue.Types.QVT_TYPEDOBJECT)
                             {
                                 matIn = (HyMatrix)(val.value);
 
@@ -636,8 +636,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KCUBE: // temporary - should be arbitrary dims
-                            if (val.type == QValue.Types.Matrix || val.type == QValue.Types.Struct)
+                        case KTypeId.cube: // temporary - should be arbitrary dims
+                            if (val.type == QValue.Types.QVT_MATRIX || val.type == QValue.Types.QVT_TYPEDOBJECT)
                             {
                                 matIn = (HyMatrix)(val.value);
 
@@ -654,8 +654,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KTENSOR:
-                            if (val.type == QValue.Types.Matrix || val.type == QValue.Types.Struct)
+                        case KTypeId.ncube:
+                            if (val.type == QValue.Types.QVT_MATRIX || val.type == QValue.Types.QVT_TYPEDOBJECT)
                             {
 
                                 matIn = (HyMatrix)(val.value);
@@ -668,11 +668,11 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KARRAYFLOAT:
+                        case KTypeId.vecX:
                             {
                                 int vecLen = kernelArgSpec.type.typeLength.Value;
 
-                                if (val.type == QValue.Types.Matrix)
+                                if (val.type == QValue.Types.QVT_MATRIX)
                                 {
                                     matIn = val.value as HyMatrix;
 
@@ -687,7 +687,7 @@ namespace Quasar.HyperionEngine
                                     // Non-constant arrays are passed as a unified pointer for the
                                     // target pool. Constant arrays are read on the host and passed
                                     // according to their element type.
-                                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.ImplicitConstant) == 0)
+                                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.@const) == 0)
                                     {
                                         @params.SetArg(pidx++, matIn.GetUnifiedPointer(targetDevPool));
                                     }
@@ -697,13 +697,13 @@ namespace Quasar.HyperionEngine
 
                                         switch (matIn.elemTypeId)
                                         {
-                                            case MatrixElemTypeId.FLOAT:
+                                            case MatrixElemTypeId.Single:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<float>());
                                                 break;
-                                            case MatrixElemTypeId.HALF:
+                                            case MatrixElemTypeId.Half:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<HalfFloat>());
                                                 break;
-                                            case MatrixElemTypeId.DOUBLE:
+                                            case MatrixElemTypeId.Double:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<double>());
                                                 break;
                                         }
@@ -716,11 +716,11 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KARRAYINT:
+                        case KTypeId.ivecX:
                             {
                                 int vecLen = kernelArgSpec.type.typeLength.Value;
 
-                                if (val.type == QValue.Types.Matrix)
+                                if (val.type == QValue.Types.QVT_MATRIX)
                                 {
                                     matIn = val.value as HyMatrix;
 
@@ -729,7 +729,7 @@ namespace Quasar.HyperionEngine
                                         throw new ArgumentException(string.Format("Argument '{0}': vector length {1} does not match the specification {2}!", kernelArgSpec.name, matIn.numel, vecLen));
                                     }
 
-                                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.ImplicitConstant) == 0)
+                                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.@const) == 0)
                                     {
                                         @params.SetArg(pidx++, matIn.GetUnifiedPointer(targetDevPool));
                                     }
@@ -739,36 +739,36 @@ namespace Quasar.HyperionEngine
 
                                         switch (matIn.elemTypeId)
                                         {
-                                            case MatrixElemTypeId.FLOAT:
-                                            case MatrixElemTypeId.DOUBLE:
-                                            case MatrixElemTypeId.HALF:
+                                            case MatrixElemTypeId.Single:
+                                            case MatrixElemTypeId.Double:
+                                            case MatrixElemTypeId.Half:
                                                 // Floating-point element types are converted to a
                                                 // new int array, while integer element types are
                                                 // passed in their own width.
                                                 @params.SetArg(pidx++, (int[])GenericTypes.Cast(matIn.raw, typeof(int)));
                                                 break;
-                                            case MatrixElemTypeId.INT8:
+                                            case MatrixElemTypeId.Int8:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<sbyte>());
                                                 break;
-                                            case MatrixElemTypeId.UINT8:
+                                            case MatrixElemTypeId.UInt8:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<byte>());
                                                 break;
-                                            case MatrixElemTypeId.INT16:
+                                            case MatrixElemTypeId.Int16:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<short>());
                                                 break;
-                                            case MatrixElemTypeId.UINT16:
+                                            case MatrixElemTypeId.UInt16:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<ushort>());
                                                 break;
-                                            case MatrixElemTypeId.INT32:
+                                            case MatrixElemTypeId.Int32:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<int>());
                                                 break;
-                                            case MatrixElemTypeId.UINT32:
+                                            case MatrixElemTypeId.UInt32:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<uint>());
                                                 break;
-                                            case MatrixElemTypeId.INT64:
+                                            case MatrixElemTypeId.Int64:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<long>());
                                                 break;
-                                            case MatrixElemTypeId.UINT64:
+                                            case MatrixElemTypeId.UInt64:
                                                 @params.SetArg(pidx++, matIn.raw_ptr<ulong>());
                                                 break;
                                         }
@@ -782,8 +782,8 @@ namespace Quasar.HyperionEngine
 
                             break;
 
-                        case KTypeId.KCVEC:
-                            if (val.type == QValue.Types.ComplexMatrix)
+                        case KTypeId.cvec:
+                            if (val.type == QValue.Types.QVT_COMPLEXMATRIX)
                             {
                                 cMatIn = (HyComplexMatrix)(val.value);
                                 @params.SetArg(pidx++, new int[] { Math2.LongToInt(cMatIn.numel) }, cMatIn);
@@ -794,8 +794,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KCMAT:
-                            if (val.type == QValue.Types.ComplexMatrix)
+                        case KTypeId.cmat:
+                            if (val.type == QValue.Types.QVT_COMPLEXMATRIX)
                             {
                                 cMatIn = (HyComplexMatrix)(val.value);
 
@@ -812,8 +812,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KCCUBE: // temporary - should be arbitrary dims
-                            if (val.type == QValue.Types.ComplexMatrix)
+                        case KTypeId.ccube: // temporary - should be arbitrary dims
+                            if (val.type == QValue.Types.QVT_COMPLEXMATRIX)
                             {
                                 cMatIn = (HyComplexMatrix)(val.value);
 
@@ -830,8 +830,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KCTENSOR:
-                            if (val.type == QValue.Types.ComplexMatrix)
+                        case KTypeId.cncube:
+                            if (val.type == QValue.Types.QVT_COMPLEXMATRIX)
                             {                               
                                 cMatIn = (HyComplexMatrix)(val.value);
 
@@ -843,11 +843,11 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KARRAYCOMPLEX:
+                        case KTypeId.cvecX:
                             {
                                 int vecLen = kernelArgSpec.type.typeLength.Value;
 
-                                if (val.type == QValue.Types.ComplexMatrix)
+                                if (val.type == QValue.Types.QVT_COMPLEXMATRIX)
                                 {
                                     cMatIn = val.value as HyComplexMatrix;
 
@@ -856,18 +856,18 @@ namespace Quasar.HyperionEngine
                                         throw new ArgumentException(string.Format("Argument '{0}': vector length {1} does not match the specification {2}!", kernelArgSpec.name, cMatIn.numel, vecLen));
                                     }
 
-                                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.ImplicitConstant) == 0)
+                                    if ((kernelArgSpec.type.access_modifier & AccessModifiers.@const) == 0)
                                     {
                                         @params.SetArg(pidx++, cMatIn.GetUnifiedPointer(targetDevPool));
                                     }
                                     else
                                     {
                                         cMatIn.BeginRead();
-                                        if (cMatIn.elemTypeId == MatrixElemTypeId.FLOAT_COMPLEX)
+                                        if (cMatIn.elemTypeId == MatrixElemTypeId.SingleComplex)
                                         {
                                             @params.SetArg(pidx++, cMatIn.raw_ptr<FltComplex>());
                                         }
-                                        else if (cMatIn.elemTypeId == MatrixElemTypeId.DOUBLE_COMPLEX)
+                                        else if (cMatIn.elemTypeId == MatrixElemTypeId.DoubleComplex)
                                         {
                                             @params.SetArg(pidx++, cMatIn.raw_ptr<Complex>());
                                         }
@@ -886,8 +886,8 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KSTRUCT:
-                            if (val.type == QValue.Types.TypedStruct)
+                        case KTypeId.typed_object:
+                            if (val.type == QValue.Types.QVT_TYPEDOBJECT)
                             {
                                 HyStruct sIn = val.value as HyStruct;
 
@@ -919,7 +919,7 @@ namespace Quasar.HyperionEngine
                             }
                             break;
 
-                        case KTypeId.KLAMBDA:
+                        case KTypeId.lambda_expression:
                             QLambdaExpression lambdaRef = (QLambdaExpression)val.value;
                             FunctionDescriptor lambdaFn = lambdaRef.functionDescriptor;
                             // A lambda argument must have exactly the declared function type, and
@@ -937,7 +937,7 @@ namespace Quasar.HyperionEngine
                             @params.SetArg(pidx++, lambdaRef);
                             break;
 
-                        case KTypeId.KANY:
+                        case KTypeId.@object:
                             // KANY values are retained before binding and passed as the QValue
                             // itself, so they are not marshalled to the device.
                             val.Retain();

@@ -43,34 +43,34 @@ namespace Quasar.HyperionEngine
                 flags = flags,
                 realOp = realOp,
                 complexOp = complexOp,
-                functor = x =>
+                functor = (function_1arg)(x =>
                 {
                     QValue r = new QValue();
 
                     switch (x.type)
                     {
-                        case QValue.Types.Real:
-                            r.type = QValue.Types.Real;
+                        case QValue.Types.QVT_SCALAR:
+                            r.type = QValue.Types.QVT_SCALAR;
                             r.value = realFunc.func(realFunc.obj, realFunc.calc, (double)x.value);
                             break;
-                        case QValue.Types.Complex when complexOp != null:
+                        case QValue.Types.QVT_COMPLEXSCALAR when complexOp != null:
                             Complex c = (Complex)complexFunc.func(complexFunc.obj, complexFunc.calc, (Complex)x.value);
                             // The Complex flag decides whether the result stays complex. Without
                             // it, only the real part of the result is kept.
-                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.Complex : QValue.Types.Real;
+                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.QVT_COMPLEXSCALAR : QValue.Types.QVT_SCALAR;
                             r.value = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? (object)c : c.re;
                             break;
-                        case QValue.Types.CellMatrix:
+                        case QValue.Types.QVT_CELLMATRIX:
                             // Cell matrices and objects are handled element by element: the
                             // recursive helper calls this function again by name.
                             r = CoreLibrary.RecursiveCellMatrixOperation(() => FunctionCall(name, 1), name, x);
                             break;
-                        case QValue.Types.Object:
-                        case QValue.Types.Instance:
+                        case QValue.Types.QVT_TYPEDOBJECT:
+                        case QValue.Types.QVT_UNTYPEDOBJECT:
                             r = CoreLibrary.RecursiveObjectOperation(() => FunctionCall(name, 1), name, x);
                             break;
-                        case QValue.Types.Matrix:
-                            r.type = QValue.Types.Matrix;
+                        case QValue.Types.QVT_MATRIX:
+                            r.type = QValue.Types.QVT_MATRIX;
                             HyMatrix m = (HyMatrix)x.value;
                             // BeginRead is called before Map reads the matrix contents.
                             m.BeginRead();
@@ -78,8 +78,8 @@ namespace Quasar.HyperionEngine
                             // Otherwise it keeps the source element type.
                             r.value = CreateMatrix(m.Map(realOp, (flags & BuiltInFunctionResultFlags.IntegerResult) > 0 ? typeof(int) : m.elemType));
                             break;
-                        case QValue.Types.ComplexMatrix when complexOp != null:
-                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.ComplexMatrix : QValue.Types.Matrix;
+                        case QValue.Types.QVT_COMPLEXMATRIX when complexOp != null:
+                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.QVT_COMPLEXMATRIX : QValue.Types.QVT_MATRIX;
                             HyComplexMatrix cm = (HyComplexMatrix)x.value;
                             cm.BeginRead();
                             // Without the Complex flag, MapR produces a real matrix from the
@@ -91,7 +91,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     return r;
-                }
+                })
             };
 
             return res;
@@ -109,7 +109,7 @@ namespace Quasar.HyperionEngine
                 flags = flags,
                 realOp = realOp,
                 complexOp = complexOp,
-                functor = (x, w) =>
+                functor = (function_2args)((x, w) =>
                 {
                     QValue r = new QValue();
 
@@ -120,22 +120,22 @@ namespace Quasar.HyperionEngine
                     switch (binary_op_lut[(int)x.type, (int)w.type])
                     {
                         case 1:
-                            r.type = QValue.Types.Real;
+                            r.type = QValue.Types.QVT_SCALAR;
                             r.value = realFunc.func(realFunc.obj, realFunc.calc, (double)x.value, (double)w.value);
                             break;
                         case 2:
-                            r.type = QValue.Types.Matrix;
+                            r.type = QValue.Types.QVT_MATRIX;
                             // Unlike the other matrix cases, this one does not call BeginRead on x
                             // before mapping.
                             r.value = CreateMatrix(Matrix.binary_op((HyMatrix)x.value, (double)w.value, realOp));
                             break;
                         case 3:
-                            r.type = QValue.Types.Matrix;
+                            r.type = QValue.Types.QVT_MATRIX;
                             ((HyMatrix)w.value).BeginRead();
                             r.value = CreateMatrix(Matrix.binary_op((double)x.value, (HyMatrix)w.value, realOp));
                             break;
                         case 4:
-                            r.type = QValue.Types.Matrix;
+                            r.type = QValue.Types.QVT_MATRIX;
                             ((HyMatrix)x.value).BeginRead();
                             ((HyMatrix)w.value).BeginRead();
                             r.value = CreateMatrix(Matrix.binary_op((HyMatrix)x.value, (HyMatrix)w.value, realOp));
@@ -144,21 +144,21 @@ namespace Quasar.HyperionEngine
                         // guard fails and the pair falls through to the NotSupportedException.
                         case 5 when complexOp != null:
                             Complex c = (Complex)complexFunc.func(complexFunc.obj, complexFunc.calc, (Complex)x.value, (Complex)w.value);
-                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.Complex : QValue.Types.Real;
+                            r.type = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? QValue.Types.QVT_COMPLEXSCALAR : QValue.Types.QVT_SCALAR;
                             r.value = (flags & BuiltInFunctionResultFlags.ComplexResult) > 0 ? (object)c : c.re;
                             break;
                         case 6 when complexOp != null:
-                            r.type = QValue.Types.ComplexMatrix;
+                            r.type = QValue.Types.QVT_COMPLEXMATRIX;
                             ((HyComplexMatrix)x.value).BeginRead();
                             r.value = CreateMatrix(HyComplexMatrix.binary_op((HyComplexMatrix)x.value, (Complex)w.value, complexOp));
                             break;
                         case 7 when complexOp != null:
-                            r.type = QValue.Types.ComplexMatrix;
+                            r.type = QValue.Types.QVT_COMPLEXMATRIX;
                             ((HyComplexMatrix)w.value).BeginRead();
                             r.value = CreateMatrix(HyComplexMatrix.binary_op((Complex)x.value, (HyComplexMatrix)w.value, complexOp));
                             break;
                         case 8 when complexOp != null:
-                            r.type = QValue.Types.ComplexMatrix;
+                            r.type = QValue.Types.QVT_COMPLEXMATRIX;
                             ((HyComplexMatrix)x.value).BeginRead();
                             ((HyComplexMatrix)w.value).BeginRead();
                             r.value = CreateMatrix(HyComplexMatrix.binary_op((HyComplexMatrix)x.value, (HyComplexMatrix)w.value, complexOp));
@@ -178,7 +178,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     return r;
-                }
+                })
             };
 
             return res;
@@ -605,7 +605,7 @@ namespace Quasar.HyperionEngine
                     return max_block_size_helper(maximumThreadsPerBlock, args[0], new[] { 65535, 65535, 65535 });
                 case 2:
                     QValue requestedDims = args[1];
-                    if (args[0].type != QValue.Types.KernelFunction)
+                    if (args[0].type != QValue.Types.QVT_LAMBDAEXPRESSION)
                         throw new InvalidOperationException("max_block_size: kernel function expected!");
                     QLambdaExpression lambda = (QLambdaExpression)args[0].value;
                     if (!kernelLoadBalancer.GetKernelByPlatform(lambda.functionDescriptor, PlatformTargets.Default, out var kernel, out var unit))
@@ -667,7 +667,7 @@ namespace Quasar.HyperionEngine
             // args[1] is read before any count check, so calling this with fewer than two
             // arguments fails here.
             QValue requestedDims = args[1];
-            if (args[0].type != QValue.Types.KernelFunction)
+            if (args[0].type != QValue.Types.QVT_LAMBDAEXPRESSION)
                 throw new InvalidOperationException("opt_block_size: kernel function expected!");
             QLambdaExpression lambda = (QLambdaExpression)args[0].value;
             if (!kernelLoadBalancer.GetKernelByPlatform(lambda.functionDescriptor, PlatformTargets.Default, out var kernel, out var unit))
@@ -678,7 +678,7 @@ namespace Quasar.HyperionEngine
             int maximumThreadsPerBlock = (kernel.GetMaxThreadsPerBlock(unit) + 1);
             maximumThreadsPerBlock = Math2.PrevPow2(maximumThreadsPerBlock);
             int ndims = lambda.functionDescriptor.ndims;
-            bool isSharedMemoryKernel = lambda.functionDescriptor.flags.HasFlag(FunctionFlags.IsSharedMemoryKernel);
+            bool isSharedMemoryKernel = lambda.functionDescriptor.flags.HasFlag(FunctionFlags.UseSharedMemory);
 
             int[] requestedParsedDims = ParseDims(args[1], new[] { 1, 1, 1 });
             BlockDimensioning.CalculateBlockShape(unit, maximumThreadsPerBlock, isSharedMemoryKernel, ndims, requestedParsedDims[0], requestedParsedDims[1], requestedParsedDims[2], out int x, out int y, out int z);

@@ -36,7 +36,7 @@ namespace Quasar.HyperionEngine
     [Function(maxArguments = 3)]
     public QValue opt_block_cnt(params QValue[] args)
     {
-        if (args[0].type != QValue.Types.Function)
+        if (args[0].type != QValue.Types.QVT_LAMBDAEXPRESSION)
             throw new InvalidOperationException("(opt_block_cnt) parameter 1: kernel function expected!");
 
         var lambdaToken = (QLambdaExpression)args[0].value;
@@ -52,9 +52,9 @@ namespace Quasar.HyperionEngine
         int maxThreads = kernel.GetMaxThreadsPerBlock(unit) + 1;
         maxThreads = Math2.PrevPow2(maxThreads);
         int ndims = lambdaToken.functionDescriptor.ndims;
-        bool sharedMemUsedFlag = lambdaToken.functionDescriptor.flags.HasFlag(FunctionFlags.UsesShared);
-        bool synchronized = lambdaToken.functionDescriptor.flags.HasFlag(FunctionFlags.BlockSynchronized);  // uses __sync_threads() instruction
-        bool syncBlocks = lambdaToken.functionDescriptor.flags.HasFlag(FunctionFlags.GridSynchronized);
+        bool sharedMemUsedFlag = lambdaToken.functionDescriptor.flags.HasFlag(FunctionFlags.UseSharedMemory);
+        bool synchronized = lambdaToken.functionDescriptor.flags.HasFlag(FunctionFlags.UseSynchronization);  // uses __sync_threads() instruction
+        bool syncBlocks = lambdaToken.functionDescriptor.flags.HasFlag(FunctionFlags.UseRegularGridSynchronization);
         // Note: We know the maximum grid size along each dimension if 'ndims' dimensions are used (e.g., if 2 dims are used 
         //  we know the max grid size along the X and Y axes)
         //  However: This doesn't mean that we are using the maximum block size!
@@ -378,7 +378,7 @@ namespace Quasar.HyperionEngine
 
     public QValue fft1(QValue x, int dir)
     {
-        if (x.type == QValue.Types.Matrix)
+        if (x.type == QValue.Types.QVT_MATRIX)
         {
             HyComplexMatrix cy;
 
@@ -410,7 +410,7 @@ namespace Quasar.HyperionEngine
                 CoreUtils.Assign(ref x, CoreLibrary.complex(x));
             }
         }
-        if (x.type == QValue.Types.Complex)
+        if (x.type == QValue.Types.QVT_COMPLEXSCALAR)
         {
             HyComplexMatrix cy;
 
@@ -439,7 +439,7 @@ namespace Quasar.HyperionEngine
 
     public QValue fft2(QValue x, int dir)
     {
-        if (x.type == QValue.Types.Matrix)
+        if (x.type == QValue.Types.QVT_MATRIX)
         {
             HyMatrix ry;
             HyComplexMatrix cy;
@@ -464,7 +464,7 @@ namespace Quasar.HyperionEngine
                 return cy;
             }
         }
-        if (x.type == QValue.Types.Complex)
+        if (x.type == QValue.Types.QVT_COMPLEXSCALAR)
         {
             HyComplexMatrix cy;
 
@@ -490,7 +490,7 @@ namespace Quasar.HyperionEngine
 
     public QValue fft3(QValue x, int dir)
     {
-        if (x.type == QValue.Types.Matrix)
+        if (x.type == QValue.Types.QVT_MATRIX)
         {
             HyMatrix ry;
             HyComplexMatrix cy;
@@ -517,7 +517,7 @@ namespace Quasar.HyperionEngine
                 return cy;
             }
         }
-        if (x.type == QValue.Types.Complex)
+        if (x.type == QValue.Types.QVT_COMPLEXSCALAR)
         {
             HyComplexMatrix cy;
 
@@ -548,10 +548,10 @@ namespace Quasar.HyperionEngine
         {
             // Real inputs are returned as they are; only complex inputs undergo a complex-to-real
             // inverse transform.
-            case QValue.Types.Scalar:
-            case QValue.Types.Matrix:
+            case QValue.Types.QVT_SCALAR:
+            case QValue.Types.QVT_MATRIX:
                 return x;
-            case QValue.Types.Complex:
+            case QValue.Types.QVT_COMPLEXSCALAR:
                 var cx = (HyComplexMatrix)x.value;
                 var cy = new HyMatrix(this, FltType, null, ElemMaxDims.None, cx.dims);
 
@@ -574,10 +574,10 @@ namespace Quasar.HyperionEngine
     {
         switch (x.type)
         {
-            case QValue.Types.Scalar:
-            case QValue.Types.Matrix:
+            case QValue.Types.QVT_SCALAR:
+            case QValue.Types.QVT_MATRIX:
                 return x;
-            case QValue.Types.Complex:
+            case QValue.Types.QVT_COMPLEXSCALAR:
                 var cx = (HyComplexMatrix)x.value;
                 var cy = new HyMatrix(this, FltType, null, ElemMaxDims.None, cx.dims);
 
@@ -601,11 +601,11 @@ namespace Quasar.HyperionEngine
     {
         switch (x.type)
         {
-            case QValue.Types.Scalar:
-            case QValue.Types.Matrix:
+            case QValue.Types.QVT_SCALAR:
+            case QValue.Types.QVT_MATRIX:
                 return x;
 
-            case QValue.Types.Complex:
+            case QValue.Types.QVT_COMPLEXSCALAR:
 
                 var cx = (HyComplexMatrix)x.value;
                 var cy = new HyMatrix(this, FltType, null, ElemMaxDims.None, cx.dims);

@@ -189,11 +189,11 @@ namespace Quasar.HyperionEngine
 
         private void RRE_OnAddExternalFunction(string name, TypedMethodInfo methodInfo, ref QLambdaExpression lambda)
         {
-            if (methodInfo.flags.HasFlag(TypedMethodFlags.IsSynchronous))
+            if (methodInfo.flags.HasFlag(TypedMethodFlags.SupportsReorderedScheduling))
             {
                 QLambdaExpression oldLambda = lambda;
 
-                var indicesPinnable = Enumerable.Range(0, methodInfo.inArgs.Length).Where(index => methodInfo.inArgs[index].type.typeSpec == QValue.Types.matrix || methodInfo.inArgs[index].type.typeSpec == QValue.Types.complexMatrix).ToArray();
+                var indicesPinnable = Enumerable.Range(0, methodInfo.inArgs.Length).Where(index => methodInfo.inArgs[index].type.typeSpec == QValue.Types.QVT_MATRIX || methodInfo.inArgs[index].type.typeSpec == QValue.Types.QVT_COMPLEXMATRIX).ToArray();
                 var readWriteModes = indicesPinnable.Map(index => methodInfo.inArgs[index]).Map(arg => (ReadWriteModes)((((arg.type.access_modifier & Modifier.IN) != 0) ? ReadWriteModes.None : ReadWriteModes.Read) | (((arg.type.access_modifier & Modifier.OUT) != 0) ? ReadWriteModes.None : ReadWriteModes.Write)));
 
                 QLambdaDelegate lambdaDelegate = args =>
@@ -237,7 +237,7 @@ namespace Quasar.HyperionEngine
 
         private bool IsVecXResult(QValue[] qv_args)
         {
-            if (qv_args.Length == 1 && qv_args[0].type == QValue.Types.matrix)
+            if (qv_args.Length == 1 && qv_args[0].type == QValue.Types.QVT_MATRIX)
             {
                 var varg = (HyMatrix)qv_args[0].value;
                 return varg.Prod() <= VECX_THRESHOLD;
@@ -248,7 +248,7 @@ namespace Quasar.HyperionEngine
                 int prod = 1;
                 for (int i = 0; i < qv_args.Length; i++)
                 {
-                    if (qv_args[i].type == QValue.Types.int32)
+                    if (qv_args[i].type == QValue.Types.QVT_SCALAR)
                     {
                         prod *= qv_args[i].ToInt32();
                     }
@@ -263,11 +263,11 @@ namespace Quasar.HyperionEngine
             {
                 switch (qv_args[i].type)
                 {
-                    case QValue.Types.matrix:
+                    case QValue.Types.QVT_MATRIX:
                         HyMatrix hymtx = (HyMatrix)qv_args[i].value;
                         if (hymtx.numel > VECX_THRESHOLD || this.IsManagedTransferNeeded(hymtx)) return false;
                         break;
-                    case QValue.Types.complexMatrix:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         HyComplexMatrix hycmtx = (HyComplexMatrix)qv_args[i].value;
                         if (hycmtx.numel > VECX_THRESHOLD || this.IsManagedTransferNeeded(hycmtx)) return false;
                         break;
@@ -401,42 +401,42 @@ namespace Quasar.HyperionEngine
 
 			// Construct operator_times lookup table
 			this.binary_op_lut = new int[28, 28]; // number of qvalue types determines the table size
-			this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.int32] = 1;
-			this.binary_op_lut[(int)QValue.Types.matrix, (int)QValue.Types.int32] = 2;
-			this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.matrix] = 3;
-			this.binary_op_lut[(int)QValue.Types.matrix, (int)QValue.Types.matrix] = 4;
-			this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.complex] = 5;
-			this.binary_op_lut[(int)QValue.Types.complexMatrix, (int)QValue.Types.complex] = 6;
-			this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.complexMatrix] = 7;
-			this.binary_op_lut[(int)QValue.Types.complexMatrix, (int)QValue.Types.complexMatrix] = 8;
-			this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.int32] = 9;
-			this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.complex] = 10;
-			this.binary_op_lut[(int)QValue.Types.complexMatrix, (int)QValue.Types.int32] = 11;
-			this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.complexMatrix] = 12;
-			this.binary_op_lut[(int)QValue.Types.matrix, (int)QValue.Types.complex] = 13;
-			this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.matrix] = 14;
-			this.binary_op_lut[(int)QValue.Types.complexMatrix, (int)QValue.Types.matrix] = 15;
-			this.binary_op_lut[(int)QValue.Types.matrix, (int)QValue.Types.complexMatrix] = 16;
-			this.binary_op_lut[(int)QValue.Types.cube, (int)QValue.Types.cube] = 17;
-			this.binary_op_lut[(int)QValue.Types.@string, (int)QValue.Types.@string] = 18;
-			this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.cube] = 19;
-			this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.cube] = 19;
-			this.binary_op_lut[(int)QValue.Types.cube, (int)QValue.Types.int32] = 20;
-			this.binary_op_lut[(int)QValue.Types.cube, (int)QValue.Types.complex] = 20;
-			this.binary_op_lut[(int)QValue.Types.cube4, (int)QValue.Types.cube4] = 21;
-            this.binary_op_lut[(int)QValue.Types.cube4, (int)QValue.Types.complexCube] = 21;
-            this.binary_op_lut[(int)QValue.Types.complexCube, (int)QValue.Types.complexCube] = 21;
-            this.binary_op_lut[(int)QValue.Types.complexCube, (int)QValue.Types.cube4] = 21;
-            this.binary_op_lut[(int)QValue.Types.complexCube4, (int)QValue.Types.complexCube4] = 21;
-			this.binary_op_lut[(int)QValue.Types.cellArray, (int)QValue.Types.cellArray] = 22;
-			this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.complexCube] = 23;
-			this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.complexCube] = 23;
-            this.binary_op_lut[(int)QValue.Types.int32, (int)QValue.Types.complexCube4] = 23;
-            this.binary_op_lut[(int)QValue.Types.complex, (int)QValue.Types.complexCube4] = 23;
-            this.binary_op_lut[(int)QValue.Types.complexCube, (int)QValue.Types.int32] = 24;
-			this.binary_op_lut[(int)QValue.Types.complexCube, (int)QValue.Types.complex] = 24;
-            this.binary_op_lut[(int)QValue.Types.complexCube4, (int)QValue.Types.int32] = 24;
-            this.binary_op_lut[(int)QValue.Types.complexCube4, (int)QValue.Types.complex] = 24;
+			this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_SCALAR] = 1;
+			this.binary_op_lut[(int)QValue.Types.QVT_MATRIX, (int)QValue.Types.QVT_SCALAR] = 2;
+			this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_MATRIX] = 3;
+			this.binary_op_lut[(int)QValue.Types.QVT_MATRIX, (int)QValue.Types.QVT_MATRIX] = 4;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_COMPLEXSCALAR] = 5;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXMATRIX, (int)QValue.Types.QVT_COMPLEXSCALAR] = 6;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_COMPLEXMATRIX] = 7;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXMATRIX, (int)QValue.Types.QVT_COMPLEXMATRIX] = 8;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_SCALAR] = 9;
+			this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_COMPLEXSCALAR] = 10;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXMATRIX, (int)QValue.Types.QVT_SCALAR] = 11;
+			this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_COMPLEXMATRIX] = 12;
+			this.binary_op_lut[(int)QValue.Types.QVT_MATRIX, (int)QValue.Types.QVT_COMPLEXSCALAR] = 13;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_MATRIX] = 14;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXMATRIX, (int)QValue.Types.QVT_MATRIX] = 15;
+			this.binary_op_lut[(int)QValue.Types.QVT_MATRIX, (int)QValue.Types.QVT_COMPLEXMATRIX] = 16;
+			this.binary_op_lut[(int)QValue.Types.QVT_CELLMATRIX, (int)QValue.Types.QVT_CELLMATRIX] = 17;
+			this.binary_op_lut[(int)QValue.Types.QVT_STRING, (int)QValue.Types.QVT_STRING] = 18;
+			this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_CELLMATRIX] = 19;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_CELLMATRIX] = 19;
+			this.binary_op_lut[(int)QValue.Types.QVT_CELLMATRIX, (int)QValue.Types.QVT_SCALAR] = 20;
+			this.binary_op_lut[(int)QValue.Types.QVT_CELLMATRIX, (int)QValue.Types.QVT_COMPLEXSCALAR] = 20;
+			this.binary_op_lut[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_UNTYPEDOBJECT] = 21;
+            this.binary_op_lut[(int)QValue.Types.QVT_UNTYPEDOBJECT, (int)QValue.Types.QVT_TYPEDOBJECT] = 21;
+            this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_TYPEDOBJECT] = 21;
+            this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_UNTYPEDOBJECT] = 21;
+            this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_TYPEDOBJECT] = 21;
+			this.binary_op_lut[(int)QValue.Types.QVT_ENUMVALUE, (int)QValue.Types.QVT_ENUMVALUE] = 22;
+			this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_TYPEDOBJECT] = 23;
+			this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_TYPEDOBJECT] = 23;
+            this.binary_op_lut[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_TYPEDOBJECT] = 23;
+            this.binary_op_lut[(int)QValue.Types.QVT_COMPLEXSCALAR, (int)QValue.Types.QVT_TYPEDOBJECT] = 23;
+            this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_SCALAR] = 24;
+			this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_COMPLEXSCALAR] = 24;
+            this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_SCALAR] = 24;
+            this.binary_op_lut[(int)QValue.Types.QVT_TYPEDOBJECT, (int)QValue.Types.QVT_COMPLEXSCALAR] = 24;
 
             this.memoryMgrs = this.devices.SelectMany(device => device.GetMemoryManagers()).Distinct().ToArray();
             for (int i = 0; i < memoryMgrs.Length; i++)
@@ -503,7 +503,7 @@ namespace Quasar.HyperionEngine
 
             this.fftGateway = new FFTGateway(this, this.devices.Select(device => { PropertyVal<IFFTProvider> val = new PropertyVal<IFFTProvider>(); device.QueryProperty(DeviceProperties.SupportsFFTAccelerator, val); return val.val; }).Where(p => p != null).ToArray());
 
-            rre.Remove(new ExpressionTreeNode(new Symbol(SymbolTypes.variable, "shuffledims")) { children = new[] { new ExpressionTreeNode((QValue)0), new ExpressionTreeNode((QValue)0) } });
+            rre.Remove(new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, "shuffledims")) { children = new[] { new ExpressionTreeNode((QValue)0), new ExpressionTreeNode((QValue)0) } });
             
             RegisterBuiltinFunction("fft1", new function_1arg(fft1), 0);
             RegisterBuiltinFunction("fft2", new function_1arg(fft2), 0);

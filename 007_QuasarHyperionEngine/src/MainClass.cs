@@ -36,14 +36,14 @@ namespace Quasar.HyperionEngine
 			// Loads the module under the name "test1", which decl.declaring_module must match for
 			// the kernel lookup to succeed.
 			engine.LoadModule(null, @"..\..\Branches\OpenCL\test1.ptx",
-				"test1");
+				"test1", RegisterModuleFlags.RMF_NONE, null);
 
 			var data = new float[] { 1, 2, 3, 4 };
 			var data2 = new float[] { 2, 2, 1 };
 
-			var A = engine.MatrixFactory.New(AllocationFlags.Default, data, 2, 2);
-			var result = engine.MatrixFactory.Alloc(AllocationFlags.Default, typeof(float), 2, 2);
-			var B = engine.MatrixFactory.New(AllocationFlags.Default, data2, 1, 3);
+			var A = engine.MatrixFactory.New(AllocationFlags.None, data, 2, 2);
+			var result = engine.MatrixFactory.Alloc(AllocationFlags.None, typeof(float), 2, 2);
+			var B = engine.MatrixFactory.New(AllocationFlags.None, data2, 1, 3);
 
 			var decl = new Quasar.Computations.QLambdaExpression(new FunctionDescriptor
 			{
@@ -51,11 +51,11 @@ namespace Quasar.HyperionEngine
 				name = "my_kernel",
 				declaring_module = "test1",
 				inArgs = new ArgumentDecl[]{ 
-					new ArgumentDecl("x", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.Cube},
-					new ArgumentDecl("y", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.Cube},
-					new ArgumentDecl("alpha", Quasar.TypeSystem.QTypeInfo.Scalar){typeId = KTypeId.Float},
-					new ArgumentDecl("beta", Quasar.TypeSystem.QTypeInfo.Scalar){typeId = KTypeId.Float}}
-			});
+					new ArgumentDecl("x", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.cube},
+					new ArgumentDecl("y", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.cube},
+					new ArgumentDecl("alpha", Quasar.TypeSystem.QTypeInfo.Scalar){typeId = KTypeId.scalar},
+					new ArgumentDecl("beta", Quasar.TypeSystem.QTypeInfo.Scalar){typeId = KTypeId.scalar}}
+			}, null, null);
 
 			// Argument order follows this call: B, A, result, the scalars 2 and 1, with the kernel
 			// expression last.
@@ -81,14 +81,14 @@ namespace Quasar.HyperionEngine
 
 
 			var engine = new Quasar.HyperionEngine.ComputationEngine(rtSettings, new IComputationDevice[] { device });
-			engine.LoadModule(null, @"C:\Users\devuser\Programs\2011\Quasar\bin\x86\Intermediate\compact_core_ZZ71", "compact_core");
+			engine.LoadModule(null, @"C:\Users\devuser\Programs\2011\Quasar\bin\x86\Intermediate\compact_core_ZZ71", "compact_core", RegisterModuleFlags.RMF_NONE, null);
 
 			var data = new float[] { 1, 2, 3, 4 };
 			var data2 = new float[] { 1, 4, 1 };
 
-			var A = engine.MatrixFactory.New(AllocationFlags.Default, data, 1, 4);
-			var hyMat = engine.MatrixFactory.Alloc(AllocationFlags.Default, typeof(float), 1, 4);
-			var B = engine.MatrixFactory.New(AllocationFlags.Default, data2, 1, 3);
+			var A = engine.MatrixFactory.New(AllocationFlags.None, data, 1, 4);
+			var hyMat = engine.MatrixFactory.Alloc(AllocationFlags.None, typeof(float), 1, 4);
+			var B = engine.MatrixFactory.New(AllocationFlags.None, data2, 1, 3);
 
 			var decl = new Quasar.Computations.FunctionDescriptor()
 			{
@@ -96,12 +96,12 @@ namespace Quasar.HyperionEngine
 				name = "_opt__pw_multiply_scalar_cube_kernel",
 				declaring_module = "compact_core",
 				inArgs = new ArgumentDecl[]{
-					new ArgumentDecl("y", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.Cube},
-					new ArgumentDecl("a", Quasar.TypeSystem.QTypeInfo.Scalar){typeId = KTypeId.Float},
-					new ArgumentDecl("x", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.Cube}},
+					new ArgumentDecl("y", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.cube},
+					new ArgumentDecl("a", Quasar.TypeSystem.QTypeInfo.Scalar){typeId = KTypeId.scalar},
+					new ArgumentDecl("x", Quasar.TypeSystem.QTypeInfo.Cube){typeId = KTypeId.cube}},
 				outArgs = new ArgumentDecl[]{ }
 			};
-			var kernelExpr = new Quasar.Computations.QLambdaExpression(decl);
+			var kernelExpr = new Quasar.Computations.QLambdaExpression(decl, null, null);
 
 			var engineMod = engine.FindModule(device, "compact_core");
 			var kernel = engineMod.FindKernel(decl.symbol_name, true);

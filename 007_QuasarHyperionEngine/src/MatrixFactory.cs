@@ -39,17 +39,17 @@ namespace Quasar.HyperionEngine {
             // FollowGlobalTarget takes precedence over ForceGPU and ForceCPU. When it is set but
             // no global allocation parameters exist, the force flags are not consulted and the
             // result falls through to default.
-            if ((flags & AllocationFlags.FollowGlobalTarget) > 0)
+            if ((flags & AllocationFlags.ApplyUserAttributes) > 0)
             {
                 RuntimeControl.AllocationParams aparams = ((RuntimeControl)engine.RuntimeAPI).GetAllocationParams();
                 if (aparams != null)
                     return aparams.target;
             }
-            else if ((flags & AllocationFlags.ForceGPU) > 0)
+            else if ((flags & AllocationFlags.ForceGPUTarget) > 0)
             {
                 return RuntimeControl.Target.gpu;
             }
-            else if ((flags & AllocationFlags.ForceCPU) > 0)
+            else if ((flags & AllocationFlags.ForceCPUTarget) > 0)
             {
                 return RuntimeControl.Target.cpu;
             }
@@ -532,7 +532,7 @@ namespace Quasar.HyperionEngine {
             
             // The vector is always shaped 1 x n, so for dims {2, 3, 4, 5} the result is the row
             // vector [2 3 4 5].
-            return New(AllocationFlags.NoFlags, elems, 1, v.Length);
+            return New(AllocationFlags.None, elems, 1, v.Length);
         }
     }
 }

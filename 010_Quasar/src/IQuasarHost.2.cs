@@ -48,7 +48,12 @@ namespace Quasar
 
         KernelsInModule = 6,
 
-        SpeedOfLight = 7
+        SpeedOfLight = 7,
+
+        /// <summary>
+        /// Execution time profiling with the CUDA profiling tools (CUPTI events) when they are enabled.
+        /// </summary>
+        CUDA_KernelMetricProfiling = 8
     }
 
 #pragma warning disable 1591

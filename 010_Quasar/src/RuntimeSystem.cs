@@ -778,7 +778,7 @@ namespace Quasar
         public static void HandleMessageLoop(bool queued)
         {
             bool handled = false;
-            if (gtkInitialized == true && IsMainThread())
+            if (IsMainThread() && SupportsGTK())
             {
                 while (Gtk.Application.EventsPending())
                 {
@@ -819,7 +819,7 @@ namespace Quasar
         /// </summary>
         public static void Invoke(EventHandler handler)
         {
-            if (gtkInitialized == true && !IsMainThread())
+            if (!IsMainThread() && SupportsGTK())
                 Gtk.Application.Invoke(handler);
             else
                 handler(null, EventArgs.Empty);
@@ -858,7 +858,7 @@ namespace Quasar
         /// </summary>
         public static void WaitTillFinished()
         {
-            if (gtkInitialized != true || SilentMode)
+            if (SilentMode || !SupportsGTK())
                 return;
             while (true)
             {

@@ -89,7 +89,7 @@ namespace Quasar.Spectroscope
                 DisableLambdaToRegularConversion = true,
                 EnableIncrementalCompilation = true,
                 EnableQBinGeneration = false,
-                OptimizationLevel = OptimizationLevels.None,
+                OptimizationLevel = OptimizationLevels.Off,
             };
             this.compiler = new Compiler.Compiler(CompilerSettings, stdOut);
             this.compiler.Program.instructions = new Instruction[0];
@@ -132,18 +132,18 @@ namespace Quasar.Spectroscope
                 DisplayExpressionOptimizations = true,
                 DisableLambdaToRegularConversion = true,
                 EnableQBinGeneration = false,
-                OptimizationLevel = OptimizationLevels.None,
+                OptimizationLevel = OptimizationLevels.Off,
                 computationPreference = (computationDevice.target == ModuleTargets.CPU ?
                     RuntimeSystem.ComputationPreference.SingleThreaded :
-                    RuntimeSystem.ComputationPreference.Auto),
+                    RuntimeSystem.ComputationPreference.None),
                 KernelDynamicMemory = runtimeSettings.KernelDynamicMemory,
                 KernelDynamicMemoryMaxBlocksize = runtimeSettings.KernelDynamicMemoryMaxBlocksize
             };
 
-            if (computationDevice.target == ModuleTargets.HYP)
+            if (computationDevice.target == ModuleTargets.Hyperion)
             {
                 string deviceConfigFile = GetDeviceConfigFile(computationDevice);
-                CompilerSettings.RuntimeTarget = QuasarRuntimeTarget.QuasarService;
+                CompilerSettings.RuntimeTarget = QuasarRuntimeTarget.Quasar_1_1;
                 CompilerSettings.LoadFromXmlConfigFile(deviceConfigFile);
             }
 
@@ -162,7 +162,7 @@ namespace Quasar.Spectroscope
             InitPlatformTargets(CompilerSettings.computationPreference);
 
             IComputationEngine compEngine;
-            if (computationDevice.target == ModuleTargets.HYP)
+            if (computationDevice.target == ModuleTargets.Hyperion)
                 compEngine = CreateHyperionEngine(computationDevice, runtimeSettings);
             else
                 compEngine = RuntimeSystem.CreateComputationEngine(CompilerSettings.computationPreference, ref computationDevice, runtimeSettings);
@@ -266,13 +266,10 @@ namespace Quasar.Spectroscope
                 compiler.SynchronizeContext(interpreter.LocalContext);
                 compiler.ResetErrors();
 
-                // While a break is active (a nested session exists), the buffer is not compiled;
-                // the interpreter runs the program it already holds.
-                if (sessions.Count <= 1)
-                {
-                    compiler.CompileProgram(inputBuffer);
-                    inputBuffer.Clear();
-                }
+                // The line is compiled against the current local context, which during a break is
+                // the frame of the break, so typed code reads and changes that frame's variables.
+                compiler.CompileProgram(inputBuffer);
+                inputBuffer.Clear();
 
                 // Elevated access is enabled only for this run and is always disabled again in the
                 // finally block.
@@ -288,7 +285,7 @@ namespace Quasar.Spectroscope
                 {
                     QValue[] args = interpreter.Engine.EvaluationStack.PopValue(stackSize);
 
-                    if (!args.All(v => v.Equals(QValue.Empty) || v.type == QValue.Types.Reference))
+                    if (!args.All(v => v.Equals(QValue.Empty) || v.type == QValue.Types.QVT_VARIABLE_REF))
                     {
                         CoreLibrary.print(args.Interleave(new QValue(Environment.NewLine)).ToArray());
                     }
@@ -394,17 +391,17 @@ namespace Quasar.Spectroscope
                 case "s":
                 case "step":
                     if (args.Length == 1)
-                        Step(DirectInterpreter.StepModes.DbgStepOne);
+                        Step(DirectInterpreter.StepModes.StepInto);
                     else
                         Step(getFilenameQuoted(1));
                     break;
                 case "so":
                 case "stepover":
-                    Step(DirectInterpreter.StepModes.DbgStepOver);
+                    Step(DirectInterpreter.StepModes.StepOver);
                     break;
                 case "sx":
                 case "stepout":
-                    Step(DirectInterpreter.StepModes.DbgStepOut);
+                    Step(DirectInterpreter.StepModes.StepOut);
                     break;
                 case "l":
                 case "list":
@@ -433,10 +430,10 @@ namespace Quasar.Spectroscope
                     Reset();
                     break;
                 case "buildexe":
-                    BuildBinary(getFilenameQuoted(1), CodeGeneratorTarget.NetAssembly);
+                    BuildBinary(getFilenameQuoted(1), CodeGeneratorTarget.Executable);
                     break;
                 case "buildqlib":
-                    BuildBinary(getFilenameQuoted(1), CodeGeneratorTarget.QLibrary);
+                    BuildBinary(getFilenameQuoted(1), CodeGeneratorTarget.ClassLibrary);
                     break;
                 case "buildplatforms":
                     SetBuildPlatforms(getFilenameQuoted(1));
@@ -479,13 +476,13 @@ namespace Quasar.Spectroscope
             switch (pref)
             {
                 case RuntimeSystem.ComputationPreference.SingleThreaded:
-                    platformTarget = Computations.PlatformTargets.Sequential;
+                    platformTarget = Computations.PlatformTargets.None;
                     break;
-                case RuntimeSystem.ComputationPreference.MultiThreaded:
-                    platformTarget = Computations.PlatformTargets.Sequential | Computations.PlatformTargets.CPU;
+                case RuntimeSystem.ComputationPreference.CPU:
+                    platformTarget = Computations.PlatformTargets.None | Computations.PlatformTargets.CPU;
                     break;
-                case RuntimeSystem.ComputationPreference.CUDA:
-                    platformTarget = Computations.PlatformTargets.Sequential | Computations.PlatformTargets.CUDA;
+                case RuntimeSystem.ComputationPreference.GPU:
+                    platformTarget = Computations.PlatformTargets.None | Computations.PlatformTargets.NVidia_CUDA;
                     break;
             }
         }
@@ -642,7 +639,7 @@ namespace Quasar.Spectroscope
                 CoreUtils.Toc("Compilation");
             }
 
-            interpreter.Reset(triggerReset ? DirectInterpreter.ResetModes.DbgFull : DirectInterpreter.ResetModes.DbgRetainFunctions);
+            interpreter.Reset(triggerReset ? DirectInterpreter.ResetModes.ResetAll : DirectInterpreter.ResetModes.Default);
 
             if (currentProgram != null)
             {
@@ -674,7 +671,7 @@ namespace Quasar.Spectroscope
 
             if (!interpreter.IsReset)
             {
-                interpreter.Reset(DirectInterpreter.ResetModes.Full);
+                interpreter.Reset(DirectInterpreter.ResetModes.ResetAll);
                 if (OnResetVariables != null)
                 {
                     OnResetVariables(this, new DebuggerEventArgs(this, currentProgram, 0));
@@ -708,7 +705,7 @@ namespace Quasar.Spectroscope
                     // Without main, the break goes on the first instruction. An empty program gets
                     // no break.
                     if (currentProgram.instructions.Length > 0)
-                        currentProgram.instructions[0].flags |= DebuggingFlags.Break;
+                        currentProgram.instructions[0].flags |= DebuggingFlags.Breakpoint;
                 }
 
                 try
@@ -721,9 +718,9 @@ namespace Quasar.Spectroscope
                     {
                         case ProfilingModes.None:
                             debugInterpreter.Run(); break;
-                        case ProfilingModes.AutoTuner:
+                        case ProfilingModes.CloudTuning:
                             profiler = new AutoTuner(debugInterpreter); break;
-                        case ProfilingModes.Default:
+                        case ProfilingModes.ExecutionTime:
                         case ProfilingModes.CUDA_KernelMetricProfiling:
                             // CUPTI-based profiling is used only when EnableCUDAProfilingTools is
                             // set; otherwise the extended profiler is used.
@@ -732,14 +729,14 @@ namespace Quasar.Spectroscope
                             else
                                 profiler = new ExtendedProfiler(debugInterpreter.Engine);
                             break;
-                        case ProfilingModes.AccuracyProfiling:
+                        case ProfilingModes.Accuracy:
                             profiler = new AccuracyProfiler(debugInterpreter); break;
-                        case ProfilingModes.SingleKernelProfiling:
+                        case ProfilingModes.Kernel:
                             profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileKernelByName, profilingTarget); break;
-                        case ProfilingModes.ModuleProfiling:
-                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileKernelByName, null, profilingTarget); break;
-                        case ProfilingModes.StartupLatencyOptimization:
+                        case ProfilingModes.KernelsInModule:
                             profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileKernelsInModule, null, profilingTarget); break;
+                        case ProfilingModes.SpeedOfLight:
+                            profiler = KernelMetricProfiler.Create(debugInterpreter.Engine, KernelMetricProfilingModes.ProfileSpeedOfLight, null, profilingTarget); break;
                     }
 
                     if (profiler != null)
@@ -850,7 +847,7 @@ namespace Quasar.Spectroscope
                             queue.RunTasks();
 
                             stdOut.WriteLine("Parallel compilation tasks completed.");
-                            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Mono)
+                            if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix)
                             {
                                 Thread.Sleep(500);
                             }
@@ -1054,7 +1051,7 @@ namespace Quasar.Spectroscope
 
         private void Run_profiled(string fileName)
         {
-            if (Load(fileName, false, false, ProfilingModes.Default))
+            if (Load(fileName, false, false, ProfilingModes.ExecutionTime))
             {
                 Run();
             }
@@ -1065,7 +1062,7 @@ namespace Quasar.Spectroscope
             // A kernel name selects single-kernel profiling; otherwise the startup flag chooses
             // startup-latency optimisation over module profiling. The target is the kernel name if
             // given, else the module name.
-            ProfilingModes mode = (kernelName != null ? ProfilingModes.SingleKernelProfiling : (startupoptimization ? ProfilingModes.StartupLatencyOptimization : ProfilingModes.ModuleProfiling));
+            ProfilingModes mode = (kernelName != null ? ProfilingModes.Kernel : (startupoptimization ? ProfilingModes.SpeedOfLight : ProfilingModes.KernelsInModule));
             if (Load(fileName, false, false, mode, kernelName ?? moduleName))
             {
                 Run();
@@ -1074,7 +1071,7 @@ namespace Quasar.Spectroscope
 
         private void Run_accuracyprofiling(string fileName)
         {
-            if (Load(fileName, false, false, ProfilingModes.AccuracyProfiling))
+            if (Load(fileName, false, false, ProfilingModes.Accuracy))
             {
                 Run();
             }
@@ -1082,7 +1079,7 @@ namespace Quasar.Spectroscope
 
         private void Run_cloudtuning(string fileName)
         {
-            if (Load(fileName, false, false, ProfilingModes.AutoTuner))
+            if (Load(fileName, false, false, ProfilingModes.CloudTuning))
             {
                 Run();
             }
@@ -1127,7 +1124,7 @@ namespace Quasar.Spectroscope
                     if (breakInMain)
                     {
                         // Marks main's first instruction so the run stops on entering main.
-                        currentProgram.instructions[main_lambda.functionDescriptor.ip].flags |= DebuggingFlags.Break;
+                        currentProgram.instructions[main_lambda.functionDescriptor.ip].flags |= DebuggingFlags.Breakpoint;
                     }
 
                     var args = Utils_II.SplitCommandLine(commandLineArgs);
@@ -1208,10 +1205,10 @@ namespace Quasar.Spectroscope
         public void Step(DirectInterpreter.StepModes stepMode)
         {
             DirectInterpreter.ContextStack contexts = DirectInterpreter.Contexts;
-            if (stepMode == DirectInterpreter.StepModes.DbgStepOne || stepMode == DirectInterpreter.StepModes.DbgStepOver ||
-                stepMode == DirectInterpreter.StepModes.DbgStepToCursor)
+            if (stepMode == DirectInterpreter.StepModes.StepInto || stepMode == DirectInterpreter.StepModes.StepOver ||
+                stepMode == DirectInterpreter.StepModes.BreakImmediately)
             {
-                if (stepMode == DirectInterpreter.StepModes.DbgStepToCursor)
+                if (stepMode == DirectInterpreter.StepModes.BreakImmediately)
                 {
                     // Force reevaluation of ip for backward step (jump cannot be detected since it is already executed!)
                     contexts.Peek().ip--;
@@ -1219,24 +1216,24 @@ namespace Quasar.Spectroscope
 
                 foreach (DirectInterpreter.Context ctx in contexts)
                 {
-                    if (this.StepStrategy == StepStrategies.SourceCodeLine)
+                    if (this.StepStrategy == StepStrategies.LineNumber)
                     {
-                        ctx.DebugStepLinenumber = (stepMode == DirectInterpreter.StepModes.DbgStepToCursor) ? -1 : ctx.lineNumber.end;
+                        ctx.DebugStepLinenumber = (stepMode == DirectInterpreter.StepModes.BreakImmediately) ? -1 : ctx.lineNumber.end;
                     }
                     else
                     {
-                        ctx.DebugStepIp = (stepMode == DirectInterpreter.StepModes.DbgStepToCursor) ? -1 : ctx.ip;
+                        ctx.DebugStepIp = (stepMode == DirectInterpreter.StepModes.BreakImmediately) ? -1 : ctx.ip;
                     }
                     ctx.DebugStepMode = stepMode;
                 }
             }
-            else if (stepMode == DirectInterpreter.StepModes.DbgStepOut)
+            else if (stepMode == DirectInterpreter.StepModes.StepOut)
             {
                 // step out: continue until previous frame (at this instruction position)
-                contexts.Peek().DebugStepMode = DirectInterpreter.StepModes.DbgNone;    // don't break in this frame
+                contexts.Peek().DebugStepMode = DirectInterpreter.StepModes.Off;    // don't break in this frame
                 foreach (DirectInterpreter.Context ctx in contexts.Skip(1))
                 {
-                    if (this.StepStrategy == StepStrategies.SourceCodeLine)
+                    if (this.StepStrategy == StepStrategies.LineNumber)
                     {
                         ctx.DebugStepLinenumber = ctx.lineNumber.end;
                     }
@@ -1257,7 +1254,7 @@ namespace Quasar.Spectroscope
                 }
             }
             // Clearing to DbgNone does not raise OnDebuggerContinue.
-            if (stepMode != DirectInterpreter.StepModes.DbgNone)
+            if (stepMode != DirectInterpreter.StepModes.Off)
             {
                 if (OnDebuggerContinue != null)
                 {
@@ -1314,8 +1311,8 @@ namespace Quasar.Spectroscope
             {
                 print(string.Format("Quasar CIL compiler. (C) 2012-{0} Examplesoft.", DateTime.UtcNow.Year));
                 output = cmp.CompileFile(qModule);
-                Quasar.Compiler.CodeGenerator cg = new Quasar.Compiler.CodeGenerator(cmp, new Quasar.Compiler.Backends.CIL.CILBackend(), cgTarget);
-                cg.Compile(output, ModuleTypes.MainModule);
+                Quasar.Compiler.CodeGenerator cg = new Quasar.Compiler.CodeGenerator(cmp, new Quasar.Compiler.Backends.CIL.CILBackend(generateAssembly: true), cgTarget);
+                cg.Compile(output, ModuleTypes.SourceCodeModule);
 
                 messages = cmp.messages;
                 cmp.Dispose();
@@ -1351,7 +1348,7 @@ namespace Quasar.Spectroscope
             if (pool == null || !pool.TryGetValue(qModule, out program))
                 throw new ArgumentException("Module not loaded: " + qModule);
 
-            string ptxFile = program.GetFileName(CompiledProgram.FileTypes.Ptx);
+            string ptxFile = program.GetFileName(CompiledProgram.FileTypes.CudaPTXFile);
 
             if (File.Exists(ptxFile))
             {
@@ -1372,7 +1369,7 @@ namespace Quasar.Spectroscope
             if (pool == null || !pool.TryGetValue(qModule, out program))
                 throw new ArgumentException("Module not loaded: " + qModule);
 
-            string ptxFile = program.GetFileName(CompiledProgram.FileTypes.Ptx);
+            string ptxFile = program.GetFileName(CompiledProgram.FileTypes.CudaPTXFile);
             string cubinFile = Path.ChangeExtension(ptxFile, ".cubin");
 
             // Double quotes are removed so the name stays a single quoted argument; null becomes
@@ -1400,16 +1397,16 @@ namespace Quasar.Spectroscope
         {
             switch (value.type)
             {
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     Quasar.Computations.Math.Matrix mat = (Quasar.Computations.Math.Matrix)value.value;
                     return string.Format("{0}x{1}x{2} matrix", mat.dim1, mat.dim2, mat.dim3);
-                case QValue.Types.CMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     Quasar.Computations.Math.ComplexMatrix cmat = (Quasar.Computations.Math.ComplexMatrix)value.value;
                     return string.Format("{0}x{1}x{2} complex matrix", cmat.dim1, cmat.dim2, cmat.dim3);
-                case QValue.Types.Cell:
+                case QValue.Types.QVT_CELLMATRIX:
                     mat = (Quasar.Computations.Math.Matrix)value.value;
                     return string.Format("{0}x{1}x{2} cell matrix", mat.dim1, mat.dim2, mat.dim3);
-                case QValue.Types.ExternalFunction:
+                case QValue.Types.QVT_EXTERNAL_FUNCTION:
                     FunctionDescriptor descr = ((QLambdaExpression)value).functionDescriptor;
                     return string.Format("[external, {0}]", descr.declaring_module);
                 default:
@@ -1511,7 +1508,7 @@ namespace Quasar.Spectroscope
 
                 // The breakpoint may land on a later line than requested; line_number then holds
                 // that line.
-                return (line == line_number) ? BreakpointSetResults.Success : BreakpointSetResults.BreakpointSetToDifferentLine;
+                return (line == line_number) ? BreakpointSetResults.Ok : BreakpointSetResults.BreakpointMoved;
             }
 
             return BreakpointSetResults.Failed;
@@ -1527,7 +1524,7 @@ namespace Quasar.Spectroscope
             int[] indices = GetInstructionIndicesForLineNumber(prg, ref line_number);
             // Combine breakpoints when multiple opcodes have been assigned to single line.
             if (indices.Length > 0)
-                return (prg.instructions[indices[0]].flags & DebuggingFlags.Break) > 0;
+                return (prg.instructions[indices[0]].flags & DebuggingFlags.Breakpoint) > 0;
 
             return false;
         }
@@ -1544,7 +1541,7 @@ namespace Quasar.Spectroscope
 
             bool rs = DirectInterpreter.SetBreakpoint(prg, ip, value);
 
-            return rs ? (BreakpointSetResults.Success) : (BreakpointSetResults.Failed);
+            return rs ? (BreakpointSetResults.Ok) : (BreakpointSetResults.Failed);
         }
 
         public bool GetBreakpointByIp(string filename, int ip)
@@ -1554,7 +1551,7 @@ namespace Quasar.Spectroscope
             if (prg == null || prg.instructions == null || ip >= prg.instructions.Length)
                 return false;
 
-            return (prg.instructions[ip].flags & DebuggingFlags.Break) > 0;
+            return (prg.instructions[ip].flags & DebuggingFlags.Breakpoint) > 0;
         }
 
         public List<int> GetBreakpointsByIpRange(string filename, Range ipRange)
@@ -1567,7 +1564,7 @@ namespace Quasar.Spectroscope
 
             // Indices past the end of the program are skipped.
             ret.AddRange(ipRange.Where(index => index < prg.instructions.Length && 
-                (prg.instructions[index].flags & DebuggingFlags.Break) > 0));
+                (prg.instructions[index].flags & DebuggingFlags.Breakpoint) > 0));
 
             return ret;
         }
@@ -1581,13 +1578,13 @@ namespace Quasar.Spectroscope
 
             for (int i = 0; i < prg.instructions.Length; i++)
             {
-                prg.instructions[i].flags &= ~DebuggingFlags.Break;
+                prg.instructions[i].flags &= ~DebuggingFlags.Breakpoint;
             }
 
             // Kernel function breaks are stored on the descriptors and are cleared as well.
             foreach (FunctionDescriptor fd in prg.kernelFunctions.Values)
             {
-                fd.debuggingFlags &= ~FunctionDebuggingFlags.Break;
+                fd.debuggingFlags &= ~FunctionDebuggingFlags.RunInterpreted;
             }
 
             return true;
@@ -1711,22 +1708,22 @@ namespace Quasar.Spectroscope
                     StartSubsession(source, BreakTypes.Breakpoint, evt.debuggingFlags);
                     evt.handled = true;
                     break;
-                case DebuggerEvent.Types.Step:
+                case DebuggerEvent.Types.StepOver:
                     StartSubsession(source, BreakTypes.StepOver, evt.debuggingFlags);
                     evt.handled = true;
                     break;
-                case DebuggerEvent.Types.AssertionFailed:
+                case DebuggerEvent.Types.Stop:
                     Console.ForegroundColor = ConsoleColor.Cyan;
                     print("Breakpoint encountered:");
                     PrintCurrentLine(source);
                     StartSubsession(source, BreakTypes.Stop, evt.debuggingFlags);
                     evt.handled = true;
                     break;
-                case DebuggerEvent.Types.ExceptionThrown:
-                case DebuggerEvent.Types.UnhandledException:
+                case DebuggerEvent.Types.HandledError:
+                case DebuggerEvent.Types.UnhandledError:
                     // A handled (first-chance) exception only breaks when BreakOnHandledError is
                     // on. Otherwise it is marked handled and execution goes on.
-                    if (evt.type == DebuggerEvent.Types.ExceptionThrown && !this.DebuggerSettings.BreakOnHandledError)
+                    if (evt.type == DebuggerEvent.Types.HandledError && !this.DebuggerSettings.BreakOnHandledError)
                     {
                         evt.handled = true;
                         break;
@@ -1746,14 +1743,14 @@ namespace Quasar.Spectroscope
 
                     // First-chance exceptions that get this far always break. Unhandled ones break
                     // only with BreakOnUnhandledError; otherwise Stop ends the session.
-                    if ((evt.type == DebuggerEvent.Types.UnhandledException && this.DebuggerSettings.BreakOnUnhandledError) || evt.type == DebuggerEvent.Types.ExceptionThrown)
-                        StartSubsession(source, (evt.type == DebuggerEvent.Types.ExceptionThrown) ? BreakTypes.FirstChanceException : BreakTypes.UnhandledException, evt.debuggingFlags, (Exception)evt.data);
+                    if ((evt.type == DebuggerEvent.Types.UnhandledError && this.DebuggerSettings.BreakOnUnhandledError) || evt.type == DebuggerEvent.Types.HandledError)
+                        StartSubsession(source, (evt.type == DebuggerEvent.Types.HandledError) ? BreakTypes.HandledError : BreakTypes.UnhandledError, evt.debuggingFlags, (Exception)evt.data);
                     else
                         Stop();
 
                     evt.handled = true;
                     break;
-                case DebuggerEvent.Types.InterpreterRequiresLongerTimeout:
+                case DebuggerEvent.Types.Timer:
                     evt.handled = true;
                     InternalDoEvents();
                     break;
@@ -1801,7 +1798,7 @@ namespace Quasar.Spectroscope
             {
                 ctx.DebugStepLinenumber = null;
                 ctx.DebugStepIp = null;
-                ctx.DebugStepMode = DirectInterpreter.StepModes.DbgNone;
+                ctx.DebugStepMode = DirectInterpreter.StepModes.Off;
             }
 
             // Notify subscribers that debugger is about to break.
@@ -1855,7 +1852,7 @@ namespace Quasar.Spectroscope
                 OnHandleEventLoop(this, new DebuggerEventArgs(this));
             }
 
-            RuntimeSystem.HandleMessageLoop();
+            RuntimeSystem.HandleMessageLoop(false);
         }
 
         private void PrintCurrentLine(DirectInterpreter source)
@@ -1893,7 +1890,7 @@ namespace Quasar.Spectroscope
 
             if (interpreter != null)
             {
-                interpreter.Reset(DirectInterpreter.ResetModes.Complete);
+                interpreter.Reset(DirectInterpreter.ResetModes.ResetAll);
             }
 
             if (OnResetVariables != null)
@@ -1916,7 +1913,7 @@ namespace Quasar.Spectroscope
             DirectInterpreter.Context globalCtx = (DirectInterpreter.Context)GetGlobalContext();
             QValue value = default(QValue);
             // The value is disposed before removal; an unknown name does nothing.
-            if (globalCtx.TryGetValue(name, ref value))
+            if (globalCtx.TryGetValue(name, out value))
             {
                 value.Dispose();
                 globalCtx.Remove(name);
@@ -1928,7 +1925,7 @@ namespace Quasar.Spectroscope
         {
             DirectInterpreter.Context globalCtx = (DirectInterpreter.Context)GetGlobalContext();
             QValue value = default(QValue);
-            if (globalCtx.TryGetValue(old_name, ref value))
+            if (globalCtx.TryGetValue(old_name, out value))
             {
                 if (globalCtx.ContainsKey(new_name))
                     throw new ApplicationException(string.Format("A variable with name '{0}' does already exist!", new_name));
@@ -1957,7 +1954,7 @@ namespace Quasar.Spectroscope
             HashSet<FunctionDescriptor> patchedFunctionDescriptors = new HashSet<FunctionDescriptor>();
             var graphEnum = new GraphSerializer.ObjectMappingDelegate((graph, obj) => 
             {
-                if (obj.type == QValue.Types.Function || obj.type == QValue.Types.CudaKernel)
+                if (obj.type == QValue.Types.QVT_LAMBDAEXPRESSION || obj.type == QValue.Types.QVT_FUNCTION)
                 {
                     QLambdaExpression lambda = (QLambdaExpression)obj;
                     // One descriptor can be reached from many values. The set ensures it is
@@ -2006,7 +2003,7 @@ namespace Quasar.Spectroscope
                 // Unknown variables do not throw while evaluating. The flag and elevated access
                 // are restored in finally.
                 this.ComputationEngine.EvaluationStack.GenerateExceptionWhenVariableNotExists = false;
-                return CoreLibrary.eval(new QValue(QValue.Types.String, expression));
+                return CoreLibrary.eval(new QValue(QValue.Types.QVT_STRING, expression));
             }
             finally
             {

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using Quasar.Computations;
 using Quasar.Compiler;
 using Quasar.Interpreter;
-using Quasar.Interpreter.DirectInterpreter;
-using Quasar.Interpreter.ParallelDoInterpreter;
+using static Quasar.Interpreter.DirectInterpreter;
+using static Quasar.Interpreter.ParallelDoInterpreter;
 using Quasar.Profiler;
 
 namespace Quasar.Spectroscope {

@@ -1,4 +1,4 @@
-using Quasar.Interpreter.ParallelDoInterpreter;
+using static Quasar.Interpreter.ParallelDoInterpreter;
 
 namespace Quasar.Spectroscope {
   /// <summary>

@@ -12,7 +12,6 @@ using Gtk;
 using Quasar.Compiler;
 using Quasar.Remoting;
 using Quasar.Interpreter;
-using Quasar.Native;
 using Quasar.Profiler;
 using Quasar.TypeSystem;
 
@@ -75,7 +74,7 @@ namespace Quasar.Spectroscope
             {
                try
                {
-                  debugger.SendCmd(text,waitUntilStopped: false);
+                  debugger.SendCmd(text,wait: false);
                }
                catch (CompilerException cex)
                {
@@ -152,7 +151,7 @@ namespace Quasar.Spectroscope
          int? port = null;
          string bindToIP = null;
 
-         var optionSet = new NDesk.Options.OptionSet()
+         var optionSet = new Mono.Options.OptionSet()
             {
                  { "debug", "enable debugging", v => { }},
                  { "cpu", "default to the CPU computation engine", v => {cpref = RuntimeSystem.ComputationPreference.CPU; }},
@@ -183,9 +182,9 @@ namespace Quasar.Spectroscope
             program_arguments.AddRange(rest);
             RuntimeSystem.program_arguments = program_arguments.ToArray();
          }
-         catch (NDesk.Options.OptionException e)
+         catch (Mono.Options.OptionException e)
          {
-            Error("could not parse command line", e.Message, ExitCode.ArgsError, true);
+            Error("could not parse command line", e.Message, ExitCode.WrongUsage, true);
          }
 
          if (print_help)
@@ -212,11 +211,11 @@ namespace Quasar.Spectroscope
 
          Quasar.Computations.Runtime.RuntimeSettings runtimeSettings = new Quasar.Computations.Runtime.RuntimeSettings();
          runtimeSettings.TypeEnvironment = new TypeEnvironment();
-         runtimeSettings.TypeEnvironment.ScalarType = use_doubleprecision ? ScalarTypes.Float64 : ScalarTypes.Float32;
+         runtimeSettings.TypeEnvironment.ScalarType = use_doubleprecision ? ScalarTypes.Double : ScalarTypes.Single;
 
          try
          {
-            using (debugger = new Debugger(DebugProc, runtimeSettings, cpref))
+            using (debugger = new Debugger(DebugProc, runtimeSettings, cpref, null))
             {
                if (file != null)
                {
@@ -228,10 +227,10 @@ namespace Quasar.Spectroscope
                   debugger.Load(file);
                }
 
-               debugger.Start(!tsmd);
-
                if (file != null)
                   debugger.SendCmd("run");
+
+               debugger.Start(!tsmd);
 
                if (!tsmd)
                   Application.Run();
@@ -248,7 +247,7 @@ namespace Quasar.Spectroscope
 
 
         }
-        static void Error(string message, string cause = null, ExitCode code = ExitCode.GeneralError, bool showHelpMsg = false)
+        static void Error(string message, string cause = null, ExitCode code = ExitCode.InternalCompilerError, bool showHelpMsg = false)
         {
             var stream = Console.Error;
             stream.Write(String.Format("{0}: ", AppDomain.CurrentDomain.FriendlyName));
@@ -263,7 +262,7 @@ namespace Quasar.Spectroscope
             Environment.Exit((int)code);
         }
 
-        static void PrintHelp(NDesk.Options.OptionSet p)
+        static void PrintHelp(Mono.Options.OptionSet p)
         {
            Console.ForegroundColor = ConsoleColor.Red;
            Console.WriteLine("Quasar Spectroscope - Real-time Debugger v{0}", typeof(RuntimeSystem).Assembly.GetName().Version.ToString());
@@ -291,9 +290,9 @@ namespace Quasar.Spectroscope
            RuntimeSystem.UseRuntimeContextPerThread = false;
 
            ServerIncomingConnectionFilter connectionFilter = ServerIncomingConnectionFilter.Parse((string)ConfigurationSystem.Compiler["SERVER_DEBUGGING_CONNECTIONFILTER"]);
-           if (localConnectionsOnly) connectionFilter.filterMode = ServerIncomingConnectionFilterModes.AllowLocalHost;
+           if (localConnectionsOnly) connectionFilter.filterMode = ServerIncomingConnectionFilterModes.AcceptLocalOnly;
 
-           if (connectionFilter.filterMode == ServerIncomingConnectionFilterModes.AllowLocalHost)
+           if (connectionFilter.filterMode == ServerIncomingConnectionFilterModes.AcceptLocalOnly)
               Console.WriteLine("Starting local debugging server (no remote connections allowed)...");
            else
               Console.WriteLine("Starting debugging server on port {0}...", port.Value);

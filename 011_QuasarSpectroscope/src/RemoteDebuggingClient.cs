@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Runtime.Serialization.Formatters;
@@ -117,9 +118,9 @@ namespace Quasar.Spectroscope
            server.AuthenticateUser(
                userName: Environment.UserName,
                machineName: Dns.GetHostName(),
-               domain: Environment.UserDomainName,
-               sessionGuid: String.Empty,
-               ipAddress: Dns.GetHostAddresses(Dns.GetHostName()).Last().ToString());
+               domainName: Environment.UserDomainName,
+               token: String.Empty,
+               sourceIP: Dns.GetHostAddresses(Dns.GetHostName()).Last().ToString());
         }
 
         /// <summary>
@@ -127,7 +128,7 @@ namespace Quasar.Spectroscope
         /// If the caller is not the main UI thread, it just executes the specified action normally.
         /// </summary>
         /// <param name="action">Action.</param>
-        void ExecuteWithoutGUIBlocking(Action action)
+        void ExecuteWithoutGUIBlocking(System.Action action)
         {
            if (!RuntimeSystem.IsMainThread())
            {

@@ -48,7 +48,7 @@ namespace Quasar.Spectroscope
            IDictionary channelProps = new Hashtable();
            channelProps["typeFilterLevel"] = sinkProvider.TypeFilterLevel;
 
-           if (connectionFilter.filterMode == ServerIncomingConnectionFilterModes.AllowLocalHost)
+           if (connectionFilter.filterMode == ServerIncomingConnectionFilterModes.AcceptLocalOnly)
            {              
               channelProps["name"] = "ipc";
               channelProps["portName"] = "QuasarDbgIPC:" + portNumber;

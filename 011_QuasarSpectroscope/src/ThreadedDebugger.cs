@@ -766,7 +766,7 @@ namespace Quasar.Spectroscope {
 				var v = proxy.EvaluateExpression(expression);
 				if(operationalMode == OperationalModes.Remote)
 					v = QRemoteObj.WrapAsRemoteObj(v, this);
-				else if(operationalMode == OperationalModes.RemoteProxy && v.type == QValue.Types.RemoteObject) {
+				else if(operationalMode == OperationalModes.RemoteProxy && v.type == QValue.Types.QVT_REMOTEOBJ) {
 					using(QRemoteObjProxy remoteProxy = new QRemoteObjProxy((QRemoteObj)v.value)) {
 						v = remoteProxy.Evaluate();
 						v.Retain();
@@ -830,7 +830,7 @@ namespace Quasar.Spectroscope {
 			public void Call(params QValue[] args) {
 				// Each argument is wrapped so that its data is reached through this debugger from
 				// the other domain.
-				debugger.CallAsync(() => del(QRemoteObj.WrapAsRemoteObj(args, debugger)));
+				debugger.CallAsync(() => del(CoreUtils.Map(args, arg => QRemoteObj.WrapAsRemoteObj(arg, debugger))));
 			}
 		}
 		public class QFunction1ArgWrapper : MarshalByRefObject {

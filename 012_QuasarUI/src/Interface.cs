@@ -111,7 +111,7 @@ namespace Quasar.UI
                 throw new NotSupportedException();
 
             var result = ce.MatrixFactory.New(
-                AllocationFlags.CreateDefault, converted, dims);
+                AllocationFlags.None, converted, dims);
 
             // Newly created matrices are handed back with a zero ref count so the caller or
             // runtime takes ownership; MouseEvent adds its own reference on top.
@@ -125,7 +125,7 @@ namespace Quasar.UI
         public static Matrix CreateMatrix<T>(T[] data, params int[] dims) where T : class
         {
             var result = ce.MatrixFactory.New(
-                AllocationFlags.CreateDefault, data, dims);
+                AllocationFlags.None, data, dims);
 
             return ResetRefCount(result);
         }
@@ -165,7 +165,7 @@ namespace Quasar.UI
 
         // provides function info
         [FunctionAttribute(maxArguments = 1)]
-        [MemberVisible]
+        [QObject.MemberVisible]
         [Category("User interfaces")]
         [Description(
 @"Function: form
@@ -192,10 +192,10 @@ hideonclose: if true, pushing the close button will hide the form but not destro
             {
                 switch (arg.type)
                 {
-                    case QValue.Types.String:
+                    case QValue.Types.QVT_STRING:
                         title = (string)arg.value;
                         break;
-                    case QValue.Types.NamedParam:
+                    case QValue.Types.QVT_NAMED_PARAM:
                         var np = (QNamedParam)arg.value;
 
                         switch (np.paramName)
@@ -227,7 +227,7 @@ hideonclose: if true, pushing the close button will hide the form but not destro
             return frm;
         }
 
-        [MemberVisible]
+        [QObject.MemberVisible]
         [Category("User interfaces")]
         [Description(
 @"Function: msgbox
@@ -257,7 +257,7 @@ Shows a simple message box
             md.Destroy();
         }
 
-        [MemberVisible]
+        [QObject.MemberVisible]
         [Category("User interfaces")]
         [Description(
 @"Function: default_screen
@@ -273,7 +273,7 @@ See also:
             return new UI.Win.Screen(Gdk.Screen.Default);
         }
 
-        [MemberVisible]
+        [QObject.MemberVisible]
         [Category("User interfaces")]
         [Description(
 @"Function: get_screens
@@ -348,7 +348,7 @@ See also:
             catch (TypeInitializationException)
             {
                 if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix ||
-                    RuntimeSystem.Platform == RuntimeSystem.Platforms.Mac)
+                    RuntimeSystem.Platform == RuntimeSystem.Platforms.MacOS)
                 {
                     Console.WriteLine("Could not create display window (check if X forwarding is enabled)!");
                 }
@@ -363,7 +363,7 @@ See also:
         {
             switch (color.type)
             {
-                case QValue.Types.String:
+                case QValue.Types.QVT_STRING:
                     var s = (string)color.value;
                     // Exactly six hex digits after '#' are read, for example "#FF8000" gives
                     // 255/255, 128/255, 0/255 = 1.0, about 0.502, 0.0, with alpha fixed at 1.
@@ -382,7 +382,7 @@ See also:
                     var color1 = System.Drawing.Color.FromName(s);
                     return new OpenTK.Graphics.Color4(color1.R, color1.G, color1.B, (byte)255);
 
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     var matClr = (Matrix)color;
                     // BeginRead is called before indexing the elements.
                     matClr.BeginRead();
@@ -470,7 +470,7 @@ See also:
                     throw new NotImplementedException();
             }
 
-            return (QValue)ce.MatrixFactory.New(AllocationFlags.CreateDefault, x, new int[] { 1, v.Length });
+            return (QValue)ce.MatrixFactory.New(AllocationFlags.None, x, new int[] { 1, v.Length });
         }
 
         [Category("File system")]
@@ -709,7 +709,7 @@ See also:
         {
             switch (qv.type)
             {
-                case QValue.Types.String:
+                case QValue.Types.QVT_STRING:
                     {
                         // "Name|pat1;pat2" splits into a name and patterns; without '|' the whole
                         // string is both name and pattern. Both ';' and ',' separate patterns.
@@ -722,12 +722,12 @@ See also:
                         return new Gtk.FileFilter[] { filter };
                     }
 
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     {
                         var mat = (Matrix)qv.value;
                         // Only string matrices are accepted; each element is parsed like a single
                         // string spec. Any other type throws NotSupportedException.
-                        if (mat.elemTypeId == MatrixElemTypeId.HString)
+                        if (mat.elemTypeId == MatrixElemTypeId.String)
                         {
                             var arr = mat.raw_ptr<string>();
                             var filters = new Gtk.FileFilter[arr.Length];

@@ -62,7 +62,7 @@ namespace GASS.CUDA.BLAS
 		public static CublasStatus cublasSgemv_v2(CudaBlasHandle handle, Operation trans, int m, int n, ref float alpha, CUdeviceptr A, int lda, CUdeviceptr x, int incx, ref float beta, CUdeviceptr y, int incy) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasSgetrfBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasSgetriBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr Carray, int ldc, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasSgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, ref int info, int batchSize) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasSgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, out int info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasSmatinvBatched(CudaBlasHandle handle, int n, CUdeviceptr A, int lda, CUdeviceptr Ainv, int lda_inv, CUdeviceptr info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasSscal_v2(CudaBlasHandle handle, int n, ref float alpha, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasStrsv_v2(CudaBlasHandle handle, FillMode uplo, Operation trans, DiagType diag, int n, CUdeviceptr A, int lda, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
@@ -73,7 +73,7 @@ namespace GASS.CUDA.BLAS
 		public static CublasStatus cublasDgemv_v2(CudaBlasHandle handle, Operation trans, int m, int n, ref double alpha, CUdeviceptr A, int lda, CUdeviceptr x, int incx, ref double beta, CUdeviceptr y, int incy) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDgetrfBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDgetriBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr Carray, int ldc, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasDgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, ref int info, int batchSize) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasDgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, out int info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDmatinvBatched(CudaBlasHandle handle, int n, CUdeviceptr A, int lda, CUdeviceptr Ainv, int lda_inv, CUdeviceptr info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDscal_v2(CudaBlasHandle handle, int n, ref double alpha, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDtrsv_v2(CudaBlasHandle handle, FillMode uplo, Operation trans, DiagType diag, int n, CUdeviceptr A, int lda, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
@@ -81,10 +81,12 @@ namespace GASS.CUDA.BLAS
 		public static CublasStatus cublasCgeam(CudaBlasHandle handle, Operation transa, Operation transb, int m, int n, ref cuFloatComplex alpha, CUdeviceptr A, int lda, ref cuFloatComplex beta, CUdeviceptr B, int ldb, CUdeviceptr C, int ldc) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCgemm_v2(CudaBlasHandle handle, Operation transa, Operation transb, int m, int n, int k, ref cuFloatComplex alpha, CUdeviceptr A, int lda, CUdeviceptr B, int ldb, ref cuFloatComplex beta, CUdeviceptr C, int ldc) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCgemmBatched(CudaBlasHandle handle, Operation transa, Operation transb, int m, int n, int k, ref cuFloatComplex alpha, CUdeviceptr Aarray, int lda, CUdeviceptr Barray, int ldb, ref cuFloatComplex beta, CUdeviceptr Carray, int ldc, int batchCount) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasCgemmBatched(CudaBlasHandle handle, Operation transa, Operation transb, int m, int n, int k, ref cuFloatComplex alpha, CUdeviceptr A, int lda, long strideA, CUdeviceptr B, int ldb, long strideB, ref cuFloatComplex beta, CUdeviceptr C, int ldc, long strideC, int batchCount) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasZgemmBatched(CudaBlasHandle handle, Operation transa, Operation transb, int m, int n, int k, ref cuDoubleComplex alpha, CUdeviceptr A, int lda, long strideA, CUdeviceptr B, int ldb, long strideB, ref cuDoubleComplex beta, CUdeviceptr C, int ldc, long strideC, int batchCount) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCgemv_v2(CudaBlasHandle handle, Operation trans, int m, int n, ref cuFloatComplex alpha, CUdeviceptr A, int lda, CUdeviceptr x, int incx, ref cuFloatComplex beta, CUdeviceptr y, int incy) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCgetrfBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCgetriBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr Carray, int ldc, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasCgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, ref int info, int batchSize) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasCgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, out int info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCmatinvBatched(CudaBlasHandle handle, int n, CUdeviceptr A, int lda, CUdeviceptr Ainv, int lda_inv, CUdeviceptr info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCscal_v2(CudaBlasHandle handle, int n, ref cuFloatComplex alpha, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasCtrsv_v2(CudaBlasHandle handle, FillMode uplo, Operation trans, DiagType diag, int n, CUdeviceptr A, int lda, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
@@ -95,15 +97,15 @@ namespace GASS.CUDA.BLAS
 		public static CublasStatus cublasZgemv_v2(CudaBlasHandle handle, Operation trans, int m, int n, ref cuDoubleComplex alpha, CUdeviceptr A, int lda, CUdeviceptr x, int incx, ref cuDoubleComplex beta, CUdeviceptr y, int incy) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasZgetrfBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasZgetriBatched(CudaBlasHandle handle, int n, CUdeviceptr Aarray, int lda, CUdeviceptr PivotArray, CUdeviceptr Carray, int ldc, CUdeviceptr infoArray, int batchSize) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasZgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, ref int info, int batchSize) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasZgetrsBatched(CudaBlasHandle handle, Operation trans, int n, int nrhs, CUdeviceptr Aarray, int lda, CUdeviceptr devIpiv, CUdeviceptr Barray, int ldb, out int info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasZmatinvBatched(CudaBlasHandle handle, int n, CUdeviceptr A, int lda, CUdeviceptr Ainv, int lda_inv, CUdeviceptr info, int batchSize) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasZscal_v2(CudaBlasHandle handle, int n, ref cuDoubleComplex alpha, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasZtrsv_v2(CudaBlasHandle handle, FillMode uplo, Operation trans, DiagType diag, int n, CUdeviceptr A, int lda, CUdeviceptr x, int incx) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasZaxpy_v2(CudaBlasHandle handle, int n, ref cuDoubleComplex alpha, CUdeviceptr x, int incx, CUdeviceptr y, int incy) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasSdot_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, CUdeviceptr y, int incy, ref float result) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDdot_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, CUdeviceptr y, int incy, ref double result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasCdotc_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, CUdeviceptr y, int incy, ref cuFloatComplex result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasZdotc_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, CUdeviceptr y, int incy, ref cuDoubleComplex result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasCdotc_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, CUdeviceptr y, int incy, out cuFloatComplex result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasZdotc_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, CUdeviceptr y, int incy, out cuDoubleComplex result) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasSasum_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref float result) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDasum_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref double result) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasScasum_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref float result) { throw CUDA.NoDevice(); }
@@ -112,14 +114,14 @@ namespace GASS.CUDA.BLAS
 		public static CublasStatus cublasDnrm2_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref double result) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasScnrm2_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref float result) { throw CUDA.NoDevice(); }
 		public static CublasStatus cublasDznrm2_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref double result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIsamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIsamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIdamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIdamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIcamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIcamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIzamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
-		public static CublasStatus cublasIzamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, ref int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIsamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIsamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIdamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIdamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIcamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIcamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIzamax_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
+		public static CublasStatus cublasIzamin_v2(CudaBlasHandle handle, int n, CUdeviceptr x, int incx, out int result) { throw CUDA.NoDevice(); }
 	}
 }
 

@@ -50,10 +50,7 @@ namespace Mono.TextEditor
 		}
 
 		/// <summary>The number of characters of the line, with its line break.</summary>
-		public int LengthIncludingDelimiter { get { return EndOffsetIncludingDelimiter - Offset; } }
-
-		/// <summary>The length of the line break that ends the line (0 on the last line).</summary>
-		public int DelimiterLength { get { return LengthIncludingDelimiter - Length; } }
+		internal int LengthIncludingDelimiter { get { return EndOffsetIncludingDelimiter - Offset; } }
 
 		public int EndOffset { get { return Offset + Length; } }
 
@@ -70,13 +67,10 @@ namespace Mono.TextEditor
 		/// <summary>The line below, or null on the last line.</summary>
 		public DocumentLine NextLine { get { return document.GetLine(LineNumber + 1); } }
 
-		/// <summary>The line above, or null on the first line.</summary>
-		public DocumentLine PreviousLine { get { return document.GetLine(LineNumber - 1); } }
-
 		public TextSegment Segment { get { return new TextSegment(Offset, Length); } }
 
 		/// <summary>The markers attached to the line.</summary>
-		public IEnumerable<TextMarker> Markers { get { return markers; } }
+		internal IEnumerable<TextMarker> Markers { get { return markers; } }
 
 		public override string ToString()
 		{

@@ -6,9 +6,6 @@ namespace Mono.TextEditor
 	/// <summary>A position given by a 1-based line and a 1-based column.</summary>
 	public struct DocumentLocation : IEquatable<DocumentLocation>
 	{
-		/// <summary>The location (0, 0), which lies before every document position.</summary>
-		public static readonly DocumentLocation Empty = new DocumentLocation(0, 0);
-
 		readonly int line, column;
 
 		public DocumentLocation(int line, int column)
@@ -19,7 +16,6 @@ namespace Mono.TextEditor
 
 		public int Line { get { return line; } }
 		public int Column { get { return column; } }
-		public bool IsEmpty { get { return line <= 0; } }
 
 		public bool Equals(DocumentLocation other) { return line == other.line && column == other.column; }
 		public override bool Equals(object obj) { return obj is DocumentLocation && Equals((DocumentLocation)obj); }
@@ -30,7 +26,5 @@ namespace Mono.TextEditor
 		public static bool operator !=(DocumentLocation a, DocumentLocation b) { return !a.Equals(b); }
 		public static bool operator <(DocumentLocation a, DocumentLocation b) { return a.line < b.line || (a.line == b.line && a.column < b.column); }
 		public static bool operator >(DocumentLocation a, DocumentLocation b) { return b < a; }
-		public static bool operator <=(DocumentLocation a, DocumentLocation b) { return !(b < a); }
-		public static bool operator >=(DocumentLocation a, DocumentLocation b) { return !(a < b); }
 	}
 }

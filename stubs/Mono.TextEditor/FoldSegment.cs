@@ -18,11 +18,11 @@ namespace Mono.TextEditor
 			FoldingType = foldingType;
 		}
 
-		public string Description { get; set; }
-		public int Offset { get; set; }
-		public int Length { get; set; }
-		public int EndOffset { get { return Offset + Length; } }
-		public FoldingType FoldingType { get; set; }
+		internal string Description { get; private set; }
+		internal int Offset { get; private set; }
+		internal int Length { get; private set; }
+		internal int EndOffset { get { return Offset + Length; } }
+		internal FoldingType FoldingType { get; private set; }
 
 		/// <summary>Whether the segment is folded; the document shows the change on its next update.</summary>
 		public bool IsFolded { get; set; }

@@ -3,10 +3,7 @@ namespace Mono.TextEditor
 {
 	public enum FoldingType
 	{
-		None,
 		Region,
-		TypeDefinition,
-		TypeMember,
-		Comment
+		TypeDefinition
 	}
 }

@@ -12,13 +12,12 @@ namespace Mono.TextEditor
 		/// <summary>The width in pixels.</summary>
 		public abstract double Width { get; }
 
-		public bool IsVisible { get; set; } = true;
+		internal bool IsVisible { get; set; } = true;
 
 		/// <summary>The x position of the margin in the editor.</summary>
 		public double XOffset { get; internal set; }
 
 		public event EventHandler<MarginMouseEventArgs> ButtonPressed;
-		public event EventHandler<MarginMouseEventArgs> ButtonReleased;
 
 		/// <summary>Draws the part of the margin beside one line; x, y are its top left, lineHeight its height.</summary>
 		protected internal abstract void Draw(Cairo.Context cr, Cairo.Rectangle area, DocumentLine line, int lineNumber, double x, double y, double lineHeight);
@@ -27,12 +26,6 @@ namespace Mono.TextEditor
 		{
 			if (ButtonPressed != null)
 				ButtonPressed(this, args);
-		}
-
-		protected internal virtual void MouseReleased(MarginMouseEventArgs args)
-		{
-			if (ButtonReleased != null)
-				ButtonReleased(this, args);
 		}
 	}
 }

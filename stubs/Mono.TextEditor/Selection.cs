@@ -10,21 +10,9 @@ namespace Mono.TextEditor
 			Lead = lead;
 		}
 
-		public Selection(int anchorLine, int anchorColumn, int leadLine, int leadColumn)
-			: this(new DocumentLocation(anchorLine, anchorColumn), new DocumentLocation(leadLine, leadColumn))
-		{
-		}
-
 		public DocumentLocation Anchor { get; private set; }
 		public DocumentLocation Lead { get; private set; }
 		public DocumentLocation Start { get { return Anchor < Lead ? Anchor : Lead; } }
 		public DocumentLocation End { get { return Anchor < Lead ? Lead : Anchor; } }
-		public bool IsEmpty { get { return Anchor == Lead; } }
-
-		public TextSegment GetSelectionRange(TextDocument document)
-		{
-			int a = document.LocationToOffset(Start), b = document.LocationToOffset(End);
-			return new TextSegment(a, b - a);
-		}
 	}
 }

@@ -66,15 +66,10 @@ namespace Mono.TextEditor
 			Buffer.Changed += delegate { lineCacheDirty = true; };
 		}
 
-		public TextDocument(string text) : this()
-		{
-			Text = text;
-		}
-
 		/// <summary>The whole text. Setting it drops the undo history, the markers and the folds.</summary>
 		public string Text
 		{
-			get { return Buffer.Text; }
+			get { return Buffer.GetText(Buffer.StartIter, Buffer.EndIter, true); }
 			set
 			{
 				foreach (DocumentLine line in lines)
@@ -117,10 +112,10 @@ namespace Mono.TextEditor
 			}
 		}
 
-		public SyntaxMode SyntaxMode { get; private set; }
+		internal SyntaxMode SyntaxMode { get; private set; }
 
 		/// <summary>Whether the user may edit the given line.</summary>
-		public bool CanEdit(int line)
+		internal bool CanEdit(int line)
 		{
 			return ReadOnlyCheckDelegate != null ? ReadOnlyCheckDelegate(line) : !ReadOnly;
 		}
@@ -153,13 +148,13 @@ namespace Mono.TextEditor
 			return line;
 		}
 
-		public DocumentLine GetLineByOffset(int offset)
+		internal DocumentLine GetLineByOffset(int offset)
 		{
 			return GetLine(IterAt(offset).Line + 1);
 		}
 
 		/// <summary>All lines, first to last.</summary>
-		public IEnumerable<DocumentLine> Lines
+		internal IEnumerable<DocumentLine> Lines
 		{
 			get
 			{
@@ -179,7 +174,7 @@ namespace Mono.TextEditor
 			return new DocumentLocation(it.Line + 1, it.LineOffset + 1);
 		}
 
-		public int LocationToOffset(int line, int column)
+		internal int LocationToOffset(int line, int column)
 		{
 			if (line < 1)
 				return 0;
@@ -189,17 +184,17 @@ namespace Mono.TextEditor
 			return l.Offset + Math.Max(0, Math.Min(column - 1, l.Length));
 		}
 
-		public int LocationToOffset(DocumentLocation location)
+		internal int LocationToOffset(DocumentLocation location)
 		{
 			return LocationToOffset(location.Line, location.Column);
 		}
 
-		public string GetTextAt(int offset, int count)
+		internal string GetTextAt(int offset, int count)
 		{
 			return Buffer.GetText(IterAt(offset), IterAt(offset + count), true);
 		}
 
-		public string GetTextAt(TextSegment segment)
+		internal string GetTextAt(TextSegment segment)
 		{
 			return GetTextAt(segment.Offset, segment.Length);
 		}
@@ -209,7 +204,7 @@ namespace Mono.TextEditor
 			return GetTextAt(startOffset, endOffset - startOffset);
 		}
 
-		public char GetCharAt(int offset)
+		internal char GetCharAt(int offset)
 		{
 			return Buffer.GetIterAtOffset(offset).Char[0];
 		}
@@ -316,17 +311,14 @@ namespace Mono.TextEditor
 		#endregion
 
 		#region undo
-		public bool CanUndo { get { return undoStack.Count > 0; } }
-		public bool CanRedo { get { return redoStack.Count > 0; } }
-
 		/// <summary>Starts a group of changes that Undo takes back in one step.</summary>
-		public void BeginAtomicUndo()
+		internal void BeginAtomicUndo()
 		{
 			if (groupDepth++ == 0)
 				openGroup = new List<Change>();
 		}
 
-		public void EndAtomicUndo()
+		internal void EndAtomicUndo()
 		{
 			if (groupDepth == 0 || --groupDepth > 0)
 				return;
@@ -492,11 +484,6 @@ namespace Mono.TextEditor
 			updateRequests.Clear();
 			foreach (DocumentUpdateRequest request in requests)
 				request.Update(this);
-		}
-
-		public void CommitLineUpdate(int line)
-		{
-			RaiseUpdated();
 		}
 
 		public void CommitMultipleLineUpdate(int start, int end)

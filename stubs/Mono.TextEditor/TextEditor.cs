@@ -38,17 +38,14 @@ namespace Mono.TextEditor
 		Gdk.ModifierType mouseState;
 		Gtk.Window tipWindow;
 		TooltipItem tipItem;
+		int tipOffset;
 		internal EditorColors Colors = EditorColors.Light;
 
-		public TextEditor() : this(new TextDocument(), new TextEditorOptions())
+		public TextEditor() : this(new TextDocument())
 		{
 		}
 
-		public TextEditor(TextDocument document) : this(document, new TextEditorOptions())
-		{
-		}
-
-		public TextEditor(TextDocument document, TextEditorOptions options) : base(document.Buffer)
+		TextEditor(TextDocument document) : base(document.Buffer)
 		{
 			caret = new Caret(this);
 			iconMargin = new IconMargin(this);
@@ -58,7 +55,7 @@ namespace Mono.TextEditor
 			LeftMargin = 4;
 			AddEvents((int)(Gdk.EventMask.PointerMotionMask | Gdk.EventMask.LeaveNotifyMask | Gdk.EventMask.ButtonPressMask));
 			Attach(document);
-			Options = options;
+			Options = new TextEditorOptions();
 		}
 
 		#region document, options, data
@@ -127,6 +124,7 @@ namespace Mono.TextEditor
 			ModifyFont(font);
 			using (Pango.Layout layout = CreatePangoLayout("W"))
 			{
+				layout.FontDescription = font;
 				int w, h;
 				layout.GetPixelSize(out w, out h);
 				charWidth = w;
@@ -181,10 +179,7 @@ namespace Mono.TextEditor
 		public string GetTextBetween(int startOffset, int endOffset) { return document.GetTextBetween(startOffset, endOffset); }
 		public DocumentLocation OffsetToLocation(int offset) { return document.OffsetToLocation(offset); }
 		public int LocationToOffset(int line, int column) { return document.LocationToOffset(line, column); }
-		public int LocationToOffset(DocumentLocation location) { return document.LocationToOffset(location); }
 
-		public void Insert(int offset, string text) { document.Insert(offset, text); }
-		public void Remove(int offset, int count) { document.Remove(offset, count); }
 		public void Replace(int offset, int count, string value) { document.Replace(offset, count, value); }
 
 		/// <summary>Replaces the selection (if any) by the text and puts the caret behind it.</summary>
@@ -280,13 +275,13 @@ namespace Mono.TextEditor
 			SetSelection(new DocumentLocation(anchorLine, anchorColumn), new DocumentLocation(leadLine, leadColumn));
 		}
 
-		public void ClearSelection()
+		internal void ClearSelection()
 		{
 			Buffer.PlaceCursor(Buffer.GetIterAtMark(Buffer.InsertMark));
 			CheckSelection();
 		}
 
-		public void DeleteSelectedText()
+		internal void DeleteSelectedText()
 		{
 			if (!IsSomethingSelected)
 				return;
@@ -367,6 +362,14 @@ namespace Mono.TextEditor
 			set { isWholeWordOnly = value; UpdateSearchHighlight(); }
 		}
 
+		Regex SearchRegex(RegexOptions options)
+		{
+			string pattern = Regex.Escape(searchPattern);
+			if (isWholeWordOnly)
+				pattern = @"\b" + pattern + @"\b";
+			return new Regex(pattern, options | (isCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase));
+		}
+
 		void UpdateSearchHighlight()
 		{
 			if (document == null)
@@ -374,11 +377,41 @@ namespace Mono.TextEditor
 			Buffer.RemoveTag(searchTag, Buffer.StartIter, Buffer.EndIter);
 			if (!highlightSearchPattern || string.IsNullOrEmpty(searchPattern))
 				return;
-			string pattern = Regex.Escape(searchPattern);
-			if (isWholeWordOnly)
-				pattern = @"\b" + pattern + @"\b";
-			foreach (Match m in Regex.Matches(document.Text, pattern, isCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase))
+			foreach (Match m in SearchRegex(RegexOptions.None).Matches(document.Text))
 				Buffer.ApplyTag(searchTag, document.IterAt(m.Index), document.IterAt(m.Index + m.Length));
+		}
+
+		/// <summary>The next match of SearchPattern after the selection (or caret), going round at the end; null if none.</summary>
+		public SearchResult FindNext(bool setSelection)
+		{
+			return Find(setSelection, false);
+		}
+
+		/// <summary>The previous match of SearchPattern before the selection (or caret), going round at the start; null if none.</summary>
+		public SearchResult FindPrevious(bool setSelection)
+		{
+			return Find(setSelection, true);
+		}
+
+		SearchResult Find(bool setSelection, bool backward)
+		{
+			if (string.IsNullOrEmpty(searchPattern))
+				return null;
+			string text = document.Text;
+			TextSegment sel = SelectionRange;
+			Regex regex = SearchRegex(backward ? RegexOptions.RightToLeft : RegexOptions.None);
+			Match m = regex.Match(text, backward ? sel.Offset : sel.EndOffset);
+			bool wrapped = !m.Success;
+			if (wrapped)
+				m = regex.Match(text, backward ? text.Length : 0);
+			if (!m.Success)
+				return null;
+			if (setSelection)
+			{
+				SetSelection(m.Index, m.Index + m.Length);
+				ScrollToCaret();
+			}
+			return new SearchResult(m.Index, m.Length, wrapped);
 		}
 		#endregion
 
@@ -411,10 +444,20 @@ namespace Mono.TextEditor
 			});
 		}
 
-		/// <summary>Handles a key as if it had been typed into the editor.</summary>
+		/// <summary>Handles a key as if it had been typed into the editor (edits only where the user may edit).</summary>
 		public void SimulateKeyPress(Gdk.Key key, uint unicodeKey, Gdk.ModifierType modifier)
 		{
-			bool control = (modifier & Gdk.ModifierType.ControlMask) != 0;
+			switch (key)
+			{
+				case Gdk.Key.Left: caret.Offset = Math.Max(0, caret.Offset - 1); return;
+				case Gdk.Key.Right: caret.Offset = caret.Offset + 1; return;
+				case Gdk.Key.Up: caret.Line = Math.Max(1, caret.Line - 1); return;
+				case Gdk.Key.Down: caret.Line = Math.Min(LineCount, caret.Line + 1); return;
+				case Gdk.Key.Home: caret.Column = 1; return;
+				case Gdk.Key.End: caret.Column = GetLine(caret.Line).Length + 1; return;
+			}
+			if (!GetTextEditorData().CanEditSelection)
+				return;
 			switch (key)
 			{
 				case Gdk.Key.BackSpace:
@@ -433,15 +476,11 @@ namespace Mono.TextEditor
 				case Gdk.Key.Tab:
 					InsertAtCaret(TabsToSpaces ? new string(' ', options.TabSize) : "\t");
 					return;
-				case Gdk.Key.Left: caret.Offset = Math.Max(0, caret.Offset - 1); return;
-				case Gdk.Key.Right: caret.Offset = caret.Offset + 1; return;
-				case Gdk.Key.Up: caret.Line = Math.Max(1, caret.Line - 1); return;
-				case Gdk.Key.Down: caret.Line = Math.Min(LineCount, caret.Line + 1); return;
-				case Gdk.Key.Home: caret.Column = 1; return;
-				case Gdk.Key.End: caret.Column = GetLine(caret.Line).Length + 1; return;
 			}
-			if (unicodeKey != 0 && !control && document.CanEdit(caret.Line))
-				InsertAtCaret(char.ConvertFromUtf32((int)unicodeKey));
+			// a key value (keysym) is turned into its character; below 0x100 both are the same
+			uint ch = unicodeKey > 0xff && Gdk.Keyval.ToUnicode(unicodeKey) != 0 ? Gdk.Keyval.ToUnicode(unicodeKey) : unicodeKey;
+			if (ch >= 0x20 && (modifier & Gdk.ModifierType.ControlMask) == 0)
+				InsertAtCaret(char.ConvertFromUtf32((int)ch));
 		}
 
 		protected override bool OnKeyPressEvent(Gdk.EventKey evnt)
@@ -465,11 +504,7 @@ namespace Mono.TextEditor
 
 		public double GetLineHeight(int lineNumber)
 		{
-			return GetLineHeight(GetLine(lineNumber));
-		}
-
-		public double GetLineHeight(DocumentLine line)
-		{
+			DocumentLine line = GetLine(lineNumber);
 			if (line == null)
 				return LineHeight;
 			int y, h;
@@ -545,16 +580,11 @@ namespace Mono.TextEditor
 				x += m.Width;
 			}
 			textViewMargin.XOffset = x;
-			if (BorderWindowSize(TextWindowType.Left) != (int)x)
+			if (GetBorderWindowSize(TextWindowType.Left) != (int)x)
 				SetBorderWindowSize(TextWindowType.Left, (int)x);
 			Gdk.Window left = GetWindow(TextWindowType.Left);
 			if (left != null)
 				left.InvalidateRect(new Gdk.Rectangle(0, 0, (int)x, Allocation.Height), false);
-		}
-
-		int BorderWindowSize(TextWindowType type)
-		{
-			return GetBorderWindowSize(type);
 		}
 
 		protected override bool OnButtonPressEvent(Gdk.EventButton evnt)
@@ -564,23 +594,12 @@ namespace Mono.TextEditor
 			{
 				Margin m = margins.FirstOrDefault(g => g != textViewMargin && g.IsVisible && evnt.X >= g.XOffset && evnt.X < g.XOffset + g.Width);
 				if (m != null)
-					m.MousePressed(new MarginMouseEventArgs(this, evnt.Type, evnt.Button, evnt.X, evnt.Y, evnt.State));
+					m.MousePressed(new MarginMouseEventArgs(this, evnt.Button, evnt.Y));
 				return true;
 			}
 			return base.OnButtonPressEvent(evnt);
 		}
 
-		protected override bool OnButtonReleaseEvent(Gdk.EventButton evnt)
-		{
-			if (evnt.Window == GetWindow(TextWindowType.Left))
-			{
-				Margin m = margins.FirstOrDefault(g => g != textViewMargin && g.IsVisible && evnt.X >= g.XOffset && evnt.X < g.XOffset + g.Width);
-				if (m != null)
-					m.MouseReleased(new MarginMouseEventArgs(this, evnt.Type, evnt.Button, evnt.X, evnt.Y, evnt.State));
-				return true;
-			}
-			return base.OnButtonReleaseEvent(evnt);
-		}
 		#endregion
 
 		#region drawing
@@ -592,6 +611,9 @@ namespace Mono.TextEditor
 				using (Cairo.Context cr = Gdk.CairoHelper.Create(left))
 				{
 					Cairo.Rectangle area = new Cairo.Rectangle(evnt.Area.X, evnt.Area.Y, evnt.Area.Width, evnt.Area.Height);
+					cr.Rectangle(area);
+					cr.SetSourceRGB(Colors.MarginBg.R, Colors.MarginBg.G, Colors.MarginBg.B);
+					cr.Fill();
 					ForEachVisibleLine(TextWindowType.Left, (line, y, h) =>
 					{
 						foreach (Margin m in margins.Where(g => g != textViewMargin && g.IsVisible).ToList())
@@ -624,7 +646,7 @@ namespace Mono.TextEditor
 					cr.SetSourceRGB(Colors.CaretLine.R, Colors.CaretLine.G, Colors.CaretLine.B);
 					cr.Fill();
 				}
-				foreach (IBackgroundMarker marker in line.Markers.Where(m => m.IsVisible).OfType<IBackgroundMarker>().ToList())
+				foreach (IBackgroundMarker marker in line.Markers.OfType<IBackgroundMarker>().ToList())
 				{
 					using (Pango.Layout layout = CreatePangoLayout(line.Length > 0 ? document.GetTextAt(line.Segment) : string.Empty))
 					{
@@ -642,10 +664,12 @@ namespace Mono.TextEditor
 			ForEachVisibleLine(TextWindowType.Text, (line, y, h) =>
 			{
 				lastBottom = y + h;
-				foreach (IExtendingTextMarker marker in line.Markers.Where(m => m.IsVisible).OfType<IExtendingTextMarker>().ToList())
+				foreach (IExtendingTextMarker marker in line.Markers.OfType<IExtendingTextMarker>().ToList())
 					marker.Draw(this, cr, line.LineNumber, new Cairo.Rectangle(0, y, width, h));
 				foreach (FoldSegment fold in document.GetStartFoldings(line).Where(f => f.IsFolded).Take(1))
 					DrawFoldDescription(cr, line, fold, y, h);
+				if (options.ShowSpaces || options.ShowTabs || options.ShowEolMarkers)
+					DrawWhitespace(cr, line);
 			});
 			if (options.ShowInvalidLines && lastBottom < height)
 			{
@@ -685,6 +709,45 @@ namespace Mono.TextEditor
 				cr.Stroke();
 				cr.MoveTo(r.X + 8, y + (h - lh) / 2);
 				Pango.CairoHelper.ShowLayout(cr, layout);
+			}
+		}
+
+		/// <summary>Marks spaces with dots, tabs with arrows and line ends with a pilcrow, as the options ask.</summary>
+		void DrawWhitespace(Cairo.Context cr, DocumentLine line)
+		{
+			Cairo.Color c = Colors.LineNumber;
+			cr.SetSourceRGBA(c.R, c.G, c.B, 0.7);
+			cr.LineWidth = 1;
+			string text = line.Length > 0 ? document.GetTextAt(line.Segment) : string.Empty;
+			for (int i = 0; i < text.Length; i++)
+			{
+				if (text[i] != ' ' && text[i] != '\t')
+					continue;
+				Gdk.Rectangle r = CharRectangle(line.Offset + i);
+				double cy = r.Y + r.Height / 2.0;
+				if (text[i] == ' ' && options.ShowSpaces)
+				{
+					cr.Rectangle(r.X + r.Width / 2.0 - 1, cy - 1, 2, 2);
+					cr.Fill();
+				}
+				else if (text[i] == '\t' && options.ShowTabs)
+				{
+					cr.MoveTo(r.X + 2, cy);
+					cr.LineTo(r.X + r.Width - 2, cy);
+					cr.MoveTo(r.X + r.Width - 5, cy - 3);
+					cr.LineTo(r.X + r.Width - 2, cy);
+					cr.LineTo(r.X + r.Width - 5, cy + 3);
+					cr.Stroke();
+				}
+			}
+			if (options.ShowEolMarkers && line.LineNumber < document.LineCount)
+			{
+				Gdk.Rectangle r = CharRectangle(line.EndOffset);
+				using (Pango.Layout layout = CreatePangoLayout("\u00b6"))
+				{
+					cr.MoveTo(r.X + 1, r.Y + PixelsAboveLines);
+					Pango.CairoHelper.ShowLayout(cr, layout);
+				}
 			}
 		}
 
@@ -752,11 +815,6 @@ namespace Mono.TextEditor
 			tooltipProviders.Add(provider);
 		}
 
-		public void RemoveTooltipProvider(ITooltipProvider provider)
-		{
-			tooltipProviders.Remove(provider);
-		}
-
 		protected override bool OnMotionNotifyEvent(Gdk.EventMotion evnt)
 		{
 			bool result = base.OnMotionNotifyEvent(evnt);
@@ -765,7 +823,8 @@ namespace Mono.TextEditor
 			mouseX = evnt.X;
 			mouseY = evnt.Y;
 			mouseState = evnt.State;
-			if (tipItem != null && !tipItem.ItemSegment.Contains(OffsetAtMouse()))
+			int offset = OffsetAtMouse();
+			if (tipItem != null && offset != tipOffset && !tipItem.ItemSegment.Contains(offset))
 				HideTooltip();
 			if (tooltipTimer != 0)
 				GLib.Source.Remove(tooltipTimer);
@@ -827,6 +886,7 @@ namespace Mono.TextEditor
 				window.ShowAll();
 				tipWindow = window;
 				tipItem = item;
+				tipOffset = offset;
 				tipProvider = provider;
 				if (provider.IsInteractive(this, window))
 					window.LeaveNotifyEvent += delegate { HideTooltip(); };

@@ -11,23 +11,14 @@ namespace Mono.TextEditor
 		}
 
 		/// <summary>The editor this data belongs to.</summary>
-		public TextEditor Parent { get; private set; }
+		internal TextEditor Parent { get; private set; }
 		public TextDocument Document { get { return Parent.Document; } }
 		public Caret Caret { get { return Parent.Caret; } }
-		public TextEditorOptions Options { get { return Parent.Options; } }
-
-		public Selection MainSelection
-		{
-			get { return Parent.MainSelection; }
-			set { Parent.MainSelection = value; }
-		}
-
-		public bool IsSomethingSelected { get { return Parent.IsSomethingSelected; } }
-		public TextSegment SelectionRange { get { return Parent.SelectionRange; } }
-		public string SelectedText { get { return Parent.SelectedText; } }
+		internal bool IsSomethingSelected { get { return Parent.IsSomethingSelected; } }
+		internal string SelectedText { get { return Parent.SelectedText; } }
 
 		/// <summary>Whether the user may edit the caret line (and every selected line).</summary>
-		public bool CanEditSelection
+		internal bool CanEditSelection
 		{
 			get
 			{
@@ -40,12 +31,12 @@ namespace Mono.TextEditor
 			}
 		}
 
-		public void DeleteSelectedText()
+		internal void DeleteSelectedText()
 		{
 			Parent.DeleteSelectedText();
 		}
 
-		public void InsertAtCaret(string text)
+		internal void InsertAtCaret(string text)
 		{
 			Parent.InsertAtCaret(text);
 		}

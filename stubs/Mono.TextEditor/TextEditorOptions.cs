@@ -10,7 +10,7 @@ namespace Mono.TextEditor
 		string fontName = "Mono 10", colorScheme = "Default";
 		bool showIconMargin = true, showLineNumberMargin = true, showFoldMargin = true, showInvalidLines, highlightCaretLine,
 			highlightMatchingBracket = true, showEolMarkers, showSpaces, showTabs;
-		int tabSize = 4;
+		readonly int tabSize = 4;
 
 		public event EventHandler Changed;
 
@@ -23,14 +23,11 @@ namespace Mono.TextEditor
 				Changed(this, EventArgs.Empty);
 		}
 
-		public const double MinZoom = 0.4, MaxZoom = 4.0;
+		const double MinZoom = 0.4, MaxZoom = 4.0;
 
 		public double Zoom { get { return zoom; } set { Set(ref zoom, Math.Max(MinZoom, Math.Min(MaxZoom, value))); } }
-		public bool CanZoomIn { get { return zoom < MaxZoom; } }
-		public bool CanZoomOut { get { return zoom > MinZoom; } }
 		public void ZoomIn() { Zoom = zoom * 1.1; }
 		public void ZoomOut() { Zoom = zoom / 1.1; }
-		public void ZoomReset() { Zoom = 1.0; }
 
 		/// <summary>A Pango font description such as "Mono 10".</summary>
 		public string FontName { get { return fontName; } set { Set(ref fontName, value); } }
@@ -52,7 +49,9 @@ namespace Mono.TextEditor
 		public bool ShowEolMarkers { get { return showEolMarkers; } set { Set(ref showEolMarkers, value); } }
 		public bool ShowSpaces { get { return showSpaces; } set { Set(ref showSpaces, value); } }
 		public bool ShowTabs { get { return showTabs; } set { Set(ref showTabs, value); } }
-		public int TabSize { get { return tabSize; } set { Set(ref tabSize, Math.Max(1, value)); } }
+
+		/// <summary>The width of a tab stop in characters.</summary>
+		internal int TabSize { get { return tabSize; } }
 
 		/// <summary>The line break that new lines get.</summary>
 		public string DefaultEolMarker { get { return "\n"; } }

@@ -9,8 +9,5 @@ namespace Mono.TextEditor
 	{
 		/// <summary>The line the marker is attached to, or null once removed.</summary>
 		public DocumentLine LineSegment { get; set; }
-
-		/// <summary>Whether the marker is painted.</summary>
-		public virtual bool IsVisible { get; set; } = true;
 	}
 }

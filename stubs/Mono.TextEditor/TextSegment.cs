@@ -13,8 +13,6 @@ namespace Mono.TextEditor
 		public int Offset { get; private set; }
 		public int Length { get; private set; }
 		public int EndOffset { get { return Offset + Length; } }
-		public bool IsEmpty { get { return Length == 0; } }
-
-		public bool Contains(int offset) { return Offset <= offset && offset < EndOffset; }
+		internal bool Contains(int offset) { return Offset <= offset && offset < EndOffset; }
 	}
 }

@@ -26,7 +26,12 @@ namespace Mono.TextEditor
 
 		protected internal override void Draw(Cairo.Context cr, Cairo.Rectangle area, DocumentLine line, int lineNumber, double x, double y, double lineHeight)
 		{
-			// The text is drawn by Gtk.TextView (see TextEditor.OnExposeEvent).
+			// Gtk.TextView paints the text area itself (TextEditor.OnExposeEvent); this paints one line the same way.
+			using (Pango.Layout layout = editor.CreatePangoLayout(line.Length > 0 ? editor.Document.GetTextAt(line.Segment) : string.Empty))
+			{
+				cr.MoveTo(x + editor.LeftMargin, y + editor.PixelsAboveLines);
+				Pango.CairoHelper.ShowLayout(cr, layout);
+			}
 		}
 	}
 }

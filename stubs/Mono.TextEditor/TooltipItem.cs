@@ -14,13 +14,7 @@ namespace Mono.TextEditor
 			ItemSegment = new TextSegment(offset, length);
 		}
 
-		public TooltipItem(object item, TextSegment segment)
-		{
-			Item = item;
-			ItemSegment = segment;
-		}
-
 		public object Item { get; set; }
-		public TextSegment ItemSegment { get; set; }
+		internal TextSegment ItemSegment { get; private set; }
 	}
 }

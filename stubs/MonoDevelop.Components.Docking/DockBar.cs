@@ -19,7 +19,7 @@ namespace MonoDevelop.Components.Docking
 			box.Show();
 		}
 
-		public PositionType Position { get; private set; }
+		internal PositionType Position { get; private set; }
 
 		internal void Clear()
 		{

@@ -12,7 +12,7 @@ namespace MonoDevelop.Components.Docking
 	/// <summary>
 	/// The docking frame. The first item without a DefaultLocation is the root; an item located "Other/Left"
 	/// (Right, Top, Bottom) splits the place of "Other", "Other/Center" joins it as a tab. Visible, Dockable items are
-	/// shown in place; Floating ones in their own window; AutoHide ones as buttons of the dock bars.
+	/// shown in place; AutoHide ones as buttons of the dock bars, which show them in a popup.
 	/// </summary>
 	public class DockFrame : VBox
 	{
@@ -80,9 +80,6 @@ namespace MonoDevelop.Components.Docking
 			if (!items.Remove(item))
 				return;
 			defaultVisible.Remove(item);
-			if (item.FloatingWindow != null)
-				item.FloatingWindow.Destroy();
-			item.FloatingWindow = null;
 			Relayout();
 		}
 
@@ -96,25 +93,37 @@ namespace MonoDevelop.Components.Docking
 			return bars[position];
 		}
 
-		/// <summary>Called by an item whose state changed; rebuilds the arrangement.</summary>
+		/// <summary>Called by an item whose state (placement) or only its label or icon changed.</summary>
 		internal void ItemChanged(DockItem item, bool placement)
 		{
 			if (currentLayout == null)
 				defaultVisible[item] = item.Visible;
+			Notebook notebook;
+			if (!placement && item.Status == DockItemStatus.Dockable)
+			{
+				if (notebooks.TryGetValue(item, out notebook))
+					notebook.SetTabLabel(item.Widget, MakeTab(item));
+				return;
+			}
 			Relayout();
 		}
 
-		/// <summary>Shows the item's tab, popup or window.</summary>
+		static Widget MakeTab(DockItem item)
+		{
+			HBox tab = new HBox(false, 2);
+			if (item.Icon != null)
+				tab.PackStart(new Gtk.Image(item.Icon), false, false, 0);
+			tab.PackStart(new Label(item.Label), false, false, 0);
+			tab.ShowAll();
+			return tab;
+		}
+
+		/// <summary>Shows the item's tab or popup.</summary>
 		internal void Present(DockItem item)
 		{
 			if (item.Status == DockItemStatus.AutoHide)
 			{
 				ShowPopup(item);
-				return;
-			}
-			if (item.FloatingWindow != null)
-			{
-				item.FloatingWindow.Present();
 				return;
 			}
 			Notebook notebook;
@@ -269,8 +278,6 @@ namespace MonoDevelop.Components.Docking
 					target = root;
 				if ((item.Behavior & DockItemBehavior.NeverHorizontal) != 0 && (side == "left" || side == "right"))
 					side = "bottom";
-				if ((item.Behavior & DockItemBehavior.NeverVertical) != 0 && (side == "top" || side == "bottom"))
-					side = "right";
 				if (side == "center")
 				{
 					target.Items.Add(item);
@@ -319,7 +326,21 @@ namespace MonoDevelop.Components.Docking
 				int position;
 				DockLayout layout = CurrentLayoutObject;
 				if (layout != null && layout.SplitPositions.TryGetValue(path, out position))
+				{
 					paned.Position = position;
+				}
+				else
+				{
+					// first shown: a side gets a quarter of the room, the part that expands the rest
+					SizeAllocatedHandler first = null;
+					first = (o, args) =>
+					{
+						paned.SizeAllocated -= first;
+						int size = node.Horizontal ? args.Allocation.Width : args.Allocation.Height;
+						paned.Position = ea && !eb ? size * 3 / 4 : eb && !ea ? size / 4 : size / 2;
+					};
+					paned.SizeAllocated += first;
+				}
 				paned.Show();
 				paneds.Add(paned);
 				return paned;
@@ -332,12 +353,7 @@ namespace MonoDevelop.Components.Docking
 			Notebook notebook = new Notebook { TabPos = PositionType.Bottom, Scrollable = true };
 			foreach (DockItem item in shown)
 			{
-				HBox tab = new HBox(false, 2);
-				if (item.Icon != null)
-					tab.PackStart(new Gtk.Image(item.Icon), false, false, 0);
-				tab.PackStart(new Label(item.Label), false, false, 0);
-				tab.ShowAll();
-				notebook.AppendPage(item.Widget, tab);
+				notebook.AppendPage(item.Widget, MakeTab(item));
 				notebooks[item] = notebook;
 			}
 			notebook.Show();
@@ -383,14 +399,6 @@ namespace MonoDevelop.Components.Docking
 					bar.Clear();
 				foreach (DockItem item in items)
 				{
-					bool floating = item.Visible && item.Status == DockItemStatus.Floating;
-					if (!floating && item.FloatingWindow != null)
-					{
-						item.FloatingWindow.Destroy();
-						item.FloatingWindow = null;
-					}
-					if (floating)
-						ShowFloating(item);
 					if (item.Visible && item.Status == DockItemStatus.AutoHide)
 					{
 						DockItem target = item;
@@ -424,24 +432,6 @@ namespace MonoDevelop.Components.Docking
 					break;
 			}
 			return PositionType.Left;
-		}
-
-		void ShowFloating(DockItem item)
-		{
-			if (item.FloatingWindow == null)
-			{
-				Gtk.Window window = new Gtk.Window(item.Label) { TransientFor = Toplevel as Gtk.Window };
-				window.SetDefaultSize(Math.Max(200, item.Widget.Allocation.Width), Math.Max(150, item.Widget.Allocation.Height));
-				window.DeleteEvent += (o, args) =>
-				{
-					args.RetVal = true;
-					item.Visible = false;
-				};
-				item.FloatingWindow = window;
-			}
-			Unparent(item.Widget);
-			item.FloatingWindow.Add(item.Widget);
-			item.FloatingWindow.Show();
 		}
 
 		void ShowPopup(DockItem item)

@@ -25,7 +25,6 @@ namespace MonoDevelop.Components.Docking
 		DockItemBehavior behavior;
 		DockItemStatus status;
 		bool visible, drawFrame;
-		internal Gtk.Window FloatingWindow;
 
 		internal DockItem(DockFrame frame, string id)
 		{
@@ -34,7 +33,7 @@ namespace MonoDevelop.Components.Docking
 			titleLabel.Xalign = 0;
 			titleLabel.Ellipsize = Pango.EllipsizeMode.End;
 			Button close = new Button(new Gtk.Image(Stock.Close, IconSize.Menu)) { Relief = ReliefStyle.None, FocusOnClick = false, TooltipText = "Close" };
-			close.Clicked += delegate { if ((behavior & DockItemBehavior.CantClose) == 0) Close(); };
+			close.Clicked += delegate { Close(); };
 			titleBar.PackStart(titleIcon, false, false, 2);
 			titleBar.PackStart(titleLabel, true, true, 2);
 			titleBar.PackEnd(close, false, false, 0);

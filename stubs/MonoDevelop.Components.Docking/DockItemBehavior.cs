@@ -6,14 +6,8 @@ namespace MonoDevelop.Components.Docking
 	[Flags]
 	public enum DockItemBehavior
 	{
-		Normal = 0,
-		NeverFloating = 1,
 		/// <summary>The item is never placed beside another one (Left/Right locations stack it below instead).</summary>
 		NeverHorizontal = 2,
-		/// <summary>The item is never placed above or below another one (Top/Bottom locations put it to the right).</summary>
-		NeverVertical = 4,
-		CantClose = 8,
-		CantAutoHide = 16,
 		/// <summary>The item has no title bar (e.g. the documents area).</summary>
 		NoGrip = 32
 	}

@@ -5,8 +5,6 @@ namespace MonoDevelop.Components.Docking
 	{
 		/// <summary>Docked in the frame at its location.</summary>
 		Dockable,
-		/// <summary>In a window of its own.</summary>
-		Floating,
 		/// <summary>Folded into a button of the dock bar; the button shows it in a popup.</summary>
 		AutoHide
 	}

@@ -15,23 +15,18 @@ namespace MonoDevelop.Components.Docking
 			box.NoShowAll = true;
 		}
 
-		public PositionType Position { get; private set; }
+		internal PositionType Position { get; private set; }
 
 		/// <summary>The widget holding the tools.</summary>
 		internal Widget Container { get { return box; } }
 
 		public void Add(Widget widget)
 		{
-			Add(widget, false);
-		}
-
-		public void Add(Widget widget, bool fill)
-		{
 			if (widget is SeparatorToolItem)
 			{
 				widget = Position == PositionType.Left || Position == PositionType.Right ? (Widget)new HSeparator() : new VSeparator();
 			}
-			box.PackStart(widget, fill, fill, 0);
+			box.PackStart(widget, false, false, 0);
 			widget.Show();
 			box.Show();
 		}

@@ -3,20 +3,16 @@ using Gtk;
 
 namespace MonoDevelop.Components.Docking
 {
-	/// <summary>A flat button with a stock icon (and optional label) for DockItemToolbar.</summary>
+	/// <summary>A flat button with a stock icon for DockItemToolbar.</summary>
 	public class DockToolButton : Button
 	{
-		public DockToolButton(string stockId) : this(stockId, null)
-		{
-		}
-
-		public DockToolButton(string stockId, string label)
+		public DockToolButton(string stockId)
 		{
 			Relief = ReliefStyle.None;
 			FocusOnClick = false;
 			if (!string.IsNullOrEmpty(stockId))
 				Image = new Gtk.Image(stockId, IconSize.Menu);
-			Label = label ?? string.Empty;
+			Label = string.Empty;
 		}
 	}
 }

@@ -54,8 +54,8 @@ namespace QuickFont
 			return new SizeF(size.Width + Options.CharacterSpacing * font.Size * (text ?? "").Length, size.Height);
 		}
 
-		/// <summary>Size of the text on one line.</summary>
-		public SizeF Measure(string text, QFontAlignment alignment)
+		/// <summary>Size of the text on one line (left aligned unless given).</summary>
+		public SizeF Measure(string text, QFontAlignment alignment = QFontAlignment.Left)
 		{
 			return Measure(text, float.MaxValue, alignment);
 		}

@@ -10,7 +10,40 @@ namespace Quasar.Compiler.Backends
 	public abstract partial class SourceCodeBackend
 	{
 		/// <summary>
-		/// Base class for one emitted C# statement; localAddress records the position it was
+		/// Set when the next call reads a variadic argument list of variadicArgCount values in
+		/// place of its last argument (HLCppBackend).
+		/// </summary>
+		protected bool hasVariadicArgs;
+		protected int variadicArgCount;
+
+		protected Expression[] ReadArgs(CodeGenerator.CodeBlock _cb, int num_args)
+		{
+			var cb = (CodeBlock)_cb;
+
+			// A count of -1 takes the whole stack. When a variadic call is pending, the single
+			// variadic slot expands to variadicArgCount entries, e.g. 3 declared args with 4
+			// variadic values read 6. The flag is reset afterwards, so it applies to one read
+			// only.
+			int actalNumArgs = num_args == -1 ? cb.stack.Count : num_args + (hasVariadicArgs ? variadicArgCount - 1 : 0);
+			var args = new Expression[actalNumArgs];
+
+			// Filling from the back restores push order, so args[0] is the earliest pushed
+			// operand.
+			for (int i = actalNumArgs-1; i >= 0; --i) args[i] = cb.stack.Pop();
+
+			hasVariadicArgs = false;
+
+			return args;
+		}
+
+		public static string GetLabel(int localAddress)
+		{
+			// The address is zero-padded to three digits, so address 7 becomes "L007".
+			return "L" + localAddress.ToString("000");
+		}
+
+		/// <summary>
+		/// Base class for one emitted C# or C++ statement; localAddress records the position it was
 		/// generated for.
 		/// </summary>
 		protected internal abstract class Statement
@@ -85,8 +118,20 @@ namespace Quasar.Compiler.Backends
 			public bool isStaticallyTyped;
 			public int markerCount;
 
+			/// <summary>
+			/// True for the variable as defined in its own context; false for a copy made for
+			/// another context (DuplicateVariable), which must not be declared again.
+			/// </summary>
+			public bool declared;
+
+			/// <summary>
+			/// Type definitions that the code of a device function needs (HLCppBackend).
+			/// </summary>
+			public string typeDefinitions;
+
 			public VariableInfo(CodeGenerator codeGen, SourceCodeBackend backend, CodeGenerator.VariableTypes type, string name, string module_name, QTypeInfo typeInfo, CodeGenerator.VariableFlags flags) : base(codeGen, type, name, module_name, typeInfo, flags)
 			{
+				this.declared = true;
 				switch (type)
 				{
 					case CodeGenerator.VariableTypes.Function:
@@ -125,9 +170,9 @@ namespace Quasar.Compiler.Backends
 					}
 					case CodeGenerator.VariableTypes.InputArgument:
 					{
-						// Input arguments are named from the lambda depth of the current local
-						// context, so nested lambdas get different argument names.
-						this.alias = DecorateLambdaExpressionArgName(name, codeGen.LocalContext.depth);
+						// Input arguments are named by the back-end from the lambda depth of the
+						// current local context, so nested lambdas can get different argument names.
+						this.alias = backend.DecorateLambdaExpressionArgName(name, codeGen.LocalContext.depth);
 						break;
 					}
 					default:

@@ -44,7 +44,12 @@ public abstract partial class SourceCodeBackend {
 		{
 			sb.Append(value);
 		}
-		public virtual bool IsComplex { get { return false; } }
+		/// <summary>
+		/// Set by a back-end to override whether the expression is bracketed when it is nested.
+		/// </summary>
+		protected bool? complexOverride;
+
+		public virtual bool IsComplex { get { return complexOverride ?? false; } set { complexOverride = value; } }
 		public override string ToString()
 		{
 			var sb = new StringBuilder();
@@ -80,7 +85,7 @@ public abstract partial class SourceCodeBackend {
 			}
 			sb.AppendFormat(value, sb_args);
 		}
-		public override bool IsComplex { get { return true; } }
+		public override bool IsComplex { get { return complexOverride ?? true; } }
 
 		/// <summary>
 		/// Depth-first, pre-order: each argument is yielded before its own nested arguments.
@@ -117,6 +122,14 @@ public abstract partial class SourceCodeBackend {
 		public Reference(VariableInfo varInfo, Symbol symbol) : base (varInfo == null ? null : varInfo.typeInfo, varInfo == null ? null : varInfo.alias) {
 			this.varInfo = varInfo; this.symbol = symbol;
 		}
+
+		/// <summary>
+		/// A reference to a variable of the given type by its name in the generated code (the
+		/// value of the symbol), e.g. to a temporary.
+		/// </summary>
+		public Reference(QTypeInfo typeInfo, Symbol symbol) : base(typeInfo, (string)symbol.value) {
+			this.symbol = symbol;
+		}
 	}
 
 	protected internal sealed class MatrixElemReference : Reference
@@ -124,20 +137,37 @@ public abstract partial class SourceCodeBackend {
 		public readonly Reference matrix;
 		public readonly Expression[] indices;
 
+		/// <summary>
+		/// The element expression, when the element is written through an expression of the
+		/// back-end (an lvalue) rather than through the matrix reference.
+		/// </summary>
+		public readonly Expression matrixElem;
+
 		public MatrixElemReference(Reference matrix, Expression[] indices) : base(matrix.varInfo, new Symbol(SymbolTypes.ArrayIndexer, matrix.symbol.value, indices.Length)) {
 			this.matrix = matrix;
 			this.indices = indices;
 		}
+
+		public MatrixElemReference(Expression matrixElem, Expression[] indices) : base(matrixElem.typeInfo, new Symbol(SymbolTypes.ArrayIndexer, string.Empty, indices.Length)) {
+			this.matrixElem = matrixElem;
+			this.matrix = matrixElem as Reference;
+			this.indices = indices;
+		}
 		/// <summary>
-		/// Element and member references have no direct expression form. Only ToString is usable,
-		/// for diagnostics.
+		/// A reference built on the matrix reference has no direct expression form (only ToString
+		/// is usable, for diagnostics); one built on an element expression is written as it.
 		/// </summary>
 		public override void Build(StringBuilder sb)
 		{
-			throw new NotSupportedException();
+			if (matrixElem == null)
+				throw new NotSupportedException();
+			matrixElem.Build(sb);
 		}
+		public override bool IsComplex { get { return matrixElem != null && matrixElem.IsComplex; } }
 		public override string ToString()
 		{
+			if (matrixElem != null)
+				return matrixElem.ToString();
 			var sb = new StringBuilder();
 			matrix.Build(sb); sb.Append("[");
 			for(int i = 0; i < indices.Length; i++)
@@ -185,8 +215,10 @@ public abstract partial class SourceCodeBackend {
 
 	/// <summary>
 	/// Auxilary function for generating a lambda expression argument name (avoid name clash).
+	/// The depth of the lambda's context is part of the name, so that the arguments of nested
+	/// lambdas differ.
 	/// </summary>
-	protected static string DecorateLambdaExpressionArgName(string argName, int depth)
+	protected internal virtual string DecorateLambdaExpressionArgName(string argName, int depth)
 	{
 		argName = argName.Replace('$', '_');
 		if (argName.StartsWith("@"))

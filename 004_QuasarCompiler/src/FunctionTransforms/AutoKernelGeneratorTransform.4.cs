@@ -266,8 +266,8 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         IEnumerable<ExpressionTreeNode> factors = EnumFactors(node);
                         isVectorMatrixVectorProduct = factors.Count(factor => Utils_II.IsMatrixType(factor.TypeInfo)) == 3 &&
-                            node.children[0].TypeInfo.sizeFlags == QTypeInfo.SizeFlags.RowVector &&
-                            node.children[1].TypeInfo.sizeFlags == QTypeInfo.SizeFlags.ColumnVector &&
+                            node.children[0].TypeInfo.sizeFlags == QTypeInfo.SizeFlags.NonSingletonDim2 &&
+                            node.children[1].TypeInfo.sizeFlags == QTypeInfo.SizeFlags.NonSingletonDim1 &&
                             Utils_II.IsScalar(node.TypeInfo);
                     }
 

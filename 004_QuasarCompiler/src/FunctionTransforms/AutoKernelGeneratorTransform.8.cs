@@ -98,13 +98,13 @@ namespace Quasar.Compiler.FunctionTransforms {
             protected override void AppendCustomKernelFunctionArgs(FunctionDescriptor kfd, List<ArgumentDecl> inArgs, List<ArgumentDecl> outArgs) {
                 if (has_kernel_retval) {
                     outArgs.Add(CreateArgumentDecl(OUTPUT_ARG_NAME, this.match.TypeInfo.Copy()));
-                    var closureType = TypedFieldFlags.ClosureMember;
+                    var closureType = TypedFieldFlags.Captured;
                     // These reductions read the current output value, not only add to it, so the
                     // closure field is also marked as an out argument.
                     if (parallelReductionType == ParallelReductionType.Prod
                         || parallelReductionType == ParallelReductionType.Min
                         || parallelReductionType == ParallelReductionType.Max) {
-                            closureType |= TypedFieldFlags.OutArg;
+                            closureType |= TypedFieldFlags.KernelOutputArgument;
                     }
                     kfd.closureVars.AddField(new TypedFieldInfo(OUTPUT_ARG_NAME, match.TypeInfo.Copy(), closureType));
                 } else {
@@ -464,7 +464,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                 {
                     outArgs.Add(CreateArgumentDecl(OUTPUT_ARG_NAME, outType));
                     kfd.closureVars.AddField(new TypedFieldInfo(OUTPUT_ARG_NAME, outType)
-                                                 {flags = TypedFieldFlags.ClosureMember});
+                                                 {flags = TypedFieldFlags.Captured});
                 }
             }
 

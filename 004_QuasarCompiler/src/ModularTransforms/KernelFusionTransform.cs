@@ -273,12 +273,12 @@ namespace Quasar.Compiler.ModularTransforms
             }
 
             // Make sure all arguments are strongly typed
-            if (Utils.Concat(localFuncA.function.descriptor.inArgs, localFuncA.function.descriptor.outArgs).Any(arg => arg.type.IsDynamic))
+            if (Utils_II.Concat(localFuncA.function.descriptor.inArgs, localFuncA.function.descriptor.outArgs).Any(arg => arg.type.IsDynamic))
             {
                 writer("Kernel fusion: kernel function '{0}' is not statically typed and requires specialization.", compA.inputBuses.Last().name);
                 return FusionEligableResult.False;
             }
-            if (Utils.Concat(localFuncB.function.descriptor.inArgs, localFuncB.function.descriptor.outArgs).Any(arg => arg.type.IsDynamic))
+            if (Utils_II.Concat(localFuncB.function.descriptor.inArgs, localFuncB.function.descriptor.outArgs).Any(arg => arg.type.IsDynamic))
             {
                 writer("Kernel fusion: kernel function '{0}' is not statically typed and requires specialization.", compB.inputBuses.Last().name);
                 return FusionEligableResult.False;                
@@ -302,7 +302,7 @@ namespace Quasar.Compiler.ModularTransforms
             // expression is an allocation, a dims function or a zero copy, because such a value
             // would have to exist before the fused launch. c is assigned inside Any, so it holds
             // the offending expression when the message is written.
-            if (compB.inputBuses.Skip(1).Take(compB.inputBuses.Count - 2).Any(arg => !Utils.IsScalar(arg.dataType) && 
+            if (compB.inputBuses.Skip(1).Take(compB.inputBuses.Count - 2).Any(arg => !Utils_II.IsScalar(arg.dataType) && 
                 ((c = compB.GetInputBusWire(arg).start.component as Components.Expression) != null && c.sequenceIndex > compA.sequenceIndex &&
                     !(ModularOptimizationFw.IsMemAllocation(c) || c.expr.IsDimensionsFunction() || IsZeroCopy(c.expr)))))
             {
@@ -580,7 +580,7 @@ namespace Quasar.Compiler.ModularTransforms
             dim = dataDims ?? dim;
             
             cb.PopRange();
-            return dataDims != null && Utils.IsScalar(dataDims.TypeInfo);
+            return dataDims != null && Utils_II.IsScalar(dataDims.TypeInfo);
         }
 
         /// <summary>
@@ -954,7 +954,7 @@ namespace Quasar.Compiler.ModularTransforms
 
 
             // Kernel A to BusInstance component bindings (these two variables need hashcode support)
-            var fusedInputBusRenaming = fusedInputBuses.Select(b => b.Key).GroupBy(b => b.name).SelectMany(g => Utils.Select(g, (index, v) => new { newName = g.Count() != 1 ? g.Key + '$' + index : g.Key, v })).ToDictionary(v => v.v, v => v.newName);
+            var fusedInputBusRenaming = fusedInputBuses.Select(b => b.Key).GroupBy(b => b.name).SelectMany(g => Utils_II.Select(g, (index, v) => new { newName = g.Count() != 1 ? g.Key + '$' + index : g.Key, v })).ToDictionary(v => v.v, v => v.newName);
             _fusedInputBusRenaming = fusedInputBusRenaming;
             // Kernel arguments pair by position with parallel_do buses (skipping data dims and
             // kernel buses), and closure fields pair with the local function's input buses. Kernel
@@ -1277,7 +1277,7 @@ namespace Quasar.Compiler.ModularTransforms
         /// </summary>
         private static ExpressionTreeNode GetFlattenedDataDims(ExpressionTreeNode node)
         {
-            if (Utils.IsScalar(node.TypeInfo))
+            if (Utils_II.IsScalar(node.TypeInfo))
                 return node;
             if (!node.IsFunction("max"))
                 node = ExpressionTreeNodeUtils.MakeFunctionExpr("prod", QTypeInfo.Int, node);

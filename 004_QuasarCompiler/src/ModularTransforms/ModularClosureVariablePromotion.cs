@@ -180,7 +180,7 @@ namespace Quasar.Compiler.ModularTransforms
                     field => localFunc.GetInputBusByName(field.name) != null ||                             // Invariant closure vars
                              localFunc.GetInputBusByName(ModifyName(parallelDo, field.name)) != null ||    // Variant closure vars
                              parallelDo.GetOutputBusByName(ModifyName(parallelDo, field.name)) != null &&
-                             !Utils.IsScalar(field.type)));
+                             !Utils_II.IsScalar(field.type)));
 
             return fields.Count > 0;
         }

@@ -213,8 +213,8 @@ namespace Quasar.HyperionEngine.DataFlow
         public static Computations.ReadWriteModes GetRWMode(TypeSystem.AccessModifiers mod)
         {
             // In takes precedence over Out; with neither flag set, the result is ReadWrite.
-            if ((mod & TypeSystem.AccessModifiers.In) != 0) return Computations.ReadWriteModes.ReadOnly;
-            else if ((mod & TypeSystem.AccessModifiers.Out) != 0) return Computations.ReadWriteModes.WriteOnly;
+            if ((mod & TypeSystem.AccessModifiers.@const) != 0) return Computations.ReadWriteModes.ReadOnly;
+            else if ((mod & TypeSystem.AccessModifiers.@out) != 0) return Computations.ReadWriteModes.WriteOnly;
             return Computations.ReadWriteModes.ReadWrite;
         }
 

@@ -280,8 +280,8 @@ namespace Quasar.HyperionEngine.DataStructures
 
             switch (this.elemTypeId)
             {
-                case MatrixElemTypeId.Flt32Complex: GenericSetAt(base.raw_ptr<FltComplex>(), n, (FltComplex)value); break;
-                case MatrixElemTypeId.Flt64Complex: GenericSetAt(base.raw_ptr<Complex>(), n, value); break;
+                case MatrixElemTypeId.SingleComplex: GenericSetAt(base.raw_ptr<FltComplex>(), n, (FltComplex)value); break;
+                case MatrixElemTypeId.DoubleComplex: GenericSetAt(base.raw_ptr<Complex>(), n, value); break;
             }
         }
 
@@ -290,8 +290,8 @@ namespace Quasar.HyperionEngine.DataStructures
             this.BeginRead();
             switch (this.elemTypeId)
             {
-                case MatrixElemTypeId.Flt32Complex: return (Complex)GenericGetAt(base.raw_ptr<FltComplex>(), n);
-                case MatrixElemTypeId.Flt64Complex: return GenericGetAt(base.raw_ptr<Complex>(), n);
+                case MatrixElemTypeId.SingleComplex: return (Complex)GenericGetAt(base.raw_ptr<FltComplex>(), n);
+                case MatrixElemTypeId.DoubleComplex: return GenericGetAt(base.raw_ptr<Complex>(), n);
                 default: throw new NotSupportedException();
             }
         }
@@ -376,10 +376,10 @@ namespace Quasar.HyperionEngine.DataStructures
                     IHyperionProfiler hyProfiler = engine.profiler as IHyperionProfiler;
                     if (hyProfiler != null)
                         hyProfiler.GpuProfilingEndMemoryOperation(profilerCommand, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream,
-                            0, device.DeviceContext.deviceId - 1, layout.size * numel, ptr.ToInt64(), "mem_alloc", new DependencyInfo(oid, default(ReadWriteModes)));
+                            0, device.DeviceContext.deviceId - 1, layout.size * numel, ptr.ToInt64(), "mem_alloc", new[] { new DependencyInfo(oid, default(ReadWriteModes)) });
                     else
                         engine.profiler.GpuProfilingEndMemoryOperation(profilerCommand, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream,
-                            layout.size * numel, ptr.ToInt64(), "mem_alloc", new DependencyInfo(oid, default(ReadWriteModes)));
+                            layout.size * numel, ptr.ToInt64(), "mem_alloc", new[] { new DependencyInfo(oid, default(ReadWriteModes)) });
                 }
             }
         }
@@ -489,12 +489,12 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 if (y.dim1 == 1)
                 {
-                    engine.ArraySetSliceAt(R, new[] { new QValue((double)rowpos), QValue.SliceIndexAll }, y, BoundaryAccessMode.PerformancePriority);
+                    engine.ArraySetSliceAt(R, new[] { new QValue((double)rowpos), QValue.SliceIndexAll }, y, BoundaryAccessMode.Unchecked);
                 }
                 else
                 {
                     Matrix rowsel = engine.MatrixFactory.Linspace(AllocationFlags.None, engine.TypeEnvironment.NativeScalarType, rowpos, rowpos + y.dim1 - 1, y.dim1);
-                    engine.ArraySetSliceAt(R, new QValue[] { rowsel, QValue.SliceIndexAll }, y, BoundaryAccessMode.PerformancePriority);
+                    engine.ArraySetSliceAt(R, new QValue[] { rowsel, QValue.SliceIndexAll }, y, BoundaryAccessMode.Unchecked);
                 }
                 rowpos += y.dim1;
             }

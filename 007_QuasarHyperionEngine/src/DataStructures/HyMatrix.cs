@@ -370,7 +370,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 // counting them.
                 switch (elemTypeId)
                 {
-                    case MatrixElemTypeId.QTypedObject:
+                    case MatrixElemTypeId.TypedObjectPtr:
                         QTypedObject[] srcMatrix = raw_ptr<QTypedObject>();
                         QTypedObject[] dstMatrix = copy.raw_ptr<QTypedObject>();
                         for (int i = 0; i < numel; i++)
@@ -394,7 +394,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             copy.GenericSetAtP(dstCMat, i, (HyComplexMatrix)srcCMat[i]);
                         }
                         break;
-                    case MatrixElemTypeId.QObject:
+                    case MatrixElemTypeId.UntypedObject:
                         QObject[] srcRef = raw_ptr<QObject>();
                         QObject[] dstRef = copy.raw_ptr<QObject>();
                         for (int i = 0; i < numel; i++)
@@ -402,7 +402,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             copy.GenericSetAtR(dstRef, i, srcRef[i]);
                         }
                         break;
-                    case MatrixElemTypeId.QLambdaExpression:
+                    case MatrixElemTypeId.FunctionPointer:
                         QLambdaExpression[] srcLambda = raw_ptr<QLambdaExpression>();
                         QLambdaExpression[] dstLambda = copy.raw_ptr<QLambdaExpression>();
                         for (int i = 0; i < numel; i++)
@@ -714,40 +714,40 @@ namespace Quasar.HyperionEngine.DataStructures
         {            
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.Float:
+                case MatrixElemTypeId.Single:
                     GenericSetAt(raw_ptr<float>(), n, (float) value);
                     break;
                 case MatrixElemTypeId.Double:
                     GenericSetAt(raw_ptr<double>(), n, (double) value);
                     break;
-                case MatrixElemTypeId.HalfFloat:
+                case MatrixElemTypeId.Half:
                     GenericSetAt(raw_ptr<HalfFloat>(), n, (HalfFloat) value);
                     break;
-                case MatrixElemTypeId.SByte:
+                case MatrixElemTypeId.Int8:
                     GenericSetAt(raw_ptr<sbyte>(), n, (sbyte) value);
                     break;
-                case MatrixElemTypeId.Short:
+                case MatrixElemTypeId.Int16:
                     GenericSetAt(raw_ptr<short>(), n, (short) value);
                     break;
-                case MatrixElemTypeId.Int:
+                case MatrixElemTypeId.Int32:
                     GenericSetAt(raw_ptr<int>(), n, (int) value);
                     break;
-                case MatrixElemTypeId.Long:
+                case MatrixElemTypeId.Int64:
                     GenericSetAt(raw_ptr<long>(), n, (long) value);
                     break;
-                case MatrixElemTypeId.Byte:
+                case MatrixElemTypeId.UInt8:
                     GenericSetAt(raw_ptr<byte>(), n, (byte) value);
                     break;
-                case MatrixElemTypeId.UShort:
+                case MatrixElemTypeId.UInt16:
                     GenericSetAt(raw_ptr<ushort>(), n, (ushort) value);
                     break;
-                case MatrixElemTypeId.UInt:
+                case MatrixElemTypeId.UInt32:
                     GenericSetAt(raw_ptr<uint>(), n, (uint) value);
                     break;
-                case MatrixElemTypeId.ULong:
+                case MatrixElemTypeId.UInt64:
                     GenericSetAt(raw_ptr<ulong>(), n, (ulong) value);
                     break;
-                case MatrixElemTypeId.QTypedObject:
+                case MatrixElemTypeId.TypedObjectPtr:
                     GenericSetAtP(raw_ptr<QTypedObject>(), n, (HyStruct) value.value);
                     break;
                 case MatrixElemTypeId.Matrix:
@@ -756,13 +756,13 @@ namespace Quasar.HyperionEngine.DataStructures
                 case MatrixElemTypeId.ComplexMatrix:
                     GenericSetAtP(raw_ptr<ComplexMatrix>(), n, (HyComplexMatrix) value.value);
                     break;
-                case MatrixElemTypeId.QObject:
+                case MatrixElemTypeId.UntypedObject:
                     GenericSetAtR(raw_ptr<QObject>(), n, (QObject) value);
                     break;
-                case MatrixElemTypeId.QLambdaExpression:
+                case MatrixElemTypeId.FunctionPointer:
                     GenericSetAt(raw_ptr<QLambdaExpression>(), n, (QLambdaExpression) value.value);
                     break;
-                case MatrixElemTypeId.QTypeInfo:
+                case MatrixElemTypeId.TypeInfo:
                     GenericSetAt(raw_ptr<QTypeInfo>(), n, (QTypeInfo) value.value);
                     break;
                 case MatrixElemTypeId.QValue:
@@ -789,40 +789,40 @@ namespace Quasar.HyperionEngine.DataStructures
 
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.Float:
+                case MatrixElemTypeId.Single:
                     result = GenericGetAt(raw_ptr<float>(), n);
                     break;
                 case MatrixElemTypeId.Double:
                     result = GenericGetAt(raw_ptr<double>(), n);
                     break;
-                case MatrixElemTypeId.HalfFloat:
+                case MatrixElemTypeId.Half:
                     result = new QValue(GenericGetAt(raw_ptr<HalfFloat>(), n));
                     break;
-                case MatrixElemTypeId.SByte:
+                case MatrixElemTypeId.Int8:
                     result = GenericGetAt(raw_ptr<sbyte>(), n);
                     break;
-                case MatrixElemTypeId.Short:
+                case MatrixElemTypeId.Int16:
                     result = GenericGetAt(raw_ptr<short>(), n);
                     break;
-                case MatrixElemTypeId.Int:
+                case MatrixElemTypeId.Int32:
                     result = GenericGetAt(raw_ptr<int>(), n);
                     break;
-                case MatrixElemTypeId.Long:
+                case MatrixElemTypeId.Int64:
                     result = GenericGetAt(raw_ptr<long>(), n);
                     break;
-                case MatrixElemTypeId.Byte:
+                case MatrixElemTypeId.UInt8:
                     result = GenericGetAt(raw_ptr<byte>(), n);
                     break;
-                case MatrixElemTypeId.UShort:
+                case MatrixElemTypeId.UInt16:
                     result = GenericGetAt(raw_ptr<ushort>(), n);
                     break;
-                case MatrixElemTypeId.UInt:
+                case MatrixElemTypeId.UInt32:
                     result = GenericGetAt(raw_ptr<uint>(), n);
                     break;
-                case MatrixElemTypeId.ULong:
+                case MatrixElemTypeId.UInt64:
                     result = GenericGetAt(raw_ptr<ulong>(), n);
                     break;
-                case MatrixElemTypeId.QTypedObject:
+                case MatrixElemTypeId.TypedObjectPtr:
                     result = GenericGetAtP(raw_ptr<QTypedObject>(), n);
                     break;
                 case MatrixElemTypeId.Matrix:
@@ -831,13 +831,13 @@ namespace Quasar.HyperionEngine.DataStructures
                 case MatrixElemTypeId.ComplexMatrix:
                     result = GenericGetAtP(raw_ptr<ComplexMatrix>(), n);
                     break;
-                case MatrixElemTypeId.QLambdaExpression:
+                case MatrixElemTypeId.FunctionPointer:
                     result = GenericGetAt(raw_ptr<QLambdaExpression>(), n);
                     break;
-                case MatrixElemTypeId.QTypeInfo:
+                case MatrixElemTypeId.TypeInfo:
                     result = GenericGetAt(raw_ptr<QTypeInfo>(), n);
                     break;
-                case MatrixElemTypeId.QObject:
+                case MatrixElemTypeId.UntypedObject:
                     result = GenericGetAtR(raw_ptr<QObject>(), n);
                     break;
                 case MatrixElemTypeId.QValue:
@@ -861,7 +861,7 @@ namespace Quasar.HyperionEngine.DataStructures
         {
             return elemTypeId != MatrixElemTypeId.QValue &&
                    elemTypeId != MatrixElemTypeId.String &&
-                   elemTypeId != MatrixElemTypeId.QObject;
+                   elemTypeId != MatrixElemTypeId.UntypedObject;
         }
 
         /// <summary>
@@ -942,13 +942,13 @@ namespace Quasar.HyperionEngine.DataStructures
                         hyperionProfiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.MemoryMgr,
                             DeviceStreamId.MemoryMgtStream, 0, device.DeviceContext.deviceId - 1, (int)layout.size * numel,
                             devicePtr.ToInt64(), "mem_alloc",
-                            new DependencyInfo(oid, ReadWriteModes.ReadOnly));
+                            new[] { new DependencyInfo(oid, ReadWriteModes.ReadOnly) });
                     }
                     else
                     {
                         engine.profiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.MemoryMgr,
                             DeviceStreamId.MemoryMgtStream, (int)layout.size * numel, devicePtr.ToInt64(), "mem_alloc",
-                            new DependencyInfo(oid, ReadWriteModes.ReadOnly));
+                            new[] { new DependencyInfo(oid, ReadWriteModes.ReadOnly) });
                     }
                 }
             }
@@ -995,7 +995,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 case MatrixElemTypeId.ComplexMatrix:
                     layout = device.DeviceContext.GetPrimitiveTypeLayout(elemTypeId, (int)elemMaxDims);
                     break;
-                case MatrixElemTypeId.QTypedStruct:
+                case MatrixElemTypeId.TypedObject:
                     TypedObjectInfo ti = TypedObjectInfo.Get(elemType).GetTypedObjectInfo();
                     layout = ((FormattedLayoutPerDevice)ti.layoutData).layouts[deviceId];
                     break;
@@ -1075,7 +1075,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 {
                     ComputationEngine.Log(LogMsg.MemTransfer, "HyMatrix.TransferTo {0}x{1}x{2} {3}-{4} {5} ({6})",
                         dim1, dim2, dim3, pool, p, resource, ComputationEngine.logTarget);
-                    bool isElemRefCountableBlittableClass = elemTypeId == MatrixElemTypeId.QTypedStruct && 
+                    bool isElemRefCountableBlittableClass = elemTypeId == MatrixElemTypeId.TypedObject && 
                         (TypedObjectInfo.Get(this.elemType).GetTypedObjectInfo().flags
                             & (int)TypedObjectInfo.Flags.BlittableAndNoDefaultCtor) > 0;
                     // With nocopy set, as for write-only pins, the slot is declared current
@@ -1187,13 +1187,13 @@ namespace Quasar.HyperionEngine.DataStructures
                 if (xI.dim1 == 1)
                 {
                     engine.ArraySetSliceAt(R, new QValue[] { new QValue(pos), QValue.SliceIndexAll}, xI,
-                                       BoundaryAccessMode.Wrap);
+                                       BoundaryAccessMode.Unchecked);
                 }
                 else
                 {
                     Matrix idxs = engine.MatrixFactory.Linspace(AllocationFlags.None, engine.TypeEnvironment.NativeScalarType, pos, pos + xI.dim1 - 1, xI.dim1);
                     engine.ArraySetSliceAt(R, new QValue[] { idxs, QValue.SliceIndexAll }, xI,
-                                   BoundaryAccessMode.Wrap);
+                                   BoundaryAccessMode.Unchecked);
                 }
                 pos = pos + xI.dim1;
             }
@@ -1211,7 +1211,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 return base.Sum();
             }
-            if (elemTypeId != MatrixElemTypeId.Float)
+            if (elemTypeId != MatrixElemTypeId.Single)
             {
                 throw new ApplicationException(String.Format("sum({0}) is not implemented.", GetTypeName()));
             }
@@ -1228,7 +1228,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 return base.Prod();
             }
-            if (elemTypeId != MatrixElemTypeId.Float)
+            if (elemTypeId != MatrixElemTypeId.Single)
             {
                 throw new ApplicationException(String.Format("prod({0}) is not implemented.", GetTypeName()));
             }
@@ -1274,7 +1274,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 return base.Minimum();
             }
             
-            if (elemTypeId != MatrixElemTypeId.Float)
+            if (elemTypeId != MatrixElemTypeId.Single)
             {
                 throw new ApplicationException(String.Format("min({0}) is not implemented.", GetTypeName()));
             }
@@ -1291,7 +1291,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 return base.Maximum();
             }
-            if (elemTypeId != MatrixElemTypeId.Float)
+            if (elemTypeId != MatrixElemTypeId.Single)
             {
                 throw new ApplicationException(String.Format("max({0}) is not implemented.", GetTypeName()));
             }
@@ -1315,7 +1315,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 return engine.CreateMatrix(base.Minimum(dim));
             }
 
-            if (elemTypeId != MatrixElemTypeId.Float)
+            if (elemTypeId != MatrixElemTypeId.Single)
             {
                 throw new ApplicationException(String.Format("mindim({0},int) is not implemented.", GetTypeName()));
             }
@@ -1336,7 +1336,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 BeginRead();
                 return engine.CreateMatrix(base.Maximum(dim));
             }
-            if (elemTypeId != MatrixElemTypeId.Float)
+            if (elemTypeId != MatrixElemTypeId.Single)
             {
                 throw new ApplicationException(String.Format("maxdim({0},int) is not implemented.", GetTypeName()));
             }
@@ -1548,7 +1548,7 @@ namespace Quasar.HyperionEngine.DataStructures
             }
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.QTypedObject:
+                case MatrixElemTypeId.TypedObjectPtr:
                 case MatrixElemTypeId.Matrix:
                 case MatrixElemTypeId.ComplexMatrix:
                     {
@@ -1564,7 +1564,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                     }
                     break;
-                case MatrixElemTypeId.QLambdaExpression:
+                case MatrixElemTypeId.FunctionPointer:
                     {
                         IPinnableObject childObj;
                         QLambdaExpression[] lambdaExpr = (QLambdaExpression[]) (object) elem;
@@ -1595,16 +1595,16 @@ namespace Quasar.HyperionEngine.DataStructures
                             QValue value = values[i];
                             switch (value.type)
                             {
-                                case QValue.Types.HyMatrix:
-                                case QValue.Types.HyComplexMatrix:
-                                case QValue.Types.QObject:
+                                case QValue.Types.QVT_MATRIX:
+                                case QValue.Types.QVT_COMPLEXMATRIX:
+                                case QValue.Types.QVT_UNTYPEDOBJECT:
                                     childObj = (IPinnableObject)value.value;
                                     if (childObj != null && childObj.InternalReleaseRef())
                                     {
                                         releaseList.Enqueue(childObj);
                                     }
                                     break;
-                                case QValue.Types.QTypedObject:
+                                case QValue.Types.QVT_TYPEDOBJECT:
                                     if (value.value != null)
                                     {
                                         childObj = (IPinnableObject)value.value;
@@ -1614,13 +1614,13 @@ namespace Quasar.HyperionEngine.DataStructures
                                         }
                                     }
                                     break;
-                                case QValue.Types.QString:
+                                case QValue.Types.QVT_STRING:
                                     if (value.value != null)
                                     {
                                         ((IRefCountable)value.value).Release();
                                     }
                                     break;
-                                case QValue.Types.QLambdaExpression:
+                                case QValue.Types.QVT_LAMBDAEXPRESSION:
                                     childObj = (IPinnableObject)((QLambdaExpression)value).closure;
                                     if (childObj != null)
                                     {
@@ -1648,7 +1648,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.QTypedObject:
+                case MatrixElemTypeId.TypedObjectPtr:
                 case MatrixElemTypeId.Matrix:
                 case MatrixElemTypeId.ComplexMatrix:
                     {
@@ -1663,7 +1663,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                     }
                     break;
-                case MatrixElemTypeId.QLambdaExpression:
+                case MatrixElemTypeId.FunctionPointer:
                     {
                         QLambdaExpression[] lambdaExpr = (QLambdaExpression[])(object)elem;
                         for (int i = 0; i < numel; i++)
@@ -1685,23 +1685,23 @@ namespace Quasar.HyperionEngine.DataStructures
                             QValue value = values[i];
                             switch (value.type)
                             {
-                                case QValue.Types.HyMatrix:
-                                case QValue.Types.HyComplexMatrix:
-                                case QValue.Types.QObject:
+                                case QValue.Types.QVT_MATRIX:
+                                case QValue.Types.QVT_COMPLEXMATRIX:
+                                case QValue.Types.QVT_UNTYPEDOBJECT:
                                     childObj = (IPinnableObject)value.value;
                                     if (childObj != null)
                                     {
                                         yield return childObj;
                                     }
                                     break;
-                                case QValue.Types.QTypedObject:
+                                case QValue.Types.QVT_TYPEDOBJECT:
                                     childObj = (IPinnableObject)value.value;
                                     if (childObj != null)
                                     {
                                         yield return childObj;
                                     }
                                     break;
-                                case QValue.Types.QLambdaExpression:
+                                case QValue.Types.QVT_LAMBDAEXPRESSION:
                                     childObj = (IPinnableObject)((QLambdaExpression)value).closure;
                                     if (childObj != null)
                                     {
@@ -1796,7 +1796,7 @@ namespace Quasar.HyperionEngine.DataStructures
             IComputationDevice device = resource.engine.MemoryMgrs[dstResId].PrimaryDevice;
             // Relies on every plain numeric kind being ordered up to ULong. Those are copied as
             // one block.
-            if (elemTypeId <= MatrixElemTypeId.ULong)
+            if (elemTypeId <= MatrixElemTypeId.UInt64)
             {
                 buffer.BlockCopyFromArray(elem, 0, offset, numel);
             }
@@ -1804,27 +1804,27 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 switch (elemTypeId)
                 {
-                    case MatrixElemTypeId.QTypedObject:
+                    case MatrixElemTypeId.TypedObjectPtr:
                         IRefCountable[] srcArr = raw_ptr<IRefCountable>();
                         for (int i = 0; i < numel; i++)
                         {
                             byte[] objBytes = 
-                                device.MarshalPointer(new QValue(QValue.Types.QTypedObject, srcArr[i]));
+                                device.MarshalPointer(new QValue(QValue.Types.QVT_TYPEDOBJECT, srcArr[i]));
                             buffer.BlockCopyFromArray(objBytes, 0, offset, objBytes.Length);
                             offset += size;
                         }
                         break;
                     // Each lambda entity is split in two halves: the first holds the lambda
                     // pointer and the second its closure pointer.
-                    case MatrixElemTypeId.QLambdaExpression:
+                    case MatrixElemTypeId.FunctionPointer:
                         QLambdaExpression[] srcLambdaArr = raw_ptr<QLambdaExpression>();
                         for (int i = 0; i < numel; i++)
                         {
                             byte[] objBytes = 
-                                device.MarshalPointer(new QValue(QValue.Types.QLambdaExpression, srcLambdaArr[i]));
+                                device.MarshalPointer(new QValue(QValue.Types.QVT_LAMBDAEXPRESSION, srcLambdaArr[i]));
                             buffer.BlockCopyFromArray(objBytes, 0, offset, size / 2);
                             objBytes = 
-                                device.MarshalPointer(new QValue(QValue.Types.QTypedObject, srcLambdaArr[i].closure));
+                                device.MarshalPointer(new QValue(QValue.Types.QVT_TYPEDOBJECT, srcLambdaArr[i].closure));
                             buffer.BlockCopyFromArray(objBytes, 0, offset+size/2, size / 2);
                             offset += size;
                         }
@@ -1840,7 +1840,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         for (int i = 0; i < numel; i++)
                         {
                             byte[] objBytes =
-                                device.MarshalPointer(new QValue(QValue.Types.HyMatrix, srcMat[i]));
+                                device.MarshalPointer(new QValue(QValue.Types.QVT_MATRIX, srcMat[i]));
                             buffer.BlockCopyFromArray(objBytes, 0, offset, objBytes.Length);
                             offset += objBytes.Length;
                             if (maxdims == 1)
@@ -1864,7 +1864,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         for (int i = 0; i < numel; i++)
                         {
                             byte[] objBytes =
-                                device.MarshalPointer(new QValue(QValue.Types.HyComplexMatrix, srcCMat[i]));
+                                device.MarshalPointer(new QValue(QValue.Types.QVT_COMPLEXMATRIX, srcCMat[i]));
                             buffer.BlockCopyFromArray(objBytes, 0, offset, objBytes.Length);
                             offset += objBytes.Length;
                             if (cmaxdims == 1)
@@ -1881,7 +1881,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             offset += size - objBytes.Length;
                         }
                         break;
-                    case MatrixElemTypeId.QTypedStruct:
+                    case MatrixElemTypeId.TypedObject:
                         if (numel > 0)
                         {
                             TypedObjectInfo structInfo = TypedObjectInfo.Get(elemType).GetTypedObjectInfo();
@@ -1920,7 +1920,7 @@ namespace Quasar.HyperionEngine.DataStructures
         {
             int size = resource.data[srcResId].entitySize;
             IComputationDevice device = resource.engine.MemoryMgrs[srcResId].PrimaryDevice;
-            if (elemTypeId <= MatrixElemTypeId.ULong)
+            if (elemTypeId <= MatrixElemTypeId.UInt64)
             {
                 buffer.BlockCopyToArray(elem, 0, offset, numel);
             }
@@ -1928,7 +1928,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 switch (elemTypeId)
                 {
-                    case MatrixElemTypeId.QTypedObject:
+                    case MatrixElemTypeId.TypedObjectPtr:
                         IRefCountable[] objArray = raw_ptr<IRefCountable>();
                         QTypeInfo objType = TypedObjectInfo.Get(elemType);
                         for (int i = 0; i < numel; i++)
@@ -1941,7 +1941,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             offset += size;
                         }
                         break;
-                    case MatrixElemTypeId.QLambdaExpression:
+                    case MatrixElemTypeId.FunctionPointer:
                         QLambdaExpression[] srcLambdaArr = raw_ptr<QLambdaExpression>();
                         for (int i = 0; i < numel; i++)
                         {
@@ -1985,7 +1985,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             offset += size;
                         }
                         break;
-                    case MatrixElemTypeId.QTypedStruct:
+                    case MatrixElemTypeId.TypedObject:
                         if (numel > 0)
                         {
                             TypedObjectInfo structInfo = TypedObjectInfo.Get(elemType).GetTypedObjectInfo();
@@ -2087,22 +2087,22 @@ namespace Quasar.HyperionEngine.DataStructures
 
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.Float:
+                case MatrixElemTypeId.Single:
                 case MatrixElemTypeId.Double:
-                case MatrixElemTypeId.HalfFloat:
+                case MatrixElemTypeId.Half:
                     if (pixType == OpenTK.Graphics.OpenGL.PixelType.HalfFloat)
                     {                        
                         format = 
-                            numChannels == 3 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb16fArb :
-                            numChannels == 4 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba16fArb :
-                                               OpenTK.Graphics.OpenGL.PixelInternalFormat.Luminance16fArb;
+                            numChannels == 3 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb16f :
+                            numChannels == 4 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba16f :
+                                               (OpenTK.Graphics.OpenGL.PixelInternalFormat)OpenTK.Graphics.OpenGL.ArbTextureFloat.Luminance16fArb;
                     }
                     else
                     {
                         format = 
-                            numChannels == 3 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb32fArb :
-                            numChannels == 4 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba32fArb :
-                                               OpenTK.Graphics.OpenGL.PixelInternalFormat.Luminance32fArb;
+                            numChannels == 3 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb32f :
+                            numChannels == 4 ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba32f :
+                                               (OpenTK.Graphics.OpenGL.PixelInternalFormat)OpenTK.Graphics.OpenGL.ArbTextureFloat.Luminance32fArb;
                     }
                     break;
                 default:
@@ -2187,25 +2187,25 @@ namespace Quasar.HyperionEngine.DataStructures
             OpenTK.Graphics.OpenGL.PixelType pixType;
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.SByte:
+                case MatrixElemTypeId.Int8:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.Byte;
                     break;
-                case MatrixElemTypeId.Byte:
+                case MatrixElemTypeId.UInt8:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.UnsignedByte;
                     break;
-                case MatrixElemTypeId.Short:
+                case MatrixElemTypeId.Int16:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.Short;
                     break;
-                case MatrixElemTypeId.UShort:
+                case MatrixElemTypeId.UInt16:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.UnsignedShort;
                     break;
-                case MatrixElemTypeId.Int:
+                case MatrixElemTypeId.Int32:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.Int;
                     break;
-                case MatrixElemTypeId.UInt:
+                case MatrixElemTypeId.UInt32:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.UnsignedInt;
                     break;
-                case MatrixElemTypeId.Float:
+                case MatrixElemTypeId.Single:
                     if (engine.RuntimeSettings.UseHW16bitFloatTextures && 
                         device.QueryProperty(DeviceProperties.Supports16bitFloatTextures, null))
                     {
@@ -2219,7 +2219,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 case MatrixElemTypeId.Double:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.Float;
                     break;
-                case MatrixElemTypeId.HalfFloat:
+                case MatrixElemTypeId.Half:
                     pixType = OpenTK.Graphics.OpenGL.PixelType.HalfFloat;
                     break;                
                 default:

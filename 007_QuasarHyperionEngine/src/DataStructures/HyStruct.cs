@@ -135,7 +135,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 // A struct held by value (not a pointer) nests its own layout inline. It requires
                 // the nested type's layoutData to be already built.
-                if (field.type.typeSpec == QValue.Types.StructType && !field.type.IsPointer)
+                if (field.type.typeSpec == QValue.Types.QVT_TYPEDOBJECT && !field.type.IsPointer)
                 {
                     // Struct type
                     DataLayout structLayout = ((FormattedLayoutPerDevice)field.type.GetTypedObjectInfo().layoutData).layoutSpecification;
@@ -146,7 +146,7 @@ namespace Quasar.HyperionEngine.DataStructures
                     continue;       // done with inline structures
                 }
                 // Per-element record
-                if (field.type.typeSpec != QValue.Types.Undefined)
+                if (field.type.typeSpec != QValue.Types.QVT_VOID)
                 {
                     // Matrices with at most 64 elements are stored inline. For example, [4 x 4]
                     // gives Prod 16, stored as 16 vector elements, while [10 x 10] gives 100 and
@@ -159,13 +159,13 @@ namespace Quasar.HyperionEngine.DataStructures
                         // Fixed size matrices - stored inline
                         switch (field.type.typeSpec)
                         {
-                            case QValue.Types.Matrix:
+                            case QValue.Types.QVT_MATRIX:
                                 // Integer matrices use int_vector. All other matrices use the
                                 // engine's configured float vector element type.
                                 objectLayout.Add(field.type.IsIntegerMatrixType ? MatrixElemTypeId.int_vector : engine.TypeEnvironment.VectorMatrixElemTypeId, sz.Prod());
                                 continue;
 
-                            case QValue.Types.ComplexMatrix:
+                            case QValue.Types.QVT_COMPLEXMATRIX:
                                 objectLayout.Add(engine.TypeEnvironment.ComplexVectorMatrixElemTypeId, sz.Prod());
                                 continue;
                         }
@@ -175,14 +175,14 @@ namespace Quasar.HyperionEngine.DataStructures
                     // Variable size matrices and string types in size_vec scheme
                     switch (field.type.typeSpec)
                     {
-                        case QValue.Types.Matrix:
-                        case QValue.Types.String:
+                        case QValue.Types.QVT_MATRIX:
+                        case QValue.Types.QVT_STRING:
                             // The entry is sized by max_dims, for example 2 for a 2-D matrix.
                             // Strings share the real-matrix scheme.
                             objectLayout.Add(MatrixElemTypeId.size_vec, field.type.max_dims);
                             continue;
 
-                        case QValue.Types.ComplexMatrix:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
                             objectLayout.Add(MatrixElemTypeId.complex_size_vec, field.type.max_dims);
                             continue;
                     }
@@ -232,7 +232,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
             // Types without a device layout get no device memory at all, and the slot stays
             // unallocated.
-            if (type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.NoDataLayout))
+            if (type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.NoMarshalling))
                 return;
 
             if (engine.profiler != null) engine.profiler.GpuProfilingStart(out profilingId);
@@ -267,12 +267,12 @@ namespace Quasar.HyperionEngine.DataStructures
                         // device index (deviceId - 1).
                         profiler.GpuProfilingEndMemoryOperation(profilingId, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream, 0, device.DeviceContext.deviceId - 1,
                             layoutData.layouts[deviceId].size, ptr.ToInt64(), "mem_alloc",
-                            new DependencyInfo(oid, ReadWriteModes.Read));
+                            new[] { new DependencyInfo(oid, ReadWriteModes.Read) });
                     }
                     else
                         engine.profiler.GpuProfilingEndMemoryOperation(profilingId, GPUCommandTypes.MemoryMgr, DeviceStreamId.MemoryMgtStream,
                             layoutData.layouts[deviceId].size, ptr.ToInt64(), "mem_alloc",
-                            new DependencyInfo(oid, ReadWriteModes.Read));
+                            new[] { new DependencyInfo(oid, ReadWriteModes.Read) });
                 }
 
             }
@@ -509,7 +509,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 TypedObjectInfo type = TypeInfo.GetTypedObjectInfo();
 
                 // Create a shadow graph for this object if it contains links
-                if (pinned && type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.ContainsLinks))
+                if (pinned && type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.RequiresMarshalling))
                 {
                     // A struct that links to other objects gets a shadow graph on first pin. All
                     // later pin, transfer and dirty calls go through the graph, and the graph's
@@ -648,9 +648,8 @@ namespace Quasar.HyperionEngine.DataStructures
                 switch (field.type.typeSpec)
                 {
                     // Scalars hold no references.
-                    case QValue.Types.Float:
-                    case QValue.Types.Complex:
-                    case QValue.Types.Int:
+                    case QValue.Types.QVT_SCALAR:
+                    case QValue.Types.QVT_COMPLEXSCALAR:
                         continue;
                 }
 
@@ -658,11 +657,11 @@ namespace Quasar.HyperionEngine.DataStructures
                 IPinnableObject obj;
                 switch (value.type)
                 {
-                    case QValue.Types.Matrix:
-                    case QValue.Types.ComplexMatrix:
-                    case QValue.Types.String:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
+                    case QValue.Types.QVT_STRING:
                         //Release different with fixed size members
-                        if (field.type.typeLength == null && field.type.fixedMatrixSize == null || value.type == QValue.Types.String)
+                        if (field.type.typeLength == null && field.type.fixedMatrixSize == null || value.type == QValue.Types.QVT_STRING)
                         {
                             obj = (IPinnableObject)value.value;
                             if (obj != null && obj.InternalReleaseRef())
@@ -674,7 +673,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                         break;
 
-                    case QValue.Types.StructType:
+                    case QValue.Types.QVT_TYPEDOBJECT:
                         if (field.type.IsPointer)
                         {
                             // The field is read a second time here. The value is the same as
@@ -689,7 +688,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                         break;
 
-                    case QValue.Types.LambdaExpression:
+                    case QValue.Types.QVT_LAMBDAEXPRESSION:
                         if (value.value != null)
                         {
                             QLambdaExpression qle = (QLambdaExpression)value;
@@ -701,7 +700,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                         break;
 
-                    case QValue.Types.Channel:
+                    case QValue.Types.QVT_UNTYPEDOBJECT:
                         value.Dispose();
                         break;
                 }
@@ -722,20 +721,19 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 switch (field.type.typeSpec)
                 {
-                    case QValue.Types.Float:
-                    case QValue.Types.Complex:
-                    case QValue.Types.Int:
+                    case QValue.Types.QVT_SCALAR:
+                    case QValue.Types.QVT_COMPLEXSCALAR:
                         continue;
 
-                    case QValue.Types.Matrix:
-                    case QValue.Types.ComplexMatrix:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         // Fixed-size and inline members are owned by value and take no counts.
                         if (field.type.typeLength != null || field.type.fixedMatrixSize != null)
                         {
                             continue;
                         }
                         break;
-                    case QValue.Types.StructType:
+                    case QValue.Types.QVT_TYPEDOBJECT:
                         if (!field.type.IsPointer)
                         {
                             continue;
@@ -750,17 +748,17 @@ namespace Quasar.HyperionEngine.DataStructures
                 {
                     switch (value.type)
                     {
-                        case QValue.Types.Matrix:
-                        case QValue.Types.ComplexMatrix:
-                        case QValue.Types.String:
-                        case QValue.Types.StructType:
+                        case QValue.Types.QVT_MATRIX:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
+                        case QValue.Types.QVT_STRING:
+                        case QValue.Types.QVT_TYPEDOBJECT:
                             obj = (IPinnableObject)value.value;
                             obj.InternalAddref();
                             // The count moves from external to internal. The Addref comes first so
                             // the object does not reach zero in between.
                             obj.Release();
                             break;
-                        case QValue.Types.LambdaExpression:
+                        case QValue.Types.QVT_LAMBDAEXPRESSION:
                             QLambdaExpression qle = (QLambdaExpression)value;
                             obj = (IPinnableObject)qle.closure;
                             if (obj != null)
@@ -781,11 +779,11 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 switch (field.type.typeSpec)
                 {
-                    case QValue.Types.Matrix:
-                    case QValue.Types.ComplexMatrix:
-                    case QValue.Types.String:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
+                    case QValue.Types.QVT_STRING:
                         //Check if the member has fixed size, because then its elements are not to be released.
-                        if (field.type.typeLength == null && field.type.fixedMatrixSize == null || field.type.typeSpec == QValue.Types.String)
+                        if (field.type.typeLength == null && field.type.fixedMatrixSize == null || field.type.typeSpec == QValue.Types.QVT_STRING)
                         {
                             QValue value = field.get(ce, this);
                             if (value.value != null)
@@ -795,7 +793,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                         break;
 
-                    case QValue.Types.StructType:
+                    case QValue.Types.QVT_TYPEDOBJECT:
                         if (field.type.IsPointer)
                         {
                             QValue value = field.get(ce, this);
@@ -806,7 +804,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         }
                         break;
 
-                    case QValue.Types.LambdaExpression:
+                    case QValue.Types.QVT_LAMBDAEXPRESSION:
                         {
                             QValue value = field.get(ce, this);
                             if (value.value != null)
@@ -881,7 +879,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
             IComputationDevice dstDevice = engine.MemoryMgrs[dstDeviceIndex].PrimaryDevice;
 
-            if (type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.NoDataLayout))
+            if (type.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.NoMarshalling))
             {
                 throw new NotSupportedException("This object does not support marshalling! This is most likely because one of its members has an unspecified type!");
             }
@@ -924,7 +922,7 @@ namespace Quasar.HyperionEngine.DataStructures
                     // Write field to buffer
                     switch (field.type.typeSpec)
                     {
-                        case QValue.Types.Float:
+                        case QValue.Types.QVT_SCALAR:
                             if (!field.type.flags.HasFlag(QTypeInfo.Flags.Integer))
                             {
                                 if (field.type.flags.HasFlag(QTypeInfo.Flags.Float_Single))
@@ -983,7 +981,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.Complex:
+                        case QValue.Types.QVT_COMPLEXSCALAR:
                             // The width is chosen by the engine's complex type. FltComplex uses 4
                             // + 4 bytes and Complex uses 8 + 8. Any other type writes nothing.
                             if (engine.ComplexFltType == typeof(FltComplex))
@@ -1002,22 +1000,22 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.Matrix:
-                        case QValue.Types.String:
+                        case QValue.Types.QVT_MATRIX:
+                        case QValue.Types.QVT_STRING:
                             {
                                 HyMatrix matrix = (HyMatrix)value.value;
                                 if (matrix == null)
                                 {
                                     // Leave a zeroed out placeholder in the structure.
                                 }
-                                else if ((field.type.typeLength != null || field.type.fixedMatrixSize != null) && field.type.typeSpec != QValue.Types.String)
+                                else if ((field.type.typeLength != null || field.type.fixedMatrixSize != null) && field.type.typeSpec != QValue.Types.QVT_STRING)
                                 {
                                     // Flatten fixed size matrices ([15 x 1] vector) directly into the structure
                                     if (field.type.IsIntegerMatrixType ||
                                         !field.type.flags.HasFlag(QTypeInfo.Flags.Integer))
                                     {
                                         Array rawInt;
-                                        if (matrix.elemTypeId == MatrixElemTypeId.single_float)
+                                        if (matrix.elemTypeId == MatrixElemTypeId.Single)
                                         {
                                             float[] rawFlt = (float[])(matrix.raw);
                                             rawInt = new int[rawFlt.Length];
@@ -1026,14 +1024,14 @@ namespace Quasar.HyperionEngine.DataStructures
                                             for (int j = 0; j < rawFlt.Length; j++)
                                                 ((int[])rawInt)[j] = (int)rawFlt[j];
                                         }
-                                        else if (matrix.elemTypeId == MatrixElemTypeId.double_float)
+                                        else if (matrix.elemTypeId == MatrixElemTypeId.Double)
                                         {
                                             double[] rawFlt = (double[])(matrix.raw);
                                             rawInt = new int[rawFlt.Length];
                                             for (int j = 0; j < rawFlt.Length; j++)
                                                 ((int[])rawInt)[j] = (int)rawFlt[j];
                                         }
-                                        else if (matrix.elemTypeId == MatrixElemTypeId.half_float)
+                                        else if (matrix.elemTypeId == MatrixElemTypeId.Half)
                                         {
                                             HalfFloat[] rawFlt = (HalfFloat[])(matrix.raw);
                                             rawInt = new int[rawFlt.Length];
@@ -1076,7 +1074,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.ComplexMatrix:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
                             {
                                 ComplexMatrix matrix = (ComplexMatrix)value.value;
                                 if (matrix == null)
@@ -1110,7 +1108,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.StructType:
+                        case QValue.Types.QVT_TYPEDOBJECT:
                             if (field.type.IsPointer)
                             {
                                 HyStruct subObj = (HyStruct)value.value;
@@ -1129,7 +1127,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
                             break;
 
-                        case QValue.Types.LambdaExpression:
+                        case QValue.Types.QVT_LAMBDAEXPRESSION:
                             QLambdaExpression qle = (QLambdaExpression)value.value;
                             // Only embedded device functions can be marshalled. A null lambda
                             // passes this check.
@@ -1201,7 +1199,7 @@ namespace Quasar.HyperionEngine.DataStructures
                     // Read field from buffer
                     switch (typeSpec)
                     {
-                        case QValue.Types.Float:
+                        case QValue.Types.QVT_SCALAR:
                             if (field.type.flags.HasFlag(QTypeInfo.Flags.Integer))
                             {
                                 // Integral types
@@ -1259,7 +1257,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.Complex:
+                        case QValue.Types.QVT_COMPLEXSCALAR:
                             Complex comp;
                             // The width choice must match MarshalObj. Any type other than
                             // FltComplex is read as two doubles.
@@ -1280,9 +1278,9 @@ namespace Quasar.HyperionEngine.DataStructures
                             field.set(engine, obj, new QValue(comp));
                             break;
 
-                        case QValue.Types.Matrix:
-                        case QValue.Types.String:
-                            if ((field.type.typeLength != null || field.type.fixedMatrixSize != null) && field.type.typeSpec != QValue.Types.String)
+                        case QValue.Types.QVT_MATRIX:
+                        case QValue.Types.QVT_STRING:
+                            if ((field.type.typeLength != null || field.type.fixedMatrixSize != null) && field.type.typeSpec != QValue.Types.QVT_STRING)
                             {
                                 if (field.type.IsIntegerMatrixType)
                                     throw new NotImplementedException("Unmarshalling of ivecX types not implemented yet.");
@@ -1303,7 +1301,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.ComplexMatrix:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
                             if (field.type.typeLength != null || field.type.fixedMatrixSize != null)
                             {
                                 // Fixed size vector - Matrix value can be writte directly into the existing matrix
@@ -1321,7 +1319,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.StructType:
+                        case QValue.Types.QVT_TYPEDOBJECT:
                             if (field.type.IsPointer)
                             {
                                 QValue value = srcDevice.UnmarshalPointer(src, offset, field.type, createList);
@@ -1338,10 +1336,10 @@ namespace Quasar.HyperionEngine.DataStructures
                             }
                             break;
 
-                        case QValue.Types.LambdaExpression:
+                        case QValue.Types.QVT_LAMBDAEXPRESSION:
                             QValue value1 = srcDevice.UnmarshalPointer(src, offset, field.type, createList);
                             // The closure pointer is read from the second half of the field.
-                            QValue value2 = srcDevice.UnmarshalPointer(src, offset + field.size / 2, new QTypeInfo(QValue.Types.StructType), createList);
+                            QValue value2 = srcDevice.UnmarshalPointer(src, offset + field.size / 2, new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT), createList);
                             break;
 
                         default:
@@ -1364,24 +1362,24 @@ namespace Quasar.HyperionEngine.DataStructures
         {
             switch (value.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.ComplexMatrix:
-                case QValue.Types.String:
-                case QValue.Types.StructType:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
+                case QValue.Types.QVT_STRING:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     // Fixed-size values are copied into the field, with no linking.
                     if (fieldInfo.type.typeLength != null || fieldInfo.type.fixedMatrixSize != null)
                     {
-                        if (value.type != QValue.Types.String)
+                        if (value.type != QValue.Types.QVT_STRING)
                         {
                             fieldInfo.set(ce, this, value);
                             break;  //local copy is set.
                         }
                     }
                     if (fieldInfo.type.IsPointer ||
-                        fieldInfo.type.typeSpec == QValue.Types.Matrix ||
-                        fieldInfo.type.typeSpec == QValue.Types.ComplexMatrix ||
-                        fieldInfo.type.typeSpec == QValue.Types.String ||
-                        fieldInfo.type.typeSpec == QValue.Types.Undefined)
+                        fieldInfo.type.typeSpec == QValue.Types.QVT_MATRIX ||
+                        fieldInfo.type.typeSpec == QValue.Types.QVT_COMPLEXMATRIX ||
+                        fieldInfo.type.typeSpec == QValue.Types.QVT_STRING ||
+                        fieldInfo.type.typeSpec == QValue.Types.QVT_VOID)
                     {
                         QValue oldValue = fieldInfo.get(ce, this);
                         // Same object: the early break avoids a release and relink that could
@@ -1416,7 +1414,7 @@ namespace Quasar.HyperionEngine.DataStructures
                     fieldInfo.set(ce, this, value);
                     break;
 
-                case QValue.Types.LambdaExpression:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
                     QLambdaExpression oldValueQle = (QLambdaExpression)fieldInfo.get(ce, this);
                     if (oldValueQle != null && oldValueQle.closure != null)
                     {
@@ -1441,7 +1439,7 @@ namespace Quasar.HyperionEngine.DataStructures
                     fieldInfo.set(ce, this, value);
                     break;
 
-                case QValue.Types.Channel:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     QValue oldValueChannel = fieldInfo.get(ce, this);
                     // Channels are counted through CoreLibrary and are not linked. Reassigning the
                     // same channel changes nothing.

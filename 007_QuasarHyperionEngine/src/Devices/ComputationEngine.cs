@@ -364,12 +364,12 @@ namespace Quasar.HyperionEngine.Devices
                         
             // The primitive table is indexed by MatrixElemTypeId; entries for String and
             // AutoDetect stay null.
-            primitiveLayouts = new DataLayouts.FormattedLayout[(int)Computations.Math.MatrixElemTypeId.MaxValue];
+            primitiveLayouts = new DataLayouts.FormattedLayout[(int)Computations.Math.MatrixElemTypeId.TypeInfo + 1];
             // These tables hold layouts for 1 to 16 dimensions: index i is for i + 1 dimensions.
             matrixLayouts = new DataLayouts.FormattedLayout[16];
             complexMatrixLayouts = new DataLayouts.FormattedLayout[16];
 
-            for (int i = 0; i < (int)Computations.Math.MatrixElemTypeId.MaxValue; i++)
+            for (int i = 0; i < (int)Computations.Math.MatrixElemTypeId.TypeInfo + 1; i++)
             {
                 var typeId = (Computations.Math.MatrixElemTypeId)i;
                 var layout = new DataLayouts.SimpleDataLayout(typeId, 0);
@@ -379,8 +379,8 @@ namespace Quasar.HyperionEngine.Devices
 
             for (int i = 0; i < matrixLayouts.Length; i++)
             {
-                matrixLayouts[i] = device.CalculateLayout(new DataLayouts.SimpleDataLayout(Computations.Math.MatrixElemTypeId.Real64, i + 1));
-                complexMatrixLayouts[i] = device.CalculateLayout(new DataLayouts.SimpleDataLayout(Computations.Math.MatrixElemTypeId.Complex128, i + 1));
+                matrixLayouts[i] = device.CalculateLayout(new DataLayouts.SimpleDataLayout(Computations.Math.MatrixElemTypeId.Double, i + 1));
+                complexMatrixLayouts[i] = device.CalculateLayout(new DataLayouts.SimpleDataLayout(Computations.Math.MatrixElemTypeId.DoubleComplex, i + 1));
             }
         }
 
@@ -413,8 +413,8 @@ namespace Quasar.HyperionEngine.Devices
             switch (elemTypeId)
             {
                 // elemMaxDims must be between 1 and 16; for example, 3 reads index 2.
-                case Computations.Math.MatrixElemTypeId.Real64: return matrixLayouts[elemMaxDims - 1];
-                case Computations.Math.MatrixElemTypeId.Complex128: return complexMatrixLayouts[elemMaxDims - 1];
+                case Computations.Math.MatrixElemTypeId.Double: return matrixLayouts[elemMaxDims - 1];
+                case Computations.Math.MatrixElemTypeId.DoubleComplex: return complexMatrixLayouts[elemMaxDims - 1];
             }
 
             return GetPrimitiveTypeLayout(elemTypeId);

@@ -236,14 +236,13 @@ namespace Quasar.HyperionEngine.LoadBalancer
 				var arg = args[i + 1];
 				switch (arg.type)
 				{
-					case QValue.Types.Matrix:
-					case QValue.Types.Cube:
+					case QValue.Types.QVT_MATRIX:
 						var mat = (HyMatrix)arg.value;
 						if (mat.IsTransferNeeded(devicePool))
 							transferSizeInBytes += scalarSize * mat.numel;
 						break;
 
-					case QValue.Types.MatrixC:
+					case QValue.Types.QVT_COMPLEXMATRIX:
 						var cmat = (HyComplexMatrix)arg.value;
 						if (cmat.IsTransferNeeded(devicePool))
 							transferSizeInBytes += 2 * scalarSize * cmat.numel;

@@ -107,7 +107,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
             
             // The kernel writes a single pointer-sized value, so one element of IntPtr.Size bytes
             // is reserved.
-            var ret = mgr.Allocate(MatrixElemTypeId.Float64, typeof(System.IntPtr), ptrSize, 1, new[] {1}, AllocationFlags.Pinned, null);
+            var ret = mgr.Allocate(MatrixElemTypeId.Double, typeof(System.IntPtr), ptrSize, 1, new[] {1}, AllocationFlags.Pinned, null);
             var retHost = engine.ManagedMemoryMgr.Allocate(MatrixElemTypeId.Int64, typeof (long), elemSize, 1, new[] {1},
                 AllocationFlags.Pinned, null);
 
@@ -164,7 +164,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 freeListBytes.AddRange(device.MarshalPointer(ptr));
             }
 
-            var freeListMem = mgr.Allocate(MatrixElemTypeId.Float64, typeof (byte), 1, 1, new[] { freeListBytes.Count }, AllocationFlags.Pinned, null);
+            var freeListMem = mgr.Allocate(MatrixElemTypeId.Double, typeof (byte), 1, 1, new[] { freeListBytes.Count }, AllocationFlags.Pinned, null);
             var freeListHost = engine.ManagedMemoryMgr.Wrap(freeListBytes.ToArray(), null);
 
             const int BSIZE = 512;

@@ -139,10 +139,10 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 case AllocationFlags.None:
                     if (deviceMemoryMgr != null) return deviceMemoryMgr.CanAllocate(bytes, flags);
                     break;
-                case AllocationFlags.MappedHost:
+                case AllocationFlags.PinnedHostMem:
                     if (mappedHostMemoryMgr != null) return mappedHostMemoryMgr.CanAllocate(bytes, flags);
                     break;
-                case AllocationFlags.SharedHost:
+                case AllocationFlags.UnifiedMem:
                     if (sharedHostMemoryMgr != null) return sharedHostMemoryMgr.CanAllocate(bytes, flags);
                     break;
             }
@@ -161,10 +161,10 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 case AllocationFlags.None:
                     if (deviceMemoryMgr != null) return deviceMemoryMgr.Allocate(elemType, elemRawType, elemSize, numChannels, dims, flags, owner);
                     break;
-                case AllocationFlags.MappedHost:
+                case AllocationFlags.PinnedHostMem:
                     if (mappedHostMemoryMgr != null) return mappedHostMemoryMgr.Allocate(elemType, elemRawType, elemSize, numChannels, dims, flags, owner);
                     break;
-                case AllocationFlags.SharedHost:
+                case AllocationFlags.UnifiedMem:
                     if (sharedHostMemoryMgr != null) return sharedHostMemoryMgr.Allocate(elemType, elemRawType, elemSize, numChannels, dims, flags, owner);
                     break;
             }

@@ -284,6 +284,16 @@ namespace AltSerialize
                 WriteArray((Array)obj, type.GetElementType());
                 return;
             }
+            if (obj is MemberInfo)
+            {
+                WriteMember((MemberInfo)obj);
+                return;
+            }
+            if (obj is Assembly)
+            {
+                Write(((Assembly)obj).FullName);
+                return;
+            }
             if (OwnsSerialization(type))
             {
                 ((IAltSerializable)obj).Serialize(this);
@@ -310,6 +320,15 @@ namespace AltSerialize
                     WriteObject(item, elemType);
                 return;
             }
+            Type itemType = CollectionItemType(type);
+            if (itemType != null)
+            {
+                var items = ((IEnumerable)obj).Cast<object>().ToList();
+                WriteVarLen((uint)items.Count);
+                foreach (object item in items)
+                    WriteObject(item, itemType);
+                return;
+            }
             foreach (FieldInfo field in GetFields(type))
                 WriteObject(field.GetValue(obj), field.FieldType);
         }
@@ -332,6 +351,18 @@ namespace AltSerialize
                 return new Guid(ReadBytes(16));
             if (type.IsArray)
                 return ReadArray(type.GetElementType(), type.GetArrayRank());
+            if (typeof(MemberInfo).IsAssignableFrom(type))
+            {
+                MemberInfo member = ReadMember();
+                readObjects.Add(member);
+                return member;
+            }
+            if (typeof(Assembly).IsAssignableFrom(type))
+            {
+                Assembly assembly = LoadAssembly(new AssemblyName(ReadString()));
+                readObjects.Add(assembly);
+                return assembly;
+            }
 
             object obj = CreateInstance(type);
             if (!type.IsValueType)
@@ -364,9 +395,32 @@ namespace AltSerialize
                     list.Add(ReadObject(elemType));
                 return obj;
             }
+            Type collectionItemType = CollectionItemType(type);
+            if (collectionItemType != null)
+            {
+                Type collection = typeof(ICollection<>).MakeGenericType(collectionItemType);
+                collection.GetMethod("Clear").Invoke(obj, null);
+                MethodInfo add = collection.GetMethod("Add");
+                int count = (int)ReadVarLen();
+                for (int i = 0; i < count; i++)
+                    add.Invoke(obj, new object[] { ReadObject(collectionItemType) });
+                return obj;
+            }
             foreach (FieldInfo field in GetFields(type))
                 field.SetValue(obj, ReadObject(field.FieldType));
             return obj;
+        }
+
+        /// <summary>
+        /// The item type of a generic collection class (HashSet, LinkedList, SortedSet ...) that
+        /// is stored item by item, or null.
+        /// </summary>
+        private static Type CollectionItemType(Type type)
+        {
+            if (!type.IsGenericType || type.IsValueType)
+                return null;
+            Type collection = type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ICollection<>));
+            return collection != null ? collection.GetGenericArguments()[0] : null;
         }
 
         private void WriteArray(Array array, Type elemType)
@@ -477,6 +531,54 @@ namespace AltSerialize
             }
         }
 
+        const BindingFlags AllMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly;
+
+        /// <summary>
+        /// Fields, properties, methods and constructors are stored by declaring type, name and (for
+        /// methods) parameter types, and looked up again when read.
+        /// </summary>
+        private void WriteMember(MemberInfo member)
+        {
+            Write(TypeName(member.DeclaringType));
+            Write(member.Name);
+            var method = member as MethodBase;
+            if (method == null)
+                return;
+            var generic = method as MethodInfo;
+            Type[] typeArgs = generic != null && generic.IsGenericMethod && !generic.IsGenericMethodDefinition ? generic.GetGenericArguments() : Type.EmptyTypes;
+            MethodBase definition = typeArgs.Length > 0 ? generic.GetGenericMethodDefinition() : method;
+            WriteVarLen((uint)typeArgs.Length);
+            foreach (Type t in typeArgs)
+                Write(TypeName(t));
+            ParameterInfo[] ps = definition.GetParameters();
+            WriteVarLen((uint)ps.Length);
+            foreach (ParameterInfo p in ps)
+                Write(p.ParameterType.ToString());
+        }
+
+        private MemberInfo ReadMember()
+        {
+            Type declaringType = ResolveType(ReadString());
+            string name = ReadString();
+            MemberInfo[] candidates = declaringType.GetMember(name, AllMembers);
+            if (candidates.Length > 0 && !(candidates[0] is MethodBase))
+                return candidates[0];
+            Type[] typeArgs = new Type[ReadVarLen()];
+            for (int i = 0; i < typeArgs.Length; i++)
+                typeArgs[i] = ResolveType(ReadString());
+            string[] parameterTypes = new string[ReadVarLen()];
+            for (int i = 0; i < parameterTypes.Length; i++)
+                parameterTypes[i] = ReadString();
+            foreach (MethodBase method in candidates.OfType<MethodBase>())
+            {
+                ParameterInfo[] ps = method.GetParameters();
+                if (ps.Length == parameterTypes.Length && (method.IsGenericMethodDefinition ? method.GetGenericArguments().Length : 0) == typeArgs.Length &&
+                    ps.Select(p => p.ParameterType.ToString()).SequenceEqual(parameterTypes))
+                    return typeArgs.Length > 0 ? ((MethodInfo)method).MakeGenericMethod(typeArgs) : method;
+            }
+            throw new AltSerializeException(string.Format("Unknown member '{0}' of type '{1}' in the serialized data.", name, declaringType.FullName));
+        }
+
         #endregion
 
         #region Types
@@ -538,13 +640,20 @@ namespace AltSerialize
         /// </summary>
         private static Type ResolveType(string name)
         {
-            Type type = Type.GetType(name,
-                an => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == an.Name) ?? Assembly.Load(an),
+            Type type = Type.GetType(name, LoadAssembly,
                 (assembly, typeName, ignoreCase) => assembly != null ? assembly.GetType(typeName, false, ignoreCase) : Type.GetType(typeName, false, ignoreCase),
                 false);
             if (type == null)
                 throw new AltSerializeException("Unknown type in the serialized data: " + name);
             return type;
+        }
+
+        /// <summary>
+        /// A loaded assembly with the same simple name, or else the assembly loaded by name.
+        /// </summary>
+        private static Assembly LoadAssembly(AssemblyName name)
+        {
+            return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name) ?? Assembly.Load(name);
         }
 
         /// <summary>

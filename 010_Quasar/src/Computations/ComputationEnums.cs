@@ -160,7 +160,11 @@ namespace Quasar.Computations
         /// <summary>
         /// A scratch buffer that a library call (e.g. cuDNN) uses during the call only.
         /// </summary>
-        Workspace = 128
+        Workspace = 128,
+        /// <summary>
+        /// The memory block stays where it is allocated: a memory manager never evicts it.
+        /// </summary>
+        Pinned = 256
     }
 
     /// <summary>

@@ -587,8 +587,8 @@ namespace Quasar.Computations
                 {
                     case 0: return QTypeInfo.Unspecified;
                     case 1: return kernel_type.outArgTypes[0].Copy();
-                    default: return FixedCellTypeInfo.Create(rows: 1, columns: new[] { 1, kernel_type.outArgTypes.Length }, 
-                        cellElements: kernel_type.outArgTypes.Map(s => s.Copy()), isFunctionArgList: false );
+                    default: return FixedCellTypeInfo.Create(1, new[] { 1, kernel_type.outArgTypes.Length }, 
+                        kernel_type.outArgTypes.Map(s => s.Copy()), false );
                 }
             }
 
@@ -796,6 +796,9 @@ namespace Quasar.Computations
             return a.maxDims;
         }
         public static ElemMaxDims None = new ElemMaxDims(0);
+        public static ElemMaxDims _1D = new ElemMaxDims(1);
+        public static ElemMaxDims _2D = new ElemMaxDims(2);
+        public static ElemMaxDims _3D = new ElemMaxDims(3);
     }
 }
 #endregion

@@ -1,6 +1,6 @@
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Computations.QObject;
+using static Quasar.Computations.QObject;
 using System;
 using System.ComponentModel;
 using Quasar.UI.Utils;

@@ -125,16 +125,16 @@ shading - shading level used for rendering voxels (between 0 and 1).
             if (args.Length < 1 || args.Length > 4)
                 throw new ArgumentException("qglvectorlayer3d.fillvoxels: invalid number of parameters!");
 
-            if (args[0].type != QValue.Types.matrix && args[0].type != QValue.Types.objectMatrix)
+            if (args[0].type != QValue.Types.QVT_MATRIX && args[0].type != QValue.Types.QVT_CELLMATRIX)
                 throw new ArgumentException("Invalid argument 'p'");
 
-            if (args.Length > 1 && args[1].type != QValue.Types.scalar)
+            if (args.Length > 1 && args[1].type != QValue.Types.QVT_SCALAR)
                 throw new ArgumentException("Invalid argument 'offset'");
 
-            if (args.Length > 2 && args[2].type != QValue.Types.scalar)
+            if (args.Length > 2 && args[2].type != QValue.Types.QVT_SCALAR)
                 throw new ArgumentException("Invalid argument 'count'");
 
-            if (args.Length > 3 && args[3].type != QValue.Types.scalar)
+            if (args.Length > 3 && args[3].type != QValue.Types.QVT_SCALAR)
                 throw new ArgumentException("Invalid argument 'shading'");
 
             Matrix coords = (Matrix)args[0];
@@ -217,7 +217,7 @@ count - number of vertices to draw")]
             if (args.Length < 1 || args.Length > 3)
                 throw new ArgumentException("qglvectorlayer3d.fillquads: invalid number of parameters!");
 
-            if (args[0].type != QValue.Types.matrix && args[0].type != QValue.Types.objectMatrix)
+            if (args[0].type != QValue.Types.QVT_MATRIX && args[0].type != QValue.Types.QVT_CELLMATRIX)
                 throw new ArgumentException("Invalid argument 'p'");
 
             Matrix coords = (Matrix)args[0];
@@ -499,7 +499,7 @@ position - the (x,y,z) of the position to start printing.")]
         {
             // The first value must be a plain matrix holding the position; the remaining values
             // are concatenated with no separator, undefined ones skipped.
-            if (vals.Length < 1 || vals[0].type != QValue.Types.matrix)
+            if (vals.Length < 1 || vals[0].type != QValue.Types.QVT_MATRIX)
                 throw new ArgumentException("(qvectorlayer3d.print) Expected: 3D Vector with the position!");
 
             Vector3 p = Interface.ReadVector3((Matrix)vals[0]);
@@ -507,7 +507,7 @@ position - the (x,y,z) of the position to start printing.")]
             StringBuilder sb = new StringBuilder();
             for (int i = 1; i < vals.Length; i++)
             {
-                if (vals[i].type == QValue.Types.undefined)
+                if (vals[i].type == QValue.Types.QVT_VOID)
                     continue;
 
                 if (vals[i].value is ISafeStringConvertible)

@@ -372,7 +372,7 @@ count - number of vertices to draw")]
             if (args.Length < 1 || args.Length > 3)
                 throw new ArgumentException("qglvectorlayer3d.fillquads: invalid number of parameters!");
 
-            if (args[0].type != QValue.Types.matrix && args[0].type != QValue.Types.objectMatrix)
+            if (args[0].type != QValue.Types.QVT_MATRIX && args[0].type != QValue.Types.QVT_CELLMATRIX)
                 throw new ArgumentException("Invalid argument 'p'");
 
             Matrix coords = (Matrix)args[0];

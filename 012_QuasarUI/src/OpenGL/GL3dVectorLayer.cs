@@ -245,9 +245,9 @@ namespace Quasar.UI.OpenGL
                 // indices is not yet assigned when this constructor runs, so this is always 0
                 // here; the indexed constructor sets the real count afterwards.
                 index_count = (long)(indices == null ? 0 : indices.numel);
-                primitiveVertexType = coords.elemTypeId == MatrixElemTypeId.INTEGER ||
-                                      coords.elemTypeId == MatrixElemTypeId.FLOAT ||
-                                      coords.elemTypeId == MatrixElemTypeId.DOUBLE;
+                primitiveVertexType = coords.elemTypeId == MatrixElemTypeId.Int32 ||
+                                      coords.elemTypeId == MatrixElemTypeId.Single ||
+                                      coords.elemTypeId == MatrixElemTypeId.Double;
             }
             /// <summary>
             /// Indices may be null, which falls back to non-indexed drawing.
@@ -513,7 +513,7 @@ namespace Quasar.UI.OpenGL
                     {
                         cmd.Addref();
                         cmd.CopyDeviceToDevice(((CuMatrix)coords).deviceptr + startOffset, devPtr + startOffset, (SizeT)chunkSize);
-                        cmd.WaitForCompletion();
+                        cmd.WaitForCompletion(null);
                     }
 
                     CuMgr.cuda.LastError = CUDADriver.cuGraphicsUnmapResources(1, ref vertexGraphicsResource, new CUstream());
@@ -571,7 +571,7 @@ namespace Quasar.UI.OpenGL
                     {
                         cmd.Addref();
                         cmd.CopyDeviceToDevice(((CuMatrix)indices).deviceptr + startOffset, devPtr + startOffset, (SizeT)chunkSize);
-                        cmd.WaitForCompletion();
+                        cmd.WaitForCompletion(null);
                     }
 
                     CuMgr.cuda.LastError = CUDADriver.cuGraphicsUnmapResources(1, ref indexGraphicsResource, new CUstream());
@@ -594,11 +594,11 @@ namespace Quasar.UI.OpenGL
             {
                 switch (coords.elemTypeId)
                 {
-                    case MatrixElemTypeId.FLOAT:
+                    case MatrixElemTypeId.Single:
                         return VertexPointerType.Float;
-                    case MatrixElemTypeId.DOUBLE:
+                    case MatrixElemTypeId.Double:
                         return VertexPointerType.Double;
-                    case MatrixElemTypeId.INTEGER:
+                    case MatrixElemTypeId.Int32:
                         return VertexPointerType.Int;
 
                     default:
@@ -609,11 +609,11 @@ namespace Quasar.UI.OpenGL
             {
                 switch (coords.elemTypeId)
                 {
-                    case MatrixElemTypeId.FLOAT:
+                    case MatrixElemTypeId.Single:
                         return VertexAttribPointerType.Float;
-                    case MatrixElemTypeId.DOUBLE:
+                    case MatrixElemTypeId.Double:
                         return VertexAttribPointerType.Double;
-                    case MatrixElemTypeId.INTEGER:
+                    case MatrixElemTypeId.Int32:
                         return VertexAttribPointerType.Int;
 
                     default:
@@ -628,11 +628,11 @@ namespace Quasar.UI.OpenGL
             {
                 switch (indices.elemTypeId)
                 {
-                    case MatrixElemTypeId.INTEGER:
-                    case MatrixElemTypeId.UNSIGNED_INTEGER:
+                    case MatrixElemTypeId.Int32:
+                    case MatrixElemTypeId.UInt32:
                         return DrawElementsType.UnsignedInt;
-                    case MatrixElemTypeId.SHORT:
-                    case MatrixElemTypeId.UNSIGNED_SHORT:
+                    case MatrixElemTypeId.Int16:
+                    case MatrixElemTypeId.UInt16:
                         return DrawElementsType.UnsignedShort;
                     default:
                         throw new ArgumentException(string.Format("Unsupported type for index buffer: {0}!", indices.GetTypeInfo().ToString()));

@@ -75,7 +75,7 @@ namespace Quasar.UI.OpenGL
             get { return data; }
             set
             {
-                if (value.elemTypeId != MatrixElemTypeId.Struct)
+                if (value.elemTypeId != MatrixElemTypeId.TypedObject)
                     throw new ArgumentException("OpenGL display: an object matrix is expected!");
 
                 // Reset buffer update, as the pointers to the new buffer's data will be set.
@@ -106,7 +106,7 @@ namespace Quasar.UI.OpenGL
         private void UploadData(Matrix value, bool updateBufferPtr)
         {
             // Check if the type can be interpreted by this renderer.
-            TypedObjectInfo structInfo = value.elemType.GetTypedObjectInfo();
+            TypedObjectInfo structInfo = TypedObjectInfo.Get(value.elemType).GetTypedObjectInfo();
             if (structInfo == null)
                 throw new ArgumentException("OpenGL display: an object matrix is expected!");
 
@@ -125,11 +125,11 @@ namespace Quasar.UI.OpenGL
 
             glData.SetupVertexBufferPointersLegacyGL(vertexBuffer);
 
-            // A plain matrix, or a CuMatrix whose memory is host-side (HostPtr or AllocHost), goes
+            // A plain matrix, or a CuMatrix whose memory is host-side (PinnedHostMem or UnifiedMem), goes
             // through a host-memory upload. Only a device-resident CuMatrix takes the
             // device-to-device path below.
             if (data.GetType() != typeof(CuMatrix) ||
-                (((CuMatrix)(object)data).MemFlags & (CuMemFlags.HostPtr | CuMemFlags.AllocHost)) != 0)
+                (((CuMatrix)(object)data).MemFlags & (CuMemFlags.UnifiedMem | CuMemFlags.PinnedHostMem)) != 0)
             {
                 // This is a common matrix or a page-locked CU matrix:
                 // Bind the buffer and upload the matrix data to the GPU.
@@ -191,13 +191,13 @@ namespace Quasar.UI.OpenGL
 
                 // Pin the source matrix for reading so its device memory stays valid during the
                 // copy.
-                using (var cmd = CuMgr.CreateCommand(CuPin.Get((CuMatrix)(object)data, Read, CuLockModes.Default)))
+                using (var cmd = CuMgr.CreateCommand(CuPin.Get((CuMatrix)(object)data, Read, CuLockModes.DeviceMemory)))
                 {
                     cmd.Addref();
                     cmd.CopyDeviceToDevice(((CuMatrix)(object)data).deviceptr, bufferPtr, numEl * stride);
                     // Wait for the copy to finish before unmapping, so GL never sees a partly
                     // written buffer.
-                    cmd.WaitForCompletion();
+                    cmd.WaitForCompletion(null);
                 }
                 CuMgr.cuda.LastError = CUDADriver.cuGraphicsUnmapResources(1, ref graphicsResource, new CUstream());
             }
@@ -274,7 +274,7 @@ namespace Quasar.UI.OpenGL
             // elements with offset 200 gives 800 vertices.
             long count = VertexCount ?? data.numel - offs;
             // DrawArrays takes an int count, so the long is narrowed here.
-            GL.DrawArrays(primitiveType, offs, LongToInt(count));
+            GL.DrawArrays(primitiveType, offs, Math2.LongToInt(count));
 
             // Restore the OpenGL state.
             if (hasNormals)
@@ -493,7 +493,7 @@ namespace Quasar.UI.OpenGL
                 if (fieldType.CompareToSpecification(QTypeInfo.Scalar) == TypeComparisonResult.Comply)
                     numel = 1;
                 else
-                if (fieldType.typeSpec == QValue.Types.Struct && !fieldType.IsPointer)
+                if (fieldType.typeSpec == QValue.Types.QVT_TYPEDOBJECT && !fieldType.IsPointer)
                 {
                     TypedObjectInfo fieldTypedef = fieldType.typedObjectDef;
                     var fields = new List<TypedFieldInfo>(fieldTypedef.fields.Values);
@@ -507,7 +507,7 @@ namespace Quasar.UI.OpenGL
                     numel = fields.Count;
                 }
                 else
-                if (fieldType.typeSpec == QValue.Types.Array &&
+                if (fieldType.typeSpec == QValue.Types.QVT_MATRIX &&
                     fieldType.typeLength != null && fieldType.typeLength.Value <= 4)
                     numel = fieldType.typeLength.Value;
                 else

@@ -210,7 +210,7 @@ namespace Quasar.UI.OpenGL
         }
 
         [global::System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity"), GLib.ConnectBefore]
-        void Toolbar_KeyPressEvent(object o, KeyPressEventArgs args)
+        void Toolbar_KeyPressEvent(object o, Gtk.KeyPressEventArgs args)
         {
             // Consumes key presses on the toolbar and hands focus back to the GL widget, so the
             // arrow keys keep steering the camera.
@@ -229,38 +229,38 @@ namespace Quasar.UI.OpenGL
             bool retval = false;
             switch (key)
             {
-                case Key.Left:
+                case Gdk.Key.Left:
                     keyArrowLeftPressed = pushed;
                     retval = true;
                     break;
-                case Key.Right:
+                case Gdk.Key.Right:
                     keyArrowRightPressed = pushed;
                     retval = true;
                     break;
-                case Key.Up:
+                case Gdk.Key.Up:
                     keyArrowUpPressed = pushed;
                     retval = true;
                     break;
-                case Key.Down:
+                case Gdk.Key.Down:
                     keyArrowDownPressed = pushed;
                     retval = true;
                     break;
-                case Key.Page_Up:
+                case Gdk.Key.Page_Up:
                     keyPageUpPressed = pushed;
                     retval = true;
                     break;
-                case Key.Page_Down:
+                case Gdk.Key.Page_Down:
                     keyPageDownPressed = pushed;
                     retval = true;
                     break;
-                case Key.plus:
-                case Key.KP_Add:
+                case Gdk.Key.plus:
+                case Gdk.Key.KP_Add:
                     keyZoomInPressed = pushed;
                     retval = true;
                     break;
 
-                case Key.minus:
-                case Key.KP_Subtract:
+                case Gdk.Key.minus:
+                case Gdk.Key.KP_Subtract:
                     keyZoomOutPressed = pushed;
                     retval = true;
                     break;
@@ -274,7 +274,7 @@ namespace Quasar.UI.OpenGL
         /// otherwise be used by GTK for focus movement and never reach this handler.
         /// </summary>
         [GLib.ConnectBefore]
-        void glControl_KeyPressEvent(object o, KeyPressEventArgs args)
+        void glControl_KeyPressEvent(object o, Gtk.KeyPressEventArgs args)
         {
             // Alt is reported as Mod1Mask. Holding it turns the arrow keys from rotation into
             // panning in timer_Tick.
@@ -575,7 +575,7 @@ namespace Quasar.UI.OpenGL
             if (Fullscreen.Active)
             {
                 var monitor = vbox.Screen.GetMonitorAtWindow(vbox.ParentWindow);
-                fullscreenWin = new Gtk.Window(WindowType.Toplevel);
+                fullscreenWin = new Gtk.Window(Gtk.WindowType.Toplevel);
                 var rect = fullscreenWin.Screen.GetMonitorGeometry(monitor);
                 fullscreenWin.Move(rect.X, rect.Y);
                 fullscreenWin.Resize(rect.Width, rect.Height);
@@ -617,7 +617,7 @@ namespace Quasar.UI.OpenGL
                     return PixelType.Int;
                 case MatrixElemTypeId.UInt32:
                     return PixelType.UnsignedInt;
-                case MatrixElemTypeId.Float32:
+                case MatrixElemTypeId.Single:
                     return PixelType.Float;
                 // Only integer types up to 32 bits and Float32 map to a GL pixel type; Float64 and
                 // others throw.
@@ -657,7 +657,7 @@ namespace Quasar.UI.OpenGL
             // DepthComponent16. Any other type throws.
             switch (depthImg.elemTypeId)
             {
-                case MatrixElemTypeId.Float32:
+                case MatrixElemTypeId.Single:
                     depthBufferStorage = RenderbufferStorage.DepthComponent32f;
                     break;
                 case MatrixElemTypeId.Int32:
@@ -773,7 +773,7 @@ namespace Quasar.UI.OpenGL
                 GL.BindBuffer(BufferTarget.PixelPackBuffer, pbo);
                 // The PBO is sized to the whole matrix in bytes; ReadPixels writes into it on the
                 // GPU.
-                GL.BufferData(BufferTarget.PixelPackBuffer, new IntPtr(matrixSizeBytes), IntPtr.Zero, BufferUsageHint.DynamicReadCopy);
+                GL.BufferData(BufferTarget.PixelPackBuffer, new IntPtr(matrixSizeBytes), IntPtr.Zero, BufferUsageHint.DynamicCopy);
                 GL.BindBuffer(BufferTarget.PixelPackBuffer, 0);
 
                 CUGraphicsResource pboResource = new CUGraphicsResource();
@@ -844,8 +844,8 @@ namespace Quasar.UI.OpenGL
                     var w = 1024;
                     var h = 768;
 
-                    Matrix mColorBuf = CoreLibrary.ComputationEngine.MatrixFactory.Alloc(AllocationFlags.HostMem, typeof(float), new int[] { h, w, 3 });
-                    Matrix mDepth = CoreLibrary.ComputationEngine.MatrixFactory.Alloc(AllocationFlags.HostMem, typeof(float), new int[] { h, w, 1 });
+                    Matrix mColorBuf = CoreLibrary.ComputationEngine.MatrixFactory.Alloc(AllocationFlags.ForceCPUTarget, typeof(float), new int[] { h, w, 3 });
+                    Matrix mDepth = CoreLibrary.ComputationEngine.MatrixFactory.Alloc(AllocationFlags.ForceCPUTarget, typeof(float), new int[] { h, w, 1 });
                     rasterize(mColorBuf, mDepth, Draw);
 
                     var outMat = depth ? mDepth : mColorBuf;
@@ -940,7 +940,7 @@ namespace Quasar.UI.OpenGL
                     // Alt-drag pans. The offset is rotated by -roll so it follows the screen axes
                     // and divided by zoom, so 100 pixels at zoom 1 move 5 * 1 * 0.2 = 1 world
                     // unit.
-                    var offsetVec3 = Vector3.Transform(new Vector3(5 * mx, 5 * my, 0), Matrix4.CreateRotationZ(-Math2.DegreesToRadians((float)rollAngle)));
+                    var offsetVec3 = Vector3.TransformPosition(new Vector3(5 * mx, 5 * my, 0), Matrix4.CreateRotationZ(-Math2.DegreesToRadians((float)rollAngle)));
                     offsetVec3 = Vector3.Multiply(offsetVec3, (float)(1.0 / zoom) * 0.2f);
 
                     translate = Vector4.Transform(translate, Matrix4.CreateTranslation(offsetVec3));
@@ -1164,8 +1164,8 @@ namespace Quasar.UI.OpenGL
             }
 
             // Check if the user is requesting movement or transformation
-            var moveV = Vector4.Multiply(new Vector4(Vector3.Transform(new Vector3(0, 1, 0), Matrix4.CreateRotationZ(Math2.DegreesToRadians((float)(-rollAngle)))) * (float)(1 / zoom)), 0.2f);
-            var sideV = Vector4.Multiply(new Vector4(Vector3.Transform(new Vector3(1, 0, 0), Matrix4.CreateRotationZ(Math2.DegreesToRadians((float)(-rollAngle)))) * (float)(1 / zoom)), 0.2f);
+            var moveV = Vector4.Multiply(new Vector4(Vector3.TransformPosition(new Vector3(0, 1, 0), Matrix4.CreateRotationZ(Math2.DegreesToRadians((float)(-rollAngle)))) * (float)(1 / zoom)), 0.2f);
+            var sideV = Vector4.Multiply(new Vector4(Vector3.TransformPosition(new Vector3(1, 0, 0), Matrix4.CreateRotationZ(Math2.DegreesToRadians((float)(-rollAngle)))) * (float)(1 / zoom)), 0.2f);
 
             // Check if the user wants to perform something
             if (!keyAltPressed)
@@ -1474,7 +1474,7 @@ namespace Quasar.UI.OpenGL
             if (args.Length < 2)
                 throw new ArgumentException("qgldisplay.add expects at least two parameters!");
 
-            if (args[1].type != QValue.Types.String)
+            if (args[1].type != QValue.Types.QVT_STRING)
                 throw new ArgumentException("qgldisplay.add: the second argument should be a string!");
 
             QValue obj = args[0];
@@ -1482,7 +1482,7 @@ namespace Quasar.UI.OpenGL
 
             switch (obj.type)
             {
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                     glControl.MakeCurrent();
 
                     // The type string names a BeginMode member, matched case-insensitively (for
@@ -1493,7 +1493,7 @@ namespace Quasar.UI.OpenGL
                     ParseOptions(args, 2, mesh);
                     frameUpdate = true;
                     break;
-                case QValue.Types.Ext:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     var renderObject = obj.value as IGLRenderObject;
                     if (renderObject != null)
                     {
@@ -1541,7 +1541,7 @@ namespace Quasar.UI.OpenGL
 
             for (int i = startIndex; i < args.Length; i += 2)
             {
-                if (args[i].type != QValue.Types.String)
+                if (args[i].type != QValue.Types.QVT_STRING)
                     throw new ArgumentException("qgldisplay.add: options should come in (name, value)-pairs!");
                 switch ((string)args[i])
                 {
@@ -1568,10 +1568,10 @@ namespace Quasar.UI.OpenGL
             if (args.Length < 3)
                 throw new ArgumentException("qgldisplay.set expects at least three parameters!");
 
-            if (args[0].type != QValue.Types.Int)
+            if (args[0].type != QValue.Types.QVT_SCALAR)
                 throw new ArgumentException("qgldisplay.set: the first argument should be integer!");
 
-            if (args[1].type != QValue.Types.String)
+            if (args[1].type != QValue.Types.QVT_STRING)
                 throw new ArgumentException("qgldisplay.set: the second argument should be a string!");
 
             int index = args[0].ToInt32();
@@ -1594,7 +1594,7 @@ namespace Quasar.UI.OpenGL
                 var mesh = currentRenderObj as GLAbstractMesh;
                 // A mesh fed a matrix keeps its object and only swaps its data; any other
                 // replacement releases the old entry and takes a reference on the new one.
-                if (mesh != null && val.type == QValue.Types.Matrix)
+                if (mesh != null && val.type == QValue.Types.QVT_MATRIX)
                 {
                     mesh.Data = (Matrix)val;
                     ParseOptions(args, 3, mesh);

@@ -1,5 +1,4 @@
 using System;
-using Tao.OpenGl;
 using Quasar.Computations;
 using System.ComponentModel;
 using OpenTK;
@@ -55,14 +54,14 @@ namespace Quasar.UI.OpenGL
 			if(!_initialized)
 				return;
 			if(!_enabled) {
-				GL.Disable(light);
+				GL.Disable((EnableCap)light);
 				return;
 			}
 			UpdatePosition();
 			UpdateAmbientColor();
 			UpdateDiffuseColor();
 			UpdateSpecularColor();
-			GL.Enable(light);
+			GL.Enable((EnableCap)light);
 		}
 
 		private void UpdateSpecularColor()
@@ -97,7 +96,7 @@ namespace Quasar.UI.OpenGL
 
 		[MemberVisibleAttribute]
 		[Description("The position of the light, in world coordinates")]
-		public Math.Matrix position {
+		public Computations.Math.Matrix position {
 			get { return Interface.CreateVector(new Vector3(_position.X, _position.Y, _position.Z), false); }
 			set {
 				Vector3 v = Interface.ReadVector3(value);

@@ -5,12 +5,9 @@ using System.IO;
 using sd = System.Drawing;
 using System.Runtime.InteropServices;
 
-using Tao.OpenGl;
-using Tao.OpenGl.ExtGl;
 
 using Quasar.Computations;
 using System.ComponentModel;
-using Quasar.Computations.Blocks;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 

@@ -2,14 +2,11 @@ using System;
 using sd = System.Drawing;
 using System.Drawing.Imaging;
 
-using Tao.OpenGl;
-using Tao.OpenGl.Extensions;
 
 using Quasar.Computations;
 using Quasar.Computations.Math;
 
 using OpenTK.Graphics.OpenGL;
-using ClrPlus.Platform;
 
 namespace Quasar.UI.OpenGL
 {
@@ -71,14 +68,14 @@ namespace Quasar.UI.OpenGL
 			GL.TexParameter(texTarget, TextureParameterName.TextureMinFilter, (int)All.Linear);
 			
 			GL.TexEnv(TextureEnvTarget.TextureEnv, TextureEnvParameter.TextureEnvMode, (int)All.Blend);
-			GL.Enable(texTarget);
+			GL.Enable((EnableCap)texTarget);
 		}
 		
 		public void UnbindTexture()
 		{
 			GL.BindTexture(texTarget, 0);
 			GL.BindBuffer(BufferTarget.PixelUnpackBuffer, 0);
-			GL.Disable(texTarget);
+			GL.Disable((EnableCap)texTarget);
 		}
 
 		public void Addref()

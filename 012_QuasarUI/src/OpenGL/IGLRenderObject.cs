@@ -1,10 +1,6 @@
-using Quasar.Graphics.Controls;
 using System;
 using Quasar.Compiler;
 using Quasar.Computations;
-using Quasar.Graphics.Vector;
-using Quasar.Native;
-using Redshift;
 using Quasar.Utils;
 
 namespace Quasar.UI.OpenGL

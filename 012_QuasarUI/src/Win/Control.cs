@@ -72,7 +72,7 @@ namespace Quasar.UI.Win
         /// The <see cref="KeyPressEventArgs" /> instance containing the event data.
         /// </param>
         [GLib.ConnectBefore()]
-        void KeyPressEvent(object o, KeyPressEventArgs args)
+        void KeyPressEvent(object o, Gtk.KeyPressEventArgs args)
         {
             if (on_key_press != null)
                 on_key_press.fire(new KeyEvent(args.Event.Key, args.Event.State));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Quasar.Computations;
-using Quasar.Computations.QObject;
+using static Quasar.Computations.QObject;
 using Quasar.UI.Events;
 using Gtk;
 
@@ -179,7 +179,7 @@ namespace Quasar.UI.Win
             {
                 switch (arg.type)
                 {
-                    case QValue.Types.NamedParam:
+                    case QValue.Types.QVT_NAMED_PARAM:
                         {
                             QNamedParam np = (QNamedParam)arg.value;
                             switch (np.paramName)

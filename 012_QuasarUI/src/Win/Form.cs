@@ -4,7 +4,6 @@ using Quasar.Computations;
 using Quasar.UI.Events;
 using Quasar.UI.Win.Controls;
 using Quasar.Utils;
-using Redshift;
 using System.ComponentModel;
 using Quasar.UI.Resources;
 using System.Runtime.Remoting.Messaging;

@@ -1,6 +1,5 @@
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Redshift;
 using System;
 using System.ComponentModel;
 

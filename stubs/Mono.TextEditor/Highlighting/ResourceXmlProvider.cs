@@ -8,7 +8,7 @@ using System.Xml;
 namespace Mono.TextEditor.Highlighting
 {
 	/// <summary>Opens an embedded XML resource of an assembly.</summary>
-	public class ResourceXmlProvider : IXmlProvider
+	public class ResourceXmlProvider
 	{
 		readonly Assembly assembly;
 		readonly string manifestResourceName;

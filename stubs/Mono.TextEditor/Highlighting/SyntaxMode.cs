@@ -26,18 +26,11 @@ namespace Mono.TextEditor.Highlighting
 		readonly List<Rule> rules = new List<Rule>();
 		Regex scanner;
 
-		public string Name { get; private set; }
-		public string[] MimeTypes { get; private set; }
-
 		/// <summary>Reads a syntax mode from Mono.TextEditor's XML format.</summary>
 		public static SyntaxMode Read(XmlReader reader)
 		{
 			XElement root = XDocument.Load(reader).Root;
-			SyntaxMode mode = new SyntaxMode
-			{
-				Name = (string)root.Attribute("name"),
-				MimeTypes = ((string)root.Attribute("mimeTypes") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-			};
+			SyntaxMode mode = new SyntaxMode();
 			List<string> patterns = new List<string>();
 			foreach (XElement e in root.Elements())
 			{
@@ -106,7 +99,7 @@ namespace Mono.TextEditor.Highlighting
 				buffer.RemoveTag(t, start, buffer.EndIter);
 			if (rules.Count == 0)
 				return;
-			string text = buffer.Text;
+			string text = buffer.GetText(buffer.StartIter, buffer.EndIter, true);
 			int pos = start.Offset;
 			while (pos < text.Length)
 			{

@@ -462,13 +462,13 @@ namespace Quasar.Compiler.Backends.CIL
             if (ld.inArgs.Length > CSHARP_ACTION_MAXARGS)
             {
                 sb.Append("QValue [] _args");
-                Utils.ForEach(ld.inArgs, (ArgumentDecl arg) =>
+                Utils_II.ForEach(ld.inArgs, (ArgumentDecl arg) =>
                 {
                     scope.Add(DefineVariable(CodeGenerator.VariableTypes.Variable, arg.name, arg.type));
                 });
             }
             else {
-                Utils.ForEach(ld.inArgs, (ArgumentDecl arg, int index) =>
+                Utils_II.ForEach(ld.inArgs, (ArgumentDecl arg, int index) =>
                 {
                     if (index > 0) sb.Append(", ");
                     sb.Append(GetCSharpVariableTypeName(arg.type));
@@ -490,7 +490,7 @@ namespace Quasar.Compiler.Backends.CIL
             int substackCount = subScopeCb.stack.Count;
             if (ld.inArgs.Length > CSHARP_ACTION_MAXARGS)
             {
-                Utils.ForEach(ld.inArgs, (ArgumentDecl arg, int index) =>
+                Utils_II.ForEach(ld.inArgs, (ArgumentDecl arg, int index) =>
                 {
                     subScopeCb.statements.Add(new VariableAssignmentStatement(subScopeCb.ip, this, (VariableInfo)scope[arg.name], new ParametrizedExpression(QTypeInfo.Unspecified, string.Format("_args[{0}]", index))));
                 });

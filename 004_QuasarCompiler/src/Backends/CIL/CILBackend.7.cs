@@ -51,7 +51,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 		public readonly Reference obj;
 		public readonly Expression[] indices;
 
-		public MemberReference(Reference obj, Symbol s, Expression[] indices) : base(obj.varInfo, s) {
+		public MemberReference(Reference obj, Symbol s, params Expression[] indices) : base(obj.varInfo, s) {
 			this.obj = obj;
 			this.indices = indices;
 		}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using Quasar.Computations;
 using Quasar.TypeSystem;
@@ -24,7 +25,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     switch (arg1.data.type)
                     {
                         case KTypeId.cscalar:
-                        case KTypeId.KRefComplexVector:
+                        case KTypeId.cvecX:
                             // The value is already complex, so it is passed through with its const
                             // modifier removed and no code is emitted.
                             resVar[0] = gzf.RemoveConstModifier(arg1.data);
@@ -34,13 +35,13 @@ namespace Quasar.Compiler.Backends.CUDA
                             resVar[0] = gzf.EmitExpression("cscalar({0})",
                                 KTypeId.cscalar, 1, arg1);
                             break;
-                        case KTypeId.vec:
+                        case KTypeId.vecX:
                         case KTypeId.ivecX:
                             // The type name goes through RightAngleBracketFix because it is
                             // inserted inside the template brackets of `autocast`.
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", KTypeId.KRefComplexVector,
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", KTypeId.cvecX,
                                 arg1.data.length, arg1, RightAngleBracketFix(
-                                gzf.TranslateTypeName(new KRef(KTypeId.KRefComplexVector, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
+                                gzf.TranslateTypeName(new KRef(KTypeId.cvecX, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
                             break;
                         default:
                             throw new InvalidOperationException("The `complex` function is not allowed in this context!");
@@ -74,11 +75,11 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         resVar[0] = gzf.EmitExpression("cscalar({0}, {1})", KTypeId.cscalar, 1, arg1, arg2);
                     }
-                    else if (arg1.data.type == KTypeId.vec)
+                    else if (arg1.data.type == KTypeId.vecX)
                     {
                         resVar[0] = gzf.EmitExpression("autocast<{2}>({0},{1})",
-                            KTypeId.KRefComplexVector, arg1.data.length, arg1, arg2, RightAngleBracketFix(
-                            gzf.TranslateTypeName(new KRef(KTypeId.KRefComplexVector, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
+                            KTypeId.cvecX, arg1.data.length, arg1, arg2, RightAngleBracketFix(
+                            gzf.TranslateTypeName(new KRef(KTypeId.cvecX, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
                     }
                     else
                     {
@@ -156,7 +157,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // `complex` is used.
                         return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
                     }
-                    else if ((fromType == KTypeId.vec || fromType == KTypeId.ivecX) && toType == KTypeId.KRefComplexVector && castType.typeLength.Value == arg1.data.length)
+                    else if ((fromType == KTypeId.vecX || fromType == KTypeId.ivecX) && toType == KTypeId.cvecX && castType.typeLength.Value == arg1.data.length)
                     {
                         // This passes both arguments, the value and the type name, so it reaches
                         // the two-argument path of `complex`. That path only accepts numeric
@@ -167,7 +168,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         return gzf.builtinFunctions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
                     }
-                    else if (fromType == KTypeId.ivecX && toType == KTypeId.vec && castType.typeLength.Value == arg1.data.length)
+                    else if (fromType == KTypeId.ivecX && toType == KTypeId.vecX && castType.typeLength.Value == arg1.data.length)
                     {
                         return gzf.builtinFunctions[(QFunctionKey)"float"].generator(args);
                     }
@@ -181,7 +182,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
                         return gzf.builtinFunctions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
                     }
-                    else if (fromType == KTypeId.vec && toType == KTypeId.ivecX && castType.typeLength.Value == arg1.data.length)
+                    else if (fromType == KTypeId.vecX && toType == KTypeId.ivecX && castType.typeLength.Value == arg1.data.length)
                     {
                         return gzf.builtinFunctions[(QFunctionKey)"int"].generator(args);
                     }
@@ -195,21 +196,21 @@ namespace Quasar.Compiler.Backends.CUDA
                             return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
                     }
 
-                    if (fromType == KTypeId.KRefUnspecific)
+                    if (fromType == KTypeId.vec)
                     {
                         var elemType = arg1.data.get_elem_type();
-                        if (elemType.type == KTypeId.scalar && toType == KTypeId.vec)
+                        if (elemType.type == KTypeId.scalar && toType == KTypeId.vecX)
                         {
                             // The element count is the product of the inferred matrix size. For a
                             // 4x4 target this is 16.
                             var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.vec, numElem,
-                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.vec, numElem), gzf.TypeConverter, true, false, false, null)));
+                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.vecX, numElem,
+                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.vecX, numElem), gzf.TypeConverter, true, false, false, null)));
                             return resVar;
                         }
                     }
 
-                    if (fromType == KTypeId.KRefUnspecific)
+                    if (fromType == KTypeId.vec)
                     {
                         var elemType = arg1.data.get_elem_type();
                         if (elemType.type == KTypeId.iscalar && toType == KTypeId.ivecX)
@@ -221,21 +222,21 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
                     }
 
-                    if (fromType == KTypeId.KRefComplexUnspecific && toType == KTypeId.KRefComplexVector)
+                    if (fromType == KTypeId.cvec && toType == KTypeId.cvecX)
                     {
                         var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                        resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.KRefComplexVector, numElem,
-                            arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.KRefComplexVector, numElem), gzf.TypeConverter, true, false, false, null)));
+                        resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.cvecX, numElem,
+                            arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.cvecX, numElem), gzf.TypeConverter, true, false, false, null)));
                         return resVar;
                     }
 
-                    if (fromType == KTypeId.vec && toType == KTypeId.KRefUnspecific)
+                    if (fromType == KTypeId.vecX && toType == KTypeId.vec)
                     {
                         var elemType = args[0].get_elem_type();
                         if (elemType.type == KTypeId.scalar)
                         {
                             var isStatic = gzf.IsStaticCastEnabled(castType);
-                            var resType = new KRef(KTypeId.KRefUnspecific, 0);
+                            var resType = new KRef(KTypeId.vec, 0);
                             resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
                             gzf.useDynamicMem |= !isStatic;
                             if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
@@ -247,7 +248,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             return resVar;
                         }
                     }
-                    if (fromType == KTypeId.ivecX && toType == KTypeId.KRefUnspecific)
+                    if (fromType == KTypeId.ivecX && toType == KTypeId.vec)
                     {
                         var elemType = args[0].get_elem_type();
                         if (elemType.type == KTypeId.iscalar)
@@ -265,13 +266,13 @@ namespace Quasar.Compiler.Backends.CUDA
                             return resVar;
                         }
                     }
-                    if (fromType == KTypeId.KRefComplexVector && toType == KTypeId.KRefComplexUnspecific)
+                    if (fromType == KTypeId.cvecX && toType == KTypeId.cvec)
                     {
                         var elemType = args[0].get_elem_type();
                         if (elemType.type == KTypeId.cscalar)
                         {
                             var isStatic = gzf.IsStaticCastEnabled(castType);
-                            var resType = new KRef(KTypeId.KRefComplexUnspecific, 0);
+                            var resType = new KRef(KTypeId.cvec, 0);
                             resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
                             gzf.useDynamicMem |= !isStatic;
                             if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
@@ -281,8 +282,8 @@ namespace Quasar.Compiler.Backends.CUDA
                             return resVar;
                         }
                     }
-                    if (((fromType == KTypeId.vec || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.mat && castType.fixedMatrixSize != null) ||
-                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.cmat && castType.fixedMatrixSize != null))
+                    if (((fromType == KTypeId.vecX || fromType == KTypeId.vec) && toType == KTypeId.mat && castType.fixedMatrixSize != null) ||
+                        ((fromType == KTypeId.cvecX || fromType == KTypeId.cvec) && toType == KTypeId.cmat && castType.fixedMatrixSize != null))
                     {
                         // Only targets with a fixed matrix size reach this point, so the index
                         // reads below are defined. The result is always tagged as a static
@@ -292,8 +293,8 @@ namespace Quasar.Compiler.Backends.CUDA
                             arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1]);
                         return resVar;
                     }
-                    else if (((fromType == KTypeId.vec || fromType == KTypeId.KRefUnspecific) && toType == KTypeId.cube && castType.fixedMatrixSize != null) ||
-                        ((fromType == KTypeId.KRefComplexVector || fromType == KTypeId.KRefComplexUnspecific) && toType == KTypeId.ccube && castType.fixedMatrixSize != null))
+                    else if (((fromType == KTypeId.vecX || fromType == KTypeId.vec) && toType == KTypeId.cube && castType.fixedMatrixSize != null) ||
+                        ((fromType == KTypeId.cvecX || fromType == KTypeId.cvec) && toType == KTypeId.ccube && castType.fixedMatrixSize != null))
                     {
                         // Same as the matrix case but with three fixed sizes, tagged as a static
                         // three-dimensional numeric cube.
@@ -337,7 +338,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 KRef[] resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.vec:
+                    case KTypeId.vecX:
                     case KTypeId.scalar:
                         resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
@@ -350,7 +351,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         else
                             resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);
                         break;
-                    case KTypeId.KRefComplexVector:
+                    case KTypeId.cvecX:
                     case KTypeId.cscalar:
                         resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
@@ -380,9 +381,9 @@ namespace Quasar.Compiler.Backends.CUDA
                     case KTypeId.iscalar:
                     case KTypeId.scalar:
                     case KTypeId.ivecX:
-                    case KTypeId.vec:
+                    case KTypeId.vecX:
                     case KTypeId.cscalar:
-                    case KTypeId.KRefComplexVector:
+                    case KTypeId.cvecX:
                         resVar[0] = gzf.RemoveConstModifier(arg1.data);
                         break;
                     case KTypeId.@object:
@@ -418,12 +419,12 @@ namespace Quasar.Compiler.Backends.CUDA
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
-                    case KTypeId.vec:
+                    case KTypeId.vecX:
                     case KTypeId.scalar:
                         resVar[0] = gzf.RemoveConstModifier(arg1.data);
                         break;
                     case KTypeId.cscalar:
-                    case KTypeId.KRefComplexVector:
+                    case KTypeId.cvecX:
                         resVar[0] = gzf.EmitExpression("real({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
@@ -445,7 +446,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // A real scalar has no imaginary part, so the result is the constant 0.0.
                         resVar[0] = gzf.EmitConstant(0.0);
                         break;
-                    case KTypeId.vec:
+                    case KTypeId.vecX:
                         // A zero vector of the same length is built. For length 3 this gives three
                         // 0.0 elements, all sharing one emitted constant.
                         KRef[] zeroElems = new KRef[arg1.data.length];
@@ -455,7 +456,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         resVar[0] = gzf.EmitMatrixConstructor(zeroElems);
                         break;
                     case KTypeId.cscalar:
-                    case KTypeId.KRefComplexVector:
+                    case KTypeId.cvecX:
                         resVar[0] = gzf.EmitExpression("imag({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
@@ -478,7 +479,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // yields 0.0 elements.
                         resVar[0] = gzf.EmitConstant(0);
                         break;
-                    case KTypeId.vec:
+                    case KTypeId.vecX:
                         var numElems = arg1.data.length;
                         KRef[] allZerosSrc = new KRef[numElems];
                         var zeroConst = gzf.EmitConstant(0.0);
@@ -487,7 +488,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         resVar[0] = gzf.EmitMatrixConstructor(allZerosSrc);
                         break;
                     case KTypeId.cscalar:
-                    case KTypeId.KRefComplexVector:
+                    case KTypeId.cvecX:
                         resVar[0] = gzf.EmitExpression("angle({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:

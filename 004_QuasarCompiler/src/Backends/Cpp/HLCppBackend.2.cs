@@ -403,7 +403,7 @@ namespace Quasar.Compiler.Backends.Cpp
 		{
 			var type = QTypeInfo.Parse (typeName);
 			VariableInfo varInfo = new VariableInfo (codeGen, this, VariableTypes.TypeName, typeName, program.module_name,
-			                                         new QTypeInfo (QValue.Types.QVT_TYPEINFO) {constantValue = Compiler.ValueFromTypeInfo (type)});
+			                                         new QTypeInfo (QValue.Types.QVT_TYPEINFO) {constantValue = Compiler.ValueFromTypeInfo (type)}, CodeGenerator.VariableFlags.None);
 			varInfo.builtinType = true;
 			return varInfo;
 		}

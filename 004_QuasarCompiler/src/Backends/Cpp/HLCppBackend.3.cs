@@ -15,7 +15,7 @@ namespace Quasar.Compiler.Backends.Cpp
 {
 	internal partial class HLCppBackend : ICodeGeneratorBackend
 	{
-		private void PushTypeName(CodeGenerator.CodeBlock _cb, QTypeInfo typeInfo, TypeTranslatorDelegate typeTranslator)
+		private void PushTypeName(CodeGenerator.CodeBlock _cb, QTypeInfo typeInfo, TypeTranslatorDelegate typeTranslator = null)
 		{
 			var cb = (HLCppBackend.CodeBlock)_cb;
 			Expression exp = null;
@@ -186,7 +186,7 @@ namespace Quasar.Compiler.Backends.Cpp
 						// The format keeps up to twelve fractional digits and always at least one.
 						// For example, 2 is written as "2.0", or "2.0f" when the scalar type is
 						// single precision.
-						sb.Append(value.ToString("0.0###########") + (typeEnvironment.ScalarType != TypeClassifications.Single ? string.Empty : "f"));
+						sb.Append(value.ToString("0.0###########") + (typeEnvironment.ScalarType != ScalarTypes.Single ? string.Empty : "f"));
 					}
 					if (value < 0) sb.Append(")");
 					// For large floats, print the number in scientific notation
@@ -439,12 +439,6 @@ namespace Quasar.Compiler.Backends.Cpp
 			} else {
 				cb.stack.Push (new ParametrizedExpression ("(bool)QValue({0})", value));
 			}
-		}
-
-		public static string GetLabel(int localAddress)
-		{
-			// The address is zero-padded to three digits, so address 7 becomes "L007".
-			return "L" + localAddress.ToString("000");
 		}
 
 		public void EmitBranchIfFalse(CodeGenerator.CodeBlock _cb, int offset)

@@ -230,7 +230,7 @@ namespace Quasar.Compiler.Backends.Cpp
             // generated as that parameter type.
             postfixExpr.items[postfixExpr.items.Length - 1] = argType;
 
-            this.ahn(cb, fd.inArgs[index].defaultValue, postfixExpr);
+            this.PushExpression(cb, fd.inArgs[index].defaultValue, postfixExpr);
 
             // A cast is added only for a statically known parameter type that differs from the
             // generated value beyond const-ness.

@@ -15,7 +15,7 @@ namespace Quasar.Compiler.Backends.Cpp
 {
     internal partial class HLCppBackend : ICodeGeneratorBackend
     {
-        public void EmitKeyword(CodeGenerator.CodeGenerator.CodeBlock _cb, KeywordTypes keyword)
+        public void EmitKeyword(CodeGenerator.CodeBlock _cb, KeywordTypes keyword)
         {
             var cb = (CodeBlock)_cb;
             Context localContext = cb.context;
@@ -62,12 +62,12 @@ namespace Quasar.Compiler.Backends.Cpp
             }
         }
 
-        public void EmitStop(CodeGenerator.CodeGenerator.CodeBlock cb)
+        public void EmitStop(CodeGenerator.CodeBlock cb)
         {
             EmitStatement(cb, "DbgBreak();");
         }
 
-        public void EmitReduction(CodeGenerator.CodeGenerator.CodeBlock _cb, string searchPattern, ExpressionTreeNode searchExpr, bool hasWhereClause)
+        public void EmitReduction(CodeGenerator.CodeBlock _cb, string searchPattern, ExpressionTreeNode searchExpr, bool hasWhereClause)
         {
             var cb = (CodeBlock)_cb;
 
@@ -90,7 +90,7 @@ namespace Quasar.Compiler.Backends.Cpp
         }
 
 
-        public void EmitClassDefinition(CodeGenerator.CodeGenerator.CodeBlock _cb, QTypeInfo classDefTypeInfo)
+        public void EmitClassDefinition(CodeGenerator.CodeBlock _cb, QTypeInfo classDefTypeInfo)
         {
             var cb = (CodeBlock)_cb;
 
@@ -104,13 +104,13 @@ namespace Quasar.Compiler.Backends.Cpp
             if (userTypeDefinitions.ContainsKey(classDef.name))
             {
                 cb.stack.Push(ExprFromVariable(
-                    DefineVariable(CodeGenerator.CodeGenerator.VariableTypes.TypeName, classDef.name, QTypeInfo.TypeInfo)));
+                    DefineVariable(CodeGenerator.VariableTypes.TypeName, classDef.name, QTypeInfo.TypeInfo)));
                 return;
             }
 
             TypeTranslatorDelegate ell = LocalTypeNameLookup;
 
-            CodeGenerator.CodeGenerator.VariableInfo typenameVarinfo = DefineVariable(CodeGenerator.CodeGenerator.VariableTypes.TypeName, classDef.name,
+            CodeGenerator.VariableInfo typenameVarinfo = DefineVariable(CodeGenerator.VariableTypes.TypeName, classDef.name,
                 new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT) { constantValue = (QValue)classDefTypeInfo });
             args.Add(ExprFromVariable(typenameVarinfo));
 
@@ -180,19 +180,19 @@ namespace Quasar.Compiler.Backends.Cpp
             cb.stack.Push(ExprFromVariable(typenameVarinfo));
         }
 
-        public void EmitEnumDefinition(CodeGenerator.CodeGenerator.CodeBlock cb, EnumTypeInfo enumDef)
+        public void EmitEnumDefinition(CodeGenerator.CodeBlock cb, EnumTypeInfo enumDef)
         {
             userEnumDefinitions.Add(enumDef);
         }
 
 
-        private void EmitStatement(CodeGenerator.CodeGenerator.CodeBlock _cb, string fmt, params Expression[] expr)
+        private void EmitStatement(CodeGenerator.CodeBlock _cb, string fmt, params Expression[] expr)
         {
             var cb = (CodeBlock)_cb;
             cb.statements.Add(new ExpressionStatement(cb.ip, QTypeInfo.Unspecified, fmt, expr));
         }
 
-        private void ProcessFunctionReturnVals(FunctionDescriptor fd, Context localContext, CodeGenerator.CodeGenerator.VariableInfo funcVarInfo, InstructionRange body)
+        private void ProcessFunctionReturnVals(FunctionDescriptor fd, Context localContext, CodeGenerator.VariableInfo funcVarInfo, InstructionRange body)
         {
             // The closing brace statement is placed at the body's first IP, then the block is
             // moved to the last IP so it sorts after the body's code.
@@ -211,8 +211,8 @@ namespace Quasar.Compiler.Backends.Cpp
         }
 
 
-        public void EmitGlobalFunctionDefinition(CodeGenerator.CodeGenerator.CodeBlock _cb, CodeGenerator.CodeGenerator.VariableInfo _vi, FunctionDescriptor fd,
-            CodeGenerator.CodeGenerator.Context _localContext, InstructionNodes.Function function)
+        public void EmitGlobalFunctionDefinition(CodeGenerator.CodeBlock _cb, CodeGenerator.VariableInfo _vi, FunctionDescriptor fd,
+            CodeGenerator.Context _localContext, InstructionNodes.Function function)
         {
             // Node functions are skipped entirely; no C++ function is emitted for them.
             if ((fd.flags & FunctionFlags.NODE_FUNCTION) > 0) return;
@@ -240,7 +240,7 @@ namespace Quasar.Compiler.Backends.Cpp
             {
                 string typeName = this.AddLocalCppTypeName(arg);
                 if (i > 0) sb.Append(", ");
-                sb.AppendFormat("{0} {1}", typeName, arg.alias);
+                sb.AppendFormat("{0} {1}", typeName, DecorateVariableName(arg.name));
             });
             sb.Append(")");
 
@@ -255,7 +255,7 @@ namespace Quasar.Compiler.Backends.Cpp
             SetCodeBlockIp(setupCode, beginIp);
             fd.inArgs
                 .Where(arg => arg.defaultValue != null && IsQValueCppMappedType(arg.type))
-                .ForEach(SetupParam);
+                .ForEach(arg => SetupParam(setupCode, arg));
 
             fd.typeArgs.ForEach(ta =>
             {
@@ -269,11 +269,11 @@ namespace Quasar.Compiler.Backends.Cpp
                     && PreambleInjector.globalTypeArgsValues[0].GetType().Name.Contains("_DynamicTypeArgumentEvaluator")
                     )
                 {
-                    localContext[ta.name].alias = varname;
+                    ((VariableInfo)localContext[ta.name]).alias = varname;
                 }
                 else
                 {
-                    throw new QuasarCompilationException("Failed to run user-defined type-info generation routine for type argument " + ta.name);
+                    throw new GenericCompilerException("Failed to run user-defined type-info generation routine for type argument " + ta.name);
                 }
             });
 

@@ -167,7 +167,7 @@ namespace Quasar.Compiler.Backends.Cpp
         if (!processedFunctions.Contains(symbol))
         {
           string comment = function.MetaDescription;
-          EmitComment(cb, "\nKernel function: " + symbol + (comment == string.Empty ? string.Empty : (" - " + function.MetaDescription)));
+          EmitComment(cb, "\nKernel function: " + symbol + (comment == string.Empty ? string.Empty : (" - " + function.MetaDescription)), true);
           // Quadruple braces in the format string emit a literal "{{" and "}}", so the generated
           // C++ gets a brace-initialised aggregate, for example "LoadFunctionParams f_params = {{
           // LFP_COMPLEXITY_SET | LFP_SHAREDMEMSIZE_SET, 2, 0 }};".
@@ -198,7 +198,7 @@ namespace Quasar.Compiler.Backends.Cpp
             // definition just emitted, so the definition must be emitted before this pop.
             cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, closureVi, new ParametrizedExpression(closureVars.GetInstanceType(), "host->CreateTypedObject({0})",
               cb.stack.Pop()),
-              synthesized: false));
+              setType: false));
 
             foreach (TypedFieldInfo fieldInfo in closureVars.fields.Values)
             {
@@ -237,7 +237,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
             exec_expr = new ParametrizedExpression(fd.typeInfo, execExprBuilder.ToString(), finalComputationArgs.ToArray());
             exec_expr.IsComplex = false;
-            cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, exec_expr, synthesized: false));
+            cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, exec_expr, setType: false));
           }
           else
           {
@@ -280,7 +280,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
             exec_expr = new ParametrizedExpression(fd.typeInfo, execExprBuilder.ToString(), finalComputationArgs.ToArray());
             exec_expr.IsComplex = false;
-            cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, exec_expr, synthesized: false));
+            cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, exec_expr, setType: false));
           }
 
           processedFunctions.Add(symbol);
@@ -321,7 +321,7 @@ namespace Quasar.Compiler.Backends.Cpp
           var argVi = (VariableInfo)localContext[arg.name];
           EmitStatement(preambleBlock, "if ({0}.IsEmpty()) {{", ExprFromVariable(argVi));
           preambleBlock.stack.Push(ExprFromVariable(argVi));
-          codeGen.PushExpression(preambleBlock, arg.defaultValue);
+          codeGen.PushExpression(preambleBlock, arg.defaultValue, new PostFixExpressionTypeInfo(arg.defaultValue), 1, false);
           EmitAssignment(preambleBlock, false, arg.type);
           EmitStatement(preambleBlock, "}}");
         });
@@ -332,15 +332,15 @@ namespace Quasar.Compiler.Backends.Cpp
         codeGen.EmitCodeForInstructionRange(function.Body);
         // Declared local variables, excluding arguments and closure variables, are initialised to
         // their defaults at the top of the body, grouped by type into multi-declarations.
-        cb.statements.AddRange(GroupVariableAssignments(((IEnumerable)localContext.Values).Cast<VariableInfo>().Where((varInfo) => varInfo.type != CodeGenerator.VariableTypes.InputArgument && varInfo.declared && !varInfo.flags.HasFlag(CodeGenerator.VariableFlags.IsClosureVariable)).Select((varInfo) => new VariableAssignmentStatement(vi.context.ip, this, varInfo, DefaultValue(varInfo, true), synthesized: true)))); //initialize all variables referenced in compiled blocks
+        cb.statements.AddRange(GroupVariableAssignments(((IEnumerable)localContext.Values).Cast<VariableInfo>().Where((varInfo) => varInfo.type != CodeGenerator.VariableTypes.InputArgument && varInfo.declared && !varInfo.flags.HasFlag(CodeGenerator.VariableFlags.IsClosureVariable)).Select((varInfo) => new VariableAssignmentStatement(vi.context.ip, this, varInfo, DefaultValue(varInfo, true), setType: true)))); //initialize all variables referenced in compiled blocks
         localContext.statements.Add(new MiscStatement(cb.ip, "};"));
         cb.statements.AddRange(localContext.statements);
 
         // The lambda is registered under its device-portable widened function type.
         var dwide_fntype = ((QTypeInfo)fd.typeInfo).GetWidenedType(QTypeInfo.WideningModes.DevicePortable);
-        cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, new ParametrizedExpression(vi.typeInfo, string.Format("Function::CreateLambda(Type(_T(\"{0}\")), {1})", FunctionTypeToString(dwide_fntype,true), varName)), synthesized: false));
+        cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, new ParametrizedExpression(vi.typeInfo, string.Format("Function::CreateLambda(Type(_T(\"{0}\")), {1})", FunctionTypeToString(dwide_fntype,true), varName)), setType: false));
 
-        codeGen.PopContext();
+        codeGen.PopContext(cb);
       }
     }
 

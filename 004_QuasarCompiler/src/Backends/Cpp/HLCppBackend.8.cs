@@ -33,7 +33,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
                     int? stepValue = null;
                     int initValueConstant;
-                    bool isLoopVarScalar = Utils.IsScalar(step.typeInfo);
+                    bool isLoopVarScalar = Utils_II.IsScalar(step.typeInfo);
 
                     // for loops with constant steps
                     if (IsConstantValue(end.typeInfo, out initValueConstant)) stepValue = initValueConstant;
@@ -170,26 +170,6 @@ namespace Quasar.Compiler.Backends.Cpp
             }
 
             return handled;
-        }
-
-        private Expression[] ReadArgs(CodeGenerator.CodeBlock _cb, int num_args)
-        {
-            var cb = (CodeBlock)_cb;
-
-            // A count of -1 takes the whole stack. When a variadic call is pending, the single
-            // variadic slot expands to variadicArgCount entries, e.g. 3 declared args with 4
-            // variadic values read 6. The flag is reset afterwards, so it applies to one read
-            // only.
-            int actalNumArgs = num_args == -1 ? cb.stack.Count : num_args + (hasVariadicArgs ? variadicArgCount - 1 : 0);
-            var args = new Expression[actalNumArgs];
-
-            // Filling from the back restores push order, so args[0] is the earliest pushed
-            // operand.
-            for (int i = actalNumArgs-1; i >= 0; --i) args[i] = cb.stack.Pop();
-
-            hasVariadicArgs = false;
-
-            return args;
         }
 
         private static void WriteArgs(CodeGenerator.CodeBlock _cb, Expression[] args)
@@ -537,7 +517,7 @@ namespace Quasar.Compiler.Backends.Cpp
             return AutoCast(expr, resultType);
         }
 
-        Expression[] AutoCastEqualType(Expression[] expr, QTypeInfo[] supportedTypes)
+        Expression[] AutoCastEqualType(Expression[] expr, params QTypeInfo[] supportedTypes)
         {
 
             // The array is kept as is only when all operands share one of the supported types.

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Quasar.Compiler.Expressions;
+using Quasar.Computations;
 using Quasar.TypeSystem;
 
 namespace Quasar.Compiler.Backends.Cpp
@@ -19,15 +20,15 @@ namespace Quasar.Compiler.Backends.Cpp
 				// Binary and the left is not, or when both are non-Binary, differ beyond
 				// constness, and the pair is not a matrix or vector receiving a scalar; otherwise
 				// it is emitted unchanged.
-				if (lhs.typeInfo.typeSpec != CoreLib.Binary &&
-					rhs.typeInfo.typeSpec == CoreLib.Binary)
+				if (lhs.typeInfo.typeSpec != QValue.Types.QVT_VOID &&
+					rhs.typeInfo.typeSpec == QValue.Types.QVT_VOID)
 				{
 					sb.AppendFormat("({0})(", backend.GetCppTypeName(lhs.typeInfo));
 					rhs.Build(sb);
 					sb.Append(")");
 				}
-				else if (lhs.typeInfo.typeSpec != CoreLib.Binary &&
-							rhs.typeInfo.typeSpec != CoreLib.Binary &&
+				else if (lhs.typeInfo.typeSpec != QValue.Types.QVT_VOID &&
+							rhs.typeInfo.typeSpec != QValue.Types.QVT_VOID &&
 							!HLCppBackend.ConstInvariantEqualType(lhs.typeInfo, rhs.typeInfo) &&
 							(!(HLCppBackend.IsMatrix(lhs.typeInfo) || HLCppBackend.IsVecX(lhs.typeInfo, true)) ||
 							 !HLCppBackend.IsScalar(rhs.typeInfo)))
@@ -119,24 +120,6 @@ namespace Quasar.Compiler.Backends.Cpp
 					// Each statement goes on its own line.
 					sb.AppendLine();
 				}
-			}
-		}
-
-		protected abstract class Statement
-		{
-			public readonly int localAddress;
-			public abstract void Build(StringBuilder sb);
-
-			protected Statement(int localAddress)
-			{
-				this.localAddress = localAddress;
-			}
-
-			public override string ToString()
-			{
-				StringBuilder sb = new StringBuilder();
-				Build(sb);
-				return sb.ToString();
 			}
 		}
 
@@ -238,13 +221,13 @@ namespace Quasar.Compiler.Backends.Cpp
 					// Unlike AutomaticCast, this places the cast before the value without extra
 					// parentheses and has no matrix or vector exception, so a scalar assigned to a
 					// matrix is cast too.
-					if (varInfo.typeInfo.typeSpec != CoreLib.Binary &&
-						value.typeInfo.typeSpec == CoreLib.Binary)
+					if (varInfo.typeInfo.typeSpec != QValue.Types.QVT_VOID &&
+						value.typeInfo.typeSpec == QValue.Types.QVT_VOID)
 					{
 						sb.AppendFormat("({0})", backend.GetCppTypeName(varInfo.typeInfo));
 					}
-					else if (varInfo.typeInfo.typeSpec != CoreLib.Binary &&
-								value.typeInfo.typeSpec != CoreLib.Binary &&
+					else if (varInfo.typeInfo.typeSpec != QValue.Types.QVT_VOID &&
+								value.typeInfo.typeSpec != QValue.Types.QVT_VOID &&
 								!HLCppBackend.ConstInvariantEqualType(varInfo.typeInfo, value.typeInfo))
 					{
 						sb.AppendFormat("({0})", backend.GetCppTypeName(varInfo.typeInfo));

@@ -18,20 +18,13 @@ namespace Quasar.Compiler.Backends.Cpp
     using Reference = HLCppBackend.Reference;
     using VariableInfo = HLCppBackend.VariableInfo;
     using Function = InstructionNodes.Function;
-    using ReturnStatement = InstructionNodes.ReturnStatement;
-    using VariableAssignmentStatement = HLCppBackend.VariableAssignmentStatement;
     using ParametrizedExpression = HLCppBackend.ParametrizedExpression;
-    using VariableDefAssignExpression = HLCppBackend.VariableDefAssignExpression;
-    using MemberAccessExpression = HLCppBackend.MemberAccessExpression;
-    using Literal = HLCppBackend.Literal;
     using ModuleInfo = HLCppBackend.ModuleInfo;
     using Context = HLCppBackend.Context;
-    using TypeObject = HLCppBackend.TypeObject;
-    using VariableReference = HLCppBackend.VariableReference;
 
 
     
-    internal partial class HLCppBackend : ICodeGeneratorBackend
+    internal partial class HLCppBackend : SourceCodeBackend, ICodeGeneratorBackend
     {
         protected TypeEnvironment typeEnvironment;
         protected CodeGenerator codeGen;
@@ -50,7 +43,6 @@ namespace Quasar.Compiler.Backends.Cpp
         protected IndentedWriter indentedWriter;
         protected bool hasMain;
         protected bool generateExecutable;
-        protected bool hasVariadicArgs;
         protected bool heliosTarget;
         protected bool regenerateCppCode;
         protected ProfilingModes profilingMode;
@@ -59,7 +51,6 @@ namespace Quasar.Compiler.Backends.Cpp
         protected OrderedDictionary<string, TypedObjectInfo> userTypeDefinitions = new OrderedDictionary<string, TypedObjectInfo>();
         protected List<EnumTypeInfo> userEnumDefinitions = new List<EnumTypeInfo>();
         protected List<ModuleInfo> imports = new List<ModuleInfo>();
-        protected int variadicArgCount;
         protected Backend.CUDA.CuKernelFunctionGen cppKernelFunctionGen;
         protected int lazyExpressions;
         private readonly HashSet<int> referencedLabels = new HashSet<int>();
@@ -163,7 +154,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 // other generator gets "_cpu" and becomes the CPU kernel generator. The else
                 // branch dereferences the cast result, so every generator that is not
                 // CUDA-targeted must be a CuKernelFunctionGen or this throws.
-                if (cu != null && (kfc.Generator.PlatformTarget & PlatformTarget.CUDA) > 0) cu.functionSuffix = "_cuda";
+                if (cu != null && (kfc.Generator.PlatformTarget & PlatformTargets.NVidia_CUDA) > 0) cu.functionSuffix = "_cuda";
                 else
                 {
                     cu.functionSuffix = "_cpu";
@@ -265,7 +256,7 @@ namespace Quasar.Compiler.Backends.Cpp
             template.Settings["dll"] = string.Empty;
             template.Settings["target_library"] = !generateExecutable ? "true" : "false";
             // True when at least one kernel function targets a GPU platform.
-            template.Settings["has_ptx"] = (program.kernelFunctions.Count(kf => (kf.Value.platformTargets & PlatformTarget.GPU) > 0) > 0).ToString();
+            template.Settings["has_ptx"] = (program.kernelFunctions.Count(kf => (kf.Value.platformTargets & PlatformTargets.GPU) > 0) > 0).ToString();
             // The compiler is loaded at runtime only when profiling is enabled and the target is
             // not Helios.
             template.Settings["load_compiler"] = profilingMode == ProfilingModes.None || heliosTarget ? "false" : "true";

@@ -27,8 +27,13 @@ namespace Quasar.Compiler.Backends.LLVM
         /// all arguments are converted to that kind. Always returns a single result.
         /// </summary>
         private KRef[] BuiltinFunction(string functionName, KRef[] args, int expectedNumArgs,
-            Action intFunc, Action fltFunc, Action cplxFunc, bool scalarRetVal = false, bool intRetVal = false)
+            Action builtinImpl = null, Action builtinImplF = null, Action builtinImplC = null, bool supportedByInt = false, bool returnsBool = false)
         {
+            // builtinImpl, builtinImplF and builtinImplC implement the integer, float and complex
+            // forms. Integer arguments of a function with only a float form are converted to
+            // floats below, which is what supportedByInt asks for; returnsBool gives an integer result.
+            Action intFunc = builtinImpl, fltFunc = builtinImplF, cplxFunc = builtinImplC;
+            bool scalarRetVal = false, intRetVal = returnsBool;
             Contract(args.Length == expectedNumArgs,
                 "Invalid number of arguments for function `{0}`!", functionName);
             // if only intFunc is supplied, all (numeric) arguments will be converted to integers

@@ -30,7 +30,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // OptimizeIfBlock once one block reports a candidate.
             return cb.EnumIfBlocks().Aggregate(false, (result, @if) => result || OptimizeIfBlock(cb, @if, contextProvider, fbRange, true))
                 ? Validity.Valid
-                : Validity.Invalid;
+                : Validity.Unsatisfiable;
         }
 
         public bool Transform(CodeBlock cb, IContextProvider contextProvider)

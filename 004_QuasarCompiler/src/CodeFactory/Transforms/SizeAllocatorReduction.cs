@@ -71,7 +71,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 													if (alloc2.children.Length > 1) {
 														b.vectorCtor(alloc2.children.Length);
 													}
-													if (Utils.IsScalar(sz2.TypeInfo) == false)
+													if (Utils_II.IsScalar(sz2.TypeInfo) == false)
 														b.function("prod", 1, QTypeInfo.Int);
 													sz1.CopyFrom(b);
 												}
@@ -203,14 +203,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							alloc1.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1));
 							changed = true;
 						}
-						else if (alloc1.children[0].IsArrayIndexer() && Utils.IsScalar(alloc1.children[0].TypeInfo)) {
+						else if (alloc1.children[0].IsArrayIndexer() && Utils_II.IsScalar(alloc1.children[0].TypeInfo)) {
 							// Scalar indices add no dimension, so only range and non-scalar
 							// indices contribute their element counts to the product.
 							if (alloc1.children[0].children.All(c => c.symbol.IsOperator(OperatorTypes.ArrayFillingRange)
 								|| c.symbol.IsOperator(OperatorTypes.ArrayFillingRangeWithIncrement)
-								|| Utils.IsScalar(c.TypeInfo))) {
+								|| Utils_II.IsScalar(c.TypeInfo))) {
 								var node2 = ExpressionTreeNodeUtils.Multiply(alloc1.children[0].children
-									.Where(c => !Utils.IsScalar(c.TypeInfo))
+									.Where(c => !Utils_II.IsScalar(c.TypeInfo))
 									.Select(c => ExpressionTreeNodeUtils.MakeFunctionExpr("numel", QTypeInfo.Int, c))
 									, alloc1.TypeInfo);
 								// The product is reduced again here so the new numel calls over

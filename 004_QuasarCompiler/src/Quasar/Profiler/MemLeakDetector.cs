@@ -4,13 +4,15 @@ using System.Linq;
 
 using Quasar.Compiler;
 using Quasar.Computations;
+using Quasar.Computations.CPU;
 
 namespace Quasar.Profiler
 {
 	/// <summary>
 	/// Memory-leak detector (--memleak): follows the memory allocations and releases that the
 	/// engine reports, remembers the source line of each allocation, and lists the blocks that were
-	/// never released.
+	/// never released. The element memory of the CPU matrices, which the engines do not report
+	/// block by block, is compared with what was held when the detector was created.
 	/// </summary>
 	public class MemLeakDetector : ProfilerBase
 	{
@@ -32,10 +34,12 @@ namespace Quasar.Profiler
 
 		private int depth;
 		private long numAllocations, numReleases;
+		private readonly long cpuBytesAtStart;
 
 		public MemLeakDetector(IComputationEngine engine)
 		{
 			this.engine = engine;
+			this.cpuBytesAtStart = CpuMgr.AllocatedBytes;
 			if (engine != null)
 				engine.AttachProfiler(this);
 		}
@@ -118,13 +122,17 @@ namespace Quasar.Profiler
 			if (engine != null)
 				engine.Synchronize();
 
+			long cpuBytes = CpuMgr.AllocatedBytes - cpuBytesAtStart;
 			lock (liveBlocks)
 			{
 				Console.WriteLine();
-				Console.WriteLine("Memory leak detection: {0} allocations, {1} releases.", numAllocations, numReleases);
+				Console.WriteLine("Memory leak detection: {0} device allocations, {1} releases.", numAllocations, numReleases);
+				if (cpuBytes > 0)
+					Console.WriteLine("{0} bytes of CPU matrix memory allocated during the run were not released.", cpuBytes);
 				if (liveBlocks.Count == 0)
 				{
-					Console.WriteLine("No memory leaks detected.");
+					if (cpuBytes <= 0)
+						Console.WriteLine("No memory leaks detected.");
 					return;
 				}
 

@@ -73,8 +73,8 @@ namespace Quasar.Remoting
 
                     var deviceDescriptor = new ComputationDeviceInfo() { ordinal = ordinal };
                     this.computationEngine = RuntimeSystem.CreateComputationEngine(
-                        target == ModuleTargets.CUDA ? RuntimeSystem.ComputationPreference.Prefer_CUDA :
-                        RuntimeSystem.ComputationPreference.Prefer_Native, ref deviceDescriptor,
+                        target == ModuleTargets.CUDA ? RuntimeSystem.ComputationPreference.GPU :
+                        RuntimeSystem.ComputationPreference.CPU, ref deviceDescriptor,
                         runtimeSettings);
                     
                     /*** disable plot windows on the server's native GUI */

@@ -105,7 +105,7 @@ namespace Quasar.Remoting
                                            typeEnvironment = new TypeSystem.TypeEnvironment(),
                                                 SkipPhaseII=true,
                                                 ForceRebuild=false,
-                                                computationPreference = RuntimeSystem.ComputationPreference.Prefer_Native,
+                                                computationPreference = RuntimeSystem.ComputationPreference.CPU,
                                                 OutputOptimizedFile = false,
                                                 ShowMissedOptOpportunities=false,
                                                 ShowWarnings=false,

@@ -200,7 +200,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                 var dstHostPtr = GL.MapBuffer(BufferTarget.PixelUnpackBuffer, BufferAccess.WriteOnly);
                 switch (elemTypeId)
                 {
-                    case MatrixElemTypeId.Float64:
+                    case MatrixElemTypeId.Double:
                         {
                             // Float64 data is narrowed to float while copying. The element count
                             // is srcBytes / 8, so 800 source bytes write 100 floats, which is 400
@@ -654,7 +654,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                 // Errors are also checked after a successful call when the function is annotated
                 // as using exceptions, because the kernel may report its failure through its error
                 // state rather than by throwing.
-                if (hasErrors || ((@params.functionDescriptor.flags & FunctionAnnotations.useExceptions) > 0))
+                if (hasErrors || ((@params.functionDescriptor.flags & FunctionFlags.CheckError) > 0))
                 {
                     @params.CheckErrors(hasErrors);
                 }
@@ -696,7 +696,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         hasErrors = true;
                         callbackException = ex.InnerException;
                     }
-                    if (hasErrors || ((@params.functionDescriptor.flags & FunctionAnnotations.useExceptions) > 0))
+                    if (hasErrors || ((@params.functionDescriptor.flags & FunctionFlags.CheckError) > 0))
                     {
                         @params.CheckErrors(hasErrors);
                     }
@@ -726,7 +726,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
             {
                 retVals = new QValue[0];
             }
-            else if (fd.outArgs.Length == 1 && fd.outArgs[0].type.typeSpec == QValue.Types.Int)
+            else if (fd.outArgs.Length == 1 && fd.outArgs[0].type.typeSpec == QValue.Types.QVT_SCALAR)
             {
                 retVals = new QValue[1];
                 retVals[0] = UnmarshalReturnValue(ret, fd.outArgs[0]);
@@ -750,7 +750,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
         {
             switch (decl.typeId)
             { 
-                case KTypeId.Int:
+                case KTypeId.iscalar:
                     if ((decl.type.flags & TypeProperties.Unsigned) == TypeProperties.None)
                     {
                         // Unboxing with (int) needs the object to be exactly a boxed int. Unsigned
@@ -763,7 +763,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         return new QValue(Convert.ToInt32(ret));
                     }
 
-                case KTypeId.Scalar:
+                case KTypeId.scalar:
                     if (scalarType == ScalarTypes.Single)
                         return new QValue((float)ret);
                     else if (scalarType == ScalarTypes.Half)
@@ -771,7 +771,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                     else
                         return new QValue((double)ret);
 
-                case KTypeId.Complex:
+                case KTypeId.cscalar:
                     if (scalarType == ScalarTypes.Single)
                         return new QValue((FltComplex)ret);
                     else if (scalarType == ScalarTypes.Half)
@@ -779,7 +779,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                     else
                         return new QValue((Complex)ret);
 
-                case KTypeId.Matrix:
+                case KTypeId.vecX:
                     {
                         // A matrix without a fixed size is shaped as a row vector of typeLength.
                         // For example, typeLength 4 gives dims {1, 4}.
@@ -812,9 +812,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             hDst.Free();
                         }
                         hSrc.Free();
-                        return new QValue(QValue.Types.Matrix, result);
+                        return new QValue(QValue.Types.QVT_MATRIX, result);
                     }
-                case KTypeId.ComplexMatrix:
+                case KTypeId.cvecX:
                     {
                         var result = new HyComplexMatrix(ComputationEngine.Current, null, decl.type.fixedMatrixSize ?? new[] { 1, decl.type.typeLength.Value });
                         result.BeginWrite();
@@ -827,9 +827,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         Unsafe.UnsafeCopyMemory(hDst.AddrOfPinnedObject(), hSrc.AddrOfPinnedObject(), Marshal.SizeOf(result.elemType) * result.numel);
                         hDst.Free();
                         hSrc.Free();
-                        return new QValue(QValue.Types.ComplexMatrix, result);
+                        return new QValue(QValue.Types.QVT_COMPLEXMATRIX, result);
                     }
-                case KTypeId.MatrixSize:
+                case KTypeId.ivecX:
                     {
                         // Dimensions are copied as typeLength ints into a new int matrix. The
                         // pinned source must hold at least that many ints.
@@ -839,9 +839,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         Marshal.Copy(hSrc.AddrOfPinnedObject(), rawDims, 0, rawDims.Length);
                         hSrc.Free();
                         var result = new HyMatrix(ComputationEngine.Current, typeof(int), rawDims, ElemMaxDims.None, decl.type.fixedMatrixSize ?? new[] { 1, len });
-                        return new QValue(QValue.Types.Matrix, result);
+                        return new QValue(QValue.Types.QVT_MATRIX, result);
                     }
-                case KTypeId.Vector:
+                case KTypeId.vec:
                     {
                         var ret2 = (FastMethodInvoker.MarshallableVector)ret;
                         var chunk = (ObjectStore<IntPtr, IPinnableObject>)deviceContext.ObjectStore;
@@ -856,7 +856,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             var computationalEngine = ComputationEngine.Current;
 
                             result = (HyMatrix)computationalEngine.MatrixFactory.Alloc(
-                                        AllocationFlags.Default,
+                                        AllocationFlags.None,
                                         type,
                                         new ElemMaxDims(decl.type.GetMaxElemDims()),
                                         new int[] { ret2.dim1 }
@@ -870,9 +870,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             result.Addref();
                         }
 
-                        return new QValue(QValue.Types.Matrix, result);
+                        return new QValue(QValue.Types.QVT_MATRIX, result);
                     }
-                case KTypeId.Matrix2D:
+                case KTypeId.mat:
                     {
                         var ret2 = (FastMethodInvoker.MarshallableMatrix)ret;
                         var chunk = (ObjectStore<IntPtr, IPinnableObject>)deviceContext.ObjectStore;
@@ -884,7 +884,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             var computationalEngine = ComputationEngine.Current;
 
                             result = (HyMatrix)computationalEngine.MatrixFactory.Alloc(
-                                        AllocationFlags.Default,
+                                        AllocationFlags.None,
                                         type,
                                         new ElemMaxDims(decl.type.GetMaxElemDims()),
                                         new int[] { ret2.dim1, ret2.dim2 }
@@ -898,9 +898,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             result.Addref();
                         }
 
-                        return new QValue(QValue.Types.Matrix, result);
+                        return new QValue(QValue.Types.QVT_MATRIX, result);
                     }
-                case KTypeId.Cube:
+                case KTypeId.cube:
                     {
                         var ret2 = (FastMethodInvoker.MarshallableCube)ret;
                         var chunk = (ObjectStore<IntPtr, IPinnableObject>)deviceContext.ObjectStore;
@@ -912,7 +912,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             var computationalEngine = ComputationEngine.Current;
 
                             result = (HyMatrix)computationalEngine.MatrixFactory.Alloc(
-                                        AllocationFlags.Default,
+                                        AllocationFlags.None,
                                         type,
                                         new ElemMaxDims(decl.type.GetMaxElemDims()),
                                         new int[] { ret2.dim1, ret2.dim2, ret2.dim3 }
@@ -925,9 +925,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         {
                             result.Addref();
                         }
-                        return new QValue(QValue.Types.Matrix, result);
+                        return new QValue(QValue.Types.QVT_MATRIX, result);
                     }
-                case KTypeId.MultivarCube:
+                case KTypeId.ncube:
                     {
                         // The dimensions and the pointer are taken from a cube with a variable
                         // number of dimensions, up to max_dims, instead of from fixed dim fields.
@@ -943,7 +943,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             var computationalEngine = ComputationEngine.Current;
 
                             result = (HyMatrix)computationalEngine.MatrixFactory.Alloc(
-                                        AllocationFlags.Default,
+                                        AllocationFlags.None,
                                         type,
                                         new ElemMaxDims(decl.type.GetMaxElemDims()),
                                         dims);
@@ -956,9 +956,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         {
                             result.Addref();
                         }
-                        return new QValue(QValue.Types.Matrix, result);
+                        return new QValue(QValue.Types.QVT_MATRIX, result);
                     }
-                case KTypeId.Struct:
+                case KTypeId.typed_object:
                     if (decl.type.IsPointer)
                     {
                         var chunk = (ObjectStore<IntPtr, IPinnableObject>)deviceContext.ObjectStore;
@@ -977,7 +977,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                             var ptr = RawToUnifiedPointer(rawPtr);
                             result.InitializeDeviceResourcesForDeviceFromPtr(computationalEngine, this, memoryMgrs[0].Id, ptr);
                         }
-                        return new QValue(QValue.Types.Struct, result);
+                        return new QValue(QValue.Types.QVT_TYPEDOBJECT, result);
                     }
                     else
                     {
@@ -985,7 +985,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         // being looked up.
                         return (QValue)decl.type.GetTypedObjectInfo().CreateInstanceFromRaw(ret, true);
                     }
-                case KTypeId.Object:
+                case KTypeId.@object:
                     // This uses the field directly, so it relies on NativeInterface having been
                     // accessed before, since that property is what creates the field's value.
                     return nativeInterface.UnmarshalObjValue(ret);
@@ -1020,9 +1020,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
             DeviceMemoryPool memPool = DevicePool;
             switch (value.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.ComplexMatrix:
-                case QValue.Types.Scalar:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
+                case QValue.Types.QVT_SCALAR:
                     {
                         // A null matrix, complex matrix or scalar is marshalled as a zero pointer
                         // of native width.
@@ -1037,7 +1037,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         }
                     }
                     break;
-                case QValue.Types.Struct:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     {
                         var val = (HyStruct)value.value;
                         if (val == null)
@@ -1050,7 +1050,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         }
                     }
                     break;
-                case QValue.Types.Lambda:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
                     {
                         var val = (QLambdaExpression)value.value;
                         // Marshalling a lambda registers its kernel pointer in FunctionStore, so
@@ -1108,24 +1108,24 @@ namespace Quasar.HyperionEngine.Devices.CPU
                 { 
                     // Null matrix or scalar pointers become a fresh matrix with dims {0} instead
                     // of null. Other null types become a QValue whose value is null.
-                    case QValue.Types.Matrix:
-                    case QValue.Types.Scalar:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_SCALAR:
                         {
                             var computationalEngine = ComputationEngine.Current;
                             var mat = computationalEngine.MatrixFactory.Alloc(
-                                    AllocationFlags.Default,
+                                    AllocationFlags.None,
                                     type.GetRawType(computationalEngine.TypeEnvironment, false),
                                     new ElemMaxDims(type.max_dims),
                                     new int[1]
                                 );
                             return mat;
                         }
-                    case QValue.Types.ComplexMatrix:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         {
                             var computationalEngine = ComputationEngine.Current;
                             var mat =
                                 computationalEngine.MatrixFactory.CAlloc(
-                                    AllocationFlags.Default,
+                                    AllocationFlags.None,
                                     nativeComplexType,
                                     new int[1]
                                 );
@@ -1135,7 +1135,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         return new QValue(type.typeSpec, null);
                 }
             }
-            else if (type.typeSpec == QValue.Types.Lambda)
+            else if (type.typeSpec == QValue.Types.QVT_LAMBDAEXPRESSION)
             {
                 // Lambdas are found only through FunctionStore. An address never registered by
                 // GetFunctionPointerForLambda is not turned into a new lambda.
@@ -1157,26 +1157,26 @@ namespace Quasar.HyperionEngine.Devices.CPU
 
                     switch (type.typeSpec)
                     {
-                        case QValue.Types.Struct:
+                        case QValue.Types.QVT_TYPEDOBJECT:
                             {
                                 value = type.GetTypedObjectInfo().CreateInstance<HyStruct>(engine, true);
                                 ((IPinnable)value).InitializeDeviceResourcesForDeviceFromPtr(engine, this, memPoolId, unifiedPtr);
                                 break;
                             }
-                        case QValue.Types.Matrix:
+                        case QValue.Types.QVT_MATRIX:
                             {
                                 value = (HyMatrix)engine.MatrixFactory.Alloc(
-                                    AllocationFlags.Default,
+                                    AllocationFlags.None,
                                     nativeScalarType,
                                     UnmarshalMatrixDims(src, offset, type.max_dims)
                                 );
                                 ((IPinnable)value).InitializeDeviceResourcesForDeviceFromPtr(engine, this, memPoolId, unifiedPtr);
                                 break;
                             }
-                        case QValue.Types.Scalar:
+                        case QValue.Types.QVT_SCALAR:
                             {
                                 value = (HyMatrix)engine.MatrixFactory.Alloc(
-                                    AllocationFlags.Default,
+                                    AllocationFlags.None,
                                     type.GetRawType(engine.TypeEnvironment, false),
                                     new ElemMaxDims(type.max_dims),
                                     UnmarshalMatrixDims(src, offset, type.max_dims)
@@ -1184,10 +1184,10 @@ namespace Quasar.HyperionEngine.Devices.CPU
                                 ((IPinnable)value).InitializeDeviceResourcesForDeviceFromPtr(engine, this, memPoolId, unifiedPtr);
                                 break;
                             }
-                        case QValue.Types.ComplexMatrix:
+                        case QValue.Types.QVT_COMPLEXMATRIX:
                             {
                                 value = (HyComplexMatrix)engine.MatrixFactory.CAlloc(
-                                    AllocationFlags.Default,
+                                    AllocationFlags.None,
                                     nativeComplexType,
                                     UnmarshalMatrixDims(src, offset, type.max_dims)
                                 );

@@ -627,13 +627,13 @@ namespace Quasar.HyperionEngine.Devices.CPU
                     indY.Addref();
                     indZ.Addref();
     
-                    var conjSlice = (HyComplexMatrix)engine.ArrayGetSliceAt(tmpConj, new QValue[] { indX, indY, indZ }, BoundaryAccessMode.Exception);
+                    var conjSlice = (HyComplexMatrix)engine.ArrayGetSliceAt(tmpConj, new QValue[] { indX, indY, indZ }, BoundaryAccessMode.Default);
                     Call("fft2d_conjsymmetry", ySlice, conjSlice, x.dim2, x.dim1);
 
                     indX.Addref();
                     indZ2.Addref();
                     indZ.Addref();
-                    engine.ArraySetSliceAt(y, new QValue[] { indX, indZ2, indZ }, ySlice, BoundaryAccessMode.Exception);
+                    engine.ArraySetSliceAt(y, new QValue[] { indX, indZ2, indZ }, ySlice, BoundaryAccessMode.Default);
 
                     conjSlice.Release();
                 }

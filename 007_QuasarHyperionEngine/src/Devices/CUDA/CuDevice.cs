@@ -96,7 +96,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             // Unified memory support is checked on the first unit only. Otherwise this device
             // shares memory with itself alone.
             if (units[0].supportsUnifiedMemory && deviceContext.SharedMemoryDevices != null)
-                sharedDevices = deviceContext.SharedMemoryDevices.Prepend(this);
+                sharedDevices = deviceContext.SharedMemoryDevices.Prepend(this).ToArray();
             else
                 sharedDevices = new CuDevice[] { this };
 
@@ -345,7 +345,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             switch (codeField.dataType)
             {
                 case MatrixElemTypeId.Matrix:   // in CUDA matrices are represented as (host-side) pointer-pointer structure
-                case MatrixElemTypeId.CMatrix:
+                case MatrixElemTypeId.ComplexMatrix:
                     // Adds a device pointer plus one int per dimension (3 when maxDims is 0), then
                     // rounds up to a multiple of ptrSize. With ptrSize 8 and maxDims 2 that is 8 +
                     // 8 = 16; with maxDims 0 it is 8 + 12 = 20, rounded to 24. The rounding
@@ -353,58 +353,58 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     // sum is masked.
                     return ptrSize + (codeField.maxDims == 0 ? 3 : codeField.maxDims) * sizeof(int) 
                         + ptrSize - 1 & ~(ptrSize - 1);                         // align the result
-                case MatrixElemTypeId.DynArray: // dynamic arrays are represented as (dev) pointers
+                case MatrixElemTypeId.TypedObjectPtr: // dynamic arrays are represented as (dev) pointers
                     return ptrSize;
-                case MatrixElemTypeId.Object:
+                case MatrixElemTypeId.TypedObject:
                     // Nested objects are laid out recursively, and their size already includes
                     // their own trailing padding.
                     return CalculateLayout(codeField.layout).size;
-                case MatrixElemTypeId.Delegate:
+                case MatrixElemTypeId.FunctionPointer:
                     return 2 * ptrSize;
                 case MatrixElemTypeId.Int8:
-                case MatrixElemTypeId.Uint8:
+                case MatrixElemTypeId.UInt8:
                     return 1;
                 case MatrixElemTypeId.Int16:
-                case MatrixElemTypeId.Uint16:
+                case MatrixElemTypeId.UInt16:
                     return 2;
                 case MatrixElemTypeId.Int32:
-                case MatrixElemTypeId.Uint32:
+                case MatrixElemTypeId.UInt32:
                     return 4;
                 case MatrixElemTypeId.Int64:
-                case MatrixElemTypeId.Uint64:
+                case MatrixElemTypeId.UInt64:
                     return 8;
-                case MatrixElemTypeId.Float16:
+                case MatrixElemTypeId.Half:
                     return sizeof(HalfFloat);
-                case MatrixElemTypeId.Float32: // single float
+                case MatrixElemTypeId.Single: // single float
                     return sizeof(float);
-                case MatrixElemTypeId.Float64: // double float
+                case MatrixElemTypeId.Double: // double float
                     return sizeof(double);
-                case MatrixElemTypeId.NIntPtr:
-                case MatrixElemTypeId.NUintPtr:
-                case MatrixElemTypeId.TextureRef:
+                case MatrixElemTypeId.UntypedObject:
+                case MatrixElemTypeId.RemoteObj:
+                case MatrixElemTypeId.TypeInfo:
                     // These fields use the host's pointer width, not ptrSize, so a host/device
                     // width mismatch changes the layout.
                     return System.IntPtr.Size; // pointer size on the host (!) not the device!
-                case MatrixElemTypeId.Void:
+                case MatrixElemTypeId.QValue:
                 case MatrixElemTypeId.String:
                     return 0; // has no size
-                case MatrixElemTypeId.Vec:  // same as floats
+                case MatrixElemTypeId.HVecX:  // same as floats
                     return sizeof(HalfFloat) * codeField.maxDims;
-                case MatrixElemTypeId.RGBAVec:
+                case MatrixElemTypeId.IVecX:
                     return 4 * codeField.maxDims;
-                case MatrixElemTypeId.Vec4d: // double float
+                case MatrixElemTypeId.DVecX: // double float
                     return sizeof(double) * codeField.maxDims;
-                case MatrixElemTypeId.Vec4f: // single float
+                case MatrixElemTypeId.FVecX: // single float
                     return sizeof(float) * codeField.maxDims;
-                case MatrixElemTypeId.Mat4d: // double float
+                case MatrixElemTypeId.CFVecX: // double float
                     return sizeof(double) * codeField.maxDims;
-                case MatrixElemTypeId.Mat4f: // single float
+                case MatrixElemTypeId.CDVecX: // single float
                     return sizeof(float) * 4 * codeField.maxDims;
-                case MatrixElemTypeId.CVec:  // same as floats
+                case MatrixElemTypeId.CHVecX:  // same as floats
                     return 2 * sizeof(HalfFloat) * codeField.maxDims;
-                case MatrixElemTypeId.Complex: // single float
+                case MatrixElemTypeId.SingleComplex: // single float
                     return sizeof(float) * 2;
-                case MatrixElemTypeId.Double: // double float
+                case MatrixElemTypeId.DoubleComplex: // double float
                     return sizeof(double) * 2;
                 case MatrixElemTypeId.HalfComplex: // half float
                     return sizeof(HalfFltComplex);
@@ -436,46 +436,46 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                 {
                     // CUDA: here we have only pointers (actual alignment is by size of target machine's pointer {32/64})
                     case MatrixElemTypeId.Matrix:
-                    case MatrixElemTypeId.CMatrix:
-                    case MatrixElemTypeId.DynArray:
+                    case MatrixElemTypeId.ComplexMatrix:
+                    case MatrixElemTypeId.TypedObjectPtr:
                         alignmentSize = ptrSize;
                         break;
 
                     //
                     // vector types aligned to (and can contain up to) 16 primitive elements
                     //
-                    case MatrixElemTypeId.RGBAVec:
+                    case MatrixElemTypeId.IVecX:
                         if (codeField.maxDims == 2) alignmentSize = 8; else if (codeField.maxDims == 4) alignmentSize = 16; else if (codeField.maxDims == 8) alignmentSize = 32;
                         else alignmentSize = 4;
                         break;
-                    case MatrixElemTypeId.Vec4d:
+                    case MatrixElemTypeId.DVecX:
                         if (codeField.maxDims == 2 || codeField.maxDims == 4) alignmentSize = 16;
                         else alignmentSize = 8;
                         break;
                     //
                     // one 128-bit packet
                     //
-                    case MatrixElemTypeId.Vec4f:
+                    case MatrixElemTypeId.FVecX:
                         if (codeField.maxDims == 2) alignmentSize = 8; else if (codeField.maxDims == 4) alignmentSize = 16; else if (codeField.maxDims == 8) alignmentSize = 32;
                         else alignmentSize = sizeof(float);
                         break;
                     //
                     // four 128-bit packets
                     //
-                    case MatrixElemTypeId.Mat4d:
+                    case MatrixElemTypeId.CFVecX:
                         alignmentSize = 8;
                         break;
-                    case MatrixElemTypeId.Mat4f:
+                    case MatrixElemTypeId.CDVecX:
                         alignmentSize = 16;
                         break;
-                    case MatrixElemTypeId.Object:
+                    case MatrixElemTypeId.TypedObject:
                         // complete type carries/keeps its own alignment
                         alignmentSize = CalculateLayout(codeField.layout).alignmentSize;
                         break;
-                    case MatrixElemTypeId.Complex:
+                    case MatrixElemTypeId.SingleComplex:
                         alignmentSize = 4;
                         break;
-                    case MatrixElemTypeId.Double:
+                    case MatrixElemTypeId.DoubleComplex:
                         alignmentSize = 8;
                         break;
                     default:
@@ -651,7 +651,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             // row width of 2D and 3D textures.
             return tex.NumChannels == 1 &&                                        // multiple channels are handled only via intermediate copies
                    tex.ArrayFormat != CUArrayFormat.Half &&                       // same as above for half-float arrays
-                   ((HyMatrix)tex.Owner).elemTypeId != MatrixElemTypeId.Float64 && // 64-bit arrays are not copied directly
+                   ((HyMatrix)tex.Owner).elemTypeId != MatrixElemTypeId.Double && // 64-bit arrays are not copied directly
                    (tex.Dims.Length <= 1 || tex.Dims[1] % units[0].texturePitchAlignment == 0);   // must be aligned
         }
 
@@ -990,8 +990,8 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                         name = kernelName,
                         inArgs = new ArgumentDecl[] 
                         { 
-                            new ArgumentDecl("x", new QTypeInfo(QValue.Types.Matrix, dstTexChunk.NumDims)),
-                            new ArgumentDecl("y", new QTypeInfo(QValue.Types.Matrix, dstTexChunk.NumDims))
+                            new ArgumentDecl("x", new QTypeInfo(QValue.Types.QVT_MATRIX, dstTexChunk.NumDims)),
+                            new ArgumentDecl("y", new QTypeInfo(QValue.Types.QVT_MATRIX, dstTexChunk.NumDims))
                         },
                         outArgs = new ArgumentDecl[0]
                     });
@@ -1177,8 +1177,8 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                         flags = FunctionFlags.Const,
                         inArgs = new ArgumentDecl[] 
                         { 
-                            new ArgumentDecl("x", new QTypeInfo(QValue.Types.Matrix, srcChunk.NumDims)),
-                            new ArgumentDecl("y", new QTypeInfo(QValue.Types.Matrix, srcChunk.NumDims))
+                            new ArgumentDecl("x", new QTypeInfo(QValue.Types.QVT_MATRIX, srcChunk.NumDims)),
+                            new ArgumentDecl("y", new QTypeInfo(QValue.Types.QVT_MATRIX, srcChunk.NumDims))
                         },
                         outArgs = new ArgumentDecl[0]
                     });
@@ -1540,16 +1540,16 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
             switch (obj.type)
             {
-                case QValue.Types.Matrix:
-                case QValue.Types.Complex:
-                case QValue.Types.Vector:
-                case QValue.Types.Object:
+                case QValue.Types.QVT_MATRIX:
+                case QValue.Types.QVT_COMPLEXMATRIX:
+                case QValue.Types.QVT_SCALAR:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     {
                         CUdeviceptr ptr = GetRawPtr(valueObj);
                         return GetBytes(ptr);
                     }
 
-                case QValue.Types.Delegate:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
                     {
                         QLambdaExpression lambda = (QLambdaExpression)obj.value;
                         CUdeviceptr ptr = GetDevicePtr(lambda);
@@ -1594,10 +1594,10 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             {
                 switch (type.typeSpec)
                 {
-                    case QValue.Types.Matrix:
-                    case QValue.Types.Vector:
+                    case QValue.Types.QVT_MATRIX:
+                    case QValue.Types.QVT_SCALAR:
                         return ComputationEngine.Current.MatrixFactory.Alloc(AllocationFlags.None, type.GetRawType(ComputationEngine.Current.TypeEnvironment, false), new ElemMaxDims(type.max_dims), new int[1]);
-                    case QValue.Types.Complex:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         return ComputationEngine.Current.MatrixFactory.CAlloc(AllocationFlags.None, nativeComplexType, new int[1]);
                     default:
                         return new QValue(type.typeSpec, (object)null);
@@ -1605,7 +1605,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             }
 
             // check for a delegate
-            if (type.typeSpec == QValue.Types.Delegate)
+            if (type.typeSpec == QValue.Types.QVT_LAMBDAEXPRESSION)
             {
                 QLambdaExpression lambda = (QLambdaExpression)DeviceContext.FunctionStore.Lookup(ptrDev);
                 return lambda;
@@ -1624,13 +1624,13 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
                 switch (type.typeSpec)
                 {
-                    case QValue.Types.Object:
+                    case QValue.Types.QVT_TYPEDOBJECT:
                         // create an instance dynamically and initialize it for this device from the pointer
                         valueObj = type.GetTypedObjectInfo().CreateInstance<HyStruct>(engine, true, null);
                         ((IPinnable)valueObj).InitializeDeviceResourcesForDeviceFromPtr(engine, this, id, uptrDev);
                         break;
 
-                    case QValue.Types.Matrix:
+                    case QValue.Types.QVT_MATRIX:
                         valueObj = (HyMatrix)engine.MatrixFactory.Alloc(
                             AllocationFlags.None,
                             nativeScalarType,
@@ -1638,7 +1638,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                         ((IPinnable)valueObj).InitializeDeviceResourcesForDeviceFromPtr(engine, this, id, uptrDev);
                         break;
 
-                    case QValue.Types.Vector:
+                    case QValue.Types.QVT_SCALAR:
                         valueObj = (HyMatrix)engine.MatrixFactory.Alloc(
                             AllocationFlags.None,
                             type.GetRawType(engine.TypeEnvironment, false),
@@ -1647,7 +1647,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                         ((IPinnable)valueObj).InitializeDeviceResourcesForDeviceFromPtr(engine, this, id, uptrDev);
                         break;
 
-                    case QValue.Types.Complex:
+                    case QValue.Types.QVT_COMPLEXMATRIX:
                         valueObj = (HyComplexMatrix)engine.MatrixFactory.CAlloc(
                             AllocationFlags.None,
                             nativeComplexType,
@@ -1778,14 +1778,14 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
             // NOTE: OpenGL (most OpenGL implementations actually) doesn't support double-precision floating point formats...
             //       => we have to dispatch it to a kernel which converts these into floats
-            if (elemTypeId != MatrixElemTypeId.Float64)
+            if (elemTypeId != MatrixElemTypeId.Double)
             {
                 if (srcPtr.chunk is CuTextureMemoryMgr.TextureChunk)
                 {
                     // from texture to memory
                     CopyTextureToDevice(srcPtr, dstPtr, srcBytes, stream);
                 }
-                else if (elemTypeId == MatrixElemTypeId.Float32 && runtimeSettings.UseHW16bitFloatTextures && QueryProperty(DeviceProperties.Supports16bitFloatTextures, null))
+                else if (elemTypeId == MatrixElemTypeId.Single && runtimeSettings.UseHW16bitFloatTextures && QueryProperty(DeviceProperties.Supports16bitFloatTextures, null))
                 {
                     // a fast version of using FP16 textures, since OpenGL doesn't support pixel format packing larger than 4 bytes,
                     // we cannot simply copy the HW texture to the output buffer (which would actually be faster in this case)
@@ -1844,8 +1844,8 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                         name = "__cvt_double2float",
                         inArgs = new ArgumentDecl[] 
                         { 
-                            new ArgumentDecl("dst", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.Scalar, 0, QTypeInfo.Flags.Float_Single, null))),
-                            new ArgumentDecl("src", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.Scalar, 0, QTypeInfo.Flags.Float_Double, null))),
+                            new ArgumentDecl("dst", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.QVT_SCALAR, 0, QTypeInfo.Flags.Float_Single, null))),
+                            new ArgumentDecl("src", QTypeInfo.VectorOf(new QTypeInfo(QValue.Types.QVT_SCALAR, 0, QTypeInfo.Flags.Float_Double, null))),
                             new ArgumentDecl("cnt", QTypeInfo.Int)
                         },
                         outArgs = new ArgumentDecl[0]
@@ -2013,7 +2013,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             // database is asked as a last resort.
             if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix)
             {
-                string[] foundList = Linker.CallProcess("locate", "libcudadevrt.a");
+                string[] foundList = Linker.CallProcess("locate", "libcudadevrt.a").ToArray();
                 foreach (string path in foundList)
                     if (File.Exists(path))
                         return path;

@@ -168,7 +168,7 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 				CUFFTType type;
 				if(x.is_doubleprec_cplx_mtx && y.elemTypeId==MatrixElemTypeId.Double)
 						type=CUFFTType.Z2D;
-				else if(x.is_singleprec_cplx_mtx && y.elemTypeId==MatrixElemTypeId.Float)
+				else if(x.is_singleprec_cplx_mtx && y.elemTypeId==MatrixElemTypeId.Single)
 						type=CUFFTType.C2R;
 				else
 						throw new NotSupportedException();
@@ -181,7 +181,7 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 				CUFFTType type;
 				if(x.elemTypeId==MatrixElemTypeId.Double && y.is_doubleprec_cplx_mtx)
 						type=CUFFTType.D2Z;
-				else if(x.elemTypeId==MatrixElemTypeId.Float && y.is_singleprec_cplx_mtx)
+				else if(x.elemTypeId==MatrixElemTypeId.Single && y.is_singleprec_cplx_mtx)
 						type=CUFFTType.R2C;
 				else
 						throw new NotSupportedException();

@@ -425,8 +425,8 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             // prefix.
             string symbol = string.Format("{0}_{1}", funcName, argName);
             var texture = cuda.GetModuleTexture((CUmodule)_kernel.Module, symbol);
-            int numChannels = access.HasFlag(AccessModifiers.Vector2) ? 2 : (access.HasFlag(AccessModifiers.Vector4) ? 4 : 1);
-            CUFilterMode filterMode = access.HasFlag(AccessModifiers.Interpolated) ? CUFilterMode.Point : CUFilterMode.Linear;
+            int numChannels = access.HasFlag(AccessModifiers.hwtex_2c) ? 2 : (access.HasFlag(AccessModifiers.hwtex_4c) ? 4 : 1);
+            CUFilterMode filterMode = access.HasFlag(AccessModifiers.hwtex_nearest) ? CUFilterMode.Point : CUFilterMode.Linear;
             CUAddressMode addressMode = CUAddressMode.Border;
             
             var matrix = (HyMatrix)pinnable;
@@ -462,9 +462,9 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     break;
             }
 
-            if (access.HasFlag(AccessModifiers.Periodic)) addressMode = CUAddressMode.Border;
-            else if (access.HasFlag(AccessModifiers.Constant)) addressMode = CUAddressMode.Clamp;
-            else if (access.HasFlag(AccessModifiers.Mirrored)) addressMode = CUAddressMode.Border;
+            if (access.HasFlag(AccessModifiers.circular)) addressMode = CUAddressMode.Border;
+            else if (access.HasFlag(AccessModifiers.clamped)) addressMode = CUAddressMode.Clamp;
+            else if (access.HasFlag(AccessModifiers.mirror)) addressMode = CUAddressMode.Border;
             
             // The pinnable must already live in texture memory; the cast fails for any other chunk
             // type.
@@ -479,7 +479,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             if (!access.HasFlag(AccessModifiers.Temporary))
                 cuda.SetTextureArray(texture, chunk.Array);
             // Any argument not marked write-only is also bound as a surface.
-            if (!access.HasFlag(AccessModifiers.WriteOnly))
+            if (!access.HasFlag(AccessModifiers.@out))
             {
                 if (_device.RuntimeSettings.UseHW16bitFloatTextures)
                     throw new InvalidOperationException("CUDA surface writes are currently only allowed on 32-bit HW textures. You may want to disable the run-time setting for 16-bit float textures.");

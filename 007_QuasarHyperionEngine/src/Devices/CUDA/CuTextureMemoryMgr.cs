@@ -356,24 +356,24 @@ namespace Quasar.HyperionEngine.Devices.CUDA
         {
             switch (elemTypeId)
             {
-                case MatrixElemTypeId.INT8:
+                case MatrixElemTypeId.Int8:
                     return CUArrayFormat.CU_AD_FORMAT_SIGNED_INT8;
-                case MatrixElemTypeId.INT16:
+                case MatrixElemTypeId.Int16:
                     return CUArrayFormat.CU_AD_FORMAT_SIGNED_INT16;
-                case MatrixElemTypeId.INT32:
+                case MatrixElemTypeId.Int32:
                     return CUArrayFormat.CU_AD_FORMAT_SIGNED_INT32;
-                case MatrixElemTypeId.UINT8:
+                case MatrixElemTypeId.UInt8:
                     return CUArrayFormat.CU_AD_FORMAT_UNSIGNED_INT8;
-                case MatrixElemTypeId.UINT16:
+                case MatrixElemTypeId.UInt16:
                     return CUArrayFormat.CU_AD_FORMAT_UNSIGNED_INT16;
-                case MatrixElemTypeId.UINT32:
+                case MatrixElemTypeId.UInt32:
                     return CUArrayFormat.CU_AD_FORMAT_UNSIGNED_INT32;
-                case MatrixElemTypeId.SCALAR:
-                case MatrixElemTypeId.CSCALAR:
+                case MatrixElemTypeId.Single:
+                case MatrixElemTypeId.SingleComplex:
                     if (devices[0].RuntimeSettings.UseHW16bitFloatTextures)
                         return CUArrayFormat.CU_AD_FORMAT_HALF;
                     else return CUArrayFormat.CU_AD_FORMAT_FLOAT;
-                case MatrixElemTypeId.HALF:
+                case MatrixElemTypeId.Half:
                     return CUArrayFormat.CU_AD_FORMAT_HALF;
             }
             // Unmapped element types yield CU_AD_FORMAT_MAX, which GetFormatBytes rejects by

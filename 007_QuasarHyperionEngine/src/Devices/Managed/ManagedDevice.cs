@@ -110,71 +110,71 @@ namespace Quasar.HyperionEngine.Devices.Managed
 				// Alignment is chosen per type and can differ from the field's size. The default
 				// uses the size itself, so an Int16 aligns to 2 and an Int64 to 8.
 				switch (field.dataType) {
-					case MatrixElemTypeId.Address:
-					case MatrixElemTypeId.Vector_Half_3:
-					case MatrixElemTypeId.Vector_Half_2:
-					case MatrixElemTypeId.HandlePointer:
-					case MatrixElemTypeId.Vector_UIntPtr_3:
+					case MatrixElemTypeId.String:
+					case MatrixElemTypeId.Matrix:
+					case MatrixElemTypeId.ComplexMatrix:
+					case MatrixElemTypeId.QValue:
+					case MatrixElemTypeId.FunctionPointer:
 						{
 							currAlignment = IntPtr.Size;
 							break;
 						}
-					case MatrixElemTypeId.Vector_Float_3:
+					case MatrixElemTypeId.FVecX:
 						{
 							// maxDims of 2, 4 or 8 gives 8, 16 or 32 bytes. Any other count falls
 							// back to 4-byte alignment.
 							currAlignment = field.maxDims == 2 ? 2 * 4 : (field.maxDims == 4 ? 4 * 4 : field.maxDims == 8 ? 8 * 4 : 4);
 							break;
 						}
-					case MatrixElemTypeId.Vector_Int_3:
+					case MatrixElemTypeId.DVecX:
 						{
 							// Only a count of 2 or 4 aligns to 16 bytes. Every other count aligns
 							// to 8.
 							currAlignment = (field.maxDims == 2 || field.maxDims == 4) ? 4 * 4 : 8;
 							break;
 						}
-					case MatrixElemTypeId.Vector_UInt_3:
+					case MatrixElemTypeId.IVecX:
 						{
 							currAlignment = field.maxDims == 2 ? 2 * 4 : (field.maxDims == 4 ? 4 * 4 : field.maxDims == 8 ? 8 * 4 : 4);
 							break;
 						}
-					case MatrixElemTypeId.Vector_Half_8:
+					case MatrixElemTypeId.HVecX:
 						{
 							currAlignment = sizeof(HalfFloat);
 							break;
 						}
-					case MatrixElemTypeId.Vector_IntPtr_3:
+					case MatrixElemTypeId.CFVecX:
 						{
 							currAlignment = 8;
 							break;
 						}
-					case MatrixElemTypeId.Vector_Float_4:
+					case MatrixElemTypeId.CDVecX:
 						{
 							currAlignment = 4 * 4;
 							break;
 						}
-					case MatrixElemTypeId.Complex:
+					case MatrixElemTypeId.CHVecX:
 						{
 							// Scales with maxDims, so a zero maxDims gives a zero alignment here.
 							currAlignment = sizeof(HalfFloat) * 2 * field.maxDims;
 							break;
 						}
-					case MatrixElemTypeId.Vector_Float_2:
+					case MatrixElemTypeId.SingleComplex:
 						{
 							currAlignment = 4;
 							break;
 						}
-					case MatrixElemTypeId.Vector_Float_8:
+					case MatrixElemTypeId.DoubleComplex:
 						{
 							currAlignment = 8;
 							break;
 						}
-					case MatrixElemTypeId.Vector_Half_4:
+					case MatrixElemTypeId.HalfComplex:
 						{
 							currAlignment = sizeof(HalfFloat);
 							break;
 						}
-					case MatrixElemTypeId.NestedStruct:
+					case MatrixElemTypeId.TypedObject:
 						{
 							// The nested layout is computed again in GetSizeOfPrimitiveType for
 							// its size. Only its alignment is taken here.
@@ -223,8 +223,8 @@ namespace Quasar.HyperionEngine.Devices.Managed
 			int marshalledSize;
 
 			switch (field.dataType) {
-				case MatrixElemTypeId.Vector_Half_3:
-				case MatrixElemTypeId.Vector_Half_2:
+				case MatrixElemTypeId.Matrix:
+				case MatrixElemTypeId.ComplexMatrix:
 					{
 						// A maxDims of 0 is treated as 3. Example on 64-bit: 8 + 3*4 = 20, then
 						// rounded up to 24 by the next line.
@@ -233,17 +233,17 @@ namespace Quasar.HyperionEngine.Devices.Managed
 						marshalledSize = ((marshalledSize + (IntPtr.Size - 1)) & (~(IntPtr.Size - 1)));
 						break;
 					}
-				case MatrixElemTypeId.Address:
+				case MatrixElemTypeId.String:
 					marshalledSize = IntPtr.Size;
 					break;
-				case MatrixElemTypeId.NestedStruct:
+				case MatrixElemTypeId.TypedObject:
 					marshalledSize = CalculateLayout(field.layout).size;
 					break;
-				case MatrixElemTypeId.Vector_UIntPtr_3:
+				case MatrixElemTypeId.FunctionPointer:
 					marshalledSize = 2 * IntPtr.Size;
 					break;
-				case MatrixElemTypeId.Byte:
-				case MatrixElemTypeId.SByte:
+				case MatrixElemTypeId.UInt8:
+				case MatrixElemTypeId.Int8:
 					marshalledSize = 1;
 					break;
 				case MatrixElemTypeId.Int16:
@@ -258,54 +258,54 @@ namespace Quasar.HyperionEngine.Devices.Managed
 				case MatrixElemTypeId.UInt64:
 					marshalledSize = 8;
 					break;
-				case MatrixElemTypeId.HalfFloat:
+				case MatrixElemTypeId.Half:
 					marshalledSize = 2;
 					break;
-				case MatrixElemTypeId.Int:
+				case MatrixElemTypeId.Single:
 					marshalledSize = 4;
 					break;
-				case MatrixElemTypeId.Long:
+				case MatrixElemTypeId.Double:
 					marshalledSize = 8;
 					break;
-				case MatrixElemTypeId.IntPtr:
-				case MatrixElemTypeId.UIntPtr:
+				case MatrixElemTypeId.TypedObjectPtr:
+				case MatrixElemTypeId.UntypedObject:
 					marshalledSize = IntPtr.Size;
 					break;
-				case MatrixElemTypeId.Pointer:
+				case MatrixElemTypeId.RemoteObj:
 					marshalledSize = enableNonMarshallableTypes ? (IntPtr.Size) : 0;
 					break;
-				case MatrixElemTypeId.HandlePointer:
+				case MatrixElemTypeId.QValue:
 					// Pointer plus a 4-byte value. On 64-bit this gives 12 bytes, and
 					// CalculateLayout aligns the field to 8.
 					marshalledSize = enableNonMarshallableTypes ? (IntPtr.Size + 4) : 0;
 					break;
-				case MatrixElemTypeId.Vector_Float_3:
+				case MatrixElemTypeId.FVecX:
 					// These vector sizes scale with maxDims, so a maxDims of 0 yields a zero-sized
 					// field.
 					marshalledSize = 4 * field.maxDims;
 					break;
-				case MatrixElemTypeId.Vector_Int_3:
+				case MatrixElemTypeId.DVecX:
 					marshalledSize = 8 * field.maxDims;
 					break;
-				case MatrixElemTypeId.Vector_UInt_3:
+				case MatrixElemTypeId.IVecX:
 					marshalledSize = 4 * field.maxDims;
 					break;
-				case MatrixElemTypeId.Vector_IntPtr_3:
+				case MatrixElemTypeId.CFVecX:
 					marshalledSize = 8 * field.maxDims;
 					break;
-				case MatrixElemTypeId.Vector_Float_4:
+				case MatrixElemTypeId.CDVecX:
 					marshalledSize = 16 * field.maxDims;
 					break;
-				case MatrixElemTypeId.Vector_Float_2:
+				case MatrixElemTypeId.SingleComplex:
 					marshalledSize = 8;
 					break;
-				case MatrixElemTypeId.Vector_Float_8:
+				case MatrixElemTypeId.DoubleComplex:
 					marshalledSize = 16;
 					break;
-				case MatrixElemTypeId.Vector_Half_4:
+				case MatrixElemTypeId.HalfComplex:
 					marshalledSize = sizeof(HalfFltComplex);
 					break;
-				case MatrixElemTypeId.StringPtr:
+				case MatrixElemTypeId.TypeInfo:
 					marshalledSize = enableNonMarshallableTypes ? IntPtr.Size : 0;
 					break;
 				default:

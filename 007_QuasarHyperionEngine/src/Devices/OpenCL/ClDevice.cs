@@ -15,6 +15,7 @@ using Quasar.Computations.Math;
 using OpenCL.Net;
 
 using Quasar.Computations.Runtime;
+using Event = OpenCL.Net.Event;
 
 namespace Quasar.HyperionEngine.Devices.OpenCL
 {
@@ -399,7 +400,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             switch (field.dataType)
             {                                
                 case MatrixElemTypeId.Matrix:                                        
-                case MatrixElemTypeId.Matrix2D:
+                case MatrixElemTypeId.ComplexMatrix:
                     // A matrix header is one pointer plus a 4-byte extent per dimension, with 3
                     // dimensions assumed when maxDims is 0. The total is then rounded up to a
                     // multiple of ptrSize, which must be a power of two. Example with ptrSize 8
@@ -407,13 +408,13 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                     prmSize = ptrSize + (field.maxDims == 0 ? 3 : field.maxDims) * 4;
                     prmSize = ((prmSize + ptrSize - 1) & ~(ptrSize - 1));
                     break;
-                case MatrixElemTypeId.Datarow:
+                case MatrixElemTypeId.TypedObjectPtr:
                     prmSize = ptrSize;                    
                     break;
-                case MatrixElemTypeId.Struct:
+                case MatrixElemTypeId.TypedObject:
                     prmSize = CalculateLayout(field.layout).size;                                
                     break;
-                case MatrixElemTypeId.TransportInfo:
+                case MatrixElemTypeId.FunctionPointer:
                     prmSize = 2 * ptrSize;    //< outer start and inner start are both pointers 
                     break;
                 case MatrixElemTypeId.Int8:
@@ -435,54 +436,54 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                 case MatrixElemTypeId.Half:
                     prmSize = sizeof(HalfFloat);
                     break;
-                case MatrixElemTypeId.Real32:
+                case MatrixElemTypeId.Single:
                     prmSize = 4;
                     break;
-                case MatrixElemTypeId.Real64:
+                case MatrixElemTypeId.Double:
                     prmSize = 8;
                     break;
-                case MatrixElemTypeId.UIntPtr:
-                case MatrixElemTypeId.BoolPtr:
-                case MatrixElemTypeId.UserPtr:
+                case MatrixElemTypeId.UntypedObject:
+                case MatrixElemTypeId.RemoteObj:
+                case MatrixElemTypeId.QValue:
                     prmSize = IntPtr.Size;
                     break;
-                case MatrixElemTypeId.Bool:
+                case MatrixElemTypeId.TypeInfo:
                     // Bool and SimplePointer take no space, so they add nothing to the offset.
                     prmSize = 0;
                     break;
-                case MatrixElemTypeId.SimplePointer:
+                case MatrixElemTypeId.String:
                     prmSize = 0;
                     break;
-                case MatrixElemTypeId.TriggerableSample:
+                case MatrixElemTypeId.HVecX:
                     // Packed kinds hold maxDims elements; for example, Real32Packed with maxDims 4
                     // takes 8*4 = 32 bytes.
                     prmSize = sizeof(HalfFloat) * field.maxDims;
                     break;
-                case MatrixElemTypeId.Int32Packed:
+                case MatrixElemTypeId.FVecX:
                     prmSize = 4 * field.maxDims;
                     break;
-                case MatrixElemTypeId.Int64Packed:
+                case MatrixElemTypeId.DVecX:
                     prmSize = 8 * field.maxDims;
                     break;
-                case MatrixElemTypeId.UInt32Packed:
+                case MatrixElemTypeId.IVecX:
                     prmSize = 4 * field.maxDims;
                     break;
-                case MatrixElemTypeId.HalfComplexPacked:
+                case MatrixElemTypeId.CHVecX:
                     prmSize = 2 * sizeof(HalfFloat) * field.maxDims;
                     break;
-                case MatrixElemTypeId.Real32Packed:
+                case MatrixElemTypeId.CFVecX:
                     prmSize = 8 * field.maxDims;
                     break;
-                case MatrixElemTypeId.Real64Packed:
+                case MatrixElemTypeId.CDVecX:
                     prmSize = 16 * field.maxDims;
                     break;
-                case MatrixElemTypeId.Complex32:
+                case MatrixElemTypeId.SingleComplex:
                     prmSize = 8;
                     break;
-                case MatrixElemTypeId.Complex64:
+                case MatrixElemTypeId.DoubleComplex:
                     prmSize = 16;
                     break;
-                case MatrixElemTypeId.ComplexHalf:
+                case MatrixElemTypeId.HalfComplex:
                     prmSize = 2 * sizeof(HalfFloat); 
                     break;
                 default:
@@ -508,36 +509,36 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                 int alignment;
                 switch (field.dataType)
                 {                    
-                    case MatrixElemTypeId.Datarow:
+                    case MatrixElemTypeId.TypedObjectPtr:
                     case MatrixElemTypeId.Matrix:
-                    case MatrixElemTypeId.Matrix2D:
+                    case MatrixElemTypeId.ComplexMatrix:
                         alignment = ptrSize;
                             break;                                        
-                    case MatrixElemTypeId.Int32Packed:
+                    case MatrixElemTypeId.FVecX:
                         alignment = 4;                        
                         break;
-                    case MatrixElemTypeId.Int64Packed:
+                    case MatrixElemTypeId.DVecX:
                         alignment = 8;                        
                         break;
-                    case MatrixElemTypeId.UInt32Packed:
+                    case MatrixElemTypeId.IVecX:
                         alignment = 4;                        
                         break;
-                    case MatrixElemTypeId.Real32Packed:
+                    case MatrixElemTypeId.CFVecX:
                         alignment = 8;                        
                         break;
-                    case MatrixElemTypeId.Real64Packed:
+                    case MatrixElemTypeId.CDVecX:
                         alignment = 16;                        
                         break;
-                    case MatrixElemTypeId.Struct:
+                    case MatrixElemTypeId.TypedObject:
                         // The nested layout is computed a second time here, in addition to the
                         // sizing call. Only its alignment is used.
                         FormattedLayout nestedLayout = CalculateLayout(field.layout);
                         alignment = nestedLayout.alignmentSize;                
                         break;
-                    case MatrixElemTypeId.Complex32:
+                    case MatrixElemTypeId.SingleComplex:
                         alignment = 8;                        
                         break;
-                    case MatrixElemTypeId.Complex64:
+                    case MatrixElemTypeId.DoubleComplex:
                         alignment = 16;
                         break;
                     default:

@@ -432,7 +432,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             if(unused_count != count) throw new InternalErrorException(
                 "Actual number of kernel arguments does not correspond to expected number!");
 #endif
-            if(functionDescriptor.flags.HasFlag(FunctionDescriptorFlags.UsingSharedMemory))
+            if(functionDescriptor.flags.HasFlag(FunctionFlags.UseSharedMemory))
                 ClMgr.VerifyErrorCode(Cl.SetKernelArg(_kernel.Kernel, count++, (IntPtr)(sharedMemSize ?? 32 * 1024), null));
 #if DEBUG
             CheckArgCount();

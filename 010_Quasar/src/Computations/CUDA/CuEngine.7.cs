@@ -59,7 +59,7 @@ namespace Quasar.Computations.CUDA
 
             if (blkdim1 == 0)
             {
-                CalculateBlockShape(this, maxThreads, (kf.flags & FunctionDescriptor.Asynchronous) > 0,
+                CalculateBlockShape(this, maxThreads, (kf.flags & FunctionFlags.UseSharedMemory) > 0,
                     dim1, dim2, dim3, kf.ndims, out blkdim1, out blkdim2, out blkdim3);
 
                 // Check, whether we should pad the dimensions with wasted threads. Currently, a treshold of 50% is implemented
@@ -785,7 +785,7 @@ namespace Quasar.Computations.CUDA
 
             int bsx, bsy, bsz;
 
-            CalculateBlockShape(this, functionInfo.maxThreadsPerBlock, (fd.flags & FunctionDescriptor.Asynchronous) > 0,
+            CalculateBlockShape(this, functionInfo.maxThreadsPerBlock, (fd.flags & FunctionFlags.UseSharedMemory) > 0,
                 dims[0], dims[1], dims[2], fd.ndims, out bsx, out bsy, out bsz);
 
             return CoreLibrary.vec(bsx, bsy, bsz);
@@ -821,7 +821,7 @@ namespace Quasar.Computations.CUDA
                 int x, y, z;
 
                 // GPU-recommended dimensions
-                CalculateBlockShape(this, functionInfo.maxThreadsPerBlock, (fd.flags & FunctionDescriptor.Asynchronous) > 0,
+                CalculateBlockShape(this, functionInfo.maxThreadsPerBlock, (fd.flags & FunctionFlags.UseSharedMemory) > 0,
                                     maxGridSize[0], maxGridSize[1], maxGridSize[2], fd.ndims, out x, out y, out z);
 
                 blockDims = new int[] { x, y, z };
@@ -833,9 +833,9 @@ namespace Quasar.Computations.CUDA
             if (CoreUtils.Prod(blockDims) > 0)
             {
                 int nblocks = CalculateOptimalGridSize(functionInfo,
-                    (fd.flags & FunctionDescriptor.Asynchronous) > 0 ? (int?)fd.sharedMemSize : null,
-                    (fd.flags & FunctionDescriptor.SyncThreads) > 0,
-                    (fd.flags & FunctionDescriptor.DeviceSyncThreads) > 0,
+                    (fd.flags & FunctionFlags.UseSharedMemory) > 0 ? (int?)fd.sharedMemSize : null,
+                    (fd.flags & FunctionFlags.UseRegularGridSynchronization) > 0,
+                    (fd.flags & FunctionFlags.NumBlocksPowOfTwo) > 0,
                     CoreUtils.Prod(blockDims));
 
                 List<int> nblocksFactors = Factors(nblocks);
@@ -887,9 +887,9 @@ namespace Quasar.Computations.CUDA
             int mthr = functionInfo.maxThreadsPerBlock >= maxThreadsPerBlock ? functionInfo.maxThreadsPerBlock / 2 : functionInfo.maxThreadsPerBlock;
 
             int nbl = CalculateOptimalGridSize(functionInfo,
-                (fd.flags & FunctionDescriptor.Asynchronous) > 0 ? (int?)fd.sharedMemSize : null,
-                (fd.flags & FunctionDescriptor.SyncThreads) > 0,
-                (fd.flags & FunctionDescriptor.DeviceSyncThreads) > 0,
+                (fd.flags & FunctionFlags.UseSharedMemory) > 0 ? (int?)fd.sharedMemSize : null,
+                (fd.flags & FunctionFlags.UseRegularGridSynchronization) > 0,
+                (fd.flags & FunctionFlags.NumBlocksPowOfTwo) > 0,
                 mthr);
 
             double complexityRatio = 0;

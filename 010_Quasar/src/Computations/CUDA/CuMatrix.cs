@@ -7,6 +7,7 @@ using GASS.CUDA.OpenGL;
 using GASS.CUDA.Types;
 using GASS.Types;
 using Quasar.Computations.CPU;
+using Quasar.Computations.Interfaces;
 using Quasar.Computations.Math;
 using static Quasar.Computations.Math.GenericOperations;
 using Quasar.Computations.Runtime;
@@ -1013,6 +1014,38 @@ proc:
             
             elem = newElem;
         }
+
+        /// <summary>
+        /// See <see cref="IPinnableObject"/>. Brings the device data back to system memory:
+        /// pinned-host and unified buffers are shared with the host and only synchronized, other
+        /// buffers are copied. Cells holding objects keep their host references; the objects'
+        /// own device data is brought back one by one.
+        /// </summary>
+        void IPinnableObject.TransferToSystemMemory(CuStream stream)
+        {
+            if (IsElemRefCountable)
+            {
+                for (long i = 0; elem != null && i < elem.LongLength; i++)
+                {
+                    var obj = elem.GetValue(i) as IPinnableObject;
+                    if (obj != null && (obj.MemFlags & CuMemFlags.DirtyInDevMem) > 0)
+                        obj.TransferToSystemMemory(stream);
+                }
+            }
+            else
+            {
+                if (elem == null)
+                    elem = CpuMgr.Allocate(elemType, numel, ElemSize);
+                if ((flags & (CuMemFlags.PinnedHostMem | CuMemFlags.UnifiedMem)) > 0)
+                    TransferToManagedMemory(stream);
+                else
+                    CuMgr.Engine.CopyDeviceToHost(devicePtr, elem);
+            }
+
+            flags &= ~(CuMemFlags.DirtyInSysMem | CuMemFlags.DirtyInDevMem);
+            flags |= CuMemFlags.InSystemMemory;
+        }
+
 
         /// <summary>
         /// Called when the pin state changes. Nested objects are added to 'pinQ', not pinned

@@ -3907,6 +3907,70 @@ namespace Quasar.Computations.Math
             return sb.ToString();
         }
 
+        /// <summary>
+        /// Copies the matrix into an OpenGL texture (which is resized to the matrix) through the
+        /// pixel buffer bufferId, which must hold numel * ElemSize bytes. Rows become texture
+        /// rows; a last dimension of 3 or 4 gives an RGB or RGBA texture, anything else a
+        /// single-channel one. Double data is converted to float. System memory needs no state
+        /// between copies, so transferData is released.
+        /// </summary>
+        public virtual void CopyToOpenGLTexture(OpenTK.Graphics.OpenGL.TextureTarget texTarget, uint bufferId, uint textureId, ref Interfaces.ICopyToOpenGLTextureData transferData)
+        {
+            var nchannels = dims[numdims - 1];
+            var internalFormat = (nchannels == 3) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb : (nchannels == 4) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba : OpenTK.Graphics.OpenGL.PixelInternalFormat.Luminance;
+            var format = (nchannels == 3) ? OpenTK.Graphics.OpenGL.PixelFormat.Rgb : (nchannels == 4) ? OpenTK.Graphics.OpenGL.PixelFormat.Rgba : OpenTK.Graphics.OpenGL.PixelFormat.Luminance;
+            OpenTK.Graphics.OpenGL.PixelType pixelType;
+            Array data = raw;
+            switch (elemTypeId)
+            {
+                case MatrixElemTypeId.Int8: pixelType = OpenTK.Graphics.OpenGL.PixelType.Byte; break;
+                case MatrixElemTypeId.UInt8: pixelType = OpenTK.Graphics.OpenGL.PixelType.UnsignedByte; break;
+                case MatrixElemTypeId.Int16: pixelType = OpenTK.Graphics.OpenGL.PixelType.Short; break;
+                case MatrixElemTypeId.UInt16: pixelType = OpenTK.Graphics.OpenGL.PixelType.UnsignedShort; break;
+                case MatrixElemTypeId.Int32: pixelType = OpenTK.Graphics.OpenGL.PixelType.Int; break;
+                case MatrixElemTypeId.UInt32: pixelType = OpenTK.Graphics.OpenGL.PixelType.UnsignedInt; break;
+                case MatrixElemTypeId.Half: pixelType = OpenTK.Graphics.OpenGL.PixelType.HalfFloat; break;
+                case MatrixElemTypeId.Single:
+                case MatrixElemTypeId.Double:
+                    pixelType = OpenTK.Graphics.OpenGL.PixelType.Float;
+                    internalFormat = (nchannels == 3) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb32f : (nchannels == 4) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba32f : OpenTK.Graphics.OpenGL.PixelInternalFormat.R32f;
+                    if (elemTypeId == MatrixElemTypeId.Double)
+                        data = Array.ConvertAll((double[])data, v => (float)v);
+                    break;
+                default: throw new NotSupportedException("(copy_to_opengl) Datatype not supported!");
+            }
+
+            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try
+            {
+                OpenTK.Graphics.OpenGL.GL.BindBuffer(OpenTK.Graphics.OpenGL.BufferTarget.PixelUnpackBuffer, bufferId);
+                OpenTK.Graphics.OpenGL.GL.BufferSubData(OpenTK.Graphics.OpenGL.BufferTarget.PixelUnpackBuffer, IntPtr.Zero,
+                    new IntPtr(Buffer.ByteLength(data)), handle.AddrOfPinnedObject());
+            }
+            finally
+            {
+                handle.Free();
+            }
+
+            OpenTK.Graphics.OpenGL.GL.BindTexture(texTarget, textureId);
+            OpenTK.Graphics.OpenGL.GL.TexParameter(texTarget, OpenTK.Graphics.OpenGL.TextureParameterName.TextureMinFilter, (int)OpenTK.Graphics.OpenGL.TextureMinFilter.Linear);
+            OpenTK.Graphics.OpenGL.GL.TexParameter(texTarget, OpenTK.Graphics.OpenGL.TextureParameterName.TextureMagFilter, (int)OpenTK.Graphics.OpenGL.TextureMagFilter.Linear);
+            OpenTK.Graphics.OpenGL.GL.TexParameter(texTarget, OpenTK.Graphics.OpenGL.TextureParameterName.TextureWrapS, (int)OpenTK.Graphics.OpenGL.TextureWrapMode.ClampToEdge);
+            OpenTK.Graphics.OpenGL.GL.TexParameter(texTarget, OpenTK.Graphics.OpenGL.TextureParameterName.TextureWrapT, (int)OpenTK.Graphics.OpenGL.TextureWrapMode.ClampToEdge);
+            // Rows are tightly packed, so widths that are not multiples of 4 read correctly.
+            OpenTK.Graphics.OpenGL.GL.PixelStore(OpenTK.Graphics.OpenGL.PixelStoreParameter.UnpackAlignment, 1);
+            if (texTarget == OpenTK.Graphics.OpenGL.TextureTarget.Texture3D)
+                OpenTK.Graphics.OpenGL.GL.TexImage3D(texTarget, 0, internalFormat, dim3, dim2, dim1, 0, format, pixelType, IntPtr.Zero);
+            else
+                OpenTK.Graphics.OpenGL.GL.TexImage2D(texTarget, 0, internalFormat, dim2, dim1, 0, format, pixelType, IntPtr.Zero);
+            OpenTK.Graphics.OpenGL.GL.BindTexture(texTarget, 0);
+            OpenTK.Graphics.OpenGL.GL.BindBuffer(OpenTK.Graphics.OpenGL.BufferTarget.PixelUnpackBuffer, 0);
+
+            if (transferData != null)
+                transferData.Dispose();
+            transferData = null;
+        }
+
         public virtual int ElemSize
         {
             get

@@ -67,13 +67,13 @@ namespace Quasar.Computations.Runtime
 										// and the number of right-hand sides for B, and dim3 is
 										// the leading dimension. P is expected to hold the pivots
 										// from a prior batched LU factorization.
-										CheckError(CudaBlasNativeMethods.cublasSgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, ref info, mA.dim1));
+										CheckError(CudaBlasNativeMethods.cublasSgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, out info, mA.dim1));
 										cmd.EndLibCall();
 									}
 									else
 									{
 										cmd.BeginLibCall("cuBLAS", "DgetrsBatched");
-										CheckError(CudaBlasNativeMethods.cublasDgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, ref info, mA.dim1));
+										CheckError(CudaBlasNativeMethods.cublasDgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, out info, mA.dim1));
 										cmd.EndLibCall();
 									}
 
@@ -139,13 +139,13 @@ namespace Quasar.Computations.Runtime
 									if (ctx.isSinglePrecision == true)
 									{
 										cmd.BeginLibCall("cuBLAS", "CgetrsBatched");
-										CheckError(CudaBlasNativeMethods.cublasCgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, ref info, mA.dim1));
+										CheckError(CudaBlasNativeMethods.cublasCgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, out info, mA.dim1));
 										cmd.EndLibCall();
 									}
 									else
 									{
 										cmd.BeginLibCall("cuBLAS", "ZgetrsBatched");
-										CheckError(CudaBlasNativeMethods.cublasZgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, ref info, mA.dim1));
+										CheckError(CudaBlasNativeMethods.cublasZgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(pinnedPointerA), mA.dim3, GetCUDAPointer(pinnedP), GetCUDAPointer(pinnedPointerB), mB.dim3, out info, mA.dim1));
 										cmd.EndLibCall();
 									}
 

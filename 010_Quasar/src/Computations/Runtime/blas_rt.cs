@@ -164,13 +164,13 @@ namespace Quasar.Computations.Runtime
                             // numel is a long, but cuBLAS takes an int count. The element count
                             // has to be converted, and matrices with more elements than an int can
                             // hold cannot go through this call.
-                            CheckError(CudaBlasNativeMethods.cublasIsamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIsamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
                         else if (ctx.isDoublePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIdamax_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIdamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIdamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
 
@@ -205,13 +205,13 @@ namespace Quasar.Computations.Runtime
                         if (ctx.isSinglePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIcamax_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIcamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIcamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
                         else if (ctx.isDoublePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIzamax_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIzamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIzamax_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
 
@@ -245,13 +245,13 @@ namespace Quasar.Computations.Runtime
                         if (ctx.isSinglePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIsamin_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIsamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIsamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
                         else if (ctx.isDoublePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIdamin_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIdamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIdamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
 
@@ -284,13 +284,13 @@ namespace Quasar.Computations.Runtime
                         if (ctx.isSinglePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIcamin_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIcamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIcamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
                         else if (ctx.isDoublePrecision)
                         {
                             cmd.BeginLibCall("cuBLAS", "cublasIzamin_v2");
-                            CheckError(CudaBlasNativeMethods.cublasIzamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, ref result));
+                            CheckError(CudaBlasNativeMethods.cublasIzamin_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, out result));
                             cmd.EndLibCall();
                         }
 
@@ -545,7 +545,7 @@ namespace Quasar.Computations.Runtime
                         {
                             cuFloatComplex fResult = new cuFloatComplex();
                             cmd.BeginLibCall("cuBLAS", "cublasCdotc_v2");
-                            CheckError(CudaBlasNativeMethods.cublasCdotc_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, GetCUDAPointer(pinB), 1, ref fResult));
+                            CheckError(CudaBlasNativeMethods.cublasCdotc_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, GetCUDAPointer(pinB), 1, out fResult));
                             // The single-precision complex result is widened to the double-based
                             // complex type, so both branches return the same type.
                             result = BLAS.ToComplex(fResult);
@@ -555,7 +555,7 @@ namespace Quasar.Computations.Runtime
                         {
                             cuDoubleComplex fResult = new cuDoubleComplex();
                             cmd.BeginLibCall("cuBLAS", "cublasZdotc_v2");
-                            CheckError(CudaBlasNativeMethods.cublasZdotc_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, GetCUDAPointer(pinB), 1, ref fResult));
+                            CheckError(CudaBlasNativeMethods.cublasZdotc_v2(ctx.blas.CublasHandle, Math.Math2.LongToInt(mA.numel), GetCUDAPointer(pinA), 1, GetCUDAPointer(pinB), 1, out fResult));
                             result = BLAS.ToComplex(fResult);
                             cmd.EndLibCall();
                         }

@@ -1330,7 +1330,7 @@ namespace Quasar.Runtime.GUI
                     DrawStar(surface, X, Y, size*0.45, size*1.5, 5);
                     break;
                 case MarkerTypes.Triangle:
-                    surface.FillPoly(new PointD(X, Y - size), new PointD(X - size, Y + size), new PointD(X + size, Y + size));
+                    surface.FillPoly(new PointD[] { new PointD(X, Y - size), new PointD(X - size, Y + size), new PointD(X + size, Y + size) });
                     break;
                 case MarkerTypes.Square:
                     surface.DrawRectangle(new Cairo.Rectangle(X - size, Y - size, 2*size, 2*size));
@@ -1372,7 +1372,7 @@ namespace Quasar.Runtime.GUI
                         CairoExtensions.Union);
                 area = new Cairo.Rectangle(area.X, area.Y, area.Width,
                                              area.Height -
-                                             labelsize.Width * Math.Abs(Math.Sin(_xticklabelangle.DegreesToRadians())));
+                                             labelsize.Width * Math.Abs(Math.Sin(Math2.DegreesToRadians(_xticklabelangle))));
             }
             
             Cairo.Rectangle legendarea = new Cairo.Rectangle();

@@ -2,7 +2,7 @@ using System;
 
 using System.ComponentModel;
 using Quasar.Computations;
-using Quasar.Computations.QObject;
+using static Quasar.Computations.QObject;
 using Quasar.UI.Events;
 using Gtk;
 

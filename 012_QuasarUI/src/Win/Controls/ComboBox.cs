@@ -2,7 +2,7 @@ using System;
 
 using Gtk;
 
-using Quasar.Computations.QObject;
+using static Quasar.Computations.QObject;
 using Quasar.Computations.Math;
 using Quasar.Computations;
 

@@ -349,7 +349,7 @@ See also:
         [QObject.MemberVisibleAttribute(callOnMainThread = true)]
         public ImshowController imshow(params QValue[] args)
         {
-            if (args.Any((arg) => arg.type != QValue.Types.Matrix))
+            if (args.Any((arg) => arg.type != QValue.Types.QVT_MATRIX))
                 throw new InvalidOperationException("(imshow) All arguments should be matrices!");
 
             // One argument scales by the image's own value range; two arguments take an explicit
@@ -388,7 +388,7 @@ See also:
             }
 
             plotWidget.Plot.Series.Clear();
-            UILibrary.plot_ProcessArgs(plotWidget.Plot, Plot.PlotTypes.Line, args);
+            UILibrary.plot_ProcessArgs(plotWidget.Plot, Plot.PlotTypes.Curve, args);
             UILibrary.activePlot = plotWidget.Plot;
             plotWidget.QueueDraw();
             // The returned plot carries an added reference for the caller.
@@ -468,7 +468,7 @@ See also:
             {
                 ClearCurrentCell();                
                 VectorLayer layer = new VectorLayer();
-                drawingArea = (Gtk.DrawingArea)layer.CreateWidget(UILibrary.ImShowRenderer.Cairo);
+                drawingArea = (Gtk.DrawingArea)layer.CreateWidget(UILibrary.ImShowRenderer.Gdiplus);
                 drawingArea.Data["layer"] = layer;
                 drawingArea.Show();
                 // The drawing area keeps one reference to the layer, released when the area is

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Gtk;
 using Quasar.Computations;
 using Quasar.UI.Events;
-using Quasar.UI.Forms;
 using Quasar.UI.Utils;
 
 namespace Quasar.UI.Win.Controls

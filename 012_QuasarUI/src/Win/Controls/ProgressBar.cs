@@ -3,7 +3,6 @@ using Quasar.Computations;
 using Quasar.UI.Events;
 using Quasar.UI.Win.Controls;
 using Quasar.Utils;
-using Redshift;
 using System.ComponentModel;
 using Quasar.UI.Utils;
 

@@ -4,7 +4,6 @@ using Quasar.Computations;
 using Quasar.UI.Events;
 using Quasar.UI.Win.Controls;
 using Quasar.Utils;
-using Redshift;
 using System.ComponentModel;
 
 namespace Quasar.UI.Win.Controls

@@ -1,6 +1,5 @@
 using D = Gtk;
 using Quasar.Computations;
-using Redshift;
 using Quasar.UI.Win.Controls;
 using System.ComponentModel;
 

@@ -1,6 +1,7 @@
 using System;
 using Cairo;
 using Quasar.Computations.Math;
+using Matrix = Quasar.Computations.Math.Matrix;
 
 namespace Quasar.Runtime.GUI.Drawing {
 

@@ -6,6 +6,7 @@ using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using Gtk;
 using Quasar.Computations.Math;
+using Quasar.Computations.Interfaces;
 using static Quasar.Computations.CoreLibrary;
 using QuickFont;
 
@@ -780,6 +781,24 @@ namespace Quasar.Runtime.GUI.Drawing
             var rect = clippingRectStack.Pop();
             SetClippingRectangle(rect);
         }
+        /// <summary>
+        /// Maps a point through the current modelview and projection transforms to window
+        /// coordinates (y measured from the top edge). origin receives the bottom-left corner of
+        /// the viewport in the same coordinates, for flipping y into OpenGL window coordinates.
+        /// </summary>
+        private static Vector3 GetScreenCoordinates(Vector3 objectCoordinate, out Cairo.PointD origin)
+        {
+            Matrix4 modelview, projection;
+            Vector4 viewport;
+            GL.GetFloat(GetPName.ModelviewMatrix, out modelview);
+            GL.GetFloat(GetPName.ProjectionMatrix, out projection);
+            GL.GetFloat(GetPName.Viewport, out viewport);
+            var clip = Vector4.Transform(Vector4.Transform(new Vector4(objectCoordinate, 1), modelview), projection);
+            var ndc = new Vector3(clip.X / clip.W, clip.Y / clip.W, clip.Z / clip.W);
+            origin = new Cairo.PointD(viewport.X, viewport.Y + viewport.W);
+            return new Vector3(viewport.Z / 2 * (1 + ndc.X) + viewport.X, viewport.W / 2 * (1 - ndc.Y) + viewport.Y, ndc.Z);
+        }
+
         public override void SetClippingRectangle(Cairo.Rectangle rect)
         {
             clippingRect = rect;

@@ -13,6 +13,7 @@ using Quasar.GUI;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Computations.Math;
+using Quasar.Computations.Interfaces;
 using Quasar.Runtime.GUI.Drawing;
 using Quasar.Resources;
 
@@ -507,7 +508,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
             this.MakeCurrent();
 
             if (!this.isRendered)
-                OnRenderFrame();
+                OnRenderFrame(this, EventArgs.Empty);
 
             dest.BeginWrite();
             byte[] bytes = dest.raw_ptr<byte>();

@@ -1920,7 +1920,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                 catch (Exception ex)
                 {
                     RuntimeSystem.ShowErrorMsg(
-                        string.Format(Catalog.GetString("An error occurred wile saving \"{0}\"!"), Path.GetFileName(fileName)),
+                        string.Format(Catalog.GetString("An error occurred wile saving \"{0}\"!"), System.IO.Path.GetFileName(fileName)),
                         ex.Message);
                 } 
             }
@@ -1940,7 +1940,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                 catch (Exception ex)
                 {
                     RuntimeSystem.ShowErrorMsg(
-                        string.Format(Catalog.GetString("An error occurred wile saving \"{0}\"!"), Path.GetFileName(fileName)),
+                        string.Format(Catalog.GetString("An error occurred wile saving \"{0}\"!"), System.IO.Path.GetFileName(fileName)),
                         ex.Message);
                 }
             }
@@ -1962,7 +1962,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                 catch (Exception ex)
                 {
                     RuntimeSystem.ShowErrorMsg(
-                        string.Format(Catalog.GetString("An error occurred wile saving \"{0}\"!"), Path.GetFileName(fileName)),
+                        string.Format(Catalog.GetString("An error occurred wile saving \"{0}\"!"), System.IO.Path.GetFileName(fileName)),
                         ex.Message);
                 }
             }
@@ -2023,7 +2023,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                 interpreter.ImportModule("Quasar.Video.dll");
 
             // An .avi extension selects the rawvideo encoder, anything else mpeg4.
-            string encoder = Path.GetExtension(filename).ToLower().Equals(".avi") ? "rawvideo" : "mpeg4";
+            string encoder = System.IO.Path.GetExtension(filename).ToLower().Equals(".avi") ? "rawvideo" : "mpeg4";
 
             // bit rate scales with the number of image pixels, relative to 1024x768
             double video_bit_rate;

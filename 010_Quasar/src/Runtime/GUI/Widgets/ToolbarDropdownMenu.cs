@@ -8,7 +8,7 @@ namespace Quasar.Runtime.GUI.Widgets
 	public class ToolbarDropdownMenu : MenuToolButton
 	{
 		public ToolbarDropdownMenu (string name) 
-			: base (Label.New(name), name)
+			: base (new Gtk.Label(name), name)
 		{
 			Menu = new Menu();
 		}

@@ -10,7 +10,7 @@ namespace Quasar.Utils.Compress.LZMA
     /// </summary>
     public class Encoder : ISetCoderProperties, IWriteCoderProperties
     {
-        private const int HashBits = 16;
+        private const int HashBits = 20;
         private const int MaxChainLength = 64;
 
         private int lc = 3, lp = 0, pb = 2;
@@ -123,7 +123,7 @@ namespace Quasar.Utils.Compress.LZMA
                 {
                     // one step of lookahead: a clearly longer match at the next byte wins
                     int nextDist;
-                    int nextLen = pos + 1 < data.Length ? FindMatch(pos + 1, out nextDist) : 0;
+                    int nextLen = len < numFastBytes && pos + 1 < data.Length ? FindMatch(pos + 1, out nextDist) : 0;
                     if (nextLen > len + 1)
                     {
                         EncodeLiteralOrShortRep(pos, posState);
@@ -185,7 +185,8 @@ namespace Quasar.Utils.Compress.LZMA
 
         private int Hash(int pos)
         {
-            return ((data[pos] << 8) ^ (data[pos + 1] << 4) ^ data[pos + 2] ^ (data[pos + 2] << 12)) & ((1 << HashBits) - 1);
+            uint key = (uint)(data[pos] | (data[pos + 1] << 8) | (data[pos + 2] << 16));
+            return (int)((key * 2654435761u) >> (32 - HashBits));
         }
 
         private void Insert(int pos)
