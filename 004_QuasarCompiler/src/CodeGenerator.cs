@@ -1063,7 +1063,7 @@ namespace Quasar.Compiler
                     if (fieldType.typeSpec == QValue.Types.QVT_CELLMATRIX)
                     {
                         // A cell captured into a closure is marked as holding no reference data.
-                        fieldType.flags |= QTypeInfo.Flags.HasNoReferencedata;
+                        fieldType.flags |= QTypeInfo.Flags.None;
                     }
 
                     // Type-name captures are left out; types are resolved statically and are not
@@ -1121,7 +1121,7 @@ namespace Quasar.Compiler
                         case SymbolTypes.Operator:
                             switch ((OperatorTypes)symbol.value)
                             {
-                                case OperatorTypes.Notimpl:
+                                case OperatorTypes.OP_LAMBDADEFSTART:
                                     {
                                         // extract lambda expression and push onto stack
                                         int startIndex;
@@ -1138,17 +1138,13 @@ namespace Quasar.Compiler
                                 case OperatorTypes.OP_REMAINDER:
                                 case OperatorTypes.OP_DIVIDE:
                                 case OperatorTypes.OP_DEF_ASSIGN:
-                                case OperatorTypes.DefAssignmentSeq:
-                                case OperatorTypes.DefAssignmentAlt:
                                     // These operators pop one extra entry and then share the
                                     // two-operand handling, so they consume three entries in all.
                                     symbolIndexStack.Pop(); // no initial value
-                                    goto case OperatorTypes.Cast;
+                                    goto case OperatorTypes.OP_CAST;
 
                                 case OperatorTypes.OP_ASSIGN:    // x := 1
-                                case OperatorTypes.AssignmentSeq: // x :: 1
-                                case OperatorTypes.AssignmentAlt: // x :-> 0
-                                case OperatorTypes.Cast:
+                                case OperatorTypes.OP_CAST:
                                     {
                                         int idx = symbolIndexStack.Pop();
                                         int idx2 = symbolIndexStack.Pop();
@@ -1282,7 +1278,7 @@ namespace Quasar.Compiler
                         case SymbolTypes.Operator:
                             switch ((OperatorTypes)symbol.value)
                             {
-                                case OperatorTypes.Notimpl:
+                                case OperatorTypes.OP_LAMBDADEFSTART:
                                     // i is advanced past the lambda body, so its symbols are not
                                     // emitted a second time.
                                     PushLambdaExpression(cb, expression, expressionTypeInfo, ref i, exprType);
@@ -1295,14 +1291,12 @@ namespace Quasar.Compiler
                                     break;
 
                                 case OperatorTypes.OP_DEF_ASSIGN:
-                                case OperatorTypes.DefAssignmentSeq:
-                                case OperatorTypes.DefAssignmentAlt:
                                     // use default assignment operator on second level.
                                     backend.PushOperator(cb, (OperatorTypes)symbol.value, QTypeInfo.Unspecified);
                                     // When the default-assignment operator follows a lambda, the
                                     // lambda is called here with no arguments and its lazy
                                     // expression is closed.
-                                    if (expression.symbols[i - 1].IsOperator(OperatorTypes.Notimpl))
+                                    if (expression.symbols[i - 1].IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                                     {
                                         backend.PushFunction2ndLevelCall(cb, 0, exprType);
                                         backend.EndLazyExpression(cb);
@@ -1314,9 +1308,7 @@ namespace Quasar.Compiler
                                     // ':=' for given primitive datatypes is implemented in 'quasar/core.q'.
                                     backend.EmitAssignment(cb, true, exprType);
                                     break;
-                                case OperatorTypes.AssignmentSeq:
-                                case OperatorTypes.AssignmentAlt:
-                                case OperatorTypes.Cast:
+                                case OperatorTypes.OP_CAST:
                                     backend.PushOperator(cb, (OperatorTypes)symbol.value, exprType);
                                     break;
 
@@ -1571,7 +1563,7 @@ namespace Quasar.Compiler
                                     // add condition check after all input parameters have been matched
                                     var cond = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_LOG_AND));
                                     var children = new List<ExpressionTreeNode>();
-                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Notimpl)));
+                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_LAMBDADEFSTART)));
                                     foreach (var kvp in inputParams)
                                         children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                     if (inputParams.Count != 1)
@@ -1585,10 +1577,10 @@ namespace Quasar.Compiler
 
                             // build expression tree of the form 
                             // \(v_1, ..., v_n) -> replExpr = notimpl(v_1, ..., v_n) replExpr
-                            var fun = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Notimpl));
+                            var fun = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_LAMBDADEFSTART));
                             {
                                 var children = new List<ExpressionTreeNode>();
-                                children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.Notimpl)));
+                                children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_LAMBDADEFSTART)));
                                 foreach (var kvp in inputParams)
                                     children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                 if (inputParams.Count != 1)

@@ -35,7 +35,7 @@ namespace Quasar.Compiler
             // time; the assertion is kept for run time and shielded from optimization.
             if (LocalContext.fd.flags.HasFlag(FunctionFlags.CheckError) || currentBlock == null)
             {
-                node.flags |= ExpressionTreeNode.Flags.DontOptimize;
+                node.flags |= ExpressionTreeNode.Flags.BlockOptimization;
                 return true;
             }
 
@@ -57,11 +57,11 @@ namespace Quasar.Compiler
                 if (LocalContext.fd.functionType == FunctionTypes.HostFunction && message == null)
                 {
                     PragmaExpand(matchResult, "assert(x, \"Note: passed compiler check.\")");
-                    node.flags |= ExpressionTreeNode.Flags.DontOptimize;
+                    node.flags |= ExpressionTreeNode.Flags.BlockOptimization;
                 }
                 else
                 {
-                    node.flags |= ExpressionTreeNode.Flags.DontOptimize;
+                    node.flags |= ExpressionTreeNode.Flags.BlockOptimization;
                 }
             }
 
@@ -120,7 +120,7 @@ namespace Quasar.Compiler
         bool SharedMemHandler(MatchResult matchResult)
         {
             ExpressionTreeNode node = matchResult.node;
-            node.flags |= ExpressionTreeNode.Flags.DontOptimize;
+            node.flags |= ExpressionTreeNode.Flags.BlockOptimization;
 
             ExpressionTreeNode[] dims = matchResult.assignments["dims"].children;          
             Symbol targetSymbol = node.symbol;
@@ -186,7 +186,7 @@ namespace Quasar.Compiler
         bool GenericSharedMemHandler2(MatchResult matchResult)
         {
             LocalContext.fd.flags |= FunctionFlags.UseSharedMemory;
-            matchResult.node.flags |= ExpressionTreeNode.Flags.DontOptimize;
+            matchResult.node.flags |= ExpressionTreeNode.Flags.BlockOptimization;
 
             ExpressionTreeNode[] dims = matchResult.assignments["dims"].children;
             ExpressionTreeNode T = matchResult.assignments["T"];
@@ -244,7 +244,7 @@ namespace Quasar.Compiler
 
             // The size() call is shielded from optimization and returns false, so the node itself
             // is left unchanged.
-            matchResult.node.flags |= ExpressionTreeNode.Flags.DontOptimize;
+            matchResult.node.flags |= ExpressionTreeNode.Flags.BlockOptimization;
             return false;
         }
 

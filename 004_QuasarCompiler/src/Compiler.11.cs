@@ -149,7 +149,7 @@ namespace Quasar.Compiler
         {
             if ((LocalContext.fd.flags & FunctionDescriptor.Flags.IsAnonymous) > 0)
             {
-                result.node.flags |= ExpressionTreeNode.Flags.IsDiscarded;
+                result.node.flags |= ExpressionTreeNode.Flags.Concealed;
                 return false;
             }
 
@@ -166,7 +166,7 @@ namespace Quasar.Compiler
         {
             if ((LocalContext.fd.flags & FunctionDescriptor.Flags.IsAnonymous) > 0)
             {
-                result.node.flags |= ExpressionTreeNode.Flags.IsDiscarded;
+                result.node.flags |= ExpressionTreeNode.Flags.Concealed;
                 return false;
             }
 
@@ -668,7 +668,7 @@ namespace Quasar.Compiler
         {
             // The matched node takes the declared return type of the import. That type is fixed so
             // later inference does not change it.
-            matchResult.node.flags |= ExpressionTreeNode.Flags.NeedsInferTypes | ExpressionTreeNode.Flags.TypeIsFixed;
+            matchResult.node.flags |= ExpressionTreeNode.Flags.TypeIsFixed | ExpressionTreeNode.Flags.TypeIsFixed;
             matchResult.node.type = matchResult.reduction.searchExpression.type;
             return true;
         }

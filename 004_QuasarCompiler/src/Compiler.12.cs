@@ -137,7 +137,7 @@ namespace Quasar.Compiler
                                     case OperatorTypes.OP_SUB_ASSIGN:
                                     case OperatorTypes.OP_MULTIPLY_ASSIGN:
                                     case OperatorTypes.OP_DIVIDE_ASSIGN:
-                                    case OperatorTypes.ModAssign:
+                                    case OperatorTypes.OP_REMAINDER_ASSIGN:
                                     case OperatorTypes.OP_POW_ASSIGN:
                                     case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
                                     case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
@@ -240,7 +240,7 @@ namespace Quasar.Compiler
                                     contexts.typeCache);
                                 // TRANSIENT marks a type literal as a value that should not be
                                 // stored in a variable.
-                                type.flags |= QTypeInfo.Flags.TRANSIENT; // shouldn't store type in a variable
+                                type.flags |= QTypeInfo.Flags.NoCaching; // shouldn't store type in a variable
 
                                 stack.PushValue(new QValue(QValue.Types.QVT_TYPEINFO, type));
                                 break;

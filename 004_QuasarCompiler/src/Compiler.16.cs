@@ -343,7 +343,7 @@ namespace Quasar.Compiler
 
                     break;
                 }
-                case OperatorTypes.Transpose:
+                case OperatorTypes.OP_TRANSPOSE:
                 {
                     var cond_v = stack.PopValue();
                     var uncond_v = Unconst(cond_v, cond_v.type);
@@ -365,13 +365,13 @@ namespace Quasar.Compiler
                     }
                     break;
                 }
-                case OperatorTypes.Sequence:
-                case OperatorTypes.Step:
+                case OperatorTypes.OP_DOTDOT:
+                case OperatorTypes.OP_DOTDOTDOT:
                 {
                     var right_v   = stack.PopValue();
                     // A plain sequence has no step operand, so a step of 1 is used and nothing
                     // extra is popped.
-                    var betw_v    = op == OperatorTypes.Step ? stack.PopValue() : new QValue(1.0);
+                    var betw_v    = op == OperatorTypes.OP_DOTDOTDOT ? stack.PopValue() : new QValue(1.0);
                     var left_v    = stack.PopValue();
 
                     QValue res_v;
@@ -387,11 +387,11 @@ namespace Quasar.Compiler
 
                         if (left_ti.constantValue != null && right_ti.constantValue != null)
                         {
-                            if (op == OperatorTypes.Sequence || betw_ti.constantValue != null)
+                            if (op == OperatorTypes.OP_DOTDOT || betw_ti.constantValue != null)
                             {
                                 var start = left_ti.constantValue.Value.ToDouble();
                                 var end   = right_ti.constantValue.Value.ToDouble();
-                                var step  = op == OperatorTypes.Step ? betw_ti.constantValue.Value.ToDouble() : 1.0;
+                                var step  = op == OperatorTypes.OP_DOTDOTDOT ? betw_ti.constantValue.Value.ToDouble() : 1.0;
                                 // The length counts both ends, for example start 1, end 10, step 3
                                 // gives (10 - 1) / 3 + 1 = 4 elements: 1, 4, 7, 10. The int cast
                                 // truncates toward zero.

@@ -559,7 +559,7 @@ namespace Quasar.Compiler
         {
             LocalContext.reductions.RemoveAll(rd =>
             {
-                if (rd.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.ReductionEraseInfoLocal))
+                if (rd.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.LocalSpecialization))
                 {
                     // Matching reductions are removed from the list whatever UndefineReduction
                     // returns.

@@ -442,7 +442,7 @@ namespace Quasar.Compiler
 				if (expr.children[0].children.All(ExpressionTreeNodeExt.IsVariableRef))
 				{
 					iterVariableNames = expr.children[0].children.Map(ExpressionTreeNodeExt.GetVariableName);
-					if (!expr.children[1].symbol.IsOperator(OperatorTypes.OP_COLON) && !expr.children[1].symbol.IsOperator(OperatorTypes.OP_COLON_COLON))
+					if (!expr.children[1].symbol.IsOperator(OperatorTypes.OP_DOTDOT) && !expr.children[1].symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT))
 						throw new GenericCompilerException("For loop: invalid right handed side of the assignment");
 				}
 				else
@@ -474,7 +474,7 @@ namespace Quasar.Compiler
 							
 						builder.vectorCtor(iterVariableNames.Length);
 						builder.val(expr.children[1].children[i]);
-						builder.op(OperatorTypes.OP_SEPARATOR);
+						builder.op(OperatorTypes.OP_COMMA);
 						builder.constant(k);
 						builder.arrayIndexer(1);
 						
@@ -508,7 +508,7 @@ namespace Quasar.Compiler
 
 				// For a:b the range is rewritten into a two-argument call assigned to the iterator
 				// and the loop variable together, and the step is fixed at 1.
-				if (iterVars.IsOperator(OperatorTypes.OP_COLON))
+				if (iterVars.IsOperator(OperatorTypes.OP_DOTDOT))
 				{
 					iterVars.type = SymbolTypes.Function;
 					iterVars.value = string.Empty;
@@ -539,7 +539,7 @@ namespace Quasar.Compiler
 						});
 					}
 				}
-				else if (iterVars.IsOperator(OperatorTypes.OP_COLON_COLON))
+				else if (iterVars.IsOperator(OperatorTypes.OP_DOTDOTDOT))
 				{
 					iterVars.type = SymbolTypes.Function;
 					iterVars.value = string.Empty;

@@ -533,16 +533,16 @@ namespace Quasar.Compiler
                             if (innerIndexType.typeLength.HasValue && Utils_II.IsMatrixTypeButNoCell(m_type))
                             {
                                 var innerType = QTypeInfo.VectorOfLength(m_type.typeSpec, 
-                                    innerIndexType.typeLength, m_type.IsIntegerMatrixType ? QTypeInfo.Flags.IntegerMatrix : QTypeInfo.Flags.None);
+                                    innerIndexType.typeLength, m_type.IsIntegerMatrixType ? QTypeInfo.Flags.Integer : QTypeInfo.Flags.None);
                                 innerType.sizeFlags = 0;
                                 for (int i = 0; i < valSlice.Length; i++)
                                     if (valSlice[i])
                                         innerType.sizeFlags |= (QTypeInfo.SizeFlags)(1 << i);
                                 // A write into an integer matrix drops the integer-matrix flag and
                                 // records the element type as a type parameter instead.
-                                if (ptmpm.flags.HasFlag(QMatrixSliceRef.Flags.WriteAccess) && innerType.flags.HasFlag(QTypeInfo.Flags.IntegerMatrix))
+                                if (ptmpm.flags.HasFlag(QMatrixSliceRef.Flags.WriteAccess) && innerType.flags.HasFlag(QTypeInfo.Flags.Integer))
                                 {
-                                    innerType.flags &= ~QTypeInfo.Flags.IntegerMatrix;
+                                    innerType.flags &= ~QTypeInfo.Flags.Integer;
                                     innerType.typeParameters = new [] { m_type.GetElementType().Copy() };
                                 }
 
@@ -714,7 +714,7 @@ namespace Quasar.Compiler
             {
                 var varType = varInfo.TypeInfo;
                 var type = varInfo.type;
-                if (varType.flags.HasFlag(QTypeInfo.Flags.IsType))
+                if (varType.flags.HasFlag(QTypeInfo.Flags.TypeInfo))
                     return;
                 if(varInfo.flags.HasFlag(VariableInfo.Flags.DeclaredOnly))
                     return;

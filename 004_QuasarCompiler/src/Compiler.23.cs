@@ -152,20 +152,20 @@ namespace Quasar.Compiler
                     // Unsigned widths are tested before signed ones; with no width flag the name
                     // falls back to ivecN.
                     case KTypeId.ivecX:
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint8))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_uint8)
                             return String.Format("vec[uint8]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint16))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_uint16)
                             return String.Format("vec[uint16]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint32))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_uint32)
                             return String.Format("vec[uint32]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_uint64))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_uint64)
                             return String.Format("vec[uint64]({0})", this.length);
 
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_int8))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_int8)
                             return String.Format("vec[int8]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_int16))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_int16)
                             return String.Format("vec[int16]({0})", this.length);
-                        if (precision.HasFlag(QTypeInfo.Flags.Integer_int64))
+                        if ((precision & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_int64)
                             return String.Format("vec[int64]({0})", this.length);
 
                         return String.Format("ivec{0}", this.length);
@@ -436,7 +436,7 @@ namespace Quasar.Compiler
                 var it = this.type_info.typeParameters[0].flags;
                 // The element takes the integer width of the first type parameter, with length 1.
                 var res = new KRef((KTypeId)(byte)KTypeId.iscalar, 1, it & TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask);
-                res.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR) { flags = it & (TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask | TypeSystem.QTypeInfo.Flags.IntegerSign) };
+                res.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR) { flags = it & (TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask | TypeSystem.QTypeInfo.Flags.Integer) };
                 return res;
             }
             else 
@@ -493,7 +493,7 @@ namespace Quasar.Compiler
         {
             // Flags in type_info take priority over the type id, so an integer-typed matrix gives
             // an IVEC_X cell vector.
-            if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.IntegerSign) > 0)
+            if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.Integer) > 0)
                 return new KRef((KTypeId)(byte)KTypeId.ivecX, length, this.type_info.flags & TypeSystem.QTypeInfo.Flags.Integer_PrecisionMask) ;
 
             else if (this.type_info != null && (type_info.flags & TypeSystem.QTypeInfo.Flags.Float_PrecisionMask) > 0)
@@ -511,12 +511,12 @@ namespace Quasar.Compiler
                 switch (elem_type.typeSpec)
                 {
                     case QValue.Types.QVT_SCALAR:
-                        if ((elem_type.flags & QTypeInfo.Flags.IntegerSign) > 0)
+                        if ((elem_type.flags & QTypeInfo.Flags.Integer) > 0)
                         {
                             // When IntegerSign is the only bit left there is no width to pass on,
                             // so the default-precision constructor is used.
-                            var flgs = (elem_type.flags & (QTypeInfo.Flags.Integer_PrecisionMask)) | QTypeInfo.Flags.IntegerSign;
-                            return flgs == QTypeInfo.Flags.IntegerSign ?
+                            var flgs = (elem_type.flags & (QTypeInfo.Flags.Integer_PrecisionMask)) | QTypeInfo.Flags.Integer;
+                            return flgs == QTypeInfo.Flags.Integer ?
                                 new KRef((KTypeId)(byte)KTypeId.ivecX, length) { modifiers = elem_type.access_modifier } :
                                 new KRef((KTypeId)(byte)KTypeId.ivecX, length, flgs) { modifiers = elem_type.access_modifier };
                         }
@@ -552,7 +552,7 @@ namespace Quasar.Compiler
                         break;
 
                     case KTypeId.iscalar:
-                        this.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR, flags: QTypeInfo.Flags.IntegerSign | this.precision);
+                        this.type_info = new QTypeInfo(QValue.Types.QVT_SCALAR, flags: QTypeInfo.Flags.Integer | this.precision);
                         break;
 
                     case KTypeId.cscalar:
@@ -580,7 +580,7 @@ namespace Quasar.Compiler
                         break;
 
                     case KTypeId.ivecX:
-                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, this.length, QTypeInfo.Flags.IntegerSign | this.precision);
+                        this.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, this.length, QTypeInfo.Flags.Integer | this.precision);
                         break;
 
                     case KTypeId.cvec:

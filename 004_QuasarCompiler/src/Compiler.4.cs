@@ -739,7 +739,7 @@ namespace Quasar.Compiler
                 if (subExpr.symbol.type == SymbolTypes.Operator)
                 {
                     var op = (OperatorTypes)subExpr.symbol.value;
-                    if (Utils_II.IsAtomicOperator(op) || op == OperatorTypes.AtomicInc)
+                    if (Utils_II.IsAtomicOperator(op) || op == OperatorTypes.OP_INCREMENT)
                     {
                         // Only the hint text changes: `!=` is linked to the Matlab `~=` habit, and
                         // all other operators get a generic typo hint.

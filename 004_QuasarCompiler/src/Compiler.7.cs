@@ -264,7 +264,7 @@ namespace Quasar.Compiler
                                     // ignored. With only one definition, the plain call is left
                                     // alone until a second overload appears.
                                     foreach(var red in oinfo.reductionDefs)
-                                        red.searchExpression.flags |= Quasar.Compiler.Expressions.ExpressionTreeNode.Flags.IGNORE;
+                                        red.searchExpression.flags |= Quasar.Compiler.Expressions.ExpressionTreeNode.Flags.IsOverloadReduction;
                                 }
                             }
                         }

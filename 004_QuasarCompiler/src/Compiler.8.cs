@@ -404,7 +404,7 @@ namespace Quasar.Compiler
             // The type info is copied before IsSymbolic is set, so the caller's instance is not
             // flagged.
             typeInfo = typeInfo.Copy();
-            typeInfo.flags |= QTypeInfo.Flags.IsSymbolic;
+            typeInfo.flags |= QTypeInfo.Flags.None;
 
             if (LocalContext.ContainsKey(varName))
                 throw new GenericCompilerException("Variable already defined: `{0}`!", varName);
@@ -554,14 +554,14 @@ namespace Quasar.Compiler
                 // check it. For post operators, the search expression is marked as a substitution
                 // point.
                 if (function.descriptor.flags.HasFlag(FunctionFlags.PostOperator))
-                    def.searchExpression.flags |= ExpressionTreeNode.Flags.PostfixOperatorSubstitutionPoint;
+                    def.searchExpression.flags |= ExpressionTreeNode.Flags.IsOverloadReduction;
                 if (hasReifiedGenericParams)
                 {
                     var def2 = GenerateFunctionReductionHelper(function, il, memberName, instanceName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, lineNumber, true, fd.flags.HasFlag(FunctionFlags.IsLocalFunction), false, true);
                     // The second, non-reified reduction copies only the
                     // PostfixOperatorSubstitutionPoint bit from the first, so both match calls in
                     // the same way.
-                    def2.searchExpression.flags |= def.searchExpression.flags & ExpressionTreeNode.Flags.PostfixOperatorSubstitutionPoint;
+                    def2.searchExpression.flags |= def.searchExpression.flags & ExpressionTreeNode.Flags.IsOverloadReduction;
                 }
             }
             il.AddTerminator(lineNumber);

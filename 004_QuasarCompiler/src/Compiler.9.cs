@@ -60,7 +60,7 @@ namespace Quasar.Compiler
 			{
 				children = searchArgs,
 				variables = variables,
-				flags = ExpressionTreeNode.Flags.IsDefinition | ExpressionTreeNode.Flags.StaticPreamble
+				flags = ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble
 			};
 
 			foreach (var arg in searchArgs)
@@ -80,12 +80,12 @@ namespace Quasar.Compiler
 				searchExpr.variables[arg.GetVariableName()] = ret;
 			}
 
-			searchExpr.flags |= ExpressionTreeNode.Flags.DeviceContext;
+			searchExpr.flags |= ExpressionTreeNode.Flags.None;
 
 			if (functionTypeInfo.functionFlags.HasFlag(FunctionTypeFlags.MemberFunctionStatic))
-				searchExpr.flags |= ExpressionTreeNode.Flags.InstructionNodePreamble;
+				searchExpr.flags |= ExpressionTreeNode.Flags.StaticMemberFunction;
 			if (function.descriptor.flags.HasFlag(FunctionFlags.OperatorOverload))
-				searchExpr.flags |= ExpressionTreeNode.Flags.OperatorOverload;
+				searchExpr.flags |= ExpressionTreeNode.Flags.IsOverloadReduction;
 
 			var replacementExpr = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, newFunctionName, replacementArgs.Length))
 			{
@@ -260,7 +260,7 @@ namespace Quasar.Compiler
                         if (Quasar.Computations.QValue.FromSymbol(whereClause.symbol).ToBoolean() == false)
                         {
                             instantiatedReplacement = res;
-                            instantiatedReplacement.flags |= ExpressionTreeNode.Flags.Error;
+                            instantiatedReplacement.flags |= ExpressionTreeNode.Flags.Flagged;
                             verdictFound = true;
                             retVal = false;
 						}
@@ -383,18 +383,18 @@ namespace Quasar.Compiler
 			expressionOptimizer.Add("assert(x)", "x", ExpressionTreeNode.Flags.StaticPreamble, AssertionHandler, false);
 			expressionOptimizer.Add("assert(x,y)", "x,y", ExpressionTreeNode.Flags.StaticPreamble, AssertionHandler, false);
 			expressionOptimizer.Add("unassert(x)", "x", ExpressionTreeNode.Flags.StaticPreamble, AssertionUndoHandler, false);
-			expressionOptimizer.Add("shared(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, SharedMemHandler, false);
-			expressionOptimizer.Add("shared_zeros(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, SharedMemHandler, false);
-			expressionOptimizer.Add("cshared(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, SharedMemHandler, false);
-			expressionOptimizer.Add("cshared_zeros(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, SharedMemHandler, false);
+			expressionOptimizer.Add("shared(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, SharedMemHandler, false);
+			expressionOptimizer.Add("shared_zeros(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, SharedMemHandler, false);
+			expressionOptimizer.Add("cshared(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, SharedMemHandler, false);
+			expressionOptimizer.Add("cshared_zeros(dims)", "...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, SharedMemHandler, false);
 
-			expressionOptimizer.Add("shared[T](dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, GenericSharedMemHandler, false);
-			expressionOptimizer.Add("shared_zeros[T](dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, GenericSharedMemHandler, false);
+			expressionOptimizer.Add("shared[T](dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, GenericSharedMemHandler, false);
+			expressionOptimizer.Add("shared_zeros[T](dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, GenericSharedMemHandler, false);
 
-			expressionOptimizer.Add("shared_T(T,dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, GenericSharedMemHandler2, false);
-			expressionOptimizer.Add("shared_zeros_T(T,dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, GenericSharedMemHandler2, false);
+			expressionOptimizer.Add("shared_T(T,dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, GenericSharedMemHandler2, false);
+			expressionOptimizer.Add("shared_zeros_T(T,dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, GenericSharedMemHandler2, false);
 
-			expressionOptimizer.Add("uninit[T](dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.InstructionNodePreamble, GenericUninitHandler, false);
+			expressionOptimizer.Add("uninit[T](dims)", "T,...dims", ExpressionTreeNode.Flags.StaticPreamble | ExpressionTreeNode.Flags.StaticPreamble, GenericUninitHandler, false);
 
 			expressionOptimizer.Add("size(a,b)", "a,b", ExpressionTreeNode.Flags.StaticPreamble, SizeHandler, false);
 

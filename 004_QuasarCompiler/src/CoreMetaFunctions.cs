@@ -157,7 +157,7 @@ namespace Quasar.Compiler
 					if (node.symbol.type != SymbolTypes.Scalar && node.symbol.type != SymbolTypes.Scalar
 						&& node.symbol.type != SymbolTypes.String && !typeInfo.constantValue.HasValue)
 					{
-						match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+						match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 						return false;
 					}
 					
@@ -547,7 +547,7 @@ namespace Quasar.Compiler
 			// call is left for a later pass and marked Volatile.
 			if (fd?.GetDefiningInstruction()?.IsNop() != false)
 			{
-				match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+				match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 				return true;
 			}
 
@@ -665,7 +665,7 @@ namespace Quasar.Compiler
 					&& (reduction.whereClause == null && specializationAssertion.Equals(BooleanExpr.True)
 						|| reduction.whereClause != null && reduction.whereClause.Equals(specializationAssertion)))
 				{
-					match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+					match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 
 					specializationCache.Remove(entry);
 					return Yield(match, reduction.replacementExpression);
@@ -2003,7 +2003,7 @@ namespace Quasar.Compiler
 			if (fd == null)
 			{
 				this.LocalContext.RaiseError("$specialize expects a function as first argument!");
-				functionNameNode.flags	|=	ExpressionTreeNode.Flags.Volatile;
+				functionNameNode.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 				return false;
 			}
 
@@ -2013,7 +2013,7 @@ namespace Quasar.Compiler
 			{
 				this.LocalContext.RaiseError("$specialize: invalid number of arguments for function {0} with type `{1}`, should be {2} (got {3})!",
 					functionNameNode.ToString (), functionType.ToString (), functionType.inArgTypes.Length, inArgs.Length);
-				functionNameNode.flags	|=	ExpressionTreeNode.Flags.Volatile;
+				functionNameNode.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 				return false;
 			}
 
@@ -2132,7 +2132,7 @@ namespace Quasar.Compiler
 			ExpressionTreeNode		dim				=	match.assignments["dim"];
 			Symbol					errSym			=	match.node.symbol;
 
-			match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+			match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 
 			LocalContext.fd.flags	|=	FunctionFlags.ContainsKernelDispatch;
 
@@ -2298,7 +2298,7 @@ namespace Quasar.Compiler
 		bool TypeFn(MatchResult match)
 		{
 			ExpressionTreeNode	node	=	match.assignments["x"];
-			match.node.flags			|=	ExpressionTreeNode.Flags.Volatile;
+			match.node.flags			|=	ExpressionTreeNode.Flags.DisableCache;
 
 			VariableInfo		value;
 
@@ -2330,7 +2330,7 @@ namespace Quasar.Compiler
 		/// </summary>
 		bool TypeChecker(MatchResult match)
 		{
-			match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+			match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 			var	typeExpr		=	match.node.children[1];
 
 			if (typeExpr.symbol.type == SymbolTypes.Variable || typeExpr.symbol.type == SymbolTypes.String)
@@ -2350,7 +2350,7 @@ namespace Quasar.Compiler
 		bool Numel(MatchResult match)
 		{
 			ExpressionTreeNode	node	=	match.node;
-			node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+			node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 
 			if (node.children.Length == 1 && !node.children[0].IsFunction("size", 1))
 			{
@@ -2366,7 +2366,7 @@ namespace Quasar.Compiler
 		bool Size(MatchResult match)
 		{
 			ExpressionTreeNode	node	=	match.node;
-			node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+			node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 
 			if (node.TypeInfo.constantValue.HasValue)
 			{
@@ -2405,7 +2405,7 @@ namespace Quasar.Compiler
 			Symbol	func	=	match.node.children[0].symbol;
 			Symbol	dim		=	match.node.children[1].symbol;
 
-			match.node.flags	|=	ExpressionTreeNode.Flags.Volatile;
+			match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 
 			string	funcName	=	(string) func.value;
 
@@ -2795,7 +2795,7 @@ namespace Quasar.Compiler
 			processor.Add("$lbound(x)",			"x", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				Lbound);
 
 			processor.Add("type(x)",			"x", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				TypeFn);
-			processor.Add("type(x,s)",			"x,s", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.PreprocessingOnly | ExpressionTreeNode.Flags.Lazy,				TypeChecker);
+			processor.Add("type(x,s)",			"x,s", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy | ExpressionTreeNode.Flags.Lazy,				TypeChecker);
 			processor.Add("$typerecon(x,y)",	"x,y", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				TypeReconstruction);
 
 			processor.Add("numel(x)",			"x", ExpressionTreeNode.Flags.DisableCache,				Numel);
@@ -2804,8 +2804,8 @@ namespace Quasar.Compiler
 
 			// The argument order in the pattern differs from the variable list. The variables are
 			// bound by name, so ParallelDo reads dim, kernel and args.
-			processor.Add("parallel_do(dim, args, kernel)",		"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.KernelLaunch,			ParallelDo);
-			processor.Add("serial_do(dim, args, kernel)",	"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.KernelLaunch,			ParallelDo);
+			processor.Add("parallel_do(dim, args, kernel)",		"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.None,			ParallelDo);
+			processor.Add("serial_do(dim, args, kernel)",	"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.None,			ParallelDo);
 
 			processor.Add("vec[x]",				"x", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				CubeReducer);
 			processor.Add("mat[x]",				"x", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				CubeReducer);

@@ -546,7 +546,7 @@ namespace Quasar.Compiler
             {
                 configFile = string.Format("{0}.device.xml", configFilename);
 
-                if (!RuntimeSystem.LocateFile(ref configFile, ref possibleLocations, RuntimeSystem.LocateFileDirs.QuasarSystemDir, ref dirs))
+                if (!RuntimeSystem.LocateFile(ref configFile, ref possibleLocations, RuntimeSystem.LocateFileDirs.QuasarSystemDir, out dirs))
                 {
                     throw new InvalidOperationException(String.Format("Could not find device config file '{0}'!", Path.GetFileName(configFile)));
                 }

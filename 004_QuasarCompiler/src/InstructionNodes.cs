@@ -1103,7 +1103,7 @@ namespace Quasar.Compiler
             {
                 PostFixExpressionBuilder builder = new PostFixExpressionBuilder();
 
-                builder.op(OperatorTypes.REDUCTION_DECL);
+                builder.op(OperatorTypes.OP_LAMBDADEFSTART);
 
                 foreach (string var in searchExpr.variables.Select(v => v.Key))
                 {
@@ -1121,7 +1121,7 @@ namespace Quasar.Compiler
                     // A variable is concealed when its type is const, or when the search
                     // expression marks its variable as const and this is the last variable in the
                     // dictionary.
-                    if ((ti.flags & QTypeInfo.Flags.CONST) > 0 || ((searchExpr.flags & ExpressionTreeNode.Flags.VAR_IS_CONST) > 0 && var == searchExpr.variables.Last().Key))
+                    if ((ti.flags & QTypeInfo.Flags.Const) > 0 || ((searchExpr.flags & ExpressionTreeNode.Flags.VAR_IS_CONST) > 0 && var == searchExpr.variables.Last().Key))
                     {
                         builder.op(OperatorTypes.CONCEAL);
                     }
@@ -1140,7 +1140,7 @@ namespace Quasar.Compiler
                 builder.val(searchExpr);
                 builder.val(replacementExpr);
                 builder.op(OperatorTypes.OP_ASSIGN);
-                builder.op(OperatorTypes.REDUCTION_DEF);
+                builder.op(OperatorTypes.OP_LAMBDADEFEND);
                 if (whereClause != null)
                 {
                     builder.val(whereClause);

@@ -167,8 +167,8 @@ namespace Quasar.Compiler
                 // through.
                 if ((flags & KRef.Flags.GPULValue) > 0)
                     return retVal;
-                QTypeInfo.Flags precision = retVal.precision & QTypeInfo.Flags.NumberPrecisionSection;
-                QTypeInfo.Flags signedness = retVal.precision & QTypeInfo.Flags.NumberSignednessSection;
+                QTypeInfo.Flags precision = retVal.precision & QTypeInfo.Flags.Float_PrecisionMask;
+                QTypeInfo.Flags signedness = retVal.precision & QTypeInfo.Flags.Integer_PrecisionMask;
                 // Element reads are widened: any explicit float precision is cast to the default
                 // float, and 8- and 16-bit integers are cast to the default integer.
                 if (precision > 0)
@@ -307,11 +307,11 @@ namespace Quasar.Compiler
                 case QValue.Types.QVT_SCALAR:
                     result.type = (typeInfo.flags & QTypeInfo.Flags.Integer) <= 0 ? KTypeId.scalar : KTypeId.iscalar;
                     result.length = 1;
-                    result.precision = typeInfo.flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection);
+                    result.precision = typeInfo.flags & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask);
                     break;
                 case QValue.Types.QVT_COMPLEXSCALAR:
                     result.type = KTypeId.cscalar;
-                    result.precision = typeInfo.flags & QTypeInfo.Flags.NumberPrecisionSection;
+                    result.precision = typeInfo.flags & QTypeInfo.Flags.Float_PrecisionMask;
                     result.length = 1;
                     break;
                 case QValue.Types.QVT_MATRIX:
@@ -319,10 +319,10 @@ namespace Quasar.Compiler
                     matrixSize = typeInfo.InferMatrixSize();
                     // A single scalar type parameter with numeric flags takes priority over the
                     // outer type's flags as the element precision.
-                    if (result.type_info.typeParameters.Length == 1 && result.type_info.typeParameters[0].typeSpec == QValue.Types.QVT_SCALAR && (result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer)) > 0)
-                        result.precision |= result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer);
+                    if (result.type_info.typeParameters.Length == 1 && result.type_info.typeParameters[0].typeSpec == QValue.Types.QVT_SCALAR && (result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask | QTypeInfo.Flags.Integer)) > 0)
+                        result.precision |= result.type_info.typeParameters[0].flags & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask | QTypeInfo.Flags.Integer);
                     else
-                        result.precision |= typeInfo.flags & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection | QTypeInfo.Flags.Integer);
+                        result.precision |= typeInfo.flags & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask | QTypeInfo.Flags.Integer);
                     // Matrices with more than 64 elements, matrices of unknown size, and cell
                     // matrices become heap-style Vec/Mat/Cube types. Fixed sizes up to 64 elements
                     // become inline VecN/IVecN values whose length is the product of the
@@ -539,8 +539,8 @@ namespace Quasar.Compiler
                 case OperatorTypes.OP_AND_ASSIGN:
                 case OperatorTypes.OP_OR_ASSIGN:
                 case OperatorTypes.OP_XOR_ASSIGN:
-                case OperatorTypes.ShiftLeftAssign:
-                case OperatorTypes.ShiftRightAssign:
+                case OperatorTypes.OP_SHIFTLEFT_ASSIGN:
+                case OperatorTypes.OP_SHIFTRIGHT_ASSIGN:
                     if (a.type == KTypeId.scalar && b.type == KTypeId.scalar)
                         return new KRef(KTypeId.scalar);
                     if (a.type == KTypeId.iscalar && b.type == KTypeId.iscalar)
@@ -719,7 +719,7 @@ namespace Quasar.Compiler
 
         internal static void DecodePrecision(KRef a, out int bits, out bool signed)
         {
-            switch (a.precision & QTypeInfo.Flags.NumberSignednessSection)
+            switch (a.precision & QTypeInfo.Flags.Integer_PrecisionMask)
             {
                 case QTypeInfo.Flags.Integer_int8:
                     bits = 8;
@@ -791,7 +791,7 @@ namespace Quasar.Compiler
             {
                 // If neither operand carries explicit signedness bits, the result is the plain
                 // Integer flag with no width, which stays the default 32-bit signed type.
-                if (((a.precision | b.precision) & QTypeInfo.Flags.NumberSignednessSection) == 0)
+                if (((a.precision | b.precision) & QTypeInfo.Flags.Integer_PrecisionMask) == 0)
                     return QTypeInfo.Flags.Integer;
                 int bitsA, bitsB;
                 bool signedA, signedB;
@@ -804,11 +804,11 @@ namespace Quasar.Compiler
                 return BuildPrecision(Math.Max(bitsA, bitsB), bitsA != bitsB ? (bitsA <= bitsB ? signedB : signedA) : signedA & signedB);
             }
             if ((a.type == KTypeId.vecX || a.type == KTypeId.scalar) && (b.type == KTypeId.vecX || b.type == KTypeId.scalar))
-                return (QTypeInfo.Flags)Math.Min((int)(a.precision & QTypeInfo.Flags.NumberPrecisionSection), (int)(b.precision & QTypeInfo.Flags.NumberPrecisionSection));
+                return (QTypeInfo.Flags)Math.Min((int)(a.precision & QTypeInfo.Flags.Float_PrecisionMask), (int)(b.precision & QTypeInfo.Flags.Float_PrecisionMask));
             if (a.type == KTypeId.vecX || a.type == KTypeId.scalar)
-                return a.precision & QTypeInfo.Flags.NumberPrecisionSection;
+                return a.precision & QTypeInfo.Flags.Float_PrecisionMask;
             if (b.type == KTypeId.vecX || b.type == KTypeId.scalar)
-                return b.precision & QTypeInfo.Flags.NumberPrecisionSection;
+                return b.precision & QTypeInfo.Flags.Float_PrecisionMask;
             return 0;
         }
 
@@ -870,8 +870,8 @@ namespace Quasar.Compiler
                                 case OperatorTypes.OP_AND_ASSIGN:
                                 case OperatorTypes.OP_OR_ASSIGN:
                                 case OperatorTypes.OP_XOR_ASSIGN:
-                                case OperatorTypes.ShiftLeftAssign:
-                                case OperatorTypes.ShiftRightAssign:
+                                case OperatorTypes.OP_SHIFTLEFT_ASSIGN:
+                                case OperatorTypes.OP_SHIFTRIGHT_ASSIGN:
                                 case OperatorTypes.OP_COMPAREEXCHANGE:
                                 case OperatorTypes.OP_EXCHANGE:
                                     TranslateAtomicOperation(op, symbol);
@@ -1086,7 +1086,7 @@ namespace Quasar.Compiler
         {
             // The XOR keeps the bits where the two flag sets differ; the function returns true
             // when none of those bits are in the precision or signedness sections.
-            return ((aFlags ^ bFlags) & (QTypeInfo.Flags.NumberPrecisionSection | QTypeInfo.Flags.NumberSignednessSection)) == 0;
+            return ((aFlags ^ bFlags) & (QTypeInfo.Flags.Float_PrecisionMask | QTypeInfo.Flags.Integer_PrecisionMask)) == 0;
         }
 
         private void TranslateBinaryOperation(OperatorTypes op, Symbol currentSymbol, Symbol lookAhead)
@@ -1163,21 +1163,21 @@ namespace Quasar.Compiler
                 switch (op)
                 {
                     case OperatorTypes.OP_DOTDOT:
-                    case OperatorTypes.RangeWithStep:
+                    case OperatorTypes.OP_DOTDOTDOT:
                         {
                             // Range operands come off the stack in reverse order: end, then the
                             // optional step, then start.
                             KRef end = (KRef)evaluationStack.PopValue().value;
                             // Without an explicit step, a default scalar KRef is passed as the
                             // step, and it is not disposed.
-                            KRef step = op == OperatorTypes.RangeWithStep ? (KRef)evaluationStack.PopValue().value : new KRef(KTypeId.scalar);
+                            KRef step = op == OperatorTypes.OP_DOTDOTDOT ? (KRef)evaluationStack.PopValue().value : new KRef(KTypeId.scalar);
                             KRef start = (KRef)evaluationStack.PopValue().value;
                             KRef sequence = generator.EmitSequence(start, end, step);
                             sequence.symbol = currentSymbol;
                             evaluationStack.PushValue(sequence);
                             Dispose(start);
                             Dispose(end);
-                            if (op == OperatorTypes.RangeWithStep)
+                            if (op == OperatorTypes.OP_DOTDOTDOT)
                                 Dispose(step);
                             break;
                         }
@@ -1744,7 +1744,7 @@ namespace Quasar.Compiler
                 {
                     performCast = true;
                 }
-                else if (value.type == KTypeId.iscalar && newType.type == KTypeId.iscalar && ((value.precision ^ newType.precision) & QTypeInfo.Flags.NumberSignednessSection) != 0)
+                else if (value.type == KTypeId.iscalar && newType.type == KTypeId.iscalar && ((value.precision ^ newType.precision) & QTypeInfo.Flags.Integer_PrecisionMask) != 0)
                 {
                     performCast = true;
                 }

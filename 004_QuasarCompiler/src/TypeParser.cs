@@ -75,7 +75,7 @@ namespace Quasar.Compiler
 					return false;
 				}
 				
-				var flags = QTypeInfo.Flags.USE_SIGNED_MATH;
+				var flags = QTypeInfo.Flags.Integer;
 
 				switch (bitDepth)
 				{
@@ -106,21 +106,21 @@ namespace Quasar.Compiler
 					return false;
 				}
 				
-				var flags = QTypeInfo.Flags.USE_SIGNED_MATH;
+				var flags = QTypeInfo.Flags.Integer;
 
 				switch (bitDepth)
 				{
 					case 8:
-						flags |= QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer;
 						break;
 					case 16:
-						flags |= QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer;
 						break;
 					case 32:
-						flags |= QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer;
 						break;
 					case 64:
-						flags |= QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.USE_SIGNED_MATH;
+						flags |= QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.Integer;
 						break;
 				}
 				
@@ -209,7 +209,7 @@ namespace Quasar.Compiler
 				}
 
 				typeId = KTypeId.vec;
-				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.USE_SIGNED_MATH);
+				typeInfo = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.Integer);
 				return true;
 			}
 

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 
 namespace Quasar.CompMath
 {

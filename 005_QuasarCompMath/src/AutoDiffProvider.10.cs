@@ -2,7 +2,7 @@ using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.ControlFlow;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using System;

@@ -4,7 +4,7 @@ using System.Linq;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
@@ -121,7 +121,7 @@ namespace Quasar.CompMath
                     {
                         // Each entry must have the form key:=value; the key is read as a variable
                         // name and the value is passed on unevaluated.
-                        if (param.symbol.IsOperator(OperatorTypes.BinaryAssign))
+                        if (param.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         {
                             options.ParseParameter(param.children[0].GetVariableName(), param.children[1]);
                         }
@@ -173,7 +173,7 @@ namespace Quasar.CompMath
                 {
                     builder.variableRef("mode");
                     builder.constant(jacobianTransformMode.ToString());
-                    builder.op(OperatorTypes.BinaryAssign);
+                    builder.op(OperatorTypes.OP_ASSIGN);
                     expressions.Add(builder);
                 }
 
@@ -203,7 +203,7 @@ namespace Quasar.CompMath
                     // count must equal vector.Length; the assignment then binds that vector to the
                     // name pushed first.
                     builder.vectorCtor(vector.Length);
-                    builder.op(OperatorTypes.BinaryAssign);
+                    builder.op(OperatorTypes.OP_ASSIGN);
                     list.Add(builder);
                 }
             }

@@ -375,7 +375,7 @@ namespace Quasar.CompMath
                             // The first child of a VarSlice is the sliced name, not a variable
                             // read, so it is skipped.
                             if (node.symbol.type == SymbolTypes.Variable
-                                    && (node.parent != null) && node.parent.symbol.IsOperator(OperatorTypes.VarSlice)
+                                    && (node.parent != null) && node.parent.symbol.IsOperator(OperatorTypes.OP_SLICE)
                                     && Object.ReferenceEquals(node.parent.children[0], node))
                                 break;
 
@@ -393,7 +393,7 @@ namespace Quasar.CompMath
                 // Index operator children are never visited, so variables used only as indices are
                 // not reported; function arguments are visited only when visitFunctionCalls is
                 // set.
-                if (!node.IsLeaf && !node.symbol.IsOperator(OperatorTypes.Index))
+                if (!node.IsLeaf && !node.symbol.IsOperator(OperatorTypes.OP_INDEX))
                     if (visitFunctionCalls || (node.symbol.type != SymbolTypes.Function && node.symbol.type != SymbolTypes.Function))
                         foreach (var child in node.children)
                             q.Enqueue(child);

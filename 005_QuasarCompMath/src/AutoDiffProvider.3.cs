@@ -8,7 +8,7 @@ using Quasar.Compiler.Logic;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.DataFlow;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using ControlFlow = Quasar.CompMath.ControlFlow_v1;

@@ -5,15 +5,11 @@ using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionFactory;
-using Quasar.Compiler.Instructions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Interactivity;
 using Quasar.CompMath.CodeBlockTransforms;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Computations.QType_Utilitites;
-using Quasar.Lang.Transpiler.SyntaxTree;
 using Quasar.TypeSystem;
 
 

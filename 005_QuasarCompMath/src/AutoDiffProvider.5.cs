@@ -5,17 +5,10 @@ using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.TypeSystem;
-using Quasar.Compiler.InstructionNodes;
-using Quasar.Compiler.CodeFactory.SymbolicDifferentiation;
-using Quasar.Compiler.CodeFactory.Gadgets;
-using Quasar.Compiler.CodeFactory.Analysis;
-using Spectre.Geometry;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 using Quasar.Compiler.CodeFactory.Tools;
-using Quasar.Compiler.CodeFactory.CodeAttributes;
 using Quasar.CompMath.ControlFlow_v1;
-using Quasar.Compiler.CodeFactory.CodeBlockTransforms;
-using Quasar.Compiler.Terminals;
 using Quasar.CompMath.CodeBlockTransforms;
 using Quasar.Compiler.CodeFactory.DataFlow;
 using Quasar.Compiler.CodeFactory.ControlFlow;
@@ -346,7 +339,7 @@ namespace Quasar.CompMath
                 }
             }
 
-            matchResult.node.flags |= ExpressionTreeNode.Flags.NoMatch;
+            matchResult.node.flags |= ExpressionTreeNode.Flags.Flagged;
             return false;
         }
 

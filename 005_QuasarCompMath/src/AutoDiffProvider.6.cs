@@ -9,8 +9,6 @@ namespace Quasar.CompMath
     using Quasar.Compiler.Expressions;
     using Quasar.Compiler.CodeFactory;
     using Quasar.Compiler.Logic;
-    using Quasar.Diagnostics;
-    using Quasar.Quantities;
 
     /// <summary>
     /// Symbolic auto-diff provider.
@@ -479,7 +477,7 @@ namespace Quasar.CompMath
             // that simplification never rewrites it, which keeps the placeholder visible.
             if (result == null) {
                 result = ExpressionTreeNodeUtils.MakeFunctionExpr(functionName, QTypeInfo.Unspecified, op, var);
-                result.flags |= ExpressionTreeNode.Flags.NO_SIMPLIFICATION;
+                result.flags |= ExpressionTreeNode.Flags.BlockOptimization;
             }
             return result;
         }
@@ -488,7 +486,7 @@ namespace Quasar.CompMath
         {
             if (result == null) {
                 result = ExpressionTreeNodeUtils.MakeFunctionExpr(functionName, QTypeInfo.Unspecified, op, var, mulVar);
-                result.flags |= ExpressionTreeNode.Flags.NO_SIMPLIFICATION;
+                result.flags |= ExpressionTreeNode.Flags.BlockOptimization;
             }
             return result;
         }

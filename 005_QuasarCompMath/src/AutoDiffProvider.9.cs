@@ -8,7 +8,6 @@ using Quasar.TypeSystem;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
-using Quasar.Compiler.Reflection;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.DataFlow;
 
@@ -376,8 +375,8 @@ namespace Quasar.CompMath
                         switch (op)
                         {
                             case OperatorTypes.OP_ASSIGN:
-                            case OperatorTypes.PlusAssign:
-                            case OperatorTypes.MinusAssign:
+                            case OperatorTypes.OP_ADD_ASSIGN:
+                            case OperatorTypes.OP_SUB_ASSIGN:
 
                                 builder = new PostFixExpressionBuilder();
 

@@ -5,7 +5,7 @@ using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.DataFlow;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.CompMath.ControlFlow_v1;
 using Quasar.Computations;
@@ -44,24 +44,24 @@ namespace Quasar.CompMath
 
             // The "...opt" parameter collects any trailing arguments, so these meta functions
             // accept an optional options list that is later fed to DiffOptions.Parse.
-            optimizer.Add("$diff(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, Diff);
-            optimizer.Add("$diffmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, DiffMul);
-            optimizer.Add("$diffrmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, DiffRMul);
-            optimizer.Add("$diffeval(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, DiffEval);
-            optimizer.Add("$diffmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, DiffMulEval);
-            optimizer.Add("$diffrmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, DiffRMulEval);
-            optimizer.Add("$hessian(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, Hessian);
-            optimizer.Add("$adjoint(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, Adjoint);
+            optimizer.Add("$diff(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Diff);
+            optimizer.Add("$diffmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffMul);
+            optimizer.Add("$diffrmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffRMul);
+            optimizer.Add("$diffeval(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffEval);
+            optimizer.Add("$diffmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffMulEval);
+            optimizer.Add("$diffrmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffRMulEval);
+            optimizer.Add("$hessian(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Hessian);
+            optimizer.Add("$adjoint(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Adjoint);
             // Unapply, IsLinear and IsAffine need type information on their operands, unlike the
             // differentiation entry points above.
-            optimizer.Add("$unapply(a,x)", "a,...x", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.RequireTypeInfo, Unapply);
-            optimizer.Add("$islinear(a,x)", "a,x", ExpressionTreeNode.Flags.RequireTypeInfo | ExpressionTreeNode.Flags.TrueReduction, IsLinear);
-            optimizer.Add("$isaffine(a,x)", "a,x", ExpressionTreeNode.Flags.RequireTypeInfo | ExpressionTreeNode.Flags.TrueReduction, IsAffine);
-            optimizer.Add("$functomat(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.InlineFunction | ExpressionTreeNode.Flags.Aliasing | ExpressionTreeNode.Flags.TrueReduction, FuncToMat);
+            optimizer.Add("$unapply(a,x)", "a,...x", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Unapply);
+            optimizer.Add("$islinear(a,x)", "a,x", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, IsLinear);
+            optimizer.Add("$isaffine(a,x)", "a,x", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, IsAffine);
+            optimizer.Add("$functomat(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, FuncToMat);
 
             // Rules below only fire with type information, so typed patterns such as "x:cscalar"
             // or "n:int" can constrain the match.
-            const ExpressionTreeNode.Flags rulesFlags = ExpressionTreeNode.Flags.RequireTypeInfo | ExpressionTreeNode.Flags.TrueReduction;
+            const ExpressionTreeNode.Flags rulesFlags = ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction;
             // This rule carries no type constraint on x; the later abs rule is restricted to
             // complex scalars.
             optimizer.Add("$diff(abs(x),x)", "x", rulesFlags, optimizer.ReplaceBy("sign(x)"));
@@ -82,7 +82,7 @@ namespace Quasar.CompMath
             optimizer.Add("$diff(asinh(x),x)", "x", rulesFlags, optimizer.ReplaceBy("1./sqrt(1+x.^2)"));
             optimizer.Add("$diff(acosh(x),x)", "x", rulesFlags, optimizer.ReplaceBy("1./sqrt(x.^2-1)"));
             optimizer.Add("$diff(atanh(x),x)", "x", rulesFlags, optimizer.ReplaceBy("1./(1-x.^2)"));
-            optimizer.Add("$diff(sqrt(x),x)", "x", rulesFlags | ExpressionTreeNode.Flags.RequireTypeInfo, optimizer.ReplaceBy("0.5.*rsqrt(x)"));
+            optimizer.Add("$diff(sqrt(x),x)", "x", rulesFlags | ExpressionTreeNode.Flags.TrueReduction, optimizer.ReplaceBy("0.5.*rsqrt(x)"));
             optimizer.Add("$diff(rsqrt(x),x)", "x", rulesFlags, optimizer.ReplaceBy("-0.5*x^(-1.5)"));
             optimizer.Add("$diff(erf(x),x)", "x", rulesFlags, optimizer.ReplaceBy("2*exp(-x.^2).*rsqrt(pi)"));
             optimizer.Add("$diff(erfc(x),x)", "x", rulesFlags, optimizer.ReplaceBy("-2*exp(-x.^2).*rsqrt(pi)"));

@@ -3,7 +3,7 @@ using System.Linq;
 
 using Quasar.Computations;
 using Quasar.Compiler;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.TypeSystem;
 
 namespace Quasar.CompMath

@@ -3,12 +3,10 @@ using System.Linq;
 
 using Quasar.Computations;
 using Quasar.Computations.Runtime;
-using Quasar.Computations.Runtime.Instructions;
 using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Tools;
 using Quasar.Compiler.Expressions;
-using Quasar.Computations.Rendering;
 using Quasar.TypeSystem;
 
 namespace Quasar.CompMath

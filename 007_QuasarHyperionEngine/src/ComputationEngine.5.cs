@@ -136,8 +136,8 @@ namespace Quasar.HyperionEngine
             // non-marshallable content, every device except index 0 gets size 0, so the data
             // cannot be placed there.
             var mdLayout = new FormattedLayoutPerDevice(cdLayout, devices.Length);
-            mdLayout.blittable = (typedObjectDef.flags & (ObjectFlags.HasDynamicTypes | ObjectFlags.ContainsNonBlittables)) == 0;
-            mdLayout.marshallable = (typedObjectDef.flags & ObjectFlags.ContainsNoMarshallables) == 0;
+            mdLayout.blittable = (typedObjectDef.flags & (TypedObjectInfo.TypedObjectFlags.RequiresMarshalling | TypedObjectInfo.TypedObjectFlags.RequiresMarshalling)) == 0;
+            mdLayout.marshallable = (typedObjectDef.flags & TypedObjectInfo.TypedObjectFlags.NoMarshalling) == 0;
             for (int i = 0; i < devices.Length; ++i)
             {
                 mdLayout.layouts[i] = devices[i].CalculateLayout(cdLayout);

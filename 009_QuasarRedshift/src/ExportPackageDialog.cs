@@ -86,7 +86,7 @@ namespace Quasar.Redshift
 			LoadPackagingFile(path);
 			
 			// --- add module imports to groups ---
-			var uniqueModuleImports = RedshiftCore.ReflectionServices.FindAll(programStructure, SearchModes.ParentsFirst, 
+			var uniqueModuleImports = RedshiftCore.ReflectionServices.FindAll(programStructure, SearchModes.ChildrenLast, 
 				(ICodeStructure c) => c is ModuleImport && !(c is BuiltinFunctions), null)
 				.Cast<ModuleImport>().Select(imp => imp.FullPath).Distinct();
 			

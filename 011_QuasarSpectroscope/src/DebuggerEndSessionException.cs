@@ -13,5 +13,10 @@ namespace Quasar.Spectroscope
         public DebuggerEndSessionException()
         {
         }
+
+        public override string Message
+        {
+            get { return "The debugging session was ended."; }
+        }
     }
 }

@@ -753,7 +753,7 @@ list: a vector of string values, where each string value is a camera device name
                 // if we can't find it right away, lets look around in the quasar-specific system and test directories.
                 // the latter will contain test files needed by the unit-tests.
                 List<string> dirList = new List<string>();
-                if (!RuntimeSystem.LocateFile(ref file, ref dirList, ref dirs))
+                if (!RuntimeSystem.LocateFile(ref file, ref dirList, RuntimeSystem.LocateFileDirs.All, out dirs))
                 {
                     // A rooted path is not retried under other names, so the error omits the list
                     // of directories searched.
@@ -763,12 +763,11 @@ list: a vector of string values, where each string value is a camera device name
                     }
                     throw new ApplicationException(string.Format("({0}) Could not find video file '{1}', despite my efforts by looking in the following dirs:\n{2}!", src, Path.GetFileName(file), string.Join("\n", dirList)));
                 }
-                // Finding the file in the system or test-data directories is silent; a match
+                // Finding the file in the system directories is silent; a match
                 // anywhere else is announced on the console.
                 switch (dirs) 
                 {
                     case RuntimeSystem.LocateFileDirs.QuasarSystemDir:
-                    case RuntimeSystem.LocateFileDirs.QuasarTestDataDir:
                         break;
                     default:
                         Console.WriteLine("Got ya! Just found '{0}' in directory '{1}'.", Path.GetFileName(file), Path.GetDirectoryName(file));

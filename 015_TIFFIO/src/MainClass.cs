@@ -16,7 +16,7 @@ namespace TIFFIO
             settings.TypeEnvironment = new TypeEnvironment();
             // Single-precision scalars, so the matrices read through ce.FltType are float.
             settings.TypeEnvironment.ScalarType = ScalarTypes.Single;
-            IComputationEngine ce = RuntimeSystem.CreateComputationEngine(RuntimeSystem.ComputationPreference.PreferParallelComputation, settings);
+            IComputationEngine ce = RuntimeSystem.CreateComputationEngine(RuntimeSystem.ComputationPreference.GPU, settings);
 
             CoreLibrary.run(ce, ce.EvaluationStack);
             // The core library must be bound first because TIFFIO calls CoreLibrary.Release and

@@ -15,6 +15,8 @@ namespace GASS.CUDA
 		public static Version Version { get { return new Version(0, 0); } }
 
 		public static CUResult cuCtxSetCurrent(CUcontext ctx) { throw CUDA.NoDevice(); }
+		public static CUResult cuLaunchKernel(CUfunction f, uint gridDimX, uint gridDimY, uint gridDimZ, uint blockDimX, uint blockDimY, uint blockDimZ, uint sharedMemBytes, CUstream hStream, IntPtr[] kernelParams, IntPtr[] extra) { throw CUDA.NoDevice(); }
+		public static CUResult cuLaunchCooperativeKernel(CUfunction f, uint gridDimX, uint gridDimY, uint gridDimZ, uint blockDimX, uint blockDimY, uint blockDimZ, uint sharedMemBytes, CUstream hStream, IntPtr[] kernelParams) { throw CUDA.NoDevice(); }
 		public static CUResult cuDeviceGetName(byte[] name, int len, CUdevice dev) { throw CUDA.NoDevice(); }
 		public static CUResult cuDevicePrimaryCtxReset(CUdevice dev) { throw CUDA.NoDevice(); }
 		public static CUResult cuMemGetInfo_v2(ref SizeT free, ref SizeT total) { throw CUDA.NoDevice(); }

@@ -70,7 +70,7 @@ namespace Mono.TextEditor
 		public TextSegment Segment { get { return new TextSegment(Offset, Length); } }
 
 		/// <summary>The markers attached to the line.</summary>
-		internal IEnumerable<TextMarker> Markers { get { return markers; } }
+		public IEnumerable<TextMarker> Markers { get { return markers; } }
 
 		public override string ToString()
 		{

@@ -473,7 +473,7 @@ namespace Quasar.Compiler.CodeFactory
                 case SymbolTypes.Variable:
                     // The first operand of a dereference is a member name, not a variable, so it
                     // is never renamed.
-                    if (child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.dereference)
+                    if (child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.OP_DEREFERENCE)
                         && object.ReferenceEquals(child, child.parent.children[0]))
                         continue;
                     else goto case SymbolTypes.Function;
@@ -702,7 +702,7 @@ namespace Quasar.Compiler.CodeFactory
                 {
                 case SymbolTypes.Variable:
                     if (!substituteDefAssignLhs && child.parent != null && 
-                        child.parent.symbol.IsOperator(OperatorTypes.dereference) && 
+                        child.parent.symbol.IsOperator(OperatorTypes.OP_DEREFERENCE) && 
                         object.ReferenceEquals(child, child.parent.children[0]))
                     {
                         return false;
@@ -772,7 +772,7 @@ namespace Quasar.Compiler.CodeFactory
                             {
                                 isLocal = true;
                                 success = true;
-                                return new QTypeInfo(QValue.Types.QVT_SCALAR, 1, QTypeInfo.Flags.LocalConstant, null)
+                                return new QTypeInfo(QValue.Types.QVT_SCALAR, 1, QTypeInfo.Flags.Const, null)
                                 {
                                     constantValue = new QValue(value)
                                 };
@@ -791,7 +791,7 @@ namespace Quasar.Compiler.CodeFactory
                     }
                     break;
 
-                    if(!substituteDefAssignLhs && child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.dereference)
+                    if(!substituteDefAssignLhs && child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.OP_DEREFERENCE)
                         && object.ReferenceEquals(child, child.parent.children[0]))
                     {
                         return false;
@@ -950,7 +950,7 @@ namespace Quasar.Compiler.CodeFactory
                     switch(sym.type)
                     {
                     case SymbolTypes.Variable:
-                        if (child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.dereference) && object.ReferenceEquals(child.parent.children[0], child))
+                        if (child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.OP_DEREFERENCE) && object.ReferenceEquals(child.parent.children[0], child))
                             continue;
                         goto case SymbolTypes.Function;
 
@@ -995,7 +995,7 @@ namespace Quasar.Compiler.CodeFactory
                 switch(sym.type)
                 {
                 case SymbolTypes.Variable:
-                    if (child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.dereference)
+                    if (child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.OP_DEREFERENCE)
                         && object.ReferenceEquals(child.parent.children[0], child))
                         continue;
                     goto case SymbolTypes.Function;

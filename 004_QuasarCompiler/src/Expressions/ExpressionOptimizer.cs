@@ -773,7 +773,7 @@ namespace Quasar.Compiler.Expressions
 				{
 					ComparisonFlags comparisonFlags2 = comparisonFlags;
 					// Reductions with relaxed float equality never treat vecX as vec.
-					if (item.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.RelaxedFloatEquality))
+					if (item.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.NoVecXToVecUpconversion))
 					{
 						comparisonFlags2 &= ~ComparisonFlags.TreatVecXAsVec;
 					}
@@ -796,7 +796,7 @@ namespace Quasar.Compiler.Expressions
 			foreach (Entry option in root.options)
 			{
 				ExpressionTreeNode searchExpression = option.reduction.searchExpression;
-				if ((enableUserReductions || (searchExpression.flags & ExpressionTreeNode.Flags.PreserveNode) == 0) && QuickNondeepCompare(node, option.node, searchExpression.variables))
+				if ((enableUserReductions || (searchExpression.flags & ExpressionTreeNode.Flags.User) == 0) && QuickNondeepCompare(node, option.node, searchExpression.variables))
 				{
 					matches.Add(option.reduction);
 				}
@@ -1002,7 +1002,7 @@ namespace Quasar.Compiler.Expressions
 				// The target of an assignment is never bound to a pattern variable, unless the
 				// pattern keeps its context. Replacing it would rewrite the storage location
 				// rather than a value.
-				if ((object)expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && search.parent != null && search.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]) && (search.flags & ExpressionTreeNode.Flags.PreserveContext) == 0)
+				if ((object)expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && search.parent != null && search.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]) && (search.flags & ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching) == 0)
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
@@ -1719,7 +1719,7 @@ namespace Quasar.Compiler.Expressions
 			ExpressionTreeNode expressionTreeNode = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.ConcurEval), node.type);
 			expressionTreeNode.children = new ExpressionTreeNode[2]
 			{
-				new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.Comma)),
+				new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.OP_COMMA)),
 				node
 			};
 			ExpressionTree.SetParent(expressionTreeNode);

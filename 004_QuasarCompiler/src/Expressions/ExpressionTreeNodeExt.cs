@@ -172,13 +172,13 @@ namespace Quasar.Compiler.Expressions
         {
             // Children are indexed without a length check, so a COLON node must have two children
             // and a COLON2 node three.
-            if (node.symbol.IsOperator(OperatorTypes.COLON) &&
+            if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOT) &&
                 node.children[0].IsConstantInt(out startValue) &&
                 node.children[1].IsConstantInt(out endValue)) {
                 stepValue = 1;
                 return true;
             }
-            if (node.symbol.IsOperator(OperatorTypes.COLON2) &&
+            if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT) &&
                 node.children[0].IsConstantInt(out startValue) &&
                 node.children[1].IsConstantInt(out stepValue) &&
                 node.children[2].IsConstantInt(out endValue)) {
@@ -193,13 +193,13 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static bool IsConstantSequence(this ExpressionTreeNode node, out double startValue, out double endValue, out double stepValue)
         {
-            if (node.symbol.IsOperator(OperatorTypes.COLON) &&
+            if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOT) &&
                 node.children[0].IsConstantScalar(out startValue) &&
                 node.children[1].IsConstantScalar(out endValue)) {
                 stepValue = 1;
                 return true;
             }
-            if (node.symbol.IsOperator(OperatorTypes.COLON2) &&
+            if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT) &&
                 node.children[0].IsConstantScalar(out startValue) &&
                 node.children[1].IsConstantScalar(out stepValue) &&
                 node.children[2].IsConstantScalar(out endValue)) {

@@ -139,7 +139,7 @@ namespace Quasar.Compiler.Expressions {
             // and -2.7 gives -2. The type info still holds the uncast double.
             Symbol sym = isInteger ? new Symbol((int)val) : new Symbol(val);
             QTypeInfo ti = new(QValue.Types.QVT_SCALAR, val) {
-                flags = isInteger ? QTypeInfo.Flags.UInt31 : 0
+                flags = isInteger ? QTypeInfo.Flags.Integer : 0
             };
             return new ExpressionTreeNode(sym, ti);
         }
@@ -387,12 +387,12 @@ namespace Quasar.Compiler.Expressions {
             if (step == null) {
                 pf.val(a);
                 pf.val(b);
-                pf.op(OperatorTypes.SLICE, typeInfo ?? QTypeInfo.Unspecified);
+                pf.op(OperatorTypes.OP_SLICE, typeInfo ?? QTypeInfo.Unspecified);
             } else {
                 pf.val(a);
                 pf.val(step);
                 pf.val(b);
-                pf.op(OperatorTypes.SLICE_OP, typeInfo ?? QTypeInfo.Unspecified);
+                pf.op(OperatorTypes.OP_SLICE, typeInfo ?? QTypeInfo.Unspecified);
             }
             return pf;
         }
@@ -640,7 +640,7 @@ namespace Quasar.Compiler.Expressions {
 
         public void constant(int val) {
             symbols.Add(new Symbol(val));
-            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_SCALAR, new QValue((double)val)) { flags = QTypeInfo.Flags.UInt31 });
+            symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_SCALAR, new QValue((double)val)) { flags = QTypeInfo.Flags.Integer });
         }
 
         public void constant(string val) {
@@ -736,7 +736,7 @@ namespace Quasar.Compiler.Expressions {
             constant(start);
             if (length > 1) {
                 constant(start + length - 1);
-                op(OperatorTypes.SLICE);
+                op(OperatorTypes.OP_SLICE);
             }
         }
 
@@ -744,7 +744,7 @@ namespace Quasar.Compiler.Expressions {
             constant(start);
             if (length > 1) {
                 constant(start + length - 1);
-                op(OperatorTypes.SLICE, typeInfo);
+                op(OperatorTypes.OP_SLICE, typeInfo);
             }
         }
 
@@ -823,7 +823,7 @@ namespace Quasar.Compiler.Expressions {
                 if (convertVec1ToScalar)
                     return QTypeInfo.Int;
             }
-            return QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.UInt31);
+            return QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.Integer);
         }
 
         public static QTypeInfo VectorTypeFor(QTypeInfo scalarType, int length, bool convertVec1ToScalar=true) {
@@ -834,7 +834,7 @@ namespace Quasar.Compiler.Expressions {
             // A complex scalar gives a complex vector; any other scalar gives a real vector. Only
             // the UInt31 flag is carried over from the scalar type.
             return QTypeInfo.VectorOfLength(scalarType.typeSpec == QValue.Types.QVT_COMPLEXSCALAR ? QValue.Types.QVT_COMPLEXMATRIX : QValue.Types.QVT_MATRIX, length, 
-                scalarType.flags & QTypeInfo.Flags.UInt31);
+                scalarType.flags & QTypeInfo.Flags.Integer);
         }
 
         public static QTypeInfo VectorType(int dims, AccessModifiers @const, bool convertVec1ToScalar=true) {

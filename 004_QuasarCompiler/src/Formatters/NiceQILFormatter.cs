@@ -100,31 +100,31 @@ namespace Quasar.Compiler.Formatters
         /// Shape 1: the single letters are pattern variables that MatchRegex binds, so the same
         /// letter must match the same subtree in every pattern of one shape.
         /// </summary>
-        private static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.UNITLISTS);
+        private static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.Strict);
         private static readonly ExpressionTreeNode forloopS1Regex2 = ExpressionTree.Parse("v<=i");
         private static readonly ExpressionTreeNode forloopS1Regex3 = ExpressionTree.Parse("v+=s");
-        private static readonly ExpressionTreeNode forloopS1Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.UNITLISTS);
+        private static readonly ExpressionTreeNode forloopS1Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.Strict);
 
         /// <summary>
         /// Shape 2 takes range and step from one list bound to i by an extra expression before the
         /// loop; the test may appear in any of four forms, the sign() ones keeping descending
         /// ranges correct.
         /// </summary>
-        private static readonly ExpressionTreeNode forloopS2Regex1 = ExpressionTree.Parse("i=[o,s,p]", ExpressionTreeNode.Flags.UNITLISTS);
+        private static readonly ExpressionTreeNode forloopS2Regex1 = ExpressionTree.Parse("i=[o,s,p]", ExpressionTreeNode.Flags.Strict);
         private static readonly ExpressionTreeNode forloopS2Regex2a = ExpressionTree.Parse("!(sign(i[1])*v>sign(i[1])*i[2])");
         private static readonly ExpressionTreeNode forloopS2Regex2b = ExpressionTree.Parse("sign(i[1])*v<=sign(i[1])*i[2]");
         private static readonly ExpressionTreeNode forloopS2Regex2c = ExpressionTree.Parse("sign($getsafe(i,1))*v<=sign($getsafe(i,1))*$getsafe(i,2)");
         private static readonly ExpressionTreeNode forloopS2Regex2d = ExpressionTree.Parse("v<=i[2]");
         private static readonly ExpressionTreeNode forloopS2Regex3 = ExpressionTree.Parse("v+=i[1]");
-        private static readonly ExpressionTreeNode forloopS2Regex3B = ExpressionTree.Parse("v=v+i[1]", ExpressionTreeNode.Flags.UNITLISTS);
+        private static readonly ExpressionTreeNode forloopS2Regex3B = ExpressionTree.Parse("v=v+i[1]", ExpressionTreeNode.Flags.Strict);
 
         /// <summary>
         /// Shape 3: plain scalar lower bound with a separate step expression s.
         /// </summary>
-        private static readonly ExpressionTreeNode forloopS3Regex1 = ExpressionTree.Parse("v=o", ExpressionTreeNode.Flags.UNITLISTS);
+        private static readonly ExpressionTreeNode forloopS3Regex1 = ExpressionTree.Parse("v=o", ExpressionTreeNode.Flags.Strict);
         private static readonly ExpressionTreeNode forloopS3Regex2 = ExpressionTree.Parse("v<=p");
         private static readonly ExpressionTreeNode forloopS3Regex3 = ExpressionTree.Parse("v+=s");
-        private static readonly ExpressionTreeNode forloopS3Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.UNITLISTS);
+        private static readonly ExpressionTreeNode forloopS3Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.Strict);
 
 
         /// <summary>
@@ -743,7 +743,7 @@ namespace Quasar.Compiler.Formatters
 
                             // Trailing ", static" or ", concealed" pairs are taken from the
                             // signature and printed after it, order kept.
-                            while (symbols.Last.Value.IsOperator(OperatorTypes.COMMA) &&
+                            while (symbols.Last.Value.IsOperator(OperatorTypes.OP_COMMA) &&
                                 symbols.Last.Previous != null && symbols.Last.Previous.Value.type == SymbolTypes.Variable && IsFunctionModifier((string)symbols.Last.Previous.Value.value))
 							{
 								modifiers = " " + symbols.Last.Previous.Value.value + modifiers;

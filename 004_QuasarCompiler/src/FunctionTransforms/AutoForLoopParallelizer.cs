@@ -1935,7 +1935,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static int GetArrayDims(ExpressionTreeNode node, Compiler.Context context)
         {
-            if (!node.Any(c => c.symbol.IsOperator(OperatorTypes.Colon)))
+            if (!node.Any(c => c.symbol.IsOperator(OperatorTypes.OP_DOTDOT)))
             {
                 if (node.children.Length > 1)
                     return node.children.Length;
@@ -2162,7 +2162,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static bool IsConstantIndex(ExpressionTreeNode node)
         {
-            return node.type.type == QValue.Types.QVT_SCALAR || (node.symbol.IsOperator(OperatorTypes.Colon) || node.symbol.IsOperator(OperatorTypes.OP_DOTDOT)) && node.children.All(IsConstantIndex);
+            return node.type.type == QValue.Types.QVT_SCALAR || (node.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || node.symbol.IsOperator(OperatorTypes.OP_DOTDOT)) && node.children.All(IsConstantIndex);
         }
 
         /// <summary>
@@ -2309,7 +2309,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 if (arg.type.typeSpec != QValue.Types.QVT_VOID && arg.type.typeSpec == QValue.Types.QVT_UNTYPEDOBJECT)
                 {
-                    arg.type.flags |= QTypeInfo.Flags.IsUsedInParallelRegion;
+                    arg.type.flags |= QTypeInfo.Flags.None;
                 }
 
                 // Special argument names get a fresh local name. The rename is applied to the

@@ -367,7 +367,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // count.
             overloads = overloads.Where(red =>
                     red.searchExpression.IsFunction(functionName, argTypes.Length) &&
-                    red.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.Explicit)
+                    red.searchExpression.flags.HasFlag(ExpressionTreeNode.Flags.IsOverloadReduction)
                     && (isHostFunction || red.whereClause == null || Compiler.IsDeviceWhereClause(red.whereClause))
                     && argTypes.Zip(red.searchExpression.children, (argType, param)
                         => CheckType(argType.CompareToSpecification(param.TypeInfo)) &&
@@ -613,7 +613,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 break;
 
                             case TypeComparisonResult.CompareAndFix:
-                                type.flags &= ~(QTypeInfo.Flags.Shared | QTypeInfo.Flags.MemoryHintMask);
+                                type.flags &= ~(QTypeInfo.Flags.Shared | QTypeInfo.Flags.Shared);
                                 break;
 
                             case TypeComparisonResult.PrimitiveTypesDiffer:

@@ -55,7 +55,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 base.Initialize();
                 // Output only exists when the match is flagged scalar; dimensionality is fixed at
                 // 1 because fields are processed one by one over a linear pos.
-                bool isScalarOut = match.flags.HasFlag(ExpressionTreeNode.Flags.IsScalar);
+                bool isScalarOut = match.flags.HasFlag(ExpressionTreeNode.Flags.AKG_HasOutput);
                 bool isAtomicAssignment = match.symbol.IsAtomicAssignmentOperator();
 
                 this.is_atomic_assignment = isAtomicAssignment;
@@ -304,7 +304,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 bld.vectorCtor(1, TypeUtils.VectorType(1, false));
                 bld.constant(512);                                  // threads
                 bld.vectorCtor(1, TypeUtils.VectorType(1, false));
-                bld.vectorCtor(2, new QTypeInfo(QValue.Types.QVT_MATRIX, 1, QTypeInfo.Flags.Broadcastable, 2) { sizeFlags = QTypeInfo.SizeFlags.DimCountMask });
+                bld.vectorCtor(2, new QTypeInfo(QValue.Types.QVT_MATRIX, 1, QTypeInfo.Flags.None, 2) { sizeFlags = QTypeInfo.SizeFlags.DimCountMask });
 
                 if (HasOutputVariablePassedAsArgument)
                     bld.variableRef(OUTPUT_ARG_NAME);

@@ -74,7 +74,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // Only non-root nodes get the Child flag.
                 if (!object.ReferenceEquals(node, node.Root))
                 {
-                    node_searchExpr.flags |= ExpressionTreeNode.Flags.Child;
+                    node_searchExpr.flags |= ExpressionTreeNode.Flags.None;
                 }
 
                 for (int i = 0; i < node.children.Length; i++)

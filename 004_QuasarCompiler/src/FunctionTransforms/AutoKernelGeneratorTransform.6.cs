@@ -98,7 +98,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 PostFixExpressionBuilder expr;
                 switch ((OperatorTypes)index.symbol.value)
                 {
-                    case OperatorTypes.SLICE:
+                    case OperatorTypes.OP_SLICE:
                         expr = new PostFixExpressionBuilder();
 
                         // expr: (from + pos)
@@ -125,7 +125,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         index.CopyFrom(expr);
                         break;
 
-                    case OperatorTypes.STRIDE:
+                    case OperatorTypes.OP_DOTDOTDOT:
                         expr = new PostFixExpressionBuilder();
                         
                         // expr: (from + pos*stride)
@@ -482,7 +482,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // taken its own copy, so the instruction does not carry the memory flags.
                     reducedNode.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node =>
                     {
-                        node.flags |= ExpressionTreeNode.Flags.AKG_HasOutput | ExpressionTreeNode.Flags.MemoryConstrained;
+                        node.flags |= ExpressionTreeNode.Flags.AKG_HasOutput | ExpressionTreeNode.Flags.AKG_Processed;
                         return true;
                     });
                     ReductionDefinition redDef;

@@ -40,7 +40,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                 has_output = true;
                 // The result is written by the generated code itself, so the iomatrix flag is
                 // dropped from the type.
-                match.TypeInfo = Utils_II.RemoveFlag(match.TypeInfo, QTypeInfo.Flags.iomatrix);
+                match.TypeInfo = Utils_II.RemoveFlag(match.TypeInfo, QTypeInfo.Flags.None);
 
                 // Enumerated over a copy because entries are replaced inside the loop.
                 foreach (var kvp in match.variables.ToArray()) {

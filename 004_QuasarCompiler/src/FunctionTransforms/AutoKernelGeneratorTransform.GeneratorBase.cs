@@ -124,7 +124,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                                     incrementDimIndex = true;
                                                 }
                                             }
-                                            else if (index.symbol.type == SymbolTypes.Operator && ((OperatorTypes)index.symbol.value == OperatorTypes.Slice || (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT))
+                                            else if (index.symbol.type == SymbolTypes.Operator && ((OperatorTypes)index.symbol.value == OperatorTypes.OP_SLICE || (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT))
                                             {
                                                 incrementDimIndex = true;
                                                 // Nothing inside a slice adds further dimensions, so
@@ -183,7 +183,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 // A bare range such as 0..n-1 becomes a function of pos; in
                                 // multi-dimensional grids it is laid out as a [1, n] row.
-                                if (scope.node.symbol.IsOperator(OperatorTypes.Slice) || scope.node.symbol.IsOperator(OperatorTypes.OP_DOTDOT))
+                                if (scope.node.symbol.IsOperator(OperatorTypes.OP_SLICE) || scope.node.symbol.IsOperator(OperatorTypes.OP_DOTDOT))
                                 {
                                     PostFixExpressionBuilder posExpr = new PostFixExpressionBuilder();
                                     posExpr.variableRef("pos");
@@ -292,7 +292,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             }
                         }
                         else if (index.symbol.type == SymbolTypes.Operator && (
-                            ((OperatorTypes)index.symbol.value == OperatorTypes.Slice || (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT)))
+                            ((OperatorTypes)index.symbol.value == OperatorTypes.OP_SLICE || (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT)))
                         {
                             incrementDimIndex = true;
                             return false;
@@ -414,7 +414,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                         else if (
                             index.symbol.type == SymbolTypes.Operator &&
-                            ((OperatorTypes)index.symbol.value == OperatorTypes.Slice
+                            ((OperatorTypes)index.symbol.value == OperatorTypes.OP_SLICE
                                 ||
                             (OperatorTypes)index.symbol.value == OperatorTypes.OP_DOTDOT))
                         {

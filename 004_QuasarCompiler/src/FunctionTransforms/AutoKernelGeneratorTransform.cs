@@ -245,8 +245,8 @@ namespace Quasar.Compiler.FunctionTransforms
             }
 
             // Indexer and slice operators are expanded without an added context.
-            bool addContext = !searchExpr.symbol.IsOperator(OperatorTypes.Indexer) &&
-                               !searchExpr.symbol.IsOperator(OperatorTypes.Slice);
+            bool addContext = !searchExpr.symbol.IsOperator(OperatorTypes.OP_INDEX) &&
+                               !searchExpr.symbol.IsOperator(OperatorTypes.OP_SLICE);
 
             // New kernel code is inserted before the instruction that followed the operator, and
             // the operator instruction is erased afterwards.
@@ -271,7 +271,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             AKGContext context = new AKGContext { isDeviceOrKernelFunction = !isHostFunction };
             // Checked only after the context is built; no scouting happens for nodes that opt out.
-            if (node.flags.HasFlag(ExpressionTreeNode.Flags.DisableAutoKernelGeneration))
+            if (node.flags.HasFlag(ExpressionTreeNode.Flags.AKG_Processed))
                 return false;
 
             try

@@ -151,7 +151,7 @@ namespace Quasar.Compiler.FunctionTransforms
                      isValid &= !valueRange.IsVectorExpr() || valueRange.children.Contains(value);
 
                      int rangeBegin, rangeEnd;
-                     isValid &= !valueRange.symbol.IsOperator(OperatorTypes.OpSlice) || (
+                     isValid &= !valueRange.symbol.IsOperator(OperatorTypes.OP_SLICE) || (
                          valueRange.children[0].IsConstantInt(out rangeBegin) &&
                          valueRange.children[1].IsConstantInt(out rangeEnd) && 
                          rangeBegin <= intValue && intValue <= rangeEnd);

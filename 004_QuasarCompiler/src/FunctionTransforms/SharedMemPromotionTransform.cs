@@ -1014,14 +1014,14 @@ namespace Quasar.Compiler.FunctionTransforms
       if (c.symbol.IsOperator(OperatorTypes.OP_ADD))
         return c.children.Count(HasSequence) == 1;
 
-      return c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.SliceBlock);
+      return c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.OP_SLICE);
     }
 
     private static ExpressionTreeNode GetSequence(ExpressionTreeNode c) {
       if (c.symbol.IsOperator(OperatorTypes.OP_ADD))
         return GetSequence(c.children.First(HasSequence));
 
-      if (c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.SliceBlock))
+      if (c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.OP_SLICE))
         return c;
 
       return null;

@@ -76,7 +76,7 @@ namespace Quasar.Compiler.KernelTransforms {
                 switch (n.symbol.type) {
 
                     case SymbolTypes.Operator:
-                        if (n.symbol.IsOperator(OperatorTypes.Access)) {
+                        if (n.symbol.IsOperator(OperatorTypes.OP_INDEX)) {
 
                             var leftArg = n.children.First();
 
@@ -199,7 +199,7 @@ namespace Quasar.Compiler.KernelTransforms {
 
                             }
 
-                        } else if (n.symbol.IsOperator(OperatorTypes.HorizontalConcat)) {
+                        } else if (n.symbol.IsOperator(OperatorTypes.OP_CONCAT)) {
                             return false;       // no boundary accessors in RHS of horizontal concat
                         }
 
@@ -383,9 +383,9 @@ namespace Quasar.Compiler.KernelTransforms {
                 }
             } else {
                 var elementType = arrayType.GetElementType();
-                // Only the integer flags in this mask select the width. Any other combination
-                // throws NotSupportedException, so new element types must be added here.
-                switch (elementType.flags & (QTypeInfo.Flags.Integer_uint8 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int64)) {
+                // Only the integer precision code selects the width. Any other code throws
+                // NotSupportedException, so new element types must be added here.
+                switch (elementType.flags & QTypeInfo.Flags.Integer_PrecisionMask) {
                     case QTypeInfo.Flags.Integer_uint8:
                     case QTypeInfo.Flags.Integer_int8:
                         elemWidthInByte = 1;
@@ -517,9 +517,9 @@ namespace Quasar.Compiler.KernelTransforms {
                             if (offset.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) || offset.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)) {
                                 if (offset.children.Length == 2) {
                                     bool multConstant = false;
-                                    if (offset.children[0].IsConstantInt(out var alignmentFactor) && offset.children[1].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((offset.children[1].TypeInfo.flags & QTypeInfo.Flags.Constant) > 0)) {
+                                    if (offset.children[0].IsConstantInt(out var alignmentFactor) && offset.children[1].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((offset.children[1].TypeInfo.flags & QTypeInfo.Flags.Const) > 0)) {
                                         multConstant = true;
-                                    } else if (offset.children[1].IsConstantInt(out alignmentFactor) && offset.children[0].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((offset.children[0].TypeInfo.flags & QTypeInfo.Flags.Constant) > 0)) {
+                                    } else if (offset.children[1].IsConstantInt(out alignmentFactor) && offset.children[0].TypeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((offset.children[0].TypeInfo.flags & QTypeInfo.Flags.Const) > 0)) {
                                         multConstant = true;
                                     }
                                     if (multConstant) {

@@ -883,7 +883,7 @@ namespace Quasar.Compiler.KernelTransforms
                 else
                 {
                     replace.val(n);
-                    replace.op(OperatorTypes.Cast);
+                    replace.op(OperatorTypes.OP_CAST);
                     length++;
                 }
             }

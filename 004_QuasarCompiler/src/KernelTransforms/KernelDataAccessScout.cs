@@ -273,7 +273,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                         //if we have 2 or 3 dimensions, check whether we could form a slice
                         if ((dims == 2 || dims == 3) && term.Length == dims + 1 &&
-                             term[dims].symbol.IsOperator(OperatorTypes.ConstantSequence))
+                             term[dims].symbol.IsOperator(OperatorTypes.OP_DOTDOT))
                         {
                             var slice = term[dims];
                             localWindowAccess &= arginfo.vectorSlice == null || arginfo.vectorSlice.Equals(slice);

@@ -478,7 +478,7 @@ namespace Quasar.Compiler.KernelTransforms
                         if (Utils_II.IsIncreasingSequence(flattenedDims))
                         {
                             builder.constant(flattenedDims.First()); builder.constant(flattenedDims.Last()); builder.op(
-                                OperatorTypes.Slice, TypeUtils.VectorType(flattenedDims.Length, true));
+                                OperatorTypes.OP_SLICE, TypeUtils.VectorType(flattenedDims.Length, true));
                         }
                         else
                         {
@@ -602,7 +602,7 @@ namespace Quasar.Compiler.KernelTransforms
             if (Utils_II.IsIncreasingSequence(flattenedDims))
             {
                 builder.constant(flattenedDims.First()); builder.constant(flattenedDims.Last());
-                builder.op(OperatorTypes.Slice, TypeUtils.VectorType(flattenedDims.Length, true));
+                builder.op(OperatorTypes.OP_SLICE, TypeUtils.VectorType(flattenedDims.Length, true));
             }
             else
             {

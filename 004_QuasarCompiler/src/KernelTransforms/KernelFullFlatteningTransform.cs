@@ -260,7 +260,7 @@ namespace Quasar.Compiler.KernelTransforms
             // Matches a statement of the form pos = [pos[0]*s0 pos[1]*s1 ...]: a concatenation of
             // "pos" with a vector whose length equals the node's type length, where entry i refers
             // only to pos[i] and is optionally scaled by a constant integer.
-            if (node.symbol.IsOperator(OperatorTypes.Concat) && node.children[0].IsVariableRefWithName("pos")
+            if (node.symbol.IsOperator(OperatorTypes.OP_CONCAT) && node.children[0].IsVariableRefWithName("pos")
                                                              && node.children[1].IsVectorExpr() && node.children[1].children.Length == (node.TypeInfo.typeLength ?? 0))
             {
                 ExpressionTreeNode[] children = node.children[1].children;
@@ -696,7 +696,7 @@ namespace Quasar.Compiler.KernelTransforms
                         postfix.vectorCtor(posInverseStride.Length, vecInt);
                         postfix.op(OperatorTypes.OP_PW_MULTIPLY, vecInt);
                         postfix.function("pos2ind", 2, QTypeInfo.Int);
-                        postfix.op(OperatorTypes.Concat, QTypeInfo.Int);
+                        postfix.op(OperatorTypes.OP_CONCAT, QTypeInfo.Int);
 
                         node.Expr.CopyFrom(postfix);
                     }

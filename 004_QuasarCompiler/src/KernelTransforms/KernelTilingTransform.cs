@@ -248,10 +248,10 @@ namespace Quasar.Compiler.KernelTransforms
                 };
             }
             opt = new ExpressionOptimizer();
-            opt.Add("[a,b]-[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.KernelArgument, opt.ReplaceBy("[a-c,b-d]"));
-            opt.Add("[a,b]+[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.KernelArgument, opt.ReplaceBy("[a+c,b+d]"));
-            opt.Add("[a,b,c]-[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.KernelArgument, opt.ReplaceBy("[a-d,b-e,c-f]"));
-            opt.Add("[a,b,c]+[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.KernelArgument, opt.ReplaceBy("[a+d,b+e,c+f]"));
+            opt.Add("[a,b]-[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a-c,b-d]"));
+            opt.Add("[a,b]+[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a+c,b+d]"));
+            opt.Add("[a,b,c]-[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a-d,b-e,c-f]"));
+            opt.Add("[a,b,c]+[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a+d,b+e,c+f]"));
         }
 
         public override bool Transform(KernelTransformData ktd)

@@ -41,12 +41,12 @@ namespace Quasar.Compiler.KernelTransforms
         public LocalWindowingTransform_v2()
         {
             // pentru a evita raporturi de forma a = [a_y, a_x]-[b_y, b_x]
-            opt.Add("[a,b]-[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.IsVectorExpr, opt.ReplaceBy("[a-c,b-d]"), false);
-            opt.Add("[a,b]+[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.IsVectorExpr, opt.ReplaceBy("[a+c,b+d]"), false);
-            opt.Add("[a,b,c]-[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.IsVectorExpr, opt.ReplaceBy("[a-d,b-e,c-f]"), false);
-            opt.Add("[a,b,c]+[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.IsVectorExpr, opt.ReplaceBy("[a+d,b+e,c+f]"), false);
-            opt.Add("[a,b,c,d]-[e,f,g,h]", "a,b,c,d,e,f,g,h", ExpressionTreeNode.Flags.IsVectorExpr, opt.ReplaceBy("[a-e,b-f,c-g,d-h]"), false);
-            opt.Add("[a,b,c,d]+[e,f,g,h]", "a,b,c,d,e,f,g,h", ExpressionTreeNode.Flags.IsVectorExpr, opt.ReplaceBy("[a+e,b+f,c+g,d+h]"), false);
+            opt.Add("[a,b]-[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a-c,b-d]"), false);
+            opt.Add("[a,b]+[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a+c,b+d]"), false);
+            opt.Add("[a,b,c]-[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a-d,b-e,c-f]"), false);
+            opt.Add("[a,b,c]+[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a+d,b+e,c+f]"), false);
+            opt.Add("[a,b,c,d]-[e,f,g,h]", "a,b,c,d,e,f,g,h", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a-e,b-f,c-g,d-h]"), false);
+            opt.Add("[a,b,c,d]+[e,f,g,h]", "a,b,c,d,e,f,g,h", ExpressionTreeNode.Flags.None, opt.ReplaceBy("[a+e,b+f,c+g,d+h]"), false);
         }
 
 

@@ -98,7 +98,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     posDim[i] = index;
                 }
-                else if (node.children[i].symbol.IsOperator(OperatorTypes.TRANSPOSE) && IsPosIndexer(node.children[i].children[0], ref index))
+                else if (node.children[i].symbol.IsOperator(OperatorTypes.OP_TRANSPOSE) && IsPosIndexer(node.children[i].children[0], ref index))
                 {
                     posDim[i] = index;
                 }

@@ -18,7 +18,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             opt = new ExpressionOptimizer();
             // Rewrites 0+x to x, but only when the matched expression contains a variable.
-            opt.Add("0+x", "x", ExpressionTreeNode.Flags.HasVariable, opt.ReplaceBy("x"));
+            opt.Add("0+x", "x", ExpressionTreeNode.Flags.None, opt.ReplaceBy("x"));
         }
 
         public override bool Transform(KernelTransformData ktd)

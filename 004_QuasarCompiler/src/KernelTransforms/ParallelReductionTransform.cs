@@ -887,7 +887,7 @@ namespace Quasar.Compiler.KernelTransforms
                         {
                             pfeb.constant(0);
                             pfeb.constant(accumulator.length - 1);
-                            pfeb.op(OperatorTypes.Slice, TypeUtils.VectorType(accumulator.length, true));
+                            pfeb.op(OperatorTypes.OP_SLICE, TypeUtils.VectorType(accumulator.length, true));
                             pfeb.arrayIndexer(accumulator.lhs.GetVariableName(), 1, accumulator.lhs.TypeInfo);
                         }
                         pfeb.variableRef(accumulator.NewName, accumulator.elemType);
@@ -962,7 +962,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 {
                                     pfeb.constant(0);
                                     pfeb.constant(accumulator.length - 1);
-                                    pfeb.op(OperatorTypes.Slice);
+                                    pfeb.op(OperatorTypes.OP_SLICE);
                                 }
                                 else
                                 {
@@ -1182,8 +1182,8 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // The element-type flags move into a type parameter, so the scalar keeps its
                     // named type for name mangling.
-                    argType.typeParameters = new[]{new QTypeInfo(QValue.Types.QVT_SCALAR, 0, argType.flags & (QTypeInfo.Flags.TemplateElementType | QTypeInfo.Flags.HasElementType))}; //copy type descriptor attributes from scalar type
-                    argType.flags &= ~(QTypeInfo.Flags.TemplateElementType | QTypeInfo.Flags.HasElementType);
+                    argType.typeParameters = new[]{new QTypeInfo(QValue.Types.QVT_SCALAR, 0, argType.flags & (QTypeInfo.Flags.HasElementType | QTypeInfo.Flags.HasElementType))}; //copy type descriptor attributes from scalar type
+                    argType.flags &= ~(QTypeInfo.Flags.HasElementType | QTypeInfo.Flags.HasElementType);
                 }
             }
             else

@@ -88,7 +88,7 @@ namespace Quasar.Compiler.KernelTransforms
                     if (matrixVars.Contains(ExpressionTreeNodeUtils.MakeVariableRef(expr.GetVariableName())) &&
                         !((!expr.IsVariableRef() || ExpressionTreeNodeUtils.IsArgOfDimensionsFunction(expr)) &&
                             (!expr.IsArrayIndexer() || expr.children.Length != 1) &&
-                            (!expr.IsArrayIndexer() || !expr.Any(a => a.symbol.IsOperator(OperatorTypes.COMMA))) &&
+                            (!expr.IsArrayIndexer() || !expr.Any(a => a.symbol.IsOperator(OperatorTypes.OP_COMMA))) &&
                             (expr.IsVariableRef() || expr.IsArrayIndexer())))
                     {
                         matrixVars.Remove(ExpressionTreeNodeUtils.MakeVariableRef(expr.GetVariableName()));

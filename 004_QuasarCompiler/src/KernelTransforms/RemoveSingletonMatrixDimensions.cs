@@ -153,7 +153,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 ((access.children[0].TypeInfo.typeLength.HasValue ||
                                   access.children[0].IsVectorExpr()) ||
                                 // or explicit scalar or vector constructor expression like A([3 1])
-                                  (access.children[0].symbol.IsOperator(OperatorTypes.OP_INDEXER) &&
+                                  (access.children[0].symbol.IsOperator(OperatorTypes.OP_INDEX) &&
                                   access.children[0].children.All(e => e.IsVectorExpr())))))
                             {
                                 // Dimension count of the single index: the known type length, else

@@ -164,7 +164,7 @@ namespace Quasar.Compiler.ModularTransforms
                             mtd.schematics.components.Remove(comp);
                         }
                     }
-                    else if (comp != null && comp.expr.symbol.IsOperator(OperatorTypes.Indexer)
+                    else if (comp != null && comp.expr.symbol.IsOperator(OperatorTypes.OP_INDEX)
                         && comp.expr.children[0].IsReferencer() && comp.expr.children[1].IsCellVectorExpr() 
                         && comp.expr.children[1].children.All(Expressions.ExpressionTreeNodeExt.IsVariableRef))
                     {

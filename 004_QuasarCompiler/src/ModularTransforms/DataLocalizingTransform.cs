@@ -89,7 +89,7 @@ namespace Quasar.Compiler.ModularTransforms
                                     // Counts only when the access is the indexed array itself and
                                     // the index does not mention the same array, as in A[pos[0]]
                                     // but not A[A[...]].
-                                    if (expr.parent != null && expr.parent.symbol.IsOperator(OperatorTypes.Indexer) && object.ReferenceEquals(expr.parent.children[0], expr)
+                                    if (expr.parent != null && expr.parent.symbol.IsOperator(OperatorTypes.OP_INDEX) && object.ReferenceEquals(expr.parent.children[0], expr)
                                         && !expr.parent.children[1].Contains(expr, new CodeFactory.TypelessExpressionTreeNodeEqualityComparer()))
                                     {
                                         isConstInRanges[name] = instRange;

@@ -1218,7 +1218,7 @@ namespace Quasar.Compiler.ModularTransforms
         /// </summary>
         private static bool IsZeroCopy(ExpressionTreeNode node)
         {
-            return (node.symbol.IsOperator(OperatorTypes.PostConvert) || node.symbol.IsOperator(OperatorTypes.PreConvert)) &&
+            return (node.symbol.IsOperator(OperatorTypes.OP_CAST) || node.symbol.IsOperator(OperatorTypes.OP_CAST)) &&
                    node.children.Any(c => c.IsConstantScalarWithValue(0));
         }
 

@@ -142,7 +142,7 @@ namespace Quasar.Compiler.ModularTransforms
             int[] sizes = typeInfo.InferMatrixSize();
             QTypeInfo elemType = typeInfo.GetElementType();
 
-            if (Utils_II.IsRealScalar(elemType) && (elemType.flags & QTypeInfo.Flags.IndexType) == 0) {
+            if (Utils_II.IsRealScalar(elemType) && (elemType.flags & QTypeInfo.Flags.Integer) == 0) {
                 foreach (int s in sizes)
                     builder.constant(s);
 

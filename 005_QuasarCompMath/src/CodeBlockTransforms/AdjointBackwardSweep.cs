@@ -7,7 +7,7 @@ using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.DataFlow;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
 using Quasar.Computations.Math;

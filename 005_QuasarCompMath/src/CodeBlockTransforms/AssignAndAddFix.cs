@@ -6,7 +6,7 @@ using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.CompMath.ControlFlow_v1;
 using Quasar.TypeSystem;

@@ -6,14 +6,12 @@ using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.CompMath.ControlFlow_v1;
 using Quasar.Compiler.Interactivity;
 using Quasar.Computations.Math;
 using Quasar.Compiler.CodeFactory.DataFlow;
-using Quasar.Compiler.LowLevelVM;
-using Quasar.Compiler.ERPT;
 using Quasar.TypeSystem;
 
 namespace Quasar.CompMath.CodeBlockTransforms

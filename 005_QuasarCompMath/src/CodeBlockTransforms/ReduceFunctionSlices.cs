@@ -3,16 +3,11 @@ using System.Linq;
 
 using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Compiler.CodeFactory.Intrinsics;
 using Quasar.Compiler.CodeFactory.Transforms;
-using Quasar.Compiler.ControlFlow;
-using Quasar.Compiler.DataFlow;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.CompMath.ControlFlow_v1;
-using Quasar.Compiler.ControlFlow.Transforms;
-using Quasar.TypeSystems.PrimitiveTypes;
 using Quasar.CompMath;
 
 namespace Quasar.CompMath.CodeBlockTransforms

@@ -4,7 +4,7 @@ using Quasar.Computations;
 using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.TypeSystem;
 
 namespace Quasar.CompMath.ControlFlow_v1

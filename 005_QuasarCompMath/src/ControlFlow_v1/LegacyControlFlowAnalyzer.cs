@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text;
 using Quasar.Compiler;
 using Quasar.Compiler.CodeFactory;
-using Quasar.Compiler.DataFlow;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.InstructionNodes;
-using Quasar.Compiler.ControlFlow;
+using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.Compiler.CodeFactory.Transforms;
 

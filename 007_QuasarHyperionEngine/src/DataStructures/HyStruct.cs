@@ -139,7 +139,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 {
                     // Struct type
                     DataLayout structLayout = ((FormattedLayoutPerDevice)field.type.GetTypedObjectInfo().layoutData).layoutSpecification;
-                    objectLayout.Add(MatrixElemTypeId.composition, structLayout);
+                    objectLayout.Add(MatrixElemTypeId.TypedObject, structLayout);
 
                     // A pointer to a struct falls through and gets a plain data type at the end of
                     // the loop.
@@ -162,7 +162,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             case QValue.Types.QVT_MATRIX:
                                 // Integer matrices use int_vector. All other matrices use the
                                 // engine's configured float vector element type.
-                                objectLayout.Add(field.type.IsIntegerMatrixType ? MatrixElemTypeId.int_vector : engine.TypeEnvironment.VectorMatrixElemTypeId, sz.Prod());
+                                objectLayout.Add(field.type.IsIntegerMatrixType ? MatrixElemTypeId.IVecX : engine.TypeEnvironment.VectorMatrixElemTypeId, sz.Prod());
                                 continue;
 
                             case QValue.Types.QVT_COMPLEXMATRIX:
@@ -179,11 +179,11 @@ namespace Quasar.HyperionEngine.DataStructures
                         case QValue.Types.QVT_STRING:
                             // The entry is sized by max_dims, for example 2 for a 2-D matrix.
                             // Strings share the real-matrix scheme.
-                            objectLayout.Add(MatrixElemTypeId.size_vec, field.type.max_dims);
+                            objectLayout.Add(MatrixElemTypeId.Matrix, field.type.max_dims);
                             continue;
 
                         case QValue.Types.QVT_COMPLEXMATRIX:
-                            objectLayout.Add(MatrixElemTypeId.complex_size_vec, field.type.max_dims);
+                            objectLayout.Add(MatrixElemTypeId.ComplexMatrix, field.type.max_dims);
                             continue;
                     }
                 }
@@ -245,7 +245,7 @@ namespace Quasar.HyperionEngine.DataStructures
             resource.data[index].entitySize = layoutData.layouts[deviceId].size;
 
             // Allocates one composite entity of the layout's byte size for this device.
-            resource.data[index].ptr = memMgr.Allocate(MatrixElemTypeId.composition, type.GetRawType(engine.TypeEnvironment), layoutData.layouts[deviceId].size,
+            resource.data[index].ptr = memMgr.Allocate(MatrixElemTypeId.TypedObject, type.GetRawType(engine.TypeEnvironment), layoutData.layouts[deviceId].size,
                     1, IntPtr.Zero, AllocationFlags.None, this);
             resource.data[index].isAllocated = true;
             // Only allocations in the primary pool are registered in the object store, keyed by

@@ -362,8 +362,8 @@ namespace Quasar.HyperionEngine.Devices
 
             commandQueue = new DataFlow.CommandQueue(device);
                         
-            // The primitive table is indexed by MatrixElemTypeId; entries for String and
-            // AutoDetect stay null.
+            // The primitive table is indexed by MatrixElemTypeId; the entry for String stays
+            // null.
             primitiveLayouts = new DataLayouts.FormattedLayout[(int)Computations.Math.MatrixElemTypeId.TypeInfo + 1];
             // These tables hold layouts for 1 to 16 dimensions: index i is for i + 1 dimensions.
             matrixLayouts = new DataLayouts.FormattedLayout[16];
@@ -373,7 +373,7 @@ namespace Quasar.HyperionEngine.Devices
             {
                 var typeId = (Computations.Math.MatrixElemTypeId)i;
                 var layout = new DataLayouts.SimpleDataLayout(typeId, 0);
-                if (typeId != Computations.Math.MatrixElemTypeId.String && typeId != Computations.Math.MatrixElemTypeId.AutoDetect)
+                if (typeId != Computations.Math.MatrixElemTypeId.String)
                     primitiveLayouts[i] = device.CalculateLayout(layout);
             }
 

@@ -212,7 +212,7 @@ namespace Quasar.Redshift.GUI
                     // several times does not list its members again.
                     if (CodeStructurePredicates.IsImport(node) && node.IsFirstAppearance)
                     {
-                        foreach (ICodeStructure def in RedshiftCore.ReflectionServices.ListAll(node, SearchModes.ParentsFirst,
+                        foreach (ICodeStructure def in RedshiftCore.ReflectionServices.ListAll(node, SearchModes.ChildrenLast,
                                                                 CodeStructurePredicates.IsImport))
                         {
                             if (CodeStructurePredicates.IsImport(def) && def.IsFirstAppearance)

@@ -632,7 +632,7 @@ namespace Quasar.Redshift.Reflection
         public FunctionStructure FindFunctionByDescriptor(FunctionDescriptor descriptor)
         {
             return (FunctionStructure)RedshiftCore.ReflectionServices.FindFirst(this,
-                                                                                SearchModes.ParentsFirst,
+                                                                                SearchModes.ChildrenLast,
                                                                                 cs => cs.Type == CodeStructureTypes.Function &&
                                                                                       ((FunctionStructure)cs).Descriptor.ip == descriptor.ip &&
                                                                                       ((FunctionStructure)cs).Descriptor.name == descriptor.name);

@@ -339,9 +339,48 @@ namespace Quasar.Compiler
         OP_PLSR = 59,
 
         /// <summary>
+        /// Operators of the compiler's intermediate forms (60-71); the parser does not produce them.
+        /// </summary>
+        [Description("transpose")]
+        OP_TRANSPOSE = 60,
+
+        [Description("slice")]
+        OP_SLICE = 61,
+
+        [Description("cast")]
+        OP_CAST = 62,
+
+        [Description("comma")]
+        OP_COMMA = 63,
+
+        [Description("concat")]
+        OP_CONCAT = 64,
+
+        [Description("member_access")]
+        OP_MEMBER_ACCESS = 65,
+
+        [Description("index")]
+        OP_INDEX = 66,
+
+        [Description("dereference")]
+        OP_DEREFERENCE = 67,
+
+        [Description("reciprocal")]
+        OP_RECIPROCAL = 68,
+
+        [Description("rem_assign")]
+        OP_REMAINDER_ASSIGN = 69,
+
+        [Description("shl_assign")]
+        OP_SHIFTLEFT_ASSIGN = 70,
+
+        [Description("shr_assign")]
+        OP_SHIFTRIGHT_ASSIGN = 71,
+
+        /// <summary>
         /// placeholder
         /// </summary>
-        OP_COUNT = 60,
+        OP_COUNT = 72,
 
         /// <summary>
         /// Sentinel for no valid operator; it is kept well above OP_COUNT.

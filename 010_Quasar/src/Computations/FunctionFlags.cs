@@ -3,7 +3,7 @@ using System;
 namespace Quasar.Computations 
 {
     /// <summary>
-    /// Bit flags. Bit 16384 is unused, and Bivariate is followed directly by KernelWrapper.
+    /// Bit flags. Bit 16384 (Virtual) is out of order, between Bivariate and KernelWrapper.
     /// </summary>
     [System.Flags]
 	public enum FunctionFlags : int
@@ -42,6 +42,9 @@ namespace Quasar.Computations
         ColVectorKernel = 134217728,    /// the kernel iterates along the first dimension: a column vector is laid out along it
         RunOnHost = 268435456,          /// the function always runs on the host, also when debugging
         Native = 536870912,             /// the function is implemented in native code
+        Virtual = 16384,                /// the function is dynamic (virtual, overridable): calls are dispatched at run time
+        Specialized = 1073741824,       /// the function is a specialization of a generic function
+        NotSpecializable = int.MinValue, /// no specializations of the function may be generated
 
         /// <summary>
         /// Any of the compile-time flags.

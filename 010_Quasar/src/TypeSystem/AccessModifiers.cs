@@ -47,6 +47,20 @@ namespace Quasar.TypeSystem
 
         @out = 1 << 19,             // output argument: the storage is only written, its initial value is not read
 
+        // compiler-internal modifiers
+        local = 1 << 20,            // thread-local (private) storage, e.g. the kernel's position variables
+        global = 1 << 21,           // storage in global (device) memory
+        @ref = 1 << 22,             // the variable refers to the storage of another one (by reference)
+        hostmem = 1 << 23,          // storage in host memory
+        dynamic = 1 << 24,          // the type is only known at run time
+        param = 1 << 25,            // the storage is a parameter of the kernel function
+        literal = 1 << 26,          // the value is a literal (compile-time) constant
+        static_cast = 1 << 27,      // conversions use static_cast instead of autocast
+        use_first_element = 1 << 28,        // specialization: the first element of the argument is used
+        dont_use_first_element = 1 << 29,   // specialization: the first element of the argument is not used
+
+        address_space = shared | local | global, // union of the memory space modifiers
+
         access_flags = circular | mirror | clamped | @unchecked | @checked | sat | safe | hwtex_const, // union of all the modifiers afffecting access behavior
 
         hwtex_any = hwtex_nearest | hwtex_linear | hwtex_2c | hwtex_4c,

@@ -70,6 +70,82 @@ namespace Quasar.TypeSystem
             Float_Double = 1 << 17,
             Float_Half = 1 << 18,
             Float_PrecisionMask = Float_Single | Float_Double | Float_Half,
+            /// <summary>
+            /// Both precision fields (integer code and float bits).
+            /// </summary>
+            PrecisionMask = Integer_PrecisionMask | Float_PrecisionMask,
+            /// <summary>
+            /// The value is a constant.
+            /// </summary>
+            Const = 1 << 7,
+            /// <summary>
+            /// Scalars hold boolean (0/1) values.
+            /// </summary>
+            Bool = 1 << 8,
+            /// <summary>
+            /// The type (parameter) is dynamic: it is bound at run time.
+            /// </summary>
+            Dynamic = 1 << 9,
+            /// <summary>
+            /// The variable may change outside the code's view; expressions using it are not optimized.
+            /// </summary>
+            Volatile = 1 << 10,
+            /// <summary>
+            /// The value needs no local variable (both operands of a folded expression had none).
+            /// </summary>
+            NoLocalVar = 1 << 11,
+            /// <summary>
+            /// Every element is a byte.
+            /// </summary>
+            Byte = 1 << 19,
+            /// <summary>
+            /// The element type is carried in the flags (no type parameters yet).
+            /// </summary>
+            HasElementType = 1 << 20,
+            /// <summary>
+            /// The data lives in shared memory.
+            /// </summary>
+            Shared = 1 << 21,
+            /// <summary>
+            /// The last input argument carries the output arguments.
+            /// </summary>
+            OutputArgumentCarrier = 1 << 22,
+            /// <summary>
+            /// A raw memory pointer, without matrix header.
+            /// </summary>
+            NakedMemoryPointer = 1 << 23,
+            /// <summary>
+            /// The value has been copied to a local variable.
+            /// </summary>
+            HasBeenCopiedLocally = 1 << 24,
+            /// <summary>
+            /// A primitive (non-object) type.
+            /// </summary>
+            IsPrimitiveType = 1 << 25,
+            /// <summary>
+            /// The type parameter was introduced implicitly, not declared.
+            /// </summary>
+            IsImplicitTypeParameter = 1 << 26,
+            /// <summary>
+            /// Matching accepts an underspecified type.
+            /// </summary>
+            AllowUnderspecified = 1 << 27,
+            /// <summary>
+            /// The type refers to a class of a loaded (hyper) assembly.
+            /// </summary>
+            HyperAssemblyReference = 1 << 28,
+            /// <summary>
+            /// A typed object managed by the runtime.
+            /// </summary>
+            IsManagedObject = 1 << 29,
+            /// <summary>
+            /// A user-defined value type.
+            /// </summary>
+            CUSTOM_VALUE_TYPE = 1 << 30,
+            /// <summary>
+            /// A scalar that stands for an action (a call made for its effect).
+            /// </summary>
+            QTF_IS_ACTION = 1 << 31,
         }
 
         /// <summary>

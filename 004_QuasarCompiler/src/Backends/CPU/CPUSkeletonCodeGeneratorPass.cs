@@ -503,9 +503,9 @@ namespace Quasar.Compiler.Backends.CPU
             // Missing dimensions are fixed at size 1, so the outer loops become 0..0 and later
             // pass as single iterations.
             if (ktd.dims <2)
-                reducer.Add("$nMax[1]", "", ExpressionTreeNode.Flags.independent, reducer.ReplaceBy("1"));
+                reducer.Add("$nMax[1]", "", ExpressionTreeNode.Flags.None, reducer.ReplaceBy("1"));
             if (ktd.dims < 3)
-                reducer.Add("$nMax[2]", "", ExpressionTreeNode.Flags.independent, reducer.ReplaceBy("1"));
+                reducer.Add("$nMax[2]", "", ExpressionTreeNode.Flags.None, reducer.ReplaceBy("1"));
 
             if (ktd.dims < 3)
                 functionBody.OptimizeExpressions(reducer);
@@ -749,8 +749,8 @@ namespace Quasar.Compiler.Backends.CPU
         /// </summary>
         private void UnatomizeScalarOperationsOnVariables(KernelTransformData ktd, CodeBlock cb)
         {
-            foreach (var a in cb.EnumAssignments().Where(a => a.children[0].IsVariableRef() && a.symbol.IsAtomicAssignmentOperator() && HasUnatomizableType(ktd, a.children[0])         && (OperatorTypes) (byte) a.symbol.value != OperatorTypes.AssignmentIndirect &&
-                                                              (OperatorTypes) (byte) a.symbol.value != OperatorTypes.AssignmentReference   ))
+            foreach (var a in cb.EnumAssignments().Where(a => a.children[0].IsVariableRef() && a.symbol.IsAtomicAssignmentOperator() && HasUnatomizableType(ktd, a.children[0])         && (OperatorTypes) (byte) a.symbol.value != OperatorTypes.OP_EXCHANGE &&
+                                                              (OperatorTypes) (byte) a.symbol.value != OperatorTypes.OP_COMPAREEXCHANGE   ))
             {
                 UnatomizeScalarOperations.ProcessRoot(a);
             }
@@ -1221,7 +1221,7 @@ namespace Quasar.Compiler.Backends.CPU
             var optimizer = new ExpressionOptimizer();
             foreach (var acc in accums)
             {
-                optimizer.Add(acc.expr, ExpressionTreeNode.Flags.containsAccumulatorOrLocalIdx, optimizer.ReplaceBy(ExpressionTreeNodeUtils.MakeVariableRef(acc.NewName)));
+                optimizer.Add(acc.expr, ExpressionTreeNode.Flags.None, optimizer.ReplaceBy(ExpressionTreeNodeUtils.MakeVariableRef(acc.NewName)));
             }
 
             ktd.codeBlock.PushRange(range);

@@ -501,7 +501,7 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 string postfix = string.Empty;
                 string prefix = string.Empty;
-                switch (resultType.flags & QTypeInfo.Flags.TypeMask)
+                switch (resultType.flags & QTypeInfo.Flags.Integer_PrecisionMask)
                 {
                     case QTypeInfo.Flags.Integer_int8:
                         prefix = "(char)";

@@ -355,7 +355,7 @@ namespace Quasar.Compiler.Backends.CUDA
       {
         // A source that is not an untyped MatrixNXN is first cast to a MatrixNXN of the same
         // length, because the dynamic vector is built from that form.
-        if (argVar.data.type != KTypeId.mat || ((argVar.data.precision & QTypeInfo.Flags.DataTypesMask) > 0))
+        if (argVar.data.type != KTypeId.mat || ((argVar.data.precision & QTypeInfo.Flags.PrecisionMask) > 0))
         {
           var castResult = EmitCast(varId, new KRef(KTypeId.mat, argVar.data.length), out castType);
           varId = castResult.ref_id;
@@ -393,7 +393,7 @@ namespace Quasar.Compiler.Backends.CUDA
         // This holds only when the source has a specific integer data type and the target has
         // none.
         var intTypeConversion = srcTypeIsIntegral && tgtTypeIsIntegral &&
-                                (sourceType.precision & QTypeInfo.Flags.DataTypesMask) > 0 && (tgtType.precision & QTypeInfo.Flags.DataTypesMask) == 0;
+                                (sourceType.precision & QTypeInfo.Flags.PrecisionMask) > 0 && (tgtType.precision & QTypeInfo.Flags.PrecisionMask) == 0;
 
         // some conversions, like int -> share or integral types require special implicit type conversions
         ExpressionBuilder expressionBuilder = new ExpressionBuilder();

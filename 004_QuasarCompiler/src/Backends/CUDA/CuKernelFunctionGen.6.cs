@@ -412,7 +412,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // Only floating-point surfaces are retyped. The precision flags are
                         // cleared so that exactly one precision (half or double) can be set below.
                         // If neither applies, the flags stay cleared.
-                        if (!webTextureVectype.precision.HasFlag(QTypeInfo.Flags.isIntegerPrecision))
+                        if (!webTextureVectype.precision.HasFlag(QTypeInfo.Flags.Integer))
                         {
                             webTextureVectype.precision &= ~(QTypeInfo.Flags.Float_Single | QTypeInfo.Flags.Float_Double | QTypeInfo.Flags.Float_Half);
 

@@ -27,13 +27,13 @@ namespace Quasar.Compiler.Backends.CUDA
                     case OperatorTypes.OP_SUB_ASSIGN:
                         AddAtomicOperationStatement("{0} -= {1}", variable, other);
                         break;
-                    case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                    case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
                         AddAtomicOperationStatement("{0} *= {1}", variable, other);
                         break;
-                    case OperatorTypes.OP_DIVIDE_ASSIGN:
+                    case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
                         AddAtomicOperationStatement("{0} /= {1}", variable, other);
                         break;
-                    case OperatorTypes.OP_POW_ASSIGN:
+                    case OperatorTypes.OP_PW_POW_ASSIGN:
                         AddAtomicOperationStatement("{0} = pow({0},{1})", variable, other);
                         break;
                     case OperatorTypes.OP_XOR_ASSIGN:
@@ -51,22 +51,22 @@ namespace Quasar.Compiler.Backends.CUDA
                     case OperatorTypes.OP_MAX_ASSIGN:
                         AddAtomicOperationStatement("{0} = max({0},{1})", variable, other);
                         break;
-                    case OperatorTypes.MulInplacePre:
+                    case OperatorTypes.OP_MULTIPLY_ASSIGN:
                         if(other.data.is_scalar())
-                            goto case OperatorTypes.OP_MULTIPLY_ASSIGN;
+                            goto case OperatorTypes.OP_PW_MULTIPLY_ASSIGN;
                         throw new KernelFunctionGeneratorException("Inplace multiplication operation is currently not supported! Did you intend to use a pointwise operation .*= ?");
-                    case OperatorTypes.DivInplacePre:
+                    case OperatorTypes.OP_DIVIDE_ASSIGN:
                         if(other.data.is_scalar())
-                            goto case OperatorTypes.OP_DIVIDE_ASSIGN;
+                            goto case OperatorTypes.OP_PW_DIVIDE_ASSIGN;
                         throw new KernelFunctionGeneratorException("Inplace division operation is currently not supported! Did you intend to use a pointwise operation ./= ?");
-                    case OperatorTypes.PowInplacePre:
+                    case OperatorTypes.OP_POW_ASSIGN:
                         if (variable.data.is_scalar() && other.data.is_scalar())
-                            goto case OperatorTypes.OP_POW_ASSIGN;
+                            goto case OperatorTypes.OP_PW_POW_ASSIGN;
                         throw new KernelFunctionGeneratorException("Inplace power operation is currently not supported! Did you intend to use a pointwise operation .^= ?");                    
-                    case OperatorTypes.AwaitInplace:
+                    case OperatorTypes.OP_EXCHANGE:
                         AddAtomicOperationStatement("inplaceExch(&{0}, {1})", variable, other);
                         break;
-                    case OperatorTypes.AwaitCasInplace:
+                    case OperatorTypes.OP_COMPAREEXCHANGE:
                         AddAtomicOperationStatement("inplaceCAS(&{0}, {1}, {2})", variable, GetVariable(refvalue), other);
                         break;    
                 }
@@ -82,14 +82,14 @@ namespace Quasar.Compiler.Backends.CUDA
                     // supported operations for integers
                     if (op != OperatorTypes.OP_ADD_ASSIGN && op != OperatorTypes.OP_SUB_ASSIGN
                         && op != OperatorTypes.OP_MIN_ASSIGN && op != OperatorTypes.OP_MAX_ASSIGN
-                        && op != OperatorTypes.MulInplacePre && op != OperatorTypes.DivInplacePre
-                        && op != OperatorTypes.BwAndInplacePre && op != OperatorTypes.BwOrInplacePre
-                        && op != OperatorTypes.BwXorInplacePre)
+                        && op != OperatorTypes.OP_MULTIPLY_ASSIGN && op != OperatorTypes.OP_DIVIDE_ASSIGN
+                        && op != OperatorTypes.OP_AND_ASSIGN && op != OperatorTypes.OP_OR_ASSIGN
+                        && op != OperatorTypes.OP_XOR_ASSIGN)
                         throw new KernelFunctionGeneratorException("Atomic operation `{0}` is not supported yet for integer data types!", op.ToCustomString());
                 }
 
                 Variable var;
-                if (op == OperatorTypes.AwaitCasInplace)
+                if (op == OperatorTypes.OP_COMPAREEXCHANGE)
                 {
                     // create a temporary variable to hold the value after the assignment
                     var = CreateVariable(variable.data, null, true);
@@ -159,17 +159,17 @@ namespace Quasar.Compiler.Backends.CUDA
 
                     // check if we need to convert anything
                     Expression convexpr = new VariableRefExpression(val);
-                    if (!resvart.precision.HasFlag(QTypeInfo.Flags.OnlyReal))
+                    if (!resvart.precision.HasFlag(QTypeInfo.Flags.Integer))
                     {
-                        resvart.precision &= ~QTypeInfo.Flags.CastFlagMask;                        
+                        resvart.precision &= ~QTypeInfo.Flags.Float_PrecisionMask;                        
                         if (generate16bitSurfWrites)
                         {
-                            resvart.precision |= QTypeInfo.Flags.CastFlag16bit;
+                            resvart.precision |= QTypeInfo.Flags.Float_Half;
                             convexpr = new ParametricExpression("__float2half_rn({0})", convexpr);
                         }
                         else if (typeEnvironment.ScalarType == ScalarTypes.Single)
                         {
-                            resvart.precision |= QTypeInfo.Flags.CastFlag32bit;
+                            resvart.precision |= QTypeInfo.Flags.Float_Single;
                             convexpr = new ParametricExpression("autocast<float>({0})", convexpr);
                         }
                     }
@@ -268,16 +268,16 @@ namespace Quasar.Compiler.Backends.CUDA
                         case OperatorTypes.OP_SUB_ASSIGN:
                             AddAssignmentStatement(res, "{0}-={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.MulInplacePre:
                         case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                        case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
                             AddAssignmentStatement(res, "{0}*={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.DivInplacePre:
                         case OperatorTypes.OP_DIVIDE_ASSIGN:
+                        case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
                             AddAssignmentStatement(res, "{0}/={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
-                        case OperatorTypes.PowInplacePre:
                         case OperatorTypes.OP_POW_ASSIGN:
+                        case OperatorTypes.OP_PW_POW_ASSIGN:
                             AddAssignmentStatement(res, "{0}=pow({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.OP_XOR_ASSIGN:
@@ -401,7 +401,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             switch (op)
             {
-                case OperatorTypes.AwaitCasInplace: return 3;
+                case OperatorTypes.OP_COMPAREEXCHANGE: return 3;
                 default: return 2;
             }
         }
@@ -417,16 +417,16 @@ namespace Quasar.Compiler.Backends.CUDA
                 case OperatorTypes.OP_SUB_ASSIGN:
                     atomicfuncname = "_atomicSub";
                     break;
+                case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
                 case OperatorTypes.OP_MULTIPLY_ASSIGN:
-                case OperatorTypes.MulInplacePre:
                     atomicfuncname = "_atomicMul";
                     break;
+                case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
                 case OperatorTypes.OP_DIVIDE_ASSIGN:
-                case OperatorTypes.DivInplacePre:
                     atomicfuncname = "_atomicDiv";
                     break;
+                case OperatorTypes.OP_PW_POW_ASSIGN:
                 case OperatorTypes.OP_POW_ASSIGN:
-                case OperatorTypes.PowInplacePre:
                     atomicfuncname = "_atomicPow";
                     break;
                 case OperatorTypes.OP_XOR_ASSIGN:
@@ -449,10 +449,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     ShowDynamicMemoryPerformanceHint("atomic assignment");
                     useDynamicMem = true;
                     break;
-                case OperatorTypes.AwaitInplace:
+                case OperatorTypes.OP_EXCHANGE:
                     atomicfuncname = "_atomicExch";
                     break;
-                case OperatorTypes.AwaitCasInplace:
+                case OperatorTypes.OP_COMPAREEXCHANGE:
                     atomicfuncname = "_atomicCAS";
                     break;
                 default:

@@ -54,7 +54,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     // Comparisons of real values produce signed 32-bit integer results, so a Real
                     // or Matrix result is flagged as Int32.
                     if (resultType.typeSpec == QValue.Types.QVT_SCALAR || resultType.typeSpec == QValue.Types.QVT_MATRIX)
-                        resultType.flags |= QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Integer_int32;
+                        resultType.flags |= QTypeInfo.Flags.Integer | QTypeInfo.Flags.Integer | QTypeInfo.Flags.Integer_int32;
                 }
             }
             else if (args.Length == 2 && (args[0].typeInfo.flags & QTypeInfo.Flags.Integer) > 0 && (args[1].typeInfo.flags & QTypeInfo.Flags.Integer)>0
@@ -83,7 +83,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     resultType = args[1].typeInfo.Copy();
                 // When neither side is a matrix, resultType is the caller's object and not a copy,
                 // so this clears its flags in place.
-                resultType.flags &= ~(QTypeInfo.Flags.Integer | QTypeInfo.Flags.Signed | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int64);
+                resultType.flags &= ~(QTypeInfo.Flags.Integer | QTypeInfo.Flags.Integer | QTypeInfo.Flags.Integer_PrecisionMask);
             }
             else if (args.Length == 2
                 && (Utils_II.IsMatrixType(args[0].typeInfo) || Utils_II.IsMatrixType(args[1].typeInfo))
@@ -277,8 +277,8 @@ namespace Quasar.Compiler.Backends.Cpp
                                                                       AutoCast(args[2], resultType) }));
                     implemented = true;
                     break;
-                case OperatorTypes.Colon2:
-                case OperatorTypes.Colon3:
+                case OperatorTypes.OP_DOTDOT:
+                case OperatorTypes.OP_DOTDOTDOT:
 
                     // A constant-start range with a short-vector result becomes a compile-time
                     // seq<>. For Colon2 the step defaults to 1.0, so the args[1] check is skipped.
@@ -286,7 +286,7 @@ namespace Quasar.Compiler.Backends.Cpp
                         && (args.Length == 2 || IsConstantValue(args[1]))) {
 
                         var a = GetConstantValue<double>(args[0]);
-                        var b = op == OperatorTypes.Colon2 ? 1.0 : GetConstantValue<double>(args[1]);
+                        var b = op == OperatorTypes.OP_DOTDOT ? 1.0 : GetConstantValue<double>(args[1]);
 
                         cb.stack.Push(new ParametrizedExpression(resultType, String.Format("seq<{0}>({{0}},{{1}})", GetCppTypeName(resultType, false, false, false)),
                                                                       new[] { ExprFromSymbol(cb.context, new Symbol(a), resultType.GetElementType()),
@@ -297,7 +297,7 @@ namespace Quasar.Compiler.Backends.Cpp
                         // before the Range call.
                         args = AutoCastEqualType(args, QTypeInfo.Unspecified, QTypeInfo.Int, QTypeInfo.Scalar);
 
-                        if (op == OperatorTypes.Colon2)
+                        if (op == OperatorTypes.OP_DOTDOT)
                             cb.stack.Push(new ParametrizedExpression(QTypeInfo.Unspecified, "Range({0}, {1})",
                                    new[] { args[0], args[1] }));
                         else

@@ -209,7 +209,7 @@ namespace Quasar.Compiler.Backends.Cpp
         private static bool IsAtomicOperator(OperatorTypes op)
         {
             // LLVMCast counts as atomic elsewhere, but this backend does not treat it as atomic.
-            if (op == OperatorTypes.LLVMCast) return false;
+            if (op == OperatorTypes.OP_CAST) return false;
 
             return Utils_II.IsAtomicOperator(op);
         }
@@ -477,8 +477,8 @@ namespace Quasar.Compiler.Backends.Cpp
         static bool IntegerConstInvariantEqualType(QTypeInfo a, QTypeInfo b)
         {
             // Same as above, but the TypeM flag is also ignored.
-            return a.RemoveFlag(QTypeInfo.Flags.TypeM).RemoveAccessModifier(AccessModifiers.@const)
-                .Equals(b.RemoveFlag(QTypeInfo.Flags.TypeM).RemoveAccessModifier(AccessModifiers.@const));
+            return a.RemoveFlag(QTypeInfo.Flags.None).RemoveAccessModifier(AccessModifiers.@const)
+                .Equals(b.RemoveFlag(QTypeInfo.Flags.None).RemoveAccessModifier(AccessModifiers.@const));
         }
 
         static bool IsQValueCppMappedType(QTypeInfo a)

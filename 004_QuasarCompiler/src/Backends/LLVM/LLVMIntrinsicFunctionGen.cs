@@ -1661,7 +1661,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     fn = singleScalar ? fatomicadd : datomicadd;
                     break;
                 case OperatorTypes.OP_MULTIPLY_ASSIGN:
-                case OperatorTypes.FMUL_THIS:
+                case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
                     fn = singleScalar ? fatomicmul : datomicmul;
                     break;
                 case OperatorTypes.OP_SUB_ASSIGN:
@@ -1671,11 +1671,11 @@ namespace Quasar.Compiler.Backends.LLVM
                     fatomicOp(OperatorTypes.OP_ADD_ASSIGN);
                     return;
                 case OperatorTypes.OP_DIVIDE_ASSIGN:
-                case OperatorTypes.FDIV_THIS:
+                case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
                     fn = singleScalar ? fatomicdiv : datomicdiv;
                     break;
                 case OperatorTypes.OP_POW_ASSIGN:
-                case OperatorTypes.FPOW_THIS:
+                case OperatorTypes.OP_PW_POW_ASSIGN:
                     fn = singleScalar ? fatomicpow : datomicpow;
                     break;
                 case OperatorTypes.OP_MIN_ASSIGN:

@@ -246,7 +246,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // A cast is inserted when exactly one side is an integer type, or when the
                 // precision bits differ between the argument and the parameter.
                 if (((inArgTypeInfo.flags & QTypeInfo.Flags.Integer) ^ (arg.data.is_integer() ? QTypeInfo.Flags.Integer : 0)) != 0 ||
-                    (((arg.data.precision ^ inArgTypeInfo.flags) & QTypeInfo.Flags.Precision) != 0))
+                    (((arg.data.precision ^ inArgTypeInfo.flags) & QTypeInfo.Flags.PrecisionMask) != 0))
                 {
                     args[i] = KernelFunctionGenerator.EmitCast(this, args[i].ref_id, inArgType);
                     arg = GetRef(args[i]);
@@ -258,7 +258,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     arg.pushTo(gen);
                     gen.alloc();
                 }
-                else if ((inArgTypeInfo.flags & QTypeInfo.Flags.ByRef) > 0 && (argType.flags & QTypeInfo.Flags.ByRef) == 0)
+                else if ((inArgTypeInfo.flags & QTypeInfo.Flags.PointerReference) > 0 && (argType.flags & QTypeInfo.Flags.PointerReference) == 0)
                     arg.pushRefTo(gen);
                 else
                 {

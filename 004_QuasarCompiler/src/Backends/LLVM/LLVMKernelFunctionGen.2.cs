@@ -243,7 +243,7 @@ namespace Quasar.Compiler.Backends.LLVM {
             // change the shared element type of the tls argument and of every other ref that holds
             // the same info object.
             retType.type_info = retType.type_info.Copy();
-            retType.type_info.flags |= QTypeInfo.Flags.IS_LOCAL;
+            retType.type_info.flags |= QTypeInfo.Flags.None;
 
             return new[] { MakeRef(retType, gen.Pop()) };
         }

@@ -533,7 +533,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // drop the imaginary part.
                 throw new KernelFunctionGeneratorException("Conversion from `{0}` to `{1}` is not supported!", argBaseType.ToString(), tgtBaseType.ToString());
             }
-            else if(argBaseType == KTypeId.scalar && tgtBaseType == KTypeId.scalar && (thisRef.data.precision &  Quasar.TypeSystem.QTypeInfo.Flags.MEMORY_LAYOUT_FLAGS) != (tgtType.precision & Quasar.TypeSystem.QTypeInfo.Flags.MEMORY_LAYOUT_FLAGS))
+            else if(argBaseType == KTypeId.scalar && tgtBaseType == KTypeId.scalar && (thisRef.data.precision &  Quasar.TypeSystem.QTypeInfo.Flags.PrecisionMask) != (tgtType.precision & Quasar.TypeSystem.QTypeInfo.Flags.PrecisionMask))
             {
                 thisRef.pushTo(gen);
                 castType = CastTypes.PrecisionConversion;

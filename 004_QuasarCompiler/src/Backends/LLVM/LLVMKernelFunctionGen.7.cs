@@ -314,9 +314,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     case OperatorTypes.OP_DIVIDE_ASSIGN:
                     case OperatorTypes.OP_PW_DIVIDE_ASSIGN:
                     case OperatorTypes.OP_PW_MULTIPLY_ASSIGN:
-                    case OperatorTypes.fmod_atomic:
-                    case OperatorTypes.mod_atomic:
-                    case OperatorTypes.rem_atomic:
+                    case OperatorTypes.OP_REMAINDER_ASSIGN:
                         // The atomic operator is mapped to its plain binary counterpart, with the
                         // variable's type as the result type.
                         tmp = EmitBinaryOperation(Utils_II.FromAtomic(op), v.data, value, v.data);

@@ -812,11 +812,11 @@ namespace Quasar.Compiler.Backends.LLVM
                         inArgTypes = ftiIn.inArgTypes.Concat(new QTypeInfo[] {
                             // the id of the current thread
                             QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3,
-                                flags: QTypeInfo.Flags.CONST),
+                                flags: QTypeInfo.Flags.Const),
 
                             // shared-memory vector allocation size per thread-block
                             QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3,
-                                flags: QTypeInfo.Flags.CONST),
+                                flags: QTypeInfo.Flags.Const),
 
                             QTypeInfo.Int32,
 
@@ -835,7 +835,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             // the position within the nested kernel
                             nestedKernelDims != 1 ?
                                 QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, nestedKernelDims,
-                                    flags: QTypeInfo.Flags.CONST) :
+                                    flags: QTypeInfo.Flags.Const) :
                                 QTypeInfo.Int
                         }).ToArray(),
 

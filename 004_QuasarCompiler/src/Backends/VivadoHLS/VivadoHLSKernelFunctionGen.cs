@@ -178,7 +178,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         // generic integer
                         switch (type.precision)
                         {
-                            case QTypeInfo.Flags.SCALAR_NATIVE:
+                            case QTypeInfo.Flags.Integer_DefaultPrecision:
                             case QTypeInfo.Flags.Integer_int16:
                             case QTypeInfo.Flags.Integer_int32:
                                 return string.Format(type.length > 4 ? "intN<{0}> " : "int{0}", type.length);
@@ -188,13 +188,12 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                                 return string.Format("vecTN<uint16_t,{0}>", type.length);
                             case QTypeInfo.Flags.Integer_uint64:
                                 return string.Format("vecTN<uint64_t,{0}>", type.length);
-                            case QTypeInfo.Flags.SCALAR_INT8_UNPACKED:
                                 return string.Format("vecTN<uint8_t,{0}>", type.length);
-                            case QTypeInfo.Flags.SCALAR_INT16_UNPACKED:
+                            case QTypeInfo.Flags.Integer_uint16:
                                 return string.Format("vecTN<uint16_t,{0}>", type.length);
-                            case QTypeInfo.Flags.SCALAR_INT32_UNPACKED:
+                            case QTypeInfo.Flags.Integer_uint32:
                                 return string.Format("vecTN<uint32_t,{0}>", type.length);
-                            case QTypeInfo.Flags.SCALAR_INT64_UNPACKED:
+                            case QTypeInfo.Flags.Integer_int64:
                                 return string.Format("vecTN<uint64_t,{0}>", type.length);
                             default:
                                 throw new NotSupportedException();

@@ -28,13 +28,13 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
       // Componentwise rewrite rules for 2- and 3-element vectors: subtraction becomes addition of
       // negated parts, which is then split per component, so constant parts of index offsets can
       // be folded.
-      opt.Add("[a,b]-[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.FitsInVector,
+      opt.Add("[a,b]-[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.None,
           opt.ReplaceBy("[a,b]+[-c,-d]"));
-      opt.Add("[a,b]+[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.FitsInVector,
+      opt.Add("[a,b]+[c,d]", "a,b,c,d", ExpressionTreeNode.Flags.None,
         opt.ReplaceBy("[a+c,b+d]"));
-      opt.Add("[a,b,c]-[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.FitsInVector,
+      opt.Add("[a,b,c]-[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.None,
           opt.ReplaceBy("[a,b,c]+[-d,-e,-f]"));
-      opt.Add("[a,b,c]+[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.FitsInVector,
+      opt.Add("[a,b,c]+[d,e,f]", "a,b,c,d,e,f", ExpressionTreeNode.Flags.None,
         opt.ReplaceBy("[a+d,b+e,c+f]"));
     }
 

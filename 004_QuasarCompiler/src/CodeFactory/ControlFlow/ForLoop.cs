@@ -54,7 +54,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             children.Add(new ControlStructureContainer() { parent = this });
 
             string auxName = "@t" + seed;
-            this.auxVarName = ExpressionTreeNodeUtils.MakeVariableRef(auxName, stepValue == null ? QTypeInfo.Scalar : QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3, QTypeInfo.Flags.Strict));
+            this.auxVarName = ExpressionTreeNodeUtils.MakeVariableRef(auxName, stepValue == null ? QTypeInfo.Scalar : QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3, QTypeInfo.Flags.None));
 
             // Unit-step form: [iterator, aux] = [lower, upper]. The loop test is iterator <= aux,
             // and the increment is iterator + 1.

@@ -91,7 +91,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                     // The left operand of a DOT is recorded as an output, and also as a plain
                     // variable read and write, because accessing a member through it counts as
                     // modifying the variable.
-                    if (node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.DOT) && object.ReferenceEquals(node, node.parent.children[0])) {
+                    if (node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.OP_MEMBER_ACCESS) && object.ReferenceEquals(node, node.parent.children[0])) {
 
                         AddNode(outputs, node);
 
@@ -164,7 +164,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                                 if (ti == null) ti = QTypeInfo.Unspecified;
 
                                 AddNode(outputs, ExpressionTreeNodeUtils.MakeVariableRef(varName, ti));
-                                if (node.parent.symbol.IsOperator(OperatorTypes.DOT)) {
+                                if (node.parent.symbol.IsOperator(OperatorTypes.OP_MEMBER_ACCESS)) {
                                     AddNode(inputs, ExpressionTreeNodeUtils.MakeVariableRef(varName, ti));
                                 }
                             }
@@ -481,7 +481,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                 paramExpr.val(forLoop.lowerboundNode);
                 paramExpr.val(forLoop.upperboundNode);
                 // The range is given as the pair (lower, upper) joined with a vector comma.
-                paramExpr.op(OperatorTypes.COMMA, QTypeInfo.Vec);
+                paramExpr.op(OperatorTypes.OP_COMMA, QTypeInfo.Vec);
 
                 return paramExpr;
             }

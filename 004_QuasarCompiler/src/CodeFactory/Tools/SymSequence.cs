@@ -52,7 +52,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                 return All;
             else if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOT))
                 return new SymSequence(node.children[0], node.children[1], null);
-            else if (node.symbol.IsOperator(OperatorTypes.SEQ_START_STEP_END))
+            else if (node.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT))
                 return new SymSequence(node.children[0], node.children[2], node.children[1]);
             else
                 return new SymSequence(node, node, null);

@@ -49,7 +49,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     
                     // check if this is an assignment of the form v = t where v is a variable and t is a constant
                     
-                    if (expr.symbol.IsOperator(OperatorTypes.@do) && CodeBlock.IsVariableAssignment(expr) && !contextProvider.IsFunctionParameter(expr.children[0].GetVariableName(), FunctionParameterTypes.InOut))
+                    if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && CodeBlock.IsVariableAssignment(expr) && !contextProvider.IsFunctionParameter(expr.children[0].GetVariableName(), FunctionParameterTypes.InOut))
                     {
                         var simpleAssignment = IsSimpleAssignment(expr);
                         var left = expr.children[0];
@@ -154,7 +154,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 // Matches v = v op n, where op is in the atomizable range, the left operand is the
                 // same variable as the target, and the type is scalar.
-                if (expr.symbol.IsOperator(OperatorTypes.@do) &&
+                if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                     expr.children[0].IsVariableRef() &&
                     expr.children[1].symbol.type == SymbolTypes.Operator &&
                     IsAtomizableOperator((OperatorTypes)expr.children[1].symbol.value) &&
@@ -194,7 +194,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// <returns></returns>
         public static bool IsSimpleAssignment(ExpressionTreeNode node)
         {
-            if (CodeBlock.IsVariableAssignment(node) && node.symbol.IsOperator(OperatorTypes.@do))
+            if (CodeBlock.IsVariableAssignment(node) && node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 var src = node.children[1];
 

@@ -434,7 +434,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         template.CaptureVariables();
                         foreach (var node in template)
                         {
-                            node.flags |= ExpressionTreeNode.Flags.IsPartOfTemplate;
+                            node.flags |= ExpressionTreeNode.Flags.Concealed;
                         }
 
                         vectors.Clear();
@@ -931,9 +931,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     if (offsetExpr[0] != null)
                         builder.val(offsetExpr[0]);
                     builder.constantSlice(offsetArray[0], list.Count, list.Count.VectorType());
-                    builder.op(OperatorTypes.ArrayIndex, list.Count.VectorType());
+                    builder.op(OperatorTypes.OP_INDEX, list.Count.VectorType());
                     if (offsetExpr[0] != null)
-                        builder.op(OperatorTypes.ArrayIndex, list.Count.VectorType());
+                        builder.op(OperatorTypes.OP_INDEX, list.Count.VectorType());
                     return builder;
                 }
             }

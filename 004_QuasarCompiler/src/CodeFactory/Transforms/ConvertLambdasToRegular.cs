@@ -38,7 +38,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // Post-order visits inner lambdas before outer ones; returning true for
                     // non-tuple nodes keeps the walk going.
                     expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, n => 
-                        !n.symbol.IsOperator(OperatorTypes.Tuple) || 
+                        !n.symbol.IsOperator(OperatorTypes.OP_COMMA) || 
                         ConvertLambdaToFunction(contextProvider, 
                                                 n, 
                                                 node.LineNumber,

@@ -48,7 +48,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         // not.
                         if (
                             variableType.typeLength.HasValue &&
-                            e.children[0].symbol.IsOperator(OperatorTypes.Colon) &&
+                            e.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOT) &&
                             e.children[0].children[0].IsConstantInt(out begin) &&
                             e.children[0].children[1].IsConstantInt(out end) &&
                             begin == 0 && end == variableType.typeLength.Value - 1)

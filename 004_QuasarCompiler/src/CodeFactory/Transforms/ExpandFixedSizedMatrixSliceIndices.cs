@@ -71,7 +71,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 int linearIndex = 0;
                 while (i < node.children.Length)
                 {
-                    if (node.children[i].symbol.IsOperator(OperatorTypes.Comma))
+                    if (node.children[i].symbol.IsOperator(OperatorTypes.OP_COMMA))
                     {
                         var indexType = node.children[i].children[0].TypeInfo;
                         if (indexType.typeLength.HasValue)

@@ -429,7 +429,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 					// Increments, decrements and assignments return Unsatisfiable here, the same
 					// value as a literal or a variable reference.
 					if (node.symbol.IsOperator(OperatorTypes.OP_DECREMENT) || node.symbol.IsOperator(OperatorTypes.OP_INCREMENT) ||
-						node.symbol.IsOperator(OperatorTypes.PREFIX_DECREMENT) || node.symbol.IsOperator(OperatorTypes.PREFIX_INCREMENT))
+						node.symbol.IsOperator(OperatorTypes.OP_DECREMENT) || node.symbol.IsOperator(OperatorTypes.OP_INCREMENT))
 						return Validity.Unsatisfiable;
 					if (node.symbol.IsAssignmentOperator())
 						return Validity.Unsatisfiable;

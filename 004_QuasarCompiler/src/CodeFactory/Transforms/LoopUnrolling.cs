@@ -120,7 +120,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 				// Collects every variable assigned through a colon operator in the body. Scalars
 				// get a lane vector of length n; non-scalars are renamed per lane instead.
-				foreach (var childExpr in forBody.EnumInstructions().Where((node) => filter(node) && node.Expr!=null).SelectMany((node) => node.Expr, (node, child) => new { node, child }).Where((a) => a.child.symbol.IsOperator(OperatorTypes.COLON) && a.child.children[0].IsVariableRef()).Select((a) => a.child))
+				foreach (var childExpr in forBody.EnumInstructions().Where((node) => filter(node) && node.Expr!=null).SelectMany((node) => node.Expr, (node, child) => new { node, child }).Where((a) => a.child.symbol.IsOperator(OperatorTypes.OP_DOTDOT) && a.child.children[0].IsVariableRef()).Select((a) => a.child))
 				{					
 					if (!childExpr.children[0].TypeInfo.IsScalar())
 					{

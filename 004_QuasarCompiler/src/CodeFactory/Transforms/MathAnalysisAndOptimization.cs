@@ -32,7 +32,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // one group.
             var both = cb.Range.Expressions.SelectMany(e => e.Expr.Select(w => new { ins = e, node = w }))
                                              .Where(e => e.node.symbol.IsOperator(OperatorTypes.OP_DIVIDE) ||
-                                                         e.node.symbol.IsOperator(OperatorTypes.Reciprocal))
+                                                         e.node.symbol.IsOperator(OperatorTypes.OP_RECIPROCAL))
                                              .GroupBy(e => e.node.children[1], new TypelessExpressionTreeNodeEqualityComparer()).ToArray();
 
             // Skips constant divisors whose grandparent is the one-argument `int` function, so no

@@ -71,11 +71,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     // v[constant_int] or v[x] where is x a constant value
                     if (exprToConvert.children[1].IsConstantInt(out temp) || 
-                        exprToConvert.children[1].symbol.IsOperator(OperatorTypes.COLON) ||
-                        exprToConvert.children[1].symbol.IsOperator(OperatorTypes.PARAMS))
+                        exprToConvert.children[1].symbol.IsOperator(OperatorTypes.OP_DOTDOT) ||
+                        exprToConvert.children[1].symbol.IsOperator(OperatorTypes.OP_COMMA))
                     {
                         // v is the expression that returns a vector
-                        if (exprToConvert.children[0].symbol.IsOperator(OperatorTypes.VERTCAT))
+                        if (exprToConvert.children[0].symbol.IsOperator(OperatorTypes.OP_CONCAT))
                         {
                             // Only unfolds a vertical concatenation that holds at least one
                             // literal vector; its length sets how many flattened entries are
@@ -542,8 +542,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                     if (exprToConvert.children.Length != 2 || 
                         (!exprToConvert.children[1].IsConstantScalar() && 
-                         !exprToConvert.children[1].symbol.IsOperator(OperatorTypes.COLON) && 
-                         !exprToConvert.children[1].symbol.IsOperator(OperatorTypes.PARAMS)))
+                         !exprToConvert.children[1].symbol.IsOperator(OperatorTypes.OP_DOTDOT) && 
+                         !exprToConvert.children[1].symbol.IsOperator(OperatorTypes.OP_COMMA)))
                     {
                         bld.vectorCtor(exprToConvert.children.Length - 1);
                     }

@@ -48,7 +48,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 // The range 0..n-1 covers every dimension, e.g. three size calls
                                 // give size(x, 0..2).
                                 builder.constant(sym.children.Length - 1);
-                                builder.op(OperatorTypes.Colon);
+                                builder.op(OperatorTypes.OP_DOTDOT);
                                 builder.function("size", 2);
                                 sym.CopyFrom((ExpressionTreeNode)builder);
                                 changed = true;

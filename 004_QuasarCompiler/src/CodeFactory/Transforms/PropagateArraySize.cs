@@ -166,7 +166,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							if (dims_cnt > 1) {
 								sizeExpr.constant(0);
 								sizeExpr.constant(dims_cnt - 1);
-								sizeExpr.op(OperatorTypes.COLON, Quasar.Compiler.Expressions.TypeUtils.VectorType(dims_cnt, true));
+								sizeExpr.op(OperatorTypes.OP_DOTDOT, Quasar.Compiler.Expressions.TypeUtils.VectorType(dims_cnt, true));
 								sizeExpr.function("size", 2, Quasar.Compiler.Expressions.TypeUtils.VectorType(dims_cnt, true));
 							} else {
 								sizeExpr.function("numel", 1, QTypeInfo.Int);

@@ -846,7 +846,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					changed = true;
 				}
 				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
-				         child.children[0].symbol.IsOperator(OperatorTypes.stridedRange) &&
+				         child.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT) &&
 				         child.children[0].children[0].IsConstantInt(out start) &&
 				         child.children[0].children[1].IsConstantInt(out int stride) &&
 				         child.children[0].children[2].IsConstantInt(out end) &&
@@ -873,7 +873,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					result.vectorCtor(1, TypeUtils.VectorTypeFor(child.children[0].TypeInfo, 1));
 					child.CopyFrom(result);
 				}
-				else if (child.symbol.IsOperator(OperatorTypes.stridedRange) &&
+				else if (child.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT) &&
 				         child.children[1].IsConstantScalarWithValue(1))
 				{
 					var result = new PostFixExpressionBuilder();

@@ -374,9 +374,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     if (child.symbol.IsAssignmentOperator())
                         stats.numSideEffects++;
-                    else if (child.symbol.IsOperator(OperatorTypes.OP_PW_POW) || child.symbol.IsOperator(OperatorTypes.Transpose) || child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_REMAINDER) ||child.symbol.IsOperator(OperatorTypes.Dot))
+                    else if (child.symbol.IsOperator(OperatorTypes.OP_PW_POW) || child.symbol.IsOperator(OperatorTypes.OP_TRANSPOSE) || child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_REMAINDER) ||child.symbol.IsOperator(OperatorTypes.Dot))
                         stats.numComplexArithmetics++;
-                    else if (child.symbol.IsOperator(OperatorTypes.Colon) || child.symbol.IsOperator(OperatorTypes.Comma))
+                    else if (child.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || child.symbol.IsOperator(OperatorTypes.OP_COMMA))
                         stats.numSequences++;
                     else
                         stats.numArithmetics++;

@@ -161,7 +161,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 					//s=numel(a) to s=1
 					if ((alloc1 = v = node).IsFunction("numel", 1)) {
 						// A range a..b has b-a+1 elements, e.g. 2..5 gives 4.
-						if (alloc1.children[0].symbol.IsOperator(OperatorTypes.ArrayFillingRange)) {
+						if (alloc1.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOT)) {
 							var b = new PostFixExpressionBuilder();
 							b.val(alloc1.children[0].children[1]);
 							b.val(alloc1.children[0].children[0]);
@@ -171,7 +171,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							alloc1.CopyFrom(b);
 							changed = true;
 						}
-						else if (alloc1.children[0].symbol.IsOperator(OperatorTypes.ArrayFillingRangeWithIncrement)) {
+						else if (alloc1.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT)) {
 							// A range a..s..b has int((b-a)/s)+1 elements, e.g. 0..2..7 gives
 							// int(3.5)+1 = 4.
 							var b = new PostFixExpressionBuilder();
@@ -206,8 +206,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 						else if (alloc1.children[0].IsArrayIndexer() && Utils_II.IsScalar(alloc1.children[0].TypeInfo)) {
 							// Scalar indices add no dimension, so only range and non-scalar
 							// indices contribute their element counts to the product.
-							if (alloc1.children[0].children.All(c => c.symbol.IsOperator(OperatorTypes.ArrayFillingRange)
-								|| c.symbol.IsOperator(OperatorTypes.ArrayFillingRangeWithIncrement)
+							if (alloc1.children[0].children.All(c => c.symbol.IsOperator(OperatorTypes.OP_DOTDOT)
+								|| c.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT)
 								|| Utils_II.IsScalar(c.TypeInfo))) {
 								var node2 = ExpressionTreeNodeUtils.Multiply(alloc1.children[0].children
 									.Where(c => !Utils_II.IsScalar(c.TypeInfo))

@@ -423,8 +423,8 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         args[expectedCount + 2] = numThreads;
                         break;
                     }
-                // async_do has no trailing thread configuration.
-                case FunctionTypes.async_do: expectedCount = args.Length; break;
+                // Host functions (async_do) have no trailing thread configuration.
+                case FunctionTypes.HostFunction: expectedCount = args.Length; break;
                 default:
                     throw new NotSupportedException();
             }

@@ -214,7 +214,7 @@ namespace Quasar.HyperionEngine.Devices.Managed
 		}
 
 		/// <summary>
-		/// Returns the marshalled byte size of one field. Pointer, HandlePointer and StringPtr give
+		/// Returns the marshalled byte size of one field. RemoteObj, QValue and TypeInfo give
 		/// 0 when enableNonMarshallableTypes is false. Any type not listed throws
 		/// NotImplementedException.
 		/// </summary>
@@ -304,6 +304,13 @@ namespace Quasar.HyperionEngine.Devices.Managed
 					break;
 				case MatrixElemTypeId.HalfComplex:
 					marshalledSize = sizeof(HalfFltComplex);
+					break;
+				case MatrixElemTypeId.HVecX:
+					// Half vectors scale with maxDims like the other vector types.
+					marshalledSize = sizeof(HalfFloat) * field.maxDims;
+					break;
+				case MatrixElemTypeId.CHVecX:
+					marshalledSize = sizeof(HalfFltComplex) * field.maxDims;
 					break;
 				case MatrixElemTypeId.TypeInfo:
 					marshalledSize = enableNonMarshallableTypes ? IntPtr.Size : 0;

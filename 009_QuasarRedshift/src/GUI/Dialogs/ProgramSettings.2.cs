@@ -39,12 +39,6 @@ namespace Quasar.Redshift.GUI.Dialogs
     public partial class ProgramSettings : Gtk.Dialog
     {
         /// <summary>
-        /// Three horizontal size groups, one per settings page column, give all member widgets the
-        /// width of the widest, so the controls beside them line up.
-        /// </summary>
-        private SizeGroup sizeGroup, sizeGroup2, sizeGroup3;
-
-        /// <summary>
         /// Constructor.
         /// </summary>
         public ProgramSettings()

@@ -51,7 +51,37 @@ namespace Quasar.Compiler.Expressions
             NoVecXToVecUpconversion = 1 << 13,
 	    Flagged = 1 << 14,
 	    Concealed = 1 << 15,
-	    IsOverloadReduction = 1 << 16
+	    IsOverloadReduction = 1 << 16,
+	    /// <summary>The result of a meta-function rule may not be taken from the cache.</summary>
+	    DisableCache = 1 << 17,
+	    /// <summary>The arguments of a meta-function rule are passed unevaluated.</summary>
+	    Lazy = 1 << 18,
+	    /// <summary>The rule is applied in the static preamble (definitions, assertions, shared memory).</summary>
+	    StaticPreamble = 1 << 19,
+	    /// <summary>No further optimization of the node.</summary>
+	    BlockOptimization = 1 << 20,
+	    /// <summary>Set on the root while a variadic comparison has already bound its arguments.</summary>
+	    FixedReplacement = 1 << 21,
+	    /// <summary>Reduction of a static member function.</summary>
+	    StaticMemberFunction = 1 << 22,
+	    /// <summary>The unoptimized expression of an instruction node is set.</summary>
+	    IS_SET = 1 << 23,
+	    /// <summary>The expression is the left-hand side (output) of a function call.</summary>
+	    LHS = 1 << 24,
+	    /// <summary>The pattern contains a ":" slicer.</summary>
+	    Slicer = 1 << 25,
+	    /// <summary>The last variable of the pattern is a constant.</summary>
+	    VAR_IS_CONST = 1 << 26,
+	    /// <summary>Global reduction that may be redefined only within its module.</summary>
+	    REDUCTION_GLOBAL = 1 << 27,
+	    /// <summary>Local (device) specialization, erased when its scope ends.</summary>
+	    LocalSpecialization = 1 << 28,
+	    /// <summary>Rule of a symbolic transformation (e.g. differentiation) rather than an optimization.</summary>
+	    TrueReduction = 1 << 29,
+	    /// <summary>Pattern that matches only strictly (no argument expansion).</summary>
+	    Strict = 1 << 30,
+	    /// <summary>The type of the node is fixed; later inference does not change it.</summary>
+	    TypeIsFixed = 1 << 31
         }
 
 	private ExpressionTreeNode() {

@@ -1,0 +1,44 @@
+using System;
+using System.Threading;
+using Gtk;
+using Quasar.Compiler;
+using Quasar.Redshift.Core;
+using Quasar.Redshift.GUI.Dialogs;
+
+namespace Quasar.Redshift
+{
+	/// <summary>
+	/// Entry point of Quasar Redshift. It starts GTK and the runtime, shows the splash screen
+	/// while the main window is built (the static constructor of RedshiftCore creates the
+	/// managers on first use), opens the files given on the command line and runs the main loop.
+	/// </summary>
+	public static class MainClass
+	{
+		/// <summary>
+		/// The thread that runs the GTK main loop. Widgets are only touched from this thread.
+		/// </summary>
+		public static Thread UIThread { get; private set; }
+
+		[STAThread]
+		public static void Main(string[] args)
+		{
+			Application.Init();
+			UIThread = Thread.CurrentThread;
+
+			CompilerSystem.Initialize();
+			RuntimeSystem.Initialize();
+
+			var splash = new Splashscreen();
+			splash.Show();
+
+			var mainWindow = new MainWindow(status => splash.StatusText = status);
+			mainWindow.Window.Show();
+			splash.HideDelayed(1000);
+
+			foreach (string fileName in args)
+				RedshiftCore.Workspace.OpenDocument(fileName);
+
+			Application.Run();
+		}
+	}
+}
