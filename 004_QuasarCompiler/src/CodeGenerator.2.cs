@@ -87,7 +87,7 @@ namespace Quasar.Compiler
 
         void EmitVariableRelease(CodeGenerator.CodeBlock cb, CodeGenerator.VariableInfo variable);
 
-        void EmitComment(CodeGenerator.CodeBlock cb, string text, bool userComment);
+        void EmitComment(CodeGenerator.CodeBlock cb, string text, bool userComment = false);
 
         void ConvertToBoolean(CodeGenerator.CodeBlock cb);
 

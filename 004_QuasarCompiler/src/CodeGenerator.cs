@@ -628,7 +628,7 @@ namespace Quasar.Compiler
                                 var varName = refNode.GetVariableName();
                                 // The reference modifier is removed so that the defined variable
                                 // holds the value type, not a reference to it.
-                                var typeInfo = refNode.TypeInfo.RemoveAccessModifier(Quasar.TypeSystem.AccessModifiers.Reference);
+                                var typeInfo = refNode.TypeInfo.RemoveAccessModifier(Quasar.TypeSystem.AccessModifiers.@ref);
 
                                 VariableInfo vi;
                                 if (!LocalContext.TryGetValue(varName, out vi))
@@ -673,7 +673,7 @@ namespace Quasar.Compiler
                                             // kernel loses its fixed length on the caller's
                                             // variable. The type is copied first so other holders
                                             // of the same type object are unaffected.
-                                            if (inType.IsFixedLengthVectorType() && !inType.access_modifier.HasFlag(Quasar.TypeSystem.AccessModifiers.Reference))
+                                            if (inType.IsFixedLengthVectorType() && !inType.access_modifier.HasFlag(Quasar.TypeSystem.AccessModifiers.@ref))
                                             {
                                                 string varName;
                                                 VariableInfo vi;
@@ -1613,20 +1613,14 @@ namespace Quasar.Compiler
                         }
                         break;
                     }
-                case KeywordTypes.Run:
+                case KeywordTypes.KW_NOP:
                     // can be ignored
                     break;
-                case KeywordTypes.Then:
-                    // can be ignored
-                    break;
-                case KeywordTypes.Exit:
+                case KeywordTypes.KW_STOP:
                     backend.EmitStop(cb);
                     break;
                 case KeywordTypes.Wait:
                     backend.EmitSynchronize(cb);
-                    break;
-                case KeywordTypes.ConsoleCommand:
-                    // console commands are not supported when running compiled code
                     break;
                 case KeywordTypes.KW_IMPORT:
                     // imports are processed while scanning the instruction range
@@ -2055,7 +2049,6 @@ namespace Quasar.Compiler
             switch (moduleImportInfo.type)
             {
                 case ModuleTypes.SourceCodeModule:
-                case ModuleTypes.QuasarRemote:
                     {
                         // modules are compiled separately
                         Context innerMostContext;

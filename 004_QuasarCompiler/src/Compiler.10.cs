@@ -94,7 +94,7 @@ namespace Quasar.Compiler
             // Host code may still name shared memory inside a type specifier such as TypeSpec_ANY,
             // where no memory is allocated.
             if (LocalContext.fd.functionType == FunctionTypes.HostFunction && 
-                !LocalContext.currentInstruction.IsKeyword(KeywordTypes.TypeSpec_ANY))
+                !LocalContext.currentInstruction.IsKeyword(KeywordTypes.KW_TYPE))
             {
                 LocalContext.RaiseError("Shared memory can only be used within kernel functions.");
             }

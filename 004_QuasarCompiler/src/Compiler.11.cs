@@ -102,7 +102,7 @@ namespace Quasar.Compiler
             while (node != null)
             {
                 string attrName;
-                if (node.Type == InstructionTypes.WhileStatement)
+                if (node.Type == InstructionTypes.II_JUMP_FALSE)
                 {
                     markers[node.Previous] = new LoopMarker(markerType, codeAttribute);
                     return true;
@@ -497,9 +497,6 @@ namespace Quasar.Compiler
             switch (moduleImportInfo.type)
             {
                 case ModuleTypes.SourceCodeModule:
-                case ModuleTypes.QUASAR_SCRIPT_WITH_PROXY:
-                case ModuleTypes.QUASAR_SCRIPT_WITH_EXPORT:
-                case ModuleTypes.QUASAR_SCRIPT_RAW:
                     {
                         // The current local context is popped while the nested compiler runs, so
                         // the module compiles at global scope. It is always restored: in the try
@@ -578,7 +575,7 @@ namespace Quasar.Compiler
                     // it afterwards.
                     if (!globalContext.importedModules.Contains(moduleImportInfo.moduleFileName))
                     {
-                        if ((importOptions & ModuleImportOptions.DOT_NET_DLL_DONT_IMPORT_DEFS) == 0)
+                        if ((importOptions & ModuleImportOptions.IgnoreInSymbolSearch) == 0)
                         {
                             Context oldlocalcontext = contexts.Pop(true);
                             contexts.Push(new Context(this));

@@ -121,7 +121,7 @@ namespace Quasar.Compiler
                                     // on the variable.
                                     LocalContext[varName] = new VariableInfo(varName, varType, LocalContext.currentInstruction, LocalContext,
                                         VariableInfo.Flags.NONMERGEABLE | VariableInfo.Flags.DeclaredOnly |
-                                        ((((uint)varType.access_modifier & (uint)(AccessModifiers.Reference)) > 0) ? VariableInfo.Flags.REFERENCE : VariableInfo.Flags.None));
+                                        ((((uint)varType.access_modifier & (uint)(AccessModifiers.@ref)) > 0) ? VariableInfo.Flags.REFERENCE : VariableInfo.Flags.None));
 
                                     stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, varName));
                                 }
@@ -434,7 +434,7 @@ namespace Quasar.Compiler
                         {
                             // Once the output type is fixed, the Reference access modifier is
                             // cleared from it before it replaces the dynamic declaration.
-                            outType.access_modifier &= ~AccessModifiers.Reference; // if the output type does not require any more inference, remove access modifier
+                            outType.access_modifier &= ~AccessModifiers.@ref; // if the output type does not require any more inference, remove access modifier
 
                             fd.outArgs = new ArgumentDecl[] { new ArgumentDecl("out", outType) };
                             fd.typeInfo.outArgTypes[0] = outType;

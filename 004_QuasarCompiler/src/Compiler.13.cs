@@ -379,7 +379,7 @@ namespace Quasar.Compiler
                 varInfo.TypeInfo.typeLength.HasValue)
                 flags |= QMatrixSliceRef.Flags.SIMDUpcast;
             if (varInfo.flags.HasFlag(VariableInfo.Flags.SIMDNoUpcast))
-                flags |= QMatrixSliceRef.Flags.NoUpcast;
+                flags |= QMatrixSliceRef.Flags.NoSIMDUpCast;
 
             TypeInferenceForArrayIndexer(columnType, array_name, num_args, arraySymbol, flags);
         }
@@ -544,7 +544,7 @@ namespace Quasar.Compiler
                                 // plain vectors nor both unsized are incompatible.
                                 if ((item.sizeFlags & mInfo.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim1_2) == 0 &&
                                     (item.sizeFlags | mInfo.sizeFlags) != 0 &&
-                                    (item.sizeFlags | mInfo.sizeFlags) != QTypeInfo.SizeFlags.Vector)
+                                    (item.sizeFlags | mInfo.sizeFlags) != QTypeInfo.SizeFlags.NonSingletonDim2)
                                 {
                                     LocalContext.RaiseError(ctorSymbol,
                                         "Matrix constructor: item dimensions do not match!");
@@ -567,7 +567,7 @@ namespace Quasar.Compiler
                             }
                         }
 
-                        mInfo.sizeFlags |= QTypeInfo.SizeFlags.Vector;
+                        mInfo.sizeFlags |= QTypeInfo.SizeFlags.NonSingletonDim2;
                         mInfo.flags &= ~QTypeInfo.Flags.Byte;
                         mInfo.typeLength = null;
                         // A single size-flag bit means a vector; otherwise the dimension count

@@ -103,7 +103,7 @@ namespace Quasar.Compiler
                             if (varfd == null ||
                                 !(varfd.contextName ?? string.Empty).StartsWith(LocalContext.fd.contextName))
                             {
-                                LocalContext.fd.flags |= FunctionFlags.ContainsLocalFuncRef;
+                                LocalContext.fd.flags |= FunctionFlags.UseFunctionPointers;
                             }
                         }
                     }
@@ -761,11 +761,11 @@ namespace Quasar.Compiler
                     stack.Push(args[0]);
                     return true;
 
-                case BuiltInFunctionFlags.Unary:
+                case BuiltInFunctionFlags.GenericPointWise1arg:
                     typeInfo = TypeInferenceForBuiltInFunctionArg(args[0], fd);
                     break;
 
-                case BuiltInFunctionFlags.Binary:
+                case BuiltInFunctionFlags.GenericPointWise2arg:
                     if (args[0].type == QValue.Types.QVT_VOID || args[1].type == QValue.Types.QVT_VOID)
                     {
                         typeInfo = QTypeInfo.Unspecified;
@@ -866,7 +866,7 @@ namespace Quasar.Compiler
             {
                 // A complex result is produced only when the function accepts complex values and
                 // the argument is complex. Otherwise the result is real even for a complex input.
-                if ((fd.flags & BuiltInFunctionFlags.Complex) > 0 &&
+                if ((fd.flags & BuiltInFunctionResultFlags.ComplexResult) > 0 &&
                    IsComplex(ValueFromTypeInfo(typeinfo)))
                 {
                     typeinfo.typeSpec = IsScalar(ValueFromTypeInfo(typeinfo))
@@ -885,7 +885,7 @@ namespace Quasar.Compiler
                     typeinfo.typeParameters = new QTypeInfo[0];
                 }
 
-                if ((fd.flags & BuiltInFunctionFlags.BoolEnabled) > 0)
+                if ((fd.flags & BuiltInFunctionResultFlags.IntegerResult) > 0)
                 {
                     typeinfo.flags |= QTypeInfo.Flags.Bool;
                 }

@@ -29,7 +29,7 @@ namespace Quasar.Compiler {
         overloadData.TryGetValue(ufd, out foi);
         // A host call from non-host code is rejected only when inlining is disabled or the callee
         // does not carry the InlineDisabled flag, and no overload reduction matches the arguments.
-        if (settings.LambdaExpressionInlining == LambdaExpressionInliningMode.Disabled || !ufd.flags.HasFlag(FunctionFlags.InlineDisabled)) {
+        if (settings.LambdaExpressionInlining == LambdaExpressionInliningMode.Disabled || !ufd.flags.HasFlag(FunctionFlags.NoInlining)) {
           if (foi == null || FindOverloadReductionForArgs(args, foi, true) == null) {
             LocalContext.RaiseError(functionCallSymbol, "Function `{0}`: cannot call host function (`{1}`) within this context! Did you forget to add `__device__`", LocalContext.fd.name, ufd.name);
           }
@@ -159,7 +159,7 @@ namespace Quasar.Compiler {
         // Arguments of unknown type and named parameters skip the type check.
         if (ftype.typeSpec != QValue.Types.QVT_VOID && ftype.typeSpec != QValue.Types.QVT_NAMED_PARAM && !CheckType(ftype, ti.type, true)) {
           // A dynamic parameter of a partial lambda accepts any argument type.
-          if (!ti.type.IsDynamic || !ufd.flags.HasFlag(FunctionFlags.IsPartialLambda)) {
+          if (!ti.type.IsDynamic || !ufd.flags.HasFlag(FunctionFlags.Lambda)) {
             LocalContext.RaiseError(
                 functionCallSymbol, "Function `{3}`: argument {4} (`{0}`) has type `{1}`, while expecting `{2}`!",
                 ti.name, ftype.ToString(), ti.type.ToString(), ufd.name, i + 1

@@ -449,7 +449,7 @@ namespace Quasar.Compiler
                 {
                     case ModuleTypes.CppSourceCodeModule:
                         return CompileCppStream(sr, true);
-                    case ModuleTypes.Q_compiled:
+                    case ModuleTypes.CudaSourceCodeModule:
                         return CompileCppStream(sr, false);
                     case ModuleTypes.ManagedLibrary:
                         return ImportNativeLibrary(moduleFileName);

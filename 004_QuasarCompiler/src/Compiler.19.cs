@@ -540,8 +540,8 @@ namespace Quasar.Compiler {
                         // Indices 10 and 13 of keywordList are skipped and parsed as ordinary
                         // expressions.
                         if (nonExpressionKeyword >= 0 && nonExpressionKeyword != 10 && nonExpressionKeyword != 13) {
-                            if (keywordHasArgument[nonExpressionKeyword] == KeywordHasArgument.Required ||
-                                (keywordHasArgument[nonExpressionKeyword] == KeywordHasArgument.Optional && restLine.Length > 0)) {
+                            if (keywordHasArgument[nonExpressionKeyword] == KeywordHasArgument.Always ||
+                                (keywordHasArgument[nonExpressionKeyword] == KeywordHasArgument.Optionally && restLine.Length > 0)) {
                                 // This keyword takes its argument as an expression, and that
                                 // expression is attached to the Keyword node after the switch.
                                 line = restLine;
@@ -601,7 +601,7 @@ namespace Quasar.Compiler {
             // definition's own line.
             linenumber.end--;
             instructions.AddLast(new InstructionNodes.CommentMetadata(linenumber, line) {
-                Flags = DebuggingFlags.ScriptLine
+                Flags = DebuggingFlags.None
             });
             linenumber.end++;
             // The following code's start line is moved past the lines the comment took up, and the

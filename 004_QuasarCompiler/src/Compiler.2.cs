@@ -103,7 +103,7 @@ namespace Quasar.Compiler
                             outArgs = byRefArgs.ToArray(),
                             functionType = FunctionTypes.DeviceFunction,
                             complexity_level = 10,
-                            flags = FunctionFlags.GPUFunction | FunctionFlags.HideDebugInfo | FunctionFlags.DeviceFunction,
+                            flags = FunctionFlags.None | FunctionFlags.Concealed | FunctionFlags.None,
                             platformTargets = platformTargets
                         };
 
@@ -145,7 +145,7 @@ namespace Quasar.Compiler
                             inArgs = new ArgumentDecl[functionDef.arguments.Length - 4],
                             outArgs = new ArgumentDecl[0],
                             functionType = FunctionTypes.HostFunction,
-                            flags = FunctionFlags.GPUFunction | FunctionFlags.HideDebugInfo | FunctionFlags.BlockSizeAgnostic,
+                            flags = FunctionFlags.None | FunctionFlags.Concealed | FunctionFlags.None,
                             sharedMemSize = settings.GetCUDATargetGPUMaxSharedMemoryPerBlock(),
                             platformTargets = platformTargets
                         };
@@ -232,7 +232,7 @@ namespace Quasar.Compiler
                         var consoleOutput = new Utils_II.StringConsoleListener();
                         // Standard error is captured for the duration of the external compiler
                         // call, so its error log can be parsed into compiler messages.
-                        RuntimeSystem.AddConsoleListener(ConsoleTypes.StdErr, ConsoleListenerTypes.Secondary, consoleOutput);
+                        RuntimeSystem.AddConsoleListener(ConsoleTypes.Error, ConsoleListenerTypes.Secondary, consoleOutput);
 
                         try
                         {
@@ -253,7 +253,7 @@ namespace Quasar.Compiler
                         {
                             // The listener is always removed and the captured output echoed, even
                             // when compilation fails, so no listener is left registered.
-                            RuntimeSystem.RemoveConsoleListener(ConsoleTypes.StdErr, consoleOutput);
+                            RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Error, consoleOutput);
                             Console.WriteLine(consoleOutput.ToString());
                         }
                     }
@@ -521,7 +521,7 @@ namespace Quasar.Compiler
 
         static bool IsValidLhs(QValue lhs)
         {
-            return lhs.type == QValue.Types.TypeReference ||
+            return lhs.type == QValue.Types.QVT_TYPEINFO ||
                    lhs.type == QValue.Types.QVT_VARIABLE_REF ||
                    lhs.type == QValue.Types.QVT_MATRIXELMEMBER_REF ||
                    lhs.type == QValue.Types.QVT_MATRIXEL_REF ||
@@ -532,7 +532,7 @@ namespace Quasar.Compiler
         {
             var typeInfo = TypeInfoFromValue(value);
             // The value must be of Nullptr kind and also have a typed object named "nullptr".
-            return (typeInfo.typeSpec == QValue.Types.Nullptr && typeInfo.GetTypedObjectInfo().name == "nullptr");
+            return (typeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && typeInfo.GetTypedObjectInfo().name == "nullptr");
         }
 
         // Checks if a filter (where) clause can be go as a boolean expression. This is a crude filter to discard warnings if the where clause can not be analyzed.

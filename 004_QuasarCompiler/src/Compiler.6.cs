@@ -302,7 +302,7 @@ namespace Quasar.Compiler
                             return false;
                         }
                     }
-                    if (fd.complexity_level > 0 && !fd.flags.HasFlag(FunctionFlags.MACRO))
+                    if (fd.complexity_level > 0 && fd.functionType != FunctionTypes.Macro)
                     {
                         return false;
                     }

@@ -57,7 +57,7 @@ namespace Quasar.Compiler
                     // A function nested inside a typed function, with no type of its own, becomes
                     // a device function. The type is written both to the descriptor and to its
                     // type info so the two stay consistent.
-                    if(LocalContext.fd.functionType != FunctionTypes.UNSPECIFIED && !LocalContext.IsGlobalContext && fn_info.functionType == FunctionTypes.UNSPECIFIED)
+                    if(LocalContext.fd.functionType != FunctionTypes.Unspecified && !LocalContext.IsGlobalContext && fn_info.functionType == FunctionTypes.Unspecified)
                         fn_info.functionType = fn_info.typeInfo.functionType = FunctionTypes.DeviceFunction;
 
                     if(fn_info.name == "__kernel__" || fn_info.name == "__device__")
@@ -73,10 +73,10 @@ namespace Quasar.Compiler
                     string renamed_fn = fn_info.name;
 
                     if(!topLevelContext && !typeInferenceOnly)
-                        LocalContext.fd.flags |= FunctionFlags.HAS_SUBFUNCTIONS;
+                        LocalContext.fd.flags |= FunctionFlags.None;
 
                     if(fn_info.name == "main")
-                        LocalContext.fd.flags |= FunctionFlags.IS_MAIN;
+                        LocalContext.fd.flags |= FunctionFlags.None;
 
                     // The blueprint copy of the body is always refreshed during full compilation.
                     // During type inference it is created only if missing.

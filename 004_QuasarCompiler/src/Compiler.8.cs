@@ -475,14 +475,14 @@ namespace Quasar.Compiler
                     // When the function has type arguments, the first reduction passes true for
                     // the last flag and a second one passes false, so both variants are
                     // registered. Either call may return null, and a null result is skipped.
-                    var def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.IsLocalFunction), searchTypeParameters.Length > 0);
+                    var def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), searchTypeParameters.Length > 0);
 
                     if (def != null)
                         reductionDefs.Add(def);
 
                     if (searchTypeParameters.Length > 0)
                     {
-                        def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.IsLocalFunction), false);
+                        def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), false);
                         if (def != null)
                             reductionDefs.Add(def);
                     }
@@ -549,7 +549,7 @@ namespace Quasar.Compiler
 
                 var searchTypeParameters = fd.typeArgs.ToArray();
 
-                var def = GenerateFunctionReductionHelper(function, il, memberName, instanceName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, lineNumber, true, fd.flags.HasFlag(FunctionFlags.IsLocalFunction), hasReifiedGenericParams, true);
+                var def = GenerateFunctionReductionHelper(function, il, memberName, instanceName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, lineNumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), hasReifiedGenericParams, true);
                 // Here def is used without a null check, while GenerateOverloadReduction does
                 // check it. For post operators, the search expression is marked as a substitution
                 // point.
@@ -557,7 +557,7 @@ namespace Quasar.Compiler
                     def.searchExpression.flags |= ExpressionTreeNode.Flags.IsOverloadReduction;
                 if (hasReifiedGenericParams)
                 {
-                    var def2 = GenerateFunctionReductionHelper(function, il, memberName, instanceName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, lineNumber, true, fd.flags.HasFlag(FunctionFlags.IsLocalFunction), false, true);
+                    var def2 = GenerateFunctionReductionHelper(function, il, memberName, instanceName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, lineNumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), false, true);
                     // The second, non-reified reduction copies only the
                     // PostfixOperatorSubstitutionPoint bit from the first, so both match calls in
                     // the same way.

@@ -70,12 +70,12 @@ namespace Quasar.Compiler
 				// Non-scalar arguments drop the l-value modifier so that r-values also match the
 				// pattern.
 				if (!ret.IsScalar())
-					ret = ret.RemoveAccessModifier(AccessModifiers.LValue);
+					ret = ret.RemoveAccessModifier(AccessModifiers.@ref);
 
 				// A non-generic function with type parameters has its argument types widened so
 				// that any instantiation of those parameters matches.
 				if (typeParams.Length > 0 && !genericFunction)
-					ret = ret.GetWidenedType(QTypeInfo.WideningModes.AlwaysExtend);
+					ret = ret.GetWidenedType(QTypeInfo.WideningModes.SizeFree);
 
 				searchExpr.variables[arg.GetVariableName()] = ret;
 			}
@@ -131,8 +131,8 @@ namespace Quasar.Compiler
 			// any instantiation still match.
 			if (typeParams.Length > 0 && !genericFunction)
 			{
-				replacementExpr.TypeInfo = replacementExpr.TypeInfo.GetWidenedType(QTypeInfo.WideningModes.AlwaysExtend);
-				searchExpr.TypeInfo = searchExpr.TypeInfo.GetWidenedType(QTypeInfo.WideningModes.AlwaysExtend);
+				replacementExpr.TypeInfo = replacementExpr.TypeInfo.GetWidenedType(QTypeInfo.WideningModes.SizeFree);
+				searchExpr.TypeInfo = searchExpr.TypeInfo.GetWidenedType(QTypeInfo.WideningModes.SizeFree);
 			}
 
 			snippet.AddLast(new InstructionNodes.Reduction(linenumber, searchExpr, replacementExpr, whereClause, searchExpr.flags));

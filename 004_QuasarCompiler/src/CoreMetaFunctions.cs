@@ -394,7 +394,7 @@ namespace Quasar.Compiler
 			if (!directionIn && !directionOut)
 				throw new GenericCompilerException("$args[xx] metafunction expects: xx is either 'in' or 'out'!");
 
-			if (expr.type.type != SValue.Types.FunctionCall)
+			if (expr.type.type != SValue.Types.QVT_FUNCTION)
 				throw new GenericCompilerException("$args[] expects a function name as input!");
 
 			string				functionName	=	(string) expr.symbol.value;
@@ -606,7 +606,7 @@ namespace Quasar.Compiler
 					VariableInfo vinfo;
 
 					return c.symbol.type == SymbolTypes.Variable && c.TypeInfo.typeSpec != 0
-						 && c.TypeInfo.typeSpec == SValue.Types.FunctionCall
+						 && c.TypeInfo.typeSpec == SValue.Types.QVT_FUNCTION
 						 && Compiler.LocateVariable(c.GetVariableName(), out vinfo)
 						 && !vinfo.definingContext.IsGlobalContext;
 				}))
@@ -720,7 +720,7 @@ namespace Quasar.Compiler
 					specializedFunction.ForEach(ins =>
 					{
 						ins.LineNumber	=	new LineNumberRange();
-						ins.Flags	|=	DebuggingFlags.StackTrace_OverrideLine;
+						ins.Flags	|=	DebuggingFlags.None;
 					});
 				}
 
@@ -1163,7 +1163,7 @@ namespace Quasar.Compiler
 
 				switch (src.Type)
 				{
-					case InstructionTypes.Function:
+					case InstructionTypes.II_KEYWORD:
 						if (src.IsFunction())
 						{
 							InstructionNodes.Function	func	=	(InstructionNodes.Function) src;
@@ -1231,7 +1231,7 @@ namespace Quasar.Compiler
 			clonedCodeBlock.PushRange(new InstructionRange(clonedCodeBlock.First.Next, clonedCodeBlock.End));
 			foreach (InstructionNode ins in clonedCodeBlock.Range)
 			{
-				ins.Flags	=	ins.Flags & ~DebuggingFlags.OptimizedInstruction;
+				ins.Flags	=	ins.Flags & ~DebuggingFlags.Optimized;
 			}
 
 			TypeResolverDelegate	resolver	=	(string varName, TypeResolverFlags flags, out bool isLocal) =>
@@ -1383,7 +1383,7 @@ namespace Quasar.Compiler
 					if (LocateVariableByNode(newContext, left, out vinfo))
 					{
 						// type(x,static)
-						if (vinfo.type.type == SValue.Types.FunctionCall || vinfo.type.type == SValue.Types.QVT_FUNCTION)
+						if (vinfo.type.type == SValue.Types.QVT_FUNCTION || vinfo.type.type == SValue.Types.QVT_FUNCTION)
 						{
 							STypeInfo	oldType		=	vinfo.TypeInfo;
 							STypeInfo	newType		=	right.TypeInfo;
@@ -1452,7 +1452,7 @@ namespace Quasar.Compiler
 					// A type parameter that is still bound to itself was never determined. For
 					// scalar parameters, such as array sizes, this is an error. Other parameters
 					// get a placeholder type ??.
-					if (paramValue.type != SValue.Types.RuleClosure)
+					if (paramValue.type != SValue.Types.QVT_LAMBDAEXPRESSION)
 						if (ReferenceEquals((paramValue.value as TypeParameter), typeParam))
 							if (typeParam.paramType.IsScalar())
 							{
@@ -2048,7 +2048,7 @@ namespace Quasar.Compiler
 			{
 				fd				=	LambdaExpressionNodeToFunctionDescriptor(functionNameNode, Compiler.Program);
 				fd.contextName	=	Compiler.GetContextName(0);
-				functionType	=	SValue.Types.FunctionCall;
+				functionType	=	SValue.Types.QVT_FUNCTION;
 			}
 			else
 			{
@@ -2134,7 +2134,7 @@ namespace Quasar.Compiler
 
 			match.node.flags	|=	ExpressionTreeNode.Flags.DisableCache;
 
-			LocalContext.fd.flags	|=	FunctionFlags.ContainsKernelDispatch;
+			LocalContext.fd.flags	|=	FunctionFlags.None;
 
 			FunctionDescriptor		fd				=	null;
 
@@ -2337,7 +2337,7 @@ namespace Quasar.Compiler
 			{
 				typeExpr.symbol.Set(new Symbol(SymbolTypes.TypeName, typeExpr.symbol.value));
 				typeExpr.type.value	=	STypeInfo.Parse((string)typeExpr.symbol.value, Compiler.TypeResolver, contextStack.typeCache);
-				typeExpr.type.type	=	SValue.Types.RuleClosure;
+				typeExpr.type.type	=	SValue.Types.QVT_LAMBDAEXPRESSION;
 			}
 
 			return true;
@@ -2583,7 +2583,7 @@ namespace Quasar.Compiler
 			STypeInfo	specializedType	=	type.SpecializeType(parametricTypeResolver, this.Compiler.TypeCache);
 
 			if (specializedType.IsGeneric)
-				if (specializedType.typeSpec == SValue.Types.QVT_TYPEDOBJECT || specializedType.typeSpec == SValue.Types.Delegate)
+				if (specializedType.typeSpec == SValue.Types.QVT_TYPEDOBJECT || specializedType.typeSpec == SValue.Types.QVT_LAMBDAEXPRESSION)
 				{
 					if (specializedType.typeParameters.All(p => p.IsStatic))
 					{

@@ -252,7 +252,7 @@ namespace Quasar.Compiler
                 retval = true;
                 switch (node.Type)
                 {
-                    case InstructionTypes.Function:
+                    case InstructionTypes.II_KEYWORD:
                         {
                             var fun = (Function)node;
                             node = fun.ExitJump;

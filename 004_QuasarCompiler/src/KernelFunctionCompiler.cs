@@ -445,7 +445,7 @@ namespace Quasar.Compiler
                 // Const is stripped from every argument so that function pointer signatures
                 // compare equal whatever the qualifiers.
                 if (typeInfo.typeLength.HasValue)
-                    typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.circular | AccessModifiers.mirror | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe | AccessModifiers.Vectorize);
+                    typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.circular | AccessModifiers.mirror | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe | AccessModifiers.sat);
                 typeInfo = Utils_II.RemoveAccessModifier(typeInfo, AccessModifiers.@const);
                 return typeInfo;
             };
@@ -3321,7 +3321,7 @@ namespace Quasar.Compiler
                             throw new KernelFunctionGeneratorException("Kernel function compiler - unable to process jump at line {0}!", ins.LineNumber);
                         ip = target - 1;
                     }
-                    else if (ins.IsKeyword(KeywordTypes.Pragma) || ins.IsKeyword(KeywordTypes.Comment))
+                    else if (ins.IsKeyword(KeywordTypes.Pragma) || ins.IsKeyword(KeywordTypes.KW_NOP))
                     {
                         KRef[] keywordArgs = null;
                         KeywordTypes keyword = ((InstructionNodes.Keyword)ins).keyword;

@@ -560,6 +560,48 @@ namespace Quasar.Compiler
         }
 
         /// <summary>
+        /// Removes the items whose marker is set (markers[i] for list[i]); returns how many.
+        /// </summary>
+        public static int RemoveAll<T>(this List<T> list, bool[] markers)
+        {
+            int index = 0;
+            return list.RemoveAll(item => markers[index++]);
+        }
+
+        /// <summary>
+        /// Reverses the characters of the builder in place.
+        /// </summary>
+        public static void Reverse(this StringBuilder sb)
+        {
+            for (int i = 0, j = sb.Length - 1; i < j; i++, j--)
+            {
+                var tmp = sb[i];
+                sb[i] = sb[j];
+                sb[j] = tmp;
+            }
+        }
+
+        /// <summary>
+        /// True if the next length bytes of both readers are equal.
+        /// </summary>
+        public static bool AreStreamsEqual(this BinaryReader reader, BinaryReader other, long length)
+        {
+            const int chunkSize = 65536;
+            for (long done = 0; done < length; done += chunkSize)
+            {
+                int count = (int)Math.Min(chunkSize, length - done);
+                var a = reader.ReadBytes(count);
+                var b = other.ReadBytes(count);
+                if (a.Length != count || b.Length != count)
+                    return false;
+                for (int i = 0; i < count; i++)
+                    if (a[i] != b[i])
+                        return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Passes every item to add, e.g. to register each of a list of entries.
         /// </summary>
         public static void Add<T>(IEnumerable<T> items, Action<T> add)

@@ -152,7 +152,7 @@ namespace Quasar.CompMath
             // the loop stops once parent is null.
             while (n.parent != null)
             {
-                if (n.IsArgOfDimensionsFunction())
+                if (ExpressionTreeNodeUtils.IsArgOfDimensionsFunction(n))
                     return true;
                 n = n.parent;
             }
@@ -414,7 +414,7 @@ namespace Quasar.CompMath
                                             var diffNode = diff.children[1];
                                             node.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(1.0, false));
                                             if (hasNegDiff)
-                                                diffNode = diffNode.Minus(diffNode.TypeInfo);
+                                                diffNode = ExpressionTreeNodeUtils.Minus(diffNode, diffNode.TypeInfo);
 
                                             Dictionary<string, ExpressionTreeNode> dictionary = new Dictionary<string, ExpressionTreeNode>
                                             {

@@ -113,9 +113,9 @@ namespace Quasar.CompMath
             public static DiffOptions Parse(ExpressionTreeNode node)
             {
                 DiffOptions options = new DiffOptions();
-                // A non-vector node or an empty vector leaves every option at its default and
-                // skips validation, so the mode stays at the enum's default value.
-                if (node.IsCellVectorExpr() && node.children.Length > 0)
+                // A missing (null) or non-vector node or an empty vector leaves every option at its
+                // default and skips validation, so the mode stays at the enum's default value.
+                if (node != null && node.IsCellVectorExpr() && node.children.Length > 0)
                 {
                     foreach (var param in node.children)
                     {
@@ -504,7 +504,7 @@ namespace Quasar.CompMath
             {
                 // Both an indexed and a plain assignment target count; the name is written into
                 // the shared holder as a side effect, so it can be read after a match.
-                return (ass.children[0].IsArrayIndexer(ref holder.varName) || ass.children[0].IsVariableRef(out holder.varName)) && suspiciousAccessVarName == holder.varName;
+                return (ass.children[0].IsArrayIndexer(out holder.varName) || ass.children[0].IsVariableRef(out holder.varName)) && suspiciousAccessVarName == holder.varName;
             }
         }
 

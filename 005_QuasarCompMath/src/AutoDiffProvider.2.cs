@@ -36,17 +36,17 @@ namespace Quasar.CompMath
             if (!node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)
                 && !node.symbol.IsOperator(OperatorTypes.OP_DIVIDE)
                 && !node.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY))
-                throw new AutoDiffException("Could not calculate the adjoint of `{0}`!", node.ToString(withType: false, optimized: false, brackets: true));
+                throw new AutoDiffException("Could not calculate the adjoint of `{0}`!", node.ToString(false, false, true));
 
             //
             // treat multiplication or division operator generically 
             //
-            node.Expand();
+            Quasar.Compiler.CodeFactory.Tools.SymMath.Expand(node);
 
             var leftSide = node.children[0];
             var expr = node.children[1];
 
-            SymMath.FactoredTerm[] factors = SymMath.ExtractTermsAndFactors(expr).ToArray();
+            Quasar.Compiler.CodeFactory.Tools.SymMath.FactoredTerm[] factors = Quasar.Compiler.CodeFactory.Tools.SymMath.ExtractTermsAndFactors(expr).ToArray();
 
             if(leftSide.symbol.type == SymbolTypes.MemberReference)
                 leftSide = GetVariableName(leftSide);
@@ -93,10 +93,10 @@ namespace Quasar.CompMath
                 //
                 // target variable must not have being used with multiple indices!
                 //
-                ExpressionTreeNode varOccurence = GetArrayIndexerRootNode(p.factors.SelectMany(u => u.EnumVariableAccesses(varName)).First());
+                ExpressionTreeNode varOccurence = GetArrayIndexerRootNode(p.factors.SelectMany(u => CodeBlock.EnumVariableAccesses(u, varName)).First());
 
                 // find the factor that contains the target variable
-                ExpressionTreeNode varFactor = p.factors.First(u => u.EnumVariableAccesses(varName).Any());
+                ExpressionTreeNode varFactor = p.factors.First(u => CodeBlock.EnumVariableAccesses(u, varName).Any());
 
                 // result might be vector or even matrix valued!
                 ExpressionTreeNode yExpr = null;
@@ -105,7 +105,7 @@ namespace Quasar.CompMath
                     case SymbolTypes.ArrayIndexer:
 
                         if (varFactor.IsVectorExpr())
-                            goto case SymbolTypes.ArrayIndexer;
+                            goto case SymbolTypes.CellArrayConstructor;
                         goto case SymbolTypes.Variable;
 
                     case SymbolTypes.Operator:
@@ -133,8 +133,8 @@ namespace Quasar.CompMath
                                 .Append(dfdx);
 
                             yExpr = otherFactors
-                                .Any(f => f.TypeInfo.IsMatrixType()) ? otherFactors.PointwiseMultiply(p.type) 
-                                                                     : otherFactors.Multiply(p.type);
+                                .Any(f => f.TypeInfo.IsMatrixType()) ? ExpressionTreeNodeUtils.PointwiseMultiply(otherFactors, p.type) 
+                                                                     : ExpressionTreeNodeUtils.Multiply(otherFactors, p.type);
                         }                       
                         break;
                     case SymbolTypes.Function:
@@ -169,7 +169,7 @@ namespace Quasar.CompMath
                             {
                                 string variableName;
 
-                                if (child.IsVariableRef(out variableName) || child.IsArrayIndexer(ref variableName))
+                                if (child.IsVariableRef(out variableName) || child.IsArrayIndexer(out variableName))
                                 {
                                     if (varName == variableName)
                                     {
@@ -190,7 +190,7 @@ namespace Quasar.CompMath
                                 var indexerParent = varFactor.parent;
                                 if (indexerParent.children.Length == 2 && indexerParent.children[1].IsConstantScalar())
                                 {
-                                    funcAdjoint = funcAdjoint.MakeArrayIndExpr(QTypeInfo.Unspecified, indexerParent.children[1].DeepCopy());
+                                    funcAdjoint = ExpressionTreeNodeUtils.MakeArrayIndExpr(funcAdjoint, QTypeInfo.Unspecified, indexerParent.children[1].DeepCopy());
                                 }
                             }
 
@@ -202,14 +202,15 @@ namespace Quasar.CompMath
                             // Vector-valued factors switch to pointwise multiplication so the
                             // update is formed element by element.
                             if (otherFactors.Any(f => f.TypeInfo.IsVector()))
-                                yExpr = otherFactors.PointwiseMultiply(p.type);
+                                yExpr = ExpressionTreeNodeUtils.PointwiseMultiply(otherFactors, p.type);
                             else
-                                yExpr = otherFactors.Multiply(p.type);
+                                yExpr = ExpressionTreeNodeUtils.Multiply(otherFactors, p.type);
                         }
                         break;
                         if (Quasar.Compiler.Compiler.StripInliningMetaFunction(ref varFactor))
                             goto case SymbolTypes.Function;
                         break;
+                    case SymbolTypes.CellArrayConstructor:
 
                         // Per-entry expansion only applies when the array literal is the sole
                         // factor of its term; with more factors the switch falls through with
@@ -268,7 +269,7 @@ namespace Quasar.CompMath
 
                 // Negative terms (e.g. the b in a - b) carry their sign into the update.
                 if (p.sign < 0)
-                    yExpr = yExpr.Minus(p.type);
+                    yExpr = ExpressionTreeNodeUtils.Minus(yExpr, p.type);
 
                 // A matrix-valued contribution to a scalar occurrence must be summed to reduce it
                 // to the element type.
@@ -295,7 +296,7 @@ namespace Quasar.CompMath
                 var node2 = grp.Key.DeepCopy();
                 // The occurrence itself is appended as the last operand, so its current value
                 // takes part in the combined update.
-                node2.BinaryOperation(grp.Value.ToArray().Add(grp.Key.TypeInfo), (OperatorTypes)node.symbol.value, node.TypeInfo);
+                node2.BinaryOperation(ExpressionTreeNodeUtils.Add(grp.Value.ToArray(), grp.Key.TypeInfo), (OperatorTypes)node.symbol.value, node.TypeInfo);
                 resultNodes.Add(node2);
             }
 
@@ -318,7 +319,7 @@ namespace Quasar.CompMath
                     // Success requires the optimizer to report a change and the result to no
                     // longer be a plain "$adjoint" call; otherwise the rewritten node is returned
                     // below anyway.
-                    if (contextProvider.Compiler.ExpressionOptimizer.Process(adjointExpr, true, infoCallback: infoCallback, truthValueSystem: tvs, contextProvider: contextProvider) && !adjointExpr.IsFunction("$adjoint"))
+                    if (contextProvider.Compiler.ExpressionOptimizer.Process(adjointExpr, true, false, false, infoCallback, null, tvs, contextProvider) && !adjointExpr.IsFunction("$adjoint"))
                         // reduction to metafunction must have been successful
                         return adjointExpr;
                 }
@@ -348,7 +349,7 @@ namespace Quasar.CompMath
         {
             var node = ExpressionTreeNodeUtils.MakeFunctionExpr("$adjoint", QTypeInfo.Unspecified, op, var);
             // Unlike FunctionAdjoint, a failed rewrite here is an error rather than a warning.
-            if (!contextProvider.Compiler.ExpressionOptimizer.Process(node, true, infoCallback: infoCallback, truthValueSystem: tvs, contextProvider: contextProvider))
+            if (!contextProvider.Compiler.ExpressionOptimizer.Process(node, true, false, false, infoCallback, null, tvs, contextProvider))
                 node = null;
             if (node == null)
                 throw new AutoDiffException("`$adjoint({0}, {1})` could not be calculated!", op, var);
@@ -402,7 +403,7 @@ namespace Quasar.CompMath
 
         private static IEnumerable<ExpressionTreeNode> FindVariables(ExpressionTreeNode expr, string name)
         {
-            return expr.EnumVariableAccesses(name).Select(GetVariableName);
+            return CodeBlock.EnumVariableAccesses(expr, name).Select(GetVariableName);
         }
     }
 }

@@ -12,6 +12,7 @@ using static Quasar.Compiler.InstructionNodes;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using ControlFlow = Quasar.CompMath.ControlFlow_v1;
+using Expression = Quasar.Compiler.InstructionNodes.Expression;
 
 
 namespace Quasar.CompMath
@@ -73,7 +74,7 @@ namespace Quasar.CompMath
 
                         // Deduce size of output arg from usage of zeros(.) function in the
                         // expression.
-                        if (instr.Expr.children[1].TypeInfo.CompareToSpecification(instr.Expr.children[0].TypeInfo) >= TypeComparison.Isomorphic) {
+                        if (instr.Expr.children[1].TypeInfo.CompareToSpecification(instr.Expr.children[0].TypeInfo) >= TypeComparisonResult.ConstantMismatch) {
                             int[] size = null;
                             // A size is looked up only when the right-hand side is already a zeros
                             // call. Any other allocation function throws.
@@ -334,11 +335,11 @@ namespace Quasar.CompMath
         private static bool IsArrayTypeName(ExpressionTreeNode node)
         {
             string invar = null;
-            if ((node.IsVariableRef(out invar) || node.IsArrayIndexer(ref invar)) && (invar == "vec" || invar == "mat" || invar == "cube")) {
+            if ((node.IsVariableRef(out invar) || node.IsArrayIndexer(out invar)) && (invar == "vec" || invar == "mat" || invar == "cube")) {
                 return true;
             }
             string typeName = null;
-            if (node.IsTypeNameRef(ref typeName) && Utils_II.IsMatrixType(QTypeInfo.Parse(typeName))) {
+            if (node.IsTypeNameRef(out typeName) && Utils_II.IsMatrixType(QTypeInfo.Parse(typeName))) {
                 return true;
             }
             return false;

@@ -56,12 +56,12 @@ namespace Quasar.CompMath
             {
                 case SymbolTypes.Variable:
                     mulVars = new[] {mulVar};
-                    // With a single multiplier variable, DiffMul and DiffMulEval sweep as weighted
-                    // scalar derivatives. Every other meta function treats the variable as an
-                    // unweighted vector derivative.
+                    // With a single multiplier variable, DiffMul and DiffMulEval sweep as scalar
+                    // derivatives with a (left) multiplier. Every other meta function treats the
+                    // variable as a right multiplier of a vector derivative.
                     mode = diffFunction == DiffFunction.DiffMul || diffFunction == DiffFunction.DiffMulEval
-                        ? BackwardSweep.BackwardSweepModes.ScalarDerivWeighted
-                        : BackwardSweep.BackwardSweepModes.VectorDerivUnweighted;
+                        ? BackwardSweep.BackwardSweepModes.ScalarDerivMultiplier
+                        : BackwardSweep.BackwardSweepModes.VectorDerivRightSingleMultiplier;
                     break;
                 case SymbolTypes.ArrayIndexer:
                     {
@@ -104,16 +104,16 @@ namespace Quasar.CompMath
 
                         // An array of derivative variables overrides any mode chosen from the
                         // multiplier. For example, under DiffMul two derivative variables with one
-                        // multiplier give VectorDerivWeighted. Under Diff with no multiplier,
-                        // mulVars is empty, so Length is 0 and the mode is RevVecJacProduct.
+                        // multiplier give VectorDerivSingleMultiplier. Under Diff with no multiplier,
+                        // mulVars is empty, so Length is 0 and the mode is VectorDerivRightMultiMultipliers.
                         if (diffFunction == DiffFunction.DiffMul || diffFunction == DiffFunction.DiffMulEval)
                             mode = mulVars.Length == 1
-                                ? BackwardSweep.BackwardSweepModes.VectorDerivWeighted
-                                : BackwardSweep.BackwardSweepModes.RevVecJacProductWeighted;
+                                ? BackwardSweep.BackwardSweepModes.VectorDerivSingleMultiplier
+                                : BackwardSweep.BackwardSweepModes.VectorDerivMultiMultipliers;
                         else
                             mode = mulVars.Length == 1
-                                ? BackwardSweep.BackwardSweepModes.VectorDerivUnweighted
-                                : BackwardSweep.BackwardSweepModes.RevVecJacProduct;
+                                ? BackwardSweep.BackwardSweepModes.VectorDerivRightSingleMultiplier
+                                : BackwardSweep.BackwardSweepModes.VectorDerivRightMultiMultipliers;
                         break;
                     }
                 default:
@@ -140,7 +140,7 @@ namespace Quasar.CompMath
             IContextProvider functionContextProvider = new FunctionContextProvider(function, contextProvider.Compiler);
 
             // derivative variables: pull down dependent declarations.
-            derivVars = derivVars.Map(_derivVar => fd.inArgs[args.IndexOf(_derivVar, typelessComparer)]).Map(
+            derivVars = derivVars.Map(_derivVar => fd.inArgs[Utils_II.IndexOf(args, _derivVar, typelessComparer)]).Map(
                                                                                                                        _derivArg =>
                                                                                                                            Compiler.Expressions.ExpressionTreeNodeUtils.MakeVariableRef(_derivArg.name, _derivArg.type));
 
@@ -222,7 +222,7 @@ namespace Quasar.CompMath
                 retVals.Add(dv);
 
                 // rename the output argument to a unique derivative variable name.
-                dv.name = AutoDiffProvider.GetUniqueVariableName(AutoDiffProvider.GetDerivativeName(derivVarNames.Length == 1 ? derivVarNames[0] : "$grad"), usedVarNames);
+                dv.name = AutoDiffProvider.GetUniqueVariableName(GetDerivativeName(derivVarNames.Length == 1 ? derivVarNames[0] : "$grad"), usedVarNames);
                 // The derivative output starts untyped so that inference gives it its type. With
                 // several derivative variables the base name is "$grad" rather than a variable
                 // name.
@@ -242,14 +242,14 @@ namespace Quasar.CompMath
             // start logging: create initial report block to summarize the target function and derivative variables.
             var logger = functionContextProvider.Compiler.TransformLogger;
             logger.BeginFunction(
-                name: newFd.name,
+                functionName: newFd.name,
                 contextName: newFd.contextName,
-                shortDescription: string.Format("Algorithmically differentiated function for `{0}`.",
+                description: string.Format("Algorithmically differentiated function for `{0}`.",
                                                 FormatMetaFunction(diffFunction,
                                                                    Compiler.Expressions.ExpressionTreeNodeUtils.MakeVariableRef(fd.name),
                                                                    derivVar,
                                                                    mulVar)),
-                llocName: fd.contextName + "::" + fd.name,
+                reference: fd.contextName + "::" + fd.name,
                 lineNumber: function.LineNumber);
 
             AutoDiffProvider.BeginLog(logger, "<init>");
@@ -298,10 +298,10 @@ namespace Quasar.CompMath
                 // CheckpointingCallback excludes the direct arguments of nested differentiation
                 // meta calls.
                 codeBlock.ApplyTransform(new SimpleAssignmentForm(CheckpointingCallback), cs);
-                codeBlock.ApplyTransform(new EliminateDeadBranches(), cs); // removes dead branches caused by check-point annotations.
+                codeBlock.ApplyTransform(new EliminateDeadBranches(null), cs); // removes dead branches caused by check-point annotations.
 
                 // transform higher dimensional operations to fixed-length vector form (enables autovectorization.)
-                codeBlock.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.RelaxedFillArrays, AutoVectorization.Modes.PartialFill), cs);
+                codeBlock.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.Any, AutoVectorization.Modes.DeclaredOnly, (l, f, a) => { }), cs);
 
                 // transform memory model of higher-level types from value semantics to a(n eliding) tape-drive like behavior:
                 // representes an optimized but otherwise behaviorally equivalent stack model.
@@ -369,11 +369,11 @@ namespace Quasar.CompMath
                     // convert row-wise writing back to Jacobian matrix into full-sized matrix accesses.
                     codeBlock.ApplyTransform(new ConvertMatrixSlicingToLoops{removeKernels = true, removeReductions = true, expandVecXLoops = false, atomizeFullRange = true}, cs);
                     codeBlock.ApplyTransform(new SimplifyBranchConditions(function.Body.First.TVS), cs);
-                    codeBlock.ApplyTransform(new EliminateDeadBranches(), cs);
+                    codeBlock.ApplyTransform(new EliminateDeadBranches(null), cs);
                 }
 
-                codeBlock.ApplyTransform(new EliminateDeadCode(), cs);
-                codeBlock.ApplyTransform(new EliminateDeadBranches(mergeNoOps: true), cs);
+                codeBlock.ApplyTransform(new EliminateDeadCode(null), cs);
+                codeBlock.ApplyTransform(new EliminateDeadBranches(null, eliminate_nops: true), cs);
                 codeBlock.ApplyTransform(new OptimizeForLoops(false, true, true), cs);
                 codeBlock.ApplyTransform(new LoopFission(true), cs);
 
@@ -439,7 +439,7 @@ namespace Quasar.CompMath
             // For untyped, cell-valued or object-typed nodes with a definition, the seed is built
             // as value * node. Other nodes get a seed array shaped like the node.
             if (node.TypeInfo.typeSpec == QValue.Types.QVT_VOID || IsCellValued(node.TypeInfo) ||
-                ((node.TypeInfo.typeSpec == QValue.Types.TypedNullReference ||
+                ((node.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT ||
                   node.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT) &&
                  node.TypeInfo.typedObjectDef != null)
             )

@@ -14,6 +14,9 @@ using Quasar.Compiler.CodeFactory.DataFlow;
 using Quasar.Compiler.CodeFactory.ControlFlow;
 using Quasar.Compiler.Interactivity;
 using ForLoop = Quasar.CompMath.ControlFlow_v1.ForLoop;
+using ControlStructure = Quasar.CompMath.ControlFlow_v1.ControlStructure;
+using ControlStructureTypes = Quasar.CompMath.ControlFlow_v1.ControlStructureTypes;
+using InstructionBlock = Quasar.CompMath.ControlFlow_v1.InstructionBlock;
 
 namespace Quasar.CompMath
 {
@@ -60,7 +63,7 @@ namespace Quasar.CompMath
                     // Every assignment to a problematic array must itself index with each iterator
                     // in its own position; a single write that fails this clears the result.
                     reversableDomains = problematicDomains.Aggregate(true, (p, n) =>
-                        p & cb.EnumAssignments().Where(m => m.GetVariableName() == n.GetVariableName()).All(x => DependsOnAllIterators(x.children[n.children.Length])));
+                        p & cb.EnumAssignments().Where(m => m.GetVariableName() == n.GetVariableName()).All(x => DependsOnAllIterators(x.children[n.children.Length], outerIterators)));
                 }
 
                 if (!reversableDomains)
@@ -268,7 +271,8 @@ namespace Quasar.CompMath
 
         /// <summary>
         /// Setting a non-null value pushes a provider and setting null pops one, so each set must
-        /// be paired with a later null set. With an empty stack the getter gives null.
+        /// be paired with a later null set. With an empty stack the getter gives null and a null
+        /// set does nothing (the backward sweep clears the provider on every exit path).
         /// </summary>
         internal DiffProviderDelegate DiffProvider
         {
@@ -280,7 +284,7 @@ namespace Quasar.CompMath
             {
                 if (value != null)
                     diffProviderStack.Push(value);
-                else
+                else if (diffProviderStack.Count > 0)
                     diffProviderStack.Pop();
             }
         }
@@ -308,7 +312,7 @@ namespace Quasar.CompMath
 
         static void BeginLog(ITransformLogger logger, string transformName)
         {
-            logger.BeginPass(transformName);
+            logger.BeginPass(transformName, string.Empty, PlatformTargets.Default);
         }
 
         /// <summary>
@@ -356,7 +360,7 @@ namespace Quasar.CompMath
                                                      matchResult.TVS,
                                                      matchResult.infoCallback,
                                                      matchResult.contextProvider,
-                                                     DiffOptions.Parse(matchResult.assignments.GetValueOrDefault("opt", null)));
+                                                     DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)));
 
             if (result != null)
             {
@@ -377,7 +381,7 @@ namespace Quasar.CompMath
                                                      matchResult.TVS,
                                                      matchResult.infoCallback,
                                                      matchResult.contextProvider,
-                                                     DiffOptions.Parse(matchResult.assignments.GetValueOrDefault("opt", null)));
+                                                     DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)));
 
             if (result != null)
             {

@@ -15,8 +15,6 @@ namespace Quasar.CompMath
     /// </summary>
     public partial class AutoDiffProvider
     {
-        internal DiffProviderDelegate DiffProvider { get; set; }
-
         /// <summary>
         /// Derives a given expression `op` towards a given variable expression `var`.
         /// </summary>
@@ -30,7 +28,7 @@ namespace Quasar.CompMath
         /// <returns>An expression `d`.</returns>
         public ExpressionTreeNode Diff(DiffFunction diffFunction, ExpressionTreeNode op, ExpressionTreeNode var, TruthValueSystem tvs, ReductionInfoCallback infoCallback, IContextProvider contextProvider, DiffOptions diffOptions)
         {
-            // Filled by IsConstantScalar through ref while the chain rule runs. The starting
+            // Filled by IsConstantScalar through out while the chain rule runs. The starting
             // values are never read as results.
             double zeroValue = 0, unitValue = 0;
             var result = default(ExpressionTreeNode);
@@ -96,8 +94,8 @@ namespace Quasar.CompMath
                         }
                     }
                     // A VARIABLE_REF with a null TypeInfo that the compiler cannot type reaches
-                    // this line with topType still null.
-                    if (topType.typeSpec == QValue.Types.QVT_VOID) {
+                    // this line with topType still null, and is reported like an untyped one.
+                    if (topType == null || topType.typeSpec == QValue.Types.QVT_VOID) {
                         throw new AutoDiffException("`$diff`: the type of `{0}` could not be derived from the context!", op);
                     }
 
@@ -214,7 +212,7 @@ namespace Quasar.CompMath
                             // For a scalar argument whose own derivative is exactly 0, this term
                             // is 0 whatever df/da is, so the code transformation is skipped. This
                             // saves work and avoids a failure on functions without a reduction.
-                            if (upper.IsConstantScalar(ref zeroValue) && zeroValue == 0) {
+                            if (upper.IsConstantScalar(out zeroValue) && zeroValue == 0) {
                                 derivatives[i] = upper;
                                 continue;
                             }
@@ -233,7 +231,7 @@ namespace Quasar.CompMath
                             // A scalar inner derivative of exactly 1 leaves df/da unchanged.
                             // Otherwise the inner derivative is transposed and multiplied on the
                             // left, giving d(arg)/dx^T * df/da.
-                            if (!subOp.IsConstantScalar(ref unitValue) || unitValue != 1.0) {
+                            if (!subOp.IsConstantScalar(out unitValue) || unitValue != 1.0) {
                                 subOp = Transpose(subOp);
                                 derivatives[i] = subOp.Multiply(derivatives[i], derivatives[i].TypeInfo);
                             }
@@ -268,10 +266,10 @@ namespace Quasar.CompMath
                     }
 
                     // The select lambda's first parameter is the element and the second is its
-                    // position, so `index` holds the derivative and `derivVal` the position; any
+                    // position, so `derivVal` holds the derivative and `index` the position; any
                     // parameter that depends on the target and whose derivative did not succeed
                     // sends the whole call to the default case.
-                    if (derivatives.Select((index, derivVal) => new { index, derivVal }).Any(d => dependsOnDerivVar[d.index] && !IsDerivationSuccessful(d.derivVal)))
+                    if (derivatives.Select((derivVal, index) => new { index, derivVal }).Any(d => dependsOnDerivVar[d.index] && !IsDerivationSuccessful(d.derivVal)))
                         goto default;
 
                     // Parameters skipped for not depending on the target leave null slots, and

@@ -348,7 +348,7 @@ namespace Quasar.CompMath
                 // Arguments of dynamic type block static differentiation. Call operands with
                 // static types are turned into type constraints so that the function can be
                 // specialised.
-                if (fd.inArgs.Union( fd.outArgs ).Any( p => p.type.typeSpec == QValue.Types.Dynamic ))
+                if (fd.inArgs.Union( fd.outArgs ).Any( p => p.type.typeSpec == QValue.Types.QVT_VOID ))
                 {
                     var constraints = new List<BooleanExpr>();
                     for (int i = 0; i < fd.inArgs.Length; ++i)
@@ -378,7 +378,7 @@ namespace Quasar.CompMath
 
                     // Output arguments count only when a multiplier is used. If any relevant
                     // argument is still dynamic, a warning is issued and null is returned.
-                    if (fd.inArgs.Concat( mulVar == null ? Enumerable.Empty<ArgumentDecl>() : fd.outArgs ).Any( p => p.type.typeSpec == QValue.Types.Dynamic ))
+                    if (fd.inArgs.Concat( mulVar == null ? Enumerable.Empty<ArgumentDecl>() : fd.outArgs ).Any( p => p.type.typeSpec == QValue.Types.QVT_VOID ))
                     {
                         fd.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor( fd, true );
                         if (infoCallback != null)
@@ -457,7 +457,7 @@ namespace Quasar.CompMath
                     var nodeArray = diffOptions.ToExpressionArray();
                     var derivNode = ExpressionTreeNodeUtils.MakeFunctionExpr(
                                         GetMetaFunctionName( diffFunction ), resultType,
-                                        (new ExpressionTreeNode[]{ expr.DeepCopy(), arg.DeepCopy() }).Concat( nodeArray ) );
+                                        (new ExpressionTreeNode[]{ expr.DeepCopy(), arg.DeepCopy() }).Concat( nodeArray ).ToArray() );
 
                     // Success needs both the optimizer to report progress and the result to no
                     // longer be an unreduced call of the same meta function.
@@ -501,7 +501,7 @@ namespace Quasar.CompMath
                 case SymbolTypes.ArrayIndexer:
                     var = HandleDiffWrtArrayIndexer( op, var, originalVar );
                     break;
-                case SymbolTypes.ArrayIndexer2:
+                case SymbolTypes.Array2ndLevelIndexer:
                     var = HandleDiffWrtArray2ndLevelIndexer( op, var, originalVar, contextProvider );
                     break;
                 case SymbolTypes.MemberReference:
@@ -510,7 +510,7 @@ namespace Quasar.CompMath
             }
 
             var nodeArray = diffOptions.ToExpressionArray();
-            var retExpr = ExpressionTreeNodeUtils.MakeFunctionExpr( "$diff", QTypeInfo.Unspecified, (new ExpressionTreeNode[]{ op, var }).Concat( nodeArray ) );
+            var retExpr = ExpressionTreeNodeUtils.MakeFunctionExpr( "$diff", QTypeInfo.Unspecified, (new ExpressionTreeNode[]{ op, var }).Concat( nodeArray ).ToArray() );
 
             if (!contextProvider.Compiler.ExpressionOptimizer.Process(retExpr, true, false, false, infoCallback, null, tvs, contextProvider))
                 retExpr = null;
@@ -569,7 +569,7 @@ namespace Quasar.CompMath
         {
             var expr = DiffMul( DiffFunction.DiffMul,
                                 matchResult.assignments["a"], matchResult.assignments["x"], matchResult.assignments["y"], matchResult.TVS,
-                                matchResult.infoCallback, matchResult.contextProvider, DiffOptions.Parse(matchResult.assignments.GetValueOrDefault("opt")) );
+                                matchResult.infoCallback, matchResult.contextProvider, DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)) );
             // Constant subexpressions are folded before the result is yielded, and only when
             // differentiation produced an expression.
             if (expr != null)
@@ -581,7 +581,7 @@ namespace Quasar.CompMath
         {
             var expr = DiffRMul( DiffFunction.DiffRMul,
                                  matchResult.assignments["a"], matchResult.assignments["x"], matchResult.assignments["y"], matchResult.TVS,
-                                 matchResult.infoCallback, matchResult.contextProvider, DiffOptions.Parse(matchResult.assignments.GetValueOrDefault("opt")) );
+                                 matchResult.infoCallback, matchResult.contextProvider, DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)) );
             if (expr != null)
                 CodeBlock.PrecalculateConstants( expr );
             return Yield( matchResult, expr );

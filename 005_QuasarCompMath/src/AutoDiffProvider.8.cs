@@ -20,7 +20,7 @@ namespace Quasar.CompMath
 	{
 		private bool DiffMulEval(MatchResult matchResult)
 		{
-			var diff = DiffMul(AutoDiffProvider.DiffFunction.DiffMulEval,
+			var diff = DiffMul(DiffFunction.DiffMulEval,
 				matchResult.assignments["a"], matchResult.assignments["x"], matchResult.assignments["y"],
 				matchResult.TVS,
 				matchResult.infoCallback, matchResult.contextProvider,
@@ -32,7 +32,7 @@ namespace Quasar.CompMath
 		}
 		private bool DiffRMulEval(MatchResult matchResult)
 		{
-			var diff = DiffRMul(AutoDiffProvider.DiffFunction.DiffRMulEval,
+			var diff = DiffRMul(DiffFunction.DiffRMulEval,
 				matchResult.assignments["a"], matchResult.assignments["x"], matchResult.assignments["y"],
 				matchResult.TVS,
 				matchResult.infoCallback, matchResult.contextProvider,
@@ -184,7 +184,7 @@ namespace Quasar.CompMath
 		{
 			// Constants and plain variables have a direct rule, so the meta-function round trip
 			// through the optimizer is skipped.
-			if (op.symbol.type == SymbolTypes.CharConstant || op.symbol.type == SymbolTypes.IntConstant || op.symbol.type == SymbolTypes.Variable)
+			if (op.symbol.type == SymbolTypes.String || op.symbol.type == SymbolTypes.Scalar || op.symbol.type == SymbolTypes.Variable)
 				return DiffMul(DiffFunction.DiffMul, op, var, mulVar, tvs, infoCallback, contextProvider, diffOptions);
 			
 			var dict = new Dictionary<string, ExpressionTreeNode>();
@@ -487,7 +487,7 @@ namespace Quasar.CompMath
 					compiler.ReductionCallback, func.Body.First.BasicBlock.TVS), data);
 				
 				cb.ApplyTransform(new FunctionInlining(funcName => FunctionProvider(contextProvider, funcName),
-					contextProvider.TypeResolver, contextProvider.TypeCache, false, false), data);
+					contextProvider.TypeResolver, contextProvider.TypeCache, false, false, new List<string>()), data);
 				cb.ApplyTransform(new SimpleAlgebraicSimplification(true), data);
 				
 				// convert MatVec codes to loops
@@ -508,8 +508,8 @@ namespace Quasar.CompMath
 					cb.ApplyTransform(new SimpleAlgebraicSimplification(true), data);
 					
 					if (data.GetResult("CMSLP"))
-						cb.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.NoVectorization,
-							AutoVectorization.Modes.IgnoreBankConflicts,
+						cb.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.None,
+							AutoVectorization.Modes.DeclaredOnly,
 							(l, f, a) => { }), data);
 					if (data.GetResult("AUTOVEC"))
 						cb.ApplyTransform(new EliminateDeadCode(null, false, EliminateDeadCode.Modes.Default), data);

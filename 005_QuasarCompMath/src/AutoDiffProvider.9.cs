@@ -292,7 +292,7 @@ namespace Quasar.CompMath
                                     deltas[i] = ExpressionTreeNodeUtils.MakeFunctionExpr(DeltaFunction, QTypeInfo.Scalar, expr.children[i].Subtract(var.children[i], null));
                                 }
 
-                                return deltas.Multiply(QTypeInfo.Scalar);
+                                return ExpressionTreeNodeUtils.Multiply(deltas, QTypeInfo.Scalar);
                             }
                         }
 
@@ -468,8 +468,8 @@ namespace Quasar.CompMath
                 case SymbolTypes.Variable:
                 case SymbolTypes.Struct:
                     return ExpressionTreeNodeUtils.MakeVariableRef(x.GetVariableName());
-                case SymbolTypes.CellIndexing:
-                case SymbolTypes.StructIndexing:
+                case SymbolTypes.Array2ndLevelIndexer:
+                case SymbolTypes.MemberReference:
                     // For cell and struct indexing, the base expression itself is returned rather
                     // than a new variable reference.
                     return x.children[0];
@@ -492,8 +492,8 @@ namespace Quasar.CompMath
                     // The variable reference takes its local type when a provider is given and
                     // knows the name; otherwise it is typed Unspecified.
                     return ExpressionTreeNodeUtils.MakeVariableRef(varName, contextProvider?.GetLocalVariableType(varName) ?? QTypeInfo.Unspecified);
-                case SymbolTypes.CellIndexing:
-                case SymbolTypes.StructIndexing:
+                case SymbolTypes.Array2ndLevelIndexer:
+                case SymbolTypes.MemberReference:
                     return x.children[0];
                 case SymbolTypes.ArrayIndexer:
                     return GetVariableName(GetArrayIndexerLeafNode(x), contextProvider);

@@ -9,7 +9,7 @@ using static Quasar.Compiler.InstructionNodes;
 using Quasar.Compiler.Logic;
 using Quasar.CompMath.ControlFlow_v1;
 using Quasar.Computations;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 
 namespace Quasar.CompMath
 {
@@ -170,7 +170,7 @@ namespace Quasar.CompMath
                                     tvs: matchResult.TVS,
                                     infoCallback: matchResult.infoCallback,
                                     contextProvider: matchResult.contextProvider,
-                                    diffOptions: DiffOptions.Parse(matchResult.assignments.GetValueOrDefault("opt")));
+                                    diffOptions: DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)));
             return Yield(matchResult, result);
         }
         

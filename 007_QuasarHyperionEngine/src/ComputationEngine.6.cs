@@ -482,7 +482,7 @@ namespace Quasar.HyperionEngine
                         }
                     }
 
-                    if ((kernelArgSpec.type.access_modifier & (AccessModifiers.hwtex_linear | AccessModifiers.hwtex_nearest | AccessModifiers.HwHint_Surface)) > 0)
+                    if ((kernelArgSpec.type.access_modifier & (AccessModifiers.hwtex_linear | AccessModifiers.hwtex_nearest | AccessModifiers.hwtex_any)) > 0)
                     {
                         if (val.type != QValue.Types.QVT_MATRIX)
                         {
@@ -573,7 +573,7 @@ namespace Quasar.HyperionEngine
                         case KTypeId.iscalar:
                             if (val.type == QValue.Types.QVT_SCALAR)
                             {
-                                if ((kernelArgSpec.type.flags & (TypeFlags.EmptyTypeMask)) == 0)
+                                if ((kernelArgSpec.type.flags & (QTypeInfo.Flags.Integer_PrecisionMask)) == 0)
                                 {
                                     // Integers that have no type flags are passed as Int32.
                                     // Flagged integer types are passed as their raw type from the
@@ -903,7 +903,7 @@ namespace Quasar.HyperionEngine
                                     {
                                         throw UnsupportedArgumentType(kernelArgSpec);
                                     }
-                                    if (!kernelArgSpec.type.IsPointer && (sIn.TypeInfo.GetTypedObjectInfo().flags & TypedObjectInfo.TypeFlags.Blittable) > 0)
+                                    if (!kernelArgSpec.type.IsPointer && (sIn.TypeInfo.GetTypedObjectInfo().flags & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) > 0)
                                     {
                                         throw new ArgumentException(string.Format("Argument '{0}': non-blittable type '{1}' must be passed by reference when calling a device function. " +
                                             "Consider changing the type to '^{1}'.",

@@ -194,7 +194,7 @@ namespace Quasar.HyperionEngine
                 QLambdaExpression oldLambda = lambda;
 
                 var indicesPinnable = Enumerable.Range(0, methodInfo.inArgs.Length).Where(index => methodInfo.inArgs[index].type.typeSpec == QValue.Types.QVT_MATRIX || methodInfo.inArgs[index].type.typeSpec == QValue.Types.QVT_COMPLEXMATRIX).ToArray();
-                var readWriteModes = indicesPinnable.Map(index => methodInfo.inArgs[index]).Map(arg => (ReadWriteModes)((((arg.type.access_modifier & Modifier.IN) != 0) ? ReadWriteModes.None : ReadWriteModes.Read) | (((arg.type.access_modifier & Modifier.OUT) != 0) ? ReadWriteModes.None : ReadWriteModes.Write)));
+                var readWriteModes = indicesPinnable.Map(index => methodInfo.inArgs[index]).Map(arg => (ReadWriteModes)((((arg.type.access_modifier & AccessModifiers.@out) != 0) ? ReadWriteModes.None : ReadWriteModes.Read) | (((arg.type.access_modifier & AccessModifiers.@const) != 0) ? ReadWriteModes.None : ReadWriteModes.Write)));
 
                 QLambdaDelegate lambdaDelegate = args =>
                     {
@@ -214,7 +214,7 @@ namespace Quasar.HyperionEngine
         }
         private bool RRE_OnFunctionReductionCallback(QFunctionKey function, QLambdaExpression lambda, QValue[] qv_args, BuiltinFunctionDescriptor anyBuiltinFunction)
         {
-            if ((lambda.functionDescriptor.flags & TypedMethodFlags.HasSideEffects) > 0) return false;
+            if ((lambda.functionDescriptor.builtinFunction?.type & BuiltInFunctionFlags.HasSideEffects) > 0) return false;
 
             if (anyBuiltinFunction != null)
             {

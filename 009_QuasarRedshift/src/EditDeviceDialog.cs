@@ -139,12 +139,12 @@ namespace Quasar.Redshift
 			// column numbers here must match them.
 			GtkWorkarounds.SetNodeViewStore (nodeView, typeof(SubDeviceNode));
 
-			if (Path.GetExtension(deviceName) == string.Empty) {
+			if (System.IO.Path.GetExtension(deviceName) == string.Empty) {
 				var mydir = RuntimeSystem.GetApplicationDir ();
-				var quasardir = Path.GetDirectoryName (GetType ().Assembly.Location);
+				var quasardir = System.IO.Path.GetDirectoryName (GetType ().Assembly.Location);
 				// When the application directory is null, the assembly's directory is used. For
 				// example, "gpu1" becomes "<dir>/gpu1.device.xml".
-				this.fileName = Path.Combine(mydir ?? quasardir, string.Format("{0}.device.xml", deviceName));
+				this.fileName = System.IO.Path.Combine(mydir ?? quasardir, string.Format("{0}.device.xml", deviceName));
 			} else {
 				this.fileName = deviceName;
 			}

@@ -79,7 +79,7 @@ namespace Quasar.Redshift
 			this.Title += string.Format(" - [{0}.q]", programStructure.Name);
 			
 			// The packaging description is read from the folder of this assembly.
-			string path = Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "Quasar.Packaging.xml");
+			string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetType().Assembly.Location), "Quasar.Packaging.xml");
 			
 			// This must run before the module imports are added, because loading replaces the
 			// groups list and would discard them.
@@ -92,11 +92,11 @@ namespace Quasar.Redshift
 			
 			foreach (var fileName in uniqueModuleImports) {
 				groups.Add(new Group() {
-					files = new List<string>() { Path.GetFileName(fileName) },
-					path = Path.GetDirectoryName(fileName),
-					name = Path.GetFileName(fileName),
-					isSourceFile = Path.GetExtension(fileName) == ".q" || Path.GetExtension(fileName) == ".cpp"
-						|| Path.GetExtension(fileName) == ".cu",
+					files = new List<string>() { System.IO.Path.GetFileName(fileName) },
+					path = System.IO.Path.GetDirectoryName(fileName),
+					name = System.IO.Path.GetFileName(fileName),
+					isSourceFile = System.IO.Path.GetExtension(fileName) == ".q" || System.IO.Path.GetExtension(fileName) == ".cpp"
+						|| System.IO.Path.GetExtension(fileName) == ".cu",
 					architectures = architectures,
 					platforms = platforms,
 				});
@@ -271,14 +271,14 @@ namespace Quasar.Redshift
 			Gtk.CellRendererText nameRenderer = new Gtk.CellRendererText();
 			col.PackStart(nameRenderer, true);
 			
-			col.SetCellDataFunc(nameRenderer, (column, cell, model, iter) => {
+			col.SetCellDataFunc(nameRenderer, (TreeCellDataFunc)((column, cell, model, iter) => {
 				// The name is grayed whenever the shared toggle renderer is insensitive, so the
 				// text follows the mode switches made in the radio handlers.
 				bool sensitive = toggleRenderer.Sensitive;
 				string text = model.GetValue(iter, 1).ToString();
 				
 				nameRenderer.Markup = string.Format(sensitive ? "{0}" : "<span color=\"gray\">{0}</span>", text);
-			});
+			}));
 			
 			col.AddAttribute(nameRenderer, "text", 1);
 	
@@ -367,7 +367,7 @@ namespace Quasar.Redshift
 			
 			nvGroups.QueueDraw();
 			
-			lblTotalSize.Text = string.Format(Catalog.GetString("Total uncompressed size: {0}."), GUI.Misc.FormatBytes(totalSize));
+			lblTotalSize.Text = string.Format(Catalog.GetString("Total uncompressed size: {0}."), Quasar.Runtime.GUI.Misc.FormatBytes(totalSize));
 		}
 		
 		private IEnumerable<FileData> EnumerateFiles(Group group)
@@ -375,26 +375,26 @@ namespace Quasar.Redshift
 			foreach (var file in group.files)
 			{
 				string fileName = file;
-				if (!Path.IsPathRooted(fileName))
+				if (!System.IO.Path.IsPathRooted(fileName))
 				{
 					var rootPath = ExpandPath(this.rootPath, group.path);
-					fileName = Path.Combine(rootPath, fileName);
+					fileName = System.IO.Path.Combine(rootPath, fileName);
 				}
 				
 				// A path still relative after the root path is applied is resolved against the
 				// folder of this assembly.
-				if (!Path.IsPathRooted(fileName))
-					fileName = Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), fileName);
+				if (!System.IO.Path.IsPathRooted(fileName))
+					fileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetType().Assembly.Location), fileName);
 				
 				string dstFile;
 				// Source files are flattened into "src", e.g. "lib/foo.q" becomes "src/foo.q";
 				// other files keep their group-relative path.
 				if (group.isSourceFile)
-					dstFile = Path.Combine("src", Path.GetFileName(file));
+					dstFile = System.IO.Path.Combine("src", System.IO.Path.GetFileName(file));
 				else if (group.path == null)
 					dstFile = file;
 				else
-					dstFile = Path.Combine(ExpandPath(".", group.path), file);
+					dstFile = System.IO.Path.Combine(ExpandPath(".", group.path), file);
 				
 				// A leading "./" left by expanding against "." is removed, so "./bin/x" is stored
 				// as "bin/x".
@@ -402,8 +402,8 @@ namespace Quasar.Redshift
 					dstFile = dstFile.Substring(2);
 				// A rooted destination would put an absolute path into the archive, so only the
 				// file name is kept.
-				if (Path.IsPathRooted(dstFile))
-					dstFile = Path.GetFileName(dstFile);
+				if (System.IO.Path.IsPathRooted(dstFile))
+					dstFile = System.IO.Path.GetFileName(dstFile);
 				
 				yield return new FileData() { srcFile = fileName, dstFile = dstFile };
 			}
@@ -570,7 +570,7 @@ namespace Quasar.Redshift
 					strBuilder.Append(opt);
 					strBuilder.Append(path.Substring(m.Index + m.Length));
 					
-					result = Path.Combine(basePath, strBuilder.ToString());
+					result = System.IO.Path.Combine(basePath, strBuilder.ToString());
 					
 					if (Directory.Exists(result)) {
 						return result;
@@ -617,7 +617,7 @@ namespace Quasar.Redshift
 			try {
 				// The extension is forced, so "out.tar" is written as "out.zip" and "out" as
 				// "out.zip".
-				string zipFileName = Path.ChangeExtension(fileChooser.Filename, ".zip");
+				string zipFileName = System.IO.Path.ChangeExtension(fileChooser.Filename, ".zip");
 				
 				var buffer = new byte[128 * 1024];
 				long sizeDone = 0;
@@ -638,7 +638,7 @@ namespace Quasar.Redshift
 						
 						if (rbBinaries.Active || rbSourceAndBinaries.Active) {
 							bool makelib = rbMakeLib.Active;
-							string exePath = ((CompiledProgram)programStructure.CompiledProgram).GetFileName (makelib ? CompiledProgram.FileTypes.LINUX_LIB : CompiledProgram.FileTypes.LINUX_EXE);
+							string exePath = ((CompiledProgram)programStructure.CompiledProgram).GetFileName (makelib ? CompiledProgram.FileTypes.DynamicLinkLibrary : CompiledProgram.FileTypes.Executable);
 							// A rebuild happens only when the output file is missing or older than
 							// the program's source file.
 							if (!File.Exists (exePath) || File.GetLastWriteTimeUtc (exePath) < File.GetLastWriteTimeUtc (programStructure.CompiledProgram.source_filename)) {
@@ -653,7 +653,7 @@ namespace Quasar.Redshift
 									debugger.SendCmd (string.Format ("buildqlib {0}", programStructure.CompiledProgram.source_filename), null, false);
 								}
 							}
-							AddFileToZip (zipOutputStream, new FileData () { srcFile = exePath, dstFile = Path.GetFileName (exePath) }, ref sizeDone, buffer, totalSize);
+							AddFileToZip (zipOutputStream, new FileData () { srcFile = exePath, dstFile = System.IO.Path.GetFileName (exePath) }, ref sizeDone, buffer, totalSize);
 							// The executable was not part of the size computed by UpdatePackages,
 							// so its bytes are added to the progress denominator.
 							totalSize += sizeDone;

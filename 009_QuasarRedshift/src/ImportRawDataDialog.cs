@@ -257,17 +257,17 @@ namespace Quasar.Redshift
 
             switch (cengine.TypeEnvironment.ScalarType)
             {
-                case ScalarTypes.Float32:
+                case ScalarTypes.Single:
                     converted = GenericTypes.Cast(vals, typeof(float));
                     break;
-                case ScalarTypes.Float64:
+                case ScalarTypes.Double:
                     converted = vals;
                     break;
                 default:
                     throw new NotSupportedException();
             }
 
-            return (QValue)cengine.MatrixFactory.New(AllocationFlags.Default, converted, new int[] {
+            return (QValue)cengine.MatrixFactory.New(AllocationFlags.None, converted, new int[] {
                 1,
                 vals.Length,
             });
@@ -350,18 +350,18 @@ namespace Quasar.Redshift
                         tmp = vec(1.0, settings.imageHeight, settings.imageWidth * numPixels);
                         // The column indices run from 0 to width*channels-1, one per column. For
                         // example, a width of 4 in RGB gives 0..11 (12 points).
-                        vecX = (QValue)factory.Linspace(AllocationFlags.Default, cengine.FltType, 
+                        vecX = (QValue)factory.Linspace(AllocationFlags.None, cengine.FltType, 
                                                         0, settings.imageWidth * numPixels - 1, settings.imageWidth * numPixels);
                         // The row indices run from 0 to height-1, one per row of a slice.
                         vecY =
                                 (QValue)
-                                factory.Linspace(AllocationFlags.Default, cengine.FltType, 0, settings.imageHeight - 1,
+                                factory.Linspace(AllocationFlags.None, cengine.FltType, 0, settings.imageHeight - 1,
                                                  settings.imageHeight);
 
                         // The result is numSlices × height × width*channels. Channels are
                         // interleaved along the last dimension instead of having a dimension of
                         // their own.
-                        res = (QValue)factory.Alloc(AllocationFlags.Default, cengine.FltType,
+                        res = (QValue)factory.Alloc(AllocationFlags.None, cengine.FltType,
                                                     settings.numSlices, settings.imageHeight,
                                                     settings.imageWidth*numPixels);
                         // This scalar holds the current slice index. It is allocated once and its
@@ -385,7 +385,7 @@ namespace Quasar.Redshift
                             tmp2 = CoreLibrary.fread(fileHandle, tmp, (QValue)settings.dataType);
 
                             // Copy data to result matrix
-                            cengine.ArraySetSliceAt(res, new[] { m, vecY, vecX }, tmp2);
+                            cengine.ArraySetSliceAt(res, new[] { m, vecY, vecX }, tmp2, BoundaryAccessMode.Default);
 
                             // Move to next image
                             if (n + 1 < settings.numSlices)
@@ -409,7 +409,7 @@ namespace Quasar.Redshift
                     for (int n = 0; n < settings.numSlices; n++)
                     {
                         tmp2 = CoreLibrary.fread(fileHandle, tmp, (QValue)settings.dataType);
-                        cengine.ArraySetAt(res, new[] { n }, tmp2);
+                        cengine.ArraySetAt(res, new[] { n }, tmp2, BoundaryAccessMode.Default);
                         CoreLibrary.Release(tmp2);
 
                         // Move to next image

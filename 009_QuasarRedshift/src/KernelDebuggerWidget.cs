@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gtk;
-using Quasar.Interpreter.ParallelDoInterpreter;
+using static Quasar.Interpreter.ParallelDoInterpreter;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
 

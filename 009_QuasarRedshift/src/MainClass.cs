@@ -32,6 +32,12 @@ namespace Quasar.Redshift
 			splash.Show();
 
 			var mainWindow = new MainWindow(status => splash.StatusText = status);
+			// The menus and the toolbar hold items that are added without being shown (separators,
+			// the device and precision selectors); a menu bar hidden for the Mac global menu stays
+			// hidden.
+			if (mainWindow.MainMenu.Visible)
+				mainWindow.MainMenu.ShowAll();
+			mainWindow.MainToolbar.ShowAll();
 			mainWindow.Window.Show();
 			splash.HideDelayed(1000);
 

@@ -11,7 +11,7 @@ using Quasar.Redshift.GUI;
 using Quasar.Redshift.GUI.Managers;
 using Quasar.Remoting;
 using Quasar.Runtime.Python;
-using ConfigurationSystem;
+using static Quasar.ConfigurationSystem;
 
 namespace Quasar.Redshift
 {
@@ -344,7 +344,7 @@ namespace Quasar.Redshift
 			// Python environment page
 
 			PythonEnvironments available = new PythonEnvironments ();
-			SettingsValue configuredEnv = RuntimeSystem.Runtime ["RUNTIME_PYTHON_ENV"];
+			SettingsValue configuredEnv = ConfigurationSystem.Runtime ["RUNTIME_PYTHON_ENV"];
 			available.AutoDetect ();
 			// On Windows, item 0 is the "(Current environment settings)" placeholder. Detected
 			// environments start at index 1, which is why i is incremented before the name
@@ -372,7 +372,7 @@ namespace Quasar.Redshift
 
 
 			// Remote connections page
-			SettingsGroup cfgCompiler = RuntimeSystem.Compiler;
+			SettingsGroup cfgCompiler = ConfigurationSystem.Compiler;
 			this.txtServerPort.Text = cfgCompiler["SERVER_PORT"].ToString();
 			this.txtServerDebuggingPort.Text = cfgCompiler["SERVER_DEBUGGING_PORT"].ToString();
 			// The filter mode is stored as text. The comparison ignores case and accepts only
@@ -634,12 +634,12 @@ namespace Quasar.Redshift
 			settings.Save ();
 
 			// Python environment
-			var runtime = RuntimeSystem.Runtime;
+			var runtime = ConfigurationSystem.Runtime;
 			runtime ["RUNTIME_PYTHON_ENV"] = cmbPythonEnvironment.ActiveText;
 			runtime.Save ();
 
 			// message filters
-			var compiler = RuntimeSystem.Compiler;
+			var compiler = ConfigurationSystem.Compiler;
 			var treeStore = (TreeStore) tvMessageFilters.Model;
 			compiler["COMPILER_DISABLED_WARNINGS"]				= EncodeDisabledMessageSettings<WarningTypes>(CreateBitArray<WarningTypes>(treeStore));
 			compiler["COMPILER_DISABLED_PERFORMANCEHINTS"]		= EncodeDisabledMessageSettings<PerformanceHints>(CreateBitArray<PerformanceHints>(treeStore));
@@ -683,7 +683,7 @@ namespace Quasar.Redshift
 		/// </summary>
 		public void Cancel ()
 		{
-			RuntimeSystem.Redshift.Restore (backup);
+			ConfigurationSystem.Redshift.Restore (backup);
 			RedshiftCore.Workspace.ColorThemeName = originalColorThemeName;
 			Gtk.Settings.Default.ThemeName = originalGtkThemeName;
 			RedshiftCore.Workspace.RaiseOnConfigurationChanged();

@@ -8,9 +8,7 @@ using Mono.Unix;
 
 using Quasar.Redshift;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.Core.Projects;
 using Quasar.Redshift.GUI;
-using Quasar.Redshift.GUI.TextEditor;
 using GWidget = Gtk.Widget;
 
 namespace Quasar.Redshift
@@ -55,7 +53,7 @@ namespace Quasar.Redshift
 			icons.AddDefault ();
 
 			// Setup the tree view
-			var col = tvContent.NewColumn ("Name", 320);
+			var col = GtkExtensions.NewColumn ("Name", 320);
 			var renderer = new CellRendererPixbuf ();
 			col.PackStart (renderer, false);
 			col.AddAttribute (renderer, "stock-id", 0);
@@ -82,7 +80,7 @@ namespace Quasar.Redshift
 					txtRenderer.Markup = t.text;
 			});
 				
-			var desc = tvContent.NewColumn ("Description", 200);
+			var desc = GtkExtensions.NewColumn ("Description", 200);
 			text = new CellRendererText ();
 			text.Ellipsize = Pango.EllipsizeMode.End;
 			desc.PackStart (text, true);
@@ -291,7 +289,7 @@ namespace Quasar.Redshift
 						// matches the file on disk regardless of case, for example "Guide.PDF"
 						// against "guide.pdf".
 						string[] docFiles = Directory.GetFiles (docLib, "*.pdf")
-							.Select (f => Path.GetFileName (f).ToLower ())
+							.Select (f => System.IO.Path.GetFileName (f).ToLower ())
 							.ToArray ();
 						foreach (System.Xml.XmlElement node in nodes.OfType<System.Xml.XmlElement> ()) {
 							string file = node.GetAttribute ("name");
@@ -304,7 +302,7 @@ namespace Quasar.Redshift
 								// Rows are built only for manuals listed in the XML that also
 								// exist on disk; the XmlElement passed after the node goes into a
 								// column the store does not declare.
-								items.AppendValues (new MyTreeNode (stockIcon, title, Path.Combine (docLib, file), desc),
+								items.AppendValues (new MyTreeNode (stockIcon, title, System.IO.Path.Combine (docLib, file), desc),
 									node);
 							}
 						}
@@ -328,11 +326,11 @@ namespace Quasar.Redshift
 			foreach (string childSubDir in Directory.GetDirectories (samplesPath)) {
 				// Find readme descriptor.
 				string desc = null;
-				var readmeFile = Path.Combine (childSubDir, "readme.txt");
+				var readmeFile = System.IO.Path.Combine (childSubDir, "readme.txt");
 				if (System.IO.File.Exists (readmeFile))
 					desc = System.IO.File.ReadAllText (readmeFile).TrimEnd ('\n', '\r');
 
-				var node = new MyTreeNode (Gtk.Stock.Directory, Path.GetFileName (childSubDir), childSubDir, desc);
+				var node = new MyTreeNode (Gtk.Stock.Directory, System.IO.Path.GetFileName (childSubDir), childSubDir, desc);
 				TreeIter elm;
 				if (parent.HasValue)
 					elm = items.AppendValues (parent.Value, node);
@@ -351,7 +349,7 @@ namespace Quasar.Redshift
 				if (stockID.Length == 0)
 					continue;
 
-				var node = new MyTreeNode (stockID, Path.GetFileName (sourceFile), sourceFile, new Lazy<string> (GetDescriptionForFile (sourceFile)));
+				var node = new MyTreeNode (stockID, System.IO.Path.GetFileName (sourceFile), sourceFile, new Lazy<string> (GetDescriptionForFile (sourceFile)));
 				if (parent != null) {
 					items.AppendValues (parent.Value, node);
 				} else {
@@ -430,8 +428,8 @@ namespace Quasar.Redshift
 					string[] files = Directory.GetFiles (temlpatedir);
 					foreach (string file in files) {
 						// Search the xml.
-						var node = xdoc.SelectNodes ("/doc/file").OfType<System.Xml.XmlElement> ().FirstOrDefault (n => n.GetAttribute ("name") == Path.GetFileName (file));
-						string displayName = Path.GetFileNameWithoutExtension (file);
+						var node = xdoc.SelectNodes ("/doc/file").OfType<System.Xml.XmlElement> ().FirstOrDefault (n => n.GetAttribute ("name") == System.IO.Path.GetFileName (file));
+						string displayName = System.IO.Path.GetFileNameWithoutExtension (file);
 						string displayDescription = string.Empty;
 						if (node != null) {
 							displayName = node.GetAttribute ("display");

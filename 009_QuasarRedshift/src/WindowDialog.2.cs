@@ -19,7 +19,7 @@ namespace Quasar.Redshift
 			countColumn.PackStart (renderer, true);
 			// The markup is worked out on every redraw, so a QueueDraw is enough to move the bold
 			// mark to a new active document.
-			countColumn.SetCellDataFunc (renderer, (column, cell, model, iter) => { 
+			countColumn.SetCellDataFunc (renderer, (TreeCellDataFunc)((column, cell, model, iter) => { 
 			{
 				var treePath = model.GetPath (iter);
 				var node = (WindowNode)lvWindows.NodeStore.GetNode (treePath);
@@ -30,7 +30,7 @@ namespace Quasar.Redshift
 				var markup = ((object)RedshiftCore.Workspace.ActiveDocument == (object)doc) ? "<b>{0}. {1}</b>" : "{0}. {1}";
 				// Doc.Index is shown one-based, so a document at index 0 appears as "1. name".
 				rt.Markup = string.Format(markup, doc.Index + 1, doc.Filetitle); 
-			}});
+			}}));
 			this.lvWindows.AppendColumn(countColumn);
 
 			this.FillListbox ();

@@ -45,7 +45,11 @@ namespace Quasar
         RMF_NONE = 0,
         RMF_LZMA_COMPRESSION = 1,
         RMF_LOAD_CPUMODULE = 2,
-        RMF_LOAD_CUDAMODULE = 4
+        RMF_LOAD_CUDAMODULE = 4,
+        /// <summary>
+        /// The module must be loaded from its precompiled binary; a missing binary is an error.
+        /// </summary>
+        RequireBinaryPrecompiled = 8
     }
 
     /// <summary>

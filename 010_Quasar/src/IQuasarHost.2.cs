@@ -26,7 +26,17 @@ namespace Quasar
         /// <summary>
         /// Reserved for OpenCL module
         /// </summary>
-		OpenCL
+		OpenCL,
+
+        /// <summary>
+        /// Shared-memory multiprocessor (SMP) device; Redshift leaves it out of its device menu
+        /// </summary>
+		SMP,
+
+        /// <summary>
+        /// Generic module that is not bound to a device; not offered as a device in device configurations
+        /// </summary>
+		Generic
 	}
 
     /// <summary>

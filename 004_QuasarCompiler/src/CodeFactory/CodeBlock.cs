@@ -1660,15 +1660,15 @@ namespace Quasar.Compiler.CodeFactory
         {
             var newArgs = new List<ArgumentDecl>();
             if ((flags & AddSpecialArgsFlags.Pos) > 0)
-                newArgs.Add(new ArgumentDecl("pos", TypeUtils.VectorType(nDims, AccessModifiers.Value, true)));
+                newArgs.Add(new ArgumentDecl("pos", TypeUtils.VectorType(nDims, AccessModifiers.local, true)));
             if ((flags & AddSpecialArgsFlags.BlkPos) > 0)
-                newArgs.Add(new ArgumentDecl("blkpos", TypeUtils.VectorType(nDims, AccessModifiers.Value, true)));
+                newArgs.Add(new ArgumentDecl("blkpos", TypeUtils.VectorType(nDims, AccessModifiers.local, true)));
             if ((flags & AddSpecialArgsFlags.BlkDim) > 0)
-                newArgs.Add(new ArgumentDecl("blkdim", TypeUtils.VectorType(nDims, AccessModifiers.Value, true)));
+                newArgs.Add(new ArgumentDecl("blkdim", TypeUtils.VectorType(nDims, AccessModifiers.local, true)));
             if ((flags & AddSpecialArgsFlags.BlkIdx) > 0)
-                newArgs.Add(new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.Value, true)));
+                newArgs.Add(new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.local, true)));
             if ((flags & AddSpecialArgsFlags.BlkCnt) > 0)
-                newArgs.Add(new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.Value, true)));
+                newArgs.Add(new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.local, true)));
             // Existing arguments with the same special names are dropped first so they are not
             // declared twice.
             return ModifyFunctionArgs(node, arg =>

@@ -285,8 +285,8 @@ namespace Quasar.Compiler.Expressions {
             string varName = node.GetVariableName();
             // Only nodes carrying one of the reference access modifiers become declarations. All
             // others stay references and keep their type info.
-            if ((ti.access_modifier & (AccessModifiers.REF | AccessModifiers.REFN |
-                                       AccessModifiers.REFN_STRICT | AccessModifiers.REF_MUST_ALLOC)) == 0)
+            if ((ti.access_modifier & (AccessModifiers.@ref | AccessModifiers.@ref |
+                                       AccessModifiers.@ref | AccessModifiers.@ref)) == 0)
                 return MakeVariableRef(varName, ti);
             return MakeVariableDecl(varName, ti);
         }

@@ -225,11 +225,8 @@ namespace Quasar.Compiler.Formatters
 				{
 					case SymbolTypes.Function:
 					case SymbolTypes.Operator:
-					case SymbolTypes.CONSTRUCTOR:
-					case SymbolTypes.PCONSTRUCTOR:
-					case SymbolTypes.ArrayIndexer:
-					case SymbolTypes.STATIC_INDEXER:
 					case SymbolTypes.CellArrayConstructor:
+					case SymbolTypes.ArrayIndexer:
 						if (symbol.value != null)
 							WriteKey("ref", symbol.value.ToString());
 						// argc is always written. ref is written only when the symbol carries a

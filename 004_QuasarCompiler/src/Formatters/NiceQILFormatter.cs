@@ -693,7 +693,7 @@ namespace Quasar.Compiler.Formatters
 					FormatType(instructions, ref index, indent);
 					break;
 
-				case KeywordTypes.NAMESPACE:
+				case KeywordTypes.KW_USING:
 				case KeywordTypes.CONSTR:
 				case KeywordTypes.DELEGATE:
 				case KeywordTypes.KW_IMPORT:
@@ -705,7 +705,7 @@ namespace Quasar.Compiler.Formatters
 					index = index + 1;
 					break;
 
-				case KeywordTypes.FUNC:
+				case KeywordTypes.KW_FUNCTION:
 					{
 						PostFixExpression closureExpression = ((PostFixExpression)instructions[index].data);
 						if (closureExpression != null && closureExpression.symbols.Length > 0)
@@ -789,9 +789,7 @@ namespace Quasar.Compiler.Formatters
 					FormatMacro(instructions, ref index, indent);
 					break;
 
-				case KeywordTypes.CONSTDECL:
-				case KeywordTypes.LOCALDECL:
-				case KeywordTypes.GLOBALDECL:
+				case KeywordTypes.KW_DEF:
 					Indent(indent);
 					Write(ExpressionCompiler.keywordList[(uint)keywordType]);
 					Write(" ");
@@ -801,7 +799,7 @@ namespace Quasar.Compiler.Formatters
 					break;
 
 				case KeywordTypes.KW_BREAK:
-				case KeywordTypes.SLBREAK:
+				case KeywordTypes.KW_CONTINUE:
 					break;
 
 				default:

@@ -84,7 +84,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             // Generic functions are skipped as a whole. Their types are resolved only once they
             // are specialized, so the checks below could not decide on them.
-            if (Utils.HaveFlag(ftd.FunctionDescriptor.flags, FunctionFlags.GenericFunction))
+            if (ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.GenericFunction))
             {
                 ftd.log.Log("Loop parallelization skipped for generic function.");
                 return false;
@@ -542,7 +542,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
 	        // Specialization is possible when the function allows it and either already has type
 	        // parameters or has a dynamically typed input argument that reaches the loop.
-	        return !ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.SpecializationNotPossible) && (ftd.FunctionDescriptor.typeArgs.Length > 0 ||
+	        return !ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.NotSpecializable) && (ftd.FunctionDescriptor.typeArgs.Length > 0 ||
 		        ftd.FunctionDescriptor.inArgs != null && ftd.FunctionDescriptor.outArgs != null &&
                         ftd.FunctionDescriptor.inArgs.Any(arg => arg.type.IsDynamic && activeVariables.Contains(ExpressionTreeNodeUtils.MakeVariableRef(arg.name))));
         }
@@ -2290,7 +2290,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     contextName = ftd.function != null ? Compiler.BuildContextName(ftd.function.descriptor.contextName, ftd.function.descriptor.name) : String.Empty, 
                     functionType = FunctionTypes.KernelFunction,
                     declaring_module = ftd.moduleName,
-                    flags = FunctionFlags.Device,
+                    flags = FunctionFlags.None,
                     inArgs = new ArgumentDecl[input_argument_names.Count+1],
                     outArgs = new ArgumentDecl[output_argument_names.Count],
                     typeArgs = new TypeParameter[0],
@@ -2437,7 +2437,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
 		        {
                     InstructionNode next;
-                    var continuePoint = new InstructionNodes.Keyword(line_number, KeywordTypes.Label);
+                    var continuePoint = new InstructionNodes.Keyword(line_number, KeywordTypes.KW_NOP);
 		            // Moves the body instructions out of the parent list and into the kernel, one
 		            // by one, up to match.end.
 		            for (var tmp = match.body; !ReferenceEquals(tmp, match.end) && tmp != null; tmp = next)

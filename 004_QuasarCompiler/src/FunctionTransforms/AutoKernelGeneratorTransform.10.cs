@@ -304,7 +304,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 bld.vectorCtor(1, TypeUtils.VectorType(1, false));
                 bld.constant(512);                                  // threads
                 bld.vectorCtor(1, TypeUtils.VectorType(1, false));
-                bld.vectorCtor(2, new QTypeInfo(QValue.Types.QVT_MATRIX, 1, QTypeInfo.Flags.None, 2) { sizeFlags = QTypeInfo.SizeFlags.DimCountMask });
+                bld.vectorCtor(2, new QTypeInfo(QValue.Types.QVT_MATRIX, 1, QTypeInfo.Flags.None, 2) { sizeFlags = QTypeInfo.SizeFlags.NonSingletonDim1_2 });
 
                 if (HasOutputVariablePassedAsArgument)
                     bld.variableRef(OUTPUT_ARG_NAME);

@@ -408,7 +408,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             if (typeInfo is ConstrainedMatrixTypeInfo)
             {
-                return typeInfo.GetWidenedType(QTypeInfo.WideningModes.AllConstants);
+                return typeInfo.GetWidenedType(QTypeInfo.WideningModes.Full);
             }
             else
             {
@@ -443,7 +443,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (n.symbol.type == SymbolTypes.Function)
             {
                 BuiltinFunctionDescriptor desc = callback.LookupBuiltinFunction(n.GetVariableName(), n.children.Length);
-                if (desc != null && !desc.type.HasFlag(BuiltInFunctionFlags.NoSideEffects))
+                if (desc != null && desc.type.HasFlag(BuiltInFunctionFlags.HasSideEffects))
                 {
                     return false;
                 }

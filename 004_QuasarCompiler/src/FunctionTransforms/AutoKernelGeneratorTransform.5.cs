@@ -200,7 +200,7 @@ namespace Quasar.Compiler.FunctionTransforms {
             protected QTypeInfo AutoMakeReturnTypeSizeFree(QTypeInfo typeInfo) {
                 if(typeInfo.HasSizeData) {
                     if(match.variables.Values.All(arg => !(arg.HasSizeData))) {
-                        return typeInfo.GetWidenedType(QTypeInfo.WideningModes.Actual);
+                        return typeInfo.GetWidenedType(QTypeInfo.WideningModes.Full);
                     }
                 }
                 return typeInfo;
@@ -214,7 +214,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                     declaring_module = compiler.Program.module_name,
                     contextName = contextName,
                     functionType = isHostFunction ? FunctionTypes.HostFunction : FunctionTypes.DeviceFunction,
-                    flags = (isHostFunction ? FunctionFlags.None : FunctionFlags.ExposeAsKernel) | FunctionFlags.AutoKernel,
+                    flags = (isHostFunction ? FunctionFlags.None : FunctionFlags.KernelWrapper) | FunctionFlags.None,
 
                     inArgs = variableNamesCache.Map(argName => CreateArgumentDecl(argName, match.variables[argName])),
                     outArgs = has_output || has_kernel_retval ? new[] { CreateArgumentDecl(OUTPUT_ARG_NAME, (IsFixedSizedArraySlicer(match) || variableNamesCache.Length==0) ? match.TypeInfo : AutoMakeReturnTypeSizeFree(match.TypeInfo)) } : new ArgumentDecl[0],
@@ -237,7 +237,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                     name = "_autokernel",
                     functionType = FunctionTypes.KernelFunction,
                     declaring_module = compiler.Program.module_name,
-                    flags = FunctionFlags.None | FunctionFlags.Kernel,
+                    flags = FunctionFlags.None | FunctionFlags.None,
                     typeArgs = new TypeParameter[] { },
                     contextName = Compiler.BuildContextName(hostFuncDef.descriptor.contextName, hostFuncDef.Name),
                     closureVars = compiler.GenerateClosureVarDescriptor()

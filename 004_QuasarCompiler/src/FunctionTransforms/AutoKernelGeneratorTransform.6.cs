@@ -6,7 +6,7 @@ using System.Text;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory;
 using Quasar.TypeSystem;
-using static Quasar.Computations.CoreUtils;
+using CoreUtils = Quasar.Computations.CoreUtils;
 
 namespace Quasar.Compiler.FunctionTransforms
 {

@@ -56,7 +56,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             // Host-only and host-executable functions are never rewritten; the pass reports no
             // change for them.
-            if (ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.HostOnly) || ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.ExecutableOnHost))
+            if (ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.RunOnHost) || ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.RunOnHost))
                 return false; // don't apply to methods only called at the host
 
             // Kernel and device functions are processed only when dynamic kernel memory is

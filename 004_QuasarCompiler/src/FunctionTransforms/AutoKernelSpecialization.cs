@@ -52,7 +52,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 FunctionDescriptor kfd;
                 if (GetKernelFunction(ftd.compiler, call.Expr, out kfd)
-                    && !kfd.flags.HasFlag(FunctionFlags.SpecializationsNotAllowed))
+                    && !kfd.flags.HasFlag(FunctionFlags.NotSpecializable))
                 {
                     var invocationArgs = call.Expr.children;
                     var kernelFunction = kfd;
@@ -137,7 +137,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             // kernel's declaration. Range-check and first-element modifiers are
                             // inherited only when the passed value does not set them itself.
                             specTypeInfo = Utils_II.AddAccessModifier(specTypeInfo,
-                                argType.access_modifier & (AccessModifiers.BOUND_CONTROL | AccessModifiers.@checked) //preserve these traits
+                                argType.access_modifier & (AccessModifiers.access_flags | AccessModifiers.@checked) //preserve these traits
                                 );
                             if ((specTypeInfo.access_modifier & (AccessModifiers.@checked)) == 0) //preserve range check modifier, if not specified in argument
                             {

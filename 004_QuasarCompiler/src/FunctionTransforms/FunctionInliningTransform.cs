@@ -68,7 +68,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         // Only pure closures of plain functions or subfunctions qualify for
                         // automatic inlining, and only when the heuristics below accept the body.
-                        if (ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.PureClosure) &&
+                        if (ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.Lambda) &&
                             CheckAutoInliningHeuristics(ftd.codeBlock, ftd.function, ftd.compiler))
                         {
                             ftd.FunctionDescriptor.flags |= FunctionFlags.AutoInline;

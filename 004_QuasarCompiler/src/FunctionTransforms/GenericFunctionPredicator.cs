@@ -38,7 +38,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 fd.functionType == FunctionTypes.HostFunction)
             {
                 // Check type unknowns, and therefore whether we need to run this as a generic function!
-                if (EnumParameters(fd).Any(arg => arg.type.IsDynamic) || fd.flags.HasFlag(FunctionFlags.Dynamic))
+                if (EnumParameters(fd).Any(arg => arg.type.IsDynamic) || fd.flags.HasFlag(FunctionFlags.Virtual))
                 {
                     // function must be specialized
                     ftd.compiler.RequireSpecialization(fd,

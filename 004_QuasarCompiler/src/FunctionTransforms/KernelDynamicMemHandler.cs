@@ -74,7 +74,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     // try to find assignments or constructors for anything that is
                     // dynamically allocated
-                    if ((expr.symbol.type == SymbolTypes.Constructor || expr.IsMatrixConstructor()) &&
+                    if ((expr.symbol.type == SymbolTypes.CellArrayConstructor || expr.IsMatrixConstructor()) &&
                         IsDynamicallyAllocatedType(expr.TypeInfo))
                         {
                             fd.flags |= FunctionFlags.UseDynamicMemory;

@@ -154,7 +154,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // Any function other than "parallel_do" falls back to Serial here, so this
                     // branch relies on the last argument resolving to a function descriptor to
                     // limit it to the two scheduling calls.
-                    component = new ParallelSerialDo(lineNumber, functionName == "parallel_do" ? ParallelSerialDo.Types.Parallel : ParallelSerialDo.Types.Serial, functionDescriptor, true);
+                    component = new ParallelSerialDo(lineNumber, functionName == "parallel_do" ? ParallelSerialDo.Types.ParallelDo : ParallelSerialDo.Types.SerialDo, functionDescriptor, true);
                     component.name = schematics.GetUniqueComponentName(functionName);
                 }
                 // Function calls whose return value is not used get no component of their own
@@ -466,7 +466,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             // feeds the enclosing expression through a new input port.
                             if (node.parent != null) // do not create a parallel_do for statement with ignored return value
                             {
-                                psDo = new ParallelSerialDo(lineNumber, functionName == "parallel_do" ? ParallelSerialDo.Types.Parallel : ParallelSerialDo.Types.Serial, functionDescriptor, true);
+                                psDo = new ParallelSerialDo(lineNumber, functionName == "parallel_do" ? ParallelSerialDo.Types.ParallelDo : ParallelSerialDo.Types.SerialDo, functionDescriptor, true);
                                 psDo.name = schematics.GetUniqueComponentName(psDo.name);
                                 schematics.components.AddLast(psDo);
 
@@ -699,7 +699,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     contexts.Local.Add(variableName, outBus);
                 }
-                else if (lhs.symbol.type == SymbolTypes.DimIndex && lhs.children[0].IsVariableRef(out variableName))
+                else if (lhs.symbol.type == SymbolTypes.ArrayIndexer && lhs.children[0].IsVariableRef(out variableName))
                 {
                     // element-wise matrix assignments create an explicit dependency from the matrix's former state to it's state
                     // after the operation.
@@ -789,7 +789,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         public static bool CheckBusDataTypes(BusInstance outputBus, BusInstance inputBus)
         {
-            var widenedOutputBus = inputBus.dataType.GetWidenedType(QTypeInfo.WideningModes.Extended);
+            var widenedOutputBus = inputBus.dataType.GetWidenedType(QTypeInfo.WideningModes.SizeFree);
             return widenedOutputBus.SpecificationMatches(outputBus.dataType) < Conversion.CannotImplicitCast;
         }
 
@@ -1428,7 +1428,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     // Closure functions using parallel or serial attributes disable the transform,
                     // even if enabled by an earlier attribute.
-                    if (ftd.function.descriptor.flags.HasFlag(FunctionFlags.Closure))
+                    if (ftd.function.descriptor.flags.HasFlag(FunctionFlags.Lambda))
                     {
                         transformEnabled = false;
                     }

@@ -51,7 +51,7 @@ namespace Quasar.Compiler.FunctionTransforms
         int numel;
 
         bool isInRHS(ExpressionTreeNode access, ArgumentDecl arg) {
-          return (arg.type.access_modifier & AccessModifiers.Local) > 0 && access.IsInAssignmentRHS();
+          return (arg.type.access_modifier & AccessModifiers.local) > 0 && access.IsInAssignmentRHS();
         }
 
         // find promotion candidates
@@ -110,7 +110,7 @@ namespace Quasar.Compiler.FunctionTransforms
           assignPb.variableDecl(tempName, localType);
           // Accumulated non-local arguments start from the accumulator identity and are combined
           // back into the argument at the end of the grid group. Other arguments are copied in.
-          if ((candidate.varRef.TypeInfo.access_modifier & AccessModifiers.Local) == 0 && candidate.opType > 0)
+          if ((candidate.varRef.TypeInfo.access_modifier & AccessModifiers.local) == 0 && candidate.opType > 0)
             // the result is accumulated in a shared variable, so initialize it with the default value
             assignPb.constant(CPUSkeletonCodeGeneratorPass.GetDefaultValueForAccumulator(candidate.opType, ftd.compiler.Settings.typeEnvironment.ScalarType));
           else
@@ -118,7 +118,7 @@ namespace Quasar.Compiler.FunctionTransforms
           assignPb.assign(candidate.varRef.TypeInfo);
           ftd.codeBlock.PrependExpressionInstruction(ref first, first.LineNumber, assignPb);
 
-          if ((candidate.varRef.TypeInfo.access_modifier & AccessModifiers.Local) == 0 && candidate.opType > 0) {
+          if ((candidate.varRef.TypeInfo.access_modifier & AccessModifiers.local) == 0 && candidate.opType > 0) {
             assignPb = new PostFixExpressionBuilder();
             assignPb.val(candidate.varRef);
             assignPb.variableRef(tempName, localType);
@@ -239,8 +239,8 @@ namespace Quasar.Compiler.FunctionTransforms
             if (!ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "blkpos") ||
               !ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "blkdim")) {
               ftd.ModifyFunctionArgs(arg => arg.name != "blkpos" && arg.name != "blkdim", argTransform: null, addArgs: new[] {
-    new ArgumentDecl("blkpos", TypeUtils.VectorType(dims, AccessModifiers.Local, flatten: true)),
-    new ArgumentDecl("blkdim", TypeUtils.VectorType(dims, AccessModifiers.Local, flatten: true)) });
+    new ArgumentDecl("blkpos", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true)),
+    new ArgumentDecl("blkdim", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true)) });
             }
 
             ftd.AddLocalVariable(THREAD_IDX, QTypeInfo.Int);
@@ -251,8 +251,8 @@ namespace Quasar.Compiler.FunctionTransforms
             if (dims == 1)
               threadIdxExprPb.variableRef("blkpos", QTypeInfo.Int);
             else {
-              threadIdxExprPb.variableRef("blkdim", TypeUtils.VectorType(dims, AccessModifiers.Local, flatten: true));
-              threadIdxExprPb.variableRef("blkpos", TypeUtils.VectorType(dims, AccessModifiers.Local, flatten: true));
+              threadIdxExprPb.variableRef("blkdim", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true));
+              threadIdxExprPb.variableRef("blkpos", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true));
               threadIdxExprPb.function("pos2ind", 2, QTypeInfo.Int);
             }
             threadIdxExprPb.assign(QTypeInfo.Int);
@@ -303,7 +303,7 @@ namespace Quasar.Compiler.FunctionTransforms
         if (access.IsVariableDecl(out varName, out typeString)) {
           var typeInfo = QTypeInfo.Parse(typeString, contextProvider.TypeResolver, contextProvider.TypeCache, false);
           if (typeInfo != null && (typeInfo.access_modifier & AccessModifiers.shared) > 0)
-            yield return ExpressionTreeNodeUtils.MakeVariableRef(varName, typeInfo.RemoveAccessModifier(AccessModifiers.Local));
+            yield return ExpressionTreeNodeUtils.MakeVariableRef(varName, typeInfo.RemoveAccessModifier(AccessModifiers.local));
         }
       }
     }

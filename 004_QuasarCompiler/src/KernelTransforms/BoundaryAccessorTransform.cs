@@ -578,7 +578,7 @@ namespace Quasar.Compiler.KernelTransforms {
         private static bool IsGPUHWTexAccelerated(FunctionTypes containingFunctionType, PlatformTargets platformTargets, QTypeInfo typeInfo) {
             // This is true only in kernel functions that target a GPU, for types with RW or Write
             // access and without Circular or Mirrored. Callers then add no accessor at all.
-            return containingFunctionType == FunctionTypes.KernelFunction && (typeInfo.access_modifier & (AccessModifiers.RW | AccessModifiers.Write)) != 0 && (typeInfo.access_modifier & (AccessModifiers.circular | AccessModifiers.mirror)) == 0 && (platformTargets & PlatformTargets.GPU) > 0;
+            return containingFunctionType == FunctionTypes.KernelFunction && (typeInfo.access_modifier & (AccessModifiers.@out | AccessModifiers.@out)) != 0 && (typeInfo.access_modifier & (AccessModifiers.circular | AccessModifiers.mirror)) == 0 && (platformTargets & PlatformTargets.GPU) > 0;
         }
 
         private static void ApplyIndexingTransform(ExpressionTreeNode node, IndexingTransforms indexingTransform, bool isGet) {
@@ -724,7 +724,7 @@ namespace Quasar.Compiler.KernelTransforms {
 
             // For getters, any RW or Write modifier returns false here, before the unaligned
             // fallback, so such reads are never rewritten. Setters do not have this early exit.
-            if ((accessModifier & (AccessModifiers.RW | AccessModifiers.Write)) != 0) {
+            if ((accessModifier & (AccessModifiers.@out | AccessModifiers.@out)) != 0) {
                 return false;           // write access needs no boundary handling
             } else if ((accessModifier & AccessModifiers.mirror) != 0) {
                 functionName = "$getunchk";
@@ -739,9 +739,9 @@ namespace Quasar.Compiler.KernelTransforms {
                 functionName = "$getunchk";
             } else if ((accessModifier & AccessModifiers.@checked) != 0) {
                 functionName = "$getchk";
-            } else if ((accessModifier & AccessModifiers._VirtualsizeDims) != 0) {
+            } else if ((accessModifier & AccessModifiers.safe) != 0) {
                 functionName = "$getsafe";
-            } else if (containingFunctionType != FunctionTypes.HostFunction && ((accessModifier & (AccessModifiers.mirror | AccessModifiers.circular | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers._VirtualsizeDims | AccessModifiers.safe)) == 0)) {
+            } else if (containingFunctionType != FunctionTypes.HostFunction && ((accessModifier & (AccessModifiers.mirror | AccessModifiers.circular | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe | AccessModifiers.safe)) == 0)) {
                 functionName = "$getsafe";
             }
 
@@ -784,7 +784,7 @@ namespace Quasar.Compiler.KernelTransforms {
                 functionName = "$putunchk";
             } else if ((accessModifier & AccessModifiers.@checked) != 0) {
                 functionName = "$putchk";
-            } else if (((accessModifier & (AccessModifiers.mirror | AccessModifiers.circular | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers._VirtualsizeDims | AccessModifiers.safe)) == 0) && containingFunctionType != FunctionTypes.HostFunction) {
+            } else if (((accessModifier & (AccessModifiers.mirror | AccessModifiers.circular | AccessModifiers.clamped | AccessModifiers.@unchecked | AccessModifiers.@checked | AccessModifiers.safe | AccessModifiers.safe | AccessModifiers.safe)) == 0) && containingFunctionType != FunctionTypes.HostFunction) {
                 functionName = "$putsafe";
             }
 

@@ -266,7 +266,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // An argument that already has checked and nocopy is returned unchanged, so it
                     // does not set `changed`.
-                    if (inArg.type.access_modifier.HasFlag(AccessModifiers.@checked) && inArg.type.access_modifier.HasFlag(AccessModifiers.NoLoadStore))
+                    if (inArg.type.access_modifier.HasFlag(AccessModifiers.@checked) && inArg.type.access_modifier.HasFlag(AccessModifiers.nocopy))
                     {
                         // already safe
                         return inArg;
@@ -282,12 +282,12 @@ namespace Quasar.Compiler.KernelTransforms
                     // it's safe to set nocopy if there exists an unconditional assignment e.g., a(pos) = ... (this is really a conservative guess)
                     if (!modifiers.HasFlag(AccessModifiers.@const) && CheckForUnconditionalAssignment(ktd.codeBlock, inArg.name) && !ReadBeforeWrite(ktd.codeBlock, inArg.name))
                     {
-                        modifiers = Utils_II.SetFlag<AccessModifiers>(modifiers, AccessModifiers.NoLoadStore, true);
+                        modifiers = Utils_II.SetFlag<AccessModifiers>(modifiers, AccessModifiers.nocopy, true);
                     }
 
                     // Reached only when Const was already present alongside NoLoadStore, since the
                     // branch above never adds nocopy to a const argument.
-                    if (modifiers.HasFlag(AccessModifiers.NoLoadStore | AccessModifiers.@const))
+                    if (modifiers.HasFlag(AccessModifiers.nocopy | AccessModifiers.@const))
                     {
                         // argument `inArg`. has modifiers `'nocopy` and `'const`, which is illegal!
                         ktd.compiler.ShowInformation(ktd.function.LineNumber, true, CompilerMessage.Types.Information, 2, String.Format("Argument `{0}` has modifiers `'nocopy` and `'const`, which is illegal!", outArg.name));

@@ -43,7 +43,7 @@ namespace Quasar.Compiler.KernelTransforms
                     bool exprChanged = false;
                     // applicable only to expressions in the form 'v = (expr)'
                     if(expr.Type != InstructionTypes.II_EXPRESSION && expr.Type != InstructionTypes.II_EXPRESSION 
-                        && !expr.IsKeyword(KeywordTypes.KW_RETURN) && !expr.IsKeyword(KeywordTypes.BreakCondition)
+                        && !expr.IsKeyword(KeywordTypes.KW_RETURN) && !expr.IsKeyword(KeywordTypes.KW_BREAK)
                         || expr.Expr == null)
                         continue;
 
@@ -435,7 +435,7 @@ namespace Quasar.Compiler.KernelTransforms
             if(!fromType.typeParameters.IsNullOrEmpty())
                 resultType.typeParameters = new QTypeInfo[] { fromType.typeParameters[0].Copy() };
             if(staticCast)
-                resultType.access_modifier |= TypeSystem.AccessModifiers.StaticCast;
+                resultType.access_modifier |= TypeSystem.AccessModifiers.static_cast;
 
             var replace = new PostFixExpressionBuilder();
             replace.val(node);
@@ -485,7 +485,7 @@ namespace Quasar.Compiler.KernelTransforms
 
         static bool IsStaticCastEnabled(QTypeInfo typeInfo)
         {
-            return (typeInfo.access_modifier & TypeSystem.AccessModifiers.StaticCast) != 0;
+            return (typeInfo.access_modifier & TypeSystem.AccessModifiers.static_cast) != 0;
         }
 
         /// <summary>
@@ -680,7 +680,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             return (arrayType.access_modifier
                 & (TypeSystem.AccessModifiers.@unchecked | TypeSystem.AccessModifiers.Dimensional)) > 0 || (arrayType.access_modifier
-                & (TypeSystem.AccessModifiers.AddressSpaceMask | TypeSystem.AccessModifiers.shared
+                & (TypeSystem.AccessModifiers.address_space | TypeSystem.AccessModifiers.shared
                 | TypeSystem.AccessModifiers.RegisterSpace)) == 0;
         }
 

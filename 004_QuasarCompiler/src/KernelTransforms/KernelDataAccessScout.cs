@@ -997,7 +997,7 @@ namespace Quasar.Compiler.KernelTransforms
                 upper = ExpressionTreeNodeUtils.Minus(upper, upper.TypeInfo);
 
                 //negation exchanges the lower and the upper bound
-                Utils.Swap(ref lower, ref upper);
+                CoreUtils.Swap(ref lower, ref upper);
 
                 CodeBlock.PrecalculateConstants(lower);
                 CodeBlock.PrecalculateConstants(upper);

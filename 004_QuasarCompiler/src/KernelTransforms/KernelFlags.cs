@@ -19,5 +19,9 @@ namespace Quasar.Compiler.KernelTransforms
     	/// The parallel-do regions inside the kernel are processed as well.
     	/// </summary>
     	ProcessParallelDoRegions = 0x0008,
+    	/// <summary>
+    	/// The kernel is always tiled, so several matrices can be flattened together.
+    	/// </summary>
+    	AlwaysUseTiling = 0x0010,
     }
 }

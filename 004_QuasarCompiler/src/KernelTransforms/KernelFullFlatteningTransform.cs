@@ -217,7 +217,7 @@ namespace Quasar.Compiler.KernelTransforms
                         // When several matrices are flattened together, the kernel is accepted
                         // only if tiling is always used.
                         if (ktd.function.descriptor.inArgs[cIndex- 1].name != targetVarName || // in single dimensional flattening, we flatten the first if!!
-                           (_matrixVars.Length > 1 && (ktd.function.Flags & KernelTransformFlags.AlwaysUseTiling) == 0))       //   alternatively, we support it if tiling is always useds
+                           (_matrixVars.Length > 1 && (ktd.flags & KernelFlags.AlwaysUseTiling) == 0))       //   alternatively, we support it if tiling is always useds
                         { 
                             ktd.log.Log("Some variables can currently not be flattened");
                             return false;

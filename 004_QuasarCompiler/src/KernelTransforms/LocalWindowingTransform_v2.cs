@@ -289,7 +289,7 @@ namespace Quasar.Compiler.KernelTransforms
                     int gridBlockDims = arg.typeInfo.max_dims;
 
                     var localMatType = QTypeInfo.NCubeOf(arg.typeInfo.GetElementType(), gridBlockDims);
-                    var localMatRValType = localMatType.AddAccessModifier(AccessModifiers.shared | AccessModifiers.LOCAL);
+                    var localMatRValType = localMatType.AddAccessModifier(AccessModifiers.shared | AccessModifiers.local);
                     if (arg.vectorSlice != null)
                     {
                         localMatRValType = new ConstrainedMatrixTypeInfo(

@@ -336,7 +336,7 @@ namespace Quasar.Compiler.KernelTransforms
                 }
             }
 
-            if (ktd.TargetPlatform == PlatformTargets.CUDA_CPU)
+            if (ktd.TargetPlatform == PlatformTargets.CPU)
             {
                 // On CUDA_CPU, a kernel with only prefix-sum accumulators is rejected. This is
                 // reached only after the mixed-case check, so All here means every accumulator is
@@ -428,7 +428,7 @@ namespace Quasar.Compiler.KernelTransforms
             // Thread redistribution needs a single grid block, increasing reduction dimensions,
             // and a kernel that is not a specialized function. Otherwise only plain reductions
             // fall back to the block-based strategy, and prefix sums are not transformed.
-            if (gridBlocks.Length == 1 && reductionDimension.IsIncreasingSequence() && (ktd.function.descriptor.flags & FunctionFlags.SpecializedFunction) == 0)
+            if (gridBlocks.Length == 1 && reductionDimension.IsIncreasingSequence() && (ktd.function.descriptor.flags & FunctionFlags.Specialized) == 0)
             {
                 strategy = new ThreadRedistributionStrategy();
             }
@@ -748,7 +748,7 @@ namespace Quasar.Compiler.KernelTransforms
                 // Only the GPU parallel-sum path reduces accumulator arguments to one dimension,
                 // since it writes one value per output position. CPU and prefix-sum paths keep the
                 // original shape.
-                if (!isPrefixSum && ktd.TargetPlatform != PlatformTargets.CUDA_CPU)
+                if (!isPrefixSum && ktd.TargetPlatform != PlatformTargets.CPU)
                 {
                     ktd.ModifyKernelFunctionArgs
                     (
@@ -766,7 +766,7 @@ namespace Quasar.Compiler.KernelTransforms
                     );
                 }
 
-                ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory | FunctionFlags.IterativePrimitive;
+                ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory | FunctionFlags.None;
             }
 
             public void ModifyParallelDo(KernelTransformData ktd, int[] reductionDimension, int nDims, LineNumberRange lineNumber)
@@ -807,7 +807,7 @@ namespace Quasar.Compiler.KernelTransforms
                 }
 
                 // build kernel retvals
-                var tempcb = (CodeBlock)templates[(ktd.TargetPlatform != PlatformTargets.CUDA_CPU) ? TEMPLATE_HOSTCODE_GPU : TEMPLATE_HOSTCODE_CPU].Clone();
+                var tempcb = (CodeBlock)templates[(ktd.TargetPlatform != PlatformTargets.CPU) ? TEMPLATE_HOSTCODE_GPU : TEMPLATE_HOSTCODE_CPU].Clone();
 
                 // $dim becomes a slice from the first reduction dimension to the last. This relies
                 // on IsIncreasingSequence, checked before this strategy was chosen.
@@ -840,7 +840,7 @@ namespace Quasar.Compiler.KernelTransforms
             public void Process(ParallelDimensionReductionTransform transformBase, KernelTransformData ktd, CodeBlock cb, Dictionary<string, AccumulatorInfo> accumulators, CodeBlock userCode, LineNumberRange lineNumber, int numEntries, bool isPrefixSum, int nDims, InstructionRange gridBlock, int[] reductionDimension)
             {
                 var tempcb = (CodeBlock)templates[
-                    (ktd.TargetPlatform != PlatformTargets.CUDA_CPU) ?
+                    (ktd.TargetPlatform != PlatformTargets.CPU) ?
                     (isPrefixSum ? TEMPLATE_PREFIXSUM_GPU : TEMPLATE_PARALLELSUM_GPU)
                     : TEMPLATE_PARALLELSUM_CPU
                 ].Clone();
@@ -864,7 +864,7 @@ namespace Quasar.Compiler.KernelTransforms
                 loadBins.SubstituteVariables(new Dictionary<string, string>{{"blkpos", "$i"}});
 
                 // shared memory accumulation
-                GenerateSharedMemAccumulation(accumulators.Values, lineNumber, numThreads: 1, numEntries: numEntries, offset: 0, cb: sharedMemAccumulation, GeneratorTypes.Batched, (isPrefixSum? SharedMemAccumulationTypes.Regular : SharedMemAccumulationTypes.Plain));
+                GenerateSharedMemAccumulation(accumulators.Values, lineNumber, numThreads: 1, numEntries: numEntries, offset: 0, cb: sharedMemAccumulation, GeneratorTypes.Batched, (isPrefixSum? SharedMemAccumulationTypes.Upsweep : SharedMemAccumulationTypes.Reduction));
                 sharedMemAccumulation.SubstituteVariables(new Dictionary<string, string>{{"blkpos", "$i"}});
                 
                 // shared memory downsweep
@@ -920,7 +920,7 @@ namespace Quasar.Compiler.KernelTransforms
                             {
                                 var type = accumInfo.lhs.TypeInfo;
 
-                                if (ktd.TargetPlatform == PlatformTargets.CUDA_CPU)
+                                if (ktd.TargetPlatform == PlatformTargets.CPU)
                                 {
                                     UnatomizeScalarOperations.ProcessRoot(node);
                                 }
@@ -1109,7 +1109,7 @@ namespace Quasar.Compiler.KernelTransforms
             public void UpdateKernelFunctionArgs(KernelTransformData ktd, Dictionary<string, AccumulatorInfo> accumulators, bool isPrefixSum)
             {                
                 ktd.AddSpecialArgsToKernelFunction(CodeBlock.AddSpecialArgsFlags.BlkPos | CodeBlock.AddSpecialArgsFlags.BlkDim | CodeBlock.AddSpecialArgsFlags.BlkIdx | CodeBlock.AddSpecialArgsFlags.BlkCnt);
-                ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory | FunctionFlags.IterativePrimitive;
+                ktd.function.descriptor.flags |= FunctionFlags.UseSharedMemory | FunctionFlags.None;
             }
 
             public void ExtractUserCode(KernelTransformData ktd, out CodeBlock userCode)

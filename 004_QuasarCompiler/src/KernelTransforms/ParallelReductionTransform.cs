@@ -924,7 +924,7 @@ namespace Quasar.Compiler.KernelTransforms
                         var argIndex = Array.FindIndex(filteredArgs, arg => arg.name == argName);
                         var argType = filteredArgs[argIndex].type;
 
-                        argType.access_modifier |= AccessModifiers.Hostmem;
+                        argType.access_modifier |= AccessModifiers.hostmem;
 
                         filteredArgs[argIndex].type = UpgradeTypeForPinnedHostMemAccumulator(accumulator, argType);
 
@@ -1006,7 +1006,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     }));
 
                             var isScalar = accumulator.elemType.Equals(QTypeInfo.Scalar) || accumulator.elemType.Equals(QTypeInfo.ConstScalar);
-                            var uninitVarType = Utils_II.RemoveAccessModifier(argType, AccessModifiers.Hostmem);
+                            var uninitVarType = Utils_II.RemoveAccessModifier(argType, AccessModifiers.hostmem);
 
                             var accumVarName = IContextProviderUtils.AddUniqueLocalVariable(ktd, argName, argType, "$p");
 

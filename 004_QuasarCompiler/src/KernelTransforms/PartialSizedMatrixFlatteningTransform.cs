@@ -66,7 +66,7 @@ namespace Quasar.Compiler.KernelTransforms
                 var matrixVars = new HashSet<ExpressionTreeNode>(
                     ktd.function.descriptor.inArgs.Where(arg => arg.type.IsMatrixTypeButNoCell() &&
                         arg.type.max_dims > 1 &&
-                        arg.type.access_modifier.HasFlag(AccessModifiers.GLOBAL_MEM) &&
+                        arg.type.access_modifier.HasFlag(AccessModifiers.global) &&
                         HasAllDimensionsExceptFirstSet(arg.type))
                         .Select(arg => ExpressionTreeNodeUtils.MakeVariableRef(arg.name, arg.type)),
                         comparer);

@@ -332,7 +332,7 @@ namespace Quasar.Compiler.KernelTransforms
                             CodeBlock.AddSpecialArgsFlags.Pos | CodeBlock.AddSpecialArgsFlags.BlkPos | CodeBlock.AddSpecialArgsFlags.BlkDim);
 
             // kernel is safe to parallelize
-            funcDesc.flags |= FunctionFlags.GPUSafe | FunctionFlags.CPUSafe;
+            funcDesc.flags |= FunctionFlags.Parallelizable | FunctionFlags.None;
 
             return true;
         }

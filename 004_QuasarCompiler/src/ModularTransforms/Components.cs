@@ -290,7 +290,7 @@ namespace Quasar.Compiler.ModularTransforms
 
             private static bool IsPassedByRef(QTypeInfo typeInfo)
             {
-                return Utils_II.IsMatrixType(typeInfo) && !typeInfo.access_modifier.HasFlag(AccessModifiers.LiteralArg);
+                return Utils_II.IsMatrixType(typeInfo) && !typeInfo.access_modifier.HasFlag(AccessModifiers.literal);
             }
 
             public BusInstance CreateInputBus(ArgumentDecl argDecl, BusInstance.Flags flags = BusInstance.Flags.None)

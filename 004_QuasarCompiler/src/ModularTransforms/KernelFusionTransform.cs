@@ -1069,7 +1069,7 @@ namespace Quasar.Compiler.ModularTransforms
 
             // Resolve data types
             var resultingAccessModifier = testedModifiers[first] & ~AccessModifiers.@const | (isConst ? AccessModifiers.@const : 0);
-            resultingAccessModifier &= ~AccessModifiers.Global;
+            resultingAccessModifier &= ~AccessModifiers.global;
 
             var type = dataType.RemoveAccessModifier(dataType.access_modifier & typeModifierMask);
             return type.AddAccessModifier(resultingAccessModifier);

@@ -98,7 +98,7 @@ namespace Quasar.Compiler.ModularTransforms
         /// IndexType flag is carried over.
         /// </summary>
         static QTypeInfo VectorTypeFor(QTypeInfo scalarType, int length) {
-            return QTypeInfo.VectorOfLength(scalarType.typeSpec == QValue.Types.QVT_SCALAR ? QValue.Types.SingleSome : QValue.Types.DoubleSome, length, scalarType.flags & QTypeInfo.Flags.Integer);
+            return QTypeInfo.VectorOfLength(scalarType.typeSpec == QValue.Types.QVT_SCALAR ? QValue.Types.QVT_MATRIX : QValue.Types.QVT_COMPLEXMATRIX, length, scalarType.flags & QTypeInfo.Flags.Integer);
         }
     }
 }

@@ -565,7 +565,7 @@ namespace Quasar.Compiler.ModularTransforms
             {
                 // The address-space modifier is removed so that buffers differing only in address
                 // space compare as equal.
-                this.typeInfo = typeInfo.RemoveAccessModifier(AccessModifiers.AddressSpace);
+                this.typeInfo = typeInfo.RemoveAccessModifier(AccessModifiers.address_space);
                 this.dimensions = dimensions != null ? dimensions.DeepCopy() : null;
             }
 
@@ -793,8 +793,8 @@ namespace Quasar.Compiler.ModularTransforms
                         // bufferType live on in A.
                         if (B.bufferType == ReservationBufferType.Output)
                         {
-                            Utils.Swap(ref A, ref B);
-                            Utils.Swap(ref dodo, ref didi);
+                            Quasar.Computations.CoreUtils.Swap(ref A, ref B);
+                            Quasar.Computations.CoreUtils.Swap(ref dodo, ref didi);
                         }
 
                         A.CombineWith(B);

@@ -475,7 +475,7 @@ namespace Quasar
 
                     // compile into binary
                     var generator = new Compiler.CodeGenerator(compiler, new Compiler.Backends.CIL.CILBackend(true), cgTarget);
-                    generator.Compile(pr);
+                    generator.Compile(pr, ModuleTypes.SourceCodeModule);
                     // Messages are read only when compilation succeeds. On an exception the error
                     // is printed and the next precision is still attempted.
                     errors = compiler.messages;
@@ -1019,9 +1019,9 @@ namespace Quasar
                     Console.WriteLine("Quasar CIL compiler. (C) 2012-{0} Renreno.", DateTime.Now.Year);
 
                     // build CIL edition
-                    var cilBackend = new Compiler.Backends.CIL.CILBackend(run_reductions_in_gpu: true);
+                    var cilBackend = new Compiler.Backends.CIL.CILBackend(generateAssembly: true);
                     var cg = new CodeGenerator(compiler, cilBackend, make_exe ? CodeGeneratorTarget.Executable : make_lib ? CodeGeneratorTarget.ClassLibrary : CodeGeneratorTarget.Auto);
-                    cg.Compile(pr);
+                    cg.Compile(pr, ModuleTypes.SourceCodeModule);
                     
 
                     // In the CIL build path the only profiler is the memory-leak detector.
@@ -1064,18 +1064,18 @@ namespace Quasar
                     var generator = new CodeGenerator(compiler, cppBackend, make_nativebin ? CodeGeneratorTarget.Executable : CodeGeneratorTarget.SourceCode);
                     try
                     {
-                        generator.Compile(pr);
+                        generator.Compile(pr, ModuleTypes.SourceCodeModule);
                     }
                     catch (Exception e)
                     {
                         // Backend failures are rewrapped as a CompilerException without a line
                         // range, so Main reports them as compilation failures.
-                        throw new CompilerException(pr.module_name, LineNumberRange.Empty, e.Message);
+                        throw new CompilerException(pr.module_name, LineNumberRange.Empty, e.Message, null);
                     }
 
                     // if specified, execute the resulting object
                     if (!compile_only)
-                        generator.Run(target: ceng, flags: silent_mode ? RunFlags.SilentMode : RunFlags.None);
+                        generator.Run(computationEngine: ceng, flags: silent_mode ? RunFlags.SilentMode : RunFlags.None);
                 }
             }
         }

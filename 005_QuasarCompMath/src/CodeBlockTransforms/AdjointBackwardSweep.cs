@@ -140,9 +140,9 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
             // Reversal runs parent-first, and adjoint statements are generated only after the
             // order has been reversed.
-            lcfa.SplitInstructionBlocks(optimize: true);
+            lcfa.SplitInstructionBlocks(recursively: true);
             lcfa.AnalyzeDataFlow(true);
-            lcfa.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, n => AutoDiffProvider.ReverseOrder(n, this.variableType, funcCtxProvider, enableStackOptimizations: true), null, null);
+            lcfa.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, n => AutoDiffProvider.ReverseOrder(n, this.variableType, funcCtxProvider, adjointOnly: true), null, null);
             lcfa.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, n => AdjointOperations(n, variableType, infoCallback, tvs, funcCtxProvider), null, null);
  
             // Drops the current contents and pops two ranges, then rebuilds the function body as
@@ -191,8 +191,8 @@ namespace Quasar.CompMath.CodeBlockTransforms
             foreach (var childBlock in cs.children.OfType<InstructionBlock>())
             {
                 // Blocks with no active variables are left unchanged.
-                if (!AutoDiffProvider.IsActive(childBlock, varClassifiers.Keys, includeInstructionRanges: true,
-                    useDataFlowAnalysisData: true))
+                if (!AutoDiffProvider.IsActive(childBlock, varClassifiers.Keys, inspectInputs: true,
+                    inspectOutputs: true))
                     continue;
 
                 for (var ins = childBlock.First; ins != childBlock.End; )

@@ -22,7 +22,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
     {
         public CodeBlockTransformFlags Flags
         {
-            get { return CodeBlockTransformFlags.BasicBlockTransform; }
+            get { return CodeBlockTransformFlags.RequiresBasicBlocks; }
         }
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)

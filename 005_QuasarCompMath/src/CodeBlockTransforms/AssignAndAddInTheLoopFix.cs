@@ -10,6 +10,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
     using Quasar.Compiler.CodeFactory.Transforms;
     using Quasar.Compiler.Expressions;
     using Quasar.Computations;
+    using Logic = Quasar.Compiler.Logic;
 
     [CodeBlockTransform("Assign and add in the loop fix", "LOOPFIX")]
     class AssignAndAddInTheLoopFix : ICodeBlockTransform
@@ -18,7 +19,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
         {
             get
             {
-                return CodeBlockTransformFlags.HighLevel;
+                return CodeBlockTransformFlags.RequiresControlFlow;
             }
         }
 
@@ -47,18 +48,18 @@ namespace Quasar.CompMath.CodeBlockTransforms
             string domainVarName = null;
             var typelessComparer = new TypelessExpressionTreeNodeEqualityComparer();
             bool success = false;            
-            cb.GetControlStructure().Visit(cs =>
+            cb.GetControlStructure().Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, cs =>
             {
                 // Only the root block and the direct children of a root block are examined;
                 // anything nested deeper is never matched or cleared, so the pass looks only at
                 // straight-line code and top-level loops.
-                if ((cs.parent == null && cs.Type == ControlStructureTypes.Block) ||
-                    ((cs.parent != null && cs.parent.parent == null) && cs.parent.Type == ControlStructureTypes.Block)) 
+                if ((cs.parent == null && cs.Type == ControlStructureTypes.InstructionBlock) ||
+                    ((cs.parent != null && cs.parent.parent == null) && cs.parent.Type == ControlStructureTypes.InstructionBlock)) 
                     // we're in a linear block, i.e. not nested deeper than top level loop
                 {
                     switch (cs.Type)
                     {
-                        case ControlStructureTypes.Block:
+                        case ControlStructureTypes.InstructionBlock:
                             {
                                 // The range pushed here must be popped before leaving so later
                                 // structures see the enclosing range.
@@ -69,17 +70,17 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                 foreach (InstructionNode instr in cb.Range.Expressions)
                                 {
                                     ExpressionTreeNode expr = instr.Expr;
-                                    if (expr.symbol.IsOperator(OperatorTypes.ASSIGN))
+                                    if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                                     {
                                         if (expr.children[0].IsVariableRef(out varName) ||
-                                            expr.children[0].IsVariableDecl(ref varName, ref typeString))
+                                            expr.children[0].IsVariableDecl(out varName, out typeString))
                                         {
                                             if ((node = expr.children[1]).IsFunction())
                                             {
                                                 // decl or reference
                                                 string functionName = node.GetFunctionName();
                                                 BuiltinFunctionDescriptor bmp = contextProvider.Compiler.LookupBuiltinFunction(functionName, node.children.Length);
-                                                if (bmp != null && bmp.type.HasFlag(PropType.RESIZING))
+                                                if (bmp != null && bmp.type.HasFlag(BuiltInFunctionFlags.IsAllocationFunction))
                                                 {
                                                     ExpressionTreeNode dimExpr;
                                                     if (node.children.Length == 1)
@@ -112,7 +113,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                 cb.PopRange();
                             }
                             break;
-                        case ControlStructureTypes.Loop:
+                        case ControlStructureTypes.ForLoop:
                             {
                                 // Only loops whose every level starts at constant 0 with step 1
                                 // (or no step) and runs to size(v, i)-1 of one single variable v
@@ -130,9 +131,9 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                     foreach (ExpressionTreeNode assignment in cb.EnumAssignments())
                                     {
                                         if (assignment.children[0].IsVariableRef(out varName) ||
-                                            assignment.children[0].IsArrayIndexer(ref varName))
+                                            assignment.children[0].IsArrayIndexer(out varName))
                                         {
-                                            if (assignment.symbol.IsOperator(OperatorTypes.ASSIGN_ADD) &&
+                                            if (assignment.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN) &&
                                                 CheckIfDomainsMatch(varName, domainVarName, varDimension) && 
                                                 assignment.children[0].IsArrayIndexer())
                                             {
@@ -150,7 +151,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                                     // into := is reported even when the allocating call
                                                     // is neither zeros nor czeros and stays as it is.
                                                     success = true;
-                                                    assignment.symbol.value = OperatorTypes.ASSIGN;
+                                                    assignment.symbol.value = OperatorTypes.OP_ASSIGN;
                                                     // The recorded instruction's right-hand side is
                                                     // rewritten in place, so the allocation found in the
                                                     // block above is changed directly.
@@ -187,7 +188,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                 foreach (ExpressionTreeNode assignment in cb.EnumAssignments())
                                 {
                                     if (assignment.children[0].IsVariableRef(out varName) ||
-                                        assignment.children[0].IsArrayIndexer(ref varName))
+                                        assignment.children[0].IsArrayIndexer(out varName))
                                     {
                                         varDimension.Remove(varName);                                        
                                     }
@@ -201,7 +202,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 }
 
                 return true;
-            });
+            }, null, null, true);
 
             return success;
         }

@@ -59,7 +59,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
             this.seedVariables = seedVariables;
         }
 
-        public CodeBlockTransformFlags Flags { get { return CodeBlockTransformFlags.CodeBlockMayBeTransformed; } }
+        public CodeBlockTransformFlags Flags { get { return CodeBlockTransformFlags.RequiresControlDataFlow; } }
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
             return Validity.Valid;
@@ -146,7 +146,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
             autoDiffProvider.DiffProvider = delegate(ExpressionTreeNode expr, ExpressionTreeNode var, TruthValueSystem tvs, AutoDiffProvider.DiffOptions options)
             {
-                if (expr.symbol.type == SymbolTypes.FunctionCall && var.symbol.type == SymbolTypes.FunctionCall)
+                if (expr.symbol.type == SymbolTypes.Function && var.symbol.type == SymbolTypes.Function)
                 {
                     var e = expr.GetVariableName();
                     var v = var.GetVariableName();
@@ -175,7 +175,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     }
                         
                 }
-                else if (expr.IsArrayIndexer() && var.symbol.type == SymbolTypes.VariableReference)
+                else if (expr.IsArrayIndexer() && var.symbol.type == SymbolTypes.Variable)
                 {
                     string e = expr.GetVariableName();
                     string v = var.GetVariableName();
@@ -195,10 +195,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
                             return ExpressionTreeNodeUtils.MakeConstant(0.0, false);
                     }
                 }
-                else if (expr.symbol.type == SymbolTypes.ArrayIndexer && var.symbol.type == SymbolTypes.VariableReference)
+                else if (expr.symbol.type == SymbolTypes.ArrayIndexer && var.symbol.type == SymbolTypes.Variable)
                 {
                     ExpressionTreeNode leafNode = AutoDiffProvider.GetArrayIndexerLeafNode(expr);
-                    if (leafNode.symbol.type == SymbolTypes.FunctionCall || leafNode.symbol.type == SymbolTypes.VariableReference)
+                    if (leafNode.symbol.type == SymbolTypes.Function || leafNode.symbol.type == SymbolTypes.Variable)
                     {
                         string e = leafNode.GetVariableName();
                         string v = var.GetVariableName();
@@ -219,7 +219,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                 // derivative variable, or by an index into it.
                                 ExpressionTreeNode result = expr.DeepCopy();
                                 leafNode = result.GetNodeByPath(expr.GetPath(leafNode));
-                                if (leafNode.symbol.type == SymbolTypes.FunctionCall)
+                                if (leafNode.symbol.type == SymbolTypes.Function)
                                 {
                                     leafNode.CopyFrom(ExpressionTreeNodeUtils.MakeArrayIndExpr(deriv, leafNode.TypeInfo, leafNode.children));
                                 }
@@ -234,8 +234,8 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         }
                     }
                 }
-                else if (expr.symbol.type == SymbolTypes.MemberRef && var.symbol.type == SymbolTypes.VariableReference &&
-                    expr.children[0].symbol.type == SymbolTypes.VariableReference)
+                else if (expr.symbol.type == SymbolTypes.MemberReference && var.symbol.type == SymbolTypes.Variable &&
+                    expr.children[0].symbol.type == SymbolTypes.Variable)
                 {
                     string e = expr.children[0].GetVariableName();
                     ExpressionTreeNode deriv;
@@ -253,10 +253,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         return ExpressionTreeNodeUtils.MakeConstant(0.0, false);
                     }
                 }
-                else if (expr.symbol.type == SymbolTypes.ArrayIndexer && var.symbol.type == SymbolTypes.VariableReference)
+                else if (expr.symbol.type == SymbolTypes.ArrayIndexer && var.symbol.type == SymbolTypes.Variable)
                 {
                     ExpressionTreeNode leafNode = AutoDiffProvider.GetArrayIndexerLeafNode(expr);
-                    if (leafNode.symbol.type == SymbolTypes.MemberRef && leafNode.children[0].symbol.type == SymbolTypes.VariableReference)
+                    if (leafNode.symbol.type == SymbolTypes.MemberReference && leafNode.children[0].symbol.type == SymbolTypes.Variable)
                     {
                         string e = leafNode.children[0].GetVariableName();
                         string v = var.GetVariableName();
@@ -290,7 +290,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         }
                     }
                 }
-                else if (expr.symbol.type == SymbolTypes.Operator && var.symbol.type == SymbolTypes.VariableReference)
+                else if (expr.symbol.type == SymbolTypes.Operator && var.symbol.type == SymbolTypes.Variable)
                 {
                     string name = expr.GetVariableName();
                     Func<ExpressionTreeNode, bool> isActive = c => CodeBlock.EnumVariableAccesses(c).Any(u => derivativeMap.ContainsKey(u.GetVariableName()) || var.Equals(u));
@@ -375,7 +375,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     }
                     return delta;
                 }
-                else if (expr.symbol.type == SymbolTypes.VariableReference && var.symbol.type == SymbolTypes.FunctionCall)
+                else if (expr.symbol.type == SymbolTypes.Variable && var.symbol.type == SymbolTypes.Function)
                 {
                     string ename = expr.GetVariableName();
                     string vname = var.GetVariableName();
@@ -386,7 +386,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     else
                         return ExpressionTreeNodeUtils.MakeConstant(0.0, false);
                 }
-                else if (expr.symbol.type == SymbolTypes.VariableReference && var.symbol.type == SymbolTypes.VariableReference)
+                else if (expr.symbol.type == SymbolTypes.Variable && var.symbol.type == SymbolTypes.Variable)
                 {
                     string expName = expr.GetVariableName();
                     string varName = var.GetVariableName();
@@ -412,7 +412,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                             var builder = new PostFixExpressionBuilder();
                             builder.val(expr);
                             builder.constant(0.0);
-                            builder.op(OperatorTypes.SUB, expr.TypeInfo);
+                            builder.op(OperatorTypes.OP_SUB, expr.TypeInfo);
                             return builder;
                         }
                         else
@@ -424,7 +424,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     // Vector and cell-vector literals are differentiated one element at a time
                     // against a plain variable. Against anything else, this case falls through to
                     // null.
-                    if (var.symbol.type == SymbolTypes.VariableReference)
+                    if (var.symbol.type == SymbolTypes.Variable)
                     {
                         var result = expr.DeepCopy();
                         for (int i = 0; i < result.children.Length; i++)
@@ -538,7 +538,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 tree.children.RemoveAll(c => c.Type == ControlStructureTypes.InstructionBlock && autoDiffProvider.EraseCodeAttributeDuringBackwardDiff(((InstructionBlock)c).First));
 
                 // Flip operands in binary operator expressions
-                tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, u => AutoDiffProvider.ReverseOrder(u, varClassifiers, contextProvider));
+                tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, u => AutoDiffProvider.ReverseOrder(u, varClassifiers, contextProvider, false));
 
                 // The rebuilt tree is written back before the end marker, after the init block
                 // that was appended earlier.
@@ -675,7 +675,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                     ExpressionTreeNode result = postfix;
                                     try
                                     {
-                                        List<ExpressionTreeNode> adjointExprs = autoDiffProvider.AdjointExpression(result, varClassifiers, infoCallback, tvs, contextProvider);
+                                        List<ExpressionTreeNode> adjointExprs = autoDiffProvider.AdjointExpression(result, varClassifiers, infoCallback, tvs, contextProvider, false);
                                         if (adjointExprs.Count > 0)
                                         {
                                             foreach (ExpressionTreeNode adjointExpr in adjointExprs)

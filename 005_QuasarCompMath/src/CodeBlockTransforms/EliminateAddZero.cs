@@ -11,7 +11,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
     {
         public CodeBlockTransformFlags Flags
         {
-            get { return CodeBlockTransformFlags.Core; }
+            get { return CodeBlockTransformFlags.None; }
         }
 
         public Validity CanBeApplied(CodeBlock cb, Quasar.Compiler.IContextProvider contextProvider)
@@ -82,7 +82,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     {
                         // Dropping the entry means the next assignment to this name cannot erase
                         // the one that was read.
-                        if (access.IsVariableRef(out name) || access.IsArrayIndexer(ref name))
+                        if (access.IsVariableRef(out name) || access.IsArrayIndexer(out name))
                             last_assignments.Remove(name);
                     }
                 }

@@ -23,7 +23,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
         #region CodeBlockTransform
         public CodeBlockTransformFlags Flags
         {
-            get { return CodeBlockTransformFlags.SequentialUpdates; }
+            get { return CodeBlockTransformFlags.None; }
         }
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)
         {
@@ -115,7 +115,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
         public CodeBlockTransformFlags Flags
         {
-            get { return CodeBlockTransformFlags.SequentialUpdates; }
+            get { return CodeBlockTransformFlags.None; }
         }
 
         public Validity CanBeApplied(CodeBlock cb, IContextProvider contextProvider)

@@ -14,15 +14,6 @@ namespace  Quasar.CompMath.ControlFlow_v1
 {
     // abstract data flow functionality so we don't clutter up domain-specific code
 
-    public enum ControlStructureTypes
-    {
-        Container,
-        SequenceBlock,
-        InstructionBlock,
-        ForLoop,
-        IfBlock
-    }
-
 
     /// <summary>
     /// Hierarchical code format, each node is a coherent block (e.g. loop)
@@ -458,7 +449,7 @@ namespace  Quasar.CompMath.ControlFlow_v1
             // Instructions without an expression never match. Types are removed so the patterns
             // match whatever types were inferred.
             return ins.Expr != null &&
-                   ExpressionOptimizer.Compare(ins.Expr.MakeTypeless(), regex, variableMapping);
+                   ExpressionOptimizer.Compare(ins.Expr.MakeTypeless(), regex, variableMapping, ExpressionOptimizer.ComparisonFlags.None);
         }
 
         static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.Strict);

@@ -126,8 +126,7 @@ namespace Quasar.CompMath.ControlFlow_v1
                         switch (ins0.Type)
                         {
                             case InstructionTypes.II_EXPRESSION:
-                            case InstructionTypes.TypeDef:
-                            case InstructionTypes.Function:
+                            case InstructionTypes.II_KEYWORD:
                                 if (ib == null) ib = new InstructionBlock();
                                 ib.AddLast(ins0.Clone());
                                 break;

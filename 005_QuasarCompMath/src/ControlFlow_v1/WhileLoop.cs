@@ -45,7 +45,7 @@ namespace Quasar.CompMath.ControlFlow_v1
         /// </summary>
         public override void InsertBefore(CodeBlock codeBlock, InstructionNode node)
         {
-            InstructionList instructions = codeBlock;
+            InstructionList instructions = (InstructionList)codeBlock;
 
             // If not REPEAT
             if (!this.isRepeatLoop)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 namespace Quasar.HyperionEngine.DataFlow
 {
     using Quasar.Computations;
+    using Quasar.TypeSystem;
     using Quasar.HyperionEngine.Utility;
     using Quasar.Profiler;
     /// <summary>
@@ -220,10 +221,10 @@ namespace Quasar.HyperionEngine.DataFlow
                 arg = val.value as IPinnableObject;
                 if (arg != null)
                 {
-                    // Parameters without PINNABLE lock the layout; MODREF means read-write,
-                    // otherwise read-only. An earlier mode for the same object is merged in.
-                    var mode = (((param.type.access_modifier & AccessModifiers.PINNABLE) == 0) ? ReadWriteModes.Read : 0) |
-                                (((param.type.access_modifier & AccessModifiers.MODREF)     == 0) ? ReadWriteModes.ReadOnly : ReadWriteModes.ReadWrite);
+                    // Parameters outside global memory are read; 'ref parameters are read-write,
+                    // others read-only. An earlier mode for the same object is merged in.
+                    var mode = (((param.type.access_modifier & AccessModifiers.global) == 0) ? ReadWriteModes.Read : 0) |
+                                (((param.type.access_modifier & AccessModifiers.@ref)     == 0) ? ReadWriteModes.ReadOnly : ReadWriteModes.ReadWrite);
 
                     ReadWriteModes currentMode;
                     if (dependencies.TryGetValue(arg, out currentMode))

@@ -1077,7 +1077,7 @@ namespace Quasar.HyperionEngine.DataStructures
                         dim1, dim2, dim3, pool, p, resource, ComputationEngine.logTarget);
                     bool isElemRefCountableBlittableClass = elemTypeId == MatrixElemTypeId.TypedObject && 
                         (TypedObjectInfo.Get(this.elemType).GetTypedObjectInfo().flags
-                            & (int)TypedObjectInfo.Flags.BlittableAndNoDefaultCtor) > 0;
+                            & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) > 0;
                     // With nocopy set, as for write-only pins, the slot is declared current
                     // without moving bytes, because its contents are about to be overwritten.
                     data[p].isUp2date = true;

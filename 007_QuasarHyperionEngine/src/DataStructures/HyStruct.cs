@@ -246,7 +246,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
             // Allocates one composite entity of the layout's byte size for this device.
             resource.data[index].ptr = memMgr.Allocate(MatrixElemTypeId.TypedObject, type.GetRawType(engine.TypeEnvironment), layoutData.layouts[deviceId].size,
-                    1, IntPtr.Zero, AllocationFlags.None, this);
+                    1, new[] { 1 }, AllocationFlags.None, this);
             resource.data[index].isAllocated = true;
             // Only allocations in the primary pool are registered in the object store, keyed by
             // raw device pointer, so they can be mapped back to this object.

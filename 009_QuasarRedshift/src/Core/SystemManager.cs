@@ -1021,7 +1021,7 @@ namespace Quasar.Redshift.Core {
             } catch (Exception e) {
                 var ie = e;
                 bool success = false;
-                if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Linux) {
+                if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix) {
                     // try evince
                     try {
                         System.Diagnostics.Process.Start("evince", pdfFile);
@@ -1062,7 +1062,7 @@ namespace Quasar.Redshift.Core {
                     case RuntimeSystem.Platforms.Windows:
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
                         break;
-                    case RuntimeSystem.Platforms.Linux:
+                    case RuntimeSystem.Platforms.Unix:
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", folder.Replace(" ", "\\ ")) { UseShellExecute = true });
                         break;
                 }
@@ -1079,7 +1079,7 @@ namespace Quasar.Redshift.Core {
                     case RuntimeSystem.Platforms.Windows:
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/K cd \"" + folder + "\"") { UseShellExecute = true });
                         break;
-                    case RuntimeSystem.Platforms.Linux:
+                    case RuntimeSystem.Platforms.Unix:
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("x-terminal-emulator") { WorkingDirectory = folder, UseShellExecute = true });
                         break;
                 }

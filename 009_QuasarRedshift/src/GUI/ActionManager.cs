@@ -9,10 +9,8 @@ using Mono.Unix;
 using Quasar.Compiler;
 using Quasar.Runtime;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.Utilities;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Redshift.GUI.Dialogs;
-using Quasar.Redshift.GUI.Utility;
 using Quasar.Redshift.GUI.Actions;
 using Quasar.Redshift.GUI.Widgets;
 using Quasar.Redshift.GUI.Managers;
@@ -175,7 +173,7 @@ namespace Quasar.Redshift.GUI
             toolbar.AppendItem(new SeparatorToolItem());
 
             //Edit
-            if (SystemManager.OperatingSystem == OperatingSystem.Windows)
+            if (SystemManager.OperatingSystem == OS.Windows)
             {
                 toolbar.AppendItem(Edit.Cut.CreateToolBarItem());
                 toolbar.AppendItem(Edit.Copy.CreateToolBarItem());
@@ -446,7 +444,7 @@ namespace Quasar.Redshift.GUI
         /// </summary>
         private void Debugger_OnCompilationStageChanged(Spectroscope.IDebugger debugger, string programName, Quasar.Compiler.Compiler.CompilationPhases stage, Spectroscope.CompilationMode mode)
         {
-            if (stage == Quasar.Compiler.Compiler.CompilationPhases.BackendCompiling && mode == Spectroscope.CompilationMode.Full)
+            if (stage == Quasar.Compiler.Compiler.CompilationPhases.BackendCompiling && mode == Spectroscope.CompilationMode.FullCompilation)
             {
                 //Set progress bar.
                 if (!showProgressBar)
@@ -469,7 +467,7 @@ namespace Quasar.Redshift.GUI
             }
 
             // Each program that finishes a full compile advances the bar by one file.
-            if (stage == Quasar.Compiler.Compiler.CompilationPhases.Done && mode == Spectroscope.CompilationMode.Full && showProgressBar)
+            if (stage == Quasar.Compiler.Compiler.CompilationPhases.Done && mode == Spectroscope.CompilationMode.FullCompilation && showProgressBar)
             {
                 progressBar.Value++;
             }

@@ -162,7 +162,7 @@ namespace Quasar.Redshift.GUI
 
                         break;
                     }
-                    case BreakpointSetResults.BreakpointInvalid: {
+                    case BreakpointSetResults.Failed: {
                         bp.Active = false;
                         break;
                     }
@@ -173,7 +173,7 @@ namespace Quasar.Redshift.GUI
                 return false;
             }
 
-            return !(bpr == BreakpointSetResults.BreakpointInvalid);
+            return !(bpr == BreakpointSetResults.Failed);
         }
 
         public void RaiseOnBreakpointChanged(Breakpoint bp) {

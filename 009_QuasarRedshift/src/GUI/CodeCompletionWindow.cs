@@ -61,7 +61,7 @@ namespace Quasar.Redshift.GUI
         /// <summary>
         /// On Windows the window is created as a popup, and elsewhere as a toplevel.
         /// </summary>
-        public CodeCompletionWindow(AutoCompletionProvider autoCompletionProvider) : base(SystemManager.GetOperatingSystem() == OperatingSystemType.Windows ? 
+        public CodeCompletionWindow(AutoCompletionProvider autoCompletionProvider) : base(SystemManager.GetOperatingSystem() == OS.Windows ? 
             Gtk.WindowType.Popup : Gtk.WindowType.Toplevel)
         {
             this.TypeHint = Gdk.WindowTypeHint.Menu;
@@ -143,7 +143,7 @@ namespace Quasar.Redshift.GUI
             this.ShowAll();
         }
 
-        private void CodeCompletionWindow_FocusOutEvent(Object o, Gtk.FocusOutEventArgs args)
+        private void CodeCompletionWindow_FocusOutEvent(object o, Gtk.FocusOutEventArgs args)
         {
             // The focus gets stolen by the window manager for 0.1 sec after the window is opened
             if (DateTime.UtcNow > displayTime.AddSeconds(0.2))
@@ -350,7 +350,7 @@ namespace Quasar.Redshift.GUI
             }
         }
 
-        public void NavigateTo(string text, bool filterAccordingToKeyboard)
+        public void NavigateTo(string text, bool filterAccordingToKeyboard = false)
         {
             this.text = text;
             this.filterAccordingToKeyboard = filterAccordingToKeyboard;
@@ -459,7 +459,7 @@ namespace Quasar.Redshift.GUI
                 if ((args.Event.State & (Gdk.ModifierType.ControlMask | Gdk.ModifierType.Mod1Mask)) == 0)
                 {
                     char c = (char)Gdk.Keyval.ToUnicode(args.Event.KeyValue);
-                    if (Char.IsLetterOrDigit(c) || c == '_')
+                    if (char.IsLetterOrDigit(c) || c == '_')
                     {
                         // text
                         SendKeystroke(c);
@@ -468,7 +468,7 @@ namespace Quasar.Redshift.GUI
                     else
                     {
                         // terminating key
-                        if (c == '.' || c == ' ' || c == ',' || c == ':' || c == '(' || c == '[' || Char.IsSymbol(c))
+                        if (c == '.' || c == ' ' || c == ',' || c == ':' || c == '(' || c == '[' || char.IsSymbol(c))
                             SendTerminatingKeystroke(args);
                     }
                 }

@@ -22,10 +22,7 @@ using Quasar.Redshift.Reflection;
 using Quasar.Redshift.GUI.CodeEditors;
 using Quasar.Redshift.GUI.Providers;
 using Quasar.Redshift.QuasarLink;
-using Quasar.Redshift.Resources;
-using Quasar.Redshift.Utilities;
 using Quasar.Spectroscope;
-using Quasar.Types;
 using Quasar.TypeSystem;
 
 namespace Quasar.Redshift.GUI
@@ -159,7 +156,7 @@ namespace Quasar.Redshift.GUI
 
       ToggleAction show_commandwindow = padMenu.AppendToggleAction(
         "CommandWnd", Catalog.GetString("Immediate Window"),
-        null, "Icon.Interactive.png", Key.I, ModifierType.ControlMask | ModifierType.Mod1Mask,
+        null, "Icon.Interactive.png", Gdk.Key.I, ModifierType.ControlMask | ModifierType.Mod1Mask,
         Gtk.PositionType.Left);
       show_commandwindow.Activated += delegate
       {
@@ -178,15 +175,15 @@ namespace Quasar.Redshift.GUI
       Menu append_menu = contextMenu;
 
       append_menu.Append(editActions.Undo.
-        CreateAcceleratedMenuItem(Key.Z, ModifierType.ControlMask));
-      item = editActions.Redo.CreateAcceleratedMenuItem(Key.Z, ModifierType.ControlMask | ModifierType.ShiftMask);
+        CreateAcceleratedMenuItem(Gdk.Key.Z, ModifierType.ControlMask));
+      item = editActions.Redo.CreateAcceleratedMenuItem(Gdk.Key.Z, ModifierType.ControlMask | ModifierType.ShiftMask);
       append_menu.Append(item);
       contextMenu.AppendSeparator();
-      append_menu.Append(editActions.Cut.CreateAcceleratedMenuItem(Key.X, ModifierType.ControlMask));
-      append_menu.Append(editActions.Copy.CreateAcceleratedMenuItem(Key.C, ModifierType.ControlMask));
-      append_menu.Append(editActions.Paste.CreateAcceleratedMenuItem(Key.V, ModifierType.ControlMask));
-      append_menu.Append(editActions.Delete.CreateAcceleratedMenuItem(Key.Delete, ModifierType.None));
-      append_menu.Append(editActions.SelectAll.CreateAcceleratedMenuItem(Key.A, ModifierType.ControlMask));
+      append_menu.Append(editActions.Cut.CreateAcceleratedMenuItem(Gdk.Key.X, ModifierType.ControlMask));
+      append_menu.Append(editActions.Copy.CreateAcceleratedMenuItem(Gdk.Key.C, ModifierType.ControlMask));
+      append_menu.Append(editActions.Paste.CreateAcceleratedMenuItem(Gdk.Key.V, ModifierType.ControlMask));
+      append_menu.Append(editActions.Delete.CreateAcceleratedMenuItem(Gdk.Key.Delete, ModifierType.None));
+      append_menu.Append(editActions.SelectAll.CreateAcceleratedMenuItem(Gdk.Key.A, ModifierType.ControlMask));
       contextMenu.AppendSeparator();
       contextMenu.Append(Clear.CreateMenuItem());
       contextMenu.Append(ExportToDocument.CreateMenuItem());
@@ -215,8 +212,8 @@ namespace Quasar.Redshift.GUI
 
       // By default, attach console output to command window.
 
-      RuntimeSystem.AddConsoleListener(ConsoleTypes.StdOut,
-        ConsoleListenerTypes.Global, Output);
+      RuntimeSystem.AddConsoleListener(ConsoleTypes.Output,
+        ConsoleListenerTypes.IDE, Output);
 
       // Run any install checks we may have.
 
@@ -490,8 +487,8 @@ namespace Quasar.Redshift.GUI
     {
       // Hook up the debugger to the command window.
 
-      RuntimeSystem.AddConsoleListener(ConsoleTypes.StdOut,
-        ConsoleListenerTypes.Global, Output);
+      RuntimeSystem.AddConsoleListener(ConsoleTypes.Output,
+        ConsoleListenerTypes.IDE, Output);
     }
 
     public bool IsConsoleListenerAttached
@@ -499,7 +496,7 @@ namespace Quasar.Redshift.GUI
       get
       {
         return RuntimeSystem.IsListenerAttached(
-          ConsoleTypes.StdOut, Output);
+          ConsoleTypes.Output, Output);
       }
     }
 
@@ -952,8 +949,8 @@ namespace Quasar.Redshift.GUI
 
     public void ReceiveConsoleOutput()
     {
-      RuntimeSystem.AddConsoleListener(ConsoleTypes.StdOut,
-        ConsoleListenerTypes.Global, Output);
+      RuntimeSystem.AddConsoleListener(ConsoleTypes.Output,
+        ConsoleListenerTypes.IDE, Output);
     }
 
     private bool IsCommandLine(int lineNumber)
@@ -1206,7 +1203,7 @@ namespace Quasar.Redshift.GUI
         // of one. Example: a+b+c folded into one node with three children spans two operator
         // ranges.
         ExpressionTreeNode selectedNode = null;
-        node.Visit(ExpressionTreeNode.VisitingStrategy.POST_ORDER, (ExpressionTreeNode node_) =>
+        node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (ExpressionTreeNode node_) =>
         {
           if (symbolCounter == symbolIndex && selectedNode == null)
           {

@@ -2,11 +2,7 @@ using System;
 using Gdk;
 using GLib;
 using Gtk;
-using Quasar.Redshift.Compilation;
-using Quasar.Redshift.Common.Extensions;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.Editing.ModelEditor;
-using Quasar.Redshift.Session.ConfigFiles;
 
 namespace Quasar.Redshift.GUI
 {

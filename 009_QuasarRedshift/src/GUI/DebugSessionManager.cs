@@ -8,16 +8,13 @@ using Gtk;
 using Mono.Unix;
 
 using Quasar;
-using Quasar.Configuration;
 using Quasar.TypeSystem;
 using Quasar.Computations;
 using Quasar.Redshift.Core;
 using Quasar.Spectroscope;
 using Quasar.Compiler;
 using Quasar.Redshift.QuasarLink;
-using Quasar.Redshift.Core.SandboxConsole;
 using Quasar.Redshift.GUI.Actions;
-using CUDA.NET;
 using System.Diagnostics;
 
 
@@ -50,9 +47,9 @@ namespace Quasar.Redshift.GUI
         public bool HandlesModuleType(ModuleTypes moduleType)
         {
             return
-                moduleType == ModuleTypes.Kernel ||
-                moduleType == ModuleTypes.Module ||
-                moduleType == ModuleTypes.ModuleFromIndex;
+                moduleType == ModuleTypes.CudaSourceCodeModule ||
+                moduleType == ModuleTypes.SourceCodeModule ||
+                moduleType == ModuleTypes.AutoDetect;
         }
 
         public bool HandlesStartMode(StartModes startMode)
@@ -193,9 +190,9 @@ namespace Quasar.Redshift.GUI
             ModuleImportInfo info = ExpressionCompiler.GetModuleImportInfo(filename);
 
             return 
-                info.type == ModuleTypes.Kernel ||
-                info.type == ModuleTypes.Module ||
-                info.type == ModuleTypes.ModuleFromIndex;
+                info.type == ModuleTypes.CudaSourceCodeModule ||
+                info.type == ModuleTypes.SourceCodeModule ||
+                info.type == ModuleTypes.AutoDetect;
         }
         
         public void Pause()
@@ -296,9 +293,9 @@ namespace Quasar.Redshift.GUI
         public bool HandlesModuleType(ModuleTypes moduleType)
         {
             return
-                moduleType == ModuleTypes.Kernel ||
-                moduleType == ModuleTypes.Module ||
-                moduleType == ModuleTypes.ModuleFromIndex;
+                moduleType == ModuleTypes.CudaSourceCodeModule ||
+                moduleType == ModuleTypes.SourceCodeModule ||
+                moduleType == ModuleTypes.AutoDetect;
         }
 
         public virtual bool HandlesStartMode(StartModes startMode)
@@ -366,10 +363,10 @@ namespace Quasar.Redshift.GUI
             switch (cdInfo.target)
             {
                 case ModuleTargets.CPU: cmdLine.Append(" -cpu"); break;
-                case ModuleTargets.GPU: cmdLine.AppendFormat(" -gpu"); break;
+                case ModuleTargets.CUDA: cmdLine.AppendFormat(" -gpu"); break;
                 // Only the file name's ".device.xml" suffix is removed; a name without that suffix
                 // is passed unchanged.
-                case ModuleTargets.Device: cmdLine.AppendFormat(" -dev:{0}", RemoveFromEnd(Path.GetFileName(cdInfo.deviceConfigFile), ".device.xml")); break;
+                case ModuleTargets.Hyperion: cmdLine.AppendFormat(" -dev:{0}", RemoveFromEnd(Path.GetFileName(cdInfo.deviceConfigFile), ".device.xml")); break;
             }
 
             // -double, -half
@@ -394,7 +391,7 @@ namespace Quasar.Redshift.GUI
             // Concurrent kernels apply only to the GPU target; the setting is ignored for CPU and
             // other devices.
             if ((bool)ConfigurationSystem.Redshift["RUNTIME_CUDA_ENABLECONCURRENTKERNELS"] &&
-                cdInfo.target == ModuleTargets.GPU)
+                cdInfo.target == ModuleTargets.CUDA)
             {
                 cmdLine.Append(" -turbo");
             }
@@ -446,7 +443,7 @@ namespace Quasar.Redshift.GUI
                 RuntimeSystem.AddConsoleListener(ConsoleTypes.Console, ConsoleListenerTypes.ListenerForRedshift, listener);
 
                 ProcessStartInfo result;
-                if (SystemManager.GetOperatingSystem() == OperatingSystemType.Windows)
+                if (SystemManager.GetOperatingSystem() == OS.Windows)
                 {
                     result = new ProcessStartInfo(runFileName, runArguments);
                 }
@@ -589,7 +586,7 @@ namespace Quasar.Redshift.GUI
                     runArguments = runFileName + " " + runArguments;
                 }
 
-                if (SystemManager.GetOperatingSystem() == OperatingSystemType.Windows)
+                if (SystemManager.GetOperatingSystem() == OS.Windows)
                 {
                     // On Windows memcheck is looked up under CUDA_PATH and the launch fails early
                     // if it is not there; elsewhere it is expected on PATH.
@@ -699,7 +696,7 @@ namespace Quasar.Redshift.GUI
         public bool HandlesModuleType(ModuleTypes moduleType)
         {
             return
-                moduleType == ModuleTypes.Python;
+                moduleType == ModuleTypes.PythonModule;
         }
 
         public virtual bool HandlesStartMode(StartModes startMode)

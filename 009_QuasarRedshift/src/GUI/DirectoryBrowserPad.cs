@@ -54,7 +54,7 @@ namespace Quasar.Redshift.GUI
 					timeModified = info.LastWriteTime;
 					timeModifiedString = timeModified.ToString ();
 					fileSize = info.Length;
-					fileSizeString = Misc.FormatBytes (fileSize);
+					fileSizeString = Quasar.Runtime.GUI.Misc.FormatBytes (fileSize);
 					this.icon = icon;
 				}
 				else {
@@ -346,9 +346,9 @@ namespace Quasar.Redshift.GUI
 			List<TargetEntry> dragEntries = new List<TargetEntry> ();
 			// The full path is offered as plain text; the first two targets only allow drops
 			// within this same widget.
-			dragEntries.Add (new TargetEntry ("STRING", TargetFlags.SameWidget, 0));
-            dragEntries.Add (new TargetEntry ("text/plain", TargetFlags.SameWidget, 0));
-            dragEntries.Add (new TargetEntry ("application/x-rootwindow-drop", TargetFlags.SameApp, 0));
+			dragEntries.Add (new TargetEntry ("STRING", TargetFlags.Widget, 0));
+            dragEntries.Add (new TargetEntry ("text/plain", TargetFlags.Widget, 0));
+            dragEntries.Add (new TargetEntry ("application/x-rootwindow-drop", TargetFlags.App, 0));
 			Drag.SourceSet (files,
 				Gdk.ModifierType.ShiftMask | Gdk.ModifierType.LockMask | Gdk.ModifierType.ControlMask |
 				Gdk.ModifierType.Mod1Mask | Gdk.ModifierType.Mod2Mask | Gdk.ModifierType.Mod3Mask |
@@ -412,8 +412,7 @@ namespace Quasar.Redshift.GUI
 
 		Menu CreateMenuFileFilters ()
 		{
-			HashSet<String> imageCodecFilters;
-			RuntimeSystem.GetImageCodecFilters (false, out imageCodecFilters);
+			HashSet<String> imageCodecFilters = new HashSet<String> (Gdk.Pixbuf.Formats.SelectMany (f => f.Extensions).Select (ext => "*." + ext));
 						
 			fileFilters.Add (new FileFilter () {
 				extensions = new HashSet<string> () { "*.Q" },
@@ -935,7 +934,7 @@ namespace Quasar.Redshift.GUI
 			{
 				Document document;
 				if ((document = RedshiftCore.Workspace.FindDocument (node.fullPath)) != null)
-					RedshiftCore.Workspace.CloseMultipleDocuments (document);
+					RedshiftCore.Workspace.CloseMultipleDocuments (new[] { document });
 			}
 		}
 

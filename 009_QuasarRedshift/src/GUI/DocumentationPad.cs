@@ -7,7 +7,6 @@ using MonoDevelop.Components.Docking;
 
 using Quasar.Redshift.Core;
 using Quasar.Redshift.DocSystem;
-using Quasar.Redshift.Resources;
 
 namespace Quasar.Redshift.GUI
 {

@@ -98,8 +98,8 @@ namespace Quasar.Redshift.GUI
 			};
 
 			// Wire error codes
-			PopulateErrorCodeLookup<InformationMsgTypes> (errCodeLookup, CompilerMessage.Types.InformationMsg);
-			PopulateErrorCodeLookup<OptimizationMsgTypes> (errCodeLookup, CompilerMessage.Types.OptimizationMsg);
+			PopulateErrorCodeLookup<InformationMsgTypes> (errCodeLookup, CompilerMessage.Types.Information);
+			PopulateErrorCodeLookup<OptimizationMsgTypes> (errCodeLookup, CompilerMessage.Types.Optimization);
 			PopulateErrorCodeLookup<PerformanceHints> (errCodeLookup, CompilerMessage.Types.PerformanceHint);
 			PopulateErrorCodeLookup<WarningTypes> (errCodeLookup, CompilerMessage.Types.Warning);
 
@@ -656,7 +656,7 @@ namespace Quasar.Redshift.GUI
 		{
 			// Normal compilations always clear stale entries first. Other modes clear them only
 			// when the active document has just changed to this program.
-			if (mode == CompilationMode.Normal || (this.activeDocumentFilename == programName && this.hasActiveDocumentChanged))
+			if (mode == CompilationMode.FullCompilation || (this.activeDocumentFilename == programName && this.hasActiveDocumentChanged))
 			{
 				this.allNodes.RemoveAll (n => n.FileName == programName);
 				this.UpdateNodeList ();
@@ -668,7 +668,7 @@ namespace Quasar.Redshift.GUI
 			this.UpdateList (programName, program, messages, mode);
 		}
 
-		public void UpdateList (string programName, ICompiledProgram program, List<CompilerMessage> messages, CompilationMode mode = CompilationMode.Normal)
+		public void UpdateList (string programName, ICompiledProgram program, List<CompilerMessage> messages, CompilationMode mode = CompilationMode.FullCompilation)
 		{
 			HashSet<string> compiledPrograms;
 			// The timestamp is stored before any early return. That way UpdateNodeList still ranks
@@ -685,7 +685,7 @@ namespace Quasar.Redshift.GUI
 			// In a Round compilation the list is kept only while the error count for these files
 			// does not fall. A drop means errors were fixed, so the old entries are replaced. A
 			// switch of active document always forces a refresh.
-			if (mode == CompilationMode.Round && this.allNodes.Any (n => compiledPrograms.Contains (n.FileName))
+			if (mode == CompilationMode.BackgroundCompilation && this.allNodes.Any (n => compiledPrograms.Contains (n.FileName))
 				&& !this.hasActiveDocumentChanged)
 			{
 				// We're checking that the number of errors doesn't decrease. If it does, 
@@ -752,7 +752,7 @@ namespace Quasar.Redshift.GUI
 				// A fresh local is used on each pass so every Toggled handler captures its own
 				// code, not the last one.
 				string errCode_ = errCodes[i];
-				var action = this.errorFilter.Menu.AppendToggleAction (errCode_, errCode_);
+				var action = this.errorFilter.Menu.AppendToggleAction (errCode_, errCode_, null, null);
 				action.Active = true;
 				action.Toggled += (a, b) => {
 					this.errorCodeEnabled [errCode_] = action.Active;
@@ -804,8 +804,8 @@ namespace Quasar.Redshift.GUI
 			int numErrors = this.allNodes.Count (p => p.Type == CompilerMessage.Types.Error);
 			int numWarnings = this.allNodes.Count (p => p.Type == CompilerMessage.Types.Warning);
 			int numPerfWarnings = this.allNodes.Count (p => p.Type == CompilerMessage.Types.PerformanceHint);
-			int numOptimizations = this.allNodes.Count (p => p.Type == CompilerMessage.Types.OptimizationMsg);
-			int numInfoMsgs = this.allNodes.Count (p => p.Type == CompilerMessage.Types.InformationMsg);
+			int numOptimizations = this.allNodes.Count (p => p.Type == CompilerMessage.Types.Optimization);
+			int numInfoMsgs = this.allNodes.Count (p => p.Type == CompilerMessage.Types.Information);
 
 			this.tbErrors.Label = string.Format ("{0} error{1}", numErrors, numErrors == 1 ? string.Empty : "s");
 			this.tbWarnings.Label = string.Format ("{0} warning{1}", numWarnings, numWarnings == 1 ? string.Empty : "s");
@@ -826,10 +826,10 @@ namespace Quasar.Redshift.GUI
 				return false;
 
 			return arg.Type == CompilerMessage.Types.Error && tbErrors.Active
-				|| arg.Type == CompilerMessage.Types.OptimizationMsg && tbOptimizations.Active
+				|| arg.Type == CompilerMessage.Types.Optimization && tbOptimizations.Active
 				|| arg.Type == CompilerMessage.Types.Warning && tbWarnings.Active
 				|| arg.Type == CompilerMessage.Types.PerformanceHint && tbPerformanceHints.Active
-				|| arg.Type == CompilerMessage.Types.InformationMsg && tbInformation.Active;
+				|| arg.Type == CompilerMessage.Types.Information && tbInformation.Active;
 		}
 
 		public class CodeWorkBenchLink : IErrorMsgLink
@@ -906,13 +906,13 @@ namespace Quasar.Redshift.GUI
 					case CompilerMessage.Types.Error:
 						stockIcon = "Icon.Exclamation.png";
 						break;
-					case CompilerMessage.Types.OptimizationMsg:
+					case CompilerMessage.Types.Optimization:
 						stockIcon = "Icon.Award.Silver.png";
 						break;
 					case CompilerMessage.Types.Warning:
 						stockIcon = "Icon.Asterisk.Yellow.png";
 						break;
-					case CompilerMessage.Types.InformationMsg:
+					case CompilerMessage.Types.Information:
 						stockIcon = Gtk.Stock.Info;
 						break;
 					case CompilerMessage.Types.PerformanceHint:

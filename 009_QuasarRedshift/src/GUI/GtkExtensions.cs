@@ -12,7 +12,6 @@ using Cairo;
 using Mono.Unix;
 using Mono.TextEditor;
 
-using Quasar.Common.Lists;
 using Quasar.Redshift.Core;
 
 
@@ -171,7 +170,7 @@ namespace Quasar.Redshift.GUI
         /// application resources. With iconPosition Right the label is packed first, so the icon
         /// follows it.
         /// </summary>
-        public static ToggleAction AppendToggleAction ( this Menu menu, string actionName, string actionLabel, string actionTooltip, string actionIcon, Key key, ModifierType modifierType, PositionType iconPosition = PositionType.Left )
+        public static ToggleAction AppendToggleAction ( this Menu menu, string actionName, string actionLabel, string actionTooltip, string actionIcon, Gdk.Key key, ModifierType modifierType, PositionType iconPosition = PositionType.Left )
         {
             ToggleAction action = new ToggleAction ( actionName, actionLabel, actionTooltip, actionIcon );
 
@@ -369,7 +368,7 @@ namespace Quasar.Redshift.GUI
         /// Setting AccelWidget lets the label show the shortcut. The accelerator is registered on
         /// the shared action AccelGroup with the Visible flag.
         /// </summary>
-        public static ImageMenuItem CreateAcceleratedMenuItem( this Action action, Key key, ModifierType mods )
+        public static ImageMenuItem CreateAcceleratedMenuItem( this Action action, Gdk.Key key, ModifierType mods )
         {
             ImageMenuItem item = (ImageMenuItem) action.CreateMenuItem();
             (item.Child as AccelLabel).AccelWidget = item;
@@ -377,7 +376,7 @@ namespace Quasar.Redshift.GUI
             return item;
         }
 
-        public static CheckMenuItem CreateAcceleratedMenuItem( this ToggleAction action, Key key, ModifierType mods )
+        public static CheckMenuItem CreateAcceleratedMenuItem( this ToggleAction action, Gdk.Key key, ModifierType mods )
         {
             CheckMenuItem item = (CheckMenuItem) action.CreateMenuItem();
             (item.Child as AccelLabel).AccelWidget = item;
@@ -1050,7 +1049,7 @@ namespace Quasar.Redshift.GUI
 
         public static bool IsLetter ( char p )
         {
-            return Char.IsLetterOrDigit( p ) || p == '_';
+            return char.IsLetterOrDigit( p ) || p == '_';
         }
 
         public static bool IsLetterOrDot ( char p )
@@ -1103,7 +1102,7 @@ namespace Quasar.Redshift.GUI
             {
                 isEditing = true;
 
-                var filtered = new string(args.Text.Where(Char.IsDigit).ToArray());
+                var filtered = new string(args.Text.Where(char.IsDigit).ToArray());
 
                 int pos = args.Position;
                 portEntry.DeleteText(pos - args.Text.Length, pos);

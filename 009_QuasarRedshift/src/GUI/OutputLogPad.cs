@@ -139,7 +139,7 @@ namespace Quasar.Redshift.GUI
         void Debugger_OnCompilationStageChanged(IDebugger debugger, string programName, Compiler.Compiler.CompilationPhases stage, CompilationMode compilationMode)
         {                                                            
             // Only Run compilations redirect console output; other modes leave routing unchanged.
-            if (compilationMode == CompilationMode.Run)
+            if (compilationMode == CompilationMode.FullCompilation)
             {                                
                 if (stage == Compiler.Compiler.CompilationPhases.PostProcessCode || 
                     stage == Compiler.Compiler.CompilationPhases.CodeGeneration)
@@ -172,12 +172,12 @@ namespace Quasar.Redshift.GUI
 
         void Debugger_OnProgramCompiled(IDebugger debugger, string programName, ICompiledProgram program, Reflection.ProgramStructure programStructure, List<CompilerMessage> messages, CompilationMode mode)
         {            
-            if (mode == CompilationMode.Run)
+            if (mode == CompilationMode.FullCompilation)
             {
                 if (messages != null)
                 {                    
                     // Show command window if program was sucessfully compiled, and output log has focus.
-                    if (messages.All(m => m.type != CompilerMessage.Types.Error) && outputlog_item.HasFocus())
+                    if (messages.All(m => m.type != CompilerMessage.Types.Error) && outputlog_item.HasFocus)
                     {                        
                         // Application.Invoke queues the call on the GTK main loop, so presenting
                         // the command window happens on the UI thread.

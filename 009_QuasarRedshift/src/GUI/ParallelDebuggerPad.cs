@@ -2,12 +2,11 @@ using Gtk;
 using Mono.Unix;
 using MonoDevelop.Components.Docking;
 
-using Quasar.Interpreter.ParallelDoInterpreter;
+using static Quasar.Interpreter.ParallelDoInterpreter;
 
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
 using Quasar.Redshift.QuasarLink;
-using Quasar.Redshift.Resources;
 
 using Quasar.Spectroscope;
 
@@ -82,7 +81,7 @@ namespace Quasar.Redshift.GUI
 		{
 			switch(evt)
 			{
-			case ParallelDebugEvents.StartOfKernelExecution:
+			case ParallelDebugEvents.Start:
 				
 				dockItem.Present(false);
 				widget.StartParallelDebug(blockProcessor);
@@ -91,7 +90,7 @@ namespace Quasar.Redshift.GUI
 				// set up for this block processor.
 				widget.Active = true;
 				break;
-			case ParallelDebugEvents.EndOfKernelExecution:
+			case ParallelDebugEvents.End:
 				// Deactivated before teardown so state changes during or after the end are not
 				// forwarded to a finished session.
 				widget.Active = false;

@@ -10,18 +10,12 @@ using CxxDemangler;
 using Quasar.TypeSystem;
 using Quasar.Compiler;
 using Quasar.Interpreter;
-using Quasar.Compiler.Preprocessing;
-using Quasar.Redshift.Services;
 using Quasar.Profiler;
 using Quasar.Utils;
 using Quasar.Compiler.Expressions;
-using Quasar.Redshift.GUI.Controls;
-using Quasar.Redshift.UI;
-using Exceptions = Quasar.Compiler.Exceptions;
 using Mono.Unix;
 using Quasar.Utils.Compress;
 
-using QAPI.GUI;
 
 namespace Quasar.Redshift.GUI
 {
@@ -41,8 +35,8 @@ namespace Quasar.Redshift.GUI
                 // function keyword, the declaration after it parses, and ip does not lie past that
                 // function's last instruction. Each failed test moves startIp down by one.
                 while (startIp > 0
-                   && (program.instructions[startIp].type != InstructionTypes.Register
-                      || program.instructions[startIp].keyword != KeywordTypes.Function
+                   && (program.instructions[startIp].type != InstructionTypes.II_KEYWORD
+                      || program.instructions[startIp].keyword != KeywordTypes.KW_FUNCTION
                       || (descriptor = ExpressionCompiler.ParseFunctionDeclaration(
                             (PostFixExpression)program.instructions[startIp + 1].data, program.module_name,
                             TypeResolver, typeCache, true)) == null

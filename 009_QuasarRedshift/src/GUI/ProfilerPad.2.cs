@@ -10,20 +10,15 @@ using OpenTK;
 using MonoDevelop.Components.Docking;
 
 using Quasar.Compiler;
-using Quasar.Computations.API;
 using Quasar.Computations.Math;
-using Quasar.Computations.Instructions;
 
 using Quasar.Profiler;
 using Quasar.Spectroscope;
 
 using Quasar.Redshift.QuasarLink;
-using Quasar.Redshift.AddIn;
-using Quasar.Redshift.AddIn.Core;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI.Widgets;
 
-using Mono.Addins;
 using Mono.Unix;
 
 namespace Quasar.Redshift.GUI {

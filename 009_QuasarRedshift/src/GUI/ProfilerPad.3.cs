@@ -11,7 +11,6 @@ using Quasar.Runtime.GUI.Widgets;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
 using Quasar.Redshift.GUI.Widgets;
-using Quasar.Redshift.GUI.Designer;
 
 using Quasar.Runtime;
 using Quasar.Compiler;
@@ -562,11 +561,11 @@ namespace Quasar.Redshift.GUI
 				oidFilterCombo.Changed			+= FilterCombo_Changed;
 
 				var types = new[] {
-						GPUCommandTypes.InvokeKernel,
-						GPUCommandTypes.MemTransferD2H,
-						GPUCommandTypes.MemTransferD2D,
-						GPUCommandTypes.MemTransferH2D,
-						GPUCommandTypes.MemManagement,
+						GPUCommandTypes.KernelLaunch,
+						GPUCommandTypes.MemoryTransferDeviceToHost,
+						GPUCommandTypes.MemoryTransferDeviceToDevice,
+						GPUCommandTypes.MemoryTransferHostToDevice,
+						GPUCommandTypes.MemoryMgr,
 						GPUCommandTypes.DeviceSynchronization,
 						GPUCommandTypes.DeviceFunctionCall,
 						GPUCommandTypes.ZeroMemory,

@@ -7,11 +7,9 @@ using System.ComponentModel;
 using Gtk;
 using OpenTK.Graphics;
 using Quasar.Compiler;
-using Quasar.Compiler.Kernel;
 using Quasar.Redshift.Core;
 using Quasar.Profiler;
-using Quasar.Profiler.Cupti;
-using Quasar.Profiler.ExtendedProfiler;
+using static Quasar.Profiler.ExtendedProfiler;
 using Quasar.Redshift.GUI.Widgets;
 using Quasar.Runtime.GUI.Widgets;
 using Cairo;
@@ -80,13 +78,13 @@ namespace Quasar.Redshift.GUI
 						// above them do not change the row background.
 						switch ((GPUCommandTypes)(((int)node.Event.commandType) & 0xff))
 						{
-							case GPUCommandTypes.KERNEL_EXEC: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[0,3]); break;
-							case GPUCommandTypes.POST_E: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[1,3]); break;
-							case GPUCommandTypes.HOST2DEV:
-						case GPUCommandTypes.DEV2HOST:
-						case GPUCommandTypes.DEV2DEV: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[5,3]); break;
-							case GPUCommandTypes.MARKER: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[15,3]); break;
-							case GPUCommandTypes.ADDRESS: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[4,3]); break;
+							case GPUCommandTypes.KernelLaunch: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[0,3]); break;
+							case GPUCommandTypes.DeviceSynchronization: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[1,3]); break;
+							case GPUCommandTypes.MemoryTransferHostToDevice:
+						case GPUCommandTypes.MemoryTransferDeviceToHost:
+						case GPUCommandTypes.MemoryTransferDeviceToDevice: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[5,3]); break;
+							case GPUCommandTypes.Sync: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[15,3]); break;
+							case GPUCommandTypes.MemoryMgr: cellText.CellBackgroundGdk = CairoExtensions.ToGtkColor(block_colors.Value[4,3]); break;
 							default: cellText.CellBackgroundGdk = bgnd_color; break;
 						}
 					});

@@ -13,13 +13,7 @@ using OpenTK.Graphics.ES11;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Profiler;
-using Quasar.Native;
 using Quasar.Spectroscope;
-using Quasar.Spectroscope.Native;
-using Quasar.Spectroscope.CUDA.TextureView;
-using Quasar.Spectroscope.CUDA.Profiler.FlameGraph;
-using Quasar.Redshift.Node.UI;
-using Spectroscope.CUDA.Profiler;
 
 namespace Quasar.Redshift.GUI
 {

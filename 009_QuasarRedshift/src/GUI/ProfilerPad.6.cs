@@ -14,9 +14,8 @@ using Quasar.Profiler;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI.Widgets;
 using Quasar.Redshift.GUI;
-using Quasar.Hyperion.Runtime;
 using Quasar.Redshift.GUI.Actions;
-using Quasar.Profiler.ExtendedProfiler;
+using static Quasar.Profiler.ExtendedProfiler;
 using Quasar.HyperionEngine;
 
 namespace Quasar.Redshift.GUI

@@ -14,22 +14,16 @@ using Mono.Unix;
 using MonoDevelop.Components.Docking;
 using System.Threading;
 using System.Diagnostics.SymbolStore;
-using Quasar.Redshift.Formats;
 using Quasar.Compiler;
 using Quasar.Profiler;
-using Quasar.Profiler.ExtendedProfiler;
+using static Quasar.Profiler.ExtendedProfiler;
 using Object = System.Object;
 using Quasar.Redshift.Core;
 using Quasar.Spectroscope;
 using Quasar.Redshift.GUI;
-using Quasar.Redshift.GUI.ES;
-using Quasar.Redshift.GUI.LA;
-using Quasar.Redshift.GUI.OA;
-using Quasar.Redshift.GUI.Themes;
 using Quasar.Runtime.GUI.Widgets;
 using Mono.TextEditor;
 using Mono.TextEditor.Highlighting;
-using Quasar.Runtime.HyperionEngine;
 using QuickFont;
 using Style = Gtk.Style;
 using Thread = System.Threading.Thread;
@@ -302,12 +296,12 @@ namespace Quasar.Redshift.GUI
 				// Setup event/bottleneck filter
 				GPUCommandTypes[] eventTypes = {
 					GPUCommandTypes.KernelLaunch,
-					GPUCommandTypes.MemoryTransferD2H,
-					GPUCommandTypes.MemoryTransferD2D,
-					GPUCommandTypes.MemoryTransferH2D,
-					GPUCommandTypes.MemoryManagement,
+					GPUCommandTypes.MemoryTransferDeviceToHost,
+					GPUCommandTypes.MemoryTransferDeviceToDevice,
+					GPUCommandTypes.MemoryTransferHostToDevice,
+					GPUCommandTypes.MemoryMgr,
 					GPUCommandTypes.DeviceSynchronization,
-					GPUCommandTypes.CustomCall,
+					GPUCommandTypes.DeviceFunctionCall,
 					GPUCommandTypes.ZeroMemory,
 					GPUCommandTypes.APICall
 				};
@@ -584,7 +578,7 @@ namespace Quasar.Redshift.GUI
 			{
 				// Zoom to the kernel function summary of a kernel launch
 				if (((int)block.commandType & 0xFF) == (int)GPUCommandTypes.KernelLaunch ||
-				    ((int)block.commandType & 0xFF) == (int)GPUCommandTypes.CustomCall)
+				    ((int)block.commandType & 0xFF) == (int)GPUCommandTypes.DeviceFunctionCall)
 				{
 					// FirstOrDefault on a struct sequence yields a default entry when nothing
 					// matches, with isGPULaunch false, which is why the check below uses that flag

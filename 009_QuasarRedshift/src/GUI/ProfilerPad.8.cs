@@ -21,7 +21,6 @@ using Quasar.Redshift.Core;
 
 using MonoDevelop.Components.Docking;
 using MonoDevelop.Components;
-using SourceLocation = Quasar.Compiler.SourceLocation;
 
 namespace Quasar.Redshift.GUI
 {

@@ -14,7 +14,6 @@ using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Runtime.GUI;
 
-using Quasar.Redshift.GUI.Properties;
 
 namespace Quasar.Redshift.GUI
 {
@@ -244,12 +243,12 @@ namespace Quasar.Redshift.GUI
 						Track track;
 
 						switch ((DeviceStreamId)i) {
-						case DeviceStreamId.MEMORY_MANAGEMENT:
+						case DeviceStreamId.MemoryMgtStream:
 							name = Catalog.GetString("Memory management");
 
 							iconId = "Icon.Memory.png";
 							break;
-						case DeviceStreamId.DEFAULT:
+						case DeviceStreamId.DefaultStream:
 							name = Catalog.GetString("CUDA Default stream");
 
 							// Hyperion profiles get no default-stream track, which shifts every
@@ -286,7 +285,7 @@ namespace Quasar.Redshift.GUI
 
 						// Children are created in this fixed order, and subEvtType indexes them: 0
 						// driver API, 1 synchronization, 2 transfers, 3 compute.
-						if (i != 0 && i != (int)DeviceStreamId.MEMORY_MANAGEMENT) {
+						if (i != 0 && i != (int)DeviceStreamId.MemoryMgtStream) {
 							//subtracks for normal streams
 							track.IsHeader = true;
 						
@@ -497,7 +496,7 @@ namespace Quasar.Redshift.GUI
 							// The utilization plot merges overlapping events into one span. A gap
 							// starts a new span, and the span's occupancy is summed and capped at
 							// 100.
-							if (p.streamId >= DeviceStreamId.DEFAULT && (int)p.streamId <= 10) {
+							if (p.streamId >= DeviceStreamId.DefaultStream && (int)p.streamId <= 10) {
 
 								if (!gpuDataFound) {
 									gpuDataFound = true;
@@ -508,7 +507,7 @@ namespace Quasar.Redshift.GUI
 								} else if (p.timeStamp > prev_end) {
 									// Saved spans carry the summed occupancy, but prev_util is not
 									// reset when a new span starts.
-									plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DEFAULT, timeStamp = prev_start - minTime, duration = prev_end - prev_start, occupancy = prev_util });
+									plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DefaultStream, timeStamp = prev_start - minTime, duration = prev_end - prev_start, occupancy = prev_util });
 								
 									prev_start = p.timeStamp;
 									prev_end = p.timeStamp + p.duration;
@@ -522,7 +521,7 @@ namespace Quasar.Redshift.GUI
 						}
 
 						if (gpuDataFound) {
-							plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DEFAULT, timeStamp = prev_start - minTime, duration = prev_end - prev_start });	
+							plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DefaultStream, timeStamp = prev_start - minTime, duration = prev_end - prev_start });	
 						}
 					} else {
 						var streams = profiler.StreamData;
@@ -552,7 +551,7 @@ namespace Quasar.Redshift.GUI
 											prev_end = p.timeStamp + p.duration;
 											prev_util = p.occupancy == 0 ? 100f : p.occupancy;
 										} else if (p.timeStamp > prev_end) {
-											plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DEFAULT, timeStamp = prev_start - minTime, duration = prev_end - prev_start, occupancy = prev_util });
+											plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DefaultStream, timeStamp = prev_start - minTime, duration = prev_end - prev_start, occupancy = prev_util });
 
 											prev_start = p.timeStamp;
 											prev_end = p.timeStamp + p.duration;
@@ -567,7 +566,7 @@ namespace Quasar.Redshift.GUI
 							}
 				
 							if (gpuDataFound) {
-								plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DEFAULT, timeStamp = prev_start - minTime, duration = prev_end - prev_start });	
+								plot.blocks.Add (new Block () { commandType = 0, streamId = DeviceStreamId.DefaultStream, timeStamp = prev_start - minTime, duration = prev_end - prev_start });	
 							}
 						}
 					}

@@ -9,7 +9,7 @@ using OpenTK.Graphics.OpenGL;
 using RTImage = System.Drawing.Image;
 using System.Drawing;
 
-using Misc = Quasar.Utils.Misc;
+using Misc = Quasar.Runtime.GUI.Misc;
 using Quasar.Profiler;
 using Color4 = Cairo.Color;
 using ATI = Quasar.Profiler.ExtendedProfiler;
@@ -365,9 +365,9 @@ namespace Quasar.Redshift.GUI
                                     // Kernel runs also have to pass the per-kernel filter. Memory
                                     // copies and memory sets only have to pass their event-type
                                     // filter.
-                                    bool isInTrue = (bl.commandType == GPUCommandTypes.KernelRun && eventFilterEnabled[(int)GPUCommandTypes.KernelRun] && kernelFilterEnabled[new ATI.KernelFunctionName(bl.moduleName, bl.kernelName)]) ||
-                                        (bl.commandType == GPUCommandTypes.MemCopy && eventFilterEnabled[(int)GPUCommandTypes.MemCopy]) ||
-                                        (bl.commandType == GPUCommandTypes.MemSet && eventFilterEnabled[(int)GPUCommandTypes.MemSet]);
+                                    bool isInTrue = (bl.commandType == GPUCommandTypes.KernelLaunch && eventFilterEnabled[(int)GPUCommandTypes.KernelLaunch] && kernelFilterEnabled[new ATI.KernelFunctionName(bl.moduleName, bl.kernelName)]) ||
+                                        (bl.commandType == GPUCommandTypes.MemoryTransferDeviceToDevice && eventFilterEnabled[(int)GPUCommandTypes.MemoryTransferDeviceToDevice]) ||
+                                        (bl.commandType == GPUCommandTypes.ZeroMemory && eventFilterEnabled[(int)GPUCommandTypes.ZeroMemory]);
 
                                     // Only commands lasting more than five sync periods get
                                     // arrows, which keeps very short commands from cluttering the
@@ -480,8 +480,8 @@ namespace Quasar.Redshift.GUI
                                     Block bl = track.blocks[blockIndex];
                                     if (bl.type == BlockType.EventStart)
                                     {
-                                        bool isInTrue = (bl.commandType == GPUCommandTypes.KernelRun && eventFilterEnabled[(int)GPUCommandTypes.KernelRun] && kernelFilterEnabled[new ATI.KernelFunctionName(bl.moduleName, bl.kernelName)])
-                                            || (bl.commandType == GPUCommandTypes.MemCopy && eventFilterEnabled[(int)GPUCommandTypes.MemCopy]);
+                                        bool isInTrue = (bl.commandType == GPUCommandTypes.KernelLaunch && eventFilterEnabled[(int)GPUCommandTypes.KernelLaunch] && kernelFilterEnabled[new ATI.KernelFunctionName(bl.moduleName, bl.kernelName)])
+                                            || (bl.commandType == GPUCommandTypes.MemoryTransferDeviceToDevice && eventFilterEnabled[(int)GPUCommandTypes.MemoryTransferDeviceToDevice]);
                                         isInTrue = isInTrue && bl.duration > 5 * profiler.SyncPeriod;
                                         if (isInTrue)
                                         {
@@ -519,8 +519,8 @@ namespace Quasar.Redshift.GUI
                                     }
                                     else if (bl.type == BlockType.EventStop)
                                     {
-                                        bool isInTrue = (bl.commandType == GPUCommandTypes.KernelRun && eventFilterEnabled[(int)GPUCommandTypes.KernelRun] && kernelFilterEnabled[new ATI.KernelFunctionName(bl.moduleName, bl.kernelName)])
-                                            || (bl.commandType == GPUCommandTypes.MemCopy && eventFilterEnabled[(int)GPUCommandTypes.MemCopy]);
+                                        bool isInTrue = (bl.commandType == GPUCommandTypes.KernelLaunch && eventFilterEnabled[(int)GPUCommandTypes.KernelLaunch] && kernelFilterEnabled[new ATI.KernelFunctionName(bl.moduleName, bl.kernelName)])
+                                            || (bl.commandType == GPUCommandTypes.MemoryTransferDeviceToDevice && eventFilterEnabled[(int)GPUCommandTypes.MemoryTransferDeviceToDevice]);
                                         isInTrue = isInTrue && bl.duration > 5 * profiler.SyncPeriod;
                                         if (isInTrue)
                                         {
@@ -574,13 +574,13 @@ namespace Quasar.Redshift.GUI
                 bool kernelFilter;
                 // A kernel that has no entry in kernelFilterEnabled is not hidden here. Only an
                 // explicit false entry hides it.
-                if (bct == GPUCommandTypes.KernelRun && kernelFilterEnabled.TryGetValue(new ExtendedProfiler.KernelFunctionName(block.moduleName, block.kernelName), out kernelFilter) && !kernelFilter)
+                if (bct == GPUCommandTypes.KernelLaunch && kernelFilterEnabled.TryGetValue(new ExtendedProfiler.KernelFunctionName(block.moduleName, block.kernelName), out kernelFilter) && !kernelFilter)
                 {
                     return true;
                 }
                 switch (bct)
                 {
-                    case GPUCommandTypes.KernelRun:
+                    case GPUCommandTypes.KernelLaunch:
                         // When bottleneck filter 0 is on, kernels shorter than 10,000 units (1 ms
                         // at 100 ns per unit) are hidden.
                         if (bottleneckFilterEnabled[0] && block.duration < 10000)
@@ -588,21 +588,21 @@ namespace Quasar.Redshift.GUI
                             return true;
                         }
                         break;
-                    case GPUCommandTypes.MemCopy:
-                    case GPUCommandTypes.MemSet:
-                    case GPUCommandTypes.MemLoad:
+                    case GPUCommandTypes.MemoryTransferDeviceToDevice:
+                    case GPUCommandTypes.ZeroMemory:
+                    case GPUCommandTypes.MemoryTransferHostToDevice:
                         // Bottleneck flags 1 to 5 each select one memory transfer type. A memory
                         // operation of a selected type is hidden when it moves less than 64 KiB
                         // (65,536 bytes).
-                        if (block.memTransferType == ExtendedProfiler.MemTransferTypes.Ram1Ram2
+                        if (block.memTransferType == ExtendedProfiler.MemTransferTypes.HostToHost
                             && bottleneckFilterEnabled[1]
-                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.Load
+                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.HostToDevice
                             && bottleneckFilterEnabled[2]
-                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.Store
+                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.DeviceToHost
                             && bottleneckFilterEnabled[3]
-                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.RamGpu
+                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.DeviceToDevice
                             && bottleneckFilterEnabled[4]
-                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.GpuRam
+                            || block.memTransferType == ExtendedProfiler.MemTransferTypes.PeerToPeer
                             && bottleneckFilterEnabled[5]
                             )
                         {

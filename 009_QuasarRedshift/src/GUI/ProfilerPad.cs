@@ -574,7 +574,7 @@ public sealed partial class ProfilerPad : IDockPad
 
                 break;
             }
-        case GPUCommandTypes.KernelCall:
+        case GPUCommandTypes.DeviceFunctionCall:
             {
                 if (shortVersion)
                 {
@@ -596,11 +596,11 @@ public sealed partial class ProfilerPad : IDockPad
                 break;
             }
 
-        // AsynchronousCopyHostToDevice has no case here, so it goes to the default branch. The
-        // sync/async suffix still comes only from bit 0x100.
-        case GPUCommandTypes.SynchronousCopyDeviceToHost:
-        case GPUCommandTypes.SynchronousCopyHostToDevice:
-        case GPUCommandTypes.AsynchronousCopyDeviceToHost:
+        // The three transfer directions share this case; the sync/async suffix comes only from
+        // bit 0x100.
+        case GPUCommandTypes.MemoryTransferDeviceToHost:
+        case GPUCommandTypes.MemoryTransferHostToDevice:
+        case GPUCommandTypes.MemoryTransferDeviceToDevice:
             {
                 sb.Append("memtransfer ");
                 sb.Append(memTransferType.GetDescription());
@@ -613,13 +613,13 @@ public sealed partial class ProfilerPad : IDockPad
                 break;
             }
 
-        case GPUCommandTypes.Synchronize:
+        case GPUCommandTypes.DeviceSynchronization:
             {
                 // For Synchronize, kernelName carries the text that is shown.
                 sb.AppendFormat("{0}\n", kernelName);
                 break;
             }
-        case GPUCommandTypes.RecordEvent:
+        case GPUCommandTypes.Sync:
             {
                 sb.Append("sync_event");
 
@@ -629,13 +629,13 @@ public sealed partial class ProfilerPad : IDockPad
                 sb.Append("\n");
                 break;
             }
-        case GPUCommandTypes.Zero:
+        case GPUCommandTypes.ZeroMemory:
             {
                 sb.Append("zero_mem");
                 break;
             }
-        case GPUCommandTypes.TextureCall:
-        case GPUCommandTypes.SurfaceCall:
+        case GPUCommandTypes.APICall:
+        case GPUCommandTypes.FunctionCall:
         {
             sb.Append(kernelName);
 

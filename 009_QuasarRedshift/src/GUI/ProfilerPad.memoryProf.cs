@@ -31,7 +31,7 @@ namespace Quasar.Redshift.GUI
             /// Block coordinates are fractions of the widget, so they are scaled by the current
             /// allocation each frame.
             /// </summary>
-            void glWidget_RenderFrame(Object sender, EventArgs e)
+            void glWidget_RenderFrame(object sender, EventArgs e)
             {
                 int iwidth = glWidget.Allocation.Width;
                 int height = glWidget.Allocation.Height;
@@ -131,7 +131,7 @@ namespace Quasar.Redshift.GUI
                 GL.Disable(EnableCap.Texture2D);
             }
 
-            void glWidget_ShuttingDown(Object sender, EventArgs e)
+            void glWidget_ShuttingDown(object sender, EventArgs e)
             {
                 if (printer != null)
                 {
@@ -153,7 +153,7 @@ namespace Quasar.Redshift.GUI
                 }
             }
 
-            void glWidget_Initialized(Object sender, EventArgs e)
+            void glWidget_Initialized(object sender, EventArgs e)
             {
                 var config = new QFontBuilderConfiguration(true, true);
                 config.ShadowConfig.GlyphMargin = 8;
@@ -225,7 +225,7 @@ namespace Quasar.Redshift.GUI
                 return animationTimerEnabled;
             }
 
-            void glTimelineWidget_RenderFrame(Object sender, EventArgs e)
+            void glTimelineWidget_RenderFrame(object sender, EventArgs e)
             {
                 int iwidth = glTimelineWidget.Allocation.Width;
                 int height = glTimelineWidget.Allocation.Height;
@@ -345,7 +345,7 @@ namespace Quasar.Redshift.GUI
                 GL.DisableVertexAttribArray(0);
             }
 
-            void glTimelineWidget_Initialized(Object sender, EventArgs e)
+            void glTimelineWidget_Initialized(object sender, EventArgs e)
             {
                 GL.ShadeModel(ShadingModel.Smooth);
                 GL.Disable(EnableCap.DepthTest);

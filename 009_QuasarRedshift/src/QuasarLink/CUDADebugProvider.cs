@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 
 using Quasar.Computations.Math;
-using Quasar.Computations.Plotting;
 
 using Quasar.Compiler;
 using Quasar.Redshift.Core;
@@ -176,7 +175,7 @@ namespace Quasar.Redshift.QuasarLink
                 // together with its messages.
                 try
                 {
-                    compiler.CompileFile(qModule /*filename*/, null, Quasar.Compiler.ModuleTypes.None);
+                    compiler.CompileFile(qModule /*filename*/, null, Quasar.Compiler.ModuleTypes.AutoDetect);
                 }
                 catch (Quasar.Compiler.CompilationAbortedException)
                 {
@@ -279,14 +278,14 @@ namespace Quasar.Redshift.QuasarLink
             switch (column.id)
             {
                 case 0: // GPU memory
-                    if ((flags & CuMemFlags.CU_MEMFLAGS_STORAGE_ON_GPU) > 0)
+                    if ((flags & CuMemFlags.InDeviceMemory) > 0)
                     {
                         var sizeBytes = GetGPUSizeBytes(value);
                         markupText = FormatBytes(sizeBytes);
                     }
                     break;
                 case 1: // CPU memory
-                    if ((flags & CuMemFlags.CU_MEMFLAGS_STORAGE_ON_CPU) > 0)
+                    if ((flags & CuMemFlags.InSystemMemory) > 0)
                     {
                         var sizeBytes = GetCPUSizeBytes(value);
                         markupText = FormatBytes(sizeBytes);
@@ -295,15 +294,15 @@ namespace Quasar.Redshift.QuasarLink
                 case 2: // Dirty
                     // GPU dirty is checked first, so when both dirty flags are set only "GPU mem"
                     // is shown.
-                    if ((flags & CuMemFlags.CU_MEMFLAGS_GPU_DIRTY) > 0)
+                    if ((flags & CuMemFlags.DirtyInDevMem) > 0)
                         markupText = "GPU mem";
-                    else if ((flags & CuMemFlags.CU_MEMFLAGS_CPU_DIRTY) > 0)
+                    else if ((flags & CuMemFlags.DirtyInSysMem) > 0)
                         markupText = "CPU mem";
                     else
                         markupText = "Not dirty";
                     break;
                 case 3: // GPU address
-                    if ((flags & CuMemFlags.CU_MEMFLAGS_STORAGE_ON_GPU) > 0)
+                    if ((flags & CuMemFlags.InDeviceMemory) > 0)
                         markupText = FormatAddress(CuEngine.GetAddress(marshalled));
                     break;
             }
@@ -378,15 +377,15 @@ namespace Quasar.Redshift.QuasarLink
                         // process, 4 in a 32-bit one. TypedRef counts as two pointers.
                         switch (mth.elemTypeId)
                         {
-                            case MatrixElemTypeId.StringType:
-                            case MatrixElemTypeId.AnyType:
+                            case MatrixElemTypeId.String:
+                            case MatrixElemTypeId.QValue:
                             case MatrixElemTypeId.TypedObject:
-                            case MatrixElemTypeId.FunctionWrapper:
-                            case MatrixElemTypeId.LabeledReference:
+                            case MatrixElemTypeId.FunctionPointer:
+                            case MatrixElemTypeId.UntypedObject:
                                 // pointer sizes
                                 elemSize = IntPtr.Size;
                                 break;
-                            case MatrixElemTypeId.TypedRef:
+                            case MatrixElemTypeId.TypedObjectPtr:
                                 elemSize = IntPtr.Size * 2;
                                 break;
                             default:

@@ -55,7 +55,7 @@ namespace Quasar.Redshift.QuasarLink
         private Quasar.TypeSystem.ScalarTypes scalarType = new Quasar.TypeSystem.ScalarTypes();       // dummy
         private RuntimeSettings runtimeSettings = new RuntimeSettings();
         private ComputationDeviceInfo currentComputationDevice = new ComputationDeviceInfo()
-                                                                 { target = ModuleTargets.Cuda, ordinal = 0 };
+                                                                 { target = ModuleTargets.CUDA, ordinal = 0 };
         private ComputationDeviceInfo[] computationDevices;
         private PrecisionInfo[] precisionInfo;
         private string commandLineArgs = string.Empty;
@@ -88,8 +88,8 @@ namespace Quasar.Redshift.QuasarLink
         {
             precisionInfo = new PrecisionInfo[]
             {
-                new PrecisionInfo(ScalarTypes.Float32, "float32", "32-bit floating point (float32)"),
-                new PrecisionInfo(ScalarTypes.Float64, "float64", "64-bit floating point (float64)")
+                new PrecisionInfo(ScalarTypes.Single, "float32", "32-bit floating point (float32)"),
+                new PrecisionInfo(ScalarTypes.Double, "float64", "64-bit floating point (float64)")
             };
 
             RedshiftCore.Workspace.OnConfigurationChanged += OnCompilationSettingsChanged;
@@ -464,7 +464,7 @@ namespace Quasar.Redshift.QuasarLink
                 // Device debug providers are rebuilt for each session: CUDA always gets a
                 // provider, and OpenCL only gets one when the debugger runs in-process and exposes
                 // its engine.
-                if (currentComputationDevice.target == ModuleTargets.Cuda)
+                if (currentComputationDevice.target == ModuleTargets.CUDA)
                 {
                     debugProviders.Add(new CUDADebugProvider());
                 }
@@ -488,13 +488,13 @@ namespace Quasar.Redshift.QuasarLink
         private IDebugger CreateRemoteDebugger()
         {
             // fix: if this device is not supported, revert back to a CUDA device
-            if (sessionType == SessionTypes.Remote && currentComputationDevice.target == ModuleTargets.Cpu)
+            if (sessionType == SessionTypes.Remote && currentComputationDevice.target == ModuleTargets.CPU)
             {
                 // computationDevices is filled by UpdateDeviceList in BeginSession before this
                 // factory is called.
-                if (this.computationDevices.Any(c => c.target == ModuleTargets.Cuda))
+                if (this.computationDevices.Any(c => c.target == ModuleTargets.CUDA))
                 {
-                    this.currentComputationDevice = this.computationDevices.FirstOrDefault(c => c.target == ModuleTargets.Cuda);
+                    this.currentComputationDevice = this.computationDevices.FirstOrDefault(c => c.target == ModuleTargets.CUDA);
                 }
             }
 
@@ -1121,7 +1121,7 @@ namespace Quasar.Redshift.QuasarLink
 
             if(state == States.Paused)
             {
-                debugger.Step(DirectInterpreter.StepModes.StepOutOf);
+                debugger.Step(DirectInterpreter.StepModes.StepOut);
                 // Step out runs until the current function returns, so the state is set to Running
                 // now; the following break will pause it again.
                 State = States.Running;

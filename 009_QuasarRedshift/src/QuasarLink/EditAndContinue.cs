@@ -5,9 +5,6 @@ using Quasar.Spectroscope;
 using Quasar.Compiler;
 using System.Diagnostics;
 using Quasar.TypeSystem;
-using Quasar.Config;
-using Quasar.TypeSystem.Serialization;
-using Quasar.Tools.Demangling;
 using Quasar.Tools.Algorithms;
 using Quasar.Compiler.Expressions;
 using Quasar.Computations;
@@ -76,7 +73,7 @@ namespace Quasar.Redshift.QuasarLink
       {
         switch (a.type)
         {
-          case InstructionTypes.Expression:
+          case InstructionTypes.II_EXPRESSION:
             var pfa = (PostFixExpression)a.data;
             var pfb = (PostFixExpression)b.data;
             if( pfa.symbols.Length != pfb.symbols.Length)

@@ -4,7 +4,6 @@ using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Computations.CPU;
 using Quasar.TypeSystem;
-using Quasar.Config;
 using System.ComponentModel;
 using System.Reflection;
 
@@ -60,7 +59,7 @@ namespace Quasar.Redshift.Reflection
         return true;
       }
 
-      if ((descriptor.flags & FunctionFlags.Builtin) > 0)
+      if ((descriptor.flags & FunctionFlags.BuiltinFunction) > 0)
         OnBuiltinFunction(functionKey, descriptor);
 
       // Always returns true so enumeration continues over every function.

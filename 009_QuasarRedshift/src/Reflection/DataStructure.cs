@@ -5,9 +5,7 @@ using System.Text;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.Serialization;
-using Quasar.Redshift.GUI.Documentation.NaturalDocs;
-using Quasar.Redshift.GUI;
+using Quasar.Runtime.GUI;
 
 namespace Quasar.Redshift.Reflection
 {
@@ -38,7 +36,7 @@ namespace Quasar.Redshift.Reflection
     /// <summary>
     /// Throws if TypeInfo is null, as it is for Empty.
     /// </summary>
-    public bool Hidden { get { return (TypeInfo.GetTypedObjectInfo().flags & TypedObjectFlags.Hidden) > 0; } }
+    public bool Hidden { get { return (TypeInfo.GetTypedObjectInfo().flags & TypedObjectInfo.TypedObjectFlags.Hidden) > 0; } }
 
     /// <summary>
     /// Returns a new instance on each call, so instances cannot be compared by reference.
@@ -67,7 +65,7 @@ namespace Quasar.Redshift.Reflection
       string tabs = new string('\t', indentSize) + "% ";
       sb.AppendFormat("{0}Type: {1}", tabs, Name);
       // Generic parameters are appended in brackets, for example "Type: vec[T,N]".
-      if(TypeInfo.typedObjectDef != null && !Utils.IsNullOrEmpty(TypeInfo.typedObjectDef.genericTypeParams)) {
+      if(TypeInfo.typedObjectDef != null && !Compiler.Utils.IsNullOrEmpty(TypeInfo.typedObjectDef.genericTypeParams)) {
         sb.AppendFormat("[{0}]", string.Join(",", TypeInfo.typedObjectDef.genericTypeParams));
       }
 

@@ -16,13 +16,13 @@ namespace Quasar.Redshift.Reflection
 	/// </summary>
 	public class FunctionStructure : MarshalByRefObject, ICodeStructure
 	{
-		public FunctionStructure(ICodeStructure parent, ProgramStructure program, FunctionDescriptor descriptor, Range lineNumberRange, ICodeStructure[] capturedSymbols = null)
+		public FunctionStructure(ICodeStructure parent, ProgramStructure program, FunctionDescriptor descriptor, Range lineNumberRange, ICodeStructure[] closureVars = null)
 		{
 			this.Parent = parent;
 			this.Program = program;
 			this.Descriptor = descriptor;
 			this.LineNumberRange = lineNumberRange;
-			this.CapturedSymbols = capturedSymbols ?? new ICodeStructure[0];
+			this.ClosureVars = closureVars ?? new ICodeStructure[0];
 			this.Name = descriptor.name;
 			this.Key = new QFunctionKey(descriptor.name, descriptor.inArgs == null ? 0 : descriptor.inArgs.Length);
 			this.Children = new List<ICodeStructure>();
@@ -36,7 +36,7 @@ namespace Quasar.Redshift.Reflection
 		/// <summary>
 		/// The variables and functions of enclosing scopes that a lambda captures.
 		/// </summary>
-		public ICodeStructure[] CapturedSymbols { get; private set; }
+		public ICodeStructure[] ClosureVars { get; private set; }
 		/// <summary>
 		/// The module the function was imported from (set for documented imported functions).
 		/// </summary>

@@ -26,7 +26,7 @@ namespace Quasar.Redshift.Reflection
 			if (importCode && fullPath != null)
 			{
 				// Only need the compiled instructions so just pass NoParse
-				ModuleImportInfo info = ExpressionCompiler.GetModuleImportInfo(fullPath, parent?.Program?.CompiledProgram, ExpressionCompiler.ModuleImportParseFlags.NoParse);
+				ModuleImportInfo info = ExpressionCompiler.GetModuleImportInfo(fullPath, parent?.Program?.CompiledProgram, ExpressionCompiler.ModuleImportParseFlags.ResolveModuleIfLibrary);
 
 				// The path is replaced by whatever the compiler resolved, which may be null. The
 				// file name in Name still comes from the path that was passed in.
@@ -34,7 +34,7 @@ namespace Quasar.Redshift.Reflection
 
 				// Only DLL modules are walked here. Other module types leave the node with no
 				// children.
-				if (FullPath != null && info.type == ModuleTypes.DLL)
+				if (FullPath != null && info.type == ModuleTypes.ManagedLibrary)
 					Quasar.Computations.Runtime.ExternalInterface.ImportDllModule(FullPath, this);
 			}
 		}
@@ -154,7 +154,9 @@ namespace Quasar.Redshift.Reflection
 			return false;
 		}
 
-		public IEnumerable<ICodeStructure> Children => children;
+		public List<ICodeStructure> Children => children;
+
+		IEnumerable<ICodeStructure> ICodeStructure.Children => children;
 
 		public void OnFunctionImport(string name, TypeSystem.TypedMethodInfo efd, string moduleFileName, bool isOverloaded)
 		{
@@ -183,7 +185,7 @@ namespace Quasar.Redshift.Reflection
 
 		public void OnVariableImport(string name, QValue value, TypeSystem.QTypeInfo type)
 		{
-			if (value.type == QValue.Types.TypedObjectInfo)
+			if (value.type == QValue.Types.QVT_TYPEINFO)
 			{
 				var tInfo = (TypeSystem.QTypeInfo)value.value;
 				var tobjInfo = tInfo?.typedObjectDef;

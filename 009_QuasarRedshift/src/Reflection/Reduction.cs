@@ -72,7 +72,7 @@ namespace Quasar.Redshift.Reflection
             if ((SearchExpr.IsFunction(functionKey.name, functionKey.args) && matchingNumArguments) || SearchExpr.IsFunction(functionKey.name))
                 return true;
             // An array access such as f[i, j] counts as a match for f with two arguments.
-            if (SearchExpr.symbol.type == SymbolTypes.ArrayAccess && (SearchExpr.symbol.num_args == functionKey.args || !matchingNumArguments)) {
+            if (SearchExpr.symbol.type == SymbolTypes.ArrayIndexer && (SearchExpr.symbol.num_args == functionKey.args || !matchingNumArguments)) {
                 string ident;
                 if (SearchExpr.children[0].IsArrayIndexer(out ident) && ident == functionKey.name)
                     return true;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using Quasar.Compiler;
-using Quasar.Redshift.GUI;
+using Quasar.Runtime.GUI;
 using Quasar.TypeSystem;
 
 namespace Quasar.Redshift.Reflection

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 
 using Quasar.Compiler;
-using Quasar.Redshift.GUI;
+using Quasar.Runtime.GUI;
 using Quasar.Redshift.GUI.CodeEditors;
 using Quasar.TypeSystem;
 
@@ -12,7 +12,7 @@ namespace Quasar.Redshift.Reflection
 {
     public class Variable : MarshalByRefObject, ICodeStructure
     {
-        public Variable(ProgramStructure program, ICodeStructure parent, string varName, QTypeInfo typeInfo, LineNumberRange lineNumber)
+        public Variable(ProgramStructure program, ICodeStructure parent, string varName, QTypeInfo typeInfo, LineNumberRange lineNumber = default(LineNumberRange))
         {
             Program = program;
             Parent = parent;

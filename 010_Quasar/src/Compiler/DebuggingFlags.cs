@@ -28,7 +28,23 @@ namespace Quasar.Compiler
         /// <summary>
         /// Function pointer; do not delete.
         /// </summary>
-        PreventDeletion = 8
+        PreventDeletion = 8,
+        /// <summary>
+        /// The instruction was simplified by an optimization pass.
+        /// </summary>
+        Optimized = 16,
+        /// <summary>
+        /// The instruction is executed conditionally.
+        /// </summary>
+        Conditional = 32,
+        /// <summary>
+        /// The user annotated the instruction with a note.
+        /// </summary>
+        HasUserNote = 64,
+        /// <summary>
+        /// No compiler warnings or hints are shown for the instruction.
+        /// </summary>
+        IgnoreWarning = 128
     }
 
 } // namespace

@@ -91,7 +91,15 @@ namespace Quasar.Compiler
         typed_object = 16,
         type_info = 17,
         @object = 18,
-        @void = 19
+        @void = 19,
+        /// <summary>
+        /// Scalar kinds of native arguments: boolean, single-precision float, unsigned 32-bit and
+        /// 8-bit character.
+        /// </summary>
+        Bool = 20,
+        Float = 21,
+        UInt32 = 22,
+        Char = 23
     }
 
     /// <summary>

@@ -11,6 +11,10 @@ namespace Quasar.Compiler
         /// Single flag that can be combined with others; None means normal import.
         /// </summary>
         UseLateBinding = 1,
+        /// <summary>
+        /// The module is left out of the IDE's symbol searches (outline, completion).
+        /// </summary>
+        IgnoreInSymbolSearch = 2,
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -55,6 +56,15 @@ namespace Quasar.Compiler
                 return true;
             var collection = x as ICollection<T>;
             return collection != null ? collection.Count == 0 : !x.Any();
+        }
+
+        /// <summary>
+        /// Adds every item to the set; items already present are skipped.
+        /// </summary>
+        public static void AddRange<T>(this ISet<T> set, IEnumerable<T> items)
+        {
+            foreach (var item in items)
+                set.Add(item);
         }
 
         /// <summary>
@@ -165,8 +175,85 @@ namespace Quasar.Compiler
         }
 
         /// <summary>
+        /// The item with the smallest key; of equal keys the first one. Throws for an empty
+        /// sequence.
+        /// </summary>
+        public static T GetMinimum<T>(IEnumerable<T> items, Func<T, double> key)
+        {
+            bool found = false;
+            T best = default(T);
+            double bestKey = 0.0;
+            foreach (T item in items)
+            {
+                double k = key(item);
+                if (!found || k < bestKey)
+                {
+                    best = item;
+                    bestKey = k;
+                    found = true;
+                }
+            }
+            if (!found)
+                throw new InvalidOperationException("GetMinimum: the sequence is empty.");
+            return best;
+        }
+
+        /// <summary>
         /// The file name without its last extension ("a/b.q" gives "a/b").
         /// </summary>
+        /// <summary>
+        /// Escapes a string for a C, C++ or C# string literal: backslash, quotes and the control
+        /// characters \n, \r, \t and \0.
+        /// </summary>
+        public static string Escape(string s)
+        {
+            var sb = new StringBuilder(s.Length);
+            foreach (char c in s)
+            {
+                switch (c)
+                {
+                    case '\\': sb.Append("\\\\"); break;
+                    case '"': sb.Append("\\\""); break;
+                    case '\'': sb.Append("\\'"); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '\t': sb.Append("\\t"); break;
+                    case '\0': sb.Append("\\0"); break;
+                    default: sb.Append(c); break;
+                }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// The reverse of Escape: replaces the escape sequences \\ \" \' \n \r \t and \0 by the
+        /// characters they stand for; any other backslash is kept as it is.
+        /// </summary>
+        public static string Unescape(string s)
+        {
+            var sb = new StringBuilder(s.Length);
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (s[i] != '\\' || i + 1 == s.Length)
+                {
+                    sb.Append(s[i]);
+                    continue;
+                }
+                switch (s[++i])
+                {
+                    case '\\': sb.Append('\\'); break;
+                    case '"': sb.Append('"'); break;
+                    case '\'': sb.Append('\''); break;
+                    case 'n': sb.Append('\n'); break;
+                    case 'r': sb.Append('\r'); break;
+                    case 't': sb.Append('\t'); break;
+                    case '0': sb.Append('\0'); break;
+                    default: sb.Append('\\').Append(s[i]); break;
+                }
+            }
+            return sb.ToString();
+        }
+
         public static string RemoveFileExtension(this string fileName)
         {
             int dot = fileName.LastIndexOf('.');

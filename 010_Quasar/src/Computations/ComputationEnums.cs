@@ -78,7 +78,18 @@ namespace Quasar.Computations
         /// <summary>
         /// The arguments are passed as given, without dereferencing variable references first.
         /// </summary>
-        NoAutoArgDereferencing = 65536
+        NoAutoArgDereferencing = 65536,
+
+        /// <summary>
+        /// The function takes functions (kernels, lambdas) as arguments and calls them.
+        /// </summary>
+        HigherOrder = 131072,
+
+        /// <summary>
+        /// The result is a vecX-sized vector when the last argument is one, whatever the other
+        /// arguments are.
+        /// </summary>
+        VectorizableResult = 262144
 
     }
 
@@ -164,7 +175,19 @@ namespace Quasar.Computations
         /// <summary>
         /// The memory block stays where it is allocated: a memory manager never evicts it.
         /// </summary>
-        Pinned = 256
+        Pinned = 256,
+        /// <summary>
+        /// A temporary result: the object is released once the operation that made it is done.
+        /// </summary>
+        AutoDispose = 512,
+        /// <summary>
+        /// The object gets its own memory block instead of a slot in a shared pool.
+        /// </summary>
+        Dedicated = 1024,
+        /// <summary>
+        /// The host copy holds the current data (it was written on the host).
+        /// </summary>
+        DirtyHost = 2048
     }
 
     /// <summary>

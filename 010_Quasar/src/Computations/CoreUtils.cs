@@ -64,7 +64,7 @@ namespace Quasar.Computations
         /// <summary>
         /// Yields a single item as a sequence.
         /// </summary>
-        public static IEnumerable<T> ToEnumerable<T>(T x)
+        public static IEnumerable<T> ToEnumerable<T>(this T x)
         {
             yield return x;
         }
@@ -123,6 +123,20 @@ namespace Quasar.Computations
             if (x.Length < 3)
                 return true;
             float step = x[1] - x[0];
+            for (int i = 2; i < x.Length; i++)
+                if (x[i] - x[i - 1] != step)
+                    return false;
+            return true;
+        }
+
+        /// <summary>
+        /// IsSequence for double values.
+        /// </summary>
+        public static bool IsSequence(double[] x)
+        {
+            if (x.Length < 3)
+                return true;
+            double step = x[1] - x[0];
             for (int i = 2; i < x.Length; i++)
                 if (x[i] - x[i - 1] != step)
                     return false;

@@ -23,8 +23,10 @@ namespace Quasar.Computations
 		AMD_OpenCL = 8,
 		[Description("generic_opencl")]
 		Generic_OpenCL = 16,
+		[Description("arm_opencl")]
+		ARM_OpenCL = 32,
 		/// <summary>
-		/// Bits 32 and 64 are unused, so Xilinx_FPGA_HLS sits at 128.
+		/// Bit 64 is unused, so Xilinx_FPGA_HLS sits at 128.
 		/// </summary>
 		[Description("xilinx_fpga_hls")]
 		Xilinx_FPGA_HLS = 128,

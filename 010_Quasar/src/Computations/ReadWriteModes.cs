@@ -18,5 +18,9 @@ namespace Quasar.Computations
 		ReadOnly = Read,
 		WriteOnly = Write,
 		ReadWrite = Read | Write,
+		/// <summary>
+		/// Written data is not kept in a cache: every write goes through to the object.
+		/// </summary>
+		DontCacheWrite = 4,
 	}
 }

@@ -116,6 +116,12 @@ namespace Quasar.Interpreter
         public bool DebuggerAttached { get; set; }
 
         /// <summary>
+        /// Set by the debugger (Spectroscope) on the interpreters it creates; the interpreter
+        /// itself does not consult it.
+        /// </summary>
+        public bool RestoreNDRangeSettingsFromClassBinder { get; set; }
+
+        /// <summary>
         /// Callback handler for dynamic allocation of shared memory.
         /// </summary>
         static internal Computations.QLambdaDelegate SharedMemoryHandler { get; set; }

@@ -509,6 +509,19 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
+        /// A class type passed by value: a typed object (not a "^name" pointer) whose fields have a
+        /// plain native layout, so its raw struct can be copied as a whole.
+        /// </summary>
+        public bool IsStruct
+        {
+            get
+            {
+                return typeSpec == QValue.Types.QVT_TYPEDOBJECT && !IsPointer && typedObjectDef != null &&
+                    (typedObjectDef.flags & (TypedObjectInfo.TypedObjectFlags.RequiresMarshalling | TypedObjectInfo.TypedObjectFlags.NoMarshalling)) == 0;
+            }
+        }
+
+        /// <summary>
         /// The 'const modifier is set.
         /// </summary>
         public bool IsConst

@@ -194,15 +194,14 @@ namespace Quasar.Compiler.Backends.CIL
 
         /// <summary>
         /// Declares module-level variables as public static fields with default initial values.
-        /// Only entries with an address or known types are included. It also declares one field per
+        /// Only entries with a known type are included. It also declares one field per
         /// linked builtin, and per distinct linked kernel alias.
         /// </summary>
         private void SkeletonWriteGlobalVarDecl(IndentedWriter writer, Context localContext, Predicate<CodeGenerator.VariableInfo> globalVarDecl)
         {
             var localVariables = (
                 from c in (IEnumerable<CodeGenerator.VariableInfo>)localContext.Values where globalVarDecl(c) 
-                where c.varAddr != null ||
-                    (c.types != null)
+                where c.typeInfo != null
                   let variable = this.ToVariable((CILBackend.VariableInfo)c)
                   select new VariableAssignmentStatement(variable.context.ip, this, variable, DefaultValue(variable), true, false) ).ToList();
 
@@ -309,7 +308,7 @@ namespace Quasar.Compiler.Backends.CIL
             // Only backend VariableInfo or LambdaFunctionInfo entries pass. Any other kind would
             // fail the cast inside ToVariable.
             var localTempVariables = from c in (IEnumerable<CodeGenerator.VariableInfo>)localContext.Values where tempVarDecl(c) 
-                                     where c is CILBackend.VariableInfo || c is CILBackend.LambdaFunctionInfo
+                                     where c is CILBackend.VariableInfo
                                      let variable = this.ToVariable( (CILBackend.VariableInfo)c )
                                      select new VariableAssignmentStatement( variable.context.ip, this, variable, DefaultValue( variable ), true, false );
 

@@ -322,7 +322,7 @@ namespace Quasar.Compiler.Backends.CIL
         private static Expression ExprFromVariable(CodeGenerator.VariableInfo _variable)
         {
             var variable = _variable as VariableInfo;
-            return new Reference(variable, new Quasar.Compiler.Expressions.Symbol(Compiler.Expressions.SymbolTypes.Symbol, variable.name));
+            return new Reference(variable, new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Symbol, variable.name));
         }
 
         private Expression ExprFromSymbol(CodeBlock cb, Quasar.Compiler.Expressions.Symbol symbol)
@@ -332,7 +332,7 @@ namespace Quasar.Compiler.Backends.CIL
 
             switch(symbol.type)
             {
-                case Compiler.Expressions.SymbolTypes.Number:
+                case Quasar.Compiler.Expressions.SymbolTypes.Number:
 
                 // Negative values are parenthesised so that a unary minus cannot merge with a
                 // preceding operator in the generated code, for example "a - (-2)".
@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                 return new Expression(scalarInfo, sb.ToString());
 
-                case Compiler.Expressions.SymbolTypes.CNumber:
+                case Quasar.Compiler.Expressions.SymbolTypes.CNumber:
 
                 QTypeInfo cscalarInfo = QTypeInfo.Cscalar.Copy();
                 cscalarInfo.constantValue = QValue.FromSymbol(symbol);
@@ -376,7 +376,7 @@ namespace Quasar.Compiler.Backends.CIL
                     ExprFromSymbol(cb, new Quasar.Compiler.Expressions.Symbol(((Computations.Math.Complex)symbol.value).re)),
                     ExprFromSymbol(cb, new Quasar.Compiler.Expressions.Symbol(((Computations.Math.Complex)symbol.value).im)));
 
-                case Compiler.Expressions.SymbolTypes.String:
+                case Quasar.Compiler.Expressions.SymbolTypes.String:
 
                 string str = symbol.value as string;
 
@@ -388,7 +388,7 @@ namespace Quasar.Compiler.Backends.CIL
                 sb.Append("\"");
                 return new Expression(QTypeInfo.String, sb.ToString());
 
-                case Compiler.Expressions.SymbolTypes.Symbol:
+                case Quasar.Compiler.Expressions.SymbolTypes.Symbol:
 
                 string name = symbol.value as string;
 
@@ -439,9 +439,9 @@ namespace Quasar.Compiler.Backends.CIL
 
             switch(symbol.type)
             {
-                case Compiler.Expressions.SymbolTypes.PortReference:
-                case Compiler.Expressions.SymbolTypes.Symbol:
-                case Compiler.Expressions.SymbolTypes.DecimatedSignalReference:
+                case Quasar.Compiler.Expressions.SymbolTypes.PortReference:
+                case Quasar.Compiler.Expressions.SymbolTypes.Symbol:
+                case Quasar.Compiler.Expressions.SymbolTypes.DecimatedSignalReference:
                 {
                     CodeGenerator.VariableInfo variable;
                         CodeGenerator.Context findContext;
@@ -456,7 +456,7 @@ namespace Quasar.Compiler.Backends.CIL
                     cb.stack.Push(new Reference(variable as VariableInfo, symbol));
                         break;
                 }
-                case Compiler.Expressions.SymbolTypes.RestOfInputsBufferReference:
+                case Quasar.Compiler.Expressions.SymbolTypes.RestOfInputsBufferReference:
                 {
                     // The individual input references were pushed beforehand; symbol.num_args of
                     // them are collected into one MultiReference.
@@ -512,7 +512,7 @@ namespace Quasar.Compiler.Backends.CIL
             }
 
             // The release statement is suppressed here because it was already emitted above.
-            cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, result, new StackPopExpression(typeInfo, acquireExpr), directInit: false, emitReleaseStatement: false));
+            cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, result, new StackPopExpression(typeInfo, acquireExpr), setType: false, setRef: false));
             cb.stack.Push(ExprFromVariable(result));
 
             // return value

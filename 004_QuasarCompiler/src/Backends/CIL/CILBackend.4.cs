@@ -104,7 +104,7 @@ namespace Quasar.Compiler.Backends.CIL
                     // The fast path needs a plain matrix type, scalar indices only, and read
                     // access. Otherwise the generic runtime call is used.
                     if (info.typeInfo.typeSpec == QValue.Types.QVT_MATRIX && !info.typeInfo.IsParametricMatrixType(out matrixType) &&
-                            args.All(IsScalar) && (info.typeInfo.access_modifier & AccessMethod.EnableRead) != AccessMethod.None)
+                            args.All(IsScalar) && (info.typeInfo.access_modifier & (AccessModifiers.@out | AccessModifiers.@unchecked)) == AccessModifiers.none)
                     {
                         // {0} in the templates below is the native scalar type, and {{n}} stays as
                         // a placeholder for the expression arguments. Row-major offset example:
@@ -206,7 +206,7 @@ namespace Quasar.Compiler.Backends.CIL
 
             // Lambdas defined at root scope that are not marked UseLambdaExpression are called
             // directly by name instead of through a delegate.
-            bool inlineLambda = outContext.type == CILContextTypes.Root && var.fd != null
+            bool inlineLambda = outContext.type == CodeGenerator.ContextTypes.Global && var.fd != null
                             && var.fd.functionType == FunctionTypes.HostFunction
                             && !var.flags.HasFlag(CodeGenerator.VariableFlags.UseLambdaExpression);
             bool takesVariadicArgs = (var.fd != null && (var.fd.flags & FunctionFlags.VariadicArguments) > 0);
@@ -278,11 +278,11 @@ namespace Quasar.Compiler.Backends.CIL
 
                     if (argument_string != null)
                     {
-                        EmitStackPush(cb, new ParametrizedExpression(var.typeInfo, String.Format("new QLambdaExpression(({0}){{0}})", argument_string), this.ExprFromVariable(var)), preserveIdentity: true);
+                        EmitStackPush(cb, new ParametrizedExpression(var.typeInfo, String.Format("new QLambdaExpression(({0}){{0}})", argument_string), ExprFromVariable(var)), preserveIdentity: true);
                     }
                     else
                     {
-                        EmitStackPush(cb, this.ExprFromVariable(var), preserveIdentity: true);
+                        EmitStackPush(cb, ExprFromVariable(var), preserveIdentity: true);
                     }
                     
                     EmitStackPush(cb, args);

@@ -388,7 +388,7 @@ namespace Quasar.Compiler.Backends.CIL
             codeGen.PushContext(scope);
             CodeBlock subScopeCb = (CodeBlock)BeginCodeBlock(scope, cb.ip);
 
-            this.codeGen.PushExpression(subScopeCb, lazyExpr, lazyExprTypeInfo, 1);
+            this.codeGen.PushExpression(subScopeCb, lazyExpr, lazyExprTypeInfo, 1, true);
             // The single value left by the lazy expression becomes the delegate's result.
             EmitStackPush(subScopeCb, subScopeCb.stack.Pop());
 
@@ -498,7 +498,7 @@ namespace Quasar.Compiler.Backends.CIL
 
             // The sub-expression ends at end_marker and covers expression.symbols.Length symbols,
             // so it starts at end_marker minus that length.
-            this.codeGen.PushExpression(subScopeCb, ld.expression, new PostFixExpressionTypeInfo(expressionTypeInfo, ld.end_marker - ld.expression.symbols.Length, ld.expression.symbols.Length), stackCount + 1);
+            this.codeGen.PushExpression(subScopeCb, ld.expression, new PostFixExpressionTypeInfo(expressionTypeInfo, ld.end_marker - ld.expression.symbols.Length, ld.expression.symbols.Length), stackCount + 1, true);
             EmitStackPush(subScopeCb, subScopeCb.stack.Count <= substackCount ? new DefaultValueExpression(QTypeInfo.Unspecified, "QValue.Empty") : subScopeCb.stack.Pop());
 
             sb = new System.Text.StringBuilder();

@@ -97,7 +97,7 @@ namespace Quasar.Compiler.Backends.CIL
             // needs a value or cleanup.
             cb.context.Remove(classDef.name); // remove value (class) from stack
 
-            var typeParamTranslator = new TypeTranslatorDelegate(typeParam => DecorateClassName(classDef.module_name, typeParam.name));
+            var typeParamTranslator = new TypeTranslatorDelegate((QTypeInfo typeParam, out Expression expr) => { expr = typeParam is TypeParameter ? new Expression(QTypeInfo.TypeInfo, DecorateClassName(classDef.module_name, ((TypeParameter)typeParam).name)) : null; return expr != null; });
 
             // Four braces pass through two rounds of formatting: AppendFormat turns them into
             // "{{", then EmitStatement turns that into one "{". The class is only built the first
@@ -266,7 +266,7 @@ namespace Quasar.Compiler.Backends.CIL
             // Only arguments that have a default value are assigned in the preamble.
             Utils_II.ForEach(fd.inArgs.Where(arg => arg.defaultValue != null), arg =>
             {
-                EmitVariableAssignment(preambleBlock, localContext[arg.name], CodeGenerator.AssignMode.Normal, AddressMode.Retain | AddressMode.ModeFlags, true);
+                EmitVariableAssignment(preambleBlock, localContext[arg.name], true);
             });
 
             // set type parameters
@@ -274,7 +274,7 @@ namespace Quasar.Compiler.Backends.CIL
             {
                 PushTypeParameter(preambleBlock, param);
                 var varInfo = ((CILBackend.VariableInfo)localContext[param.name]);
-                EmitVariableAssignment(preambleBlock, varInfo, CodeGenerator.AssignMode.Normal, AddressMode.Retain | AddressMode.ModeFlags, true);
+                EmitVariableAssignment(preambleBlock, varInfo, true);
             });
             // The preamble has to end before the body is generated so that its statements come
             // first.

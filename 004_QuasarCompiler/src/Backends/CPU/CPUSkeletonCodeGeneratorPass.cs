@@ -19,7 +19,7 @@ using Expression = Quasar.Compiler.InstructionNodes.Expression;
 using static Quasar.Compiler.CodeFactory.CodeBlock;
 using static Quasar.Compiler.CodeFactory.ControlFlow.ControlFlowAnalyzer;
 
-using TargetPlatforms = Quasar.TypeSystem.TargetPlatforms;
+using TargetPlatforms = Quasar.Computations.PlatformTargets;
 
 namespace Quasar.Compiler.Backends.CPU
 {
@@ -274,7 +274,7 @@ namespace Quasar.Compiler.Backends.CPU
             }
             if (cachedTemplates[id] == null)
             {
-                cachedTemplates[id] = new CodeBlock(templates[id], unescape: true);
+                cachedTemplates[id] = new CodeBlock(templates[id], resetLineNumbers: true);
             }
             return cachedTemplates[id];
         }
@@ -301,7 +301,7 @@ namespace Quasar.Compiler.Backends.CPU
                     // The operator symbol is looked up by its position in operatorList, and that
                     // position is cast to OperatorTypes. This depends on operatorList being
                     // ordered to match the enum.
-                    var opType = (ExpressionCompiler.OperatorTypes)(byte)FindString(sym, operatorList);
+                    var opType = (OperatorTypes)(byte)FindString(sym, operatorList);
                     var prefixdim = (ExpressionTreeNode)attr.@params["prefixdim"];
                     var reductiondim = (ExpressionTreeNode)attr.@params["reductiondim"];
 
@@ -537,7 +537,7 @@ namespace Quasar.Compiler.Backends.CPU
             });
             // Builds the parallel attribute parameters. Loop and position variables are declared
             // private so each worker gets its own copy. The flat parallel template has no $p.
-            var parallelForParams = new CodeAttributeParameters { { "for", null } };
+            var parallelForParams = new CodeAttributeParameters { { "for", (ExpressionTreeNode)null } };
             if (templateId != TEMPLATE_SIMPLELOOP_PARALLEL)
                 parallelForParams.Add("private", ExpressionTreeNodeUtils.MakeVariableRef("$p"));
 
@@ -601,7 +601,7 @@ namespace Quasar.Compiler.Backends.CPU
 
                 var gridBarrierSet = new HashSet<InstructionNode>(gridBarriersToEliminate);
                 var cs = GetGridBarrierControlStructure(gridBarriersToEliminate[0]);
-                cs.Visit(ControlStructure.VisitingStrategy.ParentFirst, structure =>
+                cs.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, structure =>
                 {
                     var parentIsRoot = structure.parent == null;
                     var splitPoints = gridBarriersToEliminate.Where(barrier => GetGridBarrierControlStructure(barrier) == structure).ToArray();
@@ -828,7 +828,7 @@ namespace Quasar.Compiler.Backends.CPU
             else if (ktd.dims == 2)
                 varsToPublish = varsToPublish.Concat(new string[] { "$p2" });
 
-            var parallelFor = new CodeBlock(mergeable: true);
+            var parallelFor = new CodeBlock(true);
             foreach (var varName in varsToPublish)
                 parallelForParams.Add("private", ExpressionTreeNodeUtils.MakeVariableRef(varName));
 
@@ -871,9 +871,9 @@ namespace Quasar.Compiler.Backends.CPU
                     (ktd.function.descriptor.closureVars == null || !ktd.function.descriptor.closureVars.fields.ContainsKey(p.name))
                 select p.name);
 
-            var parallelFor = new CodeBlock(mergeable: true);
+            var parallelFor = new CodeBlock(true);
             parallelFor.InsertCodeAttribute(parallelFor.End, ktd.lineNumber, "parallel", parallelForParams);
-            var threadDataStruct = new CodeBlock(mergeable: true);
+            var threadDataStruct = new CodeBlock(true);
             threadDataStruct.InsertExpressionInstruction(threadDataStruct.End, lineNr,
                 ExpressionTreeNodeUtils.MakeVariableDecl("$state", QTypeInfo.Int));
 
@@ -923,7 +923,7 @@ namespace Quasar.Compiler.Backends.CPU
 
             // Every thread starts in state 0 with a shared-memory offset of 0, and any input
             // argument that is also a local gets copied into its slot.
-            var initThreadData = new CodeBlock(mergeable: true);
+            var initThreadData = new CodeBlock(true);
             var builder = new PostFixExpressionBuilder();
             builder.variableRef("$p");
             builder.variableRef(threadDataVarName);
@@ -959,7 +959,7 @@ namespace Quasar.Compiler.Backends.CPU
                 }
             }
 
-            var initSwitch = new CodeBlock(mergeable: true);
+            var initSwitch = new CodeBlock(true);
             if (usesSharedMem)
             {
                 builder = new PostFixExpressionBuilder();
@@ -1005,7 +1005,7 @@ namespace Quasar.Compiler.Backends.CPU
                                 builder.variableRef(threadDataVarName);
                                 builder.function("$cpu_tls", 2, structType);
                                 builder.memberRef(varName, n.TypeInfo);
-                                n.CopyFrom(builder.BuildNode(typeCache: typeCache));
+                                n.CopyFrom(builder.BuildNode(null, typeCache));
                                 modified = true;
                                 // Returning false stops the walk below the replaced node, because
                                 // the new tls subtree must not be rewritten a second time.
@@ -1021,7 +1021,7 @@ namespace Quasar.Compiler.Backends.CPU
                             foreach (var child in n.children)
                                 builder.val(child);
                             builder.memberRef(varName, n.TypeInfo, n.children.Length);
-                            n.CopyFrom(builder.BuildNode(typeCache: typeCache));
+                            n.CopyFrom(builder.BuildNode(null, typeCache));
                             modified = true;
                             return true;
                         }
@@ -1134,7 +1134,7 @@ namespace Quasar.Compiler.Backends.CPU
             // Each piece between block barriers becomes one state. Entering state k clears
             // $block_finished, which forces another block pass, and leaving it sets $state to k+1.
             // After the last state, the state matches no case, so the repeat loop can end.
-            var statesBodyBlocks = SplitBlocks(body);
+            var statesBodyBlocks = SplitBlocks((InstructionList)body);
             
 
             for (int stateIndex=0; stateIndex < statesBodyBlocks.Length; stateIndex++)
@@ -1228,8 +1228,8 @@ namespace Quasar.Compiler.Backends.CPU
             ktd.codeBlock.OptimizeExpressions(optimizer);
             ktd.codeBlock.PopRange();
 
-            CodeBlock initBlock = new CodeBlock(mergeable: true);
-            CodeBlock reductBlock = new CodeBlock(mergeable: true);
+            CodeBlock initBlock = new CodeBlock(true);
+            CodeBlock reductBlock = new CodeBlock(true);
             foreach (AccumulatorInfo acc in accums)
             {
                 PostFixExpressionBuilder builder;

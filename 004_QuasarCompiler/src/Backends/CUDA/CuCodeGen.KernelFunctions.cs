@@ -60,7 +60,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     throw new KernelFunctionGeneratorException("`{0}`: static type expected for kernel/device function generation (not `{1}`)!", field.name, field.type.ToString());
                 try
                 {
-                    buffer.Append(TranslateTypeName(field.type, typeConverterFunc, fullDecoration: true, isArgument: true));
+                    buffer.Append(TranslateTypeName(field.type, typeConverterFunc, isArgType: true));
                 } catch (KernelFunctionGeneratorException ex) {
                     throw new KernelFunctionGeneratorException("`{0}`: {1}", field.name, ex.Message);
                 }
@@ -83,7 +83,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // goes without a leading separator.
                     if (field != fields[0])
                         buffer.Append(", ");
-                    buffer.Append(TranslateTypeName(field.type, typeConverterFunc, fullDecoration: true, isArgument: false));
+                    buffer.Append(TranslateTypeName(field.type, typeConverterFunc));
                     buffer.Append(" ");
                     buffer.Append(DecorateFieldName(field.name));
                 }
@@ -148,7 +148,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // The type is registered by its plain name, so a later class with the same name
             // replaces the earlier entry.
             userTypes[classDef.name] = classDefTypeInfo;
-            return CreateVariable(new KRef(KTypeId.type_info) { type_info = classDefTypeInfo }, classDef.name, implicitly_allocated: true).data;
+            return CreateVariable(new KRef(KTypeId.type_info) { type_info = classDefTypeInfo }, classDef.name).data;
         }
 
         protected static bool IsRefCountable(QTypeInfo typeInfo) => typeInfo.IsRefCountable(ImplementationLayer.Backend);
@@ -170,7 +170,7 @@ namespace Quasar.Compiler.Backends.CUDA
         public KRef EmitClassConstructor(QTypeInfo classDef, KRef[] args)
         {
             // allocate class instance
-            var v_instance = CreateVariable(new KRef(KTypeId.@object) { type_info = classDef }, null, implicitly_allocated: true);
+            var v_instance = CreateVariable(new KRef(KTypeId.@object) { type_info = classDef }, null);
             // add assignment statement
             string classDefName = DecorateClassName(classDef.GetTypedObjectInfo());
             // Placeholder {0} is the class name and the arguments start at {1}; e.g. with 2 args
@@ -190,7 +190,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // A single scalar out arg becomes the C return value; in every other case out args are
             // passed as reference parameters after the inputs.
-            string functionReturnTypeName = SupportsSingleReturnValue(functionPtrDef) ? TranslateTypeName(functionPtrDef.outArgTypes[0], TypeConverter, fullDecoration: true) : "void";
+            string functionReturnTypeName = SupportsSingleReturnValue(functionPtrDef) ? TranslateTypeName(functionPtrDef.outArgTypes[0], TypeConverter) : "void";
             StringBuilder buffer = new StringBuilder();
             // method header
             buffer.Append("function_ptr<");
@@ -204,13 +204,13 @@ namespace Quasar.Compiler.Backends.CUDA
             foreach(var argType in functionPtrDef.inArgTypes)
             {
                 buffer.Append(", ");
-                buffer.Append(TranslateTypeName(argType, TypeConverter, fullDecoration: true));
+                buffer.Append(TranslateTypeName(argType, TypeConverter));
             }
             if (!SupportsSingleReturnValue(functionPtrDef))
                 foreach(var argType in functionPtrDef.outArgTypes)
                 {
                     buffer.Append(", ");
-                    buffer.Append(TranslateTypeName(argType, TypeConverter, fullDecoration: true));
+                    buffer.Append(TranslateTypeName(argType, TypeConverter));
                     buffer.Append("&"); // outargs are treated as reference types
                 }
             buffer.Append(")>");
@@ -295,14 +295,14 @@ namespace Quasar.Compiler.Backends.CUDA
                 }
             }
             // allocate function pointer
-            var v_fctPtr = CreateVariable(new KRef(KTypeId.lambda_expression) { type_info = functionTypeInfo }, function_name, implicitly_allocated: true);
+            var v_fctPtr = CreateVariable(new KRef(KTypeId.lambda_expression) { type_info = functionTypeInfo }, function_name);
             // declare closure variables
             Variable v_closureArg = null;
             // A closure object is built when there are captured variables or the kernel has out
             // args; with none, the pointer carries NULL.
             if (closureVariables.Length > 0 || kernelNumOutArgs > 0)
             {
-                v_closureArg = CreateVariable(new KRef(KTypeId.@object) { type_info = closureVars.GetInstanceType() }, null, implicitly_allocated: true);
+                v_closureArg = CreateVariable(new KRef(KTypeId.@object) { type_info = closureVars.GetInstanceType() }, null);
                 // The closure is protected because the function pointer holds its address, so it
                 // must outlive this statement.
                 v_closureArg.flags |= VariableFlags.IsProtected;
@@ -312,13 +312,13 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     if (i > 0)
                         expr.Append(", ");
-                    var field = closureVars.fields[i];
+                    var field = closureVars.fields.ElementAt(i);
                     // Function-flagged closure fields are default-constructed instead of taking
                     // the supplied value; this relies on closureVars.fields lining up
                     // index-for-index with closureVariables.
                     if ((field.Value.flags & FieldFlags.Accessor) == FieldFlags.Function)
                     {
-                        expr.Append(TranslateTypeName(closureVars.fields[i].Value.type, TypeConverter, fullDecoration: true, isArgument: false));
+                        expr.Append(TranslateTypeName(closureVars.fields.ElementAt(i).Value.type, TypeConverter));
                         expr.Append("()");
                     }
                     else
@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.CUDA
         public KRef EmitType(QTypeInfo typeInfo)
         {
             // allocate type variable
-            var v = CreateVariable(new KRef(KTypeId.type_info) { type_info = typeInfo }, null, implicitly_allocated: true);
+            var v = CreateVariable(new KRef(KTypeId.type_info) { type_info = typeInfo }, null);
             return v.data;
         }
 
@@ -395,7 +395,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     compilerSettings.CUDATargetGPUArchitecture != CudaInterface.GpuInstructionSetArchitecture.Automatic)
                     throw new KernelFunctionGeneratorException("CUDA dynamic parallelism is enabled, but requires target GPU architecture sm_35 or higher!");
                 var v_dimsVector = GetVariable(dimsVector);
-                var v_blockDim = CreateVariable(TypeConverter(Expressions.TypeUtils.VectorType(grid_dim, true)), null, implicitly_allocated: true);
+                var v_blockDim = CreateVariable(TypeConverter(Expressions.TypeUtils.VectorType(grid_dim, true)), null);
                 AddAssignmentStatement(v_blockDim, ExpressionFlags.Default, "cuda_calculate_blkdim({0})",
                     v_dimsVector);
                 // Kernel definition with limitations imposed by CUDA's dynamic parallelism implementation of max. 16 pointer arguments
@@ -450,7 +450,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     else
                     {// emit constant
-                        v_gridDim[d] = CreateVariable(new KRef(KTypeId.iscalar), null, implicitly_allocated: true);
+                        v_gridDim[d] = CreateVariable(new KRef(KTypeId.iscalar), null);
                         var v_dimsVector = GetVariable(dimsVector);
                         AddAssignmentStatement(v_gridDim[d], v_dimsVector);
                     }
@@ -462,7 +462,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     // Protected so the index variables are not reused or freed while the loop body
                     // is still being emitted.
-                    v_dimInd[d] = CreateVariable(new KRef(KTypeId.scalar), null, implicitly_allocated: true); // will hold the current index of the d-th dimension
+                    v_dimInd[d] = CreateVariable(new KRef(KTypeId.scalar), null); // will hold the current index of the d-th dimension
                                                        // put variable on the stack to retain them after the function has returned
                     v_dimInd[d].flags |= VariableFlags.IsProtected;
                 }
@@ -474,7 +474,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     AddMiscStatement("{");
                 }
                 // initialize the iterator variable (if necessary)
-                var v_it = CreateVariable(grid_dim == 1 ? new KRef(KTypeId.iscalar) : new KRef(KTypeId.vec, AccessModifiers.none, grid_dim), null, implicitly_allocated: true); // will hold the actual iterator variable
+                var v_it = CreateVariable(grid_dim == 1 ? new KRef(KTypeId.iscalar) : new KRef(KTypeId.vec, AccessModifiers.none, grid_dim), null); // will hold the actual iterator variable
                 var v_expression = new ExpressionBuilder();
                 if (grid_dim == 1)
                     v_expression.Append(v_dimInd[0]);
@@ -513,7 +513,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             var v_blockDim = GetVariable(blockDim);
             var v_gridDim = GetVariable(gridDim);
-            var v_out = CreateVariable(new KRef(KTypeId.iscalar), null, implicitly_allocated: true);
+            var v_out = CreateVariable(new KRef(KTypeId.iscalar), null);
             // The kernel complexity is passed to the runtime balancer as a literal integer.
             AddAssignmentStatement(v_out, "runtime_loadbalancer({0}, {1}, {2})",
                 v_blockDim,

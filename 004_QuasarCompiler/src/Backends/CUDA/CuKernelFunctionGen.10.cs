@@ -99,8 +99,6 @@ namespace Quasar.Compiler.Backends.CUDA {
 							// preceding surviving marker.
 							if ( statements [ prev_i ] is SetLineNumberStatement a && a.lineNumberRange.Equals ( ((SetLineNumberStatement) stat ).lineNumberRange ) ) {
 								deleteMarkers [ i ] = true;
-							} else if ( statements [ prev_i ] is BranchStatement {branchOperationType:Kernel.BranchOperations.T_label} bstat && ReferenceEquals ( bstat.assoc_stat , stat ) ) {
-								deleteMarkers [ i ] = true;
 							}
 						}
 					}

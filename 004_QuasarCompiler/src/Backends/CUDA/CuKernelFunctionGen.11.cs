@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Diagnostics;
 
-using KernelCallMode = Quasar.Compiler.CompilerSetup.KernelCallMode;
 using CPUBackEndCompiler = Quasar.Compiler.CPUBackEndCompiler;
 using CodeAttribute = Quasar.Compiler.CodeFactory.CodeAttribute;
 using CodeAttributeParameters = Quasar.Compiler.CodeFactory.CodeAttributeParameters;
@@ -144,11 +143,11 @@ namespace Quasar.Compiler.Backends.CUDA {
                     if (functionType == FunctionTypes.KernelFunction) {
                         parallel_clause.Append("num_threads(_nThreads) if (_nThreads > 1)");
                     }
-                    AddMiscStatement(parallel_clause, useConcatenation: false);
+                    AddMiscStatement(parallel_clause, requiresSemiColon: false);
                     emitExceptionHandling = true;
                     // With reductions, exception handling is turned off for these CPU back ends,
                     // so no try/catch is placed inside the parallel loop.
-                    if (reductionVars.Count > 0 && (compilerSettings.CPUBackEnd.Is("Microsoft") || compilerSettings.CPUBackEnd.Is("Intel") ||
+                    if (reductionVars.Count > 0 && (compilerSettings.CPUBackEnd.ToString().StartsWith("Microsoft") || compilerSettings.CPUBackEnd.ToString().StartsWith("Intel") ||
                         compilerSettings.CPUBackEnd == CPUBackEndCompiler.Default || compilerSettings.CPUBackEnd == CPUBackEndCompiler.DefaultDebug)) {
                         emitExceptionHandling = false;
                     }
@@ -385,7 +384,7 @@ namespace Quasar.Compiler.Backends.CUDA {
                 case "cuda_launch_bounds": {
                         if (platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) &&
                             functionType == FunctionTypes.KernelFunction) {
-                            Expression maxTPBlock;
+                            Quasar.Compiler.Expressions.Expression maxTPBlock;
                             if (attr.@params.TryGetValue("max_threads_per_block", out maxTPBlock)) {
                                 this.cudaKernelMaxThreadsPerBlock = (int?)maxTPBlock;
                             }
@@ -531,7 +530,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 
         public void EmitAddref (KRef obj) {
             // Literals are never reference counted.
-            if ((obj.modifiers & AccessModifiers.Literal) > 0) {
+            if ((obj.modifiers & AccessModifiers.literal) > 0) {
                 return;
             }
 
@@ -543,7 +542,7 @@ namespace Quasar.Compiler.Backends.CUDA {
         }
 
         public void EmitRelease (KRef obj) {
-            if ((obj.modifiers & AccessModifiers.Literal) > 0) {
+            if ((obj.modifiers & AccessModifiers.literal) > 0) {
                 return;
             }
 
@@ -585,7 +584,7 @@ namespace Quasar.Compiler.Backends.CUDA {
         }
 
 		private bool IsStaticCastEnabled(QTypeInfo typeInfo) {
-			return (typeInfo.access_modifier & AccessModifiers.Priv) != 0;
+			return (typeInfo.access_modifier & AccessModifiers.local) != 0;
 		}
 
         public bool IsUserTypeDefined(string typeName) {

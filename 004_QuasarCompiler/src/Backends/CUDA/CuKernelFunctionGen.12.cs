@@ -194,7 +194,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             protected Lazy<string> value;
             protected bool comma;
-            public LateBindingExpr(Lazy<string> value, bool comma)
+            public LateBindingExpr(Lazy<string> value, bool comma = false)
             {
                 this.value = value;
                 this.comma = comma;
@@ -578,6 +578,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             protected LineNumberRange lineNumber;
             protected string moduleName;
+            public LineNumberRange lineNumberRange { get { return lineNumber; } }
             public SetLineNumberStatement(LineNumberRange lineNumber, string moduleName)
                 : base(string.Format("#line {0} \"{1}.q\"", lineNumber.start, moduleName))
             {

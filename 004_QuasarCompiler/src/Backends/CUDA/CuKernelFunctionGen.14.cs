@@ -30,7 +30,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // before.
             this.specializedHelperFunctions = new Dictionary<string, Dictionary<int, KFunction[]>>();
             
-            var compilerSettings = this.OwnerContext.CompilerSettings;
+            var compilerSettings = this.compilerSettings;
 
             // Describes the result shape of size before code is emitted. With one argument the
             // result is a single int vector; with a second, non-constant argument no output is
@@ -51,13 +51,13 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     for (int i = 0; i < fdesc.outParameters.Length; i++)
                     {
-                        var vector_el_type = QTypeInfo.GetElementType(GetVariable(args[0]).data.GetTypeInfo());
-                        fdesc.outParameters[i] = new KRef(vector_el_type.BuiltinType);
+                        var vector_el_type = GetVariable(args[0]).data.GetTypeInfo().GetElementType();
+                        fdesc.outParameters[i] = TypeConverter(vector_el_type);
                         fdesc.outParameters[i].num_dims = 1;
                         // Clamped to at least 1 so an element type of length 0 still gives a
                         // one-element result vector.
-                        fdesc.outParameters[i].length = (int)System.Math.Max(1, vector_el_type.Length);
-                        fdesc.outParameters[i].type_info = QTypeInfo.VectorOf(vector_el_type, (int)vector_el_type.Length);
+                        fdesc.outParameters[i].length = (int)System.Math.Max(1, vector_el_type.typeLength.GetValueOrDefault());
+                        fdesc.outParameters[i].type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, (int)vector_el_type.typeLength.GetValueOrDefault(), vector_el_type.flags);
                     }
                 }
                 else if (args.Length == 2)
@@ -68,16 +68,16 @@ namespace Quasar.Compiler.Backends.CUDA
                         var n = this.GetVariable(args[0]).data.num_dims;
                         // Requested dimensions outside 0..n-1; any such index makes the result a
                         // general int vector rather than the fixed pair type.
-                        var subv = vkr.Where(k => k < 0 || k >= (int)n).ToArray();
+                        var subv = Enumerable.Range(0, (int)vkr.numel).Select(k => vkr[k]).Where(k => k < 0 || k >= (int)n).ToArray();
 
                         // Only a two-dimensional source whose requested dims are all in range gets
                         // the compact two-int form. For example, n = 2 with [0, 1] gives length 2;
                         // n = 3 with [0, 1] gives an IntVector of length 2.
                         var res = new KRef(n == 2 && subv.Length == 0 ? KTypeId.iscalar : KTypeId.ivecX);
                         res.num_dims = 1;
-                        int resLen = n == 2 && subv.Length == 0 ? 2 : vkr.Length;
+                        int resLen = n == 2 && subv.Length == 0 ? 2 : (int)vkr.numel;
                         res.length = resLen;
-                        res.type_info = QTypeInfo.VectorOf(n == 2 && subv.Length == 0 ? QTypeInfo.Int32 : QTypeInfo.Int32Array(resLen), (int)resLen);
+                        res.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, (int)resLen, QTypeInfo.Int32.flags);
                         fdesc.outParameters[0] = res;
                     }
                 }
@@ -196,10 +196,10 @@ namespace Quasar.Compiler.Backends.CUDA
             // Reserves the name before the table below is built; the overloads are filled in
             // further down once length and lengthDesc exist.
             this.specializedHelperFunctions.Add("length", null);
-            var kDataFunctions = new SortedListEx<string, KFunction.ArgDescriptor>
+            var kDataFunctions = new SortedListEx<string, KFunction>
             {
                 { "size",
-                    size_desc
+                    size, size_desc
                     },
                 { "length",
                     KFunction.ArgDescriptor.NoOutParams
@@ -582,7 +582,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Returns the length reference the variable already holds, so no code is emitted
                 // for it.
-                return new[] { GetVariable(args[0]).length };
+                return new[] { EmitConstant(GetVariable(args[0]).data.length) };
             };
 
             this.specializedHelperFunctions["length"] = new Dictionary<int, KFunction[]>

@@ -2,9 +2,6 @@ using System;
 using System.IO;
 
 using QDataSet = System.Tuple<System.Action, System.Collections.Generic.HashSet<uint>, System.Collections.Generic.Dictionary<ulong, uint>, uint>;
-using static Quasar.Compiler.QuasarILOpCode;
-using Errors = Quasar.CompileErrors.Errors;
-using static Quasar.Compiler.AST_Opcodes;
 using System.Collections.Generic;
 using Quasar.TypeSystem;
 using Quasar.Computations;

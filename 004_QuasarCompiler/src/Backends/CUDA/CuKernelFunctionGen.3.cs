@@ -33,7 +33,7 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 // Setting OneDMatrix on the temporary result type makes the emitted cast a
                 // static_autocast.
-                tmpKR.modifiers |= AccessModifiers.OneDMatrix; //force static_cast instead of autocast
+                tmpKR.modifiers |= AccessModifiers.static_cast; //force static_cast instead of autocast
             }
 
             // RightAngleBracketFix is applied so that a template type name can be embedded inside
@@ -192,7 +192,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                 var v_info = matrixType.Copy();
                                 v_info.typeLength = length;
                                 var v = CreateVariable(TypeConverter(v_info), null);
-                                v.data.modifiers = AccessModifiers.IsLocal;
+                                v.data.modifiers = AccessModifiers.local;
 
                                 // Uninitialized register vectors are declared with the type's
                                 // default constructor instead of a filled constructor.
@@ -398,7 +398,7 @@ namespace Quasar.Compiler.Backends.CUDA
             var V = CreateVariable(TypeConverter(matrixType));
             V.flags |= moreFlags;
 
-            V.data.modifiers = AccessModifiers.IsLocal;
+            V.data.modifiers = AccessModifiers.local;
             // Shared-memory results are not ref counted and must be declared on assignment, so
             // both flags are cleared.
             if (type == AllocationTypes.SharedMemory || type == AllocationTypes.SharedMemoryZeros)
@@ -672,7 +672,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         // Arguments that are not marked IsParameter are passed by reference, so
                         // '&' is appended.
-                        if(isArgType && ((type.modifiers & AccessModifiers.IsParameter) == 0))
+                        if(isArgType && ((type.modifiers & AccessModifiers.param) == 0))
                         {
                             str += "&";
                         }
@@ -682,7 +682,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         var str = (storageType) ? $"vecTN<float,{type.length}>" : $"float{type.length}";
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.IsParameter) == 0))
+                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
                         {
                             str += "&";
                         }
@@ -692,7 +692,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         var str = (storageType) ? $"vecTN<double,{type.length}>" : $"double{type.length}";
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.IsParameter) == 0))
+                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
                         {
                             str += "&";
                         }
@@ -705,7 +705,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // into ">>".
                         var str = $"scalar{ ((type.length > 4) ? $"N<{type.length}> " : type.length.ToString())}"; //return fast accessible type (e.g. scalar2) instead of generic (e.g. scalarN) - slower
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.IsParameter) == 0))
+                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
                         {
                             str += "&";
                         }
@@ -748,7 +748,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                 throw new NotSupportedException();
                         }
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.IsParameter) == 0))
+                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
                         {
                             str += "&";
                         }
@@ -763,7 +763,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         var str = $"cscalar{ ((type.length > 4) ? $"N<{type.length}> " : type.length.ToString()) }"; //return fast accessible type (e.g. scalar2) instead of generic (e.g. scalarN) - slower
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.IsParameter) == 0))
+                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
                         {
                             str += "&";
                         }
@@ -786,7 +786,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     return typeName;
 
-                case KTypeId.CUDA_TYPE:
+                case KTypeId.typed_object:
                     if (type.typed_object_def.name == "thread_block")
                     {
                         // A thread_block with an argument name becomes a special kernel argument

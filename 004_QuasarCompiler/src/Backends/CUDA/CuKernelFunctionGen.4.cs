@@ -37,7 +37,7 @@ namespace Quasar.Compiler.Backends.CUDA
       this.writer.AddArgument(var.name, TranslateTypeName(type, TypeConverter, true, false, true, var.originalName));
 
       // register also texture/surf arguments
-      if ((type.modifiers & AccessModifiers.TextureRefMask) > 0)
+      if ((type.modifiers & AccessModifiers.hwtex_any) > 0)
       {
         // Texture element precision comes from the environment's scalar type. A Double environment
         // still gets SINGLE precision here, and any other scalar type leaves the precision as it
@@ -55,7 +55,7 @@ namespace Quasar.Compiler.Backends.CUDA
         // With more than one component, the last dimension of the argument becomes the vector
         // element of the texture. The texture is then one dimension lower. For example, a 3-dim
         // RGBA argument becomes a 2D texture of 4-vectors.
-        var components = (type.modifiers & AccessModifiers.TextureRefRGB) > 0 ? 2 : (type.modifiers & AccessModifiers.TextureRefRGBA) > 0 ? 4 : 1;
+        var components = (type.modifiers & AccessModifiers.hwtex_2c) > 0 ? 2 : (type.modifiers & AccessModifiers.hwtex_4c) > 0 ? 4 : 1;
         var textureDims = type.num_dims - ((components <= 1) ? 0 : 1);
 
         // The element type must be chosen after the precision is adjusted above, because it is
@@ -534,7 +534,7 @@ namespace Quasar.Compiler.Backends.CUDA
         // can do only runtime checked matrices!
         if (indConst < 0 || indConst >= mat.data.length)
         {
-          var checkMode = mat.data.modifiers & (AccessModifiers.ConstantMask | AccessModifiers.UncheckedMask);
+          var checkMode = mat.data.modifiers & (AccessModifiers.@const | AccessModifiers.access_flags);
 
           if (checkMode == AccessModifiers.none || checkMode == AccessModifiers.none || checkMode == AccessModifiers.MatchOrSqueeze)
             throw new KernelFunctionGeneratorException(string.Format("Vector index out of bounds ({0}), allowed values are from 0 to {1}!", indConst, mat.data.length - 1));
@@ -638,7 +638,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
     protected string GetModifierSuffix(AccessModifiers modifier)
     {
-      switch (modifier & (AccessModifiers.ConstantMask | AccessModifiers.UncheckedMask))
+      switch (modifier & (AccessModifiers.@const | AccessModifiers.access_flags))
       {
         // Unmatched combinations of the check and constant bits are not supported and throw.
         case AccessModifiers.none: case AccessModifiers.safe: return "Zero";

@@ -124,11 +124,11 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Hardware texture reads are used only when the platform enables hardware mapping
                 // and the matrix has a hardware modifier.
-                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
+                if ((platformTarget & PlatformTargets.NVidia_CUDA) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
                 {
                     // An element read returns a single value, so a multi-component texture
                     // modifier is rejected here.
-                    if ((matrix.modifiers & FA.HwCompMask) > 0)
+                    if ((matrix.modifiers & FA.hwtex_any) > 0)
                         throw new KernelFunctionGeneratorException("Matrix slice accessor - a single-component hardware texturing modifier is required (e.g., hwtex_nearest(1))!");
                     // Textures are bound to kernel arguments, so only input parameters of a kernel
                     // function may be read this way.
@@ -241,7 +241,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 var getter = GetGetterName(var.data.modifiers, matrix.num_dims, var.data.get_elem_type(), retvar.byRef);
 
-                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
+                if ((platformTarget & PlatformTargets.NVidia_CUDA) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
                 {
                     // With hardware mapping, the position vector is split into scalar components
                     // and read through the texture element path.
@@ -272,9 +272,9 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 var exb = new ExpressionBuilder();
 
-                if ((platformTarget & PlatformTargets.Enable_Hardware_Mapping) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
+                if ((platformTarget & PlatformTargets.NVidia_CUDA) > 0 && (matrix.modifiers & FA.hwtex_any) > 0)
                 {
-                    if ((matrix.modifiers & FA.HwCompMask) == 0)
+                    if ((matrix.modifiers & FA.hwtex_any) == 0)
                         throw new KernelFunctionGeneratorException("Matrix slice accessor - a multi-component hardware texturing modifier is required (e.g., hwtex_nearest(4))!");
                     if ((var.flags & VariableFlags.IsInputArg) == 0 || functionType != FunctionTypes.KernelFunction)
                         throw new KernelFunctionGeneratorException("Matrix element read: hardware texture mapping is only allowed on kernel function parameters!");
@@ -489,7 +489,7 @@ namespace Quasar.Compiler.Backends.CUDA
             var.is_assigned_twiceormore = true;
             var.is_linear_sequence = value_var.is_linear_sequence;
             // Once written here the variable can be read, so the write-only flag is removed.
-            var.data.modifiers &= ~FA.WriteOnly;
+            var.data.modifiers &= ~FA.@out;
             return var.data;
         }
     }

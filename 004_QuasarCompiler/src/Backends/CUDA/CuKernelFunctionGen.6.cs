@@ -85,7 +85,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // On bool and MatrixX objects, only add and subtract are accepted as atomic
             // operations.
-            if (src.data.type == KTypeId.iscalar || src.data.type == KTypeId.MatrixX)
+            if (src.data.type == KTypeId.iscalar || src.data.type == KTypeId.ivecX)
             {
                 if (op != OperatorTypes.OP_ADD && op != OperatorTypes.OP_SUB)
                 {
@@ -276,7 +276,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 // setter. The vector index is split into its scalar components and the element
                 // write path handles the texture access.
                 if ((platformTarget & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA)) != 0
-                            && (matrix.modifiers & (AccessModifiers.hwtex_any | AccessModifiers.RWTexture | AccessModifiers.ReadTwo | AccessModifiers.ReadFour)) > 0)
+                            && (matrix.modifiers & (AccessModifiers.hwtex_any | AccessModifiers.hwtex_any | AccessModifiers.hwtex_2c | AccessModifiers.hwtex_4c)) > 0)
                 {
                     // hardware texture mapping, switch to element-wise write
                     var indexers = Enumerable.Range(0, matrix.num_dims).Select(r => EmitMatrixElementRead(indices[0], new[] {EmitConstant(r)}))
@@ -329,7 +329,7 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 var Source = GetVariable(matrix);
                 var Value = GetVariable(value);
-                var Target = CreateVariable(new KRef(KTypeId.Vector2, numIndices), null, true);
+                var Target = CreateVariable(new KRef(KTypeId.vecX, numIndices), null, true);
 
                 var Indexers = new Variable[indices.Length];
                 int sliceLength = 0;
@@ -372,7 +372,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     // set slice linear sequence
                     if ((platformTarget & (PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA | PlatformTargets.NVidia_CUDA)) != 0
-                            && (matrix.modifiers & (AccessModifiers.hwtex_any | AccessModifiers.RWTexture | AccessModifiers.ReadTwo | AccessModifiers.ReadFour)) > 0)
+                            && (matrix.modifiers & (AccessModifiers.hwtex_any | AccessModifiers.hwtex_any | AccessModifiers.hwtex_2c | AccessModifiers.hwtex_4c)) > 0)
                     {
                         // we can use texture unit for writes
                         if ((Source.flags & VariableFlags.IsInputArg) == 0 || functionType != TypeSystem.FunctionTypes.KernelFunction)
@@ -383,8 +383,8 @@ namespace Quasar.Compiler.Backends.CUDA
                         // The surface element width follows the ReadTwo/ReadFour modifiers: 2 or 4
                         // components, otherwise 1. The value written must have exactly this many
                         // components.
-                        int vectorLength = (matrix.modifiers & AccessModifiers.ReadTwo) > 0 ? 2
-                                            : (matrix.modifiers & AccessModifiers.ReadFour) > 0 ? 4 : 1; // variables with RWN modifiers are loaded IN TOTO, like read_only(write_only) parameters in OpenCL
+                        int vectorLength = (matrix.modifiers & AccessModifiers.hwtex_2c) > 0 ? 2
+                                            : (matrix.modifiers & AccessModifiers.hwtex_4c) > 0 ? 4 : 1; // variables with RWN modifiers are loaded IN TOTO, like read_only(write_only) parameters in OpenCL
 
                         // A shorter value is padded with zeros up to the surface width. For
                         // example, a 3-component value on a ReadFour matrix becomes (v0, v1, v2,
@@ -558,7 +558,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Texture-backed matrices have no atomic path, so atomics on them fail at
                 // generation time.
-                if (Source.data.modifiers.HasFlag(AccessModifiers.hwtex_any) || Source.data.modifiers.HasFlag(AccessModifiers.RWTexture))
+                if (Source.data.modifiers.HasFlag(AccessModifiers.hwtex_any) || Source.data.modifiers.HasFlag(AccessModifiers.hwtex_any))
                 {
                     throw new KernelFunctionGeneratorException("The variable has type `{0}`, but the hardware texturing unit does not support atomic operations!", Source.data.type_info.ToString());
                 }

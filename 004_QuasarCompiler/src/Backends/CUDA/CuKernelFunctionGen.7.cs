@@ -101,7 +101,7 @@ namespace Quasar.Compiler.Backends.CUDA
             return varR.ref_id;
         }
 
-        public KRef EmitMatrixConstructor(KRef[] items)
+        public KRef EmitMatrixConstructor(params KRef[] items)
         {
             // The vector length is capped at FLOATN_MAXSIZE elements.
             if (items.Length > FLOATN_MAXSIZE)
@@ -230,7 +230,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 varR.mtx_constant = new Matrix(linear_data, 1, items.Length);
                 // The linear sequence flag is derived from the constant values, so it is set only
                 // when every element is constant.
-                varR.is_linear_sequence = this.IsSequence(varR.mtx_constant); 
+                varR.is_linear_sequence = IsSequence(varR.mtx_constant); 
             }
 
             // The expression is side effect free only if every element is.
@@ -328,7 +328,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 KRef refR = new KRef(!integerSequence ? KTypeId.vecX : KTypeId.ivecX, numel);
                 
                 ExpressionBuilder builder = new ExpressionBuilder { flags = ExpressionFlags.HasNoSideEffects};
-                builder.AppendFormat("seq<{0}>(", CuKernelFunctionGen.TranslateTypeName(refR, this.TypeConverter, true, false, false, null));
+                builder.AppendFormat("seq<{0}>(", this.TranslateTypeName(refR, this.TypeConverter, true, false, false, null));
                 builder.Append(this.GetVariable(refStart)); builder.Append(",");
                 builder.Append(this.GetVariable(refStep)); builder.Append(")");
 

@@ -10,7 +10,7 @@ namespace Quasar.Compiler.Backends.CUDA
     /// </summary>
     public partial class CuKernelFunctionGen : IKernelFunctionGenerator, IDisposable
     {
-        public KRef[] EmitFunctionCall(string function_name, KRef[] args)
+        public KRef[] EmitFunctionCall(string function_name, params KRef[] args)
         {
             //built-in function or device function?
             BuiltinFunctionDescriptor builtinFunction;
@@ -101,7 +101,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // Each output argument becomes a protected variable that is
                         // default-constructed before the call and passed as an extra trailing
                         // argument, so the callee can write into it.
-                        Variable ret_var = CreateVariable(return_types[i], null, isOutArg: true);
+                        Variable ret_var = CreateVariable(return_types[i], null);
                         ret_var.flags |= VariableFlags.IsProtected;
                         return_types[i].ref_id = ret_var.ref_id;
                         // The "struct " prefix is stripped because "struct T()" is not a valid C++
@@ -120,7 +120,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // With a single return value the call is an expression, and its result is
                     // assigned directly to a fresh output variable instead of being passed through
                     // a parameter.
-                    Variable ret_var = CreateVariable(return_types[0], null, isOutArg: true);                    
+                    Variable ret_var = CreateVariable(return_types[0], null);                    
                     return_types[0].ref_id = ret_var.ref_id;
                     AddAssignmentStatement(ret_var, builder);
                 }
@@ -224,7 +224,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                 args[1] = KernelFunctionGenerator.EmitCast(this, args[1].ref_id, new KRef(KTypeId.vecX, args[1].length));
                             // The scalar is broadcast by repeating it once per component: with a
                             // vector of length 3, s becomes a vec3 built from (s, s, s).
-                            args[0] = EmitVectorConstructor(Enumerable.ToArray(Enumerable.Repeat(args[0], args[1].length)), Enumerable.ToArray(Enumerable.Repeat(GetVariable(args[0]), args[1].length)), args[0].is_complex(), args[0].is_integer());
+                            args[0] = EmitVectorConstructor(Enumerable.ToArray(Enumerable.Repeat(args[0], args[1].length)), Enumerable.ToArray(Enumerable.Repeat(GetVariable(args[0]), args[1].length)), args[0].is_complex(), args[0].is_integer(), GetVariable(args[0]).constant != null, true, args[0].precision);
                         }
                         //extend scalar to vecX value?
                         else if (args[1].is_scalar() && args[0].is_vecX())
@@ -233,7 +233,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                 args[1] = KernelFunctionGenerator.EmitCast(this, args[1].ref_id, new KRef(KTypeId.scalar));
                             else if (args[1].type == KTypeId.scalar && args[0].type == KTypeId.ivecX)
                                 args[0] = KernelFunctionGenerator.EmitCast(this, args[0].ref_id, new KRef(KTypeId.vecX, args[0].length));
-                            args[1] = EmitVectorConstructor(Enumerable.ToArray(Enumerable.Repeat(args[1], args[0].length)), Enumerable.ToArray(Enumerable.Repeat(GetVariable(args[1]), args[0].length)), args[1].is_complex(), args[1].is_integer());
+                            args[1] = EmitVectorConstructor(Enumerable.ToArray(Enumerable.Repeat(args[1], args[0].length)), Enumerable.ToArray(Enumerable.Repeat(GetVariable(args[1]), args[0].length)), args[1].is_complex(), args[1].is_integer(), GetVariable(args[1]).constant != null, true, args[1].precision);
                         }
 
                         //arguments for matrix functions must be of same dimensionality                    
@@ -276,7 +276,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             return_types = new KRef[] { new KRef(args[0].type, args[0].length, prec) };
                     }
 
-                    Variable ret_var = CreateVariable(return_types[0], null, isOutArg: true);
+                    Variable ret_var = CreateVariable(return_types[0], null);
                     return_types[0].ref_id = ret_var.ref_id;
                     
                     //builder for expression                                        
@@ -368,7 +368,7 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 for (int i = 0; i < return_types.Length; i++)
                 {                    
-                    Variable ret_var = CreateVariable(return_types[i], null, isOutArg: true);
+                    Variable ret_var = CreateVariable(return_types[i], null);
                     ret_var.flags |= VariableFlags.IsProtected;
                     return_types[i].ref_id = ret_var.ref_id;
                     AddAssignmentStatement(ret_var, "{0}()", (Expression)StripStruct(TranslateTypeName(return_types[i], TypeConverter)));
@@ -395,7 +395,7 @@ namespace Quasar.Compiler.Backends.CUDA
             else if (SupportsSingleReturnValue(fti))
             {             
                 //assign result to variable
-                Variable ret_var = CreateVariable(return_types[0], null, isOutArg: true);
+                Variable ret_var = CreateVariable(return_types[0], null);
                 return_types[0].ref_id = ret_var.ref_id;
                 AddAssignmentStatement(ret_var, builder);
             }

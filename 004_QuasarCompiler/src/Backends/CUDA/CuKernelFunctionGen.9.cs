@@ -72,7 +72,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 // With postponeClassDef, the closure type is converted to a plain object reference
                 // rather than the full class definition. DefineClosureTypeStructDef later
                 // translates it with TypeConverter once the body is known.
-                writer.AddArgument(CLOSUREVAR_NAME, TranslateTypeName(closureVars.GetInstanceType(), postponeClassDef ? typeConv : TypeConverter, useClosureVar: true) + "*");
+                writer.AddArgument(CLOSUREVAR_NAME, TranslateTypeName(closureVars.GetInstanceType(), postponeClassDef ? typeConv : TypeConverter) + "*");
             }
         }
         private void DefineClosureTypeStructDef()
@@ -80,7 +80,7 @@ namespace Quasar.Compiler.Backends.CUDA
             if (closureVars.fields.Count == 0)
                 return;
 
-            TranslateTypeName(closureVars.GetInstanceType(), TypeConverter, useClosureVar: true);
+            TranslateTypeName(closureVars.GetInstanceType(), TypeConverter);
         }
 
         public virtual void BeginFunction(string _contextName, string _functionName, FunctionTypeInfo _functionSignature, FunctionFlags _functionFlags, TypedObjectInfo _closureVars, int numDims)
@@ -192,7 +192,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 retValDecls[i] = Utils_II.KValueToArgumentDecl(retValues[i], retVar.originalName);
 
                 if (!supportsSingleRetVariable && functionType == FunctionTypes.DeviceFunction) {
-                    writer.AddArgument(DecorateName(ARG_VAR, retValDecls[i].name), TranslateTypeName(retValDecls[i].type, TypeConverter, useClosureVar: true) + "&");
+                    writer.AddArgument(DecorateName(ARG_VAR, retValDecls[i].name), TranslateTypeName(retValDecls[i].type, TypeConverter) + "&");
                 }
             }
 
@@ -229,7 +229,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         ((var.flags & VariableFlags.IsInputArg) == 0))) {
 
                         var vname = var.name;
-                        var typeName = TranslateTypeName(var.data, TypeConverter, useClosureVar: true);
+                        var typeName = TranslateTypeName(var.data, TypeConverter);
                         if (var.byRef) {
                             // By-reference variables are wrapped in lref<>, and cooperative ones
                             // in cooperative<>. By-reference takes precedence when both apply.
@@ -323,8 +323,8 @@ namespace Quasar.Compiler.Backends.CUDA
                 flags = functionFlags & ~(FunctionFlags.UseSharedMemory |
                                           FunctionFlags.UseSynchronization |
                                           FunctionFlags.UseDynamicMemory |
-                                          FunctionFlags.OneDim |
-                                          FunctionFlags.TwoDim)
+                                          FunctionFlags.Univariate |
+                                          FunctionFlags.Bivariate)
             };
 
             if (kfd.typeInfo != null)
@@ -336,8 +336,8 @@ namespace Quasar.Compiler.Backends.CUDA
             if (useCTMultiGridSynchronization) kfd.flags |= FunctionFlags.UseCTMultiGridSynchronization;
             if (useRegularGridSynchronization) kfd.flags |= FunctionFlags.UseRegularGridSynchronization;
             if (useDynamicMem) kfd.flags |= FunctionFlags.UseDynamicMemory;
-            if (kernelDims == 1) kfd.flags |= FunctionFlags.OneDim;
-            if (kernelDims == 2) kfd.flags |= FunctionFlags.TwoDim;
+            if (kernelDims == 1) kfd.flags |= FunctionFlags.Univariate;
+            if (kernelDims == 2) kfd.flags |= FunctionFlags.Bivariate;
             if (noPrimeFunction) kfd.flags |= FunctionFlags.NoPrimeFunction;
             if (numBlocksPowOfTwo) kfd.flags |= FunctionFlags.NumBlocksPowOfTwo;
 
@@ -395,7 +395,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 foreach (var arg in inArgs)
                 {
                     if (!KernelFunctionDefs.IsSpecialArg(arg.originalName))
-                        marshaller.AddArgument(arg.name, TranslateTypeName(arg.data, TypeConverter, useClosureVar: true, useUnderlineForCustomType: true));
+                        marshaller.AddArgument(arg.name, TranslateTypeName(arg.data, TypeConverter, storageType: true));
                     else
                         specialArgs.Add(arg);
                 }
@@ -433,7 +433,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     foreach (var arg in inArgs)
                     {
                         if (!KernelFunctionDefs.IsSpecialArg(arg.originalName))
-                            marshaller.AddArgument(arg.name, TranslateTypeName(arg.data, TypeConverter, useClosureVar: true, useUnderlineForCustomType: true));
+                            marshaller.AddArgument(arg.name, TranslateTypeName(arg.data, TypeConverter, storageType: true));
                     }
 
                     marshaller.ReturnType = funcdecl;
@@ -502,19 +502,19 @@ namespace Quasar.Compiler.Backends.CUDA
             // then inputs, then by-reference outputs unless a single value is returned.
             string retType = "void";
             if (SupportsSingleReturnValue(functionSignature)) {
-                retType = TranslateTypeName(functionSignature.outArgTypes[0], TypeConverter, useClosureVar: true);
+                retType = TranslateTypeName(functionSignature.outArgTypes[0], TypeConverter);
             }
             sb.AppendFormat(" {0} {1}(", retType, DecorateFunctionName(context_name, function_name));
 
             sb.AppendFormat("{0}*", closureVars.fields.Count != 0 ? DecorateClassName(closureVars) : "void");
 
             foreach (var arg in functionSignature.inArgTypes) {
-                sb.AppendFormat(", {0}", TranslateTypeName(arg, TypeConverter, useClosureVar: true, useUnderlineForCustomType: true));
+                sb.AppendFormat(", {0}", TranslateTypeName(arg, TypeConverter, storageType: true));
             }
 
             if (!SupportsSingleReturnValue(functionSignature)) {
                 foreach (var arg in functionSignature.outArgTypes) {
-                    sb.AppendFormat(", {0}&", TranslateTypeName(arg, TypeConverter, useClosureVar: true));
+                    sb.AppendFormat(", {0}&", TranslateTypeName(arg, TypeConverter));
                 }
             }
 

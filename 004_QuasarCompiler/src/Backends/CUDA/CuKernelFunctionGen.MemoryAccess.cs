@@ -77,7 +77,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 #region Atomics
                 var atomicopstr = GetAtomicOperationName(op);
                 
-                if (variable.data.type == KTypeId.ATInt)
+                if (variable.data.type == KTypeId.iscalar)
                 {
                     // supported operations for integers
                     if (op != OperatorTypes.OP_ADD_ASSIGN && op != OperatorTypes.OP_SUB_ASSIGN
@@ -124,7 +124,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // special case vector element getting
             if (indices.Length == 1)
             {
-                if (matrix.type == KTypeId.ATVec || matrix.type == KTypeId.ATIntVec || matrix.type == KTypeId.ATCVec)
+                if (matrix.type == KTypeId.vec || matrix.type == KTypeId.vec || matrix.type == KTypeId.cvec)
                 {
                     var matvar = GetVariable(matrix);
                     var idx = GetVariable(indices[0]);
@@ -281,23 +281,23 @@ namespace Quasar.Compiler.Backends.CUDA
                             AddAssignmentStatement(res, "{0}=pow({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.OP_XOR_ASSIGN:
-                            if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
+                            if (matrix.type == KTypeId.cvec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}^={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.OP_AND_ASSIGN:
-                            if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
+                            if (matrix.type == KTypeId.cvec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}&={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.OP_OR_ASSIGN:
-                            if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
+                            if (matrix.type == KTypeId.cvec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}|={1}", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.OP_MIN_ASSIGN:
-                            if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
+                            if (matrix.type == KTypeId.cvec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}=min({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         case OperatorTypes.OP_MAX_ASSIGN:
-                            if (matrix.type == KTypeId.ATCVec) throw new NotSupportedException();
+                            if (matrix.type == KTypeId.cvec) throw new NotSupportedException();
                             AddAssignmentStatement(res, "{0}=max({0},{1})", GetVectorIndexer(matvar, idx, IndexerTypes.Ref), val);
                             break;
                         default:

@@ -24,9 +24,9 @@ namespace Quasar.Compiler.Backends.Cpp
 			bool? converted = typeTranslator != null ? typeTranslator (typeInfo, out exp) : (bool?)null;
 			// This value is threadOnly. We can safely remove this access modifier
 			// as this is already a part (e.g. argument) of another access modifier.
-			if ((typeInfo.access_modifier & AccessModifiers.ThreadOnly) > 0)
+			if ((typeInfo.access_modifier & AccessModifiers.local) > 0)
 			{
-				typeInfo = typeInfo.RemoveAccessModifier (AccessModifiers.ThreadOnly);
+				typeInfo = typeInfo.RemoveAccessModifier (AccessModifiers.local);
 			}
 			if (converted.HasValue && converted.Value)
 			{

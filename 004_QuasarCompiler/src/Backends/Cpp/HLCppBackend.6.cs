@@ -9,7 +9,6 @@ using Quasar.Computations;
 using Utils = Quasar.Compiler.Utils;
 using Quasar.TypeSystem;
 using static Quasar.Compiler.CodeGenerator;
-using Index = Quasar.Compiler.Expressions.Index;
 
 namespace Quasar.Compiler.Backends.Cpp
 {

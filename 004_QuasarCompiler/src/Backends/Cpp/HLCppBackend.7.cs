@@ -31,7 +31,7 @@ namespace Quasar.Compiler.Backends.Cpp
       // Kernels and non-dynamic, non-virtual device functions are compiled as real device code;
       // everything else becomes a C++ lambda.
       if (fd.functionType == FunctionTypes.KernelFunction ||
-        (fd.functionType==FunctionTypes.DeviceFunction && (fd.flags & (FunctionFlags.Dynamic | FunctionFlags.Virtual)) == 0))
+        (fd.functionType==FunctionTypes.DeviceFunction && (fd.flags & (FunctionFlags.Virtual | FunctionFlags.Virtual)) == 0))
       {
         int ndims = fd.ndims;
         StringBuilder headerCodeBuilder = new StringBuilder();
@@ -105,7 +105,7 @@ namespace Quasar.Compiler.Backends.Cpp
           // argument types without generating a kernel.
           fd.typeInfo.inArgTypes.ForEach((QTypeInfo arg) =>
           {
-            cppKernelFunctionGen.TranslateTypeName(arg, cppKernelFunctionGen.TypeConverter, enforceQubitSeparation: true);
+            cppKernelFunctionGen.TranslateTypeName(arg, cppKernelFunctionGen.TypeConverter, isArgType: true);
           });
         }
 
@@ -230,7 +230,7 @@ namespace Quasar.Compiler.Backends.Cpp
             execExprBuilder.Append(vi.fd.symbol_name);
             execExprBuilder.Append("\"), ");
             execExprBuilder.AppendLine();
-            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Dynamic | FunctionFlags.CompilerSynthesized | FunctionFlags.Expanded | FunctionFlags.Extern | FunctionFlags.Virtual | FunctionFlags.Dynamic_Overridable | FunctionFlags.Native)));
+            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.CompilerSynthesized | FunctionFlags.Expanded | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
             execExprBuilder.Append(", ");
             execExprBuilder.Append(EnumToString("TARG", vi.fd.platformTargets));
             execExprBuilder.AppendFormat(", {0}_params)", vi.alias);
@@ -252,7 +252,7 @@ namespace Quasar.Compiler.Backends.Cpp
             execExprBuilder.Append(vi.fd.symbol_name);
             execExprBuilder.Append("\"), ");
             execExprBuilder.AppendLine();
-            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Dynamic | FunctionFlags.CompilerSynthesized | FunctionFlags.Expanded | FunctionFlags.Extern | FunctionFlags.Virtual | FunctionFlags.Dynamic_Overridable | FunctionFlags.Native)));
+            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.CompilerSynthesized | FunctionFlags.Expanded | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
             execExprBuilder.Append(", ");
             execExprBuilder.Append(EnumToString("TARG", vi.fd.platformTargets));
             execExprBuilder.AppendFormat(", {0}_params, ", vi.alias);
@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.Cpp
     {
       if ((fd.functionType == FunctionTypes.KernelFunction && fd.inArgs.Any(KernelFunctionDefs.IsSpecialArg)) ||
         fd.inArgs.Any((arg) => arg.defaultValue != null || ((uint)arg.type.access_modifier & (uint)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0) ||
-        (fd.flags & (FunctionFlags.Dynamic_Overridable | FunctionFlags.Dynamic))>0) //create a prototype
+        (fd.flags & (FunctionFlags.Virtual | FunctionFlags.Virtual))>0) //create a prototype
       {
         fd = (FunctionDescriptor)fd.Clone();
         if (fd.functionType == FunctionTypes.KernelFunction)
@@ -373,7 +373,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
         fd.inArgs = fd.inArgs.Map((arg) => (arg.defaultValue != null) ? new ArgumentDecl(arg.name, arg.type) : arg);
         fd.inArgs = fd.inArgs.Map((arg) => ((uint)arg.type.access_modifier & (uint)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0 ? new ArgumentDecl(arg.name, arg.type.RemoveAccessModifier((AccessModifiers)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL)) : arg); //remove 'optional' flags from the inargs
-        fd.flags &= ~(FunctionFlags.Dynamic_Overridable | FunctionFlags.Dynamic);
+        fd.flags &= ~(FunctionFlags.Virtual | FunctionFlags.Virtual);
       }
 
       return fd;

@@ -7,9 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Alloca = Quasar.Compiler.Expressions.Alloca;
-using Constant = Quasar.Compiler.Expressions.Constant;
-using Global = Quasar.Compiler.Expressions.Global;
 using System.Diagnostics;
 
 namespace Quasar.Compiler.Backends.Cpp

@@ -178,7 +178,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // LC_ALL is forced to "C" so that native number formatting and parsing do not
                 // depend on the user's locale. The previous value is kept in oldLocale and
                 // restored in the finalizer.
-                oldLocale = Locale.SetNativeLocale(Locale.Category.LC_ALL, "C");
+                oldLocale = Locale.SetNativeLocale(Locale.Category.ALL, "C");
             }
 
             // The error handlers installed here are removed again in the finalizer.
@@ -347,7 +347,7 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix && oldLocale != null)
             {
-                Locale.SetNativeLocale(Locale.Category.LC_ALL, oldLocale);
+                Locale.SetNativeLocale(Locale.Category.ALL, oldLocale);
             }
 
             global::LLVM.Support.removeErrorHandlers();

@@ -47,7 +47,7 @@ namespace Quasar.Compiler.Backends.LLVM
             var fcvType = ConvertClosureType(functionClosureVars);
             // The closure pointer is always the first parameter, even when there are no closure
             // variables, so that every function of the same signature can share one pointer type.
-            argTypes.Add(new LLVMArgumentDecl(fcvType, new KRef(KTypeId.Pointer)
+            argTypes.Add(new LLVMArgumentDecl(fcvType, new KRef(KTypeId.typed_object)
                                                {
                                                     type_info = functionClosureVars == null ? 
                                                         QTypeInfo.Unspecified : functionClosureVars.GetInstanceType()
@@ -852,7 +852,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // reference-counted pointer. Any other type is ignored.
             switch (obj.type)
             {
-                case KTypeId.Pointer:
+                case KTypeId.typed_object:
                     {
                         objRef.pushTo(gen);
                         gen.bitCast(gen.pvoid_TYPE);
@@ -879,7 +879,7 @@ namespace Quasar.Compiler.Backends.LLVM
             var objRef = GetRef(obj);
             switch (obj.type)
             {
-                case KTypeId.Pointer:
+                case KTypeId.typed_object:
                     {
                         objRef.pushTo(gen);
                         gen.bitCast(gen.pvoid_TYPE);

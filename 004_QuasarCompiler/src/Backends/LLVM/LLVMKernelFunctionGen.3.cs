@@ -42,7 +42,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // The result is typed as a private pointer to the user type, so later element access
             // treats it as a one-dimensional array.
-            var result_kref = new KRef(default(KTypeId)) { type_info = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, 1, default(QTypeInfo.Flags), null) { typeParameters = new QTypeInfo[] { udf_type } }, modifiers = AccessModifiers.Private };
+            var result_kref = new KRef(default(KTypeId)) { type_info = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, 1, default(QTypeInfo.Flags), null) { typeParameters = new QTypeInfo[] { udf_type } }, modifiers = AccessModifiers.local };
 
             return new KRef[]
             {
@@ -418,13 +418,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
             else
             {
-                result = new KRef(refData.data.is_complex() ? KTypeId.ComplexDynamic : KTypeId.FloatDynamic);
+                result = new KRef(refData.data.is_complex() ? KTypeId.cncube : KTypeId.ncube);
                 result.num_dims = refDims.data.length;
             }
 
             // Real, non-cell data also gets a pointer type carrying the new rank and the original
             // element type.
-            if (!refData.data.is_complex() && elemType.type != KTypeId.Cell)
+            if (!refData.data.is_complex() && elemType.type != KTypeId.@object)
             {
                 result.type_info = new QTypeInfo(QValue.Types.QVT_UNTYPEDOBJECT, refDims.data.length, default(QTypeInfo.Flags), null)
                     {
@@ -437,7 +437,7 @@ namespace Quasar.Compiler.Backends.LLVM
             if (refDims.data.type != KTypeId.ivecX || dims_dim > 3)
                 throw new ArgumentException("reshape: the second argument should be an integer vector of length <= 3.");
 
-            if (elemType.type == KTypeId.Cell)
+            if (elemType.type == KTypeId.@object)
                 throw new NotImplementedException("reshape function for cell matrices is not implemented yet!");
 
             EmitMatrixDataPtr(refData);
@@ -479,7 +479,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.vec:
                 case KTypeId.mat:
                 case KTypeId.cube:
-                case KTypeId.FloatDynamic:
+                case KTypeId.ncube:
                     {
                         if (!compilerSettings.EnableKernelDynamicMemory)
                             OnDynamicKernelMemoryDisabled("copy");
@@ -497,7 +497,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.cvec:
                 case KTypeId.cmat:
                 case KTypeId.ccube:
-                case KTypeId.ComplexDynamic:
+                case KTypeId.cncube:
                     {
                         if (!compilerSettings.EnableKernelDynamicMemory)
                             OnDynamicKernelMemoryDisabled("copy");
@@ -534,7 +534,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.vec:
                 case KTypeId.mat:
                 case KTypeId.cube:
-                case KTypeId.FloatDynamic:
+                case KTypeId.ncube:
                     {
                         // The number of dimensions must match. The extents are not compared here.
                         Contract(lhs.data.num_dims == rhs.data.num_dims, "dotprod: the dimensions of the vectors/matrices do not match!");
@@ -556,7 +556,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.cvec:
                 case KTypeId.cmat:
                 case KTypeId.ccube:
-                case KTypeId.ComplexDynamic:
+                case KTypeId.cncube:
                     throw new NotImplementedException("dotprod function for complex-valued matrices is not implemented yet!");
 
                 // For small vector types, dotprod is an element-wise product followed by a sum

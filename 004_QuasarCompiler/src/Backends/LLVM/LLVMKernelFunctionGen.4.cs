@@ -26,7 +26,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						outargs[0] = argvar.data;
 						break;
 						
-					case KTypeId.vec:
+					case KTypeId.vecX:
 					case KTypeId.ivecX:
 					case KTypeId.scalar:
 					case KTypeId.iscalar:
@@ -100,7 +100,7 @@ namespace Quasar.Compiler.Backends.LLVM
 			
 			switch (argvar.data.type)
 			{
-				case KTypeId.vec:
+				case KTypeId.vecX:
 				case KTypeId.scalar:
 					outargs[0] = argvar.data;
 					break;
@@ -132,7 +132,7 @@ namespace Quasar.Compiler.Backends.LLVM
 					outargs[0] = argvar.data;
 					break;
 					
-				case KTypeId.vec:
+				case KTypeId.vecX:
 				case KTypeId.scalar:
 					outargs[0] = this.EmitCast(args[0].ref_id, argvar.data.as_integer());
 					break;
@@ -160,32 +160,32 @@ namespace Quasar.Compiler.Backends.LLVM
 					case KTypeId.cscalar:
 						outargs[0] = EmitConstant(1);
 						break;
-					case KTypeId.vec:
+					case KTypeId.vecX:
 					case KTypeId.ivecX:
 					case KTypeId.cvecX:
 						outargs[0] = EmitConstant( argvar.data.length );
 						break;
-					case KTypeId.mat:
+					case KTypeId.vec:
 						EmitMatrixSizeN(argvar, 0);
 						outargs[0] = EmitIntScalarValue();
 						break;
-					case KTypeId.CAPI_mat2_c:
-					case KTypeId.IntMatrix2:
+					case KTypeId.cmat:
+					case KTypeId.mat:
 						EmitMatrixSizeN(argvar, 0);
 						EmitMatrixSizeN(argvar, 1);
 						gen.make_vecX(gen.ivecXtype(2), 2);
 						outargs[0] = MakeRef(new KRef(KTypeId.ivecX, 2), gen.Pop() );
 						break;
-					case KTypeId.CAPI_mat3_c:
-					case KTypeId.IntMatrix3:
+					case KTypeId.ccube:
+					case KTypeId.cube:
 						EmitMatrixSizeN(argvar, 0);
 						EmitMatrixSizeN(argvar, 1);
 						EmitMatrixSizeN(argvar, 2);
 						gen.make_vecX(gen.ivecXtype(3), 3);
 						outargs[0] = MakeRef(new KRef(KTypeId.ivecX, 3), gen.Pop() );
 						break;
-					case KTypeId.CAPI_mat4_c:
-					case KTypeId.IntMatrix4:
+					case KTypeId.cncube:
+					case KTypeId.ncube:
 						// For these types the dimension count comes from num_dims, so the result
 						// vector length follows the type instead of being fixed.
 						for (int i = 0; i < argvar.data.num_dims; i++)
@@ -224,16 +224,16 @@ namespace Quasar.Compiler.Backends.LLVM
 									// A scalar reports size 1 at index 0 and 0 at any other index.
 									outargs[0] = EmitConstant(index == 0 ? 1 : 0);
 									break;
-								case KTypeId.vec:
+								case KTypeId.vecX:
 								case KTypeId.ivecX:
 								case KTypeId.cvecX:
+								case KTypeId.vec:
+								case KTypeId.cmat:
 								case KTypeId.mat:
-								case KTypeId.CAPI_mat2_c:
-								case KTypeId.IntMatrix2:
-								case KTypeId.CAPI_mat3_c:
-								case KTypeId.IntMatrix3:
-								case KTypeId.CAPI_mat4_c:
-								case KTypeId.IntMatrix4:
+								case KTypeId.ccube:
+								case KTypeId.cube:
+								case KTypeId.cncube:
+								case KTypeId.ncube:
 									// if in valid range, emit value, elsewise emit 0
 									if (index >= 0 && index < argvar1.data.num_dims)
 									{
@@ -305,25 +305,25 @@ namespace Quasar.Compiler.Backends.LLVM
 					outargs[0] = EmitConstant(0);
 					break;
 
-				case KTypeId.mat:
 				case KTypeId.vec:
+				case KTypeId.vecX:
 				case KTypeId.ivecX:
 				case KTypeId.cvecX:
 					outargs[0] = EmitConstant(1);
 					break;
 
-				case KTypeId.CAPI_mat2_c:
-				case KTypeId.IntMatrix2:
+				case KTypeId.cmat:
+				case KTypeId.mat:
 					outargs[0] = EmitConstant(2);
 					break;
 
-				case KTypeId.CAPI_mat3_c:
-				case KTypeId.IntMatrix3:
+				case KTypeId.ccube:
+				case KTypeId.cube:
 					outargs[0] = EmitConstant(3);
 					break;
 
-				case KTypeId.CAPI_mat4_c:
-				case KTypeId.IntMatrix4:
+				case KTypeId.cncube:
+				case KTypeId.ncube:
 					outargs[0] = EmitConstant(argvar.data.num_dims);
 					break;
 
@@ -353,24 +353,24 @@ namespace Quasar.Compiler.Backends.LLVM
 				case KTypeId.cscalar:
 					outargs[0] = EmitConstant(1);
 					break;
-				case KTypeId.vec:
+				case KTypeId.vecX:
 				case KTypeId.ivecX:
 				case KTypeId.cvecX:
 					outargs[0] = EmitConstant(argvar.data.length);
 					break;
-				case KTypeId.mat:
+				case KTypeId.vec:
 					EmitMatrixSizeN(argvar, 0);
 					outargs[0] = EmitIntScalarValue();
 					break;
-				case KTypeId.CAPI_mat2_c:
-				case KTypeId.IntMatrix2:
+				case KTypeId.cmat:
+				case KTypeId.mat:
 					EmitMatrixSizeN(argvar, 0);
 					EmitMatrixSizeN(argvar, 1);
 					gen.mulInt();
 					outargs[0] = EmitIntScalarValue();
 					break;
-				case KTypeId.CAPI_mat3_c:
-				case KTypeId.IntMatrix3:
+				case KTypeId.ccube:
+				case KTypeId.cube:
 					EmitMatrixSizeN(argvar, 0);
 					EmitMatrixSizeN(argvar, 1);
 					EmitMatrixSizeN(argvar, 2);
@@ -378,8 +378,8 @@ namespace Quasar.Compiler.Backends.LLVM
 					gen.mulInt();
 					outargs[0] = EmitIntScalarValue();
 					break;
-				case KTypeId.CAPI_mat4_c:
-				case KTypeId.IntMatrix4:
+				case KTypeId.cncube:
+				case KTypeId.ncube:
 					EmitMatrixSizeN(argvar, 0);
 					// The element count is the running product of all dimension sizes, for example
 					// 2*3*4 = 24 for a 2x3x4 matrix.
@@ -742,7 +742,7 @@ namespace Quasar.Compiler.Backends.LLVM
 							args[i] = MakeRef(new KRef(KTypeId.iscalar), gen.Pop() );
 						}
 						break;
-					case KTypeId.vec:
+					case KTypeId.vecX:
 						throw new KernelFunctionGeneratorException("Function `{0}`: argument should be an integer vector!", functionName);
 					default:
 						// nothing to do here

@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // create function prelude
             this.closureArg = new LLVMArgumentDecl(ConvertClosureType(closureVars),
-                new KRef(KTypeId.POINTER_TYPE) { type_info = closureVars.GetInstanceType() },
+                new KRef(KTypeId.typed_object) { type_info = closureVars.GetInstanceType() },
                 "pcl", LLVMArgumentFlags.None);
 
             // Per-function state is reset here. Argument lists, labels, value references and
@@ -689,8 +689,8 @@ namespace Quasar.Compiler.Backends.LLVM
         /// </summary>
         private bool IsStruct(KRef k)
         {
-            return (k.type == KTypeId.POINTER_TYPE && !k.is_pointerref()) ||
-                    (k.type != KTypeId.POINTER_TYPE && !k.is_scalar());
+            return (k.type == KTypeId.typed_object && !k.is_pointerref()) ||
+                    (k.type != KTypeId.typed_object && !k.is_scalar());
         }
 
         private TypeRef ConvertType(QTypeInfo inArgType)
@@ -800,7 +800,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         "Function pointer for `{0}` has not been registered!", k.ToString()
                     );
                     return functionPointerTypes[(FunctionTypeInfo)k.type_info];
-                case KTypeId.POINTER_TYPE:
+                case KTypeId.typed_object:
                     TypedObjectInfo typedObjectInfo = k.type_info.GetTypedObjectInfo();
                     // Struct types are found by the name "context_name", with "*" added for
                     // pointer references. This name must match the one used when the struct type

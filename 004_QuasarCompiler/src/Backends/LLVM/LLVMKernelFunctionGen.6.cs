@@ -69,8 +69,8 @@ namespace Quasar.Compiler.Backends.LLVM
             else
             {
                 //if any input argument is pointer, dynamic array, dictionary or queue, exception handling shold be used              
-                if (inArgs.Any(a => (a.type.modifiers & AccessModifiers.Dynamic) > 0 || (a.type.GetTypeInfo().GetElementType().access_modifier & AccessModifiers.Dynamic) != 0)
-                     || this.closureTypeInfo.fields.Any(f => (f.Value.type.access_modifier & AccessModifiers.Dynamic) > 0 || (f.Value.type.GetElementType().access_modifier & AccessModifiers.Dynamic) != 0))
+                if (inArgs.Any(a => (a.type.modifiers & AccessModifiers.dynamic) > 0 || (a.type.GetTypeInfo().GetElementType().access_modifier & AccessModifiers.dynamic) != 0)
+                     || this.closureTypeInfo.fields.Any(f => (f.Value.type.access_modifier & AccessModifiers.dynamic) > 0 || (f.Value.type.GetElementType().access_modifier & AccessModifiers.dynamic) != 0))
                     fd.flags |= FunctionFlags.IsChecked;
             }
 
@@ -199,7 +199,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // Small vectors not passed by reference are lowered to a pointer argument, so the
             // by-reference flag is cleared and the value reference is told to load through the
             // pointer.
-            if (type.is_vecX() && (type.modifiers & AccessModifiers.ByRef) == 0)
+            if (type.is_vecX() && (type.modifiers & AccessModifiers.@ref) == 0)
             {
                 inArgDecl.llvm.type = gen.pointerType(null, inArgDecl.llvm.type, AddressSpace.Default);
                 inArgDecl.llvm.flags &= ~LLVMArgumentFlags.StructByPointer;
@@ -278,11 +278,11 @@ namespace Quasar.Compiler.Backends.LLVM
             Ref a = GetRef(varId);
             // Pointer-like and matrix-like values are kept as references and not copied into a
             // local slot; the incoming reference is returned unchanged.
-            if (a.data.type == KTypeId.VOID_POINTER_TYPE || a.data.type == KTypeId.mat 
+            if (a.data.type == KTypeId.vec || a.data.type == KTypeId.mat 
                 || a.data.type == KTypeId.cube || a.data.type == KTypeId.ncube
-                || a.data.type == KTypeId.VEC_POINTER_TYPE
-                || a.data.type == KTypeId.MATRIX_POINTER_TYPE || a.data.type == KTypeId.CUBE_POINTER_TYPE
-                || a.data.type == KTypeId.NCUBE_POINTER_TYPE 
+                || a.data.type == KTypeId.vec
+                || a.data.type == KTypeId.mat || a.data.type == KTypeId.cube
+                || a.data.type == KTypeId.ncube 
                 )
             {
                 return a.data;
@@ -323,13 +323,13 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (arg.type)
             {
-                case KTypeId.vec:
+                case KTypeId.vecX:
                     gen.constPointerCast(gen.pscalar_TYPE);
                     break;
                 case KTypeId.ivecX:
                     gen.constPointerCast(gen.pint_TYPE);
                     break;
-                case KTypeId.cvec:
+                case KTypeId.cvecX:
                     gen.constPointerCast(gen.pcomplex_TYPE);
                     break;
             }
@@ -349,7 +349,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             switch (arg.type)
             {
-                case KTypeId.vec:
+                case KTypeId.vecX:
                     // The buffer size is the element size times the length; for example 4 scalars
                     // of 8 bytes need 32 bytes.
                     gen.constInt32((int)gen.scalar_SIZE * arg.length);
@@ -379,7 +379,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.constInt32(arg.length);
                     arg = MakeMatrix(1, KTypeId.iscalar, true);
                     break;
-                case KTypeId.cvec:
+                case KTypeId.cvecX:
                     // Each complex element is two scalars, so a cvec of length 3 with 8-byte
                     // scalars needs 48 bytes.
                     gen.constInt32((int)gen.scalar_SIZE * 2 * arg.length);
@@ -481,7 +481,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.constScalar(0.0);                                   
                 gen.func.complex();
             }                
-            else if (argBaseType == KTypeId.ivecX && tgtBaseType == KTypeId.vec)
+            else if (argBaseType == KTypeId.ivecX && tgtBaseType == KTypeId.vecX)
             {
                 Contract(thisRef.data.length == tgtType.length, "Conversion from integer to float: vector length should match!");
                 castType = CastTypes.IntToScalarConversion;
@@ -497,7 +497,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.make_vecX(ConvertType(tgtType), thisRef.data.length,false);
 
             }
-            else if (argBaseType == KTypeId.vec && tgtBaseType == KTypeId.ivecX)
+            else if (argBaseType == KTypeId.vecX && tgtBaseType == KTypeId.ivecX)
             {
                 Contract(thisRef.data.length == tgtType.length, "Conversion from float to integer: vector length should match!");
                 castType = CastTypes.ScalarToIntConversion;
@@ -512,7 +512,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.make_vecX(ConvertType(tgtType), thisRef.data.length, false);
 
             }                
-            else if ((argBaseType == KTypeId.vec || argBaseType == KTypeId.ivecX) && tgtBaseType==KTypeId.cvec)
+            else if ((argBaseType == KTypeId.vecX || argBaseType == KTypeId.ivecX) && tgtBaseType==KTypeId.cvecX)
             {                
                 castType = CastTypes.ScalarToComplexConversion;
                 for (int i = 0; i < thisRef.data.length; i++)
@@ -598,7 +598,7 @@ namespace Quasar.Compiler.Backends.LLVM
             Ref thisRef = GetRef(matrix);
 
             //1d vector
-            if ((matrix.type == KTypeId.vec || matrix.type == KTypeId.ivecX) && indices.Length == 1)
+            if ((matrix.type == KTypeId.vecX || matrix.type == KTypeId.ivecX) && indices.Length == 1)
             {
                 Ref[] indexRefs = new Ref[] { GetRef(indices[0]) };
                 EmitIndexIntegerConversion(indexRefs);
@@ -611,7 +611,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 return MakeRef(matrix.get_elem_type(), gen.Pop(), false);
             }
-            else if(matrix.type == KTypeId.cvec && indices.Length == 1)
+            else if(matrix.type == KTypeId.cvecX && indices.Length == 1)
             {
                 Ref[] indexRefs = new Ref[] { GetRef(indices[0]) };
                 EmitIndexIntegerConversion(indexRefs);
@@ -721,7 +721,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.make_vecX(gen.ivecXtype(k.length), k.length, false);
                     gen.name("def_ivecX");
                     break;
-                case KTypeId.vec:                    
+                case KTypeId.vecX:                    
                     for (int i = 0; i < k.length; i++)
                         gen.constScalar(0.0);                    
                     gen.make_vecX(gen.vecXtype(k.length), k.length, false);
@@ -730,7 +730,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 case KTypeId.cscalar:
                     gen.constComplex(Complex.Zero);
                     break;
-                case KTypeId.cvec:
+                case KTypeId.cvecX:
                     // A complex vector holds two scalars per element, so 2 * length zeros are
                     // pushed.
                     for (int i = 0; i < 2*k.length; i++)
@@ -772,8 +772,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                     }
                     break;
-                case KTypeId.VOID_POINTER_TYPE:
-                case KTypeId.VEC_POINTER_TYPE:
+                case KTypeId.vec:
                     // Vector and pointer structures default to a null data pointer with every
                     // dimension set to zero.
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
@@ -782,7 +781,6 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.name("def_vec");
                     break;
                 case KTypeId.mat:
-                case KTypeId.MATRIX_POINTER_TYPE:
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
                     gen.constInt(0);                    
                     gen.constInt(0);
@@ -790,7 +788,6 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.name("def_mat");
                     break;
                 case KTypeId.cube:
-                case KTypeId.CUBE_POINTER_TYPE:
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
                     gen.constInt(0);
                     gen.constInt(0);
@@ -799,7 +796,6 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.name("def_cube");
                     break;
                 case KTypeId.ncube:
-                case KTypeId.NCUBE_POINTER_TYPE:
                     gen.constNullPtr(ConvertType(k.get_elem_type()), true);
                     // An n-dimensional cube has one data pointer and num_dims sizes, so 1 +
                     // num_dims fields.

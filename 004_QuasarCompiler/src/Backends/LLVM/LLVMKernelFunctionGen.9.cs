@@ -407,8 +407,8 @@ namespace Quasar.Compiler.Backends.LLVM
 		private KRef MakeMatrix (int numDims, KTypeId elemTypeId = KTypeId.scalar, bool isDynamicMem = true)
 		{
             KTypeId[] memTypeIds = 
-                elemTypeId == KTypeId.cscalar ? new KTypeId[] { KTypeId.CMATRIX1D, KTypeId.cmat, KTypeId.ccube } :
-                new KTypeId[] { KTypeId.MATRIX1D, KTypeId.mat, KTypeId.cube };
+                elemTypeId == KTypeId.cscalar ? new KTypeId[] { KTypeId.cvec, KTypeId.cmat, KTypeId.ccube } :
+                new KTypeId[] { KTypeId.vec, KTypeId.mat, KTypeId.cube };
 
             // One to three dimensions pick a fixed-rank matrix type from the table; any higher
             // rank uses the N-dimensional type, real or complex. numDims must be at least 1, or

@@ -40,7 +40,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
         {
             labelForLoops = true;
 
-            var assembly = typeof(global::Compiler).Assembly;
+            var assembly = typeof(Quasar.Compiler.Compiler).Assembly;
             var resourceStream = assembly.GetManifestResourceStream("Quasar.src.Compiler.Backends.VivadoHLS.VivadoHLSTemplate.cpp");
 
             indentedWriter = new IndentedWriter(fileWriter);
@@ -687,14 +687,14 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
             if (kernelDim == 1)
             {
-                n.flags |= FunctionFlags.KERNEL_ATTRIB_1D;
+                n.flags |= FunctionFlags.Univariate;
             }
             else if (kernelDim == 2)
             {
-                n.flags |= FunctionFlags.KERNEL_ATTRIB_2D;
+                n.flags |= FunctionFlags.Bivariate;
             }
 
-            n.flags |= FunctionFlags.CPP;
+            n.flags |= FunctionFlags.Native;
 
             var stringBuilder = new StringBuilder();
 

@@ -170,7 +170,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                     // Next step moves onto forControl.last itself.
                     cur = forControl.last.Previous;
                 }
-                else if (cur.IsKeyword(KeywordTypes.GotFirstSync))
+                else if (cur.IsKeyword(KeywordTypes.KW_SYNCTHREADS))
                 {
                     if (parent != null)
                     {
@@ -180,7 +180,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 }
                 else switch (cur.Type)
                 {
-                    case InstructionTypes.Other:
+                    case InstructionTypes.II_NOP:
                         break;
                     case InstructionTypes.Leave:
                         break;
@@ -392,9 +392,6 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
 
                             cur = tryControl.last.Previous;
                         }
-                        break;
-
-                    case InstructionTypes.EndTry:
                         break;
 
                     default:

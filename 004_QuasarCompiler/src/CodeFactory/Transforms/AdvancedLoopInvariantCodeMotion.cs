@@ -461,7 +461,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     var func = contextProvider.Compiler.LookupBuiltinFunction(node.GetFunctionName(), node.children.Length);
                     if (func != null)
                     {
-                        if (func.type.HasFlag(BuiltInFunctionFlags.HasNoSideEffects))
+                        if (!func.type.HasFlag(BuiltInFunctionFlags.HasSideEffects))
                             return Validity.Valid;
                         return Validity.Unsatisfiable;
                     }

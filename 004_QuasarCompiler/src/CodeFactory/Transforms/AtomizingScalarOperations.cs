@@ -177,7 +177,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // By precedence this reads (variables and Variable) or (arrayIndexers and
             // (ArrayIndexer or Component)). Components follow the arrayIndexers flag, not a flag
             // of their own.
-            return (variables && node.symbol.type == SymbolTypes.Variable || (arrayIndexers && (node.symbol.type == SymbolTypes.ArrayIndexer || node.symbol.type == SymbolTypes.Component)));
+            return (variables && node.symbol.type == SymbolTypes.Variable || (arrayIndexers && (node.symbol.type == SymbolTypes.ArrayIndexer || node.symbol.type == SymbolTypes.MemberReference)));
         }
         static bool True<T>(T dummy) { return true; }
 

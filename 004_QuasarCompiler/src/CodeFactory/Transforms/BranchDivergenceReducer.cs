@@ -414,7 +414,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// </summary>
         private static bool HasPossibleSideEffects(IEnumerable<ExpressionTreeNode> node)
         {
-            return node.Any(n => n.symbol.type.Equals(SymbolTypes.Invocation) || n.symbol.type.Equals(SymbolTypes.IndexBracket) || n.symbol.IsAssignmentOperator());
+            return node.Any(n => n.symbol.type.Equals(SymbolTypes.Function) || n.symbol.type.Equals(SymbolTypes.ArrayIndexer) || n.symbol.IsAssignmentOperator());
         }
 
         /// <summary>

@@ -179,7 +179,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             // If the whole instruction is now a call-style assignment of the function to a
             // variable of the same name, or any variable for an extern, it is erased.
-            if(node.parent != null && node.parent.parent == null && IsTautology(node.parent, ld.flags.HasFlag(FunctionFlags.Extern)))
+            if(node.parent != null && node.parent.parent == null && IsTautology(node.parent, ld.flags.HasFlag(FunctionFlags.Native)))
                 ins.Erase();
 
             changed |= true;

@@ -45,7 +45,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 switch (node.Type)
                 {
-                    case InstructionTypes.Function:
+                    case InstructionTypes.II_KEYWORD:
                         if (range.SkipLocalFunctions(ref node))
                             continue;
                         break;

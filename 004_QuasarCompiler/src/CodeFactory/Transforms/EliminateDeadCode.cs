@@ -145,7 +145,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // or not their result is used.
                 foreach (var sibling in instruction.Expr.Where(n => (n.symbol.type == SymbolTypes.MemberFunction 
                     || n.symbol.type == SymbolTypes.Function
-                    || n.symbol.type == SymbolTypes.GetSet) && FunctionCallHasSideEffects(n, cb, contextProvider) != Validity.Unsatisfiable)
+                    || n.symbol.type == SymbolTypes.MemberFunction) && FunctionCallHasSideEffects(n, cb, contextProvider) != Validity.Unsatisfiable)
                     ) //if sibling has side-effect
                 {
                     aliveVariables.AddRange(CodeBlock.EnumVariableAccesses(sibling).Select(GetVariableRef));
@@ -298,7 +298,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // effects.
             if (assumeNoSideEffects)
                 return Validity.Unsatisfiable;
-            if (call.symbol.type == SymbolTypes.Function || call.symbol.type == SymbolTypes.GetSet)
+            if (call.symbol.type == SymbolTypes.Function || call.symbol.type == SymbolTypes.MemberFunction)
                 return Validity.Satisfiable;
             // An assignment nested in an argument is a side effect regardless of the callee.
             if (call.Any(arg => arg.symbol.IsAssignmentOperator()))
@@ -317,7 +317,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var bif = contextProvider.Compiler.LookupBuiltinFunction(call.GetFunctionName(), call.children.Length);
                 if (bif != null)
                 {
-                    if (bif.type.HasFlag(BuiltInFunctionFlags.Pure))
+                    if (!bif.type.HasFlag(BuiltInFunctionFlags.HasSideEffects))
                         return Validity.Valid;
                     else return Validity.Unsatisfiable;
                 }

@@ -383,7 +383,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 		private static bool DetectDangerousInlining(ExpressionTreeNode node, ExpressionTreeNode[] args) {
 			ExpressionTreeNode oldNode = node;
 			var cmp = new TypelessExpressionTreeNodeEqualityComparer();
-			var referers = new Utils.CachedEnumerable<ExpressionTreeNode>(args.SelectMany(a => a), () => true);
+			var referers = new Quasar.Utils.CachedEnumerable<ExpressionTreeNode>(args.SelectMany(a => a), () => true);
 			if (node.parent != null && node.parent.symbol.type == SymbolTypes.Function)
 				node = node.parent;
 			for (ExpressionTreeNode parent = node.parent; parent != null; parent = parent.parent) {
@@ -418,7 +418,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 				if (contextProvider.Compiler != null) {
 					var builtinFn = contextProvider.Compiler.LookupBuiltinFunction(node.GetFunctionName(), node.children.Length);
 					if (builtinFn != null) {
-						if (builtinFn.type.HasFlag(BuiltInFunctionFlags.NO_SIDE_EFFECTS) || builtinFn.type.HasFlag(BuiltInFunctionFlags.COMPUTATIONLESS))
+						if (!builtinFn.type.HasFlag(BuiltInFunctionFlags.HasSideEffects) || builtinFn.type.HasFlag(BuiltInFunctionFlags.COMPUTATIONLESS))
 							return Validity.Valid;
 						else
 							return Validity.Unsatisfiable;

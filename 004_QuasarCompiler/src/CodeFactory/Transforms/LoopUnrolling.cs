@@ -529,13 +529,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 					// Loop control instructions that belong to a nested loop header or its closing
 					// jump are allowed; only stray ones block vectorization.
-					if (loop!=null && (insnode.Type==InstructionTypes.FOR || insnode.Type==InstructionTypes.BCF)) {
+					if (loop!=null && (insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_FALSE)) {
 						if (!loop.Body.Range.Contains(insnode)) {
 							continue;
 						}
 					}
 
-					if ((insnode.Type==InstructionTypes.FOR || insnode.Type==InstructionTypes.BCF || insnode.Type==InstructionTypes.II_JUMP_LOCAL || insnode.Type==InstructionTypes.SCHED)) {
+					if ((insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_LOCAL || insnode.Type==InstructionTypes.SCHED)) {
 						interleave=false;
 						if (report!=null)
 							report(insnode.LineNumber, "Automatic vectorizer - statement cannot be vectorized!");

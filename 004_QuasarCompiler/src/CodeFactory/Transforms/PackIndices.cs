@@ -32,7 +32,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 switch (sym.symbol.type)
                 {
-                    case SymbolTypes.Wildcard:
+                    case SymbolTypes.ArrayIndexer:
                         // An unnamed wildcard holds a list of expressions, candidate for size
                         // packing; a named one is an indexer.
                         if (sym.GetVariableName() == string.Empty)
@@ -65,7 +65,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 // consistent.
                                 sym.children[0].parent = sym;
                                 // The third argument records the new child count of 1.
-                                sym.symbol = new Symbol(SymbolTypes.Wildcard, sym.symbol.value, 1);
+                                sym.symbol = new Symbol(SymbolTypes.ArrayIndexer, sym.symbol.value, 1);
                                 changed = true;
                             }
                         }
@@ -121,7 +121,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             indexName = string.Empty;
             for (int i = 0; i < children.Length; i++)
             {
-                if (children[i].symbol.type != SymbolTypes.Wildcard)
+                if (children[i].symbol.type != SymbolTypes.ArrayIndexer)
                     return false;
                 string name = children[i].GetVariableName();
                 if (i == 0)

@@ -856,7 +856,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					changed = true;
 				}
 				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
-				         ((child.children[0].symbol.type == SymbolTypes.enumRef && (child.children[0].children[0].IsTypeNameRef() || 
+				         ((child.children[0].symbol.type == SymbolTypes.MemberReference && (child.children[0].children[0].IsTypeNameRef() || 
 				                                                                    (child.children[0].children[0].TypeInfo.flags & QTypeFlags.Weak) > 0)) && 
 				         (child.children[0].TypeInfo.IsMatrixType() && child.children[0].children.Length == child.children.Length) ||
 				          (child.children[0].IsFunction(out string functionName) && (functionName == "vec" || functionName == "mat" || functionName == "cube")) && 

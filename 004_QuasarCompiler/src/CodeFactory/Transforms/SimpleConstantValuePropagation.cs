@@ -221,7 +221,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                        select Expressions.ExpressionTreeNodeUtils.MakeVariableRef(v.Name));
             
             foreach (var ins in from ins in cb.Range
-                                where ins.IsNop() == false && (ins.Type == InstructionTypes.S || ins.Type == InstructionTypes.D || ins.Type == InstructionTypes.R)
+                                where ins.IsNop() == false && (ins.Type == InstructionTypes.II_EXPRESSION || ins.Type == InstructionTypes.II_EXPRESSION || ins.Type == InstructionTypes.II_EXPRESSION)
                                 select ins)
             {
                 if(ins.Expr.symbol.IsAssignmentOperator())

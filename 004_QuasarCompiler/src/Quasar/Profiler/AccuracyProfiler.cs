@@ -130,7 +130,7 @@ namespace Quasar.Profiler
 			}
 			
 			/* register built-in function ourselves */
-			interpreter.Engine.RegisterBuiltinFunction("parallel_do", new function_varargs(ParallelDo));
+			interpreter.Engine.RegisterBuiltinFunction("parallel_do", new function_varargs(ParallelDo), BuiltInFunctionFlags.Default);
 		}
 
 		/// <summary>

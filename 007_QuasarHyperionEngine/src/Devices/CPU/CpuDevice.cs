@@ -751,10 +751,11 @@ namespace Quasar.HyperionEngine.Devices.CPU
             switch (decl.typeId)
             { 
                 case KTypeId.iscalar:
-                    if ((decl.type.flags & TypeProperties.Unsigned) == TypeProperties.None)
+                    if ((decl.type.flags & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_DefaultPrecision)
                     {
-                        // Unboxing with (int) needs the object to be exactly a boxed int. Unsigned
-                        // outputs go through Convert.ToInt32 instead, which throws
+                        // Unboxing with (int) needs the object to be exactly a boxed int, which is
+                        // what the default integer precision returns. Explicit precisions (e.g.
+                        // unsigned outputs) go through Convert.ToInt32 instead, which throws
                         // OverflowException for values above int.MaxValue.
                         return new QValue((int)ret); //allow automatic casting here!
                     }

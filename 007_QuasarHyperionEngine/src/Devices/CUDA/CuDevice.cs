@@ -934,7 +934,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                 string kernelName;
                 int[] inDims = dims;
                 HyMatrix owner = (HyMatrix)dstTexChunk.Owner;
-                AccessModifiers accessor = AccessModifiers.Host | AccessModifiers.Read;
+                AccessModifiers accessor = AccessModifiers.@const;
 
                 switch (dstTexChunk.NumDims)
                 {
@@ -960,14 +960,14 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                                 // launch covers only the first two dimensions, and the channels
                                 // are handled per thread.
                                 inDims = new int[] { dims[0], dims[1], 1 };
-                                accessor |= AccessModifiers.Dynamic2D;
+                                accessor |= AccessModifiers.hwtex_2c;
                                 break;
 
                             case 4:
                                 kernelName = owner.dim3 == 3 ? "___copy_mat3totex" : "___copy_mat4totex";
 
                                 inDims = new int[] { dims[0], dims[1], 1 };
-                                accessor |= AccessModifiers.Dynamic4D;
+                                accessor |= AccessModifiers.hwtex_4c;
                                 break;
 
                             default:
@@ -1127,7 +1127,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                 string kernelName;
                 int[] outDims = dims;
                 HyMatrix owner = (HyMatrix)srcChunk.Owner;
-                AccessModifiers accessor = AccessModifiers.Host | AccessModifiers.Write;
+                AccessModifiers accessor = AccessModifiers.@out;
 
                 switch (srcChunk.NumDims)
                 {
@@ -1150,14 +1150,14 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                                 kernelName = "___copy_textomat2";
 
                                 outDims = new int[] { dims[0], dims[1], 1 };
-                                accessor |= AccessModifiers.Dynamic2D;
+                                accessor |= AccessModifiers.hwtex_2c;
                                 break;
 
                             case 4:
                                 kernelName = owner.dim3 == 3 ? "___copy_textomat3" : "___copy_textomat4";
 
                                 outDims = new int[] { dims[0], dims[1], 1 };
-                                accessor |= AccessModifiers.Dynamic4D;
+                                accessor |= AccessModifiers.hwtex_4c;
                                 break;
 
                             default:
@@ -1174,7 +1174,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     new FunctionDescriptor()
                     {
                         name = kernelName,
-                        flags = FunctionFlags.Const,
+                        flags = FunctionFlags.None,
                         inArgs = new ArgumentDecl[] 
                         { 
                             new ArgumentDecl("x", new QTypeInfo(QValue.Types.QVT_MATRIX, srcChunk.NumDims)),

@@ -11,7 +11,6 @@ using Quasar.HyperionEngine.DataFlow;
 using Quasar.HyperionEngine.DataStructures;
 using Quasar.HyperionEngine.Interfaces;
 using Quasar.HyperionEngine.MemoryResourceMgr;
-using StdOut = Quasar.Computations.CoreLibrary.StdOut;
 
 namespace Quasar.HyperionEngine.Devices.CUDA
 {
@@ -79,8 +78,8 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 					// exception is always rethrown, and nothing is cached for it.
 					if(ex.CUFFTError == CUFFTResult.SetupFailed)
 						{
-							StdOut.WriteLine("Error: the CUFFT library failed to initialize. Check whether you are "); 
-							StdOut.WriteLine("using the correct CUDA.NET.dll version (for 32-bit or 64-bit GPU).");	
+							CoreLibrary.StdOut.WriteLine("Error: the CUFFT library failed to initialize. Check whether you are "); 
+							CoreLibrary.StdOut.WriteLine("using the correct CUDA.NET.dll version (for 32-bit or 64-bit GPU).");	
 						}
 					throw;
 				}
@@ -134,8 +133,8 @@ sealed class CuFFTProvider: IFFTProvider, IDisposable
 				{
 					if(ex.CUFFTError == CUFFTResult.SetupFailed)
 						{
-							StdOut.WriteLine("Error: the CUFFT library failed to initialize. Check whether you are "); 
-							StdOut.WriteLine("using the correct CUDA.NET.dll version (for 32-bit or 64-bit GPU).");	
+							CoreLibrary.StdOut.WriteLine("Error: the CUFFT library failed to initialize. Check whether you are "); 
+							CoreLibrary.StdOut.WriteLine("using the correct CUDA.NET.dll version (for 32-bit or 64-bit GPU).");	
 						}
 					throw;
 				}

@@ -476,7 +476,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             cuda.SetTextureFlags(texture, 0);
             cuda.SetTextureFormat(texture, chunk.ArrayFormat, numChannels);
             // Temporary arguments skip the array binding.
-            if (!access.HasFlag(AccessModifiers.Temporary))
+            if (!access.HasFlag(AccessModifiers.nocopy))
                 cuda.SetTextureArray(texture, chunk.Array);
             // Any argument not marked write-only is also bound as a surface.
             if (!access.HasFlag(AccessModifiers.@out))

@@ -4,10 +4,9 @@ using System.Linq;
 using Gdk;
 using Gtk;
 using Mono.Unix;
-using Quasar.ConfigurationSystem;
+using static Quasar.ConfigurationSystem;
 using Quasar.Computations;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.Core.Actions;
 using Quasar.Redshift.GUI.Dialogs;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Spectroscope;
@@ -76,7 +75,7 @@ namespace Quasar.Redshift.GUI.Actions
 					cpuTargetName = string.Format("CPU (Win{0})", IntPtr.Size * 8);
 					break;
 				case RuntimeSystem.Platforms.LinuxArm:
-				case RuntimeSystem.Platforms.Linux:
+				case RuntimeSystem.Platforms.Unix:
 					// Linux and LinuxArm share this label, chosen only by pointer size.
 					cpuTargetName = string.Format(IntPtr.Size == 4 ? "CPU (x86 ELF)" : "CPU (x64 ELF)");
 					break;
@@ -139,7 +138,7 @@ namespace Quasar.Redshift.GUI.Actions
 			// CPU is always a default target; the CUDA target is switched on by default only when
 			// the debugger reports a CUDA computation device.
 			BuildTargetPlatformCPU.Activate();
-			if (RedshiftCore.Debugger.ComputationDevices.Any(dev => dev.target == ModuleTargets.NvidiaCUDA))
+			if (RedshiftCore.Debugger.ComputationDevices.Any(dev => dev.target == ModuleTargets.CUDA))
 				BuildTargetPlatformNVidiaCUDA.Activate();
 
 			// Toggle handlers are attached after the initial Active values are set, so loading the
@@ -325,10 +324,10 @@ namespace Quasar.Redshift.GUI.Actions
 							// The platform list is sent as one comma-separated argument, e.g.
 							// "CPUx86,NvidiaCUDA"; with no targets checked it is an empty string.
 							List<string> arcs = new List<string>();
-							if (RedshiftCore.Actions.Compile.BuildTargetPlatformCPU.Active) arcs.Add(PlatformTargets.CPUx86.ToString());
-							if (RedshiftCore.Actions.Compile.BuildTargetPlatformNVidiaCUDA.Active) arcs.Add(PlatformTargets.NvidiaCUDA.ToString());
-							if (RedshiftCore.Actions.Compile.BuildTargetPlatformNVidiaOpenCL.Active) arcs.Add(PlatformTargets.NvidiaOpenCL.ToString());
-							if (RedshiftCore.Actions.Compile.BuildTargetPlatformGenericOpenCL.Active) arcs.Add(PlatformTargets.GenericOpenCL.ToString());
+							if (RedshiftCore.Actions.Compile.BuildTargetPlatformCPU.Active) arcs.Add(PlatformTargets.CPU.ToString());
+							if (RedshiftCore.Actions.Compile.BuildTargetPlatformNVidiaCUDA.Active) arcs.Add(PlatformTargets.NVidia_CUDA.ToString());
+							if (RedshiftCore.Actions.Compile.BuildTargetPlatformNVidiaOpenCL.Active) arcs.Add(PlatformTargets.NVidia_OpenCL.ToString());
+							if (RedshiftCore.Actions.Compile.BuildTargetPlatformGenericOpenCL.Active) arcs.Add(PlatformTargets.Generic_OpenCL.ToString());
 							string cmd1 = string.Format("buildplatforms \"{0}\"", string.Join(",", arcs.ToArray()));
 							string cmd2 = string.Format(isExe ? "buildexe \"{0}\"" : "buildqlib \"{0}\"", document.Filename);
 

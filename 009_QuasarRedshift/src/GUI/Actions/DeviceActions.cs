@@ -6,7 +6,7 @@ using System.Text;
 using Quasar.Spectroscope;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.QuasarLink;
-using Quasar.ConfigurationSystem;
+using static Quasar.ConfigurationSystem;
 using Quasar.Runtime.WinInterop;
 
 using Gtk;
@@ -197,7 +197,7 @@ namespace Quasar.Redshift.GUI.Actions
 				};
 				localDebuggerProcess.BeginOutputReadLine();
                 // On Win32 the process is registered so it is killed along with this one.
-                if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Win32)
+                if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
                 {
                     KillChildProcesses.Add(localDebuggerProcess);
                 }

@@ -6,7 +6,7 @@ using Gtk;
 
 using Mono.Unix;
 
-using Quasar.ConfigurationSystem;
+using static Quasar.ConfigurationSystem;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.QuasarLink;
 

@@ -1,6 +1,5 @@
 using Quasar.Redshift.Core;
 using Quasar.Redshift.QuasarLink;
-using Quasar.RuntimePatching;
 using System;
 using System.IO;
 using System.Linq;

@@ -150,7 +150,7 @@ namespace Quasar.Redshift.GUI.Actions
 
             if (RedshiftCore.Workspace.GetEditor(out sourceCodeEditor) &&
                 sourceCodeEditor.GetCurrentCodeStructure(out functionStructure) &&
-                functionStructure.Descriptor.functionType == TypeSystem.FunctionTypes.Kernel)
+                functionStructure.Descriptor.functionType == TypeSystem.FunctionTypes.KernelFunction)
             {
                 // The kernel name is inserted into Pango markup without escaping.
                 startKernelLineInfoMenuItem.SetMarkup(string.Format(Catalog.GetString("    Collect line info for kernel <b>{0}</b>"),

@@ -6,9 +6,6 @@ using Gtk;
 using Mono.Unix;
 
 using Quasar.Redshift.Core;
-using Quasar.Redshift.GUI.CommandWindow.Handlers;
-using Quasar.Redshift.GUI.CommandWindow.Handlers.Debugger;
-using Quasar.Redshift.GUI.Console;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Spectroscope;
 

@@ -144,7 +144,7 @@ namespace Quasar.Redshift.GUI.Actions
             {
                 // Check if we can get the kernel function's body, i.e., the source filename and line number.
                 if (RedshiftCore.Workspace.GetEditor(out editor) == false || editor.GetCurrentCodeStructure(out func) == false ||
-                    func.Descriptor.functionType != TypeSystem.FunctionTypes.Kernel)
+                    func.Descriptor.functionType != TypeSystem.FunctionTypes.KernelFunction)
                 {
                     RedshiftCore.System.ShowErrorMsg(Catalog.GetString("Profile kernel"),
                         Catalog.GetString("Please select the kernel function to be profiled in the source code editor."));

@@ -3,7 +3,6 @@ using Gtk;
 using Quasar.Compiler;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI.CodeEditors;
-using Quasar.Redshift.GUI.Dockable;
 using System.IO;
 
 namespace Quasar.Redshift.GUI.CodeEditors
@@ -37,7 +36,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
 
             StringBuilder text = new StringBuilder();
 
-            text.AppendFormat(Mono.Unix.Catalog.GetString("{0} at <i>{1}</i> line <i>{2}</i>"), bp.TypeDescription, Path.GetFileName(bp.Filename), bp.LineNumber);
+            text.AppendFormat(Mono.Unix.Catalog.GetString("{0} at <i>{1}</i> line <i>{2}</i>"), bp.TypeDescription, System.IO.Path.GetFileName(bp.Filename), bp.LineNumber);
 
             if (bp.ConditionActive)
                 text.AppendFormat(Mono.Unix.Catalog.GetString("\n\nBreaks when the condition is true: <tt>{0}</tt>"), GLib.Markup.EscapeText(bp.ConditionalExpressionString));

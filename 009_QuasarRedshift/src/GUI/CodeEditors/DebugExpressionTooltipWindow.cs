@@ -10,7 +10,6 @@ using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI.Visualization;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Redshift.Reflection;
-using Quasar.Redshift.Runtime;
 using Quasar.Spectroscope;
 
 namespace Quasar.Redshift.GUI.CodeEditors
@@ -49,7 +48,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
             // strings and function calls are described statically.
             switch (node.symbol.type)
             {
-                case SymbolTypes.Real:
+                case SymbolTypes.Scalar:
                     double val = Convert.ToDouble(node.symbol.value);
                     text.AppendFormat("<i>Constant: </i><b>{0}</b>\n", node.symbol.value);
                     text.AppendFormat("<i>Type: </i>{0}", ExpressionTooltipWindow.FormatType(node.type));
@@ -62,7 +61,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                     string symbolName = (string)node.symbol.value;
                     AddDebugBox(vbox, text, symbolName);
                     break;
-                case SymbolTypes.Func:
+                case SymbolTypes.Function:
                     text.Append("<i>Function call</i>:\n");
                     symbolName = (string)node.symbol.value;
                     FunctionStructure function;
@@ -146,7 +145,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 // Add min and max value
                 var m = (Matrix)result.value;
                 // Minimum and maximum rows are added only for short and int element types.
-                if (m.elemTypeId == MatrixElemTypeId.SHORT || m.elemTypeId == MatrixElemTypeId.INT)
+                if (m.elemTypeId == MatrixElemTypeId.Int16 || m.elemTypeId == MatrixElemTypeId.Int32)
                 {
                     debugElems.Add("Minimum");
                     debugContents.Add(m.Minimum().ToString());

@@ -14,7 +14,6 @@ using Quasar.Redshift.GUI.Widgets;
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Runtime;
-using Quasar.Redshift.Documentation;
 using Quasar.Redshift.Reflection;
 
 namespace Quasar.Redshift.GUI.CodeEditors
@@ -207,7 +206,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
             
             switch (this.node.symbol.type)
             {
-                case SymbolTypes.Constant:
+                case SymbolTypes.Scalar:
                     // The constant is widened to double, then rounded through float, to show the
                     // precision lost when the debugger runs in single precision. For example, 0.1
                     // becomes 0.100000001490116 as a float, a rounding error of about 1.5e-9.
@@ -320,7 +319,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                     }
                 break;
 
-                case SymbolTypes.VariableDeclaration:
+                case SymbolTypes.VariableDecl:
                 VariableDeclaration varDecl = (VariableDeclaration)this.node.symbol.value;
                 // The declared name is escaped because it goes into markup. varName in the
                 // Variable case above is written unescaped.
@@ -519,7 +518,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                     }
                 break;
 
-                case SymbolTypes.MemberVariable:
+                case SymbolTypes.MemberReference:
                 text.Append("<i>Class member</i>: ");
                 string memberName = (string)this.node.symbol.value;
                 // With no object child, no member details or doc link are added.
@@ -576,7 +575,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 text.AppendFormat("<i>Expression: </i><b>{0}</b>\n\n", GLib.Markup.EscapeText(extendedRoot.ToString(false, true, true)));
 	            text.AppendFormat("<i>Result type: </i>{0}", FormatType(extendedRoot.type).ToString());
 
-                if (this.node.symbol.IsOperator(OperatorTypes.Spread))
+                if (this.node.symbol.IsOperator(OperatorTypes.OP_SPREAD))
                 {
                     text.Append("\n\n<b>Note: the spread operator expands the input value into a set\n");
                     text.Append("of components in place. Therefore this may result in multiple values.");
@@ -590,14 +589,14 @@ namespace Quasar.Redshift.GUI.CodeEditors
                         // For a member access only the right-hand side is visited, and false stops
                         // the normal descent. This way a.b is listed as one operand instead of
                         // also listing a.
-                        if (!child.IsLeaf && child.children[0].symbol.IsOperator(OperatorTypes.MemberAccess))
+                        if (!child.IsLeaf && child.children[0].symbol.IsOperator(OperatorTypes.OP_MEMBER_ACCESS))
                         {
                             visitor(child.children.Last());
                             return false;
                         }
 
                         if (child.symbol.type == SymbolTypes.Variable ||
-                            child.symbol.type == SymbolTypes.Member ||
+                            child.symbol.type == SymbolTypes.MemberReference ||
                             child.symbol.type == SymbolTypes.Function)
                         {
                             string name = child.ToString(false, true, true);
@@ -615,7 +614,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                         
                         return true;
                     };
-                    extendedRoot.Visit(ExpressionTreeNode.VisitingStrategy.DepthFirst, visitor);
+                    extendedRoot.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, visitor);
                 } catch (Exception)
                 {
                     // TypeInfo property may not have been set properly for the extended node, so we just handle the exception
@@ -868,7 +867,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
             {
                 child = child.children[1];
             }
-            else if (child.symbol.type == SymbolTypes.VariableDeclaration)
+            else if (child.symbol.type == SymbolTypes.VariableDecl)
             {
                 VariableDeclaration vd = (VariableDeclaration)child.symbol.value;
                 child = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, vd.variableName));

@@ -13,9 +13,9 @@ namespace Quasar.Redshift.GUI.CodeEditors
         Label label;
         FileInfo fileInfo;
         TextDocument textDocument;
-        Range range;
+        Quasar.Compiler.Range range;
 
-        public FileNameTooltipWindow(FileInfo fileInfo, TextDocument textDocument, Range range)
+        public FileNameTooltipWindow(FileInfo fileInfo, TextDocument textDocument, Quasar.Compiler.Range range)
         {
             this.fileInfo = fileInfo;
             this.textDocument = textDocument;

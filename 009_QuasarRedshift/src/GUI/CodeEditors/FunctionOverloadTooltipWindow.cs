@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Gtk;
-using Quasar.Redshift.Runtime;
 using Quasar.Redshift.Reflection;
 using System.Text;
 using Quasar.Computations;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler;
-using Quasar.Compiler.Tokenizer;
 using Quasar.TypeSystem;
 
 namespace Quasar.Redshift.GUI.CodeEditors

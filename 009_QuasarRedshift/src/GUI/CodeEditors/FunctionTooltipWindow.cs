@@ -1,5 +1,4 @@
 using Gtk;
-using Quasar.Redshift.Runtime;
 using Quasar.Redshift.Reflection;
 using System.Text;
 

@@ -56,7 +56,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 table.SetRowSpacing((uint)index, 4);
                 label.Wrap = true;
                 label.LineWrap = true;
-                label.LineWrapMode = WrapMode.Word;
+                label.LineWrapMode = Pango.WrapMode.Word;
                 label.WidthRequest = 540;
 
                 // Loop transform messages get the optimizer icon; truncated messages get the error
@@ -186,7 +186,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 // the module name to a source path.
                 if (debugger != null)
                 {
-                    string filePath = debugger[Path.GetFileNameWithoutExtension(filename)].source_filename;
+                    string filePath = debugger[System.IO.Path.GetFileNameWithoutExtension(filename)].source_filename;
                     RedshiftCore.Workspace.OpenDocument(filePath, linenr);
                 }
             }

@@ -10,10 +10,7 @@ using Gdk;
 using Gtk;
 using Mono.Unix;
 using Mono.Unix.Native;
-using Quasar.Redshift.Common;
-using Quasar.Redshift.Compilation;
 using Quasar.Redshift.Core;
-using GUI = Quasar.Redshift.Utils.GUI;
 
 namespace Quasar.Redshift.GUI.Dialogs
 {

@@ -10,7 +10,6 @@ using Quasar.Compiler;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI.CodeEditors;
 using Quasar.Redshift.Reflection;
-using Quasar.Redshift.Resources;
 using Quasar.Spectroscope;
 
 namespace Quasar.Redshift.GUI.Dialogs

@@ -18,14 +18,7 @@ using Gtk;
 using Pango;
 using OpenTK.Graphics;
 using GLib;
-using Quasar.Redshift.GUI.GtkSharpExtensions;
-using Quasar.Redshift.GUI.GtkExtensions;
-using Quasar.Redshift.GUI.Tools;
-using Quasar.Redshift.GUI.Navigation;
-using Quasar.Redshift.GUI.Code;
-using Quasar.Redshift.GUI.Info;
-using Quasar.Redshift.GUI.Output;
-using Quasar.Redshift.GUI.Breakpoints;
+using static Quasar.Redshift.GUI.GtkExtensions;
 using Quasar.Hardware;
 #endregion
 

@@ -7,12 +7,8 @@ using Gtk;
 using Mono.Unix;
 using Quasar.Compiler;
 using Quasar.Computations.CUDA;
-using Quasar.Computations.LLVM;
-using Quasar.Computations.OpenCL;
-using Quasar.Computations.OpenMP;
 using Quasar.Computations.Runtime;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.GUI.CustomResourceProviders;
 using Quasar.Spectroscope;
 using Utils = Quasar.Compiler.Utils_II;
 
@@ -269,7 +265,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             try
             {
                 // Execute the script 
-                var proc = Quasar.Compiler.Utils_II.InvokeProcess(startInfo, writer, redirectOutput: true);
+                var proc = Quasar.Compiler.Utils_II.InvokeProcess(startInfo, writer, waitForExit: true);
                 if (proc.ExitCode != 0)
                 { 
                     Console.WriteLine("Warning: The 'cc_detect.bat' script (which detects installed compilers) returned an error. Run the script manually to obtain more information.");
@@ -323,7 +319,7 @@ namespace Quasar.Redshift.GUI.Dialogs
         private void PerformCompilerDiagnosis(Dictionary<string, string> envVars)
         {
             // Check if a GPU is available, so we can evaluate if the user needs the CUDA computing toolkit
-            var gpuAvailable = RedshiftCore.Debugger.ComputationDevices.Any(dev => dev.target == ModuleTargets.GPU);
+            var gpuAvailable = RedshiftCore.Debugger.ComputationDevices.Any(dev => dev.target == ModuleTargets.CUDA);
 
             // Check if the CUDA computing toolkit is available
             bool isNvccInstalled = HasEnvironmentVarSet(envVars, "NVCC_PATH");

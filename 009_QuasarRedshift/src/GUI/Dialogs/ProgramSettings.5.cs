@@ -1,11 +1,8 @@
 using System.Runtime.CompilerServices;
 
 using Quasar.Redshift.Core;
-using Quasar.Redshift.GUI.Workers;
 using Quasar.Compiler;
 using Quasar.Redshift.GUI.Managers;
-using Quasar.JIT.Native.OpenCL;
-using Quasar.JIT.Native.Cuda;
 using Quasar.Hardware;
 
 using Mono.Unix;

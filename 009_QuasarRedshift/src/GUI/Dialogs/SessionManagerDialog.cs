@@ -5,7 +5,6 @@ using Gtk;
 using System.Linq;
 
 using Quasar.Redshift.Core;
-using Quasar.Redshift.GUI.Workers;
 using Quasar.Compiler;
 
 using Quasar.Redshift.GUI.Managers;

@@ -1,10 +1,8 @@
 using Gtk;
 using Quasar.Redshift.GUI;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.Utils;
 using Mono.Unix;
 using System;
-using GUI = Quasar.Redshift.Utils.GUI;
 
 namespace Quasar.Redshift.GUI.Dialogs
 {

@@ -2,7 +2,7 @@ using System;
 
 using Mono.Unix;
 
-using Quasar.ConfigurationSystem;
+using static Quasar.ConfigurationSystem;
 using Quasar.Redshift.Core;
 
 

@@ -9,7 +9,6 @@ using Quasar.Compiler;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
 using Quasar.Redshift.GUI.Widgets;
-using Quasar.Redshift.Resources;
 
 namespace Quasar.Redshift.GUI.Pads
 {

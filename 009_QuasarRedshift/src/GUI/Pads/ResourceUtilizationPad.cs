@@ -12,7 +12,7 @@ using Quasar.Hardware;
 using Quasar.Computations.Math;
 
 using Quasar.Runtime.GUI.Drawing;
-using Quasar.Runtime.GUI.Plot;
+using static Quasar.Runtime.GUI.Plot;
 using Quasar.Runtime.GUI.Widgets;
 
 using Quasar.Redshift.Core;
@@ -81,7 +81,7 @@ namespace Quasar.Redshift.GUI.Pads
 			Boolean NVSMIAvailable =
 				RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows
 				&& File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "nvidia-smi.exe"))
-				|| RuntimeSystem.Platform == RuntimeSystem.Platforms.Linux
+				|| RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix
 				&& File.Exists("/usr/bin/nvidia-smi");
 
 			monitorProviders = new IResourceMonitorProvider[]
@@ -129,7 +129,7 @@ namespace Quasar.Redshift.GUI.Pads
 		/// ConnectBefore runs Close before the default destroy handling of the main window.
 		/// </summary>
 		[GLib.ConnectBefore]
-		private void Window_Destroyed(Object sender, EventArgs e)
+		private void Window_Destroyed(object sender, EventArgs e)
 		{
 			Close();
 		}
@@ -209,13 +209,13 @@ namespace Quasar.Redshift.GUI.Pads
 				meter.monitor.Unsubscribe(meter);
 		}
 
-		private void ScrolledWindow_Mapped(Object sender, EventArgs e)
+		private void ScrolledWindow_Mapped(object sender, EventArgs e)
 		{
 			GLib.Timeout.Add(1000, OnUpdate);
 			isMapped = true;
 		}
 
-		private void ScrolledWindow_Unmapped(Object sender, EventArgs e)
+		private void ScrolledWindow_Unmapped(object sender, EventArgs e)
 		{
 			isMapped = false;
 		}

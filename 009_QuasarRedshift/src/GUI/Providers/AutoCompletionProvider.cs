@@ -12,14 +12,11 @@ using ICSharpCode.NRefactory.Editor;
 
 using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
-using Quasar.Compiler.Expressions.ExpressionTree;
-using Quasar.Configuration;
+using static Quasar.Compiler.Expressions.ExpressionTree;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.Reflection;
 using Quasar.Redshift.GUI.CodeEditors;
-using Quasar.Redshift.Resources;
 using Quasar.TypeSystem;
-using Quasar.TypeSystem.SpecificationMapping;
 using Quasar.Runtime;
 
 using Range = Quasar.Compiler.Range;
@@ -558,7 +555,7 @@ namespace Quasar.Redshift.GUI.Providers
                 // Pre-order walk counts symbols as the postfix order does; an associative operator
                 // with n children stands for n-1 symbols, so symbolCounter reaches i at the node
                 // matching charRanges[i].
-                rootNode.Visit(ExpressionTreeNode.VisitingStrategy.PreOrder, node =>
+                rootNode.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, node =>
                 {
                     if (symbolCounter == i && selectedNode == null)
                     {
@@ -576,7 +573,7 @@ namespace Quasar.Redshift.GUI.Providers
                 if (navigateTo == null && selectedNode.parent != null)
                 {
                     /// check if member function is called
-                    if (selectedNode.parent.symbol.type == SymbolTypes.CALL || selectedNode.parent.symbol.type == SymbolTypes.MEMBER_REF)
+                    if (selectedNode.parent.symbol.type == SymbolTypes.Function || selectedNode.parent.symbol.type == SymbolTypes.MemberFunction)
                         navigateTo = (string)selectedNode.parent.symbol.value;
                 }
 
@@ -645,9 +642,9 @@ namespace Quasar.Redshift.GUI.Providers
             {
                 foreach (Reduction node in current.Children.OfType<Reduction>())
                 {
-                    if (node.SearchExpr.symbol.type == SymbolTypes.CALL &&
+                    if (node.SearchExpr.symbol.type == SymbolTypes.Function &&
                         node.SearchExpr.children.Length > 1 &&
-                        node.SearchExpr.children[0].symbol.type == SymbolTypes.VAR_REFS &&
+                        node.SearchExpr.children[0].symbol.type == SymbolTypes.Variable &&
                         node.SearchExpr.children[0].GetVariableName() == "self" &&
                         node.SearchExpr.children[0].TypeInfo.SpecificationMatches(typeInfo) == TypeComparisonResult.Comply)
                     {
@@ -908,7 +905,7 @@ namespace Quasar.Redshift.GUI.Providers
 
                 FunctionStructure function_structure;
                 /// location at "new" ?
-                if (function.type == SymbolTypes.VAR_REFS
+                if (function.type == SymbolTypes.Variable
                     && programStructure.FindFunctionByName((Computations.QFunctionKey)(string)function.value, out function_structure, new HashSet<ModuleImport>(), true, true)
                     && function_structure.Name == "new"
                     && function_structure.Parent.Name == "Quasar.Runtime.dll")
@@ -965,8 +962,8 @@ namespace Quasar.Redshift.GUI.Providers
                 /// overload function found?
                 switch (function.type)
                 {
-                    case SymbolTypes.FUNC_REF:
-                    case SymbolTypes.VAR_REFS:
+                    case SymbolTypes.Function:
+                    case SymbolTypes.Variable:
                         HashSet<ICodeStructure> overloads = new HashSet<ICodeStructure>();
                         // One overload shows its signature; several show the overload list. An
                         // identical tooltip already open returns false and is left as it is.
@@ -1019,7 +1016,7 @@ namespace Quasar.Redshift.GUI.Providers
                 // Without a function tooltip, the type of the symbol under the caret is shown
                 // instead.
                 ExpressionTreeNode rootNode = ExpressionTree.Build(postfixExpr, typeInfo, RedshiftCore.ReflectionServices.GetTypeResolverForContext(userContext));
-                ExpressionTreeNode target = function.type == SymbolTypes.CALL || function.type == SymbolTypes.MEMBER_REF ? rootNode.Find(p => p.IsMemberFunction((string)function.value) || p.IsMemberReference((string)function.value)).FirstOrDefault() : rootNode.Find(p => object.ReferenceEquals(p.symbol, function)).FirstOrDefault();
+                ExpressionTreeNode target = function.type == SymbolTypes.Function || function.type == SymbolTypes.MemberFunction ? rootNode.Find(p => p.IsMemberFunction((string)function.value) || p.IsMemberReference((string)function.value)).FirstOrDefault() : rootNode.Find(p => object.ReferenceEquals(p.symbol, function)).FirstOrDefault();
 
                 if (target != null)
                 {

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text;
 using Quasar.Computations;
 using Quasar.Compiler;
-using Quasar.Redshift.GUI.Documents;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.Reflection;
 
@@ -17,7 +16,7 @@ namespace Quasar.Redshift.GUI.Visualization
         public bool CanHandle(QValue data, VisualizerTypes type)
         {
             // Only function values are handled, and only when all visualizer types are requested.
-            return type == VisualizerTypes.all && data.type == QValue.Types.Function;
+            return type == VisualizerTypes.Default && data.type == QValue.Types.Function;
         }
 
         public Gtk.Widget CreateWidget(QValue data, string expression, QObject propertyBag)

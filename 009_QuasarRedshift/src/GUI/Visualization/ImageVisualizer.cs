@@ -4,8 +4,6 @@ using System.Linq;
 using Gtk;
 
 using Quasar.Computations;
-using Quasar.Computations.CoreLibraryFunctions;
-using Quasar.Computations.Diagnostics;
 using Quasar.Computations.Math;
 using Quasar.Redshift.Reflection;
 using Quasar.Runtime.GUI.Drawing;
@@ -189,7 +187,7 @@ namespace Quasar.Redshift.GUI.Visualization
             // Existing series are cleared so an update replaces the plotted data instead of adding
             // to it.
             plot.Series.Clear();
-            UILibrary.plot_ProcessArgs(plot, Plot.PlotTypes.Line, new QValue[] { data });
+            UILibrary.plot_ProcessArgs(plot, Plot.PlotTypes.Curve, new QValue[] { data });
 
             plotWidget.QueueDraw();
             return true;

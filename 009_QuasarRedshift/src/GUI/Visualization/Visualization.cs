@@ -15,7 +15,6 @@ using Quasar.Compiler;
 using Quasar.Redshift.Core;
 using Quasar.Computations;
 using Quasar.Computations.Math;
-using Quasar.Computations.Debug;
 using Quasar.Compiler.Expressions;
 
 namespace Quasar.Redshift.GUI.Visualization

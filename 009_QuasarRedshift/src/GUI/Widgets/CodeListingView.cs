@@ -16,7 +16,6 @@ using System.Text;
 using Quasar.Redshift.Core;
 using System.Globalization;
 using Cairo;
-using Quasar.TypeSystem.Dynamics;
 using Quasar.Profiler;
 using GLib;
 using Quasar.Interpreter;
@@ -583,7 +582,7 @@ namespace Quasar.Redshift.GUI.Widgets
 			if (GetCurrentSelection(0, out ln, out node) && node != null)
 			{
 				if (node.symbol.type == SymbolTypes.Function || node.symbol.type == SymbolTypes.Variable ||
-				    node.symbol.type == SymbolTypes.KeyType)
+				    node.symbol.type == SymbolTypes.TypeName)
 				{
 					string varName = node.GetVariableName();
 					if (RedshiftCore.Documentation.BrowseTo(varName))
@@ -592,7 +591,7 @@ namespace Quasar.Redshift.GUI.Widgets
 						return true;
 					}
 				}
-				else if (node.symbol.type == SymbolTypes.Constructor || node.symbol.type == SymbolTypes.MemberAccess)
+				else if (node.symbol.type == SymbolTypes.Constructor || node.symbol.type == SymbolTypes.MemberReference)
 				{
 					// For constructors and member access the documentation key is
 					// "TypeName.member", built from the type of the first child.
@@ -1498,9 +1497,9 @@ namespace Quasar.Redshift.GUI.Widgets
                         d.timeElapsedGPU[lineNumber] += evt.gpuTime * 0.0001;
                         d.gpuCalls[lineNumber] += (uint)(evt.gpuTime > 0 ? 1 : 0);
                         d.minOccupancy[lineNumber] = ExtendedProfiler.AccumOccupancy(evt.occupancy, d.minOccupancy[lineNumber],
-                            ExtendedProfiler.Accumulator.ACCUM_MIN);
+                            ExtendedProfiler.Accumulator.Min);
                         d.maxOccupancy[lineNumber] = ExtendedProfiler.AccumOccupancy(evt.occupancy, d.maxOccupancy[lineNumber],
-                            ExtendedProfiler.Accumulator.ACCUM_MAX);
+                            ExtendedProfiler.Accumulator.Max);
                         d.transferBytesCPU2GPU[lineNumber] += evt.transferBytesCPU2GPU;
                         d.transferBytesGPU2CPU[lineNumber] += evt.transferBytesGPU2CPU;
                         d.transferBytesGPU2GPU[lineNumber] += evt.transferBytesGPU2GPU;

@@ -21,14 +21,13 @@ using Color = Cairo.Color;
 
 using Quasar.Compiler;
 using Quasar.Computations;
-using Quasar.Compiler.Transforms;
-using Quasar.ConfigurationSystem;
+using static Quasar.ConfigurationSystem;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.CodeEditors;
 using DocNode = Quasar.Redshift.DocSystem.DocNode;
 using DocNodeTypes = Quasar.Redshift.DocSystem.DocNodeTypes;
 using Quasar.Redshift.DocSystem;
 using Quasar.Compiler.CodeFactory;
+using CodeAttribute = Quasar.Compiler.CodeFactory.CodeAttribute;
 using Quasar.Redshift.GUI.CodeEditors;
 using Quasar.Runtime.GUI.Widgets;
 using Quasar.Spectroscope;
@@ -40,9 +39,7 @@ using FileMappings = System.Collections.Generic.Dictionary<string, string>;
 using ParsedCodeFile = Quasar.Compiler.Frontends.Cpp.ParsedCodeFile;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Redshift.GUI;
-using ContextMenu = Quasar.Redshift.GUI.ContextMenu;
 using Quasar.Redshift.Reflection;
-using ProfilerPad;
 
 namespace Quasar.Redshift.GUI.Widgets
 {
@@ -794,7 +791,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 {
                     // Functions start at a LOCAL_JUMP instruction with the FUNC keyword;
                     // FindFunctionIp and FindTuningParameters depend on this list.
-                    if (program.instructions[ip].type == InstructionTypes.LOCAL_JUMP && program.instructions[ip].keyword == KeywordTypes.FUNC)
+                    if (program.instructions[ip].type == InstructionTypes.II_JUMP_LOCAL && program.instructions[ip].keyword == KeywordTypes.KW_FUNCTION)
                         functionIps.Add(ip);
                 }
 
@@ -1548,7 +1545,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     {
                         var parser = new Quasar.Compiler.Frontends.Cpp.Parser();
                         parser.LoadFile(fileName, moduleName);
-                        parsedCodeFiles[PlatformTargets.OpenCLDevices] = parser.codeFile;
+                        parsedCodeFiles[PlatformTargets.OpenCL] = parser.codeFile;
                     }
                     catch (Exception ex)
                     {
@@ -2009,12 +2006,12 @@ namespace Quasar.Redshift.GUI.Widgets
                 var instr = program.instructions[ip];
                 // Nested functions are skipped by jumping to their end, so their tuning params are
                 // not attributed to the outer function.
-                if (instr.type == InstructionTypes.LOCAL_JUMP && instr.keyword == KeywordTypes.FUNC)
+                if (instr.type == InstructionTypes.II_JUMP_LOCAL && instr.keyword == KeywordTypes.KW_FUNCTION)
                 {
                     var dstJmp = program.instructions[ip + 2].jump;
                     ip = dstJmp.offset;
                 }
-                else if (instr.type == InstructionTypes.CODE_ATTRIBUTE)
+                else if (instr.type == InstructionTypes.II_EXPRESSION)
                 {
                     var attrExpr = (ExpressionTreeNode)(PostFixExpression)instr.data;
                     if (attrExpr.IsCodeAttribute("tuning_param"))

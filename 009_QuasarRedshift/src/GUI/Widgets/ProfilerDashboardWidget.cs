@@ -1,6 +1,6 @@
 using System;
 using Gtk;
-using Quasar.Profiler.ExtendedProfiler;
+using static Quasar.Profiler.ExtendedProfiler;
 using Quasar.Computations.Math;
 using Quasar.Runtime.GUI;
 using System.Text;
@@ -333,7 +333,7 @@ namespace Quasar.Redshift.GUI.Widgets
             for (int i = 0; i < data.Length; i++)
             {
                 plot.Series.Add(new Plot.Serie(new Matrix (new double[]{ i }, 1), new Matrix (new double[]{ data [i] }, 1)) {
-                    Type = Plot.PlotTypes.BarChart
+                    Type = Plot.PlotTypes.Bar
                 });
             }
 				

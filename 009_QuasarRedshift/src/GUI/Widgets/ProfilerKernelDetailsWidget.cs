@@ -13,30 +13,17 @@ using CxxDemangler;
 using Quasar.Profiler;
 using static Quasar.Profiler.ExtendedProfiler;
 using Quasar.Compiler;
-using Quasar.Compiler.Cuda;
-using Quasar.Redshift.Canvas;
 using Quasar.Redshift.Core;
-using Quasar.Redshift.GUI.Antetypes;
 using Quasar.Redshift.GUI.Dialogs;
 using Quasar.Redshift.GUI.Actions;
-using Quasar.Redshift.GUI.Canvas;
-using Quasar.Redshift.GUI.Entities;
-using Quasar.Redshift.GUI.Logic;
 using Quasar.Redshift.GUI.Widgets;
-using Quasar.Redshift.IO;
 using Quasar.Redshift.QuasarLink;
-using Quasar.Redshift.ShapeServices;
 using Quasar.Runtime.GUI;
 using Quasar.Runtime.GUI.Drawing;
-using Quasar.Runtime.GUI.Plot;
-using Quasar.Redshift.GuiUtils;
+using static Quasar.Runtime.GUI.Plot;
 using Quasar.Spectroscope;
-using Quasar.Utility;
-using Quasar.ExtendedVisitor;
-using Quasar.Runtime.Scm;
 using Quasar.Computations;
 using Matrix = Quasar.Computations.Math.Matrix;
-using ProfilerPad=Quasar.Redshift.GUI.Logic.ProfilerPad;
 
 namespace Quasar.Redshift.GUI.Widgets
 {
@@ -833,7 +820,7 @@ namespace Quasar.Redshift.GUI.Widgets
                             cudaDev, node.kernelInfo).occupancy;                    
                     this.occupThreads.Plot.Series.Clear();
                     this.occupThreads.Plot.Series.Add(new Serie(M, new Matrix(occupM, new int[] { 1, occupM.Length })));
-                    this.occupThreads.Plot.Series.Add(new Serie(new Matrix(new double[] { gpuEvent.nThreads }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.DotPlot });
+                    this.occupThreads.Plot.Series.Add(new Serie(new Matrix(new double[] { gpuEvent.nThreads }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.Scatter });
                     this.occupThreads.QueueDraw();
 
                     this.occupRegisters.WidthRequest = 320;
@@ -859,7 +846,7 @@ namespace Quasar.Redshift.GUI.Widgets
                             cudaDev, node.kernelInfo).occupancy;
                     this.occupRegisters.Plot.Series.Clear();
                     this.occupRegisters.Plot.Series.Add(new Serie(M2, new Matrix(occupM2, new int[] { 1, occupM2.Length })));
-                    this.occupRegisters.Plot.Series.Add(new Serie(new Matrix(new double[] { node.kernelInfo.numRegisters }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.DotPlot });
+                    this.occupRegisters.Plot.Series.Add(new Serie(new Matrix(new double[] { node.kernelInfo.numRegisters }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.Scatter });
                     this.occupRegisters.QueueDraw();
 
                     this.occupSharedMem.WidthRequest = 320;
@@ -887,7 +874,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     this.occupSharedMem.Plot.Series.Clear();
                     this.occupSharedMem.Plot.Series.Add(new Serie(M3, new Matrix(occupM3, new int[] { 1, occupM3.Length })));
                     // Integer division, so the marker's x position is truncated to whole KB.
-                    this.occupSharedMem.Plot.Series.Add(new Serie(new Matrix(new double[] { gpuEvent.sharedMemBytes / 1024 }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.DotPlot });
+                    this.occupSharedMem.Plot.Series.Add(new Serie(new Matrix(new double[] { gpuEvent.sharedMemBytes / 1024 }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.Scatter });
                     this.occupSharedMem.QueueDraw();
                     
                     this.occupBlocks.WidthRequest = 320;
@@ -915,7 +902,7 @@ namespace Quasar.Redshift.GUI.Widgets
 
                     this.occupBlocks.Plot.Series.Clear();
                     this.occupBlocks.Plot.Series.Add(new Serie(M4, new Matrix(occupM4, new int[] { 1, occupM4.Length })));
-                    this.occupBlocks.Plot.Series.Add(new Serie(new Matrix(new double[] { maxDataItems2D }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.DotPlot });
+                    this.occupBlocks.Plot.Series.Add(new Serie(new Matrix(new double[] { maxDataItems2D }, new int[] { 1 }), new Matrix(new double[] { occup.occupancy }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.Scatter });
                     this.occupBlocks.QueueDraw();
 		        }
 		    }
@@ -963,12 +950,12 @@ namespace Quasar.Redshift.GUI.Widgets
                 totalDurations[cfg.index - 1] = cfg.totalDuration * 1e-7;
 
             this.kernelConfigurationPlot.Plot.Series.Clear();
-            this.kernelConfigurationPlot.Plot.Series.Add(new Serie(confIdx, new Matrix(totalDurations, new int[] { 1, totalDurations.Length })) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.DotPlot });
+            this.kernelConfigurationPlot.Plot.Series.Add(new Serie(confIdx, new Matrix(totalDurations, new int[] { 1, totalDurations.Length })) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.Scatter });
 
             // The red dot marks the active configuration. It is found by its position in the
             // array, which matches its 1-based index.
             if (this.activeEntry != null)
-                this.kernelConfigurationPlot.Plot.Series.Add(new Serie(new Matrix(new double[] { 1 + Array.IndexOf(this.kernelConfigurations, this.activeEntry) }, new int[] { 1 }), new Matrix(new double[] { this.activeEntry.totalDuration * 1e-7 }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.DotPlot });
+                this.kernelConfigurationPlot.Plot.Series.Add(new Serie(new Matrix(new double[] { 1 + Array.IndexOf(this.kernelConfigurations, this.activeEntry) }, new int[] { 1 }), new Matrix(new double[] { this.activeEntry.totalDuration * 1e-7 }, new int[] { 1 }), new QValue("red")) { Marker = MarkerTypes.Circle, marker_size = 5, Type = PlotTypes.Scatter });
             
             this.kernelConfigurationPlot.QueueDraw();
             // Clicking a point selects the matching table row through OnSelectPoint.

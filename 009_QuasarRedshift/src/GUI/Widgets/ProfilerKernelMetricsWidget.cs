@@ -11,19 +11,18 @@ using Gdk;
 using CUPTI;
 
 using Quasar.Computations;
-using Quasar.Computations.CoreUtils;
+using static Quasar.Computations.CoreUtils;
 using Quasar.Spectroscope;
 using Quasar.Profiler;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
 using Quasar.Interpreter;
 using Quasar.Runtime.GUI.Widgets;
-using Quasar.Runtime.GUI.Plot;
+using static Quasar.Runtime.GUI.Plot;
 using Quasar.Runtime.GUI.Drawing;
-using Quasar.Redshift.GUI.MainWidgets;
 using Quasar.Redshift.GUI.Dialogs;
 using Quasar.Redshift.Core;
-using Quasar.Profiler.ExtendedProfiler;
+using static Quasar.Profiler.ExtendedProfiler;
 
 namespace Quasar.Redshift.GUI.Widgets
 {

@@ -4,7 +4,8 @@ namespace Quasar.Redshift.GUI.Widgets
 {
 	/// <summary>
 	/// A toolbar item holding a progress bar that counts from 0 to MaxValue, with a text on it.
-	/// ActionManager uses it to show the progress of a compilation.
+	/// ActionManager uses it to show the progress of a compilation. It is shown and hidden only
+	/// through Visible: ShowAll on the toolbar leaves it as it is.
 	/// </summary>
 	public class ProgressToolItem : ToolItem
 	{
@@ -16,6 +17,7 @@ namespace Quasar.Redshift.GUI.Widgets
 		public ProgressToolItem(bool expand)
 		{
 			Expand = expand;
+			NoShowAll = true;
 			bar.WidthRequest = 240;
 			var align = new Alignment(0, 0.5f, 1, 0) { LeftPadding = 4, RightPadding = 4 };
 			align.Add(bar);

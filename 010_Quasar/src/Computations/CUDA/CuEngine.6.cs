@@ -101,7 +101,7 @@ namespace  Quasar.Computations.CUDA
                 throw new InvalidOperationException(string.Format("parallel_do: invalid number of input arguments, " +
                         "{0} arguments expected!", 2 + descr.inArgs.Length));
 
-            if ((descr.flags & FunctionFlags.Dim2TypeHint) > 0 && ny == 1)
+            if ((descr.flags & FunctionFlags.RowVectorKernel) > 0 && ny == 1)
             {
                 if (nx > 1)
                 {
@@ -112,7 +112,7 @@ namespace  Quasar.Computations.CUDA
                     Math2.Swap(ref nz, ref ny); Math2.Swap(ref bz, ref by);
                 }
             }
-            else if ((descr.flags & FunctionFlags.Dim1TypeHint) > 0 && nx == 1)
+            else if ((descr.flags & FunctionFlags.ColVectorKernel) > 0 && nx == 1)
             {
                 Math2.Swap(ref nx, ref nz); Math2.Swap(ref bx, ref bz);
             }
@@ -132,7 +132,7 @@ namespace  Quasar.Computations.CUDA
             FunctionInfo singleBlockFunction = null;
             int[] primeParams = null;
 
-            if (descr.platformTargets == 0 || (descr.platformTargets & (PlatformTargets.NVidia_CUDA | PlatformTargets.GenericOpenCL | PlatformTargets.ATI_OpenCL | PlatformTargets.ARM_OpenCL)) > 0)
+            if (descr.platformTargets == 0 || (descr.platformTargets & (PlatformTargets.NVidia_CUDA | PlatformTargets.Generic_OpenCL | PlatformTargets.AMD_OpenCL | PlatformTargets.ARM_OpenCL)) > 0)
             {
                 if (cuSchedParams != null)
                 {
@@ -178,13 +178,13 @@ namespace  Quasar.Computations.CUDA
                     if (!autoselectBlockSize)
                     {
                         maxBlockSize = Math2.NextPow2(command.functionInfo.maxThreadsPerBlock);
-                        CalculateBlockShape(this, maxBlockSize, (descr.flags & FunctionFlags.MultiDimensionalBlock) > 0,
+                        CalculateBlockShape(this, maxBlockSize, (descr.flags & FunctionFlags.UseSharedMemory) > 0,
                             nx, ny, nz, descr.ndims, out bx, out by, out bz);
                     }
 
                     for (int i = 0; i < 4; i++)
                     {
-                        command.SetParameter(paramOffset++, i == 0 ? ParamTypes.Dims : ParamTypes.Int, i < primeParams.Length ? primeParams[i] : 1);
+                        command.SetParameter(paramOffset++, i == 0 ? ParamTypes.Int4 : ParamTypes.Int, i < primeParams.Length ? primeParams[i] : 1);
                     }
                 }
                 else
@@ -192,7 +192,7 @@ namespace  Quasar.Computations.CUDA
                     command.functionInfo = singleBlockFunction;
                 }
 
-                if ((descr.flags & FunctionFlags.MultiDimensionalBlock) > 0)
+                if ((descr.flags & FunctionFlags.UseSharedMemory) > 0)
                     command.SharedMemorySize = descr.sharedMemSize;
                 else
                     command.SharedMemorySize = null;
@@ -203,7 +203,7 @@ namespace  Quasar.Computations.CUDA
                 }
 
                 if ((((descr.flags & FunctionFlags.UseCTGridSynchronization) > 0) && !supportsCooperativeKernelLaunch) ||
-                     (((descr.flags & FunctionFlags.UseAllGPUsInMultiGPUSetup) > 0) && !supportsCooperativeKernelMultiDeviceLaunch))
+                     (((descr.flags & FunctionFlags.UseCTMultiGridSynchronization) > 0) && !supportsCooperativeKernelMultiDeviceLaunch))
                     throw new InvalidOperationException(string.Format("(parallel_do) Execution of `{0}` requires cooperative kernel launching which is only available in TCC driver mode! " +
                         "(see Quick Reference Manual, section on cooperative groups)", descr.name));
 
@@ -243,12 +243,12 @@ namespace  Quasar.Computations.CUDA
                             devicevar = null;// -> this means it is passed by value
 
 
-                    if (decl.type != null && ((decl.type.access_modifier & (TypeSystem.AccessModifiers.hardware_texture | TypeSystem.AccessModifiers.hardware_surf)) > 0))
+                    if (decl.type != null && ((decl.type.access_modifier & (TypeSystem.AccessModifiers.hwtex_any | TypeSystem.AccessModifiers.hwtex_any)) > 0))
                     {
                         // -------------------
                         // 1D/2D/3D texture mgmt
                         TypeSystem.AccessModifiers mods = decl.type.access_modifier;
-                        int channels = ((mods & TypeSystem.AccessModifiers.channels2) > 0 ? 2 : ((mods & TypeSystem.AccessModifiers.channels4) > 0 ? 4 : 1));
+                        int channels = ((mods & TypeSystem.AccessModifiers.hwtex_2c) > 0 ? 2 : ((mods & TypeSystem.AccessModifiers.hwtex_4c) > 0 ? 4 : 1));
 
                         switch (decl.type.max_dims)
                         {
@@ -280,21 +280,21 @@ namespace  Quasar.Computations.CUDA
                     {
                         command.Add(CuPin.Get(devicevar, CuPin.GetRWMode(decl.type.access_modifier), lockMode));
                     }
-                    if (decl.type != null && ((decl.type.access_modifier & (TypeSystem.AccessModifiers.hardware_texture | TypeSystem.AccessModifiers.hardware_surf)) > 0))
+                    if (decl.type != null && ((decl.type.access_modifier & (TypeSystem.AccessModifiers.hwtex_any | TypeSystem.AccessModifiers.hwtex_any)) > 0))
                     {
                         CUtexref texref = GetModuleTexRef(descr.declaring_module, string.Format("{0}_{1}", descr.symbol_name, decl.name));
 
                         TypeSystem.AccessModifiers mods = decl.type.access_modifier;
 
                         CUAddressMode addr = CUAddressMode.CU_TR_ADDRESS_MODE_BORDER;
-                        CUFilterMode filt = ((mods & TypeSystem.AccessModifiers.filter_point) > 0)
+                        CUFilterMode filt = ((mods & TypeSystem.AccessModifiers.hwtex_nearest) > 0)
                             ? CUFilterMode.CU_TR_FILTER_MODE_POINT : CUFilterMode.CU_TR_FILTER_MODE_LINEAR;
-                        int channels = ((mods & TypeSystem.AccessModifiers.channels2) > 0 ? 2 : ((mods & TypeSystem.AccessModifiers.channels4) > 0 ? 4 : 1));
-                        if ((mods & TypeSystem.AccessModifiers.address_clamp) > 0)
+                        int channels = ((mods & TypeSystem.AccessModifiers.hwtex_2c) > 0 ? 2 : ((mods & TypeSystem.AccessModifiers.hwtex_4c) > 0 ? 4 : 1));
+                        if ((mods & TypeSystem.AccessModifiers.clamped) > 0)
                             addr = CUAddressMode.CU_TR_ADDRESS_MODE_BORDER;
-                        else if ((mods & TypeSystem.AccessModifiers.address_mirror) > 0)
+                        else if ((mods & TypeSystem.AccessModifiers.mirror) > 0)
                             addr = CUAddressMode.CU_TR_ADDRESS_MODE_CLAMP;
-                        else if ((mods & TypeSystem.AccessModifiers.address_wrap) > 0)
+                        else if ((mods & TypeSystem.AccessModifiers.circular) > 0)
                             addr = CUAddressMode.CU_TR_ADDRESS_MODE_BORDER;
 
                         if (var.type != QValue.Types.QVT_MATRIX)
@@ -334,7 +334,7 @@ namespace  Quasar.Computations.CUDA
                     // -------------
                     // -------------
                     // handle constant memory
-                    if ((decl.type.access_modifier & TypeSystem.AccessModifiers.const_mem) > 0)
+                    if ((decl.type.access_modifier & TypeSystem.AccessModifiers.hwconst) > 0)
                     {
                         if (var.type == QValue.Types.QVT_MATRIX || var.type == QValue.Types.QVT_CELLMATRIX)
                         {
@@ -517,26 +517,26 @@ namespace  Quasar.Computations.CUDA
                                     case Math.MatrixElemTypeId.Int8:
                                         sbyte[] v8 = mat.raw_ptr<sbyte>();
                                         for (int k = 0; k < length; k++)
-                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Int8_4Bytes + length - 1)
-                                                : ParamTypes.Int8_4Bytes, (int)v8[k]);
+                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Char + length - 1)
+                                                : ParamTypes.Char, (int)v8[k]);
                                         break;
                                     case Math.MatrixElemTypeId.UInt8:
                                         byte[] vu8 = mat.raw_ptr<byte>();
                                         for (int k = 0; k < length; k++)
-                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Int8_4Bytes + length - 1)
-                                                : ParamTypes.Int8_4Bytes, (int)vu8[k]);
+                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Char + length - 1)
+                                                : ParamTypes.Char, (int)vu8[k]);
                                         break;
                                     case Math.MatrixElemTypeId.Int16:
                                         short[] v16i = mat.raw_ptr<short>();
                                         for (int k = 0; k < length; k++)
-                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Int16_2Bytes + length - 1)
-                                                : ParamTypes.Int16_2Bytes, (int)v16i[k]);
+                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Short + length - 1)
+                                                : ParamTypes.Short, (int)v16i[k]);
                                         break;
                                     case Math.MatrixElemTypeId.UInt16:
                                         ushort[] vu16 = mat.raw_ptr<ushort>();
                                         for (int k = 0; k < length; k++)
-                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Int16_2Bytes + length - 1)
-                                                : ParamTypes.Int16_2Bytes, (int)vu16[k]);
+                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Short + length - 1)
+                                                : ParamTypes.Short, (int)vu16[k]);
                                         break;
                                     case Math.MatrixElemTypeId.Int32:
                                         int[] v32i = mat.raw_ptr<int>();
@@ -553,14 +553,14 @@ namespace  Quasar.Computations.CUDA
                                     case Math.MatrixElemTypeId.Int64:
                                         long[] v64i = mat.raw_ptr<long>();
                                         for (int k = 0; k < length; k++)
-                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Int64 + length - 1)
-                                                : ParamTypes.Int64, v64i[k]);
+                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Long + length - 1)
+                                                : ParamTypes.Long, v64i[k]);
                                         break;
                                     case Math.MatrixElemTypeId.UInt64:
                                         ulong[] vu64 = mat.raw_ptr<ulong>();
                                         for (int k = 0; k < length; k++)
-                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Int64 + length - 1)
-                                                : ParamTypes.Int64, (long)vu64[k]);
+                                            command.SetParameter(paramOffset++, (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Long + length - 1)
+                                                : ParamTypes.Long, (long)vu64[k]);
                                         break;
                                     default:
                                         throw new NotSupportedException();
@@ -637,7 +637,7 @@ namespace  Quasar.Computations.CUDA
                             else
                             {
                                 CuTypedObject obj = var.value as CuTypedObject;
-                                if (obj != null && obj.TypeInfo.CompareToSpecification(decl.type) >= Quasar.TypeSystem.TypeInfo.CompatibilityType.Contravariance)
+                                if (obj != null && obj.TypeInfo.CompareToSpecification(decl.type) >= Quasar.TypeSystem.TypeComparisonResult.DoesnotComply)
                                     goto default;
 
                                 if (decl.type.IsPointer)
@@ -662,7 +662,7 @@ namespace  Quasar.Computations.CUDA
                             {
                                 QLambdaExpression lambda = (QLambdaExpression)var.value;
                                 if (lambda.functionDescriptor.typeInfo.CompareToSpecification(decl.type)
-                                        != Quasar.TypeSystem.TypeInfo.CompatibilityType.Equal)
+                                        != Quasar.TypeSystem.TypeComparisonResult.Comply)
                                     throw new InvalidOperationException(string.Format("Kernel function argument {0} has invalid type (expected: '{1}', got: '{2}')!",
                                                 i + 1, decl.type.ToString(), lambda.functionDescriptor.typeInfo.ToString()));
                                 else
@@ -764,7 +764,7 @@ namespace  Quasar.Computations.CUDA
                     }
                 }
 
-                if ((descr.flags & FunctionFlags.AllowCUDAExceptions) > 0)
+                if ((descr.flags & FunctionFlags.CheckError) > 0)
                 {
                     if (!command.IsAsync)
                     {
@@ -802,7 +802,7 @@ namespace  Quasar.Computations.CUDA
 
                             // need to remove the exception flag from the kernel ...
                             // because only one delegate is allowed per exception check
-                            descr.flags = descr.flags & (~FunctionFlags.AllowCUDAExceptions);
+                            descr.flags = descr.flags & (~FunctionFlags.CheckError);
 
                             command.Stream.AddCallback(delegate(object a, EventArgs b)
                             {

@@ -3703,8 +3703,8 @@ exit:
                                              : (nchannels == 4)
                                                    ? OpenTK.Graphics.OpenGL.PixelInternalFormat.
                                                          Rgba16f
-                                                   : OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                         R16f;
+                                                   : (OpenTK.Graphics.OpenGL.PixelInternalFormat)OpenTK.Graphics.OpenGL.All.
+                                                         Luminance16fArb;
                         elemType = OpenTK.Graphics.OpenGL.PixelType.HalfFloat;
                     }
                     else
@@ -3715,8 +3715,8 @@ exit:
                                              : (nchannels == 4)
                                                    ? OpenTK.Graphics.OpenGL.PixelInternalFormat.
                                                          Rgba32f
-                                                   : OpenTK.Graphics.OpenGL.PixelInternalFormat.
-                                                         R32f;
+                                                   : (OpenTK.Graphics.OpenGL.PixelInternalFormat)OpenTK.Graphics.OpenGL.All.
+                                                         Luminance32fArb;
                         elemType = OpenTK.Graphics.OpenGL.PixelType.Float;
                     }
                     break;

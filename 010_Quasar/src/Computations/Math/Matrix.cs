@@ -3933,7 +3933,7 @@ namespace Quasar.Computations.Math
                 case MatrixElemTypeId.Single:
                 case MatrixElemTypeId.Double:
                     pixelType = OpenTK.Graphics.OpenGL.PixelType.Float;
-                    internalFormat = (nchannels == 3) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb32f : (nchannels == 4) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba32f : OpenTK.Graphics.OpenGL.PixelInternalFormat.R32f;
+                    internalFormat = (nchannels == 3) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgb32f : (nchannels == 4) ? OpenTK.Graphics.OpenGL.PixelInternalFormat.Rgba32f : (OpenTK.Graphics.OpenGL.PixelInternalFormat)OpenTK.Graphics.OpenGL.All.Luminance32fArb;
                     if (elemTypeId == MatrixElemTypeId.Double)
                         data = Array.ConvertAll((double[])data, v => (float)v);
                     break;

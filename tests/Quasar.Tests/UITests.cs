@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using Quasar.Computations;
+using Quasar.Computations.Math;
+using Quasar.Computations.Runtime;
+using Quasar.TypeSystem;
+using Quasar.UI;
+using Quasar.UI.Win;
+using Quasar.UI.Win.Controls;
+using Xunit;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// The UI module (Quasar.UI.dll) through its functions: form() opens a qform, add_slider puts a
+	/// qslider on it, and the slider's value, range and onchange event behave as documented; a qdisplay
+	/// prints text, the screens are listed, and the module import exports the functions and classes.
+	/// GTK runs on one thread of its own (UiThread); without a DISPLAY an Xvfb server is started.
+	/// </summary>
+	[Collection("GTK")]
+	public class UITests
+	{
+		[Fact]
+		public void FormWithSlider()
+		{
+			UiThread.Run(() =>
+			{
+				Form frm = Interface.form(new QValue("Slider test"));
+				Assert.NotNull(frm);
+				Slider slider = frm.add_slider("gain", 0.25, 0.0, 1.0);
+				UiThread.Pump();
+
+				Assert.True(frm.visible);
+				Assert.Equal(0, frm.closed());
+				Assert.StartsWith("Slider test", frm.title);
+				Assert.Same(frm, slider.parent);
+				Assert.Same(frm.Widget, slider.Widget.Toplevel);
+				Assert.True(slider.Widget.IsRealized);
+
+				Assert.Equal("gain", slider.text);
+				Assert.Equal(0.0, slider.minvalue);
+				Assert.Equal(1.0, slider.maxvalue);
+				Assert.Equal(0.25, slider.value, 6);
+				// Values outside the range are clamped; GTK keeps the value one page (a thousandth of the
+				// range) below the upper bound.
+				slider.value = 3;
+				Assert.Equal(0.999, slider.value, 6);
+				slider.value = -1;
+				Assert.Equal(0.0, slider.value, 6);
+				slider.value = 0.5;
+				Assert.Equal(0.5, slider.value, 6);
+
+				frm.close();
+				UiThread.Pump();
+				Assert.Equal(1, frm.closed());
+				Assert.False(frm.visible);
+			});
+		}
+
+		[Fact]
+		public void SliderRaisesOnchangeForUserChangesOnly()
+		{
+			UiThread.Run(() =>
+			{
+				UiThread.EnsureEngine();
+				Form frm = Interface.form(new QValue("Events"));
+				Slider slider = frm.add_slider("level", 0, 0, 10);
+				UiThread.Pump();
+
+				int changes = 0;
+				slider.onchange.evt += args => changes++;
+
+				// Set from code: no event.
+				slider.value = 4;
+				Assert.Equal(0, changes);
+
+				// Moved through the GTK scale, as the user does: one event.
+				var scale = FindChild<Gtk.Scale>(slider.Widget);
+				scale.Value = 7;
+				UiThread.Pump();
+				Assert.Equal(1, changes);
+				Assert.Equal(7.0, slider.value, 6);
+
+				frm.close();
+				UiThread.Pump();
+			});
+		}
+
+		[Fact]
+		public void ScreensAreListed()
+		{
+			UiThread.Run(() =>
+			{
+				UiThread.EnsureEngine();
+				Screen scr = Interface.default_screen();
+				Assert.True(scr.width > 0 && scr.height > 0);
+
+				Matrix screens = Interface.get_screens();
+				Assert.Equal(1, screens.dim1);
+				Assert.True(screens.dim2 >= 1);
+
+				Matrix monitors = scr.monitors;
+				Assert.Equal(0, monitors.numel % 4);
+				Assert.True(monitors.numel >= 4);
+			});
+		}
+
+		[Fact]
+		public void DisplayPrintsText()
+		{
+			UiThread.Run(() =>
+			{
+				Form frm = Interface.form(new QValue("Display"));
+				Display display = frm.add_display();
+				display.print(new QValue("hello"), new QValue(" world"));
+				display.print(new QValue("again"));
+				UiThread.Pump();
+
+				var text = FindChild<Gtk.TextView>(display.Widget);
+				Assert.NotNull(text);
+				Assert.Equal("hello world\nagain\n", text.Buffer.Text);
+
+				frm.close();
+				UiThread.Pump();
+			});
+		}
+
+		[Fact]
+		public void ModuleExportsFunctionsAndClasses()
+		{
+			var rec = new ImportRecorder();
+			var asm = typeof(Interface).Assembly;
+			ExternalInterface.ImportDllModule(asm.Location, rec, null, null, asm, false, false);
+
+			foreach (var f in new[] { "form", "msgbox", "default_screen", "get_screens", "uigetdir", "uigetfile", "uiputfile" })
+				Assert.Contains(f, rec.Functions);
+			foreach (var c in new[] { "qcontrol", "qcontrolcontainer", "qform", "qscreen", "qslider", "qcheckbox", "qbutton", "qdisplay", "qgldisplay", "qvectorlayer3d" })
+				Assert.True(rec.Types.ContainsKey(c), c + " is not exported");
+			foreach (var m in new[] { "add_slider", "add_checkbox", "add_button", "add_display" })
+				Assert.Contains("qcontrolcontainer." + m, rec.Methods);
+			Assert.Contains("qform.wait", rec.Methods);
+		}
+
+		/// <summary>
+		/// Records what a module import announces: functions, classes and their methods.
+		/// </summary>
+		class ImportRecorder : IModuleImportInterface
+		{
+			public readonly HashSet<string> Functions = new HashSet<string>();
+			public readonly HashSet<string> Methods = new HashSet<string>();
+			public readonly Dictionary<string, QTypeInfo> Types = new Dictionary<string, QTypeInfo>();
+
+			public void OnFunctionImport(string name, TypedMethodInfo methodInfo, string moduleFileName, bool isOverloaded) { Functions.Add(name); }
+			public void OnVariableImport(string name, QValue value, QTypeInfo type)
+			{
+				if (value.type == QValue.Types.QVT_TYPEINFO)
+					Types[name] = (QTypeInfo)value.value;
+			}
+			public void OnClassImport(TypedObjectInfo objectInfo) { }
+			public void OnMethodImport(TypedObjectInfo objectInfo, TypedMethodInfo methodInfo, MethodInfo dotNetMethod) { Methods.Add(objectInfo.name + "." + dotNetMethod.Name); }
+			public void OnFieldImport(TypedObjectInfo objectInfo, TypedFieldInfo fieldInfo, MemberInfo dotNetField) { }
+			public bool FindType(string typeName, out QTypeInfo typeInfo) { return Types.TryGetValue(typeName, out typeInfo); }
+			public T QueryObject<T>() where T : class { return null; }
+			public void OnBeginModule(Type type) { }
+			public void OnEndModule() { }
+		}
+
+		static T FindChild<T>(Gtk.Widget w) where T : Gtk.Widget
+		{
+			if (w is T)
+				return (T)w;
+			var c = w as Gtk.Container;
+			if (c != null)
+				foreach (Gtk.Widget child in c.Children)
+				{
+					var found = FindChild<T>(child);
+					if (found != null)
+						return found;
+				}
+			return null;
+		}
+	}
+
+	/// <summary>
+	/// The thread that owns GTK for the UI tests: it starts Xvfb when there is no DISPLAY, initializes
+	/// GTK through the runtime (so it becomes the runtime's main thread) and runs the actions handed to
+	/// it, one at a time.
+	/// </summary>
+	static class UiThread
+	{
+		static readonly BlockingCollection<System.Action> work = new BlockingCollection<System.Action>();
+		static Thread thread;
+		static Process xvfb;
+		static Exception initError;
+
+		public static void Run(System.Action action)
+		{
+			lock (work)
+			{
+				if (thread == null)
+				{
+					thread = new Thread(Loop) { IsBackground = true, Name = "GTK" };
+					thread.Start();
+				}
+			}
+			Exception error = null;
+			using (var done = new ManualResetEventSlim())
+			{
+				work.Add(() =>
+				{
+					try
+					{
+						if (initError != null)
+							throw new InvalidOperationException(initError.Message, initError);
+						action();
+					}
+					catch (Exception e) { error = e; }
+					finally { done.Set(); }
+				});
+				Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "The GTK thread did not finish in time.");
+			}
+			if (error != null)
+				throw new Exception("On the GTK thread: " + error.Message, error);
+		}
+
+		/// <summary>
+		/// Handles the pending GTK events (and those they cause), so that shown windows are realized.
+		/// </summary>
+		public static void Pump()
+		{
+			for (int i = 0; i < 20; i++)
+			{
+				while (Gtk.Application.EventsPending())
+					Gtk.Application.RunIteration(false);
+				Thread.Sleep(10);
+			}
+		}
+
+		/// <summary>
+		/// A CPU computation engine for the functions that create matrices or fire events.
+		/// </summary>
+		public static void EnsureEngine()
+		{
+			IComputationEngine ce = CoreLibrary.ComputationEngine;
+			if (ce == null)
+			{
+				var settings = new RuntimeSettings { TypeEnvironment = new TypeEnvironment() };
+				ce = RuntimeSystem.CreateComputationEngine(RuntimeSystem.ComputationPreference.CPU, settings);
+				CoreLibrary.run(ce, ce.EvaluationStack);
+			}
+			Interface.run(ce, ce.EvaluationStack);
+		}
+
+		static void Loop()
+		{
+			try
+			{
+				if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+					StartXvfb();
+				if (!RuntimeSystem.InitializeGtk())
+					throw new InvalidOperationException("GTK could not be initialized on " + Environment.GetEnvironmentVariable("DISPLAY"));
+				if (!RuntimeSystem.IsMainThread())
+					throw new InvalidOperationException("Another thread initialized the runtime first; the UI tests need to own its main thread.");
+			}
+			catch (Exception e)
+			{
+				initError = e;
+			}
+			foreach (var item in work.GetConsumingEnumerable())
+				item();
+		}
+
+		static void StartXvfb()
+		{
+			for (int n = 90; n < 110; n++)
+			{
+				if (File.Exists("/tmp/.X11-unix/X" + n) || File.Exists("/tmp/.X" + n + "-lock"))
+					continue;
+				xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1280x1024x24 -nolisten tcp")
+				{
+					UseShellExecute = false,
+					RedirectStandardError = true,
+				});
+				for (int t = 0; t < 100 && !File.Exists("/tmp/.X11-unix/X" + n) && !xvfb.HasExited; t++)
+					Thread.Sleep(50);
+				if (xvfb.HasExited)
+					continue;
+				Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
+				// SIGTERM (not Kill) lets Xvfb remove its socket and lock file.
+				AppDomain.CurrentDomain.ProcessExit += (s, e) => Process.Start("kill", xvfb.Id.ToString()).WaitForExit();
+				return;
+			}
+			throw new InvalidOperationException("Could not start Xvfb (package xvfb).");
+		}
+	}
+}
