@@ -156,7 +156,7 @@ namespace Quasar.Compiler
                                         TypeInferenceForLambdaExpression(expression, expressionTypeInfo, ref i);
                                         break;
 
-                                    case OperatorTypes.NamedArgumentAssign:
+                                    case OperatorTypes.OP_DEF_ASSIGN:
                                         TypeInferenceForNamedParameter();
                                         break;
 

@@ -384,7 +384,7 @@ namespace Quasar.Compiler
                 // dereferenced without a check.
                 LocateVariable("object", out objectType);
                 anonymousObj.InheritFrom(objectType.TypeInfo.typedObjectDef);
-                anonymousObj.flags = TypedObjectInfo.TypedObjectFlags.AnonymousObjectDescriptor;
+                anonymousObj.flags = TypedObjectInfo.TypedObjectFlags.Hidden;
                 program.anonymousTypes.Add(anonymousObj.GetInstanceType());
                 AddToGlobalContext(anonymousObjName, anonymousObj);
             }

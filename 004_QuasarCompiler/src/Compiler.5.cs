@@ -622,7 +622,7 @@ namespace Quasar.Compiler
                                 return true;
 
                             // handle named arguments
-                            if (n.children.Any(c => c.symbol.IsOperator(OperatorTypes.Identity) || c.symbol.IsOperator(OperatorTypes.OP_ASSIGN) || c.symbol.IsOperator(OperatorTypes.TupleStore)))
+                            if (n.children.Any(c => c.symbol.IsOperator(OperatorTypes.OP_DEF_ASSIGN) || c.symbol.IsOperator(OperatorTypes.OP_ASSIGN) || c.symbol.IsOperator(OperatorTypes.OP_DEF_ASSIGN)))
                             {
                                 if (!PreProcessNode_NamedArgumentResolution(fd, n))
                                     return false;

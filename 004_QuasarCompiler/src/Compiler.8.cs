@@ -182,7 +182,7 @@ namespace Quasar.Compiler
                     {
                         // Output arguments are added to the closure by reference, so nested
                         // closures can write the caller's result.
-                        LocalContext.fd.closureVars.AddField(new TypedFieldInfo(outArg.name, outArg.type, TypedFieldFlags.IsReference));
+                        LocalContext.fd.closureVars.AddField(new TypedFieldInfo(outArg.name, outArg.type, TypedFieldFlags.KernelOutputArgument));
                     }
                 }
 
@@ -262,7 +262,7 @@ namespace Quasar.Compiler
             var typeInfo = new TypedObjectInfo(program.module_name, desc.name);
             typeInfo.context_name = GetContextName();
             if (desc.isDynamic)
-                typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.IsDynamic;
+                typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.Dynamic;
             if (!desc.isMutable)
                 typeInfo.flags |= TypedObjectInfo.TypedObjectFlags.Immutable;
 

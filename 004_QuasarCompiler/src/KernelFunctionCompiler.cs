@@ -897,13 +897,13 @@ namespace Quasar.Compiler
                                 case OperatorTypes.OP_INVERT:
                                     TranslateUnaryOperation(op, symbol);
                                     break;
-                                case OperatorTypes.NamedParameter:
+                                case OperatorTypes.OP_DEF_ASSIGN:
                                     QValue paramValue = evaluationStack.PopValue();
                                     QValue paramName = evaluationStack.Pop<QValue>();
                                     evaluationStack.Push((QValue)new QNamedParam((string)paramName.value, paramValue));
                                     break;
-                                case OperatorTypes.OpenBlock:
-                                case OperatorTypes.CloseBlock:
+                                case OperatorTypes.OP_LAMBDADEFEND:
+                                case OperatorTypes.OP_LAZYEXPR_END:
                                     break;
                                 default:
                                     // The next symbol is passed along so that a division directly

@@ -32,7 +32,7 @@ namespace Quasar.Compiler.CodeFactory
         {
             get
             {
-                var sym = new Symbol(SymbolTypes.Default, "_");
+                var sym = new Symbol(SymbolTypes.Variable, "_");
                 return sym;
             }
         }

@@ -456,7 +456,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (fd.functionType == FunctionTypes.DeviceFunction
                 && fd.declaring_module != compiler.Program.module_name
                 && !fd.flags.HasFlag(FunctionFlags.Specialized)
-                && !fd.flags.HasFlag(FunctionFlags.Entangled)
+                && !fd.flags.HasFlag(FunctionFlags.RequiresSpecialization)
                 && !compiler.ExpressionOptimizer.FunctionExists(fd.name, 
                     ExpressionTreeNodeUtils.MakeFunctionExpr(
                         fd.name, QTypeInfo.Unspecified, 
@@ -473,7 +473,7 @@ namespace Quasar.Compiler.FunctionTransforms
             }
 
             //Work around for now, still considered hideous
-            if(isDeviceContext && (fd.flags & (FunctionFlags.SpecialInstantiation | FunctionFlags.Entangled)) > 0
+            if(isDeviceContext && (fd.flags & (FunctionFlags.RequiresSpecialization | FunctionFlags.RequiresSpecialization)) > 0
                 && (parentFd.flags & FunctionFlags.AutoInline) == 0)
             {
                 compiler.RequireSpecialization(parentFd, 
@@ -504,7 +504,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // argument is a generic device function, or a device function passed to a callee from
             // another module.
             if ((compiler.Settings.EnableAggressiveSpecialization && !isGlobalContext) ||
-                ((fd.flags & (FunctionFlags.SpecialInstantiation | FunctionFlags.GenericFunction | FunctionFlags.Entangled)) > 0 ||
+                ((fd.flags & (FunctionFlags.RequiresSpecialization | FunctionFlags.GenericFunction | FunctionFlags.RequiresSpecialization)) > 0 ||
                 arguments.Any(arg => IsGenericDeviceFunction(arg) ||
                 (fd.declaring_module != compiler.Program.module_name && IsDeviceFunction(arg)))))
             {
@@ -588,7 +588,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // callees.
                         if (compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != SettingsStruct.LambdaExpressionInlineOptions.NoInlining
                             && (arguments.All(func=>IsVisibleFromContext(compiler, definingContext, func))
-                                || fd.flags.HasFlag(FunctionFlags.SpecialInstantiation)))
+                                || fd.flags.HasFlag(FunctionFlags.RequiresSpecialization)))
                         {
                             newConstraints.Add(Compiler.EqualityConstraint(name, arguments[argsIdx]));
 
@@ -641,7 +641,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         newConstraints.Add(Compiler.TypeConstraint(name, type));
                     }
                     else if (generateInstantiationErrors
-                             && fd.flags.HasFlag(FunctionFlags.SpecialInstantiation)
+                             && fd.flags.HasFlag(FunctionFlags.RequiresSpecialization)
                              && !isDeviceContext)
                     {
                         if (type.constantValue != null)
@@ -725,7 +725,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     if (isGlobalContext) return false;
 
                     //Error for user-defined specialize
-                    if( !isDeviceContext && fd.flags.HasFlag(FunctionFlags.SpecialInstantiation)
+                    if( !isDeviceContext && fd.flags.HasFlag(FunctionFlags.RequiresSpecialization)
                      && errors != null)
                     {
                         compiler.LocalContext.RaiseError(
@@ -1000,7 +1000,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             // Local calls qualify when the callee is specially instantiated or
                             // gets generic device function arguments not bound by the rule's
                             // search pattern; calls with type arguments qualify from any module.
-                            if (((fd.flags & FunctionFlags.SpecialInstantiation) > 0
+                            if (((fd.flags & FunctionFlags.RequiresSpecialization) > 0
                                 || n.children.Any(c => IsGenericDeviceFunction(c)
                                             && (!c.IsVariableRef() ||
                                                      !reduction.SearchExpr.variables.ContainsKey(c.GetVariableName()))))

@@ -28,7 +28,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static bool IsExpandableTypedObject(TypedObjectInfo typedObjectInfo)
         {
-            if (typedObjectInfo.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.SkipStaticAnalysis)) {
+            if (typedObjectInfo.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.Dynamic)) {
                 return false;
             }
 

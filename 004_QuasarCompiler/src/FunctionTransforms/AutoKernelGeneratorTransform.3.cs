@@ -38,7 +38,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // A binary operator with a scalar result and a left operand that is a non-cell matrix
             // without a fixed length is not skipped by the container-type check below. This
             // allows, for example, a scalar assigned from a matrix reduction.
-            bool specialHandlingInOpBinary = type.typeSpec != QValue.Types.QVT_VOID && IsScalar(type.typeSpec) && node.symbol.IsOperator(OperatorTypes.OpBinary) && node.children[0].TypeInfo.typeSpec != QValue.Types.QVT_VOID && Utils_II.IsMatrixTypeButNoCell(node.children[0].TypeInfo) && !node.children[0].TypeInfo.typeLength.HasValue;
+            bool specialHandlingInOpBinary = type.typeSpec != QValue.Types.QVT_VOID && IsScalar(type.typeSpec) && node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && node.children[0].TypeInfo.typeSpec != QValue.Types.QVT_VOID && Utils_II.IsMatrixTypeButNoCell(node.children[0].TypeInfo) && !node.children[0].TypeInfo.typeLength.HasValue;
             // A filter that accepts only as root also bypasses the type check, because its own
             // result type need not be a container.
             bool onlyAcceptAsLeaf = GetFilterForNode(context, node, out filter) && filter.AcceptAsRootOnly;
@@ -53,7 +53,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     goto postSwitch;
 
             // ignore 'root' itself ...
-            if (node.parent == null && node.symbol.IsOperator(OperatorTypes.OpBinary)) 
+            if (node.parent == null && node.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) 
             {
                 // At the root, an assignment to a plain variable, declaration or referencer is not
                 // extracted as a whole. The same holds for fixed-length results unless vecX is
@@ -65,7 +65,7 @@ namespace Quasar.Compiler.FunctionTransforms
             }
 
             // for root operations, we do not extract an indexed cell matrix on the left-hand side
-            if (node.parent == null && node.symbol.IsOperator(OperatorTypes.OpBinary))
+            if (node.parent == null && node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
             {
                 // Indexed cell matrices on the left side of a root assignment must be written on
                 // the host.

@@ -270,7 +270,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 outArgs.Add(CreateArgumentDecl(OUTPUT_ARG_NAME, match.TypeInfo.Copy()));
                 // The output is also added as a closure field of reference type, so the kernel's
                 // accumulation updates the same object as the host.
-                kfd.closureVars.AddField(new TypedFieldInfo(OUTPUT_ARG_NAME, match.TypeInfo.Copy()) { flags = TypedFieldFlags.ReferenceType });
+                kfd.closureVars.AddField(new TypedFieldInfo(OUTPUT_ARG_NAME, match.TypeInfo.Copy()) { flags = TypedFieldFlags.KernelOutputArgument });
             }
 
             protected override ExpressionTreeNode GetRootExpression()

@@ -275,8 +275,8 @@ namespace Quasar.Compiler.FunctionTransforms
                                     ftd.compiler.CoreMetaFunctions.Specialize(call.Expr.children.Last(), // selecting meta function call
                                     BooleanExpr.CreateAnd(constraints), true);
                             }
-                            else if (((kernelFunction.flags.HasFlag(FunctionFlags.NotSpecializeNoLaunchSize)) ||
-                              (kernelFunction.flags.HasFlag(FunctionFlags.NotSpecializeNoArgSize))))
+                            else if (((kernelFunction.flags.HasFlag(FunctionFlags.NotSpecializable)) ||
+                              (kernelFunction.flags.HasFlag(FunctionFlags.NotSpecializable))))
                             {
                                 // The error is raised only when there is nothing to specialize on,
                                 // the kernel is marked as one that cannot be specialized without

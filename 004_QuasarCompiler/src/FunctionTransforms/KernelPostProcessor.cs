@@ -50,7 +50,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // Predeclare all device functions, so that we have handles to their code implementations ready
                 foreach (InstructionNodes.Function function in ftd.Content.LocalFunctions
                     .Where(fn => fn.descriptor.functionType == FunctionTypes.DeviceFunction
-                        && (fn.descriptor.flags & (FunctionFlags.Virtual | FunctionFlags.InvisibleContext | FunctionFlags.Native)) == 0))
+                        && (fn.descriptor.flags & (FunctionFlags.Virtual | FunctionFlags.Concealed | FunctionFlags.Native)) == 0))
                 {
                     foreach (KernelFunctionCompiler kgen in ftd.compiler.kernelFunctionCompilers)
                     {
@@ -108,14 +108,14 @@ namespace Quasar.Compiler.FunctionTransforms
                 return false;
             }
 
-            if ((fd.flags & (FunctionFlags.Native | FunctionFlags.InvisibleContext | FunctionFlags.Virtual)) != 0)
+            if ((fd.flags & (FunctionFlags.Native | FunctionFlags.Concealed | FunctionFlags.Virtual)) != 0)
             {
                 return false;
             }
 
             // Any enclosing function, up to the global context, that is extern or has an invisible
             // context excludes this one as well.
-            if (EnumParentFunctions(compiler.Contexts).Any(parentFunc => (parentFunc.descriptor.flags & (FunctionFlags.Native | FunctionFlags.InvisibleContext)) != 0))
+            if (EnumParentFunctions(compiler.Contexts).Any(parentFunc => (parentFunc.descriptor.flags & (FunctionFlags.Native | FunctionFlags.Concealed)) != 0))
             {
                 return false;
             }

@@ -233,7 +233,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (!ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "this_thread_block"))
               ftd.ModifyFunctionArgs(argGuard: null, argTransform: null, addArgs: new[] {
                 new ArgumentDecl("this_thread_block",
-                  ftd.compiler.TypeResolver("thread_block", TypeResolverFlags.Internal, out _)) });
+                  ftd.compiler.TypeResolver("thread_block", TypeResolverFlags.None, out _)) });
           }
           else {
             if (!ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "blkpos") ||

@@ -316,7 +316,7 @@ namespace Quasar.Compiler.KernelTransforms
         public QTypeInfo LookupType(string typeName)
         {
             bool fatal;
-            return compiler.TypeResolver(typeName, TypeResolverFlags.QualifiedType, out fatal);
+            return compiler.TypeResolver(typeName, TypeResolverFlags.None, out fatal);
         }
     }
 }

@@ -257,7 +257,7 @@ namespace Quasar.Compiler.ModularTransforms
             }
 
             // Check shared memory usage
-            if (localFuncA.function.descriptor.flags.HasFlag(FunctionFlags.Shared) || localFuncB.function.descriptor.flags.HasFlag(FunctionFlags.Shared))
+            if (localFuncA.function.descriptor.flags.HasFlag(FunctionFlags.UseSharedMemory) || localFuncB.function.descriptor.flags.HasFlag(FunctionFlags.UseSharedMemory))
             {
                 // Fused kernels need room for both shared-memory blocks together. The limit is
                 // exclusive: 24000 + 24576 = 48576 bytes passes against 49152, but exactly 49152

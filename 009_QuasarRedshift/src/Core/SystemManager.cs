@@ -977,7 +977,7 @@ namespace Quasar.Redshift.Core {
         public bool HasFileExtension(string fileName, string ext) {
             string fn_ext = Path.GetExtension(fileName);
 
-            if (Quasar.Redshift.RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows) {
+            if (Quasar.RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows) {
                 return (string.Compare(fn_ext, ext, true) == 0);
             } else {
                 return (string.Compare(fn_ext, ext) == 0);

@@ -345,7 +345,7 @@ namespace Quasar.Redshift.GUI
     {
       // Create artificial program structure.
 
-      source = new ProgramStructure(new CompiledProgram {source_filename = "$auto_completion.q", module_name = "$auto_completion" });
+      source = new ProgramStructure(new CompiledProgram {source_filename = "$auto_completion.q", module_name = "$auto_completion" }, ProgramStructure.CreateFlags.None);
 
       autoCompletionProviderProgram = source;
 
@@ -1054,7 +1054,7 @@ namespace Quasar.Redshift.GUI
           }
           catch (Exception)
           {
-            result = Compiler.Compiler.ProcessLineResults.InsufficientInput; // Encountered an error: more input is probably needed to complete command.
+            result = Compiler.Compiler.ProcessLineResults.ReadMore; // Encountered an error: more input is probably needed to complete command.
           }
 
           // Add line to command.
@@ -1063,7 +1063,7 @@ namespace Quasar.Redshift.GUI
 
           // Evaluate code block
 
-          if (result != Compiler.Compiler.ProcessLineResults.NeedMoreInput)
+          if (result != Compiler.Compiler.ProcessLineResults.ReadMore)
           {
             Output.Write(cmdBuilder.ToString());
             HandleReturnKey();

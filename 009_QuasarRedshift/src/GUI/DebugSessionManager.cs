@@ -440,7 +440,7 @@ namespace Quasar.Redshift.GUI
                 RedshiftCore.OutputLogPad.ReceiveConsoleOutput();
                 // The listener is added before launch so no early output is lost, and every path
                 // that leaves it in place removes it on exit or failure.
-                RuntimeSystem.AddConsoleListener(ConsoleTypes.Console, ConsoleListenerTypes.ListenerForRedshift, listener);
+                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, listener);
 
                 ProcessStartInfo result;
                 if (SystemManager.GetOperatingSystem() == OS.Windows)
@@ -462,7 +462,7 @@ namespace Quasar.Redshift.GUI
                 // so buttons update.
                 process.Exited += delegate(object a, EventArgs b)
                 {
-                    RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Console, listener);
+                    RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, listener);
                     RedshiftCore.CommandWindow.ReceiveConsoleOutput();
                     RaiseOnDebuggerChanged();
                 };
@@ -470,7 +470,7 @@ namespace Quasar.Redshift.GUI
             }
             catch (Exception e)
             {
-                RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Console, listener);
+                RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, listener);
                 RedshiftCore.CommandWindow.ReceiveConsoleOutput();
                 RedshiftCore.System.ShowErrorMsg("Could not start process!", e.Message);
             }
@@ -603,7 +603,7 @@ namespace Quasar.Redshift.GUI
                 }
 
                 RedshiftCore.OutputLogPad.ReceiveConsoleOutput();
-                RuntimeSystem.AddConsoleListener(ConsoleTypes.Console, ConsoleListenerTypes.ListenerForRedshift, listener);
+                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, listener);
                 
                 ProcessStartInfo result = new ProcessStartInfo(runFileName, runArguments);
                 result.WorkingDirectory = RuntimeSystem.CurrentDirectory;
@@ -651,12 +651,12 @@ namespace Quasar.Redshift.GUI
                             }
                         }
 
-                        RedshiftCore.ErrorList.UpdateList(moduleName, program, msgList, CompilationMode.Normal);
+                        RedshiftCore.ErrorList.UpdateList(moduleName, program, msgList, CompilationMode.FullCompilation);
                         showErrorListPad = true;
                         process = null;
                     }
 
-                    RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Console, listener);
+                    RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, listener);
                     RedshiftCore.CommandWindow.ReceiveConsoleOutput();
 
                     if (showErrorListPad)
@@ -672,7 +672,7 @@ namespace Quasar.Redshift.GUI
             }
             catch (Exception e)
             {
-                RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Console, listener);
+                RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, listener);
                 RedshiftCore.CommandWindow.ReceiveConsoleOutput();
                 RedshiftCore.System.ShowErrorMsg("Could not start CUDA memcheck!", e.Message);
             }
@@ -797,7 +797,7 @@ namespace Quasar.Redshift.GUI
             try
             {
                 RedshiftCore.OutputLogPad.ReceiveConsoleOutput();
-                RuntimeSystem.AddConsoleListener(ConsoleTypes.Console, ConsoleListenerTypes.ListenerForRedshift, listener);
+                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, listener);
 
                 ProcessStartInfo startInfo = new ProcessStartInfo(runFileName, runArguments);
                 Compiler.Utils.SetEnvironmentVariables(startInfo, envVars);
@@ -811,7 +811,7 @@ namespace Quasar.Redshift.GUI
                     // thread and the handlers update UI.
                     Gtk.Application.Invoke(delegate(object c, EventArgs d)
                     {
-                        RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Console, listener);
+                        RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, listener);
                         RedshiftCore.CommandWindow.ReceiveConsoleOutput();
                         RaiseOnDebuggerChanged();
                     });
@@ -820,7 +820,7 @@ namespace Quasar.Redshift.GUI
             }
             catch (Exception e)
             {
-                RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Console, listener);
+                RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, listener);
                 RedshiftCore.CommandWindow.ReceiveConsoleOutput();
                 RedshiftCore.System.ShowErrorMsg("Could not start process!", e.Message);
             }

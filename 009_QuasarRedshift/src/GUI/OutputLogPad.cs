@@ -120,7 +120,7 @@ namespace Quasar.Redshift.GUI
             RedshiftCore.Workspace.OnConfigurationChanged += new EventHandler(Workspace_OnConfigurationChanged);
 
             // Standard console output is routed to this log for the pad's whole lifetime.
-            RuntimeSystem.AddConsoleListener(ConsoleTypes.Standard, ConsoleListenerTypes.StandardWriteLine, Output);
+            RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, Output);
         }
 
         void Workspace_OnConfigurationChanged(object sender, EventArgs e)
@@ -167,7 +167,7 @@ namespace Quasar.Redshift.GUI
                         
             // Adds compiler console output to this log, after any clear so the new output is not
             // wiped.
-            RuntimeSystem.AddConsoleListener(ConsoleTypes.Compiler, ConsoleListenerTypes.StandardWriteLine, Output);
+            RuntimeSystem.AddConsoleListener(ConsoleTypes.Error, ConsoleListenerTypes.IDE, Output);
         }
 
         void Debugger_OnProgramCompiled(IDebugger debugger, string programName, ICompiledProgram program, Reflection.ProgramStructure programStructure, List<CompilerMessage> messages, CompilationMode mode)

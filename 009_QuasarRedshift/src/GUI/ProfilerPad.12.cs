@@ -6,6 +6,7 @@ namespace Quasar.Redshift.GUI {
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Quasar.Runtime.GUI;
 
     public sealed partial class ProfilerPad : IDockPad {
         #region Nested types

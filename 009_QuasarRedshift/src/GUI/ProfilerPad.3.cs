@@ -216,7 +216,7 @@ namespace Quasar.Redshift.GUI
                         var moduleName = node.gpuMode ? node.gpuEvents[0].moduleName : node.cpuEvents[0].moduleName;
 
                         var cprogram = RedshiftCore.Debugger.GetCurrentSession()[moduleName] as CompiledProgram;
-                        var intermediateDebugCodeFileName = cprogram?.GetFileName(CompiledProgram.FileTypes.intermediateDebugCode);
+                        var intermediateDebugCodeFileName = cprogram?.GetFileName(CompiledProgram.FileTypes.OptimizedProgramDump);
 
                         var loopOptimizer = RedshiftCore.LoopOptimizerPad.Widget;
 						// The listing is reloaded only while the loop optimizer is visible and

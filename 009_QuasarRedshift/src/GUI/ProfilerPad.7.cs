@@ -83,7 +83,7 @@ namespace Quasar.Redshift.GUI
 			private long range_selection_start;
 			private long range_selection_end;
 			private double[] range_selection_gpu_utilization;
-			private RangeSelectionModes range_selection_mode = RangeSelectionModes.None;
+			private RangeSelectionModes range_selection_mode = RangeSelectionModes.Invisible;
 
 			private Cairo.Color[,] block_colors;
 			private Cairo.Color[,] selected_block_colors;
@@ -557,7 +557,7 @@ namespace Quasar.Redshift.GUI
 						// A drag that moved by at most one time unit counts as a plain click and
 						// clears the selection instead of anchoring an empty range.
 						range_selection_mode = Math.Abs(range_selection_start - range_selection_end) > 1 ?
-							RangeSelectionModes.Anchored : RangeSelectionModes.None;
+							RangeSelectionModes.Visible : RangeSelectionModes.Invisible;
 						GdkWindow.Cursor = new Cursor(CursorType.Arrow);
 					}
 					// If a single node was clicked be able to undo the selection

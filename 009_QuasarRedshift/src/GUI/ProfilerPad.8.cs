@@ -17,6 +17,7 @@ using Mono.Unix;
 
 using Quasar.Profiler;
 using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 using Quasar.Redshift.Core;
 
 using MonoDevelop.Components.Docking;

@@ -13,6 +13,7 @@ using Quasar.Profiler;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 
 namespace Quasar.Redshift.GUI
@@ -436,7 +437,7 @@ namespace Quasar.Redshift.GUI
 							// allocations (colour 5120). Links only reach earlier producers
 							// already present in the map.
 							if (subEvtType >= 0 || color >= 4096) {
-								if (!Utils.IsNullOrEmpty (evt.dependencies)) {
+								if (!Compiler.Utils.IsNullOrEmpty (evt.dependencies)) {
 									var deps = new List<DependencyRefs> ();
 
 									foreach (var dep in evt.dependencies) {

@@ -7,9 +7,10 @@ namespace Quasar.Redshift.GUI
 {
 	/// <summary>
 	/// Hands out the pictures and texts that are embedded in the Redshift assembly under the
-	/// "Quasar.Redshift.Resources." prefix. A picture that is not embedded is drawn as a plain
-	/// placeholder (a framed square whose colour follows from the name), so every icon name the
-	/// interface asks for gives a usable picture. Pictures are cached by name and size.
+	/// "Quasar.Redshift.Resources." prefix. A GTK stock id ("gtk-...") gives the stock icon. Any
+	/// other picture that is not embedded is drawn as a plain placeholder (a framed square whose
+	/// colour follows from the name), so every icon name the interface asks for gives a usable
+	/// picture. Pictures are cached by name and size.
 	/// </summary>
 	public class ResourceManager
 	{
@@ -80,7 +81,12 @@ namespace Quasar.Redshift.GUI
 
 			using (Stream stream = typeof(ResourceManager).Assembly.GetManifestResourceStream(ResourcePrefix + name))
 			{
-				pixbuf = stream != null ? new Pixbuf(stream) : CreatePlaceholder(name);
+				if (stream != null)
+					pixbuf = new Pixbuf(stream);
+				else if (name.StartsWith("gtk-", StringComparison.Ordinal))
+					pixbuf = RenderStockIcon(name);
+				else
+					pixbuf = CreatePlaceholder(name);
 			}
 			if (size > 0 && (pixbuf.Width != size || pixbuf.Height != size))
 				pixbuf = pixbuf.ScaleSimple(size, size, InterpType.Bilinear);
@@ -88,6 +94,23 @@ namespace Quasar.Redshift.GUI
 			lock (cache)
 				cache[key] = pixbuf;
 			return pixbuf;
+		}
+
+		/// <summary>
+		/// Renders a GTK stock icon (an action's stock id such as "gtk-open") at menu size; an
+		/// unknown stock id gives a placeholder.
+		/// </summary>
+		static Pixbuf RenderStockIcon(string stockId)
+		{
+			var widget = new Gtk.Invisible();
+			try
+			{
+				return widget.RenderIcon(stockId, Gtk.IconSize.Menu, null) ?? CreatePlaceholder(stockId);
+			}
+			finally
+			{
+				widget.Destroy();
+			}
 		}
 
 		/// <summary>

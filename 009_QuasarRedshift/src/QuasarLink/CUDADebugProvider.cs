@@ -38,7 +38,7 @@ namespace Quasar.Redshift.QuasarLink
             };
             RedshiftCore.Debugger.OnEndCompilation += (debugger, programName, stage, mode) =>
             {
-                if (mode == Spectroscope.CompilationMode.Background)
+                if (mode == Spectroscope.CompilationMode.BackgroundCompilation)
                     this.isCompiling = false;
                 // Any end of compilation resets the counter to zero rather than decrementing it,
                 // so overlapping compilations are not counted individually.
@@ -165,7 +165,7 @@ namespace Quasar.Redshift.QuasarLink
                 {
                     RedshiftCore.Debugger.OnCompilationStartProxy(RedshiftCore.Debugger.GetCurrentSession(), qModule,
                         new Spectroscope.DebuggerEventArgs(RedshiftCore.Debugger.GetCurrentSession()),
-                    Spectroscope.CompilationMode.Background);
+                    Spectroscope.CompilationMode.BackgroundCompilation);
                     evt.Set();
                 });
                 evt.WaitOne();
@@ -199,7 +199,7 @@ namespace Quasar.Redshift.QuasarLink
                     // A null message list is replaced by an empty list so listeners never receive
                     // null.
                     RedshiftCore.Debugger.OnCompilationFinishedProxy(RedshiftCore.Debugger.GetCurrentSession(), qModule,
-                        program, compiler.messages != null ? compiler.messages : new List<Quasar.Compiler.CompilerMessage>(), Quasar.Spectroscope.CompilationMode.Background);
+                        program, compiler.messages != null ? compiler.messages : new List<Quasar.Compiler.CompilerMessage>(), Quasar.Spectroscope.CompilationMode.BackgroundCompilation);
                     this.isCompiling = false;
 
                     compiler.Dispose();
@@ -312,19 +312,19 @@ namespace Quasar.Redshift.QuasarLink
 
         private string FormatBytes(long bytes)
         {
-            return GUI.Misc.FormatBytes(bytes);
+            return Quasar.Runtime.GUI.Misc.FormatBytes(bytes);
         }
 
         private string FormatAddress(UInt64 address)
         {
-            return GUI.Misc.FormatAddress(address);
+            return Quasar.Runtime.GUI.Misc.FormatAddress(address);
         }
         private long GetGPUSizeBytes(QValue value)
         {
             long sizeBytes = 0;
             switch (value.type)
             {
-                case QValue.Types.MatrixReal:
+                case QValue.Types.QVT_MATRIX:
                 case QValue.Types.MatrixInt:
                     var mth = (value.value as CuMatrix);
                     // Example: a matrix of 1000 elements with an element size of 8 reports 8000
@@ -332,11 +332,11 @@ namespace Quasar.Redshift.QuasarLink
                     // yields null.
                     sizeBytes = mth.ElemSize * mth.numel;
                     break;
-                case QValue.Types.MatrixComplex:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     var cmth = (value.value as CuComplexMatrix);
                     sizeBytes = Marshal.SizeOf(cmth.elemType) * cmth.numel;
                     break;
-                case QValue.Types.TypedObject:
+                case QValue.Types.QVT_TYPEDOBJECT:
 					var nmth = (value.value as CuTypedObject);
 					// Typed objects use their marshalled size, independent of any element count.
 					sizeBytes = nmth.TypeInfo.GetTypedObjectInfo().marshalledSize;
@@ -353,18 +353,18 @@ namespace Quasar.Redshift.QuasarLink
             switch (value.type)
             {
                 case QValue.Types.Bool:
-                case QValue.Types.Int:
+                case QValue.Types.QVT_SCALAR:
                     // Marshal.SizeOf on the boxed value gives its unmanaged size, for example 4
                     // bytes for a 32-bit int.
                     sizeBytes = System.Runtime.InteropServices.Marshal.SizeOf(value.value);
                     break;
-                case QValue.Types.String:
+                case QValue.Types.QVT_STRING:
                     if (string.IsNullOrEmpty(value.value as string))
                         sizeBytes = 0;
                     else
                         sizeBytes = Encoding.Unicode.GetByteCount(value.value as string);
                     break;
-                case QValue.Types.MatrixReal:
+                case QValue.Types.QVT_MATRIX:
                 case QValue.Types.MatrixInt:
                     var mth = (value.value as Quasar.Computations.Math.Matrix);
                     if (mth == null)
@@ -402,14 +402,14 @@ namespace Quasar.Redshift.QuasarLink
                         break;
                     }
                     break;
-                case QValue.Types.MatrixComplex:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     var cmth = (value.value as Quasar.Computations.Math.ComplexMatrix);
                     if (cmth == null)
                         sizeBytes = 0;
                     else
                         sizeBytes = Marshal.SizeOf(cmth.elemType) * cmth.numel;
                     break;
-                case QValue.Types.TypedObject:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     var nmth = (value.value as Quasar.Computations.QTypedObject);
                     if (nmth == null)
                         sizeBytes = 0;

@@ -389,18 +389,18 @@ namespace Quasar.Redshift.QuasarLink
                 {
                     case SessionTypes.Remote:
                         debugger = new ThreadedDebugger(
-                            ThreadedDebugger.OperationalModes.CompileLocal, CreateRemoteDebugger);
+                            ThreadedDebugger.OperationalModes.RemoteProxy, CreateRemoteDebugger);
                         break;
                     case SessionTypes.Threaded:
                         debugger = new ThreadedDebugger(
-                            ThreadedDebugger.OperationalModes.DebugLocal, CreateLocalDebugger);
+                            ThreadedDebugger.OperationalModes.Local, CreateLocalDebugger);
                         break;
                     case SessionTypes.Legacy:
                         debugger = CreateLocalDebugger();
                         break;
                     case SessionTypes.Local:
                         debugger = new ThreadedDebugger(
-                            ThreadedDebugger.OperationalModes.CompileLocal, CreateRemoteDebugger);
+                            ThreadedDebugger.OperationalModes.RemoteProxy, CreateRemoteDebugger);
                         break;
                 }
             }
@@ -447,7 +447,7 @@ namespace Quasar.Redshift.QuasarLink
 
             debugger.AddCompilerStateChangedCallback(OnCompilationStateChangedProxy);
 
-            OnResetVariablesProxy(this, new DebuggerEventArgs(debugger, null, LineNumberRange.Invalid));
+            OnResetVariablesProxy(this, new DebuggerEventArgs(debugger, null, LineNumberRange.Empty));
 
             RaiseStateChanged();
 
@@ -637,7 +637,7 @@ namespace Quasar.Redshift.QuasarLink
         {
             // main thread compilation signalling overrides background compilation signalling
             // important for showing synthesized module dependencies
-            if (mode != CompilationMode.Background ||
+            if (mode != CompilationMode.BackgroundCompilation ||
                 BackgroundCompilationAffectsDebuggerState())
             {
                 debugArgs = args;
@@ -883,7 +883,7 @@ namespace Quasar.Redshift.QuasarLink
                 // For local compilation, or background compilation, the program structure is
                 // rebuilt on a pool thread; otherwise the previously stored structure is passed on
                 // unchanged.
-                if (!debugger.CompilerSettings.IsRemoteCompilation || mode == CompilationMode.Background)
+                if (!debugger.CompilerSettings.IsRemoteCompilation || mode == CompilationMode.BackgroundCompilation)
                 {
                     // retrieving program structure in a separate thread greatly reduced spent time: i.e., from 3.6 seconds to 0.1 seconds. Not sure why
                     // .. maybe it's killed on the main thread by some win32 call, think of .Net Framework 4.0 + TPL
@@ -923,7 +923,7 @@ namespace Quasar.Redshift.QuasarLink
 
             // Mirrors the condition in OnCompilationStartProxy, so a state saved there is always
             // restored here and background builds in non-Legacy sessions leave the state alone.
-            if (mode != CompilationMode.Background ||
+            if (mode != CompilationMode.BackgroundCompilation ||
                 BackgroundCompilationAffectsDebuggerState())                
                 State = compilationFinishedState;
         }
@@ -1157,8 +1157,8 @@ namespace Quasar.Redshift.QuasarLink
             var varName = DecorateFilename(Path.GetFileNameWithoutExtension(fileName));
             // A multi-value result holding exactly one reference is unwrapped, so loading a single
             // variable gives a variable named after the file, without a suffix.
-            if (val.type == QValue.Types.ObjectStorage) if (((QMultiVarRef)val.value).refs.Length == 1) val = ((QMultiVarRef)val.value).refs[0];
-            if (val.type == QValue.Types.ObjectStorage)
+            if (val.type == QValue.Types.QVT_MULTIVAR_REF) if (((QMultiVarRef)val.value).refs.Length == 1) val = ((QMultiVarRef)val.value).refs[0];
+            if (val.type == QValue.Types.QVT_MULTIVAR_REF)
             {
                 var val_mref = (QMultiVarRef)val.value;
                 for (int i = 0; i < val_mref.refs.Length; i++)
@@ -1168,7 +1168,7 @@ namespace Quasar.Redshift.QuasarLink
                     SetValue(localContext, string.Format("{0}{1}", varName, i + 1), val_mref.refs[i]);
                 }
             }
-            else if (val.type == QValue.Types.Object && ((QObject)val.value).Contains("$packed"))
+            else if (val.type == QValue.Types.QVT_UNTYPEDOBJECT && ((QObject)val.value).Contains("$packed"))
             {
                 var val_object = (QObject)val.value;
                 foreach (var key in val_object)
@@ -1276,14 +1276,14 @@ namespace Quasar.Redshift.QuasarLink
 
         public Quasar.Compiler.Compiler.CustomFileLoaderResult CustomFileLoader(ICompiledProgram referringProgram, ref string moduleFileName, string moduleName, out TextReader reader)
         {
-            Quasar.Compiler.Compiler.CustomFileLoaderResult loaderResult = Quasar.Compiler.Compiler.CustomFileLoaderResult.ContinueChain;
+            Quasar.Compiler.Compiler.CustomFileLoaderResult loaderResult = Quasar.Compiler.Compiler.CustomFileLoaderResult.Success;
 
             // Remote and Local sessions resolve the module path themselves and stop the loader
             // chain; an open editor buffer is always preferred over the file on disk.
             if (sessionType == SessionTypes.Remote || sessionType == SessionTypes.Local)
             {
                 moduleFileName = RuntimeSystem.ResolveModule(referringProgram, moduleFileName, true);
-                loaderResult = Quasar.Compiler.Compiler.CustomFileLoaderResult.BreakChain;
+                loaderResult = Quasar.Compiler.Compiler.CustomFileLoaderResult.ModuleFileNameResolved;
             }
 
             var openDoc = RedshiftCore.Workspace.FindDocument(moduleFileName);

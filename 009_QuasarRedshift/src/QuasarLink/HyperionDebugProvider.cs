@@ -45,7 +45,7 @@ namespace Quasar.Redshift.QuasarLink
           displayedUnits.Add(unit);
           displayedNames.Add("CPU");
         }
-        else if (unitType == UnitTypes.Device)
+        else if (unitType == UnitTypes.GPU)
         {
           columns.Add( new ValueDebugColumn {
             id = columns.Count,
@@ -73,10 +73,10 @@ namespace Quasar.Redshift.QuasarLink
     private static UnitTypes GetUnitType(IComputationUnit unit)
     {
       PropertyVal<UnitTypes> type = new PropertyVal<UnitTypes>();
-      if (unit.QueryProperty(UnitProperties.Type, type))
+      if (unit.QueryProperty(UnitProperties.UnitType, type))
         return type.val;
       // Units that cannot report a type get no column.
-      return UnitTypes.NOT_IMPLEMENTED;
+      return UnitTypes.Unknown;
     }
 
     public ValueDebugColumn[] GetValueDebugColumns()
@@ -107,7 +107,7 @@ namespace Quasar.Redshift.QuasarLink
       {
         // Lists the display names of every unit whose default pool holds a dirty copy, joined with
         // commas, for example "CPU, GPU 1".
-        var dirties = displayedUnits.Select(displayedUnit => new { displayedUnit, memPool = engine.GetDeviceMemoryPool(displayedUnit.Device, MemoryPool.Default) })
+        var dirties = displayedUnits.Select(displayedUnit => new { displayedUnit, memPool = engine.GetDeviceMemoryPool(displayedUnit.Device, MemoryPool.Device) })
           .Where(a => memResource.IsDirty(a.memPool.id_first))
           .Select(a => displayedNames[displayedUnits.IndexOf(a.displayedUnit)]);
         markupText = String.Join(", ", dirties);
@@ -116,7 +116,7 @@ namespace Quasar.Redshift.QuasarLink
       {
         var unit = displayedUnits[column.id];
         MemoryResourceMgr.DeviceMemoryPool devMemPool;
-        if (engine.TryGetDeviceMemoryPool(unit.Device, MemoryPool.Default, out devMemPool))
+        if (engine.TryGetDeviceMemoryPool(unit.Device, MemoryPool.Device, out devMemPool))
         {
           // No allocation on this device shows an empty cell instead of a size.
           if (!memResource.IsAllocated(devMemPool.id_first))
@@ -143,15 +143,15 @@ namespace Quasar.Redshift.QuasarLink
       long bytes = 0;
       switch (value.type)
       {
-        case QValue.Types.Matrix:
-        case QValue.Types.Function:
+        case QValue.Types.QVT_MATRIX:
+        case QValue.Types.QVT_FUNCTION:
           var matrix = value.value as Matrix;
           // Per-element size times element count, for example 4 bytes times 1000 elements gives
           // 4000.
           bytes = memResource.GetEntitySize(devMemPool.id_first) * matrix.numel;
           break;
 
-        case QValue.Types.Complex:
+        case QValue.Types.QVT_COMPLEXSCALAR:
           var cmatrix = value.value as ComplexMatrix;
           bytes = memResource.GetEntitySize(devMemPool.id_first) * cmatrix.numel;
           break;
@@ -178,7 +178,7 @@ namespace Quasar.Redshift.QuasarLink
 
     private string FormatBytes(long bytes)
     {
-      return GUI.Misc.FormatBytes(bytes);
+      return Quasar.Runtime.GUI.Misc.FormatBytes(bytes);
     }
   }
 }

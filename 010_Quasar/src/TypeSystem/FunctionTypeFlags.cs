@@ -3,13 +3,21 @@ using System;
 namespace Quasar.TypeSystem
 {
     /// <summary>
-    /// Only bit 0 is defined; None means fixed arity.
+    /// None means fixed arity, an ordinary function.
     /// </summary>
     [Flags]
     public enum FunctionTypeFlags
     {
         None = 0,
         VariadicArguments = 1 << 0,
+        /// <summary>
+        /// The function is a member of a class in a loaded (hyper) assembly; its arity is not checked.
+        /// </summary>
+        HyperAssemblyReference = 1 << 1,
+        /// <summary>
+        /// The function is a static member function of a class.
+        /// </summary>
+        MemberFunctionStatic = 1 << 2,
     }
 
     [Flags]

@@ -26,5 +26,13 @@ namespace Quasar.TypeSystem
         /// Otherwise, the match would fail even if 2 is allowed value for the parameterless GenericType instantiation.
         /// </summary>
         AllowIntegerTypeParamValues = (1 << 1), 
+        /// <summary>
+        /// Type names are compared without regard to case.
+        /// </summary>
+        IgnoreCase = (1 << 2),
+        /// <summary>
+        /// Names bound to constant values in the local mapping are resolved as well.
+        /// </summary>
+        ParseVariables = (1 << 3),
     }
 }

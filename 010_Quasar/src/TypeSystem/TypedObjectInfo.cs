@@ -26,6 +26,14 @@ namespace Quasar.TypeSystem
             DefaultConstructor = 16,
             Immutable = 32,
             Pinned = 64,
+            /// <summary>
+            /// A dynamic class: its members are resolved at run time, not analysed statically.
+            /// </summary>
+            Dynamic = 128,
+            /// <summary>
+            /// Every field can be handled by .NET operations (no class embedded by value lacks them).
+            /// </summary>
+            CanGenerateNetOperations = 256,
         }
 
         public const string DATA_NAME = "data";

@@ -305,8 +305,8 @@ namespace Quasar.Compiler.Backends.CIL
 
         private void SkeletonWriteTempDecl(IndentedWriter writer, Context localContext, Predicate<CodeGenerator.VariableInfo> tempVarDecl)
         {
-            // Only backend VariableInfo or LambdaFunctionInfo entries pass. Any other kind would
-            // fail the cast inside ToVariable.
+            // Only backend VariableInfo entries pass. Any other kind would fail the cast inside
+            // ToVariable.
             var localTempVariables = from c in (IEnumerable<CodeGenerator.VariableInfo>)localContext.Values where tempVarDecl(c) 
                                      where c is CILBackend.VariableInfo
                                      let variable = this.ToVariable( (CILBackend.VariableInfo)c )

@@ -501,13 +501,11 @@ namespace Quasar.Compiler.Backends.CIL
                 case KeywordTypes.KW_CONTINUE:
                     EmitStatement(cb, "continue;");
                     break;
-                case KeywordTypes.KW_SYNCTHREADS:
-                case KeywordTypes.KW_MEMFENCE:
-                    // Host code runs in one thread: there is nothing to wait for.
+                default:
+                    // The other keywords (synchronization, memory fences ...) need no code in the
+                    // host program, which runs in one thread: only their name is kept.
                     EmitComment(cb, keywordType.ToString());
                     break;
-                default:
-                    throw new NotSupportedException(string.Format("Keyword {0} is not supported by the CIL backend!", keywordType));
             }
         }
 

@@ -19,7 +19,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
             // Checked access can raise run-time errors, so the generated kernel must enable
             // exception handling before any checked setter is used.
-            if (modifier == FA.checked)
+            if (modifier == FA.@checked)
                 useExceptionHandling = true;
 
             String dType;
@@ -385,7 +385,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 case 2:
                 case 1:
                 case 0:
-                    return mod == FA.none || mod == FA.unchecked || mod == FA.checked || mod == FA.safe;
+                    return mod == FA.none || mod == FA.@unchecked || mod == FA.@checked || mod == FA.safe;
                 default:
                     return false;
             }

@@ -81,7 +81,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// If addPointer is true, the null value is of pointer-to-typeRef type rather than typeRef
         /// itself.
         /// </summary>
-        void constNullPtr(LLVMTypeRef typeRef, bool addPointer);
+        void constNullPtr(LLVMTypeRef typeRef, bool addPointer = false);
 
         /// <summary>
         /// Construct a new unpacked struct which contains all undef.

@@ -1,4 +1,4 @@
-using LLVM.Generated.Core;
+using static LLVM.Generated.Core;
 using System;
 using Quasar.Compiler;
 using Quasar.Compiler.Backends.CUDA;
@@ -67,11 +67,11 @@ namespace Quasar.Compiler.Backends.LLVM
                 ifAction();
                 gen.branch(elseLabel);
 
-                gen.beginBlock(thenLabel, addPhiBranch: false, addTrailingBranch: true);
+                gen.beginBlock(thenLabel, addNop: false, addBranch: true);
                 elseAction();
                 gen.branch(elseLabel);
 
-                gen.beginBlock(elseLabel, addPhiBranch: false, addTrailingBranch: true);
+                gen.beginBlock(elseLabel, addNop: false, addBranch: true);
                 gen.phi(name, new[] { thenLabel + "_alt", thenLabel });
             }
         }

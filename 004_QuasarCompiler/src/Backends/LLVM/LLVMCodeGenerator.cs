@@ -1230,7 +1230,7 @@ namespace Quasar.Compiler.Backends.LLVM
             load();
         }
 
-        public void constNullPtr(TypeRef typeRef, bool addPointer)
+        public void constNullPtr(TypeRef typeRef, bool addPointer = false)
         {
             if (addPointer)
                 typeRef = pointerType(null, typeRef);
@@ -3027,7 +3027,7 @@ namespace Quasar.Compiler.Backends.LLVM
             if (target != LLVMTarget.NVidia_OpenCL)
             {
                 var raw_type = LLVMcc.arrayType(byte_TYPE, 0);
-                PTX.sharedMem = LLVMcc.addGlobalInAddressSpace(module, raw_type, "shared_mem", (uint)CUDA_AddressSpace.AS_SHARED);
+                PTX.sharedMem = LLVMcc.addGlobalInAddressSpace(module, raw_type, "shared_mem", (uint)AddressSpace.CUDA_Shared);
                 PTX.sharedMemDwords = LLVMcc.addGlobal(module, int_TYPE, "shared_mem_dwords");
             }
 

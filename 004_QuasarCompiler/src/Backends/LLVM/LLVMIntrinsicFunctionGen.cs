@@ -1361,6 +1361,65 @@ namespace Quasar.Compiler.Backends.LLVM
         }
 
         /// <summary>
+        /// Calculates the complex inverse hyperbolic sine of the last number on the stack:
+        /// log(z + sqrt(z*z + 1)).
+        /// </summary>
+        public virtual void casinh()
+        {
+            var z = gen.Pop();
+            gen.push(z);
+            gen.push(z);
+            gen.push(z);
+            gen.mulComplex();
+            complex(1, 0);
+            gen.addComplex();
+            csqrt();
+            gen.addComplex();
+            clog();
+        }
+
+        /// <summary>
+        /// Calculates the complex inverse hyperbolic cosine of the last number on the stack:
+        /// log(z + sqrt(z + 1) * sqrt(z - 1)).
+        /// </summary>
+        public virtual void cacosh()
+        {
+            var z = gen.Pop();
+            gen.push(z);
+            gen.push(z);
+            complex(1, 0);
+            gen.addComplex();
+            csqrt();
+            gen.push(z);
+            complex(1, 0);
+            gen.opComplex(OperatorTypes.OP_SUB);
+            csqrt();
+            gen.mulComplex();
+            gen.addComplex();
+            clog();
+        }
+
+        /// <summary>
+        /// Calculates the complex inverse hyperbolic tangent of the last number on the stack:
+        /// 0.5 * (log(1 + z) - log(1 - z)).
+        /// </summary>
+        public virtual void catanh()
+        {
+            var z = gen.Pop();
+            complex(1, 0);
+            gen.push(z);
+            gen.addComplex();
+            clog();
+            complex(1, 0);
+            gen.push(z);
+            gen.opComplex(OperatorTypes.OP_SUB);
+            clog();
+            gen.opComplex(OperatorTypes.OP_SUB);
+            gen.constScalar(0.5);
+            gen.opComplexReal(OperatorTypes.OP_MULTIPLY);
+        }
+
+        /// <summary>
         /// Calculates the inverse hyperbolic cosine of the last number on the stack.
         /// </summary>
         public virtual void acosh()

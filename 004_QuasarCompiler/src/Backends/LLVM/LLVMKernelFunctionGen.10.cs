@@ -192,7 +192,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 case 1:
                     var rvt = TypeConverter(fi.outArgTypes[0]);
                     if (SupportsSingleReturnValue(fi))
-                        llvmRetVal = new[] { MakeRef(rvt, retVal, owned: false) };
+                        llvmRetVal = new[] { MakeRef(rvt, retVal) };
                     else
                     {
                         // This branch handles a single output that cannot be returned directly;
@@ -200,7 +200,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         for (int i = 0; i < fi.outArgTypes.Length; ++i)
                         {
                             gen.push(multiRetTypes[i]);
-                            llvmRetVal[i] = MakeRef(TypeConverter(fi.outArgTypes[i]), gen.Pop(), owned: true);
+                            llvmRetVal[i] = MakeRef(TypeConverter(fi.outArgTypes[i]), gen.Pop());
                         }
                     }
                     break;
@@ -208,7 +208,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     for (int i = 0; i < fi.outArgTypes.Length; ++i)
                     {
                         gen.push(multiRetTypes[i]);
-                        llvmRetVal[i] = MakeRef(TypeConverter(fi.outArgTypes[i]), gen.Pop(), owned: true);
+                        llvmRetVal[i] = MakeRef(TypeConverter(fi.outArgTypes[i]), gen.Pop());
                     }
                 break;
             }
@@ -669,7 +669,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             else if (IsStruct(arg.llvm.typeRef))
                             {
                                 // make non-vectorized structs kernel pure types, only vectorX types need trampolines
-                                if (!arg.llvm.typeRef.is_vecX() || (arg.llvm.typeRef.modifiers & KTypeModifiers.Checked) > 0)
+                                if (!arg.llvm.typeRef.is_vecX() || (arg.llvm.typeRef.modifiers & AccessModifiers.@checked) > 0)
                                     arg.llvm.flags |= LLVMArgumentFlags.ExpandedStruct;
                             }
                         }
@@ -798,7 +798,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 if (_i_ == 1)
                 {
                     if (SupportsHighlevelControlFlow())
-                        gen.endControlStructureBlock(ControlStructures.If);
+                        gen.endControlStructureBlock(ControlStructures.If, null);
                     else
                     {
                         gen.branch(blockName);

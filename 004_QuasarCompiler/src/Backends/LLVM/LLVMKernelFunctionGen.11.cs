@@ -6,8 +6,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using CT = Quasar.TypeSystem.ClassTypes;
-using IT = Quasar.TypeSystem.IntrinsicTypes;
 
 namespace Quasar.Compiler.Backends.LLVM
 {

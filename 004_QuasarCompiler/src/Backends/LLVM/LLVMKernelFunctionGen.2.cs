@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using LLVM.Generated.Core;
+using static LLVM.Generated.Core;
 
 namespace Quasar.Compiler.Backends.LLVM {
     public partial class LLVMKernelFunctionGen : IKernelFunctionGenerator, System.IDisposable {

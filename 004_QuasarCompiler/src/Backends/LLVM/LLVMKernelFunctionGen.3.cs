@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
-using LLVM.Generated.Core;
-using LLVM.Generated.Analysis;
+using static LLVM.Generated.Core;
 
 using Quasar.Utils;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.TypeSystem;
-using Quasar.Utils.ExtensionMethods;
 
 namespace Quasar.Compiler.Backends.LLVM
 {

@@ -2,7 +2,7 @@ using Quasar.Compiler;
 using Quasar.TypeSystem;
 using System;
 using System.Linq;
-using LLVM.Generated.Core;
+using static LLVM.Generated.Core;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 

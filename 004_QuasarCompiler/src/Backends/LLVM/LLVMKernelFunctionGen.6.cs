@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LLVM.Generated.Core;
+using static LLVM.Generated.Core;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.TypeSystem;
-using LineNumberTable = Quasar.Computations.LineNumberTable;
 
 
 namespace Quasar.Compiler.Backends.LLVM
@@ -31,18 +30,18 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.endFunction();
                         
             if (useSharedMem == true)
-                fd.flags |= FunctionFlags.UsesSharedMemory;
+                fd.flags |= Quasar.Computations.FunctionFlags.UseSharedMemory;
 
             if (useSynchronization == true)
-                fd.flags |= FunctionFlags.UseSynchronization;
+                fd.flags |= Quasar.Computations.FunctionFlags.UseSynchronization;
 
             if (useDynamicMem)
-                fd.flags |= FunctionFlags.Uses_Dynamic_Memory;
+                fd.flags |= Quasar.Computations.FunctionFlags.UseDynamicMemory;
 
             if (this.kernelDims == 1)
-                fd.flags |= FunctionFlags.Prefer1DThreadIndexing;
+                fd.flags |= Quasar.Computations.FunctionFlags.Univariate;
             else if (this.kernelDims == 2)
-                fd.flags |= FunctionFlags.Prefer2DThreadIndexing;
+                fd.flags |= Quasar.Computations.FunctionFlags.Bivariate;
 
 
             // Long bodies and dynamic memory raise the complexity hint; the hint is applied before
@@ -65,13 +64,13 @@ namespace Quasar.Compiler.Backends.LLVM
             }
 
             if (checkErrors)
-                fd.flags |= FunctionFlags.IsChecked;
+                fd.flags |= Quasar.Computations.FunctionFlags.CheckError;
             else
             {
                 //if any input argument is pointer, dynamic array, dictionary or queue, exception handling shold be used              
                 if (inArgs.Any(a => (a.type.modifiers & AccessModifiers.dynamic) > 0 || (a.type.GetTypeInfo().GetElementType().access_modifier & AccessModifiers.dynamic) != 0)
                      || this.closureTypeInfo.fields.Any(f => (f.Value.type.access_modifier & AccessModifiers.dynamic) > 0 || (f.Value.type.GetElementType().access_modifier & AccessModifiers.dynamic) != 0))
-                    fd.flags |= FunctionFlags.IsChecked;
+                    fd.flags |= Quasar.Computations.FunctionFlags.CheckError;
             }
 
             
@@ -90,7 +89,7 @@ namespace Quasar.Compiler.Backends.LLVM
             return function_descriptor;                        
         }
 
-        public void DeclareFunction(string context_name, string function_name, FunctionTypeInfo functionSignature, FunctionFlags functionFlags, TypedObjectInfo closureVars)
+        public void DeclareFunction(string context_name, string function_name, FunctionTypeInfo functionSignature, Quasar.Computations.FunctionFlags functionFlags, TypedObjectInfo closureVars)
         {
 
             if (gen==null)
@@ -647,17 +646,17 @@ namespace Quasar.Compiler.Backends.LLVM
                 KRef resultType = matrix.get_elem_type();
 
                 gen.GeneratePhiExpression(x_phi_ref,
-                    keep_True_action: () =>
+                    ifAction: () =>
                     {
                         gen.readVecAligned();
                     },
-                    alt_False_action: () =>
+                    elseAction: () =>
                     {
                         // When the index is out of range, the element read is replaced by the zero
                         // value of the element type, so the phi always yields a well-formed value
                         // of the same type.
                         EmitDefaultValue(resultType);
-                    }, ptr_name:el_name, alloc_phi_type: ConvertType(resultType), high_level: SupportsHighlevelControlFlow());
+                    }, name: el_name, resultType: ConvertType(resultType), supportsHighLevelControlFlow: SupportsHighlevelControlFlow());
                 bool byref_type = false;
                 // Non-scalar elements such as small vectors or complex values are spilled to a
                 // stack slot, and the reference is marked as by-reference so later users load

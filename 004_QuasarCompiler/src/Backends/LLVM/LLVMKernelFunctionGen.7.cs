@@ -75,7 +75,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         xmatrixRef.pushTo(gen);
                         gen.constInt(Convert.ToInt32(absIndVal[i]));
                         if (matrix.is_complex())
-                            gen.readCVecX(isRef: false);
+                            gen.readCVecX(pack: true);
                         else
                             gen.readVecX();
                     }                    
@@ -95,10 +95,10 @@ namespace Quasar.Compiler.Backends.LLVM
                         // can still carry float components here, so each extracted component is
                         // truncated to a signed integer before it is used as an offset.
                         if (absIndref.data.type == KBuiltinTypes.VECTORX)
-                            gen.f2i(gen.int_TYPE, isSigned: true);
+                            gen.f2i(gen.int_TYPE, signed: true);
                         // and then add it
                         if (matrix.is_complex())
-                            gen.readCVecX(isRef: false);
+                            gen.readCVecX(pack: true);
                         else
                             gen.readVecX();
                     }
@@ -200,7 +200,7 @@ namespace Quasar.Compiler.Backends.LLVM
                                 gen.readVecX(i);
                                 gen.addInt();
                                 if (is_complex)
-                                    gen.readCVecX(isRef: false);
+                                    gen.readCVecX(pack: true);
                                 else
                                     gen.readVec();
                             }
@@ -237,7 +237,7 @@ namespace Quasar.Compiler.Backends.LLVM
                                 gen.push(offsetVal);
                                 gen.addInt();
                                 if (is_complex)
-                                    gen.readCVecX(isRef: false);
+                                    gen.readCVecX(pack: true);
                                 else
                                     gen.readVec();     
                             }
@@ -773,7 +773,7 @@ namespace Quasar.Compiler.Backends.LLVM
                                 mxIn.pushRefTo(gen);
                                 xvalueRef.pushTo(gen);
                                 if (!isConstValue)
-                                    gen.readCVecX(i, isRef: true);
+                                    gen.readCVecX(i, pack: false);
                                 gen.writeCVecXIndirect(Convert.ToInt32(absIndVal[i]));
                                 // The complex write leaves a value that is unpacked here,
                                 // presumably to keep the stack balanced for the next iteration.
@@ -790,7 +790,7 @@ namespace Quasar.Compiler.Backends.LLVM
                                 gen.readVecX(i);
                                 xvalueRef.pushTo(gen);
                                 if (!isConstValue)
-                                    gen.readCVecX(i, isRef: true);
+                                    gen.readCVecX(i, pack: false);
                                 gen.writeCVecXIndirect();
                                 gen.unpackComplex();
                             }
@@ -990,7 +990,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 {
                     var integer_rt = indexRefs[i].data.as_integer();
                     indexRefs[i].pushTo(gen);
-                    gen.f2i(ConvertType(integer_rt), isSigned: true);
+                    gen.f2i(ConvertType(integer_rt), signed: true);
                     indexRefs[i] = new Ref(integer_rt, gen.Pop());
                 }
             }

@@ -55,21 +55,21 @@ namespace Quasar.Compiler.Backends.LLVM
                     // { idx >= 0 }
                     idx.pushTo(gen);
                     gen.constInt(0);
-                    gen.opLogical(LLVM.OperatorTypes.GreaterOrEqual);
+                    gen.opLogical(OperatorTypes.OP_GREATEROREQ);
                     gen.name(String.Format("lower{0}", i));
 
                     // { idx < numel }
                     idx.pushTo(gen);
                     EmitMatrixSizeN(matrix, i);
-                    gen.opLogical(LLVM.OperatorTypes.Less);
+                    gen.opLogical(OperatorTypes.OP_LESS);
                     gen.name(String.Format("upper{0}", i));
 
                     // { idx >= 0 && idx < numel }
-                    gen.opLogical(LLVM.OperatorTypes.And);
+                    gen.opLogical(OperatorTypes.OP_LOG_AND);
                     gen.name(String.Format("bnds{0}", i));
 
                     if(!success)
-                        gen.opLogical(LLVM.OperatorTypes.And);
+                        gen.opLogical(OperatorTypes.OP_LOG_AND);
 
                     success = false;
                 }
@@ -124,7 +124,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         indexRefs[i].pushTo(gen);
                         EmitMatrixSizeN(matrix, i);
                         gen.constInt(1); 
-                        gen.opInt(LLVM.OperatorTypes.Sub);
+                        gen.opInt(OperatorTypes.OP_SUB);
                         gen.func.clamp();
 
                         indexRefs[i] = GetRef(MakeRef(indexRefs[i].data, gen.Pop()));
@@ -211,7 +211,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 for (int i = 1; i < arg.data.num_dims; i++)
                 {
                     EmitMatrixSizeN(arg, i);
-                    gen.opInt(LLVM.OperatorTypes.Mul);
+                    gen.opInt(OperatorTypes.OP_MULTIPLY);
                 }
             }
         }
@@ -483,7 +483,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
                 else throw new NotSupportedException("The specified struct field inplace operation is not supported");
             }
-            else if (OperatorUtils.IsAtomicOperator(op))
+            else if (Utils_II.IsAtomicOperator(op))
             {
                 switch (fieldtype.type)
                 {
@@ -639,7 +639,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         static void DecodePrecisionAllowNonInt(KRef a, out int bits, out bool signed)
         {
-            if (a.type != Quasar.TypeSystem.KTypeId.Integer)
+            if (a.type != KTypeId.iscalar)
             {
                 bits = 32; signed = true;
                 return;

@@ -5,7 +5,7 @@ using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Compiler;
 using Quasar.TypeSystem;
-using LLVM.Generated.Core;
+using static LLVM.Generated.Core;
 using LLVM.Generated;
 using Quasar.Runtime;
 
@@ -673,7 +673,7 @@ namespace Quasar.Compiler.Backends.LLVM
 				case FunctionTypes.KernelFunction:
 					// Kernels return nothing when there are no values, when the values can't be
 					// passed back as one return value, or when the function is inlined.
-					if (retVals.Length == 0 || (!SupportsSingleReturnValue (retVals.Select(arg => new ArgumentDecl (new LLVMArgumentDecl (), arg)).ToList()) || (function_descriptor.flags & FunctionFlags.Inline) > 0)) {
+					if (retVals.Length == 0 || (!SupportsSingleReturnValue (retVals.Select(arg => new ArgumentDecl (new LLVMArgumentDecl (), arg)).ToList()) || (function_descriptor.flags & Quasar.Computations.FunctionFlags.AutoInline) > 0)) {
 						gen.ret ();
 						break;
 					}
@@ -796,7 +796,7 @@ namespace Quasar.Compiler.Backends.LLVM
 			gen.alloc (ConvertType (typeRef));
 
 			// The allocated instance is created with caching turned on in MakeRef.
-			return MakeRef(typeRef, gen.Pop(), cache_values: true);
+			return MakeRef(typeRef, gen.Pop(), isVariable: true);
 		}
         private FunctionTypeInfo BuildKernelFunctionTypeInfo(FunctionTypeInfo ftiIn, int nestedKernelDims)
         {

@@ -6,7 +6,7 @@ namespace Quasar.Compiler.Backends.LLVM
     using Quasar.Computations;
     using static Quasar.Computations.CoreUtils;
     using Quasar.TypeSystem;
-    using global::LLVM.Generated.Core;
+    using static global::LLVM.Generated.Core;
     
     public partial class LLVMKernelFunctionGen : IKernelFunctionGenerator, IDisposable
     {

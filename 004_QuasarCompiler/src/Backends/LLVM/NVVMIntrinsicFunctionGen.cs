@@ -506,23 +506,23 @@ namespace Quasar.Compiler.Backends.LLVM
             // Flattens the 3D thread index within the block into one int: ((tx * bdy) + ty) * bdz
             // + tz. For example, threadIdx (1,2,3) with blockDim (4,5,6) gives (1*5+2)*6+3 = 45.
             gen.beginFunction("__threadidx", gen.int_TYPE, AddressSpace.Default, inline);
-            gen.call(gen.PTX.threadIdx[0]);
+            gen.call(gen.PTX.threadIdx[0], 0);
             // The loop starts at 1 because dimension 0 was already pushed as the seed value.
             for (int i = 1; i < 3; i++)
             {
-                gen.call(gen.PTX.blockDim[i]); gen.mulInt();
-                gen.call(gen.PTX.threadIdx[i]); gen.addInt();
+                gen.call(gen.PTX.blockDim[i], 0); gen.mulInt();
+                gen.call(gen.PTX.threadIdx[i], 0); gen.addInt();
             }
             gen.retArg();
             gen.endFunction();
             // Flattens the block index the same way using the block counts per dimension. For
             // example, blockIdx (1,0,2) with counts (3,4,5) gives (1*4+0)*5+2 = 22.
             gen.beginFunction("__blockidx", gen.int_TYPE, AddressSpace.Default, inline);
-            gen.call(gen.PTX.blockIdx[0]);
+            gen.call(gen.PTX.blockIdx[0], 0);
             for (int i = 1; i < 3; i++)
             {
-                gen.call(gen.PTX.blockCnt[i]); gen.mulInt();
-                gen.call(gen.PTX.blockIdx[i]); gen.addInt();
+                gen.call(gen.PTX.blockCnt[i], 0); gen.mulInt();
+                gen.call(gen.PTX.blockIdx[i], 0); gen.addInt();
             }
             gen.retArg();
             gen.endFunction();
@@ -530,10 +530,10 @@ namespace Quasar.Compiler.Backends.LLVM
             // Threads per block is the product of the three block dimensions. For example,
             // blockDim (4,5,6) gives 120.
             gen.beginFunction("__threadcnt", gen.int_TYPE, AddressSpace.Default, inline);
-            gen.call(gen.PTX.blockDim[0]);
+            gen.call(gen.PTX.blockDim[0], 0);
             for (int i = 1; i < 3; i++)
             {
-                gen.call(gen.PTX.blockDim[i]); gen.mulInt();
+                gen.call(gen.PTX.blockDim[i], 0); gen.mulInt();
             }
             gen.retArg();
             gen.endFunction();

@@ -13,13 +13,8 @@ using Quasar.Compiler.Backends;
 
 using OpenCL.Net;
 
-using LLVM.Generated.Core;
-using LLVM.Generated.BitReader;
-using LLVM.Generated.BitWriter;
-using LLVM.Generated.Analysis;
-using LLVM.Generated.Support;
-using LLVM.Generated.TransformationScalar;
-using LLVM.Generated.TransformationInterprocedural;
+using static LLVM.Generated.Core;
+using static LLVM.Generated.BitWriter;
 
 
 using Quasar.Compiler;
@@ -1310,7 +1305,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // array element becomes its own argument. A local of the struct type is then
                 // rebuilt from those arguments with a designated initializer, so code using the
                 // argument sees a normal struct.
-                if((arg.flags & FunctionFlags.NativeStructAsValue) > 0)
+                if((arg.flags & LLVMArgumentFlags.ByvalStruct) > 0)
                 {
                     // We store the struct parameters as a set of individual variables, which we collect
                     // into an instance of struct and then rename it so that

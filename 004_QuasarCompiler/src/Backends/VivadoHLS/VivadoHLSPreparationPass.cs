@@ -174,7 +174,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
                        && it.children[0].symbol.type == SymbolTypes.ArrayIndexer && (string)it.children[0].symbol.value == string.Empty
                   ? it.children[0].children : it.children;
             it.CopyFrom(ExpressionTreeNodeUtils.MakeFunctionExpr("hls_linebuf_getval", it.TypeInfo,
-              args.Prepend(ExpressionTreeNodeUtils.MakeVariableRef(buf))));
+              args.Prepend(ExpressionTreeNodeUtils.MakeVariableRef(buf)).ToArray()));
           }
         }
       }
@@ -253,7 +253,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
                 ? CodeBlock.MakeIf(cond, new CodeBlock(action, it.LineNumber),
                         new CodeBlock(alt, it.LineNumber))
                 : CodeBlock.MakeIf(cond, new CodeBlock(action,
-                                                                   it.LineNumber));
+                                                                   it.LineNumber), null);
           mainBlock.InsertBlock(it, newif);
           it.Erase();
         }
@@ -279,7 +279,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
       }
       b.vectorCtor(dims);
       var x = (ExpressionTreeNode)b;
-      CodeBlock.OptimizeConstantVectorIndices(x);
+      CodeBlock.OptimizeConstantVectorIndices(x, null);
       CodeBlock.PrecalculateConstants(x);
       return x;
     }
@@ -345,7 +345,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
     /// </summary>
     KernelArgCodeAttribute[] ReadTransformParameters(KernelTransformData ktd) {
       List<KernelArgCodeAttribute> args = new List<KernelArgCodeAttribute>();
-      KernelArgCodeAttribute.WarningCallbackDelegate warningCallback = (msg, e) => ktd.compiler.ShowWarning(ktd.lineNumber, warningType: WarningTypes.Generic, text: msg, textArgs: e);
+      KernelArgCodeAttribute.WarningCallbackDelegate warningCallback = (msg, e) => ktd.compiler.ShowWarning(ktd.lineNumber, true, WarningTypes.Generic, msg, e);
       try {
         ktd.codeBlock.PushRange(ktd.kernelBody);
         ktd.codeBlock.FilterCodeAttributes(attr => {

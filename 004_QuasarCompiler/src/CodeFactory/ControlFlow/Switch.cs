@@ -91,7 +91,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
         {
             // A default case is recognised only when it is last, by the keyword symbol "_" that
             // AddDefaultCase creates.
-            get { return SwitchInst.cases.Count > 0 && LastCase.Value.type == SymbolTypes.Keyword && (string) LastCase.Value.value == "_"; }
+            get { return SwitchInst.cases.Count > 0 && LastCase.Value.type == SymbolTypes.Variable && (string) LastCase.Value.value == "_"; }
         }
         #endregion
 
@@ -123,7 +123,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
         {
             // Adds no exit jump, unlike AddCase, since the default body is last and falls through
             // to End.
-            SwitchInst.cases.Add(new InstructionNodes.Switch.Case(new Symbol(SymbolTypes.Keyword, "_"), null));
+            SwitchInst.cases.Add(new InstructionNodes.Switch.Case(new Symbol(SymbolTypes.Variable, "_"), null));
 
             children.Add(new ControlStructureContainer { parent = this });
         }

@@ -57,7 +57,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // the assigned value is scalar, the scalar is first broadcast to an
                             // n-element vector so the plain variable keeps receiving one value per
                             // element.
-                            if (e.parent != null && e == e.parent.children[0] && e.parent.symbol.IsOperator(OperatorTypes.OutputValue) && e.parent.children[1].TypeInfo.IsScalar())
+                            if (e.parent != null && e == e.parent.children[0] && e.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && e.parent.children[1].TypeInfo.IsScalar())
                             {
                                 //Replace scalar type with vector type equal to our variable's type (n x scalar)
                                 var constantNode = e.parent.children[1];

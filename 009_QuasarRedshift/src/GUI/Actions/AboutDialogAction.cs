@@ -27,7 +27,7 @@ namespace Quasar.Redshift.GUI.Actions
 
 		void Activated(object sender, EventArgs e)
 		{
-			AboutDialog ad=new AboutDialog();
+			Dialogs.AboutDialog ad=new Dialogs.AboutDialog();
 			
 			try
 			{

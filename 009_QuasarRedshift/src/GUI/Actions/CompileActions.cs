@@ -102,7 +102,7 @@ namespace Quasar.Redshift.GUI.Actions
 			MenuItem buildtypes = (MenuItem)BuildTargetType.CreateMenuItem();
 			MenuItem buildtargets = (MenuItem)BuildTargetPlatforms.CreateMenuItem();
 
-			menu.Append(Compile.CreateAcceleratedMenuItem(Gdk.Key.F7));
+			menu.Append(Compile.CreateAcceleratedMenuItem(Gdk.Key.F7, Gdk.ModifierType.None));
 			menu.Append(Recompile.CreateMenuItem());
 			menu.AppendSeparator();
 			menu.Append(CompileExe.CreateMenuItem());
@@ -275,7 +275,7 @@ namespace Quasar.Redshift.GUI.Actions
 					RedshiftCore.CommandWindow.MoveCaretToEnd();
 					// Build errors are not printed to the console here; a failure thrown as
 					// ApplicationException is shown in a message box.
-					RedshiftCore.CommandWindow.SendCmd(cmd, errormode: CommandWindowPad.PrintErrorsToConsoleModes.None, callback: callback);
+					RedshiftCore.CommandWindow.SendCmd(cmd, printErrorsToConsole: CommandWindowPad.PrintErrorsToConsoleModes.None, callback: callback);
 				}
 				catch (System.ApplicationException ex)
 				{
@@ -334,8 +334,8 @@ namespace Quasar.Redshift.GUI.Actions
 							RedshiftCore.CommandWindow.MoveCaretToEnd();
 							// The platforms command must go before the build command so the build
 							// uses the chosen targets.
-							RedshiftCore.CommandWindow.SendCmd(cmd1, errormode: CommandWindowPad.PrintErrorsToConsoleModes.None);
-							RedshiftCore.CommandWindow.SendCmd(cmd2, errormode: CommandWindowPad.PrintErrorsToConsoleModes.None);
+							RedshiftCore.CommandWindow.SendCmd(cmd1, printErrorsToConsole: CommandWindowPad.PrintErrorsToConsoleModes.None);
+							RedshiftCore.CommandWindow.SendCmd(cmd2, printErrorsToConsole: CommandWindowPad.PrintErrorsToConsoleModes.None);
 							// A new prompt is written because the commands are sent without a
 							// callback.
 							RedshiftCore.CommandWindow.WritePrompt();

@@ -215,14 +215,14 @@ namespace Quasar.Redshift.GUI.Actions
                 // off, so Active tells which one is new.
                 if (ParallelDebugSimulationModel_Sequential.Active)
                 {
-                    RedshiftCore.Debugger.ParallelEmulationParams = new ParallelEmulationParams() { model = ParallelEmulationParams.Model.SEQUENTIAL };
+                    RedshiftCore.Debugger.ParallelEmulationParams = new ParallelEmulationParams() { model = ParallelEmulationParams.Model.Sequential };
                 }
             };
 
             ParallelDebugSimulationModel_MimickedConcurrency.Activated += delegate (object sender, EventArgs e) {
                 if (ParallelDebugSimulationModel_MimickedConcurrency.Active)
                 {
-                    RedshiftCore.Debugger.ParallelEmulationParams = new ParallelEmulationParams() { model = ParallelEmulationParams.Model.MIMICKED_CONCURRENCY };
+                    RedshiftCore.Debugger.ParallelEmulationParams = new ParallelEmulationParams() { model = ParallelEmulationParams.Model.MimickedConcurrency };
                 }
             };
 

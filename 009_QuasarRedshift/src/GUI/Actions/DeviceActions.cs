@@ -206,7 +206,7 @@ namespace Quasar.Redshift.GUI.Actions
                 // 10 ms so the UI keeps responding. There is no timeout.
                 while (!runAcknowledged && !localDebuggerProcess.HasExited)
                 {
-                    RuntimeSystem.HandleMessageLoop();
+                    RuntimeSystem.HandleMessageLoop(false);
                     System.Threading.Thread.Sleep(10);
                 }
                 localDebuggerProcess.CancelOutputRead();

@@ -81,7 +81,7 @@ namespace Quasar.Redshift.GUI.Actions
             // reselection.
             if ((string) RedshiftCore.Settings["DEBUGGER_SESSIONTYPE"] != this.sessionType.ToString())
             {
-                RedshiftCore.Settings["DEBUGGER_SESSIONTYPE"] = (SettingsValue) this.sessionType.ToString();
+                RedshiftCore.Settings["DEBUGGER_SESSIONTYPE"] = (ConfigurationSystem.SettingsValue) this.sessionType.ToString();
                 RedshiftCore.Settings.Save();
             }
 

@@ -202,7 +202,7 @@ namespace Quasar.Redshift.GUI.Actions
 					// Editing commands are allowed only when the debugger is Finished or Stopped,
 					// or is Compiling while the background compiler is actually running. Every
 					// other state, such as a running session, disables them.
-					bool sensitive = newState == DebuggerManager.States.Finished || newState == DebuggerManager.States.Stopped ||
+					bool sensitive = newState == DebuggerManager.States.Finished || newState == DebuggerManager.States.Uninitialized ||
 					                 (newState == DebuggerManager.States.Compiling && RedshiftCore.BackgroundCompilationService.IsCompiling);
 					// Undo, clipboard and folding items are not touched here. Only these
 					// edit-the-source items follow the debugger state.

@@ -23,8 +23,16 @@ namespace Quasar.Redshift.GUI.Actions
 		void Activated(object sender, EventArgs e)
 		{
 			// The imported data goes into the variables of a session, so one is started first.
-			if (RedshiftCore.Debugger.GetCurrentSession() == null)
-				RedshiftCore.Debugger.BeginSession();
+			try
+			{
+				if (RedshiftCore.Debugger.GetCurrentSession() == null)
+					RedshiftCore.Debugger.BeginSession();
+			}
+			catch (Exception ex)
+			{
+				RedshiftCore.System.ShowErrorMsg(Mono.Unix.Catalog.GetString("Import raw data"), ex.Message);
+				return;
+			}
 
 			var dialog = new ImportRawDataDialog();
 			try

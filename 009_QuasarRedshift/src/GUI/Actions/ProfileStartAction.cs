@@ -52,7 +52,7 @@ namespace Quasar.Redshift.GUI.Actions
                 // The filename is wrapped in quotes, so paths with spaces stay one argument.
                 string cmd = string.Format("run_prof \"{0}\"", doc.Filename);
 
-                RedshiftCore.CommandWindow.SendCmd(cmd, CommandWindow.Pad.CommandWindowPad.PrintErrorsToConsoleModes.AllErrors, null);
+                RedshiftCore.CommandWindow.SendCmd(cmd, CommandWindowPad.PrintErrorsToConsoleModes.AllErrors, null);
                 RedshiftCore.CommandWindow.WritePrompt();
             });
         }

@@ -68,7 +68,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                     
                     // A fresh import set is passed on every call, so each lookup starts with no
                     // modules marked as already visited.
-                    if (program != null && program.FindFunctionByName(symbolName, out function, new HashSet<ModuleImport>(), searchKernels: true, bookmarkUsedFunction: true))
+                    if (program != null && program.FindFunctionByName(symbolName, out function, new HashSet<ModuleImport>(), matchingNumArguments: true, checkImports: true))
                     {
                         function.FormatFunctionSignature(text);
 
@@ -140,7 +140,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
             }
 
             // Maybe add additional debug information
-            if (result.type == QValue.Types.DenseMatrix)
+            if (result.type == QValue.Types.QVT_MATRIX)
             {
                 // Add min and max value
                 var m = (Matrix)result.value;
@@ -182,7 +182,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
 
             // Matrices with 1, 3 or 4 channels and more than 64 pixels in both dimensions are
             // shown as images; anything else uses the default visualizer.
-            if (result.type == QValue.Types.DenseMatrix && result.value != null) // Only for matrices
+            if (result.type == QValue.Types.QVT_MATRIX && result.value != null) // Only for matrices
             {
                 // Use image visualizer for gray scale images and RGB/RGBA images.
                 if (((Matrix)result.value).dim3 == 3
@@ -209,14 +209,14 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 Widget visControl = visualizer.CreateWidget(result, expression, parameters);
 
                 // If the result is a primitive data type don't use a fixed size
-                if (result.type != QValue.Types.Int && result.type != QValue.Types.Real && result.type != QValue.Types.String)
+                if (result.type != QValue.Types.QVT_SCALAR && result.type != QValue.Types.QVT_SCALAR && result.type != QValue.Types.QVT_STRING)
                 {
                     visControl.WidthRequest = tooltipWidth;
                     visControl.HeightRequest = tooltipHeight;
                 }
 
                 // List visualizers and images should be scrollable.
-                if (result.type == QValue.Types.List || result.type == QValue.Types.Array)
+                if (result.type == QValue.Types.QVT_CELLMATRIX || result.type == QValue.Types.QVT_CELLMATRIX)
                 {
                     ScrolledWindow scroll = new ScrolledWindow();
                     scroll.Add(visControl);
@@ -230,13 +230,13 @@ namespace Quasar.Redshift.GUI.CodeEditors
 
             // Retrieve meta data of expression
             text.AppendFormat("<i>Type: </i>{0}", result.TypeName);
-            if (result.type == QValue.Types.DenseMatrix)
+            if (result.type == QValue.Types.QVT_MATRIX)
             {
                 var m = (Matrix)result.value;
                 if (m != null)
                     text.AppendFormat("\n<i>Dimensions: {0}</i>", FormatDimensions(m.dims, m.numdims));
             }
-            else if (result.type == QValue.Types.ComplexDenseMatrix)
+            else if (result.type == QValue.Types.QVT_COMPLEXMATRIX)
             {
                 var m = (ComplexMatrix)result.value;
                 if (m != null)

@@ -396,7 +396,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 
                 // Void and multi-value (CascadedVararg) results are skipped; multi-value results
                 // are described elsewhere as "multiple values".
-                if (this.node.type.type != QValue.Types.Void && this.node.type.type != QValue.Types.CascadedVararg)
+                if (this.node.type.type != QValue.Types.QVT_VOID && this.node.type.type != QValue.Types.QVT_VARIADIC_VALS)
                 {
 	                text.AppendFormat("\n<i>Result type: </i>{0}", FormatType(this.node.type));
                 }
@@ -493,7 +493,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                                 }
                             }
                         }
-                        if (this.node.type.type != QValue.Types.Void && !(this.node.TypeInfo).Equals(FixedCellTypeInfo.VoidType))
+                        if (this.node.type.type != QValue.Types.QVT_VOID && !(this.node.TypeInfo).Equals(FixedCellTypeInfo.VoidType))
                         {
                             text.AppendFormat("\n\n<i>Result type: </i>{0}", FormatType(this.node.type));
                         }
@@ -555,7 +555,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                         }
                     }
 
-                    if (this.node.type.type != QValue.Types.Void && !(this.node.TypeInfo).Equals(FixedCellTypeInfo.VoidType))
+                    if (this.node.type.type != QValue.Types.QVT_VOID && !(this.node.TypeInfo).Equals(FixedCellTypeInfo.VoidType))
                     {
                         text.AppendFormat("\n\n<i>Type: </i>{0}", FormatType(this.node.type));
                     }
@@ -672,7 +672,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
             // Multi-value results print as plain words, not as the internal type name.
             switch (type.type)
             {
-                case QValue.Types.CascadedVararg:
+                case QValue.Types.QVT_VARIADIC_VALS:
                     return "multiple values";
             }
             return type.ToString();
@@ -703,14 +703,14 @@ namespace Quasar.Redshift.GUI.CodeEditors
             text.AppendFormat("<i>Argument semantics:</i> ");
             switch (varDef.TypeInfo.typeSpec)
             {
-                case QValue.Types.Value:
+                case QValue.Types.QVT_SCALAR:
                 case QValue.Types.Integer:
                 case QValue.Types.Bool:
-                case QValue.Types.Function:
+                case QValue.Types.QVT_FUNCTION:
                     text.AppendFormat("passed by value");
                     break;
 
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                 case QValue.Types.Char:
                     if (varDef.TypeInfo.typeLength.HasValue)
                     {
@@ -720,7 +720,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                         text.AppendFormat("passed by reference");
                     break;
 
-                case QValue.Types.Reference:
+                case QValue.Types.QVT_VARIABLE_REF:
                     text.AppendFormat("passed by reference");
                     break;
 

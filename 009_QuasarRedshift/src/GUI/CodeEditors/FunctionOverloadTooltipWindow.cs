@@ -54,7 +54,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 }
                 else
                 {
-                    arguments = Utils.Subarray(reduction.SearchExpr.children, 1, reduction.SearchExpr.children.Length - 1);
+                    arguments = Compiler.Utils.Subarray(reduction.SearchExpr.children, 1, reduction.SearchExpr.children.Length - 1);
                     builder.Append("<b>" + reduction.SearchExpr.children[0].GetVariableName() + "</b>");
                     builder.Append("[");
                     builder.Append(String.Join(",", CoreUtils.Map(reduction.SearchExpr.children[0].children, c => c.ToString())));

@@ -140,9 +140,17 @@ namespace Quasar.Redshift.GUI.CodeEditors
 		{
 			if (SyntaxModeService.IsValidSyntaxMode(QUASAR_MIMETYPE))
 				return;
-			var provider = new ResourceXmlProvider(typeof(ResourceManager).Assembly, "Quasar.Redshift.Resources.Syntax.xml");
-			SyntaxMode mode = SyntaxMode.Read(provider.Open());
-			SyntaxModeService.InstallSyntaxMode(QUASAR_MIMETYPE, new SyntaxModeProvider(doc => mode));
+			try
+			{
+				var provider = new ResourceXmlProvider(typeof(ResourceManager).Assembly, "Quasar.Redshift.Resources.Syntax.xml");
+				SyntaxMode mode = SyntaxMode.Read(provider.Open());
+				SyntaxModeService.InstallSyntaxMode(QUASAR_MIMETYPE, new SyntaxModeProvider(doc => mode));
+			}
+			catch (Exception ex)
+			{
+				// Without the syntax definition the editors work, only without highlighting.
+				RedshiftCore.System.LogException(ex);
+			}
 		}
 		#endregion
 
@@ -324,6 +332,12 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			lastFocused = this;
 			if (RedshiftCore.Workspace.ActiveDocument != document)
 				RedshiftCore.Workspace.ActiveDocument = document;
+		}
+
+		/// <summary>The page itself takes no keyboard input: focus given to it goes to the text.</summary>
+		protected override void OnFocusGrabbed()
+		{
+			textEditor.GrabFocus();
 		}
 
 		void Workspace_OnConfigurationChanged(object sender, EventArgs e)

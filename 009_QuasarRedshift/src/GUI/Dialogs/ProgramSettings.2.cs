@@ -272,7 +272,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             // Exactly one radio button ends up active, the one matching the stored architecture.
             // An unknown name throws here.
             BackEndCPUArchitectures vectorExtension = (BackEndCPUArchitectures)Enum.Parse(typeof(BackEndCPUArchitectures),(string)compilerCfg ["CPU_BACKEND_ARCHITECTURE"]);
-            rbVectorExtNone.Active = vectorExtension == BackEndCPUArchitectures.None;
+            rbVectorExtNone.Active = vectorExtension == BackEndCPUArchitectures.IA32;
             rbVectorExtSSE .Active = vectorExtension == BackEndCPUArchitectures.SSE;
             rbVectorExtSSE2.Active = vectorExtension == BackEndCPUArchitectures.SSE2;
             rbVectorExtSSE3.Active = vectorExtension == BackEndCPUArchitectures.SSE3;

@@ -46,7 +46,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             // Version is compared as Major*100 + Minor*10, so 7.5 gives 750 and 10.0 gives 1000; a
             // minor of 10 or more would add more than one step. When no CUDA version is detected
             // (null) this check is skipped and the RTC back-end is accepted.
-            if (cudaBackEnd == CUDABackEndCompiler.CudaRTC &&
+            if (cudaBackEnd == CUDABackEndCompiler.NVidiaRTC &&
                 cudaVers != null && cudaVers.Major*100 + cudaVers.Minor*10 < 750)
             {
                 RedshiftCore.System.ShowErrorMsg(Catalog.GetString("NVidia Runtime Compiler CUDA back-end"), Catalog.GetString("The NVidia Runtime Compiler is only available for 64-bit CUDA version 7.5 or higher. You may solve this problem by installing CUDA 7.5 or setting the back-end compiler to NVCC."), this);
@@ -54,7 +54,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             }
             // IntPtr.Size is 8 only in a 64-bit process, so this rejects the runtime compiler when
             // the IDE itself runs as 32-bit, whatever the installed CUDA.
-            if (cudaBackEnd == CUDABackEndCompiler.CudaRTC &&
+            if (cudaBackEnd == CUDABackEndCompiler.NVidiaRTC &&
                 IntPtr.Size != 8)
             {
                 RedshiftCore.System.ShowErrorMsg(Catalog.GetString("NVidia Runtime Compiler CUDA back-end"), Catalog.GetString("The NVidia Runtime Compiler is only available for 64-bit versions of CUDA. You may solve this problem by running a 64-bit version of Quasar Redshift."), this);
@@ -188,7 +188,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             // The radio buttons are tested in order and the first active one wins; if none of the
             // listed buttons is active, AVX2 is chosen.
             BackEndCPUArchitectures instrSetExt =
-            this.rbVectorExtNone.Active ? BackEndCPUArchitectures.None :
+            this.rbVectorExtNone.Active ? BackEndCPUArchitectures.IA32 :
             this.rbVectorExtSSE.Active ? BackEndCPUArchitectures.SSE :
             this.rbVectorExtSSE2.Active ? BackEndCPUArchitectures.SSE2 :
             this.rbVectorExtSSE3.Active ? BackEndCPUArchitectures.SSE3 :
@@ -330,8 +330,8 @@ namespace Quasar.Redshift.GUI.Dialogs
             string cudaVersion = envVars.ContainsKey("CUDA_VER") ? envVars["CUDA_VER"] : "unknown";
             foreach (Quasar.Compiler.CPUBackEndCompiler beCpu in Enum.GetValues(typeof(Quasar.Compiler.CPUBackEndCompiler)))
             {
-                string name = Utils.GetDescription(beCpu);
-                string envVarName = Utils.GetCategory(beCpu);
+                string name = Utils_II.GetDescription(beCpu);
+                string envVarName = Utils_II.GetCategory(beCpu);
                 // Back-ends without a category yield null and are skipped, so they can never count
                 // as a found C++ compiler.
                 if (envVarName != null && HasEnvironmentVarSet(envVars, envVarName, "true"))
@@ -365,7 +365,7 @@ namespace Quasar.Redshift.GUI.Dialogs
                             .Where(v => v != Quasar.Compiler.CPUBackEndCompiler.InvalidCompiler &&
                                         v != Quasar.Compiler.CPUBackEndCompiler.LLVM &&
                                         v != Quasar.Compiler.CPUBackEndCompiler.ICC)
-                            .Select(Utils.GetDescription<Quasar.Compiler.CPUBackEndCompiler>)));
+                            .Select(Utils_II.GetDescription<Quasar.Compiler.CPUBackEndCompiler>)));
                 sb.AppendLine();
                 sb.AppendLine();
                 fuckups++;

@@ -547,7 +547,7 @@ namespace Quasar.Redshift.GUI.Providers
                 {
                     isLocal = false;
                     return QTypeInfo.Unspecified;
-                });
+                }, new TypeCache());
 
                 ExpressionTreeNode selectedNode = null;
 
@@ -1015,7 +1015,7 @@ namespace Quasar.Redshift.GUI.Providers
                 }
                 // Without a function tooltip, the type of the symbol under the caret is shown
                 // instead.
-                ExpressionTreeNode rootNode = ExpressionTree.Build(postfixExpr, typeInfo, RedshiftCore.ReflectionServices.GetTypeResolverForContext(userContext));
+                ExpressionTreeNode rootNode = ExpressionTree.Build(postfixExpr, typeInfo, RedshiftCore.ReflectionServices.GetTypeResolverForContext(userContext), new TypeCache());
                 ExpressionTreeNode target = function.type == SymbolTypes.Function || function.type == SymbolTypes.MemberFunction ? rootNode.Find(p => p.IsMemberFunction((string)function.value) || p.IsMemberReference((string)function.value)).FirstOrDefault() : rootNode.Find(p => object.ReferenceEquals(p.symbol, function)).FirstOrDefault();
 
                 if (target != null)

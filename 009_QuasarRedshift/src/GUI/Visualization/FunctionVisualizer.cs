@@ -16,7 +16,7 @@ namespace Quasar.Redshift.GUI.Visualization
         public bool CanHandle(QValue data, VisualizerTypes type)
         {
             // Only function values are handled, and only when all visualizer types are requested.
-            return type == VisualizerTypes.Default && data.type == QValue.Types.Function;
+            return type == VisualizerTypes.Default && data.type == QValue.Types.QVT_FUNCTION;
         }
 
         public Gtk.Widget CreateWidget(QValue data, string expression, QObject propertyBag)

@@ -14,6 +14,7 @@ using Cairo;
 using Quasar.Computations.Runtime;
 using Image = Gtk.Image;
 using Plot = Quasar.Runtime.GUI.Plot;
+using Matrix = Quasar.Computations.Math.Matrix;
 
 namespace Quasar.Redshift.GUI.Visualization
 {
@@ -30,7 +31,7 @@ namespace Quasar.Redshift.GUI.Visualization
         {
             Matrix mat = data.value as Matrix;
 
-            if (type == VisualizerTypes.Image && data.type == QValue.Types.MATRIX)
+            if (type == VisualizerTypes.Image && data.type == QValue.Types.QVT_MATRIX)
             {
                 bool requiresSqueeze;
                 return IsSupportedFormat(mat, out requiresSqueeze);
@@ -162,7 +163,7 @@ namespace Quasar.Redshift.GUI.Visualization
         public bool CanHandle(QValue data, VisualizerTypes type)
         {
             Matrix mat = data.value as Matrix;
-            return type == VisualizerTypes.Plot && data.type == QValue.Types.MATRIX
+            return type == VisualizerTypes.Plot && data.type == QValue.Types.QVT_MATRIX
                 && mat.dim1 <= 16 && mat.dim2 <= 65536 && mat.dim3 == 1;
         }
 

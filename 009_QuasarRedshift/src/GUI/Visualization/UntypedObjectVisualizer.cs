@@ -21,7 +21,7 @@ namespace Quasar.Redshift.GUI.Visualization
 
 		public bool CanHandle (QValue data, VisualizerTypes type)
 		{
-			return (data.type == QValue.Types.Object || data.type == QValue.Types.TypedObject) && type == VisualizerTypes.Default;
+			return (data.type == QValue.Types.QVT_UNTYPEDOBJECT || data.type == QValue.Types.QVT_TYPEDOBJECT) && type == VisualizerTypes.Default;
 		}
 
 		public Widget CreateWidget (QValue data, string expression, QObject propertyBag)
@@ -89,7 +89,7 @@ namespace Quasar.Redshift.GUI.Visualization
 			var tree = (Gtk.TreeStore)treeView.Model;
 			tree.Clear ();
             
-            if (data.type == QValue.Types.Empty)
+            if (data.type == QValue.Types.QVT_VOID)
 				return;
 
             // Tracks objects already expanded in this tree, so cycles and shared references are
@@ -112,12 +112,12 @@ namespace Quasar.Redshift.GUI.Visualization
             bool show;
             switch (value.type)
             {
-                case QValue.Types.Lambda:
-                case QValue.Types.Function:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
+                case QValue.Types.QVT_FUNCTION:
                     show = true;
                     iconName = "Icon.Function.png";
                     break;
-                case QValue.Types.Type:
+                case QValue.Types.QVT_TYPEINFO:
                     show = true;
                     iconName = "Icon.Struct.png";
                     break;
@@ -139,7 +139,7 @@ namespace Quasar.Redshift.GUI.Visualization
 
             switch (parent.type)
 			{
-                    case QValue.Types.Lambda:
+                    case QValue.Types.QVT_LAMBDAEXPRESSION:
 				{
 					var lambda = (QLambdaExpression)parent.value;
 					if (lambda == null || objects.Contains(lambda))
@@ -166,7 +166,7 @@ namespace Quasar.Redshift.GUI.Visualization
 					break;
 				}
 
-				case QValue.Types.Object:
+				case QValue.Types.QVT_UNTYPEDOBJECT:
 				{
 					var obj = (QObject)parent.value;
 					if (obj == null || objects.Contains(obj))
@@ -191,7 +191,7 @@ namespace Quasar.Redshift.GUI.Visualization
 					break;
 				}
 				
-				case QValue.Types.TypedObject:
+				case QValue.Types.QVT_TYPEDOBJECT:
 				{
 					var obj = (QTypedObject)parent.value;
 					if (obj == null || objects.Contains(obj))
@@ -298,7 +298,7 @@ namespace Quasar.Redshift.GUI.Visualization
             {
                 get
                 {
-                    return value.type == QValue.Types.Number || value.type == QValue.Types.String;
+                    return value.type == QValue.Types.QVT_SCALAR || value.type == QValue.Types.QVT_STRING;
                 }
             }
 		}
@@ -383,7 +383,7 @@ namespace Quasar.Redshift.GUI.Visualization
                     QValue value = QValue.Empty;
                     switch (fieldNode.Value.type)
                     {
-                        case QValue.Types.Number:
+                        case QValue.Types.QVT_SCALAR:
                             // Text that does not parse as a double is ignored and the cell keeps
                             // its old value.
                             if (double.TryParse(args.NewText, out d))
@@ -391,7 +391,7 @@ namespace Quasar.Redshift.GUI.Visualization
                             else
                                 return;
                             break;
-                        case QValue.Types.String:
+                        case QValue.Types.QVT_STRING:
                             value = new QValue(args.NewText);
                             break;
                         default:
@@ -408,11 +408,11 @@ namespace Quasar.Redshift.GUI.Visualization
                         fieldNode.Value = value;
                         switch (parent.Value.type)
                         {
-                            case QValue.Types.TypedObject:
+                            case QValue.Types.QVT_TYPEDOBJECT:
                                 ((QTypedObject)parent.Value).BeginWrite();
                                 ((QTypedObject)parent.Value).SetValue(null, fieldNode.varName, value);
                                 break;
-                            case QValue.Types.Object:
+                            case QValue.Types.QVT_UNTYPEDOBJECT:
                                 ((QObject)parent.Value)[fieldNode.varName] = value;
                                 break;
                         }

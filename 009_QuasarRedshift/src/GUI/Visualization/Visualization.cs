@@ -33,9 +33,9 @@ namespace Quasar.Redshift.GUI.Visualization
         public bool CanHandle (QValue data, VisualizerTypes type)
         {
             return type == VisualizerTypes.Default &&
-                    (data.type == QValue.Types.Matrix || 
-                     data.type == QValue.Types.ComplexMatrix ||
-                     data.type == QValue.Types.BoolMatrix) &&
+                    (data.type == QValue.Types.QVT_MATRIX || 
+                     data.type == QValue.Types.QVT_COMPLEXMATRIX ||
+                     data.type == QValue.Types.QVT_MATRIX) &&
                     data.value != null &&
                     GetDims(data)[0] <= MAX_MATRIX_ROWS && (GetDims(data)[1] <= MAX_MATRIX_COLS || GetNDims(data) == 1);
         }
@@ -96,10 +96,10 @@ namespace Quasar.Redshift.GUI.Visualization
         {
             switch (mat.type)
             {
-                case QValue.Types.Matrix:
+                case QValue.Types.QVT_MATRIX:
                 case QValue.Types.BoolMatrix:
                     return ((Matrix)mat).dims;
-                case QValue.Types.ComplexMatrix:
+                case QValue.Types.QVT_COMPLEXMATRIX:
                     return ((ComplexMatrix)mat).dims;
                 default:
                     throw new NotSupportedException();
@@ -613,7 +613,7 @@ namespace Quasar.Redshift.GUI.Visualization
                 }
                 // Colouring and CSV export need real values, so they are enabled only for
                 // primitive real matrices.
-                this.UseColoring.Sensitive = qvMat.type == QValue.Types.Matrix && matrix.elemType.IsPrimitive;
+                this.UseColoring.Sensitive = qvMat.type == QValue.Types.QVT_MATRIX && matrix.elemType.IsPrimitive;
                 this.ExportAsCSVAction.Sensitive = this.UseColoring.Sensitive;
                 
                 this.UpdateAutoCompletionText();
@@ -659,7 +659,7 @@ namespace Quasar.Redshift.GUI.Visualization
                                     // CSV export does.
                                     idx[0] = Math.Max(xcol, yrow);
                                 }
-                                if(mat.type == QValue.Types.Matrix)
+                                if(mat.type == QValue.Types.QVT_MATRIX)
                                 {
                                     double dval;
                                     if(double.TryParse(args.NewText, out dval))
@@ -762,7 +762,7 @@ namespace Quasar.Redshift.GUI.Visualization
             {
                 get
                 {
-                    return mat.type == QValue.Types.Matrix && ((Matrix)mat.value).elemType.IsPrimitive;
+                    return mat.type == QValue.Types.QVT_MATRIX && ((Matrix)mat.value).elemType.IsPrimitive;
                 }
             }
 
@@ -873,9 +873,9 @@ namespace Quasar.Redshift.GUI.Visualization
         public bool CanHandle(QValue data, VisualizerTypes type)
         {
             return type == VisualizerTypes.Default &&
-                    (data.type == QValue.Types.String ||
-                     data.type == QValue.Types.UInt8Matrix ||
-                     data.type == QValue.Types.StringMatrix);
+                    (data.type == QValue.Types.QVT_STRING ||
+                     data.type == QValue.Types.QVT_MATRIX ||
+                     data.type == QValue.Types.QVT_CELLMATRIX);
         }
 
         public gtk.Widget CreateWidget(QValue data, string expression, QObject propertyBag)

@@ -7,6 +7,7 @@ using Quasar.Computations;
 using Quasar.Redshift.GUI.CodeEditors;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Redshift.Reflection;
+using Range = Quasar.Compiler.Range;
 using Quasar.Spectroscope;
 using System;
 using System.Collections.Generic;
@@ -182,9 +183,9 @@ namespace Quasar.Redshift.GUI.Widgets
 				case ListingTypes.CPP:
 				case ListingTypes.CUDA:
 				case ListingTypes.OpenCL:
-					string fileName = program.GetFileName(listingTypes == ListingTypes.CPP ? CompiledProgram.FileTypes.CPP :
-						(listingTypes == ListingTypes.OpenCL ? CompiledProgram.FileTypes.OCLCC : (
-						listingTypes == ListingTypes.CUDA ? CompiledProgram.FileTypes.CUCC : CompiledProgram.FileTypes.GCC)));
+					string fileName = program.GetFileName(listingTypes == ListingTypes.CPP ? CompiledProgram.FileTypes.CppSourceFile :
+						(listingTypes == ListingTypes.OpenCL ? CompiledProgram.FileTypes.OpenCLSourceFile : (
+						listingTypes == ListingTypes.CUDA ? CompiledProgram.FileTypes.CudaSourceFile : CompiledProgram.FileTypes.CppSourceFile)));
 					if (File.Exists(fileName))
 					{
 						string line;
@@ -214,8 +215,8 @@ namespace Quasar.Redshift.GUI.Widgets
 					break;
                 case ListingTypes.NVCUDAPTX:
                 case ListingTypes.NVOpenCLPTX:
-                    string ptxFileName = program.GetFileName(listingTypes == ListingTypes.NVCUDAPTX ? CompiledProgram.FileTypes.PTX :
-                        CompiledProgram.FileTypes.OCLPTX);
+                    string ptxFileName = program.GetFileName(listingTypes == ListingTypes.NVCUDAPTX ? CompiledProgram.FileTypes.CudaPTXFile :
+                        CompiledProgram.FileTypes.OpenCLPTXFile);
 					if (File.Exists(ptxFileName))
 					{
 						string line;
@@ -272,7 +273,7 @@ namespace Quasar.Redshift.GUI.Widgets
                             ExtendedProfiler.KernelFunctionName kernelFunctionName;
                             if (DetermineKernelFunctionName(out kernelFunctionName))
                             {
-                                disassembly = debugger.DisassembleModule(kernelFunctionName.ModuleName, DisassemblerFormat.SASSSourceInterleaved, kernelFunctionName.KernelName);
+                                disassembly = debugger.DisassembleModule(kernelFunctionName.ModuleName, DisassemblerFormat.SASS, kernelFunctionName.KernelName);
                                 disassembly = FormatSASS(disassembly);
                                 LoadText(disassembly, TEXT_MIMETYPE);
                             }
@@ -444,7 +445,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 // listing text.
                 var programFragment = new CompiledProgram
                 {
-                    instructions = Utils.Subarray(program.instructions, ipRange.Start, ipRange.Length - 1)
+                    instructions = Compiler.Utils.Subarray(program.instructions, ipRange.Start, ipRange.Length - 1)
                         .Map((ins, index) => new
                             Instruction(ins.type, ins.keyword, (LineNumberRange)debugLineLookup[index], ins.data,
                                 new LocalJump { offset = Math.Max(0, ins.jump.offset - ipRange.Start) }, ins.flags))
@@ -783,7 +784,7 @@ namespace Quasar.Redshift.GUI.Widgets
 			// it is mapped, stepping switches to intermediate-code granularity.
 			if (!IsMapped)
 		    {
-			    debugger.StepStrategy = StepStrategies.STRATEGY_NORMAL;
+			    debugger.StepStrategy = StepStrategies.LineNumber;
 				return;
 			}
 			if (newState == DebuggerManager.States.Paused)
@@ -807,7 +808,7 @@ namespace Quasar.Redshift.GUI.Widgets
 		    {
                 RemoveDebugLocationMarker();
             }
-		    debugger.StepStrategy = StepStrategies.STRATEGY_INTERMEDIATE_CODE;
+		    debugger.StepStrategy = StepStrategies.Ip;
 		}
 
 	    void OnDebuggerActiveContextChanged(IDebugger debugger, IContext context, bool isUserSwitch)
@@ -1315,7 +1316,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     }
                     // Set breakpoint status
                     if (debugger.SetBreakpointByIp(programStructure.CompiledProgram.source_filename, ip.Value, !isBreakpointActive) ==
-                        BreakpointSetResults.SUCCESS)
+                        BreakpointSetResults.Ok)
                     {
                         // The marker is updated only after the debugger reports success, so the
                         // margin keeps matching the debugger state.

@@ -779,7 +779,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 // OnDocumentActivate and the caret tracker can find it.
                 foreach (CompiledProgram prog in program.RecursiveDependencies.Values)
                 {
-                    fileMapping[prog.source_filename] = prog.GetFileName(CompiledProgram.FileTypes.ListingFile);
+                    fileMapping[prog.source_filename] = prog.GetFileName(CompiledProgram.FileTypes.CompileLog);
                 }
                 
                 // Preserve program reference to be able to display tuning params later on and
@@ -798,7 +798,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 var prog1 = program as CompiledProgram;
                 if (prog1 != null)
                 {
-                    string xmlFile = prog1.GetFileName(CompiledProgram.FileTypes.ListingFile);
+                    string xmlFile = prog1.GetFileName(CompiledProgram.FileTypes.CompileLog);
                     if (File.Exists(xmlFile))
                     {
                         Load(xmlFile);
@@ -807,7 +807,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     {
                         // If no listing file exists, fall back to an .xml file next to the debug
                         // source.
-                        xmlFile = Path.ChangeExtension(prog1.GetFileName(CompiledProgram.FileTypes.DebugSource), ".xml");
+                        xmlFile = Path.ChangeExtension(prog1.GetFileName(CompiledProgram.FileTypes.OptimizedProgramDump), ".xml");
                         if (File.Exists(xmlFile))
                         {
                             Load(xmlFile);
@@ -863,7 +863,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 // Motivation for this: Display optimization log at least until a breakpoint is hit
                 vpaned2.Child2.Visible = 
                 (
-                     newState == DebuggerManager.States.None || 
+                     newState == DebuggerManager.States.Uninitialized || 
                      newState == DebuggerManager.States.Finished
                 );
 
@@ -1049,7 +1049,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 string funcName = ((XmlElement)elem.ParentNode).GetAttribute("name");
                 // The intermediate listing is only refreshed while no debug session is suspended,
                 // so a paused view is not replaced.
-                if (RedshiftCore.Debugger.State == DebuggerManager.States.Finished || RedshiftCore.Debugger.State == DebuggerManager.States.None)
+                if (RedshiftCore.Debugger.State == DebuggerManager.States.Finished || RedshiftCore.Debugger.State == DebuggerManager.States.Uninitialized)
                 {
                     if (IsMapped)
                         codeListingView.DisplayFunction(funcName);
@@ -1960,8 +1960,8 @@ namespace Quasar.Redshift.GUI.Widgets
                 for (int j = defLine; j < codeFile.statements.Count; j++)
                 {
                     var stmt = codeFile.statements[j];
-                    if (stmt.type == Quasar.Compiler.Frontends.Cpp.StatementTypes.OpenBrace) depth++;
-                    if (stmt.type == Quasar.Compiler.Frontends.Cpp.StatementTypes.CloseBrace) depth--;
+                    if (stmt.type == Quasar.Compiler.Frontends.Cpp.StatementTypes.OpenScope) depth++;
+                    if (stmt.type == Quasar.Compiler.Frontends.Cpp.StatementTypes.CloseScope) depth--;
 
                     writer.WriteLine(stmt.text);
                     if (j > defLine && depth == 0)

@@ -112,7 +112,7 @@ namespace Quasar.Redshift.GUI.Widgets
                         entry.kernelName,
                         entry.moduleName + ".q", // append the missing file extension
                         entry.lineNumber,
-                        entry.paramType == AccuracyProfiler.ParamTypes.PT_Input ? "input" : "output",
+                        entry.paramType == AccuracyProfiler.ParamTypes.InputParameter ? "input" : "output",
                         entry.argName,
                         entry.numLaunches
                     )

@@ -276,7 +276,7 @@ namespace Quasar.Redshift.GUI.Widgets
 
             // API call statistics exist only with the CUDA profiling tools backend; other backends
             // show "N/A" and a hint.
-            if (summary.profilingBackend == ProfilingBackends.CUDAProfilerTools)
+            if (summary.profilingBackend == ProfilingBackends.CUPTIProfiler)
             {
                 lblTotalCUDAAPICallTime.Markup = string.Format ("<b>{0}</b>", Misc.FormatTime (summary.totalCUDAAPICallTime));
                 lblNumCUDAAPICalls.Markup = string.Format ("<b>{0}</b>", summary.numCUDAAPICalls);

@@ -19,6 +19,7 @@ using Quasar.Redshift.GUI.Actions;
 using Quasar.Redshift.GUI.Widgets;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 using Quasar.Runtime.GUI.Drawing;
 using static Quasar.Runtime.GUI.Plot;
 using Quasar.Spectroscope;
@@ -551,7 +552,7 @@ namespace Quasar.Redshift.GUI.Widgets
 		    {
 		        // Only GPU launches record buffer dependencies. CPU configurations leave the
 		        // parameter list empty.
-		        if (!Utils.IsNullOrEmpty(entry.gpuEvent.dependencies))
+		        if (!Compiler.Utils.IsNullOrEmpty(entry.gpuEvent.dependencies))
 		        {
 		            // The lookup is built once, on first use, and reused for all later selections.
 		            if (oidLookup == null)
@@ -651,7 +652,7 @@ namespace Quasar.Redshift.GUI.Widgets
             string moduleName = node.gpuMode ? node.gpuEvents[0].moduleName : node.cpuEvents[0].moduleName;
 
             var module = RedshiftCore.Debugger.GetCurrentSession()[moduleName] as CompiledProgram;
-            string cudaFilename = module?.GetFileName(CompiledProgram.FileTypes.CUDA_C);
+            string cudaFilename = module?.GetFileName(CompiledProgram.FileTypes.CudaSourceFile);
 
             LoopOptimizerWidget loopOptimizerWidget = RedshiftCore.LoopOptimizerPad.Widget;
             if (loopOptimizerWidget.IsMapped && cudaFilename != null && kernelName != null)

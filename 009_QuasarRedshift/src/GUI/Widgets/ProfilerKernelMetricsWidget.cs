@@ -412,7 +412,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				}
 				break;
 			case "plot":
-				PlotWidget plotWidget = new PlotWidget(RendererTypes.Default);
+				PlotWidget plotWidget = new PlotWidget(RendererTypes.Cairo);
 				plotWidget.Plot.title = group.SelectSingleNode("title").InnerText;
 				plotWidget.Plot.SetMargins(new Cairo.PointD(45, 30));
 				
@@ -873,7 +873,7 @@ public class ProfilerKernelMetricsWidget : VBox
 				var utilization_control = CreateUtilizationControl();
 				BindTo(utilization_control, expr, interpreter, delegate(Widget _widget, QValue _value) {
 					// The control is insensitive when the expression yields no value
-					((Widget)(HScale)_widget).Sensitive = _value.type != QValue.Types.Void;
+					((Widget)(HScale)_widget).Sensitive = _value.type != QValue.Types.QVT_VOID;
 					((Widget)(HScale)_widget).Data["value"] = _value.ToInt32();
 					((HScale)_widget).Value = _value.ToInt32();
 				});
