@@ -681,7 +681,7 @@ namespace Quasar.Compiler.KernelTransforms
             return (arrayType.access_modifier
                 & (TypeSystem.AccessModifiers.@unchecked | TypeSystem.AccessModifiers.Dimensional)) > 0 || (arrayType.access_modifier
                 & (TypeSystem.AccessModifiers.address_space | TypeSystem.AccessModifiers.shared
-                | TypeSystem.AccessModifiers.RegisterSpace)) == 0;
+                | TypeSystem.AccessModifiers.local)) == 0;
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
         {
             // Applicability cannot be judged ahead of time; the result is known only after
             // Transform runs.
-            return Logic.Validity.UNKNOWN;
+            return Logic.Validity.Satisfiable;
         }
 
         /// <summary>

@@ -280,8 +280,6 @@ namespace Quasar.CompMath.ControlFlow_v1
                                 ins0 = swNode.ExitJump.Previous;
                             }
                             break;
-                            case InstructionTypes.Return:
-                                throw new NotImplementedException();
                             default:
                                 throw new NotImplementedException();
                         }
@@ -315,7 +313,7 @@ namespace Quasar.CompMath.ControlFlow_v1
             {
                 // Containers print nothing themselves; their children are printed at the current
                 // indentation.
-                if(node.Type == ControlStructureTypes.ControlStructureContainer)
+                if(node.Type == ControlStructureTypes.Container)
                     return true;
 
                 sb.Append(new string('\t', indent));

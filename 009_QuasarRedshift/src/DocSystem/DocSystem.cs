@@ -586,7 +586,7 @@ namespace Quasar.Redshift.DocSystem
             signatureBuilder.Append(variable.Name);
 
             // write type, if any
-            if (variable.TypeInfo.typeSpec != Computations.QValue.Types.UNDECIDED)
+            if (variable.TypeInfo.typeSpec != Computations.QValue.Types.QVT_VOID)
                 signatureBuilder.AppendFormat(" : {0}", variable.TypeInfo.ToString());
 
 
@@ -606,9 +606,8 @@ namespace Quasar.Redshift.DocSystem
 
         private DocNode ProcessFunctionDef(List<DocNode> nodes, Reflection.FunctionStructure function)
         {
-            // A function is documented only when it has a user comment and lacks the
-            // NO_DOCUMENTATION flag.
-            if (function.UserComment != null && (function.Descriptor.flags & Runtime.FunctionDescriptor.Flags.NO_DOCUMENTATION) == 0)
+            // A function is documented only when it has a user comment and is not concealed.
+            if (function.UserComment != null && (function.Descriptor.flags & FunctionFlags.Concealed) == 0)
             {
                 StringBuilder signatureBuilder = new StringBuilder();
 

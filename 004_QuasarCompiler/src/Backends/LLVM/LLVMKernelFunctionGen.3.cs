@@ -864,7 +864,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 if (elemType.type == KTypeId.scalar)
                 {
-                    if ((castType.access_modifier & AccessModifiers.StackAlloc) == 0)
+                    if ((castType.access_modifier & AccessModifiers.local) == 0)
                         return new KRef[] { EmitCastToDynamicVector(refData.data) };
                     else
                         return new KRef[] { EmitCastToStaticVector(refData.data) };
@@ -876,7 +876,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 if (elemType.type == KTypeId.iscalar)
                 {
-                    if ((castType.access_modifier & AccessModifiers.StackAlloc) == 0)
+                    if ((castType.access_modifier & AccessModifiers.local) == 0)
                         return new KRef[] { EmitCastToDynamicVector(refData.data) };
                     else
                         return new KRef[] { EmitCastToStaticVector(refData.data) };
@@ -888,7 +888,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 if (elemType.type == KTypeId.cscalar)
                 {
-                    if ((castType.access_modifier & AccessModifiers.StackAlloc) == 0)
+                    if ((castType.access_modifier & AccessModifiers.local) == 0)
                         return new KRef[] { EmitCastToDynamicVector(refData.data) };
                     else
                         return new KRef[] { EmitCastToStaticVector(refData.data) };

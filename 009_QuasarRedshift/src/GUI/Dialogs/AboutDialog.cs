@@ -227,7 +227,7 @@ namespace Quasar.Redshift.GUI.Dialogs
                     AssemblyName moduleName = assembly.GetName();
 
                     data.AppendValues(managedModuleParent, moduleName.Name, moduleName.Version.ToString(),
-                                      Path.GetFullPath(assembly.Location));
+                                      System.IO.Path.GetFullPath(assembly.Location));
 
                 }
 
@@ -241,7 +241,7 @@ namespace Quasar.Redshift.GUI.Dialogs
                     // FileVersion is null for modules without a version resource. An empty string
                     // is shown in its place.
                     data.AppendValues(nativeModuleParent, module.ModuleName, module.FileVersionInfo.FileVersion ?? string.Empty,
-                                      Path.GetFullPath(module.FileName));
+                                      System.IO.Path.GetFullPath(module.FileName));
                 }
 
                 // Sorting also applies to the root rows, so "Managed modules" stays above "Native
@@ -258,7 +258,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             {
                 // do not show the monogcsgen library; this has no use anyway 
                 // and will cause confusion to the users.
-                return RuntimeSystem.IsMono() && Path.GetFileName(module.FileName) == "mono-sgen";
+                return RuntimeSystem.IsMono() && System.IO.Path.GetFileName(module.FileName) == "mono-sgen";
             }
 
             /// <summary>

@@ -76,7 +76,7 @@ namespace Quasar.Redshift.GUI.Dialogs
 
             // Fills the "{0}.q, line {1}" placeholders set in Build. This works once only, because
             // the placeholders are gone afterwards.
-            lblHitInfo.LabelProp = string.Format(lblHitInfo.LabelProp, Path.GetFileNameWithoutExtension(bp.Filename), bp.LineNumber);
+            lblHitInfo.LabelProp = string.Format(lblHitInfo.LabelProp, System.IO.Path.GetFileNameWithoutExtension(bp.Filename), bp.LineNumber);
             chkCondition.Active = bp.ConditionActive;
             chkAction.Active = bp.ActionActive;
             cmdCondition.Entry.Text = bp.ConditionalExpressionString;

@@ -570,7 +570,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             string dir = null;
             if (RedshiftCore.System.ShowBrowseFolderDialog (Catalog.GetString("Add module directory (including subdirectories)"), ref dir, this)) 
             {
-                this.nvModuleSearchPath.NodeStore.AddNode(new ModuleDirNode(Path.Combine(dir,"*")));
+                this.nvModuleSearchPath.NodeStore.AddNode(new ModuleDirNode(System.IO.Path.Combine(dir,"*")));
             }
         }   
     }

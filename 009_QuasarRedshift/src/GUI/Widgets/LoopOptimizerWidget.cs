@@ -807,7 +807,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     {
                         // If no listing file exists, fall back to an .xml file next to the debug
                         // source.
-                        xmlFile = Path.ChangeExtension(prog1.GetFileName(CompiledProgram.FileTypes.OptimizedProgramDump), ".xml");
+                        xmlFile = System.IO.Path.ChangeExtension(prog1.GetFileName(CompiledProgram.FileTypes.OptimizedProgramDump), ".xml");
                         if (File.Exists(xmlFile))
                         {
                             Load(xmlFile);
@@ -1504,9 +1504,9 @@ namespace Quasar.Redshift.GUI.Widgets
                 // Backend sources sit beside the listing with the same base name: .cpp for CPU,
                 // .cu for GPU, .cl for OpenCL. Each is parsed independently, so one failing file
                 // does not block the others.
-                var baseName = Path.Combine(Path.GetDirectoryName(inputFile), Path.GetFileNameWithoutExtension(inputFile));
+                var baseName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(inputFile), System.IO.Path.GetFileNameWithoutExtension(inputFile));
 
-                var fileName = Path.ChangeExtension(baseName, ".cpp");
+                var fileName = System.IO.Path.ChangeExtension(baseName, ".cpp");
                 if (File.Exists(fileName))
                 {
                     try
@@ -1523,7 +1523,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     }
                 }
 
-                fileName = Path.ChangeExtension(baseName, ".cu");
+                fileName = System.IO.Path.ChangeExtension(baseName, ".cu");
                 if (File.Exists(fileName))
                 {
                     try
@@ -1538,7 +1538,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     }
                 }
 
-                fileName = Path.ChangeExtension(baseName, ".cl");
+                fileName = System.IO.Path.ChangeExtension(baseName, ".cl");
                 if (File.Exists(fileName))
                 {
                     try
