@@ -6,9 +6,7 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.CodeFactory.DataFlow;
-using Computation = Quasar.Compiler.Instructions.Computation;
 
-using static InstructionNodeExtensionMethods.InstructionNodeExtensionMethods;
 
 namespace Quasar.Compiler
 {

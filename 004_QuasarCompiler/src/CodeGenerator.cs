@@ -2035,7 +2035,7 @@ namespace Quasar.Compiler
             // namespace, its globals are added to the current context.
             if (module != null) // module has already been imported
             {
-                if (!module.importOptions.HasFlag(ModuleImportOptions.Namespace))
+                if (!module.importOptions.HasFlag(ModuleImportOptions.IgnoreInSymbolSearch))
                     // add global variables to current execution context
                     // some information may be lost during this import!
                     module.globals.ForEach(vi => LocalContext.Add(vi));
@@ -2138,7 +2138,7 @@ namespace Quasar.Compiler
 
                         // An assembly imported as a namespace drops its global context again, so
                         // its names are not added to the current scope.
-                        if (options == ModuleImportOptions.Namespace) PopContext(null);
+                        if (options == ModuleImportOptions.IgnoreInSymbolSearch) PopContext(null);
                     }
                     finally
                     {

@@ -147,7 +147,7 @@ namespace Quasar.Compiler
 
         bool PragmaForceParallel(MatchResult result)
         {
-            if ((LocalContext.fd.flags & FunctionDescriptor.Flags.IsAnonymous) > 0)
+            if ((LocalContext.fd.flags & FunctionFlags.Lambda) > 0)
             {
                 result.node.flags |= ExpressionTreeNode.Flags.Concealed;
                 return false;
@@ -164,7 +164,7 @@ namespace Quasar.Compiler
 
         bool PragmaForceSerial(MatchResult result)
         {
-            if ((LocalContext.fd.flags & FunctionDescriptor.Flags.IsAnonymous) > 0)
+            if ((LocalContext.fd.flags & FunctionFlags.Lambda) > 0)
             {
                 result.node.flags |= ExpressionTreeNode.Flags.Concealed;
                 return false;
@@ -532,7 +532,7 @@ namespace Quasar.Compiler
                             dependency.reductions = LocalContext.GetReductions();
 
                             // undefine reductions if `import protected`
-                            if (importOptions == ModuleImportOptions.QUASAR_MODULE_PROTECTED_IMPORT)
+                            if (importOptions == ModuleImportOptions.IgnoreInSymbolSearch)
                             {
                                 contexts.Pop(true);
                                 UndefineReductions(LocalContext.reductions);
@@ -612,11 +612,11 @@ namespace Quasar.Compiler
 
                 var newvar = new VariableInfo(name, ValueFromTypeInfo(methodInfo.TypeInfo), LocalContext.currentInstruction, LocalContext);
                 newvar.flags |= VariableInfo.Flags.IsImported;
-                if ((methodInfo.flags & TypedMethodInfo.Flags.IsOverridable) > 0)
+                if ((methodInfo.flags & TypedMethodFlags.Overridable) > 0)
                     newvar.flags |= VariableInfo.Flags.IsOverridable;
                 LocalContext[name] = newvar;
             }
-            else if ((methodInfo.flags & TypedMethodInfo.Flags.SupportsUnlimitedArgs) > 0)
+            else if ((methodInfo.flags & TypedMethodFlags.VariadicArguments) > 0)
             {
                 // Support for `params object[]` varargs:
                 for (int n = 0; n <= 16; n++)
@@ -732,7 +732,7 @@ namespace Quasar.Compiler
                 ImportModule(c.ModuleImportInfo, importOptions);
 
             // (Re-)import module definitions
-            if ((importOptions & ModuleImportOptions.QUASAR_MODULE_PROTECTED_IMPORT) == 0)
+            if ((importOptions & ModuleImportOptions.IgnoreInSymbolSearch) == 0)
             {
                 if (prg.symbolDefinitions != null)
                     contexts.Push(new Context(this, prg.symbolDefinitions, prg.module_name));

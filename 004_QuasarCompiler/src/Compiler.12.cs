@@ -554,7 +554,7 @@ namespace Quasar.Compiler
                         var memberFunctionInfo = typedObjectInfo.methods[functionName];
                         // Argument count and types are checked only for methods without VarArgs;
                         // for a count mismatch only the overlapping positions are compared.
-                        if ((memberFunctionInfo.flags & TypedMethodInfo.Flags.VarArgs) == 0)
+                        if ((memberFunctionInfo.flags & TypedMethodFlags.VariadicArguments) == 0)
                         {
                             if (numArgs != memberFunctionInfo.inArgs.Length)
                             {

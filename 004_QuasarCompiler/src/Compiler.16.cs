@@ -352,7 +352,7 @@ namespace Quasar.Compiler
                     // their type information itself is unspecified.
                     if (cond_v.type != QValue.Types.QVT_SCALAR && cond_v.type != QValue.Types.QVT_MATRIX &&
                         cond_v.type != QValue.Types.QVT_VOID && cond_v.type != QValue.Types.QVT_COMPLEXSCALAR &&
-                        ((QTypeInfo)cond_v.value).typeSpec != QTypeInfo.Types.Unspecified)
+                        ((QTypeInfo)cond_v.value).typeSpec != QValue.Types.QVT_VOID)
                     {
                         busy_exception_types = new[] { cond_v.type };
                     }
@@ -545,11 +545,11 @@ namespace Quasar.Compiler
 
                     // Each pair of operands is compared only when both have a known type, so
                     // unknown types never cause a mismatch error.
-                    if ((tmp_sm.typeSpec != QTypeInfo.Types.Unspecified && right_vs.typeSpec != QTypeInfo.Types.Unspecified &&
+                    if ((tmp_sm.typeSpec != QValue.Types.QVT_VOID && right_vs.typeSpec != QValue.Types.QVT_VOID &&
                          !tmp_sm.Equals(right_vs)) ||
-                        (right_vs.typeSpec != QTypeInfo.Types.Unspecified && left_vs.typeSpec != QTypeInfo.Types.Unspecified &&
+                        (right_vs.typeSpec != QValue.Types.QVT_VOID && left_vs.typeSpec != QValue.Types.QVT_VOID &&
                          !right_vs.Equals(left_vs)) ||
-                        (tmp_sm.typeSpec != QTypeInfo.Types.Unspecified && left_vs.typeSpec != QTypeInfo.Types.Unspecified &&
+                        (tmp_sm.typeSpec != QValue.Types.QVT_VOID && left_vs.typeSpec != QValue.Types.QVT_VOID &&
                          !tmp_sm.Equals(left_vs)))
                     {
                         LocalContext.RaiseError("Atomic compare and exchange `<-`: all operands should be the same type (got {0}, {1}, {2})!",
@@ -557,8 +557,8 @@ namespace Quasar.Compiler
                     }
 
                     //special case in which LHS is a QValue with type Unspecified
-                    stack.PushValue(tmp_sm.typeSpec == QTypeInfo.Types.Unspecified ?
-                        (right_vs.typeSpec == QTypeInfo.Types.Unspecified ? left_v : right_v) : sm);
+                    stack.PushValue(tmp_sm.typeSpec == QValue.Types.QVT_VOID ?
+                        (right_vs.typeSpec == QValue.Types.QVT_VOID ? left_v : right_v) : sm);
                     return;
                 }
                 case OperatorTypes.OP_EXCHANGE:
@@ -577,8 +577,8 @@ namespace Quasar.Compiler
 
                     // As with compare-and-exchange, the types are compared only when both are
                     // known.
-                    if (tmp_sm.typeSpec != QTypeInfo.Types.Unspecified &&
-                        right_vs.typeSpec != QTypeInfo.Types.Unspecified &&
+                    if (tmp_sm.typeSpec != QValue.Types.QVT_VOID &&
+                        right_vs.typeSpec != QValue.Types.QVT_VOID &&
                         !tmp_sm.Equals(right_vs))
                     {
                         LocalContext.RaiseError("Atomic exchange `<-`: all operands should be the same type (got `{0}`, `{1}`)!",
@@ -586,7 +586,7 @@ namespace Quasar.Compiler
                     }
 
                     // An untyped target takes the type of the exchanged value.
-                    stack.PushValue(tmp_sm.typeSpec == QTypeInfo.Types.Unspecified ? right_v : (QValue)sm);
+                    stack.PushValue(tmp_sm.typeSpec == QValue.Types.QVT_VOID ? right_v : (QValue)sm);
                     return;
                 }
 

@@ -468,7 +468,7 @@ namespace Quasar.Compiler
             // varInfo holds the entry from the first context where the name is found. Only that
             // entry's Polymorphic flag is checked.
             return contextMembers.Any(context => context.TryGetValue(varname, out varInfo)) &&
-                   varInfo.flags.HasFlag(VariableFlags.Polymorphic);
+                   varInfo.flags.HasFlag(VariableInfo.Flags.IsPolymorphic);
         }
 
 		public bool LocateMacro(string macroName, out InstructionNodes.Macro macro)

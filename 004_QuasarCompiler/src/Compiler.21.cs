@@ -459,10 +459,10 @@ namespace Quasar.Compiler
                         // Fewer indices than dimensions is an error, except in Hyperion functions.
                         // More indices are allowed, but every index past the real dimensions must
                         // be zero.
-                        if (m_type.typeSpec != QTypeInfo.TypeSpecType.None && m_type.max_dims > ptmpi.indices.Length &&
+                        if (m_type.typeSpec != QValue.Types.QVT_VOID && m_type.max_dims > ptmpi.indices.Length &&
                             ctx.fd.functionType != FunctionTypes.HostFunction)
                             ctx.RaiseError("Invalid number of indices for `{0}`: expected {1}, got {2}!", m_type.ToString(), m_type.max_dims, ptmpi.indices.Length);
-                        else if (m_type.typeSpec != QTypeInfo.TypeSpecType.None && m_type.max_dims != ptmpi.indices.Length)
+                        else if (m_type.typeSpec != QValue.Types.QVT_VOID && m_type.max_dims != ptmpi.indices.Length)
                         {
                             // Special logic for linear indices.
                             for (int i = 0; i < ptmpi.indices.Length; i++)
@@ -487,7 +487,7 @@ namespace Quasar.Compiler
                             return ValueFromTypeInfo(QTypeInfo.Unspecified);
 
                         var m_type = TypeInfoFromValue(ptmpm.matrix);
-                        if (m_type.typeSpec == QTypeInfo.TypeSpecType.None)
+                        if (m_type.typeSpec == QValue.Types.QVT_VOID)
                             return ValueFromTypeInfo(QTypeInfo.Unspecified);
                         bool[] valSlice = new bool[ptmpm.indices.Length];
                         // Only non-scalar indices along dimensions that have a size flag become
@@ -540,7 +540,7 @@ namespace Quasar.Compiler
                                         innerType.sizeFlags |= (QTypeInfo.SizeFlags)(1 << i);
                                 // A write into an integer matrix drops the integer-matrix flag and
                                 // records the element type as a type parameter instead.
-                                if (ptmpm.flags.HasFlag(QMatrixSliceRef.Flags.WriteAccess) && innerType.flags.HasFlag(QTypeInfo.Flags.Integer))
+                                if (!ptmpm.flags.HasFlag(QMatrixSliceRef.Flags.ReadOnly) && innerType.flags.HasFlag(QTypeInfo.Flags.Integer))
                                 {
                                     innerType.flags &= ~QTypeInfo.Flags.Integer;
                                     innerType.typeParameters = new [] { m_type.GetElementType().Copy() };

@@ -5,7 +5,6 @@ using Quasar.Computations;
 using Quasar.Computations.Runtime;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
-using Computation = Quasar.Compiler.Instructions.Computation;
 using Quasar.Compiler.FunctionTransforms;
 using static Quasar.Computations.QValue;
 using Quasar.TypeSystem;
@@ -98,7 +97,7 @@ namespace Quasar.Compiler
         /// <summary>
         /// Marker types used for optimizer remarks.
         /// </summary>
-        internal enum MarkerTypes { None, ForceParallel, ForceSerial, ForceInterpreted }
+        internal enum MarkerTypes { None, ForceParallel, ForceSerial, ForceInterpreted, LoopParallelism }
 
         /// <summary>
         /// Scopes of memory fences.

@@ -11,7 +11,6 @@ using Quasar.Computations;
 using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
 using IO = System.IO;
-using CompilerIO = Quasar.Compiler.IO;
 using System.Diagnostics;
 using Quasar.Runtime;
 using Quasar.Compiler.Backends.LLVM;

@@ -228,8 +228,8 @@ namespace Quasar.Compiler
                         // or minus, is kept in integer arithmetic: the operation is split out of
                         // atomic form and the right side is converted to integer.
                         if (n.symbol.IsAtomicAssignmentOperator() && n.children[0].IsVariableRef() && Utils_II.IsRealScalar(n.children[0].TypeInfo) && 
-                            n.children[0].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER) &&
-                            ((Utils_II.IsRealScalar(n.children[1].TypeInfo) && !n.children[1].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER)) ||
+                            n.children[0].TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer) &&
+                            ((Utils_II.IsRealScalar(n.children[1].TypeInfo) && !n.children[1].TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer)) ||
                             (n.symbol.IsOperator(OperatorTypes.OP_ADD) || n.symbol.IsOperator(OperatorTypes.OP_SUB))))
                         {
                             // This fixes atomic increments of integer variables. Even if the user writes expressions like a:int[1] = a:int[1] + 1.0,
@@ -240,8 +240,8 @@ namespace Quasar.Compiler
                             ConvertRhsToInteger(n.children[1]);
                         }
                         else if (n.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && n.children[0].IsVariableRef() && Utils_II.IsRealScalar(n.children[0].TypeInfo) &&
-                            n.children[0].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER) && Utils_II.IsRealScalar(n.children[1].TypeInfo) &&
-                            !n.children[1].TypeInfo.flags.HasFlag(QTypeInfo.QTypeFlags.INTEGER))
+                            n.children[0].TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer) && Utils_II.IsRealScalar(n.children[1].TypeInfo) &&
+                            !n.children[1].TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer))
                         {
                             // A plain assignment of a real value to an integer scalar converts the
                             // whole right side to integer, so the stored value keeps the target

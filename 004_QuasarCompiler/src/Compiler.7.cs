@@ -17,12 +17,9 @@ using Quasar.Computations;
 using Quasar.Computations.Runtime;
 
 using CT=Quasar.TypeSystem;
-using QWF=Quasar.Compiler.QuasarWellknownFunctions;
-using QWO=Quasar.Compiler.QuasarWellknownOperators;
 
 namespace Quasar.Compiler
 {
-    using TypeCacheEntryCollection = Dictionary<KeyValuePair<String, String>, Dictionary<TypeCacheCollection.SimilarityHashed<String>,TypeCacheEntry>>;
 
     public sealed partial class Compiler : IDisposable, IModuleImportInterface, IValidityChecker, ITypeInferenceCallback
     {

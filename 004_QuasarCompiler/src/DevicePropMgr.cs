@@ -728,7 +728,7 @@ namespace Quasar.Compiler
             {
                 // sm_path takes the compute capability of the device CuMgr reports instead of a
                 // fixed architecture.
-                if (CUDATargetGPUArchitecture == BackEndCUDATargetGPUArchitectures.sm_path)
+                if (CUDATargetGPUArchitecture == BackEndCUDATargetGPUArchitectures.Default)
                 {
                     return Quasar.Computations.CUDA.CuMgr.CUDAComputeCapability;
                 }
@@ -754,7 +754,7 @@ namespace Quasar.Compiler
                 return "sm_10";
             }
 
-            if (this.CUDATargetGPUArchitecture == BackEndCUDATargetGPUArchitectures.sm_path)
+            if (this.CUDATargetGPUArchitecture == BackEndCUDATargetGPUArchitectures.Default)
             {
                 return string.Format("sm_{0}{1}", Quasar.Computations.CUDA.CuMgr.CUDAComputeCapability.Major, Quasar.Computations.CUDA.CuMgr.CUDAComputeCapability.Minor);
             }

@@ -1658,7 +1658,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 ExpressionTreeNode assignment = node.Root;
 
                 if (assignment.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && assignment.children[0].IsVariableDecl() &&
-                    ((assignment.children[0].TypeInfo.access_modifier & AccessModifier.Shared) > 0))
+                    ((assignment.children[0].TypeInfo.access_modifier & AccessModifiers.shared) > 0))
                 {
                     return true;
                 }
@@ -1728,7 +1728,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     }
                 }
             }
-            else if (isObject && node.symbol.type == SymbolTypes.VariableDecl && ((node.TypeInfo.access_modifier & AccessModifier.Shared) > 0))
+            else if (isObject && node.symbol.type == SymbolTypes.VariableDecl && ((node.TypeInfo.access_modifier & AccessModifiers.shared) > 0))
             {
                 classification |= LoopVariableClassification.Shared;
             }

@@ -330,7 +330,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             BuiltinFunctionDescriptor bfd = callback.LookupBuiltinFunction(fname, nargs);
 
                             // basically accept 'kernelizable' functions and generic vec,...,mat,..functions
-                            if ((bfd != null && (bfd.type & FunctionTypes.EnableKernelizationScout) > 0) || fname == "vec" || fname == "mat" || fname == "cube" || fname == "cvec" || fname == "cmat" || fname == "ccube")
+                            if ((bfd != null && (bfd.type & BuiltInFunctionFlags.EnableAutokernelGenerator) > 0) || fname == "vec" || fname == "mat" || fname == "cube" || fname == "cvec" || fname == "cmat" || fname == "ccube")
                                 accept = true;
                         }
 

@@ -300,7 +300,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             // no element is left unset.
                             if (kernelFunctions.Any(kernelFunction => kernelFunction.descriptor.closureVars == null ||
                                                                       !kernelFunction.descriptor.closureVars.fields.TryGetValue(promotedVar.GetVariableName(), out fieldInfo) ||
-                                                                      (fieldInfo.flags & TypedFieldInfo.Flags.Written) == 0))
+                                                                      (fieldInfo.flags & TypedFieldFlags.WriteAccessed) == 0))
                             {
                                 var vecType = VectorTypeFor(promotedVar.TypeInfo, 1);
 

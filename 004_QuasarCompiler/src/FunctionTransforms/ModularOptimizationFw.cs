@@ -1165,8 +1165,8 @@ namespace Quasar.Compiler.FunctionTransforms
 
         public static bool IsKernelOutputArgument(TypedFieldInfo closureArg)
         {
-            return (closureArg.flags & (TypedFieldInfo.FieldFlags.IsByReference | TypedFieldInfo.FieldFlags.IsInputArg)) ==
-                   TypedFieldInfo.FieldFlags.IsByReference;
+            return (closureArg.flags & (TypedFieldFlags.KernelOutputArgument | TypedFieldFlags.KernelInputArgument)) ==
+                   TypedFieldFlags.KernelOutputArgument;
         }
 
         private bool CreateModularLayout(CodeBlock codeBlock, Compiler compiler, InstructionNodes.Function mainFunction, ITransformLogger log, out Schematics schematics,

@@ -264,7 +264,7 @@ namespace Quasar.Compiler.KernelTransforms
                             // becomes and(x, [7,15]). Every modulus element must be a constant
                             // power of two.
                             if (modValues.All(IsPowerOfTwo) 
-                                && (fcall.children[0].TypeInfo.flags & QTypeInfo.QTypeFlags.IntegralMask) > 0) // power of two
+                                && (fcall.children[0].TypeInfo.flags & QTypeInfo.Flags.Integer) > 0) // power of two
                             {
                                 var and = new PostFixExpressionBuilder();
 

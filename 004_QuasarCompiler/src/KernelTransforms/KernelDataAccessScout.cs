@@ -167,9 +167,9 @@ namespace Quasar.Compiler.KernelTransforms
 
                 //Attempt to detect an uncoalesced access (> 1.0 CC only)
                 if (loopVar != null &&
-                    (loopVar.typeInfo.access_modifier & QAccessModifier.Out) == 0 &&
-                    (loopVar.typeInfo.access_modifier & QAccessModifier.Shared) == 0 &&
-                    (loopVar.typeInfo.access_modifier & QAccessModifier.Const) == 0)
+                    (loopVar.typeInfo.access_modifier & AccessModifiers.@out) == 0 &&
+                    (loopVar.typeInfo.access_modifier & AccessModifiers.shared) == 0 &&
+                    (loopVar.typeInfo.access_modifier & AccessModifiers.@const) == 0)
                 {
                     var badAccessPattern = MemoryCoalescingTransform.ClassifyUncoalescedAccess(ktd.codeBlock.EnumVariableAccessesByInstruction(matrixArg).Where(node => node.Expr.symbol.type == SymbolTypes.ArrayIndexer), ktd.dims, out _, out int minCC, out int[] dimPermute, out IEnumerable<CodeBlock.EnumByInstructionResult> locations);
 

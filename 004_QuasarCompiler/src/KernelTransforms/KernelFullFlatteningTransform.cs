@@ -390,7 +390,7 @@ namespace Quasar.Compiler.KernelTransforms
             string varName = arrayIndexer.GetVariableName();
             // Only matrices with the Local access modifier are accepted for offset accesses;
             // otherwise the kernel is rejected.
-            if ((ktd.GetLocalVariableType(varName).access_modifier & QAccessModifiers.Local) == 0)
+            if ((ktd.GetLocalVariableType(varName).access_modifier & AccessModifiers.local) == 0)
                 return false; //we can only perform this transformation if we are working with local memory accesses!
 
             //----------------------------------------------------------------------

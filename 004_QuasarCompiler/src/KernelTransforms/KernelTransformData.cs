@@ -9,8 +9,6 @@ using Quasar.Compiler.Expressions;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Compiler.KernelTransforms.CodeAttributes;
-using ecdsa = Quasar.TypeSystem.ElementwiseCastDescriptorStorage;
-using ecds = Quasar.TypeSystem.ElementwiseCastDescriptorStorage;
 using Quasar.Compiler.Interactivity;
 
 namespace Quasar.Compiler.KernelTransforms
@@ -272,7 +270,7 @@ namespace Quasar.Compiler.KernelTransforms
         }
         public bool IsLocalVariableConstant(string varName)
         {
-            return (GetLocalVariableType(varName).access_modifier & TypeAccessModifiers.ReadOnly) != 0;
+            return (GetLocalVariableType(varName).access_modifier & AccessModifiers.@const) != 0;
         }
         public bool IsFunctionParameter(string varName, FunctionParameterTypes paramType)
         {

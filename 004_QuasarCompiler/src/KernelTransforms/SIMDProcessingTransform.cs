@@ -132,12 +132,12 @@ namespace Quasar.Compiler.KernelTransforms
 
         static bool IsHalfFloatType(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((typeInfo.flags & QTypeInfo.SpecFlags.Half) > 0);
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((typeInfo.flags & QTypeInfo.Flags.Float_Half) > 0);
         }
 
         static bool IsInt8Type(QTypeInfo typeInfo)
         {
-            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((typeInfo.flags & QTypeInfo.SpecFlags.Int8) > 0);
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR && ((typeInfo.flags & QTypeInfo.Flags.Integer_PrecisionMask) == QTypeInfo.Flags.Integer_int8);
         }
     }
 }

@@ -6,7 +6,6 @@ using Quasar.Compiler.CodeFactory;
 using Quasar.Compiler.FunctionTransforms;
 
 using Stopwatch = System.Diagnostics.Stopwatch;
-using Settings = Quasar.Compiler.Settings;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.TypeSystem;
 using Quasar.Computations;

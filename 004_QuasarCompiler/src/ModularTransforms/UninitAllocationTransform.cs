@@ -23,7 +23,7 @@ namespace Quasar.Compiler.ModularTransforms
             if (component != null)
             {
                 var arg = component.GetArgDeclForInputBus(end);
-                if ((arg.type.access_modifier & AccessModifier.Nocopy) == AccessModifier.Nocopy)
+                if ((arg.type.access_modifier & TypeSystem.AccessModifiers.nocopy) == TypeSystem.AccessModifiers.nocopy)
                     return true;
             }
             return false;

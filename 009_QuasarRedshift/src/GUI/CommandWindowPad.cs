@@ -1195,7 +1195,7 @@ namespace Quasar.Redshift.GUI
         {
           isLocal = false;
           return QTypeInfo.Unspecified;
-        });
+        }, new TypeCache());
         int symbolCounter = 0;
         line = editor.GetLine(loc.Line);
         // The post-order visit counts symbols in the same order as charRanges; an associative

@@ -130,14 +130,14 @@ namespace Quasar.Redshift.GUI
                                 switch (block.commandType & Quasar.Profiler.GPUCommandTypes.Mask)
                                 {
                                     case Quasar.Profiler.GPUCommandTypes.MemcpyHtoA:
-                                    case Quasar.Profiler.GPUCommandTypes.MemcpyHtoD:
-                                    case Quasar.Profiler.GPUCommandTypes.MemcpyDtoH:
+                                    case Quasar.Profiler.GPUCommandTypes.MemoryTransferHostToDevice:
+                                    case Quasar.Profiler.GPUCommandTypes.MemoryTransferDeviceToHost:
                                         text.AppendFormat("\nSize: {0}", Misc.FormatBytes(block.memTransferBytes));
                                         // Math.Max(1L, ...) keeps a zero duration from dividing by
                                         // zero.
                                         text.AppendFormat("\nThroughput: {0}", Misc.FormatBytesPerSec((long)(block.memTransferBytes / (1e-8 * Math.Max(1L, block.duration)))));
                                         break;
-                                    case Quasar.Profiler.GPUCommandTypes.MemcpyPeer:
+                                    case Quasar.Profiler.GPUCommandTypes.MemoryTransferDeviceToDevice:
                                         text.AppendFormat("\nSize: {0}", Misc.FormatBytes(block.memTransferBytes));
                                         break;
                                 }
@@ -152,7 +152,7 @@ namespace Quasar.Redshift.GUI
                                 wnd.AddButton(Catalog.GetString("Goto source"), !string.IsNullOrEmpty(refBlock.program.module_name) && refBlock.lineNumber > 0,
                                 (a, b) => { if (RedshiftCore.Workspace.OpenDocument(refBlock.program.source_filename, refBlock.lineNumber, true)) wnd.Destroy(); });
                                 wnd.AddButton(Catalog.GetString("View kernel details"),
-                                (block.commandType & Quasar.Profiler.GPUCommandTypes.Mask) == Quasar.Profiler.GPUCommandTypes.Kernel,
+                                (block.commandType & Quasar.Profiler.GPUCommandTypes.Mask) == Quasar.Profiler.GPUCommandTypes.KernelLaunch,
                                     (a, b) => { ViewKernelDetails(block); wnd.Destroy(); });
                                 wnd.AddButton(Catalog.GetString("View object references"), !Compiler.Utils.IsNullOrEmpty(block.dependencies), (a, b) => { ViewObjectReferences(from dep in block.dependencies select dep.oid); wnd.Destroy(); });
                                 wnd.AddButton(Catalog.GetString("View in GPU events view"), true, (a, b) => { BrowseToGPUEvent(block.eventIndex); wnd.Destroy(); });                  

@@ -132,14 +132,14 @@ namespace Quasar.Redshift.GUI
 
 					if (evt.commandType == CPUCommandTypes.MemoryCopy || evt.commandType == CPUCommandTypes.MemorySet) {
 						blocks = streamTrack3.blocks;
-					} else if (evt.commandType == CPUCommandTypes.MemoryAllocation) {
+					} else if (evt.commandType == CPUCommandTypes.MemoryMgr) {
 						blocks = streamTrack2.blocks;
 
 						// Allocations under 4 KiB are skipped to keep the memory track readable.
 						if (evt.memTransferBytes < 4096) {
 							continue;
 						}
-					} else if (evt.commandType == CPUCommandTypes.RuntimeCall || evt.commandType == CPUCommandTypes.DeviceSynchronization) {
+					} else if (evt.commandType == CPUCommandTypes.LibraryFunctionCall || evt.commandType == CPUCommandTypes.DeviceSynchronization) {
 						blocks = streamTrack1.blocks;
 					} else {					
 						continue;
@@ -177,20 +177,20 @@ namespace Quasar.Redshift.GUI
 					switch (evt.commandType) {
 					case CPUCommandTypes.MemoryCopy:
 						color = 0;
-						commandType = GPUCommandTypes.KernelExecution;
+						commandType = GPUCommandTypes.KernelLaunch;
 						break;
 					case CPUCommandTypes.MemorySet:
 						color = 0;
-						commandType = GPUCommandTypes.HostMemorySet;
+						commandType = GPUCommandTypes.ZeroMemory;
 						break;
-					case CPUCommandTypes.MemoryAllocation:
+					case CPUCommandTypes.MemoryMgr:
 						color = 5120;
-						commandType = GPUCommandTypes.MemoryAllocation;
+						commandType = GPUCommandTypes.MemoryMgr;
 						break;
-					case CPUCommandTypes.RuntimeCall:
+					case CPUCommandTypes.LibraryFunctionCall:
 					case CPUCommandTypes.DeviceSynchronization:
 						color = 3072;
-						commandType = GPUCommandTypes.Unknown;
+						commandType = GPUCommandTypes.None;
 						break;
 					}
 
@@ -342,8 +342,8 @@ namespace Quasar.Redshift.GUI
 								hostEventId = trackIds.Length - 1;
 							}
 
-							switch ((GPUCommandTypes)(evt.commandType & GPUCommandTypes.StorageMask)) {
-							case GPUCommandTypes.KernelExecution:
+							switch ((GPUCommandTypes)(evt.commandType & GPUCommandTypes.Mask)) {
+							case GPUCommandTypes.KernelLaunch:
 
 								var qName = new KeyValuePair<string, string> (evt.moduleName, evt.kernelName);
 
@@ -373,11 +373,11 @@ namespace Quasar.Redshift.GUI
 
 								subEvtType = 3;
 								break;
-							case GPUCommandTypes.MemoryCopy:
-								color = ((int)evt.commandType & (int)GPUCommandTypes.MemoryProperties)== 0 ? 1024 : 4096;
+							case GPUCommandTypes.MemoryTransferDeviceToDevice:
+								color = ((int)evt.commandType & (int)GPUCommandTypes.Peer)== 0 ? 1024 : 4096;
 								subEvtType = 2;
 								break;
-							case GPUCommandTypes.MemorySet:
+							case GPUCommandTypes.ZeroMemory:
 								color = 2048;
 								subEvtType = 2;
 								break;
@@ -389,7 +389,7 @@ namespace Quasar.Redshift.GUI
 								color = 4096;
 								subEvtType = 1;
 								break;
-							case GPUCommandTypes.MemoryAllocation:
+							case GPUCommandTypes.MemoryMgr:
 								color = 5120;
 
 								if (ExtendedProfiler.IsMemoryAllocation (evt) && evt.dependencies != null && evt.dependencies.Length==1) {
@@ -403,7 +403,7 @@ namespace Quasar.Redshift.GUI
 								}
 
 								break;
-							case GPUCommandTypes.HostSynchronization:
+							case GPUCommandTypes.Sync:
 								color = 1024;
 								subEvtType = 0;
 								break;
@@ -607,12 +607,12 @@ namespace Quasar.Redshift.GUI
 					cpuTrack.blocks.Add (new Block () { commandType = 0, timeStamp = 0, occupancy = 0 });
 
 					foreach (var p in profiler.CpuTimelineData) {
-						if (p.commandType == CPUCommandTypes.MemoryAllocation && ExtendedProfiler.IsMemoryAllocation (p)) {
+						if (p.commandType == CPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryAllocation (p)) {
 							memUsage += p.memTransferBytes;
 							maxMemUsage = Math.Max (maxMemUsage, memUsage);
 
 							cpuTrack.blocks.Add (new Block () { commandType = 0, timeStamp = p.timeStamp - minTime, occupancy = memUsage * 1f });
-						} else if (p.commandType == CPUCommandTypes.MemoryAllocation && ExtendedProfiler.IsMemoryAllocation (p)) {
+						} else if (p.commandType == CPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryAllocation (p)) {
 							memUsage -= p.memTransferBytes;
 						}
 					}
@@ -629,12 +629,12 @@ namespace Quasar.Redshift.GUI
 						cpuTrack.blocks.Add (new Block () { commandType = 0, timeStamp = 0, occupancy = 0 });
 
 						foreach (var p in profiler.GpuTimelineData) {
-							if (p.commandType == GPUCommandTypes.MemoryAllocation && ExtendedProfiler.IsMemoryAllocation (p)) {
+							if (p.commandType == GPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryAllocation (p)) {
 								memUsage += p.memTransferBytes;
 								maxMemUsage = Math.Max (maxMemUsage, memUsage);
 
 								cpuTrack.blocks.Add (new Block () { commandType = 0, timeStamp = p.timeStamp - minTime, occupancy = memUsage * 1f });
-							} else if (p.commandType == GPUCommandTypes.MemoryAllocation && ExtendedProfiler.IsMemoryFree (p)) {
+							} else if (p.commandType == GPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryFree (p)) {
 								memUsage -= p.memTransferBytes;
 							}
 						}
@@ -654,12 +654,12 @@ namespace Quasar.Redshift.GUI
 						track.blocks.Add (new Block () { commandType = 0, timeStamp = 0, occupancy = 0 });
 
 						foreach (var p in profiler.GpuTimelineData) {
-							if (p.commandType == GPUCommandTypes.MemoryAllocation && ExtendedProfiler.IsMemoryAllocation (p) && p.deviceIdData == d) {
+							if (p.commandType == GPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryAllocation (p) && p.deviceIdData == d) {
 								memUsage += p.memTransferBytes;
 								maxMemUsage = Math.Max (maxMemUsage, memUsage);
 
 								track.blocks.Add (new Block () { commandType = 0, timeStamp = p.timeStamp - minTime, occupancy = memUsage * 1f });
-							} else if (p.commandType == GPUCommandTypes.MemoryAllocation && ExtendedProfiler.IsMemoryFree (p) && p.deviceIdData == d) {
+							} else if (p.commandType == GPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryFree (p) && p.deviceIdData == d) {
 								// Usage is clamped at zero so frees without a recorded allocation
 								// cannot drive the curve negative.
 								memUsage -= p.memTransferBytes;

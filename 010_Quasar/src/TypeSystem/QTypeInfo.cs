@@ -139,13 +139,13 @@ namespace Quasar.TypeSystem
             /// </summary>
             IsManagedObject = 1 << 29,
             /// <summary>
-            /// A user-defined value type.
-            /// </summary>
-            CUSTOM_VALUE_TYPE = 1 << 30,
-            /// <summary>
             /// A scalar that stands for an action (a call made for its effect).
             /// </summary>
-            QTF_IS_ACTION = 1 << 31,
+            QTF_IS_ACTION = 1 << 30,
+            /// <summary>
+            /// A user-defined value type. This is the sign bit: test it with == 0 or != 0.
+            /// </summary>
+            CUSTOM_VALUE_TYPE = 1 << 31,
         }
 
         /// <summary>
@@ -167,6 +167,10 @@ namespace Quasar.TypeSystem
         [Flags]
         public enum SizeFieldFlags
         {
+            /// <summary>
+            /// No entry is known to refer to a dimension longer than 1.
+            /// </summary>
+            Unspecified = 0,
             SizeFieldNonSingletonDim1 = 1 << 0,
             SizeFieldNonSingletonDim2 = 1 << 1,
             SizeFieldNonSingletonDim3 = 1 << 2,

@@ -427,11 +427,11 @@ namespace Quasar.Compiler.Backends.CPU
 
                 usesSpecialArgs = usesBlkIdx || usesBlkDim || usesBlkPos || usesBlockCnt || usesThisThreadBlock;
                 usesBarriers = false;
-                usesSharedMem = (ktd.function.descriptor.flags & FunctionDescriptorFlags.UsesSharedMemory) > 0;
+                usesSharedMem = (ktd.function.descriptor.flags & FunctionFlags.UseSharedMemory) > 0;
 
                 // Grid barriers are collected for splitting. A block barrier only sets a flag,
                 // which selects the state-machine template.
-                if ((ktd.function.descriptor.flags & FunctionDescriptorFlags.UsesBarrier) > 0 || usesThisGrid)
+                if ((ktd.function.descriptor.flags & FunctionFlags.UseSynchronization) > 0 || usesThisGrid)
                 {
                     // Check if current function uses barriers or grid group barriers then the code generator will split the function into multiple parts
                     foreach (var it in ktd.codeBlock.EnumInstructions())

@@ -253,13 +253,13 @@ namespace Quasar.Compiler.Backends.CUDA
                         // below.
                         return_types = new KRef[] { builtinFunction.retType.Value };
                     }
-                    else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntTypesSameSize))
+                    else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntegerResult))
                     {
                         // The result is the integer counterpart with the first argument's length;
                         // for example, a float4 argument gives an int4 result.
                         return_types = new KRef[] { new KRef(args[0].as_integer().type, args[0].length) };
                     }
-                    else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesScalarOnly))
+                    else if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.ScalarResult))
                     {
                         return_types = new KRef[] { args[0].is_integer() ? new KRef(KTypeId.iscalar) : new KRef(KTypeId.scalar) };
                     }

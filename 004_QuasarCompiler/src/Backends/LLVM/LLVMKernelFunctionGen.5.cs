@@ -535,8 +535,8 @@ namespace Quasar.Compiler.Backends.LLVM
                     // For generators, outputs are the closure fields flagged as output arguments,
                     // not function parameters.
                     outArgTypesKernel.AddRange(function_descriptor.closureVars.fields.Where(
-                        field => (((field.Value.flags & TypedFieldInfo.Flags.InOutArg)
-                                            & TypedFieldInfo.Flags.OutArg) > 0)).Select(
+                        field => (((field.Value.flags & TypedFieldFlags.KernelInOutArgument)
+                                            & TypedFieldFlags.KernelOutputArgument) > 0)).Select(
                         field =>
                         {
                             var newArg = new Quasar.Computations.ArgumentDecl(field.Key, field.Value.type);

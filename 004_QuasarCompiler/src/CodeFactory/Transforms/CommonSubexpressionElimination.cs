@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quasar.Utils.Pipes;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Compiler.Expressions;

@@ -6,7 +6,6 @@ using Quasar.Compiler.Logic;
 using Quasar.Computations;
 using Quasar.TypeSystem;
 using Quasar.Utils;
-using Quasar.Utils.Pipes;
 
 namespace Quasar.Compiler.CodeFactory.Transforms
 {

@@ -587,7 +587,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 		internal static void CalculateNumLoopIterations(PostFixExpressionBuilder builder, ForLoop forLoop)
 		{
 			// Integer arithmetic is used only when both bounds carry the count-type flag.
-			var isInt=(forLoop.upperboundNode.TypeInfo.flags & forLoop.lowerboundNode.TypeInfo.flags & QTypeInfo.TypeFlags.CountType)>0;
+			var isInt=(forLoop.upperboundNode.TypeInfo.flags & forLoop.lowerboundNode.TypeInfo.flags & QTypeInfo.Flags.Integer)>0;
 
 			bool reverse=forLoop.stepValue!=null && forLoop.stepValue.IsConstantInt(out var stepVal) && stepVal<0;
 

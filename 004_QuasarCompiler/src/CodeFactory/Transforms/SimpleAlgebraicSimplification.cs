@@ -1149,7 +1149,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			}
 			else if (child.TypeInfo.IsScalar())
 			{
-				if ((child.TypeInfo.flags & QTypeFlags.Integer) == 0)
+				if ((child.TypeInfo.flags & QTypeInfo.Flags.Integer) == 0)
 					result.constant(0.0);
 				else
 					result.constant(0);

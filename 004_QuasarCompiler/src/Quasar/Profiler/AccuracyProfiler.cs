@@ -164,7 +164,7 @@ namespace Quasar.Profiler
                     case QValue.Types.QVT_MATRIX:
 					    // Integer matrix arguments are only measured when the element type is
 					    // exactly integer; other integer-matrix declarations are skipped.
-					    if (declArg.type.IsIntegerMatrixType && (declArg.type.typeParameters[0].flags & QTypeFlags.SCALAR_FLAGS) != QTypeFlags.TYPE_INTEGER)
+					    if (declArg.type.IsIntegerMatrixType && (declArg.type.typeParameters[0].flags & QTypeInfo.Flags.Integer) != QTypeInfo.Flags.Integer)
 					        continue;
 					    break;
                     case QValue.Types.QVT_COMPLEXMATRIX:
@@ -200,7 +200,7 @@ namespace Quasar.Profiler
                 switch (i.type)
                 {
                     case QValue.Types.QVT_MATRIX:
-                        if (declArg.type.IsIntegerMatrixType && (declArg.type.typeParameters[0].flags & QTypeFlags.SCALAR_FLAGS) != QTypeFlags.TYPE_INTEGER)
+                        if (declArg.type.IsIntegerMatrixType && (declArg.type.typeParameters[0].flags & QTypeInfo.Flags.Integer) != QTypeInfo.Flags.Integer)
                             continue;
                         break;
                     case QValue.Types.QVT_COMPLEXMATRIX:

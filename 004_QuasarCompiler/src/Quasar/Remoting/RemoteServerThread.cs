@@ -253,7 +253,7 @@ namespace Quasar.Remoting
             return
                 (QValue[])Perform(delegate()
                 {
-                    var localEngine = new GraphSerializer(this.computationEngine, GraphSerializer.Modes.Inbound);
+                    var localEngine = new GraphSerializer(this.computationEngine, GraphSerializer.Modes.Deserialize);
 
                     DirectInterpreter.Contexts = this.contextStack;
 
@@ -267,7 +267,7 @@ namespace Quasar.Remoting
                         server.BeginTask(authenticationInfo, deviceId);
                         outArgs = interpreter.EvaluateFunctionCall(functionName, inArgs);
 
-                        localEngine = new GraphSerializer(this.computationEngine, GraphSerializer.Modes.Outbound);
+                        localEngine = new GraphSerializer(this.computationEngine, GraphSerializer.Modes.Serialize);
                         outArgs = localEngine.Process(outArgs);
 
                         return outArgs;

@@ -39,11 +39,11 @@ namespace Quasar.Redshift.GUI.CodeEditors
 		/// </summary>
 		public class IconMarker : TextMarker, IBackgroundMarker
 		{
-			/// <summary>Lower values are drawn last (on top).</summary>
+			/// <summary>Markers of a line are drawn in the order of these values (later ones on top).</summary>
 			public enum Types
 			{
-				ActiveDebugLocation,
 				Breakpoint,
+				ActiveDebugLocation,
 				Bookmark
 			}
 
@@ -277,7 +277,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
 				cr.SetSourceRGB(0.93, 0.93, 0.93);
 				cr.Fill();
 				double size = Math.Min(Width, lineHeight);
-				foreach (var marker in line.Markers.OfType<IconMarker>().OrderByDescending(m => m.Type))
+				foreach (var marker in line.Markers.OfType<IconMarker>().OrderBy(m => m.Type))
 					marker.DrawIcon(cr, x + (Width - size) / 2, y + (lineHeight - size) / 2, size);
 			}
 		}

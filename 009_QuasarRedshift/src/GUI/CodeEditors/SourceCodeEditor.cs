@@ -668,6 +668,9 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			RemoveMarkers(m => m is IconMarker && ((IconMarker)m).Type == IconMarker.Types.Breakpoint);
 			foreach (Breakpoint bp in RedshiftCore.Breakpoints.All.Where(b => SameFile(b.Filename, document.Filename)))
 				AddMarker(textEditor.GetLine(bp.LineNumber), new IconMarker(this, textEditor.GetLine(bp.LineNumber), IconMarker.Types.Breakpoint, bp));
+			// Lines draw their markers in the order added: the debug location goes over breakpoints.
+			if (debugLocationMarker != null && debugLocationMarker.LineSegment != null)
+				textEditor.Document.AddMarker(debugLocationMarker.LineSegment, debugLocationMarker);
 			textEditor.QueueDraw();
 		}
 

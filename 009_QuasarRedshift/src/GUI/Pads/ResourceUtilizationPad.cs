@@ -93,11 +93,11 @@ namespace Quasar.Redshift.GUI.Pads
 			};
 			ResourceCategory[] resourceCategories = new[]
 			{
-				ResourceCategory.GPU,
-				ResourceCategory.CPU,
-				ResourceCategory.Memory,
-				ResourceCategory.Energy,
-				ResourceCategory.Fan,
+				ResourceCategory.Utilization,
+				ResourceCategory.Temperature,
+				ResourceCategory.UsedMemory,
+				ResourceCategory.Power,
+				ResourceCategory.FanSpeed,
 			};
 			// Only categories that some provider has a meter for get a combo entry.
 			foreach(ResourceCategory category in resourceCategories)
@@ -185,9 +185,9 @@ namespace Quasar.Redshift.GUI.Pads
 				plot.Plot.xaxis.range.step = 50;
 				plot.Plot.yaxis.range.min = 0;
 
-				// CPU and GPU readings are percentages, so the axis is fixed to 0..100 in eight
+				// Utilization (percent) and temperature readings get a fixed 0..100 axis in eight
 				// steps of 12.5; other categories keep the plot's own maximum.
-				if(meter.resourceCategory == ResourceCategory.CPU || meter.resourceCategory == ResourceCategory.GPU)
+				if(meter.resourceCategory == ResourceCategory.Temperature || meter.resourceCategory == ResourceCategory.Utilization)
 				{
 					plot.Plot.yaxis.range.max = 100;
 					plot.Plot.yaxis.range.step = 12.5;
