@@ -5,7 +5,6 @@ using Microsoft.Win32;
 
 using Quasar.Compiler.Expressions;
 using static Quasar.Compiler.InstructionNodes;
-using Quasar.Compiler.InstructionNodes.InterpreterSpecific;
 using Quasar.Compiler.CodeFactory;
 
 namespace Quasar.Compiler

@@ -1062,7 +1062,7 @@ namespace Quasar.Compiler
 
                     if (fieldType.typeSpec == QValue.Types.QVT_CELLMATRIX)
                     {
-                        // A cell captured into a closure is marked as holding no reference data.
+                        // A cell captured into a closure holds no reference data; no type flag records it.
                         fieldType.flags |= QTypeInfo.Flags.None;
                     }
 

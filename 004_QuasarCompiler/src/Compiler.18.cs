@@ -325,7 +325,7 @@ namespace Quasar.Compiler
                         sw.WriteLine("% be overwritten. This file is mainly useful for diagnostic purposes");
                         sw.WriteLine("% (e.g., for finding compiler bugs.)");
                         sw.WriteLine("% " + new string('-', 70));
-                        this.program.Dump(new Formatters.NiceQILFormatter(sw, dumpComments: false, indentSubnodes: false));
+                        this.program.Dump(new Formatters.NiceQILFormatter(sw, false, false));
                         sw.Close();
                     }
                     if (TransformLogger != null)

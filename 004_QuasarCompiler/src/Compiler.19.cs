@@ -128,7 +128,7 @@ namespace Quasar.Compiler {
                             AddComment();
                         }
                         var funcNameExpression = ExpressionCompiler.CompileExpression(restLine, symbolCache, settings.ParserAcceptsInternalVariableNames);
-                        instructions.AddLast(new InstructionNodes.Function(linenumber, null, funcNameExpression));
+                        instructions.AddLast(new InstructionNodes.Function(linenumber, null, (ExpressionTreeNode)funcNameExpression));
                         cs.Push(new ControlStatement(ControlTypes.CTL_FUNCTION, instructions.Last));
                         break;
                     case 9: // reduction
@@ -136,7 +136,7 @@ namespace Quasar.Compiler {
                             throw new GenericCompilerException("Expected: reduction clause!");
                         }
                         var reductionExpression = ExpressionCompiler.CompileExpression(restLine, symbolCache, settings.ParserAcceptsInternalVariableNames);
-                        instructions.AddLast(new InstructionNodes.Reduction(linenumber, reductionExpression));
+                        instructions.AddLast(new InstructionNodes.Reduction(linenumber, (ExpressionTreeNode)reductionExpression));
                         break;
                     case 10: // operator
                         if (restLine.Length == 0) {
@@ -148,7 +148,7 @@ namespace Quasar.Compiler {
                             throw new GenericCompilerException("Reduction operator is only allowed at the top level of the code!");
                         }
                         var operatorExpression = ExpressionCompiler.CompileExpression(restLine, symbolCache, settings.ParserAcceptsInternalVariableNames);
-                        instructions.AddLast(new InstructionNodes.Operator(linenumber, operatorExpression));
+                        instructions.AddLast(new InstructionNodes.Operator(linenumber, (ExpressionTreeNode)operatorExpression));
                         break;
                     case 11: // do
                         throw new NotImplementedException("do keyword not implemented yet!");
@@ -182,7 +182,7 @@ namespace Quasar.Compiler {
                         }
                         // Count is read before AddLast, so the stub points at this Catch node
                         // itself until `end` or another `catch` sets ExitJump.
-                        instructions.AddLast(new InstructionNodes.Catch(linenumber, InstructionNodes.CreateStub(instructions.Count), catchVariable));
+                        instructions.AddLast(new InstructionNodes.Catch(linenumber, InstructionNodes.CreateStub(instructions.Count), (ExpressionTreeNode)catchVariable));
                         cs.Push(new ControlStatement(ControlTypes.CTL_CATCH, instructions.Last));
                         break;
                     case 14: // throw
@@ -200,7 +200,7 @@ namespace Quasar.Compiler {
                                 throw new GenericCompilerException("Invalid syntax for match ... with!");
                             }
                             Array.Resize(ref ex.symbols, ex.symbols.Length - 1);
-                            instructions.AddLast(new InstructionNodes.Switch(linenumber, ex));
+                            instructions.AddLast(new InstructionNodes.Switch(linenumber, (ExpressionTreeNode)ex));
                             // Cases and break jumps are collected on the cs entry and handed to
                             // the Switch node when the block is closed.
                             cs.Push(new ControlStatement(ControlTypes.CTL_MATCH, instructions.Last) { cases = new List<InstructionNodes.Switch.Case>(), breakInstructions = new List<InstructionNodes.JumpAlways>() });
@@ -258,7 +258,7 @@ namespace Quasar.Compiler {
                             // A trailing case emits no body here, and its body is the lines that
                             // follow.
                             if (!isTrailing)
-                                instructions.AddLast(new InstructionNodes.Expression(linenumber, value));
+                                instructions.AddLast(new InstructionNodes.Expression(linenumber, (ExpressionTreeNode)value));
                         }
                         else {
                             throw new GenericCompilerException("Invalid syntax for switch case!");
@@ -492,7 +492,7 @@ namespace Quasar.Compiler {
                             throw new GenericCompilerException("Expected: definition!");
                         }
                         var def = ExpressionCompiler.CompileExpression(restLine, symbolCache, settings.ParserAcceptsInternalVariableNames);
-                        var typedef = new InstructionNodes.TypeDef(linenumber, def);
+                        var typedef = new InstructionNodes.TypeDef(linenumber, (ExpressionTreeNode)def);
                         typedef.descriptor = ExpressionCompiler.ParseTypeDescriptor(def, TypeResolver, contexts.typeCache);
                         instructions.AddLast(typedef);
                         // An alias type has no body, so no block is opened and no closing keyword
@@ -507,7 +507,7 @@ namespace Quasar.Compiler {
                             AddComment();
                         }
                         var macroNameExpression = ExpressionCompiler.CompileExpression(restLine, symbolCache, settings.ParserAcceptsInternalVariableNames);
-                        instructions.AddLast(new InstructionNodes.Macro(linenumber, macroNameExpression));
+                        instructions.AddLast(new InstructionNodes.Macro(linenumber, (ExpressionTreeNode)macroNameExpression));
                         cs.Push(new ControlStatement(ControlTypes.CTL_MACRO, instructions.Last));
                         break;
                     case 29: { // `{!` ... `}`
@@ -516,14 +516,14 @@ namespace Quasar.Compiler {
                         Expressions.PostFixExpression cond;
                         Range[] softContextFlags;
                         ParseAttributeExpression(restLine.Substring(0, restLine.Length - 1), symbolCache, out cond, out softContextFlags, true);
-                        instructions.AddLast(new InstructionNodes.Expression(linenumber, cond));
+                        instructions.AddLast(new InstructionNodes.Expression(linenumber, (ExpressionTreeNode)cond));
                         break;
                     }
                     case 30: { // `!`
                         Expressions.PostFixExpression cond;
                         Range[] softContextFlags;
                         ParseAttributeExpression(restLine, symbolCache, out cond, out softContextFlags, true);
-                        instructions.AddLast(new InstructionNodes.Expression(linenumber, cond));
+                        instructions.AddLast(new InstructionNodes.Expression(linenumber, (ExpressionTreeNode)cond));
                         break;
                     }
                     default:
@@ -576,9 +576,9 @@ namespace Quasar.Compiler {
             if (gotExpr) {
                 var e = ExpressionCompiler.CompileExpression(line, symbolCache, settings.ParserAcceptsInternalVariableNames);
                 if (reverseInstructionLines)
-                    instructions.Last.Expr = e;
+                    instructions.Last.Expr = (ExpressionTreeNode)e;
                 else
-                    instructions.AddLast(new InstructionNodes.Expression(linenumber, e));
+                    instructions.AddLast(new InstructionNodes.Expression(linenumber, (ExpressionTreeNode)e));
                 if (cs.currentLabel != null && !line.StartsWith("#pragma ")) cs.currentLabel = null;
             }
             // This returns the first node added by this line. When the list was empty beforehand,

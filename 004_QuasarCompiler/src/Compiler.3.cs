@@ -22,16 +22,20 @@ namespace Quasar.Compiler
 
     public sealed partial class Compiler : IDisposable, IModuleImportInterface, IValidityChecker, ITypeInferenceCallback
     {
+#if QUASAR_REPEATED_DECLARATION
         public delegate void CompilationStageChangedDelegate(Compiler compiler, Compiler.CompilationPhases newPhase, string moduleName);
 
         public delegate void CompilationProgressChangedDelegate(Compiler compiler, IProgressInteractionHandle progressHandle, int step, int totalSteps, string contextName);
+#endif
 
         #region Additional members declared in Compiler.*.cs
+#if QUASAR_REPEATED_DECLARATION
         public enum CompilationPhases
         {
             KernelSpecialization,
             CompilationAndOptimization
         }
+#endif
 
         private static void ConvertRhsToInteger(ExpressionTreeNode node)
         {

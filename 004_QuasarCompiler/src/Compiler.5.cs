@@ -232,7 +232,7 @@ namespace Quasar.Compiler
 
                 // When there is no current instruction, a Nop stands in so that the line-number
                 // lookup still works.
-                var es = LocalContext.currentInstruction ?? InstructionNodes.CreateNop();
+                var es = LocalContext.currentInstruction ?? InstructionNodes.CreateNop(linenumber);
                 ex = ce = new CompilerException(program.source_filename, es.LineNumber, ex.Message, program.GetCodeLine(es.LineNumber));
             }
 

@@ -475,14 +475,14 @@ namespace Quasar.Compiler
                     // When the function has type arguments, the first reduction passes true for
                     // the last flag and a second one passes false, so both variants are
                     // registered. Either call may return null, and a null result is skipped.
-                    var def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), searchTypeParameters.Length > 0);
+                    var def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), searchTypeParameters.Length > 0, false);
 
                     if (def != null)
                         reductionDefs.Add(def);
 
                     if (searchTypeParameters.Length > 0)
                     {
-                        def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), false);
+                        def = GenerateFunctionReductionHelper(function, il, origFunctionName, newFunctionName, searchArgs, replacementArgs, searchTypeParameters, fd.refSymbol, fd.typeInfo, fd.outArgs, linenumber, true, fd.flags.HasFlag(FunctionFlags.Lambda), false, false);
                         if (def != null)
                             reductionDefs.Add(def);
                     }

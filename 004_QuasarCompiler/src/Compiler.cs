@@ -90,6 +90,7 @@ namespace Quasar.Compiler
 
         #endregion
 
+#if QUASAR_REPEATED_DECLARATION
         public struct LoopMarker
         {
             public InstructionNode node;
@@ -101,6 +102,7 @@ namespace Quasar.Compiler
             public VariableInfo begin_node;
 
         }
+#endif
 
         Context globalContext = null;
         bool isStubFile = false;

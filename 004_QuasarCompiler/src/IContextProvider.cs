@@ -236,6 +236,7 @@ namespace Quasar.Compiler
         }
     }
 
+#if QUASAR_REPEATED_DECLARATION
     public interface ILocalVariableTypeProvider
     {
         QTypeInfo GetLocalVariableType(string varName);
@@ -246,7 +247,9 @@ namespace Quasar.Compiler
 
         bool IsLocalVariableConstant(string varName);
     }
+#endif
 
+#if QUASAR_REPEATED_DECLARATION
     /// <summary>
     /// Flags enum, so callers can combine kinds, e.g. In | Out asks about both in and out
     /// parameters.
@@ -259,6 +262,7 @@ namespace Quasar.Compiler
         Closure = 0x04,
         All = In | Out | Closure,
     }
+#endif
 
     public static class IContextProviderUtils
     {

@@ -1098,7 +1098,7 @@ namespace Quasar.Compiler
                         break;
                     case InstructionTypes.II_METADATA:
                         node = new InstructionNodes.CommentMetadata(
-                            ins.linenumber, ((CommentMetadata)ins.data).text);
+                            ins.linenumber, ((InstructionNodes.CommentMetadata)ins.data).text);
                         pushNode(k, node);
                         break;
                     default:

@@ -23,6 +23,14 @@ namespace Quasar.Compiler
                 JumpTarget = jumpTarget;
             }
 
+            /// <summary>
+            /// A jump whose target is set later (when the enclosing block is closed).
+            /// </summary>
+            public JumpAlways(LineNumberRange lineNumber)
+                : this(lineNumber, null)
+            {
+            }
+
             public override InstructionTypes Type { get { return InstructionTypes.II_JUMP_LOCAL; } }
 
             public override void WriteTo(InstructionWriterDelegate write, InstructionIndexingDelegate indexingFunction)
@@ -180,10 +188,10 @@ namespace Quasar.Compiler
 
                     // Only keywords whose table entry says they take an argument emit a second
                     // instruction.
-                    if (Compiler.keywordHasArgument[(int)this.keyword])
+                    if (Compiler.keywordHasArgument[(int)this.keyword] != KeywordHasArgument.No)
                     {
-                        PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr as PostFixExpressionTypeInfo;
-                        PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr as PostFixExpressionTypeInfo;
+                        PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr == null ? null : (PostFixExpressionTypeInfo)this.unoptimizedExpr;
+                        PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr == null ? null : (PostFixExpressionTypeInfo)this.optimizedExpr;
 
                         write(new Instruction(InstructionTypes.II_EXPRESSION,
                             this.LineNumber,
@@ -328,8 +336,8 @@ namespace Quasar.Compiler
             {
                 if (!Nop)
                 {
-                    PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr as PostFixExpressionTypeInfo;
-                    PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr as PostFixExpressionTypeInfo;
+                    PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr == null ? null : (PostFixExpressionTypeInfo)this.unoptimizedExpr;
+                    PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr == null ? null : (PostFixExpressionTypeInfo)this.optimizedExpr;
 
                     write(new Instruction(InstructionTypes.II_EXPRESSION,
                         this.LineNumber,
@@ -383,6 +391,15 @@ namespace Quasar.Compiler
                 : base(lineNumber, expr)
             {
                 JumpTarget = jumpTarget;
+            }
+
+            /// <summary>
+            /// A conditional jump whose condition (Expr) and, without jumpTarget, target are set
+            /// later by the line parser.
+            /// </summary>
+            public JumpIfFalse(LineNumberRange lineNumber, InstructionNode jumpTarget = null)
+                : this(lineNumber, jumpTarget, null)
+            {
             }
 
             public override InstructionTypes Type
@@ -867,7 +884,7 @@ namespace Quasar.Compiler
 
                     if (arg.defaultValue != null)
                     {
-                        builder.val(arg.defaultValue);
+                        builder.val(arg.defaultValue, null);
                         builder.op(OperatorTypes.OP_ASSIGN);
                     }
                 }
@@ -1044,6 +1061,14 @@ namespace Quasar.Compiler
             {
                 this.unoptimizedExpr = expr;
                 this.ReductionFlags = reductionFlags;
+            }
+
+            /// <summary>
+            /// A reduction with the flags of its (not yet parsed) expression.
+            /// </summary>
+            public Reduction(LineNumberRange lineNumber, ExpressionTreeNode expr)
+                : this(lineNumber, expr, expr.flags)
+            {
             }
 
             public Reduction(LineNumberRange lineNumber, ExpressionTreeNode expr, ExpressionTreeNode.Flags reductionFlags, Compiler compiler)
@@ -1529,8 +1554,8 @@ namespace Quasar.Compiler
             {
                 if (!this.Nop)
                 {
-                    PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr as PostFixExpressionTypeInfo;
-                    PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr as PostFixExpressionTypeInfo;
+                    PostFixExpressionTypeInfo unoptimizedExpr = this.unoptimizedExpr == null ? null : (PostFixExpressionTypeInfo)this.unoptimizedExpr;
+                    PostFixExpressionTypeInfo optimizedExpr = this.optimizedExpr == null ? null : (PostFixExpressionTypeInfo)this.optimizedExpr;
 
                     // This jump is emitted before the CATCH keyword so the code falling out of the
                     // try body (or the previous catch) skips over this handler to the exit;
@@ -1582,7 +1607,7 @@ namespace Quasar.Compiler
             {
                 // Comment text travels as instruction data tagged with the NOP keyword.
                 if (!Nop)
-                    writer(new Instruction(this.Type, KeywordTypes.KW_NOP, this.LineNumber, new Quasar.Compiler.CommentMetadata(text)) { flags = this.Flags }, null, null);
+                    writer(new Instruction(this.Type, KeywordTypes.KW_NOP, this.LineNumber, new CommentMetadata(this.LineNumber, text)) { flags = this.Flags }, null, null);
             }
 
             public override string ToString()

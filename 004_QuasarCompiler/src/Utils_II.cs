@@ -534,7 +534,7 @@ namespace Quasar.Compiler
             return result;
         }
 
-        public static int IndexOf<T>(IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
+        public static int IndexOf<T>(this IEnumerable<T> items, T item, IEqualityComparer<T> comparer)
         {
             int index = 0;
             foreach (var x in items)

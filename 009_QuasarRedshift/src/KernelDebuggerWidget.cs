@@ -4,6 +4,7 @@ using Gtk;
 using static Quasar.Interpreter.ParallelDoInterpreter;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift
 {

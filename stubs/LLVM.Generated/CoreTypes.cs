@@ -5,7 +5,8 @@ using System;
 namespace LLVM.Generated
 {
 	/// <summary>A native LLVM reference; two handles are equal when they refer to the same object, and a zero
-	/// handle equals null.</summary>
+	/// handle equals null. TypeRef and ValueRef may be derived outside the bindings (the OpenCL generator builds
+	/// its own type and value objects with no native pointer): such objects are compared by identity.</summary>
 	public abstract class Handle
 	{
 		protected Handle(IntPtr ptr) { Ptr = ptr; }
@@ -13,23 +14,31 @@ namespace LLVM.Generated
 		/// <summary>The native pointer.</summary>
 		public IntPtr Ptr { get; private set; }
 
-		static IntPtr PtrOf(Handle h) { return ReferenceEquals(h, null) ? IntPtr.Zero : h.Ptr; }
+		bool Native { get { return GetType().Assembly == typeof(Handle).Assembly; } }
 
-		public static bool operator ==(Handle a, Handle b) { return PtrOf(a) == PtrOf(b); }
+		static bool Same(Handle a, Handle b)
+		{
+			if (ReferenceEquals(a, b)) return true;
+			if (ReferenceEquals(a, null)) return b.Native && b.Ptr == IntPtr.Zero;
+			if (ReferenceEquals(b, null)) return a.Native && a.Ptr == IntPtr.Zero;
+			return a.Native && b.Native && a.Ptr == b.Ptr;
+		}
 
-		public static bool operator !=(Handle a, Handle b) { return PtrOf(a) != PtrOf(b); }
+		public static bool operator ==(Handle a, Handle b) { return Same(a, b); }
 
-		public override bool Equals(object obj) { return obj is Handle && ((Handle)obj).Ptr == Ptr; }
+		public static bool operator !=(Handle a, Handle b) { return !Same(a, b); }
 
-		public override int GetHashCode() { return Ptr.GetHashCode(); }
+		public override bool Equals(object obj) { return obj is Handle && Same(this, (Handle)obj); }
+
+		public override int GetHashCode() { return Native ? Ptr.GetHashCode() : System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
 	}
 
 	public partial class Core
 	{
 		protected Core() { }
 
-		public sealed class TypeRef : Handle { public TypeRef(IntPtr ptr) : base(ptr) { } }
-		public sealed class ValueRef : Handle { public ValueRef(IntPtr ptr) : base(ptr) { } }
+		public class TypeRef : Handle { public TypeRef(IntPtr ptr) : base(ptr) { } }
+		public class ValueRef : Handle { public ValueRef(IntPtr ptr) : base(ptr) { } }
 		public sealed class BuilderRef : Handle { public BuilderRef(IntPtr ptr) : base(ptr) { } }
 		public sealed class ModuleRef : Handle { public ModuleRef(IntPtr ptr) : base(ptr) { } }
 		public sealed class ContextRef : Handle { public ContextRef(IntPtr ptr) : base(ptr) { } }

@@ -51,7 +51,7 @@ namespace Mono.TextEditor
 		public bool ShowTabs { get { return showTabs; } set { Set(ref showTabs, value); } }
 
 		/// <summary>The width of a tab stop in characters.</summary>
-		internal int TabSize { get { return tabSize; } }
+		public int TabSize { get { return tabSize; } }
 
 		/// <summary>The line break that new lines get.</summary>
 		public string DefaultEolMarker { get { return "\n"; } }

@@ -42,7 +42,7 @@ namespace Quasar.Compiler.CodeFactory
                 else if (child.symbol.type == SymbolTypes.Scalar)
                 {
                     var key = (String)child.symbol.value;
-                    @params.Add(key, null);
+                    @params.Add(key, (ExpressionTreeNode)null);
                 }
                 else
                 {

@@ -90,7 +90,7 @@ namespace Quasar.Compiler.CodeFactory
 				// appends when the name is absent.
 				int index = items.FindIndex(n => n.Key == key);
 				if (index < 0)
-					Add(key, value);
+					Add(key, (ExpressionTreeNode)value);
 				else items[index] = new KeyValuePair<string, ExpressionTreeNode>(key, value);
 			}
 		}

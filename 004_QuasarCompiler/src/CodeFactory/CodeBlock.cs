@@ -51,7 +51,7 @@ namespace Quasar.Compiler.CodeFactory
             {
                 // Only functions the compiler left without a descriptor get one parsed from their
                 // expression; existing descriptors are kept.
-                funcnode.descriptor = funcnode.descriptor ?? ExpressionCompiler.ParseFunctionDeclaration(funcnode.Expr, string.Empty, compiler.TypeResolver, compiler.TypeCache, parseCoreAttributes: true);
+                funcnode.descriptor = funcnode.descriptor ?? ExpressionCompiler.ParseFunctionDeclaration((PostFixExpression)funcnode.Expr, string.Empty, compiler.TypeResolver, compiler.TypeCache, true);
             }
         }
 
@@ -441,7 +441,7 @@ namespace Quasar.Compiler.CodeFactory
                 {
                     if(mapping.TryGetValue(field, out mapped))
                     {
-                        closure.RenameField(field, mapped);
+                        closure.fields.RenameKey(field, mapped); closure.fields[mapped].name = mapped;
                         submap.Add(field, mapped);
                         changed = true;
                     }
@@ -677,7 +677,7 @@ namespace Quasar.Compiler.CodeFactory
         {
             TypedFieldInfo field;
             return fd.closureVars.fields.TryGetValue(arg.name, out field) &&
-                   (field.flags & CompilerFieldInfoFlags.Read) > 0;
+                   (field.flags & TypedFieldFlags.KernelInputArgument) > 0;
         }
 
         /// <summary>
@@ -862,9 +862,9 @@ namespace Quasar.Compiler.CodeFactory
         private static bool IsValidLHS(ExpressionTreeNode expr) =>
                expr.symbol.type == SymbolTypes.Variable
             || expr.symbol.type == SymbolTypes.Variable
-            || expr.symbol.type == SymbolTypes.Dollar
+            || expr.symbol.type == SymbolTypes.Variable
             || expr.symbol.type == SymbolTypes.Referencer
-            || expr.symbol.type == SymbolTypes.LoopVariables
+            || expr.symbol.type == SymbolTypes.Variable
             || expr.symbol.type == SymbolTypes.VariableDecl;
 
 
@@ -1239,6 +1239,51 @@ namespace Quasar.Compiler.CodeFactory
             items.RemoveRange(range);
         }
 
+        /// <summary>
+        /// Removes the nodes like RemoveRange, but through InstructionList.FastRemoveRange: the
+        /// first node is erased, so its incoming jumps and control flow are preserved.
+        /// </summary>
+        public void FastRemoveRange(InstructionRange range)
+        {
+            if (range.IsEmpty)
+                return;
+
+            foreach (var item in rangeStack)
+            {
+                if (object.ReferenceEquals(item, range))
+                {
+                    range = (InstructionRange)range.Clone();
+                    item.First = item.Last = null;
+                }
+                else
+                {
+                    if (item.First == range.First)
+                        item.First = range.End;
+                    if (item.Last == range.Last)
+                        item.Last = range.First.Previous;
+                }
+            }
+            items.FastRemoveRange(range);
+        }
+
+        /// <summary>
+        /// Splices the contents of a list (without its terminator) in front of 'before' and
+        /// extends the active ranges over the inserted code. Returns the first inserted node.
+        /// </summary>
+        public InstructionNode InsertBefore(InstructionNode before, InstructionList list)
+        {
+            var oldPrev = before.Previous;
+            var first = items.InsertBefore(before, list);
+            foreach (var range in rangeStack)
+            {
+                if (range.First == before)
+                    range.First = first;
+                if (range.Last == oldPrev)
+                    range.Last = before.Previous;
+            }
+            return first;
+        }
+
         [Obsolete]
         internal void DeleteInstructionMoveNext(ref InstructionNode node)
         {
@@ -1457,11 +1502,11 @@ namespace Quasar.Compiler.CodeFactory
                     continue;
                 if (isBarrier(inst))
                 {
-                    yield return InstructionRange.FromBounds(returnNode ?? Range.First, inst);
+                    yield return new InstructionRange(returnNode ?? Range.First, inst);
                     returnNode = inst.Next;
                 }
             }
-            yield return InstructionRange.FromBounds(returnNode ?? Range.First, Range.Last);
+            yield return new InstructionRange(returnNode ?? Range.First, Range.Last);
         }
 
         internal static ControlStructure GetGridBarrierControlStructure(InstructionNode ins)
@@ -1522,13 +1567,13 @@ namespace Quasar.Compiler.CodeFactory
 
         public bool PrecalculateConstants()
         {
-            var transform = new SimpleAlgebraicSimplification(precalculateOnly: true);
-            return this.ApplyTransform(transform, contextProvider: null);
+            var transform = new SimpleAlgebraicSimplification(flattenExpr: false);
+            return this.ApplyTransform(transform, provider: null);
         }
 
         public static bool PrecalculateConstants(ExpressionTreeNode node)
         {
-            return SimpleAlgebraicSimplification.Process(node, precalcOnly: true);
+            return SimpleAlgebraicSimplification.Process(node, flattenExpression: false);
         }
 
         public bool ExpandVectorArithmetic(IContextProvider provider)
@@ -1551,17 +1596,17 @@ namespace Quasar.Compiler.CodeFactory
             var transform = new AtomizingScalarOperations();
             transform.variables = variables;
             transform.arrayIndexers = arrayIndexers;
-            return this.ApplyTransform(transform, contextProvider: null);
+            return this.ApplyTransform(transform, provider: null);
         }
 
         public bool SimplifyBranchConditions(TruthValueSystem priorKnowledge)
         {
-            return this.ApplyTransform(new SimplifyBranchConditions(priorKnowledge), contextProvider: null);
+            return this.ApplyTransform(new SimplifyBranchConditions(priorKnowledge), provider: null);
         }
 
         public bool EliminateDeadBranches(ShowWarningDelegate showWarning = null)
         {
-            return this.ApplyTransform(new EliminateDeadBranches(showWarning), contextProvider: null);
+            return this.ApplyTransform(new EliminateDeadBranches(showWarning), provider: null);
         }
 
         public bool EliminateUnreferencedClosureVars(InstructionNodes.Function function, IContextProvider contextProvider)
@@ -1854,7 +1899,7 @@ namespace Quasar.Compiler.CodeFactory
 
         public bool EliminateRedundantSlicing()
         {
-            return ApplyTransform(new EliminateRedundantSlicing(), contextProvider: null);
+            return ApplyTransform(new EliminateRedundantSlicing(), provider: null);
         }
 
         #endregion
@@ -2239,14 +2284,14 @@ namespace Quasar.Compiler.CodeFactory
 
                 // For a function, only its content is inferred, within a context built from its
                 // descriptor.
-                compiler.TypeInferenceForBlock(function?.Content ?? this.Range, isolated: true);
+                compiler.TypeInferenceForBlock(function?.Content ?? this.Range, followBranches: false);
             }
             finally
             {
                 compiler.PopInformationCallback();
                 // The context is popped in finally, so the compiler's context stack is balanced
                 // even when inference throws.
-                retVal = compiler.Contexts.Pop(mergeResults: true);
+                retVal = compiler.Contexts.Pop(true);
             }
             return retVal;
         }
@@ -2281,12 +2326,12 @@ namespace Quasar.Compiler.CodeFactory
                         outArgs = new ArgumentDecl[0],
                         inArgs = new ArgumentDecl[0],
                     };
-                    compiler.PhaseII_CompileRange(this.Range, isInline: true);
+                    compiler.PhaseII_CompileRange(this.Range);
                 }
                 finally
                 {
                     // Pops the context pushed by SynchronizeContext or HandleClosureArgs.
-                    compiler.Contexts.Pop(mergeResults: true);
+                    compiler.Contexts.Pop(true);
                 }
             }
             

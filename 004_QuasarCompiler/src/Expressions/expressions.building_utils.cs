@@ -88,7 +88,7 @@ namespace Quasar.Compiler.Expressions {
         /// <returns>
         /// An expression node that represents -opA.
         /// </returns>
-        public static ExpressionTreeNode Minus(ExpressionTreeNode opA, QTypeInfo? resultType = null) {
+        public static ExpressionTreeNode Minus(this ExpressionTreeNode opA, QTypeInfo? resultType = null) {
             PostFixExpressionBuilder b = new();
             b.val(opA);
             b.op(OperatorTypes.OP_NEGATE, resultType ?? QTypeInfo.Unspecified);
@@ -107,11 +107,11 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="variableName">Variable name.</param>
         /// <param name="typeInfo">Type info for the varibale.</param>
         /// <returns>An expression node that represents a reference to a variable.</returns>
-        public static ExpressionTreeNode MakeVariableRef(string variableName, QTypeInfo typeInfo) {
+        public static ExpressionTreeNode MakeVariableRef(this string variableName, QTypeInfo typeInfo) {
             return new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, variableName), typeInfo);
         }
 
-        public static ExpressionTreeNode MakeVariableRef(string variableName) {
+        public static ExpressionTreeNode MakeVariableRef(this string variableName) {
             return MakeVariableRef(variableName, QTypeInfo.Unspecified);
         }
 
@@ -134,7 +134,7 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="val">The constant value.</param>
         /// <param name="isInteger"></param>
         /// <returns>An expression node that represents the scalar constant.</returns>
-        public static ExpressionTreeNode MakeConstant(double val, bool isInteger = false) {
+        public static ExpressionTreeNode MakeConstant(this double val, bool isInteger = false) {
             // With isInteger the value is truncated toward zero by the cast to int, so 2.7 gives 2
             // and -2.7 gives -2. The type info still holds the uncast double.
             Symbol sym = isInteger ? new Symbol((int)val) : new Symbol(val);
@@ -144,20 +144,20 @@ namespace Quasar.Compiler.Expressions {
             return new ExpressionTreeNode(sym, ti);
         }
 
-        public static ExpressionTreeNode MakeConstant(Complex val) {
+        public static ExpressionTreeNode MakeConstant(this Complex val) {
             return new ExpressionTreeNode(new Symbol(val), new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR, val));
         }
 
-        public static ExpressionTreeNode MakeConstant(int val) {
+        public static ExpressionTreeNode MakeConstant(this int val) {
             return MakeConstant(val, true);
         }
 
-        public static ExpressionTreeNode MakeConstant(bool val) {
+        public static ExpressionTreeNode MakeConstant(this bool val) {
             // true and false become the integer constants 1 and 0.
             return MakeConstant(val ? 1 : 0, true);
         }
 
-        public static ExpressionTreeNode MakeConstant(string val) {
+        public static ExpressionTreeNode MakeConstant(this string val) {
             return new ExpressionTreeNode(new Symbol(SymbolTypes.String, val), QTypeInfo.String);
         }
 
@@ -355,7 +355,7 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="resultType"></param>
         /// <param name="indices">Array indexing subscript (AKA dimensions).</param>
         /// <returns>An expression node that represents the member access.</returns>
-        public static ExpressionTreeNode MakeFieldRefExpr(ExpressionTreeNode obj, string fieldName, QTypeInfo resultType,
+        public static ExpressionTreeNode MakeFieldRefExpr(this ExpressionTreeNode obj, string fieldName, QTypeInfo resultType,
             params ExpressionTreeNode[] indices) {
             PostFixExpressionBuilder b = new();
             b.val(obj);
@@ -443,7 +443,7 @@ namespace Quasar.Compiler.Expressions {
             return pf;
         }
 
-        public static bool IsArgOfDimensionsFunction(ExpressionTreeNode varAccess) {
+        public static bool IsArgOfDimensionsFunction(this ExpressionTreeNode varAccess) {
             // True only when the node is the first argument of size, numel or ndims. An identical
             // node in a later argument position does not count, because the check compares
             // references.
@@ -818,7 +818,7 @@ namespace Quasar.Compiler.Expressions {
         /// By default a length of 1 collapses to the Int scalar type. Any other length is a real
         /// vector with integer flags.
         /// </summary>
-        public static QTypeInfo VectorType(int length, bool convertVec1ToScalar=true) {
+        public static QTypeInfo VectorType(this int length, bool convertVec1ToScalar=true) {
             if (length == 1) {
                 if (convertVec1ToScalar)
                     return QTypeInfo.Int;
@@ -837,7 +837,7 @@ namespace Quasar.Compiler.Expressions {
                 scalarType.flags & QTypeInfo.Flags.Integer);
         }
 
-        public static QTypeInfo VectorType(int dims, AccessModifiers @const, bool convertVec1ToScalar=true) {
+        public static QTypeInfo VectorType(this int dims, AccessModifiers @const, bool convertVec1ToScalar=true) {
             QTypeInfo ti = VectorType(dims, convertVec1ToScalar);
             ti.access_modifier = @const;
             return ti;

@@ -367,7 +367,7 @@ namespace Quasar.Compiler.Formatters
 							FormatUnconditionalBranch(instructions, ref i, instructions[i].jump.offset, indent, filter);
 							break;
 						case InstructionTypes.II_METADATA:
-							FormatMetaData(instructions, (CommentMetadata)instructions[i].data, indent);
+							FormatMetaData(instructions, (InstructionNodes.CommentMetadata)instructions[i].data, indent);
 							break;
 						case InstructionTypes.JSR:
 							FormatTryCatch(instructions, ref i, instructions[i].jump.offset, indent, filter);
@@ -420,7 +420,7 @@ namespace Quasar.Compiler.Formatters
 
             Write("{{!{0} ", l.value);
 
-            ExpressionTreeNode expr = expression;
+            ExpressionTreeNode expr = (ExpressionTreeNode)expression;
 
             // Child 0 is skipped and each later child prints as "name=value" or as a plain
             // expression, separated by "; ".
@@ -482,7 +482,7 @@ namespace Quasar.Compiler.Formatters
             return expression.symbols.Length >= 2 && expression.symbols[0].type == SymbolTypes.Variable && (string)expression.symbols[0].value == "$rt" && expression.symbols.Last().type == SymbolTypes.Function;
         }
 
-        private void FormatMetaData(Instruction[] instructions, CommentMetadata commentMetadata, int indent)
+        private void FormatMetaData(Instruction[] instructions, InstructionNodes.CommentMetadata commentMetadata, int indent)
         {
             // Each line of a multi-line comment gets its own "% " prefix and indent.
             string[] lines = commentMetadata.text.Split('\n');

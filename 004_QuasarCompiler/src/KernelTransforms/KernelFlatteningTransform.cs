@@ -739,7 +739,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             var typelength = typeInfo.fixedMatrixSize == null ? null :
                  (int?)CoreUtils.Prod(typeInfo.fixedMatrixSize);
-            var newType = typeInfo.GetWidenedType(QTypeInfo.WideningModes.Gpgpu).Copy();
+            var newType = typeInfo.GetWidenedType(QTypeInfo.WideningModes.Full).Copy();
             newType.max_dims = 1;
             newType.typeLength = typelength > 64 ? null : typelength;
             newType.fixedMatrixSize = null;

@@ -788,7 +788,7 @@ namespace Quasar.Compiler.KernelTransforms
             // The total element count, for example 8x8 gives 64, becomes the fixed vector length
             // only up to 64; larger sizes become a constraint expression instead.
             int? typeLength = typeInfo.fixedMatrixSize?.Prod();
-            QTypeInfo newType = typeInfo.GetWidenedType(QTypeInfo.WideningModes.Scalar).Copy();
+            QTypeInfo newType = typeInfo.GetWidenedType(QTypeInfo.WideningModes.Full).Copy();
             newType.max_dims = 1;
             newType.typeLength = (typeLength ?? 0) > 64 ? null : typeLength; // we do not have to be limited by constant fixed matrix port length if the matrix is large...
             newType.fixedMatrixSize = null;

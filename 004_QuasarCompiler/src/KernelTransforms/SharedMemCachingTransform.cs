@@ -282,7 +282,7 @@ namespace Quasar.Compiler.KernelTransforms
                     { "$op", MakeConstant((int)Utils_II.FromAtomic(arg.opType)) }
                 };
 
-                cbFwCopy.SubstituteExpressions(replacementDict, replaceVarref: true);
+                cbFwCopy.SubstituteExpressions(replacementDict, substituteAssignLhs: true);
                 cbFwCopy.PrecalculateConstants();
                 cbFwCopy.SimplifyBranchConditions(tvs);
                 cbFwCopy.EliminateDeadBranches();
@@ -293,7 +293,7 @@ namespace Quasar.Compiler.KernelTransforms
                 // dropped.
                 if (IsOutArg(arg))
                 {
-                    cbBwCopy_n.SubstituteExpressions(replacementDict, replaceVarref: true);
+                    cbBwCopy_n.SubstituteExpressions(replacementDict, substituteAssignLhs: true);
                     cbBwCopy_n.PrecalculateConstants();
                     cbBwCopy_n.SimplifyBranchConditions(tvs);
                     cbBwCopy_n.EliminateDeadBranches();
@@ -307,18 +307,18 @@ namespace Quasar.Compiler.KernelTransforms
             }
 
             // build final loop
-            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.KW_SYNCTHREADS));
+            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Empty, KeywordTypes.KW_SYNCTHREADS));
             // When the kernel is not already grouped, it is wrapped in its own grid group between
             // the two barriers. The barriers keep all loads complete before the body runs, and all
             // body writes complete before the backward copy reads the buffers.
             if (!groupedGrid)
-                cbPreamble.AppendCodeAttribute(LineNumberRange.Zero, new CodeAttribute(BEGIN_GRID_GROUP));
+                cbPreamble.AppendCodeAttribute(LineNumberRange.Empty, new CodeAttribute(BEGIN_GRID_GROUP));
             cbPreamble.AppendBlock(kernelBodyCopy);
             if (!groupedGrid)
-                cbPreamble.AppendCodeAttribute(LineNumberRange.Zero, new CodeAttribute(END_GRID_GROUP));
-            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.KW_SYNCTHREADS));
+                cbPreamble.AppendCodeAttribute(LineNumberRange.Empty, new CodeAttribute(END_GRID_GROUP));
+            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Empty, KeywordTypes.KW_SYNCTHREADS));
             cbPreamble.AppendBlock(cbBwCopy);
-            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Zero, KeywordTypes.KW_END));
+            cbPreamble.AppendInstruction(new Keyword(LineNumberRange.Empty, KeywordTypes.KW_END));
 
             // replace kernel body
             var replBlockRange = ktd.codeBlock.InsertBlock(ktd.kernelBody.First, cbPreamble);
@@ -457,7 +457,7 @@ namespace Quasar.Compiler.KernelTransforms
         private static bool IsAcceptedOperator(OperatorTypes opType)
         {
             return opType == OperatorTypes.OP_ADD_ASSIGN || opType == OperatorTypes.OP_SUB_ASSIGN || opType == OperatorTypes.OP_MULTIPLY_ASSIGN
-                || opType == OperatorTypes.OP_DIVIDE_ASSIGN || opType == OperatorTypes.Self;
+                || opType == OperatorTypes.OP_DIVIDE_ASSIGN || opType == OperatorTypes.OP_ASSIGN;
         }
 
         private static bool IsValidVectorSlice(ExpressionTreeNode vectorSlice, string argName)

@@ -566,7 +566,7 @@ namespace Quasar.Compiler.Logic
 
                             // We have two well defined cases: LHS = A > 2, RHS = 1 > A!!!!!
                             // We Should make sure NOT TO MIX THIS UP!!!!
-                            if (c1.IsOperator(OperatorTypes.Equals))
+                            if (c1.IsOperator(OperatorTypes.OP_EQUAL))
                             {
                                 // With x == a, !(x > b) means x <= b and !(x >= b) means x < b,
                                 // and both are impossible when b < a. !(x == b) with b == a
@@ -574,13 +574,13 @@ namespace Quasar.Compiler.Logic
                                 if ((
                                         (c2.IsOperator(OperatorTypes.OP_GREATER) && b < a) ||
                                         (c2.IsOperator(OperatorTypes.OP_GREATEROREQ) && b < a) ||
-                                        (c2.IsOperator(OperatorTypes.Equals) && b == a)
+                                        (c2.IsOperator(OperatorTypes.OP_EQUAL) && b == a)
                                     ))
                                 {
                                     return BooleanExpr.False;
                                 }
                             }
-                            else if (c2.IsOperator(OperatorTypes.Equals))
+                            else if (c2.IsOperator(OperatorTypes.OP_EQUAL))
                             {
                                 // Nothing to conclude when the negated literal is an equality
                             }
@@ -620,7 +620,7 @@ namespace Quasar.Compiler.Logic
                             var a = Convert.ToDouble(l1.children[1].symbol.value);
                             var b = Convert.ToDouble(l2.children[1].symbol.value);
 
-                            if (c1.IsOperator(OperatorTypes.Equals))
+                            if (c1.IsOperator(OperatorTypes.OP_EQUAL))
                             {
                                 if ((c2.IsOperator(OperatorTypes.OP_GREATER) && b >= a) ||
                                     (c2.IsOperator(OperatorTypes.OP_GREATEROREQ) && b > a))
@@ -628,7 +628,7 @@ namespace Quasar.Compiler.Logic
                                     return BooleanExpr.False;
                                 }
                             }
-                            else if (c2.IsOperator(OperatorTypes.Equals))
+                            else if (c2.IsOperator(OperatorTypes.OP_EQUAL))
                             {
                                 if ((c1.IsOperator(OperatorTypes.OP_GREATER) && a >= b) ||
                                     (c1.IsOperator(OperatorTypes.OP_GREATEROREQ) && a > b))
@@ -675,7 +675,7 @@ namespace Quasar.Compiler.Logic
                     // Only ==, > and >= are evaluated between two constants, and any other
                     // comparison lands in the False branch. For example, 4 >= 4 gives True and 3 >
                     // 4 gives False.
-                    if ((this.lit.symbol.IsOperator(OperatorTypes.Equals) && c1 == c2) ||
+                    if ((this.lit.symbol.IsOperator(OperatorTypes.OP_EQUAL) && c1 == c2) ||
                          (this.lit.symbol.IsOperator(OperatorTypes.OP_GREATER) && c1 > c2) ||
                          (this.lit.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ) && c1 >= c2))
                     {
@@ -687,7 +687,7 @@ namespace Quasar.Compiler.Logic
                     }
                 }
 
-                if (this.lit.symbol.IsOperator(OperatorTypes.Equals) &&
+                if (this.lit.symbol.IsOperator(OperatorTypes.OP_EQUAL) &&
                     this.lit.children[0].symbol.type == SymbolTypes.VariableDecl &&
                     this.lit.children[1].symbol.type == SymbolTypes.VariableDecl)
                 {
@@ -761,7 +761,7 @@ namespace Quasar.Compiler.Logic
                 {
                     var c1 = Convert.ToDouble(node.children[0].symbol.value);
                     var c2 = Convert.ToDouble(node.children[1].symbol.value);
-                    if ((node.symbol.IsOperator(OperatorTypes.Equals) && c1 == c2) ||
+                    if ((node.symbol.IsOperator(OperatorTypes.OP_EQUAL) && c1 == c2) ||
                          (node.symbol.IsOperator(OperatorTypes.OP_GREATER) && c1 > c2) ||
                          (node.symbol.IsOperator(OperatorTypes.OP_GREATEROREQ) && c1 >= c2))
                     {
@@ -773,7 +773,7 @@ namespace Quasar.Compiler.Logic
                     }
                 }
 
-                if (node.symbol.IsOperator(OperatorTypes.Equals) &&
+                if (node.symbol.IsOperator(OperatorTypes.OP_EQUAL) &&
                     node.children[0].symbol.type == SymbolTypes.VariableDecl &&
                     node.children[1].symbol.type == SymbolTypes.VariableDecl)
                 {

@@ -432,6 +432,15 @@ namespace Quasar.Compiler.Logic
 				AssertTrue(bb, p, exclamation, isUserDefined, throwException);
 		}
 
+		/// <summary>
+		/// Adds the facts of a boolean expression (e.g. the Expression of another truth value
+		/// system, carried into a new block) to the facts.
+		/// </summary>
+		public Proposition AssertTrue(BasicBlock bb, BooleanExpr expr)
+		{
+			return AssertTrue(bb, (ExpressionTreeNode)expr, new StringBuilder());
+		}
+
 		public Proposition AssertTrue(BasicBlock bb, Proposition ps, StringBuilder exclamation, bool isUserDefined = true, bool throwException = true)
 		{
 			bool ret = MergeProposition(ps);

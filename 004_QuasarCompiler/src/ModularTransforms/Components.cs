@@ -130,7 +130,7 @@ namespace Quasar.Compiler.ModularTransforms
                     function.descriptor.closureVars.fields.Values
                         .Where(field => !ModularOptimizationFw.IsKernelOutputArgument(field))
                         .Select(
-                            (index, arg) => new BusInstance(this, index, arg.name, arg.type, BusInstance.Flags.IsClosureVar)
+                            (arg, index) => new BusInstance(this, index, arg.name, arg.type, BusInstance.Flags.IsClosureVar)
                         )
                 );
                 
@@ -272,7 +272,7 @@ namespace Quasar.Compiler.ModularTransforms
                     CreateInputBus("$datadims", QTypeInfo.Unspecified);
                     foreach (var arg in kernelArgs)
                         inputBuses.Add(new PrivateBusInstance(this, inputBuses.Count, arg));
-                    CreateInputBus("$kernel", QTypeInfo.Function);
+                    CreateInputBus("$kernel", QTypeInfo.Lambda_expr);
                 }
             }
 

@@ -865,7 +865,7 @@ namespace Quasar.Compiler.ModularTransforms
 
                 schematics.Connect(bus.Key, arg);
             }
-            schematics.Connect(fusedKernelFunc.outputBuses[0], fusedParallelDo.CreateInputBus("$kernel", QTypeInfo.Function, BusInstance.Flags.None));
+            schematics.Connect(fusedKernelFunc.outputBuses[0], fusedParallelDo.CreateInputBus("$kernel", QTypeInfo.Lambda_expr, BusInstance.Flags.None));
 
             foreach (var arg in outArgs)
             {

@@ -3,6 +3,7 @@ using System.Text;
 using Gtk;
 using Quasar.Compiler;
 using Quasar.Redshift.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.DocSystem
 {

@@ -11,6 +11,8 @@ using Pango;
 using Quasar.TypeSystem;
 using System.Text;
 using System.Linq;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI
 {

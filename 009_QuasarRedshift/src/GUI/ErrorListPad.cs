@@ -8,6 +8,7 @@ using System.IO;
 using Quasar.Compiler;
 using Quasar.Redshift.Core;
 using Quasar.Spectroscope;
+using Quasar.Runtime.GUI;
 
 namespace Quasar.Redshift.GUI
 {

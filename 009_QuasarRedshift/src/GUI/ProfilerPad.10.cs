@@ -20,6 +20,7 @@ namespace Quasar.Redshift.GUI
     using OpenTK.Graphics.OpenGL;
     using Mono.Unix;
     using Cairo;
+    using Misc = Quasar.Runtime.GUI.Misc;
 
     public sealed partial class ProfilerPad : IDockPad
     {

@@ -15,6 +15,7 @@ using Quasar.Utils;
 using Quasar.Compiler.Expressions;
 using Mono.Unix;
 using Quasar.Utils.Compress;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 
 namespace Quasar.Redshift.GUI

@@ -20,6 +20,7 @@ using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI.Widgets;
 
 using Mono.Unix;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI {
 	/// <summary>

@@ -18,6 +18,8 @@ using Quasar.Computations;
 using Quasar.Profiler;
 
 using CxxDemangler;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI
 {

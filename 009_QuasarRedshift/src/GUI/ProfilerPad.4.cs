@@ -16,6 +16,7 @@ using Cairo;
 using Mono.Unix;
 using QuickFont;
 using Quasar.Computations;
+using Quasar.Runtime.GUI;
 
 
 namespace Quasar.Redshift.GUI

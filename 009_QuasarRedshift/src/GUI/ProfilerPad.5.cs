@@ -14,6 +14,7 @@ using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Profiler;
 using Quasar.Spectroscope;
+using Quasar.Runtime.GUI;
 
 namespace Quasar.Redshift.GUI
 {

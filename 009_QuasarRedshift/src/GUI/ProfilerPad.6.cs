@@ -17,6 +17,8 @@ using Quasar.Redshift.GUI;
 using Quasar.Redshift.GUI.Actions;
 using static Quasar.Profiler.ExtendedProfiler;
 using Quasar.HyperionEngine;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI
 {

@@ -14,6 +14,7 @@ using Quasar.Profiler;
 using Color4 = Cairo.Color;
 using ATI = Quasar.Profiler.ExtendedProfiler;
 using QuickFont;
+using Quasar.Runtime.GUI;
 
 
 namespace Quasar.Redshift.GUI

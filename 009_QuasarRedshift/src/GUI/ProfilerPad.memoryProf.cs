@@ -19,6 +19,8 @@ using Color = OpenTK.Graphics.Color4;
 
 using Quasar.Profiler;
 using Quasar.Redshift.Properties;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI
 {

@@ -199,6 +199,78 @@ namespace Quasar.Compiler
         }
 
         /// <summary>
+        /// The item with the largest key; of equal keys the first one. Throws for an empty
+        /// sequence.
+        /// </summary>
+        public static T GetMaximum<T>(this IEnumerable<T> items, Func<T, double> key)
+        {
+            return GetMinimum(items, item => -key(item));
+        }
+
+        /// <summary>
+        /// The items in order, keeping only the first of those with equal keys.
+        /// </summary>
+        public static IEnumerable<T> DistinctBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)
+        {
+            var seen = new HashSet<TKey>();
+            foreach (T item in items)
+                if (seen.Add(key(item)))
+                    yield return item;
+        }
+
+        /// <summary>
+        /// The running totals of the values: 1, 2, 3 gives 1, 3, 6.
+        /// </summary>
+        public static IEnumerable<long> CumulativeSum(this IEnumerable<long> values)
+        {
+            long sum = 0;
+            foreach (long v in values)
+                yield return sum += v;
+        }
+
+        /// <summary>
+        /// The single-bit members of a flags enum that are set in value, in ascending order of
+        /// their values.
+        /// </summary>
+        public static IEnumerable<T> EnumFlags<T>(this T value) where T : struct, Enum
+        {
+            ulong bits = Convert.ToUInt64(value);
+            foreach (T flag in Enum.GetValues(typeof(T)).Cast<T>().Distinct().OrderBy(f => Convert.ToUInt64(f)))
+            {
+                ulong f = Convert.ToUInt64(flag);
+                if (f != 0 && (f & (f - 1)) == 0 && (bits & f) == f)
+                    yield return flag;
+            }
+        }
+
+        /// <summary>
+        /// The text without its leading spaces and tabs.
+        /// </summary>
+        public static string TrimLeadingSpace(this string text)
+        {
+            return text.TrimStart(' ', '\t');
+        }
+
+        /// <summary>
+        /// The text without its trailing spaces and tabs.
+        /// </summary>
+        public static string TrimTrailingSpace(this string text)
+        {
+            return text.TrimEnd(' ', '\t');
+        }
+
+        /// <summary>
+        /// Sets the given environment variables for the process to start (replacing inherited
+        /// values of the same name). UseShellExecute is switched off, as the variables apply only then.
+        /// </summary>
+        public static void SetEnvironmentVariables(ProcessStartInfo startInfo, IDictionary<string, string> variables)
+        {
+            startInfo.UseShellExecute = false;
+            foreach (var v in variables)
+                startInfo.EnvironmentVariables[v.Key] = v.Value;
+        }
+
+        /// <summary>
         /// The file name without its last extension ("a/b.q" gives "a/b").
         /// </summary>
         /// <summary>

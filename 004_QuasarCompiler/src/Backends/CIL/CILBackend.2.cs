@@ -591,132 +591,19 @@ namespace Quasar.Compiler.Backends.CIL
         {
             CodeBlock cb = (CodeBlock)_cb;
 
-            // Pushes one type-name expression per item and adds a trailing member suffix: Type,
-            // ClassType/StructType, or a context-sensitive wrapper.
-            TypeTranslatorDelegate translatorFunc = delegate(CodeBlock block, QTypeInfo typeInfoItem)
+            // A type value that wraps a CLR type is named by that C# type directly; every other
+            // type returns false and is built as a QTypeInfo expression by PushTypeName.
+            TypeTranslatorDelegate translatorFunc = delegate(QTypeInfo typeInfoItem, out Expression expr)
             {
                 var rawType = GetRawType(typeInfoItem);
+                expr = null;
+                if (rawType == null)
+                    return false;
 
-                if (rawType != null)
-                {
-                    block.stack.Push(new TypeCodeExpression(this, rawType));
-                }
-                else
-                {
-                    switch (typeInfoItem.typeSpec)
-                    {
-                        case QValue.Types.Array:
-                            block.stack.Push(new IdentifierExpression("Array"));
-
-                            // The element type is spelled out only when it differs from the
-                            // environment's default array element type, or when regenerating.
-                            if (regenerate || !typeEnvironment.ArrayType.Equals(typeInfoItem.elementType))
-                            {
-                                PushTypeName(block, typeInfoItem.elementType, asQValue, regenerate);
-                                block.stack.Push(new MemberExpression(this, block.stack.Pop(), "ElementType"));
-                            }
-
-                            break;
-
-                        case QValue.Types.String:
-                            block.stack.Push(new IdentifierExpression("String"));
-                            break;
-
-                        case QValue.Types.Bool:
-                            block.stack.Push(new IdentifierExpression("Bool"));
-                            break;
-
-                        case QValue.Types.Int8:
-                            block.stack.Push(new IdentifierExpression("Int8"));
-                            break;
-
-                        case QValue.Types.UInt8:
-                            block.stack.Push(new IdentifierExpression("UInt8"));
-                            break;
-
-                        case QValue.Types.UInt16:
-                            block.stack.Push(new IdentifierExpression("UInt16"));
-                            break;
-
-                        case QValue.Types.Int16:
-                            block.stack.Push(new IdentifierExpression("Int16"));
-                            break;
-
-                        case QValue.Types.Int32:
-                            block.stack.Push(new IdentifierExpression("Int32"));
-                            break;
-
-                        case QValue.Types.UInt32:
-                            block.stack.Push(new IdentifierExpression("UInt32"));
-                            break;
-
-                        case QValue.Types.Int64:
-                            block.stack.Push(new IdentifierExpression("Int64"));
-                            break;
-
-                        case QValue.Types.UInt64:
-                            block.stack.Push(new IdentifierExpression("UInt64"));
-                            break;
-
-                        case QValue.Types.Float:
-                            block.stack.Push(new IdentifierExpression("Float"));
-                            break;
-
-                        case QValue.Types.Double:
-                            block.stack.Push(new IdentifierExpression("Double"));
-                            break;
-
-                        case QValue.Types.Undefined:
-                            block.stack.Push(new IdentifierExpression("None"));
-                            break;
-
-                        case QValue.Types.TypedObjectInfo:
-                            {
-                                // Types from other modules, or all types when regenerating, are
-                                // reached through their program class. Types of this module use
-                                // the static holder directly, and core types use their bare name.
-                                if (regenerate || typeInfoItem.typedObjectDef.module_name != this.program.module_name)
-                                {
-                                    //  member-load for user-types
-                                    // but don't do that if module name is this module, because the class variables are
-                                    // directly accessible
-
-                                    block.stack.Push(new MemberExpression(this, new IdentifierExpression(DecorateProgramName(typeInfoItem.typedObjectDef.module_name)), typeInfoItem.typedObjectDef.name));
-                                }
-                                else
-                                {
-                                    if (typeEnvironment.GetCoreType(typeInfoItem.typedObjectDef) == CoreTypes.Core)
-                                    {
-                                        block.stack.Push(new IdentifierExpression(typeInfoItem.typedObjectDef.name));
-                                    }
-                                    else
-                                    {
-                                        block.stack.Push(new IdentifierExpression(DecorateClassName(typeInfoItem.typedObjectDef.module_name, typeInfoItem.typedObjectDef.name)));
-                                    }
-                                    break;
-                                }
-                                break;
-                            }
-
-                        case QValue.Types.Lambda:
-                            block.stack.Push(new IdentifierExpression("Lambda"));
-                            break;
-
-                        case QValue.Types.TypeSpec:
-                            block.stack.Push(new IdentifierExpression("TypeInfo"));
-                            break;
-                    }
-                }
-
-                // A context-sensitive flag takes precedence over asQValue, so no ClassType or
-                // StructType suffix is added in that case.
-                if (typeInfoItem.flags.HasFlag(QTypeInfoFlags.ContextSensitiveFunction))
-                    block.stack.Push(new ContextSensitiveExpression(this, block.stack.Pop()));
-                else if (asQValue)
-                    block.stack.Push(new MemberExpression(this, block.stack.Pop(), typeInfoItem.allowNull ? "ClassType" : "StructType"));
-                else
-                    block.stack.Push(new MemberExpression(this, block.stack.Pop(), "Type"));
-
+                expr = new Expression(typeInfoItem, String.Format("aux.TypeFor(typeof({0}))", rawType.FullName));
+                if (asQValue)
+                    expr = new ParametrizedExpression(typeInfoItem, "new QValue(QValue.Types.QVT_TYPEINFO, {0})", expr);
+                return true;
             };
 
             PushTypeName(cb, typeInfo, asQValue, regenerate, translatorFunc);

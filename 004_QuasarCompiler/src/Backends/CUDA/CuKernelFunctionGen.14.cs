@@ -210,7 +210,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // The format string must come first and be a string; the remaining
                         // arguments are appended in order, each formatted by PrintElement.
                         if (args.Length < 1) throw new InvalidOperationException("printf: expecting at least 1 argument!");
-                        if (args[0].type != KTypeId.String) throw new InvalidOperationException("printf: first argument needs to be a string!");
+                        if (args[0].type != KTypeId.@string) throw new InvalidOperationException("printf: first argument needs to be a string!");
                     
                         var printfCall = new ExpressionBuilder();
                         printfCall.Append("printf(");
@@ -229,32 +229,32 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     },
                 { "zeros",
-                    args => EmitMemAllocCall(AllocationTypes.Zeros, "zeros", new QTypeInfo(Types.Float32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.Zeros, "zeros", new QTypeInfo(Types.QVT_MATRIX, 0), args)
                     },
                 { "czeros",
-                    args => EmitMemAllocCall(AllocationTypes.ComplexZeros, "czeros", new QTypeInfo(Types.ComplexFloat32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.ComplexZeros, "czeros", new QTypeInfo(Types.QVT_COMPLEXMATRIX, 0), args)
                     },
                 { "ones",
-                    args => EmitMemAllocCall(AllocationTypes.Ones, "ones", new QTypeInfo(Types.Float32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.Ones, "ones", new QTypeInfo(Types.QVT_MATRIX, 0), args)
                     },
                 {
                     "shared",
-                    args => EmitMemAllocCall(AllocationTypes.SharedMemory, "shared", new QTypeInfo(Types.Float32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.SharedMemory, "shared", new QTypeInfo(Types.QVT_MATRIX, 0), args)
                 },
                 {
                     "shared_zeros",
-                    args => EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "shared_zeros", new QTypeInfo(Types.Float32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "shared_zeros", new QTypeInfo(Types.QVT_MATRIX, 0), args)
                 },
                 {
                     "cshared",
-                    args => EmitMemAllocCall(AllocationTypes.SharedMemory, "cshared", new QTypeInfo(Types.ComplexFloat32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.SharedMemory, "cshared", new QTypeInfo(Types.QVT_COMPLEXMATRIX, 0), args)
                 },
                 {
                     "cshared_zeros",
-                    args => EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "cshared_zeros", new QTypeInfo(Types.ComplexFloat32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "cshared_zeros", new QTypeInfo(Types.QVT_COMPLEXMATRIX, 0), args)
                 },
                 { "uninit",
-                    args => EmitMemAllocCall(AllocationTypes.Unitialized, "uninit", new QTypeInfo(Types.Float32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.Unitialized, "uninit", new QTypeInfo(Types.QVT_MATRIX, 0), args)
                     },
                 { "uninit[T]",
                     args =>
@@ -263,24 +263,24 @@ namespace Quasar.Compiler.Backends.CUDA
                         // argument must follow it. The type is stripped off before the shared
                         // allocation emitter is called.
                         if (args.Length < 2) throw new InvalidOperationException("uninit[T] expects 1 argument!");
-                        if (args[0].type != KTypeId.Type) throw new InvalidOperationException("uninit[T]: type expected!");
+                        if (args[0].type != KTypeId.type_info) throw new InvalidOperationException("uninit[T]: type expected!");
                         var type = args[0].type_info;
                         // A Float32 base with the requested type as a type parameter is how the
                         // generic allocation carries its element type.
-                        var retType = new QTypeInfo(Types.Float32, 0) { typeParameters = new[] { type } };
+                        var retType = new QTypeInfo(Types.QVT_MATRIX, 0) { typeParameters = new[] { type } };
                         return EmitMemAllocCall(AllocationTypes.Unitialized, "uninit", retType, args.Skip(1).ToArray());
                     }
                     },
                 { "cuninit",
-                    args => EmitMemAllocCall(AllocationTypes.ComplexUninitialized, "cuninit", new QTypeInfo(Types.ComplexFloat32, 0), args)
+                    args => EmitMemAllocCall(AllocationTypes.ComplexUninitialized, "cuninit", new QTypeInfo(Types.QVT_COMPLEXMATRIX, 0), args)
                     },
                 { "shared[T]",
                     args =>
                     {
                         if (args.Length < 2) throw new InvalidOperationException("shared[T] expects 1 argument!");
-                        if (args[0].type != KTypeId.Type) throw new InvalidOperationException("shared[T]: type expected!");
+                        if (args[0].type != KTypeId.type_info) throw new InvalidOperationException("shared[T]: type expected!");
                         var type = args[0].type_info;
-                        var retType = new QTypeInfo(Types.Float32, 0) { typeParameters = new[] { type } };
+                        var retType = new QTypeInfo(Types.QVT_MATRIX, 0) { typeParameters = new[] { type } };
                         return EmitMemAllocCall(AllocationTypes.SharedMemory, "shared", retType, args.Skip(1).ToArray());
                     }
                     },
@@ -288,9 +288,9 @@ namespace Quasar.Compiler.Backends.CUDA
                     args =>
                     {
                         if (args.Length < 2) throw new InvalidOperationException("shared_zeros[T] expects 1 argument!");
-                        if (args[0].type != KTypeId.Type) throw new InvalidOperationException("shared_zeros[T]: type expected!");
+                        if (args[0].type != KTypeId.type_info) throw new InvalidOperationException("shared_zeros[T]: type expected!");
                         var type = args[0].type_info;
-                        var retType = new QTypeInfo(Types.Float32, 0) { typeParameters = new[] { type } };
+                        var retType = new QTypeInfo(Types.QVT_MATRIX, 0) { typeParameters = new[] { type } };
                         return EmitMemAllocCall(AllocationTypes.SharedMemoryZeros, "shared_zeros", retType, args.Skip(1).ToArray());
                     }
                     },
@@ -305,7 +305,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // Integer input gives an integer result and everything else gives a float.
                         // The reduction is stored in a new variable, so the result is a named
                         // value rather than an inline expression.
-                        var varDest = this.CreateVariable(new KRef(isIntId ? KTypeId.Int32 : KTypeId.Float, AccessModifiers.None), null, true);
+                        var varDest = this.CreateVariable(new KRef(isIntId ? KTypeId.iscalar : KTypeId.scalar, AccessModifiers.none), null, true);
                         AddAssignmentStatement(varDest, "sum({0})", varSrc);
 
                         return new[] { varDest.data };
@@ -319,7 +319,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         if (!Utils_II.IsNumeric(varSrc.data.type)) throw new InvalidOperationException("Invalid parameter type for function `prod`! Cannot handle this parameter type within this context");
 
                         var isIntId = varSrc.data.is_integer();
-                        var varDest = this.CreateVariable(new KRef(isIntId ? KTypeId.Int32 : KTypeId.Float, AccessModifiers.None), null, true);
+                        var varDest = this.CreateVariable(new KRef(isIntId ? KTypeId.iscalar : KTypeId.scalar, AccessModifiers.none), null, true);
                         AddAssignmentStatement(varDest, "prod({0})", varSrc);
 
                         return new[] { varDest.data };
@@ -333,7 +333,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         if (!Utils_II.IsNumeric(varSrc.data.type)) throw new InvalidOperationException("Invalid parameter type for function Mean! Cannot handle this parameter type within this context");
 
                         var isIntId = varSrc.data.is_integer();
-                        var varDest = this.CreateVariable(new KRef(isIntId ? KTypeId.Int32 : KTypeId.Float, AccessModifiers.None), null, true);
+                        var varDest = this.CreateVariable(new KRef(isIntId ? KTypeId.iscalar : KTypeId.scalar, AccessModifiers.none), null, true);
                         AddAssignmentStatement(varDest, "mean({0})", varSrc);
 
                         return new[] { varDest.data };
@@ -345,7 +345,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         if (args.Length < 1 || args.Length > 2) throw new InvalidOperationException("assert expects one or two arguments!");
                         Variable varCtrl = GetVariable(args[0]);
                         Variable optMessage = args.Length > 1 ? GetVariable(args[1]) : null;
-                        if (optMessage != null && optMessage.data.type != KTypeId.String)
+                        if (optMessage != null && optMessage.data.type != KTypeId.@string)
                             throw new InvalidOperationException(String.Format("assert: second argument should have type `string` (not `{0}`)!"
                                 , optMessage.data.ToString()));
                         if (optMessage == null)
@@ -370,7 +370,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         // The type check runs after the statement has been added, so a bad first
                         // argument fails compilation with the assert already queued.
-                        if (varCtrl.data.type != KTypeId.Int32 && varCtrl.data.type != KTypeId.IntVector)
+                        if (varCtrl.data.type != KTypeId.iscalar && varCtrl.data.type != KTypeId.ivecX)
                             throw new InvalidOperationException(String.Format("assert: first argument should have type 'iscalar' or `ivecX` (not `{0}`)!"
                                 , varCtrl.data.ToString()));
 
@@ -384,7 +384,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 { "_FENCE_GPU_SYNC_",
                     args =>
                     {
-                        EmitKeyword(KeywordTypes.kernel_fence_gpu_sync, args);
+                        EmitKeyword(KeywordTypes.KW_MEMFENCE, args);
                         return new KRef[0];
                     }
                     },
@@ -410,20 +410,20 @@ namespace Quasar.Compiler.Backends.CUDA
                         // n-cube entry. For example, length 2 gives Matrix and length 5 gives
                         // NCube.
                         var elemType = !mDataAccess.data.is_complex()
-                            ? new[] { KTypeId.Vector, KTypeId.Matrix, KTypeId.Cube, KTypeId.NCube }[Math.Min(3, mConstructor.data.length - 1)]
-                            : new[] { KTypeId.ComplexVector, KTypeId.ComplexMatrix, KTypeId.ComplexCube, KTypeId.ComplexNCube }[Math.Min(3, mConstructor.data.length - 1)];
+                            ? new[] { KTypeId.vec, KTypeId.mat, KTypeId.cube, KTypeId.ncube }[Math.Min(3, mConstructor.data.length - 1)]
+                            : new[] { KTypeId.cvec, KTypeId.cmat, KTypeId.ccube, KTypeId.cncube }[Math.Min(3, mConstructor.data.length - 1)];
 
                         var resRef = new KRef(elemType) { num_dims = mConstructor.data.length };
 
                         // Non-float real element types keep their element type as a type parameter
                         // on a Float32 base.
-                        if (!mDataAccess.data.is_complex() && elemRef.type != KTypeId.Float)
-                            resRef.type_info = new QTypeInfo(Types.Float32, mConstructor.data.length, default(QTypeInfo.Flags), null) { typeParameters = new[] { elemRef.GetTypeInfo() } };
+                        if (!mDataAccess.data.is_complex() && elemRef.type != KTypeId.scalar)
+                            resRef.type_info = new QTypeInfo(Types.QVT_MATRIX, mConstructor.data.length, default(QTypeInfo.Flags), null) { typeParameters = new[] { elemRef.GetTypeInfo() } };
 
                         // This check comes after the result type is built, so an index out of
                         // range above cannot arise for lengths 1 to 3. A length of 0 would still
                         // index -1 before this check is reached.
-                        if (mConstructor.data.type != KTypeId.IntVector || mConstructor.data.length > 3)
+                        if (mConstructor.data.type != KTypeId.ivecX || mConstructor.data.length > 3)
                             throw new ArgumentException("reshape: the second argument should be an integer vector of length <= 3.");
                         useDynamicMem = true; ShowDynamicMemoryPerformanceHint("`reshape`");
 
@@ -449,7 +449,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         var retTypeRef = TypeConverter(retType);
 
-                        if (mConstructor.data.type != KTypeId.IntVector)
+                        if (mConstructor.data.type != KTypeId.ivecX)
                             throw new ArgumentException("static_reshape: the second argument should be an integer vector.");
 
                         // Unlike reshape, this needs no dynamic memory and emits a cast only.
@@ -465,10 +465,10 @@ namespace Quasar.Compiler.Backends.CUDA
                         var access1 = GetVariable(args[0]);
                         var access2 = GetVariable(args[1]);
 
-                        if (access1.data.type != KTypeId.Int32 && access1.data.type != KTypeId.Float && access1.data.type != KTypeId.IntVector && access1.data.type != KTypeId.VecX)
+                        if (access1.data.type != KTypeId.iscalar && access1.data.type != KTypeId.scalar && access1.data.type != KTypeId.ivecX && access1.data.type != KTypeId.vecX)
                             throw new ArgumentException("ind2pos: the first argument should be an integer or an integer vector!");
 
-                        if (access2.data.type != KTypeId.Int32 && access2.data.type != KTypeId.Float)
+                        if (access2.data.type != KTypeId.iscalar && access2.data.type != KTypeId.scalar)
                             throw new ArgumentException("ind2pos: the second argument should be an integer");
 
                         // Float inputs are accepted above and cast to integer here, so the emitted
@@ -499,10 +499,10 @@ namespace Quasar.Compiler.Backends.CUDA
                         var access1 = GetVariable(args[0]);
                         var access2 = GetVariable(args[1]);
 
-                        if (access1.data.type != KTypeId.Int32 && access1.data.type != KTypeId.Float && access1.data.type != KTypeId.IntVector && access1.data.type != KTypeId.VecX)
+                        if (access1.data.type != KTypeId.iscalar && access1.data.type != KTypeId.scalar && access1.data.type != KTypeId.ivecX && access1.data.type != KTypeId.vecX)
                             throw new ArgumentException("pos2ind: the first argument should be an integer or an integer vector!");
 
-                        if (access2.data.type != KTypeId.Int32 && access2.data.type != KTypeId.Float && access2.data.type != KTypeId.IntVector && access2.data.type != KTypeId.VecX)
+                        if (access2.data.type != KTypeId.iscalar && access2.data.type != KTypeId.scalar && access2.data.type != KTypeId.ivecX && access2.data.type != KTypeId.vecX)
                             throw new ArgumentException("pos2ind: the second argument should be an integer or an integer vector!");
 
                         if (!access1.data.is_integer())
@@ -522,7 +522,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         if (access2.data.length != access1.data.length)
                             throw new ArgumentException("pos2ind: the vector lengths of the arguments must match!");
 
-                        return new[] { EmitExpression("pos2ind({0}, {1})", new KRef(KTypeId.Int32), access1, access2) };
+                        return new[] { EmitExpression("pos2ind({0}, {1})", new KRef(KTypeId.iscalar), access1, access2) };
                     }
                 },
                 {
@@ -532,10 +532,10 @@ namespace Quasar.Compiler.Backends.CUDA
                         var access1 = GetVariable(args[0]);
                         var access2 = GetVariable(args[1]);
 
-                        if (access1.data.type != KTypeId.Int32 && access1.data.type != KTypeId.Float && access1.data.type != KTypeId.IntVector && access1.data.type != KTypeId.VecX)
+                        if (access1.data.type != KTypeId.iscalar && access1.data.type != KTypeId.scalar && access1.data.type != KTypeId.ivecX && access1.data.type != KTypeId.vecX)
                             throw new ArgumentException("pos2indchk: the first argument should be a scalar or a vector!");
 
-                        if (access2.data.type != KTypeId.Int32 && access2.data.type != KTypeId.Float && access2.data.type != KTypeId.IntVector && access2.data.type != KTypeId.VecX)
+                        if (access2.data.type != KTypeId.iscalar && access2.data.type != KTypeId.scalar && access2.data.type != KTypeId.ivecX && access2.data.type != KTypeId.vecX)
                             throw new ArgumentException("pos2indchk: the second argument should be a scalar or a vector!");
 
                         if (!access1.data.is_integer())
@@ -555,7 +555,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         // The same as pos2ind but emits the checked variant; the result is a
                         // single integer either way.
-                        return new[] { EmitExpression("pos2indchk({0}, {1})", new KRef(KTypeId.Int32), access1, access2) };
+                        return new[] { EmitExpression("pos2indchk({0}, {1})", new KRef(KTypeId.iscalar), access1, access2) };
                     }
                 }
                 };

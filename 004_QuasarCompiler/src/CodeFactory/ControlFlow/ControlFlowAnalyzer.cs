@@ -182,7 +182,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 {
                     case InstructionTypes.II_NOP:
                         break;
-                    case InstructionTypes.Leave:
+                    case InstructionTypes.II_METADATA:
                         break;
 
                     case InstructionTypes.II_JUMP_FALSE:

@@ -170,7 +170,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                             }
                         }
                         
-                    } else if (node.symbol.type == SymbolTypes.PATH_INDEXER_REF) {
+                    } else if (node.symbol.type == SymbolTypes.Array2ndLevelIndexer) {
                         // Writing to a path indexer writes every variable and array named in its
                         // first child, except names nested inside another variable reference, and
                         // also writes a copy of the whole path node.
@@ -303,7 +303,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
             // The solver is only used when at least one side is scalar or untyped; other pairs,
             // such as two whole arrays, fall through and return Satisfiable, meaning "may
             // conflict".
-            if (tvs != null && (a.TypeInfo.typeSpec == TypeSpecifier.NONE || Utils_II.IsScalar(a.TypeInfo) || b.TypeInfo.typeSpec == TypeSpecifier.NONE || Utils_II.IsScalar(b.TypeInfo))) {
+            if (tvs != null && (a.TypeInfo.typeSpec == QValue.Types.QVT_VOID || Utils_II.IsScalar(a.TypeInfo) || b.TypeInfo.typeSpec == QValue.Types.QVT_VOID || Utils_II.IsScalar(b.TypeInfo))) {
 
                 if (a.Equals(b))
                     return Validity.Valid;

@@ -30,7 +30,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
             }
         }
 
-        public static ExpressionTreeNode TryConvertToInt(ExpressionTreeNode node)
+        public static ExpressionTreeNode TryConvertToInt(this ExpressionTreeNode node)
         {
             int val;
             if (node.IsConstantInt(out val))
@@ -211,7 +211,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
         /// vars (e.g. x*x or x*y); otherwise offset holds every term with no var factor and
         /// coeffs[j] the cofactor of vars[j], each zero constant when empty.
         /// </summary>
-        public static bool GetPolynomialCoefficients(ExpressionTreeNode expr, ExpressionTreeNode[] vars, out ExpressionTreeNode offset, out ExpressionTreeNode[] coeffs)
+        public static bool GetPolynomialCoefficients(this ExpressionTreeNode expr, ExpressionTreeNode[] vars, out ExpressionTreeNode offset, out ExpressionTreeNode[] coeffs)
         {
             // Expand rewrites nodes in place through CopyFrom, so it works on a copy to leave the
             // caller's tree untouched.
@@ -378,7 +378,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
             }
         }
 
-        public static Polynomial GetPolynomialCoefficients(ExpressionTreeNode expr, ExpressionTreeNode[] vars)
+        public static Polynomial GetPolynomialCoefficients(this ExpressionTreeNode expr, ExpressionTreeNode[] vars)
         {
             ExpressionTreeNode offset;
             ExpressionTreeNode[] coeff;

@@ -381,7 +381,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                 double cOffs = returnMaximum ?
                     Math.Max(aOffs, bOffs) :
                     Math.Min(aOffs, bOffs);
-                c = new SymMath.Polynomial(vars, ca, ExpressionTreeNodeUtils.MakeConstant(cOffs, false));
+                c = (ExpressionTreeNode)new SymMath.Polynomial(vars, ca, ExpressionTreeNodeUtils.MakeConstant(cOffs, false));
 
                 return true;
             }

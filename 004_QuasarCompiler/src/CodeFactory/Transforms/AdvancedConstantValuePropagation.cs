@@ -84,7 +84,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             }
                             
                             // try to perform constant substitution
-                            if (CodeBlock.SubstituteExpressions(acv, access.Expr, @checked: false, worknested: false))
+                            if (CodeBlock.SubstituteExpressions(acv, access.Expr, false, false))
                             {
                                 // Fold the expression again, since substitution can leave
                                 // operations whose operands are all constants.
@@ -205,7 +205,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     return true;
                 }
-                else if (src.symbol.type == SymbolTypes.@new && src.children.All(s => s.symbol.type == SymbolTypes.Scalar) && ((string)src.symbol.value != string.Empty || src.children.All(s => s.symbol.type == SymbolTypes.Scalar)))
+                else if (src.symbol.type == SymbolTypes.CellArrayConstructor && src.children.All(s => s.symbol.type == SymbolTypes.Scalar) && ((string)src.symbol.value != string.Empty || src.children.All(s => s.symbol.type == SymbolTypes.Scalar)))
                 {
                     return true;
                 }

@@ -449,7 +449,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             string name;
             if (node.IsFunction(out name))
             {
-                VariableInfo vi;
+                Compiler.VariableInfo vi;
                 if ((contextProvider.Compiler == null && contextProvider.LocalVariableExists(node.GetFunctionName())) ||
                     (contextProvider.Compiler != null && contextProvider.Compiler.LocateVariable(node.GetFunctionName(), out vi)))
                 {
@@ -713,12 +713,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         }
 
         /// <summary>
-        /// Yield, foreach, try and loop starts are barriers; code is never moved above them.
+        /// Return, break, catch and continue keywords are barriers; code is never moved above them.
         /// </summary>
         static bool CanCrossInstruction(InstructionNode ins)
         {
-            return !ins.IsKeyword(KeywordTypes.YIELD) && !ins.IsKeyword(KeywordTypes.BEGINFOREACH) &&
-                !ins.IsKeyword(KeywordTypes.BEGINTRY) && !ins.IsKeyword(KeywordTypes.BEGINLOOP);
+            return !ins.IsKeyword(KeywordTypes.KW_RETURN) && !ins.IsKeyword(KeywordTypes.KW_BREAK) &&
+                !ins.IsKeyword(KeywordTypes.KW_CATCH) && !ins.IsKeyword(KeywordTypes.KW_CONTINUE);
         }
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     if (forLoop.Dims > numDims)
                     {
                         var attrib = new CodeAttribute("parallel",
-                            new CodeAttributeParameters { { "for", null }, { "dim", ExpressionTreeNodeUtils.MakeConstant(forLoop.Dims - numDims) } });
+                            new CodeAttributeParameters { { "for", (ExpressionTreeNode)null }, { "dim", ExpressionTreeNodeUtils.MakeConstant(forLoop.Dims - numDims) } });
                         var start = forLoop.Content.First;
                         var exprIns = cb.PrependExpressionInstruction(ref start, forLoop.elem[0].first.LineNumber, attrib.ToExpression());
                         if (contextProvider.Compiler != null)

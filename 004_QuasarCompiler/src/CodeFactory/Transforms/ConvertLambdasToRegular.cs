@@ -83,9 +83,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             ld.name = lambdaName;
 
-            // There is a return value only for non-void functions with outputs, excluding a single
+            // There is a return value only for non-macro functions with outputs, excluding a single
             // output of generic type.
-            var hasRetVal = ld.functionType != FunctionTypes.Void && ld.outArgs.Length > 0 && !(ld.outArgs.Length == 1 && ld.outArgs[0].type.typeSpec != QValue.Types.QVT_VOID && ld.outArgs[0].type.typeSpec == QValue.Types.QVT_VOID);
+            var hasRetVal = ld.functionType != FunctionTypes.Macro && ld.outArgs.Length > 0 && !(ld.outArgs.Length == 1 && ld.outArgs[0].type.typeSpec != QValue.Types.QVT_VOID && ld.outArgs[0].type.typeSpec == QValue.Types.QVT_VOID);
 
             if (!hasRetVal)
                 ld.outArgs = new ArgumentDecl[0];
@@ -94,9 +94,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             var func = (InstructionNodes.Function) ib.AddLast(new InstructionNodes.Function(linenumber, ld));
 
-            ib.AddLast(new InstructionNodes.Expression(linenumber, new CodeAttribute("meta", new CodeAttributeParameters {{"desc", $"Lambda converted to function: `{node}`"}})));
+            ib.AddLast(new InstructionNodes.Expression(linenumber, new CodeAttribute("meta", new CodeAttributeParameters {{"desc", $"Lambda converted to function: `{node}`"}}).ToExpression()));
 
-            ExpressionTreeNode expr = ld.expression;
+            ExpressionTreeNode expr = (ExpressionTreeNode)ld.expression;
             
             var exprs = new List<ExpressionTreeNode>();
             
@@ -205,9 +205,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
         static bool IsTautology(ExpressionTreeNode node, bool concealed)
         {
-            // Shape required: a function-call operator whose first child is a variable or
+            // Shape required: an assignment whose first child is a variable or
             // declaration and whose second child is a variable.
-            return node.symbol.IsOperator(OperatorTypes.FunctionCall) &&
+            return node.symbol.IsOperator(OperatorTypes.OP_ASSIGN) &&
                    (node.children[0].symbol.type == SymbolTypes.Variable || node.children[0].symbol.type == SymbolTypes.VariableDecl) &&
                    node.children[1].symbol.type == SymbolTypes.Variable &&
                    (concealed ||

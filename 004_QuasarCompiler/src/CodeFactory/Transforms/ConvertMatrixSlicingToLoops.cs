@@ -168,13 +168,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         foreach (InstructionNodes.Function cn in akg.generatedKernels)
                         {
                             cb.PushRange(cn.Body);
-                            cb.ApplyTransform(aso);
+                            cb.ApplyTransform(aso, contextProvider);
                             cb.PopRange();
                         }
                     }
                     else
                     {
-                        cb.ApplyTransform(aso);
+                        cb.ApplyTransform(aso, contextProvider);
                     }
 
                     // Reassign all basic blocks

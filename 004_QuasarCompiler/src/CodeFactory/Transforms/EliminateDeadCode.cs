@@ -187,11 +187,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     switch (keyword.keyword)
                     {
-                        // Conditions and freed variables are used by the keyword itself, so its
-                        // inputs are always alive.
-                        case KeywordTypes.If:
-                        case KeywordTypes.Free:
-                        case KeywordTypes.While:
+                        // A switch selector and printed or error values are used by the keyword
+                        // itself, so its inputs are always alive.
+                        case KeywordTypes.KW_SWITCH:
+                        case KeywordTypes.KW_PRINT:
+                        case KeywordTypes.KW_ERROR:
                             aliveVariables.AddRange(dataFlow.inputs);
                             aliveVariables.AddRange(dataFlow.inputs.Where(IsVariableRef).Select(GetVariableRef));
                             break;

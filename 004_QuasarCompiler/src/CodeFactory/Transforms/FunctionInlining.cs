@@ -123,7 +123,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 						fnContent.FilterCodeAttributes(attr => attr.name == "ad_support" ||
 															   attr.name == "meta" ||
 															   attr.name == "auto_inline" ||
-															   attr.name == "no_inline" ? CodeAttributeAction.Keep : CodeAttributeAction.Remove, strict: false);
+															   attr.name == "no_inline" ? CodeAttributeAction.None : CodeAttributeAction.Delete);
 
 						Dictionary<string, string> varNameMap = new Dictionary<string, string>();
 
@@ -135,14 +135,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 
 							// A parameter gets its own local when any of these holds: a
 							// non-variable argument is read more than once, the parameter is used
-							// in a function-valued expression, or the Nonlocal access bits of
+							// in a function-valued expression, or the address-space bits of
 							// parameter and argument differ. The last case only counts when the
-							// parameter is Nonlocal but neither Restrict nor Constant.
+							// parameter has an address space that is neither local nor global.
 							if (!args[index].IsVariableRef() && fnContent.EnumVariableAccessesByInstruction(arg.name).Count() > 1 ||
 								fnContent.EnumVariableAccessesByInstruction(arg.name).Any(ins2 => ins2.Expr.IsFunction()) ||
-								((arg.type.access_modifier ^ args[index].TypeInfo.access_modifier) & QTypeInfo.AccessModifier.Nonlocal) != 0 && (arg.type.access_modifier & QTypeInfo.AccessModifier.Nonlocal) != 0 &&
-								(arg.type.access_modifier & QTypeInfo.AccessModifier.Nonlocal) != QTypeInfo.AccessModifier.Restrict &&
-								(arg.type.access_modifier & QTypeInfo.AccessModifier.Nonlocal) != QTypeInfo.AccessModifier.Constant) {
+								((arg.type.access_modifier ^ args[index].TypeInfo.access_modifier) & AccessModifiers.address_space) != 0 && (arg.type.access_modifier & AccessModifiers.address_space) != 0 &&
+								(arg.type.access_modifier & AccessModifiers.address_space) != AccessModifiers.local &&
+								(arg.type.access_modifier & AccessModifiers.address_space) != AccessModifiers.global) {
 
 								varNameMap.Add(arg.name, contextProvider.AddUniqueLocalVariable(arg.name, arg.type, this.INLINE_POSTFIX));
 							}
@@ -163,7 +163,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							// body's locals from clobbering the caller's variables of the same
 							// name.
 							if (!varNameMap.ContainsKey(varName) &&
-								varAccess.symbol.type != SymbolTypes.RETURN &&
+								varAccess.symbol.type != SymbolTypes.TypeName &&
 								varAccess.symbol.type != SymbolTypes.Function &&
 								varAccess.parent != null &&
 								(varAccess.parent.symbol.IsAssignmentOperator() && ReferenceEquals(varAccess, varAccess.parent.children[0]) || varAccess.parent.IsReferencer())) {
@@ -199,7 +199,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 						CodeBlock inlinedFunction = new CodeBlock(true);
 						inlinedFunction.AppendInstruction(new InstructionNodes.CommentMetadata(fnContent.First.LineNumber,
 							string.Format(fd.HasClosureVariables() ? "Inlining of function `{0}` with parameters {1} and closure {2}" : "Inlining of function `{0}` with parameters {1}", fd.name,
-							string.Join(", ", fd.inArgs.Select((index, arg) => "`" + arg.name + "`=" + args[index].ToString())),
+							string.Join(", ", fd.inArgs.Select((arg, index) => "`" + arg.name + "`=" + args[index].ToString())),
 							string.Join(", ", fd.closureVars.fields.Values.Select(f => "`" + f.name + "`")))));
 
 						var topmostExpr = funcCallNode;
@@ -212,11 +212,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 								var node = topmostExpr.parent.children[i];
 								if ((node.symbol.type == SymbolTypes.Operator ||
 									node.symbol.type == SymbolTypes.Function ||
-									node.symbol.type == SymbolTypes.ARGUMENTS) && node.children != null) {
+									node.symbol.type == SymbolTypes.ArrayIndexer) && node.children != null) {
 									if (HasSideEffects(contextProvider, node) != Validity.Unsatisfiable) {
-										// For an ELSE operator only its second child is hoisted,
+										// For a conditional operator only its second child is hoisted,
 										// not the whole node.
-										if (node.symbol.IsOperator(OperatorTypes.ELSE)) {
+										if (node.symbol.IsOperator(OperatorTypes.OP_COND_IF)) {
 											node = node.children[1];
 										}
 										string tempName = contextProvider.AddUniqueLocalVariable("tmp", node.TypeInfo, "inline");
@@ -238,7 +238,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							ExpressionTreeNode arg2 = args[index];
 							if (varNameMap.TryGetValue(arg.name, out newVarName)) {
 								ExpressionTreeNode var;
-								if ((arg.type.access_modifier & QTypeInfo.AccessModifier.Nonlocal) == 0) {
+								if ((arg.type.access_modifier & AccessModifiers.address_space) == 0) {
 									var = ExpressionTreeNodeUtils.MakeVariableRef(newVarName, arg2.TypeInfo);
 								} else {
 									var = ExpressionTreeNodeUtils.MakeVariableDecl(newVarName, arg.type);
@@ -293,7 +293,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 									}
 								}
 							}
-							fnContent.SubstituteExpressions(expressionMapping, includeWrapperlessLValues:true);
+							fnContent.SubstituteExpressions(expressionMapping, substituteAssignLhs: true);
 						}
 
 						InstructionNode lastIns = fnContent.Range.Last;
@@ -351,7 +351,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 
 						// Basic blocks and control flow are rebuilt after the body, the
 						// temporaries and the bindings have been merged.
-						inlinedFunction.ReassignBasicBlocks(reconstructControlFlow: true);
+						inlinedFunction.ReassignBasicBlocks(); ControlFlowAnalyzer.Analyze(inlinedFunction);
 						cb.InsertBlock(val, inlinedFunction);
 
 						transformed = true;
@@ -418,7 +418,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 				if (contextProvider.Compiler != null) {
 					var builtinFn = contextProvider.Compiler.LookupBuiltinFunction(node.GetFunctionName(), node.children.Length);
 					if (builtinFn != null) {
-						if (!builtinFn.type.HasFlag(BuiltInFunctionFlags.HasSideEffects) || builtinFn.type.HasFlag(BuiltInFunctionFlags.COMPUTATIONLESS))
+						if (!builtinFn.type.HasFlag(BuiltInFunctionFlags.HasSideEffects) || builtinFn.type.HasFlag(BuiltInFunctionFlags.IsSizePrimitive))
 							return Validity.Valid;
 						else
 							return Validity.Unsatisfiable;

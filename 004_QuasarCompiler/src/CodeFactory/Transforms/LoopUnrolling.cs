@@ -108,10 +108,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			var loopLookup = new Dictionary<InstructionNode, ForLoop>();
 			var loopEndLookup = new Dictionary<InstructionNode, ForLoop>();
 
-			// Skips nops, sched keywords, the header and closing instructions of nested loops, and
+			// Skips nops, syncthreads keywords, the header and closing instructions of nested loops, and
 			// kernel-related code attributes, so only real body statements are replicated per
 			// lane.
-			Func<InstructionNode, bool> filter = (InstructionNode node) => !node.IsNop() && !node.IsKeyword(KeywordTypes.SCHED) && !loopLookup.Values.Any((loop) => loop.last == node || loop.last.Previous == node || InstructionList.Distance(loop.first, node)>=0 && InstructionList.Distance(loop.Body.first, node)<0) && !(node.Expr.IsCodeAttribute(out var codeAttributeName) && FilterCodeAttribute(codeAttributeName));
+			Func<InstructionNode, bool> filter = (InstructionNode node) => !node.IsNop() && !node.IsKeyword(KeywordTypes.KW_SYNCTHREADS) && !loopLookup.Values.Any((loop) => loop.last == node || loop.last.Previous == node || InstructionList.Distance(loop.first, node)>=0 && InstructionList.Distance(loop.Body.first, node)<0) && !(node.Expr.IsCodeAttribute(out var codeAttributeName) && FilterCodeAttribute(codeAttributeName));
 
 			string sharedVarName;
 			if (interleave) {
@@ -343,7 +343,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 			}
 
-			unrolledBody.ApplyTransform(new SimpleAlgebraicSimplification(true) { flattenExpr=false});
+			unrolledBody.ApplyTransform(new SimpleAlgebraicSimplification(true) { flattenExpr=false}, contextProvider);
 
 			// Each local function copied into the unrolled body gets a unique name, an assignment
 			// linking the old name to it at its exit jump, and is recompiled in its own context.
@@ -535,7 +535,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						}
 					}
 
-					if ((insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_LOCAL || insnode.Type==InstructionTypes.SCHED)) {
+					if ((insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_FALSE || insnode.Type==InstructionTypes.II_JUMP_LOCAL || insnode.Type==InstructionTypes.II_SWITCH)) {
 						interleave=false;
 						if (report!=null)
 							report(insnode.LineNumber, "Automatic vectorizer - statement cannot be vectorized!");
@@ -566,7 +566,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			if (constant > 0)
 			{
 				builder.constant(constant);
-				builder.op(Quasar.Compiler.Expressions.OperatorTypes.ADD,QTypeInfo.Int);
+				builder.op(OperatorTypes.OP_ADD,QTypeInfo.Int);
 			}
 
 			return builder;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Quasar.Compiler.Logic;
 using Quasar.Computations;
+using Quasar.Compiler.Expressions;
 
 
 namespace Quasar.Compiler.CodeFactory.Transforms

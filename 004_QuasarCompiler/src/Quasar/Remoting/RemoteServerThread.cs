@@ -78,9 +78,8 @@ namespace Quasar.Remoting
                         runtimeSettings);
                     
                     /*** disable plot windows on the server's native GUI */
-                    this.computationEngine.ToggleRelNotifications(false);
+                    RuntimeSystem.SilentMode = true;
 
-                    computationEngine.DataConversionFilters.Add(new QuasarDataConversionFilter());
                     CoreLibrary.run(computationEngine, computationEngine.EvaluationStack);
 
                     this.interpreter = new Quasar.Interpreter.DirectInterpreter(programs[0], computationEngine, true, true);

@@ -15,6 +15,7 @@ using Quasar.Compiler;
 using Quasar.Compiler.Expressions;
 using Quasar.Runtime;
 using Quasar.Redshift.Reflection;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI.CodeEditors
 {

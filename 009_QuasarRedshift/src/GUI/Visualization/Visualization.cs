@@ -16,6 +16,7 @@ using Quasar.Redshift.Core;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Compiler.Expressions;
+using Quasar.Runtime.GUI;
 
 namespace Quasar.Redshift.GUI.Visualization
 {

@@ -21,6 +21,8 @@ using Quasar.Profiler;
 using GLib;
 using Quasar.Interpreter;
 using System.Reflection;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI.Widgets
 {
@@ -649,7 +651,7 @@ namespace Quasar.Redshift.GUI.Widgets
 									regionName = "[Missing attribute: name]";
 								// The region title is indented to match its source line so that
 								// folded regions keep the listing's indentation.
-								regionName = new string(' ', Misc.CountIdentationSpace(textEditor, textEditor.GetLineText(lineNumberToDocumentLine(codeStructure.LineNumberRange.Start).LineNumber))) + regionName;
+								regionName = new string(' ', Misc.CountIdentationSpace(textEditor.Options.TabSize, textEditor.GetLineText(lineNumberToDocumentLine(codeStructure.LineNumberRange.Start).LineNumber))) + regionName;
 								regionStack.Push(new Tuple<int, string>(codeStructure.LineNumberRange.Start, regionName));
 								break;
 							case "endregion":

@@ -40,6 +40,8 @@ using ParsedCodeFile = Quasar.Compiler.Frontends.Cpp.ParsedCodeFile;
 using Quasar.Redshift.QuasarLink;
 using Quasar.Redshift.GUI;
 using Quasar.Redshift.Reflection;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI.Widgets
 {

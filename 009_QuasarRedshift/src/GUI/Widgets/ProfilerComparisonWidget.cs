@@ -12,6 +12,7 @@ using Quasar.Compiler;
 using Quasar.Profiler;
 using Quasar.Redshift.Core;
 using Quasar.Computations;
+using Misc = Quasar.Runtime.GUI.Misc;
 
 namespace Quasar.Redshift.GUI.Widgets
 {

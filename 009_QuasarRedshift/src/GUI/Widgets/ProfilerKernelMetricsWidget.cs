@@ -22,6 +22,8 @@ using static Quasar.Runtime.GUI.Plot;
 using Quasar.Runtime.GUI.Drawing;
 using Quasar.Redshift.GUI.Dialogs;
 using Quasar.Redshift.Core;
+using Quasar.Runtime.GUI;
+using Misc = Quasar.Runtime.GUI.Misc;
 using static Quasar.Profiler.ExtendedProfiler;
 
 namespace Quasar.Redshift.GUI.Widgets

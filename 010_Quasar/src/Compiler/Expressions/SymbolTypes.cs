@@ -28,5 +28,15 @@ namespace Quasar.Compiler.Expressions
         TypeCheck,
         VariableAssignment,
         QValue,
+        /// <summary>
+        /// Kinds used by the compiler's transforms (the parser does not produce them): the
+        /// max-index reductions, the work distribution of a kernel launch, a matrix access through
+        /// a transform, and a generic argument name in a pattern.
+        /// </summary>
+        MaxIx,
+        MaxIxL,
+        WorkDistribution,
+        MatrixTransformAccess,
+        GenericArgumentName,
     }
 }
