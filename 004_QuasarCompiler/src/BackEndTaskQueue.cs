@@ -225,7 +225,7 @@ namespace Quasar.Compiler
                     if (mainThread)
                     {
                         // run the message loop in the main thread
-                        RuntimeSystem.HandleMessageLoop(blocking: true);
+                        RuntimeSystem.HandleMessageLoop(true);
                     }
                     else
                     {
@@ -262,7 +262,7 @@ namespace Quasar.Compiler
                 while (numMsgAwaiting > 0 &&
                        DateTime.UtcNow.Ticks < terminationTime)
                 {
-                    RuntimeSystem.HandleMessageLoop(blocking: true);
+                    RuntimeSystem.HandleMessageLoop(true);
                 }
             }
             else

@@ -458,7 +458,7 @@ namespace Quasar.Compiler
 
                     // ip - 1 places the import block just before the current instruction.
                     cb = backend.BeginCodeBlock(this.LocalContext, this.ip - 1);
-                    ExpressionCompiler.ParseImportExpression(strExpr, ExpressionCompiler.ModuleImportParseFlags.AllowDynamicImport, program, (moduleImportInfo, options) => ImportModule(cb, moduleImportInfo, options));
+                    ExpressionCompiler.ParseImportExpression(strExpr, ExpressionCompiler.ModuleImportParseFlags.None, program, (moduleImportInfo, options) => ImportModule(cb, moduleImportInfo, options));
 
                     // An imported module's main function must never be visible as a callable in
                     // the importing program.
@@ -742,7 +742,7 @@ namespace Quasar.Compiler
                                     KeywordTypes keyword;
                                     int numContinueOrBreak;
 
-                                    if (this.IsBreakOrContinue((InstructionNodes.JumpAlways)ins2, out keyword, out numContinueOrBreak))
+                                    if (((InstructionNodes.JumpAlways)ins2).IsBreakOrContinue(out keyword, out numContinueOrBreak))
                                     {
                                         // Only single-level break and continue can be expressed in
                                         // structured output.
@@ -1083,7 +1083,7 @@ namespace Quasar.Compiler
 
         private void PushExpression(CodeBlock cb, ExpressionTreeNode node, int numResultsExpected, bool inLambdaExpression)
         {
-            PushExpression(cb, node, node, numResultsExpected, inLambdaExpression);
+            PushExpression(cb, (PostFixExpression)node, (PostFixExpressionTypeInfo)node, numResultsExpected, inLambdaExpression);
         }
 
         internal void PushExpression(CodeBlock cb, PostFixExpression expression, PostFixExpressionTypeInfo expressionTypeInfo, int numResultsExpected, bool inLambdaExpression)
@@ -1366,7 +1366,7 @@ namespace Quasar.Compiler
                             // the program runs.
                             if (qt != null)
                             {
-                                backend.PushTypeName(cb, qt);
+                                backend.PushTypeName(cb, qt, false);
                             }
                             else
                             {
@@ -1452,8 +1452,8 @@ namespace Quasar.Compiler
 
                     // The renamed tree replaces the expression, so the backend sees the lambda's
                     // variable names.
-                    expression = exprTree;
-                    expressionTypeInfo = exprTree;
+                    expression = (PostFixExpression)exprTree;
+                    expressionTypeInfo = (PostFixExpressionTypeInfo)exprTree;
                 }
             }
 
@@ -1467,7 +1467,7 @@ namespace Quasar.Compiler
 
             // The backend receives the reverse mapping, from lambda names back to outer names, so
             // captured values can be loaded into the closure.
-            backend.PushLambdaExpression(cb, fd, expression, expressionTypeInfo, sType, varRenaming != null ? varRenaming.Inverse() : null);
+            backend.PushLambdaExpression(cb, fd, expression, expressionTypeInfo, sType, varRenaming != null ? varRenaming.ToDictionary(kv => kv.Value, kv => kv.Key) : null);
             // i ends on the lambda's end marker, and the caller's loop increment moves past it.
             i = fd.end_marker;
         }
@@ -1571,7 +1571,7 @@ namespace Quasar.Compiler
                                     children.Add(whereClause);
                                     cond.children = children.ToArray();
 
-                                    PushLambdaExpression(cb, cond, cond, ref ip, GetLambdaTypeInfo(inputParams, whereClause.TypeInfo));
+                                    PushLambdaExpression(cb, (PostFixExpression)cond, (PostFixExpressionTypeInfo)cond, ref ip, GetLambdaTypeInfo(inputParams, whereClause.TypeInfo));
                                 }
                             }
 
@@ -1598,10 +1598,10 @@ namespace Quasar.Compiler
                             // When the replacement is a known function called with exactly the
                             // pattern variables in the same order, the function itself is pushed
                             // instead of a wrapping lambda.
-                            if ((fun.children.Last().IsFunction(out varName) && fun.children.Last().children.Length == red.SearchExpr.variables.Count && fun.children.Last().children.All(v => v.IsVariableRefWithName(red.SearchExpr.variables[index++].Key)) && FindVar(varName, out ctx, false) != null))
+                            if ((fun.children.Last().IsFunction(out varName) && fun.children.Last().children.Length == red.SearchExpr.variables.Count && fun.children.Last().children.All(v => v.IsVariableRefWithName(red.SearchExpr.variables.Keys.ElementAt(index++))) && FindVar(varName, out ctx, false) != null))
                                 PushExpression(cb, ExpressionTreeNodeUtils.MakeVariableRef(fun.children.Last().GetFunctionName()), 1, false);
                             else
-                                PushLambdaExpression(cb, fun, fun, ref ip, GetLambdaTypeInfo(inputParams, replExpr.TypeInfo));
+                                PushLambdaExpression(cb, (PostFixExpression)fun, (PostFixExpressionTypeInfo)fun, ref ip, GetLambdaTypeInfo(inputParams, replExpr.TypeInfo));
 
                             // The last argument tells the backend whether a guard lambda was
                             // pushed before the replacement.
@@ -2105,7 +2105,7 @@ namespace Quasar.Compiler
                         break;
                     }
 
-                case ModuleTypes.Package:
+                case ModuleTypes.NativeLibrary:
                     backend.EmitImport(cb, backend.CreateModule(moduleImportInfo));
                     break;
                 case ModuleTypes.ManagedLibrary:

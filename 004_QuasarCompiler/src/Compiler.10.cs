@@ -293,7 +293,7 @@ namespace Quasar.Compiler
                 string fname = (string)assertion.symbol.value;
                 // A bare name is evaluated as a function; a constant result decides validity by
                 // its truth value.
-                QValue res = stack.Evaluate(new QValue(QValue.Types.QVT_FUNCTION, fname), true);
+                QValue res = stack.Evaluate(new QValue(QValue.Types.QVT_FUNCTION, fname), true, true);
 
                 QTypeInfo info = TypeInfoFromValue(res);
                 if (info.constantValue != null)

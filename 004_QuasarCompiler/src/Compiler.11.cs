@@ -198,7 +198,7 @@ namespace Quasar.Compiler
             // Only the first parameter is examined. A bare variable reference with the given name,
             // such as `for`, is replaced by a parameter of that name with a null value. The
             // instruction's expression is then rebuilt so the rewritten form is what remains.
-            if (attr.@params.Count > 0 && attr.@params[0].IsVariableRefWithName(argName))
+            if (attr.@params.Count > 0 && ((ExpressionTreeNode)attr.@params[0]).IsVariableRefWithName(argName))
             {
                 attr.@params.RemoveAt(0);
                 attr.@params.Insert(0, argName, null);
@@ -358,7 +358,7 @@ namespace Quasar.Compiler
 
             // Instructions flagged as junk report nothing, so diagnostics for code the compiler
             // has already discarded never reach callbacks or the message list.
-            if (CurrentInstruction != null && (CurrentInstruction.Flags & InstructionNode.Flags.IsMarkedAsJunk) > 0)
+            if (CurrentInstruction != null && (CurrentInstruction.Flags & DebuggingFlags.IgnoreWarning) > 0)
                 return;
 
             // The text is only formatted when arguments are given, so literal braces in an
@@ -447,9 +447,9 @@ namespace Quasar.Compiler
                     try
                     {
                         if (generateOutputFile)
-                            kernelFunctionCompiler.Generator.GenerateOutputFile();
+                            kernelFunctionCompiler.Generator.GenerateOutputFile(program.source_filename);
                         if (!settings.SuppressExternalCompilation)
-                            kernelFunctionCompiler.Generator.CallExternalCompiler(backEndTaskQueue);
+                            kernelFunctionCompiler.Generator.CallExternalCompiler(backEndTaskQueue, program.source_filename);
                     }
                     catch (Exception ex)
                     {

@@ -145,7 +145,7 @@ namespace Quasar.Compiler
                                     case OperatorTypes.OP_AND_ASSIGN:
                                     case OperatorTypes.OP_OR_ASSIGN:
                                     case OperatorTypes.OP_XOR_ASSIGN:
-                                    case OperatorTypes.OperatorCallAssign:
+                                    case OperatorTypes.OP_MIN_ASSIGN:
                                         TypeInferenceForAssignment(optype, symbol);
                                         break;
 
@@ -392,12 +392,12 @@ namespace Quasar.Compiler
 
                 // now parse the expression
                 InstructionNodes.Expression expr = new InstructionNodes.Expression(LocalContext.currentInstruction.LineNumber,
-                    (ExpressionTreeNode)fd.expression.DeepCopy());
+                    (ExpressionTreeNode)(PostFixExpression)fd.expression.Clone());
                 expr.BasicBlock = new BasicBlock(this, "lambda_block");
 
                 // Reduction optimization is suppressed for device lambdas; the expression is still
                 // type-checked through this call.
-                PerformReductionBasedExprOptimization(expr, meticulous: true, namedOnly: false, suppressOptimization: fd.functionType == FunctionTypes.DeviceFunction);
+                PerformReductionBasedExprOptimization(expr, true, fd.functionType != FunctionTypes.DeviceFunction);
 
                 fd.expression = (PostFixExpression)expr.Expr; // replace expression with optimized expression tree
                 // Errors collected while typing the lambda body are thrown here, which enters the

@@ -430,11 +430,11 @@ namespace Quasar.Compiler
                 else if (items[i].typeSpec != QValue.Types.QVT_VOID)
                 {
                     TypeComparisonResult cmp = items[i].CompareToSpecification(itemType);
-                    if (!CheckTypeWithMildComparison(cmp) && cmp != TypeComparisonResult.MatchingResizeable)
+                    if (!CheckTypeWithMildComparison(cmp) && cmp != TypeComparisonResult.LengthMismatch)
                     {
                         // Rows with equal column counts may differ in row count; the result then
                         // loses its fixed size.
-                        if (cmp == TypeComparisonResult.MatchingResizeableRows)
+                        if (cmp == TypeComparisonResult.SizeMismatch)
                         {
                             // allow matrix concatenation
                             if (items[i].fixedMatrixSize?.Length == 2 && items[i].fixedMatrixSize != null &&
@@ -447,13 +447,13 @@ namespace Quasar.Compiler
                             }
                         }
 
-                        if (cmp == TypeComparisonResult.MatchingResizeable && !items[i].typeLength.HasValue)
+                        if (cmp == TypeComparisonResult.LengthMismatch && !items[i].typeLength.HasValue)
                         {
                             // allow variable-length slices to be passed
                             itemType = itemType.Copy();
                             itemType.typeLength = null;
                         }
-                        else if (cmp != TypeComparisonResult.MatchingResizeableRows) // even varying width is allowed
+                        else if (cmp != TypeComparisonResult.SizeMismatch) // even varying width is allowed
                             LocalContext.RaiseError(ctorSymbol,
                                 "Matrix construction expects all items to have the same type!");
                     }

@@ -182,7 +182,7 @@ namespace Quasar.Compiler
             // A node counts as a hyper-assembly reference if it carries that flag itself, or if
             // its last child is a variable whose type has the flag.
             typeInfo.functionFlags =
-                (node.flags & ExpressionTreeNodeFlags.HyperAssemblyReference) != 0 ||
+                (node.TypeInfo.flags & QTypeInfo.Flags.HyperAssemblyReference) != 0 ||
                 (node.children.Length > 0 &&
                  Utils_II.Last(node.children).IsVariableRef(out varName) &&
                  node.variables.TryGetValue(varName, out varType) &&
@@ -517,7 +517,7 @@ namespace Quasar.Compiler
                         typeFromConstructor);
                 }
 
-                var m = TypeInference.matrix_alloc_speculator(this, args, TypeInference.Mode.VECTOR, typeFromConstructor);
+                var m = TypeInference.matrix_alloc_speculator(this, args, TypeInference.Mode.Real, typeFromConstructor);
 
                 m.typeParameters = typeFromConstructor.typeParameters;
                 m.typeSpec = typeFromConstructor.typeSpec;
@@ -567,7 +567,7 @@ namespace Quasar.Compiler
                         "`{0}` constructor expects {1} arguments!",
                         typeFromConstructor, typeFromConstructor.max_dims);
                 }
-                var ma = TypeInference.matrix_alloc_speculator(this, args, TypeInference.Mode.FIXED);
+                var ma = TypeInference.matrix_alloc_speculator(this, args, TypeInference.Mode.Real);
 
                 ma.typeSpec = typeFromConstructor.typeSpec;
                 // Complex matrix results always take the constructor's max_dims, whatever the
@@ -664,7 +664,7 @@ namespace Quasar.Compiler
                     stack.PushValue(QValue.Empty);
                 }
                 break;
-            case QValue.Types.UserPrimitive:
+            case QValue.Types.QVT_ENUMVALUE:
                 if (TypeInferenceForBuiltInFunction(typeFromConstructor.ToString(), args))
                 {
                     break;
@@ -775,7 +775,7 @@ namespace Quasar.Compiler
                         // Two boolean reals give an integer result, unless the function overrides
                         // the inference result. Anything else gives a plain scalar.
                         var isBoolean = (TypeInfoFromValue(args[0]).flags & TypeInfoFromValue(args[1]).flags & QTypeInfo.Flags.Bool) > 0 &&
-                                        (fd.flags & BuiltInFunctionFlags.OverridesInferenceResult) == 0;
+                                        (fd.flags & BuiltInFunctionResultFlags.OverridesInferenceResult) == 0;
 
                         typeInfo = !isBoolean ? QTypeInfo.Scalar : QTypeInfo.Int;
                     }
@@ -857,11 +857,11 @@ namespace Quasar.Compiler
         {
             var typeinfo = TypeInfoFromValue(arg).Copy();
 
-            // Cells, structures, user primitives and null keep their type kind. Only numeric kinds
+            // Cells, structures, enum values and null keep their type kind. Only numeric kinds
             // are recast to real or complex, scalar or matrix.
             if (typeinfo.typeSpec != QValue.Types.QVT_VOID &&
                 typeinfo.typeSpec != QValue.Types.QVT_CELLMATRIX &&
-                typeinfo.typeSpec != QValue.Types.UserPrimitive &&
+                typeinfo.typeSpec != QValue.Types.QVT_ENUMVALUE &&
                 typeinfo.typeSpec != QValue.Types.QVT_TYPEDOBJECT)
             {
                 // A complex result is produced only when the function accepts complex values and
@@ -880,7 +880,7 @@ namespace Quasar.Compiler
                         : QValue.Types.QVT_MATRIX;
                 }
 
-                if ((fd.flags & BuiltInFunctionFlags.NoTemplate) > 0)
+                if ((fd.flags & BuiltInFunctionResultFlags.NoTemplate) > 0)
                 {
                     typeinfo.typeParameters = new QTypeInfo[0];
                 }

@@ -29,7 +29,7 @@ namespace Quasar.Compiler {
         overloadData.TryGetValue(ufd, out foi);
         // A host call from non-host code is rejected only when inlining is disabled or the callee
         // does not carry the InlineDisabled flag, and no overload reduction matches the arguments.
-        if (settings.LambdaExpressionInlining == LambdaExpressionInliningMode.Disabled || !ufd.flags.HasFlag(FunctionFlags.NoInlining)) {
+        if (settings.LambdaExpressionInlining == LambdaExpressionInlining.Never || !ufd.flags.HasFlag(FunctionFlags.NoInlining)) {
           if (foi == null || FindOverloadReductionForArgs(args, foi, true) == null) {
             LocalContext.RaiseError(functionCallSymbol, "Function `{0}`: cannot call host function (`{1}`) within this context! Did you forget to add `__device__`", LocalContext.fd.name, ufd.name);
           }

@@ -508,12 +508,12 @@ namespace Quasar.Compiler
                 }
 
                 // These operators change nothing on the type stack.
-                case OperatorTypes.Xval:
+                case OperatorTypes.OP_LAZYEXPR_START:
                 {
                     return;
                 }
 
-                case OperatorTypes.Assert:
+                case OperatorTypes.OP_LAZYEXPR_END:
                 {
                     return;
                 }
@@ -684,7 +684,7 @@ namespace Quasar.Compiler
                             ShowWarning(linenumber, opSymbol, false, WarningTypes.PotentialTypeMismatch,
                                 "Types `{0}` - `{1}` match for binary operation `{2}`, but the dimensions {3}-{4} differ!",
                                 a.value, b.value, op.ToCustomString(),
-                                A.DimensionsString, B.DimensionsString);
+                                A.sizeFlags, B.sizeFlags);
                         }
                         else if (A.typeLength.HasValue && B.typeLength.HasValue &&
                             A.typeLength.Value != B.typeLength.Value)
@@ -741,7 +741,7 @@ namespace Quasar.Compiler
                     //warnings for pointer comparision
                     if ((a.type == QValue.Types.QVT_COMPLEXSCALAR || b.type == QValue.Types.QVT_COMPLEXSCALAR ||
                          (a.type == QValue.Types.QVT_VOID && A.IsPointer) ||
-                         (b.type == QValue.Types.QVT_VOID && B.IsPointer)) && op.IsComparisonOperator())
+                         (b.type == QValue.Types.QVT_VOID && B.IsPointer)) && new Symbol(Quasar.Compiler.Expressions.SymbolTypes.Operator, op).IsComparisonOperator())
                     {
                         c = ValueFromTypeInfo(QTypeInfo.Int);
                     }

@@ -363,7 +363,7 @@ namespace Quasar.Compiler
                         }
                         else if (mref.indices.Length == 0)
                         {
-                            if ((oi.flags & ObjectFlags.Immutable) > 0)
+                            if ((oi.flags & TypedObjectInfo.TypedObjectFlags.Immutable) > 0)
                                 LocalContext.RaiseError(assignmentSymbol, "Class `{0}` is immutable - cannot modify its members! (maybe you intended to declare a `mutable class`?)", oi.name);
 
                             // A mismatch is an error on typed objects; on untyped objects the

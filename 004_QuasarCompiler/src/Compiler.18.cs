@@ -86,7 +86,7 @@ namespace Quasar.Compiler
             if (fd.flags.HasFlag(FunctionFlags.ForceSeparateSignature) || fd.flags.HasFlag(FunctionFlags.RequiresSpecialization))
                 return true;
 
-            if (fd.flags.HasFlag(FunctionFlags.DynamicCode))
+            if (fd.flags.HasFlag(FunctionFlags.NotSpecializable))
             {
                 if (generateError)
                 {
@@ -407,7 +407,7 @@ namespace Quasar.Compiler
             
             if (moduleType == ModuleTypes.AutoDetect)
             {
-                var m = ExpressionCompiler.GetModuleImportInfo(moduleFileName, null);
+                var m = ExpressionCompiler.GetModuleImportInfo(moduleFileName);
                 moduleType = m.type;                
             }
 

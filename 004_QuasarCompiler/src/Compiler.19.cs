@@ -213,9 +213,9 @@ namespace Quasar.Compiler {
                         // further down.
                         bool isTrailing = restLine.EndsWith("->");
                         var value = ExpressionCompiler.CompileExpression(isTrailing ? restLine + "_" : restLine, symbolCache, settings.ParserAcceptsInternalVariableNames);
-                        // The compiled case must start with Open and end with Close, so the symbol
-                        // right after Open is the matched value.
-                        if (value.symbols.Length >= 3 && value.symbols.First().type == SymbolTypes.Operator && (OperatorTypes)value.symbols.First().value == OperatorTypes.Open && value.symbols.Last().type == SymbolTypes.Operator && (OperatorTypes)value.symbols.Last().value == OperatorTypes.Close) {
+                        // The compiled case must start with OP_LAMBDADEFSTART and end with OP_LAMBDADEFEND, so the symbol
+                        // right after OP_LAMBDADEFSTART is the matched value.
+                        if (value.symbols.Length >= 3 && value.symbols.First().type == SymbolTypes.Operator && (OperatorTypes)value.symbols.First().value == OperatorTypes.OP_LAMBDADEFSTART && value.symbols.Last().type == SymbolTypes.Operator && (OperatorTypes)value.symbols.Last().value == OperatorTypes.OP_LAMBDADEFEND) {
                             var matchedValue = value.symbols[1];
                             if (matchedValue.type != SymbolTypes.ComplexScalar && matchedValue.type != SymbolTypes.Scalar && matchedValue.type != SymbolTypes.Scalar && matchedValue.type != SymbolTypes.Function && !(matchedValue.type == SymbolTypes.Function && (string)matchedValue.value == "_")) {
                                 throw new GenericCompilerException("case: operand should be either a scalar or a string!");
@@ -232,11 +232,11 @@ namespace Quasar.Compiler {
                                 caseInfo.breakInstructions.Add((InstructionNodes.JumpAlways)instructions.Last);
                             }
                             int multipleMatches = 1;
-                            // A Separator whose argument count equals its own offset minus one
+                            // An unnamed function symbol whose argument count equals its own offset minus one
                             // marks a comma list of values. Example: at i = 4, num_args 3 means
                             // three values at 1, 2 and 3, and all of them share one target.
                             for (int i = 2; i < value.symbols.Length; i++) {
-                                if (value.symbols[i].type == SymbolTypes.Separator && value.symbols[i].num_args == i - 1) {
+                                if (value.symbols[i].type == SymbolTypes.Function && value.symbols[i].num_args == i - 1) {
                                     multipleMatches = i - 1;
                                     break;
                                 }

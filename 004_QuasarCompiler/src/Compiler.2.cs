@@ -232,7 +232,7 @@ namespace Quasar.Compiler
                         var consoleOutput = new Utils_II.StringConsoleListener();
                         // Standard error is captured for the duration of the external compiler
                         // call, so its error log can be parsed into compiler messages.
-                        RuntimeSystem.AddConsoleListener(ConsoleTypes.Error, ConsoleListenerTypes.Secondary, consoleOutput);
+                        RuntimeSystem.AddConsoleListener(ConsoleTypes.Error, ConsoleListenerTypes.User, consoleOutput);
 
                         try
                         {
@@ -283,7 +283,7 @@ namespace Quasar.Compiler
 		private void CreateStub(FunctionDescriptor fd, Frontends.Cpp.StatementInfo statement, 
             Dictionary<Symbol, FunctionDescriptor> kernelFunctions)
 		{
-            fd.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(fd, presetImplicitOutputs: true);
+            fd.typeInfo = ExpressionCompiler.FunctionTypeInfoFromDescriptor(fd, true);
             // The stub target is Count + 2: the index just past the Function node and the
             // ReturnDirect keyword added below.
             var node = instructions.AddLast(new InstructionNodes.Function((LineNumberRange)statement.linenumber, fd,

@@ -681,9 +681,9 @@ namespace Quasar.Compiler
 			{
 				// A single argument is wrapped in an unnamed parentheses node, so the loop below
 				// can always iterate over children.
-				if (!(expr.symbol.type == SymbolTypes.SYM_PARENTHESES && String.IsNullOrEmpty(expr.symbol.value as String)))
+				if (!(expr.symbol.type == SymbolTypes.Function && String.IsNullOrEmpty(expr.symbol.value as String)))
 				{
-					var token = new ExpressionTreeNode(new Symbol(SymbolTypes.SYM_PARENTHESES, null, 1));
+					var token = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, null, 1));
 					token.children = new[] { expr };
 					expr = token;
 				}

@@ -249,6 +249,15 @@ namespace Quasar.Compiler
                 NONMERGEABLE = 0x20000,
                 REFERENCE = 0x40000,
                 DeclarationBarrier = 0x80000,
+                /// <summary>
+                /// An argument whose type may still be refined by the constraints of a
+                /// deduction (specialization) context.
+                /// </summary>
+                DynamicExpression = 0x100000,
+                /// <summary>
+                /// An argument that the function body does not use.
+                /// </summary>
+                UnusedArgument = 0x200000,
             }
 
             public string name;
@@ -472,7 +481,7 @@ namespace Quasar.Compiler
                                 // Example: for a 2-D type with sizeFlags 0b11, a reference
                                 // m(i,j,0) passes and m(i,j,1) fails at index 3.
                                 if(ptmpi.indices[i] != 0 && (m_type.max_dims > 1 && i >= m_type.max_dims || 
-                                    (m_type.sizeFlags & (1 << i)) == 0))
+                                    ((int)m_type.sizeFlags & (1 << i)) == 0))
                                     ctx.RaiseError("`{0}`: index {1} must be zero, got {2}!", m_type.ToString(), i+1, ptmpi.indices[i]);
                             }
                         }
@@ -497,7 +506,7 @@ namespace Quasar.Compiler
                         {
                             if (!SpeculateScalar(ptmpm.indices[i]))
                             {
-                                if ((m_type.sizeFlags & (1 << i)) > 0 || (m_type.max_dims == 1 && ptmpm.indices.Length == 1))
+                                if (((int)m_type.sizeFlags & (1 << i)) > 0 || (m_type.max_dims == 1 && ptmpm.indices.Length == 1))
                                 {
                                     indices.Add(ptmpm.indices[i]);
                                     valSlice[i] = true;
@@ -533,7 +542,7 @@ namespace Quasar.Compiler
                             if (innerIndexType.typeLength.HasValue && Utils_II.IsMatrixTypeButNoCell(m_type))
                             {
                                 var innerType = QTypeInfo.VectorOfLength(m_type.typeSpec, 
-                                    innerIndexType.typeLength, m_type.IsIntegerMatrixType ? QTypeInfo.Flags.Integer : QTypeInfo.Flags.None);
+                                    innerIndexType.typeLength.Value, m_type.IsIntegerMatrixType ? QTypeInfo.Flags.Integer : QTypeInfo.Flags.None);
                                 innerType.sizeFlags = 0;
                                 for (int i = 0; i < valSlice.Length; i++)
                                     if (valSlice[i])

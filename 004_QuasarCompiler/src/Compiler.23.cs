@@ -29,7 +29,11 @@ namespace Quasar.Compiler
         {
             None = 0x0,
             SharedAddressSpace = 0x1,
-            EnableLowPrecisionSIMD = 0x2
+            EnableLowPrecisionSIMD = 0x2,
+            /// <summary>
+            /// The reference is an l-value in GPU memory (written through, so never cast).
+            /// </summary>
+            GPULValue = 0x4
         }
 
         public KRef(KTypeId type)

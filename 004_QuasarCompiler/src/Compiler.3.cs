@@ -623,8 +623,8 @@ namespace Quasar.Compiler
                 (ftr, index) =>
                     {
                         // call into the plugin
-                        tl?.BeginPass(ftr.Name, ftd.codeBlock.Range, ftr.Targets);
-                        bool applied = ftr.Do(ftd);
+                        tl?.BeginPass(ftr.Name, ftr.Description, PlatformTargets.Default);
+                        bool applied = ftr.StreamProcess(ftd);
                         tl?.EndPass(applied, ftd.codeBlock);
 
                         // The flag keeps only the result of the latest call for each pass. A pass

@@ -84,11 +84,11 @@ namespace Quasar.Compiler
                 if (data.function != null && (loggingStack.Count == 0 || loggingStack.Peek() != data.function))
                 {
                     data.log.BeginFunction(
-                        name: data.function.Name,
-                        description: data.function.descriptor.contextName,
-                        genericType: data.function.MetaDescription,
-                        metaReference: data.function.MetaReference,
-                        lineNumber: data.function.Content.LineNumberRange);
+                        data.function.Name,
+                        data.function.descriptor.contextName,
+                        data.function.MetaDescription,
+                        data.function.MetaReference,
+                        data.function.Content.LineNumberRange);
                     loggingStack.Push(data.function);
                 }
                 // When stream transforms were applied during compilation, their result is logged
@@ -198,7 +198,7 @@ namespace Quasar.Compiler
             var index = unsureFunctionCallStack.Pop();
             while (unsureFunctionCalls.Count > index)
             {
-                unsureFunctionCalls.RemoveLast();
+                unsureFunctionCalls.RemoveAt(unsureFunctionCalls.Count - 1);
             }
         }
 
@@ -268,7 +268,7 @@ namespace Quasar.Compiler
                 }
                 // `&&` binds tighter than `||`. A target whose OpenCL bits equal GenericOpenCL
                 // therefore adds the generic OpenCL generator whatever the OpenCL back end is.
-                if ((settings.PlatformTarget & PlatformTargets.OpenCL).ToBoolean() &&
+                if ((settings.PlatformTarget & PlatformTargets.OpenCL) != 0 &&
                        settings.OpenCLBackEnd == OpenCLBackEndCompiler.OpenCLDriver ||
                        (settings.PlatformTarget & PlatformTargets.OpenCL) == PlatformTargets.Generic_OpenCL)
                 {
@@ -365,7 +365,7 @@ namespace Quasar.Compiler
                 return ret;
             }
             if (ignore_case)
-                stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, varName), ignore_case);
+                stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, varName), ignore_case, true);
             // Unknown names are reported as local with an unspecified type.
             isLocal = true;
             return QTypeInfo.Unspecified;
@@ -482,7 +482,7 @@ namespace Quasar.Compiler
                 program.kernelFunctions.Clear();
                 program.ClearDependencies();
 
-                ImportModule(ModuleImportInfo, ModuleImportOptions.None);
+                ImportModule(program.ModuleImportInfo, ModuleImportOptions.None);
 
                 if (!settings.SkipPhaseII)
                     PhaseII_CompileRange(instructions.All);
@@ -600,7 +600,7 @@ namespace Quasar.Compiler
                                 // optimization and junk detection are skipped.
                                 if (ProcessCodeAttribute(attr, ref cur)) break;
                             }
-                            PerformReductionBasedExprOptimization(exprInstr);
+                            PerformReductionBasedExprOptimization(exprInstr, false);
                             JunkDetection(cur);
                             break;
                         case InstructionTypes.II_JUMP_FALSE:
@@ -683,7 +683,7 @@ namespace Quasar.Compiler
                     // to the next instruction without recording anything.
                     if (handleCompilerErrors)
                     {
-                        messages.Add(new CompilerMessage(program, ex.line_number, CompilerMessage.Types.Error, CompilerMessage.Sources.Compiler, ex.targetSymbol, ex.description));
+                        messages.Add(new CompilerMessage(program, ex.line_number, CompilerMessage.Types.Error, (int)ErrorTypes.CaughtException, ex.targetSymbol, ex.description));
                         HandleException(ex);
                     }
                     continue; // continue with next code
@@ -697,7 +697,7 @@ namespace Quasar.Compiler
                         {
                             sb.AppendLine(msg.ToString());
                         }
-                        messages.Add(new CompilerMessage(program, LocalContext.currentInstruction.LineNumber, CompilerMessage.Types.Error, CompilerMessage.Sources.Compiler, sb.ToString()));
+                        messages.Add(new CompilerMessage(program, LocalContext.currentInstruction.LineNumber, CompilerMessage.Types.Error, (int)ErrorTypes.CaughtException, sb.ToString()));
                         HandleException(ex);
                     }
                     continue;

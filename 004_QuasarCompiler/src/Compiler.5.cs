@@ -98,7 +98,7 @@ namespace Quasar.Compiler
                     if (curInstr.Type == InstructionTypes.II_KEYWORD)
                     {
                         var curKeyword = (InstructionNodes.Keyword)curInstr;
-                        if (curKeyword.keyword == KeywordTypes.Begin)
+                        if (curKeyword.keyword == KeywordTypes.KW_FUNCTION)
                         {
                             var function = ((InstructionNodes.Function)curKeyword);
                             PushContextFromFunction(function);
@@ -336,7 +336,7 @@ namespace Quasar.Compiler
                         case InstructionTypes.II_KEYWORD:
                             var curKeyword = (InstructionNodes.Keyword)curInstr;
 
-                            if (curKeyword.keyword == KeywordTypes.Begin)
+                            if (curKeyword.keyword == KeywordTypes.KW_FUNCTION)
                             {
                                 // ProcessKeyword takes `curInstr` by reference and may move it.
                                 ProcessKeyword(ref curInstr,true);
@@ -358,7 +358,7 @@ namespace Quasar.Compiler
                                 }
                             }
 
-                            else if (curKeyword.keyword == KeywordTypes.KW_END || curKeyword.keyword == KeywordTypes.Create || curKeyword.keyword == KeywordTypes.Destroy)
+                            else if (curKeyword.keyword == KeywordTypes.KW_END || curKeyword.keyword == KeywordTypes.KW_RETURN)
                             {
                                 ProcessKeyword(ref curInstr, true);
                                 if (curKeyword.IsReturn() && curInstr == LocalContext.Last)
@@ -589,7 +589,7 @@ namespace Quasar.Compiler
                                 // [!] Issue a warning.
                                 if (n.children.Take(n.children.Length - 1).Any(c => c.IsLeaf)) // Handle call exprs with > 1 args; e.g. exp([0.5], 0.5)
                                 {
-                                    if (n.children.Length <= 1 || n.children[0].symbol.type != SymbolTypes.Register ||
+                                    if (n.children.Length <= 1 || n.children[0].symbol.type != SymbolTypes.Variable ||
                                         (string)n.children[0].symbol.value != "#pragma")
                                     {
                                         if (n.children.Any(c => c.TypeInfo.typeSpec != QValue.Types.QVT_VOID))
@@ -651,13 +651,12 @@ namespace Quasar.Compiler
 
                         break;
 
-                    case SymbolTypes.Imported:
-                        break;
+                    case SymbolTypes.Operator:
 
                         if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
                         {
                             var fd = ExpressionCompiler.ParseLambdaExpression(
-                                (PostFixExpression) n, program.module_name, typeResolver: TypeResolver, typeCache: contexts.typeCache);
+                                (PostFixExpression) n, program.module_name, 0, typeResolver: TypeResolver, typeCache: contexts.typeCache);
                             
                             var innerContext = new Context(this, fd);
                             try
@@ -707,7 +706,7 @@ namespace Quasar.Compiler
                 var child = n.children[i];
                 var expectedType = fd.inArgs[i].type;
 
-                if (child.symbol.type == SymbolTypes.Register && expectedType.typeSpec == QValue.Types.Primitive && !expectedType.IsPointer)
+                if (child.symbol.type == SymbolTypes.Referencer && expectedType.typeSpec == QValue.Types.QVT_SCALAR && !expectedType.IsPointer)
                 {
                     var copyNodeExpr = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, "copy", 1), child.type)
                     {

@@ -80,7 +80,7 @@ namespace Quasar.Compiler
                         .Prepend(childNode.children[0].DeepCopy()).ToArray()), OperatorTypes.OP_SPREAD));
                     // The synthesized spread node was built outside the tree, so its parent links
                     // must be set before later passes walk upward from it.
-                    orderedArgs.Last().SetParent();
+                    ExpressionTree.SetParent(orderedArgs.Last());
                     hasNamedArgs = true;
                 }
                 else
@@ -122,7 +122,7 @@ namespace Quasar.Compiler
             // The symbol's argument count must follow the reordered children, because later passes
             // and lookups use it to resolve the callee.
             n.symbol = new Symbol(n.symbol.type, n.symbol.value, orderedArgs.Count);
-            n.SetParent();
+            ExpressionTree.SetParent(n);
 
             return true;
         }
@@ -161,7 +161,7 @@ namespace Quasar.Compiler
                                 // after the call unless the parameter is marked input-only.
                                 if (fd.inArgs[i].type.typeSpec == QValue.Types.QVT_VOID || Utils_II.IsMatrixType(fd.inArgs[i].type))
                                 {
-                                    if (!fd.inArgs[i].type.access_modifier.HasFlag(AccessModifiers.IO_INPUT))
+                                    if (!fd.inArgs[i].type.access_modifier.HasFlag(AccessModifiers.@const))
                                     {
                                         this.RemoveAssertions(ins, n.children[i].ToEnumerable());
                                     }

@@ -15,6 +15,7 @@ using Quasar.TypeSystem;
 
 using Quasar.Computations;
 using Quasar.Computations.Runtime;
+using static Quasar.Compiler.Expressions.ExpressionTreeNodeExt;
 
 using CT=Quasar.TypeSystem;
 
@@ -82,7 +83,7 @@ namespace Quasar.Compiler
 
                     // A first argument named self with a specified type makes this a member
                     // function. Untyped self arguments are treated as ordinary functions.
-                    if(fn_info.inArgs.Length >= 1 && fn_info.inArgs[0].name=="self" && fn_info.inArgs[0].type.typeSpec != CT.TypeSpec._NA_ && !typeInferenceOnly)
+                    if(fn_info.inArgs.Length >= 1 && fn_info.inArgs[0].name=="self" && fn_info.inArgs[0].type.typeSpec != QValue.Types.QVT_VOID && !typeInferenceOnly)
                     {
                         // Names containing "$" are exempt from the global-scope rule and are not
                         // decorated again. Only such names may come here from a nested scope.
@@ -287,7 +288,7 @@ namespace Quasar.Compiler
                     // Type parameters are bound as immutable, non-polymorphic entries in the new
                     // context, so the body can refer to them like variables.
                     foreach(var targ in fn_info.typeArgs)
-                        newContext.Add(targ.name, targ, ins, VariableInfo.Flags.ForceNonPolymorphic | VariableInfo.Flags.IsImmutable);
+                        newContext.Add(targ.name, (QTypeInfo)targ, ins, VariableInfo.Flags.ForceNonPolymorphic | VariableInfo.Flags.IsImmutable);
 
                     foreach(var arg in fn_info.inArgs)
                     {
@@ -305,14 +306,14 @@ namespace Quasar.Compiler
 
                         // Input arguments are immutable. Only arguments with a specified type are
                         // fixed to non-polymorphic; untyped ones may be specialized per call.
-                        newContext[arg.name] = new VariableInfo(arg.name, arg.type, ins, newContext, (arg.type.typeSpec == CT.TypeSpec._NA_ ? 0 : VariableInfo.Flags.ForceNonPolymorphic) | VariableInfo.Flags.IsImmutable);
+                        newContext[arg.name] = new VariableInfo(arg.name, arg.type, ins, newContext, (arg.type.typeSpec == QValue.Types.QVT_VOID ? 0 : VariableInfo.Flags.ForceNonPolymorphic) | VariableInfo.Flags.IsImmutable);
                     }
 
                     foreach(var arg in fn_info.outArgs)
                     {
                         // Output arguments that are untyped are not predeclared, unless they are
                         // type parameters. They are then created on first assignment in the body.
-                        if(arg.type.typeSpec != CT.TypeSpec._NA_ || arg.type is Quasar.TypeSystem.TypeParameter)
+                        if(arg.type.typeSpec != QValue.Types.QVT_VOID || arg.type is Quasar.TypeSystem.TypeParameter)
                         {
                             var argVar = new VariableInfo(arg.name, arg.type, ins, newContext, VariableInfo.Flags.ForceNonPolymorphic | VariableInfo.Flags.IsReturnValue);
 
@@ -518,6 +519,7 @@ namespace Quasar.Compiler
                                     if((vname=e.GetVariableName()) != null && !searchExpr.variables.ContainsKey(vname))
                                         newVariables.Add(vname);
                                 }
+                                return true;
                             });
 
                             if(newVariables.Count > 0)
@@ -537,6 +539,7 @@ namespace Quasar.Compiler
                                 {
                                     if(e.symbol.type==Expressions.SymbolTypes.Variable && !searchExpr.variables.ContainsKey(e.GetVariableName()))
                                         undefinedVariables.Add(e.GetVariableName());
+                                    return true;
                                 });
                             }
 
@@ -592,7 +595,7 @@ namespace Quasar.Compiler
                 {
                     // Operators can only be defined at the top level, and only a search expression
                     // and a replacement are allowed.
-                    CheckTopContext();
+                    CheckTopContext(true);
 
                     var ins_op = (InstructionNodes.Operator)ins;
 
@@ -616,14 +619,14 @@ namespace Quasar.Compiler
                 // this can be done at compile time
                 case KeywordTypes.KW_IMPORT:
                 {
-                    CheckTopContext();
+                    CheckTopContext(true);
 
                     var import_expr = (Expressions.PostFixExpression)ins.Expr;
 
-                    // Precompiled and binary modules are accepted. Importing may insert
+                    // Module names are resolved to their files (as the interpreter does). Importing may insert
                     // instructions, so the global context bounds are reset to the whole
                     // instruction list afterwards.
-                    var flags = ExpressionCompiler.ModuleImportParseFlags.USE_BINARY_FORMAT | ExpressionCompiler.ModuleImportParseFlags.PARSE_PRECOMPILED_MODULES;
+                    var flags = ExpressionCompiler.ModuleImportParseFlags.ResolveModule;
                     ExpressionCompiler.ParseImportExpression(import_expr, flags, program, ImportModule);
                     LocalContext.First = instructions.First;
                     LocalContext.Body = instructions.First;
@@ -765,7 +768,7 @@ namespace Quasar.Compiler
 
                     // Reductions are applied to the native code expression. Any pushed value is
                     // discarded, and pending errors are raised at once.
-                    PerformReductionBasedExprOptimization(ins);
+                    PerformReductionBasedExprOptimization(ins, false);
 
                     stack.ClearWithPopValue();
                     ThrowErrors(true);

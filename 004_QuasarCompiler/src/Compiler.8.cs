@@ -450,7 +450,7 @@ namespace Quasar.Compiler
                         
                         if (fd.inArgs[j].defaultValue != null)
                         {
-                            if ((fd.flags & FunctionFlags.PostOperator) > 0)
+                            if ((fd.flags & FunctionFlags.Concealed) > 0)
                                 throw new GenericCompilerException("Concealing functions with optional arguments is currently not supported!");
 
                             // Any argument with a default that falls among the first (Length -
@@ -534,7 +534,7 @@ namespace Quasar.Compiler
 
                     if (fd.inArgs[j].defaultValue != null)
                     {
-                        if ((fd.flags & FunctionFlags.PostOperator) > 0)
+                        if ((fd.flags & FunctionFlags.Concealed) > 0)
                             throw new GenericCompilerException("Concealing functions with optional arguments is currently not supported!");
 
                         if (j < fd.inArgs.Length - defaultArgumentsCount)
@@ -553,7 +553,7 @@ namespace Quasar.Compiler
                 // Here def is used without a null check, while GenerateOverloadReduction does
                 // check it. For post operators, the search expression is marked as a substitution
                 // point.
-                if (function.descriptor.flags.HasFlag(FunctionFlags.PostOperator))
+                if (function.descriptor.flags.HasFlag(FunctionFlags.Concealed))
                     def.searchExpression.flags |= ExpressionTreeNode.Flags.IsOverloadReduction;
                 if (hasReifiedGenericParams)
                 {

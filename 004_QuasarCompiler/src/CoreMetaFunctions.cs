@@ -686,12 +686,12 @@ namespace Quasar.Compiler
 				};
 
 				newFd.typeInfo	=	ExpressionCompiler.FunctionTypeInfoFromDescriptor(newFd, true);
-				// Only the Unsafe and TargetSpecificKernel flags carry over. NotEliminated and
+				// Only the Unsafe and TargetSpecificKernel flags carry over. RequiresSpecialization and
 				// MakeClosure are cleared, because they describe the generic blueprint, not this
 				// specialization.
 				newFd.flags	=	fd.flags & (FunctionFlags.Unsafe | FunctionFlags.TargetSpecificKernel)
 								| (allowGeneric ? 0 : FunctionFlags.Specialized);
-				newFd.flags	&=	~(FunctionFlags.NotEliminated | FunctionFlags.MakeClosure);
+				newFd.flags	&=	~(FunctionFlags.RequiresSpecialization | FunctionFlags.MakeClosure);
 				newFd.closureVars.name	=	Compiler.GenerateClosureVarName();
 
 				InstructionList	specializedFunction	=	BuildSpecializedFunction(constraints, fd, newContext, blueprint, substitutions, specializationAssertion, newFd);
@@ -739,7 +739,7 @@ namespace Quasar.Compiler
 				targetContext.ClearErrors();
 
 				Lazy<string>	intermediateCodeString	=	new Lazy<string>(()
-					=> new CodeBlock(range).ToString(0).TrimTrailingSpace());
+					=> new CodeBlock(range).ToString(0, false).TrimTrailingSpace());
 
 				c.Contexts.SaveState();
 				c.Contexts.Push(targetContext);
@@ -1193,9 +1193,9 @@ namespace Quasar.Compiler
 
 						continue;
 
-					// Only function-return instructions carry code attributes that are checked
+					// Only expression instructions carry code attributes, which are checked
 					// below; all other types continue.
-					case InstructionTypes.FunctionReturn:
+					case InstructionTypes.II_EXPRESSION:
 						break;
 					default:
 						continue;
@@ -1216,7 +1216,7 @@ namespace Quasar.Compiler
 
 			functionBody.ReassignBasicBlocks(this.Compiler, false);
 
-			return functionBody;
+			return (InstructionList)functionBody;
 		}
 
 		/// <summary>
@@ -1300,7 +1300,7 @@ namespace Quasar.Compiler
 			}
 
 			foreach(TypeParameter typeParam in fd.typeArgs)
-				newContext.Add(typeParam.name, typeParam, functionNode, VariableInfo.Flags.ForceNonPolymorphic);
+				newContext.Add(typeParam.name, (QTypeInfo)typeParam, functionNode, VariableInfo.Flags.ForceNonPolymorphic);
 
 			// Add constraint assertions to new context
 			
@@ -1321,7 +1321,7 @@ namespace Quasar.Compiler
 			StringBuilder	errorBuilder	=	new StringBuilder();
 
 			if (newContext.TVS.AssertTrue(null, constraintProposition, errorBuilder,
-				tolerateUnevaluatableAssertions: false, rejectNegatedAssertions: false) == null)
+				true, false) == null)
 			{
 				// An assertion that contradicts the known facts is a hard error, not a deduction
 				// failure.
@@ -1664,7 +1664,7 @@ namespace Quasar.Compiler
 					// calls do not fail hard.
 					c.PushUnsureFunctionCallStack();
 
-					Context	typeReconstructionContext	=	c.TypeInferenceForBlock(range, raiseErrors:true);
+					Context	typeReconstructionContext	=	c.TypeInferenceForBlock(range, false);
 
 					for (int i = 0; i < newfd.outArgs.Length; ++i)
 					{
@@ -1721,7 +1721,7 @@ namespace Quasar.Compiler
 				}
 
 				while (Compiler.messages.Count > errorCount)
-					Compiler.messages.RemoveLast();
+					Compiler.messages.RemoveAt(Compiler.messages.Count - 1);
 			}
 		}
 
@@ -1837,7 +1837,7 @@ namespace Quasar.Compiler
 
 								if (typeInfo.IsPointer)
 								{
-									node.CopyFrom((new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, "nullptr"), typeInfo)).TypeCheck(typeInfo));
+									node.CopyFrom(ExpressionTreeNodeUtils.TypeCheck(new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, "nullptr"), typeInfo), typeInfo));
 								}
 								else
 								{
@@ -2171,7 +2171,7 @@ namespace Quasar.Compiler
 			{
 				LocalContext.RaiseError(match.node.symbol, "({2}) Function `{3}`: expected: arguments (`{0}`), got (`{1}`)!",
 					String.Join("`, `", requiredArgs.Select(ArgumentDecl.Name)),
-					String.Join("`, `", kernelArgs),
+					String.Join<ExpressionTreeNode>("`, `", kernelArgs),
 					match.node.symbol.value, fd.name);
 				return false;
 			}
@@ -2190,7 +2190,7 @@ namespace Quasar.Compiler
 					"Function `{0}` is marked as specializable because the type of argument{2} `{1}` could not be statically determined!",
 					fd.name, string.Join("`, `", varNames), varNames.Length == 1 ? "" : "s");
 
-				LocalContext.fd.flags	|=	FunctionFlags.NotEliminated;
+				LocalContext.fd.flags	|=	FunctionFlags.RequiresSpecialization;
 				return false;
 			}
 
@@ -2266,7 +2266,7 @@ namespace Quasar.Compiler
 				LocalContext.RaiseError(match.node.symbol, $"`{fd.name}`: invalid type for output parameter: `{result}`");
 			}
 
-			if (LocalContext.fd.flags.HasFlag(FunctionFlags.NotEliminated))
+			if (LocalContext.fd.flags.HasFlag(FunctionFlags.RequiresSpecialization))
 				return false;
 
 			// Non-static closure variables are an error inside an already specialized function,
@@ -2278,7 +2278,7 @@ namespace Quasar.Compiler
 				{
 					if ((LocalContext.fd.flags & FunctionFlags.Specialized) > 0)
 					{
-						LocalContext.RaiseError(errSym, $"Kernel function `{fd.name.StringOrDefault("anonymous")}` "
+						LocalContext.RaiseError(errSym, $"Kernel function `{(string.IsNullOrEmpty(fd.name) ? "anonymous" : fd.name)}` "
 							+ $"could not be compiled because the variable `{field.name}` has "
 							+ $"no type specified or the type could not be deduced from the context.");
 						return false;
@@ -2382,7 +2382,7 @@ namespace Quasar.Compiler
 						// For size(x) with a constant size vector, the result is truncated to the
 						// dimensions recorded in the argument's size flags: the highest set bit
 						// plus one.
-						if ((reqDims = 1 + Unsafe.GetMSB((int)node.children[0].TypeInfo.sizeFlags)) < partiallyConstant.numel)
+						if ((reqDims = 1 + Unsafe.GetMSB((uint)node.children[0].TypeInfo.sizeFlags)) < partiallyConstant.numel)
 						{
 							oldValue	=	new PartiallyConstantMatrix(Utils.Subarray(partiallyConstant.GetIntValues(), 0, reqDims),
 								new int[]{1,reqDims});

@@ -31,6 +31,48 @@ namespace Quasar.Compiler
             {
             }
 
+            /// <summary>
+            /// Tells whether this jump (inside a loop body, after control flow analysis) is a
+            /// `break` (to the node after a loop) or a `continue` (to the increment of a for loop,
+            /// the test of a while loop, or the start or test of a repeat loop). levels counts the
+            /// loops that the jump leaves or continues (1 = the innermost one).
+            /// </summary>
+            public bool IsBreakOrContinue(out KeywordTypes keyword, out int levels)
+            {
+                int depth;
+                return IsBreakOrContinue(out keyword, out levels, out depth);
+            }
+
+            /// <summary>
+            /// As IsBreakOrContinue(out keyword, out levels); depth is the number of loops that
+            /// enclose the jump.
+            /// </summary>
+            public bool IsBreakOrContinue(out KeywordTypes keyword, out int levels, out int depth)
+            {
+                keyword = KeywordTypes.KW_NOP;
+                levels = depth = 0;
+                if (ControlStructure == null || JumpTarget == null)
+                    return false;
+
+                var loops = ControlStructure.Ancestors.Where(c => (c.Type & (CodeFactory.ControlFlow.ControlStructureTypes.ForLoop |
+                    CodeFactory.ControlFlow.ControlStructureTypes.WhileLoop | CodeFactory.ControlFlow.ControlStructureTypes.RepeatLoop)) != 0).ToList();
+                depth = loops.Count;
+                for (int i = 0; i < loops.Count; i++)
+                {
+                    var loop = loops[i];
+                    if (JumpTarget == loop.last.Next)
+                        keyword = KeywordTypes.KW_BREAK;
+                    else if (loop is CodeFactory.ControlFlow.ForLoop ? JumpTarget == ((CodeFactory.ControlFlow.ForLoop)loop).IteratorIncrementInstruction :
+                        loop is CodeFactory.ControlFlow.WhileLoop ? JumpTarget == loop.first : JumpTarget == loop.first || JumpTarget == loop.last)
+                        keyword = KeywordTypes.KW_CONTINUE;
+                    else
+                        continue;
+                    levels = i + 1;
+                    return true;
+                }
+                return false;
+            }
+
             public override InstructionTypes Type { get { return InstructionTypes.II_JUMP_LOCAL; } }
 
             public override void WriteTo(InstructionWriterDelegate write, InstructionIndexingDelegate indexingFunction)

@@ -1345,9 +1345,9 @@ namespace Quasar.Compiler
                         value = AutomaticCast(value, varInfo.type, true);
                         if (IsRefCountable(varInfo.type))
                         {
-                            // The Borrowed flag is cleared before the old value is released. The
+                            // The @ref (borrowed) flag is cleared before the old value is released. The
                             // variable owns its value from now on.
-                            varInfo.type.modifiers &= ~AccessModifiers.Borrowed;
+                            varInfo.type.modifiers &= ~AccessModifiers.@ref;
                             EmitRelease(varInfo.type);
                         }
                         generator.EmitVariableWrite(varInfo.ref_id, value);
@@ -1955,6 +1955,37 @@ namespace Quasar.Compiler
                 type.typeParameters = typeParameters;
             }
             evaluationStack.PushValue(new QValue { type = QValue.Types.QVT_TYPEINFO, value = new KRef(KTypeId.type_info) { type_info = type } });
+        }
+
+        /// <summary>
+        /// Indexing a generic function pointer with types, such as f[int], gives the same
+        /// function pointer with its type parameters replaced by the type arguments.
+        /// </summary>
+        private void TranslateGenericFunctionInstantiation(KRef genericFunction, string function_name, IEnumerable<KRef> args)
+        {
+            QTypeInfo[] typeArguments = args.Select(arg => arg.type_info).ToArray();
+            FunctionTypeInfo fti = genericFunction.type_info as FunctionTypeInfo;
+            if (fti == null || fti.typeParameters.Length != typeArguments.Length)
+                throw new KernelFunctionGeneratorException("Function `{0}` is not a generic function with {1} type parameter(s)!", function_name, typeArguments.Length);
+            KRef result = genericFunction;
+            result.type_info = PreprocessFunctionPtrDef((FunctionTypeInfo)fti.Instantiate(null, typeCache, typeArguments));
+            generator.EmitFunctionPointerDef((FunctionTypeInfo)result.type_info, null);
+            evaluationStack.PushValue(new QValue(QValue.Types.QVT_LAMBDAEXPRESSION, result));
+        }
+
+        /// <summary>
+        /// The kernel type of a function argument. An argument whose type still depends on
+        /// unresolved type parameters cannot be compiled. Returns true when the kernel type carries
+        /// another type description than the declared one (function pointer types are
+        /// preprocessed), so the caller can store it in the descriptor.
+        /// </summary>
+        private bool ParseArgumentType(FunctionTypes functionType, ArgumentDecl arg, out KRef argRef, bool isInput)
+        {
+            if (arg.type == null || arg.type.IsDynamic)
+                throw new KernelFunctionGeneratorException("{0}: {1} argument `{2}`: type is not specified (or cannot be obtained through inference)!",
+                    functionType, isInput ? "input" : "output", arg.name);
+            argRef = ConvertType(arg.type);
+            return !ReferenceEquals(argRef.GetTypeInfo(), arg.type);
         }
 
         private void TranslateArray2ndLevelIndexer(int num_args, Symbol s, BoundaryAccessMode accessMode = BoundaryAccessMode.NotSet, bool aligned = true)
@@ -2934,7 +2965,7 @@ namespace Quasar.Compiler
                                         // Only single-level break and continue inside the current
                                         // depth are emitted. Other jumps are left to the control
                                         // structure.
-                                        if (IsBreakOrContinue((InstructionNodes.JumpAlways)ins, out keyword, out levels, out depth) && levels <= depth)
+                                        if (((InstructionNodes.JumpAlways)ins).IsBreakOrContinue(out keyword, out levels, out depth) && levels <= depth)
                                         {
                                             if (levels > 1)
                                                 throw new KernelFunctionGeneratorException("Multi-level break/continue is currently not supported by the kernel function compiler");

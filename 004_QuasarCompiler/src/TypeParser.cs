@@ -94,7 +94,7 @@ namespace Quasar.Compiler
 				}
 
 				typeId = KTypeId.iscalar;
-				typeInfo = new QTypeInfo(QValue.Types.QVT_SCALAR, 0, flags);
+				typeInfo = new QTypeInfo(QValue.Types.QVT_SCALAR, 0, flags, null);
 				return true;
 			}
 
@@ -125,7 +125,7 @@ namespace Quasar.Compiler
 				}
 				
 				typeId = KTypeId.iscalar;
-				typeInfo = new QTypeInfo(QValue.Types.QVT_SCALAR, 0, flags);
+				typeInfo = new QTypeInfo(QValue.Types.QVT_SCALAR, 0, flags, null);
 				return true;
 			}
 
@@ -140,7 +140,7 @@ namespace Quasar.Compiler
 				// same way. An unknown element type throws rather than returning false.
 				var of = Parse(args[0]);
 				typeId = KTypeId.vec;
-				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 1, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 1) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 			
@@ -148,7 +148,7 @@ namespace Quasar.Compiler
 			{
 				var of = Parse(args[0]);
 				typeId = KTypeId.mat;
-				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 2, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 2) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 			
@@ -156,7 +156,7 @@ namespace Quasar.Compiler
 			{
 				var of = Parse(args[0]);
 				typeId = KTypeId.cube;
-				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 3, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, 3) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 
@@ -170,7 +170,7 @@ namespace Quasar.Compiler
 
 				var of = Parse(args[0]);
 				typeId = KTypeId.cube;
-				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, cubeDepth, 0) { typeParameters = new QTypeInfo[] { of } }.Normalize();
+				typeInfo = new QTypeInfo(QValue.Types.QVT_MATRIX, cubeDepth) { typeParameters = new QTypeInfo[] { of } }.Normalize();
 				return true;
 			}
 

@@ -6,9 +6,12 @@ namespace Quasar.Profiler
 	public class CustomMetric
 	{
 		public string name;
-		public CUPTI.CUptiMetricValueKind kind;
+		/// <summary>
+		/// "utilization", "percentage", "throughput", "integer", or empty for the metric's own kind.
+		/// </summary>
+		public string kind;
 
-		public CustomMetric(string name, CUPTI.CUptiMetricValueKind kind)
+		public CustomMetric(string name, string kind)
 		{
 			this.name = name;
 			this.kind = kind;

@@ -376,17 +376,22 @@ namespace Quasar.Profiler
             return info;
         }
 
+        public ProfilerKernelFunctionInfo GetKernelFunctionInfo(KernelFunctionName name)
+        {
+            return GetKernelFunctionInfo(name.ModuleName, name.KernelName);
+        }
+
         public void SetKernelFunctionInfo(string moduleName, string kernelName, ProfilerKernelFunctionInfo info)
         {
             kernelFunctions[new KernelFunctionName(moduleName, kernelName)] = info;
         }
 
         /// <summary>
-        /// The kernel functions that were launched, as "module.kernel" names.
+        /// The kernel functions that were launched (module and kernel name).
         /// </summary>
-        public IEnumerable<string> EnumKernelFunctions()
+        public IEnumerable<KernelFunctionName> EnumKernelFunctions()
         {
-            return kernelFunctions.Keys.Select(k => k.ToString()).Distinct();
+            return kernelFunctions.Keys;
         }
 
         public void Dispose()

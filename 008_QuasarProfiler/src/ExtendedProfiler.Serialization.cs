@@ -5,6 +5,7 @@ using System.Linq;
 
 using Quasar.Computations;
 using Quasar.Compiler;
+using Quasar.Utils.Compress;
 
 namespace Quasar.Profiler
 {
@@ -37,6 +38,65 @@ namespace Quasar.Profiler
             using (var stream = File.OpenRead(fileName))
                 return DeserializeFromStream(stream);
         }
+
+        /// <summary>
+        /// Writes the profile to a stream.
+        /// </summary>
+        public void Save(Stream stream)
+        {
+            SerializeToStream(stream);
+        }
+
+        /// <summary>
+        /// Writes the profile to a file, reporting the bytes written to the progress object that
+        /// progressFactory returns for the total size (null: no reporting). A progress object may
+        /// throw to cancel.
+        /// </summary>
+        public void Save(string fileName, Func<long, ICodeProgress> progressFactory)
+        {
+            byte[] bytes = SerializeToByteArray();
+            ICodeProgress progress = progressFactory != null ? progressFactory(bytes.Length) : null;
+            using (var stream = File.Create(fileName))
+            {
+                for (int pos = 0; pos < bytes.Length; pos += ProgressChunkSize)
+                {
+                    stream.Write(bytes, pos, Math.Min(ProgressChunkSize, bytes.Length - pos));
+                    if (progress != null)
+                        progress.SetProgress(pos, pos);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads a profile written by Save, reporting the bytes read to progress (may be null).
+        /// </summary>
+        public static ExtendedProfiler Load(string fileName, ICodeProgress progress)
+        {
+            using (var stream = File.OpenRead(fileName))
+                return Load(stream, progress);
+        }
+
+        /// <summary>
+        /// Reads a profile written by Save from a stream, reporting the bytes read to progress
+        /// (may be null). A progress object may throw to cancel.
+        /// </summary>
+        public static ExtendedProfiler Load(Stream stream, ICodeProgress progress)
+        {
+            if (progress == null)
+                return DeserializeFromStream(stream);
+            var buffer = new MemoryStream();
+            var chunk = new byte[ProgressChunkSize];
+            int n;
+            while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
+            {
+                buffer.Write(chunk, 0, n);
+                progress.SetProgress(buffer.Length, buffer.Length);
+            }
+            buffer.Position = 0;
+            return DeserializeFromStream(buffer);
+        }
+
+        private const int ProgressChunkSize = 1 << 16;
 
         public byte[] SerializeToByteArray()
         {

@@ -106,12 +106,34 @@ namespace Quasar.Profiler
             public long doublePrecisionFlops;
 
             /// <summary>
+            /// The source file and line of the program statement that launched the kernel (null
+            /// and 0 when unknown).
+            /// </summary>
+            public string sourceFilename;
+            public int lineNumber;
+
+            /// <summary>
+            /// Execution counts per instruction address, sorted by pc; null until a kernel
+            /// analysis has sampled the kernel.
+            /// </summary>
+            public PcLevelProfilingInfo[] pcLevelInfo;
+
+            /// <summary>
             /// False for the empty record given when the kernel could not be looked up.
             /// </summary>
             public bool IsValid
             {
                 get { return maxThreadsPerBlock > 0 || numRegisters > 0; }
             }
+        }
+
+        /// <summary>
+        /// How often the instruction at one address of a kernel was executed.
+        /// </summary>
+        public struct PcLevelProfilingInfo
+        {
+            public uint pc;
+            public uint execCount;
         }
 
         /// <summary>

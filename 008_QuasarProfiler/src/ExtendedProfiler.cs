@@ -649,6 +649,11 @@ namespace Quasar.Profiler
                         // "$AutoTuner" kernels get an empty info record instead of a lookup.
                         if (evt.moduleName != "$AutoTuner")
                             info = GetKernelInfo(evt);
+                        if (evt.hostEventId >= 0 && evt.hostEventId < timelineData.Count && timelineData[evt.hostEventId].program != null)
+                        {
+                            info.sourceFilename = timelineData[evt.hostEventId].program.source_filename;
+                            info.lineNumber = timelineData[evt.hostEventId].lineNumber;
+                        }
                         kernelFunctions[key] = info;
                     }
                 }

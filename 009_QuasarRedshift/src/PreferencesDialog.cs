@@ -266,7 +266,7 @@ namespace Quasar.Redshift
 			column.PackStart (toggle, false);
 			// Column 0 of the store holds the MessageFilterNode object itself. Cells are drawn
 			// from its fields, not from separate model columns.
-			column.SetCellDataFunc (toggle, (c,cell,model,iter) => {
+			column.SetCellDataFunc (toggle, (TreeViewColumn c, CellRenderer cell, TreeModel model, TreeIter iter) => {
 				var node = (MessageFilterNode) model.GetValue (iter, 0);
 				var celltoggle = cell as CellRendererToggle;
 				if (celltoggle != null) {
@@ -295,7 +295,7 @@ namespace Quasar.Redshift
 
 			CellRendererText text = new CellRendererText ();
 			column.PackStart (text, true);
-			column.SetCellDataFunc (text, (c,cell,model,iter) => {
+			column.SetCellDataFunc (text, (TreeViewColumn c, CellRenderer cell, TreeModel model, TreeIter iter) => {
 				var node = (MessageFilterNode) model.GetValue (iter, 0);
 				var cellText = cell as CellRendererText;
 				if (cellText != null) {
@@ -309,7 +309,7 @@ namespace Quasar.Redshift
 			column = GtkExtensions.NewColumn (Mono.Unix.Catalog.GetString("Code"), 200);
 			CellRendererText columnCellText = new CellRendererText ();
 			column.PackStart (columnCellText, true);
-			column.SetCellDataFunc (columnCellText, (c,cell,model,iter) => {
+			column.SetCellDataFunc (columnCellText, (TreeViewColumn c, CellRenderer cell, TreeModel model, TreeIter iter) => {
 				var node = (MessageFilterNode) model.GetValue (iter, 0);
 				var cellText = cell as CellRendererText;
 				if (cellText != null) {
@@ -344,7 +344,7 @@ namespace Quasar.Redshift
 			// Python environment page
 
 			PythonEnvironments available = new PythonEnvironments ();
-			SettingsValue configuredEnv = ConfigurationSystem.Runtime ["RUNTIME_PYTHON_ENV"];
+			ConfigurationSystem.SettingsValue configuredEnv = ConfigurationSystem.Runtime ["RUNTIME_PYTHON_ENV"];
 			available.AutoDetect ();
 			// On Windows, item 0 is the "(Current environment settings)" placeholder. Detected
 			// environments start at index 1, which is why i is incremented before the name
@@ -353,7 +353,7 @@ namespace Quasar.Redshift
 			i = 0;
 
             // Environment selection is only offered on Windows
-            if(Core.SystemManager.OperatingSystem == SystemOperatingSystem.Windows){
+            if(Core.SystemManager.OperatingSystem == OS.Windows){
                 cmbPythonEnvironment.AppendText("(Current environment settings)");
                 foreach (Quasar.Runtime.Python.PythonEnvironment env in available) {
                     i++;
@@ -405,7 +405,7 @@ namespace Quasar.Redshift
 					if (!node.isHeader) {
 						// Header rows have no attribute; the isHeader test above keeps this line
 						// from dereferencing null.
-						node.active = node.errCodeAttribute.level <= (ErrCodeAttribute.Level)level;
+						node.active = node.errCodeAttribute.level <= (InformationLevel)level;
 					}
 					// continue
 					return false;
@@ -447,7 +447,7 @@ namespace Quasar.Redshift
 			treeStore.Visit<MessageFilterNode> (GtkExtensions.VisitorStrategy.DepthFirst, (iter, node) => {
 				// ignore headers
 				if (!node.isHeader && !node.active) {
-					if (node.errCodeAttribute.level <= (ErrCodeAttribute.Level)minLevel) conflict = true;
+					if (node.errCodeAttribute.level <= (InformationLevel)minLevel) conflict = true;
 				}
 				// continue
 				return false;

@@ -36,7 +36,12 @@ namespace Quasar
         /// <summary>
         /// Generic module that is not bound to a device; not offered as a device in device configurations
         /// </summary>
-		Generic
+		Generic,
+
+        /// <summary>
+        /// Debugging pseudo-device (interpreted execution); not offered as a computation device
+        /// </summary>
+        Debug
 	}
 
     /// <summary>

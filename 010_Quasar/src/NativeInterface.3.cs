@@ -340,7 +340,7 @@ namespace Quasar
             return GetString(typeInfo.ToString(), out strVal, out strLength);
         }
 
-        bool LoadFunction(IntPtr qValue, IntPtr hClosureArgs, string moduleName, string functionSignature, string funcName, FunctionFlags flags, PlatformTargets platformTargets, ref LoadFunctionParams @params)
+        bool LoadFunction(IntPtr qValue, IntPtr hClosureArgs, string moduleName, string functionSignature, string funcName, int flags, PlatformTargets platformTargets, ref LoadFunctionParams @params)
         {
             try
             {
@@ -356,7 +356,7 @@ namespace Quasar
                     moduleName,
                     functionSignature,
                     funcName,
-                    flags,
+                    (FunctionFlags)(uint)flags,
                     platformTargets,
                     complexity,
                     sharedMemSize,

@@ -141,7 +141,7 @@ namespace Quasar
 		protected delegate bool LoadModuleFromSourceDelegate([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string moduleName, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string sourceString,
 		[MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]out string errorMsg, IntPtr reserved);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		protected delegate bool LoadFunctionDelegate(IntPtr qValue, IntPtr closureArgs, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string moduleName, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string functionSignature, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string funcName, FunctionFlags flags, PlatformTargets platformTargets, ref LoadFunctionParams @params);
+		protected delegate bool LoadFunctionDelegate(IntPtr qValue, IntPtr closureArgs, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string moduleName, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string functionSignature, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string funcName, int flags, PlatformTargets platformTargets, ref LoadFunctionParams @params);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		protected delegate IntPtr LookupFunctionDelegate([MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "Quasar.StringMarshaler")]string functionSignature);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

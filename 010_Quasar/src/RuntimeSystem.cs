@@ -34,7 +34,8 @@ namespace Quasar
         {
             Windows = 0,
             Unix = 1,
-            MacOS = 2
+            MacOS = 2,
+            LinuxArm = 3
         }
 
         /// <summary>
@@ -552,6 +553,16 @@ namespace Quasar
             bool found = LocateFile(ref fileName, ref dirList, LocateFileDirs.All, out foundInDir);
             searchedDirs = string.Join("\n", dirList);
             return found;
+        }
+
+        /// <summary>
+        /// Looks for a file in all known directories; searchedDirs receives the directories that
+        /// were looked in.
+        /// </summary>
+        public static bool LocateFile(ref string fileName, ref List<string> searchedDirs)
+        {
+            LocateFileDirs foundInDir;
+            return LocateFile(ref fileName, ref searchedDirs, LocateFileDirs.All, out foundInDir);
         }
 
         private static IEnumerable<KeyValuePair<LocateFileDirs, string>> EnumSearchDirectories(LocateFileDirs dirs)
@@ -1135,7 +1146,10 @@ namespace Quasar
         #region Console
 
         /// <summary>
-        /// Adds a listener that receives the text written to the given console.
+        /// Adds a listener that receives the text written to the given console. The IDE shows a
+        /// console in one place at a time, so an IDE listener replaces the console's previous IDE
+        /// listener; other listeners are added beside the existing ones. A listener that is
+        /// already attached to the console is not added twice.
         /// </summary>
         public static void AddConsoleListener(ConsoleTypes console, ConsoleListenerTypes type, IConsoleListener listener)
         {
@@ -1144,6 +1158,7 @@ namespace Quasar
                 List<KeyValuePair<ConsoleListenerTypes, IConsoleListener>> list;
                 if (!consoleListeners.TryGetValue(console, out list))
                     consoleListeners[console] = list = new List<KeyValuePair<ConsoleListenerTypes, IConsoleListener>>();
+                list.RemoveAll(p => p.Value == listener || (type == ConsoleListenerTypes.IDE && p.Key == ConsoleListenerTypes.IDE));
                 list.Add(new KeyValuePair<ConsoleListenerTypes, IConsoleListener>(type, listener));
             }
         }

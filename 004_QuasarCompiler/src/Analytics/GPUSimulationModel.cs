@@ -1396,9 +1396,9 @@ namespace Quasar.Compiler.Analytics
                                     break;
                                 }
                                 deps = FindDependencies(node.children);
-                                // Generic builtins and those whose arguments are all integral use
+                                // Builtins with an integer result and those whose arguments are all integral use
                                 // the integer function unit.
-                                if ((builtin.flags & BuiltinFunctionDescriptor.Flags.GenericSupport) > 0 || node.children.All(c => c.TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer)))
+                                if ((builtin.flags & BuiltInFunctionResultFlags.IntegerResult) > 0 || node.children.All(c => c.TypeInfo.flags.HasFlag(QTypeInfo.Flags.Integer)))
                                     Add(list, node, deps, Actions.IntFunction);
                                 else
                                     Add(list, node, deps, Actions.FloatFunction);
@@ -1473,7 +1473,7 @@ namespace Quasar.Compiler.Analytics
                 var varInfo = GetLocalVariable(function, arrayName);
                 QTypeInfo typeInfo = varInfo.TypeInfo;
                 bool sharedMem = varInfo.flags.HasFlag(Compiler.VariableInfo.Flags.SharedMem);
-                bool notMatrix = (typeInfo.access_modifier & QVariableAttribute.AccessModifier.NotMatrix) != 0;
+                bool notMatrix = !Utils_II.IsMatrixType(typeInfo);
 
                 // Writes to fixed-length types produce no instruction.
                 if (!typeInfo.typeLength.HasValue)
@@ -1495,7 +1495,7 @@ namespace Quasar.Compiler.Analytics
                 bool sharedMem = varInfo.flags.HasFlag(Compiler.VariableInfo.Flags.SharedMem);
                 // NotMatrix arrays take precedence and are always modelled as coalesced global
                 // access, even when marked shared.
-                bool notMatrix = (typeInfo.access_modifier & QVariableAttribute.AccessModifier.NotMatrix) != 0;
+                bool notMatrix = !Utils_II.IsMatrixType(typeInfo);
                 if (!typeInfo.typeLength.HasValue)
                 {
                     int offset = ArrayIndexCalculation(list, node, indices);

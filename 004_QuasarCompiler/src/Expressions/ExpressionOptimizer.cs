@@ -465,6 +465,36 @@ namespace Quasar.Compiler.Expressions
 			return flag;
 		}
 
+		/// <summary>
+		/// The reductions whose search pattern is a call of the function `name` with num_args
+		/// arguments, then the variadic ones of that name (stored under the argument count -1).
+		/// </summary>
+		public IEnumerable<ReductionDefinition> FindFunction(string name, int num_args)
+		{
+			var found = new List<ReductionDefinition>();
+			if (num_args == 0)
+				found.AddRange(from option in root.options
+					where option.reduction.searchExpression.IsFunction(name, 0)
+					select option.reduction);
+			foreach (int key in new[] { num_args, -1 })
+			{
+				if (root.children.TryGetValue(new Symbol(SymbolTypes.Function, name, key), out var value))
+					CollectReductions(value, found);
+			}
+			return found.Distinct();
+		}
+
+		/// <summary>
+		/// Adds the reductions of a search tree node and of all nodes below it.
+		/// </summary>
+		private static void CollectReductions(Node node, List<ReductionDefinition> found)
+		{
+			found.AddRange(node.options.Select(option => option.reduction));
+			if (!node.IsLeaf)
+				foreach (Node child in node.children.Values)
+					CollectReductions(child, found);
+		}
+
 		public bool FunctionExists(string name, int num_args, out IEnumerable<ExpressionTreeNode> results)
 		{
 			IEnumerable<ReductionDefinition> source = FindFunction(name, num_args);
@@ -1716,7 +1746,7 @@ namespace Quasar.Compiler.Expressions
 
 		private static ExpressionTreeNode BuildLazyExpression(ExpressionTreeNode node)
 		{
-			ExpressionTreeNode expressionTreeNode = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.ConcurEval), node.type);
+			ExpressionTreeNode expressionTreeNode = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.OP_LAZYEXPR_START), node.type);
 			expressionTreeNode.children = new ExpressionTreeNode[2]
 			{
 				new ExpressionTreeNode(new Symbol(SymbolTypes.Function, OperatorTypes.OP_COMMA)),

@@ -472,19 +472,22 @@ namespace Quasar.Compiler.Expressions {
         /// Var name must conform to regexp \b[_a-zA-Z][_a-zA-Z0-9]*\b.
         /// </summary>
         /// <param name="varName"></param>
-        public void variableRef(string varName) {
+        public PostFixExpressionBuilder variableRef(string varName) {
             symbols.Add(new Symbol(SymbolTypes.Variable, varName));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void variableRef(string varName, QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder variableRef(string varName, QTypeInfo typeInfo) {
             symbols.Add(new Symbol(SymbolTypes.Variable, varName));
             symbolTypeInfo.Add(typeInfo);
+            return this;
         }
 
-        public void function(string functionName, int num_args) {
+        public PostFixExpressionBuilder function(string functionName, int num_args) {
             symbols.Add(new Symbol(SymbolTypes.Function, functionName, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
         /// <summary>
@@ -496,9 +499,10 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="functionName">Name of the function.</param>
         /// <param name="num_args">Number of arguments on the stack.</param>
         /// <param name="typeInfo">The function's return type.</param>
-        public void function(string functionName, int num_args, QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder function(string functionName, int num_args, QTypeInfo typeInfo) {
             symbols.Add(new Symbol(SymbolTypes.Function, functionName, num_args));
             symbolTypeInfo.Add(typeInfo);
+            return this;
         }
         /// <summary>
         /// Triggers a call to the function,
@@ -506,9 +510,10 @@ namespace Quasar.Compiler.Expressions {
         /// is located (no function name is necessary).
         /// </summary>
         /// <param name="num_args"></param>
-        public void function(int num_args) {
+        public PostFixExpressionBuilder function(int num_args) {
             symbols.Add(new Symbol(SymbolTypes.Function, null, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
         /// <summary>
         /// Triggers a call to the function,
@@ -516,34 +521,40 @@ namespace Quasar.Compiler.Expressions {
         /// is located (no function name is necessary).
         /// </summary>
         /// <param name="num_args"></param>
-        public void function(int num_args, QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder function(int num_args, QTypeInfo typeInfo) {
             symbols.Add(new Symbol(SymbolTypes.Function, null, num_args));
             symbolTypeInfo.Add(typeInfo);
+            return this;
         }
 
-        public void typeName(string typeName) {
+        public PostFixExpressionBuilder typeName(string typeName) {
             symbols.Add(new Symbol(SymbolTypes.TypeName, typeName));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void op(OperatorTypes opType) {
+        public PostFixExpressionBuilder op(OperatorTypes opType) {
             symbols.Add(new Symbol(SymbolTypes.Operator, opType));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void op(OperatorTypes opType, QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder op(OperatorTypes opType, QTypeInfo typeInfo) {
             symbols.Add(new Symbol(SymbolTypes.Operator, opType));
             symbolTypeInfo.Add(typeInfo);
+            return this;
         }
 
-        public void variableDecl(string varName, string typeName) {
+        public PostFixExpressionBuilder variableDecl(string varName, string typeName) {
             symbols.Add(new Symbol(SymbolTypes.Operator, new VariableDeclaration(varName, typeName)));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void variableDecl(string varName, QTypeInfo type) {
+        public PostFixExpressionBuilder variableDecl(string varName, QTypeInfo type) {
             symbols.Add(new Symbol(SymbolTypes.Operator, new VariableDeclaration(varName, type.ToString())));
             symbolTypeInfo.Add(type);
+            return this;
         }
 
         /// <summary>
@@ -552,42 +563,50 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="varName">Variable name.</param>
         /// <param name="num_indices">Number of arguments on the stack.</param>
         /// <returns>Node symbol.</returns>
-        public void arrayIndexer(string varName, int num_indices, QTypeInfo resultType) {
+        public PostFixExpressionBuilder arrayIndexer(string varName, int num_indices, QTypeInfo resultType) {
             symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, varName, num_indices));
             symbolTypeInfo.Add(resultType);
+            return this;
         }
 
-        public void arrayIndexer(string varName, int num_indices) {
+        public PostFixExpressionBuilder arrayIndexer(string varName, int num_indices) {
             symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, varName, num_indices));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void arrayIndexer(int num_indices, QTypeInfo resultType) {
+        public PostFixExpressionBuilder arrayIndexer(int num_indices, QTypeInfo resultType) {
             symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, num_indices));
             symbolTypeInfo.Add(resultType);
+            return this;
         }
 
-        public void arrayIndexer(int num_indices) {
+        public PostFixExpressionBuilder arrayIndexer(int num_indices) {
             symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, num_indices));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void vectorCtor(int num_indices) {
+        public PostFixExpressionBuilder vectorCtor(int num_indices) {
             arrayIndexer(string.Empty, num_indices);
+            return this;
         }
 
-        public void vectorCtor(int num_indices, QTypeInfo resultType) {
+        public PostFixExpressionBuilder vectorCtor(int num_indices, QTypeInfo resultType) {
             arrayIndexer(string.Empty, num_indices, resultType);
+            return this;
         }
 
-        public void cellArrayCtor(int num_indices, QTypeInfo resultType) {
+        public PostFixExpressionBuilder cellArrayCtor(int num_indices, QTypeInfo resultType) {
             symbols.Add(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, num_indices));
             symbolTypeInfo.Add(resultType);
+            return this;
         }
 
-        public void referencer(int num_args) {
+        public PostFixExpressionBuilder referencer(int num_args) {
             symbols.Add(new Symbol(SymbolTypes.Referencer, string.Empty, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
         /// <summary>
@@ -596,65 +615,76 @@ namespace Quasar.Compiler.Expressions {
         /// from the last two arguments.
         /// </summary>
         /// <param name="num_args">Number of arguments on the stack.</param>
-        public void referencer(int num_args, QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder referencer(int num_args, QTypeInfo typeInfo) {
             symbols.Add(new Symbol(SymbolTypes.Referencer, string.Empty, num_args));
             symbolTypeInfo.Add(typeInfo);
+            return this;
         }
 
-        public void val(PostFixExpression b, QTypeInfo[] typeInfo) {
+        public PostFixExpressionBuilder val(PostFixExpression b, QTypeInfo[] typeInfo) {
             symbols.AddRange(b.symbols);
             for (int i = 0; i < b.symbols.Length; i++) {
                 // A null typeInfo fills Unspecified. Otherwise it must have at least as many
                 // entries as b has symbols.
                 symbolTypeInfo.Add(typeInfo == null ? QTypeInfo.Unspecified : typeInfo[i]);
             }
+            return this;
         }
 
-        public void val(ExpressionTreeNode node) {
+        public PostFixExpressionBuilder val(ExpressionTreeNode node) {
             // The node is deep-copied, so later changes to the builder never touch the caller's
             // tree. The cast requires that the node's deep copy is a PostFixExpressionTypeInfo.
             PostFixExpressionTypeInfo b = (PostFixExpressionTypeInfo)node.DeepCopy();
             symbols.AddRange(b.expression.symbols);
             symbolTypeInfo.AddRange(b.items);
+            return this;
         }
 
-        public void val(QValue b) {
+        public PostFixExpressionBuilder val(QValue b) {
             symbols.Add(new Symbol(SymbolTypes.QValue, b));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
-        public void vals(IEnumerable<ExpressionTreeNode> nodes) {
+        public PostFixExpressionBuilder vals(IEnumerable<ExpressionTreeNode> nodes) {
             foreach (var n in nodes)
                 val(n);
+            return this;
         }
 
-        public void constant(Complex val) {
+        public PostFixExpressionBuilder constant(Complex val) {
             symbols.Add(new Symbol(val));
             symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR, new QValue(val)));
+            return this;
         }
 
-        public void constant(double val) {
+        public PostFixExpressionBuilder constant(double val) {
             symbols.Add(new Symbol(val));
             symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_SCALAR, new QValue(val)));
+            return this;
         }
 
-        public void constant(int val) {
+        public PostFixExpressionBuilder constant(int val) {
             symbols.Add(new Symbol(val));
             symbolTypeInfo.Add(new QTypeInfo(QValue.Types.QVT_SCALAR, new QValue((double)val)) { flags = QTypeInfo.Flags.Integer });
+            return this;
         }
 
-        public void constant(string val) {
+        public PostFixExpressionBuilder constant(string val) {
             symbols.Add(new Symbol(val));
             symbolTypeInfo.Add(QTypeInfo.String);
+            return this;
         }
 
-        public void memberRef(string memberName, QTypeInfo resultType, int num_indices = 0) {
+        public PostFixExpressionBuilder memberRef(string memberName, QTypeInfo resultType, int num_indices = 0) {
             symbols.Add(new Symbol(SymbolTypes.MemberReference, memberName, num_indices));
             symbolTypeInfo.Add(resultType);
+            return this;
         }
 
-        public void memberRef(string memberName, int num_indices = 0) {
+        public PostFixExpressionBuilder memberRef(string memberName, int num_indices = 0) {
             memberRef(memberName, QTypeInfo.Unspecified, num_indices);
+            return this;
         }
 
         /// <summary>
@@ -663,18 +693,21 @@ namespace Quasar.Compiler.Expressions {
         /// <param name="functionName"></param>
         /// <param name="resultType"></param>
         /// <param name="numArgs"></param>
-        public void memberFunc(string functionName, QTypeInfo resultType, int numArgs) {
+        public PostFixExpressionBuilder memberFunc(string functionName, QTypeInfo resultType, int numArgs) {
             symbols.Add(new Symbol(SymbolTypes.MemberFunction, functionName, numArgs));
             symbolTypeInfo.Add(resultType);
+            return this;
         }
 
-        public void memberFunc(string functionName, int numArgs) {
+        public PostFixExpressionBuilder memberFunc(string functionName, int numArgs) {
             memberFunc(functionName, QTypeInfo.Unspecified, numArgs);
+            return this;
         }
 
-        public void sym(Symbol s) {
+        public PostFixExpressionBuilder sym(Symbol s) {
             symbols.Add(s);
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
+            return this;
         }
 
         /// <summary>
@@ -689,63 +722,73 @@ namespace Quasar.Compiler.Expressions {
             return (InstructionNodes.Expression)list.AddLast(new InstructionNodes.Expression(lineNumber, (ExpressionTreeNode)this));
         }
         
-        public void assign(QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder assign(QTypeInfo typeInfo) {
             op(OperatorTypes.OP_ASSIGN, typeInfo);
+            return this;
         }
 
         [Obsolete]
-        public void assign() {
+        public PostFixExpressionBuilder assign() {
             op(OperatorTypes.OP_ASSIGN);
+            return this;
         }
 
         [Obsolete]
-        public void add() {
+        public PostFixExpressionBuilder add() {
             op(OperatorTypes.OP_ADD);
+            return this;
         }
 
         [Obsolete]
-        public void subtract() {
+        public PostFixExpressionBuilder subtract() {
             op(OperatorTypes.OP_SUB);
+            return this;
         }
 
         [Obsolete]
-        public void mul() {
+        public PostFixExpressionBuilder mul() {
             op(OperatorTypes.OP_MULTIPLY);
+            return this;
         }
 
         [Obsolete]
-        public void less() {
+        public PostFixExpressionBuilder less() {
             op(OperatorTypes.OP_LESS);
+            return this;
         }
 
         [Obsolete]
-        public void and() {
+        public PostFixExpressionBuilder and() {
             op(OperatorTypes.OP_LOG_AND);
+            return this;
         }
 
         [Obsolete]
-        public void equals() {
+        public PostFixExpressionBuilder equals() {
             op(OperatorTypes.OP_EQUAL);
+            return this;
         }
 
         /// <summary>
         /// A length of 1 or less pushes only the start constant. Otherwise the range is inclusive:
         /// start 3 with length 4 gives 3 6 SLICE.
         /// </summary>
-        public void constantSlice(int start, int length) {
+        public PostFixExpressionBuilder constantSlice(int start, int length) {
             constant(start);
             if (length > 1) {
                 constant(start + length - 1);
                 op(OperatorTypes.OP_SLICE);
             }
+            return this;
         }
 
-        public void constantSlice(int start, int length, QTypeInfo typeInfo) {
+        public PostFixExpressionBuilder constantSlice(int start, int length, QTypeInfo typeInfo) {
             constant(start);
             if (length > 1) {
                 constant(start + length - 1);
                 op(OperatorTypes.OP_SLICE, typeInfo);
             }
+            return this;
         }
 
         public ExpressionTreeNode getAsTree() {
@@ -757,6 +800,15 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         public static implicit operator PostFixExpression(PostFixExpressionBuilder b) {
             return new PostFixExpression(b.symbols.ToArray());
+        }
+
+        /// <summary>
+        /// A builder that starts with the symbols of an expression (types Unspecified).
+        /// </summary>
+        public static implicit operator PostFixExpressionBuilder(PostFixExpression e) {
+            var b = new PostFixExpressionBuilder();
+            b.val(e, null);
+            return b;
         }
 
         public static implicit operator ExpressionTreeNode(PostFixExpressionBuilder b) {
@@ -826,7 +878,7 @@ namespace Quasar.Compiler.Expressions {
             return QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, length, QTypeInfo.Flags.Integer);
         }
 
-        public static QTypeInfo VectorTypeFor(QTypeInfo scalarType, int length, bool convertVec1ToScalar=true) {
+        public static QTypeInfo VectorTypeFor(this QTypeInfo scalarType, int length, bool convertVec1ToScalar=true) {
             if (length == 1) {
                 if (convertVec1ToScalar)
                     return QTypeInfo.Int;

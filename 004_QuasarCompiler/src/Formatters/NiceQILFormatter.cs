@@ -369,7 +369,7 @@ namespace Quasar.Compiler.Formatters
 						case InstructionTypes.II_METADATA:
 							FormatMetaData(instructions, (InstructionNodes.CommentMetadata)instructions[i].data, indent);
 							break;
-						case InstructionTypes.JSR:
+						case InstructionTypes.II_TRY:
 							FormatTryCatch(instructions, ref i, instructions[i].jump.offset, indent, filter);
 							break;
 					}
@@ -694,8 +694,6 @@ namespace Quasar.Compiler.Formatters
 					break;
 
 				case KeywordTypes.KW_USING:
-				case KeywordTypes.CONSTR:
-				case KeywordTypes.DELEGATE:
 				case KeywordTypes.KW_IMPORT:
 					Indent(indent);
 					Write(ExpressionCompiler.keywordList[(uint)keywordType]);

@@ -104,7 +104,7 @@ namespace Quasar.Compiler.FunctionTransforms
             do
             {
                 changes = false;
-                foreach (var ins in ftd.Body.LocalWalker())
+                foreach (var ins in InstructionList.LocalWalker(ftd.Body))
                 {
                     switch (ins.Type)
                     {
@@ -784,7 +784,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // gather information about variable accesses
 
-            foreach (var ins in forLoop.BodyContent.LocalWalker())
+            foreach (var ins in InstructionList.LocalWalker(forLoop.BodyContent))
             {
                 if (ins.IsNop()) continue;
 
@@ -804,7 +804,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     }
 		        }
 
-                if (ins.IsKeyword(KeywordTypes.Case) || ins.IsKeyword(KeywordTypes.Otherwise))
+                if (ins.IsKeyword(KeywordTypes.KW_SWITCH) || ins.IsKeyword(KeywordTypes.KW_NOP))
                     continue;
 
                 {
@@ -821,7 +821,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 switch (node.symbol.type)
                                 {
-                                    case SymbolTypes.VarDecl:
+                                    case SymbolTypes.VariableDecl:
                                         {
                                             string variableName = ((VariableDeclaration)node.symbol.value).variableName;
                                             ForLoopParVariableReadAccess(forLoop, referencedVariables, variableClassification,
@@ -829,7 +829,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                             break;
                                         }
 
-                                    case SymbolTypes.VariableRef:
+                                    case SymbolTypes.Variable:
                                     case SymbolTypes.ArrayIndexer:
                                         {
                                             var var_name = node.GetVariableName();
@@ -852,7 +852,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                             // The object on the left of a member access is not
                                             // counted as a variable read.
                                             if (node.parent != null &&
-                                                node.parent.symbol.IsOperator(OperatorTypes.Member) && ReferenceEquals(node, node.parent.children[0]))
+                                                node.parent.symbol.IsOperator(OperatorTypes.OP_MEMBER_ACCESS) && ReferenceEquals(node, node.parent.children[0]))
                                             {
                                                 break;
                                             }
@@ -862,11 +862,11 @@ namespace Quasar.Compiler.FunctionTransforms
                                             break;
                                         }
 
-                                    case SymbolTypes.Str:
+                                    case SymbolTypes.String:
                                         {
                                             // A string is allowed only as a direct argument of a
                                             // function call.
-                                            if (node.parent != null && node.parent.symbol.type != SymbolTypes.FunctionCall)
+                                            if (node.parent != null && node.parent.symbol.type != SymbolTypes.Function)
                                             {
                                                 errorReport.WriteLine("Line {0} - Operations involving strings can currently not be {1}!", line_number, !forLoop.serial_only ? "parallelized" : "serialized");
                                                 forLoop.num_errors++;
@@ -874,7 +874,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                             break;
                                         }
 
-								    case SymbolTypes.FunctionCall:
+								    case SymbolTypes.Function:
                                     {
                                         if (node.symbol.value != null)
                                         {
@@ -885,8 +885,8 @@ namespace Quasar.Compiler.FunctionTransforms
                                         break;
                                     }
 
-                                    case SymbolTypes.CellCtor:
-                                    case SymbolTypes.StructCtor:
+                                    case SymbolTypes.MemberReference:
+                                    case SymbolTypes.MemberFunction:
                                     {
                                         var typeInfo = node.children[0].TypeInfo;
 
@@ -898,7 +898,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                         }
                                         else
                                         {
-                                            if (typeInfo.typeSpec == QValue.Types.@object && node.symbol.type == SymbolTypes.StructCtor)
+                                            if (typeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && node.symbol.type == SymbolTypes.MemberFunction)
                                             {
                                                 IEnumerable<ReductionDefinition> defs;
 
@@ -916,11 +916,11 @@ namespace Quasar.Compiler.FunctionTransforms
                                         break;
                                     }
 
-                                    case SymbolTypes.CellIndexer:
+                                    case SymbolTypes.CellArrayConstructor:
                                     {
                                         // A cell indexer is allowed only as the target of an
                                         // assignment through a referencer.
-                                        if (node.parent.symbol.IsOperator(OperatorTypes.Assign) && node.parent.children[0].IsReferencer())
+                                        if (node.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && node.parent.children[0].IsReferencer())
                                             break;
 
                                         errorReport.WriteLine("Line {0} - Construction of cell arrays can not be {1}!", line_number, !forLoop.serial_only ? "parallelized" : "serialized");
@@ -932,7 +932,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     {
                                         OperatorTypes op = (OperatorTypes)node.symbol.value;
 
-                                        if (op.IsAssignmentOperator())
+                                        if (node.symbol.IsAssignmentOperator())
                                         {
                                              if (node.children[1].TypeInfo.IsCellMatrixType())
                                              {
@@ -944,17 +944,17 @@ namespace Quasar.Compiler.FunctionTransforms
                                                  }
                                              }
                                         } 
-                                        else if (op == OperatorTypes.HandleCtor)
+                                        else if (op == OperatorTypes.OP_LAMBDADEFSTART)
                                         {
                                             errorReport.WriteLine("Line {0} - Lambda expression definition can not be {1}. Consider placing the lambda expression outside the loop.", line_number, !forLoop.serial_only ? "parallelized" : "serialized");
                                             forLoop.num_errors++;
                                         }
-                                        else if (ftd.compiler.IsStdBinaryOperator(op) || op == OperatorTypes.Div || op == OperatorTypes.Mul)
+                                        else if (ftd.compiler.IsStdBinaryOperator(op) || op == OperatorTypes.OP_DIVIDE || op == OperatorTypes.OP_MULTIPLY)
                                         {
                                             var nodeType = node.TypeInfo;
                                             // Matrix results with more than 64 elements, or with
                                             // an unknown size, need dynamic kernel memory.
-                                            if (nodeType.typeSpec != QValue.Types.undefined && IsDynamicallyAllocatedMatrixType(nodeType) && !ftd.compiler.Settings.EnableKernelDynamicMemory)
+                                            if (nodeType.typeSpec != QValue.Types.QVT_VOID && IsDynamicallyAllocatedMatrixType(nodeType) && !ftd.compiler.Settings.EnableKernelDynamicMemory)
                                             {
                                                 errorReport.WriteLine(
                                                     "Line {0} - `{1}`: {4} of {2} not possible: need to know the size of the result of type `{3}`!",
@@ -980,7 +980,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 {
                                     switch (node.symbol.type)
                                     {
-                                        case SymbolTypes.VariableRef:
+                                        case SymbolTypes.Variable:
                                         case SymbolTypes.ArrayIndexer:
                                             {
                                                 string var_name = node.GetVariableName();
@@ -988,9 +988,9 @@ namespace Quasar.Compiler.FunctionTransforms
                                                 // ignore expression in which this node is located in, as we
                                                 // already detected this before
                                                 if (node.parent == null
-                                                    || (node.parent.symbol.type != SymbolTypes.ArrayCtor
+                                                    || (node.parent.symbol.type != SymbolTypes.Referencer
                                                         && (((!node.parent.symbol.IsAssignmentOperator() || node.parent.parent != null)
-                                                             && !node.parent.symbol.IsOperator(OperatorTypes.Assign) && !node.parent.symbol.IsOperator(OperatorTypes.Member))
+                                                             && !node.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && !node.parent.symbol.IsOperator(OperatorTypes.OP_MEMBER_ACCESS))
                                                             || !ReferenceEquals(node, node.parent.children[0]))))
                                                 {
                                                     LogAccess(ftd.context, variableClassification, referencedVariables, dependencyDetections, node, ins, AccessModes.Read, forLoop);
@@ -999,7 +999,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                                 break;
                                             }
 
-                                        case SymbolTypes.ArrayCtor:
+                                        case SymbolTypes.Referencer:
                                             {
                                                 foreach (var dependentNode in node.children)
                                                 {
@@ -1013,7 +1013,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                                 OperatorTypes op = (OperatorTypes) node.symbol.value;
                                                 switch (op)
                                                 {
-                                                    case OperatorTypes.Assign:
+                                                    case OperatorTypes.OP_ASSIGN:
                                                     {
                                                         var dependentNode = node.children[0];
                                                         LogAccess(ftd.context, variableClassification, referencedVariables, dependencyDetections, dependentNode, ins, AccessModes.Write, forLoop);
@@ -1023,19 +1023,19 @@ namespace Quasar.Compiler.FunctionTransforms
                                                     // Compound assignments are both a read and a write
                                                     // of their target, and they may be turned into
                                                     // atomic updates.
-                                                    case OperatorTypes.InnerAdd:
-                                                    case OperatorTypes.InnerSub:
-                                                    case OperatorTypes.InnerMul:
-                                                    case OperatorTypes.InnerDiv:
-                                                    case OperatorTypes.InnerPow:
-                                                    case OperatorTypes.InnerMod:
-                                                    case OperatorTypes.InnerBitAnd:
-                                                    case OperatorTypes.InnerBitOr:
-                                                    case OperatorTypes.InnerBitXor:
-                                                    case OperatorTypes.InnerBitShiftLeft:
-                                                    case OperatorTypes.InnerBitShiftRight:
-                                                    case OperatorTypes.InnerMin:
-                                                    case OperatorTypes.InnerMax:
+                                                    case OperatorTypes.OP_ADD_ASSIGN:
+                                                    case OperatorTypes.OP_SUB_ASSIGN:
+                                                    case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                                                    case OperatorTypes.OP_DIVIDE_ASSIGN:
+                                                    case OperatorTypes.OP_POW_ASSIGN:
+                                                    case OperatorTypes.OP_REMAINDER_ASSIGN:
+                                                    case OperatorTypes.OP_AND_ASSIGN:
+                                                    case OperatorTypes.OP_OR_ASSIGN:
+                                                    case OperatorTypes.OP_XOR_ASSIGN:
+                                                    case OperatorTypes.OP_SHIFTLEFT_ASSIGN:
+                                                    case OperatorTypes.OP_SHIFTRIGHT_ASSIGN:
+                                                    case OperatorTypes.OP_MIN_ASSIGN:
+                                                    case OperatorTypes.OP_MAX_ASSIGN:
                                                     {
                                                         var atomicNode = node.children[0];
                                                         LogAccess(ftd.context, variableClassification, referencedVariables, dependencyDetections, atomicNode, ins, AccessModes.AtomicReadWrite, forLoop);
@@ -1055,8 +1055,8 @@ namespace Quasar.Compiler.FunctionTransforms
                 if (ins.Type == InstructionTypes.II_KEYWORD)
                 {
                     var keyword = ((InstructionNodes.Keyword)ins).keyword;
-                    if (keyword != KeywordTypes.Case && keyword != KeywordTypes.KW_END && keyword != KeywordTypes.Else &&
-                        keyword != KeywordTypes.Otherwise)
+                    if (keyword != KeywordTypes.KW_SWITCH && keyword != KeywordTypes.KW_END && keyword != KeywordTypes.KW_NOP &&
+                        keyword != KeywordTypes.KW_MEMFENCE)
                     {
                         errorReport.WriteLine("Line {0} - Statement can not be {1}. Consider placing this outside the loop.", line_number, !forLoop.serial_only ? "parallelized" : "serialized");
                         forLoop.num_errors++;
@@ -1280,7 +1280,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 var fixedReferencedVars = new HashSet<ExpressionTreeNode>(dynamicReferencedVariables);
 
 			    // analyze which ones have been determined across the loop.
-		        foreach (var ins in forLoop.BodyContent.LocalWalker())
+		        foreach (var ins in InstructionList.LocalWalker(forLoop.BodyContent))
 		        {
 			        if (ins.Expr != null)
 			        {
@@ -1478,7 +1478,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                         // Functions not allowed on the device force serialization unless
                         // parallelization is forced.
-                        if (descriptor != null && !descriptor.flags.HasFlag(FunctionFlags.AllowedOnDevice) && !forceParallelization)
+                        if (descriptor != null && !descriptor.flags.HasFlag(FunctionFlags.Parallelizable) && !forceParallelization)
                         {
                             warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for device function. Switching to serialization.", line_number, descriptor.name);
                             forLoop.num_warnings++;
@@ -1514,9 +1514,9 @@ namespace Quasar.Compiler.FunctionTransforms
                     }
 
                     else if(descriptor != null && descriptor.flags.HasFlag(FunctionFlags.Lambda) && 
-                        ftd.compiler.Settings.LambdaExpressionInlining != SharpTypes.QilVmExperimental.LambdaExpressionInlining.Disabled)
+                        ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never)
                     {
-		                if (!descriptor.flags.HasFlag(FunctionFlags.AllowedOnDevice) && !forceParallelization)
+		                if (!descriptor.flags.HasFlag(FunctionFlags.Parallelizable) && !forceParallelization)
 		                {
 			                warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for device function. Switching to serialization.", ftd.lineNumber, descriptor.name);
 			                forLoop.num_warnings++;
@@ -1560,7 +1560,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             device_or_kernel_func = true;
                             found = false; // not found, special handling
                         }
-                        else if ((bif.type & BuiltInFunctionFlags.Builtin) == BuiltInFunctionFlags.Builtin)
+                        else if ((bif.type & BuiltInFunctionFlags.HintNonParallelizable) == BuiltInFunctionFlags.HintNonParallelizable)
                         {
                             // requires static code propagation
 	                        forLoop.has_nonparallelizable_functions = true;
@@ -1613,7 +1613,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     }
                                 }
                             }
-                            else if ((bif.type & BuiltInFunctionFlags.DevFrameDepended) == BuiltInFunctionFlags.DevFrameDepended)
+                            else if ((bif.type & BuiltInFunctionFlags.UseDynamicKernelMemory) == BuiltInFunctionFlags.UseDynamicKernelMemory)
                             {
                                 if (!ftd.compiler.Settings.EnableKernelDynamicMemory)
                                 {
@@ -1633,8 +1633,8 @@ namespace Quasar.Compiler.FunctionTransforms
                                 forLoop.dyn_memory_required = true;
                                 found = true;
                             }
-                            else if ((bif.type & BuiltInFunctionFlags.Deprecated) == BuiltInFunctionFlags.Deprecated)
-                                found = true; // deprecated, but supported function
+                            else if ((bif.type & BuiltInFunctionFlags.Parallelizable) == BuiltInFunctionFlags.Parallelizable)
+                                found = true; // parallelizable function
                         }
                     }
                 }
@@ -1996,7 +1996,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                     }
 
-                    return expr.MakeTypeless();
+                    return ((ExpressionTreeNode)expr).MakeTypeless();
                 }
             );
 
@@ -2316,7 +2316,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // moved body below and to the launch arguments.
                 if (KernelFunctionDefs.IsSpecialArg(arg))
                 {
-                    var newName = new HashSet<string>(ftd.localVariables.Keys).GetUniqueName(arg.name);
+                    var newName = Utils_II.GetUniqueName(new HashSet<string>(ftd.localVariables.Keys), arg.name, null);
 
                     var varInfo = (Compiler.VariableInfo)ftd.localVariables[arg.name].Clone();
                     varInfo.name = newName;

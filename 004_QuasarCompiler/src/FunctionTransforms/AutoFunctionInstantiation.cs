@@ -40,7 +40,7 @@ namespace Quasar.Compiler.FunctionTransforms
             bool modified = false;
 
             //Automatic function instantiation
-            InstructionNode.EnumInstructionNodesResult[] instructions = ftd.codeBlock.Range.LocalStatements.ToArray();
+            InstructionNode[] instructions = ftd.codeBlock.Range.LocalStatements.ToArray();
 
             // The statements are copied to an array first because rewriting a kernel launch
             // inserts and removes instructions.
@@ -75,7 +75,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // instantiated both per type option and on the replacement
                                 // expression, and the reduction's expression is refreshed after a
                                 // change.
-                                if ((redInstr.ReductionFlags & InstructionNodes.Reduction.ReductionFlagsTypes.Explicit)==0)
+                                if ((redInstr.ReductionFlags & ExpressionTreeNode.Flags.FixedReplacement)==0)
                                 {
                                     modified |= AutomaticFunctionInstantiationInReduction(ftd.compiler, ftd.FunctionDescriptor, redInstr);
 
@@ -92,7 +92,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 var keywordInstr = ins as InstructionNodes.Keyword;
                                 if (keywordInstr.keyword == KeywordTypes.KW_RETURN
-                                ||  keywordInstr.keyword == KeywordTypes.YIELD)
+                                ||  keywordInstr.keyword == KeywordTypes.KW_THROW)
                                 {
                                     ExpressionTreeNode expr = ins.Expr;
 
@@ -271,7 +271,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
 
                 //Lambda expression symbol
-                else if (n.symbol.type == SymbolTypes.LambdaExpression && n.children[0].symbol.type == SymbolTypes.Variable)
+                else if (n.symbol.type == SymbolTypes.Function2ndLevelEval && n.children[0].symbol.type == SymbolTypes.Variable)
                 {
                     functionName = n.children[0].GetVariableName();
 
@@ -416,12 +416,12 @@ namespace Quasar.Compiler.FunctionTransforms
         }
 
         /// <summary>
-        /// Accepts exact and narrower matches only; any result at or past Generalize would widen
-        /// the argument, so it rejects the rule.
+        /// Accepts exact matches only; any other result would widen or mismatch the argument,
+        /// so it rejects the rule.
         /// </summary>
         private static bool CheckType(TypeComparisonResult result)
         {
-            return result < TypeComparisonResult.Generalize;
+            return result == TypeComparisonResult.Comply;
         }
 
         private bool AutomaticFunctionSpecialization(Compiler compiler, FunctionDescriptor parentFd,
@@ -512,7 +512,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // nothing to specialize, which also stops repeated specialization of a result.
                 if (fd.inArgs.Length == 0) return false;
 
-                if (fd.flags.HasFlag(FunctionFlags.Static) || fd.flags.HasFlag(FunctionFlags.Specialized))
+                if (fd.flags.HasFlag(FunctionFlags.NotSpecializable) || fd.flags.HasFlag(FunctionFlags.Specialized))
                     return false;
 
                 List<BooleanExpr> newConstraints = new List<BooleanExpr>();
@@ -560,7 +560,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // Inlining a function argument binds it by equality and drops it from the
                         // call, but only when the argument is visible where the callee is defined,
                         // since the constraint is evaluated in that scope.
-                        if (compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != SettingsStruct.LambdaExpressionInlineOptions.NoInlining
+                        if (compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never
                             && IsVisibleFromContext(compiler, definingContext, arguments[argsIdx]))
                         {
                             //does not generate specialized function -> inline
@@ -586,7 +586,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // A list of functions is inlined only if all arguments are visible from
                         // the defining context, or unconditionally for specially instantiated
                         // callees.
-                        if (compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != SettingsStruct.LambdaExpressionInlineOptions.NoInlining
+                        if (compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never
                             && (arguments.All(func=>IsVisibleFromContext(compiler, definingContext, func))
                                 || fd.flags.HasFlag(FunctionFlags.RequiresSpecialization)))
                         {
@@ -608,15 +608,15 @@ namespace Quasar.Compiler.FunctionTransforms
                         // Special case for turning a narrower vector/matrix into specialized size
                         switch (fd.inArgs[argsIdx].type.GetElementType().SpecificationMatches(type.GetElementType()))
                         {
-                            case TypeComparisonResult.Compare:
+                            case TypeComparisonResult.Comply:
                                 type.flags |= QTypeInfo.Flags.Shared;
                                 break;
 
-                            case TypeComparisonResult.CompareAndFix:
+                            case TypeComparisonResult.ConstantMismatch:
                                 type.flags &= ~(QTypeInfo.Flags.Shared | QTypeInfo.Flags.Shared);
                                 break;
 
-                            case TypeComparisonResult.PrimitiveTypesDiffer:
+                            case TypeComparisonResult.FloatPrecisionMismatch:
                                 // Only the element type differs here, so the type constraint still
                                 // fixes just the size.
                                 break; // no difference ("matrix<narrower_element_type>(N,M)" = "matrix<float>(N,M)")
@@ -762,7 +762,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (ftype.outArgTypes.Length == 1) return ftype.outArgTypes[0];
 
             return FixedCellTypeInfo.Create(1, new[] { 1, ftype.outArgTypes.Length },
-                ftype.outArgTypes, allowUnderspecified: true);
+                ftype.outArgTypes, isReturnType: true);
 
         }
 
@@ -885,7 +885,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             var functionRef = varInfo.type.value as FunctionDescriptor;
             if (functionRef != null && ((functionRef.flags & FunctionFlags.Lambda) > 0)
-             && compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != SettingsStruct.LambdaExpressionInlineOptions.NoInlining)
+             && compiler.autoInlining && compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never)
             {
                 return true;
             }
@@ -1286,7 +1286,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 if (ifElseBlock == null)
                 {
-                    ifElseBlock = new InstructionNodes.If(disj, ins.LineNumber);
+                    ifElseBlock = new If(disj, ins.LineNumber);
                 }
                 else
                 {

@@ -72,7 +72,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 AKGFilter parentFilter;
                 if (GetFilterForNode(context, n.parent, out parentFilter)) {
                     int currentIndex = Array.IndexOf(n.parent.children, n);
-                    if (parentFilter.GetArgType(currentIndex) != AKGFilter.AKGArgumentType.Normal) {
+                    if (parentFilter.GetArgType(currentIndex) != FilterArgTypes.Default) {
                         return false;
                     }
                 }

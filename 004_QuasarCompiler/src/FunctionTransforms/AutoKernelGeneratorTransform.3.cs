@@ -184,9 +184,9 @@ namespace Quasar.Compiler.FunctionTransforms
                             }
                         }
                     }
-                    else if(opType == OperatorTypes.OpMiscUnary)
+                    else if(opType == OperatorTypes.OP_LAMBDADEFSTART)
                     {
-                        // exclude func call statement (inlining statements)
+                        // exclude __device__ and __kernel__ lambda definitions
                         ExpressionTreeNode tmp = node.children[node.children.Length - 2];
 
                         if(tmp.symbol.type == SymbolTypes.QValue) 
@@ -226,7 +226,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     break;
 
                 case SymbolTypes.ArrayIndexer:
-                    if(node.IsVectorExpr() && node.TypeInfo.max_dims <= 2 && !flags.HasFlag(ScoutFlags.ForLoopGenerator) && flags.HasFlag(ScoutFlags.ConsiderColonVar) && !IsForLoopInitialization(node)) 
+                    if(node.IsVectorExpr() && node.TypeInfo.max_dims <= 2 && !flags.HasFlag(ScoutFlags.ForLoopGenerator) && flags.HasFlag(ScoutFlags.EnableVecX) && !IsForLoopInitialization(node)) 
                     {
                         // special handling for vector[idx]
                         if (color == 0)

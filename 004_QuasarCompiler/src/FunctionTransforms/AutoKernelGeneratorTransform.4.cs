@@ -542,7 +542,7 @@ namespace Quasar.Compiler.FunctionTransforms
             kernelFactory.GenerateSkeleton(out code);
             // The skeleton must be inserted before the match nodes are flagged and before
             // compilation.
-            InstructionNode code_instrNode = insertionPoint.List.InsertBefore(insertionPoint, code, false);
+            InstructionNode code_instrNode = insertionPoint.List.InsertBefore(insertionPoint, new InstructionRange(code.First, code.Last));
 
             if (generatedKernels != null)
             {
@@ -563,7 +563,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static void SetDefaultUncheckedModifier(ref AccessModifiers accessModifiers)
         {
-            if ((accessModifiers & AccessModifiers.DeviceResidence) == 0)
+            if ((accessModifiers & AccessModifiers.global) == 0)
             {
                 accessModifiers = (accessModifiers | AccessModifiers.@unchecked);
             }
@@ -608,7 +608,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private static bool SupportsMarshalling(TypedObjectInfo typedObjectInfo)
         {
-            return typedObjectInfo.fields.Values.All(fieldInfo => fieldInfo.type.IsStatic && fieldInfo.type.typeSpec != QValue.Types.ResourceRef) && 
+            return typedObjectInfo.fields.Values.All(fieldInfo => fieldInfo.type.IsStatic && fieldInfo.type.typeSpec != QValue.Types.QVT_VARIABLE_REF) && 
                    Utils.IsNullOrEmpty(typedObjectInfo.genericTypeParams);
         }
         #endregion

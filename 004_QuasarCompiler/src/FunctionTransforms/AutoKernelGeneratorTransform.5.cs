@@ -258,7 +258,7 @@ namespace Quasar.Compiler.FunctionTransforms {
 
                 foreach (var args in inArgs.Concat(outArgs)) {
                     if (IsMatrixType(args.type))
-                        args.type.access_modifier |= AccessModifiers.Restricted;
+                        args.type.access_modifier |= AccessModifiers.safe;
                 }
 
                 inArgs.Add(new ArgumentDecl("pos", TypeUtils.VectorType(dimensionality, true)));
@@ -425,119 +425,24 @@ namespace Quasar.Compiler.FunctionTransforms {
                 }
                 #endregion
 
-                void func(ExpressionTreeNode expr, ExpressionTreeNode.VisitingStrategy visitingStrategy) {
-                    #region Binary operator
-                    if(expr.type == ExpressionTreeNodeType.BinaryOperator) {
-                        // Expand matrix types
-                        if(expr[0].TypeInfo.IsMatrixType())
-                            expr[0] = expr[0].MakePostFix(mapping).MapVariableRefTypeInfo()[0];
-
-                        // Expand matrix types
-                        if(expr[1].TypeInfo.IsMatrixType())
-                            expr[1] = expr[1].MakePostFix(mapping).MapVariableRefTypeInfo()[0];
-
-                        expr.MapTypeInfo();
-                    }
-                    #endregion
-
-                    #region Custom hook
-                    if(expr.IsFunction()) {
-                        var op = expr.GetFunctionName();
-                        String expandOp;
-                        bool isVariable = compiler.IsPolymorphic(op);
-
-                        if(isVariable) {
-                            // Expand op-range
-                            var opExpr = new PostFixExpressionBuilder();
-                            var varRef = new PostFixExpressionBuilder();
-
-                            opExpr.variableRef(op);
-                            opExpr[0].TypeInfo = Compiler.TypeInfoFromValue(compiler.Stack.Evaluate(new QValue(QValue.Types.QVT_STRING, op)));
-                            var opRangeArray = opExpr[0].children;
-                            if(opRangeArray.Length == 0)
-                                throw new InvalidOperationException("empty operator range");
-                            else if(opRangeArray.Length == 1)
-                                expandOp = opRangeArray[0];
-                            else {
-                                expandOp = Compiler.SPECIAL_RESULT_NAME;
-                                varRef.assign(opExpr);
-                                varRef.ternary(
-                                    compiler.CreateBranchOnName(opRangeArray[opRangeArray.Length - 1], opRangeArray.Length - 1, 0),
-                                    opRangeArray[opRangeArray.Length - 1], new int[] { }, new int[] { 1 });
-
-                                for(int i = opRangeArray.Length - 2; i > 0; --i) {
-                                    varRef.ternary(
-                                        compiler.CreateBranchOnName(opRangeArray[i], i, 0),
-                                        opRangeArray[i], new[] { -i }, new int[] { 1 });
-                                }
-
-                                varRef.assign(opRangeArray[0], new[] { -1 });
-                                varRef.variableRef(Compiler.SPECIAL_RESULT_NAME);
-                                varRef.TypeInfo = expr[0].TypeInfo.Copy();
-                            }
-
-                            // Expand new function expr
-                            expr.expand(varRef);
-                        } else expandOp = op;
-
-                        if(!expr.TypeInfo.IsMatrixType()) {
-                            foreach(var filter in filters.Values) {
-                                if(filter.Preprocess(expr, expandOp, mapping))
-                                    break;
-                            }
-                        } else if(expr.TypeInfo.IsMatrixType()) {
-                            foreach(var filter in filters.Values) {
-                                if(filter.processors.Any(x => x.arguments == expr.ChildCount) &&
-                                    !filter.Preprocess(expr, expandOp, mapping))
-                                    break;
-                            }
-                        }
-
-                        if(isVariable) {
-                            // Remove VarRef subtree
-                            expr.expand(expr[-2], -1);
-                        }
-                    }
-                    #endregion
+                // Every matrix variable is read at the current position; its extent (numel in 1-D,
+                // size otherwise) is one dimension of the calculation, checked later for equality.
+                var sizedVariables = new HashSet<String>();
+                foreach (ExpressionTreeNode expr in root.Where(n => n.IsVariableRef()).ToArray()) {
+                    ExpressionTreeNode elementAccess;
+                    String varName = expr.GetVariableName();
+                    if (!mapping.TryGetValue(varName, out elementAccess))
+                        continue;
+                    if (sizedVariables.Add(varName))
+                        dimensions.Add(dimensionality == 1
+                            ? ExpressionTreeNodeUtils.MakeFunctionExpr("numel", QTypeInfo.Int, expr.DeepCopy())
+                            : ExpressionTreeNodeUtils.MakeFunctionExpr("size", TypeUtils.VectorType(dimensionality), expr.DeepCopy()));
+                    expr.CopyFrom(elementAccess.DeepCopy());
                 }
-
-                root.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, func);
-                root.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, (e, v) =>
-                {
-                    if(v == ExpressionTreeNode.VisitingStrategy.ParentFirst) {
-                        var matrixInfo = e.GetMetaData<Tuple<int[], Expressions.ExpressionTreeNode[]>>("matrix-info", true);
-                        if(matrixInfo != null) {
-                            int matrixRef = matrixInfo.Item1.FirstIndexOf(0);                              // First matrix ref dim
-                            PostFixExpressionBuilder builder;
-                            if(matrixRef >= 0 && e[matrixRef] is PostFixExpressionBuilder) {     // Matrix forwards
-                                builder = (PostFixExpressionBuilder)e[matrixRef];
-                                for(int j = 1; j < e.ChildCount; ++j) {                           // Start from second child
-                                    if(matrixInfo.Item1[j] == 0 && e[j].IsFunction("linearize", 1,
-                                        childExpr => childExpr.IsVariable(null, builder.TypeInfo.dimensions))) {
-                                        e[j] = e[j].children[0];
-                                        e.MapTypeInfo();
-                                    }
-                                }
-                            } else if(matrixRef < 0 && e.IsFunction()) {                         // Matrix backwards
-                                for(int j = 0; j < e.ChildCount; ++j) {
-                                    if(matrixInfo.Item1[j] == 0 && e[j] is PostFixExpressionBuilder) {
-                                        builder = (PostFixExpressionBuilder)e[j].Copy();
-                                        builder.InvalidateCallback();
-                                        builder.linearize();
-                                        e[j] = builder;
-                                        e.MapTypeInfo();
-                                    } else if(matrixInfo.Item1[j] == 0 && e[j].IsFunction()) {
-                                        e[j] = ExpressionTreeNodeUtils.MakeFunctionExpr("linearize", e[j].TypeInfo, new ExpressionTreeNode[] { e[j] });
-                                        e.MapTypeInfo();
-                                    }
-                                }
-                            }
-                        }
-                    }
-                });
                 ExpressionTree.SetParent(root);
                 _dimensions = dimensions.Map(SimplifyDimensions);
-                dimExpr = _dimensions.GetMaximum(c => c == null ? 1.0 : c.constantValue.Real);
+                // The largest constant extent is the reference; extents that are not constant count as 1.
+                dimExpr = _dimensions.OrderByDescending(c => c.IsConstantInt(out int extent) ? extent : 1).FirstOrDefault();
             }
         }
         #endregion

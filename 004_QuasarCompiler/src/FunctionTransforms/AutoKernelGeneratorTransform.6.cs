@@ -476,7 +476,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // before it, so leaving the function skips the reduction definition.
                     hostFuncDef.ExitJump = (this.generateReduction == GenerateReductionModes.None)
                         ? snippet.End
-                        : ReadjustFunctionExitJump(snippet.AppendInstruction(new InstructionNodes.Reduction(line_number, reducedNode.DeepCopy(), funcCallExpr.DeepCopy(), ftypeExpr.DeepCopy())));
+                        : ReadjustFunctionExitJump(snippet.AppendInstruction(new InstructionNodes.Reduction(line_number, reducedNode.DeepCopy(), funcCallExpr.DeepCopy(), ftypeExpr.DeepCopy(), reducedNode.flags)));
 
                     // Only reducedNode is marked, after the Reduction instruction has already
                     // taken its own copy, so the instruction does not carry the memory flags.

@@ -491,10 +491,10 @@ namespace Quasar.Compiler.FunctionTransforms {
                     }
                     else
                     {
-                        // A scalar size is converted with DIVUP before the inner dimension is
-                        // appended as the third component.
+                        // A scalar size n stands for a 1 x n result, so the components are 1 and n; the
+                        // inner dimension is appended as the third component.
+                        pb.constant(1);
                         pb.val(dimExpr);
-                        pb.op(OperatorTypes.DIVUP);
                     }
                     // The third component is the left operand's column count, i.e. the shared
                     // inner dimension k.

@@ -184,7 +184,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // output. Otherwise the output is passed in as an argument after the dimension.
                 if (has_kernel_retval)
                 {
-                    pfb.variableRef(AutoKernelGeneratorTransform.GeneratorBase.OUTPUT_ARG_NAME);
+                    pfb.variableRef(OUTPUT_ARG_NAME);
                 }
 
                 pfb.val(this.GetParallelDoDimExpr());

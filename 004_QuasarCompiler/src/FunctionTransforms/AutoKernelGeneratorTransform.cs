@@ -84,7 +84,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     ftd.compiler.SetCurrentInstruction(ins);
 
                     if (ins.Type != InstructionTypes.II_EXPRESSION && ins.Type != InstructionTypes.II_EXPRESSION &&
-                        !ins.IsKeyword(KeywordTypes.Local) && !ins.IsKeyword(KeywordTypes.Shared))
+                        !ins.IsKeyword(KeywordTypes.KW_DEF))
                         continue;
 
                     if (ins.Expr == null)
@@ -93,7 +93,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // results are stored only in OptimizedExpr.
                     ExpressionTreeNode expr = ins.Expr.DeepCopy();
 
-                    bool isDeclarationStatement = ins.IsKeyword(KeywordTypes.Local) || ins.IsKeyword(KeywordTypes.Shared);
+                    bool isDeclarationStatement = ins.IsKeyword(KeywordTypes.KW_DEF);
 
                     // Clearing Processed on function and method nodes lets the reduction-based
                     // optimizer visit them again in this copy.
@@ -101,7 +101,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         if (child.symbol.type == SymbolTypes.Function || child.symbol.type == SymbolTypes.MemberFunction)
                             child.flags &= (~ExpressionTreeNode.Flags.Processed);
 
-                    if (ftd.compiler.PerformReductionBasedExprOptimization(expr, ins.TVS, ReductionCallback))
+                    if (ftd.compiler.PerformReductionBasedExprOptimization(expr, ins.TVS, ReductionCallback, null))
                     {
                         ins.OptimizedExpr = expr;
                         restituted = true;
@@ -277,8 +277,8 @@ namespace Quasar.Compiler.FunctionTransforms
             try
             {
                 AutoKernelGenerationScout(callback, context, node, 0, ref tmp, matrixDescriptors, replacedExpressions,
-                    (isHostFunction ? ScoutFlags.AllowScalarOutput : 0) | (enableVecXMatching ? ScoutFlags.AllowVecXExpressionsWithRootGEMV : 0) |
-                    (defaultGeneratorType == GeneratorTypes.GenerateForLoop ? ScoutFlags.AllowVectorMatrixRowScalarExpression : 0));
+                    (isHostFunction ? ScoutFlags.IsHostFunction : 0) | (enableVecXMatching ? ScoutFlags.EnableVecX : 0) |
+                    (defaultGeneratorType == GeneratorTypes.GenerateForLoop ? ScoutFlags.ForLoopGenerator : 0));
             }
             catch (Exception)
             {
@@ -329,7 +329,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 // Purely scalar expressions, with typed objects that cannot be expanded or typed
                 // indices, gain nothing from a kernel.
-                if (replacedExpressions[i].All((n) => n.TypeInfo.IsScalar() || (n.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && !IsExpandableTypedObject(n.TypeInfo.typedObjectDef)) || n.TypeInfo.typeSpec == QValue.Types.TypedIndex))
+                if (replacedExpressions[i].All((n) => n.TypeInfo.IsScalar() || (n.TypeInfo.typeSpec == QValue.Types.QVT_TYPEDOBJECT && !IsExpandableTypedObject(n.TypeInfo.typedObjectDef)) || n.TypeInfo.typeSpec == QValue.Types.QVT_ENUMVALUE))
                     continue;
 
                 // Default and constructor expressions made only of plain variables, constants,
@@ -414,13 +414,13 @@ namespace Quasar.Compiler.FunctionTransforms
             foreach (ExpressionTreeNode child in node.Where((n) => n.IsVariableRef() || n.IsArrayIndexer() || n.IsArray2ndLevelIndexer()))
             {
                 var ti = child.TypeInfo;
-                if (ti.typeSpec == QValue.Types.QVT_MATRIX && ((ti.GetElementType().flags & (QTypeFlags.UInt | QTypeFlags.Int | QTypeFlags.Float)) > 0)) // matrix of primitive types
+                if (ti.typeSpec == QValue.Types.QVT_MATRIX && ti.GetElementType().typeSpec == QValue.Types.QVT_SCALAR) // matrix of primitive types
                 {
                     // IndexOf uses reference equality so that two identical subtrees are not
                     // confused; -1 marks a root node.
                     int argIndex = child.parent != null ? child.parent.children.IndexOf(child, comparer) : -1;
 
-                    if (child.parent == null || !child.parent.IsFunction(out string name) || !filters.TryGetValue(name, out var filter) || filter.GetArgType(argIndex) == FilterArgTypes.all)
+                    if (child.parent == null || !child.parent.IsFunction(out string name) || !filters.TryGetValue(name, out var filter) || filter.GetArgType(argIndex) == FilterArgTypes.Default)
                         return true;
                 }
             }

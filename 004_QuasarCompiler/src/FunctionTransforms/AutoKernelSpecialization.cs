@@ -32,7 +32,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // unspecializable kernel is reported as an error further down.
             var sizeMustMatch = ftd.context.IsGlobalContext 
                                 || ftd.FunctionDescriptor.inArgs.All(arg => arg.type.IsStatic)
-                                || ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.IsNestedInParallelDo);
+                                || ftd.FunctionDescriptor.functionType == FunctionTypes.KernelFunction;
 
             bool globalChanged = false;
             // The loop visits parallel_do calls first and serial_do calls after them; isParallelDo
@@ -175,7 +175,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 constraints.Add(Compiler.TypeConstraint(filteredArgs[i].name, specTypeInfo));
                             }
-                            else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.SmartlyAvoid && specTypeInfo.typeSpec != QValue.Types.QVT_VOID && specTypeInfo.typeSpec == QValue.Types.QVT_FUNCTION && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.DisableIfPossible)
+                            else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.SmartlyAvoid && specTypeInfo.typeSpec != QValue.Types.QVT_VOID && specTypeInfo.typeSpec == QValue.Types.QVT_FUNCTION && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never)
                             {
                                 if (ftd.compiler.Settings.UseFunctionPointers == UseFunctionPointers.Error)
                                 {

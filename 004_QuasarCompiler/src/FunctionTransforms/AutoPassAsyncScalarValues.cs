@@ -32,7 +32,7 @@ namespace Quasar.Compiler.FunctionTransforms
             try
             {
                 string funcName = null;
-                VariableInfo varInfo;
+                Compiler.VariableInfo varInfo;
 
                 var localKernelFunctions = ftd.codeBlock.EnumLocalFunctions()
                                                         .Where(func => func.descriptor.functionType == FunctionTypes.KernelFunction)
@@ -71,7 +71,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                               })
                                               .SelectMany(resultForParallelDo => resultForParallelDo, (a, variable) => new { a, variable })
                                               .GroupBy(a => a.variable.expr.GetVariableName(), a => a.variable)
-                                              .Where(g => !ftd.localVariables.TryGetValue(g.Key, out varInfo) || ((varInfo.flags & VariableInfo.Flags.IsPolymorphic) == 0 && !g.Key.StartsWith("@")))
+                                              .Where(g => !ftd.localVariables.TryGetValue(g.Key, out varInfo) || ((varInfo.flags & Compiler.VariableInfo.Flags.IsPolymorphic) == 0 && !g.Key.StartsWith("@")))
                                               .Where(g => ftd.function != null && !ftd.function.descriptor.closureVars.fields.ContainsKey(g.Key) && !ftd.function.descriptor.inArgs.Any(arg => arg.name == g.Key))
                                               .Where(g => !variablesInCodeAttributes(ftd.function.Body).Contains(g.Key))
                                               .Where(g => g.All(items => items.parallelDo.children.Last().IsVariableRef(out funcName) && localKernelFunctions.ContainsKey(funcName) && localParallelSerialDos[funcName].All(parallelDo => parallelDo.parent != null && parallelDo.parent.symbol.IsAssignmentOperator())))

@@ -108,7 +108,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (lambdaName == latestName)
                 compiler.LocalContext.Remove(lambdaName);
 
-            var r = Transforms.ConvertLambdasToRegular.ConvertLambdaToFunction(
+            var r = CodeFactory.Transforms.ConvertLambdasToRegular.ConvertLambdaToFunction(
                 lambdaExpr,
                 new CompilerContextProvider(compiler),
                 node, linenumber, lambdaName, ref ins, ref changed);

@@ -239,7 +239,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     foreach (var cv in closureVars)
                     {
                         if (cv.type.IsScalar() && cv.type.access_modifier.HasFlag(AccessModifiers.@const) &&
-                            (cv.flags & (QTypeInfo.Flags.HasBeenCopiedLocally)) == 0 && cv.type.constantValue != null)
+                            (cv.type.flags & (QTypeInfo.Flags.HasBeenCopiedLocally)) == 0 && cv.type.constantValue != null)
                         {
                             var cnst =  cv.type.constantValue.Value;
 
@@ -323,7 +323,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 if ((transferMode[arg.name] & TransferMode.ReadWrite) == 0 && // if the argument is read-only
                     (arg.type.flags & QTypeInfo.Flags.NakedMemoryPointer) == 0// but is not a naked memory pointer
                     ||
-                    (arraySpec != null && (arraySpec.flags & TypedObjectDef.TypedObjectFlags.MemObject) >  0 && (arg.type.typeParameters.Length == 0 || arg.type.typeParameters[0].IsPointer)) //... or a typed array with full-indirection
+                    (arraySpec != null && (arraySpec.flags & TypedObjectInfo.TypedObjectFlags.MemObject) >  0 && (arg.type.typeParameters.Length == 0 || arg.type.typeParameters[0].IsPointer)) //... or a typed array with full-indirection
                     ) // .. then we can mark it as a def. read-only array
                 {
                     if (!arg.type.access_modifier.HasFlag(AccessModifiers.@const))

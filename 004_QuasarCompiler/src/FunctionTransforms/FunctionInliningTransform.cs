@@ -58,10 +58,10 @@ namespace Quasar.Compiler.FunctionTransforms
                 });
 
                 // Library functions are inlined without unrolling calls through function values.
-                bool allowUnrollFunctionCalls = !ftd.FunctionDescriptor.flags.HasFlag(FunctionFlags.Library);
+                bool allowUnrollFunctionCalls = ftd.FunctionDescriptor.declaring_module == ftd.compiler.Program.module_name;
 
                 // Set auto inline flag
-                if (ftd.compiler.Settings.LambdaExpressionInlining != InlineFunctions.Never)
+                if (ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never)
                 {
                     if (ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.HostFunction ||
                         ftd.FunctionDescriptor.functionType == Quasar.TypeSystem.FunctionTypes.HostFunction)

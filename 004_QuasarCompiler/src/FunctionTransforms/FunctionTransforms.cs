@@ -200,12 +200,12 @@ namespace Quasar.Compiler.FunctionTransforms
             // alloc new function arguments as local variables
             foreach (var arg in function.descriptor.inArgs)
             {
-                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function);
+                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function, null);
             }
 
             foreach (var arg in function.descriptor.outArgs)
             {
-                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function);
+                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function, null);
             }
         }
 

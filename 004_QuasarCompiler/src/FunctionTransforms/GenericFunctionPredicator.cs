@@ -50,7 +50,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 {
                     // Function-pointer parameters force specialization only when inlining is
                     // allowed, since inlining can replace the pointer with a known function.
-                    if (ftd.compiler.Settings.LambdaExpressionInlining != InlineFunctions.Never)
+                    if (ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never)
                     {
                         // We have some parameters with function pointer types, which
                         // we do not want to leave over for the CPU

@@ -55,7 +55,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // apply.
                 if (ftd.compiler.Settings.EnableTuningSuggestions)
                 {
-                    if(!ParameterTuning.ReadParameter(ftd.codeBlock, tdot, ref valNode)
+                    if(!ParameterTuning.ReadParameter(ftd.codeBlock, tdot, out valNode)
                         || !ParameterTuning.GetBoolean(valNode))
                     {
                         if(ftd.codeBlock.TestTransform(new LoopPerfection(), ftd) ||
@@ -100,10 +100,10 @@ namespace Quasar.Compiler.FunctionTransforms
             // Evaluate tape-driven operations 
             ftd.codeBlock.ApplyTransform(
                 new TapeDriveTransform(
-                    d.inArgs.Map(arg => arg.Name), d.outArgs.Map(arg => arg.Name)), ppd);
+                    d.inArgs.Map(ArgumentDecl.Name), d.outArgs.Map(ArgumentDecl.Name)), ppd);
 
             // Perform loop fission
-            ftd.codeBlock.ApplyTransform(new LoopFission(allowScalarDependencies: false), ppd);
+            ftd.codeBlock.ApplyTransform(new LoopFission(deepCut: false), ppd);
 
             // Perform loop perfection
             ftd.codeBlock.ApplyTransform(new LoopPerfection(), ppd);

@@ -104,7 +104,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // since constructions are made using explicit assignment
                         // therefore, only references or functions can belong here
                         // the state of all variables are known.
-                        VariableInfo funcRef;
+                        Compiler.VariableInfo funcRef;
                         if (ftd.compiler.LocateVariable(funcName, out funcRef))
                         {
                             // if the function type is known
@@ -147,11 +147,11 @@ namespace Quasar.Compiler.FunctionTransforms
                             var cpuEngine = ftd.compiler.ExpressionOptimizer.cpuEngine;
                             var desc = cpuEngine.LookupBuiltinFunction(funcName, expr.children.Length);
                             var exprReturnType = expr.TypeInfo;
-                            // Only builtins that assign in place, not constructors, count here;
+                            // Only builtins that use dynamic kernel memory, not allocation functions, count here;
                             // their result type decides.
                             if (desc != null &&
-                                (desc.type & FunctionTypes.Assignment) > 0 &&
-                                (desc.type & FunctionTypes.Constructor) == 0 &&
+                                (desc.type & BuiltInFunctionFlags.UseDynamicKernelMemory) > 0 &&
+                                (desc.type & BuiltInFunctionFlags.IsAllocationFunction) == 0 &&
                                 IsDynamicallyAllocatedType(exprReturnType))
                             {
                                 fd.flags |= FunctionFlags.UseDynamicMemory;
@@ -162,7 +162,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     {
                         // check if it is referencing an array
                         string varName;
-                        VariableInfo varRef;
+                        Compiler.VariableInfo varRef;
                         // Indexing into a variable whose declared type is a matrix type sets the
                         // flag regardless of size.
                         if(expr.children[0].IsArrayIndexer(out varName) &&
@@ -212,7 +212,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // Non-pointer code and reference values are always treated as dynamically allocated,
             // whatever their size.
-            return (typeInfo.typeSpec == QValue.Types.Code && !typeInfo.IsPointer) ||
+            return (typeInfo.typeSpec == QValue.Types.QVT_FUNCTION && !typeInfo.IsPointer) ||
                    (typeInfo.typeSpec == QValue.Types.QVT_VARIABLE_REF && !typeInfo.IsPointer);
         }
         #endregion

@@ -177,7 +177,7 @@ namespace Quasar.Compiler.FunctionTransforms
             if (declaredDeviceFunction != null)
             {
                 // Erase the current cached call flavor - it will be replaced with a device declaration
-                compiler.overloadData[declaredDeviceFunction] = new FunctionOverloadInformation(function);
+                compiler.overloadData[declaredDeviceFunction] = new Compiler.FunctionOverloadInformation(function);
             }
 
             return true;
@@ -188,7 +188,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// Skips the current context and stops at the global one, yielding only contexts that start
         /// with a function.
         /// </summary>
-        private IEnumerable<InstructionNodes.Function> EnumParentFunctions(ContextStack contextStack)
+        private IEnumerable<InstructionNodes.Function> EnumParentFunctions(Compiler.ContextStack contextStack)
         {
             foreach (Compiler.Context ctx in contextStack.Skip(1))
             {
@@ -511,7 +511,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 // A first argument of the form [data, block] is split, and
                                 // one-element vectors are unwrapped, so [[64],[8]] gives data dims
                                 // 64 and block dims 8. Otherwise blockDims stays null.
-                                if ((dataDims.TypeInfo.sizeFlags & QTypeInfo.Dimensions.Vector) > 0 && dataDims.IsVectorExpr()
+                                if ((dataDims.TypeInfo.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim1_2) > 0 && dataDims.IsVectorExpr()
                                     && dataDims.children.Length == 2)
                                 {
                                     blockDims = dataDims.children[1];
@@ -805,7 +805,7 @@ namespace Quasar.Compiler.FunctionTransforms
             cb.AppendBlock(switchGroup);
             // The trailing nop is the jump target. Jumps to the block end are redirected to it so
             // they land after the dispatch code.
-            cb.AppendInstruction(InstructionNodes.CreateNop());
+            cb.AppendInstruction(InstructionNodes.CreateNop(new LineNumberRange()));
 
             // Redirect all out-of-block jumps to the first instruction *after* the trailer
             cb.Range.ForEach(n => n.RedirectJumps(cb.End, cb.Last));
@@ -845,7 +845,7 @@ namespace Quasar.Compiler.FunctionTransforms
             }
 
             cb.AppendBlock(new CodeBlock(statement.Range));
-            cb.AppendInstruction(InstructionNodes.CreateNop());
+            cb.AppendInstruction(InstructionNodes.CreateNop(new LineNumberRange()));
 
             // Redirect all out-of-block jumps to the first instruction *after* the trailer
             cb.Range.ForEach(n => n.RedirectJumps(cb.End, cb.Last));

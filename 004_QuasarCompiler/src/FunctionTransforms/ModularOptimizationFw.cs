@@ -254,11 +254,7 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         private Validity FunctionCallHasSideEffects(ExpressionTreeNode call, Compiler compiler)
         {
-            // break and return change control flow, so they are treated as possibly effectful
-            // rather than pure.
-            if (call.symbol.type == SymbolTypes.Break || call.symbol.type == SymbolTypes.Return)
-                return Validity.Satisfiable;
-            else if (call.Any(arg => arg.symbol.IsAssignmentOperator()))
+            if (call.Any(arg => arg.symbol.IsAssignmentOperator()))
                 return Validity.Valid;
             else if (string.IsNullOrEmpty(call.GetFunctionName()))
                 return Validity.Unsatisfiable; // unresolved function name (e.g. given as lambda term)
@@ -790,7 +786,7 @@ namespace Quasar.Compiler.FunctionTransforms
         public static bool CheckBusDataTypes(BusInstance outputBus, BusInstance inputBus)
         {
             var widenedOutputBus = inputBus.dataType.GetWidenedType(QTypeInfo.WideningModes.SizeFree);
-            return widenedOutputBus.SpecificationMatches(outputBus.dataType) < Conversion.CannotImplicitCast;
+            return widenedOutputBus.SpecificationMatches(outputBus.dataType) == TypeComparisonResult.Comply;
         }
 
         private static bool IsWeakDependency(ExpressionTreeNode var)
@@ -1190,7 +1186,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 foreach (var term in BooleanExpr.GetConjunctions(constantPropagationInformation))
                 {
                     string arrayName;
-                    if (term != null && term.symbol.IsOperator(OperatorTypes.Equals) &&
+                    if (term != null && term.symbol.IsOperator(OperatorTypes.OP_EQUAL) &&
                         term.children[0].IsFunction("size", 1) &&
                         term.children[0].children[0].IsVariableRef(out arrayName))
                     {
@@ -1448,8 +1444,8 @@ namespace Quasar.Compiler.FunctionTransforms
             bool enableSubPassSplit = ftd.compiler.Settings.TransformLogVerbosityLevel == TransformLogVerbosityLevel.PassAndSubpass;
             if (enableSubPassSplit)
             {
-                ftd.log.EndPass(false);
-                ftd.log.BeginPass("Inline functions", "Inlines functions to allow some interprocedural optimizations.");
+                ftd.log.EndPass(false, null);
+                ftd.log.BeginPass("Inline functions", "Inlines functions to allow some interprocedural optimizations.", Computations.PlatformTargets.Default);
             }
 
             ftd.codeBlock.PushRange(ftd.Body);
@@ -1468,13 +1464,13 @@ namespace Quasar.Compiler.FunctionTransforms
             }
             else if (enableSubPassSplit)
             {
-                ftd.log.EndPass(false);
+                ftd.log.EndPass(false, null);
             }
             ftd.codeBlock.PopRange();
 
             if (processChanges)
             {
-                ftd.log.EndPass(false);
+                ftd.log.EndPass(false, null);
 
                 var range = ftd.Body.WithoutLast;
                 // The regenerated body replaces the old one except its final instruction, matching
@@ -1499,7 +1495,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     ftd.compiler.PhaseII_CompileRange(ftd.function.Content, true);
                     // Log passes are opened in both paths so the caller's later EndPass calls stay
                     // balanced.
-                    ftd.log.BeginPass("Dummy", string.Empty);
+                    ftd.log.BeginPass("Dummy", string.Empty, Computations.PlatformTargets.Default);
                 }
                 catch (Exception ex)
                 {
@@ -1512,10 +1508,10 @@ namespace Quasar.Compiler.FunctionTransforms
                     sb.Append("[`");
                     sb.Append(new CodeBlock(ftd.function.Content));
                     sb.Append("']");
-                    ftd.log.BeginPass("Dummy", string.Empty);
+                    ftd.log.BeginPass("Dummy", string.Empty, Computations.PlatformTargets.Default);
                     if (enableSubPassSplit)
                     {
-                        ftd.log.BeginPass("Modular optimization framework", string.Empty);
+                        ftd.log.BeginPass("Modular optimization framework", string.Empty, Computations.PlatformTargets.Default);
                     }
                     throw new CompilerException(ftd.compiler.Program.module_name, ftd.function.LineNumber, sb.ToString(), (ex as CompilerException)?.line_text ?? String.Empty);
                 }
@@ -1531,7 +1527,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             if (enableSubPassSplit)
             {
-                ftd.log.BeginPass("Modular optimization framework", string.Empty);
+                ftd.log.BeginPass("Modular optimization framework", string.Empty, Computations.PlatformTargets.Default);
             }
             return processChanges;
         }
@@ -1552,7 +1548,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     var descriptionAttr = ((DescriptionAttribute[])modularTransform.GetType()
                                            .GetCustomAttributes(typeof(DescriptionAttribute), true)).FirstOrDefault();
 
-                    log.BeginPass(nameAttr.name, descriptionAttr?.Description);
+                    log.BeginPass(nameAttr.name, descriptionAttr?.Description, Computations.PlatformTargets.Default);
                 }
 
                 bool changesCurrentTransform = false;

@@ -43,7 +43,7 @@ namespace Quasar.Compiler.FunctionTransforms
     bool Preprocess(FunctionTransformData ftd) {
       var changed = false;
 
-      if (!ftd.IsEnabled("sharedmempromotion", enabled: true))
+      if (!ftd.IsEnabled("sharedmempromotion"))
         return false;
 
       ftd.codeBlock.PushRange(ftd.Body);
@@ -60,19 +60,19 @@ namespace Quasar.Compiler.FunctionTransforms
            where arg.type.IsMatrixType() && arg.type.TryInferNumel(out numel) && numel > 16
            where ftd.codeBlock.EnumVariableAccessesByInstruction(arg.name)
                               .Where(access => !access.Expr.IsArgOfDimensionsFunction())
-                              .AllOneOfBoth(
-                                    access => access.Expr.IsArrayIndexer() && isInRHS(access.Expr, arg),
-                                    access => access.Expr.IsArrayIndexer() && access.Expr.parent.symbol.type == SymbolTypes.Operator &&
-                                              ((OperatorTypes)access.Expr.parent.symbol.value).IsAtomicOperator() &&
+                              .All(access =>
+                                    access.Expr.IsArrayIndexer() && isInRHS(access.Expr, arg) ||
+                                    access.Expr.IsArrayIndexer() && access.Expr.parent.symbol.type == SymbolTypes.Operator &&
+                                              Utils_II.IsAtomicOperator((OperatorTypes)access.Expr.parent.symbol.value) &&
                                               ReferenceEquals(access.Expr.parent.children[0], access.Expr) &&
                                               !(access.Expr.children.Length == 1 && access.Expr.children[0].IsVariableRefWithName("pos")))
            let result = new {
              varRef = ExpressionTreeNodeUtils.MakeVariableRef(arg.name, arg.type),
              opType = (from access in ftd.codeBlock.EnumVariableAccesses(arg.name)
                        where access.IsArrayIndexer() && !isInRHS(access, arg)
-                       select (OperatorTypes)access.parent.symbol.value).Distinct().SingleOrDefaultNoException(OperatorTypes.OP_ASSIGN, OperatorTypes.Spawn)
+                       select (OperatorTypes)access.parent.symbol.value).Distinct().SingleOrDefaultNoException(OperatorTypes.OP_ASSIGN, OperatorTypes.OP_LAMBDADEFSTART)
            }
-           where result.opType != OperatorTypes.Spawn
+           where result.opType != OperatorTypes.OP_LAMBDADEFSTART
            select result
           ).ToArray();
 
@@ -163,7 +163,7 @@ namespace Quasar.Compiler.FunctionTransforms
       try {
         ftd.codeBlock.PushFunctionBody(ftd.function);
         ftd.codeBlock.UpdateControlFlow();
-        DataFlowAnalyzer.Analyze(ftd.codeBlock, ftd, parallelizationAnalysis: true);
+        DataFlowAnalyzer.Analyze(ftd.codeBlock, ftd);
 
         var sharedVariables = IdentifySharedVariables(ftd.codeBlock, ftd).ToList();
 
@@ -217,7 +217,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
           // After expansion, the variable is recorded as a local variable of widened type with no
           // fixed size and without the shared modifier.
-          sharedVariable.TypeInfo = sharedVariable.TypeInfo.GetWidenedType();
+          sharedVariable.TypeInfo = sharedVariable.TypeInfo.GetWidenedType(QTypeInfo.WideningModes.Full);
           sharedVariable.TypeInfo.typeLength = null;
           sharedVariable.TypeInfo.fixedMatrixSize = null;
           sharedVariable.TypeInfo.access_modifier &= ~AccessModifiers.shared;
@@ -231,16 +231,16 @@ namespace Quasar.Compiler.FunctionTransforms
           // blkpos/blkdim, which are added when missing.
           if (enableCooperativeGroups) {  // this_thread_block argument
             if (!ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "this_thread_block"))
-              ftd.ModifyFunctionArgs(argGuard: null, argTransform: null, addArgs: new[] {
+              ftd.ModifyFunctionArgs(filter: null, map: null, newArgs: new[] {
                 new ArgumentDecl("this_thread_block",
                   ftd.compiler.TypeResolver("thread_block", TypeResolverFlags.None, out _)) });
           }
           else {
             if (!ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "blkpos") ||
               !ftd.FunctionDescriptor.inArgs.Any(arg => arg.name == "blkdim")) {
-              ftd.ModifyFunctionArgs(arg => arg.name != "blkpos" && arg.name != "blkdim", argTransform: null, addArgs: new[] {
-    new ArgumentDecl("blkpos", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true)),
-    new ArgumentDecl("blkdim", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true)) });
+              ftd.ModifyFunctionArgs(arg => arg.name != "blkpos" && arg.name != "blkdim", map: null, newArgs: new[] {
+    new ArgumentDecl("blkpos", TypeUtils.VectorType(dims, AccessModifiers.local, convertVec1ToScalar: true)),
+    new ArgumentDecl("blkdim", TypeUtils.VectorType(dims, AccessModifiers.local, convertVec1ToScalar: true)) });
             }
 
             ftd.AddLocalVariable(THREAD_IDX, QTypeInfo.Int);
@@ -251,8 +251,8 @@ namespace Quasar.Compiler.FunctionTransforms
             if (dims == 1)
               threadIdxExprPb.variableRef("blkpos", QTypeInfo.Int);
             else {
-              threadIdxExprPb.variableRef("blkdim", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true));
-              threadIdxExprPb.variableRef("blkpos", TypeUtils.VectorType(dims, AccessModifiers.local, flatten: true));
+              threadIdxExprPb.variableRef("blkdim", TypeUtils.VectorType(dims, AccessModifiers.local, convertVec1ToScalar: true));
+              threadIdxExprPb.variableRef("blkpos", TypeUtils.VectorType(dims, AccessModifiers.local, convertVec1ToScalar: true));
               threadIdxExprPb.function("pos2ind", 2, QTypeInfo.Int);
             }
             threadIdxExprPb.assign(QTypeInfo.Int);
@@ -264,7 +264,7 @@ namespace Quasar.Compiler.FunctionTransforms
             ftd.AddLocalVariable(THREAD_CNT, QTypeInfo.Int);
             threadIdxExprPb = new PostFixExpressionBuilder();
             threadIdxExprPb.variableRef(THREAD_CNT, QTypeInfo.Int);
-            threadIdxExprPb.variableRef("blkdim", TypeUtils.VectorType(dims, forceVectorType: true));
+            threadIdxExprPb.variableRef("blkdim", TypeUtils.VectorType(dims, convertVec1ToScalar: false));
             if (dims > 1)
               threadIdxExprPb.function("prod", 1, QTypeInfo.Int);
             threadIdxExprPb.assign(QTypeInfo.Int);
@@ -522,11 +522,11 @@ namespace Quasar.Compiler.FunctionTransforms
     private static int GetSIMDWidthForElem(QTypeInfo elemType) {
       var simdWidth = 1;
       // Element widths per vector lane: single precision 4, complex or integer 2, others 1.
-      if ((elemType.flags & QTypeFlags.SinglePrecision) > 0)
+      if ((elemType.flags & QTypeInfo.Flags.Float_Single) > 0)
         simdWidth = 4;
-      else if ((elemType.flags & QTypeFlags.ComplexType) > 0)
+      else if (elemType.typeSpec == Computations.QValue.Types.QVT_COMPLEXSCALAR)
         simdWidth = 2;
-      else if ((elemType.flags & QTypeFlags.IntegerType) > 0)
+      else if ((elemType.flags & QTypeInfo.Flags.Integer) > 0)
         simdWidth = 2;
       return simdWidth;
     }
@@ -600,7 +600,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         for_loop
                         syncthreads
                         $bit *= 2
-                    end", isHostBlock: true);
+                    end");
       else
         aggCb = new CodeBlock(@"
                     $bit = 1
@@ -608,10 +608,10 @@ namespace Quasar.Compiler.FunctionTransforms
                         for_loop
                         syncthreads
                         $bit *= 2
-                    end", isHostBlock: true);
+                    end");
 
       PostFixExpressionBuilder expr;
-      var aggregatedCb = new CodeBlock(isHostBlock: true);
+      var aggregatedCb = new CodeBlock(initTerminator: true);
       for (int dim = 0; dim < accumulationDepth; dim++) {
         var expandedOutputExpr = accumulations.children[dim];
 
@@ -622,7 +622,7 @@ namespace Quasar.Compiler.FunctionTransforms
           { "d", ExpressionTreeNodeUtils.MakeConstant(dim) }
         });
         mainBlock.SubstituteBlock(new Dictionary<string, CodeBlock> {
-          { "for_loop", new CodeBlock(forLoop.Range.Copy(), deepCopy: false) }
+          { "for_loop", new CodeBlock(forLoop.Range.Copy()) }
         });
 
         expr = new PostFixExpressionBuilder();
@@ -756,7 +756,7 @@ namespace Quasar.Compiler.FunctionTransforms
           innerLoopTripCount.val(innerLoop.lowerboundNode);
           innerLoopTripCount.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
 
-          var loopBoundExpr = innerLoopTripCount.expression;
+          var loopBoundExpr = innerLoopTripCount.BuildNode();
           CodeBlock.PrecalculateConstants(loopBoundExpr);
 
           // Vectorisation is only kept when the inner trip count is a compile-time constant
@@ -782,11 +782,11 @@ namespace Quasar.Compiler.FunctionTransforms
       var loop_body_i_eq_expr = multiDimForLoop.Dims == 1 ? multiDimForLoop.elem[0].iteratorNode : ExpressionTreeNodeUtils.MakeVariableRef("$i", QTypeInfo.Int);
       // The flattened loop runs from this thread's index to the total element count minus one,
       // stepping by the block thread count, so threads share the iterations in a strided way.
-      var tmpFor = new ForLoop(loop_body_i_eq_expr, GetThreadIdx(), DivideInt(expr, simdWidth), GetThreadCnt(), 100, loopIns.LineNumber, isFast: true);
+      var tmpFor = new ForLoop(loop_body_i_eq_expr, GetThreadIdx(), DivideInt(expr, simdWidth), GetThreadCnt(), 100, loopIns.LineNumber, assumePositiveStepValue: true);
 
       // The loop trip count is divided by the vectorization width.
 
-      var loop = new CodeBlock(multiDimForLoop.Body.Copy(), deepCopy: false, isHostBlock: true);
+      var loop = new CodeBlock(multiDimForLoop.Body.Copy());
 
       if (simdWidth > 1) {
         ExpressionTreeNode loop_body_var;
@@ -801,7 +801,7 @@ namespace Quasar.Compiler.FunctionTransforms
         substExpr.constant(simdWidth);
         substExpr.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
         substExpr.constantSlice(0, simdWidth);
-        substExpr.op(OperatorTypes.OP_ADD, TypeUtils.VectorType(simdWidth, forceVectorType: true));
+        substExpr.op(OperatorTypes.OP_ADD, TypeUtils.VectorType(simdWidth, convertVec1ToScalar: false));
 
         loop.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> {
           { loop_body_var.GetVariableName(), substExpr },
@@ -810,7 +810,7 @@ namespace Quasar.Compiler.FunctionTransforms
         loop.PrecalculateConstants();
       }
 
-      var tmpBlock = new CodeBlock(isHostBlock: true);
+      var tmpBlock = new CodeBlock(initTerminator: true);
 
       if (multiDimForLoop.Dims > 1) {
         // For more than one dimension, the flat index is turned back into the original iterators
@@ -832,10 +832,10 @@ namespace Quasar.Compiler.FunctionTransforms
         if (simdWidth > 1)
           ind2posExpr.constant(innermostTripCount / simdWidth);
 
-        ind2posExpr.vectorCtor(multiDimForLoop.elem.Length, TypeUtils.VectorType(multiDimForLoop.elem.Length, forceVectorType: true));
+        ind2posExpr.vectorCtor(multiDimForLoop.elem.Length, TypeUtils.VectorType(multiDimForLoop.elem.Length, convertVec1ToScalar: false));
         ind2posExpr.val(loop_body_i_eq_expr);
-        ind2posExpr.function("ind2pos", 2, TypeUtils.VectorType(multiDimForLoop.elem.Length, forceVectorType: true));
-        ind2posExpr.assign(TypeUtils.VectorType(multiDimForLoop.elem.Length, forceVectorType: true));
+        ind2posExpr.function("ind2pos", 2, TypeUtils.VectorType(multiDimForLoop.elem.Length, convertVec1ToScalar: false));
+        ind2posExpr.assign(TypeUtils.VectorType(multiDimForLoop.elem.Length, convertVec1ToScalar: false));
 
         tmpBlock.AppendExpressionInstruction(loopIns.LineNumber, ind2posExpr);
       }
@@ -845,7 +845,7 @@ namespace Quasar.Compiler.FunctionTransforms
       // body.
       tmpFor.Append(tmpBlock.Range.WithoutLast);
 
-      var outBlock = new CodeBlock(tmpFor.first.List, deepCopy: false, isHostBlock: true);
+      var outBlock = new CodeBlock(tmpFor.first.List);
 
       // A block synchronisation follows the distributed loop so that shared-memory writes from all
       // threads are visible afterwards.
@@ -944,7 +944,7 @@ namespace Quasar.Compiler.FunctionTransforms
             }
           }
           if (rhs.children.Length > 1)
-            assignmentNode.vectorCtor(rhs.children.Length, TypeUtils.VectorType(rhs.children.Length, forceVectorType: true));
+            assignmentNode.vectorCtor(rhs.children.Length, TypeUtils.VectorType(rhs.children.Length, convertVec1ToScalar: false));
 
 
         } else if (rhs.IsArrayIndexer()) {
@@ -964,13 +964,13 @@ namespace Quasar.Compiler.FunctionTransforms
               assignmentNode.constant(idx);
               sizeflags &= ~(1u << idx);
             }
-            assignmentNode.vectorCtor(rhs.TypeInfo.max_dims, TypeUtils.VectorType(rhs.TypeInfo.max_dims, forceVectorType: true));
+            assignmentNode.vectorCtor(rhs.TypeInfo.max_dims, TypeUtils.VectorType(rhs.TypeInfo.max_dims, convertVec1ToScalar: false));
 
-            assignmentNode.function("size", 2, TypeUtils.VectorType(rhs.TypeInfo.max_dims, forceVectorType: true));
+            assignmentNode.function("size", 2, TypeUtils.VectorType(rhs.TypeInfo.max_dims, convertVec1ToScalar: false));
           }
         } else {
           assignmentNode.val(rhs);
-          assignmentNode.function(rhs.TypeInfo.max_dims == 1 ? "numel" : "size", 1, TypeUtils.VectorType(rhs.TypeInfo.max_dims, forceVectorType: true));
+          assignmentNode.function(rhs.TypeInfo.max_dims == 1 ? "numel" : "size", 1, TypeUtils.VectorType(rhs.TypeInfo.max_dims, convertVec1ToScalar: false));
         }
       }
 
@@ -980,7 +980,7 @@ namespace Quasar.Compiler.FunctionTransforms
         assignmentNode.function("shared_T", arguments + 1, sharedType);
       assignmentNode.assign(sharedType);
 
-      var result = assignmentNode.expression;
+      var result = assignmentNode.BuildNode();
 
       // perform some post-op simplifications
       SimpleAlgebraicSimplification.Process(result, true);

@@ -337,7 +337,7 @@ namespace Quasar.Compiler.KernelTransforms {
                         break;
 
                         // we stop for dataset initializations
-                    case SymbolTypes.DataInitializer:
+                    case SymbolTypes.CellArrayConstructor:
                         return false;
                 }
 
@@ -451,7 +451,7 @@ namespace Quasar.Compiler.KernelTransforms {
             // If the size cannot be inferred, the Aligned assumption stays optimistic and only a
             // one-time info message is shown.
             if (assumeVectorAlignment == VectorAlignmentAssumptions.Default && arrayType.max_dims > 1 && !arrayType.TryInferMatrixSizeAlongDim(arrayType.max_dims - 1, out vectorAlignmentFromMatrixSize)) {
-                showInformation(lineNumber, showOnlyOnce: true, CompilerMessage.Types.Information, 25, "Array alignment could not determined from the context. Optimistically assuming aligned access. Make sure that the last dimension of the matrix is a multiple of the alignment ({0}), or change the compiler setting COMPILER_VECTORALIGNMENT to 'Unaligned'", alignment);
+                showInformation(lineNumber, printToConsole: true, CompilerMessage.Types.Information, 25, "Array alignment could not determined from the context. Optimistically assuming aligned access. Make sure that the last dimension of the matrix is a multiple of the alignment ({0}), or change the compiler setting COMPILER_VECTORALIGNMENT to 'Unaligned'", alignment);
             }
 
             // unknown alignment or alignment which forces a strict memory alignment
@@ -633,7 +633,7 @@ namespace Quasar.Compiler.KernelTransforms {
                     normalizedIndexNode.op(OperatorTypes.OP_SUB, TypeUtils.VectorType(dims, true));
                 }
 
-                normalizedIndexNode.function(transformFunction, numArgs: 2, node.children[1].TypeInfo);
+                normalizedIndexNode.function(transformFunction, num_args: 2, node.children[1].TypeInfo);
                 node.children[1].CopyFrom(normalizedIndexNode);
             } else if (numIndicesInNode > 1) {
 
@@ -670,7 +670,7 @@ namespace Quasar.Compiler.KernelTransforms {
                         normalizedIndexNode.op(OperatorTypes.OP_MULTIPLY);
                     }
 
-                    normalizedIndexNode.function(transformFunction, numArgs: 2, node.children[i].TypeInfo);
+                    normalizedIndexNode.function(transformFunction, num_args: 2, node.children[i].TypeInfo);
                     node.children[i].CopyFrom(normalizedIndexNode);
                 }
             }

@@ -167,7 +167,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                 QTypeInfo arrayType = arg.typeInfo;
 
-                if (arrayType.typeSpec != QTypeSpecs.POINTER && Utils_II.IsMatrixType(arrayType))
+                if (arrayType.typeSpec != QValue.Types.QVT_KREF && Utils_II.IsMatrixType(arrayType))
                 {
                     try
                     {
@@ -203,8 +203,8 @@ namespace Quasar.Compiler.KernelTransforms
                             }
 
                             // emit performance warning for local variables and constant vectors
-                            if (arg.classification.HasFlag(ArgumentDecl.ArgumentDeclarationClassification.Local) ||
-                                (arg.classification.HasFlag(ArgumentDecl.ArgumentDeclarationClassification.Const) && arg.typeInfo.IsConst))
+                            if (arg.classification.HasFlag(LoopVariableClassification.New) ||
+                                (arg.classification.HasFlag(LoopVariableClassification.GlobalConst) && arg.typeInfo.IsConst))
                             {
                                 if (arg.typeInfo.typeLength.HasValue || arg.typeInfo.fixedMatrixSize != null)
                                 {
@@ -254,12 +254,12 @@ namespace Quasar.Compiler.KernelTransforms
             ktd.ModifyKernelFunctionArgs(null, inArg =>
             {
 
-                // InPlaceRead is dropped once the matrix size can be inferred. The change is made
+                // nocopy is dropped once the matrix size can be inferred. The change is made
                 // on a clone of the argument.
-                if (inArg.type.access_modifier.HasFlag(AccessModifiers.InPlaceRead) && inArg.type.InferMatrixSize() != null)
+                if (inArg.type.access_modifier.HasFlag(AccessModifiers.nocopy) && inArg.type.InferMatrixSize() != null)
                 {
                     inArg = (Quasar.Computations.ArgumentDecl)inArg.Clone();
-                    inArg.type = inArg.type.RemoveAccessModifier(AccessModifiers.InPlaceRead);
+                    inArg.type = inArg.type.RemoveAccessModifier(AccessModifiers.nocopy);
                 }
 
                 if (safeVariables.Contains(inArg.name))

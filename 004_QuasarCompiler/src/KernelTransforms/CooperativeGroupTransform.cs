@@ -27,7 +27,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             var changed = false;
             string name;
-            SynchronizationBarriers barrier;
+            Compiler.SynchronizationBarriers barrier;
             var requiredDecls = new List<ArgumentDecl>();
             var hasGroupArguments = false;
             var hasGridArgument = false;
@@ -67,7 +67,7 @@ namespace Quasar.Compiler.KernelTransforms
                         bool update;
                         switch (barrier)
                         {
-                            case SynchronizationBarriers.warp:
+                            case Compiler.SynchronizationBarriers.warp:
                                 barrierArgumentName = "coalesced_threads";
                                 // The flag is set after the first rewrite, so later warp barriers
                                 // keep their sync keyword and only one coalesced_threads argument
@@ -75,7 +75,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 update = !hasGroupArguments && !hasPosInputArgument;
                                 hasGroupArguments |= update;
                                 break;
-                            case SynchronizationBarriers.grid:
+                            case Compiler.SynchronizationBarriers.grid:
                                 barrierArgumentName = "this_grid";
                                 update = !hasGridArgument && !hasPosInputArgument && useCooperativeGridGroups;
                                 // A grid barrier counts as user defined even when it is not
@@ -83,7 +83,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 hasUserDefinedBarrier = true;
                                 hasGridArgument |= update;
                                 break;
-                            case SynchronizationBarriers.multi_grid:
+                            case Compiler.SynchronizationBarriers.multi_grid:
                                 barrierArgumentName = "this_multi_grid";
                                 update = !hasMultiGridArgument && !hasPosInputArgument && useCooperativeGridGroups;
                                 hasMultiGridArgument |= update;

@@ -455,7 +455,7 @@ namespace Quasar.Compiler.KernelTransforms
             if(node.IsVariableRef(out string name))
             {
                 var varType = provider.GetLocalVariableType(name);
-                if(provider.IsFunctionParameter(name, FunctionParameterTypes.In) && ((varType.access_modifier & TypeSystem.AccessModifiers.Dimensional) == 0))
+                if(provider.IsFunctionParameter(name, FunctionParameterTypes.In) && ((varType.access_modifier & TypeSystem.AccessModifiers.@checked) == 0))
                     return FlattenType(varType);
                 return varType;
             }
@@ -673,13 +673,13 @@ namespace Quasar.Compiler.KernelTransforms
         }
 
         /// <summary>
-        /// An array is checked when it carries Unchecked or Dimensional, or when it has no address
+        /// An array is checked when it carries unchecked or checked, or when it has no address
         /// space, Shared or RegisterSpace modifier.
         /// </summary>
         static bool IsCheckedArray(QTypeInfo arrayType)
         {
             return (arrayType.access_modifier
-                & (TypeSystem.AccessModifiers.@unchecked | TypeSystem.AccessModifiers.Dimensional)) > 0 || (arrayType.access_modifier
+                & (TypeSystem.AccessModifiers.@unchecked | TypeSystem.AccessModifiers.@checked)) > 0 || (arrayType.access_modifier
                 & (TypeSystem.AccessModifiers.address_space | TypeSystem.AccessModifiers.shared
                 | TypeSystem.AccessModifiers.local)) == 0;
         }

@@ -9,6 +9,7 @@ using Quasar.Compiler.Expressions;
 using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Logic;
 using Quasar.TypeSystem;
+using Quasar.Computations;
 
 namespace Quasar.Compiler.KernelTransforms
 {
@@ -292,7 +293,7 @@ namespace Quasar.Compiler.KernelTransforms
 
 
                 // assertion elimination via constant handling
-                if ((ktd.TargetPlatform & (Targets.CUDA | Targets.OpenCL_GPU | Targets.OpenCL_CPU | Targets.LLVM)) > 0)
+                if ((ktd.TargetPlatform & (PlatformTargets.NVidia_CUDA | PlatformTargets.GPU | PlatformTargets.Generic_OpenCL | PlatformTargets.OpenCL)) > 0)
                 {
                     foreach (var node in ktd.codeBlock.Range.Expressions)
                     {
@@ -456,7 +457,7 @@ namespace Quasar.Compiler.KernelTransforms
             builder.arrayIndexer(1, returnType);
             var expr = (ExpressionTreeNode)builder;
             // Folds the constant indices, so a constant vector comes out already sliced.
-            CodeBlock.OptimizeConstantVectorIndices(expr);
+            CodeBlock.OptimizeConstantVectorIndices(expr, null);
             return expr;
         }
     }

@@ -116,7 +116,7 @@ namespace Quasar.Compiler.KernelTransforms
                     }
 
                     return CodeAttributeAction.None;
-                }, walkBlocks: false);
+                });
 
             //calculate upper/lower bounds for loop variables (using brute force evaluation)
             foreach (var forloop in ktd.codeBlock.EnumForLoops())
@@ -518,7 +518,7 @@ namespace Quasar.Compiler.KernelTransforms
                         return CodeAttributeAction.Delete;
                     }
                 return CodeAttributeAction.None;
-            }, walkBlocks: false);
+            });
 
             //Attach the accumulators
             foreach (var accum_info in accumulators.Values)
@@ -799,7 +799,7 @@ namespace Quasar.Compiler.KernelTransforms
                 //we assume the children are index expressions
                 for (int i = 0; i < numDims; i++)
                 {
-                    var poly = SymMath.GetPolynomialCoefficients(node.children[i], ExpressionTreeNodeUtils.MakeArrayIndExpr(positionArg, QTypeInfo.Int, ExpressionTreeNodeUtils.MakeConstant(i)));
+                    var poly = SymMath.GetPolynomialCoefficients(node.children[i], new[] { ExpressionTreeNodeUtils.MakeArrayIndExpr(positionArg, QTypeInfo.Int, ExpressionTreeNodeUtils.MakeConstant(i)) });
                     if (poly != null && poly.coeff[0].IsConstantScalarWithValue(1))      //only supports polynomials of degree <= 1 with slope 1 e.g.   pos(k)+c
                     {
                         offsetsExpr[i] = AutoConvertToInteger(poly.offset);
@@ -838,7 +838,7 @@ namespace Quasar.Compiler.KernelTransforms
                 //we assume the children are index expressions
                 for (int i = 0; i < dims; i++)
                 {
-                    var poly = SymMath.GetPolynomialCoefficients(node.children[i], ExpressionTreeNodeUtils.MakeArrayIndExpr(positionArg, QTypeInfo.Int, ExpressionTreeNodeUtils.MakeConstant(i)));
+                    var poly = SymMath.GetPolynomialCoefficients(node.children[i], new[] { ExpressionTreeNodeUtils.MakeArrayIndExpr(positionArg, QTypeInfo.Int, ExpressionTreeNodeUtils.MakeConstant(i)) });
                     if (poly != null && poly.coeff[0].IsConstantScalarWithValue(1))      //only supports polynomials of degree <= 1 with slope 1 e.g.   pos(k)+c
                     {
                         offsetsExpr[i] = AutoConvertToInteger(poly.offset);
@@ -891,7 +891,7 @@ namespace Quasar.Compiler.KernelTransforms
             if (bounds.lower.All(ExpressionTreeNodeExt.IsConstantScalar))
             {
                 var a = bounds.lower.Min(ExpressionTreeNodeExt.GetConstantValue);
-                lower = ExpressionTreeNodeUtils.MakeConstant(a, ensureIntegerType: true);
+                lower = ExpressionTreeNodeUtils.MakeConstant(a, isInteger: true);
             }
             else
             {
@@ -904,7 +904,7 @@ namespace Quasar.Compiler.KernelTransforms
             if (bounds.upper.All(ExpressionTreeNodeExt.IsConstantScalar))
             {
                 var a = bounds.upper.Max(ExpressionTreeNodeExt.GetConstantValue);
-                upper = ExpressionTreeNodeUtils.MakeConstant(a, ensureIntegerType: true);
+                upper = ExpressionTreeNodeUtils.MakeConstant(a, isInteger: true);
             }
             else
             {
@@ -1082,7 +1082,7 @@ namespace Quasar.Compiler.KernelTransforms
                     }
 
                     return CodeAttributeAction.None;
-                }, walkBlocks: false);
+                });
             }
             finally
             {

@@ -626,7 +626,7 @@ namespace Quasar.Compiler.KernelTransforms
             builder.vectorCtor(nDims, TypeUtils.VectorType(nDims, true));
 
             var result = (Expr)builder;
-            CodeBlock.OptimizeConstantVectorIndices(result);
+            CodeBlock.OptimizeConstantVectorIndices(result, null);
             CodeBlock.PrecalculateConstants(result);
             return result;
         }

@@ -86,7 +86,7 @@ namespace Quasar.Compiler.KernelTransforms
             //-------------------------------------------------------------------------------------
             if (ktd.function.descriptor.inArgs.Any(arg => IsMatrixTypeButNotComplex(arg.type)
                                                                  && (arg.type.access_modifier &
-                                                                 (QAccessModifiers.Texture1D | QAccessModifiers.Texture2D)) != QAccessModifiers.Empty))
+                                                                 (AccessModifiers.hwtex_nearest | AccessModifiers.hwtex_linear)) != AccessModifiers.none))
             {
                 ktd.log.Log("Kernel function uses the hardware texturing unit.");
                 return false;
@@ -186,10 +186,10 @@ namespace Quasar.Compiler.KernelTransforms
                             //    datadims format is wrong!
                             if (!datadims.IsVectorExpr() ||
                                 datadims.children.Length != ktd.dims ||
-                                (!datadims.children.Select((index, c) => c.IsFunction("size", 2)
+                                (!datadims.children.Select((c, index) => c.IsFunction("size", 2)
                                                                        && c.children[1].IsConstantScalarWithValue(index))
                                                                        .All(x => x) &&
-                                 !datadims.children.Select((index, c) => c.IsConstantScalar()).All(x => x)))
+                                 !datadims.children.Select((c, index) => c.IsConstantScalar()).All(x => x)))
                             {
                                 ktd.log.Log("The data dimensions passed to the `parallel_do` function should be either a `size()` function applied to the input data, or a vector constructor [...].");
                                 return false;

@@ -630,7 +630,7 @@ namespace Quasar.Compiler.KernelTransforms
                         pseb.variableRef("$blk_cnt", TypeUtils.VectorType(3));
                         pseb.op(OperatorTypes.OP_MULTIPLY, TypeUtils.VectorType(3));
                         pseb.variableRef("$blk_size", TypeUtils.VectorType(3));
-                        pseb.vectorCtor(2, QTypeInfo.MatrixOfSize(QValue.Types.QVT_SCALAR, new int[]{2,3}));
+                        pseb.vectorCtor(2, QTypeInfo.MatrixOfSize(QValue.Types.QVT_SCALAR, new int[]{2,3}, QTypeInfo.Flags.None));
 
                         for (int i = 1; i < parallelDoExpr.children.Length-1; i++)
                         {
@@ -1078,7 +1078,7 @@ namespace Quasar.Compiler.KernelTransforms
             if (subpassLogging)
             {
                 ktd.log.EndPass(result, result ? mainBlock : null);
-                ktd.log.BeginPass(passName, description);
+                ktd.log.BeginPass(passName, description, ktd.TargetPlatform);
             }
         }
 

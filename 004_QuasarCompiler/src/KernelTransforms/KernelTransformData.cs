@@ -126,7 +126,7 @@ namespace Quasar.Compiler.KernelTransforms
         [Conditional("DEBUG")]
         public void Verify(string msg)
         {
-            InstructionList snippet = codeBlock; // implicit casting...
+            InstructionList snippet = (InstructionList)codeBlock;
             parallelDos.ForEach((parallelDo, index) =>
                 {
                 });
@@ -188,7 +188,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             foreach (var arg in function.descriptor.inArgs)
             {
-                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function);
+                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function, null);
                 var cls = LoopVariableClassification.Input;
                 // A non-const matrix argument may be written by the kernel, so it is classed as
                 // both input and output.
@@ -198,7 +198,7 @@ namespace Quasar.Compiler.KernelTransforms
             }
             foreach (var arg in function.descriptor.outArgs)
             {
-                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function);
+                function.localVariables[arg.name] = new Compiler.VariableInfo(arg.name, arg.type, function, null);
                 variables[arg.name] = new LoopVariable(arg.name, arg.type, LoopVariableClassification.Output);
             }
         }
@@ -234,7 +234,7 @@ namespace Quasar.Compiler.KernelTransforms
             var result = new LoopVariable(varName, typeInfo, classification);
             // An existing entry with the same name is replaced rather than rejected.
             variables[varName] = result;
-            function.localVariables[varName] = new Compiler.VariableInfo(varName, typeInfo);
+            function.localVariables[varName] = new Compiler.VariableInfo(varName, typeInfo, null, null);
             return result;
         }
         public void AddLocalVariable(string varName, QTypeInfo type)

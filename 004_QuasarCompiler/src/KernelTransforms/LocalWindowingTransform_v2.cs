@@ -173,9 +173,9 @@ namespace Quasar.Compiler.KernelTransforms
                         var tunedParamUseSharedMem = new TuningParam(
                             "localwnd",
                             null,
-                            FunctionParameter.BooleanRange,
+                            BooleanRange,
                             ExpressionTreeNodeUtils.MakeVariableRef("false"),
-                            TuningParam.Types.Boolean,
+                            Types.Boolean,
                             ktd.lineNumber,
                             "Optimize stencil operations (e.g. convolutions, linear filters) using GPU shared memory");
 
@@ -186,8 +186,8 @@ namespace Quasar.Compiler.KernelTransforms
                             // early return.
                             ktd.codeBlock.PushRange(ktd.kernelBody);
 
-                            if (TuningParam.DefineParameter(ktd.codeBlock, ktd.kernelBody.First, tunedParamUseSharedMem)
-                                && !tunedParamUseSharedMem.GetBoolean())
+                            if (DefineParameter(ktd.codeBlock, ktd.kernelBody.First, tunedParamUseSharedMem)
+                                && !GetBoolean(tunedParamUseSharedMem.value))
                             {
                                 return false;
                             }
@@ -699,7 +699,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                     // add the offset, which could be subject to optimization
                     // if it is an image, however, then the last dimension is part of the element type
-                    AddOffset(node, argId, TypeUtils.VectorType(dims, true), arg.windowingType == WindowingType.Scalar? node.children.Length : node.children.Length-1);
+                    AddOffset(node, argId, TypeUtils.VectorType(dims, true), arg.windowingType == WindowingTypes.Scalar? node.children.Length : node.children.Length-1);
 
                 }
             }

@@ -29,7 +29,7 @@ namespace Quasar.Compiler.KernelTransforms
         {
             const string paramName = "memcoalescing";
 
-            TuningParam memCoalParam = new TuningParam(paramName, null, DynamicParameterInfo.BooleanRange, ExpressionTreeNodeUtils.MakeVariableRef("false"), Types.Boolean, ktd.lineNumber);
+            TuningParam memCoalParam = new TuningParam(paramName, null, BooleanRange, ExpressionTreeNodeUtils.MakeVariableRef("false"), Types.Boolean, ktd.lineNumber, "Coalesce the memory accesses of unannotated vec/mat/cube parameters");
             // Only matrix parameters with no fixed length are considered.
             string[] varSizedMatrixArgs = (from arg in ktd.function.descriptor.inArgs where IsVarSizedMatrixType(arg.type) select arg.name).ToArray();
             
@@ -50,7 +50,7 @@ namespace Quasar.Compiler.KernelTransforms
                 ExpressionTreeNode memCoalParamValue = null;
                 // Settings read from the transform parameters enable the transform on their own;
                 // otherwise the memcoalescing tuning parameter must be read and be true.
-                if (transformParamsRead || ReadParameter(ktd.codeBlock, memCoalParam, ref memCoalParamValue) && GetBoolean(memCoalParamValue))
+                if (transformParamsRead || ReadParameter(ktd.codeBlock, memCoalParam, out memCoalParamValue) && GetBoolean(memCoalParamValue))
                 {
                     int numCoalesced, numUncoalesced;
                     IEnumerable<EnumByInstructionResult> uncoalescedAccesses;

@@ -60,7 +60,7 @@ namespace Quasar.Compiler.KernelTransforms
                 block.ApplyTransform(new ExpandFixedLengthVectorArithmetic(), itp);
                 block.ApplyTransform(new EliminateTrueAssertions(), itp);
                 block.ApplyTransform(new PackIndices(), itp);
-                block.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.None, AutoVectorization.Modes.DeclaredOnly), itp);
+                block.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.None, AutoVectorization.Modes.DeclaredOnly, null), itp);
             } finally {
                 block.EndTransformPipeline(itp);
                 block.PopRange();

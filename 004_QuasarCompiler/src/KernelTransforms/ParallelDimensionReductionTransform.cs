@@ -18,7 +18,7 @@ namespace Quasar.Compiler.KernelTransforms
     [KernelTransform("Parallel dimension reduction transform")]
     [Description(@"Converts loops that derive dimensionality reduced data to the more
                    efficient parallel reduction algorithm.")]
-    [Requires(typeof(IO.KernelDataAccessScout))]
+    [Requires(typeof(KernelDataAccessScout))]
     sealed class ParallelDimensionReductionTransform : ParallelReductionTransform
     {
         interface IDimensionReductionStrategy
@@ -457,7 +457,7 @@ namespace Quasar.Compiler.KernelTransforms
             for (int idx = 0; idx < requiredBranches.Length; ++idx)
             {
                 var gridBlock = requiredBranches[idx];
-                var cb = new CodeBlock(contextualVariablesPrefix: true);
+                var cb = new CodeBlock(initTerminator: true);
 
                 // When there are several grid blocks, shared memory is set up for each branch. For
                 // a GridGroup, the first generated instruction is moved in front of the adjusted
@@ -583,7 +583,7 @@ namespace Quasar.Compiler.KernelTransforms
                         WriteBins
 		            endif
                     return
-                    ", contextualVariablesPrefix: true),
+                    ", resetLineNumbers: true),
 
                     new CodeBlock(@"
                     $binsr = shared_T(T,$nentries,512)
@@ -650,7 +650,7 @@ namespace Quasar.Compiler.KernelTransforms
                         %$y[n] = aggregator(y[n], $sum)
                     end
                     return
-                    ", contextualVariablesPrefix: true),
+                    ", resetLineNumbers: true),
                     
                     new CodeBlock(@"
                         $datadims = $datadims_init
@@ -692,7 +692,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                         $parallel_do_dims = [[$blocks_z, $blocks_y*$block_size_y, $n_threads],[1, $block_size_y, $n_threads]]
                         [$rows, $cols, $stride] = [prod($rec_dim), $dominant_dim, prod($sup_dim)]
-                    ", contextualVariablesPrefix: true),
+                    ", resetLineNumbers: true),
 
                     new CodeBlock(@"
 	                    $pos = [blkidx[0]*blkdim[0]+blkpos[0], blkidx[1]*blkdim[1]+blkpos[1]]
@@ -703,7 +703,7 @@ namespace Quasar.Compiler.KernelTransforms
 		                    UserCode
 	                    end
                         return
-                    ", contextualVariablesPrefix: true),
+                    ", resetLineNumbers: true),
 
                     new CodeBlock(@"
                         $datadims = $datadims_init
@@ -714,7 +714,7 @@ namespace Quasar.Compiler.KernelTransforms
 
 	                    [$rows, $cols, $stride] = [prod($rec_dim), $dominant_dim, prod($sup_dim)]
 	                    $parallel_do_dims = [$rows, $stride]
-                    ", contextualVariablesPrefix: true),
+                    ", resetLineNumbers: true),
                 };
             }
 
@@ -732,7 +732,7 @@ namespace Quasar.Compiler.KernelTransforms
                 (
                     arg => arg.name != "pos" || arg.name != "blkpos" || arg.name != "blkidx" || arg.name != "blkdim" || arg.name != "blkcnt",
                     null,
-                    new ArgumentDecl(REF_DATADIMS, TypeUtils.VectorType(ktd.dims, AccessModifiers.@const | AccessModifiers.Intent)),
+                    new ArgumentDecl(REF_DATADIMS, TypeUtils.VectorType(ktd.dims, AccessModifiers.@const | AccessModifiers.param)),
                     new ArgumentDecl(REF_ROWS, QTypeInfo.Int),
                     new ArgumentDecl(REF_COLS, QTypeInfo.Int),
                     new ArgumentDecl(REF_STRIDE, QTypeInfo.Int)
@@ -772,7 +772,7 @@ namespace Quasar.Compiler.KernelTransforms
             public void ModifyParallelDo(KernelTransformData ktd, int[] reductionDimension, int nDims, LineNumberRange lineNumber)
             {
                 // substitute original invocation with kernel arguments set
-                var parallel_do = ktd.GetParallelDoExpr();
+                var parallel_do = ktd.GetParallelDoExpr(0);
                 var kernel = parallel_do.children.Last();
 
                 var expb = new PostFixExpressionBuilder();
@@ -844,13 +844,13 @@ namespace Quasar.Compiler.KernelTransforms
                     (isPrefixSum ? TEMPLATE_PREFIXSUM_GPU : TEMPLATE_PARALLELSUM_GPU)
                     : TEMPLATE_PARALLELSUM_CPU
                 ].Clone();
-                var initAccumulators = new CodeBlock(contextualVariablesPrefix: true);
-                var loadBins = new CodeBlock(contextualVariablesPrefix: true);
-                var sharedMemAccumulation = new CodeBlock(contextualVariablesPrefix: true);
-                var sharedMemAccumulationDownsweep = new CodeBlock(contextualVariablesPrefix: true);
-                var resetBins = new CodeBlock(contextualVariablesPrefix: true);
-                var writeBins = new CodeBlock(contextualVariablesPrefix: true);
-                var writeAccumulators = new CodeBlock(contextualVariablesPrefix: true);
+                var initAccumulators = new CodeBlock(initTerminator: true);
+                var loadBins = new CodeBlock(initTerminator: true);
+                var sharedMemAccumulation = new CodeBlock(initTerminator: true);
+                var sharedMemAccumulationDownsweep = new CodeBlock(initTerminator: true);
+                var resetBins = new CodeBlock(initTerminator: true);
+                var writeBins = new CodeBlock(initTerminator: true);
+                var writeAccumulators = new CodeBlock(initTerminator: true);
                 
                 // initialize bins
                 foreach (var accumulator in accumulators)
@@ -864,13 +864,13 @@ namespace Quasar.Compiler.KernelTransforms
                 loadBins.SubstituteVariables(new Dictionary<string, string>{{"blkpos", "$i"}});
 
                 // shared memory accumulation
-                GenerateSharedMemAccumulation(accumulators.Values, lineNumber, numThreads: 1, numEntries: numEntries, offset: 0, cb: sharedMemAccumulation, GeneratorTypes.Batched, (isPrefixSum? SharedMemAccumulationTypes.Upsweep : SharedMemAccumulationTypes.Reduction));
+                GenerateSharedMemAccumulation(accumulators.Values, lineNumber, 1, numEntries, 0, sharedMemAccumulation, GeneratorTypes.Batched, (isPrefixSum? SharedMemAccumulationTypes.Upsweep : SharedMemAccumulationTypes.Reduction));
                 sharedMemAccumulation.SubstituteVariables(new Dictionary<string, string>{{"blkpos", "$i"}});
                 
                 // shared memory downsweep
                 if(isPrefixSum)
                 {
-                    GenerateSharedMemAccumulation(accumulators.Values, lineNumber, numThreads: 1, numEntries: numEntries, offset: 0, cb: sharedMemAccumulationDownsweep, GeneratorTypes.Batched, SharedMemAccumulationTypes.Downsweep);
+                    GenerateSharedMemAccumulation(accumulators.Values, lineNumber, 1, numEntries, 0, sharedMemAccumulationDownsweep, GeneratorTypes.Batched, SharedMemAccumulationTypes.Downsweep);
                     sharedMemAccumulationDownsweep.SubstituteVariables(new Dictionary<string, string>{{"blkpos", "$i"}});
                 }
 
@@ -899,7 +899,7 @@ namespace Quasar.Compiler.KernelTransforms
                         post.arrayIndexer(accumulator.Value.GetBinsName(GeneratorTypes.Batched), 2, elemType);
                         post.constant(0);
 
-                        post.op(OperatorTypes.Equals, elemType);
+                        post.op(OperatorTypes.OP_ASSIGN, elemType);
                         resetBins.AppendExpressionInstruction(lineNumber, post);
                     }
                 }
@@ -1027,7 +1027,7 @@ namespace Quasar.Compiler.KernelTransforms
                             expb.function("int", 1);
                         }
 
-                        expb.op(OperatorTypes.Equals);
+                        expb.op(OperatorTypes.OP_ASSIGN);
                     }
                     else
                     {

@@ -229,7 +229,7 @@ namespace Quasar.Compiler.KernelTransforms
                             var reductionDim = (ExpressionTreeNode)attr.@params["reductiondim"];
                             var prefixDim = (ExpressionTreeNode)attr.@params["prefixdim"];
 
-                            var accumulatorAlgorithm = enableWarpShuffling && (ktd.TargetPlatform & (TargetPlatform.OpenCL | TargetPlatform.CPU | TargetPlatform.LLVM)) == 0
+                            var accumulatorAlgorithm = enableWarpShuffling && (ktd.TargetPlatform & (PlatformTargets.OpenCL | PlatformTargets.CPU | PlatformTargets.ARM_OpenCL)) == 0
                                                            ? Algorithm.WarpShuffle
                                                            : Algorithm.SharedMemory;
 
@@ -749,7 +749,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                     // The block barrier between the per-warp reduction and the second stage
                     // ensures that every warp has written its bin before warp 0 reads the bins.
-                    codeBlock.AppendInstruction(InstructionNodes.CreateNop(lineNumber), noCopy: true);
+                    codeBlock.AppendInstruction(InstructionNodes.CreateNop(lineNumber));
                     codeBlock.AppendInstruction(new InstructionNodes.Keyword(lineNumber,
                                                                              KeywordTypes.KW_SYNCTHREADS));
 
@@ -761,7 +761,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                         processCodeBlock(accumulator, newSnippet);
                         codeBlock.AppendBlock(newSnippet);
-                        codeBlock.AppendInstruction(InstructionNodes.CreateNop(lineNumber), noCopy: true);
+                        codeBlock.AppendInstruction(InstructionNodes.CreateNop(lineNumber));
                     }
                 }
 
@@ -895,7 +895,7 @@ namespace Quasar.Compiler.KernelTransforms
                         newSnippet.AppendExpressionInstruction(lineNumber, pfeb);
                     }
 
-                    codeBlock.AppendBlock(CodeBlock.MakeIf(condition, newSnippet));
+                    codeBlock.AppendBlock(CodeBlock.MakeIf(condition, newSnippet, null));
                 }
 
                 if (useAtomicAdd)
@@ -1049,7 +1049,7 @@ namespace Quasar.Compiler.KernelTransforms
                             // Max and Min over a 2D buffer use the dim-wise variants, and the 0
                             // argument selects the block dimension. For example, 100 blocks times
                             // a 3-vector gives a 100x3 buffer that reduces to 3 values.
-                            pfeb.function(GetAggregationFunctionForOperator(accumulator.opType, accumulator.length != 1 ? 2 : 1), numArgs: dims,  returnType: accumulator.length != 1 ? QTypeInfo.Unspecified : accumulator.lhs.TypeInfo);
+                            pfeb.function(GetAggregationFunctionForOperator(accumulator.opType, accumulator.length != 1 ? 2 : 1), num_args: dims,  typeInfo: accumulator.length != 1 ? QTypeInfo.Unspecified : accumulator.lhs.TypeInfo);
 
                             if (accumulator.length > 1)
                             {
@@ -1151,10 +1151,9 @@ namespace Quasar.Compiler.KernelTransforms
                 GenerateSharedMemAccumulation(accumulators, lineNumber, nDims, numEntries, i, subBlock,
                                               generatorType);
 
-                whileBlock.AppendBlock(CodeBlock.MakeIf((ExpressionTreeNode)pfeb, subBlock));
+                whileBlock.AppendBlock(CodeBlock.MakeIf((ExpressionTreeNode)pfeb, subBlock, null));
 
-                whileBlock.AppendInstruction(new InstructionNodes.Keyword(lineNumber, KeywordTypes.KW_SYNCTHREADS),
-                                             noCopy: true);
+                whileBlock.AppendInstruction(new InstructionNodes.Keyword(lineNumber, KeywordTypes.KW_SYNCTHREADS));
 
                 pfeb = new PostFixExpressionBuilder();
                 pfeb.variableRef(BIT_NAME);
@@ -1163,7 +1162,7 @@ namespace Quasar.Compiler.KernelTransforms
                 whileBlock.AppendExpressionInstruction(lineNumber, pfeb);
 
                 cb.AppendBlock(CodeBlock.MakeWhile(whileStatement, whileBlock));
-                cb.AppendInstruction(InstructionNodes.CreateNop(lineNumber), noCopy: true);
+                cb.AppendInstruction(InstructionNodes.CreateNop(lineNumber));
             }
         }
 
@@ -1182,7 +1181,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // The element-type flags move into a type parameter, so the scalar keeps its
                     // named type for name mangling.
-                    argType.typeParameters = new[]{new QTypeInfo(QValue.Types.QVT_SCALAR, 0, argType.flags & (QTypeInfo.Flags.HasElementType | QTypeInfo.Flags.HasElementType))}; //copy type descriptor attributes from scalar type
+                    argType.typeParameters = new[]{new QTypeInfo(QValue.Types.QVT_SCALAR, 0, argType.flags & (QTypeInfo.Flags.HasElementType | QTypeInfo.Flags.HasElementType), null)}; //copy type descriptor attributes from scalar type
                     argType.flags &= ~(QTypeInfo.Flags.HasElementType | QTypeInfo.Flags.HasElementType);
                 }
             }

@@ -48,7 +48,7 @@ namespace Quasar.Compiler.KernelTransforms
 
                 var descriptor = ktd.function.descriptor;
                 var argumentDeclarations = Utils_II.Concat(descriptor.inArgs, descriptor.outArgs);
-                HashSet<string> excludedSet = new HashSet<string>(argumentDeclarations.Select(v => v.Name));
+                HashSet<string> excludedSet = new HashSet<string>(argumentDeclarations.Select(v => v.name));
                 
                 // The query below overwrites this out variable for every group it tests, so its
                 // value afterwards is not tied to any one variable. It is computed again for each
@@ -66,7 +66,7 @@ namespace Quasar.Compiler.KernelTransforms
                                          group v by v.GetVariableName() into g
                                          where g.Count() == 1 && IsOptimizableVariable(g.First(), out singletonMask)
                                          where ktd.codeBlock.EnumVariableAccesses(g.First().GetVariableName(), false).All(
-                                                    access => (access.parent != null && access.parent.symbol.IsOperator(Quasar.Compiler.Expressions.OperatorTypes.OP_ASSIGN))
+                                                    access => (access.parent != null && access.parent.symbol.IsOperator(Quasar.Compiler.OperatorTypes.OP_ASSIGN))
                                                         || (access.parent != null && access.parent.symbol.type == Quasar.Compiler.Expressions.SymbolTypes.ArrayIndexer)
                                                         || (access.parent != null && access.parent.IsFunction("numel"))
                                                         || (access.IsArrayIndexer())
@@ -104,7 +104,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 // zeros(1,3,1) gives mask 0b101 = 5 with 2 singletons, and that
                                 // mask then drives the type, allocator and indexer rewrites below.
                                 bool var_singleton = IsOptimizableVariable(access, out singletonMask);
-                                num_singletons = singletonMask.CountBits();
+                                num_singletons = Unsafe.CountBits(singletonMask);
 
                                 if (access.IsVariableDecl())
                                 {

@@ -51,7 +51,7 @@ namespace Quasar.Compiler.KernelTransforms
                     // All() is true when there are no input arguments, so an argument-less kernel
                     // also drops to width 2 when the scalar type is float.
                     if(ktd.function.descriptor.inArgs.All(arg => arg.type.typeSpec == QValue.Types.QVT_MATRIX && arg.type.IsComplexScalarMatrix()) &&
-                            ktd.compiler.Settings.typeEnvironment.ScalarType == QValue.Types.QVT_SCALAR)
+                            ktd.compiler.Settings.typeEnvironment.ScalarType == ScalarTypes.Single)
                     {
                         simdWidth = 2;
                     }

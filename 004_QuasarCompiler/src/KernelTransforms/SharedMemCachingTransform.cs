@@ -138,7 +138,7 @@ namespace Quasar.Compiler.KernelTransforms
                 {
                     // determine array size at run-time
                     var def = ktd.function.Body.First.TVS.GetUpperBound(ktd.function.Body.First.BasicBlock                        
-                        , ExpressionTreeNodeUtils.MakeFunctionExpr("numel", QTypeInfo.Int, MakeVariableRef(arg.name)));
+                        , ExpressionTreeNodeUtils.MakeFunctionExpr("numel", QTypeInfo.Int, ExpressionTreeNodeUtils.MakeVariableRef(arg.name)));
 
                     if (def != null)
                         sz = Convert.ToInt32(def.Value);
@@ -232,7 +232,7 @@ namespace Quasar.Compiler.KernelTransforms
 
             // replace kernel_arg variable declarations
             cbPreamble.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> {
-                { "$dims", MakeConstant(ktd.dims) }
+                { "$dims", ExpressionTreeNodeUtils.MakeConstant(ktd.dims) }
             });
             cbPreamble.SimplifyBranchConditions(tvs);
             cbPreamble.EliminateDeadBranches();
@@ -250,10 +250,10 @@ namespace Quasar.Compiler.KernelTransforms
                 // 0 for add and subtract, 1 for multiply and divide. The backward copy then folds
                 // the lanes into the global array with that operator. Only a Self argument loads
                 // the current global values.
-                var inLoadExpr = arg.opType == OperatorTypes.OP_ADD_ASSIGN ? MakeConstant(0.0) :
-                  arg.opType == OperatorTypes.OP_SUB_ASSIGN ? MakeConstant(0.0) :
-                  arg.opType == OperatorTypes.OP_MULTIPLY_ASSIGN ? MakeConstant(1.0) :
-                  arg.opType == OperatorTypes.OP_DIVIDE_ASSIGN ? MakeConstant(1.0) :
+                var inLoadExpr = arg.opType == OperatorTypes.OP_ADD_ASSIGN ? ExpressionTreeNodeUtils.MakeConstant(0.0) :
+                  arg.opType == OperatorTypes.OP_SUB_ASSIGN ? ExpressionTreeNodeUtils.MakeConstant(0.0) :
+                  arg.opType == OperatorTypes.OP_MULTIPLY_ASSIGN ? ExpressionTreeNodeUtils.MakeConstant(1.0) :
+                  arg.opType == OperatorTypes.OP_DIVIDE_ASSIGN ? ExpressionTreeNodeUtils.MakeConstant(1.0) :
                   GenerateArrayIndexer(arg, "$Xsp", argTypeInfo);
 
                 var outStoreExpr = GenerateArrayIndexer(arg, "$Xsp", argTypeInfo);
@@ -272,14 +272,14 @@ namespace Quasar.Compiler.KernelTransforms
                      ktd, arg, argSharedName, argTypeInfo, lanes, out argSharedDims));
 
                 var replacementDict = new Dictionary<string, ExpressionTreeNode>
-                {   { "$nlanes", MakeConstant(lanes) },
-                    { "$shared_var", MakeVariableRef(argSharedName) },
-                    { "$shared_var_dim", MakeVariableRef(arg.name+"$shdim") },
-                    { "$shared_var_ndims", MakeConstant(argSharedDims) },
-                    { "$shared_var_lane", MakeVariableRef(argSharedLaneName) },
+                {   { "$nlanes", ExpressionTreeNodeUtils.MakeConstant(lanes) },
+                    { "$shared_var", ExpressionTreeNodeUtils.MakeVariableRef(argSharedName) },
+                    { "$shared_var_dim", ExpressionTreeNodeUtils.MakeVariableRef(arg.name+"$shdim") },
+                    { "$shared_var_ndims", ExpressionTreeNodeUtils.MakeConstant(argSharedDims) },
+                    { "$shared_var_lane", ExpressionTreeNodeUtils.MakeVariableRef(argSharedLaneName) },
                     { "$in_var", inLoadExpr },
                     { "$out_var", outStoreExpr },
-                    { "$op", MakeConstant((int)Utils_II.FromAtomic(arg.opType)) }
+                    { "$op", ExpressionTreeNodeUtils.MakeConstant((int)Utils_II.FromAtomic(arg.opType)) }
                 };
 
                 cbFwCopy.SubstituteExpressions(replacementDict, substituteAssignLhs: true);

@@ -454,7 +454,7 @@ namespace Quasar.Compiler.KernelTransforms
                         sharedMemSizeExpr);
                 }
 
-                if (ktd.HasBlockDimensionsSet && (ktd.TargetPlatform & Architecture.CUDA) > 0)
+                if (ktd.HasBlockDimensionsSet && (ktd.TargetPlatform & PlatformTargets.NVidia_CUDA) > 0)
                 {
                     //
                     // Report __launch_bounds__ attribute

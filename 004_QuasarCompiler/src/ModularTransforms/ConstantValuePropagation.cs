@@ -98,7 +98,7 @@ namespace Quasar.Compiler.ModularTransforms
                     if(comp.outputWires.Any(DependentComponentsHasSideEffects))
                         continue;
 
-                    if (FunctionInlining.HasSideEffects(mtd.contextProvider, comp.expr) != FunctionInlining.SideEffectsFlags.None)
+                    if (FunctionInlining.HasSideEffects(mtd.contextProvider, comp.expr) != Logic.Validity.Unsatisfiable)
                         continue;
 
                     // Input buses of dimension queries are renamed after their source bus names so

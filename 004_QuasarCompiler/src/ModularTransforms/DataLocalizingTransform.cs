@@ -185,7 +185,7 @@ namespace Quasar.Compiler.ModularTransforms
         static private bool IsPositionDependentArrayIndexer(ExpressionTreeNode arg, int dims, string posName)
         {
             string arrayName;
-            return arg.IsArrayIndexer() && arg.children.Length == dims && arg.children.Select((int index, ExpressionTreeNode child) => child.IsArrayIndexer(out arrayName) && arrayName == posName && child.children.Length == 1 && child.children[0].IsConstantScalarWithValue(index)).All(a => a);
+            return arg.IsArrayIndexer() && arg.children.Length == dims && arg.children.Select((ExpressionTreeNode child, int index) => child.IsArrayIndexer(out arrayName) && arrayName == posName && child.children.Length == 1 && child.children[0].IsConstantScalarWithValue(index)).All(a => a);
         }
     }
 }

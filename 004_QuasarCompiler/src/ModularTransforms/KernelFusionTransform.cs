@@ -11,8 +11,8 @@ using Quasar.TypeSystem;
 using Quasar.Computations;
 using Quasar.Compiler.Interactivity;
 using Quasar.Compiler.CodeFactory.Tools;
-using Component = Quasar.Compiler.Components.Component;
-using Components = Quasar.Compiler.Components;
+using Component = Quasar.Compiler.ModularTransforms.Component;
+using Components = Quasar.Compiler.ModularTransforms.Components;
 
 namespace Quasar.Compiler.ModularTransforms
 {
@@ -328,7 +328,7 @@ namespace Quasar.Compiler.ModularTransforms
             bool isFlattenedA = IsFlattenedFusedKernel(localFuncA, ref dataDimsA);
             // Flattening is needed only when A's last grid block tiles over scalar data dims while
             // B's data dims form a vector longer than 1.
-            bool requiresFlatteningA = isFlattenedA && dataDimsB.GetVectorLength() > 1;
+            bool requiresFlatteningA = isFlattenedA && ModularOptimizationFw.GetVectorLength(dataDimsB) > 1;
             
             // Fix for spacial frame shift kernels, can we do better?
             if (isFlattenedA && dataDimsA.IsFunction("prod", 1))
@@ -344,17 +344,17 @@ namespace Quasar.Compiler.ModularTransforms
                                  schematics.arraySizes.IsSizeEqual(dataDimsA.children[0].GetVariableName(), dataDimsB.children[0].GetVariableName());
 
             // Check if posA dims are same as posB dims or grid block widths
-            bool positionDimsSame = dataDimsA.GetVectorLength() == dataDimsB.GetVectorLength() && 
+            bool positionDimsSame = ModularOptimizationFw.GetVectorLength(dataDimsA) == ModularOptimizationFw.GetVectorLength(dataDimsB) && 
                                     (requiresFlatteningA || GetPositionVectorNumel(localFuncA) == GetPositionVectorNumel(localFuncB));
 
             // The length checks come after their use above, but unknown lengths still reject the
             // pair before any flags are returned.
-            if (!dataDimsA.GetVectorLength().HasValue)
+            if (!ModularOptimizationFw.GetVectorLength(dataDimsA).HasValue)
             {
                 writer("Kernel fusion: could not determine length of data dimensions '{0}'", dataDimsA.ToString());
                 return FusionEligableResult.False;
             }
-            if (!dataDimsB.GetVectorLength().HasValue)
+            if (!ModularOptimizationFw.GetVectorLength(dataDimsB).HasValue)
             {
                 writer("Kernel fusion: could not determine length of data dimensions '{0}'", dataDimsB.ToString());
                 return FusionEligableResult.False;
@@ -731,8 +731,8 @@ namespace Quasar.Compiler.ModularTransforms
             if (flags.HasFlag(FusionEligableResult.DimensionsMismatch) || flags.HasFlag(FusionEligableResult.RequiresFlattening))
             {
                 // Unknown data-dim lengths count as 1, so such a kernel is not flattened.
-                var dimsA = GetPositionVectorNumel(localFuncA, compA.GetInputValue(0).GetVectorLength() ?? 1);
-                var dimsB = GetPositionVectorNumel(localFuncB, compB.GetInputValue(0).GetVectorLength() ?? 1);
+                var dimsA = GetPositionVectorNumel(localFuncA, ModularOptimizationFw.GetVectorLength(compA.GetInputValue(0)) ?? 1);
+                var dimsB = GetPositionVectorNumel(localFuncB, ModularOptimizationFw.GetVectorLength(compB.GetInputValue(0)) ?? 1);
 
                 // Flatten generated position dimension
                 if (dimsA > 1)
@@ -962,13 +962,13 @@ namespace Quasar.Compiler.ModularTransforms
                 ZipCheckLength(compA.inputBuses.Skip(1).Take(compA.inputBuses.Count - 2).Concat(compA.outputBuses.Take(localFuncA.function.descriptor.outArgs.Length)),
                 (argName, bus) => new { name = argName.name, bus = bus }).
                     Concat(localFuncA.inputBuses.ZipCheckLength(localFuncA.function.descriptor.closureVars.fields.Values.Where(field => !ModularOptimizationFw.IsKernelOutputArgument(field)),
-                    (bus, field) => new { field = field, bus = bus }).Where(pair => (pair.field.flags & TypedFieldInfo.Flags.GridBlockIndex) == 0).Select(pair => new { name = pair.field.name, bus = pair.bus })).
+                    (bus, field) => new { field = field, bus = bus }).Where(pair => (pair.field.flags & TypedFieldFlags.GridBlockIndex) == 0).Select(pair => new { name = pair.field.name, bus = pair.bus })).
                 ToDictionary(item => item.bus, item => item.name);
             var argNameLookupB = FilterSpecialArgs(localFuncB.function.descriptor.inArgs).Concat(localFuncB.function.descriptor.outArgs).
                 ZipCheckLength(compB.inputBuses.Skip(1).Take(compB.inputBuses.Count - 2).Concat(compB.outputBuses.Take(localFuncB.function.descriptor.outArgs.Length)),
                 (argName, bus) => new { name = argName.name, bus = bus }).
                     Concat(localFuncB.inputBuses.ZipCheckLength(localFuncB.function.descriptor.closureVars.fields.Values.Where(field => !ModularOptimizationFw.IsKernelOutputArgument(field)),
-                    (bus, field) => new { field = field, bus = bus }).Where(pair => (pair.field.flags & TypedFieldInfo.Flags.GridBlockIndex) == 0).Select(pair => new { name = pair.field.name, bus = pair.bus })).
+                    (bus, field) => new { field = field, bus = bus }).Where(pair => (pair.field.flags & TypedFieldFlags.GridBlockIndex) == 0).Select(pair => new { name = pair.field.name, bus = pair.bus })).
                 ToDictionary(item => item.bus, item => item.name);
 
             _argNameLookupA = argNameLookupA.ToDictionary(item => item.Key.name, item => item.Value);
@@ -1382,7 +1382,7 @@ namespace Quasar.Compiler.ModularTransforms
             /// Compiled only in DEBUG builds, so calls vanish from release builds.
             /// </summary>
             [System.Diagnostics.Conditional("DEBUG")]
-            public void Print(Components.Component c)
+            public void Print(Component c)
             {
                 if (inputBus == null && outputBus == null)
                     return;
@@ -1502,7 +1502,7 @@ namespace Quasar.Compiler.ModularTransforms
                 if (var != null && var.IsVariableRef())
                 {
                     posName = var.GetVariableName();
-                    dims = var.GetVectorLength() ?? dims;
+                    dims = ModularOptimizationFw.GetVectorLength(var) ?? dims;
                 }
             }
             return posName;

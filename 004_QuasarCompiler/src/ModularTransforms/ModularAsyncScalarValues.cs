@@ -27,7 +27,7 @@ namespace Quasar.Compiler.ModularTransforms
         public override bool Process(ModularTransformData mtd) {
             bool result = false;
 
-            foreach (var node in Schematics.Utils.GetNodeEnumerator(mtd.schematics.components, true)) {
+            foreach (var node in Utils_II.GetNodeEnumerator(mtd.schematics.components, true)) {
                 Components.Expression exprComponent = node.Value as Components.Expression;
                 if (exprComponent == null)
                     continue;
@@ -41,7 +41,7 @@ namespace Quasar.Compiler.ModularTransforms
                 // parallel do argument with index above 0 that allows array assignment.
                 if (exprComponent.inputBuses.Count != 1 || exprComponent.outputWires.Count != 1 ||
                     !(exprComponent.outputWires[0].end.component is Components.ParallelSerialDo) || exprComponent.outputWires[0].end.index <= 0 ||
-                    !exprComponent.outputWires[0].end.dataType.access_modifier.HasFlag(AccessModifiers.ArrayAssignment))
+                    !exprComponent.outputWires[0].end.dataType.access_modifier.HasFlag(AccessModifiers.@ref))
                     continue;
 
                 Components.ParallelSerialDo parallelDo = (Components.ParallelSerialDo)exprComponent.outputWires[0].end.component;
@@ -75,7 +75,7 @@ namespace Quasar.Compiler.ModularTransforms
             var inArgsWithout19Specials = kernelFunction.function.descriptor.inArgs.Where(KernelFunctionDefs.IsNotSpecialArg).ToArray();
             // The old scalar type is kept for typing the new indexer expression.
             QTypeInfo oldArgType = inArgsWithout19Specials[argIndex].type;
-            inArgsWithout19Specials[argIndex].type = dataType.Copy().AddAccessModifier(AccessModifiers.ArrayAssignment);
+            inArgsWithout19Specials[argIndex].type = dataType.Copy().AddAccessModifier(AccessModifiers.@ref);
             kernelFunction.function.UpdateExpression();
             kernelFunction.function.UpdateFunctionType();
 

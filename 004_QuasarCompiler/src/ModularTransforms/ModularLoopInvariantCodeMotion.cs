@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 
 using Quasar.Compiler;
+using Quasar.Compiler.Expressions;
 
 namespace Quasar.Compiler.ModularTransforms
 {
@@ -23,7 +24,7 @@ namespace Quasar.Compiler.ModularTransforms
 			foreach (var compamnd in mtd.schematics.components.GetNodeEnumerator(true))
 			{
 				var component = compamnd.Value;
-				if (component.flags.HasFlag(Component.Flags.Command))
+				if (component.flags.HasFlag(ComponentFlags.HasSubschematics))
 				{
 					foreach (var subcompamnd in component.GetSubschematics().components.GetNodeEnumerator(true))
 					{

@@ -660,7 +660,7 @@ namespace Quasar.Compiler.ModularTransforms
                     padding = Math.Max(padding, r.name.Length + 3);
                 foreach (var r in reservations)
                 {
-                    Quasar.Utils.Log.Debug(r.ToString(components.Length, padding));
+                    System.Diagnostics.Debug.WriteLine(r.ToString(components.Length, padding));
                 }
             }
 

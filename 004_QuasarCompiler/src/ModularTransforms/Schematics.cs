@@ -466,7 +466,7 @@ namespace Quasar.Compiler.ModularTransforms
         }
         public CodeBlock GenerateCodeBlock(bool generateFunctionHdr)
         {
-            var block = new CodeBlock(instructionPointerRequired: true);
+            var block = new CodeBlock(initTerminator: true);
 
             if (generateFunctionHdr)
             {
@@ -494,7 +494,7 @@ namespace Quasar.Compiler.ModularTransforms
             var position = block.End;
 
             if (generateFunctionHdr)
-                position = block.AppendInstruction(new InstructionNodes.Keyword(this.lineNumber, KeywordTypes.Enter));
+                position = block.AppendInstruction(new InstructionNodes.Keyword(this.lineNumber, KeywordTypes.KW_FUNCTION));
 
             // generate code blocks for all individual components
             foreach (var component in components)

@@ -461,7 +461,7 @@ namespace Quasar.Compiler.ModularTransforms
                     .Zip(parallelDo.inputBuses.Skip(1).Take(parallelDo.inputBuses.Count - 1),
                     (argDecl, bus) => new { @ref = parallelDo.GetInputBusWire(bus).start.GetVariableReference(), type = argDecl.type })
                     .GroupBy(x => x.@ref, comparer)
-                    .ToDictionary(g => g.Key, g => g.Select(z => z.type).Merge(), comparer);
+                    .ToDictionary(g => g.Key, g => TypeClass.Merge(g.Select(z => z.type)), comparer);
             }
         }
 
@@ -781,8 +781,8 @@ namespace Quasar.Compiler.ModularTransforms
         
         private bool CanMoveToBeginning(Component component) 
         {
-            return component is Quasar.Compiler.Components.InputArgument || 
-                (component is Quasar.Compiler.Components.LocalFunction && component.inputBuses.Count == 0);
+            return component is Quasar.Compiler.ModularTransforms.Components.InputArgument || 
+                (component is Quasar.Compiler.ModularTransforms.Components.LocalFunction && component.inputBuses.Count == 0);
         }
 
         private static bool HasDependencies(Component second, Component node)
@@ -966,7 +966,7 @@ namespace Quasar.Compiler.ModularTransforms
 
         private static bool IsDimensionsFunctionExprComponent(Component value)
         {
-            var compExpr = value as Quasar.Compiler.Components.Expression;
+            var compExpr = value as Quasar.Compiler.ModularTransforms.Components.Expression;
             return compExpr != null && compExpr.expr.IsDimensionsFunction();
         }
 

@@ -19,7 +19,7 @@ namespace Quasar.Compiler.ModularTransforms
         /// </summary>
         static bool IsNoCopyParallelDoEndPoint(BusInstance end)
         {
-            var component = end.component as ParallelSerialDo;
+            var component = end.component as Components.ParallelSerialDo;
             if (component != null)
             {
                 var arg = component.GetArgDeclForInputBus(end);
@@ -36,7 +36,7 @@ namespace Quasar.Compiler.ModularTransforms
         {
             bool transformApplied = false;
 
-            foreach (var exprComp in mtd.schematics.components.OfType<Expression>().Where(ModularOptimizationFw.IsMemAllocation))
+            foreach (var exprComp in mtd.schematics.components.OfType<Components.Expression>().Where(ModularOptimizationFw.IsMemAllocation))
             {
                 if(exprComp.expr.IsFunction("zeros"))
                 {

@@ -444,7 +444,7 @@ namespace Quasar.Redshift.GUI
         /// </summary>
         private void Debugger_OnCompilationStageChanged(Spectroscope.IDebugger debugger, string programName, Quasar.Compiler.Compiler.CompilationPhases stage, Spectroscope.CompilationMode mode)
         {
-            if (stage == Quasar.Compiler.Compiler.CompilationPhases.BackendCompiling && mode == Spectroscope.CompilationMode.FullCompilation)
+            if (stage == Quasar.Compiler.Compiler.CompilationPhases.BackendCompilation && mode == Spectroscope.CompilationMode.FullCompilation)
             {
                 //Set progress bar.
                 if (!showProgressBar)
@@ -467,7 +467,7 @@ namespace Quasar.Redshift.GUI
             }
 
             // Each program that finishes a full compile advances the bar by one file.
-            if (stage == Quasar.Compiler.Compiler.CompilationPhases.Done && mode == Spectroscope.CompilationMode.FullCompilation && showProgressBar)
+            if (stage == Quasar.Compiler.Compiler.CompilationPhases.Finished && mode == Spectroscope.CompilationMode.FullCompilation && showProgressBar)
             {
                 progressBar.Value++;
             }

@@ -624,7 +624,7 @@ namespace Quasar.Redshift.GUI
 
                     FunctionStructure func = (FunctionStructure)node;
                     // remove private functions coming from other programs
-                    if ((func.Descriptor.flags & QFunctionFlags.Private) > 0 && func.Program != codeStructure)
+                    if ((func.Descriptor.flags & Quasar.Computations.FunctionFlags.Concealed) > 0 && func.Program != codeStructure)
                         visible = false;
                         
 

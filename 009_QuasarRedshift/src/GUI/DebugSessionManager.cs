@@ -440,7 +440,7 @@ namespace Quasar.Redshift.GUI
                 RedshiftCore.OutputLogPad.ReceiveConsoleOutput();
                 // The listener is added before launch so no early output is lost, and every path
                 // that leaves it in place removes it on exit or failure.
-                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, listener);
+                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.User, listener);
 
                 ProcessStartInfo result;
                 if (SystemManager.GetOperatingSystem() == OS.Windows)
@@ -603,7 +603,7 @@ namespace Quasar.Redshift.GUI
                 }
 
                 RedshiftCore.OutputLogPad.ReceiveConsoleOutput();
-                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, listener);
+                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.User, listener);
                 
                 ProcessStartInfo result = new ProcessStartInfo(runFileName, runArguments);
                 result.WorkingDirectory = RuntimeSystem.CurrentDirectory;
@@ -628,7 +628,7 @@ namespace Quasar.Redshift.GUI
                             RedshiftCore.Debugger.BeginSession();
                         }
 
-                        ICompiledProgram program = RedshiftCore.Debugger.GetCurrentSession().FindModule(null, moduleName);
+                        ICompiledProgram program = RedshiftCore.Debugger.GetCurrentSession().FindModule(null, moduleName, false);
 
                         foreach (Match match in matches)
                         {
@@ -640,7 +640,7 @@ namespace Quasar.Redshift.GUI
                             string msg = match.Groups["detail"].Value;
 
                             string sourceModuleName = System.IO.Path.GetFileNameWithoutExtension(source);
-                            ICompiledProgram sourceModule = RedshiftCore.Debugger.GetCurrentSession().FindModule(null, sourceModuleName);
+                            ICompiledProgram sourceModule = RedshiftCore.Debugger.GetCurrentSession().FindModule(null, sourceModuleName, false);
 
                             // Faults in files that map to no loaded module are dropped rather than
                             // reported without a source location.
@@ -797,7 +797,7 @@ namespace Quasar.Redshift.GUI
             try
             {
                 RedshiftCore.OutputLogPad.ReceiveConsoleOutput();
-                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.IDE, listener);
+                RuntimeSystem.AddConsoleListener(ConsoleTypes.Output, ConsoleListenerTypes.User, listener);
 
                 ProcessStartInfo startInfo = new ProcessStartInfo(runFileName, runArguments);
                 Compiler.Utils.SetEnvironmentVariables(startInfo, envVars);

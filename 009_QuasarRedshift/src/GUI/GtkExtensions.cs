@@ -716,6 +716,20 @@ namespace Quasar.Redshift.GUI
         /// Return true to stop the walk.
         /// </summary>
         public delegate bool TreeVisitorDelegate<T> ( TreeIter iter, T obj );
+        /// <summary>
+        /// Visits, in the given order, every row of the store whose value in column 0 is a T,
+        /// handing the store and the row to the visitor. The walk always covers the whole store.
+        /// </summary>
+        public static void Visit<T> ( this TreeStore store, VisitorStrategy stragegy, TreeStoreVisitorDelegate visitor )
+        {
+            ((TreeModel)store).Visit<object>( stragegy, (iter, obj) => {
+                if (obj is T)
+                    visitor( store, iter );
+                return false;
+            });
+        }
+
+        public delegate void TreeStoreVisitorDelegate ( TreeStore store, TreeIter iter );
 
         #endregion
 

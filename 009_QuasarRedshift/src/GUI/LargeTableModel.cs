@@ -48,6 +48,15 @@ namespace Quasar.Redshift.GUI
 			return GetIterByIndex (out iter, index);
 		}
 		
+		/// <summary>
+		/// Column 0 holds the row index; the other columns hold no data of their own (empty
+		/// strings), since the views draw their cells from the underlying value.
+		/// </summary>
+		public void GetValue (TreeIter iter, int column, ref GLib.Value value)
+		{
+			value = column == 0 ? new GLib.Value (iter.UserData.ToInt32 ()) : new GLib.Value (string.Empty);
+		}
+		
 		public TreePath GetPath (TreeIter iter)
 		{
 			return new TreePath (new [] { iter.UserData.ToInt32 () });

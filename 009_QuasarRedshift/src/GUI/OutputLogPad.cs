@@ -141,12 +141,12 @@ namespace Quasar.Redshift.GUI
             // Only Run compilations redirect console output; other modes leave routing unchanged.
             if (compilationMode == CompilationMode.FullCompilation)
             {                                
-                if (stage == Compiler.Compiler.CompilationPhases.PostProcessCode || 
-                    stage == Compiler.Compiler.CompilationPhases.CodeGeneration)
+                if (stage == Compiler.Compiler.CompilationPhases.KernelCompilation || 
+                    stage == Compiler.Compiler.CompilationPhases.BackendCompilation)
                 {
                     ReceiveConsoleOutput();                    
                 }
-                else if (stage == Compiler.Compiler.CompilationPhases.QuasarAssemblerCompile)
+                else if (stage == Compiler.Compiler.CompilationPhases.Finished)
                 {
                     // At this stage compiler console output goes to the command window instead of
                     // this log.

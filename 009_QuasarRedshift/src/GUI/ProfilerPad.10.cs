@@ -78,7 +78,7 @@ namespace Quasar.Redshift.GUI
                 }
                 public string GetCodeLineText()
                 {
-                    return GetCodeLineText(program, lineNumber, ip);
+                    return ProfilerPad.GetCodeLineText(program, lineNumber, ip);
                 }
             }
 

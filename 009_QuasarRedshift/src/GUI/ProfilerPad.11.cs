@@ -623,7 +623,7 @@ namespace Quasar.Redshift.GUI
             /// Construct a node from a KernelSummaryEntry
             /// </summary>
             public static KernelNode ForKernelSummaryEntry(ExtendedProfiler.KernelSummaryEntry entry,
-                ExtendedProfiler profiler, int index)
+                ExtendedProfiler profiler, int index = 1)
             {
                 // Entries from CPU launches build a CPU node. Otherwise the profiler's device
                 // information goes to the GPU constructor.

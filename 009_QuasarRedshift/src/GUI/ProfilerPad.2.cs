@@ -414,8 +414,8 @@ namespace Quasar.Redshift.GUI {
 			ExtendedProfiler.CUDADeviceInformation cudaInfo = null;
 			ProfilerStreamInfo streamData = profiler.StreamData[(int)deviceStreamId - 3];
 			
-			if (streamData.computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.CUDA_FermiOrLater ||
-				streamData.computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.CUDA_PreFermi) {
+			if (streamData.computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.GPU ||
+				streamData.computationUnit.caps.deviceType == ProfilerComputationUnit.UnitTypes.GPU) {
 				var caps = streamData.computationUnit.caps;
 				cudaInfo = new ExtendedProfiler.CUDADeviceInformation {
 					deviceName = streamData.computationUnit.name,

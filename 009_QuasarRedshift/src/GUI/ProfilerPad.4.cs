@@ -104,14 +104,14 @@ namespace Quasar.Redshift.GUI
 				}
 			}
 			
-			[ConnectBefore]
+			[GLib.ConnectBefore]
 			void FilterCombo_KeyPressEvent (object o, KeyPressEventArgs args)
 			{
 				if (args.Event.Key == Gdk.Key.Return || args.Event.Key == Gdk.Key.KP_Enter)
 					UpdateFilter();
 			}
 
-			[ConnectBefore]
+			[GLib.ConnectBefore]
 			void TreeView_ButtonPressEvent(object o, ButtonPressEventArgs args)
 			{
 				var view = (TreeView)o;
@@ -292,7 +292,7 @@ namespace Quasar.Redshift.GUI
 			public override void ExportPdf(string fileName)
 			{
 				// Capture all treeview records to PDF
-				var generator = new CairoPdfExporter((Container)treeView.Parent, "GPU events overview", true);
+				var generator = new CairoPdfExporter((Gtk.Container)treeView.Parent, "GPU events overview", true);
 				generator.GeneratePdf(fileName);
 			}
 

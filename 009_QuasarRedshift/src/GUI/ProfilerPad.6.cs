@@ -132,7 +132,7 @@ namespace Quasar.Redshift.GUI
                 var cellPriority = new CellRendererPixbuf();
 
                 iconColumn.PackStart(cellPriority, false);
-                iconColumn.SetCellDataFunc(cellPriority, (column, cell, model, iter) =>
+                iconColumn.SetCellDataFunc(cellPriority, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellPixBuf = cell as CellRendererPixbuf;
@@ -145,7 +145,7 @@ namespace Quasar.Redshift.GUI
 
                 var indexColumn = new CellRendererText();
                 iconColumn.PackStart(indexColumn, true);
-                iconColumn.SetCellDataFunc(indexColumn, (column, cell, model, iter) =>
+                iconColumn.SetCellDataFunc(indexColumn, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellPixBuf = cell as CellRendererText;
@@ -161,7 +161,7 @@ namespace Quasar.Redshift.GUI
                 var memAllocColumn = GtkExtensions.NewColumn("Memory allocated", 140);
                 var cellMemAlloc = new CellRendererText();
                 memAllocColumn.PackStart(cellMemAlloc, true);
-                memAllocColumn.SetCellDataFunc(cellMemAlloc, (column, cell, model, iter) =>
+                memAllocColumn.SetCellDataFunc(cellMemAlloc, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -177,7 +177,7 @@ namespace Quasar.Redshift.GUI
                 var nTimesColumn = GtkExtensions.NewColumn("# of times", 80);
                 var cellNTimes = new CellRendererText();
                 nTimesColumn.PackStart(cellNTimes, true);
-                nTimesColumn.SetCellDataFunc(cellNTimes, (column, cell, model, iter) =>
+                nTimesColumn.SetCellDataFunc(cellNTimes, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -189,7 +189,7 @@ namespace Quasar.Redshift.GUI
                 var totalAllocColumn = GtkExtensions.NewColumn("Total allocated", 120);
                 var cellTotalAlloc = new CellRendererText();
                 totalAllocColumn.PackStart(cellTotalAlloc, true);
-                totalAllocColumn.SetCellDataFunc(cellTotalAlloc, (column, cell, model, iter) =>
+                totalAllocColumn.SetCellDataFunc(cellTotalAlloc, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -205,7 +205,7 @@ namespace Quasar.Redshift.GUI
                 var deviceColumn = GtkExtensions.NewColumn("Device", 80);
                 var cellDevice = new CellRendererText();
                 deviceColumn.PackStart(cellDevice, true);
-                deviceColumn.SetCellDataFunc(cellDevice, (column, cell, model, iter) =>
+                deviceColumn.SetCellDataFunc(cellDevice, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -221,7 +221,7 @@ namespace Quasar.Redshift.GUI
                 var lifeColumn = GtkExtensions.NewColumn("Avg life duration", 120);
                 var cellLife = new CellRendererText();
                 lifeColumn.PackStart(cellLife, true);
-                lifeColumn.SetCellDataFunc(cellLife, (column, cell, model, iter) =>
+                lifeColumn.SetCellDataFunc(cellLife, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -237,7 +237,7 @@ namespace Quasar.Redshift.GUI
                 var fileNameColumn = GtkExtensions.NewColumn("Line number", 120);
                 var cellFile = new CellRendererText();
                 fileNameColumn.PackStart(cellFile, true);
-                fileNameColumn.SetCellDataFunc(cellFile, (column, cell, model, iter) =>
+                fileNameColumn.SetCellDataFunc(cellFile, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -257,7 +257,7 @@ namespace Quasar.Redshift.GUI
                 var oidsColumn = GtkExtensions.NewColumn("Oid", 120);
                 var cellOids = new CellRendererText();
                 oidsColumn.PackStart(cellOids, true);
-                oidsColumn.SetCellDataFunc(cellOids, (column, cell, model, iter) =>
+                oidsColumn.SetCellDataFunc(cellOids, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -280,7 +280,7 @@ namespace Quasar.Redshift.GUI
                 var lineColumn = GtkExtensions.NewColumn("Statement", 500);
                 var cellLine = new CellRendererText();
                 lineColumn.PackStart(cellLine, true);
-                lineColumn.SetCellDataFunc(cellLine, (column, cell, model, iter) =>
+                lineColumn.SetCellDataFunc(cellLine, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     var node = (HotspotNode)model.GetValue(iter, 0);
                     var cellText = cell as CellRendererText;
@@ -685,7 +685,7 @@ namespace Quasar.Redshift.GUI
 
                 if (!profiler.IsHyperionProfile)
                 {
-                    dashboard.TotalMemory.Markup = string.Format("<b>{0}</b>", Misc.FormatBytes(profiler.DeviceInfo.totalMemory));
+                    dashboard.TotalMemory.Markup = string.Format("<b>{0}</b>", Misc.FormatBytes((profiler.DeviceInfo as ExtendedProfiler.CUDADeviceInformation)?.totalMemory ?? 0));
                 }
                 else
                 {

@@ -344,7 +344,7 @@ namespace Quasar.Redshift.GUI
 					// type.
 					var cmdType = eventTypes[i];
 					eventFilterEnabled[(int)cmdType] = true;
-					var action = eventFilter.Menu.AppendToggleAction(eventTypes[i].ToString(), eventTypeNames[i]);
+					var action = eventFilter.Menu.AppendToggleAction(eventTypes[i].ToString(), eventTypeNames[i], null, null);
 					action.Active = true;
 					action.Toggled += (a, b) =>
 						{
@@ -405,7 +405,7 @@ namespace Quasar.Redshift.GUI
 					// Copied for the same reason as cmdType above: the closure needs a stable
 					// index.
 					var index = i;
-					var menuItem = bottleneckFilter.Menu.AppendToggleAction(bottleneckTypes[index].ToString(), bottleneckTypeNames[index]);
+					var menuItem = bottleneckFilter.Menu.AppendToggleAction(bottleneckTypes[index].ToString(), bottleneckTypeNames[index], null, null);
 					menuItem.Toggled += (a, b) =>
 						{
 							bottleneckFilterEnabled[index] = menuItem.Active;

@@ -32,6 +32,11 @@ namespace Quasar.Redshift.GUI
         /// </summary>
         partial class ProfileTimelinePage : ProfilerPage
         {
+            /// <summary>
+            /// Raised when the selected time range changes, with its ordered start and end ticks.
+            /// </summary>
+            public event System.Action<long, long> ProfileSelectionChanged;
+
             [GLib.ConnectBefore]
             void glWidget_MotionNotifyEvent(object o, MotionNotifyEventArgs args)
             {
@@ -67,7 +72,7 @@ namespace Quasar.Redshift.GUI
                             glWidget.QueueDraw();
 
                             var block = track.blocks[index];
-                            if (block.commandType == Quasar.Profiler.GPUCommandTypes.CUDA)
+                            if (block.commandType == Quasar.Profiler.GPUCommandTypes.KernelLaunch)
                             {
                                 if (block.program != null)
                                 {
@@ -92,7 +97,7 @@ namespace Quasar.Redshift.GUI
                                                 wnd.Destroy();
                                         });
                                     wnd.AddButton(Catalog.GetString("View in code workbench"), !string.IsNullOrEmpty(block.program.module_name),
-                                            (a, b) => { base.ViewCodeWorkbench(block); wnd.Destroy(); });                  
+                                            (a, b) => { ViewCodeWorkbench(block); wnd.Destroy(); });                  
                                 }
                             }
                             else if (!IsFiltered(block))
@@ -157,7 +162,7 @@ namespace Quasar.Redshift.GUI
                                 wnd.AddButton(Catalog.GetString("View object references"), !Compiler.Utils.IsNullOrEmpty(block.dependencies), (a, b) => { ViewObjectReferences(from dep in block.dependencies select dep.oid); wnd.Destroy(); });
                                 wnd.AddButton(Catalog.GetString("View in GPU events view"), true, (a, b) => { BrowseToGPUEvent(block.eventIndex); wnd.Destroy(); });                  
                                 wnd.AddButton(Catalog.GetString("View in code workbench"), !string.IsNullOrEmpty(block.program.module_name),
-                                        (a, b) => { base.ViewCodeWorkbench(block); wnd.Destroy(); });                  
+                                        (a, b) => { ViewCodeWorkbench(block); wnd.Destroy(); });                  
                             }
                         }
                     }
@@ -401,7 +406,7 @@ namespace Quasar.Redshift.GUI
             }
 
             [GLib.ConnectBefore]
-            void glWidget_KeyPressEvent(object o, KeyPressEventArgs args)
+            void glWidget_KeyPressEvent(object o, Gtk.KeyPressEventArgs args)
             {
                 if(args.Event.Key == Gdk.Key.KP_Add || args.Event.Key == Gdk.Key.plus)
                 {

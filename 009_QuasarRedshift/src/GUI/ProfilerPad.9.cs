@@ -740,7 +740,7 @@ namespace Quasar.Redshift.GUI
 
 					// Underscores are doubled because GTK treats a single underscore in a label as
 					// a mnemonic marker.
-					var action = kernelFilter.Menu.AppendToggleAction (fun.KernelName, Misc.ShortenName(CxxDemangler.CxxDemangler.Demangle (fun.KernelName, true), 80).Replace("_", "__"));
+					var action = kernelFilter.Menu.AppendToggleAction (fun.KernelName, Misc.ShortenName(CxxDemangler.CxxDemangler.Demangle (fun.KernelName, true), 80).Replace("_", "__"), null, null);
 					action.Active = true;
 					// Each toggle writes its own kernel's flag and redraws. The loop-local fun and
 					// action make sure every closure captures its own values.

@@ -255,7 +255,7 @@ namespace Quasar.Redshift.QuasarLink
 
         public bool GetMarkupText(ValueDebugColumn column, QValue value, out string markupText)
         {
-            var marshalled = value.value as IPinnableObject;
+            var marshalled = value.value as Quasar.Computations.CUDA.IPinnableObject;
 
             markupText = string.Empty;
             // Values that cannot be pinned have no GPU copy, so only the CPU memory column is
@@ -325,7 +325,6 @@ namespace Quasar.Redshift.QuasarLink
             switch (value.type)
             {
                 case QValue.Types.QVT_MATRIX:
-                case QValue.Types.MatrixInt:
                     var mth = (value.value as CuMatrix);
                     // Example: a matrix of 1000 elements with an element size of 8 reports 8000
                     // bytes. The casts assume the type tag matches the runtime object; a mismatch
@@ -352,7 +351,6 @@ namespace Quasar.Redshift.QuasarLink
             long sizeBytes = 0;
             switch (value.type)
             {
-                case QValue.Types.Bool:
                 case QValue.Types.QVT_SCALAR:
                     // Marshal.SizeOf on the boxed value gives its unmanaged size, for example 4
                     // bytes for a 32-bit int.
@@ -365,7 +363,6 @@ namespace Quasar.Redshift.QuasarLink
                         sizeBytes = Encoding.Unicode.GetByteCount(value.value as string);
                     break;
                 case QValue.Types.QVT_MATRIX:
-                case QValue.Types.MatrixInt:
                     var mth = (value.value as Quasar.Computations.Math.Matrix);
                     if (mth == null)
                         sizeBytes = 0;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quasar.HyperionEngine;
+using MemoryResourceMgr = Quasar.HyperionEngine.MemoryResourceMgr;
 using Quasar.Compiler;
 using Quasar.Computations;
 using Quasar.Computations.Math;
@@ -156,7 +157,7 @@ namespace Quasar.Redshift.QuasarLink
           bytes = memResource.GetEntitySize(devMemPool.id_first) * cmatrix.numel;
           break;
 
-        case QValue.Types.Sparse:
+        case QValue.Types.QVT_TYPEDOBJECT:
           // Sparse values use the entity size alone without multiplying by an element count.
           bytes = memResource.GetEntitySize(devMemPool.id_first);
           break;

@@ -66,7 +66,7 @@ namespace Quasar.Redshift.Reflection
       sb.AppendFormat("{0}Type: {1}", tabs, Name);
       // Generic parameters are appended in brackets, for example "Type: vec[T,N]".
       if(TypeInfo.typedObjectDef != null && !Compiler.Utils.IsNullOrEmpty(TypeInfo.typedObjectDef.genericTypeParams)) {
-        sb.AppendFormat("[{0}]", string.Join(",", TypeInfo.typedObjectDef.genericTypeParams));
+        sb.AppendFormat("[{0}]", string.Join<TypeParameter>(",", TypeInfo.typedObjectDef.genericTypeParams));
       }
 
       sb.AppendLine();

@@ -192,7 +192,7 @@ namespace Quasar.Redshift.Reflection
 				if (tobjInfo != null)
 				{
 					// For data types that only exist to support a module don't add the type as a child
-					if (!tobjInfo.flags.HasFlag(TypeSystem.TypedObjectInfo.TypedObjectFlags.HasModuleObject))
+					if (!tobjInfo.flags.HasFlag(TypeSystem.TypedObjectInfo.TypedObjectFlags.Hidden))
 					{
 						var ds = new DataStructure(null, this, name, (TypeSystem.QTypeInfo)value.value, Range.Empty);
 						children.Add(ds);

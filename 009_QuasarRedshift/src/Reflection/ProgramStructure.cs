@@ -618,7 +618,7 @@ namespace Quasar.Redshift.Reflection
                     {
                         continue;
                     }
-                    dataStructure.Children.Add(new Variable(this, dataStructure, name, new QTypeInfo(QValue.Types.UINT, enumIndex) { flags = QTypeInfo.Flags.HasValue }, instruction.linenumber));
+                    dataStructure.Children.Add(new Variable(this, dataStructure, name, new QTypeInfo(QValue.Types.QVT_SCALAR, (QValue)enumIndex) { flags = QTypeInfo.Flags.Integer | QTypeInfo.Flags.Integer_uint32 }, instruction.linenumber));
                     enumTypeInfo.Add(name, enumIndex++);
                 }
                 dataStructure.TypeInfo = enumTypeInfo;

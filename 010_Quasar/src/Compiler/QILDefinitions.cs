@@ -99,7 +99,15 @@ namespace Quasar.Compiler
         Bool = 20,
         Float = 21,
         UInt32 = 22,
-        Char = 23
+        Char = 23,
+        /// <summary>
+        /// Storage kinds of kernel arguments: an array in device memory, a thread-local variable,
+        /// local (shared) memory and a naked OpenCL object handle.
+        /// </summary>
+        DEVICE_ARRAY = 24,
+        LOCAL_VARIABLE = 25,
+        LOCAL_MEMORY = 26,
+        OPENCL_TYPED_OBJECT = 27
     }
 
     /// <summary>
@@ -386,9 +394,16 @@ namespace Quasar.Compiler
         OP_SHIFTRIGHT_ASSIGN = 71,
 
         /// <summary>
+        /// Unary marker after a declared variable or the arguments of a function: the variable
+        /// (or function) is concealed (const, not visible for rewriting).
+        /// </summary>
+        [Description("conceal")]
+        CONCEAL = 72,
+
+        /// <summary>
         /// placeholder
         /// </summary>
-        OP_COUNT = 72,
+        OP_COUNT = 73,
 
         /// <summary>
         /// Sentinel for no valid operator; it is kept well above OP_COUNT.

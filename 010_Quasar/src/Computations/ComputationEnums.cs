@@ -22,6 +22,12 @@ namespace Quasar.Computations
         GenericPointWise2arg = 2 | 4 | 8,
 
         /// <summary>
+        /// Equal to 15: bits 1 and 2, plus Parallelizable and EnableAutokernelGenerator. The
+        /// function returns its first argument unchanged (type, constant value and qualifiers).
+        /// </summary>
+        PassThrough = 1 | 2 | 4 | 8,
+
+        /// <summary>
         /// Shares bit 4 with both GenericPointWise values, so testing for it also matches them.
         /// </summary>
         Parallelizable = 4,
@@ -143,7 +149,16 @@ namespace Quasar.Computations
         /// <summary>
         /// The results is integer, but the inputs were not integer-valued.
         /// </summary>
-        NonIntegerResultForIntegerInputs = 8
+        NonIntegerResultForIntegerInputs = 8,
+        /// <summary>
+        /// The declared result type is kept: type inference does not refine it (e.g. to an
+        /// integer result for boolean inputs).
+        /// </summary>
+        OverridesInferenceResult = 16,
+        /// <summary>
+        /// The result type has no type parameters (no element type template).
+        /// </summary>
+        NoTemplate = 32
 
     }  
 

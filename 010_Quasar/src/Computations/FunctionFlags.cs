@@ -6,7 +6,7 @@ namespace Quasar.Computations
     /// Bit flags. Bit 16384 (Virtual) is out of order, between Bivariate and KernelWrapper.
     /// </summary>
     [System.Flags]
-	public enum FunctionFlags : int
+	public enum FunctionFlags : long
 	{
 		None=0,
         Concealed=1,
@@ -44,7 +44,22 @@ namespace Quasar.Computations
         Native = 536870912,             /// the function is implemented in native code
         Virtual = 16384,                /// the function is dynamic (virtual, overridable): calls are dispatched at run time
         Specialized = 1073741824,       /// the function is a specialization of a generic function
-        NotSpecializable = int.MinValue, /// no specializations of the function may be generated
+        NotSpecializable = 0x80000000L, /// no specializations of the function may be generated
+        Unsafe = 1L << 32,              /// the function is marked unsafe (carried over to its specializations)
+        TargetSpecificKernel = 1L << 33, /// the kernel is generated for one target only (carried over to its specializations)
+        MakeClosure = 1L << 34,         /// the function captures non-static closure variables and is turned into a closure
+        IS_STATIC = 1L << 35,           /// the function is a static member function
+        CalledFromGPU = 1L << 36,       /// the device function is called from GPU code
+        CalledFromCPU = 1L << 37,       /// the device function is called from CPU code
+        KernelExecBlock = 1L << 38,     /// the function is executed per thread block of a kernel launch
+        KernelExecGrid = 1L << 39,      /// the function is executed per grid of a kernel launch
+        Optional = 1L << 40,            /// the function is optional: it is not inlined automatically
+        OperatorOverload = 1L << 41,    /// the function overloads an operator
+        ApplyReductions = 1L << 42,     /// reductions are applied to the function value
+        ForceSeparateSignature = 1L << 43, /// the function always gets its own specialized signature
+        IGNORE_REDEFINITION = 1L << 44, /// a redefinition of the function is accepted without check
+        OVERLOADABLE = 1L << 45,        /// the function may be overloaded: each definition gets a unique name
+        IsEvaluating = 1L << 46,        /// the function body is being inferred (stops recursive re-entry)
 
         /// <summary>
         /// Any of the compile-time flags.

@@ -108,7 +108,12 @@ namespace Quasar.Computations
 		{
 			None = 0,
 			ReadOnly = 1,
-			NoSIMDUpCast = 2
+			NoSIMDUpCast = 2,
+			/// <summary>
+			/// The reference reads a closure variable of fixed vector length from device code,
+			/// whose elements may be upcast to SIMD vectors.
+			/// </summary>
+			SIMDUpcast = 4
 		}
 
         public QMatrixSliceRef(QValue matrix, QValue[] indices, Flags flags = Flags.None)

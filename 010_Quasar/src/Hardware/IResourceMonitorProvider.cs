@@ -30,6 +30,14 @@ namespace Quasar.Hardware
         FanSpeed = 4,
         [Description("Power draw")]
         Power = 5,
+        [Description("Global memory throughput")]
+        Global = 6,
+        [Description("Device limits (occupancy)")]
+        DeviceLimit = 7,
+        [Description("Warp divergence")]
+        WarpDivergence = 8,
+        [Description("Cache hit rates")]
+        Cache = 9,
     }
 
     /// <summary>

@@ -2452,6 +2452,11 @@ namespace Quasar.Interpreter
             StepOver,
             StepOut,
             BreakImmediately,
+            /// <summary>
+            /// Runs on until the next breakpoint: the step records are cleared as with Off, but
+            /// the debugger is told to continue.
+            /// </summary>
+            Continue,
         }
 
         //////////////////////////////////////////

@@ -8,7 +8,7 @@ using Quasar.TypeSystem;
 namespace Quasar.Profiler
 {
     /// <summary>
-    /// The low byte (Mask = 0xff) holds one numbered kind 0 to 8 or the APICall and FunctionCall
+    /// The low byte (Mask = 0xff) holds one numbered kind 0 to 10 or the APICall and FunctionCall
     /// bits. Async and Peer sit above it. Example: KernelLaunch | Async = 0x101, and 0x101 &amp;
     /// Mask = 1.
     /// </summary>
@@ -28,6 +28,11 @@ namespace Quasar.Profiler
         DeviceSynchronization = 6,
         DeviceFunctionCall = 7,
         ZeroMemory = 8,
+        /// <summary>
+        /// Copy from host memory to a CUDA array (texture memory).
+        /// </summary>
+        MemcpyHtoA = 9,
+        MemoryFree = 10,
 
         APICall = 0x40,
         FunctionCall = 0x80,
@@ -39,7 +44,7 @@ namespace Quasar.Profiler
     }
 
     /// <summary>
-    /// Kinds are plain numbers 1 to 5 inside Mask, not independent bits; 3 equals KernelLaunch |
+    /// Kinds are plain numbers 1 to 8 inside Mask, not independent bits; 3 equals KernelLaunch |
     /// MemoryMgr.
     /// </summary>
     [System.Flags]
@@ -52,6 +57,9 @@ namespace Quasar.Profiler
         DeviceFunctionCall = 3,
         LibraryFunctionCall = 4,
         LibraryMethodCall = 5,
+        MemoryCopy = 6,
+        MemorySet = 7,
+        DeviceSynchronization = 8,
 
         Mask = 0xff,
     }
@@ -89,6 +97,10 @@ namespace Quasar.Profiler
 
         DeviceLevelProfiling = 0x2,
         MemoryProfiling = 0x4,
+        /// <summary>
+        /// Measures the numerical accuracy of the computed values (the accuracy profiler).
+        /// </summary>
+        AccuracyProfiling = 0x8,
         
         CUDAToolsProfiling = 0x10,
         CUDAKernelLevelProfiling = 0x20,

@@ -58,6 +58,7 @@ namespace Quasar.TypeSystem
         static_cast = 1 << 27,      // conversions use static_cast instead of autocast
         use_first_element = 1 << 28,        // specialization: the first element of the argument is used
         dont_use_first_element = 1 << 29,   // specialization: the first element of the argument is not used
+        ConstantMatrixIndexer = 1 << 30,    // the matrix object (data pointer and dimensions) is not replaced inside the kernel
 
         address_space = shared | local | global, // union of the memory space modifiers
 

@@ -37,5 +37,9 @@ namespace Quasar.TypeSystem
         /// A macro: expanded where it is used, it returns no values of its own.
         /// </summary>
         Macro = 1 << 3,
+        /// <summary>
+        /// A reduction: a rule that rewrites matching expressions; its code is an expression.
+        /// </summary>
+        Reduction = 1 << 4,
     }
 }

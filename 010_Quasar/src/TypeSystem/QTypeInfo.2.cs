@@ -863,6 +863,21 @@ namespace Quasar.TypeSystem
         {
             return spec.SpecificationMatches(this);
         }
+
+        /// <summary>
+        /// The narrower of two types: b when it satisfies a as a specification, otherwise a
+        /// (a is then the narrower one, or the types conflict).
+        /// </summary>
+        public static QTypeInfo IntersectTypes(QTypeInfo a, QTypeInfo b)
+        {
+            if (a == null)
+                return b;
+            if (b == null)
+                return a;
+            if (a.SpecificationMatches(b) == TypeComparisonResult.Comply)
+                return b;
+            return a;
+        }
         #endregion
 
         #region Generic types

@@ -158,6 +158,14 @@ namespace Quasar.TypeSystem
             NonSingletonDim1 = 1 << 0,
             NonSingletonDim2 = 1 << 1,
             NonSingletonDim1_2 = NonSingletonDim1 | NonSingletonDim2,
+            /// <summary>
+            /// The data dimensions of a parallel loop were given explicitly (with block dimensions).
+            /// </summary>
+            DataDimsExplicitlyGiven = 1 << 2,
+            /// <summary>
+            /// The value is an element taken out of a cell or vector (the result of a slice setter).
+            /// </summary>
+            CellElement = 1 << 3,
         }
 
         /// <summary>

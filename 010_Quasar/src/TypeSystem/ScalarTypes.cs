@@ -13,5 +13,9 @@ namespace Quasar.TypeSystem
         Single = 0,
         Double,
         Half,
+        /// <summary>
+        /// Any of the above: file name patterns match the files of every precision.
+        /// </summary>
+        Any,
     }
 }

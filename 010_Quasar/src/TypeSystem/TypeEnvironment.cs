@@ -208,6 +208,9 @@ namespace Quasar.TypeSystem
                 case ScalarTypes.Double:
                     suffix = "D";
                     break;
+                case ScalarTypes.Any:
+                    suffix = "*";
+                    break;
                 default:
                     throw new NotSupportedException();
             }

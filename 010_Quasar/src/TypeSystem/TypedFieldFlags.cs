@@ -6,10 +6,10 @@ namespace Quasar.TypeSystem
     /// Describes the purpose of a field.
     /// </summary>
     [Flags]
-    public enum TypedFieldFlags : byte
+    public enum TypedFieldFlags : ushort
     {
         /// <summary>
-        /// Stored in a byte, so at most eight distinct flags fit.
+        /// No flag set.
         /// </summary>
         None = 0,
 
@@ -45,6 +45,10 @@ namespace Quasar.TypeSystem
         /// </summary>
         ReadAccessed = 1 << 6,
         WriteAccessed = 1 << 7,
+        /// <summary>
+        /// Closure field that holds the index of the grid block (not a kernel argument).
+        /// </summary>
+        GridBlockIndex = 1 << 8,
     }
 
 }

@@ -34,6 +34,16 @@ namespace Quasar.TypeSystem
             /// Every field can be handled by .NET operations (no class embedded by value lacks them).
             /// </summary>
             CanGenerateNetOperations = 256,
+            /// <summary>
+            /// The type is a table of virtual functions, respectively an interface: it gets no
+            /// explicit field layout.
+            /// </summary>
+            IsVTableDefinition = 512,
+            IsInterface = 1024,
+            /// <summary>
+            /// The type is a memory object (a typed array reached through full indirection).
+            /// </summary>
+            MemObject = 2048,
         }
 
         public const string DATA_NAME = "data";

@@ -44,7 +44,7 @@ namespace Quasar.Compiler.Backends.CIL
                 (vi.type == CodeGenerator.VariableTypes.KernelFunction ||
                  vi.type == CodeGenerator.VariableTypes.DeviceFunction ||
                  (vi.type == CodeGenerator.VariableTypes.Function && vi.flags.HasFlag( CodeGenerator.VariableFlags.UseLambdaExpression ) ||
-                 vi.type == CodeGenerator.VariableTypes.Undefined)) &&
+                 vi.type == CodeGenerator.VariableTypes.Variable)) &&
                  vi.module_name == program.module_name && !vi.temporary;
 
             // Same kinds as the global filter minus lambda-expression functions, and restricted to
@@ -53,7 +53,7 @@ namespace Quasar.Compiler.Backends.CIL
             Predicate<CodeGenerator.VariableInfo> tempVarDecl = (vi) =>
                (vi.type == CodeGenerator.VariableTypes.KernelFunction ||
                 vi.type == CodeGenerator.VariableTypes.DeviceFunction ||
-                vi.type == CodeGenerator.VariableTypes.Undefined) &&
+                vi.type == CodeGenerator.VariableTypes.Variable) &&
                 vi.module_name == program.module_name && vi.temporary;
             
             te.Add("INSERT_MODULEDIR", 0, delegate(string parent, string[] content) { SkeletonWriteModuleDir(writer); });           
@@ -109,7 +109,7 @@ namespace Quasar.Compiler.Backends.CIL
                     // Explicit layout applies only to typed, non-vtable, non-interface types. Only
                     // those get FieldOffset attributes, since the attribute is invalid without the
                     // layout.
-                    bool useExplicitLayout = !userObjectTypeInfo.IsUntyped && (userObjectTypeInfo.flags & (TypedObjectFlags.IsVTableDefinition | TypedObjectFlags.IsInterface)) == 0;
+                    bool useExplicitLayout = !userObjectTypeInfo.IsUntyped && (userObjectTypeInfo.flags & (TypedObjectInfo.TypedObjectFlags.IsVTableDefinition | TypedObjectInfo.TypedObjectFlags.IsInterface)) == 0;
 
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
@@ -132,7 +132,7 @@ namespace Quasar.Compiler.Backends.CIL
                                 // A field that holds a typed object is named by its object
                                 // definition, unless it carries the VTable flag, in which case the
                                 // type info itself is used.
-                                if( !fieldInfo.type.flags.HasFlag( QTypeInfoFlags.VTable) )
+                                if( fieldInfo.type.GetTypedObjectInfo() == null || !fieldInfo.type.GetTypedObjectInfo().flags.HasFlag( TypedObjectInfo.TypedObjectFlags.IsVTableDefinition) )
                                     sb.AppendFormat("public {0} {1};\n", GetCSharpTypeName(fieldInfo.type.GetTypedObjectInfo(), true), DecorateMemberName(fieldInfo.name));
                                 else
                                     sb.AppendFormat("public {0} {1};\n", GetCSharpTypeName(fieldInfo.type, true), DecorateMemberName(fieldInfo.name));
@@ -595,7 +595,7 @@ namespace Quasar.Compiler.Backends.CIL
             // type returns false and is built as a QTypeInfo expression by PushTypeName.
             TypeTranslatorDelegate translatorFunc = delegate(QTypeInfo typeInfoItem, out Expression expr)
             {
-                var rawType = GetRawType(typeInfoItem);
+                var rawType = typeInfoItem.typeSpec == QValue.Types.QVT_TYPEINFO ? GetRawType(typeInfoItem) : null;
                 expr = null;
                 if (rawType == null)
                     return false;

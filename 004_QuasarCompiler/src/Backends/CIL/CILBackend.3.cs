@@ -322,7 +322,7 @@ namespace Quasar.Compiler.Backends.CIL
         private static Expression ExprFromVariable(CodeGenerator.VariableInfo _variable)
         {
             var variable = _variable as VariableInfo;
-            return new Reference(variable, new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Symbol, variable.name));
+            return new Reference(variable, new Quasar.Compiler.Expressions.Symbol(Quasar.Compiler.Expressions.SymbolTypes.Variable, variable.name));
         }
 
         private Expression ExprFromSymbol(CodeBlock cb, Quasar.Compiler.Expressions.Symbol symbol)
@@ -332,7 +332,7 @@ namespace Quasar.Compiler.Backends.CIL
 
             switch(symbol.type)
             {
-                case Quasar.Compiler.Expressions.SymbolTypes.Number:
+                case Quasar.Compiler.Expressions.SymbolTypes.Scalar:
 
                 // Negative values are parenthesised so that a unary minus cannot merge with a
                 // preceding operator in the generated code, for example "a - (-2)".
@@ -365,7 +365,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                 return new Expression(scalarInfo, sb.ToString());
 
-                case Quasar.Compiler.Expressions.SymbolTypes.CNumber:
+                case Quasar.Compiler.Expressions.SymbolTypes.ComplexScalar:
 
                 QTypeInfo cscalarInfo = QTypeInfo.Cscalar.Copy();
                 cscalarInfo.constantValue = QValue.FromSymbol(symbol);
@@ -388,7 +388,7 @@ namespace Quasar.Compiler.Backends.CIL
                 sb.Append("\"");
                 return new Expression(QTypeInfo.String, sb.ToString());
 
-                case Quasar.Compiler.Expressions.SymbolTypes.Symbol:
+                case Quasar.Compiler.Expressions.SymbolTypes.Variable:
 
                 string name = symbol.value as string;
 
@@ -439,9 +439,9 @@ namespace Quasar.Compiler.Backends.CIL
 
             switch(symbol.type)
             {
-                case Quasar.Compiler.Expressions.SymbolTypes.PortReference:
-                case Quasar.Compiler.Expressions.SymbolTypes.Symbol:
-                case Quasar.Compiler.Expressions.SymbolTypes.DecimatedSignalReference:
+                case Quasar.Compiler.Expressions.SymbolTypes.ArrayIndexer:
+                case Quasar.Compiler.Expressions.SymbolTypes.Variable:
+                case Quasar.Compiler.Expressions.SymbolTypes.MemberReference:
                 {
                     CodeGenerator.VariableInfo variable;
                         CodeGenerator.Context findContext;
@@ -456,7 +456,7 @@ namespace Quasar.Compiler.Backends.CIL
                     cb.stack.Push(new Reference(variable as VariableInfo, symbol));
                         break;
                 }
-                case Quasar.Compiler.Expressions.SymbolTypes.RestOfInputsBufferReference:
+                case Quasar.Compiler.Expressions.SymbolTypes.Referencer:
                 {
                     // The individual input references were pushed beforehand; symbol.num_args of
                     // them are collected into one MultiReference.

@@ -90,8 +90,8 @@ namespace Quasar.Compiler.Backends.CIL
                     break;
                 }
 
-                case QValue.Types.Dataset:
-                case QValue.Types.DatasetMatrix: { 
+                case QValue.Types.QVT_FUNCTION:
+                case QValue.Types.QVT_UNTYPEDOBJECT: { 
                     // The indices read above are not used here. Only the dataset identifier is
                     // pushed.
                     cb.stack.Push(this.ExprFromSymbol(cb, new Symbol(SymbolTypes.Variable, arrayName)));
@@ -510,9 +510,9 @@ namespace Quasar.Compiler.Backends.CIL
                     
                     switch (argType.typeSpec)
                     {
-                        case QValue.Types.Matrix: 
-                        case QValue.Types.ComplexMatrix: 
-                        case QValue.Types.String:
+                        case QValue.Types.QVT_MATRIX: 
+                        case QValue.Types.QVT_COMPLEXMATRIX: 
+                        case QValue.Types.QVT_STRING:
                             cb.stack.Push(new ParametrizedExpression(resultType, "(int) ({0}).numel", args));
                             return true;
 
@@ -531,7 +531,7 @@ namespace Quasar.Compiler.Backends.CIL
                     if (argType.IsDynamic)
                         return false;
 
-                        if (dimType != null && dimType.Value.type == QValue.Types.Int)
+                        if (dimType != null && dimType.Value.type == QValue.Types.QVT_SCALAR)
                         {
                             int iDim = dimType.Value.ToInt();
                             // Only constant dimensions 0 and 1 are inlined, mapping to dim1 and
@@ -541,9 +541,9 @@ namespace Quasar.Compiler.Backends.CIL
 
                             switch (argType.typeSpec)
                             {
-                                case QValue.Types.Matrix:
-                                case QValue.Types.ComplexMatrix:
-                                case QValue.Types.String:
+                                case QValue.Types.QVT_MATRIX:
+                                case QValue.Types.QVT_COMPLEXMATRIX:
+                                case QValue.Types.QVT_STRING:
                                     cb.stack.Push(new ParametrizedExpression(resultType, String.Format("({{0}}).dim{0}", iDim + 1), args[0]));
                                     return true;
                             }
@@ -558,7 +558,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                     // Only a constant type that resolves to a C# class is created with a direct
                     // new.
-                    if (fExpr.typeSpec == QValue.Types.Type && fExpr.constantValue != null && IsCSharpType(TypeInfoFromValue(fExpr.constantValue.Value), out csObj))
+                    if (fExpr.typeSpec == QValue.Types.QVT_TYPEINFO && fExpr.constantValue != null && IsCSharpType(TypeInfoFromValue(fExpr.constantValue.Value), out csObj))
                     {
                         this.EmitStackPush(cb, new Expression(resultType, String.Format("new {0}()", csObj.containerType.FullName)), preserveIdentity: false);
                         this.PushResult(cb, resultType);

@@ -142,7 +142,7 @@ namespace Quasar.Compiler.Backends.CIL
                                     // as its raw struct through aux.GetRaw. The value is added
                                     // here and the loop continues, so it is not added a second
                                     // time at the bottom.
-                                    if (!fInfo.type.flags.HasFlag(QTypeInfo.TypeInfoFlags.IsCSharpType))
+                                    if (!IsCSharpType(fInfo.type, out _))
                                     {
                                         argsStr.AppendFormat("aux.GetRaw<{0}>({1}, ", GetCSharpTypeName(fInfo.type.typedObjectDef, true), GetCSharpTypeName(fInfo.type.typedObjectDef));
                                         argsStr.AppendFormat("({0})({{{1}}}))", GetCSharpTypeName(fInfo.type, true), constructorVarargs.Count);
@@ -312,7 +312,7 @@ namespace Quasar.Compiler.Backends.CIL
                 // Varargs methods, and methods with no bound MethodInfo, receive their arguments
                 // as one QValue array without casts. Otherwise each argument is cast to its
                 // declared parameter type.
-                var parameters = csharpMethod.flags.HasFlag(TypedMethodInfo.TypedMethodFlags.VarArgs) || csharpMethod.boundMethod == null ? null : csharpMethod.boundMethod.GetParameters();
+                var parameters = csharpMethod.flags.HasFlag(TypedMethodFlags.VariadicArguments) || csharpMethod.boundMethod == null ? null : csharpMethod.boundMethod.GetParameters();
 
                 // Placeholder {0} is the receiver and the arguments use {1} onwards, which matches
                 // args.Prepend(lhs).
@@ -339,7 +339,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                 // A void method is emitted as a statement and leaves a VoidExpression, so the
                 // stack depth stays what callers expect.
-                if((csharpMethod.flags & TypedMethodInfo.TypedMethodFlags.ReturnsVoid) > 0)
+                if((csharpMethod.flags & TypedMethodFlags.VoidReturn) > 0)
                 {
                     sb.Append(";");
                     EmitStatement(cb, sb.ToString(), args.Prepend(lhs));
@@ -639,7 +639,7 @@ namespace Quasar.Compiler.Backends.CIL
             sb.AppendFormat("{0} = new {1}();\n", objRawName, GetCSharpTypeName(closureVars, true));
             // Fields that are readable only are skipped; every other field is copied from the
             // current scope into the struct.
-            foreach (var field in closureVars.fields.Values.Where(x => (x.flags & (TypedFieldInfo.TypedFieldFlags.Readable | TypedFieldInfo.TypedFieldFlags.Writable)) != TypedFieldInfo.TypedFieldFlags.Readable))
+            foreach (var field in closureVars.fields.Values.Where(x => (x.flags & (TypedFieldFlags.ReadAccessed | TypedFieldFlags.WriteAccessed)) != TypedFieldFlags.ReadAccessed))
             {
                 string aliasedVarName = field.name;
                 // The closure field may be bound to a differently named variable in the enclosing
@@ -652,7 +652,7 @@ namespace Quasar.Compiler.Backends.CIL
                 // argIdx is taken before the Add, so it equals the placeholder index of this
                 // variable.
                 int argIdx = args.Count;
-                var varAlias = this.DecorateMemberName(field.name);
+                var varAlias = DecorateMemberName(field.name);
                 // Fields whose variable is not found in scope are left at their default value.
                 if (var == null) continue;
                 args.Add(ExprFromVariable(var));
@@ -682,7 +682,7 @@ namespace Quasar.Compiler.Backends.CIL
                             sb.Append(GetCSharpDelegateType(ft.inArgTypes));
                             sb.Append(")");
                             sb.AppendFormat("{{{0}}}", argIdx);
-                            if ((var.flags & CodeGenerator.VariableFlags.HasClosureVariables)>0)
+                            if (var.fd != null && var.fd.HasClosureVariables())
                                 sb.AppendFormat(", {{{0}}}.closure", argIdx);
                             sb.Append(");\n");
                         }

@@ -86,7 +86,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 	{
 		public readonly Reference[] references;
 
-		public MultiReference(Reference[] references) : base((VariableInfo)null, new Symbol(SymbolTypes.MultiReference, string.Empty, references.Length)) {
+		public MultiReference(Reference[] references) : base((VariableInfo)null, new Symbol(SymbolTypes.Referencer, string.Empty, references.Length)) {
 			this.references = references;
 		}
 		public override void Build(StringBuilder sb)
@@ -301,7 +301,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			if (m.program != null && m.program.kernelFunctions.Count > 0)
 			{
 				var module_path = m.program.module_path;
-				string[] kernelFileNames = new[] { m.program.GetFileName(CompiledProgram.FileTypes.Kernels, typeEnvironment.ScalarType), m.program.GetFileName(CompiledProgram.FileTypes.FusedKernels, typeEnvironment.ScalarType), m.program.GetFileName(CompiledProgram.FileTypes.FusedKernelsAVX, typeEnvironment.ScalarType), m.program.GetFileName(CompiledProgram.FileTypes.FusedKernelsSSE, typeEnvironment.ScalarType) };
+				string[] kernelFileNames = new[] { m.program.GetFileName(CompiledProgram.FileTypes.CudaPTXFile, typeEnvironment.ScalarType), m.program.GetFileName(CompiledProgram.FileTypes.DynamicLinkLibrary, typeEnvironment.ScalarType), m.program.GetFileName(CompiledProgram.FileTypes.DynamicLinkLibrary, typeEnvironment.ScalarType), m.program.GetFileName(CompiledProgram.FileTypes.DynamicLinkLibrary, typeEnvironment.ScalarType) };
 				string[] ext = kernelFileNames.Map(GetLongExtension);
 				var moduleName = ((ModuleInfo)m).mangledModuleName;
 				PlatformTargets platform = codeGen.CompilerSettings.PlatformTarget; 
@@ -384,6 +384,9 @@ public partial class CILBackend : ICodeGeneratorBackend {
 		// Replaces the last character of the extension with 'z', so ".dll" becomes ".dlz". This
 		// matches the 'z' check above.
 		var fileOut = Path.Combine(!string.IsNullOrEmpty(tmp_path) ? tmp_path : Path.GetTempPath(), Path.GetFileNameWithoutExtension(fileName_wo_hash) + ext.Substring(0, ext.Length - 1) + "z");
+		// The CPU variants name one library, which is embedded once.
+		if (kernelModules.Contains(fileOut))
+			return;
 		using (var input = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 		{
 			var encoder = new Quasar.Utils.Compress.LZMA.Encoder();

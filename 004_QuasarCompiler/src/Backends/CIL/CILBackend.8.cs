@@ -182,12 +182,12 @@ namespace Quasar.Compiler.Backends.CIL
 				// Casts to the variable's C# type when the variable is typed and the value is
 				// Delayed, or when both are typed and the types differ; a Delayed target never
 				// gets a cast.
-				if (this.varInfo.typeInfo.typeSpec != TypeSpec.Delayed && this.value.typeInfo.typeSpec == TypeSpec.Delayed)
+				if (this.varInfo.typeInfo.typeSpec != QValue.Types.QVT_VOID && this.value.typeInfo.typeSpec == QValue.Types.QVT_VOID)
 				{
 					sb.AppendFormat("({0})", this.backend.GetCSharpVariableTypeName(this.varInfo.typeInfo));
 				}
 				else
-				if (this.varInfo.typeInfo.typeSpec != TypeSpec.Delayed && this.value.typeInfo.typeSpec != TypeSpec.Delayed
+				if (this.varInfo.typeInfo.typeSpec != QValue.Types.QVT_VOID && this.value.typeInfo.typeSpec != QValue.Types.QVT_VOID
 					&& !this.varInfo.typeInfo.Equals(this.value.typeInfo))
 				{
 					sb.AppendFormat("({0})", this.backend.GetCSharpVariableTypeName(this.varInfo.typeInfo));
@@ -247,12 +247,12 @@ namespace Quasar.Compiler.Backends.CIL
 						sb.Append("Convert.ToBoolean(");
 					}
 
-					if (this.lhs.typeInfo.typeSpec != TypeSpec.Delayed && this.value.typeInfo.typeSpec == TypeSpec.Delayed)
+					if (this.lhs.typeInfo.typeSpec != QValue.Types.QVT_VOID && this.value.typeInfo.typeSpec == QValue.Types.QVT_VOID)
 					{
 						sb.AppendFormat("({0})", this.backend.GetCSharpVariableTypeName(this.lhs.typeInfo));
 					}
 					else
-					if (this.lhs.typeInfo.typeSpec != TypeSpec.Delayed && this.value.typeInfo.typeSpec != TypeSpec.Delayed && !this.lhs.typeInfo.Equals(this.value.typeInfo))
+					if (this.lhs.typeInfo.typeSpec != QValue.Types.QVT_VOID && this.value.typeInfo.typeSpec != QValue.Types.QVT_VOID && !this.lhs.typeInfo.Equals(this.value.typeInfo))
 					{
 						sb.AppendFormat("({0})", this.backend.GetCSharpVariableTypeName(this.lhs.typeInfo));
 					}
@@ -322,14 +322,14 @@ namespace Quasar.Compiler.Backends.CIL
 			{
 				// Unlike the other AutomaticCast methods, this one also writes the value, wrapped
 				// in brackets after the cast so the cast covers the whole expression.
-				if (varInfo.typeInfo.typeSpec != TypeSpec.Delayed && value.typeInfo.typeSpec == TypeSpec.Delayed)
+				if (varInfo.typeInfo.typeSpec != QValue.Types.QVT_VOID && value.typeInfo.typeSpec == QValue.Types.QVT_VOID)
 				{
 					sb.AppendFormat("({0})(", this.backend.GetCSharpVariableTypeName(this.varInfo.typeInfo));
 					value.Build(sb);
 					sb.Append(")");
 				}
 				else
-				if (varInfo.typeInfo.typeSpec != TypeSpec.Delayed && value.typeInfo.typeSpec != TypeSpec.Delayed
+				if (varInfo.typeInfo.typeSpec != QValue.Types.QVT_VOID && value.typeInfo.typeSpec != QValue.Types.QVT_VOID
 					&& !varInfo.typeInfo.Equals(value.typeInfo))
 				{
 					sb.AppendFormat("({0})(", this.backend.GetCSharpVariableTypeName(this.varInfo.typeInfo));

@@ -768,7 +768,7 @@ namespace Quasar.Compiler.Backends.CPU
             string name;
             // True for an In parameter without the ByReference modifier, or for a closure
             // variable.
-            return node.IsVariableRef(out name) && (ktd.IsFunctionParameter(name, FunctionParameterTypes.In) && (ktd.GetLocalVariableType(name).access_modifier & FunctionParameterTypes.ByReference) == 0x0 || ktd.IsFunctionParameter(name, FunctionParameterTypes.Closure));
+            return node.IsVariableRef(out name) && (ktd.IsFunctionParameter(name, FunctionParameterTypes.In) && (ktd.GetLocalVariableType(name).access_modifier & AccessModifiers.@ref) == 0x0 || ktd.IsFunctionParameter(name, FunctionParameterTypes.Closure));
         }
 
         /// <summary>
@@ -1289,7 +1289,6 @@ namespace Quasar.Compiler.Backends.CPU
                 case OperatorTypes.OP_INCREMENT:
                 case OperatorTypes.OP_DECREMENT:
                 case OperatorTypes.OP_ADD:
-                case OperatorTypes.Length:
                     v = 0;
                     break;
                 case OperatorTypes.OP_MULTIPLY:

@@ -53,8 +53,8 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // Both flags can be true at once; SetupCppCompilerOptions checks C++17 first, so the
             // higher standard wins.
-            useCpp14 = compilerSettings.BackEndCPUCppStandard >= BackEndCPUCppVersions.Cxx14;
-            useCpp17 = compilerSettings.BackEndCPUCppStandard >= BackEndCPUCppVersions.Cxx17;
+            useCpp14 = compilerSettings.BackEndCPUCppStandard >= BackEndCPUCppStandards.Cpp14;
+            useCpp17 = compilerSettings.BackEndCPUCppStandard >= BackEndCPUCppStandards.Cpp17;
         }
 
         public void CallExternalCompiler(BackEndTaskQueue taskQueue)
@@ -341,8 +341,8 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (Path.GetFileNameWithoutExtension(file) == program.module_name)
                     messages.Add(new Quasar.Compiler.CompilerMessage(
                         program, new Quasar.Compiler.LineNumberRange(line, line),
-                        (isError ? Compiler.CompilerMessage.Types.Error : Compiler.CompilerMessage.Types.Warning),
-                        (isError ? (int)Compiler.CompilerMessage.IDs.BackEnd_ExternalCompiler_Error : (int)Compiler.CompilerMessage.IDs.BackEnd_ExternalCompiler_Warning),
+                        (isError ? CompilerMessage.Types.Error : CompilerMessage.Types.Warning),
+                        (isError ? (int)ErrorTypes.BackendCompilationError : (int)WarningTypes.BackendCompilationWarning),
                         msg
                     ));
                 else if (isError)
@@ -355,7 +355,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 messages.Add(new CompilerMessage(
                     program, (LineNumberRange)0,
                     CompilerMessage.Types.Error,
-                    (int)CompilerMessage.IDs.BackEnd_ExternalCompiler_Error,
+                    (int)ErrorTypes.BackendCompilationError,
                     "Error while calling external compiler: " + exceptionMessage +
                     "\nCheck output log for more information."
                     ));

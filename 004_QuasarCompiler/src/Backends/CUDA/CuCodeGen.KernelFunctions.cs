@@ -316,7 +316,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // Function-flagged closure fields are default-constructed instead of taking
                     // the supplied value; this relies on closureVars.fields lining up
                     // index-for-index with closureVariables.
-                    if ((field.Value.flags & FieldFlags.Accessor) == FieldFlags.Function)
+                    if (field.Value.type.typeSpec == QValue.Types.QVT_FUNCTION)
                     {
                         expr.Append(TranslateTypeName(closureVars.fields.ElementAt(i).Value.type, TypeConverter));
                         expr.Append("()");
@@ -391,8 +391,8 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 // Automatic passes this check, so an unspecified architecture is accepted here and
                 // any mismatch only shows up when the CUDA source is compiled.
-                if (compilerSettings.CUDATargetGPUArchitecture < CudaInterface.GpuInstructionSetArchitecture.SM_35 &&
-                    compilerSettings.CUDATargetGPUArchitecture != CudaInterface.GpuInstructionSetArchitecture.Automatic)
+                if (compilerSettings.CUDATargetGPUArchitecture < BackEndCUDATargetGPUArchitectures.sm_35 &&
+                    compilerSettings.CUDATargetGPUArchitecture != BackEndCUDATargetGPUArchitectures.Default)
                     throw new KernelFunctionGeneratorException("CUDA dynamic parallelism is enabled, but requires target GPU architecture sm_35 or higher!");
                 var v_dimsVector = GetVariable(dimsVector);
                 var v_blockDim = CreateVariable(TypeConverter(Expressions.TypeUtils.VectorType(grid_dim, true)), null);

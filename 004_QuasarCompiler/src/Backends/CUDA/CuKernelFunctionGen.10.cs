@@ -255,7 +255,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 			if ( platformTarget == PlatformTargets.CPU ) {
 				if ( useHostAPI )
 					flags |= CompilerInterfaceFlags.UseHostAPI;
-				if ( useHostAPI || compilerSettings.BackEndCPUCppStandard >= VersionSpec.STDSPEC_CPP14 )
+				if ( useHostAPI || compilerSettings.BackEndCPUCppStandard >= BackEndCPUCppStandards.Cpp14 )
 					flags |= CompilerInterfaceFlags.UseCpp14;
 			} else if ( platformTarget == PlatformTargets.GPU ) {
 				if ( useDynamicParallelism )

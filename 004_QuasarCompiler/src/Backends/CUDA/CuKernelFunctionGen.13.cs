@@ -346,7 +346,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     case KTypeId.ivecX:
                         // On the byte-enabled CUDA target, inputs whose precision has bits under
                         // mask 0x7000 set are widened to int before abs is applied.
-                        if (gzf.platformTarget.HasFlag(PlatformTargets.CudaByte) && ((int)arg1.data.precision & 0x7000) > 0)
+                        if (gzf.platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) && ((int)arg1.data.precision & 0x7000) > 0)
                             resVar[0] = gzf.EmitExpression("abs((int) {0})", arg1.data.as_integer().type, arg1.data.length, arg1);
                         else
                             resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);

@@ -23,7 +23,7 @@ namespace Quasar.Compiler.Backends.CUDA
             this.outputStream = new MemoryStream();
             this.fileWriter = new StreamWriter(outputStream);
             this.userFunctions = new Dictionary<string, Computations.FunctionDescriptor>();
-            this.printLineNumberInfo = (compilerSettings.BackEndCPUOptimizationMode == CompilerSettings.BackEndOptimizationMode.None && (platformTarget & PlatformTargets.CPU) > 0) || compilerSettings.BackEndOutputLineInfo;
+            this.printLineNumberInfo = (compilerSettings.BackEndCPUOptimizationMode == BackEndOptimizationModes.Debug && (platformTarget & PlatformTargets.CPU) > 0) || compilerSettings.BackEndOutputLineInfo;
             
 			if (platformTarget == PlatformTargets.Default)
 				platformTarget = PlatformTargets.CPU | PlatformTargets.NVidia_CUDA;
@@ -534,11 +534,11 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 string castType = "ConvUnchecked";
 
-                if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.@checked)
+                if ((resultType.access_modifier & ~AccessModifiers.none) == AccessModifiers.@checked)
                     castType = "ConvChecked";
-                else if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.@unchecked)
+                else if ((resultType.access_modifier & ~AccessModifiers.none) == AccessModifiers.@unchecked)
                     castType = "ConvUnchecked";
-                else if ((resultType.access_modifier & ~AccessModifiers.FromConversion) == AccessModifiers.sat)
+                else if ((resultType.access_modifier & ~AccessModifiers.none) == AccessModifiers.sat)
                     castType = "ConvSaturated";
 
                 return EmitExpression("autocast_int<{0}, {1}>({2})", TypeConverter(resultType),

@@ -18,7 +18,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
       // In a special-function stub, special arguments are flagged, and only the
       // cooperative-threading ones get a decorated name; every other argument is always decorated.
-      if (this.functionType == FunctionTypes.SpecFunctionStub && KernelFunctionDefs.IsSpecialArg(arg_name))
+      if (this.functionType == FunctionTypes.KernelFunction && KernelFunctionDefs.IsSpecialArg(arg_name))
       {
         var.flags |= VariableFlags.IsSpecialInputArg;
 
@@ -68,7 +68,7 @@ namespace Quasar.Compiler.Backends.CUDA
         fileWriter.WriteLine(textureVar);
         // Locked textures get only a texture declaration. All others also get a surface of the
         // same dimensionality.
-        if (!type.modifiers.HasFlag(AccessModifiers.TextureRefLocked))
+        if (!type.modifiers.HasFlag(AccessModifiers.@const))
           fileWriter.WriteLine(surfVar);
         fileWriter.WriteLine("#endif");
       }
@@ -376,7 +376,7 @@ namespace Quasar.Compiler.Backends.CUDA
         var has_fixed_size = IsStaticCastEnabled(tgtType.GetTypeInfo());
 
         this.useDynamicMem |= !has_fixed_size;
-        castType = !has_fixed_size ? CastTypes.DynamicMemory : CastTypes.StaticMemory;
+        castType = !has_fixed_size ? CastTypes.DynamicMemory : CastTypes.DimensionConversion;
         return EmitDimensionConversion(argVar, tgtType.GetTypeInfo(), has_fixed_size);
       }
       else
@@ -536,7 +536,7 @@ namespace Quasar.Compiler.Backends.CUDA
         {
           var checkMode = mat.data.modifiers & (AccessModifiers.@const | AccessModifiers.access_flags);
 
-          if (checkMode == AccessModifiers.none || checkMode == AccessModifiers.none || checkMode == AccessModifiers.MatchOrSqueeze)
+          if (checkMode == AccessModifiers.none || checkMode == AccessModifiers.@checked)
             throw new KernelFunctionGeneratorException(string.Format("Vector index out of bounds ({0}), allowed values are from 0 to {1}!", indConst, mat.data.length - 1));
           else
             return new ConstantExpr<int>(0);
@@ -643,14 +643,11 @@ namespace Quasar.Compiler.Backends.CUDA
         // Unmatched combinations of the check and constant bits are not supported and throw.
         case AccessModifiers.none: case AccessModifiers.safe: return "Zero";
         case AccessModifiers.@const: case AccessModifiers.safe | AccessModifiers.@const: return "ConstZero";
-        return "Default";
-        return "ConstDefault";
-        case AccessModifiers.@unchecked: case AccessModifiers.MatchOrSqueeze: case AccessModifiers.UseFullness: case AccessModifiers.UseEmptiness:
+        case AccessModifiers.@checked: return "Default";
+        case AccessModifiers.@checked | AccessModifiers.@const: return "ConstDefault";
+        case AccessModifiers.@unchecked:
           return "Unchecked";
         case AccessModifiers.@unchecked | AccessModifiers.@const:
-        case AccessModifiers.MatchOrSqueeze | AccessModifiers.@const:
-        case AccessModifiers.UseFullness | AccessModifiers.@const:
-        case AccessModifiers.UseEmptiness | AccessModifiers.@const:
           return "ConstUnchecked";
         default: throw new NotSupportedException();
       }

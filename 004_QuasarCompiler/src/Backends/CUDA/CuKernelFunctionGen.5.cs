@@ -116,7 +116,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 // Complex values that are not pointer references, and half values, are returned by
                 // reference from the getter.
-                if (elem_type.type == KTypeId.cscalar && !elem_type.is_pointerref() || elem_type.type == KTypeId.__half)
+                if (elem_type.type == KTypeId.cscalar && !elem_type.is_pointerref() || elem_type.is_half())
                     ret.byRef = true;
 
                 var getter = GetGetterName(var.data.modifiers, matrix.num_dims, var.data.get_elem_type(), ret.byRef);
@@ -376,7 +376,7 @@ namespace Quasar.Compiler.Backends.CUDA
         /// </summary>
         private static bool SupportsLinearSequence(KRef matrix)
         {
-            var mod = ((matrix.modifiers & FA.access_flags) & ~FA.Complex);
+            var mod = ((matrix.modifiers & FA.access_flags) & ~FA.none);
 
             switch (matrix.num_dims)
             {

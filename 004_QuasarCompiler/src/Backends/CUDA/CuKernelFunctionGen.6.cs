@@ -187,7 +187,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // and length, for example name<float,4>.
             if (!vectorExtension || args[0].is_scalar())
             {
-                dst = method.retType.typeSpec != TypeSpecs.Void
+                dst = method.retType.typeSpec != QValue.Types.QVT_VOID
                         ? CreateVariable(TypeConverter(method.retType), null, true) : null;
             }
             else

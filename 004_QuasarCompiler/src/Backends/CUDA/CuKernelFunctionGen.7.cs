@@ -27,13 +27,13 @@ namespace Quasar.Compiler.Backends.CUDA
 
             // Power operators are lowered to a pow call, whose first returned reference holds the
             // result.
-            if (op == OperatorTypes.OP_POW || op == OperatorTypes.OP_POW)
+            if (op == OperatorTypes.OP_PW_POW || op == OperatorTypes.OP_POW)
             {
                 // a^b -> pow(a, b), we abuse the fact that we can pass KRefs (converted to Variables behind the scenes)
                 KRef[] refs = this.EmitFunctionCall("pow", val1, val2);
                 varR = GetVariable(refs[0]);
             }
-            else if ((op == OperatorTypes.OP_DIVIDE || op == OperatorTypes.OP_DIVIDE) &&
+            else if ((op == OperatorTypes.OP_PW_DIVIDE || op == OperatorTypes.OP_DIVIDE) &&
                     val1.is_integer() && val2.is_integer())
             {
                 // create a temporary variable which holds the variable.

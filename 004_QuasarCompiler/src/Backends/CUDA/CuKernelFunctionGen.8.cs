@@ -45,7 +45,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 {
                     // A void output type means inference failed, and a void variable cannot be
                     // declared in the generated C code, so this is rejected up front.
-                    if (fti.outArgTypes[i].typeSpec == RuntimeFormat.TQuasarTypeSystem.QTypeSpec.void_type)
+                    if (fti.outArgTypes[i].typeSpec == QValue.Types.QVT_VOID)
                         throw new KernelFunctionGeneratorException("Function `{0}`: could not determine the type of output argument {1}.", function_name, i + 1);
                 }
                 #endregion
@@ -157,8 +157,8 @@ namespace Quasar.Compiler.Backends.CUDA
                             if (!scalarOrVecType || (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntegerOnly) && !arg.is_integer()) || 
                                 (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatOnly) && !arg.is_float() || !arg.SameType(args[0])))
                             {
-                                //matrix arguments are only accepted with FloatTypesIfMatrixMeet
-                                if (!builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesIfMatrixMeet) || !matrixType)
+                                //matrix arguments are only accepted with EnableMatrixOp
+                                if (!builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.EnableMatrixOp) || !matrixType)
                                 {
                                     KRef want = args[0];
                                     if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.IntegerOnly) && !arg.is_integer())
@@ -237,9 +237,9 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
 
                         //arguments for matrix functions must be of same dimensionality                    
-                        if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.FloatTypesIfMatrixMeet))
+                        if (builtinFunction.options.HasFlag(BuiltinFunctionDescriptor.Options.EnableMatrixOp))
                         {
-                            // Only functions marked FloatTypesIfMatrixMeet are checked here, since
+                            // Only functions marked EnableMatrixOp are checked here, since
                             // they alone may receive matrix arguments; for example, a 2D and a 3D
                             // argument are rejected.
                             if (args[0].is_vector_or_matrix() && args[1].is_vector_or_matrix() && args[0].num_dims != args[1].num_dims)

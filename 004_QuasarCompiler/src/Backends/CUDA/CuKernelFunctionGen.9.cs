@@ -348,14 +348,14 @@ namespace Quasar.Compiler.Backends.CUDA
                 kfd.platformTargets = this.platformTarget;
             }
             else {
-				kfd.platformTargets = this.platformTarget & ~(PlatformTargets.NVidia_CUDA | PlatformTargets.OpenCL | PlatformTargets.RedCloth | PlatformTargets.Interpreter);
+				kfd.platformTargets = this.platformTarget & ~(PlatformTargets.NVidia_CUDA | PlatformTargets.OpenCL | PlatformTargets.None | PlatformTargets.None);
             }
 
             // The descriptor gets exception handling when NaN or Inf checks are on, or when any
             // input argument or closure field, or its element type, has Out access.
             if (useExceptionHandling ||
-                inArgs.Any(a => (a.data.modifiers & AccessLevel.Out) > 0 || (a.data.GetTypeInfo().GetElementType().access_modifier & AccessLevel.Out) != 0) ||
-                closureVars.fields.Any(f => (f.Value.type.access_modifier & AccessLevel.Out) > 0 || (f.Value.type.GetElementType().access_modifier & AccessLevel.Out) != 0))
+                inArgs.Any(a => (a.data.modifiers & AccessModifiers.@out) > 0 || (a.data.GetTypeInfo().GetElementType().access_modifier & AccessModifiers.@out) != 0) ||
+                closureVars.fields.Any(f => (f.Value.type.access_modifier & AccessModifiers.@out) > 0 || (f.Value.type.GetElementType().access_modifier & AccessModifiers.@out) != 0))
                 kfd.flags |= FunctionFlags.CheckError;
 
             userFunctions[functionName] = kfd;

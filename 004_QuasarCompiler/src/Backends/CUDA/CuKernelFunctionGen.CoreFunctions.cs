@@ -195,11 +195,21 @@ namespace Quasar.Compiler.Backends.CUDA
         private KRef[] EmitCPU_stackalloc(KRef[] args) { throw UnsupportedCpuFunction("$cpu_stackalloc"); }
         private KRef[] EmitCPU_setupsharedmem(KRef[] args) { throw UnsupportedCpuFunction("$cpu_setupsharedmem"); }
         private KRef[] EmitCPU_tls(KRef[] args) { throw UnsupportedCpuFunction("$cpu_tls"); }
-        private KRef[] EmitCPU_release(KRef[] args) { throw UnsupportedCpuFunction("$cpu_release"); }
 
         /// <summary>
-        /// The thread-block state machine of the CPU skeleton (per-thread records) needs runtime
-        /// support that this generator does not have.
+        /// $cpu_release(x): the CPU skeleton releases a reference-counted local at the end of the
+        /// kernel body.
+        /// </summary>
+        private KRef[] EmitCPU_release(KRef[] args)
+        {
+            if (args.Length != 1) throw new KernelFunctionGeneratorException("$cpu_release expects one argument!");
+            EmitRelease(args[0]);
+            return new KRef[0];
+        }
+
+        /// <summary>
+        /// The thread-block state machine of the CPU skeleton (per-thread records: $cpu_stackalloc,
+        /// $cpu_tls, $cpu_setupsharedmem) needs runtime support that this generator does not have.
         /// </summary>
         private Exception UnsupportedCpuFunction(string name)
         {

@@ -154,7 +154,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     (matrix.modifiers & AccessModifiers.hwtex_any) > 0) // use hardware texture mapping
                 {
                     if ((matvar.flags & VariableFlags.IsInputArg) == 0 ||
-                        functionType != FunctionTypes.Computation) // for now: check also that this is a kernel arg
+                        functionType != FunctionTypes.KernelFunction) // for now: check also that this is a kernel arg
                         throw new KernelFunctionGeneratorException("Matrix element read: hardware texture mapping is only allowed on kernel function parameters!");
 
                     // check if we need to convert anything

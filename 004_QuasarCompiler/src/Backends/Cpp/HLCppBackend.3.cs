@@ -45,7 +45,7 @@ namespace Quasar.Compiler.Backends.Cpp
 				cb.stack.Push (new ParametrizedExpression (QTypeInfo.TypeInfo, "{0}.PointerType()", cb.stack.Pop ()));
 				return;
 			}
-			else if (typeInfo.typeSpec == QValue.Types.KernelType || typeInfo.typeSpec == QValue.Types.QVT_VARIABLE_REF)
+			else if (typeInfo.typeSpec == QValue.Types.QVT_TYPEINFO || typeInfo.typeSpec == QValue.Types.QVT_VARIABLE_REF)
 			{
 				if (typeInfo.typedObjectDef != null)
 				{
@@ -279,7 +279,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					cb.stack.Push (new Reference((HLCppBackend.VariableInfo)varInfo, symbol));
 					break;
 				}
-				case SymbolTypes.MultiReference:
+				case SymbolTypes.Referencer:
 				{
 					var references = this.ReadArgs (cb, symbol.num_args);
 					var multiRef = references.Map (x => (Reference)x);
@@ -319,7 +319,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					break;
 				}
 				// Case B): Multi reference (multiple variables at the same time)
-				case SymbolTypes.MultiReference:
+				case SymbolTypes.Referencer:
 				{
 					var mref = (MultiReference)reference;
 					var code = new StringBuilder ();

@@ -379,7 +379,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     PushTypeName(cb, resultType);
                     break;
                 case QValue.Types.QVT_FUNCTION:
-                case QValue.Types.HashMap:
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.Variable, arrayName), resultType));
                     break;
                 default:

@@ -119,7 +119,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
                     // disguise direct function calls to lambda functions with multiple return values
                     if ((functionVarInfo.fd.outArgs.Length > 1) &&
-                        (!functionVarInfo.IsGlobalFunction() || (functionVarInfo.flags & CodeGenerator.VariableFlags.IsClosureVariable) > 0 && ((functionVarInfo.flags & CodeGenerator.VariableFlags.IsClosureMonomorphic) == 0 || functionVarInfo.type != CodeGenerator.VariableTypes.Function))) // HINT: hacky! we probably should homogenize the VariableInfo & FunctionInfo class
+                        (!functionVarInfo.IsGlobalFunction() || (functionVarInfo.flags & CodeGenerator.VariableFlags.IsClosureVariable) > 0 && (functionVarInfo.fd.flags.HasFlag(FunctionFlags.GenericFunction) || functionVarInfo.type != CodeGenerator.VariableTypes.Function))) // HINT: hacky! we probably should homogenize the VariableInfo & FunctionInfo class
                     {
                         // For multiple outputs, the output count is given explicitly through
                         // operator()<n>. The call is then no longer treated as a plain lambda
@@ -483,7 +483,7 @@ namespace Quasar.Compiler.Backends.Cpp
         public void EmitRun(CodeGenerator.CodeBlock cb, CodeGenerator.ModuleInfo module)
         {
             // Only host machine and device modules get a run call.
-            if (module.moduleType == ModuleTypes.HostMachine || module.moduleType == ModuleTypes.Device)
+            if (module.moduleType == ModuleTypes.SourceCodeModule || module.moduleType == ModuleTypes.CudaSourceCodeModule)
                 EmitStatement(cb, String.Format("quasar_impl::{0}::{0}_run(host, coreLib, runtimeCtl);", DecorateModuleName(module.moduleName)));
         }
 

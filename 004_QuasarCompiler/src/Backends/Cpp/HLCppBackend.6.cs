@@ -114,11 +114,11 @@ namespace Quasar.Compiler.Backends.Cpp
             args.Add(ExprFromVariable(typenameVarinfo));
 
 
-            // Untyped classes are marked Identified and take no Final flag; typed classes get
-            // Final only when declared so, otherwise no flags.
+            // Untyped classes are dynamic; typed classes are immutable when declared so,
+            // otherwise mutable.
             CreateTypeFlags typeFlags
-                = classDef.IsUntyped ? CreateTypeFlags.Identified
-                    : (classDef.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.Final) ? CreateTypeFlags.Final : 0);
+                = classDef.IsUntyped ? CreateTypeFlags.Dynamic_Class
+                    : (classDef.flags.HasFlag(TypedObjectInfo.TypedObjectFlags.Immutable) ? CreateTypeFlags.Immutable_Class : 0);
 
 
             sb.AppendFormat("\n// Reflection-aware type definition of {0}\n", classDef.name);
@@ -213,8 +213,8 @@ namespace Quasar.Compiler.Backends.Cpp
         public void EmitGlobalFunctionDefinition(CodeGenerator.CodeBlock _cb, CodeGenerator.VariableInfo _vi, FunctionDescriptor fd,
             CodeGenerator.Context _localContext, InstructionNodes.Function function)
         {
-            // Node functions are skipped entirely; no C++ function is emitted for them.
-            if ((fd.flags & FunctionFlags.NODE_FUNCTION) > 0) return;
+            // Stub-only functions are skipped entirely; no C++ function is emitted for them.
+            if ((fd.flags & FunctionFlags.StubOnly) > 0) return;
 
             var cb = (CodeBlock)_cb;
 

@@ -24,8 +24,8 @@ namespace Quasar.Compiler.Backends.Cpp
       VariableInfo vi = (VariableInfo)_vi;
       Context localContext = (Context)_localContext;
 
-      // Compiler-synthesized functions produce no code here.
-      if ((fd.flags & FunctionFlags.CompilerSynthesized) > 0)
+      // Stub-only functions produce no code here.
+      if ((fd.flags & FunctionFlags.StubOnly) > 0)
         return;
 
       // Kernels and non-dynamic, non-virtual device functions are compiled as real device code;
@@ -46,12 +46,12 @@ namespace Quasar.Compiler.Backends.Cpp
             #region Generate kernel code for the specified platform
 
             // The CUDA generator is switched to readable output and cross-module calls; a static
-            // local function gets internal linkage, others an exported C symbol.
+            // local function (one without closure variables) gets internal linkage, others an exported C symbol.
             if (kgen.Generator is CuKernelFunctionGen)
             {
               ((CuKernelFunctionGen)kgen.Generator).EnableHumanReadableCode();
               ((CuKernelFunctionGen)kgen.Generator).supportsCrossModuleCalls = true;
-              if ((fd.flags & FunctionFlags.StaticLocal) > 0)
+              if (!fd.HasClosureVariables())
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "static void";
               else
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "extern \"C\" EXPORT void";
@@ -128,7 +128,7 @@ namespace Quasar.Compiler.Backends.Cpp
             while ((line = reader.ReadLine()) != null)
             {
               if (line.StartsWith("struct ") && vi.type == CodeGenerator.VariableTypes.DeviceFunction &&
-                (vi.flags & CodeGenerator.VariableFlags.IsStatic) > 0)
+                vi.fd != null && !vi.fd.HasClosureVariables())
               {
                 structDefs.AppendLine();
                 is_class = true;
@@ -206,7 +206,7 @@ namespace Quasar.Compiler.Backends.Cpp
               // A field that is const but not static has a value fixed at compile time, so its
               // default is used instead of reading the local variable; every other field copies
               // the current local value into the closure object.
-              if ((fieldInfo.flags & (TypeSystem.FieldFlags.Static | TypeSystem.FieldFlags.Const)) == TypeSystem.FieldFlags.Const) //we can safely make a copy of a const field at compile-time
+              if ((fieldInfo.type.access_modifier & (AccessModifiers.@static | AccessModifiers.@const)) == AccessModifiers.@const) //we can safely make a copy of a const field at compile-time
                 valueExpr = DefaultValue(fieldInfo.type, true, false);
               else
                 valueExpr = ExprFromVariable(localContext[fieldInfo.name]);
@@ -230,7 +230,7 @@ namespace Quasar.Compiler.Backends.Cpp
             execExprBuilder.Append(vi.fd.symbol_name);
             execExprBuilder.Append("\"), ");
             execExprBuilder.AppendLine();
-            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.CompilerSynthesized | FunctionFlags.Expanded | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
+            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.StubOnly | FunctionFlags.Specialized | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
             execExprBuilder.Append(", ");
             execExprBuilder.Append(EnumToString("TARG", vi.fd.platformTargets));
             execExprBuilder.AppendFormat(", {0}_params)", vi.alias);
@@ -252,7 +252,7 @@ namespace Quasar.Compiler.Backends.Cpp
             execExprBuilder.Append(vi.fd.symbol_name);
             execExprBuilder.Append("\"), ");
             execExprBuilder.AppendLine();
-            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.CompilerSynthesized | FunctionFlags.Expanded | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
+            execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.StubOnly | FunctionFlags.Specialized | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
             execExprBuilder.Append(", ");
             execExprBuilder.Append(EnumToString("TARG", vi.fd.platformTargets));
             execExprBuilder.AppendFormat(", {0}_params, ", vi.alias);
@@ -337,7 +337,7 @@ namespace Quasar.Compiler.Backends.Cpp
         cb.statements.AddRange(localContext.statements);
 
         // The lambda is registered under its device-portable widened function type.
-        var dwide_fntype = ((QTypeInfo)fd.typeInfo).GetWidenedType(QTypeInfo.WideningModes.DevicePortable);
+        var dwide_fntype = ((QTypeInfo)fd.typeInfo).GetWidenedType(QTypeInfo.WideningModes.SizeFree);
         cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, new ParametrizedExpression(vi.typeInfo, string.Format("Function::CreateLambda(Type(_T(\"{0}\")), {1})", FunctionTypeToString(dwide_fntype,true), varName)), setType: false));
 
         codeGen.PopContext(cb);

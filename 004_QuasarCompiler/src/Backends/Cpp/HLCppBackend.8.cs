@@ -376,14 +376,14 @@ namespace Quasar.Compiler.Backends.Cpp
             // Without rowVectorOnly, any matrix of known fixed length counts. With it, the
             // transposed size annotation is also required.
             return (typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
-                    && typeInfo.typeLength.HasValue && (!rowVectorOnly || ((typeInfo.sizeFlags & QTypeInfo.SizeFlags.TransposedAnnotation) > 0));
+                    && typeInfo.typeLength.HasValue && (!rowVectorOnly || ((typeInfo.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim2) > 0));
         }
 
         private static bool IsMatrix(QTypeInfo typeInfo)
         {
             return (typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX ||
                     typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX)
-                   && (!typeInfo.typeLength.HasValue || (typeInfo.sizeFlags & QTypeInfo.SizeFlags.TransposedAnnotation) == 0);                   
+                   && (!typeInfo.typeLength.HasValue || (typeInfo.sizeFlags & QTypeInfo.SizeFlags.NonSingletonDim2) == 0);                   
         }
 
         private static bool IsVecX(Expression p)
@@ -482,7 +482,7 @@ namespace Quasar.Compiler.Backends.Cpp
         {
             return (a.typeSpec == QValue.Types.QVT_MATRIX && (a.typeLength ?? 0) == 0) ||
                         (a.typeSpec == QValue.Types.QVT_COMPLEXMATRIX && (a.typeLength ?? 0) == 0) ||
-                        a.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || a.typeSpec == QValue.Types.QVT_TYPEDOBJECT || a.typeSpec == QValue.Types.Mixed
+                        a.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || a.typeSpec == QValue.Types.QVT_TYPEDOBJECT || a.typeSpec == QValue.Types.QVT_CELLMATRIX
                         || a.typeSpec == QValue.Types.QVT_VOID;
         }
 
@@ -600,7 +600,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     }
                     else return "QValue";
 
-                case QValue.Types.Mixed:
+                case QValue.Types.QVT_CELLMATRIX:
                     return "QValue";
 
                 case QValue.Types.QVT_TYPEDOBJECT:

@@ -50,7 +50,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			public readonly Reference[] references;
 
 			public MultiReference(Reference[] references) :
-				base((VariableInfo)null, new Symbol(SymbolTypes.MultiReference, string.Empty, references.Length))
+				base((VariableInfo)null, new Symbol(SymbolTypes.Referencer, string.Empty, references.Length))
 			{
 				this.references = references;
 			}

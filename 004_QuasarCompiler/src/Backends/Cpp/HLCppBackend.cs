@@ -164,7 +164,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 }
             }
 
-            foreach (var typeName in QTypeInfo.GetInternalTypeNames(ModuleTypes.StandardLibrary))
+            foreach (var typeName in QTypeInfo.InternalTypeNames)
             {
                 var tt = QTypeInfo.Parse(typeName);
                 string cppType;
@@ -246,7 +246,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 || vi.type == CodeGenerator.VariableTypes.DeviceFunction
                 || (vi.type == CodeGenerator.VariableTypes.Function && vi.flags.HasFlag(CodeGenerator.VariableFlags.UseLambdaExpression))
                 || (vi.type == CodeGenerator.VariableTypes.TypeName && !vi.flags.HasFlag(CodeGenerator.VariableFlags.IsEnumType))
-                || vi.type == CodeGenerator.VariableTypes.Value)
+                || vi.type == CodeGenerator.VariableTypes.Variable)
                 && vi.declared && vi.module_name == program.module_name;
 
             bool useKernelDynMem = program.kernelFunctions.Values.Any(kf => (kf.flags & FunctionFlags.UseDynamicMemory) > 0);
@@ -275,7 +275,7 @@ namespace Quasar.Compiler.Backends.Cpp
             template.Add("INSERT_MAINCALL", 0, new TemplateEngine.CallbackTemplateDelegate2((name, args) => SkeletonWriteMainCall(indentedWriter, localContext)));
 
             // Any preference other than PreferCPU selects the CUDA target.
-            string computationTarget = compilerSettings.computationPreference != RuntimeSystem.ComputationPreference.PreferCPU ? "cuda" : "cpu";
+            string computationTarget = compilerSettings.computationPreference != RuntimeSystem.ComputationPreference.CPU ? "cuda" : "cpu";
             // The content section always receives computation target, module name, file name and
             // decorated name in that order. The main section below omits the file name, so
             // template argument positions differ between them.
@@ -312,7 +312,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
         private IEnumerable<ModuleInfo> GetNonAssemblyImports()
         {
-            return imports.Where(import => import.moduleType == ModuleTypes.ManagedLibrary || import.moduleType == ModuleTypes.SourceCodeModule || import.moduleType == ModuleTypes.StandardLibrary);
+            return imports.Where(import => import.moduleType == ModuleTypes.ManagedLibrary || import.moduleType == ModuleTypes.SourceCodeModule || import.moduleType == ModuleTypes.SourceCodeModule);
         }
 
         /// <summary>

@@ -647,7 +647,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     _kernelFlags |= LLVMKernelFlags.has_pos;
                 }
 
-                if ((args.functionDescriptor.flags & Quasar.Computations.FunctionDescriptor.Flags.ShareMemoryAllocs) > 0)
+                if ((args.functionDescriptor.flags & Quasar.Computations.FunctionFlags.UseSharedMemory) > 0)
                     _kernelFlags |= LLVMKernelFlags.use_shared_mem;
 
                 var closureDecl = closureArg;

@@ -386,7 +386,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 name = function_name,
                 functionType = functionSignature.functionType,
                 symbol_name = GenerateSymbolName(context_name, function_name,
-                                          FunctionTypes.FuncPtr),
+                                          FunctionTypes.DeviceFunction),
                 typeInfo = functionSignature,
                 closureVars = closureVars,
                 contextName = context_name,
@@ -457,7 +457,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             argTypesLLVM.Add(closureArg);
 
-            if (function_descriptor.functionType == FunctionTypes.Generator)
+            if (function_descriptor.functionType == FunctionTypes.KernelFunction)
             {
                 foreach (ArgumentDecl argDecl in inArgs)
                 {
@@ -579,10 +579,10 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
 
                 // Outputs become pointer parameters unless a single one can be returned directly.
-                // Property getters are excluded. When outputs are passed this way, the return type
+                // (No function is marked a property getter.) When outputs are passed this way, the return type
                 // becomes void.
                 if (!SupportsSingleReturnValue(outArgs) &&
-                    (function_descriptor.flags & QFunctionFlags.PropertyGetter) == 0)
+                    (function_descriptor.flags & QFunctionFlags.None) == 0)
                 {
                     foreach (ArgumentDecl argDecl in outArgs)
                     {
@@ -634,7 +634,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                 // A single directly returned output has no caller storage, so a local slot is
                 // allocated for it to be written into before the return.
-                if ((function_descriptor.flags & QFunctionFlags.PropertyGetter) == 0 && outArgs.Count == 1)
+                if ((function_descriptor.flags & QFunctionFlags.None) == 0 && outArgs.Count == 1)
                 {
                     OutArgValueRef outArg = (OutArgValueRef)valueRefs[outArgs[0].type.ref_id];
                     if (!outArg.passedByRef)
@@ -679,7 +679,7 @@ namespace Quasar.Compiler.Backends.LLVM
         private string GenerateSymbolName(string contextName, string functionName,
             FunctionTypes functionType)
         {
-            string functionSuffix = (functionType == FunctionTypes.Generator ? "__main" : string.Empty);
+            string functionSuffix = (functionType == FunctionTypes.KernelFunction ? "__main" : string.Empty);
             return string.Format("{0}_{1}{2}", contextName, functionName, functionSuffix).Replace('$', '_');
         }
 
@@ -707,10 +707,10 @@ namespace Quasar.Compiler.Backends.LLVM
         /// <returns>A LLVM TypeRef value that represents this type within .llvm code.</returns>
         private TypeRef ConvertType(KRef k)
         {
-            // Types flagged global use the default address space, and all others use the reserved
+            // Types in the shared address space use the CUDA shared one, and all others the default
             // one. This choice applies to vector, matrix and cube types.
-            AddressSpace space = ((k.flags & TypeFlags.Global) > 0) ?
-                AddressSpace.Default : AddressSpace.Reserved;
+            AddressSpace space = ((k.flags & KRef.Flags.SharedAddressSpace) == 0) ?
+                AddressSpace.Default : AddressSpace.CUDA_Shared;
 
             switch (k.type)
             {

@@ -24,7 +24,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             // Thread functions close as kernels, while all other functions close as ordinary
             // functions.
-            if (fd.functionType == FunctionTypes.ThreadFunction)
+            if (fd.functionType == FunctionTypes.KernelFunction)
                 gen.endKernel();
             else
                 gen.endFunction();
@@ -77,7 +77,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // Thread functions get no global pointer; every other function is published through a
             // global named "p" plus its symbol, e.g. symbol "foo" gives "pfoo", holding the kernel
             // reference.
-            if (function_descriptor.functionType == FunctionTypes.ThreadFunction)
+            if (function_descriptor.functionType == FunctionTypes.KernelFunction)
             {
             }
             else

@@ -256,7 +256,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     if (ins.Expr?.IsCodeAttribute() == true)
                     {
                         codeAttr = new CodeAttribute(ins.Expr);
-                        if (attributes.IndexOf(codeAttr.name) >= 0)
+                        if (Array.IndexOf(attributes, codeAttr.name) >= 0)
                         {
                             return ins;
                         }

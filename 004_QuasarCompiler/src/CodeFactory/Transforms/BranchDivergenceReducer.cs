@@ -47,7 +47,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 InstructionRange fbRange = cb.Range;
                 // Children are visited first, so nested if blocks are handled before the blocks
                 // that enclose them.
-                cb.First.ControlStructure.Visit(ControlStructure.VisitingStrategy.ChildrenFirst, node =>
+                cb.First.ControlStructure.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ChildrenFirst, node =>
                 {
                     { // Handle if-constructs
                         If ifBlock = node as If;

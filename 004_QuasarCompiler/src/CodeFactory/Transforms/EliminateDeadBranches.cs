@@ -14,7 +14,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// <summary>
         /// warningDelegate may be null, in which case the warnings are skipped.
         /// </summary>
-        public EliminateDeadBranches(CodeBlock.ShowWarningDelegate warningDelegate, bool eliminate_nops = false)
+        public EliminateDeadBranches(CodeBlock.ShowWarningDelegate warningDelegate = null, bool eliminate_nops = false)
         {
             showWarning = warningDelegate;
             this.eliminate_nops = eliminate_nops;

@@ -180,7 +180,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// </summary>
         private static bool IsComplexExpression(ExpressionTreeNode c)
         {         
-            return (c.symbol.type != SymbolTypes.Function) && (c.symbol.type != SymbolTypes.Variable) && (c.symbol.type != SymbolTypes.Scalar) && (c.symbol.type != SymbolTypes.SEQUENCE) && (!c.IsVectorExpr());
+            return (c.symbol.type != SymbolTypes.Function) && (c.symbol.type != SymbolTypes.Variable) && (c.symbol.type != SymbolTypes.Scalar) && (c.symbol.type != SymbolTypes.ComplexScalar) && (!c.IsVectorExpr());
         }
 
         private static bool IsHigherDimMatrix(ExpressionTreeNode arg)

@@ -41,7 +41,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             int loopIDs = 2000;
             List<SplitInfo> splits = new List<SplitInfo>();
 
-            cb.First.ControlStructure.Visit(
+            cb.First.ControlStructure.Visit<ControlStructure>(
             ControlStructure.VisitingStrategy.ParentFirst,
             cs =>
             {

@@ -280,8 +280,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     ForLoop newLoopAtLevel = new ForLoop(
                         multiDimForLoop.elem[currentLevelIter].iteratorNode,
-                        currentLevelIter != 0 ? polysLower[currentLevelIter - 1] : multiDimForLoop.elem[0].lowerboundNode,
-                        currentLevelIter != 0 ? polysUpper[currentLevelIter - 1] : multiDimForLoop.elem[0].upperboundNode,
+                        currentLevelIter != 0 ? (ExpressionTreeNode)polysLower[currentLevelIter - 1] : multiDimForLoop.elem[0].lowerboundNode,
+                        currentLevelIter != 0 ? (ExpressionTreeNode)polysUpper[currentLevelIter - 1] : multiDimForLoop.elem[0].upperboundNode,
                         multiDimForLoop.elem[currentLevelIter].stepValue,
                         currentLevelIter,
                         multiDimForLoop.elem[currentLevelIter].first.LineNumber);

@@ -98,7 +98,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 				CodeBlock.PrecalculateConstants(lowerbound);
 			}
 
-			var forBody=new CodeBlock(cb.CopyRange(forLoop.Body.Range),true,true);
+			var forBody=new CodeBlock((InstructionList)cb.CopyRange(forLoop.Body.Range),true,true);
 
 
 			//1. Vectorizacija

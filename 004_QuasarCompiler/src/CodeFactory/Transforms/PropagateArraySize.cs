@@ -36,7 +36,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 			// tracked and annotations are enabled.
 			if (!state.IsEmpty && generateArraySizeAttribute) {
 				// Prepend array size statements
-				var arraySizeCodeBlock = new CodeBlock(addNewLine: true);
+				var arraySizeCodeBlock = new CodeBlock(initTerminator: true);
 				// The enumeration follows the dictionary's order, so the annotation order is not
 				// guaranteed to match the statement order.
 				foreach (var kv in state) {
@@ -187,7 +187,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 			ExpressionTreeNode sizeExpr;
 
 			var descriptor = contextProvider.Compiler.LookupBuiltinFunction(allocationFunctionName, node.children.Length);
-			if (descriptor != null && (descriptor.type & BuiltinFunctionType.MemAlloc) > 0) {
+			if (descriptor != null && (descriptor.type & BuiltInFunctionFlags.IsAllocationFunction) > 0) {
 				SimplifyAllocatorFunctionCall(node);
 				if (node.children.Length == 1) {
 					sizeExpr = node.children[0];
@@ -246,7 +246,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 			if (node.IsFunction(out functionName)) {
 				// Selects every argument whose form is size(m, index) at its own position; e.g.
 				// zeros(size(A,0), size(A,1)) for a 2-D A collapses to zeros(size(A)).
-				if (node.children.Select((index, child) => child.IsFunction("size", 2) && child.children[1].IsConstantScalarWithValue(index)).All(p => p)) {
+				if (node.children.Select((child, index) => child.IsFunction("size", 2) && child.children[1].IsConstantScalarWithValue(index)).All(p => p)) {
 					TypelessExpressionTreeNodeEqualityComparer teq = new TypelessExpressionTreeNodeEqualityComparer();
 					var distinctMatrixArgs = node.children.Select(child => child.children[0]).Distinct(teq).ToArray();
 					// Collapses only when all arguments name the same matrix and its dimension
@@ -315,7 +315,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 				}
 				else if (!sizeExpr.TypeInfo.IsScalar()) {
 					if (dimNode.children.Length == 2) {
-						int expected = sizeExpr.TypeInfo.InferVectorLength() ?? 0;
+						int expected = sizeExpr.TypeInfo.typeLength ?? 0;
 						int ss, se, si;
 						// The whole recorded vector is used only when the index is exactly 0..n-1
 						// with step 1; e.g. size(v, 0..2) for a 3-element size. Any other index

@@ -33,11 +33,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             bool wasTransformed = false;
             bool hasPos = false, hasBlkPos = false, hasBlkDim = false, hasBlkIdx = false, hasBlkCnt = false;
-            // Without a function, or for a function that is not an Apply kernel, all of these
+            // Without a function, or for a function that is not a kernel function, all of these
             // flags stay false and only $step or the satisfiability check can reduce sign().
             if (function != null)
             {
-                if (function.descriptor.functionType == TypeSystem.FunctionTypes.Apply)
+                if (function.descriptor.functionType == TypeSystem.FunctionTypes.KernelFunction)
                 {
                     foreach (var arg in function.descriptor.inArgs)
                     {

@@ -625,7 +625,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					}
 					else if (IsMeanMinProdMinMaxFunction(child, 1) && child.children[0].IsVectorExpr() &&
 					         child.children[0].children.Length == 2 &&
-					         !child.children.Any(c => c.symbol.IsOperator(OperatorTypes.ctor)))
+					         !child.children.Any(c => c.symbol.IsOperator(OperatorTypes.OP_CONCAT)))
 					{
 						var result = new PostFixExpressionBuilder();
 						result.val(child.children[0].children[0]);
@@ -857,7 +857,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 				}
 				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
 				         ((child.children[0].symbol.type == SymbolTypes.MemberReference && (child.children[0].children[0].IsTypeNameRef() || 
-				                                                                    (child.children[0].children[0].TypeInfo.flags & QTypeFlags.Weak) > 0)) && 
+				                                                                    (child.children[0].children[0].TypeInfo.flags & QTypeInfo.Flags.TypeInfo) > 0)) && 
 				         (child.children[0].TypeInfo.IsMatrixType() && child.children[0].children.Length == child.children.Length) ||
 				          (child.children[0].IsFunction(out string functionName) && (functionName == "vec" || functionName == "mat" || functionName == "cube")) && 
 				         child.children[0].children.Length == child.children.Length - 1))
@@ -1098,7 +1098,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			{
 				return;
 			}
-			if (operand is object && operand.TypeInfo.IsRealScalarMatrix())
+			if (operand is object && operand.TypeInfo.typeSpec == QValue.Types.QVT_MATRIX)
 			{
 				// Shape is not known at compile time, so zeros is built with the operand's size.
 				// For one-dimensional types numel is used instead.

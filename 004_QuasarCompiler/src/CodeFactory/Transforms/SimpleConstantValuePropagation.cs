@@ -68,7 +68,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                 // in place and is only flagged Optimized, so it can still be seen
                                 // while debugging. At higher levels, or for conditional
                                 // instructions, returning true removes it.
-                                if(contextProvider.Compiler.Settings.OptimizationLevel <= 1 && !ins.Flags.HasFlag(DebuggingFlags.Conditional))
+                                if((int)contextProvider.Compiler.Settings.OptimizationLevel <= 1 && !ins.Flags.HasFlag(DebuggingFlags.Conditional))
                                 {
                                     ins.Flags |= DebuggingFlags.Optimized;
                                     return false;
@@ -132,10 +132,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             if (!GetExpressionStats(rhs, contextProvider, out stats)|| IsComplexExpression(ref stats))
                 return false;
 
-            // A Sample-typed variable may take a right-hand side that holds one variable
+            // A lambda-typed variable may take a right-hand side that holds one variable
             // reference. Any other type needs zero references for the value to count as a
             // constant.
-            var isConstant = stats.numVariableRefs == 0 || (stats.numVariableRefs == 1 && var.TypeInfo.typeSpec == QValue.Types.Sample);
+            var isConstant = stats.numVariableRefs == 0 || (stats.numVariableRefs == 1 && var.TypeInfo.typeSpec == QValue.Types.QVT_LAMBDAEXPRESSION);
 
             // A right-hand side that still reads variables is accepted only when each of those
             // variables is itself in the constant set.
@@ -174,8 +174,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             if (((int)typeInfo.access_modifier & 23) != 0)
                 return false;
             // Substitution is allowed only for scalar, complex scalar, matrix, complex matrix and
-            // sample types. Certain access modifiers rule it out regardless of type.
-            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR || typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || typeInfo.typeSpec == QValue.Types.Sample;
+            // lambda types. Certain access modifiers rule it out regardless of type.
+            return typeInfo.typeSpec == QValue.Types.QVT_SCALAR || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXSCALAR || typeInfo.typeSpec == QValue.Types.QVT_MATRIX || typeInfo.typeSpec == QValue.Types.QVT_COMPLEXMATRIX || typeInfo.typeSpec == QValue.Types.QVT_LAMBDAEXPRESSION;
         }
         private static Expressions.ExpressionTreeNode GetVariableRef(Expressions.ExpressionTreeNode node)
         {
@@ -375,7 +375,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 {
                     if (child.symbol.IsAssignmentOperator())
                         stats.numSideEffects++;
-                    else if (child.symbol.IsOperator(OperatorTypes.OP_PW_POW) || child.symbol.IsOperator(OperatorTypes.OP_TRANSPOSE) || child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_REMAINDER) ||child.symbol.IsOperator(OperatorTypes.Dot))
+                    else if (child.symbol.IsOperator(OperatorTypes.OP_PW_POW) || child.symbol.IsOperator(OperatorTypes.OP_TRANSPOSE) || child.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || child.symbol.IsOperator(OperatorTypes.OP_REMAINDER) ||child.symbol.IsOperator(OperatorTypes.OP_DIVIDE))
                         stats.numComplexArithmetics++;
                     else if (child.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || child.symbol.IsOperator(OperatorTypes.OP_COMMA))
                         stats.numSequences++;
@@ -512,8 +512,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         }
         /// <summary>
         /// This uses three-valued logic. Satisfiable means unknown, for example when a local
-        /// variable shadows the function name or the lookup fails. Valid means the built-in is
-        /// defined. Unsatisfiable is treated by callers as free of side effects.
+        /// variable shadows the function name or the lookup fails. Valid means the built-in has
+        /// side effects. Unsatisfiable is treated by callers as free of side effects.
         /// </summary>
         private static Validity HasSideEffects(IContextProvider contextProvider, Expressions.ExpressionTreeNode node)
         {
@@ -527,7 +527,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     var descriptor = contextProvider.Compiler.LookupBuiltinFunction(node.GetFunctionName(), node.children.Length);
                     if (descriptor != null)
                     {
-                        if (descriptor.type.HasFlag(Computations.BuiltInFunctionFlags.IsDefined))
+                        if (descriptor.type.HasFlag(Computations.BuiltInFunctionFlags.HasSideEffects))
                             return Validity.Valid;
                         else
                             return Validity.Unsatisfiable;
@@ -538,7 +538,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 // Bracket constructors and assignments return at once, without their children
                 // being inspected.
-                if (node.symbol.IsOperator(OperatorTypes.OpenSquadBracket) || node.symbol.IsOperator(OperatorTypes.OpenSquadBracketWithFlatten))
+                if (node.symbol.IsOperator(OperatorTypes.OP_CONCAT) || node.symbol.IsOperator(OperatorTypes.OP_SPREAD))
                     return Validity.Unsatisfiable;
                 if (node.symbol.IsAssignmentOperator())
                     return Validity.Unsatisfiable;

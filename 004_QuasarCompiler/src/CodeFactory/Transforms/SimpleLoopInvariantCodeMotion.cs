@@ -33,7 +33,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 				itStepDone = false;
 				// Data flow is recomputed each round because moving an instruction changes the
 				// inputs and outputs of both blocks.
-				DataFlowAnalyzer.Analyze(cb, contextProvider, doDepTags: false);
+				DataFlowAnalyzer.Analyze(cb, contextProvider);
 
 				foreach (var loop in cb.EnumForLoops()) {
 					BasicBlock bb = loop.Body.first.BasicBlock;

@@ -98,7 +98,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 												var b = new PostFixExpressionBuilder();
 												b.constant(1);
 												b.val(alloc2.children[0]);
-												b.vectorCtor(2, TypeUtils.VectorType(2, knownToBeReal: true));
+												b.vectorCtor(2, TypeUtils.VectorType(2));
 												alloc1.children[0].CopyFrom(b);
 											}
 											else {
@@ -122,7 +122,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 									b.val(c);
 								}
 								if (alloc2.children.Length > 1) {
-									b.vectorCtor(alloc2.children.Length, TypeUtils.VectorType(alloc2.children.Length, knownToBeReal: true));
+									b.vectorCtor(alloc2.children.Length, TypeUtils.VectorType(alloc2.children.Length));
 								}
 								sz1.CopyFrom(b);
 								changed = true;
@@ -151,7 +151,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 									b.val(array1.children[i]);
 									b.function("numel", 1, QTypeInfo.Int);
 								}
-								b.vectorCtor(array1.children.Length, TypeUtils.VectorType(array1.children.Length, knownToBeReal: true));
+								b.vectorCtor(array1.children.Length, TypeUtils.VectorType(array1.children.Length));
 								sz1.CopyFrom(b);
 								changed = true;
 								goto changeAllocator;
@@ -216,14 +216,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 								// The product is reduced again here so the new numel calls over
 								// ranges become plain arithmetic.
 								Process(node2, contextProvider);
-								SimpleAlgebraicSimplification.Process(node2, knownToBeReal: true);
+								SimpleAlgebraicSimplification.Process(node2);
 								alloc1.CopyFrom(node2);
 								changed = true;
 							}
 						}
 					}
 				changeAllocator:
-					if ((alloc1 = v = node).IsFunction(out alloc1Name) && IsAllocationFunction(alloc1Name, 1, contextProvider) && alloc1.children[0].symbol.IsOperator(OperatorTypes.Vector)) {
+					if ((alloc1 = v = node).IsFunction(out alloc1Name) && IsAllocationFunction(alloc1Name, 1, contextProvider) && alloc1.children[0].IsVectorExpr()) {
 						var array = alloc1.children[0].children;
 						if (array.Any(t => t.IsVectorExpr())) {
 							changed |= ExpandFixedLengthVectorArithmetic.ProcessExpression(alloc1, contextProvider);

@@ -134,11 +134,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 switch (child.symbol.type)
                 {
                     case SymbolTypes.CellArrayConstructor:
-                        // Only default vector constructors are recursed into, so indices nested
+                        // Only constructors built by concat, comma or spread are recursed into, so indices nested
                         // inside them are unpacked too.
-                        if (child.symbol.IsOperator(OperatorTypes.default_1D) ||
-                            child.symbol.IsOperator(OperatorTypes.default_2D) ||
-                            child.symbol.IsOperator(OperatorTypes.default_nD))
+                        if (child.symbol.IsOperator(OperatorTypes.OP_CONCAT) ||
+                            child.symbol.IsOperator(OperatorTypes.OP_COMMA) ||
+                            child.symbol.IsOperator(OperatorTypes.OP_SPREAD))
                             retVal = retVal | Apply(child, contextProvider);
                         break;
                     case SymbolTypes.Variable:

@@ -30,7 +30,7 @@ namespace Quasar.Compiler.KernelTransforms.Connectors
             Parallel.ForEach(inKtd, (ktd, parallelLoopState, index) =>
             {
                 var generator = new GPUSimulationModel.KernelPerfGenerator(ktd.compiler);
-                Instruction[] kernelInstructions = generator.Generate(ktd.function, ktd.codeBlock);
+                Analytics.Instruction[] kernelInstructions = generator.Generate(ktd.function, ktd.codeBlock);
 
                 // Missing or non-constant dimensions fall back to 65536 elements.
                 var data_elems = ktd.dataDimensions.Length > 0 ? CalculateConstantProd(ktd.dataDimensions[0]) : 65536;

@@ -9,6 +9,7 @@ namespace Quasar.Compiler.KernelTransforms.Connectors
     using Quasar.Compiler.FunctionTransforms;
     using Quasar.Computations;
     using static Quasar.Compiler.InstructionNodes;
+    using Quasar.Compiler.Expressions;
 
     /// <summary>
     /// Sends one kernel down each branch whose key shares bits with the kernel's target platform,

@@ -248,7 +248,7 @@ namespace Quasar.Redshift.GUI.Actions
 		public static void InvokeCompilationCallback(object sender, DebuggerEventArgs e)
 		{
 			if (e.RetVal)
-				RedshiftCore.Debugger.GetCurrentSession().Step(Interpreter.DirectInterpreter.StepModes.Send);
+				RedshiftCore.Debugger.GetCurrentSession().Step(Interpreter.DirectInterpreter.StepModes.BreakImmediately);
 		}
 
 		public static void InvokeCompilation(EventHandler<DebuggerEventArgs> callback = null, BuildModes buildMode = BuildModes.NormalBuild)

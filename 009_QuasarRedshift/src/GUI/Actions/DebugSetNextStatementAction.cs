@@ -39,7 +39,7 @@ namespace Quasar.Redshift.GUI.Actions
                             if (args.RetVal)
                             {
                                 editor.SetNextStatement(editor.CurrentLineNumber);
-                                RedshiftCore.Debugger.GetCurrentSession().Step(DirectInterpreter.StepModes.InCall);
+                                RedshiftCore.Debugger.GetCurrentSession().Step(DirectInterpreter.StepModes.BreakImmediately);
                             }
                         }, CompileBuildAction.BuildModes.NormalBuild);
                     }

@@ -252,9 +252,9 @@ namespace Quasar.Redshift.GUI.CodeEditors
 
             btWatch.Clicked += delegate
             {
-                // The watch is added with autoremove set, using the same expression text that was
-                // evaluated.
-                RedshiftCore.VariableWatch.AddWatch(expression, autoremove: true);
+                // The watch is added with the same expression text that was evaluated, starting a
+                // debug session when none is running.
+                RedshiftCore.VariableWatch.AddWatch(expression, allowStartDebugSession: true);
             };
             // Keeps the tooltip open when the pointer moves onto it, so the watch button can be
             // clicked.

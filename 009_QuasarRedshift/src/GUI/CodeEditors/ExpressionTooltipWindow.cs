@@ -97,7 +97,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 if (program != null && program.FindFunctionByName(functionName, out functionStructure, new HashSet<ModuleImport>(), true, true))
                 {
                     bool isKernelCall = false;
-                    if (functionStructure.Descriptor.flags.HasFlag(FunctionFlags.Special))
+                    if (functionStructure.Descriptor.flags.HasFlag(FunctionFlags.BuiltinFunction))
                     {
                         // For these two calls the signature shown is the kernel's, not
                         // parallel_do's. Child 0 of the call maps to nothing, so the index is
@@ -705,14 +705,12 @@ namespace Quasar.Redshift.GUI.CodeEditors
             switch (varDef.TypeInfo.typeSpec)
             {
                 case QValue.Types.QVT_SCALAR:
-                case QValue.Types.Integer:
-                case QValue.Types.Bool:
                 case QValue.Types.QVT_FUNCTION:
                     text.AppendFormat("passed by value");
                     break;
 
                 case QValue.Types.QVT_MATRIX:
-                case QValue.Types.Char:
+                case QValue.Types.QVT_STRING:
                     if (varDef.TypeInfo.typeLength.HasValue)
                     {
                         text.AppendFormat("passed by value (fixed-length vector)");
@@ -725,7 +723,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                     text.AppendFormat("passed by reference");
                     break;
 
-                case QValue.Types.Capsule:
+                case QValue.Types.QVT_TYPEDOBJECT:
                     if (varDef.TypeInfo.IsPointer)
                     {
                         text.AppendFormat("passed by reference");
@@ -864,7 +862,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
         /// <returns>The expanded node.</returns>
         private ExpressionTreeNode ExpandNode(ExpressionTreeNode child)
         {
-            if (child.type.type == QValue.Types.Expansion)
+            if (child.type.type == QValue.Types.QVT_NAMED_PARAM)
             {
                 child = child.children[1];
             }

@@ -100,7 +100,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             aggregatorRenderer.TextColumn = 0;
           
             colAggregator.PackStart(aggregatorRenderer, true);
-            colAggregator.SetCellDataFunc(aggregatorRenderer, (column, cell, model, iter) =>
+            colAggregator.SetCellDataFunc(aggregatorRenderer, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     // The combo shows the node's current aggregator, which is column 1 of
                     // MetricNode. Null until the user picks one.
@@ -127,7 +127,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             submetricsRenderer.TextColumn = 0;
 
             colSubmetric.PackStart(submetricsRenderer, true);
-            colSubmetric.SetCellDataFunc(submetricsRenderer, (column, cell, model, iter) =>
+            colSubmetric.SetCellDataFunc(submetricsRenderer, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     submetricsRenderer.Text = (string)model.GetValue(iter, 2);
                 });
@@ -151,7 +151,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             kindRenderer.TextColumn = 0;
 
             colKind.PackStart(kindRenderer, true);
-            colKind.SetCellDataFunc(kindRenderer, (column, cell, model, iter) =>
+            colKind.SetCellDataFunc(kindRenderer, (TreeViewColumn column, CellRenderer cell, TreeModel model, TreeIter iter) =>
                 {
                     kindRenderer.Text = (string)model.GetValue(iter, 3);
                 });

@@ -835,7 +835,7 @@ namespace Quasar.Redshift.GUI.Dialogs
 				// Comparison of the collected results is queued on the GTK main loop instead of
 				// running inline. It reads profilingResult, so every slot should be filled by
 				// then.
-				Gtk.Application.Invoke (delegate()
+				Gtk.Application.Invoke (delegate
 					{
 						RedshiftCore.Profiler.Pad.CompareFiles (profilingResult.Select (p => new ProfilerPad.ProfileIdentifier (p)).ToArray ());
 					});

@@ -61,11 +61,11 @@ namespace Quasar.Redshift.GUI.Dialogs
 			column.PackStart(textRenderer, true);
 			// The name is read from the live session on every draw, so renames and a change of
 			// current session show after a redraw without rebuilding the rows.
-			column.SetCellDataFunc(textRenderer, (col, cell, model, iter) => {
+			column.SetCellDataFunc(textRenderer, (TreeViewColumn col, CellRenderer cell, TreeModel model, TreeIter iter) => {
 				var path = model.GetPath(iter);
 				var node = (SessionNode)lstSessions.NodeStore.GetNode(path);
 				var renderer = cell as CellRendererText;
-				bool isCurrent = RedshiftCore.Sessions.CurrentSession == node;
+				bool isCurrent = RedshiftCore.Sessions.CurrentSession == (Session)node;
 				// The name is escaped before being wrapped in bold, so markup characters in a
 				// session name cannot alter the formatting.
 				renderer.Markup = string.Format(isCurrent ? "<b>{0}</b>" : "{0}",

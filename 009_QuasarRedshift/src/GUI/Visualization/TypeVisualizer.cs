@@ -134,7 +134,7 @@ namespace Quasar.Redshift.GUI.Visualization
 						labelText.AppendFormat ("Defined in <span underline=\"single\" color=\"darkred\">{0}.q</span> - Line <span underline=\"single\" color=\"darkred\">{1}</span>\n\n", def.module_name, this.lineNumber);
 						// A type is reported as kernel-passable only when its flags lack
 						// HasReferenceTypes.
-						labelText.AppendFormat ("Can be passed to kernel functions: <i>{0}</i>\n", (def.flags & TypedObjectInfo.TypedObjectFlags.HasReferenceTypes) == 0 ? "yes" : "no");
+						labelText.AppendFormat ("Can be passed to kernel functions: <i>{0}</i>\n", (def.flags & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) == 0 ? "yes" : "no");
 						labelText.AppendFormat ("Size: <i>{0} bytes</i>\n", def.marshalledSize);
 					}
 				}

@@ -474,7 +474,7 @@ namespace Quasar.Redshift.GUI.Visualization
 							case QuasarLink.ValueDebugColumn.RendererTypes.Text:
 								var rend = new Gtk.CellRendererText ();
 								treeViewColumn.PackStart (rend, true);
-								treeViewColumn.SetCellDataFunc (rend, (col, cell, model, iter) => {
+								treeViewColumn.SetCellDataFunc (rend, (TreeViewColumn col, CellRenderer cell, TreeModel model, TreeIter iter) => {
 									var row = (FieldNode)model.GetValue (iter, 0);
 
 									string text;

@@ -98,7 +98,6 @@ namespace Quasar.Redshift.GUI.Visualization
             switch (mat.type)
             {
                 case QValue.Types.QVT_MATRIX:
-                case QValue.Types.BoolMatrix:
                     return ((Matrix)mat).dims;
                 case QValue.Types.QVT_COMPLEXMATRIX:
                     return ((ComplexMatrix)mat).dims;

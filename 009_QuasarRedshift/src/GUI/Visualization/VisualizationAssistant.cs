@@ -26,9 +26,9 @@ namespace Quasar.Redshift.GUI.Visualization
             {
                 // The value's text is escaped because the label renders it as Pango markup.
                 sb.Append(GLib.Markup.EscapeText(message.ToString()));
-                if (message.type == QValue.Types.GpuArray ||
-                    message.type == QValue.Types.CpuArray ||
-                    message.type == QValue.Types.HostPinnedArray)
+                if (message.type == QValue.Types.QVT_MATRIX ||
+                    message.type == QValue.Types.QVT_COMPLEXMATRIX ||
+                    message.type == QValue.Types.QVT_CELLMATRIX)
                 {
                     sb.AppendLine();
                     sb.Append(Mono.Unix.Catalog.GetString("Data cannot be visualized, most likely because the dimensions are too large. You may select a crop by altering the expression in the Data Window, for example X[0..63,0..63,:]."));

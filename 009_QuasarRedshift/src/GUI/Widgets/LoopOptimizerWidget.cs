@@ -476,6 +476,15 @@ namespace Quasar.Redshift.GUI.Widgets
             }
         }
 
+        /// <summary>
+        /// Drops the values picked for the tuning parameters: the selected function is shown
+        /// again, which reads its parameters and their defaults from the compiled program.
+        /// </summary>
+        private void BtItOptReset_Clicked(object sender, EventArgs e)
+        {
+            ComboBox_Changed(combobox, EventArgs.Empty);
+        }
+
         private void BtItOptUpdate_Clicked(object sender, EventArgs e)
         {
             var lines = new List<Tuple<int, string, string>>();

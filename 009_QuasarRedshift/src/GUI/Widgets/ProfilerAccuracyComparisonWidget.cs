@@ -80,7 +80,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 Gtk.TreeViewColumn col = GtkExtensions.NewColumn(columns[i], columnsizes[i]);
                 Gtk.CellRendererText crt = new Gtk.CellRendererText();
                 col.PackStart(crt, true);
-                col.SetCellDataFunc(crt, (column, cell, model1, iter) =>
+                col.SetCellDataFunc(crt, (Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model1, Gtk.TreeIter iter) =>
                 {
                     MyTreeNode node = (MyTreeNode)model1.GetValue(iter, 0);
                     // Column position indexes straight into the node's values, so the MyTreeNode
@@ -142,7 +142,7 @@ namespace Quasar.Redshift.GUI.Widgets
                 Gtk.TreeViewColumn col = GtkExtensions.NewColumn(argumentcolumns[i], argumentcolumnsizes[i]);
                 Gtk.CellRendererText crt = new Gtk.CellRendererText();
                 col.PackStart(crt, true);
-                col.SetCellDataFunc(crt, (column, cell, model2, iter) =>
+                col.SetCellDataFunc(crt, (Gtk.TreeViewColumn column, Gtk.CellRenderer cell, Gtk.TreeModel model2, Gtk.TreeIter iter) =>
                 {
                     MyTreeNode node = (MyTreeNode)model2.GetValue(iter, 0);
                     object nodedata = node.values[columnIndex];

@@ -232,7 +232,7 @@ namespace Quasar.Redshift.GUI.Widgets
                         if (!profiler.IsHyperionProfile)
                             device = "GPU";
                         else 
-                            device = Quasar.Redshift.GUI.Logic.ProfilerPad.GetHyperionDeviceNameForStream(profiler, a.a.g.FirstOrDefault().streamId);
+                            device = Quasar.Redshift.GUI.ProfilerPad.GetHyperionDeviceNameForStream(profiler, a.a.g.FirstOrDefault().streamId);
 
 		                long totalDuration = a.a.sumDuration;
 		                // Integer division, so the average is truncated. Every group has at least
@@ -254,7 +254,7 @@ namespace Quasar.Redshift.GUI.Widgets
                             count, 
                             a.a.g.First(), 
                             default(ProfilerCPUEvent),
-		                    Quasar.Redshift.GUI.Logic.ProfilerPad.RecalculateOccupancy(a.a.g.Key.sharedMemBytes, node.kernelInfo?.numRegisters ?? 20,
+		                    Quasar.Redshift.GUI.ProfilerPad.RecalculateOccupancy(a.a.g.Key.sharedMemBytes, node.kernelInfo?.numRegisters ?? 20,
                                 a.a.g.Key.NumThreads, a.a.g.Key.MaxBlockLaunchDims,
 		                            cudaDev, node.kernelInfo))
 		                };
@@ -605,7 +605,7 @@ namespace Quasar.Redshift.GUI.Widgets
 		        ProfilerGPUEvent evt = profiler.GpuTimelineData[i];
 		        // Only the low byte of commandType is compared with Enqueue. The higher bits are
 		        // ignored here.
-		        if (((int)evt.commandType & 0xFF) != (int) CommandType.Enqueue) continue;
+		        if (((int)evt.commandType & 0xFF) != (int) GPUCommandTypes.MemoryMgr) continue;
 		        // Only allocations tied to exactly one object are used, so the oid that owns the
 		        // memory is clear.
 		        if (!ExtendedProfiler.IsMemoryAllocation(evt) || evt.dependencies == null || (evt.dependencies.Length != 1)) continue;
@@ -657,10 +657,10 @@ namespace Quasar.Redshift.GUI.Widgets
             LoopOptimizerWidget loopOptimizerWidget = RedshiftCore.LoopOptimizerPad.Widget;
             if (loopOptimizerWidget.IsMapped && cudaFilename != null && kernelName != null)
             {
-                loopOptimizerWidget.Load(cudaFilename, force: true);
+                loopOptimizerWidget.Load(cudaFilename);
                 loopOptimizerWidget.SelectFunction(null, kernelName, LoopOptimizerWidget.SelectFunctionModes.ByKernelName);
                 if (listingType != null) loopOptimizerWidget.ShowView(listingType.Value);
-                RedshiftCore.LoopOptimizerPad.Present(giveFocus: true);
+                RedshiftCore.LoopOptimizerPad.Present(focus: true);
             }
         }
 
@@ -706,13 +706,13 @@ namespace Quasar.Redshift.GUI.Widgets
                 if (!profiler.IsHyperionProfile)
                     lblDevice.Text = "GPU";
                 else
-                    lblDevice.Text = Quasar.Redshift.GUI.Logic.ProfilerPad.GetHyperionDeviceNameForStream(profiler, gpuEvent.streamId);
+                    lblDevice.Text = Quasar.Redshift.GUI.ProfilerPad.GetHyperionDeviceNameForStream(profiler, gpuEvent.streamId);
 
                 // Compute occupancy information etc for the selected configuration 
                 CUDADeviceInformation cudaDev = GetCUDADeviceInfo(node, profiler);                
                 if (cudaDev != null && node.kernelInfo != null)
 		        {
-                    OccupancyParameters occup = ProfilerPad.RecalculateOccupancy(
+                    ProfilerPad.OccupancyParameters occup = ProfilerPad.RecalculateOccupancy(
                         gpuEvent.sharedMemBytes, node.kernelInfo.numRegisters, gpuEvent.nThreads, maxDataItems2D, cudaDev, node.kernelInfo);
 
                     lblOccupancy.Markup = string.Format(occup.occupancy <= 50 ? @"<span color=""red"">{0:0.0}%</span>" : "{0:0.0}%", occup.occupancy);

@@ -108,9 +108,9 @@ public class ProfilerKernelMetricsWidget : VBox
 		// Phase 2: Create direct interpreter with a local scope filled in with
 		//          previously collected metric measurement values
 		using (var interpreter = new DirectInterpreter(profilingGuidelinesScript, engine,
-				initializeLValueFields: true, initializeRValueFields: false))
+				initCoreLibrary: true, hasPrivateEngine: false))
 		{
-			var localContext = new DirectInterpreter.Context(interpreter, ignoreGlobals: true);
+			var localContext = new DirectInterpreter.Context(interpreter, isGlobalContext: false);
 			
 			foreach (var pair in metricValues) {
 				localContext[pair.Key] = Convert.ToDouble(pair.Value.value);

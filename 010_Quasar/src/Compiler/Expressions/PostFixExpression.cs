@@ -32,6 +32,7 @@ namespace Quasar.Compiler.Expressions {
             is_unary_operator[(int)OperatorTypes.OP_INCREMENT] = true;
             is_unary_operator[(int)OperatorTypes.OP_DECREMENT] = true;
             is_unary_operator[(int)OperatorTypes.OP_SPREAD] = true;
+            is_unary_operator[(int)OperatorTypes.CONCEAL] = true;
             is_ternary_operator[(int)OperatorTypes.OP_COND_WHILE] = true;
             is_ternary_operator[(int)OperatorTypes.OP_COND_IF] = true;
             is_ternary_operator[(int)OperatorTypes.OP_DOTDOTDOT] = true;

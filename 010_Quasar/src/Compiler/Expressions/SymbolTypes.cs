@@ -38,5 +38,13 @@ namespace Quasar.Compiler.Expressions
         WorkDistribution,
         MatrixTransformAccess,
         GenericArgumentName,
+        /// <summary>
+        /// A kernel argument in a search pattern: binds a search variable like a variable does.
+        /// </summary>
+        FUNCTION_KERNEL_ARG,
+        /// <summary>
+        /// A symbol that does nothing (left in place of a removed one).
+        /// </summary>
+        Nop,
     }
 }

@@ -6,7 +6,7 @@ using Quasar.Compiler.CodeFactory.Transforms;
 using Quasar.Compiler.Expressions;
 using Quasar.Compiler.Logic;
 
-namespace Quasar.CompMath.CodeBlockTransforms
+namespace Quasar.Compiler.CodeFactory.Transforms
 {
     /// <summary>
     /// Turns the value semantics of overwritten variables into a tape-drive like memory model:
@@ -74,8 +74,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     {
                         // Overwriting: the statement starts a new version of the variable.
                         var lhs = expr.children[0];
-                        string version = AutoDiffProvider.GetUniqueVariableName(name, usedNames);
-                        usedNames.Add(version);
+                        string version = Utils_II.GetUniqueName(usedNames, name, "_");
                         versions[name] = version;
                         expr.children[0] = ExpressionTreeNodeUtils.MakeVariableRef(version, lhs.TypeInfo);
                         expr.children[0].parent = expr;
