@@ -1519,11 +1519,11 @@ namespace Quasar.Compiler
                     EmitFunctionDefinition(cb, ref ins);
                     break;
 
-                case KeywordTypes.Keywords:
+                case KeywordTypes.KW_USING:
                     break;
-                case KeywordTypes.Global:
+                case KeywordTypes.KW_RETURN:
                 case KeywordTypes.KW_SYNCTHREADS:
-                case KeywordTypes.Anonymous:
+                case KeywordTypes.KW_BREAK: case KeywordTypes.KW_CONTINUE:
                     backend.EmitKeyword(cb, keyIns.keyword);
                     break;
                 case KeywordTypes.KW_REDUCTION:
@@ -1619,7 +1619,7 @@ namespace Quasar.Compiler
                 case KeywordTypes.KW_STOP:
                     backend.EmitStop(cb);
                     break;
-                case KeywordTypes.Wait:
+                case KeywordTypes.KW_MEMFENCE:
                     backend.EmitSynchronize(cb);
                     break;
                 case KeywordTypes.KW_IMPORT:

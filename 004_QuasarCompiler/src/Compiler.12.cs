@@ -702,9 +702,9 @@ namespace Quasar.Compiler
                 case QValue.Types.QVT_TYPEDOBJECT:
                     {
                         var typedObjectInfo = ((QTypeInfo)calleeValue)?.typedObjectDef;
-                        // The missing-member error applies only to instance types; when the TYPE
-                        // flag is set, the reference is left to later resolution.
-                        if (typedObjectInfo != null && ((typedObjectInfo.flags & TypedObjectInfo.Flags.TYPE) == 0)
+                        // The missing-member error applies only to instance types; when the type is
+                        // dynamic, the reference is left to later resolution.
+                        if (typedObjectInfo != null && ((typedObjectInfo.flags & TypedObjectInfo.TypedObjectFlags.Dynamic) == 0)
                             && !typedObjectInfo.fields.ContainsKey(fieldName))
                         {
                             LocalContext.RaiseError(memberCallSymbol,

@@ -81,7 +81,7 @@ namespace Quasar.Compiler
 
                     foundType.constantValue = new_anon_val;
 
-                    foundType.access_modifier |= AccessModifiers.Pure;
+                    foundType.access_modifier |= AccessModifiers.literal;
                 }
 
                 stack.PushValue(ValueFromTypeInfo(foundType));

@@ -630,7 +630,7 @@ namespace Quasar.Compiler
                         // The flag keeps only the result of the latest call for each pass. A pass
                         // that did something on an earlier instruction is overwritten with false
                         // if it does nothing on this one.
-                        this.streamTransformsApplied[index] = applied;
+                        if (this.streamTransformsApplied != null && index < this.streamTransformsApplied.Length) this.streamTransformsApplied[index] = applied;
                         anyApplied = anyApplied || applied;
 
                         this.ThrowErrors(true);                        

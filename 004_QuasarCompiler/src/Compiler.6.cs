@@ -14,7 +14,7 @@ namespace Quasar.Compiler
 {
     public sealed partial class Compiler : IDisposable, Quasar.Computations.Runtime.IModuleImportInterface, IValidityChecker, ITypeInferenceCallback
     {
-        private bool PreProcessNode_NamedArgumentResolution(FunctionDescriptor fd, ExpressionTreeNode n)
+        internal bool PreProcessNode_NamedArgumentResolution(FunctionDescriptor fd, ExpressionTreeNode n)
         {
             // Handle argument assignments of the form :=
             var orderedArgs = new List<ExpressionTreeNode>();

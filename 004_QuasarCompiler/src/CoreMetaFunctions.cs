@@ -2315,7 +2315,7 @@ namespace Quasar.Compiler
 				STypeInfo			expected	=	STypeInfo.TypeInfo;
 				expected.constantValue	=	(SValue) typeInfo;
 
-				var	expr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, (((typeInfo.flags & AccessModifiers.Obfuscation) != 0) ? "type" : typeInfo.ToString())),
+				var	expr	=	new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, (((typeInfo.flags & STypeInfo.Flags.TypeInfo) != 0) ? "type" : typeInfo.ToString())),
 					expected);
 
 				return Yield(match, expr);
@@ -2418,7 +2418,7 @@ namespace Quasar.Compiler
 					switch(dimType.typeSpec)
 					{
 						case SValue.Types.QVT_SCALAR:
-							if ((dimType.flags & (AccessModifiers.MaxDims | AccessModifiers.Sparse | AccessModifiers.ReturnValue)) == 0)
+							if ((dimType.flags & (STypeInfo.Flags.Integer | STypeInfo.Flags.PrecisionMask | STypeInfo.Flags.Bool)) == 0)
 								return Yield(match, new ExpressionTreeNode(new Symbol(SymbolTypes.TypeName, funcName)));
 							break;
 

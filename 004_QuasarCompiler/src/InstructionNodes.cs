@@ -983,7 +983,7 @@ namespace Quasar.Compiler
                         // the prefix; fields with known values are left out of the emitted
                         // keyword.
                         descPrefix = new PostFixExpression(descriptor.closureVars.fields.Values
-                            .Where(f => (f.flags & TypedMemberInfo.Flags.INITIALIZER_MASK) != TypedMemberInfo.Flags.KNOWN_VALUE)
+                            .Where(f => (f.flags & TypedFieldFlags.INITIALIZER_MASK) != TypedFieldFlags.KNOWN_VALUE)
                             .Select(c => new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(c.name, c.type.ToString()))).ToArray());
                     }
 

@@ -3352,7 +3352,7 @@ namespace Quasar.Compiler
                             throw new KernelFunctionGeneratorException("Kernel function compiler - unable to process jump at line {0}!", ins.LineNumber);
                         ip = target - 1;
                     }
-                    else if (ins.IsKeyword(KeywordTypes.Pragma) || ins.IsKeyword(KeywordTypes.KW_NOP))
+                    else if (ins.IsKeyword(KeywordTypes.KW_MEMFENCE) || ins.IsKeyword(KeywordTypes.KW_NOP))
                     {
                         KRef[] keywordArgs = null;
                         KeywordTypes keyword = ((InstructionNodes.Keyword)ins).keyword;

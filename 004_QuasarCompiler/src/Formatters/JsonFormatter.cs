@@ -184,9 +184,9 @@ namespace Quasar.Compiler.Formatters
 						EndObject();
 						break;
 					case InstructionTypes.II_KEYWORD:
-						if (instr.keyword == KeywordTypes.INVOKE)
+						if (instr.keyword == KeywordTypes.KW_IMPORT)
 						{
-							// Skips both the INVOKE keyword and the instruction after it. Neither
+							// Skips both the import keyword and the instruction after it. Neither
 							// is written.
 							j++;
 							i += 2;
@@ -195,7 +195,7 @@ namespace Quasar.Compiler.Formatters
 						BeginObject();
 						WriteKey("type", "kw");
 						WriteKey("kw_type", instr.keyword.ToString());
-						if (instr.keyword == KeywordTypes.MEM_ALLOC)
+						if (instr.keyword == KeywordTypes.KW_FUNCTION)
 							WriteExpression(instr.data == null ? new PostFixExpression(new Symbol[0]) : (PostFixExpression)instr.data);
 						EndObject();
 						break;

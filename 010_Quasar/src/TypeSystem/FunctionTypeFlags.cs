@@ -41,5 +41,9 @@ namespace Quasar.TypeSystem
         /// A reduction: a rule that rewrites matching expressions; its code is an expression.
         /// </summary>
         Reduction = 1 << 4,
+        /// <summary>
+        /// The body of a class definition: its members are not checked for use before initialization.
+        /// </summary>
+        Class = 1 << 5,
     }
 }

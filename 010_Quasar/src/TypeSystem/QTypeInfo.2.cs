@@ -522,6 +522,14 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
+        /// Name of an integer scalar type ("int", "int8" ... "uint64") from the precision in its flags.
+        /// </summary>
+        public static string IntegerTypeToString(QTypeInfo type)
+        {
+            return IntegerName(type.flags);
+        }
+
+        /// <summary>
         /// Name of an integer scalar type: "int" for the default precision, else "int8" ... "uint64".
         /// </summary>
         static string IntegerName(Flags flags)

@@ -146,6 +146,11 @@ namespace Quasar.TypeSystem
             /// A user-defined value type. This is the sign bit: test it with == 0 or != 0.
             /// </summary>
             CUSTOM_VALUE_TYPE = 1 << 31,
+            /// <summary>
+            /// Any of the flags of a compound (object) type: a class of a loaded assembly or a
+            /// runtime-managed typed object.
+            /// </summary>
+            COMPOUND_TYPE_MASK = HyperAssemblyReference | IsManagedObject,
         }
 
         /// <summary>

@@ -38,6 +38,16 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
+        /// True when the type uses the type parameter (by name), itself or in a type it contains.
+        /// </summary>
+        public static bool DependsOn(QTypeInfo type, TypeParameter typeParam)
+        {
+            bool found = false;
+            TraverseType(type, t => { if (t is TypeParameter p && p.name == typeParam.name) found = true; });
+            return found;
+        }
+
+        /// <summary>
         /// Compares type parameters by name only.
         /// </summary>
         public class NameEqualityComparer : IEqualityComparer<TypeParameter>

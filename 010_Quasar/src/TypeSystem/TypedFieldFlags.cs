@@ -49,6 +49,12 @@ namespace Quasar.TypeSystem
         /// Closure field that holds the index of the grid block (not a kernel argument).
         /// </summary>
         GridBlockIndex = 1 << 8,
+        /// <summary>
+        /// How the field is initialized (bits 9-10); KNOWN_VALUE: the closure field holds a value
+        /// known at compile time, so it needs no declaration.
+        /// </summary>
+        INITIALIZER_MASK = 3 << 9,
+        KNOWN_VALUE = 1 << 9,
     }
 
 }

@@ -65,6 +65,14 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
+        /// The function type of the method (the type of its host function descriptor).
+        /// </summary>
+        public QTypeInfo TypeInfo
+        {
+            get { return FunctionDescriptor.typeInfo; }
+        }
+
+        /// <summary>
         /// Wraps the bound .NET method as a Quasar function value. For an instance method, target
         /// is the object it is called on.
         /// </summary>

@@ -180,7 +180,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 }
                 else switch (cur.Type)
                 {
-                    case InstructionTypes.II_NOP:
+                    case InstructionTypes.II_NOP: case InstructionTypes.II_EXPRESSION: case InstructionTypes.II_KEYWORD: case InstructionTypes.II_STUB:
                         break;
                     case InstructionTypes.II_METADATA:
                         break;

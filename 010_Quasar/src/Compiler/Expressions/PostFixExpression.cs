@@ -29,6 +29,8 @@ namespace Quasar.Compiler.Expressions {
             is_zero_operator[(int)OperatorTypes.OP_LAZYEXPR_END] = true;
             is_zero_operator[(int)OperatorTypes.OP_NMF] = true;
             is_zero_operator[(int)OperatorTypes.OP_PLSR] = true;
+            is_unary_operator[(int)OperatorTypes.OP_NEGATE] = true;
+            is_unary_operator[(int)OperatorTypes.OP_INVERT] = true;
             is_unary_operator[(int)OperatorTypes.OP_INCREMENT] = true;
             is_unary_operator[(int)OperatorTypes.OP_DECREMENT] = true;
             is_unary_operator[(int)OperatorTypes.OP_SPREAD] = true;
