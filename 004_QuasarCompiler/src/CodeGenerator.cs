@@ -1077,7 +1077,7 @@ namespace Quasar.Compiler
             else if (fd.functionType == FunctionTypes.HostFunction)
             {
                 foreach (var arg in fd.outArgs)
-                    fd.closureVars.AddField(new TypedFieldInfo(arg.name, arg.type, TypedFieldFlags.KernelOutputArgument));
+                    fd.closureVars.AddField(new TypedFieldInfo(arg.name, arg.type, TypedFieldFlags.VariableLengthArray));
             }
         }
 

@@ -35,7 +35,7 @@ namespace Quasar.Compiler
 
             switch (lhs.type)
             {
-                case QValue.Types.QVT_STRING:
+                case QValue.Types.QVT_VARIABLE_REF:
                     {
                         string varName = (string)lhs.value;
                         // Plain assignment binds the value directly; every other operator first
@@ -71,12 +71,13 @@ namespace Quasar.Compiler
                         }
                     }
                     break;
+                case QValue.Types.QVT_MULTIVAR_REF:
                     {
                         var refs = (QMultiVarRef)lhs.value;
 
                         // A multi-valued right side, such as the outputs of a function call, is
                         // matched against the targets by position.
-                        if (rhs.type == QValue.Types.QVT_STRING)
+                        if (rhs.type == QValue.Types.QVT_MULTIVAR_REF)
                         {
                             if (rhs.value is QMultiVarRef)
                             {
@@ -96,7 +97,7 @@ namespace Quasar.Compiler
                                         // which pushes one result that is left on the stack here.
                                         switch (refs.refs[i].type)
                                         {
-                                            case QValue.Types.QVT_STRING:
+                                            case QValue.Types.QVT_VARIABLE_REF: case QValue.Types.QVT_STRING:
                                                 TypeInferenceForAssignment((string)refs.refs[i].value, refs2.refs[i], warnOnRedefinition, assignmentSymbol);
                                                 break;
                                             case QValue.Types.QVT_MATRIXEL_REF:
@@ -131,7 +132,7 @@ namespace Quasar.Compiler
                                     var val = ValueFromTypeInfo(vti.GetElementTypeAtPosition(new int[] { i }));
                                     switch (refs.refs[i].type)
                                     {
-                                        case QValue.Types.QVT_STRING:
+                                        case QValue.Types.QVT_VARIABLE_REF: case QValue.Types.QVT_STRING:
                                             TypeInferenceForAssignment((string)refs.refs[i].value, val, warnOnRedefinition, assignmentSymbol);
                                             break;
                                         case QValue.Types.QVT_MATRIXEL_REF:
@@ -152,7 +153,7 @@ namespace Quasar.Compiler
                             {
                                 switch (refs.refs[i].type)
                                 {
-                                    case QValue.Types.QVT_STRING:
+                                    case QValue.Types.QVT_VARIABLE_REF: case QValue.Types.QVT_STRING:
                                         TypeInferenceForAssignment((string)refs.refs[i].value, ValueFromTypeInfo(QTypeInfo.Unspecified), warnOnRedefinition, assignmentSymbol);
                                         break;
                                     case QValue.Types.QVT_MATRIXEL_REF:
@@ -414,7 +415,7 @@ namespace Quasar.Compiler
         {
             // A multi-valued right side bound to a single name is reported, but typing then
             // continues with that value.
-            if (value.type == QValue.Types.QVT_STRING)
+            if (value.type == QValue.Types.QVT_MULTIVAR_REF)
             {
                 if (!(value.value is QMultiVarRef))
                     LocalContext.RaiseError(assignmentSymbol, "Multi-variable reference [...] expected!");

@@ -182,7 +182,7 @@ namespace Quasar.Compiler
                     {
                         // Output arguments are added to the closure by reference, so nested
                         // closures can write the caller's result.
-                        LocalContext.fd.closureVars.AddField(new TypedFieldInfo(outArg.name, outArg.type, TypedFieldFlags.KernelOutputArgument));
+                        LocalContext.fd.closureVars.AddField(new TypedFieldInfo(outArg.name, outArg.type, TypedFieldFlags.VariableLengthArray));
                     }
                 }
 

@@ -69,7 +69,11 @@ namespace Quasar.Compiler
         /// <summary>
         /// Show all possible messages.
         /// </summary>
-        Guru = 2
+        Guru = 2,
+        /// <summary>
+        /// No preset level: messages chosen one by one.
+        /// </summary>
+        Custom = 3
     }
 
     /// <summary>

@@ -48,11 +48,11 @@ namespace Quasar.CompMath
             {
                 var dfa = instr.DataFlow;
                 // A "sched" attribute applies to every assignment after it until the next one, and
-                // the flagged variables carry it as metadata.
+                // the flagged variables carry it as metadata; {!sched async} also marks them as an async block.
                 if (instr.IsCodeAttribute("sched"))
                 {
                     codeAttr = new CodeAttribute(instr.Expr);
-                    asyncBlock = codeAttr.blockName == CodeAttribute.asyncBlockName;
+                    asyncBlock = codeAttr.@params.Has("async");
                 }
                 else if (dfa != null && instr.Expr.symbol.IsAssignmentOperator() && 
                     // at least one of dya.inputs lie in a differentiable variable's dependency chain

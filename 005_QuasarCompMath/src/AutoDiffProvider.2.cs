@@ -207,6 +207,7 @@ namespace Quasar.CompMath
                                 yExpr = ExpressionTreeNodeUtils.Multiply(otherFactors, p.type);
                         }
                         break;
+                    case SymbolTypes.Referencer:
                         if (Quasar.Compiler.Compiler.StripInliningMetaFunction(ref varFactor))
                             goto case SymbolTypes.Function;
                         break;

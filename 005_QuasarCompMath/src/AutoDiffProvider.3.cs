@@ -214,6 +214,10 @@ namespace Quasar.CompMath
                             if (sub.children.Length > 1) {
                                 sub.children[1] = p.arg;
                             }
+                            // The inverse of x^a is x^(1/a).
+                            if (p.op.IsOperator(OperatorTypes.OP_POW)) {
+                                sub.children[1] = new ExpressionTreeNode(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_DIVIDE, 2)) { children = new[] { new ExpressionTreeNode(new Symbol(1.0)), p.arg } };
+                            }
                         } else {
                             sub.children[0] = p.arg;
                             sub.children[1] = inv;
@@ -240,8 +244,6 @@ namespace Quasar.CompMath
             } else if (sym.IsOperator(OperatorTypes.OP_DIVIDE)) {
                 return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_MULTIPLY, 2);
             } else if (sym.IsOperator(OperatorTypes.OP_POW)) {
-                return new Symbol(SymbolTypes.Operator, OperatorTypes.sqrt, 2);
-            } else if (sym.IsOperator(OperatorTypes.sqrt)) {
                 return new Symbol(SymbolTypes.Operator, OperatorTypes.OP_POW, 2);
             } else {
                 return sym;
@@ -313,7 +315,7 @@ namespace Quasar.CompMath
             if (n.Type == InstructionTypes.II_EXPRESSION && n.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
                 if (n.Expr.children[0].symbol.type == SymbolTypes.Variable || n.Expr.children[0].symbol.type == SymbolTypes.Variable) {
                     if (n.Expr.children[1].symbol.type == SymbolTypes.CellArrayConstructor
-                        && n.Expr.children[1].children[0].symbol.type == SymbolTypes.EmptyNode 
+                        && n.Expr.children[1].children[0].symbol.type == SymbolTypes.TypeName 
                         && IsArrayTypeName(n.Expr.children[1].children[0]))
                     {
                         return true;
@@ -323,7 +325,7 @@ namespace Quasar.CompMath
             // Scalar resource assignments count only when allowScalar is true.
             if (n.Type == InstructionTypes.II_EXPRESSION && allowScalar && n.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)) {
                 if (n.Expr.children[0].symbol.type == SymbolTypes.Variable || n.Expr.children[0].symbol.type == SymbolTypes.Variable) {
-                    if (n.Expr.children[1].symbol.type == SymbolTypes.Resource) {
+                    if (n.Expr.children[1].symbol.type == SymbolTypes.Scalar) {
                         return true;
                     }
                 }

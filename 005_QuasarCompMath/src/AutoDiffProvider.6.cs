@@ -122,13 +122,14 @@ namespace Quasar.CompMath
                             break;
                     }
                     break;
-                case SymbolTypes.Function:
+                case SymbolTypes.Function2ndLevelEval:
                 case SymbolTypes.Referencer:
-                case SymbolTypes.EMPTY:
+                case SymbolTypes.Nop:
                     if (this.DiffProvider != null) {
                         result = this.DiffProvider(op, var, tvs, diffOptions);
                     }
                     break;
+                case SymbolTypes.Function:
                     var funcName = op.GetFunctionName();
                     string[] varNames;
                     if (var.IsVariableRef(out name)) {

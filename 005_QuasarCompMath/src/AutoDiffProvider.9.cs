@@ -264,8 +264,8 @@ namespace Quasar.CompMath
                 {
                     // base case: d_expr(x) / d_var(x)
 
-                    if (expr.symbol.type == SymbolTypes.VariableIndexing &&
-                         var.symbol.type == SymbolTypes.VariableIndexing)
+                    if (expr.symbol.type == SymbolTypes.ArrayIndexer &&
+                         var.symbol.type == SymbolTypes.ArrayIndexer)
                     {
                         string baseExprName = expr.GetVariableName();
                         string baseVarName = var.GetVariableName();
@@ -310,7 +310,7 @@ namespace Quasar.CompMath
                         return ExpressionTreeNodeUtils.MakeConstant(0.0);
                     }
                     else if (expr.symbol.type == SymbolTypes.Variable &&
-                             var.symbol.type == SymbolTypes.VariableIndexing)
+                             var.symbol.type == SymbolTypes.ArrayIndexer)
                     {
                         string baseExprName = expr.GetVariableName();
                         string baseVarName = var.GetVariableName();
@@ -464,9 +464,9 @@ namespace Quasar.CompMath
             switch (x.symbol.type)
             {
                 case SymbolTypes.Function:
-                case SymbolTypes.VariableIndexing:
+                case SymbolTypes.ArrayIndexer when !string.IsNullOrEmpty(x.symbol.value as string):
                 case SymbolTypes.Variable:
-                case SymbolTypes.Struct:
+                case SymbolTypes.VariableDecl:
                     return ExpressionTreeNodeUtils.MakeVariableRef(x.GetVariableName());
                 case SymbolTypes.Array2ndLevelIndexer:
                 case SymbolTypes.MemberReference:
@@ -485,9 +485,9 @@ namespace Quasar.CompMath
             switch (x.symbol.type)
             {
                 case SymbolTypes.Function:
-                case SymbolTypes.VariableIndexing:
+                case SymbolTypes.ArrayIndexer when !string.IsNullOrEmpty(x.symbol.value as string):
                 case SymbolTypes.Variable:
-                case SymbolTypes.Struct:
+                case SymbolTypes.VariableDecl:
                     string varName = x.GetVariableName();
                     // The variable reference takes its local type when a provider is given and
                     // knows the name; otherwise it is typed Unspecified.

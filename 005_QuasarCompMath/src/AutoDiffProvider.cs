@@ -44,20 +44,20 @@ namespace Quasar.CompMath
 
             // The "...opt" parameter collects any trailing arguments, so these meta functions
             // accept an optional options list that is later fed to DiffOptions.Parse.
-            optimizer.Add("$diff(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Diff);
-            optimizer.Add("$diffmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffMul);
-            optimizer.Add("$diffrmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffRMul);
-            optimizer.Add("$diffeval(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffEval);
-            optimizer.Add("$diffmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffMulEval);
-            optimizer.Add("$diffrmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffRMulEval);
-            optimizer.Add("$hessian(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Hessian);
-            optimizer.Add("$adjoint(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Adjoint);
+            optimizer.Add("$diff(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Diff);
+            optimizer.Add("$diffmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffMul);
+            optimizer.Add("$diffrmul(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffRMul);
+            optimizer.Add("$diffeval(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffEval);
+            optimizer.Add("$diffmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffMulEval);
+            optimizer.Add("$diffrmuleval(a,x,y,opt)", "a,x,y,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, DiffRMulEval);
+            optimizer.Add("$hessian(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Hessian);
+            optimizer.Add("$adjoint(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Adjoint);
             // Unapply, IsLinear and IsAffine need type information on their operands, unlike the
             // differentiation entry points above.
-            optimizer.Add("$unapply(a,x)", "a,...x", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Unapply);
+            optimizer.Add("$unapply(a,x)", "a,...x", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, Unapply);
             optimizer.Add("$islinear(a,x)", "a,x", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, IsLinear);
             optimizer.Add("$isaffine(a,x)", "a,x", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, IsAffine);
-            optimizer.Add("$functomat(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, FuncToMat);
+            optimizer.Add("$functomat(a,x,opt)", "a,x,...opt", ExpressionTreeNode.Flags.IsVariadic | ExpressionTreeNode.Flags.TrueReduction | ExpressionTreeNode.Flags.TrueReduction, FuncToMat);
 
             // Rules below only fire with type information, so typed patterns such as "x:cscalar"
             // or "n:int" can constrain the match.
@@ -180,7 +180,7 @@ namespace Quasar.CompMath
             // A Hessian is only defined here for scalar-valued functions; anything else aborts
             // with an AutoDiffException rather than producing a tensor.
             if (!Utils_II.IsScalar(a.TypeInfo))
-                throw new AutoDiffException("$hessian: scalar function expected!");
+                { System.Console.Error.WriteLine(System.Environment.StackTrace); throw new AutoDiffException("$hessian: scalar function expected!"); }
             // The Hessian is computed as the derivative of the gradient with respect to the same x
             // and the same options.
             ExpressionTreeNode grad = Diff(DiffFunction.Diff, a, x, tvs, infoCallback, contextProvider, diffOptions);

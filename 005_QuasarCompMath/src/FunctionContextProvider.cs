@@ -92,8 +92,8 @@ namespace Quasar.CompMath
         {
             // True only if the name is among the arguments of a kind that paramType includes; with
             // both flags set, either an in or an out argument matches.
-            return (this.function.descriptor.inArgs.Any(arg => arg.name == varName) && paramType.HasFlag(FunctionParameterTypes.InArg)) ||
-                   (this.function.descriptor.outArgs.Any(arg => arg.name == varName) && paramType.HasFlag(FunctionParameterTypes.OutArg));
+            return (this.function.descriptor.inArgs.Any(arg => arg.name == varName) && paramType.HasFlag(FunctionParameterTypes.In)) ||
+                   (this.function.descriptor.outArgs.Any(arg => arg.name == varName) && paramType.HasFlag(FunctionParameterTypes.Out));
         }
 
         public bool IsLocalVariableConstant(string varName)

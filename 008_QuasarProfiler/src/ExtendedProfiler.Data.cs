@@ -155,6 +155,16 @@ namespace Quasar.Profiler
         }
 
         /// <summary>
+        /// Resolution of the event clock in timeline ticks (100 ns): one step of the host
+        /// stopwatch, at least 1. Commands not much longer than this are too short to link in a
+        /// timeline view.
+        /// </summary>
+        public long SyncPeriod
+        {
+            get { return Math.Max(1, TimeSpan.TicksPerSecond / System.Diagnostics.Stopwatch.Frequency); }
+        }
+
+        /// <summary>
         /// The host event that device and CPU events started now belong to; int.MaxValue (past
         /// the end of the host timeline) when no host event is open.
         /// </summary>

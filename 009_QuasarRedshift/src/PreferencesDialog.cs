@@ -282,7 +282,7 @@ namespace Quasar.Redshift
 				TreeIter iter;
 				if (model.GetIter (out iter, new TreePath (args.Path))) {
 					var node = (MessageFilterNode) model.GetValue (iter, 0);
-					cmbPreset.Active = (int) ErrCodeAttribute.Level.Custom;
+					cmbPreset.Active = (int) InformationLevel.Custom;
 					// reversed when toggled
 					node.active = !node.active;
 					UpdateSelectedPreset();
@@ -390,7 +390,7 @@ namespace Quasar.Redshift
 
 		/// <summary>
 		/// Applies a named preset. The combo index is compared directly with
-		/// ErrCodeAttribute.Level, so the order of the cmbPreset items must follow that enum. A row
+		/// InformationLevel, so the order of the cmbPreset items must follow that enum. A row
 		/// is enabled when its level is at or below the chosen one. For example, choosing index 1
 		/// enables the level 0 and level 1 rows and disables the level 2 rows.
 		/// </summary>
@@ -398,7 +398,7 @@ namespace Quasar.Redshift
 		{
 			int level = cmbPreset.Active;
 			// ErrorLevel.Custom => no change needed
-			if (level < (int)ErrCodeAttribute.Level.Custom) {
+			if (level < (int)InformationLevel.Custom) {
 				var treeStore = (TreeStore) tvMessageFilters.Model;
 				treeStore.Visit<MessageFilterNode> (GtkExtensions.VisitorStrategy.DepthFirst, (iter, node) => {
 					// ignore headers
@@ -455,7 +455,7 @@ namespace Quasar.Redshift
 
 			// Setting Active fires CmbPreset_Changed. For a named preset that recomputes the same
 			// states, because no row conflicts with it.
-			cmbPreset.Active = conflict ? (int) ErrCodeAttribute.Level.Custom : minLevel;
+			cmbPreset.Active = conflict ? (int) InformationLevel.Custom : minLevel;
 		}
 
 		/// <summary>

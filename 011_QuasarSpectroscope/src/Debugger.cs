@@ -818,7 +818,7 @@ namespace Quasar.Spectroscope
                     queue.OnProgress += (numTasksCompleted, numTotalTasks) =>
                         {
                             if (OnCompilationProgressChanged != null)
-                                OnCompilationProgressChanged(this, CompilationPhases.PhaseIV, numTasksCompleted, numTotalTasks);
+                                OnCompilationProgressChanged(this, CompilationPhases.BackendCompilation, numTasksCompleted, numTotalTasks);
                         };
 
                     interpreter.UnloadModules(output.RecursiveDependencies.Values.Select(i => i.module_name));   // local scope destructors would corrupt memory if not unloaded before recompilation
@@ -837,7 +837,7 @@ namespace Quasar.Spectroscope
                         if (OnCompilationStart != null)
                             OnCompilationStart(this, qModule, new DebuggerEventArgs(this), CompilationMode.FullCompilation);
                         if (OnCompilationStageChanged != null)
-                            OnCompilationStageChanged(this, CompilationPhases.PhaseIV, output.module_name, CompilationMode.FullCompilation);
+                            OnCompilationStageChanged(this, CompilationPhases.BackendCompilation, output.module_name, CompilationMode.FullCompilation);
                         // Stays false if a backend task throws, so the program is not run.
                         output.compilation_successful = false;
 
@@ -856,7 +856,7 @@ namespace Quasar.Spectroscope
                         finally
                         {
                             if (OnCompilationStageChanged != null)
-                                OnCompilationStageChanged(this, CompilationPhases.Finish, output.module_name, CompilationMode.FullCompilation);
+                                OnCompilationStageChanged(this, CompilationPhases.Finished, output.module_name, CompilationMode.FullCompilation);
                             if (OnCompilationFinished != null)
                             {
                                 OnCompilationFinished(this, qModule, output, new List<CompilerMessage>(), CompilationMode.FullCompilation);

@@ -1085,7 +1085,7 @@ namespace Quasar.Compiler.CodeFactory
                 // NB: For the case of inline-function-reference, we explicitly do not
                 //     allow dynamic name expressions here as the name should be known statically! 
                 case SymbolTypes.Referencer:
-                    if(child.children[0].symbol.type == SymbolTypes.Variable)
+                    if(!child.IsLeaf && child.children[0].symbol.type == SymbolTypes.Variable)
                     {
                         string varName = (string)child.children[0].symbol.value;
                         if (searchFn == null || varName == searchFn)

@@ -269,7 +269,7 @@ namespace Quasar.Compiler.Expressions {
             // reference that also drops typeInfo.
             if (typeInfo.typeSpec != QValue.Types.QVT_VOID)
                 return new ExpressionTreeNode(
-                    new Symbol(SymbolTypes.Operator,
+                    new Symbol(SymbolTypes.VariableDecl,
                        new VariableDeclaration(name, typeInfo.ToString())), typeInfo);
             else
                 return MakeVariableRef(name);
@@ -546,13 +546,13 @@ namespace Quasar.Compiler.Expressions {
         }
 
         public PostFixExpressionBuilder variableDecl(string varName, string typeName) {
-            symbols.Add(new Symbol(SymbolTypes.Operator, new VariableDeclaration(varName, typeName)));
+            symbols.Add(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(varName, typeName)));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
             return this;
         }
 
         public PostFixExpressionBuilder variableDecl(string varName, QTypeInfo type) {
-            symbols.Add(new Symbol(SymbolTypes.Operator, new VariableDeclaration(varName, type.ToString())));
+            symbols.Add(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(varName, type.ToString())));
             symbolTypeInfo.Add(type);
             return this;
         }

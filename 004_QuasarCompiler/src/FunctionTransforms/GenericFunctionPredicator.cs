@@ -95,17 +95,17 @@ namespace Quasar.Compiler.FunctionTransforms
         }
 
         /// <summary>
-        /// Yields the input arguments, then the closure variables as argument declarations; this
-        /// requires closureVars to be non-null.
+        /// Yields the input arguments, then the closure variables as argument declarations (none
+        /// when inArgs or closureVars is null, as for the global context).
         /// </summary>
         static IEnumerable<ArgumentDecl> EnumParameters(FunctionDescriptor fd)
         {
-            foreach (var arg in fd.inArgs)
+            foreach (var arg in fd.inArgs ?? new ArgumentDecl[0])
             {
                 yield return arg;
             }
 
-            foreach (var arg in fd.closureVars.fields.Values)
+            foreach (var arg in fd.closureVars?.fields.Values ?? Enumerable.Empty<TypedFieldInfo>())
             {
                 yield return new ArgumentDecl(arg.name, arg.type);
             }

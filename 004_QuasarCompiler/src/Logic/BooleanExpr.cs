@@ -906,7 +906,7 @@ namespace Quasar.Compiler.Logic
                 
                 // Children are pushed before this test, so nodes below a variable are visited too.
                 if (n.symbol.type == SymbolTypes.Variable ||
-                    (n.symbol.type == SymbolTypes.TypeName && n.children.All(c => c.TypeInfo.constantValue.HasValue)))
+                    (n.symbol.type == SymbolTypes.TypeName && (n.children ?? new ExpressionTreeNode[0]).All(c => c.TypeInfo.constantValue.HasValue)))
                 {
                     if (!ht.Contains(n))
                     {

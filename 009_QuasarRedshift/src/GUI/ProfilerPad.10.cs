@@ -57,6 +57,11 @@ namespace Quasar.Redshift.GUI
                 public DependencyInfo[] dependencies;
                 public DependencyRefs[] dependencyRefs;
                 public int eventIndex;
+                /// <summary>
+                /// How the timeline draws the block. The builders record commands with their
+                /// duration, so the default is a solid range.
+                /// </summary>
+                public BlockType type;
 
                 /// <summary>
                 /// Kernel launches show their source line, or an empty string when no program is
@@ -116,6 +121,26 @@ namespace Quasar.Redshift.GUI
                 public bool IsExpanded = true;
                 public List<Track> children = new List<Track>();
                 public Gtk.TreeIter treeIter;
+                /// <summary>
+                /// The track this one is listed under in the tree, or null for a top-level track.
+                /// </summary>
+                public Track parent;
+                /// <summary>
+                /// Whether the CPU or a GPU recorded the blocks; child tracks take it from their parent.
+                /// </summary>
+                public TrackType trackType;
+                /// <summary>
+                /// Whether the row is selected in the track list.
+                /// </summary>
+                public bool selected;
+                /// <summary>
+                /// Vertical extent in the timeline, set by the layout pass of each frame.
+                /// </summary>
+                public int top, bottom;
+                /// <summary>
+                /// True while an ancestor track is collapsed, which hides this track's row.
+                /// </summary>
+                public bool isCollapsed { get { return parent != null && (!parent.IsExpanded || parent.isCollapsed); } }
 
                 public Track(string iconName, string name, int height = 20, bool isHeader = false)
                 {
@@ -196,6 +221,25 @@ namespace Quasar.Redshift.GUI
 
 
             #endregion
+
+            /// <summary>
+            /// Kinds of timeline blocks: a command with its duration, or the start or stop event of one.
+            /// </summary>
+            enum BlockType
+            {
+                SolidRange,
+                EventStart,
+                EventStop
+            }
+
+            /// <summary>
+            /// The processor whose events a track shows.
+            /// </summary>
+            enum TrackType
+            {
+                CPU,
+                GPU
+            }
 
             enum RangeSelectionModes {
                 Invisible,

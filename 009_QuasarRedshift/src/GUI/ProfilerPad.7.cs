@@ -189,6 +189,7 @@ namespace Quasar.Redshift.GUI
 				// Another tree callbacks:
 				treeView.RowCollapsed += treeView_RowCollapsed;
 				treeView.RowExpanded += treeView_RowExpanded;
+				treeView.Selection.Changed += treeView_SelectionChanged;
 
 				// Variable row heights are needed because each track row sets its renderer height
 				// from track.height, so the tree rows line up with the GL lanes.

@@ -238,6 +238,17 @@ namespace Quasar.Redshift.GUI
                 glWidget.QueueDraw();
             }
 
+            /// <summary>
+            /// Marks the tracks whose rows are selected, so the timeline highlights them.
+            /// </summary>
+            void treeView_SelectionChanged(object sender, EventArgs e)
+            {
+                tree.Visit<Track>(GtkExtensions.VisitorStrategy.DepthFirst, delegate (TreeStore store, TreeIter iter) {
+                    ((Track)store.GetValue(iter, 0)).selected = treeView.Selection.IterIsSelected(iter);
+                });
+                glWidget.QueueDraw();
+            }
+
             bool HitTest(double x, double y, out int index, out Track track)
             {
                 TreePath path;

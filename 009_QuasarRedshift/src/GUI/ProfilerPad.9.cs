@@ -224,6 +224,7 @@ namespace Quasar.Redshift.GUI
 					} else {
 						gpuTrack = CreateTrack("Icon.GPU.Hyperion.png", "Hyperion runtime engine", HEADER_HEIGHT, true);
 					}
+					gpuTrack.trackType = TrackType.GPU;
 
 					// Stream ids are used directly as array indices, so the largest id sets the
 					// size. Id 0 is counted but never gets its own track.

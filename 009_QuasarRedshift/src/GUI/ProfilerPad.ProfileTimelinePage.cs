@@ -154,7 +154,7 @@ namespace Quasar.Redshift.GUI
                         if (bl.type == BlockType.EventStop &&
                             (bl.commandType == GPUCommandTypes.FrameStart || bl.commandType == GPUCommandTypes.FrameStop))
                         {
-                            double startx = GetPixelCoordFromTime(bl.timestamp);
+                            double startx = GetPixelCoordFromTime(bl.timeStamp);
                             DrawLine((int)startx, track.top, (int)startx, track.bottom);
                         }
                     }
@@ -188,13 +188,13 @@ namespace Quasar.Redshift.GUI
 
                         // Header tracks get no shading, so a header and its children do not shade
                         // the same area twice.
-                        if (!track.isHeader) // avoid superposition of track shading
+                        if (!track.IsHeader) // avoid superposition of track shading
                         {
                             GL.Color3(0.1, 0.1, 0.1);
                             FillRectangle(new Gdk.Rectangle(0, track.top + 2, width - 4, 2));
                             // A child of a selected parent is only filled when it is selected
                             // itself, so the parent's selection shading is not covered.
-                            if (track.Parent == null || !((Track)track.Parent).selected || track.selected)
+                            if (track.parent == null || !track.parent.selected || track.selected)
                             {
                                 FillRectangle(new Gdk.Rectangle(2, track.top + 2, width - 4, track.height - 5));
                             }
@@ -254,9 +254,9 @@ namespace Quasar.Redshift.GUI
                         // would be too narrow for the text.
                         if (b.type == BlockType.SolidRange && b.duration >= 50000 && track.selected)
                         {
-                            int blockStart = (int)(GetPixelCoordFromTime(b.timestamp));
-                            int blockEnd = (int)(GetPixelCoordFromTime(b.timestamp + b.duration));
-                            printer.Print(string.Format("{0}, {1}", b.blockId, Misc.FormatTime(b.duration)), (blockEnd - blockStart), QFontAlignment.Centre, new Vector2((blockStart + blockEnd) / 2, (float)(track.top + track.height / 2)));
+                            int blockStart = (int)(GetPixelCoordFromTime(b.timeStamp));
+                            int blockEnd = (int)(GetPixelCoordFromTime(b.timeStamp + b.duration));
+                            printer.Print(string.Format("{0}, {1}", b.eventIndex, Misc.FormatTime(b.duration)), (blockEnd - blockStart), QFontAlignment.Centre, new Vector2((blockStart + blockEnd) / 2, (float)(track.top + track.height / 2)));
                         }
                     }
                 });
@@ -347,18 +347,18 @@ namespace Quasar.Redshift.GUI
                             if (bl.type == BlockType.EventStop)
                             {
                                 if (IsFiltered(bl)) continue;
-                                if ((bl.visFlags & Block.VisualizationFlags.Collapsed) != 0)
+                                if (track.isCollapsed)
                                 {
                                     continue;
                                 }
-                                uid_to_stop[bl.uid] = bl;
+                                uid_to_stop[(uint)bl.eventIndex] = bl;
                             }
                         }
 
                         // For all GPU tracks, draw arrows from all kernel and memory op starts corres. to CPU
                         if (track.trackType == TrackType.GPU)
                         {
-                            for (int blockIndex = 0; blockIndex < track.blocks.Length; blockIndex++)
+                            for (int blockIndex = 0; blockIndex < track.blocks.Count; blockIndex++)
                             {
                                 Block bl = track.blocks[blockIndex];
                                 if (bl.type == BlockType.EventStart)
@@ -374,14 +374,14 @@ namespace Quasar.Redshift.GUI
                                     // arrows, which keeps very short commands from cluttering the
                                     // view.
                                     isInTrue = isInTrue && bl.duration > 5 * profiler.SyncPeriod;
-                                    if (isInTrue && bl.parentBlock != null)
+                                    if (isInTrue && GetParentBlock(bl) != null)
                                     {
                                         var gpu_track = (Track)store.GetValue(iter, 0);
-                                        var cpu_block = bl.parentBlock;
+                                        var cpu_block = GetParentBlock(bl).Value;
 
-                                        var gpu_start_time = bl.timestamp;
-                                        var capi_start_time = bl.capiTimestamp;
-                                        var cpu_start_time = cpu_block.timestamp;
+                                        var gpu_start_time = bl.timeStamp;
+                                        var capi_start_time = cpu_block.timeStamp;
+                                        var cpu_start_time = cpu_block.timeStamp;
                                         var gpu_end_time = gpu_start_time + bl.duration;
                                         var capi_end_time = capi_start_time + cpu_block.duration;
                                         var cpu_end_time = gpu_start_time + bl.duration;
@@ -396,18 +396,18 @@ namespace Quasar.Redshift.GUI
 
                                         var y_gpu_start = gpu_track.top;
                                         // The host API end of the arrow sits at the vertical
-                                        // middle of the GPU track's parent.
-                                        var y_capi_start = gpuTrack.Parent.top + gpuTrack.Parent.height / 2;
+                                        // middle of the GPU header track.
+                                        var y_capi_start = gpuTrack.top + gpuTrack.height / 2;
                                         var y_cpu_start = cpuTrack.bottom;
 
                                         var y_gpu_end = gpu_track.bottom;
-                                        var y_capi_end = gpuTrack.Parent.bottom;
+                                        var y_capi_end = gpuTrack.bottom;
                                         var y_cpu_end = cpuTrack.bottom;
 
                                         var color = new Cairo.Color(0.05, 0.05 * 2, 0.05 * 3);
-                                        // A block whose next block has no back link gets a greener
-                                        // tint than the default bluish colour.
-                                        if (bl.nextBlock != null && bl.nextBlock.prevBlock == null)
+                                        // A block whose next block has no dependency links gets a
+                                        // greener tint than the default bluish colour.
+                                        if (blockIndex + 1 < track.blocks.Count && track.blocks[blockIndex + 1].dependencyRefs == null)
                                         {
                                             color = new Cairo.Color(0.05, 0.05 * 3, 0.05 * 2);
                                         }
@@ -466,17 +466,17 @@ namespace Quasar.Redshift.GUI
                                 if (bl.type == BlockType.EventStop)
                                 {
                                     if (IsFiltered(bl)) continue;
-                                    if ((bl.visFlags & Block.VisualizationFlags.Collapsed) != 0)
+                                    if (track.isCollapsed)
                                     {
                                         continue;
                                     }
-                                    uid_to_stop[bl.uid] = bl;
+                                    uid_to_stop[(uint)bl.eventIndex] = bl;
                                 }
                             }
 
                             if (true)
                             {
-                                for (int blockIndex = 0; blockIndex < track.blocks.Length; blockIndex++)
+                                for (int blockIndex = 0; blockIndex < track.blocks.Count; blockIndex++)
                                 {
                                     Block bl = track.blocks[blockIndex];
                                     if (bl.type == BlockType.EventStart)
@@ -490,10 +490,10 @@ namespace Quasar.Redshift.GUI
                                             // A start is only drawn when a matching stop survived
                                             // the filtering. The line runs at the middle of the
                                             // track from the start to the stop.
-                                            if (uid_to_stop.TryGetValue(bl.uid, out stop))
+                                            if (uid_to_stop.TryGetValue((uint)bl.eventIndex, out stop))
                                             {
-                                                int xstart = (int)GetPixelCoordFromTime(bl.timestamp);
-                                                int xstop = (int)GetPixelCoordFromTime(stop.timestamp);
+                                                int xstart = (int)GetPixelCoordFromTime(bl.timeStamp);
+                                                int xstop = (int)GetPixelCoordFromTime(stop.timeStamp);
                                                 // Draws only spans that overlap the view, and clamps
                                                 // the ends to the widget edges.
                                                 if (xstart < glWidget.Allocation.Width && xstop > 0)
@@ -530,8 +530,8 @@ namespace Quasar.Redshift.GUI
                                             // ContainsValue scans the whole map for each stop.
                                             if (!uid_to_stop.ContainsValue(bl))
                                             {
-                                                int xstop = (int)GetPixelCoordFromTime(bl.timestamp);
-                                                int xstart = (int)GetPixelCoordFromTime(bl.timestamp - bl.duration);
+                                                int xstop = (int)GetPixelCoordFromTime(bl.timeStamp);
+                                                int xstart = (int)GetPixelCoordFromTime(bl.timeStamp - bl.duration);
                                                 if (xstart < glWidget.Allocation.Width && xstop > 0)
                                                 {
                                                     GL.Color3(0.1, 0.2, 0.3);
@@ -561,6 +561,24 @@ namespace Quasar.Redshift.GUI
                     GL.End();
                 }
                 GL.Disable(EnableCap.LineStipple);
+            }
+
+            /// <summary>
+            /// The host block that issued a device block, or null. refTrackId and refBlockId index
+            /// the CPU recursion-level tracks, which are the first children of the CPU track.
+            /// </summary>
+            private Block? GetParentBlock(Block block)
+            {
+                if (cpuTrack == null || block.refTrackId < 0 || block.refTrackId >= cpuTrack.children.Count)
+                {
+                    return null;
+                }
+                var blocks = cpuTrack.children[block.refTrackId].blocks;
+                if (block.refBlockId < 0 || block.refBlockId >= blocks.Count)
+                {
+                    return null;
+                }
+                return blocks[block.refBlockId];
             }
 
             private bool IsFiltered(Block block)
@@ -665,6 +683,8 @@ namespace Quasar.Redshift.GUI
             private Track CreateTrack(Track parent, string iconName, string trackName, int trackHeight = 20, bool isHeader = false)
             {
                 Track track = new Track(iconName, trackName, trackHeight, isHeader);
+                track.parent = parent;
+                track.trackType = parent.trackType;
                 track.treeIter = tree.AppendValues(parent.treeIter, track);
                 parent.children.Add(track);
                 return track;

@@ -51,7 +51,7 @@ namespace Quasar.Redshift.Reflection
       QLambdaExpression lambda = rre.LookupFunction(functionKey).First();
       FunctionDescriptor descriptor = lambda.functionDescriptor;
       // Built-in operators with arguments are skipped; only their arity-0 entry is listed.
-      if(functionKey.args > 0 && 0 != (descriptor.flags & FunctionFlags.BuiltinOperator))
+      if(functionKey.args > 0 && 0 != (descriptor.flags & FunctionFlags.OperatorOverload))
       {
         // if it's a builtin operator we just have a scalar/scalar or scalar/matrix version 
         // of the procedure. Typed versions of this function will only be listed if the arity

@@ -33,6 +33,11 @@ namespace Quasar.Profiler
         /// </summary>
         MemcpyHtoA = 9,
         MemoryFree = 10,
+        /// <summary>
+        /// Marks the start and the end of a frame, which the timeline shows as delimiters.
+        /// </summary>
+        FrameStart = 11,
+        FrameStop = 12,
 
         APICall = 0x40,
         FunctionCall = 0x80,

@@ -50,11 +50,12 @@ namespace Quasar.TypeSystem
         /// </summary>
         GridBlockIndex = 1 << 8,
         /// <summary>
-        /// How the field is initialized (bits 9-10); KNOWN_VALUE: the closure field holds a value
-        /// known at compile time, so it needs no declaration.
+        /// The flags that tell where a closure field gets its initial value; KNOWN_VALUE: an output
+        /// argument that is not captured, whose value is not read from the enclosing scope, so the
+        /// closure declares no such variable.
         /// </summary>
-        INITIALIZER_MASK = 3 << 9,
-        KNOWN_VALUE = 1 << 9,
+        INITIALIZER_MASK = VariableLengthArray | Captured,
+        KNOWN_VALUE = VariableLengthArray,
     }
 
 }

@@ -297,8 +297,8 @@ namespace Quasar.Compiler.Backends.CUDA {
 			outArgs?.Clear ();
 			variables?.Clear ();
 			referencedLabels?.Clear ();
-			userFunctionTypes.Clear ();
-			userTypes.Clear ();
+			userFunctionTypes?.Clear ();
+			userTypes?.Clear ();
 		}
 
 		/// <summary>

@@ -457,7 +457,7 @@ namespace Quasar.Redshift.GUI.Actions
             // only for a CUDA preference or a CUDA runtime target.
             if (debugger.CompilerSettings.computationPreference != RuntimeSystem.ComputationPreference.PreferDevice)
             {
-                RedshiftCore.Actions.Debug.ConcurrentKernelExecution.Sensitive = (debugger.CompilerSettings.computationPreference == RuntimeSystem.ComputationPreference.GPU || debugger.CompilerSettings.RuntimeTarget == QuasarRuntimeTarget.CUDA);
+                RedshiftCore.Actions.Debug.ConcurrentKernelExecution.Sensitive = (debugger.CompilerSettings.computationPreference == RuntimeSystem.ComputationPreference.GPU || (debugger.CompilerSettings.PlatformTarget & Quasar.Computations.PlatformTargets.NVidia_CUDA) != 0);
             }
 
             // The menu check state mirrors the session's runtime setting, so each session begins

@@ -195,9 +195,9 @@ namespace Quasar.Redshift.GUI.Dialogs
                 if (IsMicrosoftCompiler(compilerName))
                     requiredOS = OS.Windows;
                 
-                // LLVM and MASM are left out of the enum pass. LLVM is appended later only when it
+                // LLVM is left out of the enum pass. It is appended later only when it
                 // is installed, which also places it last in the list.
-                if (compiler == CPUBackEndCompiler.LLVM || compiler == CPUBackEndCompiler.MASM)
+                if (compiler == CPUBackEndCompiler.LLVM)
                     continue;
                 
                 compilerNodesCPU.Add (new CompilerNode(compilerName,

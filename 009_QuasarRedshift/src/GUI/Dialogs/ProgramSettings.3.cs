@@ -356,15 +356,15 @@ namespace Quasar.Redshift.GUI.Dialogs
             int fuckups = 0;
             sb.AppendLine("The compiler diagnostics tool detected the following potential issues:");
 
-            // The listed supported compilers exclude the invalid entry, LLVM and ICC, so the
+            // The listed supported compilers exclude the auto-detect entry, LLVM and ICC, so the
             // message names only the choices the detection script can report.
             if (!foundCCompiler)
             {
                 sb.AppendFormat("� Could not detect a suitable C++ compiler. Supported compilers are {0}.",
                     String.Join(", ", ((Quasar.Compiler.CPUBackEndCompiler[])Enum.GetValues(typeof(Quasar.Compiler.CPUBackEndCompiler)))
-                            .Where(v => v != Quasar.Compiler.CPUBackEndCompiler.InvalidCompiler &&
+                            .Where(v => v != Quasar.Compiler.CPUBackEndCompiler.Default &&
                                         v != Quasar.Compiler.CPUBackEndCompiler.LLVM &&
-                                        v != Quasar.Compiler.CPUBackEndCompiler.ICC)
+                                        !(v >= Quasar.Compiler.CPUBackEndCompiler.IntelC_11 && v <= Quasar.Compiler.CPUBackEndCompiler.IntelC_15))
                             .Select(Utils_II.GetDescription<Quasar.Compiler.CPUBackEndCompiler>)));
                 sb.AppendLine();
                 sb.AppendLine();
