@@ -622,7 +622,7 @@ namespace Quasar.Compiler
                 for (int n = 0; n <= 16; n++)
                 {
                     ExpressionTreeNode node = null,
-                             tmp = node = new ExpressionTreeNode(new Symbol(SymbolTypes.Referencer, name));
+                             tmp = node = new ExpressionTreeNode(new Symbol(SymbolTypes.ArrayIndexer, name));
                     node.children = new ExpressionTreeNode[n];
                     for (int i = 0; i < n; i++)
                         tmp.children[i] = new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, "A" + i));
@@ -640,7 +640,7 @@ namespace Quasar.Compiler
             {
                 // Import a new reduction
                 int n = methodInfo.inArgs.Length;
-                var node = new ExpressionTreeNode(new Symbol(SymbolTypes.Referencer, name, n))
+                var node = new ExpressionTreeNode(new Symbol(SymbolTypes.ArrayIndexer, name, n))
                 {
                     children = new ExpressionTreeNode[n]
                 };

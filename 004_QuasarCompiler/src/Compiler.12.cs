@@ -47,12 +47,14 @@ namespace Quasar.Compiler
                                 }));
                                 break;
                             }
+                        case SymbolTypes.ComplexScalar:
                             {
-                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_SCALAR, QValue.FromSymbol(symbol))));
+                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_COMPLEXSCALAR, QValue.FromSymbol(symbol))));
                                 break;
                             }
+                        case SymbolTypes.String:
                             {
-                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_SCALAR, QValue.FromSymbol(symbol))));
+                                stack.PushValue(ValueFromTypeInfo(new QTypeInfo(QValue.Types.QVT_STRING, QValue.FromSymbol(symbol))));
                                 break;
                             }
                         case SymbolTypes.Variable:
@@ -166,7 +168,7 @@ namespace Quasar.Compiler
                                 }
                                 break;
                             }
-                        case SymbolTypes.CellArrayConstructor:
+                        case SymbolTypes.ArrayIndexer:
                             {
                                 string var_name = (string)symbol.value;
                                 // A matrix symbol with an empty name is a literal constructor; a
@@ -214,6 +216,7 @@ namespace Quasar.Compiler
                                 TypeInferenceForFunction2dLevelEval(symbol.num_args, symbol);
                                 break;
                             }
+                        case SymbolTypes.CellArrayConstructor:
                             {
                                 // The error is raised for indexing with braces, but the cell is
                                 // still built so that type inference can continue.

@@ -334,7 +334,7 @@ namespace Quasar.Compiler {
                                     var pfeb = new Expressions.PostFixExpressionBuilder();
                                     pfeb.variableRef(end.auxVariableName);
                                     pfeb.val(end.auxStepValue);
-                                    pfeb.op(OperatorTypes.OP_INCREMENT);
+                                    pfeb.op(OperatorTypes.OP_ADD_ASSIGN);
                                     instructions.AddLast(new InstructionNodes.Expression(linenumber, pfeb));
                                     // This jump goes back to the loop test itself, so the
                                     // condition is evaluated again after every increment.

@@ -506,11 +506,11 @@ namespace Quasar.Compiler
 				
 				var iterVars = expr.children[1].symbol;
 
-				// For a:b the range is rewritten into a two-argument call assigned to the iterator
+				// For a:b the range is rewritten into a two-element vector assigned to the iterator
 				// and the loop variable together, and the step is fixed at 1.
 				if (iterVars.IsOperator(OperatorTypes.OP_DOTDOT))
 				{
-					iterVars.type = SymbolTypes.Function;
+					iterVars.type = SymbolTypes.ArrayIndexer;
 					iterVars.value = string.Empty;
 					iterVars.num_args = 2;
 
@@ -529,7 +529,7 @@ namespace Quasar.Compiler
 						var builder = new PostFixExpressionBuilder();
 						builder.variableRef(iterVariableName);
 						builder.variableRef(loopVars);
-						builder.op(OperatorTypes.OP_LESS);
+						builder.op(OperatorTypes.OP_LESSOREQ);
 						instructions.AddLast(new InstructionNodes.JumpIfFalse(linenumber, null, builder));
 						
 						cs.Push(new ControlStatement(ControlTypes.CTL_FOR, instructions.Last, cs.currentLabel) {
@@ -541,7 +541,7 @@ namespace Quasar.Compiler
 				}
 				else if (iterVars.IsOperator(OperatorTypes.OP_DOTDOTDOT))
 				{
-					iterVars.type = SymbolTypes.Function;
+					iterVars.type = SymbolTypes.ArrayIndexer;
 					iterVars.value = string.Empty;
 					iterVars.num_args = 3;
 					
@@ -559,9 +559,9 @@ namespace Quasar.Compiler
 					}
 
 					{
-						// The loop condition is sign(step)*i < sign(step)*stop, so one comparison
-						// covers both directions; e.g. 10:-2:0 gives -i < 0, which holds until i
-						// reaches 0.
+						// The loop condition is sign(step)*i <= sign(step)*stop, so one comparison
+						// covers both directions; e.g. 10:-2:0 gives -i <= 0, which holds down to
+						// i = 0.
 						var builder = new PostFixExpressionBuilder();
 						builder.constant(1);
 						builder.arrayIndexer(loopVars, 1);
@@ -574,9 +574,8 @@ namespace Quasar.Compiler
 						builder.constant(2);
 						builder.arrayIndexer(loopVars, 1);
 						builder.op(OperatorTypes.OP_MULTIPLY);
-						// The generated comparison is strict, so the stop value itself is never
-						// reached by the iterator.
-						builder.op(OperatorTypes.OP_LESS);
+						// The stop value itself is included.
+						builder.op(OperatorTypes.OP_LESSOREQ);
 
 						expr = builder;
 		
@@ -614,7 +613,7 @@ namespace Quasar.Compiler
 						instructions.AddLast(new InstructionNodes.Expression(linenumber, builder));
 					}
 					{
-						// Array loops run while the counter is below numel minus one; an empty
+						// Array loops run while the counter is at most numel minus one; an empty
 						// array gives -1, so the body is skipped.
 						var builder = new PostFixExpressionBuilder();
 						builder.variableRef(index);
@@ -622,7 +621,7 @@ namespace Quasar.Compiler
 						builder.function("numel", 1);
 						builder.constant(1);
 						builder.op(OperatorTypes.OP_SUB);
-						builder.op(OperatorTypes.OP_LESS);
+						builder.op(OperatorTypes.OP_LESSOREQ);
 						instructions.AddLast(new InstructionNodes.JumpIfFalse(linenumber, null, builder));
 						cs.Push(new ControlStatement(ControlTypes.CTL_FOR, instructions.Last, cs.currentLabel)
 						        {

@@ -419,7 +419,7 @@ namespace Quasar.Compiler
 
                 switch (value.type)
                 {
-                    case QValue.Types.QVT_STRING:
+                    case QValue.Types.QVT_STRING when value.value is string:
                     {
                         string name = (string) value.value;
                         VariableInfo varInfo;

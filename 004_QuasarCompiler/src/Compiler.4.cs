@@ -381,8 +381,9 @@ namespace Quasar.Compiler
                 VariableInfo objectType;
                 // The built-in `object` type must be resolvable here, because its type info is
                 // dereferenced without a check.
-                LocateVariable("object", out objectType);
-                anonymousObj.InheritFrom(objectType.TypeInfo.typedObjectDef);
+                // The built-in `object` type of the type system has no class definition to inherit.
+                if (LocateVariable("object", out objectType) && objectType.TypeInfo.typedObjectDef != null)
+                    anonymousObj.InheritFrom(objectType.TypeInfo.typedObjectDef);
                 anonymousObj.flags = TypedObjectInfo.TypedObjectFlags.Hidden;
                 program.anonymousTypes.Add(anonymousObj.GetInstanceType());
                 AddToGlobalContext(anonymousObjName, anonymousObj);

@@ -50,7 +50,7 @@ namespace Quasar.Compiler
         /// Indexed by (int)StdInstructionCode. The array size of 55 must stay larger than the
         /// largest code that is set in the constructor.
         /// </summary>
-        bool[] is_std_binary_operator = new bool[55];
+        bool[] is_std_binary_operator = new bool[(int)OperatorTypes.OP_COUNT];
         readonly QValue.Types[,] infer_std_binary_byte = new QValue.Types[28, 28];
 
         private Dictionary<InstructionNode, LoopMarker> markers = new Dictionary<InstructionNode, LoopMarker>();

@@ -213,7 +213,7 @@ namespace Quasar.Compiler
         /// binary path in TranslateBinaryOperation; every other operator goes to the special cases
         /// there. The size 55 must exceed every marked operator's enum value.
         /// </summary>
-        bool[] is_std_binary_operator = new bool[55];
+        bool[] is_std_binary_operator = new bool[(int)OperatorTypes.OP_COUNT];
 
         string source_filename, module_name, function_name;
         FunctionTypes functionType;

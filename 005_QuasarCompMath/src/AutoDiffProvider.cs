@@ -180,7 +180,7 @@ namespace Quasar.CompMath
             // A Hessian is only defined here for scalar-valued functions; anything else aborts
             // with an AutoDiffException rather than producing a tensor.
             if (!Utils_II.IsScalar(a.TypeInfo))
-                { System.Console.Error.WriteLine(System.Environment.StackTrace); throw new AutoDiffException("$hessian: scalar function expected!"); }
+                throw new AutoDiffException("$hessian: scalar function expected!");
             // The Hessian is computed as the derivative of the gradient with respect to the same x
             // and the same options.
             ExpressionTreeNode grad = Diff(DiffFunction.Diff, a, x, tvs, infoCallback, contextProvider, diffOptions);

@@ -22,6 +22,10 @@ namespace Quasar.Profiler
         protected readonly Dictionary<uint, SourceLineInfo> sourceLineInfo = new Dictionary<uint, SourceLineInfo>();
 
         protected readonly Dictionary<uint, String> functionLookup = new Dictionary<uint, String>();
+        /// <summary>
+        /// Executed instruction records per kernel name: pc offset and execution count.
+        /// </summary>
+        protected readonly Dictionary<string, List<KeyValuePair<uint, uint>>> pcExecutions = new Dictionary<string, List<KeyValuePair<uint, uint>>>();
         // Contains the instrumented kernels, so the constructs will only be loaded once.
         // Used for ProfileKernelsByLaunchDims and ModuleByNameAndDims profiling mode.
         protected readonly HashSet<LaunchDims> isFunctionInstrumented = new HashSet<LaunchDims>();
@@ -219,6 +223,13 @@ namespace Quasar.Profiler
                         sli.notPredOffThreadsExecuted += instructionExecutionInfo.NotPredOffThreadsExecuted;
                         functionLookup.TryGetValue(instructionExecutionInfo.FunctionId, out sli.kernelName);
                         sourceLineInfo[instructionExecutionInfo.SourceLocatorId] = sli;
+                        if (sli.kernelName != null)
+                        {
+                            List<KeyValuePair<uint, uint>> entries;
+                            if (!pcExecutions.TryGetValue(sli.kernelName, out entries))
+                                pcExecutions[sli.kernelName] = entries = new List<KeyValuePair<uint, uint>>();
+                            entries.Add(new KeyValuePair<uint, uint>(instructionExecutionInfo.PcOffset, instructionExecutionInfo.Executed));
+                        }
                     }
                     break;
                 case CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_INSTRUCTION_CORRELATION:
@@ -813,6 +824,12 @@ namespace Quasar.Profiler
         {
             // Throws when no metrics have been collected yet.
             return metricValuesPerLaunchDims.First().Value;
+        }
+
+        public void UpdateLineLevelProgramProfilingInformation(ExtendedProfiler extendedProfiler)
+        {
+            foreach (var pair in pcExecutions)
+                ProfilerUtils.StorePcLevelInfo(extendedProfiler, kernelLaunchDims, pair.Key, pair.Value);
         }
 
         public void UpdateSpeedOfLightData(ExtendedProfiler extendedProfiler)

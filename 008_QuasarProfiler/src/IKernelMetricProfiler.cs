@@ -21,6 +21,11 @@ namespace Quasar.Profiler
 		/// Stores the speed-of-light results in the kernel information of a profile.
 		/// </summary>
 		void UpdateSpeedOfLightData(ExtendedProfiler extendedProfiler);
+		/// <summary>
+		/// Stores the instruction execution counts of the profiled kernels in the kernel
+		/// information of a profile, for the line level views.
+		/// </summary>
+		void UpdateLineLevelProgramProfilingInformation(ExtendedProfiler extendedProfiler);
 
 		/// <summary>
 		/// Ends profiling and collects the outstanding results.

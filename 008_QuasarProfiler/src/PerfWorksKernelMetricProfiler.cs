@@ -1118,6 +1118,13 @@ namespace Quasar.Profiler
 		}
 
 
+		public void UpdateLineLevelProgramProfilingInformation(ExtendedProfiler extendedProfiler)
+		{
+			foreach (var function in functionLookup.Values)
+				ProfilerUtils.StorePcLevelInfo(extendedProfiler, kernelLaunchDims, function.kernelName,
+					function.pcEntries.Select(e => new KeyValuePair<uint, uint>(e.pc, e.executed)));
+		}
+
 		public void UpdateSpeedOfLightData(ExtendedProfiler extendedProfiler)
 		{
 			// Make sure we have all the required data (but for any, as we can only assume that this kernel is the same for any ld)

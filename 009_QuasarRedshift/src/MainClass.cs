@@ -27,6 +27,8 @@ namespace Quasar.Redshift
 
 			CompilerSystem.Initialize();
 			RuntimeSystem.Initialize();
+			// The IDE's own settings (group "Redshift"), read by the managers that RedshiftCore creates.
+			ConfigurationSystem.LoadConfigurationFile(typeof(MainClass).Assembly, "Quasar.Redshift.Properties", "Redshift.config.xml");
 
 			var splash = new Splashscreen();
 			splash.Show();

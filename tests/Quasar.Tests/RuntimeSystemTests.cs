@@ -12,6 +12,7 @@ namespace Quasar.Tests
 	/// File and module location, platform detection and program argument conversion of
 	/// RuntimeSystem (the rules the command line and the core library rely on).
 	/// </summary>
+	[Collection("GTK")]
 	public class RuntimeSystemTests : IDisposable
 	{
 		readonly string dir;

@@ -16,6 +16,7 @@ using Xunit;
 
 namespace Quasar.Tests
 {
+	[Collection("GTK")]
 	public class SpectroscopeDebuggerTests
 	{
 		const string Program =

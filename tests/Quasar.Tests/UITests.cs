@@ -187,6 +187,20 @@ namespace Quasar.Tests
 	}
 
 	/// <summary>
+	/// The tests that use the runtime's global state (its main thread, GTK, the debugging directory)
+	/// run one after the other in this collection. Its fixture starts the GTK thread before any of them
+	/// runs, so that thread (not a test thread) becomes the runtime's main thread.
+	/// </summary>
+	[CollectionDefinition("GTK")]
+	public class GtkCollection : ICollectionFixture<GtkCollection.GtkThread>
+	{
+		public class GtkThread
+		{
+			public GtkThread() { UiThread.Start(); }
+		}
+	}
+
+	/// <summary>
 	/// The thread that owns GTK for the UI tests: it starts Xvfb when there is no DISPLAY, initializes
 	/// GTK through the runtime (so it becomes the runtime's main thread) and runs the actions handed to
 	/// it, one at a time.
@@ -198,7 +212,13 @@ namespace Quasar.Tests
 		static Process xvfb;
 		static Exception initError;
 
-		public static void Run(System.Action action)
+		static readonly ManualResetEventSlim started = new ManualResetEventSlim();
+
+		/// <summary>
+		/// Starts the GTK thread (once) and waits until it has initialized GTK and the runtime;
+		/// an initialization error is reported by the UI tests.
+		/// </summary>
+		public static void Start()
 		{
 			lock (work)
 			{
@@ -208,6 +228,12 @@ namespace Quasar.Tests
 					thread.Start();
 				}
 			}
+			Assert.True(started.Wait(TimeSpan.FromSeconds(30)), "The GTK thread did not start in time.");
+		}
+
+		public static void Run(System.Action action)
+		{
+			Start();
 			Exception error = null;
 			using (var done = new ManualResetEventSlim())
 			{
@@ -222,7 +248,7 @@ namespace Quasar.Tests
 					catch (Exception e) { error = e; }
 					finally { done.Set(); }
 				});
-				Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "The GTK thread did not finish in time.");
+				Assert.True(done.Wait(TimeSpan.FromSeconds(30)), "The GTK thread did not finish in time.");
 			}
 			if (error != null)
 				throw new Exception("On the GTK thread: " + error.Message, error);
@@ -262,6 +288,7 @@ namespace Quasar.Tests
 			{
 				if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
 					StartXvfb();
+				RuntimeSystem.Initialize();
 				if (!RuntimeSystem.InitializeGtk())
 					throw new InvalidOperationException("GTK could not be initialized on " + Environment.GetEnvironmentVariable("DISPLAY"));
 				if (!RuntimeSystem.IsMainThread())
@@ -271,6 +298,7 @@ namespace Quasar.Tests
 			{
 				initError = e;
 			}
+			started.Set();
 			foreach (var item in work.GetConsumingEnumerable())
 				item();
 		}
@@ -281,7 +309,7 @@ namespace Quasar.Tests
 			{
 				if (File.Exists("/tmp/.X11-unix/X" + n) || File.Exists("/tmp/.X" + n + "-lock"))
 					continue;
-				xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1280x1024x24 -nolisten tcp")
+				xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1280x1024x24 -nolisten tcp -terminate")
 				{
 					UseShellExecute = false,
 					RedirectStandardError = true,
@@ -291,7 +319,8 @@ namespace Quasar.Tests
 				if (xvfb.HasExited)
 					continue;
 				Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
-				// SIGTERM (not Kill) lets Xvfb remove its socket and lock file.
+				// -terminate: Xvfb ends when its last client (this process's GTK) disconnects, also when the
+				// test host is ended without ProcessExit. SIGTERM (not Kill) lets Xvfb remove its socket and lock file.
 				AppDomain.CurrentDomain.ProcessExit += (s, e) => Process.Start("kill", xvfb.Id.ToString()).WaitForExit();
 				return;
 			}

@@ -1042,7 +1042,7 @@ namespace Quasar.Compiler.CodeFactory
                         }
                         break;
 
-                    case SymbolTypes.Referencer:
+                    case SymbolTypes.Function2ndLevelEval:
                         if (child.children[0].symbol.type == SymbolTypes.Variable)
                         {
                             var varName = (string)child.children[0].symbol.value;
@@ -1084,7 +1084,7 @@ namespace Quasar.Compiler.CodeFactory
 
                 // NB: For the case of inline-function-reference, we explicitly do not
                 //     allow dynamic name expressions here as the name should be known statically! 
-                case SymbolTypes.Referencer:
+                case SymbolTypes.Function2ndLevelEval:
                     if(!child.IsLeaf && child.children[0].symbol.type == SymbolTypes.Variable)
                     {
                         string varName = (string)child.children[0].symbol.value;

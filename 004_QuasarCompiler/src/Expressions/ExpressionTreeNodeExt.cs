@@ -80,7 +80,7 @@ namespace Quasar.Compiler.Expressions
         {
             switch (node.symbol.type) {
                 case SymbolTypes.Function:
-                case SymbolTypes.CellArrayConstructor:
+                case SymbolTypes.ArrayIndexer:
                 case SymbolTypes.Variable:
                     // The symbol is replaced rather than changed in place, so other nodes that
                     // share the old Symbol keep the old name.
@@ -377,7 +377,7 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static bool IsConstantVectorOfLength(this ExpressionTreeNode node, int length)
         {
-            if (node.symbol.type != SymbolTypes.CellArrayConstructor ||
+            if (node.symbol.type != SymbolTypes.ArrayIndexer ||
                 (String)node.symbol.value != String.Empty) {
                 return false;
             }
@@ -436,17 +436,17 @@ namespace Quasar.Compiler.Expressions
         /// </summary>
         public static bool IsArrayIndexer(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && !String.IsNullOrEmpty((String)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.ArrayIndexer) && !String.IsNullOrEmpty((String)node.symbol.value);
         }
 
         public static bool IsArray2ndLevelIndexer(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.ArrayIndexer);
+            return (node.symbol.type == SymbolTypes.Array2ndLevelIndexer);
         }
 
         public static bool IsMatrixConstructor(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && String.IsNullOrEmpty((String)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.ArrayIndexer) && String.IsNullOrEmpty((String)node.symbol.value);
         }
 
         public static bool IsVariableDecl(this ExpressionTreeNode node)
@@ -562,7 +562,7 @@ namespace Quasar.Compiler.Expressions
 
         public static bool IsVectorExpr(this ExpressionTreeNode node)
         {
-            return (node.symbol.type == SymbolTypes.CellArrayConstructor) && String.IsNullOrEmpty((string)node.symbol.value);
+            return (node.symbol.type == SymbolTypes.ArrayIndexer) && String.IsNullOrEmpty((string)node.symbol.value);
         }
 
         public static bool IsCellVectorExpr(this ExpressionTreeNode node)
@@ -632,14 +632,14 @@ namespace Quasar.Compiler.Expressions
                     // On the right-hand side any ancestor counts. On the left-hand side only a
                     // MATRIX or MATRIX_CALL node in slot 0 counts, so a bare variable as
                     // assignment target returns false.
-                    if (argument == 1 || walkerNode.symbol.type == SymbolTypes.CellArrayConstructor || walkerNode.symbol.type == SymbolTypes.ArrayIndexer) {
+                    if (argument == 1 || walkerNode.symbol.type == SymbolTypes.ArrayIndexer || walkerNode.symbol.type == SymbolTypes.Array2ndLevelIndexer) {
                         if (walkerNode.parent.symbol.IsAssignmentOperator() && ReferenceEquals(walkerNode,walkerNode.parent.children[argument])) { return true; }
                     }
                     // For the left-hand side, once the climb passes through an indexer or matrix
                     // node, the node is an index argument and not the target itself. For example,
                     // i in A(i) = x returns false, while A(i) returns true.
                     if (argument == 0) {
-                        if (walkerNode.parent.symbol.type == SymbolTypes.CellArrayConstructor || walkerNode.parent.symbol.type == SymbolTypes.ArrayIndexer) {
+                        if (walkerNode.parent.symbol.type == SymbolTypes.ArrayIndexer || walkerNode.parent.symbol.type == SymbolTypes.Array2ndLevelIndexer) {
                             return false;
                         }
                     }
@@ -649,7 +649,7 @@ namespace Quasar.Compiler.Expressions
                     // A node sitting below a MATRIX_CALL in any slot other than 0 is one of its
                     // arguments, so it is not part of the left-hand side. The check runs after the
                     // parent tests above, so it only applies when those did not already decide.
-                    case SymbolTypes.ArrayIndexer:
+                    case SymbolTypes.Array2ndLevelIndexer:
                         if (argument == 0) {
                             if (walkerNode.parent != null && !ReferenceEquals(walkerNode, walkerNode.parent.children[0])) {
                                 return false;

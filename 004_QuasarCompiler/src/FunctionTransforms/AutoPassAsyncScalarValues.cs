@@ -397,7 +397,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 return node.GetFunctionName();
             }
-            else if (node.symbol.type == SymbolTypes.Operator && node.children[0].IsVariableRef())
+            else if (node.symbol.type == SymbolTypes.Function2ndLevelEval && node.children[0].IsVariableRef())
             {
                 return node.children[0].GetVariableName();
             }

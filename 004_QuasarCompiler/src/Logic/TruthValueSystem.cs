@@ -172,9 +172,8 @@ namespace Quasar.Compiler.Logic
 			var vars = new HashSet<ExpressionTreeNode>();
 			var boolExpr = new Dictionary<ExpressionTreeNode, BooleanExpr>(new ReferenceExpressionTreeNodeEqualityComparer());
 			expr = NormalizeCondition(expr);
-			// Uses preorder, yet AND, OR and NOT look up their children's entries. This assumes
-			// ExpressionTreeNode.Visit delivers the children first; otherwise the lookups throw.
-			expr.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
+			// Children first: AND, OR and NOT look up their children's entries.
+			expr.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, n =>
 			{
 				if (IsLogical(n))
 				{

@@ -65,7 +65,7 @@ namespace Quasar.Redshift.DocSystem
 		/// <summary>All nodes of the item, children after their parents.</summary>
 		public IEnumerable<DocNode> GetDescendants()
 		{
-			var stack = new Stack<DocNode>(Nodes.Reverse());
+			var stack = new Stack<DocNode>(Enumerable.Reverse(Nodes));
 			while (stack.Count > 0)
 			{
 				DocNode node = stack.Pop();

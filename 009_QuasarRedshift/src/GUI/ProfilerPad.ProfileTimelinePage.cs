@@ -226,13 +226,13 @@ namespace Quasar.Redshift.GUI
                     int y = track.top;
                     // Selected track names are indented 6 px and unselected ones 12 px. Selected
                     // names get a second, offset print for emphasis.
-                    printer.Print(track.name, new Vector3((float)(6 + (track.selected ? 0 : 6)), (float)(y + 5), 0) );
+                    printer.Print(track.name, QFontAlignment.Left, new Vector2((float)(6 + (track.selected ? 0 : 6)), (float)(y + 5)));
 
                     // highlight selected track
                     if (track.selected)
                     {
                         printer.Options.Colour = new OpenTK.Graphics.Color4(15, 15, 15, 255);
-                        printer.Print(track.name, new Vector3((float)(6 + (track.selected ? 0 : 6)) - 1, (float)(y + 5) - 1, 0));
+                        printer.Print(track.name, QFontAlignment.Left, new Vector2((float)(6 + (track.selected ? 0 : 6)) - 1, (float)(y + 5) - 1));
                         printer.Options.Colour = new OpenTK.Graphics.Color4(15, 15, 15, 255);
                     }
                 });
@@ -651,6 +651,24 @@ namespace Quasar.Redshift.GUI
             {
                 GL.Vertex2(x1, y1);
                 GL.Vertex2(x2, y2);
+            }
+
+            /// <summary>
+            /// Draws the cubic Bezier curve from p0 to p3 with control points p1 and p2 as 16 line
+            /// segments, so it must be called between GL.Begin and GL.End with BeginMode.Lines.
+            /// </summary>
+            private static void DrawLine(Vector2 p0, Vector2 p1, Vector2 p2, Vector2 p3)
+            {
+                const int segments = 16;
+                Vector2 prev = p0;
+                for (int i = 1; i <= segments; i++)
+                {
+                    float t = (float)i / segments, u = 1 - t;
+                    Vector2 next = u * u * u * p0 + 3 * u * u * t * p1 + 3 * u * t * t * p2 + t * t * t * p3;
+                    GL.Vertex2(prev.X, prev.Y);
+                    GL.Vertex2(next.X, next.Y);
+                    prev = next;
+                }
             }
 
             /// <summary>

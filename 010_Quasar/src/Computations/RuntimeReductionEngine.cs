@@ -38,7 +38,7 @@ namespace Quasar.Computations
             memberFunctionTable = new ReductionTable<QFunctionKey, List<Reduction>>();
             arrayGetIndexerTable = new ReductionTable<QArrayIndexerKey, List<Reduction>>();
             arraySetIndexerTable = new ReductionTable<QArrayIndexerKey, List<Reduction>>();
-            operatorTable = new List<Reduction>[55];
+            operatorTable = new List<Reduction>[(int)OperatorTypes.OP_COUNT];
         }
 
         public RuntimeReductionEngine(OnFunctionReductionCallback onFunctionReductionCallback)

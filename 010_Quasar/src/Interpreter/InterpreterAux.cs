@@ -34,7 +34,7 @@ namespace Quasar.Interpreter
 		{
 			// Indexed by the numeric value of a compound-assignment OperatorTypes member; entries
 			// left unset hold the enum's default, so only the listed slots map to a real operator.
-			atomicOpMap = new OperatorTypes[55];
+			atomicOpMap = new OperatorTypes[(int)OperatorTypes.OP_COUNT];
 			atomicOpMap[28] = OperatorTypes.OP_ADD;
 			atomicOpMap[29] = OperatorTypes.OP_SUB;
 			atomicOpMap[30] = OperatorTypes.OP_MULTIPLY;
@@ -1128,6 +1128,9 @@ namespace Quasar.Interpreter
 				foreach (TypedFieldInfo field in typedObjectInfo.fields.Values) {
 					QValue.Types tSpec = field.type.typeSpec;
 
+					// Fields of a bound .NET class that its constructor already filled are kept.
+					if (field.get != null && field.get(ce, r).type != QValue.Types.QVT_VOID)
+						continue;
 					if (tSpec == QValue.Types.QVT_MATRIX || tSpec == QValue.Types.QVT_CELLMATRIX || tSpec == QValue.Types.QVT_COMPLEXMATRIX || tSpec == QValue.Types.QVT_TYPEDOBJECT) {
 						DefaultCtor(field.type);
 						QValue val = es.Pop();

@@ -737,6 +737,9 @@ namespace Quasar.TypeSystem
                 return TypeComparisonResult.UnknownType;
             if (constantValue.HasValue && !(b.constantValue.HasValue && b.constantValue.Value.Equals(constantValue.Value)))
                 return TypeComparisonResult.ConstantMismatch;
+            // A 'const specification (e.g. "scalar'const") only admits constants.
+            if (IsConst && !b.IsConst && !b.constantValue.HasValue)
+                return TypeComparisonResult.ConstantMismatch;
 
             switch (typeSpec)
             {

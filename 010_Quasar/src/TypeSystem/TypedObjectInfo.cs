@@ -689,6 +689,15 @@ namespace Quasar.TypeSystem
 				return (T)(object)obj;
 			}
 		    
+			// A bound .NET class (a QObject subclass) is built by its public parameterless
+			// constructor, so that its members work on a real instance.
+			if (containerType != null && containerType != typeof(QObject) && typeof(QObject).IsAssignableFrom(containerType) && containerType.GetConstructor(Type.EmptyTypes) != null)
+			{
+				var inst = (QObject)Activator.CreateInstance(containerType);
+				if (addRef)
+					inst.Addref();
+				return (T)(object)inst;
+			}
 			return (T)(object)new QObject(engine, typeInfo ?? new QTypeInfo { typeSpec = QValue.Types.QVT_TYPEINFO, typedObjectDef = this }, addRef, true);
 		}
 

@@ -67,7 +67,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 string varName;
                 int temp, from, to, step;
                 int[] slicingDims, fromArray, stepArray;
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer)
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer)
                 {
                     // v[constant_int] or v[x] where is x a constant value
                     if (exprToConvert.children[1].IsConstantInt(out temp) || 
@@ -140,7 +140,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // VIND -> VIND
                 // Indices with constant values
                 // retrieve constant value of index
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && exprToConvert.children.Length == 2)
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && exprToConvert.children.Length == 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() || 
                         exprToConvert.children[0].IsCellVectorExpr())
@@ -166,7 +166,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // swap indices
                 // indices with constant value and vertconcat indexed by multiple indices 
                 // [...] -> [...]
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && exprToConvert.children.Length > 2)
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && exprToConvert.children.Length > 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() || 
                         exprToConvert.children[0].IsCellVectorExpr())
@@ -208,7 +208,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     }
                 }
 
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && exprToConvert.children.Length == 3)
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && exprToConvert.children.Length == 3)
                 {
                     if (exprToConvert.children[0].IsVectorExpr())
                     {
@@ -238,7 +238,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 // v(min:max)
                 // v(min:(.+step):max)
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && 
                     exprToConvert.children.Length == 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() ||
@@ -291,7 +291,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 }
 
                 // v[ [1 2 5] ]
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
                     exprToConvert.children.Length == 2)
                 {
                     if (exprToConvert.children[0].IsVectorExpr() ||
@@ -327,7 +327,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 }
 
                 // (step:to)[ max(min(n,to),min) ]
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
                     exprToConvert.children.Length == 2 && 
                     exprToConvert.children[0].IsConstantSequence(out from, out to, out step))
                 {
@@ -388,7 +388,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 // I simplify v([2:2:6])([2:2]) -> v([4:6]) -> v([4 6])
                 // I replace constant indices with numerical values
                 // I make slicing easier
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
                     exprToConvert.children.Length >= 2)
                 {
                     // is v an array or 2nd dimension view of array
@@ -458,7 +458,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     }
                 }
 
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer &&
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
                     exprToConvert.children.Length == 2 &&
                     exprToConvert.children[0].IsConstantSequence(out from, out to, out step) &&
                     exprToConvert.children[1].IsConstantInt(out temp))
@@ -477,7 +477,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 
                 // optimize [x*0:x*1:x*2][ispikei]
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && 
                     exprToConvert.children.Length == 2 && 
                     exprToConvert.children[0].IsConstantSequence(out from, out to, out step) && 
                     exprToConvert.children[1].IsConstantSequence(out int from1, out int to1, out int step1))
@@ -530,7 +530,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 // size(x) indexed by something becomes the two-argument call size(x, dims); more
                 // than one index, or a non-constant one, is wrapped in a vector first.
-                if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
+                if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && 
                     exprToConvert.children[0].IsFunction("size", 1))
                 {
                     PostFixExpressionBuilder bld = new PostFixExpressionBuilder();
@@ -553,7 +553,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                     anyChanges = true;
                 } 
-                else if (exprToConvert.symbol.type == SymbolTypes.ArrayIndexer && 
+                else if (exprToConvert.symbol.type == SymbolTypes.Array2ndLevelIndexer && 
                          exprToConvert.children[0].IsFunction("size", 2) && 
                          exprToConvert.children[0].children[1].IsConstantSequence())
                 {

@@ -62,7 +62,7 @@ namespace Quasar.Compiler.Expressions {
                 switch (symb.type) {
                     case SymbolTypes.Operator:
                     OperatorTypes op = (OperatorTypes)symb.value;
-                    string opString = ExpressionCompiler.operatorList[(int)op];
+                    string opString = (int)op < ExpressionCompiler.operatorList.Length ? ExpressionCompiler.operatorList[(int)op] : op.ToString();
                     if (op == OperatorTypes.OP_WHERE) {
                         opString = string.Format(" {0} ", opString);
                     }

@@ -26,7 +26,7 @@ namespace Quasar.Computations.CUDA
 {
     public sealed partial class CuEngine : IComputationEngine, IBasicLoadBalancer
     {
-        private readonly bool[] is_std_binary_operator = new bool[55];
+        private readonly bool[] is_std_binary_operator = new bool[(int)OperatorTypes.OP_COUNT];
         private int[,] binary_op_lut;
 		private IEvaluationStack stack;
         private CuFFT fft;

@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// The command line (Quasar.exe, Program.Main) as a user starts it: under Mono, from the test's
+	/// output folder, where the build copies Quasar.exe and the runtime beside the tests.
+	/// </summary>
+	public class CommandLineTests
+	{
+		static string Run(string args, out int exitCode)
+		{
+			string dir = Path.GetDirectoryName(typeof(CommandLineTests).Assembly.Location);
+			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Quasar.exe") + "\" " + args)
+			{
+				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+				WorkingDirectory = Path.GetTempPath()
+			};
+			using (var p = Process.Start(psi))
+			{
+				var err = p.StandardError.ReadToEndAsync();
+				string output = p.StandardOutput.ReadToEnd();
+				Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish");
+				exitCode = p.ExitCode;
+				return output + err.Result;
+			}
+		}
+
+		[Fact]
+		public void CompilesAndRunsAProgramOnTheCpu()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "quasar_cli_test.q");
+			File.WriteAllText(file, "function y = square(x)\n    y = x * x\nend\n\nfunction [] = main()\n    print \"Hello from Quasar!\"\n    print \"square(7) = \", square(7)\nend\n");
+			int exitCode;
+			string output = Run("\"" + file + "\"", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("Hello from Quasar!", output);
+			Assert.Contains("square(7) = 49", output);
+		}
+
+		[Fact]
+		public void HelpVersionAndMissingProgram()
+		{
+			int exitCode;
+			Assert.Contains("--compile_only", Run("--help", out exitCode));
+			Assert.Contains("CUDA: no device found", Run("--version", out exitCode));
+			Run("--cpu", out exitCode);
+			Assert.NotEqual(0, exitCode);
+		}
+	}
+}
