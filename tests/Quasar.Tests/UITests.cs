@@ -299,8 +299,17 @@ namespace Quasar.Tests
 				initError = e;
 			}
 			started.Set();
-			foreach (var item in work.GetConsumingEnumerable())
-				item();
+			// Between the actions the GTK loop runs, as on the runtime's main thread: work that other
+			// threads post to it (Gtk.Application.Invoke) is done.
+			while (true)
+			{
+				System.Action item;
+				if (work.TryTake(out item, 10))
+					item();
+				else if (initError == null)
+					while (Gtk.Application.EventsPending())
+						Gtk.Application.RunIteration(false);
+			}
 		}
 
 		static void StartXvfb()

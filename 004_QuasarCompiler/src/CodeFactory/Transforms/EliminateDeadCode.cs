@@ -284,7 +284,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         static bool IsVariableRef(ExpressionTreeNode x)
         {
             return x.symbol.type == SymbolTypes.Variable || 
-                x.symbol.type == SymbolTypes.Variable ||
+                x.symbol.type == SymbolTypes.ArrayIndexer ||
                 (x.symbol.type == SymbolTypes.MemberFunction || x.symbol.type == SymbolTypes.Referencer);
         }
 
