@@ -665,7 +665,7 @@ namespace Quasar.Compiler
         {
             // The matched node takes the declared return type of the import. That type is fixed so
             // later inference does not change it.
-            matchResult.node.flags |= ExpressionTreeNode.Flags.TypeIsFixed | ExpressionTreeNode.Flags.TypeIsFixed;
+            matchResult.node.flags |= ExpressionTreeNode.Flags.BlockOptimization | ExpressionTreeNode.Flags.TypeIsFixed;
             matchResult.node.type = matchResult.reduction.searchExpression.type;
             return true;
         }
@@ -677,6 +677,7 @@ namespace Quasar.Compiler
                 // Values with unspecified type are stored as given. All other values are replaced
                 // by a placeholder value derived from the declared type.
                 case QValue.Types.QVT_VOID:
+                case QValue.Types.QVT_TYPEINFO:
                     LocalContext.Add(name, value); break;
                 default:
                     LocalContext.Add(name, ValueFromTypeInfo(type)); break;

@@ -271,7 +271,7 @@ namespace Quasar.Compiler
                     {
                         // After each symbol, the top of the stack gives the type of the
                         // subexpression ending at i; an empty stack records Unspecified.
-                        var value = stack.Evaluate(stack.Peek());
+                        var value = stack.Evaluate(stack.Peek(), false, true);
                         expressionTypeInfo.items[i] = TypeInfoFromValue(value);
                     }
                     else

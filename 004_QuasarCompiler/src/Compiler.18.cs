@@ -23,7 +23,7 @@ namespace Quasar.Compiler
         void CheckUnsureFunctions()
         {
             var deps = this.program.Dependencies;
-            if (deps.Any((dep) => dep.module_type == ModuleTypes.CppSourceCodeModule || dep.module_type == ModuleTypes.ManagedLibrary)) return;
+            if (deps.Any((dep) => dep.module_type == ModuleTypes.CppSourceCodeModule || dep.module_type == ModuleTypes.ManagedLibrary) || this.program.importedDllLibraries.Count > 0) return;
 
             foreach (var ufc in unsureFunctionCalls)
             {

@@ -419,7 +419,7 @@ namespace Quasar.Compiler
 
                 switch (value.type)
                 {
-                    case QValue.Types.QVT_STRING when value.value is string:
+                    case QValue.Types.QVT_VARIABLE_REF:
                     {
                         string name = (string) value.value;
                         VariableInfo varInfo;

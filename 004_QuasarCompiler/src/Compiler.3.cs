@@ -263,6 +263,7 @@ namespace Quasar.Compiler
             {
                 // scalar operations
                 case QValue.Types.QVT_SCALAR:
+                case QValue.Types.QVT_COMPLEXSCALAR:
                     // NOTE: technically, we are shortchanging ourselves here, because a constant has to be enclosed by const()
                     // instead, we rely on Quasar's type promotion to do this for us --- to change this, we will have to modify
                     // the branch divergence reduction as well, which looks for constant nodes
@@ -348,7 +349,7 @@ namespace Quasar.Compiler
                     }
                     break;
                 default:
-                    // Only double, logical, int and real or complex matrices can become
+                    // Only real or complex scalars and matrices can become
                     // expressions. Any other value type is treated as an internal error.
                     throw new NotSupportedException("Internal compiler error - cannot convert constant to an expression");
             }

@@ -653,7 +653,7 @@ namespace Quasar.Compiler
 
                     case SymbolTypes.Operator:
 
-                        if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+                        if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
                         {
                             var fd = ExpressionCompiler.ParseLambdaExpression(
                                 (PostFixExpression) n, program.module_name, 0, typeResolver: TypeResolver, typeCache: contexts.typeCache);

@@ -1872,7 +1872,7 @@ namespace Quasar.Compiler
 					node.symbol		=	new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(varDecl.variableName, newType.ToString()));
 					success			=	true;
 				}
-				else if (node.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+				else if (node.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 				{
 					// Lambda parameters shadow substitutions, so they are removed from a copy
 					// before the body is substituted. The context and variable symbols are cloned,
@@ -2044,7 +2044,7 @@ namespace Quasar.Compiler
 			FunctionDescriptor	fd	=	null;
 			VariableInfo		varInfo	=	null;
 
-			if (functionNameNode.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+			if (functionNameNode.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 			{
 				fd				=	LambdaExpressionNodeToFunctionDescriptor(functionNameNode, Compiler.Program);
 				fd.contextName	=	Compiler.GetContextName(0);
@@ -2139,7 +2139,7 @@ namespace Quasar.Compiler
 			FunctionDescriptor		fd				=	null;
 
 			SValue	value;
-			bool	kernelIsLambda	=	kernel.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART);
+			bool	kernelIsLambda	=	kernel.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND);
 
 			if (kernelIsLambda)
 			{
@@ -2511,7 +2511,7 @@ namespace Quasar.Compiler
 		/// </summary>
 		Context GetContext(ExpressionTreeNode functionNameNode)
 		{
-			if (functionNameNode.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+			if (functionNameNode.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 				return LocalContext;
 
 			string		name	=	(string) functionNameNode.symbol.value;

@@ -497,7 +497,7 @@ namespace Quasar.Compiler.CodeFactory
                     break;
 
                 case SymbolTypes.Operator:
-                    if (sym.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+                    if (sym.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
                     {
                         var lambdaExpr = child;
                         var args = GetLambdaExpressionParameterList(lambdaExpr, null, null);
@@ -816,7 +816,7 @@ namespace Quasar.Compiler.CodeFactory
                     if (mapping.TryGetValue(varname, out mapExpr))
                     {
                         child.ConvertToRNF(null, /*isFunction*/ true);
-                        if(mapExpr.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+                        if(mapExpr.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
                         {
                             SubstituteLambdaExpression(child, mapExpr);
                         }
@@ -832,7 +832,7 @@ namespace Quasar.Compiler.CodeFactory
                     break;
 
                 case SymbolTypes.Operator:
-                    if (child.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+                    if (child.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
                     {
                         var lambdaExpr = child;
                         var args = GetLambdaExpressionParameterList(lambdaExpr, null, null);

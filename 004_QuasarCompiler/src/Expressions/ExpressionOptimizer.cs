@@ -789,7 +789,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				return;
 			}
-			if (!scanInsideLambdaExpr && node.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+			if (!scanInsideLambdaExpr && node.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 			{
 				return;
 			}
@@ -1703,7 +1703,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				// A function variable bound to a lambda is applied inline by binding the lambda's
 				// parameters to the instantiated arguments.
-				if (value2.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+				if (value2.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 				{
 					ArgumentDecl[] lambdaExpressionParameterList = CodeBlock.GetLambdaExpressionParameterList(value2, typeResolver, typeCache);
 					Dictionary<string, ExpressionTreeNode> dictionary = new Dictionary<string, ExpressionTreeNode>();
@@ -1726,7 +1726,7 @@ namespace Quasar.Compiler.Expressions
 				{
 					Dictionary<string, ExpressionTreeNode> dictionary2 = variableMapping;
 					// Lambda parameters shadow outer bindings that have the same name.
-					if (expression.children[j].symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+					if (expression.children[j].symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 					{
 						FunctionDescriptor functionDescriptor = ExpressionCompiler.ParseLambdaExpression((PostFixExpression)expression.children[j], string.Empty, 0, typeResolver, typeCache);
 						dictionary2 = new Dictionary<string, ExpressionTreeNode>(variableMapping);

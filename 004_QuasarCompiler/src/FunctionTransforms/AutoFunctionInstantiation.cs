@@ -327,7 +327,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         n.children = null;
                     }
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
                 {
                     return false;
                 }
@@ -707,7 +707,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     // Specialization may produce an inline lambda instead of a named function, and
                     // this pass cannot rewrite a call into that form.
-                    if (functionRef.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+                    if (functionRef.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
                     {
                         throw new NotImplementedException(
                             "The result of the function specialization was an inline lambda expression. This is not yet supported.");

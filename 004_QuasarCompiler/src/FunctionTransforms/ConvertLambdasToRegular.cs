@@ -65,7 +65,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     // A lambda is converted in preorder. The callback returns false for lambda
                     // nodes, so their bodies are not visited by this walk.
                     ast.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, n =>
-                          n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART) ? ConvertLambdaToFunction(ftd.compiler, n, node.LineNumber, ref newInstructionNode, ref changed) : true);
+                          n.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND) ? ConvertLambdaToFunction(ftd.compiler, n, node.LineNumber, ref newInstructionNode, ref changed) : true);
                     // The unoptimized expression is replaced with a copy of the rewritten tree so
                     // that both stay in step.
                     if (changed)

@@ -115,8 +115,9 @@ namespace Quasar.Compiler.FunctionTransforms
                             cb.PerformTypeInference(ftd.compiler);
                             cb.PopRange();
 
-                            // Capture any new local variables introduced by this pass
-                            foreach (var localVar in ftd.function.localVariables)
+                            // Capture any new local variables introduced by this pass (over a
+                            // snapshot: both may be the same dictionary)
+                            foreach (var localVar in ftd.function.localVariables.ToList())
                             {
                                 ftd.localVariables[localVar.Key] = localVar.Value;
                             }

@@ -60,7 +60,7 @@ namespace Quasar.Compiler.Logic
 				expr.symbol = new Symbol(expr.symbol.type, OperatorTypes.OP_EQUAL);
 				negate = true;
 			}
-			else if (expr.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFSTART))
+			else if (expr.symbol.IsOperator(OperatorTypes.OP_LAMBDADEFEND))
 			{
 				// For a lambda, only the body (child 1) is kept. Its bound-variable lists are
 				// cleared so the body is treated as a plain condition.

@@ -591,7 +591,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     else
                         return "cscalar";
 
-                case KTypeId.mat:
+                case KTypeId.vec:
                     if (type.type_info != null && type.type_info.IsParametricMatrixType(out var elemTypeInfo))
                     {
                         string parameterizedTypeName = TranslateTypeName(typeConverter(elemTypeInfo), typeConverter);
@@ -609,7 +609,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                 case KTypeId.cvec:
                     return "CVector";
-
+                case KTypeId.mat:
                     if (type.type_info != null && type.type_info.IsParametricMatrixType(out elemTypeInfo))
                     {
                         string parameterizedTypeName = TranslateTypeName(typeConverter(elemTypeInfo), typeConverter);
@@ -662,7 +662,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 case KTypeId.cncube:
                     return $"NCubeBase<cscalar,{type.num_dims}>";
 
-                case KTypeId.vec:
+                case KTypeId.vecX:
                     // The half branch is tested first because it applies whenever the environment
                     // scalar is half, whatever precision the vector has. Length 2 uses the native
                     // __half2 type; other lengths use __halfN. The storage form is always vecTN.
@@ -711,6 +711,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         }
                         return str;
                     }
+                case KTypeId.ivecX:
                     {
                         string str;
                         switch (type.precision & (QTypeInfo.Flags.Integer_int64 | QTypeInfo.Flags.Integer_int32 | QTypeInfo.Flags.Integer_int16 | QTypeInfo.Flags.Integer_int8 | QTypeInfo.Flags.Integer_uint64 | QTypeInfo.Flags.Integer_uint32 | QTypeInfo.Flags.Integer_uint16 | QTypeInfo.Flags.Integer_uint8))
@@ -755,6 +756,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         return str;
                     }
+                case KTypeId.cvecX:
                     {
                         // Half-precision storage has no complex vector form here, so this
                         // combination is rejected.
