@@ -2804,8 +2804,8 @@ namespace Quasar.Compiler
 
 			// The argument order in the pattern differs from the variable list. The variables are
 			// bound by name, so ParallelDo reads dim, kernel and args.
-			processor.Add("parallel_do(dim, args, kernel)",		"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.None,			ParallelDo);
-			processor.Add("serial_do(dim, args, kernel)",	"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.None,			ParallelDo);
+			processor.Add("parallel_do(dim, args, kernel)",		"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.IsVariadic,			ParallelDo);
+			processor.Add("serial_do(dim, args, kernel)",	"dim,kernel,...args", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.IsVariadic,			ParallelDo);
 
 			processor.Add("vec[x]",				"x", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				CubeReducer);
 			processor.Add("mat[x]",				"x", ExpressionTreeNode.Flags.DisableCache | ExpressionTreeNode.Flags.Lazy,				CubeReducer);
