@@ -281,8 +281,7 @@ namespace Quasar.Compiler
                     var function = (InstructionNodes.Function)node;
                     if (function.ExitJump != null)
                     {
-                        Console.Error.WriteLine("DBG fn={0} exit={1} {2} prev={3} {4}", function, function.ExitJump.GetType().Name, function.ExitJump, function.ExitJump.Previous?.GetType().Name, function.ExitJump.Previous);
-                        var exitJump = (InstructionNodes.Keyword)function.ExitJump.Previous;
+                        var exitJump = function.ExitJump.Previous as InstructionNodes.Keyword;
                         if (!escapedReturnNodes.Contains(exitJump))
                             return function;
                     }

@@ -205,7 +205,7 @@ namespace Quasar.Compiler.KernelTransforms {
 
                         break;
 
-                    case SymbolTypes.ArrayIndexer:
+                    case SymbolTypes.Array2ndLevelIndexer:
 
                         if (n.children.Length > 1) {
 
@@ -248,7 +248,7 @@ namespace Quasar.Compiler.KernelTransforms {
                         }
                         break;
 
-                    case SymbolTypes.Variable:
+                    case SymbolTypes.ArrayIndexer:
 
                         if (n.IsArrayIndexer()) {
 

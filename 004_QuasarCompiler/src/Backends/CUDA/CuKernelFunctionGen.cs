@@ -124,9 +124,9 @@ namespace Quasar.Compiler.Backends.CUDA
         protected KernelMemoryModels currentMemoryModel;
         protected PlatformTargets platformTarget;
 
-        protected List<string> firstPrivateVariables;
-        protected List<string> tempVariables;
-        protected List<List<string>> allPrivateVariables;
+        protected List<string> firstPrivateVariables = new List<string>();
+        protected List<string> tempVariables = new List<string>();
+        protected List<List<string>> allPrivateVariables = new List<List<string>>();
 
         protected bool generate16bitSurfWrites = false;
         /// <summary>
