@@ -26,11 +26,11 @@ namespace TIFFIO
             // 'tic' is part of the imported core library
             CoreLibrary.tic();
             // 'tiffread' is exported from the imported TIFFIO library
-            TIFFIO.tiffread((QValue)args[0], new QValue(10d));
+            QValue res = TIFFIO.tiffread((QValue)args[0], new QValue(10d));
             CoreLibrary.toc(new QValue[] { (QValue)"Loading" });
 
-            // Get the returned object from the evaluation stack
-            QObject resObj = (QObject)ce.EvaluationStack.Pop().value;
+            // tiffread returns the object (it does not push it on the evaluation stack)
+            QObject resObj = (QObject)res.value;
 
             // A display range of 0 to 255 fits 8-bit data; 16-bit slices would saturate in it.
             UILibrary.imshow(resObj["data"], (QValue)ce.MatrixFactory.New(AllocationFlags.None, new float[] { 0.0f, 255.0f }, new int[] { 1, 2 }));
