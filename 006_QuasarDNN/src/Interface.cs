@@ -70,6 +70,15 @@ namespace Quasar.DNN
                 #endregion
             }
 
+            /// <summary>
+            /// A context without CUDA: it holds only the engine, for the layout conversions, which
+            /// call the runtime's shuffledims and need no cuDNN handle.
+            /// </summary>
+            public DNNContext(IComputationEngine engine)
+            {
+                this.engine = engine;
+            }
+
             public void Dispose()
             {
                 // Native descriptors and the handle are destroyed while the owning context is
@@ -290,11 +299,14 @@ namespace Quasar.DNN
 
         //Interface retrieves a CUDA context from the engine and sets it before each invocation of a cuDNN function
         [ThreadStatic] static DNNContext[] _contexts = null;
+        // Without CUDA the layout conversions run on the CPU through this engine-only context.
+        [ThreadStatic] static DNNContext _cpuContext = null;
 
         public static void run(IComputationEngine engine, IEvaluationStack stack)
         {
             if (engine == null)
                 return;
+            _cpuContext = new DNNContext(engine);
 
             // Only initialize the context if we add any support for CUDA platforms via this plugin!
             object retObj;
@@ -516,6 +528,18 @@ namespace Quasar.DNN
             // The name is stored on the shared context for use in later error messages. Every
             // public function must call this first.
             ctx.functionName = functionName;
+        }
+
+        /// <summary>
+        /// Like EnterFunction, but when run found no CUDA device the engine-only context is taken,
+        /// so that a layout conversion runs on the CPU.
+        /// </summary>
+        static void EnterLayoutFunction(string functionName, out DNNContext ctx)
+        {
+            if (_contexts != null || _cpuContext == null)
+                EnterFunction(functionName, out ctx);
+            else
+                (ctx = _cpuContext).functionName = functionName;
         }
 
         /// <summary>
@@ -1708,7 +1732,7 @@ y - the converted output 4D tensor in nchw format
             )
         {
             DNNContext ctx;
-            EnterFunction("cudnn_nchw_tensor", out ctx);
+            EnterLayoutFunction("cudnn_nchw_tensor", out ctx);
 
             //INPUT dimensions must be 4 or less than 4 as cuDNN supports only 4-dimensional tensor
             CheckMatrixArgAnyDim(ctx, X, 1);
@@ -1746,7 +1770,7 @@ y - the converted output 5D tensor in ncdhw format
             )
         {
             DNNContext ctx;
-            EnterFunction("cudnn_ncdhw_tensor", out ctx);
+            EnterLayoutFunction("cudnn_ncdhw_tensor", out ctx);
 
             //INPUT dimensions must be 5 or less than 5
             CheckMatrixArgAnyDim(ctx, X, 1);
@@ -1798,7 +1822,7 @@ y - the converted output 4D tensor in hwcn format
             )
         {
             DNNContext ctx;
-            EnterFunction("cudnn_hwcn_tensor", out ctx);
+            EnterLayoutFunction("cudnn_hwcn_tensor", out ctx);
 
             //INPUT dimensions must be 4 or less than 4 as cuDNN supports only 4-dimensional tensor
             CheckMatrixArgAnyDim(ctx, X, 1);
@@ -1834,7 +1858,7 @@ y - the converted output 5D tensor in hwdcn format
             )
         {
             DNNContext ctx;
-            EnterFunction("cudnn_hwdcn_tensor", out ctx);
+            EnterLayoutFunction("cudnn_hwdcn_tensor", out ctx);
 
             //INPUT dimensions must be 5 or less than 5
             CheckMatrixArgAnyDim(ctx, X, 1);

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using DirectShowCam;
 using Quasar.Computations;
 using Quasar.DNN;
@@ -37,6 +39,32 @@ namespace Quasar.Tests
 			Assert.Contains("no CUDA device", e.Message);
 			e = Assert.ThrowsAny<Exception>(() => Interface.cudnn_nchw_tensor(QValue.Empty));
 			Assert.Contains("cudnn_nchw_tensor - cuDNN is not available", e.Message);
+		}
+
+		[Fact]
+		public void CudnnLayoutConversionsRunOnTheCpu()
+		{
+			string bin = Path.GetDirectoryName(typeof(DeviceModulesTests).Assembly.Location);
+			string prog = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "examples", "cudnn_layout.q"));
+			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" \"" + prog + "\"")
+			{
+				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetTempPath()
+			};
+			string output;
+			using (var p = Process.Start(psi))
+			{
+				var err = p.StandardError.ReadToEndAsync();
+				output = p.StandardOutput.ReadToEnd();
+				Assert.True(p.WaitForExit(60000), "Quasar.exe did not finish");
+				output += err.Result;
+			}
+			Assert.Contains("nchw size: [2, 2, 2, 3]", output);
+			Assert.Contains("y[1,0,1,2] = 21, x[1,2,0,1] = 21", output);
+			Assert.Contains("nchw data: [0, 4, 8, 12, 16, 20, 2, 6, 10, 14, 18, 22, 1, 5, 9, 13, 17, 21, 3, 7, 11, 15, 19, 23]", output);
+			Assert.Contains("hwcn size: [2, 3, 2, 2], data: [0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23]", output);
+			Assert.Contains("ncdhw size: [2, 2, 2, 2, 3]", output);
+			Assert.Contains("v[1,0,1,1,2] = 45, u[1,2,1,0,1] = 45", output);
+			Assert.Contains("hwdcn size: [2, 3, 2, 2, 2], data: [0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23, 24,", output);
 		}
 	}
 }
