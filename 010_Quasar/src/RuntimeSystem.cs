@@ -279,14 +279,16 @@ namespace Quasar
 
         /// <summary>
         /// True when the process runs in a remote session (Windows terminal server, or an SSH
-        /// login elsewhere), where OpenGL acceleration is not available.
+        /// login or a session without a display elsewhere), where OpenGL acceleration and the GUI
+        /// event loop are not available.
         /// </summary>
         public static bool IsTerminalServerSession()
         {
             if (Platform == Platforms.Windows)
                 return System.Windows.Forms.SystemInformation.TerminalServerSession;
             return !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSH_CONNECTION")) ||
-                   !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSH_CLIENT"));
+                   !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSH_CLIENT")) ||
+                   string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
         }
 
         /// <summary>

@@ -1086,12 +1086,12 @@ namespace Quasar.Spectroscope
         }
 
         /// <summary>
-        /// Inside a break (more than the top-level session), run means continue and is signalled
-        /// with DebuggerContinueException.
+        /// Inside a break (the innermost session is not the top-level one), run means continue and
+        /// is signalled with DebuggerContinueException.
         /// </summary>
         private void Run(bool breakInMain = false)
         {
-            if (sessions.Count > 1)
+            if (sessions.Count > 0 && !sessions.Peek().isToplevel)
                 throw new DebuggerContinueException();
 
             if (!programDebugSessionStarted)

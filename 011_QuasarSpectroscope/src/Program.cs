@@ -38,7 +38,7 @@ namespace Quasar.Spectroscope
             Console.ForegroundColor = inputTextColor;
             string prompt = debugger.IsInputBufferEmpty ? ":: " : "   ";
             string text;
-            if ((text = le.Edit(prompt, String.Empty)) == null) break;
+            text = le.Edit(prompt, String.Empty);
 
             Console.ForegroundColor = ConsoleColor.White;
 
@@ -54,7 +54,7 @@ namespace Quasar.Spectroscope
                else
                {
                   Console.WriteLine("Would you like to stop the debugging session? (Y/N)");
-                  while ((text = le.Edit(prompt, String.Empty)) == null || (text != "y" && text != "n")) ;
+                  while ((text = le.Edit(prompt, String.Empty) ?? "y") != "y" && text != "n") ;
                   Console.WriteLine();
 
                   if (text == "y")
@@ -64,6 +64,7 @@ namespace Quasar.Spectroscope
                      session.endSessionEvent = true;
                      break;
                   }
+                  continue;
                }
             }
 

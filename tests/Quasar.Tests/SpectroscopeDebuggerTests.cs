@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Process = System.Diagnostics.Process;
+using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -27,14 +29,102 @@ namespace Quasar.Tests
 			"    print c\n" +             // 5
 			"endfunction\n";
 
+		static readonly string BinDir = Path.GetDirectoryName(typeof(SpectroscopeDebuggerTests).Assembly.Location);
+
+		/// <summary>Starts `mono Spectroscope.exe args` without a display, in a fresh folder and home (so the default configuration applies).</summary>
+		static Process StartSpectroscope(string args, string dir)
+		{
+			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Spectroscope.exe") + "\" " + args)
+			{
+				WorkingDirectory = dir, UseShellExecute = false,
+				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+			};
+			psi.EnvironmentVariables.Remove("DISPLAY");
+			psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+			psi.EnvironmentVariables["HOME"] = dir;
+			return Process.Start(psi);
+		}
+
+		static string NewDir()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "spectroscope-test-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		[Fact]
+		public void ConsoleDebuggerBreaksAtStopStepsListsPrintsAndQuits()
+		{
+			string dir = NewDir();
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "prog.q"), Program.Replace("    c = b * 2\n", "    stop\n    c = b * 2\n"));
+				using (var p = StartSpectroscope("prog.q", dir))
+				{
+					// at the stop (line 4): print, step over twice (each step runs on with r), list, print, quit
+					p.StandardInput.Write("print a + 100\nso\nr\nso\nr\nl\nprint c + 1000\nq\ny\n");
+					p.StandardInput.Close();
+					var err = p.StandardError.ReadToEndAsync();
+					var stdout = p.StandardOutput.ReadToEndAsync();
+					bool exited = p.WaitForExit(60000);
+					if (!exited)
+						p.Kill();
+					Assert.True(exited, "Spectroscope.exe did not finish within 60 s");
+					string output = stdout.Result + err.Result;
+					Assert.Contains("prog.q - Line 4: stop", output);
+					Assert.Contains("101", output);
+					Assert.Contains("c = 84", output);
+					Assert.Contains("1084", output);
+					Assert.Contains("Debugging session terminated.", output);
+					Assert.DoesNotContain("Error", output);
+					Assert.DoesNotContain("Program finished!", output);   // quit ends the program before its print
+				}
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
+		[Fact]
+		public void DebugServerProcessAcceptsALoopbackClient()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+
+			string dir = NewDir();
+			using (var p = StartSpectroscope("--server --port:" + port + " --bindto:127.0.0.1", dir))
+			{
+				try
+				{
+					string line;
+					while ((line = p.StandardOutput.ReadLine()) != null && line != "Up and running") ;
+					Assert.Equal("Up and running", line);
+
+					using (var client = new RemoteDebuggingClient("127.0.0.1", port))
+					{
+						Assert.NotNull(client.server);
+						Assert.NotNull(client.CreateRuntimeSettings());
+					}
+				}
+				finally
+				{
+					p.Kill();
+					p.WaitForExit(10000);
+					Directory.Delete(dir, true);
+				}
+			}
+		}
+
 		[Fact]
 		public void BreaksAtBreakpointStepsOverAndReadsVariables()
 		{
 			CompilerSystem.Initialize();
 			RuntimeSystem.Initialize();
 
-			string dir = Path.Combine(Path.GetTempPath(), "spectroscope-test-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
+			string dir = NewDir();
 			string file = Path.Combine(dir, "breaktest.q");
 			File.WriteAllText(file, Program);
 
@@ -45,10 +135,12 @@ namespace Quasar.Tests
 			var breaks = new List<DebuggerEventArgs>();
 			var seen = new List<string>();
 			var errors = new List<Exception>();
+			var output = new StringWriter();
 			Debugger debugger = null;
 
 			// Runs on its own thread for each break, while the interpreter waits; returning ends the
-			// nested session and the program goes on.
+			// nested session and the program goes on. Typed commands go through SendCmd as the
+			// console's input loop sends them.
 			ParameterizedThreadStart debugProc = state =>
 			{
 				try
@@ -58,12 +150,16 @@ namespace Quasar.Tests
 					if (breaks.Count == 1)
 					{
 						seen.Add("a=" + debugger.EvaluateExpression("a").ToDouble());
+						debugger.SendCmd("print a + 100");
 						debugger.SendCmd("l");   // lists the variables of the frame
-						debugger.Step(DirectInterpreter.StepModes.StepOver);
+						debugger.SendCmd("so");
+						// run continues the program (no top-level session exists, as when Main runs a file)
+						Assert.Throws<DebuggerContinueException>(() => debugger.SendCmd("r"));
 					}
 					else
 					{
 						seen.Add("b=" + debugger.EvaluateExpression("b").ToDouble());
+						session.endSessionEvent = true;   // what q and y do
 					}
 				}
 				catch (Exception ex)
@@ -72,10 +168,12 @@ namespace Quasar.Tests
 				}
 			};
 
+			var stdOut = RuntimeSystem.GetThreadPoolObj<TextWriter>(6);
 			try
 			{
 				using (debugger = new Debugger(debugProc, settings, RuntimeSystem.ComputationPreference.CPU, null))
 				{
+					RuntimeSystem.SetThreadPoolObj<TextWriter>(6, output);
 					debugger.OnDebuggerBreak += (sender, args) => breaks.Add(args);
 
 					Assert.True(debugger.Load(file, true, false, ProfilingModes.None));
@@ -87,11 +185,12 @@ namespace Quasar.Tests
 					Assert.Equal(3, line);
 					Assert.True(debugger.GetBreakpoint(program.source_filename, ref line));
 
-					debugger.SendCmd("run");
+					Assert.Throws<DebuggerEndSessionException>(() => debugger.SendCmd("run"));
 				}
 			}
 			finally
 			{
+				RuntimeSystem.SetThreadPoolObj(6, stdOut);
 				Directory.Delete(dir, true);
 			}
 
@@ -102,28 +201,10 @@ namespace Quasar.Tests
 			Assert.Equal(BreakTypes.StepOver, breaks[1].BreakType);
 			Assert.Equal(4, (int)breaks[1].LineNumber.end);
 			Assert.Equal(new[] { "a=1", "b=42" }, seen);
-		}
-
-		[Fact]
-		public void DebugServerAcceptsALoopbackClient()
-		{
-			CompilerSystem.Initialize();
-			RuntimeSystem.Initialize();
-
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-
-			// Without spinLoop the server registers its channel and services and returns.
-			RemoteDebuggingServer.Run(ServerIncomingConnectionFilter.Parse("AcceptAll"), port, bindToIp: "127.0.0.1");
-
-			using (var client = new RemoteDebuggingClient("127.0.0.1", port))
-			{
-				Assert.NotNull(client.server);
-				RuntimeSettings settings = client.CreateRuntimeSettings();
-				Assert.NotNull(settings);
-			}
+			string printed = output.ToString();
+			Assert.Contains("101", printed);
+			Assert.Contains("a = 1", printed);
+			Assert.DoesNotContain("84", printed);   // the session ended before print c
 		}
 	}
 }
