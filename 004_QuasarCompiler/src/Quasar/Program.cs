@@ -1149,9 +1149,9 @@ namespace Quasar
             // we're lenient here and allow specification of file names missing the .device.XML extension,
             // although it is actually specified within the name.
             var paths = new List<string>();
-            // ".device.xml" is always appended to the given name, so "--dev=cuda0" looks for
+            // ".device.xml" is appended to a name without an extension, so "--dev=cuda0" looks for
             // "cuda0.device.xml" in the listed directories.
-            var file = string.Format("{0}.device.xml", configFile);
+            var file = Path.GetExtension(configFile) == string.Empty ? string.Format("{0}.device.xml", configFile) : configFile;
             RuntimeSystem.LocateFileDirs ld;
 
             if (!RuntimeSystem.LocateFile(ref file, ref paths, RuntimeSystem.LocateFileDirs.AssemblyDirectory |

@@ -362,8 +362,8 @@ namespace Quasar.HyperionEngine.Devices
 
             commandQueue = new DataFlow.CommandQueue(device);
                         
-            // The primitive table is indexed by MatrixElemTypeId; the entry for String stays
-            // null.
+            // The primitive table is indexed by MatrixElemTypeId; the entries for String and
+            // TypedObject (whose layout comes from its fields) stay null.
             primitiveLayouts = new DataLayouts.FormattedLayout[(int)Computations.Math.MatrixElemTypeId.TypeInfo + 1];
             // These tables hold layouts for 1 to 16 dimensions: index i is for i + 1 dimensions.
             matrixLayouts = new DataLayouts.FormattedLayout[16];
@@ -373,7 +373,7 @@ namespace Quasar.HyperionEngine.Devices
             {
                 var typeId = (Computations.Math.MatrixElemTypeId)i;
                 var layout = new DataLayouts.SimpleDataLayout(typeId, 0);
-                if (typeId != Computations.Math.MatrixElemTypeId.String)
+                if (typeId != Computations.Math.MatrixElemTypeId.String && typeId != Computations.Math.MatrixElemTypeId.TypedObject)
                     primitiveLayouts[i] = device.CalculateLayout(layout);
             }
 
