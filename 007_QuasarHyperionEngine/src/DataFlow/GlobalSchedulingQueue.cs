@@ -48,8 +48,10 @@ namespace Quasar.HyperionEngine.DataFlow
             {
                 PropertyVal<UnitTypes> t = new PropertyVal<UnitTypes>();
                 unit.QueryProperty(UnitProperties.UnitType, t);
+                // As in the load balancer, a CPU unit that is not the native CPU (OpenCL on the
+                // CPU) counts as an accelerator.
                 if (t.val == UnitTypes.GPU ||
-                        t.val == UnitTypes.Accelerator)
+                        t.val == UnitTypes.Accelerator || (t.val == UnitTypes.CPU && !(unit is Devices.CPU.CpuComputationUnit)))
                 {
                     gpuDevMemPoolTmp.Add(engine.GetDeviceMemoryPool(unit.Device, MemoryPool.Device));
                 }
