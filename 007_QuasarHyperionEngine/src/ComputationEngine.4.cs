@@ -884,7 +884,10 @@ namespace Quasar.HyperionEngine
                 {
                     // dump data from assembly, if required
                     if (assembly == null)
+                    {
                         loadedModules[dev] = devices[dev].LoadModuleFromFile(moduleName, moduleResourceId, callingModulePath, options);
+                        loaded |= (loadedModules[dev] != null);
+                    }
                     else
                     {
                         string intermediateDir = Path.Combine(RuntimeSystem.GetIntermediateDir(), moduleResourceId);

@@ -11,8 +11,10 @@ namespace Quasar.Tests
 {
 	/// <summary>
 	/// The Hyperion engine as --dev=FILE.device.xml builds it: DeviceConfigManager reads the device
-	/// XML of examples/ and the engine runs an element-wise operation.
+	/// XML of examples/ and the engine runs an element-wise operation. (Runtime globals: one
+	/// collection with the other tests that set them.)
 	/// </summary>
+	[Collection("GTK")]
 	public class HyperionEngineTests
 	{
 		static string Example(string name)
@@ -46,9 +48,11 @@ namespace Quasar.Tests
 		public void CpuDeviceConfigRunsAVectorAdd()
 		{
 			// the runtime's own route: NativeInterface loads Quasar.HyperionEngine by reflection
-			var engine = QuasarHost.CreateHyperionComputationEngine(Example("cpu.device.xml"), Settings());
-			Assert.IsType<Quasar.HyperionEngine.ComputationEngine>(engine);
-			Assert.Equal(new double[] { 11, 22, 33, 44 }, AddOnEngine(engine));
+			using (var engine = QuasarHost.CreateHyperionComputationEngine(Example("cpu.device.xml"), Settings()))
+			{
+				Assert.IsType<Quasar.HyperionEngine.ComputationEngine>(engine);
+				Assert.Equal(new double[] { 11, 22, 33, 44 }, AddOnEngine(engine));
+			}
 		}
 
 		[Fact]
@@ -65,18 +69,14 @@ namespace Quasar.Tests
 			Assert.Throws<InvalidOperationException>(() => DeviceConfigManager.CreateComputationEngineFromXmlConfig(file, Settings()));
 		}
 
-		[Fact]
-		public void OpenCLDeviceRunsAnElementwiseKernel()
+		/// <summary>Loads module file (a kernel "vadd" for the given platform) and runs c = a + b with parallel_do.</summary>
+		static double[] ParallelVectorAdd(IComputationEngine engine, string file, PlatformTargets target)
 		{
-			var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("opencl.device.xml"), Settings());
-			string file = Path.Combine(Path.GetTempPath(), "hyperion_vadd.cl");
-			File.WriteAllText(file, "__kernel void vadd(__global void* closure, __global float* a, int na, __global float* b, int nb, __global float* c, int nc)\n" +
-				"{ int i = get_global_id(0) + get_global_size(0) * (get_global_id(1) + get_global_size(1) * get_global_id(2)); if (i < nc) c[i] = a[i] + b[i]; }\n");
-			Assert.True(engine.LoadModule(null, file, "hyperion_vadd", RegisterModuleFlags.RMF_NONE, null));
+			Assert.True(engine.LoadModule(null, file, Path.GetFileNameWithoutExtension(file), RegisterModuleFlags.RMF_NONE, null));
 			var kernel = new QLambdaExpression(new FunctionDescriptor
 			{
 				functionType = Quasar.TypeSystem.FunctionTypes.KernelFunction, name = "vadd", symbol_name = "vadd",
-				declaring_module = "hyperion_vadd", platformTargets = PlatformTargets.Generic_OpenCL,
+				declaring_module = Path.GetFileNameWithoutExtension(file), platformTargets = target,
 				inArgs = new[] { new ArgumentDecl("a", Quasar.TypeSystem.QTypeInfo.Vec) { typeId = KTypeId.vec },
 					new ArgumentDecl("b", Quasar.TypeSystem.QTypeInfo.Vec) { typeId = KTypeId.vec },
 					new ArgumentDecl("c", Quasar.TypeSystem.QTypeInfo.Vec) { typeId = KTypeId.vec } },
@@ -88,7 +88,37 @@ namespace Quasar.Tests
 				new QValue(QValue.Types.QVT_MATRIX, f.New(AllocationFlags.None, new[] { 10f, 20f, 30f, 40f }, 1, 4)), new QValue(QValue.Types.QVT_MATRIX, c), new QValue(kernel));
 			engine.Synchronize();
 			c.BeginRead();
-			Assert.Equal(new double[] { 11, 22, 33, 44 }, new[] { c[0], c[1], c[2], c[3] });
+			return new[] { c[0], c[1], c[2], c[3] };
+		}
+
+		[Fact]
+		public void CpuDeviceRunsANativeElementwiseKernel()
+		{
+			// the CPU device's kernel convention: closure, one struct {data, length} per vector,
+			// then grid and block dimensions and the thread count
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "vadd.c"), "typedef struct { float* p; int n; } vec; typedef struct { int a, b, c; } ivec3;\n" +
+				"void vadd(void* closure, vec a, vec b, vec c, ivec3 grid, ivec3 blk, int nthreads)\n" +
+				"{ int n = grid.a * blk.a * grid.b * blk.b * grid.c * blk.c; for (int i = 0; i < n && i < c.n; i++) c.p[i] = a.p[i] + b.p[i]; }\n");
+			var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-shared -fPIC -o hyperion_vadd.64.so vadd.c") { WorkingDirectory = dir, UseShellExecute = false });
+			gcc.WaitForExit();
+			Assert.Equal(0, gcc.ExitCode);
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("cpu.device.xml"), Settings()))
+				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, Path.Combine(dir, "hyperion_vadd.so"), PlatformTargets.CPU));
+			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void OpenCLDeviceRunsAnElementwiseKernel()
+		{
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("opencl.device.xml"), Settings()))
+			{
+				string file = Path.Combine(Path.GetTempPath(), "hyperion_vadd.cl");
+				File.WriteAllText(file, "__kernel void vadd(__global void* closure, __global float* a, int na, __global float* b, int nb, __global float* c, int nc)\n" +
+					"{ int i = get_global_id(0) + get_global_size(0) * (get_global_id(1) + get_global_size(1) * get_global_id(2)); if (i < nc) c[i] = a[i] + b[i]; }\n");
+				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, file, PlatformTargets.Generic_OpenCL));
+			}
 		}
 	}
 }
