@@ -120,5 +120,19 @@ namespace Quasar.Tests
 				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, file, PlatformTargets.Generic_OpenCL));
 			}
 		}
+
+		[Fact]
+		public void PrintsTheOpenCLDevices()
+		{
+			RuntimeSystem.Initialize();
+			var old = Console.Out;
+			var sw = new StringWriter();
+			Console.SetOut(sw);
+			try { DeviceConfigManager.PrintVersionInfo(); }
+			finally { Console.SetOut(old); }
+			Assert.Contains("OpenCL devices:", sw.ToString());
+			Assert.Contains("OpenCL #0: ", sw.ToString());
+			Assert.Contains("max work item dims: ", sw.ToString());
+		}
 	}
 }
