@@ -125,11 +125,14 @@ namespace Quasar.Tests
 		public void PrintsTheOpenCLDevices()
 		{
 			RuntimeSystem.Initialize();
+			// the header goes to the console, the device lines to the library's output (slot 6)
 			var old = Console.Out;
+			var oldStdOut = RuntimeSystem.GetThreadPoolObj<TextWriter>(6);
 			var sw = new StringWriter();
 			Console.SetOut(sw);
+			RuntimeSystem.SetThreadPoolObj<TextWriter>(6, sw);
 			try { DeviceConfigManager.PrintVersionInfo(); }
-			finally { Console.SetOut(old); }
+			finally { Console.SetOut(old); RuntimeSystem.SetThreadPoolObj(6, oldStdOut); }
 			Assert.Contains("OpenCL devices:", sw.ToString());
 			Assert.Contains("OpenCL #0: ", sw.ToString());
 			Assert.Contains("max work item dims: ", sw.ToString());
