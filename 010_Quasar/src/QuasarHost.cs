@@ -110,8 +110,8 @@ namespace Quasar
                     : RuntimeSystem.CreateComputationEngine(pref, rs);
 
                 CoreLibrary.run(engine, engine.EvaluationStack);
+                // The empty program has no instructions to run; functions are called on it.
                 this.interpreter = new DirectInterpreter(new CompiledProgram(), engine, true, true);
-                this.interpreter.Run();
 
                 this.ce = engine;
                 this.es = engine.EvaluationStack;

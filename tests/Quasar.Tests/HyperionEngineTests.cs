@@ -45,14 +45,18 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
-		public void CpuDeviceConfigRunsAVectorAdd()
+		public void HostOnACpuDeviceConfigRunsElementwiseOperations()
 		{
-			// the runtime's own route: NativeInterface loads Quasar.HyperionEngine by reflection
-			using (var engine = QuasarHost.CreateHyperionComputationEngine(Example("cpu.device.xml"), Settings()))
-			{
-				Assert.IsType<Quasar.HyperionEngine.ComputationEngine>(engine);
-				Assert.Equal(new double[] { 11, 22, 33, 44 }, AddOnEngine(engine));
-			}
+			// the native interface's route: QuasarHost loads Quasar.HyperionEngine by reflection
+			var host = QuasarHost.Create(Example("cpu.device.xml"), false, Quasar.TypeSystem.ScalarTypes.Single, false);
+			Assert.IsType<Quasar.HyperionEngine.ComputationEngine>(host.ComputationEngine);
+			QValue[] r;
+			host.FunctionCall("abs", new[] { host.CreateVector(Quasar.TypeSystem.QTypeInfo.Scalar, new[] { -1f, 2f, -3f }) }, out r);
+			var m = (Matrix)r[0].value;
+			m.BeginRead();
+			Assert.Equal(new double[] { 1, 2, 3 }, new[] { m[0], m[1], m[2] });
+			Assert.Equal(new double[] { 11, 22, 33, 44 }, AddOnEngine(host.ComputationEngine));
+			Assert.True(host.Dispose());
 		}
 
 		[Fact]
