@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using Quasar.Computations;
+using Quasar.Computations.Math;
+using Quasar.Computations.Runtime;
+using Quasar.Compiler;
+using Quasar.HyperionEngine.Devices;
+using Xunit;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// The Hyperion engine as --dev=FILE.device.xml builds it: DeviceConfigManager reads the device
+	/// XML of examples/ and the engine runs an element-wise operation. (Runtime globals: one
+	/// collection with the other tests that set them.)
+	/// </summary>
+	[Collection("GTK")]
+	public class HyperionEngineTests
+	{
+		static string Example(string name)
+		{
+			string dir = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
+			while (!Directory.Exists(Path.Combine(dir, "examples")))
+				dir = Path.GetDirectoryName(dir);
+			return Path.Combine(dir, "examples", name);
+		}
+
+		static RuntimeSettings Settings()
+		{
+			RuntimeSystem.Initialize();
+			return new RuntimeSettings { TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment() };
+		}
+
+		static double[] AddOnEngine(IComputationEngine engine)
+		{
+			var stack = engine.EvaluationStack;
+			stack.Push(new QValue(QValue.Types.QVT_MATRIX, engine.MatrixFactory.New(AllocationFlags.None, new[] { 1f, 2f, 3f, 4f }, 1, 4)));
+			stack.Push(new QValue(QValue.Types.QVT_MATRIX, engine.MatrixFactory.New(AllocationFlags.None, new[] { 10f, 20f, 30f, 40f }, 1, 4)));
+			engine.Process(Quasar.Compiler.OperatorTypes.OP_ADD);
+			var m = (Matrix)stack.PopValue();
+			var r = new double[m.numel];
+			for (int i = 0; i < r.Length; i++)
+				r[i] = m[i];
+			return r;
+		}
+
+		[Fact]
+		public void HostOnACpuDeviceConfigRunsElementwiseOperations()
+		{
+			// the native interface's route: QuasarHost loads Quasar.HyperionEngine by reflection
+			var host = QuasarHost.Create(Example("cpu.device.xml"), false, Quasar.TypeSystem.ScalarTypes.Single, false);
+			Assert.IsType<Quasar.HyperionEngine.ComputationEngine>(host.ComputationEngine);
+			QValue[] r;
+			host.FunctionCall("abs", new[] { host.CreateVector(Quasar.TypeSystem.QTypeInfo.Scalar, new[] { -1f, 2f, -3f }) }, out r);
+			var m = (Matrix)r[0].value;
+			m.BeginRead();
+			Assert.Equal(new double[] { 1, 2, 3 }, new[] { m[0], m[1], m[2] });
+			Assert.Equal(new double[] { 11, 22, 33, 44 }, AddOnEngine(host.ComputationEngine));
+			Assert.True(host.Dispose());
+		}
+
+		[Fact]
+		public void ConfigErrorsAreReported()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "hyperion_bad.device.xml");
+			File.WriteAllText(file, "<quasar><computation-engine><gpu-device /></computation-engine></quasar>");
+			Assert.Contains("invalid element: <gpu-device>", Assert.Throws<ApplicationException>(() => DeviceConfigManager.CreateComputationEngineFromXmlConfig(file, Settings())).Message);
+			File.WriteAllText(file, "<quasar><computation-engine><xilinx-device /></computation-engine></quasar>");
+			Assert.Contains("no valid computation devices", Assert.Throws<ApplicationException>(() => DeviceConfigManager.CreateComputationEngineFromXmlConfig(file, Settings())).Message);
+			File.WriteAllText(file, "<quasar><computation-engine><opencl-device type=\"*\" ordinal=\"99\" /></computation-engine></quasar>");
+			Assert.Contains("Invalid device ordinal '99'", Assert.Throws<ApplicationException>(() => DeviceConfigManager.CreateComputationEngineFromXmlConfig(file, Settings())).Message);
+			File.WriteAllText(file, "<quasar><engine /></quasar>");
+			Assert.Throws<InvalidOperationException>(() => DeviceConfigManager.CreateComputationEngineFromXmlConfig(file, Settings()));
+		}
+
+		/// <summary>Loads module file (a kernel "vadd" for the given platform) and runs c = a + b with parallel_do.</summary>
+		static double[] ParallelVectorAdd(IComputationEngine engine, string file, PlatformTargets target)
+		{
+			Assert.True(engine.LoadModule(null, file, Path.GetFileNameWithoutExtension(file), RegisterModuleFlags.RMF_NONE, null));
+			var kernel = new QLambdaExpression(new FunctionDescriptor
+			{
+				functionType = Quasar.TypeSystem.FunctionTypes.KernelFunction, name = "vadd", symbol_name = "vadd",
+				declaring_module = Path.GetFileNameWithoutExtension(file), platformTargets = target,
+				inArgs = new[] { new ArgumentDecl("a", Quasar.TypeSystem.QTypeInfo.Vec) { typeId = KTypeId.vec },
+					new ArgumentDecl("b", Quasar.TypeSystem.QTypeInfo.Vec) { typeId = KTypeId.vec },
+					new ArgumentDecl("c", Quasar.TypeSystem.QTypeInfo.Vec) { typeId = KTypeId.vec } },
+				outArgs = new ArgumentDecl[0]
+			}, null, null);
+			var f = engine.MatrixFactory;
+			var c = f.Alloc(AllocationFlags.None, typeof(float), 1, 4);
+			engine.ParallelDo(new QValue(4.0), new QValue(QValue.Types.QVT_MATRIX, f.New(AllocationFlags.None, new[] { 1f, 2f, 3f, 4f }, 1, 4)),
+				new QValue(QValue.Types.QVT_MATRIX, f.New(AllocationFlags.None, new[] { 10f, 20f, 30f, 40f }, 1, 4)), new QValue(QValue.Types.QVT_MATRIX, c), new QValue(kernel));
+			engine.Synchronize();
+			c.BeginRead();
+			return new[] { c[0], c[1], c[2], c[3] };
+		}
+
+		[Fact]
+		public void CpuDeviceRunsANativeElementwiseKernel()
+		{
+			// the CPU device's kernel convention: closure, one struct {data, length} per vector,
+			// then grid and block dimensions and the thread count
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "vadd.c"), "typedef struct { float* p; int n; } vec; typedef struct { int a, b, c; } ivec3;\n" +
+				"void vadd(void* closure, vec a, vec b, vec c, ivec3 grid, ivec3 blk, int nthreads)\n" +
+				"{ int n = grid.a * blk.a * grid.b * blk.b * grid.c * blk.c; for (int i = 0; i < n && i < c.n; i++) c.p[i] = a.p[i] + b.p[i]; }\n");
+			var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-shared -fPIC -o hyperion_vadd.64.so vadd.c") { WorkingDirectory = dir, UseShellExecute = false });
+			gcc.WaitForExit();
+			Assert.Equal(0, gcc.ExitCode);
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("cpu.device.xml"), Settings()))
+				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, Path.Combine(dir, "hyperion_vadd.so"), PlatformTargets.CPU));
+			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void OpenCLDeviceRunsAnElementwiseKernel()
+		{
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("opencl.device.xml"), Settings()))
+			{
+				string file = Path.Combine(Path.GetTempPath(), "hyperion_vadd.cl");
+				File.WriteAllText(file, "__kernel void vadd(__global void* closure, __global float* a, int na, __global float* b, int nb, __global float* c, int nc)\n" +
+					"{ int i = get_global_id(0) + get_global_size(0) * (get_global_id(1) + get_global_size(1) * get_global_id(2)); if (i < nc) c[i] = a[i] + b[i]; }\n");
+				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, file, PlatformTargets.Generic_OpenCL));
+			}
+		}
+
+		[Fact]
+		public void PrintsTheOpenCLDevices()
+		{
+			RuntimeSystem.Initialize();
+			// the header goes to the console, the device lines to the library's output (slot 6)
+			var old = Console.Out;
+			var oldStdOut = RuntimeSystem.GetThreadPoolObj<TextWriter>(6);
+			var sw = new StringWriter();
+			Console.SetOut(sw);
+			RuntimeSystem.SetThreadPoolObj<TextWriter>(6, sw);
+			try { DeviceConfigManager.PrintVersionInfo(); }
+			finally { Console.SetOut(old); RuntimeSystem.SetThreadPoolObj(6, oldStdOut); }
+			Assert.Contains("OpenCL devices:", sw.ToString());
+			Assert.Contains("OpenCL #0: ", sw.ToString());
+			Assert.Contains("max work item dims: ", sw.ToString());
+		}
+	}
+}
