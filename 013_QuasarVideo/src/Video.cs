@@ -1131,7 +1131,7 @@ list: a vector of string values, where each string value is a camera device name
             // error() instead of dereferencing null.
             if (frame.type != QValue.Types.QVT_MATRIX || data.elemTypeId != GetMatrixElemTypeId(st.bits_per_color) || data.dim3 != 3)
             {
-                error("(vidwriteframe) Third argument should be an {0} matrix with 3 color components!", GetMatrixElemTypeId(st.bits_per_color).ToString().ToLower());
+                error(string.Format("(vidwriteframe) Third argument should be an {0} matrix with 3 color components!", GetMatrixElemTypeId(st.bits_per_color).ToString().ToLower()));
             }
             // The timestamp must be an Int QValue even though it is passed on as a double in
             // seconds.

@@ -923,6 +923,15 @@ namespace Quasar.TypeSystem
         public virtual QTypeInfo Instantiate(Action<QTypeInfo> registerType, TypeCache typeCache, params QTypeInfo[] args)
         {
             var def = typedObjectDef == null ? null : (typedObjectDef.IsGeneric ? typedObjectDef : typedObjectDef.genericBaseClass);
+            if (def == null && IsGeneric)
+            {
+                // vec[uint8], cube[T] ...: the element type is the parameter
+                var result = Copy();
+                result.typeParameters = args;
+                result = result.Normalize();
+                registerType?.Invoke(result);
+                return result;
+            }
             if (def == null)
                 throw new InvalidOperationException(string.Format("Type '{0}' is not a generic type and cannot contain parameters!", ToString()));
             return def.Instantiate(registerType, typeCache, args);

@@ -572,12 +572,20 @@ namespace Quasar.TypeSystem
         /// </summary>
         public virtual bool IsGeneric
         {
-            get { return typedObjectDef != null && typedObjectDef.IsGeneric; }
+            get { return typedObjectDef != null ? typedObjectDef.IsGeneric : IsMatrixContainer && (typeParameters == null || typeParameters.Length == 0 || IsDynamic); }
         }
 
+        /// <summary>
+        /// vec, mat, cube ... take their element type as the one parameter (vec[uint8]).
+        /// </summary>
         public virtual int GenericTypeParamCount
         {
-            get { return typedObjectDef == null ? 0 : typedObjectDef.GenericTypeParamCount; }
+            get { return typedObjectDef == null ? (IsMatrixContainer ? 1 : 0) : typedObjectDef.GenericTypeParamCount; }
+        }
+
+        bool IsMatrixContainer
+        {
+            get { return typeSpec == QValue.Types.QVT_MATRIX || typeSpec == QValue.Types.QVT_CELLMATRIX; }
         }
 
         /// <summary>

@@ -345,7 +345,7 @@ namespace Quasar.Computations.CPU
 
         ICommand IComputationEngine.CreateCommand()
         {
-            throw new NotSupportedException();
+            return new CpuCommand(this);
         }
 
         bool IComputationEngine.QueryProperty(EngineProperties property, int index, out object value)
