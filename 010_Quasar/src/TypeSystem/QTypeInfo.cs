@@ -568,7 +568,7 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
-        /// A generic class, or a type containing a type parameter.
+        /// A generic class, or a matrix type whose element type is still open (vec, cube[T]).
         /// </summary>
         public virtual bool IsGeneric
         {
