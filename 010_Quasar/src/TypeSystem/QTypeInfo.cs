@@ -568,16 +568,24 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
-        /// A generic class, or a type containing a type parameter.
+        /// A generic class, or a matrix type whose element type is still open (vec, cube[T]).
         /// </summary>
         public virtual bool IsGeneric
         {
-            get { return typedObjectDef != null && typedObjectDef.IsGeneric; }
+            get { return typedObjectDef != null ? typedObjectDef.IsGeneric : IsMatrixContainer && (typeParameters == null || typeParameters.Length == 0 || IsDynamic); }
         }
 
+        /// <summary>
+        /// vec, mat, cube ... take their element type as the one parameter (vec[uint8]).
+        /// </summary>
         public virtual int GenericTypeParamCount
         {
-            get { return typedObjectDef == null ? 0 : typedObjectDef.GenericTypeParamCount; }
+            get { return typedObjectDef == null ? (IsMatrixContainer ? 1 : 0) : typedObjectDef.GenericTypeParamCount; }
+        }
+
+        bool IsMatrixContainer
+        {
+            get { return typeSpec == QValue.Types.QVT_MATRIX || typeSpec == QValue.Types.QVT_CELLMATRIX; }
         }
 
         /// <summary>
