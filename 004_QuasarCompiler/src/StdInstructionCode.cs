@@ -9,9 +9,9 @@ namespace Quasar.Compiler
     {
         Add = OperatorTypes.OP_ADD,
         Subtract = OperatorTypes.OP_SUB,
-        Multiply = OperatorTypes.OP_MULTIPLY,
-        Divide = OperatorTypes.OP_DIVIDE,
-        Power = OperatorTypes.OP_POW,
+        Multiply = OperatorTypes.OP_PW_MULTIPLY,
+        Divide = OperatorTypes.OP_PW_DIVIDE,
+        Power = OperatorTypes.OP_PW_POW,
         Modulo = OperatorTypes.OP_REMAINDER,
         Equal = OperatorTypes.OP_EQUAL,
         NotEqual = OperatorTypes.OP_NOTEQUAL,

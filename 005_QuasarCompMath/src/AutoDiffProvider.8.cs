@@ -109,7 +109,13 @@ namespace Quasar.CompMath
 					// An operator is differentiated in full first and only then multiplied by
 					// mulVar, so no adjoint shortcut applies to operators.
 					res = Diff(DiffFunction.Diff, op, var, tvs, infoCallback, contextProvider, diffOptions);
-					res = res.Multiply(mulVar, null);
+					// Without a product of two non-scalars in op, its derivative is element-wise (the
+					// diagonal of the Jacobian) and scales mulVar element by element.
+					if (op.Any(n => (n.symbol.IsOperator(OperatorTypes.OP_MULTIPLY) || n.symbol.IsOperator(OperatorTypes.OP_DIVIDE)) &&
+						n.children.All(c => !c.TypeInfo.IsScalar() && !c.IsConstantScalar())))
+						res = res.Multiply(mulVar, null);
+					else
+						res = res.PointwiseMultiply(mulVar, null);
 					break;
 				}
 				

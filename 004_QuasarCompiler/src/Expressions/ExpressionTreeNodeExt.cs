@@ -310,13 +310,13 @@ namespace Quasar.Compiler.Expressions
 
         public static ExpressionTreeNode PointwiseMultiply(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType = null)
         {
-            opA.BinaryOperation(opB, OperatorTypes.OP_MULTIPLY, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_PW_MULTIPLY, resultType);
             return opA;
         }
 
         public static ExpressionTreeNode PointwisePow(this ExpressionTreeNode opA, ExpressionTreeNode opB, QTypeInfo resultType)
         {
-            opA.BinaryOperation(opB, OperatorTypes.OP_POW, resultType);
+            opA.BinaryOperation(opB, OperatorTypes.OP_PW_POW, resultType);
             return opA;
         }
 

@@ -263,7 +263,9 @@ namespace Quasar.TypeSystem
                         maxDimsExpr = SizeExpression(dims);
                 }
 
-                t = new QTypeInfo(typeSpec, maxDims) { flags = flags };
+                // vec is a row vector (its second dimension is the long one); mat and cube extend
+                // along all their dimensions.
+                t = new QTypeInfo(typeSpec, maxDims) { flags = flags, sizeFlags = maxDims == 1 ? SizeFlags.NonSingletonDim2 : (SizeFlags)((1 << maxDims) - 1) };
                 if (Accept("["))
                 {
                     if (Peek() == '{')

@@ -247,6 +247,9 @@ namespace Quasar.Computations.Runtime.Dynamic
         /// </summary>
         public static FastInvokeHandler InstantiateStaticRTSGenericMethod(Type type, string name, Type R, Type S, Type T)
         {
+            // An open operation (Mul<,>) is closed over the element type and its calculator.
+            if (T.IsGenericTypeDefinition)
+                T = T.MakeGenericType(R, S);
             return Instantiate(type, name, true, new string[] { "R", "S", "T" }, new Type[] { R, S, T });
         }
 
@@ -256,6 +259,8 @@ namespace Quasar.Computations.Runtime.Dynamic
         /// </summary>
         public static FastInvokeHandler InstantiateStaticRSCVTGenericMethod(Type type, string name, Type R, Type S, Type C, Type V, Type T)
         {
+            if (T.IsGenericTypeDefinition)
+                T = T.MakeGenericType(C, V);
             return Instantiate(type, name, true, new string[] { "R", "S", "C", "V", "T" }, new Type[] { R, S, C, V, T });
         }
 
