@@ -16,7 +16,7 @@ namespace Quasar.Tests
 		static readonly string BinDir = Path.GetDirectoryName(typeof(ModuleProgramTests).Assembly.Location);
 
 		/// <summary>Runs the program in a fresh folder (after prepare has put its files there) and returns stdout and stderr.</summary>
-		static string Run(string program, Action<string> prepare = null)
+		internal static string Run(string program, Action<string> prepare = null)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "quasar-prog-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);

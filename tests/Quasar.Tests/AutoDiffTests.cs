@@ -1,0 +1,70 @@
+using Xunit;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// The automatic-differentiation plug-in (Quasar.CompMath.dll) as a program uses it: the program
+	/// imports it, the compiler resolves $diff and $hessian symbolically, and the program prints the
+	/// derivative's values (run through Quasar.exe as in ModuleProgramTests).
+	/// </summary>
+	public class AutoDiffTests
+	{
+		const string Import = "import \"Quasar.CompMath.dll\"\n";
+
+		[Fact]
+		public void DiffOfAScalarExpressionGivesTheAnalyticDerivativeAtAPoint()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y = f(x)
+    y = $diff(sin(x)*x^2, x)
+end
+print ""d = "", f(1.5), "" analytic = "", cos(1.5)*1.5^2 + 2*1.5*sin(1.5)
+");
+			Assert.Contains("d = 3.15164366356449 analytic = 3.15164366356449", output);
+		}
+
+		[Fact]
+		public void DiffOfASumOverAVectorGivesTheGradient()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y = g(x : vec)
+    y = $diff(sum(x.^3 + 2*x), x)
+end
+print ""g = "", g([1.0, 2.0, 3.0])
+");
+			Assert.Contains("g = [5, 14, 29]", output);
+		}
+
+		[Fact]
+		public void HessianOfAQuadraticFormGivesTwiceItsMatrix()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)
+    H = $hessian(x*A*transpose(x), x)
+end
+print ""H = "", h([1.0, 2.0], [[2.0, 1.0], [1.0, 3.0]])
+");
+			Assert.Contains("H = [[4, 2],", output);
+			Assert.Contains("[2, 6]]", output);
+		}
+
+		[Fact]
+		public void HessianOfAVectorValuedFunctionIsRefused()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)
+    H = $hessian(x*A, x)
+end
+print h([1.0, 2.0], eye(2))
+");
+			Assert.Contains("$hessian: scalar function expected!", output);
+		}
+
+		[Fact]
+		public void DiffTowardsAnExpressionIsRefused()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y = f(x)
+    y = $diff(x^2, 2*x)
+end
+print f(1.0)
+");
+			Assert.Contains("second argument must be a variable!", output);
+		}
+	}
+}
