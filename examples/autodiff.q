@@ -12,7 +12,7 @@ function y = dsum(x : vec)
     y = $diff(sum(x.^3 + 2*x), x)
 end
 
-% Hessian of the quadratic form x A x' (A symmetric): 2 A
+% Hessian of the quadratic form x A x': A + A'
 function H = hquad(x : vec, A : mat)
     H = $hessian(x*A*transpose(x), x)
 end
@@ -21,5 +21,5 @@ function [] = main()
     print "diff sin(x)*x^2 at 1.5: ", dsin(1.5)
     print "analytic: ", cos(1.5)*1.5^2 + 2*1.5*sin(1.5)
     print "gradient of sum(x.^3+2x) at [1,2,3]: ", dsum([1.0, 2.0, 3.0])
-    print "hessian of x*A*x': ", hquad([1.0, 2.0], [[2.0, 1.0], [1.0, 3.0]])
+    print "hessian of x*A*x': ", hquad([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
 end

@@ -341,6 +341,11 @@ namespace Quasar.CompMath
                                         cd[j] = this.RecursiveDiff(op.children[j], var, tvs, infoCallback, contextProvider, diffOptions);
                                     else
                                         cd[j] = op.children[j].DeepCopy();
+                                // A matrix product a*b differentiated in a gives b^T * da: Jacobians
+                                // multiply on the right of the transposed factor.
+                                if (opType == OperatorTypes.OP_MULTIPLY && i == 0 && cd.Length == 2 &&
+                                    op.children.All(c => !c.TypeInfo.IsScalar() && !c.IsConstantScalar()))
+                                    cd = new[] { cd[1].IsFunction("transpose") ? cd[1].children[0] : Transpose(cd[1]), cd[0] };
                                 // Product rule: one term per factor, with that factor replaced by
                                 // its derivative. A term is dropped when any factor is zero. For
                                 // a*x*b with d/dx, only a*1*b survives.

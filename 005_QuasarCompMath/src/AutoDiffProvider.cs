@@ -127,6 +127,7 @@ namespace Quasar.CompMath
             // shuffledims only rearranges elements, so the direction is rearranged with the same
             // d.
             optimizer.Add("$diffmul(shuffledims(x,d),x,dx)", "d,x,dx", rulesFlags, optimizer.ReplaceBy("shuffledims(dx,d)"));
+            optimizer.Add("$diff(transpose(x),x)", "x", rulesFlags, optimizer.ReplaceBy("1"));
             optimizer.Add("$adjoint(transpose(x),x)", "x", rulesFlags, optimizer.ReplaceBy("x"));
             optimizer.Add("$adjoint(copy(x),x)", "x", rulesFlags, optimizer.ReplaceBy("x"));
             // Under this rule the adjoint of a full sum broadcasts the scalar back to the shape of

@@ -34,15 +34,26 @@ print ""g = "", g([1.0, 2.0, 3.0])
 		}
 
 		[Fact]
-		public void HessianOfAQuadraticFormGivesTwiceItsMatrix()
+		public void HessianOfAQuadraticFormGivesItsMatrixPlusItsTranspose()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)
     H = $hessian(x*A*transpose(x), x)
 end
-print ""H = "", h([1.0, 2.0], [[2.0, 1.0], [1.0, 3.0]])
+print ""H = "", h([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
 ");
-			Assert.Contains("H = [[4, 2],", output);
-			Assert.Contains("[2, 6]]", output);
+			Assert.Contains("H = [[4, 1],", output);
+			Assert.Contains("[1, 6]]", output);
+		}
+
+		[Fact]
+		public void GradientOfAQuadraticFormTransposesTheLeftFactor()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function g = grad(x : vec, A : mat)
+    g = $diff(x*A*transpose(x), x)
+end
+print ""g = "", grad([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
+");
+			Assert.Contains("g = [6, 13]", output);
 		}
 
 		[Fact]
