@@ -113,7 +113,7 @@ namespace Quasar.CompMath
 
                     builder.function( funcDesc.name, op.children.Length );
                     builder.op( OperatorTypes.OP_ASSIGN );
-                    builder.op( OperatorTypes.OP_DOTDOT );
+                    builder.op( OperatorTypes.OP_LAMBDADEFEND );
                 }
                 else
                 {
@@ -137,7 +137,7 @@ namespace Quasar.CompMath
 
                     builder.function( funcDesc.name, op.children.Length + 1 );
                     builder.op( OperatorTypes.OP_ASSIGN );
-                    builder.op( OperatorTypes.OP_DOTDOT );
+                    builder.op( OperatorTypes.OP_LAMBDADEFEND );
                 }
 
                 var instrBlock2 = new CodeBlock( true );
@@ -169,7 +169,7 @@ namespace Quasar.CompMath
                     builder.function( funcDesc.name, op.children.Length + 1 );
                     builder.op( OperatorTypes.OP_ASSIGN );
 
-                    builder.op( OperatorTypes.OP_DOTDOT );
+                    builder.op( OperatorTypes.OP_LAMBDADEFEND );
                     instrBlock2.AppendInstruction( new Reduction( lineNumber, (ExpressionTreeNode)builder, ExpressionTreeNode.Flags.TrueReduction, contextProvider.Compiler ) );
                 }
 
