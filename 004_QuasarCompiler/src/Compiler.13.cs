@@ -567,7 +567,8 @@ namespace Quasar.Compiler
                             }
                         }
 
-                        mInfo.sizeFlags |= QTypeInfo.SizeFlags.NonSingletonDim2;
+                        // Stacking the items adds the row dimension.
+                        mInfo.sizeFlags |= QTypeInfo.SizeFlags.NonSingletonDim1;
                         mInfo.flags &= ~QTypeInfo.Flags.Byte;
                         mInfo.typeLength = null;
                         // A single size-flag bit means a vector; otherwise the dimension count

@@ -36,10 +36,12 @@ print ""g = "", g([1.0, 2.0, 3.0])
 		[Fact]
 		public void HessianOfAQuadraticFormGivesItsMatrixPlusItsTranspose()
 		{
-			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)
+			string output = ModuleProgramTests.Run(Import + @"function [] = main()
+    A = [[2.0, 1.0], [0.0, 3.0]]
+    x = [1.0, 2.0]
     H = $hessian(x*A*transpose(x), x)
+    print ""H = "", H
 end
-print ""H = "", h([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
 ");
 			Assert.Contains("H = [[4, 1],", output);
 			Assert.Contains("[1, 6]]", output);
