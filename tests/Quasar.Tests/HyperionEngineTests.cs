@@ -125,6 +125,51 @@ namespace Quasar.Tests
 			}
 		}
 
+		static string RunQuasar(string dir, string args)
+		{
+			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
+			var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" " + args)
+			{
+				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+			};
+			using (var p = System.Diagnostics.Process.Start(psi))
+			{
+				var err = p.StandardError.ReadToEndAsync();
+				string output = p.StandardOutput.ReadToEnd();
+				Assert.True(p.WaitForExit(300000), "Quasar.exe did not finish");
+				return output + err.Result;
+			}
+		}
+
+		[Fact]
+		public void CoreLibrarySourceCompiles()
+		{
+			// its reductions call typed functions: type reconstruction of such a call unwraps lazy
+			// constraint expressions
+			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
+			string output = RunQuasar(Path.GetTempPath(), "--compile_only \"" + Path.Combine(bin, "Library", "compact_core.q") + "\"");
+			Assert.Contains("Compilation of", output);
+			Assert.DoesNotContain("error", output);
+		}
+
+		[Fact(Skip = "compact_core.qlib needs the CIL back-end (--make_lib) and kernels compiled for the CPU device")]
+		public void DevOptionRunsAProgramWithTheCoreLibrary()
+		{
+			// --dev compiles the program against compact_core.qlib, built here with --make_lib from
+			// the library source the build ships in bin/Library
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location), "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
+			File.Copy(Example("hyperion_vector.q"), Path.Combine(dir, "hyperion_vector.q"));
+			RunQuasar(dir, "--make_lib compact_core.q");
+			Assert.True(File.Exists(Path.Combine(dir, "compact_core.qlib")));
+			string output = RunQuasar(dir, "--dev=\"" + Example("cpu.device.xml") + "\" hyperion_vector.q");
+			Assert.Contains("[11, 22, 33, 44]", output);
+			Assert.Contains("[10, 40, 90, 160]", output);
+			Assert.Contains("1000 1 1", output);
+			Directory.Delete(dir, true);
+		}
+
 		[Fact]
 		public void PrintsTheOpenCLDevices()
 		{
