@@ -31,10 +31,16 @@ if [ -z "$CXX" ]; then
 	fi
 fi
 
-# -m64/-m32 exist only for x86 compilers; elsewhere (e.g. aarch64) the word size is the host's.
+# -m64/-m32 and the SSE/AVX options of CPU_BACKEND_ARCHITECTURE exist only for x86 compilers;
+# elsewhere (e.g. aarch64) the word size is the host's and these options are left out.
 case "$(uname -m)" in
 	x86_64|i?86|amd64) ;;
-	*) MACHINE="" ;;
+	*) MACHINE=""
+	   FLAGS=""
+	   for f in $CPPFLAGS; do
+		case "$f" in -msse*|-mssse*|-mavx*) ;; *) FLAGS="$FLAGS $f" ;; esac
+	   done
+	   CPPFLAGS="$FLAGS" ;;
 esac
 
 # DefaultDebug builds without optimization and with debugging information.

@@ -449,7 +449,7 @@ namespace Quasar.Compiler
                         if (generateOutputFile)
                             kernelFunctionCompiler.Generator.GenerateOutputFile(program.source_filename);
                         if (!settings.SuppressExternalCompilation)
-                            kernelFunctionCompiler.Generator.CallExternalCompiler(backEndTaskQueue, program.source_filename);
+                            kernelFunctionCompiler.Generator.CallExternalCompiler(backEndTaskQueue, null);
                     }
                     catch (Exception ex)
                     {

@@ -597,9 +597,10 @@ namespace Quasar.Compiler
                             {
                                 exprInstr.UnoptimizedExpr = exprInstr.Expr;
                                 var attr = new Quasar.Compiler.CodeFactory.CodeAttribute(expr);
-                                // When the attribute handler consumes the instruction, expression
-                                // optimization and junk detection are skipped.
-                                if (ProcessCodeAttribute(attr, ref cur)) break;
+                                // An attribute is not optimized like an expression: its keyed
+                                // arguments (key==value) name no variables.
+                                ProcessCodeAttribute(attr, ref cur);
+                                break;
                             }
                             PerformReductionBasedExprOptimization(exprInstr, false);
                             JunkDetection(cur);

@@ -797,6 +797,16 @@ namespace Quasar
                     handled = true;
                 }
             }
+            else if (IsMainThread())
+            {
+                // Without a display, handlers posted with Gtk.Application.Invoke still wait in
+                // GLib's default main context.
+                while (GLib.MainContext.Pending())
+                {
+                    GLib.MainContext.Iteration(false);
+                    handled = true;
+                }
+            }
             if (queued && !handled)
                 Thread.Sleep(1);
         }

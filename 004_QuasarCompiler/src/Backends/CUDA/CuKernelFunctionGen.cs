@@ -44,9 +44,9 @@ namespace Quasar.Compiler.Backends.CUDA
         protected CompiledProgram program;
         protected Dictionary<string, FunctionDescriptor> userFunctions;
         protected Dictionary<QFunctionKey, BuiltinFunctionDescriptor> builtinFunctions;
-        protected Dictionary<int, int> referencedLabels;
-        protected Dictionary<FunctionTypeInfo, string> userFunctionTypes;
-        protected Dictionary<string, QTypeInfo> userTypes;
+        protected Dictionary<int, int> referencedLabels = new Dictionary<int, int>();
+        protected Dictionary<FunctionTypeInfo, string> userFunctionTypes = new Dictionary<FunctionTypeInfo, string>();
+        protected Dictionary<string, QTypeInfo> userTypes = new Dictionary<string, QTypeInfo>();
 
         /// <summary>
         /// Matches positional placeholders such as "$1" or "$12" in code templates, so each can be
