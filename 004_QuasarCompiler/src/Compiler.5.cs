@@ -103,7 +103,7 @@ namespace Quasar.Compiler
                             var function = ((InstructionNodes.Function)curKeyword);
                             PushContextFromFunction(function);
                         }
-                        else if (curKeyword.keyword == KeywordTypes.KW_END &&
+                        else if (curKeyword.keyword == KeywordTypes.KW_RETURN &&
                                  LocalContext.First is InstructionNodes.Function &&
                                  ((InstructionNodes.Function)LocalContext.First).ReturnNode == curInstr)
                         {

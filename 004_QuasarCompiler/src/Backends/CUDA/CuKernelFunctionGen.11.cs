@@ -195,7 +195,7 @@ namespace Quasar.Compiler.Backends.CUDA {
             // at output time. It swallows const char* throws inside the parallel region.
             if (emitExceptionHandling) {
                 Predicate<MiscStatement> pred = (s => !useExceptionHandling);
-                AddCondMiscStatement(new ParametricExpression("try"), pred);
+                AddCondMiscStatement(new ParametricExpression("try"), pred, requiresSemiColon: false);
                 AddCondMiscStatement("{", pred);
             }
 

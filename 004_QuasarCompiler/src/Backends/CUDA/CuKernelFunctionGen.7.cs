@@ -180,14 +180,14 @@ namespace Quasar.Compiler.Backends.CUDA
             else if (all_same_precision && precision != QTypeInfo.Flags.None)
             {
                 // All items have the same integer precision
-                KRef refR = new KRef(KTypeId.iscalar, items.Length);
+                KRef refR = new KRef(KTypeId.ivecX, items.Length);
                 refR.precision = precision;
                 varR = CreateVariable(refR, null, true);
                 builder.AppendFormat("make_{0}", GetNativeIntegerType(precision));
             }
             else // we use the default integer precision
             {
-                varR = CreateVariable(new KRef(KTypeId.iscalar, items.Length), null, true);
+                varR = CreateVariable(new KRef(KTypeId.ivecX, items.Length), null, true);
                 builder.Append("make_int");
             }
             // Lengths up to 4 select a numbered constructor such as make_scalar3; longer vectors

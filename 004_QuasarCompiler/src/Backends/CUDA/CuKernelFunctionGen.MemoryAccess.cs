@@ -124,7 +124,7 @@ namespace Quasar.Compiler.Backends.CUDA
             // special case vector element getting
             if (indices.Length == 1)
             {
-                if (matrix.type == KTypeId.vec || matrix.type == KTypeId.vec || matrix.type == KTypeId.cvec)
+                if (matrix.type == KTypeId.vecX || matrix.type == KTypeId.ivecX || matrix.type == KTypeId.cvecX)
                 {
                     var matvar = GetVariable(matrix);
                     var idx = GetVariable(indices[0]);

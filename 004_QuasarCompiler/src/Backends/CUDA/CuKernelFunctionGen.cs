@@ -151,9 +151,9 @@ namespace Quasar.Compiler.Backends.CUDA
         protected const string CONST_MEM = "_constmem";
         /// <summary>
         /// Return-type prefixes for the CPU and CUDA variants; GPUCODE marks the CUDA version as
-        /// device code.
+        /// device code. A CPU kernel is exported, since CpuEngine looks it up by its symbol name.
         /// </summary>
-        internal string kernelReturnTypeCPU = "static void";
+        internal string kernelReturnTypeCPU = "extern \"C\" EXPORT void";
         internal string kernelReturnTypeCUDA = "static GPUCODE void";
         internal string deviceReturnTypeCPU = "static void";
         internal string deviceReturnTypeCUDA = "static GPUCODE void";
