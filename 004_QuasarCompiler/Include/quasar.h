@@ -325,6 +325,15 @@ namespace quasar
 	template<class T, int N, class M, class E, class W> inline T vecX_set_at(const CubeBase<E>& a, int i, const W& v)
 	{ long n = qindex<M>(a.data, numel(a) * (int)sizeof(E), (unsigned)i < (unsigned)numel(a), (long)i); if (n >= 0) a.data[n] = E(v); return T(v); }
 
+	// pos2ind(size, pos): linear (row-major) index of a position in a matrix of the given size;
+	// pos2indchk gives -1 for a position outside, so that a checked accessor reports it.
+	inline int pos2ind(int n, int i) { (void)n; return i; }
+	inline int pos2ind(int2 sz, int2 p) { return p.x * sz.y + p.y; }
+	inline int pos2ind(int3 sz, int3 p) { return (p.x * sz.y + p.y) * sz.z + p.z; }
+	inline int pos2indchk(int n, int i) { return (unsigned)i < (unsigned)n ? i : -1; }
+	inline int pos2indchk(int2 sz, int2 p) { return (unsigned)p.x < (unsigned)sz.x && (unsigned)p.y < (unsigned)sz.y ? pos2ind(sz, p) : -1; }
+	inline int pos2indchk(int3 sz, int3 p) { return (unsigned)p.x < (unsigned)sz.x && (unsigned)p.y < (unsigned)sz.y && (unsigned)p.z < (unsigned)sz.z ? pos2ind(sz, p) : -1; }
+
 	//------------------------------------------------------------------ conversions
 	struct ConvUnchecked {};
 	struct ConvChecked {};

@@ -238,7 +238,7 @@ namespace Quasar.Compiler
         /// </summary>
         public static ArgumentDecl KValueToArgumentDecl(KRef value, string name)
         {
-            return new ArgumentDecl(name, value.GetTypeInfo());
+            return new ArgumentDecl(name, value.GetTypeInfo()) { typeId = value.type };
         }
 
         #endregion

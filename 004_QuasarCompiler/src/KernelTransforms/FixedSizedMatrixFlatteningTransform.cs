@@ -87,7 +87,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 // annotations of a function.
                                 return false;
                             }
-                            case SymbolTypes.Function: // indexer function matrix(i, j, ...)
+                            case SymbolTypes.ArrayIndexer: // indexer function matrix(i, j, ...)
                             {
                                 string varName = node.GetVariableName();
                                 // A nameless indexer whose result type is a fixed-size matrix is a
@@ -121,6 +121,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     }
                                 }
                             } break;
+                            case SymbolTypes.Function:
                             {
                                 string functionName = node.GetFunctionName();
                                 QTypeInfo fnNodeTi = node.TypeInfo;

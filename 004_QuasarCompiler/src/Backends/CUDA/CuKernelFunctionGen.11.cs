@@ -78,11 +78,13 @@ namespace Quasar.Compiler.Backends.CUDA {
                     }
 
                     string nlTab = enableHumanReadableCode ? " \\\n" : " ";
-                    // Temporaries are added to the private clause only on the outermost parallel
-                    // loop. The lazy expression means temporaries created later in the body are
-                    // still listed.
+                    // Temporaries are added only on the outermost parallel loop, as firstprivate:
+                    // those computed before the loop (its bounds, constants) keep their values in
+                    // each thread. The lazy expression means temporaries created later in the body
+                    // are still listed.
                     if (!loopStack.Where(s => s.parallelForLoop).Any()) {
-                        parallel_clause.Append(new CollapsableExpr(nlTab + " private({0}) ", new LateBindingExpr(new Lazy<string>(() => string.Join(", ", privateVars.Concat(tempVariables))))));
+                        parallel_clause.Append(new CollapsableExpr(nlTab + " private({0}) ", new LateBindingExpr(new Lazy<string>(() => string.Join(", ", privateVars)))));
+                        parallel_clause.Append(new CollapsableExpr(nlTab + " firstprivate({0}) ", new LateBindingExpr(new Lazy<string>(() => string.Join(", ", tempVariables)))));
                     } else {
                         parallel_clause.Append(new CollapsableExpr(nlTab + " private({0}) ", string.Join(", ", privateVars)));
                     }
