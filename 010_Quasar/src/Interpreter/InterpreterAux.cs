@@ -713,7 +713,19 @@ namespace Quasar.Interpreter
 		{
 			switch (typeInfo.typeSpec) {
 				case QValue.Types.QVT_SCALAR:
-					es.Push(vals.Length == 1 ? vals[0] : (QValue)0);
+					// An integer type converts its argument: a real matrix element by element to a
+					// matrix of that element type (uint8(m)), a scalar through cast. Other values
+					// are passed on; the caller releases the arguments, so they are retained.
+					if (vals.Length == 1 && (typeInfo.flags & QTypeInfo.Flags.Integer_PrecisionMask) != 0 && vals[0].type == QValue.Types.QVT_MATRIX) {
+						var m = (Matrix)vals[0].value;
+						m.BeginRead();
+						es.Push(new Matrix(GenericTypes.Cast(m.raw, typeInfo.GetRawType(ce.TypeEnvironment, false)), m.dims));
+					} else if (vals.Length == 1 && (typeInfo.flags & QTypeInfo.Flags.Integer_PrecisionMask) != 0 && vals[0].type == QValue.Types.QVT_SCALAR) {
+						es.Push(CoreLibrary.cast(vals[0], new QValue(QValue.Types.QVT_TYPEINFO, typeInfo)));
+					} else {
+						if (vals.Length == 1) vals[0].Retain();
+						es.Push(vals.Length == 1 ? vals[0] : (QValue)0);
+					}
 					break;
 				case QValue.Types.QVT_COMPLEXSCALAR:
 					es.Push(vals.Length == 1 ? vals[0] : new Complex(0));

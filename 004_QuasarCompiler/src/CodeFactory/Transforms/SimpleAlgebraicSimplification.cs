@@ -696,8 +696,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					}
 					else if (child.IsFunction("transpose", 1))
 					{
-						if (child.children[0].symbol.type == SymbolTypes.Scalar ||
-						    child.children[0].symbol.type == SymbolTypes.Variable ||
+						// Only a scalar (constant or variable) is its own transpose.
+						if ((child.children[0].symbol.type == SymbolTypes.Scalar ||
+						    child.children[0].symbol.type == SymbolTypes.Variable) &&
 						    child.children[0].TypeInfo.IsScalar())
 						{
 							child.CopyFrom(child.children[0]);

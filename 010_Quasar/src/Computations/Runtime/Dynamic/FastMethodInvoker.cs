@@ -219,6 +219,22 @@ namespace Quasar.Computations.Runtime.Dynamic
                 }).ToArray();
             }
 
+            // An operation given as an open generic type (GenericOperations.Add<,> ...) is closed
+            // over the types that its constraint names: T : IGenericBinaryOperation<R, S> gives
+            // Add<R, S> for the R and S of this call.
+            Type[] parameters = definition.GetGenericArguments();
+            ordered = ordered.ToArray();
+            for (int i = 0; i < ordered.Length; i++)
+            {
+                Type constraint = parameters[i].GetGenericParameterConstraints().FirstOrDefault(c => c.IsGenericType);
+                if (!ordered[i].IsGenericTypeDefinition || constraint == null)
+                    continue;
+                Type[] actual = constraint.GetGenericArguments().Select(a => a.IsGenericParameter ? ordered[a.GenericParameterPosition] : a).ToArray();
+                Type implemented = ordered[i].GetInterfaces().First(x => x.IsGenericType && x.GetGenericTypeDefinition() == constraint.GetGenericTypeDefinition());
+                Type[] implementedArgs = implemented.GetGenericArguments();
+                ordered[i] = ordered[i].MakeGenericType(ordered[i].GetGenericArguments().Select(p => actual[Array.IndexOf(implementedArgs, p)]).ToArray());
+            }
+
             FastInvokeHandler result = GetMethodInvoker(definition.MakeGenericMethod(ordered));
             lock (genericCache)
                 genericCache[key] = result;
