@@ -776,7 +776,7 @@ namespace Quasar.Compiler
 					node = stack[i].First;
 				}
 			}
-			while (node.IsKeyword(KeywordTypes.KW_FUNCTION) && node.Next != null)
+			while (node.IsKeyword(KeywordTypes.KW_IMPORT) && node.Next != null)
 				node = node.Next;
 			return node;
 		}

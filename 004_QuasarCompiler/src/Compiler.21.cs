@@ -487,7 +487,7 @@ namespace Quasar.Compiler
                         }
                         return ValueFromTypeInfo(m_type.GetElementTypeAtPosition(ptmpi.indices));
                     }
-                    case QValue.Types.QVT_MATRIXELMEMBER_REF:
+                    case QValue.Types.QVT_MATRIXSLICE_REF:
                     {
                         var ptmpm = (QMatrixSliceRef)value.value;
                         var indices = new List<QValue>();

@@ -173,7 +173,11 @@ namespace Quasar.Compiler.FunctionTransforms
                             else if (IsVectorMatrixSizeNarrowing(specTypeInfo, argType)
                                 && specTypeInfo.max_dims == argType.max_dims)
                             {
+                                // The narrowed type specializes the parameter, which stays in the
+                                // kernel: the value is still passed.
                                 constraints.Add(Compiler.TypeConstraint(filteredArgs[i].name, specTypeInfo));
+                                specializedArgCount++;
+                                builder2.val(specType);
                             }
                             else if (ftd.compiler.Settings.UseFunctionPointers != UseFunctionPointers.SmartlyAvoid && specTypeInfo.typeSpec != QValue.Types.QVT_VOID && specTypeInfo.typeSpec == QValue.Types.QVT_FUNCTION && ftd.compiler.autoInlining && ftd.compiler.Settings.LambdaExpressionInlining != LambdaExpressionInlining.Never)
                             {
