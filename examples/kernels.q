@@ -1,0 +1,29 @@
+% Kernels and matrices on the CPU: a parallel loop, kernels through parallel_do, matrix
+% arithmetic, transpose, a matrix literal and an integer conversion.
+
+function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)
+    A[pos] = pos[0] * 10 + pos[1]
+endfunction
+
+function A = table(n : int)
+    A = zeros(n, n)
+    for m = 0..n-1
+        for k = 0..n-1
+            A[m, k] = m + k
+        endfor
+    endfor
+endfunction
+
+function [] = main()
+    print "loop: ", table(3)
+    B = zeros(2, 3)
+    parallel_do(size(B), B, fill_kernel)
+    print "kernel: ", B
+    parallel_do(size(B), B, __kernel__ (B : mat, pos : ivec2) -> B[pos] = B[pos] + 100)
+    print "lambda: ", B
+    C = [[1.0, 2.0], [3.0, 4.0]]
+    print "sum: ", C + C
+    print "product: ", C * C
+    print "transpose: ", transpose(C)
+    print "uint8: ", uint8([7, 200])
+endfunction

@@ -1,0 +1,144 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// Kernels and matrix operations on the CPU engine, as a program uses them through the command
+	/// line: `mono Quasar.exe prog.q` compiles the kernels to C++/OpenMP (the CC_PATH script, g++)
+	/// and runs the program. The example examples/kernels.q runs once; each test checks what one
+	/// part of it prints.
+	/// </summary>
+	public class KernelTests : IClassFixture<KernelTests.ExampleRun>
+	{
+		static readonly string BinDir = Path.GetDirectoryName(typeof(KernelTests).Assembly.Location);
+
+		/// <summary>
+		/// Runs the program file in a fresh folder that is also the home directory, so the
+		/// configuration (CPP_INCLUDE_DIRS, CC_PATH) and the intermediate files come from this build.
+		/// Returns the exit code, stdout and stderr.
+		/// </summary>
+		static string Run(string programFile, out int exitCode)
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "quasar-kernels-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			try
+			{
+				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + programFile + "\"")
+				{
+					WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+				};
+				psi.EnvironmentVariables["HOME"] = dir;
+				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
+				using (var p = Process.Start(psi))
+				{
+					var err = p.StandardError.ReadToEndAsync();
+					string output = p.StandardOutput.ReadToEnd();
+					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
+					exitCode = p.ExitCode;
+					return (output + err.Result).Replace("\r\n", "\n");
+				}
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
+		static string RunProgram(string name, string program, out int exitCode)
+		{
+			string file = Path.Combine(Path.GetTempPath(), name + ".q");
+			File.WriteAllText(file, program);
+			try
+			{
+				return Run(file, out exitCode);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		/// <summary>The output of examples/kernels.q, found in a folder above the test output.</summary>
+		public class ExampleRun
+		{
+			public readonly string Output;
+			public readonly int ExitCode;
+
+			public ExampleRun()
+			{
+				string dir = BinDir;
+				while (!File.Exists(Path.Combine(dir, "examples", "kernels.q")))
+					dir = Path.GetDirectoryName(dir);
+				Output = Run(Path.Combine(dir, "examples", "kernels.q"), out ExitCode);
+			}
+		}
+
+		readonly ExampleRun run;
+
+		public KernelTests(ExampleRun run)
+		{
+			this.run = run;
+		}
+
+		[Fact]
+		public void ParallelLoopInAFunctionFillsTheMatrix()
+		{
+			Assert.Equal(0, run.ExitCode);
+			Assert.Contains("Automatic parallelization of the 2-dim FOR loop", run.Output);
+			Assert.Contains("loop: [[0, 1, 2],\n [1, 2, 3],\n [2, 3, 4]]", run.Output);
+		}
+
+		[Fact]
+		public void KernelFunctionThroughParallelDoWritesEveryPosition()
+		{
+			Assert.Contains("kernel: [[ 0,  1,  2],\n [10, 11, 12]]", run.Output);
+		}
+
+		[Fact]
+		public void LambdaKernelReadsAndWritesTheMatrix()
+		{
+			Assert.Contains("lambda: [[100, 101, 102],\n [110, 111, 112]]", run.Output);
+		}
+
+		[Fact]
+		public void MatrixArithmeticOnAMatrixLiteral()
+		{
+			Assert.Contains("sum: [[2, 4],\n [6, 8]]", run.Output);
+			Assert.Contains("product: [[ 7, 10],\n [15, 22]]", run.Output);
+		}
+
+		[Fact]
+		public void TransposeSwapsRowsAndColumns()
+		{
+			Assert.Contains("transpose: [[1, 3],\n [2, 4]]", run.Output);
+		}
+
+		[Fact]
+		public void Uint8ConvertsAMatrix()
+		{
+			Assert.Contains("uint8: [7, 200]", run.Output);
+		}
+
+		[Fact]
+		public void KernelWriteOutsideTheMatrixIsAnError()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_kernel_oob", "function [] = __kernel__ shift_kernel(A : mat, pos : ivec2)\n    A[pos[0] + 5, pos[1]] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), B, shift_kernel)\n    print B\nendfunction\n", out exitCode);
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("index out of bounds detected", output);
+		}
+
+		[Fact]
+		public void ParallelDoWithoutTheKernelArgumentsDoesNotCompile()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_kernel_args", "function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)\n    A[pos] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), fill_kernel)\nendfunction\n", out exitCode);
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("Function `fill_kernel`: expected: arguments (`A`)", output);
+		}
+	}
+}
