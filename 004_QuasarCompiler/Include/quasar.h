@@ -308,9 +308,9 @@ namespace quasar
 	}
 	// vector_get_at / vector_set_at on a small vector: the generator writes them for an index into
 	// a one-dimensional vecX/ivecX value.
-	template<class M, class T, class V, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_get_at(const V& a, int i)
+	template<class M, class T = scalar, class V, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_get_at(const V& a, int i)
 	{ return vecX_get_at<T, sizeof(V) / sizeof(T), M>(a, i); }
-	template<class M, class T, class V, class W, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_set_at(V& a, int i, const W& v)
+	template<class M, class T = scalar, class V, class W, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_set_at(V& a, int i, const W& v)
 	{ return vecX_set_at<T, sizeof(V) / sizeof(T), M>(a, i, v); }
 	template<class T, int N, class M, class E> inline T vecX_get_at(const VectorBase<E>& a, int i)
 	{ long n = qindex<M>(a, i); return n < 0 ? T(0) : T(a.data[n]); }

@@ -1498,7 +1498,7 @@ namespace Quasar.Compiler
                     {
                         QMultiVarRef targets = (QMultiVarRef)lhs.value;
                         bool countMismatch;
-                        if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
+                        if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_KREF)
                         {
                             countMismatch = !value.is_vec_of_length(targets.refs.Length);
                             // The right-hand side is copied into a hidden variable first, so that
@@ -1533,7 +1533,7 @@ namespace Quasar.Compiler
                                     varName = (string)target.value;
                                 else
                                     varName = ((QCheckedVarRef)target.value).varName;
-                                if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
+                                if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_KREF)
                                 {
                                     KRef index = generator.EmitConstant(i);
                                     item = generator.EmitMatrixElementRead(value, new KRef[] { index });
@@ -1567,7 +1567,7 @@ namespace Quasar.Compiler
                             }
                             else if (target.type == QValue.Types.QVT_MEMBER_REF || target.type == QValue.Types.QVT_MATRIXEL_REF || target.type == QValue.Types.QVT_MATRIXSLICE_REF)
                             {
-                                if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_MATRIX)
+                                if (rhs.type == QValue.Types.QVT_MATRIX || rhs.type == QValue.Types.QVT_KREF)
                                 {
                                     KRef index = generator.EmitConstant(i);
                                     item = generator.EmitMatrixElementRead(value, new KRef[] { index });

@@ -494,7 +494,7 @@ namespace Quasar.Compiler.Backends.CPU
             {
                 if (usesPos)
                     functionBody.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> {
-                        ["$p2"] = ExpressionTreeNodeUtils.MakeVariableRef("pos")});
+                        ["$p2"] = ExpressionTreeNodeUtils.MakeVariableRef("pos")}, substituteAssignLhs: true);
             }
 
             var constantMatrixChecker = new TruthValueSystem(new DefaultValidityChecker(), null, null);

@@ -671,8 +671,9 @@ namespace Quasar.Compiler.Backends.CUDA
                         var str = (storageType) ? $"vecTN<__half,{type.length}>" : ((type.length == 2) ? $"__half2" : $"__halfN<{type.length}>");
 
                         // Arguments that are not marked IsParameter are passed by reference, so
-                        // '&' is appended.
-                        if(isArgType && ((type.modifiers & AccessModifiers.param) == 0))
+                        // '&' is appended. A const argument is a value: the engines copy it into
+                        // the call (CpuEngine/CuEngine NativeCall).
+                        if(isArgType && ((type.modifiers & (AccessModifiers.param | AccessModifiers.@const)) == 0))
                         {
                             str += "&";
                         }
@@ -682,7 +683,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         var str = (storageType) ? $"vecTN<float,{type.length}>" : $"float{type.length}";
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
+                        if (isArgType && ((type.modifiers & (AccessModifiers.param | AccessModifiers.@const)) == 0))
                         {
                             str += "&";
                         }
@@ -692,7 +693,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         var str = (storageType) ? $"vecTN<double,{type.length}>" : $"double{type.length}";
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
+                        if (isArgType && ((type.modifiers & (AccessModifiers.param | AccessModifiers.@const)) == 0))
                         {
                             str += "&";
                         }
@@ -705,7 +706,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // into ">>".
                         var str = $"scalar{ ((type.length > 4) ? $"N<{type.length}> " : type.length.ToString())}"; //return fast accessible type (e.g. scalar2) instead of generic (e.g. scalarN) - slower
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
+                        if (isArgType && ((type.modifiers & (AccessModifiers.param | AccessModifiers.@const)) == 0))
                         {
                             str += "&";
                         }
@@ -749,7 +750,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                 throw new NotSupportedException();
                         }
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
+                        if (isArgType && ((type.modifiers & (AccessModifiers.param | AccessModifiers.@const)) == 0))
                         {
                             str += "&";
                         }
@@ -765,7 +766,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                         var str = $"cscalar{ ((type.length > 4) ? $"N<{type.length}> " : type.length.ToString()) }"; //return fast accessible type (e.g. scalar2) instead of generic (e.g. scalarN) - slower
 
-                        if (isArgType && ((type.modifiers & AccessModifiers.param) == 0))
+                        if (isArgType && ((type.modifiers & (AccessModifiers.param | AccessModifiers.@const)) == 0))
                         {
                             str += "&";
                         }
