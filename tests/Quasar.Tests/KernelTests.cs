@@ -93,6 +93,15 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void TwoOneDimensionalLoopsInAFunctionAreBothCompiled()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_kernel_loops", "function [] = main()\n    v = [1.0, 2.0, 3.0, 4.0]\n    w = zeros(4)\n    for i=0..3\n        w[i] = v[i] * 2\n    endfor\n    for i=0..3\n        w[i] = w[i] + 1\n    endfor\n    print \"w = \", w\nendfunction\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("w = [3, 5, 7, 9]", output);
+		}
+
+		[Fact]
 		public void KernelFunctionThroughParallelDoWritesEveryPosition()
 		{
 			Assert.Contains("kernel: [[ 0,  1,  2],\n [10, 11, 12]]", run.Output);
