@@ -306,6 +306,12 @@ namespace quasar
 		if (n >= 0) qelems(a)[n] = T(v);
 		return T(v);
 	}
+	// vector_get_at / vector_set_at on a small vector: the generator writes them for an index into
+	// a one-dimensional vecX/ivecX value.
+	template<class M, class T = scalar, class V, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_get_at(const V& a, int i)
+	{ return vecX_get_at<T, sizeof(V) / sizeof(T), M>(a, i); }
+	template<class M, class T = scalar, class V, class W, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_set_at(V& a, int i, const W& v)
+	{ return vecX_set_at<T, sizeof(V) / sizeof(T), M>(a, i, v); }
 	template<class T, int N, class M, class E> inline T vecX_get_at(const VectorBase<E>& a, int i)
 	{ long n = qindex<M>(a, i); return n < 0 ? T(0) : T(a.data[n]); }
 	template<class T, int N, class M, class E> inline T vecX_get_at(const MatrixBase<E>& a, int i)
@@ -318,6 +324,15 @@ namespace quasar
 	{ long n = qindex<M>(a.data, numel(a) * (int)sizeof(E), (unsigned)i < (unsigned)numel(a), (long)i); if (n >= 0) a.data[n] = E(v); return T(v); }
 	template<class T, int N, class M, class E, class W> inline T vecX_set_at(const CubeBase<E>& a, int i, const W& v)
 	{ long n = qindex<M>(a.data, numel(a) * (int)sizeof(E), (unsigned)i < (unsigned)numel(a), (long)i); if (n >= 0) a.data[n] = E(v); return T(v); }
+
+	// pos2ind(size, pos): linear (row-major) index of a position in a matrix of the given size;
+	// pos2indchk gives -1 for a position outside, so that a checked accessor reports it.
+	inline int pos2ind(int n, int i) { (void)n; return i; }
+	inline int pos2ind(int2 sz, int2 p) { return p.x * sz.y + p.y; }
+	inline int pos2ind(int3 sz, int3 p) { return (p.x * sz.y + p.y) * sz.z + p.z; }
+	inline int pos2indchk(int n, int i) { return (unsigned)i < (unsigned)n ? i : -1; }
+	inline int pos2indchk(int2 sz, int2 p) { return (unsigned)p.x < (unsigned)sz.x && (unsigned)p.y < (unsigned)sz.y ? pos2ind(sz, p) : -1; }
+	inline int pos2indchk(int3 sz, int3 p) { return (unsigned)p.x < (unsigned)sz.x && (unsigned)p.y < (unsigned)sz.y && (unsigned)p.z < (unsigned)sz.z ? pos2ind(sz, p) : -1; }
 
 	//------------------------------------------------------------------ conversions
 	struct ConvUnchecked {};

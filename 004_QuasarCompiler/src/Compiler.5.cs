@@ -103,7 +103,7 @@ namespace Quasar.Compiler
                             var function = ((InstructionNodes.Function)curKeyword);
                             PushContextFromFunction(function);
                         }
-                        else if (curKeyword.keyword == KeywordTypes.KW_END &&
+                        else if (curKeyword.keyword == KeywordTypes.KW_RETURN &&
                                  LocalContext.First is InstructionNodes.Function &&
                                  ((InstructionNodes.Function)LocalContext.First).ReturnNode == curInstr)
                         {
@@ -119,6 +119,19 @@ namespace Quasar.Compiler
                                 // stack for the ones after it.
                                 contexts.Pop(true);
                             }
+                        }
+                    }
+                    // A kernel generated from a loop ends without a return keyword (its end label
+                    // is a nop and is removed), so its last instruction closes it.
+                    if (!LocalContext.IsGlobalContext && LocalContext.First is InstructionNodes.Function && ((InstructionNodes.Function)LocalContext.First).ReturnNode == curInstr)
+                    {
+                        try
+                        {
+                            ApplyFunctionPostProcessingTransforms(null);
+                        }
+                        finally
+                        {
+                            contexts.Pop(true);
                         }
                     }
 

@@ -219,6 +219,22 @@ namespace Quasar.Computations.Runtime.Dynamic
                 }).ToArray();
             }
 
+            // An operation given as an open generic type (GenericOperations.Add<,> ...) is closed
+            // over the types that its constraint names: T : IGenericBinaryOperation<R, S> gives
+            // Add<R, S> for the R and S of this call.
+            Type[] parameters = definition.GetGenericArguments();
+            ordered = ordered.ToArray();
+            for (int i = 0; i < ordered.Length; i++)
+            {
+                Type constraint = parameters[i].GetGenericParameterConstraints().FirstOrDefault(c => c.IsGenericType);
+                if (!ordered[i].IsGenericTypeDefinition || constraint == null)
+                    continue;
+                Type[] actual = constraint.GetGenericArguments().Select(a => a.IsGenericParameter ? ordered[a.GenericParameterPosition] : a).ToArray();
+                Type implemented = ordered[i].GetInterfaces().First(x => x.IsGenericType && x.GetGenericTypeDefinition() == constraint.GetGenericTypeDefinition());
+                Type[] implementedArgs = implemented.GetGenericArguments();
+                ordered[i] = ordered[i].MakeGenericType(ordered[i].GetGenericArguments().Select(p => actual[Array.IndexOf(implementedArgs, p)]).ToArray());
+            }
+
             FastInvokeHandler result = GetMethodInvoker(definition.MakeGenericMethod(ordered));
             lock (genericCache)
                 genericCache[key] = result;
@@ -247,9 +263,6 @@ namespace Quasar.Computations.Runtime.Dynamic
         /// </summary>
         public static FastInvokeHandler InstantiateStaticRTSGenericMethod(Type type, string name, Type R, Type S, Type T)
         {
-            // An open operation (Mul<,>) is closed over the element type and its calculator.
-            if (T.IsGenericTypeDefinition)
-                T = T.MakeGenericType(R, S);
             return Instantiate(type, name, true, new string[] { "R", "S", "T" }, new Type[] { R, S, T });
         }
 
@@ -259,8 +272,6 @@ namespace Quasar.Computations.Runtime.Dynamic
         /// </summary>
         public static FastInvokeHandler InstantiateStaticRSCVTGenericMethod(Type type, string name, Type R, Type S, Type C, Type V, Type T)
         {
-            if (T.IsGenericTypeDefinition)
-                T = T.MakeGenericType(C, V);
             return Instantiate(type, name, true, new string[] { "R", "S", "C", "V", "T" }, new Type[] { R, S, C, V, T });
         }
 
