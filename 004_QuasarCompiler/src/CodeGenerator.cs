@@ -1172,6 +1172,7 @@ namespace Quasar.Compiler
 
                         // functions
                         case SymbolTypes.Function:
+                        case SymbolTypes.ArrayIndexer:
                             {
                                 // remove arguments from stack, except filter arguments
                                 string module_name = (string)symbol.value;
@@ -1195,7 +1196,7 @@ namespace Quasar.Compiler
                                 break;
                             }
                         case SymbolTypes.MemberFunction:
-                        case SymbolTypes.ArrayIndexer:
+                        case SymbolTypes.Function2ndLevelEval:
                         case SymbolTypes.Array2ndLevelIndexer:
                             // Member calls and indexers consume their arguments plus the indexed
                             // object, and their own index stays on the stack so they can be
@@ -1313,13 +1314,17 @@ namespace Quasar.Compiler
                                     break;
 
                                 default:
-                                    backend.PushAtomicOperation(cb, (OperatorTypes)symbol.value, exprType);
+                                    // only the assigning and exchanging operators work in place
+                                    if (Utils_II.IsAtomicOperator((OperatorTypes)symbol.value))
+                                        backend.PushAtomicOperation(cb, (OperatorTypes)symbol.value, exprType);
+                                    else
+                                        backend.PushOperator(cb, (OperatorTypes)symbol.value, exprType);
                                     break;
                             }
                             break;
 
                         // functions
-                        case SymbolTypes.Function:
+                        case SymbolTypes.ArrayIndexer:
                             string module_name = (string)symbol.value;
                             if (module_name.Length == 0)
                                 backend.PushMatrixConstructor(cb, symbol.num_args, exprType);
@@ -1331,22 +1336,24 @@ namespace Quasar.Compiler
                             // arguments for [] operator: [], num_args, arg0, arg1, ..., argn
                             backend.PushArray2ndLevelIndexer(cb, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
-                        case SymbolTypes.MemberFunction:
+                        case SymbolTypes.Function:
                             if (!String.IsNullOrEmpty((string)symbol.value))
                                 backend.PushFunctionCall(cb, (string)symbol.value, symbol.num_args, exprType);
                             else
                                 backend.PushBlockResult(cb, symbol.num_args, exprType);
                             break;
-                        case SymbolTypes.CellArrayConstructor:
+                        case SymbolTypes.Function2ndLevelEval:
                             // constructor for matrix datatype: stack input has to be vector of scalar references
                             backend.PushFunction2ndLevelCall(cb, symbol.num_args, exprType);                // pop args and put result onto stack
                             break;
+                        case SymbolTypes.CellArrayConstructor:
                             backend.PushCellConstructor(cb, symbol.num_args, exprType);
                             break;
                         case SymbolTypes.MemberReference:
                             // Dot operator defined for object references
                             backend.PushMemberReference(cb, (string)symbol.value, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
+                        case SymbolTypes.MemberFunction:
                             backend.PushMemberFunctionCall(cb, (string)symbol.value, symbol.num_args, exprType);
                             break;
                         case SymbolTypes.Referencer:
@@ -1374,6 +1381,7 @@ namespace Quasar.Compiler
                             }                     
 
                             break;
+                        case SymbolTypes.TypeCheck:
                             var tc = (TypeCheck)symbol.value;
                             break;
                         default:
@@ -1613,6 +1621,7 @@ namespace Quasar.Compiler
                         }
                         break;
                     }
+                case KeywordTypes.KW_END: // the terminator after the last instruction
                 case KeywordTypes.KW_NOP:
                     // can be ignored
                     break;

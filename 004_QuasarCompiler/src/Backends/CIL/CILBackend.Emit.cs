@@ -523,17 +523,17 @@ namespace Quasar.Compiler.Backends.CIL
         }
 
         /// <summary>
-        /// A .NET library is loaded into the engine when the program runs, so that its functions
-        /// are found by name. Quasar modules are compiled into the same assembly and need nothing
-        /// here. Each module is imported once.
+        /// A native library is loaded into the engine when the program runs, so that its functions
+        /// are found by name. A .NET library is referenced by the generated assembly and started
+        /// by EmitRun; Quasar modules are compiled into the same assembly. Each module is imported once.
         /// </summary>
         public void EmitImport(CodeGenerator.CodeBlock cb, CodeGenerator.ModuleInfo moduleInfo)
         {
             if (!referencedImports.Add(moduleInfo.moduleName))
                 return;
-            if (moduleInfo.isAssembly && moduleInfo.fullFileName != null)
+            if (moduleInfo.moduleType == ModuleTypes.NativeLibrary && moduleInfo.fullFileName != null)
             {
-                EmitStatement(cb, string.Format("ce.LoadModule(System.Reflection.Assembly.LoadFrom(@\"{0}\"), @\"{0}\", \"{1}\", RegisterModuleFlags.RMF_NONE);",
+                EmitStatement(cb, string.Format("ce.LoadModule(null, @\"{0}\", \"{1}\", RegisterModuleFlags.RMF_LOAD_CPUMODULE);",
                     EscapeBraces(moduleInfo.fullFileName.Replace("\"", "\"\"")), EscapeBraces(Utils.Escape(moduleInfo.moduleName))));
             }
         }
