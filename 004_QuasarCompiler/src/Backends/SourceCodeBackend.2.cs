@@ -228,6 +228,8 @@ namespace Quasar.Compiler.Backends
 				this.temporary = var.temporary;
 				this.fd = var.fd;
 				this.efd = var.efd;
+				// A global variable has no context of its own: it lives in the current one.
+				this.context = var.context ?? codeGen.LocalContext;
 			}
 		}
 
