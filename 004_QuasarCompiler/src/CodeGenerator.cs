@@ -1135,19 +1135,18 @@ namespace Quasar.Compiler
                                         symbolIndexStack.Push(-1); // push size of vector
                                         break;
                                     }
-                                case OperatorTypes.OP_REMAINDER:
-                                case OperatorTypes.OP_DIVIDE:
-                                case OperatorTypes.OP_DEF_ASSIGN:
+                                case OperatorTypes.OP_COMPAREEXCHANGE:
                                     // These operators pop one extra entry and then share the
                                     // two-operand handling, so they consume three entries in all.
                                     symbolIndexStack.Pop(); // no initial value
                                     goto case OperatorTypes.OP_CAST;
 
                                 case OperatorTypes.OP_ASSIGN:    // x := 1
+                                case OperatorTypes.OP_DEF_ASSIGN:
                                 case OperatorTypes.OP_CAST:
                                     {
-                                        int idx = symbolIndexStack.Pop();
                                         int idx2 = symbolIndexStack.Pop();
+                                        int idx = symbolIndexStack.Pop();
 
                                         // set attribute: operator was of form :=[&xyz]
                                         if (idx >= 0)
