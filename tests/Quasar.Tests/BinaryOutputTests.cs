@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// The CIL back-end as the command line uses it: `Quasar.exe --make_exe` / `--make_lib` turn a
+	/// program of examples/ into C#, compile it into an executable or a class library (.qlib) in a
+	/// temporary folder, and the executable then runs under Mono on its own.
+	/// </summary>
+	public class BinaryOutputTests
+	{
+		static readonly string BinDir = Path.GetDirectoryName(typeof(BinaryOutputTests).Assembly.Location);
+		static readonly string Examples = Path.Combine(BinDir, "..", "..", "..", "examples");
+
+		/// <summary>Runs mono with the arguments in dir (Quasar's assemblies on MONO_PATH) and returns stdout and stderr.</summary>
+		static string Mono(string dir, string args)
+		{
+			var psi = new ProcessStartInfo("mono", args)
+			{
+				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+			};
+			psi.EnvironmentVariables["MONO_PATH"] = BinDir;
+			using (var p = Process.Start(psi))
+			{
+				var err = p.StandardError.ReadToEndAsync();
+				string output = p.StandardOutput.ReadToEnd();
+				Assert.True(p.WaitForExit(120000), "mono " + args + " did not finish");
+				return output + err.Result;
+			}
+		}
+
+		/// <summary>Copies the example into a fresh folder as fileName, runs Quasar.exe there and hands the folder to check.</summary>
+		static void InFolder(string example, string fileName, string quasarArgs, Action<string, string> check)
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "quasar-cil-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			try
+			{
+				File.Copy(Path.Combine(Examples, example), Path.Combine(dir, fileName));
+				check(dir, Mono(dir, "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" " + quasarArgs));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
+		[Fact]
+		public void ExecutableIsBuiltRunInProcessAndRunsOnItsOwn()
+		{
+			InFolder("example.q", "example.q", "--make_exe example.q", (dir, output) =>
+			{
+				Assert.Contains("Success! Output file: " + Path.Combine(dir, "example.exe"), output);
+				Assert.Contains("square(7) = 49", output);
+				string own = Mono(dir, "example.exe");
+				Assert.Contains("Hello from Quasar!", own);
+				Assert.Contains("square(7) = 49", own);
+			});
+		}
+
+		[Fact]
+		public void ClassLibraryIsImportedByAProgram()
+		{
+			InFolder("cil_library.q", "cil_library.q", "--make_lib cil_library.q", (dir, output) =>
+			{
+				Assert.True(File.Exists(Path.Combine(dir, "cil_library.qlib")), output);
+				File.WriteAllText(Path.Combine(dir, "prog.q"), "import \"cil_library.qlib\"\nprint \"mycube(3) = \", mycube(3)\n");
+				Assert.Contains("mycube(3) = 27", Mono(dir, "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" prog.q"));
+			});
+		}
+
+		[Fact]
+		public void MainTakesItsArgumentFromTheCommandLine()
+		{
+			InFolder("cil_args.q", "cil_args.q", "--make_exe cil_args.q 21", (dir, output) =>
+			{
+				Assert.Contains("n * 2 = 42", output);
+				Assert.Contains("n * 2 = 16", Mono(dir, "cil_args.exe 8"));
+			});
+			InFolder("cil_args.q", "cil_args.q", "--make_exe cil_args.q", (dir, output) =>
+				Assert.Contains("Function `main`: wrong number of arguments (expected: 1, got 0)", output));
+		}
+
+		[Fact]
+		public void ModuleNamedSystemIsNotBuilt()
+		{
+			InFolder("example.q", "system.q", "--make_exe system.q", (dir, output) =>
+			{
+				Assert.Contains("Cannot compile the System module to EXE", output);
+				Assert.False(File.Exists(Path.Combine(dir, "system.exe")));
+			});
+		}
+	}
+}
