@@ -1574,7 +1574,7 @@ namespace Quasar.Compiler
                                     foreach (var kvp in inputParams)
                                         children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                     if (inputParams.Count != 1)
-                                        children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, inputParams.Count)));
+                                        children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Function, string.Empty, inputParams.Count)));
                                     children.Add(whereClause);
                                     cond.children = children.ToArray();
 
@@ -1591,7 +1591,7 @@ namespace Quasar.Compiler
                                 foreach (var kvp in inputParams)
                                     children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                 if (inputParams.Count != 1)
-                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, inputParams.Count)));
+                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Function, string.Empty, inputParams.Count)));
                                 children.Add(replExpr);
                                 fun.children = children.ToArray();
                             }
