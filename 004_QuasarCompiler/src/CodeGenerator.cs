@@ -1135,19 +1135,18 @@ namespace Quasar.Compiler
                                         symbolIndexStack.Push(-1); // push size of vector
                                         break;
                                     }
-                                case OperatorTypes.OP_REMAINDER:
-                                case OperatorTypes.OP_DIVIDE:
-                                case OperatorTypes.OP_DEF_ASSIGN:
+                                case OperatorTypes.OP_COMPAREEXCHANGE:
                                     // These operators pop one extra entry and then share the
                                     // two-operand handling, so they consume three entries in all.
                                     symbolIndexStack.Pop(); // no initial value
                                     goto case OperatorTypes.OP_CAST;
 
                                 case OperatorTypes.OP_ASSIGN:    // x := 1
+                                case OperatorTypes.OP_DEF_ASSIGN:
                                 case OperatorTypes.OP_CAST:
                                     {
-                                        int idx = symbolIndexStack.Pop();
                                         int idx2 = symbolIndexStack.Pop();
+                                        int idx = symbolIndexStack.Pop();
 
                                         // set attribute: operator was of form :=[&xyz]
                                         if (idx >= 0)
@@ -1172,6 +1171,7 @@ namespace Quasar.Compiler
 
                         // functions
                         case SymbolTypes.Function:
+                        case SymbolTypes.ArrayIndexer:
                             {
                                 // remove arguments from stack, except filter arguments
                                 string module_name = (string)symbol.value;
@@ -1195,7 +1195,7 @@ namespace Quasar.Compiler
                                 break;
                             }
                         case SymbolTypes.MemberFunction:
-                        case SymbolTypes.ArrayIndexer:
+                        case SymbolTypes.Function2ndLevelEval:
                         case SymbolTypes.Array2ndLevelIndexer:
                             // Member calls and indexers consume their arguments plus the indexed
                             // object, and their own index stays on the stack so they can be
@@ -1313,13 +1313,17 @@ namespace Quasar.Compiler
                                     break;
 
                                 default:
-                                    backend.PushAtomicOperation(cb, (OperatorTypes)symbol.value, exprType);
+                                    // only the assigning and exchanging operators work in place
+                                    if (Utils_II.IsAtomicOperator((OperatorTypes)symbol.value))
+                                        backend.PushAtomicOperation(cb, (OperatorTypes)symbol.value, exprType);
+                                    else
+                                        backend.PushOperator(cb, (OperatorTypes)symbol.value, exprType);
                                     break;
                             }
                             break;
 
                         // functions
-                        case SymbolTypes.Function:
+                        case SymbolTypes.ArrayIndexer:
                             string module_name = (string)symbol.value;
                             if (module_name.Length == 0)
                                 backend.PushMatrixConstructor(cb, symbol.num_args, exprType);
@@ -1331,22 +1335,24 @@ namespace Quasar.Compiler
                             // arguments for [] operator: [], num_args, arg0, arg1, ..., argn
                             backend.PushArray2ndLevelIndexer(cb, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
-                        case SymbolTypes.MemberFunction:
+                        case SymbolTypes.Function:
                             if (!String.IsNullOrEmpty((string)symbol.value))
                                 backend.PushFunctionCall(cb, (string)symbol.value, symbol.num_args, exprType);
                             else
                                 backend.PushBlockResult(cb, symbol.num_args, exprType);
                             break;
-                        case SymbolTypes.CellArrayConstructor:
+                        case SymbolTypes.Function2ndLevelEval:
                             // constructor for matrix datatype: stack input has to be vector of scalar references
                             backend.PushFunction2ndLevelCall(cb, symbol.num_args, exprType);                // pop args and put result onto stack
                             break;
+                        case SymbolTypes.CellArrayConstructor:
                             backend.PushCellConstructor(cb, symbol.num_args, exprType);
                             break;
                         case SymbolTypes.MemberReference:
                             // Dot operator defined for object references
                             backend.PushMemberReference(cb, (string)symbol.value, symbol.num_args, useAddressOf[i], symbol, exprType);
                             break;
+                        case SymbolTypes.MemberFunction:
                             backend.PushMemberFunctionCall(cb, (string)symbol.value, symbol.num_args, exprType);
                             break;
                         case SymbolTypes.Referencer:
@@ -1374,6 +1380,7 @@ namespace Quasar.Compiler
                             }                     
 
                             break;
+                        case SymbolTypes.TypeCheck:
                             var tc = (TypeCheck)symbol.value;
                             break;
                         default:
@@ -1567,7 +1574,7 @@ namespace Quasar.Compiler
                                     foreach (var kvp in inputParams)
                                         children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                     if (inputParams.Count != 1)
-                                        children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, inputParams.Count)));
+                                        children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Function, string.Empty, inputParams.Count)));
                                     children.Add(whereClause);
                                     cond.children = children.ToArray();
 
@@ -1584,7 +1591,7 @@ namespace Quasar.Compiler
                                 foreach (var kvp in inputParams)
                                     children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.VariableDecl, new VariableDeclaration(kvp.Key, kvp.Value.ToString()))));
                                 if (inputParams.Count != 1)
-                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.CellArrayConstructor, string.Empty, inputParams.Count)));
+                                    children.Add(new ExpressionTreeNode(new Symbol(SymbolTypes.Function, string.Empty, inputParams.Count)));
                                 children.Add(replExpr);
                                 fun.children = children.ToArray();
                             }
@@ -1613,6 +1620,7 @@ namespace Quasar.Compiler
                         }
                         break;
                     }
+                case KeywordTypes.KW_END: // the terminator after the last instruction
                 case KeywordTypes.KW_NOP:
                     // can be ignored
                     break;
