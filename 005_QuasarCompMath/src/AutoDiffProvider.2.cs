@@ -33,9 +33,9 @@ namespace Quasar.CompMath
         internal List<ExpressionTreeNode> AdjointExpression(ExpressionTreeNode node, 
             IDictionary<ExpressionTreeNode, VariableClassifiers> varClassifiers, ReductionInfoCallback infoCallback, TruthValueSystem tvs, IContextProvider contextProvider, bool callingFromAdjoint)
         {
-            if (!node.symbol.IsOperator(OperatorTypes.OP_MULTIPLY)
-                && !node.symbol.IsOperator(OperatorTypes.OP_DIVIDE)
-                && !node.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY))
+            if (!node.symbol.IsOperator(OperatorTypes.OP_ADD_ASSIGN)
+                && !node.symbol.IsOperator(OperatorTypes.OP_SUB_ASSIGN)
+                && !node.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                 throw new AutoDiffException("Could not calculate the adjoint of `{0}`!", node.ToString(false, false, true));
 
             //

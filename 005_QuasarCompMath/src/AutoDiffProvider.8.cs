@@ -99,6 +99,10 @@ namespace Quasar.CompMath
 						}
 					}
 					
+					// A built-in function has no code to transform: like an operator, it is
+					// differentiated in full (e.g. by its $diff rule) and then multiplied by mulVar.
+					if (!LocateFunction(functionName, contextProvider, out _, out _))
+						goto case SymbolTypes.Operator;
 					res = CodeTransform(op, var, mulVar,
 						infoCallback, functionName, diffFunction, BackwardDiff, contextProvider, diffOptions);
 					break;

@@ -59,6 +59,31 @@ print ""g = "", grad([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
 		}
 
 		[Fact]
+		public void DiffOfAUserFunctionGeneratesItsDerivativeFunction()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : scalar = f(x : scalar)
+    y = x^3 + sin(x)
+end
+function y = df(x : scalar)
+    y = $diff(f(x), x)
+end
+print ""df = "", df(2.0), "" analytic = "", 3*2.0^2 + cos(2.0)
+");
+			Assert.Contains("df = 11.5838531634529 analytic = 11.5838531634529", output);
+		}
+
+		[Fact]
+		public void GradientOfASumOfABuiltInFunctionIsItsElementwiseDerivative()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y = g(x : vec)
+    y = $diff(sum(sin(x)), x)
+end
+print ""g = "", g([0.0, 0.0]), "" "", g([1.0, 2.0]) - cos([1.0, 2.0])
+");
+			Assert.Contains("g = [1, 1] [0, 0]", output);
+		}
+
+		[Fact]
 		public void HessianOfAVectorValuedFunctionIsRefused()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)

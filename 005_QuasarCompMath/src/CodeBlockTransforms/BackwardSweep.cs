@@ -642,7 +642,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         {
                             switch (@operator)
                             {
-                                case OperatorTypes.OP_MULTIPLY: case OperatorTypes.OP_DIVIDE: case OperatorTypes.OP_ASSIGN:
+                                case OperatorTypes.OP_ADD_ASSIGN: case OperatorTypes.OP_SUB_ASSIGN: case OperatorTypes.OP_ASSIGN:
                                     PostFixExpressionBuilder postfix = new PostFixExpressionBuilder();
                                     ExpressionTreeNode destVar = AutoDiffProvider.GetVariableName(refersTo, contextProvider);
                                     // An output target in multiplier mode is seeded with a
@@ -664,10 +664,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                     ExpressionTreeNode tempDerivTest = autoDiffProvider.RecursiveDiff(expr, destVar, tvs, infoCallback, contextProvider, diffOptions);
 
                                     postfix.val(tempDerivTest);
-                                    // DIV keeps division. A plain copy from a variable, y = x,
-                                    // stays an assignment. Everything else multiplies the target's
-                                    // adjoint by the local derivative.
-                                    postfix.op(@operator == OperatorTypes.OP_DIVIDE ? OperatorTypes.OP_DIVIDE : (@operator == OperatorTypes.OP_ASSIGN && expr.IsVariableRef()) ? OperatorTypes.OP_ASSIGN : OperatorTypes.OP_MULTIPLY, refersTo.TypeInfo);
+                                    // -= keeps its sign. A plain copy from a variable, y = x,
+                                    // stays an assignment. Everything else adds the target's
+                                    // adjoint times the local derivative (+=).
+                                    postfix.op(@operator == OperatorTypes.OP_SUB_ASSIGN ? OperatorTypes.OP_SUB_ASSIGN : (@operator == OperatorTypes.OP_ASSIGN && expr.IsVariableRef()) ? OperatorTypes.OP_ASSIGN : OperatorTypes.OP_ADD_ASSIGN, refersTo.TypeInfo);
 
                                     if (!AutoDiffProvider.IsDerivationSuccessful(tempDerivTest))
                                         throw new AutoDiffException(function, "Could not determine the derivative of `{0}` with respect to `{1}`. The result I get is `{2}`.",
