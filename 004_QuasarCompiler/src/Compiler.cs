@@ -289,6 +289,11 @@ namespace Quasar.Compiler
             // String.
             infer_std_binary_byte[(int)QValue.Types.QVT_STRING, (int)QValue.Types.QVT_STRING] = QValue.Types.QVT_STRING;
 
+            // A matrix with a matrix or a scalar gives a matrix (shapes are checked by
+            // TypeInferenceForStdBinaryOperation).
+            infer_std_binary_byte[(int)QValue.Types.QVT_MATRIX, (int)QValue.Types.QVT_MATRIX] = QValue.Types.QVT_MATRIX;
+            infer_std_binary_byte[(int)QValue.Types.QVT_MATRIX, (int)QValue.Types.QVT_SCALAR] = QValue.Types.QVT_MATRIX;
+            infer_std_binary_byte[(int)QValue.Types.QVT_SCALAR, (int)QValue.Types.QVT_MATRIX] = QValue.Types.QVT_MATRIX;
         }
 
         public Compiler(CompilerSettings settings, CompiledProgram.Pool pool, TextWriter stdOut)

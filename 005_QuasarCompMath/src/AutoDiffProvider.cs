@@ -137,6 +137,7 @@ namespace Quasar.CompMath
             // derivative is 0.
             optimizer.Add("$diffmul(zeros(x),y,z)", "x,y,z", rulesFlags, optimizer.ReplaceBy("0"));
             optimizer.Add("$diffmul(ones(x),y,z)", "x,y,z", rulesFlags, optimizer.ReplaceBy("0"));
+            optimizer.Add("$diff(ones(x),y)", "x,y", rulesFlags, optimizer.ReplaceBy("0"));
             optimizer.Add("$diffmul(czeros(x),y,z)", "x,y,z", rulesFlags, optimizer.ReplaceBy("0"));
             optimizer.Add("$diffmul(cones(x),y,z)", "x,y,z", rulesFlags, optimizer.ReplaceBy("0"));
 

@@ -48,6 +48,17 @@ end
 		}
 
 		[Fact]
+		public void HessianOfAnElementwiseSumIsItsDiagonal()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec)
+    H = $hessian(sum(x.^3), x)
+end
+print ""H = "", h([1.0, 2.0])
+");
+			Assert.Contains("H = [6, 12]", output);
+		}
+
+		[Fact]
 		public void GradientOfAQuadraticFormTransposesTheLeftFactor()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function g = grad(x : vec, A : mat)
