@@ -34,7 +34,7 @@ namespace Quasar.Compiler
         {
             node.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (n) =>
                 {
-                    if (n.symbol.IsOperator(OperatorTypes.OP_LAZYEXPR_START))
+                    if (n.symbol.IsOperator(OperatorTypes.OP_LAZYEXPR_END))
                     {
                         var parent = n.parent;
                         // A Lazy node is replaced by its second child. The parent link is saved

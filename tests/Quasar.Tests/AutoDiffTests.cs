@@ -95,6 +95,18 @@ print ""g = "", g([0.0, 0.0]), "" "", g([1.0, 2.0]) - cos([1.0, 2.0])
 		}
 
 		[Fact]
+		public void HessianFromATwoArgumentFunctionIsAssignedToAVariable()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function H = hquad(x : vec, A : mat)
+    H = $hessian(x*A*transpose(x), x)
+end
+H = hquad([1.0, 2.0], [[1.0, 2.0], [0.0, 1.0]])
+print ""H = "", H
+");
+			Assert.Contains("H = [[2, 2],", output);
+		}
+
+		[Fact]
 		public void HessianOfAVectorValuedFunctionIsRefused()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)
