@@ -762,11 +762,13 @@ namespace Quasar.Compiler
 
                 ////////////////////////////////////////////////////////////////////
 
+                case KeywordTypes.KW_PRINT:
+                case KeywordTypes.KW_ERROR:
                 {
                     var keyword_node = ((InstructionNodes.Keyword)ins);
                     var keyword_expr = (Expressions.PostFixExpression)ins.Expr;
 
-                    // Reductions are applied to the native code expression. Any pushed value is
+                    // Reductions are applied to the printed expression. Any pushed value is
                     // discarded, and pending errors are raised at once.
                     PerformReductionBasedExprOptimization(ins, false);
 

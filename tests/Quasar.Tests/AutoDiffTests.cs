@@ -107,6 +107,15 @@ print ""H = "", H
 		}
 
 		[Fact]
+		public void DiffAsAPrintArgumentIsResolved()
+		{
+			string output = ModuleProgramTests.Run(Import + @"x = 2.0
+print ""d = "", $diff(x^3, x)
+");
+			Assert.Contains("d = 12", output);
+		}
+
+		[Fact]
 		public void HessianOfAVectorValuedFunctionIsRefused()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec, A : mat)

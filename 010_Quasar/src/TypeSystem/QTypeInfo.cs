@@ -373,7 +373,8 @@ namespace Quasar.TypeSystem
         public static QTypeInfo Lambda_expr { get { return new QTypeInfo(QValue.Types.QVT_LAMBDAEXPRESSION); } }
         public static QTypeInfo Vec { get { return new QTypeInfo(QValue.Types.QVT_MATRIX, 1); } }
         public static QTypeInfo Mat { get { return new QTypeInfo(QValue.Types.QVT_MATRIX, 2); } }
-        public static QTypeInfo Cube { get { return new QTypeInfo(QValue.Types.QVT_MATRIX, 3); } }
+        // Like a parsed `cube`: every dimension may be longer than 1 (a cube indexed as A[i,j] passes).
+        public static QTypeInfo Cube { get { return new QTypeInfo(QValue.Types.QVT_MATRIX, 3) { sizeFlags = (SizeFlags)7 }; } }
         public static QTypeInfo Cvec { get { return new QTypeInfo(QValue.Types.QVT_COMPLEXMATRIX, 1); } }
         public static QTypeInfo Cmat { get { return new QTypeInfo(QValue.Types.QVT_COMPLEXMATRIX, 2); } }
         public static QTypeInfo Ccube { get { return new QTypeInfo(QValue.Types.QVT_COMPLEXMATRIX, 3); } }
