@@ -48,6 +48,17 @@ end
 		}
 
 		[Fact]
+		public void HessianOfAnElementwiseSumIsItsDiagonal()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec)
+    H = $hessian(sum(x.^3), x)
+end
+print ""H = "", h([1.0, 2.0])
+");
+			Assert.Contains("H = [6, 12]", output);
+		}
+
+		[Fact]
 		public void GradientOfAQuadraticFormTransposesTheLeftFactor()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function g = grad(x : vec, A : mat)
@@ -56,6 +67,52 @@ end
 print ""g = "", grad([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
 ");
 			Assert.Contains("g = [6, 13]", output);
+		}
+
+		[Fact]
+		public void DiffOfAUserFunctionGeneratesItsDerivativeFunction()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : scalar = f(x : scalar)
+    y = x^3 + sin(x)
+end
+function y = df(x : scalar)
+    y = $diff(f(x), x)
+end
+print ""df = "", df(2.0), "" analytic = "", 3*2.0^2 + cos(2.0)
+");
+			Assert.Contains("df = 11.5838531634529 analytic = 11.5838531634529", output);
+		}
+
+		[Fact]
+		public void GradientOfASumOfABuiltInFunctionIsItsElementwiseDerivative()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y = g(x : vec)
+    y = $diff(sum(sin(x)), x)
+end
+print ""g = "", g([0.0, 0.0]), "" "", g([1.0, 2.0]) - cos([1.0, 2.0])
+");
+			Assert.Contains("g = [1, 1] [0, 0]", output);
+		}
+
+		[Fact]
+		public void HessianFromATwoArgumentFunctionIsAssignedToAVariable()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function H = hquad(x : vec, A : mat)
+    H = $hessian(x*A*transpose(x), x)
+end
+H = hquad([1.0, 2.0], [[1.0, 2.0], [0.0, 1.0]])
+print ""H = "", H
+");
+			Assert.Contains("H = [[2, 2],", output);
+		}
+
+		[Fact]
+		public void DiffAsAPrintArgumentIsResolved()
+		{
+			string output = ModuleProgramTests.Run(Import + @"x = 2.0
+print ""d = "", $diff(x^3, x)
+");
+			Assert.Contains("d = 12", output);
 		}
 
 		[Fact]
