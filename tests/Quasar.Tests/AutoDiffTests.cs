@@ -73,14 +73,15 @@ print ""g = "", grad([1.0, 2.0], [[2.0, 1.0], [0.0, 3.0]])
 		public void DiffOfAUserFunctionGeneratesItsDerivativeFunction()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function y : scalar = f(x : scalar)
-    y = x^3 + sin(x)
+    t = cos(x) - x^2
+    y = t + exp(x) / x
 end
 function y = df(x : scalar)
     y = $diff(f(x), x)
 end
-print ""df = "", df(2.0), "" analytic = "", 3*2.0^2 + cos(2.0)
+print ""df = "", df(2.0), "" analytic = "", -sin(2.0) - 2*2.0 + exp(2.0)/2.0 - exp(2.0)/4.0
 ");
-			Assert.Contains("df = 11.5838531634529 analytic = 11.5838531634529", output);
+			Assert.Contains("df = -3.06203340209302 analytic = -3.06203340209302", output);
 		}
 
 		[Fact]

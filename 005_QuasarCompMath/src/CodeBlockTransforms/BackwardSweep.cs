@@ -382,7 +382,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
                     ExpressionTreeNode deriv;
                     if (derivativeMap.TryGetValue(ename, out deriv))
-                        return deriv;
+                        return deriv.DeepCopy();
                     else
                         return ExpressionTreeNodeUtils.MakeConstant(0.0, false);
                 }
@@ -403,7 +403,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         if (dependentVariables.Contains(expr) || derivVarNames.Contains(expName))
                         {
                             ExpressionTreeNode deriv;
-                            if (derivativeMap.TryGetValue(expName, out deriv)) return deriv;
+                            if (derivativeMap.TryGetValue(expName, out deriv)) return deriv.DeepCopy();
                         }
                         // For matrix types the zero is written as expr - 0.0, so the result keeps
                         // the shape of expr instead of becoming a scalar zero.

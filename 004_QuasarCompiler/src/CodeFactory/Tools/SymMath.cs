@@ -81,7 +81,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                     // compose correctly.
                     impl(n.children[1], -sign);
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.OP_SUB))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_NEGATE))
                 {
                     impl(n.children[0], -sign);
                 }
@@ -111,7 +111,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                     foreach (var child in n.children)
                         impl(child);
                 }
-                else if (n.symbol.IsOperator(OperatorTypes.OP_SUB))
+                else if (n.symbol.IsOperator(OperatorTypes.OP_NEGATE))
                 {
                     m_sign = -m_sign;
                     impl(n.children[0]);
@@ -177,7 +177,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                 if (n.symbol.type == SymbolTypes.Function && (string)n.symbol.value == "transpose" && n.children.Length == 1)
                 {
                     if (n.children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY)
-                        || (n.children[0].symbol.IsOperator(OperatorTypes.OP_SUB)
+                        || (n.children[0].symbol.IsOperator(OperatorTypes.OP_NEGATE)
                             && n.children[0].children[0].symbol.IsOperator(OperatorTypes.OP_MULTIPLY)))
                     {
                         int sign;
@@ -413,7 +413,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
             if (first)
             {
                 if (t.sign < 0)
-                    builder.op(OperatorTypes.OP_SUB, t.type);
+                    builder.op(OperatorTypes.OP_NEGATE, t.type);
             }
             else
             {
