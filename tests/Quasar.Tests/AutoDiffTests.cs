@@ -48,6 +48,20 @@ end
 		}
 
 		[Fact]
+		public void GradientOfASumOfAUserVectorFunctionRunsItsBackwardSweepWithAMultiplier()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : vec = f(x : vec)
+    y = x .* x
+end
+function y = g(x : vec)
+    y = $diff(sum(f(x)), x)
+end
+print ""g = "", g([1.0, 2.0, 3.0])
+");
+			Assert.Contains("g = [2, 4, 6]", output);
+		}
+
+		[Fact]
 		public void HessianOfAnElementwiseSumIsItsDiagonal()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function H = h(x : vec)

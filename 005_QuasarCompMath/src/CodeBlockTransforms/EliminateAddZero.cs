@@ -11,7 +11,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
     {
         public CodeBlockTransformFlags Flags
         {
-            get { return CodeBlockTransformFlags.None; }
+            get { return CodeBlockTransformFlags.RequiresControlFlow; }
         }
 
         public Validity CanBeApplied(CodeBlock cb, Quasar.Compiler.IContextProvider contextProvider)
