@@ -23,17 +23,40 @@ namespace Quasar.Redshift
 		public static void Main(string[] args)
 		{
 			Application.Init();
+			Initialize();
+
+			var splash = new Splashscreen();
+			splash.Show();
+
+			OpenMainWindow(status => splash.StatusText = status);
+			splash.HideDelayed(1000);
+
+			foreach (string fileName in args)
+				RedshiftCore.Workspace.OpenDocument(fileName);
+
+			Application.Run();
+		}
+
+		/// <summary>
+		/// Makes the calling thread, on which GTK was initialized, the interface thread and
+		/// initializes the compiler, the runtime and the IDE's settings.
+		/// </summary>
+		public static void Initialize()
+		{
 			UIThread = Thread.CurrentThread;
 
 			CompilerSystem.Initialize();
 			RuntimeSystem.Initialize();
 			// The IDE's own settings (group "Redshift"), read by the managers that RedshiftCore creates.
 			ConfigurationSystem.LoadConfigurationFile(typeof(MainClass).Assembly, "Quasar.Redshift.Properties", "Redshift.config.xml");
+		}
 
-			var splash = new Splashscreen();
-			splash.Show();
-
-			var mainWindow = new MainWindow(status => splash.StatusText = status);
+		/// <summary>
+		/// Builds the main window and shows it; status texts go to <paramref name="statusUpdate"/>.
+		/// </summary>
+		public static MainWindow OpenMainWindow(Action<string> statusUpdate)
+		{
+			var mainWindow = new MainWindow(statusUpdate);
 			// The menus and the toolbar hold items that are added without being shown (separators,
 			// the device and precision selectors); a menu bar hidden for the Mac global menu stays
 			// hidden.
@@ -41,12 +64,7 @@ namespace Quasar.Redshift
 				mainWindow.MainMenu.ShowAll();
 			mainWindow.MainToolbar.ShowAll();
 			mainWindow.Window.Show();
-			splash.HideDelayed(1000);
-
-			foreach (string fileName in args)
-				RedshiftCore.Workspace.OpenDocument(fileName);
-
-			Application.Run();
+			return mainWindow;
 		}
 	}
 }

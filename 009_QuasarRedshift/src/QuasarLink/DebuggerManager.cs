@@ -563,7 +563,7 @@ namespace Quasar.Redshift.QuasarLink
 
                 // The architecture name is read as "sm_XY", so characters 3 and 4 give major and
                 // minor; for example sm_35 becomes version 3.5 and is printed back as 35.
-                if (debugger.CompilerSettings.CUDATargetGPUArchitecture != BackEndCUDATargetGPUArchitectures.sm_20)
+                if (debugger.CompilerSettings.CUDATargetGPUArchitecture != BackEndCUDATargetGPUArchitectures.Default)
                 {
                     var architecture = debugger.CompilerSettings.CUDATargetGPUArchitecture;
                     string archStr = architecture.ToString();
