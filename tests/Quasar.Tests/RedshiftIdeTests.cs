@@ -1,0 +1,216 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Gtk;
+using Quasar.Compiler;
+using Quasar.Redshift;
+using Quasar.Redshift.Core;
+using Quasar.Redshift.GUI;
+using Quasar.Redshift.GUI.CodeEditors;
+using Xunit;
+using TextEditor = Mono.TextEditor.TextEditor;
+
+namespace Quasar.Tests
+{
+	/// <summary>
+	/// The IDE (Redshift.exe): its main window, opened once for these tests on the GTK thread the way
+	/// MainClass.Main opens it, driven through the actions its menu items and toolbar buttons activate.
+	/// </summary>
+	[Collection("GTK")]
+	public class RedshiftIdeTests : IClassFixture<RedshiftIdeTests.Ide>
+	{
+		/// <summary>
+		/// Opens the main window before the tests and closes it after them. The IDE's pads take the
+		/// console output while it is open; it is given back when the window is gone.
+		/// </summary>
+		public class Ide : IDisposable
+		{
+			public readonly string Dir = Path.Combine(Path.GetTempPath(), "redshift-test-" + Guid.NewGuid().ToString("N"));
+
+			public Ide()
+			{
+				Directory.CreateDirectory(Dir);
+				UiThread.Run(() =>
+				{
+					MainClass.Initialize();
+					MainClass.OpenMainWindow(status => { });
+					UiThread.Pump();
+				});
+			}
+
+			public void Dispose()
+			{
+				UiThread.Run(() =>
+				{
+					RedshiftCore.MainWindow.Window.Destroy();
+					foreach (TextBoxStreamWriter output in new[] { RedshiftCore.CommandWindow.Output, RedshiftCore.OutputLogPad.Output })
+					{
+						RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Output, output);
+						RuntimeSystem.RemoveConsoleListener(ConsoleTypes.Error, output);
+					}
+					UiThread.Pump();
+				});
+				Directory.Delete(Dir, true);
+			}
+		}
+
+		readonly Ide ide;
+
+		public RedshiftIdeTests(Ide ide)
+		{
+			this.ide = ide;
+		}
+
+		[Fact]
+		public void MainWindowShowsMenusToolbarEditorAndPads()
+		{
+			UiThread.Run(() =>
+			{
+				MainWindow main = RedshiftCore.MainWindow;
+				Assert.True(main.Window.Visible && main.Window.IsRealized);
+				Assert.Equal(new[] { "File", "Edit", "View", "Search", "Compile", "Debug", "Profile", "Connections", "Window", "Help" },
+					main.MainMenu.Children.OfType<MenuItem>().Select(item => ((Label)item.Child).Text.Replace("_", "")).ToArray());
+				Assert.True(main.MainToolbar.NItems > 20 && main.MainToolbar.Visible);
+				Assert.Same(main.Window, RedshiftCore.Canvas.TabControl.Toplevel);
+				Assert.Same(main.Window, Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow).Toplevel);
+			});
+		}
+
+		/// <summary>
+		/// File &gt; New, the program typed key by key into the editor, File &gt; Save (which asks for
+		/// the name of an untitled file): the file holds what was typed.
+		/// </summary>
+		[Fact]
+		public void NewTypeAndSaveWritesTheFile()
+		{
+			string file = Path.Combine(ide.Dir, "typed.q");
+			UiThread.Run(() =>
+			{
+				RedshiftCore.Actions.File.New.Activate();
+				UiThread.Pump();
+				Document doc = RedshiftCore.Workspace.ActiveDocument;
+				Assert.True(doc.IsUntitled);
+
+				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+				editor.TextEditor.GrabFocus();
+				// End after each line steps over what the editor closed by itself (the parenthesis).
+				foreach (string line in new[] { "function [] = main()", "print 6*7", "end" })
+				{
+					foreach (char c in line)
+						SendKey(editor.TextEditor, gdk_unicode_to_keyval(c));
+					SendKey(editor.TextEditor, (uint)Gdk.Key.End);
+					SendKey(editor.TextEditor, (uint)Gdk.Key.Return);
+				}
+				Assert.True(doc.IsDirty);
+
+				AnswerFileDialog(file);
+				RedshiftCore.Actions.File.Save.Activate();
+				UiThread.Pump();
+
+				Assert.False(doc.IsDirty || doc.IsUntitled);
+				Assert.Equal(file, doc.Filename);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+			Assert.Equal("function [] = main()\nprint 6*7\nend\n", File.ReadAllText(file));
+		}
+
+		/// <summary>
+		/// Debug &gt; Start runs the startup program through the debug session manager; its output
+		/// shows in the immediate window.
+		/// </summary>
+		[Fact]
+		public void DebugStartRunsTheProgramWithItsOutputInTheImmediateWindow()
+		{
+			string file = Path.Combine(ide.Dir, "hello_ide.q");
+			File.WriteAllText(file, "function [] = main()\n    print \"hello from the IDE\"\n    print 6*7\nend\n");
+			UiThread.Run(() =>
+			{
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				RedshiftCore.Actions.Debug.Start.Activate();
+				string text = WaitForImmediateWindow("Program finished!");
+				Assert.Contains("starting program hello_ide.q", text);
+				Assert.Contains("hello from the IDE\n42\nProgram finished!", text);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// A program that does not compile is not run; its error is in the error list.
+		/// </summary>
+		[Fact]
+		public void DebugStartDoesNotRunAProgramThatFailsToCompile()
+		{
+			string file = Path.Combine(ide.Dir, "broken.q");
+			File.WriteAllText(file, "function [] = main()\n    print \"never printed\"\n    x = = 1\nend\n");
+			UiThread.Run(() =>
+			{
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				RedshiftCore.Actions.Debug.Start.Activate();
+				string text = WaitForImmediateWindow("Loading broken.q...");
+				UiThread.Pump();
+				Assert.DoesNotContain("never printed", text);
+				CompilerMessage error = RedshiftCore.ErrorList.Messages.First(CompilerMessage.IsError);
+				Assert.Equal(file, error.source_filename);
+				Assert.Equal(3, error.line_number.start);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		static string WaitForImmediateWindow(string expected)
+		{
+			TextEditor window = Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow);
+			var clock = Stopwatch.StartNew();
+			while (!window.Text.Contains(expected) && clock.Elapsed.TotalSeconds < 20)
+				UiThread.Pump();
+			Assert.Contains(expected, window.Text);
+			return window.Text;
+		}
+
+		static System.Collections.Generic.IEnumerable<TextEditor> Editors(Widget widget = null)
+		{
+			widget = widget ?? RedshiftCore.MainWindow.Window;
+			if (widget is TextEditor)
+				yield return (TextEditor)widget;
+			var container = widget as Container;
+			if (container != null)
+				foreach (Widget child in container.AllChildren)
+					foreach (TextEditor editor in Editors(child))
+						yield return editor;
+		}
+
+		/// <summary>
+		/// Answers the next file dialog, as the user does: types the file name and presses Save.
+		/// </summary>
+		static void AnswerFileDialog(string file)
+		{
+			GLib.Timeout.Add(100, () =>
+			{
+				FileChooserDialog dialog = Window.ListToplevels().OfType<FileChooserDialog>().FirstOrDefault(d => d.Visible);
+				if (dialog == null)
+					return true;
+				dialog.SetCurrentFolder(Path.GetDirectoryName(file));
+				dialog.CurrentName = Path.GetFileName(file);
+				dialog.Respond(ResponseType.Ok);
+				return false;
+			});
+		}
+
+		/// <summary>
+		/// A key press and release sent through the X server to the widget's window.
+		/// </summary>
+		static void SendKey(Widget widget, uint keyval)
+		{
+			Assert.True(gtk_test_widget_send_key(widget.Handle, keyval, 0));
+			while (Application.EventsPending())
+				Application.RunIteration(false);
+		}
+
+		[DllImport("libgtk-x11-2.0.so.0")]
+		static extern bool gtk_test_widget_send_key(IntPtr widget, uint keyval, int modifiers);
+
+		[DllImport("libgdk-x11-2.0.so.0")]
+		static extern uint gdk_unicode_to_keyval(uint c);
+	}
+}
