@@ -483,7 +483,7 @@ namespace Quasar.Compiler
                 program.kernelFunctions.Clear();
                 program.ClearDependencies();
 
-                ImportModule(program.ModuleImportInfo, ModuleImportOptions.None);
+                ImportModule(Quasar.RuntimeSystem.ModuleImportInfo, ModuleImportOptions.None);
 
                 if (!settings.SkipPhaseII)
                     PhaseII_CompileRange(instructions.All);

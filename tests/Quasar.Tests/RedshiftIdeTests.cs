@@ -158,6 +158,24 @@ namespace Quasar.Tests
 			});
 		}
 
+		/// <summary>
+		/// A line typed into the immediate window is compiled and run when Return is pressed.
+		/// </summary>
+		[Fact]
+		public void ImmediateWindowEvaluatesATypedLine()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor window = Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow);
+				window.GrabFocus();
+				window.Caret.Offset = window.Document.TextLength;
+				foreach (char c in "print 40+2")
+					SendKey(window, gdk_unicode_to_keyval(c));
+				SendKey(window, (uint)Gdk.Key.Return);
+				Assert.EndsWith(":: print 40+2\n42\n:: ", WaitForImmediateWindow("print 40+2\n42\n"));
+			});
+		}
+
 		static string WaitForImmediateWindow(string expected)
 		{
 			TextEditor window = Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow);
