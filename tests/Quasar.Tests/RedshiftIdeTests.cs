@@ -9,6 +9,7 @@ using Quasar.Redshift;
 using Quasar.Redshift.Core;
 using Quasar.Redshift.GUI;
 using Quasar.Redshift.GUI.CodeEditors;
+using Quasar.Redshift.QuasarLink;
 using Xunit;
 using TextEditor = Mono.TextEditor.TextEditor;
 
@@ -74,7 +75,7 @@ namespace Quasar.Tests
 					main.MainMenu.Children.OfType<MenuItem>().Select(item => ((Label)item.Child).Text.Replace("_", "")).ToArray());
 				Assert.True(main.MainToolbar.NItems > 20 && main.MainToolbar.Visible);
 				Assert.Same(main.Window, RedshiftCore.Canvas.TabControl.Toplevel);
-				Assert.Same(main.Window, Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow).Toplevel);
+				Assert.Same(main.Window, ImmediateWindow().Toplevel);
 			});
 		}
 
@@ -128,12 +129,53 @@ namespace Quasar.Tests
 			UiThread.Run(() =>
 			{
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				int start = ImmediateWindow().Text.Length;
 				RedshiftCore.Actions.Debug.Start.Activate();
-				string text = WaitForImmediateWindow("Program finished!");
+				string text = WaitForImmediateWindow(start, "Program finished!");
 				Assert.Contains("starting program hello_ide.q", text);
 				Assert.Contains("hello from the IDE\n42\nProgram finished!", text);
 				RedshiftCore.Workspace.CloseActiveDocument();
 			});
+		}
+
+		/// <summary>
+		/// A breakpoint toggled in the editor pauses the run before its line: the variables of
+		/// the lines above have their values, the line's own not yet; Debug &gt; Continue runs on.
+		/// </summary>
+		[Fact]
+		public void BreakpointPausesTheRunAndContinueFinishesIt()
+		{
+			string file = Path.Combine(ide.Dir, "breakpoint.q");
+			File.WriteAllText(file, "function [] = main()\n    a = 1\n    b = a + 41\n    print \"b = \", b\nend\n");
+			string a = null, b = null;
+			UiThread.Run(() =>
+			{
+				// Continuing does not recompile first (edit and continue off, the default).
+				RedshiftCore.Settings["DEBUGGER_ENABLE_EDITANDCONTINUE"] = false;
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+				editor.TextEditor.GrabFocus();
+				editor.TextEditor.Caret.Line = 3;
+				RedshiftCore.Actions.Debug.ToggleBreakpoint.Activate();
+
+				// The paused program waits in a nested main loop; the check and Continue run there.
+				GLib.Timeout.Add(100, () =>
+				{
+					if (RedshiftCore.Debugger.State != DebuggerManager.States.Paused)
+						return true;
+					a = RedshiftCore.Debugger.EvaluateExpression("a").ToString();
+					b = RedshiftCore.Debugger.EvaluateExpression("b").ToString();
+					RedshiftCore.Actions.Debug.Start.Activate();
+					return false;
+				});
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Debug.Start.Activate();
+				Assert.Contains("b = 42\nProgram finished!", WaitForImmediateWindow(start, "Program finished!"));
+				RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+			Assert.Equal("1", a);
+			Assert.Equal("Undefined variable: b!", b);
 		}
 
 		/// <summary>
@@ -147,8 +189,9 @@ namespace Quasar.Tests
 			UiThread.Run(() =>
 			{
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				int start = ImmediateWindow().Text.Length;
 				RedshiftCore.Actions.Debug.Start.Activate();
-				string text = WaitForImmediateWindow("Loading broken.q...");
+				string text = WaitForImmediateWindow(start, "Loading broken.q...");
 				UiThread.Pump();
 				Assert.DoesNotContain("never printed", text);
 				CompilerMessage error = RedshiftCore.ErrorList.Messages.First(CompilerMessage.IsError);
@@ -166,24 +209,35 @@ namespace Quasar.Tests
 		{
 			UiThread.Run(() =>
 			{
-				TextEditor window = Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow);
+				TextEditor window = ImmediateWindow();
 				window.GrabFocus();
 				window.Caret.Offset = window.Document.TextLength;
 				foreach (char c in "print 40+2")
 					SendKey(window, gdk_unicode_to_keyval(c));
+				int start = window.Text.Length;
 				SendKey(window, (uint)Gdk.Key.Return);
-				Assert.EndsWith(":: print 40+2\n42\n:: ", WaitForImmediateWindow("print 40+2\n42\n"));
+				Assert.Equal("\n42\n:: ", WaitForImmediateWindow(start, "42\n:: "));
+				Assert.EndsWith(":: print 40+2", window.Text.Substring(0, start));
 			});
 		}
 
-		static string WaitForImmediateWindow(string expected)
+		static TextEditor ImmediateWindow()
 		{
-			TextEditor window = Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow);
+			return Editors().First(e => CommandWindowPad.Get(e) == RedshiftCore.CommandWindow);
+		}
+
+		/// <summary>
+		/// Handles GTK events until the immediate window's text after <paramref name="start"/>
+		/// holds <paramref name="expected"/>, and returns that text.
+		/// </summary>
+		static string WaitForImmediateWindow(int start, string expected)
+		{
+			TextEditor window = ImmediateWindow();
 			var clock = Stopwatch.StartNew();
-			while (!window.Text.Contains(expected) && clock.Elapsed.TotalSeconds < 20)
+			while (!window.Text.Substring(start).Contains(expected) && clock.Elapsed.TotalSeconds < 20)
 				UiThread.Pump();
-			Assert.Contains(expected, window.Text);
-			return window.Text;
+			Assert.Contains(expected, window.Text.Substring(start));
+			return window.Text.Substring(start);
 		}
 
 		static System.Collections.Generic.IEnumerable<TextEditor> Editors(Widget widget = null)
