@@ -870,7 +870,18 @@ namespace Mono.TextEditor
 			int offset = OffsetAtMouse();
 			foreach (ITooltipProvider provider in tooltipProviders)
 			{
-				TooltipItem item = provider.GetItem(this, offset);
+				// As in the editor this replaces, a provider that fails shows no tooltip; the
+				// failure is logged and does not reach the main loop.
+				TooltipItem item;
+				try
+				{
+					item = provider.GetItem(this, offset);
+				}
+				catch (Exception e)
+				{
+					Console.Error.WriteLine("Exception in tooltip provider " + provider + " GetItem: " + e.Message);
+					continue;
+				}
 				if (item == null)
 					continue;
 				Gtk.Window window = provider.CreateTooltipWindow(this, offset, mouseState, item);

@@ -20,19 +20,28 @@ namespace Quasar.Tests
 	/// MainClass.Main opens it, driven through the actions its menu items and toolbar buttons activate.
 	/// </summary>
 	[Collection("GTK")]
-	public class RedshiftIdeTests : IClassFixture<RedshiftIdeTests.Ide>
+	public class RedshiftIdeTests : IClassFixture<RedshiftIdeTests.Ide>, IDisposable
 	{
 		/// <summary>
 		/// Opens the main window before the tests and closes it after them. The IDE's pads take the
-		/// console output while it is open; it is given back when the window is gone.
+		/// console output while it is open; it is given back when the window is gone. Exceptions
+		/// that escape a GTK callback (which would end the process) are collected for the tests.
 		/// </summary>
 		public class Ide : IDisposable
 		{
 			public readonly string Dir = Path.Combine(Path.GetTempPath(), "redshift-test-" + Guid.NewGuid().ToString("N"));
+			public readonly System.Collections.Generic.List<object> Unhandled = new System.Collections.Generic.List<object>();
+
+			void OnUnhandled(GLib.UnhandledExceptionArgs args)
+			{
+				Unhandled.Add(args.ExceptionObject);
+				args.ExitApplication = false;
+			}
 
 			public Ide()
 			{
 				Directory.CreateDirectory(Dir);
+				GLib.ExceptionManager.UnhandledException += OnUnhandled;
 				UiThread.Run(() =>
 				{
 					MainClass.Initialize();
@@ -53,6 +62,7 @@ namespace Quasar.Tests
 					}
 					UiThread.Pump();
 				});
+				GLib.ExceptionManager.UnhandledException -= OnUnhandled;
 				Directory.Delete(Dir, true);
 			}
 		}
@@ -62,6 +72,13 @@ namespace Quasar.Tests
 		public RedshiftIdeTests(Ide ide)
 		{
 			this.ide = ide;
+		}
+
+		public void Dispose()
+		{
+			object[] unhandled = ide.Unhandled.ToArray();
+			ide.Unhandled.Clear();
+			Assert.Empty(unhandled);
 		}
 
 		[Fact]
@@ -176,6 +193,33 @@ namespace Quasar.Tests
 			});
 			Assert.Equal("1", a);
 			Assert.Equal("Undefined variable: b!", b);
+		}
+
+		/// <summary>
+		/// Debug &gt; Stop ends a program that would run forever.
+		/// </summary>
+		[Fact]
+		public void StopEndsARunningProgram()
+		{
+			string file = Path.Combine(ide.Dir, "forever.q");
+			File.WriteAllText(file, "function [] = main()\n    i = 0\n    while true\n        i = i + 1\n    endwhile\nendfunction\n");
+			UiThread.Run(() =>
+			{
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				// The running program handles GTK events in its own loop; Stop is pressed there.
+				GLib.Timeout.Add(500, () =>
+				{
+					if (RedshiftCore.Debugger.State != DebuggerManager.States.Running)
+						return true;
+					RedshiftCore.Actions.Debug.Stop.Activate();
+					return false;
+				});
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Debug.Start.Activate();
+				WaitForImmediateWindow(start, "Program stopped by the user.");
+				Assert.Equal(DebuggerManager.States.Finished, RedshiftCore.Debugger.State);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
 		}
 
 		/// <summary>
