@@ -176,18 +176,17 @@ namespace Quasar.Tests
 				RedshiftCore.Actions.Debug.ToggleBreakpoint.Activate();
 
 				// The paused program waits in a nested main loop; the check and Continue run there.
-				GLib.Timeout.Add(100, () =>
+				OnState(DebuggerManager.States.Paused, () =>
 				{
-					if (RedshiftCore.Debugger.State != DebuggerManager.States.Paused)
-						return true;
 					a = RedshiftCore.Debugger.EvaluateExpression("a").ToString();
 					b = RedshiftCore.Debugger.EvaluateExpression("b").ToString();
 					RedshiftCore.Actions.Debug.Start.Activate();
-					return false;
+				}, () =>
+				{
+					int start = ImmediateWindow().Text.Length;
+					RedshiftCore.Actions.Debug.Start.Activate();
+					Assert.Contains("b = 42\nProgram finished!", WaitForImmediateWindow(start, "Program finished!"));
 				});
-				int start = ImmediateWindow().Text.Length;
-				RedshiftCore.Actions.Debug.Start.Activate();
-				Assert.Contains("b = 42\nProgram finished!", WaitForImmediateWindow(start, "Program finished!"));
 				RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
 				RedshiftCore.Workspace.CloseActiveDocument();
 			});
@@ -207,16 +206,12 @@ namespace Quasar.Tests
 			{
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
 				// The running program handles GTK events in its own loop; Stop is pressed there.
-				GLib.Timeout.Add(500, () =>
+				OnState(DebuggerManager.States.Running, () => RedshiftCore.Actions.Debug.Stop.Activate(), () =>
 				{
-					if (RedshiftCore.Debugger.State != DebuggerManager.States.Running)
-						return true;
-					RedshiftCore.Actions.Debug.Stop.Activate();
-					return false;
+					int start = ImmediateWindow().Text.Length;
+					RedshiftCore.Actions.Debug.Start.Activate();
+					WaitForImmediateWindow(start, "Program stopped by the user.");
 				});
-				int start = ImmediateWindow().Text.Length;
-				RedshiftCore.Actions.Debug.Start.Activate();
-				WaitForImmediateWindow(start, "Program stopped by the user.");
 				Assert.Equal(DebuggerManager.States.Finished, RedshiftCore.Debugger.State);
 				RedshiftCore.Workspace.CloseActiveDocument();
 			});
@@ -263,6 +258,32 @@ namespace Quasar.Tests
 				Assert.Equal("\n42\n:: ", WaitForImmediateWindow(start, "42\n:: "));
 				Assert.EndsWith(":: print 40+2", window.Text.Substring(0, start));
 			});
+		}
+
+		/// <summary>
+		/// Runs <paramref name="run"/>; from the main loop, <paramref name="action"/> runs once when the
+		/// debugger reaches <paramref name="state"/>.
+		/// </summary>
+		static void OnState(DebuggerManager.States state, System.Action action, System.Action run)
+		{
+			bool fired = false;
+			uint timer = GLib.Timeout.Add(100, () =>
+			{
+				if (RedshiftCore.Debugger.State != state)
+					return true;
+				fired = true;
+				action();
+				return false;
+			});
+			try
+			{
+				run();
+			}
+			finally
+			{
+				if (!fired)
+					GLib.Source.Remove(timer);
+			}
 		}
 
 		static TextEditor ImmediateWindow()
