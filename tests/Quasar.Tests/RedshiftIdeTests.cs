@@ -156,15 +156,15 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
-		/// A breakpoint toggled in the editor pauses the run before its line: the variables of
-		/// the lines above have their values, the line's own not yet; Debug &gt; Continue runs on.
+		/// A breakpoint toggled in the editor pauses the run before its line: the variable set
+		/// above has its value and the line has printed nothing yet; Debug &gt; Continue runs on.
 		/// </summary>
 		[Fact]
 		public void BreakpointPausesTheRunAndContinueFinishesIt()
 		{
 			string file = Path.Combine(ide.Dir, "breakpoint.q");
-			File.WriteAllText(file, "function [] = main()\n    a = 1\n    b = a + 41\n    print \"b = \", b\nend\n");
-			string a = null, b = null;
+			File.WriteAllText(file, "function [] = main()\n    a = 1\n    print \"a = \", a\n    print \"b = \", a + 41\nend\n");
+			string a = null, printedAtBreak = null;
 			UiThread.Run(() =>
 			{
 				// Continuing does not recompile first (edit and continue off, the default).
@@ -175,23 +175,23 @@ namespace Quasar.Tests
 				editor.TextEditor.Caret.Line = 3;
 				RedshiftCore.Actions.Debug.ToggleBreakpoint.Activate();
 
+				int start = ImmediateWindow().Text.Length;
 				// The paused program waits in a nested main loop; the check and Continue run there.
 				OnState(DebuggerManager.States.Paused, () =>
 				{
 					a = RedshiftCore.Debugger.EvaluateExpression("a").ToString();
-					b = RedshiftCore.Debugger.EvaluateExpression("b").ToString();
+					printedAtBreak = ImmediateWindow().Text.Substring(start);
 					RedshiftCore.Actions.Debug.Start.Activate();
 				}, () =>
 				{
-					int start = ImmediateWindow().Text.Length;
 					RedshiftCore.Actions.Debug.Start.Activate();
-					Assert.Contains("b = 42\nProgram finished!", WaitForImmediateWindow(start, "Program finished!"));
+					Assert.Contains("a = 1\nb = 42\nProgram finished!", WaitForImmediateWindow(start, "Program finished!"));
 				});
 				RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
 				RedshiftCore.Workspace.CloseActiveDocument();
 			});
 			Assert.Equal("1", a);
-			Assert.Equal("Undefined variable: b!", b);
+			Assert.DoesNotContain("a = 1", printedAtBreak);
 		}
 
 		/// <summary>
