@@ -54,6 +54,8 @@ namespace Quasar.Tests
 			{
 				UiThread.Run(() =>
 				{
+					// Closed first, so that the saved session does not reopen them.
+					RedshiftCore.Workspace.CloseAllDocuments();
 					RedshiftCore.MainWindow.Window.Destroy();
 					foreach (TextBoxStreamWriter output in new[] { RedshiftCore.CommandWindow.Output, RedshiftCore.OutputLogPad.Output })
 					{
@@ -192,6 +194,41 @@ namespace Quasar.Tests
 			});
 			Assert.Equal("1", a);
 			Assert.DoesNotContain("a = 1", printedAtBreak);
+		}
+
+		/// <summary>
+		/// A breakpoint on a line the compiler folds into the next one moves to that line, where
+		/// the run pauses.
+		/// </summary>
+		[Fact]
+		public void BreakpointOnAFoldedLineMovesToTheNextLine()
+		{
+			string file = Path.Combine(ide.Dir, "folded.q");
+			File.WriteAllText(file, "function [] = main()\n    a = 1\n    b = a + 41\n    print b * 2\nend\n");
+			int pausedAt = 0;
+			UiThread.Run(() =>
+			{
+				RedshiftCore.Settings["DEBUGGER_ENABLE_EDITANDCONTINUE"] = false;
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+				editor.TextEditor.GrabFocus();
+				editor.TextEditor.Caret.Line = 3;
+				RedshiftCore.Actions.Debug.ToggleBreakpoint.Activate();
+				OnState(DebuggerManager.States.Paused, () =>
+				{
+					pausedAt = editor.TextEditor.Caret.Line;
+					RedshiftCore.Actions.Debug.Start.Activate();
+				}, () =>
+				{
+					int start = ImmediateWindow().Text.Length;
+					RedshiftCore.Actions.Debug.Start.Activate();
+					WaitForImmediateWindow(start, "84\nProgram finished!");
+				});
+				Assert.Equal(4, RedshiftCore.Breakpoints.All.Single().LineNumber);
+				RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+			Assert.Equal(4, pausedAt);
 		}
 
 		/// <summary>

@@ -677,7 +677,13 @@ namespace Quasar.Redshift.GUI.CodeEditors
 		void Breakpoints_OnBreakpointChanged(object sender, BreakpointManager.BreakpointChangedEventArgs args)
 		{
 			if (SameFile(args.bp.Filename, document.Filename))
+			{
+				// A breakpoint the debugger moved (its line has no code of its own) follows it to
+				// its new line, as in the code listing.
+				if (args.newLineNumber != args.oldLineNumber && textEditor.GetLine(args.newLineNumber) != null)
+					args.bp.Line = textEditor.GetLine(args.newLineNumber);
 				UpdateBreakpointMarkers(sender, EventArgs.Empty);
+			}
 		}
 
 		void UpdateBookmarkMarkers(object sender, EventArgs e)
