@@ -46,6 +46,10 @@ namespace Quasar.Tests
 				{
 					MainClass.Initialize();
 					MainClass.OpenMainWindow(status => { });
+					// Continue after a breakpoint does not recompile first: edit and continue off (the
+					// default), as the preferences dialog sets it, whatever the user's settings say.
+					RedshiftCore.Settings["DEBUGGER_ENABLE_EDITANDCONTINUE"] = false;
+					RedshiftCore.Workspace.RaiseOnConfigurationChanged();
 					UiThread.Pump();
 				});
 			}
@@ -169,8 +173,6 @@ namespace Quasar.Tests
 			string a = null, printedAtBreak = null;
 			UiThread.Run(() =>
 			{
-				// Continuing does not recompile first (edit and continue off, the default).
-				RedshiftCore.Settings["DEBUGGER_ENABLE_EDITANDCONTINUE"] = false;
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
 				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
 				editor.TextEditor.GrabFocus();
@@ -208,7 +210,6 @@ namespace Quasar.Tests
 			int pausedAt = 0;
 			UiThread.Run(() =>
 			{
-				RedshiftCore.Settings["DEBUGGER_ENABLE_EDITANDCONTINUE"] = false;
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
 				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
 				editor.TextEditor.GrabFocus();
