@@ -253,18 +253,32 @@ namespace quasar
 	{ long n = qindex<M>(a, p.x, p.y, p.z); if (n >= 0) a.data[n] = T(v); return T(v); }
 
 	// Atomic read-modify-write operations, used as vector_at<Mode, T, _atomicAdd>(a, i, value)
-	// (and matrix_at/cube_at): each returns the old value, like the CUDA atomics.
-	struct _atomicAdd { template<class T, class V> static void apply(T& a, const V& v) { a = T(a + v); } };
-	struct _atomicSub { template<class T, class V> static void apply(T& a, const V& v) { a = T(a - v); } };
-	struct _atomicMul { template<class T, class V> static void apply(T& a, const V& v) { a = T(a * v); } };
-	struct _atomicDiv { template<class T, class V> static void apply(T& a, const V& v) { a = T(a / v); } };
-	struct _atomicPow { template<class T, class V> static void apply(T& a, const V& v) { a = T(std::pow(a, v)); } };
-	struct _atomicMin { template<class T, class V> static void apply(T& a, const V& v) { if (v < a) a = T(v); } };
-	struct _atomicMax { template<class T, class V> static void apply(T& a, const V& v) { if (v > a) a = T(v); } };
-	struct _atomicXor { template<class T, class V> static void apply(T& a, const V& v) { a = T(a ^ v); } };
-	struct _atomicAnd { template<class T, class V> static void apply(T& a, const V& v) { a = T(a & v); } };
-	struct _atomicOr  { template<class T, class V> static void apply(T& a, const V& v) { a = T(a | v); } };
-	struct _atomicExch { template<class T, class V> static void apply(T& a, const V& v) { a = T(v); } };
+	// (and matrix_at/cube_at), or on one variable as _atomicAdd(&x, value): each returns the old
+	// value, like the CUDA atomics.
+	template<class Op> struct qatomic_call
+	{
+		double old;
+		template<class T, class V> qatomic_call(T* p, const V& v)
+		{
+			#pragma omp critical(quasar_atomic)
+			{
+				old = double(*p);
+				Op::apply(*p, v);
+			}
+		}
+		template<class T> operator T() const { return T(old); }
+	};
+	struct _atomicAdd : qatomic_call<_atomicAdd> { using qatomic_call<_atomicAdd>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a + v); } };
+	struct _atomicSub : qatomic_call<_atomicSub> { using qatomic_call<_atomicSub>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a - v); } };
+	struct _atomicMul : qatomic_call<_atomicMul> { using qatomic_call<_atomicMul>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a * v); } };
+	struct _atomicDiv : qatomic_call<_atomicDiv> { using qatomic_call<_atomicDiv>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a / v); } };
+	struct _atomicPow : qatomic_call<_atomicPow> { using qatomic_call<_atomicPow>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(std::pow(a, v)); } };
+	struct _atomicMin : qatomic_call<_atomicMin> { using qatomic_call<_atomicMin>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { if (v < a) a = T(v); } };
+	struct _atomicMax : qatomic_call<_atomicMax> { using qatomic_call<_atomicMax>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { if (v > a) a = T(v); } };
+	struct _atomicXor : qatomic_call<_atomicXor> { using qatomic_call<_atomicXor>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a ^ v); } };
+	struct _atomicAnd : qatomic_call<_atomicAnd> { using qatomic_call<_atomicAnd>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a & v); } };
+	struct _atomicOr : qatomic_call<_atomicOr> { using qatomic_call<_atomicOr>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a | v); } };
+	struct _atomicExch : qatomic_call<_atomicExch> { using qatomic_call<_atomicExch>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(v); } };
 
 	template<class Op, class T, class V> inline T atomic_apply(T* data, long n, const V& v)
 	{

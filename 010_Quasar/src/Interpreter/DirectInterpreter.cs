@@ -313,7 +313,7 @@ namespace Quasar.Interpreter
 				// All kernels have access to their own out arguments (which capture the result from shared memory)
 				foreach (var outArg in fd.outArgs)
                 {
-                    fd.closureVars.fields[outArg.name] = new TypedFieldInfo(outArg.name, outArg.type, TypedFieldFlags.VariableLengthArray);
+                    fd.closureVars.fields[outArg.name] = new TypedFieldInfo(outArg.name, outArg.type, TypedFieldFlags.VariableLengthArray | TypedFieldFlags.KernelOutputArgument);
                 }
             }
 

@@ -319,12 +319,12 @@ namespace Quasar.Compiler.Backends.CPU
 
                     switch (opType)
                     {
-                        case OperatorTypes.OP_MULTIPLY:
-                        case OperatorTypes.OP_ADD:
-                        case OperatorTypes.OP_SUB:
+                        case OperatorTypes.OP_MULTIPLY_ASSIGN:
+                        case OperatorTypes.OP_ADD_ASSIGN:
+                        case OperatorTypes.OP_SUB_ASSIGN:
                         case OperatorTypes.OP_INCREMENT:
                         case OperatorTypes.OP_DECREMENT:
-                        case OperatorTypes.OP_LOG_AND:
+                        case OperatorTypes.OP_AND_ASSIGN:
                             // The index becomes the $accumN name, so accumulators keep their order
                             // of appearance.
                             accumulators.Add(new AccumulatorInfo(accumulators.Count, expr, opType));
@@ -1288,19 +1288,19 @@ namespace Quasar.Compiler.Backends.CPU
             {
                 case OperatorTypes.OP_INCREMENT:
                 case OperatorTypes.OP_DECREMENT:
-                case OperatorTypes.OP_ADD:
+                case OperatorTypes.OP_ADD_ASSIGN:
                     v = 0;
                     break;
-                case OperatorTypes.OP_MULTIPLY:
+                case OperatorTypes.OP_MULTIPLY_ASSIGN:
                     v = 1;
                     break;
-                case OperatorTypes.OP_LOG_AND:
+                case OperatorTypes.OP_AND_ASSIGN:
                     v = -1;
                     break;
-                case OperatorTypes.OP_MAX:
+                case OperatorTypes.OP_MAX_ASSIGN:
                     v = (scalarType == ScalarTypes.Double ? Double.MinValue : Single.MinValue);
                     break;
-                case OperatorTypes.OP_MIN:
+                case OperatorTypes.OP_MIN_ASSIGN:
                     v = (scalarType == ScalarTypes.Double ? Double.MaxValue : Single.MaxValue);
                     break;
             }

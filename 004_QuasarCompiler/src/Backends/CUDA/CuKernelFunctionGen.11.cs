@@ -93,7 +93,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 
                     var reductionVars = new List<string>();
                     foreach (ExpressionTreeNode node in parallelParams.Where(p => p.Key == "reduction").Select(p => p.Value)) {
-                        if (node.symbol.type != SymbolTypes.Operator || node.symbol.num_args != 2 ||
+                        if (node.symbol.type != SymbolTypes.CellArrayConstructor || node.symbol.num_args != 2 ||
                             node.children[0].symbol.type != SymbolTypes.Variable || node.children[1].symbol.type != SymbolTypes.String) {
                             throw new KernelFunctionGeneratorException("`{{!parallel for}}`: invalid value for attribute `reduction`!");
                         }

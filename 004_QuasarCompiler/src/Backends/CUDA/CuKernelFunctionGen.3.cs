@@ -800,8 +800,8 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         return CuTensorCoreGen.TranslateTypeName(type);
                     }
-                    // Other CUDA types fall through to the unsupported-type exception below.
-                    break;
+                    // Other typed objects (classes, closure data) are structs, as objects are.
+                    goto case KTypeId.@object;
             }
 
             throw new KernelFunctionGeneratorException(
