@@ -2437,7 +2437,9 @@ namespace Quasar.Compiler.FunctionTransforms
 
 		        {
                     InstructionNode next;
-                    var continuePoint = new InstructionNodes.Keyword(line_number, KeywordTypes.KW_NOP);
+                    // The continue point closes the kernel like the return that ends any
+                    // function: finishing an iteration ends the kernel's work for its position.
+                    var continuePoint = new InstructionNodes.Keyword(line_number, KeywordTypes.KW_RETURN);
 		            // Moves the body instructions out of the parent list and into the kernel, one
 		            // by one, up to match.end.
 		            for (var tmp = match.body; !ReferenceEquals(tmp, match.end) && tmp != null; tmp = next)
