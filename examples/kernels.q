@@ -1,5 +1,5 @@
-% Kernels and matrices on the CPU: a parallel loop, kernels through parallel_do, matrix
-% arithmetic, transpose, a matrix literal and an integer conversion.
+% Kernels and matrices on the CPU: parallel loops (one a reduction), kernels through parallel_do,
+% matrix arithmetic, transpose, a matrix literal and an integer conversion.
 
 function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)
     A[pos] = pos[0] * 10 + pos[1]
@@ -14,8 +14,21 @@ function A = table(n : int)
     endfor
 endfunction
 
+function y = vsum(x : vec)
+    y = 0.0
+    for i = 0..numel(x)-1
+        y += x[i]
+    endfor
+endfunction
+
 function [] = main()
     print "loop: ", table(3)
+    v = [1.0, 2.0, 3.0]
+    w = zeros(3)
+    for i = 0..2
+        w[i] = v[i] * v[i]
+    endfor
+    print "squares: ", w, " sum: ", vsum(w)
     B = zeros(2, 3)
     parallel_do(size(B), B, fill_kernel)
     print "kernel: ", B

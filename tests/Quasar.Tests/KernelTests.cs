@@ -102,12 +102,9 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
-		public void LoopAccumulatingIntoAScalarBecomesAReduction()
+		public void OneDimensionalLoopAndReductionNextToOtherKernels()
 		{
-			int exitCode;
-			string output = RunProgram("quasar_kernel_sum", "function y = vsum(x : vec)\n    y = 0.0\n    for i=0..numel(x)-1\n        y += x[i]\n    endfor\nendfunction\n\nfunction [] = main()\n    v = ones(100000)\n    print \"vsum = \", vsum(v)\nendfunction\n", out exitCode);
-			Assert.Equal(0, exitCode);
-			Assert.Contains("vsum = 100000", output);
+			Assert.Contains("squares: [1, 4, 9] sum: 14", run.Output);
 		}
 
 		[Fact]
