@@ -121,19 +121,6 @@ namespace Quasar.Compiler
                             }
                         }
                     }
-                    // A kernel generated from a loop ends without a return keyword (its end label
-                    // is a nop and is removed), so its last instruction closes it.
-                    if (!LocalContext.IsGlobalContext && LocalContext.First is InstructionNodes.Function && ((InstructionNodes.Function)LocalContext.First).ReturnNode == curInstr)
-                    {
-                        try
-                        {
-                            ApplyFunctionPostProcessingTransforms(null);
-                        }
-                        finally
-                        {
-                            contexts.Pop(true);
-                        }
-                    }
 
                     ThrowErrors(true);
                     // `next` has to be set inside the try. If the try throws and HandleException
