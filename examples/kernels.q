@@ -1,5 +1,5 @@
 % Kernels and matrices on the CPU: parallel loops (one a reduction), kernels through parallel_do,
-% matrix arithmetic, transpose, a matrix literal and an integer conversion.
+% a row slice, matrix arithmetic, transpose, a matrix literal and an integer conversion.
 
 function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)
     A[pos] = pos[0] * 10 + pos[1]
@@ -34,6 +34,7 @@ function [] = main()
     print "kernel: ", B
     parallel_do(size(B), B, __kernel__ (B : mat, pos : ivec2) -> B[pos] = B[pos] + 100)
     print "lambda: ", B
+    print "row: ", B[1,:]
     C = [[1.0, 2.0], [3.0, 4.0]]
     print "sum: ", C + C
     print "product: ", C * C

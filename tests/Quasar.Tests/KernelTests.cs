@@ -120,6 +120,12 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void RowSliceOfAMatrix()
+		{
+			Assert.Contains("row: [110, 111, 112]", run.Output);
+		}
+
+		[Fact]
 		public void MatrixArithmeticOnAMatrixLiteral()
 		{
 			Assert.Contains("sum: [[2, 4],\n [6, 8]]", run.Output);

@@ -387,12 +387,12 @@ namespace Quasar.Compiler.Expressions {
             if (step == null) {
                 pf.val(a);
                 pf.val(b);
-                pf.op(OperatorTypes.OP_SLICE, typeInfo ?? QTypeInfo.Unspecified);
+                pf.op(OperatorTypes.OP_DOTDOT, typeInfo ?? QTypeInfo.Unspecified);
             } else {
                 pf.val(a);
                 pf.val(step);
                 pf.val(b);
-                pf.op(OperatorTypes.OP_SLICE, typeInfo ?? QTypeInfo.Unspecified);
+                pf.op(OperatorTypes.OP_DOTDOTDOT, typeInfo ?? QTypeInfo.Unspecified);
             }
             return pf;
         }
@@ -777,7 +777,7 @@ namespace Quasar.Compiler.Expressions {
             constant(start);
             if (length > 1) {
                 constant(start + length - 1);
-                op(OperatorTypes.OP_SLICE);
+                op(OperatorTypes.OP_DOTDOT);
             }
             return this;
         }
@@ -786,7 +786,7 @@ namespace Quasar.Compiler.Expressions {
             constant(start);
             if (length > 1) {
                 constant(start + length - 1);
-                op(OperatorTypes.OP_SLICE, typeInfo);
+                op(OperatorTypes.OP_DOTDOT, typeInfo);
             }
             return this;
         }
