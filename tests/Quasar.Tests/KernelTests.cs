@@ -102,6 +102,12 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void OneDimensionalLoopAndReductionNextToOtherKernels()
+		{
+			Assert.Contains("squares: [1, 4, 9] sum: 14", run.Output);
+		}
+
+		[Fact]
 		public void KernelFunctionThroughParallelDoWritesEveryPosition()
 		{
 			Assert.Contains("kernel: [[ 0,  1,  2],\n [10, 11, 12]]", run.Output);
@@ -111,6 +117,12 @@ namespace Quasar.Tests
 		public void LambdaKernelReadsAndWritesTheMatrix()
 		{
 			Assert.Contains("lambda: [[100, 101, 102],\n [110, 111, 112]]", run.Output);
+		}
+
+		[Fact]
+		public void RowSliceOfAMatrix()
+		{
+			Assert.Contains("row: [110, 111, 112]", run.Output);
 		}
 
 		[Fact]
