@@ -710,10 +710,10 @@ namespace Quasar.Compiler
 					switch (subexpr.symbol.type)
 					{
 					case SymbolTypes.Operator:
-						// Inside an attribute, name=value is turned into an equality so it is
-						// passed as an argument rather than run as an assignment.
+						// Inside an attribute, name=value is turned into a named parameter so it
+						// is passed as an argument rather than run as an assignment.
 						if (subexpr.symbol.IsOperator (OperatorTypes.OP_ASSIGN)) {
-							subexpr.symbol.Set(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_EQUAL, 2));
+							subexpr.symbol.Set(new Symbol(SymbolTypes.Operator, OperatorTypes.OP_DEF_ASSIGN, 2));
 							rawBuilder.val (subexpr);
 						} else {
 							rawBuilder.val (subexpr);

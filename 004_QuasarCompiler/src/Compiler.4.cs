@@ -597,10 +597,9 @@ namespace Quasar.Compiler
                             {
                                 exprInstr.UnoptimizedExpr = exprInstr.Expr;
                                 var attr = new Quasar.Compiler.CodeFactory.CodeAttribute(expr);
-                                // An attribute is not optimized like an expression: its keyed
-                                // arguments (key==value) name no variables.
-                                ProcessCodeAttribute(attr, ref cur);
-                                break;
+                                // When the attribute handler consumes the instruction, expression
+                                // optimization and junk detection are skipped.
+                                if (ProcessCodeAttribute(attr, ref cur)) break;
                             }
                             PerformReductionBasedExprOptimization(exprInstr, false);
                             JunkDetection(cur);

@@ -33,7 +33,7 @@ namespace Quasar.Compiler.CodeFactory
             {
                 // A Val node whose left side is a variable reference is read as a keyed argument,
                 // key taken from that reference and value from its right child.
-                if (child.symbol.IsOperator(OperatorTypes.OP_EQUAL) &&
+                if (child.symbol.IsOperator(OperatorTypes.OP_DEF_ASSIGN) &&
                     child.children[0].symbol.type == SymbolTypes.Variable)
                 {
                     var key = (String)child.children[0].symbol.value;
@@ -107,7 +107,7 @@ namespace Quasar.Compiler.CodeFactory
                 {
                     builder.variableRef(key);
                     builder.val(value);
-                    builder.op(OperatorTypes.OP_EQUAL);
+                    builder.op(OperatorTypes.OP_DEF_ASSIGN);
                 }
             }
 
