@@ -388,29 +388,18 @@ namespace Quasar
 
         /// <summary>
         /// Makes a function of a native module (symbolName in moduleName) callable: the signature
-        /// is a function type, e.g. "[(scalar, vec) -> scalar]".
+        /// is the function's declaration as the back-ends write it, e.g.
+        /// "[] = __kernel__ f(y : vec, val : scalar)".
         /// </summary>
         public QLambdaExpression LoadFunction(QTypedObject closureArgs, string moduleName, string functionSignature, string symbolName, FunctionFlags functionFlags, PlatformTargets platformTargets,
             int complexity, int sharedMemSize, double warpTimePrediction)
         {
-            var fti = QTypeInfo.Parse(functionSignature, TypeResolver, TypeCache, true) as FunctionTypeInfo;
-            if (fti == null)
-                throw new ArgumentException(string.Format("'{0}' is not a function type!", functionSignature), "functionSignature");
-
-            var fd = new FunctionDescriptor
-            {
-                name = symbolName,
-                symbol_name = symbolName,
-                declaring_module = moduleName,
-                typeInfo = fti,
-                functionType = fti.functionType,
-                flags = functionFlags,
-                platformTargets = platformTargets,
-                complexity_level = complexity,
-                sharedMemSize = sharedMemSize,
-                inArgs = fti.inArgTypes.Select((t, i) => new ArgumentDecl("arg" + i, t)).ToArray(),
-                outArgs = fti.outArgTypes.Select((t, i) => new ArgumentDecl("out" + i, t)).ToArray()
-            };
+            var fd = ExpressionCompiler.ParseFunctionDeclaration(ExpressionCompiler.CompileExpression(functionSignature), moduleName, TypeResolver, TypeCache, true);
+            fd.symbol_name = symbolName;
+            fd.flags |= functionFlags;
+            fd.platformTargets = platformTargets;
+            fd.complexity_level = complexity;
+            fd.sharedMemSize = sharedMemSize;
             fd.SetMetaData("warpTimePrediction", warpTimePrediction);
 
             IComputationEngine engine = ce;

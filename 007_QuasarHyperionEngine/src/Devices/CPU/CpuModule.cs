@@ -62,8 +62,10 @@ namespace Quasar.HyperionEngine.Devices.CPU
 		}
 
 		/// <summary>
-		/// Looks the kernel up as "_name", "name" and "name_cpu", in this order. A kernel that is
-		/// not found gives null, or an exception when raiseException is set.
+		/// Looks the kernel up as "_name", "name", "name_cpu" and "name_inner" (the C++ kernel
+		/// back-end's name of a kernel that is also built for OpenCL, whose name the descriptor
+		/// carries), in this order. A kernel that is not found gives null, or an exception when
+		/// raiseException is set.
 		/// </summary>
 		public IComputeKernel FindKernel(string kernelName, bool raiseException)
 		{
@@ -79,6 +81,8 @@ namespace Quasar.HyperionEngine.Devices.CPU
 				ptr = CpuMgr.Generic_GetProcAddress(hModule, kernelName);
 			if (ptr == IntPtr.Zero)
 				ptr = CpuMgr.Generic_GetProcAddress(hModule, kernelName + "_cpu");
+			if (ptr == IntPtr.Zero)
+				ptr = CpuMgr.Generic_GetProcAddress(hModule, kernelName + "_inner");
 			if (ptr == IntPtr.Zero)
 			{
 				if (raiseException)
