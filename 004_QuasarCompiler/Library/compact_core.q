@@ -1,5 +1,5 @@
 % compact_core.q: the core library of the Hyperion engine (runtime target 1.1). Programs run
-% with --dev import it as compact_core.qlib (compact_core_dp.qlib in double precision), which
+% with --dev import it as compact_core.qlib (compact_core.D.qlib in double precision), which
 % --install=hyperion builds from this file. The engine's matrix factory calls zeros, ones and
 % __const (the dimensions as scalars, or as one vector for more than three dimensions) and
 % linspace for matrices of more than 512 elements; smaller ones are made on the host. These

@@ -87,7 +87,8 @@ namespace Quasar
             BaseDirectory = 0x8,
             /// <summary>The directory of the program being run and the directory the process started in.</summary>
             StartupDirectory = 0x10,
-            /// <summary>The module (library) directories and the directories listed in QUASAR_PATH.</summary>
+            /// <summary>The module (library) directories, the directories listed in QUASAR_PATH and the
+            /// per-user application directory (where --install writes the device files).</summary>
             QuasarSystemDir = 0x20,
             All = FullPath | AssemblyDirectory | ApplicationDirectory | BaseDirectory | StartupDirectory | QuasarSystemDir
         }
@@ -588,6 +589,7 @@ namespace Quasar
                 if (!string.IsNullOrEmpty(env))
                     foreach (var d in env.Split(Path.PathSeparator).Where(d => d.Length > 0))
                         yield return new KeyValuePair<LocateFileDirs, string>(LocateFileDirs.QuasarSystemDir, Path.GetFullPath(d));
+                yield return new KeyValuePair<LocateFileDirs, string>(LocateFileDirs.QuasarSystemDir, GetApplicationDir());
             }
         }
 

@@ -125,13 +125,20 @@ namespace Quasar.Tests
 			}
 		}
 
-		static string RunQuasar(string dir, string args)
+		static string RunQuasar(string dir, string args, string home = null)
 		{
 			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
 			var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" " + args)
 			{
 				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
 			};
+			if (home != null)
+			{
+				// the per-user folders (device files, intermediate files) go below home
+				psi.EnvironmentVariables["HOME"] = home;
+				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
+			}
 			using (var p = System.Diagnostics.Process.Start(psi))
 			{
 				var err = p.StandardError.ReadToEndAsync();
@@ -152,21 +159,50 @@ namespace Quasar.Tests
 			Assert.DoesNotContain("error", output);
 		}
 
-		[Fact(Skip = "compact_core.qlib needs the CIL back-end (--make_lib) and kernels compiled for the CPU device")]
-		public void DevOptionRunsAProgramWithTheCoreLibrary()
+		[Fact]
+		public void InstalledEngineRunsAProgramWithTheCoreLibrary()
 		{
-			// --dev compiles the program against compact_core.qlib, built here with --make_lib from
-			// the library source the build ships in bin/Library
+			// --install=hyperion builds the library source found in the startup folder into
+			// compact_core.qlib and compact_core.D.qlib (single and double precision) and writes
+			// cpu.device.xml to the user's folder, where --dev=cpu finds it
 			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
+			string home = Path.Combine(dir, "home");
+			Directory.CreateDirectory(home);
 			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location), "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
 			File.Copy(Example("hyperion_vector.q"), Path.Combine(dir, "hyperion_vector.q"));
-			RunQuasar(dir, "--make_lib compact_core.q");
+			Assert.Contains("Created v2 CPU engine", RunQuasar(dir, "--install=hyperion", home));
 			Assert.True(File.Exists(Path.Combine(dir, "compact_core.qlib")));
-			string output = RunQuasar(dir, "--dev=\"" + Example("cpu.device.xml") + "\" hyperion_vector.q");
+			Assert.True(File.Exists(Path.Combine(dir, "compact_core.D.qlib")));
+			Assert.True(File.Exists(Path.Combine(home, ".config", "Quasar", "cpu.device.xml")));
+			string output = RunQuasar(dir, "--dev=cpu hyperion_vector.q", home);
 			Assert.Contains("[11, 22, 33, 44]", output);
 			Assert.Contains("[10, 40, 90, 160]", output);
 			Assert.Contains("1000 1 1", output);
+			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void InstallReportsAMissingLibrary()
+		{
+			// an empty module folder: the library source is not found (reported, no crash)
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
+			var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" --install=hyperion")
+			{
+				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true
+			};
+			psi.EnvironmentVariables["QUASAR_MODULE_DIR"] = dir;
+			psi.EnvironmentVariables["HOME"] = dir;
+			using (var p = System.Diagnostics.Process.Start(psi))
+			{
+				string err = p.StandardError.ReadToEnd();
+				p.WaitForExit();
+				Assert.Contains("Installation failed", err);
+				Assert.Contains("Module 'compact_core.q' not found", err);
+				Assert.DoesNotContain("Unhandled", err);
+				Assert.NotEqual(0, p.ExitCode);
+			}
 			Directory.Delete(dir, true);
 		}
 

@@ -181,7 +181,8 @@ namespace Quasar
             // installs the specified component
             if (install_component != null)
             {
-                InstallComponent(install_component);
+                try { InstallComponent(install_component); }
+                catch (Exception e) { Error("Installation failed", e.Message, ExitCode.RuntimeFailure, pause); }
                 return;
             }
 
