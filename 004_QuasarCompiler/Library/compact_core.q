@@ -3,7 +3,8 @@
 % --install=hyperion builds from this file. The engine's matrix factory calls zeros, ones and
 % __const (the dimensions as scalars, or as one vector for more than three dimensions) and
 % linspace for matrices of more than 512 elements; smaller ones are made on the host. These
-% names are reserved or built in, so they are bound by reductions.
+% names are reserved or built in, so they are bound by reductions. The engine hands element-wise
+% operators on vectors of more than 512 elements to operator reductions (here + and .*).
 
 function [] = __kernel__ const_vec_kernel(y : vec, val : scalar, pos : int)
     y[pos] = val
@@ -19,6 +20,14 @@ end
 
 function [] = __kernel__ linspace_kernel(y : vec, a : scalar, step : scalar, pos : int)
     y[pos] = a + step * pos
+end
+
+function [] = __kernel__ add_kernel(y : vec, a : vec, b : vec, pos : int)
+    y[pos] = a[pos] + b[pos]
+end
+
+function [] = __kernel__ mul_kernel(y : vec, a : vec, b : vec, pos : int)
+    y[pos] = a[pos] * b[pos]
 end
 
 function y = const_vec(n : int, val : scalar)
@@ -41,6 +50,16 @@ function y = linspace_vec(a : scalar, b : scalar, n : int)
     parallel_do(n, y, a, (b - a) / (n - 1), linspace_kernel)
 end
 
+function y = add_vec(a : vec, b : vec)
+    y = uninit(numel(a))
+    parallel_do(numel(a), y, a, b, add_kernel)
+end
+
+function y = mul_vec(a : vec, b : vec)
+    y = uninit(numel(a))
+    parallel_do(numel(a), y, a, b, mul_kernel)
+end
+
 reduction (n : int, val : scalar) -> __const(n, val) = const_vec(n, val)
 reduction (m : int, n : int, val : scalar) -> __const(m, n, val) = const_mat(m, n, val)
 reduction (m : int, n : int, p : int, val : scalar) -> __const(m, n, p, val) = const_cube(m, n, p, val)
@@ -57,3 +76,6 @@ reduction (m : int, n : int, p : int) -> ones(m, n, p) = const_cube(m, n, p, 1.0
 reduction (sz : vec) -> ones(sz) = reshape(const_vec(prod(sz), 1.0), sz)
 
 reduction (a : scalar, b : scalar, n : int) -> linspace(a, b, n) = linspace_vec(a, b, n)
+
+reduction (a : vec, b : vec) -> a + b = add_vec(a, b)
+reduction (a : vec, b : vec) -> a .* b = mul_vec(a, b)

@@ -178,6 +178,8 @@ namespace Quasar.Tests
 			Assert.Contains("[11, 22, 33, 44]", output);
 			Assert.Contains("[10, 40, 90, 160]", output);
 			Assert.Contains("1000 1 1", output);
+			// element-wise operators over 512 elements: the library's operator reductions
+			Assert.Contains("2 4", output);
 			Directory.Delete(dir, true);
 		}
 
