@@ -195,8 +195,12 @@ namespace Quasar
                 mi.cuda.driverVersion = CuMgr.CUDADriverVersion;
                 mi.cuda.runtimeVersion = CuMgr.CUDAVersion;
             }
+            // OpenCL devices as the Hyperion engine's OpenCL manager (Quasar.HyperionEngine.dll,
+            // by reflection) numbers them; the platforms are not listed
+            Type clMgr = Type.GetType("Quasar.HyperionEngine.Devices.OpenCL.ClMgr, Quasar.HyperionEngine");
+            int numOpenCL = clMgr == null ? 0 : (int)clMgr.GetProperty("NumDevices").GetValue(null);
             mi.opencl.platforms = new OpenCLPlatformInfo[0];
-            mi.opencl.installed = false;
+            mi.opencl.installed = numOpenCL > 0;
 
             var devices = new List<ComputationDeviceInfo>();
             devices.Add(new ComputationDeviceInfo
@@ -212,6 +216,19 @@ namespace Quasar
             });
             for (int i = 0; i < numCuda; i++)
                 devices.Add(new ComputationDeviceInfo { target = ModuleTargets.CUDA, ordinal = i, name = "CUDA device #" + i, shortName = "GPU #" + i, vendor = "NVIDIA", driverVersion = mi.cuda.driverVersion == null ? null : mi.cuda.driverVersion.ToString(), available = true });
+            if (numOpenCL > 0)
+            {
+                MethodInfo getProperty = clMgr.GetMethods().First(m => m.Name == "GetDeviceProperty" && !m.IsGenericMethod && m.GetParameters().Length == 2);
+                MethodInfo getLongProperty = clMgr.GetMethods().First(m => m.Name == "GetDeviceProperty" && m.IsGenericMethod && m.GetParameters().Length == 2).MakeGenericMethod(typeof(long));
+                Type deviceInfo = getProperty.GetParameters()[1].ParameterType;
+                Func<object, string, object> property = (device, name) => (name == "GlobalMemSize" ? getLongProperty : getProperty).Invoke(null, new[] { device, Enum.Parse(deviceInfo, name) });
+                for (int i = 0; i < numOpenCL; i++)
+                {
+                    object device = clMgr.GetMethod("GetDeviceByOrdinal").Invoke(null, new object[] { i });
+                    devices.Add(new ComputationDeviceInfo { target = ModuleTargets.OpenCL, ordinal = i, name = (string)property(device, "Name"), shortName = "OpenCL #" + i, vendor = (string)property(device, "Vendor"),
+                        driverVersion = (string)property(device, "DriverVersion"), totalMemory = (long)property(device, "GlobalMemSize"), available = true });
+                }
+            }
             int ordinal = 0;
             foreach (var file in RuntimeSystem.GetHyperionDeviceConfigFiles())
             {

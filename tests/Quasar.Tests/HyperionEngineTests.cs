@@ -164,13 +164,18 @@ namespace Quasar.Tests
 		{
 			// --install=hyperion builds the library source found in the startup folder into
 			// compact_core.qlib and compact_core.D.qlib (single and double precision) and writes
-			// cpu.device.xml to the user's folder, where --dev=cpu finds it
+			// cpu.device.xml (and one file per OpenCL device) to the user's folder, where --dev=cpu
+			// finds it
 			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
 			string home = Path.Combine(dir, "home");
 			Directory.CreateDirectory(home);
 			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location), "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
 			File.Copy(Example("hyperion_vector.q"), Path.Combine(dir, "hyperion_vector.q"));
-			Assert.Contains("Created v2 CPU engine", RunQuasar(dir, "--install=hyperion", home));
+			string install = RunQuasar(dir, "--install=hyperion", home);
+			Assert.Contains("Created v2 CPU engine", install);
+			// the machine's OpenCL device (pocl) gets an engine file of its own
+			Assert.Contains("Created v2 OpenCL engine 0 (", install);
+			Assert.True(File.Exists(Path.Combine(home, ".config", "Quasar", "opencl0.device.xml")));
 			Assert.True(File.Exists(Path.Combine(dir, "compact_core.qlib")));
 			Assert.True(File.Exists(Path.Combine(dir, "compact_core.D.qlib")));
 			Assert.True(File.Exists(Path.Combine(home, ".config", "Quasar", "cpu.device.xml")));
