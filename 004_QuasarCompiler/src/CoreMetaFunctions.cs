@@ -1628,7 +1628,7 @@ namespace Quasar.Compiler
 
 					functionType	=	fd.functionType,
 					declaring_module	=	fd.declaring_module,
-					closureVars	=	fd.closureVars,
+					closureVars	=	GetBluePrintFunctionDescClone(fd).closureVars,
 					inArgs		=	inArgs.ToArray(),
 					outArgs		=	CoreUtils.Map(outArgs, (t) => new ArgumentDecl(t.name, STypeInfo.Unspecified)),
 					typeArgs	=	new TypeParameter[0],

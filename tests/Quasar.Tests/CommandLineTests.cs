@@ -38,6 +38,8 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("Hello from Quasar!", output);
 			Assert.Contains("square(7) = 49", output);
+			// The output argument y of square is local to it (no warning of a non-local variable).
+			Assert.DoesNotContain("Warning: variable name", output);
 		}
 
 		[Fact]
