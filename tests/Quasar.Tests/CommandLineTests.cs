@@ -43,6 +43,19 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void CodeAttributesWithKeyedArgumentsCompileAndRun()
+		{
+			// name=value is a named parameter: read by the compiler (a number here) and passed to
+			// the runtime API at run time (author at global scope).
+			string file = Path.Combine(Path.GetTempPath(), "quasar_cli_attr.q");
+			File.WriteAllText(file, "function y = f(x)\n    {!cuda_launch_bounds max_threads_per_block=256}\n    y = x + 1\nend\n{!author name=\"me\"}\nprint \"f(2) = \", f(2)\n");
+			int exitCode;
+			string output = Run("\"" + file + "\"", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("f(2) = 3", output);
+		}
+
+		[Fact]
 		public void HelpVersionAndMissingProgram()
 		{
 			int exitCode;

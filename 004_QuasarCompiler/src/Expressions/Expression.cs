@@ -49,7 +49,7 @@ namespace Quasar.Compiler.Expressions
 		{
 			if (Object.ReferenceEquals(expr, null))
 				return null;
-			if (expr.node.symbol.type != SymbolTypes.QValue)
+			if (expr.node.symbol.type != SymbolTypes.Scalar)
 				throw new GenericCompilerException("Expression '{0}': scalar value expected!", expr.node.ToString ());
 
 			return Convert.ToInt32(expr.node.symbol.value);
