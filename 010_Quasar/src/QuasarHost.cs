@@ -216,18 +216,12 @@ namespace Quasar
             });
             for (int i = 0; i < numCuda; i++)
                 devices.Add(new ComputationDeviceInfo { target = ModuleTargets.CUDA, ordinal = i, name = "CUDA device #" + i, shortName = "GPU #" + i, vendor = "NVIDIA", driverVersion = mi.cuda.driverVersion == null ? null : mi.cuda.driverVersion.ToString(), available = true });
-            if (numOpenCL > 0)
+            for (int i = 0; i < numOpenCL; i++)
             {
                 MethodInfo getProperty = clMgr.GetMethods().First(m => m.Name == "GetDeviceProperty" && !m.IsGenericMethod && m.GetParameters().Length == 2);
-                MethodInfo getLongProperty = clMgr.GetMethods().First(m => m.Name == "GetDeviceProperty" && m.IsGenericMethod && m.GetParameters().Length == 2).MakeGenericMethod(typeof(long));
-                Type deviceInfo = getProperty.GetParameters()[1].ParameterType;
-                Func<object, string, object> property = (device, name) => (name == "GlobalMemSize" ? getLongProperty : getProperty).Invoke(null, new[] { device, Enum.Parse(deviceInfo, name) });
-                for (int i = 0; i < numOpenCL; i++)
-                {
-                    object device = clMgr.GetMethod("GetDeviceByOrdinal").Invoke(null, new object[] { i });
-                    devices.Add(new ComputationDeviceInfo { target = ModuleTargets.OpenCL, ordinal = i, name = (string)property(device, "Name"), shortName = "OpenCL #" + i, vendor = (string)property(device, "Vendor"),
-                        driverVersion = (string)property(device, "DriverVersion"), totalMemory = (long)property(device, "GlobalMemSize"), available = true });
-                }
+                object device = clMgr.GetMethod("GetDeviceByOrdinal").Invoke(null, new object[] { i });
+                Func<string, string> property = name => (string)getProperty.Invoke(null, new[] { device, Enum.Parse(getProperty.GetParameters()[1].ParameterType, name) });
+                devices.Add(new ComputationDeviceInfo { target = ModuleTargets.OpenCL, ordinal = i, name = property("Name"), shortName = "OpenCL #" + i, vendor = property("Vendor"), driverVersion = property("DriverVersion"), available = true });
             }
             int ordinal = 0;
             foreach (var file in RuntimeSystem.GetHyperionDeviceConfigFiles())
