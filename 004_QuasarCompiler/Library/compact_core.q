@@ -3,18 +3,11 @@
 % --install=hyperion builds from this file. The engine's matrix factory calls zeros, ones and
 % __const (the dimensions as scalars, or as one vector for more than three dimensions) and
 % linspace for matrices of more than 512 elements; smaller ones are made on the host. These
-% names are reserved or built in, so they are bound by reductions. The engine hands element-wise
+% names are reserved or built in, so they are bound by reductions. Matrices and cubes are filled
+% as vectors and reshaped (one-dimensional kernels). The engine hands element-wise
 % operators on vectors of more than 512 elements to operator reductions (here + and .*).
 
 function [] = __kernel__ const_vec_kernel(y : vec, val : scalar, pos : int)
-    y[pos] = val
-end
-
-function [] = __kernel__ const_mat_kernel(y : mat, val : scalar, pos : ivec2)
-    y[pos] = val
-end
-
-function [] = __kernel__ const_cube_kernel(y : cube, val : scalar, pos : ivec3)
     y[pos] = val
 end
 
@@ -35,14 +28,8 @@ function y = const_vec(n : int, val : scalar)
     parallel_do(n, y, val, const_vec_kernel)
 end
 
-function y = const_mat(m : int, n : int, val : scalar)
-    y = uninit(m, n)
-    parallel_do([m, n], y, val, const_mat_kernel)
-end
-
-function y = const_cube(m : int, n : int, p : int, val : scalar)
-    y = uninit(m, n, p)
-    parallel_do([m, n, p], y, val, const_cube_kernel)
+function y = const_sz(val : scalar, sz : vec)
+    y = reshape(const_vec(prod(sz), val), sz)
 end
 
 function y = linspace_vec(a : scalar, b : scalar, n : int)
@@ -61,19 +48,19 @@ function y = mul_vec(a : vec, b : vec)
 end
 
 reduction (n : int, val : scalar) -> __const(n, val) = const_vec(n, val)
-reduction (m : int, n : int, val : scalar) -> __const(m, n, val) = const_mat(m, n, val)
-reduction (m : int, n : int, p : int, val : scalar) -> __const(m, n, p, val) = const_cube(m, n, p, val)
-reduction (val : scalar, sz : vec) -> __const(val, sz) = reshape(const_vec(prod(sz), val), sz)
+reduction (m : int, n : int, val : scalar) -> __const(m, n, val) = const_sz(val, [m, n])
+reduction (m : int, n : int, p : int, val : scalar) -> __const(m, n, p, val) = const_sz(val, [m, n, p])
+reduction (val : scalar, sz : vec) -> __const(val, sz) = const_sz(val, sz)
 
 reduction (n : int) -> zeros(n) = const_vec(n, 0.0)
-reduction (m : int, n : int) -> zeros(m, n) = const_mat(m, n, 0.0)
-reduction (m : int, n : int, p : int) -> zeros(m, n, p) = const_cube(m, n, p, 0.0)
-reduction (sz : vec) -> zeros(sz) = reshape(const_vec(prod(sz), 0.0), sz)
+reduction (m : int, n : int) -> zeros(m, n) = const_sz(0.0, [m, n])
+reduction (m : int, n : int, p : int) -> zeros(m, n, p) = const_sz(0.0, [m, n, p])
+reduction (sz : vec) -> zeros(sz) = const_sz(0.0, sz)
 
 reduction (n : int) -> ones(n) = const_vec(n, 1.0)
-reduction (m : int, n : int) -> ones(m, n) = const_mat(m, n, 1.0)
-reduction (m : int, n : int, p : int) -> ones(m, n, p) = const_cube(m, n, p, 1.0)
-reduction (sz : vec) -> ones(sz) = reshape(const_vec(prod(sz), 1.0), sz)
+reduction (m : int, n : int) -> ones(m, n) = const_sz(1.0, [m, n])
+reduction (m : int, n : int, p : int) -> ones(m, n, p) = const_sz(1.0, [m, n, p])
+reduction (sz : vec) -> ones(sz) = const_sz(1.0, sz)
 
 reduction (a : scalar, b : scalar, n : int) -> linspace(a, b, n) = linspace_vec(a, b, n)
 

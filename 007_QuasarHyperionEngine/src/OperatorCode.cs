@@ -11,9 +11,14 @@ namespace Quasar.HyperionEngine
     {
         operator_add = OperatorTypes.OP_ADD,
         operator_subtract = OperatorTypes.OP_SUB,
-        operator_mtimes = OperatorTypes.OP_MULTIPLY,
-        operator_mrdivide = OperatorTypes.OP_DIVIDE,
-        operator_mpow = OperatorTypes.OP_POW,
+        /// <summary>
+        /// The matrix operators (*, / and ^) are evaluated by branches of their own in Process,
+        /// not on the element-wise standard path; their codes are those of the element-wise
+        /// operators, so that the table of standard operators does not take them.
+        /// </summary>
+        operator_mtimes = OperatorTypes.OP_PW_MULTIPLY,
+        operator_mrdivide = OperatorTypes.OP_PW_DIVIDE,
+        operator_mpow = OperatorTypes.OP_PW_POW,
         operator_times = OperatorTypes.OP_PW_MULTIPLY,
         operator_rdivide = OperatorTypes.OP_PW_DIVIDE,
         operator_pow = OperatorTypes.OP_PW_POW,

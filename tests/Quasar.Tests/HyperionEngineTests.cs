@@ -185,6 +185,8 @@ namespace Quasar.Tests
 			Assert.Contains("1000 1 1", output);
 			// element-wise operators over 512 elements: the library's operator reductions
 			Assert.Contains("2 4", output);
+			// a matrix filled by the library, a scalar product on the engine
+			Assert.Contains("[40, 20] 3", output);
 			Directory.Delete(dir, true);
 		}
 
