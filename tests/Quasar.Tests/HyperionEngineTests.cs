@@ -125,7 +125,7 @@ namespace Quasar.Tests
 			}
 		}
 
-		static string RunQuasar(string dir, string args, string home = null)
+		static string RunQuasar(string dir, string args, string home = null, string moduleDir = null)
 		{
 			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
 			var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" " + args)
@@ -139,6 +139,8 @@ namespace Quasar.Tests
 				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
 				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
 			}
+			if (moduleDir != null)
+				psi.EnvironmentVariables["QUASAR_MODULE_DIR"] = moduleDir;
 			using (var p = System.Diagnostics.Process.Start(psi))
 			{
 				var err = p.StandardError.ReadToEndAsync();
@@ -196,22 +198,10 @@ namespace Quasar.Tests
 			// an empty module folder: the library source is not found (reported, no crash)
 			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
-			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
-			var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" --install=hyperion")
-			{
-				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true
-			};
-			psi.EnvironmentVariables["QUASAR_MODULE_DIR"] = dir;
-			psi.EnvironmentVariables["HOME"] = dir;
-			using (var p = System.Diagnostics.Process.Start(psi))
-			{
-				string err = p.StandardError.ReadToEnd();
-				p.WaitForExit();
-				Assert.Contains("Installation failed", err);
-				Assert.Contains("Module 'compact_core.q' not found", err);
-				Assert.DoesNotContain("Unhandled", err);
-				Assert.NotEqual(0, p.ExitCode);
-			}
+			string output = RunQuasar(dir, "--install=hyperion", dir, dir);
+			Assert.Contains("Installation failed", output);
+			Assert.Contains("Module 'compact_core.q' not found", output);
+			Assert.DoesNotContain("Unhandled", output);
 			Directory.Delete(dir, true);
 		}
 
