@@ -115,8 +115,6 @@ namespace Quasar.Compiler
                     }
                     else
                         if (node.Type == InstructionTypes.II_JUMP_LOCAL ||
-                            node.Type == InstructionTypes.II_EXPRESSION ||
-                            node.Type == InstructionTypes.II_EXPRESSION ||
                             (node.Type == InstructionTypes.II_EXPRESSION &&
                                     node.Expr.IsCodeAttribute(out attrName) &&
                                     (attrName == "serial" || attrName == "parallel" || attrName == "interpreted")
