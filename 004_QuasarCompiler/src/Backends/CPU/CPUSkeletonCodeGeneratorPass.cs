@@ -87,16 +87,16 @@ namespace Quasar.Compiler.Backends.CPU
             if $use_warpsize
                 warpsize = 32
             endif
-            for $m=0..$nMax[1]-1
-            for $n=0..$nMax[0]-1
-            for $k=0..$nMax[2]-1
+            for $p1=0..$nMax[1]-1
+            for $p2=0..$nMax[0]-1
+            for $p3=0..$nMax[2]-1
                 if $use_pos
                     if $ndims==1
-                        pos=$n
+                        pos=$p2
                     elseif $ndims==2
-                        pos=[$m,$n]
+                        pos=[$p1,$p2]
                     else
-                        pos=[$m,$n,$k]
+                        pos=[$p1,$p2,$p3]
                     endif
                 endif
                 loopBody
