@@ -383,6 +383,10 @@ namespace quasar
 		}
 		return static_cast<T>(v);
 	}
+	// Small vectors convert element by element (e.g. a scalar2 index [m, k] to int2)
+	template<class T, class Mode, class U> inline T autocast_int(const vec2T<U>& v) { return {autocast_int<decltype(T::x), Mode>(v.x), autocast_int<decltype(T::x), Mode>(v.y)}; }
+	template<class T, class Mode, class U> inline T autocast_int(const vec3T<U>& v) { return {autocast_int<decltype(T::x), Mode>(v.x), autocast_int<decltype(T::x), Mode>(v.y), autocast_int<decltype(T::x), Mode>(v.z)}; }
+	template<class T, class Mode, class U> inline T autocast_int(const vec4T<U>& v) { return {autocast_int<decltype(T::x), Mode>(v.x), autocast_int<decltype(T::x), Mode>(v.y), autocast_int<decltype(T::x), Mode>(v.z), autocast_int<decltype(T::x), Mode>(v.w)}; }
 
 	//------------------------------------------------------------------ scalar functions
 	using std::sin; using std::cos; using std::tan; using std::asin; using std::acos; using std::atan; using std::atan2;
