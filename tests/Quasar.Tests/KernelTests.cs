@@ -102,6 +102,39 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void LoopAttributesChooseSerialParallelOrInterpreted()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_loop_attrs", "function [] = main()\n    v = [1.0, 2.0, 3.0, 4.0]\n    w = zeros(4)\n    {!serial for}\n    for i=0..3\n        w[i] = v[i] * 2\n    endfor\n    {!parallel for}\n    for i=0..3\n        w[i] = w[i] + 1\n    endfor\n    {!interpreted for}\n    for i=0..3\n        w[i] = w[i] * 10\n    endfor\n    print \"w = \", w\nendfunction\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("w = [30, 50, 70, 90]", output);
+			Assert.Contains("Line 5: Automatic serialization of the 1-dim FOR loop", output);
+			Assert.Contains("Line 9: Automatic parallelization of the 1-dim FOR loop", output);
+			Assert.DoesNotContain("Line 13:", output);
+		}
+
+		[Fact]
+		public void ParallelForBeforeAWhileLoopOrNoLoopIsAnError()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_loop_while", "function [] = main()\n    i = 0\n    {!parallel for}\n    while i < 3\n        i += 1\n    endwhile\nendfunction\n", out exitCode);
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("A while loop is inherently sequential and cannot be parallelized!", output);
+			output = RunProgram("quasar_loop_none", "function [] = main()\n    {!parallel for}\n    print 1\nendfunction\n", out exitCode);
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("{!parallel for}: no loop found!", output);
+		}
+
+		[Fact]
+		public void InnerLoopKernelOfAnInterpretedOuterLoopIndexesWithItsCounter()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_loop_nested", "function [] = main()\n    A = zeros(2, 3)\n    {!interpreted for}\n    for m = 0..1\n        for k = 0..2\n            A[m, k] = m * 10 + k\n        endfor\n    endfor\n    print \"A = \", A\nendfunction\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("A = [[ 0,  1,  2],\n [10, 11, 12]]", output);
+		}
+
+		[Fact]
 		public void OneDimensionalLoopAndReductionNextToOtherKernels()
 		{
 			Assert.Contains("squares: [1, 4, 9] sum: 14", run.Output);
