@@ -350,9 +350,9 @@ namespace Quasar.Compiler
 
                     if (ft != null)
                     {
-                        // Hyper-assembly references skip the count and type checks, and only their
-                        // declared outputs are used.
-                        if ((ft.functionFlags & FunctionTypeFlags.HyperAssemblyReference) == 0)
+                        // Hyper-assembly references and variadic functions skip the count and type
+                        // checks, and only their declared outputs are used.
+                        if ((ft.functionFlags & (FunctionTypeFlags.HyperAssemblyReference | FunctionTypeFlags.VariadicArguments)) == 0)
                         {
                             if (args.Length != ft.inArgTypes.Length)
                             {

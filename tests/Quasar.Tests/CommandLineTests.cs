@@ -64,5 +64,18 @@ namespace Quasar.Tests
 			Run("--cpu", out exitCode);
 			Assert.NotEqual(0, exitCode);
 		}
+
+		[Fact]
+		public void VariadicLibraryFunctionsTakeArguments()
+		{
+			// plot and local_threads take params QValue[]: their function type has no inputs and
+			// the variadic flag, so any argument count compiles and the return type is kept.
+			string file = Path.Combine(Path.GetTempPath(), "quasar_cli_varargs.q");
+			File.WriteAllText(file, "x = linspace(0,1,8)\np = plot(x, x.^2, \"r\")\np.title = \"t\"\nt = local_threads(2)\n");
+			int exitCode;
+			string output = Run("--compile_only \"" + file + "\"", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.DoesNotContain("Invalid number of arguments", output);
+		}
 	}
 }
