@@ -299,6 +299,61 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// Ctrl+Space after "pri" in the immediate window lists the names; Return completes "print".
+		/// </summary>
+		[Fact]
+		public void CtrlSpaceCompletesANameInTheImmediateWindow()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor window = ImmediateWindow();
+				window.GrabFocus();
+				window.Caret.Offset = window.Document.TextLength;
+				Assert.EndsWith(":: print", CompleteWithCtrlSpace(window, "pri"));
+			});
+		}
+
+		/// <summary>
+		/// In the editor of a program that has been run, Ctrl+Space after "pri" in its function lists
+		/// the names in scope; Return completes "print".
+		/// </summary>
+		[Fact]
+		public void CtrlSpaceCompletesANameInTheSourceEditor()
+		{
+			string file = Path.Combine(ide.Dir, "complete.q");
+			File.WriteAllText(file, "function [] = main()\n    x = 1\nend\n");
+			UiThread.Run(() =>
+			{
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Debug.Start.Activate();
+				WaitForImmediateWindow(start, "Program finished!");
+				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+				editor.TextEditor.GrabFocus();
+				editor.TextEditor.Caret.Offset = editor.TextEditor.Document.GetLine(2).EndOffset;
+				SendKey(editor.TextEditor, (uint)Gdk.Key.Return);
+				Assert.Contains("    x = 1\nprint\nend", CompleteWithCtrlSpace(editor.TextEditor, "pri"));
+				RedshiftCore.Workspace.ActiveDocument.IsDirty = false;
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// Types <paramref name="typed"/>, presses Ctrl+Space and then Return in the completion list
+		/// that opens; returns the editor's text.
+		/// </summary>
+		static string CompleteWithCtrlSpace(TextEditor window, string typed)
+		{
+			foreach (char c in typed)
+				SendKey(window, gdk_unicode_to_keyval(c));
+			SendKey(window, (uint)Gdk.Key.space, (int)Gdk.ModifierType.ControlMask);
+			CodeCompletionWindow list = Window.ListToplevels().OfType<CodeCompletionWindow>().Single(w => w.Visible);
+			SendKey(list.Focus, (uint)Gdk.Key.Return);
+			Assert.False(list.Visible);
+			return window.Text;
+		}
+
+		/// <summary>
 		/// Runs <paramref name="run"/>; from the main loop, <paramref name="action"/> runs once when the
 		/// debugger reaches <paramref name="state"/>.
 		/// </summary>
@@ -365,7 +420,12 @@ namespace Quasar.Tests
 				FileChooserDialog dialog = Window.ListToplevels().OfType<FileChooserDialog>().FirstOrDefault(d => d.Visible);
 				if (dialog == null)
 					return true;
-				dialog.SetCurrentFolder(Path.GetDirectoryName(file));
+				// The folder changes asynchronously: the name is typed once the dialog shows it.
+				if (dialog.CurrentFolder != Path.GetDirectoryName(file))
+				{
+					dialog.SetCurrentFolder(Path.GetDirectoryName(file));
+					return true;
+				}
 				dialog.CurrentName = Path.GetFileName(file);
 				dialog.Respond(ResponseType.Ok);
 				return false;
@@ -375,9 +435,9 @@ namespace Quasar.Tests
 		/// <summary>
 		/// A key press and release sent through the X server to the widget's window.
 		/// </summary>
-		static void SendKey(Widget widget, uint keyval)
+		static void SendKey(Widget widget, uint keyval, int modifiers = 0)
 		{
-			Assert.True(gtk_test_widget_send_key(widget.Handle, keyval, 0));
+			Assert.True(gtk_test_widget_send_key(widget.Handle, keyval, modifiers));
 			while (Application.EventsPending())
 				Application.RunIteration(false);
 		}

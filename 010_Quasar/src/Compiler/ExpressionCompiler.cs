@@ -54,7 +54,7 @@ namespace Quasar.Compiler
 			None = 0,
 			ResolveModule = 1,
 			ThrowExceptionIfNotFound = 2,
-			ResolveModuleIfLibrary = 3,
+			ResolveModuleIfLibrary = 4,
 		}
 
 		#endregion
