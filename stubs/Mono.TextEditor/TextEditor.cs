@@ -815,6 +815,16 @@ namespace Mono.TextEditor
 			tooltipProviders.Add(provider);
 		}
 
+		/// <summary>
+		/// The selection stays when another widget takes the X primary selection (a text view would
+		/// drop it), as in the editor this replaces: the buffer does not follow the primary selection.
+		/// </summary>
+		protected override void OnRealized()
+		{
+			base.OnRealized();
+			Buffer.RemoveSelectionClipboard(GetClipboard(Gdk.Selection.Primary));
+		}
+
 		protected override bool OnMotionNotifyEvent(Gdk.EventMotion evnt)
 		{
 			bool result = base.OnMotionNotifyEvent(evnt);

@@ -339,6 +339,101 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// Search &gt; Quick replace with a word selected: the replace field takes what is typed; each
+		/// Return replaces the selected match and selects the next one.
+		/// </summary>
+		[Fact]
+		public void QuickReplaceReplacesTheSelectedWordAndTheNextMatch()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor editor = OpenText("replace.q", "function [] = main()\n    a = 1\n    print a\nend\n");
+				int a = editor.Text.IndexOf("a =");
+				editor.SetSelection(a, a + 1);
+				RedshiftCore.Actions.Search.QuickReplace.Activate();
+				UiThread.Pump();
+				foreach (uint key in new[] { gdk_unicode_to_keyval('c'), (uint)Gdk.Key.Return, (uint)Gdk.Key.Return })
+					SendKey(RedshiftCore.MainWindow.Window.Focus, key);
+				Assert.Contains("    c = 1\n    print c\n", editor.Text);
+				RedshiftCore.Workspace.ActiveDocument.IsDirty = false;
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// Search &gt; Go to line: the number typed and Return move the caret there and close the bar.
+		/// </summary>
+		[Fact]
+		public void GotoLineMovesTheCaret()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor editor = OpenText("goto.q", "function [] = main()\n    a = 1\n    print a\nend\n");
+				RedshiftCore.Actions.Search.GotoLine.Activate();
+				Assert.IsType<Entry>(RedshiftCore.MainWindow.Window.Focus);
+				foreach (uint key in new[] { gdk_unicode_to_keyval('3'), (uint)Gdk.Key.Return })
+					SendKey(RedshiftCore.MainWindow.Window.Focus, key);
+				Assert.Equal(3, editor.Caret.Line);
+				Assert.Same(editor, RedshiftCore.MainWindow.Window.Focus);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// Edit &gt; Preferences opens the dialog; Cancel closes it.
+		/// </summary>
+		[Fact]
+		public void PreferencesDialogOpensAndCloses()
+		{
+			bool shown = false;
+			UiThread.Run(() =>
+			{
+				GLib.Timeout.Add(100, () =>
+				{
+					Dialog dialog = Window.ListToplevels().OfType<Dialog>().FirstOrDefault(d => d.Visible && d.GetType().Name == "PreferencesDialog");
+					if (dialog == null)
+						return true;
+					shown = true;
+					dialog.Respond(ResponseType.Cancel);
+					return false;
+				});
+				RedshiftCore.Actions.Edit.EditPreferences.Activate();
+				Assert.DoesNotContain(Window.ListToplevels(), w => w.Visible && w.GetType().Name == "PreferencesDialog");
+			});
+			Assert.True(shown);
+		}
+
+		/// <summary>
+		/// Window &gt; Close all closes every document.
+		/// </summary>
+		[Fact]
+		public void WindowCloseAllClosesEveryDocument()
+		{
+			UiThread.Run(() =>
+			{
+				OpenText("one.q", "function [] = main()\nend\n");
+				OpenText("two.q", "function [] = main()\nend\n");
+				RedshiftCore.Actions.Window.CloseAll.Activate();
+				UiThread.Pump();
+				Assert.Equal(0, RedshiftCore.Workspace.NumDocuments);
+				Assert.Equal(0, RedshiftCore.Canvas.TabControl.NPages);
+			});
+		}
+
+		/// <summary>
+		/// Opens a new file holding <paramref name="text"/>; returns its editor, which has the focus.
+		/// </summary>
+		TextEditor OpenText(string name, string text)
+		{
+			string file = Path.Combine(ide.Dir, name);
+			File.WriteAllText(file, text);
+			Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+			var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+			editor.TextEditor.GrabFocus();
+			return editor.TextEditor;
+		}
+
+		/// <summary>
 		/// Types <paramref name="typed"/>, presses Ctrl+Space and then Return in the completion list
 		/// that opens; returns the editor's text.
 		/// </summary>

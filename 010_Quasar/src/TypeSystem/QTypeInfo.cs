@@ -749,12 +749,10 @@ namespace Quasar.TypeSystem
         }
 
         /// <summary>
-        /// The class of a typed or untyped object type; throws when the type has none.
+        /// The class of a typed or untyped object type; null when the type has none (callers test for it).
         /// </summary>
         public TypedObjectInfo GetTypedObjectInfo()
         {
-            if (typedObjectDef == null)
-                throw new InvalidOperationException(string.Format("Type '{0}' is not a class type!", this));
             return typedObjectDef;
         }
 

@@ -99,8 +99,10 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			set
 			{
 				replaceBox.Visible = value;
+				// ShowAll stops at a widget marked NoShowAll: the box's children are shown one by one.
 				if (value)
-					replaceBox.ShowAll();
+					foreach (Widget child in replaceBox.Children)
+						child.ShowAll();
 			}
 		}
 

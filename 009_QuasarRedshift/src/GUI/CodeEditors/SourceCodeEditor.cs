@@ -797,7 +797,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
 				frame.ShowAll();
 				PackEnd(frame, false, false, 4);
 			}
-			else if (textEditor.IsSomethingSelected)
+			if (textEditor.IsSomethingSelected)
 				searchWidget.SetSearchPattern();
 			searchWidget.UpdateSearchPattern();
 			searchWidget.IsReplaceMode = replace;
