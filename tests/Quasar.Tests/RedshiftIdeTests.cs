@@ -339,6 +339,30 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// The tooltip over a member of a variable of unknown type in the immediate window (what the
+		/// editor shows when the pointer rests there) describes the member.
+		/// </summary>
+		[Fact]
+		public void TooltipOverAMemberOfAnUnknownVariable()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor window = ImmediateWindow();
+				window.GrabFocus();
+				window.Caret.Offset = window.Document.TextLength;
+				foreach (char c in "q.w")
+					SendKey(window, gdk_unicode_to_keyval(c));
+				var provider = (Mono.TextEditor.ITooltipProvider)RedshiftCore.CommandWindow;
+				int offset = window.Document.TextLength - 1;
+				Window tip = provider.CreateTooltipWindow(window, offset, Gdk.ModifierType.None, provider.GetItem(window, offset));
+				Assert.NotNull(tip);
+				tip.Destroy();
+				foreach (char c in "q.w")
+					SendKey(window, (uint)Gdk.Key.BackSpace);
+			});
+		}
+
+		/// <summary>
 		/// Search &gt; Quick replace with a word selected: the replace field takes what is typed; each
 		/// Return replaces the selected match and selects the next one.
 		/// </summary>
