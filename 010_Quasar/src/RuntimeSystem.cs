@@ -1121,13 +1121,14 @@ namespace Quasar
         /// <summary>
         /// Environment for running Python: the module search path (PYTHONPATH), the executable
         /// search path (PATH, with the environment's DLL directories first) and the directory of
-        /// the Python executable, for the configured environment or else the current settings.
+        /// the Python executable, for the configured environment or else the current settings
+        /// (also for an environment found on PATH, which names no executable of its own).
         /// </summary>
         public static void GetPythonEnvVariables(out string sysPath, out string pathPath, out string dynlibPath)
         {
             string path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
             var env = GetConfiguredPythonEnvironment();
-            if (env != null)
+            if (env != null && !string.IsNullOrEmpty(env.pythonExecutable))
             {
                 dynlibPath = Path.GetDirectoryName(env.pythonExecutable);
                 sysPath = env.pythonPath;

@@ -404,12 +404,12 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
-		/// Edit &gt; Preferences opens the dialog; Cancel closes it.
+		/// Edit &gt; Preferences opens the dialog; Apply stores the settings, OK stores them and closes it.
 		/// </summary>
 		[Fact]
-		public void PreferencesDialogOpensAndCloses()
+		public void PreferencesDialogAppliesAndCloses()
 		{
-			bool shown = false;
+			int responses = 0;
 			UiThread.Run(() =>
 			{
 				GLib.Timeout.Add(100, () =>
@@ -417,15 +417,15 @@ namespace Quasar.Tests
 					Dialog dialog = Window.ListToplevels().OfType<Dialog>().FirstOrDefault(d => d.Visible && d.GetType().Name == "PreferencesDialog");
 					if (dialog == null)
 						return true;
-					shown = true;
-					dialog.Respond(ResponseType.Cancel);
-					return false;
+					dialog.Respond(responses++ == 0 ? ResponseType.Apply : ResponseType.Ok);
+					return responses < 2;
 				});
 				RedshiftCore.Actions.Edit.EditPreferences.Activate();
 				Assert.DoesNotContain(Window.ListToplevels(), w => w.Visible && w.GetType().Name == "PreferencesDialog");
 			});
-			Assert.True(shown);
+			Assert.Equal(2, responses);
 		}
+
 
 		/// <summary>
 		/// Window &gt; Close all closes every document.
