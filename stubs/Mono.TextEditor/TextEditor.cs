@@ -825,6 +825,13 @@ namespace Mono.TextEditor
 			Buffer.RemoveSelectionClipboard(GetClipboard(Gdk.Selection.Primary));
 		}
 
+		protected override void OnUnrealized()
+		{
+			// Given back: the text view removes it again when it is unrealized.
+			Buffer.AddSelectionClipboard(GetClipboard(Gdk.Selection.Primary));
+			base.OnUnrealized();
+		}
+
 		protected override bool OnMotionNotifyEvent(Gdk.EventMotion evnt)
 		{
 			bool result = base.OnMotionNotifyEvent(evnt);

@@ -299,17 +299,25 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
-		/// Ctrl+Space after "pri" in the immediate window lists the names; Return completes "print".
+		/// In the immediate window, Ctrl+Space after "abcd" lists the names of the session, among them
+		/// the variable set by a line run before; Return completes "abcdef".
 		/// </summary>
 		[Fact]
-		public void CtrlSpaceCompletesANameInTheImmediateWindow()
+		public void CtrlSpaceCompletesASessionVariableInTheImmediateWindow()
 		{
 			UiThread.Run(() =>
 			{
 				TextEditor window = ImmediateWindow();
 				window.GrabFocus();
 				window.Caret.Offset = window.Document.TextLength;
-				Assert.EndsWith(":: print", CompleteWithCtrlSpace(window, "pri"));
+				foreach (char c in "abcdef = 5")
+					SendKey(window, gdk_unicode_to_keyval(c));
+				int start = window.Text.Length;
+				SendKey(window, (uint)Gdk.Key.Return);
+				WaitForImmediateWindow(start, ":: ");
+				window.Caret.Offset = window.Document.TextLength;
+				Assert.EndsWith(":: abcdef", CompleteWithCtrlSpace(window, "abcd"));
+				SendKey(window, (uint)Gdk.Key.Return);
 			});
 		}
 
