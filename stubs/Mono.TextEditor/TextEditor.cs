@@ -815,6 +815,23 @@ namespace Mono.TextEditor
 			tooltipProviders.Add(provider);
 		}
 
+		/// <summary>
+		/// The selection stays when another widget takes the X primary selection (a text view would
+		/// drop it), as in the editor this replaces: the buffer does not follow the primary selection.
+		/// </summary>
+		protected override void OnRealized()
+		{
+			base.OnRealized();
+			Buffer.RemoveSelectionClipboard(GetClipboard(Gdk.Selection.Primary));
+		}
+
+		protected override void OnUnrealized()
+		{
+			// Given back: the text view removes it again when it is unrealized.
+			Buffer.AddSelectionClipboard(GetClipboard(Gdk.Selection.Primary));
+			base.OnUnrealized();
+		}
+
 		protected override bool OnMotionNotifyEvent(Gdk.EventMotion evnt)
 		{
 			bool result = base.OnMotionNotifyEvent(evnt);

@@ -299,6 +299,188 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// In the immediate window, Ctrl+Space after "abcd" lists the names of the session, among them
+		/// the variable set by a line run before; Return completes "abcdef".
+		/// </summary>
+		[Fact]
+		public void CtrlSpaceCompletesASessionVariableInTheImmediateWindow()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor window = ImmediateWindow();
+				window.GrabFocus();
+				window.Caret.Offset = window.Document.TextLength;
+				foreach (char c in "abcdef = 5")
+					SendKey(window, gdk_unicode_to_keyval(c));
+				int start = window.Text.Length;
+				SendKey(window, (uint)Gdk.Key.Return);
+				WaitForImmediateWindow(start, ":: ");
+				window.Caret.Offset = window.Document.TextLength;
+				Assert.EndsWith(":: abcdef", CompleteWithCtrlSpace(window, "abcd"));
+				SendKey(window, (uint)Gdk.Key.Return);
+			});
+		}
+
+		/// <summary>
+		/// In the editor of a program that has been run, Ctrl+Space after "pri" in its function lists
+		/// the names in scope; Return completes "print".
+		/// </summary>
+		[Fact]
+		public void CtrlSpaceCompletesANameInTheSourceEditor()
+		{
+			string file = Path.Combine(ide.Dir, "complete.q");
+			File.WriteAllText(file, "function [] = main()\n    x = 1\nend\n");
+			UiThread.Run(() =>
+			{
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Debug.Start.Activate();
+				WaitForImmediateWindow(start, "Program finished!");
+				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+				editor.TextEditor.GrabFocus();
+				editor.TextEditor.Caret.Offset = editor.TextEditor.Document.GetLine(2).EndOffset;
+				SendKey(editor.TextEditor, (uint)Gdk.Key.Return);
+				Assert.Contains("    x = 1\nprint\nend", CompleteWithCtrlSpace(editor.TextEditor, "pri"));
+				RedshiftCore.Workspace.ActiveDocument.IsDirty = false;
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// The tooltip over a member of a variable of unknown type in the immediate window (what the
+		/// editor shows when the pointer rests there) describes the member.
+		/// </summary>
+		[Fact]
+		public void TooltipOverAMemberOfAnUnknownVariable()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor window = ImmediateWindow();
+				window.GrabFocus();
+				window.Caret.Offset = window.Document.TextLength;
+				foreach (char c in "q.w")
+					SendKey(window, gdk_unicode_to_keyval(c));
+				var provider = (Mono.TextEditor.ITooltipProvider)RedshiftCore.CommandWindow;
+				int offset = window.Document.TextLength - 1;
+				Window tip = provider.CreateTooltipWindow(window, offset, Gdk.ModifierType.None, provider.GetItem(window, offset));
+				Assert.NotNull(tip);
+				tip.Destroy();
+				foreach (char c in "q.w")
+					SendKey(window, (uint)Gdk.Key.BackSpace);
+			});
+		}
+
+		/// <summary>
+		/// Search &gt; Quick replace with a word selected: the replace field takes what is typed; each
+		/// Return replaces the selected match and selects the next one.
+		/// </summary>
+		[Fact]
+		public void QuickReplaceReplacesTheSelectedWordAndTheNextMatch()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor editor = OpenText("replace.q", "function [] = main()\n    a = 1\n    print a\nend\n");
+				int a = editor.Text.IndexOf("a =");
+				editor.SetSelection(a, a + 1);
+				RedshiftCore.Actions.Search.QuickReplace.Activate();
+				UiThread.Pump();
+				foreach (uint key in new[] { gdk_unicode_to_keyval('c'), (uint)Gdk.Key.Return, (uint)Gdk.Key.Return })
+					SendKey(RedshiftCore.MainWindow.Window.Focus, key);
+				Assert.Contains("    c = 1\n    print c\n", editor.Text);
+				RedshiftCore.Workspace.ActiveDocument.IsDirty = false;
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// Search &gt; Go to line: the number typed and Return move the caret there and close the bar.
+		/// </summary>
+		[Fact]
+		public void GotoLineMovesTheCaret()
+		{
+			UiThread.Run(() =>
+			{
+				TextEditor editor = OpenText("goto.q", "function [] = main()\n    a = 1\n    print a\nend\n");
+				RedshiftCore.Actions.Search.GotoLine.Activate();
+				Assert.IsType<Entry>(RedshiftCore.MainWindow.Window.Focus);
+				foreach (uint key in new[] { gdk_unicode_to_keyval('3'), (uint)Gdk.Key.Return })
+					SendKey(RedshiftCore.MainWindow.Window.Focus, key);
+				Assert.Equal(3, editor.Caret.Line);
+				Assert.Same(editor, RedshiftCore.MainWindow.Window.Focus);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+		}
+
+		/// <summary>
+		/// Edit &gt; Preferences opens the dialog; Apply stores the settings, OK stores them and closes it.
+		/// </summary>
+		[Fact]
+		public void PreferencesDialogAppliesAndCloses()
+		{
+			int responses = 0;
+			UiThread.Run(() =>
+			{
+				GLib.Timeout.Add(100, () =>
+				{
+					Dialog dialog = Window.ListToplevels().OfType<Dialog>().FirstOrDefault(d => d.Visible && d.GetType().Name == "PreferencesDialog");
+					if (dialog == null)
+						return true;
+					dialog.Respond(responses++ == 0 ? ResponseType.Apply : ResponseType.Ok);
+					return responses < 2;
+				});
+				RedshiftCore.Actions.Edit.EditPreferences.Activate();
+				Assert.DoesNotContain(Window.ListToplevels(), w => w.Visible && w.GetType().Name == "PreferencesDialog");
+			});
+			Assert.Equal(2, responses);
+		}
+
+
+		/// <summary>
+		/// Window &gt; Close all closes every document.
+		/// </summary>
+		[Fact]
+		public void WindowCloseAllClosesEveryDocument()
+		{
+			UiThread.Run(() =>
+			{
+				OpenText("one.q", "function [] = main()\nend\n");
+				OpenText("two.q", "function [] = main()\nend\n");
+				RedshiftCore.Actions.Window.CloseAll.Activate();
+				UiThread.Pump();
+				Assert.Equal(0, RedshiftCore.Workspace.NumDocuments);
+				Assert.Equal(0, RedshiftCore.Canvas.TabControl.NPages);
+			});
+		}
+
+		/// <summary>
+		/// Opens a new file holding <paramref name="text"/>; returns its editor, which has the focus.
+		/// </summary>
+		TextEditor OpenText(string name, string text)
+		{
+			string file = Path.Combine(ide.Dir, name);
+			File.WriteAllText(file, text);
+			Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+			var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+			editor.TextEditor.GrabFocus();
+			return editor.TextEditor;
+		}
+
+		/// <summary>
+		/// Types <paramref name="typed"/>, presses Ctrl+Space and then Return in the completion list
+		/// that opens; returns the editor's text.
+		/// </summary>
+		static string CompleteWithCtrlSpace(TextEditor window, string typed)
+		{
+			foreach (char c in typed)
+				SendKey(window, gdk_unicode_to_keyval(c));
+			SendKey(window, (uint)Gdk.Key.space, (int)Gdk.ModifierType.ControlMask);
+			CodeCompletionWindow list = Window.ListToplevels().OfType<CodeCompletionWindow>().Single(w => w.Visible);
+			SendKey(list.Focus, (uint)Gdk.Key.Return);
+			Assert.False(list.Visible);
+			return window.Text;
+		}
+
+		/// <summary>
 		/// Runs <paramref name="run"/>; from the main loop, <paramref name="action"/> runs once when the
 		/// debugger reaches <paramref name="state"/>.
 		/// </summary>
@@ -365,7 +547,12 @@ namespace Quasar.Tests
 				FileChooserDialog dialog = Window.ListToplevels().OfType<FileChooserDialog>().FirstOrDefault(d => d.Visible);
 				if (dialog == null)
 					return true;
-				dialog.SetCurrentFolder(Path.GetDirectoryName(file));
+				// The folder changes asynchronously: the name is typed once the dialog shows it.
+				if (dialog.CurrentFolder != Path.GetDirectoryName(file))
+				{
+					dialog.SetCurrentFolder(Path.GetDirectoryName(file));
+					return true;
+				}
 				dialog.CurrentName = Path.GetFileName(file);
 				dialog.Respond(ResponseType.Ok);
 				return false;
@@ -375,9 +562,9 @@ namespace Quasar.Tests
 		/// <summary>
 		/// A key press and release sent through the X server to the widget's window.
 		/// </summary>
-		static void SendKey(Widget widget, uint keyval)
+		static void SendKey(Widget widget, uint keyval, int modifiers = 0)
 		{
-			Assert.True(gtk_test_widget_send_key(widget.Handle, keyval, 0));
+			Assert.True(gtk_test_widget_send_key(widget.Handle, keyval, modifiers));
 			while (Application.EventsPending())
 				Application.RunIteration(false);
 		}
