@@ -194,5 +194,43 @@ namespace Quasar.Tests
 			Assert.NotEqual(0, exitCode);
 			Assert.Contains("Function `fill_kernel`: expected: arguments (`A`)", output);
 		}
+
+		/// <summary>
+		/// examples/fusion.q: {!kernel_fusion strategy="smart"} fuses the two parallel_do kernels into
+		/// one (k1$0, whose C++ is main_k1_0_inner; k2 gets no kernel of its own), with the unfused values.
+		/// </summary>
+		[Fact]
+		public void KernelFusionFusesTwoParallelDoKernels()
+		{
+			string dir = BinDir;
+			while (!File.Exists(Path.Combine(dir, "examples", "fusion.q")))
+				dir = Path.GetDirectoryName(dir);
+			string home = Path.Combine(Path.GetTempPath(), "quasar-fusion-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(home);
+			try
+			{
+				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + Path.Combine(dir, "examples", "fusion.q") + "\"")
+				{
+					WorkingDirectory = home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+				};
+				psi.EnvironmentVariables["HOME"] = home;
+				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
+				using (var p = Process.Start(psi))
+				{
+					var err = p.StandardError.ReadToEndAsync();
+					string output = p.StandardOutput.ReadToEnd();
+					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
+					Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output + err.Result);
+				}
+				string cpp = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "fusion_*.cpp")[0]);
+				Assert.Contains("main_k1_0_inner(", cpp);
+				Assert.DoesNotContain("main_k2_inner(", cpp);
+			}
+			finally
+			{
+				Directory.Delete(home, true);
+			}
+		}
 	}
 }

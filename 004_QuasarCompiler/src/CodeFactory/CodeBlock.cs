@@ -479,6 +479,7 @@ namespace Quasar.Compiler.CodeFactory
                     else goto case SymbolTypes.Function;
 
                 case SymbolTypes.Function:
+                case SymbolTypes.ArrayIndexer:
                     string varname = (string)sym.value;
                     if (mapping.TryGetValue(varname, out mapped))
                     {

@@ -82,7 +82,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // Only array-typed symbols are considered for weak dependencies; scalar variable reads
             // never become weak.
             var variableAccesses = CodeBlock.EnumVariableAccesses(expr)
-                                   .Where(n => n.symbol.type == SymbolTypes.ArrayIndexer);
+                                   .Where(n => n.symbol.type == SymbolTypes.Variable);
 
             var groupedVariableAccesses = variableAccesses.GroupBy(n => n.GetVariableName(), n => n);
             // A variable counts as a weak dependency only if every one of its accesses in the
@@ -170,9 +170,9 @@ namespace Quasar.Compiler.FunctionTransforms
                 // RNF conversion must run before the children-first visit, since ProcessExpression
                 // rewrites nodes in place and expects the normalised shape.
                 rnfExpression.ConvertToRNF();
-                // Children-first order ensures inner calls are inlined and replaced by port
-                // references before their parents are examined.
-                rnfExpression.Visit(ExpressionTreeNode.VisitingStrategy.ChildrenFirst, (node) =>
+                // Parent-first order: a call that is handled as a whole returns false, so its
+                // arguments are not visited again as reads of the enclosing component.
+                rnfExpression.Visit(ExpressionTreeNode.VisitingStrategy.ParentFirst, (node) =>
                     ProcessExpression(schematics, contexts, compiler, lineNumber, node, component,
                                       weakDependencies, encounteredExpressions));
 
@@ -305,7 +305,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             var expr = keywordIns.Expr.DeepCopy();
             var variableAccesses = CodeBlock.EnumVariableAccesses(expr)
-                                   .Where(n => n.symbol.type == SymbolTypes.ArrayIndexer);
+                                   .Where(n => n.symbol.type == SymbolTypes.Variable);
 
             var groupedVariableAccesses = variableAccesses.GroupBy(n => n.GetVariableName(), n => n);
             var weakDependencies = new HashSet<string>(
@@ -411,7 +411,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             var parameter = node.children[i];
                             var functionBus = fnComponent.inputBuses[i];
 
-                            if (parameter.symbol.type == SymbolTypes.ArrayIndexer &&
+                            if (parameter.symbol.type == SymbolTypes.Variable &&
                                 !IsConstantType(functionBus.dataType))
                             {
                                 contexts.Local.Add(parameter.GetVariableName(),
@@ -441,12 +441,14 @@ namespace Quasar.Compiler.FunctionTransforms
                 if (functionName == "parallel_do" || functionName == "serial_do")
                 {
                     // the last parameter in each of these functions is a function handle
-                    if (node.children.Last().symbol.type != SymbolTypes.ArrayIndexer)
+                    if (node.children.Last().symbol.type != SymbolTypes.Variable)
                     {
                         throw new NotSupportedException();
                     }
 
                     var arg = node.children.Last().GetVariableName();
+                    // only kernels that are local functions of this block are laid out (fused)
+                    if (!contexts.FindBusForVariableInTopContext(arg, out BusInstance kernelBus)) throw new NotSupportedException();
 
                     if (compiler.LocateVariable(arg, out varInfo))
                     {
@@ -513,7 +515,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 }
 
                                 // Create copies for output parameters that are given as variables
-                                if (parameter.symbol.type == SymbolTypes.ArrayIndexer &&
+                                if (parameter.symbol.type == SymbolTypes.Variable &&
                                 !IsConstantType(functionBus.dataType) &&
                                     i >= 1 && i < node.children.Length - 1)
                                 {
@@ -587,7 +589,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
 
                         // Create copies for arguments that are given as variables
-                        if (arg.symbol.type == SymbolTypes.ArrayIndexer &&
+                        if (arg.symbol.type == SymbolTypes.Variable &&
                             !IsConstantType(toBus.dataType))
                         {
                             contexts.Local.Add(arg.GetVariableName(), nordExprComponent.CreateOutputBus(toBus.name, toBus.dataType, toBus, BusInstance.Flags.None));
@@ -597,7 +599,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
             }
             // Expand variables pointing to other expressions
-            else if (node.symbol.type == SymbolTypes.ArrayIndexer || node.symbol.type == SymbolTypes.Scalar)
+            else if (node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.VariableDecl)
             {
                 // "&&" binds tighter than "||", so the parent check only applies to the "new"
                 // condition.
@@ -1479,6 +1481,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 ftd.codeBlock.ReassignBasicBlocks(ftd.compiler, false);
 
                 ftd.compiler.LocalContext.reductions.Clear();
+                ftd.compiler.LocalContext.Clear();
                 // Context state is saved before recompiling and restored in finally, even if
                 // compilation fails.
                 ftd.compiler.Contexts.SaveState();

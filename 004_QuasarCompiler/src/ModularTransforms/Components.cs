@@ -416,7 +416,7 @@ namespace Quasar.Compiler.ModularTransforms
                 // generation call.
                 var expr = this.expr.DeepCopy();
                 CodeBlock.SubstituteExpressions(mapping, expr, false, false); // replace previously linked in variable references into the call HEAD position variable references (we are already in the sub-schematics here!)
-                if ((!this.IsUsedOnce || this.MustBeExpanded) && (flags & ComponentFlags.SupportsGenerateCodeBlock) > 0) // MustBeExpanded is true, if this gets called for a multi-valued component in expression generation mode (non CodeBlock)
+                if ((!this.IsUsedOnce || this.MustBeExpanded) && (flags & ComponentFlags.GenerateAssignment) > 0) // MustBeExpanded is true, if this gets called for a multi-valued component in expression generation mode (non CodeBlock)
                     expr = this.GenerateAssignment(expr, outputBuses.Count(b => (b.flags & BusInstance.Flags.IsOutputBus) > 0));
                 return expr;
             }
