@@ -766,7 +766,7 @@ namespace Quasar.Compiler
             // Redirect jumps except for stubs.
             foreach (var newNode in copyList)
                 foreach (var targetNode in newNode.JumpTargets.ToArray())
-                    newNode.RedirectJumps(targetNode, indexedNodeTable[targetNode.Marker]);
+                    newNode.RedirectJumps(targetNode, targetNode.Marker < 0 ? null : indexedNodeTable[targetNode.Marker]); // jumps leaving the range are cleared
 
             foreach (var oldBasicBlock in basicBlocks)
             {

@@ -232,5 +232,46 @@ namespace Quasar.Tests
 				Directory.Delete(home, true);
 			}
 		}
+
+		/// <summary>
+		/// TRANSFORM_LOG_VERBOSITY_LEVEL=Pass in the user's Quasar.config.xml: every pass logs its code
+		/// (single function headers too, whose exit jump lies outside the copied range), and the
+		/// transform log XML of examples/fusion.q records the fusion.
+		/// </summary>
+		[Fact]
+		public void PassVerbosityWritesTransformLogOfFusion()
+		{
+			string dir = BinDir;
+			while (!File.Exists(Path.Combine(dir, "examples", "fusion.q")))
+				dir = Path.GetDirectoryName(dir);
+			string home = Path.Combine(Path.GetTempPath(), "quasar-tlog-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
+			try
+			{
+				File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
+					File.ReadAllText(Path.Combine(dir, "004_QuasarCompiler", "Properties", "Quasar.config.xml"))
+						.Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
+				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + Path.Combine(dir, "examples", "fusion.q") + "\"")
+				{
+					WorkingDirectory = home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+				};
+				psi.EnvironmentVariables["HOME"] = home;
+				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
+				using (var p = Process.Start(psi))
+				{
+					var err = p.StandardError.ReadToEndAsync();
+					string output = p.StandardOutput.ReadToEnd();
+					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
+					Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output + err.Result);
+				}
+				string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "fusion_*.log.xml")[0]);
+				Assert.Contains("fused 2 kernels into 1 kernel", log);
+			}
+			finally
+			{
+				Directory.Delete(home, true);
+			}
+		}
 	}
 }
