@@ -792,6 +792,7 @@ namespace Quasar.Compiler.CodeFactory
                     }
                     break;
 
+                case SymbolTypes.ArrayIndexer:
                     if(!substituteDefAssignLhs && child.parent != null && child.parent.symbol.IsOperator(OperatorTypes.OP_DEREFERENCE)
                         && object.ReferenceEquals(child, child.parent.children[0]))
                     {
@@ -862,7 +863,7 @@ namespace Quasar.Compiler.CodeFactory
 
         private static bool IsValidLHS(ExpressionTreeNode expr) =>
                expr.symbol.type == SymbolTypes.Variable
-            || expr.symbol.type == SymbolTypes.Variable
+            || expr.symbol.type == SymbolTypes.ArrayIndexer
             || expr.symbol.type == SymbolTypes.Variable
             || expr.symbol.type == SymbolTypes.Referencer
             || expr.symbol.type == SymbolTypes.Variable
@@ -1002,6 +1003,7 @@ namespace Quasar.Compiler.CodeFactory
                     goto case SymbolTypes.Function;
 
                 case SymbolTypes.Function:
+                case SymbolTypes.ArrayIndexer:
                     {
                         string varName = (string)sym.value;
                         if (searchVar == null || varName == searchVar)
@@ -1015,7 +1017,7 @@ namespace Quasar.Compiler.CodeFactory
                 // Dereference and indexer nodes are only reported for a specific searchVar whose
                 // base variable matches.
                 case SymbolTypes.Referencer:
-                case SymbolTypes.ArrayIndexer:
+                case SymbolTypes.Array2ndLevelIndexer:
                     if (searchVar != null && child.children[0].IsVariableRefWithName(searchVar))
                         yield return child;
                     break;
