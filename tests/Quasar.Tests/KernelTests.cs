@@ -18,14 +18,17 @@ namespace Quasar.Tests
 		/// <summary>
 		/// Runs the program file in a fresh folder that is also the home directory, so the
 		/// configuration (CPP_INCLUDE_DIRS, CC_PATH) and the intermediate files come from this build.
-		/// Returns the exit code, stdout and stderr.
+		/// Returns the exit code, stdout and stderr. prepareHome runs before the program starts,
+		/// inspectHome after it ended, both on the home folder.
 		/// </summary>
-		static string Run(string programFile, out int exitCode)
+		static string Run(string programFile, out int exitCode, Action<string> prepareHome = null, Action<string> inspectHome = null)
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "quasar-kernels-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			try
 			{
+				prepareHome?.Invoke(dir);
+				string output;
 				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + programFile + "\"")
 				{
 					WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
@@ -36,11 +39,13 @@ namespace Quasar.Tests
 				using (var p = Process.Start(psi))
 				{
 					var err = p.StandardError.ReadToEndAsync();
-					string output = p.StandardOutput.ReadToEnd();
+					output = p.StandardOutput.ReadToEnd();
 					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
 					exitCode = p.ExitCode;
-					return (output + err.Result).Replace("\r\n", "\n");
+					output = (output + err.Result).Replace("\r\n", "\n");
 				}
+				inspectHome?.Invoke(dir);
+				return output;
 			}
 			finally
 			{
@@ -62,7 +67,16 @@ namespace Quasar.Tests
 			}
 		}
 
-		/// <summary>The output of examples/kernels.q, found in a folder above the test output.</summary>
+		/// <summary>A program of examples/, found in a folder above the test output.</summary>
+		static string Example(string name)
+		{
+			string dir = BinDir;
+			while (!File.Exists(Path.Combine(dir, "examples", name)))
+				dir = Path.GetDirectoryName(dir);
+			return Path.Combine(dir, "examples", name);
+		}
+
+		/// <summary>The output of examples/kernels.q.</summary>
 		public class ExampleRun
 		{
 			public readonly string Output;
@@ -70,10 +84,7 @@ namespace Quasar.Tests
 
 			public ExampleRun()
 			{
-				string dir = BinDir;
-				while (!File.Exists(Path.Combine(dir, "examples", "kernels.q")))
-					dir = Path.GetDirectoryName(dir);
-				Output = Run(Path.Combine(dir, "examples", "kernels.q"), out ExitCode);
+				Output = Run(Example("kernels.q"), out ExitCode);
 			}
 		}
 
@@ -202,35 +213,13 @@ namespace Quasar.Tests
 		[Fact]
 		public void KernelFusionFusesTwoParallelDoKernels()
 		{
-			string dir = BinDir;
-			while (!File.Exists(Path.Combine(dir, "examples", "fusion.q")))
-				dir = Path.GetDirectoryName(dir);
-			string home = Path.Combine(Path.GetTempPath(), "quasar-fusion-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(home);
-			try
+			string output = Run(Example("fusion.q"), out int exitCode, inspectHome: home =>
 			{
-				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + Path.Combine(dir, "examples", "fusion.q") + "\"")
-				{
-					WorkingDirectory = home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-				};
-				psi.EnvironmentVariables["HOME"] = home;
-				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
-				using (var p = Process.Start(psi))
-				{
-					var err = p.StandardError.ReadToEndAsync();
-					string output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
-					Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output + err.Result);
-				}
 				string cpp = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "fusion_*.cpp")[0]);
 				Assert.Contains("main_k1_0_inner(", cpp);
 				Assert.DoesNotContain("main_k2_inner(", cpp);
-			}
-			finally
-			{
-				Directory.Delete(home, true);
-			}
+			});
+			Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output);
 		}
 
 		/// <summary>
@@ -241,37 +230,18 @@ namespace Quasar.Tests
 		[Fact]
 		public void PassVerbosityWritesTransformLogOfFusion()
 		{
-			string dir = BinDir;
-			while (!File.Exists(Path.Combine(dir, "examples", "fusion.q")))
-				dir = Path.GetDirectoryName(dir);
-			string home = Path.Combine(Path.GetTempPath(), "quasar-tlog-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
-			try
+			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Example("fusion.q"))), "004_QuasarCompiler", "Properties", "Quasar.config.xml");
+			string output = Run(Example("fusion.q"), out int exitCode, home =>
 			{
+				Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
 				File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
-					File.ReadAllText(Path.Combine(dir, "004_QuasarCompiler", "Properties", "Quasar.config.xml"))
-						.Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
-				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + Path.Combine(dir, "examples", "fusion.q") + "\"")
-				{
-					WorkingDirectory = home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-				};
-				psi.EnvironmentVariables["HOME"] = home;
-				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
-				using (var p = Process.Start(psi))
-				{
-					var err = p.StandardError.ReadToEndAsync();
-					string output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
-					Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output + err.Result);
-				}
+					File.ReadAllText(config).Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
+			}, home =>
+			{
 				string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "fusion_*.log.xml")[0]);
 				Assert.Contains("fused 2 kernels into 1 kernel", log);
-			}
-			finally
-			{
-				Directory.Delete(home, true);
-			}
+			});
+			Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output);
 		}
 	}
 }
