@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -12,34 +11,21 @@ namespace Quasar.Tests
 	/// </summary>
 	public class BinaryOutputTests
 	{
-		static readonly string BinDir = Path.GetDirectoryName(typeof(BinaryOutputTests).Assembly.Location);
-		static readonly string Examples = Path.Combine(BinDir, "..", "..", "..", "examples");
+		static readonly string BinDir = Programs.BinDir;
 
 		/// <summary>Runs mono with the arguments in dir (Quasar's assemblies on MONO_PATH) and returns stdout and stderr.</summary>
 		static string Mono(string dir, string args)
 		{
-			var psi = new ProcessStartInfo("mono", args)
-			{
-				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-			};
-			psi.EnvironmentVariables["MONO_PATH"] = BinDir;
-			using (var p = Process.Start(psi))
-			{
-				var err = p.StandardError.ReadToEndAsync();
-				string output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(120000), "mono " + args + " did not finish");
-				return output + err.Result;
-			}
+			return Programs.Mono(args, dir, out _);
 		}
 
 		/// <summary>Copies the example into a fresh folder as fileName, runs Quasar.exe there and hands the folder to check.</summary>
 		static void InFolder(string example, string fileName, string quasarArgs, Action<string, string> check)
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "quasar-cil-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
+			string dir = Programs.NewDir("quasar-cil-");
 			try
 			{
-				File.Copy(Path.Combine(Examples, example), Path.Combine(dir, fileName));
+				File.Copy(Programs.Example(example), Path.Combine(dir, fileName));
 				check(dir, Mono(dir, "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" " + quasarArgs));
 			}
 			finally

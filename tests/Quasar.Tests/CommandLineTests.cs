@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -10,31 +9,13 @@ namespace Quasar.Tests
 	/// </summary>
 	public class CommandLineTests
 	{
-		static string Run(string args, out int exitCode)
-		{
-			string dir = Path.GetDirectoryName(typeof(CommandLineTests).Assembly.Location);
-			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Quasar.exe") + "\" " + args)
-			{
-				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-				WorkingDirectory = Path.GetTempPath()
-			};
-			using (var p = Process.Start(psi))
-			{
-				var err = p.StandardError.ReadToEndAsync();
-				string output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish");
-				exitCode = p.ExitCode;
-				return output + err.Result;
-			}
-		}
-
 		[Fact]
 		public void CompilesAndRunsAProgramOnTheCpu()
 		{
 			string file = Path.Combine(Path.GetTempPath(), "quasar_cli_test.q");
 			File.WriteAllText(file, "function y = square(x)\n    y = x * x\nend\n\nfunction [] = main()\n    print \"Hello from Quasar!\"\n    print \"square(7) = \", square(7)\nend\n");
 			int exitCode;
-			string output = Run("\"" + file + "\"", out exitCode);
+			string output = Programs.Quasar("\"" + file + "\"", Path.GetTempPath(), out exitCode);
 			Assert.Equal(0, exitCode);
 			Assert.Contains("Hello from Quasar!", output);
 			Assert.Contains("square(7) = 49", output);
@@ -50,7 +31,7 @@ namespace Quasar.Tests
 			string file = Path.Combine(Path.GetTempPath(), "quasar_cli_attr.q");
 			File.WriteAllText(file, "function y = f(x)\n    {!cuda_launch_bounds max_threads_per_block=256}\n    y = x + 1\nend\n{!author name=\"me\"}\nprint \"f(2) = \", f(2)\n");
 			int exitCode;
-			string output = Run("\"" + file + "\"", out exitCode);
+			string output = Programs.Quasar("\"" + file + "\"", Path.GetTempPath(), out exitCode);
 			Assert.Equal(0, exitCode);
 			Assert.Contains("f(2) = 3", output);
 		}
@@ -59,9 +40,9 @@ namespace Quasar.Tests
 		public void HelpVersionAndMissingProgram()
 		{
 			int exitCode;
-			Assert.Contains("--compile_only", Run("--help", out exitCode));
-			Assert.Contains("CUDA: no device found", Run("--version", out exitCode));
-			Run("--cpu", out exitCode);
+			Assert.Contains("--compile_only", Programs.Quasar("--help", Path.GetTempPath(), out exitCode));
+			Assert.Contains("CUDA: no device found", Programs.Quasar("--version", Path.GetTempPath(), out exitCode));
+			Programs.Quasar("--cpu", Path.GetTempPath(), out exitCode);
 			Assert.NotEqual(0, exitCode);
 		}
 
@@ -73,7 +54,7 @@ namespace Quasar.Tests
 			string file = Path.Combine(Path.GetTempPath(), "quasar_cli_varargs.q");
 			File.WriteAllText(file, "x = linspace(0,1,8)\np = plot(x, x.^2, \"r\")\np.title = \"t\"\nt = local_threads(2)\n");
 			int exitCode;
-			string output = Run("--compile_only \"" + file + "\"", out exitCode);
+			string output = Programs.Quasar("--compile_only \"" + file + "\"", Path.GetTempPath(), out exitCode);
 			Assert.Equal(0, exitCode);
 			Assert.DoesNotContain("Invalid number of arguments", output);
 		}

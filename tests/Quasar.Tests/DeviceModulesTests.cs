@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using DirectShowCam;
 using Quasar.Computations;
@@ -44,20 +43,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void CudnnLayoutConversionsRunOnTheCpu()
 		{
-			string bin = Path.GetDirectoryName(typeof(DeviceModulesTests).Assembly.Location);
-			string prog = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "examples", "cudnn_layout.q"));
-			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" \"" + prog + "\"")
-			{
-				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetTempPath()
-			};
-			string output;
-			using (var p = Process.Start(psi))
-			{
-				var err = p.StandardError.ReadToEndAsync();
-				output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(60000), "Quasar.exe did not finish");
-				output += err.Result;
-			}
+			string output = Programs.Quasar("\"" + Programs.Example("cudnn_layout.q") + "\"", Path.GetTempPath());
 			Assert.Contains("nchw size: [2, 2, 2, 3]", output);
 			Assert.Contains("y[1,0,1,2] = 21, x[1,2,0,1] = 21", output);
 			Assert.Contains("nchw data: [0, 4, 8, 12, 16, 20, 2, 6, 10, 14, 18, 22, 1, 5, 9, 13, 17, 21, 3, 7, 11, 15, 19, 23]", output);

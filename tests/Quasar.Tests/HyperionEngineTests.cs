@@ -17,14 +17,6 @@ namespace Quasar.Tests
 	[Collection("GTK")]
 	public class HyperionEngineTests
 	{
-		static string Example(string name)
-		{
-			string dir = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
-			while (!Directory.Exists(Path.Combine(dir, "examples")))
-				dir = Path.GetDirectoryName(dir);
-			return Path.Combine(dir, "examples", name);
-		}
-
 		static RuntimeSettings Settings()
 		{
 			RuntimeSystem.Initialize();
@@ -48,7 +40,7 @@ namespace Quasar.Tests
 		public void HostOnACpuDeviceConfigRunsElementwiseOperations()
 		{
 			// the native interface's route: QuasarHost loads Quasar.HyperionEngine by reflection
-			var host = QuasarHost.Create(Example("cpu.device.xml"), false, Quasar.TypeSystem.ScalarTypes.Single, false);
+			var host = QuasarHost.Create(Programs.Example("cpu.device.xml"), false, Quasar.TypeSystem.ScalarTypes.Single, false);
 			Assert.IsType<Quasar.HyperionEngine.ComputationEngine>(host.ComputationEngine);
 			QValue[] r;
 			host.FunctionCall("abs", new[] { host.CreateVector(Quasar.TypeSystem.QTypeInfo.Scalar, new[] { -1f, 2f, -3f }) }, out r);
@@ -108,7 +100,7 @@ namespace Quasar.Tests
 			var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-shared -fPIC -o hyperion_vadd.64.so vadd.c") { WorkingDirectory = dir, UseShellExecute = false });
 			gcc.WaitForExit();
 			Assert.Equal(0, gcc.ExitCode);
-			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("cpu.device.xml"), Settings()))
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("cpu.device.xml"), Settings()))
 				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, Path.Combine(dir, "hyperion_vadd.so"), PlatformTargets.CPU));
 			Directory.Delete(dir, true);
 		}
@@ -116,7 +108,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void OpenCLDeviceRunsAnElementwiseKernel()
 		{
-			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Example("opencl.device.xml"), Settings()))
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("opencl.device.xml"), Settings()))
 			{
 				string file = Path.Combine(Path.GetTempPath(), "hyperion_vadd.cl");
 				File.WriteAllText(file, "__kernel void vadd(__global void* closure, __global float* a, int na, __global float* b, int nb, __global float* c, int nc)\n" +
@@ -125,38 +117,12 @@ namespace Quasar.Tests
 			}
 		}
 
-		static string RunQuasar(string dir, string args, string home = null, string moduleDir = null)
-		{
-			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
-			var psi = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" " + args)
-			{
-				WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-			};
-			if (home != null)
-			{
-				// the per-user folders (device files, intermediate files) go below home
-				psi.EnvironmentVariables["HOME"] = home;
-				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
-			}
-			if (moduleDir != null)
-				psi.EnvironmentVariables["QUASAR_MODULE_DIR"] = moduleDir;
-			using (var p = System.Diagnostics.Process.Start(psi))
-			{
-				var err = p.StandardError.ReadToEndAsync();
-				string output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(300000), "Quasar.exe did not finish");
-				return output + err.Result;
-			}
-		}
-
 		[Fact]
 		public void CoreLibrarySourceCompiles()
 		{
 			// its reductions call typed functions: type reconstruction of such a call unwraps lazy
 			// constraint expressions
-			string bin = Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location);
-			string output = RunQuasar(Path.GetTempPath(), "--compile_only \"" + Path.Combine(bin, "Library", "compact_core.q") + "\"");
+			string output = Programs.Quasar("--compile_only \"" + Path.Combine(Programs.BinDir, "Library", "compact_core.q") + "\"", Path.GetTempPath());
 			Assert.Contains("Compilation of", output);
 			Assert.DoesNotContain("error", output);
 		}
@@ -171,9 +137,9 @@ namespace Quasar.Tests
 			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
 			string home = Path.Combine(dir, "home");
 			Directory.CreateDirectory(home);
-			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(HyperionEngineTests).Assembly.Location), "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
-			File.Copy(Example("hyperion_vector.q"), Path.Combine(dir, "hyperion_vector.q"));
-			string install = RunQuasar(dir, "--install=hyperion", home);
+			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
+			File.Copy(Programs.Example("hyperion_vector.q"), Path.Combine(dir, "hyperion_vector.q"));
+			string install = Programs.Quasar("--install=hyperion", dir, home);
 			Assert.Contains("Created v2 CPU engine", install);
 			// the machine's OpenCL device (pocl) gets an engine file of its own
 			Assert.Contains("Created v2 OpenCL engine 0 (", install);
@@ -181,7 +147,7 @@ namespace Quasar.Tests
 			Assert.True(File.Exists(Path.Combine(dir, "compact_core.qlib")));
 			Assert.True(File.Exists(Path.Combine(dir, "compact_core.D.qlib")));
 			Assert.True(File.Exists(Path.Combine(home, ".config", "Quasar", "cpu.device.xml")));
-			string output = RunQuasar(dir, "--dev=cpu hyperion_vector.q", home);
+			string output = Programs.Quasar("--dev=cpu hyperion_vector.q", dir, home);
 			Assert.Contains("[11, 22, 33, 44]", output);
 			Assert.Contains("[10, 40, 90, 160]", output);
 			Assert.Contains("1000 1 1", output);
@@ -198,7 +164,7 @@ namespace Quasar.Tests
 			// an empty module folder: the library source is not found (reported, no crash)
 			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
-			string output = RunQuasar(dir, "--install=hyperion", dir, dir);
+			string output = Programs.Quasar("--install=hyperion", dir, out _, dir, dir);
 			Assert.Contains("Installation failed", output);
 			Assert.Contains("Module 'compact_core.q' not found", output);
 			Assert.DoesNotContain("Unhandled", output);

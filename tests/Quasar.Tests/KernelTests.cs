@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -13,8 +12,6 @@ namespace Quasar.Tests
 	/// </summary>
 	public class KernelTests : IClassFixture<KernelTests.ExampleRun>
 	{
-		static readonly string BinDir = Path.GetDirectoryName(typeof(KernelTests).Assembly.Location);
-
 		/// <summary>
 		/// Runs the program file in a fresh folder that is also the home directory, so the
 		/// configuration (CPP_INCLUDE_DIRS, CC_PATH) and the intermediate files come from this build.
@@ -23,27 +20,11 @@ namespace Quasar.Tests
 		/// </summary>
 		static string Run(string programFile, out int exitCode, Action<string> prepareHome = null, Action<string> inspectHome = null)
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "quasar-kernels-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
+			string dir = Programs.NewDir("quasar-kernels-");
 			try
 			{
 				prepareHome?.Invoke(dir);
-				string output;
-				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" \"" + programFile + "\"")
-				{
-					WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-				};
-				psi.EnvironmentVariables["HOME"] = dir;
-				psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-				psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
-				using (var p = Process.Start(psi))
-				{
-					var err = p.StandardError.ReadToEndAsync();
-					output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(120000), "Quasar.exe did not finish within 120 s");
-					exitCode = p.ExitCode;
-					output = (output + err.Result).Replace("\r\n", "\n");
-				}
+				string output = Programs.Quasar("\"" + programFile + "\"", dir, out exitCode, dir);
 				inspectHome?.Invoke(dir);
 				return output;
 			}
@@ -67,15 +48,6 @@ namespace Quasar.Tests
 			}
 		}
 
-		/// <summary>A program of examples/, found in a folder above the test output.</summary>
-		static string Example(string name)
-		{
-			string dir = BinDir;
-			while (!File.Exists(Path.Combine(dir, "examples", name)))
-				dir = Path.GetDirectoryName(dir);
-			return Path.Combine(dir, "examples", name);
-		}
-
 		/// <summary>The output of examples/kernels.q.</summary>
 		public class ExampleRun
 		{
@@ -84,7 +56,7 @@ namespace Quasar.Tests
 
 			public ExampleRun()
 			{
-				Output = Run(Example("kernels.q"), out ExitCode);
+				Output = Run(Programs.Example("kernels.q"), out ExitCode);
 			}
 		}
 
@@ -213,7 +185,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void KernelFusionFusesTwoParallelDoKernels()
 		{
-			string output = Run(Example("fusion.q"), out int exitCode, inspectHome: home =>
+			string output = Run(Programs.Example("fusion.q"), out int exitCode, inspectHome: home =>
 			{
 				string cpp = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "fusion_*.cpp")[0]);
 				Assert.Contains("main_k1_0_inner(", cpp);
@@ -230,8 +202,8 @@ namespace Quasar.Tests
 		[Fact]
 		public void PassVerbosityWritesTransformLogOfFusion()
 		{
-			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Example("fusion.q"))), "004_QuasarCompiler", "Properties", "Quasar.config.xml");
-			string output = Run(Example("fusion.q"), out int exitCode, home =>
+			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "004_QuasarCompiler", "Properties", "Quasar.config.xml");
+			string output = Run(Programs.Example("fusion.q"), out int exitCode, home =>
 			{
 				Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
 				File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),

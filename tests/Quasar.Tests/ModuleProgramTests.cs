@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -13,28 +12,15 @@ namespace Quasar.Tests
 	/// </summary>
 	public class ModuleProgramTests
 	{
-		static readonly string BinDir = Path.GetDirectoryName(typeof(ModuleProgramTests).Assembly.Location);
-
 		/// <summary>Runs the program in a fresh folder (after prepare has put its files there) and returns stdout and stderr.</summary>
 		internal static string Run(string program, Action<string> prepare = null)
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "quasar-prog-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
+			string dir = Programs.NewDir("quasar-prog-");
 			try
 			{
 				File.WriteAllText(Path.Combine(dir, "prog.q"), program);
 				prepare?.Invoke(dir);
-				var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" prog.q")
-				{
-					WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-				};
-				using (var p = Process.Start(psi))
-				{
-					var err = p.StandardError.ReadToEndAsync();
-					string output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(60000), "Quasar.exe did not finish within 60 s");
-					return output + err.Result;
-				}
+				return Programs.Quasar("prog.q", dir);
 			}
 			finally
 			{

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -18,13 +17,8 @@ namespace Quasar.Tests
 		public void WindowsFindTheirIcons()
 		{
 			UiThread.Start();
-			string bin = Path.GetDirectoryName(typeof(ResourceTests).Assembly.Location);
-			string prog = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "examples", "gui_windows.q"));
-			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Quasar.exe") + "\" \"" + prog + "\"")
-			{
-				WorkingDirectory = Path.GetTempPath(), UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-			};
-			using (var p = Process.Start(psi))
+			string home = Programs.NewDir();
+			using (var p = Programs.Start("\"" + Path.Combine(Programs.BinDir, "Quasar.exe") + "\" \"" + Programs.Example("gui_windows.q") + "\"", home, home))
 			{
 				var err = p.StandardError.ReadToEndAsync();
 				string output = "", line;
@@ -37,6 +31,7 @@ namespace Quasar.Tests
 				Assert.True(line != null, "The program ended early:\n" + output + err.Result);
 				Assert.DoesNotContain("not a valid resource", err.Result);
 			}
+			Directory.Delete(home, true);
 		}
 	}
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Process = System.Diagnostics.Process;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -29,33 +28,18 @@ namespace Quasar.Tests
 			"    print c\n" +             // 5
 			"endfunction\n";
 
-		static readonly string BinDir = Path.GetDirectoryName(typeof(SpectroscopeDebuggerTests).Assembly.Location);
-
 		/// <summary>Starts `mono Spectroscope.exe args` without a display, in a fresh folder and home (so the default configuration applies).</summary>
 		static Process StartSpectroscope(string args, string dir)
 		{
-			var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "Spectroscope.exe") + "\" " + args)
-			{
-				WorkingDirectory = dir, UseShellExecute = false,
-				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-			};
+			var psi = Programs.StartInfo("\"" + Path.Combine(Programs.BinDir, "Spectroscope.exe") + "\" " + args, dir, dir);
 			psi.EnvironmentVariables.Remove("DISPLAY");
-			psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
-			psi.EnvironmentVariables["HOME"] = dir;
 			return Process.Start(psi);
-		}
-
-		static string NewDir()
-		{
-			string dir = Path.Combine(Path.GetTempPath(), "spectroscope-test-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			return dir;
 		}
 
 		[Fact]
 		public void ConsoleDebuggerBreaksAtStopStepsListsPrintsAndQuits()
 		{
-			string dir = NewDir();
+			string dir = Programs.NewDir("spectroscope-test-");
 			try
 			{
 				File.WriteAllText(Path.Combine(dir, "prog.q"), Program.Replace("    c = b * 2\n", "    stop\n    c = b * 2\n"));
@@ -94,7 +78,7 @@ namespace Quasar.Tests
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 
-			string dir = NewDir();
+			string dir = Programs.NewDir("spectroscope-test-");
 			using (var p = StartSpectroscope("--server --port:" + port + " --bindto:127.0.0.1", dir))
 			{
 				try
@@ -124,7 +108,7 @@ namespace Quasar.Tests
 			CompilerSystem.Initialize();
 			RuntimeSystem.Initialize();
 
-			string dir = NewDir();
+			string dir = Programs.NewDir("spectroscope-test-");
 			string file = Path.Combine(dir, "breaktest.q");
 			File.WriteAllText(file, Program);
 
