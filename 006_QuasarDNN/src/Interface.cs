@@ -1735,7 +1735,7 @@ y - the converted output 4D tensor in nchw format
             EnterLayoutFunction("cudnn_nchw_tensor", out ctx);
 
             //INPUT dimensions must be 4 or less than 4 as cuDNN supports only 4-dimensional tensor
-            CheckMatrixArgAnyDim(ctx, X, 1);
+            CheckMatrixArgAnyDim(ctx, X, 0);
             Matrix Xmat = (Matrix)X;
             // Tensors with more than four dimensions are returned unchanged. The reference count
             // is raised because the value is handed back as a new result.
@@ -1773,7 +1773,7 @@ y - the converted output 5D tensor in ncdhw format
             EnterLayoutFunction("cudnn_ncdhw_tensor", out ctx);
 
             //INPUT dimensions must be 5 or less than 5
-            CheckMatrixArgAnyDim(ctx, X, 1);
+            CheckMatrixArgAnyDim(ctx, X, 0);
             Matrix Xmat = (Matrix)X;
             if (Xmat.numdims > 5)
             {
@@ -1825,7 +1825,7 @@ y - the converted output 4D tensor in hwcn format
             EnterLayoutFunction("cudnn_hwcn_tensor", out ctx);
 
             //INPUT dimensions must be 4 or less than 4 as cuDNN supports only 4-dimensional tensor
-            CheckMatrixArgAnyDim(ctx, X, 1);
+            CheckMatrixArgAnyDim(ctx, X, 0);
             Matrix Xmat = (Matrix)X;
             if (Xmat.numdims > 4)
             {
@@ -1861,7 +1861,7 @@ y - the converted output 5D tensor in hwdcn format
             EnterLayoutFunction("cudnn_hwdcn_tensor", out ctx);
 
             //INPUT dimensions must be 5 or less than 5
-            CheckMatrixArgAnyDim(ctx, X, 1);
+            CheckMatrixArgAnyDim(ctx, X, 0);
             Matrix Xmat = (Matrix)X;
             if (Xmat.numdims > 5)
             {

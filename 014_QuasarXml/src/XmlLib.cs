@@ -76,6 +76,17 @@ namespace Quasar.Xml
                 return xmlReader.Value;
             }
         }
+
+        /// <summary>
+        /// Reads back a complex number as Complex.ToString writes it ("re+imi", "re-imi"): the
+        /// parts are split at the last sign that is neither the first character nor an exponent's.
+        /// </summary>
+        internal static Complex ParseComplex(string text)
+        {
+            int k = text.Length - 1;
+            while (--k > 0 && !((text[k] == '+' || text[k] == '-') && char.ToLower(text[k - 1]) != 'e')) ;
+            return new Complex(Double.Parse(text.Substring(0, k).TrimEnd('+')), Double.Parse(text.Substring(k, text.Length - k - 1)));
+        }
     }
 
     [QObject.ClassVisible("qxmlnode")]
@@ -387,7 +398,7 @@ namespace Quasar.Xml
                     ret = new QValue(Double.Parse(child.innertext));
                     break;
                 case QValue.Types.QVT_COMPLEXSCALAR:
-                    ret = new QValue((Complex)Convert.ChangeType(child.innertext, typeof(Complex)));
+                    ret = new QValue(XmlLib.ParseComplex(child.innertext));
                     break;
                 case QValue.Types.QVT_STRING:
                     ret = new QValue(XmlLib.XmlDecode(child.innertext));
@@ -431,8 +442,10 @@ namespace Quasar.Xml
                     ret = m;
 
                     string[] strs = child.innertext.Split(' ');
-                    for (int i = 0; i < strs.Length; i++)
-                        data.SetValue(Convert.ChangeType(strs[i], type2), i);
+                    for (int i = 0; i < strs.Length; i++) {
+                        Complex c = XmlLib.ParseComplex(strs[i]);
+                        data.SetValue(type2 == typeof(FltComplex) ? (object)(FltComplex)c : c, i);
+                    }
 
                     break;
                 }

@@ -276,19 +276,6 @@ namespace TIFFIO
                     if (image == null)
                         throw new InvalidOperationException(string.Format("Could not open TIFF file '{0}'!", fileName));
 
-                    // set the attributes, if present
-                    QValue val = default(QValue);
-                    foreach (string field in Enum.GetNames(typeof(TiffTag)))
-                    {
-                        TiffTag tag = (TiffTag)Enum.Parse(typeof(TiffTag), field);
-                        // Fields are matched by lower-case tag name, the reverse of tiffread. The
-                        // current default supplies the CLR type to convert into.
-                        if (tag != TiffTag.IGNORE && value.TryGetValue(field.ToLower(), out val))
-                        {
-                            image.SetField(tag, FromQValue(val, image.GetFieldDefaulted(tag)[0]));
-                        }
-                    }
-
                     QValue slicesVal = default(QValue);
                     Matrix slices = null;
                     // "slices" takes precedence over "data" when both are present.
@@ -317,12 +304,6 @@ namespace TIFFIO
                             slices = ce.MatrixFactory.New(AllocationFlags.None, sliceAry, new int[] { 1, 1 });
                         }
 
-                        Compression compression = (Compression)image.GetFieldDefaulted(TiffTag.COMPRESSION)[0].Value;
-                        if (compression != Compression.NONE && !image.IsCodecConfigured(compression))
-                        {
-                            throw new InvalidOperationException(string.Format("The TIFF compression '{0}' is currently not supported!", compression.ToString()));
-                        }
-
                         for (int frameIdx = 0; frameIdx < slices.numel; frameIdx++)
                         {
                             int index = 0;
@@ -336,6 +317,25 @@ namespace TIFFIO
                                 image.WriteDirectory();
                                 image.CreateDirectory();
                                 image.SetDirectory((short)frameIdx);
+                            }
+
+                            // set the attributes, if present (on every page)
+                            QValue val = default(QValue);
+                            foreach (string field in Enum.GetNames(typeof(TiffTag)))
+                            {
+                                TiffTag tag = (TiffTag)Enum.Parse(typeof(TiffTag), field);
+                                // Fields are matched by lower-case tag name, the reverse of tiffread. The
+                                // current default supplies the CLR type to convert into.
+                                if (tag != TiffTag.IGNORE && value.TryGetValue(field.ToLower(), out val))
+                                {
+                                    image.SetField(tag, FromQValue(val, image.GetFieldDefaulted(tag)[0]));
+                                }
+                            }
+
+                            Compression compression = (Compression)image.GetFieldDefaulted(TiffTag.COMPRESSION)[0].Value;
+                            if (compression != Compression.NONE && !image.IsCodecConfigured(compression))
+                            {
+                                throw new InvalidOperationException(string.Format("The TIFF compression '{0}' is currently not supported!", compression.ToString()));
                             }
 
                             imageMtx = (Matrix)slices.GetAt(frameIdx);

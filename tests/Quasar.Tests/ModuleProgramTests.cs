@@ -38,6 +38,8 @@ item = root.add(""item"")
 item.setAttribute(""color"", ""red"")
 A = [1.0, 2.0, 3.0, 4.5]
 root.serialize(""A"", A)
+root.serialize(""z"", 3-4.5i)
+root.serialize(""Z"", [1+2i, -3.25-0.5i])
 doc.save(""doc.xml"")
 doc2 = qxmlnode()
 doc2.load(""doc.xml"")
@@ -45,34 +47,36 @@ node = doc2.get(""/root/item"")
 print ""item: "", node.name, "" color: "", node.getAttribute(""color"")
 B = doc2.get(""/root"").deserialize(""A"")
 print ""B = "", B
+print ""z = "", doc2.get(""/root"").deserialize(""z""), "" Z = "", doc2.get(""/root"").deserialize(""Z"")
 ");
 			Assert.Contains("item: item color: red", output);
 			Assert.Contains("B = [1, 2, 3, 4.5]", output);
+			// complex values are read back from the text Complex.ToString writes
+			Assert.Contains("z = 3-4.5i Z = [1+2i, -3.25-0.5i]", output);
 		}
 
 		[Fact]
-		public void TwoPageTiffIsWrittenAndReadBack()
+		public void MultiPageTiffIsWrittenAndReadBack()
 		{
+			// every page gets the object's tags (16 bits), not only the first
 			string output = Run(@"import ""TIFFIO.exe""
-a = ones(3, 4)
-a[1, 2] = 99
-b = zeros(3, 4)
-b[2, 3] = 250
-s = cell(2)
-s[0] = a
-s[1] = b
-tiffwrite(""pages.tif"", {slices:=s, bitspersample:=8})
+s = cell(12)
+{!interpreted for}
+for k = 0..11
+    a = zeros(3, 4)
+    a[1, 2] = 1000 * k + 147
+    s[k] = a
+endfor
+tiffwrite(""pages.tif"", {slices:=s, bitspersample:=16})
 T = tiffread(""pages.tif"")
 sl = T.slices
-print ""pages: "", numel(sl)
 p0 = sl[0]
-p1 = sl[1]
-print ""sizes: "", size(p0), size(p1), "" sums "", sum(p0), "" "", sum(p1)
-print ""pixels: "", p0[1, 2], "" "", p0[0, 0], "" "", p1[2, 3], "" "", p1[0, 0]
+p11 = sl[11]
+print ""pages: "", numel(sl), "" size: "", size(p11), "" sums "", sum(p0), "" "", sum(p11)
+print ""pixels: "", p0[1, 2], "" "", p11[1, 2], "" "", p11[0, 0]
 ");
-			Assert.Contains("pages: 2", output);
-			Assert.Contains("sizes: [3, 4][3, 4] sums 110 250", output);
-			Assert.Contains("pixels: 99 1 250 0", output);
+			Assert.Contains("pages: 12 size: [3, 4] sums 147 11147", output);
+			Assert.Contains("pixels: 147 11147 0", output);
 		}
 
 		/// <summary>An explicit VR little endian DICOM file: 2 rows, 3 columns, 16-bit pixels 1..3, 400..600.</summary>
@@ -128,6 +132,8 @@ cudnn_softmax_forward(""fast"", ""instance"", 1.0, x, 0.0, y)
 			Assert.Contains("cuDNN version: 0", output);
 			Assert.Contains("cudnn_softmax_forward - cuDNN is not available: no CUDA device was found!", output);
 			Assert.DoesNotContain("internal error", output);
+			// the layout functions run without CUDA; their one argument is argument 1
+			Assert.Contains("cudnn_nchw_tensor - argument 1 should be a matrix!", Run("import \"Quasar.DNN.dll\"\ny = cudnn_nchw_tensor(\"abc\")\n"));
 		}
 	}
 }
