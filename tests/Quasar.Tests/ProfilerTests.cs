@@ -112,5 +112,26 @@ namespace Quasar.Tests
             using (var stream = new MemoryStream(new byte[] { 1, 2, 3 }))
                 Assert.Throws<InvalidDataException>(() => ExtendedProfiler.DeserializeFromStream(stream));
         }
+
+        /// <summary>
+        /// `--accuracy` records a kernel's matrix output (its norms take the element-wise power);
+        /// `--compare` of two .qacc files shows where they differ.
+        /// </summary>
+        [Fact]
+        public void AccuracyProfilesOfAMatrixKernelAreCompared()
+        {
+            string dir = Programs.NewDir();
+            const string program = "function [] = __kernel__ scale_kernel(A : mat, f : scalar, pos : ivec2)\n    A[pos] = A[pos] * f + pos[0]{0}\nend\n" +
+                "A = ones(64,64)\nparallel_do(size(A), A, 2, scale_kernel)\n";
+            File.WriteAllText(Path.Combine(dir, "a.q"), program.Replace("{0}", ""));
+            File.WriteAllText(Path.Combine(dir, "b.q"), program.Replace("{0}", " + 0.5"));
+            Assert.Contains("Writing accuracy profiling output to a.qacc", Programs.Quasar("--accuracy=a.qacc a.q", dir));
+            Assert.Contains("Writing accuracy profiling output to b.qacc", Programs.Quasar("--accuracy=b.qacc b.q", dir));
+            string report = Programs.Quasar("--compare=a.qacc,b.qacc", dir);
+            Directory.Delete(dir, true);
+            Assert.Contains("output argument 'A' is different", report);
+            Assert.Contains("MIN: 2 MAX: 65 L1: 137216 L2: 5994496", report);
+            Assert.Contains("vs MIN: 2.5 MAX: 65.5 L1: 139264 L2: 6132736", report);
+        }
     }
 }

@@ -282,7 +282,7 @@ namespace Quasar.Profiler
 				// L2 is left as the sum of squared magnitudes, with no square root; for [3, 4]
 				// this gives 25, not 5.
 				this.stack.PushValue((QValue)2);
-				engine.Process(OperatorTypes.OP_POW);
+				engine.Process(OperatorTypes.OP_PW_POW);
 				engine.FunctionCall("sum", 1);
 				acc.l2norm = this.stack.Pop<double>();
 			}

@@ -32,7 +32,7 @@ namespace Quasar.Computations.CUDA
         /// </summary>
         public virtual void LaunchGrid(int gridx, int gridy, int gridz)
         {
-            LaunchKernel(gridx, gridy, gridz, false);
+            LaunchKernel(gridx, gridy, gridz, null);
         }
 
         /// <summary>
@@ -44,11 +44,19 @@ namespace Quasar.Computations.CUDA
             if (inArgs != null && inArgs.Length > num_parameters)
                 throw new ArgumentException(string.Format("Cooperative launch of '{0}': {1} arguments declared, {2} parameters set!",
                     functionInfo.functionName, inArgs.Length, num_parameters));
-            LaunchKernel(gridx, gridy, gridz, true);
+            LaunchKernel(gridx, gridy, gridz, inArgs ?? new ArgumentDecl[0]);
         }
 
-        private void LaunchKernel(int gridx, int gridy, int gridz, bool cooperative)
+        /// <summary>The kernel parameter space of the CUDA driver, in bytes.</summary>
+        const int MaxParameterBytes = 4096;
+
+        /// <summary>The keys of cuLaunchKernel's extra array that hand it a packed parameter buffer.</summary>
+        static readonly IntPtr CU_LAUNCH_PARAM_END = IntPtr.Zero, CU_LAUNCH_PARAM_BUFFER_POINTER = (IntPtr)1, CU_LAUNCH_PARAM_BUFFER_SIZE = (IntPtr)2;
+
+        /// <summary>Launches a cooperative kernel when inArgs (its declared arguments) is given.</summary>
+        private unsafe void LaunchKernel(int gridx, int gridy, int gridz, ArgumentDecl[] inArgs)
         {
+            bool cooperative = inArgs != null;
             if (blkdim1 * blkdim2 * blkdim3 == 0)
                 throw new InvalidOperationException(string.Format("Kernel '{0}' launched without a block shape!", functionInfo.functionName));
 
@@ -63,32 +71,39 @@ namespace Quasar.Computations.CUDA
                 launchStream = this.Stream;
             }
 
-            // The driver reads each argument through a pointer when the launch is issued, so the
-            // boxed values are pinned only for the call.
-            var handles = new GCHandle[num_parameters];
-            var args = new IntPtr[num_parameters];
+            // The parameters are packed as the generated kernels declare them: each value at its
+            // own alignment, the components of a matrix argument together as its struct. The
+            // driver copies the buffer when the launch is issued. A cooperative launch takes no
+            // buffer, only one pointer per kernel argument into it.
+            IntPtr buffer = Marshal.AllocHGlobal(MaxParameterBytes);
+            IntPtr size = Marshal.AllocHGlobal(IntPtr.Size);
             try
             {
-                for (int i = 0; i < num_parameters; i++)
-                {
-                    handles[i] = GCHandle.Alloc(parameters[i].value, GCHandleType.Pinned);
-                    args[i] = handles[i].AddrOfPinnedObject();
-                }
+                Marshal.WriteIntPtr(size, (IntPtr)engine.InternalSetParameters(buffer, MaxParameterBytes, parameters, num_parameters));
 
                 uint sharedBytes = (uint)(sharedMemSize ?? 0);
-                CUResult result = cooperative
-                    ? CUDADriver.cuLaunchCooperativeKernel(functionInfo.functionPtr, (uint)gridx, (uint)gridy, (uint)gridz,
-                        (uint)blkdim1, (uint)blkdim2, (uint)blkdim3, sharedBytes, launchStream, args)
-                    : CUDADriver.cuLaunchKernel(functionInfo.functionPtr, (uint)gridx, (uint)gridy, (uint)gridz,
-                        (uint)blkdim1, (uint)blkdim2, (uint)blkdim3, sharedBytes, launchStream, args, null);
+                CUResult result;
+                if (cooperative)
+                {
+                    var args = new IntPtr[inArgs.Length + 1];
+                    fixed (IntPtr* pointers = args)
+                        engine.InternalCalculateArgPointers((void**)pointers, buffer, parameters, inArgs);
+                    result = CUDADriver.cuLaunchCooperativeKernel(functionInfo.functionPtr, (uint)gridx, (uint)gridy, (uint)gridz,
+                        (uint)blkdim1, (uint)blkdim2, (uint)blkdim3, sharedBytes, launchStream, args);
+                }
+                else
+                {
+                    var extra = new[] { CU_LAUNCH_PARAM_BUFFER_POINTER, buffer, CU_LAUNCH_PARAM_BUFFER_SIZE, size, CU_LAUNCH_PARAM_END };
+                    result = CUDADriver.cuLaunchKernel(functionInfo.functionPtr, (uint)gridx, (uint)gridy, (uint)gridz,
+                        (uint)blkdim1, (uint)blkdim2, (uint)blkdim3, sharedBytes, launchStream, null, extra);
+                }
                 if (result != CUResult.Success)
                     throw new CUDAException(result);
             }
             finally
             {
-                foreach (var h in handles)
-                    if (h.IsAllocated)
-                        h.Free();
+                Marshal.FreeHGlobal(size);
+                Marshal.FreeHGlobal(buffer);
             }
 
             if (!asyncMode)

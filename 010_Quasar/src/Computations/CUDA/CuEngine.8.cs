@@ -591,7 +591,8 @@ namespace Quasar.Computations.CUDA
                     case KTypeId.vecX:
                     case KTypeId.ivecX:
                     case KTypeId.cvecX:
-                        ndim = inArgs[arg].type.typeLength.Value;
+                        // by value (const) one value per element, else the device pointer alone
+                        ndim = (inArgs[arg].type.access_modifier & AccessModifiers.@const) > 0 ? inArgs[arg].type.typeLength.Value : 1;
                         break;
 
                     case KTypeId.lambda_expression:
@@ -600,9 +601,13 @@ namespace Quasar.Computations.CUDA
                     
                 }
 
+                // ParallelDo pads a pointer and an odd number of sizes to a multiple of 8 bytes on 64-bit
+                if (CUDA64 && ndim > 1 && (ndim & 1) == 0 && inArgs[arg].typeId != KTypeId.lambda_expression && parameters[p_offset].mappedParamType == MappedParamTypes.IntPtr)
+                    ndim++;
                 int p_offset_end = p_offset + ndim;
                 
-                *(UIntPtr*)((UIntPtr)pointers + arg * sizeof(void*)) = (UIntPtr)buffer.ToPointer() + offset;
+                offset = align(offset, parameters[p_offset].align);
+                *(UIntPtr*)((UIntPtr)pointers + (arg + 1) * sizeof(void*)) = (UIntPtr)buffer.ToPointer() + offset;
 
                 int arg_bytes;
                 for (; p_offset < p_offset_end; offset += arg_bytes, ++p_offset) {

@@ -57,7 +57,7 @@ namespace Quasar.Computations.CUDA
 		{
             commandType = GPUCommandTypes.KernelLaunch;
             this.gridDim1 = this.gridDim2 = 1;
-		    this.gridDim3 = 3;
+		    this.gridDim3 = 1;
 		    this.blkdim1 = this.blkdim2 = this.blkdim3 = 1;
 			this.moduleName = moduleName;
 			this.functionName = functionName;
