@@ -139,10 +139,6 @@ namespace Quasar.TypeSystem
             /// </summary>
             IsManagedObject = 1 << 29,
             /// <summary>
-            /// A scalar that stands for an action (a call made for its effect).
-            /// </summary>
-            QTF_IS_ACTION = 1 << 30,
-            /// <summary>
             /// A user-defined value type. This is the sign bit: test it with == 0 or != 0.
             /// </summary>
             CUSTOM_VALUE_TYPE = 1 << 31,

@@ -494,9 +494,9 @@ namespace Quasar.Compiler.Backends.CIL
 
             if (result.isStaticallyTyped && variableTypeName != "QValue")
             {
-                // Scalar actions are read from the evaluation stack as double and then cast to the
+                // Integer scalars are read from the evaluation stack as double and then cast to the
                 // native type.
-                if (result.typeInfo.typeSpec == QValue.Types.QVT_SCALAR && (result.typeInfo.flags & QTypeInfo.Flags.QTF_IS_ACTION) > 0)
+                if (result.typeInfo.typeSpec == QValue.Types.QVT_SCALAR && (result.typeInfo.flags & QTypeInfo.Flags.Integer) > 0)
                 {
                     acquireExpr = String.Format("({0})es.Pop<double>()", variableTypeName);
                 }
