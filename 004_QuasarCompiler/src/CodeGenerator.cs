@@ -458,7 +458,7 @@ namespace Quasar.Compiler
 
                     // ip - 1 places the import block just before the current instruction.
                     cb = backend.BeginCodeBlock(this.LocalContext, this.ip - 1);
-                    ExpressionCompiler.ParseImportExpression(strExpr, ExpressionCompiler.ModuleImportParseFlags.None, program, (moduleImportInfo, options) => ImportModule(cb, moduleImportInfo, options));
+                    ExpressionCompiler.ParseImportExpression(strExpr, ExpressionCompiler.ModuleImportParseFlags.ResolveModule | ExpressionCompiler.ModuleImportParseFlags.ThrowExceptionIfNotFound, program, (moduleImportInfo, options) => ImportModule(cb, moduleImportInfo, options));
 
                     // An imported module's main function must never be visible as a callable in
                     // the importing program.

@@ -626,7 +626,7 @@ namespace Quasar.Compiler
                     // Module names are resolved to their files (as the interpreter does). Importing may insert
                     // instructions, so the global context bounds are reset to the whole
                     // instruction list afterwards.
-                    var flags = ExpressionCompiler.ModuleImportParseFlags.ResolveModule;
+                    var flags = ExpressionCompiler.ModuleImportParseFlags.ResolveModule | ExpressionCompiler.ModuleImportParseFlags.ThrowExceptionIfNotFound;
                     ExpressionCompiler.ParseImportExpression(import_expr, flags, program, ImportModule);
                     LocalContext.First = instructions.First;
                     LocalContext.Body = instructions.First;

@@ -55,7 +55,42 @@ namespace Quasar.Tests
 				Assert.True(File.Exists(Path.Combine(dir, "cil_library.qlib")), output);
 				File.WriteAllText(Path.Combine(dir, "prog.q"), "import \"cil_library.qlib\"\nprint \"mycube(3) = \", mycube(3)\n");
 				Assert.Contains("mycube(3) = 27", Mono(dir, "\"" + Path.Combine(BinDir, "Quasar.exe") + "\" prog.q"));
+
+				// built and run from another folder: the executable finds the library it was built against
+				string other = Programs.NewDir("quasar-cil-");
+				try
+				{
+					string prog = Path.Combine(dir, "prog");
+					Assert.Contains("mycube(3) = 27", Programs.Quasar("--make_exe \"" + prog + ".q\"", other));
+					Assert.Contains("mycube(3) = 27", Mono(other, "\"" + prog + ".exe\""));
+					File.Delete(Path.Combine(dir, "cil_library.qlib"));
+					Assert.Contains("Module 'cil_library.qlib' not found", Mono(other, "\"" + prog + ".exe\""));
+					Assert.Contains("Module 'cil_library.qlib' not found", Programs.Quasar("--make_exe \"" + prog + ".q\"", other));
+				}
+				finally
+				{
+					Directory.Delete(other, true);
+				}
 			});
+		}
+
+		[Fact]
+		public void ExecutableWithACompiledLoopRunsOnItsOwn()
+		{
+			// a program named like a local of the generated Main, a kernel loop, int * int in C#
+			string dir = Programs.NewDir("quasar-cil-"), other = Programs.NewDir("quasar-cil-");
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "args.q"), "function y = area(m : int, n : int)\n    k = m * n\n    y = k + 1\nend\n"
+					+ "n = 5\nv = zeros(n)\nfor i = 0..n-1\n    v[i] = 3*i*i - 2*i + 1\nendfor\nprint v, \" area = \", area(6, 7)\n");
+				Assert.Contains("[1, 2, 9, 22, 41] area = 43", Programs.Quasar("--make_exe args.q", dir));
+				Assert.Contains("[1, 2, 9, 22, 41] area = 43", Mono(other, "\"" + Path.Combine(dir, "args.exe") + "\""));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+				Directory.Delete(other, true);
+			}
 		}
 
 		[Fact]

@@ -415,12 +415,12 @@ namespace Quasar.Compiler.Backends.CIL
                     // program's main function.
                     if (function.fd.inArgs.Length == 0)
                     {
-                        writer.WriteLine( "\t\t\t{0}.{1}();", DecorateProgramName(this.program.module_name), DecorateFunctionName("main", this.program.module_name));
+                        writer.WriteLine( "\t\t\tglobal::{0}.{1}();", DecorateProgramName(this.program.module_name), DecorateFunctionName("main", this.program.module_name));
                     }
                     else
                     {
                         writer.WriteLine("\t\t\tvar qv_args = Quasar.RuntimeSystem.GetProgramArguments(args);");
-                        writer.Write("\t\t\t{0}.{1}(", DecorateProgramName(this.program.module_name), DecorateFunctionName("main", this.program.module_name));
+                        writer.Write("\t\t\tglobal::{0}.{1}(", DecorateProgramName(this.program.module_name), DecorateFunctionName("main", this.program.module_name));
 
                         for (int i = 0; i < function.fd.inArgs.Length; i++)
                         {

@@ -282,6 +282,9 @@ public partial class CILBackend : ICodeGeneratorBackend {
 
 		parms.GenerateExecutable = true;
 		parms.GenerateInMemory = false;
+		// The assembly is named after its file (vlib.qlib: vlib), so that a program built against
+		// it finds it again (the generated Main looks for <name>.qlib).
+		parms.OutputAssembly = outputFileName;
 		parms.IncludeDebugInformation = false;
 
 		parms.CompilerOptions = "/optimize";
@@ -347,7 +350,8 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			throw new GenericCompilerException("Assembly generation failed with compilation errors.");
 		}
 
-		File.Copy(results.PathToAssembly, outputFileName, true);
+		if (results.PathToAssembly != outputFileName)
+			File.Copy(results.PathToAssembly, outputFileName, true);
 		Console.WriteLine("Success! Output file: {0}, size {1} bytes", outputFileName, new FileInfo(outputFileName).Length);
 		assembly = results.CompiledAssembly;
 	}
