@@ -1113,7 +1113,9 @@ namespace Quasar.Compiler
                         case SymbolTypes.String:
                         case SymbolTypes.Scalar:
                         case SymbolTypes.Variable:
+                        case SymbolTypes.VariableDecl:
                         case SymbolTypes.TypeName:
+                        case SymbolTypes.TypeCheck:
                             symbolIndexStack.Push(i);
                             break;
 

@@ -77,12 +77,12 @@ namespace Quasar.Tests
 		[Fact]
 		public void ExecutableWithACompiledLoopRunsOnItsOwn()
 		{
-			// a program named like a local of the generated Main, a kernel loop, int * int in C#
+			// a program named like a local of the generated Main, a typed global, a kernel loop, int * int in C#
 			string dir = Programs.NewDir("quasar-cil-"), other = Programs.NewDir("quasar-cil-");
 			try
 			{
 				File.WriteAllText(Path.Combine(dir, "args.q"), "function y = area(m : int, n : int)\n    k = m * n\n    y = k + 1\nend\n"
-					+ "n = 5\nv = zeros(n)\nfor i = 0..n-1\n    v[i] = 3*i*i - 2*i + 1\nendfor\nprint v, \" area = \", area(6, 7)\n");
+					+ "n : int = 5\nv = zeros(n)\nfor i = 0..n-1\n    v[i] = 3*i*i - 2*i + 1\nendfor\nprint v, \" area = \", area(6, 7)\n");
 				Assert.Contains("[1, 2, 9, 22, 41] area = 43", Programs.Quasar("--make_exe args.q", dir));
 				Assert.Contains("[1, 2, 9, 22, 41] area = 43", Mono(other, "\"" + Path.Combine(dir, "args.exe") + "\""));
 			}
