@@ -49,12 +49,12 @@ namespace Quasar.HyperionEngine
                     int ndims = (A.numdims == 1 && A.dim2 == 1 && A.numel > 1) ? 2 : A.numdims;
                     if (ndims == 1 && A.dim1 == 1) // row-vector
                     {
-                        dims1 = 1;
-                        dims2 = (int)fdata[0];
-                        dims3 = A.numel > 1 ? (int)fdata[1] : 1; // was optional in early versions
-                        if (A.numel > 2)
+                        dims1 = (int)fdata[0];
+                        dims2 = A.numel > 1 ? (int)fdata[1] : 1;
+                        dims3 = A.numel > 2 ? (int)fdata[2] : 1;
+                        if (A.numel > 3)
                         {
-                            throw new ArgumentException(String.Format("(parallel_do) parallel_do: the specification has {0} > 2 entries!", A.numel));
+                            throw new ArgumentException(String.Format("(parallel_do) parallel_do: the specification has {0} > 3 entries!", A.numel));
                         }
                     }
                     else if (ndims == 2)

@@ -1,3 +1,4 @@
+#define HYPERION_LOG
 using System;
 using System.Linq;
 using System.Collections.Generic;

@@ -218,11 +218,11 @@ namespace Quasar.HyperionEngine
 
             if (anyBuiltinFunction != null)
             {
-                if ((anyBuiltinFunction.type & BuiltInFunctionFlags.Parallelizable) > 0)
+                if ((anyBuiltinFunction.type & BuiltInFunctionFlags.Parallelizable) > 0 && (anyBuiltinFunction.type & BuiltInFunctionFlags.IsLinspaceFunction) == 0)
                 {
                     return IsVecXResult(qv_args);
                 }
-                else if((anyBuiltinFunction.type & BuiltInFunctionFlags.VectorizableResult) > 0)
+                else if((anyBuiltinFunction.type & (BuiltInFunctionFlags.VectorizableResult | BuiltInFunctionFlags.IsLinspaceFunction)) > 0)
                 {
                     return IsVecXResult(new[] { qv_args.Last() });
                 }

@@ -1201,8 +1201,8 @@ namespace Quasar.HyperionEngine.DataStructures
         }
 
         /// <summary>
-        /// Up to 512 elements are summed on the host. Larger inputs must be float and are handed to
-        /// the runtime's "sum" function, which leaves the result on the evaluation stack.
+        /// Up to 512 elements are summed on the host. Larger inputs must be float; BeginRead brings
+        /// them to the host first (as for Cumsum).
         /// </summary>
         public override double Sum()
         {
@@ -1215,10 +1215,8 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 throw new ApplicationException(String.Format("sum({0}) is not implemented.", GetTypeName()));
             }
-            ComputationEngine engine = resource.engine;
-            engine.EvaluationStack.PushRef(this);
-            engine.FunctionCall("sum", 1);
-            return (double)engine.EvaluationStack.Pop();
+            BeginRead();
+            return base.Sum();
         }
 
         public override double Prod()
@@ -1232,10 +1230,8 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 throw new ApplicationException(String.Format("prod({0}) is not implemented.", GetTypeName()));
             }
-            ComputationEngine engine = resource.engine;
-            engine.EvaluationStack.PushRef(this);
-            engine.FunctionCall("prod", 1);
-            return (double)engine.EvaluationStack.Pop();
+            BeginRead();
+            return base.Prod();
         }
 
         /// <summary>
@@ -1278,10 +1274,8 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 throw new ApplicationException(String.Format("min({0}) is not implemented.", GetTypeName()));
             }
-            ComputationEngine engine = resource.engine;
-            engine.EvaluationStack.PushRef(this);
-            engine.FunctionCall("min", 1);
-            return (double)engine.EvaluationStack.Pop();
+            BeginRead();
+            return base.Minimum();
         }
 
         public override double Maximum()
@@ -1295,10 +1289,8 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 throw new ApplicationException(String.Format("max({0}) is not implemented.", GetTypeName()));
             }
-            ComputationEngine engine = resource.engine;
-            engine.EvaluationStack.PushRef(this);
-            engine.FunctionCall("max", 1);
-            return (double)engine.EvaluationStack.Pop();
+            BeginRead();
+            return base.Maximum();
         }
 
         /// <summary>

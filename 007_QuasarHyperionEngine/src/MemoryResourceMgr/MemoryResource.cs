@@ -115,7 +115,8 @@ namespace Quasar.HyperionEngine.MemoryResourceMgr
 
         /// <summary>
         /// Records a transfer from source to target. When the source held changes, every slot
-        /// outside source and target becomes outdated and the source is clean again. With
+        /// but the source (the target too, so that the caller copies into it) becomes outdated
+        /// and the source is clean again. With
         /// markUp2date the allocated target slots are marked up to date as well (otherwise the
         /// caller does so per slot after copying).
         /// </summary>
@@ -125,7 +126,7 @@ namespace Quasar.HyperionEngine.MemoryResourceMgr
             if (src >= 0 && data[src].isDirty)
             {
                 for (int i = 0; i < data.Length; i++)
-                    if (i != src && !target.Contains(i))
+                    if (i != src)
                         data[i].isUp2date = false;
                 data[src].isDirty = false;
             }

@@ -717,8 +717,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
             var fd = @params.functionDescriptor;
             QValue[] retVals;
 
-            // Macros never return values, whatever their out-arguments declare.
-            if (@params.functionDescriptor.functionType == FunctionTypes.Macro)
+            // Macros and kernels never return values, whatever their out-arguments declare (the
+            // outputs of a kernel are read from its closure).
+            if (@params.functionDescriptor.functionType == FunctionTypes.Macro || fd.functionType == FunctionTypes.KernelFunction)
             {
                 retVals = new QValue[0];
             }
