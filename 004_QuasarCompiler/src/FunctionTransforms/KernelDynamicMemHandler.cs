@@ -87,8 +87,8 @@ namespace Quasar.Compiler.FunctionTransforms
                         expr.symbol.IsOperator(OperatorTypes.OP_DIVIDE))
                     {
                         // A matrix product with no static length needs a result buffer of unknown
-                        // size.
-                        if(expr.TypeInfo.typeLength == null)
+                        // size (a product of scalars needs none).
+                        if(Utils_II.IsMatrixType(expr.TypeInfo) && expr.TypeInfo.typeLength == null)
                         {
                             fd.flags |= FunctionFlags.UseDynamicMemory;
                             break;

@@ -314,6 +314,9 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				// Any of the SSE, AVX or Native flags embeds the SSE fused kernel file.
 				if ((platform & (PlatformTargets.CPU | PlatformTargets.CPU | PlatformTargets.CPU)) > 0)
 					AddKernelModule(kernelModules, kernelFileNames[3], moduleName + ext[3]);
+				// The OpenCL source, which an OpenCL device compiles when it loads the module.
+				if (platform == PlatformTargets.Default || (platform & PlatformTargets.OpenCL) > 0)
+					AddKernelModule(kernelModules, m.program.GetFileName(CompiledProgram.FileTypes.OpenCLSourceFile, typeEnvironment.ScalarType), moduleName + ".cl");
 				Console.Write(".");
 			}
 			if (m.isAssembly)

@@ -197,8 +197,8 @@ namespace Quasar.Compiler.Backends.LLVM
             var inArgDecl = new ArgumentDecl(llvmIntArg, type);
             // Small vectors not passed by reference are lowered to a pointer argument, so the
             // by-reference flag is cleared and the value reference is told to load through the
-            // pointer.
-            if (type.is_vecX() && (type.modifiers & AccessModifiers.@ref) == 0)
+            // pointer. The kernel wrapper passes pos and the other special arguments by value.
+            if (type.is_vecX() && (type.modifiers & AccessModifiers.@ref) == 0 && !KernelFunctionDefs.IsSpecialArg(arg_name))
             {
                 inArgDecl.llvm.type = gen.pointerType(null, inArgDecl.llvm.type, AddressSpace.Default);
                 inArgDecl.llvm.flags &= ~LLVMArgumentFlags.StructByPointer;

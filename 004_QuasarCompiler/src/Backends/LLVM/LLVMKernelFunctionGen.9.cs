@@ -672,8 +672,10 @@ namespace Quasar.Compiler.Backends.LLVM
 
 				case FunctionTypes.KernelFunction:
 					// Kernels return nothing when there are no values, when the values can't be
-					// passed back as one return value, or when the function is inlined.
-					if (retVals.Length == 0 || (!SupportsSingleReturnValue (retVals.Select(arg => new ArgumentDecl (new LLVMArgumentDecl (), arg)).ToList()) || (function_descriptor.flags & Quasar.Computations.FunctionFlags.AutoInline) > 0)) {
+					// passed back as one return value (the header declared the return type from
+					// the same output arguments: none for a kernel, whose outputs are closure
+					// fields), or when the function is inlined.
+					if (retVals.Length == 0 || (!SupportsSingleReturnValue (outArgs) || (function_descriptor.flags & Quasar.Computations.FunctionFlags.AutoInline) > 0)) {
 						gen.ret ();
 						break;
 					}

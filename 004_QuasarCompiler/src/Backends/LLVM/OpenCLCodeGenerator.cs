@@ -1301,11 +1301,12 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 var argName = decorateVarName(arg.name);
 
-                // A struct passed by value is split into one kernel argument per field, and each
-                // array element becomes its own argument. A local of the struct type is then
-                // rebuilt from those arguments with a designated initializer, so code using the
-                // argument sees a normal struct.
-                if((arg.flags & LLVMArgumentFlags.ByvalStruct) > 0)
+                // A struct passed as native values (an expanded struct, or a vector passed element
+                // by element) is split into one kernel argument per field, and each array element
+                // becomes its own argument, as the OpenCL device sets them. A local of the struct
+                // type is then rebuilt from those arguments with a designated initializer, so code
+                // using the argument sees a normal struct.
+                if((arg.flags & (LLVMArgumentFlags.ExpandedStruct | LLVMArgumentFlags.TrampolineVec)) > 0)
                 {
                     // We store the struct parameters as a set of individual variables, which we collect
                     // into an instance of struct and then rename it so that
