@@ -155,8 +155,48 @@ namespace Quasar.Tests
 			Assert.Contains("2 4", output);
 			// a matrix filled by the library, a scalar product on the engine
 			Assert.Contains("[40, 20] 3", output);
+			// the same install on the CPU device and on the OpenCL device (pocl), the values of the
+			// CPU back-end: reductions over 512 elements (computed on the host), linspace judged by
+			// its length, the library's matrix products, kernels writing into host matrices, a 2-D
+			// grid, a lambda kernel with an assignment body; --log writes the engine's log
+			File.WriteAllText(Path.Combine(dir, "cases.q"), CasesProgram);
+			string opencl = Path.Combine(home, ".config", "Quasar", "opencl0.device.xml");
+			foreach (string dev in new[] { "cpu", "\"" + opencl + "\" --log=engine.log" })
+			{
+				output = Programs.Quasar("--dev=" + dev + " cases.q", dir, home);
+				Assert.Contains("sum 1000 1 1 1\nlinspace 1001 0 0.5 1\nproducts 10 10 2 2 3\n[1, 5, 11, 19, 29]\n" +
+					"[[ 0,  1,  2],\n [10, 11, 12]]\n[[0, 1, 2],\n [1, 2, 3],\n [2, 3, 4]]\n", output);
+			}
+			Assert.Contains("Memory mgr 2: OpenCL", File.ReadAllText(Path.Combine(dir, "engine.log")));
 			Directory.Delete(dir, true);
 		}
+
+		const string CasesProgram = @"function [] = __kernel__ poly_kernel(A : vec, pos : int)
+    A[pos] = pos*pos + 3*pos + 1
+end
+function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)
+    A[pos] = pos[0]*10 + pos[1]
+end
+function [] = main()
+    x = ones(1000)
+    print ""sum "", sum(x), "" "", max(x), "" "", min(x), "" "", prod(x)
+    l = linspace(0, 1, 1001)
+    print ""linspace "", numel(l), "" "", l[0], "" "", l[500], "" "", l[1000]
+    P = ones(10, 10) * ones(10, 10)
+    S = ones(40, 20) * 2
+    T = 3 * ones(40, 20)
+    print ""products "", P[0, 0], "" "", P[9, 9], "" "", S[0, 0], "" "", S[39, 19], "" "", T[39, 19]
+    A = zeros(5)
+    parallel_do(size(A), A, poly_kernel)
+    print A
+    B = uninit(2, 3)
+    parallel_do(size(B), B, fill_kernel)
+    print B
+    D = zeros(3, 3)
+    parallel_do(size(D), D, __kernel__ (D : mat, pos : ivec2) -> D[pos] = pos[0] + pos[1])
+    print D
+end
+";
 
 		[Fact]
 		public void InstallReportsAMissingLibrary()
