@@ -244,7 +244,9 @@ namespace Quasar.Compiler
                     }
                 }
 
-                // check if any exception happened
+                // check if any exception happened; a failed task counts itself completed before it
+                // rethrows, so every task is waited for (without throwing) first
+                Task.WhenAll(taskList).ContinueWith(all => { }).Wait();
                 foreach (var t in taskList)
                 {
                     if (t.IsFaulted)

@@ -31,6 +31,8 @@ namespace LLVM.Generated
 		public static TypeRef arrayType(TypeRef elem, uint count) { return T(Native.LLVMArrayType(elem.Ptr, count)); }
 		public static uint getVectorSize(TypeRef t) { return Native.LLVMGetVectorSize(t.Ptr); }
 		public static TypeRef getElementType(TypeRef t) { return T(Native.LLVMGetElementType(t.Ptr)); }
+		public static TypeKind getTypeKind(TypeRef t) { return (TypeKind)Native.LLVMGetTypeKind(t.Ptr); }
+		public static uint getArrayLength(TypeRef t) { return Native.LLVMGetArrayLength(t.Ptr); }
 		public static TypeRef structCreateNamed(ContextRef ctx, string name) { return T(Native.LLVMStructCreateNamed(ctx.Ptr, name)); }
 		public static TypeRef typeOf(ValueRef v) { return T(Native.LLVMTypeOf(v.Ptr)); }
 		public static string printTypeToString(TypeRef t) { return Native.TakeMessage(Native.LLVMPrintTypeToString(t.Ptr)); }

@@ -71,6 +71,9 @@ namespace LLVM.Generated
 		/// <summary>LLVMCallConv.</summary>
 		public enum CallingConvention { CCallingConv = 0, PTXKernel = 71, PTXDevice = 72 }
 
+		/// <summary>LLVMTypeKind.</summary>
+		public enum TypeKind { FloatTypeKind = 2, DoubleTypeKind = 3, IntegerTypeKind = 8, StructTypeKind = 10, ArrayTypeKind = 11, PointerTypeKind = 12, VectorTypeKind = 13 }
+
 		/// <summary>LLVMOpcode.</summary>
 		public enum Opcode { Br = 2, Switch = 3 }
 	}

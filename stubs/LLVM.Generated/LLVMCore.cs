@@ -143,6 +143,38 @@ namespace LLVM
 
 		public static void initializeX86AsmPrinter() { Native.LLVMInitializeX86AsmPrinter(); }
 
+		/// <summary>The target of the host (LLVMInitializeNativeTarget, an inline function of the C API): the one
+		/// of LLVM's default target triple.</summary>
+		public static void initializeNativeTarget()
+		{
+			switch (NativeArchitecture())
+			{
+				case "X86": initializeX86Target(); break;
+				case "AArch64": Native.LLVMInitializeAArch64TargetInfo(); Native.LLVMInitializeAArch64Target(); Native.LLVMInitializeAArch64TargetMC(); break;
+			}
+		}
+
+		/// <summary>The asm printer (code emission) of the host's target (LLVMInitializeNativeAsmPrinter).</summary>
+		public static void initializeNativeAsmPrinter()
+		{
+			switch (NativeArchitecture())
+			{
+				case "X86": initializeX86AsmPrinter(); break;
+				case "AArch64": Native.LLVMInitializeAArch64AsmPrinter(); break;
+			}
+		}
+
+		static string NativeArchitecture()
+		{
+			string triple = TargetMachine.getDefaultTargetTriple();
+			string arch = triple.Substring(0, triple.IndexOf('-'));
+			if (arch == "x86_64" || arch == "i386" || arch == "i486" || arch == "i586" || arch == "i686")
+				return "X86";
+			if (arch == "aarch64")
+				return "AArch64";
+			throw new PlatformNotSupportedException("LLVM: no native target is bound for " + triple);
+		}
+
 		public static void initializeNVPTXTarget()
 		{
 			Native.LLVMInitializeNVPTXTargetInfo();
@@ -158,7 +190,10 @@ namespace LLVM
 		protected TargetMachine() { }
 
 		/// <summary>LLVMCodeGenFileType.</summary>
-		public enum CodeGenFileType { AssemblyFile = 0 }
+		public enum CodeGenFileType { AssemblyFile = 0, ObjectFile = 1 }
+
+		/// <summary>The triple of the host, e.g. x86_64-pc-linux-gnu or aarch64-unknown-linux-gnu.</summary>
+		public static string getDefaultTargetTriple() { return Native.TakeMessage(Native.LLVMGetDefaultTargetTriple()); }
 
 		public static TargetRef getTargetFromTriple(string triple)
 		{

@@ -32,6 +32,8 @@ namespace LLVM.Generated
 		[DllImport(Lib)] public static extern IntPtr LLVMArrayType(IntPtr elem, uint count);
 		[DllImport(Lib)] public static extern uint LLVMGetVectorSize(IntPtr t);
 		[DllImport(Lib)] public static extern IntPtr LLVMGetElementType(IntPtr t);
+		[DllImport(Lib)] public static extern int LLVMGetTypeKind(IntPtr t);
+		[DllImport(Lib)] public static extern uint LLVMGetArrayLength(IntPtr t);
 		[DllImport(Lib)] public static extern IntPtr LLVMFunctionType(IntPtr ret, IntPtr[] parameters, uint count, int isVarArg);
 		[DllImport(Lib)] public static extern IntPtr LLVMStructType(IntPtr[] elems, uint count, int packed);
 		[DllImport(Lib)] public static extern IntPtr LLVMStructCreateNamed(IntPtr ctx, string name);
@@ -152,11 +154,18 @@ namespace LLVM.Generated
 		[DllImport(Lib)] public static extern IntPtr LLVMCreateTargetMachine(IntPtr target, string triple, string cpu, string features, int level, int reloc, int codeModel);
 		[DllImport(Lib)] public static extern IntPtr LLVMCreateTargetDataLayout(IntPtr tm);
 		[DllImport(Lib)] public static extern IntPtr LLVMCopyStringRepOfTargetData(IntPtr td);
+		[DllImport(Lib)] public static extern ulong LLVMABISizeOfType(IntPtr td, IntPtr t);
+		[DllImport(Lib)] public static extern ulong LLVMOffsetOfElement(IntPtr td, IntPtr structType, uint element);
 		[DllImport(Lib)] public static extern int LLVMTargetMachineEmitToFile(IntPtr tm, IntPtr m, string path, int fileType, out IntPtr message);
 		[DllImport(Lib)] public static extern void LLVMInitializeX86TargetInfo();
 		[DllImport(Lib)] public static extern void LLVMInitializeX86Target();
 		[DllImport(Lib)] public static extern void LLVMInitializeX86TargetMC();
 		[DllImport(Lib)] public static extern void LLVMInitializeX86AsmPrinter();
+		[DllImport(Lib)] public static extern void LLVMInitializeAArch64TargetInfo();
+		[DllImport(Lib)] public static extern void LLVMInitializeAArch64Target();
+		[DllImport(Lib)] public static extern void LLVMInitializeAArch64TargetMC();
+		[DllImport(Lib)] public static extern void LLVMInitializeAArch64AsmPrinter();
+		[DllImport(Lib)] public static extern IntPtr LLVMGetDefaultTargetTriple();
 		[DllImport(Lib)] public static extern void LLVMInitializeNVPTXTargetInfo();
 		[DllImport(Lib)] public static extern void LLVMInitializeNVPTXTarget();
 		[DllImport(Lib)] public static extern void LLVMInitializeNVPTXTargetMC();

@@ -16,6 +16,12 @@ namespace LLVM.Generated
 		// The data layout each pass manager gives the modules it runs on (Core.runPassManager).
 		internal static readonly Dictionary<IntPtr, TargetDataRef> passManagerData = new Dictionary<IntPtr, TargetDataRef>();
 
+		/// <summary>The size of a type in memory (with its padding), in bytes.</summary>
+		public static ulong aBISizeOfType(TargetDataRef td, Core.TypeRef t) { return Native.LLVMABISizeOfType(td.Ptr, t.Ptr); }
+
+		/// <summary>The offset of a struct field, in bytes.</summary>
+		public static ulong offsetOfElement(TargetDataRef td, Core.TypeRef structType, uint element) { return Native.LLVMOffsetOfElement(td.Ptr, structType.Ptr, element); }
+
 		public static string copyStringRepOfTargetData(TargetDataRef td)
 		{
 			return Native.TakeMessage(Native.LLVMCopyStringRepOfTargetData(td.Ptr));

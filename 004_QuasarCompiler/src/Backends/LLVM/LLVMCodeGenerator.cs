@@ -390,7 +390,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// <param name="outputFile"></param>
         public void GenerateAssembly(string outputFile)
         {
-            global::LLVM.TargetMachine.targetMachineEmitToFile(targetmachine, module, outputFile, global::LLVM.TargetMachine.CodeGenFileType.AssemblyFile);
+            global::LLVM.TargetMachine.targetMachineEmitToFile(targetmachine, module, outputFile, global::LLVM.TargetMachine.CodeGenFileType.ObjectFile);
         }
 
         #region Types and declarations
@@ -676,7 +676,10 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
             }
 
-            var funcType = functionType(null, retType, argTypes.ToArray());
+            // Exported CPU functions take their structs as a C compiler passes them (cCallTypes).
+            bool[] cIndirect = null;
+            var cTypes = target == LLVMTarget.CPU && (flags & FunctionFlags.DLLExport) > 0 ? cCallTypes(argTypes.ToArray(), out cIndirect) : null;
+            var funcType = functionType(null, retType, cTypes == null ? argTypes.ToArray() : cTypes.Select((t, k) => t ?? argTypes[k]).ToArray());
             function_ref = LLVMcc.addFunction(module, functionName, funcType);
             functionTable[functionName] = function_ref;
             // Every defined function is marked nounwind.
@@ -741,17 +744,20 @@ namespace Quasar.Compiler.Backends.LLVM
                     }
                 }
 
+                if (cTypes != null && cTypes[argIndexVal] != null)
+                    param = fromCCallType(param, argTypes[argIndexVal], cTypes[argIndexVal], cIndirect[argIndexVal]);
+
                 if ((arg_decl.flags & LLVMArgumentFlags.TrampolineVec) > 0) // vector trampoline generation
                 {
                     switch (arg_decl.typeRef.type)
                     {
-                        case KTypeId.scalar:
+                        case KTypeId.vecX:
                         case KTypeId.ivecX:
-                        case KTypeId.cscalar:
+                        case KTypeId.cvecX:
                             // Trampoline steps: allocate the vector type, view the same slot as
                             // the trampoline struct, store the incoming struct there, then load
                             // the slot back as a vector.
-                            if (arg_decl.typeRef.type == KTypeId.scalar)
+                            if (arg_decl.typeRef.type == KTypeId.vecX)
                                 alloc(vecXtype(arg_decl.typeRef.length));
                             else if (arg_decl.typeRef.type == KTypeId.ivecX)
                                 alloc(ivecXtype(arg_decl.typeRef.length));
@@ -760,7 +766,7 @@ namespace Quasar.Compiler.Backends.LLVM
                             // The dup keeps the vector-typed pointer for the final load while the
                             // copy on top is cast for the store.
                             dup();
-                            if ((arg_decl.flags & LLVMArgumentFlags.StructByPointer) > 0) // if structs are passed explicitly by value, we have to change address space (CUDA/PTX code needs explicit address space specifier - __global <---- from __default/__generic__)
+                            if ((arg_decl.flags & LLVMArgumentFlags.StructByPointer) > 0 && structPassedByRef) // if structs are passed explicitly by value, we have to change address space (CUDA/PTX code needs explicit address space specifier - __global <---- from __default/__generic__)
                             {
                                 bitCast(changePointerTypeAS(argTypes[argIndexVal], AddressSpace.Generic));
                             }
@@ -859,6 +865,115 @@ namespace Quasar.Compiler.Backends.LLVM
             return function_ref;
         }
 
+
+        /// <summary>
+        /// CpuEngine calls the exported CPU functions with the host's C calling convention and
+        /// passes structs (MarshallableMatrix, ivec3 ...) by value as a C compiler does (x86-64
+        /// System V, AArch64 AAPCS64), whereas LLVM passes a struct parameter field by field. For
+        /// each struct of types this gives the parameter type that carries it the C way (null for
+        /// the other types): a struct of up to 16 bytes goes in eightbyte chunks (x86-64: i64, or
+        /// float, &lt;2 x float&gt;, double for the floating point ones; AArch64: an array of i64, or
+        /// of its floats, at any size, when it holds up to four of one kind); a larger one, and on x86-64 one for
+        /// which the registers no longer suffice, goes in memory: indirect is then set and the type
+        /// is a pointer to it (byval on x86-64, a copy made by the caller on AArch64).
+        /// </summary>
+        private TypeRef[] cCallTypes(TypeRef[] types, out bool[] indirect)
+        {
+            bool aarch64 = global::LLVM.TargetMachine.getDefaultTargetTriple().StartsWith("aarch64");
+            var result = new TypeRef[types.Length];
+            indirect = new bool[types.Length];
+            int gpr = 0, sse = 0; // x86-64 registers taken, of 6 and 8
+            for (int i = 0; i < types.Length; i++)
+            {
+                var kind = LLVMcc.getTypeKind(types[i]);
+                if (kind != TypeKind.StructTypeKind)
+                {
+                    if (kind == TypeKind.FloatTypeKind || kind == TypeKind.DoubleTypeKind || kind == TypeKind.VectorTypeKind) sse++; else gpr++;
+                    continue;
+                }
+                int size = (int)global::LLVM.Generated.Target.aBISizeOfType(targetdata, types[i]);
+                var leaves = new List<Tuple<int, TypeRef>>();
+                structLeaves(types[i], 0, leaves);
+                Func<TypeRef, bool> isFloat = t => LLVMcc.getTypeKind(t) == TypeKind.FloatTypeKind || LLVMcc.getTypeKind(t) == TypeKind.DoubleTypeKind;
+                if (aarch64 && leaves.Count <= 4 && leaves.All(l => isFloat(l.Item2) && LLVMcc.getTypeKind(l.Item2) == LLVMcc.getTypeKind(leaves[0].Item2)))
+                    result[i] = LLVMcc.arrayType(leaves[0].Item2, (uint)leaves.Count); // in floating point registers, up to 32 bytes
+                else if (size > 16)
+                {
+                    indirect[i] = true;
+                    result[i] = LLVMcc.pointerType(types[i], 0);
+                }
+                else if (aarch64)
+                    result[i] = LLVMcc.arrayType(long_TYPE, (uint)(size + 7) / 8);
+                else
+                {
+                    var chunks = new TypeRef[(size + 7) / 8];
+                    for (int c = 0; c < chunks.Length; c++)
+                    {
+                        var inChunk = leaves.Where(l => l.Item1 / 8 == c).ToArray();
+                        if (inChunk.All(l => isFloat(l.Item2)))
+                            chunks[c] = inChunk.Length == 2 ? LLVMcc.vectorType(float32_TYPE, 2) : inChunk[0].Item2;
+                        else
+                            chunks[c] = long_TYPE;
+                    }
+                    int g = chunks.Count(c => c == long_TYPE), s = chunks.Length - g;
+                    indirect[i] = gpr + g > 6 || sse + s > 8;
+                    if (!indirect[i])
+                    {
+                        gpr += g; sse += s;
+                    }
+                    result[i] = indirect[i] ? LLVMcc.pointerType(types[i], 0) : LLVMcc.structType(chunks, false);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The scalar fields of a struct or array type, with their offsets in bytes.
+        /// </summary>
+        private void structLeaves(TypeRef type, int offset, List<Tuple<int, TypeRef>> leaves)
+        {
+            switch (LLVMcc.getTypeKind(type))
+            {
+                case TypeKind.StructTypeKind:
+                    var fields = LLVMcc.getStructElementTypes(type);
+                    for (uint k = 0; k < fields.Length; k++)
+                        structLeaves(fields[k], offset + (int)global::LLVM.Generated.Target.offsetOfElement(targetdata, type, k), leaves);
+                    break;
+                case TypeKind.ArrayTypeKind:
+                    var elem = LLVMcc.getElementType(type);
+                    int elemSize = (int)global::LLVM.Generated.Target.aBISizeOfType(targetdata, elem);
+                    for (int k = 0; k < LLVMcc.getArrayLength(type); k++)
+                        structLeaves(elem, offset + k * elemSize, leaves);
+                    break;
+                default:
+                    leaves.Add(Tuple.Create(offset, type));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The struct value of a parameter passed as cCallTypes says: loaded through the pointer
+        /// (byval on x86-64), or stored as its C type and loaded back as the struct.
+        /// </summary>
+        private ValueRef fromCCallType(ValueRef param, TypeRef structType, TypeRef cType, bool indirect)
+        {
+            if (indirect)
+            {
+                if (!global::LLVM.TargetMachine.getDefaultTargetTriple().StartsWith("aarch64"))
+                    LLVMcc.addAttribute(param, Core.Attribute.ByVal);
+                stack.Push(param);
+            }
+            else
+            {
+                alloc(cType);
+                dup();
+                stack.Push(param);
+                store();
+                bitCast(pointerType(null, structType));
+            }
+            load();
+            return stack.Pop();
+        }
 
         /// <summary>
         /// Finds a function by its name.
@@ -1035,9 +1150,9 @@ namespace Quasar.Compiler.Backends.LLVM
             // Other type ids leave arg.type unchanged.
             switch (arg.typeRef.type)
             {
-                case KTypeId.scalar: arg.type = vecX_trampolinetype(arg.typeRef.length); break;
+                case KTypeId.vecX: arg.type = vecX_trampolinetype(arg.typeRef.length); break;
                 case KTypeId.ivecX: arg.type = ivecX_trampolinetype(arg.typeRef.length); break;
-                case KTypeId.cscalar: arg.type = cvecX_trampolinetype(arg.typeRef.length); break;
+                case KTypeId.cvecX: arg.type = cvecX_trampolinetype(arg.typeRef.length); break;
             }
             return arg;
         }
@@ -3255,7 +3370,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         ti.triple = "x86_64-apple-darwin10.0.0";
                         break;
                     case RuntimeSystem.Platforms.Unix:
-                        ti.triple = "x86_64-linux-gnu";
+                        ti.triple = global::LLVM.TargetMachine.getDefaultTargetTriple(); // the host's: x86_64 or aarch64
                         break;
                     default:
                         throw new GenericCompilerException("Unsupported platform");
@@ -3263,10 +3378,10 @@ namespace Quasar.Compiler.Backends.LLVM
             }
             else
                 throw new GenericCompilerException("Unsupported pointer size");
-            // The X86 target and asm printer must be initialised for GenerateAssembly to emit x86
-            // code.
-            global::LLVM.Target.initializeX86Target();
-            global::LLVM.Target.initializeX86AsmPrinter();
+            // The host's target and asm printer must be initialised for GenerateAssembly to emit
+            // its code.
+            global::LLVM.Target.initializeNativeTarget();
+            global::LLVM.Target.initializeNativeAsmPrinter();
             return ti;
         }
 

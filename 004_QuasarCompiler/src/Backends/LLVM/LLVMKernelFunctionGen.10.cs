@@ -545,7 +545,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         gen.GenerateAssembly(outputObj);
 
                         startInfo = new ProcessStartInfo();
-                        startInfo.FileName = Utils_II.GetShellScript("LINK_PATH");
+                        startInfo.FileName = Utils_II.GetShellScript("LINK_PATH", true);
                         // The pointer size of the host process selects the word size passed to the
                         // link script.
                         var platformSwitch = IntPtr.Size == 4 ? "-m32" : "-m64";
@@ -596,7 +596,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     targetPath = program.GetFileName(CompiledProgram.FileTypes.OpenCLSourceFile, scalarType);
                     break;
                 case LLVMTarget.CPU:
-                    targetPath = program.GetFileName(CompiledProgram.FileTypes.ClassLibrary, scalarType);
+                    targetPath = program.GetFileName(CompiledProgram.FileTypes.DynamicLinkLibrary, scalarType);
                     break;
                 case LLVMTarget.Generic_OpenCL:
                     targetPath = program.GetFileName(CompiledProgram.FileTypes.OpenCLSourceFile, scalarType);

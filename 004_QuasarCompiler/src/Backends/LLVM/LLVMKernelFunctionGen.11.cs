@@ -277,6 +277,23 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.readArg(index);
                 gen.store();
             }
+
+            /// <summary>
+            /// The slot of a by-reference vecX argument holds the vector's address: pushRefTo loads
+            /// that address (the write target), pushTo loads the vector through it.
+            /// </summary>
+            public override void pushTo(ILLCodeGenerator gen) {
+                base.pushTo(gen);
+                if (isByrefVecXArg)
+                    gen.load();
+            }
+
+            public override void pushRefTo(ILLCodeGenerator gen) {
+                if (isByrefVecXArg)
+                    base.pushTo(gen);
+                else
+                    base.pushRefTo(gen);
+            }
         }
 
         protected class OutArgValueRef : VariableRef

@@ -464,9 +464,10 @@ namespace Quasar.Compiler.Backends.LLVM
                     LLVMArgumentDecl llvmArg = argDecl.llvm;
                     if (gen.target == LLVMTarget.CPU)
                     {
-                        // On the CPU target, vector arguments are passed in trampoline form and
-                        // structs are not marked by-value.
-                        llvmArg.flags |= LLVMArgumentFlags.TrampolineVec;
+                        // On the CPU target, vector arguments are passed in trampoline form (those
+                        // lowered to a pointer keep it) and structs are not marked by-value.
+                        if (!((InArgValueRef)valueRefs[argDecl.type.ref_id]).isByrefVecXArg)
+                            llvmArg.flags |= LLVMArgumentFlags.TrampolineVec;
                         llvmArg.flags &= ~LLVMArgumentFlags.ByvalStruct;
                     }
                     ((InArgValueRef)valueRefs[argDecl.type.ref_id]).index = argTypesLLVM.Count;

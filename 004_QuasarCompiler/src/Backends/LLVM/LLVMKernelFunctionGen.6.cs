@@ -195,10 +195,10 @@ namespace Quasar.Compiler.Backends.LLVM
                                       this.IsStruct(type) ? LLVMArgumentFlags.StructByPointer : LLVMArgumentFlags.None);
 
             var inArgDecl = new ArgumentDecl(llvmIntArg, type);
-            // Small vectors not passed by reference are lowered to a pointer argument, so the
-            // by-reference flag is cleared and the value reference is told to load through the
-            // pointer.
-            if (type.is_vecX() && (type.modifiers & AccessModifiers.@ref) == 0)
+            // Small vectors that are not const are lowered to a pointer argument (a const one is
+            // passed by value, as CpuEngine.NativeCall passes them), so the by-reference flag is
+            // cleared and the value reference is told to load through the pointer.
+            if (type.is_vecX() && (type.modifiers & (AccessModifiers.@ref | AccessModifiers.@const)) == 0)
             {
                 inArgDecl.llvm.type = gen.pointerType(null, inArgDecl.llvm.type, AddressSpace.Default);
                 inArgDecl.llvm.flags &= ~LLVMArgumentFlags.StructByPointer;
