@@ -16,15 +16,15 @@ namespace Quasar.Tests
 		/// Runs the program file in a fresh folder that is also the home directory, so the
 		/// configuration (CPP_INCLUDE_DIRS, CC_PATH) and the intermediate files come from this build.
 		/// Returns the exit code, stdout and stderr. prepareHome runs before the program starts,
-		/// inspectHome after it ended, both on the home folder.
+		/// inspectHome after it ended, both on the home folder; options go before the program file.
 		/// </summary>
-		static string Run(string programFile, out int exitCode, Action<string> prepareHome = null, Action<string> inspectHome = null)
+		static string Run(string programFile, out int exitCode, Action<string> prepareHome = null, Action<string> inspectHome = null, string options = "")
 		{
 			string dir = Programs.NewDir("quasar-kernels-");
 			try
 			{
 				prepareHome?.Invoke(dir);
-				string output = Programs.Quasar("\"" + programFile + "\"", dir, out exitCode, dir);
+				string output = Programs.Quasar(options + "\"" + programFile + "\"", dir, out exitCode, dir);
 				inspectHome?.Invoke(dir);
 				return output;
 			}
@@ -176,6 +176,25 @@ namespace Quasar.Tests
 			string output = RunProgram("quasar_kernel_args", "function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)\n    A[pos] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), fill_kernel)\nendfunction\n", out exitCode);
 			Assert.NotEqual(0, exitCode);
 			Assert.Contains("Function `fill_kernel`: expected: arguments (`A`)", output);
+		}
+
+		/// <summary>
+		/// --llvm: the loops and kernels of examples/kernels.q are compiled through libLLVM, linked
+		/// with the embedded runtime bitcode into a native module for this machine's CPU (x86-64 or
+		/// AArch64), and print what the C++ back-end prints: matrices and the fixed-length vectors
+		/// (passed by pointer or, when const, by value) as CpuEngine passes them.
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndRunsTheKernelsExample()
+		{
+			string output = Run(Programs.Example("kernels.q"), out int exitCode, inspectHome: home =>
+				Assert.NotEmpty(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "kernels_*.bc")), options: "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("Output file successfully created", output);
+			Assert.Contains("loop: [[0, 1, 2],\n [1, 2, 3],\n [2, 3, 4]]", output);
+			Assert.Contains("squares: [1, 4, 9] sum: 14", output);
+			Assert.Contains("kernel: [[ 0,  1,  2],\n [10, 11, 12]]", output);
+			Assert.Contains("lambda: [[100, 101, 102],\n [110, 111, 112]]", output);
 		}
 
 		/// <summary>
