@@ -50,9 +50,16 @@ else
 	OPT="-O2"
 fi
 
+# A CUDA source module (.cu) is built for the CPU as C++: g++ does not know the extension and
+# would hand the file to the linker. -x none lets the host sources in CPPFLAGS go by their own.
+case "$INPUT" in
+	*.cu) LANGUAGE="-x c++" ;;
+	*) LANGUAGE="" ;;
+esac
+
 # -fpermissive: the generator predeclares each kernel `extern "C" EXPORT` and defines it
 # `static`; g++ then keeps the exported symbol and only warns.
 # CPPFLAGS comes last, so its -std=... overrides the default standard.
 exec $CXX -shared -fPIC $MACHINE $OPT -fopenmp -std=c++17 -fpermissive -w \
 	-D "$PRECISION" -D "$DYNMEM" \
-	-o "$OUTPUT" "$INPUT" $CPPFLAGS
+	-o "$OUTPUT" $LANGUAGE "$INPUT" ${LANGUAGE:+-x none} $CPPFLAGS

@@ -495,6 +495,9 @@ namespace Quasar.Compiler
             switch (moduleImportInfo.type)
             {
                 case ModuleTypes.SourceCodeModule:
+                case ModuleTypes.CppSourceCodeModule:
+                case ModuleTypes.CudaSourceCodeModule:
+                case ModuleTypes.NativeLibrary:
                     {
                         // The current local context is popped while the nested compiler runs, so
                         // the module compiles at global scope. It is always restored: in the try

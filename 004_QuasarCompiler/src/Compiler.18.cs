@@ -23,7 +23,7 @@ namespace Quasar.Compiler
         void CheckUnsureFunctions()
         {
             var deps = this.program.Dependencies;
-            if (deps.Any((dep) => dep.module_type == ModuleTypes.CppSourceCodeModule || dep.module_type == ModuleTypes.ManagedLibrary) || this.program.importedDllLibraries.Count > 0) return;
+            if (deps.Any((dep) => dep.module_type == ModuleTypes.CppSourceCodeModule || dep.module_type == ModuleTypes.NativeLibrary) || this.program.importedDllLibraries.Count > 0) return;
 
             foreach (var ufc in unsureFunctionCalls)
             {
@@ -416,7 +416,7 @@ namespace Quasar.Compiler
                 ((Dictionary<string, CompiledProgram>)program.pool)[program.module_name] = program;
 
             TextReader sr = null;
-            if (moduleType != ModuleTypes.ManagedLibrary)
+            if (moduleType != ModuleTypes.NativeLibrary)
             {
                 if (this.customFileLoader == null)
                 {
@@ -451,7 +451,7 @@ namespace Quasar.Compiler
                         return CompileCppStream(sr, true);
                     case ModuleTypes.CudaSourceCodeModule:
                         return CompileCppStream(sr, false);
-                    case ModuleTypes.ManagedLibrary:
+                    case ModuleTypes.NativeLibrary:
                         return ImportNativeLibrary(moduleFileName);
                     case ModuleTypes.SourceCodeModule:
                         return CompileStream(sr);

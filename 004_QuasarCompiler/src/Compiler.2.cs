@@ -103,7 +103,7 @@ namespace Quasar.Compiler
                             outArgs = byRefArgs.ToArray(),
                             functionType = FunctionTypes.DeviceFunction,
                             complexity_level = 10,
-                            flags = FunctionFlags.None | FunctionFlags.Concealed | FunctionFlags.None,
+                            flags = FunctionFlags.Native | FunctionFlags.NotSpecializable,
                             platformTargets = platformTargets
                         };
 
@@ -144,8 +144,8 @@ namespace Quasar.Compiler
                             symbol_name = functionDef.name,
                             inArgs = new ArgumentDecl[functionDef.arguments.Length - 4],
                             outArgs = new ArgumentDecl[0],
-                            functionType = FunctionTypes.HostFunction,
-                            flags = FunctionFlags.None | FunctionFlags.Concealed | FunctionFlags.None,
+                            functionType = FunctionTypes.KernelFunction,
+                            flags = FunctionFlags.Native | FunctionFlags.NotSpecializable,
                             sharedMemSize = settings.GetCUDATargetGPUMaxSharedMemoryPerBlock(),
                             platformTargets = platformTargets
                         };
