@@ -35,6 +35,11 @@ namespace Quasar
 
         private readonly Dictionary<IRefCountable, IPin> pins = new Dictionary<IRefCountable, IPin>();
 
+        /// <summary>
+        /// A host around the engine and interpreter of a running program does not dispose them.
+        /// </summary>
+        private bool ownsEngine = true;
+
         #endregion
 
         #region Creation
@@ -74,7 +79,8 @@ namespace Quasar
                 es = engine.EvaluationStack,
                 rre = engine.RuntimeReductionEngine,
                 interpreter = interpreter,
-                scalarType = engine.TypeEnvironment.ScalarType
+                scalarType = engine.TypeEnvironment.ScalarType,
+                ownsEngine = false
             };
             current = host;
             return host;
@@ -1007,7 +1013,7 @@ namespace Quasar
         }
 
         /// <summary>
-        /// Releases the pins, the interpreter and the engine.
+        /// Releases the pins, and the interpreter and the engine when the host created them.
         /// </summary>
         public virtual bool Dispose()
         {
@@ -1017,12 +1023,12 @@ namespace Quasar
                     pin.Dispose();
                 pins.Clear();
             }
-            if (interpreter != null)
+            if (interpreter != null && ownsEngine)
             {
                 interpreter.Dispose();
                 interpreter = null;
             }
-            if (ce != null)
+            if (ce != null && ownsEngine)
             {
                 CoreLibrary.cleanup();
                 ce.Dispose();

@@ -1,0 +1,337 @@
+// quasar_host.h - the Quasar host API for C/C++: the function table that the runtime's
+// NativeInterface hands out (struct QuasarContext) and the classes over it (IQuasarHost, QValue,
+// Type, Function). Two kinds of programs use it:
+//   - a native module (.so/.dll, or a C++ source module, built with USE_HOST_API): Quasar loads it
+//     and calls its module_init(hostprivParams, moduleDetails, flags), which connects to the
+//     running Quasar with IQuasarHost::Connect; module_term deletes the host;
+//   - a C/C++ program that hosts the runtime: IQuasarHost::Create starts the runtime (Mono, the
+//     Quasar.exe of QUASAR_PATH, NativeInterfaceExt.InitHost) and then loads .q modules and calls
+//     their functions. Build it with quasar_host.cpp, quasar_dsl.cpp, char16_string.c and
+//     `pkg-config --cflags --libs mono-2`.
+// Strings are the runtime's wide strings (StringMarshaler: wchar_t, UTF-32 here, UTF-16 on
+// Windows); write literals as _T("..."). A call that fails throws quasar::exception with the
+// runtime's error message.
+#ifndef QUASAR_HOST_H_INCLUDED
+#define QUASAR_HOST_H_INCLUDED
+
+#include <cstddef>
+#include <cstdint>
+#include <cwchar>
+#include <string>
+#include <stdexcept>
+#include <initializer_list>
+#include <vector>
+
+#ifndef EXPORT
+#if defined(_WIN32)
+#define EXPORT __declspec(dllexport)
+#else
+#define EXPORT __attribute__((visibility("default")))
+#endif
+#endif
+#ifndef _T
+#define _T(x) L##x
+#endif
+typedef const void* LPCVOID;
+
+extern "C"
+{
+	// char16_string.c: conversions between the runtime's wide strings and UTF-8 that do not
+	// depend on the C locale. Each returns the length of the result (without the terminating 0)
+	// and writes at most dstLen units including the terminating 0 (nothing when dst is NULL).
+	size_t quasar_wcs_to_utf8(const wchar_t* src, char* dst, size_t dstLen);
+	size_t quasar_utf8_to_wcs(const char* src, wchar_t* dst, size_t dstLen);
+}
+
+namespace quasar
+{
+	typedef wchar_t qchar;
+	typedef std::basic_string<qchar> string_t;
+
+	//------------------------------------------------------------------ values shared with the runtime
+	// The numbers are the runtime's (DataTypes, ScalarTypes, HostEnums.cs, IQuasarHost.2.cs ...).
+	enum DataTypes
+	{
+		TYPE_VOID = 0, TYPE_SCALAR = 1, TYPE_COMPLEXSCALAR = 2, TYPE_INT = 3,
+		TYPE_VEC = 4, TYPE_MAT = 5, TYPE_CUBE = 6, TYPE_CVEC = 7, TYPE_CMAT = 8, TYPE_CCUBE = 9,
+		TYPE_STRING = 10, TYPE_TYPEINFO = 11, TYPE_LAMBDAEXPR = 12,
+		TYPE_TYPEDOBJECT = 20, TYPE_UNTYPEDOBJECT = 21, TYPE_NCUBE = 22, TYPE_NCCUBE = 23,
+		TYPE_NAMEDPARAM = 31
+	};
+	enum ScalarTypes { SCALAR_SINGLE = 0, SCALAR_DOUBLE = 1, SCALAR_HALF = 2 };
+	enum RegisterModuleOptions { RM_CALLING_MODULE = 0, RM_CPU_MODULE = 1, RM_PTX_MODULE = 2, RM_OPENCL_MODULE = 3 };
+	enum RegisterModuleFlags { RMF_NONE = 0, RMF_LZMA_COMPRESSION = 1, RMF_LOAD_CPUMODULE = 2, RMF_LOAD_CUDAMODULE = 4 };
+	enum LoadFunctionParamsSet { LFP_COMPLEXITY_SET = 1, LFP_SHAREDMEMSIZE_SET = 2 };
+	// Function flags and platform targets of a function loaded from a module (LoadFunction); the
+	// names are those the C++ back-end writes (FF_ and TARG_ + the runtime's member names).
+	enum FunctionFlagsSet : long long
+	{
+		FF_NONE = 0, FF_VIRTUAL = 16384, FF_STUBONLY = 65536, FF_NATIVE = 536870912, FF_SPECIALIZED = 1073741824
+	};
+	enum PlatformTargetsSet
+	{
+		TARG_NONE = 0, TARG_CPU = 1, TARG_NVIDIA_CUDA = 2, TARG_NVIDIA_OPENCL = 4, TARG_AMD_OPENCL = 8,
+		TARG_GENERIC_OPENCL = 16, TARG_ARM_OPENCL = 32, TARG_XILINX_FPGA_HLS = 128, TARG_DEFAULT = 0x7FFFFFFF
+	};
+
+	struct LoadFunctionParams
+	{
+		int flags;	// LFP_COMPLEXITY_SET | LFP_SHAREDMEMSIZE_SET: which of the two fields are set
+		int complexity;
+		int sharedMemSize;
+	};
+
+	// A value as the runtime passes it (QValue_t64): a type code, the handle of an object
+	// (matrix, string, function, type ...) and a number. The complex value of a double precision
+	// runtime takes the 16 bytes from offset 16, over dim1 and dim2, as in the runtime's layout.
+	struct qvalue_t
+	{
+		int dataType;
+		int elemType;
+		void* privateObj;
+		union
+		{
+			float fltVal;
+			double dblVal;
+			int intVal;
+			float fltCplxVal[2];
+			void* dataPtr;
+		};
+		int dim1, dim2, dim3;
+	};
+
+	// The signature of a function that Quasar calls through CreateLambda: the arguments and room
+	// for the results (at least one slot).
+	typedef void (*LambdaFunction)(void* closure, const qvalue_t* argsIn, int nArgsIn, qvalue_t* argsOut, int nArgsOut);
+
+	// The function table (NativeInterface.QuasarContext): the order and the signatures are the
+	// runtime's; a BOOL is a 4-byte int. Entries that this header does not call are kept as
+	// plain pointers so that the layout stays right.
+	typedef void* QuasarFunctionPtr;
+	struct QuasarContext
+	{
+		char deviceName[512];	// a wide string: "cpu", "cuda" or a Hyperion *.device.xml
+		int scalarType;
+		char errorMsg[3568];	// a wide string written by the runtime
+		int64_t hostPtr;
+		int64_t structSize;
+		char runtimeName[512];
+
+		int (*functionExists)(const qchar* functionName);
+		int (*functionCall)(const qchar* functionName, const qvalue_t* argsIn, int nArgsIn, qvalue_t* argsOut, int nArgsOut);
+		int (*functionCallIndirect)(void* functionHandle, const qvalue_t* argsIn, int nArgsIn, qvalue_t* argsOut, int nArgsOut);
+		int (*close)();
+		void* (*parseType)(const qchar* typeName);
+		int (*deleteHandle)(void* handle);
+		void* (*createNDMatrix)(void* elemType, const int* dims, int numDims);
+		void* (*createString)(const qchar* text, int length);
+		void* (*createObject)(void* typeHandle);
+		void* (*createLambda)(void* functionTypeHandle, void* closure, LambdaFunction lambda);
+		void (*addRef)(void* handle);
+		int (*release)(void* handle);
+		QuasarFunctionPtr lock, unlock, runApp, doEvents;
+		int (*readVariable)(const qchar* varName, qvalue_t* value);
+		int (*writeVariable)(const qchar* varName, const qvalue_t* value);
+		int (*getField)(void* obj, const qchar* fieldName, qvalue_t* value);
+		int (*setField)(void* obj, const qchar* fieldName, const qvalue_t* value);
+		QuasarFunctionPtr createType, addField, addParameter, finalizeType;
+		int (*loadSourceModule)(const qchar* moduleName, qchar** errorMsg, void* reserved);
+		int (*loadBinaryModule)(const qchar* moduleName, qchar** errorMsg, void* reserved);
+		int (*loadModuleFromSource)(const qchar* moduleName, const qchar* sourceString, qchar** errorMsg, void* reserved);
+		void* (*lookupFunction)(const qchar* functionSignature);
+		QuasarFunctionPtr getType, lookupMethod, methodCall, enableProfiling;
+		void* (*getComputationEngine)(void* reserved);
+		QuasarFunctionPtr computationEngine_GetName, computationEngine_GetEvaluationStack, computationEngine_GetMatrixFactory,
+			computationEngine_GetTypeEnvironment;
+		void* (*computationEngine_GetRuntimeReductionEngine)(void* engine);
+		QuasarFunctionPtr computationEngine_Process, computationEngine_ConstructMatrix, computationEngine_ConstructCellMatrix,
+			computationEngine_FunctionCall, computationEngine_FunctionExists, computationEngine_ArrayGetAt, computationEngine_ArraySetAt;
+		int (*computationEngine_Synchronize)(void* engine, int unusedFlags);
+		QuasarFunctionPtr stack_PushMultiple, stack_PopMultiple, stack_Clear, stack_PushContext, stack_PopContext, stack_Process,
+			stack_FunctionCall, stack_ArrayGetAt, stack_ArraySetAt, stack_Evaluate, stack_GetCount, matrixFactory_New,
+			typeEnvironment_GetScalarType;
+		int (*runtimeReductionEngine_Add)(void* rre, const qchar* searchExpr, void* action, void* whereClause, int unusedFlags);
+		QuasarFunctionPtr runtimeReductionEngine_Remove, queryProperty, unloadModule, computationEngine_parallelDo,
+			computationEngine_serialDo, getNDims;
+		int (*getLastError)(qchar** source, int* sourceLen, qchar** errorMessage, int* errorMessageLen, qchar** stackTrace, int* stackTraceLen);
+		int (*getString)(void* strHandle, qchar** strVal, int* strLength);
+		int (*registerModule)(int options, const qchar* moduleName, const qchar* fileName, int flags);
+		int (*loadFunction)(qvalue_t* value, void* closureArgs, const qchar* moduleName, const qchar* functionSignature, const qchar* funcName,
+			int flags, int platformTargets, LoadFunctionParams* params);
+		int (*typeGetString)(void* typeHandle, qchar** strVal, int* strLength);
+		QuasarFunctionPtr typeGetInfo, typeIsStatic, typeGetElementTypeAtPosition, typeCompareToSpecification;
+		void* (*createNamedParam)(const qchar* paramName, const qvalue_t* value);
+		QuasarFunctionPtr methodCallDirect, getMachineInfo, freeMachineInfo, openDevice, closeDevice, createGeneric,
+			addLambdaDestroyCallback, addFieldWithOffset, addProperty, inheritType, setContructor, typeInstantiateType,
+			typeGetElementType, createTypeClass, createPointerType, createFunctionType, createTypeParameter,
+			runtimeReductionEngine_Add_V2, typeGetClassInfo, enumRegisteredTypes, enumFields, enumFunctions, enumMethods,
+			getMemResourceForDevice, setupKernelFunction, setupDeviceFunction, launchKernel, isKernelInitialized, getDataPtr,
+			getLambdaFunctionPtr, unmarshalPointer, unmarshalTypedObject, registerInstance, registerModuleFromData, enumFields2,
+			setDynamicDispatcher, parseNamedParam;
+		void (*freeString)(qchar* str);
+		QuasarFunctionPtr enumVariables, getRawSizeOfType;
+	};
+
+	// UTF-8 form of a runtime string (for printing with printf/std::cout).
+	std::string to_utf8(const string_t& s);
+	// Runtime string of a UTF-8 string.
+	string_t from_utf8(const char* s);
+
+	// The error a call of the host API reported (the runtime's message, in UTF-8).
+	class exception : public std::runtime_error
+	{
+	public:
+		explicit exception(const std::string& message) : std::runtime_error(message) {}
+	};
+
+	class IQuasarHost;
+	class Type;
+
+	//------------------------------------------------------------------ QValue
+	// A value of the runtime: a number, or an object (matrix, string, function, typed object ...)
+	// referred to by its handle. Copies add a reference to the object, destruction releases it.
+	class QValue
+	{
+	public:
+		QValue();
+		QValue(double value);
+		QValue(float value);
+		QValue(int value);
+		QValue(const qchar* text);
+		// Takes a value the runtime wrote (adds a reference for this copy).
+		QValue(const qvalue_t& value);
+		QValue(const QValue& other);
+		QValue& operator=(const QValue& other);
+		~QValue();
+
+		DataTypes type() const { return (DataTypes)value.dataType; }
+		bool IsVoid() const { return value.dataType == TYPE_VOID; }
+		const qvalue_t& raw() const { return value; }
+		void* handle() const { return value.privateObj; }
+
+		// The number held (a scalar or an integer).
+		double ToDouble() const;
+		operator double() const { return ToDouble(); }
+		// The text of a string value, or the runtime's text of another object.
+		string_t ToString() const;
+
+		QValue GetField(const qchar* fieldName) const;
+		void SetField(const qchar* fieldName, const QValue& fieldValue) const;
+
+		// The null object a function without closure variables is loaded with.
+		static const QValue TypedNullptr;
+
+		// New vectors, matrices and cubes (all elements 0) of element type T (scalar, cscalar,
+		// int ...; see type_name).
+		template<class T> static QValue CreateVector(int numel);
+		template<class T> static QValue CreateMatrix(int dim1, int dim2);
+		template<class T> static QValue CreateCube(int dim1, int dim2, int dim3);
+		// A new object of the given class (a type value).
+		static QValue CreateObject(const QValue& classType);
+		// The value of an object that the runtime handed out a handle for.
+		static QValue FromHandle(DataTypes dataType, void* handle);
+
+	private:
+		qvalue_t value;
+	};
+
+	// The Quasar name of the element types of CreateVector/Matrix/Cube.
+	template<class T> struct type_name;
+	template<> struct type_name<float> { static const qchar* get() { return _T("scalar"); } };
+	template<> struct type_name<double> { static const qchar* get() { return _T("scalar"); } };
+	template<> struct type_name<int> { static const qchar* get() { return _T("int"); } };
+
+	//------------------------------------------------------------------ Type
+	// A type of the runtime (vec, mat, a class, a function type "[scalar -> scalar]" ...).
+	class Type : public QValue
+	{
+	public:
+		explicit Type(const qchar* typeName);
+		explicit Type(const QValue& typeValue) : QValue(typeValue) {}
+		string_t ToString() const;
+	};
+
+	//------------------------------------------------------------------ Function
+	// A function value (a Quasar function, a lambda or a function loaded from a module) that can
+	// be called: f(arg1, arg2) gives the first result.
+	class Function : public QValue
+	{
+	public:
+		Function() {}
+		Function(const QValue& functionValue) : QValue(functionValue) {}
+		std::vector<QValue> Call(std::initializer_list<QValue> args, int numOut) const;
+		template<class... A> QValue operator()(const A&... args) const
+		{
+			std::vector<QValue> out = Call({ QValue(args)... }, 1);
+			return out[0];
+		}
+	};
+
+	//------------------------------------------------------------------ IQuasarHost
+	class IQuasarHost
+	{
+	public:
+		// A native module connects to the Quasar that loads it: module_init hands on its
+		// arguments (the function table is copied; the runtime frees its copy after init).
+		static IQuasarHost* Connect(LPCVOID hostprivParams, LPCVOID moduleDetails, int flags);
+		// A program starts the runtime on a device ("cpu", "cuda" or a *.device.xml) with the
+		// compiler, from the Quasar bin folder named by QUASAR_PATH.
+		static IQuasarHost* Create(const qchar* deviceName, ScalarTypes scalarType = SCALAR_SINGLE);
+		// The host that was connected or created last (QValue and the DSL use it).
+		static IQuasarHost* GetInstance();
+		~IQuasarHost();
+
+		// Compiles and runs a .q module (its functions become callable) / imports a compiled one.
+		void LoadSourceModule(const qchar* fileName);
+		void LoadBinaryModule(const qchar* fileName, void* reserved = nullptr);
+		// Registers a native module file with the engine.
+		void RegisterModule(RegisterModuleOptions options, const qchar* moduleName, const qchar* fileName, RegisterModuleFlags flags);
+
+		bool FunctionExists(const qchar* functionName);
+		// Calls a function by name; gives numOut results.
+		std::vector<QValue> FunctionCall(const qchar* functionName, std::initializer_list<QValue> args, int numOut = 1);
+		template<class... A> QValue FunctionCall(const qchar* functionName, const A&... args)
+		{
+			return FunctionCall(functionName, { QValue(args)... }, 1)[0];
+		}
+		Function LookupFunction(const qchar* functionSignature);
+		// A function of a native module (symbolName in moduleName) with its Quasar declaration,
+		// e.g. "[y : scalar] = __device__ f(x : scalar)".
+		QValue LoadFunction(const QValue& closureArgs, const qchar* moduleName, const qchar* functionDeclaration, const qchar* symbolName,
+			long long functionFlags, int platformTargets, LoadFunctionParams& params);
+
+		bool ReadVariable(const qchar* varName, QValue& value);
+		void WriteVariable(const qchar* varName, const QValue& value);
+
+		QValue CreateString(const qchar* text);
+		// A function value that Quasar calls through fn (see LambdaFunction).
+		QValue CreateLambda(const Type& functionType, void* closure, LambdaFunction fn);
+		QValue CreateTypedObject(const QValue& classType);
+		template<class T> QValue CreateVector(int numel) { return CreateNDMatrix(type_name<T>::get(), TYPE_VEC, { numel }); }
+		template<class T> QValue CreateMatrix(int dim1, int dim2) { return CreateNDMatrix(type_name<T>::get(), TYPE_MAT, { dim1, dim2 }); }
+		template<class T> QValue CreateCube(int dim1, int dim2, int dim3) { return CreateNDMatrix(type_name<T>::get(), TYPE_CUBE, { dim1, dim2, dim3 }); }
+
+		// Waits for the computation engine.
+		void Synchronize();
+		// Adds a reduction to the runtime's reduction engine.
+		void AddReduction(const qchar* searchExpression, const QValue& action, const QValue& whereClause);
+
+		// The runtime's scalar type (the precision of the scalars in a qvalue_t).
+		ScalarTypes GetScalarType() const { return (ScalarTypes)context.scalarType; }
+		const QuasarContext& Context() const { return context; }
+		// Throws the error the runtime reported for a failed call of function.
+		[[noreturn]] void ThrowLastError(const char* function);
+		string_t GetString(void* handle);
+
+	private:
+		explicit IQuasarHost(const QuasarContext& context);
+		QValue CreateNDMatrix(const qchar* elemType, DataTypes dataType, std::initializer_list<int> dims);
+		QuasarContext context;
+	};
+
+	template<class T> QValue QValue::CreateVector(int numel) { return IQuasarHost::GetInstance()->CreateVector<T>(numel); }
+	template<class T> QValue QValue::CreateMatrix(int dim1, int dim2) { return IQuasarHost::GetInstance()->CreateMatrix<T>(dim1, dim2); }
+	template<class T> QValue QValue::CreateCube(int dim1, int dim2, int dim3) { return IQuasarHost::GetInstance()->CreateCube<T>(dim1, dim2, dim3); }
+}
+
+#endif
