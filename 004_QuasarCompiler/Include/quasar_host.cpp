@@ -185,13 +185,15 @@ namespace quasar
 	}
 
 	//------------------------------------------------------------------ IQuasarHost
-	IQuasarHost::IQuasarHost(const QuasarContext& ctx) : context(ctx)
+	IQuasarHost::IQuasarHost(const QuasarContext& ctx, bool created) : context(ctx), created(created)
 	{
 		instance = this;
 	}
 
 	IQuasarHost::~IQuasarHost()
 	{
+		if (created)
+			context.close();
 		if (instance == this)
 			instance = nullptr;
 	}
@@ -206,7 +208,7 @@ namespace quasar
 	IQuasarHost* IQuasarHost::Connect(LPCVOID hostprivParams, LPCVOID moduleDetails, int flags)
 	{
 		(void)moduleDetails; (void)flags;
-		return new IQuasarHost(*(const QuasarContext*)hostprivParams);
+		return new IQuasarHost(*(const QuasarContext*)hostprivParams, false);
 	}
 
 	string_t IQuasarHost::GetString(void* handle)
@@ -412,7 +414,7 @@ namespace quasar
 		string_t error((const qchar*)ctx.errorMsg);
 		if (!error.empty() || ctx.functionCall == nullptr)
 			throw exception("IQuasarHost::Create: " + to_utf8(error));
-		return new IQuasarHost(ctx);
+		return new IQuasarHost(ctx, true);
 #else
 		(void)deviceName; (void)scalarType;
 		throw exception("IQuasarHost::Create: this program was built without Mono (pkg-config --cflags --libs mono-2)");

@@ -279,6 +279,7 @@ namespace quasar
 		static IQuasarHost* Create(const qchar* deviceName, ScalarTypes scalarType = SCALAR_SINGLE);
 		// The host that was connected or created last (QValue and the DSL use it).
 		static IQuasarHost* GetInstance();
+		// A host from Create closes the runtime's host (its interpreter and engine).
 		~IQuasarHost();
 
 		// Compiles and runs a .q module (its functions become callable) / imports a compiled one.
@@ -324,9 +325,10 @@ namespace quasar
 		string_t GetString(void* handle);
 
 	private:
-		explicit IQuasarHost(const QuasarContext& context);
+		IQuasarHost(const QuasarContext& context, bool created);
 		QValue CreateNDMatrix(const qchar* elemType, DataTypes dataType, std::initializer_list<int> dims);
 		QuasarContext context;
+		bool created;
 	};
 
 	template<class T> QValue QValue::CreateVector(int numel) { return IQuasarHost::GetInstance()->CreateVector<T>(numel); }

@@ -188,7 +188,7 @@ namespace Quasar
 
         public override void LoadSourceModule(string moduleFileName)
         {
-            moduleFileName = RuntimeSystem.ResolveModule(null, moduleFileName);
+            moduleFileName = RuntimeSystem.ResolveModule(null, moduleFileName, true);
             RuntimeSystem.DebuggingDirectory = System.IO.Path.GetDirectoryName(moduleFileName);
 
             CompiledProgram cp;
