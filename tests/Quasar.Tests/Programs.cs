@@ -32,10 +32,11 @@ namespace Quasar.Tests
 			return dir;
 		}
 
-		/// <summary>How `mono args` starts in dir with the given HOME, the assemblies of bin/ on MONO_PATH, the output redirected.</summary>
-		internal static ProcessStartInfo StartInfo(string args, string dir, string home, string moduleDir = null)
+		/// <summary>How `mono args` (or `file args`) starts in dir with the given HOME, the assemblies of bin/ on MONO_PATH and
+		/// bin/ as the Quasar installation (QUASAR_PATH), the output redirected.</summary>
+		internal static ProcessStartInfo StartInfo(string args, string dir, string home, string moduleDir = null, string file = "mono")
 		{
-			var psi = new ProcessStartInfo("mono", args)
+			var psi = new ProcessStartInfo(file, args)
 			{
 				WorkingDirectory = dir, UseShellExecute = false,
 				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
@@ -44,28 +45,35 @@ namespace Quasar.Tests
 			psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
 			psi.EnvironmentVariables.Remove("XDG_CACHE_HOME");
 			psi.EnvironmentVariables["MONO_PATH"] = BinDir;
+			psi.EnvironmentVariables["QUASAR_PATH"] = BinDir;
 			if (moduleDir != null)
 				psi.EnvironmentVariables["QUASAR_MODULE_DIR"] = moduleDir;
 			return psi;
 		}
 
-		internal static Process Start(string args, string dir, string home, string moduleDir = null)
+		internal static Process Start(string args, string dir, string home, string moduleDir = null, string file = "mono")
 		{
-			return Process.Start(StartInfo(args, dir, home, moduleDir));
+			return Process.Start(StartInfo(args, dir, home, moduleDir, file));
 		}
 
 		/// <summary>Runs `mono args` in dir (HOME: home, or a fresh folder when null) and returns stdout and stderr.</summary>
 		internal static string Mono(string args, string dir, out int exitCode, string home = null, string moduleDir = null)
 		{
+			return Run("mono", args, dir, out exitCode, home, moduleDir);
+		}
+
+		/// <summary>Runs `file args` (a compiler, a native program) as Mono above.</summary>
+		internal static string Run(string file, string args, string dir, out int exitCode, string home = null, string moduleDir = null)
+		{
 			string own = home == null ? NewDir("quasar-home-") : null;
 			try
 			{
-				using (var p = Start(args, dir, home ?? own, moduleDir))
+				using (var p = Start(args, dir, home ?? own, moduleDir, file))
 				{
 					p.StandardInput.Close();
 					var err = p.StandardError.ReadToEndAsync();
 					string output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(300000), "mono " + args + " did not finish");
+					Assert.True(p.WaitForExit(300000), file + " " + args + " did not finish");
 					exitCode = p.ExitCode;
 					return (output + err.Result).Replace("\r\n", "\n");
 				}
