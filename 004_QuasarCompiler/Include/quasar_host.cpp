@@ -57,8 +57,6 @@ namespace quasar
 		if (DoublePrecision()) value.dblVal = v; else value.fltVal = (float)v;
 	}
 
-	QValue::QValue(float v) : QValue((double)v) {}
-
 	QValue::QValue(int v)
 	{
 		std::memset(&value, 0, sizeof(value));
@@ -114,19 +112,6 @@ namespace quasar
 		}
 	}
 
-	string_t QValue::ToString() const
-	{
-		if (value.dataType == TYPE_SCALAR || value.dataType == TYPE_INT)
-		{
-			std::vector<wchar_t> buf(64);
-			std::swprintf(buf.data(), buf.size(), L"%g", ToDouble());
-			return buf.data();
-		}
-		if (!HasHandle(value.dataType) || value.privateObj == nullptr)
-			return string_t();
-		return instance->GetString(value.privateObj);
-	}
-
 	QValue QValue::GetField(const qchar* fieldName) const
 	{
 		qvalue_t v;
@@ -153,18 +138,6 @@ namespace quasar
 	{
 		if (handle() == nullptr)
 			IQuasarHost::GetInstance()->ThrowLastError("Type");
-	}
-
-	string_t Type::ToString() const
-	{
-		qchar* str = nullptr;
-		int len = 0;
-		const QuasarContext& ctx = IQuasarHost::GetInstance()->Context();
-		if (!ctx.typeGetString(handle(), &str, &len) || str == nullptr)
-			return string_t();
-		string_t r(str);
-		ctx.freeString(str);
-		return r;
 	}
 
 	static std::vector<QValue> TakeResults(const std::vector<qvalue_t>& out)
@@ -209,17 +182,6 @@ namespace quasar
 	{
 		(void)moduleDetails; (void)flags;
 		return new IQuasarHost(*(const QuasarContext*)hostprivParams, false);
-	}
-
-	string_t IQuasarHost::GetString(void* handle)
-	{
-		qchar* str = nullptr;
-		int len = 0;
-		if (!context.getString(handle, &str, &len) || str == nullptr)
-			return string_t();
-		string_t r(str);
-		context.freeString(str);
-		return r;
 	}
 
 	void IQuasarHost::ThrowLastError(const char* function)
@@ -281,33 +243,14 @@ namespace quasar
 		return TakeResults(out);
 	}
 
-	Function IQuasarHost::LookupFunction(const qchar* functionSignature)
-	{
-		void* h = context.lookupFunction(functionSignature);
-		if (h == nullptr)
-			ThrowLastError("LookupFunction");
-		return Function(QValue::FromHandle(TYPE_LAMBDAEXPR, h));
-	}
-
-	QValue IQuasarHost::LoadFunction(const QValue& closureArgs, const qchar* moduleName, const qchar* functionDeclaration, const qchar* symbolName,
+	Function IQuasarHost::LoadFunction(const QValue& closureArgs, const qchar* moduleName, const qchar* functionDeclaration, const qchar* symbolName,
 		long long functionFlags, int platformTargets, LoadFunctionParams& params)
 	{
 		qvalue_t v;
 		std::memset(&v, 0, sizeof(v));
 		if (!context.loadFunction(&v, closureArgs.handle(), moduleName, functionDeclaration, symbolName, (int)functionFlags, platformTargets, &params))
 			ThrowLastError("LoadFunction");
-		std::vector<qvalue_t> out(1, v);
-		return TakeResults(out)[0];
-	}
-
-	bool IQuasarHost::ReadVariable(const qchar* varName, QValue& value)
-	{
-		std::vector<qvalue_t> out(1);
-		std::memset(out.data(), 0, sizeof(qvalue_t));
-		if (!context.readVariable(varName, out.data()))
-			return false;
-		value = TakeResults(out)[0];
-		return true;
+		return Function(QValue(v));
 	}
 
 	void IQuasarHost::WriteVariable(const qchar* varName, const QValue& value)

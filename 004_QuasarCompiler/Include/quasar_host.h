@@ -122,7 +122,7 @@ namespace quasar
 		int (*functionCallIndirect)(void* functionHandle, const qvalue_t* argsIn, int nArgsIn, qvalue_t* argsOut, int nArgsOut);
 		int (*close)();
 		void* (*parseType)(const qchar* typeName);
-		int (*deleteHandle)(void* handle);
+		QuasarFunctionPtr deleteHandle;
 		void* (*createNDMatrix)(void* elemType, const int* dims, int numDims);
 		void* (*createString)(const qchar* text, int length);
 		void* (*createObject)(void* typeHandle);
@@ -130,16 +130,14 @@ namespace quasar
 		void (*addRef)(void* handle);
 		int (*release)(void* handle);
 		QuasarFunctionPtr lock, unlock, runApp, doEvents;
-		int (*readVariable)(const qchar* varName, qvalue_t* value);
+		QuasarFunctionPtr readVariable;
 		int (*writeVariable)(const qchar* varName, const qvalue_t* value);
 		int (*getField)(void* obj, const qchar* fieldName, qvalue_t* value);
 		int (*setField)(void* obj, const qchar* fieldName, const qvalue_t* value);
 		QuasarFunctionPtr createType, addField, addParameter, finalizeType;
 		int (*loadSourceModule)(const qchar* moduleName, qchar** errorMsg, void* reserved);
 		int (*loadBinaryModule)(const qchar* moduleName, qchar** errorMsg, void* reserved);
-		int (*loadModuleFromSource)(const qchar* moduleName, const qchar* sourceString, qchar** errorMsg, void* reserved);
-		void* (*lookupFunction)(const qchar* functionSignature);
-		QuasarFunctionPtr getType, lookupMethod, methodCall, enableProfiling;
+		QuasarFunctionPtr loadModuleFromSource, lookupFunction, getType, lookupMethod, methodCall, enableProfiling;
 		void* (*getComputationEngine)(void* reserved);
 		QuasarFunctionPtr computationEngine_GetName, computationEngine_GetEvaluationStack, computationEngine_GetMatrixFactory,
 			computationEngine_GetTypeEnvironment;
@@ -154,12 +152,11 @@ namespace quasar
 		QuasarFunctionPtr runtimeReductionEngine_Remove, queryProperty, unloadModule, computationEngine_parallelDo,
 			computationEngine_serialDo, getNDims;
 		int (*getLastError)(qchar** source, int* sourceLen, qchar** errorMessage, int* errorMessageLen, qchar** stackTrace, int* stackTraceLen);
-		int (*getString)(void* strHandle, qchar** strVal, int* strLength);
+		QuasarFunctionPtr getString;
 		int (*registerModule)(int options, const qchar* moduleName, const qchar* fileName, int flags);
 		int (*loadFunction)(qvalue_t* value, void* closureArgs, const qchar* moduleName, const qchar* functionSignature, const qchar* funcName,
 			int flags, int platformTargets, LoadFunctionParams* params);
-		int (*typeGetString)(void* typeHandle, qchar** strVal, int* strLength);
-		QuasarFunctionPtr typeGetInfo, typeIsStatic, typeGetElementTypeAtPosition, typeCompareToSpecification;
+		QuasarFunctionPtr typeGetString, typeGetInfo, typeIsStatic, typeGetElementTypeAtPosition, typeCompareToSpecification;
 		void* (*createNamedParam)(const qchar* paramName, const qvalue_t* value);
 		QuasarFunctionPtr methodCallDirect, getMachineInfo, freeMachineInfo, openDevice, closeDevice, createGeneric,
 			addLambdaDestroyCallback, addFieldWithOffset, addProperty, inheritType, setContructor, typeInstantiateType,
@@ -171,6 +168,10 @@ namespace quasar
 		void (*freeString)(qchar* str);
 		QuasarFunctionPtr enumVariables, getRawSizeOfType;
 	};
+
+#if UINTPTR_MAX == 0xFFFFFFFFFFFFFFFF
+	static_assert(sizeof(qvalue_t) == 40 && sizeof(QuasarContext) == 5544, "the runtime's 64-bit layout of QValue_t64 and QuasarContext");
+#endif
 
 	// UTF-8 form of a runtime string (for printing with printf/std::cout).
 	std::string to_utf8(const string_t& s);
@@ -195,7 +196,6 @@ namespace quasar
 	public:
 		QValue();
 		QValue(double value);
-		QValue(float value);
 		QValue(int value);
 		QValue(const qchar* text);
 		// Takes a value the runtime wrote (adds a reference for this copy).
@@ -205,15 +205,12 @@ namespace quasar
 		~QValue();
 
 		DataTypes type() const { return (DataTypes)value.dataType; }
-		bool IsVoid() const { return value.dataType == TYPE_VOID; }
 		const qvalue_t& raw() const { return value; }
 		void* handle() const { return value.privateObj; }
 
 		// The number held (a scalar or an integer).
 		double ToDouble() const;
 		operator double() const { return ToDouble(); }
-		// The text of a string value, or the runtime's text of another object.
-		string_t ToString() const;
 
 		QValue GetField(const qchar* fieldName) const;
 		void SetField(const qchar* fieldName, const QValue& fieldValue) const;
@@ -248,7 +245,6 @@ namespace quasar
 	public:
 		explicit Type(const qchar* typeName);
 		explicit Type(const QValue& typeValue) : QValue(typeValue) {}
-		string_t ToString() const;
 	};
 
 	//------------------------------------------------------------------ Function
@@ -295,13 +291,11 @@ namespace quasar
 		{
 			return FunctionCall(functionName, { QValue(args)... }, 1)[0];
 		}
-		Function LookupFunction(const qchar* functionSignature);
 		// A function of a native module (symbolName in moduleName) with its Quasar declaration,
 		// e.g. "[y : scalar] = __device__ f(x : scalar)".
-		QValue LoadFunction(const QValue& closureArgs, const qchar* moduleName, const qchar* functionDeclaration, const qchar* symbolName,
+		Function LoadFunction(const QValue& closureArgs, const qchar* moduleName, const qchar* functionDeclaration, const qchar* symbolName,
 			long long functionFlags, int platformTargets, LoadFunctionParams& params);
 
-		bool ReadVariable(const qchar* varName, QValue& value);
 		void WriteVariable(const qchar* varName, const QValue& value);
 
 		QValue CreateString(const qchar* text);
@@ -322,7 +316,6 @@ namespace quasar
 		const QuasarContext& Context() const { return context; }
 		// Throws the error the runtime reported for a failed call of function.
 		[[noreturn]] void ThrowLastError(const char* function);
-		string_t GetString(void* handle);
 
 	private:
 		IQuasarHost(const QuasarContext& context, bool created);
