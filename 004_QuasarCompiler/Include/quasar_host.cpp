@@ -336,6 +336,10 @@ namespace quasar
 			domain = mono_jit_init_version("Quasar", "v4.0.30319");
 			// The assemblies next to Quasar.exe are found from its folder.
 			mono_domain_set_config(domain, (dir + "/").c_str(), (exe + ".config").c_str());
+			// The command line reads as `mono Quasar.exe` (GTK# takes the program name from it).
+			static std::string programName = exe;
+			static char* argv[] = { &programName[0], nullptr };
+			mono_runtime_set_main_args(1, argv);
 		}
 		MonoAssembly* assembly = mono_domain_assembly_open(domain, exe.c_str());
 		if (assembly == nullptr)

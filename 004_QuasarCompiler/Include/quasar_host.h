@@ -185,9 +185,6 @@ namespace quasar
 		explicit exception(const std::string& message) : std::runtime_error(message) {}
 	};
 
-	class IQuasarHost;
-	class Type;
-
 	//------------------------------------------------------------------ QValue
 	// A value of the runtime: a number, or an object (matrix, string, function, typed object ...)
 	// referred to by its handle. Copies add a reference to the object, destruction releases it.
@@ -218,8 +215,8 @@ namespace quasar
 		// The null object a function without closure variables is loaded with.
 		static const QValue TypedNullptr;
 
-		// New vectors, matrices and cubes (all elements 0) of element type T (scalar, cscalar,
-		// int ...; see type_name).
+		// New vectors, matrices and cubes (all elements 0) of element type T (scalar or int; see
+		// type_name).
 		template<class T> static QValue CreateVector(int numel);
 		template<class T> static QValue CreateMatrix(int dim1, int dim2);
 		template<class T> static QValue CreateCube(int dim1, int dim2, int dim3);
