@@ -158,14 +158,15 @@ namespace Quasar.Tests
 			// the same install on the CPU device and on the OpenCL device (pocl), the values of the
 			// CPU back-end: reductions over 512 elements (computed on the host), linspace judged by
 			// its length, the library's matrix products, kernels writing into host matrices, a 2-D
-			// grid, a lambda kernel with an assignment body; --log writes the engine's log
+			// grid, a lambda kernel with an assignment body, a program kernel over 2000 elements with an
+			// ivec2 argument (the scheduler sends it to the OpenCL device); --log writes the engine's log
 			File.WriteAllText(Path.Combine(dir, "cases.q"), CasesProgram);
 			string opencl = Path.Combine(home, ".config", "Quasar", "opencl0.device.xml");
 			foreach (string dev in new[] { "cpu", "\"" + opencl + "\" --log=engine.log" })
 			{
 				output = Programs.Quasar("--dev=" + dev + " cases.q", dir, home);
 				Assert.Contains("sum 1000 1 1 1\nlinspace 1001 0 0.5 1\nproducts 10 10 2 2 3\n[1, 5, 11, 19, 29]\n" +
-					"[[ 0,  1,  2],\n [10, 11, 12]]\n[[0, 1, 2],\n [1, 2, 3],\n [2, 3, 4]]\n", output);
+					"[[ 0,  1,  2],\n [10, 11, 12]]\n[[0, 1, 2],\n [1, 2, 3],\n [2, 3, 4]]\nlarge 102 4051 4153000\n", output);
 			}
 			Assert.Contains("Memory mgr 2: OpenCL", File.ReadAllText(Path.Combine(dir, "engine.log")));
 			Directory.Delete(dir, true);
@@ -176,6 +177,9 @@ namespace Quasar.Tests
 end
 function [] = __kernel__ fill_kernel(A : mat, pos : ivec2)
     A[pos] = pos[0]*10 + pos[1]
+end
+function [] = __kernel__ offset_kernel(C : mat, offs : ivec2, pos : ivec2)
+    C[pos] = (pos[0] + offs[0])*100 + pos[1] + offs[1]
 end
 function [] = main()
     x = ones(1000)
@@ -195,6 +199,9 @@ function [] = main()
     D = zeros(3, 3)
     parallel_do(size(D), D, __kernel__ (D : mat, pos : ivec2) -> D[pos] = pos[0] + pos[1])
     print D
+    C = zeros(40, 50)
+    parallel_do(size(C), C, [1, 2], offset_kernel)
+    print ""large "", C[0, 0], "" "", C[39, 49], "" "", sum(C)
 end
 ";
 

@@ -197,8 +197,10 @@ namespace Quasar.Compiler.Backends.LLVM
             var inArgDecl = new ArgumentDecl(llvmIntArg, type);
             // Small vectors not passed by reference are lowered to a pointer argument, so the
             // by-reference flag is cleared and the value reference is told to load through the
-            // pointer. The kernel wrapper passes pos and the other special arguments by value.
-            if (type.is_vecX() && (type.modifiers & AccessModifiers.@ref) == 0 && !KernelFunctionDefs.IsSpecialArg(arg_name))
+            // pointer. The kernel wrapper passes pos and the other special arguments by value, and
+            // on OpenCL every small vector of a kernel (the OpenCL device sets it element by element).
+            if (type.is_vecX() && (type.modifiers & AccessModifiers.@ref) == 0 && !KernelFunctionDefs.IsSpecialArg(arg_name)
+                && !(function_descriptor.functionType == FunctionTypes.KernelFunction && (target == LLVMTarget.NVidia_OpenCL || target == LLVMTarget.Generic_OpenCL)))
             {
                 inArgDecl.llvm.type = gen.pointerType(null, inArgDecl.llvm.type, AddressSpace.Default);
                 inArgDecl.llvm.flags &= ~LLVMArgumentFlags.StructByPointer;

@@ -68,6 +68,10 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 			kernelName = Regex.Replace(kernelName, @"[^\w]", "_");
 			if (kernels.TryGetValue(kernelName, out ker))
 				return ker;
+			// a program kernel's descriptor may carry the C++ kernel back-end's name "name_inner"
+			// (or "name_inner__prime"), of which the OpenCL back-end defines "name"
+			if (kernels.TryGetValue(Regex.Replace(kernelName, "_inner(?=(__prime)?$)", ""), out ker))
+				return ker;
 			if(raiseException)
 				throw new InvalidOperationException(String.Format("OpenCL module '{0}' has no kernel function with name '{1}'!",
 					moduleName, kernelName));
