@@ -197,9 +197,11 @@ namespace Quasar.Compiler.Backends.LLVM
             var inArgDecl = new ArgumentDecl(llvmIntArg, type);
             // Small vectors that are not const are lowered to a pointer argument (a const one is
             // passed by value, as CpuEngine.NativeCall passes them, and so are pos and the other
-            // special arguments, which the kernel wrapper passes by value), so the by-reference
-            // flag is cleared and the value reference is told to load through the pointer.
-            if (type.is_vecX() && (type.modifiers & (AccessModifiers.@ref | AccessModifiers.@const)) == 0 && !KernelFunctionDefs.IsSpecialArg(arg_name))
+            // special arguments, which the kernel wrapper passes by value, and on OpenCL every
+            // small vector of a kernel, which the OpenCL device sets element by element), so the
+            // by-reference flag is cleared and the value reference is told to load through the pointer.
+            if (type.is_vecX() && (type.modifiers & (AccessModifiers.@ref | AccessModifiers.@const)) == 0 && !KernelFunctionDefs.IsSpecialArg(arg_name)
+                && !(function_descriptor.functionType == FunctionTypes.KernelFunction && (target == LLVMTarget.NVidia_OpenCL || target == LLVMTarget.Generic_OpenCL)))
             {
                 inArgDecl.llvm.type = gen.pointerType(null, inArgDecl.llvm.type, AddressSpace.Default);
                 inArgDecl.llvm.flags &= ~LLVMArgumentFlags.StructByPointer;
