@@ -155,6 +155,8 @@ namespace Quasar.Tests
 			Assert.Contains("2 4", output);
 			// a matrix filled by the library, a scalar product on the engine
 			Assert.Contains("[40, 20] 3", output);
+			// built and run in-process through the CIL back-end: the engine's threads end with it
+			Assert.Contains("[40, 20] 3", Programs.Quasar("--dev=cpu --make_exe hyperion_vector.q", dir, home));
 			// the same install on the CPU device and on the OpenCL device (pocl), the values of the
 			// CPU back-end: reductions over 512 elements (computed on the host), linspace judged by
 			// its length, the library's matrix products, kernels writing into host matrices, a 2-D

@@ -1045,6 +1045,9 @@ namespace Quasar
 
                     if (!make_lib)
                         RuntimeSystem.TerminationChecks();
+                    // no interpreter owns the engine here (one that does disposes it, ending the
+                    // worker threads of a device engine, which would otherwise keep the process)
+                    ceng?.Dispose();
                 }
 
 
