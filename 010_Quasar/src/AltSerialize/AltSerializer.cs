@@ -52,13 +52,16 @@ namespace AltSerialize
         }
 
         /// <summary>
-        /// A serializer that writes to and reads from stream, starting at its current position.
+        /// A serializer that writes to and reads from stream, starting at its current position;
+        /// a stream that only writes (or only reads) serves for writing (or reading) alone.
         /// </summary>
         public AltSerializer(Stream stream)
         {
             this.stream = stream;
-            writer = new BinaryWriter(stream, Encoding.UTF8);
-            reader = new BinaryReader(stream, Encoding.UTF8);
+            if (stream.CanWrite)
+                writer = new BinaryWriter(stream, Encoding.UTF8);
+            if (stream.CanRead)
+                reader = new BinaryReader(stream, Encoding.UTF8);
         }
 
         /// <summary>
