@@ -1015,7 +1015,12 @@ namespace Quasar.Redshift.Core {
 
         public void OpenPdf(string helpFileName, string label)
         {
-			string pdfFile = Path.Combine(RedshiftCore.System.GetDirectory((string)RedshiftCore.Settings["PDF_DOC_PATH"]), helpFileName);
+			string pdfFile = Path.Combine(RedshiftCore.System.GetDirectory((string)RedshiftCore.Settings["PDF_DOC_PATH"], false), helpFileName);
+            // The manuals are installed apart from the program: a missing one is reported.
+            if (!File.Exists(pdfFile)) {
+                RedshiftCore.System.ShowErrorMsg(string.Format("The {0} is not installed.", label), string.Format("File not found: {0}", pdfFile));
+                return;
+            }
             try {
                 System.Diagnostics.Process.Start(pdfFile);
             } catch (Exception e) {

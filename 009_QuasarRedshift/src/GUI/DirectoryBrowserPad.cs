@@ -189,11 +189,11 @@ namespace Quasar.Redshift.GUI
 			};
 
 			menuItemSamples.Activated += delegate {
-				Directory = (String)ConfigurationSystem.Redshift ["SAMPLES_PATH"];
+				Directory = RedshiftCore.System.GetDirectory ((String)ConfigurationSystem.Redshift ["SAMPLES_PATH"], false);
 			};
 
 			menuItemTemplates.Activated += delegate {
-				Directory = (String)ConfigurationSystem.Redshift ["TEMPLATE_FILES_PATH"];
+				Directory = RedshiftCore.System.GetDirectory ((String)ConfigurationSystem.Redshift ["TEMPLATE_FILES_PATH"], false);
 			};
 
 			menuItemFile.Activated += delegate {

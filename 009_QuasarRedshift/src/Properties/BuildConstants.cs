@@ -1,3 +1,9 @@
+using System.Reflection;
+
+// Build and revision come from the build time; GetRedshiftVersionString turns the build (days since
+// 2000) into the minor version shown by the About box and the splash screen.
+[assembly: AssemblyVersion("1.0.*")]
+
 namespace Quasar.Redshift.Properties
 {
 	/// <summary>

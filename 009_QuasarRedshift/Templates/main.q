@@ -1,0 +1,5 @@
+% A program: main runs when the program starts.
+
+function [] = main()
+    print "Hello, world!"
+endfunction
