@@ -443,9 +443,14 @@ namespace Mono.TextEditor
 		#region folding
 		public IEnumerable<FoldSegment> FoldSegments { get { return foldSegments; } }
 
-		/// <summary>Replaces the fold segments and shows their folded state.</summary>
+		/// <summary>
+		/// Replaces the fold segments and shows their folded state; a segment that was folded stays
+		/// folded when the new set has it again (same first line text and kind).
+		/// </summary>
 		public void UpdateFoldSegments(List<FoldSegment> newSegments, bool startTask = false, bool makeDefaultFolds = false)
 		{
+			foreach (FoldSegment f in newSegments)
+				f.IsFolded |= foldSegments.Any(old => old.IsFolded && old.Description == f.Description && old.FoldingType == f.FoldingType);
 			foldSegments.Clear();
 			foldSegments.AddRange(newSegments.OrderBy(f => f.Offset));
 			ApplyFolding();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Gtk;
 using Mono.TextEditor;
 using Mono.TextEditor.Highlighting;
@@ -91,6 +92,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			UpdateBreakpointMarkers(this, EventArgs.Empty);
 			UpdateBookmarkMarkers(this, EventArgs.Empty);
 			programStructure = FindProgramStructure(RedshiftCore.Debugger.ProgramStructure);
+			UpdateFoldSegments();
 		}
 
 		#region properties
@@ -352,7 +354,10 @@ namespace Quasar.Redshift.GUI.CodeEditors
 		{
 			ProgramStructure mine = FindProgramStructure(structure);
 			if (mine != null)
+			{
 				programStructure = mine;
+				UpdateFoldSegments();
+			}
 			if (messages != null && (program == null || mine != null || messages.Any(IsMessageOfThisFile)))
 				UpdateAnnotations(messages.Where(IsMessageOfThisFile));
 		}
@@ -367,6 +372,13 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b))
 				return false;
 			return string.Compare(System.IO.Path.GetFullPath(a), System.IO.Path.GetFullPath(b), !RedshiftCore.System.IsFilenameCaseSensitive) == 0;
+		}
+
+		/// <summary>One fold per function, type and region of the program structure, as in the code listing.</summary>
+		void UpdateFoldSegments()
+		{
+			if (programStructure != null)
+				CodeListingView.UpdateFoldSegments(textEditor, programStructure, textEditor.GetLine);
 		}
 
 		/// <summary>The structure of this document's file: the program itself or one of its imports.</summary>
@@ -529,15 +541,15 @@ namespace Quasar.Redshift.GUI.CodeEditors
 		}
 
 		/// <summary>
-		/// Re-indents the selected lines (or the whole text) by their brace depth, one tab per
-		/// level.
+		/// Re-indents the selected lines (or the whole text) by their block depth (function ... end,
+		/// for, while, if, try ... and braces), one tab per level.
 		/// </summary>
 		public void FormatSelection()
 		{
 			int firstLine = textEditor.IsSomethingSelected ? SelectedLineNumbers().First() : 1;
 			int depth = 0;
 			for (int l = 1; l < firstLine; l++)
-				depth = Math.Max(0, depth + BraceBalance(textEditor.GetLineText(l)));
+				depth = Math.Max(0, depth + BlockBalance(textEditor.GetLineText(l)));
 			if (!textEditor.IsSomethingSelected)
 				textEditor.SetSelection(0, textEditor.Document.TextLength);
 			var lines = SelectedLineNumbers().ToList();
@@ -546,8 +558,9 @@ namespace Quasar.Redshift.GUI.CodeEditors
 				foreach (int lineNumber in lines)
 				{
 					string text = textEditor.GetLineText(lineNumber).Trim();
-					int lineDepth = text.StartsWith("}") ? Math.Max(0, depth - 1) : depth;
-					depth = Math.Max(0, depth + BraceBalance(text));
+					string code = CodeOf(text);
+					int lineDepth = code.StartsWith("}") || blockEnd.IsMatch(code) || blockMiddle.IsMatch(code) ? Math.Max(0, depth - 1) : depth;
+					depth = Math.Max(0, depth + BlockBalance(text));
 					DocumentLine line = textEditor.GetLine(lineNumber);
 					string newText = text.Length == 0 ? string.Empty : new string('\t', lineDepth) + text;
 					if (newText != textEditor.GetLineText(lineNumber))
@@ -556,10 +569,15 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			}
 		}
 
-		/// <summary>Opening minus closing braces of a line, outside strings and comments.</summary>
-		static int BraceBalance(string text)
+		static readonly Regex blockStart = new Regex(@"^(function|for|while|if|match|try|repeat|macro|type\b.*\bclass)\b");
+		static readonly Regex blockEnd = new Regex(@"^(end|endfunction|endfor|endwhile|endif|endmatch|endtry|endtype|endmacro|until)\b");
+		static readonly Regex blockEndAnywhere = new Regex(@"\b(end|endfunction|endfor|endwhile|endif|endmatch|endtry|endtype|endmacro|until)\b");
+		static readonly Regex blockMiddle = new Regex(@"^(else|elseif|catch)\b");
+
+		/// <summary>The code of a line without its strings and comment, leading blanks trimmed.</summary>
+		static string CodeOf(string text)
 		{
-			int balance = 0;
+			var code = new StringBuilder();
 			bool inString = false;
 			foreach (char c in text)
 			{
@@ -567,12 +585,23 @@ namespace Quasar.Redshift.GUI.CodeEditors
 					inString = !inString;
 				else if (!inString && c == '%')
 					break;
-				else if (!inString && c == '{')
-					balance++;
-				else if (!inString && c == '}')
-					balance--;
+				else if (!inString)
+					code.Append(c);
 			}
-			return balance;
+			return code.ToString().TrimStart();
+		}
+
+		/// <summary>
+		/// Blocks a line opens minus blocks it closes: a line starting with function, for, while,
+		/// if ... opens one, each end (endfunction, until ...) closes one, and braces count too.
+		/// </summary>
+		static int BlockBalance(string text)
+		{
+			string code = CodeOf(text);
+			int balance = code.Count(c => c == '{') - code.Count(c => c == '}');
+			if (blockStart.IsMatch(code))
+				balance++;
+			return balance - blockEndAnywhere.Matches(code).Count;
 		}
 
 		/// <summary>
