@@ -64,12 +64,20 @@ namespace Quasar.Redshift
 		
 		public ExportPackageDialog(ProgramStructure programStructure)
 		{
-			this.Build();
-			
 			// Only a local compiled program can be packaged, since Commit casts CompiledProgram to
 			// get the executable path.
 			if (!(programStructure.CompiledProgram is CompiledProgram))
 				throw new ApplicationException("Please select a local debugging session!");
+			
+			// The packaging description is read from the folder of this assembly.
+			string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetType().Assembly.Location), "Quasar.Packaging.xml");
+			
+			// This must run before the module imports are added, because loading replaces the
+			// groups list and would discard them. Both checks come before Build, which shows the
+			// dialog: a failure leaves no dialog behind.
+			LoadPackagingFile(path);
+			
+			this.Build();
 			
 			this.WindowPosition = WindowPosition.Center;
 			HeightRequest = 800;
@@ -77,13 +85,6 @@ namespace Quasar.Redshift
 			this.programStructure = programStructure;
 			
 			this.Title += string.Format(" - [{0}.q]", programStructure.Name);
-			
-			// The packaging description is read from the folder of this assembly.
-			string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetType().Assembly.Location), "Quasar.Packaging.xml");
-			
-			// This must run before the module imports are added, because loading replaces the
-			// groups list and would discard them.
-			LoadPackagingFile(path);
 			
 			// --- add module imports to groups ---
 			var uniqueModuleImports = RedshiftCore.ReflectionServices.FindAll(programStructure, SearchModes.ChildrenLast, 
