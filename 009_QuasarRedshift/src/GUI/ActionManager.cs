@@ -624,6 +624,7 @@ namespace Quasar.Redshift.GUI
             //Debug
             this.actionHandlers.Add(new DebugStartAction());
             this.actionHandlers.Add(new DebugStopAction());
+            this.actionHandlers.Add(new DebugRestartAction());
             this.actionHandlers.Add(new DebugPauseAction());
             this.actionHandlers.Add(new DebugResetAction());
             this.actionHandlers.Add(new DebugCloseDisplayWindows());
