@@ -82,8 +82,8 @@ namespace Quasar.Redshift.Core
 
 		public bool OpenDocument(string fileName, LineNumberRange lineNumber, bool saveNavigationPoint = true)
 		{
-			// Opens at the last line of the range, converted with minus one.
-			return OpenDocument(fileName, lineNumber.end-1, saveNavigationPoint);
+			// Opens at the last line of the range (both 1-based).
+			return OpenDocument(fileName, lineNumber.end, saveNavigationPoint);
 		}
 
 		public bool OpenDocument(string fileName, int lineNumber = 0, bool saveNavigationPoint = true)

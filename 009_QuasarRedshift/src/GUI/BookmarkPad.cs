@@ -131,11 +131,13 @@ namespace Quasar.Redshift.GUI
         void NextBookmark_Activated(object sender, EventArgs e)
         {
             TreeIter iter;
-            if (nodeView.Selection.GetSelected(out iter) || nodeView.Model.GetIterFirst(out iter)) {
+            bool selected = nodeView.Selection.GetSelected(out iter);
+            if (selected || nodeView.Model.GetIterFirst(out iter)) {
                 TreePath path = nodeView.Model.GetPath(iter);
-                // Moving past the last row selects nothing, so SelectedNode becomes null and
-                // JumpToBookmark does nothing.
-                path.Next();
+                // With nothing selected the first row is the next one. Moving past the last row
+                // selects nothing, so SelectedNode becomes null and JumpToBookmark does nothing.
+                if (selected)
+                    path.Next();
                 nodeView.Selection.SelectPath(path);
                 JumpToBookmark(nodeView.NodeSelection.SelectedNode as MyTreeNode);
             }

@@ -451,22 +451,26 @@ namespace Quasar.Redshift.GUI
       // Any state change invalidates the cached completion structure.
       autoCompletionProviderProgram = null;
 
-      // On pause a prompt is written unless the caret line, or the line above an empty caret line,
-      // already holds one.
+      // On pause a prompt is written unless the line where output goes already holds one. When
+      // the run printed nothing, the newline written on Running is taken back instead, so the
+      // prompt above takes input again.
       if (newState == DebuggerManager.States.Paused)
       {
-        int line = outputBox.Caret.Line;
+        int line = outputBox.GetLineByOffset(Output.WriteOffset).LineNumber;
         string lineText = GetTextAtLine(line);
-        if (lineText == string.Empty && line > 1)
+        if (lineText == string.Empty && line > 1 && GetTextAtLine(line - 1) == COMMAND_PROMPT)
         {
-          lineText = GetTextAtLine(line - 1);
+          bool caretAtOutput = outputBox.Caret.Offset == Output.WriteOffset;
+          outputBox.Document.Remove(--Output.WriteOffset, 1);
+          if (caretAtOutput)
+            outputBox.Caret.Offset = Output.WriteOffset;
         }
-        if (lineText != COMMAND_PROMPT)
+        else if (lineText != COMMAND_PROMPT)
           Output.Write(COMMAND_PROMPT);
       }
       else if (newState == DebuggerManager.States.Running)
       {
-        string lineText = GetTextAtLine(outputBox.Caret.Line);
+        string lineText = GetTextAtLine(outputBox.GetLineByOffset(Output.WriteOffset).LineNumber);
         if (lineText.Length > 0)
           Output.WriteLine();
       }

@@ -396,8 +396,10 @@ namespace Quasar.Redshift.GUI
                 cmdLine.Append(" -turbo");
             }
 
-            // {program name}
+            // {program name} {program arguments}
             cmdLine.AppendFormat(" \"{0}\"", programName);
+            if (!string.IsNullOrEmpty(RedshiftCore.Debugger.CommandLineArgs))
+                cmdLine.Append(" " + RedshiftCore.Debugger.CommandLineArgs);
 
             // Locate quasar executable
             fileName = typeof(Quasar.Program).Assembly.Location;

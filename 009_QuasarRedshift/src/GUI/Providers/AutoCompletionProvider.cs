@@ -156,17 +156,17 @@ namespace Quasar.Redshift.GUI.Providers
                         break;
 
                     case Gdk.Key.quotedbl:
-                        if (IsCurrentLineParsable() && IsSelectionEmpty() && IsAtEndOfLine())
+                        // A quote typed just before an auto-inserted closing quote steps over
+                        // it, so typing both quotes by hand still gives one pair.
+                        if (CheckAutoInsertedBefore('\"'))
                         {
-                            // A quote typed just before an auto-inserted closing quote steps over
-                            // it, so typing both quotes by hand still gives one pair.
-                            if (CheckAutoInsertedBefore('\"'))
-                                MoveRight();
-                            else
-                            {
-                                AutoInsert("\"\"");
-                                AutoImportCompletion(textEditor.Caret.Offset);
-                            }
+                            MoveRight();
+                            args.RetVal = true;
+                        }
+                        else if (IsCurrentLineParsable() && IsSelectionEmpty() && IsAtEndOfLine())
+                        {
+                            AutoInsert("\"\"");
+                            AutoImportCompletion(textEditor.Caret.Offset);
                             args.RetVal = true;
                         }
                         break;
