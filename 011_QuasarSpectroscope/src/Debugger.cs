@@ -1600,7 +1600,9 @@ namespace Quasar.Spectroscope
             int[] indices = GetInstructionIndicesForLineNumber(prg, ref line_number);
             if (indices.Length > 0)
             {
-                ctx.ip = indices[0];
+                // A paused context's ip is one past the instruction that runs next (the interpreter
+                // fetches, then increments), as the edit-and-continue mapping sets it too.
+                ctx.ip = indices[0] + 1;
                 ctx.lineNumber = line_number;
 
                 if (indices.Length > 1 && ctx.fd != null)
@@ -1608,13 +1610,13 @@ namespace Quasar.Spectroscope
                     var ipStart = ctx.fd.ip;
                     // The instruction before the function start is its header, and its jump offset
                     // marks the end of the function. Example: matches at 12 and 48 inside a
-                    // function spanning 40 to 60 set ip to 48.
+                    // function spanning 40 to 60 make 48 the next instruction.
                     var ipEnd = prg.instructions[ipStart - 1].jump.offset;
 
                     foreach (
                         var ipExec in
                             indices.Where(x => x >= ipStart && x < ipEnd))
-                        ctx.ip = ipExec;    // Take the last matching instruction inside the current function
+                        ctx.ip = ipExec + 1;    // Take the last matching instruction inside the current function
                 }
 
                 DebuggerEventArgs e = new DebuggerEventArgs(this, prg, line_number);

@@ -2475,14 +2475,16 @@ namespace Quasar.Interpreter
                 if (DebuggerAttached)
                 {
                     var ctx = this.LocalContext;
-	                var debugStepLinenumber = ctx.DebugStepLinenumber;
-	                var debugStepIp = ctx.DebugStepIp;
 				    
                     if (((ins.flags & DebuggingFlags.Breakpoint) != 0) && !this.TemporarilyIgnoreBreakpoints)
                     {
                         this.RaiseBreakpoint(DebuggerEvent.Types.Breakpoint);
                     }
 				    
+                    // Read after the breakpoint: Continue or a step chosen while paused there
+                    // changes them.
+	                var debugStepLinenumber = ctx.DebugStepLinenumber;
+	                var debugStepIp = ctx.DebugStepIp;
                     // Step mode breaks once the source line differs from the stored step line
                     // (line 0 is ignored), or once ip differs from the stored step ip on a real
                     // instruction.
@@ -2491,6 +2493,10 @@ namespace Quasar.Interpreter
                     {
                         this.RaiseBreakpoint(DebuggerEvent.Types.StepOver);
                     }
+
+                    // While paused the debugger may move the ip (set next statement, edit and
+                    // continue): the instruction before it is the one that runs now.
+                    ins = program.instructions[this.ip - 1];
 
                     var time = Environment.TickCount;
                     // The watchdog runs at most every 10 ms with a debugger attached and every 100
