@@ -453,6 +453,234 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// Menu items that ended the IDE: the documentation browser's refresh writes an index that a
+		/// new browser (as the next start makes) reads; Help &gt; Reference manual reports the
+		/// manual that is not installed; the welcome screen lists the templates; Workspace
+		/// Browser &gt; Go to &gt; Home goes to the home folder.
+		/// </summary>
+		[Fact]
+		public void MenuItemsThatEndedTheIdeLeaveItRunning()
+		{
+			var dialogs = new System.Collections.Generic.List<string>();
+			UiThread.Run(() =>
+			{
+				uint answering = AnswerDialogs(d =>
+				{
+					var message = d as MessageDialog;
+					var list = Widgets<TreeView>(d).FirstOrDefault();
+					dialogs.Add(message != null ? message.Text : d.GetType().Name + " " + (list == null ? 0 : list.Model.IterNChildren()));
+					return ResponseType.Ok;
+				});
+				RefreshDocumentation();
+				new DocumentationBrowserWidget().Destroy();
+				RedshiftCore.Actions.Help.ReferenceManual.Activate();
+				RedshiftCore.Actions.Window.ShowWelcomeScreen.Activate();
+				RedshiftCore.Actions.Workspace.DirectoryBrowser.Home.Activate();
+				GLib.Source.Remove(answering);
+			});
+			Assert.True(Quasar.Redshift.DocSystem.DocIndex.Load().IndexTable.ContainsKey("zeros"));
+			Assert.Equal(2, dialogs.Count);
+			Assert.Contains("The quick reference manual is not installed.", dialogs[0]);
+			// The empty file and the three templates of bin/Templates.
+			Assert.Equal("WelcomeScreen 4", dialogs[1]);
+		}
+
+		/// <summary>
+		/// Menu items that did nothing: Debug &gt; Restart runs the paused program again; View &gt;
+		/// Function bar lists the program's functions and follows the caret, Documentation preview
+		/// shows the documentation of the name at the caret; Edit &gt; Foldings collapse and expand
+		/// the functions; File &gt; Export package opens its dialog.
+		/// </summary>
+		[Fact]
+		public void MenuItemsThatDidNothingAct()
+		{
+			string file = Path.Combine(ide.Dir, "restart.q");
+			File.WriteAllText(file, "function y = twice(x)\n    y = 2 * x\nendfunction\n\nfunction [] = main()\n    y = zeros(2)\n    print twice(21)\nendfunction\n");
+			string output = null, functionAtCaret = null, preview = null;
+			var dialogs = new System.Collections.Generic.List<string>();
+			int functions = 0, folds = 0;
+			bool folded = false, unfolded = false;
+			UiThread.Run(() =>
+			{
+				RefreshDocumentation();
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
+				editor.TextEditor.GrabFocus();
+				editor.TextEditor.Caret.Line = 6;
+				RedshiftCore.Actions.Debug.ToggleBreakpoint.Activate();
+				output = RunPausing(() => RedshiftCore.Actions.Debug.Restart.Activate(), () =>
+				{
+					RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
+					RedshiftCore.Actions.Debug.Start.Activate();
+				});
+
+				ComboBox functionBar = Widgets<ComboBox>(editor).Single();
+				functions = functionBar.Model.IterNChildren();
+				editor.TextEditor.Caret.Location = new Mono.TextEditor.DocumentLocation(6, 10);
+				functionAtCaret = functionBar.ActiveText;
+				RedshiftCore.Actions.View.DocumentationPreviewVisible.Active = true;
+				preview = Widgets<TextView>(editor).Single(v => !(v is TextEditor)).Buffer.Text;
+				RedshiftCore.Actions.View.DocumentationPreviewVisible.Active = false;
+
+				editor.TextEditor.GrabFocus();
+				RedshiftCore.Actions.Edit.FoldingCollapseAll.Activate();
+				folds = editor.TextEditor.Document.FoldSegments.Count();
+				folded = editor.TextEditor.Document.FoldSegments.All(f => f.IsFolded);
+				RedshiftCore.Actions.Edit.FoldingExpandAll.Activate();
+				unfolded = editor.TextEditor.Document.FoldSegments.All(f => !f.IsFolded);
+
+				uint answering = AnswerDialogs(d =>
+				{
+					dialogs.Add(d.GetType().Name);
+					return ResponseType.Cancel;
+				});
+				RedshiftCore.Actions.File.ExportPackage.Activate();
+				GLib.Source.Remove(answering);
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+			Assert.Contains("Program stopped by the user.", output);
+			Assert.Equal(2, output.Split(new[] { "starting program restart.q" }, StringSplitOptions.None).Length - 1);
+			Assert.EndsWith("42\nProgram finished!\n:: ", output);
+			Assert.Equal(2, functions);
+			Assert.Equal("main", functionAtCaret);
+			Assert.Contains("Function: zeros", preview);
+			Assert.True(folds >= 2 && folded && unfolded);
+			Assert.Equal(new[] { "ExportPackageDialog" }, dialogs);
+		}
+
+		/// <summary>
+		/// Wrong results: a typed string, auto format, Next bookmark, the version in Help &gt;
+		/// About, and in one debugging run Show next statement, the immediate window after a step
+		/// that prints nothing, set next statement back before a while loop, Continue after a step
+		/// onto a breakpoint; and the program arguments in the external-process start mode.
+		/// </summary>
+		[Fact]
+		public void EditorAndDebuggerGiveTheRightResults()
+		{
+			string typed = null, formatted = null, output = null, external = null;
+			var bookmarkLines = new System.Collections.Generic.List<int>();
+			var lines = new System.Collections.Generic.List<int>();
+			var values = new System.Collections.Generic.List<string>();
+			int nextStatementLine = 0, setNextLine = 0;
+			string prompt = null;
+			UiThread.Run(() =>
+			{
+				TextEditor editor = OpenText("quote.q", "");
+				foreach (char c in "print \"hi\"")
+					SendKey(editor, gdk_unicode_to_keyval(c));
+				typed = editor.Text;
+				RedshiftCore.Workspace.ActiveDocument.IsDirty = false;
+				RedshiftCore.Workspace.CloseActiveDocument();
+
+				editor = OpenText("format.q", "function y = f(x)\nif x > 0\ny = 1\nelse\ny = 2\nend\nend\n");
+				RedshiftCore.Actions.Edit.AutoFormatSelection.Activate();
+				formatted = editor.Text;
+				RedshiftCore.Workspace.ActiveDocument.IsDirty = false;
+				RedshiftCore.Workspace.CloseActiveDocument();
+
+				editor = OpenText("loop.q", "function [] = main()\n    i = 0\n    while i < 2\n        i = i + 1\n    endwhile\n    print \"i = \", i\nendfunction\n");
+				foreach (int line in new[] { 2, 4 })
+				{
+					editor.Caret.Line = line;
+					RedshiftCore.Actions.Search.ToggleBookmark.Activate();
+				}
+				editor.Caret.Line = 7;
+				for (int n = 0; n < 2; n++)
+				{
+					RedshiftCore.Actions.Search.NextBookmark.Activate();
+					bookmarkLines.Add(editor.Caret.Line);
+				}
+				RedshiftCore.Actions.Search.DeleteAllBookmarks.Activate();
+
+				editor.GrabFocus();
+				editor.Caret.Line = 4;
+				RedshiftCore.Actions.Debug.ToggleBreakpoint.Activate();
+				System.Action record = () =>
+				{
+					lines.Add(editor.Caret.Line);
+					values.Add(RedshiftCore.Debugger.EvaluateExpression("i").ToString());
+				};
+				output = RunPausing(() =>
+				{
+					record();
+					editor.Caret.Line = 1;
+					RedshiftCore.Actions.Debug.ShowNextStatement.Activate();
+					nextStatementLine = editor.Caret.Line;
+					RedshiftCore.Actions.Debug.StepInto.Activate();
+				}, () =>
+				{
+					record();
+					RedshiftCore.CommandWindow.Present(true);
+					TextEditor window = ImmediateWindow();
+					string before = window.Text;
+					window.GrabFocus();
+					window.Caret.Offset = window.Document.TextLength;
+					foreach (char c in "print i*10")
+						SendKey(window, gdk_unicode_to_keyval(c));
+					SendKey(window, (uint)Gdk.Key.Return);
+					prompt = before.Substring(before.LastIndexOf('\n') + 1) + window.Text.Substring(before.Length);
+					RedshiftCore.Actions.Debug.StepInto.Activate();
+				}, () =>
+				{
+					record();
+					editor.GrabFocus();
+					editor.Caret.Line = 2;
+					RedshiftCore.Actions.Debug.SetNextStatement.Activate();
+					setNextLine = editor.Caret.Line;
+					RedshiftCore.Actions.Debug.StepInto.Activate();
+				}, () =>
+				{
+					record();
+					RedshiftCore.Actions.Debug.StepInto.Activate();
+				}, () =>
+				{
+					record();
+					RedshiftCore.Actions.Debug.Start.Activate();
+				}, () =>
+				{
+					record();
+					RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
+					RedshiftCore.Actions.Debug.Start.Activate();
+				});
+				RedshiftCore.Workspace.CloseActiveDocument();
+
+				string program = Path.Combine(ide.Dir, "cil_args.q");
+				File.Copy(Programs.Example("cil_args.q"), program, true);
+				Assert.True(RedshiftCore.Workspace.OpenDocument(program));
+				uint answering = AnswerDialogs(d =>
+				{
+					if (d is ProgramStartupOptionsDialog)
+						Widgets<Entry>(d).Single().Text = "21";
+					return d is MessageDialog ? ResponseType.Yes : ResponseType.Ok;
+				});
+				RedshiftCore.Actions.Debug.SetProgramCmdLineArgs.Activate();
+				RedshiftCore.Actions.Debug.StartMode_ExternalNoDebugging.Activate();
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Debug.Start.Activate();
+				external = WaitForImmediateWindow(start, "n * 2 = ");
+				RedshiftCore.Actions.Debug.StartMode_InternalDebugging.Activate();
+				GLib.Source.Remove(answering);
+				RedshiftCore.Debugger.CommandLineArgs = string.Empty;
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+			Assert.Equal("print \"hi\"", typed);
+			Assert.Equal("function y = f(x)\n\tif x > 0\n\t\ty = 1\n\telse\n\t\ty = 2\n\tend\nend\n", formatted);
+			Assert.Equal(new[] { 2, 4 }, bookmarkLines);
+			Assert.Matches(@"^1\.\d+$", RedshiftCore.System.GetRedshiftVersionString());
+
+			Assert.Equal(4, nextStatementLine);
+			// The step from line 4 printed nothing: a prompt takes the typed line.
+			Assert.Equal(":: print i*10\n10\n:: ", prompt);
+			Assert.Equal(2, setNextLine);
+			// From line 2 (set next) the loop runs again; Continue after the step onto the
+			// breakpoint on line 4 stops there in the next round.
+			Assert.Equal(new[] { 4, 5, 3, 3, 4, 4 }, lines);
+			Assert.Equal(new[] { "0", "1", "1", "0", "0", "1" }, values);
+			Assert.EndsWith("i = 2\nProgram finished!\n:: ", output);
+			Assert.Contains("n * 2 = 42", external);
+		}
+
+		/// <summary>
 		/// Opens a new file holding <paramref name="text"/>; returns its editor, which has the focus.
 		/// </summary>
 		TextEditor OpenText(string name, string text)
@@ -478,6 +706,76 @@ namespace Quasar.Tests
 			SendKey(list.Focus, (uint)Gdk.Key.Return);
 			Assert.False(list.Visible);
 			return window.Text;
+		}
+
+		/// <summary>
+		/// Runs the open program with Debug &gt; Start; each time it pauses, the next of
+		/// <paramref name="atPause"/> runs (in the paused program's main loop). Returns the immediate
+		/// window's text of the run.
+		/// </summary>
+		static string RunPausing(params System.Action[] atPause)
+		{
+			int next = 0;
+			DebuggerManager.StateChangedDelegate paused = (debugger, args, oldState, newState, contexts) =>
+			{
+				if (newState != DebuggerManager.States.Paused || oldState == DebuggerManager.States.Paused || next == atPause.Length)
+					return;
+				System.Action action = atPause[next++];
+				GLib.Timeout.Add(10, () =>
+				{
+					action();
+					return false;
+				});
+			};
+			RedshiftCore.Debugger.OnStateChanged += paused;
+			try
+			{
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Debug.Start.Activate();
+				return WaitForImmediateWindow(start, "Program finished!");
+			}
+			finally
+			{
+				RedshiftCore.Debugger.OnStateChanged -= paused;
+			}
+		}
+
+		/// <summary>
+		/// Presses the refresh button of the documentation browser (the index is rebuilt).
+		/// </summary>
+		static void RefreshDocumentation()
+		{
+			RedshiftCore.Documentation.Present(true);
+			UiThread.Pump();
+			DocumentationBrowserWidget browser = Widgets<DocumentationBrowserWidget>(RedshiftCore.MainWindow.Window).Single();
+			((Button)Widgets<ToolButton>(browser).Single(b => b.StockId == "gtk-refresh").Child).Click();
+		}
+
+		/// <summary>
+		/// Until the returned timer is removed, every dialog that shows is answered once with the
+		/// response <paramref name="answer"/> gives for it.
+		/// </summary>
+		static uint AnswerDialogs(Func<Dialog, ResponseType> answer)
+		{
+			var answered = new System.Collections.Generic.HashSet<Dialog>();
+			return GLib.Timeout.Add(100, () =>
+			{
+				foreach (Dialog dialog in Window.ListToplevels().OfType<Dialog>().Where(d => d.Visible && answered.Add(d)).ToList())
+					dialog.Respond(answer(dialog));
+				return true;
+			});
+		}
+
+		/// <summary>The widgets of type <typeparamref name="T"/> in <paramref name="widget"/>, itself included.</summary>
+		static System.Collections.Generic.IEnumerable<T> Widgets<T>(Widget widget) where T : Widget
+		{
+			if (widget is T)
+				yield return (T)widget;
+			var container = widget as Container;
+			if (container != null)
+				foreach (Widget child in container.AllChildren)
+					foreach (T found in Widgets<T>(child))
+						yield return found;
 		}
 
 		/// <summary>
