@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Net;
 using Quasar.Remoting;
 using Xunit;
@@ -14,6 +16,59 @@ namespace Quasar.Tests
 			Assert.True(IPAddress.Parse("192.0.2.17").IsInSameSubnet(IPAddress.Parse("192.0.2.200"), mask));
 			Assert.False(IPAddress.Parse("192.0.3.17").IsInSameSubnet(IPAddress.Parse("192.0.2.200"), mask));
 			Assert.False(IPAddress.IPv6Loopback.IsInSameSubnet(IPAddress.Parse("192.0.2.200"), mask));
+		}
+
+		const string SquareSum =
+			"function y = sq_sum(n : int)\n" +
+			"    y = 0\n" +
+			"    for i=1..n\n" +
+			"        y = y + i*i\n" +
+			"    endfor\n" +
+			"endfunction\n";
+
+		/// <summary>
+		/// `Quasar.exe --server --port=N` (the default filter serves this machine only, as localhost:N)
+		/// runs a --remote client's main, whose output comes back, then serves a second client that
+		/// calls remote_connect/remote_func and local_threads/async_func; without the attribute,
+		/// remote_connect names the parameter the attribute reads.
+		/// </summary>
+		[Fact]
+		public void LocalServerRunsRemoteMainThenServesASecondClient()
+		{
+			int port = new Random().Next(20000, 60000);
+			string dir = Programs.NewDir("remoting-test-");
+			string home = Programs.NewDir("remoting-home-");
+			File.WriteAllText(Path.Combine(dir, "cubes.q"), "{!remoting_support enable=true}\n" +
+				"function y = my_cube(x : scalar)\n    y = x*x*x\nendfunction\n" +
+				"function [] = main()\n    s = 0\n    for i=1..10\n        s = s + my_cube(i)\n    endfor\n" +
+				"    print \"sum of cubes 1..10 = \", s\nendfunction\n");
+			File.WriteAllText(Path.Combine(dir, "pools.q"), "{!remoting_support enable=true}\n" + SquareSum +
+				"function [] = main()\n    host = remote_connect(\"localhost:" + port + "\")\n    f = remote_func(host, sq_sum)\n" +
+				"    print \"remote: \", f(10)\n    pool = local_threads(2)\n    g = async_func(sq_sum, 1)\n" +
+				"    print \"threads: \", numel(pool), \", thread 1: \", g(4).wait()\nendfunction\n");
+			File.WriteAllText(Path.Combine(dir, "noattr.q"), SquareSum + "host = remote_connect(\"localhost:" + port + "\")\n");
+			using (var server = Programs.Start("\"" + Path.Combine(Programs.BinDir, "Quasar.exe") + "\" --server --port=" + port, dir, home))
+			{
+				try
+				{
+					Assert.Equal("Starting local server (no remote connections allowed)...", server.StandardOutput.ReadLine());
+
+					Assert.Contains("sum of cubes 1..10 = 3025", Programs.Quasar("--remote=localhost:" + port + " cubes.q", dir));
+					string output = Programs.Quasar("pools.q", dir);
+					Assert.Contains("remote: 385", output);
+					Assert.Contains("threads: 2, thread 1: 30", output);
+					Assert.Contains("requires {!remoting_support enable=true}", Programs.Quasar("noattr.q", dir));
+					Assert.False(server.HasExited);
+				}
+				finally
+				{
+					if (!server.HasExited)
+						server.Kill();
+					server.WaitForExit(10000);
+					Directory.Delete(dir, true);
+					Directory.Delete(home, true);
+				}
+			}
 		}
 	}
 }

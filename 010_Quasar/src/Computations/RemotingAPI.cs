@@ -1015,7 +1015,7 @@ Remarks:
             if (eval != null)
             {
                 if (!eval.EnableRemoting)
-                    throw new ApplicationException(string.Format("({0}) requires {{!remoting_support enabled=true}} to be set.", funcName));
+                    throw new ApplicationException(string.Format("({0}) requires {{!remoting_support enable=true}} to be set.", funcName));
             }
         }
 

@@ -45,7 +45,7 @@ namespace Quasar.Remoting
 
                 thread = new Thread(delegate()
                 {
-                    while(true)
+                    while(!killSignal)
                     {
                         actionEvent.WaitOne();
                         if (killSignal) break;

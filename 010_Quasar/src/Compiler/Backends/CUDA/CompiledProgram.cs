@@ -684,6 +684,11 @@ namespace Quasar.Compiler
         {
             // This version number is read back on load but never checked.
             serializer.Write((ushort)0);
+            // The program itself: a server that receives the binary runs these instructions.
+            serializer.Write(module_name);
+            serializer.Write(source_filename);
+            serializer.Write(line_count);
+            serializer.Serialize(instructions);
             serializer.WriteVarLen((uint)kernelFunctions.Count);
             foreach (var funcDef in kernelFunctions.Values)
                 serializer.Serialize(funcDef);
@@ -711,6 +716,10 @@ namespace Quasar.Compiler
         public void Deserialize (AltSerializer deserializer)
         {
             var version = deserializer.ReadUInt16();
+            module_name = deserializer.ReadString();
+            source_filename = deserializer.ReadString();
+            line_count = deserializer.ReadInt32();
+            instructions = (Instruction[])deserializer.Deserialize(typeof(Instruction[]));
 
             int count = (int)deserializer.ReadVarLen();
             // Deserialize depends on the constructor having created kernelFunctions and
