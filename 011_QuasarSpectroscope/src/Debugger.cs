@@ -614,7 +614,7 @@ namespace Quasar.Spectroscope
         {
             if (!System.IO.File.Exists(qModule) && CustomFileLoader == null)
             {
-                qModule = RuntimeSystem.ResolveModule(null, qModule);
+                qModule = RuntimeSystem.ResolveModule(null, qModule, true);
             }
 
             print("Loading {0}...", Path.GetFileName(qModule));
@@ -631,7 +631,7 @@ namespace Quasar.Spectroscope
                 currentProgram = Compile(qModule);
 
                 // Don't even consider running when compilation has not been successful!
-                if (!currentProgram.compilation_successful)
+                if (currentProgram == null || !currentProgram.compilation_successful)
                     return false;
             }
             finally
@@ -801,7 +801,7 @@ namespace Quasar.Spectroscope
 
             if (CustomFileLoader == null && !File.Exists(qModule))
             {
-                qModule = RuntimeSystem.ResolveModule(null, qModule);
+                qModule = RuntimeSystem.ResolveModule(null, qModule, true);
             }
 
             // Pool entries are keyed by file name without extension.
@@ -920,11 +920,20 @@ namespace Quasar.Spectroscope
                     pool = prg_compiler.Program.pool;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // A compile that throws still yields the compiler's partial program, which is
-                // reported with its messages below.
-                output = prg_compiler.Program;
+                // The compiler's message, as Quasar.exe prints it; a compile that throws still
+                // yields the compiler's partial program, which is reported with its messages below,
+                // unless it stopped inside a block whose jumps cannot be stored (then none).
+                print("{0}\n{1}", ex.Message, (ex as CompilerException)?.line_text);
+                try
+                {
+                    output = prg_compiler.Program;
+                }
+                catch (KeyNotFoundException)
+                {
+                    output = null;
+                }
             }
             finally
             {

@@ -87,11 +87,50 @@ namespace Quasar.Tests
 					while ((line = p.StandardOutput.ReadLine()) != null && line != "Up and running") ;
 					Assert.Equal("Up and running", line);
 
-					using (var client = new RemoteDebuggingClient("127.0.0.1", port))
+					string file = Path.Combine(dir, "remote.q");
+					File.WriteAllText(file, RemoteProgram);
+					var output = new StringWriter();
+					var stdOut = Console.Out;
+					using (var client = new RemoteDebuggingClient(IPAddress.Loopback.ToString(), port))
 					{
-						Assert.NotNull(client.server);
-						Assert.NotNull(client.CreateRuntimeSettings());
+						// as the IDE's Local/Remote session: server-side settings, a local environment sent over
+						RuntimeSettings settings = client.CreateRuntimeSettings();
+						settings.TypeEnvironment = new TypeEnvironment();
+						var breaks = new RemoteBreaks();
+						Console.SetOut(output);   // the server's print comes back to the client's writer
+						try
+						{
+							using (var debugger = new ThreadedDebugger(ThreadedDebugger.OperationalModes.RemoteProxy, () =>
+							{
+								IDebugger server = client.CreateDebugger(breaks.DebugProc, settings, new ComputationDeviceInfo { target = ModuleTargets.CPU });
+								server.OnDebuggerContinue += breaks.Continued;
+								server.OnDebuggerFinished += breaks.Finished;
+								return server;
+							}))
+							{
+								// as the IDE: its settings, commands queued, the breakpoint set once the program is loaded
+								debugger.CompilerSettings.EnableIncrementalCompilation = true;
+								debugger.SendCmd("load \"" + file + "\"");
+								Assert.True(breaks.finished.WaitOne(60000), "not loaded");
+								int breakLine = 7;
+								Assert.Equal(BreakpointSetResults.Ok, debugger.SetBreakpoint(file, ref breakLine, true));
+								debugger.SendCmd("run");
+
+								Assert.True(breaks.broken.WaitOne(60000), "no break at line 7");
+								Assert.Equal(20, debugger.EvaluateExpression("a").ToDouble());
+								debugger.Step(DirectInterpreter.StepModes.StepOver);
+								Assert.True(breaks.broken.WaitOne(60000), "no break after the step");
+								Assert.Equal(41, debugger.EvaluateExpression("b").ToDouble());
+								debugger.Step(DirectInterpreter.StepModes.Continue);
+								Assert.True(breaks.finished.WaitOne(60000), "main did not finish");
+							}
+						}
+						finally
+						{
+							Console.SetOut(stdOut);
+						}
 					}
+					Assert.Contains("b = 41", output.ToString());
 				}
 				finally
 				{
@@ -99,6 +138,79 @@ namespace Quasar.Tests
 					p.WaitForExit(10000);
 					Directory.Delete(dir, true);
 				}
+			}
+		}
+
+		const string RemoteProgram =
+			"function y = twice(x : scalar)\n" +   // 1
+			"    y = 2 * x\n" +                     // 2
+			"endfunction\n" +                       // 3
+			"function [] = main()\n" +              // 4
+			"    a = twice(5)\n" +                  // 5
+			"    a = a + twice(a / 2)\n" +          // 6
+			"    b = 2 * a + 1\n" +                 // 7  <- breakpoint
+			"    print \"b = \", b\n" +             // 8  <- step over lands here
+			"endfunction\n";
+
+		/// <summary>
+		/// The client's handlers, called back by the server: as the IDE's DebugProc, a break lasts
+		/// until the debugger reports that it goes on (after a step or continue).
+		/// </summary>
+		sealed class RemoteBreaks : MarshalByRefObject
+		{
+			public readonly AutoResetEvent broken = new AutoResetEvent(false), finished = new AutoResetEvent(false);
+			readonly ManualResetEvent continued = new ManualResetEvent(false);
+
+			public void DebugProc(object session)
+			{
+				continued.Reset();
+				broken.Set();
+				continued.WaitOne();
+			}
+
+			public void Continued(object sender, DebuggerEventArgs args)
+			{
+				continued.Set();
+			}
+
+			public void Finished(object sender, DebuggerEventArgs args)
+			{
+				finished.Set();
+			}
+		}
+
+		/// <summary>
+		/// The debugger shows the compiler's message for a program that does not compile (and does
+		/// not run it), and names a missing file, from the command line and from `load`.
+		/// </summary>
+		[Fact]
+		public void ConsoleDebuggerShowsCompileErrorsAndMissingFiles()
+		{
+			string dir = Programs.NewDir("spectroscope-test-");
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "bad.q"), "for i=1..3\n    print i\nend\nfor j=1..2\n    print j\nendfunction\n");
+				foreach (var (args, input, message) in new[] {
+					("bad.q", "load nosuch.q\nq\n", "Module 'nosuch.q' not found!"),
+					("nosuch.q", "q\n", "Module './nosuch.q' not found!") })
+					using (var p = StartSpectroscope(args, dir))
+					{
+						p.StandardInput.Write(input);
+						p.StandardInput.Close();
+						var err = p.StandardError.ReadToEndAsync();
+						string output = p.StandardOutput.ReadToEnd();
+						Assert.True(p.WaitForExit(60000));
+						output += err.Result;
+						Assert.Contains(message, output);
+						Assert.DoesNotContain("Value cannot be null", output);
+						Assert.DoesNotContain("given key", output);
+						if (args == "bad.q")
+							Assert.Contains("bad.q - Line 6: `endfunction` without `function`!", output);
+					}
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
 			}
 		}
 

@@ -359,8 +359,8 @@ namespace Quasar.Redshift.QuasarLink
             {
                 // load runtime conf
                 var S = RedshiftCore.Settings;
-                runtimeSettings.TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment();
-                runtimeSettings.TypeEnvironment.ScalarType = scalarType;
+                // set as a whole: the settings of a Local/Remote session live on the server
+                runtimeSettings.TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment() { ScalarType = scalarType };
 
                 runtimeSettings.EnableConcurrentKernelExecution = (bool) S["RUNTIME_CUDA_ENABLECONCURRENTKERNELS"];
                 runtimeSettings.EnableOpenGL = (bool) S["RUNTIME_ENABLE_OPENGL"];

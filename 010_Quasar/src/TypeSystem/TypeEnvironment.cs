@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.Serialization;
 using System.Threading;
 using Quasar.Computations.Math;
 
@@ -132,6 +133,11 @@ namespace Quasar.TypeSystem
             return NativeVectorTypes[N - 1];
         }
 
+        /// <summary>
+        /// Built in memory (BuiltinTypes), so not serialized: a deserialized environment builds
+        /// them again from its scalar type.
+        /// </summary>
+        [field: NonSerialized]
         public Type[] NativeVectorTypes { get; private set; }
 
         public Type GetNativeComplexVectorType(int N)
@@ -139,7 +145,14 @@ namespace Quasar.TypeSystem
             return NativeComplexVectorTypes[N - 1];
         }
 
+        [field: NonSerialized]
         public Type[] NativeComplexVectorTypes { get; private set; }
+
+        [OnDeserialized]
+        private void RebuildNativeVectorTypes(StreamingContext context)
+        {
+            ScalarType = scalarType;
+        }
 
         /// <summary>
         /// Every environment shares one static dynamic assembly; each instance gets its own module,
