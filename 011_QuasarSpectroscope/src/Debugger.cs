@@ -614,7 +614,7 @@ namespace Quasar.Spectroscope
         {
             if (!System.IO.File.Exists(qModule) && CustomFileLoader == null)
             {
-                qModule = RuntimeSystem.ResolveModule(null, qModule);
+                qModule = RuntimeSystem.ResolveModule(null, qModule, true);
             }
 
             print("Loading {0}...", Path.GetFileName(qModule));
@@ -631,7 +631,7 @@ namespace Quasar.Spectroscope
                 currentProgram = Compile(qModule);
 
                 // Don't even consider running when compilation has not been successful!
-                if (!currentProgram.compilation_successful)
+                if (currentProgram == null || !currentProgram.compilation_successful)
                     return false;
             }
             finally
@@ -801,7 +801,7 @@ namespace Quasar.Spectroscope
 
             if (CustomFileLoader == null && !File.Exists(qModule))
             {
-                qModule = RuntimeSystem.ResolveModule(null, qModule);
+                qModule = RuntimeSystem.ResolveModule(null, qModule, true);
             }
 
             // Pool entries are keyed by file name without extension.
@@ -920,11 +920,20 @@ namespace Quasar.Spectroscope
                     pool = prg_compiler.Program.pool;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // A compile that throws still yields the compiler's partial program, which is
-                // reported with its messages below.
-                output = prg_compiler.Program;
+                // The compiler's message, as Quasar.exe prints it; a compile that throws still
+                // yields the compiler's partial program, which is reported with its messages below,
+                // unless it stopped inside a block whose jumps cannot be stored (then none).
+                print("{0}\n{1}", ex.Message, (ex as CompilerException)?.line_text);
+                try
+                {
+                    output = prg_compiler.Program;
+                }
+                catch (KeyNotFoundException)
+                {
+                    output = null;
+                }
             }
             finally
             {
@@ -1600,7 +1609,9 @@ namespace Quasar.Spectroscope
             int[] indices = GetInstructionIndicesForLineNumber(prg, ref line_number);
             if (indices.Length > 0)
             {
-                ctx.ip = indices[0];
+                // A paused context's ip is one past the instruction that runs next (the interpreter
+                // fetches, then increments), as the edit-and-continue mapping sets it too.
+                ctx.ip = indices[0] + 1;
                 ctx.lineNumber = line_number;
 
                 if (indices.Length > 1 && ctx.fd != null)
@@ -1608,13 +1619,13 @@ namespace Quasar.Spectroscope
                     var ipStart = ctx.fd.ip;
                     // The instruction before the function start is its header, and its jump offset
                     // marks the end of the function. Example: matches at 12 and 48 inside a
-                    // function spanning 40 to 60 set ip to 48.
+                    // function spanning 40 to 60 make 48 the next instruction.
                     var ipEnd = prg.instructions[ipStart - 1].jump.offset;
 
                     foreach (
                         var ipExec in
                             indices.Where(x => x >= ipStart && x < ipEnd))
-                        ctx.ip = ipExec;    // Take the last matching instruction inside the current function
+                        ctx.ip = ipExec + 1;    // Take the last matching instruction inside the current function
                 }
 
                 DebuggerEventArgs e = new DebuggerEventArgs(this, prg, line_number);
