@@ -486,23 +486,20 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
-		/// Menu items that did nothing: Debug &gt; Restart runs the paused program again; View &gt;
-		/// Function bar lists the program's functions and follows the caret, Documentation preview
-		/// shows the documentation of the name at the caret; Edit &gt; Foldings collapse and expand
-		/// the functions; File &gt; Export package opens its dialog.
+		/// Menu items that did nothing: Debug &gt; Restart runs the paused program again; Edit &gt;
+		/// Foldings collapse and expand the functions; File &gt; Export package opens its dialog.
 		/// </summary>
 		[Fact]
 		public void MenuItemsThatDidNothingAct()
 		{
 			string file = Path.Combine(ide.Dir, "restart.q");
 			File.WriteAllText(file, "function y = twice(x)\n    y = 2 * x\nendfunction\n\nfunction [] = main()\n    y = zeros(2)\n    print twice(21)\nendfunction\n");
-			string output = null, functionAtCaret = null, preview = null;
+			string output = null;
 			var dialogs = new System.Collections.Generic.List<string>();
-			int functions = 0, folds = 0;
+			int folds = 0;
 			bool folded = false, unfolded = false;
 			UiThread.Run(() =>
 			{
-				RefreshDocumentation();
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
 				var editor = (SourceCodeEditor)RedshiftCore.Canvas.TabControl.CurrentPageWidget;
 				editor.TextEditor.GrabFocus();
@@ -513,14 +510,6 @@ namespace Quasar.Tests
 					RedshiftCore.Actions.Debug.ClearAllBreakpoints.Activate();
 					RedshiftCore.Actions.Debug.Start.Activate();
 				});
-
-				ComboBox functionBar = Widgets<ComboBox>(editor).Single();
-				functions = functionBar.Model.IterNChildren();
-				editor.TextEditor.Caret.Location = new Mono.TextEditor.DocumentLocation(6, 10);
-				functionAtCaret = functionBar.ActiveText;
-				RedshiftCore.Actions.View.DocumentationPreviewVisible.Active = true;
-				preview = Widgets<TextView>(editor).Single(v => !(v is TextEditor)).Buffer.Text;
-				RedshiftCore.Actions.View.DocumentationPreviewVisible.Active = false;
 
 				editor.TextEditor.GrabFocus();
 				RedshiftCore.Actions.Edit.FoldingCollapseAll.Activate();
@@ -541,9 +530,6 @@ namespace Quasar.Tests
 			Assert.Contains("Program stopped by the user.", output);
 			Assert.Equal(2, output.Split(new[] { "starting program restart.q" }, StringSplitOptions.None).Length - 1);
 			Assert.EndsWith("42\nProgram finished!\n:: ", output);
-			Assert.Equal(2, functions);
-			Assert.Equal("main", functionAtCaret);
-			Assert.Contains("Function: zeros", preview);
 			Assert.True(folds >= 2 && folded && unfolded);
 			Assert.Equal(new[] { "ExportPackageDialog" }, dialogs);
 		}

@@ -76,7 +76,6 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			scrolledWindow.Add(textEditor);
 			PackStart(scrolledWindow, true, true, 0);
 			ShowAll();
-			CreateBars();
 
 			autoCompletionProvider = new AutoCompletionProvider(textEditor, document);
 			autoCompletionProvider.GetProgramStructure += (out ProgramStructure source) => source = ProgramStructure;
@@ -94,7 +93,6 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			UpdateBookmarkMarkers(this, EventArgs.Empty);
 			programStructure = FindProgramStructure(RedshiftCore.Debugger.ProgramStructure);
 			UpdateFoldSegments();
-			UpdateFunctionBar();
 		}
 
 		#region properties
@@ -183,8 +181,6 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			RedshiftCore.Debugger.OnProgramCompiled += Debugger_OnProgramCompiled;
 			RedshiftCore.Profiler.OnCurrentProfilerChanged += Profiler_OnCurrentProfilerChanged;
 			RedshiftCore.Workspace.OnConfigurationChanged += Workspace_OnConfigurationChanged;
-			RedshiftCore.Actions.View.FunctionBarVisible.Toggled += ShowBars;
-			RedshiftCore.Actions.View.DocumentationPreviewVisible.Toggled += ShowBars;
 		}
 
 		void UnregisterHandlers()
@@ -210,8 +206,6 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			RedshiftCore.Debugger.OnProgramCompiled -= Debugger_OnProgramCompiled;
 			RedshiftCore.Profiler.OnCurrentProfilerChanged -= Profiler_OnCurrentProfilerChanged;
 			RedshiftCore.Workspace.OnConfigurationChanged -= Workspace_OnConfigurationChanged;
-			RedshiftCore.Actions.View.FunctionBarVisible.Toggled -= ShowBars;
-			RedshiftCore.Actions.View.DocumentationPreviewVisible.Toggled -= ShowBars;
 		}
 
 		/// <summary>
@@ -319,8 +313,6 @@ namespace Quasar.Redshift.GUI.CodeEditors
 		void Caret_PositionChanged(object sender, DocumentLocationEventArgs e)
 		{
 			document.CurrentLineNumber = textEditor.Caret.Line;
-			SelectFunctionAtCaret();
-			UpdateDocumentationPreview();
 		}
 
 		[GLib.ConnectBefore]
@@ -365,7 +357,6 @@ namespace Quasar.Redshift.GUI.CodeEditors
 			{
 				programStructure = mine;
 				UpdateFoldSegments();
-				UpdateFunctionBar();
 			}
 			if (messages != null && (program == null || mine != null || messages.Any(IsMessageOfThisFile)))
 				UpdateAnnotations(messages.Where(IsMessageOfThisFile));
