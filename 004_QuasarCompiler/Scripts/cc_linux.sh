@@ -50,9 +50,15 @@ else
 	OPT="-O2"
 fi
 
+# A library (.so) is linked shared; any other output is a program (HLC++ back-end, --make_native).
+case "$OUTPUT" in
+	*.so|*.dylib|*.dll) KIND="-shared -fPIC" ;;
+	*) KIND="" ;;
+esac
+
 # -fpermissive: the generator predeclares each kernel `extern "C" EXPORT` and defines it
 # `static`; g++ then keeps the exported symbol and only warns.
 # CPPFLAGS comes last, so its -std=... overrides the default standard.
-exec $CXX -shared -fPIC $MACHINE $OPT -fopenmp -std=c++17 -fpermissive -w \
+exec $CXX $KIND $MACHINE $OPT -fopenmp -std=c++17 -fpermissive -w \
 	-D "$PRECISION" -D "$DYNMEM" \
 	-o "$OUTPUT" "$INPUT" $CPPFLAGS

@@ -771,7 +771,7 @@ namespace Quasar.Compiler
                                     backend.BeginControlStructureBlock(block.Type, cb);
                                     backend.EndCodeBlock(cb);
 
-                                    block.Container.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor);
+                                    block.Container.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor, visitInstructionBlocks: true);
                                 }
 
                                 cb = backend.BeginCodeBlock(LocalContext, ip);
@@ -792,7 +792,7 @@ namespace Quasar.Compiler
                                 backend.BeginControlStructureBlock(ControlStructures.Repeat, cb);
                                 backend.EndCodeBlock(cb);
 
-                                repeatLoop.Body.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor);
+                                repeatLoop.Body.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor, visitInstructionBlocks: true);
 
                                 cb = backend.BeginCodeBlock(LocalContext, ip);
                                 // The repeat condition is pushed at the end of the block, since it
@@ -813,7 +813,7 @@ namespace Quasar.Compiler
                                 backend.BeginControlStructureBlock(ControlStructures.While, cb);
                                 backend.EndCodeBlock(cb);
 
-                                whileLoop.Body.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor);
+                                whileLoop.Body.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor, visitInstructionBlocks: true);
 
                                 cb = backend.BeginCodeBlock(LocalContext, ip);
                                 backend.EndControlStructureBlock(ControlStructures.While, cb);
@@ -840,7 +840,7 @@ namespace Quasar.Compiler
                                 backend.BeginControlStructureBlock(ControlStructures.For, cb);
                                 backend.EndCodeBlock(cb);
 
-                                forLoop.Body.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor);
+                                forLoop.Body.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor, visitInstructionBlocks: true);
 
                                 cb = backend.BeginCodeBlock(LocalContext, ip);
                                 backend.EndControlStructureBlock(ControlStructures.For, cb);
@@ -883,7 +883,7 @@ namespace Quasar.Compiler
                                     backend.BeginControlStructureBlock(ControlStructures.SwitchCase, cb);
                                     backend.EndCodeBlock(cb);
 
-                                    @case.Container.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor);
+                                    @case.Container.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor, visitInstructionBlocks: true);
 
                                     cb = backend.BeginCodeBlock(LocalContext, ip);
                                     backend.EndControlStructureBlock(ControlStructures.SwitchCase, cb);
@@ -903,7 +903,7 @@ namespace Quasar.Compiler
                     return true;
                 };
 
-                range.Last.ControlStructure.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor);
+                range.Last.ControlStructure.Visit(ControlStructure.VisitingStrategy.ParentFirst, visitor, visitInstructionBlocks: true);
             }
 
             // An empty code block at range.End marks where the range stops, at the end's

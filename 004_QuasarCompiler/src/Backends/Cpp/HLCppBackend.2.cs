@@ -186,7 +186,7 @@ namespace Quasar.Compiler.Backends.Cpp
 			// Each global of this module is defined with its default value. The matching extern
 			// declarations come from SkeletonWriteGlobalVarForwardDecl, which uses the same
 			// filter.
-			foreach(VariableAssignmentStatement varAssignmentStat in from varInfo in localContext.Values.Cast<VariableInfo>() where globalVarDecl(varInfo) where varInfo.module_name.Equals(program.module_name) select new VariableAssignmentStatement(0, this, varInfo, DefaultValue(varInfo))){
+			foreach(VariableAssignmentStatement varAssignmentStat in from varInfo in localContext.Values.Cast<VariableInfo>() where globalVarDecl(varInfo) where varInfo.module_name.Equals(program.module_name) select new VariableAssignmentStatement(0, this, varInfo, DefaultValue(varInfo), true)){
 					StringBuilder sb = new StringBuilder ();
 					varAssignmentStat.Build(sb);
 					writer.WriteLine(sb.ToString());
@@ -422,7 +422,7 @@ namespace Quasar.Compiler.Backends.Cpp
 		{
 			var moduleInfo = new ModuleInfo();
 			moduleInfo.moduleName = moduleImportInfo.moduleName;
-			moduleInfo.fullFileName = moduleImportInfo.moduleFileName;
+			moduleInfo.fullFileName = moduleInfo.fileName = moduleImportInfo.moduleFileName;
 			moduleInfo.moduleType = moduleImportInfo.type;
 
 			return moduleInfo;
@@ -486,7 +486,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
 		public void RunGeneratedProgram(Computations.IComputationEngine computationEngine, RunFlags flags)
 		{
-			string filePath = program.GetFileName(CompiledProgram.FileTypes.Executable);
+			string filePath = Path.GetFullPath(outputBinaryFileName);
 			ProcessStartInfo psInfo = new ProcessStartInfo ();
 			psInfo.FileName = filePath;
 			psInfo.WorkingDirectory = Path.GetDirectoryName (filePath);

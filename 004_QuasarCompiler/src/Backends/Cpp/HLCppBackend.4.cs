@@ -11,6 +11,8 @@ namespace Quasar.Compiler.Backends.Cpp
     {
         public void PushOperator(CodeGenerator.CodeBlock _cb, OperatorTypes op, QTypeInfo resultType) {
             var cb = (CodeBlock)_cb;
+            // A named argument (name := value) becomes a NamedParam of the call that takes it.
+            if (op == OperatorTypes.OP_DEF_ASSIGN) { PushDefAssign(cb); return; }
 
             var numOperands = PostFixExpression.GetNumOperands(op);
             var args = ReadArgs(cb, numOperands);

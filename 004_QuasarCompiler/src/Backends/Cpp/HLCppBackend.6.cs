@@ -102,8 +102,9 @@ namespace Quasar.Compiler.Backends.Cpp
             // again, so the TypeBuilder block is emitted at most once per class name.
             if (userTypeDefinitions.ContainsKey(classDef.name))
             {
-                cb.stack.Push(ExprFromVariable(
-                    DefineVariable(CodeGenerator.VariableTypes.TypeName, classDef.name, QTypeInfo.TypeInfo)));
+                var typeVar = (VariableInfo)DefineVariable(CodeGenerator.VariableTypes.TypeName, classDef.name, QTypeInfo.TypeInfo);
+                typeVar.alias = DecorateClassName(classDef.name, classDef.module_name) + typePostFix;
+                cb.stack.Push(ExprFromVariable(typeVar));
                 return;
             }
 
@@ -111,6 +112,8 @@ namespace Quasar.Compiler.Backends.Cpp
 
             CodeGenerator.VariableInfo typenameVarinfo = DefineVariable(CodeGenerator.VariableTypes.TypeName, classDef.name,
                 new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT) { constantValue = (QValue)classDefTypeInfo });
+            // The type object of a class is <class>_TYPE, beside the struct named after the class.
+            ((VariableInfo)typenameVarinfo).alias = DecorateClassName(classDef.name, classDef.module_name) + typePostFix;
             args.Add(ExprFromVariable(typenameVarinfo));
 
 
@@ -320,7 +323,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     lcbPostFixExpr.variables[p.name] = p.type.RemoveAccessModifier(AccessModifiers.all);
                 }
 
-                cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.MemberReference, fd.name), fd.typeInfo));
+                cb.stack.Push(ExprFromSymbol(cb.context, new Symbol(SymbolTypes.Variable, fd.name), fd.typeInfo));
                 EmitReduction(_cb, lcbPostFixExpr.ToString(true, false, true), lcbPostFixExpr, false);
             }
         }

@@ -193,7 +193,8 @@ namespace Quasar.Compiler.Backends.Cpp
             this.EmitClassDefinition(_cb, closureVars.GetInstanceType());
 
             string closureVarName = GetUniqueVariableName(cb.context, vi.fd.name + "_closure", true);
-            var closureVi = (VariableInfo)cb.context[closureVarName];
+            var closureVi = (VariableInfo)DefineVariable(CodeGenerator.VariableTypes.Variable, closureVarName, closureVars.GetInstanceType());
+            cb.context.Add(closureVi);
             // The closure object is created from the value left on the stack by the class
             // definition just emitted, so the definition must be emitted before this pop.
             cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, closureVi, new ParametrizedExpression(closureVars.GetInstanceType(), "host->CreateTypedObject({0})",
@@ -400,7 +401,11 @@ namespace Quasar.Compiler.Backends.Cpp
       if (imports.Contains(moduleInfo))
         return; //avoid duplicates
 
-      if (moduleInfo.moduleType == ModuleTypes.NativeLibrary || moduleInfo.moduleType == ModuleTypes.ManagedLibrary)
+      // The managed libraries that ImportHandler takes (the core library among them) come with
+      // the native host; any other managed library cannot be called from C++.
+      if (moduleInfo.moduleType == ModuleTypes.ManagedLibrary && ImportHandler(moduleInfo.moduleName))
+        return;
+      if (moduleInfo.moduleType == ModuleTypes.ManagedLibrary)
         throw new KernelFunctionGeneratorException("import \"{0}\" is not supported by HLC++ backend. Consider migrating to native Quasar modules (see External Interface Reference, topic \"Writing C++ libraries that can be used from Quasar\").", moduleInfo.fileName);
       // Only static C++ libraries need a runtime registration; other supported module types emit
       // nothing.

@@ -178,7 +178,8 @@ namespace Quasar.Compiler.Backends.Cpp
 
         protected void CallCppCompiler(BackEndTaskQueue taskQueue, string inputFile, params string[] _linkModules)
         {
-            var outputFile = outputBinaryFileName ?? program.GetFileName(CompiledProgram.FileTypes.DynamicLinkLibrary, typeEnvironment.ScalarType);
+            // The native program goes beside the source (prog.64 on Linux) unless named by the user.
+            var outputFile = outputBinaryFileName = outputBinaryFileName ?? program.GetFileName(CompiledProgram.FileTypes.HLNativeExecutable, typeEnvironment.ScalarType, false);
 
             var ec = new CppExtCompilerInterface(
                    typeEnvironment,
@@ -611,6 +612,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     else return DecorateClassName(typeInfo.typedObjectDef.name, typeInfo.typedObjectDef.module_name);
 
                 case QValue.Types.QVT_FUNCTION:
+                case QValue.Types.QVT_LAMBDAEXPRESSION:
                     return "Function";
 
                 case QValue.Types.QVT_TYPEINFO:

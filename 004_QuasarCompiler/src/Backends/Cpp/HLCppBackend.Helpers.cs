@@ -228,9 +228,13 @@ namespace Quasar.Compiler.Backends.Cpp
 			return DecorateIdentifier(memberName);
 		}
 
+		/// <summary>
+		/// The prefix of a kernel's CPU entry point as the kernel generator writes it: empty for a
+		/// kernel of the global context.
+		/// </summary>
 		static string DecorateContextName(string contextName)
 		{
-			return DecorateIdentifier(contextName ?? string.Empty);
+			return string.IsNullOrEmpty(contextName) ? string.Empty : DecorateIdentifier(contextName);
 		}
 
 		static string DecorateVariableName(string variableName)
@@ -343,13 +347,14 @@ namespace Quasar.Compiler.Backends.Cpp
 		}
 
 		/// <summary>
-		/// The C++ return type of a function: void, the type of its one output, or a std::tuple of
-		/// the types of its outputs (which callers unpack with std::tie).
+		/// The C++ return type of a function: an empty QValue when it has no outputs (see the
+		/// return keyword), the type of its one output, or a std::tuple of the types of its outputs
+		/// (which callers unpack with std::tie).
 		/// </summary>
 		string GetCppReturnTypeName(ArgumentDecl[] outArgs)
 		{
 			if (outArgs.Length == 0)
-				return "void";
+				return "QValue";
 			if (outArgs.Length == 1)
 				return GetCppTypeName(outArgs[0].type);
 			return "std::tuple<" + string.Join(", ", outArgs.Select(arg => GetCppTypeName(arg.type))) + ">";
@@ -360,7 +365,7 @@ namespace Quasar.Compiler.Backends.Cpp
 		/// </summary>
 		string GetCppStdFunctionName(FunctionTypeInfo typeInfo)
 		{
-			var returnType = typeInfo.outArgTypes.Length == 0 ? "void"
+			var returnType = typeInfo.outArgTypes.Length == 0 ? "QValue"
 				: typeInfo.outArgTypes.Length == 1 ? GetCppTypeName(typeInfo.outArgTypes[0])
 				: "std::tuple<" + string.Join(", ", typeInfo.outArgTypes.Select(t => GetCppTypeName(t))) + ">";
 			return string.Format("std::function<{0}({1})>", returnType, string.Join(", ", typeInfo.inArgTypes.Select(t => GetCppTypeName(t))));
@@ -387,8 +392,8 @@ namespace Quasar.Compiler.Backends.Cpp
 		/// <summary>
 		/// The initial value of a variable of the given type: its constant value (with
 		/// useConstantValue, for scalars and strings), zero for scalars, a value-initialized object
-		/// of the C++ type for other static types, and an empty QValue otherwise (or when the
-		/// value need not have the C++ type, typed = false).
+		/// of the C++ type for other known types, and an empty QValue for an unspecified type (or
+		/// when the value need not have the C++ type, typed = false).
 		/// </summary>
 		Expression DefaultValue(QTypeInfo typeInfo, bool useConstantValue, bool typed = true)
 		{
@@ -404,7 +409,7 @@ namespace Quasar.Compiler.Backends.Cpp
 				}
 			}
 
-			if (!typed || !typeInfo.IsStatic)
+			if (!typed || typeInfo.typeSpec == QValue.Types.QVT_VOID)
 				return new Expression(QTypeInfo.Unspecified, "QValue()");
 
 			switch (typeInfo.typeSpec)

@@ -231,10 +231,11 @@ namespace Quasar.Compiler.Backends.Cpp
 
             var localContext = (Context)codeGen.LocalContext;
             // outputSourceCodeFileName is set in BeginCodeGeneration, so the first branch is
-            // normally taken. The fallback strips two extensions from the binary file name, e.g.
-            // "mod.qlib.dll" becomes "mod".
+            // normally taken: the name of the module's header without ".h" (prog.hl.cpp has the
+            // header prog.h), which the source includes. The fallback strips two extensions from
+            // the binary file name, e.g. "mod.qlib.dll" becomes "mod".
             string moduleFileName = outputSourceCodeFileName != null
-                ? Path.GetFileNameWithoutExtension(outputSourceCodeFileName)
+                ? Path.GetFileNameWithoutExtension(GetHeaderFileName(outputSourceCodeFileName))
                 : Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(program.GetFileName(CompiledProgram.FileTypes.HLNativeExecutable)));
 
             // Selects module-level declarations that need a C++ global: kernel and device
