@@ -50,10 +50,11 @@ else
 	OPT="-O2"
 fi
 
-# A library (.so) is linked shared; any other output is a program (HLC++ back-end, --make_native).
+# A library (.so) is linked shared; any other output is a program (HLC++ back-end, --make_native),
+# which starts the runtime by embedding Mono (quasar_host.cpp) and exports its kernels to it.
 case "$OUTPUT" in
 	*.so|*.dylib|*.dll) KIND="-shared -fPIC" ;;
-	*) KIND="" ;;
+	*) KIND="-rdynamic" ; LIBS="$(pkg-config --cflags --libs mono-2)" ;;
 esac
 
 # A CUDA source module (.cu) is built for the CPU as C++: g++ does not know the extension and
@@ -68,4 +69,4 @@ esac
 # CPPFLAGS comes last, so its -std=... overrides the default standard.
 exec $CXX $KIND $MACHINE $OPT -fopenmp -std=c++17 -fpermissive -w \
 	-D "$PRECISION" -D "$DYNMEM" \
-	-o "$OUTPUT" $LANGUAGE "$INPUT" ${LANGUAGE:+-x none} $CPPFLAGS
+	-o "$OUTPUT" $LANGUAGE "$INPUT" ${LANGUAGE:+-x none} $CPPFLAGS $LIBS

@@ -493,6 +493,9 @@ namespace Quasar.Compiler.Backends.Cpp
 			// The program is started with no arguments, and its output goes to the console.
 			psInfo.Arguments = string.Empty;
 
+			// The program starts the runtime of this Quasar.exe (see IQuasarHost::Create).
+			psInfo.EnvironmentVariables["QUASAR_PATH"] = RuntimeSystem.BaseDirectory;
+
 			psInfo.RedirectStandardOutput = true;
 			psInfo.RedirectStandardInput = true;
 			psInfo.UseShellExecute = false;

@@ -46,12 +46,14 @@ namespace Quasar.Compiler.Backends.Cpp
             #region Generate kernel code for the specified platform
 
             // The CUDA generator is switched to readable output and cross-module calls; a static
-            // local function (one without closure variables) gets internal linkage, others an exported C symbol.
+            // local function (one without closure variables, handed to the runtime by its address:
+            // Helios target) gets internal linkage, others an exported C symbol, which the runtime
+            // finds by name in the program (LoadFunction).
             if (kgen.Generator is CuKernelFunctionGen)
             {
               ((CuKernelFunctionGen)kgen.Generator).EnableHumanReadableCode();
               ((CuKernelFunctionGen)kgen.Generator).supportsCrossModuleCalls = true;
-              if (!fd.HasClosureVariables())
+              if (heliosTarget && !fd.HasClosureVariables())
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "static void";
               else
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "extern \"C\" EXPORT void";
@@ -228,7 +230,8 @@ namespace Quasar.Compiler.Backends.Cpp
             execExprBuilder.Append("\"), \n\t_T(\"");
             execExprBuilder.Append(escapedInvComp);
             execExprBuilder.Append("\"),\n\t_T(\"");
-            execExprBuilder.Append(vi.fd.symbol_name);
+            // The CPU entry point is the one written into this program (see the Helios branch).
+            execExprBuilder.Append((vi.fd.platformTargets & PlatformTargets.CPU) != 0 ? DecorateContextName(fd.contextName) + "_" + vi.alias + "_cpu" : vi.fd.symbol_name);
             execExprBuilder.Append("\"), ");
             execExprBuilder.AppendLine();
             execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.StubOnly | FunctionFlags.Specialized | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));

@@ -55,14 +55,30 @@ static void ${decorated_module_name}_main()
 
 int main(int argc, char* argv[])
 {
-	IQuasarHost* host = IQuasarHost::Create(_T("${computation_target}"), argc, argv);
-	if (host == nullptr)
+	using namespace quasar;
+	try
+	{
+		CommandLine::Init(argc, argv);
+#if defined(DBL_SCALAR)
+		IQuasarHost* host = IQuasarHost::Create(_T("${computation_target}"), SCALAR_DOUBLE);
+#else
+		IQuasarHost* host = IQuasarHost::Create(_T("${computation_target}"), SCALAR_SINGLE);
+#endif
+		// The kernels of the program are exported by the program itself, where LoadFunction finds them.
+		host->RegisterModule(RM_CALLING_MODULE, _T("${module_name}"), nullptr, RMF_NONE);
+		CoreLib coreLib(host);
+		IRuntimeControl runtimeCtl(host);
+		quasar_impl::${decorated_module_name}::${decorated_module_name}_run(host, &coreLib, &runtimeCtl);
+		quasar_impl::${decorated_module_name}::${decorated_module_name}_main();
+		host->Synchronize();
+		quasar_impl::${decorated_module_name}::${decorated_module_name}_cleanup(host);
+		delete host;
+		return 0;
+	}
+	catch (const quasar::exception& e)
+	{
+		std::fprintf(stderr, "%s\n", e.what());
 		return 1;
-	quasar_impl::${decorated_module_name}::${decorated_module_name}_run(host, host->GetCoreLib(), host->GetRuntimeControl());
-	quasar_impl::${decorated_module_name}::${decorated_module_name}_main();
-	host->Synchronize();
-	quasar_impl::${decorated_module_name}::${decorated_module_name}_cleanup(host);
-	host->Release();
-	return 0;
+	}
 }
 @end

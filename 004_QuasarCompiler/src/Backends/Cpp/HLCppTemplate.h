@@ -4,6 +4,9 @@
 @function [] = insert_content(module_name, module_file_name, decorated_module_name)
 // ${module_file_name}.h: the Quasar module ${module_name}, written by the HLC++ back-end.
 #pragma once
+#include <cstdio>
+#include <functional>
+#include <tuple>
 #include "quasar.h"
 #include "quasar_ncube.h"
 #include "quasar_host.h"
