@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -54,11 +53,8 @@ end
 			InFolder("--transpile=prog.cpp prog.q", (dir, output) =>
 			{
 				Assert.True(File.Exists(Path.Combine(dir, "prog.h")), output);
-				var gpp = Process.Start(new ProcessStartInfo("g++", "-std=c++17 -fopenmp -c -I \"" + Path.Combine(Programs.BinDir, "include") + "\" prog.cpp")
-					{ WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true });
-				string errors = gpp.StandardError.ReadToEnd();
-				gpp.WaitForExit();
-				Assert.True(gpp.ExitCode == 0, errors);
+				string errors = Programs.Run("g++", "-std=c++17 -fopenmp -c -I \"" + Path.Combine(Programs.BinDir, "include") + "\" prog.cpp", dir, out int exitCode, dir);
+				Assert.True(exitCode == 0, errors);
 			});
 		}
 
