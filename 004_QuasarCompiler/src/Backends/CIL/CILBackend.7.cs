@@ -282,6 +282,9 @@ public partial class CILBackend : ICodeGeneratorBackend {
 
 		parms.GenerateExecutable = true;
 		parms.GenerateInMemory = false;
+		// The assembly is named after its file (vlib.qlib: vlib), so that a program built against
+		// it finds it again (the generated Main looks for <name>.qlib).
+		parms.OutputAssembly = outputFileName;
 		parms.IncludeDebugInformation = false;
 
 		parms.CompilerOptions = "/optimize";
@@ -314,6 +317,9 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				// Any of the SSE, AVX or Native flags embeds the SSE fused kernel file.
 				if ((platform & (PlatformTargets.CPU | PlatformTargets.CPU | PlatformTargets.CPU)) > 0)
 					AddKernelModule(kernelModules, kernelFileNames[3], moduleName + ext[3]);
+				// The OpenCL source, which an OpenCL device compiles when it loads the module.
+				if (platform == PlatformTargets.Default || (platform & PlatformTargets.OpenCL) > 0)
+					AddKernelModule(kernelModules, m.program.GetFileName(CompiledProgram.FileTypes.OpenCLSourceFile, typeEnvironment.ScalarType), moduleName + ".cl");
 				Console.Write(".");
 			}
 			if (m.isAssembly)
@@ -347,7 +353,8 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			throw new GenericCompilerException("Assembly generation failed with compilation errors.");
 		}
 
-		File.Copy(results.PathToAssembly, outputFileName, true);
+		if (results.PathToAssembly != outputFileName)
+			File.Copy(results.PathToAssembly, outputFileName, true);
 		Console.WriteLine("Success! Output file: {0}, size {1} bytes", outputFileName, new FileInfo(outputFileName).Length);
 		assembly = results.CompiledAssembly;
 	}
