@@ -6,6 +6,9 @@
 #include <cstdio>
 #include <cstdlib>
 #include <cstring>
+#include <fcntl.h>
+#include <sys/file.h>
+#include <unistd.h>
 
 #if defined(__has_include)
 #if __has_include(<mono/jit/jit.h>)
@@ -47,6 +50,7 @@ namespace quasar
 
 	//------------------------------------------------------------------ QValue
 	const QValue QValue::TypedNullptr = QValue::FromHandle(TYPE_TYPEDOBJECT, nullptr);
+	const QValue QValue::UntypedNullptr = QValue::FromHandle(TYPE_UNTYPEDOBJECT, nullptr);
 
 	QValue::QValue() { std::memset(&value, 0, sizeof(value)); }
 
@@ -131,6 +135,68 @@ namespace quasar
 	{
 		return IQuasarHost::GetInstance()->CreateTypedObject(classType);
 	}
+
+	void QValue::WriteHostVariable(IQuasarHost* host, const qchar* name, const QValue& value)
+	{
+		host->WriteVariable(name, value);
+	}
+
+	//------------------------------------------------------------------ operations of the engine
+	// The engine's operations take their operands from its evaluation stack and leave their result
+	// there: operation(engine) runs between pushing the operands and popping the result.
+	template<class F> static QValue Evaluate(const char* name, std::initializer_list<QValue> operands, F operation)
+	{
+		IQuasarHost* host = IQuasarHost::GetInstance();
+		const QuasarContext& ctx = host->Context();
+		void* engine = ctx.getComputationEngine(nullptr);
+		void* stack = ctx.computationEngine_GetEvaluationStack(engine, nullptr);
+		std::vector<qvalue_t> in;
+		for (const QValue& a : operands) in.push_back(a.raw());
+		qvalue_t out;
+		std::memset(&out, 0, sizeof(out));
+		if (!ctx.stack_PushMultiple(stack, in.data(), (int)in.size()) || !operation(ctx, engine) || !ctx.stack_PopMultiple(stack, &out, 1))
+			host->ThrowLastError(name);
+		return QValue(out);
+	}
+
+	QValue QValue::CreateMatrix(std::initializer_list<QValue> elements)
+	{
+		int n = (int)elements.size();
+		return Evaluate("CreateMatrix", elements, [n](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_ConstructMatrix(engine, n, 0); });
+	}
+
+	QValue QValue::CreateCellMatrix(std::initializer_list<QValue> elements)
+	{
+		int n = (int)elements.size();
+		return Evaluate("CreateCellMatrix", elements, [n](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_ConstructCellMatrix(engine, n, 0); });
+	}
+
+	// The index is on the stack, the value is an argument (BoundaryAccessMode Default: an index
+	// outside is an error).
+	QValue QValue::GetAt(int i) const
+	{
+		const qvalue_t* x = &value;
+		return Evaluate("GetAt", { QValue(i) }, [x](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_ArrayGetAt(engine, x, 1, 0); });
+	}
+
+	// The runtime's OperatorTypes.
+	enum Operators { OP_ADD = 0, OP_SUB = 1, OP_MULTIPLY = 2, OP_DIVIDE = 3, OP_LESS = 14, OP_LESSOREQ = 15, OP_GREATER = 16, OP_GREATEROREQ = 17, OP_EQUAL = 18, OP_NOTEQUAL = 19 };
+
+	static QValue Operation(Operators op, const QValue& a, const QValue& b)
+	{
+		return Evaluate("operator", { a, b }, [op](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_Process(engine, op); });
+	}
+
+	QValue operator+(const QValue& a, const QValue& b) { return Operation(OP_ADD, a, b); }
+	QValue operator-(const QValue& a, const QValue& b) { return Operation(OP_SUB, a, b); }
+	QValue operator*(const QValue& a, const QValue& b) { return Operation(OP_MULTIPLY, a, b); }
+	QValue operator/(const QValue& a, const QValue& b) { return Operation(OP_DIVIDE, a, b); }
+	QValue operator<(const QValue& a, const QValue& b) { return Operation(OP_LESS, a, b); }
+	QValue operator<=(const QValue& a, const QValue& b) { return Operation(OP_LESSOREQ, a, b); }
+	QValue operator>(const QValue& a, const QValue& b) { return Operation(OP_GREATER, a, b); }
+	QValue operator>=(const QValue& a, const QValue& b) { return Operation(OP_GREATEROREQ, a, b); }
+	QValue operator==(const QValue& a, const QValue& b) { return Operation(OP_EQUAL, a, b); }
+	QValue operator!=(const QValue& a, const QValue& b) { return Operation(OP_NOTEQUAL, a, b); }
 
 	//------------------------------------------------------------------ Type, Function
 	Type::Type(const qchar* typeName)
@@ -307,7 +373,15 @@ namespace quasar
 	//------------------------------------------------------------------ starting the runtime
 	// The runtime reads the context from the file /tmp/quasar_init (NativeInterface.
 	// AccessSharedMemory), starts the host for its device and scalar type, and writes the context
-	// back with the function table filled in.
+	// back with the function table filled in. The file is one for the machine: a program holds a
+	// lock on it from writing its context to reading it back, so that programs that start at the
+	// same moment take turns.
+	struct SharedFile
+	{
+		int fd;
+		~SharedFile() { if (fd >= 0) close(fd); }	// closing releases the lock
+	};
+
 	IQuasarHost* IQuasarHost::Create(const qchar* deviceName, ScalarTypes scalarType)
 	{
 #if defined(QUASAR_EMBED_MONO)
@@ -324,10 +398,9 @@ namespace quasar
 		ctx.scalarType = scalarType;
 		ctx.structSize = sizeof(ctx);
 		const char* sharedFile = "/tmp/quasar_init";
-		FILE* f = std::fopen(sharedFile, "wb");
-		if (f == nullptr || std::fwrite(&ctx, sizeof(ctx), 1, f) != 1)
+		SharedFile f{ open(sharedFile, O_RDWR | O_CREAT, 0666) };
+		if (f.fd < 0 || flock(f.fd, LOCK_EX) != 0 || pwrite(f.fd, &ctx, sizeof(ctx), 0) != (ssize_t)sizeof(ctx))
 			throw exception(std::string("IQuasarHost::Create: cannot write ") + sharedFile);
-		std::fclose(f);
 
 		MonoDomain* domain = mono_get_root_domain();
 		if (domain == nullptr)
@@ -354,10 +427,8 @@ namespace quasar
 		if (exc != nullptr || ret == nullptr || *(int*)mono_object_unbox(ret) != 0)
 			throw exception("IQuasarHost::Create: NativeInterfaceExt.InitHost failed");
 
-		f = std::fopen(sharedFile, "rb");
-		if (f == nullptr || std::fread(&ctx, sizeof(ctx), 1, f) != 1)
+		if (pread(f.fd, &ctx, sizeof(ctx), 0) != (ssize_t)sizeof(ctx))
 			throw exception(std::string("IQuasarHost::Create: cannot read ") + sharedFile);
-		std::fclose(f);
 		string_t error((const qchar*)ctx.errorMsg);
 		if (!error.empty() || ctx.functionCall == nullptr)
 			throw exception("IQuasarHost::Create: " + to_utf8(error));

@@ -21,6 +21,9 @@
 #include <stdexcept>
 #include <initializer_list>
 #include <vector>
+#include <functional>
+#include <tuple>
+#include <utility>
 
 #ifndef EXPORT
 #if defined(_WIN32)
@@ -130,22 +133,35 @@ namespace quasar
 		void (*addRef)(void* handle);
 		int (*release)(void* handle);
 		QuasarFunctionPtr lock, unlock, runApp, doEvents;
-		QuasarFunctionPtr readVariable;
+		int (*readVariable)(const qchar* varName, qvalue_t* value);
 		int (*writeVariable)(const qchar* varName, const qvalue_t* value);
 		int (*getField)(void* obj, const qchar* fieldName, qvalue_t* value);
 		int (*setField)(void* obj, const qchar* fieldName, const qvalue_t* value);
-		QuasarFunctionPtr createType, addField, addParameter, finalizeType;
+		void* (*createType)(const qchar* moduleName, const qchar* typeName, int flags);
+		int (*addField)(void* typeHandle, const qchar* fieldName, void* fieldType);
+		QuasarFunctionPtr addParameter;
+		int (*finalizeType)(void* typeHandle);
 		int (*loadSourceModule)(const qchar* moduleName, qchar** errorMsg, void* reserved);
 		int (*loadBinaryModule)(const qchar* moduleName, qchar** errorMsg, void* reserved);
 		QuasarFunctionPtr loadModuleFromSource, lookupFunction, getType, lookupMethod, methodCall, enableProfiling;
 		void* (*getComputationEngine)(void* reserved);
-		QuasarFunctionPtr computationEngine_GetName, computationEngine_GetEvaluationStack, computationEngine_GetMatrixFactory,
-			computationEngine_GetTypeEnvironment;
+		QuasarFunctionPtr computationEngine_GetName;
+		void* (*computationEngine_GetEvaluationStack)(void* engine, void* reserved);
+		QuasarFunctionPtr computationEngine_GetMatrixFactory, computationEngine_GetTypeEnvironment;
 		void* (*computationEngine_GetRuntimeReductionEngine)(void* engine);
-		QuasarFunctionPtr computationEngine_Process, computationEngine_ConstructMatrix, computationEngine_ConstructCellMatrix,
-			computationEngine_FunctionCall, computationEngine_FunctionExists, computationEngine_ArrayGetAt, computationEngine_ArraySetAt;
+		// The engine's operations work on its evaluation stack (stack_PushMultiple/PopMultiple):
+		// Process pops two operands and pushes the result of an operator (OperatorTypes), the
+		// constructors pop their elements and push the matrix.
+		int (*computationEngine_Process)(void* engine, int op);
+		int (*computationEngine_ConstructMatrix)(void* engine, int numRowsOrCols, int unusedFlags);
+		int (*computationEngine_ConstructCellMatrix)(void* engine, int length, int unusedFlags);
+		QuasarFunctionPtr computationEngine_FunctionCall, computationEngine_FunctionExists;
+		int (*computationEngine_ArrayGetAt)(void* engine, const qvalue_t* x, int numIndices, int boundsMode);
+		QuasarFunctionPtr computationEngine_ArraySetAt;
 		int (*computationEngine_Synchronize)(void* engine, int unusedFlags);
-		QuasarFunctionPtr stack_PushMultiple, stack_PopMultiple, stack_Clear, stack_PushContext, stack_PopContext, stack_Process,
+		int (*stack_PushMultiple)(void* stack, const qvalue_t* values, int count);
+		int (*stack_PopMultiple)(void* stack, qvalue_t* values, int count);
+		QuasarFunctionPtr stack_Clear, stack_PushContext, stack_PopContext, stack_Process,
 			stack_FunctionCall, stack_ArrayGetAt, stack_ArraySetAt, stack_Evaluate, stack_GetCount, matrixFactory_New,
 			typeEnvironment_GetScalarType;
 		int (*runtimeReductionEngine_Add)(void* rre, const qchar* searchExpr, void* action, void* whereClause, int unusedFlags);
@@ -158,7 +174,8 @@ namespace quasar
 			int flags, int platformTargets, LoadFunctionParams* params);
 		QuasarFunctionPtr typeGetString, typeGetInfo, typeIsStatic, typeGetElementTypeAtPosition, typeCompareToSpecification;
 		void* (*createNamedParam)(const qchar* paramName, const qvalue_t* value);
-		QuasarFunctionPtr methodCallDirect, getMachineInfo, freeMachineInfo, openDevice, closeDevice, createGeneric,
+		int (*methodCallDirect)(const qchar* methodName, void* objHandle, int objType, const qvalue_t* argsIn, int nArgsIn, qvalue_t* argsOut, int nArgsOut);
+		QuasarFunctionPtr getMachineInfo, freeMachineInfo, openDevice, closeDevice, createGeneric,
 			addLambdaDestroyCallback, addFieldWithOffset, addProperty, inheritType, setContructor, typeInstantiateType,
 			typeGetElementType, createTypeClass, createPointerType, createFunctionType, createTypeParameter,
 			runtimeReductionEngine_Add_V2, typeGetClassInfo, enumRegisteredTypes, enumFields, enumFunctions, enumMethods,
@@ -186,8 +203,15 @@ namespace quasar
 	};
 
 	//------------------------------------------------------------------ QValue
+	class IQuasarHost;
+	// The small vectors of quasar.h (scalar3, int2 ...).
+	template<class T> struct vec2T;
+	template<class T> struct vec3T;
+	template<class T> struct vec4T;
+
 	// A value of the runtime: a number, or an object (matrix, string, function, typed object ...)
 	// referred to by its handle. Copies add a reference to the object, destruction releases it.
+	// The operators are the runtime's (a matrix times a scalar ...); a comparison gives 0 or 1.
 	class QValue
 	{
 	public:
@@ -195,6 +219,10 @@ namespace quasar
 		QValue(double value);
 		QValue(int value);
 		QValue(const qchar* text);
+		// A small vector as a row vector of the runtime.
+		template<class T> QValue(const vec2T<T>& v) : QValue(CreateMatrix({ QValue(v.x), QValue(v.y) })) {}
+		template<class T> QValue(const vec3T<T>& v) : QValue(CreateMatrix({ QValue(v.x), QValue(v.y), QValue(v.z) })) {}
+		template<class T> QValue(const vec4T<T>& v) : QValue(CreateMatrix({ QValue(v.x), QValue(v.y), QValue(v.z), QValue(v.w) })) {}
 		// Takes a value the runtime wrote (adds a reference for this copy).
 		QValue(const qvalue_t& value);
 		QValue(const QValue& other);
@@ -202,6 +230,8 @@ namespace quasar
 		~QValue();
 
 		DataTypes type() const { return (DataTypes)value.dataType; }
+		// No value (void), e.g. an argument that was not passed or a type not built yet.
+		bool IsEmpty() const { return value.dataType == TYPE_VOID; }
 		const qvalue_t& raw() const { return value; }
 		void* handle() const { return value.privateObj; }
 
@@ -212,8 +242,21 @@ namespace quasar
 		QValue GetField(const qchar* fieldName) const;
 		void SetField(const qchar* fieldName, const QValue& fieldValue) const;
 
-		// The null object a function without closure variables is loaded with.
+		// The null object a function without closure variables is loaded with (nullptr), and the
+		// untyped null object (null).
 		static const QValue TypedNullptr;
+		static const QValue UntypedNullptr;
+
+		// [a, b, ...] as Quasar builds it: a row vector of scalars, or a matrix of rows; {a, b, ...}:
+		// a cell matrix.
+		static QValue CreateMatrix(std::initializer_list<QValue> elements);
+		static QValue CreateCellMatrix(std::initializer_list<QValue> elements);
+		// The elements of a vector or a cell matrix as C++ values: std::tie(a, b) = v.Unpack<scalar, QValue>().
+		template<class... T> std::tuple<T...> Unpack() const { return UnpackAt<T...>(std::index_sequence_for<T...>()); }
+		// The element at position i (from 0) of a vector or cell matrix.
+		QValue GetAt(int i) const;
+		// Makes a global variable of a module visible to Quasar code under its name.
+		static void WriteHostVariable(IQuasarHost* host, const qchar* name, const QValue& value);
 
 		// New vectors, matrices and cubes (all elements 0) of element type T (scalar or int; see
 		// type_name).
@@ -226,8 +269,20 @@ namespace quasar
 		static QValue FromHandle(DataTypes dataType, void* handle);
 
 	private:
+		template<class... T, size_t... I> std::tuple<T...> UnpackAt(std::index_sequence<I...>) const { return std::tuple<T...>(T(GetAt((int)I))...); }
 		qvalue_t value;
 	};
+
+	QValue operator+(const QValue& a, const QValue& b);
+	QValue operator-(const QValue& a, const QValue& b);
+	QValue operator*(const QValue& a, const QValue& b);
+	QValue operator/(const QValue& a, const QValue& b);
+	QValue operator<(const QValue& a, const QValue& b);
+	QValue operator<=(const QValue& a, const QValue& b);
+	QValue operator>(const QValue& a, const QValue& b);
+	QValue operator>=(const QValue& a, const QValue& b);
+	QValue operator==(const QValue& a, const QValue& b);
+	QValue operator!=(const QValue& a, const QValue& b);
 
 	// The Quasar name of the element types of CreateVector/Matrix/Cube.
 	template<class T> struct type_name;
@@ -253,6 +308,11 @@ namespace quasar
 		Function() {}
 		Function(const QValue& functionValue) : QValue(functionValue) {}
 		std::vector<QValue> Call(std::initializer_list<QValue> args, int numOut) const;
+		// Calls a function by name (a built-in or a function of a loaded module): its first result.
+		template<class... A> static QValue DirectCall(const qchar* functionName, const A&... args);
+		// A C++ function as a function value of the given type: Quasar calls fn with its
+		// arguments converted to A..., a tuple result gives several results.
+		template<class R, class... A> static Function CreateLambda(const Type& functionType, std::function<R(A...)> fn);
 		template<class... A> QValue operator()(const A&... args) const
 		{
 			std::vector<QValue> out = Call({ QValue(args)... }, 1);
@@ -320,6 +380,50 @@ namespace quasar
 		QuasarContext context;
 		bool created;
 	};
+
+	template<class... A> QValue Function::DirectCall(const qchar* functionName, const A&... args)
+	{
+		return IQuasarHost::GetInstance()->FunctionCall(functionName, { QValue(args)... }, 1)[0];
+	}
+
+	// The closure of a lambda from Function::CreateLambda: the C++ function and the conversions
+	// of the arguments and results (the runtime holds one reference to each result).
+	template<class R, class... A> struct LambdaClosure
+	{
+		std::function<R(A...)> fn;
+
+		static void Put(qvalue_t* out, int nOut, int i, const QValue& result)
+		{
+			if (i >= nOut) return;
+			out[i] = result.raw();
+			if (result.handle() != nullptr) IQuasarHost::GetInstance()->Context().addRef(result.handle());
+		}
+		template<class T> static void PutAll(qvalue_t* out, int nOut, const T& result) { Put(out, nOut, 0, QValue(result)); }
+		template<class... T> static void PutAll(qvalue_t* out, int nOut, const std::tuple<T...>& results)
+		{
+			PutTuple(out, nOut, results, std::index_sequence_for<T...>());
+		}
+		template<class Tuple, size_t... I> static void PutTuple(qvalue_t* out, int nOut, const Tuple& results, std::index_sequence<I...>)
+		{
+			int unused[] = { 0, (Put(out, nOut, (int)I, QValue(std::get<I>(results))), 0)... };
+			(void)unused;
+		}
+		template<size_t... I> void Invoke(const qvalue_t* in, qvalue_t* out, int nOut, std::index_sequence<I...>)
+		{
+			PutAll(out, nOut, fn(A(QValue(in[I]))...));
+		}
+		// The runtime checks the number of arguments against the function type.
+		static void Call(void* closure, const qvalue_t* argsIn, int nArgsIn, qvalue_t* argsOut, int nArgsOut)
+		{
+			(void)nArgsIn;
+			((LambdaClosure*)closure)->Invoke(argsIn, argsOut, nArgsOut, std::index_sequence_for<A...>());
+		}
+	};
+
+	template<class R, class... A> Function Function::CreateLambda(const Type& functionType, std::function<R(A...)> fn)
+	{
+		return Function(IQuasarHost::GetInstance()->CreateLambda(functionType, new LambdaClosure<R, A...>{ fn }, &LambdaClosure<R, A...>::Call));
+	}
 
 	template<class T> QValue QValue::CreateVector(int numel) { return IQuasarHost::GetInstance()->CreateVector<T>(numel); }
 	template<class T> QValue QValue::CreateMatrix(int dim1, int dim2) { return IQuasarHost::GetInstance()->CreateMatrix<T>(dim1, dim2); }

@@ -10,6 +10,7 @@ namespace Quasar.Tests
 	/// source module and a native module built from C++ on the host API (bin/include/quasar_host.h),
 	/// and a C++ program hosts the runtime through the same header.
 	/// </summary>
+	[Collection("native host programs")]
 	public class NativeModuleTests : IClassFixture<NativeModuleTests.HostProgram>
 	{
 		static readonly string Include = Path.Combine(Programs.BinDir, "include");

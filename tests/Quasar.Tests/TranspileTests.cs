@@ -1,22 +1,31 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Quasar.Tests
 {
 	/// <summary>
 	/// The HLC++ back-end as the command line uses it: `Quasar.exe --transpile=prog.cpp prog.q` writes
-	/// a program with functions, a loop, a matrix and a kernel as C++ (prog.cpp and prog.h) over the
-	/// host API of bin/include, and `--make_native prog.q` also builds the native program prog.64
-	/// beside it and runs it.
+	/// a program with functions, loops, a matrix and kernels (one with a closure, at the top level)
+	/// as C++ (prog.cpp and prog.h) over the host API of bin/include, and `--make_native prog.q` also
+	/// builds the native program prog.64 beside it and runs it. The native programs start the
+	/// runtime through the one file /tmp/quasar_init, as those of NativeModuleTests do.
 	/// </summary>
+	[Collection("native host programs")]
 	public class TranspileTests
 	{
-		const string HostApiGap = "the host API of bin/include lacks the HLC++ part of quasar_dsl.h (CoreLib, IRuntimeControl, Function::DirectCall/CreateLambda, ...)";
-
 		const string Program = @"function y = poly(x, a)
     y = a * x * x + 1
 end
+
+x = [1, 2, 3, 4]
+scale = 10
+for k = 0..numel(x)-1
+    x[k] = x[k] + k
+end
+parallel_do(numel(x), x, __kernel__ (x : vec, pos : int) -> x[pos] = scale * x[pos])
+print ""x = "", x
 
 function [] = main()
     total = 0
@@ -30,6 +39,20 @@ function [] = main()
     print ""B = "", B
     print ""sum(B) = "", sum(B)
 end
+";
+
+		/// <summary>A C++ program that hosts the runtime and runs the transpiled module, then its main.</summary>
+		const string HostMain = @"#include ""prog.h""
+int main()
+{
+	using namespace quasar;
+	IQuasarHost* host = IQuasarHost::Create(_T(""cpu""));
+	CoreLib coreLib(host);
+	IRuntimeControl runtimeCtl(host);
+	quasar_impl::prog::prog_run(host, &coreLib, &runtimeCtl);
+	host->FunctionCall(_T(""main""));
+	delete host;
+}
 ";
 
 		/// <summary>Writes prog.q into a fresh folder (also the home), runs Quasar.exe there and hands the folder and the output to check.</summary>
@@ -47,25 +70,33 @@ end
 			}
 		}
 
-		[Fact(Skip = HostApiGap)]
-		public void TranspiledProgramCompilesWithGpp()
+		/// <summary>The kernels of the C++ are handed to the runtime by their address (LoadKernelFunction).</summary>
+		[Fact]
+		public void TranspiledProgramRunsInACppHost()
 		{
 			InFolder("--transpile=prog.cpp prog.q", (dir, output) =>
 			{
 				Assert.True(File.Exists(Path.Combine(dir, "prog.h")), output);
-				string errors = Programs.Run("g++", "-std=c++17 -fopenmp -c -I \"" + Path.Combine(Programs.BinDir, "include") + "\" prog.cpp", dir, out int exitCode, dir);
+				File.WriteAllText(Path.Combine(dir, "main.cpp"), HostMain);
+				string include = Path.Combine(Programs.BinDir, "include");
+				string hostSources = string.Join(" ", new[] { "quasar_host.cpp", "quasar_dsl.cpp", "char16_string.c" }.Select(f => "\"" + Path.Combine(include, f) + "\""));
+				string mono = Programs.Run("pkg-config", "--cflags --libs mono-2", dir, out _, dir).Trim();
+				string errors = Programs.Run("g++", $"-std=c++17 -fopenmp -rdynamic -I \"{include}\" prog.cpp main.cpp {hostSources} {mono} -o prog_host", dir, out int exitCode, dir);
 				Assert.True(exitCode == 0, errors);
+				string ran = Programs.Run(Path.Combine(dir, "prog_host"), "", dir, out _, dir);
+				Assert.Contains("x = [10, 30, 50, 70]", ran);
+				Assert.Contains("sum(B) = 48", ran);
 			});
 		}
 
-		[Fact(Skip = HostApiGap)]
+		[Fact]
 		public void NativeProgramPrintsWhatTheInterpreterPrints()
 		{
 			InFolder("--make_native prog.q", (dir, output) =>
 			{
 				Assert.True(File.Exists(Path.Combine(dir, "prog.64")), output);
 				string interpreted = Programs.Quasar("prog.q", dir, dir);
-				foreach (var line in new[] { "total = 115", "B = [[ 3,  5,  7],\n [ 9, 11, 13]]", "sum(B) = 48" })
+				foreach (var line in new[] { "x = [10, 30, 50, 70]", "total = 115", "B = [[ 3,  5,  7],\n [ 9, 11, 13]]", "sum(B) = 48" })
 				{
 					Assert.Contains(line, interpreted);
 					Assert.Contains(line, output);

@@ -46,14 +46,14 @@ namespace Quasar.Compiler.Backends.Cpp
             #region Generate kernel code for the specified platform
 
             // The CUDA generator is switched to readable output and cross-module calls; a static
-            // local function (one without closure variables, handed to the runtime by its address:
-            // Helios target) gets internal linkage, others an exported C symbol, which the runtime
-            // finds by name in the program (LoadFunction).
+            // local function (a device function without closure variables of the Helios target)
+            // gets internal linkage, others (kernels) an exported C symbol, which the runtime finds
+            // by name in the program (LoadFunction, LoadKernelFunction).
             if (kgen.Generator is CuKernelFunctionGen)
             {
               ((CuKernelFunctionGen)kgen.Generator).EnableHumanReadableCode();
               ((CuKernelFunctionGen)kgen.Generator).supportsCrossModuleCalls = true;
-              if (heliosTarget && !fd.HasClosureVariables())
+              if (heliosTarget && fd.functionType == FunctionTypes.DeviceFunction && !fd.HasClosureVariables())
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "static void";
               else
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "extern \"C\" EXPORT void";
