@@ -50,6 +50,13 @@ else
 	OPT="-O2"
 fi
 
+# A library (.so) is linked shared; any other output is a program (HLC++ back-end, --make_native),
+# which starts the runtime by embedding Mono (quasar_host.cpp) and exports its kernels to it.
+case "$OUTPUT" in
+	*.so|*.dylib|*.dll) KIND="-shared -fPIC" ;;
+	*) KIND="-rdynamic" ; LIBS="$(pkg-config --cflags --libs mono-2)" ;;
+esac
+
 # A CUDA source module (.cu) is built for the CPU as C++: g++ does not know the extension and
 # would hand the file to the linker. -x none lets the host sources in CPPFLAGS go by their own.
 case "$INPUT" in
@@ -60,6 +67,6 @@ esac
 # -fpermissive: the generator predeclares each kernel `extern "C" EXPORT` and defines it
 # `static`; g++ then keeps the exported symbol and only warns.
 # CPPFLAGS comes last, so its -std=... overrides the default standard.
-exec $CXX -shared -fPIC $MACHINE $OPT -fopenmp -std=c++17 -fpermissive -w \
+exec $CXX $KIND $MACHINE $OPT -fopenmp -std=c++17 -fpermissive -w \
 	-D "$PRECISION" -D "$DYNMEM" \
-	-o "$OUTPUT" $LANGUAGE "$INPUT" ${LANGUAGE:+-x none} $CPPFLAGS
+	-o "$OUTPUT" $LANGUAGE "$INPUT" ${LANGUAGE:+-x none} $CPPFLAGS $LIBS
