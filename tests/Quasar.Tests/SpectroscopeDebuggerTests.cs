@@ -79,7 +79,7 @@ namespace Quasar.Tests
 			listener.Stop();
 
 			string dir = Programs.NewDir("spectroscope-test-");
-			using (var p = StartSpectroscope("--server --port:" + port + " --bindto:127.0.0.1", dir))
+			using (var p = StartSpectroscope("--server --port:" + port + " --bindto:" + IPAddress.Loopback, dir))
 			{
 				try
 				{

@@ -100,8 +100,12 @@ namespace Quasar.Computations
             var localInstance = new LocalDevice {
                 localThreads = localThreads,
             };
-            // Wait for the servers to start, then create the proxies
-            EventWaitHandle.WaitAll(localThreads.Map(thread => thread.serverStartedEvent));
+            // Wait for the servers to start, then create the proxies. Each start signal is taken as
+            // it comes: a server waits on its own event a second after signalling it, so a signal
+            // left for all the others (WaitAll) can be taken back and the wait never ends.
+            var starting = localThreads.Select(thread => (WaitHandle)thread.serverStartedEvent).ToList();
+            while (starting.Count > 0)
+                starting.RemoveAt(WaitHandle.WaitAny(starting.ToArray()));
 
             var parallelOptions = new ParallelOptions();
             // Proxy setup runs one at a time, since InitRemoteServer uses the caller's interpreter
