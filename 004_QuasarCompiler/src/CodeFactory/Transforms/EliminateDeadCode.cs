@@ -126,7 +126,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         string variableName;
                         // A write through an indexer changes the indexed object, so the base
                         // variable and the whole statement stay alive.
-                        if (sibling.children[0].symbol.type == SymbolTypes.ArrayIndexer &&
+                        if (sibling.children[0].symbol.type == SymbolTypes.Array2ndLevelIndexer &&
                             sibling.children[0].children[0].IsVariableRef(out variableName))
                         {
                             aliveVariables.Add(ExpressionTreeNodeUtils.MakeVariableRef(variableName));

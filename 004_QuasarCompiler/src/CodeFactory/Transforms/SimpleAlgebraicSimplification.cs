@@ -827,7 +827,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						}
 					}
 				}
-				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
+				else if (child.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
 				         child.children.Length == 2 &&
 				         child.children[0].IsVectorExpr() &&
 				         child.children[1].IsConstantInt(out int idx) &&
@@ -836,7 +836,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(child.children[0].children[idx]);
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
+				else if (child.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
 				         child.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOT) &&
 				         child.children[0].children[0].IsConstantInt(out int start) &&
 				         child.children[0].children[1].IsConstantInt(out int end) &&
@@ -846,7 +846,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(start + i1));
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
+				else if (child.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
 				         child.children[0].symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT) &&
 				         child.children[0].children[0].IsConstantInt(out start) &&
 				         child.children[0].children[1].IsConstantInt(out int stride) &&
@@ -856,7 +856,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(ExpressionTreeNodeUtils.MakeConstant(start + stride * i2));
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
+				else if (child.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
 				         ((child.children[0].symbol.type == SymbolTypes.MemberReference && (child.children[0].children[0].IsTypeNameRef() || 
 				                                                                    (child.children[0].children[0].TypeInfo.flags & QTypeInfo.Flags.TypeInfo) > 0)) && 
 				         (child.children[0].TypeInfo.IsMatrixType() && child.children[0].children.Length == child.children.Length) ||
@@ -896,7 +896,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					child.CopyFrom(result);
 					changed = true;
 				}
-				else if (child.symbol.type == SymbolTypes.ArrayIndexer &&
+				else if (child.symbol.type == SymbolTypes.Array2ndLevelIndexer &&
 				         child.children.Length == 2 &&
 				         child.children[1].IsConstantInt(out int sIdx) &&
 				         child.children[0].symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY) &&
