@@ -648,6 +648,7 @@ namespace Quasar.Compiler
                             var ptm = (QMemberRef)value.value;
                             switch (ptm.obj.type)
                             {
+                                case QValue.Types.QVT_TYPEDOBJECT:
                                 case QValue.Types.QVT_UNTYPEDOBJECT:
                                 {
 			                        var cobj = TypeInfoFromValue(ptm.obj).typedObjectDef;

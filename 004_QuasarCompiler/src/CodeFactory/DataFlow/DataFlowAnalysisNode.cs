@@ -91,7 +91,7 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                     // The left operand of a DOT is recorded as an output, and also as a plain
                     // variable read and write, because accessing a member through it counts as
                     // modifying the variable.
-                    if (node.parent != null && node.parent.symbol.IsOperator(OperatorTypes.OP_MEMBER_ACCESS) && object.ReferenceEquals(node, node.parent.children[0])) {
+                    if (node.parent != null && node.parent.symbol.type == SymbolTypes.MemberReference && object.ReferenceEquals(node, node.parent.children[0])) {
 
                         AddNode(outputs, node);
 

@@ -124,9 +124,11 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     foreach (var sibling in instruction.Expr.Where(n => n.symbol.IsAssignmentOperator()))
                     {
                         string variableName;
-                        // A write through an indexer changes the indexed object, so the base
-                        // variable and the whole statement stay alive.
-                        if (sibling.children[0].symbol.type == SymbolTypes.Array2ndLevelIndexer &&
+                        // A write through an indexer or a field changes the indexed object
+                        // (which other names may share), so the base variable and the whole
+                        // statement stay alive.
+                        if (sibling.children[0].IsArrayIndexer(out variableName) ||
+                            (sibling.children[0].symbol.type == SymbolTypes.Array2ndLevelIndexer || sibling.children[0].IsMemberReference()) &&
                             sibling.children[0].children[0].IsVariableRef(out variableName))
                         {
                             aliveVariables.Add(ExpressionTreeNodeUtils.MakeVariableRef(variableName));
