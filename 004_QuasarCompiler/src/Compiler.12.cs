@@ -122,7 +122,7 @@ namespace Quasar.Compiler
                                     // modifier on the declared type also sets the REFERENCE flag
                                     // on the variable.
                                     LocalContext[varName] = new VariableInfo(varName, varType, LocalContext.currentInstruction, LocalContext,
-                                        VariableInfo.Flags.NONMERGEABLE | VariableInfo.Flags.DeclaredOnly |
+                                        VariableInfo.Flags.ForceNonPolymorphic | VariableInfo.Flags.DeclaredOnly | VariableInfo.Flags.KnownGoodType |
                                         ((((uint)varType.access_modifier & (uint)(AccessModifiers.@ref)) > 0) ? VariableInfo.Flags.REFERENCE : VariableInfo.Flags.None));
 
                                     stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, varName));

@@ -485,7 +485,7 @@ namespace Quasar.Compiler
                                 {
                                     // the types don't match  => throw error
                                     if (LocalContext.fd.functionType != FunctionTypes.HostFunction || ((var.flags & VariableInfo.Flags.KnownGoodType) > 0 && 
-                                        (valType.CompareToSpecification(varType) == TypeComparisonResult.SizeMismatch || !CheckTypeSpec(value.type, varType.typeSpec))))
+                                        (valType.CompareToSpecification(varType) == TypeComparisonResult.SizeMismatch || !CheckTypeSpec(value.type, varType.typeSpec) && !CheckTypeWithMildComparison(valType.CompareToSpecification(varType)))))
                                     {
                                         // Instructions without a valid line number do not report
                                         // the error.

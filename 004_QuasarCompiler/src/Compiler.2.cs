@@ -380,13 +380,13 @@ namespace Quasar.Compiler
 		{
 			// Any result ordered before ErrorList counts as a match, including Integer results
 			// that could still be specialized.
-			return result < TypeComparisonResult.Last;
+			return result < TypeComparisonResult.ErrorList;
 		}
 
 		// checks type-inference result and disallows Integer types that can be further specialized
 		static bool CheckTypeIntegerSensitive(TypeComparisonResult result)
 		{
-			return (result < TypeComparisonResult.Last && 
+			return (result < TypeComparisonResult.ErrorList && 
                 result != TypeComparisonResult.Specialize && 
                 result != TypeComparisonResult.SpecializeOnlyCast);
 		}

@@ -2216,11 +2216,11 @@ namespace Quasar.Compiler
 				STypeInfo	argType	=	kernelArgs[i].TypeInfo;
 
 				TypeComparisonResult	comparisonResult;
-				// Comparison results of 11 and above count as mismatches, except for the listed
+				// Results from DoesnotComply on count as mismatches, except for the listed
 				// potential-instantiation cases, which are accepted. Reported argument numbers are
 				// offset by 2 to account for the dim and kernel parameters.
 				if (!(argType.Equals(STypeInfo.Unspecified))
-					&& (int) (comparisonResult =	argType.CompareToSpecification(requiredArgs[i].type)) >= 11
+					&& (int) (comparisonResult =	argType.CompareToSpecification(requiredArgs[i].type)) >= (int)TypeComparisonResult.DoesnotComply
 					&& comparisonResult !=	TypeComparisonResult.PotentialMismatch_ScalarTypeInstantiation
 					&& comparisonResult !=	TypeComparisonResult.PotentialMismatch_TypeInstantiation
 					&& comparisonResult != TypeComparisonResult.PotentialMismatch_TypeExplicitation

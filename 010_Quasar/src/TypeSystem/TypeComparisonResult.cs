@@ -20,18 +20,8 @@ namespace Quasar.TypeSystem
         PointerMismatch,
         VecXMismatch,
         UnknownType,
-        DoesnotComply,
-        LengthMismatch,
-        SizeMismatch,
-        FunctionDefRequired,
-        FunctionDefMismatch,
-        ClassTypeMismatch,
-        TypeParameterMismatch,
-        TypeMismatch,
-        DimensionsOversize,
 
-        // Inference results: the value is accepted after the named conversion. They come after the
-        // mismatches above so that the existing numbers stay.
+        // Inference results: the value is accepted after the named conversion.
 
         /// <summary>The type replaces the specification (the specification is wider).</summary>
         Replace,
@@ -51,6 +41,22 @@ namespace Quasar.TypeSystem
         SpecializeOnlyCast,
         /// <summary>The value has a lower rank (fewer dimensions) than the specification.</summary>
         LowerRank,
+        /// <summary>
+        /// Cut-off between the results a mild comparison accepts (the ones above: a match, a
+        /// possible match or an inference result) and the mismatches below.
+        /// </summary>
+        ErrorList,
+
+        DoesnotComply,
+        LengthMismatch,
+        SizeMismatch,
+        FunctionDefRequired,
+        FunctionDefMismatch,
+        ClassTypeMismatch,
+        TypeParameterMismatch,
+        TypeMismatch,
+        DimensionsOversize,
+
         /// <summary>Possible mismatch that an instantiation of a scalar type parameter may resolve.</summary>
         PotentialMismatch_ScalarTypeInstantiation,
         /// <summary>Possible mismatch that an instantiation of a type parameter may resolve.</summary>
