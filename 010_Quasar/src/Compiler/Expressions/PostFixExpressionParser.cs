@@ -522,7 +522,7 @@ namespace Quasar.Compiler.Expressions
             }
             else if (s.HasEqual && ((location = FindOperator(s, x, out operator_length, ScanDirection.Forward, null, "=", "+=", "-=", "/=", "*=", "^=", "./=", ".*=", ".^=", "|=", "&=", "^^=", "__=", "~=", ":=")) >= 0))
             {
-                if (location >= x - operator_length || location < 1)
+                if (location >= x - operator_length || location < 1 || IsWhiteSpace(s, location))
                     throw new MissingArgumentException(s.Substring(location, operator_length).ToString());
 
                 s.open_close(0, location - 1);
