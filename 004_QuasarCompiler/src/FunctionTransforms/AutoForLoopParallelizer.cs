@@ -1146,17 +1146,17 @@ namespace Quasar.Compiler.FunctionTransforms
                 // written inside the loop.
                 if ((classification & (LoopVariableClassification.New | LoopVariableClassification.Reassign)) != 0)
                 {
-                    if ((classification & (LoopVariableClassification.Temp | LoopVariableClassification.Iterator | LoopVariableClassification.Collection | LoopVariableClassification.GlobalConst)) == 0)
+                    if ((classification & (LoopVariableClassification.Iterator | LoopVariableClassification.Collection | LoopVariableClassification.GlobalConst)) == 0 && classification != LoopVariableClassification.Temp)
                     {
-                        // Matches accesses in the same list as the loop end that come before it,
-                        // that is, definitions before the loop.
+                        // Matches accesses in the same list as the loop end that come after it,
+                        // that is, uses after the loop.
                         Func<InstructionNode, bool> accessBeforeInstruction = access =>
                             access.List != null && access.List == forLoop.end.List &&
                             InstructionList.Distance(access, forLoop.end) < 0;
                         var firstInstanceWriteAccessInDefiningBlock = varInfo.accesses.FirstOrDefault(accessBeforeInstruction);
                         var firstAccess = firstInstanceWriteAccessInDefiningBlock;
 
-                        // The variable becomes an Output unless its first earlier access is a
+                        // The variable becomes an Output unless its first later access is a
                         // plain fresh assignment that does not read the variable itself. Fresh
                         // assignment covers both "x = ..." and a referencer with x once on the
                         // left.
@@ -1170,6 +1170,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             variableClassification[var_name] = classification;
                         }
                         else if ((classification & LoopVariableClassification.Output) != 0 &&
+                            (classification & LoopVariableClassification.Dependency) == 0 &&
                             (ftd.function == null || 
                              ftd.function.descriptor.outArgs.All(
                                 arg => 
@@ -1782,7 +1783,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 case AccessModes.Read:
                     {
 			            if((classification & LoopVariableClassification.New) == 0)
-			                classification |= LoopVariableClassification.Input;
+			                classification |= LoopVariableClassification.Input | LoopVariableClassification.PrevItDependency;
 
                         // Bit 2048 marks a value written in an earlier iteration. Reading it
                         // through a plain variable, or through an index with no iterator, is a
@@ -2671,7 +2672,7 @@ namespace Quasar.Compiler.FunctionTransforms
 				        {
 					        ctx.Add(parKernFuncDescriptor.name,
 							        new QValue(QValue.Types.QVT_FUNCTION, parKernFuncDescriptor));
-					        foreach (var var in match.variables.Keys)
+					        foreach (var var in match.variables.Keys.Union(iterator_names))
 					        {
 						        VariableInfo varInfo;
 						        if (context.TryGetValue(var, out varInfo) || addedVariables.TryGetValue(var, out varInfo))

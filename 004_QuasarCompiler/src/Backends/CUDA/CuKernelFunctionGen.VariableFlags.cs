@@ -32,9 +32,10 @@ namespace Quasar.Compiler.Backends.CUDA
             IsSpecialInputArg = 0x0010,
 
             /// <summary>
-            /// Any argument of the kernel function.
+            /// Any argument of the kernel function (input, output, implicit or closure): its value
+            /// lives in the argument, so its assignments are never inlined like a temporary's.
             /// </summary>
-            IsArgument = 0x0020,
+            IsArgument = IsInputArg | IsOutputArg | IsSpecialInputArg | IsClosureArg,
 
             /// <summary>
             /// A closure variable passed to the kernel.
