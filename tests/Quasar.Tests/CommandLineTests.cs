@@ -41,9 +41,90 @@ namespace Quasar.Tests
 		{
 			int exitCode;
 			Assert.Contains("--compile_only", Programs.Quasar("--help", Path.GetTempPath(), out exitCode));
-			Assert.Contains("CUDA: no device found", Programs.Quasar("--version", Path.GetTempPath(), out exitCode));
+			string version = Programs.Quasar("--version", Path.GetTempPath(), out exitCode);
+			Assert.Contains("CUDA: no device found", version);
+			// The runtime declares the compiler's version (1.0.*), not none.
+			Assert.Contains("Quasar runtime 1.0.", version);
 			Programs.Quasar("--cpu", Path.GetTempPath(), out exitCode);
 			Assert.NotEqual(0, exitCode);
+		}
+
+		/// <summary>Writes program to prog.q in a fresh folder and runs Quasar.exe (options first) on it.</summary>
+		static string Run(string program, out int exitCode, string options = "")
+		{
+			string dir = Programs.NewDir();
+			File.WriteAllText(Path.Combine(dir, "prog.q"), program);
+			try { return Programs.Quasar(options + " prog.q", dir, out exitCode); }
+			finally { Directory.Delete(dir, true); }
+		}
+
+		[Fact]
+		public void SlicingWithRanges()
+		{
+			// A range or a vector of indices selects several elements; only an indexer over a
+			// constant vector or range expression ((3..6)[1]) folds to one element.
+			string output = Run("v = [5.0, 6.0, 7.0, 8.0]\nprint v[1..2]\nM = [[1.0, 2.0], [3.0, 4.0]]\nprint M[0..1, 1]\nprint M[[0,1], 1]\nprint (3..6)[1], [5,6,7][2]\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("[6, 7]\n[[2], [4]]\n[[2], [4]]\n47\n", output);
+		}
+
+		[Fact]
+		public void FieldsOfUserTypesAreWritten()
+		{
+			// A field write changes the object, also through a function argument or another name.
+			string output = Run("type point : mutable class\n    x : scalar\n    y : scalar\nendtype\n" +
+				"function [] = scale(q : point, s)\n    q.y = q.y * s\n    a = q\n    a.x = 7\nendfunction\n" +
+				"p = point(x:=3, y:=4)\np.x = p.x * 2\nprint p.x\nscale(p, 10)\nprint p.x, \" \", p.y\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("6\n7 40\n", output);
+		}
+
+		[Fact]
+		public void TypeMismatchesAreCompileErrors()
+		{
+			int exitCode;
+			string output = Run("x : int = 3\nx = \"text\"\nprint x\n", out exitCode, "--compile_only");
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("Line 2: `x`: the type of the rhs `string'const` does not match its definition `int`!", output);
+			output = Run("v = [1.0, 2.0]\nv[0] = \"abc\"\n", out exitCode, "--compile_only");
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("Line 2: Type mismatch for assignment: cannot convert from `string'const` to `scalar`!", output);
+			// Accepted conversions still compile: an int into a scalar, a lambda into a function type.
+			output = Run("y : scalar = 1\ny = 2\nf : [scalar -> scalar] = x -> 2*x\nprint y, f(3)\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("26", output);
+		}
+
+		[Fact]
+		public void SizesOnlyKnownAtRunTimeArePrinted()
+		{
+			// Types with a size ':' known only at run time are printed while compiling (no
+			// internal error "Specified cast is not valid").
+			string output = Run("function [] = f(x)\n    print size(x)\nendfunction\nH = 4\nW = 5\nf(cube[uint8](H, W, 3))\n" +
+				"img = repmat(linspace(0,255,96),[64,1])\nimshow(img)\nprint size(img)\n", out int exitCode, "--silent");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("[4, 5, 3]\n[64, 96]", output);
+		}
+
+		[Fact]
+		public void LoopsCarryingValuesRunSerially()
+		{
+			// The loops are made kernels (the iterator unused in the body, a value carried
+			// between iterations), and give the serial result.
+			string output = Run("a = 0\nb = 1\nfor i = 1..10\n    t = a + b\n    a = b\n    b = t\nendfor\nprint b\n" +
+				"z = 0\nfor k = 1..3\n    z = z*2 + k\nendfor\nprint z\n" +
+				"w = 0\n{!serial for}\nfor m = 1..3\n    w = w*2 + m\nendfor\nprint w\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("89\n", output);
+			Assert.Contains("11\n11\n", output);
+		}
+
+		[Fact]
+		public void DoubledAssignmentIsASyntaxError()
+		{
+			string output = Run("a = 1\nx = = 1\n", out int exitCode);
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("Line 2: Missing second argument for '='!", output);
 		}
 
 		[Fact]
