@@ -123,10 +123,13 @@ namespace Quasar.Tests
             string dir = Programs.NewDir();
             const string program = "function [] = __kernel__ scale_kernel(A : mat, f : scalar, pos : ivec2)\n    A[pos] = A[pos] * f + pos[0]{0}\nend\n" +
                 "A = ones(64,64)\nparallel_do(size(A), A, 2, scale_kernel)\n";
-            File.WriteAllText(Path.Combine(dir, "a.q"), program.Replace("{0}", ""));
-            File.WriteAllText(Path.Combine(dir, "b.q"), program.Replace("{0}", " + 0.5"));
-            Assert.Contains("Writing accuracy profiling output to a.qacc", Programs.Quasar("--accuracy=a.qacc a.q", dir));
-            Assert.Contains("Writing accuracy profiling output to b.qacc", Programs.Quasar("--accuracy=b.qacc b.q", dir));
+            // two versions of one program p.q (the profiles are matched by module and line)
+            foreach (string version in new[] { "a", "b" })
+            {
+                Directory.CreateDirectory(Path.Combine(dir, version));
+                File.WriteAllText(Path.Combine(dir, version, "p.q"), program.Replace("{0}", version == "a" ? "" : " + 0.5"));
+                Assert.Contains("Writing accuracy profiling output to ../" + version + ".qacc", Programs.Quasar("--accuracy=../" + version + ".qacc p.q", Path.Combine(dir, version)));
+            }
             string report = Programs.Quasar("--compare=a.qacc,b.qacc", dir);
             Directory.Delete(dir, true);
             Assert.Contains("output argument 'A' is different", report);
