@@ -64,13 +64,16 @@ namespace Quasar.CompMath
             inArgs[argIndex] = new ArgumentDecl(outArg.name, outArg.type);
             fd.inArgs = inArgs;
             fd.outArgs = new[] { new ArgumentDecl(inArg.name, inArg.type) };
+            // A host function holds its output in its closure; the output is an input now.
+            fd.closureVars.fields.Remove(outArg.name);
             function.UpdateExpression();
             function.UpdateFunctionType();
 
             IContextProvider functionContextProvider = new FunctionContextProvider(function, contextProvider.Compiler);
-            // AdjointBackwardSweep drops both ranges and rebuilds the function body itself.
+            // AdjointBackwardSweep drops both ranges and rebuilds the function body itself, before the
+            // body's end marker (the pushed range leaves it out, as in BackwardSweep).
             codeBlock.PushFunctionBody(function);
-            codeBlock.PushRange(function.Body);
+            codeBlock.PushRange(new InstructionRange(function.Body.First, function.Body.Last.Previous));
             codeBlock.ApplyTransform(new AdjointBackwardSweep(function, classifiers, inRef, this, infoCallback, inArg.type.IsScalar()), functionContextProvider);
 
             Log("Generated the adjoint `{0}` of argument `{1}`", fd.name, inArg.name);
