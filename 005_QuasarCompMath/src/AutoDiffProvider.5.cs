@@ -375,7 +375,12 @@ namespace Quasar.CompMath
         /// </summary>
         bool DiffEval(MatchResult matchResult)
         {
-            Quasar.Compiler.Expressions.ExpressionTreeNode result = Diff(DiffFunction.DiffEval,
+            // Only a user function gets an _eval form, which returns the value and the derivative;
+            // of an expression a, the pair {a, da} is returned.
+            var a = matchResult.assignments["a"];
+            string funcName;
+            bool userFunction = a.IsFunction(out funcName) && LocateFunction(funcName, matchResult.contextProvider, out _, out _);
+            Quasar.Compiler.Expressions.ExpressionTreeNode result = Diff(userFunction ? DiffFunction.DiffEval : DiffFunction.Diff,
                                                      matchResult.assignments["a"],
                                                      matchResult.assignments["x"],
                                                      matchResult.TVS,
@@ -386,6 +391,8 @@ namespace Quasar.CompMath
             if (result != null)
             {
                 Quasar.Compiler.CodeFactory.CodeBlock.PrecalculateConstants(result);
+                if (!userFunction)
+                    result = ExpressionTreeNodeUtils.MakeCellArrayExpr(QTypeInfo.CellVec, a.DeepCopy(), result);
             }
 
             return Yield(matchResult, result);
