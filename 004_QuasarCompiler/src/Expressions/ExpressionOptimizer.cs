@@ -1140,7 +1140,7 @@ namespace Quasar.Compiler.Expressions
 				expectedNode = null;
 				return true;
 			}
-			case SymbolTypes.Function:
+			case SymbolTypes.ArrayIndexer:
 			{
 				if (search.flags.HasFlag(ExpressionTreeNode.Flags.IsVariadic))
 				{
@@ -1160,9 +1160,9 @@ namespace Quasar.Compiler.Expressions
 					nonMatchingNode = expression;
 					return false;
 				}
-				// A function-call pattern at the search root never matches the target side of an
+				// An indexer pattern at the search root never matches the target side of an
 				// assignment.
-				if (search.parent == null && search.symbol.type == SymbolTypes.Function && expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]))
+				if (search.parent == null && search.symbol.type == SymbolTypes.ArrayIndexer && expression.parent != null && expression.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && object.ReferenceEquals(expression, expression.parent.children[0]))
 				{
 					expectedNode = search;
 					nonMatchingNode = expression;
@@ -1170,8 +1170,8 @@ namespace Quasar.Compiler.Expressions
 				}
 				string text = (string)search.symbol.value;
 				string text2 = (string)expression.symbol.value;
-				// A function name that is not declared as a pattern variable, or not declared by
-				// the expression, falls through to the plain symbol check.
+				// An indexed name (i in i[2]) that is not declared as a pattern variable, or not
+				// recorded in the expression's variables, falls through to the plain symbol check.
 				if (!boundVariables.TryGetValue(text, out var value5) || (object)expression.Root.variables == null || !expression.Root.variables.TryGetValue(text2, out var value6))
 				{
 					break;

@@ -524,6 +524,35 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     u => AutoDiffProvider.EraseInactiveInstructions(u, dependentVariables, derivVarNames));
                 tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, AutoDiffProvider.FilterCodeAttributes);
 
+                // A while loop runs backwards as often as it ran forwards: the forward loop counts
+                // its iterations, and the reversed loop counts them down (its condition would read
+                // the values left by the forward loop).
+                var forwardLoops = codeBlock.Range.OfType<JumpIfFalse>().Where(jf => jf.JumpTarget?.Previous is JumpAlways back && back.JumpTarget == jf).ToList();
+                tree.Visit<WhileLoop>(ControlStructure.VisitingStrategy.ParentFirst, loop =>
+                {
+                    var forward = loop.isRepeatLoop ? null : forwardLoops.FirstOrDefault(jf => jf.Expr.Equals(loop.condition));
+                    if (forward == null)
+                        return true;
+                    forwardLoops.RemoveRange(0, forwardLoops.IndexOf(forward) + 1);
+                    // The reversed loop sees the values the forward loop left behind.
+                    var changed = new InstructionRange(forward.Next, forward.JumpTarget.Previous).Where(ins => ins.Expr != null && ins.Expr.symbol.IsAssignmentOperator() && ins.Expr.children[0].IsVariableRef())
+                        .Select(ins => ins.Expr.children[0].GetVariableName()).Where(name => !derivativeMap.ContainsKey(name));
+                    var read = loop.OfType<InstructionBlock>().SelectMany(b => (IEnumerable<InstructionNode>)b).Where(ins => ins.Expr != null).SelectMany(ins => CodeBlock.EnumVariableAccesses(ins.Expr)).Select(ExpressionTreeNodeExt.GetVariableName);
+                    var stale = changed.Intersect(read).FirstOrDefault();
+                    if (stale != null)
+                        throw new AutoDiffException(function, "Line {0}: the while loop changes `{1}`, which its derivative reads; write it as a for loop.", loop.conditionLineNumber, stale);
+                    var counter = ExpressionTreeNodeUtils.MakeVariableRef(AutoDiffProvider.GetUniqueVariableName("$iterations", newProgVariables), QTypeInfo.Int);
+                    newProgVariables.Add(counter.GetVariableName());
+                    contextProvider.AddLocalVariable(counter.GetVariableName(), QTypeInfo.Int);
+                    codeBlock.InsertExpressionInstruction(forward, forward.LineNumber, new PostFixExpressionBuilder().val(counter).constant(0).assign(QTypeInfo.Int));
+                    codeBlock.InsertExpressionInstruction(forward.JumpTarget.Previous, forward.LineNumber, new PostFixExpressionBuilder().val(counter).constant(1).op(OperatorTypes.OP_ADD_ASSIGN, QTypeInfo.Int));
+                    loop.condition = new PostFixExpressionBuilder().val(counter).constant(0).op(OperatorTypes.OP_GREATER, QTypeInfo.Int);
+                    var countDown = new InstructionBlock();
+                    countDown.AddLast(new Quasar.Compiler.InstructionNodes.Expression(loop.conditionLineNumber, new PostFixExpressionBuilder().val(counter).constant(1).op(OperatorTypes.OP_SUB_ASSIGN, QTypeInfo.Int)));
+                    loop.InsertAt(0, countDown);
+                    return true;
+                });
+
                 // Run data flow analysis
                 tree.AnalyzeDataFlow(true);
 
@@ -701,6 +730,28 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                 default:
                                     throw new AutoDiffException(function, "Unsupported assignment operator on line {0}", instr.LineNumber);
                             }
+                        }
+                        // In a loop, a variable that is overwritten (and not read by its new value)
+                        // passes its adjoint on and starts again from zero, as the next iteration adds
+                        // to it again.
+                        ExpressionTreeNode overwritten;
+                        string target;
+                        bool inLoop = false;
+                        for (var outer = cs; outer != null; outer = outer.parent)
+                            inLoop |= outer is ForLoop || outer is WhileLoop;
+                        if (inLoop && @operator == OperatorTypes.OP_ASSIGN && instr.Expr.children[0].IsVariableRef(out target) &&
+                            !CodeBlock.EnumVariableAccesses(instr.Expr.children[1], target).Any() && derivativeMap.TryGetValue(target, out overwritten))
+                        {
+                            var zero = new PostFixExpressionBuilder();
+                            zero.val(overwritten.DeepCopy());
+                            if (overwritten.TypeInfo.IsComplexScalar())
+                                zero.constant(new Complex());
+                            else if (overwritten.TypeInfo.IsScalar())
+                                zero.constant(0.0);
+                            else
+                                AutoDiffProvider.ConstructSeedMatrix(zero, ExpressionTreeNodeUtils.MakeVariableRef(target, overwritten.TypeInfo), 0.0);
+                            zero.assign(overwritten.TypeInfo);
+                            block.InsertExpressionInstruction(instr, instr.LineNumber, zero);
                         }
                         // The original forward assignment is removed once its adjoints are in
                         // place.

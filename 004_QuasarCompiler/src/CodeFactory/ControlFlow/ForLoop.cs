@@ -57,7 +57,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             this.auxVarName = ExpressionTreeNodeUtils.MakeVariableRef(auxName, stepValue == null ? QTypeInfo.Scalar : QTypeInfo.VectorOfLength(QValue.Types.QVT_SCALAR, 3, QTypeInfo.Flags.None));
 
             // Unit-step form: [iterator, aux] = [lower, upper]. The loop test is iterator <= aux,
-            // and the increment is iterator + 1.
+            // and the increment is iterator += 1.
             if (stepValue == null)
             {
                 var tmp = new PostFixExpressionBuilder();
@@ -83,7 +83,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 tmp = new PostFixExpressionBuilder();
                 tmp.val(iteratorNode);
                 tmp.constant(1);
-                tmp.op(OperatorTypes.OP_ADD);
+                tmp.op(OperatorTypes.OP_ADD_ASSIGN);
                 this.InsertBefore(End, new InstructionNodes.Expression(lineNumber, tmp), this);
 
                 // The back jump targets first.Next, the test, so the init runs only once.
@@ -106,9 +106,8 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
 
                 tmp = new PostFixExpressionBuilder();
                 tmp.val(iteratorNode);
-                tmp.val(auxVarName);
                 tmp.constant(0);
-                tmp.arrayIndexer(1, iteratorNode.TypeInfo);
+                tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
                 tmp.assign(iteratorNode.TypeInfo);
                 this.InsertBefore(End, new InstructionNodes.Expression(lineNumber, tmp), this);
 
@@ -146,7 +145,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 tmp.val(iteratorNode);
                 tmp.constant(1);
                 tmp.arrayIndexer(auxName, 1, iteratorNode.TypeInfo);
-                tmp.op(OperatorTypes.OP_ADD, iteratorNode.TypeInfo);
+                tmp.op(OperatorTypes.OP_ADD_ASSIGN, iteratorNode.TypeInfo);
                 this.InsertBefore(End, new InstructionNodes.Expression(lineNumber, tmp), this);
 
                 // The back jump skips both the init and the iterator = aux[0] load and lands on
@@ -283,25 +282,25 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
         /// preceding i=[o,s,p] followed by v=i[0]. S3 is a plain v=o with step s. Each shape allows
         /// both the negated and the direct comparison, and both += and v=v+s.
         /// </summary>
-        static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         static readonly ExpressionTreeNode forloopS1Regex2 = ExpressionTree.Parse("!(v>i)");
         static readonly ExpressionTreeNode forloopS1Regex2B = ExpressionTree.Parse("v<=i");
         static readonly ExpressionTreeNode forloopS1Regex3 = ExpressionTree.Parse("v+=s");
-        static readonly ExpressionTreeNode forloopS1Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS1Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
 
-        static readonly ExpressionTreeNode forloopS2Regex1 = ExpressionTree.Parse("i=[o,s,p]", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS2Regex1 = ExpressionTree.Parse("i=[o,s,p]", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         static readonly ExpressionTreeNode forloopS2Regex2 = ExpressionTree.Parse("!(sign(i[1])*v>sign(i[1])*i[2])");
         static readonly ExpressionTreeNode forloopS2Regex2B = ExpressionTree.Parse("sign(i[1])*v<=sign(i[1])*i[2]");
         static readonly ExpressionTreeNode forloopS2Regex2C = ExpressionTree.Parse("sign($getsafe(i,1))*v<=sign($getsafe(i,1))*$getsafe(i,2)");
         static readonly ExpressionTreeNode forloopS2Regex2D = ExpressionTree.Parse("v<=i[2]");
         static readonly ExpressionTreeNode forloopS2Regex3 = ExpressionTree.Parse("v+=i[1]");
-        static readonly ExpressionTreeNode forloopS2Regex3B = ExpressionTree.Parse("v=v+i[1]", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS2Regex3B = ExpressionTree.Parse("v=v+i[1]", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
 
-        static readonly ExpressionTreeNode forloopS3Regex1 = ExpressionTree.Parse("v=o", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS3Regex1 = ExpressionTree.Parse("v=o", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         static readonly ExpressionTreeNode forloopS3Regex2 = ExpressionTree.Parse("!(v>p)");
         static readonly ExpressionTreeNode forloopS3Regex2B = ExpressionTree.Parse("v<=p");
         static readonly ExpressionTreeNode forloopS3Regex3 = ExpressionTree.Parse("v+=s");
-        static readonly ExpressionTreeNode forloopS3Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS3Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
 
         public static bool RecognizeForLoop(InstructionNode ins, out ForLoop info)
         {

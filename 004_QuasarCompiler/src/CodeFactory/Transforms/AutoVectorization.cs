@@ -392,6 +392,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             ExpressionTreeNode template = null;
             InstructionNode prevIns = null;
+            var vectorized = false;
 
             cb.PushRange(forLoop?.Body.Range ?? GetVectorizableRange(cb));
 
@@ -492,7 +493,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // The group ends one instruction before the current one. The current
                             // instruction is not advanced, so it is examined again either as a new
                             // template or as the first lane of a reused one.
-                            VectorizeBlock(cb, template, new InstructionRange(prevIns, ins.Previous), vectors);
+                            vectorized |= VectorizeBlock(cb, template, new InstructionRange(prevIns, ins.Previous), vectors);
                             // The template is kept for the next group only when the statement
                             // matched and was turned away just because the group was full, and all
                             // bindings are elementary.
@@ -519,7 +520,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 else
                 {
                     if (template != null)
-                        VectorizeBlock(cb, template, new InstructionRange(prevIns, ins.Previous), vectors);
+                        vectorized |= VectorizeBlock(cb, template, new InstructionRange(prevIns, ins.Previous), vectors);
                     template = null;
                 }
 
@@ -527,13 +528,16 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             }
 
             if (template != null)
-                VectorizeBlock(cb, template, new InstructionRange(prevIns, cb.Range.Last), vectors);
+                vectorized |= VectorizeBlock(cb, template, new InstructionRange(prevIns, cb.Range.Last), vectors);
 
             ReplaceCommonVectors(cb);
 
             cb.PopRange();
 
-            cb.PerformTypeInference(provider.Compiler);
+            // Types are inferred for the vector statements only: the range is inferred alone,
+            // without the variables set before it, whose types it would drop.
+            if (vectorized)
+                cb.PerformTypeInference(provider.Compiler);
         }
 
         /// <summary>

@@ -133,7 +133,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			// Rewrites are done in place through CopyFrom while this enumeration is running. A
 			// rewritten node is not revisited by this loop, so several branches call Process again
 			// on it.
-			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ParentFirst))
+			foreach (ExpressionTreeNode child in expr.GetEnumerator(ExpressionTreeNode.VisitingStrategy.ChildrenFirst))
 			{
 				if (child.IsLeaf)
 					continue;
