@@ -2545,6 +2545,9 @@ namespace Quasar.Compiler.FunctionTransforms
                                     reductionObject.function("abs", 1);
                                     reductionObject.op(OperatorTypes.OP_DIVIDE, scalarType);
                                 }
+                                // A partial step still runs: 1..5 step 2 gives ceil(5/2) = 3.
+                                if (match.dim[i].stepValue != null)
+                                    reductionObject.function("ceil", 1);
 			                }
 
 			                if (match.numdims > 1)

@@ -452,28 +452,28 @@ namespace  Quasar.CompMath.ControlFlow_v1
                    ExpressionOptimizer.Compare(ins.Expr.MakeTypeless(), regex, variableMapping, ExpressionOptimizer.ComparisonFlags.None);
         }
 
-        static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS1Regex1 = ExpressionTree.Parse("[v,i]=[o,p]", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         
         static readonly ExpressionTreeNode forloopS1Regex2 = ExpressionTree.Parse("!(v>i)");
         static readonly ExpressionTreeNode forloopS1Regex2B = ExpressionTree.Parse("v<=i");
 
         static readonly ExpressionTreeNode forloopS1Regex3 = ExpressionTree.Parse("v+=s");
-        static readonly ExpressionTreeNode forloopS1Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS1Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
 
-        static readonly ExpressionTreeNode forloopS2Regex1 = ExpressionTree.Parse("i=[o,s,p]", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS2Regex1 = ExpressionTree.Parse("i=[o,s,p]", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         static readonly ExpressionTreeNode forloopS2Regex2 = ExpressionTree.Parse("!(sign(i[1])*v>sign(i[1])*i[2])");
         static readonly ExpressionTreeNode forloopS2Regex2B = ExpressionTree.Parse("sign(i[1])*v<=sign(i[1])*i[2]");
         static readonly ExpressionTreeNode forloopS2Regex2C = ExpressionTree.Parse("sign($getsafe(i,1))*v<=sign($getsafe(i,1))*$getsafe(i,2)"); // Support for marshal v2.0 value indexing
         static readonly ExpressionTreeNode forloopS2Regex4 = ExpressionTree.Parse("v+=i[1]");
-        static readonly ExpressionTreeNode forloopS2Regex4B = ExpressionTree.Parse("v=v+i[1]", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS2Regex4B = ExpressionTree.Parse("v=v+i[1]", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         static readonly ExpressionTreeNode forloopS2Regex3 = ExpressionTree.Parse("!(v>i[2])");
         static readonly ExpressionTreeNode forloopS2Regex3B = ExpressionTree.Parse("v<=i[2]");
 
-        static readonly ExpressionTreeNode forloopS3Regex1 = ExpressionTree.Parse("v=o", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS3Regex1 = ExpressionTree.Parse("v=o", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
         static readonly ExpressionTreeNode forloopS3Regex2 = ExpressionTree.Parse("!(v>p)");
         static readonly ExpressionTreeNode forloopS3Regex2B = ExpressionTree.Parse("v<=p");
         static readonly ExpressionTreeNode forloopS3Regex3 = ExpressionTree.Parse("v+=s");
-        static readonly ExpressionTreeNode forloopS3Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.Strict);
+        static readonly ExpressionTreeNode forloopS3Regex3B = ExpressionTree.Parse("v=v+s", ExpressionTreeNode.Flags.ALP_EnableAssignmentMatching);
     }
 
     /// <summary>
