@@ -90,9 +90,9 @@ namespace Quasar.CompMath
         {
             var a = matchResult.assignments["a"];
             var x = matchResult.assignments["x"];
+            // Without a mode, $diff of a vector-valued function is its Jacobian already (and is
+            // the same generated function as that of $diff(f(x), x)).
             var diffOptions = DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null));
-            if (diffOptions.jacobianTransformMode == JacobianTransform.Modes.none)
-                diffOptions.jacobianTransformMode = JacobianTransform.Modes.jacobian;
 
             if (IsLinear(a, x, matchResult.infoCallback, matchResult.contextProvider, affine: false) == Validity.Unsatisfiable)
                 throw new AutoDiffException("`$functomat({0}, {1})`: the expression is not linear in `{1}`.", a, x);

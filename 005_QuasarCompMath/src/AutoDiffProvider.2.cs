@@ -136,13 +136,15 @@ namespace Quasar.CompMath
                                 .Any(f => f.TypeInfo.IsMatrixType()) ? ExpressionTreeNodeUtils.PointwiseMultiply(otherFactors, p.type) 
                                                                      : ExpressionTreeNodeUtils.Multiply(otherFactors, p.type);
 
-                            // A matrix product L*x*R (no pointwise factor) has the adjoint L'*y*R'.
+                            // A matrix product L*x*R (no pointwise factor) has the adjoint L'*y*R'; a
+                            // (row) vector x applied from the right, L*x, has the row adjoint y*L.
                             int at = p.factors.IndexOf(varFactor);
                             Func<IEnumerable<ExpressionTreeNode>, IEnumerable<ExpressionTreeNode>> transposed = fs => fs.Reverse()
                                 .Select(f => f.TypeInfo.IsMatrixType() ? ExpressionTreeNodeUtils.MakeFunctionExpr("transpose", f.TypeInfo, f) : f);
                             if (varFactor.TypeInfo.IsMatrixType() && p.factors.Count(f => f.TypeInfo.IsMatrixType()) > 1
                                 && !expr.Any(n => n.symbol.IsOperator(OperatorTypes.OP_PW_MULTIPLY)))
-                                yExpr = ExpressionTreeNodeUtils.Multiply(transposed(p.factors.Take(at)).Append(dfdx).Concat(transposed(p.factors.Skip(at + 1))), varFactor.TypeInfo);
+                                yExpr = ExpressionTreeNodeUtils.Multiply(varFactor.TypeInfo.IsVector() && at == p.factors.Count - 1 ? dfdx.ToEnumerable().Concat(p.factors.Take(at)) :
+                                    transposed(p.factors.Take(at)).Append(dfdx).Concat(transposed(p.factors.Skip(at + 1))), varFactor.TypeInfo);
                         }                       
                         break;
                     case SymbolTypes.Function:

@@ -221,7 +221,9 @@ namespace Quasar.CompMath
                 // update return value type signature.
                 retVals.Add(dv);
 
-                // rename the output argument to a unique derivative variable name.
+                // rename the output argument to a unique derivative variable name; the original
+                // output (held in the closure of a host function) is a local variable now.
+                newFd.closureVars.fields.Remove(dv.name);
                 dv.name = AutoDiffProvider.GetUniqueVariableName(GetDerivativeName(derivVarNames.Length == 1 ? derivVarNames[0] : "$grad"), usedVarNames);
                 // The derivative output starts untyped so that inference gives it its type. With
                 // several derivative variables the base name is "$grad" rather than a variable

@@ -122,6 +122,7 @@ namespace Quasar.CompMath
                             break;
                     }
                     break;
+                case SymbolTypes.ArrayIndexer when !op.IsVectorExpr(): // an element x[i], derived by the sweep's provider
                 case SymbolTypes.Function2ndLevelEval:
                 case SymbolTypes.Referencer:
                 case SymbolTypes.Nop:
@@ -300,12 +301,14 @@ namespace Quasar.CompMath
                     break;
                 }
 
+                case SymbolTypes.ArrayIndexer when op.IsVectorExpr():
                 case SymbolTypes.CellArrayConstructor: {
                         var derivDims = new ExpressionTreeNode[op.children.Length];
                         for (var i = 0; i < derivDims.Length; ++i) {
                             derivDims[i] = this.RecursiveDiff(op.children[i], var, tvs, infoCallback, contextProvider, diffOptions);
                         }
-                        result = ExpressionTreeNodeUtils.MakeCellArrayExpr(op.TypeInfo, derivDims);
+                        // A vector [a, b] has the derivative [da, db], a cell {a, b} the cell {da, db}.
+                        result = op.IsVectorExpr() ? ExpressionTreeNodeUtils.MakeVectorExpr(op.TypeInfo, derivDims) : ExpressionTreeNodeUtils.MakeCellArrayExpr(op.TypeInfo, derivDims);
                         break;
                     }
 

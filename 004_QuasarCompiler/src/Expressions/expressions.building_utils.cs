@@ -576,13 +576,13 @@ namespace Quasar.Compiler.Expressions {
         }
 
         public PostFixExpressionBuilder arrayIndexer(int num_indices, QTypeInfo resultType) {
-            symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.Array2ndLevelIndexer, string.Empty, num_indices));
             symbolTypeInfo.Add(resultType);
             return this;
         }
 
         public PostFixExpressionBuilder arrayIndexer(int num_indices) {
-            symbols.Add(new Symbol(SymbolTypes.ArrayIndexer, string.Empty, num_indices));
+            symbols.Add(new Symbol(SymbolTypes.Array2ndLevelIndexer, string.Empty, num_indices));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
             return this;
         }

@@ -109,10 +109,11 @@ namespace Quasar.CompMath.CodeBlockTransforms
             // row = 0, before the repeated body.
             cb.InsertExpressionInstruction(bodyStart, lineNumber, ExpressionTree.Parse(string.Format("{0} = 0", row)));
 
-            // The seed becomes the unit vector of the current row.
-            var next = seedInit.Next;
-            cb.InsertExpressionInstruction(next, lineNumber, ExpressionTree.Parse(string.Format("{0} = zeros(size({0}))", seed)));
-            cb.InsertExpressionInstruction(next, lineNumber, ExpressionTree.Parse(string.Format("{0}[{1}] = 1", seed, row)));
+            // The seed becomes the unit vector of the current row, of the size of its value.
+            var seedValue = seedInit.Expr.children[1];
+            seedValue.CopyFrom(ExpressionTreeNodeUtils.MakeFunctionExpr("zeros", seedValue.TypeInfo,
+                ExpressionTreeNodeUtils.MakeFunctionExpr("size", TypeSystem.QTypeInfo.Unspecified, seedValue.DeepCopy())));
+            cb.InsertExpressionInstruction(seedInit.Next, lineNumber, ExpressionTree.Parse(string.Format("{0}[{1}] = 1", seed, row)));
 
             // After the body: allocate the matrix in the first round, store the row, repeat
             // until every output element has had its round.

@@ -709,7 +709,7 @@ namespace Quasar.Computations
 
             private static ExpressionTreeNode CreateSizeExpression(bool set, int val)
             {
-                return set ? new ExpressionTreeNode(new Symbol(val)) : new ExpressionTreeNode(new Symbol((Quasar.Compiler.Expressions.SymbolTypes)((byte)(Quasar.Compiler.Expressions.SymbolTypes.Operator)), ":"));
+                return set ? new ExpressionTreeNode(new Symbol(val)) : new ExpressionTreeNode(new Symbol(Quasar.Compiler.Expressions.SymbolTypes.Variable, ":"));
             }
 
             public static QTypeInfo zeros_size_speculator(ITypeInferenceCallback cb, QValue[] args)
