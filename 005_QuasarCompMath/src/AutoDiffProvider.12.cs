@@ -27,11 +27,41 @@ namespace Quasar.CompMath
             if (a.IsFunction(out funcName))
                 result = CodeTransform(a, x, null, matchResult.infoCallback, funcName, DiffFunction.Adjoint, AdjointCodeTransform,
                                        matchResult.contextProvider, DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)));
+            else if (x.IsVariableRef())
+                result = ExpressionAdjoint(a, x, matchResult.infoCallback, matchResult.TVS, matchResult.contextProvider);
 
             if (result != null)
                 CodeBlock.PrecalculateConstants(result);
 
             return Yield(matchResult, result);
+        }
+
+        /// <summary>
+        /// The adjoint of an expression a that is linear in x, applied to x: the statement w = a
+        /// is swept back to x = a'(w), and w is renamed x (as for `$adjoint(sum(x),x)`).
+        /// </summary>
+        private ExpressionTreeNode ExpressionAdjoint(ExpressionTreeNode a, ExpressionTreeNode x, ReductionInfoCallback infoCallback, TruthValueSystem tvs, IContextProvider contextProvider)
+        {
+            if (IsLinear(a, x, infoCallback, contextProvider, affine: false) == Validity.Unsatisfiable)
+                throw new AutoDiffException("`$adjoint({0}, {1})`: the expression is not linear in `{1}`.", a, x);
+
+            var w = ExpressionTreeNodeUtils.MakeVariableRef("$adjoint_" + x.GetVariableName(), a.TypeInfo);
+            var classifiers = new Dictionary<ExpressionTreeNode, VariableClassifiers>(new TypelessExpressionTreeNodeEqualityComparer());
+            classifiers[x] = VariableClassifiers.InputArg;
+            classifiers[w] = VariableClassifiers.OutputArg;
+
+            var statement = new PostFixExpressionBuilder();
+            statement.val(w);
+            statement.val(a.DeepCopy());
+            statement.assign(a.TypeInfo);
+            var update = AdjointExpression(statement, classifiers, infoCallback, tvs, contextProvider, true)
+                .FirstOrDefault(u => u.children[0].IsVariableRefWithName(x.GetVariableName()));
+            if (update == null)
+                return null;
+
+            var result = update.children[1];
+            CodeBlock.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> { { w.GetVariableName(), x } }, result, false, false);
+            return result;
         }
 
         /// <summary>
