@@ -151,5 +151,148 @@ print f(1.0)
 ");
 			Assert.Contains("second argument must be a variable!", output);
 		}
+
+		[Fact]
+		public void AdjointOfALinearUserFunctionIsItsTransposedMap()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y = f(x : vec)
+    y = 3*x
+end
+function y = g(x : vec, A : mat)
+    y = x*A
+end
+function [] = main()
+    x = [1.0, 2.0]
+    A = [[1.0, 2.0, 3.0], [4.0, 5.0, 6.0]]
+    y = [1.0, 2.0, 3.0]
+    print ""f = "", $adjoint(f(x), x), "" g = "", $adjoint(g(y, A), y)
+end
+");
+			Assert.Contains("f = [3, 6] g = [14, 32]", output);
+		}
+
+		[Fact]
+		public void DiffEvalOfAnExpressionGivesItsValueAndDerivative()
+		{
+			string output = ModuleProgramTests.Run(Import + @"x = 2.0
+[v, d] = $diffeval(x^3 + sin(x), x)
+print ""v = "", v, "" d = "", d
+");
+			Assert.Contains("v = 8.909296", output);
+			Assert.Contains("d = 11.58385", output);
+		}
+
+		[Fact]
+		public void DiffOfUserFunctionsWithForAndWhileLoops()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : scalar = p3(x : scalar)
+    y = 0.0
+    for k = 1..3
+        y = y + k*x*x
+    end
+end
+function y : scalar = p4(x : scalar)
+    y = 0.0
+    for k = 1..4
+        y = y + k*x*x
+    end
+end
+function y : scalar = w(x : scalar)
+    y = 0.0
+    k = 0
+    while k < 3
+        y = y + x*x
+        k = k + 1
+    end
+end
+function [] = main()
+    x = 2.0
+    print ""for 1..3: "", $diff(p3(x), x), "" for 1..4: "", $diff(p4(x), x), "" while: "", $diff(w(x), x)
+end
+");
+			Assert.Contains("for 1..3: 24 for 1..4: 40 while: 12", output);
+		}
+
+		[Fact]
+		public void WhileLoopWhoseDerivativeReadsItsCounterIsRefused()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : scalar = w(x : scalar)
+    y = 0.0
+    k = 0
+    while k < 3
+        y = y + k*x*x
+        k = k + 1
+    end
+end
+function y = dw(x : scalar)
+    y = $diff(w(x), x)
+end
+print dw(2.0)
+");
+			Assert.Contains("the while loop changes `k`, which its derivative reads", output);
+		}
+
+		/// <summary>
+		/// Stepped loops (those of the loop unroller too) are recognised as for loops, so the
+		/// auto-parallelizer runs them; it rounds up a partial last step.
+		/// </summary>
+		[Fact]
+		public void SteppedLoopsRunEveryStep()
+		{
+			string output = ModuleProgramTests.Run(@"function y : scalar = up(x : scalar)
+    y = 0.0
+    for k = 1..2..5
+        y = y + k*x
+    end
+end
+function y : scalar = down(x : scalar)
+    y = 0.0
+    for k = 5..-2..1
+        y = y + k*x
+    end
+end
+print ""up = "", up(1.0), "" down = "", down(1.0)
+");
+			Assert.Contains("up = 9 down = 9", output);
+		}
+
+		[Fact]
+		public void JacobianOfVectorValuedUserFunctionsAndFuncToMat()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : vec = f(x : vec)
+    y = [x[0]*x[1], x[0] + 2*x[1]]
+end
+function y : vec = g(x : vec, A : mat)
+    y = x*A
+end
+function [] = main()
+    x = [2.0, 3.0]
+    A = [[1.0, 2.0, 3.0], [4.0, 5.0, 6.0]]
+    print ""J = "", $diff(f(x), x)
+    print ""K = "", $diff(g(x, A), x)
+    print ""M = "", $functomat(g(x, A), x)
+end
+");
+			Assert.Contains("J = [[3, 2],", output);
+			Assert.Contains(" [1, 2]]", output);
+			Assert.Contains("K = [[1, 4],", output);
+			Assert.Contains("M = [[1, 4],", output);
+			Assert.Contains(" [3, 6]]", output);
+		}
+
+		[Fact]
+		public void DiffRMulOfAnExpressionAndOfAUserFunction()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : vec = f(x : vec)
+    y = x .* x
+end
+function [] = main()
+    x = [1.0, 2.0]
+    y = [3.0, 4.0]
+    print ""expression: "", $diffrmul(x .* x, x, y), "" function: "", $diffrmul(f(x), x, y)
+end
+");
+			Assert.Contains("expression: [6, 16] function: [6, 16]", output);
+		}
 	}
 }
