@@ -384,7 +384,7 @@ namespace Quasar.Compiler
                 // The built-in `object` type of the type system has no class definition to inherit.
                 if (LocateVariable("object", out objectType) && objectType.TypeInfo.typedObjectDef != null)
                     anonymousObj.InheritFrom(objectType.TypeInfo.typedObjectDef);
-                anonymousObj.flags = TypedObjectInfo.TypedObjectFlags.Hidden;
+                anonymousObj.flags = TypedObjectInfo.TypedObjectFlags.UntypedObject;
                 program.anonymousTypes.Add(anonymousObj.GetInstanceType());
                 AddToGlobalContext(anonymousObjName, anonymousObj);
             }

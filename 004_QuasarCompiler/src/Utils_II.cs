@@ -187,7 +187,8 @@ namespace Quasar.Compiler
 
         /// <summary>
         /// True if values of the type are reference counted objects in the given layer. Fixed sized
-        /// matrices are plain values in the back-end code, but objects in the interpreter.
+        /// matrices are plain values in the back-end code, but objects in the interpreter, where
+        /// a value of unspecified type may hold an object too.
         /// </summary>
         public static bool IsRefCountable(this QTypeInfo typeInfo, ImplementationLayer layer)
         {
@@ -195,6 +196,8 @@ namespace Quasar.Compiler
                 return false;
             switch (typeInfo.typeSpec)
             {
+                case QValue.Types.QVT_VOID:
+                    return layer == ImplementationLayer.Interpreter;
                 case QValue.Types.QVT_MATRIX:
                 case QValue.Types.QVT_COMPLEXMATRIX:
                     return layer == ImplementationLayer.Interpreter || !IsFixedSizedMatrixType(typeInfo);

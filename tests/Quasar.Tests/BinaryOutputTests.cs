@@ -94,6 +94,45 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void ExecutableUsesAModuleClass()
+		{
+			// qxmlnode() of Quasar.Xml.dll: the object knows its class (and the methods add, get, ...)
+			InFolder("xml_roundtrip.q", "xml_roundtrip.q", "--make_exe xml_roundtrip.q", (dir, output) =>
+			{
+				string other = Programs.NewDir("quasar-cil-");
+				try
+				{
+					foreach (string run in new[] { output, Mono(other, "\"" + Path.Combine(dir, "xml_roundtrip.exe") + "\"") })
+					{
+						Assert.Contains("item: item color: red", run);
+						Assert.Contains("B = [1, 2, 3, 4.5]\nnumel: 4 last: 4.5", run.Replace("\r", ""));
+					}
+				}
+				finally
+				{
+					Directory.Delete(other, true);
+				}
+			});
+		}
+
+		[Fact]
+		public void ModuleObjectsArePassedAndReleasedInAnExecutable()
+		{
+			// {slices:=..., bitspersample:=8} is an untyped object for tiffwrite (a void function)
+			InFolder("tiff_roundtrip.q", "tiff_roundtrip.q", "--make_exe tiff_roundtrip.q", (dir, output) =>
+			{
+				Assert.Contains("page 1: [3, 4] sum 250\npixels: 99 1 250 0", output.Replace("\r", ""));
+				Assert.Contains("pixels: 99 1 250 0", Mono(dir, "tiff_roundtrip.exe"));
+			});
+			// `out = 0` releases the video stream (closing the file); n is a global scalar of a while loop
+			InFolder("video_roundtrip.q", "video_roundtrip.q", "--make_exe video_roundtrip.q", (dir, output) =>
+			{
+				Assert.Contains("opened: 64x48, 10 frames, codec png\nframes read: 10", output.Replace("\r", ""));
+				Assert.Contains("after seek: 1, pts 0.5, frame [48, 64, 3], pixels 100 250", output);
+			});
+		}
+
+		[Fact]
 		public void MainTakesItsArgumentFromTheCommandLine()
 		{
 			InFolder("cil_args.q", "cil_args.q", "--make_exe cil_args.q 21", (dir, output) =>

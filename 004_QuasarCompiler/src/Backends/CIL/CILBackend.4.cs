@@ -450,6 +450,14 @@ namespace Quasar.Compiler.Backends.CIL
                     {
                         sb.Append(";");
                         this.EmitStatement(cb, sb.ToString(), args);
+                        // A function that returns nothing (not one that leaves its result on the
+                        // stack) leaves a VoidExpression as a void class method does: PushResult
+                        // below would pop a value that is not there.
+                        if (var.efd.flags.HasFlag(TypedMethodFlags.VoidReturn))
+                        {
+                            cb.stack.Push(new VoidExpression());
+                            return;
+                        }
                     }
                     else
                     {

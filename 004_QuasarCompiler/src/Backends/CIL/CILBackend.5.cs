@@ -175,6 +175,7 @@ namespace Quasar.Compiler.Backends.CIL
                 
                 // A Typed value is first built with its default constructor. Each named argument
                 // then becomes a member assignment on the result left on the stack.
+                case QValue.Types.QVT_UNTYPEDOBJECT:
                     {
                         var typedObject = typeInfo.GetTypedObjectInfo();
                         if(typedObject == null) break;
