@@ -42,10 +42,12 @@ namespace quasar
 		IQuasarHost::GetInstance()->AddReduction(pattern, action, whereClause);
 	}
 
+#define QUASAR_CORELIB_INIT(name) name(host, _T(#name)),
 	CoreLib::CoreLib(IQuasarHost* host)
-		: print(host, _T("print")), zeros(host, _T("zeros")), scalar(_T("scalar"))
+		: QUASAR_CORELIB_FUNCTIONS(QUASAR_CORELIB_INIT) scalar(_T("scalar"))
 	{
 	}
+#undef QUASAR_CORELIB_INIT
 
 	// The runtime control is the global variable $rt of the runtime.
 	IRuntimeControl::IRuntimeControl(IQuasarHost* host) : host(host)

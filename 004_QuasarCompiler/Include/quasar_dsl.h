@@ -61,13 +61,26 @@ namespace quasar
 		const qchar* name;
 	};
 
-	// The core library as the generated code calls it (coreLib->...): its built-in functions and
-	// types.
+	// The built-in functions that the generated code calls as coreLib->name(...): print, error,
+	// pow (x^y) and the built-ins of the kernel generator that the runtime has, when the
+	// arguments are scalars or small vectors (names that are C++ keywords are left out).
+#define QUASAR_CORELIB_FUNCTIONS(F) \
+	F(print) F(error) F(pow) F(zeros) F(ones) F(czeros) F(sum) F(prod) F(mean) F(dotprod) F(min) F(max) \
+	F(numel) F(ndims) F(reshape) F(copy) F(ind2pos) F(abs) F(sign) F(floor) F(ceil) F(round) F(frac) F(mod) \
+	F(clamp) F(saturate) F(periodize) F(mirror_ext) F(sqrt) F(rsqrt) F(exp) F(exp2) F(log) F(log2) F(log10) \
+	F(sin) F(cos) F(tan) F(asin) F(acos) F(atan) F(atan2) F(sinh) F(cosh) F(tanh) F(asinh) F(acosh) F(atanh) \
+	F(erf) F(erfc) F(lgamma) F(isnan) F(isinf) F(isfinite) F(complex) F(real) F(imag) F(conj) F(angle) \
+	F(shl) F(shr) F(div_approx) F(rcp_rn) F(rcp_ru) F(rcp_rz)
+
+	// The core library as the generated code calls it (coreLib->...): its built-in functions,
+	// each calling the runtime's function of its name, and types.
 	class CoreLib
 	{
 	public:
 		explicit CoreLib(IQuasarHost* host);
-		BuiltinFunction print, zeros;
+#define QUASAR_CORELIB_MEMBER(name) BuiltinFunction name;
+		QUASAR_CORELIB_FUNCTIONS(QUASAR_CORELIB_MEMBER)
+#undef QUASAR_CORELIB_MEMBER
 		Type scalar;
 	};
 

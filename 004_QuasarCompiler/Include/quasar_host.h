@@ -208,6 +208,7 @@ namespace quasar
 	template<class T> struct vec2T;
 	template<class T> struct vec3T;
 	template<class T> struct vec4T;
+	template<class T, int N> struct vecTN;
 
 	// A value of the runtime: a number, or an object (matrix, string, function, typed object ...)
 	// referred to by its handle. Copies add a reference to the object, destruction releases it.
@@ -223,6 +224,7 @@ namespace quasar
 		template<class T> QValue(const vec2T<T>& v) : QValue(CreateMatrix({ QValue(v.x), QValue(v.y) })) {}
 		template<class T> QValue(const vec3T<T>& v) : QValue(CreateMatrix({ QValue(v.x), QValue(v.y), QValue(v.z) })) {}
 		template<class T> QValue(const vec4T<T>& v) : QValue(CreateMatrix({ QValue(v.x), QValue(v.y), QValue(v.z), QValue(v.w) })) {}
+		template<class T, int N> QValue(const vecTN<T, N>& v) : QValue(CreateMatrixOf(v, std::make_index_sequence<N>())) {}
 		// Takes a value the runtime wrote (adds a reference for this copy).
 		QValue(const qvalue_t& value);
 		QValue(const QValue& other);
@@ -238,6 +240,16 @@ namespace quasar
 		// The number held (a scalar or an integer).
 		double ToDouble() const;
 		operator double() const { return ToDouble(); }
+		// A vector of the runtime as a small vector ((scalar4)coreLib->zeros(4)).
+		template<class T> operator vec2T<T>() const { return { (T)GetAt(0).ToDouble(), (T)GetAt(1).ToDouble() }; }
+		template<class T> operator vec3T<T>() const { return { (T)GetAt(0).ToDouble(), (T)GetAt(1).ToDouble(), (T)GetAt(2).ToDouble() }; }
+		template<class T> operator vec4T<T>() const { return { (T)GetAt(0).ToDouble(), (T)GetAt(1).ToDouble(), (T)GetAt(2).ToDouble(), (T)GetAt(3).ToDouble() }; }
+		template<class T, int N> operator vecTN<T, N>() const
+		{
+			vecTN<T, N> v;
+			for (int i = 0; i < N; i++) v[i] = (T)GetAt(i).ToDouble();
+			return v;
+		}
 
 		QValue GetField(const qchar* fieldName) const;
 		void SetField(const qchar* fieldName, const QValue& fieldValue) const;
@@ -269,6 +281,7 @@ namespace quasar
 		static QValue FromHandle(DataTypes dataType, void* handle);
 
 	private:
+		template<class V, size_t... I> static QValue CreateMatrixOf(const V& v, std::index_sequence<I...>) { return CreateMatrix({ QValue(v[I])... }); }
 		template<class... T, size_t... I> std::tuple<T...> UnpackAt(std::index_sequence<I...>) const { return std::tuple<T...>(T(GetAt((int)I))...); }
 		qvalue_t value;
 	};

@@ -418,6 +418,13 @@ namespace Quasar
             fd.complexity_level = complexity;
             fd.sharedMemSize = sharedMemSize;
             fd.SetMetaData("warpTimePrediction", warpTimePrediction);
+            // The function table's addField takes no field flags: as the interpreter does for a
+            // kernel's closure, the fields named by the declared outputs are the kernel's output
+            // arguments, which the engine returns after the launch.
+            if (closureArgs != null)
+                foreach (var outArg in fd.outArgs)
+                    if (closureArgs.TypeInfo.typedObjectDef.fields.TryGetValue(outArg.name, out var field))
+                        field.flags |= TypedFieldFlags.KernelOutputArgument;
 
             IComputationEngine engine = ce;
             QLambdaDelegate call = args =>

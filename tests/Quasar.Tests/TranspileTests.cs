@@ -7,7 +7,8 @@ namespace Quasar.Tests
 {
 	/// <summary>
 	/// The HLC++ back-end as the command line uses it: `Quasar.exe --transpile=prog.cpp prog.q` writes
-	/// a program with functions, loops, a matrix and kernels (one with a closure, at the top level)
+	/// a program with functions, loops, a matrix and kernels (one with a closure, at the top level),
+	/// a reduction loop (its closure field is the kernel's output) and built-ins on small vectors
 	/// as C++ (prog.cpp and prog.h) over the host API of bin/include, and `--make_native prog.q` also
 	/// builds the native program prog.64 beside it and runs it. The native programs start the
 	/// runtime through the one file /tmp/quasar_init, as those of NativeModuleTests do.
@@ -26,6 +27,11 @@ for k = 0..numel(x)-1
 end
 parallel_do(numel(x), x, __kernel__ (x : vec, pos : int) -> x[pos] = scale * x[pos])
 print ""x = "", x
+s = 0.0
+for j = 0..numel(x)-1
+    s += x[j]
+end
+print ""s = "", s, "", sum(ones(3)) = "", sum(ones(3))
 
 function [] = main()
     total = 0
@@ -85,6 +91,7 @@ int main()
 				Assert.True(exitCode == 0, errors);
 				string ran = Programs.Run(Path.Combine(dir, "prog_host"), "", dir, out _, dir);
 				Assert.Contains("x = [10, 30, 50, 70]", ran);
+				Assert.Contains("s = 160, sum(ones(3)) = 3", ran);
 				Assert.Contains("sum(B) = 48", ran);
 			});
 		}
@@ -96,7 +103,7 @@ int main()
 			{
 				Assert.True(File.Exists(Path.Combine(dir, "prog.64")), output);
 				string interpreted = Programs.Quasar("prog.q", dir, dir);
-				foreach (var line in new[] { "x = [10, 30, 50, 70]", "total = 115", "B = [[ 3,  5,  7],\n [ 9, 11, 13]]", "sum(B) = 48" })
+				foreach (var line in new[] { "x = [10, 30, 50, 70]", "s = 160, sum(ones(3)) = 3", "total = 115", "B = [[ 3,  5,  7],\n [ 9, 11, 13]]", "sum(B) = 48" })
 				{
 					Assert.Contains(line, interpreted);
 					Assert.Contains(line, output);
