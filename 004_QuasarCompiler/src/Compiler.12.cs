@@ -270,8 +270,10 @@ namespace Quasar.Compiler
                     if (stack.CanPeek)
                     {
                         // After each symbol, the top of the stack gives the type of the
-                        // subexpression ending at i; an empty stack records Unspecified.
-                        var value = stack.Evaluate(stack.Peek(), false, true);
+                        // subexpression ending at i; an empty stack records Unspecified. This
+                        // is a look, not a use: the top may be an assignment target, so it is no
+                        // read of an outer (closure) variable; operands are tracked when popped.
+                        var value = stack.Evaluate(stack.Peek(), false, false);
                         expressionTypeInfo.items[i] = TypeInfoFromValue(value);
                     }
                     else
