@@ -1634,7 +1634,11 @@ namespace Quasar.Compiler.FunctionTransforms
                                 forLoop.dyn_memory_required = true;
                                 found = true;
                             }
-                            else if ((bif.type & BuiltInFunctionFlags.Parallelizable) == BuiltInFunctionFlags.Parallelizable)
+                            // A parallelizable built-in that a kernel generator implements (the
+                            // supported functions of the first branch above): linspace or maxdim
+                            // have no kernel version, so their loop stays serial.
+                            else if ((bif.type & BuiltInFunctionFlags.Parallelizable) == BuiltInFunctionFlags.Parallelizable
+                                && ftd.compiler.BuiltinFunctionExists(function_name, arg_count))
                                 found = true; // parallelizable function
                         }
                     }
