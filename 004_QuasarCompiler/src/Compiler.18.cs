@@ -152,6 +152,7 @@ namespace Quasar.Compiler
                 {
                     line = line.Trim(trimChars);
                     int? missing_command_line = null;
+                    string missing_command_text = null; // the statement as it was when the argument went missing
                     bool has_string_terminator = false;
                     
                     // section comment starts here
@@ -195,6 +196,7 @@ namespace Quasar.Compiler
                                     else
                                     {
                                         linenumber = (LineNumberRange)(Int16)missing_command_line;
+                                        line = missing_command_text;
                                         throw hold_exception;
                                     }
                                 }
@@ -233,6 +235,7 @@ namespace Quasar.Compiler
                                         if (missing_command_line == null)
                                         {
                                             missing_command_line = linenumber.end;
+                                            missing_command_text = line;
                                             hold_exception = err;
                                         }
                                         if (err.op == "\"")
@@ -250,6 +253,7 @@ namespace Quasar.Compiler
                                     if (missing_command_line != null)
                                     {
                                         linenumber.end = (Int16)missing_command_line;
+                                        line = missing_command_text;
                                         throw hold_exception;
                                     }
                                     continue;
