@@ -113,18 +113,54 @@ namespace Quasar.Tests
 			// between iterations), and give the serial result.
 			string output = Run("a = 0\nb = 1\nfor i = 1..10\n    t = a + b\n    a = b\n    b = t\nendfor\nprint b\n" +
 				"z = 0\nfor k = 1..3\n    z = z*2 + k\nendfor\nprint z\n" +
-				"w = 0\n{!serial for}\nfor m = 1..3\n    w = w*2 + m\nendfor\nprint w\n", out int exitCode);
+				"w = 0\n{!serial for}\nfor m = 1..3\n    w = w*2 + m\nendfor\nprint w\n" +
+				// Two carried values passed on through each other, over a range known only at run
+				// time and a stepped one (the kernel printed them inlined into themselves: segfault).
+				"function y : scalar = f(x : scalar, n : int, s : int)\n    a = 0.0\n    b = 1.0\n    y = 0.0\n" +
+				"    for k = 1..s..n\n        a += b\n        y += x*k*b\n        b = a\n        a = 0.0\n    endfor\nendfunction\n" +
+				"print f(2.0, 3, 1), \" \", f(1.0, 5, 2)\n", out int exitCode);
 			Assert.Equal(0, exitCode);
 			Assert.Contains("89\n", output);
 			Assert.Contains("11\n11\n", output);
+			Assert.Contains("12 9\n", output);
+		}
+
+		[Fact]
+		public void VariablesAssignedInAFunctionAreLocal()
+		{
+			// x = 5 and the function's own for k make local variables; the globals keep their
+			// values. A global read first is a closure variable, which the function cannot change.
+			string output = Run("x = 1\nfor k = 0..1\n    x = x + k\nendfor\n" +
+				"function y = f()\n    x = 5\n    y = x * 3\nendfunction\n" +
+				"function y = g()\n    y = 0\n    for k = 1..3\n        y += k\n    endfor\nendfunction\n" +
+				"print f(), \" \", g(), \" \", x\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("15 6 2\n", output);
+			output = Run("x = 1\nfunction y = h()\n    y = x\n    x = 7\nendfunction\nprint h()\n", out exitCode);
+			Assert.NotEqual(0, exitCode);
+			Assert.Contains("Line 4: Variable `x` is already used as a closure variable on line 3.", output);
+		}
+
+		[Fact]
+		public void LoopsCallingBuiltinsWithoutKernelVersionRunSerially()
+		{
+			// linspace has no kernel version, so its loop is not made a kernel (it was, and the
+			// kernel compiler did not know linspace); sin, exp and abs still parallelise.
+			string output = Run("img = zeros(64, 96)\nfor m = 0..63\n    img[m, :] = linspace(0, 1, 96)\nendfor\nprint img[5, 95], \" \", sum(img)\n" +
+				"v = zeros(4)\nfor i = 0..3\n    v[i] = sin(0) + exp(0) + abs(-i)\nendfor\nprint v\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.DoesNotContain("Line 2: Automatic parallelization", output);
+			Assert.Contains("Line 7: Automatic parallelization of the 1-dim FOR loop", output);
+			Assert.Contains("1 3072\n[1, 2, 3, 4]\n", output);
 		}
 
 		[Fact]
 		public void DoubledAssignmentIsASyntaxError()
 		{
-			string output = Run("a = 1\nx = = 1\n", out int exitCode);
+			string output = Run("a = 1\nx = = 1\nprint a\n", out int exitCode);
 			Assert.NotEqual(0, exitCode);
-			Assert.Contains("Line 2: Missing second argument for '='!", output);
+			// The line is shown as it is, not joined to the lines read after it.
+			Assert.Contains("Line 2: Missing second argument for '='!\nx = = 1\n", output);
 		}
 
 		[Fact]
