@@ -423,7 +423,8 @@ namespace Quasar.Tests
 				GLib.Timeout.Add(100, () =>
 				{
 					Dialog dialog = Window.ListToplevels().OfType<Dialog>().FirstOrDefault(d => d.Visible && d.GetType().Name == "PreferencesDialog");
-					if (dialog == null)
+					// The home folder chooser fills in its file name asynchronously; until then it reads empty.
+					if (dialog == null || string.IsNullOrEmpty(Widgets<FileChooserButton>(dialog).First().Filename))
 						return true;
 					dialog.Respond(responses++ == 0 ? ResponseType.Apply : ResponseType.Ok);
 					return responses < 2;
