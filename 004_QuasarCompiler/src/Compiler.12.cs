@@ -148,6 +148,7 @@ namespace Quasar.Compiler
                                     case OperatorTypes.OP_OR_ASSIGN:
                                     case OperatorTypes.OP_XOR_ASSIGN:
                                     case OperatorTypes.OP_MIN_ASSIGN:
+                                    case OperatorTypes.OP_MAX_ASSIGN:
                                         TypeInferenceForAssignment(optype, symbol);
                                         break;
 

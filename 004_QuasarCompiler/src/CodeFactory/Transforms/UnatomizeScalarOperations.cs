@@ -86,10 +86,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 case OperatorTypes.OP_LOG_XOR:
                     builder.function("xor", 2);
                     break;
-                case OperatorTypes.OP_LESSOREQ:
+                case OperatorTypes.OP_MIN:
                     builder.function("min", 2);
                     break;
-                case OperatorTypes.OP_GREATEROREQ:
+                case OperatorTypes.OP_MAX:
                     builder.function("max", 2);
                     break;
                 default:
