@@ -242,7 +242,7 @@ namespace Quasar.Compiler
             is_std_binary_operator[(int)OperatorTypes.OP_DIVIDE] = true;
             is_std_binary_operator[(int)OperatorTypes.OP_PW_MULTIPLY] = true;
             is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE] = true;
-            is_std_binary_operator[(int)OperatorTypes.OP_PW_DIVIDE] = true;
+            is_std_binary_operator[(int)OperatorTypes.OP_POW] = true;
             is_std_binary_operator[(int)OperatorTypes.OP_RDIVIDE] = true;
             is_std_binary_operator[(int)OperatorTypes.OP_LESS] = true;
             is_std_binary_operator[(int)OperatorTypes.OP_LESSOREQ] = true;
@@ -526,7 +526,7 @@ namespace Quasar.Compiler
                 case OperatorTypes.OP_SUB:
                 case OperatorTypes.OP_RDIVIDE:
                 case OperatorTypes.OP_PW_MULTIPLY:
-                case OperatorTypes.OP_PW_DIVIDE:
+                case OperatorTypes.OP_POW:
                 case OperatorTypes.OP_LOG_OR:
                 case OperatorTypes.OP_LOG_AND:
                 case OperatorTypes.OP_ADD_ASSIGN:
@@ -705,6 +705,7 @@ namespace Quasar.Compiler
                     if (a.type == KTypeId.ivecX && b.type == KTypeId.iscalar || (a.type == KTypeId.iscalar && b.type == KTypeId.ivecX || a.type == KTypeId.ivecX && b.type == KTypeId.ivecX))
                         return new KRef(KTypeId.vecX, length);
                     goto case OperatorTypes.OP_MULTIPLY;
+                case OperatorTypes.OP_PW_DIVIDE:
                 case OperatorTypes.OP_DIVIDE_ASSIGN:
                     if (a.type == KTypeId.iscalar && b.type == KTypeId.iscalar)
                         return new KRef(KTypeId.scalar);
