@@ -19,6 +19,7 @@
 #include <limits>
 #include <algorithm>
 #include <type_traits>
+#include <new>
 
 #if defined(_WIN32)
 #define EXPORT __declspec(dllexport)
@@ -254,19 +255,25 @@ namespace quasar
 
 	// Atomic read-modify-write operations, used as vector_at<Mode, T, _atomicAdd>(a, i, value)
 	// (and matrix_at/cube_at), or on one variable as _atomicAdd(&x, value): each returns the old
-	// value, like the CUDA atomics.
+	// value, like the CUDA atomics. A number is kept as a double (it may be read as another
+	// number type); any other value (a small vector, a complex number) is kept as it is.
 	template<class Op> struct qatomic_call
 	{
 		double old;
+		alignas(16) unsigned char bytes[256];
 		template<class T, class V> qatomic_call(T* p, const V& v)
 		{
+			static_assert(sizeof(T) <= sizeof(bytes), "atomic operation on a value that is too large");
 			#pragma omp critical(quasar_atomic)
 			{
-				old = double(*p);
+				keep(*p);
 				Op::apply(*p, v);
 			}
 		}
-		template<class T> operator T() const { return T(old); }
+		template<class T> typename std::enable_if<std::is_arithmetic<T>::value>::type keep(const T& a) { old = double(a); }
+		template<class T> typename std::enable_if<!std::is_arithmetic<T>::value>::type keep(const T& a) { new (bytes) T(a); }
+		template<class T, typename std::enable_if<std::is_arithmetic<T>::value, int>::type = 0> operator T() const { return T(old); }
+		template<class T, typename std::enable_if<!std::is_arithmetic<T>::value, int>::type = 0> operator T() const { return *reinterpret_cast<const T*>(bytes); }
 	};
 	struct _atomicAdd : qatomic_call<_atomicAdd> { using qatomic_call<_atomicAdd>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a + v); } };
 	struct _atomicSub : qatomic_call<_atomicSub> { using qatomic_call<_atomicSub>::qatomic_call; template<class T, class V> static void apply(T& a, const V& v) { a = T(a - v); } };
