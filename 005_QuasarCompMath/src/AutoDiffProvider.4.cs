@@ -303,7 +303,7 @@ namespace Quasar.CompMath
                 codeBlock.ApplyTransform(new EliminateDeadBranches(null), cs); // removes dead branches caused by check-point annotations.
 
                 // transform higher dimensional operations to fixed-length vector form (enables autovectorization.)
-                codeBlock.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.Any, AutoVectorization.Modes.DeclaredOnly, (l, f, a) => { }), cs);
+                codeBlock.ApplyTransform(new AutoVectorization(AutoVectorization.Modes.DeclaredOnly, AutoVectorization.Modes.DeclaredOnly, (l, f, a) => { }), cs);
 
                 // transform memory model of higher-level types from value semantics to a(n eliding) tape-drive like behavior:
                 // representes an optimized but otherwise behaviorally equivalent stack model.

@@ -26,7 +26,7 @@ namespace Quasar.CompMath
         /// Reverses the iteration order of each for-loop nest in cs when the array accesses it
         /// touches do not meet the dependency rule below. Always returns true.
         /// </summary>
-        internal bool ReverseLoopDomains(ControlStructure cs, IContextProvider contextProvider)
+        internal bool ReverseLoopDomains(ControlStructure cs, IContextProvider contextProvider, ICollection<ForLoop> tapedLoops)
         {
             foreach (var loop in cs.children.OfType<ForLoop>().ToArray())
             {
@@ -66,7 +66,7 @@ namespace Quasar.CompMath
                         p & cb.EnumAssignments().Where(m => m.GetVariableName() == n.GetVariableName()).All(x => DependsOnAllIterators(x.children[n.children.Length], outerIterators)));
                 }
 
-                if (!reversableDomains)
+                if (!reversableDomains || forLoops.Any(tapedLoops.Contains))
                 {
                     foreach (var l in forLoops)
                     {

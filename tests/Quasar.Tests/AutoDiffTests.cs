@@ -205,12 +205,27 @@ function y : scalar = w(x : scalar)
         k = k + 1
     end
 end
+function y : scalar = c(x : scalar)
+    y = x
+    for k = 1..3
+        y = y * x
+    end
+end
+function y : scalar = s(x : scalar, n : int)
+    y = x
+    for k = 0..2..n
+        y = y * x
+    end
+end
 function [] = main()
     x = 2.0
     print ""for 1..3: "", $diff(p3(x), x), "" for 1..4: "", $diff(p4(x), x), "" while: "", $diff(w(x), x)
+    print ""carried: "", $diff(c(x), x), "" stepped: "", $diff(s(x, 6), x)
 end
 ");
 			Assert.Contains("for 1..3: 24 for 1..4: 40 while: 12", output);
+			// y = x^4 and x^5 (0..2..6 runs 4 times): 4x^3 and 5x^4
+			Assert.Contains("carried: 32 stepped: 80", output);
 		}
 
 		[Fact]

@@ -47,6 +47,17 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     if (IsVariableAssignment(expr))
                     {
                         var name = expr.children[0].GetVariableName();
+                        // A write to a variable that another chain reads ends that chain: its sum
+                        // is taken before the write.
+                        foreach (var chain in variables.Where(kv => kv.Key != name && kv.Value.Any(v => CodeBlock.EnumVariableAccesses(v.Expr.children[1], name).Any())).ToList())
+                        {
+                            if (chain.Value.Count >= 2)
+                            {
+                                MergeAssignments(chain.Key, chain.Value);
+                                apply = true;
+                            }
+                            variables.Remove(chain.Key);
+                        }
                         List<InstructionNode> nodes;
                         var assigned = variables.TryGetValue(name, out nodes);
 

@@ -528,24 +528,19 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 // its iterations, and the reversed loop counts them down (its condition would read
                 // the values left by the forward loop).
                 var forwardLoops = codeBlock.Range.OfType<JumpIfFalse>().Where(jf => jf.JumpTarget?.Previous is JumpAlways back && back.JumpTarget == jf).ToList();
+                var whileBodies = new Dictionary<ControlStructure, InstructionRange>();
                 tree.Visit<WhileLoop>(ControlStructure.VisitingStrategy.ParentFirst, loop =>
                 {
                     var forward = loop.isRepeatLoop ? null : forwardLoops.FirstOrDefault(jf => jf.Expr.Equals(loop.condition));
                     if (forward == null)
                         return true;
                     forwardLoops.RemoveRange(0, forwardLoops.IndexOf(forward) + 1);
-                    // The reversed loop sees the values the forward loop left behind.
-                    var changed = new InstructionRange(forward.Next, forward.JumpTarget.Previous).Where(ins => ins.Expr != null && ins.Expr.symbol.IsAssignmentOperator() && ins.Expr.children[0].IsVariableRef())
-                        .Select(ins => ins.Expr.children[0].GetVariableName()).Where(name => !derivativeMap.ContainsKey(name));
-                    var read = loop.OfType<InstructionBlock>().SelectMany(b => (IEnumerable<InstructionNode>)b).Where(ins => ins.Expr != null).SelectMany(ins => CodeBlock.EnumVariableAccesses(ins.Expr)).Select(ExpressionTreeNodeExt.GetVariableName);
-                    var stale = changed.Intersect(read).FirstOrDefault();
-                    if (stale != null)
-                        throw new AutoDiffException(function, "Line {0}: the while loop changes `{1}`, which its derivative reads; write it as a for loop.", loop.conditionLineNumber, stale);
                     var counter = ExpressionTreeNodeUtils.MakeVariableRef(AutoDiffProvider.GetUniqueVariableName("$iterations", newProgVariables), QTypeInfo.Int);
                     newProgVariables.Add(counter.GetVariableName());
                     contextProvider.AddLocalVariable(counter.GetVariableName(), QTypeInfo.Int);
                     codeBlock.InsertExpressionInstruction(forward, forward.LineNumber, new PostFixExpressionBuilder().val(counter).constant(0).assign(QTypeInfo.Int));
-                    codeBlock.InsertExpressionInstruction(forward.JumpTarget.Previous, forward.LineNumber, new PostFixExpressionBuilder().val(counter).constant(1).op(OperatorTypes.OP_ADD_ASSIGN, QTypeInfo.Int));
+                    var count = codeBlock.InsertExpressionInstruction(forward.JumpTarget.Previous, forward.LineNumber, new PostFixExpressionBuilder().val(counter).constant(1).op(OperatorTypes.OP_ADD_ASSIGN, QTypeInfo.Int));
+                    whileBodies[loop] = new InstructionRange(forward.Next, count.Previous);
                     loop.condition = new PostFixExpressionBuilder().val(counter).constant(0).op(OperatorTypes.OP_GREATER, QTypeInfo.Int);
                     var countDown = new InstructionBlock();
                     countDown.AddLast(new Quasar.Compiler.InstructionNodes.Expression(loop.conditionLineNumber, new PostFixExpressionBuilder().val(counter).constant(1).op(OperatorTypes.OP_SUB_ASSIGN, QTypeInfo.Int)));
@@ -556,9 +551,6 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 // Run data flow analysis
                 tree.AnalyzeDataFlow(true);
 
-                // Generate the loop domain inverses
-                tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, u => autoDiffProvider.ReverseLoopDomains(u, contextProvider));
-
                 // Create the reverse sweep
                 tree.Visit(ControlStructure.VisitingStrategy.ParentFirst,
                     u => BackwardDifferentiation(autoDiffProvider, u, function, dependentVariables, outputVariables, derivativeMap, varClassifiers, infoCallback, codeBlock, contextProvider), enter, exit);
@@ -568,6 +560,14 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
                 // Flip operands in binary operator expressions
                 tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, u => AutoDiffProvider.ReverseOrder(u, varClassifiers, contextProvider, false));
+
+                // Values a for loop changes and its derivative reads are kept per iteration
+                var tapedLoops = new HashSet<ForLoop>();
+                tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, loop => !(loop is ForLoop || whileBodies.ContainsKey(loop)) ||
+                    !TapeLoopValues(loop, (loop as ForLoop)?.Body ?? whileBodies[loop], codeBlock, dependentVariables, newProgVariables, contextProvider) || tapedLoops.Add((ForLoop)loop));
+
+                // Generate the loop domain inverses (a loop with a tape runs backwards)
+                tree.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, u => autoDiffProvider.ReverseLoopDomains(u, contextProvider, tapedLoops));
 
                 // The rebuilt tree is written back before the end marker, after the init block
                 // that was appended earlier.
@@ -604,6 +604,81 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 autoDiffProvider.DiffProvider = null;
                 codeBlock.PopRange();
             }
+            return true;
+        }
+
+        /// <summary>
+        /// The reverse of a loop runs after the whole forward loop, so a variable that the loop
+        /// changes and the derivative reads is kept per iteration on a tape: the forward loop stores
+        /// it when the iteration starts (the derivative's statements read it before it changes) or
+        /// ends (they read it after), and the reverse loop, which runs the iterations backwards,
+        /// restores it first. A while loop, whose number of iterations is not known before it runs,
+        /// is refused. Returns whether the loop got a tape.
+        /// </summary>
+        private bool TapeLoopValues(ControlStructure cs, InstructionRange forwardBody, CodeBlock codeBlock, ICollection<ExpressionTreeNode> dependentVariables, HashSet<string> newProgVariables, IContextProvider contextProvider)
+        {
+            var forward = forwardBody.Where(ins => ins.Expr != null).ToList();
+            var loop = cs as ForLoop;
+            var read = cs.OfType<InstructionBlock>().SelectMany(b => (IEnumerable<InstructionNode>)b).Select(ins => ins.Expr)
+                .Concat(cs.OfType<ForLoop>().Where(l => l != cs).SelectMany(l => new[] { l.lowerboundNode, l.upperboundNode, l.stepValue }))
+                .Concat(cs.OfType<IfBlock>().SelectMany(b => b.conditions)).Concat(cs.OfType<WhileLoop>().Where(w => w != cs).Select(w => w.condition))
+                .Where(e => e != null).SelectMany(e => CodeBlock.EnumVariableAccesses(e)).Select(ExpressionTreeNodeExt.GetVariableName);
+            Func<InstructionNode, IEnumerable<string>> assigned = ins => !ins.Expr.symbol.IsAssignmentOperator() ? Enumerable.Empty<string>() :
+                (ins.Expr.children[0].IsReferencer() ? ins.Expr.children[0].children : ins.Expr.children[0].ToEnumerable()).Where(t => t.IsVariableRef()).Select(ExpressionTreeNodeExt.GetVariableName);
+            var taped = forward.SelectMany(assigned).Distinct().Intersect(read).Except(cs.OfType<ForLoop>().Select(l => l.iteratorNode.GetVariableName())).ToList();
+            if (taped.Count == 0)
+                return false;
+            if (loop == null)
+                throw new AutoDiffException(function, "Line {0}: the while loop changes `{1}`, which its derivative reads; write it as a for loop.", ((WhileLoop)cs).conditionLineNumber, taped[0]);
+
+            var line = loop.start.LineNumber;
+            var atStart = new List<string>();
+            for (var outer = loop.parent; outer != null; outer = outer.parent)
+                if (outer is ForLoop || outer is WhileLoop)
+                    throw new AutoDiffException(function, "Line {0}: the for loop changes `{1}`, which its derivative reads, inside another loop.", line, taped[0]);
+            // What the reverse reads of each statement: a condition, or the derivative of a statement it replaces
+            var tvs = new TruthValueSystem(new DefaultValidityChecker());
+            var needs = forward.Select(ins => !ins.Expr.symbol.IsAssignmentOperator() ? ins.Expr : !DataFlowAnalysisNode.ForExpression(ins.Expr).outputs.Any(dependentVariables.Contains) ? null :
+                autoDiffProvider.RecursiveDiff(ins.Expr.children[1].DeepCopy(), AutoDiffProvider.GetVariableName(ins.Expr.children[0], contextProvider), tvs, infoCallback, contextProvider, diffOptions)).ToList();
+            foreach (var name in taped)
+            {
+                var changes = forward.Select((ins, i) => assigned(ins).Contains(name) ? i : -1).Where(i => i >= 0).ToList();
+                var reads = needs.Select((e, i) => e != null && CodeBlock.EnumVariableAccesses(e, name).Any() ? i : -1).Where(i => i >= 0).ToList();
+                if (!contextProvider.GetLocalVariableType(name).IsRealScalar() || reads.Any(i => i > changes.First() && i <= changes.Last()) ||
+                    reads.Any(i => i <= changes.First()) && reads.Any(i => i > changes.Last()))
+                    throw new AutoDiffException(function, "Line {0}: the for loop changes `{1}` between reads that its derivative needs; keep each value in a variable of its own.", line, name);
+                if (reads.Any(i => i <= changes.First()))
+                    atStart.Add(name);
+            }
+
+            // $pos = 0 and name$tape = zeros(number of iterations) before the loop; name$tape[$pos] = name
+            // in each iteration, $pos += 1 at its end; $pos -= 1, name = name$tape[$pos] in the reverse
+            var pos = ExpressionTreeNodeUtils.MakeVariableRef(AutoDiffProvider.GetUniqueVariableName("$pos", newProgVariables), QTypeInfo.Int);
+            newProgVariables.Add(pos.GetVariableName());
+            contextProvider.AddLocalVariable(pos.GetVariableName(), QTypeInfo.Int);
+            codeBlock.InsertExpressionInstruction(loop.start, line, new PostFixExpressionBuilder().val(pos).constant(0).assign(QTypeInfo.Int));
+            var restore = new InstructionBlock();
+            restore.AddLast(new Quasar.Compiler.InstructionNodes.Expression(line, new PostFixExpressionBuilder().val(pos).constant(1).op(OperatorTypes.OP_SUB_ASSIGN, QTypeInfo.Int)));
+            foreach (var name in taped)
+            {
+                var type = contextProvider.GetLocalVariableType(name);
+                var tape = AutoDiffProvider.GetUniqueVariableName(name + "$tape", newProgVariables);
+                newProgVariables.Add(tape);
+                contextProvider.AddLocalVariable(tape, QTypeInfo.Vec);
+                var count = new PostFixExpressionBuilder().val(loop.upperboundNode.DeepCopy()).val(loop.lowerboundNode.DeepCopy()).op(OperatorTypes.OP_SUB, QTypeInfo.Scalar);
+                if (loop.stepValue != null)
+                    count.val(loop.stepValue.DeepCopy()).op(OperatorTypes.OP_DIVIDE, QTypeInfo.Scalar).function("floor", 1, QTypeInfo.Scalar);
+                count.constant(1).op(OperatorTypes.OP_ADD, QTypeInfo.Scalar).constant(0).function("max", 2, QTypeInfo.Scalar);
+                codeBlock.InsertExpressionInstruction(loop.start, line, new PostFixExpressionBuilder().variableRef(tape, QTypeInfo.Vec).val(count).function("zeros", 1, QTypeInfo.Vec).assign(QTypeInfo.Vec));
+                var store = new PostFixExpressionBuilder().val(ExpressionTreeNodeUtils.MakeArrayIndExpr(tape, QTypeInfo.Scalar, pos.DeepCopy())).variableRef(name, type).assign(type);
+                codeBlock.InsertExpressionInstruction(atStart.Contains(name) ? loop.body : loop.end.Previous, line, store);
+                var value = new PostFixExpressionBuilder().val(ExpressionTreeNodeUtils.MakeArrayIndExpr(tape, QTypeInfo.Scalar, pos.DeepCopy()));
+                if (AutoDiffProvider.IsIntegerType(type))
+                    value.function("int", 1, QTypeInfo.Int);
+                restore.AddLast(new Quasar.Compiler.InstructionNodes.Expression(line, new PostFixExpressionBuilder().variableRef(name, type).val(value).assign(type)));
+            }
+            codeBlock.InsertExpressionInstruction(loop.end.Previous, line, new PostFixExpressionBuilder().val(pos).constant(1).op(OperatorTypes.OP_ADD_ASSIGN, QTypeInfo.Int));
+            loop.InsertAt(0, restore);
             return true;
         }
 
@@ -664,6 +739,8 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         OperatorTypes @operator = (OperatorTypes)instr.Expr.symbol.value;
                         ExpressionTreeNode refersTo = instr.Expr.children[0].DeepCopy();
                         ExpressionTreeNode expr = instr.Expr.children[1].DeepCopy();
+                        // The next statement of the forward code (the next block's first at the end of a block)
+                        var following = next != block.End ? next : (cs.children.SkipWhile(c => c != block).Skip(1).FirstOrDefault() as InstructionBlock)?.First;
 
                         // With no multipliers the body runs once with a null mulVar. Otherwise it
                         // runs once per multiplier, in reverse order.
@@ -694,9 +771,12 @@ namespace Quasar.CompMath.CodeBlockTransforms
 
                                     postfix.val(tempDerivTest);
                                     // -= keeps its sign. A plain copy from a variable, y = x,
-                                    // stays an assignment. Everything else adds the target's
-                                    // adjoint times the local derivative (+=).
-                                    postfix.op(@operator == OperatorTypes.OP_SUB_ASSIGN ? OperatorTypes.OP_SUB_ASSIGN : (@operator == OperatorTypes.OP_ASSIGN && expr.IsVariableRef()) ? OperatorTypes.OP_ASSIGN : OperatorTypes.OP_ADD_ASSIGN, refersTo.TypeInfo);
+                                    // stays an assignment when the next statement overwrites x
+                                    // (x's adjoint was passed on; a later read of x adds to it).
+                                    // Everything else adds the target's adjoint times the local
+                                    // derivative (+=).
+                                    postfix.op(@operator == OperatorTypes.OP_SUB_ASSIGN ? OperatorTypes.OP_SUB_ASSIGN : (@operator == OperatorTypes.OP_ASSIGN && expr.IsVariableRef() && following?.Expr != null &&
+                                        following.Expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && following.Expr.children[0].IsVariableRef() && following.Expr.children[0].GetVariableName() == expr.GetVariableName()) ? OperatorTypes.OP_ASSIGN : OperatorTypes.OP_ADD_ASSIGN, refersTo.TypeInfo);
 
                                     if (!AutoDiffProvider.IsDerivationSuccessful(tempDerivTest))
                                         throw new AutoDiffException(function, "Could not determine the derivative of `{0}` with respect to `{1}`. The result I get is `{2}`.",
