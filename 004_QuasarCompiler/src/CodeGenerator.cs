@@ -1164,8 +1164,12 @@ namespace Quasar.Compiler
                                     symbolIndexStack.Push(-1);
                                     break;
                                 default:
+                                    int target = -1;
                                     for (int k = PostFixExpression.GetNumOperands((OperatorTypes)symbol.value); k > 0; k--)
-                                        symbolIndexStack.Pop();
+                                        target = symbolIndexStack.Pop();
+                                    // the in-place operators (x += 1, a.b += 1, v[i] += 1) write to their first operand
+                                    if (target >= 0 && Utils_II.IsAtomicOperator((OperatorTypes)symbol.value))
+                                        useAddressOf[target] = true;
                                     symbolIndexStack.Push(-1);
                                     break;
                             }
@@ -1224,7 +1228,7 @@ namespace Quasar.Compiler
                                 symbolIndexStack.Pop(); // TypeName argument
                                 for (; n > 0; n--)
                                     symbolIndexStack.Pop();
-                                symbolIndexStack.Push(-1);
+                                symbolIndexStack.Push(i); // a.b = x assigns to it
                                 break;
                             }
                             for (int n = symbol.num_args; n > 0; n--)

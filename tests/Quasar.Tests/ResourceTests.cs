@@ -18,7 +18,10 @@ namespace Quasar.Tests
 		{
 			UiThread.Start();
 			string home = Programs.NewDir();
-			using (var p = Programs.Start("\"" + Path.Combine(Programs.BinDir, "Quasar.exe") + "\" \"" + Programs.Example("gui_windows.q") + "\"", home, home))
+			File.Copy(Programs.Example("gui_windows.q"), Path.Combine(home, "gui_windows.q"));
+			// interpreted, and built into an executable that runs in-process (imshow through the engine)
+			foreach (string args in new[] { "", "--make_exe " })
+			using (var p = Programs.Start("\"" + Path.Combine(Programs.BinDir, "Quasar.exe") + "\" " + args + "gui_windows.q", home, home))
 			{
 				var err = p.StandardError.ReadToEndAsync();
 				string output = "", line;

@@ -128,7 +128,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                         switch (fieldInfo.type.typeSpec)
                         {
-                            case QValue.Types.QVT_TYPEINFO:
+                            case QValue.Types.QVT_TYPEDOBJECT:
                                 // A field that holds a typed object is named by its object
                                 // definition, unless it carries the VTable flag, in which case the
                                 // type info itself is used.
@@ -139,6 +139,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                                 break;
 
+                            case QValue.Types.QVT_TYPEINFO:
                                 sb.AppendFormat("public {0} {1};\n", GetCSharpTypeName(fieldInfo.type.GetTypedObjectInfo(), true), DecorateMemberName(fieldInfo.name));
                                 break;
 

@@ -252,7 +252,7 @@ namespace Quasar.Compiler.Backends.CIL
                 num_args = args.Length;
             }
 
-            if ((var.type == CodeGenerator.VariableTypes.InputArgument || var.type == CodeGenerator.VariableTypes.TypeName)
+            if ((var.type == CodeGenerator.VariableTypes.Variable || var.type == CodeGenerator.VariableTypes.TypeName)
                 && var.typeInfo != null && var.typeInfo.typeSpec == QValue.Types.QVT_TYPEINFO && var.typeInfo.constantValue != null)
             {
                 // A constant type value that is not a function type is called as a constructor.
@@ -263,7 +263,7 @@ namespace Quasar.Compiler.Backends.CIL
                 }
             }
 
-            if (var.type == CodeGenerator.VariableTypes.InputArgument || var.type == CodeGenerator.VariableTypes.DeviceFunction
+            if (var.type == CodeGenerator.VariableTypes.Variable || var.type == CodeGenerator.VariableTypes.DeviceFunction
                 || var.type == CodeGenerator.VariableTypes.InputArgument
                 || var.type == CodeGenerator.VariableTypes.Function && !inlineLambda
                 || HasVariadicArgs(args))
@@ -471,8 +471,12 @@ namespace Quasar.Compiler.Backends.CIL
                 else
                 {
                     this.EmitStackPush(cb, args);
-                    this.EmitStatement(cb, String.Format("ce.FunctionCall(\"{0}\", {1});",
-                            functionName, args.Length));
+                    // disp, neither overloaded nor variadic, is not in the reduction table (the
+                    // runtime binds it by name): as in the interpreter, a replacement put there
+                    // (silent mode, the debugger) is called, else the method, and the values released
+                    this.EmitStatement(cb, String.Format(overloads.Length > 0 ? "ce.FunctionCall(\"{0}\", {1});"
+                        : "{{{{ var a = es.PopValue({1}); if (!ce.RuntimeReductionEngine.FunctionCall(new QFunctionKey(\"{0}\", {1}), es, a)) try {{{{ es.Push({2}.{0}({3})); }}}} finally {{{{ foreach (var v in a) CoreLibrary.Release(v); }}}} }}}}",
+                            functionName, args.Length, var.efd.boundMethod.DeclaringType.FullName, string.Join(", ", args.Select((arg, k) => "a[" + k + "]"))));
                 }
             }
             else if (var.type == CodeGenerator.VariableTypes.KernelFunction)

@@ -419,6 +419,9 @@ public partial class CILBackend : ICodeGeneratorBackend {
 
 		try
 		{
+			// as in the executable's Main: the interpreter imports the runtime, whose overloaded
+			// and variadic functions (imshow, plot) the program calls through the engine
+			new Quasar.Interpreter.DirectInterpreter(new CompiledProgram(), computationEngine, true, false);
 			if (flags.HasFlag(RunFlags.SilentMode))
 				Program.SilentModeOverrideGUIFunctions(computationEngine);
 			programType.InvokeMember("run", BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] { computationEngine, computationEngine.EvaluationStack });
