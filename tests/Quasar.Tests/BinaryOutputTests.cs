@@ -79,7 +79,8 @@ namespace Quasar.Tests
 		{
 			// a program named like a local of the generated Main, a typed global, a kernel loop, int * int in C#;
 			// typed classes (one a field of another), fields of an object and an element written
-			// (also with +=), disp (bound by name only), a function called through a variable
+			// (also with +=), disp (bound by name only), a function called through a variable, a
+			// lambda that captures a scalar (a float field of the closure struct)
 			string dir = Programs.NewDir("quasar-cil-"), other = Programs.NewDir("quasar-cil-");
 			try
 			{
@@ -87,9 +88,9 @@ namespace Quasar.Tests
 					+ "type point : mutable class\n    x : scalar\n    y : scalar\nendtype\ntype seg : mutable class\n    a : point\n    b : point\nendtype\n"
 					+ "n : int = 5\nv = zeros(n)\nfor i = 0..n-1\n    v[i] = 3*i*i - 2*i + 1\nendfor\nv[1] += 5\n"
 					+ "p = point(x:=3, y:=4)\np.x = p.x * 2\ns = seg(a:=p, b:=point(x:=1, y:=2))\no = object()\no.z = 7\no.z += 1\ndisp(o.z)\n"
-					+ "f = area\nprint v, \" area = \", f(6, 7), \" \", s.a.x, \" \", s.b.y\n");
+					+ "c = 1.5\ng = () -> c^2\nf = area\nprint v, \" area = \", f(6, 7), \" \", s.a.x, \" \", s.b.y, \" \", g()\n");
 				foreach (string run in new[] { Programs.Quasar("--make_exe args.q", dir), Mono(other, "\"" + Path.Combine(dir, "args.exe") + "\"") })
-					Assert.Contains("debugger.]\n8\n[1, 7, 9, 22, 41] area = 43 6 2", run);
+					Assert.Contains("debugger.]\n8\n[1, 7, 9, 22, 41] area = 43 6 2 2.25", run);
 			}
 			finally
 			{

@@ -167,6 +167,15 @@ namespace Quasar.Compiler.Backends.CIL
 				}
 
 				sb.Append(this.varInfo.alias);
+				// A captured scalar is a field of the raw closure struct, of the type the runtime
+				// lays out (float for single precision scalars).
+				if (this.value != null && this.varInfo.flags.HasFlag(CodeGenerator.VariableFlags.IsClosureVariable) && this.varInfo.typeInfo.typeSpec == QValue.Types.QVT_SCALAR)
+				{
+					sb.AppendFormat(" = ({0})(", this.backend.GetCSharpTypeName(this.varInfo.typeInfo, false));
+					this.value.Build(sb);
+					sb.Append(");");
+					return;
+				}
 				if (this.value != null)
 				{
 					sb.Append(" = ");
