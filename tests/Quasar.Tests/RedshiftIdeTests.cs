@@ -142,21 +142,30 @@ namespace Quasar.Tests
 
 		/// <summary>
 		/// Debug &gt; Start runs the startup program through the debug session manager; its output
-		/// shows in the immediate window.
+		/// shows in the immediate window. The IDE compiles kernels for every target, so a for loop
+		/// that the compiler parallelises and a parallel_do get one implementation per target and
+		/// the runtime's schedule picks the one for the engine; with the debugger (Start mode
+		/// Default debugger) and without (Run without debugging).
 		/// </summary>
 		[Fact]
 		public void DebugStartRunsTheProgramWithItsOutputInTheImmediateWindow()
 		{
 			string file = Path.Combine(ide.Dir, "hello_ide.q");
-			File.WriteAllText(file, "function [] = main()\n    print \"hello from the IDE\"\n    print 6*7\nend\n");
+			File.WriteAllText(file, "function [] = __kernel__ k(y : vec'unchecked, pos : int)\n    y[pos] = pos + 1\nend\n" +
+				"function [] = main()\n    print \"hello from the IDE\"\n    print 6*7\n    x = zeros(4)\n    for i=0..3\n        x[i] = 2*i\n    end\n" +
+				"    print x\n    y = zeros(3)\n    parallel_do(numel(y), y, k)\n    print y\nend\n");
 			UiThread.Run(() =>
 			{
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
-				int start = ImmediateWindow().Text.Length;
-				RedshiftCore.Actions.Debug.Start.Activate();
-				string text = WaitForImmediateWindow(start, "Program finished!");
-				Assert.Contains("starting program hello_ide.q", text);
-				Assert.Contains("hello from the IDE\n42\nProgram finished!", text);
+				foreach (RadioAction mode in new[] { RedshiftCore.Actions.Debug.StartMode_InternalNoDebugging, RedshiftCore.Actions.Debug.StartMode_InternalDebugging })
+				{
+					mode.Activate();
+					int start = ImmediateWindow().Text.Length;
+					RedshiftCore.Actions.Debug.Start.Activate();
+					string text = WaitForImmediateWindow(start, "Program finished!");
+					Assert.Contains("starting program hello_ide.q", text);
+					Assert.Contains("hello from the IDE\n42\n[0, 2, 4, 6]\n[1, 2, 3]\nProgram finished!", text);
+				}
 				RedshiftCore.Workspace.CloseActiveDocument();
 			});
 		}
