@@ -122,7 +122,7 @@ namespace Quasar.Compiler
                                     // modifier on the declared type also sets the REFERENCE flag
                                     // on the variable.
                                     LocalContext[varName] = new VariableInfo(varName, varType, LocalContext.currentInstruction, LocalContext,
-                                        VariableInfo.Flags.NONMERGEABLE | VariableInfo.Flags.DeclaredOnly |
+                                        VariableInfo.Flags.ForceNonPolymorphic | VariableInfo.Flags.DeclaredOnly | VariableInfo.Flags.KnownGoodType |
                                         ((((uint)varType.access_modifier & (uint)(AccessModifiers.@ref)) > 0) ? VariableInfo.Flags.REFERENCE : VariableInfo.Flags.None));
 
                                     stack.PushValue(new QValue(QValue.Types.QVT_VARIABLE_REF, varName));
@@ -270,8 +270,10 @@ namespace Quasar.Compiler
                     if (stack.CanPeek)
                     {
                         // After each symbol, the top of the stack gives the type of the
-                        // subexpression ending at i; an empty stack records Unspecified.
-                        var value = stack.Evaluate(stack.Peek(), false, true);
+                        // subexpression ending at i; an empty stack records Unspecified. This
+                        // is a look, not a use: the top may be an assignment target, so it is no
+                        // read of an outer (closure) variable; operands are tracked when popped.
+                        var value = stack.Evaluate(stack.Peek(), false, false);
                         expressionTypeInfo.items[i] = TypeInfoFromValue(value);
                     }
                     else

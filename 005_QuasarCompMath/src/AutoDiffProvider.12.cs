@@ -27,11 +27,41 @@ namespace Quasar.CompMath
             if (a.IsFunction(out funcName))
                 result = CodeTransform(a, x, null, matchResult.infoCallback, funcName, DiffFunction.Adjoint, AdjointCodeTransform,
                                        matchResult.contextProvider, DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null)));
+            else if (x.IsVariableRef())
+                result = ExpressionAdjoint(a, x, matchResult.infoCallback, matchResult.TVS, matchResult.contextProvider);
 
             if (result != null)
                 CodeBlock.PrecalculateConstants(result);
 
             return Yield(matchResult, result);
+        }
+
+        /// <summary>
+        /// The adjoint of an expression a that is linear in x, applied to x: the statement w = a
+        /// is swept back to x = a'(w), and w is renamed x (as for `$adjoint(sum(x),x)`).
+        /// </summary>
+        private ExpressionTreeNode ExpressionAdjoint(ExpressionTreeNode a, ExpressionTreeNode x, ReductionInfoCallback infoCallback, TruthValueSystem tvs, IContextProvider contextProvider)
+        {
+            if (IsLinear(a, x, infoCallback, contextProvider, affine: false) == Validity.Unsatisfiable)
+                throw new AutoDiffException("`$adjoint({0}, {1})`: the expression is not linear in `{1}`.", a, x);
+
+            var w = ExpressionTreeNodeUtils.MakeVariableRef("$adjoint_" + x.GetVariableName(), a.TypeInfo);
+            var classifiers = new Dictionary<ExpressionTreeNode, VariableClassifiers>(new TypelessExpressionTreeNodeEqualityComparer());
+            classifiers[x] = VariableClassifiers.InputArg;
+            classifiers[w] = VariableClassifiers.OutputArg;
+
+            var statement = new PostFixExpressionBuilder();
+            statement.val(w);
+            statement.val(a.DeepCopy());
+            statement.assign(a.TypeInfo);
+            var update = AdjointExpression(statement, classifiers, infoCallback, tvs, contextProvider, true)
+                .FirstOrDefault(u => u.children[0].IsVariableRefWithName(x.GetVariableName()));
+            if (update == null)
+                return null;
+
+            var result = update.children[1];
+            CodeBlock.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> { { w.GetVariableName(), x } }, result, false, false);
+            return result;
         }
 
         /// <summary>
@@ -64,13 +94,16 @@ namespace Quasar.CompMath
             inArgs[argIndex] = new ArgumentDecl(outArg.name, outArg.type);
             fd.inArgs = inArgs;
             fd.outArgs = new[] { new ArgumentDecl(inArg.name, inArg.type) };
+            // A host function holds its output in its closure; the output is an input now.
+            fd.closureVars.fields.Remove(outArg.name);
             function.UpdateExpression();
             function.UpdateFunctionType();
 
             IContextProvider functionContextProvider = new FunctionContextProvider(function, contextProvider.Compiler);
-            // AdjointBackwardSweep drops both ranges and rebuilds the function body itself.
+            // AdjointBackwardSweep drops both ranges and rebuilds the function body itself, before the
+            // body's end marker (the pushed range leaves it out, as in BackwardSweep).
             codeBlock.PushFunctionBody(function);
-            codeBlock.PushRange(function.Body);
+            codeBlock.PushRange(new InstructionRange(function.Body.First, function.Body.Last.Previous));
             codeBlock.ApplyTransform(new AdjointBackwardSweep(function, classifiers, inRef, this, infoCallback, inArg.type.IsScalar()), functionContextProvider);
 
             Log("Generated the adjoint `{0}` of argument `{1}`", fd.name, inArg.name);
@@ -87,9 +120,9 @@ namespace Quasar.CompMath
         {
             var a = matchResult.assignments["a"];
             var x = matchResult.assignments["x"];
+            // Without a mode, $diff of a vector-valued function is its Jacobian already (and is
+            // the same generated function as that of $diff(f(x), x)).
             var diffOptions = DiffOptions.Parse(Utils_II.GetValueOrDefault(matchResult.assignments, "opt", null));
-            if (diffOptions.jacobianTransformMode == JacobianTransform.Modes.none)
-                diffOptions.jacobianTransformMode = JacobianTransform.Modes.jacobian;
 
             if (IsLinear(a, x, matchResult.infoCallback, matchResult.contextProvider, affine: false) == Validity.Unsatisfiable)
                 throw new AutoDiffException("`$functomat({0}, {1})`: the expression is not linear in `{1}`.", a, x);

@@ -46,12 +46,14 @@ namespace Quasar.Compiler.Backends.Cpp
             #region Generate kernel code for the specified platform
 
             // The CUDA generator is switched to readable output and cross-module calls; a static
-            // local function (one without closure variables) gets internal linkage, others an exported C symbol.
+            // local function (a device function without closure variables of the Helios target)
+            // gets internal linkage, others (kernels) an exported C symbol, which the runtime finds
+            // by name in the program (LoadFunction, LoadKernelFunction).
             if (kgen.Generator is CuKernelFunctionGen)
             {
               ((CuKernelFunctionGen)kgen.Generator).EnableHumanReadableCode();
               ((CuKernelFunctionGen)kgen.Generator).supportsCrossModuleCalls = true;
-              if (!fd.HasClosureVariables())
+              if (heliosTarget && fd.functionType == FunctionTypes.DeviceFunction && !fd.HasClosureVariables())
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "static void";
               else
                 ((CuKernelFunctionGen)kgen.Generator).deviceReturnTypeCPU = ((CuKernelFunctionGen)kgen.Generator).kernelReturnTypeCPU = "extern \"C\" EXPORT void";
@@ -193,7 +195,8 @@ namespace Quasar.Compiler.Backends.Cpp
             this.EmitClassDefinition(_cb, closureVars.GetInstanceType());
 
             string closureVarName = GetUniqueVariableName(cb.context, vi.fd.name + "_closure", true);
-            var closureVi = (VariableInfo)cb.context[closureVarName];
+            var closureVi = (VariableInfo)DefineVariable(CodeGenerator.VariableTypes.Variable, closureVarName, closureVars.GetInstanceType());
+            cb.context.Add(closureVi);
             // The closure object is created from the value left on the stack by the class
             // definition just emitted, so the definition must be emitted before this pop.
             cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, closureVi, new ParametrizedExpression(closureVars.GetInstanceType(), "host->CreateTypedObject({0})",
@@ -227,7 +230,8 @@ namespace Quasar.Compiler.Backends.Cpp
             execExprBuilder.Append("\"), \n\t_T(\"");
             execExprBuilder.Append(escapedInvComp);
             execExprBuilder.Append("\"),\n\t_T(\"");
-            execExprBuilder.Append(vi.fd.symbol_name);
+            // The CPU entry point is the one written into this program (see the Helios branch).
+            execExprBuilder.Append((vi.fd.platformTargets & PlatformTargets.CPU) != 0 ? DecorateContextName(fd.contextName) + "_" + vi.alias + "_cpu" : vi.fd.symbol_name);
             execExprBuilder.Append("\"), ");
             execExprBuilder.AppendLine();
             execExprBuilder.Append(EnumToString("FF", fd.flags & (FunctionFlags.Virtual | FunctionFlags.StubOnly | FunctionFlags.Specialized | FunctionFlags.Native | FunctionFlags.Virtual | FunctionFlags.Virtual | FunctionFlags.Native)));
@@ -400,7 +404,11 @@ namespace Quasar.Compiler.Backends.Cpp
       if (imports.Contains(moduleInfo))
         return; //avoid duplicates
 
-      if (moduleInfo.moduleType == ModuleTypes.NativeLibrary || moduleInfo.moduleType == ModuleTypes.ManagedLibrary)
+      // The managed libraries that ImportHandler takes (the core library among them) come with
+      // the native host; any other managed library cannot be called from C++.
+      if (moduleInfo.moduleType == ModuleTypes.ManagedLibrary && ImportHandler(moduleInfo.moduleName))
+        return;
+      if (moduleInfo.moduleType == ModuleTypes.ManagedLibrary)
         throw new KernelFunctionGeneratorException("import \"{0}\" is not supported by HLC++ backend. Consider migrating to native Quasar modules (see External Interface Reference, topic \"Writing C++ libraries that can be used from Quasar\").", moduleInfo.fileName);
       // Only static C++ libraries need a runtime registration; other supported module types emit
       // nothing.
