@@ -142,10 +142,8 @@ namespace Quasar.Tests
 
 		/// <summary>
 		/// Debug &gt; Start runs the startup program through the debug session manager; its output
-		/// shows in the immediate window. The IDE compiles kernels for every target, so a for loop
-		/// that the compiler parallelises and a parallel_do get one implementation per target and
-		/// the runtime's schedule picks the one for the engine; with the debugger (Start mode
-		/// Default debugger) and without (Run without debugging).
+		/// shows in the immediate window, with and without the debugger. Kernels are compiled for every
+		/// target, so a parallelised for loop and a parallel_do go through the runtime's schedule.
 		/// </summary>
 		[Fact]
 		public void DebugStartRunsTheProgramWithItsOutputInTheImmediateWindow()
