@@ -470,6 +470,10 @@ namespace Quasar.Tests
 		public void MenuItemsThatEndedTheIdeLeaveItRunning()
 		{
 			var dialogs = new System.Collections.Generic.List<string>();
+			// An index left by an earlier run is older than the Redshift.exe a build copies beside it,
+			// and the focused browser then asks whether to update it: start without one, as a new install.
+			if (File.Exists(Quasar.Redshift.DocSystem.DocIndex.IndexFileName))
+				File.Delete(Quasar.Redshift.DocSystem.DocIndex.IndexFileName);
 			UiThread.Run(() =>
 			{
 				uint answering = AnswerDialogs(d =>
