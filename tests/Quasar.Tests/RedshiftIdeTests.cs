@@ -555,7 +555,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void EditorAndDebuggerGiveTheRightResults()
 		{
-			string typed = null, formatted = null, output = null, external = null;
+			string typed = null, formatted = null, output = null, external = null, about = null;
 			var bookmarkLines = new System.Collections.Generic.List<int>();
 			var lines = new System.Collections.Generic.List<int>();
 			var values = new System.Collections.Generic.List<string>();
@@ -649,8 +649,11 @@ namespace Quasar.Tests
 				{
 					if (d is ProgramStartupOptionsDialog)
 						Widgets<Entry>(d).Single().Text = "21";
+					if (d.GetType().Name == "AboutDialog")
+						about = string.Join("\n", Widgets<Label>(d).Select(l => l.Text));
 					return d is MessageDialog ? ResponseType.Yes : ResponseType.Ok;
 				});
+				RedshiftCore.Actions.Help.About.Activate();
 				RedshiftCore.Actions.Debug.SetProgramCmdLineArgs.Activate();
 				RedshiftCore.Actions.Debug.StartMode_ExternalNoDebugging.Activate();
 				int start = ImmediateWindow().Text.Length;
@@ -664,7 +667,7 @@ namespace Quasar.Tests
 			Assert.Equal("print \"hi\"", typed);
 			Assert.Equal("function y = f(x)\n\tif x > 0\n\t\ty = 1\n\telse\n\t\ty = 2\n\tend\nend\n", formatted);
 			Assert.Equal(new[] { 2, 4 }, bookmarkLines);
-			Assert.Matches(@"^1\.\d+$", RedshiftCore.System.GetRedshiftVersionString());
+			Assert.Matches(@"Version\n    1\.\d+   Build date", about);
 
 			Assert.Equal(4, nextStatementLine);
 			// The step from line 4 printed nothing: a prompt takes the typed line.

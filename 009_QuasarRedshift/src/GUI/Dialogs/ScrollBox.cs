@@ -28,7 +28,6 @@ namespace Quasar.Redshift.GUI.Dialogs
 		public ScrollBox()
 		{
 			image = Core.RedshiftCore.Resources.GetBitmap("About.Image.png");
-			SetSizeRequest(image.Width, image.Height);
 
 			string text = string.Join("\n", AppDomain.CurrentDomain.GetAssemblies()
 				.Select(a => a.GetName())
@@ -38,8 +37,13 @@ namespace Quasar.Redshift.GUI.Dialogs
 			layout = CreatePangoLayout(text);
 			layout.Alignment = Pango.Alignment.Center;
 			layout.Spacing = LineSpacing * (int)Pango.Scale.PangoScale;
-			layout.Width = image.Width * (int)Pango.Scale.PangoScale;
-			scroll = image.Height;
+			// The box fits both the picture and the text, so that a picture smaller than the text
+			// (the placeholder of a missing resource) neither wraps nor cuts the lines.
+			int w, h;
+			layout.GetPixelSize(out w, out h);
+			layout.Width = Math.Max(image.Width, w) * (int)Pango.Scale.PangoScale;
+			SetSizeRequest(Math.Max(image.Width, w), Math.Max(image.Height, h));
+			scroll = Math.Max(image.Height, h);
 
 			TimerHandle = GLib.Timeout.Add(TimerInterval, ScrollDown);
 		}
@@ -61,7 +65,7 @@ namespace Quasar.Redshift.GUI.Dialogs
 		{
 			int x = Math.Max(0, (Allocation.Width - image.Width) / 2);
 			GdkWindow.DrawPixbuf(Style.BlackGC, image, 0, 0, x, 0, image.Width, image.Height, RgbDither.None, 0, 0);
-			GdkWindow.DrawLayout(Style.TextGC(StateType.Normal), x, scroll, layout);
+			GdkWindow.DrawLayout(Style.TextGC(StateType.Normal), Math.Max(0, (Allocation.Width - layout.Width / (int)Pango.Scale.PangoScale) / 2), scroll, layout);
 			return true;
 		}
 
