@@ -142,21 +142,28 @@ namespace Quasar.Tests
 
 		/// <summary>
 		/// Debug &gt; Start runs the startup program through the debug session manager; its output
-		/// shows in the immediate window.
+		/// shows in the immediate window, with and without the debugger. Kernels are compiled for every
+		/// target, so a parallelised for loop and a parallel_do go through the runtime's schedule.
 		/// </summary>
 		[Fact]
 		public void DebugStartRunsTheProgramWithItsOutputInTheImmediateWindow()
 		{
 			string file = Path.Combine(ide.Dir, "hello_ide.q");
-			File.WriteAllText(file, "function [] = main()\n    print \"hello from the IDE\"\n    print 6*7\nend\n");
+			File.WriteAllText(file, "function [] = __kernel__ k(y : vec'unchecked, pos : int)\n    y[pos] = pos + 1\nend\n" +
+				"function [] = main()\n    print \"hello from the IDE\"\n    print 6*7\n    x = zeros(4)\n    for i=0..3\n        x[i] = 2*i\n    end\n" +
+				"    print x\n    y = zeros(3)\n    parallel_do(numel(y), y, k)\n    print y\nend\n");
 			UiThread.Run(() =>
 			{
 				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
-				int start = ImmediateWindow().Text.Length;
-				RedshiftCore.Actions.Debug.Start.Activate();
-				string text = WaitForImmediateWindow(start, "Program finished!");
-				Assert.Contains("starting program hello_ide.q", text);
-				Assert.Contains("hello from the IDE\n42\nProgram finished!", text);
+				foreach (RadioAction mode in new[] { RedshiftCore.Actions.Debug.StartMode_InternalNoDebugging, RedshiftCore.Actions.Debug.StartMode_InternalDebugging })
+				{
+					mode.Activate();
+					int start = ImmediateWindow().Text.Length;
+					RedshiftCore.Actions.Debug.Start.Activate();
+					string text = WaitForImmediateWindow(start, "Program finished!");
+					Assert.Contains("starting program hello_ide.q", text);
+					Assert.Contains("hello from the IDE\n42\n[0, 2, 4, 6]\n[1, 2, 3]\nProgram finished!", text);
+				}
 				RedshiftCore.Workspace.CloseActiveDocument();
 			});
 		}
@@ -463,6 +470,10 @@ namespace Quasar.Tests
 		public void MenuItemsThatEndedTheIdeLeaveItRunning()
 		{
 			var dialogs = new System.Collections.Generic.List<string>();
+			// An index left by an earlier run is older than the Redshift.exe a build copies beside it,
+			// and the focused browser then asks whether to update it: start without one, as a new install.
+			if (File.Exists(Quasar.Redshift.DocSystem.DocIndex.IndexFileName))
+				File.Delete(Quasar.Redshift.DocSystem.DocIndex.IndexFileName);
 			UiThread.Run(() =>
 			{
 				uint answering = AnswerDialogs(d =>
@@ -544,7 +555,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void EditorAndDebuggerGiveTheRightResults()
 		{
-			string typed = null, formatted = null, output = null, external = null;
+			string typed = null, formatted = null, output = null, external = null, about = null;
 			var bookmarkLines = new System.Collections.Generic.List<int>();
 			var lines = new System.Collections.Generic.List<int>();
 			var values = new System.Collections.Generic.List<string>();
@@ -638,8 +649,11 @@ namespace Quasar.Tests
 				{
 					if (d is ProgramStartupOptionsDialog)
 						Widgets<Entry>(d).Single().Text = "21";
+					if (d.GetType().Name == "AboutDialog")
+						about = string.Join("\n", Widgets<Label>(d).Select(l => l.Text));
 					return d is MessageDialog ? ResponseType.Yes : ResponseType.Ok;
 				});
+				RedshiftCore.Actions.Help.About.Activate();
 				RedshiftCore.Actions.Debug.SetProgramCmdLineArgs.Activate();
 				RedshiftCore.Actions.Debug.StartMode_ExternalNoDebugging.Activate();
 				int start = ImmediateWindow().Text.Length;
@@ -653,7 +667,7 @@ namespace Quasar.Tests
 			Assert.Equal("print \"hi\"", typed);
 			Assert.Equal("function y = f(x)\n\tif x > 0\n\t\ty = 1\n\telse\n\t\ty = 2\n\tend\nend\n", formatted);
 			Assert.Equal(new[] { 2, 4 }, bookmarkLines);
-			Assert.Matches(@"^1\.\d+$", RedshiftCore.System.GetRedshiftVersionString());
+			Assert.Matches(@"Version\n    1\.\d+   Build date", about);
 
 			Assert.Equal(4, nextStatementLine);
 			// The step from line 4 printed nothing: a prompt takes the typed line.
