@@ -655,15 +655,15 @@ namespace Quasar.Compiler
                         else if (node.IsFunction("parallel_do") || node.IsFunction("serial_do"))
                         {
                             // For parallel_do and serial_do, the last child is the function and
-                            // the first child is not one of its arguments. The children match only
-                            // when there are exactly two more children than the function has
-                            // inputs.
+                            // the first child is not one of its arguments. The children match
+                            // when there are at least two more children than the function's type
+                            // has inputs: closure variables promoted to arguments come last.
                             if (node.children.Length >= 2)
                             {
                                 FunctionTypeInfo fti;
                                 if ((fti = node.children.Last().TypeInfo as FunctionTypeInfo) != null)
                                 {
-                                    if (node.children.Length == fti.inArgTypes.Length + 2)
+                                    if (node.children.Length >= fti.inArgTypes.Length + 2)
                                     {
                                         // is matrix capable
                                         for (int i = 0; i < fti.inArgTypes.Length; i++)
