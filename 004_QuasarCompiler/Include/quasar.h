@@ -320,6 +320,16 @@ namespace quasar
 		if (n >= 0) qelems(a)[n] = T(v);
 		return T(v);
 	}
+	// vecX_get_ref_at<T, N, Mode>(v, i): the element itself, e.g. for an atomic operation on it. An
+	// index outside (no error in the mode) refers to a scratch element holding 0.
+	template<class T, int N, class M, class V, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T& vecX_get_ref_at(V& a, int i)
+	{
+		static thread_local T outside;
+		long n = qindex<M>(&a, N * (int)sizeof(T), (unsigned)i < (unsigned)N, (long)i);
+		if (n >= 0) return qelems(a)[n];
+		outside = T(0);
+		return outside;
+	}
 	// vector_get_at / vector_set_at on a small vector: the generator writes them for an index into
 	// a one-dimensional vecX/ivecX value.
 	template<class M, class T = scalar, class V, class = typename std::enable_if<qsmallvec<V>::value>::type> inline T vector_get_at(const V& a, int i)

@@ -179,8 +179,15 @@ namespace quasar
 		return Evaluate("GetAt", { QValue(i) }, [x](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_ArrayGetAt(engine, x, 1, 0); });
 	}
 
+	QValue QValue::GetAt(std::initializer_list<QValue> indices) const
+	{
+		const qvalue_t* x = &value;
+		int n = (int)indices.size();
+		return Evaluate("GetAt", indices, [x, n](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_ArrayGetAt(engine, x, n, 0); });
+	}
+
 	// The runtime's OperatorTypes.
-	enum Operators { OP_ADD = 0, OP_SUB = 1, OP_MULTIPLY = 2, OP_DIVIDE = 3, OP_LESS = 14, OP_LESSOREQ = 15, OP_GREATER = 16, OP_GREATEROREQ = 17, OP_EQUAL = 18, OP_NOTEQUAL = 19 };
+	enum Operators { OP_ADD = 0, OP_SUB = 1, OP_MULTIPLY = 2, OP_DIVIDE = 3, OP_LESS = 14, OP_LESSOREQ = 15, OP_GREATER = 16, OP_GREATEROREQ = 17, OP_EQUAL = 18, OP_NOTEQUAL = 19, OP_DOTDOT = 23, OP_DOTDOTDOT = 24 };
 
 	static QValue Operation(Operators op, const QValue& a, const QValue& b)
 	{
@@ -197,6 +204,11 @@ namespace quasar
 	QValue operator>=(const QValue& a, const QValue& b) { return Operation(OP_GREATEROREQ, a, b); }
 	QValue operator==(const QValue& a, const QValue& b) { return Operation(OP_EQUAL, a, b); }
 	QValue operator!=(const QValue& a, const QValue& b) { return Operation(OP_NOTEQUAL, a, b); }
+
+	// The engine pops a, then the step (a..step..b only), then b.
+	Range::Range(const QValue& a, const QValue& b) : QValue(Operation(OP_DOTDOT, a, b)) {}
+	Range::Range(const QValue& a, const QValue& b, const QValue& step)
+		: QValue(Evaluate("Range", { a, step, b }, [](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_Process(engine, OP_DOTDOTDOT); })) {}
 
 	//------------------------------------------------------------------ Type, Function
 	Type::Type(const qchar* typeName)

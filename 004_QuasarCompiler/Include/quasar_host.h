@@ -267,6 +267,10 @@ namespace quasar
 		template<class... T> std::tuple<T...> Unpack() const { return UnpackAt<T...>(std::index_sequence_for<T...>()); }
 		// The element at position i (from 0) of a vector or cell matrix.
 		QValue GetAt(int i) const;
+		// x(i, j, ...) as Quasar's x[i, j, ...]: an element, or a part where an index is a vector
+		// or a Range (Range() is ':').
+		QValue GetAt(std::initializer_list<QValue> indices) const;
+		template<class... I> QValue operator()(const I&... indices) const { return GetAt({ QValue(indices)... }); }
 		// Makes a global variable of a module visible to Quasar code under its name.
 		static void WriteHostVariable(IQuasarHost* host, const qchar* name, const QValue& value);
 
@@ -296,6 +300,16 @@ namespace quasar
 	QValue operator>=(const QValue& a, const QValue& b);
 	QValue operator==(const QValue& a, const QValue& b);
 	QValue operator!=(const QValue& a, const QValue& b);
+
+	// a..b and a..step..b (Range(a, b, step)) as Quasar evaluates them: the row vector
+	// [a, a + step, ..., b]. Range() is the index ':' (all of a dimension).
+	class Range : public QValue
+	{
+	public:
+		Range() {}
+		Range(const QValue& a, const QValue& b);
+		Range(const QValue& a, const QValue& b, const QValue& step);
+	};
 
 	// The Quasar name of the element types of CreateVector/Matrix/Cube.
 	template<class T> struct type_name;
