@@ -304,6 +304,8 @@ namespace Quasar.Compiler.Backends.CUDA
                             throw new NotSupportedException();
                     }
                 }
+                // The element is read and written in one go: users take the result, not the operation again.
+                res.definition.expr.SetDisableSubstitution();
                 return res.data;
             }
                
@@ -339,7 +341,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             AddAssignmentStatement(res, "({0}<{7}, {6}, {1}>({2}, int({3}), {5}, {4}))",
                                 GetAtomicSetterName(matvar.data.modifiers, 1), atomicopstr, matvar, idxs[0], val, refval, resvartstr, GetModifierSuffix(matvar.data.modifiers));
                         else
-                            AddAssignmentStatement(res, "({0}<{7}, {6}, {1}>({2}, int({3}), {4}))",
+                            AddAssignmentStatement(res, "({0}<{6}, {5}, {1}>({2}, int({3}), {4}))",
                                 GetAtomicSetterName(matvar.data.modifiers, 1), atomicopstr, matvar, idxs[0], val, resvartstr, GetModifierSuffix(matvar.data.modifiers));
                         break;
                     case 2:
@@ -347,7 +349,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             AddAssignmentStatement(res, "({0}<{8}, {7}, {1}>({2}, make_int2({3}, {4}), {6}, {5}))",
                                 GetAtomicSetterName(matvar.data.modifiers, 2), atomicopstr, matvar, idxs[0], idxs[1], val, refval, resvartstr, GetModifierSuffix(matvar.data.modifiers));
                         else
-                            AddAssignmentStatement(res, "({0}<{8}, {7}, {1}>({2}, make_int2({3}, {4}), {5}))",
+                            AddAssignmentStatement(res, "({0}<{7}, {6}, {1}>({2}, make_int2({3}, {4}), {5}))",
                                 GetAtomicSetterName(matvar.data.modifiers, 2), atomicopstr, matvar, idxs[0], idxs[1], val, resvartstr, GetModifierSuffix(matvar.data.modifiers));
                         break;
                     case 3:
@@ -355,7 +357,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             AddAssignmentStatement(res, "({0}<{9}, {8}, {1}>({2}, make_int3({3}, {4}, {5}), {7}, {6}))",
                                 GetAtomicSetterName(matvar.data.modifiers, 3), atomicopstr, matvar, idxs[0], idxs[1], idxs[2], val, refval, resvartstr, GetModifierSuffix(matvar.data.modifiers));
                         else
-                            AddAssignmentStatement(res, "({0}<{9}, {8}, {1}>({2}, make_int3({3}, {4}, {5}), {6}))",
+                            AddAssignmentStatement(res, "({0}<{8}, {7}, {1}>({2}, make_int3({3}, {4}, {5}), {6}))",
                                 GetAtomicSetterName(matvar.data.modifiers, 3), atomicopstr, matvar, idxs[0], idxs[1], idxs[2], val, resvartstr, GetModifierSuffix(matvar.data.modifiers));
                         break;
                     default:
@@ -389,6 +391,8 @@ namespace Quasar.Compiler.Backends.CUDA
                         AddAssignmentStatement(res, exprstr.ToString(), exprParams.ToArray());
                         break;
                 }
+                // The element is read and written in one go: users take the result, not the operation again.
+                res.definition.expr.SetDisableSubstitution();
                 return res.data;
             }
             if (indices.Length > matrix.num_dims)
