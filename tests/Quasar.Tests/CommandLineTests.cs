@@ -167,13 +167,15 @@ namespace Quasar.Tests
 		public void ReductionsAndPowersInParallelisedLoops()
 		{
 			// A max reduction (max_assign was not implemented), ^ in a kernel (OP_POW was not a
-			// kernel operator) and a small-vector reduction (its atomic call did not compile in C++).
+			// kernel operator), a kernel lambda writing a global matrix ('Undefined variable A') and
+			// a small-vector reduction (its atomic call did not compile in C++).
 			string output = Run("v = [3.0, 9.0, 2.0, 7.0]\nm = 0\nfor i = 0..numel(v)-1\n    m = max(m, v[i])\nendfor\n" +
 				"y = zeros(4)\nfor j = 0..3\n    y[j] = v[j]^2\nendfor\n" +
+				"A = zeros(4)\ng = __kernel__ (pos : int) -> A[pos] = pos * 2\nparallel_do(4, g)\n" +
 				"x = [1.0, 2.0, 3.0]\nb = [1.0, 1.0, 1.0]\nz = [0.0, 0.0, 0.0]\nfor k = 0..2\n    z += x*2*b[k]\nendfor\n" +
-				"print m, \" \", y, \" \", z\n", out int exitCode);
+				"print m, \" \", y, \" \", A, \" \", z\n", out int exitCode);
 			Assert.Equal(0, exitCode);
-			Assert.Contains("9 [9, 81, 4, 49] [6, 12, 18]\n", output);
+			Assert.Contains("9 [9, 81, 4, 49] [0, 2, 4, 6] [6, 12, 18]\n", output);
 		}
 
 		[Fact]

@@ -969,6 +969,7 @@ namespace Quasar.Compiler.CodeFactory
                         break;
 
                     case SymbolTypes.Function:
+                    case SymbolTypes.ArrayIndexer:
                         {
                             string varName = (string)sym.value;
                             if (searchVar == null || varName == searchVar)

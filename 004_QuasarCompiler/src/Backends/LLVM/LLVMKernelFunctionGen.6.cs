@@ -561,7 +561,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         void EmitMatrixDataPtr(Ref matrixRef)
         {
-            matrixRef.pushTo(gen);
+            if (matrixRef.data.length > 1) matrixRef.pushRefTo(gen); else matrixRef.pushTo(gen);
             // Values with a length above one are small vectors reached by reference; their data
             // pointer is read through the reference at index 0.
             if (matrixRef.data.length > 1)

@@ -28,6 +28,7 @@ namespace Quasar.Compiler.Backends.LLVM
             switch (modifiers)
             {
                 // dirichlet
+                case AccessModifiers.@checked:
                 case AccessModifiers.none:
                 case AccessModifiers.safe:
                     checkBounds = true;
@@ -77,7 +78,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 if (success == false)
                 {
                     gen.name("bndschk");
-                    if (modifiers == AccessModifiers.none)
+                    if (modifiers == AccessModifiers.@checked)
                     {
                         cond = gen.tag();
                         EmitMatrixDataPtr(matrix);
