@@ -148,6 +148,19 @@ namespace Quasar.Tests
 			});
 			InFolder("cil_args.q", "cil_args.q", "--make_exe cil_args.q", (dir, output) =>
 				Assert.Contains("Function `main`: wrong number of arguments (expected: 1, got 0)", output));
+			// typed arguments with a default (main's and a function's), given and left out
+			string dir = Programs.NewDir("quasar-cil-");
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "dflt.q"), "function y = twice(x : scalar = 1.5, s : string = \"x\")\n    y = sprintf(\"%s%g\", s, x * 2)\nendfunction\n"
+					+ "function [] = main(n : int = 3)\n    print n * 2, \" \", twice(), \" \", twice(n, \"y\")\nendfunction\n");
+				Assert.Contains("6 x3 y6", Programs.Quasar("--make_exe dflt.q", dir));
+				Assert.Contains("10 x3 y10", Mono(dir, "dflt.exe 5"));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
 		}
 
 		[Fact]

@@ -251,7 +251,8 @@ namespace Quasar.Compiler.Backends.CIL
             Utils_II.ForEach(fd.inArgs, (arg, index) =>
             {
                 if (index > 0) sb.Append(", ");
-                sb.Append(GetCSharpVariableTypeName(arg.type));
+                // an argument with a default is optional: the preamble assigns the default when none was passed
+                sb.Append(arg.defaultValue != null ? "[Optional] QValue" : GetCSharpVariableTypeName(arg.type));
                 sb.Append(" ");
                 ExprFromVariable(localContext[arg.name]).Build(sb);
             });
