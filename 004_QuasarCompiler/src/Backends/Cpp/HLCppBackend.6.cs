@@ -297,6 +297,16 @@ namespace Quasar.Compiler.Backends.Cpp
                 compiler.Contexts.Pop(true);
             }
 
+            // An argument that the body holds as a runtime value (a small vector passed to a
+            // kernel: CodeGenerator drops its fixed length) is taken as <name>_in and copied into
+            // a QValue of its own name, which the kernel writes and the body reads.
+            foreach (var arg in fd.inArgs.Where(a => GetCppTypeName(((VariableInfo)localContext[a.name]).typeInfo) != AddLocalCppTypeName(a)))
+            {
+                var name = DecorateVariableName(arg.name);
+                newCb.statements[0] = new ExpressionStatement(newCb.ip, QTypeInfo.Unspecified, System.Text.RegularExpressions.Regex.Replace(newCb.statements[0].ToString(), "\\b" + name + "(?=[,)])", name + "_in"));
+                EmitStatement(newCb, "QValue " + name + " = (QValue)" + name + "_in;");
+            }
+
             ProcessFunctionReturnVals(fd, localContext, vi, function.Body);
 
 
