@@ -186,6 +186,19 @@ namespace quasar
 		return Evaluate("GetAt", indices, [x, n](const QuasarContext& ctx, void* engine) { return ctx.computationEngine_ArrayGetAt(engine, x, n, 0); });
 	}
 
+	void QValue::SetAt(const std::vector<QValue>& indices, const QValue& v) const
+	{
+		IQuasarHost* host = IQuasarHost::GetInstance();
+		const QuasarContext& ctx = host->Context();
+		void* engine = ctx.getComputationEngine(nullptr);
+		std::vector<qvalue_t> in;
+		for (const QValue& a : indices) in.push_back(a.raw());
+		in.push_back(v.raw());
+		if (!ctx.stack_PushMultiple(ctx.computationEngine_GetEvaluationStack(engine, nullptr), in.data(), (int)in.size()) ||
+			!ctx.computationEngine_ArraySetAt(engine, &value, (int)indices.size(), 0))
+			host->ThrowLastError("SetAt");
+	}
+
 	// The runtime's OperatorTypes.
 	enum Operators { OP_ADD = 0, OP_SUB = 1, OP_MULTIPLY = 2, OP_DIVIDE = 3, OP_LESS = 14, OP_LESSOREQ = 15, OP_GREATER = 16, OP_GREATEROREQ = 17, OP_EQUAL = 18, OP_NOTEQUAL = 19, OP_DOTDOT = 23, OP_DOTDOTDOT = 24 };
 

@@ -157,7 +157,7 @@ namespace quasar
 		int (*computationEngine_ConstructCellMatrix)(void* engine, int length, int unusedFlags);
 		QuasarFunctionPtr computationEngine_FunctionCall, computationEngine_FunctionExists;
 		int (*computationEngine_ArrayGetAt)(void* engine, const qvalue_t* x, int numIndices, int boundsMode);
-		QuasarFunctionPtr computationEngine_ArraySetAt;
+		int (*computationEngine_ArraySetAt)(void* engine, const qvalue_t* x, int numIndices, int boundsMode);
 		int (*computationEngine_Synchronize)(void* engine, int unusedFlags);
 		int (*stack_PushMultiple)(void* stack, const qvalue_t* values, int count);
 		int (*stack_PopMultiple)(void* stack, qvalue_t* values, int count);
@@ -204,6 +204,7 @@ namespace quasar
 
 	//------------------------------------------------------------------ QValue
 	class IQuasarHost;
+	class QValueAt;
 	// The small vectors of quasar.h (scalar3, int2 ...).
 	template<class T> struct vec2T;
 	template<class T> struct vec3T;
@@ -270,7 +271,9 @@ namespace quasar
 		// x(i, j, ...) as Quasar's x[i, j, ...]: an element, or a part where an index is a vector
 		// or a Range (Range() is ':').
 		QValue GetAt(std::initializer_list<QValue> indices) const;
-		template<class... I> QValue operator()(const I&... indices) const { return GetAt({ QValue(indices)... }); }
+		template<class... I> QValueAt operator()(const I&... indices) const;
+		// x[i, j, ...] = v: writes into the object x holds (the value is pushed after the indices).
+		void SetAt(const std::vector<QValue>& indices, const QValue& v) const;
 		// Makes a global variable of a module visible to Quasar code under its name.
 		static void WriteHostVariable(IQuasarHost* host, const qchar* name, const QValue& value);
 
@@ -300,6 +303,24 @@ namespace quasar
 	QValue operator>=(const QValue& a, const QValue& b);
 	QValue operator==(const QValue& a, const QValue& b);
 	QValue operator!=(const QValue& a, const QValue& b);
+
+	// x(i, j, ...): the element or part (GetAt), which writes into x when assigned to (SetAt).
+	class QValueAt : public QValue
+	{
+	public:
+		QValueAt(const QValue& x, std::initializer_list<QValue> indices) : QValue(x.GetAt(indices)), x(x), indices(indices) {}
+		QValueAt& operator=(const QValue& v) { x.SetAt(indices, v); QValue::operator=(v); return *this; }
+		QValueAt& operator=(const QValueAt& v) { return *this = (const QValue&)v; }
+		// x[i, j] += v ...
+		QValueAt& InplaceAdd(const QValue& v) { return *this = (const QValue&)*this + v; }
+		QValueAt& InplaceSubtract(const QValue& v) { return *this = (const QValue&)*this - v; }
+		QValueAt& InplaceMultiply(const QValue& v) { return *this = (const QValue&)*this * v; }
+		QValueAt& InplaceDivide(const QValue& v) { return *this = (const QValue&)*this / v; }
+	private:
+		QValue x;
+		std::vector<QValue> indices;
+	};
+	template<class... I> QValueAt QValue::operator()(const I&... indices) const { return QValueAt(*this, { QValue(indices)... }); }
 
 	// a..b and a..step..b (Range(a, b, step)) as Quasar evaluates them: the row vector
 	// [a, a + step, ..., b]. Range() is the index ':' (all of a dimension).

@@ -9,7 +9,8 @@ namespace Quasar.Tests
 	/// The HLC++ back-end as the command line uses it: `Quasar.exe --transpile=prog.cpp prog.q` writes
 	/// a program with functions, loops, a matrix and kernels (one with a closure, at the top level),
 	/// a reduction loop (its closure field is the kernel's output), built-ins on small vectors,
-	/// small vectors written by kernels and ranges as C++ (prog.cpp and prog.h) over the host API
+	/// small vectors written by kernels (also an argument), matrix elements written on the host
+	/// and ranges as C++ (prog.cpp and prog.h) over the host API
 	/// of bin/include, and `--make_native prog.q` also builds the native program prog.64 beside it
 	/// and runs it. The native programs start the
 	/// runtime through the one file /tmp/quasar_init, as those of NativeModuleTests do.
@@ -24,6 +25,13 @@ end
 function y = filled(n : int)
     v = [0.0, 0.0, 0.0]
     parallel_do(3, v, __kernel__ (v : vec3, pos : int) -> v[pos] = pos * n)
+    y = v
+end
+
+function y = doubled(v : vec3)
+    for k = 0..2
+        v[k] = 2 * v[k]
+    end
     y = v
 end
 
@@ -43,6 +51,10 @@ d = [1.0, 2.0]
 parallel_do(2, d, __kernel__ (d : vec2, pos : int) -> d[pos] += 5)
 r = 1..3
 print ""filled(2) = "", filled(2), "", d = "", d, "", x[1..2] = "", x[1..2], "", r = "", r
+M = zeros(2, 3)
+M[1, 0] = 5
+M[1, 2] += 2
+print ""doubled = "", doubled([1.0, 2.0, 3.0]), "", M[1, :] = "", M[1, :]
 
 function [] = main()
     total = 0
@@ -60,6 +72,9 @@ end
 
 		/// <summary>A small vector written by a kernel with a closure (filled) and by += in a kernel (d), and ranges.</summary>
 		const string Filled = "filled(2) = [0, 2, 4], d = [6, 7], x[1..2] = [30, 50], r = [1, 2, 3]";
+
+		/// <summary>A vec3 argument written by the kernel of a for loop (doubled), and matrix elements written on the host.</summary>
+		const string Written = "doubled = [2, 4, 6], M[1, :] = [5, 0, 2]";
 
 		/// <summary>A C++ program that hosts the runtime and runs the transpiled module, then its main.</summary>
 		const string HostMain = @"#include ""prog.h""
@@ -107,6 +122,7 @@ int main()
 				Assert.Contains("x = [10, 30, 50, 70]", ran);
 				Assert.Contains("s = 160, sum(ones(3)) = 3", ran);
 				Assert.Contains(Filled, ran);
+				Assert.Contains(Written, ran);
 				Assert.Contains("sum(B) = 48", ran);
 			});
 		}
@@ -118,7 +134,7 @@ int main()
 			{
 				Assert.True(File.Exists(Path.Combine(dir, "prog.64")), output);
 				string interpreted = Programs.Quasar("prog.q", dir, dir);
-				foreach (var line in new[] { "x = [10, 30, 50, 70]", "s = 160, sum(ones(3)) = 3", Filled, "total = 115", "B = [[ 3,  5,  7],\n [ 9, 11, 13]]", "sum(B) = 48" })
+				foreach (var line in new[] { "x = [10, 30, 50, 70]", "s = 160, sum(ones(3)) = 3", Filled, Written, "total = 115", "B = [[ 3,  5,  7],\n [ 9, 11, 13]]", "sum(B) = 48" })
 				{
 					Assert.Contains(line, interpreted);
 					Assert.Contains(line, output);
