@@ -2338,9 +2338,10 @@ namespace Quasar.Compiler
 				typeExpr.symbol.Set(new Symbol(SymbolTypes.TypeName, typeExpr.symbol.value));
 				typeExpr.type.value	=	STypeInfo.Parse((string)typeExpr.symbol.value, Compiler.TypeResolver, contextStack.typeCache);
 				typeExpr.type.type	=	SValue.Types.QVT_LAMBDAEXPRESSION;
+				return true;
 			}
 
-			return true;
+			return false;
 		}
 
 		/// <summary>

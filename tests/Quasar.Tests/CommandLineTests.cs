@@ -93,6 +93,10 @@ namespace Quasar.Tests
 			output = Run("y : scalar = 1\ny = 2\nf : [scalar -> scalar] = x -> 2*x\nprint y, f(3)\n", out exitCode);
 			Assert.Equal(0, exitCode);
 			Assert.Contains("26", output);
+			// type(x, "name") reads the type name once and gives 1 or 0 (it had looped forever).
+			output = Run("a = [0, 0, 0]\nb = int([1, 2, 3])\nprint type(a, \"vec3\"), type(a, \"string\"), type(b, \"ivec3\"), type(b, \"vec3\"), type(a, scalar)\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("10100", output);
 		}
 
 		[Fact]
