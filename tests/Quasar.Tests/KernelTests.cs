@@ -164,11 +164,22 @@ namespace Quasar.Tests
 		public void KernelWriteOutsideTheMatrixIsAnError()
 		{
 			// Only a 'checked matrix raises the error; without a modifier the access mode is Zero
-			// and a write outside is ignored.
-			int exitCode;
-			string output = RunProgram("quasar_kernel_oob", "function [] = __kernel__ shift_kernel(A : mat'checked, pos : ivec2)\n    A[pos[0] + 5, pos[1]] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), B, shift_kernel)\n    print B\nendfunction\n", out exitCode);
-			Assert.NotEqual(0, exitCode);
-			Assert.Contains("index out of bounds detected", output);
+			// and a write outside is ignored. The C++ and the LLVM (--llvm) back-ends both stop.
+			string file = Path.Combine(Path.GetTempPath(), "quasar_kernel_oob.q");
+			File.WriteAllText(file, "function [] = __kernel__ shift_kernel(A : mat'checked, pos : ivec2)\n    A[pos[0] + 5, pos[1]] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), B, shift_kernel)\n    print B\nendfunction\n");
+			try
+			{
+				foreach (string options in new[] { "", "--llvm " })
+				{
+					string output = Run(file, out int exitCode, options: options);
+					Assert.Equal(4, exitCode);
+					Assert.Contains("index out of bounds detected", output);
+				}
+			}
+			finally
+			{
+				File.Delete(file);
+			}
 		}
 
 		[Fact]

@@ -536,6 +536,7 @@ namespace Quasar.Compiler.Backends.LLVM
 				gen.push(error_Ptr);
 				gen.constInt((int)code);
 				gen.writeStructFieldIndirect(2);
+				checkErrors = true;
 
 				if (conditional)
 				{
