@@ -581,7 +581,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         /// </summary>
         private static string GetVariableName(ExpressionTreeNode x)
         {
-            if (IsVariableRef(x)) return x.GetVariableName();
+            if (IsVariableRef(x) || x.symbol.type == SymbolTypes.ArrayIndexer) return x.GetVariableName();
             if (x.IsMemberReference() || x.IsMemberFunction()) return GetVariableName(x.children[0]);
             if (x.symbol.type == SymbolTypes.Function && IsVariableRef(x.children[0]))
                 return GetVariableName(x.children[0]);
