@@ -210,6 +210,13 @@ namespace Quasar.Spectroscope
          Console.WriteLine("OS: " + Environment.OSVersion.ToString());
          Console.WriteLine();
 
+         // as Quasar.exe: without a CUDA device the compiler targets the CPU (GPU kernels need NVCC)
+         if (cpref == RuntimeSystem.ComputationPreference.GPU && Quasar.Computations.CUDA.CuMgr.NumDevices == 0)
+         {
+            Console.WriteLine("Warning: requested GPU compilation, but no devices available. Falling back to CPU.");
+            cpref = RuntimeSystem.ComputationPreference.CPU;
+         }
+
          Quasar.Computations.Runtime.RuntimeSettings runtimeSettings = new Quasar.Computations.Runtime.RuntimeSettings();
          runtimeSettings.TypeEnvironment = new TypeEnvironment();
          runtimeSettings.TypeEnvironment.ScalarType = use_doubleprecision ? ScalarTypes.Double : ScalarTypes.Single;

@@ -42,11 +42,13 @@ namespace Quasar.Tests
 			string dir = Programs.NewDir("spectroscope-test-");
 			try
 			{
-				File.WriteAllText(Path.Combine(dir, "prog.q"), Program.Replace("    c = b * 2\n", "    stop\n    c = b * 2\n"));
+				// a loop the compiler parallelises runs on the CPU when there is no GPU (its kernel is not built with NVCC)
+				File.WriteAllText(Path.Combine(dir, "prog.q"), Program.Replace("    c = b * 2\n",
+					"    v = zeros(8)\n    for i = 0..7\n        v[i] = i*2\n    endfor\n    stop\n    c = b * 2\n"));
 				using (var p = StartSpectroscope("prog.q", dir))
 				{
-					// at the stop (line 4): print, step over twice (each step runs on with r), list, print, quit
-					p.StandardInput.Write("print a + 100\nso\nr\nso\nr\nl\nprint c + 1000\nq\ny\n");
+					// at the stop (line 8): print, step over twice (each step runs on with r), list, print, quit
+					p.StandardInput.Write("print a + 100\nprint v\nso\nr\nso\nr\nl\nprint c + 1000\nq\ny\n");
 					p.StandardInput.Close();
 					var err = p.StandardError.ReadToEndAsync();
 					var stdout = p.StandardOutput.ReadToEndAsync();
@@ -55,8 +57,9 @@ namespace Quasar.Tests
 						p.Kill();
 					Assert.True(exited, "Spectroscope.exe did not finish within 60 s");
 					string output = stdout.Result + err.Result;
-					Assert.Contains("prog.q - Line 4: stop", output);
+					Assert.Contains("prog.q - Line 8: stop", output);
 					Assert.Contains("101", output);
+					Assert.Contains("[0, 2, 4, 6, 8, 10, 12, 14]", output);
 					Assert.Contains("c = 84", output);
 					Assert.Contains("1084", output);
 					Assert.Contains("Debugging session terminated.", output);
