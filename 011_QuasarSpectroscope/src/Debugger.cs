@@ -118,7 +118,7 @@ namespace Quasar.Spectroscope
         /// <summary>
         /// Constructor for a given device and output writer. A HYP device loads its compiler
         /// settings and engine from its device config; CPU runs single-threaded, and any other
-        /// target uses Auto.
+        /// target uses Auto (the multi-threaded CPU when CUDA has no device).
         /// </summary>
         public Debugger(ParameterizedThreadStart debugProc, RuntimeSettings runtimeSettings, ref ComputationDeviceInfo computationDevice, TextWriter stdOut)
         {
@@ -135,6 +135,9 @@ namespace Quasar.Spectroscope
                 OptimizationLevel = OptimizationLevels.Off,
                 computationPreference = (computationDevice.target == ModuleTargets.CPU ?
                     RuntimeSystem.ComputationPreference.SingleThreaded :
+                    // as Quasar.exe: without a CUDA device (and no device config) the CPU, else CPU and CUDA kernels scheduled at run time
+                    computationDevice.target != ModuleTargets.Hyperion && Computations.CUDA.CuMgr.NumDevices == 0 ?
+                    RuntimeSystem.ComputationPreference.CPU :
                     RuntimeSystem.ComputationPreference.None),
                 KernelDynamicMemory = runtimeSettings.KernelDynamicMemory,
                 KernelDynamicMemoryMaxBlocksize = runtimeSettings.KernelDynamicMemoryMaxBlocksize

@@ -96,7 +96,8 @@ namespace Quasar.Tests
 					var stdOut = Console.Out;
 					using (var client = new RemoteDebuggingClient(IPAddress.Loopback.ToString(), port))
 					{
-						// as the IDE's Local/Remote session: server-side settings, a local environment sent over
+						// as the IDE's Local/Remote session: server-side settings, a local environment sent over,
+						// its default device CUDA (without one the server compiles the loop for the CPU)
 						RuntimeSettings settings = client.CreateRuntimeSettings();
 						settings.TypeEnvironment = new TypeEnvironment();
 						var breaks = new RemoteBreaks();
@@ -105,7 +106,7 @@ namespace Quasar.Tests
 						{
 							using (var debugger = new ThreadedDebugger(ThreadedDebugger.OperationalModes.RemoteProxy, () =>
 							{
-								IDebugger server = client.CreateDebugger(breaks.DebugProc, settings, new ComputationDeviceInfo { target = ModuleTargets.CPU });
+								IDebugger server = client.CreateDebugger(breaks.DebugProc, settings, new ComputationDeviceInfo { target = ModuleTargets.CUDA });
 								server.OnDebuggerContinue += breaks.Continued;
 								server.OnDebuggerFinished += breaks.Finished;
 								return server;
@@ -134,6 +135,7 @@ namespace Quasar.Tests
 						}
 					}
 					Assert.Contains("b = 41", output.ToString());
+					Assert.Contains("[0, 2, 4, 6]", output.ToString());
 				}
 				finally
 				{
@@ -153,6 +155,7 @@ namespace Quasar.Tests
 			"    a = a + twice(a / 2)\n" +          // 6
 			"    b = 2 * a + 1\n" +                 // 7  <- breakpoint
 			"    print \"b = \", b\n" +             // 8  <- step over lands here
+			"    v = zeros(4)\n    for i = 0..3\n        v[i] = i*2\n    endfor\n    print v\n" +
 			"endfunction\n";
 
 		/// <summary>
