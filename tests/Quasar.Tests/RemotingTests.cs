@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Quasar.Remoting;
 using Xunit;
 
@@ -28,7 +30,8 @@ namespace Quasar.Tests
 
 		/// <summary>
 		/// `Quasar.exe --server --port=N` (the default filter serves this machine only, as localhost:N)
-		/// runs a --remote client's main, whose output comes back, then serves a second client that
+		/// runs the main of two --remote clients at once (each compiles a parallel loop there), one whose
+		/// assert fails and one whose output comes back, then serves a client that
 		/// calls remote_connect/remote_func and local_threads/async_func; without the attribute,
 		/// remote_connect names the parameter the attribute reads.
 		/// </summary>
@@ -46,6 +49,9 @@ namespace Quasar.Tests
 				"function [] = main()\n    host = remote_connect(\"localhost:" + port + "\")\n    f = remote_func(host, sq_sum)\n" +
 				"    print \"remote: \", f(10)\n    pool = local_threads(2)\n    g = async_func(sq_sum, 1)\n" +
 				"    print \"threads: \", numel(pool), \", thread 1: \", g(4).wait()\nendfunction\n");
+			foreach (int i in new[] { 1, 2, 3 })
+				File.WriteAllText(Path.Combine(dir, "q" + i + ".q"), "{!remoting_support enable=true}\n" + SquareSum +
+					"function [] = main()\n    assert(sq_sum(10) == " + (i < 3 ? 385 : 386) + ")\nendfunction\n");
 			File.WriteAllText(Path.Combine(dir, "noattr.q"), SquareSum + "host = remote_connect(\"localhost:" + port + "\")\n");
 			using (var server = Programs.Start("\"" + Path.Combine(Programs.BinDir, "Quasar.exe") + "\" --server --port=" + port, dir, home))
 			{
@@ -53,6 +59,10 @@ namespace Quasar.Tests
 				{
 					Assert.Equal("Starting local server (no remote connections allowed)...", server.StandardOutput.ReadLine());
 
+					var runs = new[] { 1, 2 }.Select(i => Task.Run(() => Programs.Quasar("--remote=localhost:" + port + " q" + i + ".q", dir))).ToArray();
+					Assert.All(runs, run => Assert.Matches(@"Passing module data: [0-9.]+ s\nProgram execution", run.Result));
+					// the error of a remote main comes back (the client waited for ever on an answer it could not read)
+					Assert.Contains("Assertion failed.", Programs.Quasar("--remote=localhost:" + port + " q3.q", dir));
 					Assert.Contains("sum of cubes 1..10 = 3025", Programs.Quasar("--remote=localhost:" + port + " cubes.q", dir));
 					string output = Programs.Quasar("pools.q", dir);
 					Assert.Contains("remote: 385", output);

@@ -41,6 +41,7 @@ namespace Quasar.Remoting
         protected DeviceLoadInfo[] deviceLoad;
 
         static bool isRunning=false;
+        static readonly object compileLock = new object();
 
         public Server()
         {
@@ -114,6 +115,8 @@ namespace Quasar.Remoting
 
             // arbitrary-recompile the modules to make sure that 
             // call graph is properly instrumented...
+            // (one program at a time: the compiler's caches are shared, and clients call at once)
+            lock (compileLock)
             for (int i = modules.Length-1; i >= 0; i--)
             {
                 var binMod = modules[i];

@@ -763,7 +763,9 @@ namespace Quasar.Computations.CPU
             Func<Array, object> fun;
 
             // One compiled delegate per vector type is cached. Each later call for the same type
-            // reuses it without building a new expression tree.
+            // reuses it without building a new expression tree. The cache is shared by the
+            // engines of a server's sessions, which run at once.
+            lock (_makeVecX_jitcache)
             if (!_makeVecX_jitcache.TryGetValue(vecType, out fun))
             {
                 var p_result = Expression.Variable(vecType, "result");

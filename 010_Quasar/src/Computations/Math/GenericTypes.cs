@@ -515,8 +515,8 @@ namespace Quasar.Computations.Math
 		#endregion
 
 		/// <summary>
-		/// This cache has no lock, so concurrent first calls for the same operation may each build
-		/// and store a handler.
+		/// Shared by every engine of the process (a server creates them on several threads at
+		/// once), so it is read and filled under its own lock.
 		/// </summary>
 		private static Dictionary<Type, Handler> _handlers = new Dictionary<Type, Handler>();
 
@@ -532,6 +532,7 @@ namespace Quasar.Computations.Math
 			if (operation == null)
 				return default(Handler);
 			Handler handler;
+			lock (_handlers)
 			if (!_handlers.TryGetValue(operation, out handler))
 			{
 				// `operation` must be an open generic type with two parameters: the element type
