@@ -72,10 +72,13 @@ namespace Quasar.Tests
 				{
 					p.StandardInput.Close();
 					var err = p.StandardError.ReadToEndAsync();
-					string output = p.StandardOutput.ReadToEnd();
-					Assert.True(p.WaitForExit(300000), file + " " + args + " did not finish");
+					var output = p.StandardOutput.ReadToEndAsync();
+					bool exited = p.WaitForExit(300000);
+					if (!exited)
+						p.Kill();   // a test that hangs still ends
+					Assert.True(exited, file + " " + args + " did not finish");
 					exitCode = p.ExitCode;
-					return (output + err.Result).Replace("\r\n", "\n");
+					return (output.Result + err.Result).Replace("\r\n", "\n");
 				}
 			}
 			finally

@@ -92,6 +92,14 @@ namespace Quasar.Computations.Runtime {
                 : base(obj._message) {
                 this.obj = obj;
             }
+
+            /// <summary>
+            /// Reads the exception back on the other side of a remote call (an error in a remote
+            /// run): without it the client cannot read the server's answer and waits for ever.
+            /// </summary>
+            Throwable(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+                : base(info, context) {
+            }
         }
     }
 }
