@@ -429,6 +429,8 @@ namespace Quasar.Compiler
                     // its kernel function list can point at the loaded kernels, for anyone still
                     // holding it.
                     program = CompiledProgram.Load(qls_path, pool);
+                    // the binary holds no folder: keep the module's, which names its own files (its .qbin for a remote run)
+                    program.module_path = tmpProgram.module_path;
                     tmpProgram.kernelFunctions = program.kernelFunctions;
                     // The module pool entry is redirected to the loaded program so later imports
                     // resolve to it.
