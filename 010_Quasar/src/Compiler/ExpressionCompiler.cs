@@ -741,6 +741,13 @@ namespace Quasar.Compiler
 				foreach (var o in fd.outArgs)
 					fd.closureVars.fields[o.name] = new TypedFieldInfo(o.name, o.type, TypedFieldFlags.WriteAccessed);
 			}
+			else if (fd.functionType == FunctionTypes.HostFunction)
+			{
+				// a host function's outputs are closure fields by reference (as the compiler adds
+				// them); being known values, the written closure leaves them out
+				foreach (var o in fd.outArgs)
+					fd.closureVars.fields[o.name] = new TypedFieldInfo(o.name, o.type, TypedFieldFlags.VariableLengthArray);
+			}
 
 			PostFixExpression @closure = (PostFixExpression)ins.data;
 			if (closure == null) //empty closure
