@@ -44,7 +44,7 @@ namespace Quasar.Tests
 			File.WriteAllText(Path.Combine(dir, "mycube.q"), "function y = my_cube(x : scalar)\n    y = x*x*x\nendfunction\n" +
 				"function s = sum_cubes(n : int)\n    s = 0\n    for i=1..n\n        s = s + my_cube(i)\n    endfor\nendfunction\n");
 			File.WriteAllText(Path.Combine(dir, "cubes.q"), "{!remoting_support enable=true}\nimport \"mycube.q\"\n" +
-				"function [] = main()\n    s = 0\n    for i=1..10\n        s += my_cube(i)\n    endfor\n    print \"sum of cubes 1..10 = \", sum_cubes(10), \" = \", s\nendfunction\n");
+				"function [] = main()\n    s = 0\n    for i=1..10\n        s += my_cube(i)\n    endfor\n    print [1, 2, 3]\n    print \"sum of cubes 1..10 = \", sum_cubes(10), \" = \", s\nendfunction\n");
 			File.WriteAllText(Path.Combine(dir, "pools.q"), "{!remoting_support enable=true}\n" + SquareSum +
 				"function [] = main()\n    host = remote_connect(\"localhost:" + port + "\")\n    f = remote_func(host, sq_sum)\n" +
 				"    print \"remote: \", f(10)\n    pool = local_threads(2)\n    g = async_func(sq_sum, 1)\n" +
@@ -63,9 +63,9 @@ namespace Quasar.Tests
 					Assert.All(runs, run => Assert.Matches(@"Passing module data: [0-9.]+ s\nProgram execution", run.Result));
 					// the error of a remote main comes back (the client waited for ever on an answer it could not read)
 					Assert.Contains("Assertion failed.", Programs.Quasar("--remote=localhost:" + port + " q3.q", dir));
-					// an imported module, its function called in main's loop; the second run takes both modules from their cached binaries
+					// an imported module, its function called in main's loop; the second run takes both modules from their cached binaries; a printed vector comes back (it hung the client)
 					foreach (int run in new[] { 1, 2 })
-						Assert.Contains("sum of cubes 1..10 = 3025 = 3025", Programs.Quasar("--remote=localhost:" + port + " cubes.q", dir, home));
+						Assert.Contains("[1, 2, 3]\nsum of cubes 1..10 = 3025 = 3025", Programs.Quasar("--remote=localhost:" + port + " cubes.q", dir, home));
 					string output = Programs.Quasar("pools.q", dir);
 					Assert.Contains("remote: 385", output);
 					Assert.Contains("threads: 2, thread 1: 30", output);

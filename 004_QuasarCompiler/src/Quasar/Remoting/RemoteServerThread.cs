@@ -244,6 +244,9 @@ namespace Quasar.Remoting
 
         object IRemoteSessionContext.PerformAction(ActionDelegate action)
         {
+            // the worker thread waits in ClientCallback: a value the client reads back then is read here
+            if (inClientCallback)
+                return action();
             return Perform(action);
         }
 
@@ -285,10 +288,14 @@ namespace Quasar.Remoting
 
         delegate QValue ReturnValueHandlerDelegate();
 
+        volatile bool inClientCallback;
+
         QValue[] ClientCallback(string functionName, QValue[] inArgs, ReturnValueHandlerDelegate returnValueHandler)
         {
             QValue[] outArgs;
-            server.RaiseRemoteCallback(deviceId, functionName, MarshalArgs(inArgs), out outArgs);
+            inClientCallback = true;
+            try { server.RaiseRemoteCallback(deviceId, functionName, MarshalArgs(inArgs), out outArgs); }
+            finally { inClientCallback = false; }
 
             // if the client has defined a custom return value handler,
             // we will use it and discard the outArgs from the callback...

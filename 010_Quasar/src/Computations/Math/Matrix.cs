@@ -14,6 +14,7 @@ namespace Quasar.Computations.Math
 {
     /// <summary>Basic matrix class for representing vector, matrix and tensor data on the CPU.</summary>
     [System.Diagnostics.DebuggerDisplay("{ToStringDbg}")]
+    [Serializable]
     public class Matrix : IPinnableObject, IDisposable, ISafeStringConvertible, IRefCountable
     {
         private struct MarshallableFunctionPointer
