@@ -34,13 +34,13 @@ namespace Quasar.Tests
 			}
 		}
 
-		static string RunProgram(string name, string program, out int exitCode)
+		static string RunProgram(string name, string program, out int exitCode, string options = "")
 		{
 			string file = Path.Combine(Path.GetTempPath(), name + ".q");
 			File.WriteAllText(file, program);
 			try
 			{
-				return Run(file, out exitCode);
+				return Run(file, out exitCode, options: options);
 			}
 			finally
 			{
@@ -165,20 +165,11 @@ namespace Quasar.Tests
 		{
 			// Only a 'checked matrix raises the error; without a modifier the access mode is Zero
 			// and a write outside is ignored. The C++ and the LLVM (--llvm) back-ends both stop.
-			string file = Path.Combine(Path.GetTempPath(), "quasar_kernel_oob.q");
-			File.WriteAllText(file, "function [] = __kernel__ shift_kernel(A : mat'checked, pos : ivec2)\n    A[pos[0] + 5, pos[1]] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), B, shift_kernel)\n    print B\nendfunction\n");
-			try
+			foreach (string options in new[] { "", "--llvm " })
 			{
-				foreach (string options in new[] { "", "--llvm " })
-				{
-					string output = Run(file, out int exitCode, options: options);
-					Assert.Equal(4, exitCode);
-					Assert.Contains("index out of bounds detected", output);
-				}
-			}
-			finally
-			{
-				File.Delete(file);
+				string output = RunProgram("quasar_kernel_oob", "function [] = __kernel__ shift_kernel(A : mat'checked, pos : ivec2)\n    A[pos[0] + 5, pos[1]] = 1\nendfunction\n\nfunction [] = main()\n    B = zeros(2, 3)\n    parallel_do(size(B), B, shift_kernel)\n    print B\nendfunction\n", out int exitCode, options);
+				Assert.Equal(4, exitCode);
+				Assert.Contains("index out of bounds detected", output);
 			}
 		}
 

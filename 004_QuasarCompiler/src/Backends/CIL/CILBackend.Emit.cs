@@ -539,8 +539,10 @@ namespace Quasar.Compiler.Backends.CIL
             // The classes of a .NET module (qxmlnode, ...) are registered with the runtime as the
             // interpreter's import does, so that objects the program or the module creates know
             // their class and its methods (the runtime's own classes are registered at start-up).
-            var classType = moduleInfo.assembly?.GetTypes().FirstOrDefault(t => t.IsPublic && Attribute.IsDefined(t, typeof(QObject.ClassVisibleAttribute), false));
-            if (moduleInfo.moduleType == ModuleTypes.ManagedLibrary && classType != null && moduleInfo.assembly != typeof(QObject).Assembly)
+            if (moduleInfo.moduleType != ModuleTypes.ManagedLibrary || moduleInfo.assembly == null || moduleInfo.assembly == typeof(QObject).Assembly)
+                return;
+            var classType = moduleInfo.assembly.GetTypes().FirstOrDefault(t => t.IsPublic && Attribute.IsDefined(t, typeof(QObject.ClassVisibleAttribute), false));
+            if (classType != null)
                 EmitStatement(cb, string.Format("QObject.ImportDllModule(typeof(global::{0}).Assembly.Location);", classType.FullName));
         }
 
