@@ -470,6 +470,7 @@ namespace Quasar.Tests
 		public void MenuItemsThatEndedTheIdeLeaveItRunning()
 		{
 			var dialogs = new System.Collections.Generic.List<string>();
+			string rootDirectory = null;
 			// An index left by an earlier run is older than the Redshift.exe a build copies beside it,
 			// and the focused browser then asks whether to update it: start without one, as a new install.
 			if (File.Exists(Quasar.Redshift.DocSystem.DocIndex.IndexFileName))
@@ -488,8 +489,16 @@ namespace Quasar.Tests
 				RedshiftCore.Actions.Help.ReferenceManual.Activate();
 				RedshiftCore.Actions.Window.ShowWelcomeScreen.Activate();
 				RedshiftCore.Actions.Workspace.DirectoryBrowser.Home.Activate();
+				// A machine whose home folder is the root (HOME=/): the trailing separator is not trimmed away.
+				string home = (string)RedshiftCore.Settings["HOME_DIR"];
+				RedshiftCore.Settings["HOME_DIR"] = "/";
+				RedshiftCore.Actions.Workspace.DirectoryBrowser.Home.Activate();
+				rootDirectory = RedshiftCore.DirectoryBrowser.Directory;
+				RedshiftCore.Settings["HOME_DIR"] = home;
+				RedshiftCore.Actions.Workspace.DirectoryBrowser.Home.Activate();
 				GLib.Source.Remove(answering);
 			});
+			Assert.Equal("/", rootDirectory);
 			Assert.True(Quasar.Redshift.DocSystem.DocIndex.Load().IndexTable.ContainsKey("zeros"));
 			Assert.Equal(2, dialogs.Count);
 			Assert.Contains("The quick reference manual is not installed.", dialogs[0]);

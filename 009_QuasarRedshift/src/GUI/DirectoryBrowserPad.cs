@@ -996,7 +996,7 @@ namespace Quasar.Redshift.GUI
 			set {
 				// A trailing separator is trimmed so the path compares equal to the stored folder
 				// paths.
-				value = value.TrimEnd (Path.DirectorySeparatorChar);
+				value = value.Length > 1 ? value.TrimEnd (Path.DirectorySeparatorChar) : value;
 				
 				currentDirectory = value;
 				try {
