@@ -425,8 +425,12 @@ namespace Quasar.Tests
 		public void PreferencesDialogAppliesAndCloses()
 		{
 			int responses = 0;
+			string stored = null;
 			UiThread.Run(() =>
 			{
+				// The home folder chooser shows a folder of the test's own, whatever HOME the machine has.
+				string home = (string)RedshiftCore.Settings["HOME_DIR"];
+				RedshiftCore.Settings["HOME_DIR"] = ide.Dir;
 				GLib.Timeout.Add(100, () =>
 				{
 					Dialog dialog = Window.ListToplevels().OfType<Dialog>().FirstOrDefault(d => d.Visible && d.GetType().Name == "PreferencesDialog");
@@ -437,9 +441,12 @@ namespace Quasar.Tests
 					return responses < 2;
 				});
 				RedshiftCore.Actions.Edit.EditPreferences.Activate();
+				stored = (string)RedshiftCore.Settings["HOME_DIR"];
+				RedshiftCore.Settings["HOME_DIR"] = home;
 				Assert.DoesNotContain(Window.ListToplevels(), w => w.Visible && w.GetType().Name == "PreferencesDialog");
 			});
 			Assert.Equal(2, responses);
+			Assert.Equal(ide.Dir, stored);
 		}
 
 
