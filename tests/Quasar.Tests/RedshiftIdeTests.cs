@@ -491,8 +491,8 @@ namespace Quasar.Tests
 				new DocumentationBrowserWidget().Destroy();
 				RedshiftCore.Actions.Help.ReferenceManual.Activate();
 				RedshiftCore.Actions.Window.ShowWelcomeScreen.Activate();
-				RedshiftCore.Actions.Workspace.DirectoryBrowser.Home.Activate();
-				// A machine whose home folder is the root (HOME=/): the trailing separator is not trimmed away.
+				// A machine whose home folder is the root (HOME=/): the trailing separator is not trimmed
+				// away. Then the home folder this machine has.
 				string home = (string)RedshiftCore.Settings["HOME_DIR"];
 				RedshiftCore.Settings["HOME_DIR"] = "/";
 				RedshiftCore.Actions.Workspace.DirectoryBrowser.Home.Activate();
