@@ -428,7 +428,7 @@ namespace Quasar.Tests
 			UiThread.Run(() =>
 			{
 				// Apply stores the home folder chooser's folder, which GTK fills in asynchronously (on the CI
-				// machine it stayed empty for 30 s): the setting is put back for the other tests.
+				// machine it stayed empty for 30 s): the setting is put back, and saved, for the other tests and runs.
 				string home = (string)RedshiftCore.Settings["HOME_DIR"];
 				GLib.Timeout.Add(100, () =>
 				{
@@ -440,6 +440,7 @@ namespace Quasar.Tests
 				});
 				RedshiftCore.Actions.Edit.EditPreferences.Activate();
 				RedshiftCore.Settings["HOME_DIR"] = home;
+				RedshiftCore.Settings.Save();
 				Assert.DoesNotContain(Window.ListToplevels(), w => w.Visible && w.GetType().Name == "PreferencesDialog");
 			});
 			Assert.Equal(2, responses);
