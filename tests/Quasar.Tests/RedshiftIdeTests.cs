@@ -427,8 +427,8 @@ namespace Quasar.Tests
 			int responses = 0;
 			UiThread.Run(() =>
 			{
-				// Apply stores the home folder chooser's folder, which GTK fills in asynchronously (on the CI
-				// machine it stayed empty for 30 s): the setting is put back, and saved, for the other tests and runs.
+				// Apply stores the home folder chooser's folder, which GTK fills in asynchronously (it may still
+				// be empty): the setting is put back, and saved, so that no blank home folder reaches later tests and runs.
 				string home = (string)RedshiftCore.Settings["HOME_DIR"];
 				GLib.Timeout.Add(100, () =>
 				{
