@@ -282,6 +282,7 @@ namespace Quasar.Computations.Runtime.Dynamic
         static readonly Dictionary<IntPtr, Dictionary<string, FastInvokeHandler>> nativeCache = new Dictionary<IntPtr, Dictionary<string, FastInvokeHandler>>();
         static ModuleBuilder tupleModule;
         static readonly Dictionary<string, Type> tupleTypes = new Dictionary<string, Type>();
+        static int nativeCallCount;
 
         /// <summary>
         /// Drops the compiled calls of a native function (when its module is unloaded).
@@ -373,12 +374,7 @@ namespace Quasar.Computations.Runtime.Dynamic
                 Type type;
                 if (tupleTypes.TryGetValue(key, out type))
                     return type;
-                if (tupleModule == null)
-                {
-                    var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Quasar.NativeTuples"), AssemblyBuilderAccess.Run);
-                    tupleModule = assembly.DefineDynamicModule("NativeTuples");
-                }
-                TypeBuilder tb = tupleModule.DefineType("Tuple" + tupleTypes.Count, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, typeof(ValueType));
+                TypeBuilder tb = GetNativeModule().DefineType("Tuple" + tupleTypes.Count, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.SequentialLayout, typeof(ValueType));
                 for (int i = 0; i < fieldTypes.Length; i++)
                     tb.DefineField("item" + i, fieldTypes[i], FieldAttributes.Public);
                 type = tb.CreateType();
@@ -387,10 +383,32 @@ namespace Quasar.Computations.Runtime.Dynamic
             }
         }
 
+        /// <summary>
+        /// The dynamic module of the tuple types and native call invokers; callers hold the lock of tupleTypes.
+        /// </summary>
+        static ModuleBuilder GetNativeModule()
+        {
+            if (tupleModule == null)
+            {
+                var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Quasar.NativeTuples"), AssemblyBuilderAccess.Run);
+                tupleModule = assembly.DefineDynamicModule("NativeTuples");
+            }
+            return tupleModule;
+        }
+
+        /// <summary>
+        /// Compiles the call as a static method of an emitted type, not a DynamicMethod: Mono
+        /// compiles a cdecl calli in a DynamicMethod as a call to a managed-to-native wrapper, passing
+        /// the arguments in the native layout while the wrapper reads them in the managed one. On
+        /// x86_64 these differ for structs of floating-point numbers or over 16 bytes (small vectors).
+        /// </summary>
         static FastInvokeHandler CompileNativeCall(IntPtr ptr, Type returnType, Type[] paramTypes)
         {
-            var dm = new DynamicMethod(string.Empty, typeof(object), new Type[] { typeof(object), typeof(object[]) }, typeof(FastMethodInvoker).Module, true);
-            ILGenerator il = dm.GetILGenerator();
+            TypeBuilder tb;
+            lock (tupleTypes)
+                tb = GetNativeModule().DefineType("NativeCall" + nativeCallCount++, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.Abstract);
+            MethodBuilder mb = tb.DefineMethod("Invoke", MethodAttributes.Public | MethodAttributes.Static, typeof(object), new Type[] { typeof(object), typeof(object[]) });
+            ILGenerator il = mb.GetILGenerator();
             for (int i = 0; i < paramTypes.Length; i++)
             {
                 il.Emit(OpCodes.Ldarg_1);
@@ -409,7 +427,10 @@ namespace Quasar.Computations.Runtime.Dynamic
             else if (returnType.IsValueType)
                 il.Emit(OpCodes.Box, returnType);
             il.Emit(OpCodes.Ret);
-            return (FastInvokeHandler)dm.CreateDelegate(typeof(FastInvokeHandler));
+            Type type;
+            lock (tupleTypes)
+                type = tb.CreateType();
+            return (FastInvokeHandler)Delegate.CreateDelegate(typeof(FastInvokeHandler), type.GetMethod("Invoke"));
         }
 
         #endregion
