@@ -126,6 +126,10 @@ namespace Quasar.Redshift.GUI
 
         public void RegisterHandlers() {
             RedshiftCore.Debugger.OnProgramCompiled += Debugger_OnProgramCompiled;
+            // OnProgramCompiled comes once the program structure is built, when the program may
+            // already run past a breakpoint: the breakpoints also go in as soon as it is compiled.
+            RedshiftCore.Debugger.OnBeginSession += debugger => debugger.OnCompilationFinished +=
+                (d, programName, program, messages, mode) => Debugger_OnProgramCompiled(d, programName, program, null, messages, mode);
         }
 
         void Debugger_OnProgramCompiled(IDebugger debugger, string programName, ICompiledProgram program, Redshift.Reflection.ProgramStructure programStructure, List<CompilerMessage> messages, CompilationMode mode)
