@@ -13,7 +13,7 @@ namespace Quasar.Computations.Runtime.Dynamic
     /// <summary>
     /// Calls methods through delegates compiled with DynamicMethod instead of MethodInfo.Invoke:
     /// generic methods closed over types known only at runtime, and native functions of compiled
-    /// CPU modules (cdecl, through calli). Compiled delegates are cached.
+    /// CPU modules (cdecl, through calli in an emitted type). Compiled delegates are cached.
     /// </summary>
     public static class FastMethodInvoker
     {
