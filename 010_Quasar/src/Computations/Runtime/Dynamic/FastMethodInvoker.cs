@@ -404,33 +404,31 @@ namespace Quasar.Computations.Runtime.Dynamic
         /// </summary>
         static FastInvokeHandler CompileNativeCall(IntPtr ptr, Type returnType, Type[] paramTypes)
         {
-            TypeBuilder tb;
             lock (tupleTypes)
-                tb = GetNativeModule().DefineType("NativeCall" + nativeCallCount++, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.Abstract);
-            MethodBuilder mb = tb.DefineMethod("Invoke", MethodAttributes.Public | MethodAttributes.Static, typeof(object), new Type[] { typeof(object), typeof(object[]) });
-            ILGenerator il = mb.GetILGenerator();
-            for (int i = 0; i < paramTypes.Length; i++)
             {
-                il.Emit(OpCodes.Ldarg_1);
-                il.Emit(OpCodes.Ldc_I4, i);
-                il.Emit(OpCodes.Ldelem_Ref);
-                EmitUnbox(il, paramTypes[i]);
+                TypeBuilder tb = GetNativeModule().DefineType("NativeCall" + nativeCallCount++, TypeAttributes.Public | TypeAttributes.Sealed | TypeAttributes.Abstract);
+                MethodBuilder mb = tb.DefineMethod("Invoke", MethodAttributes.Public | MethodAttributes.Static, typeof(object), new Type[] { typeof(object), typeof(object[]) });
+                ILGenerator il = mb.GetILGenerator();
+                for (int i = 0; i < paramTypes.Length; i++)
+                {
+                    il.Emit(OpCodes.Ldarg_1);
+                    il.Emit(OpCodes.Ldc_I4, i);
+                    il.Emit(OpCodes.Ldelem_Ref);
+                    EmitUnbox(il, paramTypes[i]);
+                }
+                if (IntPtr.Size == 8)
+                    il.Emit(OpCodes.Ldc_I8, ptr.ToInt64());
+                else
+                    il.Emit(OpCodes.Ldc_I4, ptr.ToInt32());
+                il.Emit(OpCodes.Conv_I);
+                il.EmitCalli(OpCodes.Calli, CallingConvention.Cdecl, returnType, paramTypes);
+                if (returnType == typeof(void))
+                    il.Emit(OpCodes.Ldnull);
+                else if (returnType.IsValueType)
+                    il.Emit(OpCodes.Box, returnType);
+                il.Emit(OpCodes.Ret);
+                return (FastInvokeHandler)Delegate.CreateDelegate(typeof(FastInvokeHandler), tb.CreateType().GetMethod("Invoke"));
             }
-            if (IntPtr.Size == 8)
-                il.Emit(OpCodes.Ldc_I8, ptr.ToInt64());
-            else
-                il.Emit(OpCodes.Ldc_I4, ptr.ToInt32());
-            il.Emit(OpCodes.Conv_I);
-            il.EmitCalli(OpCodes.Calli, CallingConvention.Cdecl, returnType, paramTypes);
-            if (returnType == typeof(void))
-                il.Emit(OpCodes.Ldnull);
-            else if (returnType.IsValueType)
-                il.Emit(OpCodes.Box, returnType);
-            il.Emit(OpCodes.Ret);
-            Type type;
-            lock (tupleTypes)
-                type = tb.CreateType();
-            return (FastInvokeHandler)Delegate.CreateDelegate(typeof(FastInvokeHandler), type.GetMethod("Invoke"));
         }
 
         #endregion
