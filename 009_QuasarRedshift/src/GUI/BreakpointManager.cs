@@ -125,11 +125,9 @@ namespace Quasar.Redshift.GUI
         }
 
         public void RegisterHandlers() {
-            RedshiftCore.Debugger.OnProgramCompiled += Debugger_OnProgramCompiled;
-            // OnProgramCompiled comes once the program structure is built, when the program may
-            // already run past a breakpoint: the breakpoints also go in as soon as it is compiled.
-            RedshiftCore.Debugger.OnBeginSession += debugger => debugger.OnCompilationFinished +=
-                (d, programName, program, messages, mode) => Debugger_OnProgramCompiled(d, programName, program, null, messages, mode);
+            // Not OnProgramCompiled: it comes once the program structure is built, when the program
+            // may already have run past a breakpoint.
+            RedshiftCore.Debugger.OnCompilationFinished += Debugger_OnProgramCompiled;
         }
 
         void Debugger_OnProgramCompiled(IDebugger debugger, string programName, ICompiledProgram program, Redshift.Reflection.ProgramStructure programStructure, List<CompilerMessage> messages, CompilationMode mode)

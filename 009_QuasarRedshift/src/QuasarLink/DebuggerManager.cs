@@ -125,6 +125,8 @@ namespace Quasar.Redshift.QuasarLink
 
         public delegate void ProgramCompiledDelegate(IDebugger debugger, string programName, ICompiledProgram program, ProgramStructure programStructure, List<Compiler.CompilerMessage> messages, CompilationMode mode);
         public event ProgramCompiledDelegate OnProgramCompiled;
+        // Raised at once, before the program can run (OnProgramCompiled waits for its structure).
+        public event ProgramCompiledDelegate OnCompilationFinished;
 
         public delegate void StateChangedDelegate(IDebugger debugger, DebuggerEventArgs args, States oldState, States newState, IContext[] contexts);
         public event StateChangedDelegate OnStateChanged;
@@ -877,6 +879,9 @@ namespace Quasar.Redshift.QuasarLink
             {
                 OnCompilationStageChanged(debugger, programName, Quasar.Compiler.Compiler.CompilationPhases.Finished, mode);
             }
+
+            if(OnCompilationFinished != null && debugger != null)
+                OnCompilationFinished(debugger, programName, program, null, messages, mode);
 
             if(OnProgramCompiled != null && debugger != null)
             {
