@@ -79,9 +79,10 @@ namespace CUPTI
             var __arg0Ptr = new global::System.IntPtr(&__arg0);
             var __arg1 = callback == null ? global::System.IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(callback);
             var __ret = __Internal.CuptiSubscribe(new IntPtr(&__arg0Ptr), __arg1, userdata);
-            // subscriber is always replaced by a wrapper over the value __arg0Ptr holds after the
-            // call, whatever the result code.
-            subscriber = new global::CUPTI.CUptiSubscriber_st(__arg0Ptr.ToPointer());
+            // subscriber is replaced by a wrapper over the value __arg0Ptr holds after the call,
+            // only when native code has written a handle into it.
+            if (__arg0Ptr != new global::System.IntPtr(&__arg0))
+                subscriber = new global::CUPTI.CUptiSubscriber_st(__arg0Ptr.ToPointer());
             return __ret;
         }
 
