@@ -295,7 +295,7 @@ namespace CUPTI
             internal static extern CUptiResult CuptiProfilerDisableProfiling(IntPtr pParams);
 
             [SuppressUnmanagedCodeSecurity]
-            [DllImport("CUPTI", CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl,
+            [DllImport("cupti", CallingConvention = global::System.Runtime.InteropServices.CallingConvention.Cdecl,
                         EntryPoint="cuptiProfilerIsPassCollected")]
             internal static extern CUptiResult CuptiProfilerIsPassCollected(IntPtr pParams);
 
