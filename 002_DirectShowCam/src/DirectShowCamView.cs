@@ -99,7 +99,7 @@ namespace DirectShowCam
             // The current value is read back first because Set requires a value. Passing it
             // unchanged switches only the control mode, so leaving auto keeps whatever value the
             // device had settled on rather than jumping to a fixed one.
-            cameraProcAmp.Set (prop, lPropValue, (value == true) ? CameraControlFlags.Auto : CameraControlFlags.None);
+            cameraProcAmp.Set (prop, lPropValue, (value == true) ? CameraControlFlags.Auto : CameraControlFlags.Manual);
         }
 
 
@@ -251,7 +251,7 @@ namespace DirectShowCam
             videoProcAmp.Get(prop, out lPropValue, out lFlags);
             // The current value is re-sent with the new mode flag so that only the auto/manual
             // state changes.
-            videoProcAmp.Set (prop, lPropValue, (value == true) ? VideoProcAmpFlags.Auto : VideoProcAmpFlags.None);
+            videoProcAmp.Set (prop, lPropValue, (value == true) ? VideoProcAmpFlags.Auto : VideoProcAmpFlags.Manual);
         }
 
 
