@@ -607,7 +607,7 @@ namespace Quasar.Compiler.Analytics
             for (int i = 0; i < instCounts.GetLength(0); i++)
                 CalcCumsum(instCounts[i]);
 
-            double efficiencyMemUnit, efficiencyTexUnit, efficiencyALU;
+            double efficiencyMemUnit, efficiencyTexUnit, efficiencyALU, efficiencyFPU;
             if (periodInfo == null)
             {
                 // Mean units busy across the whole run, or only across the periodic window when a
@@ -615,12 +615,14 @@ namespace Quasar.Compiler.Analytics
                 efficiencyMemUnit = Utils_II.AverageOrDefault(instCounts[(int) Units.Memory]);
                 efficiencyTexUnit = Utils_II.AverageOrDefault(instCounts[(int) Units.TextureMemory]);
                 efficiencyALU = Utils_II.AverageOrDefault(instCounts[(int) Units.ALU]);
+                efficiencyFPU = Utils_II.AverageOrDefault(instCounts[(int) Units.FPU]);
             }
             else
             {
                 efficiencyMemUnit = Utils_II.AverageOrDefault(instCounts[(int)Units.Memory].Skip(periodInfo.startTime).Take(periodInfo.deltaTime));
                 efficiencyTexUnit = Utils_II.AverageOrDefault(instCounts[(int)Units.TextureMemory].Skip(periodInfo.startTime).Take(periodInfo.deltaTime));
                 efficiencyALU = Utils_II.AverageOrDefault(instCounts[(int)Units.ALU].Skip(periodInfo.startTime).Take(periodInfo.deltaTime));
+                efficiencyFPU = Utils_II.AverageOrDefault(instCounts[(int)Units.FPU].Skip(periodInfo.startTime).Take(periodInfo.deltaTime));
             }
 
             // Same difference-array trick over warp lifetimes; the peak gives the measured number
@@ -689,7 +691,7 @@ namespace Quasar.Compiler.Analytics
                 coalescedAccessRatio = (coalescedAccesses*100/ Math.Max(1, numAccesses + coalescedAccesses)),
 
                 aluUtilization = efficiencyALU*100.0/@params.IntegerALUUnits,
-                fpuUtilization = efficiencyTexUnit*100.0/@params.FloatALUUnits, 
+                fpuUtilization = efficiencyFPU*100.0/@params.FloatALUUnits, 
                 memUnitUtilization = efficiencyMemUnit*100.0/@params.MemUnits,
 
                 totalTimeMicrosec = 1.0e6 * timeMultiplier * totalTime / @params.ClockFrequency,
@@ -959,9 +961,10 @@ namespace Quasar.Compiler.Analytics
                         // remove all instructions that have been completed until now
                         while (finish.Count > 0)
                         {
-                            // Releases units whose work ends before the current instruction does.
+                            // Releases units whose work ends before the current instruction does,
+                            // or by the time a stalled instruction retries.
                             var startTime = finish.First().Key;
-                            if (startTime < endTime)
+                            if (startTime < endTime || (mustCheckAgain && startTime == endTime))
                             {
                                 UnregisterResource(state, finish[startTime]);
                                 finish.Remove(startTime);
