@@ -174,6 +174,7 @@ namespace Quasar.Compiler.Backends.CIL
 
                 sb.Append("new GenericTypeAlias(");
                 BuildMatrixTypeName(sb, typeInfo);
+                sb = new StringBuilder(Quasar.Compiler.Backends.Cpp.HLCppBackend.EscapeBraces(sb.ToString()));
 
                 var args = new List<Expression>();
 
@@ -183,7 +184,7 @@ namespace Quasar.Compiler.Backends.CIL
                 }
                 else if (typeInfo.typedObjectDef != null)
                 {
-                    sb.AppendFormat(" {{ typedObjectDef = {0} }}",
+                    sb.AppendFormat(" {{{{ typedObjectDef = {0} }}}}",
                         DecorateClassName(typeInfo.typedObjectDef.module_name, typeInfo.typedObjectDef.name));
                 }
 
