@@ -603,7 +603,7 @@ namespace Quasar.Compiler.Backends.CIL
             sb.Append(", ");
             sb.Append(kf.sharedMemSize);
             sb.Append(", ");
-            sb.Append(kf.GetMetaData<double>("warp_time_prediction"));
+            sb.Append(kf.GetMetaData<double>("warp_time_prediction").ToString(System.Globalization.CultureInfo.InvariantCulture));
             sb.Append(")");
 
             if (f != null)
