@@ -372,6 +372,8 @@ namespace Quasar.Compiler.Backends.CPU
                         break;
                 }
             }
+            if (!IsEligable(ktd))
+                return false;
             bool usesSpecialArgs;
             bool usesBarriers;
             bool usesSharedMem;
@@ -387,15 +389,16 @@ namespace Quasar.Compiler.Backends.CPU
                 {
                     foreach (var thisThreadBlock in ktd.codeBlock.EnumVariableAccesses("this_thread_block"))
                     {
-                        // Only thread_idx and size on this_thread_block are mapped to CPU values.
-                        // Any other member throws. sync is not in this list, so it throws here
-                        // even though GenerateAdvancedSkeleton has code to lower it.
+                        // Only thread_idx, size and sync on this_thread_block are supported on the
+                        // CPU. Any other member throws. GenerateAdvancedSkeleton lowers sync to a
+                        // barrier.
                         if (thisThreadBlock.parent != null && (thisThreadBlock.parent.symbol.type == SymbolTypes.MemberFunction || thisThreadBlock.parent.symbol.type == SymbolTypes.MemberReference))
                         {
                             switch ((string)thisThreadBlock.parent.symbol.value)
                             {
                                 case "thread_idx": usesBlkPos = true; break;
                                 case "size": usesBlkDim = true; break;
+                                case "sync": break;
                                 default: throw Unsupported($"{thisThreadBlock.parent}");
                             }
                         }
@@ -453,10 +456,6 @@ namespace Quasar.Compiler.Backends.CPU
                 ktd.codeBlock.PopRange();
             }
 
-            // The eligibility check comes after the scan, so an unsupported construct still throws
-            // for kernels that are then skipped.
-            if (!IsEligable(ktd))
-                return false;
             // A body made only of code attributes, apart from its last instruction, gets no
             // skeleton.
             if (ktd.kernelBody.WithoutLast.All(x => x.Type == InstructionTypes.II_EXPRESSION && x.Expr.IsCodeAttribute()))
@@ -518,7 +517,8 @@ namespace Quasar.Compiler.Backends.CPU
             functionBody.EliminateDeadBranches();
             functionBody.OptimizeForLoops(ktd, false);
             functionBody.EliminateNops();
-            // Extra dead-code rule: drop pos= in 1-D, since the loop variable already is pos, and
+            // Extra dead-code rule: drop pos= in 1-D for the flat templates, since their loop
+            // variable already is pos, and
             // drop blkcnt= when the kernel never reads blkcnt.
             functionBody.EliminateDeadCode(ktd, (cb, ins) =>
             {
@@ -527,7 +527,7 @@ namespace Quasar.Compiler.Backends.CPU
                     string varname;
                     if (ins.Expr.children[0].IsVariableRef(out varname))
                     {
-                        if (varname == "pos" && ktd.dims == 1)
+                        if (varname == "pos" && ktd.dims == 1 && (templateId == TEMPLATE_SIMPLELOOP_PARALLEL || templateId == TEMPLATE_SIMPLELOOP_SERIAL))
                             return true;
                         else if (varname == "blkcnt" && !usesBlockCnt)
                             return true;
@@ -601,6 +601,7 @@ namespace Quasar.Compiler.Backends.CPU
 
                 var gridBarrierSet = new HashSet<InstructionNode>(gridBarriersToEliminate);
                 var cs = GetGridBarrierControlStructure(gridBarriersToEliminate[0]);
+                var baseParams = CopyParams(parallelForParams);
                 cs.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, structure =>
                 {
                     var parentIsRoot = structure.parent == null;
@@ -618,12 +619,11 @@ namespace Quasar.Compiler.Backends.CPU
                         // Skips an empty section, such as the one between two adjacent barriers.
                         if (range.IsEmpty || end == start.Previous)
                             continue;
-                        // Each section gets its own copy of the specialised template. Only the
-                        // first section carries the user parallel parameters, and later sections
-                        // start with an empty parameter set.
+                        // Each section gets its own copy of the specialised template and of the
+                        // parallel parameters.
                         var sectionBody = (CodeBlock) functionBody.Clone();
                         GenerateSkeleton(ktd, isSerial, usesThisThreadBlock, usesSharedMem, templateId, sectionBody,
-                            index == 0 ? parallelForParams : new CodeAttributeParameters(), range, index);
+                            CopyParams(baseParams), range, index);
                         // Every section except the last drops the template's trailing return, so
                         // control falls through to the next section instead of leaving the
                         // function.
@@ -673,6 +673,14 @@ namespace Quasar.Compiler.Backends.CPU
             return new GenericCompilerException(
                 "CPU backend currently does not support '{0}'" +
                 "You may add {{!kernel target=\"nvidia_cuda\"}} to ensure that the kernel is only compiled for the GPU.", text);
+        }
+
+        private static CodeAttributeParameters CopyParams(CodeAttributeParameters source)
+        {
+            var copy = new CodeAttributeParameters();
+            foreach (var kv in source)
+                copy.Add(kv.Key, kv.Value);
+            return copy;
         }
 
         /// <summary>
@@ -815,7 +823,7 @@ namespace Quasar.Compiler.Backends.CPU
             // arguments, and in, out or closure variables. Only names that appear in the final
             // template are kept.
             var varsToPublish =
-                from p in ktd.variables.Values where !p.name.StartsWith("@") && !KernelFunctionDefs.IsSpecialArg(p.name) && ktd.function.descriptor.outArgs.All(arg => arg.name != p.name) && ktd.function.descriptor.inArgs.All(arg => arg.name != p.name) && ktd.function.descriptor.closureVars.fields.All(arg => arg.Key != p.name) select p.name;
+                from p in ktd.variables.Values where !p.name.StartsWith("@") && !KernelFunctionDefs.IsSpecialArg(p.name) && ktd.function.descriptor.outArgs.All(arg => arg.name != p.name) && ktd.function.descriptor.inArgs.All(arg => arg.name != p.name) && (ktd.function.descriptor.closureVars == null || ktd.function.descriptor.closureVars.fields.All(arg => arg.Key != p.name)) select p.name;
 
             var varsUsed = new HashSet<string>(functionBody.EnumVariableAccesses().Where(p => p.symbol.type != SymbolTypes.Function).Select(p => p.GetVariableName()));
 
