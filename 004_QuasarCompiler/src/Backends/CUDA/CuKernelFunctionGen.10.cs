@@ -59,7 +59,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 					var hasAccessCounter = ( a.flags & VariableFlags.NoSubstitution ) == 0 && localVariableAccesses.TryGetValue ( a , out access_count );
 					// Every substitution subtracts the number of replaced occurrences from the
 					// counter. Example: count 3 and Substitute replacing 2 occurrences leaves 1.
-					if ( hasAccessCounter && a.definition != null && ! a.definition.expr.DisableSubstitution () && access_count >= 0 ) {
+					if ( hasAccessCounter && a.definition != null && ! a.definition.expr.DisableSubstitution () && access_count == 2 && ( a.flags & VariableFlags.IsProtected ) == 0 ) {
 						// propagate temporary expressions to its occurences
 						var occurances = stat.Substitute ( a , a.definition.expr );
 						// The counter may drop below zero, and the next statement that reads this
@@ -264,14 +264,14 @@ namespace Quasar.Compiler.Backends.CUDA {
 					flags |= CompilerInterfaceFlags.UseCUDACooperativeThreading;
 				if ( useTensorCore )
 					flags |= CompilerInterfaceFlags.UseCUDATensorCore;
-				if ( useCTGridSynchronization )
+				if ( useCTGridSynchronization || program.kernelFunctions.Values.Any ( ( kf ) => kf.flags.HasFlag ( FunctionFlags.UseCTGridSynchronization ) ) )
 					flags |= CompilerInterfaceFlags.UseCUDAGridSynchronization;
 			}
 			program.attributes [ "COMPILER_INTERFACE_FLAGS" ] = GetCompilerInterfaceFlags () | flags;
 
 			// The host API entry points must be written before the stream is flushed and sealed
 			// below.
-			if ( platformTarget == PlatformTargets.CPU && useHostAPI ) {
+			if ( platformTarget == PlatformTargets.CPU && useHostAPI && ! streamClosed ) {
 				fileWriter.WriteLine ( "extern \"C\" EXPORT __device__ void module_init(LPCVOID hostprivParams, LPCVOID moduleDetails, int flags)" );
 				fileWriter.WriteLine ( "{" );
 				fileWriter.WriteLine ( "\thost = IQuasarHost::Connect(hostprivParams, moduleDetails, flags);" );
