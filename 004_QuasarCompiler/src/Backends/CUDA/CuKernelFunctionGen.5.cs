@@ -94,9 +94,9 @@ namespace Quasar.Compiler.Backends.CUDA
                             throw new KernelFunctionGeneratorException("Vector index out of bounds ({0}), allowed values are from 0 to {1}!", numel, var.mtx_constant.numel - 1);
                         else {
                             double val = var.mtx_constant[numel];
-                            // A folded value that fits in an int is emitted as an integer
-                            // constant; anything outside the int range stays a double.
-                            if (val >= Int32.MinValue && val <= Int32.MaxValue) return EmitConstant(Convert.ToInt32(val));	// inlining
+                            // A folded whole-number value that fits in an int is emitted as an integer
+                            // constant; anything else stays a double.
+                            if (val >= Int32.MinValue && val <= Int32.MaxValue && val == Math.Floor(val)) return EmitConstant(Convert.ToInt32(val));	// inlining
                             else return EmitConstant(val);
                         }
                     } else
