@@ -372,7 +372,7 @@ namespace Quasar.Compiler.Backends.CUDA
             Variable varF = GetVariable(expr_false);
 
             // Differing types are accepted only when both branches are scalar; the result then
-            // takes the type and length of the true branch.
+            // takes the length of the true branch and the non-integer type if either branch has one.
             if (!varT.data.SameType(varF.data))
             {
                 if (!(varT.data.is_scalar() && varF.data.is_scalar()))
@@ -381,7 +381,8 @@ namespace Quasar.Compiler.Backends.CUDA
                         "Conditional if: true and false expressions should return a value of the same type (got types `{0}` and `{1}`)!", varT.data.GetTypeInfo().ToString(), varF.data.GetTypeInfo().ToString());
                 }
             }
-            Variable varR = CreateVariable(new KRef(varT.data.type, varT.data.length), null, true);
+            KTypeId typeR = (varT.data.is_integer() && !varF.data.is_integer()) ? varF.data.type : varT.data.type;
+            Variable varR = CreateVariable(new KRef(typeR, varT.data.length), null, true);
             // Each operand is parenthesised so operator precedence inside them cannot alter the
             // conditional.
             AddAssignmentStatement(varR, "(({0})?({1}):({2}))", varCond, varT, varF);
