@@ -608,7 +608,10 @@ namespace Quasar.Compiler.Backends.CUDA
                     for (int i = 0; i < arg.length; i++)
                     {
                         if (i > 0) builder.Append(",");
-                        builder.Append(GetVectorIndexer(arg_var, i, IndexerTypes.Get));
+                        if (arg.type == KTypeId.cvecX)
+                            builder.Append("({0}).x,({0}).y", GetVectorIndexer(arg_var, i, IndexerTypes.Get));
+                        else
+                            builder.Append(GetVectorIndexer(arg_var, i, IndexerTypes.Get));
                     }
                     break;
                 case KTypeId.type_info:
