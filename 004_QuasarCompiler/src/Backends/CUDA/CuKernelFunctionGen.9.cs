@@ -100,6 +100,8 @@ namespace Quasar.Compiler.Backends.CUDA
             noPrimeFunction = false;
             numBlocksPowOfTwo = false;
             useRegularGridSynchronization = false;
+            useCTGridSynchronization = false;
+            useCTMultiGridSynchronization = false;
             functionType = _functionSignature.functionType;
             functionSignature = _functionSignature;
             functionName = _functionName;
