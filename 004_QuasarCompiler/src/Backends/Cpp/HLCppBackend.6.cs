@@ -148,7 +148,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     // The placeholder index is args.Count taken before the constrained type is
                     // added, so it matches the slot the next Add fills.
                     sb.AppendFormat(
-                        "Type {0} = builder.AddParameter(Type::Parameter(_T(\"{1}\", {{{2}}})));\n",
+                        "Type {0} = builder.AddParameter(Type::Parameter(_T(\"{1}\"), {{{2}}}));\n",
                         DecorateClassName(genericParam.name, null), genericParam.name, args.Count);
                     PushTypeName(cb, genericParam.paramType.RemoveAccessModifier(AccessModifiers.@const), ell);
                     args.Add(cb.stack.Pop());
