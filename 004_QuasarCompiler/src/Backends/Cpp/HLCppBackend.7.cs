@@ -89,6 +89,7 @@ namespace Quasar.Compiler.Backends.Cpp
             catch (Exception ex)
             {
               headerCodeBuilder.AppendLine("// ERROR: " + ex.Message);
+              throw;
             }
             finally
             {
