@@ -81,9 +81,8 @@ namespace Quasar.Compiler.Backends.LLVM {
 
             RegisterFunction(new LLVMFunctionDescriptor("rsqrt", args =>    BuiltinFunction("rsqrt", args, 1, builtinImplF: gen.func.frsqrt)));
 
-            // tan is registered with the tanh and ctanh implementations, the same as the tanh
-            // entry below.
-            RegisterFunction(new LLVMFunctionDescriptor("tan", args =>      BuiltinFunction("tan", args, 1, builtinImplF: gen.func.tanh, builtinImplC: gen.func.ctanh)));
+            // tan is registered with the tan and ctan implementations.
+            RegisterFunction(new LLVMFunctionDescriptor("tan", args =>      BuiltinFunction("tan", args, 1, builtinImplF: gen.func.tan, builtinImplC: gen.func.ctan)));
             RegisterFunction(new LLVMFunctionDescriptor("sinh", args =>     BuiltinFunction("sinh", args, 1, builtinImplF: gen.func.sinh, builtinImplC: gen.func.csinh)));
             RegisterFunction(new LLVMFunctionDescriptor("cosh", args =>     BuiltinFunction("cosh", args, 1, builtinImplF: gen.func.cosh, builtinImplC: gen.func.ccosh)));
             RegisterFunction(new LLVMFunctionDescriptor("tanh", args =>     BuiltinFunction("tanh", args, 1, builtinImplF: gen.func.tanh, builtinImplC: gen.func.ctanh)));
@@ -93,7 +92,7 @@ namespace Quasar.Compiler.Backends.LLVM {
 
             // For real input the angle is always zero, so the F variant is the zero function. Only
             // complex input computes an actual angle.
-            RegisterFunction(new LLVMFunctionDescriptor("angle", args =>    BuiltinFunction("angle", args, 1, builtinImplF: gen.func.zero, builtinImplC: gen.func.cangle, supportedByInt: true)));
+            RegisterFunction(new LLVMFunctionDescriptor("angle", args =>    BuiltinFunction("angle", args, 1, builtinImpl: gen.func.zero, builtinImplF: gen.func.fzero, builtinImplC: gen.func.cangle, supportedByInt: true)));
 
             RegisterFunction(new LLVMFunctionDescriptor("erf", args =>      BuiltinFunction("erf", args, 1, builtinImplF: gen.func.erf)));
             RegisterFunction(new LLVMFunctionDescriptor("erfc", args =>     BuiltinFunction("erfc", args, 1, builtinImplF: gen.func.erfc)));
