@@ -45,11 +45,11 @@ namespace Quasar.Compiler.Backends.LLVM
 				Ref imag = GetRef(args[1]);
 				
 				// handle special case where we have complex = (scalar, vecX) or complex = (vecX, scalar)
-				if (real.data.type == KTypeId.scalar && imag.data.type == KTypeId.vec)
+				if (real.data.type == KTypeId.scalar && imag.data.type == KTypeId.vecX)
 				{
 					real = GetRef(EmitMatrixConstructor(Enumerable.Repeat(real.data, imag.data.length).ToArray()));
 				}
-				else if (real.data.type == KTypeId.vec && imag.data.type == KTypeId.scalar)
+				else if (real.data.type == KTypeId.vecX && imag.data.type == KTypeId.scalar)
 				{
 					imag = GetRef(EmitMatrixConstructor(Enumerable.Repeat(imag.data, real.data.length).ToArray()));
 				}
@@ -65,7 +65,7 @@ namespace Quasar.Compiler.Backends.LLVM
 					gen.func.complex();
 					outargs[0] = MakeRef(new KRef(KTypeId.cscalar), gen.Pop());
 				}
-				else if (real.data.type == KTypeId.vec)
+				else if (real.data.type == KTypeId.vecX)
 				{
 					// Real and imaginary components are pushed interleaved per element, so
 					// make_vecX builds one complex value from each pair.
@@ -76,7 +76,7 @@ namespace Quasar.Compiler.Backends.LLVM
 						imag.pushTo(gen);
 						gen.readVecX(i);
 					}
-					gen.make_vecX(gen.complex_TYPE, real.data.length);
+					gen.make_vecX(gen.complex_TYPE, real.data.length, true);
 					
 					outargs[0] = MakeRef(new KRef(KTypeId.cvecX, real.data.length), gen.Pop());
 				}
@@ -834,7 +834,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
 						// do zeros
 
-						if (type == AllocationTypes.Zeros)
+						if (type == AllocationTypes.Zeros || type == AllocationTypes.ComplexZeros)
 						{													
 							if (compType.type == KTypeId.scalar)
 							{
