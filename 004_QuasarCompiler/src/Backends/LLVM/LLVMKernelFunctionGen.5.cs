@@ -278,7 +278,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                     if ((args[0].is_integer() && intFunc == null) ||
                         (args[0].is_float() && fltFunc == null) ||
-                        (args[0].is_complex() && fltFunc == null))
+                        (args[0].is_complex() && cplxFunc == null))
                     {
                         throw new KernelFunctionGeneratorException(
                             "Function `{0}` is currently not supported for an argument of type `{1}`!",
