@@ -392,9 +392,9 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.bitCast(gen.pointerType(null, dynVecPtrType, AddressSpace.Default));
                     a.pushTo(gen);
                     gen.store();
-                    // The length pushed for a complex vector counts scalars, twice the element
-                    // count: length 3 gives 6.
-                    gen.constInt32(2 * arg.length);
+                    // The length pushed for a complex vector counts complex elements, not
+                    // scalars: length 3 gives 3.
+                    gen.constInt32(arg.length);
                     arg = MakeMatrix(1, KTypeId.cscalar, true);
                     break;
             }
