@@ -500,7 +500,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         var objref = gen.Pop();
                         var llvmfieldtype = ConvertType(fieldtype);
 
-                        for (int i = 0; i < value.length; i++)
+                        for (int i = 0; i < fieldtype.length; i++)
                         {
                             gen.push(objref);
                             gen.readStructFieldIndirectByRef(field.index);
@@ -514,7 +514,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         }
                         allocNeeded = true;
 
-                        gen.make_vecX(llvmfieldtype, value.length, false);
+                        gen.make_vecX(llvmfieldtype, fieldtype.length, false);
                         gen.alloc();
                         break;
 
