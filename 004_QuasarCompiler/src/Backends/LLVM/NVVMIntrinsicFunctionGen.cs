@@ -227,8 +227,10 @@ namespace Quasar.Compiler.Backends.LLVM
                             gen.push(baseVal);
                             gen.mulScalar();
                         }
+                        gen.push(baseVal);
                         gen.dup();
                         gen.mulScalar();
+                        baseVal = gen.Pop();
                     }
                     return;
                 }
