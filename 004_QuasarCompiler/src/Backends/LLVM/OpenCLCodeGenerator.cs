@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -291,13 +292,19 @@ namespace Quasar.Compiler.Backends.LLVM
 
             /// <summary>
             /// Doubles always print with at least one fractional digit, so C reads them as floating
-            /// point; for example, 2 becomes "2.0". Up to twelve fractional digits are kept.
+            /// point; for example, 2 becomes "2.0". Values of magnitude one or more keep up to twelve
+            /// fractional digits; smaller nonzero values use round-trip form, possibly with an exponent.
             /// Booleans print as 1 or 0.
             /// </summary>
             public override void Format(StringBuilder sb)
             {
                 if(typeof(T) == typeof(double)) 
-                    sb.Append(Convert.ToDouble(value).ToString("0.0###########"));
+                {
+                    var d = Convert.ToDouble(value);
+                    sb.Append(d != 0 && Math.Abs(d) < 1
+                        ? d.ToString("R", CultureInfo.InvariantCulture)
+                        : d.ToString("0.0###########", CultureInfo.InvariantCulture));
+                }
                 else if(typeof(T) == typeof(bool))
                     sb.Append(Convert.ToBoolean(value)?1:0);
                 else
@@ -1275,6 +1282,7 @@ namespace Quasar.Compiler.Backends.LLVM
             contentBuilder.AppendLine(";");
 
             this.localVariables.Clear();
+            this.statements.Clear();
         }
 
         public ValueRef beginFunction(string functionName, TypeRef retType, AddressSpace paramsAddressSpace, FunctionFlags flags, params LLVMArgumentDecl[] args)
@@ -1470,7 +1478,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 }
             };
 
-            globalVariables.Add(funcVar.name, funcVar);
+            globalVariables[funcVar.name] = funcVar;
             // These are the variables readArg indexes into. Their names are decorated the same way
             // as the signature arguments, so references match.
             functionArgs = args.Map(arg => new Variable()
@@ -1692,7 +1700,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         private ValueRef CL_MakeBlkCnt(int dims)
         {
-            return this.CL_Builtin("pos", "get_global_size", dims);
+            return this.CL_Builtin("pos", "get_num_groups", dims);
         }
 
         /// <summary>
@@ -2788,7 +2796,7 @@ namespace Quasar.Compiler.Backends.LLVM
             {
                 case ControlStructures.Repeat:
                     statements.Add(new MiscStatement(
-                            new ParametricExpression(bool_TYPE, "while (!{0})", (Expression)condition), false));
+                            new ParametricExpression(bool_TYPE, "while (!{0})", (Expression)condition), true));
                     break;
 
                 default:
