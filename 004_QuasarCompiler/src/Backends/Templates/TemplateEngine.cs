@@ -129,7 +129,7 @@ namespace Quasar.Compiler.Backends.Templates
 			// Arguments go into a copy so they never leak into the shared settings. Add throws if
 			// an argument name equals a setting key.
 			var dict = Utils.DeepCopy(settings);
-			args.ForEach( (value, index) => dict.Add(t.inArgs[index].name, value));
+			args.ForEach( (value, index) => { if (index < t.inArgs.Length) dict.Add(t.inArgs[index].name, value); });
 
 			MatchCollection matches = regex.Matches(text);
 			int nextCopyStart = 0;
