@@ -127,7 +127,13 @@ namespace Quasar.Compiler.CodeFactory
 
 		public override int GetHashCode()
 		{
-			return items.GetHashCode();
+			unchecked
+			{
+				int hash = 17;
+				foreach (var pair in items)
+					hash = hash * 31 + (pair.Key != null ? pair.Key.GetHashCode() : 0);
+				return hash;
+			}
 		}
 
 		public override string ToString()
