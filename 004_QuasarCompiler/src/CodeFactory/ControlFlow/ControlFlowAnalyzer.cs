@@ -297,7 +297,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                                     }
 
                                     cur = endInstruction;
-                                    if (!ReferenceEquals(cur, elseTarget))
+                                    if (!existsRestrictingLoop && !ReferenceEquals(cur, elseTarget))
                                         cur.ControlStructure = ifControl;
                                     endInstruction = ((JumpAlways)endInstruction.Previous).JumpTarget;
 
@@ -309,6 +309,8 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                                         Analyze(elseContainer, superRange, elseContainer.Range, rangeEnds, repeatMarker);
                                         cur = endInstruction.Previous;
                                     }
+                                    else
+                                        cur = cur.Previous;
                                 }
                                 else
                                     cur = cur.Previous;
