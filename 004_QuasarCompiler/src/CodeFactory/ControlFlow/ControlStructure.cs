@@ -225,7 +225,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                 ControlStructure p = node.ShallowCopy();
 
                 p.RedirectJumps(mapping);
-                if(node.parent != null)
+                if(node != this && node.parent != null)
                 {
                     p.parent = mapping2[node.parent];
                     p.parent.children.Add(p);
@@ -430,7 +430,7 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
                             yield return new InstructionBlock(_first, _last) { parent = this };
                         }
                         yield return _nextChild;
-                        node = node.ControlStructure.last;
+                        node = _nextChild.last;
                         _childIndex++;
                         _nextChild = _childIndex >= children.Count ? null : children[_childIndex];
                         _first = node.Next;
