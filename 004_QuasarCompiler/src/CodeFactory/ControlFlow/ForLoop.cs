@@ -219,7 +219,10 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             // A container whose bounds are null gets them from the inserted structure, so the body
             // span stays valid.
             if (children[0].first == null) // If Body Container is empty
+            {
                 children[0].first = inserted.first; // This can happen when a for loop gets removed
+                children[0].last = inserted.last; // A recognized empty body still ends at the loop test
+            }
             if (children[0].last == null) // If Body Container is empty
                 children[0].last = inserted.last; // This can happen when a for loop gets removed
             return inserted;
@@ -269,6 +272,8 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
             copy.lowerboundNode = this.lowerboundNode.DeepCopy();
             copy.upperboundNode = this.upperboundNode.DeepCopy();
             copy.stepValue = this.stepValue == null ? null : this.stepValue.DeepCopy();
+            copy.auxVarName = this.auxVarName == null ? null : this.auxVarName.DeepCopy();
+            copy.flags = this.flags;
             // ForLoopAttributes.Clone carries over only flags, unrollFactor and
             // generateMultiDeviceAttribute.
             copy.attributes = (ForLoopAttributes)this.attributes.Clone();
