@@ -160,7 +160,9 @@ namespace Quasar.Compiler.CodeFactory.ControlFlow
         {
             // Uses the same insertion point as the instruction overloads, so the structure lands
             // inside the last case body.
-            return InsertBefore(HasDefaultCase ? End : End.Previous, structure, true);
+            var inserted = InsertBefore(HasDefaultCase ? End : End.Previous, structure, true);
+            if (LastCase.JumpTarget == null) LastCase.JumpTarget = inserted.first;
+            return inserted;
         }
 
         #endregion
