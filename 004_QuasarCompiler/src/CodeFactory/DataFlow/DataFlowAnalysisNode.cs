@@ -314,7 +314,9 @@ namespace Quasar.Compiler.CodeFactory.DataFlow {
                 an.BinaryOperation(ExpressionTreeNodeUtils.MakeConstant(0), OperatorTypes.OP_NOTEQUAL);
                 // Constants are folded first so the solver sees the simplest form of a-b!=0.
                 CodeBlock.PrecalculateConstants(an);
-                return tvs.IsSatisfiable(an);
+                Validity differ = tvs.IsSatisfiable(an);
+                return differ == Validity.Valid ? Validity.Unsatisfiable :
+                    differ == Validity.Unsatisfiable ? Validity.Valid : differ;
             }
 
             return Validity.Satisfiable;
