@@ -104,7 +104,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
             {
                 var position = new int[lattice.offset.Length];
                 for (var i = 0; i < position.Length; i++)
-                    position[i] = lattice.offset[i] % stride[i];
+                    position[i] = ((lattice.offset[i] % stride[i]) + stride[i]) % stride[i];
                 mask[Utils_II.pos2ind(stride, position)] = true;
             }
 
