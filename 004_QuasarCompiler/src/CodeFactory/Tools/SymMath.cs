@@ -172,7 +172,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                     }
                 }
                 // Pushes transpose into a product, turning transpose(a*b) into
-                // transpose(a)*transpose(b) in the same factor order, and moves a leading minus
+                // transpose(b)*transpose(a) in reversed factor order, and moves a leading minus
                 // outside.
                 if (n.symbol.type == SymbolTypes.Function && (string)n.symbol.value == "transpose" && n.children.Length == 1)
                 {
@@ -182,7 +182,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
                     {
                         int sign;
                         var factors = ExtractFactors(n.children[0], out sign);
-                        var product = ExpressionTreeNodeUtils.Multiply(factors.Select(f => ExpressionTreeNodeUtils.MakeFunctionExpr("transpose", f.TypeInfo, f)), n.TypeInfo);
+                        var product = ExpressionTreeNodeUtils.Multiply(factors.Select(f => ExpressionTreeNodeUtils.MakeFunctionExpr("transpose", f.TypeInfo, f)).Reverse(), n.TypeInfo);
                         if (sign < 0)
                             product = ExpressionTreeNodeUtils.Minus(product, product.TypeInfo);
                         n.CopyFrom(product);
