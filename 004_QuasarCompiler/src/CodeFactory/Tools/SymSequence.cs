@@ -327,7 +327,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
 
         /// <summary>
         /// Exact answer when both ends and the value are constants; otherwise the answer comes from
-        /// whether the intersection with value..value is empty. The step is ignored.
+        /// whether the intersection with value..value is empty. Only the sign of a constant step is used.
         /// </summary>
         public Validity Contains(ExpressionTreeNode value)
         {
@@ -342,7 +342,12 @@ namespace Quasar.Compiler.CodeFactory.Tools
             double vval;
 
             if (vstart.HasValue && vend.HasValue && value.IsConstantScalar(out vval))
-                return (vval >= vstart.Value && vval <= vend.Value) ? Validity.Valid : Validity.Unsatisfiable;
+            {
+                bool descending = (StepValue ?? 0) < 0;
+                double lo = descending ? vend.Value : vstart.Value;
+                double hi = descending ? vstart.Value : vend.Value;
+                return (vval >= lo && vval <= hi) ? Validity.Valid : Validity.Unsatisfiable;
+            }
 
             return TruthValueSystem.Not(SymSequence.Intersection(this, SymSequence.FromExpr(value)).IsEmpty);
         }
@@ -426,7 +431,7 @@ namespace Quasar.Compiler.CodeFactory.Tools
 
         public override string ToString()
         {
-            if (this.IsSingleton())
+            if (!this.IsAll && this.IsSingleton())
                 return start.ToString();
             else if (this.IsEmpty == Validity.Valid)
                 return "[]";
