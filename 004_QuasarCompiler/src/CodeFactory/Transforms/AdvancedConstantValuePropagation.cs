@@ -241,9 +241,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
             // follow successors
             var bb = ins.BasicBlock;
-            // The start block is marked as visited, so a loop back to it does not rescan it.
-            // Instructions before ins in that block are therefore never reached again.
-            var checkedSuccessors = new HashSet<BasicBlock>() {bb};
+            // A loop back to the start block rescans it only up to ins, so reads of the
+            // variable before ins in that block are found as well.
+            var checkedSuccessors = new HashSet<BasicBlock>();
             var queue = new Queue<BasicBlock>();
             foreach (var s in bb.Successors)
                 if (!checkedSuccessors.Contains(s))
@@ -258,6 +258,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 foreach (var i in current.Range)
                 {
+                    if (current == bb && object.ReferenceEquals(i, ins))
+                    {
+                        stop = true;
+                        break;
+                    }
+
                     var node = i.DataFlow;
 
                     if (node == null)
