@@ -228,7 +228,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         // Do the transformation
                         if (!testOnly)
-                            ApplyAffineTransform(cb, ref forLoop, writeAffineTfs[0].GetInverse(),
+                            return ApplyAffineTransform(cb, ref forLoop, writeAffineTfs[0].GetInverse(),
                                 writeAffineTfs[0], contextProvider, ref seed);
                         return true;
                     }
@@ -253,7 +253,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // become the inner loops that get marked parallel.
                     ReverseBasisVectors (trans);
                     
-                    ApplyAffineTransform(cb, ref forLoop, trans, trans.GetInverse(), contextProvider, ref seed);
+                    if (!ApplyAffineTransform(cb, ref forLoop, trans, trans.GetInverse(), contextProvider, ref seed))
+                        return false;
 
                     // Annotate locally parallelizable loop dimensionss
                     if (forLoop.Dims > numDims)
@@ -276,7 +277,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 // Do the transformation
                 if (!testOnly)
-                    ApplyAffineTransform(cb, ref forLoop, writeAffineTfs[0].GetInverse(), 
+                    return ApplyAffineTransform(cb, ref forLoop, writeAffineTfs[0].GetInverse(), 
                         writeAffineTfs[0], contextProvider, ref seed);
                 return true;
             }
@@ -317,8 +318,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             for (int i = 1; i < vecs.Length; i++)
             {
                 var vec = vecs[i] - vecs[0];
+                if (IsZero(vec)) continue;
                 NormalizeVector(vec);
-                if (!IsZero(vec) && !IsLinearCombination(basis, vec, numDims))
+                if (!IsLinearCombination(basis, vec, numDims))
                     basis.SetSubMatrix(0, numDims++, vec.rows, 1, vec);
             }
             ComplementBasis(basis, numDims);
