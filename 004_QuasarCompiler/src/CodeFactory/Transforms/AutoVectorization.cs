@@ -125,7 +125,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     // restarts, because the loop tree was rebuilt.
                     l.Visit<ForLoop>(ControlStructure.VisitingStrategy.ChildrenFirst, p =>
                     {
-                        var vectorize = GetAutoVectorize(p.attributes.flags.HasFlag(ForLoopAttributes.Flags.Vectorize));
+                        var vectorize = p.attributes.flags.HasFlag(ForLoopAttributes.Flags.Vectorize);
                         var unroll = p.attributes.flags.HasFlag(ForLoopAttributes.Flags.Unroll);
 
                         // Skips loops whose body holds only nops, or whose last instruction has
@@ -162,9 +162,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                             return false;
                                         }
 
-                                        success = cb.UnrollLoop(ref p, vectorSize, vectorize || p.attributes.interleave, contextProvider,
+                                        var unrolled = cb.UnrollLoop(ref p, vectorSize, vectorize || p.attributes.interleave, contextProvider,
                                             report);
-                                        if (success)
+                                        success |= unrolled;
+                                        if (unrolled)
                                         {
                                             // Nops are removed and constants folded before
                                             // vectorizing, so the unrolled copies present uniform
@@ -919,9 +920,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 Int32[] offsetArray;
                 ExpressionTreeNode[] offsetExpr;
-                GetOffsetArray(list, varName, out offsetArray, out offsetExpr);
-
-                Boolean b = true;
+                Boolean b = GetOffsetArray(list, varName, out offsetArray, out offsetExpr);
                 for (int i = 1; i < offsetArray.Length; i++)
                 {
                     if (offsetArray[i - 1] + 1 != offsetArray[i])
