@@ -228,7 +228,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                                                              d.Item2.Equals(c) && !d.Item1.IsNop())) !=
                                                             null &&
                                                         !HasPossibleSideEffects(ifMatch.Item2) &&
+                                                        !HasPossibleSideEffects(ifMatch.Item2.parent.children[1]) &&
                                                         !HasPossibleSideEffects(elseMatch.Item2) &&
+                                                        !HasPossibleSideEffects(elseMatch.Item2.parent.children[1]) &&
                                                         CanElevate(ifBlock.Range, (Expression)ifMatch.Item1) &&
                                                         CanElevate(elseBlock.Range, (Expression)elseMatch.Item1);
                     // Targets are intersected through ExpressionTreeNode.Equals. Only targets
@@ -288,6 +290,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                                                             (d =>
                                                                              d.Item2.Equals(c) && !d.Item1.IsNop())) !=
                                                                  null && !HasPossibleSideEffects(ifMatch.Item2) &&
+                                                                 !HasPossibleSideEffects(ifMatch.Item2.parent.children[1]) &&
                                                                  CanElevate(ifBlock.Range, (Expression)ifMatch.Item1);
                     // remaining if nodes, that might have a related expression in else scope
                     foreach (var ifExpr in ifCandidates.Select(c => c.Item2).Where(es))
@@ -332,6 +335,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                                                          d =>
                                                                          d.Item2.Equals(c) && !d.Item1.IsNop())) !=
                                                             null && !HasPossibleSideEffects(elseMatch.Item2) &&
+                                                            !HasPossibleSideEffects(elseMatch.Item2.parent.children[1]) &&
                                                             CanElevate(ifBlock.Range, (Expression)elseMatch.Item1);
                     // remaining else nodes, that might have a related expression in if scope
                     foreach (var elseExpr in elseCandidates.Select(c => c.Item2).Where(et))
