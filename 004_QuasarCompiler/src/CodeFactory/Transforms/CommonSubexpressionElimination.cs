@@ -158,12 +158,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 	                        }
 	                    }
 	                    
-                        // Scanning stops at the first later instruction that writes a variable the
-                        // first instruction writes or reads, since the stored value may differ
-                        // after it.
-                        if(entry != range.First && entry.DataFlow != null)
+                        // Scanning stops at the first instruction that writes a variable the first
+                        // instruction reads, or the first later one that writes a variable it writes,
+                        // since the stored value may differ after it.
+                        if(entry.DataFlow != null)
                         {
-                            if(entry.DataFlow.outputs.Intersect(range.First.DataFlow.outputs).Any() || entry.DataFlow.outputs.Intersect(range.First.DataFlow.inputs).Any())
+                            if((entry != range.First && entry.DataFlow.outputs.Intersect(range.First.DataFlow.outputs).Any()) || entry.DataFlow.outputs.Intersect(range.First.DataFlow.inputs).Any())
                                 break;
                         }
                     }
