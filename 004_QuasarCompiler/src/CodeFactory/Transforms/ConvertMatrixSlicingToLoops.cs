@@ -181,8 +181,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     cb.ReassignBasicBlocks(contextProvider.Compiler, false);
                 }
 
-                // Runs even when res is false, because generatedKernels may still hold kernels
-                // from an earlier call. Each reduction is taken out of the optimizer so it cannot
+                // Runs whether or not res is set, over the kernels collected during this call.
+                // Each reduction is taken out of the optimizer so it cannot
                 // fire in later passes.
                 if (removeReductions)
                 {
@@ -242,6 +242,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 compiler = null;
                 akg.contextProvider = null;
+                akg.generatedKernels.Clear();
             }
 
             return res;
