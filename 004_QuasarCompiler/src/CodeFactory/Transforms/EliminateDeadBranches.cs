@@ -57,10 +57,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // chain and is left alone.
                             bool isElseAnIf = node.Previous != null && node.Previous.IsTypeDef();
 
-                            // This continue does not advance node, so it re-examines the same node
-                            // on the next iteration.
+                            // The jump is skipped and node moves on to the next instruction.
                             if (isElseAnIf)
+                            {
+                                node = node.Next;
                                 continue;
+                            }
 
                             // A jump to its own successor skips nothing, so it is deleted and node
                             // moves on to the next instruction.
@@ -164,9 +166,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         else
                         {
                             // If the condition is always true, a backward jump-if-false never
-                            // fires, so the next instruction is the one deleted.
-                            node = node.Next;
-
+                            // fires, so the jump itself is deleted.
                             cb.DeleteInstructionMoveNext(ref node);
                             did_elim = true;
                             continue;
