@@ -95,7 +95,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // the range 0..0.
                             if (size == 1)
                             {
-                                node.children[i].CopyFrom(ExpressionTreeNodeUtils.MakeVectorExpr(TypeUtils.VectorType(0, false), ExpressionTreeNodeUtils.MakeConstant(0)));
+                                node.children[i].CopyFrom(ExpressionTreeNodeUtils.MakeVectorExpr(TypeUtils.VectorType(1, false), ExpressionTreeNodeUtils.MakeConstant(0)));
                             }
                             else
                             {
