@@ -187,7 +187,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 if(children[k].Type == ControlStructureTypes.SyncMarker)
                 {
                     EraseRange(children[k].Range);
-                    continue;
+                    result = true;
+                    k += 1;
+                    if (k >= children.Length || split.cut[k])
+                        continue;
                 }
 
                 // The part runs from this cut up to the child before the next cut, or to the end
@@ -261,6 +264,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             {
                 if (!cs.DataFlow.outputs.Any(output => output.GetVariableName() == node.name))
                     return false;
+
+                if ((object)node.intersection == null)
+                    return true;
 
                 // Finds the first index position containing the iterator; an ADD or MUL there
                 // counts as a recursive access.
