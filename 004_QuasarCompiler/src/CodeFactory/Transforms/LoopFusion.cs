@@ -263,7 +263,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 										
 					// The domains count as disjoint only if every per-array intersection is empty
 					// and both calculations succeeded.
-					if (!domainIntersection.Any(IsNonEmptyDomain) && unionSuccess && intersectionSuccess)
+					if (unionSuccess && intersectionSuccess && !domainIntersection.Any(IsNonEmptyDomain))
 					{
 						disjointDomains = true;
 					}
@@ -494,7 +494,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			var result = setA.SelectMany(m => setB, (m, n) => new { m, n })
 				.Where(a => a.n.IsArrayIndexer() && a.m.IsArrayIndexer() && a.m.GetVariableName() == a.n.GetVariableName()) //filter for two arrays referring to the same symbol
 				.GroupBy(a => a.n.GetVariableName(), a => new Tuple<ExpressionTreeNode, ExpressionTreeNode>(a.m, a.n))
-				.Select(g => IntersectDomains(g.First().Item1, g.First().Item2, ref success_));
+				.Select(g => IntersectDomains(g.First().Item1, g.First().Item2, ref success_)).ToArray();
 			success = success_;
 			return result;
 		}
