@@ -112,6 +112,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         }
                         if (fl.Body.IsEmpty || zeroIter)
                         {
+                            foreach (ForLoop inner in cb.EnumForLoops().ToArray())
+                                if (whileDefinition.Contains(inner.first)) inner.isEliminated = true;
                             cb.RemoveRange(whileDefinition);
                             cb.PopRange();
                             changed = true;
@@ -214,8 +216,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // 9, step 1 gives 10.
             if (fl.stepValue == null || (fl.stepValue.IsConstantInt(out step) && (step == 1 || step == -1)))
                 return fl.upperboundNode.DeepCopy().Add((fl.stepValue ?? ExpressionTreeNodeUtils.MakeConstant(1)));
-            // General step: lb + int((ub - lb + step - 1) / step) * step, e.g. lb 0, ub 9, step 4
-            // gives 0 + int(12 / 4) * 4 = 12.
+            // General step: lb + int((ub - lb + step) / step) * step, e.g. lb 0, ub 9, step 4
+            // gives 0 + int(13 / 4) * 4 = 12.
             var builder = new PostFixExpressionBuilder();
             builder.val(fl.lowerboundNode);
             builder.val(fl.stepValue);
@@ -224,8 +226,6 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             builder.subtract();
             builder.val(fl.stepValue);
             builder.add();
-            builder.constant(1);
-            builder.subtract();
             builder.val(fl.stepValue);
             // Division is done as a scalar and truncated by int(), so a non-exact quotient rounds
             // toward the next whole step count.
