@@ -111,13 +111,17 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         // If the assigned value is already a variable, the assignment is hoisted
                         // unchanged and the node reuses that variable. Otherwise the value is
                         // assigned to a new saf$ temporary, with the original operator applied to
-                        // it.
+                        // it, and the original assignment is hoisted reading that temporary.
                         if (!n.children[1].IsVariableRef(out varName))
                         {
                             varName = contextProvider.AddUniqueLocalVariable("saf$", type);
                             peb.variableRef(varName, type);
                             peb.val(n.children[1]);
                             peb.op((OperatorTypes)n.symbol.value, type);
+                            cb.InsertExpressionInstruction(ins, ins.LineNumber, peb);
+                            n.children[1].CopyFrom(ExpressionTreeNodeUtils.MakeVariableRef(varName, type));
+                            peb = new PostFixExpressionBuilder();
+                            peb.val(n);
                         }
                         else
                             peb.val(n);
