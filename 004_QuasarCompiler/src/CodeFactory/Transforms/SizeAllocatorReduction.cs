@@ -83,7 +83,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 													b.function(node.GetFunctionName(), alloc2.children.Length, node.TypeInfo);
 													node.CopyFrom(b);
 												}
-												changed = true;
+												if (!(altAlloc1IsSizeFunc && !altAlloc2IsSizeFunc))
+													changed = true;
 												goto changeAllocator;
 											}
 										}
@@ -187,14 +188,14 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							changed = true;
 						}
 						else if (alloc1.children[0].symbol.type == SymbolTypes.CellArrayConstructor) {
-							// numel of a vector literal is the largest element count among its
-							// entries, built as nested max calls.
+							// numel of a vector literal is the sum of the element counts of its
+							// entries, built as nested additions.
 							var node2 = new PostFixExpressionBuilder();
 							for (int i = 0; i < alloc1.children[0].children.Length; i++) {
 								node2.val(alloc1.children[0].children[i]);
 								node2.function("numel", 1, QTypeInfo.Int);
 								if (i > 0)
-									node2.function("max", 2, QTypeInfo.Int);
+									node2.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
 							}
 							alloc1.CopyFrom(node2);
 							changed = true;
