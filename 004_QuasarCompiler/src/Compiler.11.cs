@@ -535,8 +535,8 @@ namespace Quasar.Compiler
                             // undefine reductions if `import protected`
                             if (importOptions == ModuleImportOptions.IgnoreInSymbolSearch)
                             {
-                                contexts.Pop(true);
                                 UndefineReductions(LocalContext.reductions);
+                                contexts.Pop(true);
                             }
 
                             contexts.Push(oldlocalcontext);
@@ -745,9 +745,10 @@ namespace Quasar.Compiler
                         null, reduction.whereClause, ReductionApplication(reduction.replacementExpression),
                         prg.source_filename, null, reduction.lineNumber, LocalContext.RaiseError);
 
-                // The module's context was pushed above the caller's context. Swapping puts the
-                // caller's context back on top.
-                SwapTopContexts();
+                // When the module's context was pushed above the caller's context, swapping puts
+                // the caller's context back on top.
+                if (prg.symbolDefinitions != null)
+                    SwapTopContexts();
             }
 
             // Mark as dependency
