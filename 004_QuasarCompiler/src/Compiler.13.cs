@@ -264,6 +264,9 @@ namespace Quasar.Compiler
             {
                 LocalContext.RaiseError(instSymbol, "Type `{0}`: too many generic parameters (expected: {1}, got: {2})!",
                     typeName, genTypeParCount, numArgs);
+                for (int i = 0; i < numArgs; ++i)
+                    stack.Pop<QValue>();
+                stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                 return;
             }
 
@@ -273,6 +276,9 @@ namespace Quasar.Compiler
             {
                 LocalContext.RaiseError(instSymbol, "Type `{0}`: generic type is already instantiated!",
                     typeName);
+                for (int i = 0; i < numArgs; ++i)
+                    stack.Pop<QValue>();
+                stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                 return;
             }
 
@@ -285,6 +291,9 @@ namespace Quasar.Compiler
                 {
                     LocalContext.RaiseError(instSymbol, "Type `{0}`: generic type parameter expected for parameter {1}!",
                         typeName, i + 1);
+                    for (int j = 0; j < i; ++j)
+                        stack.Pop<QValue>();
+                    stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     return;
                 }
                 // A parameter of type Unspecified carries a null value, which is reported as a
@@ -294,6 +303,9 @@ namespace Quasar.Compiler
                 {
                     LocalContext.RaiseError(instSymbol, "The type instantiation `{0}` failed due to previous errors.",
                         typeName);
+                    for (int j = 0; j < i; ++j)
+                        stack.Pop<QValue>();
+                    stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                     return;
                 }
             }
