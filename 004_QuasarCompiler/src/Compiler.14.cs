@@ -29,6 +29,8 @@ namespace Quasar.Compiler
             if (!stack.CanPop(num_args))
             {
                 LocalContext.RaiseError(functionCallSymbol, "Not enough arguments for function call of `{0}`!", function_name);
+                stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
+                return;
             }
             else if (function_name.StartsWith("$") && function_name != null)
             {
@@ -726,9 +728,11 @@ namespace Quasar.Compiler
                         if (inspected.Contains(type.typedObjectDef))
                             break;
 
-                        // Returns as soon as the first nested structure field is checked, so later
-                        // fields of this class are not examined when it answers false.
-                        return DoesNotSupportByvalEncapsulation(type.typedObjectDef, type.typeParameters, inspected);
+                        // An unsupported nested structure makes this class unsupported; otherwise
+                        // the remaining fields of this class are still examined.
+                        if (DoesNotSupportByvalEncapsulation(type.typedObjectDef, type.typeParameters, inspected))
+                            return true;
+                        break;
 
                     default: return true;
                 }
