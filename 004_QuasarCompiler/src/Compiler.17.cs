@@ -94,7 +94,7 @@ namespace Quasar.Compiler
                                     {
                                         // Named targets are bound directly; element, slice and
                                         // member targets are pushed and re-enter this method,
-                                        // which pushes one result that is left on the stack here.
+                                        // which pushes one result that is popped again here.
                                         switch (refs.refs[i].type)
                                         {
                                             case QValue.Types.QVT_VARIABLE_REF: case QValue.Types.QVT_STRING:
@@ -106,6 +106,7 @@ namespace Quasar.Compiler
                                                 stack.PushValue(refs.refs[i]);
                                                 stack.PushValue(refs2.refs[i]);
                                                 TypeInferenceForAssignment(op, assignmentSymbol);
+                                                stack.Pop<QValue>();
                                                 break;
                                         }
                                     }
@@ -141,6 +142,7 @@ namespace Quasar.Compiler
                                             stack.PushValue(refs.refs[i]);
                                             stack.PushValue(val);
                                             TypeInferenceForAssignment(op, assignmentSymbol);
+                                            stack.Pop<QValue>();
                                             break;
                                     }
                                 }
@@ -162,6 +164,7 @@ namespace Quasar.Compiler
                                         stack.PushValue(refs.refs[i]);
                                         stack.PushValue(ValueFromTypeInfo(QTypeInfo.Unspecified));
                                         TypeInferenceForAssignment(op, assignmentSymbol);
+                                        stack.Pop<QValue>();
                                         break;
                                 }
                             }
