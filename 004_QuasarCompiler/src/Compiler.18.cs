@@ -424,7 +424,7 @@ namespace Quasar.Compiler
             {
                 if (this.customFileLoader == null)
                 {
-                    sr = new StreamReader(moduleFileName);
+                    sr = new StreamReader(moduleFilenameResolved);
                 }
                 else
                 {
