@@ -100,6 +100,7 @@ namespace Quasar.Compiler {
                         // back to its Next, the first body instruction.
                         cs.Push(new ControlStatement(ControlTypes.CTL_REPEAT, instructions.Last, cs.currentLabel));
                         AddLoopAttribute();
+                        cs.currentLabel = null;
                         break;
                     case 7: // until
                         gotExpr = true;
@@ -109,12 +110,17 @@ namespace Quasar.Compiler {
                         ControlStatement repeat = cs.Pop();
                         // The loop repeats while the `until` condition is false. The condition is
                         // attached to this node after the switch.
-                        instructions.AddLast(new InstructionNodes.JumpIfFalse(linenumber, InstructionNodes.CreateStub(instructions.IndexOf(repeat.instruction.Next))));
+                        instructions.AddLast(new InstructionNodes.JumpIfFalse(linenumber, InstructionNodes.CreateStub(repeat.instruction == null ? 0 : instructions.IndexOf(repeat.instruction) + 1)));
+                        if (repeat.continueInstructions != null) {
+                            foreach (var e in repeat.continueInstructions) {
+                                e.Item1.JumpTarget = instructions.Last;
+                            }
+                        }
                         if (repeat.breakInstructions != null) {
                             foreach (var e in repeat.breakInstructions) {
                                 // Break targets are computed after the `until` jump has been
                                 // appended, so Count already includes it.
-                                e.JumpTarget = InstructionNodes.CreateStub(instructions.Count + 1);
+                                e.JumpTarget = InstructionNodes.CreateStub(instructions.Count);
                             }
                         }
                         break;
@@ -330,12 +336,14 @@ namespace Quasar.Compiler {
                                 // through nextDim. Each pass adds an increment, a jump back to
                                 // that dimension's test, and the exit target for the test, until
                                 // the last dimension is reached.
+                                InstructionNode increment = null;
                                 do {
                                     var pfeb = new Expressions.PostFixExpressionBuilder();
                                     pfeb.variableRef(end.auxVariableName);
                                     pfeb.val(end.auxStepValue);
                                     pfeb.op(OperatorTypes.OP_ADD_ASSIGN);
                                     instructions.AddLast(new InstructionNodes.Expression(linenumber, pfeb));
+                                    increment = increment ?? instructions.Last;
                                     // This jump goes back to the loop test itself, so the
                                     // condition is evaluated again after every increment.
                                     instructions.AddLast(new InstructionNodes.JumpAlways(linenumber, InstructionNodes.CreateStub(instructions.IndexOf(end.instruction))));
@@ -346,9 +354,9 @@ namespace Quasar.Compiler {
                                 if (end.continueInstructions != null) {
                                     foreach (var e in end.continueInstructions) {
                                         // Continue targets point at the increment node from the
-                                        // last pass of the loop above, so continuing runs the step
-                                        // before the test.
-                                        e.Item1.JumpTarget = instructions.Last.Previous;
+                                        // first pass of the loop above, the innermost dimension,
+                                        // so continuing runs its step before its test.
+                                        e.Item1.JumpTarget = increment;
                                     }
                                 }
                                 break;
@@ -477,8 +485,12 @@ namespace Quasar.Compiler {
                             }
                         }
                         // A `for` has no increment node yet, so a `for` continue is patched at
-                        // `end`. Other loops jump straight back to their condition node.
-                        if (end.type == ControlTypes.CTL_FOR) {
+                        // `end`, and a `repeat` continue is patched at `until`. Other loops jump
+                        // straight back to their condition node.
+                        if (end.type == ControlTypes.CTL_FOR || end.type == ControlTypes.CTL_REPEAT) {
+                            while (end.type == ControlTypes.CTL_FOR && end.nextDim != null) {
+                                end = end.nextDim;
+                            }
                             end.continueInstructions = end.continueInstructions ?? new List<Tuple<InstructionNodes.JumpAlways, ControlStatement>>();
                             instructions.AddLast(new InstructionNodes.JumpAlways(linenumber));
                             end.continueInstructions.Add(Tuple.Create((InstructionNodes.JumpAlways)instructions.Last, end));
