@@ -576,7 +576,7 @@ namespace Quasar.Compiler
 
         public void PhaseII_CompileRange(InstructionRange range, bool handleCompilerErrors = true)
         {
-            InstructionNode next = null;
+            InstructionNode next = range.First;
             // The range end is exclusive. The loop also stops early when the list runs out.
             for (InstructionNode cur = range.First; cur != range.End && cur != null; cur = next)
             {
