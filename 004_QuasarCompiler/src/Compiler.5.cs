@@ -92,6 +92,8 @@ namespace Quasar.Compiler
                 // not turned into a compiler message here and leaves this method.
                 ApplyFunctionStreamTransforms(curInstr);
 
+                next = curInstr.Next;
+
                 try
                 {
                     // push scope context in LocalContext
@@ -123,8 +125,8 @@ namespace Quasar.Compiler
                     }
 
                     ThrowErrors(true);
-                    // `next` has to be set inside the try. If the try throws and HandleException
-                    // only records the message, `next` keeps its previous value.
+                    // `next` is set again inside the try. If the try throws and HandleException
+                    // only records the message, `next` still holds this instruction's successor.
                     next = curInstr.Next;
 
                     if (next == null)
