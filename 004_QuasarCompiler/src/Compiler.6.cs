@@ -317,9 +317,9 @@ namespace Quasar.Compiler
                             return false;
                         }
                     }
-                    // Indexing fd.inArgs by argument position assumes that a spread call passes no
-                    // more arguments than are declared.
-                    for (int i = 0; i < args.Length; i++)
+                    // Arguments are matched to fd.inArgs by position only as far as both lists go,
+                    // since a spread call may pass more arguments than are declared.
+                    for (int i = 0; i < args.Length && i < fd.inArgs.Length; i++)
                     {
                         if (!CheckTypeWithMildComparison(args[i].TypeInfo.CompareToSpecification(fd.inArgs[i].type)))
                         {
