@@ -107,8 +107,10 @@ namespace Quasar.Compiler
                     if(topLevelContext && LocateVariable(fn_info.name, out oldDecl) && !AllowMainFunctionRedefinition(fn_info.name, oldDecl) ||
                       !topLevelContext && LocalContext.TryGetValue(fn_info.name, out oldDecl))
                     {
-                        // The overloaded flag is cleared first. It is set again only on the path
-                        // that actually converts the earlier definition into overload index 0.
+                        // The overloaded flag is cleared first and restored after the checks
+                        // below. It is also set on the path that converts the earlier definition
+                        // into overload index 0.
+                        var wasOverloaded = oldDecl.flags & VariableInfo.Flags.IsOverloaded;
                         oldDecl.flags &= ~VariableInfo.Flags.IsOverloaded;
 
                         switch(oldDecl.type.type)
@@ -232,6 +234,7 @@ namespace Quasar.Compiler
                                 throw new GenericCompilerException("Function definition: a variable with the same name `{0}` already exists!", fn_info.name);
                         }
 
+                        oldDecl.flags |= wasOverloaded;
                         oldDecl.MarkAccess(true, ins);
                     }
                     else
