@@ -238,7 +238,7 @@ namespace Quasar.Compiler
 				// A where clause equal to the constant 1 needs no check and is skipped.
 				if (whereClause != null && !whereClause.IsConstantScalarWithValue(1)) // filter out trivial where clauses "where true" in e.g. "x where true"
 				{
-					whereClause = ExpressionOptimizer.Instantiate(whereClause, result.assignments, self.contexts.typeCache);
+					whereClause = ExpressionOptimizer.Instantiate(whereClause.DeepCopy(), result.assignments, self.contexts.typeCache);
 					ExpressionTreeNode originalWhereClause = whereClause;
 					whereClause = TVS.SimplifyExpression(whereClause, TVS.LeafOptimizer);
 
