@@ -363,6 +363,7 @@ namespace Quasar.Compiler
                 name = GLOBAL_CONTEXT_NAME,
                 functionType = Quasar.TypeSystem.FunctionTypes.HostFunction
             }));
+            this.LocalContext.currentInstruction = InstructionNodes.CreateNop(LineNumberRange.Empty);
             this.stack.contexts = contexts;
             this.expressionOptimizer = expOpt;
             this.coreMetaFunctions = coreMetaFunctions;
