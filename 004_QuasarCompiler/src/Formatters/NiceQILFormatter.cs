@@ -569,8 +569,8 @@ namespace Quasar.Compiler.Formatters
                 {
                     bool ignoreElse = false;
                     // When last equals the end of an enclosing loop, that jump is the loop's exit
-                    // rather than an else, so the else header is suppressed and i still moves to
-                    // last.
+                    // rather than an else, so the else header is suppressed and formatting resumes
+                    // at jumpLabel.
                     if (controlStack.Count > 0 && controlStack.Any((cs) =>
                         (cs.type == ControlTypes.CTL_FOR || cs.type == ControlTypes.CTL_WHILE || cs.type == ControlTypes.CTL_REPEAT) &&
                         last == cs.endIndex))
@@ -579,7 +579,8 @@ namespace Quasar.Compiler.Formatters
                     }
 
                     i = jumpLabel;
-                    jumpLabel = instructions[jumpLabel - 1].jump.offset;
+                    if (!ignoreElse)
+                        jumpLabel = instructions[jumpLabel - 1].jump.offset;
 
                     if (!ignoreElse)
                     {
@@ -746,6 +747,7 @@ namespace Quasar.Compiler.Formatters
 							{
 								modifiers = " " + symbols.Last.Previous.Value.value + modifiers;
 								symbols.Remove(symbols.Last.Previous);
+								symbols.RemoveLast();
 							}
 
 							Write("function ");
