@@ -108,6 +108,9 @@ namespace Quasar.Compiler.Frontends.Cpp
 				int line_start				= streamPosition;
 				statementLength				= line.Length;
 				streamPosition				+= line.Length + NL_length;
+				if (statementText.Length == 0) {
+					statementOffset			= line_start;
+				}
 
 				
 				if (multicom) {
@@ -246,6 +249,7 @@ namespace Quasar.Compiler.Frontends.Cpp
 									statementText.Append (line.Substring (0, d + 1));
 									statementLength += d + 1;
 									ParseStatement ();
+									statementOffset	= line_start + d + 1;
 									line = line.Substring (d + 1);
 									break;
 								} else {
@@ -333,12 +337,12 @@ namespace Quasar.Compiler.Frontends.Cpp
 					}
 				}
 				else if (s.type == StatementTypes.Comment) {
-					var commentM			= Regex.Match(s.text, @"\G//\s*private\s*:");
+					var commentM			= Regex.Match(s.text, @"\G\s*//\s*private\s*:");
 					if (commentM.Success) {
 						isPublic			= false;
 					}
 
-					commentM				= Regex.Match(s.text, @"\G//\s*public\s*:");
+					commentM				= Regex.Match(s.text, @"\G\s*//\s*public\s*:");
 					if (commentM.Success) {
 						isPublic			= true;
 					}
@@ -481,6 +485,20 @@ namespace Quasar.Compiler.Frontends.Cpp
 					value = values;
 					return true;
 				}
+			} else if (type == typeof(double)) {
+				double r;
+				success = double.TryParse(constant, out r);
+				if (success) {
+					value = r;
+					return true;
+				}
+			} else if (type == typeof(long)) {
+				long r;
+				success = long.TryParse(constant, out r);
+				if (success) {
+					value = r;
+					return true;
+				}
 			} else
 				Debugger.Break ();
 
@@ -535,7 +553,6 @@ namespace Quasar.Compiler.Frontends.Cpp
 		{
 			var text	= statementText.ToString ();
 			statementText = new StringBuilder ();
-			statementOffset = streamPosition;
 
 			if (text.Length == 0)
 				return;
@@ -609,28 +626,31 @@ namespace Quasar.Compiler.Frontends.Cpp
 			} else if (scope.Count > 0 && scope.Peek() is EnumDefinitionInfo) {
 				// Only decimal literal values are read; a member without one takes the previous
 				// value plus one, or 0 when it is first.
-				var match = Regex.Match (text, @"\G\s*(?<member_name>[\w\*]+)\s*(=\s*(?<value>[\d]+))?");
+				var match = Regex.Match (text, @"\G\s*(?<member_name>[\w\*]+)\s*(=\s*(?<value>[\d]+)|(?<value>))(\s*,\s*(?<member_name>[\w\*]+)\s*(=\s*(?<value>[\d]+)|(?<value>)))*");
 				if (match.Success) {
 					var enumInfo			= (EnumDefinitionInfo)scope.Peek();
+					EnumMemberInfo result	= null;
 
-					var memberName			= match.Groups ["member_name"].Value.Trim ();
-					var memberValue			= match.Groups ["value"].Value.Trim ();
+					for (int i = 0; i < match.Groups ["member_name"].Captures.Count; i++) {
+						var memberName			= match.Groups ["member_name"].Captures[i].Value.Trim ();
+						var memberValue			= match.Groups ["value"].Captures[i].Value.Trim ();
 
-					var result				= new EnumMemberInfo(
-						lineNumber,
-						statementOffset,
-						statementLength,
-						text,
-						memberName,
-						enumInfo);
-					if (memberValue.Length > 0) {
-						result.value		= int.Parse (memberValue);
-					} else if (enumInfo.members.Count > 0) {
-						result.value		= enumInfo.members[enumInfo.members.Count-1].value + 1;
-					} else {
-						result.value		= 0;
+						result					= new EnumMemberInfo(
+							lineNumber,
+							statementOffset,
+							statementLength,
+							text,
+							memberName,
+							enumInfo);
+						if (memberValue.Length > 0) {
+							result.value		= int.Parse (memberValue);
+						} else if (enumInfo.members.Count > 0) {
+							result.value		= enumInfo.members[enumInfo.members.Count-1].value + 1;
+						} else {
+							result.value		= 0;
+						}
+						enumInfo.members.Add (result);
 					}
-					enumInfo.members.Add (result);
 					statements.Add (result);
 					return;
 				}
@@ -655,7 +675,7 @@ namespace Quasar.Compiler.Frontends.Cpp
 					struct_class));
 				return;
 			}
-			var m = Regex.Match (text, @"\G\s*((enum\s+)|(typedef\s+enum\s+))(?<enum_name>\w+)");
+			var m = Regex.Match (text, @"\G\s*((enum\s+)|(typedef\s+enum\s+))(?<enum_name>\w+)(\s*:[\s\w]+)?\s*\Z");
 			if (declSpaceScope && m.Success) {
 				var enum_name			= m.Groups["enum_name"].Value;
 				statements.Add (new EnumDefinitionInfo (
@@ -696,7 +716,7 @@ namespace Quasar.Compiler.Frontends.Cpp
 				return;
 			}
 
-			if (scope.Count == 0) {
+			if (declSpaceScope) {
 				// Singleline lets arguments span lines. An ENTRY(name) wrapper around the name is
 				// accepted. The greedy argument list runs to the last ')'.
 				var match3 = Regex.Match(text, @"\G\s*(extern\s*""C""\s*)?((?<modifier>(static|inline|extern)) )*(?<ret_type>[\s\w\*]+[^\s])\s+(ENTRY\()?(?<function_name>\w+)(\))?\s*\((?<arg_list>.*)\)", RegexOptions.Singleline);
