@@ -273,7 +273,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     if (GetFilterForNode(context, n, out filter))
                     {
                         ExpressionTreeNode newDimsExpr = argSize.DeepCopy();
-                        filter.ProcessDims(node, newDimsExpr);
+                        filter.ProcessDims(n, newDimsExpr);
 
                         if (filter.ProcessArrayIndexer(n, node, argSize, dimensionality))
                             anyChange |= true_val;
