@@ -374,7 +374,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     }
                                     else
                                     {
-                                        nodeScope.dims.constant(childIndex.i);
+                                        nodeScope.dims.constant(nodeScope.node.symbol.type == SymbolTypes.TypeName ? childIndex.i : childIndex.i - 1);
                                         nodeScope.dims.function("size", 2, QTypeInfo.Int);
                                         dimsSet = true;
                                     }
