@@ -283,7 +283,10 @@ namespace Quasar.Compiler.FunctionTransforms
                         // k advances only on indexer children, so it assumes each indexer child
                         // lines up with the next entry in argSize.
                         if (argSize.children[k++].IsConstantScalarWithValue(1))
+                        {
                             b.constant(0); // if the corresponding size is 1, emit nothing (0). It may look odd but it's correct
+                            j++;
+                        }
                         else
                         {   // we have to keep the indexer
                             b.val(array.children[i]);
@@ -296,8 +299,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         j++;
                     }
                 }
-                // The new rank j counts only the children kept above; the constant 0s are emitted
-                // but left out of the count.
+                // The new rank j counts every operand emitted above, including the constant 0s.
                 b.arrayIndexer(array.GetVariableName(), j, array.TypeInfo);
                 array.CopyFrom(b);
                 return true;
