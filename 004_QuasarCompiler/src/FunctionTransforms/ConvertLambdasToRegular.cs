@@ -120,7 +120,7 @@ namespace Quasar.Compiler.FunctionTransforms
             Compiler.VariableInfo varInfo;
             // An access is recorded only when the lambda's variable is defined in the current
             // context. The call then counts as a read of it.
-            if (compiler.LocateVariable(lambdaExpr.name, out varInfo)
+            if (compiler.LocateVariable(lambdaName, out varInfo)
                 && object.ReferenceEquals(varInfo.definingContext, compiler.LocalContext))
             {
                 varInfo.accesses.Add(ins);
