@@ -139,8 +139,10 @@ namespace Quasar.Compiler.FunctionTransforms
                             OnGainInsight(instr, forLoop.Body.first.BasicBlock, forLoopInfo, "for-loop");
 
                             // DEBUG
-                            if (forLoop.Body.first.BasicBlock.TVS.Expression.ToString() == "i>=size(a,1)-1 && !i>0")
+#if DEBUG
+                            if (forLoop.Body.first.BasicBlock?.TVS?.Expression?.ToString() == "i>=size(a,1)-1 && !i>0")
                                 Debugger.Break();
+#endif
 
                             // Set even when the assertion adds nothing new, so any loop with a
                             // usable range reports a change.
