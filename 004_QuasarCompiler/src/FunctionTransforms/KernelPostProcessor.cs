@@ -448,7 +448,7 @@ namespace Quasar.Compiler.FunctionTransforms
             // The kernel keeps a unique function when its name is an output of the enclosing
             // function, or when it is used anywhere other than as a parallel_do or serial_do
             // argument.
-            bool kernelAssignedToParentScope = outerContext.fd.outArgs != null &&
+            bool kernelAssignedToParentScope = outerContext.fd != null && outerContext.fd.outArgs != null &&
                 outerContext.fd.outArgs.Any(arg => (arg.name == fd.name));
 
             CodeBlock cb = new CodeBlock(funcContent.List, false, true);
