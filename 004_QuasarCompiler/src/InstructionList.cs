@@ -452,7 +452,11 @@ namespace Quasar.Compiler
             // Redirect invalid jumps from nop-paddings.
             for (var searchSpaceElement = FindScanStartPosition(range.First);
                 searchSpaceElement != null; searchSpaceElement = searchSpaceElement.Next)
-                searchSpaceElement.RedirectJumps(range.First, range.End);
+                for (var removed = range.First; removed != range.End; removed = removed.Next)
+                {
+                    searchSpaceElement.RedirectJumps(removed, range.End);
+                    if (removed == range.Last) break;
+                }
 
             for (var scan = range.First; scan != range.End; )
             {
@@ -944,6 +948,8 @@ namespace Quasar.Compiler
             // The dummy output is discarded and the second pass writes again with real indices.
             // Both passes must emit the same number of entries per node, or the mapping is off.
             instructionList.Clear();
+            unoptTypeInfoList.Clear();
+            optTypeInfoList.Clear();
 
             foreach (var node in this)
             {
