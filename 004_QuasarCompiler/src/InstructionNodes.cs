@@ -1502,14 +1502,6 @@ namespace Quasar.Compiler
             {
                 bool jumped = base.RedirectJumps(inJump, outJump);
 
-                // Any call whose inJump is not the catch target reports true even though nothing
-                // was redirected; callers relying on the return value see a change on every such
-                // call.
-                if (Catch != inJump)
-                {
-                    jumped = true;
-                }
-
                 if (!Nop && Catch == inJump)
                 {
                     Catch = outJump;
