@@ -1075,7 +1075,7 @@ namespace Quasar.Compiler
                 }
                 KRef result = generator.EmitMatrixConstructor(QTypeInfo.VectorOf(elemType), new KRef[] { generator.EmitConstant(num_elems) });
                 for (int i = 0; i < num_elems; i++)
-                    generator.EmitMatrixElementWrite(result, new KRef[] { generator.EmitConstant(i) }, AutoCastHelper(items[i], elemType).ref_id);
+                    generator.EmitMatrixElementWrite(result, new KRef[] { generator.EmitConstant(i) }, (items[i] = AutoCastHelper(items[i], elemType)).ref_id);
                 result.symbol = currentSymbol;
                 evaluationStack.PushValue(result);
                 for (int i = 0; i < num_elems; i++)
@@ -1489,6 +1489,8 @@ namespace Quasar.Compiler
                             value = AutomaticCast(value, targetType, assignSymbol, true);
                         }
                         generator.EmitMatrixSliceWrite(matrix, sliceRef.indices, value, sliceRef.aligned);
+                        if (IsRefCountable(value) && generator.GetRefInfo(value).originalVarName == null)
+                            EmitAddref(value);
                         evaluationStack.PushValue(value);
                         foreach (KRef index in sliceRef.indices)
                             Dispose(index);
@@ -2172,7 +2174,7 @@ namespace Quasar.Compiler
             {
                 // Arguments past the fixed parameters of a variadic function take the last
                 // parameter's element type.
-                QTypeInfo argType = !isVariadic || i <= fti.inArgTypes.Length - 1 ? fti.inArgTypes[i] : Utils_II.Last(fti.inArgTypes).GetElementType();
+                QTypeInfo argType = !isVariadic || i < fti.inArgTypes.Length - 1 ? fti.inArgTypes[i] : Utils_II.Last(fti.inArgTypes).GetElementType();
                 if (argType.typeSpec != QValue.Types.QVT_VOID)
                     vals[i] = AutomaticCast(vals[i], argType, symbol, true);
             }
@@ -2305,7 +2307,7 @@ namespace Quasar.Compiler
                     if (classDef.GetTypedObjectInfo().fields.TryGetValue(namedParams[i].paramName, out field))
                         fieldValues[field.index] = AutomaticCast((KRef)namedParams[i].value.value, field.type, true);
                     else
-                        fieldValues[field.index] = generator.EmitConstant(0);
+                        throw new KernelFunctionGeneratorException("struct `{0}` has no field with name `{1}`!", classDef.GetTypedObjectInfo().name, namedParams[i].paramName);
                 }
                 result = generator.EmitClassConstructor(classDef, fieldValues);
                 result.symbol = currentSymbol;
