@@ -145,7 +145,7 @@ namespace Quasar.Compiler.KernelTransforms {
                                 if (!memAccessAligned && containingFunctionType != FunctionTypes.HostFunction && !IsFixedSizedMatrixType(fieldType)) {
                                     WarnUnalignedMemoryAccess(contextProvider, leftArg, lineNumber);
                                 }
-                                if (objectType != null && GetBoundarySetterForTypeModifier(objectType.access_modifier, containingFunctionType, memAccessAligned, out var setFunctionName, out var indexingTransform)) {     // right hand side uses a vector accessor
+                                if (fieldType != null && GetBoundarySetterForTypeModifier(fieldType.access_modifier, containingFunctionType, memAccessAligned, out var setFunctionName, out var indexingTransform)) {     // right hand side uses a vector accessor
 
                                     var newNodeChildren = new ExpressionTreeNode[1 + leftArg.children.Length];
                                     // Child 0 of the field access is replaced by a typed field
