@@ -382,13 +382,11 @@ namespace Quasar.Compiler.KernelTransforms
                     builder.val(indexerExpr.children[0]);
                     builder.constant(dim );
                     builder.arrayIndexer(1);
-                    builder.arrayIndexer(indexerExpr.GetVariableName(), 1);
                     builder.constant(0);
                     builder.op(OperatorTypes.OP_GREATEROREQ);
                     builder.val(indexerExpr.children[0]);
                     builder.constant(dim);
                     builder.arrayIndexer(1);
-                    builder.arrayIndexer(indexerExpr.GetVariableName(), 1);
                     builder.variableRef(indexerExpr.GetVariableName());
                     builder.constant(dim);
                     builder.function("size", 2);
