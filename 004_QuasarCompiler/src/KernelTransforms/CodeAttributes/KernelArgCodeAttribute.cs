@@ -239,7 +239,7 @@ namespace Quasar.Compiler.KernelTransforms.CodeAttributes
                             // The operator must be a constant string that matches an entry in the
                             // compiler's operator list. Otherwise the shared argument also falls
                             // back to random access with a warning.
-                            if (!op.IsConstantString(out string opTypeString) || !ParseOperator(opTypeString, out opType))
+                            if (op == null || !op.IsConstantString(out string opTypeString) || !ParseOperator(opTypeString, out opType))
                             {
                                 if (warningCallback != null)
                                     warningCallback("Invalid syntax for attribute: '{0}'", attr.ToString());
