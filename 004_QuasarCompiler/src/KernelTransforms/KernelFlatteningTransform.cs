@@ -444,10 +444,11 @@ namespace Quasar.Compiler.KernelTransforms
                     if (hasBlkIdxVar) extraArgs.Add(new ArgumentDecl("blkidx", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
                     if (hasBlkCntVar) extraArgs.Add(new ArgumentDecl("blkcnt", TypeUtils.VectorType(nDims, AccessModifiers.@const, true)));
                     // The old position and block arguments are dropped and the reduced versions
-                    // are appended. The blkcnt argument is not excluded by this filter.
+                    // are appended.
                     ktd.ModifyKernelFunctionArgs(
                         argDecl => argDecl.name != "pos" && argDecl.name != "blkdim" &&
-                            argDecl.name != "blkpos" && argDecl.name != "blkidx",
+                            argDecl.name != "blkpos" && argDecl.name != "blkidx" &&
+                            argDecl.name != "blkcnt",
                         null, extraArgs);
 
                     // now we modify the parallel_do expressions...
@@ -505,6 +506,7 @@ namespace Quasar.Compiler.KernelTransforms
                     }
 
                     // fix the attributes
+                    var origDims = ktd.dims;
                     ktd.dims = nDims;
 
                     ktd.codeBlock.PushRange(ktd.kernelBody);
@@ -518,7 +520,7 @@ namespace Quasar.Compiler.KernelTransforms
                                 // A literal tiling vector keeps its first nDims-1 entries and
                                 // multiplies the rest into the last entry. For example, [8,8,2,2]
                                 // reduced to 3D becomes [8,8,4].
-                                attr.@params["dims"] = PartiallyFlattenDimensionsVector(dims, ktd.dims, nDims);
+                                attr.@params["dims"] = PartiallyFlattenDimensionsVector(dims, origDims, nDims);
                                 CodeBlock.PrecalculateConstants(dims);
                                 return CodeAttributeAction.Update;
                             }
@@ -528,7 +530,7 @@ namespace Quasar.Compiler.KernelTransforms
                             var dims = (Expr)attr.@params["dims"];
                             if (dims != null)
                             {
-                                attr.@params["dims"] = PartiallyFlattenDimensionsVector(dims, ktd.dims, nDims);
+                                attr.@params["dims"] = PartiallyFlattenDimensionsVector(dims, origDims, nDims);
                                 return CodeAttributeAction.Update;
                             }
                         }
@@ -837,6 +839,7 @@ namespace Quasar.Compiler.KernelTransforms
                         paramExpr.children.All(c => c.GetConstantIntValue() >= 0 && c.GetConstantIntValue() < ktd.dims) &&
                         Utils_II.IsIncreasingSequence(CoreUtils.Map(paramExpr.children, c => c.GetConstantIntValue())))
                     {
+                        flatteningParams.flatteningMode = FlatteningModes.PartialFlattening;
                         flatteningParams.dims = CoreUtils.Map(paramExpr.children, c => c.GetConstantIntValue());
                         flatteningParams.numDims = flatteningParams.dims.Length+1;
                     }
