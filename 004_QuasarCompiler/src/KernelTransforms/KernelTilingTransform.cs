@@ -172,7 +172,7 @@ namespace Quasar.Compiler.KernelTransforms
                                  $pos = [$k,$l]+$pos_stride.*pos
                               endif
                               if $use_blkidx
-                                 $blkidx = int([$k,$l]./blkdim)
+                                 $blkidx = int($pos./blkdim)
                               endif
                               loopBody
                               if $has_syncthreads
@@ -205,7 +205,7 @@ namespace Quasar.Compiler.KernelTransforms
                               for $m=pos[2]..$step[2]..$bnds3[2]-1
                                  $pos = [$k,$l,$m]
                                  if $use_blkidx
-                                     blkidx = int($pos/blkdim)
+                                     $blkidx = int($pos/blkdim)
                                  endif
                                  loopBody
                                  if $has_syncthreads
@@ -234,7 +234,7 @@ namespace Quasar.Compiler.KernelTransforms
                                     $pos = [$k,$l,$m]+$pos_stride.*pos
                                  endif
                                  if $use_blkidx
-                                     blkidx = int($pos/blkdim)
+                                     $blkidx = int($pos/blkdim)
                                  endif
                                  loopBody
                                  if $has_syncthreads
@@ -968,10 +968,10 @@ namespace Quasar.Compiler.KernelTransforms
                         predBndCheck.variableRef(posVarInternal, TypeUtils.VectorType(ktd.dims, true));
                         predBndCheck.variableRef("$datadim", TypeUtils.VectorType(ktd.dims, true));
                         predBndCheck.op(OperatorTypes.OP_LESS, TypeUtils.VectorType(ktd.dims, true));
-                        // Vector comparison is reduced with max to one int, so in 2D the block is
-                        // skipped only when no component of pos is below datadim.
-                        predBndCheck.function("max", 1, QTypeInfo.Int);
-                        predBndCheck.constant(0);
+                        // Vector comparison is reduced with min to one int, so in 2D the block is
+                        // skipped when any component of pos is not below datadim.
+                        predBndCheck.function("min", 1, QTypeInfo.Int);
+                        predBndCheck.constant(1);
                         predBndCheck.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                         codeFragment.InsertInstruction(tb.First, new InstructionNodes.JumpIfFalse(
                             default(LineNumberRange), tb.End, predBndCheck));
