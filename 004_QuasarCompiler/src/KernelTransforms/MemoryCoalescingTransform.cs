@@ -167,18 +167,18 @@ namespace Quasar.Compiler.KernelTransforms
                 }
                 else
                 {
-                    // kernelShuffling[d] gives the array index position fed by thread dimension d.
-                    // Example: with dims 2 and common {1,0}, the result is {1,0}, a swap of the
-                    // two thread dimensions.
+                    // kernelShuffling[d] gives the rank, among the thread-driven array indices, of
+                    // the index fed by thread dimension d. Example: with dims 2 and common {1,0}
+                    // (or {-1,1,0}), the result is {1,0}, a swap of the two thread dimensions.
                     kernelShuffling = new int[dims];
                     kernelShuffling.InitVal(-1);
                     bool shuffle = true;
-                    for (int i = 0; i < dims; ++i)
+                    for (int i = 0, k = 0; i < common.Length; ++i)
                     {
                         if (common[i] == -1) continue;
                         if (kernelShuffling[common[i]] == -1)
                         {
-                            kernelShuffling[common[i]] = i;
+                            kernelShuffling[common[i]] = k++;
                         }
                         else
                         {
