@@ -73,17 +73,27 @@ namespace Quasar.Compiler.KernelTransforms
                     foreach (var v in newExpr.Where(c => c.IsVariableRef(out argName)))
                     {
                         var argIdx = Array.FindIndex(args, arg => arg.name == argName);
+                        if (argIdx < 0)
+                        {
+                            allVarsCopied = false;
+                            break;
+                        }
                         // The offset of 1 skips the first call child, so args must list the
                         // non-special inputs in the call's argument order.
                         var arg = parallelDoExpr.children[1 + argIdx];
 
                         // Substitution only happens when the call-site argument is a plain
                         // variable, because copying an arbitrary expression could duplicate side
-                        // effects. allVarsCopied becomes true once any variable is substituted.
+                        // effects. allVarsCopied is true only if every variable was substituted.
                         if (arg.IsVariableRef())
                         {
                             v.CopyFrom(arg);
                             allVarsCopied = true;
+                        }
+                        else
+                        {
+                            allVarsCopied = false;
+                            break;
                         }
                     }
                     if (allVarsCopied)
