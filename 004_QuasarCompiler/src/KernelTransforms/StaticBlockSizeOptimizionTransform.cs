@@ -1267,9 +1267,11 @@ namespace Quasar.Compiler.KernelTransforms
                         }
                     }
 
-                    ExtractConstantFactors(dim, ref scalar);
+                    var dimExpr = dim.DeepCopy();
 
-                    subExprBuilder.val(dim);
+                    ExtractConstantFactors(dimExpr, ref scalar);
+
+                    subExprBuilder.val(dimExpr);
 
                     if (index++ > 0)
                         subExprBuilder.mul();
@@ -1300,6 +1302,13 @@ namespace Quasar.Compiler.KernelTransforms
                     {
                         sharedMemBytesPostFix.constant(scalar);
                         sharedMemBytesPostFix.val(subExpr);
+                        sharedMemBytesPostFix.mul();
+                    }
+
+                    // apply remaining constants
+                    while (productOfDimCtor-- > 0)
+                    {
+                        sharedMemBytesPostFix.variableRef(ThreadsPerBlockVar); // `mul` will enforce ToInt32
                         sharedMemBytesPostFix.mul();
                     }
                 }
