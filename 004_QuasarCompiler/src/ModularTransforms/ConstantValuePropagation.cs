@@ -244,7 +244,7 @@ namespace Quasar.Compiler.ModularTransforms
                             }
                             opt.Add(expr, ExpressionTreeNode.Flags.None, delegate(MatchResult result)
                             {
-                                if (CompareInputBuses(result, comp2.inputBuses, comp.inputBuses))
+                                if (CompareInputBuses(result, comp2.inputBuses, state.curExprComp.inputBuses))
                                 {
                                     result.node.CopyFrom(ExpressionTreeNodeUtils.MakeArrayIndExpr(newNode, Quasar.TypeSystem.QTypeInfo.Int, result.assignments["$index"]));
                                     comp2.flags |= ComponentFlags.GenerateAssignment;
@@ -320,7 +320,7 @@ namespace Quasar.Compiler.ModularTransforms
             }
 
             //connect expr node to new output wire
-            if (!state.curExprComp.inputWires.Any(w => object.ReferenceEquals(w.start, exprRef)))
+            if (!state.curExprComp.inputWires.Any(w => object.ReferenceEquals(w.start, exprRef.outputBuses[0])))
             {
                 BusInstance targetBus = state.curExprComp.GetInputBusByName(nodeRef.GetVariableName())
                     ?? state.curExprComp.CreateInputBus(nodeRef.GetVariableName(), nodeRef.TypeInfo);
