@@ -1300,7 +1300,10 @@ namespace Quasar.Compiler.ModularTransforms
                 int blockWidth = blockDims.TypeInfo.typeLength ?? 1;
                 var posName = "$posfuse" + blockWidth;
                 if (cb.EnumAssignmentsTo(ExpressionTreeNodeUtils.MakeVariableRef(posName)).Any())
+                {
+                    cb.PopRange();
                     continue;
+                }
                 if (!contextProvider.LocalVariableExists(posName))
                     contextProvider.AddLocalVariable(posName, dataDims.TypeInfo);
 
@@ -1470,6 +1473,7 @@ namespace Quasar.Compiler.ModularTransforms
                     if (access != null)
                     {
                         (!isAccessRead ? matrixDepInfo.writeAccesses : matrixDepInfo.readAccesses).Add(access);
+                        matrixDepInfo.hasWriteAccesses |= !isAccessRead;
                     }
                     else
                     {
