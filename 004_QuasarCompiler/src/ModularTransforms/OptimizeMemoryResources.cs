@@ -147,7 +147,10 @@ namespace Quasar.Compiler.ModularTransforms
                             var dependencies = component.inputWires.Select(w => w.start).ToArray();
 
                             mtd.schematics.Unconnect(bus.outputWires);
-                            mtd.schematics.Unconnect(component.inputWires);
+                            if (bus.Dependency == null)
+                            {
+                                mtd.schematics.Unconnect(component.inputWires);
+                            }
                             foreach (var toCon in toConnect)
                             {
                                 mtd.schematics.Connect(nodeToBus[target], toCon);
@@ -267,7 +270,7 @@ namespace Quasar.Compiler.ModularTransforms
                     // An output argument gets a MASK_OUTPUT-tagged ID instead of a reservation
                     // index. The tag keeps it out of the reservations list and out of the
                     // remapping done in Optimize.
-                    end.outputs[i] = 1 + (MASK_OUTPUT | i);
+                    plan.res_ids[input >> 8].outputs[i] = 1 + (MASK_OUTPUT | i);
                     indexDictionary[untiedIndex] = MASK_OUTPUT | i;
                 }
             }
@@ -833,7 +836,7 @@ namespace Quasar.Compiler.ModularTransforms
                                     canCombine[d_min, d_max] = A.CanCombine(reslist[zz]);
                                 }
 
-                                dist[d_min, d_max] = extend ? A.GetDistance(B) : 0;
+                                dist[d_min, d_max] = extend ? A.GetDistance(reslist[zz]) : 0;
                             }
 
                             // B is erased, so it is shut out of all future pairings.
