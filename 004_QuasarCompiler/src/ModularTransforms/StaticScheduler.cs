@@ -819,11 +819,15 @@ namespace Quasar.Compiler.ModularTransforms
             int index = 0;
             int highestArgsLength = components.Count - 1;
             // Skips the leading block of arguments and size/length expressions. The search starts
-            // at that block's last slot, and the search itself moves only later components. This
-            // assumes a non-argument component exists, otherwise the index runs past the list.
-            while(CanMoveToBeginning(components[index].Value) || IsDimensionsFunctionExprComponent(components[index].Value))
+            // at that block's last slot, and the search itself moves only later components. If no
+            // other component exists, there is nothing to search.
+            while(index < components.Count && (CanMoveToBeginning(components[index].Value) || IsDimensionsFunctionExprComponent(components[index].Value)))
             {
                 index++;
+            }
+            if (index >= components.Count)
+            {
+                return anyChanges;
             }
             // Trailing components with no inputs and non-constant values, such as global
             // references pushed to the bottom, are excluded from the search.
@@ -1079,10 +1083,10 @@ namespace Quasar.Compiler.ModularTransforms
 
             public double OrderCorrectedCost
             {
-                // Adds the slot index to the cost, so at equal cost the deeper node ranks ahead.
-                // With costs 10 at index 3 and 10 at index 5, the first ranks 13 and the second
-                // 15, so deeper here means a smaller value and sorts first in ascending order.
-                get { return cost + this.index; }
+                // Subtracts the slot index from the cost, so at equal cost the deeper node ranks ahead.
+                // With costs 10 at index 3 and 10 at index 5, the first ranks 7 and the second
+                // 5, so deeper here means a smaller value and sorts first in ascending order.
+                get { return cost - this.index; }
             }
         }
         /// <summary>
