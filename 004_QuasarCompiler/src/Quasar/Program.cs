@@ -115,7 +115,7 @@ namespace Quasar
                 {"double", "use double precision floating point numbers (instead of single precision)", v => use_doubleprecision = v != null},
                 {"version", "show the program version and quit", v => print_ver = v != null},
                 {"server:", "starts a Quasar daemon process (for remote connections)", v => { run_server = true ; run_server_local = v == "local"; } },
-                {"port:", "sets the port used by the Quasar daemon process", v => port = int.Parse(v) },
+                {"port=", "sets the port used by the Quasar daemon process", v => port = int.Parse(v) },
                 { "nogl", "disables OpenGL for visualization (uses GTK/Cairo instead)", v => ConfigurationSystem.Runtime["USE_OPENGL"] = (v == null) },
                 {"turbo", "enables the turbo mode (concurrent kernel execution)", v => use_concurrentkernelexecution = v != null} ,
                 {"v|verbose", "increase verbosity", v => verbose = v != null},
