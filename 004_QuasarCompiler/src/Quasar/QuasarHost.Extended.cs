@@ -181,6 +181,7 @@ namespace Quasar
                 errorMsg = ex.Message + "\nStacktrace:\n" + ex.StackTrace;
                 Console.WriteLine(errorMsg);
                 this.compilerSettings = null;
+                this.interpreter = null;
             }
 
             return this.interpreter != null;
