@@ -374,7 +374,8 @@ namespace Quasar.Tools.Algorithms
             {
                 // Mirrors GetMappingST with roles swapped; each t position takes the last s row
                 // seen while on that column.
-                ret[col] = row;
+                if (col >= 0)
+                    ret[col] = row;
 
                 switch (act)
                 {
