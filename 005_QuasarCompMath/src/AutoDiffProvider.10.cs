@@ -29,9 +29,9 @@ namespace Quasar.CompMath
             // Indices come from the de-duplicated sequence and give the bit position of each
             // derivative variable.
             var derivVarsDict = derivVars.Distinct().Select((n, index) => new { n, index }).ToDictionary(v => v.n, v => v.index, comp);
-            // This array is not de-duplicated, so when derivVars holds duplicates its positions
-            // can differ from the bit indices in derivVarsDict.
-            var derivVarsArray = derivVars.ToArray();
+            // This array is de-duplicated the same way, so its positions match the bit indices in
+            // derivVarsDict.
+            var derivVarsArray = derivVars.Distinct().ToArray();
             CodeAttribute codeAttr = null;
             bool asyncBlock = false;
 
@@ -40,11 +40,14 @@ namespace Quasar.CompMath
             if (derivVarsDict.Count > 64)
                 throw new System.ApplicationException("Too many derivative variables (currently only up to 64 is supported!)");
 
-            // The block is walked twice so a variable assigned before the line that reads a
-            // dependent value still picks up that dependency, e.g. a loop body where x is read
-            // before it is updated from y. A chain that passes back through more than one earlier
-            // line may need more passes than this gives.
-            foreach (var instr in codeBlock.Range.Concat(codeBlock.Range).Where(ins => !ins.IsNop()))
+            // The block is walked repeatedly until no mask changes, so a variable assigned before
+            // the line that reads a dependent value still picks up that dependency, e.g. a loop
+            // body where x is read before it is updated from y, however long the chain is.
+            bool changed;
+            do
+            {
+            changed = false;
+            foreach (var instr in codeBlock.Range.Where(ins => !ins.IsNop()))
             {
                 var dfa = instr.DataFlow;
                 // A "sched" attribute applies to every assignment after it until the next one, and
@@ -104,13 +107,20 @@ namespace Quasar.CompMath
                             // Masks only grow. A variable assigned more than once depends on the
                             // union of all its right-hand sides.
                             if (dependentVariables.TryGetValue(v, out b))
+                            {
+                                changed |= (bitfield | b) != b;
                                 dependentVariables[v] = bitfield | b;
+                            }
                             else
+                            {
                                 dependentVariables.Add(v, bitfield);
+                                changed = true;
+                            }
                         }
                     }
                 }
             }
+            } while (changed);
 
             // Dictionary<ExpressionTreeNode, ExpressionTreeNode[]> dependentVarDerivs --> map: dependent var -> list of derivatives
             if (dependentVarDerivs != null)
