@@ -267,10 +267,9 @@ namespace Quasar.CompMath
 
                                 resultNodes.AddRange(AdjointExpression(expr2, varClassifiers, infoCallback, tvs, contextProvider, callingFromAdjoint));
                             }
-                            // Returns from inside the factor loop: any remaining terms and the
-                            // groups collected in removedNodes so far are not emitted for this
-                            // node.
-                            return resultNodes;
+                            // Continues with the remaining terms; groups collected in removedNodes
+                            // are emitted after the factor loop.
+                            continue;
                         }
                         break;
                 }
@@ -352,8 +351,8 @@ namespace Quasar.CompMath
                         expr.ToString(), arg.ToString(),
                         ((compiler.LocalContext.IsGlobalContext) || string.IsNullOrEmpty(compiler.LocalContext.fd.name))? string.Empty : "`" + compiler.LocalContext.fd.name + "`: "));
 
-            // May be null when recursion was blocked before any expression was built.
-            return adjointExpr;
+            // When recursion was blocked, the unreduced "$adjoint" call is returned.
+            return adjointExpr ?? ExpressionTreeNodeUtils.MakeFunctionExpr("$adjoint", expr.TypeInfo, expr.DeepCopy(), arg.DeepCopy());
         }
 
         private ExpressionTreeNode RecursiveAdjoint(ExpressionTreeNode op, ExpressionTreeNode var, ReductionInfoCallback infoCallback, TruthValueSystem tvs, IContextProvider contextProvider)
