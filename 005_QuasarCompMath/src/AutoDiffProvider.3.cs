@@ -76,9 +76,9 @@ namespace Quasar.CompMath
                         // expression.
                         if (instr.Expr.children[1].TypeInfo.CompareToSpecification(instr.Expr.children[0].TypeInfo) >= TypeComparisonResult.ConstantMismatch) {
                             int[] size = null;
-                            // A size is looked up only when the right-hand side is already a zeros
-                            // call. Any other allocation function throws.
-                            if (instr.Expr.children[1].IsFunction("zeros")) {
+                            // A size is looked up from the type when the right-hand side is an
+                            // allocation call or a matrix creation.
+                            if (instr.Expr.children[1].symbol.type == SymbolTypes.Function || instr.Expr.children[1].symbol.type == SymbolTypes.CellArrayConstructor) {
                                 size = instr.Expr.children[0].TypeInfo.InferMatrixSize();
                             }
                             if (size == null) {
@@ -441,6 +441,9 @@ namespace Quasar.CompMath
             var tvs = compiler.LocalContext.TVS;
 
             bool foundAdjoint = IsAdjointDefined(function.Name, args.Length, derivVarIdx, tvs, out foundAdjointMethod, contextProvider);
+            if (!foundAdjoint) {
+                throw new AutoDiffException(function, "no adjoint is defined for function `{0}`!", function.Name);
+            }
 
             // Find out which argument we need to diff
             string derivVarName = derivVar.GetVariableName();
@@ -514,8 +517,7 @@ namespace Quasar.CompMath
             for (int i = 1; i < diffDesc.inArgs.Length - 1; i++) {
                 instructionExpr.variableRef(diffDesc.inArgs[i].name);
             }
-            // This throws NullReferenceException when no adjoint was found, because
-            // foundAdjointMethod is then not a call node.
+            // foundAdjointMethod is the call node produced by the applied adjoint rule.
             instructionExpr.function((string)foundAdjointMethod.symbol.value, diffDesc.inArgs.Length - 1);
             instructionExpr.assign();
 
