@@ -258,6 +258,7 @@ namespace Quasar.CompMath
             AutoDiffProvider.EndLog(logger, codeBlock, function, true);
 
             // the first access to each output argument must be an assignment.
+            // Unless a check fails, this range stays pushed: the backward sweep pops it.
             codeBlock.PushFunctionBody(codeBlock.First);
             // The original output names are checked because the body still refers to them. An
             // output that is never accessed passes. An output whose first access is not the target
@@ -268,6 +269,7 @@ namespace Quasar.CompMath
                 if (firstAccess != null &&
                     (firstAccess.parent == null || !firstAccess.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN)))
                 {
+                    codeBlock.PopRange();
                     throw new AutoDiffException(function, "Output argument `{0}` must be assigned to.", outArg.name);
                 }
             }
