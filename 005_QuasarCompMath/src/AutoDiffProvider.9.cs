@@ -169,13 +169,13 @@ namespace Quasar.CompMath
                 if (inArgSizes.Length > 0)
                 {
                     builder = new PostFixExpressionBuilder();                    
-                    builder.variableRef(diffFunctionDescriptor.outArgs[i].name);
+                    builder.variableRef(diffFunctionDescriptor.outArgs[diffFunctionDescriptor.outArgs.Length - funcDesc.outArgs.Length + i].name);
                     builder.vals(inArgSizes);
                     builder.vals(outArgSizes[i]);
                     // Allocation shape is input dims first, then output dims. For example, with a
                     // 3x4 input x and a length-5 output y, this gives d_y = zeros(size(x,0),
                     // size(x,1), ...copied y sizes), a rank 3 array.
-                    builder.function(IsComplexValued(diffFunctionDescriptor.outArgs[i].type) ? "czeros" : "zeros", inArgSizes.Length + outArgSizes[i].Length);
+                    builder.function(IsComplexValued(funcDesc.outArgs[i].type) ? "czeros" : "zeros", inArgSizes.Length + outArgSizes[i].Length);
                     builder.assign();
                     codeBlock.InsertExpressionInstruction(last, last.LineNumber, builder);
                 }                
