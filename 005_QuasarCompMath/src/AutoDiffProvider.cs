@@ -102,7 +102,7 @@ namespace Quasar.CompMath
             // constants.
             optimizer.Add("$diff(real(x),x)", "x:cscalar", rulesFlags, optimizer.ReplaceBy("0.5"));
             optimizer.Add("$diff(imag(x),x)", "x:cscalar", rulesFlags, optimizer.ReplaceBy("-0.5j"));
-            optimizer.Add("$diff(conj(x),x)", "x:cscalar", rulesFlags, optimizer.ReplaceBy("0.5+0.5j"));
+            optimizer.Add("$diff(conj(x),x)", "x:cscalar", rulesFlags, optimizer.ReplaceBy("0"));
             optimizer.Add("$diff(abs(x),x)", "x:cscalar", rulesFlags, optimizer.ReplaceBy("0.5*conj(x)/abs(x)"));
             // Shape queries such as size, numel and ndims do not depend on array values, so their
             // derivatives and directional derivatives are zero.
