@@ -107,6 +107,16 @@ namespace Quasar.CompMath.CodeBlockTransforms
                                             // candidate for the rewrite.
                                             varDimension.Remove(varName);
                                         }
+                                        else if (expr.children[0].IsArrayIndexer(out varName))
+                                        {
+                                            varDimension.Remove(varName);
+                                        }
+                                    }
+                                    else if (expr.symbol.IsAssignmentOperator() &&
+                                             (expr.children[0].IsVariableRef(out varName) ||
+                                              expr.children[0].IsArrayIndexer(out varName)))
+                                    {
+                                        varDimension.Remove(varName);
                                     }
                                 }
                                 
