@@ -67,9 +67,9 @@ namespace Quasar.CompMath.ControlFlow_v1
                 {
                     // repeat loop
                     var m = repeatMarker[index];
-                    // The stored value is one more than the conditional's index, so ElementAt(m)
-                    // yields the instruction just after the conditional.
-                    var repeatEnd = codeBlock.Range.ElementAt(m);
+                    // The stored value is one more than the conditional's index, so ElementAt(m - 1)
+                    // yields the conditional itself.
+                    var repeatEnd = codeBlock.Range.ElementAt(m - 1);
                     AppendBlock(parent, ref ib);
                     var b3 = new WhileLoop();
                     b3.isRepeatLoop = true;
@@ -77,9 +77,11 @@ namespace Quasar.CompMath.ControlFlow_v1
                     b3.conditionLineNumber = repeatEnd.LineNumber;
                     parent.Add(b3);
                     endInstruction[b3] = repeatEnd;
-                    // The body excludes the last two instructions before repeatEnd; scanning then
-                    // resumes after repeatEnd.
-                    Analyze(b3, codeBlock, new InstructionRange(ins0, repeatEnd.Previous.Previous), indexTranslator, endInstruction, repeatMarker);
+                    // The body starts at this same instruction, so its marker is cleared first.
+                    repeatMarker[index] = 0;
+                    // The body runs up to the instruction before repeatEnd; scanning then resumes
+                    // after repeatEnd.
+                    Analyze(b3, codeBlock, new InstructionRange(ins0, repeatEnd.Previous), indexTranslator, endInstruction, repeatMarker);
                     ins0 = repeatEnd;
                 }
                 else
@@ -196,6 +198,7 @@ namespace Quasar.CompMath.ControlFlow_v1
                                         index = indexTranslator[ins0];
                                         condnode = ins0.Expr;
                                         insElse = insElse.JumpTargets.First();
+                                        indexTranslator.TryGetValue(insElse, out insElseIndex);
 
                                         ifBranch = new ControlStructureContainer();
                                         ifNode.AddBranch(condnode.DeepCopy(), ifBranch, ins0.LineNumber);
@@ -227,6 +230,8 @@ namespace Quasar.CompMath.ControlFlow_v1
                                             Analyze(ifBranch, codeBlock, new InstructionRange(ins0, insElse.Previous), indexTranslator, endInstruction, repeatMarker);
                                             ins0 = insElse.Previous;
                                         }
+                                        else
+                                            ins0 = ins0.Previous;
                                     }
                                     else
                                     {
