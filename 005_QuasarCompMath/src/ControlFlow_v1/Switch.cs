@@ -96,9 +96,10 @@ namespace Quasar.CompMath.ControlFlow_v1
         public override object Clone()
         {
             // The condition is deep-copied and the children are cloned one by one, so editing the
-            // clone cannot change this instance's tree; the case values list is not copied.
+            // clone cannot change this instance's tree; the case values list is copied as well.
             return new Switch(this.condition.DeepCopy(), conditionLineNumber)
             {
+                caseValues = new List<Symbol>(this.caseValues),
                 children = this.children.Select(c => (ControlStructure)c.Clone()).ToList()
             };
         }
