@@ -616,9 +616,9 @@ ver - the current version of cuDNN, or 0 if cuDNN is not available
             {
                 Version ver = ctx.cuDNNVersion.Value;
                 // Only major.minor is kept. Example: version 7.6 becomes the scalar 7.6. This
-                // parses with the current culture's decimal separator, and a failure is caught and
+                // parses with the invariant culture's decimal separator, and a failure is caught and
                 // returns 0.
-                return double.Parse(ver.ToString(2));
+                return double.Parse(ver.ToString(2), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
