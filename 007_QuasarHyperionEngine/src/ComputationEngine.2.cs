@@ -475,7 +475,7 @@ namespace Quasar.HyperionEngine
                     }
 
                     case 20: {
-                        c = CoreLibrary.RecursiveCellMatrixOperation(a, (Matrix)(HyMatrix)b.value, op);
+                        c = CoreLibrary.RecursiveCellMatrixOperation((Matrix)(HyMatrix)b.value, a, op);
                         break;
                     }
 
