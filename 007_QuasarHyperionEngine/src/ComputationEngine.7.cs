@@ -126,8 +126,9 @@ namespace Quasar.HyperionEngine
                             break;
                         case 2:
                             r.type = QValue.Types.QVT_MATRIX;
-                            // Unlike the other matrix cases, this one does not call BeginRead on x
+                            // Like the other matrix cases, this one calls BeginRead on x
                             // before mapping.
+                            ((HyMatrix)x.value).BeginRead();
                             r.value = CreateMatrix(Matrix.binary_op((HyMatrix)x.value, (double)w.value, realOp));
                             break;
                         case 3:
@@ -379,7 +380,7 @@ namespace Quasar.HyperionEngine
                         if (toDevice == ManagedDevice) // from device to host
                             cmd.CopyDeviceToHost(deviceTransitPtr, toPtr, bytes, stream, pinnable);
                         else // from device to device
-                            cmd.CopyDeviceToDevice(fromDevice, deviceTransitPtr, toPtr, bytes, stream, pinnable);
+                            cmd.CopyDeviceToDevice(deviceTransitPtr, toDevice, toPtr, bytes, stream, pinnable);
                     }
                 }
                 else if (toPool == MemoryPool.TextureMem && toDevice != fromDevice && !toDevice.SupportsCopyToDevice(fromDevice, fromPool, toPtr, CopyDirections.From))
@@ -441,6 +442,12 @@ namespace Quasar.HyperionEngine
                     else if ((stream != null || !runtimeSettings.EnableConcurrentKernelExecution))
                         using (Command cmd = CreateCommand(toDevice))
                             cmd.CopyHostToDevice(fromPtr, toPtr, bytes, null, pinnable);
+                    else
+                        using (Command cmd = CreateCommand(toDevice))
+                        {
+                            cmd.CopyHostToDevice(fromPtr, toPtr, bytes, cmd.GetExecutionStream(), pinnable);
+                            cmd.WaitForCommandCompletion(null);
+                        }
                 }
                 else if (fromDevice == toDevice || fromDevice.SupportsCopyToDevice(toDevice, CopyDirections.To))
                 {
