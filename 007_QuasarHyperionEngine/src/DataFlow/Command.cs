@@ -649,7 +649,7 @@ namespace Quasar.HyperionEngine.DataFlow
 
         public virtual void Dispose()
         {
-            if (--this.refCount <= 0)
+            if (--this.refCount == 0)
             {
                 // Disposed before completion: the completion hook still runs so subclasses can
                 // clean up.
