@@ -123,9 +123,9 @@ namespace Quasar.HyperionEngine.DataFlow
                     return;
                 else
                 {
-                    // This HashSet is built without the stored comparer, so later duplicates are
-                    // judged by default equality.
-                    this.hashset = new HashSet<T>(enumerable);
+                    // This HashSet is built with the stored comparer, so later duplicates are
+                    // judged by it.
+                    this.hashset = new HashSet<T>(enumerable, this.comparer);
                     this.hashset.Add(this.singleton);
                     this.singleton = null;
                     return;
@@ -137,7 +137,7 @@ namespace Quasar.HyperionEngine.DataFlow
                 if ((this.singleton = enumerable.Single()) != null)
                     return;
 
-            this.hashset = this.hashset ?? new HashSet<T>(enumerable);
+            this.hashset = this.hashset ?? new HashSet<T>(enumerable, this.comparer);
             this.hashset.AddRange(enumerable);
         }
     }
