@@ -380,6 +380,7 @@ namespace Quasar.HyperionEngine.DataFlow
                             // MoveDown places the candidate just before cur and renumbers order
                             // from cur onward, so order stays strictly increasing along the list.
                             MoveDown(iter, cur);
+                            UpdateLastReadWrite(lastWrite, lastRead, cur);
                             iter.Value.AssignGPU(gapGpuIndex);
                             double tmpCost = EstimateTransferCost(iter.Value, gapGpuIndex);
                             // Hoisted commands run back to back on the gap GPU, each taking one
@@ -443,7 +444,7 @@ namespace Quasar.HyperionEngine.DataFlow
                         // The node is removed before Launch, so the dependency maps no longer
                         // refer to a command that has run.
                         Remove(cmd);
-                        cpy.Launch(false);
+                        cpy.Launch(false).Dispose();
                     }
                 }
             }
@@ -617,7 +618,7 @@ namespace Quasar.HyperionEngine.DataFlow
                 ScheduleAndIssue(toIssue, enumDelegate, false);
                 if (profiler != null)
                     profiler.GpuProfilingEndMemoryOperation(sid, GPUCommandTypes.MemoryTransferDeviceToHost, DeviceStreamId.MemoryMgtStream, GetDeviceId(cpuDevMemPool.PrimaryDevice),
-                        GetDeviceId(gpuDevMemPools[lastGpu].PrimaryDevice), 0, 0, "global_sched",
+                        GetDeviceId(gpuDevMemPools[lastGpu % numGPUs].PrimaryDevice), 0, 0, "global_sched",
                         pinnable.Select(p => new DependencyInfo(p.GetOid(), rwMode)).ToArray());
 
                 return lastGpu;
