@@ -79,7 +79,7 @@ namespace Quasar.HyperionEngine.DataFlow
             else
             {
                 pin = new Pin(obj, target, readWriteMode);
-                ((IPinnable)obj).Pin = pin;
+                pin.obj.Pin = pin;
                 return pin;
             }            
         }
@@ -135,14 +135,13 @@ namespace Quasar.HyperionEngine.DataFlow
                 this.obj = obj;
                 this.pin = Pin.Get(obj, devMemPool, readWriteMode);
                 this.devMemPool = devMemPool;
-                // The Wrapper takes a second reference on top of the one from Get, so the pin
-                // survives until both are released.
-                pin.refCount++;
-
                 // With concurrent execution, allocation and transfer go through a command;
                 // otherwise they run right away on this thread.
                 if (engine.RuntimeSettings.EnableConcurrentKernelExecution)
                 {
+                    // The Wrapper takes a second reference on top of the one from Get, so the pin
+                    // survives until both are released.
+                    pin.refCount++;
                     using (var cmd = new Command(engine, devMemPool.PrimaryDevice))
                         cmd.Add(pin, devMemPool.Pool);
                 }
