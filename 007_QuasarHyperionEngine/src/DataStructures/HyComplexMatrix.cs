@@ -213,8 +213,8 @@ namespace Quasar.HyperionEngine.DataStructures
                         context.Add(Pin.Get(copy, owner, true), MemoryPool.Device);
                         context.CopyHostToDevice(srcAlcPtr, copy.resource.GetRawPointer((int)owner), resource.GetEntitySize((int)owner) * numel, context.GetExecutionStream(), copy);
                     }
-                    copy.resource.data[(int)owner].isUp2date = resource.data[(int)owner].isUp2date;
-                    copy.resource.data[(int)owner].isDirty = false;
+                    copy.resource.data[(int)owner].isUp2date = true;
+                    copy.resource.data[(int)owner].isDirty = true;
                     return owner;
                 }
             }
