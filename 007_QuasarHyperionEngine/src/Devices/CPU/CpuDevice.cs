@@ -988,9 +988,9 @@ namespace Quasar.HyperionEngine.Devices.CPU
                         return (QValue)decl.type.GetTypedObjectInfo().CreateInstanceFromRaw(ret, true);
                     }
                 case KTypeId.@object:
-                    // This uses the field directly, so it relies on NativeInterface having been
-                    // accessed before, since that property is what creates the field's value.
-                    return nativeInterface.UnmarshalObjValue(ret);
+                    // This goes through the NativeInterface property, which creates the native
+                    // interface on first access.
+                    return NativeInterface.UnmarshalObjValue(ret);
 
                 default:
                     throw new NotImplementedException();
