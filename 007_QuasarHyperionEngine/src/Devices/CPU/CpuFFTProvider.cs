@@ -913,12 +913,16 @@ namespace Quasar.HyperionEngine.Devices.CPU
         public void ifft3(HyComplexMatrix x, HyMatrix y)
         {
             ComplexMatrix.CheckCompatibleDimensions(x, y);
-            var tmpConj = new HyComplexMatrix(engine, null, new int[] { x.dim1 * x.dim2 * (x.dim3 / 2 + 1) });    // for additional memory
+            // The packed half spectrum is the first dim3/2+1 planes along the last dimension.
+            HyMatrix indX = Seq(0, x.dim1 - 1);
+            HyMatrix indY = Seq(0, x.dim2 - 1);
+            HyMatrix indZ = Seq(0, x.dim3 / 2);
+            var tmpConj = (HyComplexMatrix)engine.ArrayGetSliceAt(x, new QValue[] { indX, indY, indZ }, BoundaryAccessMode.Default);    // for additional memory
             using (Command cmd = engine.CreateCommand(
                 devMemPool.Devices.OfType<CpuDevice>().First(),
-                Pin.Get(x, devMemPool, false), Pin.Get(y, devMemPool, true)))
+                Pin.Get(tmpConj, devMemPool, false), Pin.Get(y, devMemPool, true)))
             {
-                IntPtr in_ptr = GetPointer(x);
+                IntPtr in_ptr = GetPointer(tmpConj);
                 IntPtr out_ptr = GetPointer(y);
                 IntPtr plan_handle;
 
@@ -951,6 +955,7 @@ namespace Quasar.HyperionEngine.Devices.CPU
 
 
             InplaceMultiply(y, 1.0 / (y.dim1 * y.dim2 * y.dim3));
+            tmpConj.Release();
         }
         #endregion
 
