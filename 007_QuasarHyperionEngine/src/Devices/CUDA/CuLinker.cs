@@ -43,7 +43,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             // The link state is created lazily on the first input so the constructor's options are
             // included.
             if (linkState.Pointer == IntPtr.Zero) {
-                cuda.LastError = CUDADriver.cuLinkCreate(0, this.options.ToArray(), this.values.ToArray(), ref linkState);
+                cuda.LastError = CUDADriver.cuLinkCreate((uint)this.options.Count, this.options.ToArray(), this.values.ToArray(), ref linkState);
             }
             this.cuda.LastError = CUDADriver.cuLinkAddFile(this.linkState, inputType, fileName, 0, null, null);
         }
@@ -53,7 +53,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
             // Can only add options on first add
             if (linkState.Pointer == IntPtr.Zero)
             {
-                cuda.LastError = CUDADriver.cuLinkCreate(0, options.ToArray(), values.ToArray(), ref linkState);
+                cuda.LastError = CUDADriver.cuLinkCreate((uint)options.Count, options.ToArray(), values.ToArray(), ref linkState);
             }
             // cuLinkAddData pointer does not get used by cuLinkComplete, or cuLinkDestroy so it must be pinned manually
             // rather than allowing the cuda.LastError to perform the marshalling
