@@ -172,7 +172,9 @@ namespace Quasar.HyperionEngine.Devices.CUDA
 
             var arrayFormat = GetArrayFormat(elemTypeId);
 
-            var key = new ArrayPoolKey(arrayFormat, numdims, dims[0], dims[1], dims[2], numChannels);
+            var key = numdims == 1
+                ? new ArrayPoolKey(arrayFormat, numdims, 1, dims[0] * dims[1] * dims[2], 1, numChannels)
+                : new ArrayPoolKey(arrayFormat, numdims, dims[0], dims[1], dims[2], numChannels);
             long allocatedBytes = CalculateSize(key);
 
             List<ArrayPoolValue> list;
@@ -461,7 +463,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                     if (this.numdims <= 2)
                     {
                         var desc = device.cuda.GetArrayDescriptor(array);
-                        return (int)desc.Width * (int)desc.Height * CuTextureMemoryMgr.GetFormatBytes(desc.Format);
+                        return (int)desc.Width * Math.Max((int)desc.Height, 1) * CuTextureMemoryMgr.GetFormatBytes(desc.Format);
                     }
                     else if (this.numdims == 3)
                     {
@@ -486,7 +488,7 @@ namespace Quasar.HyperionEngine.Devices.CUDA
                         var desc = device.cuda.GetArrayDescriptor(array);
                         // Returns the axes in the order Allocate was given them, so
                         // GetKeyFromTexChunk rebuilds the original pool key.
-                        return new int[] { (int)desc.Height, (int)desc.Width, 1 };
+                        return new int[] { Math.Max((int)desc.Height, 1), (int)desc.Width, 1 };
                     }
                     else if (this.numdims == 3 && this.numchannels == 1)
                     {
