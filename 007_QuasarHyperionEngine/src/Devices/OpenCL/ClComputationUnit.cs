@@ -208,6 +208,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 				caps.maxSharedMemoryPerBlock = (int)this.localMemSize;
 				caps.maxBlocksPerStreamingProcessor = this.maxBlocksPerStreamingProcessor;
 				((PropertyVal<UnitCapabilities>)args).val = caps;
+				return true;
 			} else if (property == UnitProperties.UnitType) {
 				switch (deviceType) {
                     // Device types other than CPU, GPU or Accelerator leave args unchanged.
@@ -215,8 +216,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                     case global::OpenCL.Net.DeviceType.Gpu: ((PropertyVal<UnitTypes>)args).val = UnitTypes.GPU; break;
                     case global::OpenCL.Net.DeviceType.Accelerator: ((PropertyVal<UnitTypes>)args).val = UnitTypes.Accelerator; break;
 				}
-				// BasicCapabilities fills args but falls through to return false. Only UnitType
-				// and NumStreamingProcessors return true.
+				// Capabilities, UnitType and NumStreamingProcessors return true.
 				return true;
 			} else if (property == UnitProperties.NumStreamingProcessors) {
 				((PropertyVal<int>)args).val = maxComputeUnits;
