@@ -634,7 +634,10 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             }
             finally
             {
-                srcBlock.Unlock();
+                if (stream == null)
+                    srcBlock.Unlock();
+                else
+                    stream.EnqueueOperation(() => { srcBlock.Unlock(); });
             }
         }
 
@@ -659,12 +662,14 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             }
             finally 
             {
-                if (!isLocked)
+                if (!isLocked && stream == null)
                     dstBlock.Unlock();
             }
-            // Runs after the unlock, so with no stream the read has already completed because it
-            // was enqueued as blocking.
+            // With no stream this runs after the unlock, and the read has already completed because
+            // it was enqueued as blocking.
             EventSynchronizeToStream(event_, stream);
+            if (!isLocked && stream != null)
+                stream.EnqueueOperation(() => { dstBlock.Unlock(); });
         }
 
         public void CopyToDevice(UnifiedPtr srcPtr, IComputationDevice dstDevice, UnifiedPtr dstPtr, long bytes, IExecutionStream _stream)
@@ -740,7 +745,10 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             }
             finally
             {                
-                srcBlock.Unlock();
+                if (stream == null)
+                    srcBlock.Unlock();
+                else
+                    stream.EnqueueOperation(() => { srcBlock.Unlock(); });
             }        
         }
 
@@ -771,8 +779,10 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             }
             finally
             {
-                if (!isLocked)
+                if (!isLocked && stream == null)
                     dstBlock.Unlock();
+                else if (!isLocked)
+                    stream.EnqueueOperation(() => { dstBlock.Unlock(); });
             }
         }        
                 
@@ -861,13 +871,13 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
         #region Marshalling
         public byte[] MarshalPointer(QValue obj)
         {
-            // Returns a zero-filled array whose length is IntPtr.Size / 8.
-            return new byte[IntPtr.Size / 8];
+            // Returns a zero-filled array whose length is the device pointer size.
+            return new byte[ptrSize];
         }
 
         public byte[] MarshalPointer(UnifiedPtr ptr)
         {
-            return new byte[IntPtr.Size / 8];
+            return new byte[ptrSize];
         }
 
         public QValue UnmarshalPointer(Quasar.Utils.MemorySpan<byte> src, long offset, QTypeInfo type, HashSet<IPinnableObject> createList)
