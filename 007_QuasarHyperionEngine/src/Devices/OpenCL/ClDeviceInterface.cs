@@ -114,7 +114,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
             {
                 var waitEvents = otherStream.GetWaitEvents();
                 if (waitEvents != null)
-                    ClMgr.VerifyErrorCode(Cl.EnqueueWaitForEvents(unit.CommandQueue, 1, waitEvents));
+                    ClMgr.VerifyErrorCode(Cl.EnqueueWaitForEvents(unit.CommandQueue, (uint)waitEvents.Length, waitEvents));
             }
             else
             {
@@ -167,12 +167,14 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                             if (oldAction != null) oldAction();
                             operation();
                             Cl.SetUserEventStatus(evt, ExecutionStatus.Complete);
+                            Cl.ReleaseEvent(evt);
                         };
                 }
                 else
                 {
                     operation();
                     Cl.SetUserEventStatus(evt, ExecutionStatus.Complete);
+                    Cl.ReleaseEvent(evt);
                 }
             }
         }
