@@ -446,6 +446,11 @@ namespace OpenCL.Net
 			return err;
 		}
 
+		public static ErrorCode ReleaseKernel(Kernel kernel)
+		{
+			return (ErrorCode)Api.ReleaseKernel(kernel.handle);
+		}
+
 		public static InfoBuffer GetKernelInfo(Kernel kernel, KernelInfo info, out ErrorCode error)
 		{
 			return GetInfo((s, v, r) => Api.GetKernelInfo(kernel.handle, (uint)info, s, v, r), out error);

@@ -53,6 +53,8 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
 				throw new InvalidOperationException("OpenCL engine - program has already been unloaded!");
 			// The error check runs before isDisposed is set, so a failed release leaves the module
 			// unloadable a second time.
+			foreach (var kernel in kernels.Values)
+				ClMgr.VerifyErrorCode(Cl.ReleaseKernel(kernel.Kernel));
 			ClMgr.VerifyErrorCode(Cl.ReleaseProgram(Program));
 
 			isDisposed = true;
