@@ -33,9 +33,9 @@ namespace Quasar.HyperionEngine
                     // bread-first transversal with auto-detection of object cycles (to prevent infinite loops)
                     foreach (var obj in cur_obj.EnumLinkedObjects())
                         {
-                        // An object reached along two paths before it is expanded can be queued
-                        // twice, because it is only added to the set after it is expanded.
-                        if (!enqueued.Contains(obj))
+                        // An object is added to the set when it is queued, so it is queued only once
+                        // even when reached along several paths.
+                        if (enqueued.Add(obj))
                             workingQueue.Enqueue(obj);
                         }
                     // Marking the object after expansion keeps a cycle back to an expanded object
