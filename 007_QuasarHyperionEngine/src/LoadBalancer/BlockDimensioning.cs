@@ -468,12 +468,17 @@ namespace Quasar.HyperionEngine.LoadBalancer {
 
             }
 
-            // The dimensions stay padded even when no prime function exists, but the block is only
-            // recomputed when it is used.
+            // The dimensions stay padded only when a prime function exists, and the block is then
+            // recomputed for them.
             usePrimeFunction = (dim1 != dim1old || dim2 != dim2old || dim3 != dim3old) && hasPrimeFunction;
 
             if(usePrimeFunction)
                 CalculateBlockShape(unit, maxThreadsPerBlock, useSharedMemory, kernelNDims, dim1, dim2, dim3, out blkdim1, out blkdim2, out blkdim3);
+            else {
+                dim1 = dim1old;
+                dim2 = dim2old;
+                dim3 = dim3old;
+            }
 
         }
 
