@@ -178,6 +178,7 @@ namespace Quasar.HyperionEngine.LoadBalancer
 
 			if ((destTarget & targetPlatform) == 0)
 				return false;
+			destTarget &= targetPlatform;
 
 			// search for GPU kernel
 			if ((destTarget & gpuPlatforms) > 0)
