@@ -254,8 +254,8 @@ namespace Quasar.HyperionEngine {
             // limits is used.
             if (elemType == typeof(float) || elemType == typeof(double))
                 return Zeros(flags, elemType, dims);
-            // Other types get a matrix with null memory, so no zero-filling happens here.
-            return new HyMatrix(this.engine, elemType, null, elemMaxDims, dims);
+            // Other types are served by Alloc, which zero-fills only for QValue.
+            return Alloc(flags, elemType, elemMaxDims, dims);
         }
 
         /// <summary>
