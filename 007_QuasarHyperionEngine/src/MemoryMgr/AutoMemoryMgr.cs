@@ -228,6 +228,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 {
                     return false;
                 }
+                throw;
             }
             return true;
         }
