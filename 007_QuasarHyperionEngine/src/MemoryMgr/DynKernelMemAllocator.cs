@@ -180,6 +180,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 kernelParams.SetBlockDims(1, BSIZE, 1);
                 using (var cmdStream = new Command(engine, device))
                     cmdStream.LaunchKernel(kernelParams);
+                freeList.Clear();
             }
             finally
             {
