@@ -62,6 +62,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
             {
                 var block = free.First.Value;
                 free.RemoveFirst();
+                block.chunk.countAllocated++;
                 block.owner = owner;
                 block.pinned = pinned;
                 return new UnifiedPtr(this, block.chunk.data, block.offset, block);
@@ -117,6 +118,13 @@ namespace Quasar.HyperionEngine.MemoryMgr
             // An emptied chunk that is no longer current is released; the current one keeps its
             // blocks on the free list.
             if (--oldChunk.countAllocated == 0 && block.chunk != entries[index]) {
+                var node = freeList[index].First;
+                while (node != null) {
+                    var next = node.Next;
+                    if (node.Value.chunk == oldChunk)
+                        freeList[index].Remove(node);
+                    node = next;
+                }
                 block.chunk.data.Dispose();
             } else {
                 freeList[index].AddFirst(block);
