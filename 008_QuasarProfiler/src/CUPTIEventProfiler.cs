@@ -217,6 +217,7 @@ namespace Quasar.Profiler
 			Verify(CUPTI.CUptiActivity.CuptiActivityEnable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_MEMCPY2));
 			Verify(CUPTI.CUptiActivity.CuptiActivityEnable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_MEMSET));
 			Verify(CUPTI.CUptiActivity.CuptiActivityEnable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_SYNCHRONIZATION));
+			Verify(CUPTI.CUptiActivity.CuptiActivityEnable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_CUDA_EVENT));
 			Verify(CUPTI.CUptiActivity.CuptiActivityEnable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_OVERHEAD));
 			Verify(CUPTI.CUptiActivity.CuptiActivityEnable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_DRIVER));
 		}
@@ -228,6 +229,7 @@ namespace Quasar.Profiler
 			Verify(CUPTI.CUptiActivity.CuptiActivityDisable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_MEMCPY2));
 			Verify(CUPTI.CUptiActivity.CuptiActivityDisable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_MEMSET));
 			Verify(CUPTI.CUptiActivity.CuptiActivityDisable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_SYNCHRONIZATION));
+			Verify(CUPTI.CUptiActivity.CuptiActivityDisable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_CUDA_EVENT));
 			Verify(CUPTI.CUptiActivity.CuptiActivityDisable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_OVERHEAD));
 			Verify(CUPTI.CUptiActivity.CuptiActivityDisable(CUPTI.CUptiActivityKind.CUPTI_ACTIVITY_KIND_DRIVER));
 		}
