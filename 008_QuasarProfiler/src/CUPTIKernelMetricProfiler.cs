@@ -81,7 +81,7 @@ namespace Quasar.Profiler
             this.kernelName = kernelName;
             this.moduleName = moduleName;
             this.profilingMode = profilingMode;
-            KernelLaunchDims = new LaunchDims[0];
+            kernelLaunchDims = new LaunchDims[0];
             KernelDurationPerLaunchDim = new long[0];
             KernelCalls = new long[0];
             MetricNames = new string[0];
@@ -165,11 +165,11 @@ namespace Quasar.Profiler
                         // Launch size and module come only from the first entry of
                         // kernelLaunchDims; without one, a zero-filled size is used. The symbol
                         // name reported by CUPTI serves as the kernel name.
-                        var moduleName = kernelLaunchDims != null ? kernelLaunchDims[0].moduleName : null;
-                        var launchDims = kernelLaunchDims != null
+                        var moduleName = kernelLaunchDims != null && kernelLaunchDims.Length > 0 ? kernelLaunchDims[0].moduleName : null;
+                        var launchDims = kernelLaunchDims != null && kernelLaunchDims.Length > 0
                             ? kernelLaunchDims[0].launchDims
                             : new[] {0, 0, 0, 0, 0, 0};
-                        var sharedMemBytes = kernelLaunchDims != null ? kernelLaunchDims[0].sharedMemBytes : 0;
+                        var sharedMemBytes = kernelLaunchDims != null && kernelLaunchDims.Length > 0 ? kernelLaunchDims[0].sharedMemBytes : 0;
 
                         if (pCbData.CallbackSite == CUPTI.CUptiApiCallbackSite.CUPTI_API_ENTER)
                         {
