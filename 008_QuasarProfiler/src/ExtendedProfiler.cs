@@ -69,7 +69,8 @@ namespace Quasar.Profiler
             else
                 deviceInfo = new CPUDeviceInformation();
 
-            deviceInfo.deviceName = computationEngine.Name;
+            if (computationEngine != null)
+                deviceInfo.deviceName = computationEngine.Name;
             // Capacities are set up front so that recording events does not have to grow the lists
             // during timed sections.
             timelineData.Capacity = 65536;
@@ -82,7 +83,7 @@ namespace Quasar.Profiler
 
 
             // enable resource monitoring
-            if (computationEngine.RuntimeSettings.DeviceMetricProfiling && !string.IsNullOrEmpty(computationEngine.RuntimeSettings.DeviceMetrics))
+            if (computationEngine != null && computationEngine.RuntimeSettings.DeviceMetricProfiling && !string.IsNullOrEmpty(computationEngine.RuntimeSettings.DeviceMetrics))
             {
                 // Metric names may be split by ';' or ','. Names that are not ResourceCategory
                 // members are dropped, so a list with no valid names gives an empty category set.
@@ -286,7 +287,9 @@ namespace Quasar.Profiler
                     nThreads = e.nThreads,
                     occupancy = e.occupancy,
                     sharedMemBytes = e.sharedMemBytes,
-                    streamId = e.streamId
+                    streamId = e.streamId,
+                    dependencies = e.dependencies,
+                    deviceIdData = e.deviceIdData
                 };
             }
         }
@@ -494,10 +497,13 @@ namespace Quasar.Profiler
             // Events are visited in start order. A slot whose end is at or before the current
             // start is closed; when it closes, its totals are added to the last still-open slot
             // seen before it in the list.
-            for (int i = 0; i < timelineData.Count; i++)
+            for (int i = 0; i < timelineData.Count || evtParents.Exists(m => m >= 0); i++)
             {
-                var s = timelineData[i];
+                // Past the last event, the open slots are closed one at a time, last slot first.
+                bool flush = i >= timelineData.Count;
+                var s = flush ? new ProfilerHostEvent() : timelineData[i];
                 int nestedIndex = -1;
+                int lastOpen = flush ? evtParents.FindLastIndex(m => m >= 0) : -1;
                 
                 for (int j2 = 0; j2 < evtParents.Count; j2++)
                 {
@@ -505,7 +511,7 @@ namespace Quasar.Profiler
                     // Example: A spans 0-100, B spans 10-20 and C starts at 30. When C arrives,
                     // A's slot is still open and B's has ended, so B's GPU time and transfers are
                     // added to A. B's slot is then reused for C.
-                    if (evtParents[j2] <= s.timeStamp)        // non-nested access reached
+                    if (flush ? j2 == lastOpen : evtParents[j2] <= s.timeStamp)        // non-nested access reached
                     {
                            
                         // The slot is freed before it is merged, so it can take the current event
@@ -543,7 +549,7 @@ namespace Quasar.Profiler
                         }
                            
                     }
-                    else
+                    else if (evtParents[j2] >= 0)
                     {
                         // The newest open slot scanned so far becomes the parent for any later
                         // slot that has ended.
@@ -552,6 +558,8 @@ namespace Quasar.Profiler
                 }
 
                 // find empty slot and insert  
+                if (flush)
+                    continue;
                 var availableIndex = evtParents.FindIndex(m => m < 0);
                 // With no free slot, the list grows by one; otherwise the lowest free slot is
                 // reused.
