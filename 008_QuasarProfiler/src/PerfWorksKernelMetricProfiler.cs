@@ -35,7 +35,7 @@ namespace Quasar.Profiler
 			this.kernelName = kernelName;
 			this.moduleName = moduleName;
 			this.profilingMode = profilingMode;
-			this.KernelLaunchDims = new LaunchDims[0];
+			this.kernelLaunchDims = new LaunchDims[0];
 			this.KernelDurationPerLaunchDim = new long[0];
 			this.KernelCalls = new long[0];
 
@@ -197,7 +197,7 @@ namespace Quasar.Profiler
 		{
 			using (var getChipNameParams = new CUptiDeviceGetChipNameParams())
 			{
-				getChipNameParams.StructSize = 16;
+				getChipNameParams.StructSize = (uint) Marshal.SizeOf(typeof(CUptiDeviceGetChipNameParams.__Internal));
 				getChipNameParams.DeviceIndex = (ulong)ordinal;
 				getChipNameParams.PPriv = IntPtr.Zero;
 
@@ -222,9 +222,9 @@ namespace Quasar.Profiler
 						// Launch dimensions come from the first entry of kernelLaunchDims, not
 						// from the actual call. When no dimensions were set, a zeroed six-element
 						// array is used.
-						string moduleName = kernelLaunchDims == null ? null : kernelLaunchDims[0].moduleName;
-						int[] launchDims = kernelLaunchDims == null ? new int[6] : kernelLaunchDims[0].launchDims;
-						int shmBytes = kernelLaunchDims == null ? 0 : kernelLaunchDims[0].sharedMemBytes;
+						string moduleName = kernelLaunchDims == null || kernelLaunchDims.Length == 0 ? null : kernelLaunchDims[0].moduleName;
+						int[] launchDims = kernelLaunchDims == null || kernelLaunchDims.Length == 0 ? new int[6] : kernelLaunchDims[0].launchDims;
+						int shmBytes = kernelLaunchDims == null || kernelLaunchDims.Length == 0 ? 0 : kernelLaunchDims[0].sharedMemBytes;
 
 						// Begin and end profiling hooks are driven from the runtime API enter and
 						// exit sites, so the begin and end hooks always bracket a single launch.
@@ -640,12 +640,17 @@ namespace Quasar.Profiler
 				}
 
 
-				// Create a set of supported metric names from the raw metric dependencies indicated in the PerfWorks API
-				var supportedMetricSet = new HashSet<string>(metricStrings);
+				// Create a set of supported metric names from the metrics listed for this chip and the raw metric dependencies indicated in the PerfWorks API
+				var supportedMetricSet = new HashSet<string>(metricStrings.Concat(GetMetricNames(chipName)));
 
 
 				// Filter for actually supported metrics
-				IEnumerable<string> metricsToUse = metricNames.Where(m => supportedMetricSet.Contains(m));
+				IEnumerable<string> metricsToUse = metricNames.Where(m =>
+				{
+					bool iso = true, keep = false;
+					ParseMetricNameString(m, out string baseName, ref iso, ref keep);
+					return supportedMetricSet.Contains(baseName);
+				});
 
 				// Diagnositic messages
 				HashSet<string> metricsNotCollected = new HashSet<string>(metricNames.Except(metricsToUse));
