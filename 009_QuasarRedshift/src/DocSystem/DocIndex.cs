@@ -179,7 +179,7 @@ namespace Quasar.Redshift.DocSystem
 
         /// <summary>
         /// Resolves a path relative to this node, one segment at a time. For example, "A/B" finds
-        /// child "A", then looks for "B" inside it. This requires children to be non-null.
+        /// child "A", then looks for "B" inside it. A node without children yields null.
         /// </summary>
         public ContentNode GetContentNodeByPath(string path)
         {
@@ -188,7 +188,7 @@ namespace Quasar.Redshift.DocSystem
                 i = path.Length;
             string firstName = path.Substring(0, i);
 
-            var child = children.FirstOrDefault(n => n.name == firstName);
+            var child = children == null ? null : children.FirstOrDefault(n => n.name == firstName);
             if (child == null)
                 return null;
 
