@@ -310,11 +310,16 @@ namespace Quasar.Redshift.DocSystem
         /// <param name="progress">The progress.</param>
         public void ScanDirectoryRecursively(String directory, List<DocFileItem> items, ProgressDelegate progress = null)
         {
+            ScanDirectoryRecursively(directory, directory, items, progress);
+        }
+
+        private void ScanDirectoryRecursively(String baseDirectory, String directory, List<DocFileItem> items, ProgressDelegate progress)
+        {
             // Files of a folder are scanned before its subfolders.
-            ScanDirectory(directory, items, progress);
+            ScanDirectory(baseDirectory, directory, items, progress);
 
             foreach (String dir in Directory.EnumerateDirectories(directory))
-                ScanDirectoryRecursively(dir, items, progress);
+                ScanDirectoryRecursively(baseDirectory, dir, items, progress);
         }
 
         /// <summary>
@@ -325,10 +330,15 @@ namespace Quasar.Redshift.DocSystem
         /// <param name="progress">The progress.</param>
         public void ScanDirectory(String directory, List<DocFileItem> items, ProgressDelegate progress = null)
         {
+            ScanDirectory(directory, directory, items, progress);
+        }
+
+        private void ScanDirectory(String baseDirectory, String directory, List<DocFileItem> items, ProgressDelegate progress)
+        {
             foreach (string fileName in Directory.EnumerateFiles(directory, "*.q"))
             {
-                var item = ScanFile(directory, Path.GetFullPath(fileName), progress);
-                if (item != null)
+                var item = ScanFile(baseDirectory, Path.GetFullPath(fileName), progress);
+                if (item != null && items != this.items)
                 {
                     items.Add(item);
                 }
@@ -658,7 +668,7 @@ namespace Quasar.Redshift.DocSystem
                     // x - description
                     //y() - desc
                     string functionGroup = sectionCommentMatch.Groups["a"].Value;
-                    string functionsString = comment.CommentText.Substring(sectionCommentMatch.Index + sectionCommentMatch.Length+1);
+                    string functionsString = comment.CommentText.Substring(Math.Min(sectionCommentMatch.Index + sectionCommentMatch.Length + 1, comment.CommentText.Length));
                     // parse rest of the list
                     foreach (Match singleFunctionMatch in shortFunctionRegex.Matches(comment.CommentText))
                     {
