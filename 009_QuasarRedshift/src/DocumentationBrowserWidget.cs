@@ -937,15 +937,18 @@ namespace Quasar.Redshift
 					// A branch that matches neither itself, its ancestors nor any child is removed
 					// after its children were added.
 					if(!childResult && searchKey.Length > 0 && !searchResult)
+					{
 						contentTree.Remove(ref parent);
+						return false;
+					}
 					
 					// While filtering, every kept branch is expanded fully.
 					if(searchKey.Length > 0)
 						tvContents.ExpandRow(parent, true);
 
-					// A branch that matched by its own name but has no matching child returns
-					// false, yet stays in the tree.
-					return childResult;
+					// A branch that matched by its own name but has no matching child still
+					// reports a match, so its ancestors keep it.
+					return childResult || searchResult;
 				}
 				return true;
 			};
@@ -985,6 +988,8 @@ namespace Quasar.Redshift
 		{
 			// Each file is loaded once, even when many keys point into it. Loads do not use the
 			// lastRequested cache.
+			if(index == null)
+				return;
 			string[] files = index.IndexTable.Values.SelectMany(p => p.Select(h => h.FileName)).Distinct().ToArray();
 			try
 			{
@@ -993,6 +998,8 @@ namespace Quasar.Redshift
 				foreach(string s in files)
 				{
 					DocFileItem fileItem = DocFileItem.Load(s);
+					if(fileItem == null)
+						continue;
 					foreach(DocNode node in fileItem.GetDescendants())
 					{
 						PerformFullSearch(node, fullSearchKey);
@@ -1028,17 +1035,17 @@ namespace Quasar.Redshift
 			int hitEnd = idx + fullSearchKey.Length;
 			
 			StringBuilder sb = new StringBuilder();
-			sb.AppendFormat("[<i><span color=\"red\">{0}</span></i>] ", node.Name);
+			sb.AppendFormat("[<i><span color=\"red\">{0}</span></i>] ", GLib.Markup.EscapeText(node.Name));
 			// "..." marks text cut off before the snippet. seg0+1 is the line start, so i0 > seg0
 			// is true for any cut.
 			if(i0 > 0 && i0 > seg0)
 				sb.Append("...");
 
-			sb.Append(text, i0, idx - i0);
+			sb.Append(GLib.Markup.EscapeText(text.Substring(i0, idx - i0)));
 			sb.Append("<b>");
-			sb.Append(text, idx, hitEnd - idx); // idx exists
+			sb.Append(GLib.Markup.EscapeText(text.Substring(idx, hitEnd - idx))); // idx exists
 			sb.Append("</b>");
-			sb.Append(text, hitEnd, i1 - hitEnd); // hitEnd is within document
+			sb.Append(GLib.Markup.EscapeText(text.Substring(hitEnd, i1 - hitEnd))); // hitEnd is within document
 			
 			// "..." is added only when the snippet was cut by the 32-char limit, not by the line
 			// end.
