@@ -58,7 +58,12 @@ namespace Quasar.Redshift
                 // CUDA device in the list.
                 int ordinal = (int)model.GetValue(iter, 1);
                 var target = (ModuleTargets)model.GetValue(iter, 4);
-                ComputationDeviceInfo comp = RedshiftCore.Debugger.ComputationDevices.Where(d => d.target == target).ElementAt(ordinal);
+                var devicesOfTarget = RedshiftCore.Debugger.ComputationDevices.Where(d => d.target == target).ToList();
+                if (ordinal < 0 || ordinal >= devicesOfTarget.Count) {
+                    ((CellRendererText)ordinalRenderer).Text = string.Empty;
+                    return;
+                }
+                ComputationDeviceInfo comp = devicesOfTarget[ordinal];
                 ((CellRendererText)ordinalRenderer).Text = string.Format("[{0}] {1}", comp.target, comp.name);
             });
 
@@ -108,7 +113,9 @@ namespace Quasar.Redshift
 					var subdev = (SubDeviceNode)nodeView.Model.GetValue(iter, 5);
 					// The spin renderer reports its value as text, so it is parsed back to an int
 					// here.
-					subdev.maxConcurrency = int.Parse(args.NewText);
+					int maxConcurrency;
+					if (int.TryParse(args.NewText, out maxConcurrency))
+						subdev.maxConcurrency = maxConcurrency;
 				}
 			};
 			
@@ -126,7 +133,9 @@ namespace Quasar.Redshift
 				if (nodeView.Model.GetIter(out iter, path))
 				{
 					var subdev = (SubDeviceNode)nodeView.Model.GetValue(iter, 5);
-					subdev.maxCmdQueueSize = int.Parse(args.NewText);
+					int maxCmdQueueSize;
+					if (int.TryParse(args.NewText, out maxCmdQueueSize))
+						subdev.maxCmdQueueSize = maxCmdQueueSize;
 				}
 			};
 
@@ -318,7 +327,8 @@ namespace Quasar.Redshift
 			}
 
 			// After removal the last remaining row is selected.
-			this.nodeView.NodeSelection.SelectNode (this.nodeView.NodeStore.ElementAt (this.nodeView.NodeStore.GetCount () - 1));
+			if (this.nodeView.NodeStore.GetCount () > 0)
+				this.nodeView.NodeSelection.SelectNode (this.nodeView.NodeStore.ElementAt (this.nodeView.NodeStore.GetCount () - 1));
 			btDeleteDevice.Sensitive = this.nodeView.NodeStore.GetCount() > 1;
 		}
 	}
