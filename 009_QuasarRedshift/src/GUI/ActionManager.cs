@@ -254,10 +254,15 @@ namespace Quasar.Redshift.GUI
                 // Each handler needs its own copy of the loop variable.
                 var currentPrecision = precision;
                 var precisionItem = ((Gtk.Menu)(precisionMode.Menu)).AppendRadioMenuItem(precision.longName);
-                precisionItem.Activated += (a, b) => OnPrecisionSelected(precisionMode, precisionItem, currentPrecision);
+                // A radio group fires Activated on the item being unchecked as well as on the one
+                // being checked. Checking Active means the selection is handled only once.
+                precisionItem.Activated += (a, b) =>
+                {
+                    if (precisionItem.Active) OnPrecisionSelected(precisionMode, precisionItem, currentPrecision);
+                };
 
-                // The default precision is matched by its long name. The button caption stays
-                // "float32" until the user picks a precision.
+                // The default precision is matched by its long name. Checking an item other than
+                // the first runs the handler, which applies the default precision and caption.
                 if (precision.longName == defaultPrecision)
                     precisionItem.Active = true;
             }
