@@ -323,9 +323,6 @@ namespace Quasar.Redshift.GUI.Actions
                     {
                         // Close session
                         RedshiftCore.Debugger.EndSession(DebuggerManager.EndDebuggingSessionReason.UserRequest);
-                        // A fresh session is opened right after closing, so a debugger session
-                        // still exists once the mode has switched.
-                        RedshiftCore.Debugger.BeginSession();
                     }
                     else
                     {
