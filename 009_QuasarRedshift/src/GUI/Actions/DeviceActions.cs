@@ -230,11 +230,14 @@ namespace Quasar.Redshift.GUI.Actions
         {
             // A server that dies during an active session is restarted without asking; restarting
             // with no session running is left to the user.
-            if (RedshiftCore.Debugger.GetCurrentSession() != null)
+            Gtk.Application.Invoke((s, a) =>
             {
-                Console.WriteLine("%The process has suddenly stopped. Restarting debugger...");
-                RestartLocalDebuggingServer(true);                
-            }
+                if (RedshiftCore.Debugger.GetCurrentSession() != null)
+                {
+                    Console.WriteLine("%The process has suddenly stopped. Restarting debugger...");
+                    RestartLocalDebuggingServer(true);
+                }
+            });
         }
 
         public void RestartLocalDebuggingServer(bool recoverFromFatalCondition = false)
