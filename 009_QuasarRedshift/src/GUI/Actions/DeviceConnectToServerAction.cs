@@ -126,6 +126,7 @@ namespace Quasar.Redshift.GUI.Actions
                 {
                     RedshiftCore.System.ShowErrorMsg(Catalog.GetString("Connect to remote server"),
                         socketException.Message, dialogConnectToServer);
+                    return;
                 }
                 catch (TargetInvocationException targetInvocationException)
                 {
@@ -133,6 +134,7 @@ namespace Quasar.Redshift.GUI.Actions
                     // the one to show.
                     RedshiftCore.System.ShowErrorMsg(Catalog.GetString("Connect to remote server"),
                         targetInvocationException.InnerException.Message, dialogConnectToServer);
+                    return;
                 }
                 finally
                 {
