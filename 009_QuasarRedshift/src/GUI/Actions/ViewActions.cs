@@ -103,7 +103,7 @@ namespace Quasar.Redshift.GUI.Actions
 				RadioMenuItem item = new RadioMenuItem(group, layout);
 				layoutMenu.Append(item);
 				if (layout.Equals(dock.CurrentLayout))
-					item.Toggle();
+					item.Active = true;
 				item.Toggled += menuItem_Toggled;
 				group = item.Group;
 			}
@@ -114,6 +114,9 @@ namespace Quasar.Redshift.GUI.Actions
 		void menuItem_Toggled(object sender, EventArgs e)
 		{
 			RadioMenuItem item = (RadioMenuItem)sender;
+			// The item being unchecked fires Toggled too; only the checked one picks the layout.
+			if (!item.Active)
+				return;
 			DockFrame dock = RedshiftCore.MainWindow.Dock;
 			dock.CurrentLayout = item.GetText();
 		}
