@@ -193,12 +193,11 @@ namespace Quasar.Redshift.GUI
         protected IEnumerable<Tuple<ICodeStructure, String>> contentProvider;
 
         /// <summary>
-        /// Rebuilds with the same source, scope and filters. The list type resets to Default, since
-        /// this passes Default explicitly.
+        /// Rebuilds with the same source, scope and filters. The current list type is kept.
         /// </summary>
         private void Fill()
         {
-            Fill(contentProvider, codeStructure, ListTypes.Default, Filters.Keep);
+            Fill(contentProvider, codeStructure, listType, Filters.Keep);
         }
 
         public static IEnumerable<Tuple<ICodeStructure, String>> ListCodeStructure(ICodeStructure codeStructure)
