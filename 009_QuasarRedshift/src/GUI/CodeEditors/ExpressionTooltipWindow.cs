@@ -579,7 +579,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 if (this.node.symbol.IsOperator(OperatorTypes.OP_SPREAD))
                 {
                     text.Append("\n\n<b>Note: the spread operator expands the input value into a set\n");
-                    text.Append("of components in place. Therefore this may result in multiple values.");
+                    text.Append("of components in place. Therefore this may result in multiple values.</b>");
                 }
                 
                 try {
