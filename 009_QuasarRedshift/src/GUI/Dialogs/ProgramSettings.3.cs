@@ -256,7 +256,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             // The script runs first; "&&" means the marker and the "set" dump are printed only if
             // it exits with code 0, so on failure the parser below finds no marker and envVars is
             // left unchanged.
-            startInfo.Arguments = $"/c {toolPath} {flags} && echo --VARS-- && set";
+            startInfo.Arguments = $"/c \"\"{toolPath}\" {flags} && echo --VARS-- && set\"";
 
             // Create process output redirector
             StringBuilder output = new StringBuilder();
