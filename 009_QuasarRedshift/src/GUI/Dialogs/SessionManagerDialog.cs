@@ -88,8 +88,8 @@ namespace Quasar.Redshift.GUI.Dialogs
 			// GTK treats a return of true as "no match", hence the negation: a row matches when
 			// its name starts with the typed text, case-sensitively.
 			lstSessions.SearchEqualFunc = (TreeModel model, int col, string key, TreeIter iter) => {
-				var node = (SessionNode)model.GetValue(iter, 0);
-				return !node.sessionName.StartsWith(key);
+				var name = (string)model.GetValue(iter, 0);
+				return !name.StartsWith(key);
 			};
 
 			btDelete.Clicked += btDelete_Clicked;
