@@ -566,6 +566,8 @@ namespace Quasar.Redshift.GUI
 
 						node.fileName = args.NewText;
 						node.fullPath = newPath;
+						if (!node.isFile)
+							UpdateChildPaths (iter, newPath);
 					} catch (Exception ex) {
 						RedshiftCore.System.ShowErrorMsg ("Error while renaming file!", ex.Message);
 					}
@@ -574,6 +576,17 @@ namespace Quasar.Redshift.GUI
 				// The name column is editable only while a rename is in progress;
 				// RenameDocument_Activated turns editing on for a single edit.
 				nameRenderer.Editable = false;
+			}
+		}
+
+		void UpdateChildPaths (TreeIter parent, string parentPath)
+		{
+			if (fileStore.IterChildren (out TreeIter child, parent)) {
+				do {
+					FileNode childNode = (FileNode)fileStore.GetValue (child, 0);
+					childNode.fullPath = Path.Combine (parentPath, childNode.fileName);
+					UpdateChildPaths (child, childNode.fullPath);
+				} while (fileStore.IterNext (ref child));
 			}
 		}
 
@@ -741,14 +754,16 @@ namespace Quasar.Redshift.GUI
 						foreach (Document document in RedshiftCore.Workspace.Documents)
 							documents [document] = false;
 						
+						bool valid;
 						do {
 							FileNode node = (FileNode)fileStore.GetValue (child, 0);
 							Document document;
-							if ((document = RedshiftCore.Workspace.FindDocument (node.fullPath)) != null)
+							if ((document = RedshiftCore.Workspace.FindDocument (node.fullPath)) != null) {
 								documents [document] = true;
-							else
-								fileStore.Remove (ref child);
-						} while (fileStore.IterNext (ref child));
+								valid = fileStore.IterNext (ref child);
+							} else
+								valid = fileStore.Remove (ref child);
+						} while (valid);
 					
 						foreach (KeyValuePair <Document, bool> missingDoc in documents.Where (d => !d.Value))
 							Workspace_OnAddDocument (missingDoc.Key);
@@ -787,6 +802,7 @@ namespace Quasar.Redshift.GUI
 			if (fileStore.IterChildren (out TreeIter parentFirstChild, parent)) {
 
 				HashSet<String> currentEntries = new HashSet<string> ();
+				bool valid;
 
 				// Remove all entries that no longer belong to this directory.
 				do {
@@ -801,9 +817,10 @@ namespace Quasar.Redshift.GUI
 
 						if (!node.isFile)
 							UpdateFolder (parentFirstChild, node);
+						valid = fileStore.IterNext (ref parentFirstChild);
 					} else
-						fileStore.Remove (ref parentFirstChild);
-				} while (fileStore.IterNext (ref parentFirstChild));
+						valid = fileStore.Remove (ref parentFirstChild);
+				} while (valid);
 
 				try {
 					// Add all missing files and directories.
@@ -961,13 +978,16 @@ namespace Quasar.Redshift.GUI
 			TreeIter root;
 			if (fileStore.GetIterFirst (out root) && fileStore.IterChildren (out TreeIter child, root))
 			{
+				bool valid;
 				do {
 					FileNode node = (FileNode)fileStore.GetValue (child, 0);
 					// Removes every row in the open-documents list whose path equals the
 					// document's file name.
 					if (node.fullPath == document.Filename)
-						fileStore.Remove (ref child);
-				} while (fileStore.IterNext (ref child));
+						valid = fileStore.Remove (ref child);
+					else
+						valid = fileStore.IterNext (ref child);
+				} while (valid);
 			}
 			
 			files.QueueDraw ();
@@ -1085,10 +1105,14 @@ namespace Quasar.Redshift.GUI
 			// On Windows the file goes to the recycle bin; on other platforms it is deleted
 			// permanently. The tree is refreshed either way.
 			if (RedshiftCore.System.ConfirmWithDialog (question.ToString ()))
-				if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
-					Recycle.DeleteFileOperation (fileNode.fullPath);
-				else
-					File.Delete (fileNode.fullPath);
+				try {
+					if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Windows)
+						Recycle.DeleteFileOperation (fileNode.fullPath);
+					else
+						File.Delete (fileNode.fullPath);
+				} catch (Exception ex) {
+					RedshiftCore.System.ShowErrorMsg (Catalog.GetString ("Delete"), ex.Message);
+				}
 			
 			RefreshFolder ();
 		}
@@ -1129,7 +1153,7 @@ namespace Quasar.Redshift.GUI
 				return;
 			
 			ExternalDebugSessionManager manager = new ExternalDebugSessionManager ();
-			Process process = manager.Run (node.fileName);
+			Process process = manager.Run (node.fullPath);
 		}
 
 		String GetParentFolder (bool allowOpenDocuments = false)
