@@ -461,15 +461,18 @@ namespace Quasar.Redshift.GUI
 				forwardNodeMap [lastNode] = firstNode;
 				// The map only holds nodes that pass the filter. A selected child row or a
 				// selected node that is now filtered out is not a key in it.
-				next = (MyTreeNode)forwardNodeMap [this.SelectedNode];
+				Gtk.ITreeNode mapped;
+				next = forwardNodeMap.TryGetValue (this.SelectedNode, out mapped) ? (MyTreeNode)mapped : this.allNodes.Find (this.Filter);
 			}
 
 			if (next != null && !string.IsNullOrEmpty (next.FileName)) 
 			{
 				this.SelectedNode = next;
-				// Header rows hold a parsed line number, but "N/A" would not parse here. Stepping
+				// A line that does not parse, such as "N/A", opens the document at line 0. Stepping
 				// only goes through top-level nodes from allNodes, never through child rows.
-				RedshiftCore.Workspace.OpenDocument (next.FileName, int.Parse (next.lineNumber), true);
+				int lineNumber = 0;
+				int.TryParse (next.lineNumber, out lineNumber);
+				RedshiftCore.Workspace.OpenDocument (next.FileName, lineNumber, true);
 			}
 		}
 
@@ -496,13 +499,16 @@ namespace Quasar.Redshift.GUI
 				// This mirrors the forward ring. Stepping back from the first visible message
 				// wraps round to the last one.
 				backwardNodeMap [firstNode] = lastNode;
-				prev = (MyTreeNode)backwardNodeMap [this.SelectedNode];
+				Gtk.ITreeNode mapped;
+				prev = backwardNodeMap.TryGetValue (this.SelectedNode, out mapped) ? (MyTreeNode)mapped : this.allNodes.Find (this.Filter);
 			}
 
 			if (prev != null && !string.IsNullOrEmpty (prev.FileName)) 
 			{
 				this.SelectedNode = prev;
-				RedshiftCore.Workspace.OpenDocument (prev.FileName, int.Parse (prev.lineNumber), true);
+				int lineNumber = 0;
+				int.TryParse (prev.lineNumber, out lineNumber);
+				RedshiftCore.Workspace.OpenDocument (prev.FileName, lineNumber, true);
 			}
 		}
 
