@@ -472,8 +472,13 @@ namespace Quasar.Redshift.GUI
             // Determine whether we need to expand rows upwards to bring this row into visibility.
             TreeIter parentIter = treeIter;
 
+            var ancestors = new List<TreeIter>();
             while ( treeStore.IterParent ( out parentIter, parentIter ) )
-                treeView.ExpandRow ( parentIter, false );
+                ancestors.Add ( parentIter );
+
+            // Expand from the outermost ancestor inward so each parent is open before its child.
+            for ( int i = ancestors.Count - 1; i >= 0; i-- )
+                treeView.ExpandRow ( ancestors[i], false );
 
             treeView.ScrollToCell( treeStore.GetPath( treeIter ), treeView.Columns[0], false, 0.0f, 0.0f );
         }
