@@ -390,7 +390,7 @@ namespace Quasar.Redshift.GUI.Managers {
             // Line numbers below 1 are raised to 1. The last argument is passed as false.
             RedshiftCore.Workspace.OpenDocument(document.FileName, Math.Max(1, document.LineNumber), false);
           }
-          if(RedshiftCore.Workspace.ActiveDocument != null) {
+          if(RedshiftCore.Workspace.ActiveDocument != null && document.FileName != null) {
             // Keyed by file name; later duplicates replace earlier ones, and breakpoints attach to
             // the last document opened under that name.
             openDocumentMap[document.FileName] = RedshiftCore.Workspace.ActiveDocument;
