@@ -98,7 +98,7 @@ namespace Quasar.Redshift.GUI.Managers {
 	    // Copy names the clone itself; that name is replaced here.
 	    Session session = old.Copy();
 	    // For "Work" this gives "Work (Copy 1)", then "Work (Copy 2)" if that is taken.
-	    session.Name = MakeUniqueName(old.Name + " (Copy {0})");
+	    session.Name = MakeUniqueName(old.Name.Replace("{", "{{").Replace("}", "}}") + " (Copy {0})");
 
 	    sessions.Add(session);
 	    return session;
@@ -170,9 +170,10 @@ namespace Quasar.Redshift.GUI.Managers {
     /// error is shown, and a default session is added and made current.
     /// </summary>
     private void LoadXml(String xmlFilename) {
+      XmlTextReader reader = null;
       try {
         Int32 currentSessionIndex;
-        XmlTextReader reader = new XmlTextReader(xmlFilename);
+        reader = new XmlTextReader(xmlFilename);
         reader.XmlResolver = null;
 
         sessions.Clear();
@@ -213,6 +214,9 @@ namespace Quasar.Redshift.GUI.Managers {
       } catch(Exception ex) {
         RedshiftCore.System.ShowErrorMsg(String.Format("Parsing error while reading the Redshift session file '{0}'!", xmlFilename), ex.Message);
         Reset();
+      } finally {
+        if(reader != null)
+          reader.Close();
       }
     }
 
