@@ -46,10 +46,9 @@ namespace Quasar.Redshift.GUI
                     --startIp;
                 }
 
-                // Descriptor may still hold a parsed declaration from the last candidate tested,
-                // even though that candidate was rejected because ip lay beyond its end. Callers
-                // should not assume a non-null Descriptor always encloses ip.
-                this.Descriptor = descriptor;
+                // When no candidate was accepted, descriptor may still hold a parsed declaration
+                // from the last rejected candidate, so it is discarded and the context is global.
+                this.Descriptor = startIp > 0 ? descriptor : null;
                 this.program = program;
                 // Ip is stored one past the profiled instruction.
                 this.Ip = ip + 1;
@@ -783,7 +782,7 @@ namespace Quasar.Redshift.GUI
                 this.values[ID_OIDS] = (oids != null)
                     ? string.Join(", ", oids.Take(ID_CODELINE).Select(oid => string.Format("<span color=\"blue\"><u>{0}</u></span>", oid))) + (oids.Length > ID_CODELINE ? "..." : string.Empty)
                     : string.Empty;
-                this.values[ID_CODELINE] = string.Format("<tt>{0}</tt>", codeLine);
+                this.values[ID_CODELINE] = string.Format("<tt>{0}</tt>", GLib.Markup.EscapeText(codeLine));
             }
 
             /// <summary>
