@@ -335,7 +335,7 @@ namespace Quasar.Redshift.GUI {
 			// = 3072.
 			int regsPerWarp = Math.Min(dev.maxRegistersPerBlock,
 			                           Math2.Ceiling(registerCount * dev.warpSize, 256) * numWarpsRequested);
-			int maxSharedPerBlock = occParams.sharedMemBytes < 16384 ? dev.maxSharedMemoryPerBlock :
+			int maxSharedPerBlock = sharedMemBytes < 16384 ? dev.maxSharedMemoryPerBlock :
 				dev.maxSharedMemoryPerStreamingProcessor;
 			
 			occParams.sharedMemBytes = sharedMemBytes;
@@ -580,7 +580,7 @@ namespace Quasar.Redshift.GUI {
 				TreeViewColumn column, Gtk.CellRenderer cell, TreeModel model, TreeIter iter) {
 				ProfilerNode node = (ProfilerNode)model.GetValue(iter, 0);
 				if (cell is CellRendererText) {
-					((CellRendererText)cell).Markup = string.Format("<i><tt>{0}</tt></i>", node.statement);
+					((CellRendererText)cell).Markup = string.Format("<i><tt>{0}</tt></i>", GLib.Markup.EscapeText(node.statement));
 				} else {
 					((CellRendererText)cell).Text = string.Empty;
 				}
