@@ -133,7 +133,8 @@ namespace Quasar.Redshift.GUI
 							// columns open the source.
 							if (col_idx == 13 /*navigate to dependencies*/)
 							{
-								FilterString = string.Join(",", node.Event.dependencies.Select(dep => dep.oid));
+								if (node.Event.dependencies != null)
+									FilterString = string.Join(",", node.Event.dependencies.Select(dep => dep.oid));
 							} else {
 								if (hostEvt.program != null && !string.IsNullOrEmpty(hostEvt.program.module_name))
 								{
@@ -253,7 +254,7 @@ namespace Quasar.Redshift.GUI
 					// 4096 matching events are shown, starting from startEventIdx. For example,
 					// "start:10000" shows matching events from index 10000 until 4096 rows are
 					// added or the data ends.
-					for (int i = 0, j = startEventIdx; (j < profiler.GpuTimelineData.Count) && (i < 4096); j++)
+					for (int i = 0, j = Math.Max(0, startEventIdx); (j < profiler.GpuTimelineData.Count) && (i < 4096); j++)
 					{
 						if (isConditionValid)
 						{
