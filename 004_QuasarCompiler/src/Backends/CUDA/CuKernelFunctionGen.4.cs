@@ -542,8 +542,8 @@ namespace Quasar.Compiler.Backends.CUDA
             return new ConstantExpr<int>(0);
         }
 
-        // For a known constant matrix, the element value itself is returned (truncated to int).
-        if (mat.mtx_constant != null)
+        // For a known constant integer vector, the element value itself is returned.
+        if (mat.mtx_constant != null && mat.data.is_integer())
           return new ConstantExpr<int>((int)mat.mtx_constant[indConst]);
 
         Expression result = null;
