@@ -356,9 +356,9 @@ namespace Quasar.HyperionEngine.DataStructures
                         cmd.CopyHostToDevice(srcPtr, copy.resource.GetRawPointer((int)srcMemPool),
                             resource.GetEntitySize((int)srcMemPool) * numel, cmd.GetExecutionStream(), copy);
                     }
-                    // The new accelerator copy inherits the source's up-to-date state for that
-                    // slot and counts as clean, since it matches the host data exactly.
-                    copy.resource.data[(int)srcMemPool].isUp2date = resource.data[(int)srcMemPool].isUp2date;
+                    // The new accelerator copy is up to date and counts as clean, since it
+                    // matches the host data exactly.
+                    copy.resource.data[(int)srcMemPool].isUp2date = true;
                     copy.resource.data[(int)srcMemPool].isDirty = false;
                     return srcMemPool;
                 }
