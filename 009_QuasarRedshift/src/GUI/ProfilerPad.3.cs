@@ -437,7 +437,7 @@ namespace Quasar.Redshift.GUI
 						break;
 				  case ID_LINETEXT:
 						var hostEvent = GetHostEvent(evt);
-						retval = string.Format("<tt>{0}</tt>", ProfilerPad.GetCodeLineText(hostEvent.program, hostEvent.lineNumber, hostEvent.ip));
+						retval = string.Format("<tt>{0}</tt>", GLib.Markup.EscapeText(ProfilerPad.GetCodeLineText(hostEvent.program, hostEvent.lineNumber, hostEvent.ip)));
 						break;
 				  default:
 						throw new NotSupportedException();

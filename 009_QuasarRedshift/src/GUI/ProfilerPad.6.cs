@@ -287,9 +287,7 @@ namespace Quasar.Redshift.GUI
 
                     if (cellText != null)
                     {
-                        // The statement is inserted into Pango markup as it stands, so characters
-                        // that are special in markup inside it affect how the cell is parsed.
-                        cellText.Markup = string.Format("<i><tt>{0}</tt></i>", node.statement);
+                        cellText.Markup = string.Format("<i><tt>{0}</tt></i>", GLib.Markup.EscapeText(node.statement));
                     }
                     else
                     {

@@ -82,7 +82,7 @@ namespace Quasar.Redshift.GUI
                                         "<tt>{1}</tt>\n" +
                                         "Start time: <b>{2}</b>\nDuration: <b>{3}</b>",
                                     FormatProgramLineNumber(block.program.module_name, block.lineNumber),
-                                        block.GetCodeLineText(),
+                                        GLib.Markup.EscapeText(block.GetCodeLineText()),
                                         Misc.FormatTime(block.timeStamp),
                                         Misc.FormatTime(block.duration));
 
@@ -116,7 +116,7 @@ namespace Quasar.Redshift.GUI
                                     Misc.FormatTime(block.timeStamp),
                                     Misc.FormatTime(block.duration),
                                     FormatProgramLineNumber(refBlock.program.module_name, refBlock.lineNumber),
-                                    refBlock.GetCodeLineText(),
+                                    GLib.Markup.EscapeText(refBlock.GetCodeLineText()),
                                     block.occupancy,
                                     block.occupancy < 100 ? "red" : "black");
 
