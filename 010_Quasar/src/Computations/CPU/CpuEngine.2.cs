@@ -1118,7 +1118,7 @@ namespace Quasar.Computations.CPU
 							result = CoreLibrary.RecursiveCellMatrixOperation(firstOperand, (Matrix)secondOperand.value, op);
 							break;
 						case QValueTypeCombination.CellMatrixScalar:
-							result = CoreLibrary.RecursiveCellMatrixOperation(secondOperand, (Matrix)firstOperand.value, op);
+							result = CoreLibrary.RecursiveCellMatrixOperation((Matrix)firstOperand.value, secondOperand, op);
 							break;
 						case QValueTypeCombination.ScalarReference:
 							if (secondOperand.type == QValue.Types.QVT_UNTYPEDOBJECT)

@@ -992,7 +992,7 @@ namespace Quasar.Computations.CUDA
         public virtual void Dispose()
         {
             // Cleanup only runs when the last reference is dropped; earlier calls just decrement.
-            if (--ref_count <= 0)
+            if (--ref_count == 0)
             {
                 // Returns the stream only when Completed has not already done so, since Completed
                 // clears stream to null.

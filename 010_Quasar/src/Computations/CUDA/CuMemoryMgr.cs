@@ -524,10 +524,10 @@ namespace Quasar.Computations.CUDA
                 this.AllocateOneChunk(size);
             } catch (GASS.CUDA.CUDAException ex)
             {
-                // Only out-of-memory reports false. Any other CUDA error is swallowed and still
-                // reported as success.
+                // Only out-of-memory reports false. Any other CUDA error is thrown on.
                 if (ex.CUDAError == GASS.CUDA.CUResult.ErrorOutOfMemory)
                     return false;
+                throw;
             }
             return true;
         }

@@ -235,7 +235,7 @@ namespace Quasar.Computations.Runtime
 
       var ver = ctx.blas.GetVersion();
       // The version is formatted with two parts and parsed as a number for the script.
-      return (QValue)double.Parse(ver.ToString(2));
+      return (QValue)double.Parse(ver.ToString(2), System.Globalization.CultureInfo.InvariantCulture);
     }
 
 
