@@ -169,7 +169,7 @@ namespace Quasar.Spectroscope
                  { "double", "use double precision floating point numbers (instead of single precision)", v => use_doubleprecision = v != null },
                  { "nogl", "disables OpenGL for visualization (uses GTK/Cairo instead)", v => ConfigurationSystem.Runtime["USE_OPENGL"] = v == null },
                  { "server:", "starts a Quasar Spectroscope daemon process (for remote debugging)",  v =>{run_server = true; run_local = (v =="local"); } },
-                 { "port:", "sets the port used by the Quasar Spectroscope daemon process", v => port = int.Parse(v) },
+                 { "port=", "sets the port used by the Quasar Spectroscope daemon process", v => port = int.Parse(v) },
                  { "bindto:", "binds to the specific IP address", v => bindToIP = v },
                  { "h|help", "show this message and exit", v => print_help = v != null },
             };
