@@ -23,6 +23,18 @@ print ""d = "", f(1.5), "" analytic = "", cos(1.5)*1.5^2 + 2*1.5*sin(1.5)
 		}
 
 		[Fact]
+		public void DiffOfTheConjugateOfAComplexScalarIsZero()
+		{
+			// Same convention as the real, imag and abs rules: d conj(z)/dz = 0.
+			string output = ModuleProgramTests.Run(Import + @"function y = f(z : cscalar)
+    y = $diff(conj(z), z)
+end
+print ""d = "", f(1.0 + 2.0j)
+");
+			Assert.Contains("d = 0\n", output);
+		}
+
+		[Fact]
 		public void DiffOfASumOverAVectorGivesTheGradient()
 		{
 			string output = ModuleProgramTests.Run(Import + @"function y = g(x : vec)
@@ -245,6 +257,23 @@ end
 print dw(2.0)
 ");
 			Assert.Contains("the while loop changes `k`, which its derivative reads", output);
+		}
+
+		[Fact]
+		public void RepeatLoopWhoseConditionReadsAnActiveVariableIsRefused()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function y : scalar = r(x : scalar)
+    y = x
+    repeat
+        y = y * x
+    until y > 5
+end
+function y = dr(x : scalar)
+    y = $diff(r(x), x)
+end
+print dr(2.0)
+");
+			Assert.Contains("condition `(y>5)` has active variables", output);
 		}
 
 		/// <summary>

@@ -49,6 +49,18 @@ namespace Quasar.Tests
 			Assert.NotEqual(0, exitCode);
 		}
 
+		[Fact]
+		public void PortWithoutANumberIsAUsageError()
+		{
+			// --port needs its number: without one the command line is refused, the program does
+			// not crash.
+			int exitCode;
+			string output = Programs.Quasar("--port", Path.GetTempPath(), out exitCode);
+			Assert.Equal(1, exitCode);
+			Assert.Contains("could not parse command line", output);
+			Assert.DoesNotContain("Unhandled Exception", output);
+		}
+
 		/// <summary>Writes program to prog.q in a fresh folder and runs Quasar.exe (options first) on it.</summary>
 		static string Run(string program, out int exitCode, string options = "")
 		{
@@ -127,6 +139,54 @@ namespace Quasar.Tests
 			Assert.Contains("89\n", output);
 			Assert.Contains("11\n11\n", output);
 			Assert.Contains("12 9\n", output);
+		}
+
+		[Fact]
+		public void EmptySteppedLoopLeavesItsIteratorPastTheLastValue()
+		{
+			// The empty loop is removed and the iterator gets the value the loop leaves: 0, 4 and 8
+			// run, so 12 (it was 8 when the range was a whole number of steps).
+			string output = Run("function y = f()\n    i = 0\n    for i = 0..4..8\n    endfor\n    y = i\nendfunction\nprint \"i = \", f()\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("i = 12\n", output);
+		}
+
+		[Fact]
+		public void RepeatUntilTrueRunsItsBodyOnce()
+		{
+			// The loop's always-true test is removed, not the statement after it (the program then
+			// failed at run time).
+			string output = Run("function y = f(n)\n    y = 0\n    repeat\n        y = y + n\n    until true\n    y = y * 2\nendfunction\nprint \"f = \", f(3)\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("f = 6\n", output);
+		}
+
+		[Fact]
+		public void AnAliasTypeFollowedByAnIfCompiles()
+		{
+			// The jump right after the type statement was looked at again and again: the compiler
+			// hung.
+			string output = Run("type myvec : vec\nif rand() > 2\n    print \"big\"\nendif\nprint \"done\"\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("done\n", output);
+		}
+
+		[Fact]
+		public void BreakAndContinueInRepeatLoops()
+		{
+			// break goes to the statement right after `until` (it skipped it), continue to the
+			// `until` test (it ran the statement before the loop again), and a label on a repeat
+			// stays with it, not with the loop that opens its body. A repeat on the first line
+			// compiles (it was a null reference).
+			string output = Run("function [] = main()\n    s = 0\n    i = 0\n    t = 0\n    t += 1\n    repeat\n        i += 1\n" +
+				"        if i == 2\n            continue\n        endif\n        if i == 4\n            break\n        endif\n        s += i\n    until i >= 10\n" +
+				"    print \"s = \", s, \", t = \", t\n    k = 0\n    outer:\n    repeat\n        while true\n            k += 1\n            break outer\n" +
+				"        endwhile\n        k += 100\n    until k > 1000\n    print \"k = \", k\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("s = 4, t = 1\nk = 1\n", output);
+			output = Run("repeat\n    v = [1, 2]\n    v[0] += 1\nuntil v[0] > 1\nprint \"v = \", v\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("v = [2, 2]\n", output);
 		}
 
 		[Fact]

@@ -161,13 +161,15 @@ namespace Quasar.Tests
 			// CPU back-end: reductions over 512 elements (computed on the host), linspace judged by
 			// its length, the library's matrix products, kernels writing into host matrices, a 2-D
 			// grid, a lambda kernel with an assignment body, a program kernel over 2000 elements with an
-			// ivec2 argument (the scheduler sends it to the OpenCL device); --log writes the engine's log
+			// ivec2 argument (the scheduler sends it to the OpenCL device); 300 small vectors alive at
+			// once fill more than one chunk of the CPU device's small heap, and the vector made after
+			// they are freed gets a block of a live chunk; --log writes the engine's log
 			File.WriteAllText(Path.Combine(dir, "cases.q"), CasesProgram);
 			string opencl = Path.Combine(home, ".config", "Quasar", "opencl0.device.xml");
 			foreach (string dev in new[] { "cpu", "\"" + opencl + "\" --log=engine.log" })
 			{
 				output = Programs.Quasar("--dev=" + dev + " cases.q", dir, home);
-				Assert.Contains("sum 1000 1 1 1\nlinspace 1001 0 0.5 1\nproducts 10 10 2 2 3\n[1, 5, 11, 19, 29]\n" +
+				Assert.Contains("sum 1000 1 1 1\nlinspace 1001 0 0.5 1\nproducts 10 10 2 2 3\nblocks 8700\n[1, 5, 11, 19, 29]\n" +
 					"[[ 0,  1,  2],\n [10, 11, 12]]\n[[0, 1, 2],\n [1, 2, 3],\n [2, 3, 4]]\nlarge 102 4051 4153000\n", output);
 			}
 			Assert.Contains("Memory mgr 2: OpenCL", File.ReadAllText(Path.Combine(dir, "engine.log")));
@@ -183,6 +185,14 @@ end
 function [] = __kernel__ offset_kernel(C : mat, offs : ivec2, pos : ivec2)
     C[pos] = (pos[0] + offs[0])*100 + pos[1] + offs[1]
 end
+function y = keep_blocks(n)
+    y = 0
+    if n > 0
+        v = zeros(5)
+        parallel_do(size(v), v, poly_kernel)
+        y = keep_blocks(n - 1) + v[4]
+    endif
+end
 function [] = main()
     x = ones(1000)
     print ""sum "", sum(x), "" "", max(x), "" "", min(x), "" "", prod(x)
@@ -192,6 +202,7 @@ function [] = main()
     S = ones(40, 20) * 2
     T = 3 * ones(40, 20)
     print ""products "", P[0, 0], "" "", P[9, 9], "" "", S[0, 0], "" "", S[39, 19], "" "", T[39, 19]
+    print ""blocks "", keep_blocks(300)
     A = zeros(5)
     parallel_do(size(A), A, poly_kernel)
     print A

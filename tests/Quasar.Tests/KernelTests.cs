@@ -182,6 +182,28 @@ namespace Quasar.Tests
 			Assert.Contains("Function `fill_kernel`: expected: arguments (`A`)", output);
 		}
 
+		[Fact]
+		public void KernelCallsAVariadicDeviceFunction()
+		{
+			// The arguments after s are packed into args; the first of them is cast to the element
+			// type like the others, not to the packed vector type.
+			string output = RunProgram("quasar_kernel_variadic", "function y : scalar = __device__ weighted(s : scalar, ...args : vec3)\n    y = s\n    for k = 0..numel(args)-1\n        y += args[k] * (k + 1)\n    endfor\nendfunction\n\nfunction [] = __kernel__ fill_kernel(A : vec'unchecked, pos : int)\n    A[pos] = weighted(100.0, pos, 2.0, 3.0)\nendfunction\n\nfunction [] = main()\n    B = zeros(3)\n    parallel_do(3, B, fill_kernel)\n    print \"variadic: \", B\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("variadic: [113, 114, 115]", output);
+		}
+
+		/// <summary>
+		/// print in a kernel shows the elements of a constant real vector (they were folded to
+		/// integers and handed to printf's %g).
+		/// </summary>
+		[Fact]
+		public void KernelPrintsAConstantRealVector()
+		{
+			string output = RunProgram("quasar_kernel_print", "function [] = __kernel__ print_kernel(B : vec, pos : int)\n    if pos == 0\n        print [0.5, 1.5, 2.75]\n    endif\n    B[pos] = pos\nendfunction\n\nfunction [] = main()\n    B = zeros(2)\n    parallel_do(2, B, print_kernel)\n    print B\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("[0.5,1.5,2.75]", output);
+		}
+
 		/// <summary>
 		/// --llvm: the loops and kernels of examples/kernels.q are compiled through libLLVM, linked
 		/// with the embedded runtime bitcode into a native module for this machine's CPU (x86-64 or
@@ -199,6 +221,20 @@ namespace Quasar.Tests
 			Assert.Contains("squares: [1, 4, 9] sum: 14", output);
 			Assert.Contains("kernel: [[ 0,  1,  2],\n [10, 11, 12]]", output);
 			Assert.Contains("lambda: [[100, 101, 102],\n [110, 111, 112]]", output);
+		}
+
+		/// <summary>
+		/// --llvm: tan in a kernel is the circular tangent (not tanh), angle of a real value is a real
+		/// zero (an integer zero added to a real stopped libLLVM), and complex of two real vectors
+		/// pairs their elements.
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndTanAngleAndComplexOfRealValues()
+		{
+			string output = RunProgram("quasar_llvm_builtins", "function [] = __kernel__ tan_kernel(A : vec, B : vec, C : vec, pos : int)\n    B[pos] = tan(A[pos])\n    C[pos] = angle(A[pos]) + 1.5\nendfunction\n\nfunction [] = __kernel__ complex_kernel(Z : cvec, pos : int)\n    z = complex([1.0, 2.0, 3.0] * (pos + 1), [4.0, 5.0, 6.0])\n    Z[pos] = z[2]\nendfunction\n\nfunction [] = main()\n    A = [0.5, 1.0, 0.25]\n    B = zeros(3)\n    C = zeros(3)\n    parallel_do(3, A, B, C, tan_kernel)\n    print \"tan: \", B, \" angle: \", C\n    Z = complex(zeros(3))\n    parallel_do(3, Z, complex_kernel)\n    print \"complex: \", Z\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("tan: [0.546302497386932, 1.55740773677826, 0.255341917276382] angle: [1.5, 1.5, 1.5]", output);
+			Assert.Contains("complex: [3+6i, 6+6i, 9+6i]", output);
 		}
 
 		/// <summary>

@@ -106,6 +106,30 @@ namespace Quasar.Tests
             Assert.All(lines, l => Assert.Equal(2, l.timeElapsedCPU.Length));
         }
 
+        /// <summary>
+        /// A host event nested in another one passes its totals up when it closes, also when it is
+        /// the last event of the profile.
+        /// </summary>
+        [Fact]
+        public void ANestedLastHostEventAddsItsTransfersToTheEnclosingEvent()
+        {
+            var profiler = new TestProfiler();
+            var program = new CompiledProgram() { source_filename = "test.q", module_name = "test", line_count = 10 };
+            int outerId, innerId, copyId;
+            profiler.ProfilingStart(out outerId);
+            profiler.ProfilingStart(out innerId);
+            profiler.GpuProfilingStart(out copyId);
+            profiler.GpuProfilingEndMemoryOperation(copyId, GPUCommandTypes.MemoryTransferHostToDevice, DeviceStreamId.DefaultStream,
+                4096, 0x1000, "h2d", new[] { new DependencyInfo(3, ReadWriteModes.Read) });
+            System.Threading.Thread.Sleep(5);
+            profiler.ProfilingEnd(innerId, program, 2, 1);
+            profiler.ProfilingEnd(outerId, program, 1, 0);
+            profiler.Close();
+
+            Assert.Equal(4096L, profiler.TimelineData[innerId].transferBytesCPU2GPU);
+            Assert.Equal(4096L, profiler.TimelineData[outerId].transferBytesCPU2GPU);
+        }
+
         [Fact]
         public void LoadRejectsOtherFiles()
         {

@@ -465,6 +465,25 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// The session manager's Duplicate names the copy after a session whose name holds braces.
+		/// </summary>
+		[Fact]
+		public void DuplicateNamesTheCopyOfASessionWithBracesInItsName()
+		{
+			string name = null;
+			UiThread.Run(() =>
+			{
+				var session = RedshiftCore.Sessions.CreateNew();
+				session.Name = "fit {a} to {b}";
+				var copy = RedshiftCore.Sessions.Duplicate(session);
+				name = copy.Name;
+				RedshiftCore.Sessions.Delete(copy);
+				RedshiftCore.Sessions.Delete(session);
+			});
+			Assert.Equal("fit {a} to {b} (Copy 1)", name);
+		}
+
+		/// <summary>
 		/// Menu items that ended the IDE: the documentation browser's refresh writes an index that a
 		/// new browser (as the next start makes) reads; Help &gt; Reference manual reports the
 		/// manual that is not installed; the welcome screen lists the templates; Workspace
@@ -508,6 +527,35 @@ namespace Quasar.Tests
 			Assert.Contains("The quick reference manual is not installed.", dialogs[0]);
 			// The empty file and the three templates of bin/Templates.
 			Assert.Equal("WelcomeScreen 4", dialogs[1]);
+		}
+
+		/// <summary>
+		/// The documentation browser's refresh indexes every documented function of the samples once:
+		/// also those of two samples with the same name in two folders, and that of a sample whose
+		/// comment ends with a "Functions:" line.
+		/// </summary>
+		[Fact]
+		public void DocumentationRefreshIndexesEverySampleFunctionOnce()
+		{
+			string samples = Path.Combine(ide.Dir, "samples");
+			foreach (string folder in new[] { "a", "b" })
+			{
+				Directory.CreateDirectory(Path.Combine(samples, folder));
+				File.WriteAllText(Path.Combine(samples, folder, "same.q"), "% Function: only_in_" + folder + "\nfunction y = only_in_" + folder + "(x)\n    y = x\nend\n");
+			}
+			File.WriteAllText(Path.Combine(samples, "grouped.q"), "% Function: grouped\n% Functions:\nfunction y = grouped(x)\n    y = x\nend\n");
+			// As a new install: an index older than Redshift.exe would make the browser ask first.
+			if (File.Exists(Quasar.Redshift.DocSystem.DocIndex.IndexFileName))
+				File.Delete(Quasar.Redshift.DocSystem.DocIndex.IndexFileName);
+			UiThread.Run(() =>
+			{
+				string samplesPath = (string)RedshiftCore.Settings["SAMPLES_PATH"];
+				RedshiftCore.Settings["SAMPLES_PATH"] = samples;
+				RefreshDocumentation();
+				RedshiftCore.Settings["SAMPLES_PATH"] = samplesPath;
+			});
+			var index = Quasar.Redshift.DocSystem.DocIndex.Load().IndexTable;
+			Assert.Equal(new[] { 1, 1, 1 }, new[] { "only_in_a", "only_in_b", "grouped" }.Select(name => index.ContainsKey(name) ? index[name].Count : 0).ToArray());
 		}
 
 		/// <summary>
