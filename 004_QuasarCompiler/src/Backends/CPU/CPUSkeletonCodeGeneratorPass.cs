@@ -601,7 +601,6 @@ namespace Quasar.Compiler.Backends.CPU
 
                 var gridBarrierSet = new HashSet<InstructionNode>(gridBarriersToEliminate);
                 var cs = GetGridBarrierControlStructure(gridBarriersToEliminate[0]);
-                var baseParams = CopyParams(parallelForParams);
                 cs.Visit<ControlStructure>(ControlStructure.VisitingStrategy.ParentFirst, structure =>
                 {
                     var parentIsRoot = structure.parent == null;
@@ -623,7 +622,7 @@ namespace Quasar.Compiler.Backends.CPU
                         // parallel parameters.
                         var sectionBody = (CodeBlock) functionBody.Clone();
                         GenerateSkeleton(ktd, isSerial, usesThisThreadBlock, usesSharedMem, templateId, sectionBody,
-                            CopyParams(baseParams), range, index);
+                            CopyParams(parallelForParams), range, index);
                         // Every section except the last drops the template's trailing return, so
                         // control falls through to the next section instead of leaving the
                         // function.
