@@ -31,10 +31,13 @@ namespace Quasar.Redshift.GUI
 
                 var gpuLifetime = new Dictionary<long, long> ();
                 var cpuLifetime = new Dictionary<long, long> ();
+                var gpuAllocIndex = new Dictionary<long, int> ();
+                var cpuAllocIndex = new Dictionary<long, int> ();
 
                 var hotspots = new List<HotspotNode> ();
                 long cpuMemUsed = 0;
                 long maxMem = 0;
+                int cpuEventIndex = 0;
                 foreach (var evt in profiler.CpuTimelineData) {
                     if (ExtendedProfiler.IsMemoryAllocation (evt)) {
                         cpuMemUsed += evt.memTransferBytes;
@@ -43,42 +46,53 @@ namespace Quasar.Redshift.GUI
                         // Store the negated allocation time, so that adding the free time later
                         // leaves the lifetime. Example: allocated at 100 and freed at 350 gives
                         // -100 + 350 = 250. A block that is never freed keeps a negative value.
-                        cpuLifetime [evt.address] = -evt.timeStamp;
+                        cpuLifetime [cpuEventIndex] = -evt.timeStamp;
+                        cpuAllocIndex [evt.address] = cpuEventIndex;
                     } else if (ExtendedProfiler.IsMemoryFree (evt)) {
                         cpuMemUsed -= evt.memTransferBytes;
-                        long startTimestamp;
+                        int allocIndex;
                         // A free whose address was never seen allocated leaves the lifetime table
                         // unchanged. It still lowers the running usage.
-                        if (cpuLifetime.TryGetValue (evt.address, out startTimestamp))
-                            cpuLifetime [evt.address] = startTimestamp + evt.timeStamp;
+                        if (cpuAllocIndex.TryGetValue (evt.address, out allocIndex)) {
+                            cpuLifetime [allocIndex] += evt.timeStamp;
+                            cpuAllocIndex.Remove (evt.address);
+                        }
                     }
+                    ++cpuEventIndex;
                 }
 
                 // The counter is reused for the GPU timeline. maxMem is not reset, so maxMemUsage
                 // is the larger of the CPU and GPU peaks.
                 cpuMemUsed = 0;
+                int gpuEventIndex = 0;
                 foreach (var evt in profiler.GpuTimelineData) {
                     if (ExtendedProfiler.IsMemoryAllocation (evt)) {
                         cpuMemUsed += evt.memTransferBytes;
                         maxMem = Math.Max (maxMem, cpuMemUsed);
                         gpuMemUsage.Add (new TimelinePoint (evt.timeStamp, cpuMemUsed));
-                        gpuLifetime [evt.address] = -evt.timeStamp;
+                        gpuLifetime [gpuEventIndex] = -evt.timeStamp;
+                        gpuAllocIndex [evt.address] = gpuEventIndex;
                     } else if (ExtendedProfiler.IsMemoryFree (evt)) {
                         cpuMemUsed -= evt.memTransferBytes;
-                        long startTimestamp;
-                        if (gpuLifetime.TryGetValue (evt.address, out startTimestamp))
-                            gpuLifetime [evt.address] = startTimestamp + evt.timeStamp;
+                        int allocIndex;
+                        if (gpuAllocIndex.TryGetValue (evt.address, out allocIndex)) {
+                            gpuLifetime [allocIndex] += evt.timeStamp;
+                            gpuAllocIndex.Remove (evt.address);
+                        }
                     }
+                    ++gpuEventIndex;
                 }
 
                 hotspots.AddRange (profiler.GpuTimelineData
-                    .Where (evt => ExtendedProfiler.IsMemoryAllocation (evt) && evt.hostEventId < profiler.TimelineData.Count)
-                    .Select (evt => new { evt, hostEvent = profiler.TimelineData [evt.hostEventId] })
-                    .Select (a => new { a.evt.memTransferBytes, moduleName = a.hostEvent.program.module_name, program = a.hostEvent.program, oid = a.evt.dependencies?.Map (d => d.oid) ?? new int[0], Key = Tuple.Create (a.hostEvent.program.module_name, a.hostEvent.lineNumber, a.hostEvent.ip), lifetime = gpuLifetime [a.evt.address] })
+                    .Select ((evt, idx) => new { evt, idx })
+                    .Where (e => ExtendedProfiler.IsMemoryAllocation (e.evt) && e.evt.hostEventId < profiler.TimelineData.Count)
+                    .Select (e => new { e.evt, e.idx, hostEvent = profiler.TimelineData [e.evt.hostEventId] })
+                    .Select (a => new { a.evt.memTransferBytes, moduleName = a.hostEvent.program.module_name, program = a.hostEvent.program, oid = a.evt.dependencies?.Map (d => d.oid) ?? new int[0], Key = Tuple.Create (a.hostEvent.program.module_name, a.hostEvent.lineNumber, a.hostEvent.ip), lifetime = gpuLifetime [a.idx] })
                     .Concat (profiler.CpuTimelineData
-                        .Where (evt => ExtendedProfiler.IsMemoryAllocation (evt) && evt.hostEventId < profiler.TimelineData.Count)
-                        .Select (evt => new { evt, hostEvent = profiler.TimelineData [evt.hostEventId] })
-                        .Select (a => new { a.evt.memTransferBytes, moduleName = a.hostEvent.program.module_name, program = a.hostEvent.program, oid = new int[0], Key = Tuple.Create (a.hostEvent.program.module_name, a.hostEvent.lineNumber, a.hostEvent.ip), lifetime = cpuLifetime [a.evt.address] }))
+                        .Select ((evt, idx) => new { evt, idx })
+                        .Where (e => ExtendedProfiler.IsMemoryAllocation (e.evt) && e.evt.hostEventId < profiler.TimelineData.Count)
+                        .Select (e => new { e.evt, e.idx, hostEvent = profiler.TimelineData [e.evt.hostEventId] })
+                        .Select (a => new { a.evt.memTransferBytes, moduleName = a.hostEvent.program.module_name, program = a.hostEvent.program, oid = new int[0], Key = Tuple.Create (a.hostEvent.program.module_name, a.hostEvent.lineNumber, a.hostEvent.ip), lifetime = cpuLifetime [a.idx] }))
                     .GroupBy (e => e.Key, e => e)
                     .Select (f => new { f, g = new HotspotNode (Gtk.Stock.Dnd, 0, f.Sum (x => x.memTransferBytes), f.Count (), "GPU", f.Average (x => x.lifetime) * 0.0001, f.Key.Item1, f.Key.Item2, f.Key.Item3, ConcatArrays(f.Select (x => x.oid)), string.Empty) })
                     .OrderByDescending (a => a.g.memAllocated)
@@ -137,6 +151,10 @@ namespace Quasar.Redshift.GUI
 
             void JumpToTimestamp (ExtendedProfiler profiler, long selectedTime)
             {
+                if (profiler.GpuTimelineData.Count == 0) {
+                    rectangles.Clear ();
+                    return;
+                }
                 var searchKey = new ExtendedProfiler.ProfilerGPUEvent { timeStamp = selectedTime };
                 bool exactMatch;
                 var nearestIndex = profiler.GpuTimelineData.BinarySearchNearest (searchKey, new ProfilerGPUEventTimeStampComparer (), out exactMatch);
@@ -213,10 +231,9 @@ namespace Quasar.Redshift.GUI
                 var halfRange = range / 2;
                 var consumedRange = 0L;
                 var i = first;
-                // Stopping at last keeps at least one item on the second side. Taking at least one
-                // item keeps the first side non-empty, since halfRange is positive when range is
-                // at least 2.
-                while (i < last && consumedRange < halfRange) {
+                // Stopping at last keeps at least one item on the second side. The first item is
+                // always taken, which keeps the first side non-empty.
+                while (i < last && (i == first || consumedRange < halfRange)) {
                     consumedRange += list [i].bytes;
                     ++i;
                 }
