@@ -168,7 +168,7 @@ namespace Quasar.Redshift.GUI
                     }
                     else
                     {
-                        if (selected_index > 0)
+                        if (selected_index >= 0)
                         {
                             if (glWidget.TooltipWindow != null)
                             {
