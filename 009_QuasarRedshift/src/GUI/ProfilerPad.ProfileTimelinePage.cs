@@ -418,11 +418,13 @@ namespace Quasar.Redshift.GUI
                                         if (x_gpu_start > 0)
                                         {
                                             GL.Color3(color.R, color.G, color.B);
+                                            GL.Begin(BeginMode.Lines);
                                             DrawLine((int)x_gpu_start, y_gpu_start, (int)x_capi_start, y_capi_start);
                                             DrawLine((int)x_gpu_start, y_gpu_start, (int)x_gpu_start - 4, y_gpu_start - 2);
                                             DrawLine((int)x_gpu_start, y_gpu_start, (int)x_gpu_start - 4, y_gpu_start + 2);
                                             DrawLine((int)x_capi_start, y_capi_start, (int)x_capi_start - 4, y_capi_start - 2);
                                             DrawLine((int)x_capi_start, y_capi_start, (int)x_capi_start - 4, y_capi_start + 2);
+                                            GL.End();
                                         }
                                         /// GPU-CPU arrows
                                         if (x_cpu_end > 0)
@@ -437,11 +439,13 @@ namespace Quasar.Redshift.GUI
                                             cp2_y = y_gpu_end;
 
                                             GL.Color3(color.R, color.G, color.B);
+                                            GL.Begin(BeginMode.Lines);
                                             DrawLine(new Vector2((float)x_cpu_end, (float)y_cpu_end), new Vector2((float)cp1_x, (float)cp1_y), new Vector2((float)cp2_x, (float)cp2_y), new Vector2((float)x_gpu_end, (float)y_gpu_end));
                                             // Short strokes 4 px wide and ±2 px high form the
                                             // arrowhead at the GPU end.
                                             DrawLine((int)x_gpu_end, y_gpu_end, (int)x_gpu_end + 4, y_gpu_end - 2);
                                             DrawLine((int)x_gpu_end, y_gpu_end, (int)x_gpu_end + 4, y_gpu_end + 2);
+                                            GL.End();
                                         }
                                     }
                                 }
