@@ -369,8 +369,8 @@ public sealed partial class ProfilerPad : IDockPad
 
     public void CompareFiles(params ProfileIdentifier[] fileNames)
     {
-        // One Wnd is shared across the loop. A second large file replaces the reference, so only
-        // the last progress window is destroyed in finally.
+        // One Wnd is shared across the loop. An earlier progress window is destroyed before the
+        // next file is loaded, and the last one is destroyed in finally.
         Gtk.Window Wnd = null;
 
         // current keeps the last name tried, so the error text names the file that failed. For an
@@ -387,6 +387,11 @@ public sealed partial class ProfilerPad : IDockPad
                 if (current != null)
                 {
                     var file = new System.IO.FileInfo(current);
+                    if (Wnd != null)
+                    {
+                        Wnd.Destroy();
+                        Wnd = null;
+                    }
                     var progress = ShowOptionalProgressDialog(ref Wnd, string.Format("Loading {0}...", System.IO.Path.GetFileName(current)),
                         file.Length, "Decoded");
 
@@ -726,7 +731,7 @@ public sealed partial class ProfilerPad : IDockPad
         // is acted on.
         if (args.Event.Type == Gdk.EventType.LeaveNotify && args.Event.Subwindow != null && args.Event.Subwindow.TypeHint != WindowTypeHint.Tooltip)
         {
-            var wnd = ((Widget)o).TooltipWindow as ProfilerEventTooltipWindow;
+            var wnd = o as ProfilerEventTooltipWindow ?? ((Widget)o).TooltipWindow as ProfilerEventTooltipWindow;
             if (wnd != null && wnd.GdkWindow != null && !wnd.timeOut)
             {
                 // Check that the mouse is still inside the window area - it might be a child window that has the pointer instead
@@ -740,7 +745,7 @@ public sealed partial class ProfilerPad : IDockPad
                 if (bx >= -2 && bx < wnd.Allocation.Width + 2 && by >= -2 && by < wnd.Allocation.Height + 2)
                     return;
                 
-                TooltipWindowContainer_Unmapped(o, EventArgs.Empty);
+                wnd.Destroy();
             }
         }
     }
