@@ -298,6 +298,10 @@ namespace Quasar.Redshift.GUI
 
                 // Two vertices per point: the start vertex, two for each of the first Count-1
                 // points, and the closing vertex.
+                if (points.Count == 0)
+                {
+                    return;
+                }
                 Vector2[] data = new Vector2[2 * points.Count];
 
                 data[0] = new Vector2(prevX, prevY);
@@ -326,8 +330,9 @@ namespace Quasar.Redshift.GUI
                 GL.BindVertexArray(gl_vao);
                 GL.EnableVertexAttribArray(0);
                 GL.BindBuffer(BufferTarget.ArrayBuffer, array_buffer);
-                // The buffer is re-uploaded only when the byte size changes (8 bytes per Vector2).
-                // The GPU and CPU curves share one buffer, so they must not differ in length.
+                // The buffer is reallocated only when the byte size changes (8 bytes per Vector2);
+                // otherwise it is updated in place. The GPU and CPU curves share one buffer, so
+                // each call uploads its own data.
                 if (array_buffer_size != data.Length * 8)
                 {
                     array_buffer_size = data.Length * 8;
@@ -335,6 +340,10 @@ namespace Quasar.Redshift.GUI
                                                (IntPtr)(array_buffer_size), // array_buffer_size in bytes
                                                data,
                                                BufferUsageHint.DynamicDraw);
+                }
+                else
+                {
+                    GL.BufferSubData<Vector2>(BufferTarget.ArrayBuffer, IntPtr.Zero, (IntPtr)(array_buffer_size), data);
                 }
                 GL.VertexAttribPointer(0, 2, VertexAttribPointerType.Float, false, 0, 0);
 
