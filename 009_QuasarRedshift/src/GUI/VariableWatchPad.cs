@@ -62,6 +62,7 @@ namespace Quasar.Redshift.GUI
             public VariableWatchPad pad;
             public string autoCompletionText = String.Empty;
             public bool requiresUpdate;
+            bool switchingView;
             
             public readonly RadioAction GridView;
             public readonly RadioAction ImageView;
@@ -106,7 +107,7 @@ namespace Quasar.Redshift.GUI
                 // Changed fires on every action in the radio group, so the pane is updated only
                 // for the one that became selected. Automatic switching to image view is turned
                 // off here so it cannot override the user's choice.
-                if (args.Current.IsSelected())
+                if (args.Current.IsSelected() && !switchingView)
                     Update(false);
             }
             
@@ -177,7 +178,9 @@ namespace Quasar.Redshift.GUI
                 // image by default, for example 512x300 but not 512x200. This only happens when
                 // automatic change is allowed and the current view is the default one.
                 if (allowAutoVisualizerChange && type == VisualizerTypes.Default && IsLargeImageMatrix(value)) {
-                    ImageView.Activate();
+                    switchingView = true;
+                    try { ImageView.Activate(); }
+                    finally { switchingView = false; }
                     type = VisualizerTypes.Image;
                 }
                 
