@@ -126,11 +126,10 @@ namespace Quasar.Redshift.GUI.Visualization
                     objectVisualizer.UpdateWidget(closureVarTable, QValue.Empty, string.Empty);
                     return;
                 }
-                // Without a declaring module the labels and closure table keep their previous
-                // contents.
-                if (expr.functionDescriptor.declaring_module == null)
-                    return;
-                var module = RedshiftCore.Debugger.GetCurrentSession()[expr.functionDescriptor.declaring_module];
+                // Without a declaring module no source location is shown.
+                this.sourceFileName = null;
+                var module = expr.functionDescriptor.declaring_module == null ? null :
+                    RedshiftCore.Debugger.GetCurrentSession()[expr.functionDescriptor.declaring_module];
                 StringBuilder sb = new StringBuilder();
                 if (module != null)
                 {
