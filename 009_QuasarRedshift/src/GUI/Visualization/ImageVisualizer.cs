@@ -42,7 +42,7 @@ namespace Quasar.Redshift.GUI.Visualization
         /// <summary>
         /// Accepts a 2-D image whose third dimension holds 1, 3 or 4 channels. It also accepts
         /// shapes with leading unit dimensions, which must be squeezed first. requiresSqueeze is
-        /// set only for those shapes. For example, a 1x640x3 value is squeezed before display.
+        /// set only for those shapes. For example, a 1x480x640x3 value is squeezed before display.
         /// </summary>
         bool IsSupportedFormat(Matrix mat, out bool requiresSqueeze)
         {
@@ -50,7 +50,7 @@ namespace Quasar.Redshift.GUI.Visualization
             if (mat.dim1 > 1 && mat.dim2 > 1 && IsSupportedNumChannels(mat.dim3))
                 return true;
 
-            if (mat.dim1 == 1 && mat.dim2 > 16 && mat.dim2 > 16 && IsSupportedNumChannels(mat.dim3))
+            if (mat.dim1 == 1 && mat.dim2 > 16 && mat.dim3 > 16 && IsSupportedNumChannels(mat.length(3)))
             {
                 // can be squeezed
                 requiresSqueeze = true;
