@@ -247,9 +247,10 @@ namespace Quasar.Redshift.GUI.Visualization
 			var sender = (MyTreeView)((TreeSelection)o).TreeView;
             
             TreeIter iter;
-            // SingleOrDefault throws if several rows are selected, which Multiple selection mode
-            // allows.
-            var selected = sender.Selection.GetSelectedRows().SingleOrDefault();
+            // Only a single selected row is used; Multiple selection mode allows several, and then
+            // nothing is updated.
+            var rows = sender.Selection.GetSelectedRows();
+            var selected = rows.Length == 1 ? rows[0] : null;
 			if (selected != null
 			    && sender.Model.GetIter (out iter, selected)) {
                 var fieldNode = (FieldNode)sender.Model.GetValue(iter, 0);
