@@ -228,6 +228,10 @@ namespace Quasar.Redshift.GUI.Visualization
                                 }
                             }
                         }
+                        if (this.colsDim == -1)
+                        {
+                            this.colsDim = this.rowsDim == 0 ? 1 : 0;
+                        }
                     }
                 }
 
@@ -291,9 +295,9 @@ namespace Quasar.Redshift.GUI.Visualization
                 // disposed value. Errors during dispose are ignored.
                 this.scrolledWindow.Destroyed += delegate {
                     try{
-                        mat.Dispose();
+                        this.mat.Dispose();
                     }catch(Exception){}
-                    mat = QValue.Empty;
+                    this.mat = QValue.Empty;
                 };
 
                 // Syncs this view's toggle with the shared static setting each time the view is
@@ -544,6 +548,7 @@ namespace Quasar.Redshift.GUI.Visualization
             /// </summary>
             public void UpdateContent(QValue qvMat, bool updateRange = false)
             {
+                DestroyContent();
                 // Create a control with spin buttons for every dimension other than the rows and columns
                 var dims = GetDims(qvMat);
                 int ndims = GetNDims(qvMat);
@@ -842,15 +847,16 @@ namespace Quasar.Redshift.GUI.Visualization
                             }
                             else if(nd <= 2)
                             {
-                                expr = string.Format("{0}[{1},{2}]", expression, rowNum, colNum);
+                                expr = string.Format("{0}[{1},{2}]", expression, rowsDim == 0 ? rowNum : colNum, rowsDim == 0 ? colNum : rowNum);
                             }
                             else
                             {
                                 var sb = new System.Text.StringBuilder();
-                                sb.AppendFormat("{0}[{1},{2}", expression, rowNum, colNum);
-                                for(int n = 2; n < nd; n++)
+                                sb.AppendFormat("{0}[", expression);
+                                for(int n = 0; n < nd; n++)
                                 {
-                                    sb.AppendFormat(",{0}", dimVals[n]);
+                                    if(n > 0) sb.Append(",");
+                                    sb.Append(n == rowsDim ? rowNum : n == colsDim ? colNum : dimVals[n]);
                                 }
                                 sb.Append("]");
                                 expr = sb.ToString();
