@@ -1274,18 +1274,18 @@ namespace Quasar.Redshift.GUI.Widgets
                     {
                         var breakpoints = debugger.GetBreakpointsByIpRange(programStructure.CompiledProgram.source_filename, ipRange);
                         // Breakpoints set directly by ip in the debugger (not tied to a source
-                        // breakpoint) get markers too, skipping ips already covered.
-                        // markedBreakpoints mixes listing line numbers and ips, so the skip test
-                        // compares ips against both.
-                        foreach (var breakpoint in breakpoints.Where(ip => !markedBreakpoints.Contains(ip)))
+                        // breakpoint) get markers too, skipping lines already marked.
+                        // markedBreakpoints holds listing line numbers, so the skip test
+                        // compares the listing line of each ip.
+                        foreach (var breakpoint in breakpoints)
                         {
                             var lineNumber = GetNearestLineNumberForIpSafe(breakpoint);
-                            if (lineNumber.HasValue)
+                            if (lineNumber.HasValue && !markedBreakpoints.Contains(lineNumber.Value))
                             {
                                 AddIconMarker(lineNumber.Value, SourceCodeEditor.IconMarker.Types.Breakpoint,
                                     new Breakpoint(textEditor.GetLine(lineNumber.Value),
                                         programStructure.CompiledProgram.source_filename));
-                                markedBreakpoints.Add(breakpoint);
+                                markedBreakpoints.Add(lineNumber.Value);
                             }
                         }
                     }
