@@ -1498,6 +1498,11 @@ namespace Quasar.Redshift.GUI.Widgets
                 RedshiftCore.System.LogException(ex);
                 return;
             }
+            catch(XmlException ex)
+            {
+                RedshiftCore.System.LogException(ex);
+                return;
+            }
 
             var moduleInfo = xmlDoc.SelectSingleNode("quasar/compile-log/module-info") as XmlElement;
             if (moduleInfo != null)
