@@ -212,9 +212,9 @@ namespace Quasar.Redshift.GUI.Widgets
 
             // Names are shortened to 40 characters for the label, while the tooltip keeps the full
             // demangled name.
-            lblCPUBottleneckKernel.Markup = string.Format ("<b>{0}</b>", Misc.ShortenName (cpuBottleneckKernelDemangled, 40));
+            lblCPUBottleneckKernel.Markup = string.Format ("<b>{0}</b>", GLib.Markup.EscapeText (Misc.ShortenName (cpuBottleneckKernelDemangled, 40) ?? string.Empty));
             lblCPUBottleneckKernel.TooltipText = cpuBottleneckKernelDemangled;
-            lblGPUBottleneckKernel.Markup = string.Format ("<b>{0}</b>", Misc.ShortenName (gpuBottleneckKernelDemangled, 40));
+            lblGPUBottleneckKernel.Markup = string.Format ("<b>{0}</b>", GLib.Markup.EscapeText (Misc.ShortenName (gpuBottleneckKernelDemangled, 40) ?? string.Empty));
             lblGPUBottleneckKernel.TooltipText = gpuBottleneckKernelDemangled;
 
 
@@ -365,8 +365,9 @@ namespace Quasar.Redshift.GUI.Widgets
             guidelinesLabel.Xalign = 0.05f;
             guidelinesLabel.Yalign = 0.05f;
 
-            // Added without an explicit Show; only the plot widget gets Show above.
+            // Shown explicitly, like the plot widget above.
             alGuidelines.Add(guidelinesLabel);
+            guidelinesLabel.Show ();
         }
 
         #region HelperFunctions
