@@ -187,15 +187,15 @@ public class ProfilerKernelMetricsWidget : VBox
 				}
 				
 				// Custom metrics
-				if (customMetrics.Length > 0) {
+				{
 					XmlElement customMetricsTag = (XmlElement)xmlDoc.SelectSingleNode("//custom_metrics");
 					
 					// Removes the table inserted by an earlier call so that custom rows do not
 					// pile up in the shared document across calls.
-					if (customMetricsTag.NextSibling is XmlElement && ((XmlElement)customMetricsTag.NextSibling).Name == "table")
+					if (customMetricsTag != null && customMetricsTag.NextSibling is XmlElement && ((XmlElement)customMetricsTag.NextSibling).Name == "table")
 						customMetricsTag.ParentNode.RemoveChild(customMetricsTag.NextSibling);
 					
-					if (customMetricsTag != null) {
+					if (customMetricsTag != null && customMetrics.Length > 0) {
 						XmlElement table = xmlDoc.CreateElement("table");
 						
 						foreach (var customMetric in customMetrics) {
