@@ -97,9 +97,9 @@ namespace Quasar.Redshift.GUI.Widgets
             // Container child GtkAlignment3.Gtk.Container+ContainerChild
             this.GtkScrolledWindow1 = new global::Gtk.ScrolledWindow ();
             this.GtkScrolledWindow1.Name = "GtkScrolledWindow1";
-            // Both scrollbars are turned off, so only the rows that fit within the fixed height
-            // are visible.
-            this.GtkScrolledWindow1.VscrollbarPolicy = ((global::Gtk.PolicyType)(global::Gtk.PolicyType.Never));
+            // The horizontal scrollbar is turned off; rows beyond the fixed height are reached
+            // with the vertical scrollbar.
+            this.GtkScrolledWindow1.VscrollbarPolicy = ((global::Gtk.PolicyType)(global::Gtk.PolicyType.Automatic));
             this.GtkScrolledWindow1.HscrollbarPolicy = ((global::Gtk.PolicyType)(global::Gtk.PolicyType.Never));
             this.GtkScrolledWindow1.ShadowType = ((global::Gtk.ShadowType)(global::Gtk.ShadowType.In));
             this.GtkScrolledWindow1.BorderWidth = ((uint)(5));
