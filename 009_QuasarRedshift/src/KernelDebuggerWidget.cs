@@ -369,10 +369,10 @@ namespace Quasar.Redshift
 		///   kernel code)
 		/// </summary>
 		public void StartParallelDebug (BlockProcessor blockProcessor) {
-			// The current ids are reset to 0 so that the first DebugBreak can take the same-block
-			// path only if the tree already matches.
+			// The current block id is set to -1 so that the first DebugBreak always rebuilds the
+			// tree instead of taking the same-block path.
 			this.blockProcessor = blockProcessor;
-			this.currentBlockId = 0;
+			this.currentBlockId = -1;
 			this.currentThreadId = 0;
 
 			StartTimer ();
