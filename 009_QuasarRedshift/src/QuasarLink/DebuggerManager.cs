@@ -271,10 +271,10 @@ namespace Quasar.Redshift.QuasarLink
                 }
 
                 // When the new state is Paused, contexts is only non-null if the branch above ran;
-                // with no state-change subscriber or no debugArgs this line dereferences null.
+                // otherwise the contexts are read from the debugger here.
                 if(value == States.Paused)
                 {
-                    myDebugger.ElevatedContext = contexts.FirstOrDefault();
+                    myDebugger.ElevatedContext = (contexts ?? myDebugger.Contexts).FirstOrDefault();
 
                     if(OnActiveContextChanged != null)
                         OnActiveContextChanged(myDebugger, myDebugger.ElevatedContext, false);
@@ -424,6 +424,10 @@ namespace Quasar.Redshift.QuasarLink
                 }
                 catch(DebugSessionCanceledException)
                 {
+                    TryCatch(delegate { ((IDisposable)debugger).Dispose(); });
+                    debugger = null;
+                    TryCatch(delegate { if(client != null) client.Dispose(); });
+                    client = null;
                     return null;
                 }
             }
@@ -1001,6 +1005,8 @@ namespace Quasar.Redshift.QuasarLink
 
         public void RaiseStateChanged()
         {
+            if (OnStateChanged == null)
+                return;
             var contexts = debugger == null ? null : debugger.Contexts;
             foreach (var invokation in OnStateChanged.GetInvocationList())
             {
@@ -1135,10 +1141,10 @@ namespace Quasar.Redshift.QuasarLink
 
         public void ImportVariables(string fileName)
         {
-            // Importing starts a session if none exists; if BeginSession fails, debugger stays
-            // null and Contexts[0] below throws.
-            if (GetCurrentSession() == null)
-                BeginSession();
+            // Importing starts a session if none exists; if BeginSession fails, nothing is
+            // imported.
+            if (GetCurrentSession() == null && BeginSession() == null)
+                return;
 
             QValue val;
             if (RedshiftCore.System.HasFileExtension(fileName, ".qd") || RedshiftCore.System.HasFileExtension(fileName, ".dat"))
