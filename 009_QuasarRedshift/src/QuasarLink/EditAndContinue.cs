@@ -44,10 +44,10 @@ namespace Quasar.Redshift.QuasarLink
       for (int i = 0; i < oldModules.Length; ++i)
       {
         var mapping = GetMapping(oldModules[i], newModules[i]);
-        // A module with no mapping is left out of the dictionary rather than failing the whole
-        // update.
+        // A module with no mapping fails the whole update, since the execution position cannot be
+        // carried over.
         if (mapping == null)
-          continue;
+          return addErrorMsg("Unable to continue: the changes to module " + oldModules[i].module_name + " are too large. Please restart the program.");
 
         mappings.Add(oldModules[i].module_name, mapping);
       }
