@@ -66,10 +66,9 @@ namespace Quasar.Redshift.Reflection
         /// </summary>
         public bool IsFunctionSearchExpr(QFunctionKey functionKey, bool matchingNumArguments)
         {
-            // The name-only test on the right runs whatever matchingNumArguments is, so a function
-            // search expression whose name matches returns true even when the argument count
-            // differs.
-            if ((SearchExpr.IsFunction(functionKey.name, functionKey.args) && matchingNumArguments) || SearchExpr.IsFunction(functionKey.name))
+            // The name-only test runs only when matchingNumArguments is false; otherwise the
+            // argument count must match as well.
+            if (matchingNumArguments ? SearchExpr.IsFunction(functionKey.name, functionKey.args) : SearchExpr.IsFunction(functionKey.name))
                 return true;
             // An array access such as f[i, j] counts as a match for f with two arguments.
             if (SearchExpr.symbol.type == SymbolTypes.ArrayIndexer && (SearchExpr.symbol.num_args == functionKey.args || !matchingNumArguments)) {
