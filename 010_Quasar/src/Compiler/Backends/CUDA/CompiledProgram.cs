@@ -106,9 +106,15 @@ namespace Quasar.Compiler
         }
         public static bool RequiresRecompilationRecursively(ICompiledProgram program)
         {
-            // Goes only one level deep: each direct dependency is checked by itself, not through
-            // its own dependencies.
-            return File.GetLastWriteTime(program.source_filename) >= program.timestamp_compiled || program.Dependencies.Any(dependency => RequiresRecompilation(dependency));
+            // Walks the whole dependency chain; each program is checked at most once.
+            return RequiresRecompilationRecursively(program, new HashSet<ICompiledProgram>());
+        }
+
+        private static bool RequiresRecompilationRecursively(ICompiledProgram program, HashSet<ICompiledProgram> visited)
+        {
+            if (!visited.Add(program))
+                return false;
+            return RequiresRecompilation(program) || program.Dependencies.Any(dependency => RequiresRecompilationRecursively(dependency, visited));
         }
 
         #endregion
@@ -239,10 +245,9 @@ namespace Quasar.Compiler
             using (MemoryStream streamMem = new MemoryStream())
             {
                 AltSerializer serializer = new AltSerializer(streamMem);
-                serializer.Serialize(this);
-                // Context is assigned after Serialize has already run, so only code that reads it
-                // later can see this module.
+                // Context is assigned before Serialize runs, so serialization can see this module.
                 serializer.Context = this; // needed for serializing anonymous types (e.g. code block types) which need to resolve the surrounding context module.
+                serializer.Serialize(this);
                 streamMem.Position = 0;
 
                 // write header to mark binary as a Quasar Portable Binary Program Code file.
@@ -347,14 +352,13 @@ namespace Quasar.Compiler
         private Dictionary<string, ICompiledProgram> _cachedRecursiveDependencies = new Dictionary<string, ICompiledProgram>();
 
         [NonSerialized]
-        private bool _hasDirtyDependencies = false;
+        private bool _hasDirtyDependencies = true;
 
 		public IReadOnlyDictionary<string, ICompiledProgram> RecursiveDependencies
 		{
 			get
 			{
-                // The flag starts false and is never set by Deserialize, so a loaded program
-                // reports an empty map until a dependency method is called.
+                // The flag starts true, so the map is built on first access.
                 if (_hasDirtyDependencies)
                 {
                     this._cachedRecursiveDependencies.Clear();
