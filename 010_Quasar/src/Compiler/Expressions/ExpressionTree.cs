@@ -213,6 +213,7 @@ namespace Quasar.Compiler.Expressions {
                                 // build subexpression
                                 stack.Push(ExpressionTree.Build(expr, typeInfo2, typeResolver, typeCache));
                                 // build rhs
+                                typeInfo = ((expressionTypeInfo != null) ? expressionTypeInfo.items[exprEnd] : null) ?? QTypeInfo.Unspecified;
                                 BuildNode(stack, expression.symbols[exprEnd], 2, typeInfo);
                                 i = exprEnd;
                                 break;
