@@ -363,16 +363,16 @@ namespace Quasar.Compiler.Expressions
 	    var node = this;
 	    while (stack.Count > 0 || node != null) {
 		if (node != null) {
-		    // Each stack entry holds a node and the index of the next child still to visit;
-		    // children are walked from last to first so they are yielded first to last, then the
+		    // Each stack entry holds a node and the index of the child being visited;
+		    // children are walked from first to last so they are yielded first to last, then the
 		    // node itself.
-		    stack.Push(new Tuple<ExpressionTreeNode, int>(node, (node.children?.Length - 1) ?? 0));
-		    node = node.IsLeaf ? null : node.children[node.children.Length - 1];
+		    stack.Push(new Tuple<ExpressionTreeNode, int>(node, 0));
+		    node = node.IsLeaf ? null : node.children[0];
 		} else {
 		    var top = stack.Pop();
-		    if (!top.Item1.IsLeaf && top.Item2 > 0) {
-			node = top.Item1.children[top.Item2-1];
-			stack.Push(new Tuple<ExpressionTreeNode, int>(top.Item1, top.Item2 - 1));
+		    if (!top.Item1.IsLeaf && top.Item2 < top.Item1.children.Length - 1) {
+			node = top.Item1.children[top.Item2+1];
+			stack.Push(new Tuple<ExpressionTreeNode, int>(top.Item1, top.Item2 + 1));
 		    } else {
 			yield return top.Item1;
 		    }
