@@ -101,12 +101,14 @@ namespace Quasar.Compiler.Expressions {
                         // A backtick-prefixed operator string marks a function-style unary
                         // operator; its first and last characters are dropped and the operand is
                         // wrapped in parentheses.
-                        int n = (opString[0] == '`') ? 1 :
-                            (op == OperatorTypes.OP_SPREAD ? 1 :
-                            (is_ternary_operator[(int)op] ? 3 : 2));
+                        int n = (opString[0] == '`') ? 1 : GetNumOperands(op);
                         switch (n) {
+                            case 0:
+                            str = opString;
+                            break;
+
                             case 1:
-                            str = string.Format("{0}({1})", opString.Substring(1, opString.Length - 2), stack.Count > 0 ? stack.Pop() : null);
+                            str = string.Format("{0}({1})", (opString[0] == '`' || op == OperatorTypes.OP_SPREAD) ? opString.Substring(1, opString.Length - 2) : opString, stack.Count > 0 ? stack.Pop() : null);
                             break;
 
                             case 2:
