@@ -843,10 +843,11 @@ namespace Quasar.Compiler.Expressions
             Symbol symbol;
             if (IsNumerical(text))
             {
-                // Without '.' or an exponent, the text is parsed as int, and int.Parse throws
-                // OverflowException when the value lies outside the int range.
-                if (!text.Contains(".") && !text.Contains("e") && !text.Contains("E"))
-                    symbol = new Symbol(int.Parse(text, numberStyles, formatProvider));
+                // Without '.' or an exponent, the text is parsed as int, and a value outside the
+                // int range is parsed as double instead.
+                int intValue;
+                if (!text.Contains(".") && !text.Contains("e") && !text.Contains("E") && int.TryParse(text, numberStyles, formatProvider, out intValue))
+                    symbol = new Symbol(intValue);
                 else
                     symbol = new Symbol(double.Parse(text, numberStyles, formatProvider));
             }
@@ -1861,6 +1862,8 @@ namespace Quasar.Compiler.Expressions
                             builder.Append(".");
                             break;
                         case "?":
+                        case "&&":
+                        case "||":
                             if (builder.Length > 0)
                             {
                                 symbols.Add(CreateRangedSymbol(builder.ToString(), symbolStart, j));
