@@ -86,8 +86,8 @@ namespace Quasar.Compiler.Expressions
                         // round-trips the double.
                         string str = String.Format(CultureInfo.InvariantCulture, "{0:R}", value);
                         // Forces a double to read back as a double, e.g. 2 -> "2.0"; a value like
-                        // 1E+20 also gains ".0".
-                        if (!str.Contains("."))
+                        // 1E+20, NaN or Infinity is left as it is.
+                        if (str.IndexOfAny(new char[] { '.', 'E', 'N', 'I' }) < 0)
                             str += ".0";
                         return str;
                     }
