@@ -650,11 +650,11 @@ namespace Quasar.Computations.CPU
 							result.value = first.inplace_PointwisePow(new Complex(second));
 							break;
 						case OperatorTypes.OP_EQUAL:
-							result.type = QValue.Types.QVT_SCALAR;
+							result.type = QValue.Types.QVT_COMPLEXMATRIX;
 							result.value = ComplexMatrix.Eq(new Complex(second), first);
 							break;
 						case OperatorTypes.OP_NOTEQUAL:
-							result.type = QValue.Types.QVT_SCALAR;
+							result.type = QValue.Types.QVT_COMPLEXMATRIX;
 							result.value = ComplexMatrix.Neq(new Complex(second), first);
 							break;
 						default:
@@ -688,11 +688,11 @@ namespace Quasar.Computations.CPU
 							result.value = first ^ second;
 							break;
 						case OperatorTypes.OP_EQUAL:
-							result.type = QValue.Types.QVT_SCALAR;
+							result.type = QValue.Types.QVT_COMPLEXMATRIX;
 							result.value = ComplexMatrix.Eq(new Complex(first), second);
 							break;
 						case OperatorTypes.OP_NOTEQUAL:
-							result.type = QValue.Types.QVT_SCALAR;
+							result.type = QValue.Types.QVT_COMPLEXMATRIX;
 							result.value = ComplexMatrix.Neq(new Complex(first), second);
 							break;
 						default:
