@@ -664,15 +664,16 @@ namespace Quasar.Computations.CPU {
 						var val_c = (Math.Complex)val.value;
 						switch (indices.Length) {
 						case 1:
-							// A 2- or 3-element index whose length does not match numdims writes
-							// nothing here, unlike the real branch, which falls back to a linear
-							// write.
+							// Same dispatch as the real branch: a 2- or 3-element index whose
+							// length does not match numdims falls back to a linear write.
 							if (cmx.numdims == 1)
 								cmx.PutSliceConstant(new RealMatrix(indices[0], indices[0].Length), val_c, boundsModeN);
 							else if (indices[0].Length == 2 && cmx.numdims == 2)
 								cmx[indices[0][0], indices[0][1]] = val_c;
 							else if (indices[0].Length == 3 && cmx.numdims == 3)
 								cmx[indices[0][0], indices[0][1], indices[0][2]] = val_c;
+							else
+								cmx[indices[0]] = val_c;
 							break;
 						case 2:
 							cmx.PutSliceConstant(new RealMatrix(indices[0], indices[0].Length),
