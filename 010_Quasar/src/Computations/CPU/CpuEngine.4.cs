@@ -190,11 +190,12 @@ namespace Quasar.Computations.CPU
                 if (m.numel != num_args)
                     throw new ApplicationException("Invalid number of variables for multi-assignment!");
 
-                // The read lock taken here is not released in this branch, unlike the complex
-                // branch below.
+                // PopValue handed over a reference, released once the elements are pushed, as in
+                // the complex branch below; cell elements are pushed with their own reference.
                 m.BeginRead();
                 for (int i = 0; i < num_args; i++)
-                    stack.Push(m.GetAt(i));
+                    stack.PushRef(m.GetAt(i));
+                m.Release();
             }
             else if (x.type == QValue.Types.QVT_COMPLEXMATRIX)
             {
