@@ -175,7 +175,8 @@ namespace Quasar.Computations.CPU
 				while (sz[1] * sz[2] > maxThreadsPerBlock) 
 				{ 
 					// avoid 3D blocks
-					sz[1] /= Math2.smallest_divisor(sz[1]);
+					if (sz[1] > 1) sz[1] /= Math2.smallest_divisor(sz[1]);
+					else sz[2] /= Math2.smallest_divisor(sz[2]);
 				}
 				// x takes whatever thread budget is left after the y*z face, so the product stays
 				// at or under maxThreadsPerBlock. The requested x is ignored at this point. With
@@ -206,14 +207,18 @@ namespace Quasar.Computations.CPU
 		[Category("Parallel Programming")]
 		public QValue opt_block_size(params QValue[] args) 
 		{
+			if (args.Length == 1 && args[0].type == QValue.Types.QVT_LAMBDAEXPRESSION)
+			{
+				return max_block_size();
+			}
 			if (args.Length == 1) 
 			{
 				var dims = CoreLibrary.ParseDims(args[0], new[] { 1, 1, 1 });	
 			
 				int blkx, blky, blkz;
 				// The 3 and true are passed unchanged into IsSizeSupported, and its out values are
-				// returned as the block size. With one argument, the input is treated as the data
-				// dimensions rather than a kernel function.
+				// returned as the block size. A single argument that is not a kernel function is
+				// treated as the data dimensions.
 				IsSizeSupported(dims[0], dims[1], dims[2], 3, true, 
 					out blkx, out blky, out blkz);
 
@@ -236,13 +241,13 @@ namespace Quasar.Computations.CPU
 		}
 
 
-		[ReturnValue(QValue.Types.QVT_VOID), Function(maxArguments = 3),
+		[ReturnValue(QValue.Types.QVT_MATRIX, 1), Function(maxArguments = 3),
 		Description("Function: opt_block_cnt\n\nCalculates the minimal number of blocks such that maximum occupancyis reached on the target device. This function is particularly useful for kernel function that use either grid-strided loops, grid synchronization or both\n\n: function y = opt_block_cnt(fn)\n: function y = opt_block_cnt(fn, blkdim)\n: function y = opt_block_cnt(fn, blkdim, datadim)\n\nParameters:\nfn - the kernel function for which the optimal block count is determined\ndatadim - the dimensions of the data (as passed to the `parallel_do` function)\nblkdim - the block dimensions to be used.\n\nNotes:\nUsually the function is used together with <opt_block_size>.\n\nSee also:\n   <opt_block_size>, <max_block_size>, <parallel_do>")]
 		[Category("Parallel Programming")]
 		public QValue opt_block_cnt(params QValue[] args) 
 		{
-			// Always [1, 1, 1], whatever the arguments are. The attribute declares a void return
-			// type, although a vector is returned.
+			// Always [1, 1, 1], whatever the arguments are. The attribute declares a vector return
+			// type.
 			return CoreLibrary.vec(new [] { 1.0, 1.0, 1.0 });
 		}
 
