@@ -664,6 +664,10 @@ namespace Quasar.Computations.CPU
                                 throw new InvalidOperationException(ct);
                             }
                         }
+                        else if (exception_thrown)
+                        {
+                            throw new InvalidOperationException(String.Format("{0} - {1}", fd.name, native_exception != null ? native_exception.Message : "Error could not be identified"), native_exception);
+                        }
                     }
 
                     // pack the return value(s) inside the output variables
