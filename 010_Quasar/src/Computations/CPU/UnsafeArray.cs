@@ -157,7 +157,7 @@ namespace Quasar.Computations.CPU
 
         public Utils.MemorySpan<byte> CreateMemorySpan()
         {
-            return new Utils.MemorySpan<byte>(this.ptr, this.length);
+            return new Utils.MemorySpan<byte>(this.ptr, this.length * Marshal.SizeOf(this.elemType));
         }
 
         public Array Read()
