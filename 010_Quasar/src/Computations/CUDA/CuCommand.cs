@@ -98,9 +98,9 @@ namespace Quasar.Computations.CUDA
             for (int i = items.Count - 1; i < items.Count; ++i) 
             {
                 pin = items[i];
-                // Only a pin opened for writing creates a dependency: earlier launched commands on
-                // the same data must finish before this command may write to it.
-                if (pin.cmds.Count > 0 && pin.readWriteMode.HasFlag(ReadWriteModes.Write))
+                // Any pin creates a dependency: earlier launched commands on the same data must
+                // finish before this command may access it.
+                if (pin.cmds.Count > 0)
                 {
                     CuCommand[] depCmds = pin.cmds.ToArray();
 
@@ -660,12 +660,18 @@ namespace Quasar.Computations.CUDA
             {
                 engine.defaultStreamOperationsPending = true;
                 cuda.CopyHostToDevice(dst, src, bytes);
-            }
-            else cuda.CopyHostToDeviceAsync(dst, src, bytes, stream);
 
-            // Host-to-device copies are marked complete right away, even on a stream, so they
-            // never hold a pool stream or a queue reference.
-            isCompleted = true;
+                isCompleted = true;
+            }
+            else
+            {
+                // A copy on a stream stays pending until that stream has finished.
+                QueueMgt();
+                Addref();
+                if (this.stream == null) Stream = stream;
+
+                cuda.CopyHostToDeviceAsync(dst, src, bytes, stream);
+            }
         }
 
 
