@@ -949,7 +949,7 @@ namespace Quasar.Computations.CUDA
             {
                 a.BeginRead();
                 b.BeginRead();
-                var e = ComplexMatrix.binary_op(a, b, operation);
+                ComplexMatrix.binary_op_inplace(a, b, operation);
             }
             // The same object comes back as the result, so it gains a reference. The caller's
             // release of the result then leaves the matrix alive.
