@@ -624,11 +624,11 @@ namespace Quasar.Computations.CUDA
                                     res.value = left.inplace_PointwisePow(right);
                                     break;
                                 case OperatorTypes.OP_EQUAL:
-                                    res.type = QValue.Types.QVT_SCALAR;
+                                    res.type = QValue.Types.QVT_COMPLEXMATRIX;
                                     res.value = CuComplexMatrix.Eq(new Complex(right), left);
                                     break;
                                 case OperatorTypes.OP_NOTEQUAL:
-                                    res.type = QValue.Types.QVT_SCALAR;
+                                    res.type = QValue.Types.QVT_COMPLEXMATRIX;
                                     res.value = CuComplexMatrix.Neq(new Complex(right), left);
                                     break;
                                 default:
@@ -660,11 +660,11 @@ namespace Quasar.Computations.CUDA
                                     res.value = left ^ right;
                                     break;
                                 case OperatorTypes.OP_EQUAL:
-                                    res.type = QValue.Types.QVT_SCALAR;
+                                    res.type = QValue.Types.QVT_COMPLEXMATRIX;
                                     res.value = CuComplexMatrix.Eq(new Complex(left), right);
                                     break;
                                 case OperatorTypes.OP_NOTEQUAL:
-                                    res.type = QValue.Types.QVT_SCALAR;
+                                    res.type = QValue.Types.QVT_COMPLEXMATRIX;
                                     res.value = CuComplexMatrix.Neq(new Complex(left), right);
                                     break;
                                 default:
@@ -1420,17 +1420,17 @@ namespace Quasar.Computations.CUDA
 
                                 case QValue.Types.QVT_CELLMATRIX:
                                     // Inverting a cell or an object is expressed as an
-                                    // element-wise comparison 1 == x. An element equal to 1
+                                    // element-wise comparison 0 == x. An element equal to 0
                                     // becomes true and every other value becomes false.
-                                    res = CoreLibrary.RecursiveCellMatrixOperation(new QValue(1), (Matrix)operand, OperatorTypes.OP_EQUAL);
+                                    res = CoreLibrary.RecursiveCellMatrixOperation(new QValue(0), (Matrix)operand, OperatorTypes.OP_EQUAL);
                                     break;
 
                                 case QValue.Types.QVT_UNTYPEDOBJECT:
-                                    res = CoreLibrary.RecursiveObjectOperation(new QValue(1), (QObject)operand.value, OperatorTypes.OP_EQUAL);
+                                    res = CoreLibrary.RecursiveObjectOperation(new QValue(0), (QObject)operand.value, OperatorTypes.OP_EQUAL);
                                     break;
 
                                 case QValue.Types.QVT_TYPEDOBJECT:
-                                    res = CoreLibrary.RecursiveObjectOperation(new QValue(1), (QTypedObject)operand.value, OperatorTypes.OP_EQUAL);
+                                    res = CoreLibrary.RecursiveObjectOperation(new QValue(0), (QTypedObject)operand.value, OperatorTypes.OP_EQUAL);
                                     break;
 
                                 default:
