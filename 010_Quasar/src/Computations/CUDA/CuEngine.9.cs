@@ -244,9 +244,9 @@ namespace Quasar.Computations.CUDA
 			}
 			// Below compute capability 5.2 the split is set through the cache config. From 7.0 on
 			// it is set through the carveout attribute instead.
-			if (cudaArch < 520)
+			if (fun != null && cudaArch < 520)
 				cuda.SetFunctionCacheConfig(fun.functionPtr, cacheMode);
-			if (cudaArch >= 700)
+			if (fun != null && cudaArch >= 700)
 			{
 				//unlock the maximum used shared memory on the function
 				cuda.SetFunctionAttribute(fun.functionPtr, CUFunctionAttribute.CU_FUNC_ATTRIBUTE_PREFERRED_SHARED_MEMORY_CARVEOUT
