@@ -459,7 +459,7 @@ namespace Quasar.Computations.CUDA
                     InitMatrixLibrary();
                 }                
             }
-            catch (CUDAException)
+            catch (Exception)
             {
                 CuMgr.Engine = null;
                 throw;
