@@ -86,7 +86,12 @@ namespace Quasar.Computations.CUDA
 			base.Dispose();
 			// Events exist only in CUDAEvent mode, and are not destroyed once the engine's cuda
 			// handle is gone.
-			if (mode == CuEventTimer.Modes.CUDAEvent && engine.cuda != null)
+			if (mode == CuEventTimer.Modes.CUDAEvent && engine == null)
+			{
+				CuMgr.cuda.DestroyEvent(start);
+				CuMgr.cuda.DestroyEvent(stop);
+			}
+			else if (mode == CuEventTimer.Modes.CUDAEvent && engine.cuda != null)
 			{
 				engine.cuda.DestroyEvent(start);
 				engine.cuda.DestroyEvent(stop);
