@@ -417,8 +417,8 @@ namespace Quasar.Computations.CUDA
 					cmd.BeginLibCall("cufft", "cufftExec" + plantype);
 					if (cmd.IsAsync)
 						fft.SetStream(plan, cmd.Stream);
-					// The byte offset is computed in int, so the offset i*inc must fit in 32 bits.
-					fft.ExecuteComplexToComplex(plan, x.deviceptr + (i*(int)inc), y.deviceptr + (i*(int)inc), dir == 1 ? CUFFTDirection.Forward : CUFFTDirection.Inverse, x.is_doubleprec_cplx_mtx);
+					// The byte offset is computed in 64 bits, so large stacks get a valid offset.
+					fft.ExecuteComplexToComplex(plan, x.deviceptr + (SizeT)((long)i * (long)inc), y.deviceptr + (SizeT)((long)i * (long)inc), dir == 1 ? CUFFTDirection.Forward : CUFFTDirection.Inverse, x.is_doubleprec_cplx_mtx);
 					cmd.EndLibCall();
 				}
 			}
@@ -751,7 +751,7 @@ namespace Quasar.Computations.CUDA
 						fft.SetStream(plan, cmd.Stream);
 					// The precision flag comes from y, and GetPlanType already required it to
 					// match x.
-					fft.ExecuteRealToComplex(plan, x.deviceptr + (i*(int)inc), tmp.deviceptr + (i*(int)inc*2), y.is_doubleprec_cplx_mtx);
+					fft.ExecuteRealToComplex(plan, x.deviceptr + (SizeT)((long)i * (long)inc), tmp.deviceptr + (SizeT)((long)i * (long)inc * 2), y.is_doubleprec_cplx_mtx);
 					cmd.EndLibCall();
 				}
 			}
@@ -848,7 +848,7 @@ namespace Quasar.Computations.CUDA
 					cmd.BeginLibCall("cufft", "cufftExec" + plantype);
 					if (cmd.IsAsync)
 						fft.SetStream(plan, cmd.Stream);
-					fft.ExecuteComplexToReal(plan, tmp.deviceptr + (i*(int)inc*2), y.deviceptr + (i*(int)inc), x.is_doubleprec_cplx_mtx);
+					fft.ExecuteComplexToReal(plan, tmp.deviceptr + (SizeT)((long)i * (long)inc * 2), y.deviceptr + (SizeT)((long)i * (long)inc), x.is_doubleprec_cplx_mtx);
 					cmd.EndLibCall();
 				}
 			}
