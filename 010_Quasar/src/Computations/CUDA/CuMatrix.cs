@@ -2251,7 +2251,9 @@ exit:
             if(returnValue.numel == 1)
             {
                 returnValue.BeginRead(); //! Ensure scalar sequence start value is copied to the host
-                return new QValue(returnValue[0]);
+                var scalar = returnValue[0];
+                returnValue.Release();
+                return new QValue(scalar);
             }
             else return (Matrix)returnValue;
         }
@@ -2276,12 +2278,18 @@ exit:
                 CheckDimensionsAndLaunch(cmd, dim1, skipk, 1);
             }
 
-            // A negative constant swaps which bound is the minimum, and these two updates do not
-            // swap them back.
+            // A negative constant swaps which bound is the minimum, so the bounds are swapped back
+            // after scaling.
             if (minValue != null)
                 minValue *= constant;
             if (maxValue != null)
                 maxValue *= constant;
+            if (constant < 0)
+            {
+                var tmp = minValue;
+                minValue = maxValue;
+                maxValue = tmp;
+            }
         }
 
         /// <summary>
@@ -2774,11 +2782,11 @@ exit:
             BeginRead();
             var matrix = base.Replicate(cnt);
             result = new CuMatrix(matrix.elemType, matrix.raw, elemMaxDims, matrix.dims);
-            // Replication only repeats values, so the bounds carry over. The sequence flag is
-            // copied as well.
+            // Replication only repeats values, so the bounds carry over. The repeated values no
+            // longer form one sequence, so the sequence flag is cleared.
             exit: result.minValue = minValue;
             result.maxValue = maxValue;
-            result.isSequence = isSequence;
+            result.isSequence = false;
             return result;
         }
 
@@ -2972,8 +2980,8 @@ exit:
             return new CuMatrix(elemType, x, 1, count)
             {
                 isSequence = true,
-                minValue = start,
-                maxValue = start + (count - 1) * step
+                minValue = Math.Min(start, start + (count - 1) * step),
+                maxValue = Math.Max(start, start + (count - 1) * step)
             };
         }
 
@@ -3787,7 +3795,7 @@ exit:
 
                 // Byte alignment, so rows with widths that are not multiples of 4 are read
                 // correctly.
-                OpenTK.Graphics.OpenGL.GL.PixelStore(OpenTK.Graphics.OpenGL.PixelStoreParameter.PackAlignment, 1);
+                OpenTK.Graphics.OpenGL.GL.PixelStore(OpenTK.Graphics.OpenGL.PixelStoreParameter.UnpackAlignment, 1);
 
                 //! Sub-update the texture if dimensions match
                 if (resident && texHeight == dim1 && texWidth == dim2)
@@ -3798,7 +3806,7 @@ exit:
             else if (texTarget == OpenTK.Graphics.OpenGL.TextureTarget.Texture3D)
             {
                 //! Fortran-order for textures...
-                OpenTK.Graphics.OpenGL.GL.PixelStore(OpenTK.Graphics.OpenGL.PixelStoreParameter.PackAlignment, 1);
+                OpenTK.Graphics.OpenGL.GL.PixelStore(OpenTK.Graphics.OpenGL.PixelStoreParameter.UnpackAlignment, 1);
                 OpenTK.Graphics.OpenGL.GL.TexImage3D(texTarget, 0, internalFormat, dim3, dim2, dim1, 0, format, elemType, System.IntPtr.Zero);
             }
 
