@@ -41,6 +41,8 @@ namespace Quasar.Computations.CUDA
 
                 if (Engine != null && Engine.cuda != null)
                 {
+                    cudaVersion = Engine.cuda.Version;
+                    cudaComputeCapability = (from dev in Engine.cuda.Devices select dev.ComputeCapability).Min();
                     numDevices = Engine.cuda.GetDeviceCount();
                 }
                 else
