@@ -278,7 +278,8 @@ namespace Quasar.Computations.CUDA
                     while (xstack.Count > 0)
                     {
                         var el = xstack.Dequeue();
-                        var pin = CuPin.Get(el);
+                        CuPin pin;
+                        if (!_pinnedObjCache.TryGetValue(el, out pin)) continue;
                         // Each dependent loses one reference here. Only those that drop to zero
                         // are torn down and may add their own dependents to the queue.
                         if (--pin.ref_count == 0)
