@@ -268,6 +268,11 @@ namespace Quasar.Computations.CUDA
                     if ((item.flags & CuMemFlags.InDeviceMemory) == 0)
                         item.AllocateDeviceMemory();
                 
+                // Merges the dirty members into contiguous device ranges; total_size is the sum of
+                // their aligned sizes. The scan runs while the graph-level dirty bits are still set.
+                long total_size;
+                var pinnedMemorySegment = GetMemoryLineScans(members, CuMemFlags.DirtyInSysMem, out total_size);
+
                 // Note: these flags must be changed now!
                 this.graphFlags &= ~(CuMemFlags.DirtyInSysMem | CuMemFlags.DirtyInDevMem);
                 // Flags are updated before marshalling so that pointer marshalling which reaches
@@ -301,10 +306,6 @@ namespace Quasar.Computations.CUDA
                     return;
                 }
 
-                // Merges the dirty members into contiguous device ranges; total_size is the sum of
-                // their aligned sizes.
-                long total_size;
-                var pinnedMemorySegment = GetMemoryLineScans(members, CuMemFlags.DirtyInSysMem, out total_size);
                 var ptr = engine.pinnedMemoryMgr.Allocate(total_size, CuMemoryMgr.AllocationFlags.None, null);
 
                 using (var mem = new MemorySpan<byte>((IntPtr)ptr, total_size))
@@ -591,6 +592,11 @@ namespace Quasar.Computations.CUDA
                             item.flags |= CuMemFlags.InSystemMemory;
                         }
                 }
+
+                // Objects created during unmarshalling start with one reference; releasing it
+                // leaves them owned only by the fields that now point at them.
+                foreach (var created in createList)
+                    created.Release();
 
                 // Note: these flags must be changed now!
                 this.graphFlags &= ~(CuMemFlags.DirtyInSysMem | CuMemFlags.DirtyInUnmanagedMem);
