@@ -124,6 +124,9 @@ namespace Quasar.Computations.CUDA
 
 
                     }
+
+                    if (o != this)
+                        o.Dispose(false);
                 }
             }
 
@@ -310,7 +313,7 @@ namespace Quasar.Computations.CUDA
 
                     case QValue.Types.QVT_LAMBDAEXPRESSION:
                         var fcVal = (QLambdaExpression)item.get(engine, this).value;
-                        var fc = (IPinnableObject)fcVal.closure;
+                        var fc = fcVal == null ? null : (IPinnableObject)fcVal.closure;
 
                         if (fc != null)
                             pinQ.Enqueue(fc);
