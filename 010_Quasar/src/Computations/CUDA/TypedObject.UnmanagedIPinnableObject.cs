@@ -123,9 +123,9 @@ namespace Quasar.Computations.CUDA
 
             this._unsafeArray = new DynKernelMemoryUnsafeArray(typeof(byte), address, ftd.marshalledSize);
             this.flags = CuMemFlags.InUnmanagedMemory | CuMemFlags.DirtyInUnmanagedMem;
-            // The wrapper starts with no references; the caller's createList bookkeeping and links
-            // decide how long it lives.
-            this.ref_count = 0;
+            // The wrapper starts with one reference, held by the caller's createList bookkeeping; that
+            // bookkeeping and links decide how long it lives.
+            this.ref_count = 1;
         }
     }
 }
