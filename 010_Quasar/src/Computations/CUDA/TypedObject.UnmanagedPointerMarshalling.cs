@@ -21,12 +21,12 @@ namespace Quasar.Computations.CUDA
                 case QValue.Types.QVT_CELLMATRIX:
                     
                     var m = (CuMatrix)value.value;
-                    return GetBytes(m.unmanagedptr);
+                    return m == null ? GetBytes(IntPtr.Zero) : GetBytes(m.unmanagedptr);
 
                 case QValue.Types.QVT_COMPLEXMATRIX:
                     
                     var cm = (CuComplexMatrix)value.value;
-                    return GetBytes(cm.unmanagedptr);
+                    return cm == null ? GetBytes(IntPtr.Zero) : GetBytes(cm.unmanagedptr);
 
                 case QValue.Types.QVT_TYPEDOBJECT:
 
