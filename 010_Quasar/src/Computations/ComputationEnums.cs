@@ -65,9 +65,9 @@ namespace Quasar.Computations
         DefineAsReduction = 4096,
 
         /// <summary>
-        /// 8196 is not a power of two: it is 8192 | 4, so it overlaps Parallelizable.
+        /// Bit 8192, distinct from all other flags.
         /// </summary>
-        IsInlineMetaFunction = 8196,
+        IsInlineMetaFunction = 8192,
 
         /// <summary>
         /// The importer also generates the GPU overload of the method (enables the automatic
