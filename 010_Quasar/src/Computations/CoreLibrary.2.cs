@@ -331,7 +331,8 @@ namespace Quasar.Computations
                         else if (dbl > maxValue) dbl = maxValue;
 
                         // Every range at or below int32 reaches this point. For uint32, values
-                        // above int.MaxValue go through this int conversion unchanged.
+                        // above int.MaxValue are truncated through a long instead.
+                        if (dbl > int.MaxValue) return (double)(long)dbl;
                         int asInt = (int)dbl;
                         return asInt;
                     }
@@ -605,8 +606,8 @@ namespace Quasar.Computations
             QValue templateObject = args.First((e) => e.type == QValue.Types.QVT_UNTYPEDOBJECT || e.type == QValue.Types.QVT_TYPEDOBJECT);
             // Every argument of the template's kind must match it, by member names for untyped
             // objects or by type info for typed ones.
-            if (args.Any((e) => e.type == QValue.Types.QVT_UNTYPEDOBJECT && (!((QObject)e).HasSameMembers((QObject)templateObject.value) ||
-                e.type == QValue.Types.QVT_TYPEDOBJECT && !((QTypedObject)e).TypeInfo.Equals((QTypedObject)templateObject))))
+            if (args.Any((e) => (e.type == QValue.Types.QVT_UNTYPEDOBJECT && !((QObject)e).HasSameMembers((QObject)templateObject.value)) ||
+                (e.type == QValue.Types.QVT_TYPEDOBJECT && !((QTypedObject)e).TypeInfo.Equals(((QTypedObject)templateObject).TypeInfo))))
                 throw new InvalidOperationException("Objects are not compatible for function '" + functionName + "'!");
 
             QValue result;
