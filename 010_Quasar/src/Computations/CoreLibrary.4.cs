@@ -348,7 +348,8 @@ m,n,p - the dimensions of the vector/matrix. In case one argument is provided, t
 
                         QValue newSizeVal = CoreLibrary.size(protoValue);
                         newValue = CoreLibrary.uninit_T(typeInfo.GetElementType(), newSizeVal);
-                        protoValue.Dispose();
+                        if (typeInfo.typeSpec != QValue.Types.QVT_CELLMATRIX)
+                            protoValue.Dispose();
                         // This method owns both the prototype value and the size value, so it
                         // disposes of them before returning; when the element type is known,
                         // neither is created and the lazy prototype is never evaluated.
@@ -359,8 +360,8 @@ m,n,p - the dimensions of the vector/matrix. In case one argument is provided, t
                     {
                         // A cell matrix always takes the branch above, because the size check
                         // excludes it, so protoValue holds the original object's cell matrix here
-                        // and not the default value. It has already been disposed above, and its
-                        // elements are still read below.
+                        // and not the default value. It is disposed only after its elements have
+                        // been read below.
                         var origCellMatrix = (Matrix)protoValue;
                         var newCellMatrix = (Matrix)newValue;
                         int[] index = newCellMatrix.CreateIndex();
@@ -380,6 +381,7 @@ m,n,p - the dimensions of the vector/matrix. In case one argument is provided, t
                             }
                             newCellMatrix.NextIndex(index);
                         }
+                        protoValue.Dispose();
                     }
                     return true;
             }
@@ -600,7 +602,7 @@ dims - the number of times to repeat in each dimension
                     // 2x3x1 matrix filled with 2.
                     return (QValue)Factory.ConstantMatrix(AllocationFlags.ApplyUserAttributes, engine.FltType, (double)x.value, pdims);
                 case QValue.Types.QVT_COMPLEXSCALAR:
-                    return (QValue)Factory.ConstantComplexMatrix(AllocationFlags.ApplyUserAttributes, engine.FltType, (Complex)x.value, pdims);
+                    return (QValue)Factory.ConstantComplexMatrix(AllocationFlags.ApplyUserAttributes, engine.ComplexFltType, (Complex)x.value, pdims);
                 case QValue.Types.QVT_MATRIX:
                     {
                         Matrix m = (Matrix)x.value;
