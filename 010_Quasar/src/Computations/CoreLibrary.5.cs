@@ -60,12 +60,12 @@ namespace Quasar.Computations
                 {
                     for (int k = 0; k < num2; k++)
                     {
-                        // The four-channel path copies source channels 0, 1 and 2 straight into
-                        // words 0, 1 and 2 and sets alpha to full. Source channel 3 is never read.
-                        numPtr[4 * k] = Clip16<T>(data[4 * ((i * num2) + k)]);
+                        // The four-channel path writes source channels 2, 1 and 0 into words 0, 1
+                        // and 2, as the RGB path does, and takes alpha from source channel 3.
+                        numPtr[4 * k] = Clip16<T>(data[(4 * ((i * num2) + k)) + 2]);
                         numPtr[(4 * k) + 1] = Clip16<T>(data[(4 * ((i * num2) + k)) + 1]);
-                        numPtr[(4 * k) + 2] = Clip16<T>(data[(4 * ((i * num2) + k)) + 2]);
-                        numPtr[(4 * k) + 3] = 0xffff;
+                        numPtr[(4 * k) + 2] = Clip16<T>(data[4 * ((i * num2) + k)]);
+                        numPtr[(4 * k) + 3] = Clip16<T>(data[(4 * ((i * num2) + k)) + 3]);
                     }
                     continue;
                 }
