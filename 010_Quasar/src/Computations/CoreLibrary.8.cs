@@ -504,7 +504,7 @@ namespace Quasar.Computations
                         var result = new QTypeInfo(args[0].type, dims, type.flags & (QTypeInfo.Flags) 0xF010, null)
                         {
                             typeParameters = type.typeParameters,
-                            sizeFlags = SizeFlagsFromDim(type.max_dims),
+                            sizeFlags = SizeFlagsFromDim(dims),
                             fixedMatrixSize = sizeKnown != null && AllSet(sizeKnown) && CoreUtils.Prod(sizeDim) <= 64 ? sizeDim : null
                         };
                         AddSizeInformation(ref result, sizeDim, sizeKnown);
