@@ -703,8 +703,8 @@ See also:
             // try to locate an input file service
             LocateFileService(ref inputFileName, "copyfile");
 
-            // File.Copy without an overwrite flag throws when the output already exists.
-            File.Copy(inputFileName, outputFileName);
+            // File.Copy is called with the overwrite flag, so an existing output is replaced.
+            File.Copy(inputFileName, outputFileName, true);
 
             return QValue.Empty;
         }
@@ -760,7 +760,12 @@ output_file -
             // try to locate an input file service
             LocateFileService(ref inputFileName, "movefile");
 
-            // File.Move throws when the destination already exists.
+            // File.Move throws when the destination already exists, so an existing destination is
+            // deleted first (unless it is the input file itself).
+            if (File.Exists(outputFileName) && !string.Equals(Path.GetFullPath(outputFileName), Path.GetFullPath(inputFileName), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(outputFileName);
+            }
             File.Move(inputFileName, outputFileName);
 
             return QValue.Empty;
@@ -1084,7 +1089,7 @@ See also:
                                 {
                                     sw.Write(delimChar);
                                 }
-                                sw.Write(matrix[r, c].ToString());
+                                sw.Write(matrix[r, c].ToString(CultureInfo.InvariantCulture));
                             }
                             // Each matrix row becomes one line, so a 0-row matrix gives an empty
                             // file.
@@ -1102,7 +1107,8 @@ See also:
                                 {
                                     sw.Write(delimChar);
                                 }
-                                sw.Write(matrix.GetAt(r, c).ToString());
+                                QValue elemValue = matrix.GetAt(r, c);
+                                sw.Write(elemValue.value is double ? ((double)elemValue.value).ToString(CultureInfo.InvariantCulture) : elemValue.ToString());
                             }
                             sw.WriteLine();
                         }
@@ -1118,7 +1124,8 @@ See also:
                                 {
                                     sw.Write(delimChar);
                                 }
-                                sw.Write(cmatrix[r, c].ToString());
+                                Complex z = cmatrix[r, c];
+                                sw.Write(string.Format(CultureInfo.InvariantCulture, z.im >= 0 ? "{0}+{1}i" : "{0}{1}i", z.re, z.im));
                             }
                             sw.WriteLine();
                         }
@@ -1231,17 +1238,21 @@ See also:
                         Group imag = m.Groups["i"];
                         if (real.Success && !imag.Success)
                         {
-                            // Double.Parse uses the current culture. The regex only accepts '.' as
+                            // Double.Parse uses the invariant culture. The regex only accepts '.' as
                             // the decimal separator.
-                            value = (QValue)Double.Parse(real.Value);
+                            value = (QValue)Double.Parse(real.Value, CultureInfo.InvariantCulture);
                         }
                         else if (!real.Success && imag.Success)
                         {
-                            value = (QValue)new Complex(0, Double.Parse(imag.Value));
+                            value = (QValue)new Complex(0, Double.Parse(imag.Value, CultureInfo.InvariantCulture));
+                        }
+                        else if (real.Success && imag.Success)
+                        {
+                            value = (QValue)new Complex(Double.Parse(real.Value, CultureInfo.InvariantCulture), Double.Parse(imag.Value, CultureInfo.InvariantCulture));
                         }
                         else
                         {
-                            value = (QValue)new Complex(Double.Parse(real.Value), Double.Parse(imag.Value));
+                            value = new QValue(0.0);
                         }
                     }
                     else
