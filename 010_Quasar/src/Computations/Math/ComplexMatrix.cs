@@ -335,9 +335,10 @@ namespace Quasar.Computations.Math
         {
             // Writing also flags unmanaged memory as stale, so it is refreshed from managed data
             // on the next transfer.
-            if (unsafeArray != null && unsafeArray.IsDirty)
+            if (unsafeArray != null)
             {
-                (this as IPinnableObject).TransferToManagedMemory();
+                if (unsafeArray.IsDirty)
+                    (this as IPinnableObject).TransferToManagedMemory();
                 unsafeArray.NeedsUpdate = true;
             }
         }
@@ -489,7 +490,7 @@ namespace Quasar.Computations.Math
                 throw new InvalidOperationException("Matrix transposition not supported for 3-D data!");
 
             if (hermitian)
-                return new ComplexMatrix(this.elemType, new int[] { dim2, dim1, dim3 }, ind => ind.Length == 1 ? this[ind[0]] : this[ind[1], ind[0], 0].conjugate);
+                return new ComplexMatrix(this.elemType, new int[] { dim2, dim1, dim3 }, ind => ind.Length == 1 ? this[ind[0]].conjugate : this[ind[1], ind[0], 0].conjugate);
             else
                 return new ComplexMatrix(this.elemType, new int[] { dim2, dim1, dim3 }, ind => ind.Length == 1 ? this[ind[0]] : this[ind[1], ind[0], 0]);
         }
@@ -2363,10 +2364,9 @@ namespace Quasar.Computations.Math
             int nd = CoreUtils.CountDims(cnt);
             int _numel = CoreUtils.Prod(cnt);
 
-            // Sized by the non-singleton count of cnt, not by indices.Length as in the
-            // non-extended version.
-            int[] ind = new int[nd];
-            int[] indUnderly = new int[nd];
+            // Sized by indices.Length, as in the non-extended version.
+            int[] ind = new int[indices.Length];
+            int[] indUnderly = new int[indices.Length];
             for (int k = 0; k < _numel; k++)
             {
                 bool availInd = true;
