@@ -233,14 +233,13 @@ namespace Quasar.Computations.Math {
 
         public HalfFloat Equal(HalfFloat a, HalfFloat b)
         {
-            // Compares bit patterns, so +0 and -0 are unequal here although Less/Ge treat them as
-            // equal.
-            return new HalfFloat(a.value == b.value ? 1.0f : 0.0f);
+            // Compares float values, so +0 and -0 are equal here as they are in Less/Ge.
+            return new HalfFloat((float)a == (float)b ? 1.0f : 0.0f);
         }
 
         public HalfFloat NotEqual(HalfFloat a, HalfFloat b)
         {
-            return new HalfFloat(a.value != b.value ? 1.0f : 0.0f);
+            return new HalfFloat((float)a != (float)b ? 1.0f : 0.0f);
         }
 
         public HalfFloat Less(HalfFloat a, HalfFloat b)
