@@ -662,9 +662,10 @@ namespace Quasar.Computations.Math
         /// </summary>
         public virtual void BeginWrite(BeginWriteModes beginWriteMode)
         {
-            if (unsafeArray != null && unsafeArray.IsDirty)
+            if (unsafeArray != null)
             {
-                ((IPinnableObject)this).TransferToManagedMemory();
+                if (unsafeArray.IsDirty)
+                    ((IPinnableObject)this).TransferToManagedMemory();
                 unsafeArray.NeedsUpdate = true;
             }
         }
@@ -1501,12 +1502,15 @@ namespace Quasar.Computations.Math
         }
 
         /// <summary>
-        /// The shape is padded with 1s up to cnt.Length, then each axis is multiplied by its count.
+        /// The shape is padded with 1s up to cnt.Length (and a shorter cnt with 1s up to the
+        /// shape's length), then each axis is multiplied by its count.
         /// Example: dims {2, 3} with cnt {2, 2} gives {4, 6}. Each output index reads the source at
         /// index mod the source size. The constraint on T allows only value-type elements.
         /// </summary>
         public Matrix GenericReplicate<T>(int[] cnt) where T : struct
         {
+            if (cnt.Length < dims.Length)
+                cnt = cnt.Concat(Enumerable.Repeat(1, dims.Length - cnt.Length)).ToArray();
             int[] paddedDims = dims.Concat(Enumerable.Repeat(1, cnt.Length - dims.Length)).ToArray();
             int[] newDims = CoreUtils.PointwiseProd(paddedDims, cnt);
             T[] data = (T[])elem;
@@ -2977,10 +2981,14 @@ namespace Quasar.Computations.Math
                     FastInvokeHandler setter = FastMethodInvoker.InstantiateStaticGenericMethod(GetType(), "GenericSetAt", new Type[] { elemType, dstConverter.GetType() });
                     FastInvokeHandler getter = FastMethodInvoker.InstantiateStaticGenericMethod(GetType(), "GenericGetAt", new Type[] { x.elemType, srcConverter.GetType() });
                     // GenericGetAt returns a value without adding a reference, and GenericSetAt
-                    // releases the old slot without adding one for the new value. The count of the
-                    // new value is not raised here.
+                    // releases the old slot without adding one for the new value, so the count of
+                    // the new value is raised here before it is stored.
                     for (int i = 0; i < count; i++)
-                        setter.Invoke(null, new object[] { dstConverter, elem, (int)indices[i], getter.Invoke(null, new object[] { srcConverter, x.elem, i }) });
+                    {
+                        QValue value = (QValue)getter.Invoke(null, new object[] { srcConverter, x.elem, i });
+                        CoreLibrary.Addref(value);
+                        setter.Invoke(null, new object[] { dstConverter, elem, (int)indices[i], value });
+                    }
                 }
                 else
                 {
@@ -3018,7 +3026,11 @@ namespace Quasar.Computations.Math
                     FastInvokeHandler getter = FastMethodInvoker.InstantiateStaticGenericMethod(GetType(), "GenericGetAt", new Type[] { x.elemType, srcConverter.GetType() });
                     for (int i = 0; i < count1; i++)
                         for (int j = 0; j < count2; j++)
-                            setter.Invoke(null, new object[] { dstConverter, elem, (int)indices1[i] * dim2 + (int)indices2[j], getter.Invoke(null, new object[] { srcConverter, x.elem, i * count2 + j }) });
+                        {
+                            QValue value = (QValue)getter.Invoke(null, new object[] { srcConverter, x.elem, i * count2 + j });
+                            CoreLibrary.Addref(value);
+                            setter.Invoke(null, new object[] { dstConverter, elem, (int)indices1[i] * dim2 + (int)indices2[j], value });
+                        }
                 }
                 else
                 {
@@ -3059,7 +3071,11 @@ namespace Quasar.Computations.Math
                     for (int i = 0; i < count1; i++)
                         for (int j = 0; j < count2; j++)
                             for (int k = 0; k < count3; k++)
-                                setter.Invoke(null, new object[] { dstConverter, elem, ((int)indices1[i] * dim2 + (int)indices2[j]) * dim3 + (int)indices3[k], getter.Invoke(null, new object[] { srcConverter, x.elem, (i * count2 + j) * count3 + k }) });
+                            {
+                                QValue value = (QValue)getter.Invoke(null, new object[] { srcConverter, x.elem, (i * count2 + j) * count3 + k });
+                                CoreLibrary.Addref(value);
+                                setter.Invoke(null, new object[] { dstConverter, elem, ((int)indices1[i] * dim2 + (int)indices2[j]) * dim3 + (int)indices3[k], value });
+                            }
                 }
                 else
                 {
@@ -3104,7 +3120,9 @@ namespace Quasar.Computations.Math
                     {
                         for (int k = 0; k < dstIndex.Length; k++)
                             dstIndex[k] = (int)indices[k][srcIndex[k]];
-                        setter.Invoke(null, new object[] { dstConverter, elem, LinearizeIndex(dstIndex), getter.Invoke(null, new object[] { srcConverter, x.elem, j }) });
+                        QValue value = (QValue)getter.Invoke(null, new object[] { srcConverter, x.elem, j });
+                        CoreLibrary.Addref(value);
+                        setter.Invoke(null, new object[] { dstConverter, elem, LinearizeIndex(dstIndex), value });
                         x.NextIndex(srcIndex);
                     }
                 }
