@@ -75,7 +75,7 @@ namespace Quasar.Computations {
 		}
 		public QValue(bool b) {
 			this.type = Types.QVT_SCALAR;
-			// Booleans are stored as 1.0 or 0.0. ToBoolean tests for a value > 0.
+			// Booleans are stored as 1.0 or 0.0. ToBoolean tests for a nonzero value.
 			this.value = b ? 1.0 : 0.0;
 		}
 		public QValue(QLambdaExpression q) {
@@ -290,9 +290,9 @@ namespace Quasar.Computations {
 
 		public bool ToBoolean() {
 			if (type == Types.QVT_SCALAR) {
-				// This unboxes directly, so value must be a boxed double here. Negative scalars
-				// yield false, so -1 is false.
-				return (double)value > 0;
+				// This unboxes directly, so value must be a boxed double here. Any nonzero
+				// scalar yields true, so -1 is true.
+				return (double)value != 0;
 			} else if (type == Types.QVT_VOID) {
 				return false;
 			} else if (type == Types.QVT_MATRIX) {
