@@ -487,7 +487,7 @@ See also:
                     if (loadInfo[i].threadCount < loadInfo[bestidx].threadCount)
                         bestidx = i;
                 Console.WriteLine("Scheduling operation on thread {0}", bestidx);
-                var localThread = localDevice.localThreads[0];
+                var localThread = localDevice.localThreads[bestidx];
                 var cssServer = localThread.serverProxy;
                 var remoteFn = cssServer.CreateAsyncDelegateForFunction(ufd, localThread.deviceId);
 
@@ -644,9 +644,9 @@ Remarks:
                         var cssServer = ((((QObject.Wrapper<IDisposable>)srv["remote_server"].value).Get<IDisposable>()) as RemoteServerProxy);
                         var devMat = srv["devices"].value as Math.Matrix;
                         MachineInfo mi = cssServer.GetMachineInfo();
-                        for (int j = 0; j < devMat.numel; j++)
+                        for (int j = 0; j < mi.computationDevices.Length; j++)
                         {
-                            if (!mi.computationDevices[j].available)
+                            if (mi.computationDevices[j].target != ModuleTargets.CUDA || !mi.computationDevices[j].available)
                                 continue;
                             devices.Add(new RemoteDevice { remoteServer = cssServer, deviceId = j });
                         }
@@ -660,9 +660,9 @@ Remarks:
                     var cssServerx = ((((QObject.Wrapper<IDisposable>)srvx["remote_server"].value).Get<IDisposable>()) as RemoteServerProxy);
                     var devMatx = srvx["devices"].value as Math.Matrix;
                     MachineInfo miy = cssServerx.GetMachineInfo();
-                    for (int j = 0; j < devMatx.numel; j++)
+                    for (int j = 0; j < miy.computationDevices.Length; j++)
                     {
-                        if (!miy.computationDevices[j].available)
+                        if (miy.computationDevices[j].target != ModuleTargets.CUDA || !miy.computationDevices[j].available)
                             continue;
                         devices.Add(new RemoteDevice { remoteServer = cssServerx, deviceId = j });
                     }
@@ -831,7 +831,7 @@ Remarks:
                     {
                         int item_no;
 
-                        lock (result)
+                        lock (workItemFinished)
                         {
                             if (total_workItems_remaining <= 0)
                                 break;
@@ -940,7 +940,7 @@ Remarks:
 
                         // Completion is recorded under the same lock as claiming, so an item is
                         // never marked both free and finished in an inconsistent order.
-                        lock (result)
+                        lock (workItemFinished)
                         {
                             total_finished++;
                             workItemFinished[item_no] = true;
@@ -957,7 +957,7 @@ Remarks:
             // The calling thread keeps pumping the runtime message loop while it waits, and is the
             // only thread that runs queued reductions. Without the pump, callbacks that need the
             // main thread could block the workers.
-            while (total_finished < total_workItems)
+            while (total_finished < total_workItems || actionQueue.Count > 0)
             {
                 RuntimeSystem.HandleMessageLoop(false);
                 readyEvent.WaitOne(10);
