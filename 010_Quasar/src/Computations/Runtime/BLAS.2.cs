@@ -117,7 +117,7 @@ See also:
                 if (ctx.globalSchedulingQueue == null)
                     work();
                 else
-                    result = (int)ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
+                    ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
             }
             else if (A.type == QValue.Types.QVT_COMPLEXMATRIX)
             {
@@ -156,7 +156,7 @@ See also:
                 if (ctx.globalSchedulingQueue == null)
                     work();
                 else
-                    result = (int)ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
+                    ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
             }
 
             // cuBLAS amax/amin report a 1-based position, so subtracting one gives the 0-based
@@ -258,7 +258,7 @@ See also:
                 if (ctx.globalSchedulingQueue == null)
                     work();
                 else
-                    result = (int)ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
+                    ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
             }
             else if (A.type == QValue.Types.QVT_COMPLEXMATRIX)
             {
@@ -297,7 +297,7 @@ See also:
                 if (ctx.globalSchedulingQueue == null)
                     work();
                 else
-                    result = (int)ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
+                    ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { A }, new ReadWriteModes[] { ReadWriteModes.Read }, work);
             }
 
             // Same 1-based to 0-based shift as in blas_amax. For example, a reported position of 1
@@ -1131,7 +1131,7 @@ See also:
                 // The checks are done on the caller's thread, so a size mismatch fails before any
                 // work is queued. With At set, the compared extent of A is dim1; otherwise it is
                 // dim2.
-                CheckDimensions(ctx, ((ctx.tranA) ? mA.dim1 : mA.dim2) == ((ctx.tranB) ? mB.dim2 : mB.dim1));
+                CheckDimensions(ctx, ((ctx.tranA) ? mA.dim1 : mA.dim2) == ((ctx.tranB) ? mB.dim1 : mB.dim2) && ((!ctx.tranA) ? mA.dim1 : mA.dim2) == ((!ctx.tranB) ? mB.dim1 : mB.dim2));
                 CheckDimensions(ctx, ((!ctx.tranA) ? mA.dim1 : mA.dim2) == mC.dim1);
                 CheckDimensions(ctx, ((ctx.tranA) ? mA.dim1 : mA.dim2) == mC.dim2);
                 Func<QValue> work = () =>
@@ -1185,7 +1185,7 @@ See also:
             else
             {
                 ComplexMatrix mA = (ComplexMatrix)A, mB = (ComplexMatrix)B, mC = (ComplexMatrix)C;
-                CheckDimensions(ctx, ((ctx.tranA) ? mA.dim1 : mA.dim2) == ((ctx.tranB) ? mB.dim2 : mB.dim1));
+                CheckDimensions(ctx, ((ctx.tranA) ? mA.dim1 : mA.dim2) == ((ctx.tranB) ? mB.dim1 : mB.dim2) && ((!ctx.tranA) ? mA.dim1 : mA.dim2) == ((!ctx.tranB) ? mB.dim1 : mB.dim2));
                 CheckDimensions(ctx, ((!ctx.tranA) ? mA.dim1 : mA.dim2) == mC.dim1);
                 CheckDimensions(ctx, ((ctx.tranA) ? mA.dim1 : mA.dim2) == mC.dim2);
                 Func<QValue> work = () =>
