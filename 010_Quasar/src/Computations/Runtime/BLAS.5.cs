@@ -583,7 +583,7 @@ See also:
                             // it in place, so its starting contents are an input.
                             using (var pinQR = ctx.engine.PinObject(mQR, ctx.target, ReadWriteModes.Read))
                             using (var pinQ = ctx.engine.PinObject(mQ, ctx.target, ReadWriteModes.ReadWrite))
-                            using (var pinTau = ctx.engine.PinObject(mTau, ctx.target, ReadWriteModes.Write))
+                            using (var pinTau = ctx.engine.PinObject(mTau, ctx.target, ReadWriteModes.Read))
                             using (var pinInfo = ctx.engine.PinObject(retVal.Value, ctx.target, ReadWriteModes.Write))
                             {
                                 seq.Add(pinQR);
@@ -617,9 +617,9 @@ See also:
                                             seq.BeginLibCall("cuSolver", "Sormqr");
                                             // The reflectors are applied from the left with op =
                                             // Transpose. m = QR.dim2 is the row count of C, n =
-                                            // QR.dim1, and k = the length of Tau. LongToInt
+                                            // Q.dim2, and k = the length of Tau. LongToInt
                                             // narrows numel to the int that cuSolver expects.
-                                            ctx.solveDense.Ormqr(SideMode.Left, Operation.Transpose, mQR.dim2, mQR.dim1, Math2.LongToInt(mTau.numel),
+                                            ctx.solveDense.Ormqr(SideMode.Left, Operation.Transpose, mQR.dim2, mQ.dim2, Math2.LongToInt(mTau.numel),
                                                 GetCUDAPointer<float>(pinQR, -1), mQR.dim2, GetCUDAPointer<float>(pinTau, -1),             // A, lda, tau
                                                 GetCUDAPointer<float>(pinQ, -1), mQ.dim2,                                                 // C, ldc
                                                 GetCUDAPointer<float>(pinWorkspace, -1), workspaceSize,                                   // work, lwork
@@ -629,7 +629,7 @@ See also:
                                         else
                                         {
                                             seq.BeginLibCall("cuSolver", "Dormqr");
-                                            ctx.solveDense.Ormqr(SideMode.Left, Operation.Transpose, mQR.dim2, mQR.dim1, Math2.LongToInt(mTau.numel),
+                                            ctx.solveDense.Ormqr(SideMode.Left, Operation.Transpose, mQR.dim2, mQ.dim2, Math2.LongToInt(mTau.numel),
                                                 GetCUDAPointer<double>(pinQR, -1), mQR.dim2, GetCUDAPointer<double>(pinTau, -1),           // A, lda, tau
                                                 GetCUDAPointer<double>(pinQ, -1), mQ.dim2,                                                // C, ldc
                                                 GetCUDAPointer<double>(pinWorkspace, -1), workspaceSize,                                  // work, lwork
@@ -655,7 +655,7 @@ See also:
                         return retFun.Invoke();
                     else
                         return ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { QR, Q, Tau },
-                            new ReadWriteModes[] { ReadWriteModes.Read, ReadWriteModes.ReadWrite, ReadWriteModes.Write },
+                            new ReadWriteModes[] { ReadWriteModes.Read, ReadWriteModes.ReadWrite, ReadWriteModes.Read },
                             retFun);
                 }
             }
@@ -685,7 +685,7 @@ See also:
                         {
                             using (var pinQR = ctx.engine.PinObject(mQR, ctx.target, ReadWriteModes.Read))
                             using (var pinQ = ctx.engine.PinObject(mQ, ctx.target, ReadWriteModes.ReadWrite))
-                            using (var pinTau = ctx.engine.PinObject(mTau, ctx.target, ReadWriteModes.Write))
+                            using (var pinTau = ctx.engine.PinObject(mTau, ctx.target, ReadWriteModes.Read))
                             using (var pinInfo = ctx.engine.PinObject(retVal.Value, ctx.target, ReadWriteModes.Write))
                             {
                                 seq.Add(pinQR);
@@ -718,7 +718,7 @@ See also:
                                             // For complex data the adjoint takes the place of the
                                             // transpose, so the routine is unmqr with
                                             // ConjugateTranspose instead of ormqr with Transpose.
-                                            ctx.solveDense.Unmqr(SideMode.Left, Operation.ConjugateTranspose, mQR.dim2, mQR.dim1,
+                                            ctx.solveDense.Unmqr(SideMode.Left, Operation.ConjugateTranspose, mQR.dim2, mQ.dim2,
                                                 Math2.LongToInt(mTau.numel),
                                                 GetCUDAPointer<ucfloat>(pinQR, -1), mQR.dim2, GetCUDAPointer<ucfloat>(pinTau, -1),            // A, lda, tau
                                                 GetCUDAPointer<ucfloat>(pinQ, -1), mQ.dim2,                                                   // C, ldc
@@ -729,7 +729,7 @@ See also:
                                         else
                                         {
                                             seq.BeginLibCall("cuSolver", "Zunmqr");
-                                            ctx.solveDense.Unmqr(SideMode.Left, Operation.ConjugateTranspose, mQR.dim2, mQR.dim1,
+                                            ctx.solveDense.Unmqr(SideMode.Left, Operation.ConjugateTranspose, mQR.dim2, mQ.dim2,
                                                 Math2.LongToInt(mTau.numel),
                                                 GetCUDAPointer<ucdouble>(pinQR, -1), mQR.dim2, GetCUDAPointer<ucdouble>(pinTau, -1),          // A, lda, tau
                                                 GetCUDAPointer<ucdouble>(pinQ, -1), mQ.dim2,                                                  // C, ldc
@@ -756,7 +756,7 @@ See also:
                         return retFun.Invoke();
                     else
                         return ctx.globalSchedulingQueue.LaunchImmediately(ctx.engine, new QValue[] { QR, Q, Tau },
-                            new ReadWriteModes[] { ReadWriteModes.Read, ReadWriteModes.ReadWrite, ReadWriteModes.Write },
+                            new ReadWriteModes[] { ReadWriteModes.Read, ReadWriteModes.ReadWrite, ReadWriteModes.Read },
                             retFun);
                 }
             }
