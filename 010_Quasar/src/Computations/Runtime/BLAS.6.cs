@@ -492,17 +492,17 @@ namespace Quasar.Computations.Runtime
                             if (ctx.isSinglePrecision) // BLASContext single precision
                             {
                                 cmd.BeginLibCall("cuBLAS", "SgetrsBatched");
-                                // Here dim2 is N, dim3 of B is the number of right-hand sides, and
+                                // Here dim2 of A is N, dim2 of B is the number of right-hand sides, and
                                 // the leading dimensions are the row lengths of the row-major
                                 // slices. The info value reports argument errors for the whole
                                 // call, not per matrix.
-                                CheckError(CudaBlasNativeMethods.cublasSgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim3, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
+                                CheckError(CudaBlasNativeMethods.cublasSgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
                                 cmd.EndLibCall();
                             }
                             else
                             {
                                 cmd.BeginLibCall("cuBLAS", "DgetrsBatched");
-                                CheckError(CudaBlasNativeMethods.cublasDgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim3, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
+                                CheckError(CudaBlasNativeMethods.cublasDgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
                                 cmd.EndLibCall();
                             }
                             // A negative info value means cuBLAS rejected one of the arguments. It
@@ -567,13 +567,13 @@ namespace Quasar.Computations.Runtime
                             if (ctx.isSinglePrecision) // BLASContext single precision
                             {
                                 cmd.BeginLibCall("cuBLAS", "CgetrsBatched");
-                                CheckError(CudaBlasNativeMethods.cublasCgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim3, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
+                                CheckError(CudaBlasNativeMethods.cublasCgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
                                 cmd.EndLibCall();
                             }
                             else
                             {
                                 cmd.BeginLibCall("cuBLAS", "ZgetrsBatched");
-                                CheckError(CudaBlasNativeMethods.cublasZgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim3, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
+                                CheckError(CudaBlasNativeMethods.cublasZgetrsBatched(ctx.blas.CublasHandle, trans, mA.dim2, mB.dim2, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(ipivPin), GetCUDAPointer(bArrayPin), mB.dim3, out info, mA.dim1));
                                 cmd.EndLibCall();
                             }
                             if (info < 0)
@@ -674,7 +674,7 @@ namespace Quasar.Computations.Runtime
                     using (ICommand cmd = ctx.engine.CreateCommand())
                     using (IPin aPin = ctx.engine.PinObject(mA, ctx.target, ReadWriteModes.Read))
                     using (IPin bPin = ctx.engine.PinObject(mB, ctx.target, ReadWriteModes.ReadWrite))
-                    using (IPin pPin = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Write))
+                    using (IPin pPin = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Read))
                     using (IPin resPin = ctx.engine.PinObject(result, ctx.target, ReadWriteModes.Write))
                     {
 
@@ -710,6 +710,8 @@ namespace Quasar.Computations.Runtime
                                 CheckError(CudaBlasNativeMethods.cublasDgetriBatched(ctx.blas.CublasHandle, mA.dim2, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(pPin), GetCUDAPointer(bArrayPin), mB.dim3, GetCUDAPointer(resPin), mA.dim1));
                                 cmd.EndLibCall();
                             }
+                            aArray.Release();
+                            bArray.Release();
                         }
                     }
                     return QValue.Empty;
@@ -743,7 +745,7 @@ namespace Quasar.Computations.Runtime
                     using (ICommand cmd = ctx.engine.CreateCommand())
                     using (IPin aPin = ctx.engine.PinObject(mA, ctx.target, ReadWriteModes.Read))
                     using (IPin bPin = ctx.engine.PinObject(mB, ctx.target, ReadWriteModes.ReadWrite))
-                    using (IPin pPin = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Write))
+                    using (IPin pPin = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Read))
                     using (IPin resPin = ctx.engine.PinObject(result, ctx.target, ReadWriteModes.Write))
                     {
                         cmd.Add(aPin);
@@ -774,6 +776,8 @@ namespace Quasar.Computations.Runtime
                                 CheckError(CudaBlasNativeMethods.cublasZgetriBatched(ctx.blas.CublasHandle, mA.dim2, GetCUDAPointer(aArrayPin), mA.dim3, GetCUDAPointer(pPin), GetCUDAPointer(bArrayPin), mB.dim3, GetCUDAPointer(resPin), mA.dim1));
                                 cmd.EndLibCall();
                             }
+                            aArray.Release();
+                            bArray.Release();
                         }
                     }
                     return QValue.Empty;
