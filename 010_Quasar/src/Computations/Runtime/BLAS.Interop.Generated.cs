@@ -34,7 +34,7 @@ namespace Quasar.Computations.Runtime
 					// solutions.
 					using (IPin pinnedB = ctx.engine.PinObject(mB, ctx.target, ReadWriteModes.ReadWrite))
 					{
-						using (IPin pinnedP = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Write))
+						using (IPin pinnedP = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Read))
 						{
 							cmd.Add(pinnedA);
 							cmd.Add(pinnedB);
@@ -114,7 +114,7 @@ namespace Quasar.Computations.Runtime
 					// pivots are still passed as a real Matrix.
 					using (IPin pinnedB = ctx.engine.PinObject(mB, ctx.target, ReadWriteModes.ReadWrite))
 					{
-						using (IPin pinnedP = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Write))
+						using (IPin pinnedP = ctx.engine.PinObject(mP, ctx.target, ReadWriteModes.Read))
 						{
 							cmd.Add(pinnedA);
 							cmd.Add(pinnedB);
