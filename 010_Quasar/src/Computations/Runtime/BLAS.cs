@@ -323,11 +323,11 @@ namespace Quasar.Computations.Runtime
         CheckDimensions(ctx, (tranB ? mB.dim1 : mB.dim2) == mC.dim2);
 
         // D receives the transposed result C^T; when beta is nonzero the old C must be fed in
-        // transposed as well, while with beta 0 C is only written and can be used directly.
-        var mD = dBeta == 0.0 ? mC : (Matrix)blas_transpose(mC); // output matrix D is always transposed
+        // transposed as well, while with beta 0 a square C is only written and can be used directly.
+        var mD = (dBeta == 0.0 && mC.dim1 == mC.dim2) ? mC : (Matrix)blas_transpose(mC); // output matrix D is always transposed
         // Both branches leave mD holding one reference owned by this method, so the single Release
         // in the finally block below balances either a fresh transpose or this Addref.
-        if (dBeta == 0.0)
+        if (dBeta == 0.0 && mC.dim1 == mC.dim2)
           mD.Addref(); // if we just transposed a matrix from blas_trasponse(mC), the returned matrix must be Released
 
         // Computations:
@@ -364,16 +364,16 @@ namespace Quasar.Computations.Runtime
               cmd.BeginLibCall("cuBLAS", "cublasSgemm_v2");
               // cuBLAS is column-major and these matrices are row-major, so the buffer cuBLAS sees
               // is the transpose; each op is therefore flipped (At true maps to NonTranspose) and
-              // the leading dimension is the row length dim2.
+              // the leading dimension of A and B is the row length dim2.
               CheckError(CudaBlas.cublasSgemm_v2(ctx.blas.CublasHandle, tranA ? Operation.NonTranspose : Operation.Transpose, tranB ? Operation.NonTranspose : Operation.Transpose,
-                dimA2, dimB1, dimA1, ref fAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref fBeta, GetCUDAPointer(pD), mC.dim2));
+                dimA2, dimB1, dimA1, ref fAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref fBeta, GetCUDAPointer(pD), mC.dim1));
               cmd.EndLibCall();
             }
             else if (ctx.isDoublePrecision)
             {
               cmd.BeginLibCall("cuBLAS", "cublasDgemm_v2");
               CheckError(CudaBlas.cublasDgemm_v2(ctx.blas.CublasHandle, tranA ? Operation.NonTranspose : Operation.Transpose, tranB ? Operation.NonTranspose : Operation.Transpose,
-                dimA2, dimB1, dimA1, ref dAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref dBeta, GetCUDAPointer(pD), mC.dim2));
+                dimA2, dimB1, dimA1, ref dAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref dBeta, GetCUDAPointer(pD), mC.dim1));
               cmd.EndLibCall();
             }
             else
@@ -404,8 +404,8 @@ namespace Quasar.Computations.Runtime
 
         // Beta is zero only when both its real and imaginary parts are zero; any nonzero part
         // means C is read and must be passed in transposed.
-        var mD = ToComplex(zBeta) == new Complex(0.0, 0.0) ? mC : (ComplexMatrix)blas_transpose(mC); // output matrix D is always transposed
-        if (ToComplex(zBeta) == new Complex(0.0, 0.0))
+        var mD = (ToComplex(zBeta) == new Complex(0.0, 0.0) && mC.dim1 == mC.dim2) ? mC : (ComplexMatrix)blas_transpose(mC); // output matrix D is always transposed
+        if (ToComplex(zBeta) == new Complex(0.0, 0.0) && mC.dim1 == mC.dim2)
           mD.Addref(); // if we just transposed a matrix from blas_trasponse(mC), the returned matrix must be Released
 
         // Computations:
@@ -434,14 +434,14 @@ namespace Quasar.Computations.Runtime
 
               cmd.BeginLibCall("cuBLAS", "cublasCgemm_v2");
               CheckError(CudaBlas.cublasCgemm_v2(ctx.blas.CublasHandle, tranA ? Operation.NonTranspose : Operation.Transpose, tranB ? Operation.NonTranspose : Operation.Transpose,
-                dimA2, dimB1, dimA1, ref fAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref fBeta, GetCUDAPointer(pD), mC.dim2));
+                dimA2, dimB1, dimA1, ref fAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref fBeta, GetCUDAPointer(pD), mC.dim1));
               cmd.EndLibCall();
             }
             else if (ctx.isDoublePrecision)
             {
               cmd.BeginLibCall("cuBLAS", "cublasZgemm_v2");
               CheckError(CudaBlas.cublasZgemm_v2(ctx.blas.CublasHandle, tranA ? Operation.NonTranspose : Operation.Transpose, tranB ? Operation.NonTranspose : Operation.Transpose,
-                dimA2, dimB1, dimA1, ref zAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref zBeta, GetCUDAPointer(pD), mC.dim2));
+                dimA2, dimB1, dimA1, ref zAlpha, GetCUDAPointer(pA), mA.dim2, GetCUDAPointer(pB), mB.dim2, ref zBeta, GetCUDAPointer(pD), mC.dim1));
               cmd.EndLibCall();
             }
             else
@@ -688,10 +688,10 @@ namespace Quasar.Computations.Runtime
         var mX = (Matrix)X;
         var mY = (Matrix)Y;
 
-        // The vector length must match the columns of op(A); Y is checked against X's length, not
-        // against op(A)'s rows.
+        // The vector length must match the columns of op(A); Y's length must match op(A)'s
+        // rows.
         CheckDimensions(ctx, (tranA ? mA.dim1 : mA.dim2) == mX.numel);
-        CheckDimensions(ctx, mX.numel == mY.numel);
+        CheckDimensions(ctx, (tranA ? mA.dim2 : mA.dim1) == mY.numel);
         
         // Computations:
         using (var cmd = ctx.engine.CreateCommand())
@@ -737,7 +737,7 @@ namespace Quasar.Computations.Runtime
         var mY = (ComplexMatrix)Y;
 
         CheckDimensions(ctx, (tranA ? mA.dim1 : mA.dim2) == mX.numel);
-        CheckDimensions(ctx, mX.numel == mY.numel);
+        CheckDimensions(ctx, (tranA ? mA.dim2 : mA.dim1) == mY.numel);
         
         // Computations:
         using (var cmd = ctx.engine.CreateCommand())
