@@ -18,7 +18,7 @@ namespace Quasar.Computations.Runtime
     {
         /// <summary>
         /// Process-wide map from CLR type to script type, shared by all modules and import
-        /// interfaces; a class type cached once keeps that result for later imports.
+        /// interfaces; class types are resolved per import and not kept here.
         /// </summary>
         private static readonly Cache<Type, QTypeInfo> _typeCache = new Cache<Type, QTypeInfo>();
 
@@ -68,7 +68,7 @@ namespace Quasar.Computations.Runtime
                 var importedFunctionNames = new System.Collections.Generic.HashSet<string>();
                 
                 // import inheritance from the class types
-                foreach (Type type in types)
+                foreach (Type type in types.OrderBy(InheritanceDepth))
                 {
                     var attr = (QObject.ClassVisibleAttribute)Attribute.GetCustomAttribute(type, typeof(QObject.ClassVisibleAttribute), false);
 
@@ -77,8 +77,8 @@ namespace Quasar.Computations.Runtime
                     
                     string className = attr.className;
 
-                    // A base class is linked only if it was already registered, so bases must come
-                    // earlier in the type list or from a prior import.
+                    // A base class is linked only if it was already registered; classes are taken
+                    // in order of inheritance depth, so bases of this module come first.
                     TypedObjectInfo objectInfo = ImportClass(importInterface, moduleName, className, type);
                     if (attr.hidden)
                         objectInfo.flags |= TypedObjectInfo.TypedObjectFlags.Hidden;
@@ -263,6 +263,14 @@ namespace Quasar.Computations.Runtime
             }
 
             return assembly;
+        }
+
+        private static int InheritanceDepth(Type type)
+        {
+            int depth = 0;
+            for (Type baseType = type.BaseType; baseType != null; baseType = baseType.BaseType)
+                depth++;
+            return depth;
         }
 
         private static TypeParameter[] GetTypeParameters(MethodInfo method)
@@ -500,7 +508,8 @@ namespace Quasar.Computations.Runtime
             else
                 throw new NotSupportedException(string.Format("Type importer: cannot map type '{0}' onto a Quasar type!", type.FullName));
 
-            _typeCache.Add(type, qTypeInfo);
+            if (!typeof(QObject).IsAssignableFrom(type))
+                _typeCache.Add(type, qTypeInfo);
             return qTypeInfo;
         }
 
