@@ -55,7 +55,9 @@ namespace Quasar.Computations
         /// Ordering rule: a built-in reduction is appended to the end, and a non-built-in one is
         /// inserted in front of the first non-built-in entry (or at the end if there is none). For
         /// example, with [S1, B1], adding S2 gives [S2, S1, B1], and adding B2 gives [S2, S1, B1,
-        /// B2]. Because lookups scan backwards, B2 is tried first, then B1, then S1, then S2.
+        /// B2]. Because lookups scan backwards, B2 is tried first, then B1, then S1, then S2. A
+        /// script reduction added over built-ins only is tried before them, as the Hyperion core
+        /// library's linspace reduction needs.
         /// </summary>
         static void InternalAdd(List<Reduction> list, Reduction red)
         {
@@ -1119,6 +1121,9 @@ namespace Quasar.Computations
         {
             ClearTable(functionTable);
             ClearTable(operatorTable);
+            ClearTable(memberFunctionTable);
+            ClearTable(arrayGetIndexerTable);
+            ClearTable(arraySetIndexerTable);
         }
 
         /// <summary>
