@@ -12,12 +12,12 @@ namespace Quasar.Computations
     {
         #region Memory copy
 
-        [DllImport("kernel32.dll", EntryPoint = "CopyMemory")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         static extern void Win32CopyMemory(IntPtr dest, IntPtr src, IntPtr count);
 
         /// <summary>
         /// Copies numBytes bytes from srcPtr to tgtPtr. On Windows this goes to kernel32
-        /// CopyMemory. Elsewhere it copies 4 bytes at a time and then the 0-3 remaining bytes one
+        /// RtlMoveMemory. Elsewhere it copies 4 bytes at a time and then the 0-3 remaining bytes one
         /// by one. Example: 10 bytes gives two int copies and two byte copies. Zero or negative
         /// numBytes copies nothing on the managed path.
         /// </summary>
