@@ -528,7 +528,7 @@ namespace Quasar.Computations
                         dst.BlockCopyFromArray(pointer, 0, offset, pointer.Length);
                         // A device function is written as two consecutive pointers: the function
                         // itself, then its closure right after it.
-                        pointer = marshalPointer(lamExpr.closure);
+                        pointer = marshalPointer(lamExpr != null ? lamExpr.closure : null);
                         dst.BlockCopyFromArray(pointer, 0, offset + pLength, pointer.Length);
                         break;
 
