@@ -707,8 +707,7 @@ namespace Quasar
         /// </summary>
         internal static void SaveConfigurationFile(ConfigFile configFile)
         {
-            // The file is reloaded from disk and edited in place. The group nodes must already
-            // exist in it.
+            // The file is reloaded from disk and edited in place. Missing group nodes are added.
             var file = new XmlDocument { XmlResolver = null };
             file.Load(configFile.path);
 
@@ -717,7 +716,11 @@ namespace Quasar
                 var grpNode = (XmlElement)file.SelectSingleNode(string.Format("quasar/config/group[@name=\"{0}\"]", grp.groupName));
 
                 if (grpNode == null)
-                    throw new ApplicationException(string.Format("SaveConfigurationFile {0}: node {1} not found!", configFile.path, grp.groupName));
+                {
+                    grpNode = file.CreateElement("group");
+                    grpNode.SetAttribute("name", grp.groupName);
+                    file.SelectSingleNode("quasar/config").AppendChild(grpNode);
+                }
 
                 foreach (var entry in grp)
                 {
@@ -726,6 +729,13 @@ namespace Quasar
                     if (entryNode != null)
                     {
                         var valueList = entryNode.SelectNodes("value");
+
+                        // Settings whose stored text still yields the same value are left untouched.
+                        var current = string.Join(";", valueList.Cast<XmlNode>().Select(v => ExpandVariables(v.InnerText, configFile)).ToArray());
+                        if (entryNode.GetAttribute("type") == "path")
+                            current = FixPath(current);
+                        if (current.Trim() == grp[entry].ToString())
+                            continue;
 
                         // Keeps only the first value element and writes the joined string into it.
                         // A multi-value setting becomes one ';'-joined value.
