@@ -109,7 +109,7 @@ namespace Quasar.Hardware
                     GASS.CUDA.CUDADriver.cuMemGetInfo_v2(ref free, ref total);
                     // Converts bytes to decimal gigabytes, e.g. 8e9 total minus 2e9 free gives
                     // 6.0.
-                    value.Value = ((ulong)total - (ulong)free) / (1e6);
+                    value.Value = ((ulong)total - (ulong)free) / (1e9);
                 }
                 return true;
             }
