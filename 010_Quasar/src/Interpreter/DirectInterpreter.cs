@@ -1404,6 +1404,10 @@ namespace Quasar.Interpreter
                 var lambda = (QLambdaExpression)function.value;
                 lambda.Invoke(args);
 
+                // Several outputs come back as one multi-value reference.
+                if (lambda.TypeInfo.outArgTypes.Length > 1)
+                    return this.PopReturnValues();
+
                 // Exactly as many values are popped as the lambda declares outputs.
                 return stack.PopValue(lambda.TypeInfo.outArgTypes.Length);
             }
@@ -1959,7 +1963,7 @@ namespace Quasar.Interpreter
                     {
                         return () =>
                         {
-                            this.ip = handler.catchIp + 2;
+                            this.ip = catchIp + 2;
                             this.LocalContext.Remove(argDecl.name);
                             this.LocalContext.Add(argDecl.name, (QValue)(QObject)exception);
                         };
@@ -2674,8 +2678,9 @@ namespace Quasar.Interpreter
         public void RunProfiled()
         {
             Instruction ins = program.instructions[0];
-            // The try encloses the whole loop, so an exception handled here ends this profiled
-            // run.
+            // The try encloses the whole loop; after an exception is handled here, the run goes
+            // back to resume and carries on from the ip that the handler set.
+            resume:
             try
             {
                 for (; ; )
@@ -2772,6 +2777,10 @@ namespace Quasar.Interpreter
                             case InstructionTypes.II_NOP:
                             case InstructionTypes.II_METADATA:
                                 break;
+
+                            case InstructionTypes.II_TRY:
+                                this.LocalContext.AddExceptionHandler(this.ip, ins.jump.offset);
+                                break;
                         }
                     }
                     finally
@@ -2786,18 +2795,22 @@ namespace Quasar.Interpreter
                 var ex_ = ex as Exception;
                 while (ex_.InnerException != null) ex_ = ex_.InnerException;
                 this.OnException(ex_, "{0}\n", ins.linenumber, ex_.Message);
+                goto resume;
             }
             catch (DllNotFoundException ex)
             {
                 this.OnException(ex, "Dll not found: {0}\n", ins.linenumber, ex.Message);
+                goto resume;
             }
             catch (CUFFTException ex) // CUFFT Error
             {
                 this.OnException(ex, "CuFFT error: {0} ({1})\n", ins.linenumber, ex.Message, ex.CUFFTError.ToString());
+                goto resume;
             }
             catch (CUDAException ex)
             {
                 this.OnException(ex, "{0}\n", ins.linenumber, ex.Message);
+                goto resume;
             }
             catch (DebuggerException)
             {
@@ -2806,6 +2819,7 @@ namespace Quasar.Interpreter
             catch (Exception ex)
             {
                 this.OnException(ex, "{0}\n", ins.linenumber, ex.Message);
+                goto resume;
             }
         }
 
@@ -3674,6 +3688,8 @@ namespace Quasar.Interpreter
             catch
             {
                 this.stack.PopContextIgnoreReturn();
+                Contexts.Pop(this.computationEngine);
+                this.ip = this.LocalContext.ip;
                 throw;
             }
 
