@@ -597,7 +597,7 @@ namespace Quasar.Interpreter
 			T res = new T();
 
 			var gch = GCHandle.Alloc(v.raw, GCHandleType.Pinned);
-			Marshal.PtrToStructure<T>(gch.AddrOfPinnedObject(), res);
+			res = (T)Marshal.PtrToStructure(gch.AddrOfPinnedObject(), typeof(T));
 			gch.Free();
 
 			return res;
@@ -646,7 +646,7 @@ namespace Quasar.Interpreter
 			T res = new T();
 
 			var gch = GCHandle.Alloc(GenericTypes.Cast(v.raw, typeof(int[])), GCHandleType.Pinned);
-			Marshal.PtrToStructure<T>(gch.AddrOfPinnedObject(), res);
+			res = (T)Marshal.PtrToStructure(gch.AddrOfPinnedObject(), typeof(T));
 			gch.Free();
 
 			return res;
@@ -1064,7 +1064,7 @@ namespace Quasar.Interpreter
 		/// </summary>
 		public void DefaultCtor(QTypeInfo typeInfo)
 		{
-			if (typeInfo.typedObjectDef != null) {
+			if (typeInfo.typedObjectDef != null && !typeInfo.IsPointer) {
 				DefaultCtor(typeInfo.typedObjectDef);
 				return;
 			}
