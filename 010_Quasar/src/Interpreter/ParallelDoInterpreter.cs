@@ -371,7 +371,7 @@ namespace Quasar.Interpreter
                 }
 
             }
-            else if (dim1 % blkdim1 > 0 || dim2 % blkdim2 > 0)
+            else if (dim1 % blkdim1 > 0 || dim2 % blkdim2 > 0 || dim3 % blkdim3 > 0)
             {
                 if (dim1 == 1 && dim3 == 1)
                 {
@@ -703,7 +703,9 @@ namespace Quasar.Interpreter
                     switch (nDims)
                     {
                         case 1:
-                            functionArgs[blkDimIdx].value = (double)blkdim1;
+                            // In 1-D the block lies along dimension 2, where a scalar size is
+                            // placed.
+                            functionArgs[blkDimIdx].value = (double)blkdim2;
                             break;
                         case 2:
                             blkDimMtx[0] = blkdim1;
@@ -722,7 +724,7 @@ namespace Quasar.Interpreter
                     switch (nDims)
                     {
                         case 1:
-                            functionArgs[blkCntIdx].value = (double)griddim1;
+                            functionArgs[blkCntIdx].value = (double)griddim2;
                             break;
                         case 2:
                             blkCntMtx[0] = griddim1;
@@ -796,8 +798,8 @@ namespace Quasar.Interpreter
 
                         if (blkPosIdx >= 0)
                         {
-                            functionArgs[blkPosIdx].value = (double)m;
-                            interpreter.LocalContext["blkpos"] = m;
+                            functionArgs[blkPosIdx].value = (double)n;
+                            interpreter.LocalContext["blkpos"] = n;
                         }
 
                         // Padded threads beyond the data extent get a position but report false,
@@ -912,10 +914,10 @@ namespace Quasar.Interpreter
                 switch (nDims)
                 {
                     case 1:
-                        // In 1-D the block index is g1. With a scalar size, dim1 is 1, so griddim1
-                        // is 1 and this is always 0.
-                        functionArgs[blkIdxIdx].value = (double)g1;
-                        interpreter.LocalContext["blkidx"] = g1;
+                        // In 1-D the block index is g2, because a scalar size is placed in
+                        // dimension 2.
+                        functionArgs[blkIdxIdx].value = (double)g2;
+                        interpreter.LocalContext["blkidx"] = g2;
                         break;
                     case 2:
                         blkIdxMtx.BeginWrite();
