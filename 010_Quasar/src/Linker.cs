@@ -55,6 +55,9 @@ namespace Quasar
                     throw new ApplicationException(String.Format("Error reading output for {0} {1}", name, args));
                 }
 
+                // Waits for queued output lines to be delivered.
+                process.WaitForExit();
+
                 // Stops further callbacks before the list is returned and the Process is disposed.
                 process.CancelOutputRead();
             }
