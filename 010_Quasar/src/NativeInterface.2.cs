@@ -322,7 +322,7 @@ namespace Quasar {
 
 				objHandle.Dispose();
 				for (int i = 0; i < argVals.Length; ++i) {
-					Marshal.ReadIntPtr(new IntPtr(argsPtr.ToInt64() + i * IntPtr.Size));
+					NativeInterface.ReleaseMarshalledValue(Marshal.ReadIntPtr(new IntPtr(argsPtr.ToInt64() + i * IntPtr.Size)), argVals[i]);
 				}
 				Marshal.FreeHGlobal(argsPtr);
 
