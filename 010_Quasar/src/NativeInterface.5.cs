@@ -404,12 +404,12 @@ namespace Quasar
         /// <returns>A managed string object</returns>
         protected string PtrToString(IntPtr ptr, int length)
         {
-            // The number of bytes read is the encoding's worst case for the given length of
-            // characters, so the source buffer must be at least that long. Any trailing NUL
-            // characters are trimmed from the decoded text.
-            var maxBytes = StringMarshaler.Encoding.GetMaxByteCount(length);
-            var bytes = new byte[maxBytes];
-            Marshal.Copy(ptr, bytes, 0, maxBytes);
+            // The number of bytes read is the given length of characters times the width of one
+            // character in the native encoding, so the source buffer must be at least that long.
+            // Any trailing NUL characters are trimmed from the decoded text.
+            var numBytes = length * StringMarshaler.Encoding.GetByteCount(" ");
+            var bytes = new byte[numBytes];
+            Marshal.Copy(ptr, bytes, 0, numBytes);
             return StringMarshaler.Encoding.GetString(bytes).TrimEnd('\0');
         }
 
@@ -538,6 +538,10 @@ namespace Quasar
                 TypeParameter[] genericTypeParamsArray;
                 QTypeInfo[] typeParameters;
                 this.host.Type_GetClassInfo(type, out moduleName, out typeName, out flags, memResources, sizes, out baseClass, out genericTypeParamsArray, out typeParameters);
+                if (sizePtr != IntPtr.Zero)
+                {
+                    Marshal.Copy(sizes, 0, sizePtr, numResources);
+                }
 
                 // A type without a base class reports a zero pointer rather than a handle.
                 baseClassPtr = baseClass == null ? IntPtr.Zero : CreateHandle(baseClass);
