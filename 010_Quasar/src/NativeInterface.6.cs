@@ -721,11 +721,11 @@ namespace Quasar
 		}
 
 		/// <summary>
-		/// This is the 24-byte counterpart of QValue_t64, with every offset shifted for a 4-byte
+		/// This is the 32-byte counterpart of QValue_t64, with every offset shifted for a 4-byte
 		/// privateObj. The offsets are fixed here and do not follow the size of IntPtr in the
 		/// running process.
 		/// </summary>
-		[StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 24)]
+		[StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 32)]
         protected struct QValue_t32
 		{
 			[FieldOffset(0)]
@@ -752,11 +752,11 @@ namespace Quasar
 			[FieldOffset(12)]
 			public IntPtr dataPtr;
 			
-			[FieldOffset(16)]
-			public int dim1;
 			[FieldOffset(20)]
-			public int dim2;
+			public int dim1;
 			[FieldOffset(24)]
+			public int dim2;
+			[FieldOffset(28)]
 			public int dim3;
 		}
         /// <summary>
