@@ -104,10 +104,10 @@ namespace Quasar
 				return false;
 			}
 
-			// Only a caller whose structSize reaches the offset of "flags" has sent the flags and
-			// every field after them. With a smaller structSize the optional settings are never
-			// read and the engine keeps its own defaults.
-			if (runtimeSettings.structSize >= Marshal.OffsetOf(typeof (RuntimeSettings), "flags").ToInt32())
+			// Only a caller whose structSize reaches past "flags" has sent the flags; a field
+			// after them is read only when its flag is set. With a smaller structSize the
+			// optional settings are never read and the engine keeps its own defaults.
+			if (runtimeSettings.structSize >= Marshal.OffsetOf(typeof (RuntimeSettings), "enableExceptionOnNaN").ToInt32())
 			{
 			    var rtSettings = host.ComputationEngine.RuntimeSettings;
 
@@ -213,12 +213,12 @@ namespace Quasar
                     try
                     {
                         // Call lambda expression at native side
+                        SetLastError(null);
                         value(closurePtr, argsPtr, args.Length, outPtr, numOutArgs);
                         // On Unix a native failure does not come back as an exception. The callee
                         // only records it through the error interface, so a recorded error is
-                        // turned into a throw here to reach the handlers below. An error left over
-                        // from an earlier call also triggers this, because lastError is never
-                        // reset here.
+                        // turned into a throw here to reach the handlers below. lastError is
+                        // reset before the call, so only an error from this call triggers this.
                         if (RuntimeSystem.Platform == RuntimeSystem.Platforms.Unix)
                         {
                             if (GetLastError() != null) // Unmanaged SEH exception did not get thrown on Linux
@@ -262,9 +262,9 @@ namespace Quasar
                         }
                         else
                         {
-                            // On other platforms any non-SEH exception is swallowed. Nothing is
-                            // pushed on the stack in that case.
-                            return;
+                            // On other platforms any non-SEH exception is passed on to the caller.
+                            // Nothing is pushed on the stack in that case.
+                            throw;
                         }
                     }
                     finally
