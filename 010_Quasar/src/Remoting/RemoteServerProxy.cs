@@ -58,6 +58,8 @@ namespace Quasar.Remoting
         protected MachineInfo remoteMachineInfo;
 
         private static IChannel channel;
+        private static IChannel ipcChannel;
+        private static IChannel tcpChannel;
 
         private NotifyCallbackSink notifyCallbackSink;
 
@@ -69,10 +71,8 @@ namespace Quasar.Remoting
         {
             if (hostNameAndPort == "localhost" || hostNameAndPort.StartsWith("localhost:"))
             {
-                if (channel == null || !(channel is IpcChannel))
+                if (ipcChannel == null)
                 {
-                    if (channel != null)
-                        ChannelServices.UnregisterChannel(channel);
 
                     System.Collections.IDictionary properties = new System.Collections.Hashtable();
                     properties["name"] = Guid.NewGuid().ToString();
@@ -83,7 +83,7 @@ namespace Quasar.Remoting
                     BinaryServerFormatterSinkProvider serverFormatterSink = new BinaryServerFormatterSinkProvider();
                     serverFormatterSink.TypeFilterLevel = TypeFilterLevel.Full;
 
-                    channel = new IpcChannel(properties, clientFormatterSink, serverFormatterSink);
+                    channel = ipcChannel = new IpcChannel(properties, clientFormatterSink, serverFormatterSink);
                     ChannelServices.RegisterChannel(channel, false);
                 }
 
@@ -97,10 +97,8 @@ namespace Quasar.Remoting
             }
             else
             {
-                if (channel == null || !(channel is TcpChannel))
+                if (tcpChannel == null)
                 {
-                    if (channel != null)
-                        ChannelServices.UnregisterChannel(channel);
 
                     IPAddress subnetMask = IPAddress.Parse("255.255.255.0");
                     String localIp = RemotingAPI.DetermineLocalIPBasedonRemoteHost(hostNameAndPort.Split(new char[] { ':'})[0], subnetMask);
@@ -115,7 +113,7 @@ namespace Quasar.Remoting
                     BinaryServerFormatterSinkProvider serverFormatterSink = new BinaryServerFormatterSinkProvider();
                     serverFormatterSink.TypeFilterLevel = TypeFilterLevel.Full;
 
-                    channel = new TcpChannel(properties, clientFormatterSink, serverFormatterSink);
+                    channel = tcpChannel = new TcpChannel(properties, clientFormatterSink, serverFormatterSink);
                     ChannelServices.RegisterChannel(channel, false);
                 }
                 this.server = (IServer)Activator.GetObject(typeof(IServer), "tcp://" + hostNameAndPort + "/Quasar.Server");
