@@ -302,6 +302,7 @@ namespace Quasar.Runtime.GUI.Drawing
             x2 += 0.5;
             y2 += 0.5;
 
+            SelectPen();
             g.MoveTo(x1, y1);
             g.LineTo(x2, y2);
             g.Stroke();
