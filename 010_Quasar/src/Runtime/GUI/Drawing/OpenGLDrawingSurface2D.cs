@@ -408,13 +408,13 @@ namespace Quasar.Runtime.GUI.Drawing
         public override void SetTransform(double m11, double m12, double m21, double m22, double dx, double dy)
         {
             // OpenTK Matrix4 takes its arguments row by row while LoadMatrix reads column-major
-            // data, so the translation in the fourth column of this layout ends up in the last
-            // column that OpenGL applies.
+            // data, so each row of this layout is a column of the matrix that OpenGL applies,
+            // and the translation in the fourth row ends up in its last column.
             Matrix4 matrix = new Matrix4(
-                (float)m11, (float)m12, 0, (float)dx,
-                (float)m21, (float)m22, 0, (float)dy,
+                (float)m11, (float)m21, 0, 0,
+                (float)m12, (float)m22, 0, 0,
                 0, 0, 1, 0,
-                0, 0, 0, 1);
+                (float)dx, (float)dy, 0, 1);
             GL.LoadMatrix(ref matrix);
         }
         
@@ -598,9 +598,8 @@ namespace Quasar.Runtime.GUI.Drawing
             if (hasAlpha)
             {
                 GL.Enable(EnableCap.Blend);
-                // Additive One/One blending adds the texel to the framebuffer instead of mixing by
-                // alpha.
-                GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
+                // The texel is mixed with the framebuffer by its alpha.
+                GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             }
 
             GL.Translate(position.X, position.Y, 0);
@@ -731,7 +730,7 @@ namespace Quasar.Runtime.GUI.Drawing
             if (dynamicImage.UseAlpha)
             {
                 GL.Enable(EnableCap.Blend);
-                GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
+                GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
             }
 
             GL.Translate(position.X, position.Y, 0);
@@ -811,13 +810,13 @@ namespace Quasar.Runtime.GUI.Drawing
             rect = new Cairo.Rectangle(a.X, a.Y, b.X - a.X, b.Y - a.Y);
             // Workaround Gtk2/OpenGL bugs: 
             // (1) Widget.Allocation.Height is one bigger than the actually visible height of the GLWidget.
-            GL.Scissor((int)rect.X, (int)(origin.Y - CairoExtensions.Bottom(rect) - 1), (int)rect.Width + 1, (int)rect.Height + 1);
+            GL.Scissor((int)rect.X, (int)(origin.Y - CairoExtensions.Bottom(rect) - 1), clippingRect.Width < 0 ? 0 : (int)rect.Width + 1, clippingRect.Height < 0 ? 0 : (int)rect.Height + 1);
             // A zero-sized rectangle turns scissoring off, so an empty clip means no clipping, not
             // that nothing is drawn.
-            if (rect.Width > 0 || rect.Height > 0)
-                GL.Enable(EnableCap.ScissorTest);
-            else
+            if (rect.Width == 0 && rect.Height == 0)
                 GL.Disable(EnableCap.ScissorTest);
+            else
+                GL.Enable(EnableCap.ScissorTest);
         }
         public override void IntersectClippingRectangle(Cairo.Rectangle rect)
         {
@@ -873,6 +872,7 @@ namespace Quasar.Runtime.GUI.Drawing
             // surf stays null until the GL context exists; drawingProc receives null for any frame
             // rendered before Initialized.
             OpenGLDrawingSurface2D surf = null;
+            uint refreshTimerId = 0;
             glControl.RenderFrame += (sender, e) => {
 
                 int w = glControl.Allocation.Width;
@@ -903,13 +903,18 @@ namespace Quasar.Runtime.GUI.Drawing
                 // Fonts and GL state are released only if the context was initialized.
                 if (surf != null)
                     surf.Dispose();
+                if (refreshTimerId != 0)
+                {
+                    GLib.Source.Remove(refreshTimerId);
+                    refreshTimerId = 0;
+                }
             };
 
             if (autoRefresh)
             {
                 // Redraws are queued every 10 ms for as long as the widget lives; the callback
                 // always returns true, so the timer never stops on its own.
-                GLib.Timeout.Add(10, delegate {
+                refreshTimerId = GLib.Timeout.Add(10, delegate {
                     glControl.QueueDraw();
                     return true;
                 });
