@@ -34,7 +34,7 @@ namespace Quasar.Runtime.GUI.Drawing
 
             /// <summary>
             /// Overridden only by commands that hold surface-created resources; clearing the queue
-            /// does not call this.
+            /// also calls this.
             /// </summary>
             public virtual void DisposeGLResources()
             {
@@ -529,8 +529,8 @@ namespace Quasar.Runtime.GUI.Drawing
         /// </summary>
         public void DisposeOpenGLResources()
         {
-            // Image handles are dropped before clear() runs, because clear() only releases the
-            // matrices and plots and then empties the queue.
+            // Image handles are dropped before clear() runs, which then releases the matrices and
+            // plots and empties the queue.
             foreach (var cmd in cmdQueue)
                 cmd.DisposeGLResources();
 
@@ -564,7 +564,10 @@ to update the content of a vector layer.
             // Every command is disposed before the list is emptied, so referenced matrices and
             // plots are released exactly once.
             foreach (var cmd in cmdQueue)
+            {
+                cmd.DisposeGLResources();
                 cmd.Dispose();
+            }
 
             cmdQueue.Clear();
             // An empty layer still counts as a change, so viewers repaint and erase the old
@@ -827,7 +830,7 @@ coords - a matrix of dimensions (N x 2), where each row contains the (x,y)-coord
 ")]
         public void drawpoly(Matrix coords)
         {
-            Add(new DrawPolyCmd(MatrixToPoints(coords), false, false));
+            Add(new DrawPolyCmd(MatrixToPoints(coords), true, false));
         }
 
         /// <summary>
@@ -1080,8 +1083,8 @@ end - (x,y)-coordinates of the bottom-right corner of the text bounding box
 ")]
         public void drawstring(string text, [QObject.ArgType("vec2")] Matrix start, [QObject.ArgType("vec2")] Matrix end)
         {
-			// Passes false, so `end` is taken as a width and height, not as a corner point.
-			Add(new DrawStringCmd(text, MatricesToRect(start, end, false)));
+			// Passes true, so `end` is taken as the bottom-right corner point.
+			Add(new DrawStringCmd(text, MatricesToRect(start, end, true)));
         }
 
         public void drawstring(string text, Rectangle rect)
@@ -1298,7 +1301,6 @@ plot - the plot object to draw
                 return new Rectangle(xStart, yStart, xEnd - xStart, yEnd - yStart);
 
             // Otherwise the second vector already holds the width and height and is used as given.
-            // drawstring relies on this form.
             return new Rectangle(xStart, yStart, xEnd, yEnd);
         }
         
