@@ -519,6 +519,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
             // Pack alignment 1 makes the rows tightly packed at 3 * dim2 bytes, matching the dense
             // byte layout of dest. dest must be at least dim1 x dim2 x 3 bytes.
             GL.ReadPixels(0, 0, dest.dim2, dest.dim1, OpenTK.Graphics.OpenGL.PixelFormat.Rgb, PixelType.UnsignedByte, pinnedArray.AddrOfPinnedObject());
+            GL.PixelStore(PixelStoreParameter.PackAlignment, 4);
             pinnedArray.Free();
         }
 
