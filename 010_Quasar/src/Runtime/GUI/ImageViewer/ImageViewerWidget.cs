@@ -327,7 +327,7 @@ namespace Quasar.Runtime.GUI.ImageViewer
                         Cycle.Active = false;
                 };
 
-                UpdateSliceSelectorRange(2);
+                UpdateSliceSelectorRange(image.numdims == 4 ? 0 : 2);
               
                 var frameRateMenu = new Gtk.Menu();
                 frameRateButton.Menu = frameRateMenu;
@@ -2216,12 +2216,13 @@ namespace Quasar.Runtime.GUI.ImageViewer
 
                 // Releases the old image before storing the new one; after destruction
                 // (drawingArea null) the new image is stored without a reference.
+                if (drawingArea != null)
+                    CoreLibrary.Addref(value);
                 CoreLibrary.Release(image);
                 image = value;
                 if (drawingArea == null)
                     return;
 
-                CoreLibrary.Addref(image);
                 drawingArea.Image = image;
 
                 if (dimsChanged)
