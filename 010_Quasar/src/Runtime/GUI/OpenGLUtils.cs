@@ -63,7 +63,7 @@ namespace Quasar.Runtime.GUI {
 			// raw pointer.
 			var h = System.Runtime.InteropServices.GCHandle.Alloc (colormap, System.Runtime.InteropServices.GCHandleType.Pinned);
 			unsafe {
-				GL.Uniform4 (GL.GetUniformLocation (programId, name), 4 * colormap.Length, (float*)(void*)h.AddrOfPinnedObject ());
+				GL.Uniform4 (GL.GetUniformLocation (programId, name), colormap.Length, (float*)(void*)h.AddrOfPinnedObject ());
 			}
 			h.Free ();
 		}
