@@ -1205,7 +1205,7 @@ namespace Quasar.Runtime.GUI
             var regex = new Regex(@"[a-zA-Z]+");
             var match = regex.Match(colorStr);
             // Single-letter colour codes take precedence; other words are looked up as named .NET
-            // colours, and unknown names become black.
+            // colours, then scanned for a colour letter, and otherwise become black.
             if (match.Success && _colors.ContainsKey(match.Value))
             {
                 return _colors[match.Value];
@@ -1213,7 +1213,12 @@ namespace Quasar.Runtime.GUI
             var col = Color.FromName(match.Value);
             // Color.FromName returns a transparent colour for unknown names, so an alpha below 255
             // means the lookup failed.
-            return col.A == 255 ? col : Color.Black;
+            if (col.A == 255)
+                return col;
+            foreach (char c in match.Value)
+                if (_colors.ContainsKey(c.ToString()))
+                    return _colors[c.ToString()];
+            return Color.Black;
         }
 
         public static void ParseLineStyle(QValue value, out DashStyles lineStyle, out MarkerTypes marker)
@@ -1226,7 +1231,7 @@ namespace Quasar.Runtime.GUI
                 return;
             // The longer dash patterns are listed before their prefixes, so "--" wins over "-".
             // Later matches override earlier ones of the same kind.
-            var regex = new Regex(@"(\-\-|\-\-\.|\-\.\.|\-\.|:|\-|\.|\+|\*|[xosdt])");
+            var regex = new Regex(@"(\-\-\.|\-\-|\-\.\.|\-\.|:|\-|\.|\+|\*|[xosdt])");
             var matches = regex.Matches((string)value.value);
             foreach(Match match in matches)
             {
