@@ -28,6 +28,9 @@ namespace Quasar.Runtime.GUI.Widgets
 
 		private Widget child;
 
+		// The window whose key events are currently hooked; null when none are hooked.
+		private Gtk.Window keyWindow;
+
 		/// <summary>
 		/// Gets or sets the renderer type.
 		/// </summary>
@@ -74,6 +77,8 @@ namespace Quasar.Runtime.GUI.Widgets
 				}
 
 				this.Add(this.child);
+				if(this.IsRealized)
+					this.RegisterHandlers();
 
 				// The context menu is attached to each new surface, because a renderer switch
 				// replaces the child.
@@ -239,6 +244,7 @@ namespace Quasar.Runtime.GUI.Widgets
 		/// <param name="e">Event parameters.</param>
 		void OnDestroyed(object sender, EventArgs e)
 		{
+			UnregisterHandlers();
 			// Balances the Addref from the constructor.
 			Plot.Release();
 			child.Dispose();
@@ -252,8 +258,9 @@ namespace Quasar.Runtime.GUI.Widgets
 			child.ButtonPressEvent += Child_ButtonPressEvent;
 			child.MotionNotifyEvent += Child_MotionNotifyEvent;
 			child.ButtonReleaseEvent += Child_ButtonReleaseEvent;
-			GetParentWindow().KeyPressEvent += Child_KeyPressEvent;
-			GetParentWindow().KeyReleaseEvent += Child_KeyReleaseEvent;
+			keyWindow = GetParentWindow();
+			keyWindow.KeyPressEvent += Child_KeyPressEvent;
+			keyWindow.KeyReleaseEvent += Child_KeyReleaseEvent;
 		}
 
 		/// <summary>
@@ -264,8 +271,12 @@ namespace Quasar.Runtime.GUI.Widgets
 			child.ButtonPressEvent -= Child_ButtonPressEvent;
 			child.MotionNotifyEvent -= Child_MotionNotifyEvent;
 			child.ButtonReleaseEvent -= Child_ButtonReleaseEvent;
-			GetParentWindow().KeyPressEvent -= Child_KeyPressEvent;
-			GetParentWindow().KeyReleaseEvent -= Child_KeyReleaseEvent;
+			if(keyWindow != null)
+			{
+				keyWindow.KeyPressEvent -= Child_KeyPressEvent;
+				keyWindow.KeyReleaseEvent -= Child_KeyReleaseEvent;
+				keyWindow = null;
+			}
 		}
 
 		/// <summary>
