@@ -19,6 +19,11 @@ namespace Quasar.Runtime.GUI.Widgets
 			else
 			{
 				ComboBox = CreateComboBox();
+				if(!createListStore && contents != null)
+				{
+					foreach(string content in contents)
+						ComboBox.AppendText(content);
+				}
 			}
 			
 			if(createListStore)
@@ -104,7 +109,7 @@ namespace Quasar.Runtime.GUI.Widgets
 			get
 			{
 				Gtk.TreeIter iter;
-				if(this.ComboBox.GetActiveIter(out iter))
+				if(this.Model != null && this.ComboBox.GetActiveIter(out iter))
 				{
 					return this.Model.GetValue(iter, 1);
 				}
