@@ -361,6 +361,8 @@ namespace Quasar.TypeSystem
                         dimExprsOut[i] = new ExpressionTreeNode(new Symbol(Convert.ToInt32(val.Value.value)));
                         result = true;
                     }
+                    else
+                        dimExprsOut[i] = dimExprs[i].DeepCopy();
                     if (!isEvaluatable)
                         throw new TypeParserException("Type '{0}': expression '{1}' cannot be evaluated in the current context!", typeString.Value, dimExprs[i]);
                 }
