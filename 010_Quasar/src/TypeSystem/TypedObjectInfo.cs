@@ -133,9 +133,8 @@ namespace Quasar.TypeSystem
 
 		public override int GetHashCode()
 		{
-            // The base hash is per instance, while Equals compares only name and module, so two
-            // equal infos can have different hash codes.
-            return base.GetHashCode() ^ (this.module_name == null ? 0 : this.module_name.GetHashCode()) ^ (this.name == null ? 0 : this.name.GetHashCode());
+            // The hash uses only name and module, the same members that Equals compares.
+            return (this.module_name == null ? 0 : this.module_name.GetHashCode()) ^ (this.name == null ? 0 : this.name.GetHashCode());
 		}
 
 		public int GenericTypeParamCount
@@ -613,7 +612,7 @@ namespace Quasar.TypeSystem
 	                    // whole object is marked NoMarshalling and offset calculation stops here;
 	                    // this also clears any RequiresMarshalling set by earlier fields, and
 	                    // later fields keep whatever offsets they had.
-	                    this.flags = TypedObjectFlags.NoMarshalling;
+	                    this.flags = (this.flags & ~TypedObjectFlags.RequiresMarshalling) | TypedObjectFlags.NoMarshalling;
 			            return;
 
 		            default:
@@ -625,6 +624,7 @@ namespace Quasar.TypeSystem
                 if (env.packingSize == 1)
                     fieldAlignment = 1;
 
+                marshalledSize = field.offset = Align(marshalledSize, fieldAlignment);
                 marshalledSize += field.size;
                 marshalledSize = Align(marshalledSize, fieldAlignment);
                 alignmentSize = Math.Max(alignmentSize, fieldAlignment);
@@ -698,7 +698,7 @@ namespace Quasar.TypeSystem
 					inst.Addref();
 				return (T)(object)inst;
 			}
-			return (T)(object)new QObject(engine, typeInfo ?? new QTypeInfo { typeSpec = QValue.Types.QVT_TYPEINFO, typedObjectDef = this }, addRef, true);
+			return (T)(object)new QObject(engine, typeInfo ?? new QTypeInfo { typeSpec = QValue.Types.QVT_UNTYPEDOBJECT, typedObjectDef = this }, addRef, true);
 		}
 
 	    public QTypedObject CreateInstanceFromRaw(object rawData, bool addRef)
