@@ -32,7 +32,7 @@ namespace Quasar.Utils
 		private IntPtr ptr;
 
 		/// <summary>
-		/// amount of bytes inside the buffer.
+		/// amount of elements inside the buffer.
 		/// </summary>
 		private long length;
 
@@ -49,9 +49,8 @@ namespace Quasar.Utils
 		{
 			this.array = array;
 			elemSize = Marshal.SizeOf(typeof(T));
-			// Here length holds the byte count of the array, for example 10 floats at 4 bytes each
-			// give 40.
-			length = elemSize * array.Length;
+			// Here length holds the element count of the array, for example 10 floats give 10.
+			length = array.Length;
 			
 			// pin memory span, so we can point to it
 			handle = GCHandle.Alloc(array, GCHandleType.Pinned);
@@ -93,7 +92,7 @@ namespace Quasar.Utils
 		/// </summary>
 		public long SizeBytes
 		{
-			// The stored length times the element size, for example 40 times 4 gives 160.
+			// The stored length times the element size, for example 10 times 4 gives 40.
 			get { return length * elemSize; }
 		}
 
@@ -389,8 +388,8 @@ namespace Quasar.Utils
 			set {
 				handle.Free();
 				array = value;
-				// As in the array constructor, this stores elements times element size.
-				this.length = elemSize * array.Length;
+				// As in the array constructor, this stores the element count.
+				this.length = array.Length;
 				handle = GCHandle.Alloc(array, GCHandleType.Pinned);
 				ptr = handle.AddrOfPinnedObject();
 			}
