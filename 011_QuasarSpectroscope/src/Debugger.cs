@@ -1845,7 +1845,10 @@ namespace Quasar.Spectroscope
                 // An exception captured in FunctionDebugger is rethrown here, on the interpreter
                 // thread that hit the break.
                 if (state.ex != null)
+                {
+                    this.sessions.Pop();
                     throw state.ex;
+                }
             }
 
             if (OnDebuggerContinue != null)
