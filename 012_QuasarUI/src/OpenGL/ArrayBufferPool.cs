@@ -98,6 +98,7 @@ namespace Quasar.UI.OpenGL
                 if (q != null && q.Count > 0)
                 {
                     var bufferData = q.Dequeue();
+                    bufferLookup.Remove(bufferData.glBufferId);
                     bufferData.Dispose();
                     freeSize -= 1 << j;
                     break;
