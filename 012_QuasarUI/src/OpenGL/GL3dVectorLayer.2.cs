@@ -120,8 +120,7 @@ shading - shading level used for rendering voxels (between 0 and 1).
 ")]
         public void fillvoxels(QValue[] args)
         {
-            // Accepts one to four arguments. With two arguments args[2] is read below and goes out
-            // of range, so offset needs count too.
+            // Accepts one to four arguments; without count the rest of the matrix is drawn.
             if (args.Length < 1 || args.Length > 4)
                 throw new ArgumentException("qglvectorlayer3d.fillvoxels: invalid number of parameters!");
 
@@ -145,7 +144,7 @@ shading - shading level used for rendering voxels (between 0 and 1).
             else
             {
                 int coords_offset = args[1].ToInt32();
-                int coords_count = args[2].ToInt32();
+                int coords_count = args.Length > 2 ? args[2].ToInt32() : Math2.LongToInt(coords.numel) - coords_offset;
                 float shading = args.Length < 4 ? 0f : args[3].ToFloat();
 
                 Add(new FillVoxelsFromMatrix(this, coords, coords_offset, coords_count, null, 0,0, 3, shading ));
@@ -213,7 +212,7 @@ offset - offset of the vertex to start drawing
 count - number of vertices to draw")]
         public void drawpoints(QValue[] args)
         {
-            // Accepts one or three arguments in practice; two arguments read args[2] out of range.
+            // Accepts one to three arguments; without count the rest of the matrix is drawn.
             if (args.Length < 1 || args.Length > 3)
                 throw new ArgumentException("qglvectorlayer3d.fillquads: invalid number of parameters!");
 
@@ -227,7 +226,7 @@ count - number of vertices to draw")]
             else
             {
                 int coords_offset = args[1].ToInt32();
-                int coords_count = args[2].ToInt32();
+                int coords_count = args.Length > 2 ? args[2].ToInt32() : Math2.LongToInt(coords.numel) - coords_offset;
                 Add(new DrawPrimitiveFromMatrix(coords,  coords_offset, coords_count, null, 0,0, currentTexture, 3, BeginMode.Points));
             }
         }
