@@ -340,18 +340,19 @@ namespace Quasar.UI.OpenGL
                         }
 
                         if (!HasIndexBuffer)
-                            GL.DrawArrays(mode, Math2.LongToInt(coords_offset), Math2.LongToInt(coords_count / num_comp));
+                            GL.DrawArrays(mode, Math2.LongToInt(coords_offset / num_comp), Math2.LongToInt(coords_count / num_comp));
                         else
                         {
                             TransferIndexData();
                             GL.BindBuffer(BufferTarget.ElementArrayBuffer, indexBuffer);
 
                             // The whole index matrix is drawn with DrawElements; a sub-range uses
-                            // DrawRangeElements with the range passed as start and end.
+                            // DrawRangeElements starting at its byte offset in the index buffer.
                             if (index_offset == 0 && index_count == indices.numel)
-                                GL.DrawElements(mode, Math2.LongToInt(indices.numel / num_comp), GetIndexElementType(), IntPtr.Zero);
+                                GL.DrawElements(mode, Math2.LongToInt(indices.numel), GetIndexElementType(), IntPtr.Zero);
                             else
-                                GL.DrawRangeElements(mode, Math2.LongToInt(index_offset), Math2.LongToInt(index_offset+index_count), Math2.LongToInt(index_count), GetIndexElementType(), IntPtr.Zero);
+                                GL.DrawRangeElements(mode, 0, Math2.LongToInt(coords.numel / num_comp - 1), Math2.LongToInt(index_count), GetIndexElementType(), new IntPtr(index_offset * indices.ElemSize));
+                            GL.BindBuffer(BufferTarget.ElementArrayBuffer, 0);
                             
                         }
 
@@ -363,6 +364,7 @@ namespace Quasar.UI.OpenGL
                         {
                             GL.DisableVertexAttribArray(0);
                         }
+                        GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
                     }
                     else
                     {
@@ -385,7 +387,7 @@ namespace Quasar.UI.OpenGL
                             else
                                 GL.VertexAttribPointer(0, num_comp, GetVertexAttribPointerType(), false, 0, handle.AddrOfPinnedObject());
 
-                            GL.DrawArrays(mode, Math2.LongToInt(coords_offset), Math2.LongToInt(coords_count / num_comp));
+                            GL.DrawArrays(mode, Math2.LongToInt(coords_offset / num_comp), Math2.LongToInt(coords_count / num_comp));
                             handle.Free();
                         }
                         else
@@ -400,10 +402,10 @@ namespace Quasar.UI.OpenGL
                                 GL.VertexAttribPointer(0, num_comp, GetVertexAttribPointerType(), false, 0, handle.AddrOfPinnedObject());
 
                             if (index_offset == 0 && index_count == indices.numel)
-                                GL.DrawElements(mode, Math2.LongToInt(indices.numel / num_comp), GetIndexElementType(), handleix.AddrOfPinnedObject());
+                                GL.DrawElements(mode, Math2.LongToInt(indices.numel), GetIndexElementType(), handleix.AddrOfPinnedObject());
                             else
                             {
-                                GL.DrawRangeElements(mode, Math2.LongToInt(index_offset), Math2.LongToInt(index_offset + index_count), Math2.LongToInt(index_count), GetIndexElementType(), handleix.AddrOfPinnedObject());
+                                GL.DrawRangeElements(mode, 0, Math2.LongToInt(coords.numel / num_comp - 1), Math2.LongToInt(index_count), GetIndexElementType(), new IntPtr(handleix.AddrOfPinnedObject().ToInt64() + index_offset * indices.ElemSize));
                             }
                             handleix.Free();
                             handle.Free();
@@ -457,7 +459,7 @@ namespace Quasar.UI.OpenGL
                         if (index_offset == 0 && index_count == indices.numel)
                             GL.DrawElements(mode, Math2.LongToInt(indices.numel), GetIndexElementType(), IntPtr.Zero);
                         else
-                            GL.DrawRangeElements(mode, Math2.LongToInt(index_offset), Math2.LongToInt(index_offset + index_count), Math2.LongToInt(index_count), GetIndexElementType(), IntPtr.Zero);
+                            GL.DrawRangeElements(mode, 0, Math2.LongToInt(coords.numel - 1), Math2.LongToInt(index_count), GetIndexElementType(), new IntPtr(index_offset * indices.ElemSize));
 
                         // Unbinds the index buffer so later client-pointer draws do not read
                         // indices from it.
@@ -468,6 +470,7 @@ namespace Quasar.UI.OpenGL
                         else
                         data.RestoreVertexBufferState();
                     }
+                    GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
                 }
 
 
@@ -479,7 +482,7 @@ namespace Quasar.UI.OpenGL
             /// Copies the requested range of coords into this command's vertex buffer, allocating
             /// the buffer once at the size of the full matrix so any later range fits. The range
             /// keeps its original byte offset inside the buffer, which is why draws use
-            /// coords_offset as first vertex.
+            /// the vertex at coords_offset as first vertex.
             /// </summary>
             private void TransferVertexData()
             {
@@ -751,9 +754,9 @@ namespace Quasar.UI.OpenGL
 
                 bool useBlending = texture.NumChannels > 3;
 
-                // The channels are divided by 255, so Color4 values already in the range 0 to 1
-                // come out much darker; the alpha test below compares the raw alpha.
-                GL.Color4(new float[] { (penColor.R / 255f), (penColor.G / 255f), (penColor.B / 255f), (penColor.A / 255f) });
+                // The Color4 channels are already in the range 0 to 1 and are passed as they are;
+                // the alpha test below compares the same alpha.
+                GL.Color4(new float[] { penColor.R, penColor.G, penColor.B, penColor.A });
 
                 if (useBlending || penColor.A < 1.0)
                 {
