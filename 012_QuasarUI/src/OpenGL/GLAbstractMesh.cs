@@ -78,9 +78,9 @@ namespace Quasar.UI.OpenGL
                 if (value.elemTypeId != MatrixElemTypeId.TypedObject)
                     throw new ArgumentException("OpenGL display: an object matrix is expected!");
 
-                // Reset buffer update, as the pointers to the new buffer's data will be set.
-                updateBufferPtr = false;
-                // Every assignment forces an upload on the next Draw. updateBufferPtr stays false
+                // Keep a buffer reallocation that is still pending from an earlier assignment.
+                updateBufferPtr = updateBufferPtr && updateData;
+                // Every assignment forces an upload on the next Draw. updateBufferPtr is not set
                 // when the same object is reassigned, so only its contents are rewritten into the
                 // existing buffer.
                 updateData = true;
@@ -207,7 +207,10 @@ namespace Quasar.UI.OpenGL
         {
             // A zero pointer means nothing was registered yet, so there is nothing to unregister.
             if (graphicsResource.Pointer != IntPtr.Zero)
+            {
                 CuMgr.cuda.LastError = CUDADriver.cuGraphicsUnregisterResource(graphicsResource);
+                graphicsResource = new CUGraphicsResource();
+            }
         }
 
         public void DisposeOpenGLResources()
@@ -282,7 +285,7 @@ namespace Quasar.UI.OpenGL
                 GL.Disable(EnableCap.ColorMaterial);
                 GL.Disable(EnableCap.Lighting);
             }
-            glData.RestoreVertexBufferState();
+            glData.RestoreVertexBufferStateLegacyGL();
             hasUpdates = false;
         }
     }
