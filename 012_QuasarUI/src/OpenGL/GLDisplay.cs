@@ -83,7 +83,7 @@ namespace Quasar.UI.OpenGL
             glControl = new Gtk.GLWidget() { HeightRequest = 600 };
             // The GL widget must request these events, or it receives no motion, button, key or
             // scroll signals.
-            glControl.Events |= EventMask.ButtonMotionMask | EventMask.ButtonPressMask | EventMask.KeyPressMask | EventMask.KeyReleaseMask | EventMask.ScrollMask;
+            glControl.Events |= EventMask.ButtonMotionMask | EventMask.ButtonPressMask | EventMask.ButtonReleaseMask | EventMask.KeyPressMask | EventMask.KeyReleaseMask | EventMask.ScrollMask;
             // Keyboard camera control needs the GL widget to be focusable.
             glControl.CanFocus = true;
 
@@ -716,6 +716,7 @@ namespace Quasar.UI.OpenGL
             // axis, so this mirrors the image vertically. ReadPixels returns the bottom row first,
             // so the mirroring leaves the top row of the scene in the first matrix row.
             UpdateViewport(colorImg.dim2, colorImg.dim1, true);
+            GL.Viewport(viewport);
             // Clearing viewportDirty stops PrepareRendering from replacing the offscreen
             // projection with one sized for the widget.
             viewportDirty = false;
@@ -852,7 +853,6 @@ namespace Quasar.UI.OpenGL
                     // The float buffers hold values in the range 0 to 1, so multiplying by 255
                     // gives 8-bit pixel levels; for depth this means the far plane becomes 255.
                     outMat.inplace_Multiply(255);
-                    outMat.Release();
                     outMat.BeginRead();
 
                     using (System.Drawing.Bitmap map = CoreLibrary.BitmapFromData(outMat.elemTypeId, outMat.raw, outMat.dims))
