@@ -146,7 +146,7 @@ Remarks:
 								Vector3 normal = Vector3.Cross(new Vector3(faceVertices[1].position) - new Vector3(faceVertices[0].position), new Vector3(faceVertices[2].position) - new Vector3(faceVertices[0].position));
 								normal.Normalize();
 								for(int i=0; i<components.Length; i++)
-									faceVertices[i].normals = normal * 4;
+									faceVertices[i].normals = normal;
 							}
 							
 							int vertexOffset = vertices.Count;
