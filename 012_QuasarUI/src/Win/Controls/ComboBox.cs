@@ -203,7 +203,7 @@ namespace Quasar.UI.Win.Controls
             {
                 // Picks the first item whose text matches; without a match the selection stays
                 // unchanged.
-                for (int i = 0; i < _items.numel; i++)
+                for (int i = 0; _items != null && i < _items.numel; i++)
                 {
                     // In this case we allow linear search for simplicity
                     if (GetItemText(i) == value)
