@@ -159,7 +159,8 @@ namespace Quasar.UI.Win.Controls
             else
                 childrenAspect[gridPosX, gridPosY] = aspect;
 
-            UpdateSubplotAspect(gridPosX, gridPosY);
+            if (table.IsRealized && children[gridPosX, gridPosY] != null)
+                UpdateSubplotAspect(gridPosX, gridPosY);
         }
 
         /// <summary>
@@ -169,9 +170,9 @@ namespace Quasar.UI.Win.Controls
         private void UpdateAspect()
         {
             Gdk.Geometry geo = new Gdk.Geometry();
-            geo.MinAspect = aspect.Value;
+            geo.MinAspect = aspect ?? 0.0D;
             geo.MaxAspect = geo.MinAspect;
-            this.GetParentWindow().SetGeometryHints(table, geo, Gdk.WindowHints.Aspect);
+            this.GetParentWindow().SetGeometryHints(table, geo, aspect.HasValue ? Gdk.WindowHints.Aspect : (Gdk.WindowHints)0);
         }
 
         /// <summary>
@@ -181,9 +182,9 @@ namespace Quasar.UI.Win.Controls
         private void UpdateSubplotAspect(int col, int row)
         {
             Gdk.Geometry geo = new Gdk.Geometry();
-            geo.MinAspect = childrenAspect[col,row].Value;
+            geo.MinAspect = childrenAspect[col,row] ?? 0.0D;
             geo.MaxAspect = geo.MinAspect;
-            this.GetParentWindow().SetGeometryHints(children[col, row], geo, Gdk.WindowHints.Aspect);
+            this.GetParentWindow().SetGeometryHints(children[col, row], geo, childrenAspect[col, row].HasValue ? Gdk.WindowHints.Aspect : (Gdk.WindowHints)0);
         }
 
         [QObject.MemberVisibleAttribute(callOnMainThread = true)]
