@@ -210,7 +210,7 @@ namespace Quasar.UI.Win
         [Description("Returns the index of the monitor that contains this window.")]
         public int monitor_index {
             // Uses the default screen, which may not be the screen the window is on.
-            get { return Gdk.Screen.Default.GetMonitorAtWindow(window.RootWindow); }
+            get { return Gdk.Screen.Default.GetMonitorAtWindow(window.GdkWindow); }
             set { throw new NotSupportedException(); }
         }
         
