@@ -515,7 +515,7 @@ list: a vector of string values, where each string value is a camera device name
                 }
             }
             // Both struct layouts are filled in full because use_pack1 is only checked when the
-            // player is called. Note that the filter delegate below is stored only in args, not in
+            // player is called. Note that the filter delegate below is stored in both args and
             // args_p1.
             TNG_PlayVideoArgs args = new TNG_PlayVideoArgs();
             args.size = Marshal.SizeOf(typeof(TNG_PlayVideoArgs));
@@ -703,6 +703,7 @@ list: a vector of string values, where each string value is a camera device name
                         return true;
                     }
                     );
+                args_p1.frameFilter = args.frameFilter;
             }
             try
             {
