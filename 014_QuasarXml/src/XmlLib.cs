@@ -136,9 +136,9 @@ namespace Quasar.Xml
         [System.ComponentModel.Description("function: qxmlnode.remove\n\nRemoves the specified child XML node\n\nUsage:\nfunction [] = qxmlnode.remove(child : qxmlnode)")]
         public void remove(XmlNode node)
         {
-            // Only the DOM node is detached; the wrapper stays in _children until the next
-            // rebuild, so children may still list it.
+            // The DOM node is detached and its wrapper is dropped from _children.
             this._wrappedNode.RemoveChild(node._wrappedNode);
+            this._children.RemoveAll(n => ReferenceEquals(n._wrappedNode, node._wrappedNode));
         }
 
         [QObject.MemberVisible]
@@ -158,8 +158,9 @@ namespace Quasar.Xml
         [System.ComponentModel.Description("function: qxmlnode.clear\n\nRemoves all child nodes of this XML node\n\nUsage:\nfunction [] = qxmlnode.clear()")]
         public void clear()
         {
-            // RemoveAll also strips attributes, and the _children cache is left untouched.
+            // RemoveAll also strips attributes, and the _children cache is emptied as well.
             this._wrappedNode.RemoveAll();
+            this._children.Clear();
         }
 
         [QObject.MemberVisible("vec[qxmlnode]")]
@@ -417,8 +418,9 @@ namespace Quasar.Xml
                     if (m.IsElemRefCountable || m.elemTypeId == MatrixElemTypeId.QValue) {
                         // Children are placed by their position, not by their index attribute;
                         // this relies on the order in which serialize wrote them.
-                        for (int i = 0; i < child._children.Count; i++) {
-                            var elem = deserialize(child._children[i]);
+                        XmlNode dataNode = child.get("data");
+                        for (int i = 0; i < dataNode._children.Count; i++) {
+                            var elem = deserialize(dataNode._children[i]);
                             m.SetAt(i, elem);
                             elem.Dispose();
                         }
