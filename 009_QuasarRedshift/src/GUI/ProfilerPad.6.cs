@@ -297,9 +297,8 @@ namespace Quasar.Redshift.GUI
 
                 treeView.AppendColumn(lineColumn);
 
-                // The comparer passed here receives the column index that CompareHotspotNode
-                // shifts by one, so the column order appended above must match the HotspotNode
-                // column numbers.
+                // The comparer passed here receives the view column index that CompareHotspotNode
+                // shifts by one, so its cases follow the column order appended above.
                 treeView.MakeAutoSortable<HotspotNode>(CompareHotspotNode);
             }
 
@@ -308,8 +307,8 @@ namespace Quasar.Redshift.GUI
                 int c = 0;
 
                 // The incoming column index is zero-based; incrementing it first makes the cases
-                // line up with the TreeNodeValue column numbers of HotspotNode, so case 1 is index
-                // and case 10 is statement.
+                // line up with the view columns appended above, so case 1 is index, case 7 is the
+                // line number column and case 9 is statement.
                 switch (++column)
                 {
                     case 1:
@@ -332,17 +331,16 @@ namespace Quasar.Redshift.GUI
                         break;
                     case 7:
                         c = a.moduleName.CompareTo(b.moduleName);
+                        if (c == 0)
+                            c = a.lineNumber.CompareTo(b.lineNumber);
                         break;
                     case 8:
-                        c = a.lineNumber.CompareTo(b.lineNumber);
-                        break;
-                    case 9:
                         // Rows are ordered by their first object id only; an empty oids array
                         // compares as 0 through FirstOrDefault, so such rows sort together with
                         // any row whose first id is 0.
                         c = a.oids.FirstOrDefault().CompareTo(b.oids.FirstOrDefault());
                         break;
-                    case 10:
+                    case 9:
                         c = a.statement.CompareTo(b.statement);
                         break;
                 }
