@@ -664,10 +664,10 @@ namespace Quasar.Redshift.GUI
 
             protected override void Profiler_Update(ExtendedProfiler profiler)
             {
-                // The function and kernel trees are emptied before refilling; the memory transfer
-                // tree is not cleared here, so its rows add up over repeated updates.
+                // The function, kernel and memory transfer trees are emptied before refilling.
                 functionTree.Clear();
                 kernelTree.Clear();
+                memTransferTree.Clear();
 
                 // The profiler is closed before any summary is collected, and every later call
                 // below reads from it in that closed state.
