@@ -743,6 +743,93 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// Profile &gt; Start of a program run on the CPU opens its summary; the memory profiler page
+		/// takes that profile, which has no GPU events. (The page is made as the summary's Memory
+		/// profiler button makes it, but not shown: its OpenGL views are not drawn here.)
+		/// </summary>
+		[Fact]
+		public void TheMemoryProfilerTakesAProfileWithoutGpuEvents()
+		{
+			string file = Path.Combine(ide.Dir, "prof_mem.q");
+			File.WriteAllText(file, "function [] = main()\n    s = 0\n    for k=1..20\n        x = ones(64,64) * k\n        s = s + sum(x)\n    end\n    print s\nend\n");
+			Quasar.Profiler.ExtendedProfiler profile = null;
+			Exception thrown = null;
+			UiThread.Run(() =>
+			{
+				Assert.True(RedshiftCore.Workspace.OpenDocument(file));
+				int start = ImmediateWindow().Text.Length;
+				RedshiftCore.Actions.Profile.Start.Activate();
+				WaitForImmediateWindow(start, "Program finished!");
+				var clock = Stopwatch.StartNew();
+				while ((profile = Widgets<ProfilerPad.ProfileDashboardPage>(RedshiftCore.MainWindow.Window).Select(p => p.Profiler)
+					.FirstOrDefault(p => p.GetProgram("prof_mem") != null)) == null && clock.Elapsed.TotalSeconds < 20)
+					UiThread.Pump();
+				var page = (ProfilerPad.ProfilerPage)Activator.CreateInstance(typeof(ProfilerPad).GetNestedType("MemoryProfilerPage", System.Reflection.BindingFlags.NonPublic), true);
+				thrown = Record.Exception(() => page.Profiler = profile);
+				page.Destroy();
+				RedshiftCore.Workspace.CloseActiveDocument();
+			});
+			Assert.Empty(profile.GpuTimelineData);
+			Assert.Null(thrown);
+		}
+
+		/// <summary>
+		/// A watched cube whose expression is changed (typed, then Return) to another value of the
+		/// same size keeps one table and one selector of its third index.
+		/// </summary>
+		[Fact]
+		public void AWatchUpdatedWithACubeOfTheSameSizeKeepsOneTable()
+		{
+			string[] widgets = null;
+			UiThread.Run(() =>
+			{
+				RedshiftCore.VariableWatch.AddWatch("ones(3,4,2)", true);
+				Entry entry = Widgets<ComboBoxEntry>(CurrentWatch()).Single().Entry;
+				entry.Text = "zeros(3,4,2)";
+				entry.GrabFocus();
+				SendKey(entry, (uint)Gdk.Key.Return);
+				widgets = new[] { "tables " + Widgets<TreeView>(CurrentWatch()).Count(), "selectors " + Widgets<SpinButton>(CurrentWatch()).Count() };
+				RedshiftCore.VariableWatch.RemoveCurrentWatch();
+			});
+			Assert.Equal(new[] { "tables 1", "selectors 1" }, widgets);
+		}
+
+		/// <summary>
+		/// Selecting several rows of a watched object (its tree allows it) is taken without an error.
+		/// </summary>
+		[Fact]
+		public void SeveralRowsOfAWatchedObjectCanBeSelected()
+		{
+			int selected = 0;
+			UiThread.Run(() =>
+			{
+				// As Edit > Evaluate selection runs them in the immediate window.
+				foreach (string line in new[] { "watched = object()", "watched.a = 1", "watched.b = 2" })
+				{
+					int start = ImmediateWindow().Text.Length;
+					RedshiftCore.CommandWindow.EvaluateText(line);
+					WaitForImmediateWindow(start, ":: ");
+				}
+
+				RedshiftCore.VariableWatch.AddWatch("watched", true);
+				TreeView tree = Widgets<TreeView>(CurrentWatch()).Single();
+				tree.ExpandAll();
+				tree.Selection.SelectAll();
+				UiThread.Pump();
+				selected = tree.Selection.CountSelectedRows();
+				RedshiftCore.VariableWatch.RemoveCurrentWatch();
+			});
+			Assert.Equal(3, selected);
+		}
+
+		/// <summary>The page of the watch pad that is shown.</summary>
+		static Widget CurrentWatch()
+		{
+			Notebook watches = RedshiftCore.VariableWatch.Canvas;
+			return watches.GetNthPage(watches.CurrentPage);
+		}
+
+		/// <summary>
 		/// Opens a new file holding <paramref name="text"/>; returns its editor, which has the focus.
 		/// </summary>
 		TextEditor OpenText(string name, string text)
