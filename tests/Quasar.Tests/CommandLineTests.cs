@@ -61,12 +61,12 @@ namespace Quasar.Tests
 			Assert.DoesNotContain("Unhandled Exception", output);
 		}
 
-		/// <summary>Writes program to prog.q in a fresh folder and runs Quasar.exe (options first) on it.</summary>
-		static string Run(string program, out int exitCode, string options = "")
+		/// <summary>Writes program to prog.q in a fresh folder and runs Quasar.exe (options first) on it (HOME: home, or a fresh folder when null).</summary>
+		static string Run(string program, out int exitCode, string options = "", string home = null)
 		{
 			string dir = Programs.NewDir();
 			File.WriteAllText(Path.Combine(dir, "prog.q"), program);
-			try { return Programs.Quasar(options + " prog.q", dir, out exitCode); }
+			try { return Programs.Quasar(options + " prog.q", dir, out exitCode, home); }
 			finally { Directory.Delete(dir, true); }
 		}
 
@@ -240,6 +240,52 @@ namespace Quasar.Tests
 				"print m, \" \", y, \" \", A, \" \", z\n", out int exitCode);
 			Assert.Equal(0, exitCode);
 			Assert.Contains("9 [9, 81, 4, 49] [0, 2, 4, 6] [6, 12, 18]\n", output);
+		}
+
+		[Fact]
+		public void CatchHandlesErrorsOfCalledFunctionsAlsoUnderTheProfiler()
+		{
+			// An argument of the wrong type is caught by the caller, which goes on in its own scope;
+			// under the profiler a handled error does not end the program either, however many
+			// errors a loop catches.
+			string program = "function y = twice(x : scalar)\n    y = 2 * x\nendfunction\n" +
+				"function [] = main()\n    a = 5\n    c = cell(1)\n    c[0] = \"text\"\n" +
+				"    try\n        b = twice(c[0])\n    catch e\n        print \"caught\"\n    endtry\n" +
+				"    n = 0\n    for i = 1..100000\n        try\n            error \"boom\"\n        catch e\n            n += 1\n        endtry\n    endfor\n" +
+				"    print \"a = \", a, \", \", twice(a), \", n = \", n\nendfunction\n";
+			foreach (string options in new[] { "", "--profile" })
+			{
+				string output = Run(program, out int exitCode, options);
+				Assert.Equal(0, exitCode);
+				Assert.Contains("caught\na = 5, 10, n = 100000\n", output);
+			}
+		}
+
+		[Fact]
+		public void LargeIntegerLiteralsBecomeScalars()
+		{
+			// A decimal literal beyond the int range is read as a double, as hex literals are.
+			string output = Run("x = 3000000000\nprint x + 1\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("3000000001\n", output);
+		}
+
+		[Fact]
+		public void SavedConfigurationKeepsItsPlaceholders()
+		{
+			// The configuration written to a new home keeps ${ASSEMBLY_DIR}, not this machine's path.
+			string home = Programs.NewDir("quasar-home-");
+			try
+			{
+				string output = Run("print 1 + 1\n", out int exitCode, home: home);
+				Assert.Equal(0, exitCode);
+				string config = File.ReadAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"));
+				Assert.Contains("<value>${ASSEMBLY_DIR}/include</value>", config);
+			}
+			finally
+			{
+				Directory.Delete(home, true);
+			}
 		}
 
 		[Fact]
