@@ -107,7 +107,7 @@ namespace Quasar.Computations.CUDA
 
                     case QValue.Types.QVT_LAMBDAEXPRESSION:
                         var fcVal = (QLambdaExpression)item.get(CoreLibrary.ComputationEngine, this).value;
-                        var fc = (CPU.IPinnableObject)fcVal.closure;
+                        var fc = fcVal == null ? null : (CPU.IPinnableObject)fcVal.closure;
 
                         if (fc != null)
                             pinQ.Enqueue(fc);
