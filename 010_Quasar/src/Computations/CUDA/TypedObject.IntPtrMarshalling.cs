@@ -28,6 +28,8 @@ namespace Quasar.Computations.CUDA
                 case QValue.Types.QVT_CELLMATRIX:
                     
                     var m = (CuMatrix)value.value;
+                    if (m == null)
+                        return GetBytes(default(CUdeviceptr));
                     // The pointer is handed to device code that may write through it, so the host
                     // copy is marked as out of date.
                     m.TestAccess(CuMemFlags.InDeviceMemory);
@@ -37,6 +39,8 @@ namespace Quasar.Computations.CUDA
                 case QValue.Types.QVT_COMPLEXMATRIX:
                     
                     var cm = (CuComplexMatrix)value.value;
+                    if (cm == null)
+                        return GetBytes(default(CUdeviceptr));
                     cm.SetDirty(CuMemFlags.DirtyInDevMem);
                     cm.TestAccess(CuMemFlags.InDeviceMemory);
                     return GetBytes(cm.deviceptr);
