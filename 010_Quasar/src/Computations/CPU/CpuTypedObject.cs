@@ -131,13 +131,13 @@ namespace Quasar.Computations.CPU
                 case QValue.Types.QVT_CELLMATRIX:
 
                     var matrix = (Matrix)value.value;
-                    bytes = GetBytes(matrix.unmanagedptr);
+                    bytes = matrix == null ? GetBytes(IntPtr.Zero) : GetBytes(matrix.unmanagedptr);
                     break;
 
                 case QValue.Types.QVT_COMPLEXMATRIX:
 
                     var complex_matrix = (ComplexMatrix)value.value;
-                    bytes = GetBytes(complex_matrix.unmanagedptr);
+                    bytes = complex_matrix == null ? GetBytes(IntPtr.Zero) : GetBytes(complex_matrix.unmanagedptr);
                     break;
 
                 case QValue.Types.QVT_TYPEDOBJECT:
