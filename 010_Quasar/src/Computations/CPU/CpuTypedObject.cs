@@ -545,7 +545,7 @@ namespace Quasar.Computations.CPU
 
                         case QValue.Types.QVT_LAMBDAEXPRESSION:
                             var lambdaExpr = (QLambdaExpression)field.get(computationEngine, this).value;
-                            var _obj2 = (IPinnableObject)lambdaExpr.closure;
+                            var _obj2 = lambdaExpr == null ? null : (IPinnableObject)lambdaExpr.closure;
 
                             if (_obj2 != null)
                                 pinQ.Enqueue(_obj2);
