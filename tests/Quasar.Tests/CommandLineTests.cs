@@ -289,6 +289,16 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void ComplexMatrixComparedWithARealScalarGivesAMatrix()
+		{
+			// z == 1 and 2 != z are element-wise, so sum adds their elements (the result was
+			// tagged as a scalar and sum gave it back whole).
+			string output = Run("z = complex([1.0, 2.0, 3.0], [0.0, 0.0, 1.0])\nprint sum(z == 1), \" \", sum(2 != z)\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("1+0i 2+0i\n", output);
+		}
+
+		[Fact]
 		public void VariadicLibraryFunctionsTakeArguments()
 		{
 			// plot and local_threads take params QValue[]: their function type has no inputs and

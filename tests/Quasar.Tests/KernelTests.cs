@@ -183,6 +183,27 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void BlockSizesForAKernelAndForATallBlock()
+		{
+			// opt_block_size with only the kernel function gives the default block (the function
+			// was read as the dimensions); a z extent above the thread limit is halved until it
+			// fits (the y extent stayed 1 and the loop never ended).
+			string output = RunProgram("quasar_kernel_blocks", "function [] = __kernel__ fill_kernel(A : vec'unchecked, pos : int)\n    A[pos] = pos\nendfunction\n\nfunction [] = main()\n    print \"opt: \", opt_block_size(fill_kernel)\n    print \"max: \", max_block_size([1, 1, 4096])\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("opt: [32, 32, 1]\nmax: [1, 1, 1024]", output);
+		}
+
+		[Fact]
+		public void ParallelDoLeavesTheSizeMatrixToItsVariable()
+		{
+			// The size matrix is the caller's: a second parallel_do with the same variable still
+			// finds it.
+			string output = RunProgram("quasar_kernel_size", "function [] = __kernel__ fill_kernel(A : vec'unchecked, pos : int)\n    A[pos] = A[pos] + 1\nendfunction\n\nfunction [] = main()\n    B = zeros(4)\n    sz = [1, 4]\n    parallel_do(sz, B, fill_kernel)\n    parallel_do(sz, B, fill_kernel)\n    print \"twice: \", B, \" \", sz\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("twice: [2, 2, 2, 2] [1, 4]", output);
+		}
+
+		[Fact]
 		public void KernelCallsAVariadicDeviceFunction()
 		{
 			// The arguments after s are packed into args; the first of them is cast to the element
