@@ -2842,12 +2842,10 @@ namespace Quasar.Computations.Math
                 ind[i] = (I[])indices[i].elem;
             }
             R[] dst = (R[])elem;
-            // CountDims of sizes can be shorter than indices.Length, and only the first count
-            // index vectors are then used.
-            int count = CoreUtils.CountDims(sizes);
+            // Sized by indices.Length, as in the non-extended version.
             int total = CoreUtils.Prod(sizes);
-            int[] srcIndex = new int[count];
-            int[] dstIndex = new int[count];
+            int[] srcIndex = new int[indices.Length];
+            int[] dstIndex = new int[indices.Length];
             for (int j = 0; j < total; j++)
             {
                 bool inside = true;
