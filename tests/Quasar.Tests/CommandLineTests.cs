@@ -310,5 +310,65 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.DoesNotContain("Invalid number of arguments", output);
 		}
+
+		[Fact]
+		public void CastToUint32KeepsValuesAboveTheIntRange()
+		{
+			// 3000000000 fits in uint32: it went through an int conversion and printed -1294967296.
+			string output = Run("x = [3000000000.0]\nprint cast(x[0], uint32)\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("3000000000\n", output);
+		}
+
+		[Fact]
+		public void RepmatOfAComplexScalar()
+		{
+			// The complex constant matrix was allocated with the real element type and threw.
+			string output = Run("w = [1+2i]\nprint repmat(w[0], [2, 2])\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("[[1+2i, 1+2i],\n [1+2i, 1+2i]]\n", output);
+		}
+
+		[Fact]
+		public void SqueezeDropsTheSingletonDimensionsOfItsType()
+		{
+			// The squeezed type had rank 2 but the size flags of all four input dimensions, and
+			// size printed [5, 3, 1, 1].
+			string output = Run("c = zeros(1, 5, 1, 3)\nprint size(squeeze(c))\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("[5, 3]\n", output);
+		}
+
+		[Fact]
+		public void NegativeScalarIsTrue()
+		{
+			// Any nonzero scalar is true as a condition, -1 as well as 2 (-1 was false).
+			string output = Run("v = [-1.0, 0.0, 2.0]\nprint v[0] ? 1 : 2, v[1] ? 1 : 2, v[2] ? 1 : 2\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("121\n", output);
+		}
+
+		[Fact]
+		public void FileFunctionsOverwriteAndReadEmptyCsvFields()
+		{
+			// copyfile and movefile replace an existing output (they threw "File already exists");
+			// csvread reads an empty field or line as 0 (it threw a format exception).
+			string dir = Programs.NewDir();
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "a.txt"), "new");
+				File.WriteAllText(Path.Combine(dir, "b.txt"), "old");
+				File.WriteAllText(Path.Combine(dir, "c.txt"), "old");
+				File.WriteAllText(Path.Combine(dir, "e.csv"), "1,2,3\n4,,6\n\n7,8.5,9\n");
+				File.WriteAllText(Path.Combine(dir, "prog.q"), "copyfile(\"a.txt\", \"b.txt\")\nmovefile(\"a.txt\", \"c.txt\")\nprint csvread(\"e.csv\")\n");
+				string output = Programs.Quasar("prog.q", dir, out int exitCode);
+				Assert.Equal(0, exitCode);
+				Assert.Contains("[[  1,   2,   3],\n [  4,   0,   6],\n [  0,   0,   0],\n [  7, 8.5,   9]]\n", output);
+				Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "b.txt")));
+				Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "c.txt")));
+				Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
+			}
+			finally { Directory.Delete(dir, true); }
+		}
 	}
 }

@@ -213,6 +213,16 @@ namespace Quasar.Tests
 			Assert.Contains("variadic: [113, 114, 115]", output);
 		}
 
+		[Fact]
+		public void HostWriteBetweenKernelsReachesTheNextKernel()
+		{
+			// After the first kernel and the print, the host write x[0] = 10 is seen by the second
+			// kernel (it read the unmanaged copy of before the write and printed [2, 2, 2, 2]).
+			string output = RunProgram("quasar_kernel_hostwrite", "function [] = __kernel__ inc_kernel(x : vec, pos : int)\n    x[pos] = x[pos] + 1\nendfunction\n\nfunction [] = main()\n    x = zeros(4)\n    parallel_do(4, x, inc_kernel)\n    print x\n    x[0] = 10\n    parallel_do(4, x, inc_kernel)\n    print \"host write: \", x\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("host write: [11, 2, 2, 2]", output);
+		}
+
 		/// <summary>
 		/// print in a kernel shows the elements of a constant real vector (they were folded to
 		/// integers and handed to printf's %g).
