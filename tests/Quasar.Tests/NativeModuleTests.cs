@@ -102,5 +102,49 @@ namespace Quasar.Tests
 			string output = Run(Path.Combine(host.Dir, "native_host"), "missing.q", host.Dir, 1);
 			Assert.Contains("LoadSourceModule(missing.q) failed: Module 'missing.q' not found!", output);
 		}
+
+		/// <summary>A C++ program whose call of an undefined function fails (it catches that) and that then calls a lambda of its own.</summary>
+		const string LambdaAfterAFailedCall = @"#include ""quasar_host.h""
+#include <cstdio>
+using namespace quasar;
+int main()
+{
+	try
+	{
+		IQuasarHost* host = IQuasarHost::Create(_T(""cpu""));
+		try { host->FunctionCall(_T(""no_such_function""), 1.0); }
+		catch (const quasar::exception&) { std::printf(""no_such_function failed\n""); }
+		Function twice = Function::CreateLambda(Type(_T(""[scalar -> scalar]"")), std::function<double(double)>([](double x) { return 2 * x; }));
+		std::printf(""twice(4) = %g\n"", twice(4.0).ToDouble());
+		delete host;
+	}
+	catch (const quasar::exception& e)
+	{
+		std::printf(""%s\n"", e.what());
+		return 1;
+	}
+	return 0;
+}
+";
+
+		/// <summary>The error of an earlier failed call is not taken for an error of the lambda.</summary>
+		[Fact]
+		public void CppLambdaRunsAfterAFailedCall()
+		{
+			string dir = Programs.NewDir("quasar-native-");
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "lambda_host.cpp"), LambdaAfterAFailedCall);
+				string mono = Run("pkg-config", "--cflags --libs mono-2", dir).Trim();
+				Run("g++", $"-std=c++17 -I \"{Include}\" lambda_host.cpp {HostSources} {mono} -o lambda_host", dir);
+				string output = Run(Path.Combine(dir, "lambda_host"), "", dir);
+				Assert.Contains("no_such_function failed", output);
+				Assert.Contains("twice(4) = 8", output);
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
 	}
 }
