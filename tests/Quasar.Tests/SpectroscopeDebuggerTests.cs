@@ -308,5 +308,57 @@ namespace Quasar.Tests
 			Assert.Contains("a = 1", printed);
 			Assert.DoesNotContain("84", printed);   // the session ended before print c
 		}
+
+		/// <summary>
+		/// An exception in the nested input loop of a break reaches the command that ran the program,
+		/// and the break's session is gone: the next run runs the program again.
+		/// </summary>
+		[Fact]
+		public void ExceptionInBreakEndsTheBreakSession()
+		{
+			CompilerSystem.Initialize();
+			RuntimeSystem.Initialize();
+
+			string dir = Programs.NewDir("spectroscope-test-");
+			string file = Path.Combine(dir, "breaktest.q");
+			File.WriteAllText(file, Program);
+
+			var settings = new RuntimeSettings();
+			settings.TypeEnvironment = new TypeEnvironment();
+			settings.TypeEnvironment.ScalarType = ScalarTypes.Double;
+
+			int breaks = 0;
+			var output = new StringWriter();
+			Debugger debugger = null;
+			// the first break's input loop fails; the second one returns, so the program goes on
+			ParameterizedThreadStart debugProc = state =>
+			{
+				if (++breaks == 1)
+					throw new InvalidOperationException("input failed");
+			};
+
+			var stdOut = RuntimeSystem.GetThreadPoolObj<TextWriter>(6);
+			try
+			{
+				using (debugger = new Debugger(debugProc, settings, RuntimeSystem.ComputationPreference.CPU, null))
+				{
+					RuntimeSystem.SetThreadPoolObj<TextWriter>(6, output);
+					Assert.True(debugger.Load(file, true, false, ProfilingModes.None));
+					int line = 3;
+					Assert.Equal(BreakpointSetResults.Ok, debugger.SetBreakpoint(debugger.FindModule(null, file, true).source_filename, ref line, true));
+
+					Assert.Throws<InvalidOperationException>(() => debugger.SendCmd("run"));
+					debugger.SendCmd("run");
+				}
+			}
+			finally
+			{
+				RuntimeSystem.SetThreadPoolObj(6, stdOut);
+				Directory.Delete(dir, true);
+			}
+
+			Assert.Equal(2, breaks);
+			Assert.Contains("84", output.ToString());
+		}
 	}
 }
