@@ -381,7 +381,7 @@ count - number of vertices to draw")]
             else
             {
                 int coords_offset = args[1].ToInt32();
-                int coords_count = args[2].ToInt32();
+                int coords_count = args.Length > 2 ? args[2].ToInt32() : Math2.LongToInt(coords.numel) - coords_offset;
                 Add(new DrawPrimitiveFromMatrix(coords, coords_offset, coords_count, null, 0,0, currentTexture, 3, BeginMode.Quads));
             }
         }
