@@ -1064,7 +1064,7 @@ namespace Quasar.Runtime.GUI.Drawing
             public void Dispose()
             {
                 // Call once, because Image is null afterwards.
-                image.Dispose();
+                image.Release();
                 image = null;
             }
         }
