@@ -56,6 +56,23 @@ print ""z = "", doc2.get(""/root"").deserialize(""z""), "" Z = "", doc2.get(""/r
 		}
 
 		[Fact]
+		public void XmlChildrenLeaveTheListWhenRemovedOrCleared()
+		{
+			string output = Run(@"import ""Quasar.Xml.dll""
+doc = qxmlnode()
+root = doc.add(""root"")
+a = root.add(""a"")
+b = root.add(""b"")
+root.remove(a)
+print ""after remove: "", numel(root.children), "" "", root.children[0].name
+root.clear()
+print ""after clear: "", numel(root.children)
+");
+			Assert.Contains("after remove: 1 b", output);
+			Assert.Contains("after clear: 0", output);
+		}
+
+		[Fact]
 		public void MultiPageTiffIsWrittenAndReadBack()
 		{
 			// every page gets the object's tags (16 bits), not only the first

@@ -9,7 +9,9 @@ using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
+using Quasar.Runtime.GUI.Drawing;
 using Quasar.UI;
+using Quasar.UI.OpenGL;
 using Quasar.UI.Win;
 using Quasar.UI.Win.Controls;
 using Xunit;
@@ -128,6 +130,116 @@ namespace Quasar.Tests
 				frm.close();
 				UiThread.Pump();
 			});
+		}
+
+		[Fact]
+		public void ComboBoxWithoutItemsKeepsItsSelection()
+		{
+			UiThread.Run(() =>
+			{
+				UiThread.EnsureEngine();
+				var combo = new ComboBox();
+				combo.selectedtext = "first";
+				Assert.Equal(-1, combo.selectedindex);
+			});
+		}
+
+		[Fact]
+		public void DisplayAspectIsClearedWithZero()
+		{
+			UiThread.Run(() =>
+			{
+				Form frm = Interface.form(new QValue("Aspect"));
+				Display display = frm.add_display();
+				UiThread.Pump();
+
+				display.set_aspect(1.5);
+				Assert.Equal(1.5, display.get_aspect());
+				display.set_aspect(0);
+				Assert.Equal(0.0, display.get_aspect());
+				// The current cell is empty: its aspect is stored for when it gets a widget.
+				display.set_subplot_aspect(0);
+
+				frm.close();
+				UiThread.Pump();
+			});
+		}
+
+		[Fact]
+		public void VectorLayer3dDrawsFromAnOffsetWithoutCount()
+		{
+			UiThread.Run(() =>
+			{
+				UiThread.EnsureEngine();
+				var layer = new GL3dVectorLayer();
+				Matrix p = CoreLibrary.ComputationEngine.MatrixFactory.New(AllocationFlags.None, new[] { 0f, 0f, 0f, 1f, 1f, 1f }, 2, 3);
+				var args = new[] { new QValue(QValue.Types.QVT_MATRIX, p), new QValue(3.0) };
+				layer.drawpoints(args);
+				layer.fillvoxels(args);
+				layer.clear();
+				p.Release();
+			});
+		}
+
+		[Fact]
+		public void VectorLayerClearReleasesTheImagesItDrew()
+		{
+			UiThread.Run(() =>
+			{
+				UiThread.EnsureEngine();
+				Matrix img = CoreLibrary.ComputationEngine.MatrixFactory.Alloc(AllocationFlags.ForceCPUTarget, typeof(float), 4, 4, 3);
+				Matrix location = CoreLibrary.ComputationEngine.MatrixFactory.New(AllocationFlags.None, new[] { 1f, 1f }, 1, 2);
+				var layer = new VectorLayer();
+				layer.drawimage(location, img);
+				// Painting creates the layer's image for the surface, which holds the matrix too.
+				using (var target = new Cairo.ImageSurface(Cairo.Format.Rgb24, 8, 8))
+				using (var g = new Cairo.Context(target))
+				using (var surf = new CairoDrawingSurface2D(g, 8, 8, false))
+					layer.Paint(surf, new Cairo.Rectangle(0, 0, 8, 8));
+
+				// clear gives back what the layer held; the program's own reference stays valid.
+				layer.clear();
+				Assert.False(img.IsDisposed);
+				img.Release();
+				Assert.True(img.IsDisposed);
+				location.Release();
+			});
+		}
+
+		[Fact]
+		public void OpenGLDisplayRasterizesLayersAtTheImageSize()
+		{
+			UiThread.Start();
+			string output = ModuleProgramTests.Run(@"import ""Quasar.UI.dll""
+type vtx : class
+    position : vec3
+end
+frm = form(""gl"")
+d = frm.add_display()
+gl = d.create_opengl_renderer()
+frm.show()
+gl.background_color = [0,0,1,1]
+gl.draw_backfaces = true
+V = vec[vtx](3)
+V[0] = vtx(position:=[-0.9,0,-0.9])
+V[1] = vtx(position:=[-0.8,0,-0.9])
+V[2] = vtx(position:=[-0.9,0,-0.8])
+corner = qvectorlayer3d()
+corner.filltriangles(V)
+gl.add(corner, ""layer"")
+layer = qvectorlayer3d()
+layer.setcolor([1,0,0,1])
+P = [[-0.5,0,-0.5], [0.5,0,-0.5], [0.5,0,0.5], [-0.5,0,0.5]]
+layer.fillindexedtriangles(P, int([0,1,2, 0,2,3]))
+gl.add(layer, ""layer"")
+c = zeros(64,64,3)
+gl.rasterize(c, zeros(64,64,1))
+print ""quad: "", c[40,24,:], "" "", c[24,40,:], "" background: "", c[2,2,:]
+frm.close()
+");
+			// A square of two triangles in the middle of a 64x64 image, on the blue background; the
+			// small triangle of vertex records is drawn before it.
+			Assert.Contains("quad: [1, 0, 0] [1, 0, 0] background: [0, 0, 1]", output);
 		}
 
 		[Fact]
