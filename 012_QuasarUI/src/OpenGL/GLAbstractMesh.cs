@@ -286,6 +286,7 @@ namespace Quasar.UI.OpenGL
                 GL.Disable(EnableCap.Lighting);
             }
             glData.RestoreVertexBufferStateLegacyGL();
+            GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
             hasUpdates = false;
         }
     }
