@@ -291,9 +291,9 @@ namespace Quasar.Compiler
             else if (assertion.symbol.type == SymbolTypes.Variable)
             {
                 string fname = (string)assertion.symbol.value;
-                // A bare name is evaluated as a function; a constant result decides validity by
-                // its truth value.
-                QValue res = stack.Evaluate(new QValue(QValue.Types.QVT_FUNCTION, fname), true, true);
+                // A bare name is evaluated as a variable reference; a constant result decides
+                // validity by its truth value.
+                QValue res = stack.Evaluate(new QValue(QValue.Types.QVT_VARIABLE_REF, fname), true, true);
 
                 QTypeInfo info = TypeInfoFromValue(res);
                 if (info.constantValue != null)

@@ -349,6 +349,17 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void ABooleanVariableDecidesAnIf()
+		{
+			// A bare variable as the condition is checked through its type (it was evaluated as a
+			// function name, and the compiler stopped with an internal error).
+			string output = Run("function [] = main()\n    for i = 0..2\n        b = i > 1\n        if b\n            print \"yes \", i\n" +
+				"        else\n            print \"no \", i\n        endif\n    endfor\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("no 0\nno 1\nyes 2\n", output);
+		}
+
+		[Fact]
 		public void FileFunctionsOverwriteAndReadEmptyCsvFields()
 		{
 			// copyfile and movefile replace an existing output (they threw "File already exists");
