@@ -360,6 +360,17 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void InlinedCallsOfAFunctionAndOfALambda()
+		{
+			// $inline(f)(x) puts the body in place of the call, for a function and for a lambda with a
+			// captured variable (the compiler stopped with an internal error).
+			string output = Run("function y = sq(x)\n    y = x * x\nendfunction\nfunction [] = main()\n    a = 2\n    f = x -> a * x\n" +
+				"    for i = 0..2\n        print $inline(sq)(i), \" \", $inline(f)(i)\n    endfor\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("0 0\n1 2\n4 4\n", output);
+		}
+
+		[Fact]
 		public void FileFunctionsOverwriteAndReadEmptyCsvFields()
 		{
 			// copyfile and movefile replace an existing output (they threw "File already exists");

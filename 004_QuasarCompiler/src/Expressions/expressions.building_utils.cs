@@ -511,7 +511,7 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         /// <param name="num_args"></param>
         public PostFixExpressionBuilder function(int num_args) {
-            symbols.Add(new Symbol(SymbolTypes.Function, null, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Function2ndLevelEval, null, num_args));
             symbolTypeInfo.Add(QTypeInfo.Unspecified);
             return this;
         }
@@ -522,7 +522,7 @@ namespace Quasar.Compiler.Expressions {
         /// </summary>
         /// <param name="num_args"></param>
         public PostFixExpressionBuilder function(int num_args, QTypeInfo typeInfo) {
-            symbols.Add(new Symbol(SymbolTypes.Function, null, num_args));
+            symbols.Add(new Symbol(SymbolTypes.Function2ndLevelEval, null, num_args));
             symbolTypeInfo.Add(typeInfo);
             return this;
         }

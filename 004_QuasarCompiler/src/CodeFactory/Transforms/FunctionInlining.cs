@@ -61,10 +61,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 
 					// `$inline(f)` wrapped as the callee of a call: the arguments are the siblings
 					// of the wrapper. A plain call `f(...)` is also accepted.
-					if (expr.IsFunction("$inline", 1) && expr.children[0].IsVariableRef(out funcName) && expr.parent != null && expr.parent.symbol.type == SymbolTypes.Function) {
+					if (expr.IsFunction("$inline", 1) && expr.children[0].IsVariableRef(out funcName) && expr.parent != null && expr.parent.symbol.type == SymbolTypes.Function2ndLevelEval) {
 						args = expr.parent.children.Skip(1).ToArray();
 						funcCallNode = expr.parent;
-					} else if (expr.symbol.type == SymbolTypes.Function && expr.children[0].IsVariableRef(out funcName)) {
+					} else if (expr.symbol.type == SymbolTypes.Function2ndLevelEval && expr.children[0].IsVariableRef(out funcName)) {
 						args = expr.children.Skip(1).ToArray();
 						funcCallNode = expr;
 					} else if (expr.symbol.type == SymbolTypes.Function) {
@@ -250,8 +250,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 							}
 						});
 						// Closure variables are loaded from the function value's `$closure` field
-						// into fresh locals before the body runs.
-						fd.closureVars.fields.Values.ForEach(arg => {
+						// into fresh locals before the body runs. The output arguments, which a host
+						// function also keeps in its closure, were renamed above.
+						fd.closureVars.fields.Values.Where(f => !fd.outArgs.Any(o => o.name == f.name)).ForEach(arg => {
 							string newVarName = contextProvider.AddUniqueLocalVariable(arg.name, arg.type, this.INLINE_POSTFIX);
 							varNameMap.Add(arg.name, newVarName);
 							expressionMapping.Add(arg.name, ExpressionTreeNodeUtils.MakeVariableRef(newVarName, arg.type));
@@ -384,7 +385,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 			ExpressionTreeNode oldNode = node;
 			var cmp = new TypelessExpressionTreeNodeEqualityComparer();
 			var referers = new Quasar.Utils.CachedEnumerable<ExpressionTreeNode>(args.SelectMany(a => a), () => true);
-			if (node.parent != null && node.parent.symbol.type == SymbolTypes.Function)
+			if (node.parent != null && node.parent.symbol.type == SymbolTypes.Function2ndLevelEval)
 				node = node.parent;
 			for (ExpressionTreeNode parent = node.parent; parent != null; parent = parent.parent) {
 				foreach (ExpressionTreeNode sibling in parent.children ?? Enumerable.Empty<ExpressionTreeNode>()) {

@@ -583,7 +583,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
         {
             if (IsVariableRef(x) || x.IsArrayIndexer()) return x.GetVariableName();
             if (x.IsMemberReference() || x.IsMemberFunction()) return GetVariableName(x.children[0]);
-            if (x.symbol.type == SymbolTypes.Function && IsVariableRef(x.children[0]))
+            if (x.symbol.type == SymbolTypes.Function2ndLevelEval && IsVariableRef(x.children[0]))
                 return GetVariableName(x.children[0]);
 
             return null;
