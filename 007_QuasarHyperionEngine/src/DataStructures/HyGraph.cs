@@ -607,7 +607,7 @@ namespace Quasar.HyperionEngine.DataStructures
                             foreach(IPinnableObject obj in createCandidates) {
                                 long dstBytes, srcBytes;
                                 obj.QueryMarshalSize((int)target, out dstBytes);
-                                obj.QueryMarshalSize((int)src, out srcBytes);
+                                obj.QueryMarshalSize(src, out srcBytes);
                                 if (dstBytes == 0 || srcBytes == 0) continue;  // No transfer needed if one of the marshaled objects has no size.
 
                                 if (!obj.IsAllocated(target)) obj.AcquireDeviceResources(target);

@@ -933,21 +933,21 @@ namespace Quasar.HyperionEngine.DataStructures
                 IntPtr devicePtr = UnifiedPtrTranslation.Current.Translate(resource.data[index].ptr);
                 if (isManagedDevice)
                     engine.profiler.CpuProfilingEndMemoryOperation(eventId, CPUCommandTypes.MemoryMgr,
-                        (int)layout.size * numel, devicePtr, "mem_alloc");
+                        layout.size * numel, devicePtr, "mem_alloc");
                 else
                 {
                     IHyperionProfiler hyperionProfiler = engine.profiler as IHyperionProfiler;
                     if (hyperionProfiler != null)
                     {
                         hyperionProfiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.MemoryMgr,
-                            DeviceStreamId.MemoryMgtStream, 0, device.DeviceContext.deviceId - 1, (int)layout.size * numel,
+                            DeviceStreamId.MemoryMgtStream, 0, device.DeviceContext.deviceId - 1, layout.size * numel,
                             devicePtr.ToInt64(), "mem_alloc",
                             new[] { new DependencyInfo(oid, ReadWriteModes.ReadOnly) });
                     }
                     else
                     {
                         engine.profiler.GpuProfilingEndMemoryOperation(eventId, GPUCommandTypes.MemoryMgr,
-                            DeviceStreamId.MemoryMgtStream, (int)layout.size * numel, devicePtr.ToInt64(), "mem_alloc",
+                            DeviceStreamId.MemoryMgtStream, layout.size * numel, devicePtr.ToInt64(), "mem_alloc",
                             new[] { new DependencyInfo(oid, ReadWriteModes.ReadOnly) });
                     }
                 }

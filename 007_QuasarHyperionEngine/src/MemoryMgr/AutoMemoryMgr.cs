@@ -336,9 +336,9 @@ namespace Quasar.HyperionEngine.MemoryMgr
             }
             else
             {
-                long freeMemDevice = (long)this.PrimaryDevice.EstimateAvailableMemory(this.memoryPool);
+                long freeMemDevice = this.PrimaryDevice.EstimateAvailableMemory(this.memoryPool);
 
-                if ((long)freeMemDevice - Math.Max(this.fragmentationBytes, this.RESERVED_SYSTEM_MEMORY) >= size)
+                if (freeMemDevice - Math.Max(this.fragmentationBytes, this.RESERVED_SYSTEM_MEMORY) >= size)
                 {
                     return this.CheckAllocateOneChunk(size) ? CanAllocateResults.Guaranteed : CanAllocateResults.Likely;
                 }
@@ -449,7 +449,7 @@ namespace Quasar.HyperionEngine.MemoryMgr
                 this.ExtendChunkSize(ref this.nextChunkSize);
             }
 
-            if ((long)camFree - Math.Max(this.fragmentationBytes, RESERVED_SYSTEM_MEMORY) >= effectiveBytes)
+            if (camFree - Math.Max(this.fragmentationBytes, RESERVED_SYSTEM_MEMORY) >= effectiveBytes)
             {
                 //try allocating effectiveBytes. if impossible, retreat back to the smallest possible size
                 for (; effectiveBytes >= min; effectiveBytes /= 2)
