@@ -398,10 +398,10 @@ namespace Quasar.HyperionEngine
                     }
                     case 2: {
                         HyMatrix m1 = (HyMatrix)b.value;
-                        // Scalar-times-matrix uses a fixed 512-element limit rather than
-                        // VECX_THRESHOLD. The limit is not lowered when there is pending queued
+                        // Scalar-times-matrix compares against VECX_THRESHOLD itself rather than
+                        // threshold, so the limit is not lowered when there is pending queued
                         // work.
-                        if (m1.numel > 512 || IsManagedTransferNeeded(m1)) goto default;
+                        if (m1.numel > VECX_THRESHOLD || IsManagedTransferNeeded(m1)) goto default;
                         double val2 = (double)a.value;
                         c.type = QValue.Types.QVT_MATRIX;
                         c.value = CreateMatrix((Matrix)m1 * val2);
@@ -411,7 +411,7 @@ namespace Quasar.HyperionEngine
                     case 3: {
                         double val1 = (double)b.value;
                         HyMatrix m2 = (HyMatrix)a.value;
-                        if (m2.numel > 512 || IsManagedTransferNeeded(m2)) goto default;
+                        if (m2.numel > VECX_THRESHOLD || IsManagedTransferNeeded(m2)) goto default;
                         c.type = QValue.Types.QVT_MATRIX;
                         c.value = CreateMatrix((Matrix)m2 * val1);
                         break;
@@ -522,7 +522,7 @@ namespace Quasar.HyperionEngine
                         // This path casts the value directly to Matrix and checks only the element
                         // count before reading it on the CPU.
                         Matrix val2 = (Matrix)b.value;
-                        if (val2.numel > 512) goto default;
+                        if (val2.numel > VECX_THRESHOLD) goto default;
                         // BeginRead is called before the element data is read on the CPU by the
                         // division below.
                         val2.BeginRead();
@@ -632,7 +632,7 @@ namespace Quasar.HyperionEngine
                         Matrix m = (Matrix)val.value;
                         // Only matrices of at most 512 elements are negated on the CPU. Larger
                         // ones go to the reduction engine.
-                        if (m.numel > 512) goto default;
+                        if (m.numel > VECX_THRESHOLD) goto default;
                         m.BeginRead();
                         res = (Matrix)CreateMatrix(-m); break;
                     }
@@ -670,7 +670,7 @@ namespace Quasar.HyperionEngine
                 switch (val.type) {
                     case QValue.Types.QVT_MATRIX: {
                         Matrix m = (Matrix)val.value;
-                        if (m.numel > 512) goto default;
+                        if (m.numel > VECX_THRESHOLD) goto default;
                         m.BeginRead();
                         res = (Matrix)CreateMatrix(!m); break;
                     }
