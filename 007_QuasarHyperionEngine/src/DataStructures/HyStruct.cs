@@ -1043,7 +1043,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
                                         // A typeLength of null makes the count 0, so a matrix that
                                         // has only fixedMatrixSize copies nothing.
-                                        dst.BlockCopyFromArray((Array)rawInt, 0, offset, field.type.typeLength ?? 0);
+                                        dst.BlockCopyFromArray(rawInt, 0, offset, field.type.typeLength ?? 0);
                                     }
                                     else
                                         dst.BlockCopyFromArray(matrix.raw, 0, offset, field.type.typeLength ?? 0);
