@@ -28,10 +28,10 @@ namespace Quasar.UI.Win
         public ControlContainer parent;
 
         // back field for width
-        protected int af = -1;
+        protected int requestedWidth = -1;
 
         // back field for height
-        protected int ag = -1;
+        protected int requestedHeight = -1;
 
         protected string _htmlTooltip = String.Empty;
 
@@ -181,10 +181,10 @@ namespace Quasar.UI.Win
         {
             // With no widget the last requested value is returned; otherwise the actual allocation
             // is returned, which can differ from the request once layout has run.
-            get { return (Widget == null ? this.ag : Widget.Allocation.Height); }
+            get { return (Widget == null ? this.requestedHeight : Widget.Allocation.Height); }
             // The request is kept in the back field as well so it can still be read while no
             // widget exists.
-            set { Widget.HeightRequest = ag = value; }
+            set { Widget.HeightRequest = requestedHeight = value; }
         }
 
         /// <summary>
@@ -201,9 +201,9 @@ namespace Quasar.UI.Win
             {
                 // Same rule as height, so the width reads -1 until a value is set or a widget
                 // exists.
-                return (Widget == null) ? this.af : Widget.Allocation.Width; }
+                return (Widget == null) ? this.requestedWidth : Widget.Allocation.Width; }
             set
-            { Widget.WidthRequest = af = value; }
+            { Widget.WidthRequest = requestedWidth = value; }
         }
 
         public virtual bool AutoExpand { get { return false; } }
