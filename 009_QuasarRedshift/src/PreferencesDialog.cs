@@ -481,7 +481,7 @@ namespace Quasar.Redshift
 			foreach (FieldInfo field in fields) {
 				object[] attribs = field.GetCustomAttributes (typeof(ErrCodeAttribute), false);
 				if (attribs != null && attribs.Length > 0)
-					errCodeLookup [(object) field.GetValue (null)] = (ErrCodeAttribute) attribs [0];
+					errCodeLookup [field.GetValue (null)] = (ErrCodeAttribute) attribs [0];
 			}
 			
 			if (errCodeLookup.TryGetValue (elem, out attr))

@@ -343,7 +343,7 @@ namespace Quasar.Redshift.GUI
 								hostEventId = trackIds.Length - 1;
 							}
 
-							switch ((GPUCommandTypes)(evt.commandType & GPUCommandTypes.Mask)) {
+							switch (evt.commandType & GPUCommandTypes.Mask) {
 							case GPUCommandTypes.KernelLaunch:
 
 								var qName = new KeyValuePair<string, string> (evt.moduleName, evt.kernelName);

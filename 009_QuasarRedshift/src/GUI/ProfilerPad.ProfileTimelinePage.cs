@@ -505,18 +505,18 @@ namespace Quasar.Redshift.GUI
                                                     GL.Color3(0.1, 0.2, 0.3);
                                                     if (xstart < 0)
                                                     {
-                                                        GL.Vertex2(0, (int)(track.top + track.height / 2));
-                                                        GL.Vertex2(xstop, (int)(track.top + track.height / 2));
+                                                        GL.Vertex2(0, track.top + track.height / 2);
+                                                        GL.Vertex2(xstop, track.top + track.height / 2);
                                                     }
                                                     else if (xstop > glWidget.Allocation.Width)
                                                     {
-                                                        GL.Vertex2(xstart, (int)(track.top + track.height / 2));
-                                                        GL.Vertex2(glWidget.Allocation.Width - 1, (int)(track.top + track.height / 2));
+                                                        GL.Vertex2(xstart, track.top + track.height / 2);
+                                                        GL.Vertex2(glWidget.Allocation.Width - 1, track.top + track.height / 2);
                                                     }
                                                     else
                                                     {
-                                                        GL.Vertex2(xstart, (int)(track.top + track.height / 2));
-                                                        GL.Vertex2(xstop, (int)(track.top + track.height / 2));
+                                                        GL.Vertex2(xstart, track.top + track.height / 2);
+                                                        GL.Vertex2(xstop, track.top + track.height / 2);
                                                     }
                                                 }
                                             }
@@ -541,18 +541,18 @@ namespace Quasar.Redshift.GUI
                                                     GL.Color3(0.1, 0.2, 0.3);
                                                     if (xstart < 0)
                                                     {
-                                                        GL.Vertex2(0, (int)(track.top + track.height / 2));
-                                                        GL.Vertex2(xstop, (int)(track.top + track.height / 2));
+                                                        GL.Vertex2(0, track.top + track.height / 2);
+                                                        GL.Vertex2(xstop, track.top + track.height / 2);
                                                     }
                                                     else if (xstop > glWidget.Allocation.Width)
                                                     {
-                                                        GL.Vertex2(xstart, (int)(track.top + track.height / 2));
-                                                        GL.Vertex2(glWidget.Allocation.Width - 1, (int)(track.top + track.height / 2));
+                                                        GL.Vertex2(xstart, track.top + track.height / 2);
+                                                        GL.Vertex2(glWidget.Allocation.Width - 1, track.top + track.height / 2);
                                                     }
                                                     else
                                                     {
-                                                        GL.Vertex2(xstart, (int)(track.top + track.height / 2));
-                                                        GL.Vertex2(xstop, (int)(track.top + track.height / 2));
+                                                        GL.Vertex2(xstart, track.top + track.height / 2);
+                                                        GL.Vertex2(xstop, track.top + track.height / 2);
                                                     }
                                                 }
                                             }

@@ -75,7 +75,7 @@ public sealed partial class ProfilerPad : IDockPad
         // Register GtkAction
 
         vp.ShowAll();
-        var show_profilerwindow = (Gtk.ToggleAction)padMenu.AppendToggleAction(
+        var show_profilerwindow = padMenu.AppendToggleAction(
             "ProfilerWnd",
             Catalog.GetString("Profiler Window"),
             null,

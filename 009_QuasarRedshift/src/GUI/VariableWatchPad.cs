@@ -188,14 +188,14 @@ namespace Quasar.Redshift.GUI
                 // takes over.
                 visualizer = GetVisualizer(value, type) ?? new VisualizationAssistant(value);
 
-                try { content = visualizer.CreateWidget(value, expression, new QObject()) as Widget; }
+                try { content = visualizer.CreateWidget(value, expression, new QObject()); }
                 catch (Exception ex) {
                     // If creating the widget throws, the exception message is shown through an
                     // assistant in place of the data.
                     visualizer = new VisualizationAssistant(ex.Message);
                     if (content != null)
                         content.Destroy();
-                    content = visualizer.CreateWidget(value, expression, new QObject()) as Widget;
+                    content = visualizer.CreateWidget(value, expression, new QObject());
                 }
                 
                 // Every newly created widget is hooked up for completion, so a provider keeps

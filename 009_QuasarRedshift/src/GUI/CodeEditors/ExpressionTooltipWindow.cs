@@ -125,7 +125,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                                     // signature is not shown in its place.
                                     if (argumentIndex >= 0 && argumentIndex < inArgsWithoutSpecial.Length)
                                     {
-                                        int index = (int)Array.IndexOf(functionStructure.Descriptor.inArgs, inArgsWithoutSpecial[argumentIndex]);
+                                        int index = Array.IndexOf(functionStructure.Descriptor.inArgs, inArgsWithoutSpecial[argumentIndex]);
                                         functionStructure.FormatFunctionSignature(text, index);
                                         text.Append("\n\n");
 

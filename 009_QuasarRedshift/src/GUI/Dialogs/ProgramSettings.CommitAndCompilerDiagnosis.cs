@@ -126,21 +126,21 @@ namespace Quasar.Redshift.GUI.Dialogs
             settingsRuntime["RUNTIME_GPU_USEHW16BITFLOATTEXTURES"] = chkCUDA16bitFloatTextures.Active;
             settingsRuntime["RUNTIME_CUDA_MAXCONCURRENTKERNELS"] = spinCUDAConcurrentKernels.ValueAsInt;
             settingsRuntime["RUNTIME_OPENMP_MAXCPUTHREADS"] = spinOpenMPMaxThreads.ValueAsInt;
-            settingsRuntime["RUNTIME_GPU_MEMORYMODEL"] = (int)cmbGPUMemoryModel.Active;
-            settingsRuntime["RUNTIME_GPU_SCHEDULINGMODE"] = (int)cmbGPUSchedulingMode.Active;
+            settingsRuntime["RUNTIME_GPU_MEMORYMODEL"] = cmbGPUMemoryModel.Active;
+            settingsRuntime["RUNTIME_GPU_SCHEDULINGMODE"] = cmbGPUSchedulingMode.Active;
             settingsRuntime["RUNTIME_GPU_RESERVEDMEM"] = spinGPUSystemReserve.Value;
             settingsRuntime["RUNTIME_KERNEL_DYNAMICMEMORY"] = spinKernelDynamicMemoryReserve.ValueAsInt;
             settingsRuntime["RUNTIME_KERNEL_DYNAMICMEMORY_MAXBLOCKSIZE"] = dynamicMemoryMaxBlockSize;
 
             // Enable JIT optimization
-            settingsRuntime["RUNTIME_CUDA_JITOPTIMIZATIONLEVEL"] = (int)cmbCUDAJITOptimizationLevel.Active;
+            settingsRuntime["RUNTIME_CUDA_JITOPTIMIZATIONLEVEL"] = cmbCUDAJITOptimizationLevel.Active;
 
             // OpenGL renderer
             settingsRuntime["RUNTIME_OPENGL_ANTIALIASINGMODE"] = new[] { 0, 2, 4, 8, 16 }[this.cmbOpenGLAntiAliasing.Active];
-            settings["RUNTIME_ENABLE_OPENGL"] = (bool)this.chkOpenGLEnabled.Active;
+            settings["RUNTIME_ENABLE_OPENGL"] = this.chkOpenGLEnabled.Active;
             
             // Visualizer
-            settings["RUNTIME_DEFAULT_IMAGECODEC_PROVIDER"] = (int)this.cmbImageCodecProvider.Active;
+            settings["RUNTIME_DEFAULT_IMAGECODEC_PROVIDER"] = this.cmbImageCodecProvider.Active;
 
             // Debugger settings
             settings["DEBUGGER_STEPOVERAUTOGENCODE"] = chkDebugStepOverAutoGenCode.Active;

@@ -506,7 +506,7 @@ namespace Quasar.Redshift.GUI.Dialogs
             // list, not enum values.
             foreach (string n in Enum.GetNames(type)) {
                 int val = (int)Enum.Parse(type, n);
-                ((ListStore)cmb.Model).AppendValues(new EnumNode(n,(int)val));
+                ((ListStore)cmb.Model).AppendValues(new EnumNode(n,val));
 
                 if (n == value) {
                     actValue = i;
