@@ -18,7 +18,7 @@ namespace Quasar.DNN
             // The XOR ignores order, so {2,3} and {3,2} both hash to 1; Equals still tells them
             // apart.
             foreach (var v in dims)
-                hashcode ^= (int)v;
+                hashcode ^= v;
         }
 
         public override int GetHashCode()

@@ -170,9 +170,9 @@ namespace Quasar.Video {
         /// <summary>
         /// Fixed 512-character inline buffers; longer strings are cut off when marshalled.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String videoFileName;        //Filename of the video sequence to be read
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
         /// <summary>
         /// Must be passed to every later read, seek and close on this stream.
@@ -200,7 +200,7 @@ namespace Quasar.Video {
 
         public double pixel_aspect_ratio;   //F The aspect ratio of a pixel in the video sequence.
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String codec_name;           //?? The name of the codec used during compression.
 
         /// <summary>
@@ -220,9 +220,9 @@ namespace Quasar.Video {
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct TNG_OpenVideoArgs_Pack1 {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String videoFileName;        //Filename of the video sequence to be read
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
         public IntPtr handle;               //Video stream handle created by TNG for subsequent accesses (read/write) to the data in the same sequence
         [MarshalAs(UnmanagedType.Bool)]
@@ -244,7 +244,7 @@ namespace Quasar.Video {
 
         public double pixel_aspect_ratio;   //F The aspect ratio of a pixel in the video sequence.
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String codec_name;           //?? The name of the codec used during compression.
 
         public int frame_count;             //F The number of frames in the video sequence. 
@@ -260,7 +260,7 @@ namespace Quasar.Video {
     [StructLayout(LayoutKind.Sequential)]
     public struct TNG_PlayVideoArgs {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)256)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
         public String windowTitle; //Title of the playback window
         public int windowWidth; //Video playback window width
         public int windowHeight; //Video playback window height
@@ -279,7 +279,7 @@ namespace Quasar.Video {
         /// </summary>
         public int cycleCount; //Determines how often the video should be looped
         public double playbackSpeed; //Determines the speed of video playback (e.g. 1.0 = 100%, 0.5 = 50%)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)256)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
         public String videoFileName;
         /// <summary>
         /// A null delegate is marshalled as a null function pointer, which the comment marks as
@@ -301,7 +301,7 @@ namespace Quasar.Video {
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct TNG_PlayVideoArgs_Pack1 {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)256)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
         public String windowTitle; //Title of the playback window
         public int windowWidth; //Video playback window width
         public int windowHeight; //Video playback window height
@@ -317,7 +317,7 @@ namespace Quasar.Video {
         public bool preload; //Determines whether to preload the whole video file before starting the playback
         public int cycleCount; //Determines how often the video should be looped
         public double playbackSpeed; //Determines the speed of video playback (e.g. 1.0 = 100%, 0.5 = 50%)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)256)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
         public String videoFileName;
         public TNG_FrameFilter_Callback frameFilter; //Points to an optional user callback function that can modify the output frames
         public float denoisingLevel; //Optional level of artifact reduction (deblocking) in the incoming video frames (if the video is compressed)
@@ -349,7 +349,7 @@ namespace Quasar.Video {
         /// </summary>
         public IntPtr data;                 //pointer to the frame data buffer, allocated by TNG and passed to the user
         public double pts;                  //presentation time stamp
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //description of what went wrong if the function returns with an error code
     };
 
@@ -366,7 +366,7 @@ namespace Quasar.Video {
         public int dim1, dim2, dim3;        //dimension of the allocated video data buffer
         public IntPtr data;                 //pointer to the frame data buffer, allocated by TNG and passed to the user
         public double pts;                  //presentation time stamp
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //description of what went wrong if the function returns with an error code
     };
 
@@ -377,15 +377,15 @@ namespace Quasar.Video {
     [StructLayout(LayoutKind.Sequential)]
     public struct TNG_SaveVideoArgs {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String videoFileName;        //New video sequence to be created and filename
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
         public IntPtr handle;               //Video stream handle created by TNG for subsequent accesses (read/write) to the data in the same sequence
         /// <summary>
         /// Only 32 characters fit inline, so longer encoder names are cut off.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)32)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
         public String encoder_name;         //The long name of the encoder that is to be used (e.g. "mpeg1video")
 
         /// <summary>
@@ -416,12 +416,12 @@ namespace Quasar.Video {
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct TNG_SaveVideoArgs_Pack1 {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String videoFileName;        //New video sequence to be created and filename
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
         public IntPtr handle;               //Video stream handle created by TNG for subsequent accesses (read/write) to the data in the same sequence
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)32)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
         public String encoder_name;         //The long name of the encoder that is to be used (e.g. "mpeg1video")
 
         public int frame_width;             //The width of one video frame
@@ -449,7 +449,7 @@ namespace Quasar.Video {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
         public IntPtr handle;               //Video stream handle created by TNG, given in 'open_video'
         public double pts;                  //Position (in seconds) from the begining of the file
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
     };
 
@@ -461,7 +461,7 @@ namespace Quasar.Video {
         public int size;                    //Size of the struct in bytes (needed for version control when accessing this struct from a TNG user plugin)
         public IntPtr handle;               //Video stream handle created by TNG, given in 'open_video'
         public double pts;                  //Position (in seconds) from the begining of the file
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
     };
 
@@ -480,7 +480,7 @@ namespace Quasar.Video {
         public int dim1, dim2, dim3;        //Dimensions of the input frame passed
         public IntPtr data;                 //Pointer to a valid data buffer to save to the video sequence
         public double pts;                  //Presentation time stamp
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
     };
 
@@ -494,7 +494,7 @@ namespace Quasar.Video {
         public int dim1, dim2, dim3;        //Dimensions of the input frame passed
         public IntPtr data;                 //Pointer to a valid data buffer to save to the video sequence
         public double pts;                  //Presentation time stamp
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)512)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 512)]
         public String errorMsg;             //Description of what went wrong if the function returns with an error code
     };
 }

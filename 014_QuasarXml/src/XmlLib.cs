@@ -411,7 +411,7 @@ namespace Quasar.Xml
                     var type2 = type.GetElementType().GetRawType(XmlLib.ce.TypeEnvironment, false);
                     // The backing array is sized to the product of the dims and filled in place
                     // after the matrix is built, so the writes below are seen through m.
-                    var data = (Array)GenericTypes.NewArray(type2, CoreUtils.Prod64(dims));
+                    var data = GenericTypes.NewArray(type2, CoreUtils.Prod64(dims));
 
                     Matrix m = XmlLib.ce.MatrixFactory.New(AllocationFlags.None, data, dims);
                     ret = m;
@@ -439,7 +439,7 @@ namespace Quasar.Xml
                 {
                     var dims = XmlNode.ReadDims(child, type.max_dims);
                     var type2 = type.GetElementType().GetRawType(XmlLib.ce.TypeEnvironment, false);
-                    var data = (Array)GenericTypes.NewArray(type2, CoreUtils.Prod64(dims));
+                    var data = GenericTypes.NewArray(type2, CoreUtils.Prod64(dims));
                     ComplexMatrix m = XmlLib.ce.MatrixFactory.Complex(AllocationFlags.None, data, dims);
                     ret = m;
 

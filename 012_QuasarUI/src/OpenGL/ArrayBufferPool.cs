@@ -80,7 +80,7 @@ namespace Quasar.UI.OpenGL
         /// </summary>
         private static int GetBin(long size)
         {
-            int bin = (int)Quasar.Computations.Unsafe.GetMSB((ulong)size);
+            int bin = Quasar.Computations.Unsafe.GetMSB((ulong)size);
             if (size != (1 << bin))
                 bin++;
             return bin;

@@ -240,11 +240,11 @@ namespace Quasar.UI.OpenGL
                 this.mode = mode;
                 this.num_comp = num_comp;
                 coords_offset = 0;
-                coords_count = (long)coords.numel;
+                coords_count = coords.numel;
                 index_offset = 0;
                 // indices is not yet assigned when this constructor runs, so this is always 0
                 // here; the indexed constructor sets the real count afterwards.
-                index_count = (long)(indices == null ? 0 : indices.numel);
+                index_count = indices == null ? 0 : indices.numel;
                 primitiveVertexType = coords.elemTypeId == MatrixElemTypeId.Int32 ||
                                       coords.elemTypeId == MatrixElemTypeId.Single ||
                                       coords.elemTypeId == MatrixElemTypeId.Double;
@@ -256,7 +256,7 @@ namespace Quasar.UI.OpenGL
                 :this(coords,texture,num_comp,mode)
             {
                 this.indices = indices;
-                index_count = (long)(indices == null ? 0 : indices.numel);
+                index_count = indices == null ? 0 : indices.numel;
                 if( indices != null )
                     indices.Addref();
             }

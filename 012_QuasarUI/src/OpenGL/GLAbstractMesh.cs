@@ -144,7 +144,7 @@ namespace Quasar.UI.OpenGL
                 if (updateBufferPtr)
                 {
                     // This just allocates the memory for it.
-                    GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(((long)value.numel) * stride), handle.AddrOfPinnedObject(), BufferUsageHint.StaticDraw);
+                    GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(value.numel * stride), handle.AddrOfPinnedObject(), BufferUsageHint.StaticDraw);
                 }
                 else
                 {
@@ -169,7 +169,7 @@ namespace Quasar.UI.OpenGL
                     // is valid and trying to unregister it would throw an exception. Therefore we set the
                     // size of the buffer first, unregister previous resource (if it exists),
                     // then register the new resource.
-                    GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(((long)value.numel) * stride), IntPtr.Zero, BufferUsageHint.StaticDraw);
+                    GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(value.numel * stride), IntPtr.Zero, BufferUsageHint.StaticDraw);
 
                     // Registration is tied to the buffer store that was just reallocated, so the
                     // old registration is dropped before the new one is made.

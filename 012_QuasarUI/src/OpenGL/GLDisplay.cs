@@ -1050,7 +1050,7 @@ namespace Quasar.UI.OpenGL
 
             // Interval in whole milliseconds: 50 fps gives 20 ms, and 60 fps gives 16.67, which
             // the uint cast truncates to 16 ms.
-            timerId = GLib.Timeout.Add((uint)(1000 / (double)frameRate), timer_Tick);
+            timerId = GLib.Timeout.Add((uint)(1000 / frameRate), timer_Tick);
             frameRateChanged = false;
 
             GL.GetDouble(GetPName.PointSizeMin, out minPointSize);
@@ -1128,7 +1128,7 @@ namespace Quasar.UI.OpenGL
             // When the frame rate changes just re-register our timer
             if (frameRateChanged)
             {
-                timerId = GLib.Timeout.Add((uint)(1000 / (double)frameRate), timer_Tick);
+                timerId = GLib.Timeout.Add((uint)(1000 / frameRate), timer_Tick);
                 frameRateChanged = false;
                 frameUpdate = false;
                 glControl.QueueDraw();
@@ -1139,7 +1139,7 @@ namespace Quasar.UI.OpenGL
             {
                 // Adds 20 / frameRate degrees per tick at frameRate ticks per second, so
                 // auto-rotation runs at 20 degrees per second whatever the frame rate.
-                rollAngle += 20.0 / (double)frameRate;
+                rollAngle += 20.0 / frameRate;
                 if (rollAngle > 360.0)
                     rollAngle -= 360.0;
                 UpdateWorldTransformMatrix();
