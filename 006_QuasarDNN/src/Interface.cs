@@ -1798,9 +1798,7 @@ y - the converted output 5D tensor in ncdhw format
                 throw new InvalidOperationException("cudnn_shuffledims requires the shuffledims function which is currently not present!");
             // The result is left on the evaluation stack by shuffledims and is now owned by the
             // caller.
-            QValue shuffledMat = stack.PopValue();
-
-            return shuffledMat;
+            return stack.PopValue();
         }
 
         [Category("Machine Learning/Deep learning")]

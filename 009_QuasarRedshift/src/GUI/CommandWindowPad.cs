@@ -479,8 +479,7 @@ namespace Quasar.Redshift.GUI
     private string GetTextAtLine(int line)
     {
       DocumentLine docLine = outputBox.Document.GetLine(line);
-      string text = outputBox.Document.GetTextBetween(docLine.Offset, docLine.EndOffset);
-      return text;
+      return outputBox.Document.GetTextBetween(docLine.Offset, docLine.EndOffset);
     }
 
     void Debugger_OnEndSession(IDebugger debugger)

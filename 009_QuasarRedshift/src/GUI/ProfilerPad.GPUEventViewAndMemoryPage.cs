@@ -524,9 +524,7 @@ namespace Quasar.Redshift.GUI
 				// rectangle contains the point.
 				double coordX = x / glWidget.Allocation.Width;
 				double coordY = y / glWidget.Allocation.Height;
-				int index = rectangles.FindIndex(rect => rect.Xmin <= coordX && coordX <= rect.Xmax && rect.Ymin <= coordY && coordY <= rect.Ymax);
-
-				return index;
+				return rectangles.FindIndex(rect => rect.Xmin <= coordX && coordX <= rect.Xmax && rect.Ymin <= coordY && coordY <= rect.Ymax);
 			}
 
 			void glWidget_ScrollEvent(object o, ScrollEventArgs args)

@@ -108,8 +108,7 @@ namespace Quasar.Redshift.QuasarLink
       if (edits == null)
         return null;
 
-      var mapping = Levenshtein.GetMappingST(oldInstructions, newInstructions, edits);
-      return mapping;
+      return Levenshtein.GetMappingST(oldInstructions, newInstructions, edits);
     }
 
     bool IEqualityComparer<ICompiledProgram>.Equals(ICompiledProgram x, ICompiledProgram y)

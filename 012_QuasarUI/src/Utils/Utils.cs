@@ -62,11 +62,10 @@ namespace Quasar.UI.Utils
 		public static Pixbuf ToPixbuf(this sd.Image image)
 		{
 			using (MemoryStream stream = new MemoryStream ()) {
-				((sd.Image)image).Save (stream, sdi.ImageFormat.Png);
+				image.Save (stream, sdi.ImageFormat.Png);
 				// Save leaves the stream at its end, so it is rewound before Pixbuf reads it.
 				stream.Position = 0;
-				var ret = new Pixbuf (stream);
-				return ret;
+				return new Pixbuf (stream);
 			}			
 		}
 		

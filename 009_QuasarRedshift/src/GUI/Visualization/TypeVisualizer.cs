@@ -48,8 +48,7 @@ namespace Quasar.Redshift.GUI.Visualization
 
 		private Widget CreateWidget ()
 		{
-			var display = new Display ();
-			return display;
+			return new Display ();
 		}
 
 		private class Display : VBox
