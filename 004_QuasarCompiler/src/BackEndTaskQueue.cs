@@ -42,7 +42,7 @@ namespace Quasar.Compiler
         /// Event storage; add and remove update it with compare-exchange, so handlers can be
         /// attached from any thread without a lock.
         /// </summary>
-        ProgressDelegate cbc;
+        ProgressDelegate onProgress;
         /// <summary>
         /// An event invoked when the execution progress changes.
         /// </summary>
@@ -51,24 +51,24 @@ namespace Quasar.Compiler
             add
             {
                 ProgressDelegate initialValue, current;
-                initialValue = this.cbc;
+                initialValue = this.onProgress;
                 do
                 {
                     current = initialValue;
-                    // The exchange only succeeds when cbc still holds the value read; if another
+                    // The exchange only succeeds when onProgress still holds the value read; if another
                     // thread changed it, the loop retries with the new value.
-                    initialValue = System.Threading.Interlocked.CompareExchange(ref this.cbc, (ProgressDelegate)Delegate.Combine(current, value), current);
+                    initialValue = System.Threading.Interlocked.CompareExchange(ref this.onProgress, (ProgressDelegate)Delegate.Combine(current, value), current);
                 }
                 while (initialValue != current);
             }
             remove
             {
                 ProgressDelegate initialValue, current;
-                initialValue = this.cbc;
+                initialValue = this.onProgress;
                 do
                 {
                     current = initialValue;
-                    initialValue = System.Threading.Interlocked.CompareExchange(ref this.cbc, (ProgressDelegate)Delegate.Remove(current, value), current);
+                    initialValue = System.Threading.Interlocked.CompareExchange(ref this.onProgress, (ProgressDelegate)Delegate.Remove(current, value), current);
                 }
                 while (initialValue != current);
             }
@@ -237,9 +237,9 @@ namespace Quasar.Compiler
                     {
                         lastMsgCompleted = numTasksCompleted;
                         // show a progress message
-                        if (cbc != null)
+                        if (onProgress != null)
                         {
-                            cbc(lastMsgCompleted, numTasksStarted);
+                            onProgress(lastMsgCompleted, numTasksStarted);
                         }
                     }
                 }
@@ -278,10 +278,10 @@ namespace Quasar.Compiler
                     RunTaskCaptureConsoleOutput(task)(this);
 
                     // show a progress message
-                    if (cbc != null)
+                    if (onProgress != null)
                     {
                         // In serial mode the count advances by exactly one per task.
-                        cbc(++lastMsgCompleted, numTasksStarted);
+                        onProgress(++lastMsgCompleted, numTasksStarted);
                     }
                 }
             }
