@@ -36,7 +36,7 @@ namespace Quasar.Compiler.Frontends.Cpp
 		/// Lazily built lookup from C type spelling to a case index in ParseType, shared by all
 		/// instances.
 		/// </summary>
-		private static Dictionary<string, int>	dym;
+		private static Dictionary<string, int>	typeCaseIndices;
 		#endregion
 
 		public Parser ()
@@ -377,31 +377,31 @@ namespace Quasar.Compiler.Frontends.Cpp
 			if (p != null) {
 				// The local shadows the static field; the table is built once and stored. Two
 				// threads filling it at once may each build one; both are equal.
-				Dictionary<string, int> dym;
-				if (Parser.dym == null) {
-					dym		= new Dictionary<string, int>(15);
-					dym.Add ("float"			, 0);
-					dym.Add ("real"				, 0);
-					dym.Add ("double"			, 1);
-					dym.Add ("int"				, 2);
-					dym.Add ("long"				, 2);
-					dym.Add ("short"			, 3);
-					dym.Add ("char"				, 4);
-					dym.Add ("bool"				, 5);
-					dym.Add ("unsigned int"		, 6);
-					dym.Add ("unsigned long"	, 6);
-					dym.Add ("unsigned"			, 6);
-					dym.Add ("size_t"			, 6);
-					dym.Add ("unsigned short"	, 7);
-					dym.Add ("unsigned char"	, 8);
-					dym.Add ("long long"		, 9);
-					Parser.dym	= dym;
+				Dictionary<string, int> typeCaseIndices;
+				if (Parser.typeCaseIndices == null) {
+					typeCaseIndices		= new Dictionary<string, int>(15);
+					typeCaseIndices.Add ("float"			, 0);
+					typeCaseIndices.Add ("real"				, 0);
+					typeCaseIndices.Add ("double"			, 1);
+					typeCaseIndices.Add ("int"				, 2);
+					typeCaseIndices.Add ("long"				, 2);
+					typeCaseIndices.Add ("short"			, 3);
+					typeCaseIndices.Add ("char"				, 4);
+					typeCaseIndices.Add ("bool"				, 5);
+					typeCaseIndices.Add ("unsigned int"		, 6);
+					typeCaseIndices.Add ("unsigned long"	, 6);
+					typeCaseIndices.Add ("unsigned"			, 6);
+					typeCaseIndices.Add ("size_t"			, 6);
+					typeCaseIndices.Add ("unsigned short"	, 7);
+					typeCaseIndices.Add ("unsigned char"	, 8);
+					typeCaseIndices.Add ("long long"		, 9);
+					Parser.typeCaseIndices	= typeCaseIndices;
 				} else {
-					dym			= Parser.dym;
+					typeCaseIndices			= Parser.typeCaseIndices;
 				}
  
 				int type;
-				if (dym.TryGetValue (p, out type)) {
+				if (typeCaseIndices.TryGetValue (p, out type)) {
 					switch (type) {
 					case 0:			return typeof(float);
 					case 1:			return typeof(double);
