@@ -103,7 +103,7 @@ namespace Quasar.Compiler.Expressions
 				{
 					if (!option.IsLeaf)
 					{
-						children[option.node.symbol] = new Node(option.reduction, ((ExpressionTreeNode)option.node).children[0]);
+						children[option.node.symbol] = new Node(option.reduction, option.node.children[0]);
 					}
 				}
 				options.RemoveAll((Entry p) => !p.IsLeaf);
@@ -407,7 +407,7 @@ namespace Quasar.Compiler.Expressions
 				Symbol reductionKey = GetReductionKey(searchExpr);
 				if (!root.children.TryGetValue(reductionKey, out var value))
 				{
-					root.children[reductionKey] = new Node(reduction, ((ExpressionTreeNode)searchExpr).children[0]);
+					root.children[reductionKey] = new Node(reduction, searchExpr.children[0]);
 				}
 				else if (searchExpr.symbol.IsCommutativeOperator())
 				{
@@ -416,11 +416,11 @@ namespace Quasar.Compiler.Expressions
 					// can find it.
 					if (!IsCommOrderDependentExpr(searchExpr))
 					{
-						result = Merge(value, ((ExpressionTreeNode)searchExpr).children[0], reduction);
+						result = Merge(value, searchExpr.children[0], reduction);
 					}
 					else
 					{
-						ExpressionTreeNode[] children = ((ExpressionTreeNode)searchExpr).children;
+						ExpressionTreeNode[] children = searchExpr.children;
 						foreach (ExpressionTreeNode searchExpr2 in children)
 						{
 							result = (Merge(value, searchExpr2, reduction) ?? result);
@@ -429,7 +429,7 @@ namespace Quasar.Compiler.Expressions
 				}
 				else
 				{
-					result = Merge(value, ((ExpressionTreeNode)searchExpr).children[0], reduction);
+					result = Merge(value, searchExpr.children[0], reduction);
 				}
 			}
 			return result;
@@ -814,7 +814,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				return;
 			}
-			ExpressionTreeNode[] children = ((ExpressionTreeNode)node).children;
+			ExpressionTreeNode[] children = node.children;
 			foreach (ExpressionTreeNode node2 in children)
 			{
 				FindMatches(node2, matches, failures, enableUserReductions, scanInsideLambdaExpr, comparisonFlags, contextProvider);
@@ -839,11 +839,11 @@ namespace Quasar.Compiler.Expressions
 			{
 				if (root.children.TryGetValue(node.symbol, out var value))
 				{
-					FindMatches(value, ((ExpressionTreeNode)node).children[0], matches, enableUserReductions);
+					FindMatches(value, node.children[0], matches, enableUserReductions);
 				}
 				if (IsVariadicReductionSupportedFor(node) && root.children.TryGetValue(new Symbol(node.symbol.type, node.symbol.value, -1), out var value2))
 				{
-					FindMatches(value2, ((ExpressionTreeNode)node).children[0], matches, enableUserReductions);
+					FindMatches(value2, node.children[0], matches, enableUserReductions);
 				}
 				// For function calls, meta-functions and variable names, every key of the same
 				// kind and arity is also tried, because a pattern variable can stand for any name.
@@ -856,7 +856,7 @@ namespace Quasar.Compiler.Expressions
 						if (key.type == node.symbol.type && key.num_args == node.symbol.num_args && (key.type != SymbolTypes.Function || (string)key.value != (string)node.symbol.value))
 						{
 							value = root.children[key];
-							FindMatches(value, ((ExpressionTreeNode)node).children[0], matches, enableUserReductions);
+							FindMatches(value, node.children[0], matches, enableUserReductions);
 						}
 					}
 				}
@@ -903,17 +903,17 @@ namespace Quasar.Compiler.Expressions
 			{
 				if (!IsCommOrderDependentExpr(searchExpr))
 				{
-					return Remove(root, value, ((ExpressionTreeNode)searchExpr).children[0], whereClause, searchVariables);
+					return Remove(root, value, searchExpr.children[0], whereClause, searchVariables);
 				}
 				result = false;
-				ExpressionTreeNode[] children = ((ExpressionTreeNode)searchExpr).children;
+				ExpressionTreeNode[] children = searchExpr.children;
 				foreach (ExpressionTreeNode searchExpr2 in children)
 				{
 					result |= Remove(root, value, searchExpr2, whereClause, searchVariables);
 				}
 				return result;
 			}
-			return Remove(root, value, ((ExpressionTreeNode)searchExpr).children[0], whereClause, searchVariables);
+			return Remove(root, value, searchExpr.children[0], whereClause, searchVariables);
 		}
 
 		private static QTypeInfo TypeInfoFromValue(QValue value)
@@ -963,7 +963,7 @@ namespace Quasar.Compiler.Expressions
 			{
 				return;
 			}
-			ExpressionTreeNode[] children = ((ExpressionTreeNode)expression).children;
+			ExpressionTreeNode[] children = expression.children;
 			foreach (ExpressionTreeNode expression2 in children)
 			{
 				FindMatches(expression2, search, boundVariables, reduction, matches, failures, comparisonFlags, contextProvider);
@@ -1711,7 +1711,7 @@ namespace Quasar.Compiler.Expressions
 					{
 						dictionary[lambdaExpressionParameterList[i].name] = Instantiate(expression.children[i], variableMapping, typeCache);
 					}
-					return Instantiate(((ExpressionTreeNode)value2).children.Last(), dictionary, typeCache);
+					return Instantiate(value2.children.Last(), dictionary, typeCache);
 				}
 				value = new ExpressionTreeNode(new Symbol(SymbolTypes.Function, value2.symbol.value, expression.symbol.num_args), expression.type);
 			}
