@@ -225,13 +225,13 @@ namespace Quasar.Compiler
             int r = program.module_name.GetHashCode();
             StringBuilder sb = new StringBuilder();
             sb.Append(functionName);
-            sb.Append((char)'$');
+            sb.Append('$');
             for (int i = 0; i < 3; i++)
             {
                 sb.Append(Compiler.characters[r & 63]);
                 r >>= 6;
             }
-            sb.Append((char)'_');
+            sb.Append('_');
             sb.Append(overloadId);
             return sb.ToString();
         }

@@ -586,7 +586,7 @@ namespace Quasar.Compiler
                     }
 
                     // An untyped target takes the type of the exchanged value.
-                    stack.PushValue(tmp_sm.typeSpec == QValue.Types.QVT_VOID ? right_v : (QValue)sm);
+                    stack.PushValue(tmp_sm.typeSpec == QValue.Types.QVT_VOID ? right_v : sm);
                     return;
                 }
 

@@ -472,7 +472,7 @@ namespace Quasar.Compiler
                                 {
                                     string tpname = null;
 
-                                    if ((constrMatrixType as ConstrainedMatrixTypeInfo)?.maxDimsExpr?.IsVariableRef(out tpname) == true)
+                                    if (constrMatrixType?.maxDimsExpr?.IsVariableRef(out tpname) == true)
                                     {
                                         VariableInfo tpInfo = LocalContext[tpname];
 

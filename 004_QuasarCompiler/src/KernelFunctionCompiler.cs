@@ -3102,7 +3102,7 @@ namespace Quasar.Compiler
             result.flags |= flags & FunctionFlags.UseFunctionPointers;
             result.flags |= flags & FunctionFlags.VariadicArguments;
             fd.flags = result.flags;
-            result.metadata = Utils.DeepCopy<string, object>((Dictionary<string, object>)fd.metadata);
+            result.metadata = Utils.DeepCopy<string, object>(fd.metadata);
             // Epilogue handling can compile further functions. This guard keeps it from running
             // again for those.
             if (!isInEpilogue)

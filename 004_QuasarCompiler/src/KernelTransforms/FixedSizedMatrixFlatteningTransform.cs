@@ -64,7 +64,7 @@ namespace Quasar.Compiler.KernelTransforms
                             case SymbolTypes.VariableDecl: // in global/local scope
                             {
                                 VariableDeclaration var = (VariableDeclaration)node.symbol.value;
-                                QTypeInfo varType = (QTypeInfo)IContextProviderUtils.ParseType(ktd, var.typeString);
+                                QTypeInfo varType = IContextProviderUtils.ParseType(ktd, var.typeString);
                                 if(varType != null && TypeCanBeFlattened(varType))
                                 {
                                     node.symbol.value = new VariableDeclaration(var.variableName, FlattenType(varType).ToString());
@@ -77,7 +77,7 @@ namespace Quasar.Compiler.KernelTransforms
                             case SymbolTypes.TypeCheck: // in argument list
                             {
                                 TypeCheck argType = (TypeCheck)node.symbol.value;
-                                QTypeInfo varType = (QTypeInfo)IContextProviderUtils.ParseType(ktd, argType.typeString);
+                                QTypeInfo varType = IContextProviderUtils.ParseType(ktd, argType.typeString);
                                 if(varType != null && TypeCanBeFlattened(varType))
                                 {
                                     node.symbol.value = new TypeCheck(FlattenType(varType).ToString());
@@ -239,14 +239,14 @@ namespace Quasar.Compiler.KernelTransforms
                                 if(castTarget.symbol.type == SymbolTypes.Function)
                                 {
                                     // Replace typename symbolic expression with typename reference expression (gives out type size)
-                                    QTypeInfo ti = (QTypeInfo)IContextProviderUtils.ParseType(ktd, castTarget.ToString());
+                                    QTypeInfo ti = IContextProviderUtils.ParseType(ktd, castTarget.ToString());
                                     if(ti != null)
                                         castTarget = ExpressionTreeNodeUtils.MakeTypeNameRef(ti);
                                 }
 
                                 if(castTarget.symbol.type == SymbolTypes.TypeName) // node in the form c(expr, _mat(r,c))
                                 {
-                                    QTypeInfo ti = (QTypeInfo)IContextProviderUtils.ParseType(ktd, (string)castTarget.symbol.value);
+                                    QTypeInfo ti = IContextProviderUtils.ParseType(ktd, (string)castTarget.symbol.value);
                                     if(ti != null)
                                     {
                                         if(ti.typeSpec == QValue.Types.QVT_MATRIX || ti.typeSpec == QValue.Types.QVT_COMPLEXMATRIX) // cast to matrix

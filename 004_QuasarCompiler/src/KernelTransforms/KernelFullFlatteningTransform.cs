@@ -358,7 +358,7 @@ namespace Quasar.Compiler.KernelTransforms
                 // The check runs on a copy because UnconvertToRNF rewrites the indexer; posArg is
                 // re-found in the copy through its path so the later parent checks refer to the
                 // same tree.
-                ExpressionTreeNode accessIndexer = (ExpressionTreeNode)arrayIndexer.DeepCopy();
+                ExpressionTreeNode accessIndexer = arrayIndexer.DeepCopy();
                 accessIndexer.UnconvertToRNF();
                 posArg = accessIndexer.GetNodeByPath(arrayIndexer.GetPath(posArg));
                 arrayIndexer = accessIndexer;

@@ -756,7 +756,7 @@ namespace Quasar.Compiler.KernelTransforms
                         {
                             if (accumulators.ContainsKey(inArg.name))
                             {
-                                var _outArg = (QTypeInfo)inArg.type.GetWidenedType(QTypeInfo.WideningModes.SizeFree).Copy();
+                                var _outArg = inArg.type.GetWidenedType(QTypeInfo.WideningModes.SizeFree).Copy();
                                 _outArg.max_dims = 1;
                                 inArg.type = _outArg;
                             }

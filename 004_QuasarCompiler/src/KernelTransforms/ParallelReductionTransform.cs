@@ -222,7 +222,7 @@ namespace Quasar.Compiler.KernelTransforms
                             var opType = (string)attr.@params["type"];
                             var algorithm = (string)attr.@params["algorithm"];
 
-                            var operation = (OperatorTypes)(byte)ExpressionCompiler.FindString((string)opType, ExpressionCompiler.operatorList);
+                            var operation = (OperatorTypes)(byte)ExpressionCompiler.FindString(opType, ExpressionCompiler.operatorList);
                             var accumulatorTypeId = ExpressionCompiler.GetTypeId(accumulator.TypeInfo);
 
                             var rhs = (ExpressionTreeNode)attr.@params["rhs"];

@@ -1233,11 +1233,11 @@ namespace Quasar.Compiler.Logic
 							uf[s0] = newId;
 							uf[s1] = newId;
 							// find
-							if (varName1 == (string)s0 || varName1 == (string)s1)
+							if (varName1 == s0 || varName1 == s1)
 							{
 								varSetId1 = Math.Max(varSetId1, newId);
 							}
-							if (varName2 == (string)s0 || varName2 == (string)s1)
+							if (varName2 == s0 || varName2 == s1)
 							{
 								varSetId2 = Math.Max(varSetId2, newId);
 							}

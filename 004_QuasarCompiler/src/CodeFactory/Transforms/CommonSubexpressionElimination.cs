@@ -74,7 +74,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var builder = new PostFixExpressionBuilder();
                 // In test mode no variable is created, so this name only has to be non-null for
                 // the replacement rule built below.
-                var name = (string)"elephant";
+                var name = "elephant";
                 if (!testOnly)
                 {
 	                name = contextProvider.AddUniqueLocalVariable("ecs", expr.TypeInfo);
@@ -133,7 +133,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                     foreach(var entry in range)
                     {
-                        if (entry.IsNop() || (entry.Type == InstructionTypes.II_EXPRESSION && ((ExpressionTreeNode)entry.Expr).IsCodeAttribute()))
+                        if (entry.IsNop() || (entry.Type == InstructionTypes.II_EXPRESSION && entry.Expr.IsCodeAttribute()))
                             continue;
                         
 						// Only instructions without data flow or those recorded as occurrences are

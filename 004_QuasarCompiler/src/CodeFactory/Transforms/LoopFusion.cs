@@ -229,7 +229,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			var interDepNode = GetInterloopDataflowNode(loopA, loopB);
 			// The code between the loops must not conflict with loop A in either direction,
 			// because it is moved ahead of A.
-			if (interDepNode.IsBackwardConflict(tvs, (DataFlowAnalysisNode)loopA.DataFlow) != Validity.Valid
+			if (interDepNode.IsBackwardConflict(tvs, loopA.DataFlow) != Validity.Valid
 			    || loopA.DataFlow.IsBackwardConflict(tvs, interDepNode) != Validity.Valid)
 			{
 				return FusionResults.InterloopDependencyConflict;

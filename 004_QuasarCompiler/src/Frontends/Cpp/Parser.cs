@@ -480,7 +480,7 @@ namespace Quasar.Compiler.Frontends.Cpp
 					var groups = m.Groups ["value"];
 					var values = new string[groups.Captures.Count];
 					for (int i = 0; i < values.Length; i++) {
-						values [i] = (string)groups.Captures [i].Value;
+						values [i] = groups.Captures [i].Value;
 					}
 					value = values;
 					return true;
