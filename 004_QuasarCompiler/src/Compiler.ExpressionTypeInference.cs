@@ -513,8 +513,7 @@ namespace Quasar.Compiler
 
         internal static QValue ValueFromTypeInfo(QTypeInfo typeInfo)
         {
-            var value = new QValue(typeInfo.typeSpec, typeInfo);
-            return value;
+            return new QValue(typeInfo.typeSpec, typeInfo);
         }
 
         private void TypeInferenceForReferencer(int numArgs)

@@ -781,8 +781,7 @@ namespace Quasar.Compiler
                 {
                     // Requires exitJump to be set; the return node is the instruction right before
                     // the exit target.
-                    InstructionNode prev = exitJump.Previous;
-                    return prev;
+                    return exitJump.Previous;
                 }
             }
 

@@ -32,8 +32,7 @@ namespace Quasar.Compiler.CodeFactory
         {
             get
             {
-                var sym = new Symbol(SymbolTypes.Variable, "_");
-                return sym;
+                return new Symbol(SymbolTypes.Variable, "_");
             }
         }
 
