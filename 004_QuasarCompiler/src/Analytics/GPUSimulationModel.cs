@@ -385,18 +385,18 @@ namespace Quasar.Compiler.Analytics
             switch (cmd.action)
             {
                 case Actions.FloatArithmetic:
-                    resourceId = 0;
-                    if (state.inUse[0] < state.@params.FloatALUUnits)
+                    resourceId = GPUSimulationState.FLOAT_ALU;
+                    if (state.inUse[GPUSimulationState.FLOAT_ALU] < state.@params.FloatALUUnits)
                     {
-                        state.inUse[0]++;
+                        state.inUse[GPUSimulationState.FLOAT_ALU]++;
                         return true;
                     }
                     break;
                 case Actions.IntArithmetic:
-                    resourceId = 1;
-                    if (state.inUse[1] < state.@params.IntegerALUUnits)
+                    resourceId = GPUSimulationState.INT_ALU;
+                    if (state.inUse[GPUSimulationState.INT_ALU] < state.@params.IntegerALUUnits)
                     {
-                        state.inUse[1]++;
+                        state.inUse[GPUSimulationState.INT_ALU]++;
                         return true;
                     }
                     break;
@@ -404,10 +404,10 @@ namespace Quasar.Compiler.Analytics
                 case Actions.WriteGlobal:
                 case Actions.ReadGlobalCoalesced:
                 case Actions.WriteGlobalCoalesced:
-                    resourceId = 2;
-                    if (state.inUse[2] < state.@params.MemUnits)
+                    resourceId = GPUSimulationState.MEM_UNIT;
+                    if (state.inUse[GPUSimulationState.MEM_UNIT] < state.@params.MemUnits)
                     {
-                        state.inUse[2]++;
+                        state.inUse[GPUSimulationState.MEM_UNIT]++;
                         return true;
                     }
                     break;
@@ -415,35 +415,35 @@ namespace Quasar.Compiler.Analytics
                 case Actions.WriteShared:
                     // Index 4 is shared memory and index 3 is texture; they must match
                     // UnregisterResource and the capacity fields below.
-                    resourceId = 4;
-                    if (state.inUse[4] < state.@params.SharedMemUnits)
+                    resourceId = GPUSimulationState.SHARED_MEM_UNIT;
+                    if (state.inUse[GPUSimulationState.SHARED_MEM_UNIT] < state.@params.SharedMemUnits)
                     {
-                        state.inUse[4]++;
+                        state.inUse[GPUSimulationState.SHARED_MEM_UNIT]++;
                         return true;
                     }
                     break;
                 case Actions.ReadTexture:
                 case Actions.WriteTexture:
-                    resourceId = 3;
-                    if (state.inUse[3] < state.@params.TextureUnits)
+                    resourceId = GPUSimulationState.TEX_UNIT;
+                    if (state.inUse[GPUSimulationState.TEX_UNIT] < state.@params.TextureUnits)
                     {
-                        state.inUse[3]++;
+                        state.inUse[GPUSimulationState.TEX_UNIT]++;
                         return true;
                     }
                     break;
                 case Actions.IntFunction:
-                    resourceId = 6;
-                    if (state.inUse[6] < state.@params.IntegerFunctionUnits)
+                    resourceId = GPUSimulationState.INT_FUNC_UNIT;
+                    if (state.inUse[GPUSimulationState.INT_FUNC_UNIT] < state.@params.IntegerFunctionUnits)
                     {
-                        state.inUse[6]++;
+                        state.inUse[GPUSimulationState.INT_FUNC_UNIT]++;
                         return true;
                     }
                     break;
                 case Actions.FloatFunction:
-                    resourceId = 5;
-                    if (state.inUse[5] < state.@params.FloatFunctionUnits)
+                    resourceId = GPUSimulationState.FLOAT_FUNC_UNIT;
+                    if (state.inUse[GPUSimulationState.FLOAT_FUNC_UNIT] < state.@params.FloatFunctionUnits)
                     {
-                        state.inUse[5]++;
+                        state.inUse[GPUSimulationState.FLOAT_FUNC_UNIT]++;
                         return true;
                     }
                     break;
@@ -464,30 +464,30 @@ namespace Quasar.Compiler.Analytics
             switch (cmd.action)
             {
                 case Actions.FloatArithmetic:
-                    state.inUse[0]--;
+                    state.inUse[GPUSimulationState.FLOAT_ALU]--;
                     break;
                 case Actions.IntArithmetic:
-                    state.inUse[1]--;
+                    state.inUse[GPUSimulationState.INT_ALU]--;
                     break;
                 case Actions.ReadGlobal:
                 case Actions.WriteGlobal:
                 case Actions.ReadGlobalCoalesced:
                 case Actions.WriteGlobalCoalesced:
-                    state.inUse[2]--;
+                    state.inUse[GPUSimulationState.MEM_UNIT]--;
                     break;
                 case Actions.ReadShared:
                 case Actions.WriteShared:
-                    state.inUse[4]--;
+                    state.inUse[GPUSimulationState.SHARED_MEM_UNIT]--;
                     break;
                 case Actions.ReadTexture:
                 case Actions.WriteTexture:
-                    state.inUse[3]--;
+                    state.inUse[GPUSimulationState.TEX_UNIT]--;
                     break;
                 case Actions.IntFunction:
-                    state.inUse[6]--;
+                    state.inUse[GPUSimulationState.INT_FUNC_UNIT]--;
                     break;
                 case Actions.FloatFunction:
-                    state.inUse[5]--;
+                    state.inUse[GPUSimulationState.FLOAT_FUNC_UNIT]--;
                     break;
             }
         }
@@ -513,7 +513,7 @@ namespace Quasar.Compiler.Analytics
 
             // One difference array per functional unit: +1 at issue and -1 at completion, so the
             // cumulative sum gives units busy per cycle.
-            var instCounts = new int[7][];
+            var instCounts = new int[(int)Units.Count][];
             for (int i = 0; i < instCounts.Length; i++)
                 instCounts[i] = new int[time];
 
@@ -589,7 +589,7 @@ namespace Quasar.Compiler.Analytics
                     var unit = GetUnit(cmd);
                     // Instructions that finish at or after the final cycle are not counted, and
                     // Units.Count, used for unmapped actions, is excluded.
-                    if (curTime + dur < time && ((int) unit) < 7)
+                    if (curTime + dur < time && ((int) unit) < (int)Units.Count)
                     {
                         instCounts[(int) unit][curTime]++;
                         instCounts[(int) unit][curTime + dur] --;
