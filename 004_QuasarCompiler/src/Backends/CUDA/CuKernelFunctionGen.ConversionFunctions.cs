@@ -8,7 +8,7 @@ namespace Quasar.Compiler.Backends.CUDA
 {
     public partial class CuKernelFunctionGen : IKernelFunctionGenerator, IDisposable
     {
-        private sealed partial class adr
+        private sealed partial class BuiltinConversionGen
         {
             /// <summary>
             /// Builds a complex value from one real argument, or from a real and an imaginary part.

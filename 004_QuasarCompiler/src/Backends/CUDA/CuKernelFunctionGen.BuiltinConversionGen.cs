@@ -2,14 +2,14 @@ namespace Quasar.Compiler.Backends.CUDA
 {
     public partial class CuKernelFunctionGen
     {
-        private adr builtinConversions;
+        private BuiltinConversionGen builtinConversions;
 
         /// <summary>
         /// The generators of complex, cast, abs, copy, real, imag and angle, created on first use.
         /// </summary>
-        private adr BuiltinConversions
+        private BuiltinConversionGen BuiltinConversions
         {
-            get { return builtinConversions ?? (builtinConversions = new adr(this)); }
+            get { return builtinConversions ?? (builtinConversions = new BuiltinConversionGen(this)); }
         }
 
         private KRef[] EmitComplexFunction(KRef[] args) { return BuiltinConversions.complex(args); }
@@ -24,14 +24,14 @@ namespace Quasar.Compiler.Backends.CUDA
         /// Code generators of built-in functions (complex, cast, abs, copy, real, imag, angle)
         /// that emit their code through the kernel function generator they belong to.
         /// </summary>
-        private sealed partial class adr
+        private sealed partial class BuiltinConversionGen
         {
             /// <summary>
             /// The kernel function generator that the code is emitted into.
             /// </summary>
             private readonly CuKernelFunctionGen gzf;
 
-            internal adr(CuKernelFunctionGen generator)
+            internal BuiltinConversionGen(CuKernelFunctionGen generator)
             {
                 this.gzf = generator;
             }
