@@ -29,11 +29,11 @@ namespace Quasar.Compiler.Backends.CUDA
             /// <summary>
             /// The kernel function generator that the code is emitted into.
             /// </summary>
-            private readonly CuKernelFunctionGen gzf;
+            private readonly CuKernelFunctionGen generator;
 
             internal BuiltinConversionGen(CuKernelFunctionGen generator)
             {
-                this.gzf = generator;
+                this.generator = generator;
             }
         }
     }

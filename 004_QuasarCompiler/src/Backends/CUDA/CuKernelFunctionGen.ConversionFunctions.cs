@@ -19,7 +19,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 #region complex (x) / complex(x, y)
                 if (args.Length == 1)
                 {
-                    var arg1 = gzf.GetVariable(args[0]);
+                    var arg1 = generator.GetVariable(args[0]);
                     KRef[] resVar = new KRef[1];
 
                     switch (arg1.data.type)
@@ -28,20 +28,20 @@ namespace Quasar.Compiler.Backends.CUDA
                         case KTypeId.cvecX:
                             // The value is already complex, so it is passed through with its const
                             // modifier removed and no code is emitted.
-                            resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                            resVar[0] = generator.RemoveConstModifier(arg1.data);
                             break;
                         case KTypeId.scalar:
                         case KTypeId.iscalar:
-                            resVar[0] = gzf.EmitExpression("cscalar({0})",
+                            resVar[0] = generator.EmitExpression("cscalar({0})",
                                 KTypeId.cscalar, 1, arg1);
                             break;
                         case KTypeId.vecX:
                         case KTypeId.ivecX:
                             // The type name goes through RightAngleBracketFix because it is
                             // inserted inside the template brackets of `autocast`.
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", KTypeId.cvecX,
+                            resVar[0] = generator.EmitExpression("autocast<{1}>({0})", KTypeId.cvecX,
                                 arg1.data.length, arg1, RightAngleBracketFix(
-                                gzf.TranslateTypeName(new KRef(KTypeId.cvecX, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
+                                generator.TranslateTypeName(new KRef(KTypeId.cvecX, arg1.data.length), generator.TypeConverter, true, false, false, null)));
                             break;
                         default:
                             throw new InvalidOperationException("The `complex` function is not allowed in this context!");
@@ -54,15 +54,15 @@ namespace Quasar.Compiler.Backends.CUDA
                     // argument's length, so the same-type check below can succeed.
                     if (args[0].is_scalar() && args[1].is_vecX())
                     {
-                        args[0] = KernelFunctionGenerator.EmitCast(gzf, args[0].ref_id, args[0].get_elem_vec_type(args[1].length));
+                        args[0] = KernelFunctionGenerator.EmitCast(generator, args[0].ref_id, args[0].get_elem_vec_type(args[1].length));
                     }
                     else if (args[1].is_scalar() && args[0].is_vecX())
                     {
-                        args[1] = KernelFunctionGenerator.EmitCast(gzf, args[1].ref_id, args[1].get_elem_vec_type(args[0].length));
+                        args[1] = KernelFunctionGenerator.EmitCast(generator, args[1].ref_id, args[1].get_elem_vec_type(args[0].length));
                     }
 
-                    var arg1 = gzf.GetVariable(args[0]);
-                    var arg2 = gzf.GetVariable(args[1]);
+                    var arg1 = generator.GetVariable(args[0]);
+                    var arg2 = generator.GetVariable(args[1]);
 
                     KRef[] resVar = new KRef[1];
                     // After widening, both parts must have exactly the same type. Mixed lengths or
@@ -73,13 +73,13 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     else if (arg1.data.type == KTypeId.scalar)
                     {
-                        resVar[0] = gzf.EmitExpression("cscalar({0}, {1})", KTypeId.cscalar, 1, arg1, arg2);
+                        resVar[0] = generator.EmitExpression("cscalar({0}, {1})", KTypeId.cscalar, 1, arg1, arg2);
                     }
                     else if (arg1.data.type == KTypeId.vecX)
                     {
-                        resVar[0] = gzf.EmitExpression("autocast<{2}>({0},{1})",
+                        resVar[0] = generator.EmitExpression("autocast<{2}>({0},{1})",
                             KTypeId.cvecX, arg1.data.length, arg1, arg2, RightAngleBracketFix(
-                            gzf.TranslateTypeName(new KRef(KTypeId.cvecX, arg1.data.length), gzf.TypeConverter, true, false, false, null)));
+                            generator.TranslateTypeName(new KRef(KTypeId.cvecX, arg1.data.length), generator.TypeConverter, true, false, false, null)));
                     }
                     else
                     {
@@ -108,7 +108,7 @@ namespace Quasar.Compiler.Backends.CUDA
 
                 var resVar = new KRef[1];
 
-                var arg1 = gzf.GetVariable(args[0]);
+                var arg1 = generator.GetVariable(args[0]);
                 if (args[1].type != KTypeId.type_info)
                     throw new InvalidOperationException("cast: type name expected as second argument!");
                 var castType = args[1].GetTypeInfo();
@@ -122,10 +122,10 @@ namespace Quasar.Compiler.Backends.CUDA
                 // converted type. Cell types are left out of this step.
                 if (arg1.data.is_vector_or_matrix() && castType.IsMatrixTypeButNoCell() && arg1.data.num_dims != castType.max_dims)
                 {
-                    var isStatic = gzf.IsStaticCastEnabled(castType);
-                    gzf.useDynamicMem |= !isStatic;
-                    if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
-                    arg1 = gzf.GetVariable(gzf.EmitDimensionConversion(arg1, castType, isStatic));
+                    var isStatic = generator.IsStaticCastEnabled(castType);
+                    generator.useDynamicMem |= !isStatic;
+                    if (!isStatic) generator.ShowDynamicMemoryPerformanceHint("`cast`");
+                    arg1 = generator.GetVariable(generator.EmitDimensionConversion(arg1, castType, isStatic));
                     // Only a dynamically allocated conversion result is remembered for release. A
                     // static one needs no release.
                     if (!isStatic)
@@ -155,22 +155,22 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         // Only the source argument is passed on, so the one-argument form of
                         // `complex` is used.
-                        return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
+                        return generator.builtinFunctions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
                     }
                     else if ((fromType == KTypeId.vecX || fromType == KTypeId.ivecX) && toType == KTypeId.cvecX && castType.typeLength.Value == arg1.data.length)
                     {
                         // This passes both arguments, the value and the type name, so it reaches
                         // the two-argument path of `complex`. That path only accepts numeric
                         // scalar or vector pairs of the same type.
-                        return gzf.builtinFunctions[(QFunctionKey)"complex"].generator(args);
+                        return generator.builtinFunctions[(QFunctionKey)"complex"].generator(args);
                     }
                     if (fromType == KTypeId.iscalar && toType == KTypeId.scalar)
                     {
-                        return gzf.builtinFunctions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
+                        return generator.builtinFunctions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
                     }
                     else if (fromType == KTypeId.ivecX && toType == KTypeId.vecX && castType.typeLength.Value == arg1.data.length)
                     {
-                        return gzf.builtinFunctions[(QFunctionKey)"float"].generator(args);
+                        return generator.builtinFunctions[(QFunctionKey)"float"].generator(args);
                     }
 
                     if (fromType == KTypeId.scalar && toType == KTypeId.iscalar)
@@ -179,12 +179,12 @@ namespace Quasar.Compiler.Backends.CUDA
                         // dedicated integer cast is emitted instead of the generic `int`
                         // conversion.
                         if (((int)castType.flags & 0xF000) > 0)
-                            return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
-                        return gzf.builtinFunctions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
+                            return new KRef[] { generator.EmitIntegerCast(args[0], castType) };
+                        return generator.builtinFunctions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
                     }
                     else if (fromType == KTypeId.vecX && toType == KTypeId.ivecX && castType.typeLength.Value == arg1.data.length)
                     {
-                        return gzf.builtinFunctions[(QFunctionKey)"int"].generator(args);
+                        return generator.builtinFunctions[(QFunctionKey)"int"].generator(args);
                     }
 
                     if (fromType == KTypeId.iscalar && toType == KTypeId.iscalar)
@@ -193,7 +193,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // 0xF000 differ between source and target. Otherwise control falls through
                         // to the later rules.
                         if (((int)(arg1.data.type_info.flags ^ castType.flags) & 0xF000) != 0)
-                            return new KRef[] { gzf.EmitIntegerCast(args[0], castType) };
+                            return new KRef[] { generator.EmitIntegerCast(args[0], castType) };
                     }
 
                     if (fromType == KTypeId.vec)
@@ -204,8 +204,8 @@ namespace Quasar.Compiler.Backends.CUDA
                             // The element count is the product of the inferred matrix size. For a
                             // 4x4 target this is 16.
                             var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.vecX, numElem,
-                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.vecX, numElem), gzf.TypeConverter, true, false, false, null)));
+                            resVar[0] = generator.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.vecX, numElem,
+                                arg1, RightAngleBracketFix(generator.TranslateTypeName(new KRef(KTypeId.vecX, numElem), generator.TypeConverter, true, false, false, null)));
                             return resVar;
                         }
                     }
@@ -216,8 +216,8 @@ namespace Quasar.Compiler.Backends.CUDA
                         if (elemType.type == KTypeId.iscalar && toType == KTypeId.ivecX)
                         {
                             var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                            resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.ivecX, numElem,
-                                arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.ivecX, numElem), gzf.TypeConverter, true, false, false, null)));
+                            resVar[0] = generator.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.ivecX, numElem,
+                                arg1, RightAngleBracketFix(generator.TranslateTypeName(new KRef(KTypeId.ivecX, numElem), generator.TypeConverter, true, false, false, null)));
                             return resVar;
                         }
                     }
@@ -225,8 +225,8 @@ namespace Quasar.Compiler.Backends.CUDA
                     if (fromType == KTypeId.cvec && toType == KTypeId.cvecX)
                     {
                         var numElem = Computations.CoreUtils.Prod(castType.InferMatrixSize());
-                        resVar[0] = gzf.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.cvecX, numElem,
-                            arg1, RightAngleBracketFix(gzf.TranslateTypeName(new KRef(KTypeId.cvecX, numElem), gzf.TypeConverter, true, false, false, null)));
+                        resVar[0] = generator.EmitExpression("autocast<{1}>({0})", ExpressionFlags.HasNoSideEffects, KTypeId.cvecX, numElem,
+                            arg1, RightAngleBracketFix(generator.TranslateTypeName(new KRef(KTypeId.cvecX, numElem), generator.TypeConverter, true, false, false, null)));
                         return resVar;
                     }
 
@@ -235,16 +235,16 @@ namespace Quasar.Compiler.Backends.CUDA
                         var elemType = args[0].get_elem_type();
                         if (elemType.type == KTypeId.scalar)
                         {
-                            var isStatic = gzf.IsStaticCastEnabled(castType);
+                            var isStatic = generator.IsStaticCastEnabled(castType);
                             var resType = new KRef(KTypeId.vec, 0);
                             resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
-                            gzf.useDynamicMem |= !isStatic;
-                            if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+                            generator.useDynamicMem |= !isStatic;
+                            if (!isStatic) generator.ShowDynamicMemoryPerformanceHint("`cast`");
 
                             // The static variant is chosen when static casts are enabled for the
                             // target type. Otherwise dynamic kernel memory is switched on and a
                             // performance hint is shown.
-                            resVar[0] = gzf.EmitExpression(!isStatic ? "autocast<Vector>({0})" : "static_autocast<Vector>({0})", resType, arg1);
+                            resVar[0] = generator.EmitExpression(!isStatic ? "autocast<Vector>({0})" : "static_autocast<Vector>({0})", resType, arg1);
                             return resVar;
                         }
                     }
@@ -253,15 +253,15 @@ namespace Quasar.Compiler.Backends.CUDA
                         var elemType = args[0].get_elem_type();
                         if (elemType.type == KTypeId.iscalar)
                         {
-                            var isStatic = gzf.IsStaticCastEnabled(castType);
+                            var isStatic = generator.IsStaticCastEnabled(castType);
                             // Unlike the real and complex cases, the result type here comes from
                             // the type converter for a vector of int.
-                            var resType = gzf.TypeConverter(QTypeInfo.VectorOf(QTypeInfo.Int));
+                            var resType = generator.TypeConverter(QTypeInfo.VectorOf(QTypeInfo.Int));
                             resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
-                            gzf.useDynamicMem |= !isStatic;
-                            if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+                            generator.useDynamicMem |= !isStatic;
+                            if (!isStatic) generator.ShowDynamicMemoryPerformanceHint("`cast`");
 
-                            resVar[0] = gzf.EmitExpression(!isStatic ? "autocast<VectorBase<int> >({0})" : "static_autocast<VectorBase<int> >({0})",
+                            resVar[0] = generator.EmitExpression(!isStatic ? "autocast<VectorBase<int> >({0})" : "static_autocast<VectorBase<int> >({0})",
                                 resType, arg1);
                             return resVar;
                         }
@@ -271,13 +271,13 @@ namespace Quasar.Compiler.Backends.CUDA
                         var elemType = args[0].get_elem_type();
                         if (elemType.type == KTypeId.cscalar)
                         {
-                            var isStatic = gzf.IsStaticCastEnabled(castType);
+                            var isStatic = generator.IsStaticCastEnabled(castType);
                             var resType = new KRef(KTypeId.cvec, 0);
                             resType.modifiers = isStatic ? AccessModifiers.@static : AccessModifiers.none;
-                            gzf.useDynamicMem |= !isStatic;
-                            if (!isStatic) gzf.ShowDynamicMemoryPerformanceHint("`cast`");
+                            generator.useDynamicMem |= !isStatic;
+                            if (!isStatic) generator.ShowDynamicMemoryPerformanceHint("`cast`");
 
-                            resVar[0] = gzf.EmitExpression(!isStatic ? "autocast<CVector>({0})" : "static_autocast<CVector>({0})",
+                            resVar[0] = generator.EmitExpression(!isStatic ? "autocast<CVector>({0})" : "static_autocast<CVector>({0})",
                                 resType, arg1);
                             return resVar;
                         }
@@ -288,7 +288,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         // Only targets with a fixed matrix size reach this point, so the index
                         // reads below are defined. The result is always tagged as a static
                         // two-dimensional numeric matrix, even for complex input.
-                        resVar[0] = gzf.EmitExpression("static_autocast({0}, {1}, {2})",
+                        resVar[0] = generator.EmitExpression("static_autocast({0}, {1}, {2})",
                             new KRef(KTypeId.mat) { num_dims = 2, modifiers = AccessModifiers.@static },
                             arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1]);
                         return resVar;
@@ -298,7 +298,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     {
                         // Same as the matrix case but with three fixed sizes, tagged as a static
                         // three-dimensional numeric cube.
-                        resVar[0] = gzf.EmitExpression("static_autocast({0}, {1}, {2}, {3})",
+                        resVar[0] = generator.EmitExpression("static_autocast({0}, {1}, {2}, {3})",
                             new KRef(KTypeId.cube) { num_dims = 3, modifiers = AccessModifiers.@static },
                             arg1, castType.fixedMatrixSize[0], castType.fixedMatrixSize[1], castType.fixedMatrixSize[2]);
                         return resVar;
@@ -312,8 +312,8 @@ namespace Quasar.Compiler.Backends.CUDA
                     // has its variable marked protected.
                     if (transposedMat != null)
                     {
-                        gzf.EmitRelease(transposedMat.data);
-                        var lastAssignment = gzf.statements.Last() as AssignmentStatement;
+                        generator.EmitRelease(transposedMat.data);
+                        var lastAssignment = generator.statements.Last() as AssignmentStatement;
                         if (lastAssignment != null)
                             lastAssignment.@var.flags |= VariableFlags.IsProtected;
                     }
@@ -334,26 +334,26 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (args.Length != 1)
                     throw new InvalidOperationException("abs: expecting 1 argument!");
 
-                var arg1 = gzf.GetVariable(args[0]);
+                var arg1 = generator.GetVariable(args[0]);
                 KRef[] resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
                     case KTypeId.vecX:
                     case KTypeId.scalar:
-                        resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        resVar[0] = generator.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     case KTypeId.iscalar:
                     case KTypeId.ivecX:
                         // On the byte-enabled CUDA target, inputs whose precision has bits under
                         // mask 0x7000 set are widened to int before abs is applied.
-                        if (gzf.platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) && ((int)arg1.data.precision & 0x7000) > 0)
-                            resVar[0] = gzf.EmitExpression("abs((int) {0})", arg1.data.as_integer().type, arg1.data.length, arg1);
+                        if (generator.platformTarget.HasFlag(PlatformTargets.NVidia_CUDA) && ((int)arg1.data.precision & 0x7000) > 0)
+                            resVar[0] = generator.EmitExpression("abs((int) {0})", arg1.data.as_integer().type, arg1.data.length, arg1);
                         else
-                            resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);
+                            resVar[0] = generator.EmitExpression("abs({0})", arg1.data.as_integer().type, arg1.data.length, arg1);
                         break;
                     case KTypeId.cvecX:
                     case KTypeId.cscalar:
-                        resVar[0] = gzf.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        resVar[0] = generator.EmitExpression("abs({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
                         throw new InvalidOperationException("The `abs` function is not allowed in this context!");
@@ -374,7 +374,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (args.Length != 1)
                     throw new InvalidOperationException("copy: expecting 1 argument!");
 
-                var arg1 = gzf.GetVariable(args[0]);
+                var arg1 = generator.GetVariable(args[0]);
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
@@ -384,21 +384,21 @@ namespace Quasar.Compiler.Backends.CUDA
                     case KTypeId.vecX:
                     case KTypeId.cscalar:
                     case KTypeId.cvecX:
-                        resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                        resVar[0] = generator.RemoveConstModifier(arg1.data);
                         break;
                     case KTypeId.@object:
-                        resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                        resVar[0] = generator.RemoveConstModifier(arg1.data);
                         break;
                     default:
                         // Reports the disabled setting through OnDynamicKernelMemoryDisabled, then
                         // still marks dynamic memory as used.
-                        if (!gzf.compilerSettings.EnableKernelDynamicMemory)
+                        if (!generator.compilerSettings.EnableKernelDynamicMemory)
                             OnDynamicKernelMemoryDisabled("copy");
-                        gzf.useDynamicMem = true;
-                        gzf.ShowDynamicMemoryPerformanceHint("`copy`");
+                        generator.useDynamicMem = true;
+                        generator.ShowDynamicMemoryPerformanceHint("`copy`");
                         // The element type name is passed as a string literal to the runtime
                         // `copy`.
-                        resVar[0] = gzf.EmitExpression("copy({0}, \"{1}\")", arg1.data.RemoveAccessModifier(AccessModifiers.@const), new Expression[] {arg1, arg1.data.get_elem_type().ToString()});
+                        resVar[0] = generator.EmitExpression("copy({0}, \"{1}\")", arg1.data.RemoveAccessModifier(AccessModifiers.@const), new Expression[] {arg1, arg1.data.get_elem_type().ToString()});
                         break;
                 }
                 return resVar;
@@ -415,17 +415,17 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (args.Length != 1)
                     throw new InvalidOperationException("real: expecting 1 argument!");
 
-                var arg1 = gzf.GetVariable(args[0]);
+                var arg1 = generator.GetVariable(args[0]);
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
                     case KTypeId.vecX:
                     case KTypeId.scalar:
-                        resVar[0] = gzf.RemoveConstModifier(arg1.data);
+                        resVar[0] = generator.RemoveConstModifier(arg1.data);
                         break;
                     case KTypeId.cscalar:
                     case KTypeId.cvecX:
-                        resVar[0] = gzf.EmitExpression("real({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        resVar[0] = generator.EmitExpression("real({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
                         throw new InvalidOperationException("The `real` function is not allowed in this context!");
@@ -438,26 +438,26 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (args.Length != 1)
                     throw new InvalidOperationException("imag: expecting 1 argument!");
 
-                var arg1 = gzf.GetVariable(args[0]);
+                var arg1 = generator.GetVariable(args[0]);
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
                     case KTypeId.scalar:
                         // A real scalar has no imaginary part, so the result is the constant 0.0.
-                        resVar[0] = gzf.EmitConstant(0.0);
+                        resVar[0] = generator.EmitConstant(0.0);
                         break;
                     case KTypeId.vecX:
                         // A zero vector of the same length is built. For length 3 this gives three
                         // 0.0 elements, all sharing one emitted constant.
                         KRef[] zeroElems = new KRef[arg1.data.length];
-                        var zero = gzf.EmitConstant(0.0);
+                        var zero = generator.EmitConstant(0.0);
                         for (var i = 0; i < zeroElems.Length; i++)
                             zeroElems[i] = zero;
-                        resVar[0] = gzf.EmitMatrixConstructor(zeroElems);
+                        resVar[0] = generator.EmitMatrixConstructor(zeroElems);
                         break;
                     case KTypeId.cscalar:
                     case KTypeId.cvecX:
-                        resVar[0] = gzf.EmitExpression("imag({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        resVar[0] = generator.EmitExpression("imag({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
                         throw new InvalidOperationException("The `imag` function is not allowed in this context!");
@@ -470,26 +470,26 @@ namespace Quasar.Compiler.Backends.CUDA
                 if (args.Length != 1)
                     throw new InvalidOperationException("angle: expecting 1 argument!");
 
-                var arg1 = gzf.GetVariable(args[0]);
+                var arg1 = generator.GetVariable(args[0]);
                 var resVar = new KRef[1];
                 switch (arg1.data.type)
                 {
                     case KTypeId.scalar:
                         // A real scalar yields the integer constant 0 here, while a real vector
                         // yields 0.0 elements.
-                        resVar[0] = gzf.EmitConstant(0);
+                        resVar[0] = generator.EmitConstant(0);
                         break;
                     case KTypeId.vecX:
                         var numElems = arg1.data.length;
                         KRef[] allZerosSrc = new KRef[numElems];
-                        var zeroConst = gzf.EmitConstant(0.0);
+                        var zeroConst = generator.EmitConstant(0.0);
                         for (var i = 0; i < numElems; i++)
                             allZerosSrc[i] = zeroConst;
-                        resVar[0] = gzf.EmitMatrixConstructor(allZerosSrc);
+                        resVar[0] = generator.EmitMatrixConstructor(allZerosSrc);
                         break;
                     case KTypeId.cscalar:
                     case KTypeId.cvecX:
-                        resVar[0] = gzf.EmitExpression("angle({0})", arg1.data.as_float().type, arg1.data.length, arg1);
+                        resVar[0] = generator.EmitExpression("angle({0})", arg1.data.as_float().type, arg1.data.length, arg1);
                         break;
                     default:
                         throw new InvalidOperationException("The `angle` function is not allowed in this context!");
