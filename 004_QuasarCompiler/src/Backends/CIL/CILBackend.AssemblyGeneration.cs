@@ -466,30 +466,30 @@ public partial class CILBackend : ICodeGeneratorBackend {
 	/// <summary>
 	/// The handlers of the PushExpression event.
 	/// </summary>
-	private PushExpressionDelegate afl;
+	private PushExpressionDelegate pushExpressionHandlers;
 
 	public event PushExpressionDelegate PushExpression
 	{
 		add
 		{
-			var init = afl;
+			var init = pushExpressionHandlers;
 			PushExpressionDelegate oldValue;
-			// This is a lock-free add: it retries until afl has not changed between the read and
+			// This is a lock-free add: it retries until pushExpressionHandlers has not changed between the read and
 			// the swap, so concurrent subscribers are not lost.
 			do
 			{
 				oldValue = init;
-				init = Interlocked.CompareExchange(ref afl, (PushExpressionDelegate)Delegate.Combine(oldValue, value), init);
+				init = Interlocked.CompareExchange(ref pushExpressionHandlers, (PushExpressionDelegate)Delegate.Combine(oldValue, value), init);
 			} while (init != oldValue);
 		}
 		remove
 		{
-			var init = afl;
+			var init = pushExpressionHandlers;
 			PushExpressionDelegate oldValue;
 			do
 			{
 				oldValue = init;
-				init = Interlocked.CompareExchange(ref afl, (PushExpressionDelegate)Delegate.Remove(oldValue, value), init);
+				init = Interlocked.CompareExchange(ref pushExpressionHandlers, (PushExpressionDelegate)Delegate.Remove(oldValue, value), init);
 			} while (init != oldValue);
 		}
 	}

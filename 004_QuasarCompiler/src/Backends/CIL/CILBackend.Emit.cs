@@ -84,7 +84,7 @@ namespace Quasar.Compiler.Backends.CIL
             EmitStatement(cb, "if ({0}.type == QValue.Types.QVT_VOID) {{", ExprFromVariable(varInfo));
             var argTypeInfo = new PostFixExpressionTypeInfo(arg.defaultValue);
             argTypeInfo.items[argTypeInfo.items.Length - 1] = arg.type;
-            afl(cb, arg.defaultValue, argTypeInfo);
+            pushExpressionHandlers(cb, arg.defaultValue, argTypeInfo);
             cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, varInfo, cb.stack.Pop(), false, setRef));
             EmitStatement(cb, "}}");
         }

@@ -663,7 +663,7 @@ namespace Quasar.Compiler.Backends.CIL
             var ppExpr = new Quasar.Compiler.Expressions.PostFixExpressionTypeInfo(fd.inArgs[index].defaultValue);
             var expectedType = fd.inArgs[index].type;
             ppExpr.items[ppExpr.items.Length - 1] = expectedType;
-            afl(cb, fd.inArgs[index].defaultValue, ppExpr);
+            pushExpressionHandlers(cb, fd.inArgs[index].defaultValue, ppExpr);
 
             if (expectedType.IsStatic && !cb.stack.Peek().typeInfo.Equals(expectedType))
                 cb.stack.Push(new AutoCastExpression(this, cb.stack.Pop(), expectedType));
