@@ -548,15 +548,15 @@ namespace Quasar.Compiler.Backends.CIL
         /// <summary>
         /// Cached predicate of PushKernelFunction: does an argument hold a typed object?
         /// </summary>
-        private static Func<ArgumentDecl, bool> agi;
+        private static Func<ArgumentDecl, bool> argHoldsTypedObject;
 
         bool PushKernelFunction(CodeBlock cb, FunctionDescriptor kf, Quasar.Computations.PlatformTargets platformTargets)
         {
             // A function is linked, meaning it is loaded once and reused through an alias, only
-            // when it is a kernel function with no closure and no typed-object arguments. agi
+            // when it is a kernel function with no closure and no typed-object arguments. argHoldsTypedObject
             // caches the predicate lambda between calls.
             var useLinkedFunction = kf.functionType == FunctionTypes.KernelFunction && !kf.HasClosureVariables()
-                 && !kf.inArgs.Any(agi ?? (agi = arg => ContainsTypedObject(arg.type)));
+                 && !kf.inArgs.Any(argHoldsTypedObject ?? (argHoldsTypedObject = arg => ContainsTypedObject(arg.type)));
 
             LinkedKernelFunction f = null;
             if (useLinkedFunction)
