@@ -108,7 +108,7 @@ namespace Quasar.Compiler.Backends.Cpp
                 return;
             }
 
-            TypeTranslatorDelegate ell = LocalTypeNameLookup;
+            TypeTranslatorDelegate localTypeTranslator = LocalTypeNameLookup;
 
             CodeGenerator.VariableInfo typenameVarinfo = DefineVariable(CodeGenerator.VariableTypes.TypeName, classDef.name,
                 new QTypeInfo(QValue.Types.QVT_TYPEDOBJECT) { constantValue = (QValue)classDefTypeInfo });
@@ -150,7 +150,7 @@ namespace Quasar.Compiler.Backends.Cpp
                     sb.AppendFormat(
                         "Type {0} = builder.AddParameter(Type::Parameter(_T(\"{1}\"), {{{2}}}));\n",
                         DecorateClassName(genericParam.name, null), genericParam.name, args.Count);
-                    PushTypeName(cb, genericParam.paramType.RemoveAccessModifier(AccessModifiers.@const), ell);
+                    PushTypeName(cb, genericParam.paramType.RemoveAccessModifier(AccessModifiers.@const), localTypeTranslator);
                     args.Add(cb.stack.Pop());
                 }
             }
@@ -161,7 +161,7 @@ namespace Quasar.Compiler.Backends.Cpp
 
                 // PushTypeName leaves its expression on the stack; it is popped into args straight
                 // after, keeping the stack balanced and each {n} paired with its field type.
-                PushTypeName(cb, fieldInfo.type.RemoveAccessModifier(AccessModifiers.@const), ell);
+                PushTypeName(cb, fieldInfo.type.RemoveAccessModifier(AccessModifiers.@const), localTypeTranslator);
                 sb.AppendFormat("builder.AddField(_T(\"{0}\"), {{{1}}});\n", fieldInfo.name, args.Count);
                 args.Add(cb.stack.Pop());
             }
