@@ -197,7 +197,7 @@ namespace Quasar.Compiler.Backends.CIL
                 enumDefName,
                 enumDef.module_name,
                 enumDef.name,
-                EnumToString<QTypeInfo.Flags>("QTypeInfo.Flags", ((QTypeInfo)enumDef).flags));
+                EnumToString<QTypeInfo.Flags>("QTypeInfo.Flags", enumDef.flags));
 
             foreach (string name in enumDef.Keys)
             {

@@ -481,7 +481,7 @@ namespace Quasar.Compiler.Backends.CPU
             var functionBody = (CodeBlock)GetTemplate(templateId).Clone();
 
             functionBody.SubstituteExpressions(new Dictionary<string, ExpressionTreeNode> {
-                ["$ndims"] = ExpressionTreeNodeUtils.MakeConstant((int)ktd.dims),
+                ["$ndims"] = ExpressionTreeNodeUtils.MakeConstant(ktd.dims),
                 ["$use_pos"] = ExpressionTreeNodeUtils.MakeConstant(usesPos ? 1 : 0),
                 ["$use_warpsize"] = ExpressionTreeNodeUtils.MakeConstant(usesWarpSize ? 1 : 0),
                 ["$is_parallel"] = ExpressionTreeNodeUtils.MakeConstant(isSerial ? 0 : 1) });

@@ -349,7 +349,7 @@ namespace Quasar.Compiler.Backends.CUDA
         var scalarTypedVector = EmitCast(varId, tgtType.get_elem_type(), out castType);
 
         castType = CastTypes.ScalarToVecXConversion;
-        return EmitMatrixConstructor(Enumerable.Repeat(scalarTypedVector, (int)tgtType.length).ToArray());
+        return EmitMatrixConstructor(Enumerable.Repeat(scalarTypedVector, tgtType.length).ToArray());
       }
       else if (argVar.data.is_vecX() && tgtType.type == KTypeId.vec) // automatic construction of dynamic objects from matrices
       {

@@ -56,8 +56,8 @@ namespace Quasar.Compiler.Backends.CUDA
                         fdesc.outParameters[i].num_dims = 1;
                         // Clamped to at least 1 so an element type of length 0 still gives a
                         // one-element result vector.
-                        fdesc.outParameters[i].length = (int)System.Math.Max(1, vector_el_type.typeLength.GetValueOrDefault());
-                        fdesc.outParameters[i].type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, (int)vector_el_type.typeLength.GetValueOrDefault(), vector_el_type.flags);
+                        fdesc.outParameters[i].length = System.Math.Max(1, vector_el_type.typeLength.GetValueOrDefault());
+                        fdesc.outParameters[i].type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, vector_el_type.typeLength.GetValueOrDefault(), vector_el_type.flags);
                     }
                 }
                 else if (args.Length == 2)
@@ -68,7 +68,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         var n = this.GetVariable(args[0]).data.num_dims;
                         // Requested dimensions outside 0..n-1; any such index makes the result a
                         // general int vector rather than the fixed pair type.
-                        var subv = Enumerable.Range(0, (int)vkr.numel).Select(k => vkr[k]).Where(k => k < 0 || k >= (int)n).ToArray();
+                        var subv = Enumerable.Range(0, (int)vkr.numel).Select(k => vkr[k]).Where(k => k < 0 || k >= n).ToArray();
 
                         // Only a two-dimensional source whose requested dims are all in range gets
                         // the compact two-int form. For example, n = 2 with [0, 1] gives length 2;
@@ -77,7 +77,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         res.num_dims = 1;
                         int resLen = n == 2 && subv.Length == 0 ? 2 : (int)vkr.numel;
                         res.length = resLen;
-                        res.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, (int)resLen, QTypeInfo.Int32.flags);
+                        res.type_info = QTypeInfo.VectorOfLength(QValue.Types.QVT_MATRIX, resLen, QTypeInfo.Int32.flags);
                         fdesc.outParameters[0] = res;
                     }
                 }
@@ -352,7 +352,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         {
                             // With no message, the current debug line number becomes the text. The
                             // length passed is the character count of the message.
-                            var message = String.Format("line {0}", (object)this.debugLineNumber);
+                            var message = String.Format("line {0}", this.debugLineNumber);
                             this.AddMiscStatement("user_assert({0}, \"{1}\", {2})", varCtrl, message, message.Length);
                         }
                         else if (optMessage.constant != null)

@@ -283,7 +283,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 dims = new[] { this.EmitConstant(matrixType.typeLength.Value) };
             }
             // The matrix is allocated zero-filled and the first returned reference is the result.
-            return this.EmitMemAllocCall(AllocationTypes.Zeros,((object)matrixType).ToString(), matrixType, dims)[0];
+            return this.EmitMemAllocCall(AllocationTypes.Zeros,matrixType.ToString(), matrixType, dims)[0];
         }
 
         public KRef EmitSequence(KRef start, KRef end, KRef step)

@@ -665,7 +665,7 @@ namespace Quasar.Compiler.Backends.CUDA
             {
                 // Casting throws when obj is not a Variable, so Equals must only be called with
                 // Variable arguments or null.
-                return (object)((Variable)obj) == (object)this;
+                return (Variable)obj == this;
             }
             public bool isTemporary { get { return (this.flags & VariableFlags.IsTemporary) > 0; } }
             /// <summary>

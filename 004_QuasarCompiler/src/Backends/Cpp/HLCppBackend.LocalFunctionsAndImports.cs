@@ -337,12 +337,12 @@ namespace Quasar.Compiler.Backends.Cpp
         codeGen.EmitCodeForInstructionRange(function.Body);
         // Declared local variables, excluding arguments and closure variables, are initialised to
         // their defaults at the top of the body, grouped by type into multi-declarations.
-        cb.statements.AddRange(GroupVariableAssignments(((IEnumerable)localContext.Values).Cast<VariableInfo>().Where((varInfo) => varInfo.type != CodeGenerator.VariableTypes.InputArgument && varInfo.declared && !varInfo.flags.HasFlag(CodeGenerator.VariableFlags.IsClosureVariable)).Select((varInfo) => new VariableAssignmentStatement(vi.context.ip, this, varInfo, DefaultValue(varInfo, true), setType: true)))); //initialize all variables referenced in compiled blocks
+        cb.statements.AddRange(GroupVariableAssignments(localContext.Values.Cast<VariableInfo>().Where((varInfo) => varInfo.type != CodeGenerator.VariableTypes.InputArgument && varInfo.declared && !varInfo.flags.HasFlag(CodeGenerator.VariableFlags.IsClosureVariable)).Select((varInfo) => new VariableAssignmentStatement(vi.context.ip, this, varInfo, DefaultValue(varInfo, true), setType: true)))); //initialize all variables referenced in compiled blocks
         localContext.statements.Add(new MiscStatement(cb.ip, "};"));
         cb.statements.AddRange(localContext.statements);
 
         // The lambda is registered under its device-portable widened function type.
-        var dwide_fntype = ((QTypeInfo)fd.typeInfo).GetWidenedType(QTypeInfo.WideningModes.SizeFree);
+        var dwide_fntype = fd.typeInfo.GetWidenedType(QTypeInfo.WideningModes.SizeFree);
         cb.statements.Add(new VariableAssignmentStatement(cb.ip, this, vi, new ParametrizedExpression(vi.typeInfo, string.Format("Function::CreateLambda(Type(_T(\"{0}\")), {1})", FunctionTypeToString(dwide_fntype,true), varName)), setType: false));
 
         codeGen.PopContext(cb);
@@ -369,7 +369,7 @@ namespace Quasar.Compiler.Backends.Cpp
     private static FunctionDescriptor RemoveSpecialArgsAndOptValues(FunctionDescriptor fd)
     {
       if ((fd.functionType == FunctionTypes.KernelFunction && fd.inArgs.Any(KernelFunctionDefs.IsSpecialArg)) ||
-        fd.inArgs.Any((arg) => arg.defaultValue != null || ((uint)arg.type.access_modifier & (uint)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0) ||
+        fd.inArgs.Any((arg) => arg.defaultValue != null || ((uint)arg.type.access_modifier & Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0) ||
         (fd.flags & (FunctionFlags.Virtual | FunctionFlags.Virtual))>0) //create a prototype
       {
         fd = (FunctionDescriptor)fd.Clone();
@@ -377,7 +377,7 @@ namespace Quasar.Compiler.Backends.Cpp
           fd.inArgs = fd.inArgs.Where(KernelFunctionDefs.IsNotSpecialArg).ToArray();
 
         fd.inArgs = fd.inArgs.Map((arg) => (arg.defaultValue != null) ? new ArgumentDecl(arg.name, arg.type) : arg);
-        fd.inArgs = fd.inArgs.Map((arg) => ((uint)arg.type.access_modifier & (uint)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0 ? new ArgumentDecl(arg.name, arg.type.RemoveAccessModifier((AccessModifiers)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL)) : arg); //remove 'optional' flags from the inargs
+        fd.inArgs = fd.inArgs.Map((arg) => ((uint)arg.type.access_modifier & Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL) != 0 ? new ArgumentDecl(arg.name, arg.type.RemoveAccessModifier((AccessModifiers)Utils_II.QTYPE_ACCESSMODIFIER_OPTIONAL)) : arg); //remove 'optional' flags from the inargs
         fd.flags &= ~(FunctionFlags.Virtual | FunctionFlags.Virtual);
       }
 

@@ -572,7 +572,7 @@ namespace Quasar.Compiler.Backends.Cpp
                         (((QTypeInfo)typeInfo.constantValue.Value).typeSpec != QValue.Types.QVT_MATRIX
                         && ((QTypeInfo)typeInfo.constantValue.Value).typeSpec != QValue.Types.QVT_COMPLEXMATRIX)
                         || args.Length > 1 || args.Length==1 && (
-                            ((QTypeInfo)args[0].typeInfo).Equals(QTypeInfo.Int)
+                            args[0].typeInfo.Equals(QTypeInfo.Int)
                             || (args[0].typeInfo.typeSpec == QValue.Types.QVT_MATRIX && args[0].typeInfo.typeLength.HasValue)
                         ))) {
                         // Recurses with the type held in the constant value, so the Matrix, Object

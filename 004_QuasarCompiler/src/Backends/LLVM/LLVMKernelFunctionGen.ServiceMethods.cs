@@ -141,7 +141,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     arg.pushTo(gen);
                     // Only integers with explicit precision bits are converted. Default-precision
                     // integers are pushed unchanged.
-                    if (arg.data.is_integer() && ((arg.data.precision & (QTypeInfo.Flags)QTypeInfo.Flags.Integer_PrecisionMask) > 0))
+                    if (arg.data.is_integer() && ((arg.data.precision & QTypeInfo.Flags.Integer_PrecisionMask) > 0))
                         gen.i2i(ConvertType(resultType));
                 }
 
@@ -170,7 +170,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
                     // The integer result is narrowed or widened back to the declared result
                     // precision after the operation.
-                    if ((resultDataType.precision & (QTypeInfo.Flags)QTypeInfo.Flags.Integer_PrecisionMask) > 0)
+                    if ((resultDataType.precision & QTypeInfo.Flags.Integer_PrecisionMask) > 0)
                         gen.i2i(ConvertType(resultDataType));
                 }
                 else if (args[0].is_float())

@@ -1530,7 +1530,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
             this.clangTypes.TryGetValue(type_name, out val);
 
-            return (TypeRef)val;
+            return val;
         }
 
         /// <summary>
@@ -3306,7 +3306,7 @@ namespace Quasar.Compiler.Backends.LLVM
             var index = this.stack.Pop();
             var vec = this.stack.Pop();
 
-            stack.Push(new ParametricExpression((TypeRef)vec.typeRef, "(&{0}[{1}])", vec, index));
+            stack.Push(new ParametricExpression(vec.typeRef, "(&{0}[{1}])", vec, index));
         }
 
         public void readVec(int index)
@@ -4198,7 +4198,7 @@ namespace Quasar.Compiler.Backends.LLVM
 
         protected void addAssignmentStatement(Variable ret, Expression.Flags flags, string value, params Expression[] args)
         {
-            addAssignmentStatement(ret, new ParametricExpression((TypeRef)ret.type, value, flags, args));
+            addAssignmentStatement(ret, new ParametricExpression(ret.type, value, flags, args));
         }
 
         protected void addAssignmentStatement(Variable ret, string value, params Expression[] args)
