@@ -119,7 +119,7 @@ namespace Quasar.Compiler.Backends.CUDA
       if (type.type_info != null && type.type_info.fixedMatrixSize != null)
       {
         // Matrix outputs of fixed size raise the complexity hint.
-        ComplexityHint(2);
+        ComplexityHint(COMPLEXITY_FIXED_SIZED_MATRICES);
       }
 
       DecorateArgumentName(var);

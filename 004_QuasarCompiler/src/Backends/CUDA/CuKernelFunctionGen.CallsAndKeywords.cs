@@ -55,7 +55,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     useDynamicMem = true;
 
                 //work complexity
-                ComplexityHint(8);
+                ComplexityHint(COMPLEXITY_DIRECT_CALL);
 
                 // Return types are converted before arguments are emitted, because the
                 // out-parameter variables created below need their converted types.
@@ -331,7 +331,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 // A non-constant function pointer is called through its ptr member, with its data
                 // member passed as the closure argument.
                 builder.Append("{0}.ptr({1}.data", func_var, func_var);
-                ComplexityHint(9);
+                ComplexityHint(COMPLEXITY_INDIRECT_CALL);
             }
             else //access function pointer directly
             {
@@ -346,7 +346,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 else
                     builder.Append("&{0}", fpd.closureVars);
 
-                ComplexityHint(8);
+                ComplexityHint(COMPLEXITY_DIRECT_CALL);
 
                 //remove reference to func variable (reduce reference count)
                 Discard(func_var.data);

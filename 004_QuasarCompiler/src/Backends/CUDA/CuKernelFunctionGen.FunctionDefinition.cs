@@ -303,10 +303,10 @@ namespace Quasar.Compiler.Backends.CUDA
             // Large bodies and dynamic memory raise the complexity hint that is recorded in the
             // descriptor.
             if (statements.Count >= COMPLEXITY_SYNCHRONIZATION)
-                ComplexityHint(2);
+                ComplexityHint(COMPLEXITY_TEN_STATEMENTS);
 
             if (useDynamicMem)
-                ComplexityHint(3);
+                ComplexityHint(COMPLEXITY_DYNAMIC_MEMORY);
 
             // Flags that describe resource use are first removed from the incoming flags. They are
             // then set again only from what this function body actually used, so stale values from

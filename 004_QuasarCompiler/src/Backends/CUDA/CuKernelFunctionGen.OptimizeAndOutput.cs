@@ -512,12 +512,12 @@ namespace Quasar.Compiler.Backends.CUDA {
 					AddMiscStatement ( "if (!({0})) goto {1}" , cv , labelName );
 					break;
 			}
-			ComplexityHint ( 1 );
+			ComplexityHint ( COMPLEXITY_BRANCHES );
 
 			// A branch to an earlier address is treated as a loop and adds extra complexity
 			// weight.
 			if ( branchAddress < localAddress )
-				ComplexityHint ( 8 );
+				ComplexityHint ( COMPLEXITY_JUMP_BACK );
 		}
 
 		public void EmitSwitch ( Case [] cases , KRef condition , int exitLabel ) {
@@ -550,7 +550,7 @@ namespace Quasar.Compiler.Backends.CUDA {
 			}
 			eb.Append ( "}" );
 			AddMiscStatement ( eb , true );
-			ComplexityHint ( 1 );
+			ComplexityHint ( COMPLEXITY_BRANCHES );
 		}
 	}
 }

@@ -47,10 +47,10 @@ namespace Quasar.Compiler.Backends.LLVM
             // Long bodies and dynamic memory raise the complexity hint; the hint is applied before
             // complexity_level is copied into the descriptor below.
             if (num_statements > COMPLEXITY_SYNCHRONIZATION)
-                ComplexityHint(2);
+                ComplexityHint(COMPLEXITY_TEN_STATEMENTS);
 
             if (useDynamicMem)
-                ComplexityHint(3);
+                ComplexityHint(COMPLEXITY_DYNAMIC_MEMORY);
 
             fd.platformTargets = PlatformTarget;
             fd.complexity_level = functionComplexity;
@@ -220,7 +220,7 @@ namespace Quasar.Compiler.Backends.LLVM
             type.ref_id = MakeRef(new OutArgValueRef(outArgs.Count - 1, type, arg_name)).ref_id;
             // Output arguments with a fixed matrix size raise the complexity hint to at least 2.
             if(type.type_info!=null && type.type_info.fixedMatrixSize!=null)
-                ComplexityHint(2);
+                ComplexityHint(COMPLEXITY_FIXED_SIZED_MATRICES);
             outArgs.Add(new ArgumentDecl(new LLVMArgumentDecl(this.ConvertType(type),
                                              type,
                                              arg_name,

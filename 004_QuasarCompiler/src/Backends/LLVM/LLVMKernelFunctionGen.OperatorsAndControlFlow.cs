@@ -725,11 +725,11 @@ namespace Quasar.Compiler.Backends.LLVM
 					break;
 			}
             referencedLabels.Add(branch_address);
-            ComplexityHint(1);
+            ComplexityHint(COMPLEXITY_BRANCHES);
             // A branch to an earlier address means a loop, which raises the complexity hint above
             // a plain branch.
             if (branch_address < local_address)
-                ComplexityHint(8);
+                ComplexityHint(COMPLEXITY_JUMP_BACK);
 		}
 		private void ComplexityHint (int complexity)
 		{
@@ -768,7 +768,7 @@ namespace Quasar.Compiler.Backends.LLVM
             // The switch value is stored under its exit label so the switch can be closed when
             // that label is reached.
             switchEndMarkers[exitLabel] = id;
-			ComplexityHint (1);
+			ComplexityHint (COMPLEXITY_BRANCHES);
 		}
 		public KRef EmitClassDef (QTypeInfo classDefTypeInfo)
 		{
