@@ -666,7 +666,7 @@ namespace Quasar.Compiler.Backends.LLVM
 			// treat special case when we can place data on stack
 			bool canUseStackAllocation = type != AllocationTypes.SharedMemory &&
 										 type != AllocationTypes.SharedMemoryZeros &&
-				                         compType.is_scalar() && ((int)compType.precision & 0xF000) == 0;
+				                         compType.is_scalar() && ((int)compType.precision & NonNativeIntPrecisionMask) == 0;
 
 			// Stack allocation applies only to a single non-negative constant length: the result
 			// is a compile-time vector of that many copies of one filler, so length 3 with Ones
