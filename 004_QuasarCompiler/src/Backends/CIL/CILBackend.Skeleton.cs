@@ -431,7 +431,7 @@ namespace Quasar.Compiler.Backends.CIL
                             // command-line args. Skip(i + 1) also skips the executable name, since
                             // GetCommandLineArgs includes it. With i = 1, Skip(2) leaves the args
                             // from the second user argument on.
-                            if (function.fd.flags.HasFlag( (FunctionFlags) CILBackend.CSHARP_ACTION_MAXARGS ) && i == function.fd.inArgs.Length - 1)
+                            if (function.fd.flags.HasFlag( FunctionFlags.VariadicArguments ) && i == function.fd.inArgs.Length - 1)
                             {
                                 if (i > 0)
                                     writer.Write(", ");
