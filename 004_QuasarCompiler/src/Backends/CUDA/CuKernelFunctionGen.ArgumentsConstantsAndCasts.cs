@@ -29,7 +29,7 @@ namespace Quasar.Compiler.Backends.CUDA
         DecorateArgumentName(var);
 
       // the value in DecorateArgumentName does not change the 'var.data'
-      if (var.data.length > 0 && !var.data.is_scalar() && (var.data.modifiers & (AccessModifiers)FLOATN_MAXSIZE) == 0)
+      if (var.data.length > 0 && !var.data.is_scalar() && (var.data.modifiers & AccessModifiers.@const) == 0)
         var.flags |= VariableFlags.IsMemoryReference;
 
       // The argument is declared under its final, possibly decorated name, while the original name
