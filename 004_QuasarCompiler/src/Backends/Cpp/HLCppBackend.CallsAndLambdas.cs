@@ -497,8 +497,8 @@ namespace Quasar.Compiler.Backends.Cpp
         public void EmitBuiltinFunctionCall(CodeGenerator.CodeBlock _cb, string functionName)
         {
             var cb = (CodeBlock) _cb;
-            // -1 is passed as the argument count.
-            var args = ReadArgs(cb, -1);
+            // ALL_ARGS (-1) reads the whole stack.
+            var args = ReadArgs(cb, ALL_ARGS);
             PushBuiltinFunctionCall(cb, functionName, QTypeInfo.Unspecified, args);
         }
 
