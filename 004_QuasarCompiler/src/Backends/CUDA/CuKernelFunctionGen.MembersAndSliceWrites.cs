@@ -318,9 +318,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         indexTuple[j] = GetVariable(EmitMatrixElementWrite(matrix, new[] { idxrN }, valJ.ref_id)).data;
                     }
 
-                    var tuple = EmitMatrixConstructor(indexTuple);
-
-                    return tuple;
+                    return EmitMatrixConstructor(indexTuple);
                 }
             }
             
@@ -625,9 +623,7 @@ namespace Quasar.Compiler.Backends.CUDA
                                                               op)).data;
                     }
                     
-                    var tuple = EmitMatrixConstructor(indexTuple);
-
-                    return tuple;
+                    return EmitMatrixConstructor(indexTuple);
                 }
             }
 

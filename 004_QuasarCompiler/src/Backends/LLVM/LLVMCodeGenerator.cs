@@ -2889,8 +2889,7 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             // ADDRESS_SPACE_GLOBAL is set only for the NVIDIA targets. For any other target it
             // keeps the enum's default value.
-            var g = LLVMcc.addGlobalInAddressSpace(module, type, name, (uint)ADDRESS_SPACE_GLOBAL);
-            return g;
+            return LLVMcc.addGlobalInAddressSpace(module, type, name, (uint)ADDRESS_SPACE_GLOBAL);
         }
 
         public ValueRef declGlobalWithValue(TypeRef type, string name, ValueRef value, AddressSpace addressSpace = AddressSpace.Generic, bool dllExport = false)

@@ -451,8 +451,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         results[i] = GetVariable(EmitMatrixElementWrite(matrix, new[] { varIndex }, varValue.ref_id)).data;
                     }
 
-                    var result = EmitMatrixConstructor(results);
-                    return result;
+                    return EmitMatrixConstructor(results);
 
                 }
             }
