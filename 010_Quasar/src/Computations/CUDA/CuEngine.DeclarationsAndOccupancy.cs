@@ -46,7 +46,7 @@ namespace Quasar.Computations.CUDA
 		/// Event handler that makes this engine's context current on the calling thread before any
 		/// card call is made there.
 		/// </summary>
-		void rk(object sender, EventArgs e)
+		void MakeCurrentHandler(object sender, EventArgs e)
         {
 			MakeCurrent();
         }
