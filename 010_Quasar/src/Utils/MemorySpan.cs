@@ -254,99 +254,99 @@ namespace Quasar.Utils
 		{
 			// byteOffset is a raw byte count, not an element index: reading the third float of a
 			// float span takes byteOffset 8, not 2. No bounds or alignment check is made.
-			return *((float*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((float*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe double ReadDouble(long byteOffset)
 		{
-			return *((double*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((double*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe sbyte ReadInt8(long byteOffset)
 		{
-			return *((sbyte*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((sbyte*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe Int16 ReadInt16(long byteOffset)
 		{
-			return *((Int16*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((Int16*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe Int32 ReadInt32(long byteOffset)
 		{
-			return *((Int32*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((Int32*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe Int64 ReadInt64(long byteOffset)
 		{
-			return *((Int64*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((Int64*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe byte ReadUInt8(long byteOffset)
 		{
-			return *((byte*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((byte*)ptr.ToPointer() + byteOffset);
 		}
 
 		public unsafe UInt16 ReadUInt16(long byteOffset)
 		{
-			return *((UInt16*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((UInt16*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe UInt32 ReadUInt32(long byteOffset)
 		{
-			return *((UInt32*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((UInt32*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe UInt64 ReadUInt64(long byteOffset)
 		{
-			return *((UInt64*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset));
+			return *((UInt64*)((byte*)ptr.ToPointer() + byteOffset));
 		}
 
 		public unsafe IntPtr ReadIntPtr(long byteOffset)
 		{
 			// The slot is read as a native pointer, so its width follows the process: 4 bytes in a
 			// 32-bit process and 8 in a 64-bit one.
-			return new IntPtr(*((void**)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)));
+			return new IntPtr(*((void**)((byte*)ptr.ToPointer() + byteOffset)));
 		}
 
 		public unsafe void WriteSingle(long byteOffset, float value)
 		{
-			*((float*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((float*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		public unsafe void WriteDouble(long byteOffset, double value)
 		{
-			*((double*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((double*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		public unsafe void WriteInt8(long byteOffset, sbyte value)
 		{
-			*((sbyte*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((sbyte*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		public unsafe void WriteInt16(long byteOffset, Int16 value)
 		{
-			*((Int16*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((Int16*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		public unsafe void WriteInt32(long byteOffset, Int32 value)
 		{
-			*((Int32*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((Int32*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		public unsafe void WriteInt64(long byteOffset, Int64 value)
 		{
-			*((Int64*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((Int64*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		public unsafe void WriteUInt8(long byteOffset, byte value)
 		{
-			*((byte*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((byte*)ptr.ToPointer() + byteOffset) = value;
 		}
 
 		public unsafe void WriteUInt16(long byteOffset, UInt16 value)
 		{
-			*((UInt16*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = value;
+			*((UInt16*)((byte*)ptr.ToPointer() + byteOffset)) = value;
 		}
 
 		/// <summary>
@@ -355,7 +355,7 @@ namespace Quasar.Utils
 		/// </summary>
 		public unsafe void WriteUInt32(long byteOffset, UInt32 value)
 		{
-			*((Int32*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = (Int32)value;
+			*((Int32*)((byte*)ptr.ToPointer() + byteOffset)) = (Int32)value;
 		}
 
 		/// <summary>
@@ -363,7 +363,7 @@ namespace Quasar.Utils
 		/// </summary>
 		public unsafe void WriteUInt64(long byteOffset, UInt64 value)
 		{
-			*((Int64*)((byte*)((IntPtr)ptr).ToPointer() + byteOffset)) = (Int64)value;
+			*((Int64*)((byte*)ptr.ToPointer() + byteOffset)) = (Int64)value;
 		}
 
 		/// <summary>
@@ -372,7 +372,7 @@ namespace Quasar.Utils
 		/// </summary>
 		public unsafe void WriteIntPtr(long byteOffset, IntPtr ptr)
 		{
-			*((void**)((byte*)((IntPtr)this.ptr).ToPointer() + byteOffset)) = ((IntPtr)ptr).ToPointer();
+			*((void**)((byte*)this.ptr.ToPointer() + byteOffset)) = ptr.ToPointer();
 		}
 
 		/// <summary>
