@@ -47,7 +47,7 @@ namespace Quasar.Interpreter
 
             this.stack = (EvaluationStack)computationEngine.EvaluationStack;
             this.computationEngine = computationEngine;
-            ((EvaluationStack)stack).computationEngine = computationEngine;
+            stack.computationEngine = computationEngine;
             ip             = 0;
 			typeEnvironment = computationEngine.TypeEnvironment;
 
@@ -82,7 +82,7 @@ namespace Quasar.Interpreter
 
 			this.computationEngine.RuntimeAPI.UpdateType();
 			this.computationEngine.RuntimeAPI.Addref();
-			((EvaluationStack)this.stack).contexts = Contexts;
+			this.stack.contexts = Contexts;
 			this.Program = program;
 
             if (hasPrivateEngine && computationEngine.RuntimeSettings.EnableThermalThrottling)
@@ -92,9 +92,9 @@ namespace Quasar.Interpreter
                     this.resourceMonitor = new NVIDIASMIMonitorProvider();
 
                     // Only GPU temperature meters are subscribed; CheckHWTemperature reads them.
-                    foreach (var meter in ((IResourceMonitorProvider)this.resourceMonitor).EnumerateMeters().Where(meter => meter.resourceType == ResourceTypes.GPU && meter.resourceCategory == ResourceCategory.Temperature))
+                    foreach (var meter in this.resourceMonitor.EnumerateMeters().Where(meter => meter.resourceType == ResourceTypes.GPU && meter.resourceCategory == ResourceCategory.Temperature))
                     {
-                        ((IResourceMonitorProvider)this.resourceMonitor).Subscribe(meter);
+                        this.resourceMonitor.Subscribe(meter);
                     }
                 }
                 catch (Exception)
@@ -3008,7 +3008,7 @@ namespace Quasar.Interpreter
 	    {
 		    Context currentContext = this.LocalContext;
 
-		    KeywordTypes keyword = (KeywordTypes)ins.keyword;
+		    KeywordTypes keyword = ins.keyword;
 
 		    switch (keyword)
 		    {

@@ -623,7 +623,7 @@ namespace Quasar.Interpreter
 
 			gch.Free();
 
-			return ce.MatrixFactory.New(AllocationFlags.None, (Array)GenericTypes.Cast(m, ce.TypeEnvironment.NativeScalarType), dims);
+			return ce.MatrixFactory.New(AllocationFlags.None, GenericTypes.Cast(m, ce.TypeEnvironment.NativeScalarType), dims);
 		}
 
 
@@ -755,7 +755,7 @@ namespace Quasar.Interpreter
 						TypedObjectInfo rInfo;
 
 						if (tInfo.IsUntyped) {
-							r = (QObject)tInfo.CreateInstance<QObject>(ce, true);
+							r = tInfo.CreateInstance<QObject>(ce, true);
 							rInfo = ((QObject)r).TypeInfo.GetTypedObjectInfo();
 						} else {
 							r = tInfo.CreateInstance<QTypedObject>(ce, true, typeInfo);

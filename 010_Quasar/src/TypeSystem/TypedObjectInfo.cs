@@ -681,7 +681,7 @@ namespace Quasar.TypeSystem
             {
 				// Typed objects come from the generated constructor; untyped ones are wrapped in a
 				// QObject whose default type info points back to this definition.
-				var obj = (QTypedObject)create();
+				var obj = create();
                 if (typeInfo != null)
                     obj.typeInfo = typeInfo;
                 if (addRef && obj is IRefCountable)
