@@ -265,7 +265,7 @@ namespace Quasar.Computations
                             // A length of 1 (or an unknown length) maps to flag 0x2, the second
                             // dimension only; otherwise the low typeLength bits are set. For
                             // example, a dims vector of length 3 gives 0x7.
-                            QTypeInfo.SizeFieldFlags sizeFieldFlags = (QTypeInfo.SizeFieldFlags) ((dimsVec.typeLength ?? 1) == 1 ? 0x2 : ((int) (1 << dimsVec.typeLength.Value) - 1));
+                            QTypeInfo.SizeFieldFlags sizeFieldFlags = (QTypeInfo.SizeFieldFlags) ((dimsVec.typeLength ?? 1) == 1 ? 0x2 : ((1 << dimsVec.typeLength.Value) - 1));
 
                             PartiallyConstantMatrix cm;
                             if (TryGetConstantValue(dimsVec, out cm) && AllSet(cm.valueSet))

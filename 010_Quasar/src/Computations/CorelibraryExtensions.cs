@@ -333,7 +333,7 @@ See also:
                             {
                                 // Rows are addressed through Stride rather than 3*Width so that
                                 // padding bytes are skipped.
-                                var rowPtr = (byte*)imgData.Scan0 + ((int)i) * imgData.Stride;
+                                var rowPtr = (byte*)imgData.Scan0 + i * imgData.Stride;
                                     for (int j = 0; j < image.Width; j++)
                                     {
                                         // GDI+ stores 24bpp pixels in B,G,R byte order and PPM
@@ -362,7 +362,7 @@ See also:
 
                             for (int i = 0; i < image.Height; i++)
                             {
-                                var rowPtr = (byte*)imgData.Scan0 + ((int)i) * imgData.Stride;
+                                var rowPtr = (byte*)imgData.Scan0 + i * imgData.Stride;
                                 for (int j = 0; j < image.Width; j++)
                                 {
                                     // Byte 0 of each pixel is taken as the grey value. For bitmaps
@@ -905,7 +905,7 @@ Dynamically constructs an object of the specified type
                             ptr[4 * j + 1] = Clip8(data[3 * (i * n + j) + 1]);
                             ptr[4 * j + 2] = Clip8(data[3 * (i * n + j) + 0]);
                             // Without an alpha channel the pixel is made fully opaque.
-                            ptr[4 * j + 3] = (byte)byte.MaxValue;
+                            ptr[4 * j + 3] = byte.MaxValue;
                         }
                     }
                     else if (!grayscale && dims[2] == 4)
@@ -928,7 +928,7 @@ Dynamically constructs an object of the specified type
                             ptr[4 * j + 2] = v;
                             ptr[4 * j + 0] = v;
                             ptr[4 * j + 1] = v;
-                            ptr[4 * j + 3] = (byte)byte.MaxValue;
+                            ptr[4 * j + 3] = byte.MaxValue;
                         }
                 }
             }

@@ -596,7 +596,7 @@ namespace Quasar.Computations {
 			return new QValue((double)a);
 		}
 		public static implicit operator QValue(HalfFloat a) {
-			return new QValue((double)a.ToDouble(null));
+			return new QValue(a.ToDouble(null));
 		}
 
 		public QValue this[params QValue[] indices] {

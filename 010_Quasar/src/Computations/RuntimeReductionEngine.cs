@@ -820,10 +820,10 @@ namespace Quasar.Computations
                     var fLambda = new QValue(reduction.function);
                     // If the descriptor has no function type, each argument is reported as
                     // Unspecified. The variadic key arity of -1 is clamped to zero arguments.
-                    var inArgTypes = ((FunctionTypeInfo)typeInfo)?.inArgTypes;
+                    var inArgTypes = typeInfo?.inArgTypes;
                     if (inArgTypes == null)
                         inArgTypes = Enumerable.Repeat(QTypeInfo.Unspecified, System.Math.Max(0, funcKey.args)).ToArray();
-                    var outArgTypes = ((FunctionTypeInfo)typeInfo)?.outArgTypes;
+                    var outArgTypes = typeInfo?.outArgTypes;
                     if (outArgTypes == null)
                         outArgTypes = new QTypeInfo[] { QTypeInfo.Unspecified };
                     // When the callback returns false, the whole enumeration stops.
@@ -922,7 +922,7 @@ namespace Quasar.Computations
                 var matType = comp.MatrixFactory.MatrixType;
                 // In the fallback call, x is retained because that call releases its arguments.
                 // The first attempt did not release them.
-                Matrix m = CoreLibrary.Factory.New(AllocationFlags.ForceCPUTarget, GenericTypes.NewArray(matType, (int)indices.Length), new ElemMaxDims(1), new[] { 1, indices.Length });
+                Matrix m = CoreLibrary.Factory.New(AllocationFlags.ForceCPUTarget, GenericTypes.NewArray(matType, indices.Length), new ElemMaxDims(1), new[] { 1, indices.Length });
                 x.Retain();
                 largs.Add(m);
                 for (i = 0; i < indices.Length; i++)
@@ -989,7 +989,7 @@ namespace Quasar.Computations
                 var stack = comp.EvaluationStack;
                 var matType = comp.MatrixFactory.MatrixType;
                 largs.Add(x);
-                Matrix m = CoreLibrary.Factory.New(AllocationFlags.ForceCPUTarget, GenericTypes.NewArray(matType, (int)indices.Length), new ElemMaxDims(1), new[] { 1, indices.Length });
+                Matrix m = CoreLibrary.Factory.New(AllocationFlags.ForceCPUTarget, GenericTypes.NewArray(matType, indices.Length), new ElemMaxDims(1), new[] { 1, indices.Length });
                 // x and val are both retained here, because the fallback call releases every
                 // argument.
                 x.Retain();

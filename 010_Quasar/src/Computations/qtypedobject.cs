@@ -156,7 +156,7 @@ namespace Quasar.Computations
             // Types that don't need marshalling are copied through their raw block; the rest field
             // by field, with each temporary value disposed after use.
             if ((tInfo.flags & TypedObjectInfo.TypedObjectFlags.RequiresMarshalling) == 0)
-                copy = ((QTypedObject)tInfo.CreateInstanceFromRaw(tInfo.getRaw(this), true));
+                copy = tInfo.CreateInstanceFromRaw(tInfo.getRaw(this), true);
             else
             {
                 var ce = CoreLibrary.ComputationEngine;
@@ -357,28 +357,28 @@ namespace Quasar.Computations
                             {
                                 case QTypeInfo.Flags.None:
                                 case QTypeInfo.Flags.Integer_int32:
-                                    dst.WriteInt32(offset, (int)fieldvalue.ToInt());
+                                    dst.WriteInt32(offset, fieldvalue.ToInt());
                                     break;
                                 case QTypeInfo.Flags.Integer_int8:
                                     dst.WriteInt8(offset, (sbyte)fieldvalue.ToInt());
                                     break;
                                 case QTypeInfo.Flags.Integer_int16:
-                                    dst.WriteInt16(offset, (Int16)Convert.ToInt16(fieldvalue.value));
+                                    dst.WriteInt16(offset, Convert.ToInt16(fieldvalue.value));
                                     break;
                                 case QTypeInfo.Flags.Integer_int64:
-                                    dst.WriteInt64(offset, (Int64)Convert.ToInt64(fieldvalue.value));
+                                    dst.WriteInt64(offset, Convert.ToInt64(fieldvalue.value));
                                     break;
                                 case QTypeInfo.Flags.Integer_uint32:
-                                    dst.WriteUInt32(offset, (UInt32)Convert.ToUInt32(fieldvalue.value));
+                                    dst.WriteUInt32(offset, Convert.ToUInt32(fieldvalue.value));
                                     break;
                                 case QTypeInfo.Flags.Integer_uint8:
                                     dst.WriteUInt8(offset, (byte)fieldvalue.ToInt());
                                     break;
                                 case QTypeInfo.Flags.Integer_uint16:
-                                    dst.WriteUInt16(offset, (UInt16)Convert.ToUInt16(fieldvalue.value));
+                                    dst.WriteUInt16(offset, Convert.ToUInt16(fieldvalue.value));
                                     break;
                                 case QTypeInfo.Flags.Integer_uint64:
-                                    dst.WriteUInt64(offset, (UInt64)Convert.ToUInt64(fieldvalue.value));
+                                    dst.WriteUInt64(offset, Convert.ToUInt64(fieldvalue.value));
                                     break;
                                 default:
                                     throw new NotImplementedException();

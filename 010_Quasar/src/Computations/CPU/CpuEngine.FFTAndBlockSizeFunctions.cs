@@ -155,7 +155,7 @@ namespace Quasar.Computations.CPU
 			if (args.Length == 0) 
 			{
 				// use 2D blocks
-				var dx = (int)Math2.NextPow2((int)System.Math.Sqrt((double)maxThreads));
+				var dx = Math2.NextPow2((int)System.Math.Sqrt((double)maxThreads));
 				var dy = maxThreads / dx;
 				return CoreLibrary.vec3(dx, dy, 1);
 			}

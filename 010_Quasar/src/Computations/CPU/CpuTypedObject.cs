@@ -226,13 +226,13 @@ namespace Quasar.Computations.CPU
                         case QValue.Types.QVT_CELLMATRIX:
                             
                             obj = new Matrix(type.GetElementType().GetRawType(CoreLibrary.ComputationEngine.TypeEnvironment, false), UnmarshalMatrixDims(src, offset, type.max_dims));
-                            ((IPinnableObject)obj).IFoundYouInUnmanagedMemoryAt(ptr);
+                            obj.IFoundYouInUnmanagedMemoryAt(ptr);
                             break;
 
                         case QValue.Types.QVT_COMPLEXMATRIX:
 
                             obj = new ComplexMatrix(type.GetElementType().GetRawType(engine.TypeEnvironment, false), UnmarshalMatrixDims(src, offset, type.max_dims));
-                            ((IPinnableObject)obj).IFoundYouInUnmanagedMemoryAt(ptr);
+                            obj.IFoundYouInUnmanagedMemoryAt(ptr);
                             break;
 
                         default:

@@ -2151,7 +2151,7 @@ namespace Quasar.Computations.CUDA
             else
             {
                 // fallback solution
-                var r = (ComplexMatrix)base.GetSlice(indices, boundExt);
+                var r = base.GetSlice(indices, boundExt);
                 c = new CuComplexMatrix(r.raw, outsize);
             }
 
@@ -2726,7 +2726,7 @@ namespace Quasar.Computations.CUDA
             {
                 // The CPU path first expands a sequence index into explicit values through
                 // CompleteFakeSeq.
-                var r = (ComplexMatrix)base.GetSlice(indices.CompleteFakeSeq(), boundExt);
+                var r = base.GetSlice(indices.CompleteFakeSeq(), boundExt);
                 c = new CuComplexMatrix(r.elemType, r.raw, ReshapeVectorDims(outsize));
             }
 
@@ -2773,7 +2773,7 @@ namespace Quasar.Computations.CUDA
             }
             else
             {
-                var tmp = (ComplexMatrix)base.GetSlice(indices1.CompleteFakeSeq(), indices2.CompleteFakeSeq(), boundExt);
+                var tmp = base.GetSlice(indices1.CompleteFakeSeq(), indices2.CompleteFakeSeq(), boundExt);
                 c = new CuComplexMatrix(tmp.elemType, tmp.raw, outsize1, outsize2);
             }
 
@@ -2825,7 +2825,7 @@ namespace Quasar.Computations.CUDA
             }
             else
             {
-                var tmp = (ComplexMatrix)base.GetSlice(indices1.CompleteFakeSeq(), indices2.CompleteFakeSeq(), indices3.CompleteFakeSeq(), boundExt);
+                var tmp = base.GetSlice(indices1.CompleteFakeSeq(), indices2.CompleteFakeSeq(), indices3.CompleteFakeSeq(), boundExt);
                 c = new CuComplexMatrix(tmp.elemType, tmp.raw, outsize1, outsize2, outsize3);
             }
 

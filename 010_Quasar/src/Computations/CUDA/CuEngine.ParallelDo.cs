@@ -209,7 +209,7 @@ namespace  Quasar.Computations.CUDA
 
                 if (kernel_function.closure == null)
                 {
-                    command.SetParameter(paramOffset++, ParamTypes.IntPtr, (CUdeviceptr)default(CUdeviceptr));
+                    command.SetParameter(paramOffset++, ParamTypes.IntPtr, default(CUdeviceptr));
                 }
                 else
                 {
@@ -427,7 +427,7 @@ namespace  Quasar.Computations.CUDA
                             mat = var.value as CuMatrix;
                             if (mat.numdims > decl.type.max_dims)
                                 goto default;
-                            command.SetParameter(paramOffset++, ParamTypes.IntPtr, (CUdeviceptr)devicevar.deviceptr);
+                            command.SetParameter(paramOffset++, ParamTypes.IntPtr, devicevar.deviceptr);
 
                             for (int j = 0; j < mat.numdims; j++)
                                 command.SetParameter(paramOffset++, ParamTypes.Int, mat.dims[j]);
@@ -462,7 +462,7 @@ namespace  Quasar.Computations.CUDA
                                         for (int k = 0; k < length; k++)
                                             command.SetParameter(paramOffset++,
                                                 (length <= 4 && k == 0) ? (ParamTypes)((int)ParamTypes.Float + length - 1)
-                                                : ParamTypes.Float, (float)v32[k]);
+                                                : ParamTypes.Float, v32[k]);
                                         break;
                                     case Math.MatrixElemTypeId.Double:
                                         double[] v64 = mat.raw_ptr<double>();
@@ -607,7 +607,7 @@ namespace  Quasar.Computations.CUDA
                             if (cmat.numdims > decl.type.max_dims)
                                 goto default;
 
-                            command.SetParameter(paramOffset++, ParamTypes.IntPtr, (CUdeviceptr)devicevar.deviceptr);
+                            command.SetParameter(paramOffset++, ParamTypes.IntPtr, devicevar.deviceptr);
 
                             for (int j = 0; j < cmat.numdims; j++)
                                 command.SetParameter(paramOffset++, ParamTypes.Int, cmat.dims[j]);
@@ -642,7 +642,7 @@ namespace  Quasar.Computations.CUDA
 
                                 if (decl.type.IsPointer)
                                 {
-                                    command.SetParameter(paramOffset++, ParamTypes.IntPtr, obj == null ? (CUdeviceptr)default(CUdeviceptr) : devicevar.deviceptr);
+                                    command.SetParameter(paramOffset++, ParamTypes.IntPtr, obj == null ? default(CUdeviceptr) : devicevar.deviceptr);
                                 }
                                 else if (decl.type.IsStruct)
                                 {
@@ -672,7 +672,7 @@ namespace  Quasar.Computations.CUDA
 
                                     if (lambda.closure == null)
                                     {
-                                        command.SetParameter(paramOffset++, ParamTypes.IntPtr, (CUdeviceptr)default(CUdeviceptr));
+                                        command.SetParameter(paramOffset++, ParamTypes.IntPtr, default(CUdeviceptr));
                                     }
                                     else
                                     {

@@ -598,7 +598,7 @@ namespace Quasar.Computations.CUDA
             AddBlock(block);
 
             // Add to the total amount of memory allocated
-            memAllocated += (long)size;
+            memAllocated += size;
         }
 
         private void FreeChunk(Chunk chunk)
@@ -828,7 +828,7 @@ namespace Quasar.Computations.CUDA
 
             // memInUse counts aligned bytes. Free must be given a byte count that rounds to the
             // same value, or the total drifts.
-            this.memInUse += (long)alignedBytes;
+            this.memInUse += alignedBytes;
 
             return found.start;
         }
@@ -951,7 +951,7 @@ namespace Quasar.Computations.CUDA
                     // Free blocks have a null owner, and owners are expected to return the memory
                     // through Free.
                     b.owner.DisposeDeviceResources();
-                    freedBytes += (long)b.size;
+                    freedBytes += b.size;
                     ++freedBlocks;
                 }
                 success = true;
@@ -1047,7 +1047,7 @@ namespace Quasar.Computations.CUDA
                 applicableBlocks.AddRange(x);
             }
 
-            long totalPinnedBytes = useList.Values.Where(s => s.flags.HasFlag(AllocationFlags.Pinned)).Sum(s => (long)s.size);
+            long totalPinnedBytes = useList.Values.Where(s => s.flags.HasFlag(AllocationFlags.Pinned)).Sum(s => s.size);
 
             var freeListBlocks = this.blocks.Count;
             var largestFreeBlockBytes = this.blocks.Count == 0 ? 0 : this.blocks.Last().Key;
@@ -1061,8 +1061,8 @@ namespace Quasar.Computations.CUDA
             for (int i = 0; i < chunks.Count; ++i)
             {
                 var chunk = chunks[i];
-                long freeBytesInThisChunk = applicableBlocks.Where(b => b.chunk == chunk).Sum(b => (long)b.size);
-                long pinnedBytesInThisChunk = useList.Values.Where(b => b.chunk == chunk && b.flags.HasFlag(AllocationFlags.Pinned)).Sum(b => (long)b.size);
+                long freeBytesInThisChunk = applicableBlocks.Where(b => b.chunk == chunk).Sum(b => b.size);
+                long pinnedBytesInThisChunk = useList.Values.Where(b => b.chunk == chunk && b.flags.HasFlag(AllocationFlags.Pinned)).Sum(b => b.size);
                 // The percentage of this chunk's free bytes that lie outside its largest free
                 // block; 0 when the chunk has no free bytes.
                 double chunkFragmentationDegree = freeBytesInThisChunk == 0 ? 0 : 100 * (1 - ((double)applicableBlocks.Where(b => b.chunk == chunk).Max(b => b.size)) / freeBytesInThisChunk);
@@ -1166,7 +1166,7 @@ namespace Quasar.Computations.CUDA
             // allocation even after a left merge changed the block's start.
             useList.Remove(ptr);
 
-            memInUse -= (long)alignedBytes;
+            memInUse -= alignedBytes;
 
             // Fragmentation is 100 minus the largest free block as a percentage of the smallest
             // chunk holding a block of that size. Example: largest free 16 MB in a 64 MB chunk

@@ -157,7 +157,7 @@ namespace Quasar.Computations.CUDA
                 while (xstack.Count > 0)
                 {
                     var el = xstack.Dequeue();
-                    var pin = (CuPin)Get(el, ReadWriteModes.ReadWrite, lockMode);
+                    var pin = Get(el, ReadWriteModes.ReadWrite, lockMode);
                     pin.cmds.Add(cmd);
                     cmd.Add(pin);
                     el.OnPinnedStateChanged(cmd, xstack, true, ReadWriteModes.ReadWrite);

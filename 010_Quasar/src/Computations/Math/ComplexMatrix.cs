@@ -208,7 +208,7 @@ namespace Quasar.Computations.Math
                 Complex[] vals = (Complex[])elem;
                 for (int i = 0; i < numel; i++)
                 {
-                    vals[i] = (Complex)f(index);
+                    vals[i] = f(index);
                     NextIndex(index);
                 }
             }
@@ -1492,7 +1492,7 @@ namespace Quasar.Computations.Math
         public virtual void CopyPreserved(ComplexMatrix target)
         {
             // The target must already have at least numel elements of the same type.
-            Array.Copy((Array)elem, (Array)target.elem, numel);
+            Array.Copy(elem, target.elem, numel);
         }
 
         /// <summary>
@@ -1517,7 +1517,7 @@ namespace Quasar.Computations.Math
             {
                 return new ComplexMatrix(elemType, dims);
             }
-            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { 1, (int)CoreUtils.Prod(dims), 1, 1, 1, 1 }, "$CORELIB_CPU", "czeros"); }
+            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { 1, CoreUtils.Prod(dims), 1, 1, 1, 1 }, "$CORELIB_CPU", "czeros"); }
         }
         /// <summary>
         /// Generates a matrix of ones with given dimensions.
@@ -1531,7 +1531,7 @@ namespace Quasar.Computations.Math
             {
                 return new ComplexMatrix(elemType, dims, _ => new Complex(1, 0));
             }
-            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { 1, (int)CoreUtils.Prod(dims), 1, 1, 1, 1 }, "$CORELIB_CPU", "cones"); }
+            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { 1, CoreUtils.Prod(dims), 1, 1, 1, 1 }, "$CORELIB_CPU", "cones"); }
         }
         /// <summary>
         /// Generates a matrix with all elements equal a value.
@@ -1546,7 +1546,7 @@ namespace Quasar.Computations.Math
             {
                 return new ComplexMatrix(elemType, dims, _ => val);
             }
-            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { 1, (int)CoreUtils.Prod(dims), 1, 1, 1, 1 }, "$CORELIB_CPU", "cconstmtx"); }
+            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { 1, CoreUtils.Prod(dims), 1, 1, 1, 1 }, "$CORELIB_CPU", "cconstmtx"); }
         }
 
         /// <summary>
@@ -1584,7 +1584,7 @@ namespace Quasar.Computations.Math
                 else
                     return Create<Complex>(newdims, (index => this[LinearizeIndex(index.Select((tt, k) => tt % dims[k]).ToArray(), index.Length)]));
             }
-            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { (int)CoreUtils.Prod(cnt), (int)this.numel, 1, 1, 1, 1 }, "$CORELIB_CPU", "crepmat"); }
+            finally { if (__profiler != null) __profiler.CpuProfilingEndKernelLaunch(__profId, Profiler.CPUCommandTypes.KernelLaunch, 1, new int[] { CoreUtils.Prod(cnt), (int)this.numel, 1, 1, 1, 1 }, "$CORELIB_CPU", "crepmat"); }
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace Quasar.Computations.Math {
         /// </summary>
         public static HalfFloat FromUShort(ushort val)
         {
-            return new HalfFloat() { value = (ushort)val };
+            return new HalfFloat() { value = val };
         }
         #region IConvertible members
         public TypeCode GetTypeCode()

@@ -1275,8 +1275,8 @@ See also:
                         }
                         else if (ctx.isDoublePrecision)
                         {
-                            double alpha1f = (double)0.0;
-                            double beta1f = (double)1.0;
+                            double alpha1f = 0.0;
+                            double beta1f = 1.0;
                             cmd.BeginLibCall("cuBLAS", "cublasDgeam");
                             CheckError(CudaBlasNativeMethods.cublasDgeam(ctx.blas.CublasHandle, Operation.NonTranspose, Operation.Transpose, mX.dim1, mX.dim2,
                                 ref alpha1f, GetCUDAPointer(pXt), mXt.dim2, ref beta1f, GetCUDAPointer(pX), mX.dim2, GetCUDAPointer(pXt), mXt.dim2));

@@ -468,8 +468,8 @@ namespace Quasar.Computations.Runtime
             if (activePlot != null)
             {
                 matrix.BeginRead();
-                activePlot.xaxis.range.min = new double?((double)matrix[0]);
-                activePlot.xaxis.range.max = new double?((double)matrix[1]);
+                activePlot.xaxis.range.min = new double?(matrix[0]);
+                activePlot.xaxis.range.max = new double?(matrix[1]);
                 if (activePlot.control != null)
                 {
                     activePlot.control.QueueDraw();
@@ -489,8 +489,8 @@ namespace Quasar.Computations.Runtime
             if (activePlot != null)
             {
                 matrix.BeginRead();
-                activePlot.yaxis.range.min = new double?((double)matrix[0]);
-                activePlot.yaxis.range.max = new double?((double)matrix[1]);
+                activePlot.yaxis.range.min = new double?(matrix[0]);
+                activePlot.yaxis.range.max = new double?(matrix[1]);
                 if (activePlot.control != null)
                 {
                     activePlot.control.QueueDraw();
@@ -551,7 +551,7 @@ namespace Quasar.Computations.Runtime
                 {
                     activeImDisplay.Image = image;
                     activeImDisplay.Invalidate();
-                    var disp = ((IImageDisplay)activeImDisplay);
+                    var disp = activeImDisplay;
                     // A range is applied only when max is strictly greater than min. An empty or
                     // inverted range leaves the display's current intensity scaling in place.
                     if (max > min)
