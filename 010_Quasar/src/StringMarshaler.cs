@@ -69,14 +69,12 @@ namespace Quasar
 				return IntPtr.Zero;
 			}
 			else {
-				IntPtr buf = UnixMarshal.StringToHeap(str, Encoding);
-				return buf;
+				return UnixMarshal.StringToHeap(str, Encoding);
 			}
 		}
 
 		public Object MarshalNativeToManaged(IntPtr pNativeData) {
-			string str = UnixMarshal.PtrToString(pNativeData, Encoding);
-			return str;
+			return UnixMarshal.PtrToString(pNativeData, Encoding);
 		}
 	}
 }

@@ -333,8 +333,7 @@ namespace Quasar.Computations
                         // Every range at or below int32 reaches this point. For uint32, values
                         // above int.MaxValue are truncated through a long instead.
                         if (dbl > int.MaxValue) return (double)(long)dbl;
-                        int asInt = (int)dbl;
-                        return asInt;
+                        return (int)dbl;
                     }
                     else
                         return q.ToDouble();

@@ -1620,8 +1620,7 @@ stdway:
             a.BeginRead();
             b.BeginRead();
             var r = Matrix.binary_op(a, b, operation);
-            var gpuResult2 = new CuMatrix(r.elemType, r.raw, a.dims);
-            return gpuResult2;
+            return new CuMatrix(r.elemType, r.raw, a.dims);
         }
 
         /// <summary>
@@ -1670,8 +1669,7 @@ stdway:
             //! transfer b to CPU memory
             a.BeginRead();
             var r = Matrix.binary_op(a, b, operation);
-            var gpuResult2 = new CuMatrix(r.elemType, r.raw, a.dims);
-            return gpuResult2;
+            return new CuMatrix(r.elemType, r.raw, a.dims);
         }
 
         private static Type GetComplexType(Type elemType)
@@ -1728,8 +1726,7 @@ stdway:
             //! transfer b to CPU memory
             a.BeginRead();
             var r = Matrix.binary_op(a, b, operation);
-            var gpuResult2 = new CuComplexMatrix(r.raw, r.dims);
-            return gpuResult2;
+            return new CuComplexMatrix(r.raw, r.dims);
         }
 
         /// <summary>

@@ -168,8 +168,7 @@ namespace Quasar.Computations.CUDA
                 return defaultAllocationParams;
             else
             {
-                AllocationParams ret = allocationAttributes.Pop();                
-                return ret;
+                return allocationAttributes.Pop();
             }
         }
 
