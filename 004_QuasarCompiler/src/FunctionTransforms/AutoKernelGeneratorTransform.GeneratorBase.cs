@@ -13,7 +13,7 @@ namespace Quasar.Compiler.FunctionTransforms
     {
         protected abstract partial class GeneratorBase
         {
-            internal sealed partial class ss
+            internal sealed partial class ExpressionExpander
             {
                 /// <summary>
                 /// Top-down visitor that rewrites each leaf of the match into its per-thread form
@@ -25,7 +25,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     NodeScope scope = new NodeScope();
                     scope.owner = this;
                     scope.node = node;
-                    if (AutoKernelGeneratorTransform.GetFilterForNode(this.gbq.context, scope.node.parent, out AKGFilter filter))
+                    if (AutoKernelGeneratorTransform.GetFilterForNode(this.generator.context, scope.node.parent, out AKGFilter filter))
                     {
                         // A child in a non-default argument slot of a filter call (for example a
                         // parameter rather than data) is left untouched.
@@ -53,7 +53,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                             new QValue(scope.typeInfo.typeSpec, (object)scope.typeInfo)
                                     });
                                     this.dimsExpr = AutoKernelGeneratorTransform.GeneratorBase.BuildSizeForArg(scope.node);
-                                    AutoKernelGeneratorTransform.GeneratorBase.FilterDimsChain(this.gbq.context, scope.node, this.dimsExpr);
+                                    AutoKernelGeneratorTransform.GeneratorBase.FilterDimsChain(this.generator.context, scope.node, this.dimsExpr);
                                     this.dimensions.Add(this.dimsExpr);
                                 }
                                 if (this.mapping.TryGetValue(scope.varName, out ExpressionTreeNode mappedExpr))
@@ -65,7 +65,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     int posDimensionality = this.dimensionality;
                                     for (ExpressionTreeNode parent = scope.node; parent != null; parent = parent.parent)
                                     {
-                                        if (AutoKernelGeneratorTransform.GetFilterForNode(this.gbq.context, parent, out filter) && filter is Reshape)
+                                        if (AutoKernelGeneratorTransform.GetFilterForNode(this.generator.context, parent, out filter) && filter is Reshape)
                                         {
                                             ExpressionTreeNode reshapedSize = sizeExpr.DeepCopy();
                                             filter.ProcessDims(scope.node, reshapedSize);
@@ -77,7 +77,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // with the mapped expression.
                                     QTypeInfo originalType = scope.node.TypeInfo;
                                     scope.node.CopyFrom(mappedExpr);
-                                    this.gbq.FilterPosChain(this.gbq.context, scope.node, posDimensionality, sizeExpr, originalType);
+                                    this.generator.FilterPosChain(this.generator.context, scope.node, posDimensionality, sizeExpr, originalType);
                                 }
                                 return false;
                             }
@@ -93,7 +93,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 scope.varName = scope.node.GetVariableName();
                                 // The output, pos itself and unnamed nodes were already produced
                                 // by this transform and must not be rewritten again.
-                                if (scope.varName == this.gbq.OUTPUT_ARG_NAME || scope.varName == "pos" || scope.varName == string.Empty)
+                                if (scope.varName == this.generator.OUTPUT_ARG_NAME || scope.varName == "pos" || scope.varName == string.Empty)
                                 {
                                     return false;
                                 }
@@ -174,8 +174,8 @@ namespace Quasar.Compiler.FunctionTransforms
                                     scope.dims.vectorCtor(dimScope.dimIndex, TypeUtils.VectorType(dimScope.dimIndex, true));
                                 }
                                 this.dimsExpr = scope.dims;
-                                AutoKernelGeneratorTransform.GeneratorBase.FilterDimsChain(this.gbq.context, scope.node, this.dimsExpr);
-                                this.gbq.FilterPosChain(this.gbq.context, scope.node, this.dimensionality, scope.dims, scope.node.TypeInfo);
+                                AutoKernelGeneratorTransform.GeneratorBase.FilterDimsChain(this.generator.context, scope.node, this.dimsExpr);
+                                this.generator.FilterPosChain(this.generator.context, scope.node, this.dimensionality, scope.dims, scope.node.TypeInfo);
                                 this.dimensions.Add(this.dimsExpr);
                                 return false;
                             }
@@ -200,26 +200,26 @@ namespace Quasar.Compiler.FunctionTransforms
                                         scope.dims.vectorCtor(2, TypeUtils.VectorType(2, true));
                                     }
                                     this.dimsExpr = scope.dims;
-                                    GeneratorBase.FilterDimsChain(this.gbq.context, scope.node, this.dimsExpr);
+                                    GeneratorBase.FilterDimsChain(this.generator.context, scope.node, this.dimsExpr);
                                     // A range is always one-dimensional, so its position chain is
                                     // built with 1 dimension and a vector type.
-                                    this.gbq.FilterPosChain(this.gbq.context, scope.node, 1, BuildSizeForArg(scope.node), QTypeInfo.Vec);
+                                    this.generator.FilterPosChain(this.generator.context, scope.node, 1, BuildSizeForArg(scope.node), QTypeInfo.Vec);
                                     this.dimensions.Add(this.dimsExpr);
                                     return false;
                                 }
                                 break;
                             }
-                            if (GetFilterForNode(this.gbq.context, scope.node, out filter) && GeneratorBase.IsLeaf(filter, scope.node.children.Length))
+                            if (GetFilterForNode(this.generator.context, scope.node, out filter) && GeneratorBase.IsLeaf(filter, scope.node.children.Length))
                             {
                                 // Leaf filters such as repmat contribute no size of their own; 0
                                 // is a placeholder that the dims chain fills in.
                                 this.dimsExpr = ExpressionTreeNodeUtils.MakeConstant(0);
-                                GeneratorBase.FilterDimsChain(this.gbq.context, scope.node, this.dimsExpr);
+                                GeneratorBase.FilterDimsChain(this.generator.context, scope.node, this.dimsExpr);
                                 // repmat is skipped here because its positions are rewritten
                                 // separately.
                                 if (!scope.node.IsFunction("repmat"))
                                 {
-                                    this.gbq.FilterPosChain(this.gbq.context, scope.node, this.dimensionality, BuildSizeForArg(scope.node), scope.node.TypeInfo);
+                                    this.generator.FilterPosChain(this.generator.context, scope.node, this.dimensionality, BuildSizeForArg(scope.node), scope.node.TypeInfo);
                                 }
                                 this.dimensions.Add(this.dimsExpr);
                             }
@@ -234,7 +234,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 /// </summary>
                 internal bool gbs(ExpressionTreeNode node)
                 {
-                    if (AutoKernelGeneratorTransform.GetFilterForNode(gbq.context, node,
+                    if (AutoKernelGeneratorTransform.GetFilterForNode(generator.context, node,
                             out AKGFilter filter) && !GeneratorBase.IsLeaf(filter, node.children.Length))
                     {
                         int index = Enumerable.Range(0, node.children.Length)
@@ -251,7 +251,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     internal string varName;
                     internal QTypeInfo typeInfo;
 
-                    internal ss owner;
+                    internal ExpressionExpander owner;
 
                     public NodeScope()
                     {
@@ -262,7 +262,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     internal int inputDimensionality;
                     internal int dimIndex;
 
-                    internal ss owner;
+                    internal ExpressionExpander owner;
 
                     public DimensionScope()
                     {
@@ -315,7 +315,7 @@ namespace Quasar.Compiler.FunctionTransforms
                     internal bool incrementDimIndex;
                     internal bool dimsSet;
 
-                    internal ss outer;
+                    internal ExpressionExpander outer;
 
                     internal NodeScope nodeScope;
 
@@ -368,7 +368,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                         nodeScope.dims.val(nodeScope.node.children[0]);
                                         nodeScope.dims.memberRef(nodeScope.varName, 0);
                                     }
-                                    if (outer.gbq.contextProvider.GetLocalVariableType(nodeScope.varName).max_dims == 1)
+                                    if (outer.generator.contextProvider.GetLocalVariableType(nodeScope.varName).max_dims == 1)
                                     {
                                         nodeScope.dims.function("numel", 1, QTypeInfo.Int);
                                     }

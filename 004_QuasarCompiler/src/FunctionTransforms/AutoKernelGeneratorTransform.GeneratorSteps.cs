@@ -157,14 +157,14 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
             }
 
-            internal sealed partial class ss
+            internal sealed partial class ExpressionExpander
             {
                 internal ExpressionTreeNode dimsExpr;
                 internal List<ExpressionTreeNode> dimensions;
                 internal Dictionary<string, ExpressionTreeNode> mapping;
                 internal int dimensionality;
                 internal PostFixExpressionBuilder expr;
-                internal GeneratorBase gbq;
+                internal GeneratorBase generator;
             }
 
             private static bool IsLeaf(AKGFilter filter, int length)
