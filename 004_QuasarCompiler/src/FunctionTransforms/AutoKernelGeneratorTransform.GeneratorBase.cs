@@ -20,7 +20,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 /// (indexed by pos) and records the size expression that the leaf contributes to
                 /// the grid; it returns false to stop descent once a node has been rewritten.
                 /// </summary>
-                internal bool gbr(ExpressionTreeNode node)
+                internal bool ExpandLeaf(ExpressionTreeNode node)
                 {
                     NodeScope scope = new NodeScope();
                     scope.owner = this;
@@ -232,7 +232,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 /// Collapses a non-leaf filter call to its single data argument; Single throws if
                 /// the filter has zero or several default-type arguments.
                 /// </summary>
-                internal bool gbs(ExpressionTreeNode node)
+                internal bool CollapseFilterCall(ExpressionTreeNode node)
                 {
                     if (AutoKernelGeneratorTransform.GetFilterForNode(generator.context, node,
                             out AKGFilter filter) && !GeneratorBase.IsLeaf(filter, node.children.Length))
