@@ -437,11 +437,11 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
             }
 
-            internal sealed class sv
+            internal sealed class ReferenceExcluder
             {
                 internal ExpressionTreeNode reference;
 
-                public sv()
+                public ReferenceExcluder()
                 {
                 }
 
@@ -449,7 +449,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 /// Matches every node except the held reference, comparing by identity rather than
                 /// equality.
                 /// </summary>
-                internal bool gbw(ExpressionTreeNode s)
+                internal bool IsNotReference(ExpressionTreeNode s)
                 {
                     return !ReferenceEquals(s, reference);
                 }
