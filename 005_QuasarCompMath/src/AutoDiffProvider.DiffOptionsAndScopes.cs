@@ -33,15 +33,15 @@ namespace Quasar.CompMath
         {
             return c.DeepCopy();
         }
-        static av<ExpressionTreeNode, int> MakeIndexedNode(ExpressionTreeNode n, int index)
+        static IndexedNode<ExpressionTreeNode, int> MakeIndexedNode(ExpressionTreeNode n, int index)
         {
-            return new av<ExpressionTreeNode, int>(n, index);
+            return new IndexedNode<ExpressionTreeNode, int>(n, index);
         }
-        static ExpressionTreeNode GetIndexedNode(av<ExpressionTreeNode, int> v)
+        static ExpressionTreeNode GetIndexedNode(IndexedNode<ExpressionTreeNode, int> v)
         {
             return v.n;
         }
-        static int GetIndexedNodeIndex(av<ExpressionTreeNode, int> v)
+        static int GetIndexedNodeIndex(IndexedNode<ExpressionTreeNode, int> v)
         {
             return v.index;
         }
