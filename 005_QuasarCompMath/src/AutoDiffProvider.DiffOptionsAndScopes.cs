@@ -302,7 +302,7 @@ namespace Quasar.CompMath
         {
             public bool[] dependsOnDerivVar;
 
-            internal bool IsFailedDependent(aj<int, ExpressionTreeNode> d)
+            internal bool IsFailedDependent(IndexedDerivative<int, ExpressionTreeNode> d)
             {
                 // An entry counts as failed only if it depends on the derivative variable and its
                 // derivative could not be computed; independent entries never fail.
