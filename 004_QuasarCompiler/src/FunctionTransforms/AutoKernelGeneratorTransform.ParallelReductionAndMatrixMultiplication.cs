@@ -60,8 +60,8 @@ namespace Quasar.Compiler.FunctionTransforms {
                 string fname = match.GetFunctionName();
                 ParallelReductionType prt;
                 if (fname != null) {
-                    if (cml == null) {
-                        cml = new Dictionary<string, int>(7)
+                    if (reductionFunctionIds == null) {
+                        reductionFunctionIds = new Dictionary<string, int>(7)
                         {
                             { "sum",    0 },
                             { "prod",   1 },
@@ -73,7 +73,7 @@ namespace Quasar.Compiler.FunctionTransforms {
                         };
                     }
                     int id;
-                    if (cml.TryGetValue(fname, out id)) {
+                    if (reductionFunctionIds.TryGetValue(fname, out id)) {
                         switch (id) {
                             case 0: prt = ParallelReductionType.Sum; break;
                             case 1: prt = ParallelReductionType.Prod; break;

@@ -26,7 +26,7 @@ namespace Quasar.Compiler.FunctionTransforms
             /// <summary>
             /// Boolean reductions; the values only tell any and all apart.
             /// </summary>
-            private static Dictionary<string, int> cml = new Dictionary<string, int>
+            private static Dictionary<string, int> reductionFunctionIds = new Dictionary<string, int>
             {
                 { "any", 0x0 }, { "all", 0x1 }  
             };
