@@ -151,7 +151,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
         public class Reshape : AKGFilter
         {
-            static Func<ExpressionTreeNode, bool> cmr = n => n.IsFunction("reshape");
+            static Func<ExpressionTreeNode, bool> isReshape = n => n.IsFunction("reshape");
 
             public override bool AcceptAsRootOnly
             {
@@ -165,7 +165,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 // Reshape is refused when the first argument contains another reshape, so only one
                 // ind2pos/pos2ind remapping is applied per access.
-                return !node.children[0].Any(cmr); // don't allow nested reshapes
+                return !node.children[0].Any(isReshape); // don't allow nested reshapes
             }
 
             public override FilterArgTypes GetArgType(int index)
@@ -313,8 +313,8 @@ namespace Quasar.Compiler.FunctionTransforms
         /// </summary>
         public class ShuffleDims : AKGFilter
         {
-            static Func<ExpressionTreeNode, bool> cmt = n => n.IsFunction("shuffledims", 2);
-            static Func<ExpressionTreeNode, bool> cmu = n => n.IsArrayIndexer();
+            static Func<ExpressionTreeNode, bool> isShuffleDims = n => n.IsFunction("shuffledims", 2);
+            static Func<ExpressionTreeNode, bool> isArrayIndexer = n => n.IsArrayIndexer();
 
             public override bool AcceptAsRootOnly
             {
