@@ -1110,7 +1110,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                 // variables that depend on previous iterations must be also treated as inputs (non-inputs may be missed due
                 // to the order in which variable declarations are generated).
-                if (((int)classification & 64) > 0 && ((int)classification & 6) > 0)
+                if ((classification & LoopVariableClassification.DependencyOnRead) != 0 && (classification & (LoopVariableClassification.Output | LoopVariableClassification.New)) != 0)
                     classification |= LoopVariableClassification.Dependency;
 
                 VariableInfo varInfo;
@@ -1176,7 +1176,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 arg => 
                                     arg.name != var_name)))
                         {
-                            classification = (LoopVariableClassification)((int)classification & ~2);
+                            classification &= ~LoopVariableClassification.Output;
                             variableClassification[var_name] = classification;
                         }
                         else if (firstInstanceWriteAccessInDefiningBlock != null && (classification & LoopVariableClassification.Input) == 0)
@@ -1190,7 +1190,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 // Only real outputs (bit 2) that are not iterators, globals, collections or pure
                 // temps get the matrix-output check.
                 var shouldCheckType = (classification & (LoopVariableClassification.Iterator | LoopVariableClassification.GlobalConst | LoopVariableClassification.Collection)) == 0 &&
-                    ((int)classification & 2) > 0 && classification != LoopVariableClassification.Temp;
+                    (classification & LoopVariableClassification.Output) != 0 && classification != LoopVariableClassification.Temp;
 
                 // type checking
                 if (varType.IsDynamic || (!varType.IsScalar() && !varType.IsMatrixType() && varType.typeSpec != QValue.Types.QVT_UNTYPEDOBJECT && varType.typeSpec != QValue.Types.QVT_CELLMATRIX && varType.typeSpec != QValue.Types.QVT_LAMBDAEXPRESSION ))
@@ -1740,7 +1740,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // When bit 64 is set and the variable was not already known to carry a dependency, a
             // write-dependency record is added. Shared variables are exempt.
-            if (!allowsLoopCarriedDep && ((int)classification & 64) > 0 && ((classification & LoopVariableClassification.Shared) == 0))
+            if (!allowsLoopCarriedDep && (classification & LoopVariableClassification.DependencyOnRead) != 0 && ((classification & LoopVariableClassification.Shared) == 0))
             {
                 dependencies.Add(new DependencyInfo
                 {
@@ -1792,7 +1792,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         // Bit 2048 marks a value written in an earlier iteration. Reading it
                         // through a plain variable, or through an index with no iterator, is a
                         // dependency between iterations.
-                        if ((((int)classification & 2048) > 0) &&
+                        if (((classification & LoopVariableClassification.AtomicUpdate) != 0) &&
                             (classification & (LoopVariableClassification.New | LoopVariableClassification.Shared)) == 0)
                         {
                             if (node.symbol.type == SymbolTypes.Variable ||
@@ -1820,7 +1820,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             classification |= LoopVariableClassification.AtomicUpdate;
                         if ((classification & LoopVariableClassification.New) == 0)
                             classification |= LoopVariableClassification.Input;
-                        if (((int)classification & 1) > 0)
+                        if ((classification & LoopVariableClassification.Input) != 0)
                             classification |= LoopVariableClassification.Output;
 
                         if (node.symbol.type == SymbolTypes.ArrayIndexer)
@@ -1854,7 +1854,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                         // Assigning to a plain variable that is already an input or output (bits 1
                         // or 2) is a reassignment.
-                        if (node.symbol.type == SymbolTypes.Variable && ((int)classification & 3) != 0)
+                        if (node.symbol.type == SymbolTypes.Variable && (classification & LoopVariableClassification.InOut) != 0)
                         {
                             classification |= LoopVariableClassification.Reassign;
                         }
@@ -1877,12 +1877,12 @@ namespace Quasar.Compiler.FunctionTransforms
                             // Bit 512 marks a variable read before it is written. A later write
                             // turns it into an output with a dependency, and when it is also an
                             // input, bit 4 is cleared.
-                            if (((int)classification & 512) > 0 && ((classification & (LoopVariableClassification.New | LoopVariableClassification.Shared)) == 0)) 
+                            if ((classification & LoopVariableClassification.PrevItDependency) != 0 && ((classification & (LoopVariableClassification.New | LoopVariableClassification.Shared)) == 0)) 
                             {
                                 classification |= LoopVariableClassification.Output | LoopVariableClassification.Dependency;
 
-                                if (((int)classification & 1) > 0)
-                                    classification = (LoopVariableClassification)((int)classification & ~4);
+                                if ((classification & LoopVariableClassification.Input) != 0)
+                                    classification &= ~LoopVariableClassification.New;
 
                                 dependencyDetections.Add(new DependencyInfo
                                 {
@@ -1915,7 +1915,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
             // Only inputs or outputs are compared against the first reference. An atomic compound
             // target is reported only when its own value is used on the right-hand side.
-            if (((int)classification & 3) > 0 && DependencyDetection(forLoop, variableClassification, variables, node, instructionNode.LineNumber, out dependencyInfo))
+            if ((classification & LoopVariableClassification.InOut) != 0 && DependencyDetection(forLoop, variableClassification, variables, node, instructionNode.LineNumber, out dependencyInfo))
             {
                 var atomicChild = node.parent?.symbol.IsAtomicAssignmentOperator() ?? false;
                 var atomicChildUse = atomicChild && node.parent.children[1].Any(n => (n.symbol.type == SymbolTypes.ArrayIndexer || n.symbol.type == SymbolTypes.Variable) && n.GetVariableName() == var_name);
@@ -2222,12 +2222,12 @@ namespace Quasar.Compiler.FunctionTransforms
                     // Input: read (bit 1 or 2) and not an iterator, global, temp, new or shared
                     // variable. Output: bit 2, and not an iterator, global, shared variable or
                     // temp. Bits 4 and 4096 mean referenced, and bit 256 means shared.
-                    var isInput = (classification & (LoopVariableClassification.Iterator | LoopVariableClassification.GlobalConst)) == 0 && ((int) classification & 3) > 0 &&
+                    var isInput = (classification & (LoopVariableClassification.Iterator | LoopVariableClassification.GlobalConst)) == 0 && (classification & LoopVariableClassification.InOut) != 0 &&
                         classification != LoopVariableClassification.Temp && (classification & (LoopVariableClassification.New | LoopVariableClassification.Shared)) == 0;
                     var isOutput = (classification & (LoopVariableClassification.Iterator | LoopVariableClassification.GlobalConst | LoopVariableClassification.Shared)) == 0 &&
-                        ((int) classification & 2) > 0 && classification != LoopVariableClassification.Temp;
+                        (classification & LoopVariableClassification.Output) != 0 && classification != LoopVariableClassification.Temp;
 
-                    var isReferenced = ((int) classification & (1 << 12 | 1 << 2)) > 0;
+                    var isReferenced = (classification & (LoopVariableClassification.Shared | LoopVariableClassification.New)) != 0;
                     var isShared = ((int)classification & 1 << 8) > 0;
 
                     if (isShared)
@@ -2352,7 +2352,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 var classification = (LoopVariableClassification)(match.variables[arg.name].metadata)["class"];
                 var field = new TypedFieldInfo(arg.name, arg.type);
                 // Closure field flags: 2 when bit 1 is set, 1 when bit 2 is set.
-                field.flags = (TypedFieldFlags)((((int)classification & 1) > 0 ? 2 : 0) | (((int)classification & 2) > 0 ? 1 : 0));
+                field.flags = (TypedFieldFlags)(((classification & LoopVariableClassification.Input) != 0 ? 2 : 0) | ((classification & LoopVariableClassification.Output) != 0 ? 1 : 0));
                 parKernFuncDescriptor.closureVars.AddField(field);
             }
 
