@@ -2221,16 +2221,16 @@ namespace Quasar.Compiler.FunctionTransforms
                     var classification = (LoopVariableClassification) (match.variables[v].metadata)["class"];
                     // Input: read (bit 1 or 2) and not an iterator, global, temp, new or shared
                     // variable. Output: bit 2, and not an iterator, global, shared variable or
-                    // temp. Bits 4 and 4096 mean referenced, and bit 256 means shared.
+                    // temp. Bits 4 and 4096 mean referenced, and bit 256 (OutTemp) means an output temporary.
                     var isInput = (classification & (LoopVariableClassification.Iterator | LoopVariableClassification.GlobalConst)) == 0 && (classification & LoopVariableClassification.InOut) != 0 &&
                         classification != LoopVariableClassification.Temp && (classification & (LoopVariableClassification.New | LoopVariableClassification.Shared)) == 0;
                     var isOutput = (classification & (LoopVariableClassification.Iterator | LoopVariableClassification.GlobalConst | LoopVariableClassification.Shared)) == 0 &&
                         (classification & LoopVariableClassification.Output) != 0 && classification != LoopVariableClassification.Temp;
 
                     var isReferenced = (classification & (LoopVariableClassification.Shared | LoopVariableClassification.New)) != 0;
-                    var isShared = ((int)classification & 1 << 8) > 0;
+                    var isOutTemp = (classification & LoopVariableClassification.OutTemp) != 0;
 
-                    if (isShared)
+                    if (isOutTemp)
                         output_temp_names.Add(v);
                     else
                     {
