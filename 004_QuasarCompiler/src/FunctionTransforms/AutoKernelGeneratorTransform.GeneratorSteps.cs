@@ -441,9 +441,9 @@ namespace Quasar.Compiler.FunctionTransforms
             protected virtual void GenerateReduction(CodeBlock snippet, InstructionNodes.Function hostFuncDef)
             {
                 ExpressionTreeNode reducedNode = (searchExpr ?? match).DeepCopy();
-                // Clears the flag bits 0x70 on the copied root before it is used as the reduced
+                // Clears the priority bits on the copied root before it is used as the reduced
                 // pattern.
-                reducedNode.flags = reducedNode.flags & (~(ExpressionTreeNode.Flags)0x70);
+                reducedNode.flags = reducedNode.flags & (~ExpressionTreeNode.Flags.PriorityMask);
 
                 PostFixExpressionBuilder funcCallBuilder = new PostFixExpressionBuilder();
                 // A direct call passes the matched variables in dictionary key order. The inline
