@@ -1133,7 +1133,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 }
 
                 // Flag bit 1 marks a polymorphic variable, which cannot have a single kernel type.
-                if (varInfo != null && ((int)varInfo.flags & 1) > 0)
+                if (varInfo != null && (varInfo.flags & VariableInfo.Flags.IsPolymorphic) != 0)
                 {
                     errorReport.WriteLine("Line {0} - `{1}`: {2} not possible because the variable is polymorphic (with type `{3}`)!", line_number, var_name, !forLoop.serial_only ? "parallelization" : "serialization", varInfo.TypeInfo.ToString());
                     forLoop.num_errors++;
