@@ -958,7 +958,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                             {
                                                 errorReport.WriteLine(
                                                     "Line {0} - `{1}`: {4} of {2} not possible: need to know the size of the result of type `{3}`!",
-                                                    line_number, ((object)node).ToString(), Utils.ToCustomString(op), node.type.ToString(),
+                                                    line_number, node.ToString(), Utils.ToCustomString(op), node.type.ToString(),
                                                     !forLoop.serial_only ? "parallelized" : "serialized");
                                                 forLoop.num_errors++;
                                             }
@@ -1201,7 +1201,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 else if (varType.typeSpec != QValue.Types.QVT_VOID && varType.typeSpec == QValue.Types.QVT_LAMBDAEXPRESSION &&
                     ((FunctionTypeInfo)varType).functionType == FunctionTypes.HostFunction)
                 {
-                    errorReport.WriteLine("Line {0} - `{1}`: {3} not possible because `{2}` is not a device or kernel function!", line_number, var_name, ((object)varType).ToString(), !forLoop.serial_only ? "parallelization" : "serialization");
+                    errorReport.WriteLine("Line {0} - `{1}`: {3} not possible because `{2}` is not a device or kernel function!", line_number, var_name, varType.ToString(), !forLoop.serial_only ? "parallelization" : "serialization");
                     forLoop.num_errors++;
                 }
                 else
@@ -1219,13 +1219,13 @@ namespace Quasar.Compiler.FunctionTransforms
                             {
                                 if (forceParallelization)
                                 {
-                                    warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for variable! (type `{2}`)", line_number, var_name, ((object)varType).ToString());
+                                    warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for variable! (type `{2}`)", line_number, var_name, varType.ToString());
                                     forLoop.num_warnings++;
                                     forLoop.has_dependency_problems = true;
                                 }
                                 else if (!forLoop.serial_only)
                                 {
-                                    warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for variable (type `{2}`)!. Switching to serialization.", line_number, var_name, ((object)varType).ToString());
+                                    warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for variable (type `{2}`)!. Switching to serialization.", line_number, var_name, varType.ToString());
                                     forLoop.num_warnings++;
                                     serialization_failed |= !forLoop.serial_only;
                                     forLoop.serial_only = true;
@@ -1243,7 +1243,7 @@ namespace Quasar.Compiler.FunctionTransforms
                         }
                         else if (!forLoop.serial_only)
                         {
-                            warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for variable (type `{2}`)!. Switching to serialization.", line_number, var_name, ((object)varType).ToString());
+                            warningReport.WriteLine("Line {0} - `{1}`: possible data dependency detected for variable (type `{2}`)!. Switching to serialization.", line_number, var_name, varType.ToString());
                             forLoop.num_warnings++;
                             serialization_failed |= !forLoop.serial_only;
                             forLoop.serial_only = true;
@@ -1308,11 +1308,11 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     if (vars.Length == 0 || (vars.Length == 1 && vars[0].Equals(v)))
                     {
-                        sb.AppendFormat("* `{0}:{1}`\n", ((object) v).ToString(), ((object) v.TypeInfo).ToString());
+                        sb.AppendFormat("* `{0}:{1}`\n", v.ToString(), v.TypeInfo.ToString());
                     }
                     else
                     {
-                        sb.AppendFormat("* `{0}:{1}` (variables: `{2}`)\n", ((object)v).ToString(), ((object)v.TypeInfo).ToString(), string.Join("`, `", vars.Select(v2 => ((object)v2).ToString() + ":" + ((object)v2.TypeInfo).ToString())));
+                        sb.AppendFormat("* `{0}:{1}` (variables: `{2}`)\n", v.ToString(), v.TypeInfo.ToString(), string.Join("`, `", vars.Select(v2 => v2.ToString() + ":" + v2.TypeInfo.ToString())));
                     }
                     
                 }
@@ -1348,10 +1348,10 @@ namespace Quasar.Compiler.FunctionTransforms
                         foreach (var dep in dependencyDetections.Where(dep => (variableClassification[dep.targetVarName] & LoopVariableClassification.InOut) != LoopVariableClassification.Input))
                         {
                             warningReport.Write("Line {0}: {1}: ", dep.lineNumber, dep.message);
-                            warningReport.Write("`{0}`", ((object)dep.expr1).ToString());
+                            warningReport.Write("`{0}`", dep.expr1.ToString());
                             if (dep.expr2 != null)
                             {
-                                warningReport.Write(", `{0}` (type: {1})", ((object)dep.expr2).ToString(),
+                                warningReport.Write(", `{0}` (type: {1})", dep.expr2.ToString(),
                                                     (!dep.isWriteDependency ? "read dependency" : "write dependency"));
                             }
                             warningReport.WriteLine("!");
@@ -2105,7 +2105,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             targetVarName = var_name,
                             expr1 = node,
                             expr2 = tmp_in,
-                            message = string.Format("Indices `{0}` and `{1}` are not compatible (one is constant, the other is non-constant), which may possibly correspond to a dependency", ((object) inIndex).ToString(),((object) outIndex).ToString()),
+                            message = string.Format("Indices `{0}` and `{1}` are not compatible (one is constant, the other is non-constant), which may possibly correspond to a dependency", inIndex.ToString(),outIndex.ToString()),
                         };
                     return true;
                 }
@@ -2121,7 +2121,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 targetVarName = var_name,
                                 expr1 = node,
                                 expr2 = tmp_in,
-                                message = string.Format("Indices `{0}` and `{1}` are not compatible (an iterator index appears but the expressions are not equal), which may possibly correspond to a dependency", ((object)inIndex).ToString(), ((object)outIndex).ToString()),
+                                message = string.Format("Indices `{0}` and `{1}` are not compatible (an iterator index appears but the expressions are not equal), which may possibly correspond to a dependency", inIndex.ToString(), outIndex.ToString()),
                             };
                         return true;
                     }
@@ -2377,7 +2377,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 parKernFuncDescriptor.SetDefiningInstruction(func_ins);
                 var ins = generated_kernel_block;
 
-                var loop_attrib = new CodeAttribute("meta", new CodeAttributeParameters { { "desc", string.Format("Automatic {0} of the {1}-dim FOR loop on line {2}.", !match.serial_only ? "parallelization" : "serialization", match.numdims, ((object)(match.start.LineNumber)).ToString()) } });
+                var loop_attrib = new CodeAttribute("meta", new CodeAttributeParameters { { "desc", string.Format("Automatic {0} of the {1}-dim FOR loop on line {2}.", !match.serial_only ? "parallelization" : "serialization", match.numdims, match.start.LineNumber.ToString()) } });
 
 
                 ins.AddLast(new InstructionNodes.Expression(match.start.LineNumber, loop_attrib.ToExpression()));
@@ -2569,7 +2569,7 @@ namespace Quasar.Compiler.FunctionTransforms
 				                if (blkdim.IsVectorExpr() && blkdim.children.Length != match.numdims)
 				                {
 					                ftd.compiler.ShowWarning(ftd.lineNumber, true, WarningTypes.Parallelization, "Specified block dimensions `{0}` have incorrected length! Excepted length: {1}. Ignoring."
-						                , ((object)blkdim).ToString(), match.numdims);
+						                , blkdim.ToString(), match.numdims);
 				                }
 				                else
 				                {
@@ -2605,7 +2605,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                 }
 				            }
 
-                            returnExpr.variableRef(parKernFuncDescriptor.name, (QTypeInfo)parKernFuncDescriptor.typeInfo);
+                            returnExpr.variableRef(parKernFuncDescriptor.name, parKernFuncDescriptor.typeInfo);
 		                    // The arguments are the size, each input, then the kernel, which is 2
 		                    // plus the number of inputs.
 		                    returnExpr.function(!match.serial_only ? "parallel_do" : "serial_do", 2 + input_argument_names.Count);

@@ -50,7 +50,7 @@ namespace Quasar.Compiler.FunctionTransforms
                                     // its result is not used further.
                                     QTypeInfo size = CoreLibrary.TypeInference.size_speculator(null, new QValue[]
                                     {
-                                            new QValue(scope.typeInfo.typeSpec, (object)scope.typeInfo)
+                                            new QValue(scope.typeInfo.typeSpec, scope.typeInfo)
                                     });
                                     this.dimsExpr = AutoKernelGeneratorTransform.GeneratorBase.BuildSizeForArg(scope.node);
                                     AutoKernelGeneratorTransform.GeneratorBase.FilterDimsChain(this.generator.context, scope.node, this.dimsExpr);

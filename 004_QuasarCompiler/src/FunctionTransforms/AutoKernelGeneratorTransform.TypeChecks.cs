@@ -55,7 +55,7 @@ namespace Quasar.Compiler.FunctionTransforms
             filter = null;
             string fun;
             return
-                (object)node != null &&
+                node != null &&
                 node.IsFunction(out fun) &&
                 filters.TryGetValue(fun, out filter) &&
                 filter.AcceptArguments(node.children.Length) &&
@@ -132,7 +132,7 @@ namespace Quasar.Compiler.FunctionTransforms
                             !Utils_II.IsScalar(resultType)) {
                             AKGFilter filter;
                             var sizeOf = GetSizeOfExpr(node);
-                            for (var p = node.parent; (object)p != null; p = p.parent) {
+                            for (var p = node.parent; p != null; p = p.parent) {
                                 if (GetFilterForNode(context, p, out filter) && filter.ProcessDims(p, sizeOf))  {
                                 }
                             }

@@ -197,7 +197,7 @@ namespace Quasar.Compiler.FunctionTransforms
         {
             // The value 2 is passed to the CSE pass constructor.
             const int CSE_MEM = 2;
-            CommonSubexpressionElimination pass = new CommonSubexpressionElimination((int)CSE_MEM);
+            CommonSubexpressionElimination pass = new CommonSubexpressionElimination(CSE_MEM);
             bool cse = ftd.IsEnabled("eliminate_common_subexpr", false);
 
             if (!cse)

@@ -350,7 +350,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                     StringBuilder sb = new StringBuilder();
                     sb.AppendLine(cmsg.message);
-                    sb.AppendFormat("--- During back-end code generation of function `{0}` for target `{1}`", function.Name, (object)matchingPlatform);
+                    sb.AppendFormat("--- During back-end code generation of function `{0}` for target `{1}`", function.Name, matchingPlatform);
                     cmsg.message = sb.ToString();
                 }
             }
@@ -911,7 +911,7 @@ namespace Quasar.Compiler.FunctionTransforms
 
                             if (expr.children[0].symbol.type == SymbolTypes.Variable)
                             {
-                                varName = (string)((string)expr.children[0].symbol.value);
+                                varName = (string)expr.children[0].symbol.value;
                                 if (!localDefs.Contains(varName))
                                 {
                                     yield return new QFunctionKey(varName, expr.symbol.num_args);

@@ -254,7 +254,7 @@ namespace Quasar.CompMath.ControlFlow_v1
                             case InstructionTypes.II_SWITCH:
                             {
                                 var swNode = (Compiler.InstructionNodes.Switch)ins0;
-                                var cSw = new Switch(((InstructionNode)swNode).Expr, ((InstructionNode)swNode).LineNumber);
+                                var cSw = new Switch(swNode.Expr, swNode.LineNumber);
                                 AppendBlock(parent, ref ib);
                                 parent.Add(cSw);
                                 endInstruction[cSw] = swNode.ExitJump;
