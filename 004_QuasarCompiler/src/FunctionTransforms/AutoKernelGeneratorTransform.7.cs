@@ -1,6 +1,0 @@
-namespace Quasar.Compiler.FunctionTransforms
-{
-    public partial class AutoKernelGeneratorTransform : FunctionTransformBase
-    {
-    }
-}
