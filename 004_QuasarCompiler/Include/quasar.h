@@ -46,7 +46,7 @@ namespace quasar
 #endif
 
 	//------------------------------------------------------------------ errors
-	// Codes of the error record read by CpuEngine (ErrorCodes in CpuEngine.7.cs).
+	// Codes of the error record read by CpuEngine (ErrorCodes in CpuEngine.NativeModules.cs).
 	enum ErrorCodes { ERR_NONE = 0, ERR_OUTOFBOUNDS = 1, ERR_OVERFLOW = 2, ERR_USERERROR = 3, ERR_NANORINF = 4, ERR_NAN = 5, ERR_ASSERTIONFAILED = 6 };
 	struct ErrorArgs { const void* target; int target_bytes; int code; };
 }

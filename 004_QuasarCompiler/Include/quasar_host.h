@@ -52,7 +52,7 @@ namespace quasar
 	typedef std::basic_string<qchar> string_t;
 
 	//------------------------------------------------------------------ values shared with the runtime
-	// The numbers are the runtime's (DataTypes, ScalarTypes, HostEnums.cs, IQuasarHost.2.cs ...).
+	// The numbers are the runtime's (DataTypes, ScalarTypes, HostEnums.cs, HostModuleAndProfilingTypes.cs ...).
 	enum DataTypes
 	{
 		TYPE_VOID = 0, TYPE_SCALAR = 1, TYPE_COMPLEXSCALAR = 2, TYPE_INT = 3,
