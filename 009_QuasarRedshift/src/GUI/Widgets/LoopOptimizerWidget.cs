@@ -1130,16 +1130,16 @@ namespace Quasar.Redshift.GUI.Widgets
             {
                 switch (diff[k])
                 {
-                    case 0:
+                    case Levenshtein.MATCH:
                         res.Add("  " + fragment1[i--]);
                         j--;
                         break;
 
-                    case 1:
+                    case Levenshtein.INSERT:
                         res.Add("+ " + fragment2[j--]);
                         break;
 
-                    case 2:
+                    case Levenshtein.DELETE:
                         res.Add("- " + fragment1[i--]);
                         break;
 
@@ -1147,7 +1147,7 @@ namespace Quasar.Redshift.GUI.Widgets
                     // all removed lines. After the final Reverse this reads as removed lines
                     // before added ones, like a unified diff. For example, a run of 2 consumes two
                     // lines from each fragment.
-                    case 3:
+                    case Levenshtein.SUBS:
                         int l = k + 1;
                         for ( ; l < diff.Count && diff[l] == diff[k] ; l++) {}
                         for (int m = k ; m < l ; m++)
