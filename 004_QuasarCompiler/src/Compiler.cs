@@ -47,7 +47,7 @@ namespace Quasar.Compiler
         bool[] streamTransformsApplied;
 
         /// <summary>
-        /// Indexed by (int)StdInstructionCode. The array size of 55 must stay larger than the
+        /// Indexed by (int)StdInstructionCode. The array size, OperatorTypes.OP_COUNT, must stay larger than the
         /// largest code that is set in the constructor.
         /// </summary>
         bool[] is_std_binary_operator = new bool[(int)OperatorTypes.OP_COUNT];
