@@ -1,6 +1,6 @@
 // Stands in for the fftwf class of the FFTW .NET wrapper (single precision): the members the project
 // calls, as P/Invoke to Debian's libfftw3f.so.3 (and libfftw3f_threads.so.3 for the thread functions).
-// The callers (010 Quasar.Computations.CPU, 007 Quasar.HyperionEngine.Devices.CPU) each declare their own
+// The callers (Quasar: Quasar.Computations.CPU, QuasarHyperionEngine: Quasar.HyperionEngine.Devices.CPU) each declare their own
 // internal fftw_direction / fftw_flags enums, so the planner methods take any enum and pass its value on.
 using System;
 using System.Runtime.InteropServices;

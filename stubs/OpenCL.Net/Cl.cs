@@ -1,4 +1,4 @@
-// Stands in for OpenCL.Net's Cl class: the OpenCL calls the project makes (007 Devices/OpenCL, 004
+// Stands in for OpenCL.Net's Cl class: the OpenCL calls the project makes (QuasarHyperionEngine Devices/OpenCL, QuasarCompiler
 // OpenCLCodeGenerator), handed on to Silk.NET.OpenCL, which loads the system's libOpenCL (ocl-icd; the
 // device here is Debian's pocl-opencl-icd). The three OpenGL-sharing calls are not in Silk.NET.OpenCL's
 // core API and go straight to libOpenCL.so.1.

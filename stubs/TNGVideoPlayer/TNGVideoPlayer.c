@@ -1,10 +1,10 @@
 /*
- * Stands in for the native TNGVideoPlayer library that Quasar.Video (013_QuasarVideo) calls through
+ * Stands in for the native TNGVideoPlayer library that Quasar.Video (QuasarVideo) calls through
  * TNGVideoPlayerAPI.cs. It exports the same C functions with the same argument blocks, written over
  * Debian's FFmpeg libraries (libavformat, libavcodec, libswscale, libavutil; libavdevice for
  * video4linux cameras, "cam:..." names).
  *
- * - Layouts: 013 hands the byte-packed (_Pack1) argument blocks unless CpuMgr.ProcessorName contains
+ * - Layouts: QuasarVideo hands the byte-packed (_Pack1) argument blocks unless CpuMgr.ProcessorName contains
  *   "ARM", and the naturally aligned ones otherwise. Every block starts with its size, so each entry
  *   point accepts both and tells them apart by that size (a size matching neither is an error).
  * - play_video: a player window is a renderer (a display, an OpenGL texture per frame for the frame

@@ -292,7 +292,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void PassVerbosityWritesTransformLogOfFusion()
 		{
-			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "004_QuasarCompiler", "Properties", "Quasar.config.xml");
+			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "QuasarCompiler", "Properties", "Quasar.config.xml");
 			string output = Run(Programs.Example("fusion.q"), out int exitCode, home =>
 			{
 				Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));

@@ -1,7 +1,7 @@
 // quasar.cl - OpenCL C run-time header for the kernels that the Quasar OpenCL back-end generates
 // (OpenCLCodeGenerator, LLVMTarget.Generic_OpenCL). The generated source starts with
 // #include "quasar.cl" and defines its own structs (vec, mat, ivecN ...); the OpenCL device
-// (ClDevice, 007) builds it with -I<CPP_INCLUDE_DIRS> and, in double precision, -DDBL_SCALAR.
+// (ClDevice, QuasarHyperionEngine) builds it with -I<CPP_INCLUDE_DIRS> and, in double precision, -DDBL_SCALAR.
 // ClDevice sets the kernel arguments one by one: the closure pointer, then for a vec/mat/cube its
 // data pointer followed by its dimensions, for a scalar its value and for a small vector (the
 // size of a __prime kernel) its components.

@@ -1,7 +1,7 @@
 // quasar.h - C++ run-time header for the kernels that the Quasar CPU back-end generates
 // (CuKernelFunctionGen with PlatformTargets.CPU). The generated file includes it first, then
 // quasar_ncube.h, and says `using namespace quasar;`. Compiled by the CC_PATH script with one of
-// SNG_SCALAR / DBL_SCALAR / HALF_SCALAR defined; the module is loaded by CpuEngine (010) and its
+// SNG_SCALAR / DBL_SCALAR / HALF_SCALAR defined; the module is loaded by CpuEngine (Quasar) and its
 // kernels are called through FastMethodInvoker (cdecl, arguments by value):
 //   kernel(void* closure, <user arguments>, int3 _gridDim, int3 _blockDim, int _nThreads)
 // where a vec/mat/cube argument is {data pointer, dim1[, dim2[, dim3]]} (MarshallableVector/
