@@ -965,7 +965,7 @@ namespace CUPTI
         /// <para>passes and the event groups necessary to collect the events.</para>
         /// </summary>
         public static CUPTI.CUptiResult CuptiEventGroupSetsCreate(CUPTI.CUctx_st context, ulong
-            eventIdArraySizeBytes, ref uint eventIdArray, CUPTI.CUptiEventGroupSets eventGroupPasses)
+            eventIdArraySizeBytes, ref uint eventIdArray, ref CUPTI.CUptiEventGroupSets eventGroupPasses)
         {
             // A null context is passed as a null pointer.
             var __arg0 = ReferenceEquals(context, null) ? global::System.IntPtr.Zero : context.__Instance;
@@ -977,6 +977,7 @@ namespace CUPTI
                     eventGroupPasses.__Instance;
                 var __ret = __Internal.CuptiEventGroupSetsCreate(__arg0, eventIdArraySizeBytes, __eventIdArray0,
                     new IntPtr(&__arg3));
+                eventGroupPasses = new CUPTI.CUptiEventGroupSets(__arg3.ToPointer(), false);
                 return __ret;
             }
         }

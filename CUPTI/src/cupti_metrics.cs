@@ -248,13 +248,14 @@ namespace CUPTI
         /// <param name="context">The context for event collection</param>
         /// <param name="metric">ID of the metric</param>
         /// <param name="eventGroupSets">Returns a CUpti_EventGroupSets object that indicates the</param>
-        public static CUptiResult CuptiMetricGetRequiredEventGroupSets(CUctx_st context, uint metric, CUptiEventGroupSets eventGroupSets)
+        public static CUptiResult CuptiMetricGetRequiredEventGroupSets(CUctx_st context, uint metric, ref CUptiEventGroupSets eventGroupSets)
         {
             // A null context becomes a zero pointer, which the native call rejects with
             // CUPTI_ERROR_INVALID_PARAMETER; the wrapper itself does not throw.
             var __arg0 = context is null ? System.IntPtr.Zero : context.__Instance;
             var __arg2 = eventGroupSets is null ? System.IntPtr.Zero : eventGroupSets.__Instance;
             var __ret = __Internal.CuptiMetricGetRequiredEventGroupSets(__arg0, metric, new IntPtr(&__arg2));
+            eventGroupSets = new CUptiEventGroupSets(__arg2.ToPointer(), false);
             return __ret;
         }
         
@@ -375,7 +376,7 @@ namespace CUPTI
         /// <param name="propValueArraySizeBytes">Size of propValueArray in bytes</param>
         /// <param name="propValueArray">Metric property values. These must be in the same order</param>
         /// <param name="metricValue">Returns the value for the metric</param>
-        public static CUptiResult CuptiMetricGetValue2(uint metric, ulong eventIdArraySizeBytes, ref uint eventIdArray, ulong eventValueArraySizeBytes, ref ulong eventValueArray, ulong propIdArraySizeBytes, ref CUptiMetricPropertyID propIdArray, ulong propValueArraySizeBytes, ref ulong propValueArray, CUptiMetricValue metricValue)
+        public static CUptiResult CuptiMetricGetValue2(uint metric, ulong eventIdArraySizeBytes, ref uint eventIdArray, ulong eventValueArraySizeBytes, ref ulong eventValueArray, ulong propIdArraySizeBytes, ref CUptiMetricPropertyID propIdArray, ulong propValueArraySizeBytes, ref ulong propValueArray, ref CUptiMetricValue metricValue)
         {
             // Property IDs are sizeof(CUptiMetricPropertyID) bytes each and property values 8
             // bytes each. Each value array must follow the order of its ID array, so 2 properties
@@ -387,6 +388,7 @@ namespace CUPTI
             {
                 var __metricValue0 = metricValue.__Instance;
                 var __ret = __Internal.CuptiMetricGetValue2(metric, eventIdArraySizeBytes, __p2, eventValueArraySizeBytes, __p5, propIdArraySizeBytes, __p8, propValueArraySizeBytes, __p11, new IntPtr(&__metricValue0));
+                metricValue = new CUptiMetricValue(__metricValue0, false);
                 return __ret;
             }
         }
