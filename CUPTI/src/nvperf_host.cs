@@ -595,10 +595,10 @@ namespace CUPTI
         }
 
         /// <summary>
-        /// The combiner wrapper is taken by value. Only the stack slot below sees what the native
-        /// side writes.
+        /// The combiner wrapper is taken by ref so the wrapper of the created handle can be stored
+        /// into the caller's variable.
         /// </summary>
-        public static NVPA_Status NVPA_CounterDataCombinerCreate(global::CUPTI.NVPA_CounterDataCombinerOptions pCounterDataCombinerOptions, global::CUPTI.NVPA_CounterDataCombiner ppCounterDataCombiner)
+        public static NVPA_Status NVPA_CounterDataCombinerCreate(global::CUPTI.NVPA_CounterDataCombinerOptions pCounterDataCombinerOptions, ref global::CUPTI.NVPA_CounterDataCombiner ppCounterDataCombiner)
         {
             var __arg0 = ReferenceEquals(pCounterDataCombinerOptions, null) ? global::System.IntPtr.Zero : pCounterDataCombinerOptions.__Instance;
             var __arg1 = ReferenceEquals(ppCounterDataCombiner, null) ? global::System.IntPtr.Zero : ppCounterDataCombiner.__Instance;
@@ -608,6 +608,7 @@ namespace CUPTI
             // null.
             var ____pppCounterDataCombiner0 = new IntPtr(&__arg1);
             var __ret = __Internal.NVPA_CounterDataCombinerCreate(__arg0, ____pppCounterDataCombiner0);
+            ppCounterDataCombiner = global::CUPTI.NVPA_CounterDataCombiner.__CreateInstance(__arg1);
             return __ret;
         }
 
@@ -949,10 +950,10 @@ namespace CUPTI
         }
 
         /// <summary>
-        /// The builder wrapper is taken by value, so the native side writes only into the stack
-        /// slot below.
+        /// The builder wrapper is taken by ref so the wrapper of the created handle can be stored
+        /// into the caller's variable.
         /// </summary>
-        public static NVPA_Status NVPA_CounterDataBuilderCreate(global::CUPTI.NVPA_CounterDataBuilderOptions pOptions, global::CUPTI.NVPA_CounterDataBuilder ppCounterDataBuilder)
+        public static NVPA_Status NVPA_CounterDataBuilderCreate(global::CUPTI.NVPA_CounterDataBuilderOptions pOptions, ref global::CUPTI.NVPA_CounterDataBuilder ppCounterDataBuilder)
         {
             var __arg0 = ReferenceEquals(pOptions, null) ? global::System.IntPtr.Zero : pOptions.__Instance;
             var __arg1 = ReferenceEquals(ppCounterDataBuilder, null) ? global::System.IntPtr.Zero : ppCounterDataBuilder.__Instance;
@@ -961,6 +962,7 @@ namespace CUPTI
             // zero for null.
             var ____pppCounterDataBuilder0 = new IntPtr(&__arg1);
             var __ret = __Internal.NVPA_CounterDataBuilderCreate(__arg0, ____pppCounterDataBuilder0);
+            ppCounterDataBuilder = global::CUPTI.NVPA_CounterDataBuilder.__CreateInstance(__arg1);
             return __ret;
         }
 
@@ -1037,10 +1039,10 @@ namespace CUPTI
         }
 
         /// <summary>
-        /// The context wrapper is taken by value, so the native side writes only into the stack
-        /// slot below.
+        /// The context wrapper is taken by ref so the wrapper of the created handle can be stored
+        /// into the caller's variable.
         /// </summary>
-        public static NVPA_Status NVPA_MetricsContextCreate(global::CUPTI.NVPA_MetricsContextOptions pMetricsContextOptions, global::CUPTI.NVPA_MetricsContext ppMetricsContext)
+        public static NVPA_Status NVPA_MetricsContextCreate(global::CUPTI.NVPA_MetricsContextOptions pMetricsContextOptions, ref global::CUPTI.NVPA_MetricsContext ppMetricsContext)
         {
             var __arg0 = ReferenceEquals(pMetricsContextOptions, null) ? global::System.IntPtr.Zero : pMetricsContextOptions.__Instance;
             var __arg1 = ReferenceEquals(ppMetricsContext, null) ? global::System.IntPtr.Zero : ppMetricsContext.__Instance;
@@ -1049,6 +1051,7 @@ namespace CUPTI
             // null.
             var ____pppMetricsContext0 = new IntPtr(&__arg1);
             var __ret = __Internal.NVPA_MetricsContextCreate(__arg0, ____pppMetricsContext0);
+            ppMetricsContext = global::CUPTI.NVPA_MetricsContext.__CreateInstance(__arg1);
             return __ret;
         }
 
