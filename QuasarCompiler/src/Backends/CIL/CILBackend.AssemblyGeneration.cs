@@ -178,8 +178,8 @@ public partial class CILBackend : ICodeGeneratorBackend {
 					SafeRemove(opt_statements, node);
 					// Both removed nodes sit after next_node's predecessor chain, so stepping back
 					// to next_node.Previous lets the loop's node.Next land on next_node. If the
-					// push is the last statement, next_node is null and this line throws.
-					node = next_node.Previous;
+					// push is the last statement, next_node is null and the loop ends.
+					node = next_node?.Previous;
 				}
 				else
 					opt_stack.Clear();
@@ -201,8 +201,11 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				subExpr.varInfo.markerCount++;
 		}
 
-		for (LinkedListNode<Statement> node = opt_statements.First; node != null; node = node.Next)
+		// The next node is taken before the body runs, so removing the current node (first or
+		// last included) leaves the walk on the statement that followed it.
+		for (LinkedListNode<Statement> node = opt_statements.First, next_node; node != null; node = next_node)
 		{
+			next_node = node.Next;
 			var ass_node = node.Value as VariableAssignmentStatement;
 
 			// Remove useless things like double assignments 
@@ -210,11 +213,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 			{
 				if (ass_node.value is DefaultValueExpression)
 				{
-					var next_node = node.Next;
 					SafeRemove(opt_statements, node);
-					// Resume from the node before the removed one so the loop's node.Next visits
-					// the statement that followed it.
-					node = next_node.Previous;
 				}
 				else
 				{
@@ -237,11 +236,7 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				// Remove dead AddRef's
 				if (ref_node != null && ref_node.varInfo.markerCount == 0 && ref_node.varInfo.type == CodeGenerator.VariableTypes.Variable && ref_node.varInfo.temporary)
 				{
-					var prev_node = node.Previous;
 					opt_statements.Remove(node);
-					// Stepping back to the previous node keeps iteration valid after removal. If
-					// the removed node was first, prev_node is null and the loop ends early.
-					node = prev_node;
 				}
 			}
 		}
