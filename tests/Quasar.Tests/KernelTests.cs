@@ -236,6 +236,19 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// cast of a fixed-length vector in a kernel to the integer or real vector type of the
+		/// same length hands only the value to int/float (the type name made them fail with
+		/// "int expects one argument!").
+		/// </summary>
+		[Fact]
+		public void KernelCastsFixedLengthVectorsBetweenRealAndInteger()
+		{
+			string output = RunProgram("quasar_kernel_cast", "function [] = __kernel__ cast_kernel(Z : vec, Y : vec, pos : int)\n    v = [1.5, 2.5, 3.5] * (pos + 1)\n    iw : ivec3 = [1, 2, 3]\n    z = cast(v, type(iw))\n    u = cast(iw * (pos + 1), type(v))\n    Z[pos] = z[1]\n    Y[pos] = u[2] / 2\nendfunction\n\nfunction [] = main()\n    Z = zeros(3)\n    Y = zeros(3)\n    parallel_do(3, Z, Y, cast_kernel)\n    print \"cast: \", Z, \" \", Y\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("cast: [2, 5, 7] [1.5, 3, 4.5]", output);
+		}
+
+		/// <summary>
 		/// --llvm: the loops and kernels of examples/kernels.q are compiled through libLLVM, linked
 		/// with the embedded runtime bitcode into a native module for this machine's CPU (x86-64 or
 		/// AArch64), and print what the C++ back-end prints: matrices and the fixed-length vectors

@@ -159,10 +159,9 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     else if ((fromType == KTypeId.vecX || fromType == KTypeId.ivecX) && toType == KTypeId.cvecX && castType.typeLength.Value == arg1.data.length)
                     {
-                        // This passes both arguments, the value and the type name, so it reaches
-                        // the two-argument path of `complex`. That path only accepts numeric
-                        // scalar or vector pairs of the same type.
-                        return generator.builtinFunctions[(QFunctionKey)"complex"].generator(args);
+                        // Only the source vector is passed on, so the one-argument form of
+                        // `complex` gives a complex vector of the same length.
+                        return generator.builtinFunctions[(QFunctionKey)"complex"].generator(new KRef[] { args[0] });
                     }
                     if (fromType == KTypeId.iscalar && toType == KTypeId.scalar)
                     {
@@ -170,7 +169,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     else if (fromType == KTypeId.ivecX && toType == KTypeId.vecX && castType.typeLength.Value == arg1.data.length)
                     {
-                        return generator.builtinFunctions[(QFunctionKey)"float"].generator(args);
+                        return generator.builtinFunctions[(QFunctionKey)"float"].generator(new KRef[] { args[0] });
                     }
 
                     if (fromType == KTypeId.scalar && toType == KTypeId.iscalar)
@@ -184,7 +183,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     }
                     else if (fromType == KTypeId.vecX && toType == KTypeId.ivecX && castType.typeLength.Value == arg1.data.length)
                     {
-                        return generator.builtinFunctions[(QFunctionKey)"int"].generator(args);
+                        return generator.builtinFunctions[(QFunctionKey)"int"].generator(new KRef[] { args[0] });
                     }
 
                     if (fromType == KTypeId.iscalar && toType == KTypeId.iscalar)
