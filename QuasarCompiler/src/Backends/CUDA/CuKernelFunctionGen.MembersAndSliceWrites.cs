@@ -438,7 +438,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         var surfaceName = MakeSurfaceName(Source);
                         switch (matrix.num_dims)
                         {
-                            case 2:
+                            case 1:
                                 // The x coordinate of a surface write is a byte offset, so the
                                 // index is scaled by the size of the surface element type. For
                                 // example, index 5 with a four-component float surface type (16
@@ -446,14 +446,14 @@ namespace Quasar.Compiler.Backends.CUDA
                                 AddAssignmentStatement(Target, ExpressionFlags.DisableSubstitution, "surf1Dwrite<{3}>({0}, {1}, {2} * sizeof({3}), cudaBoundaryModeZero)",
                                                     srcval_expr, surfaceName, Indexers[0], surfTypeName);
                                 break;
-                            case 3:
+                            case 2:
                                 // Indexers are passed in reverse order: the last matrix index
                                 // becomes the surface x coordinate (in bytes), and the earlier one
                                 // becomes y.
                                 AddAssignmentStatement(Target, ExpressionFlags.DisableSubstitution, "surf2Dwrite<{4}>({0}, {1}, {2} * sizeof({4}), {3}, cudaBoundaryModeZero)",
                                                     srcval_expr, surfaceName, Indexers[1], Indexers[0], surfTypeName);
                                 break;
-                            case 4:
+                            case 3:
                                 // As in the 2D case, the innermost index is scaled to bytes and
                                 // the outer indices follow in reverse order as y and z.
                                 AddAssignmentStatement(Target, ExpressionFlags.DisableSubstitution, "surf3Dwrite<{5}>({0}, {1}, {2} * sizeof({5}), {3}, {4}, cudaBoundaryModeZero)",
