@@ -166,14 +166,14 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                     return "complex";
 
                     // vector type
-                case KTypeId.vec:
+                case KTypeId.vecX:
                     {
                         // Lengths up to 4 use fixed names such as "scalar3"; longer vectors use
                         // the generic "scalarN<6> " form, which keeps a trailing space.
                         return string.Format(type.length > 4 ? "scalarN<{0}> " : "scalar{0}", type.length);
                     }
 
-                case KTypeId.mat:
+                case KTypeId.ivecX:
                     {
                         // generic integer
                         switch (type.precision)
@@ -200,6 +200,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         }
                     }
 
+                case KTypeId.cvecX:
                     {
                         return string.Format(type.length > 4 ? "complexN<{0}> " : "complex{0}", type.length);
                     }
@@ -224,7 +225,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
             // Single-index access on short vector types goes through the vector indexer, not C
             // array syntax. The result type follows the vector family: SCALAR, INT or COMPLEX.
-            if (indices.Length == 1 && matrix.type == KTypeId.vec)
+            if (indices.Length == 1 && matrix.type == KTypeId.vecX)
             {
                 var indexVar = GetVariable(indices[0]);
                 var resultVar = CreateVariable(new KRef(KTypeId.scalar));
@@ -233,7 +234,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.mat)
+            if (indices.Length == 1 && matrix.type == KTypeId.ivecX)
             {
                 var indexVar = GetVariable(indices[0]);
                 var resultVar = CreateVariable(new KRef(KTypeId.iscalar));
@@ -242,7 +243,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.cscalar)
+            if (indices.Length == 1 && matrix.type == KTypeId.cvecX)
             {
                 var indexVar = GetVariable(indices[0]);
                 var resultVar = CreateVariable(new KRef(KTypeId.cscalar));
@@ -288,7 +289,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
         public override KRef EmitMatrixElementWrite(KRef matrix, KRef[] indices, KRefId value)
         {
-            if (indices.Length == 1 && matrix.type == KTypeId.vec)
+            if (indices.Length == 1 && matrix.type == KTypeId.vecX)
             {
                 var matrixVar = GetVariable(matrix);
                 var indexVar = GetVariable(indices[0]);
@@ -303,7 +304,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.mat)
+            if (indices.Length == 1 && matrix.type == KTypeId.ivecX)
             {
                 var matrixVar = GetVariable(matrix);
                 var indexVar = GetVariable(indices[0]);
@@ -316,7 +317,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
 
                 return resultVar.data;
             }
-            if (indices.Length == 1 && matrix.type == KTypeId.cscalar)
+            if (indices.Length == 1 && matrix.type == KTypeId.cvecX)
             {
                 var matrixVar = GetVariable(matrix);
                 var indexVar = GetVariable(indices[0]);
@@ -510,7 +511,8 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                         writer.AddArgument("&" + argName, templateEngine.ProcessToString("hls_stream_type", TranslateTypeName(inArg.data.get_elem_type())));
                         break;
 
-                    case KTypeId.vec:
+                    case KTypeId.vecX:
+                    case KTypeId.ivecX:
                     case KTypeId.scalar:
                     case KTypeId.iscalar:
                         writer.AddArgument(argName, TranslateTypeName(inArg.data));
