@@ -183,9 +183,9 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                             case QTypeInfo.Flags.Integer_int32:
                                 return string.Format(type.length > 4 ? "intN<{0}> " : "int{0}", type.length);
                             case QTypeInfo.Flags.Integer_int8:
-                                return string.Format("vecTN<uint8_t,{0}>", type.length);
+                                return string.Format("vecTN<int8_t,{0}>", type.length);
                             case QTypeInfo.Flags.Integer_uint8:
-                                return string.Format("vecTN<uint16_t,{0}>", type.length);
+                                return string.Format("vecTN<uint8_t,{0}>", type.length);
                             case QTypeInfo.Flags.Integer_uint64:
                                 return string.Format("vecTN<uint64_t,{0}>", type.length);
                                 return string.Format("vecTN<uint8_t,{0}>", type.length);
@@ -194,7 +194,7 @@ namespace Quasar.Compiler.Backends.VivadoHLS
                             case QTypeInfo.Flags.Integer_uint32:
                                 return string.Format("vecTN<uint32_t,{0}>", type.length);
                             case QTypeInfo.Flags.Integer_int64:
-                                return string.Format("vecTN<uint64_t,{0}>", type.length);
+                                return string.Format("vecTN<int64_t,{0}>", type.length);
                             default:
                                 throw new NotSupportedException();
                         }
