@@ -142,11 +142,9 @@ namespace Quasar.Compiler.Backends.VivadoHLS {
             b.val(windowOffsetMin);
             b.constant(0);
             b.arrayIndexer(1);
-            b.op(OperatorTypes.OP_ADD);
             b.val(windowOffsetMin);
             b.constant(1);
             b.arrayIndexer(1);
-            b.op(OperatorTypes.OP_ADD);
 
             // Argument order for hls_write_streamval: element type, stream, row and column from
             // the window offset, the value being assigned, then $datadims, six arguments in all.
