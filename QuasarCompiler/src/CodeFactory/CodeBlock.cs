@@ -582,8 +582,8 @@ namespace Quasar.Compiler.CodeFactory
                     // side is allowed and the output is not a read closure field and maps onto a
                     // plain variable (or is unmapped).
                     var outputVars = innerFunc.descriptor.outArgs.Where(
-                            arg => !substituteAssignLhs || (!IsKernelInputArg(innerFunc.descriptor, arg) && 
-                                                            IsMappedOntoVariable(mapping, arg.name)))
+                            arg => !substituteAssignLhs || IsKernelInputArg(innerFunc.descriptor, arg) || 
+                                                            !IsMappedOntoVariable(mapping, arg.name))
                         .Select(ArgumentDecl.Name);
 
                     var replaceInnerVarsWith = replaceableInnerVars
