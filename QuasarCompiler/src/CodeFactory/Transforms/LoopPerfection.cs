@@ -104,12 +104,13 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     int elemCount = 0;
                     // This builds the condition in postfix. The first level pushes a single
                     // comparison, and each later level adds another comparison and ANDs it with
-                    // the one before. For two levels the result is "i lbI >= j lbJ >= &&".
+                    // the one before. For two levels the result is "i lbI == j lbJ == &&", true
+                    // only on the first inner iteration.
                     foreach (ForLoop subloop in thenDimFwdLoop.elem)
                     {
                         conditionExpr.val(subloop.iteratorNode);
                         conditionExpr.val(subloop.lowerboundNode);
-                        conditionExpr.op(OperatorTypes.OP_GREATEROREQ, QTypeInfo.Int);
+                        conditionExpr.op(OperatorTypes.OP_EQUAL, QTypeInfo.Int);
                         if (elemCount != 0)
                             conditionExpr.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                         elemCount++;
