@@ -117,6 +117,19 @@ namespace Quasar.Tests
 			Assert.Contains("A = [[ 0,  1,  2],\n [10, 11, 12]]", output);
 		}
 
+		/// <summary>
+		/// {!kernel_tiling mode="local"} tiles the loop into a stepped inner loop whose vec3 counter
+		/// the slicing cleanup of the tile must pass by (not a slice).
+		/// </summary>
+		[Fact]
+		public void LocalKernelTilingOfAParallelLoop()
+		{
+			int exitCode;
+			string output = RunProgram("quasar_kernel_tiling", "function [] = main()\n    A = zeros(8)\n    {!parallel for}\n    for i = 0..7\n        {!kernel_tiling dims=4; mode=\"local\"}\n        A[i] = i * 2\n    endfor\n    print \"A: \", A\nendfunction\n", out exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("A: [0, 2, 4, 6, 8, 10, 12, 14]", output);
+		}
+
 		[Fact]
 		public void OneDimensionalLoopAndReductionNextToOtherKernels()
 		{

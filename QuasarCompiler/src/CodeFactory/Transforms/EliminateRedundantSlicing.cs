@@ -38,7 +38,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var expression = ins.Expr;
                 foreach (var e in expression)
                 {
-                    if (e.symbol.type == Expressions.SymbolTypes.Variable)
+                    if (e.symbol.type == Expressions.SymbolTypes.ArrayIndexer)
                     {
                         var variableType = contextProvider.GetLocalVariableType(e.GetVariableName());
                         var variableName = e.GetVariableName();
