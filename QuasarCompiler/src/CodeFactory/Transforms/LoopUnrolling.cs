@@ -149,11 +149,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			var iteratorNode=forLoop.iteratorNode;
 			var numIterationsNode=CalculateNumIterations(forLoop);
 
-			// When the count is unknown or not a multiple of the step, the upper bound is pulled
-			// in by newStep-1 so the last unrolled pass never overruns. Example: upper 10, newStep
-			// 4 gives upper 7, so passes start at 0 and 4 and iteration 8 onward is left to the
-			// remainder loop.
-			if (!numIterationsNode.IsConstantInt(out var constNumIterations) || (constNumIterations % newStepValue != 0 && newStepValue > 0))
+			// For an ascending loop whose count is unknown or not a multiple of the step, the upper
+			// bound is pulled in by newStep-1 so the last unrolled pass never overruns. Example:
+			// upper 10, newStep 4 gives upper 7, so passes start at 0 and 4 and iteration 8 onward
+			// is left to the remainder loop. A descending pass covers i..i+n-1 above its start i,
+			// so its bound stays.
+			if ((!numIterationsNode.IsConstantInt(out var constNumIterations) || constNumIterations % newStepValue != 0) && newStepValue > 0)
 			{
 				var builder=new PostFixExpressionBuilder();
 				builder.val(upperbound);
@@ -414,8 +415,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			// The remainder loop is skipped only when the count is a constant multiple of n.
 			if (!numIterationsNode.IsConstantScalar() || Math.IEEERemainder(numIterationsNode.GetConstantValue(),n)!=0) {
 				ExpressionTreeNode rest;
-				// For steps above one the remainder starts at (upper+1) - (upper+1) mod n.
-				// Example: upper 9, n 4 gives 10-2 = 8.
+				// For steps above one the remainder starts at (upper+1) - (upper+1-lower) mod n.
+				// Example: lower 0, upper 9, n 4 gives 10-2 = 8; lower 1 gives 10-1 = 9.
 				if (newStepValue>1) {
 					var builder = new PostFixExpressionBuilder();
 					builder.val(forLoop.upperboundNode);
@@ -424,6 +425,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					builder.val(forLoop.upperboundNode);
 					builder.constant(1);
 					builder.op(OperatorTypes.OP_ADD,QTypeInfo.Int);
+					builder.val(forLoop.lowerboundNode);
+					builder.op(OperatorTypes.OP_SUB,QTypeInfo.Int);
 					builder.constant(n);
 					builder.function("mod", 2,QTypeInfo.Int);
 					builder.op(OperatorTypes.OP_SUB,QTypeInfo.Int);
