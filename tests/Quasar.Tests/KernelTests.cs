@@ -282,6 +282,20 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// {!function_transform enable="imperfectloop"} keeps repeated updates of a cell in a
+		/// register: -=, *=, __= (min) and ^^= (max) give the values of the plain loop (the register
+		/// started at 0 and was combined with the same operator: -= added, *= gave 0, min and max
+		/// compared with 0).
+		/// </summary>
+		[Fact]
+		public void ImperfectLoopRegisterReductionKeepsEachOperator()
+		{
+			string output = RunProgram("quasar_loop_regred", "function [] = main()\n    {!function_transform enable=\"imperfectloop\"}\n    A = [[1.0, 2.0], [3.0, 4.0], [5.0, 6.0]]\n    s = [10.0, 10.0, 10.0]\n    p = [2.0, 2.0, 2.0]\n    lo = [2.5, 2.5, 2.5]\n    hi = [-7.0, -7.0, -7.0]\n    for i=0..2\n        s[i] -= A[i, 0]\n        s[i] -= A[i, 1]\n        p[i] *= A[i, 0]\n        p[i] *= A[i, 1]\n        lo[i] __= A[i, 0]\n        lo[i] __= A[i, 1]\n        hi[i] ^^= -A[i, 0]\n        hi[i] ^^= -A[i, 1]\n    endfor\n    print \"s: \", s, \" p: \", p, \" lo: \", lo, \" hi: \", hi\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("s: [7, 3, -1] p: [4, 24, 60] lo: [1, 2.5, 2.5] hi: [-1, -3, -5]", output);
+		}
+
+		/// <summary>
 		/// --llvm: the loops and kernels of examples/kernels.q are compiled through libLLVM, linked
 		/// with the embedded runtime bitcode into a native module for this machine's CPU (x86-64 or
 		/// AArch64), and print what the C++ back-end prints: matrices and the fixed-length vectors

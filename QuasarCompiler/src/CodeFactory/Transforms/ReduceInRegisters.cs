@@ -134,11 +134,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
                 foreach (var assignment in node)
                     assignment.assignment.Expr.children[0].CopyFrom(accumVar.DeepCopy());
-                // A plain ASSIGN preloads the current cell value. Every other operation starts the
-                // temporary from the constant 0.0, and the write-back below combines it into the
-                // cell with destOperation.
+                // A plain ASSIGN, min and max preload the current cell value (min and max may meet
+                // it twice). Multiplication starts the temporary from 1.0, addition and
+                // subtraction from 0.0, and the write-back below combines it into the cell with
+                // destOperation, a subtraction's (negative) total by adding it.
                 cb.PrependExpressionInstruction(ref insertionPreamble, insertionPreamble.LineNumber,
-                    accumVar.DeepCopy().Assign(destOperation == OperatorTypes.OP_ASSIGN ? arrayIndexer : ExpressionTreeNodeUtils.MakeConstant(0.0, false))); // initialization before the prologue
+                    accumVar.DeepCopy().Assign(destOperation == OperatorTypes.OP_ASSIGN || destOperation == OperatorTypes.OP_MIN_ASSIGN || destOperation == OperatorTypes.OP_MAX_ASSIGN ? arrayIndexer : ExpressionTreeNodeUtils.MakeConstant(destOperation == OperatorTypes.OP_MULTIPLY_ASSIGN ? 1.0 : 0.0, false))); // initialization before the prologue
                 InstructionNode ins;
                 if (iteratorNumDims == 0)
                     ins = multiDimForLoop.Content.End;
@@ -151,7 +152,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 }
                     
                 cb.PrependExpressionInstruction(ref ins, ins.Previous.LineNumber,
-                    arrayIndexer.Assign(accumVar, destOperation, typeInfo)); // updating finalization after the epilogue
+                    arrayIndexer.Assign(accumVar, destOperation == OperatorTypes.OP_SUB_ASSIGN ? OperatorTypes.OP_ADD_ASSIGN : destOperation, typeInfo)); // updating finalization after the epilogue
             }
 
             // reset structures
