@@ -120,17 +120,12 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                                             conversionBuilder.constant(vectInd);
                                             conversionBuilder.arrayIndexer(1);
                                         }
-                                        // Each entry after the first in a group is combined with
-                                        // the previous one by multiplication, so a group of
-                                        // vectorCnt values folds into a single element.
-                                        if (ind > 0)
-                                            conversionBuilder.op(OperatorTypes.OP_MULTIPLY);
                                     }
                                 }
-                                conversionBuilder.vectorCtor(vectCnt, vectorCtor.children[0].TypeInfo);
+                                conversionBuilder.vectorCtor(vectCnt * vectorCnt, vectorCtor.children[0].TypeInfo);
                                 exprToConvert.children[0].CopyFrom(conversionBuilder);
                                 // Folds any constants produced by the unfolding, so later patterns
-                                // see scalars instead of products of literals.
+                                // see scalars instead of constant expressions.
                                 CodeBlock.PrecalculateConstants(exprToConvert.children[0]);
                             }
                         }
