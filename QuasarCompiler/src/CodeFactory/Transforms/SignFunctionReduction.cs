@@ -58,14 +58,6 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                 var expr = i.Expr;
 
                 string varName;
-                if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
-                    && expr.children[0].IsVariableRef(out varName)
-                    && IsControlVariable(varName))
-                {
-                    // This is recorded before the sign() calls of the same expression are scanned,
-                    // so an assignment can feed a sign() within that expression.
-                    vars[varName] = expr.children[1];
-                }
                 var sigFunctions = cb.EnumFunctionCalls(expr, "sign", ExpressionTreeNode.VisitingStrategy.ParentFirst);
                 
                 foreach (var func in sigFunctions)
@@ -147,6 +139,15 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             wasTransformed = true;
                         }
                     }
+                }
+
+                if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
+                    && expr.children[0].IsVariableRef(out varName)
+                    && IsControlVariable(varName))
+                {
+                    // This is recorded after the sign() calls of the same expression are scanned,
+                    // so a sign() on the right-hand side reads the variable's previous value.
+                    vars[varName] = expr.children[1];
                 }
             }
 
