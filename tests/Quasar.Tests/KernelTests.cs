@@ -34,13 +34,13 @@ namespace Quasar.Tests
 			}
 		}
 
-		static string RunProgram(string name, string program, out int exitCode, string options = "", Action<string> prepareHome = null)
+		static string RunProgram(string name, string program, out int exitCode, string options = "")
 		{
 			string file = Path.Combine(Path.GetTempPath(), name + ".q");
 			File.WriteAllText(file, program);
 			try
 			{
-				return Run(file, out exitCode, prepareHome, options: options);
+				return Run(file, out exitCode, options: options);
 			}
 			finally
 			{
@@ -262,23 +262,17 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
-		/// {!unroll times=4} on kernel loops whose bounds are known only at run time (unrolled when
-		/// COMPILER_TUNING_SUGGESTIONS is on): the remainder loop of a loop from 1 starts after the
-		/// unrolled passes (it ran iteration 8 again), and a descending loop keeps its bound (its
-		/// iterations 2 to 5 were skipped).
+		/// {!unroll times=4} on kernel loops whose bounds are known only at run time: the remainder
+		/// loop of a loop from 1 starts after the unrolled passes (it ran iteration 8 again), a
+		/// descending loop keeps its bound (its iterations 2 to 5 were skipped), and interleave=true
+		/// on such a loop leaves it as it is (the compiler stopped with an internal error).
 		/// </summary>
 		[Fact]
 		public void UnrolledLoopsWithBoundsKnownAtRunTimeRunEachIterationOnce()
 		{
-			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("kernels.q"))), "QuasarCompiler", "Properties", "Quasar.config.xml");
-			string output = RunProgram("quasar_kernel_unroll", "function [] = __kernel__ up_kernel(A : vec'unchecked, pos : int)\n    for i=1..numel(A)-1\n        {!unroll times=4}\n        A[i] = A[i] + i\n    endfor\nendfunction\n\nfunction [] = __kernel__ down_kernel(A : vec'unchecked, pos : int)\n    for i=numel(A)-1..-1..0\n        {!unroll times=4}\n        A[i] = A[i] * 10 + i + 1\n    endfor\nendfunction\n\nfunction [] = main()\n    n = int(sum(ones(10)))\n    B = zeros(n)\n    parallel_do(1, B, up_kernel)\n    C = zeros(n)\n    parallel_do(1, C, down_kernel)\n    print \"up: \", B, \" down: \", C\nendfunction\n", out int exitCode, prepareHome: home =>
-			{
-				Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
-				File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
-					File.ReadAllText(config).Replace("\"COMPILER_TUNING_SUGGESTIONS\"><value>false<", "\"COMPILER_TUNING_SUGGESTIONS\"><value>true<"));
-			});
+			string output = RunProgram("quasar_kernel_unroll", "function [] = __kernel__ up_kernel(A : vec'unchecked, pos : int)\n    for i=1..numel(A)-1\n        {!unroll times=4}\n        A[i] = A[i] + i\n    endfor\nendfunction\n\nfunction [] = __kernel__ down_kernel(A : vec'unchecked, pos : int)\n    for i=numel(A)-1..-1..0\n        {!unroll times=4}\n        A[i] = A[i] * 10 + i + 1\n    endfor\nendfunction\n\nfunction [] = __kernel__ lanes_kernel(A : vec'unchecked, pos : int)\n    for i=0..numel(A)-1\n        {!unroll times=4, interleave=true}\n        A[i] = i * 2\n    endfor\nendfunction\n\nfunction [] = main()\n    n = int(sum(ones(10)))\n    B = zeros(n)\n    parallel_do(1, B, up_kernel)\n    C = zeros(n)\n    parallel_do(1, C, down_kernel)\n    D = zeros(n)\n    parallel_do(1, D, lanes_kernel)\n    print \"up: \", B, \" down: \", C, \" lanes: \", D\nendfunction\n", out int exitCode);
 			Assert.Equal(0, exitCode);
-			Assert.Contains("up: [0, 1, 2, 3, 4, 5, 6, 7, 8, 9] down: [1, 2, 3, 4, 5, 6, 7, 8, 9, 10]", output);
+			Assert.Contains("up: [0, 1, 2, 3, 4, 5, 6, 7, 8, 9] down: [1, 2, 3, 4, 5, 6, 7, 8, 9, 10] lanes: [0, 2, 4, 6, 8, 10, 12, 14, 16, 18]", output);
 		}
 
 		/// <summary>

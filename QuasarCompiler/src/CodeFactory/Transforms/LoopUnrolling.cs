@@ -489,17 +489,17 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 					
 					if (!cb.IsExpressionLocallyConstant(subLoop.lowerboundNode, parentLoops)) {
-						report(lineno, "Automatic vectorizer - loop lower bound `{0}` is non-constant!", subLoop.lowerboundNode.ToString());
+						report?.Invoke(lineno, "Automatic vectorizer - loop lower bound `{0}` is non-constant!", subLoop.lowerboundNode.ToString());
 						interleave=false;
 					}
 
 					if (!cb.IsExpressionLocallyConstant(subLoop.upperboundNode, parentLoops)) {
-						report(lineno, "Automatic vectorizer - loop upper bound `{0}` is non-constant!", subLoop.upperboundNode.ToString());
+						report?.Invoke(lineno, "Automatic vectorizer - loop upper bound `{0}` is non-constant!", subLoop.upperboundNode.ToString());
 						interleave=false;
 					}
 
 					if (subLoop.stepValue!=null && !cb.IsExpressionLocallyConstant(subLoop.stepValue, parentLoops)) {
-						report(lineno, "Automatic vectorizer - step value `{0}` is non-constant!",subLoop.stepValue.ToString());
+						report?.Invoke(lineno, "Automatic vectorizer - step value `{0}` is non-constant!",subLoop.stepValue.ToString());
 						interleave=false;
 					}
 
