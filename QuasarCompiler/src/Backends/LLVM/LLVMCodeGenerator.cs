@@ -1970,7 +1970,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 stack.Push(op2val); func.cimag();
                 imag2 = stack.Pop();
 
-                stack.Push(real2); stack.Push(imag2);
+                stack.Push(real2); func.fabs(); stack.Push(imag2); func.fabs();
                 compareScalar(RealPredicate.RealULT);
                 stack.Push(real2); stack.Push(imag2);
                 opScalar(OperatorTypes.OP_DIVIDE);
@@ -1985,8 +1985,28 @@ namespace Quasar.Compiler.Backends.LLVM
                 mulScalar();
                 ValueRef denom = stack.Pop();
 
-                stack.Push(op1val_);
                 stack.Push(ratio);
+                stack.Push(denom);
+                opScalar(OperatorTypes.OP_DIVIDE); //real
+                constScalar(1.0);
+                opScalar(OperatorTypes.OP_NEGATE);
+                stack.Push(denom);
+                opScalar(OperatorTypes.OP_DIVIDE); //imag
+                func.complex();
+
+                // ratio = im/re of the divisor. The reciprocal is then (1 - ratio i) / (re * (1 +
+                // ratio^2)), which stays finite for a zero imaginary part.
+                stack.Push(imag2); stack.Push(real2);
+                opScalar(OperatorTypes.OP_DIVIDE);
+                ratio = stack.Pop();
+                stack.Push(real2);
+                constScalar(1.0);
+                stack.Push(ratio); stack.Push(ratio); mulScalar();
+                addScalar();
+                mulScalar();
+                denom = stack.Pop();
+
+                constScalar(1.0);
                 stack.Push(denom);
                 opScalar(OperatorTypes.OP_DIVIDE); //real
                 stack.Push(ratio);
@@ -1994,7 +2014,9 @@ namespace Quasar.Compiler.Backends.LLVM
                 stack.Push(denom);
                 opScalar(OperatorTypes.OP_DIVIDE); //imag
                 func.complex();
-                // The quotient is formed as the dividend times the reciprocal built above.
+                // The first reciprocal is chosen when |re| < |im|, the second otherwise.
+                condIf();
+                // The quotient is formed as the dividend times the reciprocal selected above.
                 opComplex(OperatorTypes.OP_MULTIPLY);
                 break;
             case OperatorTypes.OP_EQUAL:
@@ -2127,10 +2149,10 @@ namespace Quasar.Compiler.Backends.LLVM
                 break;
             case OperatorTypes.OP_DIVIDE:
             case OperatorTypes.OP_PW_DIVIDE:
-                stack.Push(op2val); func.creal();
-                stack.Push(op2val); func.cimag();
+                stack.Push(op2val); func.creal(); func.fabs();
+                stack.Push(op2val); func.cimag(); func.fabs();
                 // A real divided by a complex uses two formulas, and the one chosen depends on
-                // whether re < im. The condition stays on the stack underneath both candidates
+                // whether |re| < |im|. The condition stays on the stack underneath both candidates
                 // until condIf selects one.
                 opScalar(OperatorTypes.OP_LESS); // selects which of both branches is used
                 stack.Push(op2val); func.creal();
@@ -2180,7 +2202,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 // x/denom and imaginary part -x*r/denom.
                 opScalar(OperatorTypes.OP_MULTIPLY);
                 func.complex();
-                // The first candidate is chosen when re < im, the second otherwise.
+                // The first candidate is chosen when |re| < |im|, the second otherwise.
                 condIf();
                 break;
             case OperatorTypes.OP_EQUAL:
