@@ -1885,16 +1885,16 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             gen.bitCast(singleScalar ? gen.int_TYPE : gen.long_TYPE);
             if (singleScalar)
-                gen.constUInt32(0xFFC00000u);
+                gen.constUInt32(0x7FFFFFFFu);
             else
-                gen.constUInt64(0xFFF8000000000000ul);
+                gen.constUInt64(0x7FFFFFFFFFFFFFFFul);
             gen.opInt(OperatorTypes.OP_LOG_AND);
 
             if (singleScalar)
-                gen.constUInt32(0xFFC00000u);
+                gen.constUInt32(0x7F800000u);
             else
-                gen.constUInt64(0xFFF8000000000000ul);
-            gen.compareInt(IntPredicate.IntEQ);
+                gen.constUInt64(0x7FF0000000000000ul);
+            gen.compareInt(IntPredicate.IntUGT);
             gen.upcastI1toI32();
         }
 
@@ -1902,9 +1902,9 @@ namespace Quasar.Compiler.Backends.LLVM
         {
             gen.bitCast(singleScalar ? gen.int_TYPE : gen.long_TYPE);
             if (singleScalar)
-                gen.constUInt32(0xFFC00000u);
+                gen.constUInt32(0x7FFFFFFFu);
             else
-                gen.constUInt64(0xFFF8000000000000ul);
+                gen.constUInt64(0x7FFFFFFFFFFFFFFFul);
             gen.opInt(OperatorTypes.OP_LOG_AND);
 
             if (singleScalar)
