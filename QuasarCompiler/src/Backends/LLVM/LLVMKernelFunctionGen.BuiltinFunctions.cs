@@ -156,7 +156,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 gen.opLogical(OperatorTypes.OP_LESS);
                 this.gen.name("upper0");
 
-                gen.opLogical(OperatorTypes.OP_LOG_OR);
+                gen.opLogical(OperatorTypes.OP_LOG_AND);
                 this.gen.name("bnds0");
             }
             else
@@ -176,13 +176,13 @@ namespace Quasar.Compiler.Backends.LLVM
                     gen.opLogical(OperatorTypes.OP_LESS);
                     this.gen.name(string.Format("upper{0}", i));
 
-                    gen.opLogical(OperatorTypes.OP_LOG_OR);
+                    gen.opLogical(OperatorTypes.OP_LOG_AND);
                     this.gen.name(string.Format("bnds{0}", i));
 
                     // From the second component on, the new flag is merged with the running flag
                     // on the stack, so exactly one condition is left for the phi below.
                     if (i > 0)
-                        gen.opLogical(OperatorTypes.OP_LOG_OR);
+                        gen.opLogical(OperatorTypes.OP_LOG_AND);
                 }
             }
 
