@@ -912,11 +912,10 @@ namespace Quasar.Compiler.Backends.LLVM
                         gen.addInt();
 
                         gen.readVecByRef();       
-                        // Each per-element address is cast to a pointer to the whole slice vector
-                        // type, and then written through index 0.
-                        gen.bitCast(gen.pointerType(null, llvmSliceType, ((int)matrix.flags & 1) != 0 ? AddressSpace.CUDA_Global : AddressSpace.Local));
+                        // Element i of the value is written through index 0 of its own address.
                         gen.constInt32(0); 
                         xvalueRef.pushTo(gen);
+                        gen.readVecX(i);
                         gen.writeVec();
                     }
                     gen.make_vecX(llvmSliceType, sliceType.length, matrix.is_complex());
