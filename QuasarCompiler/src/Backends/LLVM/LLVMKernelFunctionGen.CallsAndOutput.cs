@@ -750,25 +750,28 @@ namespace Quasar.Compiler.Backends.LLVM
                     Contract(position != null,
                         "Internal code generator error - position variable has not been initialized.");
 
-                    // The thread runs the body only while pos <= size. In the 1D case a single
-                    // scalar is compared, for example pos 5 against size 8 gives true.
+                    // The thread runs the body only while pos < size. In the 1D case the scalar
+                    // pos is compared with the product of the three extents, for example pos 5
+                    // against size (1,8,1) gives true.
                     if (kernelDims == 1) // 1D size
                     {
                         gen.push(position);
                         gen.readArg(0); gen.readVecX(0);
-                        gen.compareInt(global::LLVM.Generated.Core.IntPredicate.IntSLE);
+                        gen.readArg(0); gen.readVecX(1); gen.mulInt();
+                        gen.readArg(0); gen.readVecX(2); gen.mulInt();
+                        gen.compareInt(global::LLVM.Generated.Core.IntPredicate.IntSLT);
                     }
                     else // element-wise size comparison
                     {
-                        // Each term is size[j] <= pos[j], and the terms are ORed together; so for
-                        // 2D, size (4,4) and pos (2,5) give false || true = true.
+                        // Each term is size[j] > pos[j], and the terms are ANDed together; so for
+                        // 2D, size (4,4) and pos (2,5) give true && false = false.
                         for (int j = 0; j < kernelDims; ++j)
                         {
                             gen.readArg(0); gen.readVecX(j);
                             gen.push(position); gen.readVecX(j);
-                            gen.compareInt(global::LLVM.Generated.Core.IntPredicate.IntSLE);
+                            gen.compareInt(global::LLVM.Generated.Core.IntPredicate.IntSGT);
                             if (j > 0)
-                                gen.opInt(OperatorTypes.OP_LOG_OR);
+                                gen.opInt(OperatorTypes.OP_LOG_AND);
                         }
                     }
                     if (SupportsHighlevelControlFlow())
