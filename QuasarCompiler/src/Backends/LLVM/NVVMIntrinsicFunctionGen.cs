@@ -278,8 +278,8 @@ namespace Quasar.Compiler.Backends.LLVM
             bool found = false;
             switch (op)
             {
-                case OperatorTypes.OP_ADD: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.load.inc.32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_SUB: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.load.dec.32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_ADD: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_SUB: gen.opInt(OperatorTypes.OP_NEGATE); atomicOp(OperatorTypes.OP_ADD); found = true; break;
                 case OperatorTypes.OP_MULTIPLY: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmul", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
                 case OperatorTypes.OP_DIVIDE: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicdiv", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
                 case OperatorTypes.OP_POW: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicpow", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;

@@ -71,7 +71,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// <summary>Single atomic Add.</summary>
         public const string fatomicadd = "llvm.nvvm.atomic.load.add.f32.p0f32";
         /// <summary>Atomic Add.</summary>
-        public const string atomicadd = "llvm.nvvm.atomic.load.inc.32.p0i32";
+        public const string atomicadd = "llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32";
         /// <summary>Atomic Subtract.</summary>
         public const string atomicsub = "llvm.nvvm.atomic.load.dec.32.p0i32";              
         /// <summary>Double atomic Add.</summary>
