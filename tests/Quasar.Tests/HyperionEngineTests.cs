@@ -219,6 +219,26 @@ end
 ";
 
 		[Fact]
+		public void OpenCLPrimeKernelRunsEachPositionOfAPaddedRange()
+		{
+			// a block shape that does not divide the range pads it on the OpenCL device (pocl), and
+			// the "__prime" kernel runs the body for the positions inside the range only: in 1D below
+			// the product of the extents, in 2D below each extent
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			string home = Path.Combine(dir, "home");
+			Directory.CreateDirectory(home);
+			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
+			Assert.Contains("Created v2 OpenCL engine 0 (", Programs.Quasar("--install=hyperion", dir, home));
+			File.WriteAllText(Path.Combine(dir, "primes.q"), "function [] = __kernel__ inc_kernel(A : vec'unchecked, pos : int)\n    A[pos] = A[pos] + 1\nend\n" +
+				"function [] = __kernel__ fill_kernel(C : mat'unchecked, pos : ivec2)\n    C[pos] = C[pos] + 1\nend\nfunction [] = main()\n    A = zeros(2000)\n" +
+				"    parallel_do([[1, 1999], [1, 2]], A, inc_kernel)\n    print \"1d \", sum(A), \" \", A[1998], \" \", A[1999]\n    C = zeros(40, 50)\n" +
+				"    parallel_do([[39, 49], [2, 2]], C, fill_kernel)\n    print \"2d \", sum(C), \" \", C[38, 48], \" \", C[39, 49]\nend\n");
+			string output = Programs.Quasar("--dev=\"" + Path.Combine(home, ".config", "Quasar", "opencl0.device.xml") + "\" primes.q", dir, home);
+			Assert.Contains("1d 1999 1 0\n2d 1911 1 0\n", output);
+			Directory.Delete(dir, true);
+		}
+
+		[Fact]
 		public void InstallReportsAMissingLibrary()
 		{
 			// an empty module folder: the library source is not found (reported, no crash)

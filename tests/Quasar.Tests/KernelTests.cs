@@ -323,6 +323,34 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// --llvm: a complex quotient is the dividend times the divisor's reciprocal (25/(3+4i) =
+		/// 3-4i), also for a divisor without imaginary part (no NaN from dividing by it), as is a
+		/// real over a complex; isinf, isnan and isfinite judge the value without its sign (-inf
+		/// is infinite, the negated NaN a NaN).
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndComplexDivisionAndFiniteChecks()
+		{
+			string output = RunProgram("quasar_llvm_cdiv", "function [] = __kernel__ div_kernel(Z : cvec, W : cvec, Q : cvec, R : cvec, pos : int)\n    Q[pos] = Z[pos] / W[pos]\n    R[pos] = 1.0 / W[pos]\nendfunction\n\nfunction [] = __kernel__ fin_kernel(A : vec, F : vec, I : vec, N : vec, pos : int)\n    F[pos] = isfinite(A[pos])\n    I[pos] = isinf(A[pos])\n    N[pos] = isnan(-A[pos])\nendfunction\n\nfunction [] = main()\n    Q = complex(zeros(3))\n    R = complex(zeros(3))\n    parallel_do(3, [25.0 + 0.0i, 1.0 + 2.0i, 1.0 + 2.0i], [3.0 + 4.0i, 3.0 + 4.0i, -2.0 + 0.0i], Q, R, div_kernel)\n    print \"quotient: \", Q, \" reciprocal: \", R\n    A = [1.0, 1.0, -1.0, 0.0]\n    A[1..3] = A[1..3] / 0\n    F = zeros(4)\n    I = zeros(4)\n    N = zeros(4)\n    parallel_do(4, A, F, I, N, fin_kernel)\n    print \"finite: \", F, \" inf: \", I, \" nan: \", N\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("quotient: [3-4i, 0.439999997615814+0.0799999982118607i, -0.5-1i] reciprocal: [0.119999997317791-0.159999996423721i, 0.119999997317791-0.159999996423721i, -0.5+0i]", output);
+			Assert.Contains("finite: [1, 0, 0, 0] inf: [0, 1, 1, 0] nan: [0, 0, 0, 1]", output);
+		}
+
+		/// <summary>
+		/// --llvm: pos2indchk gives -1 for a position outside the size on either side, and a slice
+		/// written through a runtime index vector puts each value at its own index only.
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndCheckedIndexAndSliceWriteThroughAnIndexVector()
+		{
+			string output = RunProgram("quasar_llvm_index", "function [] = __kernel__ chk_kernel(C : vec, pos : int)\n    C[pos] = pos2indchk([2, 3], [1, pos - 1])\nendfunction\n\nfunction [] = __kernel__ slice_kernel(A : mat, idx : ivec3, pos : int)\n    A[pos, idx] = [1.0, 2.0, 3.0]\nendfunction\n\nfunction [] = main()\n    C = zeros(5)\n    parallel_do(5, C, chk_kernel)\n    print \"chk: \", C\n    A = zeros(2, 100)\n    parallel_do(2, A, [2, 0, 1], slice_kernel)\n    print \"slice: \", A[0, 0..4], \" \", A[1, 0..4]\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("chk: [-1, 3, 4, 5, -1]", output);
+			Assert.Contains("slice: [2, 3, 1, 0, 0] [2, 3, 1, 0, 0]", output);
+		}
+
+		/// <summary>
 		/// examples/fusion.q: {!kernel_fusion strategy="smart"} fuses the two parallel_do kernels into
 		/// one (k1$0, whose C++ is main_k1_0_inner; k2 gets no kernel of its own), with the unfused values.
 		/// </summary>
