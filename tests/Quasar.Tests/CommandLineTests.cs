@@ -392,5 +392,16 @@ namespace Quasar.Tests
 			}
 			finally { Directory.Delete(dir, true); }
 		}
+
+		[Fact]
+		public void ForLoopOverAnArrayVisitsEveryElement()
+		{
+			// The counter runs up to numel-1 inclusive: the last element is visited and a
+			// one-element array runs once (it stopped before the last element).
+			string output = Run("s = 0\nfor x = [3.0, 4.0, 5.0]\n    s += x\nendfor\nt = 0\nfor y = [7.0]\n    t += y\nendfor\nprint s, \" \", t\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("12 7\n", output);
+		}
+
 	}
 }
