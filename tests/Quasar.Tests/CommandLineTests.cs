@@ -403,5 +403,21 @@ namespace Quasar.Tests
 			Assert.Contains("12 7\n", output);
 		}
 
+		[Fact]
+		public void JsonOutputParsesWithQuotesAndBackslashes()
+		{
+			// The JSON writer of the command line: a single quote in the OpenCL code and a
+			// backslash in a string constant give valid JSON (they were written as \' and \).
+			var program = new Quasar.Compiler.CompiledProgram() { module_name = "prog" };
+			program.instructions = new[] { new Quasar.Compiler.Instruction(Quasar.Compiler.InstructionTypes.II_EXPRESSION, new Quasar.Compiler.LineNumberRange(),
+				new Quasar.Compiler.Expressions.PostFixExpression(new[] { new Quasar.Compiler.Expressions.Symbol("C:\\data\\a.tif") })) };
+			var writer = new StringWriter();
+			new Quasar.Compiler.Formatters.JsonFormatter(writer).Write(program, "char c = 'x';");
+			var reader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(System.Text.Encoding.UTF8.GetBytes(writer.ToString()), System.Xml.XmlDictionaryReaderQuotas.Max);
+			var root = System.Xml.Linq.XElement.Load(reader);
+			Assert.Equal("char c = 'x';", (string)root.Element("opencl_code"));
+			Assert.Contains("C:\\data\\a.tif", root.Value);
+		}
+
 	}
 }

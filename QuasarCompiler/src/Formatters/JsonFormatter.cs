@@ -96,8 +96,8 @@ namespace Quasar.Compiler.Formatters
 				writer.Write(',');
 			writer.WriteLine();
 			Indent();
-			// The value is written without escaping. Only opencl_code is escaped by the caller
-			// before it arrives here.
+			// The value is written without escaping. Only opencl_code and string constants are
+			// escaped by the caller before they arrive here.
 			writer.Write("\"{0}\": \"{1}\"", name, value);
 			writeComma.Push(true);
 		}
@@ -147,7 +147,7 @@ namespace Quasar.Compiler.Formatters
 			// Both CRLF and LF endings become a single escaped \n, so the output is the same on
 			// every platform.
 			openclCode = System.Text.RegularExpressions.Regex.Replace(openclCode, @"(\r)?\n", "\\n");
-			openclCode = System.Text.RegularExpressions.Regex.Replace(openclCode, @"'", "\\'");
+			openclCode = System.Text.RegularExpressions.Regex.Replace(openclCode, @"'", "\\u0027");
 			openclCode = System.Text.RegularExpressions.Regex.Replace(openclCode, "\"", "\\\"");
 			return openclCode;
 		}
@@ -245,7 +245,7 @@ namespace Quasar.Compiler.Formatters
 						WriteKey("value", Convert.ToDouble(symbol.value));
 						break;
 					case SymbolTypes.String:
-						WriteKey("value", Convert.ToString(symbol.value));
+						WriteKey("value", EscapeJson(Convert.ToString(symbol.value)));
 						break;
 					case SymbolTypes.TypeName:
 						WriteKey("type_name", Convert.ToString(symbol.value));
