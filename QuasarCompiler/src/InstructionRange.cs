@@ -246,7 +246,7 @@ namespace Quasar.Compiler
         {
             var retval = false;
 
-            while (node != null && (node.Type == InstructionTypes.II_JUMP_FALSE || node.Type == InstructionTypes.II_JUMP_LOCAL
+            while (node != null && node != End && (node.Type == InstructionTypes.II_JUMP_FALSE || node.Type == InstructionTypes.II_JUMP_LOCAL
                 || node.Type == InstructionTypes.II_SWITCH || node.IsFunction()))
             {
                 retval = true;

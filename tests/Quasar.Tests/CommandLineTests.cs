@@ -419,5 +419,23 @@ namespace Quasar.Tests
 			Assert.Contains("C:\\data\\a.tif", root.Value);
 		}
 
+		[Fact]
+		public void ControlFlowWalkStopsAtTheEndOfItsRange()
+		{
+			// A jump in the range leads past its end and the node after the range is a jump too:
+			// the walk stops at the end (it followed that jump, was put back on it and hung).
+			var list = new Quasar.Compiler.InstructionList();
+			var jump = new Quasar.Compiler.InstructionNodes.JumpAlways(new Quasar.Compiler.LineNumberRange());
+			var next = new Quasar.Compiler.InstructionNodes.JumpAlways(new Quasar.Compiler.LineNumberRange());
+			list.AddLast(jump);
+			list.AddLast(next);
+			jump.JumpTarget = next.JumpTarget = list.AddNop(new Quasar.Compiler.LineNumberRange());
+			var range = Quasar.Compiler.InstructionRange.Single(jump);
+			Quasar.Compiler.InstructionNode node = jump;
+			var walk = System.Threading.Tasks.Task.Run(() => range.SkipLocalFunctionsAndControlFlow(ref node));
+			Assert.True(walk.Wait(10000), "the walk did not stop");
+			Assert.True(walk.Result);
+			Assert.Same(next, node);
+		}
 	}
 }
