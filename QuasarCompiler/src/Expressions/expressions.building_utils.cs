@@ -881,7 +881,7 @@ namespace Quasar.Compiler.Expressions {
         public static QTypeInfo VectorTypeFor(this QTypeInfo scalarType, int length, bool convertVec1ToScalar=true) {
             if (length == 1) {
                 if (convertVec1ToScalar)
-                    return QTypeInfo.Int;
+                    return scalarType;
             }
             // A complex scalar gives a complex vector; any other scalar gives a real vector. Only
             // the UInt31 flag is carried over from the scalar type.
