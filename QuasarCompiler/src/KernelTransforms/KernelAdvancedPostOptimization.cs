@@ -322,10 +322,10 @@ namespace Quasar.Compiler.KernelTransforms
                         toBeRemoved.Add(name);
                     }
 
-                    // Only variables assigned exactly once, by an IndirectAssign, and known
+                    // Only variables assigned exactly once, by a plain assignment, and known
                     // constant can serve as a source; otherwise a read could see another value.
                     var sourceLists =
-                        ktd.codeBlock.EnumAssignments().GroupBy(n => n.children[0]).Where(v => v.Count() == 1 && v.Key.symbol.IsOperator(OperatorTypes.OP_ASSIGN) && constantVariables.Contains(ExpressionTreeNodeUtils.MakeVariableRef(v.Key.GetVariableName())))
+                        ktd.codeBlock.EnumAssignments().GroupBy(n => n.children[0]).Where(v => v.Count() == 1 && v.First().symbol.IsOperator(OperatorTypes.OP_ASSIGN) && constantVariables.Contains(ExpressionTreeNodeUtils.MakeVariableRef(v.Key.GetVariableName())))
                         .ToDictionary(v => v.Key.GetVariableName(), v => v.First().children[1]);
 
 
