@@ -461,7 +461,7 @@ namespace Quasar.Compiler.KernelTransforms
                     //examine uses of the accumulator expression
                     foreach (var v in ktd.codeBlock.EnumExpressions(accum_info.expr))
                     {
-                        if (v.parent != null && v.parent.children[0] == v && v.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
+                        if (v.parent != null && v.parent.children[0] == v && v.parent.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                             remove = true;
                         else if (v.IsInAssignmentRHS())
                             remove = true;
