@@ -227,7 +227,7 @@ namespace Quasar.Compiler.KernelTransforms
             int[] blocking = new int[dims];
             blocking.InitVal(1);
 
-            QExpr blockingExpr = (QExpr)transformParams["blocking_factor"];
+            QExpr blockingExpr = transformParams != null ? (QExpr)transformParams["blocking_factor"] : null;
             QExpr blkConstExpr = blockingExpr;
 
             // A blocking factor is used only when it is a constant vector with one entry per
