@@ -730,7 +730,7 @@ namespace Quasar.Compiler.KernelTransforms
             {
                 ktd.ModifyKernelFunctionArgs
                 (
-                    arg => arg.name != "pos" || arg.name != "blkpos" || arg.name != "blkidx" || arg.name != "blkdim" || arg.name != "blkcnt",
+                    arg => arg.name != "pos" && arg.name != "blkpos" && arg.name != "blkidx" && arg.name != "blkdim" && arg.name != "blkcnt",
                     null,
                     new ArgumentDecl(REF_DATADIMS, TypeUtils.VectorType(ktd.dims, AccessModifiers.@const | AccessModifiers.param)),
                     new ArgumentDecl(REF_ROWS, QTypeInfo.Int),
