@@ -82,11 +82,12 @@ namespace Quasar.Compiler.KernelTransforms
                         continue;
 
                     // A candidate is dropped unless every use is either a bare reference passed to
-                    // a dimensions function or an indexer whose indices are comma-separated with
-                    // more than one child. Any other use (whole-matrix use, single linear index)
-                    // would break under a flat layout.
+                    // numel or an indexer whose indices are comma-separated with more than one
+                    // child. Any other use (whole-matrix use, single linear index, size or ndims,
+                    // which would read the shape of the flat vector) would break under a flat
+                    // layout.
                     if (matrixVars.Contains(ExpressionTreeNodeUtils.MakeVariableRef(expr.GetVariableName())) &&
-                        !((!expr.IsVariableRef() || ExpressionTreeNodeUtils.IsArgOfDimensionsFunction(expr)) &&
+                        !((!expr.IsVariableRef() || (ExpressionTreeNodeUtils.IsArgOfDimensionsFunction(expr) && expr.parent.IsFunction("numel"))) &&
                             (!expr.IsArrayIndexer() || expr.children.Length != 1) &&
                             (!expr.IsArrayIndexer() || !expr.Any(a => a.symbol.IsOperator(OperatorTypes.OP_COMMA))) &&
                             (expr.IsVariableRef() || expr.IsArrayIndexer())))
@@ -220,7 +221,7 @@ namespace Quasar.Compiler.KernelTransforms
             ktd.codeBlock.PushRange(ktd.kernelBody);
             
             foreach (var access in ktd.codeBlock.EnumExpressions().
-                Where(node => node.symbol.type == SymbolTypes.Variable || node.symbol.type == SymbolTypes.Function))
+                Where(node => node.symbol.type == SymbolTypes.ArrayIndexer || node.symbol.type == SymbolTypes.Function))
             {
                 if (access.symbol.type == SymbolTypes.Function)
                 {
@@ -229,7 +230,7 @@ namespace Quasar.Compiler.KernelTransforms
                     access.UnconvertToRNF();
                 }
 
-                if (access.symbol.type == SymbolTypes.Variable && matrixVars.Contains(ExpressionTreeNodeUtils.MakeVariableRef(access.GetVariableName())))
+                if (access.symbol.type == SymbolTypes.ArrayIndexer && matrixVars.Contains(ExpressionTreeNodeUtils.MakeVariableRef(access.GetVariableName())))
                 {
                     var origVarRef = matrixVars.First(v => v.IsVariableRefWithName(access.GetVariableName()));
 
