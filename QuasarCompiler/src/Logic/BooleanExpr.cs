@@ -424,11 +424,13 @@ namespace Quasar.Compiler.Logic
 
             if (this.op == BOP.AND)
             {
-                // The caller's map is cleared, and both conjuncts then share one fresh map, so
-                // counts run across everything below this AND.
+                // Each conjunct is a clause of its own, so the counts start from a fresh map and
+                // are cleared again before the right side. Literals from one clause must never
+                // meet those of another.
                 mapLit.Clear();
                 mapLit = new Dictionary<ExpressionTreeNode, sbyte>();
                 BooleanExpr ln = this.left.RemoveDeadClauseInCNF(mapLit);
+                mapLit.Clear();
                 BooleanExpr rn = this.right.RemoveDeadClauseInCNF(mapLit);
                 if (ln == null)
                     return rn;
