@@ -267,5 +267,32 @@ end
 			Assert.Contains("OpenCL #0: ", sw.ToString());
 			Assert.Contains("max work item dims: ", sw.ToString());
 		}
+
+		[Fact]
+		public void TuningSuggestionRunsLocalWindowingAsItsAttributeDoes()
+		{
+			// with COMPILER_TUNING_SUGGESTIONS on, the localwnd tuning parameter set to true in a
+			// stencil kernel runs the local windowing transform on the OpenCL device (pocl) without
+			// {!kernel_transform enable="localwindow"} and so without transform parameters: it goes
+			// as far as the attribute takes it (it stopped with an internal error, a null reference)
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			string home = Path.Combine(dir, "home");
+			Directory.CreateDirectory(home);
+			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
+			Assert.Contains("Created v2 OpenCL engine 0 (", Programs.Quasar("--install=hyperion", dir, home));
+			string config = Path.Combine(home, ".config", "Quasar", "Quasar.config.xml");
+			File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), "(\"COMPILER_TUNING_SUGGESTIONS\">\\s*<value>)false", "${1}true"));
+			string program = "function [] = blur(A : mat, B : mat)\n    function [] = __kernel__ blur_kernel(A : mat'clamped, B : mat, pos : ivec2)\n        {0}\n" +
+				"        B[pos] = A[pos + [0, -1]] + A[pos] + A[pos + [0, 1]]\n    endfunction\n    parallel_do(size(B), A, B, blur_kernel)\nendfunction\n" +
+				"function [] = main()\n    A = [[1.0, 2.0, 3.0, 4.0], [5.0, 6.0, 7.0, 8.0]]\n    B = zeros(2, 4)\n    blur(A, B)\n    print \"B: \", B\nendfunction\n";
+			string dev = "--dev=\"" + Path.Combine(home, ".config", "Quasar", "opencl0.device.xml") + "\" blur.q";
+			File.WriteAllText(Path.Combine(dir, "blur.q"), program.Replace("{0}", "{!kernel_transform enable=\"localwindow\"}"));
+			string byAttribute = Programs.Quasar(dev, dir, home);
+			File.WriteAllText(Path.Combine(dir, "blur.q"), program.Replace("{0}", "{!tuning_param name=\"$param_localwnd\"; default=true}"));
+			string byTuning = Programs.Quasar(dev, dir, home);
+			Assert.DoesNotContain("An internal error occurred", byTuning);
+			Assert.Equal(byAttribute, byTuning);
+			Directory.Delete(dir, true);
+		}
 	}
 }

@@ -387,5 +387,53 @@ namespace Quasar.Tests
 			});
 			Assert.Contains("y: [2, 4, 6, 8] z: [3, 5, 7, 9]", output);
 		}
+
+		/// <summary>
+		/// The advanced post optimization puts the elements of a vector assigned once into its reads
+		/// with a constant index: the loop vector @c0 of a stepped loop in a kernel leaves
+		/// i=(numel(A)-1) in the transform log (the assignment's target was checked for being an
+		/// assignment, so nothing was ever substituted and i=@c0[0] stayed).
+		/// </summary>
+		[Fact]
+		public void PostOptimizationSubstitutesAVectorAssignedOnce()
+		{
+			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "QuasarCompiler", "Properties", "Quasar.config.xml");
+			string file = Path.Combine(Path.GetTempPath(), "quasar_kernel_alias.q");
+			File.WriteAllText(file, "function [] = __kernel__ down_kernel(A : vec'unchecked, pos : int)\n    for i=numel(A)-1..-1..0\n        A[i] = A[i] * 10 + i + 1\n    endfor\nendfunction\n\nfunction [] = main()\n    C = zeros(int(sum(ones(6))))\n    parallel_do(1, C, down_kernel)\n    print \"down: \", C\nendfunction\n");
+			try
+			{
+				string output = Run(file, out int exitCode, home =>
+				{
+					Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
+					File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
+						File.ReadAllText(config).Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
+				}, home =>
+				{
+					string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "quasar_kernel_alias_*.log.xml")[0]);
+					Assert.Contains("i=(numel(A)-1)", log);
+				});
+				Assert.Equal(0, exitCode);
+				Assert.Contains("down: [1, 2, 3, 4, 5, 6]", output);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		/// <summary>
+		/// A 'global matrix argument with all sizes known but the first (mat(:,4)) is flattened in the
+		/// kernel: its indexed reads become A[i*4+j] and a bare A passed to numel or named in a
+		/// kernel attribute stays as it is (the bare references were made indexers without index,
+		/// and the compiler stopped with an internal error); size and ndims of it keep the matrix
+		/// unflattened, so they still read its shape (a flat vector gave 12 and 1).
+		/// </summary>
+		[Fact]
+		public void PartiallySizedGlobalMatrixInAKernel()
+		{
+			string output = RunProgram("quasar_kernel_partial", "function [] = rows(A : mat'global(:,4), B : vec)\n    for i=0..size(A,0)-1\n        B[i] = A[i, 1] + A[i, 3] * 10 + numel(A)\n    endfor\nendfunction\n\nfunction [] = dims(A : mat'global(:,4), C : mat)\n    for i=0..size(A,0)-1\n        C[i, 0] = A[i, 1]\n        C[i, 1] = size(A, 0)\n        C[i, 2] = ndims(A)\n    endfor\nendfunction\n\nfunction [] = main()\n    A = [[1.0, 2.0, 3.0, 4.0], [5.0, 6.0, 7.0, 8.0], [9.0, 10.0, 11.0, 12.0]]\n    B = zeros(3)\n    rows(A, B)\n    C = zeros(3, 3)\n    dims(A, C)\n    print \"rows: \", B, \" dims: \", C\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("rows: [54, 98, 142] dims: [[ 2,  3,  2],\n [ 6,  3,  2],\n [10,  3,  2]]", output);
+		}
 	}
 }

@@ -130,5 +130,23 @@ namespace Quasar.Tests
 			var newArray = FastMethodInvoker.InstantiateStaticGenericMethod(typeof(Enumerable), "Repeat", typeof(double));
 			Assert.Equal(new[] { 2.5, 2.5 }, (IEnumerable<double>)newArray(null, 2.5, 2));
 		}
+
+		/// <summary>
+		/// RemoveDeadClauseInCNF drops a clause that holds a literal and its negation, and only such
+		/// a clause: in (x || y) && (!x || z) the two clauses merely share x, and both stay (the
+		/// counts of x and !x ran across the clauses and cancelled, and !x || z was dropped).
+		/// </summary>
+		[Fact]
+		public void DeadClauseRemovalInCnfLooksAtOneClauseAtATime()
+		{
+			var x = new Quasar.Compiler.Logic.BooleanExpr(Quasar.Compiler.Expressions.ExpressionTreeNodeUtils.MakeVariableRef("x"));
+			var y = new Quasar.Compiler.Logic.BooleanExpr(Quasar.Compiler.Expressions.ExpressionTreeNodeUtils.MakeVariableRef("y"));
+			var z = new Quasar.Compiler.Logic.BooleanExpr(Quasar.Compiler.Expressions.ExpressionTreeNodeUtils.MakeVariableRef("z"));
+			var notX = Quasar.Compiler.Logic.BooleanExpr.CreateNot(x);
+			var cnf = Quasar.Compiler.Logic.BooleanExpr.CreateAnd(Quasar.Compiler.Logic.BooleanExpr.CreateOr(x, y), Quasar.Compiler.Logic.BooleanExpr.CreateOr(notX, z));
+			Assert.Equal("(x || y) && (!x || z)", cnf.RemoveDeadClauseInCNF().ToString());
+			cnf = Quasar.Compiler.Logic.BooleanExpr.CreateAnd(Quasar.Compiler.Logic.BooleanExpr.CreateOr(x, notX), y);
+			Assert.Equal("y", cnf.RemoveDeadClauseInCNF().ToString());
+		}
 	}
 }
