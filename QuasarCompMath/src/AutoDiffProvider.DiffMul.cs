@@ -67,6 +67,13 @@ namespace Quasar.CompMath
 			ExpressionTreeNode res;
 			switch (op.symbol.type)
 			{
+				case SymbolTypes.Scalar:
+				case SymbolTypes.String:
+				{ // a constant does not depend on var
+					res = ExpressionTreeNodeUtils.MakeConstant((double) 0);
+					break;
+				}
+				
 				case SymbolTypes.Variable:
 				{ // DMUL1, DMUL4: Diff(i, a) = delta(i, a)
 					if (op.Equals(var))
