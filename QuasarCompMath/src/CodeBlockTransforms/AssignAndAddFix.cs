@@ -58,8 +58,6 @@ namespace Quasar.CompMath.CodeBlockTransforms
                             }
                             variables.Remove(chain.Key);
                         }
-                        List<InstructionNode> nodes;
-                        var assigned = variables.TryGetValue(name, out nodes);
 
 
                         // A read of a variable ends its chain: a chain of two or more is merged at
@@ -77,6 +75,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
                             // to a chain that has already been merged.
                             variables.Remove(var.GetVariableName());
                         }
+                        // Looked up after the reads, so a chain that this statement reads is not
+                        // erased or extended by it.
+                        List<InstructionNode> nodes;
+                        var assigned = variables.TryGetValue(name, out nodes);
 
                         if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN))
                         {
