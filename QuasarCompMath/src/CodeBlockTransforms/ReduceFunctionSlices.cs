@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using Quasar.Compiler;
@@ -82,7 +83,8 @@ namespace Quasar.CompMath.CodeBlockTransforms
         bool FindSliceExpr(InstructionNode ins, string funcName, ExpressionTreeNode node, out string tempVarName)
         {
             var cmp = new TypelessExpressionTreeNodeEqualityComparer();
-            for (; ins != null; ins = ins.Previous)
+            var written = new HashSet<string>();
+            for (var start = ins; ins != null; ins = ins.Previous)
             {
                 // Nops are skipped, but any non-expression instruction such as a jump or label
                 // ends the search, so a temporary is never reused across control flow.
@@ -91,13 +93,21 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 if (ins.Type != InstructionTypes.II_EXPRESSION)
                     break;
                 var expr = ins.Expr;
+                // The variables written before the given instruction: a write to one that the call
+                // reads ends the search, and a temporary written after "temp = call" is not reused,
+                // as either would hold a stale result.
+                var writes = ins != start && expr.symbol.IsAssignmentOperator() ?
+                    CodeBlock.EnumVariableAccesses(expr.children[0]).Select(ExpressionTreeNodeExt.GetVariableName).ToList() : new List<string>();
+                if (writes.Any(name => CodeBlock.EnumVariableAccesses(node.children[0], name).Any()))
+                    break;
                 if (expr.symbol.IsOperator(OperatorTypes.OP_ASSIGN)
                     && expr.children[0].IsVariableRef(out tempVarName)
                     && expr.children[1].IsFunction()
                     && cmp.Equals(expr.children[1], node.children[0])
+                    && !written.Contains(tempVarName)
                     )
                     return true;
-
+                written.UnionWith(writes);
             }
             // The out value is null whenever false is returned; the caller then assigns the new
             // variable name.
