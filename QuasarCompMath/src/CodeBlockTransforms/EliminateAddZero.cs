@@ -45,6 +45,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                         bChanged = true;
                     }
                     else if (assign.children[1].symbol.type == SymbolTypes.TypeCheck &&
+                        assign.children[1].children[0].IsConstantScalarWithValue(0.0) &&
                         Quasar.Compiler.Utils_II.IsMatrixType(assign.children[1].children[0].TypeInfo))
                     {
                         instr.Erase();
