@@ -507,9 +507,10 @@ namespace Quasar.CompMath.CodeBlockTransforms
                     isInsideForLoop = stack.Any(s => s is ForLoop);
                 };
 
-                // The init block is appended while the narrowed range is active. The derivative
-                // setup therefore runs before the reversed sweep, which is inserted before
-                // codeBlock.End further down.
+                // The narrowed range was popped once the tree was built, so the init block is
+                // appended to the function body the caller pushed, after the forward code and
+                // before its return. The derivative setup therefore runs before the reversed
+                // sweep, which is inserted before codeBlock.End further down.
                 codeBlock.AppendBlock(initBlock);
 
                 // This sets the seed for the generation series.
@@ -602,6 +603,7 @@ namespace Quasar.CompMath.CodeBlockTransforms
                 // The provider is cleared on every exit path, so the closure over this call's maps
                 // is never used by a later differentiation.
                 autoDiffProvider.DiffProvider = null;
+                // This pops the function body range that BackwardDiff pushed for the sweep.
                 codeBlock.PopRange();
             }
             return true;
