@@ -338,5 +338,53 @@ end
 ");
 			Assert.Contains("expression: [6, 16] function: [6, 16]", output);
 		}
+
+		[Fact]
+		public void DiffMulOfAConstantIsZero()
+		{
+			string output = ModuleProgramTests.Run(Import + @"function [] = main()
+    x = 2.0
+    y = 3.0
+    print ""const: "", $diffmul(5, x, y), "" mul: "", $diffmul(x*x, x, y)
+end
+");
+			Assert.Contains("const: 0 mul: 12", output);
+		}
+
+		[Fact]
+		public void DiffReusesACallsTemporaryOnlyWhileItsArgumentsAndTheTemporaryAreUnchanged()
+		{
+			// f: sin(a)*2 is read before and after a changes; g: t = sin(a) is changed before sin(a)*2 is read
+			string output = ModuleProgramTests.Run(Import + @"function y : scalar = f(x : scalar, w : scalar)
+    if w > 0
+        a = w * 2.0
+        p = sin(a) * 2
+        a = a + 1.0
+        q = sin(a) * 2
+        y = x * p * q
+    else
+        y = x
+    endif
+end
+function y : scalar = g(x : scalar, w : scalar)
+    if w > 0
+        a = w * 2.0
+        t = sin(a)
+        t = t + 1.0
+        p = sin(a) * 2
+        y = x * p * t
+    else
+        y = x
+    endif
+end
+function [] = main()
+    x = 2.0
+    print ""f: "", $diff(f(x, 0.5), x), "" analytic = "", 4*sin(1)*sin(2)
+    print ""g: "", $diff(g(x, 0.5), x), "" analytic = "", 2*sin(1)*(sin(1)+1)
+end
+");
+			Assert.Contains("f: 3.06058960493717 analytic = 3.06058960493717", output);
+			Assert.Contains("g: 3.09908880616294 analytic = 3.09908880616294", output);
+		}
 	}
 }
