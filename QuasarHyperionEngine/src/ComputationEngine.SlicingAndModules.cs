@@ -749,7 +749,7 @@ namespace Quasar.HyperionEngine
                 return true;
             }
 
-            if (assembly == null && fileName == null)
+            if (assembly == null && fileName == null && data == null)
                 throw new NotSupportedException("Loading a module requires an assembly or a file name");
 
             bool loaded = false;
@@ -780,9 +780,10 @@ namespace Quasar.HyperionEngine
                 binaryFileName = assembly == null ? Path.ChangeExtension(fileName, (string)binaryModuleExt) : string.Format("{0}{1}", moduleName, (string)binaryModuleExt);
 
 
-                // Raw data, an existing binary file, or a matching assembly resource each allow a
-                // binary load, but only on a device that supports module loading.
-                if (data != null || (assembly == null && File.Exists(binaryFileName) || (assembly != null && AssemblyContains(assembly, binaryFileName))))
+                // Raw data (on a device that loads modules from data), an existing binary file, or a
+                // matching assembly resource each allow a binary load, but only on a device that
+                // supports module loading.
+                if ((data != null && devices[dev].QueryProperty(DeviceProperties.SupportsLoadModuleFromData, null)) || (assembly == null && File.Exists(binaryFileName) || (assembly != null && AssemblyContains(assembly, binaryFileName))))
                 {
                     if (devices[dev].QueryProperty(DeviceProperties.SupportsLoadModule, null))
                         loadBinaryModule = true;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Quasar.Computations;
 using Quasar.Computations.Math;
 using Quasar.Computations.Runtime;
@@ -293,6 +294,28 @@ end
 			Assert.DoesNotContain("An internal error occurred", byTuning);
 			Assert.Equal(byAttribute, byTuning);
 			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void OpenCLEngineLoadsAModuleFromData()
+		{
+			// the bytes of a module (here the device binary pocl builds from the source) are loaded
+			// under a module name without a file, and its kernel runs
+			using (var engine = (Quasar.HyperionEngine.ComputationEngine)DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("opencl.device.xml"), Settings()))
+			{
+				string name = "hyperion_vadd_" + Guid.NewGuid().ToString("N");
+				var cl = engine.Devices.OfType<Quasar.HyperionEngine.Devices.OpenCL.ClDevice>().First();
+				var ext = new Quasar.HyperionEngine.PropertyVal<string>();
+				Assert.True(cl.QueryProperty(Quasar.HyperionEngine.DeviceProperties.ModuleExtension, ext));
+				cl.UnloadModule(cl.LoadModuleFromData(name, System.Text.Encoding.ASCII.GetBytes("__kernel void vadd(__global void* closure, __global float* a, int na, __global float* b, int nb, __global float* c, int nc)\n" +
+					"{ int i = get_global_id(0) + get_global_size(0) * (get_global_id(1) + get_global_size(1) * get_global_id(2)); if (i < nc) c[i] = a[i] + b[i]; }\n"),
+					Quasar.HyperionEngine.LoadModuleOptions.CompileFromSource | Quasar.HyperionEngine.LoadModuleOptions.LookForIntermediate, DateTime.Now));
+				string binary = Path.Combine(RuntimeSystem.GetIntermediateDir(), name + (string)ext);
+				engine.LoadModuleFromData(File.ReadAllBytes(binary), name, RegisterModuleFlags.RMF_NONE, RegisterModuleOptions.RM_OPENCL_MODULE);
+				File.Delete(binary);
+				// the module is registered under its name: the load of the file it names reports it loaded
+				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, name + ".cl", PlatformTargets.Generic_OpenCL));
+			}
 		}
 	}
 }
