@@ -45,8 +45,10 @@ namespace Quasar.HyperionEngine.DataFlow
 		protected bool Complete(Exception exception, object returnValue, bool completedSynchronously)
 		{
 			bool retValue = false;
-			// save the return value
+			// save the return value and the exception before the state reads completed, so that End
+			// finds them once IsCompleted is true
 			this.returnValue = returnValue;
+			this.exception = exception;
 			// The exchange makes completion happen once: only the caller that sees Pending signals
 			// waiters and runs the callback.
 			var oldCompletedStateVal = Interlocked.Exchange(ref completedState,
@@ -54,7 +56,6 @@ namespace Quasar.HyperionEngine.DataFlow
 			if (oldCompletedStateVal == c_StatePending)
 			{
 				// complete call
-				this.exception = exception;
 				if (asyncWaitHandle != null)
 				{
 					// Signal the waiting threads
