@@ -435,5 +435,33 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("rows: [54, 98, 142] dims: [[ 2,  3,  2],\n [ 6,  3,  2],\n [10,  3,  2]]", output);
 		}
+
+		/// <summary>
+		/// Tuning suggestions off (the default configuration): the automatic vectorization pass still
+		/// runs, so a kernel loop declared {!auto_vectorize} and one under a true autovectorize switch
+		/// are unrolled into vector code (no loop left in the C++), while a plain loop stays a loop.
+		/// </summary>
+		[Fact]
+		public void AutoVectorizationRunsWithTuningSuggestionsOff()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "quasar_kernel_autovec.q");
+			File.WriteAllText(file, "function [] = __kernel__ declared_kernel(A : mat'unchecked, B : mat'unchecked, pos : int)\n    for i=0..7\n        {!auto_vectorize}\n        A[pos, i] = B[pos, i] * 2 + i\n    endfor\nendfunction\n\nfunction [] = __kernel__ switched_kernel(A : mat'unchecked, B : mat'unchecked, pos : int)\n    {!tuning_param name=\"$param_autovectorize\", default=true}\n    for j=0..7\n        A[pos, j] = A[pos, j] + B[pos, j] * j\n    endfor\nendfunction\n\nfunction [] = __kernel__ plain_kernel(A : mat'unchecked, pos : int)\n    for u=0..7\n        A[pos, u] = A[pos, u] + 100\n    endfor\nendfunction\n\nfunction [] = main()\n    B = ones(2, 8)\n    A = zeros(2, 8)\n    parallel_do(2, A, B, declared_kernel)\n    parallel_do(2, A, B, switched_kernel)\n    parallel_do(2, A, plain_kernel)\n    print \"A = \", A\nendfunction\n");
+			try
+			{
+				string output = Run(file, out int exitCode, inspectHome: home =>
+				{
+					string cpp = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "quasar_kernel_autovec_*.cpp")[0]);
+					Assert.DoesNotContain("for (_ell_i ", cpp);
+					Assert.DoesNotContain("for (_ell_j ", cpp);
+					Assert.Contains("for (_ell_u ", cpp);
+				});
+				Assert.Equal(0, exitCode);
+				Assert.Contains("A = [[102, 104, 106, 108, 110, 112, 114, 116],\n [102, 104, 106, 108, 110, 112, 114, 116]]", output);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
 	}
 }

@@ -63,16 +63,16 @@ namespace Quasar.Compiler.KernelTransforms
                     }
                     else
                     {
-                        // With suggestions disabled the whole transform, including index packing,
-                        // is skipped.
-                        if (!ktd.compiler.Settings.EnableTuningSuggestions)
-                            return false;
-                        mode = AutoVectorization.Modes.Any;
+                        // With suggestions disabled the switch has not been read yet; only a true
+                        // switch selects mode Any, and index packing still runs.
+                        if (ktd.compiler.Settings.EnableTuningSuggestions ||
+                            (ParameterTuning.ReadParameter(codeBlock, autovecParam, out value) && ParameterTuning.GetBoolean(value)))
+                            mode = AutoVectorization.Modes.Any;
                     }
                 }
 
-                // Unlike the vectorize switch, disabled suggestions enable unrolling with mode Any
-                // rather than returning.
+                // As for the vectorize switch, with suggestions disabled only a true switch selects
+                // mode Any.
                 var unrollMode = AutoVectorization.Modes.DeclaredOnly;
                 {
                     var autounrollParam = new ParameterTuning.TuningParam("autounroll", null,
@@ -94,7 +94,9 @@ namespace Quasar.Compiler.KernelTransforms
                     }
                     else
                     {
-                        unrollMode = AutoVectorization.Modes.Any;
+                        if (ktd.compiler.Settings.EnableTuningSuggestions ||
+                            (ParameterTuning.ReadParameter(codeBlock, autounrollParam, out value) && ParameterTuning.GetBoolean(value)))
+                            unrollMode = AutoVectorization.Modes.Any;
                     }
                 }
 
