@@ -41,7 +41,7 @@ namespace Quasar.Compiler.FunctionTransforms
                 base.Initialize();
                 
                 // if match is a complex expr that obviously returns some value that should be stored
-                bool nonVoidNonInplace = (match.flags & ExpressionTreeNode.Flags.AKG_HasOutput) != 0;
+                bool nonVoidNonInplace = match.TypeInfo.typeSpec != QValue.Types.QVT_VOID && !match.symbol.IsAssignmentOperator();
 
                 // Only scalars, vecX and cubeX types without type parameters qualify to come back
                 // as a kernel return value; parameterised types must go through an output
