@@ -24,6 +24,20 @@ namespace Quasar.Tests
 			return new RuntimeSettings { TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment() };
 		}
 
+		/// <summary>
+		/// Runs --install=hyperion in a new folder (the program folder) with the library source and
+		/// a home folder inside it, which then holds opencl0.device.xml; returns the folder.
+		/// </summary>
+		static string InstallInNewFolder(out string home)
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			home = Path.Combine(dir, "home");
+			Directory.CreateDirectory(home);
+			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
+			Assert.Contains("Created v2 OpenCL engine 0 (", Programs.Quasar("--install=hyperion", dir, home));
+			return dir;
+		}
+
 		static double[] AddOnEngine(IComputationEngine engine)
 		{
 			var stack = engine.EvaluationStack;
@@ -225,11 +239,7 @@ end
 			// a block shape that does not divide the range pads it on the OpenCL device (pocl), and
 			// the "__prime" kernel runs the body for the positions inside the range only: in 1D below
 			// the product of the extents, in 2D below each extent
-			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
-			string home = Path.Combine(dir, "home");
-			Directory.CreateDirectory(home);
-			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
-			Assert.Contains("Created v2 OpenCL engine 0 (", Programs.Quasar("--install=hyperion", dir, home));
+			string dir = InstallInNewFolder(out string home);
 			File.WriteAllText(Path.Combine(dir, "primes.q"), "function [] = __kernel__ inc_kernel(A : vec'unchecked, pos : int)\n    A[pos] = A[pos] + 1\nend\n" +
 				"function [] = __kernel__ fill_kernel(C : mat'unchecked, pos : ivec2)\n    C[pos] = C[pos] + 1\nend\nfunction [] = main()\n    A = zeros(2000)\n" +
 				"    parallel_do([[1, 1999], [1, 2]], A, inc_kernel)\n    print \"1d \", sum(A), \" \", A[1998], \" \", A[1999]\n    C = zeros(40, 50)\n" +
@@ -276,11 +286,7 @@ end
 			// stencil kernel runs the local windowing transform on the OpenCL device (pocl) without
 			// {!kernel_transform enable="localwindow"} and so without transform parameters: it goes
 			// as far as the attribute takes it (it stopped with an internal error, a null reference)
-			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
-			string home = Path.Combine(dir, "home");
-			Directory.CreateDirectory(home);
-			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
-			Assert.Contains("Created v2 OpenCL engine 0 (", Programs.Quasar("--install=hyperion", dir, home));
+			string dir = InstallInNewFolder(out string home);
 			string config = Path.Combine(home, ".config", "Quasar", "Quasar.config.xml");
 			File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), "(\"COMPILER_TUNING_SUGGESTIONS\">\\s*<value>)false", "${1}true"));
 			string program = "function [] = blur(A : mat, B : mat)\n    function [] = __kernel__ blur_kernel(A : mat'clamped, B : mat, pos : ivec2)\n        {0}\n" +

@@ -34,18 +34,27 @@ namespace Quasar.Tests
 			}
 		}
 
-		static string RunProgram(string name, string program, out int exitCode, string options = "")
+		static string RunProgram(string name, string program, out int exitCode, string options = "", Action<string> prepareHome = null, Action<string> inspectHome = null)
 		{
 			string file = Path.Combine(Path.GetTempPath(), name + ".q");
 			File.WriteAllText(file, program);
 			try
 			{
-				return Run(file, out exitCode, options: options);
+				return Run(file, out exitCode, prepareHome, inspectHome, options);
 			}
 			finally
 			{
 				File.Delete(file);
 			}
+		}
+
+		/// <summary>Writes the user's Quasar.config.xml with TRANSFORM_LOG_VERBOSITY_LEVEL=Pass into the home folder.</summary>
+		static void LogEveryPass(string home)
+		{
+			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "QuasarCompiler", "Properties", "Quasar.config.xml");
+			Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
+			File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
+				File.ReadAllText(config).Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
 		}
 
 		/// <summary>The output of examples/kernels.q.</summary>
@@ -374,13 +383,7 @@ namespace Quasar.Tests
 		[Fact]
 		public void PassVerbosityWritesTransformLogOfFusion()
 		{
-			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "QuasarCompiler", "Properties", "Quasar.config.xml");
-			string output = Run(Programs.Example("fusion.q"), out int exitCode, home =>
-			{
-				Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
-				File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
-					File.ReadAllText(config).Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
-			}, home =>
+			string output = Run(Programs.Example("fusion.q"), out int exitCode, LogEveryPass, home =>
 			{
 				string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "fusion_*.log.xml")[0]);
 				Assert.Contains("fused 2 kernels into 1 kernel", log);
@@ -397,28 +400,13 @@ namespace Quasar.Tests
 		[Fact]
 		public void PostOptimizationSubstitutesAVectorAssignedOnce()
 		{
-			string config = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Example("fusion.q"))), "QuasarCompiler", "Properties", "Quasar.config.xml");
-			string file = Path.Combine(Path.GetTempPath(), "quasar_kernel_alias.q");
-			File.WriteAllText(file, "function [] = __kernel__ down_kernel(A : vec'unchecked, pos : int)\n    for i=numel(A)-1..-1..0\n        A[i] = A[i] * 10 + i + 1\n    endfor\nendfunction\n\nfunction [] = main()\n    C = zeros(int(sum(ones(6))))\n    parallel_do(1, C, down_kernel)\n    print \"down: \", C\nendfunction\n");
-			try
+			string output = RunProgram("quasar_kernel_alias", "function [] = __kernel__ down_kernel(A : vec'unchecked, pos : int)\n    for i=numel(A)-1..-1..0\n        A[i] = A[i] * 10 + i + 1\n    endfor\nendfunction\n\nfunction [] = main()\n    C = zeros(int(sum(ones(6))))\n    parallel_do(1, C, down_kernel)\n    print \"down: \", C\nendfunction\n", out int exitCode, prepareHome: LogEveryPass, inspectHome: home =>
 			{
-				string output = Run(file, out int exitCode, home =>
-				{
-					Directory.CreateDirectory(Path.Combine(home, ".config", "Quasar"));
-					File.WriteAllText(Path.Combine(home, ".config", "Quasar", "Quasar.config.xml"),
-						File.ReadAllText(config).Replace("\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>None<", "\"TRANSFORM_LOG_VERBOSITY_LEVEL\"><value>Pass<"));
-				}, home =>
-				{
-					string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "quasar_kernel_alias_*.log.xml")[0]);
-					Assert.Contains("i=(numel(A)-1)", log);
-				});
-				Assert.Equal(0, exitCode);
-				Assert.Contains("down: [1, 2, 3, 4, 5, 6]", output);
-			}
-			finally
-			{
-				File.Delete(file);
-			}
+				string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "quasar_kernel_alias_*.log.xml")[0]);
+				Assert.Contains("i=(numel(A)-1)", log);
+			});
+			Assert.Equal(0, exitCode);
+			Assert.Contains("down: [1, 2, 3, 4, 5, 6]", output);
 		}
 
 		/// <summary>
@@ -444,24 +432,15 @@ namespace Quasar.Tests
 		[Fact]
 		public void AutoVectorizationRunsWithTuningSuggestionsOff()
 		{
-			string file = Path.Combine(Path.GetTempPath(), "quasar_kernel_autovec.q");
-			File.WriteAllText(file, "function [] = __kernel__ declared_kernel(A : mat'unchecked, B : mat'unchecked, pos : int)\n    for i=0..7\n        {!auto_vectorize}\n        A[pos, i] = B[pos, i] * 2 + i\n    endfor\nendfunction\n\nfunction [] = __kernel__ switched_kernel(A : mat'unchecked, B : mat'unchecked, pos : int)\n    {!tuning_param name=\"$param_autovectorize\", default=true}\n    for j=0..7\n        A[pos, j] = A[pos, j] + B[pos, j] * j\n    endfor\nendfunction\n\nfunction [] = __kernel__ plain_kernel(A : mat'unchecked, pos : int)\n    for u=0..7\n        A[pos, u] = A[pos, u] + 100\n    endfor\nendfunction\n\nfunction [] = main()\n    B = ones(2, 8)\n    A = zeros(2, 8)\n    parallel_do(2, A, B, declared_kernel)\n    parallel_do(2, A, B, switched_kernel)\n    parallel_do(2, A, plain_kernel)\n    print \"A = \", A\nendfunction\n");
-			try
+			string output = RunProgram("quasar_kernel_autovec", "function [] = __kernel__ declared_kernel(A : mat'unchecked, B : mat'unchecked, pos : int)\n    for i=0..7\n        {!auto_vectorize}\n        A[pos, i] = B[pos, i] * 2 + i\n    endfor\nendfunction\n\nfunction [] = __kernel__ switched_kernel(A : mat'unchecked, B : mat'unchecked, pos : int)\n    {!tuning_param name=\"$param_autovectorize\", default=true}\n    for j=0..7\n        A[pos, j] = A[pos, j] + B[pos, j] * j\n    endfor\nendfunction\n\nfunction [] = __kernel__ plain_kernel(A : mat'unchecked, pos : int)\n    for u=0..7\n        A[pos, u] = A[pos, u] + 100\n    endfor\nendfunction\n\nfunction [] = main()\n    B = ones(2, 8)\n    A = zeros(2, 8)\n    parallel_do(2, A, B, declared_kernel)\n    parallel_do(2, A, B, switched_kernel)\n    parallel_do(2, A, plain_kernel)\n    print \"A = \", A\nendfunction\n", out int exitCode, inspectHome: home =>
 			{
-				string output = Run(file, out int exitCode, inspectHome: home =>
-				{
-					string cpp = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "quasar_kernel_autovec_*.cpp")[0]);
-					Assert.DoesNotContain("for (_ell_i ", cpp);
-					Assert.DoesNotContain("for (_ell_j ", cpp);
-					Assert.Contains("for (_ell_u ", cpp);
-				});
-				Assert.Equal(0, exitCode);
-				Assert.Contains("A = [[102, 104, 106, 108, 110, 112, 114, 116],\n [102, 104, 106, 108, 110, 112, 114, 116]]", output);
-			}
-			finally
-			{
-				File.Delete(file);
-			}
+				string cpp = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".cache", "Quasar", "intermediate"), "quasar_kernel_autovec_*.cpp")[0]);
+				Assert.DoesNotContain("for (_ell_i ", cpp);
+				Assert.DoesNotContain("for (_ell_j ", cpp);
+				Assert.Contains("for (_ell_u ", cpp);
+			});
+			Assert.Equal(0, exitCode);
+			Assert.Contains("A = [[102, 104, 106, 108, 110, 112, 114, 116],\n [102, 104, 106, 108, 110, 112, 114, 116]]", output);
 		}
 	}
 }
