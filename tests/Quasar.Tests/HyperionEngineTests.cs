@@ -323,5 +323,31 @@ end
 				Assert.Equal(new double[] { 11, 22, 33, 44 }, ParallelVectorAdd(engine, name + ".cl", PlatformTargets.Generic_OpenCL));
 			}
 		}
+
+		[Fact]
+		public void UninitializedMatrixIsWrittenOnTheHost()
+		{
+			// B = uninit(3); B[1] = 5: the first write allocates the host array (it had none, and
+			// the element store threw a NullReferenceException)
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("cpu.device.xml"), Settings()))
+			{
+				var b = engine.MatrixFactory.Alloc(AllocationFlags.None, typeof(float), 1, 3);
+				engine.ArraySetAt(new QValue(QValue.Types.QVT_MATRIX, b), new[] { 1 }, new QValue(5.0), BoundaryAccessMode.Default);
+				Assert.Equal(5.0, (double)engine.ArrayGetAt(new QValue(QValue.Types.QVT_MATRIX, b), new[] { 1 }, BoundaryAccessMode.Default));
+			}
+		}
+
+		[Fact]
+		public void UninitializedComplexMatrixIsWrittenOnTheHost()
+		{
+			// C = cuninit(3); C[1] = 1 + 2i (the transfer looked for data in a slot -1 and threw
+			// IndexOutOfRangeException)
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("cpu.device.xml"), Settings()))
+			{
+				var c = new QValue(QValue.Types.QVT_COMPLEXMATRIX, engine.MatrixFactory.CAlloc(AllocationFlags.None, engine.ComplexFltType, 1, 3));
+				engine.ArraySetAt(c, new[] { 1 }, new QValue(new Complex(1, 2)), BoundaryAccessMode.Default);
+				Assert.Equal(new Complex(1, 2), engine.ArrayGetAt(c, new[] { 1 }, BoundaryAccessMode.Default).ToComplex());
+			}
+		}
 	}
 }

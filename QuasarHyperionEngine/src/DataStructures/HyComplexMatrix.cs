@@ -106,7 +106,7 @@ namespace Quasar.HyperionEngine.DataStructures
             DeviceMemoryPool target = DeviceMemoryPool.Managed;
             if (IsTransferNeeded(target))
                 TransferTo(target, null, false);
-            else if (elem == null)
+            if (elem == null)
                 AcquireDeviceResources(target);
         }
 
@@ -116,7 +116,7 @@ namespace Quasar.HyperionEngine.DataStructures
             DeviceMemoryPool target = DeviceMemoryPool.Managed;
             if (beginWriteMode != BeginWriteModes.NoCopy && IsTransferNeeded(target))
                 TransferTo(target, null, false);
-            else if (elem == null)
+            if (elem == null)
                 AcquireDeviceResources(target);
             this.MarkDirty(target);
         }
@@ -426,6 +426,8 @@ namespace Quasar.HyperionEngine.DataStructures
 
             DeviceMemoryPool dataOwner;
             resource.GetDataOwner(engine, out dataOwner);
+            if (dataOwner == null)
+                return;
             int dataOffset = (int)dataOwner;
             
             var deviceDef = data[dataOffset];

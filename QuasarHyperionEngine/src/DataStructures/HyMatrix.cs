@@ -117,7 +117,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
         /// <summary>
         /// Makes the managed host copy readable. It transfers data there when another slot is
-        /// newer, and otherwise only allocates the host array if it is missing.
+        /// newer, and allocates the host array if it is still missing (no slot held data).
         /// </summary>
         public override void BeginRead()
         {
@@ -127,7 +127,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 TransferTo(target, null, false);
             }
-            else if (elem == null)
+            if (elem == null)
             {
                 AcquireDeviceResources(target);
             }
@@ -147,7 +147,7 @@ namespace Quasar.HyperionEngine.DataStructures
             {
                 TransferTo(target, null, false);
             }
-            else if (elem == null)
+            if (elem == null)
             {
                 ((IPinnable) this).AcquireDeviceResources(target);
             }
