@@ -349,5 +349,32 @@ end
 				Assert.Equal(new Complex(1, 2), engine.ArrayGetAt(c, new[] { 1 }, BoundaryAccessMode.Default).ToComplex());
 			}
 		}
+
+		/// <summary>A 1 x n matrix of the given matrices, made on the engine.</summary>
+		static Matrix MatrixOfMatrices(IComputationEngine engine, params Matrix[] items)
+		{
+			var m = engine.MatrixFactory.Alloc(AllocationFlags.None, typeof(Matrix), 1, items.Length);
+			for (int i = 0; i < items.Length; i++)
+				engine.ArraySetAt(new QValue(QValue.Types.QVT_MATRIX, m), new[] { i }, new QValue(QValue.Types.QVT_MATRIX, items[i]), BoundaryAccessMode.Default);
+			return m;
+		}
+
+		[Fact]
+		public void CopyOfAMatrixOfMatricesHeldOnTheOpenCLDevice()
+		{
+			// a container of matrices with a copy on the OpenCL device (pocl) is copied element by
+			// element on the host, and no more (the device bytes were then copied over the copy's
+			// host elements)
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("opencl.device.xml"), Settings()))
+			{
+				var f = engine.MatrixFactory;
+				var cells = MatrixOfMatrices(engine, f.New(AllocationFlags.None, new[] { 1f, 2f }, 1, 2), f.New(AllocationFlags.None, new[] { 3f, 4f }, 1, 2));
+				using (engine.PinObject(cells, PinningTargets.SingleOpenCL, ReadWriteModes.Read)) { }
+				var copy = new QValue(QValue.Types.QVT_MATRIX, cells.Copy());
+				var m = (Matrix)engine.ArrayGetAt(copy, new[] { 1 }, BoundaryAccessMode.Default).value;
+				m.BeginRead();
+				Assert.Equal(new double[] { 3, 4 }, new[] { m[0], m[1] });
+			}
+		}
 	}
 }

@@ -432,7 +432,7 @@ namespace Quasar.HyperionEngine.DataStructures
                 if (IsElemRefCountable)
                 {
                     resIndex = 0;
-                    TransferBufferTo(engine, copy, resIndex);
+                    return TransferBufferTo(engine, copy, resIndex);
                 }
                 else if (allowSmartCopy)
                 {
