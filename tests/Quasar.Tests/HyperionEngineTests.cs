@@ -376,5 +376,24 @@ end
 				Assert.Equal(new double[] { 3, 4 }, new[] { m[0], m[1] });
 			}
 		}
+
+		[Fact]
+		public void MatrixOfMatricesIsPinnedForAnOpenCLCommand()
+		{
+			// pinned in a command, as library calls pin their arguments, a container of matrices
+			// gets a graph of its elements and a device pointer (listing the elements threw an
+			// InvalidCastException)
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("opencl.device.xml"), Settings()))
+			{
+				var f = engine.MatrixFactory;
+				var cells = MatrixOfMatrices(engine, f.New(AllocationFlags.None, new[] { 1f, 2f }, 1, 2));
+				using (var cmd = engine.CreateCommand())
+				using (var pin = engine.PinObject(cells, PinningTargets.SingleOpenCL, ReadWriteModes.Read))
+				{
+					cmd.Add(pin);
+					Assert.NotEqual(IntPtr.Zero, pin.GetPointer(PointerTypes.OpenCLPointer));
+				}
+			}
+		}
 	}
 }

@@ -1644,10 +1644,10 @@ namespace Quasar.HyperionEngine.DataStructures
                 case MatrixElemTypeId.Matrix:
                 case MatrixElemTypeId.ComplexMatrix:
                     {
-                        IPinnableObject[] objs = (IPinnableObject[])(object)elem;
+                        object[] objs = (object[])elem;
                         for (int i = 0; i < numel; i++)
                         {
-                            childObj = objs[i];
+                            childObj = (IPinnableObject)objs[i];
                             if (childObj != null)
                             {
                                 yield return childObj;
