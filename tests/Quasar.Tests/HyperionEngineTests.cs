@@ -395,5 +395,20 @@ end
 				}
 			}
 		}
+
+		[Fact]
+		public void ScheduledCallTakesAScalarArgument()
+		{
+			// a call on the engine's scheduling queue with a scalar among its arguments runs (the
+			// scalar became a null dependency key and the command threw ArgumentNullException)
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("opencl.device.xml"), Settings()))
+			{
+				Assert.True(engine.QueryProperty(EngineProperties.GlobalSchedulingQueue, 0, out object queue));
+				var m = engine.MatrixFactory.New(AllocationFlags.None, new[] { 1f, 2f }, 1, 2);
+				var r = ((IGlobalSchedulingQueue)queue).LaunchImmediately(engine, new[] { new QValue(QValue.Types.QVT_MATRIX, m), new QValue(3.0) },
+					new[] { ReadWriteModes.ReadWrite, ReadWriteModes.Read }, () => new QValue(7.0));
+				Assert.Equal(7.0, (double)r);
+			}
+		}
 	}
 }

@@ -107,9 +107,9 @@ namespace Quasar.HyperionEngine.DataFlow
             for (int i = 0; i < args.Length; ++i)
             {
                 var pinnableArg = args[i].value as IPinnable;
-                // A non-pinnable argument becomes a null key, which the Dictionary rejects with an
-                // exception.
-                this.dependencies[pinnableArg] = rwModes[i];
+                // A non-pinnable argument, such as a scalar, has no dependency.
+                if (pinnableArg != null)
+                    this.dependencies[pinnableArg] = rwModes[i];
             }
 
             if (this.engine.profiler != null)
