@@ -410,5 +410,38 @@ end
 				Assert.Equal(7.0, (double)r);
 			}
 		}
+
+		[Fact]
+		public void StoreLinkingSiblingGraphsReturns()
+		{
+			// containers of matrices pinned in commands on the CPU device get graphs, the outer
+			// container's graph holding those of the two inner ones; storing an element of one inner
+			// container in the other links the sibling graphs (the common graph became a subgraph
+			// of one of them, a cycle, and the store never returned)
+			using (var engine = DeviceConfigManager.CreateComputationEngineFromXmlConfig(Programs.Example("cpu.device.xml"), Settings()))
+			{
+				var f = engine.MatrixFactory;
+				var v = f.New(AllocationFlags.None, new[] { 1f, 2f }, 1, 2);
+				var w = f.New(AllocationFlags.None, new[] { 3f, 4f }, 1, 2);
+				// the CPU device marshals an element as its pointer on the device
+				foreach (var m in new[] { v, w })
+					using (engine.PinObject(m, PinningTargets.CPU, ReadWriteModes.Read)) { }
+				var c1 = new QValue(QValue.Types.QVT_MATRIX, MatrixOfMatrices(engine, w, w));
+				var c2 = MatrixOfMatrices(engine, v, v);
+				foreach (var m in new[] { (Matrix)c1.value, c2, MatrixOfMatrices(engine, (Matrix)c1.value, c2) })
+					using (var cmd = engine.CreateCommand())
+					using (var pin = engine.PinObject(m, PinningTargets.CPU, ReadWriteModes.Read))
+						cmd.Add(pin);
+				var store = System.Threading.Tasks.Task.Run(() =>
+				{
+					engine.ArraySetAt(c1, new[] { 0 }, new QValue(QValue.Types.QVT_MATRIX, v), BoundaryAccessMode.Default);
+					var m = (Matrix)engine.ArrayGetAt(c1, new[] { 0 }, BoundaryAccessMode.Default).value;
+					m.BeginRead();
+					return m[1];
+				});
+				Assert.True(store.Wait(TimeSpan.FromSeconds(20)));
+				Assert.Equal(2, store.Result);
+			}
+		}
 	}
 }

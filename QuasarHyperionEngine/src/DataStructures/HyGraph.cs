@@ -923,7 +923,7 @@ namespace Quasar.HyperionEngine.DataStructures
 
         public static bool IsDisjoint(HyGraph a, HyGraph b)
         {
-            return !IsDescendant(a, b) && !IsDescendant(b, a);
+            return !a.AllParentGraphs.Prepend(a).Intersect(b.AllParentGraphs.Prepend(b)).Any();
         }
 
         private static bool IsDescendant(HyGraph a, HyGraph b)
