@@ -443,5 +443,25 @@ end
 				Assert.Equal(2, store.Result);
 			}
 		}
+
+		[Fact]
+		public void OpenCLDeviceOfTwoDevicesLoadsABinaryModuleFromData()
+		{
+			// two <opencl-device> elements make one OpenCL device of two: the device binary of a
+			// module, given as bytes, goes to each of them (the second got none: a null reference).
+			// pocl has two devices with POCL_DEVICES, read once per process: the steps run in a
+			// C# script of their own.
+			string dir = Programs.NewDir("hyperion-");
+			File.WriteAllText(Path.Combine(dir, "two.device.xml"), "<quasar><computation-engine><cpu-device /><opencl-device type=\"*\" ordinal=\"0\" /><opencl-device type=\"*\" ordinal=\"1\" /></computation-engine></quasar>");
+			File.WriteAllText(Path.Combine(dir, "load.cs"), "using Quasar.HyperionEngine;\nusing Quasar.HyperionEngine.Devices;\nQuasar.RuntimeSystem.Initialize();\n" +
+				"var engine = (ComputationEngine)DeviceConfigManager.CreateComputationEngineFromXmlConfig(\"two.device.xml\", new Quasar.Computations.Runtime.RuntimeSettings { TypeEnvironment = new Quasar.TypeSystem.TypeEnvironment() });\n" +
+				"var cl = System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<Quasar.HyperionEngine.Devices.OpenCL.ClDevice>(engine.Devices));\n" +
+				"cl.UnloadModule(cl.LoadModuleFromData(\"vadd\", System.Text.Encoding.ASCII.GetBytes(\"__kernel void vadd(__global float* c) { c[get_global_id(0)] = 1.0f; }\"), LoadModuleOptions.CompileFromSource | LoadModuleOptions.LookForIntermediate, System.DateTime.Now));\n" +
+				"cl.UnloadModule(cl.LoadModuleFromData(\"vadd\", System.IO.File.ReadAllBytes(System.IO.Directory.GetFiles(Quasar.RuntimeSystem.GetIntermediateDir(), \"vadd.*\")[0]), LoadModuleOptions.None, System.DateTime.Now));\n" +
+				"System.Console.WriteLine(\"loaded\");\nengine.Dispose();\n");
+			string output = Programs.Run("env", "\"POCL_DEVICES=pthread pthread\" csharp -r:Quasar.Runtime.dll -r:Quasar.HyperionEngine.dll load.cs", dir, out _);
+			Assert.StartsWith("loaded\n", output);
+			Directory.Delete(dir, true);
+		}
 	}
 }

@@ -248,10 +248,10 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                     loadModuleOptions &= ~LoadModuleOptions.LookForIntermediate;
                 }
                 else
-                    binaries[0] = data;
+                    binaries = devices.Map(d => data);
             }
             else
-                binaries[0] = data;
+                binaries = devices.Map(d => data);
 
             
             {
@@ -259,7 +259,7 @@ namespace Quasar.HyperionEngine.Devices.OpenCL
                 // device binaries, one per device.
                 if ((loadModuleOptions & LoadModuleOptions.CompileFromSource) == 0)                
                 {
-                    InfoBufferArray<ErrorCode> binaryStatus = new InfoBufferArray<ErrorCode>(1);
+                    InfoBufferArray<ErrorCode> binaryStatus = new InfoBufferArray<ErrorCode>(devices.Length);
                     using (InfoBufferArray binaryBuffers = new InfoBufferArray(binaries.Map(m => new InfoBuffer(m))))
                         clProgram = Cl.CreateProgramWithBinary(context, (uint)devices.Length, devices, binaries.Map(m => new IntPtr(m.Length)), 
                             binaryBuffers, binaryStatus, out errCode);
