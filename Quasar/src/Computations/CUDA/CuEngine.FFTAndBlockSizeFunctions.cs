@@ -162,7 +162,7 @@ namespace Quasar.Computations.CUDA
         {
             // Small case: complexity below 8 and fewer than 512 (1<<9) work items. Here data
             // placement decides: the CPU is chosen when at least half the input bytes are already
-            // in device memory.
+            // in pinned system memory.
             if (kf.complexity_level < 8 && prodDims < (1 << 9))
             {
                 // the kernel is simple and the number of work items is low
@@ -201,7 +201,7 @@ namespace Quasar.Computations.CUDA
                 }
 
                 // With no pinnable inputs both sums are 0 and 0 >= 0, so the CPU is chosen.
-                if (sumMemGpu >= (sumMemGpu + sumMemCpu) / 2L)
+                if (sumMemCpu >= (sumMemGpu + sumMemCpu) / 2L)
                 {
                     target = CuRuntimeAPI.Target.cpu;
                     return true;
