@@ -761,6 +761,8 @@ namespace  Quasar.Computations.CUDA
                                 "infinite loop, or the number of operations inside the loop is excessive. Consider placing functionality out of the\n" +
                                 "parallel loop or splitting the loop/kernel into multiple smaller loops/subkernels.");
                             throw;
+                        default:
+                            throw;
                     }
                 }
 
