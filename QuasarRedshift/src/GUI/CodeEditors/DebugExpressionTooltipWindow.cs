@@ -145,7 +145,7 @@ namespace Quasar.Redshift.GUI.CodeEditors
                 // Add min and max value
                 var m = (Matrix)result.value;
                 // Minimum and maximum rows are added only for short and int element types.
-                if (m.elemTypeId == MatrixElemTypeId.Int16 || m.elemTypeId == MatrixElemTypeId.Int32)
+                if (m != null && (m.elemTypeId == MatrixElemTypeId.Int16 || m.elemTypeId == MatrixElemTypeId.Int32))
                 {
                     debugElems.Add("Minimum");
                     debugContents.Add(m.Minimum().ToString());
