@@ -822,6 +822,27 @@ namespace Quasar.Tests
 			Assert.Equal(3, selected);
 		}
 
+		/// <summary>
+		/// In the resources pad, choosing "Used memory" (on a machine without a GPU meter the
+		/// second entry) shows the chart of the used memory.
+		/// </summary>
+		[Fact]
+		public void TheResourcesPadShowsTheChosenCategory()
+		{
+			string[] charts = null;
+			UiThread.Run(() =>
+			{
+				var display = (ComboBox)typeof(Quasar.Redshift.GUI.Pads.ResourceUtilizationPad).GetField("comboDisplay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.GetValue(RedshiftCore.ResourceUtilizationPad);
+				display.Active = 1;
+				UiThread.Pump();
+				Assert.Equal("Used memory (GB)", display.ActiveText);
+				charts = Widgets<Quasar.Runtime.GUI.Widgets.PlotWidget>(display.Parent.Parent).Select(p => p.Plot.yaxis.label).ToArray();
+				display.Active = 0;
+			});
+			Assert.Equal(new[] { Quasar.Computations.CPU.CpuMgr.ProcessorName }, charts);
+		}
+
 		/// <summary>The page of the watch pad that is shown.</summary>
 		static Widget CurrentWatch()
 		{

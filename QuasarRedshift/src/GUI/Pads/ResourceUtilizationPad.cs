@@ -99,13 +99,18 @@ namespace Quasar.Redshift.GUI.Pads
 				ResourceCategory.Power,
 				ResourceCategory.FanSpeed,
 			};
-			// Only categories that some provider has a meter for get a combo entry.
+			// Only categories that some provider has a meter for get a combo entry; shownCategories
+			// holds the category of each entry.
+			List<ResourceCategory> shownCategories = new List<ResourceCategory>();
 			foreach(ResourceCategory category in resourceCategories)
 			{
 				ResourceMeter meter = monitorProviders
 					.SelectMany(m => m.EnumerateMeters()).FirstOrDefault(m => m.resourceCategory == category);
 				if(meter != null)
+				{
 					comboDisplay.AppendText(string.Format("{0} ({1})", meter.meterName, meter.unit));
+					shownCategories.Add(category);
+				}
 			}
 			comboDisplay.Changed += (a, b) =>
 			{
@@ -115,7 +120,7 @@ namespace Quasar.Redshift.GUI.Pads
 					Unsubscribe();
 
 				meters = monitorProviders
-					.SelectMany(m => m.EnumerateMeters()).Where(m => m.resourceCategory == resourceCategories[comboDisplay.Active])
+					.SelectMany(m => m.EnumerateMeters()).Where(m => m.resourceCategory == shownCategories[comboDisplay.Active])
 					.ToArray();
 				UpdatePlots();
 			};
