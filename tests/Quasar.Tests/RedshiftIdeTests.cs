@@ -774,6 +774,43 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// The CPU memory usage curve of the timeline page of a profile that is not from the
+		/// Hyperion engine goes down at a free: 4096 bytes allocated, freed and allocated again
+		/// peak at 4096.
+		/// </summary>
+		[Fact]
+		public void TheTimelineMemoryCurveFallsAtAFree()
+		{
+			var profile = new Quasar.Profiler.ExtendedProfiler(null) { EventTimer = new Quasar.Computations.QEventTimer() };
+			profile.EventTimer.StartClock();
+			int hostId, cpuId;
+			profile.ProfilingStart(out hostId);
+			foreach (string operation in new[] { "mem_alloc", "mem_free", "mem_alloc" })
+			{
+				profile.CpuProfilingStart(out cpuId);
+				profile.CpuProfilingEndMemoryOperation(cpuId, Quasar.Profiler.CPUCommandTypes.MemoryMgr, 4096, IntPtr.Zero, operation);
+			}
+			profile.ProfilingEnd(hostId, new CompiledProgram() { source_filename = "test.q", module_name = "test", line_count = 1 }, 1, 0);
+			profile.Close();
+			object peak = null;
+			UiThread.Run(() =>
+			{
+				var page = (ProfilerPad.ProfilerPage)Activator.CreateInstance(typeof(ProfilerPad).GetNestedType("ProfileTimelinePage", System.Reflection.BindingFlags.NonPublic), true);
+				page.Profiler = profile;
+				var tracks = (TreeStore)page.GetType().GetField("tree", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(page);
+				tracks.Foreach((model, path, iter) =>
+				{
+					object track = model.GetValue(iter, 0);
+					if (path.Depth == 2 && (string)track.GetType().GetField("name").GetValue(track) == "CPU")
+						peak = track.GetType().GetField("maxVal").GetValue(track);
+					return false;
+				});
+				page.Destroy();
+			});
+			Assert.Equal(4096.0, peak);
+		}
+
+		/// <summary>
 		/// A watched cube whose expression is changed (typed, then Return) to another value of the
 		/// same size keeps one table and one selector of its third index.
 		/// </summary>

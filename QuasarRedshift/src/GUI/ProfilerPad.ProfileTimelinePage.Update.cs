@@ -613,7 +613,7 @@ namespace Quasar.Redshift.GUI
 							maxMemUsage = Math.Max (maxMemUsage, memUsage);
 
 							cpuTrack.blocks.Add (new Block () { commandType = 0, timeStamp = p.timeStamp - minTime, occupancy = memUsage * 1f });
-						} else if (p.commandType == CPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryAllocation (p)) {
+						} else if (p.commandType == CPUCommandTypes.MemoryMgr && ExtendedProfiler.IsMemoryFree (p)) {
 							memUsage -= p.memTransferBytes;
 						}
 					}
