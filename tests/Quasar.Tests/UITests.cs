@@ -64,6 +64,28 @@ namespace Quasar.Tests
 			});
 		}
 
+		/// <summary>
+		/// On a form opened with show:=false, the slider reads its default value, and a value set
+		/// before the form is shown is the one it shows.
+		/// </summary>
+		[Fact]
+		public void SliderValueBeforeTheFormIsShown()
+		{
+			UiThread.Run(() =>
+			{
+				Form frm = Interface.form(new QValue("Hidden"), (QValue)new QNamedParam("show", new QValue(false)));
+				Slider slider = frm.add_slider("gain", 0.25, 0.0, 1.0);
+				Assert.Equal(0.25, slider.value, 6);
+				slider.value = 0.5;
+				frm.show();
+				UiThread.Pump();
+				Assert.Equal(0.5, slider.value, 6);
+
+				frm.close();
+				UiThread.Pump();
+			});
+		}
+
 		[Fact]
 		public void SliderRaisesOnchangeForUserChangesOnly()
 		{

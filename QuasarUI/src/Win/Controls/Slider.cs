@@ -140,17 +140,19 @@ namespace Quasar.UI.Win.Controls
         [MemberVisible]
         [Description("Gets or sets the current value of this slider")]
         public double value {
-            // Before the scale is realized, reads always give 0 and not the adjustment value.
-            get { return scale.IsRealized ? scale.Value : 0; }
+            get { return adjustment.Value; }
             set {
                 // Clamps to the cached bounds, which minvalue and maxvalue keep equal to the
                 // adjustment limits.
                 if (value < _minValue) value = _minValue;
                 if (value > _maxValue) value = _maxValue;
                 _isUpdating = true;
-                // Assignments made before the scale is realized are discarded, not stored.
+                // Before the scale is realized, and once its form is destroyed (a destroyed scale
+                // has no adjustment), the value is stored in the adjustment itself.
                 if (scale.IsRealized)
                 	scale.Value = value; 
+                else
+                	adjustment.Value = value;
                 _isUpdating = false;
             }
         }
