@@ -10,7 +10,8 @@ namespace Quasar.Tests
 {
 	/// <summary>
 	/// File and module location, platform detection and program argument conversion of
-	/// RuntimeSystem (the rules the command line and the core library rely on).
+	/// RuntimeSystem (the rules the command line and the core library rely on), and the references
+	/// that object members hold.
 	/// </summary>
 	[Collection("GTK")]
 	public class RuntimeSystemTests : IDisposable
@@ -98,6 +99,26 @@ namespace Quasar.Tests
 			Assert.Equal("b.q", RuntimeSystem.GetFileName(@"c:\a\b.q", true));
 			Assert.Equal("c:\\a", RuntimeSystem.GetDirectoryName(@"c:\a\b.q", true));
 			Assert.Equal("b.q", RuntimeSystem.GetFileName("/a/b.q", true));
+		}
+
+		/// <summary>
+		/// An object member assigned the object it already holds, whose only reference is that member,
+		/// keeps it: the object was released (and disposed, releasing what it holds) before it got its
+		/// new reference.
+		/// </summary>
+		[Fact]
+		public void ObjectMemberAssignedItsOwnValueKeepsIt()
+		{
+			var m = new Quasar.Computations.Math.Matrix(typeof(float), 3);
+			var inner = new QObject();
+			inner["m"] = new QValue(QValue.Types.QVT_MATRIX, m);
+			m.Release();
+			var outer = new QObject();
+			outer["inner"] = new QValue(inner);
+			inner.Release();
+
+			outer["inner"] = outer["inner"];
+			Assert.Equal("ref count: 1", m.DebugInfoToString(false));
 		}
 
 		[Fact]

@@ -364,17 +364,17 @@ namespace Quasar.Computations
                 {
                     bool changed = true;
                     QValue prevValue;
+                    // The new value gets its reference before the old one is released, so that
+                    // assigning the object a member already holds (count 1) does not dispose it.
+                    InternalAddRef(value);
                     if (members.TryGetValue(name, out prevValue))
                     {
-                        // The old value is released before the new one gets its reference. If both
-                        // are the same object whose count is 1, it is disposed first.
                         InternalRelease(prevValue);
                         // Assigning an equal value stores and re-references it but raises no
                         // change event. New names always raise one.
                         changed = !prevValue.Equals(value);
                     }
                     members[name] = value;
-                    InternalAddRef(value);
 
                     if (onPropertyChanged != null && changed)
                         onPropertyChanged(this, name, value);
