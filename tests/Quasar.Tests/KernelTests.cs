@@ -360,6 +360,20 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// --llvm: an object whose fields point to another object and to a vector is passed to kernels
+		/// that read both and write the vector (its related objects were not registered by address when
+		/// pinned, so reading the object back threw "Invalid pointer operation"), and the vector holds
+		/// what the kernel wrote.
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndKernelReadsAndWritesTheFieldsOfAnObject()
+		{
+			string output = RunProgram("quasar_llvm_object", "type Node : mutable class\n    value : scalar\n    next : ^Node\n    data : vec\nendtype\n\nfunction [] = __kernel__ sum_kernel(a : ^Node, M : vec, pos : int)\n    M[pos] = a.value + a.next.value + a.data[pos]\nendfunction\n\nfunction [] = __kernel__ fill_kernel(a : ^Node, pos : int)\n    a.data[pos] = pos * 10\nendfunction\n\nfunction [] = main()\n    b = Node(value:=10.0, next:=nullptr, data:=zeros(1))\n    a = Node(value:=1.0, next:=b, data:=[1.0, 2.0, 3.0])\n    M = zeros(3)\n    parallel_do(3, a, M, sum_kernel)\n    parallel_do(3, a, fill_kernel)\n    print \"sum: \", M, \" data: \", a.data\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("sum: [12, 13, 14] data: [0, 10, 20]", output);
+		}
+
+		/// <summary>
 		/// examples/fusion.q: {!kernel_fusion strategy="smart"} fuses the two parallel_do kernels into
 		/// one (k1$0, whose C++ is main_k1_0_inner; k2 gets no kernel of its own), with the unfused values.
 		/// </summary>

@@ -195,9 +195,10 @@ namespace Quasar.Computations.CPU
                         ((item2.MemFlags & CpuMemFlags.CopyHostPtr) != 0))
                         item2.TransferToUnmanagedMemory(readWriteMode == ReadWriteModes.Write);
 
-                    // A related buffer is marked dirty and registered by address only when it uses
-                    // a host pointer.
-                    if ((item2.MemFlags & CpuMemFlags.UseHostPtr) > 0)
+                    // A related buffer is marked dirty (the mode was widened to ReadWrite above, as
+                    // the kernel can write it through the pointer) and registered by address, so that
+                    // unmarshalling the pointers read back finds it as their owner.
+                    if ((readWriteMode & ReadWriteModes.Write) > 0)
                     {
                         var newPtr = item2.unmanagedptr;
                         item2.SetDirtyInUnmanagedMemory();
