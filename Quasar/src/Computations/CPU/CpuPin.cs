@@ -222,9 +222,10 @@ namespace Quasar.Computations.CPU
                 return;
 
             Queue<IPinnableObject> affected = new Queue<IPinnableObject>();
-            // The address is read before the state-change callback, so removal uses the address
-            // held while the object was pinned.
+            // The address and flags are read before the state-change callback, so removal uses the
+            // address and pinned state held while the object was pinned (the callback clears it).
             var ptr = obj.unmanagedptr;
+            var flags = obj.MemFlags;
 
             if ((obj.MemFlags & CpuMemFlags.HostReadOnly) > 0)
             {
@@ -236,7 +237,7 @@ namespace Quasar.Computations.CPU
             IPinnableObject obj3;
             if (affected.Count == 0)
             {
-                if ((obj.MemFlags & CpuMemFlags.Pinned) > 0)
+                if ((flags & CpuMemFlags.Pinned) > 0)
                 {
                     while (!_pinnedObjCache.TryRemove(ptr, out obj3)
                         && (obj3 == obj))
