@@ -675,7 +675,7 @@ namespace Quasar.Computations.CPU
                         using (var span = item._unsafeArray.CreateMemorySpan())
                             item.UnmarshalObj(item.TypeInfo.typedObjectDef, span, 0, 
                                 CoreLibrary.ComputationEngine, 
-                                postProcessCreateList, postProcessDisposeList, UnmarshalPointer);
+                                postProcessDisposeList, postProcessCreateList, UnmarshalPointer);
 
                         item.flags &= ~(CpuMemFlags.DirtyInManagedMem | CpuMemFlags.DirtyInUnmanagedMem);
                         item.flags |= CpuMemFlags.InManagedMemory;
@@ -686,6 +686,12 @@ namespace Quasar.Computations.CPU
 
                 this.graphFlags &= ~(CpuMemFlags.DirtyInManagedMem | CpuMemFlags.DirtyInUnmanagedMem);
                 this.graphFlags |= CpuMemFlags.InManagedMemory;
+
+                // Values that unmarshalling replaced in a field lose the reference the field held
+                // (once the graph is synced, as disposing one reads the graph). Objects created from
+                // pool pointers keep theirs: the field now owns it (Link without addRef).
+                foreach (IPinnableObject replaced in postProcessDisposeList)
+                    replaced.InternalReleaseRef();
             }
 
             public void TestAccess(CpuMemFlags access)
