@@ -82,5 +82,14 @@ namespace Quasar.Tests
 			var r = new GenericFunctions.CSqrt<Complex, GenericTypes.Complex>().op(ccalc, new Complex(-4));
 			Assert.Equal(new Complex(0, 2), r);
 		}
+
+		[Fact]
+		public void HandlersAreCachedPerInstantiation()
+		{
+			var real = GenericTypes.GetHandler(typeof(GenericFunctions.Log10<,>), false);
+			Near(2, (double)real.func(real.obj, new object[] { real.calc, 100.0 }));
+			// Log10 is a real operation: a complex request is refused, not handed the cached real handler
+			Assert.ThrowsAny<System.ArgumentException>(() => GenericTypes.GetHandler(typeof(GenericFunctions.Log10<,>), true));
+		}
 	}
 }

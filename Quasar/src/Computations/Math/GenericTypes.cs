@@ -521,9 +521,8 @@ namespace Quasar.Computations.Math
 		private static Dictionary<Type, Handler> _handlers = new Dictionary<Type, Handler>();
 
 		/// <summary>
-		/// The cache key is the operation type only. The first call for a given operation fixes
-		/// whether the cached handler uses the complex or the real instantiation, and later calls
-		/// get that handler whatever `isComplex` they pass.
+		/// The cache key is the instantiated operation type, so the real and the complex
+		/// instantiation of an operation are cached apart.
 		/// </summary>
 		public static Handler GetHandler(Type operation, bool isComplex)
 		{
@@ -532,19 +531,19 @@ namespace Quasar.Computations.Math
 			if (operation == null)
 				return default(Handler);
 			Handler handler;
+			// `operation` must be an open generic type with two parameters: the element type
+			// first, then its calculator struct.
+			var handlerType = operation.MakeGenericType(isComplex ? typeof(Quasar.Computations.Math.Complex) : typeof(double), isComplex ? typeof(Complex) : typeof(Double));
 			lock (_handlers)
-			if (!_handlers.TryGetValue(operation, out handler))
+			if (!_handlers.TryGetValue(handlerType, out handler))
 			{
-				// `operation` must be an open generic type with two parameters: the element type
-				// first, then its calculator struct.
-				var handlerType = operation.MakeGenericType(isComplex ? typeof(Quasar.Computations.Math.Complex) : typeof(double), isComplex ? typeof(Complex) : typeof(Double));
 				handler = new Handler()
 				{
 					obj = System.Activator.CreateInstance(handlerType),
 					calc = isComplex ? (object)new Complex() : new Double(),
 					func = FastMethodInvoker.GetMethodInvoker(handlerType.GetMethod("op", BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy))
 				};
-				_handlers[operation] = handler;
+				_handlers[handlerType] = handler;
 			}
 			return handler;
 		}
