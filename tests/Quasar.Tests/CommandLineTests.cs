@@ -81,6 +81,14 @@ namespace Quasar.Tests
 		}
 
 		[Fact]
+		public void Log10OfComplexValues()
+		{
+			string output = Run("print log10(-100+0i), \" \", log10(complex([1000, 0.01]))\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("2+1.36437635384184i [3+0i, -2+0i]\n", output);
+		}
+
+		[Fact]
 		public void FieldsOfUserTypesAreWritten()
 		{
 			// A field write changes the object, also through a function argument or another name.

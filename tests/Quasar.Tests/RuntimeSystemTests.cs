@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using Quasar.Computations;
+using Quasar.Computations.Math;
+using Quasar.Computations.Runtime;
 using Quasar.TypeSystem;
 using Xunit;
 
@@ -119,6 +121,17 @@ namespace Quasar.Tests
 
 			outer["inner"] = outer["inner"];
 			Assert.Equal("ref count: 1", m.DebugInfoToString(false));
+		}
+
+		[Fact]
+		public void DeserializedSinglePrecisionMatricesTakeTheEngineFloatType()
+		{
+			var settings = new RuntimeSettings { TypeEnvironment = new TypeEnvironment { ScalarType = ScalarTypes.Double } };
+			var ce = RuntimeSystem.CreateComputationEngine(RuntimeSystem.ComputationPreference.CPU, settings);
+			var stored = new QValue(QValue.Types.QVT_MATRIX, new Matrix(new[] { 1.5f, -2.25f }, 1, 2));
+			var m = (Matrix)new GraphSerializer(ce, GraphSerializer.Modes.Deserialize).Process(stored).value;
+			Assert.Equal(typeof(double), m.elemType);
+			Assert.Equal(new double[] { 1.5, -2.25 }, new[] { m[0], m[1] });
 		}
 
 		[Fact]
