@@ -130,8 +130,11 @@ public partial class CILBackend : ICodeGeneratorBackend {
 		}
 
 		// Optimization: Remove VariableDef(somevar, Pop) | AssignVariable(somevar, PushedReference) | AddRef(PushedReference.name) 
-		for (LinkedListNode<Statement> node = opt_statements.First; node != null; node = node.Next)
+		// The next node is taken before the body runs (and moved past a removed AddRef), so a
+		// folded Push/Pop pair, first or last included, leaves the walk on the statement after it.
+		for (LinkedListNode<Statement> node = opt_statements.First, next_node; node != null; node = next_node)
 		{
+			next_node = node.Next;
 			var ass_node = node.Value as VariableAssignmentStatement;
 			
 			if (node.Value.optimized) continue;
@@ -153,14 +156,16 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				SafeRemove(opt_statements, stack_node);
 
 				// Remove redundant AddRef instruction
-				var next_node = node.Next;
 				if (next_node != null)
 				{
 					var addref_expr = next_node.Value as ExpressionStatement;
 					// The AddRef right after the copy is matched by its exact format string. Any
 					// other spelling of the same call is left in place.
 					if (addref_expr != null && addref_expr.format == "host.Addref({0});" && addref_expr.args[0] is Reference && ((Reference)addref_expr.args[0]).varInfo == ass_node.varInfo)
-						SafeRemove(opt_statements, next_node);
+					{
+						next_node = next_node.Next;
+						SafeRemove(opt_statements, node.Next);
+					}
 				}
 			}
 			else if (node.Value is StackPushStatement)
@@ -173,13 +178,8 @@ public partial class CILBackend : ICodeGeneratorBackend {
 				if (opt_stack.Count > 0 && pushed_reference != null && ((VariableAssignmentStatement)opt_stack.Peek().Value).varInfo == pushed_reference.varInfo && pushed_reference.varInfo.markerCount <= 1)
 				{
 					var stack_node = opt_stack.Pop();
-					var next_node = node.Next;
 					SafeRemove(opt_statements, stack_node);
 					SafeRemove(opt_statements, node);
-					// Both removed nodes sit after next_node's predecessor chain, so stepping back
-					// to next_node.Previous lets the loop's node.Next land on next_node. If the
-					// push is the last statement, next_node is null and the loop ends.
-					node = next_node?.Previous;
 				}
 				else
 					opt_stack.Clear();
