@@ -439,6 +439,21 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// size(x, d) in a kernel with a constant d is 1 for every dimension a scalar does not span,
+		/// as on the host, with the C++ and the LLVM back-end (d = 1 and d = 2 gave 0).
+		/// </summary>
+		[Fact]
+		public void KernelSizeOfAScalarIsOneAlongEveryDimension()
+		{
+			foreach (string options in new[] { "", "--llvm " })
+			{
+				string output = RunProgram("quasar_kernel_ssize", "function [] = __kernel__ size_kernel(y : vec, x : scalar, pos : int)\n    y[pos] = size(x, 0) + 10 * size(x, 1) + 100 * size(x, 2)\nendfunction\n\nfunction [] = main()\n    y = zeros(2)\n    parallel_do(2, y, 3.0, size_kernel)\n    print \"size: \", y\nendfunction\n", out int exitCode, options);
+				Assert.Equal(0, exitCode);
+				Assert.Contains("size: [111, 111]", output);
+			}
+		}
+
+		/// <summary>
 		/// Tuning suggestions off (the default configuration): the automatic vectorization pass still
 		/// runs, so a kernel loop declared {!auto_vectorize} and one under a true autovectorize switch
 		/// are unrolled into vector code (no loop left in the C++), while a plain loop stays a loop.

@@ -145,7 +145,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         return new[]
                         {
                             data.data.type == KTypeId.scalar || data.data.type == KTypeId.iscalar || data.data.type == KTypeId.cscalar
-                            ? EmitConstant(d == 0 ? 1 : 0)
+                            ? EmitConstant(1)
                             : data.data.type == KTypeId.vecX || data.data.type == KTypeId.ivecX || data.data.type == KTypeId.cvecX
                             ? ((((int)data.data.type_info.sizeFlags & 1 << d) > 0)
                             ? EmitConstant(data.data.length)

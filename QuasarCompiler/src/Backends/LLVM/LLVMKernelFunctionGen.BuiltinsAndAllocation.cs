@@ -221,8 +221,8 @@ namespace Quasar.Compiler.Backends.LLVM
 								case KTypeId.scalar:
 								case KTypeId.iscalar:
 								case KTypeId.cscalar:
-									// A scalar reports size 1 at index 0 and 0 at any other index.
-									outargs[0] = EmitConstant(index == 0 ? 1 : 0);
+									// A scalar reports size 1 at every index.
+									outargs[0] = EmitConstant(1);
 									break;
 								case KTypeId.vecX:
 								case KTypeId.ivecX:
