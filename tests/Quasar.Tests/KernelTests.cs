@@ -454,6 +454,18 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// size(x, d) in a kernel on a complex vector gives its extents as for a real vector (the
+		/// compiler stopped with "The method or operation is not implemented").
+		/// </summary>
+		[Fact]
+		public void KernelSizeOfAComplexVector()
+		{
+			string output = RunProgram("quasar_kernel_csize", "function [] = __kernel__ csize_kernel(y : vec, x : cvec, pos : int)\n    y[pos] = size(x, 0) + 10 * size(x, 1)\nendfunction\n\nfunction [] = main(n : int = 4)\n    y = zeros(2)\n    x = complex(ones(n), zeros(n))\n    parallel_do(2, y, x, csize_kernel)\n    print \"csize: \", y\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("csize: [41, 41]", output);
+		}
+
+		/// <summary>
 		/// Tuning suggestions off (the default configuration): the automatic vectorization pass still
 		/// runs, so a kernel loop declared {!auto_vectorize} and one under a true autovectorize switch
 		/// are unrolled into vector code (no loop left in the C++), while a plain loop stays a loop.

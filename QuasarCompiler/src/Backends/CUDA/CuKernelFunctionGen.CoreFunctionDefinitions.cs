@@ -97,7 +97,7 @@ namespace Quasar.Compiler.Backends.CUDA
                     // For vector types, the shape is padded with leading ones so the runtime
                     // length sits in the dimension along which the type is a vector. Only
                     // dimensions 0 to 4 are probed, and the last match wins.
-                    if (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvecX)
+                    if (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvec)
                     {
                         for (int f = 0; f < 5; f++)
                         {
@@ -115,7 +115,7 @@ namespace Quasar.Compiler.Backends.CUDA
                         ? EmitConstant(1)
                         : data.data.type == KTypeId.vecX || data.data.type == KTypeId.ivecX || data.data.type == KTypeId.cvecX
                         ? EmitConstant(data.data.length)
-                        : (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvecX)
+                        : (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvec)
                         ? EmitMatrixConstructor(CoreUtils.Append(Enumerable.Repeat(EmitConstant(1), vectorDim),
                             EmitIntScalarExpression("{0}.dim1", data)).ToArray())
                         : (data.data.type == KTypeId.mat || data.data.type == KTypeId.cmat)
@@ -150,7 +150,7 @@ namespace Quasar.Compiler.Backends.CUDA
                             ? ((((int)data.data.type_info.sizeFlags & 1 << d) > 0)
                             ? EmitConstant(data.data.length)
                             : EmitConstant(1))
-                            : (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvecX)
+                            : (data.data.type == KTypeId.vec || data.data.type == KTypeId.cvec)
                             ? ((((int)data.data.type_info.sizeFlags & 1 << d) > 0)
                             ? EmitIntScalarExpression("{0}.dim1", data)
                             : EmitConstant(1))
