@@ -30,7 +30,7 @@ namespace Quasar.Tests
 		/// </summary>
 		static string InstallInNewFolder(out string home)
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "hyperion-" + Guid.NewGuid().ToString("N"));
+			string dir = Programs.NewDir("hyperion-");
 			home = Path.Combine(dir, "home");
 			Directory.CreateDirectory(home);
 			File.Copy(Path.Combine(Programs.BinDir, "Library", "compact_core.q"), Path.Combine(dir, "compact_core.q"));
