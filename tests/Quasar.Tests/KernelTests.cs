@@ -483,5 +483,22 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("A = [[102, 104, 106, 108, 110, 112, 114, 116],\n [102, 104, 106, 108, 110, 112, 114, 116]]", output);
 		}
+
+		/// <summary>
+		/// A for loop in a kernel takes its upper bound once, as the host does, when the body changes
+		/// the variables of the bound (n - 1, and -m of a unary minus): the C++ kernel put the bound
+		/// expression into the loop condition, so each pass took it again and the loop of n - 1 ran
+		/// twice instead of 4 times.
+		/// </summary>
+		[Fact]
+		public void KernelForLoopTakesItsUpperBoundOnce()
+		{
+			foreach (string options in new[] { "", "--llvm " })
+			{
+				string output = RunProgram("quasar_kernel_ubound", "function [] = __kernel__ bound_kernel(x : vec, y : mat, pos : int)\n    n = x[pos]\n    a = 0\n    for i = 0..n-1\n        n = n - 1\n        a = a + 1\n    endfor\n    m = -x[pos]\n    b = 0\n    for i = 0..-m\n        m = m + 1\n        b = b + 1\n    endfor\n    y[pos, 0] = a\n    y[pos, 1] = b\nendfunction\n\nfunction [] = main()\n    x = [4.0, 3.0]\n    y = zeros(2, 2)\n    parallel_do(2, x, y, bound_kernel)\n    print \"passes: \", y\nendfunction\n", out int exitCode, options);
+				Assert.Equal(0, exitCode);
+				Assert.Contains("passes: [[4, 5],\n [3, 4]]", output);
+			}
+		}
 	}
 }

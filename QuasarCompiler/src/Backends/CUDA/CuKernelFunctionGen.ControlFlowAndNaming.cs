@@ -189,7 +189,7 @@ namespace Quasar.Compiler.Backends.CUDA {
             // Keeps the upper bound as a named value rather than letting its expression be inlined
             // into the loop condition that is evaluated each iteration.
             if (GetVariable(ubound).definition != null) {
-                GetVariable(ubound).definition.expr.DisableSubstitution();
+                GetVariable(ubound).definition.expr.SetDisableSubstitution();
             }
             AddMiscStatement("{");
 
