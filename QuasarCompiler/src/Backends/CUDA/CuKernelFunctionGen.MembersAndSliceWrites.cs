@@ -690,7 +690,7 @@ namespace Quasar.Compiler.Backends.CUDA
                 }
             }
 
-            ExpressionFlags hasSideEffect = operand.HasNoSideEffects ? ExpressionFlags.DisableSubstitution : ExpressionFlags.Default;
+            ExpressionFlags hasSideEffect = operand.HasNoSideEffects ? ExpressionFlags.HasNoSideEffects : ExpressionFlags.DisableSubstitution;
             // Non-bool operands use lognot, which yields the logical negation of a numeric value.
             // Bool operands and other operators emit the operator symbol as a prefix.
             if (op == OperatorTypes.OP_INVERT && operand.data.type != KTypeId.iscalar)
