@@ -142,4 +142,46 @@ int main()
 			});
 		}
 	}
+
+	/// <summary>
+	/// The HLC++ back-end compiling in-process, on a thread of the caller: it uses the runtime's global
+	/// state, so it runs in the GTK collection, after the GTK thread has become the runtime's main thread.
+	/// </summary>
+	[Collection("GTK")]
+	public class TranspileInProcessTests
+	{
+		/// <summary>
+		/// A caller whose thread formats numbers with a decimal comma (de-DE) gets C++ with decimal
+		/// points: the HLC++ back-end wrote the constant 2.5 of the host code, and the kernel
+		/// generator the 1.25 of a kernel, as "2,5" and "1,25".
+		/// </summary>
+		[Fact]
+		public void TranspiledConstantsKeepTheDecimalPointUnderACommaCulture()
+		{
+			Quasar.Compiler.CompilerSystem.Initialize();
+			Quasar.RuntimeSystem.Initialize();
+			string dir = Programs.NewDir("quasar-hlcpp-culture-");
+			var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "prog.q"), "x = 2.5 * ones(4)\nparallel_do(4, x, __kernel__ (x : vec, pos : int) -> x[pos] = x[pos] * 1.25)\nprint x\n");
+				System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+				var settings = new Quasar.Compiler.CompilerSettings { typeEnvironment = new Quasar.TypeSystem.TypeEnvironment(), computationPreference = Quasar.RuntimeSystem.ComputationPreference.CPU, KeepOutputInMemory = true };
+				var compiler = new Quasar.Compiler.Compiler(settings, TextWriter.Null);
+				var program = compiler.CompileFile(Path.Combine(dir, "prog.q"));
+				var backend = (Quasar.Compiler.ICodeGeneratorBackend)Activator.CreateInstance(typeof(Quasar.Compiler.Compiler).Assembly.GetType("Quasar.Compiler.Backends.Cpp.HLCppBackend"), compiler, false, true, Path.Combine(dir, "prog.cpp"), ProfilingModes.None, null);
+				new Quasar.Compiler.CodeGenerator(compiler, backend, Quasar.Compiler.CodeGeneratorTarget.SourceCode).Compile(program, Quasar.Compiler.ModuleTypes.SourceCodeModule);
+				string cpp = File.ReadAllText(Path.Combine(dir, "prog.cpp"));
+				Assert.Contains("2.5", cpp);
+				Assert.Contains("1.25", cpp);
+				Assert.DoesNotContain("2,5", cpp);
+				Assert.DoesNotContain("1,25", cpp);
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+				Directory.Delete(dir, true);
+			}
+		}
+	}
 }

@@ -166,16 +166,16 @@ namespace Quasar.Compiler.Backends.CUDA
       else if (double.IsNaN(value))
         valueString = "NAN";
       else if (Math.IEEERemainder(value, 1) != 0 || this.typeEnvironment.ScalarType == ScalarTypes.Half && value >= -128 && value <= 127)
-        valueString = value.ToString("0.0###########") + GetFloatNumberPostfix();
+        valueString = value.ToString("0.0###########", System.Globalization.CultureInfo.InvariantCulture) + GetFloatNumberPostfix();
       else if (this.typeEnvironment.ScalarType == ScalarTypes.Single && value >= -32768 && value <= 32767)
-        valueString = value.ToString("0.0###########") + GetFloatNumberPostfix();
+        valueString = value.ToString("0.0###########", System.Globalization.CultureInfo.InvariantCulture) + GetFloatNumberPostfix();
       else
-        valueString = "(scalar)" + "" + value.ToString("0.0###########");
+        valueString = "(scalar)" + "" + value.ToString("0.0###########", System.Globalization.CultureInfo.InvariantCulture);
 
       // A literal longer than FLOATN_MAXSIZE characters is replaced by exponential notation, and
       // the postfix and the cast are dropped with it.
       if (valueString.Length > FLOATN_MAXSIZE)
-        valueString = value.ToString("E");
+        valueString = value.ToString("E", System.Globalization.CultureInfo.InvariantCulture);
 
       var con = CreateVariable(new KRef(KTypeId.scalar), null, true);
       con.constant = value;
@@ -231,7 +231,7 @@ namespace Quasar.Compiler.Backends.CUDA
       else if (value.Equals((object)65504d))
         valueString = "MAXVAL___half";
       else
-        valueString = value.ToDouble(null).ToString("0.0######") + GetFloatNumberPostfix();
+        valueString = value.ToDouble(null).ToString("0.0######", System.Globalization.CultureInfo.InvariantCulture) + GetFloatNumberPostfix();
 
       AddAssignmentStatement(con, ExpressionFlags.HasNoSideEffects, valueString);
 
@@ -245,7 +245,7 @@ namespace Quasar.Compiler.Backends.CUDA
       con.constant = null;
 
       // Both parts always get the "f" suffix, whatever the environment scalar type.
-      var valueString = string.Format("cscalar({0}f, {1}f)", value.re.ToString("0.0###########"), value.im.ToString("0.0###########"));
+      var valueString = string.Format("cscalar({0}f, {1}f)", value.re.ToString("0.0###########", System.Globalization.CultureInfo.InvariantCulture), value.im.ToString("0.0###########", System.Globalization.CultureInfo.InvariantCulture));
 
       AddAssignmentStatement(con, ExpressionFlags.HasNoSideEffects, valueString);
 

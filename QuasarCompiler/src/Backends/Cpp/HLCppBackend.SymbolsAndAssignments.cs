@@ -186,7 +186,7 @@ namespace Quasar.Compiler.Backends.Cpp
 						// The format keeps up to twelve fractional digits and always at least one.
 						// For example, 2 is written as "2.0", or "2.0f" when the scalar type is
 						// single precision.
-						sb.Append(value.ToString("0.0###########") + (typeEnvironment.ScalarType != ScalarTypes.Single ? string.Empty : "f"));
+						sb.Append(value.ToString("0.0###########", System.Globalization.CultureInfo.InvariantCulture) + (typeEnvironment.ScalarType != ScalarTypes.Single ? string.Empty : "f"));
 					}
 					if (value < 0) sb.Append(")");
 					// For large floats, print the number in scientific notation
@@ -194,7 +194,7 @@ namespace Quasar.Compiler.Backends.Cpp
 					{
 						sb = new StringBuilder ();
 						if (value < 0) sb.Append("(");
-						sb.Append(value.ToString("E"));
+						sb.Append(value.ToString("E", System.Globalization.CultureInfo.InvariantCulture));
 						if (value < 0) sb.Append(")");
 					}
 					var ctype = sType.Copy ();
