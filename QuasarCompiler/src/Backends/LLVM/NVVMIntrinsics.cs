@@ -72,8 +72,8 @@ namespace Quasar.Compiler.Backends.LLVM
         public const string fatomicadd = "llvm.nvvm.atomic.load.add.f32.p0f32";
         /// <summary>Atomic Add.</summary>
         public const string atomicadd = "llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32";
-        /// <summary>Atomic Subtract.</summary>
-        public const string atomicsub = "llvm.nvvm.atomic.load.dec.32.p0i32";              
+        /// <summary>Atomic Subtract: NVVM has no subtract intrinsic, so this is the add, called with the negated operand.</summary>
+        public const string atomicsub = "llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32";              
         /// <summary>Double atomic Add.</summary>
         public const string datomicadd = "datomicadd";
         public const string fatomicmul = "fatomicmul";
