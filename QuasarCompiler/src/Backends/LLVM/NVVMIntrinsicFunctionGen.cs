@@ -252,15 +252,15 @@ namespace Quasar.Compiler.Backends.LLVM
             var float2_TYPE = gen.pointerType("scalar*", gen.scalar_TYPE, AddressSpace.Default);
             switch (op)
             {
-                case OperatorTypes.OP_ADD: intrins(!singleScalar ? "datomicadd" : "llvm.nvvm.atomic.load.add.f32.p0f32", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_ADD_ASSIGN: intrins(!singleScalar ? "datomicadd" : "llvm.nvvm.atomic.load.add.f32.p0f32", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
                 // Subtraction is done as an atomic add of the negated operand, so only the add
                 // intrinsic is needed for both.
-                case OperatorTypes.OP_SUB: gen.opScalar(OperatorTypes.OP_NEGATE); fatomicOp(OperatorTypes.OP_ADD); break;
-                case OperatorTypes.OP_MULTIPLY: intrins(!singleScalar ? "datomicmul" : "fatomicmul", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.OP_DIVIDE: intrins(!singleScalar ? "datomicdiv" : "fatomicdiv", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.OP_POW: intrins(!singleScalar ? "datomicpow" : "fatomicpow", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.OP_MIN: intrins(!singleScalar ? "datomicmin" : "fatomicmin", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
-                case OperatorTypes.OP_MAX: intrins(!singleScalar ? "datomicmax" : "fatomicmax", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_SUB_ASSIGN: gen.opScalar(OperatorTypes.OP_NEGATE); fatomicOp(OperatorTypes.OP_ADD_ASSIGN); break;
+                case OperatorTypes.OP_MULTIPLY_ASSIGN: intrins(!singleScalar ? "datomicmul" : "fatomicmul", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_DIVIDE_ASSIGN: intrins(!singleScalar ? "datomicdiv" : "fatomicdiv", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_POW_ASSIGN: intrins(!singleScalar ? "datomicpow" : "fatomicpow", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_MIN_ASSIGN: intrins(!singleScalar ? "datomicmin" : "fatomicmin", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
+                case OperatorTypes.OP_MAX_ASSIGN: intrins(!singleScalar ? "datomicmax" : "fatomicmax", gen.scalar_TYPE, float2_TYPE, gen.scalar_TYPE); break;
                 // Only the arithmetic and min/max operators are supported for floating-point
                 // atomics. Bitwise operators end up here and throw.
                 default: throw new NotImplementedException("Atomic operation has not been implemented!");
@@ -278,16 +278,16 @@ namespace Quasar.Compiler.Backends.LLVM
             bool found = false;
             switch (op)
             {
-                case OperatorTypes.OP_ADD: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_SUB: gen.opInt(OperatorTypes.OP_NEGATE); atomicOp(OperatorTypes.OP_ADD); found = true; break;
-                case OperatorTypes.OP_MULTIPLY: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmul", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_DIVIDE: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicdiv", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_POW: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicpow", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_MIN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmin", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_MAX: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmax", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_LOG_AND: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicand", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_LOG_OR: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
-                case OperatorTypes.OP_LOG_XOR: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicxor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_ADD_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_SUB_ASSIGN: gen.opInt(OperatorTypes.OP_NEGATE); atomicOp(OperatorTypes.OP_ADD_ASSIGN); found = true; break;
+                case OperatorTypes.OP_MULTIPLY_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmul", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_DIVIDE_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicdiv", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_POW_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicpow", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_MIN_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmin", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_MAX_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicmax", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_AND_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicand", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_OR_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
+                case OperatorTypes.OP_XOR_ASSIGN: int2_TYPE = gen.pointerType("int*", gen.int_TYPE, AddressSpace.Default); intrins("atomicxor", gen.int_TYPE, int2_TYPE, gen.int_TYPE); found = true; break;
             }
             if(!found) { throw new NotImplementedException("Atomic operation has not been implemented!"); }
         }
