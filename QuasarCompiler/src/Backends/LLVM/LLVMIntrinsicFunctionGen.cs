@@ -1195,6 +1195,7 @@ namespace Quasar.Compiler.Backends.LLVM
         public virtual void frsqrt()
         {
             gen.constScalar(1);
+            gen.swap();
             fsqrt();
             gen.opScalar(OperatorTypes.OP_DIVIDE);
         }
