@@ -666,7 +666,10 @@ namespace Quasar.Compiler.Backends.LLVM
         private KRef[] builtin_sum(KRef[] args)
         {
             // The aggregate sum is then divided by the length of the first argument. Integer
-            // results use integer division, so a sum of 7 over 2 elements gives 3.
+            // results use integer division, so a sum of 7 over 2 elements gives 3. A vector, matrix
+            // or cube has no length here; its runtime mean (vmean) divides by its element count.
+            if (args[0].is_vector_or_matrix())
+                return BuiltinAggregation("mean", args, this.gen.addInt, this.gen.addScalar, this.gen.addComplex);
             KRef result = BuiltinAggregation("sum", args, this.gen.addInt, this.gen.addScalar, this.gen.addComplex)[0];
 
             Ref refValue = GetRef(result);
