@@ -500,5 +500,17 @@ namespace Quasar.Tests
 				Assert.Contains("passes: [[4, 5],\n [3, 4]]", output);
 			}
 		}
+
+		/// <summary>
+		/// --llvm: mean and sum of a complex vec3 in a kernel add its complex elements (the scalar lanes
+		/// were added, and libLLVM crashed), and mean divides the imaginary part too.
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndMeanAndSumOfAComplexVector()
+		{
+			string output = RunProgram("quasar_llvm_cmean", "function [] = __kernel__ complex_kernel(M : cvec, S : cvec, pos : int)\n    z = complex([1.0, 3.0, 5.0] * (pos + 1), [2.0, 4.0, 6.0])\n    M[pos] = mean(z)\n    S[pos] = sum(z)\nendfunction\n\nfunction [] = main()\n    M = complex(zeros(3))\n    S = complex(zeros(3))\n    parallel_do(3, M, S, complex_kernel)\n    print \"mean: \", M, \" sum: \", S\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("mean: [3+4i, 6+4i, 9+4i] sum: [9+12i, 18+12i, 27+12i]", output);
+		}
 	}
 }

@@ -701,6 +701,7 @@ namespace Quasar.Compiler.Backends.LLVM
                 refValue.pushTo(this.gen);
                 gen.func.cimag();
                 gen.constScalar(args[0].length);
+                this.gen.opScalar(OperatorTypes.OP_DIVIDE);
                 gen.func.complex();
             }
 

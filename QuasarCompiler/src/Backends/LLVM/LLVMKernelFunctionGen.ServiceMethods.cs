@@ -291,11 +291,17 @@ namespace Quasar.Compiler.Backends.LLVM
                     // For a length-3 vector, the operation is applied twice: f(f(a0, a1), a2).
                     int numElems = arg0.data.length;
                     arg0.pushTo(gen);
-                    gen.readVecX(0);
+                    if (argIsComplex)
+                        gen.readCVecX(0, true);
+                    else
+                        gen.readVecX(0);
                     for (int j = 1; j < numElems; ++j)
                     {
                         arg0.pushTo(gen);
-                        gen.readVecX(j);
+                        if (argIsComplex)
+                            gen.readCVecX(j, true);
+                        else
+                            gen.readVecX(j);
                         if (argIsInteger)
                             intFunc();
                         else if (argIsComplex)
