@@ -502,6 +502,19 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// --llvm: rsqrt in a kernel is 1/sqrt(x) (it gave x), mean of a vector argument divides its
+		/// sum by its element count (it divided by 0 and gave Infinity), and minus a vec3 negates it
+		/// (the vector came back unchanged).
+		/// </summary>
+		[Fact]
+		public void LlvmBackEndRsqrtMeanOfAVectorAndNegatedVec3()
+		{
+			string output = RunProgram("quasar_llvm_rsqrt_mean", "function [] = __kernel__ real_kernel(A : vec, x : vec, B : vec, C : vec, D : vec, pos : int)\n    B[pos] = rsqrt(A[pos])\n    C[pos] = mean(x)\n    v = [A[pos], 2.0, 3.0]\n    w = -v\n    D[pos] = w[0] + 10 * w[1]\nendfunction\n\nfunction [] = main(n : int = 5)\n    B = zeros(3)\n    C = zeros(3)\n    D = zeros(3)\n    parallel_do(3, [4.0, 1.0, 16.0], linspace(1, n, n), B, C, D, real_kernel)\n    print \"rsqrt: \", B, \" mean: \", C, \" neg: \", D\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("rsqrt: [0.5, 1, 0.25] mean: [3, 3, 3] neg: [-24, -21, -36]", output);
+		}
+
+		/// <summary>
 		/// --llvm: mean and sum of a complex vec3 in a kernel add its complex elements (the scalar lanes
 		/// were added, and libLLVM crashed), and mean divides the imaginary part too.
 		/// </summary>

@@ -593,7 +593,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     }
                     break;
 
-                case KTypeId.vec:
+                case KTypeId.vecX:
                     {
                         gen.opScalar(op, val.length);
                     }
