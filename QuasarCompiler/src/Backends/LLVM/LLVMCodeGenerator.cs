@@ -1616,7 +1616,7 @@ namespace Quasar.Compiler.Backends.LLVM
                         // negated, then converted back to float. So 0.0 gives 1.0, while 0.5
                         // truncates to 0 and also gives 1.0, and 3.7 gives 0.0.
                         f2i(vectorLength.HasValue ? ivecXtype(vectorLength.Value) : int_TYPE);
-                        opInt(op);
+                        opInt(op, vectorLength);
                         i2f(vectorLength.HasValue ? vecXtype(vectorLength.Value) : scalar_TYPE);
                         break;
                 }
@@ -1732,7 +1732,7 @@ namespace Quasar.Compiler.Backends.LLVM
                     case OperatorTypes.OP_NEGATE: val = LLVMcc.buildNeg(builder, op1val, string.Empty); break;
                     // Logical not yields 1 for zero and 0 for anything else, as an i32. For
                     // example 5 gives 0 and 0 gives 1.
-                    case OperatorTypes.OP_INVERT: val = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val, LLVMcc.constInt32(0), string.Empty); val = upcastI1toI32(val, vectorLength); break;
+                    case OperatorTypes.OP_INVERT: val = LLVMcc.buildICmp(builder, IntPredicate.IntEQ, op1val, vectorLength.HasValue ? LLVMcc.constNull(ivecXtype(vectorLength.Value)) : LLVMcc.constInt32(0), string.Empty); val = upcastI1toI32(val, vectorLength); break;
                     default: throw new NotSupportedException();
                 }
                 stack.Push(val);
