@@ -525,5 +525,18 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("mean: [3+4i, 6+4i, 9+4i] sum: [9+12i, 18+12i, 27+12i]", output);
 		}
+
+		/// <summary>
+		/// {!kernel_tiling mode="local"} turns a ternary into an if; with equal arms it kept only the
+		/// arm, so a condition that assigns ((B[i] += 1) > 0) was never evaluated and B stayed 0.
+		/// </summary>
+		[Fact]
+		public void KernelTilingEvaluatesATernaryConditionWithEqualArms()
+		{
+			string output = RunProgram("quasar_kernel_tern", "function [] = main()\n    A = zeros(8)\n    B = zeros(8)\n    {!parallel for}\n    for i = 0..7\n        {!kernel_tiling dims=4; mode=\"local\"}\n        A[i] = (B[i] += 1) > 0 ? i * 2 : i * 2\n    endfor\n    print \"A: \", A, \" B: \", B\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("A: [0, 2, 4, 6, 8, 10, 12, 14] B: [1, 1, 1, 1, 1, 1, 1, 1]", output);
+		}
+
 	}
 }

@@ -42,9 +42,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                     {
                         Compiler.Unlazify(tern);
                         // When both arms are equal, whatever the types, the ternary is replaced by
-                        // that arm and no branch is emitted. The condition is then never
-                        // evaluated.
-                        if (comparer.Equals(tern.children[1], tern.children[2]))
+                        // that arm and no branch is emitted, unless the condition calls a function
+                        // or assigns, since it is then never evaluated.
+                        if (comparer.Equals(tern.children[1], tern.children[2]) &&
+                            !tern.children[0].Any(n => n.symbol.type == SymbolTypes.Function || n.symbol.type == SymbolTypes.MemberFunction || n.symbol.IsAssignmentOperator() || n.symbol.IsOperator(OperatorTypes.OP_INCREMENT) || n.symbol.IsOperator(OperatorTypes.OP_DECREMENT)))
                         {
                             tern.CopyFrom(tern.children[1]);
                             continue;
