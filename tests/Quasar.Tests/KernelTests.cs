@@ -538,5 +538,17 @@ namespace Quasar.Tests
 			Assert.Contains("A: [0, 2, 4, 6, 8, 10, 12, 14] B: [1, 1, 1, 1, 1, 1, 1, 1]", output);
 		}
 
+		/// <summary>
+		/// {!function_transform enable="imperfectloop"} widens a triangular nest (j=i..2, j=0..i) to
+		/// the full square and guards the body with the original bounds of j; the guard was strict
+		/// (j > i, j < i), so the diagonal iterations j == i were lost.
+		/// </summary>
+		[Fact]
+		public void ImperfectLoopTriangularNestKeepsItsBoundIterations()
+		{
+			string output = RunProgram("quasar_loop_triangle", "function [] = main()\n    {!function_transform enable=\"imperfectloop\"}\n    A = zeros(3, 3)\n    for i=0..2\n        for j=i..2\n            A[i, j] = A[i, j] + 1\n        endfor\n    endfor\n    B = zeros(3, 3)\n    for i=0..2\n        for j=0..i\n            B[i, j] = B[i, j] + 1\n        endfor\n    endfor\n    print \"A: \", A, \" B: \", B\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("A: [[1, 1, 1],\n [0, 1, 1],\n [0, 0, 1]] B: [[1, 0, 0],\n [1, 1, 0],\n [1, 1, 1]]", output);
+		}
 	}
 }

@@ -247,9 +247,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                         bool atStart = condPre.Length == 0;
                         condPre.val(multiDimForLoop.elem[levelPre].iteratorNode);
                         condPre.val(isInUpper!=1 ? multiDimForLoop.elem[levelPre].lowerboundNode : multiDimForLoop.elem[levelPre].upperboundNode);
-                        // A "<" test is used for an upper bound with a positive step, and a ">"
-                        // test when either sign flips.
-                        condPre.op(totalLevelSign <= 0 ? OperatorTypes.OP_GREATER : OperatorTypes.OP_LESS, QTypeInfo.Int);
+                        // A "<=" test is used for an upper bound with a positive step, and a ">="
+                        // test when either sign flips; both bounds are inclusive.
+                        condPre.op(totalLevelSign <= 0 ? OperatorTypes.OP_GREATEROREQ : OperatorTypes.OP_LESSOREQ, QTypeInfo.Int);
                         if(!atStart)
                             condPre.op(OperatorTypes.OP_LOG_AND, QTypeInfo.Int);
                     }
