@@ -176,8 +176,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
             // The lambda node is replaced in place by a reference to the new function's name.
             node.CopyFrom(new ExpressionTreeNode(new Symbol(SymbolTypes.Variable, ld.name), Compiler.ValueFromTypeInfo(ld.typeInfo)));
 
-            // If the whole instruction is now a call-style assignment of the function to a
-            // variable of the same name, or any variable for an extern, it is erased.
+            // If the whole instruction is now an assignment of the function to a variable of the
+            // same name, or to any variable for a native function, it is erased.
             if(node.parent != null && node.parent.parent == null && IsTautology(node.parent, ld.flags.HasFlag(FunctionFlags.Native)))
                 ins.Erase();
 
