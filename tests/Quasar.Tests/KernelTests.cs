@@ -550,5 +550,19 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("A: [[1, 1, 1],\n [0, 1, 1],\n [0, 0, 1]] B: [[1, 0, 0],\n [1, 1, 0],\n [1, 1, 1]]", output);
 		}
+
+		/// <summary>
+		/// --llvm, {!unroll times=4} on a kernel loop whose bounds are known only at run time: the
+		/// unrolled loop and its remainder named their bound variables alike (@t10000), an int
+		/// vector [lower, step, upper] and an int upper bound, so the kernel did not compile
+		/// ("Cannot redefine the type of variable").
+		/// </summary>
+		[Fact]
+		public void UnrolledLoopWithBoundsKnownAtRunTimeCompilesWithLlvm()
+		{
+			string output = RunProgram("quasar_llvm_unroll", "function [] = __kernel__ up_kernel(A : vec'unchecked, pos : int)\n    for i=1..numel(A)-1\n        {!unroll times=4}\n        A[i] = A[i] + i\n    endfor\nendfunction\n\nfunction [] = main()\n    B = zeros(int(sum(ones(10))))\n    parallel_do(1, B, up_kernel)\n    print \"up: \", B\nendfunction\n", out int exitCode, "--llvm ");
+			Assert.Equal(0, exitCode);
+			Assert.Contains("up: [0, 1, 2, 3, 4, 5, 6, 7, 8, 9]", output);
+		}
 	}
 }

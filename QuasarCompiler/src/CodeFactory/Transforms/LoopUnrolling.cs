@@ -453,7 +453,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 
 				CodeBlock.PrecalculateConstants(rest);
 
-				var block=CodeBlock.MakeFor((CodeBlock)forBody.Clone(), iteratorNode, rest, forLoop.stepValue, forLoop.upperboundNode, 10000,false);
+				// Without a step the remainder's bound variable holds only the upper bound (an int), so
+				// it gets a name of its own instead of the unrolled loop's [lower, step, upper] vector.
+				var block=CodeBlock.MakeFor((CodeBlock)forBody.Clone(), iteratorNode, rest, forLoop.stepValue, forLoop.upperboundNode, forLoop.stepValue==null ? 10001 : 10000,false);
 
 				cb.InsertBlock(forLoop.first, block);
 			}
