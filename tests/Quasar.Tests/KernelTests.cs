@@ -552,6 +552,20 @@ namespace Quasar.Tests
 		}
 
 		/// <summary>
+		/// {!unroll times=4} on kernel loops whose range, known only at run time, is empty (5 up to 1,
+		/// 1 down to 5): the remainder loop started at (upper+1) - (upper+1-lower) mod 4, which the
+		/// C++ mod (sign of the divisor) put inside the range, so A[1] and A[5] were each
+		/// incremented once; both loops now run no iteration.
+		/// </summary>
+		[Fact]
+		public void UnrolledLoopsOverAnEmptyRangeRunNoIteration()
+		{
+			string output = RunProgram("quasar_kernel_unroll_empty", "function [] = __kernel__ up_kernel(A : vec'unchecked, pos : int)\n    for i=5..numel(A)-9\n        {!unroll times=4}\n        A[i] = A[i] + 1\n    endfor\nendfunction\n\nfunction [] = __kernel__ down_kernel(A : vec'unchecked, pos : int)\n    for i=numel(A)-9..-1..5\n        {!unroll times=4}\n        A[i] = A[i] + 1\n    endfor\nendfunction\n\nfunction [] = main()\n    n = int(sum(ones(10)))\n    B = zeros(n)\n    parallel_do(1, B, up_kernel)\n    C = zeros(n)\n    parallel_do(1, C, down_kernel)\n    print \"up: \", B, \" down: \", C\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("up: [0, 0, 0, 0, 0, 0, 0, 0, 0, 0] down: [0, 0, 0, 0, 0, 0, 0, 0, 0, 0]", output);
+		}
+
+		/// <summary>
 		/// --llvm, {!unroll times=4} on a kernel loop whose bounds are known only at run time: the
 		/// unrolled loop and its remainder named their bound variables alike (@t10000), an int
 		/// vector [lower, step, upper] and an int upper bound, so the kernel did not compile

@@ -415,8 +415,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 			// The remainder loop is skipped only when the count is a constant multiple of n.
 			if (!numIterationsNode.IsConstantScalar() || Math.IEEERemainder(numIterationsNode.GetConstantValue(),n)!=0) {
 				ExpressionTreeNode rest;
-				// For steps above one the remainder starts at (upper+1) - (upper+1-lower) mod n.
-				// Example: lower 0, upper 9, n 4 gives 10-2 = 8; lower 1 gives 10-1 = 9.
+				// For steps above one the remainder starts at (upper+1) - max(upper+1-lower, 0) mod n.
+				// Example: lower 0, upper 9, n 4 gives 10-2 = 8; lower 1 gives 10-1 = 9; an empty
+				// range (lower 5, upper 1) gives 2, so the remainder is empty too.
 				if (newStepValue>1) {
 					var builder = new PostFixExpressionBuilder();
 					builder.val(forLoop.upperboundNode);
@@ -427,6 +428,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 					builder.op(OperatorTypes.OP_ADD,QTypeInfo.Int);
 					builder.val(forLoop.lowerboundNode);
 					builder.op(OperatorTypes.OP_SUB,QTypeInfo.Int);
+					builder.constant(0);
+					builder.function("max", 2,QTypeInfo.Int);
 					builder.constant(n);
 					builder.function("mod", 2,QTypeInfo.Int);
 					builder.op(OperatorTypes.OP_SUB,QTypeInfo.Int);
@@ -619,6 +622,9 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 		{
 			var builder=new PostFixExpressionBuilder();
 			CalculateNumLoopIterations(builder,forLoop);
+			// An empty range counts 0 iterations, not a negative number.
+			builder.constant(0);
+			builder.function("max", 2,QTypeInfo.Int);
 
 			ExpressionTreeNode numIterationsNode=builder;
 			CodeBlock.PrecalculateConstants(numIterationsNode);
