@@ -578,5 +578,18 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("up: [0, 1, 2, 3, 4, 5, 6, 7, 8, 9]", output);
 		}
+
+		/// <summary>
+		/// A constant sequence with a descending step indexed by a non-constant scalar in a kernel,
+		/// (10..-2..0)[pos], reads index*step+from (the multiply by the step was left out for a
+		/// step below 1, so it gave pos+10).
+		/// </summary>
+		[Fact]
+		public void KernelIndexIntoADescendingSequence()
+		{
+			string output = RunProgram("quasar_kernel_downseq", "function [] = __kernel__ down_kernel(y : vec, pos : int)\n    y[pos] = (10..-2..0)[pos]\nendfunction\n\nfunction [] = main()\n    y = zeros(5)\n    parallel_do(5, y, down_kernel)\n    print \"down: \", y\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("down: [10, 8, 6, 4, 2]", output);
+		}
 	}
 }

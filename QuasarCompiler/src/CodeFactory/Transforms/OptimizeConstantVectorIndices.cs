@@ -359,7 +359,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
                             // build an expression i*step+from
                             newExpression.val(exprToConvert.children[1]);
                             // multiply with step if its different from 1
-                            if (step > 1)
+                            if (step != 1)
                             {
                                 newExpression.constant(step);
                                 newExpression.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
