@@ -445,5 +445,21 @@ namespace Quasar.Tests
 			Assert.True(walk.Result);
 			Assert.Same(next, node);
 		}
+
+		[Fact]
+		public void RecordedArraySizesCompareWhole()
+		{
+			// Array sizes recorded as a constant scalar or as vectors that differ after their first
+			// element: 4 and 4 are equal and [n, 2] and [n, 3] are not (the first child of each was
+			// compared, which threw for a scalar and gave equal for the vectors).
+			var sizes = new Quasar.Compiler.CodeFactory.Transforms.PropagateArraySize.State();
+			sizes.Add("a", Quasar.Compiler.Expressions.ExpressionTreeNodeUtils.MakeConstant(4));
+			sizes.Add("b", Quasar.Compiler.Expressions.ExpressionTreeNodeUtils.MakeConstant(4));
+			sizes.Add("c", Quasar.Compiler.Expressions.ExpressionTree.Parse("[n, 2]"));
+			sizes.Add("d", Quasar.Compiler.Expressions.ExpressionTree.Parse("[n, 3]"));
+			Assert.True(sizes.IsSizeEqual("a", "b"));
+			Assert.False(sizes.IsSizeEqual("c", "d"));
+		}
+
 	}
 }

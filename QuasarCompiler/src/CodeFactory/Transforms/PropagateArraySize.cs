@@ -87,10 +87,10 @@ namespace Quasar.Compiler.CodeFactory.Transforms {
 			}
 
 			public bool IsSizeEqual(string varNameA, string varNameB) {
-				// An untracked variable is compared by its own reference. A tracked one uses the
-				// first child of its recorded size, so both sides compare at the same level.
-				ExpressionTreeNode sizeA = this.dict.TryGetValue(varNameA, out sizeA) ? sizeA.children[0] : ExpressionTreeNodeUtils.MakeVariableRef(varNameA);
-				ExpressionTreeNode sizeB = this.dict.TryGetValue(varNameB, out sizeB) ? sizeB.children[0] : ExpressionTreeNodeUtils.MakeVariableRef(varNameB);
+				// An untracked variable is compared by its own reference. A tracked one uses its
+				// whole recorded size.
+				ExpressionTreeNode sizeA = this.dict.TryGetValue(varNameA, out sizeA) ? sizeA : ExpressionTreeNodeUtils.MakeVariableRef(varNameA);
+				ExpressionTreeNode sizeB = this.dict.TryGetValue(varNameB, out sizeB) ? sizeB : ExpressionTreeNodeUtils.MakeVariableRef(varNameB);
 
 				TypelessExpressionTreeNodeEqualityComparer eqComp = new TypelessExpressionTreeNodeEqualityComparer();
 
