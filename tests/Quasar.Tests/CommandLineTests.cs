@@ -461,5 +461,17 @@ namespace Quasar.Tests
 			Assert.False(sizes.IsSizeEqual("c", "d"));
 		}
 
+		[Fact]
+		public void DividingAProductOfThreeFactorsByOne()
+		{
+			// (a*b*c)/b as one product of three factors simplifies to a*c (the kept factors were
+			// left without the multiply between them).
+			var expr = Quasar.Compiler.Expressions.ExpressionTree.Parse("(a*b)/b");
+			var product = expr.children[0];
+			product.children = new[] { product.children[0], product.children[1], Quasar.Compiler.Expressions.ExpressionTree.Parse("c") };
+			product.children[2].parent = product;
+			Quasar.Compiler.CodeFactory.Transforms.SimpleAlgebraicSimplification.Process(expr, false);
+			Assert.Equal(Quasar.Compiler.Expressions.ExpressionTree.Parse("a*c").ToString(), expr.ToString());
+		}
 	}
 }

@@ -470,7 +470,7 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 								if (i != idx)
 								{
 									result.val(child.children[0].children[i]);
-									if (i - (i < idx ? 0 : 1) > 1)
+									if (i - (i < idx ? 0 : 1) >= 1)
 										result.op(OperatorTypes.OP_MULTIPLY, child.TypeInfo);
 								}
 							}
