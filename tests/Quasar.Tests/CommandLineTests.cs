@@ -473,5 +473,16 @@ namespace Quasar.Tests
 			Quasar.Compiler.CodeFactory.Transforms.SimpleAlgebraicSimplification.Process(expr, false);
 			Assert.Equal(Quasar.Compiler.Expressions.ExpressionTree.Parse("a*c").ToString(), expr.ToString());
 		}
+
+		[Fact]
+		public void NumelOfAMatrixElementInAFunction()
+		{
+			// numel(A[i, 2]) with a non-constant index is 1 (the product of the counts per index was
+			// built with its multiply before the second factor, and the compiler stopped with an
+			// internal error).
+			string output = Run("function [] = main(i : int = 1)\n    A = ones(3, 3)\n    print \"numel: \", numel(A[i, 2])\nendfunction\n", out int exitCode);
+			Assert.Equal(0, exitCode);
+			Assert.Contains("numel: 1\n", output);
+		}
 	}
 }

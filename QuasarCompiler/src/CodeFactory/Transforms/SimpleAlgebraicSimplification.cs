@@ -727,8 +727,6 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 						var node = child.children[0];
 						for (int i = 0; i < node.children.Length; i++)
 						{
-							if (i > 0)
-								result.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
 							if (node.children[i].TypeInfo.IsVecXType())
 								result.constant(node.children[i].TypeInfo.typeLength.Value);
 							else if (node.children[i].IsVariableRefWithName(":"))
@@ -742,6 +740,8 @@ namespace Quasar.Compiler.CodeFactory.Transforms
 								result.val(node.children[i]);
 								result.function("numel", 1, QTypeInfo.Int);
 							}
+							if (i > 0)
+								result.op(OperatorTypes.OP_MULTIPLY, QTypeInfo.Int);
 						}
 						child.CopyFrom(result);
 						Process(child, flattenExpression);
