@@ -484,5 +484,16 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("numel: 1\n", output);
 		}
+
+		[Fact]
+		public void VariadicStringReductionIsFoundForMoreArguments()
+		{
+			// A reduction with a replacement text and the IsVariadic flag is stored under the
+			// variadic key, so it is found for a call with more arguments than its pattern (the
+			// flags were set after it was stored, under the key of exactly two arguments).
+			var optimizer = new Quasar.Compiler.Expressions.ExpressionOptimizer();
+			optimizer.Add("f(a, b)", "a,...b", Quasar.Compiler.Expressions.ExpressionTreeNode.Flags.IsVariadic, "g(a, b)");
+			Assert.NotEmpty(optimizer.FindFunction("f", 3));
+		}
 	}
 }

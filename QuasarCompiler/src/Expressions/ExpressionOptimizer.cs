@@ -201,6 +201,7 @@ namespace Quasar.Compiler.Expressions
 			ExpressionTreeNode expressionTreeNode = ExpressionTree.Parse(replacement);
 			expressionTreeNode.ConvertToRNF(null, false);
 			expressionTreeNode.TypeInfo = replacementResultType;
+			searchExpr.flags = flags;
 			ReductionDefinition result = null;
 			ReductionDefinition result3 = Add(out result, null, searchExpr, expressionTreeNode, null, ReplaceBy(expressionTreeNode));
 			if (result != null)
