@@ -904,6 +904,7 @@ namespace Quasar.Compiler
                                     evaluationStack.Push((QValue)new QNamedParam((string)paramName.value, paramValue));
                                     break;
                                 case OperatorTypes.OP_LAMBDADEFEND:
+                                case OperatorTypes.OP_LAZYEXPR_START:
                                 case OperatorTypes.OP_LAZYEXPR_END:
                                     break;
                                 default:

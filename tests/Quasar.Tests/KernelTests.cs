@@ -591,5 +591,21 @@ namespace Quasar.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("down: [10, 8, 6, 4, 2]", output);
 		}
+
+		/// <summary>
+		/// A conditional `c ? a : b` in a kernel, with an int variable and an int comparison as the
+		/// condition, with the C++ and the LLVM back-end (the kernel compiler stopped at the start of
+		/// each branch with "The operator OP_LAZYEXPR_START is not implemented!").
+		/// </summary>
+		[Fact]
+		public void KernelConditionalWithAnIntCondition()
+		{
+			foreach (string options in new[] { "", "--llvm " })
+			{
+				string output = RunProgram("quasar_kernel_ternary", "function [] = __kernel__ tern_kernel(M : vec, pos : int)\n    i : int = pos - 1\n    M[pos] = (i ? 5 : 6) + 10 * ((pos == 2) ? 1 : 0)\nendfunction\n\nfunction [] = main()\n    M = zeros(3)\n    parallel_do(3, M, tern_kernel)\n    print \"ternary: \", M\nendfunction\n", out int exitCode, options);
+				Assert.Equal(0, exitCode);
+				Assert.Contains("ternary: [5, 6, 15]", output);
+			}
+		}
 	}
 }
