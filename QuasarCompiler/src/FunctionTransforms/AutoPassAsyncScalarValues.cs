@@ -486,7 +486,7 @@ namespace Quasar.Compiler.FunctionTransforms
             {
                 // Each promoted name is dropped from the closure so it is reached only through the
                 // new argument.
-                function.descriptor.closureVars.fields.Remove(selectedArg.GetVariableName());
+                function.descriptor.closureVars?.fields.Remove(selectedArg.GetVariableName());
             }
 
             function.UpdateFunctionType();
