@@ -607,5 +607,22 @@ namespace Quasar.Tests
 				Assert.Contains("ternary: [5, 6, 15]", output);
 			}
 		}
+
+		/// <summary>
+		/// pos2indchk and pos2ind in a kernel with a constant size vector of all ones and a position
+		/// that is not constant, with the C++ and the LLVM back-end: a position outside gives -1 (the
+		/// advanced post optimization took out every size of 1 from pos2indchk, found no size left
+		/// and the compiler stopped with an internal error).
+		/// </summary>
+		[Fact]
+		public void KernelPositionToIndexWithAllSizesOne()
+		{
+			foreach (string options in new[] { "", "--llvm " })
+			{
+				string output = RunProgram("quasar_kernel_pos2ind1", "function [] = __kernel__ index_kernel(y : vec, pos : int)\n    y[pos] = pos2indchk([1,1], [0, pos]) + 10 * pos2ind([1,1], [0, pos])\nendfunction\n\nfunction [] = main()\n    y = zeros(3)\n    parallel_do(3, y, index_kernel)\n    print \"index: \", y\nendfunction\n", out int exitCode, options);
+				Assert.Equal(0, exitCode);
+				Assert.Contains("index: [0, 9, 19]", output);
+			}
+		}
 	}
 }

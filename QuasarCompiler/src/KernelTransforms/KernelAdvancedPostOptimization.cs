@@ -234,7 +234,7 @@ namespace Quasar.Compiler.KernelTransforms
                                         }
                                     }
                                     // eliminate 1s
-                                    if (dimensions.children.Any(c => c.IsConstantScalarWithValue(1)))
+                                    if (dimensions.children.Any(c => c.IsConstantScalarWithValue(1)) && !dimensions.children.All(c => c.IsConstantScalarWithValue(1)))
                                     {
                                         // remove dimensions of singletons (1)
                                         var singletons = GetSingletonDimensions(dimensions);
