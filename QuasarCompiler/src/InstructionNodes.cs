@@ -1072,8 +1072,11 @@ namespace Quasar.Compiler
 
             public override void WriteTo(InstructionWriterDelegate write, InstructionIndexingDelegate indexingFunction)
             {
-                // Unlike the other nodes, a Macro writes even when it is a Nop; its expression
+                // Like the other nodes, a Macro writes nothing when it is a Nop; its expression
                 // must be a postfix expression.
+                if (this.Nop)
+                    return;
+
                 write(new Instruction(InstructionTypes.II_KEYWORD, this.keyword, this.LineNumber, null) { flags = this.Flags }, null, null);
 
                 PostFixExpression content = (PostFixExpression)this.Expr;

@@ -495,5 +495,21 @@ namespace Quasar.Tests
 			optimizer.Add("f(a, b)", "a,...b", Quasar.Compiler.Expressions.ExpressionTreeNode.Flags.IsVariadic, "g(a, b)");
 			Assert.NotEmpty(optimizer.FindFunction("f", 3));
 		}
+
+		[Fact]
+		public void ErasedMacroIsNotWritten()
+		{
+			// A macro definition erased into a Nop writes nothing, like every other erased node (it
+			// wrote its keyword, a null expression and a jump to its end).
+			var list = new Quasar.Compiler.InstructionList();
+			var macro = new Quasar.Compiler.InstructionNodes.Macro(new Quasar.Compiler.LineNumberRange(),
+				(Quasar.Compiler.Expressions.ExpressionTreeNode)new Quasar.Compiler.Expressions.PostFixExpression(new[] { new Quasar.Compiler.Expressions.Symbol("m") }));
+			list.AddLast(macro);
+			macro.ExitJump = list.AddNop(new Quasar.Compiler.LineNumberRange());
+			macro.Erase();
+			var program = new Quasar.Compiler.CompiledProgram();
+			list.StoreInstructionArray(false, program);
+			Assert.DoesNotContain(program.instructions, ins => ins.keyword == Quasar.Compiler.KeywordTypes.KW_MACRO || ins.type != Quasar.Compiler.InstructionTypes.II_KEYWORD);
+		}
 	}
 }
