@@ -923,8 +923,8 @@ namespace Quasar.Compiler.FunctionTransforms
                                                    (c.TypeInfo.IsVecXType() && c.TypeInfo.typeLength.Value == 1) ||
                                                    HasSequence(c))) {
 
-          // Per index: a scalar gives extent 1, and a range a:s:b gives int((b-a+1)/s). Note that
-          // for 1:2:7 this yields 3, not 4.
+          // Per index: a scalar gives extent 1, and a range a..s..b gives int((b-a)/s)+1, so
+          // 1..2..7 yields 4.
           foreach (var expr in rhs.children) {
             if (expr.TypeInfo.IsScalar() || (expr.TypeInfo.IsVecXType() && expr.TypeInfo.typeLength.Value == 1))
               assignmentNode.constant(1);
@@ -934,13 +934,13 @@ namespace Quasar.Compiler.FunctionTransforms
               assignmentNode.val(sequence.children.Last());
               assignmentNode.val(sequence.children.First());
               assignmentNode.op(OperatorTypes.OP_SUB, QTypeInfo.Int);
-              assignmentNode.constant(1);
-              assignmentNode.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
               if (!step.IsConstantScalarWithValue(1)) {
                 assignmentNode.val(step);
                 assignmentNode.op(OperatorTypes.OP_DIVIDE, QTypeInfo.Scalar);
                 assignmentNode.function("int", 1, QTypeInfo.Int);
               }
+              assignmentNode.constant(1);
+              assignmentNode.op(OperatorTypes.OP_ADD, QTypeInfo.Int);
             }
           }
           if (rhs.children.Length > 1)
@@ -1014,14 +1014,14 @@ namespace Quasar.Compiler.FunctionTransforms
       if (c.symbol.IsOperator(OperatorTypes.OP_ADD))
         return c.children.Count(HasSequence) == 1;
 
-      return c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.OP_SLICE);
+      return c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT);
     }
 
     private static ExpressionTreeNode GetSequence(ExpressionTreeNode c) {
       if (c.symbol.IsOperator(OperatorTypes.OP_ADD))
         return GetSequence(c.children.First(HasSequence));
 
-      if (c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.OP_SLICE))
+      if (c.symbol.IsOperator(OperatorTypes.OP_DOTDOT) || c.symbol.IsOperator(OperatorTypes.OP_DOTDOTDOT))
         return c;
 
       return null;
