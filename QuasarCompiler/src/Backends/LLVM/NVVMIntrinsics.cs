@@ -73,7 +73,7 @@ namespace Quasar.Compiler.Backends.LLVM
         /// <summary>Atomic Add.</summary>
         public const string atomicadd = "llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32";
         /// <summary>Atomic Subtract: NVVM has no subtract intrinsic, so this is the add, called with the negated operand.</summary>
-        public const string atomicsub = "llvm.nvvm.atomic.add.gen.i.sys.i32.p0i32";              
+        public const string atomicsub = atomicadd;              
         /// <summary>Double atomic Add.</summary>
         public const string datomicadd = "datomicadd";
         public const string fatomicmul = "fatomicmul";
